@@ -1,0 +1,335 @@
+using Godot;
+using GarleZa.Core.Data;
+using GarleZa.Core.GameState;
+using GarleZa.Core.Scripting;
+using GarleZa.Core.Science.Parts.ModuleSets;
+using GarleZa.Core.Sim;
+using GarleZa.Foundation.Json;
+using GarleZa.Foundation.Validation;
+using GarleZa.Core.Save;
+using GarleZa.Core.Vessels;
+using GarleZa.Content;
+using GarleZa.Content.Data;
+using GarleZa.Content.Data.Parts;
+using GarleZa.Engine.Audio;
+using GarleZa.MapPresentation;
+using GarleZa.GameUi;
+using GarleZa.GameUi.Icons;
+using GarleZa.UiComponents;
+using GarleZa.PresentationModel;
+using GarleZa.Net;
+using GarleZa.UiComponents.Controls;
+using System;
+using System.Collections.Generic;
+using System.Numerics;
+
+namespace GarleZa.UI;
+
+internal sealed partial class MissionStudioSceneController
+{
+    /// <summary>
+    /// Builds the settings panel for one block in this order: header and summary, any validation
+    /// error for this block, kind-specific controls, then the shared turn-off, save-as-operation
+    /// and delete actions.
+    /// </summary>
+    private void BuildBlockInspector(VBoxContainer target, DraftBlock block)
+    {
+        Label blockSummary = AddInspectorHeader(target, InspectorKindTitle(block));
+        blockSummary.Name = "BlockSummary";
+        SetInspectorSummary(blockSummary, block);
+        // The validation message appears only on the block it names, with ids compared ordinally.
+        if (_validationMessage != null && string.Equals(block.Id, _errorBlockId, StringComparison.Ordinal))
+        {
+            Label problem = UiKit.BodyLabel(_validationMessage, 11, AppTheme.Red);
+            problem.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+            target.AddChild(problem);
+        }
+        // This is declared before the switch because case sections share one scope. Only the
+        // Action case assigns it.
+        ProgramType? valueSlot;
+        switch (block.Kind)
+        {
+            case ProgramBlockKind.CallOperation:
+                BuildOperationCallInspector(target, block);
+                break;
+            case ProgramBlockKind.Action:
+                // Target commands and part commands have their own inspectors and leave the switch
+                // early, so the generic command picker never appears for them.
+                if (IsTargetCommand(block.Action))
+                {
+                    BuildTargetInspector(target, block);
+                    break;
+                }
+                if (IsPartCommandBlock(block))
+                {
+                    BuildPartCommandInspector(target, block);
+                    break;
+                }
+                List<ActionKind> vesselCommands = VesselCommands(block.Action);
+                // IndexOf returns -1 when the current action is not in the command list, and
+                // Math.Max turns that into 0, so the first command shows as selected. The caption
+                // switches to the flight group's label when the action belongs to a flight action
+                // group.
+                target.AddChild(Picker(FlightActionGroup(block.Action) == null ? Loc.T("COMMAND") : FlightGroupLabel(block.Action).ToUpperInvariant(), VesselCommandNames(vesselCommands, FlightActionGroup(block.Action) != null), Math.Max(0, vesselCommands.IndexOf(block.Action)), i => ApplyVesselCommand(block, vesselCommands[i]), VesselCommandHelps(vesselCommands)));
+                // Latched axes get their part-command description further down and SAS gets its
+                // mode hint, so the generic description is skipped for both.
+                if (!ProgramActionTypes.IsLatchedAxis(block.Action) && block.Action != ActionKind.SetSas) target.AddChild(InspectorHint(BlockDescription(ProgramBlockKind.Action, block.Action)));
+                valueSlot = ProgramActionTypes.ValueType(block.Action);
+                // The stored number is normalised every time the inspector is built. Degree
+                // actions keep their value, latched axes are clamped to [-1, 1] (3 becomes 1), and
+                // everything else goes through the type's literal clamp.
+                if (valueSlot.HasValue) block.Number = IsDegreeAction(block.Action) ? block.Number : ProgramActionTypes.IsLatchedAxis(block.Action) ? Math.Clamp(block.Number, -1, 1) : ProgramTypeConstraints.ClampLiteral(valueSlot.Value, block.Number);
+                bool latchedAxis = ProgramActionTypes.IsLatchedAxis(block.Action);
+                // Field bounds depend on the action. Time warp runs from -4 to
+                // TimeWarp.DefaultLastLevelIndex, the staging row starts at 1, ascent altitude
+                // runs from 0 to 1e12, latched axes run from -1 to 1, and the rest span ±1e12.
+                // Staging and warp step by whole units.
+                if (valueSlot.HasValue && !HasCompoundValue(block)) AddNumberField(target, block.Action == ActionKind.SetThrottle ? Loc.T("THROTTLE (0–1 · 1 = 100%)") : block.Action == ActionKind.SetPitch ? Loc.T("PITCH (DEG · 0 UP · + RIGHT)") : block.Action == ActionKind.SetNavballOffset ? Loc.T("PROGRADE OFFSET (DEG · + CLOCKWISE)") : block.Action == ActionKind.ActivateStage ? Loc.T("STAGING ROW (1 = FIRST)") : block.Action == ActionKind.SetRotation ? Loc.T("ROTATION (-1 LEFT · 0 RELEASE · 1 RIGHT)") : block.Action == ActionKind.SetRcsRotation ? Loc.T("RCS ROTATE (-1 LEFT · 0 RELEASE · 1 RIGHT)") : block.Action == ActionKind.SetDrive ? Loc.T("DRIVE (-1 REVERSE · 0 RELEASE · 1 FORWARD)") : block.Action == ActionKind.SetRcsMove ? Loc.T("RCS FORWARD (-1 BACK · 0 RELEASE · 1 FORWARD)") : block.Action == ActionKind.SetRcsStrafe ? Loc.T("RCS RIGHT (-1 LEFT · 0 RELEASE · 1 RIGHT)") : block.Action == ActionKind.StartAscent ? Loc.T("ASCENT ALTITUDE (M · 0 = AUTO)") : Loc.T("WARP LEVEL (-4 PAUSE · 0 = 1× · 3 = 10×)"), block.Number, v => ApplyAction(block, v), block.Action == ActionKind.SetTimeWarp ? -4 : block.Action == ActionKind.ActivateStage ? 1 : block.Action == ActionKind.StartAscent ? 0 : latchedAxis ? -1 : -1e12, block.Action == ActionKind.SetTimeWarp ? TimeWarp.DefaultLastLevelIndex : block.Action == ActionKind.StartAscent ? 1e12 : latchedAxis ? 1 : 1e12, "", block.Action is ActionKind.ActivateStage or ActionKind.SetTimeWarp ? 1 : DefaultArrowStep, valueSlot.Value);
+                if (latchedAxis) target.AddChild(UiKit.BodyLabel(PartCommandDescription(block.Action), 11, AppTheme.TextSecondary));
+                // The expression socket is added even when a compound value hides the plain number
+                // field.
+                if (valueSlot.HasValue) AddExpressionSocket(target, block, valueSlot.Value);
+                if (block.Action == ActionKind.SetSas)
+                {
+                    Label sasHint = InspectorHint(ProgramHelp.SasMode(block.SasMode));
+                    // The picker index is cast straight to SasMode, so SasModeNames must list the
+                    // modes in enum order. The hint label is updated in place rather than by
+                    // rebuilding the inspector.
+                    target.AddChild(Picker(Loc.T("SAS MODE"), SasModeNames(), (int)block.SasMode, index =>
+                    {
+                        ApplyAction(block, index);
+                        sasHint.Text = ProgramHelp.SasMode((SasMode)index);
+                    }, SasModeHelps()));
+                    target.AddChild(sasHint);
+                    AddSasSettings(target, block);
+                }
+                if (block.Action == ActionKind.SetSound)
+                {
+                    Label soundHint = UiKit.BodyLabel(ProgramSounds.Description(block.Sound), 11, AppTheme.TextSecondary);
+                    // The index is cast to ProgramSoundKind, so SoundNames must follow the enum
+                    // order.
+                    target.AddChild(Picker(Loc.T("SOUND"), SoundNames(), (int)block.Sound, index =>
+                    {
+                        block.Sound = (ProgramSoundKind)index;
+                        soundHint.Text = ProgramSounds.Description(block.Sound);
+                    }, SoundHelps()));
+                    target.AddChild(soundHint);
+                    Button preview = InspectorActionButton(Loc.T("PREVIEW SOUND"), () => PreviewProgramSound(block), LucideIcons.Play);
+                    // The preview button's own press sound is muted so it does not play over the
+                    // sound being previewed.
+                    UiAudio.MutePressSound(preview);
+                    target.AddChild(preview);
+                }
+                if (block.Action == ActionKind.SelectTarget)
+                {
+                    AddBodyPicker(target, Loc.T("TARGET BODY"), block.BodyId, Loc.T("No target (clears the target)"), id => ApplyAction(block, id));
+                }
+                if (block.Action == ActionKind.SelectTargetVessel)
+                {
+                    AddTargetVesselInspector(target, block);
+                }
+                // Antenna and control-point searches need a role. Parachute commands take an
+                // optional role, where no role means all parachutes.
+                if (block.Action is ActionKind.OpenNearestAntenna or ActionKind.OpenNearestControlPoint)
+                {
+                    AddRequiredRolePicker(target, block);
+                    if (block.Action == ActionKind.OpenNearestAntenna) target.AddChild(UiKit.BodyLabel(Loc.T("When this role leaves during staging, that rocket starts at ON PROGRAM HANDOFF. ON LAUNCH does not repeat."), 11, AppTheme.TextSecondary));
+                }
+                else if (IsParachuteCommand(block.Action))
+                {
+                    AddOptionalRolePicker(target, Loc.T("PART ROLE"), block.Role, r => ApplyRole(block, r), Loc.T("All parachutes"));
+                }
+                break;
+            case ProgramBlockKind.Wait:
+                // Negative stored seconds display as 0, while the block keeps its stored value
+                // until edited.
+                if (!HasCompoundValue(block)) AddNumberField(target, Loc.T("SECONDS"), Math.Max(0, block.Number), v => ApplyNumber(block, v), 0, 1e12, " s", DefaultArrowStep);
+                AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Seconds));
+                break;
+            case ProgramBlockKind.If:
+            case ProgramBlockKind.While:
+            case ProgramBlockKind.WaitUntil:
+            case ProgramBlockKind.Assert:
+                AddConditionInspector(target, block);
+                if (block.Kind == ProgramBlockKind.If) AddElseBranchToggle(target, block);
+                break;
+            case ProgramBlockKind.Repeat:
+                if (!HasCompoundValue(block)) AddNumberField(target, Loc.T("TIMES"), block.Number, v => ApplyBoundedNumber(block, v, ValueFieldMin, ValueFieldMax), 1, 512, "", 1);
+                AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.None));
+                // An optional counter variable is written with the pass number, starting at 1.
+                AddStoreTargetPicker(target, block, ProgramType.Number(ProgramUnit.None), Loc.T("COUNT IN"), Loc.T("No counter"), Loc.T("Writes 1 on the first pass of the loop and adds 1 on every pass after it, so the blocks inside can tell which pass they are on."));
+                break;
+            case ProgramBlockKind.Guidance:
+                target.AddChild(Picker(Loc.T("GUIDANCE"), GuidanceKindNames(), (int)block.GuidanceKind, i => { block.GuidanceKind = (GuidanceTaskKind)i; CommitStudioEdit(); }, GuidanceHelps()));
+                target.AddChild(InspectorHint(GuidanceDescription(block.GuidanceKind)));
+                // The index is cast to GuidanceOrbitApsis, so Apoapsis must stay first and
+                // Periapsis second.
+                if (block.GuidanceKind == GuidanceTaskKind.Circularize) target.AddChild(Picker(Loc.T("CIRCULARIZE AT"), [Loc.T("Apoapsis"), Loc.T("Periapsis")], (int)block.GuidanceAt, i => { block.GuidanceAt = (GuidanceOrbitApsis)i; CommitStudioEdit(); }, [Loc.T("Coasts to apoapsis, then burns until the orbit is round at that height."), Loc.T("Coasts to periapsis, then burns until the orbit is round at that height.")]));
+                // The six labels and helps are cast to GuidanceBurn by position and must stay in
+                // the enum's order.
+                if (block.GuidanceKind == GuidanceTaskKind.Maneuver) target.AddChild(Picker(Loc.T("BURN"), new[] { Loc.T("Apoapsis to"), Loc.T("Periapsis to"), Loc.T("Prograde delta-v"), Loc.T("Retrograde delta-v"), Loc.T("Radial in delta-v"), Loc.T("Radial out delta-v") }, (int)block.GuidanceBurn, i => { block.GuidanceBurn = (GuidanceBurn)i; CommitStudioEdit(); }, new[] { Loc.T("Raises or lowers the apoapsis to the target altitude above sea level, burning at periapsis."), Loc.T("Raises or lowers the periapsis to the target altitude above sea level, burning at apoapsis."), Loc.T("Burns the set delta-v along the direction of travel, starting at once."), Loc.T("Burns the set delta-v against the direction of travel, starting at once."), Loc.T("Burns the set delta-v toward the center of the body, starting at once."), Loc.T("Burns the set delta-v straight away from the body, starting at once.") }));
+                // Fixed delta-v burns edit guidance expression slot 1 and altitude targets edit
+                // slot 0. At most one of the two fields is shown.
+                if (IsFixedDeltaVBurn(block)) AddGuidanceExpressionField(target, block, 1, Loc.T("DELTA-V (M/S)"));
+                else if (UsesGuidanceAltitude(block)) AddGuidanceExpressionField(target, block, 0, Loc.T("TARGET ALTITUDE (M)"));
+                if (block.GuidanceKind == GuidanceTaskKind.Ascent) AddAscentOptions(target, block);
+                if (block.GuidanceKind == GuidanceTaskKind.Landing) AddLandingOptions(target, block);
+                if (block.GuidanceKind == GuidanceTaskKind.Voyage) AddVoyageDestinationPicker(target, block);
+                AddGuidanceTimeLimit(target, block);
+                AddGuidanceExitCondition(target, block);
+                target.AddChild(InspectorHint(Loc.T("If guidance fails, the blocks inside run before this event continues. With no failure handler, only this event stops.")));
+                target.AddChild(UiKit.ToggleRow(Loc.T("Take over running guidance"), block.TakeOverGuidance, v => { block.TakeOverGuidance = v; CommitStudioEdit(); }));
+                Label takeoverHint = UiKit.BodyLabel(Loc.T("On: another event's running guidance stops and this one steers at once. Off: this guidance waits for it to finish."), 11, AppTheme.TextSecondary);
+                takeoverHint.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+                target.AddChild(takeoverHint);
+                break;
+            case ProgramBlockKind.Change:
+                List<(JsonVariable Variable, bool Local)> settable = SettableVariables(block.ChangeVariable);
+                // With no settable variables, no picker is built, but the value controls below are
+                // still added.
+                if (settable.Count == 0)
+                {
+                    target.AddChild(UiKit.BodyLabel(Loc.T("Add a variable from the program inspector first."), 11, AppTheme.Red));
+                }
+                else
+                {
+                    string[] names = new string[settable.Count];
+                    int selected = -1;
+                    for (int i = 0; i < names.Length; i++)
+                    {
+                        names[i] = settable[i].Local ? Loc.F("{0} (local)", settable[i].Variable.Name) : settable[i].Variable.Name;
+                        if (settable[i].Variable.Name == block.Name && settable[i].Local == block.LocalTarget) selected = i;
+                    }
+                    // The block's variable is not among the settable ones (name and local flag
+                    // must both match), so an extra "(missing)" entry is appended and selected.
+                    // The picker then shows the stale name instead of defaulting to the first
+                    // variable. Example: 3 settable variables give 4 names, with index 3 selected.
+                    if (selected < 0)
+                    {
+                        selected = names.Length;
+                        Array.Resize(ref names, names.Length + 1);
+                        names[^1] = Loc.F("{0} (missing)", block.Name);
+                    }
+                    target.AddChild(Picker(block.ChangeVariable ? Loc.T("NUMBER VARIABLE") : Loc.T("VARIABLE"), names, selected, index =>
+                    {
+                        // The copy is taken before any field changes and is handed to
+                        // CommitStudioEdit as the pre-edit state. Id and Index are set on it
+                        // explicitly so it matches the edited block.
+                        DraftBlock removed = block.Clone();
+                        removed.Id = block.Id; removed.Index = block.Index;
+                        JsonVariable variable = settable[index].Variable;
+                        block.Name = variable.Name; block.LocalTarget = settable[index].Local;
+                        // A change amount is kept non-negative. A boolean target gets the boolean
+                        // default literal and an expression that reads the chosen variable itself.
+                        if (block.ChangeVariable) block.Number = Math.Abs(block.Number);
+                        else if (variable.ExpressionValue is { Type: { Kind: ProgramValueKind.Boolean } }) { block.Number = ProgramTypeConstraints.DefaultLiteral(ProgramType.Boolean); block.Expression = ProgramExpression.Variable(variable.Name, LocalVariable: settable[index].Local); }
+                        if (!ProgramActionTypes.UnitsConvert(block)) CopyExpressionSlot(block.OriginalValue, block.OriginalType, ref block.OriginalValue, ref block.OriginalType);
+                        InvalidateGeneratedScript();
+                        CommitStudioEdit(removed);
+                    }));
+                }
+                // A variable whose type cannot be found is treated as a unitless number.
+                ProgramType variableType = VariableTypeOf(block.Name) ?? ProgramType.Number(ProgramUnit.None);
+                if (variableType.Kind == ProgramValueKind.Boolean)
+                    target.AddChild(UiKit.ChoiceRow(Loc.T("VALUE"), new[] { Loc.T("FALSE"), Loc.T("TRUE") }, block.Number != 0 ? 1 : 0, i => ApplyNumber(block, i)));
+                else if (!HasCompoundValue(block)) AddNumberField(target, Loc.F("{0} ({1})", block.ChangeVariable ? Loc.T("AMOUNT") : Loc.T("VALUE"), ProgramUnitLabel(variableType.Unit)), ToDisplayValue(block.Number, variableType.Unit), v => ApplyNumber(block, v), -1e12, 1e12, ProgramUnitSuffix(variableType.Unit), DefaultArrowStep, variableType);
+                AddExpressionSocket(target, block, variableType);
+                break;
+            case ProgramBlockKind.Send:
+            case ProgramBlockKind.Receive:
+            case ProgramBlockKind.HandleSignal:
+                AddMessageDestinationPicker(target, block);
+                target.AddChild(InspectorCaption(Loc.T("MESSAGE NAME")));
+                // A null message shows as "signal". Text edits only invalidate the generated
+                // script instead of committing an edit.
+                target.AddChild(NewEdit(block.Message ?? "signal", v => { block.Message = v; InvalidateGeneratedScript(); }, true));
+                if (!HasCompoundValue(block)) AddNumberField(target, Loc.T("NUMERIC DATA"), block.Number, v => ApplyNumber(block, v), -1e12, 1e12, "", DefaultArrowStep);
+                AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.None));
+                break;
+            case ProgramBlockKind.Log:
+                target.AddChild(InspectorCaption(Loc.T("TEXT")));
+                Label templateHint = InspectorHint(LogTemplateHint(block));
+                // The template hint is refreshed on every text change so it follows the current
+                // message.
+                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; templateHint.Text = LogTemplateHint(block); InvalidateGeneratedScript(); }, true));
+                target.AddChild(templateHint);
+                target.AddChild(Picker(Loc.T("TEXT COLOR"), ProgramColorStyle.Labels(), (int)block.Color, i => { block.Color = (UiControlStyle)i; CommitStudioEdit(); }));
+                target.AddChild(UiKit.ToggleRow(Loc.T("Also show as a notice on screen"), block.Notice, v => { block.Notice = v; CommitStudioEdit(); }));
+                // An edited value takes precedence. Without one, the original value counts only
+                // while the block is not marked dirty, so a dirty block with no edited value shows
+                // no log value.
+                ProgramExpression? logValue = block.EditedValue ?? (block.ValueDirty ? null : block.OriginalValue);
+                if (logValue != null) target.AddChild(UiKit.BodyLabel(ExpressionSummary(logValue, true), 11, AppTheme.TextSecondary));
+                ControlRow logRow = InspectorActionRow();
+                logRow.AddChild(InspectorActionButton(logValue == null ? Loc.T("ADD VALUE TO LOG") : Loc.T("EDIT LOG VALUE"), OpenLogExpressionEditor, LucideIcons.Zap));
+                if (logValue != null) logRow.AddChild(RemoveValueButton(block));
+                target.AddChild(logRow);
+                break;
+            case ProgramBlockKind.Save:
+            case ProgramBlockKind.LogFile:
+            case ProgramBlockKind.SendExternal:
+                BuildDisplayInspector(target, block);
+                break;
+            case ProgramBlockKind.Change_Colour:
+                AddButtonPropertyPicker(target, block);
+                AddButtonTargetPicker(target, block);
+                target.AddChild(Picker(Loc.T("NEW COLOR"), ProgramColorStyle.OriginalLabels(), (int)block.Color, i => { block.Color = (UiControlStyle)i; CommitStudioEdit(); }));
+                break;
+            case ProgramBlockKind.Change_Text:
+                AddButtonPropertyPicker(target, block);
+                AddButtonTargetPicker(target, block);
+                // An empty string means a blank label, and null means the original label is kept.
+                // Turning the toggle off therefore sets null rather than an empty string.
+                target.AddChild(UiKit.ToggleRow(Loc.T("Blank label (no text)"), block.Message == "", v => { block.Message = v ? "" : null; CommitStudioEdit(); }));
+                if (block.Message != "")
+                {
+                    target.AddChild(InspectorCaption(Loc.T("NEW TEXT")));
+                    target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; CommitStudioEdit(); }, true));
+                    target.AddChild(UiKit.BodyLabel(Loc.T("Leave empty to restore the button’s original label."), 11, AppTheme.TextSecondary));
+                }
+                break;
+            case ProgramBlockKind.AskPlayer:
+                BuildAskPlayerInspector(target, block);
+                break;
+            case ProgramBlockKind.Revert:
+            case ProgramBlockKind.Edit:
+                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; InvalidateGeneratedScript(); }, true));
+                break;
+            case ProgramBlockKind.Comment:
+                target.AddChild(InspectorCaption(Loc.T("NOTE (OPTIONAL)")));
+                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; InvalidateGeneratedScript(); }, true));
+                target.AddChild(InspectorHint(Loc.T("Blocks inside never run. TURN BACK ON puts them back where this block stands.")));
+                break;
+            case ProgramBlockKind.Note:
+                target.AddChild(InspectorCaption(Loc.T("NOTE")));
+                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; InvalidateGeneratedScript(); }, true));
+                target.AddChild(UiKit.BodyLabel(Loc.T("Only shown here in the editor. The program skips it."), 11, AppTheme.TextSecondary));
+                break;
+            case ProgramBlockKind.Continue:
+                target.AddChild(UiKit.BodyLabel(Loc.T("Other events keep running. Use End success or End failure to stop the whole program."), 11, AppTheme.TextSecondary));
+                break;
+            case ProgramBlockKind.EndSuccess:
+            case ProgramBlockKind.EndFailure:
+                target.AddChild(InspectorHint(BlockDescription(block.Kind, ActionKind.SetThrottle)));
+                break;
+            case ProgramBlockKind.Return:
+                BuildReturnInspector(target, block);
+                break;
+        }
+        // Only kinds that can hold child blocks get an add button. For guidance, the children are
+        // its failure handler.
+        if (ProgramBlock.HoldsBlocks(block.Kind)) target.AddChild(InspectorAddButton(block.Kind == ProgramBlockKind.Guidance ? Loc.T("ADD FAILURE HANDLER") : Loc.T("ADD INSIDE"), () => OpenPalette(block.Id)));
+        AddInspectorSection(target, null);
+        // Comment blocks are turned-off blocks, so they offer TURN BACK ON. Other blocks offer
+        // TURN OFF, with the count shown when several blocks are selected.
+        AddClipboardActions(target, block.Kind == ProgramBlockKind.Comment ? InspectorActionButton(Loc.T("TURN BACK ON"), () => SetDisabled(block, false), LucideIcons.Eye) : InspectorActionButton(_selectedBlockIds.Count > 1 ? Loc.F("TURN OFF {0}", _selectedBlockIds.Count) : Loc.T("TURN OFF"), () => SetDisabled(block, true), LucideIcons.EyeOff));
+        ControlRow saveRow = InspectorActionRow();
+        saveRow.AddChild(InspectorActionButton(Loc.T("SAVE AS OPERATION"), () => OpenSaveOperationDialog(block), LucideIcons.CopyPlus));
+        target.AddChild(saveRow);
+        ControlRow deleteRow = InspectorActionRow();
+        // The label counts the whole selection, and DeleteBlocks is called without passing this
+        // block.
+        deleteRow.AddChild(InspectorActionButton(_selectedBlockIds.Count > 1 ? Loc.F("DELETE {0} BLOCKS", _selectedBlockIds.Count) : Loc.T("DELETE BLOCK"), () => DeleteBlocks(false), LucideIcons.Trash, danger: true));
+        target.AddChild(deleteRow);
+    }
+}

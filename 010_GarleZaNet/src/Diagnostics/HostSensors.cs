@@ -1,0 +1,5 @@
+using System.Buffers.Binary;
+using System.Net.NetworkInformation;
+using Microsoft.Win32;
+
+namespace GarleZa.Net.Diagnostics;

@@ -1,0 +1,3 @@
+using System.Buffers;
+
+namespace GarleZa.Net.Transport.WebRtc;

@@ -1,0 +1,5 @@
+namespace GarleZa.SceneScripts.UI;
+
+public partial class MovingPartsCanvas : GarleZa.UI.MovingPartsCanvas
+{
+}

@@ -1,0 +1,5 @@
+namespace GarleZa.SceneScripts.UI;
+
+public partial class ScrollFriendlySlider : GarleZa.UI.ScrollFriendlySlider
+{
+}

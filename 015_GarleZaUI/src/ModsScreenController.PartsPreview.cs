@@ -1,0 +1,413 @@
+using System;
+using System.Collections.Generic;
+using GarleZa.Core.Rocket.Parts;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Godot;
+using GarleZa.Mods;
+
+namespace GarleZa.UI;
+
+internal sealed partial class ModsScreenController
+{
+	sealed partial class mp {
+		internal bool SelectVariant(int selected) {
+			if (cli() is null) {
+				return false;
+			}
+			// The scroll position is saved before ShowPartEditor rebuilds the editor, because the
+			// rebuild replaces the scroll container.
+			familyState.EditorScroll = FindScrollIn(overlay)?.ScrollVertical ?? 0;
+			familyState.SelectedVariant = selected;
+			// A negative selection means no variant, so nothing is indexed.
+			if ((selected >= 0)) {
+				familyState.Variants[selected].EditorTemplate = null;
+			}
+			cfe.ShowPartEditor(draftId, existingJson, index, familyState, default, stockOverride, copyFrom);
+			return true;
+		}
+		internal void ConfirmResetOverrides() {
+			if (cli() is null) {
+				return;
+			}
+			// A null Key marks a size choice; any other value marks a configuration. The two texts
+			// differ because resetting a configuration also drops its dimensions.
+			UiModal.Confirm(cfe._host, Loc.T("RESET VERSION OVERRIDES"), ((variantRow.Key == null) ? Loc.T("Remove this size's custom properties, pictures and animation? The preset dimensions stay unchanged.") : Loc.T("Remove this configuration's custom properties, dimensions, pictures and animation? Its key and name stay unchanged.")), Loc.T("RESET OVERRIDES"), (cff ?? (cff = new Action(ResetOverrides))));
+		}
+		/// <summary>
+		/// All three fields are cleared before the rebuild, so the editor shows the inherited part
+		/// again with no leftover template or state.
+		/// </summary>
+		internal void ResetOverrides() {
+			variantRow.OverridesJson = null;
+			variantRow.EditorState = null;
+			variantRow.EditorTemplate = null;
+			cfe.ShowPartEditor(draftId, existingJson, index, familyState, default, stockOverride, copyFrom);
+		}
+		internal void OpenOverridesEditor() {
+			var scope = new nb();
+			scope.cmy = this;
+			if (cli() is null) {
+				return;
+			}
+			scope.dialog = UiModal.Open(cfe._host, ((variantRow.Key == null) ? Loc.T("SIZE OVERRIDES") : Loc.T("CONFIGURATION OVERRIDES")), 680F);
+			scope.dialog.Content.AddChild(UiKit.BodyLabel(Loc.T("Every part field is supported. Remove a field to inherit it again. Set a behavior or picture to null to remove it from this choice."), 11, AppTheme.TextSecondary));
+			scope.json = new TextEdit {
+				Text = variantRow.OverridesJson ?? "{}", CustomMinimumSize = AppTheme.Size(0, PreviewColumnWidth), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
+			};
+			TextEditTouchScroll.Attach(scope.json);
+			scope.dialog.Content.AddChild(scope.json);
+			scope.error = UiKit.BodyLabel("", 11, AppTheme.DangerBright);
+			scope.dialog.Content.AddChild(scope.error);
+			scope.dialog.AddAction(Loc.T("APPLY"), new Action(scope.cmz), true);
+		}
+		internal void OnNameChanged(string t) {
+			state.Name = t;
+			refreshScope();
+		}
+		internal void OnKeyChanged(string t) {
+			variantRow.Key = t;
+			refreshScope();
+		}
+		internal void InvokeAddPicture() {
+			addPictureAction?.Invoke();
+		}
+		internal void UpdateNoPictureHint() {
+			// The hint node can be freed by a rebuild before this runs.
+			if (!GodotObject.IsInstanceValid(noPictureHint)) {
+				return;
+			}
+			// The hint depends on the label's localized text. Other code that sets spriteLabel
+			// must use these same Loc.T strings, or the hint stays hidden. A moving layer with
+			// pieces also counts as a picture.
+			noPictureHint.Visible = (((spriteLabel.Text == Loc.T("none")) || (spriteLabel.Text == Loc.T("(removed)"))) && (((state.Deploy?.Pieces.Count) ?? 0) == 0));
+		}
+		internal void ApplyBaseSprite(byte[] bytes) {
+			state.PendingSprite = bytes;
+			state.SpriteCleared = false;
+			// This runs before InheritedArtId is cleared, so DropArtForOldPicture still sees the
+			// state of the picture being replaced.
+			DropOldArt();
+			// A chosen picture replaces inherited art. CurrentBaseSprite would otherwise fall back
+			// to it once the pending bytes are gone.
+			state.InheritedArtId = null;
+			state.ShineOriginal = null;
+			state.Shine = null;
+			spriteLabel.Text = Loc.T("(selected)");
+			UpdateNoPictureHint();
+			cfe.RefreshPreviewSpriteRegistration(draftId, existingPartId, state);
+			cgd();
+		}
+		internal void DropOldArt() {
+			var message = PartEditorModel.DropArtForOldPicture(state);
+			if ((message != null)) {
+				cfw(message, false);
+			}
+			refreshMoreArt();
+		}
+		/// <summary>
+		/// Picks the base picture bytes in a fixed order: pending upload, then the explicit
+		/// removal, then the preview texture, then the saved draft sprite, then inherited art.
+		/// Returns null when none of them yields a picture.
+		/// </summary>
+		internal byte[] CurrentBaseSprite() {
+			{
+				var pending = state.PendingSprite;
+				if ((pending != null)) {
+					return pending;
+				}
+			}
+			// This check comes before the texture, saved and inherited fallbacks, so a removed
+			// picture stays removed even while an older one is still on disk or cached.
+			if (state.SpriteCleared) {
+				return null;
+			}
+			var image = PartSpriteCache.TextureFor(PreviewSpriteId)?.GetImage();
+			if (((image != null) && !image.IsEmpty())) {
+				// A PNG can only be encoded from an uncompressed image, so cached GPU-compressed
+				// textures are decompressed first.
+				if (image.IsCompressed()) {
+					image.Decompress();
+				}
+				return image.SavePngToBuffer();
+			}
+			byte[] saved;
+			// An empty existingPartId means the part has not been saved yet, so there is no sprite
+			// on disk to read.
+			if ((state.HasSavedSprite && (existingPartId.Length > 0))) {
+				saved = cfe._drafts.ReadPartSprite(draftId, existingPartId);
+				if ((saved != null)) {
+					return saved;
+				}
+			}
+			var inheritedId = state.InheritedArtId;
+			if ((inheritedId != null)) {
+				var inherited = PartSpriteCache.TextureFor(inheritedId)?.GetImage();
+				if (((inherited != null) && !inherited.IsEmpty())) {
+					if (inherited.IsCompressed()) {
+						inherited.Decompress();
+					}
+					return inherited.SavePngToBuffer();
+				}
+			}
+			return null;
+		}
+		internal void OpenShineEditor() {
+			var scope = new nm();
+			scope.cnz = this;
+			// The shine editor prefers ShineOriginal over the current picture. That is why
+			// ApplyBaseSprite and ClearBaseSprite must reset ShineOriginal; otherwise a shine from
+			// the old picture would be reapplied to the new one.
+			scope.source = (state.ShineOriginal ?? CurrentBaseSprite());
+			if ((scope.source == null)) {
+				cfw(Loc.T("Choose a base picture first."), true);
+				return;
+			}
+			PictureShineEditor.Open(overlay, scope.source, (state.Shine ?? ShineSettings.Default), scope.coa, new Action<string>(message => {
+				cfw(message, true);
+			}));
+		}
+		internal void PickBasePicture() {
+			PicturePicker.Open(overlay, cfe.BuildMovingPartsAssets(draftId), new Action<string>(LoadPictureReference), new Action<string>(message => {
+				cfw(message, true);
+			}), Loc.T("Choose base picture"), OnPictureBytesPicked);
+		}
+		internal void LoadPictureReference(string reference) {
+			// The comparison is ordinal. A reference like "images/nozzle.png" reads "nozzle.png"
+			// from the draft; any other reference is looked up among the built-in pictures.
+			var png = (reference.StartsWith("images/", StringComparison.Ordinal) ? cfe._drafts.ReadImage(draftId, reference.Substring("images/".Length)) : PicturePicker.BuiltInPng(reference));
+			if ((png == null)) {
+				cfw(Loc.T("That picture could not be read."), true);
+				return;
+			}
+			ApplyBaseSprite(png);
+		}
+		internal void ShowPictureError(string message) {
+			cfw(message, true);
+		}
+		internal void OnPictureBytesPicked(string name, byte[] bytes) {
+			ApplyBaseSprite(bytes);
+		}
+		/// <summary>
+		/// Only SpriteCleared is needed to hide inherited art, because CurrentBaseSprite tests it
+		/// before InheritedArtId.
+		/// </summary>
+		internal void ClearBaseSprite() {
+			state.PendingSprite = null;
+			state.SpriteCleared = true;
+			state.ShineOriginal = null;
+			state.Shine = null;
+			DropOldArt();
+			spriteLabel.Text = Loc.T("(removed)");
+			UpdateNoPictureHint();
+			cfe.RefreshPreviewSpriteRegistration(draftId, existingPartId, state);
+			cgd();
+		}
+		internal void RebuildMoreArt() {
+			var scope = new nx();
+			scope.cpm = this;
+			if (!GodotObject.IsInstanceValid(moreArt)) {
+				return;
+			}
+			foreach (var child in moreArt.GetChildren()) {
+				// QueueFree is deferred, so the old rows stay in the tree until the end of the
+				// frame.
+				child?.QueueFree();
+			}
+			// The bad-field marks are cleared before the rebuild so that only rows built now can
+			// flag themselves.
+			state.LayeredBadFields.Clear();
+			// Counts only slots that apply to this part, plus every look, plus one each for a
+			// paint skin family and a moving layer. For example, 2 filled slots, 3 looks and a
+			// skin tag give 6.
+			var pictureCount = ((PartEditorModel.ArtSlots.Count(SlotHasArt) + state.Styles.Count) + ((state.SkinTag != null) ? 1 : 0) + ((state.LayeredArt != null) ? 1 : 0));
+			var disclosure = UiKit.Disclosure(Loc.T("More pictures"), familyState.MoreArtOpen);
+			disclosure.SetStatus(((pictureCount == 0) ? Loc.T("none") : pictureCount.ToString()), AppTheme.TextSecondary);
+			disclosure.ExpandedChanged += OnMoreArtToggled;
+			moreArt.AddChild(disclosure);
+			scope.body = disclosure.Body;
+			scope.body.AddChild(UiKit.BodyLabel(Loc.T("Optional art drawn with the base picture: lit windows, a paint base, lamps, an inside view, and other looks players can pick. Choose from this mod's pictures or the built-in ones."), 11, AppTheme.TextSecondary));
+			foreach (var slot in PartEditorModel.ArtSlots) {
+				var slotScope = new oi();
+				slotScope.cqn = scope;
+				slotScope.slot = slot;
+				if (!SlotApplies(slotScope.slot.Key)) {
+					continue;
+				}
+				slotScope.key = slotScope.slot.Key;
+				var current = state.Art.GetValueOrDefault(slotScope.key);
+				var label = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
+				var row = cfe.SpriteRow((current == null) ? Loc.T("none") : aep(current), label, new Action(slotScope.cqp), new Action(slotScope.cqr), Loc.T(slotScope.slot.Label), null, Loc.T("CHOOSE"), null, null);
+				slotScope.cqn.body.AddChild(FieldBox(row, Loc.T(slotScope.slot.Hint)));
+			}
+			scope.body.AddChild(UiKit.SectionLabel(Loc.T("Moving layer")));
+			scope.body.AddChild(UiKit.BodyLabel(Loc.T("Two pictures drawn instead of the base picture: a fixed body and a moving piece, like the stock engines' swiveling nozzles. It works only on a part that is mainly an engine, a wheel or a wing; ANIMATE works on any part."), 11, AppTheme.TextSecondary));
+			scope.layered = state.LayeredArt;
+			foreach (var (which, layerLabel) in new[]{ ("main", Loc.T("Body picture")), ("rotor", Loc.T("Moving picture")) }) {
+				var layerScope = new ov();
+				layerScope.crt = scope;
+				layerScope.which = which;
+				layerScope.layerLabel = layerLabel;
+				var texture = ((layerScope.crt.layered == null) ? null : ((layerScope.which == "main") ? layerScope.crt.layered.MainTexture : layerScope.crt.layered.RotorTexture));
+				var textureLabel = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
+				// Both layer rows share RemoveLayeredArt, so removing either picture removes the
+				// whole moving layer.
+				layerScope.crt.body.AddChild(cfe.SpriteRow(string.IsNullOrEmpty(texture) ? Loc.T("none") : aep(texture), textureLabel, new Action(layerScope.crv), (cfi ?? (cfi = new Action(RemoveLayeredArt))), layerScope.layerLabel, null, Loc.T("CHOOSE"), null, null));
+			}
+			if ((scope.layered != null)) {
+				var kindScope = new ow();
+				kindScope.crx = scope;
+				kindScope.kinds = new[]{ "engineGimbal", "wheelSpin", "controlSurface", "propellerSpin" };
+				var kindLabels = new List<string> { Loc.T("Engine steering"), Loc.T("Wheel rolling"), Loc.T("Fin steering"), Loc.T("Propeller spin") };
+				var kindIndex = Array.FindIndex(kindScope.kinds, kindScope.crx.cpn);
+				var mainType = PartEditorModel.MainTypeOf(state);
+				var warning = PartEditorModel.LayerKindWarning(kindScope.crx.layered.LayerKind, mainType);
+				var kindHint = (kindScope.crx.layered.LayerKind.Equals("propellerSpin", StringComparison.OrdinalIgnoreCase) ? Loc.T("The moving picture is one blade seen from the side: it narrows and widens as it spins. Only Pivot across is used.") : Loc.T("What makes the moving picture turn."));
+				OptionButton kindChoice;
+				// A layer kind missing from the list gives -1, which is clamped so the first entry
+				// is shown.
+				var kindLine = cfe.ChoiceLine(Loc.T("Moves with"), kindLabels.ToArray(), Math.Max(0, kindIndex), out kindChoice);
+				kindScope.crx.body.AddChild(FieldBox(kindLine, kindHint));
+				if (warning != null) {
+					kindScope.crx.body.AddChild(UiKit.BodyLabel(warning, 11, AppTheme.WarningBright));
+				}
+				kindChoice.ItemSelected += kindScope.cry;
+				kindScope.crx.cpo("pivotX", Loc.T("Pivot across"), kindScope.crx.layered.RotorPivot.Item1, Loc.T("Where it turns, as a share of the moving picture's box: 0 left edge, 1 right edge."), (kc.brg ?? (kc.brg = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.buk))));
+				kindScope.crx.cpo("pivotY", Loc.T("Pivot down"), kindScope.crx.layered.RotorPivot.Item2, Loc.T("0 top edge, 1 bottom edge. On an engine the flame bends about this point too."), (kc.brh ?? (kc.brh = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.bul))));
+				kindScope.crx.cpo("boxX", Loc.T("Box left"), kindScope.crx.layered.RotorRect.Item1, Loc.T("Where the moving picture sits, as shares of the part from its top-left corner. The whole part is 0, 0, 1, 1."), (kc.bri ?? (kc.bri = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.bum))));
+				kindScope.crx.cpo("boxY", Loc.T("Box top"), kindScope.crx.layered.RotorRect.Item2, "", (kc.brj ?? (kc.brj = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.bun))));
+				kindScope.crx.cpo("boxW", Loc.T("Box width"), kindScope.crx.layered.RotorRect.Item3, "", (kc.brk ?? (kc.brk = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.buo))));
+				kindScope.crx.cpo("boxH", Loc.T("Box height"), kindScope.crx.layered.RotorRect.Item4, "", (kc.brl ?? (kc.brl = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.bup))));
+			}
+			scope.body.AddChild(cgg("layeredArt"));
+			foreach (var field in PartEditorFields.PictureRepeat) {
+				scope.body.AddChild(cgi(field));
+			}
+			// Tags are deduplicated and sorted ordinally, which keeps the choice order stable
+			// between rebuilds.
+			scope.skinTags = PartSkinCatalog.All.SelectMany(skin => skin.Tags).Distinct(StringComparer.Ordinal).OrderBy(tag => tag, StringComparer.Ordinal).ToList();
+			// A saved tag that no catalog skin carries is appended, so it stays selectable and
+			// IndexOf never returns -1 for it.
+			if (((state.SkinTag != null) && !scope.skinTags.Contains(state.SkinTag))) {
+				scope.skinTags.Add(state.SkinTag);
+			}
+			var skinChoices = new[]{ Loc.T("None") }.Concat(scope.skinTags.Select(aeo)).ToArray();
+			OptionButton skinChoice;
+			// Index 0 is "None", so tag positions are shifted up by one.
+			var skinLine = cfe.ChoiceLine(Loc.T("Paint skins"), skinChoices, ((state.SkinTag == null) ? 0 : (scope.skinTags.IndexOf(state.SkinTag) + 1)), out skinChoice);
+			skinChoice.ItemSelected += scope.cpp;
+			scope.body.AddChild(FieldBox(skinLine, Loc.T("Lets players pick one of the game's skins of this family for each placed part. Some skins replace the base picture; color skins tint it, so add a Paint base for bright colors.")));
+			if ((state.SkinTag != null)) {
+				var startSkinScope = new oy();
+				startSkinScope.csb = scope;
+				startSkinScope.familySkins = PartSkinCatalog.All.Where(SkinInFamily).ToList();
+				var startSkinChoices = new[]{ Loc.T("None") }.Concat(startSkinScope.familySkins.Select(kc.bro ?? (kc.bro = new Func<PartSkinDef, string>(kc.bpf.bus)))).ToArray();
+				// No matching skin gives -1, which becomes 0, the "None" entry.
+				var startSkinIndex = (startSkinScope.familySkins.FindIndex(IsStartSkin) + 1);
+				OptionButton startSkinChoice;
+				var startSkinLine = cfe.ChoiceLine(Loc.T("Starting skin"), startSkinChoices, startSkinIndex, out startSkinChoice);
+				startSkinChoice.ItemSelected += startSkinScope.csc;
+				startSkinScope.csb.body.AddChild(FieldBox(startSkinLine, Loc.T("The skin a newly placed copy wears before the player picks one.")));
+			}
+			scope.cpq(Loc.T("Starting look"), "startBaseStyle", state.StartBaseStyleId, state.Styles.Select(kc.brq ?? (kc.brq = new Func<PartTextureStyleRef, (string, string)>(kc.bpf.buu))), new Action<string>(SetStartBaseStyle));
+			scope.cpq(Loc.T("Starting markings"), "startMarkingStyle", state.StartMarkingStyleId, PartAppearanceStyleCatalog.ForTag(state.SkinTag ?? "", PartAppearanceChannel.Marking).Select(kc.brr ?? (kc.brr = new Func<PartAppearanceStyleDef, (string, string)>(kc.bpf.buv))), new Action<string>(SetStartMarkingStyle));
+			scope.cpq(Loc.T("Starting surface"), "startSurfaceStyle", state.StartSurfaceStyleId, PartAppearanceStyleCatalog.ForTag(state.SkinTag ?? "", PartAppearanceChannel.Surface).Select(kc.brs ?? (kc.brs = new Func<PartAppearanceStyleDef, (string, string)>(kc.bpf.buw))), new Action<string>(SetStartSurfaceStyle));
+			var tintLine = cfe.PartFieldLine(Loc.T("Starting color"), state.StartTintText, out var tintEdit);
+			tintEdit.Name = "startTint";
+			tintEdit.PlaceholderText = Loc.T("none");
+			tintEdit.TextChanged += OnStartTintChanged;
+			scope.body.AddChild(FieldBox(tintLine, Loc.T("The paint color a newly placed copy starts with, as #RRGGBB. Empty = the picture's own colors."), cgg("startTint")));
+			scope.body.AddChild(UiKit.SectionLabel(Loc.T("Other looks")));
+			scope.body.AddChild(UiKit.BodyLabel(Loc.T("Alternate base pictures players can pick for each placed part, like the banded and plain tanks."), 11, AppTheme.TextSecondary));
+			for (var index = 0; index < state.Styles.Count; index++) {
+				var lookScope = new ms();
+				lookScope.cma = scope;
+				lookScope.index = index;
+				lookScope.look = state.Styles[index];
+				var lookTextureLabel = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
+				// An empty base texture reads as none, while the paint base and lit rows below
+				// treat null as none.
+				var lookRow = cfe.SpriteRow((lookScope.look.Texture.Length == 0) ? Loc.T("none") : aep(lookScope.look.Texture), lookTextureLabel, new Action(lookScope.cmc), new Action(lookScope.cme), Loc.F("Look {0}", (lookScope.index + 1)), null, Loc.T("CHOOSE"), null, Loc.T("REMOVE"));
+				lookScope.cma.body.AddChild(lookRow);
+				foreach (var (lookKey, lookLabel) in new[]{ ("white", Loc.T("Its paint base")), ("lit", Loc.T("Its lit windows")) }) {
+					var partScope = new mt();
+					partScope.cmg = lookScope;
+					partScope.lookKey = lookKey;
+					partScope.lookLabel = lookLabel;
+					var partTexture = ((partScope.lookKey == "white") ? partScope.cmg.look.TextureWhite : partScope.cmg.look.TextureLit);
+					var partLabel = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
+					partScope.cmg.cma.body.AddChild(cfe.SpriteRow((partTexture == null) ? Loc.T("none") : aep(partTexture), partLabel, new Action(partScope.cmi), new Action(partScope.cmk), partScope.lookLabel, null, Loc.T("CHOOSE"), null, null));
+				}
+				var nameLine = cfe.PartFieldLine(Loc.T("Look name"), lookScope.look.Name, out var nameEdit);
+				nameEdit.TextChanged += lookScope.cmf;
+				lookScope.cma.body.AddChild(FieldBox(nameLine, Loc.T("Shown when players pick a look. REMOVE above deletes this look.")));
+			}
+			var styleErrors = cgg("textureStyles");
+			scope.body.AddChild(styleErrors);
+			scope.body.AddChild(cfe.SectionHeaderButton(Loc.T("ADD LOOK"), new Action(chz), 120F));
+		}
+		/// <summary>
+		/// Mated art applies only to docking parts, and expended art only to drogue parts. Keys
+		/// starting with "sleeve" apply only to separators; every other slot always applies.
+		/// </summary>
+		internal bool SlotApplies(string key) {
+			switch (key) {
+				case "matedTexture":
+					return state.Abilities.Contains(PartAbility.Docking);
+				case "expendedTexture":
+					return state.Abilities.Contains(PartAbility.Drogue);
+			}
+			return (!key.StartsWith("sleeve", StringComparison.Ordinal) || state.IsSeparator);
+		}
+		internal bool SlotHasArt(PartEditorModel.ArtSlot slot) {
+			return (SlotApplies(slot.Key) && (state.Art.GetValueOrDefault(slot.Key) != null));
+		}
+		internal void OnMoreArtToggled(bool open) {
+			familyState.MoreArtOpen = open;
+		}
+		internal void ShowArtError(string message) {
+			cfw(message, true);
+		}
+		internal void SetLayeredArt(LayeredArtRef next) {
+			state.LayeredArt = next;
+			cgd();
+		}
+		internal void ShowLayerError(string message) {
+			cfw(message, true);
+		}
+		/// <summary>
+		/// The rebuild drops the layer kind, pivot and box rows that exist only while a moving
+		/// layer is set.
+		/// </summary>
+		internal void RemoveLayeredArt() {
+			SetLayeredArt(null);
+			state.LayeredBadFields.Clear();
+			RebuildMoreArt();
+		}
+		internal bool SkinInFamily(PartSkinDef skin) {
+			return skin.Tags.Contains(state.SkinTag);
+		}
+		internal bool IsStartSkin(PartSkinDef skin) {
+			return (skin.Id == state.StartSkinId);
+		}
+		internal void SetStartBaseStyle(string value) {
+			state.StartBaseStyleId = value;
+		}
+		internal void SetStartMarkingStyle(string value) {
+			state.StartMarkingStyleId = value;
+		}
+		internal void SetStartSurfaceStyle(string value) {
+			state.StartSurfaceStyleId = value;
+		}
+		internal void OnStartTintChanged(string t) {
+			state.StartTintText = t;
+			cgh("startTint");
+		}
+		internal void ShowLookError(string message) {
+			cfw(message, true);
+		}
+		internal void ShowLookPartError(string message) {
+			cfw(message, true);
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace GarleZa.Community;
+
+public enum ModInstallState
+{
+    Ready,
+    Update,
+    Missing,
+    Bundled,
+    BundledMissing,
+}
