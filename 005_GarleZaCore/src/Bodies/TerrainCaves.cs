@@ -498,12 +498,6 @@ public static class TerrainCaves
 }
 
 /// <summary>
-/// A shaft's mouth opening, compiled: where it starts and ends, how far its flare reaches, and
-/// the lowest roof just beside it.
-/// </summary>
-public readonly record struct CaveFunnel(double StartRad, double EndRad, double HalfWidthRad, double MinimumRoofMetres);
-
-/// <summary>
 /// Where a terrain ray met material.
 /// </summary>
 public readonly struct TerrainContact

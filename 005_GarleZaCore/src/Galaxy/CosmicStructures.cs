@@ -3,21 +3,6 @@ using GarleZa.Core.Maths;
 namespace GarleZa.Core.Galaxy;
 
 /// <summary>
-/// Identifies which completeness bracket a FITS entry belongs to.
-/// </summary>
-public enum CosmicStructureKind
-{
-    /// <summary>Rich cluster (dense, high contrast, compact).</summary>
-    RichCluster,
-    /// <summary>Poor cluster (moderate density).</summary>
-    PoorCluster,
-    /// <summary>Supercluster (very diffuse, very large, filamentary).</summary>
-    Supercluster,
-    /// <summary>Filament extracted from a supercluster.</summary>
-    Filament
-}
-
-/// <summary>
 /// Immutable data for a single cosmic structure in the catalog.
 /// </summary>
 /// <remarks>

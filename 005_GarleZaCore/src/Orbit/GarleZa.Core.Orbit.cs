@@ -21,16 +21,6 @@ namespace GarleZa.Core.Orbit
         Apoapsis,
     }
 
-    /// <summary>
-    /// None is 0, so an unset objective has no apsis radius or hyperbolic excess to aim for.
-    /// </summary>
-    public enum BurnObjectiveKind
-    {
-        None,
-        ApsisRadius,
-        HyperbolicExcess,
-    }
-
     public enum GravityAssistEffect
     {
         Accelerating,

@@ -3,16 +3,6 @@ using GarleZa.Core.Bodies;
 namespace GarleZa.Core.Orbit;
 
 /// <summary>
-/// How the chosen transfer leaves the vessel.
-/// </summary>
-public enum TransferKind
-{
-    Hohmann,
-    Intercept,
-    Unreachable,
-}
-
-/// <summary>
 /// The planner's chosen transfer toward one target.
 /// </summary>
 public sealed class TransferSolution
@@ -149,7 +139,7 @@ public sealed class TransferSolution
     /// Whether this plan carries a usable predicted post-burn orbit: only the Hohmann branch
     /// does. The host must never synthesize a fallback post-burn orbit when this returns false.
     /// </summary>
-    public bool HasPrediction => Kind == TransferKind.Hohmann && PredictedOrbit is not null;
+    public bool HasPrediction => Kind == TransferKind.Predicted && PredictedOrbit is not null;
 
     /// <summary>No workable transfer geometry or approach mode: state what stopped it.</summary>
     public static TransferSolution Unreachable(

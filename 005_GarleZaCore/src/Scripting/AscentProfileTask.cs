@@ -196,7 +196,7 @@ public sealed class AscentProfileTask : GuidanceTask
 
                 // A circularization is a long, fixed-direction prograde burn, so the engines
                 // stay off until the nose has settled onto prograde.
-                if (!GuidanceKit.CanIgniteForAttitude(vessel, prograde, GuidanceKit.BurnAttitudeReady))
+                if (!GuidanceKit.CanIgniteForAttitude(vessel, prograde, GuidanceKit.DefaultBurnAttitudeMaxErrorRad))
                 {
                     GuidanceKit.SetEngineOff(context.Input);
                     return GuidanceOutcome.Running;

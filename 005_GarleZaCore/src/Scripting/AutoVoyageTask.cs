@@ -314,7 +314,7 @@ public sealed class AutoVoyageTask : GuidanceTask
     private GuidanceOutcome ApproachCraft(WorldState world, FlightGuidanceContext context, Vessel target)
     {
         // The approach may burn again at any time, so never leave it at high warp.
-        context.SetWarpIndex(0);
+        GuidanceKit.SetWarpIndex(context, 0);
         // Drop spent boosters while still outside the stand-off range.
         var stage = (target.State.Position - context.Vessel.State.Position).Length
             > CraftRendezvousApproach.StandOffMetres(context.Vessel, target) + 5;
@@ -361,7 +361,7 @@ public sealed class AutoVoyageTask : GuidanceTask
             // The negated test also stops on a NaN acceleration.
             if (!(accel > 0))
                 return CraftStop(context.Input,
-                    GuidanceKit.NoThrustOutcome(pilot, requireFuel: true) ?? GuidanceOutcome.NoEngines);
+                    GuidanceKit.NoThrustOutcome(pilot) ?? GuidanceOutcome.LostControl);
             // Lead by the signed arc traveled after the node toward the site (CW positive),
             // not by the wrapped separation magnitude.
             var traveled = pilot.State.Position.Cross(pilot.State.Velocity) >= 0
@@ -456,7 +456,7 @@ public sealed class AutoVoyageTask : GuidanceTask
         if (deltaV <= 0.05) return CraftStop(context.Input, GuidanceOutcome.Running);
         if (GuidanceKit.TryStageDry(world, context.Input, context.Vessel, ref _craftStageCooldownUntil))
             return GuidanceOutcome.Running;
-        if (GuidanceKit.NoThrustOutcome(context.Vessel, requireFuel: true) is { } outcome)
+        if (GuidanceKit.NoThrustOutcome(context.Vessel) is { } outcome)
             return CraftStop(context.Input, outcome);
         GuidanceKit.EnsureRcs(context.Vessel, context.Input);
         GuidanceKit.HoldNose(context.Vessel, context.Input, direction);
@@ -705,7 +705,7 @@ public sealed class AutoVoyageTask : GuidanceTask
         }
 
         // During a burn, stop at once when the vessel can no longer thrust.
-        if (_inner.InBurnPhase && GuidanceKit.NoThrustOutcome(vessel, requireFuel: true)
+        if (_inner.InBurnPhase && GuidanceKit.NoThrustOutcome(vessel)
             is { } noThrust)
         {
             GuidanceKit.SetEngineOff(context.Input);

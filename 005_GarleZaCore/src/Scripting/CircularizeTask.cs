@@ -153,7 +153,7 @@ public sealed class CircularizeTask : GuidanceTask {
             return GuidanceOutcome.Running;
         }
 
-        GuidanceOutcome? stop = GuidanceKit.NoThrustOutcome(vessel, requireEngine: true);
+        GuidanceOutcome? stop = GuidanceKit.NoThrustOutcome(vessel);
         if (stop is { } outcome) {
             GuidanceKit.SetEngineOff(context.Input);
             return outcome;

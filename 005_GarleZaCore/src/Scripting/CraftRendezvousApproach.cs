@@ -62,7 +62,7 @@ internal static class CraftRendezvousApproach {
             return GuidanceOutcome.Done;
         }
 
-        GuidanceOutcome? stop = GuidanceKit.NoThrustOutcome(vessel, requireEngine: false);
+        GuidanceOutcome? stop = GuidanceKit.NoThrustOutcome(vessel);
         if (stop is { } outcome) {
             GuidanceKit.SetEngineOff(input);
             return outcome;

@@ -127,7 +127,7 @@ public sealed class ExecuteBurnTask : GuidanceTask {
             return GuidanceOutcome.Running;
         }
 
-        GuidanceOutcome? stop = GuidanceKit.NoThrustOutcome(vessel, requireEngine: true);
+        GuidanceOutcome? stop = GuidanceKit.NoThrustOutcome(vessel);
         if (stop is { } outcome) {
             GuidanceKit.SetEngineOff(context.Input);
             return outcome;

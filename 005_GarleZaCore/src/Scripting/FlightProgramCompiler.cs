@@ -365,7 +365,7 @@ public static class FlightProgramCompiler
             // The block counts toward the 512-block limit before any validation.
             BlockCount++;
             Identifier(block.Id, Loc.T("block id"));
-            if (block.Kind is ProgramBlockKind.Group or ProgramBlockKind.Diagram)
+            if (block.Kind is ProgramBlockKind.ShowValue or ProgramBlockKind.ShowGauge)
             {
                 if (string.IsNullOrWhiteSpace(block.Name))
                 {
@@ -425,7 +425,7 @@ public static class FlightProgramCompiler
                     {
                         // For these two actions the name is looked up only among program roles. A
                         // same-named operation slot is ignored.
-                        part = block.Action.Kind is ActionKind.TargetPart or ActionKind.LockGuidanceAt
+                        part = block.Action.Kind is ActionKind.ArmProgramHandoff or ActionKind.CancelProgramHandoff
                             ? new PartSource(_program.RoleIndex(block.Action.Role), false)
                             : ResolvePart(block.Action.Role, operation);
                         if (!part.IsValid)
@@ -755,7 +755,7 @@ public static class FlightProgramCompiler
                     // as 1 or 0.
                     var guidanceBegin = Instructions.Count;
                     Add(new FlightInstruction(
-                        FlightOpcode.SetGuidance,
+                        FlightOpcode.Guidance,
                         0,
                         block.TakeOverGuidance ? 1 : 0,
                         null,
@@ -864,7 +864,7 @@ public static class FlightProgramCompiler
                     // Template parts are passed only when the message has inline values; otherwise
                     // only the text goes.
                     Add(new FlightInstruction(
-                        FlightOpcode.LogMessage,
+                        FlightOpcode.Log,
                         0,
                         block.Notice ? 1 : 0,
                         null,
@@ -977,7 +977,7 @@ public static class FlightProgramCompiler
                         throw new ArgumentException(Loc.F("block '{0}' prompt exceeds {1} characters", block.Id, 120));
                     }
                     Add(new FlightInstruction(
-                        FlightOpcode.AskPlayer, index, (block.AskVariable ? AskVariableFlag : 0) | (block.PauseGame ? AskPauseFlag : 0),
+                        FlightOpcode.Ask, index, (block.AskVariable ? AskVariableFlag : 0) | (block.PauseGame ? AskPauseFlag : 0),
                         null, null, null, null, prompt, block.Id));
                     break;
                 }
@@ -1685,18 +1685,18 @@ public static class FlightProgramCompiler
         /// </summary>
         private void MarkSensor(ProgramSensorKind sensor)
         {
-            NeedsApsides |= sensor is >= ProgramSensorKind.ApoapsisAltitude and <= ProgramSensorKind.TimeToPeapsis or ProgramSensorKind.OrbitalPeriod or >= ProgramSensorKind.SemiMajorAxis and <= ProgramSensorKind.Inclination;
-            NeedsBurnBudget |= sensor is ProgramSensorKind.RequiredDeltaVelocity or ProgramSensorKind.StageDeltaVelocity;
+            NeedsApsides |= sensor is >= ProgramSensorKind.ApoapsisAltitude and <= ProgramSensorKind.OrbitIsElliptic or ProgramSensorKind.OrbitalPeriod or >= ProgramSensorKind.TrueAnomaly and <= ProgramSensorKind.SemiMajorAxis;
+            NeedsBurnBudget |= sensor is ProgramSensorKind.DeltaVRemaining or ProgramSensorKind.BurnTimeRemaining;
             NeedsHeat |= sensor is ProgramSensorKind.PartTemperatureFraction or ProgramSensorKind.HeatFraction;
             NeedsFuel |= sensor is ProgramSensorKind.FuelFraction or ProgramSensorKind.EnginesFlamedOut;
-            NeedsLink |= sensor is ProgramSensorKind.Connected or >= ProgramSensorKind.LinkMode and <= ProgramSensorKind.TargetBody;
+            NeedsLink |= sensor is >= ProgramSensorKind.Connected and <= ProgramSensorKind.TargetTransmitAngle;
         }
 
         /// <summary>
         /// Player press and key events always request link data.
         /// </summary>
         public void MarkEvent(ProgramEventKind kind) =>
-            NeedsLink |= kind is ProgramEventKind.OnPlayerPress or ProgramEventKind.OnPlayerKey;
+            NeedsLink |= kind is ProgramEventKind.OnPlayerSignal or ProgramEventKind.OnPlayerKey;
 
         private static void RequireSameNumbers(
             ProgramExpression expression, ProgramType left, ProgramType right)

@@ -81,7 +81,7 @@ public static class FlightProgramCraftValidator
             ProgramBlock block = blocks[i];
             // These two action kinds are never checked against a part. Inside an operation, a role
             // that is a part parameter is skipped because the part is only known at the call site.
-            if (block.Action is { TargetsPart: true } action && !(block.Action.Kind is ActionKind.CoastUntilDescentSpeed or ActionKind.BoostUntilAscentSpeed) && !IsPartParameter(operation, action.Role))
+            if (block.Action is { TargetsPart: true } action && !(block.Action.Kind is ActionKind.ArmProgramHandoff or ActionKind.CancelProgramHandoff) && !IsPartParameter(operation, action.Role))
             {
                 // An action whose role the program does not declare is passed over here.
                 int r = program.RoleIndex(action.Role);

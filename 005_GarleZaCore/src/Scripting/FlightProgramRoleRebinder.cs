@@ -351,17 +351,13 @@ public static class FlightProgramRoleRebinder
         for (int i = 0; i < program.EventStacks.Count; i++)
         {
             ProgramEventStack stack = program.EventStacks[i];
-            // A stack bound to the role implies commands of its own: separation events need
-            // ReleaseSelected, and damage or destruction events need SelfDestruct.
+            // A stack bound to the role implies a command of its own: separation events need
+            // FireSeparator.
             if (string.Equals(stack.Role, role, StringComparison.Ordinal))
             {
                 if (stack.Kind is ProgramEventKind.OnSeparation or ProgramEventKind.OnSeparationBlocked)
                 {
-                    commands.Add(ActionKind.ReleaseSelected);
-                }
-                else if (stack.Kind is ProgramEventKind.OnDamage or ProgramEventKind.OnDamageThenDestroyed or ProgramEventKind.OnDestroyed)
-                {
-                    commands.Add(ActionKind.SelfDestruct);
+                    commands.Add(ActionKind.FireSeparator);
                 }
             }
 
@@ -390,10 +386,10 @@ public static class FlightProgramRoleRebinder
             }
 
             // A one-argument fuel transfer naming this part requires the part to support
-            // TransferFuel.
+            // StartFuelTransfer.
             if (block.Action is { Kind: ActionKind.StartFuelTransfer } && block.Arguments.Count == 1 && ProgramDependencyReferences.NamesPart(block.Arguments[0], part))
             {
-                commands.Add(ActionKind.TransferFuel);
+                commands.Add(ActionKind.StartFuelTransfer);
             }
 
             // Inside the callee the part is known by its parameter name. The depth limit of 8

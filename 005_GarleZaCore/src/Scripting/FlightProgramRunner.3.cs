@@ -270,8 +270,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
         {
             if (!action.TryApply(world, execution.Pilot, null, value))
                 QueueEdge(action, "", value);
-            return action.Kind is ActionKind.StageNext or ActionKind.StageRow
-                or ActionKind.StageOnlyRow or ActionKind.UndockRow;
+            return action.Kind is ActionKind.StageNext or ActionKind.StageRow;
         }
         if (roleIndex < 0 || roleIndex >= Program.Roles.Count) return false;
         var ids = Program.Roles[roleIndex].PartInstanceIds;

@@ -537,7 +537,7 @@ public static class GuidanceKit
 
     /// <summary>
     /// The thrust assessment as a script outcome: <c>null</c> when the grid can still thrust or stage.
-    /// A fueled but disabled engine reports <see cref="GuidanceOutcome.EnginesOut"/>. Callers that do their
+    /// A fueled but disabled engine reports <see cref="GuidanceOutcome.LostControl"/>. Callers that do their
     /// own staging (<paramref name="allowStaging"/> false) also see "no thrust" when only a stage is left.
     /// </summary>
     public static GuidanceOutcome? NoThrustOutcome(Vessel vessel, bool allowStaging = true)
@@ -545,11 +545,11 @@ public static class GuidanceKit
         switch (AssessThrust(vessel))
         {
             case ThrustSupply.Exhausted:
-                return GuidanceOutcome.NoThrust;
+                return GuidanceOutcome.InsufficientFuel;
             case ThrustSupply.StageNext when !allowStaging:
-                return GuidanceOutcome.NoThrust;
+                return GuidanceOutcome.InsufficientFuel;
             case ThrustSupply.EnginesDisabled:
-                return GuidanceOutcome.EnginesOut;
+                return GuidanceOutcome.LostControl;
             default:
                 return null;
         }

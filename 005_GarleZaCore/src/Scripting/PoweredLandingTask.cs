@@ -170,7 +170,7 @@ public sealed class PoweredLandingTask : GuidanceTask
             GuidanceKit.SetThrottle(context.Input, 0);
             return GuidanceOutcome.Running;
         }
-        if (GuidanceKit.NoThrustOutcome(vessel, requireLive: true) is { } lost)
+        if (GuidanceKit.NoThrustOutcome(vessel) is { } lost)
         {
             GuidanceKit.SetEngineOff(context.Input);
             return lost;

@@ -51,11 +51,9 @@ public static class ProgramActionTypes
         _ => HingeSetting.None
     };
 
-    /// <summary>True for the actions the game latches, not runs as input
-    /// (DESIGN.md §11.16): satisfied only through an auto-captured Alert, never by a
-    /// running condition, and the evaluator force-releases their claim once the
-    /// block has fired (processed-input-once).</summary>
+    /// <summary>True for the control levers the runner latches and holds, each value
+    /// clamped to -1..1 and applied again every tick.</summary>
     public static bool IsLatchedAxis(ActionKind action)
-        => action is ActionKind.DecoupleOnCue or ActionKind.FireAbortOnCue
-            or ActionKind.InitiateAbortOnCue or ActionKind.TerminateFlight;
+        => action is ActionKind.SetWheelDrive or ActionKind.SetRcsForward
+            or ActionKind.SetRcsRight or ActionKind.SetRotation or ActionKind.SetRcsYaw;
 }

@@ -65,6 +65,103 @@ public static class ProgramExpressionTyping
         return count;
     }
 
+    /// <summary>
+    /// The tree's type by the compiler's rules, leaves taking their stored type; null where the
+    /// operands' types or units do not fit together.
+    /// </summary>
+    public static ProgramType? TypeOf(ProgramExpression expression)
+    {
+        var count = expression.Operands.Count;
+        if (count != OperandCount(expression.Kind)) return null;
+
+        var operands = new ProgramType[count];
+        for (int i = 0; i < count; i++)
+        {
+            if (TypeOf(expression.Operands[i]) is not { } operand) return null;
+            operands[i] = operand;
+        }
+
+        var scalar = ProgramType.Number(ProgramUnit.Scalar);
+        var angle = ProgramType.Number(ProgramUnit.Radians);
+        switch (expression.Kind)
+        {
+            case ProgramExpressionKind.Number:
+                return IsNumber(expression.Type) ? expression.Type : null;
+            case ProgramExpressionKind.Boolean:
+                return ProgramType.Boolean;
+            case ProgramExpressionKind.PartReference:
+                return ProgramType.Part;
+            case ProgramExpressionKind.Parameter:
+            case ProgramExpressionKind.Variable:
+            case ProgramExpressionKind.OperationArgument:
+            case ProgramExpressionKind.Sensor:
+                return expression.Type;
+            case ProgramExpressionKind.Add:
+            case ProgramExpressionKind.Subtract:
+            case ProgramExpressionKind.Remainder:
+            case ProgramExpressionKind.Minimum:
+            case ProgramExpressionKind.Maximum:
+            case ProgramExpressionKind.Random:
+            case ProgramExpressionKind.RandomInteger:
+                return SameNumbers(operands[0], operands[1]) ? operands[0] : null;
+            case ProgramExpressionKind.Multiply:
+            case ProgramExpressionKind.Divide:
+                if (!IsNumber(operands[0]) || !IsNumber(operands[1])) return null;
+                var unit = expression.Kind == ProgramExpressionKind.Multiply
+                    ? ProgramUnitAlgebra.Multiply(operands[0].Unit, operands[1].Unit)
+                    : ProgramUnitAlgebra.Divide(operands[0].Unit, operands[1].Unit);
+                return unit is { } u ? ProgramType.Number(u) : null;
+            case ProgramExpressionKind.Negate:
+            case ProgramExpressionKind.Absolute:
+            case ProgramExpressionKind.Floor:
+            case ProgramExpressionKind.Ceiling:
+            case ProgramExpressionKind.Round:
+                return IsNumber(operands[0]) ? operands[0] : null;
+            case ProgramExpressionKind.SquareRoot:
+            case ProgramExpressionKind.NaturalLog:
+            case ProgramExpressionKind.Exponential:
+                return operands[0] == scalar ? scalar : null;
+            case ProgramExpressionKind.Sine:
+            case ProgramExpressionKind.Cosine:
+            case ProgramExpressionKind.Tangent:
+                return operands[0] == angle ? scalar : null;
+            case ProgramExpressionKind.ArcSine:
+            case ProgramExpressionKind.ArcCosine:
+            case ProgramExpressionKind.ArcTangent:
+                return operands[0] == scalar ? angle : null;
+            case ProgramExpressionKind.WrapAngle:
+                return operands[0] == angle ? angle : null;
+            case ProgramExpressionKind.ArcTangent2:
+                return SameNumbers(operands[0], operands[1]) ? angle : null;
+            case ProgramExpressionKind.Power:
+                return IsNumber(operands[0]) && operands[1] == scalar ? scalar : null;
+            case ProgramExpressionKind.AsNumber:
+            case ProgramExpressionKind.Sign:
+                return IsNumber(operands[0]) ? scalar : null;
+            case ProgramExpressionKind.AsUnit:
+                return operands[0] == scalar && IsNumber(expression.Type) ? expression.Type : null;
+            case ProgramExpressionKind.Clamp:
+                return SameNumbers(operands[0], operands[1]) && SameNumbers(operands[0], operands[2]) ? operands[0] : null;
+            case ProgramExpressionKind.Less:
+            case ProgramExpressionKind.LessOrEqual:
+            case ProgramExpressionKind.GreaterOrEqual:
+            case ProgramExpressionKind.Greater:
+                return SameNumbers(operands[0], operands[1]) ? ProgramType.Boolean : null;
+            case ProgramExpressionKind.Equal:
+            case ProgramExpressionKind.NotEqual:
+                return operands[0] == operands[1] ? ProgramType.Boolean : null;
+            case ProgramExpressionKind.And:
+            case ProgramExpressionKind.Or:
+                return operands[0] == ProgramType.Boolean && operands[1] == ProgramType.Boolean ? ProgramType.Boolean : null;
+            case ProgramExpressionKind.Not:
+                return operands[0] == ProgramType.Boolean ? ProgramType.Boolean : null;
+            case ProgramExpressionKind.Select:
+                return operands[0] == ProgramType.Boolean && operands[1] == operands[2] ? operands[1] : null;
+            default:
+                return null;
+        }
+    }
+
     private static bool IsNumber(ProgramType type)
         => type.Kind == ProgramValueKind.Number;
 

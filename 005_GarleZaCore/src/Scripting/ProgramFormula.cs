@@ -100,7 +100,7 @@ public static class ProgramFormula
         var fitted = ProgramExpressionEditing.Settle(tree, null, null);
         if (fitted is null)
             return Loc.T("The units in this formula do not fit together.");
-        var kind = ProgramExpressionTyping.TypeOf(fitted, 1);
+        var kind = ProgramExpressionTyping.TypeOf(fitted);
         if (expected is null || kind is null)
             return Loc.T("The units in this formula do not fit together.");
         return Loc.F("This formula gives {0}, but this slot needs {1}.", Describe(kind.Value), Describe(expected.Value));
@@ -177,14 +177,14 @@ public static class ProgramFormula
     /// </summary>
     private static readonly (string Text, ProgramUnit Unit)[] UnitTokens =
     {
-        ("kg/m³", ProgramUnit.Density), ("kg/m3", ProgramUnit.Density),
-        ("m/s²", ProgramUnit.Acceleration), ("m/s2", ProgramUnit.Acceleration), ("m/s^2", ProgramUnit.Acceleration),
-        ("°/s", ProgramUnit.AngularRate), ("deg/s", ProgramUnit.AngularRate),
-        ("m/s", ProgramUnit.Speed),
-        ("°", ProgramUnit.Angle), ("deg", ProgramUnit.Angle),
-        ("kg", ProgramUnit.Mass), ("Pa", ProgramUnit.Pressure),
-        ("m", ProgramUnit.Length), ("s", ProgramUnit.Time),
-        ("N", ProgramUnit.Force)
+        ("kg/m³", ProgramUnit.KilogramsPerCubicMetre), ("kg/m3", ProgramUnit.KilogramsPerCubicMetre),
+        ("m/s²", ProgramUnit.MetresPerSecondSquared), ("m/s2", ProgramUnit.MetresPerSecondSquared), ("m/s^2", ProgramUnit.MetresPerSecondSquared),
+        ("°/s", ProgramUnit.RadiansPerSecond), ("deg/s", ProgramUnit.RadiansPerSecond),
+        ("m/s", ProgramUnit.MetresPerSecond),
+        ("°", ProgramUnit.Radians), ("deg", ProgramUnit.Radians),
+        ("kg", ProgramUnit.Kilograms), ("Pa", ProgramUnit.Pascals),
+        ("m", ProgramUnit.Metres), ("s", ProgramUnit.Seconds),
+        ("N", ProgramUnit.Newtons)
     };
 
     /// <summary>
@@ -193,17 +193,17 @@ public static class ProgramFormula
     /// </summary>
     private static readonly (string Name, ProgramExpressionKind Kind)[] Functions =
     {
-        ("abs", ProgramExpressionKind.Abs), ("sign", ProgramExpressionKind.Sign),
-        ("sqrt", ProgramExpressionKind.Sqrt), ("ln", ProgramExpressionKind.NaturalLog), ("exp", ProgramExpressionKind.Exp),
-        ("sin", ProgramExpressionKind.Sin), ("cos", ProgramExpressionKind.Cos), ("tan", ProgramExpressionKind.Tan),
-        ("asin", ProgramExpressionKind.ArcSin), ("acos", ProgramExpressionKind.ArcCos), ("atan", ProgramExpressionKind.ArcTan), ("atan2", ProgramExpressionKind.ArcTan2),
+        ("abs", ProgramExpressionKind.Absolute), ("sign", ProgramExpressionKind.Sign),
+        ("sqrt", ProgramExpressionKind.SquareRoot), ("ln", ProgramExpressionKind.NaturalLog), ("exp", ProgramExpressionKind.Exponential),
+        ("sin", ProgramExpressionKind.Sine), ("cos", ProgramExpressionKind.Cosine), ("tan", ProgramExpressionKind.Tangent),
+        ("asin", ProgramExpressionKind.ArcSine), ("acos", ProgramExpressionKind.ArcCosine), ("atan", ProgramExpressionKind.ArcTangent), ("atan2", ProgramExpressionKind.ArcTangent2),
         ("floor", ProgramExpressionKind.Floor), ("ceil", ProgramExpressionKind.Ceiling), ("round", ProgramExpressionKind.Round),
         ("min", ProgramExpressionKind.Minimum), ("max", ProgramExpressionKind.Maximum), ("clamp", ProgramExpressionKind.Clamp),
-        ("pow", ProgramExpressionKind.Pow),
+        ("pow", ProgramExpressionKind.Power),
         ("wrap", ProgramExpressionKind.WrapAngle),
         ("if", ProgramExpressionKind.Select),
         ("number", ProgramExpressionKind.AsNumber), ("as", ProgramExpressionKind.AsUnit), ("random", ProgramExpressionKind.Random),
-        ("randint", ProgramExpressionKind.RandomInt)
+        ("randint", ProgramExpressionKind.RandomInteger)
     };
 
     /// <summary>

@@ -34,7 +34,7 @@ public static class ProgramPartCommands
     public static IReadOnlyList<ActionKind> For(PartDef def, GridPart? placed = null)
     {
         var actions = new List<ActionKind>();
-        if (def.Tank is not null) { actions.Add(ActionKind.DrainFuel); actions.Add(ActionKind.FillFuel); }
+        if (def.Tank is not null) { actions.Add(ActionKind.StartFuelTransfer); actions.Add(ActionKind.StopFuelTransfer); }
         // Hinge commands apply only to revolute joints.
         if (def.Category == PartCategory.Joint && def.JointKind == JointKind.Revolute)
         {
@@ -85,10 +85,10 @@ public static class ProgramPartCommands
         }
         if (def.Category == PartCategory.Recovery)
         {
-            actions.Add(ActionKind.DeployParachute);
-            actions.Add(ActionKind.ArmDropChute);
-            actions.Add(ActionKind.CutCordAndFreefall);
-            actions.Add(ActionKind.ReleaseParachute);
+            actions.Add(ActionKind.DeployParachutes);
+            actions.Add(ActionKind.DeployParachutesReefed);
+            actions.Add(ActionKind.DeployParachutesFull);
+            actions.Add(ActionKind.CutParachutes);
         }
         if (def.Category == PartCategory.Fairing)
         {
@@ -117,8 +117,8 @@ public static class ProgramPartCommands
             // both does not get them twice.
             if (def.Tank is null)
             {
-                actions.Add(ActionKind.DrainFuel);
-                actions.Add(ActionKind.FillFuel);
+                actions.Add(ActionKind.StartFuelTransfer);
+                actions.Add(ActionKind.StopFuelTransfer);
             }
         }
         if (def.WingControlDeflectionRad > 0)

@@ -52,7 +52,7 @@ public static class ProgramSensorTypes
             && mode.ToString() == selection,
         ProgramSensorKind.GuidanceOutcomeIs =>
             selection is "None" || Enum.TryParse(selection, out GuidanceOutcome outcome)
-            && Enum.IsDefined(outcome) && outcome != GuidanceOutcome.None && outcome.ToString() == selection,
+            && Enum.IsDefined(outcome) && outcome != GuidanceOutcome.Running && outcome.ToString() == selection,
         _ => true,
     };
 

@@ -10,7 +10,7 @@ public static class ProgramTypeConstraints
     /// Ranges attach to self-describing scalar units, not to a single helper. Only fractions are bounded.
     public static bool TryGetNumberRange(ProgramType type, out NumberRange range)
     {
-        if (type.Kind == ProgramTypeKind.Number && type.Unit == ProgramUnit.Fraction)
+        if (type.Kind == ProgramValueKind.Number && type.Unit == ProgramUnit.Fraction)
         {
             // The editor names and preserves the canonical 0–1 ratio.
             range = new NumberRange(Minimum: 0, Maximum: 1, EditorStep: 0.01);
@@ -36,7 +36,7 @@ public static class ProgramTypeConstraints
     /// </summary>
     public static ProgramExpression ClampSlotLiteral(ProgramExpression value)
     {
-        if (value.Kind != ProgramExpressionKind.Literal) return value;
+        if (value.Kind != ProgramExpressionKind.Number) return value;
         double clamped = ClampLiteral(value.Type, value.Number);
         return clamped == value.Number ? value
             : new ProgramExpression(value.Id, value.Kind, value.Type, clamped, value.Boolean, value.Name, value.Sensor, value.Operands);

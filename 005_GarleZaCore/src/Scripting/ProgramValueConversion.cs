@@ -16,7 +16,7 @@ public static class ProgramValueConversion
         // The initial value's type must equal the variable's exactly, and only a literal number or
         // Boolean qualifies; a variable read or a sum is refused.
         if (initial.Type != variable.Type
-            || initial.Kind is not (ProgramExpressionKind.Constant or ProgramExpressionKind.Boolean))
+            || initial.Kind is not (ProgramExpressionKind.Number or ProgramExpressionKind.Boolean))
         {
             throw new ArgumentException("A parameter needs a fixed initial value. Set a number or Boolean first.");
         }

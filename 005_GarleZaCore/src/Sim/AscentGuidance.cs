@@ -1,6 +1,5 @@
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Orbits;
 
 namespace GarleZa.Core.Sim;
 

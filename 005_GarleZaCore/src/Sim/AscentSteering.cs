@@ -1,6 +1,5 @@
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Orbits;
 using GarleZa.Core.Rocket.Parts;
 
 namespace GarleZa.Core.Sim;

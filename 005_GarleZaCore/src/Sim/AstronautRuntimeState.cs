@@ -1,4 +1,3 @@
-using GarleZa.Foundation.Persistence;
 
 namespace GarleZa.Core.Sim;
 

@@ -1,6 +1,5 @@
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Physics;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 

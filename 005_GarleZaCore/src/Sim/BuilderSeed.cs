@@ -1,6 +1,5 @@
 using GarleZa.Core.Colony;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Physics;
 using GarleZa.Core.Rocket.Blueprint;
 
 namespace GarleZa.Core.Sim;

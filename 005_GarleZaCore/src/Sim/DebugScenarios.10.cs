@@ -1,15 +1,8 @@
-using GarleZa.Core.GameState;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Constants;
-using GarleZa.Core.Flight;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Physics;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Builtins;
-using GarleZa.Core.Rocket.Weather;
-using GarleZa.Core.Weather;
 
 namespace GarleZa.Core.Sim;
 

@@ -4,7 +4,6 @@ using GarleZa.Core.Orbit;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
-using GarleZa.Core.Rocket.Land;
 using GarleZa.Core.Rocket.Parts;
 
 namespace GarleZa.Core.Sim;

@@ -4,9 +4,7 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Instrumentation;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Save;
 
 namespace GarleZa.Core.Sim;
 

@@ -1,11 +1,8 @@
 using GarleZa.Core.Bodies;
-using GarleZa.Core.GameData;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Physics;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
-using GarleZa.Core.Rocket.Materials;
 using GarleZa.Core.Rocket.Parts;
 
 namespace GarleZa.Core.Sim;

@@ -5,7 +5,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Parts;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Scripting;
 

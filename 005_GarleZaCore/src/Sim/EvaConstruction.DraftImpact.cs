@@ -1,11 +1,9 @@
 using GarleZa.Core.Colony;
-using GarleZa.Core.Launch;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Rocket.Persistence;
 
 namespace GarleZa.Core.Sim;
 

@@ -7,12 +7,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Connections;
-using GarleZa.Core.Rocket.Containers;
-using GarleZa.Core.Rocket.Dirt;
-using GarleZa.Core.Rocket.Fairings;
-using GarleZa.Core.Rocket.Grabbing;
-using GarleZa.Core.Rocket.Parachutes;
 using GarleZa.Core.Rocket.Parts;
 
 namespace GarleZa.Core.Sim;

@@ -7,7 +7,6 @@ using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Templates;
 namespace GarleZa.Core.Sim { public static partial class EvaDraftConstruction {
 public static (GridBlueprint Snapshot, GridBlueprint Draft) AgainstLive(Vessel?live,GridBlueprint snapshot,GridBlueprint draft)
 {var before=live?.Blueprint;if(before==null)return(snapshot,draft);

@@ -1,5 +1,4 @@
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Foundation;
 using GarleZa.Core.Maths;
 
 namespace GarleZa.Core.Sim;

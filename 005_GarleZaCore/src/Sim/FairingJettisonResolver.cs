@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GarleZa.Core.Orbits;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Assemblies;

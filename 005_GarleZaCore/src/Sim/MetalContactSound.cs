@@ -1,5 +1,4 @@
 using GarleZa.Core.Maths;
-using GarleZa.Core.State;
 
 namespace GarleZa.Core.Sim;
 

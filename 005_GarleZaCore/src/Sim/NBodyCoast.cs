@@ -2,7 +2,6 @@ using System;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Util;
 
 namespace GarleZa.Core.Sim;
 

@@ -1,4 +1,3 @@
-using GarleZa.Core.State;
 
 namespace GarleZa.Core.Sim;
 

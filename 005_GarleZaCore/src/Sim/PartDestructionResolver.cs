@@ -1,7 +1,6 @@
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Blueprint.Precompute;
 using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Rocket.Parts;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GarleZa.Core.Colony;
-using GarleZa.Core.Combat;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;

@@ -1,7 +1,6 @@
 namespace GarleZa.Core.Sim;
 
 using System;
-using GarleZa.Core.World;
 
 /// <summary>
 /// Rest decisions shared by every piloting path: grounded astronauts follow the same

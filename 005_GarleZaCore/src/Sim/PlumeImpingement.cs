@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Physics.Geometry;
 
 namespace GarleZa.Core.Sim;
 

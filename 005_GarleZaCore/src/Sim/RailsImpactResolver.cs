@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Events;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Staging;
 
 namespace GarleZa.Core.Sim
 {

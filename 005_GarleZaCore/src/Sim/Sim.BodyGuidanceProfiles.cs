@@ -1,4 +1,3 @@
-using GarleZa.Foundation;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Text.Json;

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Bodies.Structures;
-using GarleZa.Core.Geometry;
-using GarleZa.Core.Glyphs;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Placement;
 
 namespace GarleZa.Core.Sim;
 

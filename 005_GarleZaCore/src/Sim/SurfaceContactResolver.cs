@@ -4,7 +4,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Joints;
 using GarleZa.Core.Rocket.Parts;
 
 namespace GarleZa.Core.Sim;

@@ -1,7 +1,6 @@
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Player;
 
 namespace GarleZa.Core.Sim;
 

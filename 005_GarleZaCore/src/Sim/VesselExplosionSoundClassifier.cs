@@ -1,4 +1,3 @@
-using GarleZa.Core.Rocket.Parts.Payload;
 
 namespace GarleZa.Core.Sim;
 

@@ -3,7 +3,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Foundation;
 namespace GarleZa.Core.Sim;
 
 /// <summary>

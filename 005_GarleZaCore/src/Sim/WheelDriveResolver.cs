@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Controllers;
-using GarleZa.Core.Helpers;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 

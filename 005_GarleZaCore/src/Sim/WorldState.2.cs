@@ -1,20 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GarleZa.Compute;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Bodies.Structures;
-using GarleZa.Core.Colony.Power;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.Loads;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Missions;
-using GarleZa.Core.Missions.Hubs.Structures;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Missions.Predicates;
-using GarleZa.Core.Resources;
 using GarleZa.Core.Scripting;
 
 namespace GarleZa.Core.Sim;

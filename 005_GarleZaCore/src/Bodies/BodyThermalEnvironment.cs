@@ -1,0 +1,9 @@
+namespace GarleZa.Core.Bodies;
+
+/// <summary>The heat a body radiates: flux at its surface and how it falls off with distance.</summary>
+public sealed record BodyThermalEnvironment
+{
+    public static readonly BodyThermalEnvironment Empty = new();
+    public double SurfaceFlux { get; init; }
+    public double FalloffPower { get; init; }
+}
