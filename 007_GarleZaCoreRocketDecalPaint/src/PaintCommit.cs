@@ -1,5 +1,3 @@
-using GarleZa.Core.Rocket.Decal.Model;
-
 namespace GarleZa.Core.Rocket.Decal.Paint;
 
 /// <summary>Copy-on-commit payload returned by the paint engine for one touched rectangle.</summary>

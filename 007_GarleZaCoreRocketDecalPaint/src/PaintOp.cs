@@ -1,5 +1,3 @@
-using GarleZa.Core.Rocket.Decal.Model;
-
 namespace GarleZa.Core.Rocket.Decal.Paint;
 
 /// <summary>One normalized paint-engine operation produced by the browser pointer/stencil/fill bridge.</summary>

@@ -24,11 +24,11 @@ internal sealed class PaintOpRenderer
     private const int CopySeedStride = 7919;
 
     private readonly StrokeMask _mask;
-    private readonly StrokeMask _head;
+    private readonly StrokeMask? _head;
     private readonly List<StrokeRasterizer> _rasterizers = new();
     private readonly List<StrokePoint> _copyScratch = new();
 
-    public PaintOpRenderer(StrokeMask mask, StrokeMask head)
+    public PaintOpRenderer(StrokeMask mask, StrokeMask? head)
     {
         _mask = mask;
         _head = head;

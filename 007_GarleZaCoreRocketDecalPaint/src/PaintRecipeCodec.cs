@@ -266,7 +266,7 @@ public static class PaintRecipeCodec
     private static BrushPreset ReadBrush(Reader r)
     {
         var shape = (BrushShape)r.Byte();
-        if (shape is not (BrushShape.Round or BrushShape.Flat or BrushShape.Calligraphy or BrushShape.Square))
+        if (shape is not (BrushShape.Round or BrushShape.Square or BrushShape.Nib or BrushShape.Spray))
             throw new FormatException();
         return new BrushPreset
         {
@@ -332,7 +332,7 @@ public static class PaintRecipeCodec
 
         if (derived) WriteSource(w, op.Source!);
         else WritePoints(w, op.Points);
-        if (op.Kind == PaintOpKind.Stroke && op.Copies > 1)
+        if (op.Kind == PaintOpKind.Stream && op.Copies > 1)
         {
             w.VarUInt((uint)op.Batches.Length);
             foreach (int count in op.Batches) w.VarUInt((uint)count);
@@ -413,7 +413,7 @@ public static class PaintRecipeCodec
         }
         else points = ReadPoints(r, budget);
         op = op with { Points = points, Source = source };
-        if (kind != PaintOpKind.Stroke || copies == 1) return op;
+        if (kind != PaintOpKind.Stream || copies == 1) return op;
         // Batches exist only for Stroke ops with more than one copy. Each batch is bounded by the
         // points still unassigned, and together they must cover every point.
         var batches = new int[r.Count(points.Length)];

@@ -224,11 +224,11 @@ public sealed class PaintRecorder
         }
     }
 
-    // Polygon vertices and brush tips are quantized first; the source is kept only
+    // Samples the codec stores on a sample grid are quantized first; the source is kept only
     // when it regenerates exactly the rendered points, otherwise the op stays as is.
     static PaintOp WithSource(PaintOp op, PaintPointSource source)
     {
-        if (source.Kind is PaintPointSourceKind.Polygon or PaintPointSourceKind.Tips)
+        if (source.Kind is PaintPointSourceKind.Interpolated or PaintPointSourceKind.PostCorrected)
         {
             // Only power-of-two step counts from 16 to 4096 are quantized; any other count leaves
             // the op without a source.

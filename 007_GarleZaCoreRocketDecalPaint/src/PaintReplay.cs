@@ -52,7 +52,7 @@ public static class PaintReplay
         // One mask and renderer serve every op. The mask is cleared after each merge, and a null
         // history keeps replay out of undo.
         var mask = new StrokeMask();
-        var renderer = new PaintOpRenderer(mask, history: null);
+        var renderer = new PaintOpRenderer(mask, head: null);
         foreach (var op in ops)
         {
             // Cancellation is seen only between ops, never inside a single stroke.
@@ -71,7 +71,7 @@ public static class PaintReplay
                 continue;
             }
             renderer.Begin(op.Brush, canvas.PixelsPerCell, op.UsePressure,
-                op.Seed, op.Copies, op.Symmetry, op.AxisX, op.AxisY, panelActive: false);
+                op.Seed, op.Copies, op.Symmetry, op.AxisX, op.AxisY, previewQuality: false);
             switch (op.Kind)
             {
                 case PaintOpKind.Stream: // live feed order: leftovers first, batches where batches were fed

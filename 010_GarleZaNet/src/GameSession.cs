@@ -1,13 +1,206 @@
+using GarleZa.Core.Bodies;
+using GarleZa.Core.Maths;
+using GarleZa.Core.Missions;
+using GarleZa.Core.Rocket.Blueprint;
+using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
+using GarleZa.Persistence;
 
 namespace GarleZa.Net;
 
 /// <summary>The live session the game holds: the world, its simulator and, when shared, the host or client link.</summary>
 public sealed partial class GameSession
 {
-    public GameSession(Simulator sim) { Sim = sim; }
+    /// <summary>The session most recently made; Bootstrap.Session is the one the screens show.</summary>
+    public static GameSession? Current { get; private set; }
+
+    /// <summary>Runs surface warm-up work off the main thread; null runs it inline.</summary>
+    public static Action<Action>? SurfaceWarmupRunner { get; set; }
+
+    /// <summary>Where network diagnostics lines go; null drops them.</summary>
+    public static Action<string>? DiagnosticsConsole { get; set; }
+
+    public const string OnlyYourOwnCraft = "You can only do that to your own craft.";
+
+    public GameSession(Simulator sim)
+    {
+        Sim = sim;
+        Current = this;
+    }
+
+    public GameSession(WorldState world, GravityModel gravityModel = default, MissionCatalog? catalog = null,
+        bool forceNBody = false)
+        : this(NewSimulator(world, forceNBody ? GravityModel.NBody : gravityModel, catalog))
+    {
+    }
+
+    private static Simulator NewSimulator(WorldState world, GravityModel gravityModel, MissionCatalog? catalog)
+    {
+        world.InitializeGravityModel(gravityModel);
+        return new Simulator(world, catalog);
+    }
+
+    /// <summary>Opens a save as a session; the save's launch and player records come with it.</summary>
+    public static GameSession LoadSavegame(Savegame save, GravityModel gravityModel, string hostName,
+        bool singleActivePlayer = true, MissionCatalog? catalog = null, bool forceNBody = false,
+        bool simulateOtherVessels = false)
+    {
+        var session = new GameSession(SavegameAdapter.FromSavegame(save), gravityModel, catalog, forceNBody)
+        {
+            SaveName = save.Name,
+            StartBodyId = save.StartBodyId,
+            StartStructureId = save.StartStructureId,
+            StartOrbit = save.StartOrbit,
+            LaunchBlueprint = save.LaunchBlueprint,
+            LaunchAutomation = save.LaunchAutomation,
+            MyName = hostName,
+        };
+        foreach (var (key, site) in save.PlayerLaunchSites) session.PlayerLaunchSites[key] = site;
+        foreach (var (id, key) in save.PlayerIdentityKeys) session.PlayerIdentityKeys[id] = key;
+        if (save.UntouchedStarters is { } starters) session.AdoptUntouchedStarters(starters);
+        session.LastAutosaveSimTime = session.World.SimTime;
+        return session;
+    }
 
     public Simulator Sim { get; private set; }
 
     public WorldState World => Sim.State;
+
+    public SessionHost? Host { get; private set; }
+
+    public SessionClient? Client { get; private set; }
+
+    public bool IsNetworked => Host != null || Client != null;
+
+    public bool IsHost => Host != null;
+
+    public bool IsClient => Client != null;
+
+    public Action<string>? Log { get; set; }
+
+    public string? SaveName { get; set; }
+
+    public string MyName { get; set; } = "";
+
+    public string StartBodyId { get; set; } = "earth";
+
+    public string? StartStructureId { get; set; }
+
+    public OrbitSpawn? StartOrbit { get; set; }
+
+    public bool InBuilder { get; set; }
+
+    public double LastWallDt { get; private set; }
+
+    public ChatLog Chat { get; private set; } = new();
+
+    public SpawnSafeZones SafeZones { get; private set; } = new();
+
+    public SessionFocusSignal FocusSignal { get; } = new();
+
+    public SimulationLoadGovernor? LoadGovernor { get; set; }
+
+    // ---- launch ----
+    public TeleportDestination? OwnLaunchSite { get; set; }
+    public GridBlueprint? LaunchBlueprint { get; set; }
+    public string? LaunchVesselId { get; set; }
+    public string? LaunchColonyPad { get; set; }
+    public string? LaunchReplacedVesselId { get; set; }
+    public FlightProgramLaunch? LaunchAutomation { get; set; }
+    public bool LaunchAutomationRecorded { get; set; }
+
+    /// <summary>Raised after this session put a new craft on a pad (or in orbit).</summary>
+    public event Action<SavegameAdapter.LiveLaunchResult>? Launched;
+
+    /// <summary>Craft a launch must not clear from the pad; set by the host.</summary>
+    public Func<IReadOnlySet<string>>? ProtectedLaunchVessels { get; set; }
+
+    public Dictionary<string, TeleportDestination> PlayerLaunchSites { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, string> PlayerIdentityKeys { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, UntouchedStarter> UntouchedStarters { get; } = new(StringComparer.Ordinal);
+    public bool UntouchedStartersRecorded { get; set; }
+
+    public void AdoptUntouchedStarters(IReadOnlyDictionary<string, UntouchedStarter>? starters)
+    {
+        if (starters is null) return;
+        foreach (var (id, starter) in starters) UntouchedStarters[id] = starter;
+        UntouchedStartersRecorded = true;
+    }
+
+    /// <summary>The save with this session's launch sites, identity keys and starters written in.</summary>
+    public Savegame WithLaunchSites(Savegame save) => save with
+    {
+        PlayerLaunchSites = new Dictionary<string, TeleportDestination>(PlayerLaunchSites),
+        PlayerIdentityKeys = new Dictionary<string, string>(PlayerIdentityKeys),
+        UntouchedStarters = new Dictionary<string, UntouchedStarter>(UntouchedStarters),
+        LaunchAutomation = LaunchAutomation ?? save.LaunchAutomation,
+    };
+
+    internal void RaiseLaunched(SavegameAdapter.LiveLaunchResult result) => Launched?.Invoke(result);
+
+    public static bool IsRefusedLaunch(InvalidOperationException e) => e is LaunchRefusedException;
+
+    /// <summary>A launch the rules of the session refuse; the message is shown as is.</summary>
+    public sealed class LaunchRefusedException(string message) : InvalidOperationException(message);
+
+    public static string TeleportRefusal(TeleportOutcome outcome) => outcome switch
+    {
+        TeleportOutcome.UnknownBody => Loc.Wire("That body is not in this world."),
+        TeleportOutcome.UnknownSite => Loc.Wire("That site is not in this world."),
+        TeleportOutcome.NoSurface => Loc.Wire("There is no ground to set the craft on there."),
+        TeleportOutcome.Occupied => Loc.Wire("Something is already there."),
+        _ => Loc.Wire("The craft could not be moved there."),
+    };
+
+    // ---- links ----
+    public void AttachHost(SessionHost host) { Host = host; Client = null; }
+
+    public void AttachClient(SessionClient client) { Client = client; Host = null; }
+
+    public void TakeChatFrom(GameSession old) => Chat = old.Chat;
+
+    /// <summary>Swaps in the world of a fresh authority welcome; the safe zones follow it.</summary>
+    public void RestoreReplica(WorldState state)
+    {
+        Sim = new Simulator(state, Sim.MissionCatalog);
+        SafeZones = SafeZones.CopyFor(state);
+        ReplicaSceneRevision++;
+    }
+
+    /// <summary>Bumped each time the world object is replaced, so scenes bound to it rebind.</summary>
+    public int ReplicaSceneRevision { get; private set; }
+
+    /// <summary>Called back with the shift when the session moves the world clock.</summary>
+    public Action<double>? ClockShifted { get; set; }
+
+    public Func<string>? DiagnosticsScene { get; set; }
+    public Func<string>? BugReportFlight { get; set; }
+
+    public void Tick(double dt)
+    {
+        LastWallDt = dt;
+        PruneCues();
+        if (Host != null) Host.Pump();
+        else if (Client != null) Client.Pump();
+        else Sim.Tick(dt);
+    }
+
+    /// <summary>Network pumping only: the world is held still while nobody plays.</summary>
+    public void PumpIdle()
+    {
+        PruneCues();
+        Host?.HoldEmptyWorldStill();
+        Host?.Pump();
+        Client?.Pump();
+    }
+
+    public void Disconnect()
+    {
+        Client?.Leave();
+        Host?.Close();
+        Host = null;
+        Client = null;
+    }
+
+    public void NotifyAuthorityRestored() => ReplicaSceneRevision++;
 }

@@ -20,12 +20,12 @@ public sealed record BodyCloudCover
     public const double DerivedFadeStartRatio = 0.5;
     public const double MaximumFadeEndPixels = 8000.0;
 
-    public CloudCoverSource Source { get; init; } = CloudCoverSource.Procedural;
+    public CloudCoverSource Source { get; init; } = CloudCoverSource.Generated;
     public string? MapFile { get; init; }
 
     public bool UsesMap => Source == CloudCoverSource.Map;
 
-    public CloudCoverStyle Style { get; init; } = CloudCoverStyle.PlanetCover;
+    public CloudCoverStyle Style { get; init; } = CloudCoverStyle.Clumps;
     public int Seed { get; init; }
     public double Coverage { get; init; } = DefaultCoverage;
     public uint TopColor { get; init; } = DefaultTopColor;

@@ -16,13 +16,6 @@ public enum CloudCoverStyle
     Storms,
 }
 
-/// <summary>Whether plume activity is steady or episodic.</summary>
-public enum PlumeActivityMode
-{
-    Steady,
-    Episodic,
-}
-
 /// <summary>Whether cloud cover is generated procedurally or sourced from a per-body texture map.</summary>
 public enum CloudCoverSource
 {

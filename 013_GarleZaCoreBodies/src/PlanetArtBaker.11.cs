@@ -161,8 +161,8 @@ public static partial class PlanetArtBaker
 
         return slots;
 
-        // An authored colour overrides the default; an unauthored slot falls back.
-        Rgb Slot(int i, Func<Rgb> fallback) => i < given ? slots[i] : fallback();
+        // An authored colour overrides the default; an unauthored slot falls back, and keeps it.
+        Rgb Slot(int i, Func<Rgb> fallback) => i < given ? slots[i] : slots[i] = fallback();
     }
 
     public static bool HasGeneratedArt(BodyAppearance? appearance) =>

@@ -214,10 +214,10 @@ public static partial class PlanetArtBaker
         Rgb blend = sw > 0f ? new Rgb(sr / sw, sg / sw, sb / sw) : palette[0].Clamped();
 
         BodyCloudCover? cover = appearance?.CloudCover;
-        // Only Autumn-sourced cover tints the colour. Density is used twice: it moves the cloud
+        // Only generated cover tints the colour. Density is used twice: it moves the cloud
         // tone from base to top and it scales the mix. For example, coverage 0.5 with opacity 1
         // gives a half-way cloud tone mixed in at 0.3.
-        if (cover is not null && cover.Source == BodyCloudCoverSource.Autumn)
+        if (cover is not null && cover.Source == CloudCoverSource.Generated)
         {
             float density = (float)Math.Clamp(cover.Coverage, 0, 1);
             Rgb top = Rgb.Mix(Rgb.FromArgb(cover.BaseColor), Rgb.FromArgb(cover.TopColor), density);

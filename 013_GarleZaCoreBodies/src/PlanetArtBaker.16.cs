@@ -221,7 +221,14 @@ public static partial class PlanetArtBaker
         {
             Jovian,
             Saturnian,
-            IceGiant
+            IceGiant,
+            // The names the gas and ice-giant set-ups pick by: Saturn's narrow or flat belts, Jupiter's
+            // wide ones, and the ice giant's either way.
+            NarrowMixed = Saturnian,
+            Flat = Saturnian,
+            Wide = Jovian,
+            Choppy = IceGiant,
+            Smooth = IceGiant,
         }
 
         public const int MaxBands = 40;
@@ -1211,7 +1218,7 @@ public static partial class PlanetArtBaker
 
         public RayCrater[] Rays = Array.Empty<RayCrater>();
 
-        public Linea[] Lineae = Array.Empty<Linea>();
+        public IceLinea[] Lineae = Array.Empty<IceLinea>();
 
         public Vent[] Vents = Array.Empty<Vent>();
 

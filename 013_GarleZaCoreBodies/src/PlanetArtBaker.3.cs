@@ -424,6 +424,8 @@ public static partial class PlanetArtBaker
         md(2, () => Rgb.Mix(air, ground * 2.1f, 0.26f));
         // Slot 3 is built from the value returned for slot 0, so slot 0 has to come first.
         md(3, () => Rgb.Mix(Rgb.Mix(ocean.Clamped(), Rgb.White, 0.12f), crust * 1.6f, 0.6f));
+
+        Rgb md(int i, Func<Rgb> fallback) => Pick(slots, given, i, fallback);
     }
 
     private static float Roll(ref uint h) { h = Next(h); return Unit(h); }

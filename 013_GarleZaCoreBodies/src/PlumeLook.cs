@@ -96,16 +96,3 @@ public sealed record PlumeLook
         DriftMetres = DriftMetres * factor,
     };
 }
-
-/// <param name="Intensity">0 dark, 1 fully active.</param>
-/// <param name="Strength">Scale on the plume's strength, 1 full strength.</param>
-public readonly record struct PlumeState(float Intensity, float Strength)
-{
-    /// <summary>
-    /// Quiet keeps full strength but zero intensity, so it is inactive; IsActive reads Intensity
-    /// only.
-    /// </summary>
-    public static readonly PlumeState Quiet = new(0, 1);
-    public static readonly PlumeState Full = new(1, 1);
-    public bool IsActive => Intensity > 0;
-}

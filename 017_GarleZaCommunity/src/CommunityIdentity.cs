@@ -21,7 +21,7 @@ namespace GarleZa.Community;
 /// </summary>
 public sealed class CommunityIdentity
 {
-    public string CreatorId { get; private set; }
+    public string CreatorId { get; internal set; }
     public string DisplayName { get; set; } = "Rocket Builder";
 
     /// <summary>Set while the display name still follows a default rather than a name the

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using GarleZa.Content;
-using GarleZa.Foundation;
 
 namespace GarleZa.Community;
 

@@ -4,7 +4,7 @@ using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Hud;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Mods.Catalogs;
+using static GarleZa.Mods.Catalogs;
 
 namespace GarleZa.Mods;
 

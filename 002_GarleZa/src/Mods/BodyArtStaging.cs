@@ -1,6 +1,5 @@
 namespace GarleZa.Mods;
 
-using GarleZa.Core.Edit;
 
 /// <summary>Writes or deletes one body's art files as a group that can be rolled back (ModStore.ReadBodyArt/WriteBodyArt/DeleteBodyArt).</summary>
 /// <remarks>If a write or delete fails, the files the group already changed are put back before the error is rethrown.</remarks>

@@ -1,7 +1,5 @@
 using GarleZa.Core.Codec;
 using GarleZa.Persistence;
-using GarleZa.PlanetArt;
-using GarleZa.Paint;
 
 namespace GarleZa.Mods;
 
@@ -124,7 +122,7 @@ public static class BundledMods
             var unpackErrors = new CodecErrors();
             var bundle = ModPack.TryUnpack(bytes, unpackErrors);
             if (bundle is null || unpackErrors.IsNotEmpty || bundle.Manifest.Id != asset.Id) return false;
-            store.Install(bundle, subscribe: false);
+            store.Install(bundle);
             return true;
         }
         catch { return false; }
@@ -151,7 +149,7 @@ public static class BundledMods
             var fresh = ModPack.TryUnpack(bytes, unpackErrors);
             if (fresh is null || unpackErrors.IsNotEmpty || fresh.Manifest.Id != asset.Id || fresh.Manifest.Version != asset.Version)
                 return false;
-            store.Install(fresh, subscribe: false);
+            store.Install(fresh);
             return true;
         }
         catch { return false; }

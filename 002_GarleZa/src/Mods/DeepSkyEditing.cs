@@ -2,8 +2,6 @@ using System.Text.Json.Nodes;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
-using GarleZa.Paint;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Mods;
 

@@ -1,4 +1,3 @@
-using GarleZa.Core.Parts;
 
 namespace GarleZa.Mods;
 

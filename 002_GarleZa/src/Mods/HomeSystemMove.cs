@@ -216,7 +216,7 @@ public static class HomeSystemMove
             structures: structures,
             removedStructureIds: Array.Empty<string>(),
             replaceSolarSystem: false,
-            asteroidFields: asteroids,
+            asteroids: asteroids,
             starSystems: systems);
         return new Result(WithStart(updated, manifest, locals, systemId), pictureFolders, strandedNames);
     }

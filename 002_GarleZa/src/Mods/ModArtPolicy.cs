@@ -2,7 +2,6 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
-using GarleZa.Foundation;
 using GarleZa.Core.Rocket.Blueprint;
 
 namespace GarleZa.Mods;

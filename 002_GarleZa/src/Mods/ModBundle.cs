@@ -41,11 +41,8 @@ public sealed class ModBundle
             if (role is null) { errors.Add(reason!); continue; }
             if (path.EndsWith(".json", StringComparison.Ordinal) && bytes.LongLength > ModPack.MaxJsonFileBytes)
                 errors.Add($"\"{path}\" is larger than {ModPack.MaxJsonFileBytes} bytes");
-            if (path.EndsWith(".png", StringComparison.Ordinal))
-            {
-                if (!ImageFileHeader.TryRead(bytes, out _, out var w, out var h)) errors.Add($"\"{path}\" is not a readable PNG");
-                else pixels += (long)w * h;
-            }
+            if (path.EndsWith(".png", StringComparison.Ordinal) && ImageFileHeader.TryRead(bytes, out _, out var w, out var h))
+                pixels += (long)w * h;
             sorted[path] = bytes;
         }
         if (pixels > ModPack.MaxTotalImagePixels)

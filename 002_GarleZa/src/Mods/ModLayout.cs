@@ -34,6 +34,11 @@ public static class ModLayout
 		public string DefinitionFile { get; }
 		public string ManifestKey { get; }
 		public string IdKey { get; }
+		/// <summary>The mod.json key listing ids this kind removes from the base, or null when it removes none.</summary>
+		public string? RemovedKey => ManifestKey switch
+		{
+			"bodies" => "removedBodyIds", "structures" => "removedStructureIds", "asteroids" => "removedAsteroidIds", _ => null,
+		};
 		/// <summary>Bodies keep a sprite-sheet data .json beside their art.</summary>
 		public bool Sidecars { get; }
 		/// <summary>

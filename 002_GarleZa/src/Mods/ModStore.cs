@@ -5,11 +5,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using GarleZa.Core.Assets;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Characters;
 using GarleZa.Core.Codec;
-using GarleZa.Core.Stars;
-using GarleZa.Core.Structures;
-using GarleZa.Core.Worlds;
 using GarleZa.Persistence;
 
 namespace GarleZa.Mods;

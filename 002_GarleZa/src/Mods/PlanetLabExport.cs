@@ -102,7 +102,7 @@ public static class PlanetLabExport
             ["cutout"] = 0.96,
             // The face's roll, as the angle the picture is turned by.
             ["rotationRad"] = PlanetArtBaker.PictureRotationForRoll(
-                PlanetArtBaker.FaceOf(bodyFromView).roll),
+                PlanetArtBaker.FaceOf(bodyFromView).Item3),
             ["maxFlightRadiusPixels"] = 0.0
         };
         return new Result(patch,
@@ -136,7 +136,7 @@ public static class PlanetLabExport
         // the manifest has already been written.
         var patches = new JsonArray();
         AotJson.Add(patches, export.Patch);
-        store.WriteManifest(manifest.With(bodyPatches: patches));
+        store.WriteManifest(manifest.With(bodies: patches));
         store.WriteBodySprite(id, bodyId, picturePng);
         // No depth-map file is written when the bake gave back none.
         if (export.LiquidSidecar is not null)

@@ -23,11 +23,9 @@ public static class SolarSystemTemplate
 	/// no solar system is created.
 	/// </summary>
 	public static ModManifest UseExistingSystem(ModManifest manifest) => manifest.With(
-		bodyPatches: new JsonArray(),
-		groundStructures: [],
-		otherSystemStructures: OtherSystemStructures(manifest),
-		homeStructures: [],
-		createSolarSystem: false);
+		bodies: new JsonArray(),
+		structures: OtherSystemStructures(manifest),
+		replaceSolarSystem: false);
 
 	/// <summary>
 	/// A structure belongs to the home planet unless its `bodyId` is a string
@@ -67,11 +65,9 @@ public static class SolarSystemTemplate
 		var home = systems.Single(b => b.Id == "mars")
 			with { Id = homeId, Name = "Home", ParentId = starId };
 		return manifest.With(
-			bodyPatches: new JsonArray(StockBodyJson(star), StockBodyJson(home)),
-			groundStructures: [],
-			otherSystemStructures: OtherSystemStructures(manifest),
-			homeStructures: [],
-			createSolarSystem: true,
+			bodies: new JsonArray(StockBodyJson(star), StockBodyJson(home)),
+			structures: OtherSystemStructures(manifest),
+			replaceSolarSystem: true,
 			homeBodyId: homeId);
 	}
 }

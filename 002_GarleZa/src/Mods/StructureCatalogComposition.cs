@@ -1,4 +1,3 @@
-using GarleZa.Catalogs;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Codec;
 

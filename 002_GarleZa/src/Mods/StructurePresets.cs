@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Text.Json.Nodes;
-using GarleZa.Catalogs;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Codec;
 

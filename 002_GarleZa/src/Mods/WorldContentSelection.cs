@@ -39,7 +39,7 @@ public sealed class WorldContentSelection
         // The mod list is copied so later changes to the caller's list cannot alter the recorded
         // recipe.
         Mods = System.Array.AsReadOnly([.. mods]); Installed = installed; Catalog = catalog;
-        _prepared = prepared; _preparedGeneration = Catalogs.Catalogs.Generation;
+        _prepared = prepared; _preparedGeneration = Catalogs.Generation;
     }
 
     /// <summary>
@@ -53,7 +53,7 @@ public sealed class WorldContentSelection
         // even concurrently. A stale payload is cleared as well, and every later call returns
         // null.
         var prepared = System.Threading.Interlocked.Exchange(ref _prepared, null);
-        return prepared is not null && _preparedGeneration == Catalogs.Catalogs.Generation
+        return prepared is not null && _preparedGeneration == Catalogs.Generation
             ? prepared : null;
     }
 }

@@ -160,7 +160,7 @@ public sealed class WorldModStore
         var temporary = Path.Combine(Root, ".staging-" + Guid.NewGuid().ToString("N"));
         try
         {
-            new ModStore(temporary, "content").Install(bundle, replace: false);
+            new ModStore(temporary, "content").Install(bundle, overwrite: false);
             Directory.Move(temporary, folder);
         }
         finally { if (Directory.Exists(temporary)) Directory.Delete(temporary, true); }

@@ -62,8 +62,15 @@ public static class AppPaths
     /// therefore either leaves the previous complete file or the new complete file —
     /// never a truncated one.
     /// </summary>
-    public static void WriteAllTextAtomic(string path, string contents, bool overwrite = true)
-        => WriteAtomic(path, tmp => File.WriteAllText(tmp, contents), overwrite);
+    /// <param name="durable">Flushes the temp file to the disk before the swap, so the file survives a power loss.</param>
+    public static void WriteAllTextAtomic(string path, string contents, bool overwrite = true, bool durable = false)
+        => WriteAtomic(path, tmp =>
+        {
+            if (!durable) { File.WriteAllText(tmp, contents); return; }
+            using var file = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write);
+            file.Write(System.Text.Encoding.UTF8.GetBytes(contents));
+            file.Flush(flushToDisk: true);
+        }, overwrite);
 
     /// <summary>Stream-based variant for large files (saves): copy/write into the temp file.</summary>
     public static void WriteStreamAtomic(string path, Action<Stream> write)

@@ -75,6 +75,15 @@ public static partial class CustomInstrumentCodec
         throw new ArgumentOutOfRangeException(nameof(kind));
     }
 
+    /// <summary>The watched event an id names; ids match exactly.</summary>
+    private static bool TryParseEvent(string? text, out HudEventKind kind)
+    {
+        foreach (var (id, evt) in Events)
+            if (id == text) { kind = evt; return true; }
+        kind = default;
+        return false;
+    }
+
     /// <summary>The node a window is written as.</summary>
     public static JsonObject Encode(CustomInstrumentDef def)
     {
@@ -288,7 +297,7 @@ public static partial class CustomInstrumentCodec
 
         return new CustomInstrumentDecodeResult(
             new CustomInstrumentDef { Id = id, Title = title, Rows = rows, Buttons = buttons },
-            warnings);
+            warnings, null);
     }
 
     private static CustomInstrumentRow? DecodeRow(JsonObject node, int number, List<string> warnings)

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Foundation.Rendering;
 
 namespace GarleZa.Persistence;
 

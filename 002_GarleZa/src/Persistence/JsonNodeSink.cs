@@ -1,15 +1,10 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using GarleZa.Core.Exploration;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Reality;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Crafting;
 using GarleZa.Core.Rocket.Decal;
-using GarleZa.Core.Rocket.Payload;
 using GarleZa.Core.Scripting;
-using GarleZa.Core.World;
 
 namespace GarleZa.Persistence;
 

@@ -1,6 +1,6 @@
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Mods.Catalogs;
+using static GarleZa.Mods.Catalogs;
 
 namespace GarleZa.Persistence;
 

@@ -78,7 +78,7 @@ public static class PartSizeFileMigration
                 {
                     ["schemaVersion"] = 1, ["path"] = relative, ["beforeSha256"] = sha,
                     ["afterSha256"] = Convert.ToHexString(SHA256.HashData(upgradedBytes)).ToLowerInvariant()
-                }.ToJsonString(), createNew: true);
+                }.ToJsonString(), overwrite: false);
                 // The file is read again just before replacing it. Any change since the first read
                 // aborts the whole run, not just this file.
                 if (!File.ReadAllBytes(path).AsSpan().SequenceEqual(original))

@@ -1,7 +1,6 @@
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Scripting;
-using GarleZa.Foundation.Rendering;
 
 namespace GarleZa.Persistence;
 

@@ -3,8 +3,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Part;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Persistence;
 
@@ -61,7 +59,7 @@ internal sealed class SaveBlueprintTable : IDisposable
         }
 
         // Write through a concrete sink so its methods dispatch statically.
-        BlueprintCodec.WriteBlueprint(_encoder.Begin(), null, blueprint, _images);
+        BlueprintCodec.WriteBlueprint(_encoder.Begin(0), null, blueprint, _images);
         // This span views the encoder's buffer, which the next Begin reuses, so it is copied
         // before being stored.
         ReadOnlySpan<byte> encoded = _encoder.Written();
@@ -178,7 +176,7 @@ internal sealed class SaveBlueprintTable : IDisposable
 
             // Only named entries are ever decoded and checked, so a malformed entry that no craft
             // names never fails a load. A decode that throws caches nothing.
-            return _decoded[index] = BlueprintCodec.DecodeNested(blueprint, strict: true, _images);
+            return _decoded[index] = BlueprintCodec.DecodeNested(blueprint, true, _images);
         }
     }
 }

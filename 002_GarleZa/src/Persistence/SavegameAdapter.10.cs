@@ -1,7 +1,7 @@
 // SavegameAdapter.cs
 // Translates between the live WorldState+SolarSystem and the persistable Savegame record,
 // and rebuilds a WorldState from one.
-using static Loc;
+using static GarleZa.Loc;
 
 using System;
 using System.Collections.Generic;
@@ -14,13 +14,9 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Paint;
-using GarleZa.Core.Physics;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
-using GarleZa.Core.Rocket.Gimbal;
-using GarleZa.Core.Rocket.Integrity;
 using GarleZa.Core.Sim;
 
 namespace GarleZa.Persistence;

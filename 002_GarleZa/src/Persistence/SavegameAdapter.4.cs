@@ -9,7 +9,6 @@ using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Bodies;
-using GarleZa.Foundation;
 using System.IO;
 
 namespace GarleZa.Persistence;

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using GarleZa.Core.Asteroids;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Bodies.Ephemeris;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.Galaxy.Map;
-using GarleZa.Core.Galaxy.Systems;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket;
@@ -16,7 +13,6 @@ using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Time;
 
 namespace GarleZa.Persistence;
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Factions;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Rocket;

@@ -1,18 +1,11 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using GarleZa.Content.Import.RocketFy;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Celestial;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Colony;
-using GarleZa.Core.Crafts;
-using GarleZa.Core.Geometry;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
-using GarleZa.Paint;
-using GarleZa.PlanetArt;
-using GarleZa.Persistence.Docking;
 
 namespace GarleZa.Persistence;
 

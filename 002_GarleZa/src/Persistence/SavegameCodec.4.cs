@@ -4,25 +4,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
-using GarleZa.Core.Cheats;
-using GarleZa.Core.Derelict;
-using GarleZa.Core.Discovery;
-using GarleZa.Core.Identity;
-using GarleZa.Core.Journey;
 using GarleZa.Core.Missions;
-using GarleZa.Core.Modding;
-using GarleZa.Core.Nav;
-using GarleZa.Core.Networking;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Resources.Survey;
-using GarleZa.Core.Rockets;
-using GarleZa.Core.Rules;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Starters;
-using GarleZa.Core.Story;
-using GarleZa.Core.Terrain;
-using WorldPipeline;
 
 namespace GarleZa.Persistence;
 
@@ -77,7 +62,7 @@ public static partial class SavegameCodec
         JsonObject launchBlueprintNode = root["launchBlueprint"]?.AsObject()
             ?? throw new SavegameCodecException("missing launchBlueprint");
         GridBlueprint launchBlueprint = BlueprintCodec.DecodeNested(
-            launchBlueprintNode, internShared: true, decalImages: decalTable);
+            launchBlueprintNode, true, decalTable);
 
         JsonArray vesselsArray = root["vessels"]?.AsArray()
             ?? throw new SavegameCodecException("missing vessels");
@@ -138,7 +123,7 @@ public static partial class SavegameCodec
         // Only a save from v49 on with no program key, no mode key and a non-blank accepted
         // mission qualifies. It then loads with mode "story" and career version 2 instead of
         // "sandbox" and 0.
-        bool storyMigration = schemaVersion >= SessionModeCodec.v49
+        bool storyMigration = schemaVersion >= 49
             && root["program"] is null && root["mode"] is null
             && !string.IsNullOrWhiteSpace(acceptedMissionId);
 
@@ -289,15 +274,15 @@ public static partial class SavegameCodec
         // The closed-seams check runs first so a closed-seams save below v56 gets the more
         // specific v79 message.
         if (save.TerrainGeneration == TerrainGeneration.ClosedSeams
-            && save.SchemaVersion < SavegameFormat.v79)
+            && save.SchemaVersion < Savegame.ClosedSeamsSchemaVersion)
             throw new SavegameCodecException(
-                $"Closed terrain seams require save schema v{SavegameFormat.v79} or later.");
+                $"Closed terrain seams require save schema v{Savegame.ClosedSeamsSchemaVersion} or later.");
         // Any non-legacy terrain below v56 is rejected, which leaves ContinuousSeams valid from
         // v56 and ClosedSeams from v79.
         if (save.TerrainGeneration != TerrainGeneration.Legacy
-            && save.SchemaVersion < SavegameFormat.v56)
+            && save.SchemaVersion < Savegame.TerrainGenerationSchemaVersion)
             throw new SavegameCodecException(
-                $"Continuous terrain requires save schema v{SavegameFormat.v56} or later.");
+                $"Continuous terrain requires save schema v{Savegame.TerrainGenerationSchemaVersion} or later.");
     }
 
     private static void ValidateGravityState(Savegame save)

@@ -41,28 +41,28 @@ public static partial class SavegameCodec
     {
         if (node is null) return null;
         if (node is not JsonObject o) throw new SavegameCodecException("relativity must be an object.");
-        var universeOffset = HiLo(o["universeOffset"], "universeOffset");
-        var departureVelocity = HiLo(o["transitProperVelocity"], "transitProperVelocity");
-        var departureUniverse = HiLo(o["transitDepartureUniverse"], "transitDepartureUniverse");
+        var universeOffset = ReadRelativityPair(o["universeOffset"], "universeOffset");
+        var departureVelocity = ReadRelativityPair(o["transitProperVelocity"], "transitProperVelocity");
+        var departureUniverse = ReadRelativityPair(o["transitDepartureUniverse"], "transitDepartureUniverse");
         // Archive ids are matched ordinally, so keys that differ only in case stay distinct.
         var archives = new Dictionary<string, PreciseTime>(StringComparer.Ordinal);
         // A missing or non-object archiveOffsets section leaves the map empty instead of failing.
         if (o["archiveOffsets"] is JsonObject archiveOffsets)
             foreach (var (archiveId, pair) in archiveOffsets)
             {
-                var (hi, lo) = HiLo(pair, "archiveOffsets");
+                var (hi, lo) = ReadRelativityPair(pair, "archiveOffsets");
                 archives[archiveId] = new PreciseTime(hi, lo);
             }
         var archiveClocks = new Dictionary<string, PreciseTime>(StringComparer.Ordinal);
         if (o["archiveClockEpochs"] is JsonObject archiveClocks2)
             foreach (var (archiveId, pair) in archiveClocks2)
             {
-                var (hi, lo) = HiLo(pair, "archiveClockEpochs");
+                var (hi, lo) = ReadRelativityPair(pair, "archiveClockEpochs");
                 archiveClocks[archiveId] = new PreciseTime(hi, lo);
             }
         // The encoder omits a zero system clock epoch, so a missing key decodes back to zero and
         // the pair round-trips.
-        var systemClock = o["systemClockEpoch"] is { } clockNode ? HiLo(clockNode, "systemClockEpoch") : (0.0, 0.0);
+        var systemClock = o["systemClockEpoch"] is { } clockNode ? ReadRelativityPair(clockNode, "systemClockEpoch") : (0.0, 0.0);
         return new SavedRelativity
         {
             SystemClockEpoch = new PreciseTime(systemClock.Item1, systemClock.Item2),
@@ -73,7 +73,7 @@ public static partial class SavegameCodec
             TransitDepartureUniverseTime = new PreciseTime(departureUniverse.Item1, departureUniverse.Item2),
             ArchiveOffsets = archives,
             FrameOriginRemainderLightYears = o["frameOriginRemainder"] is { } remainderNode
-                ? ToVec2(HiLo(remainderNode, "frameOriginRemainder")) : GarleZa.Core.Maths.Vec2D.Zero,
+                ? ToVec2D(ReadRelativityPair(remainderNode, "frameOriginRemainder")) : GarleZa.Core.Maths.Vec2D.Zero,
         };
     }
 
@@ -121,20 +121,20 @@ public static partial class SavegameCodec
             // Whitespace-only ids count as missing as well as null or empty ones.
             if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(departedSystemId))
                 throw new SavegameCodecException("A dormant formation is missing its id or departed star system.");
-            var origin = HiLo(o["originLy"], "originLy");
-            var remainder = HiLo(o["originRemainderLy"], "originRemainderLy");
-            var velocity = HiLo(o["properVelocity"], "properVelocity");
-            var epoch = HiLo(o["epoch"], "epoch");
-            var storedAt = HiLo(o["storedAt"], "storedAt");
-            var storedAtUniverseOffset = HiLo(o["storedAtUniverseOffset"], "storedAtUniverseOffset");
-            var crossingUniverseStart = HiLo(o["crossingUniverseStart"], "crossingUniverseStart");
+            var origin = ReadFormationPair(o, "originLy");
+            var remainder = ReadFormationPair(o, "originRemainderLy");
+            var velocity = ReadFormationPair(o, "properVelocity");
+            var epoch = ReadFormationPair(o, "epoch");
+            var storedAt = ReadFormationPair(o, "storedAt");
+            var storedAtUniverseOffset = ReadFormationPair(o, "storedAtUniverseOffset");
+            var crossingUniverseStart = ReadFormationPair(o, "crossingUniverseStart");
             // A save without "arrivalCheckedUntil" falls back to the formation's own epoch, so
             // arrival checks resume from that epoch rather than from time zero.
             var arrivalCheckedUntil = o["arrivalCheckedUntil"] is null
-                ? epoch : HiLo(o["arrivalCheckedUntil"], "arrivalCheckedUntil");
+                ? epoch : ReadFormationPair(o, "arrivalCheckedUntil");
             // The stop time stays null when the key is absent, matching an encoder that writes it
             // only when set.
-            PreciseTime? stopAt = o["stopAt"] is null ? null : ToPreciseTime(HiLo(o["stopAt"], "stopAt"));
+            PreciseTime? stopAt = o["stopAt"] is null ? null : ToPreciseTime(ReadFormationPair(o, "stopAt"));
             result.Add(new DormantFormationSnapshot
             {
                 Id = id,

@@ -5,10 +5,8 @@ using System.Text.Json.Nodes;
 using System.Text.Encodings.Web;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.PlanetArt;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation.Math;
 
 namespace GarleZa.Persistence;
 
@@ -69,7 +67,7 @@ public static partial class SavegameCodec
         if (v.PositionRemainder.Y != 0.0) s.Value("pyr", v.PositionRemainder.Y);
         // Launch lineage: an inline body writes it only when non-empty; a blueprint-referenced
         // body always writes it.
-        WriteStringArray(s, "launchLineageIds", v.LaunchLineageIds, writeWhenEmpty: !inline);
+        WriteStringArray(s, "launchLineageIds", v.LaunchLineageIds, omitEmpty: inline);
         if (v.TimelineTime is { } tt) s.Value("timelineTime", tt);
 
         // The armed flag is written only together with a program, so it never appears on its own.
@@ -215,7 +213,7 @@ public static partial class SavegameCodec
         // (ghosts and old bundles read it as absent and default empty).
         if (v.ActiveDrillIds.Count > 0) WriteIds(s, "activeDrillIds", v.ActiveDrillIds);
         // Pistons extended at save time (order survives the round trip).
-        WriteStringArray(s, "pistonsOut", v.PistonOutIds, writeWhenEmpty: true);
+        WriteStringArray(s, "pistonsOut", v.PistonOutIds, omitEmpty: false);
         // Charge is written whenever it has a value, zero included.
         if (v.ChargeKwh is { } ch) s.Value("chargeKwh", ch);
         if (v.BatteryChargeKwh is { Count: > 0 } bcmap) WriteDoubleMap(s, "batteryChargeKwh", bcmap);

@@ -3,15 +3,11 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using GarleZa.Core.Environment;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Planets;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
-using GarleZa.Paint;
-using GarleZa.PlanetArt;
 using System.Formats.Tar;
 
 namespace GarleZa.Persistence;

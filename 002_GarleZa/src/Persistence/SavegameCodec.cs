@@ -3,14 +3,10 @@ using System.Runtime.CompilerServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using GarleZa.Core.Celestial;
 using GarleZa.Core.Codec;
-using GarleZa.Core.Field;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Science;
-using GarleZa.Core.Vehicle;
 
 namespace GarleZa.Persistence;
 

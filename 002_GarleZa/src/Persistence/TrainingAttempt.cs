@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Tutorials;
 using GarleZa.Mods;
 
 namespace GarleZa.Persistence;

@@ -78,7 +78,7 @@ public sealed record TrainingBuilderDraft
             SpawnStructureId = root["spawnStructureId"]?.GetValue<string>(),
             ContinuingFlight = root["continuingFlight"]?.GetValue<bool>() ?? false,
             Craft = CraftBlueprintCodec.DecodeRecovering(
-                craftNode.ToJsonString(), allowStock: true),
+                craftNode.ToJsonString()),
             CompletedGuidanceStepIds = completed,
         };
     }

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Navigation.Manual;
-using GarleZa.Core.Factory;
 using GarleZa.Core.Rocket.Decal.Paint;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Sim.Readout;
-using GarleZa.Foundation;
 
 namespace GarleZa.Persistence;
 

@@ -1,4 +1,3 @@
-using GarleZa.Paint;
 
 namespace GarleZa.Core.Bodies;
 

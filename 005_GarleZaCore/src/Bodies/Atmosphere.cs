@@ -1,4 +1,3 @@
-using GarleZa.Paint;
 using GarleZa.Core.Maths;
 
 namespace GarleZa.Core.Bodies;

@@ -14,7 +14,8 @@ double UpwardInfraredWPerM2=0,double DownwardInfraredWPerM2=0,double SolarTransm
 /// </summary>
 public sealed class AtmosphereProfile
 {public const int MaximumLayers=128;public const double GasConstant=8.31446261815324;
-/// <summary>tabulated | hydrostatic</summary>public string Model{get;private init;}=null!;
+/// <summary>tabulated | hydrostatic</summary>
+public string Model{get;private init;}=null!;
 public IReadOnlyList<AtmosphereLayer> Layers{get;private init;}=null!;public double MolarMassKgPerMol{get;private init;}=0.02897;
 public double ReferencePressurePa{get;private init;}=101_325;public double ThermalConductivityWPerMK{get;private init;}=.025;
 public double DynamicViscosityPaS{get;private init;}=18e-6;public double SpecificHeatJPerKgK{get;private init;}=1005;public double ThermalAccommodation{get;private init;}=.9;

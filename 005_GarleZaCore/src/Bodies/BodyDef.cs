@@ -87,28 +87,28 @@ public sealed record BodyDef
     public string? ParentId { get; init; }
 
     /// <summary>Present when this body orbits a parent; absent for the central body.</summary>
-    public BodyOrbitDef? Orbit { get; init; }
+    public BodyOrbitDef? Orbit { get; set; }
 
     /// <summary>Present for a body with an atmosphere; absent makes this an airless body.</summary>
-    public AtmosphereDef? Atmosphere { get; init; }
+    public AtmosphereDef? Atmosphere { get; set; }
 
     /// <summary>Present for a body with an ocean; absent makes this land-only.</summary>
-    public WaterDef? Water { get; init; }
+    public WaterDef? Water { get; set; }
 
     /// <summary>Present for a body with non-flat terrain; absent makes this terrain-free.</summary>
-    public TerrainDef? Terrain { get; init; }
+    public TerrainDef? Terrain { get; set; }
 
-    /// <summary>Surface coloring appearance.</summary>
-    public BodyAppearance Appearance { get; init; } = BodyAppearance.Default;
+    /// <summary>Surface coloring appearance; null when none is authored.</summary>
+    public BodyAppearance? Appearance { get; set; }
 
-    /// <summary>The body's thermal environment.</summary>
-    public BodyThermalEnvironment ThermalEnvironment { get; init; } = BodyThermalEnvironment.Empty;
+    /// <summary>The body's own heat; null when not authored.</summary>
+    public BodyThermalEnvironment? ThermalEnvironment { get; init; }
 
-    /// <summary>The body's radiation.</summary>
-    public BodyRadiation Radiation { get; init; } = BodyRadiation.Empty;
+    /// <summary>The body's radiation; null when not authored.</summary>
+    public BodyRadiation? Radiation { get; init; }
 
     /// <summary>Optional full-body gas envelope.</summary>
-    public GasEnvelopeDef? Gas { get; init; }
+    public GasEnvelopeDef? Gas { get; set; }
 
     /// <summary>Where this body stocks its on-site resources; absent = none authored.</summary>
     public BodyResources? Resources { get; init; }
@@ -120,7 +120,7 @@ public sealed record BodyDef
     public string? Kind { get; init; }
 
     /// <summary>Present for a binary's barycenter node.</summary>
-    public BodyBinaryDef? Binary { get; init; }
+    public BodyBinaryDef? Binary { get; set; }
 
     /// <summary>Whether this body is a binary's shared-COM barycenter node.</summary>
     public bool IsBarycenter => Binary != null;
@@ -129,25 +129,25 @@ public sealed record BodyDef
     public bool BinaryMember { get; init; }
 
     /// <summary>Spawn angle on the parent's orbit; absent = the default.</summary>
-    public double? SpawnAngleRad { get; init; }
+    public double? SpawnAngleRad { get; set; }
 
     /// <summary>Luminosity in solar units.</summary>
-    public double? Luminosity { get; init; }
+    public double? Luminosity { get; set; }
 
     /// <summary>Stellar sphere of influence, light years.</summary>
-    public double? StellarSoiLightYears { get; init; }
+    public double? StellarSoiLightYears { get; set; }
 
     /// <summary>Sphere of influence radius, km.</summary>
-    public double? SoiRadiusKm { get; init; }
+    public double? SoiRadiusKm { get; set; }
 
     /// <summary>Present for a black hole; absent for every other body.</summary>
-    public BlackHoleDef? BlackHole { get; init; }
+    public BlackHoleDef? BlackHole { get; set; }
 
     /// <summary>Whether this body is a black hole.</summary>
     public bool IsBlackHole => BlackHole != null;
 
-    /// <summary>The accretion disk.</summary>
-    public AccretionDiskDef Accretion { get; init; } = AccretionDiskDef.Absent;
+    /// <summary>The accretion disk; null when the body has none.</summary>
+    public AccretionDiskDef? Accretion { get; set; }
 
     /// <summary>Derived, never authored: the gravitational parameter GM = g·R².</summary>
     public double AuthoredMu => SurfaceGravity * Radius * Radius;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using GarleZa.Core.Codec;
-using GarleZa.Core.Worlds;
 
 namespace GarleZa.Core.Bodies;
 

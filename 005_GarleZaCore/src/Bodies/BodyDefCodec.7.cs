@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json.Nodes;
 using GarleZa.Core.Codec;
-using GarleZa.Foundation.Body;
 using GarleZa.Core.Galaxy;
 
 namespace GarleZa.Core.Bodies;

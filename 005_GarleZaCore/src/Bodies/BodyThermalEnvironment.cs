@@ -6,4 +6,7 @@ public sealed record BodyThermalEnvironment
     public static readonly BodyThermalEnvironment Empty = new();
     public double SurfaceFlux { get; init; }
     public double FalloffPower { get; init; }
+
+    /// <summary>True when the body gives off any heat of its own.</summary>
+    public bool IsActive => SurfaceFlux > 0 && double.IsFinite(SurfaceFlux);
 }

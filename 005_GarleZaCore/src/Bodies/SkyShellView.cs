@@ -1,5 +1,4 @@
 using System;
-using GarleZa.Foundation.Numerics;
 using static System.Math;
 
 namespace GarleZa.Core.Bodies

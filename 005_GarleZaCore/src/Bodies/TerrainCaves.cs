@@ -8,6 +8,9 @@ namespace GarleZa.Core.Bodies;
 /// <summary>A cave or lava tube that wanders in a terrain layer's own coordinates.</summary>
 public readonly record struct TerrainCaveDef
 {
+    /// <summary>Declared so the property initializers run for new(); default(TerrainCaveDef) still skips them.</summary>
+    public TerrainCaveDef() { }
+
     /// <summary>
     /// default(TerrainCaveDef) skips these initializers and leaves every number zero, which Issue
     /// rejects.

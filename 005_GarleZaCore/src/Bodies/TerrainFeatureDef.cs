@@ -7,6 +7,9 @@ namespace GarleZa.Core.Bodies;
 /// its other terrain ingredients (<c>TerrainDef.Features</c>), applied on top of the fractal and layered
 /// surface.</summary>
 public readonly record struct TerrainFeatureDef {
+    /// <summary>Declared so the property initializers run for new(); default(TerrainFeatureDef) still skips them.</summary>
+    public TerrainFeatureDef() { }
+
     /// <summary>The feature's shape kind.</summary>
     public TerrainFeatureShape Shape { get; init; }
 

@@ -5,6 +5,9 @@ namespace GarleZa.Core.Bodies;
 /// summed to form the outward displacement of the planet's surface above its fractal bulk, before it is
 /// derived, it is purely a height field over each face's unit-sphere patches.</summary>
 public readonly record struct TerrainLayerDef {
+    /// <summary>Declared so the property initializers run for new(); default(TerrainLayerDef) still skips them.</summary>
+    public TerrainLayerDef() { }
+
     /// <summary>The detail fraction that gives back a layer's exact authored geometry - a range edge of
     /// exactly the repetition spacing, a crater rim of exactly one crater width: the default for every
     /// layer.</summary>

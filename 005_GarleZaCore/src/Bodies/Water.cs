@@ -130,7 +130,7 @@ public sealed class Water
             for (var i = 0; i < WaveCount; i++)
             {
                 var wave = WaveAt(i);
-                var length = wave.LengthMetres, period = wave.PeriodSeconds;
+                double length = wave.LengthMetres, period = wave.PeriodSeconds;
                 if (length <= 0 || period <= 0) continue;
                 rate += wave.SlopeMetres * DefaultWavePeriodSeconds / length
                     * DefaultWavePeriodSeconds / period;

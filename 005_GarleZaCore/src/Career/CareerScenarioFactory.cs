@@ -141,7 +141,7 @@ public static class CareerScenarioFactory
     {
         CelestialBody earth = system.Earth;
         double atmosphereTopAltitude = earth.AtmosphereTopAltitude;
-        bool compactScale = system.Scale is SolarSystemScale.CompactTen or SolarSystemScale.CompactTwenty;
+        bool compactScale = system.Scale == SolarSystemScale.CompactTen || system.Scale == SolarSystemScale.CompactTwenty;
         double apoapsisRadius = compactScale
             ? earth.Radius * SidewaysCompactApoapsisRadiusFactor
             : earth.Radius + Math.Max(
@@ -599,7 +599,7 @@ public static class CareerScenarioFactory
             GridBlueprint randomized = CareerLiveryRandomizer.Apply(vessel.Blueprint, random, stockAppearance);
             // SetBlueprint runs only when the randomiser returned a different instance.
             if (!ReferenceEquals(randomized, vessel.Blueprint))
-                vessel.SetBlueprint(randomized, keepProperty: false);
+                vessel.SetBlueprint(randomized);
         }
     }
 
@@ -609,7 +609,7 @@ public static class CareerScenarioFactory
         GridBlueprint? blueprint = vessel.Blueprint;
         if (blueprint is null) return;
 
-        foreach (PlacedPart placedBlueprintPart in blueprint.Parts)
+        foreach (GridPart placedBlueprintPart in blueprint.Parts)
         {
             string instanceId = placedBlueprintPart.InstanceId;
             // Only parts that already have a fuel entry are touched. Parts without a tank are

@@ -60,7 +60,7 @@ public static class ProgramAdvance
         long amount = economy is null || economy.Funds >= safety ? 0 : safety - economy.Funds;
         // Refusals are checked in order: mode, then funding, then a zero shortfall.
         string refusal =
-            !world.SharedWorld || world.Progression.Mode != PlayerMode.Sandbox
+            !world.SharedWorld || world.Progression.Mode != GameMode.Sandbox
                 ? Loc.T("Emergency advances are available to shared Sandbox programs.")
                 : world.Progression.Program?.Rules.Funding != true
                     ? Loc.T("Funds are off in this world.")

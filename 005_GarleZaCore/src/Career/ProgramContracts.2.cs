@@ -211,7 +211,7 @@ public sealed class ProgramColonyObjective : ProgramStateObjective
         var body = world.SolarSystem.TryById(BodyId);
         // The home body never counts as a colony.
         if (body is null || body.Id == world.HomeBodyId) return false;
-        var colony = ColonyBudget.Measure(world, body);
+        var colony = ColonyBudget.Measure(world, body, null);
         // Storage must hold more than zero of at least one resource kind.
         return colony.Mines.Count > 0 && colony.Pads.Count > 0 && ResourceKinds.All.Any(k => colony.StorageKg(k) > 0);
     }

@@ -34,13 +34,13 @@ public static class ProgramContracts
         // Refusals are checked in a fixed order, so a disabled rule set or an active copy wins
         // over any missing prerequisite. A MaximumCompletions of zero or less never refuses on
         // completions. At most three contracts can be active at once.
-        var refusal = !program.Rules.Contracts ? ProgramContractRefusal.Disabled
-            : active ? ProgramContractRefusal.AlreadyActive
+        var refusal = !program.Rules.Contracts ? ProgramContractRefusal.ContractsDisabled
+            : active ? ProgramContractRefusal.AlreadyAccepted
             : definition.MaximumCompletions > 0 && completions >= definition.MaximumCompletions
-                ? ProgramContractRefusal.AlreadyCompleted
-            : missingTechnology.Length != 0 ? ProgramContractRefusal.MissingTechnology
-            : missingMilestones.Length != 0 ? ProgramContractRefusal.MissingMilestone
-            : program.Contracts.Active.Count() >= 3 ? ProgramContractRefusal.Capacity
+                ? ProgramContractRefusal.Completed
+            : missingTechnology.Length != 0 ? ProgramContractRefusal.ResearchRequired
+            : missingMilestones.Length != 0 ? ProgramContractRefusal.MilestoneRequired
+            : program.Contracts.Active.Count() >= 3 ? ProgramContractRefusal.SlotsFull
             : ProgramContractRefusal.None;
         return new ProgramContractOffer(definition, refusal, Array.AsReadOnly(missingTechnology), Array.AsReadOnly(missingMilestones));
     }
@@ -134,7 +134,7 @@ public static class ProgramContracts
         // vessel search.
         if (!definition.SameVessel)
         {
-            var outcome = MissionEvaluator.EvaluateOutcome(world, instance.Id, definition.Objectives, previous, dtSeconds: dtSeconds);
+            var outcome = MissionEvaluator.EvaluateOutcome(world, instance.Id, definition.Objectives, previous, null, dtSeconds: dtSeconds);
             if (outcome.IsCompleted || HasProgress(outcome)) return outcome;
         }
         // When a new flight is required and the baseline is not empty, a vessel qualifies only

@@ -56,7 +56,7 @@ public static class ProgramMilestones
                         (!vessel.HasFlown && vessel.Kind != VesselKind.Astronaut)) continue;
                     var after = MissionEvaluator.EvaluateOutcome(
                         world, def.Id, def.Objectives, next, vessel, dtSeconds,
-                        sameMissionTransfer: false, events: Array.Empty<SimEvent>());
+                        sameVessel: false, events: Array.Empty<SimEvent>());
                     // Partial progress from each vessel carries into the next evaluation. The
                     // first vessel to complete it, in collection order, wins.
                     if (!after.IsCompleted) { next = after; continue; }

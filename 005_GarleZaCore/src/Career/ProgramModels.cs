@@ -1,5 +1,3 @@
-using GarleZa.Core.Contracts;
-using GarleZa.Core.Flights;
 using GarleZa.Core.Missions;
 
 namespace GarleZa.Core.Career;
@@ -10,7 +8,7 @@ public sealed record ProgramMilestoneDef(
     string Category,
     string? BodyId,
     IReadOnlyList<MissionObjective> Objectives,
-    ProgramReward? Reward = null);
+    ProgramReward Reward = default);
 
 public sealed record ProgramContractInstance(
     string Id,

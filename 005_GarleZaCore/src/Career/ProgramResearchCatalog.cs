@@ -142,7 +142,7 @@ public sealed class ProgramResearchCatalog
         Part("engine","engine_kestrel",1.6,2,0,0), Part("tank","fuel_tank",1.6,3.2,0,10), Part("separator","separator",1.6,.2,0,26),
         Part("shield","heatshield",1.6,.2,0,27), Part("capsule","command_vesta",1.6,1.6,0,28), Part("parachute","parachute",.4,.2,3,36),
     ],
-        Stages = [new() { PartIds = ["engine"], ForceOnIds = ["engine"] }, new() { PartIds = ["separator"] }, new() { PartIds = ["parachute"] }]
+        Stages = [new() { PartIds = ["engine"], ForceOnIds = new HashSet<string> { "engine" } }, new() { PartIds = ["separator"] }, new() { PartIds = ["parachute"] }]
     };
     private static GridPart Part(string instance, string family, double width, double height, int x, int y)
         => new() { InstanceId = instance, CatalogId = family, WidthMetres = width, HeightMetres = height, GridX = x, GridY = y };

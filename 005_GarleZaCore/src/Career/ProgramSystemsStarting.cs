@@ -51,7 +51,7 @@ public static class ProgramWorldSystems
                     continue;
                 // Each technology gets its own receipt, "world-systems:research:" followed by its
                 // id, with no funds or debt change.
-                if (economy.TryApply(new ProgramTransaction(ResearchGrantReceiptPrefix + technologyId, 0L, 0, TechnologyId: technologyId)))
+                if (economy.TryApply(new ProgramTransaction(ResearchGrantReceiptPrefix + technologyId, 0L, 0, ResearchTechnologyId: technologyId)))
                     granted.Add(technologyId);
             }
         }

@@ -73,7 +73,7 @@ public static class SideBoosterTutorialLayout
                 Cell(x),
                 Cell(core.Y1 - decouplerSize.Height),
                 Rotation: 0,
-                FlipX: side < 0);
+                Mirrored: side < 0);
             return true;
         }
 
@@ -92,7 +92,7 @@ public static class SideBoosterTutorialLayout
                 Cell(tank.X0),
                 Cell(tank.Y0),
                 Rotation: 0,
-                FlipX: side < 0);
+                Mirrored: side < 0);
             return true;
         }
 
@@ -106,7 +106,7 @@ public static class SideBoosterTutorialLayout
             engineX,
             engineY,
             Rotation: 0,
-            FlipX: side < 0);
+            Mirrored: side < 0);
         return true;
     }
 
@@ -191,7 +191,7 @@ public static class SideBoosterTutorialLayout
     private static Bounds BoundsOf(GridPart part, PartDef def)
     {
         var span = PartPlacement.TrueCellSpan(def, part);
-        return new Bounds(span.X0, span.Y0, span.X1, span.Y1);
+        return new Bounds(span.MinX, span.MinY, span.MaxX, span.MaxY);
     }
 
     /// <summary>

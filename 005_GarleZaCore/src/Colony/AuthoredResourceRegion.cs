@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using GarleZa.Core.Bodies;
 
 namespace GarleZa.Core.Colony;
 
@@ -12,7 +13,7 @@ public sealed record AuthoredResourceRegion(
     ResourceKind Resource,
     double Angle,
     double WidthMeters,
-    int Richness = DefaultRichness,
+    int Richness = AuthoredResourceRegion.DefaultRichness,
     int? MineCap = null,
     DepositDetection? Detection = null)
 {

@@ -117,7 +117,7 @@ public static class ColonyLaunch
     }
 
     public static MaterialBill CostOf(GridBlueprint prepared, MaterialBill budget) =>
-        MaterialCost.OfBlueprint(prepared, budget: budget);
+        MaterialCost.OfBlueprint(prepared, colonyBudget: budget);
 
     public static MaterialBill CostOf(GridBlueprint prepared) => CostOf(prepared, MaterialBill.Zero);
 
@@ -205,12 +205,12 @@ public static class ColonyLaunch
 
         // This is set even when Judge refuses, so a refused quote still tells whether stock would
         // be spent.
-        quote.ConsumesStock = ColonyStockPayment.Required(world, playerKey);
+        quote = quote with { ConsumesStock = ColonyStockPayment.Required(world, playerKey) };
         // Material and housing refusals take precedence over a blocked or tilted pad.
         if (quote.Refusal != ColonyLaunchRefusal.None) return quote;
 
         // The pad itself: what stands on it and how level it is.
-        quote.Refusal = SiteRefusal(Site(world, pad, retiringVesselId), prepared);
+        quote = quote with { Refusal = SiteRefusal(Site(world, pad, retiringVesselId), prepared) };
 
         return quote;
     }
@@ -240,8 +240,8 @@ public static class ColonyLaunch
     {
         var quote = new ColonyLaunchQuote(cost, budget, transported, crew, housing, ColonyLaunchRefusal.None);
         // Materials are judged before housing. The first short resource decides the refusal.
-        if (quote.Spent.FirstShort(transported) is { } resource) { quote.Refusal = Refusal(resource); return quote; }
-        if (crew > housing && !housingUnlimited) { quote.Refusal = ColonyLaunchRefusal.NotEnoughHousing; return quote; }
+        if (quote.Spent.FirstShort(transported) is { } resource) return quote with { Refusal = Refusal(resource) };
+        if (crew > housing && !housingUnlimited) return quote with { Refusal = ColonyLaunchRefusal.NotEnoughHousing };
         return quote;
     }
 

@@ -2,7 +2,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Sim.Commands;
 
 namespace GarleZa.Core.Colony;
 

@@ -1,6 +1,3 @@
-using GarleZa.Core.Blocks;
-using GarleZa.Core.Foundation;
-using GarleZa.Core.Rocket.Fleet;
 
 namespace GarleZa.Core.Colony;
 

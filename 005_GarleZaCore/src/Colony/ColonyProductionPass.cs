@@ -4,7 +4,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation;
 
 namespace GarleZa.Core.Colony;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using GarleZa.Foundation.Services;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;

@@ -196,7 +196,7 @@ namespace GarleZa.Core.Colony;
             if (deposit is null)
                 return new MineReport(MineVerdict.NoDeposit, null, 0d, 0d, false);
             if (!world.SurveyView.IsRevealed(deposit))
-                return new MineReport(MineVerdict.NotSurveyed, deposit, 0d, 0d, false);
+                return new MineReport(MineVerdict.Unrevealed, deposit, 0d, 0d, false);
 
             var colony = ColonyBudget.Measure(world, body, playerKey);
             var kind = deposit.Kind;

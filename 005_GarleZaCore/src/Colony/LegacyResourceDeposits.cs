@@ -168,7 +168,7 @@ internal static class LegacyResourceDeposits
                     factor,
                     cap,
                     fullYield,
-                    Placed: true));
+                    Legacy: true));
         }
 
         return deposits.ToArray();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GarleZa.Core.Bodies;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Core.Colony
 {
@@ -346,7 +345,7 @@ namespace GarleZa.Core.Colony
                 // Ids carry the slot index after the shuffle plus the kind, so they are unique
                 // within the layout.
                 deposits.Add(new ResourceDeposit(IdOf(body.Id, slot, kind), body.Id, SectorOf(body, angle), kind,
-                    richness, Normalize(angle), size, detection, knob, MineCapFor(body), full, speculative: false));
+                    richness, Normalize(angle), size, detection, knob, MineCapFor(body), full));
             }
 
             // A kind that found no dry spot in its slot gets one fallback anywhere clear, unless another region
@@ -359,7 +358,7 @@ namespace GarleZa.Core.Colony
                     double angle = FirstDryClear(body, deposits, size);
                     if (double.IsNaN(angle)) continue;
                     deposits.Add(new ResourceDeposit(IdOf(body.Id, slot, kind), body.Id, SectorOf(body, angle), kind,
-                        richness, Normalize(angle), size, detection, knob, MineCapFor(body), full, speculative: false));
+                        richness, Normalize(angle), size, detection, knob, MineCapFor(body), full));
                 }
 
             return deposits.ToArray();
@@ -394,7 +393,7 @@ namespace GarleZa.Core.Colony
                 // The half-width is half the authored width, capped at half the circumference so
                 // one region covers at most the whole body.
                 deposits.Add(new ResourceDeposit(id, body.Id, SectorOf(body, angle), d.Resource,
-                    richness, angle, Math.Min(d.WidthMeters / 2d, halfCircumference), detection, knob, cap, FullYieldMinesFor(cap), speculative: false));
+                    richness, angle, Math.Min(d.WidthMeters / 2d, halfCircumference), detection, knob, cap, FullYieldMinesFor(cap)));
             }
             return deposits.ToArray();
         }

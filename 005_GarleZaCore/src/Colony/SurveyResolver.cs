@@ -193,7 +193,7 @@ public static class SurveyResolver
             for (int d = 0; d < list.Count; d++)
             {
                 var dep = list[d];
-                if (dep.Detection != DepositDetection.Telescope || survey.IsRevealed(dep)) continue;
+                if (dep.Detection != DepositDetection.DeepSpace || survey.IsRevealed(dep)) continue;
 
                 if (!bodyInReach)
                 {
@@ -285,7 +285,7 @@ public static class SurveyResolver
         double mean = MeanMotion(body, r, velocity, h * r * r) ?? rate;
         // Whole orbits completed this tick. With a mean motion of 0.001 rad/s and dt 12,566 s,
         // this gives 2 passes.
-        double passes = dt * mean / RocketMath.TwoPi;
+        double passes = dt * mean / Angles.TwoPi;
         // The number of attempts each deposit gets this tick: at least one, at most MaxPassesPerTick.
         long maxWindow = (long)Math.Min(MaxPassesPerTick, Math.Max(1, Math.Floor(passes)));
 
@@ -317,7 +317,7 @@ public static class SurveyResolver
     /// <summary>Which crossing of its orbital cycle a pass at <paramref name="crossingTime"/> falls on, for a mean
     /// angular rate of <paramref name="cycle"/> rad/s. Floor, not round.</summary>
     internal static long PassNumber(double crossingTime, double cycle)
-        => (long)Math.Floor(crossingTime * cycle / RocketMath.TwoPi);
+        => (long)Math.Floor(crossingTime * cycle / Angles.TwoPi);
 
     // The mean angular rate of a bound Keplerian orbit: n = sqrt(mu * beta^3), where beta = 2/r - v^2/mu is the
     // inverse semi-major axis and h the specific angular momentum. Nothing for unbound orbits, for orbits whose
@@ -491,7 +491,7 @@ public static class SurveyResolver
         int sector = SampleSector(body, rock);
         if (sector < 0) return;
         // Max guards against a zero sector count. With 8 sectors, sector 3 is sampled at 3.5·π/4.
-        double width = RocketMath.TwoPi / Math.Max(1, ResourceDeposits.SectorCount(body));
+        double width = Angles.TwoPi / Math.Max(1, ResourceDeposits.SectorCount(body));
         SampleSector(world, body, (sector + 0.5) * width, vesselId);
     }
 
@@ -504,7 +504,7 @@ public static class SurveyResolver
         long count = SurfaceRocks.CellCount(def, body.Radius);
         // This wraps a negative cell into range. Cell -1 with 100 cells gives 99.
         long cell = (rock.Cell % count + count) % count;
-        return ResourceDeposits.SectorOf(body, (cell + 0.5) * RocketMath.TwoPi / count);
+        return ResourceDeposits.SectorOf(body, (cell + 0.5) * Angles.TwoPi / count);
     }
 
     /// <summary>Whether a vessel sits at a colony base on the body it is near.</summary>
@@ -524,7 +524,7 @@ public static class SurveyResolver
         {
             var vessel = vessels[i];
             // The delivering vessel never counts as its own base.
-            if (vessel == deliverer || vessel.Kind != VesselKind.VehicleFlight || vessel.PrimaryBody != body || vessel.Blueprint is null) continue;
+            if (vessel == deliverer || vessel.Kind != VesselKind.Player || vessel.PrimaryBody != body || vessel.Blueprint is null) continue;
             // 4,000,000 is 2,000 m squared, compared without a square root.
             if ((vessel.State.Position - position).LengthSquared > 4_000_000) continue;
 

@@ -392,7 +392,7 @@ public static class WeldPlan
     /// </summary>
     public static GridPart Fresh(PartChoice choice, string instanceId)
     {
-        var part = PartVariants.NewPart(choice, instanceId);
+        var part = PartVariants.NewPart(choice, instanceId, 0, 0);
         var def = PartCatalog.Resolve(part);
         if (def?.Tank is { Capacity: > 0 } && !SolidPropellant.IsSolidTank(part, def))
         {

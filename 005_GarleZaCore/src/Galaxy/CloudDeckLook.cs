@@ -1,6 +1,5 @@
 using System;
 using GarleZa.Core.Maths;
-using GarleZa.Foundation.Galaxy;
 
 namespace GarleZa.Core.Galaxy;
 

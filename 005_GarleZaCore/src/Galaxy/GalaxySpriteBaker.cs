@@ -197,7 +197,7 @@ public static class GalaxySpriteBaker
         var max = centre + new Vec2D(radiusLy, radiusLy);
         var cos = galaxy.OrientationCos;
         var sin = galaxy.OrientationSin;
-        var tail = galaxy.Morphology is GalaxyMorphology.Mixed or GalaxyMorphology.Elliptical or GalaxyMorphology.Lenticular or GalaxyMorphology.Dwarf ? ThinTailSparkle : 1.0;
+        var tail = galaxy.Morphology is GalaxyMorphology.Elliptical or GalaxyMorphology.Lenticular or GalaxyMorphology.DwarfElliptical or GalaxyMorphology.DwarfSpheroidal ? ThinTailSparkle : 1.0;
         // A narrow tail dims the sparkles with its width.
         if (galaxy.TailWidth < 1)
         {
@@ -359,7 +359,7 @@ public static class GalaxySpriteBaker
         var enrichment = Math.Clamp(galaxy.Morphology switch
         {
             GalaxyMorphology.Lenticular => 0.20,
-            GalaxyMorphology.Elliptical or GalaxyMorphology.Dwarf => 0.05,
+            GalaxyMorphology.Elliptical or GalaxyMorphology.DwarfElliptical or GalaxyMorphology.DwarfSpheroidal => 0.05,
             _ => 0.25 + 0.6 * galaxy.StarFormation,
         }, 0.0, 1.0);
         return (Warm.r + (Cool.r - Warm.r) * enrichment,

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
-using GarleZa.Paint;
 using static GarleZa.Core.Galaxy.GenMath;
 
 namespace GarleZa.Core.Galaxy;
@@ -47,59 +46,6 @@ internal static partial class PlanetLooks
         /// A default-constructed scope holds null, so disposing it clears the current tracker.
         /// </summary>
         public   void Dispose() => _varietyTracker = (VarietyTracker?)_previous;
-    }
-
-    private readonly partial struct GasLook : IEquatable<GasLook>
-    {
-        /// <summary>
-        /// Mixes every field with a fixed multiplier. The products wrap around in C#'s default
-        /// unchecked context.
-        /// </summary>
-        public override int GetHashCode()
-        {
-            const int multiplier = -1521134295;
-
-            int hash = EqualityComparer<uint>.Default.GetHashCode(ggi);
-            hash = hash * multiplier + EqualityComparer<uint>.Default.GetHashCode(ggj);
-            hash = hash * multiplier + EqualityComparer<uint>.Default.GetHashCode(ggk);
-            // The array is hashed and compared by reference, so two looks with equal colours in
-            // different arrays are unequal.
-            hash = hash * multiplier + EqualityComparer<uint[]>.Default.GetHashCode(ggl);
-            hash = hash * multiplier + EqualityComparer<double>.Default.GetHashCode(ggm);
-            hash = hash * multiplier + EqualityComparer<double>.Default.GetHashCode(ggn);
-            hash = hash * multiplier + EqualityComparer<double>.Default.GetHashCode(ggo);
-            hash = hash * multiplier + EqualityComparer<double>.Default.GetHashCode(ggp);
-            hash = hash * multiplier + EqualityComparer<double>.Default.GetHashCode(ggq);
-            return hash;
-        }
-
-        public override bool Equals(object? obj) => obj is GasLook other && Equals(other);
-
-        public bool Equals(GasLook other)
-        {
-            return EqualityComparer<uint>.Default.Equals(ggi, other.ggi)
-                && EqualityComparer<uint>.Default.Equals(ggj, other.ggj)
-                && EqualityComparer<uint>.Default.Equals(ggk, other.ggk)
-                && EqualityComparer<uint[]>.Default.Equals(ggl, other.ggl)
-                && EqualityComparer<double>.Default.Equals(ggm, other.ggm)
-                && EqualityComparer<double>.Default.Equals(ggn, other.ggn)
-                && EqualityComparer<double>.Default.Equals(ggo, other.ggo)
-                && EqualityComparer<double>.Default.Equals(ggp, other.ggp)
-                && EqualityComparer<double>.Default.Equals(ggq, other.ggq);
-        }
-
-        public void Deconstruct(out uint Zone, out uint Belt, out uint Accent, out uint[] Colors, out double Bands, out double Storms,
-            out double Turbulence, out double Vortex)
-        {
-            Zone       = this.Zone;
-            Belt       = this.Belt;
-            Accent     = this.Accent;
-            Colors     = this.Colors;
-            Bands      = this.Bands;
-            Storms     = this.Storms;
-            Turbulence = this.Turbulence;
-            Vortex     = this.Vortex;
-        }
     }
 
     private enum DryFamily

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
-using GarleZa.Paint;
 using static GarleZa.Core.Galaxy.GenMath;
 using static GarleZa.Core.Galaxy.ProceduralMoons;
 

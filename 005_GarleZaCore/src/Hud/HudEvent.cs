@@ -34,6 +34,9 @@ public sealed class HudEventTimeline
 
     public int Count { get; private set; }
 
+    /// <summary>The event at <paramref name="index"/> in time order; only the first <see cref="Count"/> are set.</summary>
+    public HudEvent this[int index] => _events[index];
+
     /// <summary>Burn length for the most recently refreshed node; NaN when unknown/no active stage.</summary>
     public double NodeBurnSeconds { get; private set; } = double.NaN;
 

@@ -85,7 +85,7 @@ public static class LandingSummaryCalculator
         double mass = VesselFuel.LiveMass(vessel);
         if (vessel.Blueprint is not null && vessel.Kind != VesselKind.Astronaut && mass > 0)
         {
-            double ambient = AmbientAir.At(body, position);
+            AmbientAir ambient = AmbientAir.At(body, position);
             double acceleration = VesselFuel.EffectiveThrust(vessel, ambient) / mass;
             summary.MaxAcceleration = acceleration;
             if (acceleration > 0)

@@ -12,7 +12,7 @@ public static class WarpToPlanner
     /// </summary>
     public static double LeadSeconds(HudEventKind kind, double burnLeadSeconds = 30.0)
     {
-        return kind is HudEventKind.AeroToGround or HudEventKind.PeriapsisSoi
+        return kind is HudEventKind.Impact or HudEventKind.Periapsis or HudEventKind.SoiChange
             ? 0.0
             : burnLeadSeconds;
     }

@@ -26,6 +26,11 @@ namespace GarleZa.Core.Missions
             // lesson step can point at Scale%, Taper, Top taper, and Width
             // without duplicating control coordinates for each craft.
             BuilderControl,
+
+            // Flight-step focus kinds; TrainingDescentGuidance walks HudControl..TrainingLiveControl
+            // as a range, so they stay adjacent and in this order.
+            HudControl,
+            TrainingLiveControl,
         }
 
     /// <summary>

@@ -47,11 +47,11 @@ public sealed class GuidanceStepDef
     /// Focus kinds that target the builder. A new builder focus kind must be listed here as well.
     /// </summary>
     public bool IsBuilderGuidance =>
-        FocusKind is GuidanceFocusKind.BuildFirstStage or GuidanceFocusKind.BuildUpperStage or
-                     GuidanceFocusKind.BuildNextStage or GuidanceFocusKind.BuildPayloadFairing or
-                     GuidanceFocusKind.BuildFairing or GuidanceFocusKind.BuildPayloadBay or
-                     GuidanceFocusKind.BuildUpperDockingPort or GuidanceFocusKind.SelectPartCategory or
-                     GuidanceFocusKind.SelectPart;
+        FocusKind is GuidanceFocusKind.PalettePart or GuidanceFocusKind.PlacedPart or
+                     GuidanceFocusKind.PartSettingsButton or GuidanceFocusKind.PartSetting or
+                     GuidanceFocusKind.StageRow or GuidanceFocusKind.LaunchButton or
+                     GuidanceFocusKind.PaletteTab or GuidanceFocusKind.PaletteWidthFilter or
+                     GuidanceFocusKind.BuilderControl;
 
     /// <summary>Platform body copy, falling back to <see cref="Body"/>.</summary>
     public string BodyFor(bool mobile) => mobile ? MobileBody ?? Body : DesktopBody ?? Body;

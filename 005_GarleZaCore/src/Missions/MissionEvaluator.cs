@@ -73,8 +73,8 @@ public static class MissionEvaluator
             if (def.Phases.Count > 0 && world.Progression.AcceptedMissionId != def.Id)
                 continue;
             // Progress is recorded without changing status, so a mission under way still reads
-            // NotStarted here. Failed missions never re-enter.
-            if (state.Status != MissionStatus.NotStarted || !PrerequisitesMet(def, prev)) continue;
+            // InProgress here. Failed missions never re-enter.
+            if (state.Status != MissionStatus.InProgress || !PrerequisitesMet(def, prev)) continue;
 
             // Any CrewDiedEvent in the tick fails the mission, whichever vessel it came from. This
             // check runs before objectives, so a tick that both completes and kills crew fails.
@@ -555,12 +555,12 @@ public static class MissionEvaluator
                 double? requiredAngle = sas.Mode switch
                 {
                     SasHoldMode.Prograde =>
-                        GuidanceAttitudeController.BurnAngle(active.State.Velocity),
+                        GuidanceAttitudeController.BurnAngle(active.State.Velocity, 1.0),
                     SasHoldMode.Retrograde =>
-                        GuidanceAttitudeController.BurnAngle(-active.State.Velocity),
+                        GuidanceAttitudeController.BurnAngle(-active.State.Velocity, 1.0),
                     SasHoldMode.Ascent =>
                         AscentGuidance.SasDirection(world, active) is { } dir
-                            ? GuidanceAttitudeController.BurnAngle(dir) : null,
+                            ? GuidanceAttitudeController.BurnAngle(dir, 0.0) : null,
                     _ => null
                 };
                 return requiredAngle is { } required &&

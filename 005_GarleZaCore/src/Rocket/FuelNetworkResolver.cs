@@ -139,7 +139,7 @@ public static class FuelNetworkResolver
 				continue;
 			}
 			// Joints join through the joint part's own valve.
-			if (b.Kind is BondKind.Hinge or BondKind.Prismatic)
+			if (b.Kind is BondKind.Revolute or BondKind.Prismatic)
 			{
 				ConnectCapture(b.ParentPartId, b.ChildPartId);
 				continue;

@@ -146,7 +146,7 @@ public static class RocketRepaint
 
             parts.Add(tint is null
                 ? part
-                : part with
+                : new GridPart(part)
                 {
                     TintRgb = tint,
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation;
 
 namespace GarleZa.Core.Scripting;
 

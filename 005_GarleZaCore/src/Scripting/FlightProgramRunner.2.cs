@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using GarleZa.Core.Guidance;
-using GarleZa.Core.Physics;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 
@@ -99,7 +97,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
     }
 
     /// <summary>Evaluates the call's arguments and local initializers into a new frame and jumps to the operation.</summary>
-    bool PushCall(Fiber fiber, FlightInstruction instruction)
+    bool PushCall(Fiber fiber, in FlightInstruction instruction)
     {
         var depth = fiber.CallDepth;
         fiber.ReturnPc[depth] = fiber.Pc + 1;
@@ -507,7 +505,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
     }
 
     /// <summary>The waiting ASK's target, for log lines.</summary>
-    string AskLabel(FlightInstruction instruction) =>
+    string AskLabel(in FlightInstruction instruction) =>
         (instruction.B & 1) == 0
             ? Program.Parameters[instruction.A].Label
             : Program.Variables[instruction.A].Name;
@@ -643,7 +641,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
             if (events[i] is JointBlockedEvent blocked &&
                 string.Equals(blocked.VesselId, VesselId, StringComparison.Ordinal))
                 LogBlockedJoint(world.SimTime, blocked);
-            if (events[i] is PistonNoticeEvent { Notice: PistonNoticeKind.Blocked } blockedPiston &&
+            if (events[i] is PistonNoticeEvent { Notice: PistonNotice.Blocked } blockedPiston &&
                 string.Equals(blockedPiston.VesselId, VesselId, StringComparison.Ordinal))
                 LogBlockedPiston(world.SimTime, blockedPiston);
             for (var e = 0; e < _compiled.Events.Count; e++)

@@ -3,14 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using GarleZa.Core.GameContent;
-using GarleZa.Core.Guidance;
-using GarleZa.Core.Rocket.Astro;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Pilot;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Rocket.Physics;
-using GarleZa.Core.Rocket.Util;
 using GarleZa.Core.Sim;
 
 namespace GarleZa.Core.Scripting;

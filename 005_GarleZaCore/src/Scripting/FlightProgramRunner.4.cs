@@ -603,8 +603,8 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation, IFligh
             // Events, fibers and latches share one index. A running fiber shows as Active even
             // when its event is also latched.
             var state = _fibers[i].Active ? FlightScriptProgressState.Active
-                : _eventLatched[i] ? FlightScriptProgressState.Completed
-                : FlightScriptProgressState.Available;
+                : _eventLatched[i] ? FlightScriptProgressState.Complete
+                : FlightScriptProgressState.Pending;
             // Without an assigned craft, the world's active craft is described.
             var vessel = VesselId is null ? world.ActiveVessel : world.ById(VesselId);
             var detail = FiberStatusDetail(_fibers[i], world, vessel);
@@ -679,12 +679,6 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation, IFligh
             // sensors that change on a coast count.
             if (instruction.Opcode is ExpressionOpcode.Sensor or ExpressionOpcode.PartSensor
                 && (!coasting || ChangesOnACoast(instruction.Sensor)))
-            {
-                return true;
-            }
-            // The target body's orbital angle and rate always count as live.
-            if (instruction.Opcode is ExpressionOpcode.TargetOrbitAngle
-                or ExpressionOpcode.TargetOrbitRate)
             {
                 return true;
             }

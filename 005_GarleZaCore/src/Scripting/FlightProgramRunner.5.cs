@@ -1,8 +1,6 @@
 using static GarleZa.Core.Scripting.ExpressionOpcode;
 using System.Text;
-using GarleZa.Core.Coords;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Physics;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
@@ -529,7 +527,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
     }
 
     /// <summary>True if any enclosing @trace(...) scope is true for the fiber's call stack.</summary>
-    private bool TraceEnabled(FlightInstruction instruction, Fiber fiber)
+    private bool TraceEnabled(in FlightInstruction instruction, Fiber fiber)
     {
         for (int d = 0; d < fiber.CallDepth; d++)
         {
@@ -594,7 +592,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
         return false;
     }
 
-    private void Trace(double simTime, FlightInstruction instruction, string text)
+    private void Trace(double simTime, in FlightInstruction instruction, string text)
     {
         // Indentation is two spaces per depth level, capped at 8 levels (16 spaces).
         string message = _traceDepth == 0 ? text : new string(' ', (Math.Min(_traceDepth, 8)) * 2) + text;
@@ -630,7 +628,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
     /// <summary>Semantic label for a trace line. Compiled instructions carry only a SourceId,
     /// so the label is resolved through the ProgramBlock this runner indexed; without one the
     /// opcode name is used.</summary>
-    private string TraceLabel(FlightInstruction instruction)
+    private string TraceLabel(in FlightInstruction instruction)
     {
         if (instruction.SourceId is { } id && _traceBlocks.TryGetValue(id, out ProgramBlock? block))
         {
@@ -650,7 +648,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
     }
 
     /// <summary>Formats one operation invocation as a call with its named arguments.</summary>
-    private void TraceCall(double simTime, FlightInstruction instruction, Fiber fiber)
+    private void TraceCall(double simTime, in FlightInstruction instruction, Fiber fiber)
     {
         var line = new StringBuilder(TraceLabel(instruction));
         line.Append('(');

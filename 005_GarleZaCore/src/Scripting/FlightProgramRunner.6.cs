@@ -5,13 +5,6 @@ namespace GarleZa.Core.Scripting;
 
 public sealed partial class FlightProgramRunner : IPilotFlightAutomation, IFlightAutomation
 {
-    public readonly record struct LogEntry(
-        double SimTime,
-        string Text,
-        string BlockId,
-        int Count,
-        ProgramColor Color);
-
     private readonly record struct Execution(
         Simulator Simulator,
         FlightGuidanceContext Pilot,
@@ -168,7 +161,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation, IFligh
     /// <summary>One action write awaiting flight application, with its
     /// owning instance.</summary>
     private readonly record struct PendingEdge(ProgramAction Action, string InstanceId, double Value);
-    public readonly record struct TraceEntry(
+    public readonly partial record struct TraceEntry(
         double SimTime,
         string Text,
         string BlockId,

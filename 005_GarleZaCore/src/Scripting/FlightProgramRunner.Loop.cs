@@ -730,7 +730,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation, IFligh
             GuidanceKit.ClearHeldSteering(execution.Pilot.Input);
             fiber.WaitUntil = double.NaN;
             AppendLog(world.SimTime, detail, instruction.SourceId);
-            PushNotice(detail);
+            PushNotice(detail, ProgramColor.Default);
             // An A beyond the next instruction means the block has inner steps, which run next.
             if (instruction.A > fiber.Pc + 1) fiber.Pc++;
             else
@@ -799,7 +799,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation, IFligh
             {
                 // Null text marks an unused log slot.
                 if (log[i].Text == null) continue;
-                log[i].SimTime += delta;
+                log[i] = log[i] with { SimTime = log[i].SimTime + delta };
             }
         }
         for (var i = 0; i < _fibers.Length; i++)

@@ -653,7 +653,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
         string vesselId = VesselId ?? world.ActiveVesselId;
         var vessel = vesselId == null ? null : world.ById(vesselId);
         _currentInput = simulator.AutomationInputFor(vesselId);
-        if (vessel == null) { Fail(world.SimTime, Loc.T("vessel lost")); return; }
+        if (vessel == null) { Fail(world.SimTime, Loc.T("vessel lost"), LastBlockId); return; }
 
         bool controlled = vessel.Id == world.ActiveVesselId;
         var navigation = NavigationFor(world, vessel);
@@ -679,7 +679,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
 
         // An unbound program binds to this pilot on its first tick and stays bound afterwards.
         VesselId ??= context.Vessel.Id;
-        TickBound(world, new Execution(simulator, context, controlsBoundVessel: true));
+        TickBound(world, new Execution(simulator, context, AllowVoyage: true));
     }
 
     void TickBound(WorldState world, Execution execution)

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Bodies.Galaxies;
-using GarleZa.Core.Bodies.StarSystems;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
@@ -238,9 +236,8 @@ public abstract class GuidanceTask
         // Cleared after the previous hold is copied above, so a step that asks nothing reports no
         // hold.
         _warpAsked = false;
-        var forwarded = context;
         // StepCore runs with this task named as the warp asker.
-        forwarded.WarpAsker = this;
+        var forwarded = context with { WarpAsker = this };
         return StepCore(world, forwarded);
     }
 

@@ -106,7 +106,7 @@ public sealed class PoweredLandingTask : GuidanceTask
                 - SurfaceContactResolver.ContactRadiusAt(world, vessel, surface)
                 - SurfaceContactResolver.EffectiveContactHalfHeight(vessel))
             : clear;
-        t.AltitudeSurface = altitude;
+        t = t with { AltitudeSurface = altitude };
         var siteDistance = (double?)null;
         if (!TrySiteDistance(world, vessel, surface, out siteDistance) ||
             !GuidanceParameters.ValidTouchdownSpeed(Spec.TouchdownSpeedMps))
@@ -195,7 +195,7 @@ public sealed class PoweredLandingTask : GuidanceTask
         out double? distance)
     {
         distance = null;
-        if (Spec.LandingSite == LandingSiteKind.AnyClearGround)
+        if (Spec.LandingSite == LandingSiteKind.CurrentDescent)
             return true;
 
         double siteAngle;

@@ -1,4 +1,3 @@
-using GarleZa.Foundation;
 
 namespace GarleZa.Core.Scripting;
 

@@ -445,7 +445,7 @@ public sealed class ProgramRunner : IPilotFlightAutomation
         {
             var spec = rules[i].Guidance;
             if (spec is null) continue;
-            if (spec.Kind != GuidanceTaskKind.AutoVoyage || rules[i].Trigger.Kind != TriggerKind.AtMissionStart) return null;
+            if (spec.Kind != GuidanceTaskKind.AutoVoyage || rules[i].Trigger.Kind != TriggerKind.Always) return null;
             return new AutoVoyageTask(spec);
         }
         return null;
@@ -632,7 +632,7 @@ public sealed class ProgramRunner : IPilotFlightAutomation
     private void ApplyOrQueueAction(WorldState world, Execution execution, ProgramAction action)
     {
         // An action that targets no part applies once and is never queued.
-        if (!action.TargetsPart) { action.TryApply(world, execution.Pilot); return; }
+        if (!action.TargetsPart) { action.TryApply(world, execution.Pilot, null); return; }
 
         // An unknown role drops the action without queueing or logging.
         var roleIndex = Program.RoleIndex(action.Role);
@@ -916,7 +916,7 @@ public sealed class ProgramRunner : IPilotFlightAutomation
         {
             // Success marks every phase done; failure adds its own row after the phases.
             var state = i < PhaseIndex || Succeeded
-                ? FlightScriptProgressState.Done
+                ? FlightScriptProgressState.Complete
                 : i == PhaseIndex && !Completed
                     ? FlightScriptProgressState.Active
                     : FlightScriptProgressState.Pending;

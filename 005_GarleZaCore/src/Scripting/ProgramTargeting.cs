@@ -35,7 +35,7 @@ public static class ProgramTargeting
             // trimmed needle, and only the Named choice filters by name.
             if (vessel.Id == pilot.Id || choice == ProgramTargetChoice.Named && !string.Equals(vessel.Name, needle, StringComparison.OrdinalIgnoreCase)) continue;
             // Exact visibility handles active spacecraft. Former stages and spent hardware keep their ordinary escape-packet connection.
-            if (!NavigationTargetPolicy.CanTrack(pilot, vessel) || choice == ProgramTargetChoice.Any && !pilot.HasDistinctLaunchLineage(vessel) && !NavigationTargetPolicy.Evaluate(world, pilot, vessel).Allowed) continue;
+            if (!NavigationTargetPolicy.CanTrack(pilot, vessel) || choice == ProgramTargetChoice.Nearest && !pilot.HasDistinctLaunchLineage(vessel) && !NavigationTargetPolicy.Evaluate(world, pilot, vessel).Allowed) continue;
             double distanceSquared = (PositionInFrame(world, pilot, vessel) - pilot.State.Position).Length;
             if (distanceSquared < bestDistanceSquared) { bestDistanceSquared = distanceSquared; selectedId = vessel.Id; }
         }

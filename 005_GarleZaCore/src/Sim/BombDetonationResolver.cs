@@ -239,8 +239,8 @@ public static class BombDetonationResolver
             if (!world.IndestructibleFor(source)
                 && !DestroyBreakableParts(world, source, bombInstanceId, position, peakImpulseSpeed))
             {
-                var wrecks = BreakupResolver.Shatter(world, source, new ImpactWithBody { BodyName = primary.DisplayName }, detonated: true,
-                    blastSpeed: peakImpulseSpeed);
+                var wrecks = BreakupResolver.Shatter(world, source, new ImpactWithBody { BodyName = primary.DisplayName }, 
+                    impactSpeed: peakImpulseSpeed);
                 for (int i = 0; i < wrecks.Count; i++)
                 {
                     if (wrecks[i].Part.InstanceId == bombInstanceId)

@@ -216,8 +216,7 @@ public static class BreakupResolver
             }
             var frag = new Vessel(
                 baseId,
-                source.PrimaryBody, fragmentState, fragmentBlueprint,
-                originCelestialId: null)                  // the break-up came free in orbit — no cuff to burn through
+                source.PrimaryBody, fragmentState, fragmentBlueprint)
             {
                 HazardAlertsMuted = source.HazardAlertsMuted,
                 Abandoned = source.Abandoned,

@@ -168,7 +168,7 @@ public static partial class DebugScenarios
                 ? new GridPart(part) { BombYieldKilotons = 50000 }
                 : part);
         }
-        vessel.SetBlueprint(blueprint.With(parts: parts), baseline: true);
+        vessel.SetBlueprint(blueprint.With(parts: parts));
         return world;
     }
 
@@ -203,7 +203,7 @@ public static partial class DebugScenarios
                 ? new GridPart(part) { BombExplodesOnImpact = false }
                 : part);
         }
-        vessel.SetBlueprint(blueprint.With(parts: parts), baseline: true);
+        vessel.SetBlueprint(blueprint.With(parts: parts));
         return world;
     }
 
@@ -223,7 +223,7 @@ public static partial class DebugScenarios
                 ? new GridPart(part) { BombExplodesOnImpact = false }
                 : part);
         }
-        vessel.SetBlueprint(blueprint.With(parts: parts), baseline: true);
+        vessel.SetBlueprint(blueprint.With(parts: parts));
         return world;
     }
 

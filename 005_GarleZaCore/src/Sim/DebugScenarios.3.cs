@@ -281,7 +281,7 @@ public static partial class DebugScenarios
                                     x + (cell - Cells(eng.Width)) / 2, engCell - Cells(eng.Height)));
             GridPart tankPart = Part($"ln_tank{i:00}", tankChoice, x, engCell);
             // A solid motor's tank carries solid propellant.
-            if (eng.Engine is { IsSolidMotor: true }) tankPart = tankPart with { Propellant = TankPropellant.Solid };
+            if (eng.Engine is { IsSolidMotor: true }) tankPart = new GridPart(tankPart) { Propellant = TankPropellant.Solid };
             parts.Add(tankPart);
             enginePartIds.Add(id);
             // A bridge is added only between slots and only with a positive gap. It starts at the
@@ -393,8 +393,8 @@ public static partial class DebugScenarios
             // Four RCS thrusters, two on each side, the left pair mirrored.
             Part("p5", new PartChoice("rcs_2_3", null, 0.4, 0.6), 4, -17),
             Part("p6", new PartChoice("rcs_2_3", null, 0.4, 0.6), 4, -1),
-            Part("p7", new PartChoice("rcs_2_3", null, 0.4, 0.6), -6, -1, FlippedX: true),
-            Part("p8", new PartChoice("rcs_2_3", null, 0.4, 0.6), -6, -17, FlippedX: true),
+            Part("p7", new PartChoice("rcs_2_3", null, 0.4, 0.6), -6, -1, mirrored: true),
+            Part("p8", new PartChoice("rcs_2_3", null, 0.4, 0.6), -6, -17, mirrored: true),
         }
     };
 

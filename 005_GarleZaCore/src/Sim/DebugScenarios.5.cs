@@ -50,7 +50,7 @@ public static partial class DebugScenarios
             // p2, … follow the bottom-up stacking order.
             var gridPart = Part($"p{i + 1}", parts[i], -cells(def.Width) / 2, row, false, 0, 1.0, true, 1, false, deploymentTicks);
             // Crewed parts start at full crew capacity.
-            if (def.CrewCapacity > 0) gridPart = gridPart with { CrewCount = def.CrewCapacity };
+            if (def.CrewCapacity > 0) gridPart = new GridPart(gridPart) { CrewCount = def.CrewCapacity };
             gridParts.Add(gridPart);
             // Advances by the catalog height, so the next part sits directly on this one. If the
             // catalog sizes match the vesta8 choices, the rows come out as 0, 1 and 9.
@@ -374,10 +374,10 @@ public static partial class DebugScenarios
         foreach (GridPart part in stationBlueprint.Parts)
             // Part p353 is swapped for a 0.8 m grabber_4_4.
             stationParts.Add(part.InstanceId == "p353"
-                ? part with { CatalogId = "grabber_4_4", WidthMetres = 0.8, HeightMetres = 0.8 }
+                ? new GridPart(part) { CatalogId = "grabber_4_4", WidthMetres = 0.8, HeightMetres = 0.8 }
                 : part);
         // The with-copy gets a new parts list, so the caller's blueprint is left unchanged.
-        var shortenedStation = stationBlueprint with { Parts = stationParts };
+        var shortenedStation = stationBlueprint.With(parts: stationParts);
         Vessel station = Vessel("grabber-station", "Big Space Station", earth, RuntimeBlueprint(shortenedStation),
             origin, velocity, -Math.PI / 2);
         // Reads capacity from the runtime blueprint, so the swapped part is counted.

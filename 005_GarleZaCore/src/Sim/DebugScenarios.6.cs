@@ -30,7 +30,7 @@ public static partial class DebugScenarios
             {
                 Part("s1-engine", new PartChoice("engine_hawk", null, 1.6, 2.0), -4, 0),
                 Part("s1-tank", new PartChoice("fuel_tank", null, 1.6, 3.2), -4, 10),
-                Part("s1-leg-l", new PartChoice("landing_leg", null, 0.4, 0.4), -6, 10, flipX: true),
+                Part("s1-leg-l", new PartChoice("landing_leg", null, 0.4, 0.4), -6, 10, mirrored: true),
                 Part("s1-leg-r", new PartChoice("landing_leg", null, 0.4, 0.4), 4, 10),
                 Part("s1-sep", new PartChoice("separator", null, 1.6, 0.2), -4, 26),
                 Part("s2-engine", new PartChoice("engine_hawk", null, 1.6, 2.0), -4, 27),
@@ -196,19 +196,19 @@ public static partial class DebugScenarios
             Name = "Appearance Preview",
             Parts = new[]
             {
-                Part("panels", tank, -10, 0) with { WidthMetres = 4, HeightMetres = 6, MarkingStyleId = "saturn_vertical_panels", SurfaceStyleId = "fine_corrugation", SkinId = "fuel_tank_white" },
-                Part("coarse_checker", tank, -10, 30) with { WidthMetres = 4, HeightMetres = 2, MarkingStyleId = "saturn_checkerboard_large", SurfaceStyleId = "fine_corrugation", SkinId = "fuel_tank_white" },
-                Part("checker", tank, -10, 40) with { WidthMetres = 4, HeightMetres = 2, MarkingStyleId = "saturn_checkerboard", SurfaceStyleId = "fine_corrugation", SkinId = "fuel_tank_white" },
-                Part("upper", tank, -8, 50) with { WidthMetres = 3.2, HeightMetres = 4, SurfaceStyleId = "wide_corrugation", SkinId = "fuel_tank_white" },
+                new GridPart(Part("panels", tank, -10, 0)) { WidthMetres = 4, HeightMetres = 6, MarkingStyleId = "saturn_vertical_panels", SurfaceStyleId = "fine_corrugation", SkinId = "fuel_tank_white" },
+                new GridPart(Part("coarse_checker", tank, -10, 30)) { WidthMetres = 4, HeightMetres = 2, MarkingStyleId = "saturn_checkerboard_large", SurfaceStyleId = "fine_corrugation", SkinId = "fuel_tank_white" },
+                new GridPart(Part("checker", tank, -10, 40)) { WidthMetres = 4, HeightMetres = 2, MarkingStyleId = "saturn_checkerboard", SurfaceStyleId = "fine_corrugation", SkinId = "fuel_tank_white" },
+                new GridPart(Part("upper", tank, -8, 50)) { WidthMetres = 3.2, HeightMetres = 4, SurfaceStyleId = "wide_corrugation", SkinId = "fuel_tank_white" },
                 Part("pod", new PartChoice("command_vesta", null, 1.6, 1.6), -4, 70),
                 // Side sleeve: separator, engine and tank.
-                Part("sleeve_separator", new PartChoice("separator", null, 3.6, 0.2), 18, 0) with { SkinId = "separator_white", MarkingStyleId = "saturn_vertical_panels", SurfaceStyleId = "fine_corrugation" },
+                new GridPart(Part("sleeve_separator", new PartChoice("separator", null, 3.6, 0.2), 18, 0)) { SkinId = "separator_white", MarkingStyleId = "saturn_vertical_panels", SurfaceStyleId = "fine_corrugation" },
                 Part("sleeve_engine", new PartChoice("engine_hawk", null, 1.6, 2.0), 23, 1),
-                Part("sleeve_tank", new PartChoice("fuel_tank", null, 3.6, 3.6), 18, 11) with { SkinId = "fuel_tank_white" },
+                new GridPart(Part("sleeve_tank", new PartChoice("fuel_tank", null, 3.6, 3.6), 18, 11)) { SkinId = "fuel_tank_white" },
                 // Payload fairing: base, body and nose shells with white skins.
-                Part("fairing_base", new PartChoice("fairing_base", null, 4.0, 1.6), 44, 0) with { SkinId = "fairing_base_white", MarkingStyleId = "saturn_checkerboard_large", SurfaceStyleId = "wide_corrugation" },
-                Part("fairing_body", new PartChoice("fairing_body", null, 4.0, 0.8), 44, 8) with { SkinId = "fairing_body_white", MarkingStyleId = "saturn_checkerboard_large", SurfaceStyleId = "wide_corrugation" },
-                Part("fairing_nose", new PartChoice("fairing_nosecone", null, 4.0, 4.8), 44, 12) with { SkinId = "fairing_nose_white", MarkingStyleId = "saturn_checkerboard_large", SurfaceStyleId = "wide_corrugation" },
+                new GridPart(Part("fairing_base", new PartChoice("fairing_base", null, 4.0, 1.6), 44, 0)) { SkinId = "fairing_base_white", MarkingStyleId = "saturn_checkerboard_large", SurfaceStyleId = "wide_corrugation" },
+                new GridPart(Part("fairing_body", new PartChoice("fairing_body", null, 4.0, 0.8), 44, 8)) { SkinId = "fairing_body_white", MarkingStyleId = "saturn_checkerboard_large", SurfaceStyleId = "wide_corrugation" },
+                new GridPart(Part("fairing_nose", new PartChoice("fairing_nosecone", null, 4.0, 4.8), 44, 12)) { SkinId = "fairing_nose_white", MarkingStyleId = "saturn_checkerboard_large", SurfaceStyleId = "wide_corrugation" },
             },
         };
     }
@@ -229,8 +229,8 @@ public static partial class DebugScenarios
                 Part("tank", new PartChoice("fuel_tank", null, 2.4, 2.4), -6, 9),
                 Part("separator", new PartChoice("separator", null, 2.4, 0.2), -6, 21),
                 Part("shield", new PartChoice("heatshield", null, 2.4, 0.2), -6, 22),
-                Part("pallas", new PartChoice("command_pallas", null, 2.4, 2.0), -6, 23) with { CrewCount = 3 },
-                Part("chute", new PartChoice("parachute", null, 0.8, 0.4), -2, 33) with { ParachuteCanopyCount = 3 },
+                new GridPart(Part("pallas", new PartChoice("command_pallas", null, 2.4, 2.0), -6, 23)) { CrewCount = 3 },
+                new GridPart(Part("chute", new PartChoice("parachute", null, 0.8, 0.4), -2, 33)) { ParachuteCanopyCount = 3 },
                 Part("les", new PartChoice("launch_escape_apollo", null, 0.4, 5.2), -1, 35),
             },
         };
@@ -327,10 +327,10 @@ public static partial class DebugScenarios
         // The rings stack flush above the pod and base. At the 5-cells-per-metre scale the other
         // layouts follow, pod 8, base 6 and ring 2 put the rings at 14, 16, 18 and 20.
         for (int i = 0; i < 4; i++)
-            parts.Add(Part($"fb{i}", body, -bodyW / 2, podH + tankH + i * bodyH) with { SkinId = "fairing_body_olive", MarkingStyleId = "saturn_checkerboard", SurfaceStyleId = "fine_corrugation" });
+            parts.Add(new GridPart(Part($"fb{i}", body, -bodyW / 2, podH + tankH + i * bodyH)) { SkinId = "fairing_body_olive", MarkingStyleId = "saturn_checkerboard", SurfaceStyleId = "fine_corrugation" });
         // The factor 4 must match the loop count so the nose starts flush on the last ring, at 22
         // in the example above.
-        parts.Add(Part("nose", nose, -noseW / 2, podH + tankH + 4 * bodyH) with { MarkingStyleId = "saturn_checkerboard", SurfaceStyleId = "fine_corrugation" });
+        parts.Add(new GridPart(Part("nose", nose, -noseW / 2, podH + tankH + 4 * bodyH)) { MarkingStyleId = "saturn_checkerboard", SurfaceStyleId = "fine_corrugation" });
 
         // Only fb0 is staged, and the timed script fires that single stage.
         var blueprint = new GridBlueprint

@@ -201,7 +201,7 @@ namespace GarleZa.Core.Sim
                 var part = engine.Part;
                 if (!network.PartInstanceIds.Contains(part.InstanceId)) continue;
                 if (!engineOn && !VesselFuel.IsLit(vs, part.InstanceId, engine.Def)) continue;
-                double scale = VesselFuel.EngineFiringLevel(vessel, part.InstanceId, engine.Def, generatingElectricity: true);
+                double scale = VesselFuel.EngineFiringLevel(vessel, part.InstanceId, engine.Def, requirePower: false);
                 if (scale <= 0) continue;
                 // The summed draw terms are negated, so a generating engine enters the budget with
                 // the opposite sign of its ElectricDrawKw.

@@ -92,7 +92,7 @@ public sealed class EncounterSimulator
     {
         EncounterPilot original = _pilots[index];
         EncounterPilot replacement = new(
-            original, State, State, id, isAutonomous, hasControl: true);
+            original, State, State, id, isAutonomous) { HasControl = true };
         // The new controller starts with empty inputs instead of inheriting whatever the departing
         // player was holding.
         new ControlInput().CopyTo(replacement.Input);
@@ -282,7 +282,7 @@ public sealed class EncounterSimulator
             Vessel? vessel = copy.State.ById(pilot.VesselId);
             if (vessel is { Remote: false })
                 copy._pilots.Add(new EncounterPilot(
-                    pilot, State, copy.State, newId: null, hasControl: false));
+                    pilot, State, copy.State, id: null) { HasControl = false });
         }
         return copy;
     }

@@ -65,7 +65,7 @@ public static class EngineAirFailureResolver
     }
 
     private static bool IsFiring(Vessel vessel, string id, PartDef def)
-        => VesselFuel.IsEngineFiring(vessel, id, def, burnCommanded: true);
+        => VesselFuel.IsEngineFiring(vessel, id, def);
 
     // Per-tick driver. A remembered engine id is re-checked first; without one, vessels with no breakable
     // air-failure engine skip the scan unless fast paths are disabled. Returns the failed engine's id, or null.

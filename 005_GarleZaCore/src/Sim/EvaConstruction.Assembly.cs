@@ -26,7 +26,7 @@ public static partial class EvaConstruction
         // A preview takes an id built from the entry's index rather than the plain "weld" id.
         var fresh = WeldPlan.Fresh(entry.Choice, preview ? WeldPartId(index) : "weld");
         // Only a weld made on a named body records that body and its materials.
-        if (madeOn != null) fresh = fresh with { MadeOnBodyId = madeOn, MadeOf = madeOf };
+        if (madeOn != null) fresh = new GridPart(fresh) { MadeOnBodyId = madeOn, MadeOf = madeOf };
 
         var def = PartCatalog.Resolve(fresh);
         if (def == null) return EvaBuildRefusal.NoSuchPart;
@@ -127,7 +127,7 @@ public static partial class EvaConstruction
     {
         // Masking with 3 keeps the quarter turns in 0..3. For example, 5 becomes 1 and -1 becomes
         // 3.
-        oriented = fresh with
+        oriented = new GridPart(fresh)
         {
             Rotation = entry.Rotation & 3,
             Mirrored = entry.Mirrored,

@@ -487,7 +487,7 @@ public static partial class EvaConstruction
             VesselBlueprintRuntimeInfo.PartEntry entry = info.Parts[i];
             // An engine at zero throttle does not count as firing here.
             if (entry.Def.Engine != null
-                && VesselFuel.IsEngineFiring(target, entry.Part.InstanceId, entry.Def, includeThrottleZero: false))
+                && VesselFuel.IsEngineFiring(target, entry.Part.InstanceId, entry.Def))
                 return true;
         }
         return false;
@@ -578,7 +578,7 @@ public static partial class EvaConstruction
         // Only a packed chute can come off. A missing state entry counts as packed.
         if (def.Parachute != null && state.ParachuteState.TryGetValue(id, out ParachuteState phase)
             && phase != ParachuteState.Closed) return EvaBuildRefusal.ParachuteUsed;
-        if (def.Engine != null && VesselFuel.IsEngineFiring(target, id, def, includeThrottleZero: false))
+        if (def.Engine != null && VesselFuel.IsEngineFiring(target, id, def))
             return EvaBuildRefusal.EngineRunning;
         if (state.ActiveDrillIds.Contains(id)) return EvaBuildRefusal.DrillRunning;
         if (!InReach(suit, target, PartCorners(target, part, def))) return EvaBuildRefusal.OutOfReach;

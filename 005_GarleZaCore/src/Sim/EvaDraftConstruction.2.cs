@@ -40,9 +40,9 @@ public static partial class EvaDraftConstruction
         List<GridPart> worldParts = new(blueprint.Parts.Count);
         // Crew never comes along with welded parts.
         foreach (GridPart part in blueprint.Parts)
-            worldParts.Add(part with { CrewCount = 0, CrewSpeciesCodes = "", CrewNames = "" });
+            worldParts.Add(new GridPart(part) { CrewCount = 0, CrewSpeciesCodes = "", CrewNames = "" });
         GridBlueprint built = ColonyProvenance.Stamp(
-            DecalBake.BakeDecalsToParts(blueprint with { Parts = worldParts }), null,
+            DecalBake.BakeDecalsToParts(blueprint.With(parts: worldParts)), null,
             default);
         if (!UnbreakableParts.AllowedIn(world.Progression.IsStory, world.SharedWorld))
             built = UnbreakableParts.Strip(built);
@@ -148,7 +148,7 @@ public static partial class EvaDraftConstruction
             // A part is stamped with the store body when the colony paid for any of it. The
             // carried kinds are kept only if the carried part was made on that same body;
             // otherwise the carried origin stands alone.
-            boughtParts.Add(placed with
+            boughtParts.Add(new GridPart(placed)
             {
                 MissionRole = carried?.MissionRole,
                 MadeOnBodyId = colonyKinds != MadeOfKinds.None
@@ -164,17 +164,13 @@ public static partial class EvaDraftConstruction
         List<GridPart> loaded = boughtParts.GetRange(
             directWantedCount, boughtParts.Count - directWantedCount);
         boughtParts.RemoveRange(directWantedCount, boughtParts.Count - directWantedCount);
-        built = built with { Parts = boughtParts };
+        built = built.With(parts: boughtParts);
         built = WithReusedFuel(built, reusedInStructure, ref refusal);
         IReadOnlyList<GridPart> boughtLoaded = [];
         if (loaded.Count > 0)
         {
             // Loaded parts get their own unnamed blueprint, so tapers resolve among themselves.
-            GridBlueprint loadedShape = built with
-            {
-                Name = "",
-                Parts = loaded
-            };
+            GridBlueprint loadedShape = built.With(name: "", parts: loaded);
             boughtLoaded = WithReusedFuel(
                 loadedShape, reusedInStructure, ref refusal).Parts;
         }
@@ -263,7 +259,7 @@ public static partial class EvaDraftConstruction
                 // Fuel above capacity beyond a 1e-6 tolerance records a refusal, but the part is
                 // still added.
                 if (units > capacity + 1e-6) refusal = EvaBuildRefusal.FuelWouldSpill;
-                restored = restored with
+                restored = new GridPart(restored)
                 {
                     TankFillFraction = capacity > 0 ? units / capacity : 0
                 };
@@ -275,19 +271,19 @@ public static partial class EvaDraftConstruction
                 double charge = BatteryNetwork.EffectiveMaxChargeKwh(
                     origin, originDef) * Math.Clamp(origin.BatteryFillFraction, 0, 1);
                 double full = BatteryNetwork.EffectiveMaxChargeKwh(part, def);
-                restored = restored with
+                restored = new GridPart(restored)
                 {
                     BatteryFillFraction = full > 0 ? Math.Min(1, charge / full) : 0
                 };
             }
             parts.Add(restored);
         }
-        return blueprint with { Parts = parts };
+        return blueprint.With(parts: parts);
     }
 
     /// <summary>The whole carried part, shape included, in the placement's position.</summary>
     internal static GridPart ReusePart(GridPart carried, GridPart placement) =>
-        carried with
+        new GridPart(carried)
         {
             InstanceId = placement.InstanceId,
             GridX = placement.GridX, GridY = placement.GridY, FrameId = placement.FrameId,

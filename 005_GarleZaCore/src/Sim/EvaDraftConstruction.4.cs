@@ -181,7 +181,7 @@ public static partial class EvaDraftConstruction
         // Dock bonds, decals and stages are cut down to the new parts. Spares stay with the hull,
         // not this build.
         GridBlueprint addedGeometry = geometryDraft.With(parts: retained, dockBonds: BlueprintSurgery.FilterDockBonds(geometryDraft.DockBonds, addedIds),
-            decals: BlueprintSurgery.FilterDecals(geometryDraft, addedIds), stages: StageOps.FilterTo(geometryDraft.Stages, addedIds, allowEmpty: false),
+            decals: BlueprintSurgery.FilterDecals(geometryDraft, addedIds), stages: StageOps.FilterTo(geometryDraft.Stages, addedIds),
             spares: []);
         // The repair cost is passed in so the edits and the new parts are checked against one
         // budget.
@@ -210,7 +210,7 @@ public static partial class EvaDraftConstruction
         VesselFuel.EnsureSeeded(replacement);
         var centreBefore = target.Physics.BboxCentre;
         // Tank fuel is not recomputed, so the spill check below sees the fuel actually carried.
-        replacement.SetBlueprint(geometryDraft, recomputeTankFuel: false);
+        replacement.SetBlueprint(geometryDraft);
         var centreAfter = replacement.Physics.BboxCentre;
         var originalFrame = PartFrames.BodyGrid(original);
         var replacementFrame = PartFrames.BodyGrid(geometryDraft);

@@ -356,7 +356,7 @@ public sealed class EvaWorldWorkspace
         var component = workspace.With(
             parts: locals,
             dockBonds: workspace.DockBonds.Where(b => ids.Contains(b.A) && ids.Contains(b.B)).ToArray(),
-            stages: StageOps.FilterTo(workspace.Stages, ids, clear: false));
+            stages: StageOps.FilterTo(workspace.Stages, ids));
         // Only mechanical pairs split a target; a pass-along-face kiss is an ordinary
         // boundary between components and must not mark the scooped part free.
         foreach (var group in
@@ -377,7 +377,7 @@ public sealed class EvaWorldWorkspace
         var component = workspace.With(
             parts: locals,
             dockBonds: workspace.DockBonds.Where(b => ids.Contains(b.A) && ids.Contains(b.B)).ToArray(),
-            stages: StageOps.FilterTo(workspace.Stages, ids, clear: false));
+            stages: StageOps.FilterTo(workspace.Stages, ids));
         foreach (var group in
             VesselPartitioner.Partition(component, VesselPartitioner.MechanicalPair))
         {
@@ -535,7 +535,7 @@ public sealed class EvaWorldWorkspace
         // FilterTo works on workspace ids before Remap moves them to draft ids. Example for the
         // reinsertion below: original stages [A, empty, B] and extracted [A', B'] give [A', empty,
         // B']. An index past the end appends.
-        var extracted = StageOps.Remap(StageOps.FilterTo(retained, selected, clear: true), ids);
+        var extracted = StageOps.Remap(StageOps.FilterTo(retained, selected), ids);
         // A target draft drops the empty stages it gathered here...
         if (target != null) extracted.RemoveAll(s => s.PartIds.Count == 0);
         // ...and gets its own empty stages back at their original positions.
@@ -598,7 +598,7 @@ public sealed class EvaWorldWorkspace
                 // keep it so the retained part can stay attached to its base.
                 if (current == null) (frames ??= [.. draft.Frames]).Add(source);
             }
-            (parts ??= [.. draft.Parts])[i] = part with
+            (parts ??= [.. draft.Parts])[i] = new GridPart(part)
             {
                 GridX = original.GridX,
                 GridY = original.GridY,
@@ -646,15 +646,15 @@ public sealed class EvaWorldWorkspace
     private static GridPart RemapPart(
         GridPart part, IReadOnlyDictionary<string, string> ids, string? frame,
         Func<string, string?> decalId) =>
-        CompoundParts.RemapId(part, ids) with
+        new GridPart(CompoundParts.RemapId(part, ids))
         {
             FrameId = frame,
             Decals = [.. part.Decals.Select(d => d.SourceDecalInstanceId == null
-                ? d : d with { SourceDecalInstanceId = decalId(d.SourceDecalInstanceId) })]
+                ? d : new Decal.PartDecal(d) { SourceDecalInstanceId = decalId(d.SourceDecalInstanceId) })]
         };
 
     private static Decal.Decal RemapDecal(Decal.Decal decal,
-        IReadOnlyDictionary<string, string> ids, string id, string? frame) => decal with
+        IReadOnlyDictionary<string, string> ids, string id, string? frame) => new Decal.Decal(decal)
         {
             InstanceId = id,
             AnchorPartInstanceId = decal.AnchorPartInstanceId is { } partId &&

@@ -51,7 +51,7 @@ internal static class FairingHalfAssembly
 
             // Each half gets its own single-part segment so the halves can be welded as separate
             // segments.
-            var localizedPart = part with { DetachedFairingTaper = shellTaper };
+            var localizedPart = new GridPart(part) { DetachedFairingTaper = shellTaper };
             wrapped.Add(new GridBlueprint
             {
                 Name = halves.Name,

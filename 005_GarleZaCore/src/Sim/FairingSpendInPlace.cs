@@ -126,7 +126,7 @@ internal static class FairingSpendInPlace
             }
 
             // A wall that cannot be split aborts the whole spend.
-            if (!FairingJettisonResolver.TrySplit(part, debris: false, out var leftHalf, out var rightHalf)
+            if (!FairingJettisonResolver.TrySplit(part, exactHalves: true, out var leftHalf, out var rightHalf)
                 || leftHalf is null || rightHalf is null)
                 return Array.Empty<Vessel>();
             var left = new GridPart(leftHalf);

@@ -87,9 +87,9 @@ namespace GarleZa.Core.Sim
 			var origin = PartWorldPosition(vessel, part, def);
 			vessel.Sleeping = false;
 			var fragments = BreakupResolver.Shatter(world, vessel, new FlightTerminated(),
-				accountantRecords: true,
-				pressureImpulseSpeedMetresPerSecond: BreakupImpulseSpeedMetresPerSecond,
-				groupOrigin: origin);
+				intentional: true,
+				impactSpeed: BreakupImpulseSpeedMetresPerSecond,
+				impactPoint: origin);
 			// No fragments with the vessel still present means nothing broke: fail without an
 			// event.
 			if (fragments.Count == 0 && world.ContainsVessel(vessel)) return false;

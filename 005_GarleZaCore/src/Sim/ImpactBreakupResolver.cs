@@ -905,8 +905,7 @@ public static class ImpactBreakupResolver
             SeparatorResolver.PieceBlueprint(
                 bp,
                 pieces[0].Structure,
-                bp.Name, ourStages,
-                forceSingleCommand: true);
+                bp.Name, ourStages);
 
         IReadOnlyList<GridPart> retainedParts = ourBp.Parts;
         var retainedSurvivorIds = BlueprintSurgery.IdSet(retainedParts);
@@ -937,8 +936,7 @@ public static class ImpactBreakupResolver
                     bp,
                     piece.Structure,
                     bp.Name + "-wreck",
-                    ourStages,
-                    forceSingleCommand: true);
+                    ourStages);
 
             IReadOnlyList<GridPart> wreckParts = wreckBp.Parts;
             if (wreckParts.Count == 0)
@@ -988,7 +986,7 @@ public static class ImpactBreakupResolver
         // Captured before the blueprint changes, so that the ropes can be remapped onto the pieces
         // afterwards.
         RopeTopologySnapshot? ropeTopology = RopeTopologySnapshot.Capture(
-            world, vessel, environment: null);
+            world, vessel);
 
         (double retainedCenterX, double retainedCenterY) = GridBlueprintPhysics.Of(
             ourBp).BboxCentre;
@@ -1006,9 +1004,9 @@ public static class ImpactBreakupResolver
         vessel.State.Velocity = preContactVelocity + Vec2D.SpinVelocity(
             angularVelocity, retainedWorldOffset);
 
-        vessel.SetBlueprint(ourBp, preserveReportedStages: false);
+        vessel.SetBlueprint(ourBp);
         vessel.Stages =
-            StageOps.FilterTo(ourStages, retainedSurvivorIds, preserveReportedStages: false);
+            StageOps.FilterTo(ourStages, retainedSurvivorIds);
         vessel.Rails = null;
         vessel.ContactPersistent = true;
         if (retainedAnchor != null)
@@ -1078,13 +1076,13 @@ public static class ImpactBreakupResolver
                 FreshWreckId(world, vessel.Id),
                 vessel.PrimaryBody,
                 state,
-                wreckBp, forceSingleCommand: false)
+                wreckBp)
             {
                 Kind = crewed || HasPod(wreckBp) ? VesselKind.Craft
                 : VesselKind.Debris,
                 ContactPersistent = true,
                 Rails = null,
-                Stages = StageOps.FilterTo(ourStages, ids, preserveReportedStages: false),
+                Stages = StageOps.FilterTo(ourStages, ids),
             };
             wreck.InheritLaunchLineage(vessel);
 

@@ -271,8 +271,7 @@ public static class LaunchEscapeResolver
                 FreshId(world, DerivedVesselId.Stem(source.Id) + "-booster"),
                 source.PrimaryBody,
                 abortedState,
-                aborted,
-                landingSite: false)
+                aborted)
             {
                 // The booster stays a player vessel, whereas a jettisoned tower becomes debris.
                 Kind = VesselKind.Player,
@@ -299,7 +298,7 @@ public static class LaunchEscapeResolver
         // The source vessel keeps its id and becomes the protected piece, so the event and the
         // active-vessel check refer to it.
         source.State.PrecisePosition = oldPosition + sourceOffset;
-        source.SetBlueprint(upper, rebuildPhysics: false);
+        source.SetBlueprint(upper);
         VesselRuntimeState.Prune(source.State, protectedGroup);
         source.Stages = StageOps.FilterTo(source.Stages, protectedGroup);
         // Every engine on the protected piece is disabled except the tower, including engines that
@@ -427,8 +426,7 @@ public static class LaunchEscapeResolver
             FreshId(world, DerivedVesselId.Stem(source.Id) + "-tower"),
             source.PrimaryBody,
             debrisState,
-            debrisBp,
-            landingSite: false)
+            debrisBp)
         {
             Kind = VesselKind.Debris,
             ContactPersistent = true
@@ -447,7 +445,7 @@ public static class LaunchEscapeResolver
             keepOrigin.CentreYCell - oldOrigin.CentreYCell,
             oldAngle);
         source.State.PrecisePosition = oldPosition + sourceOffset;
-        source.SetBlueprint(keep, rebuildPhysics: false);
+        source.SetBlueprint(keep);
         VesselRuntimeState.Prune(source.State, keepIds);
         source.Stages = StageOps.FilterTo(source.Stages, keepIds);
         if (keepLiveAnchor is SeparatorResolver.LiveAnchor keepAnchor)

@@ -290,7 +290,7 @@ public static class NuclearBlastResolver
                 continue;
             }
             vessel.Sleeping = false;
-            BreakupResolver.Shatter(world, vessel, new ImpactWithBody { BodyName = vessel.PrimaryBody.DisplayName }, firesGameOver: true, breakingMps: speed);
+            BreakupResolver.Shatter(world, vessel, new ImpactWithBody { BodyName = vessel.PrimaryBody.DisplayName }, impactSpeed: speed);
         }
     }
 

@@ -84,7 +84,7 @@ internal sealed class NumericalBodyForecast
                     _exhausted = true;
                     return false;
                 }
-                try { _steps += _bodies.StepTo(node, usePacer: true); }
+                try { _steps += _bodies.StepTo(node); }
                 catch (InvalidOperationException) { _exhausted = true; return false; }
                 Record();
             }

@@ -114,7 +114,7 @@ internal static class PartDestructionResolver
                 parts: null,
                 dockBonds: null,
                 decals: StructureProjection.DecalsOnFrames(BlueprintSurgery.FilterDecals(bp, ids), bp.Parts, raw.Parts),
-                stages: StageOps.FilterTo(source.Stages, ids, reindex: false),
+                stages: StageOps.FilterTo(source.Stages, ids),
                 referenceImage: bp.ReferenceImage));
             // The splitter's persistent keyed structure is the authority for
             // every survivor: a live separation captures unknown effectors, and
@@ -154,7 +154,7 @@ internal static class PartDestructionResolver
         // else promotes to ordinary FlightState debris with the same topology.
         source.SetBlueprint(keep.Blueprint);
         // reindex: false keeps the original stage numbers on each survivor.
-        source.Stages = StageOps.FilterTo(source.Stages, keep.Ids, reindex: false);
+        source.Stages = StageOps.FilterTo(source.Stages, keep.Ids);
         ApplyMotion(source, keep, parentAngle);
 
         var newOwners = new List<Vessel>(survivors.Count - 1);
@@ -197,7 +197,7 @@ internal static class PartDestructionResolver
             {
                 HazardAlertsMuted = source.HazardAlertsMuted,
                 Abandoned = source.Abandoned,
-                Stages = StageOps.FilterTo(info.Blueprint.Stages, info.Ids, reindex: false),
+                Stages = StageOps.FilterTo(info.Blueprint.Stages, info.Ids),
             };
             debris.SetBlueprint(info.Blueprint);
             // Water state belongs to the piece, not the original vessel name.
@@ -212,7 +212,7 @@ internal static class PartDestructionResolver
             // vessels.
             debris.InheritLaunchLineage(source);
             world.AddVessel(debris);
-            VesselSplit.Record(world, source, debris, active: false, recaptured: false, detectedAfterResume: false);
+            VesselSplit.Record(world, source, debris);
             newOwners.Add(debris);
             additionalOwners?.Add(debris);
             // Any separation that fractured or mechanically released the source

@@ -532,7 +532,7 @@ public static class PistonControl
             {
                 if (parts[i].InstanceId != pistonId)
                     continue;
-                parts[i] = parts[i] with { PistonHeadReleased = true };
+                parts[i] = new GridPart(parts[i]) { PistonHeadReleased = true };
                 break;
             }
         }

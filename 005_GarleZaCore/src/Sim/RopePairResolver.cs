@@ -164,7 +164,7 @@ public static class RopePairResolver
             if (PartCatalog.Resolve(part)?.Category != PartCategory.Rope) kept.Add(part);
         var ids = BlueprintSurgery.IdSet(kept);
         // Stages and decals are cut down to the kept ids alongside the parts.
-        var stages = StageOps.FilterTo(source.Stages, ids, quiet: false);
+        var stages = StageOps.FilterTo(source.Stages, ids);
         return source.With(parts: kept, decals: BlueprintSurgery.FilterDecals(source, ids), stages: stages);
     }
 

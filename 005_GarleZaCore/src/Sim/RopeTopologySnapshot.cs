@@ -66,7 +66,7 @@ internal sealed class RopeTopologySnapshot
                 world.RopePairs.RemoveAt(index);
             else
             {
-                world.RopePairs[index] = pair with
+                world.RopePairs[index] = new RopePair(pair)
                 {
                     VesselIdA = a?.DestinationId ?? pair.VesselIdA,
                     PartInstanceIdA = a?.DestinationPartId ?? pair.PartInstanceIdA,

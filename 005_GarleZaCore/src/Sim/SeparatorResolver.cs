@@ -349,14 +349,14 @@ public static class SeparatorResolver
             // to the world below before the next piece asks for its id; otherwise two pieces could
             // get the same id.
             var half = new Vessel(FreshId(world, source.Id), source.PrimaryBody, st,
-                info.Blueprint, explicitBlueprint: false)
+                info.Blueprint)
             {
                 Kind = VesselKind.Player,
                 ContactPersistent = true,
                 HazardAlertsMuted = source.HazardAlertsMuted,
                 Abandoned = source.Abandoned,
                 // The piece keeps only the stages of its own parts.
-                Stages = StageOps.FilterTo(source.Stages, info.DropIds, retaskSurvivors: false),
+                Stages = StageOps.FilterTo(source.Stages, info.DropIds),
             };
             half.InheritLaunchLineage(source);
             NameStageAfter(half, source);
@@ -388,7 +388,7 @@ public static class SeparatorResolver
         var keptOffset = VesselFrame.WorldOffset(keptC.Cx - origC.Cx, keptC.Cy - origC.Cy, source.State.Angle);
         source.State.PrecisePosition = oldPos + keptOffset;
         // The blueprint is swapped before pruning so the runtime state matches the kept parts.
-        source.SetBlueprint(kept, explicitBlueprint: true);
+        source.SetBlueprint(kept);
         VesselRuntimeState.Prune(source.State, keptIdSet);
         var keptVelocity = Vec2D.SpinVelocity(oldOmega, keptOffset);
         source.State.Velocity = oldVel + keptVelocity + oldCentreVel;
@@ -1423,14 +1423,14 @@ public static class SeparatorResolver
     }
 
     internal static GridBlueprint PieceBlueprint(GridBlueprint original, Assembly structure, string name,
-        IReadOnlyList<StageSpec> stages, bool stripLoneStrut)
+        IReadOnlyList<StageSpec> stages, bool stripLoneStrut = false)
     {
         var flat = StructureProjection.Flatten(structure, name);
         var partIds = BlueprintSurgery.IdSet(flat.Parts);
         // Decals and stages are cut down to the piece's own part ids.
         var result = flat.With(decals: StructureProjection.DecalsOnFrames(
                 BlueprintSurgery.FilterDecals(original, partIds), original.Parts, flat.Parts),
-            stages: StageOps.FilterTo(stages, partIds, retaskSurvivors: false),
+            stages: StageOps.FilterTo(stages, partIds),
             referenceImage: original.ReferenceImage);
         if (stripLoneStrut) result = BlueprintSurgery.StripLoneWheelStrut(result);
         // The given structure is reused only when stripping left the parts list the same object.

@@ -80,16 +80,16 @@ public sealed class TransferLandingGuidanceConfig
     /// </summary>
     public List<DynamicPressureAccelRule> DynamicPressureAccelRules { get; init; } = new()
     {
-        new DynamicPressureAccelRule(MinimumQPa: 55_000.0, TargetAccelMps2: 11.5),
-        new DynamicPressureAccelRule(MinimumQPa: 35_000.0, TargetAccelMps2: 13.5),
+        new DynamicPressureAccelRule(AbovePa: 55_000.0, TargetAccelMps2: 11.5),
+        new DynamicPressureAccelRule(AbovePa: 35_000.0, TargetAccelMps2: 13.5),
     };
     /// <summary>
     /// Altitude ceilings are listed lowest first: 20 km, then 55 km.
     /// </summary>
     public List<AltitudeAccelRule> AscentAltitudeAccelRules { get; init; } = new()
     {
-        new AltitudeAccelRule(MaximumAltitudeMetres: 20_000.0, TargetAccelMps2: 17.0),
-        new AltitudeAccelRule(MaximumAltitudeMetres: 55_000.0, TargetAccelMps2: 21.0),
+        new AltitudeAccelRule(BelowAltitudeMetres: 20_000.0, TargetAccelMps2: 17.0),
+        new AltitudeAccelRule(BelowAltitudeMetres: 55_000.0, TargetAccelMps2: 21.0),
     };
     public double AscentDefaultTargetAccelMps2 { get; init; } = 27.0;
 
@@ -107,13 +107,13 @@ public sealed class TransferLandingGuidanceConfig
 
     public List<WarpRule> TransferWaitWarpRules { get; init; } = new()
     {
-        new WarpRule(TimeToApoapsisSeconds: 120.0, WarpIndex: 6),
-        new WarpRule(TimeToApoapsisSeconds: 20.0, WarpIndex: 3),
+        new WarpRule(MoreThanSeconds: 120.0, WarpIndex: 6),
+        new WarpRule(MoreThanSeconds: 20.0, WarpIndex: 3),
     };
     public List<WarpRule> CoastToTargetWarpRules { get; init; } = new()
     {
-        new WarpRule(TimeToApoapsisSeconds: 600.0, WarpIndex: 7),
-        new WarpRule(TimeToApoapsisSeconds: 120.0, WarpIndex: 3),
+        new WarpRule(MoreThanSeconds: 600.0, WarpIndex: 7),
+        new WarpRule(MoreThanSeconds: 120.0, WarpIndex: 3),
     };
 
     /// <summary>
@@ -130,12 +130,12 @@ public sealed class TransferLandingGuidanceConfig
     /// </summary>
     public List<LandingSpeedRule> LandingSpeedRules { get; init; } = new()
     {
-        new LandingSpeedRule(AltitudeMetres: 80_000.0, MaxDownSpeedMps: 350.0),
-        new LandingSpeedRule(AltitudeMetres: 20_000.0, MaxDownSpeedMps: 220.0),
-        new LandingSpeedRule(AltitudeMetres: 5_000.0, MaxDownSpeedMps: 120.0),
-        new LandingSpeedRule(AltitudeMetres: 1_000.0, MaxDownSpeedMps: 55.0),
-        new LandingSpeedRule(AltitudeMetres: 200.0, MaxDownSpeedMps: 25.0),
-        new LandingSpeedRule(AltitudeMetres: 50.0, MaxDownSpeedMps: 10.0),
+        new LandingSpeedRule(AboveAltitudeMetres: 80_000.0, MaxDownSpeedMps: 350.0),
+        new LandingSpeedRule(AboveAltitudeMetres: 20_000.0, MaxDownSpeedMps: 220.0),
+        new LandingSpeedRule(AboveAltitudeMetres: 5_000.0, MaxDownSpeedMps: 120.0),
+        new LandingSpeedRule(AboveAltitudeMetres: 1_000.0, MaxDownSpeedMps: 55.0),
+        new LandingSpeedRule(AboveAltitudeMetres: 200.0, MaxDownSpeedMps: 25.0),
+        new LandingSpeedRule(AboveAltitudeMetres: 50.0, MaxDownSpeedMps: 10.0),
     };
     public double LandingDefaultMaxDownSpeedMps { get; init; } = 2.0;
     public double LandingGravitySpeedFactor { get; init; } = 0.55;
@@ -144,8 +144,8 @@ public sealed class TransferLandingGuidanceConfig
     /// </summary>
     public List<LowAltitudeSpeedRule> LandingLowAltitudeSpeedRules { get; init; } = new()
     {
-        new LowAltitudeSpeedRule(AltitudeMetres: 20.0, MaxDownSpeedMps: 1.5),
-        new LowAltitudeSpeedRule(AltitudeMetres: 5.0, MaxDownSpeedMps: 0.6),
+        new LowAltitudeSpeedRule(BelowAltitudeMetres: 20.0, TargetDownSpeedMps: 1.5),
+        new LowAltitudeSpeedRule(BelowAltitudeMetres: 5.0, TargetDownSpeedMps: 0.6),
     };
 
     /// <summary>
@@ -153,9 +153,9 @@ public sealed class TransferLandingGuidanceConfig
     /// </summary>
     public List<LandingTauRule> LandingTauRules { get; init; } = new()
     {
-        new LandingTauRule(AltitudeMetres: 20_000.0, TauSeconds: 28.0),
-        new LandingTauRule(AltitudeMetres: 5_000.0, TauSeconds: 16.0),
-        new LandingTauRule(AltitudeMetres: 500.0, TauSeconds: 8.0),
+        new LandingTauRule(AboveAltitudeMetres: 20_000.0, TauSeconds: 28.0),
+        new LandingTauRule(AboveAltitudeMetres: 5_000.0, TauSeconds: 16.0),
+        new LandingTauRule(AboveAltitudeMetres: 500.0, TauSeconds: 8.0),
     };
     public double LandingDefaultTauSeconds { get; init; } = 3.0;
     public double LandingHorizontalDampingMinTauSeconds { get; init; } = 6.0;

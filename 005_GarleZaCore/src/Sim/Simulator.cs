@@ -993,7 +993,7 @@ public sealed partial class Simulator
                     // gating a paused tick cannot drop them.
                     bool takeover = Input.ProgramTakeOverRequested;
                     CommNetwork.GatePilot(State, activeVessel0, Input,
-                        activeVessel0.Autopilot ?? ScriptFlying(activeVessel0), assisted: false);
+                        activeVessel0.Autopilot ?? ScriptFlying(activeVessel0));
                     Input.ProgramPauseRequest = pauseRequest;
                     Input.ProgramTakeOverRequested = takeover;
                     ProgramInputEdges.ApplyHalt(activeVessel0, activeVessel0.Autopilot ?? ScriptFlying(activeVessel0), Input);
@@ -1059,7 +1059,7 @@ public sealed partial class Simulator
         var background = ScriptFlying(active);
         // Only a local active vessel that is still in the world is gated.
         if (State.HasActiveVessel && !active.Remote && State.ContainsVessel(active))
-            CommNetwork.GatePilot(State, active, Input, pilot ?? background, assisted: true);
+            CommNetwork.GatePilot(State, active, Input, pilot ?? background);
         if (CommNetwork.Enabled(State))
         {
             // The fail-safe reaches every non-active vessel, but only with the comm network
@@ -2793,7 +2793,7 @@ public sealed partial class Simulator
             SasHoldMode.Target or SasHoldMode.AntiTarget =>
                 SasControlResolver.NavigationAngle(NavTargetDirection.Of(
                     State, vessel, navigation.TargetVesselId, navigation.TargetBodyId,
-                    navigation.LagrangeTarget), towards: state.SasMode == SasHoldMode.Target),
+                    navigation.LagrangeTarget), toward: state.SasMode == SasHoldMode.Target),
             _ => null
         };
         SasTracking.UpdateTarget(state, commandAngle, noseOffset);

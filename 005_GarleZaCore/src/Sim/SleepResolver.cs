@@ -367,7 +367,7 @@ public sealed class SleepResolver
             if (v.Sleeping && movingWater)
             {
                 if (double.IsNaN(v.RestWaveHeightMetres))
-                    FloatingRest.MarkFrozen(v, state.EvalTime, held: true);
+                    FloatingRest.MarkFrozen(v, state.EvalTime, afloat: true);
                 _stillSeconds.Remove(v.Id); _stillAnchor.Remove(v.Id); continue;
             }
             // Buoyancy is judged at absolute time, SimTime plus EpochSimTime.
@@ -434,7 +434,7 @@ public sealed class SleepResolver
                     waveHeight, heightTotal / samples, seconds, dwell))
                 {
                     Freeze(v);
-                    FloatingRest.MarkFrozen(v, state.EvalTime, held: true);
+                    FloatingRest.MarkFrozen(v, state.EvalTime, afloat: true);
                     v.SleepingOnVessel = false;
                     v.SleepSupportChecked = true;
                     _stillSeconds.Remove(v.Id);

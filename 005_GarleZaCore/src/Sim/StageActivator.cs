@@ -325,7 +325,7 @@ public static class StageActivator
                     }
                     else
                     {
-                        var advanced = ParachuteResolver.Advance(active, id, world, mandatory: false, enclosingFairingId: sealedBy_);
+                        var advanced = ParachuteResolver.Advance(active, id, world, releasingWallId: sealedBy_);
                         // A chute that burned, was severed or was culled did not deploy, so it is
                         // retried.
                         if (advanced is ParachuteDeployResult.BurnedWithGas or ParachuteDeployResult.SeveredByShroud

@@ -62,7 +62,7 @@ public static class StagingPreview
         var own = PistonLayout.LaunchVehicle(blueprint);
 
         var launch = own.With(decals: Array.Empty<Decal>(),
-            stages: Array.Empty<StageSpec>(), stagingEnabled: true);
+            stages: Array.Empty<StageSpec>());
         // The bit index follows this blueprint's part order, and keys stay valid only while the
         // blueprint is unchanged.
         KeyBuilder? keys = memo is null ? null : new KeyBuilder(launch);
@@ -301,8 +301,7 @@ public static class StagingPreview
                 ? part
                 : new GridPart(part) { EngineEnabled = on });
         }
-        return own.With(parts: parts, stages: Array.Empty<StageSpec>(),
-            stagingEnabled: false);
+        return own.With(parts: parts, stages: Array.Empty<StageSpec>());
     }
 
     // ------------------------------------------------------------------

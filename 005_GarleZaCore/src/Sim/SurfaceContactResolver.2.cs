@@ -100,13 +100,13 @@ public static partial class SurfaceContactResolver
         Vec2D tan = new(-normal.Y, normal.X);
         var surface = new SurfaceContact(
             Normal: normal,
-            SurfaceTangent: normal,
+            Radial: normal,
             Tangent: tan,
             OffsetFromCenter: deepest - position,
-            PenetrationDepth: penetrationDepth,
-            ContactTheta: deepest.Dot(tan),
-            HalfWidth: ContactBaseHalfWidth(vessel),
-            IsBaseContact: polygons.Count > 0);
+            Penetration: penetrationDepth,
+            SupportMidTangent: deepest.Dot(tan),
+            SupportHalfWidth: ContactBaseHalfWidth(vessel),
+            UsesCollider: polygons.Count > 0);
 
         // A biased spawn seat is not terrain; once the vessel is grounded these probes own the
         // pose. `vessel.State.Position` is the authority, not the off-path gameplay plan.

@@ -219,7 +219,6 @@ public static partial class SurfaceContactResolver
     /// The outermost structure support found along a bearing: its body-centre radius, its surface normal
     /// and the half-width of the structure it belongs to.
     /// </summary>
-    private record struct StructureSurfaceHit(double Radius, Vec2D Normal, double SlopeHalfWidth);
 
     /// <summary>
     /// Keyed by list reference, so a replaced list gets a fresh entry.
@@ -430,5 +429,11 @@ public static partial class SurfaceContactResolver
     private readonly record struct PartAxisBasis(Vec2D XAxis, Vec2D YAxis);
 
     private readonly partial record struct SurfaceContact(Vec2D Normal, Vec2D Radial, Vec2D Tangent, Vec2D OffsetFromCenter, double Penetration,
-        double SupportMidTangent, double SupportHalfWidth, bool UsesCollider, Vec2D JointSweep = default);
+        double SupportMidTangent, double SupportHalfWidth, bool UsesCollider, Vec2D JointSweep = default)
+    {
+        // Backing fields of the properties declared in SurfaceContactResolver.7.cs.
+        private readonly double efq = SupportMidTangent, efr = SupportHalfWidth;
+        private readonly bool efs = UsesCollider;
+        private readonly Vec2D eft = JointSweep;
+    }
 }

@@ -226,7 +226,7 @@ public sealed class TransferLandingGuidance : FlightGuidance
     {
         Tick(world, new FlightGuidanceContext(
             world.ActiveVessel, simulator.Input, world.Navigation, simulator.TimeWarp,
-            commandWarp: true, guidanceLog: simulator.GuidanceLog));
+            OwnsWarp: true, GuidanceLog: simulator.GuidanceLog));
     }
 
     public void Tick(WorldState world, FlightGuidanceContext context)

@@ -106,7 +106,7 @@ public static class VesselMirror
         vessel.State.WheelDriving = false;
         if (vessel.State.Astronaut is { } astronaut)
             astronaut.WalkFacing = NegateClean(astronaut.WalkFacing);
-        vessel.SetBlueprint(mirroredFrames, preserveSourceTruth: true);
+        vessel.SetBlueprint(mirroredFrames);
         if (anglesByLinkId is not null)
             GrabberResolver.KeepVesselAngles(vessel, anglesByLinkId);
         // Cached rails and hazard point were computed for the unmirrored craft, so they are

@@ -62,7 +62,7 @@ public sealed partial class WorldState
         _recoveredCrafts.Clear();
         // Each vessel is cloned with its state so the two worlds never share a mutable craft.
         foreach (RecoveredCraft item in source._recoveredCrafts.Values)
-            _recoveredCrafts.Add(item.Id, item with { Craft = CloneVessel(item.Craft, withState: true) });
+            _recoveredCrafts.Add(item.Id, item with { Craft = CloneVessel(item.Craft) });
     }
 
     public RecoveredCraftQuote QuoteRecoveredService(string id, string owner, RecoveredCraftService service)
@@ -135,7 +135,7 @@ public sealed partial class WorldState
             return false;
         }
         // Work on a clone so a refused payment leaves the stored craft untouched.
-        Vessel result = CloneVessel(item.Craft, withState: true);
+        Vessel result = CloneVessel(item.Craft);
         if (service == RecoveredCraftService.Refuel) FillRecoveredTanks(result);
         if (service == RecoveredCraftService.Repair) RepairRecovered(result);
         // Only refuel and repair spend materials; sell and scrap pass zero so scrapped material is
@@ -180,7 +180,7 @@ public sealed partial class WorldState
                 usedSinceLaunch += MaterialCost.Launched(part, def);
         }
         // The launch quote only validates the design; its price is not used.
-        ProgramLaunchQuote launch = ProgramLaunch.Quote(Progression, design, training: true);
+        ProgramLaunchQuote launch = ProgramLaunch.Quote(Progression, design);
         if (!launch.Allowed) return RefusedStorage(launch.Refusal!);
         return ServiceQuote(item, usedSinceLaunch, Progression.Program?.Rules.Funding == true
             ? ProgramLaunch.Value(usedSinceLaunch) : 0);
@@ -257,7 +257,7 @@ public sealed partial class WorldState
                 GarleZa.Loc.F<string>("{0} - removed parts", existing.Name), removed,
                 null, null, null, null, false, null, null, Array.Empty<PackedSpare>());
             // The derelict keeps consumables only for the removed parts.
-            VesselState derelictState = CloneVesselState(existing.State, withConsumables: true);
+            VesselState derelictState = CloneVesselState(existing.State, preserveTickState: false);
             VesselRuntimeState.Prune(
                 derelictState,
                 new HashSet<string>(removed.ConvertAll(part => part.InstanceId), StringComparer.Ordinal));
@@ -286,7 +286,7 @@ public sealed partial class WorldState
         CelestialBody? body = SolarSystem.TryById(item.BodyId);
         if (body is null || !double.IsFinite(position.X) || !double.IsFinite(position.Y)
             || !double.IsFinite(angle)) return false;
-        Vessel result = CloneVessel(item.Craft, withState: true);
+        Vessel result = CloneVessel(item.Craft);
         result.PrimaryBody = body;
         // The deployed craft starts at rest with engines off, off rails and awake.
         result.State.Position = position; result.State.Velocity = Vec2D.Zero;
@@ -480,7 +480,7 @@ public sealed partial class WorldState
                 source.Id, out Vessel? previousVessel) ? previousVessel.State : null;
             if (currentById.Remove(source.Id, out Vessel? existing))
             {
-                FillRewindFrameState(existing.State, source.State, previousState, copyShape: false);
+                FillRewindFrameState(existing.State, source.State, previousState);
                 // Rails are saved before recycling and handed back to the clone.
                 RailsState? rails = existing.Rails;
                 existing.RecycleAsCloneOf(source);
@@ -508,7 +508,7 @@ public sealed partial class WorldState
         currentById.Clear();
         previousById.Clear();
         var view = new WorldState(SolarSystem, target, ActiveVesselId);
-        CopyScalarStateTo(view, withBodies: false, withHistory: true);
+        CopyScalarStateTo(view);
         return view;
     }
 

@@ -42,7 +42,7 @@ public sealed partial class WorldState
         // Rails are cloned against the detached system while the world is still bound to the old
         // one; the arrays stay index-aligned with _vessels for the loop below.
         for (var i = 0; i < preservedRails.Length; i++)
-            preservedRails[i] = CloneRails(_vessels[i].Rails, copyParent: true, detached);
+            preservedRails[i] = CloneRails(_vessels[i].Rails, preserveTickState: false, detached);
         var preservedPlan = ManeuverPlan?.ForSystem(detached);
         var preservedStellarPlan = StellarDeparture?.ForSystem(detached);
         Bodies.RebindSystem(detached);
@@ -343,7 +343,7 @@ public sealed partial class WorldState
             {
                 // RK4 scratch and external controller identity are reusable, not data.
                 FillVesselState(target.State, source.State,
-                    preserveTickState: true, clonePilotProgres: true);
+                    preserveTickState: true, recycled: true);
                 // Captured before RecycleAsCloneOf and handed back through the keep arguments so
                 // the target retains its own rails sample and autopilot objects.
                 var sample = target.Rails;
@@ -351,8 +351,8 @@ public sealed partial class WorldState
                 var input = target.AutopilotInput;
                 target.RecycleAsCloneOf(source);
                 FillVesselClone(target, source, preserveTickState: true,
-                    system: null, keepSample: sample, scratch: scratch,
-                    keepAutopilot: automation, keepAutopilotInput: input);
+                    system: null, reusableRails: sample, pilotCopies: scratch,
+                    reusableAutomation: automation, reusableInput: input);
                 vessels.Add(target);
                 continue;
             }
@@ -363,12 +363,12 @@ public sealed partial class WorldState
             {
                 state = scratch.SpareStates.Pop();
                 FillVesselState(state, source.State,
-                    preserveTickState: true, clonePilotProgres: true);
+                    preserveTickState: true, recycled: true);
             }
             else state = CloneVesselState(source.State, preserveTickState: true);
             var created = new Vessel(source, state);
             FillVesselClone(created, source, preserveTickState: true,
-                system: null, keepSample: null, scratch: scratch);
+                system: null, reusableRails: null, pilotCopies: scratch);
             vessels.Add(created);
         }
         foreach (var (_, stale) in unused)

@@ -50,7 +50,7 @@ public sealed partial class WorldState
         world.Galaxy.CurrentSystemId = destination.Id;
         world.Galaxy.HomeSystemId = Galaxy.HomeSystemId;
         world.Galaxy.UniverseTimeOffset = Galaxy.UniverseTimeOffset;
-        world.CopyPermanentStateFrom(this, copyEphemerons: true);
+        world.CopyPermanentStateFrom(this);
         // Runs after the permanent-state copy, so arriving stocks are applied last; with no stocks
         // nothing is restored here.
         if (prepared.ColonyStocks != null)
@@ -161,7 +161,7 @@ public sealed partial class WorldState
         {
             CelestialBody star = SolarSystem.Sun;
             (Vec2D position, Vec2D velocity, double spin) =
-                TeleportPlacement.CircularOrbitState(TeleportPlacement.OuterSystemRadius(SolarSystem), EffectiveMu(star), 0d, counterclockwise: false);
+                TeleportPlacement.CircularOrbitState(TeleportPlacement.OuterSystemRadius(SolarSystem), EffectiveMu(star), 0d, retrograde: true);
             TeleportPlacement.PlaceGroupAt(this, group, mover,
                 star, position, velocity, spin);
         }

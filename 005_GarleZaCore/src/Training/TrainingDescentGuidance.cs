@@ -154,7 +154,7 @@ public static class TrainingDescentGuidance
       }
 
       any_waiting = true;
-      var envelope = ParachuteEnvelope.Evaluate(craft, part, definition, locked: false);
+      var envelope = ParachuteEnvelope.Evaluate(craft, part, definition, full: false);
       // Example: stowed ceilings of 2,350 m and 1,980 m floor to 2,300 and 1,900, and the larger,
       // 2,300, is handed back. Limits are gathered even while climbing or out of air, so the hint
       // can always name them.

@@ -1,7 +1,5 @@
 using GarleZa.Core.Missions;
-using GarleZa.Core.Progression;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Core.Training;
 

@@ -69,7 +69,7 @@ public static class TrainingScenarioFactory
         // Each part is copied with its tint and decals cleared, so the exercise starts from an
         // unpainted rocket.
         return first.With("Practice rocket",
-            first.Parts.Select(p => p with { TintRgb = null, Decals = System.Array.Empty<GarleZa.Core.Rocket.Decal.PartDecal>() }).ToArray());
+            first.Parts.Select(p => new GridPart(p) { TintRgb = null, Decals = System.Array.Empty<GarleZa.Core.Rocket.Decal.PartDecal>() }).ToArray());
     }
 
     /// <summary>A command pod carrying a piston and a deck, in low orbit.</summary>

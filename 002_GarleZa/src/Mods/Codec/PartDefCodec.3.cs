@@ -332,15 +332,16 @@ public static partial class PartDefCodec
     /// <summary>Colony and terrain component blocks.</summary>
     private static void ColonyComponentsFrom(JsonObject json, string path, CodecErrors errors, ComponentSet set)
     {
-        if (Objr(json, "extractor", out var e))
+        var r = new Rd { json = json, errors = errors, path = path };
+        if (TryBlock("extractor", out var e, ref r))
         {
             set.Extractor = new ExtractorSpec
             {
-                PowerDrawKw = Nr(e, "extractor", "powerDrawKw", 2d, 0d, 1e6, errors, path),
+                PowerDrawKw = Num(e, "extractor", "powerDrawKw", 2d, 0d, 1e6, ref r),
             };
         }
 
-        if (Objr(json, "warehouse", out var w))
+        if (TryBlock("warehouse", out var w, ref r))
         {
             var resource = ColonyComponents.ResourceKind.Fuel;
             if (w["resource"] is not null
@@ -354,53 +355,53 @@ public static partial class PartDefCodec
             set.Warehouse = new WarehouseSpec
             {
                 Resource = resource,
-                CapacityKg = Nr(w, "warehouse", "capacityKg", 12000d, 1d, 1e7, errors, path),
+                CapacityKg = Num(w, "warehouse", "capacityKg", 12000d, 1d, 1e7, ref r),
             };
         }
 
-        if (Objr(json, "telescope", out var t))
+        if (TryBlock("telescope", out var t, ref r))
         {
             set.Telescope = new TelescopeSpec
             {
-                RangeLightYears = Nr(t, "telescope", "rangeLightYears",
-                    60d, 0d, MaxAirFailurePressureKpa, errors, path),
-                AttemptSeconds = Nr(t, "telescope", "attemptSeconds", 3600d,
-                    60d, 1e9, errors, path),
-                PowerDrawKw = Nr(t, "telescope", "powerDrawKw", 0.4d,
-                    0d, 10000d, errors, path),
+                RangeLightYears = Num(t, "telescope", "rangeLightYears",
+                    60d, 0d, MaxAirFailurePressureKpa, ref r),
+                AttemptSeconds = Num(t, "telescope", "attemptSeconds", 3600d,
+                    60d, 1e9, ref r),
+                PowerDrawKw = Num(t, "telescope", "powerDrawKw", 0.4d,
+                    0d, 10000d, ref r),
             };
         }
 
-        if (Objr(json, "geoScanner", out var gs))
+        if (TryBlock("geoScanner", out var gs, ref r))
         {
             set.GeoScanner = new GeoScannerSpec
             {
-                ScanAltitudeRadii = Nr(gs, "geoScanner", "scanAltitudeRadii",
-                    0.5d, 0.01, 100d, errors, path),
-                PowerDrawKw = Nr(gs, "geoScanner", "powerDrawKw",
-                    0.3d, 0d, 10000d, errors, path),
+                ScanAltitudeRadii = Num(gs, "geoScanner", "scanAltitudeRadii",
+                    0.5d, 0.01, 100d, ref r),
+                PowerDrawKw = Num(gs, "geoScanner", "powerDrawKw",
+                    0.3d, 0d, 10000d, ref r),
             };
         }
 
-        if (Objr(json, "anchor", out var a))
+        if (TryBlock("anchor", out var a, ref r))
         {
             set.Anchor = new AnchorSpec
             {
-                ReachMetres = Nr(a, "anchor", "reachMetres",
-                    0.65d, 0.01, 10d, errors, path),
+                ReachMetres = Num(a, "anchor", "reachMetres",
+                    0.65d, 0.01, 10d, ref r),
             };
         }
 
         // The block's presence alone enables the launch pad; its contents are not read.
-        if (Objr(json, "launchPad", out _))
+        if (TryBlock("launchPad", out _, ref r))
         {
             set.LaunchPad = new LaunchPadSpec();
         }
 
-        if (Objr(json, "materials", out var md))
+        if (TryBlock("materials", out var md, ref r))
         {
-            var rare = Nr(md, "materials", "rare", 0d, 0d, 1d, errors, path);
-            var exotic = Nr(md, "materials", "exotic", 0d, 0d, 1d, errors, path);
+            var rare = Num(md, "materials", "rare", 0d, 0d, 1d, ref r);
+            var exotic = Num(md, "materials", "exotic", 0d, 0d, 1d, ref r);
             // Each fraction lies within 0..1 on its own, and the pair may not exceed 1. For
             // example, rare 0.6 with exotic 0.5 gives 1.1 and records an error. The spec is still
             // assigned below.

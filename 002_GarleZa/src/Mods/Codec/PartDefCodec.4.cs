@@ -4,14 +4,7 @@ using System.Text.Json.Nodes;
 
 using GarleZa.Core.Codec;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Milestones;
-using GarleZa.Core.Orbital;
-using GarleZa.Core.Resources;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Foundation.Mods;
-using GarleZa.Foundation.Mods.Wire;
-using GarleZa.Paint;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Mods.Codec;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using GarleZa.Core.Codec;
-using GarleZa.Core.Codec.Geometry;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Parts;
 using static GarleZa.Core.Codec.AotJson;

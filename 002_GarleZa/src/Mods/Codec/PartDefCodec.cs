@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Foundation;
 
 namespace GarleZa.Mods.Codec;
 

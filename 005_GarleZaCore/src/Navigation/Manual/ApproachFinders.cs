@@ -274,7 +274,7 @@ public static class ApproachFinder
         // Ascending is taken as asked even when it is invalid, which then gives None. Alternate
         // takes the lower rank and falls back to descending.
         if (node == ApproachNode.Ascending ||
-            (node == ApproachNode.Alternate && ascending.Valid &&
+            (node == ApproachNode.Any && ascending.Valid &&
              (!descending.Valid || ascendingCost < descendingCost)))
         {
             best = ascending;

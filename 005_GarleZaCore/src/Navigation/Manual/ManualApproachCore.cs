@@ -36,8 +36,8 @@ public sealed class ManualApproachRequest
     public CelestialBody? TargetBody { get; init; }
     public bool TargetIsFinal { get; init; }
     public required IReadOnlyList<CelestialBody> Bodies { get; init; }
-    public GravityParameters? Gravity { get; init; }
-    public ApproachNode? Node { get; init; }
+    public GravityParameters Gravity { get; init; }
+    public ApproachNode Node { get; init; }
     /// <summary>
     /// Over-turn markers are produced only while this stays infinite.
     /// </summary>

@@ -79,7 +79,7 @@ public static class ManualNavigationRequests
         }
 
         CelestialBody origin = craft.PrimaryBody;
-        if (VesselSituation.Classify(craft, world.Gravity.Mu(origin)) == FlightSituation.Landed)
+        if (VesselSituation.Classify(craft, world.Gravity.Mu(origin)) == VesselSituationKind.Landed)
         {
             return ManualRoute.Blocked(ManualNavBlock.OnTheGround);
         }

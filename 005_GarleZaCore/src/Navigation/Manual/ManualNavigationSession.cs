@@ -267,7 +267,7 @@ public sealed class ManualNavigationSession
         bool locked = transfer != null
             && (wasLocked
                 ? transfer.StartDeltaV <= UnlockDeltaV
-                : (transfer.Geometry is ManualGeometry.Capture or ManualGeometry.Encounter
+                : (transfer.Geometry is ManualGeometry.Local or ManualGeometry.FromChildBody
                     && transfer.StartDeltaV < LockDeltaV));
 
         ApproachMemory memory = job.Memory;

@@ -105,7 +105,7 @@ public static class ManualReturnPlanner
         double endDeltaV = 0;
         // Only insertion mode prices the arrival, and only when the solver left it to a second
         // burn; a non-finite arrival time keeps it at 0.
-        if (request.Mode == ManualTransferMode.Insertion && !burn.Insertion && double.IsFinite(burn.ArrivalTime))
+        if (request.Mode == ManualTransferMode.Rendezvous && !burn.Insertion && double.IsFinite(burn.ArrivalTime))
         {
             var conic = burn.Conic;
             var arrival = conic.StateAt(burn.ArrivalTime);

@@ -56,7 +56,7 @@ public static class ManualTransferPlanner
     public static ManualPlanStatus Plan(ManualTransferRequest request, out ManualTransfer? transfer) =>
         request.Geometry switch
         {
-            ManualGeometry.Direct => new Search(request).Run(out transfer),
+            ManualGeometry.Local => new Search(request).Run(out transfer),
             ManualGeometry.FromChildBody => new Search(request).Run(out transfer),
             ManualGeometry.ReturnFromMoon or ManualGeometry.ReturnToBody => ManualReturnPlanner.Plan(request, out transfer),
             _ => Unsupported(out transfer),
@@ -71,7 +71,7 @@ public static class ManualTransferPlanner
         transfer = null;
         return request.Geometry switch
         {
-            ManualGeometry.Direct or ManualGeometry.FromChildBody
+            ManualGeometry.Local or ManualGeometry.FromChildBody
                 => new Search(request).RunAt(arrivalTime, out transfer),
             _ => Unsupported(out transfer),
         };
@@ -99,7 +99,7 @@ public static class ManualTransferPlanner
         public Ejection Ejection; // meaningful exactly when refined
 
         /// <summary>The search's cost: the bar's Total for insertion, otherwise the departure burn.</summary>
-        public readonly double Cost(ManualTransferMode mode) => mode == ManualTransferMode.Insertion ? TotalDeltaV : StartDeltaV;
+        public readonly double Cost(ManualTransferMode mode) => mode == ManualTransferMode.Rendezvous ? TotalDeltaV : StartDeltaV;
     }
 
     /// <summary>

@@ -43,5 +43,5 @@ public sealed class AssemblyLink
     /// Only these two kinds read a joint value. Any other kind keeps joint angle and displacement
     /// at 0, so the child sits at the rest angle.
     /// </summary>
-    public bool IsJoint => Kind is LinkKind.Hinge or LinkKind.Prismatic;
+    public bool IsJoint => Kind is LinkKind.Revolute or LinkKind.Prismatic;
 }

@@ -43,6 +43,6 @@ public static class AssemblyPhysics
         var center = phys.BboxCentre;
         // Grid y grows downward, so it is negated to point up. Example: box centre (2, 3) and COM
         // (2.5, 1) give (0.5, 2).
-        return new Vec2D(com.x - center.x, -(com.y - center.y));
+        return new Vec2D(com.X - center.X, -(com.Y - center.Y));
     }
 }

@@ -49,7 +49,7 @@ public sealed class AssemblyPose
             var link = assembly.Links[i];
             double angle = 0;
             double displacement = 0;
-            if (link.Kind == LinkKind.Hinge)
+            if (link.Kind == LinkKind.Revolute)
             {
                 // TryGetValue writes 0 on a miss, so an absent joint reads as its rest position.
                 jointAngles.TryGetValue(link.AnchorPartId, out angle);
@@ -110,7 +110,7 @@ public sealed class AssemblyPose
         double top = part.OriginYMetres + height * 0.5;
         // Origin plus half the footprint is the centre in grid coordinates. It is then shifted to
         // the box centre with y flipped.
-        return new Vec2D(left - phys.BboxCentre.x, -(top - phys.BboxCentre.y));
+        return new Vec2D(left - phys.BboxCentre.X, -(top - phys.BboxCentre.Y));
     }
 
     /// <summary>

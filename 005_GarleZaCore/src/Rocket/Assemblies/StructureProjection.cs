@@ -6,7 +6,7 @@ using GarleZa.Core.Rocket.Parts;
 namespace GarleZa.Core.Rocket.Assemblies;
 
 /// <summary>
-/// A joined structure as one build: the Dock/Ball bonds become posed Dock records and every
+/// A joined structure as one build: the Dock/joint bonds become posed Dock records and every
 /// segment that sits apart from the first gets its own frame.
 /// </summary>
 public static class StructureProjection
@@ -75,8 +75,8 @@ public static class StructureProjection
                 case BondKind.Dock:
                     docks.Add(new DockBond { A = bond.ParentPartId, B = bond.ChildPartId });
                     break;
-                case BondKind.Ball:
-                case BondKind.Panel:
+                case BondKind.Revolute:
+                case BondKind.Prismatic:
                     docks.Add(PosedRecord(structure, bond));
                     break;
             }
@@ -343,7 +343,7 @@ public static class StructureProjection
     }
 
     /// <summary>
-    /// A Ball/Panel bond as a posed Dock record: the child part placed about the hinge at its
+    /// A Revolute/Prismatic bond as a posed Dock record: the child part placed about the hinge at its
     /// rest angle, measured against the parent segment. A bond whose parts or part definition
     /// cannot be found becomes a plain Dock record.
     /// </summary>

@@ -59,7 +59,7 @@ namespace GarleZa.Core.Rocket.Blueprint {
                 // Stages emptied by the removal are dropped, along with references to parts that
                 // are gone. Frames left unused are dropped next.
                 var stages = StageOps.FilterTo(StageOps.DropEmptiedBy(kept.Stages, removed, livePartIds),
-                    livePartIds, dropEmptiedStages: true);
+                    livePartIds, keepEmpty: true);
                 resolved = PartFrames.DropUnused(kept.With(stages: stages));
             }
             // Counted over the final parts so that a reverted part removed afterwards isn't

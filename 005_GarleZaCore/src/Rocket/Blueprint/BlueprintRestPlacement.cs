@@ -38,14 +38,14 @@ namespace GarleZa.Core.Rocket.Blueprint {
         /// one segment and an entry in chunkToRoot for each one.
         /// </summary>
         internal static SegmentTransform[] InBodyFrame(Assembly assembly, IReadOnlyList<SegmentTransform> chunkToRoot, GridBlueprintPhysics whole) {
-            var wholeCentre = new Vec2D(whole.BboxCentre.XM, -whole.BboxCentre.YM);
+            var wholeCentre = new Vec2D(whole.BboxCentre.X, -whole.BboxCentre.Y);
             var raw = GridBlueprintPhysics.Of(assembly.Segments[0]);
-            var mirroredRaw = new Vec2D(raw.BboxCentre.XM, -raw.BboxCentre.YM);
+            var mirroredRaw = new Vec2D(raw.BboxCentre.X, -raw.BboxCentre.Y);
             Vec2D shift = mirroredRaw - wholeCentre;
             var transforms = new SegmentTransform[assembly.Segments.Count];
             for (int i = 0; i < transforms.Length; i++) {
                 var chunk = GridBlueprintPhysics.Of(assembly.Segments[i]);
-                var mirrored = new Vec2D(chunk.BboxCentre.XM, -chunk.BboxCentre.YM);
+                var mirrored = new Vec2D(chunk.BboxCentre.X, -chunk.BboxCentre.Y);
                 var translation = wholeCentre - mirrored;
                 var combined = chunkToRoot[i];
                 transforms[i] = new SegmentTransform(combined.Angle, combined.Apply(translation) + shift);

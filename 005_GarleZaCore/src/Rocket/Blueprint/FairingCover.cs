@@ -69,7 +69,7 @@ public static class FairingCover
             PartDef? def = PartCatalog.Resolve(p);
             if (def != null && FairingHalves.IsHalf(def))
             {
-                shells.Add(new FairingHalves.ShellRect(p, FairingHalves.HullRectOf(p, def), p.FairingIsCargoBay, (p.Rotation & 1) == 1));
+                shells.Add(new FairingHalves.ShellRect(p, FairingHalves.RectOf(p, def), p.FairingIsCargoBay, (p.Rotation & 1) == 1));
             }
         }
 

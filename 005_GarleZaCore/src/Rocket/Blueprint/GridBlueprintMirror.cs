@@ -33,7 +33,7 @@ public static class GridBlueprintMirror
             GridPart part = source.Parts[i];
             PartDef def = PartCatalog.Resolve(part);
             if (def == null) return false;
-            long width = PartOrientation.CellSize(part, def).W;
+            long width = PartOrientation.CellSize(part, def).Width;
             minX = Math.Min(minX, part.GridX);
             maxX = Math.Max(maxX, part.GridX + width);
         }
@@ -165,7 +165,7 @@ public static class GridBlueprintMirror
 
         // Grid parts reflect their footprint, not their origin: span 2..11, x=2, width 3 gives 13
         // − 2 − 3 = 8, so the part covers 8..11.
-        long sizeX = PartOrientation.CellSize(part, def).W;
+        long sizeX = PartOrientation.CellSize(part, def).Width;
         return new GridPart(part)
         {
             GridX = minX + maxX - part.GridX - sizeX,
@@ -198,7 +198,7 @@ public static class GridBlueprintMirror
             });
         }
 
-        long sizeY = PartOrientation.CellSize(part, def).H;
+        long sizeY = PartOrientation.CellSize(part, def).Height;
         return new GridPart(part)
         {
             GridY = minY + maxY - part.GridY - sizeY,

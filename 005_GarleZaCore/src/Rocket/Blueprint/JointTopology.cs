@@ -947,7 +947,7 @@ public static class JointTopology
                     baseParts.Add(other);
                 else if (half > 0 
                 // pistons with no detach vector have no release end.
-                && piston.PistonDetach != PistonDetach.None 
+                && piston.PistonDetach != PistonDetachMode.Off 
                 && !piston.PistonHeadReleased)
                     headParts.Add(other);
                 continue;
@@ -1141,7 +1141,7 @@ public static class JointTopology
     }
 
     /// <summary>Whether a piston can join a gang: it has no detach mode and its head is not released.</summary>
-    private static bool Gangable(GridPart piston) => piston.PistonDetach == PistonDetach.None && !piston.PistonHeadReleased;
+    private static bool Gangable(GridPart piston) => piston.PistonDetach == PistonDetachMode.Off && !piston.PistonHeadReleased;
 
     /// <summary>The one partition root every part named by a piston end shares, or -1 when the ends don't resolve
     /// to one.</summary>

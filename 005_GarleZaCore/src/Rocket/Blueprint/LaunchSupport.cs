@@ -52,7 +52,7 @@ public static class LaunchSupport
             {
                 separators.Add(part.InstanceId);
             }
-            else if (def.Piston is not null && part.PistonDetach != PistonDetach.None && !part.PistonHeadReleased
+            else if (def.Piston is not null && part.PistonDetach != PistonDetachMode.Off && !part.PistonHeadReleased
                      && JointTopology.PistonEndsOf(vehicle, part.InstanceId).HeadAttached)
             {
                 // A detaching cylinder whose head is still attached is cut the way a separator is cut: the head comes off.

@@ -142,7 +142,7 @@ public static class PartFrameOps
                     : part);
         }
         // Canonical folds any frame that ends on a quarter turn back into the craft grid.
-        return Canonical(blueprint.With(parts: parts, decals: DecalsWithParts(blueprint, ids, landing), frameList: frames));
+        return Canonical(blueprint.With(parts: parts, decals: DecalsWithParts(blueprint, ids, landing), frames: frames));
     }
 
     /// <summary>
@@ -245,7 +245,7 @@ public static class PartFrameOps
             parts.Add(flipped);
         }
         return Canonical(blueprint.With(parts: parts, decals: DecalsFlippedWithParts(
-            blueprint, parts, ids, landing, vertical, axisSumCells), frameList: frames));
+            blueprint, parts, ids, landing, vertical, axisSumCells), frames: frames));
     }
 
     /// <summary>
@@ -436,7 +436,7 @@ public static class PartFrameOps
 
         // The recursive pass runs DropUnused again on the folded result. Every unpinned
         // quarter-turn frame was removed above, so this pass folds nothing and returns.
-        return Canonical(blueprint.With(parts: parts, decals: decals, frameList: frames));
+        return Canonical(blueprint.With(parts: parts, decals: decals, frames: frames));
     }
 
     /// <summary>

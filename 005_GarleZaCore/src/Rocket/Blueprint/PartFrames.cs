@@ -93,7 +93,7 @@ public static class PartFrames
                 ? new Decal.Decal(decal) { FrameId = renamed }
                 : decal);
         }
-        return blueprint.With(parts: parts, decals: decals, frameList: frames);
+        return blueprint.With(parts: parts, decals: decals, frames: frames);
     }
 
     /// <summary>
@@ -280,6 +280,6 @@ public static class PartFrames
         }
         return parts == null && frames == null && decals == null
             ? blueprint
-            : blueprint.With(parts: parts, decals: decals, frameList: frames);
+            : blueprint.With(parts: parts, decals: decals, frames: frames);
     }
 }

@@ -89,7 +89,7 @@ public static class PartGridAdoption
             var (pcx, pcy) = PartPlacement.CentreMetres(def, part);
             Vec2D target = fromToTo.Apply(new Vec2D(pcx, pcy));
 
-            GridPart moved = part with { FrameId = targetFrameId };
+            GridPart moved = new GridPart(part) { FrameId = targetFrameId };
             // Only the orientation matters here, because PlacedAt below overwrites the grid and
             // offset position.
             for (int q = 0; q < turns; q++) moved = GridBlueprintMirror.RotatedAbout(moved, def, true, 0d, 0d);

@@ -99,7 +99,7 @@ public static class PartPlacement
         if (!part.Precise)
         {
             // A snapped part carries no metric remainder; a stray one is dropped.
-            if (part.OffsetXMetres != 0d || part.OffsetYMetres != 0d) return part with { OffsetXMetres = 0d, OffsetYMetres = 0d };
+            if (part.OffsetXMetres != 0d || part.OffsetYMetres != 0d) return new GridPart(part) { OffsetXMetres = 0d, OffsetYMetres = 0d };
             return part;
         }
 
@@ -109,7 +109,7 @@ public static class PartPlacement
         if (nx == 0 && ny == 0 && ox == part.OffsetXMetres && oy == part.OffsetYMetres && !double.IsNegative(part.OffsetXMetres) && !double.IsNegative(part.OffsetYMetres))
             return part;
 
-        return part with { GridX = part.GridX + nx, GridY = part.GridY + ny, OffsetXMetres = ox, OffsetYMetres = oy };
+        return new GridPart(part) { GridX = part.GridX + nx, GridY = part.GridY + ny, OffsetXMetres = ox, OffsetYMetres = oy };
     }
 
     private static (long Whole, double Remainder) Split(double metres, double cell)
@@ -147,9 +147,9 @@ public static class PartPlacement
         // The snapped form is used only when the origin and the turned size both fit the lattice.
         // Otherwise the part is stored precise, and Normalize folds whole cells into its grid.
         if (IsWholeCells(x0Metres) && IsWholeCells(y0Metres) && IsWholeCells(w) && IsWholeCells(h))
-            return part with { Precise = false, OffsetXMetres = 0d, OffsetYMetres = 0d, GridX = (long)Math.Round(x0Metres / cell), GridY = (long)Math.Round(y0Metres / cell) };
+            return new GridPart(part) { Precise = false, OffsetXMetres = 0d, OffsetYMetres = 0d, GridX = (long)Math.Round(x0Metres / cell), GridY = (long)Math.Round(y0Metres / cell) };
 
-        return Normalize(part with { Precise = true, GridX = 0, GridY = 0, OffsetXMetres = x0Metres, OffsetYMetres = y0Metres });
+        return Normalize(new GridPart(part) { Precise = true, GridX = 0, GridY = 0, OffsetXMetres = x0Metres, OffsetYMetres = y0Metres });
     }
 
     /// <summary>Returns <paramref name="part"/> shifted by a metre delta: whole-cell deltas move the integer cell, anything else places the part
@@ -161,7 +161,7 @@ public static class PartPlacement
 
         // A whole-cell delta keeps the part's current form and its metric remainder.
         if (IsWholeCells(dxMetres) && IsWholeCells(dyMetres))
-            return part with
+            return new GridPart(part)
             {
                 GridX = part.GridX + (long)Math.Round(dxMetres / cell),
                 GridY = part.GridY + (long)Math.Round(dyMetres / cell),
@@ -170,7 +170,7 @@ public static class PartPlacement
         double x0 = part.OriginXMetres + dxMetres;
         double y0 = part.OriginYMetres + dyMetres;
         // Without a definition the size is unknown, so the part stays precise.
-        return def != null ? PlacedAt(part, def, x0, y0) : Normalize(part with { Precise = true, GridX = 0, GridY = 0, OffsetXMetres = x0, OffsetYMetres = y0 });
+        return def != null ? PlacedAt(part, def, x0, y0) : Normalize(new GridPart(part) { Precise = true, GridX = 0, GridY = 0, OffsetXMetres = x0, OffsetYMetres = y0 });
     }
 
     /// <summary>True when two parts' rectangles share an edge at all.</summary>

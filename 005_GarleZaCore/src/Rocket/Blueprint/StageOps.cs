@@ -42,7 +42,7 @@ public static class StageOps
             // calibration.
             if (ids.Count == 0 && stage.SasCalibration == null && !keepEmpty) continue;
             (IReadOnlySet<string> off, IReadOnlySet<string> forceOn, IReadOnlyDictionary<string, StagedAction> actions)
-                = StageSpec.ActionSubsets(stage, ids, map: null);
+                = StageSpec.ActionSubsets(stage, ids, idMap: null);
             result.Add(new StageSpec
             {
                 PartIds = ids, OffIds = off, ForceOnIds = forceOn, Actions = actions, SasCalibration = stage.SasCalibration,
@@ -149,7 +149,7 @@ public static class StageOps
                 List<string> ids = new(stage.PartIds);
                 ids.Remove(partId);
                 (IReadOnlySet<string> off, IReadOnlySet<string> forceOn, IReadOnlyDictionary<string, StagedAction> actions)
-                    = StageSpec.ActionSubsets(stage, ids, map: null);
+                    = StageSpec.ActionSubsets(stage, ids, idMap: null);
                 result[stageIndex] = new StageSpec
                 {
                     PartIds = ids, OffIds = off, ForceOnIds = forceOn, Actions = actions,
@@ -166,7 +166,7 @@ public static class StageOps
             // A newly added part is appended after the existing ones.
             List<string> ids = new(stage.PartIds) { partId };
             (IReadOnlySet<string> off, IReadOnlySet<string> forceOn, IReadOnlyDictionary<string, StagedAction> actions)
-                = StageSpec.ActionSubsets(stage, ids, map: null);
+                = StageSpec.ActionSubsets(stage, ids, idMap: null);
             result[stageIndex] = new StageSpec
             {
                 PartIds = ids, OffIds = off, ForceOnIds = forceOn, Actions = actions,
@@ -220,7 +220,7 @@ public static class StageOps
             else if (!ids.Contains(partId)) ids.Add(partId);
         }
         (IReadOnlySet<string> off, IReadOnlySet<string> forceOn, IReadOnlyDictionary<string, StagedAction> actions)
-            = StageSpec.ActionSubsets(stage, ids, map: null);
+            = StageSpec.ActionSubsets(stage, ids, idMap: null);
         result[stageIndex] = new StageSpec
         {
             PartIds = ids, OffIds = off, ForceOnIds = forceOn, Actions = actions,
@@ -266,7 +266,7 @@ public static class StageOps
                 if (copies.TryGetValue(id, out string twin) && !stage.Contains(twin)) ids.Add(twin);
             }
             (IReadOnlySet<string> off, IReadOnlySet<string> forceOn, IReadOnlyDictionary<string, StagedAction> actions)
-                = StageSpec.ActionSubsets(stage, ids, map: null);
+                = StageSpec.ActionSubsets(stage, ids, idMap: null);
             // The grown sets are allocated only when some twin inherits an off, force-on or mapped
             // action. Otherwise the subsets from ActionSubsets are used as-is.
             HashSet<string>? offGrown = null;

@@ -85,11 +85,11 @@ public static class StructurePartition
             }
             else
             {
-                // Dock and capture bonds are judged as cap-to-cap, all other bonds as extension
-                // port to extension port.
+                // Dock and capture bonds are judged as dock-to-dock, all other bonds as structural
+                // face to structural face.
                 var surface = bond.Kind is BondKind.Dock or BondKind.Capture;
                 pFace = cFace = surface
-                    ? FaceKind.Cap : FaceKind.ExtensionPort;
+                    ? FaceKind.Dock : FaceKind.Structural;
                 axis = new FacePair(false, false);
             }
             if (!predicate(pPart, pDef, pFace, cPart, cDef, cFace, axis))

@@ -101,7 +101,7 @@ public static class TankTaperResolver
                 continue;
 
             var effW = PartOrientation.EffectiveMetres(def, p).WidthMetres;
-            var faceLen = PartOrientation.EffectiveCells(def, p).WidthCells;
+            var faceLen = PartOrientation.EffectiveCells(def, p).Width;
 
             // Insets found by the cell probe are corrected for the part's
             // sub-cell width; exact probes are taken as they are.
@@ -413,8 +413,8 @@ public static class TankTaperResolver
         }
         if (part.Precise)
             return new TankTaperInsets(topLeft, topRight, bottomLeft, bottomRight);
-        var faceLen = PartOrientation.EffectiveCells(def, part).WidthCells;
-        var effW = PartOrientation.EffectiveMetres(def, part).WidthMetres;
+        var faceLen = PartOrientation.EffectiveCells(def, part).Width;
+        var effW = PartOrientation.EffectiveMetres(def, part).Width;
         var absorbedTotal = faceLen * 0.2 - effW;
         var rot = part.Rotation & 3;
         var horizontalRight = rot == 0 || rot == 3;
@@ -441,7 +441,7 @@ public static class TankTaperResolver
             return (left, right, true);
         }
 
-        var faceLen = PartOrientation.EffectiveCells(def, part).WidthCells;
+        var faceLen = PartOrientation.EffectiveCells(def, part).Width;
         // minSweep starts past the last column and maxSweep before the first, so a face with no
         // qualifying neighbour ends with minSweep > maxSweep and gets zero insets, not full-width
         // ones.

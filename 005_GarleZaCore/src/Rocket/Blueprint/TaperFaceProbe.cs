@@ -29,9 +29,9 @@ internal static class TaperFaceProbe
 		BlueprintContactGraph graph, int partIndex, int worldDir, Func<PartDef, bool> shapes)
 	{
 		var span = PartPlacement.TrueCellSpan(def, part);
-		// Faces 0 and 2 run along X; faces 1 and 3 run along Z.
+		// Faces 0 and 2 run along X; faces 1 and 3 run along Y.
 		bool horiz = worldDir is 0 or 2;
-		double ownLat1 = horiz ? span.X1 : span.Z1, ownLat2 = horiz ? span.X2 : span.Z2;
+		double ownLat1 = horiz ? span.MinX : span.MinY, ownLat2 = horiz ? span.MaxX : span.MaxY;
 		// The range starts inverted, so if nothing overlaps, overlap1 stays above overlap2 and the
 		// method returns (0, 0).
 		double overlap1 = double.PositiveInfinity, overlap2 = double.NegativeInfinity;
@@ -41,7 +41,7 @@ internal static class TaperFaceProbe
 			if (ShapingNeighbour(graph, contacts[e], partIndex, worldDir, shapes) is not { } n)
 				continue;
 			var nSpan = PartPlacement.TrueCellSpan(n.Def, n.Part);
-			double n1 = horiz ? nSpan.X1 : nSpan.Z1, n2 = horiz ? nSpan.X2 : nSpan.Z2;
+			double n1 = horiz ? nSpan.MinX : nSpan.MinY, n2 = horiz ? nSpan.MaxX : nSpan.MaxY;
 			double lo = Math.Max(ownLat1, n1), hi = Math.Min(ownLat2, n2);
 			// Neighbours that overlap by 0.0001 or less only meet at an edge, so they are ignored.
 			if (hi - lo <= 0.0001)

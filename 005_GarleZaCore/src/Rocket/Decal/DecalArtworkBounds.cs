@@ -16,7 +16,7 @@ public static class DecalArtworkBounds
     /// rotation of the decal’s local EffW×EffH rectangle with its per-corner
     /// offsets applied and, when mirrored, flipped horizontally.</summary>
     public static (double MinX, double MinY, double MaxX, double MaxY) Of(
-        GarleZa.Core.Rocket.Blueprint.Decal decal,
+        GarleZa.Core.Rocket.Decal.Decal decal,
         double offsetX = 0.0, double offsetY = 0.0)
     {
         double cx = decal.GridX + decal.SubX + decal.GridEffW * 0.5 + offsetX;

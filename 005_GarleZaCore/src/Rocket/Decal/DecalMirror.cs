@@ -8,7 +8,7 @@ public static class DecalMirror
     /// <summary>The mirror of <paramref name="d"/> across a vertical axis. Placement is the caller's problem.</summary>
     public static Decal FlipHorizontal(Decal d) =>
         // The flip keeps the same cells; only its left/right identity changes.
-        d with
+        new Decal(d)
         {
             Rotation = (4 - d.Rotation) % 4, FreeAngleDeg = -d.FreeAngleDeg,
             MirrorX = !d.MirrorX
@@ -16,7 +16,7 @@ public static class DecalMirror
 
     /// <summary>The same symbol flipped top/bottom.</summary>
     public static Decal FlipVertical(Decal d) =>
-        d with
+        new Decal(d)
         {
             Rotation = ((2 - d.Rotation) % 4 + 4) % 4, FreeAngleDeg = -d.FreeAngleDeg,
             MirrorX = !d.MirrorX
@@ -40,6 +40,6 @@ public static class DecalMirror
             sx = 0;
         }
         // Part links are cleared; callers that place the copy on parts set them again.
-        return FlipHorizontal(d) with { InstanceId = newInstanceId, GridX = gx, SubX = sx, TargetPartInstanceIds = null, AnchorPartInstanceId = null };
+        return new Decal(FlipHorizontal(d)) { InstanceId = newInstanceId, GridX = gx, SubX = sx, TargetPartInstanceIds = null, AnchorPartInstanceId = null };
     }
 }

@@ -93,7 +93,7 @@ public static class DecalMirrorTwin
             // generator is called once per copy made.
             if (!DecalMirrorPlacement.TryCreateTwin(decal, axisX, decal.InstanceId, out var moved))
                 continue;
-            var c = moved with { InstanceId = nextInstanceId() };
+            var c = new Decal(moved) { InstanceId = nextInstanceId() };
             sorted.Add(c);
             copies.Add(c);
         }
@@ -128,7 +128,7 @@ public static class DecalMirrorTwin
             // twin alone.
             if (ids.Count == 0)
                 ids.Add(twinPartId);
-            var copy = moved with
+            var copy = new Decal(moved)
             {
                 InstanceId = nextInstanceId(), TargetPartInstanceIds = ids,
                 AnchorPartInstanceId = decal.AnchorPartInstanceId is null ? null : twinPartId
@@ -206,7 +206,7 @@ public static class DecalMirrorTwin
             image = DecalMirror.FlipHorizontal(image);
         // Asset, image, frame, part links and id stay the twin's own; only shape, position and
         // turn come from the image.
-        return twin with
+        return new Decal(twin)
         {
             GridX = image.GridX, GridY = image.GridY, SubX = image.SubX, SubY = image.SubY,
             WidthCells = image.WidthCells, HeightCells = image.HeightCells,

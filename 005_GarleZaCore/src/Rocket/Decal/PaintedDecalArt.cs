@@ -373,7 +373,7 @@ public static class PaintedDecalArt
 
         // The bleed runs after cropping so the padded colour lands inside the final bounds.
         DecalCoverage.BleedTransparent(rgba, width, height, 2);
-        return new FlatImage(rgba, width, height);
+        return new FlatImage(rgba, width, height, flat.Scale);
     }
 
     /// <summary>

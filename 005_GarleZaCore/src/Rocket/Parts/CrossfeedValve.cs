@@ -12,7 +12,7 @@ public static class CrossfeedValve
 
     /// <summary>true: a structural joint part.</summary>
     public static bool IsJoint(PartDef def) =>
-        def.JointKind is JointKind.Explicit or JointKind.Aligned;
+        def.JointKind is JointKind.Revolute or JointKind.Prismatic;
 
     /// <summary>true: a valve-capable part that is not a joint.</summary>
     public static bool StagesAsValve(PartDef def) => Supports(def) && !IsJoint(def);
@@ -32,10 +32,10 @@ public static class CrossfeedValve
         if (!Supports(def)) return FacePairing.CarriesFuel(face);
         // A closed valve blocks every face, including faces that ordinarily carry fuel.
         if (!part.CrossfeedOpen) return false;
-        if (FacePairing.CarriesFuel(face) || face is FaceKind.RadialInner or FaceKind.RadialOuter)
+        if (FacePairing.CarriesFuel(face) || face is FaceKind.MountReceiver or FaceKind.Mount)
             return true;
-        // Docking ports also pass fuel through their axial faces.
-        if (def!.Docking is not null && face is FaceKind.AxialTop or FaceKind.AxialBottom) return true;
+        // Docking ports also pass fuel through their docking face.
+        if (def!.Docking is not null && face is FaceKind.Dock) return true;
         // Joints additionally pass fuel through their structural face. Any other face stays
         // closed.
         return IsJoint(def) && face == FaceKind.Structural;

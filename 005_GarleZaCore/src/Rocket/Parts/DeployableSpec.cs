@@ -148,9 +148,8 @@ public sealed class DeployablePieceSpec
     /// <see cref="DeployableSpec.Pieces"/> list. Null places the piece at the part root.</summary>
     public string AttachTo { get; init; }
 
-    /// <summary>Where the attached piece's pivot rides the parent: the parent's own
-    /// pivot (<see cref="DeployableAttachAnchor.Pivot"/>) or the parent's rect-local CENTRE
-    /// (<see cref="DeployableAttachAnchor.Centre"/>).</summary>
+    /// <summary>Where the attached piece's pivot rides the parent: its centre (the default), its
+    /// tip, its start or its far X edge (<see cref="DeployableAttachAnchor"/>).</summary>
     public DeployableAttachAnchor AttachAt { get; init; }
 
     /// <summary>Whether the parent's rotation applies to this piece's <see cref="Translate"/> /
@@ -196,13 +195,6 @@ public sealed class DeployablePieceSpec
 
         return DeployableEasingCurve.Apply(Easing, linear);
     }
-}
-
-/// <summary>Shape of a deployed collision replacement.</summary>
-public enum DeployableCollisionShape
-{
-    /// <summary>A cone-shaped collision replacement.</summary>
-    ExhaustCone = 0,
 }
 
 /// <summary>Collision shape that replaces one mechanism piece while a
@@ -395,8 +387,6 @@ public static class DeployableTrack
     }
 }
 
-public enum DeployableEasing { Linear, EaseIn, EaseOut, EaseInOut, Overshoot }
-
 public static class DeployableEasingCurve
 {
     public static double Apply(DeployableEasing easing, double t)
@@ -419,15 +409,4 @@ public static class DeployableEasingCurve
     }
 }
 
-/// <summary>
-/// Attachment frame for a child <see cref="DeployablePieceSpec.AttachTo"/> anchor: which point of the parent the
-/// child's pivot rides while the parent moves.
-/// </summary>
-public enum DeployableAttachAnchor
-{
-    /// <summary>The parent's pivot.</summary>
-    Pivot,
 
-    /// <summary>The parent's rect-local CENTRE.</summary>
-    Centre,
-}

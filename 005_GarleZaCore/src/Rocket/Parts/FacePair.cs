@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Rocket.Planet;
 
 namespace GarleZa.Core.Rocket.Parts;
 

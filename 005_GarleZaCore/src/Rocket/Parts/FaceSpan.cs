@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GarleZa.Core.Rocket.Planet;
 
 namespace GarleZa.Core.Rocket.Parts;
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GarleZa.Foundation;
-using GarleZa.Paint;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Core.Rocket.Parts;
 
@@ -178,7 +175,7 @@ public sealed record FlameStyle
     /// <summary>
     /// This returns one cached instance per fuel, shared by every caller. Records are init-only, so
     /// a caller changes a look with a `with` copy and never touches the shared preset. Any fuel not
-    /// listed here, FuelType.None included, gets the kerolox look.
+    /// listed here, FuelType.ElectricCharge included, gets the kerolox look.
     /// </summary>
     public static FlameStyle ForFuel(FuelType fuel) => fuel switch
     {
@@ -273,9 +270,9 @@ public sealed record FlameStyle
         // The Rcs value is read once, so the null test and the pattern match both see the same
         // object.
         var rcs = def.Rcs;
-        // A part with no Rcs, or an Rcs whose FuelType is None, falls through to the cold-gas
+        // A part with no Rcs, or an Rcs whose FuelType is ElectricCharge, falls through to the cold-gas
         // preset. A fuelled RCS with an unlisted fuel gets the kerolox look through ForFuel.
-        return rcs?.Flame ?? (rcs is { FuelType: not FuelType.None } r ? FlameStyle.ForFuel(r.FuelType) : RcsPreset);
+        return rcs?.Flame ?? (rcs is { FuelType: not FuelType.ElectricCharge } r ? FlameStyle.ForFuel(r.FuelType) : RcsPreset);
     }
 
     /// <summary>

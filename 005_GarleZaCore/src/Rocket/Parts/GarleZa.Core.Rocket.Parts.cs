@@ -1,7 +1,5 @@
 using System.Linq;
 using GarleZa.Core.Maths;
-using GarleZa.Foundation;
-using GarleZa.PlanetArt;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Sim;
@@ -70,6 +68,8 @@ namespace GarleZa.Core.Rocket.Parts
         Solid,
         Ion,
         Nuclear,
+        /// <summary>No propellant: an RCS or drive that runs on the electric network alone (cold-gas look).</summary>
+        ElectricCharge,
     }
 
     /// <summary>

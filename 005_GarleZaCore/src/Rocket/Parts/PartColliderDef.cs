@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using GarleZa.Core.Maths;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Core.Rocket.Parts;
 

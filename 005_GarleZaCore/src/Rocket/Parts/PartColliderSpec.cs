@@ -20,8 +20,3 @@ public sealed class PartColliderSpec
     public IReadOnlyList<PartColliderPolygon> Polygons { get; init; } =
         Array.Empty<PartColliderPolygon>();
 }
-
-public sealed class PartColliderPolygon
-{
-    public IReadOnlyList<Vec2D> Points { get; init; } = Array.Empty<Vec2D>();
-}

@@ -6,7 +6,7 @@ namespace GarleZa.Core.Rocket.Parts;
 /// One part definition as the catalog holds it: size, mass, art, faces, thermal data and the optional
 /// behaviour component blocks (engine, tank, crew, ...) that make it what it is.
 /// </summary>
-public sealed record PartDef
+public sealed partial record PartDef
 {
     public PartDef() { }
 
@@ -137,10 +137,10 @@ public sealed record PartDef
     public bool NaturalObject { get; init; }
     public IReadOnlyList<string> Tags { get; init; } = [];
     public string? BuilderCategory { get; init; }
-    public FaceKind FaceTop { get; init; } = FaceKind.Solid;
-    public FaceKind FaceBottom { get; init; } = FaceKind.Solid;
-    public FaceKind FaceLeft { get; init; } = FaceKind.Solid;
-    public FaceKind FaceRight { get; init; } = FaceKind.Solid;
+    public FaceKind FaceTop { get; init; } = FaceKind.Structural;
+    public FaceKind FaceBottom { get; init; } = FaceKind.Structural;
+    public FaceKind FaceLeft { get; init; } = FaceKind.Structural;
+    public FaceKind FaceRight { get; init; } = FaceKind.Structural;
     /// <summary>True when the file named face kinds; otherwise they are derived from the texture.</summary>
     public bool FaceKindsAuthored { get; init; }
     public FaceSpan? FaceTopSpan { get; init; }
@@ -163,6 +163,4 @@ public sealed record PartDef
     /// <summary>Reaction wheel torque, N·m; 0 for none.</summary>
     public double ReactionWheelTorque { get; init; }
 
-    /// <summary>True when the file named face kinds (see <see cref="FaceKindsAuthored"/>).</summary>
-    public bool HasAuthoredFaceKinds => FaceKindsAuthored;
 }

@@ -92,8 +92,8 @@ public sealed class EngineSpec
     public bool ThrustScalesWithPressure => AirBehaviour == EngineAirBehaviour.NeedsAir;
 
     /// <summary>True when the engine depends on a surrounding medium.</summary>
-    public bool NeedsMedium => AirBehaviour is EngineAirBehaviour.FullyDependent
-        or EngineAirBehaviour.BiDependent;
+    public bool NeedsMedium => AirBehaviour is EngineAirBehaviour.NeedsAir
+        or EngineAirBehaviour.NeedsWater;
 
     /// <summary>What happens when the engine loses its air supply.</summary>
     public EngineAirFailure AirFailure { get; init; }

@@ -21,8 +21,8 @@ public static class SolidPropellant
     public const double CaseInertFraction = 0.075;
 
     /// <summary>
-    /// Only a tank with capacity, no authored custom fuel and a fuel type from PropaneLox to
-    /// Hydrogen can be loaded. TankFuelLoad uses the same rule for custom loads.
+    /// Only a tank with capacity, no authored custom fuel and a liquid fuel type (Kerolox to
+    /// Hypergolic) can be loaded. TankFuelLoad uses the same rule for custom loads.
     /// </summary>
     public static bool CanLoadSolid(PartDef def)
     {
@@ -31,7 +31,7 @@ public static class SolidPropellant
         // The range check follows FuelType declaration order. Inserting or reordering members
         // changes which tanks qualify.
         return tank is { Capacity: > 0, CustomFuel: null }
-            && tank.FuelType is >= FuelType.PropaneLox and <= FuelType.Hydrogen;
+            && tank.FuelType is >= FuelType.Kerolox and <= FuelType.Hypergolic;
     }
 
     /// <summary>A tank mounted with solid propellant.</summary>

@@ -1,0 +1,8 @@
+namespace GarleZa.Core.Sim;
+
+public static partial class EvaDraftConstruction
+{
+    /// <summary>An edit refused before anything was priced or placed.</summary>
+    private static EditPrepared Refusal(EvaBuildRefusal reason)
+        => new(reason, null!, null!, Array.Empty<Rocket.Blueprint.GridPart>(), Array.Empty<Rocket.Blueprint.GridPart>(), null!);
+}

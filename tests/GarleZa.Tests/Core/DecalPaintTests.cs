@@ -1,0 +1,92 @@
+using GarleZa.Core.Rocket.Decal.Paint;
+
+namespace GarleZa.Tests.Core;
+
+/// <summary>Painting a decal and getting the picture back from its recipe, as the builder's paint tool does.</summary>
+public class DecalPaintTests
+{
+    private const uint Blue = 0xFF2050E0, Red = 0xFFE04040, Green = 0xFF20C040;
+
+    private static readonly PaintOp Stroke = new()
+    {
+        Kind = PaintOpKind.Whole, Brush = StockBrushes.HardRound, Argb = Blue,
+        Points = [new(0.5, -0.5, 1, 0), new(3.5, -0.5, 1, 100)],
+    };
+
+    private static readonly PaintOp Fill = new()
+    {
+        Kind = PaintOpKind.Fill, Argb = Red, Tolerance = 0.1,
+        Seeds = [new FillSeed(100, 250, new PixelRect(0, 200, 512, 100))],
+    };
+
+    private static PaintSession Session(params PaintOp[] ops) =>
+        new() { Start = PaintStartKind.Blank, PixelsPerCell = 128, Ops = ops, Commit = null };
+
+    private static PaintCanvas Run(PaintSession session) =>
+        PaintReplay.RunOps(PaintReplay.StartCanvas(session, null)!, session.Ops)!;
+
+    private static (byte R, byte G, byte B, byte A) Pixel(PaintCanvas canvas, int x, int y)
+    {
+        canvas.TryGetPixel(x, y, out var r, out var g, out var b, out var a);
+        return (r, g, b, a);
+    }
+
+    [Fact]
+    public void StrokeAndFillChangeTheirPixelsAndKeepTheRest()
+    {
+        var canvas = Run(Session(Stroke, Fill));
+        Assert.Equal((0x20, 0x50, 0xE0, 255), Pixel(canvas, 256, 64));
+        Assert.Equal(255, Pixel(canvas, 64, 64).A);
+        Assert.Equal((0xE0, 0x40, 0x40, 255), Pixel(canvas, 100, 250));
+        Assert.Equal((0xE0, 0x40, 0x40, 255), Pixel(canvas, 511, 299));
+        foreach (var (x, y) in new[] { (256, 20), (256, 110), (10, 64), (100, 199), (100, 300), (512, 250) })
+            Assert.Equal(0, Pixel(canvas, x, y).A);
+    }
+
+    [Fact]
+    public void FillInsideAStrokeRecoloursOnlyTheStroke()
+    {
+        var recolour = new PaintOp
+        {
+            Kind = PaintOpKind.Fill, Argb = Green, Tolerance = 0.05,
+            Seeds = [new FillSeed(256, 64, new PixelRect(0, 0, 1024, 1024))],
+        };
+        var canvas = Run(Session(Stroke, Fill, recolour));
+        Assert.Equal((0x20, 0xC0, 0x40, 255), Pixel(canvas, 256, 64));
+        Assert.Equal((0xE0, 0x40, 0x40, 255), Pixel(canvas, 100, 250));
+        Assert.Equal(0, Pixel(canvas, 256, 150).A);
+    }
+
+    [Fact]
+    public void RecipeRoundTripGivesTheSamePicture()
+    {
+        var session = Session(Stroke, Fill) with { Commit = new PaintCommit { Area = new PixelRect(0, 0, 512, 320), MaxEdge = 512 } };
+        var decoded = PaintRecipeCodec.TryDecode(PaintRecipeCodec.Encode(new PaintRecipe([session])));
+        Assert.NotNull(decoded);
+        var direct = Run(session);
+        var replayed = Run(decoded.Sessions.Single());
+        for (var x = 0; x < 512; x += 7)
+            for (var y = 0; y < 320; y += 7)
+                Assert.Equal(Pixel(direct, x, y), Pixel(replayed, x, y));
+    }
+
+    [Fact]
+    public void BlendModesFollowTheirRules()
+    {
+        byte[] pixel = [100, 100, 100, 128];
+        PaintBlending.BlendPixel(pixel, 0, 1, 0, 0, 1, PaintBlend.AlphaLock);
+        Assert.Equal(128, pixel[3]);
+        Assert.Equal(255, pixel[0]);
+
+        pixel = [100, 100, 100, 0];
+        PaintBlending.BlendPixel(pixel, 0, 1, 0, 0, 1, PaintBlend.AlphaLock);
+        Assert.Equal(0, pixel[3]);
+
+        pixel = [10, 20, 30, 255];
+        PaintBlending.BlendPixel(pixel, 0, 1, 1, 1, 1, PaintBlend.Behind);
+        Assert.Equal(new byte[] { 10, 20, 30, 255 }, pixel);
+
+        PaintBlending.BlendPixel(pixel, 0, 0, 0, 0, 1, PaintBlend.Erase);
+        Assert.Equal(0, pixel[3]);
+    }
+}
