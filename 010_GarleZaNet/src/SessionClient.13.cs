@@ -2,37 +2,15 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using GarleZa.Core.Content;
 using GarleZa.Core.Navigation;
-using GarleZa.Core.Navigation.Scaffold;
-using GarleZa.Core.Network;
-using GarleZa.Core.Saves;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Sim.Machine;
-using GarleZa.Core.Sim.Propulsion;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
-using GarleZa.Net.Universe;
 
 namespace GarleZa.Net;
 
 public sealed partial class SessionClient
 {
-    private readonly partial struct BubbleReported : IEquatable<BubbleReported>
-    {
-        public bool Equals(BubbleReported other) =>
-            EqualityComparer<double>.Default.Equals(ali, other.ali) &&
-            EqualityComparer<RailsState>.Default.Equals(alj, other.alj) &&
-            alk == other.alk;
-
-        public void Deconstruct(out double At, out RailsState Conic, out bool Sleeping)
-        {
-            At = this.At;
-            Conic = this.Conic;
-            Sleeping = this.Sleeping;
-        }
-    }
-
     public enum Phase { Connecting, Joined, Rejected, Disconnected, Reconnecting }
 
     public readonly record struct PeerBubble(ulong Clock, double Time, double Rate);

@@ -363,7 +363,7 @@ public sealed partial class SessionClient
             // Any result other than Sent falls back to the link, so input is never dropped just
             // because the packet route refused it.
             var sentOverPackets = packetSession is not null &&
-                packetSession.TrySendGame(PacketLane.PilotInput, _authorityPacket.AsSpan(0, length)) ==
+                packetSession.TrySendGame(PacketLane.Motion, _authorityPacket.AsSpan(0, length)) ==
                     PacketSendResult.Sent;
             if (sentOverPackets)
             {
@@ -380,7 +380,7 @@ public sealed partial class SessionClient
                 // A command the packet route did not take goes over the link, and so does every command
                 // on a native route.
                 var sendOverLink = groupSession is null
-                    || groupSession.TrySendGame(PacketLane.PilotCommand, _authorityPacket.AsSpan(0, length)) != PacketSendResult.Sent;
+                    || groupSession.TrySendGame(PacketLane.Control, _authorityPacket.AsSpan(0, length)) != PacketSendResult.Sent;
                 // On a native route a command goes over the link even when the packet route took
                 // it.
                 if (sendOverLink || _packetRouteNative) SessionHost.SendAuthorityPacket(_link, "pilot_command", _authorityPacket.AsSpan(0, length));

@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
-using GarleZa.Core.Build;
 using GarleZa.Core.Colony;
-using GarleZa.Core.Logistics;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Save;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Vehicle;
-using GarleZa.Net.Content;
-using GarleZa.Net.Save;
 using GarleZa.Net.Transport;
 
 namespace GarleZa.Net;

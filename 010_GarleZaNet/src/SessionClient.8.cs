@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using GarleZa.Content.Localization;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
 using GarleZa.Mods;

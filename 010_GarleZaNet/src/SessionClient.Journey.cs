@@ -426,7 +426,7 @@ public sealed partial class SessionClient
         // True when an engine toggle and an absolute throttle arrive in the same snapshot.
         bool instantToggle = snap.EngineToggle && snap.ThrottleAbsolute.HasValue;
         if (snap.ThrottleAbsolute.HasValue || snap.ThrottleDelta != 0)
-            if (world.ById(world.ActiveVesselId) is { } vessel) _journeyActions.Add(new PilotAction(PilotActionKind.Throttle, null, null, Math.Clamp(snap.ThrottleAbsolute ?? vessel.State.Throttle + snap.ThrottleDelta, 0, 1)));
+            if (world.ById(world.ActiveVesselId) is { } vessel) _journeyActions.Add(new PilotAction(PilotActionKind.SetThrottle, null, null, Math.Clamp(snap.ThrottleAbsolute ?? vessel.State.Throttle + snap.ThrottleDelta, 0, 1)));
         // The collector is created once and reused on later ticks.
         _collectJourneyAction ??= action => { _journeyActions.Add(action); return true; };
         SessionPilotInput.CaptureActions(snap, instantToggle, _collectJourneyAction);
@@ -482,7 +482,7 @@ public sealed partial class SessionClient
             return;
         _journeyActions.Add(current is { } value
             ? new PilotAction(PilotActionKind.StartTransfer, value.Source, value.Destination, (double)value.Kind)
-            : new PilotAction(PilotActionKind.CancelTransfer, null, null, 0));
+            : new PilotAction(PilotActionKind.StopTransfer, null, null, 0));
         _journeyTransferSent = current;
     }
 

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.Json.Nodes;
 using GarleZa.Content;
-using GarleZa.Core.Physics;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Foundation;
-using GarleZa.Foundation.Bodies;
 using GarleZa;
 using Vec2 = GarleZa.Core.Maths.Vec2D;
 

@@ -1,11 +1,6 @@
 using System.Text.Json.Nodes;
-using GarleZa.Core.Data;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Maneuvers;
-using GarleZa.Core.Orbits;
-using GarleZa.Core.Vehicles;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Factions;
 using GarleZa.Core.Galaxy;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;

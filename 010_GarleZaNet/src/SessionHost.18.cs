@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
-using GarleZa.Core.AI;
-using GarleZa.Core.Data;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
@@ -398,7 +396,7 @@ public sealed partial class SessionHost {
         CrewOwners = new Dictionary<string, string>()
     };
 
-    void Broadcast(JsonObject message, Peer? except, string? changedVesselId = null, VesselArtWire.EncodedVessel? art = null, WorldState? world = null) =>
+    void Broadcast(JsonObject message, Peer? except = null, string? changedVesselId = null, VesselArtWire.EncodedVessel? art = null, WorldState? world = null) =>
         BroadcastExcept(message, except, null, changedVesselId, art, world);
 
     void BroadcastExcept(JsonObject message, Peer? except, List<Peer>? alsoExcept,

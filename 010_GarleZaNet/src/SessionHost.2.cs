@@ -1,7 +1,5 @@
 using System.Text.Json.Nodes;
 using GarleZa.Content;
-using GarleZa.Core.Geometry;
-using GarleZa.Core.Planets;
 using GarleZa.PlanetArt;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
@@ -281,15 +279,15 @@ public sealed partial class SessionHost
                 peer.PacketInputPacketsReceived++;
                 ReceiveAuthorityInput(peer, payload, peer.PacketRouteNative);
             }
-            else if (header.Lane == PacketLane.Prediction &&
+            else if (header.Lane == PacketLane.Control &&
                      _authorityPilots.TryGetValue(peer.Id, out var binding) &&
                      _authorityPilotDomains.TryGetValue(peer.Id, out var packetDomain) &&
                      SubmitAuthorityCommand(peer, binding, packetDomain, payload, out var receiptCommand))
             {
                 var size = PilotCommandCodec.WriteAck(_authorityPacket.AsSpan(), binding.Address, binding.Acknowledge(receiptCommand.Id));
-                // If the Prediction lane does not queue the receipt, it goes over the link
+                // If the Control lane does not queue the receipt, it goes over the link
                 // instead.
-                if (peer.PacketSession.TrySendGame(PacketLane.Prediction, _authorityPacket.AsSpan(0, size)) != PacketSendResult.Queued)
+                if (peer.PacketSession.TrySendGame(PacketLane.Control, _authorityPacket.AsSpan(0, size)) != PacketSendResult.Queued)
                 {
                     SendAuthorityPacket(peer.Link, AuthorityReceipt, _authorityPacket.AsSpan(0, size));
                 }

@@ -5,20 +5,14 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Construction;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.Input;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Rails;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.Content.Parts;
-using GarleZa.Core.Structure;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
 using GarleZa.Persistence;
-using GarleZa.Foundation.Registry;
 using static System.FormattableString;
 
 namespace GarleZa.Net;
@@ -157,7 +151,7 @@ public sealed partial class SessionHost
     /// <summary>Applies one player's input packet in that player's own reference domain.</summary>
     private bool SubmitAuthorityInput(Peer peer, PilotAuthorityBinding binding, AuthorityDomainRuntime runtime, ReadOnlySpan<byte> packet, out int accepted)
     {
-        if (!runtime.Authority.TrySubmitInput(binding, PacketLane.Input, packet, _acceptedInputs, out accepted)) return false;
+        if (!runtime.Authority.TrySubmitInput(binding, PacketLane.Motion, packet, _acceptedInputs, out accepted)) return false;
         if (peer != null)
         {
             // Also bounded by the buffer length, so a count larger than _acceptedInputs never
@@ -308,7 +302,7 @@ public sealed partial class SessionHost
                         _relayPacket, out var length)) break;
                     // A send that is not queued ends this viewer's turn. Its remaining inputs are
                     // not retried, because the relay is cleared below.
-                    if (target.PacketSession.TrySendGame(PacketLane.Realtime, _relayPacket.AsSpan(0, length)) != QueuedSendResult.Queued) break;
+                    if (target.PacketSession.TrySendGame(PacketLane.Motion, _relayPacket.AsSpan(0, length)) != QueuedSendResult.Queued) break;
                     ForwardedInputPacketsSent++;
                 }
             }

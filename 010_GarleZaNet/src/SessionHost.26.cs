@@ -8,11 +8,6 @@ using GarleZa.Net.Transport;
 namespace GarleZa.Net;
 
 public sealed partial class SessionHost {
-  public readonly partial struct ControlPromptInfo : IEquatable<ControlPromptInfo> {
-    public bool Equals(ControlPromptInfo other) =>
-      EqualityComparer<string>.Default.Equals(aoj, other.aoj) && EqualityComparer<string>.Default.Equals(aok, other.aok)
-      && EqualityComparer<string>.Default.Equals(aol, other.aol) && EqualityComparer<double>.Default.Equals(aom, other.aom);
-    public void Deconstruct(out string VesselId, out string RequesterId, out string RequesterName, out double Age) { VesselId = this.VesselId; RequesterId = this.RequesterId; RequesterName = this.RequesterName; Age = this.Age; } }
   private sealed class ControlAsk {
     internal required string VesselId;
     internal required string RequesterId;
@@ -351,6 +346,6 @@ public sealed partial class SessionHost {
     public long PacketRouteRejected => PacketSession?.RejectedRoutePackets ?? 0;
     public int PacketBufferedReceiveBytes => PacketSession?.BufferedReceiveBytes ?? 0;
   }
-  internal readonly record struct AuthorityMotionPublication(double SentAt, RailsState Rails, string BodyId,
+  internal readonly partial record struct AuthorityMotionPublication(double SentAt, RailsState Rails, string BodyId,
                                                              bool Sleeping = false, int StillRecords = 0, bool Unsendable = false);
 }

@@ -4,12 +4,10 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Addons;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation.Input;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
 

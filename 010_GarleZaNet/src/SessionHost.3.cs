@@ -3,19 +3,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using GarleZa.Content;
-using GarleZa.Core.Flight;
-using GarleZa.Core.Serialization;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Sim.Bodies;
-using GarleZa.Core.Sim.Terrain;
-using GarleZa.Core.Sim.Terrain.Network;
 using GarleZa.Net.Authority;
-using GarleZa.Net.Bridge;
-using GarleZa.Net.Config;
-using GarleZa.Net.Content;
-using GarleZa.Net.Lobby;
-using GarleZa.Net.StockRoster;
-using GarleZa.Net.Security;
 using GarleZa.Net.Transport;
 
 namespace GarleZa.Net;
@@ -573,9 +562,9 @@ public sealed partial class SessionHost : IDisposable
         // subject or target.
         if (action.Kind == PilotActionKind.Moor && OtherPlayerOwning(action.SubjectId, id) != null)
             return null;
-        if (action.Kind == PilotActionKind.CraftEnterSeat)
+        if (action.Kind == PilotActionKind.EvaBuild)
             return EvaBuildForbidden(id, binding, runtime, action) ? null : StampEvaBuildPayer(id, binding, runtime, action);
-        if (action.Kind == PilotActionKind.ColonyRefuelClaim) return AuthorizeColonyRefuel(id, binding, runtime, action);
+        if (action.Kind == PilotActionKind.ColonyRefuel) return AuthorizeColonyRefuel(id, binding, runtime, action);
         if ((action.Kind == PilotActionKind.ClaimControl || action.Kind == PilotActionKind.ConductLease)
             && OtherPlayerOwning(action.TargetId, id) != null) return null;
         if (action.Kind == PilotActionKind.Board
@@ -592,7 +581,7 @@ public sealed partial class SessionHost : IDisposable
         // craft. That means it holds the lease, is the host on an unleased craft, or has host
         // powers or takeover enabled and CanTakeOver agrees. Otherwise the action goes through
         // with Value 1.0, and a locked craft adds a ride-along notice.
-        if (action.Kind != PilotActionKind.BoardNow ||
+        if (action.Kind != PilotActionKind.Board ||
             runtime.Encounter.State.ById(binding.Pilot.VesselId) is not { } suit) return action;
         EvaBoardCandidate? candidate = EvaResolver.FindBoardCandidate(
             runtime.Encounter.State, suit,

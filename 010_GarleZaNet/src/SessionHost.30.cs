@@ -1,17 +1,12 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text.Json;
-using GarleZa.Content.MajorBodies;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.Core.VesselDesign;
-using GarleZa.Net.Pda;
-using GarleZa.Net.Security;
 using GarleZa.Persistence;
-using GarleZa.Persistence.PersistentSimulation;
 using GarleZa.PlanetArt;
 
 namespace GarleZa.Net;

@@ -1,12 +1,7 @@
 using System.Net.Sockets;
 using GarleZa.Content;
-using GarleZa.Core.Celestial;
-using GarleZa.Core.Math;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation.Coordinates;
-using GarleZa.Net.Auth;
 using GarleZa.Net.Authority;
-using GarleZa.Net.Combat;
 using GarleZa.Net.Transport;
 using GarleZa.PlanetArt;
 
@@ -441,7 +436,7 @@ public sealed partial class SessionHost
         bool sent;
         using (HostProfile.Measure("Motion.Flush"))
             sent = peer.PacketSession?.CanPlay == true
-                && peer.PacketSession.TrySendGame(PacketLane.State, peer.MotionBundle.Seal())
+                && peer.PacketSession.TrySendGame(PacketLane.Motion, peer.MotionBundle.Seal())
                     == PacketSendResult.Sent;
         HostProfile.AddBytes("Bytes.Bundles", peer.MotionBundle.Seal().Length);
         // Any successful flush ends the refusal streak.

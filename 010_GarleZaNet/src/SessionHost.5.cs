@@ -287,10 +287,6 @@ public sealed partial class SessionHost
 
 	internal void NoteOwnersChanged() => _ownersGeneration++;
 
-	/// <summary>Builder attribution is remembered per vessel and re-resolved only when its
-	/// blueprint, an owner table's size, or the owners generation changed.</summary>
-	private sealed record BuilderStamp(GarleZa.Core.Rocket.Blueprint.GridBlueprint Blueprint, int PartOwners, int CrewOwners, int Generation, string? Key);
-
 	internal int BuilderRecomputations { get; private set; }
 
 	private void StampCheatOwners(WorldState world)

@@ -1,14 +1,10 @@
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using GarleZa.Core.Build;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Util;
-using GarleZa.Core.Flight;
-using GarleZa.Net.Admin;
 using GarleZa.Net.Transport;
 
 namespace GarleZa.Net;

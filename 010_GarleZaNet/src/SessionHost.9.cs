@@ -5,9 +5,7 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
-using GarleZa.Content.Vessels;
 using GarleZa.PlanetArt;
-using VesselArtWire = GarleZa.Content.Vessels.VesselArtWire;
 
 namespace GarleZa.Net;
 

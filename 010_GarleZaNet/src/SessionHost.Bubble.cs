@@ -1,5 +1,4 @@
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Physics;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
@@ -89,7 +88,7 @@ public sealed partial class SessionHost
             // Without a packet route that took it, progress falls back to the
             // plain link at that link's own pace.
             bool needsPlain = packets == null ||
-                packets.TrySendGame(PacketLane.State, _authorityPacket.AsSpan(0, length)) != default;
+                packets.TrySendGame(PacketLane.Motion, _authorityPacket.AsSpan(0, length)) != default;
             // PlainStateDue paces the plain link separately from the route.
             if (needsPlain && PlainStateDue(peer, ref peer.PlainProgressAt))
                 SendAuthorityPacket(peer.Link, AuthorityProgress, _authorityPacket.AsSpan(0, length));

@@ -1,14 +1,7 @@
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Sim.Hazards;
-using GarleZa.Core.Sim.Orbit;
-using GarleZa.Net.Analysis;
 using GarleZa.Net.Authority;
-using GarleZa.Net.Exploration;
-using GarleZa.Net.Persistence;
-using GarleZa.Net.Services;
 using GarleZa.Net.Transport;
-using GarleZa.Net.Trust;
 using GarleZa.Persistence;
 using GarleZa.PlanetArt;
 

@@ -1,14 +1,6 @@
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Phases;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Sim.Hazards;
-using GarleZa.Core.Sim.Orbit;
-using GarleZa.Core.Sim.TwoBody;
 using GarleZa.Net.Authority;
-using GarleZa.Net.Exploration;
-using GarleZa.Net.Persistence;
-using GarleZa.Net.Services;
-using GarleZa.Net.Trust;
 using GarleZa.Persistence;
 
 namespace GarleZa.Net;

@@ -7,13 +7,9 @@ using System.Net.WebSockets;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Geometry;
-using GarleZa.Core.Maneuver;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
-using GarleZa.Net.PlanetArt;
 using GarleZa.Net.Transport;
-using GarleZa.Net.Voice;
 using WsWebSocket = System.Net.WebSockets.WebSocket;
 
 namespace GarleZa.Net;

@@ -1,21 +1,13 @@
 using System.Text.Json.Nodes;
 using GarleZa.Content;
 using GarleZa.Foundation;
-using GarleZa.Core.Book.Journey;
-using GarleZa.Core.Book.TheoryRegion;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Career;
-using GarleZa.Core.Env;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Missions;
-using GarleZa.Core.Monolith;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
-using GarleZa.Net.Messages;
-using GarleZa.Net.Orbital;
-using GarleZa.Net.Relay;
 using GarleZa.Net.Transport;
-using GarleZa.Content.World;
 namespace GarleZa.Net;
 
 /// <summary>

@@ -123,12 +123,12 @@ internal sealed class SessionPilotInput
             // Precedence: a Lagrange target wins over a vessel, a vessel over a body, and no
             // target sends ClearTarget.
             var navigationAction = navigation.LagrangeTarget is { } lagrange
-                ? new PilotAction(PilotActionKind.SelectLagrangeTarget, lagrange.PrimaryId,
+                ? new PilotAction(PilotActionKind.TargetLagrange, lagrange.PrimaryId,
                     lagrange.SecondaryId, lagrange.Number)
                 : navigation.TargetVesselId is not null
-                ? new PilotAction(PilotActionKind.SelectTargetVessel, navigation.TargetVesselId, null, 0)
+                ? new PilotAction(PilotActionKind.TargetVessel, navigation.TargetVesselId, null, 0)
                 : navigation.TargetBodyId is not null
-                ? new PilotAction(PilotActionKind.SelectTargetBody, navigation.TargetBodyId, null, 0)
+                ? new PilotAction(PilotActionKind.TargetBody, navigation.TargetBodyId, null, 0)
                 : new PilotAction(PilotActionKind.ClearTarget, null, null, 0);
             // Local target state is adopted only when the action is accepted; a refused enqueue
             // leaves the old values, so the same change is detected and tried again next capture.
@@ -152,47 +152,47 @@ internal sealed class SessionPilotInput
     internal static void CaptureActions(ControlInput input, bool ignitionKeepsThrottle,
         System.Func<PilotAction, bool> enqueue)
     {
-        if (input.EngineToggle && enqueue(new PilotAction(PilotActionKind.EngineIgnition, null, null,
+        if (input.EngineToggle && enqueue(new PilotAction(PilotActionKind.ToggleEngineMaster, null, null,
             ignitionKeepsThrottle ? 1 : 0)))
         {
             input.EngineToggle = false;
         }
-        Bool(enqueue, ref input.EngineForceOff, PilotActionKind.EngineShutdown);
+        Bool(enqueue, ref input.EngineForceOff, PilotActionKind.ForceEngineOff);
         Bool(enqueue, ref input.RcsToggle, PilotActionKind.ToggleRcs);
         Bool(enqueue, ref input.SasToggle, PilotActionKind.ToggleSas);
         if (input.SasModeRequest is { } sasMode && enqueue(new PilotAction(
-            PilotActionKind.SetSasMode, null, null, (double)sasMode)))
+            PilotActionKind.SasMode, null, null, (double)sasMode)))
         {
             input.SasModeRequest = null;
         }
         if (input.SasAngleOffsetRequest is { } sasAngleOffset && enqueue(new PilotAction(
-            PilotActionKind.SetSasAngleOffset, null, null, sasAngleOffset)))
+            PilotActionKind.SasOffset, null, null, sasAngleOffset)))
         {
             input.SasAngleOffsetRequest = null;
         }
         if (input.SasCalibrationRequest is { } sasCalibration && enqueue(new PilotAction(
-            PilotActionKind.CalibrateSasRoll, null, null, sasCalibration)))
+            PilotActionKind.SasCalibration, null, null, sasCalibration)))
         {
             input.SasCalibrationRequest = null;
         }
         if (input.SasAscentAltitudeRequest is { } sasAscentAltitude && enqueue(new PilotAction(
-            PilotActionKind.SetSasAscentAltitude, null, null, sasAscentAltitude)))
+            PilotActionKind.SasAscentAltitude, null, null, sasAscentAltitude)))
         {
             input.SasAscentAltitudeRequest = null;
         }
         if (input.SasAimAngleRequest is { } sasAimAngle && enqueue(new PilotAction(
-            PilotActionKind.SetSasAimAngle, null, null, sasAimAngle)))
+            PilotActionKind.SasAimAngle, null, null, sasAimAngle)))
         {
             input.SasAimAngleRequest = null;
         }
 
         Part(enqueue, ref input.FireSeparatorInstanceId, PilotActionKind.FireSeparator);
         Part(enqueue, ref input.ActivateLaunchEscapeInstanceId,
-            PilotActionKind.ActivateLaunchEscape);
+            PilotActionKind.LaunchEscape);
         Part(enqueue, ref input.ActivateFlightTerminationInstanceId,
-            PilotActionKind.ActivateFlightTermination);
+            PilotActionKind.FlightTermination);
         Part(enqueue, ref input.DetonateBombInstanceId, PilotActionKind.DetonateBomb);
-        Bool(enqueue, ref input.StageNextSeparator, PilotActionKind.StageOneSeparator);
+        Bool(enqueue, ref input.StageNextSeparator, PilotActionKind.StageNext);
         if (input.ActivateStageIndex is { } stage && enqueue(new PilotAction(
             PilotActionKind.ActivateStage, null, null, stage)))
         {
@@ -207,7 +207,7 @@ internal sealed class SessionPilotInput
             PilotActionKind.DeployParachute);
         if (input.ParachuteDeploymentRequest is { } parachuteDeployment && enqueue(new PilotAction(
             input.ParachuteDeploymentPartId is null
-            ? PilotActionKind.DeployMainParachutes
+            ? PilotActionKind.SetParachutesDeployment
             : PilotActionKind.SetParachuteDeployment,
             input.ParachuteDeploymentPartId,
             null,
@@ -221,7 +221,7 @@ internal sealed class SessionPilotInput
         Part(enqueue, ref input.ToggleDeployableInstanceId, PilotActionKind.ToggleDeployable);
         Part(enqueue, ref input.ToggleCabinLightsInstanceId, PilotActionKind.ToggleCabinLights);
         Part(enqueue, ref input.ToggleCargoBayInstanceId, PilotActionKind.ToggleCargoBay);
-        Part(enqueue, ref input.ToggleEngineInstanceId, PilotActionKind.ToggleEngineMode);
+        Part(enqueue, ref input.ToggleEngineInstanceId, PilotActionKind.ToggleEngine);
         Part(enqueue, ref input.ToggleWheelInstanceId, PilotActionKind.ToggleWheel);
         Part(enqueue, ref input.ToggleControlSurfaceInstanceId,
             PilotActionKind.ToggleControlSurface);
@@ -236,7 +236,7 @@ internal sealed class SessionPilotInput
             input.CrossfeedOpen = false;
         }
         if (input.WinchPartInstanceId is { } winchPart && enqueue(new PilotAction(
-            PilotActionKind.WinchCommand, winchPart, null, (double)input.WinchAction)))
+            PilotActionKind.Winch, winchPart, null, (double)input.WinchAction)))
         {
             input.WinchPartInstanceId = null;
             input.WinchAction = WinchCommand.Neutral;
@@ -246,7 +246,7 @@ internal sealed class SessionPilotInput
         Part(enqueue, ref input.ToggleGrabberInstanceId, PilotActionKind.ToggleGrabber);
         Part(enqueue, ref input.ToggleJointInstanceId, PilotActionKind.ToggleJoint);
         if (input.JointTargetInstanceId is { } jointTarget && enqueue(new PilotAction(
-            PilotActionKind.SetJointTarget, jointTarget, null, input.JointTargetAngle)))
+            PilotActionKind.JointTarget, jointTarget, null, input.JointTargetAngle)))
         {
             input.JointTargetInstanceId = null;
             input.JointTargetAngle = 0;
@@ -259,32 +259,32 @@ internal sealed class SessionPilotInput
             input.HingeSettingKind = default;
             input.HingeSettingValue = 0;
         }
-        Part(enqueue, ref input.UndockPortInstanceId, PilotActionKind.UndockPort);
+        Part(enqueue, ref input.UndockPortInstanceId, PilotActionKind.Undock);
         if (input.StationCommand is { } station && enqueue(new PilotAction(
-            PilotActionKind.StationCommand, null, null, (double)station)))
+            PilotActionKind.Station, null, null, (double)station)))
         {
             input.StationCommand = null;
         }
         // Both ids are required; with only one set nothing is sent and both stay in place.
         if (input.EvaExitPartInstanceId is { } evaPart && input.EvaExitCrewMemberId is { } evaCrew
-            && enqueue(new PilotAction(PilotActionKind.EvaExit, evaPart, evaCrew, 0)))
+            && enqueue(new PilotAction(PilotActionKind.ExitEva, evaPart, evaCrew, 0)))
         {
             input.EvaExitPartInstanceId = null;
             input.EvaExitCrewMemberId = null;
         }
-        Bool(enqueue, ref input.BoardRequested, PilotActionKind.EvaBoard);
-        Bool(enqueue, ref input.JumpRequested, PilotActionKind.EvaJump);
+        Bool(enqueue, ref input.BoardRequested, PilotActionKind.Board);
+        Bool(enqueue, ref input.JumpRequested, PilotActionKind.Jump);
         // The decal id may be null; the flag is planted either way.
         if (input.PlantFlagRequested && enqueue(new PilotAction(
-            PilotActionKind.EvaPlantFlag, input.PlantFlagDecalId, null, 0)))
+            PilotActionKind.PlantFlag, input.PlantFlagDecalId, null, 0)))
         {
             input.PlantFlagRequested = false;
             input.PlantFlagDecalId = null;
         }
-        Part(enqueue, ref input.RemoveFlagId, PilotActionKind.EvaRemoveFlag);
-        Bool(enqueue, ref input.GrabRockRequested, PilotActionKind.EvaGrabRock);
-        Bool(enqueue, ref input.ThrowRockRequested, PilotActionKind.EvaThrowRock);
-        Bool(enqueue, ref input.TakeRockRequested, PilotActionKind.EvaTakeRock);
+        Part(enqueue, ref input.RemoveFlagId, PilotActionKind.RemoveFlag);
+        Bool(enqueue, ref input.GrabRockRequested, PilotActionKind.GrabRock);
+        Bool(enqueue, ref input.ThrowRockRequested, PilotActionKind.ThrowRock);
+        Bool(enqueue, ref input.TakeRockRequested, PilotActionKind.TakeRock);
         if (input.EvaBuildVesselId is { } buildVessel && input.EvaBuildCommand is { } buildCommand
             && enqueue(new PilotAction(PilotActionKind.EvaBuild, buildVessel, buildCommand, 0)))
         {
@@ -298,16 +298,16 @@ internal sealed class SessionPilotInput
             input.ColonyRefuelVesselId = null;
             input.ColonyRefuelPlayerKey = null;
         }
-        Bool(enqueue, ref input.ToggleSidearmRequested, PilotActionKind.ToggleCrewSidearm);
-        Bool(enqueue, ref input.ToggleClipRequested, PilotActionKind.ToggleCrewClip);
-        Count(enqueue, ref input.FireSidearmPresses, PilotActionKind.FireCrewSidearm);
+        Bool(enqueue, ref input.ToggleSidearmRequested, PilotActionKind.ToggleSidearm);
+        Bool(enqueue, ref input.ToggleClipRequested, PilotActionKind.ToggleClip);
+        Count(enqueue, ref input.FireSidearmPresses, PilotActionKind.FireSidearm);
         Bool(enqueue, ref input.MirrorVesselRequested, PilotActionKind.MirrorVessel);
         if (input.RenameCrewMemberId is { } renameMember)
         {
             // A name that normalizes to null drops the rename without sending it.
             var normalizedName = CrewRoster.NormalizeName(input.RenameCrewName);
             if (normalizedName is null || enqueue(new PilotAction(
-                PilotActionKind.RenameCrewMember, renameMember, normalizedName, 0)))
+                PilotActionKind.RenameCrew, renameMember, normalizedName, 0)))
             {
                 input.RenameCrewMemberId = null;
                 input.RenameCrewName = null;
@@ -327,7 +327,7 @@ internal sealed class SessionPilotInput
             input.ProgramSignalValue = 0;
         }
         if (input.ProgramParameterName is { } programParameter && enqueue(new PilotAction(
-            PilotActionKind.ProgramParameter, programParameter, null, input.ProgramParameterValue)))
+            PilotActionKind.SetProgramParameter, programParameter, null, input.ProgramParameterValue)))
         {
             input.ProgramParameterName = null;
             input.ProgramParameterValue = 0;
@@ -361,7 +361,7 @@ internal sealed class SessionPilotInput
         PilotAction action;
         if (desired is { } requested)
         {
-            action = new PilotAction(PilotActionKind.BeginFuelTransfer,
+            action = new PilotAction(PilotActionKind.StartTransfer,
                 requested.Item1, requested.Item2, (double)requested.Item3);
             if (Enqueue(in action))
             {
@@ -384,7 +384,7 @@ internal sealed class SessionPilotInput
                 return;
             }
         }
-        action = new PilotAction(PilotActionKind.CancelFuelTransfer, null, null, 0);
+        action = new PilotAction(PilotActionKind.StopTransfer, null, null, 0);
         if (Enqueue(in action))
         {
             _transfer = null;
@@ -435,7 +435,7 @@ internal sealed class SessionPilotInput
         if (navigation.GravityAssistStage == GravityAssistStage.Inactive
             && navigation.GravityAssistStage != _gravityAssistStage)
         {
-            desired = PilotActionKind.ClearGravityAssist;
+            desired = PilotActionKind.DismissGravityAssist;
         }
         else if (navigation.GravityAssistSearchGeneration != _gravityAssistGeneration)
         {
@@ -447,7 +447,7 @@ internal sealed class SessionPilotInput
         else if (navigation.GravityAssistSearchStatus == GravityAssistSearchStatus.Complete
             && _gravityAssistStatus != GravityAssistSearchStatus.Complete)
         {
-            desired = PilotActionKind.RetainGravityAssist;
+            desired = PilotActionKind.SelectGravityAssist;
         }
         // A refused enqueue returns before adopting the received state, so the same transition is
         // detected and retried next capture; with nothing to send, the state is simply adopted.

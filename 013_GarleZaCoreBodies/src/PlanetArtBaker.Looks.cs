@@ -93,7 +93,9 @@ public static partial class PlanetArtBaker
     {
         /// <summary>Per band, for up to 43 bands; Train and TrainPhase per edge, so 44.</summary>
         public readonly float[] Chaos = new float[44], Rough = new float[44], Sharp = new float[44], Train = new float[44], TrainPhase = new float[44], Warm = new float[44];
-        public float Contrast, FestoonAmp, FestoonEq, FestoonK, FestoonWidth, Hot, HotX, HotY, HotZ, JetAmp, JetLatFreq, JetLonFreq, Mottle, PitchCos, PitchSin, PolarStart, Serration, ShearA1, ShearA2, ShearF1, ShearF2, ShearP1, ShearP2, Soft, StreakLat, StreakLon, TrainM, ValueGain, WaveAmp, WaveM, WavePhase;
+        public float Contrast, FestoonAmp, FestoonEq, FestoonK, FestoonWidth, Hot, HotX, HotY, HotZ, JetAmp, JetLatFreq, JetLonFreq, Mottle, PitchSin, PolarStart, Serration, ShearA1, ShearA2, ShearF1, ShearF2, ShearP1, ShearP2, Soft, StreakLat, StreakLon, TrainM, ValueGain, WaveAmp, WaveM, WavePhase;
+        /// <summary>Untilted (cos 1) unless the giant rolls a slight tilt.</summary>
+        public float PitchCos = 1f;
         public GasStorm[] Storms = Array.Empty<GasStorm>();
         public bool Dwarf;
         public int PolarKind, StormCount;

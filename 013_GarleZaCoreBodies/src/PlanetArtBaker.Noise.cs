@@ -73,8 +73,9 @@ public static partial class PlanetArtBaker
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static float Saturate(float x) => x < 0f ? 0f : x > 1f ? 1f : x;
 
+    /// <summary>From a to b by t; t comes first, as the callers write it.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private static float Lerp(float a, float b, float t) => a + (b - a) * t;
+    private static float Lerp(float t, float a, float b) => a + (b - a) * t;
 
     /// <summary>Hermite step from edge0 to edge1; edges may run downwards.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -121,9 +122,9 @@ public static partial class PlanetArtBaker
         float n010 = Grad(perm[ab], x, y1, z), n110 = Grad(perm[bb], x1, y1, z);
         float n001 = Grad(perm[aa + 1], x, y, z1), n101 = Grad(perm[ba + 1], x1, y, z1);
         float n011 = Grad(perm[ab + 1], x, y1, z1), n111 = Grad(perm[bb + 1], x1, y1, z1);
-        float y0 = Lerp(Lerp(n000, n100, u), Lerp(n010, n110, u), v);
-        float y1v = Lerp(Lerp(n001, n101, u), Lerp(n011, n111, u), v);
-        return Lerp(y0, y1v, w);
+        float y0 = Lerp(v, Lerp(u, n000, n100), Lerp(u, n010, n110));
+        float y1v = Lerp(v, Lerp(u, n001, n101), Lerp(u, n011, n111));
+        return Lerp(w, y0, y1v);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -56,6 +56,16 @@ public static partial class PlanetArtBaker
         float elevation = TerraField(c, d, x, y, z, c.OctavesFor(d.NoiseFreq, 8),
             out float qx, out float qy, out float qz, out float smooth, TerraLimbFineFade(c, z));
         if (c.Coast is not null && !c.Sphere) elevation = FollowCoast(c, d, elevation);
+        if (c.Liquid is { } liquid && !c.Sphere)
+        {
+            // The body's water map holds the coast: past the slack the sea line obeys it, and
+            // within it the height ramps across the line.
+            double texels = liquid.DistancePixelsAt(0.5 + c.PicX * DisplayCutout * 0.5, 0.5 - c.PicY * DisplayCutout * 0.5);
+            float margin = MathF.Max(d.CoastBand, 1e-4f) * 2f;
+            elevation = texels > LiquidCoastSlackTexels ? MathF.Min(elevation, d.SeaLevel - margin)
+                : texels < -LiquidCoastSlackTexels ? MathF.Max(elevation, d.SeaLevel + margin)
+                : d.SeaLevel - (float)(texels / LiquidCoastSlackTexels) * margin;
+        }
         Rgb colour = TerraSurface(c, d, x, y, z, elevation, smooth, qx, qy, qz, TitanStretch, d.SeaLevel, out float water);
         // Sea ice grows from the caps over open water; land caps take the snow colour.
         float cap = CapCover(c, x, y, z, d.CapReach, water > 0.5f ? d.SeaCapExtra : d.LandCapExtra);
@@ -122,7 +132,7 @@ public static partial class PlanetArtBaker
     {
         float leads = TRidged(x * 9f + c.Ox(14), y * 9f + c.Oy(14), z * 9f + c.Oz(14), c.OctavesFor(9f, 3));
         float floes = SmoothStep(0.15f, 0.6f, tile + 0.3f * TNoise(x * 4f + c.Ox(15), y * 4f + c.Oy(15), z * 4f + c.Oz(15)));
-        Rgb ice = d.SeaIce * (1f - 0.25f * SmoothStep(0.75f, 0.95f, leads));
+        Rgb ice = d.SeaIce * (1f - 0.12f * SmoothStep(0.9f, 0.98f, leads) * DetailFade(c.DisplayRadiusPx / 9f));
         return Rgb.Mix(colour, ice, floes);
     }
 
@@ -260,7 +270,7 @@ public static partial class PlanetArtBaker
         float within = rise - layer;
         float Tone(int i) => Unit(Hash(i, (int)salt, 7, seed)) * 2f - 1f;
         float blur = MathF.Max(footprint, 0.02f);
-        float tone = Lerp(Tone(layer), Tone(layer + 1), SmoothStep(1f - blur, 1f, within));
+        float tone = Lerp(SmoothStep(1f - blur, 1f, within), Tone(layer), Tone(layer + 1));
         float shown = 1f - SmoothStep(0.35f, 1f, footprint);
         Rgb light = Rgb.Mix(rock, Rgb.White, lighten * 0.5f) * (1f + 0.2f * lighten);
         Rgb dark = rock * (1f - darken);
@@ -340,7 +350,7 @@ public static partial class PlanetArtBaker
         if (d.MesaShare > 0f)
         {
             float mesa = Terrace(height, d.MesaSteps, d.MesaSharp + 0.1f);
-            height = Lerp(height, mesa, d.MesaShare);
+            height = Lerp(d.MesaShare, height, mesa);
             slope *= 1f + d.MesaShare * (MathF.Min(TerraceSlope(height, d.MesaSteps, d.MesaSharp + 0.1f), BadlandsCliffLimit) - 1f);
         }
         float hills = TFbm(x * BadlandsHillFrequency + c.Ox(11), y * BadlandsHillFrequency + c.Oy(11), z * BadlandsHillFrequency + c.Oz(11),
@@ -493,8 +503,7 @@ public static partial class PlanetArtBaker
         s = Math.Clamp(s, -0.9999f, 0.9999f);
 
         float tone = BandBlend(c, c.BandTone, s, d.BandSoftness, out float bandEdge);
-        int band = BandIndex(c, s);
-        float speed = band < d.Speed.Length ? d.Speed[band] : 0f;
+        float speed = BandBlend(c, d.Speed, s, d.BandSoftness, out _);
         float tint = BandBlend(c, d.BandTint, s, d.BandSoftness, out _);
         float bands = d.BandFactor * (0.3f + c.Bands) * CloudyProfile(d, s);
 

@@ -2,7 +2,7 @@ namespace GarleZa.Mods;
 
 using GarleZa.Core.Asteroids;
 using GarleZa.Core.Bodies;
-using Catalogs;
+using static GarleZa.Mods.Catalogs;
 
 /// <summary>The ordered asteroid set the current rules produce: stock rocks (none once a replacing mod applies), plus each applied mod's placements in <see cref="BodyCatalogComposition.Ordered"/> order, stopping before the excluded mod.</summary>
 /// <remarks>

@@ -113,7 +113,7 @@ public static class DeepSkyEditing
   public static string[][][] Alternatives(DeepSkyKind kind) => kind switch
   {
     DeepSkyKind.Nebula => NebulaCatalog.Alternatives,
-    DeepSkyKind.StarCluster => StarClusterCatalog.Alternatives,
+    DeepSkyKind.Cluster => StarClusterCatalog.Alternatives,
     _ => GalaxyCatalog.Alternatives
   };
 
@@ -128,7 +128,7 @@ public static class DeepSkyEditing
       def = kind switch
       {
         DeepSkyKind.Nebula => NebulaCatalog.ParseEntry(entry),
-        DeepSkyKind.StarCluster => StarClusterCatalog.ParseEntry(entry),
+        DeepSkyKind.Cluster => StarClusterCatalog.ParseEntry(entry),
         _ => GalaxyCatalog.ParseEntry(entry)
       };
       problem = null;
@@ -281,7 +281,7 @@ public static class DeepSkyEditing
   private static string FallbackWord(DeepSkyKind kind) => kind switch
   {
     DeepSkyKind.Nebula => "nebula",
-    DeepSkyKind.StarCluster => "cluster",
+    DeepSkyKind.Cluster => "cluster",
     _ => "galaxy"
   };
 
@@ -301,7 +301,7 @@ public static class DeepSkyEditing
         entry["radiusLightYears"] = NewNebulaRadiusLightYears;
         entry["description"] = "A glowing cloud of gas.";
         break;
-      case DeepSkyKind.StarCluster:
+      case DeepSkyKind.Cluster:
         entry["kind"] = "open";
         entry["stars"] = NewClusterStars;
         entry["plummerRadiusLightYears"] = NewClusterPlummerLightYears;
@@ -322,7 +322,7 @@ public static class DeepSkyEditing
   public static double DefaultOffsetLightYears(DeepSkyKind kind) => kind switch
   {
     DeepSkyKind.Nebula => 60,
-    DeepSkyKind.StarCluster => 400,
+    DeepSkyKind.Cluster => 400,
     _ => 400_000
   };
 
@@ -388,7 +388,7 @@ public static class DeepSkyEditing
         case DeepSkyKind.Nebula:
           foreach (NebulaDef nebula in deepSky.Nebulae) Add(nebula.Name);
           break;
-        case DeepSkyKind.StarCluster:
+        case DeepSkyKind.Cluster:
           // A cluster claims both its name and its designation handle.
           foreach (StarClusterDef cluster in deepSky.Clusters) { Add(cluster.Name); Add(GalacticDesignation.ClusterHandle(cluster)); }
           break;

@@ -263,7 +263,7 @@ public static class StarSystemEditing
         return GalaxyOverlay.Current.WithLayers(new Dictionary<string, IReadOnlyList<StarSystemLayer>>(StringComparer.Ordinal)
         {
             [systemId] = layers,
-        });
+        }, GalaxyOverlay.Current.Start);
     }
 
     /// <summary>The system's catalogue built over the overlay, from the overlay's star or else the star this
@@ -334,7 +334,7 @@ public static class StarSystemEditing
             ownIndex = layers.Count - 1;
         }
         var star = GalaxyOverlay.UneditedStar(systemId, layers);
-        return star == null ? null : GalaxyOverlay.ComposeSystem(star, layers, StarSystemContent.BaseCatalog, keepOrphans: true);
+        return star == null ? null : GalaxyOverlay.ComposeSystem(star, layers, StarSystemContent.BaseCatalog, tolerant: true);
     }
 
     public static IReadOnlyList<BodyDef> ComposedBodies(
@@ -373,7 +373,7 @@ public static class StarSystemEditing
         }
         var star = GalaxyOverlay.UneditedStar(systemId, layers);
         if (star == null) return null!;
-        var bodies = GalaxyOverlay.ComposeSystem(star, layers, StarSystemContent.BaseCatalog, keepOrphans: true).Bodies;
+        var bodies = GalaxyOverlay.ComposeSystem(star, layers, StarSystemContent.BaseCatalog, tolerant: true).Bodies;
         if (bodies == null) return null!;
         var frozen = new JsonArray();
         foreach (var body in bodies) frozen.Add(Localize(BodyDefCodec.ToJson(body), systemId));

@@ -1186,7 +1186,7 @@ public static class BlueprintCodec
                             // name, and it may not also carry off or forceOn. The encoder never
                             // writes that mix.
                             if (schema < CommandStageSchemaVersion ||
-                                !StagedActionNames.TryParse(OptionalString(action, "action"), ref stagedAction) ||
+                                !StagedActionNames.TryParse(OptionalString(action, "action"), out stagedAction) ||
                                 action["off"] != null || action["forceOn"] != null)
                                 throw new BlueprintCodecException("Invalid staged action.");
                             (actions ??= new Dictionary<string, StagedAction>())[id] = stagedAction;
@@ -1216,9 +1216,9 @@ public static class BlueprintCodec
             ReferenceImage = referenceImage,
             SasCalibration = SasCalibrationAngle.Normalize(OptionalDouble(root, "sasCalibration", 0.0)),
             // Spares arrived with schema 28; older saves decode with none.
-            Spares = schema < SpareSchemaVersion ? Array.Empty<PackedSpare>() : DecodeSpares(root)
+            Spares = schema < SpareSchemaVersion ? Array.Empty<PackedSpare>() : DecodeSpares(root),
+            LayerNames = DecodeLayerNames(root),
         };
-        result.LayerNames = DecodeLayerNames(root);
         return result;
     }
     /// <summary>

@@ -21,7 +21,7 @@ public static class BuilderTestFlight
         if (source == null || source.IsPreFlight)
         {
             world = SavegameAdapter.FreshLaunchWorld(tested.Blueprint, bodyId, structureId, bodyScale: source?.SolarSystemScale ?? scale,
-                terrain: source?.TerrainGeneration ?? GarleZa.Core.Bodies.TerrainGeneration.Classic,
+                terrain: source?.TerrainGeneration ?? GarleZa.Core.Bodies.TerrainGeneration.Legacy,
                 requiredMods: source?.RequiredMods,
                 orbit: orbit, homeSystemId: homeSystemId, source: source);
         }
@@ -57,8 +57,8 @@ public static class BuilderTestFlight
                 var site = currentPad.Site;
                 var changed = SavegameAdapter.LaunchNewRocket(
                     restored, tested.Blueprint, bodyId, structureId, null, world,
-                    guardReadyPad: true, retiringVesselId: retiringVesselId,
-                    intendedPad: (site.Angle, site.Clearance));
+                    seekFreePadSpot: true, retiringVesselId: retiringVesselId,
+                    colonySite: (site.Angle, site.Clearance));
                 // LaunchNewRocket returns a changed save, so the world is rebuilt from it.
                 world = SavegameAdapter.FromSavegame(changed.Save);
             }

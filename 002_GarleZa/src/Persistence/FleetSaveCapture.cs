@@ -34,7 +34,7 @@ public static class FleetSaveCapture
             NextRecoveredServiceRevision = captured.NextRecoveredServiceRevision,
             NextLaunchOrdinal = captured.NextLaunchOrdinal,
             LaunchCount = captured.LaunchCount,
-            SchemaVersion = Savegame.RecordedFutureOwnershipVersion,
+            SchemaVersion = Savegame.CurrentSchemaVersion,
             AuthorityRestart = null,
             RejectedAuthorityRestart = null,
         };

@@ -162,7 +162,7 @@ public static class HudLayoutCodec
             // true.
             HudContext phase = default;
             foreach (var (name, node) in phases)
-                if (HudContexts.TryParse(name, ref phase) && node is JsonObject map)
+                if (HudContexts.TryParse(name, out phase) && node is JsonObject map)
                     foreach (var (id, valueNode) in map)
                         if (valueNode is JsonValue value && value.TryGetValue<bool>(out var on))
                             layout.SetVisible(phase, id, on);
@@ -174,7 +174,7 @@ public static class HudLayoutCodec
         {
             HudContext phase = default;
             foreach (var (name, node) in legacy)
-                if (HudContexts.TryParse(name, ref phase) && node is JsonArray ids)
+                if (HudContexts.TryParse(name, out phase) && node is JsonArray ids)
                     foreach (var idNode in ids)
                         if (idNode is JsonValue value && value.TryGetValue<string>(out var id) && !IsStock(phase, touch, id))
                             layout.SetShown(id, true);

@@ -38,7 +38,7 @@ internal static class LegacyCruithneRock
         // Shift the grid origin by the difference in half sizes so the new part stays centred.
         migrated = blueprint.With(parts: new[]
         {
-            part with
+            new GridPart(part)
             {
                 CatalogId = currentId,
                 GridX = part.GridX + HalfCells(previous.Width) - HalfCells(current.Width),

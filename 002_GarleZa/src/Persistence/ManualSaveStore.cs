@@ -204,7 +204,7 @@ public sealed class ManualSaveStore
         }
     }
 
-    private static string SafeName(string name)
+    internal static string SafeName(string name)
     {
         // Space through '/' and backslash become '_'; "My Rocket/2" gives "My_Rocket_2". An empty
         // result becomes "untitled".

@@ -31,7 +31,7 @@ public static class ReadoutLayoutCodec
             // situation absent from "rows" at its default.
             if (!layout.IsCustom(situation)) continue;
             var ids = new JsonArray();
-            foreach (ReadoutStat stat in layout.RowsFor(situation))
+            foreach (ReadoutStat stat in layout.RowsFor(situation, touchHud: false))
                 AotJson.Add(ids, ReadoutCatalog.Get(stat).Id);
             rows[ReadoutCatalog.SituationId(situation)] = ids;
         }

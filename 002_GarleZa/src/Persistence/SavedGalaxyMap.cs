@@ -201,9 +201,9 @@ public sealed class SavedGalaxyMap
         // and the nearest star within 10 light years replaces it. Anything unresolved falls back
         // to "sol", and the fallback is cached too.
         string result = direct ?? (
-            ProceduralGalaxySampler.TryLocateId(savedId, ref position)
-                || StarClusterMembers.TryLocateId(savedId, ref position)
-                || GalaxyCoreSystem.TryLocateId(savedId, ref position)
+            ProceduralGalaxySampler.TryLocateId(savedId, out position)
+                || StarClusterMembers.TryLocateId(savedId, out position)
+                || GalaxyCoreSystem.TryLocateId(savedId, out position)
                 ? _galaxy.NearestStar(position, ReplacementSearchLightYears)?.Id
                 : null) ?? "sol";
         _systems[savedId] = result;
@@ -421,7 +421,7 @@ public sealed class SavedGalaxyMap
             _nextParkingAngle[primary.Id] = angle + gap / radius;
 
             var (position, velocity, facing) =
-                TeleportPlacement.CircularOrbitState(radius, mu, angle, clockwise: false);
+                TeleportPlacement.CircularOrbitState(radius, mu, angle, retrograde: false);
             vessel.State.Position = position;
             vessel.State.Velocity = velocity;
             vessel.State.Angle = facing;

@@ -55,8 +55,8 @@ public static partial class SavegameAdapter
                 recovered.Id,
                 SnapshotOf(
                     recovered.Craft,
-                    launched: true,
-                    simTime: recovered.RecoveredAtSimTime,
+                    includeAutomation: true,
+                    timelineTime: recovered.RecoveredAtSimTime,
                     starSystemId: recovered.StarSystemId),
                 recovered.BodyId,
                 recovered.StarSystemId,
@@ -75,7 +75,7 @@ public static partial class SavegameAdapter
         IReadOnlyList<RecoveredCraftSave> entries)
     {
         var recovered = new List<RecoveredCraft>();
-        var map = new SavedGalaxyMap(template);
+        var map = new SavedGalaxyMap(template, GalacticCatalog.Default);
         foreach (RecoveredCraftSave entry in entries)
         {
             RecoveredCraftCodec.Validate(entry);
@@ -155,7 +155,7 @@ public static partial class SavegameAdapter
         // lands on bare ground.
         StructureDef? structure = source.BodyId == world.HomeBodyId &&
             source.StarSystemId == world.Galaxy.HomeSystemId
-            ? SpawnStructureFor(world.Structures, body)
+            ? SpawnStructureFor(world.Structures, body, null)
             : null;
         // Without a structure, the craft keeps the polar angle of its stored position, e.g.
         // position (0, 5) gives π/2.
@@ -217,7 +217,7 @@ public static partial class SavegameAdapter
         }
         // The draft's start choices and player records are copied onto the rebuilt save.
         return ToSavegame(world, draft.Name, draft.StartBodyId, draft.LaunchBlueprint,
-                draft.StartStructureId, embedDefaultDesigns: false) with
+                draft.StartStructureId) with
             {
                 StartChosen = draft.StartChosen,
                 StartOrbit = draft.StartOrbit,
@@ -228,89 +228,10 @@ public static partial class SavegameAdapter
 
     // ===== Save: WorldState+SolarSystem -> Savegame =====
 
-    static void CollectRopePairs(IReadOnlyList<RopePair> pairs, ref SaveRecordScope scope) {
-        foreach (RopePair pair in pairs)
-        {
-            // A rope is saved only when both ends are saved vessels.
-            if (!scope.savedIds.Contains(pair.VesselIdA) || !scope.savedIds.Contains(pair.VesselIdB)) continue;
-            // With system sources present, a pair already seen is saved only once.
-            if (scope.systems is null || scope.ropeIds.Add((
-                    pair.VesselIdA, pair.PartInstanceIdA, pair.VesselIdB, pair.PartInstanceIdB)))
-                scope.ropePairs.Add(new RopePair(pair));
-        }
-    }
-    static void CollectTerrainEdits(SolarSystem bodySystem, ref SaveRecordScope scope) {
-        foreach (CelestialBody body in bodySystem.Bodies)
-        {
-            foreach (Crater crater in body.Craters)
-                scope.craters.Add(new CraterRecord
-                {
-                    BodyId = body.Id,
-                    CentreAngle = crater.CentreAngle,
-                    HalfWidthRad = crater.HalfWidthRad,
-                    DepthMetres = crater.DepthMetres,
-                });
-            foreach (DigSite dig in body.Digs)
-                scope.digs.Add(new DigRecord
-                {
-                    BodyId = body.Id,
-                    StartAngle = dig.StartAngle,
-                    StepRad = dig.StepRad,
-                    DepthsMetres = [.. dig.DepthsMetres],
-                    // A missing void list stays null rather than becoming an empty list.
-                    VoidRoofDepths = dig.VoidRoofDepths is { } roof ? [.. roof] : null,
-                    VoidFloorDepths = dig.VoidFloorDepths is { } floor ? [.. floor] : null,
-                    VoidBands = SnapshotBands(dig),
-                });
 
-            MaterialEditChunk2D[] edits = body.SnapshotMaterialEdits();
-            // Bodies without material edits produce no material record.
-            if (edits.Length == 0) continue;
-            var chunks = new List<MaterialEditChunkRecord>(edits.Length);
-            for (int c = 0; c < edits.Length; c++)
-            {
-                MaterialEditChunk2D chunk = edits[c];
-                // Little-endian u16 index + u8 density per sample.
-                var payload = new byte[chunk.SampleIndices.Length * 3];
-                for (int k = 0; k < chunk.SampleIndices.Length; k++)
-                {
-                    ushort index = chunk.SampleIndices[k];
-                    // Example: index 0x1234 with density 7 becomes bytes 34 12 07; indices above
-                    // 65535 cannot be stored.
-                    payload[k * 3]     = (byte)index;
-                    payload[k * 3 + 1] = (byte)(index >> 8);
-                    payload[k * 3 + 2] = chunk.Densities[k];
-                }
-                chunks.Add(new MaterialEditChunkRecord
-                {
-                    X = chunk.X,
-                    Y = chunk.Y,
-                    SamplesBase64 = Convert.ToBase64String(payload),
-                });
-            }
-            scope.materialEdits.Add(new MaterialEditRecord { BodyId = body.Id, Chunks = chunks });
-        }
-    }
-    static void CollectContactExclusions(WorldState source, ref ContactExclusionScope scope) {
-        // Placeholders only; TryParsePairKey fills both before they are read.
-        string first = default!, second = default!;
-        foreach (var entry in source.VesselContactPartExclusions) {
-            (string key, var excluded) = entry;
-            // Skips empty exclusions, unparsable keys, pairs with an unsaved vessel and keys
-            // already saved.
-            if (excluded.Count == 0 || !OrbitalContactResolver.TryParsePairKey(key, ref first, ref second)
-                || !scope.savedIds.Contains(first) || !scope.savedIds.Contains(second)
-                || !(scope.seen ??= new HashSet<string>(StringComparer.Ordinal)).Add(key))
-                continue;
-            var part = new List<string>(excluded);
-            // Ordinal sorting makes the saved part list independent of set iteration order.
-            part.Sort(StringComparer.Ordinal);
-            (scope.result ??= []).Add(new ContactExclusionRecord(first, second, part));
-        }
-    }
-
-    private sealed class ActiveSystemSaveSources(WorldState root)
+    private sealed partial class ActiveSystemSaveSources(WorldState root)
     {
+        private readonly WorldState _root = root;
         internal IReadOnlyDictionary<string, DormantStellarSystem> DormantSystems => _dormant;
         internal readonly List<WorldState> Worlds = [];
         private readonly Dictionary<string, WorldState> _active = new(StringComparer.Ordinal);
@@ -427,30 +348,5 @@ public static partial class SavegameAdapter
         }
     }
 
-    static WorldState BuildFreshLaunchWorld(double padOffsetMetres, ref FreshLaunchScope scope) {
-        using (HostProfile.Measure("Launch.FreshWorld"))
-        {
-        // Builds the launch world from the chosen spawn and the previous save's settings.
-        return FreshLaunchWorld(
-            scope.launchBlueprint, scope.padBodyId, scope.spawnStructure, scope.colonySite?.Angle, scope.colonySite?.OutwardHeading,
-            false, scope.previous.SolarSystemScale, terrainGeneration: scope.previous.TerrainGeneration,
-            requiredMods: scope.previous.RequiredMods, nextCrewOrdinal: scope.previous.NextCrewOrdinal,
-            system: LaunchSystemOf(scope.previous, scope.padBodyId), padOffsetMetres: padOffsetMetres,
-            requestedStructurePosition: scope.colonySite.HasValue, previous: scope.previous);
-        }
-    }
 
-    static void CollectPadOccupants(List<Vessel> craft, ref PadOccupancyScope scope) {
-        foreach (Vessel occupant in craft)
-        {
-            // Only hulls whose outward span overlaps the pad footprint count as occupants.
-            var span = SurfaceHullSpan.Of(occupant, scope.anchor, scope.tangent, scope.outward);
-            // Tolerances are asymmetric: a hull may end up to 30 m below the footprint but start
-            // no more than 3 m above it and still count.
-            if (!span.IsValid || span.MaxOutward < scope.footprint.MinOutward - 30.0
-                || span.MinOutward > scope.footprint.MaxOutward + 3.0)
-                continue;
-            scope.occupants.Add(span.Along);
-        }
-    }
 }

@@ -72,7 +72,7 @@ public static partial class SavegameAdapter
         Savegame freshSave;
         using (GarleZa.Core.Sim.HostProfile.Measure("Launch.FreshSave"))
         {
-            freshSave = ToSavegame(fresh, previous.Name, padBodyId, launchBlueprint, padStructureId, allowSlipSplit: false);
+            freshSave = ToSavegame(fresh, previous.Name, padBodyId, launchBlueprint, padStructureId);
         }
         var kept = new List<VesselSnapshot>();
         foreach (var snapshot in previous.Vessels)
@@ -115,7 +115,7 @@ public static partial class SavegameAdapter
         string? retiringVesselId = null, string? colonyPlayerKey = null)
     {
         newBlueprint = LaunchableIn(world, newBlueprint);
-        newBlueprint = GarleZa.Core.Colony.ColonyProvenance.Stamp(newBlueprint);
+        newBlueprint = GarleZa.Core.Colony.ColonyProvenance.Stamp(newBlueprint, null);
         // The design is captured before colony preparation, so program quoting and payment price
         // the player's design, not the budget-prepared blueprint.
         var design = newBlueprint;
@@ -148,7 +148,7 @@ public static partial class SavegameAdapter
             if (!GarleZa.Core.Colony.ColonyProduction.Enabled(world))
             {
                 colonyProducer = pad.BodyId;
-                newBlueprint = GarleZa.Core.Colony.ColonyProvenance.Stamp(newBlueprint, colonyProducer, colonyQuote.Budget, ref colonyBorrowed);
+                newBlueprint = GarleZa.Core.Colony.ColonyProvenance.Stamp(newBlueprint, colonyProducer, colonyQuote.Budget, out colonyBorrowed);
             }
             var c = GarleZa.Core.Colony.ColonyLaunch.Site(world, pad, retiringVesselId)
                 ?? throw new GarleZa.Core.Colony.ColonyLaunchRefusedException(GarleZa.Core.Colony.ColonyLaunchRefusal.UnknownPad);
@@ -163,7 +163,7 @@ public static partial class SavegameAdapter
         Savegame previous;
         using (GarleZa.Core.Sim.HostProfile.Measure("Launch.Snapshot"))
         {
-            previous = ToSavegame(world, saveName, startBodyId, launchBlueprint, startStructureId, allowSlipSplit: false);
+            previous = ToSavegame(world, saveName, startBodyId, launchBlueprint, startStructureId);
         }
         // An orbit launch clears nothing from the pad: all current vessels are protected.
         if (orbit is not null) { protectedVesselIds = KeepAll(world, protectedVesselIds, null); }
@@ -188,13 +188,13 @@ public static partial class SavegameAdapter
                 if (colonySite is not null)
                 {
                     bool paidColony = colonyQuote.ConsumesStock
-                        ? GarleZa.Core.Colony.ColonyStockPayment.TryPay(world, spawnBodyId, colonyPlayerKey, colonyQuote.Cost, colonySupply!, ref colonyPayment, true)
+                        ? GarleZa.Core.Colony.ColonyStockPayment.TryPay(world, spawnBodyId, colonyPlayerKey, colonyQuote.Cost, colonySupply!, out colonyPayment, true)
                         : colonySupply!.Spend(colonyQuote.Spent);
                     if (!paidColony) { throw new InvalidOperationException("Colony resources changed. Review the launch cost and try again."); }
                 }
                 GarleZa.Core.Career.ProgramLaunchQuote program = default;
                 if (!GarleZa.Core.Career.ProgramLaunch.TryPay(
-                    world.Progression, EffectiveLaunchBlueprint(design), EffectiveNextLaunchOrdinal(previous), colonySite is not null, ref program))
+                    world.Progression, EffectiveLaunchBlueprint(design), EffectiveNextLaunchOrdinal(previous), colonySite is not null, out program))
                 {
                     colonyPayment?.RefundImmediately();
                     throw new GarleZa.Core.Career.ProgramLaunchRefusedException(program.Refusal
@@ -252,7 +252,7 @@ public static partial class SavegameAdapter
             { return GarleZa.Core.Colony.ColonyLaunchRefusal.None; }
         try
         {
-            var prepared = GarleZa.Core.Colony.ColonyProvenance.Stamp(LaunchableIn(world, blueprint));
+            var prepared = GarleZa.Core.Colony.ColonyProvenance.Stamp(LaunchableIn(world, blueprint), null);
             if (prepared.Parts.Count == 0) { return GarleZa.Core.Colony.ColonyLaunchRefusal.NothingForged; }
             var budget = GarleZa.Core.Colony.ColonyLaunch.BudgetAt(world, pad, playerKey, retiringVesselId);
             // With production on, the world-aware preparation is used. Otherwise the supplied
@@ -305,7 +305,7 @@ public static partial class SavegameAdapter
         bool replacesActive = true)
     {
         relaunchBlueprint = LaunchableIn(world, relaunchBlueprint);
-        var previous = ToSavegame(world, saveName, startBodyId, launchBlueprint, startStructureId, allowSlipSplit: false);
+        var previous = ToSavegame(world, saveName, startBodyId, launchBlueprint, startStructureId);
         // An empty active id keeps the current active vessel from being replaced by the relaunch.
         if (!replacesActive) { previous = previous with { ActiveVesselId = "" }; }
         bool keepDebris = protectedVesselIds is not null;
@@ -318,14 +318,15 @@ public static partial class SavegameAdapter
             protectedVesselIds = KeepAll(world, protectedVesselIds, flying);
         }
         // Only a pad relaunch seeks a clear spot. An orbit relaunch keeps everything.
-        var next = RelaunchFromPad(previous, relaunchBlueprint, relaunchBodyId, protectedVesselIds, orbit is null,
-            world, out var relaunchClearance);
+        var relaunched = LaunchNewRocket(previous, relaunchBlueprint, relaunchBodyId, null, protectedVesselIds,
+            world, orbit is null);
+        var (next, relaunchClearance) = (relaunched.Save, relaunched.PadSuits);
         var result = ApplyStitchedLaunch(world, previous, next, keepDebris, () =>
         {
             GarleZa.Core.Career.ProgramLaunchQuote program = default;
             // A relaunch is never billed as a colony launch.
             if (!GarleZa.Core.Career.ProgramLaunch.TryPay(
-                world.Progression, EffectiveLaunchBlueprint(relaunchBlueprint), EffectiveNextLaunchOrdinal(previous), false, ref program))
+                world.Progression, EffectiveLaunchBlueprint(relaunchBlueprint), EffectiveNextLaunchOrdinal(previous), false, out program))
             {
                 throw new GarleZa.Core.Career.ProgramLaunchRefusedException(program.Refusal
                     ?? "The launch payment could not be completed.");

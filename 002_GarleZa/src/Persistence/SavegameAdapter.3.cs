@@ -321,9 +321,9 @@ public static partial class SavegameAdapter
             // in the list.
             GarleZa.Mods.WorldContent.Resolve(
                 save,
-                mods: null,
-                worldContentRoot: null,
-                requireLoaded: false);
+                installed: null,
+                retained: null,
+                allowDownloads: false);
             return [];
         }
         catch (Exception exception)
@@ -346,10 +346,8 @@ public static partial class SavegameAdapter
 
         return FromSavegame(
             save,
-            loadedSystem: null,
-            recoverFirST6Phase2: true,
-            hasFollower: false,
-            followerOwnedVesselIds: null);
+            liveSystem: null,
+            restoreTerrain: true);
     }
 
     /// <summary>
@@ -409,7 +407,7 @@ public static partial class SavegameAdapter
 
         // Start from the authored terrain of every body.
         var system = current.SolarSystem.CaptureTerrainState()
-            .CreateSystem(accessorySeeds: null);
+            .CreateSystem();
         foreach (var body in system.Bodies)
         {
             body.RestoreAuthoredTerrain();
@@ -418,9 +416,7 @@ public static partial class SavegameAdapter
         return FromSavegame(
             save,
             new LoadedSystem(current.Galaxy.CurrentSystemId, system),
-            recoverFirST6Phase2: true,
-            hasFollower: false,
-            followerOwnedVesselIds: null);
+            restoreTerrain: true);
     }
 
     /// <summary>

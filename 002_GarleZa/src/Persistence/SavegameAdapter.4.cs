@@ -95,6 +95,9 @@ public static partial class SavegameAdapter
         // Systems reached through this accumulate in systemsById, which the end of the method
         // walks to store every one not yet dormant.
         SolarSystem SystemFor(string id) => LoadArchivedSystem(save, systemsById, scale, id);
+        // A system archived away from the live one keeps the universe offset it was stored at.
+        CoreMaths.PreciseTime PrecisePast(string id) => save.Relativity is { } saved
+            ? saved.ArchiveOffsets.TryGetValue(id, out var past) ? past : saved.UniverseTimeOffset : default;
         var currentSystem = SystemFor(currentSystemId);
         var activeVessels = new List<Vessel>(save.Vessels.Count);
         var dormant = new Dictionary<string, List<Vessel>>(StringComparer.Ordinal);
@@ -431,7 +434,7 @@ public static partial class SavegameAdapter
                     // Only holder parts keep items. Stores are limited to 24 slots, and empty
                     // results are not stored.
                     if (def is null || !SuitInventory.IsHolder(def)) continue;
-                    var items = SuitInventory.Sanitize(kvp.Value);
+                    var items = SuitInventory.Sanitize(kvp.Value, SuitInventory.MaxStacksPerStore);
                     if (SuitInventory.IsStore(def))
                         items = SuitInventory.WithinStoreSlots(items, 24);
                     if (items.Count > 0)
@@ -841,7 +844,7 @@ public static partial class SavegameAdapter
             world.RestoreRecoveredCraft(record);
         world.RestoreRecoveredServiceSequence(save.NextRecoveredServiceRevision);
         // Sanitised after all survey data is restored, against bodies of the current system only.
-        world.Survey.Sanitize(world.SolarSystem.TryById);
+        world.Survey.Sanitize(world.SolarSystem.TryById, dropUnresolved: false);
         ResourceRegionMigration.Apply(world);
         // Runs last because these steps read the finished world. The coast migration applies only
         // to saves before 85.

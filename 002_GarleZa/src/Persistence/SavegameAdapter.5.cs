@@ -684,7 +684,7 @@ namespace GarleZa.Persistence
             GridBlueprint warmed = GarleZa.Core.Rocket.Blueprint.UnbreakableParts.AllowedIn(storyMode, sharedWorld)
                 ? design
                 : GarleZa.Core.Rocket.Blueprint.UnbreakableParts.Strip(design);
-            GridBlueprint launchDesign = EffectiveLaunchBlueprint(EffectiveLaunchBlueprint(ColonyProvenance.Stamp(warmed)));
+            GridBlueprint launchDesign = EffectiveLaunchBlueprint(EffectiveLaunchBlueprint(ColonyProvenance.Stamp(warmed, null)));
             // The result is discarded; the call is made only to fill the physics cache.
             GarleZa.Core.Rocket.Blueprint.GridBlueprintPhysics.Of(launchDesign);
             // Collision polygons are compiled only for unframed designs.

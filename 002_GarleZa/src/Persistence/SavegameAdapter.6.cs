@@ -56,7 +56,7 @@ public static partial class SavegameAdapter
                 parts: pieceParts,
                 dockBonds: BlueprintSurgery.FilterDockBonds(blueprint.DockBonds, ids),
                 decals: BlueprintSurgery.FilterDecals(blueprint, ids),
-                stages: StageOps.FilterTo(blueprint.Stages, ids, isMechanical: false));
+                stages: StageOps.FilterTo(blueprint.Stages, ids));
             // The flag records whether the piece holds a structure-category part. Those pieces are
             // listed ahead of the rest.
             if (hasPillar) flyable.Add((piece, true));

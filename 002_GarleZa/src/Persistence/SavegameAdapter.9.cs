@@ -58,8 +58,8 @@ public static partial class SavegameAdapter
                 "unknown stellar environment");
             return systems.TryGetValue(id!, out SolarSystem? found)
                 ? found
-                : systems[id!] = SolarSystem.Create(id!, catalog, save.SolarSystemScale,
-                    terrainGenerationId: save.TerrainGeneration);
+                : systems[id!] = SystemWithContent(id!, SolarSystemScale.FromLengthFactor(save.SolarSystemScale),
+                    save.TerrainGeneration);
         }
         // Building these systems first makes an unbuildable one fail before any record is checked.
         System(save.CurrentStarSystemId); System(save.HomeStarSystemId);
@@ -113,11 +113,11 @@ public static partial class SavegameAdapter
                 "excavation needs repair");
             if (bands is not null)
             {
-                IReadOnlyList<double[]>? restored = digSite.VoidBands;
-                RequireJourney(restored is not null && bands.Count == restored.Count,
+                IReadOnlyList<double[]>? restoredBands = digSite.VoidBands;
+                RequireJourney(restoredBands is not null && bands.Count == restoredBands.Count,
                     "excavation bands need repair");
                 for (int i = 0; i < bands.Count; i++)
-                    RequireJourney(EqualJourneySamples(bands[i], restored![i]),
+                    RequireJourney(EqualJourneySamples(bands[i], restoredBands![i]),
                         "excavation bands need repair");
             }
         }
@@ -291,9 +291,9 @@ public static partial class SavegameAdapter
         }
         // Refuse a regeneration that would move procedural frames.
         RequireJourney(!new SavedGalaxyMap(save, catalog, null).Regenerated, "galaxy migration required");
-        WorldState restored = FromSavegame(save, null, regenerateBodyLayout: true,
-            checkDrone: true, loadedVesselIds: loadedVesselIds);
-        restored.Survey.Sanitize(Body, repairCache: true);
+        WorldState restored = FromSavegame(save, null, restoreTerrain: true,
+            networkJourney: true, loadedVesselIds: loadedVesselIds);
+        restored.Survey.Sanitize(Body, dropUnresolved: false);
         // A catalog generation change during the restore makes the result unusable.
         RequireJourney(Mods.Catalogs.Generation == generation, "content changed during restore");
         // Count and hash checks together mean no flag artwork was dropped, added or replaced.
@@ -302,7 +302,7 @@ public static partial class SavegameAdapter
         foreach ((string textureId, string pictureSha) in save.FlagPictures)
         {
             string? restoredPicture = null;
-            RequireJourney(restored.FlagPictures.TryGet(textureId, ref restoredPicture)
+            RequireJourney(restored.FlagPictures.TryGet(textureId, out restoredPicture)
                 && restoredPicture == pictureSha, "restore changed flag artwork");
         }
         // Craft are gathered from the active system, dormant systems and dormant formations. An id
@@ -451,7 +451,7 @@ public static partial class SavegameAdapter
         ProgramLaunchQuote quote = default;
         // The first launch pays with ordinal 0 and is never a colony launch.
         if (!ProgramLaunch.TryPay(freshWorld.Progression,
-            EffectiveLaunchBlueprint(blueprint), 0, false, ref quote))
+            EffectiveLaunchBlueprint(blueprint), 0, false, out quote))
             throw new ProgramLaunchRefusedException(
                 quote.Refusal ?? "The launch payment could not be completed.");
         // The counter saturates: int.MaxValue stays there instead of wrapping to int.MinValue.
@@ -480,7 +480,7 @@ public static partial class SavegameAdapter
         // The blueprint is charged as given, with the ordinal derived from the upgraded previous
         // save.
         if (!ProgramLaunch.TryPay(progression, blueprint,
-            EffectiveNextLaunchOrdinal(previous), colonyLaunch, ref quote))
+            EffectiveNextLaunchOrdinal(previous), colonyLaunch, out quote))
             throw new ProgramLaunchRefusedException(
                 quote.Refusal ?? "The launch payment could not be completed.");
         return launched with { Program = ProgramSave.Capture(progression.Program) };

@@ -500,9 +500,11 @@ public static partial class SavegameAdapter
         Savegame previous, GridBlueprint launchBlueprint, string? startBodyId,
         IReadOnlySet<string>? protectedVesselIds, out PadSuitClearance padSuits)
     {
-        return RelaunchFromPad(
-            previous, launchBlueprint, startBodyId, protectedVesselIds,
-            seekFreePadSpot: true, liveWorld: null, out padSuits);
+        var launched = LaunchNewRocket(
+            previous, launchBlueprint, startBodyId, null, protectedVesselIds,
+            liveWorld: null, seekFreePadSpot: true);
+        padSuits = launched.PadSuits;
+        return launched.Save;
     }
 
     internal static string LaunchSystemOf(Savegame previous, string bodyId)

@@ -43,7 +43,7 @@ public static partial class SavegameCodec
             root["terrainGeneration"] = save.TerrainGeneration switch
             {
                 TerrainGeneration.Legacy => "legacy",
-                TerrainGeneration.ClosedHeightSeams => "closedSeams",
+                TerrainGeneration.ClosedSeams => "closedSeams",
                 _ => "continuousSeams"
             };
         }

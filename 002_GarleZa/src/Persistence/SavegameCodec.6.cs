@@ -20,16 +20,16 @@ public static partial class SavegameCodec
 
     private static WinchCommand DecodeWinchCommand(JsonNode node)
     {
-        // Only the Spool and Unspool codes are taken from the save. A missing value, a non-integer
-        // or any other code falls back to Stop.
+        // Only the ReelIn and PayOut codes are taken from the save. A missing value, a non-integer
+        // or any other code falls back to Hold.
         if (node is JsonValue value
             && value.TryGetValue(out int code)
-            && code is (int)WinchCommand.Spool or (int)WinchCommand.Unspool)
+            && code is (int)WinchCommand.ReelIn or (int)WinchCommand.PayOut)
         {
             return (WinchCommand)code;
         }
 
-        return WinchCommand.Stop;
+        return WinchCommand.Hold;
     }
 
     // ------------------------------------------------------------------ //

@@ -62,8 +62,8 @@ public static partial class SavegameCodec
                 VesselIdA = vesselA, PartInstanceIdA = partA, VesselIdB = vesselB, PartInstanceIdB = partB,
                 AnchorLocalA = anchorA, AnchorLocalB = anchorB, MaxLength = maxLength,
                 Stiffness = Number(o, "stiffness"), Damping = Number(o, "damping"),
-                CommandA = o["commandA"] is { } a ? DecodeWinchCommand(a) : WinchCommand.Stop,
-                CommandB = o["commandB"] is { } b ? DecodeWinchCommand(b) : WinchCommand.Stop,
+                CommandA = o["commandA"] is { } a ? DecodeWinchCommand(a) : WinchCommand.Hold,
+                CommandB = o["commandB"] is { } b ? DecodeWinchCommand(b) : WinchCommand.Hold,
                 ApproachBraking = Number(o, "approachBraking") ?? 0,
             });
         }

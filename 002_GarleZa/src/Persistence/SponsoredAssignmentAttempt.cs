@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using GarleZa.Core.Assets;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Career;
 using GarleZa.Core.Missions;
@@ -110,7 +111,7 @@ public sealed class SponsoredAssignmentSession
 	    RequireFunded(saves.Load(saveName));
 	    WorldContent.ActivateStock();
 	    WorldState world = SavegameAdapter.FreshLaunchWorld(
-		 ProgramResearchCatalog.StarterBlueprint());
+		 ProgramResearchCatalog.StarterBlueprint(), WorldContent.HomeBodyId);
             world.Progression.Mode = GameMode.Sandbox;
             world.Progression.VehicleBalance = VehicleBalance.FlightTest;
             // Program must stay null, or Validate and RequireIsolated reject every checkpoint.

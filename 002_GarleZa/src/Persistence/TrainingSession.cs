@@ -141,7 +141,7 @@ public sealed class TrainingSession
             World,
             Mission.Title,
             vessel?.PrimaryBody.Id ?? "earth",
-            vessel?.Blueprint ?? Blueprint.DefaultBlueprints.Starter());
+            vessel?.Blueprint ?? Core.Rocket.Blueprint.DefaultBlueprints.Starter());
         return new TrainingAttempt
         {
             LessonId = Lesson.Id,

@@ -3,7 +3,7 @@ namespace GarleZa.Core.Maths;
 /// <summary>Angle utilities that preserve periodicity without introducing jump discontinuities.</summary>
 public static class Angles
 {
-    private const double TwoPi = Math.PI * 2.0;
+    public const double TwoPi = Math.PI * 2.0;
 
     /// <summary>
     /// Wraps an angle to <c>(-PI, PI]</c>.

@@ -5,6 +5,59 @@ internal static class AntialiasedCoast
     public const double BandPixels = 3.0;
 
     /// <summary>
+    /// Replaces the signed distance of every pixel within <see cref="BandPixels"/> of the coast with
+    /// its distance to the sub-pixel coastline that the partially covered pixels trace (marching
+    /// squares on the mask's coverage). Water (mask below 128) stays positive and land negative.
+    /// </summary>
+    public static void Refine(int width, int height, ReadOnlySpan<byte> mask, double[] signedDistance)
+    {
+        if (width < 2 || height < 2) return;
+        // Coverage around the 50% level: positive in water.
+        var value = new double[mask.Length];
+        for (var i = 0; i < mask.Length; i++) value[i] = (127.5 - mask[i]) / 255.0;
+
+        // The segments of each cell, indexed by cell so a pixel only looks at nearby cells.
+        var segments = new List<double>();
+        var cellStart = new int[((width - 1) * (height - 1)) + 1];
+        Span<double> output = stackalloc double[8];
+        for (var cy = 0; cy < height - 1; cy++)
+        {
+            for (var cx = 0; cx < width - 1; cx++)
+            {
+                cellStart[(cy * (width - 1)) + cx] = segments.Count / 4;
+                var count = CellSegments(value, width, cx, cy, output);
+                for (var k = 0; k < count * 4; k++) segments.Add(output[k]);
+            }
+        }
+        cellStart[^1] = segments.Count / 4;
+        if (segments.Count == 0) return;
+        var flat = segments.ToArray();
+
+        var reach = (int)Math.Ceiling(BandPixels) + 1;
+        for (var y = 0; y < height; y++)
+        {
+            for (var x = 0; x < width; x++)
+            {
+                var i = (y * width) + x;
+                if (!(Math.Abs(signedDistance[i]) <= BandPixels)) continue;
+                var best = double.PositiveInfinity;
+                for (var cy = Math.Max(0, y - reach); cy <= Math.Min(height - 2, y + reach); cy++)
+                {
+                    for (var cx = Math.Max(0, x - reach); cx <= Math.Min(width - 2, x + reach); cx++)
+                    {
+                        var cell = (cy * (width - 1)) + cx;
+                        for (var s = cellStart[cell]; s < cellStart[cell + 1]; s++)
+                            best = Math.Min(best, SegmentDistanceSquared(flat, s, x, y));
+                    }
+                }
+                if (double.IsPositiveInfinity(best)) continue;
+                var distance = Math.Sqrt(best);
+                signedDistance[i] = mask[i] < 128 ? distance : -distance;
+            }
+        }
+    }
+
+    /// <summary>
     /// Marching squares for one cell: up to two zero crossings, written as segment pairs. The saddle case is
     /// resolved by the mean of the four corners.
     /// </summary>

@@ -95,6 +95,47 @@ public static class BakedWaterGeometry {
       authored is null ? null : MaterialField2D.GeometryFor(authored));
     Write(output, Key(definition, generation, scale), geometry.Boundaries, geometry.Index);
   }
+  /// <summary>Writes the boundary contours and index order in the layout <see cref="Read"/> takes back.</summary>
+  static void Write(Stream output, string key, MaterialBoundary2D[] boundaries, MaterialSegmentIndex2D index) {
+    if (boundaries.Length > MaximumVertices) throw new InvalidDataException("Water boundary bake exceeds its geometry budget.");
+    using MemoryStream raw = new();
+    using (BinaryWriter payload = new(raw, Encoding.UTF8, leaveOpen: true)) {
+      // Each contour is a run of edges whose last one closes back on the first edge's start.
+      int offset = 0;
+      while (offset < boundaries.Length) {
+        Vec2D first = boundaries[offset].A;
+        int end = offset;
+        while (end < boundaries.Length && !boundaries[end].B.Equals(first)) end++;
+        int count = end - offset + 1;
+        if (end == boundaries.Length || count < 3) throw new InvalidDataException("Water boundary has an open contour.");
+        payload.Write(count);
+        long previousX = 0, previousY = 0;
+        for (int i = 0; i < count; ++i) {
+          long x = Quantize(boundaries[offset + i].A.X), y = Quantize(boundaries[offset + i].A.Y);
+          WriteDelta(payload, x - previousX);
+          WriteDelta(payload, y - previousY);
+          previousX = x; previousY = y;
+        }
+        offset += count;
+      }
+      long previous = 0;
+      foreach (int value in index.BakedOrder) {
+        WriteDelta(payload, value - previous);
+        previous = value;
+      }
+    }
+    byte[] source = raw.ToArray();
+    byte[] compressed = new byte[BrotliEncoder.GetMaxCompressedLength(source.Length)];
+    if (!BrotliEncoder.TryCompress(source, compressed, out int written, BakeQuality, BakeWindowBits) || written > MaximumCompressedBytes)
+      throw new InvalidDataException("Water boundary bake exceeds its geometry budget.");
+    using BinaryWriter writer = new(output, Encoding.UTF8, leaveOpen: true);
+    writer.Write(Encoding.ASCII.GetBytes(Format));
+    writer.Write(Convert.FromHexString(key));
+    writer.Write(boundaries.Length);
+    writer.Write(written);
+    writer.Write(SHA256.HashData(compressed.AsSpan(0, written)));
+    writer.Write(compressed, 0, written);
+  }
   internal static Data Read(Stream input, string key) {
     using BinaryReader reader = new(input, Encoding.UTF8, leaveOpen: true);
     // Layout: 8 ASCII format bytes, the 32-byte key hash, vertex count, compressed length, a

@@ -57,4 +57,8 @@ public static partial class BodyDefCodec
         var args = new ThreeArgs { obj = json, path = path, errors = errors };
         return ReadDimming(ref args);
     }
+
+    /// <summary>The body's terrain kind as authored ("layers", "sampledRadial", …), or null; the topology a patch may change.</summary>
+    private static string? TerrainKindOf(JsonObject json) =>
+        json["terrain"] is JsonObject terrain ? OptionalNonEmptyString(terrain, "kind") : null;
 }

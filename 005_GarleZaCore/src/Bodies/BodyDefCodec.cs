@@ -174,7 +174,7 @@ public static partial class BodyDefCodec
 
         // A patch that changes the topology without re-supplying terrain features drops the
         // base's features.
-        if (chf(patch) is { } topologyPatch && topologyPatch != chf(baseJson) &&
+        if (TerrainKindOf(patch) is { } topologyPatch && topologyPatch != TerrainKindOf(baseJson) &&
             (patch["terrain"] is not JsonObject { } pt2 || !pt2.ContainsKey("features")))
         {
             if (merged["terrain"] is JsonObject t3)
@@ -182,7 +182,7 @@ public static partial class BodyDefCodec
         }
         // A patch that changes the topology and restates the picture without a heightMap drops
         // the base's relief data.
-        if (chf(patch) is { } splatPatch && splatPatch != chf(baseJson) &&
+        if (TerrainKindOf(patch) is { } splatPatch && splatPatch != TerrainKindOf(baseJson) &&
             patch["appearance"]!["picture"] is JsonObject pp && !pp.ContainsKey("heightMap"))
         {
             if (merged["appearance"]!["picture"] is JsonObject pic)

@@ -1,4 +1,5 @@
 using GarleZa.Core;
+using GarleZa.Core.Colony;
 
 namespace GarleZa.Core.Bodies;
 

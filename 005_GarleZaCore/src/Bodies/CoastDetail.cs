@@ -458,8 +458,7 @@ public sealed class CoastDetail
         }
 
         // The read below fills cell and GradientAt reuses it, so the read must come first.
-        WaterMap2D.TexelCell cell = default;
-        coarse = field.NormalizedAtTexel(tx, ty, ref cell) * range;
+        coarse = field.NormalizedAtTexel(tx, ty, out WaterMap2D.TexelCell cell) * range;
 
         double magnitude = Math.Abs(coarse);
         // Taper is already 0 at BandMetres, so this exit changes no result. It also passes a NaN
@@ -471,8 +470,7 @@ public sealed class CoastDetail
         if (depth <= 0)
             return coarse;
 
-        double gx = 0, gy = 0;
-        field.GradientAt(ref cell, ref gx, ref gy);
+        field.GradientAt(ref cell, out double gx, out double gy);
         // This puts the gradient in the same units as coarse / MetresPerTexel, which the step in
         // Displacement relies on.
         gx *= DistanceRangePixels;

@@ -66,7 +66,7 @@ public static class MaterialBoundaryChain
         paths = Clipper.BooleanOp(ClipType.Union, paths, null, FillRule.EvenOdd, 4);
 
         var status = Clipper.Triangulate(paths, 4, out var triangles, false);
-        if (status != TriangulateResult.Success)
+        if (status != TriangulateResult.success)
         {
             // A failure throws rather than returning a partial mesh.
             throw new InvalidDataException($"Material triangulation failed: {status}.");
@@ -83,6 +83,26 @@ public static class MaterialBoundaryChain
         }
 
         return triangles2D;
+    }
+
+    /// <summary>
+    /// Triangulates the empty space inside a disc of <paramref name="radius"/> around the body's centre:
+    /// the disc less the material that <paramref name="chain"/> bounds.
+    /// </summary>
+    public static MaterialTriangle2D[] TriangulateComplement(MaterialBoundary2D[] chain, double radius)
+    {
+        // A 256-gon whose edges touch the circle, so the whole disc is covered.
+        const int sides = 256;
+        double reach = radius / Math.Cos(Math.PI / sides);
+        var disc = new PathD(sides);
+        for (var i = 0; i < sides; i++)
+        {
+            double angle = 2 * Math.PI * i / sides;
+            disc.Add(new PointD(reach * Math.Cos(angle), reach * Math.Sin(angle)));
+        }
+        var material = chain.Length == 0 ? new PathsD() : WaterMaterialBoundary.PathsFrom(chain);
+        var empty = Clipper.BooleanOp(ClipType.Difference, new PathsD { disc }, material, FillRule.EvenOdd, 4);
+        return empty.Count == 0 ? [] : Triangulate(WaterMaterialBoundary.BoundariesFrom(empty), 0);
     }
 
     /// <summary>

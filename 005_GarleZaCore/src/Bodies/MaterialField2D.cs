@@ -32,7 +32,7 @@ public sealed class MaterialField2D
     internal MaterialCraterCut Craters
     {
         get => _craters;
-        init
+        set
         {
             _craters = value;
             // With no crater cut the three predicates stay null; CratersActive is then false, so
@@ -204,7 +204,7 @@ public sealed class MaterialField2D
         {
             return false;
         }
-        contact = new TerrainContact(boundary, normal, default, -2);
+        contact = new TerrainContact(boundary, normal, default(MaterialBoundaryKind), -2);
         return true;
     }
 
@@ -249,7 +249,7 @@ public sealed class MaterialField2D
                     var th = Math.Atan2(p.Y, p.X);
                     _craters.TryFloorRadius(th, out var floor);
                     fraction = hit;
-                    contact = new TerrainContact(p, CraterFloorNormal(th, floor, p / r), default, -2);
+                    contact = new TerrainContact(p, CraterFloorNormal(th, floor, p / r), default(MaterialBoundaryKind), -2);
                     return true;
                 }
             }
@@ -486,7 +486,7 @@ public sealed class MaterialField2D
                 // cell stays inside it with at least one cell of margin.
                 var clipped = Clipper2Lib.Clipper.RectClip(new Clipper2Lib.RectD(
                     (key.X - 1) * spacing, (key.Y - 1) * spacing, (key.X + 2) * spacing, (key.Y + 2) * spacing), _fillPaths, 4);
-                var local = new MaterialTriangleIndex2D(MaterialBoundaryChain.Triangulate(WaterMaterialBoundary.BoundariesFrom(clipped), _metresPerPixel), lazy: true);
+                var local = new MaterialTriangleIndex2D(MaterialBoundaryChain.Triangulate(WaterMaterialBoundary.BoundariesFrom(clipped), _metresPerPixel), takeOwnership: true);
                 // Hits do not reorder the queue, so eviction follows insertion order once 32
                 // regions are held.
                 if (_localFill.Count == MaximumLocalFillRegions)
@@ -502,11 +502,11 @@ public sealed class MaterialField2D
 
         /// <summary>Spatial index over the fill triangles, built on first use.</summary>
         public MaterialTriangleIndex2D FillIndex =>
-            _fillIndex ??= new MaterialTriangleIndex2D(FillTriangles, lazy: true);
+            _fillIndex ??= new MaterialTriangleIndex2D(FillTriangles, takeOwnership: true);
     }
 
     public bool IsWaterMapped => _baseGeometry?.WaterMap is not null;
-    public double SeabedRadius { get; init; }
+    public double SeabedRadius { get; set; }
 
     /// <summary>The immutable loaded-mask seed, or null for a radial aggregate / predicate field.</summary>
     public MaterialMask2D BaseMask => _baseMask;
@@ -768,7 +768,7 @@ public sealed class MaterialField2D
         {
             return false;
         }
-        contact = new TerrainContact(point - normal * surface, normal, default, -2);
+        contact = new TerrainContact(point - normal * surface, normal, default(MaterialBoundaryKind), -2);
         return true;
     }
 
@@ -971,7 +971,7 @@ public sealed class MaterialField2D
     }
 
     private TerrainContact SeabedContact(Vec2D outward) =>
-        new TerrainContact(outward * SeabedRadius, outward, default, -2);
+        new TerrainContact(outward * SeabedRadius, outward, default(MaterialBoundaryKind), -2);
 
     public double CarveDisc(Vec2D centre, double radius, double maxDelta)
     {

@@ -103,6 +103,25 @@ public sealed partial class SolarSystem
     internal TerrainSnapshot CaptureTerrainState() => new(this);
 
     private static readonly ConditionalWeakTable<BodyDef, Dictionary<TerrainGeneration, CaveBuild>> CaveBuilds = new();
+    private static readonly ConditionalWeakTable<BodyDef, Dictionary<TerrainGeneration, MaterialField2D.BaseGeometry>> WaterGeometries = new();
+
+    /// <summary>
+    /// The land geometry of a water-mapped body, built once per definition and generation and shared
+    /// by every system built from it: the baked resource where one matches, else the sampled map.
+    /// </summary>
+    private static MaterialField2D.BaseGeometry SharedWaterGeometry(BodyDef d, WaterMappedTerrain cap,
+        MaterialMask2D? authoredMask, TerrainGeneration generation)
+    {
+        var byGeneration = WaterGeometries.GetValue(d, _ => new Dictionary<TerrainGeneration, MaterialField2D.BaseGeometry>());
+        lock (byGeneration)
+        {
+            if (byGeneration.TryGetValue(generation, out var shared)) return shared;
+            return byGeneration[generation] = new MaterialField2D.BaseGeometry(cap.Map, cap, d.Radius,
+                authoredMask is null ? null : MaterialField2D.GeometryFor(authoredMask),
+                BakedWaterGeometry.TryLoad(d, generation));
+        }
+    }
+
     private static readonly ConditionalWeakTable<BodyDef, Dictionary<TerrainGeneration, Terrain>> BaseTerrains = new();
 
     internal SolarSystem RestoreTerrainCheckpoint(IReadOnlyList<BodyTerrainCheckpoint> records)
@@ -204,7 +223,7 @@ public sealed partial class SolarSystem
                     terrain.WarpStrength,
                     16384,
                     6,
-                    terrainGeneration != TerrainGeneration.LegacyMirror,
+                    terrainGeneration != TerrainGeneration.Legacy,
                     terrainGeneration == TerrainGeneration.ClosedSeams);
         }
 
@@ -408,7 +427,7 @@ public sealed partial class SolarSystem
     {
         // Rejects any value outside the three handled generations, such as an int cast to the
         // enum.
-        if (terrainGeneration is not (TerrainGeneration.LegacyMirror
+        if (terrainGeneration is not (TerrainGeneration.Legacy
             or TerrainGeneration.ContinuousSeams or TerrainGeneration.ClosedSeams))
             throw new ArgumentOutOfRangeException(nameof(terrainGeneration));
         // The unscaled defs are kept as the authored catalog.
@@ -602,8 +621,8 @@ public sealed partial class SolarSystem
                     orbit: orbit,
                     atmosphere: atm,
                     appearance: d.Appearance,
-                    geometryScale: scale,
-                    pairMu: pairMu)
+                    systemScale: scale,
+                    muOverride: pairMu)
                 {
                     IsBarycenter = d.Binary is not null,
                     BinaryMemberOf = memberOf is not null ? parent : null,
@@ -987,11 +1006,11 @@ public sealed partial class SolarSystem
         double nu = TrueFromMean(def.MeanAnomalyAtEpoch, e);
 
         return new KeplerianElements(
-            parentMu: parentMu,
+            mu: parentMu,
             semiMajorAxis: a,
             eccentricity: e,
             argumentOfPeriapsis: def.ArgumentOfPeriapsis,
-            trueAnomaly: nu,
+            trueAnomalyAtEpoch: nu,
             prograde: def.Prograde);
     }
 

@@ -1,4 +1,3 @@
-using GarleZa.Core.CollisionDetection;
 using GarleZa.Core.Maths;
 using System;
 using System.Collections.Generic;

@@ -49,6 +49,23 @@ public sealed class WaterMapProjection
         Detail = detail;
     }
 
+    /// <summary>
+    /// This projection with <paramref name="definition"/>'s coast detail laid over its coarse coast;
+    /// each flat zone is placed at its angle on the water circle.
+    /// </summary>
+    public WaterMapProjection WithCoastDetail(CoastDetailDef definition, int seed)
+    {
+        var centres = new Vec2D[definition.FlatZones.Count];
+        var radii = new double[centres.Length];
+        for (int k = 0; k < centres.Length; k++)
+        {
+            CoastFlatZone zone = definition.FlatZones[k];
+            centres[k] = TexelAt(new Vec2D(Math.Cos(zone.AngleRad), Math.Sin(zone.AngleRad)) * Radius);
+            radii[k] = zone.RadiusMetres / MetresPerPixel;
+        }
+        return new WaterMapProjection(this, new CoastDetail(definition, seed, MetresPerPixel, Field.DistanceRangePixels, centres, radii));
+    }
+
     public WaterMap2D Field { get; }
     public double Radius { get; }
     public double Cutout { get; }

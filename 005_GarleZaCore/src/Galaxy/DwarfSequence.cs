@@ -13,6 +13,9 @@ namespace GarleZa.Core.Galaxy
     /// </summary>
     public sealed class DwarfSequence
     {
+        /// <summary>The Sun's effective temperature, kelvin: T = 5772 K · (L / R²)^¼ in solar units.</summary>
+        public const double SolarTemperatureK = 5772;
+
         /// <summary>
         /// Matched by suffix, ignoring case, so any resource name prefix works; the first match
         /// wins.
@@ -180,7 +183,7 @@ namespace GarleZa.Core.Galaxy
             // ≈ 3.16, not 5.5.
             return new StellarParameters
             {
-                Class = isLate ? StellarClass.BrownDwarf : StellarClass.MainSequenceG,
+                Class = isLate ? StellarClass.BrownDwarf : StellarClass.MainSequence,
                 SpectralType = isLate ? type.TrimEnd('V') : type,
                 TemperatureK = GenMath.Lerp(lo.TemperatureK, hi.TemperatureK, f),
                 RadiusSolar = GenMath.Lerp(lo.RadiusSolar, hi.RadiusSolar, f),

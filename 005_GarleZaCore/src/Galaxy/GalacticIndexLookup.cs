@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Spacecraft;
 
 namespace GarleZa.Core.Galaxy;
 

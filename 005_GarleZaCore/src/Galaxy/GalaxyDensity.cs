@@ -37,11 +37,11 @@ public static class GalaxyDensity
             double re = Math.Sqrt(x * x + Sq(y / axis));
             double scale = galaxy.Morphology is GalaxyMorphology.DwarfSpheroidal or GalaxyMorphology.DwarfElliptical
                 ? 2 * EllipticalScale : EllipticalScale;
-            double old = Math.Exp(-3.0 * (Math.Pow(re / scale, 0.5) - 0.3)) * 0.5 * outerFade;
-            old = Math.Min(old, 1.2);
-            double young = old * 0.1 * Math.Clamp(galaxy.StarFormation, 0, 1);
-            structure = new GalaxyStructure(false, x, y / axis, re, 0, 0, 0, old, 0);
-            return new GalaxyLight(old, young + JetLight(galaxy, x, y), young * Math.Clamp(galaxy.HiiGlow, 0, 1) * 0.3, 1);
+            double glow = Math.Exp(-3.0 * (Math.Pow(re / scale, 0.5) - 0.3)) * 0.5 * outerFade;
+            glow = Math.Min(glow, 1.2);
+            double youngGlow = glow * 0.1 * Math.Clamp(galaxy.StarFormation, 0, 1);
+            structure = new GalaxyStructure(false, x, y / axis, re, 0, 0, 0, glow, 0);
+            return new GalaxyLight(glow, youngGlow + JetLight(galaxy, x, y), youngGlow * Math.Clamp(galaxy.HiiGlow, 0, 1) * 0.3, 1);
         }
 
         // Deproject the disk: the minor axis is foreshortened by the axis ratio.

@@ -116,7 +116,7 @@ public static class GalaxyWashBaker
         var premultiplied = workspace?.Premultiplied
             ?? new float[count * 4]; // the map being written
         double gain = GalaxySpriteBaker.Gain(galaxy);
-        var detail = galaxy.PictureOf();
+        var detail = GalaxyDetail.PictureOf(galaxy);
         var position = galaxy.PositionLightYears;
         // One texel of slack keeps texels whose centres lie just outside the radius. For a radius
         // of 1000 ly and 50 ly texels, centres within 1050 ly are sampled.

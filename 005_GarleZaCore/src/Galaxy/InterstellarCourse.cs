@@ -86,10 +86,10 @@ public static class InterstellarCourseSolver
 		// Being inside the target's reach overrides all of these, including a transfer that is not
 		// interstellar.
 		var maneuver = !isInterstellar
-			? InterstellarManeuverKind.AlignWithTrajectory
+			? InterstellarManeuverKind.AimForStellarSoi
 			: targetsStellarSoi
-			? InterstellarManeuverKind.HoldingTelemetry
-			: InterstellarManeuverKind.Correcting;
+			? InterstellarManeuverKind.Coast
+			: InterstellarManeuverKind.ReturnToCourse;
 		// Already inside the target's reach, the craft is arriving.
 		if (toTarget.Length <= targetSoiRadiusLightYears)
 			maneuver = InterstellarManeuverKind.Arriving;

@@ -8,7 +8,6 @@ using System.Text.Json.Nodes;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Maths;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Core.Galaxy;
 

@@ -187,7 +187,7 @@ public static class NebulaMapBand
     public static int LabelTier(NebulaDef nebula) => nebula.Kind switch
     {
         NebulaKind.Dark => 1,
-        NebulaKind.BowShock or NebulaKind.Superweb => 2,
+        NebulaKind.BowShock or NebulaKind.Superbubble => 2,
         _ => 0,
     };
 

@@ -43,6 +43,8 @@ internal static partial class PlanetArchitecture
 	internal const double GiantSpacingMaximum = 18;
 	private const double MaximumHalfSpacing = 0.80;
 
+	/// <summary>Metres per Earth radius.</summary>
+	internal const double EarthRadius = 6.371e6;
 	internal const double RockyMinimumEarthRadii = 0.30;
 
 	/// <summary>Our empirical top edge of the rocky population, before thick-envelope corrections.</summary>
@@ -323,6 +325,26 @@ internal static partial class PlanetArchitecture
 	/// A polynomial erf approximation is evaluated on |z| and mirrored, so NormalCdf(−z) = 1 −
 	/// NormalCdf(z).
 	/// </summary>
+	/// <summary>
+	/// The standard normal quantile of p in (0, 1), by Acklam's rational approximation (relative
+	/// error about 1e-9): a central fit for 0.02425 ≤ p ≤ 0.97575 and a tail fit outside it.
+	/// </summary>
+	internal static double InverseNormalCdf(double p)
+	{
+		const double low = 0.02425;
+		if (p < low)
+		{
+			var q = Math.Sqrt(-2 * DeterministicMath.Log(p));
+			return (((((-7.784894002430293e-03 * q - 3.223964580411365e-01) * q - 2.400758277161838e+00) * q - 2.549732539343734e+00) * q + 4.374664141464968e+00) * q + 2.938163982698783e+00)
+				/ ((((7.784695709041462e-03 * q + 3.224671290700398e-01) * q + 2.445134137142996e+00) * q + 3.754408661907416e+00) * q + 1);
+		}
+		if (p > 1 - low) return -InverseNormalCdf(1 - p);
+		var c = p - 0.5;
+		var r = c * c;
+		return (((((-3.969683028665376e+01 * r + 2.209460984245205e+02) * r - 2.759285104469687e+02) * r + 1.383577518672690e+02) * r - 3.066479806614716e+01) * r + 2.506628277459239e+00) * c
+			/ (((((-5.447609879822406e+01 * r + 1.615858368580409e+02) * r - 1.556989798598866e+02) * r + 6.680131188771972e+01) * r - 1.328068155288572e+01) * r + 1);
+	}
+
 	internal static double NormalCdf(double z)
 	{
 		var x = Math.Abs(z) / Math.Sqrt(2.0);

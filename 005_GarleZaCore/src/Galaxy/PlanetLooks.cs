@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using GarleZa.Core;
 using GarleZa.Core.Bodies;
+using GarleZa.Core.Generation;
 using GarleZa.Core.Maths;
 
 namespace GarleZa.Core.Galaxy;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
+using GarleZa.Core.Generation;
 using GarleZa.Core.Maths;
 using static GarleZa.Core.Galaxy.GenMath;
 
@@ -971,17 +972,17 @@ internal static partial class ProceduralMoons
         AtmosphereDef? atmosphere = null;
         if (look == SmallBodyLook.Volcanic && !hazy && extraAir.NextDouble() < VolcanicAtmosphereChance)
         {
-            var density = Lerp(VolcanicAtmosphereDensityMinimum, VolcanicAtmosphereDensityMaximum, extraAir.NextDouble());
+            var airDensity = Lerp(VolcanicAtmosphereDensityMinimum, VolcanicAtmosphereDensityMaximum, extraAir.NextDouble());
             var scaleHeight = Lerp(VolcanicAtmosphereScaleHeightMinimum, VolcanicAtmosphereScaleHeightMaximum, extraAir.NextDouble());
-            atmosphere = new AtmosphereDef(density, scaleHeight, Atmosphere.KarmanTopAltitude(density, scaleHeight, radius));
+            atmosphere = new AtmosphereDef(airDensity, scaleHeight, Atmosphere.KarmanTopAltitude(airDensity, scaleHeight, radius));
         }
         if (hazy)
         {
             // Hazy bodies take two main-stream draws here, so their terrain amplitude comes from a
             // later position than a non-hazy body with the same seed.
             var scaleHeight = Lerp(AtmosphereScaleHeightMinimum, AtmosphereScaleHeightMaximum, random.NextDouble());
-            var density = Lerp(AtmosphereDensityMinimum, AtmosphereDensityMaximum, random.NextDouble());
-            atmosphere = new AtmosphereDef(density, scaleHeight, Atmosphere.KarmanTopAltitude(density, scaleHeight, radius)) { EntryFx = StockEntryFx.Haze };
+            var airDensity = Lerp(AtmosphereDensityMinimum, AtmosphereDensityMaximum, random.NextDouble());
+            atmosphere = new AtmosphereDef(airDensity, scaleHeight, Atmosphere.KarmanTopAltitude(airDensity, scaleHeight, radius)) { EntryFx = StockEntryFx.Haze };
         }
 
         var look2 = new ProceduralStarSystemGenerator.StableRandom(seed ^ SmallBodyLookSalt);

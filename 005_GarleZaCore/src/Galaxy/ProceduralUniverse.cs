@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using GarleZa.Core.LifeGen.Cosmochemistry.Synthesis;
 using GarleZa.Core.Maths;
 
 namespace GarleZa.Core.Galaxy;

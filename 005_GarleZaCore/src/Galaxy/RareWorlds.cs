@@ -169,7 +169,7 @@ public static class RareWorlds
         body.Appearance?.GeneratedArt?.Style == "city" && body.Name.EndsWith(CitySuffix, StringComparison.Ordinal);
 
     public static bool CanHostDysonSwarm(StellarParameters star, int componentCount) =>
-        componentCount == 1 && star.Class is StellarClass.MainSequence or StellarClass.GiantOrBelow &&
+        componentCount == 1 && star.Class is StellarClass.MainSequence or StellarClass.Giant &&
         star.LuminositySolar >= DysonMinimumLuminositySolar;
 
     private static bool AddDysonSwarm(StarSystemDef system, List<BodyDef> defs)

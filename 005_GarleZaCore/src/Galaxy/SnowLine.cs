@@ -16,6 +16,6 @@ public static class SnowLine
     {
         ArgumentNullException.ThrowIfNull(star);
         // Neutron stars and remnants never get a line, whatever luminosity they carry.
-        return star.Class is StellarClass.NeutronStar or StellarClass.StellarRemnant ? null : Au(star.LuminositySolar);
+        return star.Class is StellarClass.NeutronStar or StellarClass.BlackHole ? null : Au(star.LuminositySolar);
     }
 }

@@ -11,6 +11,12 @@ namespace GarleZa.Core.Galaxy
         /// <summary>Radius above the local main-sequence radius marking a star as having expanded past the turn off.</summary>
         public const double SubgiantMinimumRadiusRatio = 1.6;
 
+        /// <summary>The coolest photosphere on the asymptotic giant branch, kelvin.</summary>
+        public const double AsymptoticGiantRedEdgeK = 3000;
+
+        /// <summary>The largest radius any star takes, in solar radii (the biggest red supergiants).</summary>
+        public const double MaximumRadiusSolar = 1500;
+
         /// <summary>Radius above the local main-sequence radius marking a true giant.</summary>
         public const double GiantMinimumRadiusRatio = 3;
 

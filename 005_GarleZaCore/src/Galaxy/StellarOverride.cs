@@ -44,12 +44,12 @@ public sealed record StellarOverride
         };
         // Luminosity is never derived from a changed mass, radius or temperature. It keeps the
         // star's value unless it is authored.
-        result.LuminositySolar = LuminositySolar ?? star.LuminositySolar;
+        result = result with { LuminositySolar = LuminositySolar ?? star.LuminositySolar };
         // A black hole has no opaque luminous mass-radius-temperature contract.
         // A temperature-only observer override keeps its authored compact class.
-        result.Class = star.Class == StellarClass.BlackHole ? StellarClass.BlackHole :
+        result = result with { Class = star.Class == StellarClass.BlackHole ? StellarClass.BlackHole :
             MassSolar != null || RadiusSolar != null ?
-                StellarParameters.Classify(mass, radius, temperature, spectral) : star.Class;
+                StellarParameters.Classify(mass, radius, temperature, spectral) : star.Class };
         return result;
     }
 

@@ -1,5 +1,4 @@
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Progression.Abundance;
 using System;
 using Stage = GarleZa.Core.Bodies.StarSurface.Stage;
 
@@ -110,10 +109,10 @@ public sealed record StellarParameters
 		}
 
 		// Otherwise the evolutionary stage read from temperature and radius decides.
-		Stage settled = StellarEvolution.StageOf(temperatureK, radiusSolar);
+		Stage settled = StellarEvolution.StageOf(temperatureK, radiusSolar, null);
 		// A star under 8 solar radii whose spectral type carries an evolved class still reaches
 		// this stage check.
-		if (settled is Stage.RedGiant or Stage.HorizontalBranch or Stage.AsymptoticGiantBranch)
+		if (settled is Stage.Giant or Stage.BrightGiant or Stage.Supergiant)
 		{
 			return StellarClass.Giant;
 		}

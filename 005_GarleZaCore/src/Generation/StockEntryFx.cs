@@ -1,4 +1,5 @@
 using GarleZa.Core.Bodies;
+using GarleZa.Core.Galaxy;
 
 namespace GarleZa.Core.Generation;
 

@@ -57,7 +57,7 @@ public sealed class BodyInterceptPrediction
     /// <summary>
     /// The burn objective for this intercept.
     /// </summary>
-    public BurnObjective? Objective { get; init; }
+    public BurnObjective Objective { get; init; }
 
     private bool _isCourseCorrection;
 

@@ -950,6 +950,45 @@ public static partial class BodyInterceptPredictor
     }
 
     /// <summary>
+    /// The tangential burn at <paramref name="tBurn"/> whose far apsis meets the target's orbit: where
+    /// it arrives, how far from the target, and whether that is inside <paramref name="captureRadius"/>.
+    /// A time with no elliptic transfer gives an infinite miss and no Δv.
+    /// </summary>
+    private static BodyInterceptPrediction Build(Context ctx, double tBurn, double captureRadius)
+    {
+        var burnState = ctx.VesselStateAt(tBurn);
+        if (!TrySolvePostBurn(ctx, tBurn, burnState, out var transfer))
+        {
+            return new BodyInterceptPrediction
+            {
+                BurnTime = tBurn, BurnPosition = burnState.Position, EncounterTime = tBurn,
+                EncounterPosition = burnState.Position, TargetPosition = ctx.TargetStateAt(tBurn).Position,
+                MissDistance = double.PositiveInfinity, InSoi = false,
+            };
+        }
+
+        var miss = (transfer.ArrivalPosition - transfer.TargetAtArrival).Length;
+        // A tangential burn keeps the direction of travel and only changes the speed.
+        var speed = burnState.Velocity.Length;
+        var postVelocity = burnState.Velocity * (transfer.BurnSpeed / speed);
+        var orbit = OrbitSolver.FromStateVector(burnState.Position, postVelocity, ctx.Mu);
+        return new BodyInterceptPrediction
+        {
+            BurnTime = tBurn,
+            BurnPosition = burnState.Position,
+            EncounterTime = tBurn + transfer.Tof,
+            EncounterPosition = transfer.ArrivalPosition,
+            TargetPosition = transfer.TargetAtArrival,
+            MissDistance = miss,
+            InSoi = miss <= captureRadius,
+            BurnDeltaV = Math.Abs(transfer.BurnSpeed - speed),
+            TransferOrbit = orbit,
+            TransferArrivalTrueAnomaly = orbit is null ? 0 : OrbitSolver.TrueAnomalyAt(orbit, transfer.ArrivalPosition),
+            Objective = BurnObjective.ApsisRadius(transfer.ArrivalPosition.Length),
+        };
+    }
+
+    /// <summary>
     /// Stops after 30 iterations or once the bracket is within 0.5 s.
     /// </summary>
     private static (double Time, double Miss) GoldenSection(Context ctx, double lo, double hi) =>

@@ -137,6 +137,91 @@ internal static class CourseCorrectionPlanner
 		};
 	}
 
+	/// <summary>
+	/// A correction made on the current orbit around <paramref name="primary"/>, before the pass that
+	/// was missed, so the new bound orbit passes well inside <paramref name="target"/>'s intercept
+	/// radius; null when no along-track burn in the window does.
+	/// </summary>
+	internal static BodyInterceptPrediction? PlanCoast(
+		KeplerianElements path,
+		CelestialBody primary,
+		CelestialBody target,
+		double evalTime,
+		IEnumerable<CelestialBody> candidates,
+		GravityParameters gravity,
+		CancellationToken cancellationToken = default)
+	{
+		if (!path.IsElliptic || !path.IsDrawable)
+		{
+			return null;
+		}
+
+		NavTarget aim = NavTarget.Body(target);
+		double passTime = EncounterSearch.Find(path, aim, primary, evalTime)?.EncounterTime ?? double.NaN;
+		// Burns land before the share of the way to the pass, or within one revolution without one.
+		double span = double.IsFinite(passTime) && passTime > evalTime ? CoastLatestShare * (passTime - evalTime) : path.Period;
+		if (!(span > 0.0))
+		{
+			return null;
+		}
+
+		double earliest = evalTime + CorrectionScan.Lead(span);
+		double latest = Math.Max(earliest, evalTime + span);
+		double speed = OrbitSolver.StateAtTime(path, 0).Velocity.Length;
+		double maximum = Math.Max(
+			CoastMaximumSpeedFraction * speed,
+			FullScaleMinimumCoastSearchMetersPerSecond * primary.SystemScale.OrbitalSpeedFactor);
+		CorrectionScan.Candidate best = new(double.NaN, 0.0, double.PositiveInfinity);
+		for (int sample = 0; sample < CoastTimeSamples; sample++)
+		{
+			double time = CorrectionScan.BurnTime(earliest, latest, sample, CoastTimeSamples);
+			CorrectionScan.Candidate candidate = CorrectionScan.BestAt(
+				new CoastCost(path, primary, aim, evalTime, time, passTime, gravity),
+				time, maximum, CoastSpeedSamplesPerSense, cancellationToken);
+			if (candidate.Cost < best.Cost)
+			{
+				best = candidate;
+			}
+		}
+
+		// Only a burn that passes inside half the intercept radius (cost under 1e15) is proposed.
+		if (!(best.Cost < 1e15))
+		{
+			return null;
+		}
+
+		OrbitState state = OrbitSolver.StateAtTime(path, best.Time - evalTime);
+		if (CorrectionScan.AfterBurn(state.Velocity, best.DeltaV) is not Vec2D velocity
+			|| OrbitSolver.FromStateVector(state.Position, velocity, gravity.Mu(primary)) is not { IsElliptic: true } after)
+		{
+			return null;
+		}
+
+		EncounterPrediction? on = (double.IsFinite(passTime) && passTime > best.Time
+			? EncounterSearch.Refine(after, aim, primary, best.Time, passTime - best.Time)
+			: null) ?? EncounterSearch.Find(after, aim, primary, best.Time);
+		if (on is null)
+		{
+			return null;
+		}
+
+		return new BodyInterceptPrediction
+		{
+			BurnTime = best.Time,
+			BurnPosition = state.Position,
+			EncounterTime = on.EncounterTime,
+			EncounterPosition = on.EncounterPointParentFrame,
+			TargetPosition = aim.PositionInFrame(primary, on.EncounterTime),
+			MissDistance = on.MinDistance,
+			InSoi = on.InSoi,
+			BurnDeltaV = best.DeltaV,
+			Objective = BurnObjective.ApsisRadius(CorrectionScan.MovedApsis(after, state.Position.Length)),
+			TransferOrbit = after,
+			TransferArrivalTrueAnomaly = OrbitSolver.TrueAnomalyAt(after, on.EncounterPointParentFrame),
+			IsCourseCorrection = true,
+		};
+	}
+
 	/// <summary>The escape walk's objective: the exit's apoapsis, or — at an escape speed — its
 	/// hyperbolic excess speed.</summary>
 	internal static BurnObjective EscapeObjective(

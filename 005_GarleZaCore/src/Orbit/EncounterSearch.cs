@@ -45,7 +45,8 @@ public static class EncounterSearch
 		NavTarget target,
 		CelestialBody sharedParent,
 		double burnAbsoluteTime,
-		double? hintTTransfer = null)
+		double? hintTTransfer = null,
+		double? maxLookahead = null)
 	{
 		// Only a closed ellipse has a finite revolution to search.
 		if (!transfer.IsElliptic)
@@ -58,6 +59,9 @@ public static class EncounterSearch
 		{
 			return null;
 		}
+
+		// A positive lookahead shorter than the revolution bounds the search to it.
+		if (maxLookahead is > 0.0 and var limit) period = Math.Min(period, limit);
 
 		// Refine around the caller's hint first, when it lies within one revolution.
 		(double TTransfer, double MinimumDistance)? hinted = null;

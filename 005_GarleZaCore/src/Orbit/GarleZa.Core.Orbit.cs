@@ -143,6 +143,9 @@ namespace GarleZa.Core.Orbit
         /// exactly like CutEngineAfterDirectionMatch's orbit escape.
         /// </summary>
         LeaveSoi,
+
+        /// <summary>Coasting while a plan is held through its burn (<see cref="ManeuverPlan.HeldForBurn"/>).</summary>
+        Coast,
     }
 
     /// <summary>

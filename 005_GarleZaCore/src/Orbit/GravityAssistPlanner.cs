@@ -760,8 +760,8 @@ public static class GravityAssistPlanner
         var entryEnergy = entryVelocity.LengthSquared * 0.5d - root.Mu / entryPosition.Length;
         var exitEnergy = exitVelocity.LengthSquared * 0.5d - root.Mu / exitPosition.Length;
         return exitEnergy >= entryEnergy
-            ? GravityAssistEffect.Accelerate
-            : GravityAssistEffect.Decelerate;
+            ? GravityAssistEffect.Accelerating
+            : GravityAssistEffect.Braking;
     }
 
     private static double AssistStrength(CelestialBody body)

@@ -57,6 +57,23 @@ internal sealed class LagrangeFlightModel
         state = body.StateAtTime(time, null);
         return double.IsFinite(state.Position.LengthSquared) && double.IsFinite(state.Velocity.LengthSquared);
     }
+    /// <summary>
+    /// Lagrange point L<paramref name="number"/> of the pair at <paramref name="time"/>, from the model's
+    /// own body states; the secondary's moons are folded into its centre as <see cref="LagrangeTarget"/> does.
+    /// </summary>
+    internal bool TryPoint(CelestialBody primary, CelestialBody secondary, int number, double time, out OrbitState state)
+    {
+        state = default;
+        if (number is < 1 or > 5 || !TryBody(primary, time, out var p) || !TryBody(secondary, time, out var s)) return false;
+        double mu = Mu(secondary);
+        foreach (var satellite in System.Bodies)
+            if (LagrangeTarget.IsSatelliteOf(satellite, secondary) && TryBody(satellite, time, out var moon))
+                LagrangePoints.AddSatellite(ref s, ref mu, moon, Mu(satellite));
+        Span<LagrangePoint> all = stackalloc LagrangePoint[5];
+        if (!LagrangePoints.TryCalculate(p, s, Mu(primary), mu, all)) return false;
+        state = all[number - 1].State;
+        return true;
+    }
     internal bool TryRelative(CelestialBody frame, OrbitState absolute, double time, out OrbitState relative)
     {
         relative = default;

@@ -404,8 +404,8 @@ internal sealed class LagrangeNavigation
         if (_route.Burn is { } flown)
         {
             var phase = flown.Kind == LagrangeBurnKind.Departure
-                ? ManeuverPhase.Departure
-                : ManeuverPhase.CorrectTransfer;
+                ? ManeuverPhase.TransferBurn
+                : ManeuverPhase.CorrectApproach;
             if (!_burnStarted)
             {
                 return Plan(pilot, frame, phase, _route.Note, flown.DeltaVelocity, flown.DeltaVelocity.Length);
@@ -454,7 +454,7 @@ internal sealed class LagrangeNavigation
             if (_route == null)
                 return Plan(pilot, frame, ManeuverPhase.Planning);
             if (_route.Burn is { } next)
-                return Plan(pilot, frame, ManeuverPhase.CorrectTransfer, _route.Note, next.DeltaVelocity, next.DeltaVelocity.Length);
+                return Plan(pilot, frame, ManeuverPhase.CorrectApproach, _route.Note, next.DeltaVelocity, next.DeltaVelocity.Length);
         }
 
         // Predictions come at least five seconds apart, and otherwise every tenth of the time
@@ -466,7 +466,7 @@ internal sealed class LagrangeNavigation
             // A synchronous prediction may deliver a route with a correction burn, which is shown
             // at once.
             if (_route.Burn is { } drifted)
-                return Plan(pilot, frame, ManeuverPhase.CorrectTransfer, _route.Note, drifted.DeltaVelocity, drifted.DeltaVelocity.Length);
+                return Plan(pilot, frame, ManeuverPhase.CorrectApproach, _route.Note, drifted.DeltaVelocity, drifted.DeltaVelocity.Length);
         }
 
         if (destination.IsBody)

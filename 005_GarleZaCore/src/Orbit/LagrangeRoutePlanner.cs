@@ -87,7 +87,7 @@ internal sealed partial class LagrangeRoutePlanner
         // avoid zero.
         _timeScale = _localOrbit is { IsElliptic: true }
             ? _localOrbit.Period
-            : Constants.TwoPi * Math.Sqrt(Math.Pow(Math.Max(_local.Position.Length, 1), 3) / _model.Mu(_origin));
+            : Math.Tau * Math.Sqrt(Math.Pow(Math.Max(_local.Position.Length, 1), 3) / _model.Mu(_origin));
         // 8% of the time scale, clamped to 15..300; a 5400 s period gives 432, clamped to 300.
         _lead = Math.Clamp(_timeScale * 0.08, 15, 300);
         _window = BurnWindow(_timeScale);
@@ -356,7 +356,7 @@ internal sealed partial class LagrangeRoutePlanner
         // One synodic period, capped at four transfer times; the relative rate is floored at 1e-12
         // to avoid dividing by zero.
         var horizon = Math.Min(
-            Constants.TwoPi / Math.Max(Math.Abs(startMotion - nowMotion), 1e-12),
+            Math.Tau / Math.Max(Math.Abs(startMotion - nowMotion), 1e-12),
             duration * 4);
         // Arcs run in the destination's own sense of motion.
         var prograde = now.Position.Cross(now.Velocity) >= 0;
@@ -385,7 +385,7 @@ internal sealed partial class LagrangeRoutePlanner
         double mu, bool sense, CelestialBody frame, bool safe = true)
     {
         Vec2D early = default, late = default;
-        if (!Lambert2D.TrySolve(departure.Position, goal.Position, flight, mu, sense, ref early, ref late)) return;
+        if (!Lambert2D.TrySolve(departure.Position, goal.Position, flight, mu, sense, out early, out late)) return;
         if (safe && !ConicArcIsSafe(departure.Position, early, flight, mu, frame)) return;
         // Cost is the departure Δv plus the velocity mismatch left at arrival.
         var cost = (early - departure.Velocity).Length + (goal.Velocity - late).Length;
@@ -414,6 +414,62 @@ internal sealed partial class LagrangeRoutePlanner
         return true;
     }
 
+    /// <summary>Transfer seeds inside the origin's own frame, from the local orbit, plus
+    /// phasing seeds there.</summary>
+    private void LocalSeeds(List<Seed> seeds)
+    {
+        var mu = _model.Mu(_origin);
+        if (!(mu > 0) || !TryPointIn(_origin, _now, out var now)) return;
+        var radius = _local.Position.Length;
+        var duration = Math.PI * Math.Sqrt(Math.Pow((radius + now.Position.Length) * 0.5, 3) / mu);
+        var prograde = _local.Position.Cross(_local.Velocity) >= 0;
+        // Departures over one local period after the lead.
+        for (var index = 0; index < TimeSamples; index++)
+        {
+            var time = _now + _lead + _timeScale * index / TimeSamples;
+            var departure = LocalOrbitAt(time);
+            foreach (var fraction in FlightFractions)
+            {
+                var arrival = time + duration * fraction;
+                if (!TryPointIn(_origin, arrival, out var goal)) continue;
+                AddLambert(seeds, SeedKind.Local, time, departure, goal, arrival - time, mu, prograde, _origin);
+            }
+        }
+        var proxyTime = _now + _lead;
+        if (TryPointIn(_origin, proxyTime, out var proxyPoint))
+            PhasingSeeds(seeds, SeedKind.Local, LocalOrbitAt(proxyTime), proxyPoint, proxyTime, mu, _origin, speed => Math.Abs(speed));
+    }
+
+    /// <summary>Seconds from an ejection burn leaving with <paramref name="excess"/> m/s to the
+    /// crossing of the origin's sphere; zero for an unbounded sphere.</summary>
+    private double EscapeSeconds(double excess)
+        => double.IsFinite(_origin.SoiRadius) && _origin.SoiRadius > 0 && excess > 0
+            ? (_origin.SoiRadius - _local.Position.Length) / excess
+            : 0;
+
+    /// <summary>Δv of a burn on the local orbit that leaves the origin with
+    /// <paramref name="excess"/> m/s to spare (vis-viva at the current radius).</summary>
+    private double EjectionCost(double excess)
+    {
+        var radius = Math.Max(_local.Position.Length, 1);
+        return Math.Max(0, Math.Sqrt(excess * excess + 2 * _model.Mu(_origin) / radius) - _local.Velocity.Length);
+    }
+
+    /// <summary>Turns an escape seed into a prograde ejection burn on the coast: made where
+    /// the local velocity points along the wanted excess, early enough to leave the sphere
+    /// at the seed's time.</summary>
+    private (double Time, Vec2D Delta)? MaterializeEscape(Seed seed)
+    {
+        var excess = seed.Delta.Length;
+        if (!(excess > 0)) return null;
+        var prograde = _local.Position.Cross(_local.Velocity) >= 0;
+        // Velocity is the position turned a quarter in the sense of motion, so the burn point
+        // lies a quarter turn behind the excess.
+        var direction = prograde ? new Vec2D(seed.Delta.Y, -seed.Delta.X) : new Vec2D(-seed.Delta.Y, seed.Delta.X);
+        var at = AlignBurn(direction, seed.Time - EscapeSeconds(excess));
+        return (at, LocalAt(at).Velocity.Normalized() * EjectionCost(excess));
+    }
+
     /// <summary>Seeds that wait on a phasing orbit for whole revolutions until the
     /// destination comes round to the meeting point.</summary>
     private void PhasingSeeds(List<Seed> seeds, SeedKind kind, OrbitState proxy, OrbitState point,
@@ -438,11 +494,11 @@ internal sealed partial class LagrangeRoutePlanner
                 // The time for the destination to sweep step full turns less the angle it already
                 // leads by, so it comes round to the proxy's angle. Non-positive times are
                 // skipped.
-                var elapsed = (Constants.TwoPi * step - angleGap) / gapRate;
+                var elapsed = (Math.Tau * step - angleGap) / gapRate;
                 if (!(elapsed > 0)) continue;
                 // Kepler's third law for a phasing period of elapsed / full. For example, elapsed
                 // 12000 s with full = 2 gives a 6000 s orbit, and a = ∛(mu·(6000/2π)²).
-                var semi = Math.Cbrt(mu * Math.Pow(elapsed / full / Constants.TwoPi, 2));
+                var semi = Math.Cbrt(mu * Math.Pow(elapsed / full / Math.Tau, 2));
                 // Vis-viva: this is the squared speed the phasing orbit needs at this radius. A
                 // non-positive value means no such ellipse exists through this radius.
                 var energy = mu * (2 / radius - 1 / semi);
@@ -473,9 +529,9 @@ internal sealed partial class LagrangeRoutePlanner
         var originMotion = origin.Position.Cross(origin.Velocity) / (radius * radius);
         var nowMotion = now.Position.Cross(now.Velocity) / (pointRadius * pointRadius);
         var transfer = Math.PI * Math.Sqrt(Math.Pow((radius + pointRadius) * 0.5, 3) / mu);
-        var parkingPeriod = Constants.TwoPi / Math.Max(Math.Abs(originMotion), 1e-12);
-        var pointPeriod = Constants.TwoPi / Math.Max(Math.Abs(nowMotion), 1e-12);
-        var synodic = Constants.TwoPi / Math.Max(Math.Abs(originMotion - nowMotion), 1e-12);
+        var parkingPeriod = Math.Tau / Math.Max(Math.Abs(originMotion), 1e-12);
+        var pointPeriod = Math.Tau / Math.Max(Math.Abs(nowMotion), 1e-12);
+        var synodic = Math.Tau / Math.Max(Math.Abs(originMotion - nowMotion), 1e-12);
         var reference = Math.Max(parkingPeriod, pointPeriod);
         // When the synodic period exceeds three times the longer period, windows span a quarter of
         // that period; otherwise the shorter of the two.
@@ -500,7 +556,7 @@ internal sealed partial class LagrangeRoutePlanner
                 var arrival = time + transfer * fraction;
                 if (!TryPointIn(ancestor, arrival, out var goal)) continue;
                 if (!Lambert2D.TrySolve(body.Position, goal.Position, arrival - time, mu, prograde,
-                        ref departure, ref late) ||
+                        out departure, out late) ||
                     !ConicArcIsSafe(body.Position, departure, arrival - time, mu, ancestor)) continue;
                 var excess = departure - body.Velocity;
                 if (excess.Length < minimumExcess) continue;
@@ -570,7 +626,7 @@ internal sealed partial class LagrangeRoutePlanner
         if (!_model.TryRelative(frame, before, seed.Time, out var start) ||
             !TryPointIn(frame, seed.Arrival, out var end) ||
             !Lambert2D.TrySolve(start.Position, end.Position, seed.Arrival - seed.Time, _model.Mu(frame),
-                seed.Positive, ref velocity, ref late)) return (seed.Time, seed.Delta);
+                seed.Positive, out velocity, out late)) return (seed.Time, seed.Delta);
         return (seed.Time, velocity - start.Velocity);
     }
 
@@ -852,7 +908,7 @@ internal sealed partial class LagrangeRoutePlanner
             !_model.TryRelative(common, end, arrival, out var goal)) return null;
         Vec2D velocity = default, late = default;
         if (!Lambert2D.TrySolve(start.Position, goal.Position, arrival - time, mu,
-                start.Position.Cross(start.Velocity) >= 0, ref velocity, ref late)) return null;
+                start.Position.Cross(start.Velocity) >= 0, out velocity, out late)) return null;
         // The Lambert velocity change is added to the absolute velocity.
         return from.Velocity + (velocity - start.Velocity);
     }

@@ -94,14 +94,14 @@ public sealed class ManeuverPlan
         // While coasting to a waypoint neither planning target is set. Otherwise at most one is: a
         // vessel for a rendezvous, or a body for a hover or transfer outside a gravity-assist
         // coast.
-        bool endsInWaypointCoast = phase is ManeuverPhase.Transfer or ManeuverPhase.Approach
-            or ManeuverPhase.Capture or ManeuverPhase.VelocityMatch;
+        bool endsInWaypointCoast = phase is ManeuverPhase.TransferBurn or ManeuverPhase.FinalApproach
+            or ManeuverPhase.EnterOrbit or ManeuverPhase.MatchVelocity;
         if (!endsInWaypointCoast && active?.Kind == ManeuverStepKind.Rendezvous)
         {
             PlanningTargetVesselId = active.TargetVesselId;
         }
         else if (!endsInWaypointCoast && phase != ManeuverPhase.GravityAssistCoast && active?.Kind
-                     is ManeuverStepKind.Hover or ManeuverStepKind.Transfer)
+                     is ManeuverStepKind.EstablishOrbit or ManeuverStepKind.TransferToBody)
         {
             PlanningTargetBodyId = active.BodyId;
         }
@@ -129,7 +129,7 @@ public sealed class ManeuverPlan
         return HeldThroughBurn
             ? this
             : new ManeuverPlan(ActiveVesselId, FinalBodyId, FinalVesselId, DestinationBody, Steps,
-                ManeuverPhase.Coast, ManeuverPlanStatus.Active, null, null, default,
+                ManeuverPhase.Coast, ManeuverPlanStatus.Ready, null, null, default,
                 null, deltaVSource: null, false, reuseStepsFrom: this,
                 FinalStarSystemId, FinalStarObjectId, heldThroughBurn: true);
     }

@@ -69,19 +69,19 @@ public static class ManeuverSystem
     /// allocates.
     /// </summary>
     private static readonly ManeuverPlan NoTarget = new(
-        ActiveVesselId: null,
-        FinalBodyId: null,
-        FinalVesselId: null,
-        DestinationBody: null,
-        Steps: [],
-        NextMove: ManeuverPhase.None,
-        Status: ManeuverPlanStatus.NoTarget,
-        Warning: null,
-        BurnDirection: null,
-        Objective: default,
-        RemainingDeltaV: null,
-        DeltaVSource: null,
-        TracksLiveDeltaV: false,
+        activeVesselId: null,
+        finalBodyId: null,
+        finalVesselId: null,
+        destinationBody: null,
+        steps: [],
+        phase: ManeuverPhase.None,
+        status: ManeuverPlanStatus.NoTarget,
+        warning: null,
+        burnDirection: null,
+        objective: default,
+        remainingDeltaV: null,
+        deltaVSource: null,
+        tracksLiveDeltaV: false,
         null,
         null,
         null,
@@ -294,7 +294,7 @@ public static class ManeuverSystem
         {
             ManeuverPhase.Planning => ManeuverPlanStatus.Planning,
             ManeuverPhase.NoRoute => ManeuverPlanStatus.NoRoute,
-            _ => steps.Count == 0 ? ManeuverPlanStatus.TargetReached : ManeuverPlanStatus.Ready,
+            _ => steps.Count == 0 ? ManeuverPlanStatus.Arrived : ManeuverPlanStatus.Ready,
         };
         var (objective, remaining, source, tracksLive) = ResolveDeltaV(context, active, step, phase, transfer);
         var burnDirection = BurnDirection(context, active, step, phase, transfer, remaining);
@@ -422,19 +422,19 @@ public static class ManeuverSystem
         if (target == null || context.Pilot == null)
         {
             return new ManeuverPlan(
-                ActiveVesselId: context.Pilot?.Id,
-                FinalBodyId: null,
-                FinalVesselId: null,
-                DestinationBody: null,
-                Steps: [],
-                NextMove: ManeuverPhase.TargetUnavailable,
-                Status: ManeuverPlanStatus.TargetUnavailable,
-                Warning: GarleZa.Loc.T("The stellar target is no longer available."),
-                BurnDirection: null,
-                Objective: default,
-                RemainingDeltaV: null,
-                DeltaVSource: null,
-                TracksLiveDeltaV: false,
+                activeVesselId: context.Pilot?.Id,
+                finalBodyId: null,
+                finalVesselId: null,
+                destinationBody: null,
+                steps: [],
+                phase: ManeuverPhase.TargetUnavailable,
+                status: ManeuverPlanStatus.TargetUnavailable,
+                warning: GarleZa.Loc.T("The stellar target is no longer available."),
+                burnDirection: null,
+                objective: default,
+                remainingDeltaV: null,
+                deltaVSource: null,
+                tracksLiveDeltaV: false,
                 null,
                 targetIntent.StarSystemId,
                 targetIntent.ObjectId,
@@ -455,23 +455,23 @@ public static class ManeuverSystem
                 var departureBurnDirection = BurnDirection(
                     context, vessel, step, departurePhase, null, departureRemaining);
                 return new ManeuverPlan(
-                    ActiveVesselId: vessel.Id,
-                    FinalBodyId: null,
-                    FinalVesselId: null,
-                    DestinationBody: null,
-                    Steps:
+                    activeVesselId: vessel.Id,
+                    finalBodyId: null,
+                    finalVesselId: null,
+                    destinationBody: null,
+                    steps:
                     [
                         step,
                         new ManeuverStep(ManeuverStepKind.AimForStellarSoi, target.Id, null),
                     ],
-                    NextMove: departurePhase,
-                    Status: ManeuverPlanStatus.Ready,
-                    Warning: null,
-                    BurnDirection: departureBurnDirection,
-                    Objective: departureObjective,
-                    RemainingDeltaV: departureRemaining,
-                    DeltaVSource: departureSource,
-                    TracksLiveDeltaV: departureTracksLive,
+                    phase: departurePhase,
+                    status: ManeuverPlanStatus.Ready,
+                    warning: null,
+                    burnDirection: departureBurnDirection,
+                    objective: departureObjective,
+                    remainingDeltaV: departureRemaining,
+                    deltaVSource: departureSource,
+                    tracksLiveDeltaV: departureTracksLive,
                     null,
                     target.Id,
                     targetIntent.ObjectId,
@@ -577,19 +577,19 @@ public static class ManeuverSystem
             ? ManeuverPlanStatus.Planning
             : ManeuverPlanStatus.Ready;
         return new ManeuverPlan(
-            ActiveVesselId: vessel.Id,
-            FinalBodyId: null,
-            FinalVesselId: null,
-            DestinationBody: null,
-            Steps: steps,
-            NextMove: nextPhase,
-            Status: targetStatus,
-            Warning: phaseWarning,
-            BurnDirection: stellarDirection,
-            Objective: default,
-            RemainingDeltaV: phaseDeltaV,
-            DeltaVSource: null,
-            TracksLiveDeltaV: false,
+            activeVesselId: vessel.Id,
+            finalBodyId: null,
+            finalVesselId: null,
+            destinationBody: null,
+            steps: steps,
+            phase: nextPhase,
+            status: targetStatus,
+            warning: phaseWarning,
+            burnDirection: stellarDirection,
+            objective: default,
+            remainingDeltaV: phaseDeltaV,
+            deltaVSource: null,
+            tracksLiveDeltaV: false,
             null,
             target.Id,
             targetIntent.ObjectId,
@@ -878,19 +878,19 @@ public static class ManeuverSystem
                 ? -relative
                 : DeepSpaceRendezvous.InterceptVelocity(toTarget, relative, maximumAcceleration) - relative;
             return new ManeuverPlan(
-                ActiveVesselId: pilot.Id,
-                FinalBodyId: null,
-                FinalVesselId: targetId,
-                DestinationBody: null,
-                Steps: [new ManeuverStep(ManeuverStepKind.Rendezvous, pilot.PrimaryBody.Id, targetId)],
-                NextMove: held.NextMove,
-                Status: ManeuverPlanStatus.Ready,
-                Warning: DeepSpaceWarning(guidance),
-                BurnDirection: held.BurnDirection,
-                Objective: default,
-                RemainingDeltaV: wanted.Dot(held.BurnDirection!.Value),
-                DeltaVSource: null,
-                TracksLiveDeltaV: false,
+                activeVesselId: pilot.Id,
+                finalBodyId: null,
+                finalVesselId: targetId,
+                destinationBody: null,
+                steps: [new ManeuverStep(ManeuverStepKind.Rendezvous, pilot.PrimaryBody.Id, targetId)],
+                phase: held.NextMove,
+                status: ManeuverPlanStatus.Ready,
+                warning: DeepSpaceWarning(guidance),
+                burnDirection: held.BurnDirection,
+                objective: default,
+                remainingDeltaV: wanted.Dot(held.BurnDirection!.Value),
+                deltaVSource: null,
+                tracksLiveDeltaV: false,
                 previous,
                 null,
                 null,
@@ -905,20 +905,20 @@ public static class ManeuverSystem
             _ => ManeuverPhase.CoastToCraft,
         };
         return new ManeuverPlan(
-            ActiveVesselId: pilot.Id,
-            FinalBodyId: null,
-            FinalVesselId: targetId,
-            DestinationBody: null,
-            Steps: [new ManeuverStep(ManeuverStepKind.Rendezvous, pilot.PrimaryBody.Id, targetId)],
-            NextMove: phase,
-            Status: ManeuverPlanStatus.Ready,
-            Warning: DeepSpaceWarning(guidance),
-            BurnDirection: guidance.BurnDirection,
-            Objective: default,
-            RemainingDeltaV: guidance.Move != DeepSpaceRendezvous.Move.NoThrust
+            activeVesselId: pilot.Id,
+            finalBodyId: null,
+            finalVesselId: targetId,
+            destinationBody: null,
+            steps: [new ManeuverStep(ManeuverStepKind.Rendezvous, pilot.PrimaryBody.Id, targetId)],
+            phase: phase,
+            status: ManeuverPlanStatus.Ready,
+            warning: DeepSpaceWarning(guidance),
+            burnDirection: guidance.BurnDirection,
+            objective: default,
+            remainingDeltaV: guidance.Move != DeepSpaceRendezvous.Move.NoThrust
                 ? guidance.DeltaVMetresPerSecond : null,
-            DeltaVSource: null,
-            TracksLiveDeltaV: false,
+            deltaVSource: null,
+            tracksLiveDeltaV: false,
             null,
             null,
             null,
@@ -1183,7 +1183,7 @@ public static class ManeuverSystem
                 ? lift : null;
         }
 
-        if (phase is ManeuverPhase.MatchOrbitDirection or ManeuverPhase.CompleteOrbitDirection
+        if (phase is ManeuverPhase.MatchOrbitDirection or ManeuverPhase.RestoreSafeOrbitAfterDirectionMatch
             && TryTargetOrbitDirection(context, active, step, out var prograde))
             return TargetTangent(active.State.Position, prograde);
 
@@ -1366,8 +1366,8 @@ public static class ManeuverSystem
         var plan = context.Navigation.ManeuverPlan;
         bool continuing = plan?.ActiveVesselId == active.Id
                           && plan.NextMove is ManeuverPhase.MatchOrbitDirection
-                              or ManeuverPhase.CompleteOrbitDirection
-                              or ManeuverPhase.CutEngineForOrbitDirection
+                              or ManeuverPhase.RestoreSafeOrbitAfterDirectionMatch
+                              or ManeuverPhase.CutEngineAfterDirectionMatch
                               or ManeuverPhase.CutEngineForDirectionEscape
                           && plan.ActiveStep is { } activeStep
                           && SameRouteOperation(activeStep, step);
@@ -1388,8 +1388,8 @@ public static class ManeuverSystem
                 // An elliptic orbit that needs no capture is a finished reversal. Otherwise the
                 // burn continues until the orbit is safe.
                 return conic is { IsDrawable: true, IsElliptic: true } && !NeedsCapture(conic, active.PrimaryBody)
-                    ? ManeuverPhase.CutEngineForOrbitDirection
-                    : ManeuverPhase.CompleteOrbitDirection;
+                    ? ManeuverPhase.CutEngineAfterDirectionMatch
+                    : ManeuverPhase.RestoreSafeOrbitAfterDirectionMatch;
             }
             return along <= MinBurnSpeed ? ManeuverPhase.MatchOrbitDirection : null;
         }
@@ -1406,8 +1406,8 @@ public static class ManeuverSystem
         ManeuverSystem.Context context, Vessel active, Vessel? targetVessel, List<ManeuverStep> steps)
     {
         if (context.Navigation.ManeuverPlan?.NextMove is not (ManeuverPhase.MatchOrbitDirection
-            or ManeuverPhase.CompleteOrbitDirection
-            or ManeuverPhase.CutEngineForOrbitDirection
+            or ManeuverPhase.RestoreSafeOrbitAfterDirectionMatch
+            or ManeuverPhase.CutEngineAfterDirectionMatch
             or ManeuverPhase.CutEngineForDirectionEscape))
             return;
         var plan = context.Navigation.ManeuverPlan!;

@@ -42,8 +42,8 @@ public static class RailsHazardPredictor
                 PrimaryRelPos = state.Position,
                 PrimaryBodyId = parent.Id,
                 Kind = parent.AtmosphereTopAltitude > 0.0
-                    ? RailsHazardKind.LeaveAtmosphere
-                    : RailsHazardKind.ImpactWarnNoAtmosphere };
+                    ? RailsHazardKind.Atmosphere
+                    : RailsHazardKind.Impact };
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ public static class RailsHazardPredictor
         if (elements.IsRadialRail)
         {
             double? railDuration = OrbitSolver.NextRadialRadiusCrossingTime(
-                elements, targetR, allowImmediate: false, notBeforeEvalTime - epochEvalTime);
+                elements, targetR, outbound: false, notBeforeEvalTime - epochEvalTime);
             if (railDuration is null)
                 return null;
             return epochEvalTime + railDuration.Value;
@@ -129,7 +129,7 @@ public static class RailsHazardPredictor
 
         double theta = Math.Acos(cos);
         // This picks the inbound crossing: 2π − θ when prograde, θ otherwise.
-        double thetaCross = elements.Prograde ? OrbitSolver.TwoPi - theta : theta;
+        double thetaCross = elements.Prograde ? Math.Tau - theta : theta;
         double dtSeconds = OrbitSolver.TimeForwardFromTheta(elements, elements.TrueAnomalyAtEpoch, thetaCross);
         if (!double.IsFinite(dtSeconds))
             return null;

@@ -20,6 +20,43 @@ internal static class RendezvousCorrectionPlanner
     private const double CloseMissShare = 0.5;
 
     /// <summary>
+    /// The cheapest along-track correction burn, before <see cref="LatestShare"/> of the time to
+    /// <paramref name="passTime"/>, whose new orbit passes the target within the match range there;
+    /// null when none does or <paramref name="accept"/> refuses it.
+    /// </summary>
+    internal static BodyInterceptPrediction? Plan(KeplerianElements orbit, double evalTime,
+        KeplerianElements targetOrbit, double targetEpoch, double passTime,
+        Func<BodyInterceptPrediction, bool>? accept, double orbitalSpeedFactor)
+    {
+        double latest = evalTime + LatestShare * (passTime - evalTime);
+        if (!(latest > evalTime)) return null;
+        var search = new Search(orbit, evalTime, targetOrbit, targetEpoch, passTime);
+        double factor = double.IsFinite(orbitalSpeedFactor) && orbitalSpeedFactor > 0 ? orbitalSpeedFactor : 1.0;
+        double bestTime = double.NaN, bestDeltaV = 0, bestCost = double.PositiveInfinity;
+        for (int i = 0; i < TimeSamples; i++)
+        {
+            double time = evalTime + (latest - evalTime) * i / TimeSamples;
+            double speed = OrbitSolver.StateAtTime(orbit, time - evalTime).Velocity.Length;
+            double range = Math.Max(speed * MaximumSpeedFraction, FullScaleMinimumSearchMetersPerSecond * factor);
+            double step = range / SpeedSamplesPerSense;
+            for (int k = -SpeedSamplesPerSense; k <= SpeedSamplesPerSense; k++)
+            {
+                double deltaV = k * step;
+                double cost = search.Cost(time, deltaV);
+                if (cost < bestCost) (bestCost, bestTime, bestDeltaV) = (cost, time, deltaV);
+            }
+            // Each sample's best sample speed is refined one step either side.
+            double refined = GoldenSection.MinimizeArgument(new DeltaVCost(search, time), bestDeltaV - step, bestDeltaV + step, 30, 0.01);
+            double refinedCost = search.Cost(time, refined);
+            if (bestTime == time && refinedCost < bestCost) (bestCost, bestDeltaV) = (refinedCost, refined);
+        }
+        // Only a robust pass inside the sphere (below the close-miss tier) is worth flying.
+        if (double.IsNaN(bestTime) || !(bestCost < CloseMissCostBase)) return null;
+        var burn = search.Build(bestTime, bestDeltaV);
+        return burn != null && (accept == null || accept(burn)) ? burn : null;
+    }
+
+    /// <summary>
     /// Fixes the burn time so a one-dimensional search varies only delta-v.
     /// </summary>
     private readonly struct DeltaVCost : IScalarCost

@@ -106,12 +106,12 @@ internal static class RendezvousPhasingPlanner
         {
             // The target covers whole revolutions less its lead. Example: 90° ahead, one
             // revolution and no wrap give 0.75 target periods.
-            double duration = (firstPeriods + wrap - angle / OrbitSolver.TwoPi) * target.Period;
+            double duration = (firstPeriods + wrap - angle / Math.Tau) * target.Period;
             if (duration <= 0) continue;
             double transferPeriod = duration / firstPeriods;
             // Kepler's third law: a = ∛(μ (P/2π)²).
             double transferA = Math.Cbrt(
-                chaser.Mu * Math.Pow(transferPeriod / OrbitSolver.TwoPi, 2));
+                chaser.Mu * Math.Pow(transferPeriod / Math.Tau, 2));
             // The burn point is one apsis of the phasing orbit, so the other apsis lies at 2a − r.
             double apoapsis = 2 * transferA - position.Length;
             if (!(apoapsis >= primary.MinSafeManeuverRadius) || Math.Max(apoapsis, position.Length) >= primary.SoiRadius) continue;

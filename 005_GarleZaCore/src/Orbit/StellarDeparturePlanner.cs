@@ -77,7 +77,7 @@ public static class StellarDeparturePlanner
 
     /// <summary>One-way time, in years, to cover a distance at a constant cruise speed.</summary>
     public static double TripYears(double distanceLightYears, double cruiseMetresPerSecond)
-        => distanceLightYears * C.LightYear / cruiseMetresPerSecond / C.SecondsPerJulianYear;
+        => distanceLightYears * AstronomicalUnits.MetresPerLightYear / cruiseMetresPerSecond / AstronomicalUnits.SecondsPerJulianYear;
 
     /// <summary>Straight-line distance from the current system to the destination, in light-years.</summary>
     public static double DepartureDistanceLightYears(WorldState world, StarSystemDef target)
@@ -922,7 +922,7 @@ public static class StellarDeparturePlanner
         {
             // The crossing is converted from metres to light-years and offset from the source
             // star, so the bearing is taken from the crossing point rather than from the star.
-            Vec2D crossingLightYears = SourceLightYears + crossingMetres / C.LightYear;
+            Vec2D crossingLightYears = SourceLightYears + crossingMetres / AstronomicalUnits.MetresPerLightYear;
             return SignedAngle(crossingVelocity, TargetLightYears - crossingLightYears);
         }
     }

@@ -419,9 +419,9 @@ public static class TransferPlanner
         // entry.
         double duration = encounter.EncounterTime - evalTime;
         if (!(duration > 0)) return false;
-        if (PatchedConicsPredictor.PredictEntry(orbit, primary, evalTime,
-                    candidates, duration, gravity) is { } otherEntry &&
-            !ReferenceEquals(otherEntry.EntryPrimary, arrival))
+        var otherEntry = PatchedConicsPredictor.PredictEntry(orbit, primary, evalTime,
+                    candidates, duration, gravity);
+        if (otherEntry != null && !ReferenceEquals(otherEntry.EntryPrimary, arrival))
         {
             return true;
         }
@@ -1659,7 +1659,7 @@ public static class TransferPlanner
             double v = GoldenSection.MinimizeArgument(
                 new ExcessCost(best.Item1, vesselLocalOrbit, primary, target, evalTime, bodies, gravity),
                 Math.Max(0, bestV - dvStep), bestV + dvStep,
-                iterations: ExcessRefineIterations, tolerance: ExcessRefineSpeedTolerance, cancellationToken);
+                maxIterations: ExcessRefineIterations, tolerance: ExcessRefineSpeedTolerance, cancellationToken);
             (double cost, double miss) = ChainCostForBurn(best.Item1, vesselLocalOrbit, primary, target, evalTime, v, bodies, gravity);
             if (cost < best.Item2 && TangentBurnDeltaV(vesselLocalOrbit, primary, evalTime, best.Item1, v, gravity) <= budget)
             {

@@ -65,19 +65,23 @@ public static class ProgramExpressionTyping
         return count;
     }
 
+    /// <summary>Trees deeper than this many levels are never typed, as they are never settled.</summary>
+    public const int MaxDepth = 32;
+
     /// <summary>
     /// The tree's type by the compiler's rules, leaves taking their stored type; null where the
-    /// operands' types or units do not fit together.
+    /// operands' types or units do not fit together. <paramref name="depth"/> is the level of
+    /// <paramref name="expression"/>, the root being level 1.
     /// </summary>
-    public static ProgramType? TypeOf(ProgramExpression expression)
+    public static ProgramType? TypeOf(ProgramExpression expression, int depth = 1)
     {
         var count = expression.Operands.Count;
-        if (count != OperandCount(expression.Kind)) return null;
+        if (depth > MaxDepth || count != OperandCount(expression.Kind)) return null;
 
         var operands = new ProgramType[count];
         for (int i = 0; i < count; i++)
         {
-            if (TypeOf(expression.Operands[i]) is not { } operand) return null;
+            if (TypeOf(expression.Operands[i], depth + 1) is not { } operand) return null;
             operands[i] = operand;
         }
 

@@ -100,7 +100,7 @@ public static class ProgramFormula
         var fitted = ProgramExpressionEditing.Settle(tree, null, null);
         if (fitted is null)
             return Loc.T("The units in this formula do not fit together.");
-        var kind = ProgramExpressionTyping.TypeOf(fitted);
+        var kind = ProgramExpressionTyping.TypeOf(fitted, 1);
         if (expected is null || kind is null)
             return Loc.T("The units in this formula do not fit together.");
         return Loc.F("This formula gives {0}, but this slot needs {1}.", Describe(kind.Value), Describe(expected.Value));

@@ -331,7 +331,7 @@ public static class BeamHazardResolver
             break;
         }
         // A part died: invalidate the settled thermal scan.
-        if (OverheatResolver.DestroyHottestPart(vessel, world, cause: cause) != null)
+        if (OverheatResolver.DestroyHottestPart(vessel, world, lossCause: cause) != null)
         {
             // Drops the cached settled flux so the next thermal scan recomputes it without the
             // lost part.

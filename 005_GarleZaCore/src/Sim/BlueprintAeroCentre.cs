@@ -30,13 +30,13 @@ public static class BlueprintAeroCentre
 
         WindwardExposure.Result windward = WindwardExposure.ComputeReusable(
             blueprint, flowXUnit, flowYUnit, new WindwardExposure.Workspace(), blueprint,
-            isAuxiliaryBluffDrag: static (bp, id) =>
-                !FairingEnclosure.IsEnclosed(bp, id) && !FairingCover.IsCovered(bp, id));
+            static (bp, id) =>
+                !FairingEnclosure.IsEnclosed(bp, id) && !FairingCover.IsCovered(bp, id), 0);
 
         AeroModel.Result result = AeroModel.Compute(
             windward, blueprint,
-            bluffCd: static (bp, id) => CdForInstance(bp, id),
-            finAxis: static (bp, id) => FinAxisForInstance(bp, id));
+            static (bp, id) => CdForInstance(bp, id),
+            static (bp, id) => FinAxisForInstance(bp, id));
 
         double totalWeight = 0.0;
         double cocX = 0.0;

@@ -1441,7 +1441,7 @@ public sealed class BodyEphemeris : GarleZa.Core.Bodies.IBodyMotionSource
         // The unit's barycentre, and the internal motion about it, from the
         // current state. Pure two-body mechanics.
         AnchorSubtree(root, time);
-        var pos = new Vec2D(_tx[root], _ty[root]), vel = new Vec2D(_tvx[root], _tvy[root]);
+        var pos = new Vec2D(_tx[root], _ty[root]); var vel = new Vec2D(_tvx[root], _tvy[root]);
         if (kind == FrozenKind.Drift)
         {
             // Straight-line drift from the anchored barycentre state.

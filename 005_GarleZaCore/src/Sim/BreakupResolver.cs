@@ -86,10 +86,10 @@ public static class BreakupResolver
         VesselPoseSnapshot vessel = VesselPoseSnapshot.For(source);
         TankExplosionImpulse.Blast blast = fuelBlastFromImpact
             ? TankExplosionImpulse.MeasureImpact(source, vessel,
-                impactPoint: impactWorld, impactSpeed: impactSpeed,
-                spawnCentre: centre)
+                impactPointWorld: impactWorld, impactSpeed: impactSpeed,
+                sourceWorldPosition: centre)
             : TankExplosionImpulse.Measure(source, bp.Parts, vessel,
-                spawnCentre: centre);
+                sourceWorldPosition: centre);
         VesselExplosionSoundKind explosionSound = VesselExplosionSoundClassifier.ForTankBlast(
             source, blast, impactWorld, world.EvalTime);
         int spawned = 0;
@@ -231,7 +231,7 @@ public static class BreakupResolver
                            && !podClaimedSignal;
             bool crewed = fragmentState.CrewByPart.TryGetValue(member.InstanceId, out var crewAboard)
                           && crewAboard.Count > 0;
-            frag.Kind = (passive || crewed) ? VesselKind.Active : VesselKind.Debris;
+            frag.Kind = (passive || crewed) ? VesselKind.Player : VesselKind.Debris;
             world.AddVessel(frag);
             podClaimedSignal |= isPod;
             records.Add(new DebrisRecord { Vessel = frag, Part = member, IsPod = isPod });

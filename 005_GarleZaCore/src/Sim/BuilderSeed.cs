@@ -157,7 +157,7 @@ public static class BuilderSeed
         }
 
         var refusal = ColonyLaunch.PadRefusal(world, launchPad, null,
-            out _, out _, incomingVesselId: design.Id);
+            out _, out _);
         // Any refusal other than NoPad still grants the pad.
         return refusal != ColonyLaunchRefusal.NoPad
             ? launchPad
@@ -254,7 +254,7 @@ public static class BuilderSeed
         string? launchVesselId)
     {
         // Crew and soldier vessels never replace a recorded design.
-        if (craft.Kind is VesselKind.Astronaut or VesselKind.Soldier)
+        if (craft.Kind is VesselKind.Astronaut)
         {
             return false;
         }

@@ -68,7 +68,7 @@ public static class BuriedVesselReseat
             {
                 double vertexAngle = Math.Atan2(vertex.Y, vertex.X);
                 double surface = SurfaceContactResolver.DebugSolidContactRadiusAt(
-                    world, vessel, vertexAngle, includeSustainedSupport: false);
+                    world, vessel, vertexAngle, spanLimited: false);
                 depthMetres = Math.Min(depthMetres, vertex.Length - surface);
             }
         }

@@ -617,7 +617,7 @@ public static class CargoBayResolver
 					// Move the vertex into the cohort's metre grid: subtract the host position,
 					// undo the host angle, undo the first member's body pose, then shift by the
 					// bbox centre with Y flipped.
-					local[v] = (mb.X + hp.BboxCentre.cx, hp.BboxCentre.cy - mb.Y);
+					local[v] = (mb.X + hp.BboxCentre.X, hp.BboxCentre.Y - mb.Y);
 				}
 				for (int v = 0; v < local.Length; v++)
 				{
@@ -884,8 +884,8 @@ public static class CargoBayResolver
 				cohort.MemberIds[0],
 				atSpawnOrientation
 			);
-			double metreX = bodyMetres.X + hostPhysics.BboxCentre.cx;
-			double metreY = hostPhysics.BboxCentre.cy - bodyMetres.Y;
+			double metreX = bodyMetres.X + hostPhysics.BboxCentre.X;
+			double metreY = hostPhysics.BboxCentre.Y - bodyMetres.Y;
 			(double minX, double minY, double maxX, double maxY) rect = cohort.MetreRect();
 			if (
 				metreX >= rect.minX - marginMeters
@@ -903,8 +903,8 @@ public static class CargoBayResolver
 	/// </summary>
 	private static (double cx, double cy) Centre(GridBlueprintPhysics phys) =>
 		(
-			(phys.BboxMin.cx + phys.BboxMax.cx) * 0.5,
-			(phys.BboxMin.cy + phys.BboxMax.cy) * 0.5
+			(phys.BboxMin.X + phys.BboxMax.X) * 0.5,
+			(phys.BboxMin.Y + phys.BboxMax.Y) * 0.5
 		);
 
 	private static bool HasCommandOrCrew(GridBlueprint blueprint, VesselState state)

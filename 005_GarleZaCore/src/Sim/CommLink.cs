@@ -10,5 +10,5 @@ public readonly record struct CommLink(
     CommFailSafe FailSafe = CommFailSafe.None)
 {
     /// <summary>True when <see cref="Status"/> grants player control.</summary>
-    public bool HasControl => Status <= CommLinkStatus.CrewCommand;
+    public bool HasControl => Status <= CommLinkStatus.Linked;
 }

@@ -203,9 +203,7 @@ public static class CommNetwork
         // Without the fail-safe, the latched state is reported and nothing is changed.
         if (!applyFailSafe)
         {
-            var observed = link;
-            observed.FailSafe = Memo(vessel).FailSafe;
-            return observed;
+            return link with { FailSafe = Memo(vessel).FailSafe };
         }
 
         var memoForLink = Memo(vessel);
@@ -219,9 +217,7 @@ public static class CommNetwork
             failSafe = CommFailSafe.Cut;
         memoForLink.FailSafe = failSafe;
 
-        var actual = link;
-        actual.FailSafe = failSafe;
-        return actual;
+        return link with { FailSafe = failSafe };
     }
 
     /// <summary>

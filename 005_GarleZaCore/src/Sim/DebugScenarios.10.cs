@@ -19,20 +19,20 @@ public static partial class DebugScenarios
     /// </summary>
     public static readonly HeatshieldBench[] HeatshieldBenches =
     [
-        new("hsearthshallow", "EARTH LEO SHALLOW (1.6 M)", static () => HeatshieldEntry("earth", "vesta8", "Earth Shallow Entry", heatTransferMultiplier: 0.6, entryAngleDegrees: 2)),
-        new("hsearthsteep", "EARTH LEO STEEP (1.6 M)", static () => HeatshieldEntry("earth", "vesta8", "Earth Steep Entry", heatTransferMultiplier: 0.6, entryAngleDegrees: 25)),
-        new("hsearthlunar", "EARTH LUNAR RETURN (2.4 M)", static () => HeatshieldEntry("earth", "pallas12", "Earth Lunar Return", heatTransferMultiplier: 0.6, entryAngleDegrees: 6, entrySpeedMultiplier: 1.42)),
-        new("hsearthlab", "EARTH SERVICE STACK (3.6 M)", static () => HeatshieldEntry("earth", "lab18", "Earth Service Stack", heatTransferMultiplier: 0.6)),
-        new("hsearthnoshield", "EARTH NO SHIELD (CONTROL)", static () => HeatshieldEntry("earth", "bare", "Earth No-Shield Control", heatTransferMultiplier: 0.6)),
+        new("hsearthshallow", "EARTH LEO SHALLOW (1.6 M)", static () => HeatshieldEntry("earth", "vesta8", "Earth Shallow Entry", atmosphereTopFraction: 0.6, entryAngleDeg: 2)),
+        new("hsearthsteep", "EARTH LEO STEEP (1.6 M)", static () => HeatshieldEntry("earth", "vesta8", "Earth Steep Entry", atmosphereTopFraction: 0.6, entryAngleDeg: 25)),
+        new("hsearthlunar", "EARTH LUNAR RETURN (2.4 M)", static () => HeatshieldEntry("earth", "pallas12", "Earth Lunar Return", atmosphereTopFraction: 0.6, entryAngleDeg: 6, circularSpeedFactor: 1.42)),
+        new("hsearthlab", "EARTH SERVICE STACK (3.6 M)", static () => HeatshieldEntry("earth", "lab18", "Earth Service Stack", atmosphereTopFraction: 0.6)),
+        new("hsearthnoshield", "EARTH NO SHIELD (CONTROL)", static () => HeatshieldEntry("earth", "bare", "Earth No-Shield Control", atmosphereTopFraction: 0.6)),
         new("hsladder", "EARTH SHIELD LADDER x4", HeatshieldLadder),
         new("hsshieldvsnone", "EARTH SHIELD VS NONE", HeatshieldVsBare),
-        new("hsvenusorbit", "VENUS ORBITAL (2.4 M)", static () => HeatshieldEntry("venus", "pallas12", "Venus Orbital Entry", heatTransferMultiplier: 0.6)),
-        new("hsvenusarrival", "VENUS ARRIVAL STEEP (2.4 M)", static () => HeatshieldEntry("venus", "pallas12", "Venus Arrival Entry", heatTransferMultiplier: 0.6, entryAngleDegrees: 30, entrySpeedMultiplier: 1.35)),
-        new("hsmarsorbit", "MARS ORBITAL (1.6 M)", static () => HeatshieldEntry("mars", "vesta8", "Mars Orbital Entry", heatTransferMultiplier: 0.6, entryAngleDegrees: 10)),
-        new("hsmarsarrival", "MARS HEAVY ARRIVAL (5.2 M)", static () => HeatshieldEntry("mars", "heavy26", "Mars Heavy Arrival", heatTransferMultiplier: 0.6, entryAngleDegrees: 15, entrySpeedMultiplier: 1.7)),
-        new("hstitanarrival", "TITAN PROBE ENTRY (1.6 M)", static () => HeatshieldEntry("titan", "vesta8", "Titan Probe Entry", heatTransferMultiplier: 0.6, entryAngleDegrees: 50, entrySpeedMultiplier: 3.4)),
-        new("hsjupiteraero", "JUPITER AEROCAPTURE (8.8 M)", static () => HeatshieldEntry("jupiter", "super44", "Jupiter Aerocapture", heatTransferMultiplier: 0.12, entryAngleDegrees: 3, entrySpeedMultiplier: 1.05)),
-        new("hssaturnaero", "SATURN AEROCAPTURE (8.8 M)", static () => HeatshieldEntry("saturn", "super44", "Saturn Aerocapture", heatTransferMultiplier: 0.1, entryAngleDegrees: 5, entrySpeedMultiplier: 1.05)),
+        new("hsvenusorbit", "VENUS ORBITAL (2.4 M)", static () => HeatshieldEntry("venus", "pallas12", "Venus Orbital Entry", atmosphereTopFraction: 0.6)),
+        new("hsvenusarrival", "VENUS ARRIVAL STEEP (2.4 M)", static () => HeatshieldEntry("venus", "pallas12", "Venus Arrival Entry", atmosphereTopFraction: 0.6, entryAngleDeg: 30, circularSpeedFactor: 1.35)),
+        new("hsmarsorbit", "MARS ORBITAL (1.6 M)", static () => HeatshieldEntry("mars", "vesta8", "Mars Orbital Entry", atmosphereTopFraction: 0.6, entryAngleDeg: 10)),
+        new("hsmarsarrival", "MARS HEAVY ARRIVAL (5.2 M)", static () => HeatshieldEntry("mars", "heavy26", "Mars Heavy Arrival", atmosphereTopFraction: 0.6, entryAngleDeg: 15, circularSpeedFactor: 1.7)),
+        new("hstitanarrival", "TITAN PROBE ENTRY (1.6 M)", static () => HeatshieldEntry("titan", "vesta8", "Titan Probe Entry", atmosphereTopFraction: 0.6, entryAngleDeg: 50, circularSpeedFactor: 3.4)),
+        new("hsjupiteraero", "JUPITER AEROCAPTURE (8.8 M)", static () => HeatshieldEntry("jupiter", "super44", "Jupiter Aerocapture", atmosphereTopFraction: 0.12, entryAngleDeg: 3, circularSpeedFactor: 1.05)),
+        new("hssaturnaero", "SATURN AEROCAPTURE (8.8 M)", static () => HeatshieldEntry("saturn", "super44", "Saturn Aerocapture", atmosphereTopFraction: 0.1, entryAngleDeg: 5, circularSpeedFactor: 1.05)),
     ];
 
     /// <summary>
@@ -203,7 +203,7 @@ public static partial class DebugScenarios
                 }))),
         // A relaxed roll, so the result is decisive rather than left to chance.
         new("rarechthonian", "RARE: CHTHONIAN CORE (relaxed debug roll)", "Generated systems",
-            static () => Forced(RareKind.Chthonian, relax: true, static () => InStarSystem(
+            static () => Forced(RareKind.Chthonian, relaxed: true, static () => InStarSystem(
                 GeneratedSystemWith(IsChthonianCore), FirstBodyWhere(IsChthonianCore), StarSpawn.LowOrbit))),
         new("rarecity", "RARE: ECUMENOPOLIS (RF_FORCE_RARE=City)", "Generated systems",
             static () => Forced(RareKind.City, static () => InStarSystem(

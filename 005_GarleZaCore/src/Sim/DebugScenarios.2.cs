@@ -27,7 +27,7 @@ public static partial class DebugScenarios
         // With vel (-12, 3), Atan2 is about 2.90 rad, so the vessel angle is about 1.33 rad.
         var vel = new Vec2D(-12, 3);
         return SingleVesselWorld(
-            system, earth, "Parachute Cluster", ShareCodeBlueprint(tier: 3), pos, vel,
+            system, earth, "Parachute Cluster", ShareCodeBlueprint(3), pos, vel,
             Math.Atan2(vel.Y, vel.X) - Math.PI / 2);
     }
 
@@ -52,7 +52,7 @@ public static partial class DebugScenarios
         // Points straight at the body's centre at the given speed.
         var vel = pos.Normalized() * -speed;
         var world = SingleVesselWorld(
-            system, earth, "Parachute Crash", ShareCodeBlueprint(tier: 1), pos, vel,
+            system, earth, "Parachute Crash", ShareCodeBlueprint(1), pos, vel,
             SurfaceAlignedAngle(shoreAngle));
         var vessel = world.ActiveVessel;
         vessel.State.ParachuteState["p4"] = ParachuteState.FullyDeployed;
@@ -75,7 +75,7 @@ public static partial class DebugScenarios
         // For (-340, 90), Atan2 is about 2.88 rad, so the vessel angle is about 1.31 rad.
         var vel = new Vec2D(-340, 90);
         return SingleVesselWorld(
-            system, earth, "Water Crash", ShareCodeBlueprint(tier: 1), pos, vel,
+            system, earth, "Water Crash", ShareCodeBlueprint(1), pos, vel,
             Math.Atan2(vel.Y, vel.X) - Math.PI / 2);
     }
 
@@ -164,7 +164,7 @@ public static partial class DebugScenarios
         foreach (var part in blueprint.Parts)
         {
             // Only bomb parts get the new yield. Every other part is kept as is.
-            parts.Add(part.CatalogId == PartCatalog.Bomb.Id
+            parts.Add(part.CatalogId == "bomb"
                 ? new GridPart(part) { BombYieldKilotons = 50000 }
                 : part);
         }
@@ -199,7 +199,7 @@ public static partial class DebugScenarios
         foreach (var part in blueprint.Parts)
         {
             // As in BombMaxTest, only bomb parts change, here losing their impact trigger.
-            parts.Add(part.CatalogId == PartCatalog.Bomb.Id
+            parts.Add(part.CatalogId == "bomb"
                 ? new GridPart(part) { BombExplodesOnImpact = false }
                 : part);
         }
@@ -219,7 +219,7 @@ public static partial class DebugScenarios
         var parts = new List<GridPart>(blueprint.Parts.Count);
         foreach (var part in blueprint.Parts)
         {
-            parts.Add(part.CatalogId == PartCatalog.Bomb.Id
+            parts.Add(part.CatalogId == "bomb"
                 ? new GridPart(part) { BombExplodesOnImpact = false }
                 : part);
         }
@@ -250,7 +250,7 @@ public static partial class DebugScenarios
             system, earth, "Stage Separation", OrbitBlueprint(), pos, vel,
             SurfaceAlignedAngle(0) + Math.PI / 6);
         // Auto Stage, as a player would type it into the script editor.
-        world.ActiveScript = TimedProgram("Auto Stage", (3, ActionKind.Ignite, null));
+        world.ActiveScript = TimedProgram("Auto Stage", (3, ActionKind.EngineOn, null));
         return world;
     }
 
@@ -322,7 +322,7 @@ public static partial class DebugScenarios
         core.EngineOn = true;
         core.Throttle = 1;
         // Auto Stage, as a player would type it into the script editor.
-        world.ActiveScript = TimedProgram("Auto Stage", (1.5, ActionKind.Ignite, null));
+        world.ActiveScript = TimedProgram("Auto Stage", (1.5, ActionKind.EngineOn, null));
         return world;
     }
 
@@ -636,7 +636,7 @@ public static partial class DebugScenarios
         // These variables are shared with GroundCrash, so setting them changes both scenarios.
         double speed = EnvDouble("RF_CRASH_SPEED", 60);
         double alt = EnvDouble("RF_CRASH_ALT", 60);
-        var blueprint = ShareCodeBlueprint(tier: 1);
+        var blueprint = ShareCodeBlueprint(1);
         var phys = GridBlueprintPhysics.Of(blueprint);
         var u = new Vec2D(Math.Cos(5.98243), Math.Sin(5.98243));
         // The height is measured from the vessel's base, with a fixed 10 m added to RF_CRASH_ALT.

@@ -200,7 +200,7 @@ public static partial class DebugScenarios
     {
         WorldState world = CargoBayOrbit(singleDoor: false, halfDoor: true);
         world.ActiveScript = TimedProgram("Auto Cargo Bay",
-            (1.0, ActionKind.OpenBayDoors, "cc_bay_lo"));
+            (1.0, ActionKind.OpenCargoBay, "cc_bay_lo"));
         return world;
     }
 
@@ -225,7 +225,7 @@ public static partial class DebugScenarios
     {
         WorldState world = CargoBayOrbit(singleDoor: false);
         world.ActiveScript = TimedProgram("Auto Cargo Bay",
-            (1.0, ActionKind.OpenBayDoors, "cc_bay_lo"));
+            (1.0, ActionKind.OpenCargoBay, "cc_bay_lo"));
         return world;
     }
 
@@ -237,7 +237,7 @@ public static partial class DebugScenarios
     {
         WorldState world = CargoBaySideOrbit();
         world.ActiveScript = TimedProgram("Auto Cargo Bay",
-            (1.0, ActionKind.OpenBayDoors, "cc_bay_lo"));
+            (1.0, ActionKind.OpenCargoBay, "cc_bay_lo"));
         return world;
     }
 
@@ -253,8 +253,8 @@ public static partial class DebugScenarios
         // This calls the parameterless overload, so it uses the standard three-door carrier.
         WorldState world = CargoBayOrbit();
         world.ActiveScript = TimedProgram("Auto Cargo Bay Cycle",
-            (1.0, ActionKind.OpenBayDoors, "cc_bay_lo"),
-            (5.0, ActionKind.CloseBayDoors, "cc_bay_lo"));
+            (1.0, ActionKind.OpenCargoBay, "cc_bay_lo"),
+            (5.0, ActionKind.CloseCargoBay, "cc_bay_lo"));
         return world;
     }
 
@@ -268,8 +268,8 @@ public static partial class DebugScenarios
         // These entries are listed out of time order: the close at 0.6 s comes before the open at
         // 1.0 s.
         world.ActiveScript = TimedProgram("Auto Cargo Bay Cycle",
-            (1.0, ActionKind.OpenBayDoors, "cc_bay_lo"),
-            (0.6, ActionKind.CloseBayDoors, "cc_bay_lo"));
+            (1.0, ActionKind.OpenCargoBay, "cc_bay_lo"),
+            (0.6, ActionKind.CloseCargoBay, "cc_bay_lo"));
         return world;
     }
 
@@ -296,7 +296,7 @@ public static partial class DebugScenarios
     {
         WorldState world = CargoBayNoseOrbit();
         world.ActiveScript = TimedProgram("Auto Cargo Bay",
-            (1.0, ActionKind.OpenBayDoors, "cn_wall_lo"));
+            (1.0, ActionKind.OpenCargoBay, "cn_wall_lo"));
         return world;
     }
 
@@ -308,8 +308,8 @@ public static partial class DebugScenarios
     {
         WorldState world = CargoBayNoseOrbit();
         world.ActiveScript = TimedProgram("Auto Cargo Bay Cycle",
-            (1.0, ActionKind.OpenBayDoors, "cn_wall_lo"),
-            (5.0, ActionKind.CloseBayDoors, "cn_wall_lo"));
+            (1.0, ActionKind.OpenCargoBay, "cn_wall_lo"),
+            (5.0, ActionKind.CloseCargoBay, "cn_wall_lo"));
         return world;
     }
 
@@ -526,7 +526,7 @@ public static partial class DebugScenarios
     /// angle, pointed retrograde. Throws if the body has no atmosphere.
     /// </summary>
     public static WorldState HeatshieldEntry(string bodyId, string craftKind, string label,
-        double atmosphereTopFraction, double circularSpeedFactor, double entryAngleDeg,
+        double atmosphereTopFraction, double circularSpeedFactor = 1.0, double entryAngleDeg = 0.0,
         SolarSystemScale? systemScale = null)
     {
         // When no scale is given, the system is built at full scale.

@@ -12,7 +12,6 @@ namespace GarleZa.Core.Sim;
 /// </summary>
 public static partial class DebugScenarios
 {
-    private const double BinaryOrbitClearance = 1.5;
 
     /// <summary>
     /// Three-stage rocket for checking the staging UI, in four stages: S1 first engine ignition,
@@ -268,7 +267,7 @@ public static partial class DebugScenarios
         static int Corner(int widthMetres) => -(widthMetres / 2);
 
         var engine = PartChoice.From(PartCatalog.ByIdRequired(engineId));
-        var (engW, engH) = Dim(engine);
+        var (engW, engH) = PartSlotSize(engine);
         // Engine ids not listed here fall through to the 1.6 × 6.4 tank.
         var tank = engineId switch
         {
@@ -277,8 +276,8 @@ public static partial class DebugScenarios
             _ => new PartChoice("fuel_tank", null, 1.6, 6.4),
         };
         var pod = new PartChoice("command_vesta", null, 1.6, 1.6);
-        var (tankW, tankH) = Dim(tank);
-        var (podW, _) = Dim(pod);
+        var (tankW, tankH) = PartSlotSize(tank);
+        var (podW, _) = PartSlotSize(pod);
         // Everything flush on its column.
         int y0 = 0, y1 = y0 + engH, y2 = y1 + tankH;
         // Corner uses integer division. Width 8 gives −4, but an odd width such as 13 gives −6,
@@ -314,10 +313,10 @@ public static partial class DebugScenarios
         var tank = new PartChoice("fairing_base", null, 2.8, 1.2);
         var body = new PartChoice("fairing_body", null, 2.8, 0.4);
         var nose = new PartChoice("fairing_nosecone", null, 2.8, 3.4);
-        var (podW, podH) = Dim(pod);
-        var (tankW, tankH) = Dim(tank);
-        var (bodyW, bodyH) = Dim(body);
-        var (noseW, _) = Dim(nose);
+        var (podW, podH) = PartSlotSize(pod);
+        var (tankW, tankH) = PartSlotSize(tank);
+        var (bodyW, bodyH) = PartSlotSize(body);
+        var (noseW, _) = PartSlotSize(nose);
 
         var parts = new List<GridPart>
         {
@@ -344,7 +343,7 @@ public static partial class DebugScenarios
         // Stage two seconds after start.
         world.ActiveScript = TimedProgram("Auto Stage", new[]
         {
-            (2.0, ActionKind.Stage, (string?)null),
+            (2.0, ActionKind.StageNext, (string?)null),
         });
         return world;
     }
@@ -357,9 +356,9 @@ public static partial class DebugScenarios
     {
         var liveTank = new PartChoice("fuel_tank", null, 5.2, 20.8);
         var pod = new PartChoice("command_vesta", null, 1.6, 1.6);
-        var (engW, engH) = Dim(PartChoice.From(PartCatalog.ByIdRequired("engine_condor")));
-        var (_, tankH) = Dim(liveTank);
-        var (podW, _) = Dim(pod);
+        var (engW, engH) = PartSlotSize(PartChoice.From(PartCatalog.ByIdRequired("engine_condor")));
+        var (_, tankH) = PartSlotSize(liveTank);
+        var (podW, _) = PartSlotSize(pod);
         // For a 26-cell Condor width this gives edge −39, engY −13 and centreX 13. That makes
         // three touching columns centred on 0, which the tanks reuse.
         int edge = -engW - engW / 2;

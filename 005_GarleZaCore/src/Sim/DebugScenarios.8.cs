@@ -28,11 +28,11 @@ public static partial class DebugScenarios
         // Halving and negating the width centres the 26-cell core on x = 0, spanning -13..13.
         // Integer division truncates toward zero, so an odd width leaves the extra cell on the
         // right.
-        int left = -Width(new("fuel_tank", Width: 5.2, Height: 1.4)) / 2;
-        int bottom = Height(new("engine_condor", Width: 5.2, Height: 6.4));
-        int stackingStep = Height(new("fuel_tank", Width: 5.2, Height: 1.4));
-        parts.Add(Part("core-engine", new("engine_condor", Width: 5.2, Height: 6.4), left, 0));
-        for (int i = 0; i < 30; i++) parts.Add(Part($"core-tank-{i}", new("fuel_tank", Width: 5.2, Height: 1.4), left, bottom + i * stackingStep));
+        int left = -Width(new("fuel_tank", null, Width: 5.2, Height: 1.4)) / 2;
+        int bottom = Height(new("engine_condor", null, Width: 5.2, Height: 6.4));
+        int stackingStep = Height(new("fuel_tank", null, Width: 5.2, Height: 1.4));
+        parts.Add(Part("core-engine", new("engine_condor", null, Width: 5.2, Height: 6.4), left, 0));
+        for (int i = 0; i < 30; i++) parts.Add(Part($"core-tank-{i}", new("fuel_tank", null, Width: 5.2, Height: 1.4), left, bottom + i * stackingStep));
         // topBase = 32 + 30 * 7 = 242.
         int topBase = bottom + 30 * stackingStep;
         int y = topBase;
@@ -40,19 +40,19 @@ public static partial class DebugScenarios
         // take their catalogue id, which is the "separator" the stages name.
         foreach (PartChoice item in new[]
         {
-            new PartChoice("fuel_tank", Width: 3.6, Height: 1.0),
-            new PartChoice("fuel_tank", Width: 2.4, Height: 0.6),
-            new PartChoice("separator", Width: 2.4, Height: 0.2),
-            new PartChoice("heatshield", Width: 2.4, Height: 0.2),
-            new PartChoice("command_pallas", Width: 2.4, Height: 2)
+            new PartChoice("fuel_tank", null, Width: 3.6, Height: 1.0),
+            new PartChoice("fuel_tank", null, Width: 2.4, Height: 0.6),
+            new PartChoice("separator", null, Width: 2.4, Height: 0.2),
+            new PartChoice("heatshield", null, Width: 2.4, Height: 0.2),
+            new PartChoice("command_pallas", null, Width: 2.4, Height: 2)
         })
         { parts.Add(Part(item.CatalogId == "fuel_tank" ? $"upper-tank-{y}" : item.CatalogId, item, -Width(item) / 2, y)); y += Height(item); }
         // This sits on the command module at 242 + 5 + 3 + 1 + 1 + 10 = 262.
-        parts.Add(Part("nose-chute", new("parachute", Width: 0.4, Height: 0.2), -Width(new("parachute", Width: 0.4, Height: 0.2)) / 2, y));
-        int sideWidth = Width(new("fuel_tank", Width: 2.4, Height: 0.6));
-        int sideStep = Height(new("fuel_tank", Width: 2.4, Height: 0.6));
-        int mountWidth = Width(new("decoupler", Width: 0.2, Height: 0.8));
-        int rcsSpan = Width(new("rcs_2_3", Width: 0.4, Height: 0.6));
+        parts.Add(Part("nose-chute", new("parachute", null, Width: 0.4, Height: 0.2), -Width(new("parachute", null, Width: 0.4, Height: 0.2)) / 2, y));
+        int sideWidth = Width(new("fuel_tank", null, Width: 2.4, Height: 0.6));
+        int sideStep = Height(new("fuel_tank", null, Width: 2.4, Height: 0.6));
+        int mountWidth = Width(new("decoupler", null, Width: 0.2, Height: 0.8));
+        int rcsSpan = Width(new("rcs_2_3", null, Width: 0.4, Height: 0.6));
         // side is -1 for the left booster and 1 for the right. Outward from the core edge come the
         // mount (1 cell), the tank column (12) and the RCS column (2). That puts left parts at
         // -14, -26 and -28, and right parts at 13, 14 and 26.
@@ -66,22 +66,22 @@ public static partial class DebugScenarios
             int noseBottom = bottom + 48 * sideStep;
             // The mount sits a quarter of the way up the booster tanks, at y = 68. "left-mount"
             // and "right-mount" are also fired by id in HeavyReentrySeparated.
-            parts.Add(Part($"{prefix}-mount", new("decoupler", Width: 0.2, Height: 0.8), mountX, bottom + 12 * sideStep, side < 0));
+            parts.Add(Part($"{prefix}-mount", new("decoupler", null, Width: 0.2, Height: 0.8), mountX, bottom + 12 * sideStep, side < 0));
             // The 18-cell heron starts at y = 14, so its top meets the tanks' base.
-            parts.Add(Part($"{prefix}-engine", new("engine_heron", Width: 2.4, Height: 3.6), tankX, bottom - Height(new("engine_heron", Width: 2.4, Height: 3.6))));
-            for (int i = 0; i < 48; i++) parts.Add(Part($"{prefix}-tank-{i}", new("fuel_tank", Width: 2.4, Height: 0.6), tankX, bottom + i * sideStep));
-            parts.Add(Part($"{prefix}-nose", new("nosecone_pointed", Width: 2.4, Height: 3.6), tankX, noseBottom));
+            parts.Add(Part($"{prefix}-engine", new("engine_heron", null, Width: 2.4, Height: 3.6), tankX, bottom - Height(new("engine_heron", null, Width: 2.4, Height: 3.6))));
+            for (int i = 0; i < 48; i++) parts.Add(Part($"{prefix}-tank-{i}", new("fuel_tank", null, Width: 2.4, Height: 0.6), tankX, bottom + i * sideStep));
+            parts.Add(Part($"{prefix}-nose", new("nosecone_pointed", null, Width: 2.4, Height: 3.6), tankX, noseBottom));
             foreach (int rcsY in new[] { bottom + sideStep, noseBottom - 6 })
             {
-                parts.Add(Part($"{prefix}-rcs-{rcsY}", new("rcs_2_3", Width: 0.4, Height: 0.6), rcsX, rcsY, side < 0));
+                parts.Add(Part($"{prefix}-rcs-{rcsY}", new("rcs_2_3", null, Width: 0.4, Height: 0.6), rcsX, rcsY, side < 0));
             }
             // Core RCS sits just outside the core edge (-15 left, 13 right), at y = 198 (4 above
             // the booster nose top) and y = 228 (two tanks below topBase).
             int coreRcsX = side < 0 ? left - rcsSpan : -left;
-            int noseTop = noseBottom + Height(new("nosecone_pointed", Width: 2.4, Height: 3.6));
+            int noseTop = noseBottom + Height(new("nosecone_pointed", null, Width: 2.4, Height: 3.6));
             foreach (int rcsY in new[] { noseTop + 4, topBase - 2 * stackingStep })
             {
-                parts.Add(Part($"core-{prefix}-rcs-{rcsY}", new("rcs_2_3", Width: 0.4, Height: 0.6), coreRcsX, rcsY, side < 0));
+                parts.Add(Part($"core-{prefix}-rcs-{rcsY}", new("rcs_2_3", null, Width: 0.4, Height: 0.6), coreRcsX, rcsY, side < 0));
             }
         }
         // Stages name instance ids, so each id here must match a part above. Engines fire
@@ -123,9 +123,9 @@ public static partial class DebugScenarios
             ParachuteCanopyCount = parachuteCanopyCount
         };
         // A size the catalogue lacks gives null and so -1, as does zero capacity.
-        part.CrewCount = PartCatalog.AtSize(catalogId.CatalogId, catalogId.Width, catalogId.Height, catalogId.VariantId)?.CrewCapacity is { } capacity && capacity > 0
+        part = new GridPart(part) { CrewCount = PartCatalog.AtSize(catalogId.CatalogId, catalogId.Width, catalogId.Height, catalogId.VariantId)?.CrewCapacity is { } capacity && capacity > 0
             ? capacity
-            : -1;
+            : -1 };
         return part;
     }
 
@@ -312,7 +312,7 @@ public static partial class DebugScenarios
         {
             foreach (var part in blueprint.Parts)
                 if (PartCatalog.Resolve(part)?.Parachute != null)
-                    bench.State.ParachuteState[part.InstanceId] = mode == "reefed" ? ParachuteState.Reefed : ParachuteState.FullyDeployed;
+                    bench.State.ParachuteState[part.InstanceId] = mode == "reefed" ? ParachuteState.SemiDeployed : ParachuteState.FullyDeployed;
             ParachuteResolver.RebuildDeployedCanopies(bench);
         }
         // Seven siblings plus the bench make eight carriers of four canopies, the 32 of the brief.
@@ -351,11 +351,11 @@ public static partial class DebugScenarios
         Name = "Fast Ascent",
         Parts =
         [
-            Part("fa-engine", new("engine_condor", Width: 5.2, Height: 6.4), -13, 0),
-            Part("fa-tank", new("fuel_tank", Width: 5.2, Height: 10.4), -13, 32),
-            Part("fa-nose", new("nosecone_pointed", Width: 5.2, Height: 7.8), -13, 84),
-            Part("fa-fin-l", new("fin_delta", Width: 2.2, Height: 3.6), -24, 32, mirrored: true),
-            Part("fa-fin-r", new("fin_delta", Width: 2.2, Height: 3.6), 13, 32)
+            Part("fa-engine", new("engine_condor", null, Width: 5.2, Height: 6.4), -13, 0),
+            Part("fa-tank", new("fuel_tank", null, Width: 5.2, Height: 10.4), -13, 32),
+            Part("fa-nose", new("nosecone_pointed", null, Width: 5.2, Height: 7.8), -13, 84),
+            Part("fa-fin-l", new("fin_delta", null, Width: 2.2, Height: 3.6), -24, 32, mirrored: true),
+            Part("fa-fin-r", new("fin_delta", null, Width: 2.2, Height: 3.6), 13, 32)
         ]
     }), angleOfAttackDegrees);
 
@@ -401,7 +401,7 @@ public static partial class DebugScenarios
         var world = HeavyReentry(attitude: 125);
         var vessel = world.ActiveVessel;
         vessel.State.Position = new Vec2D(vessel.PrimaryBody.Radius + 30000, 0);
-        vessel.State.Velocity = EntryVelocity(speed: 2500, flightPathAngleDegrees: 12);
+        vessel.State.Velocity = EntryVelocity(speed: 2500, entryAngleDeg: 12);
         // This is recomputed because the velocity changed; the angle HeavyReentry set came from
         // the sweep's velocity.
         vessel.State.Angle = RetrogradeAngle(vessel.State.Velocity) + 125 * Math.PI / 180;

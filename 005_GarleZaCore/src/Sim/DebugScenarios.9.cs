@@ -21,7 +21,7 @@ public static partial class DebugScenarios
         {
             // Four cells on each side, so the query box spans 8×8 cells around the spot.
             var field = CosmicWeb.CellLightYears(level) * 4d;
-            CosmicWeb.QueryTier(level, nearLightYears - new Vec2D(field, field), nearLightYears + new Vec2D(field, field), candidates);
+            CosmicWeb.QueryTier(level, nearLightYears - new Vec2D(field, field), nearLightYears + new Vec2D(field, field), candidates, int.MaxValue);
         }
         GalaxyDef? parent = null;
         foreach (var candidate in candidates)
@@ -84,7 +84,7 @@ public static partial class DebugScenarios
     private static string GeneratedSystemWith(Func<BodyDef, IReadOnlyList<BodyDef>, bool> match)
     {
         var hits = new List<ProceduralStarSample>();
-        GalaxyStarField.MilkyWay.QueryAtLevel(GeneratedSearchMin, GeneratedSearchMax, 2d, hits);
+        GalaxyStarField.MilkyWay.QueryAtLevel(GeneratedSearchMin, GeneratedSearchMax, 2d, hits, int.MaxValue, false);
         foreach (var sample in hits)
         {
             var system = ProceduralGalaxySampler.ToSystem(sample);
@@ -271,7 +271,7 @@ public static partial class DebugScenarios
         // Sample safe - 1 is the last non-ocean sample before the run; each sample is Tau/4096
         // radians apart.
         var placement = TeleportPlacement.PlaceOnSurfaceAt(world, vessel, body, (safe - 1) * Math.Tau / Samples);
-        if (placement != TeleportPlacementResult.Succeeded) SeedRails(vessel);
+        if (placement != TeleportOutcome.Placed) SeedRails(vessel);
         return world;
     }
 
@@ -326,7 +326,7 @@ public static partial class DebugScenarios
         // If landing fails, the switch falls to the default case and the craft starts in low orbit
         // instead.
         if (spawn == StarSpawn.Landed && TeleportPlacement.PlaceOnSurfaceAt(world, vessel, body,
-                SurfaceSpawnSite.DefaultAngle(body)) == TeleportPlacementResult.Succeeded)
+                SurfaceSpawnSite.DefaultAngle(body)) == TeleportOutcome.Placed)
             return world;
         var usableRadius = SafeOrbitRadius(body);
         // An infinite sphere of influence, as for a root star, is replaced by 400 usable radii.

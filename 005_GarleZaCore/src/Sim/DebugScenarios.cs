@@ -541,8 +541,9 @@ public static partial class DebugScenarios
         => ReentryVisualSweep(bodyId, ShareCodeBlueprint(1), targetIntensity, angularVelocity, systemScale ?? SolarSystemScale.Full);
 
     private static WorldState ReentryVisualSweep(string bodyId, GridBlueprint blueprint, double targetIntensity,
-        double angularVelocity, SolarSystemScale systemScale)
+        double angularVelocity = 0.65, SolarSystemScale? scale = null)
     {
+        SolarSystemScale systemScale = scale ?? SolarSystemScale.Full;
         var system = SolarSystem.Standard(systemScale);
         var body = system.ById(bodyId);
         var atmosphere = body.Atmosphere ?? throw new ArgumentException($"Body '{bodyId}' has no atmosphere.", nameof(bodyId));

@@ -69,8 +69,8 @@ public static class VehicleBalanceRules
     /// </summary>
     public static double ScaleResourceUseMultiplier(SolarSystemScale scale) => scale switch
     {
-        SolarSystemScale.CompactTen => CompactTenResourceUseMultiplier,
-        SolarSystemScale.CompactTwenty => CompactTwentyResourceUseMultiplier,
+        _ when scale == SolarSystemScale.CompactTen => CompactTenResourceUseMultiplier,
+        _ when scale == SolarSystemScale.CompactTwenty => CompactTwentyResourceUseMultiplier,
         _ => 1d,
     };
 
@@ -80,8 +80,8 @@ public static class VehicleBalanceRules
     /// </summary>
     public static double ElectricScaleResourceUseMultiplier(SolarSystemScale scale) => scale switch
     {
-        SolarSystemScale.CompactTen => CompactTenElectricResourceUseMultiplier,
-        SolarSystemScale.CompactTwenty => CompactTwentyElectricResourceUseMultiplier,
+        _ when scale == SolarSystemScale.CompactTen => CompactTenElectricResourceUseMultiplier,
+        _ when scale == SolarSystemScale.CompactTwenty => CompactTwentyElectricResourceUseMultiplier,
         _ => 1d,
     };
 

@@ -2401,8 +2401,8 @@ public static class DockingResolver
         IReadOnlyList<StructureSurgery.Piece> pieces,
         int keepIdx,
         IReadOnlyList<string> refPartIds,
-        double separationSpeed,
-        bool switchControlToSmaller)
+        double separationSpeed = 0.0,
+        bool switchControlToSmaller = false)
     {
         GridBlueprint source = vessel.Blueprint!;
         int count = pieces.Count;

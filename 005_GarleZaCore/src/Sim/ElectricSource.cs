@@ -227,7 +227,7 @@ namespace GarleZa.Core.Sim
                 // counts only while ramping or firing. StopStarvedWeapons repeats this test, and
                 // the two must agree for the disarmed lasers to be the ones that drew.
                 bool charging = laser.Spec.Mode == LaserMode.Pulse
-                    || WeaponTiming.Phase(laser.Spec, now - started, out _) is WeaponTiming.BeamPhase.Ramping or WeaponTiming.BeamPhase.Firing;
+                    || WeaponTiming.Phase(laser.Spec, now - started, out _) is WeaponTiming.BeamPhase.Charging or WeaponTiming.BeamPhase.Firing;
                 if (!charging) continue;
                 hasPoweredWeapon = true;
                 powerKw += laser.Spec.PowerDrawKw;
@@ -245,7 +245,7 @@ namespace GarleZa.Core.Sim
                 if (!network.PartInstanceIds.Contains(laser.InstanceId)) continue;
                 if (!vs.WeaponStartedAt.TryGetValue(laser.InstanceId, out double started) || now < started) continue;
                 bool charging = laser.Spec.Mode == LaserMode.Pulse
-                    || WeaponTiming.Phase(laser.Spec, now - started, out _) is WeaponTiming.BeamPhase.Ramping or WeaponTiming.BeamPhase.Firing;
+                    || WeaponTiming.Phase(laser.Spec, now - started, out _) is WeaponTiming.BeamPhase.Charging or WeaponTiming.BeamPhase.Firing;
                 if (charging) vs.WeaponStartedAt.Remove(laser.InstanceId);
             }
         }
@@ -1157,7 +1157,7 @@ namespace GarleZa.Core.Sim
         /// </summary>
         static bool OnPadGroundPower(WorldState state, Vessel vessel) => vessel.Sleeping
             && state.Structures.SpanContains(vessel.PrimaryBody.Id, vessel.PrimaryBody.Radius,
-                Math.Atan2(vessel.State.Position.Y, vessel.State.Position.X), 0, onlyPowered: true);
+                Math.Atan2(vessel.State.Position.Y, vessel.State.Position.X), 0, spawnPadsOnly: true);
 
         // Raises every healthy cell to at least its starting charge and returns the total held.
         static double HoldLaunchCharge(VesselState vs, IReadOnlyList<BatteryNetwork> networks)

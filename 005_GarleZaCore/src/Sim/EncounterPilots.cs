@@ -1,6 +1,6 @@
 using System;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Bodies.SolarSystem;
+using static GarleZa.Core.Bodies.SolarSystem;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Rocket.Parts;
 

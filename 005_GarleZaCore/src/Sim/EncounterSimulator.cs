@@ -472,7 +472,8 @@ public sealed class EncounterSimulator
             _pilots,
             Tick,
             TerrainRevision,
-            TerrainHistoryIdentity);
+            TerrainHistoryIdentity,
+            retainTerrain: true);
     }
 
     internal void RestoreCheckpoint(EncounterCheckpoint checkpoint)
@@ -1467,7 +1468,7 @@ public sealed class EncounterSimulator
             Tick,
             TerrainRevision,
             TerrainHistoryIdentity,
-            includeTerrain: false,
+            retainTerrain: false,
             recycled,
             scratch);
     }

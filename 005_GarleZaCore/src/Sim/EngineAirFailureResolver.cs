@@ -172,9 +172,9 @@ public static class EngineAirFailureResolver
             OriginShift = vessel.State.Position - pre,
             WasActive = wasActive,
             // Submerged takes priority over vacuum.
-            ExplosionSound = submerged ? VesselExplosionSoundKind.Submerged
-                : vacuum ? VesselExplosionSoundKind.Vacuum
-                : VesselExplosionSoundKind.Atmospheric,
+            ExplosionSound = submerged ? VesselExplosionSoundKind.Underwater
+                : vacuum ? VesselExplosionSoundKind.ThingVacuum
+                : VesselExplosionSoundKind.Thing,
             ImpactSpeed = blastSpeed,
             Blast = true,
             SpanMetres = Math.Max(span.Item1, span.Item2),

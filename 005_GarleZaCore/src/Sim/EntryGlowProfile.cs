@@ -13,9 +13,9 @@ public sealed class EntryGlowProfile
     public double DepthOrigin { get; private set; }
     public double DepthScale { get; private set; } = 1;
     public readonly float[] Pixels =
-        new float[AirstreamDepthMap.RadialSamples * Channels];
+        new float[AirstreamDepthMap.Lanes * Channels];
     private readonly float[] _scratch =
-        new float[AirstreamDepthMap.RadialSamples * Channels];
+        new float[AirstreamDepthMap.Lanes * Channels];
 
     public void Build(AirstreamDepthMap depth, double surfacePixelMetres)
     {
@@ -32,7 +32,7 @@ public sealed class EntryGlowProfile
         // maps to .667. Scale is at least 1.
         DepthOrigin = depth.AlongMin - EmptyDepthMarginMetres;
         DepthScale = Math.Max(depth.AlongMax - DepthOrigin, 1d);
-        for (int index = 0; index < AirstreamDepthMap.RadialSamples; index++)
+        for (int index = 0; index < AirstreamDepthMap.Lanes; index++)
         {
             bool occupied = depth.Owner[index] >= 0;
             double value = occupied
@@ -54,7 +54,7 @@ public sealed class EntryGlowProfile
         double sigma = requiredMetres / depth.LaneWidth;
         int radius = (int)Math.Clamp(
             Math.Round((Math.Sqrt(1 + 4 * sigma * sigma) - 1) * .5),
-            1.0, AirstreamDepthMap.RadialSamples - 1.0);
+            1.0, AirstreamDepthMap.Lanes - 1.0);
         // Passes alternate buffers so the third lands in Pixels; _scratch is left holding the
         // second pass.
         Blur(_scratch, Pixels, radius);
@@ -65,7 +65,7 @@ public sealed class EntryGlowProfile
     // Running-sum box blur with clamped edges.
     private static void Blur(float[] source, float[] target, int radius)
     {
-        int last = AirstreamDepthMap.RadialSamples - 1;
+        int last = AirstreamDepthMap.Lanes - 1;
         int window = 2 * radius + 1;
         for (int channel = 0; channel < Channels; channel++)
         {

@@ -101,6 +101,14 @@ public enum EvaBuildRefusal : byte
     InvalidGeometry,
     InvalidBuildPose,
     RopeEndsFree,
+    EvaActionInvalid,
+    OverlapsSuit,
+    PushedIntoSurface,
+    OrientationOutOfReach,
+    ImportGroupInvalid,
+    StagingUnavailable,
+    MissingPart,
+    NotYourSuit,
 }
 
 /// <summary>

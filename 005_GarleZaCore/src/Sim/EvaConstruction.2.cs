@@ -172,7 +172,7 @@ public static partial class EvaConstruction
             // A fresh tank's fill is the clamped fraction times its capacity. Example: 0.5 of 1000
             // kg gives 500 kg. A reposition uses the fuel the tank holds now.
             double movingFuel = movingPartId is not null && target.State.TankFuelKg.TryGetValue(movingPartId, out double f)
-                ? f : Math.Clamp(template.TankFillFraction, 0, 1) * TankTaperResolver.EffectiveFuelCapacity(template, def);
+                ? f : Math.Clamp(template.TankFillFraction, 0, 1) * TankTaperResolver.EffectiveFuelCapacity(template, def, null);
             // Resolved as the post-edit part: its own taper decides its own capacity.
             var postTapers = TankTaperResolver.Resolve(nearChunk);
             TankTaper? under = postTapers.TryGetValue(part.InstanceId, out var t) ? t : null;
@@ -373,8 +373,8 @@ public static partial class EvaConstruction
         double nearest = double.PositiveInfinity;
         foreach(Vessel v in world.Vessels)
         {
-            // The suit itself and Fuel and Blob vessels are never grids to build on.
-            bool selfish = v == suit || v.Kind is VesselKind.Fuel or VesselKind.Blob;
+            // The suit itself is never a grid to build on.
+            bool selfish = v == suit;
             if(selfish || v.Ghost) { continue; }
             GridBlueprint? blueprint = v.Blueprint;
             if(blueprint is null || blueprint.Parts is null || blueprint.Parts.Count == 0) { continue; }

@@ -57,7 +57,7 @@ public static partial class EvaConstruction
                 // Capacity here takes no taper argument, while the fallback below uses the
                 // blueprint's taper. The fraction is always measured against this capacity: 300 kg
                 // in 1200 kg gives 0.25.
-                double capacity = TankTaperResolver.EffectiveFuelCapacity(part, def);
+                double capacity = TankTaperResolver.EffectiveFuelCapacity(part, def, null);
                 // A live amount in the runtime bank always wins. The blueprint fraction is used
                 // only when no bank entry exists.
                 if (!vessel.State.TankFuelKg.TryGetValue(part.InstanceId, out double kg))

@@ -107,7 +107,7 @@ public static partial class EvaConstruction
             ColonyOwnership.PlayerOf(world, suit, payerKey),
             suit,
             null,
-            itemId: itemId);
+            excludeBagItemId: itemId);
 
     private static EvaBuildRefusal ApplyFit(
         WorldState world,
@@ -133,7 +133,7 @@ public static partial class EvaConstruction
         }
         // Placing comes before spending so a refused placement costs nothing. If the spend then
         // fails, the part is taken back off so the craft and the supplies stay consistent.
-        var refusal = ApplyPlace(world, suit, target, command.ItemId, placed, chunkIndex, replace: true);
+        var refusal = ApplyPlace(world, suit, target, command.ItemId, placed, chunkIndex);
         if (refusal != EvaBuildRefusal.None || supply == null)
             return refusal;
         if (supply.Spend(bill))

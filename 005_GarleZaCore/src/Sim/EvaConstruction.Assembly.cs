@@ -55,8 +55,8 @@ public static partial class EvaConstruction
         // A planned reference points at a part an earlier weld may have made; resolve it
         // before anything else, because a name that points at nothing is worth saying so
         // directly rather than as a placement refusal below.
-        var vesselRef = Resolve(entry.VesselRef, made, positional: true);
-        var anchorRef = Resolve(entry.AnchorRef, made, positional: false);
+        var vesselRef = Resolve(entry.VesselRef, made, vessel: true);
+        var anchorRef = Resolve(entry.AnchorRef, made, vessel: false);
         if (vesselRef == null || anchorRef == null)
         {
             // A typo is no part at all; a chain that points forward is a specific mistake.
@@ -107,7 +107,7 @@ public static partial class EvaConstruction
             return EvaBuildRefusal.None;
         }
 
-        var welded = ApplyPlace(world, suit, target, null, placed, insertAt, preview: false);
+        var welded = ApplyPlace(world, suit, target, null, placed, insertAt);
         if (welded != EvaBuildRefusal.None) return welded;
 
         result = new(target.Id, placed.InstanceId);

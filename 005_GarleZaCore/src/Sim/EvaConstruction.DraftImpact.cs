@@ -54,7 +54,7 @@ public static partial class EvaConstruction
         }
 
         // Any parachute state other than Packed blocks removal.
-        if (state.ParachuteState.TryGetValue(instanceId, out var chute) && chute != ParachuteState.Packed)
+        if (state.ParachuteState.TryGetValue(instanceId, out var chute) && chute != ParachuteState.Stowed)
             return EvaBuildRefusal.ParachuteUsed;
         var catalog = PartCatalog.Resolve(part);
         if (catalog is { Engine: not null }

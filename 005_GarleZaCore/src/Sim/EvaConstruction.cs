@@ -36,7 +36,7 @@ public static partial class EvaConstruction
     /// <summary>The last removal made on this thread.</summary>
     /// <remarks>Two suits building in one frame on different threads cannot read each other's
     /// record. It is a WeakReference because the blueprint it names has to be allowed to die.</remarks>
-    [ThreadStatic] private static (WeakReference<GridBlueprint> Blueprint, string PartId, int Sequence, bool Dirt)? _lastRemoval;
+    [ThreadStatic] private static (WeakReference<GridBlueprint> Donor, string Gone, int Gen, bool Splits)? _lastRemoval;
     /// <summary>Contact is part corners that superimpose rather than hover, to a micrometre.</summary>
     private const double TouchMeters = 1e-6;
     /// <summary>A shift whose removal doors open is allowed this far past reach — it returns inside it.</summary>
@@ -98,7 +98,7 @@ public static partial class EvaConstruction
             // Payment comes before the weld. If WeldOne refuses or throws, the finally block
             // refunds this entry, so stock is only ever spent on welds that were actually made.
             if (!ColonyStockPayment.TryPay(world, suit.PrimaryBody.Id, player, cost, crates,
-                    out var payment, requireStockyard: body != null))
+                    out var payment))
             {
                 // This total is only used to name the first short material: colony stock at the
                 // near body (zero when there is none) plus what the crates hold.
@@ -115,7 +115,7 @@ public static partial class EvaConstruction
             bool committed = false;
             try
             {
-            refusal = WeldOne(world, suit, entries[i], i, made, takeCore: true, petrify: false, null, MadeOfKinds.None, out _, out _, out WeldMade done);
+            refusal = WeldOne(world, suit, entries[i], i, made, apply: true, preview: false, null, MadeOfKinds.None, out _, out _, out WeldMade done);
             if (refusal != EvaBuildRefusal.None) break;
             made.Add(done);
             total += cost;
@@ -310,7 +310,7 @@ public static partial class EvaConstruction
                 int from = SuitInventory.IndexOf(bag, command.ItemId);
                 if (from < 0) return EvaBuildRefusal.NoSuchItem;
                 return CheckPlacement(world, suit, target,
-                    bag[from].Part, null, in command, out placed, out chunkIndex, bagLooseCore: true);
+                    bag[from].Part, null, in command, out placed, out chunkIndex, loose: true);
             }
             case EvaBuildOp.Move:
             {
@@ -331,7 +331,7 @@ public static partial class EvaConstruction
                     return EvaBuildRefusal.NotHere;
                 // A chute with no recorded state counts as packed, the same as Closed.
                 if (!target.State.ParachuteState.TryGetValue(chute.InstanceId, out ParachuteState chutePhase)
-                    || chutePhase == ParachuteState.Closed) return EvaBuildRefusal.AlreadyPacked;
+                    || chutePhase == ParachuteState.Stowed) return EvaBuildRefusal.AlreadyPacked;
                 return InReach(suit, target, PartCorners(target, chute, chuteDef))
                     ? EvaBuildRefusal.None : EvaBuildRefusal.OutOfReach;
             }
@@ -577,7 +577,7 @@ public static partial class EvaConstruction
             return EvaBuildRefusal.SealedInShell;
         // Only a packed chute can come off. A missing state entry counts as packed.
         if (def.Parachute != null && state.ParachuteState.TryGetValue(id, out ParachuteState phase)
-            && phase != ParachuteState.Closed) return EvaBuildRefusal.ParachuteUsed;
+            && phase != ParachuteState.Stowed) return EvaBuildRefusal.ParachuteUsed;
         if (def.Engine != null && VesselFuel.IsEngineFiring(target, id, def))
             return EvaBuildRefusal.EngineRunning;
         if (state.ActiveDrillIds.Contains(id)) return EvaBuildRefusal.DrillRunning;

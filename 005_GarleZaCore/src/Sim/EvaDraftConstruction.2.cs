@@ -71,7 +71,7 @@ public static partial class EvaDraftConstruction
         {
             PartDef helperDef = PartCatalog.Resolve(wantedParts[i]);
             if (helperDef == null) continue;
-            dryCost += MaterialCost.Launched(wantedParts[i], helperDef);
+            dryCost += MaterialCost.Launched(wantedParts[i], helperDef, null);
             fullDryCost += MaterialCost.Of(helperDef, wantedParts[i]);
         }
 
@@ -231,8 +231,7 @@ public static partial class EvaDraftConstruction
         Prepared prepared = new(built, carrier, supply,
             new DraftQuote(dryCost, weldBudget, supply.Available, cost, reuseDepth, refusal)
             { ReusedPlacements = reusedRows },
-            storeBodyId, reusable, reusedInStructure);
-        prepared.Loaded = boughtLoaded;
+            storeBodyId, reusable, reusedInStructure) { Loaded = boughtLoaded };
         return prepared;
     }
 

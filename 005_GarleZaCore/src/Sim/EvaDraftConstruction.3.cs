@@ -91,7 +91,7 @@ public static partial class EvaDraftConstruction
 						if (def != null)
 						{
 							// The reduced budget carries into the later pieces of this call.
-							ColonyProvenance.Take(ref storeBudget, MaterialCost.Launched(item.Part, def, count: item.Count));
+							ColonyProvenance.Take(ref storeBudget, MaterialCost.Launched(item.Part, def, null, count: item.Count));
 						}
 					}
 				}

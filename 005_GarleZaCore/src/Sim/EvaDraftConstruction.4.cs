@@ -159,7 +159,7 @@ public static partial class EvaDraftConstruction
             var afterCost = MaterialCost.Of(PartCatalog.Resolve(addedPart), addedPart, afterTaper); var delta = Positive(afterCost - beforeCost);
             repairCost += delta; deltas.Add(addedPart.InstanceId, delta);
             var carried = Positive(MaterialCost.Launched(EvaConstruction.TemplateOf(target, beforePart),
-                PartCatalog.Resolve(beforePart), loaded: false, crew: 1) - MaterialCost.Of(beforePart));
+                PartCatalog.Resolve(beforePart), null, emptyBins: true) - MaterialCost.Of(beforePart));
             var suppliedUnit = Minimum(beforeCost, afterCost) + carried;
             suppliedFromStores += suppliedUnit;
         }
@@ -185,8 +185,8 @@ public static partial class EvaDraftConstruction
             spares: []);
         // The repair cost is passed in so the edits and the new parts are checked against one
         // budget.
-        var added = Prepare(world, suit, addedGeometry, payer, availablePower: null, availableMaterials: retrofitBudget, availableResearch: null,
-            excludedSupplyParts: excludedSupplyParts, repairWelds: repairCost, splitSourceMass: true, taperBefore: draftTapers, loads: storesAfter.Loads);
+        var added = Prepare(world, suit, addedGeometry, payer, budgetOverride: retrofitBudget,
+            excludeSupplyParts: excludedSupplyParts, additionalDryCost: repairCost);
         if (added.Quote.Refusal != EvaBuildRefusal.None)
             return new EditPrepared(added.Quote.Refusal, added, geometryDraft, removed, retained, null, null, null, null);
         var priced = added.Blueprint.Parts.ToDictionary(p => p.InstanceId, StringComparer.Ordinal);

@@ -132,7 +132,7 @@ internal static int[] MatchTemporaryParts(IReadOnlyList<GridPart> wanted,IReadOn
   if(best>=0){result[w]=best;available[best]--;}}return result;}
 static double HeldFuel(GridPart held){var def=PartCatalog.Resolve(held);
  // A non-tank gives 0. The fill is clamped, so 400 kg capacity at a fill of 1.2 yields 400.
- return def?.Tank==null?0:TankTaperResolver.EffectiveFuelCapacity(held,def)*Math.Clamp(held.TankFillFraction,0,1);}
+ return def?.Tank==null?0:TankTaperResolver.EffectiveFuelCapacity(held,def,null)*Math.Clamp(held.TankFillFraction,0,1);}
 static GridPart TemporaryTemplate(Vessel target,GridPart part)
 {var template=EvaConstruction.TemplateOf(target,part);var def=PartCatalog.Resolve(part);
  // A taper is locked only when it actually shrinks the tank area, with a ratio below 1 - 1e-9.

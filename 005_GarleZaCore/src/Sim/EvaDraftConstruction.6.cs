@@ -196,7 +196,7 @@ public static partial class EvaDraftConstruction
                     items = SuitInventory.RemoveOne(items, part.InstanceId, out _);
             // loaded is matched to edit.Loads by index. Entries past the shorter list are ignored.
             for (var i = 0; i < edit.Loads.Count && i < loaded.Count; i++)
-                if (edit.Loads[i].HolderId == holderId)
+                if (edit.Loads[i].StoreKey == holderId)
                     items = SuitInventory.Add(items, loaded[i]);
             SuitInventory.SetStore(target, holderId, items);
         }

@@ -7,8 +7,6 @@ namespace GarleZa.Core.Sim;
 
 public static partial class EvaDraftConstruction
 {
-    public readonly partial record struct DraftResult(EvaBuildRefusal Refusal, string VesselId, DraftQuote Quote);
-
     /// Phase A result: a validated lift box plus a proxy vessel against
     /// which the shared quote engine runs the pre-build stages uniformly
     /// (the proxy's store/stockpile are the bag's manifest — commit set —

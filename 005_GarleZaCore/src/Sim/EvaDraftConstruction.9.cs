@@ -12,8 +12,8 @@ public static partial class EvaDraftConstruction
         internal GarleZa.Core.Sim.EvaDraftConstruction.EditPrepared MissingPart(string partId)
         {
             // Only the part id is known here. The vessel id is filled in on the next line.
-            GarleZa.Core.Sim.EvaDraftConstruction.HullClash clash = new GarleZa.Core.Sim.EvaDraftConstruction.HullClash("", partId, "");
-            clash.DraftVesselId = this.target.Id;
+            GarleZa.Core.Sim.EvaDraftConstruction.HullClash clash = new GarleZa.Core.Sim.EvaDraftConstruction.HullClash("", partId, "")
+                { DraftVesselId = this.target.Id };
             return new GarleZa.Core.Sim.EvaDraftConstruction.EditPrepared(
                 EvaBuildRefusal.MissingPart,
                 null,

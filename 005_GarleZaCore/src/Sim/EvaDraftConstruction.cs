@@ -73,14 +73,11 @@ public static partial class EvaDraftConstruction
             // The quote is copied, given the refusal and stored back, so the result and its quote
             // report the same refusal. Both id lists are emptied because those vessels exist only
             // in the discarded trial world.
-            var refused = staged.Result;
-            refused.Refusal = stagedRefusal;
-            var refusedQuote = staged.Result.Quote;
-            refusedQuote.Refusal = stagedRefusal;
-            refused.Quote = refusedQuote;
-            refused.VesselIds = Array.Empty<string>();
-            refused.RemovedVesselIds = Array.Empty<string>();
-            return refused;
+            return staged.Result with
+            {
+                Refusal = stagedRefusal, Quote = staged.Result.Quote with { Refusal = stagedRefusal },
+                VesselIds = Array.Empty<string>(), RemovedVesselIds = Array.Empty<string>(),
+            };
         }
         // This is the only place the live world is mutated. Forced ids name every vessel the
         // staged copy may replace, including the suit.
@@ -88,9 +85,7 @@ public static partial class EvaDraftConstruction
             staged.World,
             staged.ForcedIds,
             staged.AutomationTransfers);
-        var result = staged.Result;
-        result.ChangedVesselIds = changed;
-        return result;
+        return staged.Result with { ChangedVesselIds = changed };
     }
 
     /// <summary>
@@ -159,9 +154,9 @@ public static partial class EvaDraftConstruction
         // The suit must be the very instance the world holds, an astronaut, and alive.
         if (world.ById(suit.Id) != suit || suit.Kind != VesselKind.Astronaut
             || suit.State.Astronaut is not { IsDead: false })
-            return Refused(EvaBuildRefusal.Incapacitated, -1);
+            return Refused(EvaBuildRefusal.NoSuit, -1);
         if (!WorldEditPolicy.AllowsPermanentEdits(world))
-            return Refused(EvaBuildRefusal.CasualtyStateLocked, -1);
+            return Refused(EvaBuildRefusal.PrivateTimeline, -1);
         // Reject malformed part bindings before materialising the trial world.
         for (var index = 0; index < operations.Count; index++)
         {
@@ -189,7 +184,7 @@ public static partial class EvaDraftConstruction
             if (operation.Original == null || !targets.Add(operation.TargetVesselId))
                 return Refused(EvaBuildRefusal.EvaActionInvalid, index);
             var target = world.ById(operation.TargetVesselId);
-            if (target == null) return Refused(EvaBuildRefusal.TargetUnavailable, index);
+            if (target == null) return Refused(EvaBuildRefusal.NoSuchCraft, index);
             // An edit or detach must exactly replace the independently captured target prior produced
             // by its original conversation/construction snapshot. Re-planning against a changed target
             // would silently reapply a stale operation.
@@ -239,7 +234,7 @@ public static partial class EvaDraftConstruction
             // An edit that imports parts needs at least one reachable part on the target.
             if (operation.ImportGroupByPart is { Count: > 0 }
                 && reachableBeforeRemoval.Count == 0)
-                return Refused(EvaBuildRefusal.AstronautBagFull, index);
+                return Refused(EvaBuildRefusal.OutOfReach, index);
             foreach (var existing in target.Blueprint.Parts)
             {
                 if (whole.Contains(existing.InstanceId)) continue;
@@ -283,7 +278,7 @@ public static partial class EvaDraftConstruction
         // Supply is gathered within 250 m of the suit once for the whole batch, excluding the
         // changed parts.
         transported = TransportedSupply.Gather(
-            trial, live.PrimaryBody, live.State.Position, 250, payer, live, changedParts: changed).Available;
+            trial, live.PrimaryBody, live.State.Position, 250, payer, live, excludePartIds: changed).Available;
         var changedVessels = new HashSet<string>(StringComparer.Ordinal);
         var bounds = new Dictionary<string, ImportBounds>(StringComparer.Ordinal);
         var firstBoundOperation = new Dictionary<string, int>(StringComparer.Ordinal);
@@ -297,8 +292,8 @@ public static partial class EvaDraftConstruction
             var result = operation.TargetVesselId != null
                 ? ApplyEdit(
                     trial, live, trial.ById(operation.TargetVesselId), trial.ById(operation.TargetVesselId).Blueprint,
-                    operation.Draft, payer, detach: false, excludedSupplyParts: changed, targetVesselIds: targets,
-                    importedPartIds: ownedParts, priorSpares: operation.Original.Spares)
+                    operation.Draft, payer, excludedSupplyParts: changed, ignoredCollisionIds: targets,
+                    importedPartIds: ownedParts, sparesBefore: operation.Original.Spares)
                 : ApplyDraft(
                     trial, live, operation.Draft, operation.RelativeOffset, operation.RelativeAngle, payer,
                     excludedSupplyIds: null, ignoredCollisionIds: targets, relativeVelocity: operation.RelativeVelocity,
@@ -357,7 +352,7 @@ public static partial class EvaDraftConstruction
             // A clash found on a trial piece is renamed to the target the caller edited. Clash is
             // nullable, so it is copied, changed and reassigned.
             var assembly = clash.HasValue ? EditedOperationFor(operations, result)?.TargetVesselId : null;
-            if (assembly != null) { var repaired = clash.GetValueOrDefault(); repaired.DraftVesselId = assembly; clash = repaired; }
+            if (assembly != null) clash = clash.GetValueOrDefault() with { DraftVesselId = assembly };
             return Refused(refusal, -1, clash);
         }
         // Vessels merged away during the batch are dropped from the changed list.
@@ -454,7 +449,7 @@ public static partial class EvaDraftConstruction
         // Bottom is the largest vertex Y over all pieces. With no polygons it stays negative
         // infinity and returns 0.
         var bottom = double.NegativeInfinity;
-        foreach (var piece in BuildPieces(world, suit, blueprint, candidate))
+        foreach (var piece in BuildPieces(world, suit, blueprint, candidate, suit.PrimaryBody.Id, default))
             foreach (var polygon in VesselCollisionGeometry.BuildWorldPolygons(
                          piece, piece.State.Position, piece.State.Angle))
                 foreach (var vertex in polygon.Vertices) bottom = Math.Max(bottom, vertex.Y);
@@ -507,8 +502,7 @@ public static partial class EvaDraftConstruction
             prepared.StoreBudget, importedPartIds, true);
         if (importRefusal != EvaBuildRefusal.None)
         {
-            var quote = prepared.Quote;
-            quote.Clash = clashDetail;
+            var quote = prepared.Quote with { Clash = clashDetail };
             return new DraftResult(importRefusal, null, quote);
         }
         var unresolved = new List<string>();

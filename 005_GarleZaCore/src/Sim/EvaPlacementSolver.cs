@@ -290,10 +290,7 @@ public static class EvaPlacementSolver
         {
             // EvaBuildCommand is a value type, since it is used as Nullable. This copy leaves
             // first as a paid placement.
-            var looseCommand = first;
-            looseCommand.Op = EvaBuildOp.PlaceLoose;
-            looseCommand.PayerKey = null;
-            loose = looseCommand;
+            loose = first with { Op = EvaBuildOp.PlaceLoose, PayerKey = null };
         }
         var loosePreview = loose is { } looseValue
             ? EvaConstruction.PreviewPlacement(world, suit, in looseValue)
@@ -450,8 +447,8 @@ public static class EvaPlacementSolver
            var rect = PartPlacement.RectMetres(def, anchor);
            var height0 = rect.Y;
            var width0 = rect.X;
-           var y1 = rect.Height;
-           var x1 = rect.Width;
+           var y1 = rect.HeightMetres;
+           var x1 = rect.WidthMetres;
            // rect.X and rect.Y are the anchor's low corner, and Width and Height are its size. x
            // and y are shared by all four faces.
            var y = SnapTo(step, ClampOrMid(center.Y - height * .5, height0 - height + headroom, height0 + y1 - headroom));
@@ -481,9 +478,8 @@ public static class EvaPlacementSolver
     {
         if (movingPartId is null)
         {
-            var command = EvaBuildCommand.Place(target.Id, itemId, anchor.InstanceId, x0, y0, rotation, mirrored);
-            command.PayerKey = payerKey;
-            return command;
+            return EvaBuildCommand.Place(target.Id, itemId, anchor.InstanceId, x0, y0, rotation, mirrored)
+                with { PayerKey = payerKey };
         }
         return EvaBuildCommand.Move(target.Id, movingPartId, anchor.InstanceId, x0, y0, rotation, mirrored);
     }

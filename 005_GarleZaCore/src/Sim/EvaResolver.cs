@@ -370,7 +370,7 @@ public static class EvaResolver
             // Why nothing could be boarded here: no cabin at all, every seat taken,
             // or a hatch with no room beside it.
             if (seatSpares == 0)
-                NoteBlock(cabins == 0 ? EvaBoardBlockReason.NoCabin : EvaBoardBlockReason.Full);
+                NoteBlock(cabins == 0 ? EvaBoardBlockReason.NoCabin : EvaBoardBlockReason.NoFreeSeat);
             else if (hatchBlocked)
                 NoteBlock(EvaBoardBlockReason.HatchBlocked);
 

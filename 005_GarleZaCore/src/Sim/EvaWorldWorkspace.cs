@@ -546,7 +546,7 @@ public sealed class EvaWorldWorkspace
         // A target draft starts from its original, so fields not set here carry over from it; the
         // free draft starts from the workspace. Bonds need both ends kept because RemapBonds looks
         // each end up directly.
-        return (target?.Original ?? workspace).With(
+        var candidate = (target?.Original ?? workspace).With(
             null,
             parts: mapped,
             dockBonds: RemapBonds(workspace.DockBonds.Where(
@@ -560,11 +560,9 @@ public sealed class EvaWorldWorkspace
             // Targets retain spares only for parts they still carry.
             spares: RemapSpares(workspace.Spares.Where(
                 s => ids.ContainsKey(s.HolderPartId)), ids),
-            null)
-            is { } candidate && target != null
-                // Unbroken placements and joints replay their saved integers.
-                ? KeepUntouchedPlacements(candidate, target)
-                : candidate;
+            null);
+        // Unbroken placements and joints replay their saved integers.
+        return target != null ? KeepUntouchedPlacements(candidate, target) : candidate;
     }
 
     /// <summary>

@@ -115,10 +115,9 @@ internal static class FairingSpendInPlace
             // Walls that stay together, or are already halves, are marked spent without splitting.
             if (part.FairingStaysTogether || FairingHalves.IsHalf(def))
             {
-                var spent = new GridPart(part) { FairingSpent = true };
                 // If the fairing has no visual taper, the part keeps its own detached taper.
                 var sent = hadTaper ? Retained(sourceTaper, 0) : null;
-                spent.DetachedFairingTaper = sent ?? part.DetachedFairingTaper;
+                var spent = new GridPart(part) { FairingSpent = true, DetachedFairingTaper = sent ?? part.DetachedFairingTaper };
                 parts.Add(spent);
                 scope.sourceOf[spent.InstanceId] = part.InstanceId;
                 scope.sideOf[spent.InstanceId] = FairingHalves.IsHalf(def) ? FairingJettisonResolver.LeftHalfSide(part, clicked) : 0;
@@ -129,14 +128,12 @@ internal static class FairingSpendInPlace
             if (!FairingJettisonResolver.TrySplit(part, exactHalves: true, out var leftHalf, out var rightHalf)
                 || leftHalf is null || rightHalf is null)
                 return Array.Empty<Vessel>();
-            var left = new GridPart(leftHalf);
             var sentLeft = hadTaper ? Retained(sourceTaper, -1) : null;
             // leftHalf is rebound to the copy, so the ids recorded below belong to the parts
             // actually added.
-            left.DetachedFairingTaper = sentLeft ?? leftHalf.DetachedFairingTaper; leftHalf = left;
-            var right = new GridPart(rightHalf);
+            leftHalf = new GridPart(leftHalf) { DetachedFairingTaper = sentLeft ?? leftHalf.DetachedFairingTaper };
             var sentRight = hadTaper ? Retained(sourceTaper, +1) : null;
-            right.DetachedFairingTaper = sentRight ?? rightHalf.DetachedFairingTaper; rightHalf = right;
+            rightHalf = new GridPart(rightHalf) { DetachedFairingTaper = sentRight ?? rightHalf.DetachedFairingTaper };
             parts.Add(leftHalf);
             parts.Add(rightHalf);
             scope.sourceOf[leftHalf.InstanceId] = part.InstanceId;
@@ -274,7 +271,7 @@ internal static class FairingSpendInPlace
                 FairingJettisonResolver.FreshId(world, keepsSource ? "f" : DerivedVesselId.Stem(source.Id) + "-fairing-split"),
                 source.PrimaryBody, shared, blueprintPiece)
             {
-                Kind = FairingJettisonResolver.HasCommandOrCrew(blueprintPiece, shared) ? VesselKind.ControlledByPlayer : VesselKind.Orbital,
+                Kind = FairingJettisonResolver.HasCommandOrCrew(blueprintPiece, shared) ? VesselKind.Player : VesselKind.Debris,
                 ContactPersistent = true, Rails = null, Stages = StageOps.FilterTo(sourceStages, ids),
             };
             Place(child, piece.RootInOldBody, sourcePosition, sourceAngle);

@@ -93,7 +93,7 @@ public static class HingeControl
         IReadOnlyList<StructureBond> bonds = vessel.Structure.Bonds;
         for (int i = 0; i < bonds.Count; i++)
         {
-            if (bonds[i].Kind == StructureBondKind.Revolute
+            if (bonds[i].Kind == BondKind.Revolute
                 && bonds[i].ParentPartId == hingeId)
                 return false;
         }

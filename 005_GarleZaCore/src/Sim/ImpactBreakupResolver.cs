@@ -1105,9 +1105,7 @@ public static class ImpactBreakupResolver
             // The wreck must be in the world before the split record and the pair suppression
             // refer to it.
             world.AddVessel(wreck);
-            VesselSplit.Record(world, vessel, wreck,
-                false, controlSurvives: false,
-                autoFocusController: false);
+            VesselSplit.Record(world, vessel, wreck, false);
 
             spawned.Add(wreck);
             OrbitalContactResolver.SuppressPair(world, vessel.Id, wreck.Id, suppressUntil);
@@ -1128,10 +1126,10 @@ public static class ImpactBreakupResolver
         VesselRuntimeState.Prune(vessel.State, retainedSurvivorIds);
 
         // Remapping follows the prune, so ropes see only the parts each vessel still has.
-        ropeTopology?.RemapTo(vessel, vessel.Id, remap: null);
+        ropeTopology?.RemapTo(vessel, vessel.Id, renamedIds: null);
         foreach (Vessel detached in spawned)
         {
-            ropeTopology?.RemapTo(detached, vessel.Id, remap: null);
+            ropeTopology?.RemapTo(detached, vessel.Id, renamedIds: null);
         }
 
         ropeTopology?.Apply(world);

@@ -1568,7 +1568,7 @@ public static partial class OrbitalContactResolver
 
 				// Passing margin − ContactEpsilonMetres counts polygons as meeting when they come
 				// within the margin.
-				if (!pa.SharesGroup(pb) || !SweptConvex.TryOverlapInterval(pa.Vertices, pb.Vertices, displacement, margin - ContactEpsilonMetres, ref enter, ref exit))
+				if (!pa.SharesGroup(pb) || !SweptConvex.TryOverlapInterval(pa.Vertices, pb.Vertices, displacement, margin - ContactEpsilonMetres, out enter, out exit))
 				{
 					continue;
 				}
@@ -1903,7 +1903,7 @@ public static partial class OrbitalContactResolver
 			traverseBound = drift.Length;
 			strayRate = strayA + strayB;
 			interval = span;
-			if (!SweptConvex.TryOverlapInterval(polygonA.Vertices, polygonB.Vertices, drift, reachA + reachB - tolerance, ref entryLambda, ref exitLambda))
+			if (!SweptConvex.TryOverlapInterval(polygonA.Vertices, polygonB.Vertices, drift, reachA + reachB - tolerance, out entryLambda, out exitLambda))
 			{
 				return null;
 			}
@@ -2046,7 +2046,7 @@ public static partial class OrbitalContactResolver
 					continue;
 				}
 
-				if (!SweptConvex.TryOverlapInterval(polygonA.Vertices, polygonB.Vertices, displacement, -ContactEpsilonMetres, ref enter, ref exit)
+				if (!SweptConvex.TryOverlapInterval(polygonA.Vertices, polygonB.Vertices, displacement, -ContactEpsilonMetres, out enter, out exit)
 					|| enter >= enterEarliest
 					|| exit <= enter)
 				{
@@ -2783,7 +2783,7 @@ public static partial class OrbitalContactResolver
 	{
 		// The pair is rewound to the swept contact time before anything else reads its pose.
 		double rewindBack = RewindPairToContact(a, b, contact);
-		if (a.Kind == VesselKind.Host && b.Kind == VesselKind.Host
+		if (a.Kind == VesselKind.Player && b.Kind == VesselKind.Player
 			&& DockingResolver.TryDockPairForContact(state, a, b, debugLog, preferSelectedDockHost))
 		{
 			// Docking replays the rewound interval so that the docked result ends at the current

@@ -68,7 +68,7 @@ public static class OverheatResolver
         foreach (var entry in info.Parts)
         {
             if (entry.Part.InstanceId == hot) hotDef = entry.Def;
-            if (entry.Def.Category == PartCategory.Pod) remaining++;
+            if (entry.Def.Category == PartCategory.Command) remaining++;
         }
         if (hotDef is null) return null;
 
@@ -167,7 +167,7 @@ public static class OverheatResolver
     {
         if (!TankExplosionImpulse.HoldsReactiveFuel(vessel, bp, part, ref tapers)) return false;
         var def = PartCatalog.Resolve(part);
-        if (def is not null && def.Category == PartCategory.Pod) return false;
+        if (def is not null && def.Category == PartCategory.Command) return false;
         // A crewed part never bursts. A part whose def does not resolve is not excluded as a pod.
         return !vessel.State.CrewByPart.TryGetValue(part.InstanceId, out var crew) || crew.Count <= 0;
     }

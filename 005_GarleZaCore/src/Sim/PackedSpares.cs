@@ -113,7 +113,14 @@ public static class PackedSpares
                         Count = item.Count
                     });
                 else
-                    spares[seen] = spares[seen] with { Count = spares[seen].Count + item.Count };
+                {
+                    var prior = spares[seen];
+                    spares[seen] = new PackedSpare
+                    {
+                        HolderPartId = prior.HolderPartId, CatalogId = prior.CatalogId, VariantId = prior.VariantId,
+                        WidthMetres = prior.WidthMetres, HeightMetres = prior.HeightMetres, Count = prior.Count + item.Count,
+                    };
+                }
             }
         }
         return spares.Count == 0 ? NoSpares : spares;
@@ -172,7 +179,7 @@ public static class PackedSpares
             {
                 // A rejection stops only this spare's remaining count; later spares are still
                 // tried and may fit.
-                if (SuitInventory.CanStore(held, part, capacity) != StorageResult.Okay) break;
+                if (SuitInventory.CanStore(held, part, capacity) != EvaBuildRefusal.None) break;
                 held = SuitInventory.Add(held, part);
                 packed++;
             }

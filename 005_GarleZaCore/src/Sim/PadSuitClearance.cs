@@ -57,7 +57,7 @@ public sealed record PadSuitClearance(
             var tangent = start + direction * (standoff + 3.0 + attempt * step);
             // Dividing the arc length by the radius turns it into an angle about the body.
             if (TeleportPlacement.PlaceOnSurfaceAt(
-                    world, suit, body, PadAngle + tangent / radius) != VesselSpawnResult.Completed)
+                    world, suit, body, PadAngle + tangent / radius) != TeleportOutcome.Placed)
             {
                 continue;
             }

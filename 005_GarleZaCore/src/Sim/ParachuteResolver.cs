@@ -30,7 +30,7 @@ public static class ParachuteResolver
         ParachuteDeployment requested,
         WorldState world)
     {
-        if (requested == ParachuteDeployment.Semi)
+        if (requested == ParachuteDeployment.Reefed)
             return TryDeploy(vessel, partInstanceId, world);
         if (StateOf(vessel, partInstanceId) == ParachuteState.Stowed)
         {
@@ -96,8 +96,8 @@ public static class ParachuteResolver
         // State checks come first, so an open or cut chute is never reported as inside a fairing
         // or out of its envelope.
         var current = StateOf(vessel, partInstanceId);
-        if (current.IsOpen()) return ParachuteDeployResult.AlreadyDeployed;
-        if (current.IsSpent()) return ParachuteDeployResult.AlreadyCut;
+        if (ParachuteStates.IsOpen(current)) return ParachuteDeployResult.AlreadyDeployed;
+        if (ParachuteStates.IsSpent(current)) return ParachuteDeployResult.AlreadyCut;
         // A part still sealed inside a fairing stays shut: only that fairing's
         // own release may open it.
         if (FairingSeal.SealedEnclosingFairingId(blueprint, vessel.State, partInstanceId)
@@ -151,7 +151,7 @@ public static class ParachuteResolver
             return ParachuteDeployResult.NotAParachute;
         var current = StateOf(vessel, partInstanceId);
         if (current == ParachuteState.FullyDeployed) return ParachuteDeployResult.AlreadyDeployed;
-        if (current.IsSpent()) return ParachuteDeployResult.AlreadyCut;
+        if (ParachuteStates.IsSpent(current)) return ParachuteDeployResult.AlreadyCut;
         // Full deploy needs the semi stage, so a stowed chute gets NotSemiDeployed here. The
         // fairing check is not repeated.
         if (current != ParachuteState.SemiDeployed)
@@ -220,13 +220,13 @@ public static class ParachuteResolver
     /// </summary>
     public static bool Cut(Vessel vessel, string partInstanceId, WorldState? world = null)
     {
-        if (!StateOf(vessel, partInstanceId).IsCuttable())
+        if (!ParachuteStates.IsCuttable(StateOf(vessel, partInstanceId)))
             return false;
         RemoveCanopy(vessel, partInstanceId);
         // Without a world the cut is always recorded as Cut, never CutLanded.
         vessel.State.ParachuteState[partInstanceId] =
             world != null && LandingAssessment.IsLandedOn(world, vessel, null)
-                ? ParachuteState.CutLanded
+                ? ParachuteState.Recovered
                 : ParachuteState.Cut;
         // The deploy time is dropped, so a cut chute keeps no deployment record.
         vessel.State.ParachuteDeployedAt.Remove(partInstanceId);
@@ -316,7 +316,7 @@ public static class ParachuteResolver
                 for (int i = 0; i < blueprint.Parts.Count; i++)
                 {
                     var part = blueprint.Parts[i];
-                    if (StateOf(vessel, part.InstanceId).IsOpen())
+                    if (ParachuteStates.IsOpen(StateOf(vessel, part.InstanceId)))
                         Cut(vessel, part.InstanceId, world);
                 }
             }
@@ -341,14 +341,14 @@ public static class ParachuteResolver
             .GetValueRefOrNullRef(state.ParachuteRigging, partInstanceId);
         if (System.Runtime.CompilerServices.Unsafe.IsNullRef(in rigging))
             return;
-        if (stage.IsSpent())
+        if (ParachuteStates.IsSpent(stage))
         {
             // Rigging that is already detached keeps its age, so its decay clock is not restarted.
             if (rigging.Detached) return;
             rigging.Detached = true;
             rigging.DetachedAge = 0.0;
         }
-        else if (!stage.IsOpen() || rigging.Detached)
+        else if (!ParachuteStates.IsOpen(stage) || rigging.Detached)
             state.ParachuteRigging.Remove(partInstanceId);
     }
 
@@ -370,7 +370,7 @@ public static class ParachuteResolver
         for (int i = 0; i < blueprint.Parts.Count; i++)
         {
             var part = blueprint.Parts[i];
-            double scale = StateOf(vessel, part.InstanceId).DragScaleForState();
+            double scale = ParachuteStates.DragScaleForState(StateOf(vessel, part.InstanceId));
             if (scale <= 0.0) continue;
             var def = PartCatalog.Resolve(part);
             if (def == null || def.Category != PartCategory.Recovery) continue;
@@ -391,7 +391,7 @@ public static class ParachuteResolver
         if (blueprint == null) return;
         foreach (var part in blueprint.Parts)
         {
-            if (!StateOf(vessel, part.InstanceId).IsOpen()) continue;
+            if (!ParachuteStates.IsOpen(StateOf(vessel, part.InstanceId))) continue;
             var def = PartCatalog.Resolve(part);
             if (def == null || def.Category != PartCategory.Recovery) continue;
             // Only missing riggings are added; an existing one keeps its state.

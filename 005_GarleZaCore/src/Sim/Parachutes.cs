@@ -43,6 +43,10 @@ public enum ParachuteDeployResult
     NotAParachute,
     NoSuchPart,
     InsideFairing,
+    BurnedWithGas,
+    SeveredByShroud,
+    Severed,
+    Culled,
 }
 
 public enum ParachuteDeployment : byte

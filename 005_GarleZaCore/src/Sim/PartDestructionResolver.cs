@@ -205,7 +205,7 @@ internal static class PartDestructionResolver
             // from the abandoned chamber's outstanding latent-heat debt.
             source.WaterImpactWork?.CopyWetPartsTo(debris);
             debris.Kind = HasCommandPod(info.Blueprint) || VesselKindPolicy.HasCrewAboard(debris)
-                ? VesselKind.PlayerControlled
+                ? VesselKind.Player
                 : VesselKind.Debris;
             ApplyMotion(debris, info, parentAngle);
             // Lineage lets RetargetActiveToOwnWreckage tell fragments apart from unrelated

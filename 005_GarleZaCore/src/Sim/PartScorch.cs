@@ -1,4 +1,5 @@
 using GarleZa.Core.Maths;
+using GarleZa.Core.Rocket.Blueprint;
 
 namespace GarleZa.Core.Sim;
 

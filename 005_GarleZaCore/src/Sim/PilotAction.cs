@@ -137,7 +137,7 @@ public readonly record struct PilotAction(
                 PilotActionKind.SetThrottle => Value >= 0 && Value <= 1,
                 PilotActionKind.AdjustThrottle => Value >= -1 && Value <= 1,
                 PilotActionKind.SasMode => Integral(Value)
-                    && Enum.IsDefined((SasHoldMode)Value) && (SasHoldMode)Value != SasHoldMode.Active,
+                    && Enum.IsDefined((SasHoldMode)Value) && (SasHoldMode)Value != SasHoldMode.Aim,
                 PilotActionKind.SasAimAngle => Math.Abs(Value) <= Math.PI,
                 PilotActionKind.SasOffset => Math.Abs(Value) <= Math.PI,
                 PilotActionKind.SasCalibration => Math.Abs(Value) <= Math.PI,
@@ -269,7 +269,7 @@ public readonly record struct PilotAction(
         // The byte count is the binding limit. For example, 200 chars of a three-byte script pass
         // the char test but make 600 bytes and are refused at 256.
         try { return Utf8.GetByteCount(text) <= maxBytes; }
-        catch (EncoderFallbackException) { return false; }
+        catch (System.Text.EncoderFallbackException) { return false; }
     }
 
     // A whole byte-sized value: finite, non-negative, and the exact value a peer will
@@ -320,9 +320,10 @@ internal static class PilotActionResolver
             return false;
         // An EVA verb resolves the astronaut: he must be aboard the vessel, on the part
         // the roster shows him against.
+        string? subjectId = action.SubjectId;
         if (action.Kind == PilotActionKind.ExitEva
             && (!vessel.State.CrewByPart.TryGetValue(action.TargetId!, out var crew)
-                || !crew.Any(member => member.Id == action.SubjectId)))
+                || !crew.Any(member => member.Id == subjectId)))
             return false;
 
         ControlInput input = pilot.Input;

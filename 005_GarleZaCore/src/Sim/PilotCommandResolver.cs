@@ -554,7 +554,7 @@ namespace GarleZa.Core.Sim
             if (laser == null) return;
             // Example with a 2 s cycle armed at t=10: a tap at t=11 is ignored, and a tap at t=12
             // re-arms it.
-            if (laser.Mode == FireMode.Beam)
+            if (laser.Mode == LaserMode.Beam)
                 vessel.State.WeaponStartedAt[instanceId] = now;
             else if (!vessel.State.WeaponStartedAt.TryGetValue(instanceId, out double armedAt) || now - armedAt >= laser.CycleSeconds)
                 vessel.State.WeaponStartedAt[instanceId] = now;

@@ -349,7 +349,7 @@ public sealed class PilotNavigationState
         // A burn at or before the current time can no longer be executed.
         if (departure.BodyIntercept is not { } intercept || intercept.BurnTime <= world.EvalTime)
             return false;
-        GravityAssistStage = GravityAssistStage.AwaitingEncounter;
+        GravityAssistStage = Orbit.GravityAssistStage.AwaitingEncounter;
         GravityAssistFinalEncounterConfirmed = null;
         GravityAssistSearchStatus = GravityAssistSearchStatus.Available;
         // The proposal's departure becomes the active transfer. Any other maneuver plan or capture

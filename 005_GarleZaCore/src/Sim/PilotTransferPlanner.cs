@@ -1083,7 +1083,7 @@ public sealed class PilotTransferPlanner
     {
         var burningCapture = plan.ActiveStep is { Kind: ManeuverStepKind.CaptureBody } &&
                              plan.ActiveStep.BodyId == active.PrimaryBody.Id &&
-                             plan.NextMove is ManeuverPhase.Circularize or ManeuverPhase.Trim;
+                             plan.NextMove is ManeuverPhase.EstablishOrbit or ManeuverPhase.TightenOrbit;
         // Falls back to the rails elements when no orbit can be built from the state vector.
         var orbit = OrbitSolver.FromStateVector(
             active.State.Position, active.State.Velocity, _world.EffectiveMu(active.PrimaryBody))

@@ -452,7 +452,7 @@ public static class PistonControl
             return null;
         // An unarmed piston keeps its vessel. Null here means the part is not a piston on this
         // vessel.
-        if (located.Value.Part.PistonDetach == PistonDetach.None)
+        if (located.Value.Part.PistonDetach == PistonDetachMode.Off)
             return vessel;
         return Detach(world, vessel, pistonId) ?? vessel;
     }

@@ -54,8 +54,8 @@ public static class PlanetaryEnvironment
                 || altitude < atmosphere.Profile.Definition.Layers[0].AltitudeMetres
                     * atmosphere.ProfileAltitudeScale))
         {
-            profileSample.TemperatureK = gas.AmbientTemperatureAt(
-                local.Length, local.Length - altitude);
+            profileSample = profileSample with { TemperatureK = gas.AmbientTemperatureAt(
+                local.Length, local.Length - altitude) };
         }
         var sources = new Stars(primary, stars);
         double direct = 0;
@@ -124,7 +124,7 @@ public static class PlanetaryEnvironment
             || body.IsBarycenter) return;
         // Inside the primary's profiled atmosphere the profile's infrared already includes the
         // body's emission, so it is not added again.
-        bool local = body == primary && localProfile;
+        bool insideProfile = body == primary && localProfile;
         Vec2D center = At(body, time, motion, frame);
         // For the primary, local equals position minus center but avoids the precision lost when
         // large coordinates are subtracted.
@@ -162,7 +162,7 @@ public static class PlanetaryEnvironment
         }
         // The body's thermal emission, unless the sample lies inside its own
         // profiled atmosphere, and its reflected sunlight.
-        if (!local)
+        if (!insideProfile)
             infrared += viewFactor * InfraredEmission(radiation, illumination);
         // At the surface the view factor is 0.5, so reflected light is twice albedo times
         // illumination times transmission.

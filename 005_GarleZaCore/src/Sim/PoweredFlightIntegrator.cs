@@ -84,6 +84,30 @@ public static partial class PoweredFlightIntegrator
     }
 
     /// <summary>
+    /// Under the N-body model, the pull of every other massive body on the vessel less its pull on
+    /// the primary (the vessel's frame is the primary's): Σ μ·((rb − r)/|rb − r|³ − rb/|rb|³).
+    /// Patched conics feel the primary alone, so the result is zero there.
+    /// </summary>
+    public static Vec2D ThirdBodyPerturbation(WorldState world, Vessel vessel)
+    {
+        if (world.GravityModel != GravityModel.NBody || !GravityApplies(world, vessel)) return Vec2D.Zero;
+        var primary = vessel.PrimaryBody;
+        double time = world.EvalTime;
+        var motion = world.BodyMotion;
+        Vec2D origin = primary.PositionAtTime(time, motion), r = vessel.State.Position, sum = Vec2D.Zero;
+        foreach (var body in world.SolarSystem.Bodies)
+        {
+            if (ReferenceEquals(body, primary) || body.IsBarycenter) continue;
+            double mu = world.EffectiveMu(body);
+            if (!(mu > 0)) continue;
+            Vec2D rb = body.PositionAtTime(time, motion) - origin, d = rb - r;
+            double d3 = Math.Pow(d.LengthSquared, 1.5), b3 = Math.Pow(rb.LengthSquared, 1.5);
+            if (d3 > 0 && b3 > 0) sum += d * (mu / d3) - rb * (mu / b3);
+        }
+        return sum;
+    }
+
+    /// <summary>
     /// Turns a coasting vessel under the pilot's and SAS's rotation: reaction-wheel torque over the
     /// moment of inertia, for <paramref name="dt"/> seconds. No input leaves the spin as it is.
     /// </summary>
@@ -92,6 +116,59 @@ public static partial class PoweredFlightIntegrator
         if (input is null || vessel.Physics is not { MomentOfInertia: > 0 } physics || !(dt > 0)) return;
         double command = input.EffectiveRotation;
         if (Math.Abs(command) <= AxisEpsilon || physics.ReactionWheelTorque <= 0) return;
-        vessel.State.AngularVelocity += command * physics.ReactionWheelTorque / physics.MomentOfInertia * dt;
+        double torque = Math.Clamp(command, -1.0, 1.0) * physics.ReactionWheelTorque;
+        vessel.State.AngularVelocity += torque / physics.MomentOfInertia * dt;
+        // The wheels' electric draw is billed on the torque they used this pass.
+        vessel.State.ReactionWheelTorqueUsedNm = Math.Max(vessel.State.ReactionWheelTorqueUsedNm, Math.Abs(torque));
     }
+
+    /// <summary>
+    /// What SAS can turn the vessel with: reaction wheels always, RCS when it is switched on and
+    /// has nozzles. Authorities are angular accelerations per full input (rad/s²).
+    /// </summary>
+    public readonly struct SasActuatorAuthority
+    {
+        public bool RcsAvailable { get; init; }
+        /// <summary>Reaction-wheel torque over the moment of inertia.</summary>
+        public double WheelAngularAcceleration { get; init; }
+        /// <summary>Control-surface authority the wings add (rad/s²); this model gives wings none.</summary>
+        public double WingControlAngularAcceleration { get; init; }
+        internal double MomentOfInertia { get; init; }
+
+        /// <summary>
+        /// Angular acceleration a full input in the sign of <paramref name="direction"/> gives: wheels
+        /// plus RCS at <paramref name="rcsAuthority"/> of its full scale, from the same allocation
+        /// the thrusters fire with.
+        /// </summary>
+        public double ForDirection(Vessel vessel, double direction, double rcsAuthority)
+        {
+            double total = WheelAngularAcceleration + WingControlAngularAcceleration;
+            if (RcsAvailable && rcsAuthority > 0 && direction != 0 && MomentOfInertia > 0)
+                total += RcsAllocator.YawTorquePerInput(vessel, direction, rcsAuthority, new RcsAllocator.Workspace(),
+                    VesselPoseSnapshot.For(vessel), VesselCollisionGeometry.CentreOfMassBodyLocal(vessel)) / MomentOfInertia;
+            return total;
+        }
+    }
+
+    public static SasActuatorAuthority SasActuatorAuthorityFor(WorldState world, Vessel vessel)
+    {
+        var physics = vessel.Physics;
+        double inertia = physics?.MomentOfInertia ?? 0;
+        if (vessel.Blueprint is not { } blueprint || !(inertia > 0)) return default;
+        bool rcs = vessel.State.RcsEnabled && VesselBlueprintRuntimeInfo.Of(vessel, blueprint).RcsNozzleParts.Length > 0;
+        return new SasActuatorAuthority
+        {
+            RcsAvailable = rcs,
+            WheelAngularAcceleration = physics!.ReactionWheelTorque / inertia,
+            MomentOfInertia = inertia,
+        };
+    }
+
+    /// <summary>
+    /// The steady wing trim a hold at <paramref name="targetAngle"/> needs, as an angular
+    /// acceleration and the lag it adds. Control surfaces are not modelled here
+    /// (<see cref="SasActuatorAuthority.WingControlAngularAcceleration"/> is 0), so no trim is needed.
+    /// </summary>
+    public static (double Acceleration, double Lag) WingTrimAt(Vessel vessel, in SasActuatorAuthority actuators, double targetAngle)
+        => (0.0, 0.0);
 }

@@ -59,7 +59,7 @@ public sealed class ProgressionState
             mission?.LoanedPartChoices, mission?.LoanedPartIds);
     }
 
-    public bool IsPlacedPartAvailable(Blueprint.GridPart placed, PartDef def)
+    public bool IsPlacedPartAvailable(Rocket.Blueprint.GridPart placed, PartDef def)
     {
         if (Program != null)
             return ProgramResearch.IsPlacedPartAvailable(Program.Rules, Program.Economy, placed, def);

@@ -97,7 +97,7 @@ public static class RockResolver
             for (var unbounded = first - span; unbounded <= first + span; unbounded++)
             {
                 if (!SurfaceRocks.TryInstance(rocks, cellCount, unbounded,
-                        ShapeVariants, ref probe))
+                        ShapeVariants, out probe))
                 {
                     continue;
                 }
@@ -217,7 +217,7 @@ public static class RockResolver
             if (world.IsRockCollected(body.Id, candidate.Cell)) return null;
             var instance = default(SurfaceRockInstance);
             if (!SurfaceRocks.TryInstance(rocks, cellCount, candidate.Cell, ShapeVariants,
-                    ref instance))
+                    out instance))
             {
                 return null;
             }

@@ -263,7 +263,7 @@ public static class RopeConstraintResolver
         if (vessel.Anchored) return true;
         foreach (var anchor in vessel.State.GrabberAnchors.Values)
         {
-            if (anchor.Kind != GrabberPartyKind.Terrain ||
+            if (anchor.Kind != GrabberAnchorKind.Terrain ||
                 anchor.BodyId != vessel.PrimaryBody.Id) continue;
             // A terrain anchor whose grabber part is gone does not pin the vessel.
             if (vessel.Blueprint?.ByInstanceId(anchor.PartInstanceId) == null) continue;

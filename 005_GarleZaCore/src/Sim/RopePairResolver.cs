@@ -71,14 +71,14 @@ public static class RopePairResolver
                 if (horizontal)
                 {
                     startGX = r.X - ProbeGapCells;
-                    endGX = r.X + r.Width + ProbeGapCells;
-                    startGY = endGY = r.Y + r.Height * 0.5;
+                    endGX = r.X + r.Item3 + ProbeGapCells;
+                    startGY = endGY = r.Y + r.Item4 * 0.5;
                 }
                 else
                 {
-                    startGX = endGX = r.X + r.Width * 0.5;
+                    startGX = endGX = r.X + r.Item3 * 0.5;
                     startGY = r.Y - ProbeGapCells;
-                    endGY = r.Y + r.Height + ProbeGapCells;
+                    endGY = r.Y + r.Item4 + ProbeGapCells;
                 }
             }
             else if (horizontal)
@@ -117,8 +117,8 @@ public static class RopePairResolver
             // A rope with both ends on one part is skipped without being reported as dangling.
             if (idA == idB) continue;
             // Anchors are the midpoints of the rope's own ends, not the probe points outside them.
-            var anchorGridA = horizontal ? (r.X, r.Y + r.Height * 0.5) : (r.X + r.Width * 0.5, r.Y);
-            var anchorGridB = horizontal ? (r.X + r.Width, r.Y + r.Height * 0.5) : (r.X + r.Width * 0.5, r.Y + r.Height);
+            var anchorGridA = horizontal ? (r.X, r.Y + r.Item4 * 0.5) : (r.X + r.Item3 * 0.5, r.Y);
+            var anchorGridB = horizontal ? (r.X + r.Item3, r.Y + r.Item4 * 0.5) : (r.X + r.Item3 * 0.5, r.Y + r.Item4);
             var anchorA = AnchorLocalFor(a, sourceBlueprint, rope, idA, anchorGridA.Item1, anchorGridA.Item2);
             var anchorB = AnchorLocalFor(b, sourceBlueprint, rope, idB, anchorGridB.Item1, anchorGridB.Item2);
             // A vessel without physics drops the pair without reporting it.
@@ -237,7 +237,7 @@ public static class RopePairResolver
         {
             var r = PartPlacement.RectCells(def, part);
             // Ranges are half-open: points on the right and bottom edges are outside.
-            return x >= r.X && x < r.X + r.Width && y >= r.Y && y < r.Y + r.Height;
+            return x >= r.X && x < r.X + r.Item3 && y >= r.Y && y < r.Y + r.Item4;
         }
         var (width, height) = PartOrientation.CellSize(part, def);
         return x >= part.GridX && x < part.GridX + width && y >= part.GridY && y < part.GridY + height;
@@ -329,8 +329,8 @@ public static class RopePairResolver
                 continue;
             var pr = PartPlacement.RectCells(def, pi);
             double ax, aw, lo, hi, clo, chi, plo, phi;
-            if (horizontal) { ax = pr.X; aw = pr.Width; lo = r.X; hi = r.X + r.W; clo = r.Y; chi = r.Y + r.H; plo = pr.Y; phi = pr.Y + pr.Height; }
-            else { ax = pr.Y; aw = pr.Height; lo = r.Y; hi = r.Y + r.H; clo = r.X; chi = r.X + r.W; plo = pr.X; phi = pr.X + pr.Width; }
+            if (horizontal) { ax = pr.X; aw = pr.Item3; lo = r.X; hi = r.X + r.W; clo = r.Y; chi = r.Y + r.H; plo = pr.Y; phi = pr.Y + pr.Item4; }
+            else { ax = pr.Y; aw = pr.Item4; lo = r.Y; hi = r.Y + r.H; clo = r.X; chi = r.X + r.W; plo = pr.X; phi = pr.X + pr.Item3; }
             // The far end must meet the part's near edge, and the start end the part's far edge.
             double pos = farEnd ? hi : lo;
             double end = farEnd ? ax : ax + aw;

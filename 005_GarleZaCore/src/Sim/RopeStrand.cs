@@ -84,7 +84,7 @@ public sealed class RopeStrand
             {
                 // Verlet integration: velocity is implied by current minus previous, and 1.5 % of
                 // it is lost each step.
-                var current = _points[i], motion = (current - _previous[i]) * VelocityRetention;
+                var current = _points[i]; var motion = (current - _previous[i]) * VelocityRetention;
                 _points[i] += motion + acceleration * (StepSeconds * StepSeconds);
                 _previous[i] = current;
             }

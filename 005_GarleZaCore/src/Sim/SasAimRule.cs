@@ -26,7 +26,7 @@ public static class SasAimRule
             return false;
         // BurnAngle yields null for a vanishing direction, which also counts as not coinciding.
         // The bound is inclusive, so an error of exactly CoincideAngle still coincides.
-        return GuidanceAttitudeController.BurnAngle(direction) is { } want
+        return GuidanceAttitudeController.BurnAngle(direction, 1e-9) is { } want
                && Math.Abs(GuidanceAttitudeController.ShortestAngleError(want, held)) <= CoincideAngle;
     }
 }

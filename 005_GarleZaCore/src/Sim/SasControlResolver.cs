@@ -186,10 +186,10 @@ public static class SasControlResolver
             targetAcceleration = error;
         var authority = actuators.ForDirection(vessel, targetAcceleration, rcsAuthority);
         var command = GuidanceAttitudeController.SasHold(
-            error, state.AngularVelocity, rcsActive: rcsAuthority > 0.0,
-            rotationAuthority: authority, controlStepSeconds,
+            error, state.AngularVelocity, rcsAvailable: rcsAuthority > 0.0,
+            angularAccelerationPerInput: authority, controlStepSeconds,
             setpointAngularVelocity: setpointVelocity,
-            wingTrimRotation: TrimRotation(
+            trimRotation: TrimRotation(
                 wingTrim, authority, actuators.WingControlAngularAcceleration));
         // If the command, after the wing trim's contribution, accelerates the other way,
         // re-decide the authority for that direction.
@@ -202,10 +202,10 @@ public static class SasControlResolver
         {
             authority = actuators.ForDirection(vessel, predictedAcceleration, rcsAuthority);
             command = GuidanceAttitudeController.SasHold(
-                error, state.AngularVelocity, rcsActive: rcsAuthority > 0.0,
-                rotationAuthority: authority, controlStepSeconds,
+                error, state.AngularVelocity, rcsAvailable: rcsAuthority > 0.0,
+                angularAccelerationPerInput: authority, controlStepSeconds,
                 setpointAngularVelocity: setpointVelocity,
-                wingTrimRotation: TrimRotation(
+                trimRotation: TrimRotation(
                     wingTrim, authority, actuators.WingControlAngularAcceleration));
         }
         return command;
@@ -289,5 +289,5 @@ public static class SasControlResolver
     internal static double? NavigationAngle(Vec2D? direction, bool toward = true)
         => direction is not { } value
             ? null
-            : GuidanceAttitudeController.BurnAngle(toward ? value : -value);
+            : GuidanceAttitudeController.BurnAngle(toward ? value : -value, 1e-9);
 }

@@ -200,8 +200,8 @@ public static class SeparatorResolver
             var c = pPhys.BboxCentre;
             // Rotate the grid-space delta by the craft's current heading to get the world offset
             var offset = VesselFrame.WorldOffset(
-                c.Cx - origC.Cx,
-                c.Cy - origC.Cy,
+                c.X - origC.X,
+                c.Y - origC.Y,
                 source.State.Angle);
 
             // The kick points across the separator face the group touches
@@ -210,7 +210,7 @@ public static class SeparatorResolver
             int? kickDirection = KickDirectionForDropGroup(bp, separatorInstanceId, firedIds, group);
             // This is measured from the kept section's centre, while offset above is measured from
             // the whole craft's centre.
-            var groupCentroidDelta = DominantDirection(new Vec2D(c.Cx - keptC.Cx, c.Cy - keptC.Cy));
+            var groupCentroidDelta = DominantDirection(new Vec2D(c.X - keptC.X, c.Y - keptC.Y));
             // The separator's live joint angle is added so a kick across a face follows an
             // articulated chunk. It is 0 without a live pose.
             var jointAngle = sourcePose?.ChunkToBodyLocal(separatorInstanceId).Angle ?? 0;
@@ -221,7 +221,7 @@ public static class SeparatorResolver
             // the side chosen by comparing offsets. For example, a centre delta of (3, -1) with no
             // face counts as a side kick and gets the 0.2 factor.
             bool sideKick = kickDirection is 1 or 3
-                || kickDirection == null && Math.Abs(c.Cx - keptC.Cx) > Math.Abs(c.Cy - keptC.Cy);
+                || kickDirection == null && Math.Abs(c.X - keptC.X) > Math.Abs(c.Y - keptC.Y);
             double kickFactor = sideKick ? RadialKickFraction : 1.0;
             // Force × clamped scale × factor. For example, a force of 10 at scale 2 gives 20
             // across the separation face, or 4 as a side kick.
@@ -385,7 +385,7 @@ public static class SeparatorResolver
             spawnedIds.Add(half.Id);
         }
 
-        var keptOffset = VesselFrame.WorldOffset(keptC.Cx - origC.Cx, keptC.Cy - origC.Cy, source.State.Angle);
+        var keptOffset = VesselFrame.WorldOffset(keptC.X - origC.X, keptC.Y - origC.Y, source.State.Angle);
         source.State.PrecisePosition = oldPos + keptOffset;
         // The blueprint is swapped before pruning so the runtime state matches the kept parts.
         source.SetBlueprint(kept);

@@ -1116,13 +1116,13 @@ public sealed partial class Simulator
             var interaction = PilotCommandResolver.ApplyInteractionEdges(
                 State, activeVessel, Input, EvaExitAllowed,
                 State.EvaBoardCandidate, State.RockGrabCandidate);
-            if (interaction.EvaExited)
+            if (interaction.BoardedEva)
                 TimeWarp.DropToRealTime();
-            if (interaction.EvaEntered)
+            if (interaction.Boarded)
                 State.EvaBoardCandidate = null;
-            if (interaction.RockGrabbed)
+            if (interaction.HeldRock)
                 State.RockGrabCandidate = null;
-            activeEngineHoldLimit = interaction.EngineHoldLimit;
+            activeEngineHoldLimit = interaction.FireSidearmPresses;
         }
         else
             Input.ClearEdges();
@@ -2178,7 +2178,7 @@ public sealed partial class Simulator
         var activeBody = State.HasActiveVessel ? State.ActiveVessel : null;
         if (activeBody != null && capture != null &&
             State.ManeuverPlan is { ActiveStep: { Kind: ManeuverStepKind.CaptureBody } active } planCapture &&
-            planCapture.NextMove is ManeuverPhase.CaptureBody or ManeuverPhase.BoundCapture &&
+            planCapture.NextMove is ManeuverPhase.EnterOrbit or ManeuverPhase.Decelerate &&
             active.BodyId == activeBody.PrimaryBody.Id &&
             capture.MatchesContext(activeBody.Id, activeBody.PrimaryBody.Id, State.NavTargetBodyId, State.NavTargetVesselId) &&
             (bestBurnTime == null || capture.BurnTime < bestBurnTime.Value))
@@ -2483,7 +2483,7 @@ public sealed partial class Simulator
                 // surface limits.
                 limit = i >= 8 ? (sailOnly
                     ? BurnWarpLimit.Sail
-                    : BurnWarpLimit.VacuumBody) : BurnWarpLimit.Surface;
+                    : BurnWarpLimit.Vacuum) : BurnWarpLimit.Surface;
                 return i;
             }
         }
@@ -2835,7 +2835,7 @@ public sealed partial class Simulator
     private void AimWarpedBurn(Vessel active)
     {
         var state = active.State;
-        if (!state.SasEnabled || !state.SasTargetValid || state.SasMode == SasHoldMode.Off)
+        if (!state.SasEnabled || !state.SasTargetValid)
             return;
 
         double noseOffset = VesselControlFrame.NoseOffset(active);
@@ -3032,7 +3032,7 @@ public sealed partial class Simulator
         foreach (var vessel in State.Vessels)
         {
             var hp = vessel.HazardPoint;
-            if (hp is null || hp.Kind == RailsHazardKind.None)
+            if (hp is null)
                 continue;
             double dt = hp.EvalTime - now;
             // Hazards now or past are ignored, and a tie keeps the first vessel.

@@ -142,7 +142,7 @@ public static class StagingPreview
                 if (def.Piston is not null)
                 {
                     // Only a head that detaches and is not yet released is queued.
-                    if (part.PistonDetach != PistonDetachMode.None
+                    if (part.PistonDetach != PistonDetachMode.Off
                         && !part.PistonHeadReleased)
                         boundHeads.Add(partId);
                     continue;

@@ -313,9 +313,9 @@ public static partial class SuitInventory
         InventoryLimits limits,
         double storeMaxMassKg = CabinMaxStoredMassKg)
     {
-        // An unknown part is refused even under Breakdown and Sandbox limits.
+        // An unknown part is refused even under unlimited limits.
         if (PartCatalog.Resolve(part) == null) return EvaBuildRefusal.NoSuchPart;
-        if (limits is InventoryLimits.Breakdown or InventoryLimits.Sandbox) return EvaBuildRefusal.None;
+        if (limits is InventoryLimits.SuitUnlimited) return EvaBuildRefusal.None;
         // Mass is checked before slots, so even a part that would only pile onto a stack is
         // refused when it is too heavy.
         if (MassKg(items) + PartMassKg(part) > storeMaxMassKg + 1e-6)
@@ -436,6 +436,14 @@ public static partial class SuitInventory
         bag.Count == 0
         || (SlotsAfterMerge(stored, bag) <= capacity.Slots
             && MassKg(stored) + MassKg(bag) <= capacity.MaxMassKg + 1e-6);
+
+    /// <summary>Slots the store would use once the bag's stacks are merged into it, piles topped up first.</summary>
+    private static int SlotsAfterMerge(IReadOnlyList<InventoryItem> stored, IReadOnlyList<InventoryItem> bag)
+    {
+        IReadOnlyList<InventoryItem> merged = stored;
+        foreach (InventoryItem stack in bag) merged = AddStack(merged, stack);
+        return PackedSlots(merged);
+    }
 
     public static int IndexOf(IReadOnlyList<InventoryItem>? items, string itemId)
     {

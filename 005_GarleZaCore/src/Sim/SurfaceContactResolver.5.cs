@@ -168,7 +168,7 @@ public static partial class SurfaceContactResolver
                 // analytic slope below.
                 if (body.SolidField.TryNearestBoundary(
                         free.X, free.Y, 4d, out TerrainContact boundary)
-                    && boundary.Kind == TerrainContact.ContactKind.SolidGround)
+                    && boundary.Kind == GarleZa.Core.Bodies.RadialFreeTrack.BoundaryKind.Floor)
                     return boundary.Normal;
             }
         }

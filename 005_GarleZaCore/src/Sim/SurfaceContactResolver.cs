@@ -690,11 +690,9 @@ public static partial class SurfaceContactResolver
             pastTipping = ToppleOffset(world, vessel, out _, out _, out unseated, out seat, reuse);
         if (pastTipping == 0.0 && !unseated) return contact;
 
-        var pivoted = contact;
         // Only the lever arm moves to the seat. The normal and penetration of the found contact
         // are kept.
-        pivoted.OffsetFromCenter = seat - vessel.State.Position;
-        return pivoted;
+        return contact with { OffsetFromCenter = seat - vessel.State.Position };
     }
 
     private static bool SettleBase(Vessel vessel, SurfaceContact contact, double dt, bool gripHolds)

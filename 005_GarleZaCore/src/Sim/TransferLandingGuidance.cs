@@ -216,7 +216,7 @@ public sealed class TransferLandingGuidance : FlightGuidance
             // the flight skipped.
             var progress = phase < _phase || _phase == TransferLandingPhase.Landed || _finishedInOrbit
                 ? FlightScriptProgressState.Complete
-                : (phase == _phase ? FlightScriptProgressState.Current : FlightScriptProgressState.Pending);
+                : (phase == _phase ? FlightScriptProgressState.Active : FlightScriptProgressState.Pending);
             items.Add(new FlightScriptProgressItem(PhaseLabel(phase), PhaseDetail(phase), progress));
         }
         return items;
@@ -1184,8 +1184,8 @@ public sealed class TransferLandingGuidance : FlightGuidance
 
     private TransferLandingBodyProfile BodyProfile(CelestialBody body)
     {
-        if (ReferenceEquals(body, _profileBodyA)) return _profileA!;
-        if (ReferenceEquals(body, _profileBodyB)) return _profileB!;
+        if (ReferenceEquals(body, _profileBodyA)) return _profileA!.Value;
+        if (ReferenceEquals(body, _profileBodyB)) return _profileB!.Value;
         var profile = ResolveBodyProfile(body, _config);
         // Two slots: primary + target, so continued (cross-frame) flight
         // around either does not thrash the profile every tick.

@@ -352,9 +352,7 @@ internal sealed partial class VesselColliderWorkspace
             // since its last placement keeps that placement, only renumbered.
             if (sameTransform && view.Stamps[m] == polygon.BodyStamp)
             {
-                var cached = view.Cached[m];
-                cached.CacheOrdinal = view.World.Count;
-                view.World.Add(cached);
+                view.World.Add(view.Cached[m] with { CacheOrdinal = view.World.Count });
                 continue;
             }
             PolygonsPlaced++;

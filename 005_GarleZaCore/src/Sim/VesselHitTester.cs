@@ -68,7 +68,7 @@ public static class VesselHitTester
                 if (reachX * reachX + reachY * reachY > maxReach * maxReach) continue;
             }
             bool isSeparator = def.ActsAsSeparator
-                || def.Category is PartCategory.VesselSeparator or PartCategory.LaunchClamp;
+                || def.Category is PartCategory.Separator;
             // Separators, launch clamps and non-piston joints are passed to the accumulator as
             // fallback-selectable.
             bool fallbackSelectable = isSeparator

@@ -81,7 +81,7 @@ public static class VesselMirror
             mirroredFrames = mirroredFrames.With(referenceImage: vessel.Blueprint.ReferenceImage);
         AssemblyCompiler.Prime(mirroredFrames, mirroredVersion);
         // Grabber angles are read before the blueprint is swapped and restored after it.
-        IReadOnlyDictionary<string, double>? anglesByLinkId =
+        Dictionary<string, double>? anglesByLinkId =
             GrabberResolver.VesselAngles(vessel);
 
         MirrorJointState(vessel, vessel.State.JointAngle);

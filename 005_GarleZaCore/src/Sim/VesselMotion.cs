@@ -81,12 +81,6 @@ public enum ForcedIntegrationCause
     NearSurface,
 }
 
-public enum RailsHazardKind
-{
-    Atmosphere,
-    Impact,
-}
-
 /// <summary>
 /// Flags: each base class has its own bit so they can combine. NonPropeller is Rocket | Ion = 3 and
 /// Any is all three = 7. A new base class needs the next bit, 8, and must also be added to Any.

@@ -49,18 +49,18 @@ public sealed partial class VesselPoseSnapshot : IVesselPhysicsPose
         GridBlueprintPhysics rootPhys = vessel.Physics;
         Vec2D rootOrigin = rootPhys == null
             ? Vec2D.Zero
-            : new Vec2D(rootPhys.BboxCentre.centreX, -rootPhys.BboxCentre.centreY);
+            : new Vec2D(rootPhys.BboxCentre.X, -rootPhys.BboxCentre.Y);
 
         // Segment 0 must exist. _rootToV1 is the gap between the root physics bbox centre and
         // segment 0's bbox centre, with y negated to turn blueprint y-down into body y-up.
         GridBlueprintPhysics segOnePhys = GridBlueprintPhysics.Of(segments[0]);
-        Vec2D segOneOrigin = new(segOnePhys.BboxCentre.centreX, -segOnePhys.BboxCentre.centreY);
+        Vec2D segOneOrigin = new(segOnePhys.BboxCentre.X, -segOnePhys.BboxCentre.Y);
         _rootToV1 = segOneOrigin - rootOrigin;
         IReadOnlyList<SegmentTransform> segs = _pose.SegmentTransforms;
         for (int i = 0; i < segments.Count; i++)
         {
             GridBlueprintPhysics phys = GridBlueprintPhysics.Of(segments[i]);
-            Vec2D subOrigin = new(phys.BboxCentre.centreX, -phys.BboxCentre.centreY);
+            Vec2D subOrigin = new(phys.BboxCentre.X, -phys.BboxCentre.Y);
             Vec2D toRootFrame = rootOrigin - subOrigin;
             SegmentTransform st = segs[i];
             // Moves the segment origin onto the root bbox centre, applies the posed transform,
@@ -368,8 +368,8 @@ public sealed partial class VesselPoseSnapshot : IVesselPhysicsPose
     public static Vec2D RestPartCentreBodyLocal(Vessel vessel, GridPart part, PartDef def)
     {
         GridBlueprintPhysics p = vessel.Physics;
-        double bboxCx = p != null ? (p.BboxMin.x + p.BboxMax.x) * 0.5 : 0.0;
-        double bboxCy = p != null ? (p.BboxMin.y + p.BboxMax.y) * 0.5 : 0.0;
+        double bboxCx = p != null ? (p.BboxMin.X + p.BboxMax.X) * 0.5 : 0.0;
+        double bboxCy = p != null ? (p.BboxMin.Y + p.BboxMax.Y) * 0.5 : 0.0;
         (double w, double h) = PartOrientation.EffectiveMetres(def, part);
         // Odd rotations swap width and height. For example, 2×1 at rotation 1 gives ew 1, eh 2.
         bool swap = (part.Rotation & 1) == 1;

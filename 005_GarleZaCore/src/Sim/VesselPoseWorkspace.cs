@@ -65,9 +65,9 @@ internal sealed class VesselPoseWorkspace : IVesselPhysicsPose
             var rootPieceCentre = vessel.Physics?.BboxCentre ?? default;
             // Y is negated here and for every bbox centre below, so the differences stay in one
             // consistent convention.
-            var rootPieceTopCentreY = new Vec2D(rootPieceCentre.Cx, -rootPieceCentre.Cy);
+            var rootPieceTopCentreY = new Vec2D(rootPieceCentre.X, -rootPieceCentre.Y);
             var rootAttachment = GridBlueprintPhysics.Of(chunks[0]);
-            _rootToBody = new Vec2D(rootAttachment.BboxCentre.Cx, -rootAttachment.BboxCentre.Cy) - rootPieceTopCentreY;
+            _rootToBody = new Vec2D(rootAttachment.BboxCentre.X, -rootAttachment.BboxCentre.Y) - rootPieceTopCentreY;
 
             for (var s = 0; s < chunks.Count; s++)
             {
@@ -75,7 +75,7 @@ internal sealed class VesselPoseWorkspace : IVesselPhysicsPose
                 // The offset is taken from the segment's bbox centre to the root piece centre. For
                 // example, root (2,3) becomes (2,-3) and segment (5,1) becomes (5,-1), so the
                 // offset is (-3,-2).
-                _inputOffsets[s] = rootPieceTopCentreY - new Vec2D(b.Cx, -b.Cy);
+                _inputOffsets[s] = rootPieceTopCentreY - new Vec2D(b.X, -b.Y);
             }
         }
 
@@ -127,7 +127,7 @@ internal sealed class VesselPoseWorkspace : IVesselPhysicsPose
         while (pl >= 0)
         {
             var link = _structure.Links[pl];
-            if (link.Kind == LinkKind.Arm && _vessel.State.JointAngularVelocity.TryGetValue(link.AnchorPartId, out double o))
+            if (link.Kind == LinkKind.Revolute && _vessel.State.JointAngularVelocity.TryGetValue(link.AnchorPartId, out double o))
             {
                 if (link.JointAngleInverted) o = -o;
                 // The pivot is given in the parent segment's frame and is mapped into the body
@@ -161,7 +161,7 @@ internal sealed class VesselPoseWorkspace : IVesselPhysicsPose
         while (pl >= 0)
         {
             var link = _structure.Links[pl];
-            if (link.Kind == LinkKind.Arm && _vessel.State.JointAngularVelocity.TryGetValue(link.AnchorPartId, out double o))
+            if (link.Kind == LinkKind.Revolute && _vessel.State.JointAngularVelocity.TryGetValue(link.AnchorPartId, out double o))
             {
                 v += link.JointAngleInverted ? -o : o;
             }

@@ -316,9 +316,7 @@ public static class VesselRuntimeState
         for (var i = from.Count - 1; i >= 0; i--)
         {
             if (from[i].PartId != fromId) continue;
-            var shot = from[i];
-            shot.PartId = toId;
-            to.Add(shot);
+            to.Add(from[i] with { PartId = toId });
             from.RemoveAt(i);
         }
     }

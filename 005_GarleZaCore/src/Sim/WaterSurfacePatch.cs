@@ -7,7 +7,7 @@ namespace GarleZa.Core.Sim;
 /// The water-height patch spanning one vessel's sampling cone. Large hulls sample the water grid
 /// at the simulation time; smaller ones sample the analytic surface directly.
 /// </summary>
-internal sealed class WaterSurfacePatch
+internal sealed partial class WaterSurfacePatch
 {
     internal const double SurfaceToleranceMetres = 0.00025;
     private const double LargeHullBoundMetres = 250.0;

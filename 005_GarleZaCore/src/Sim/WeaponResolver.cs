@@ -334,7 +334,7 @@ public static class WeaponResolver
         int crewBefore = 0;
         for (int i = 0; i < info.Parts.Count; i++)
         {
-            if (info.Parts[i].Def.Category == PartCategory.CrewSeat) { crewBefore++; }
+            if (info.Parts[i].Def.Category is PartCategory.Command or PartCategory.Habitation) { crewBefore++; }
         }
 
         // Active state and crew are read before the part is removed, while they still describe the

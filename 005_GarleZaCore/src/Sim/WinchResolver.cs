@@ -166,7 +166,7 @@ namespace GarleZa.Core.Sim
                     pair.CommandB = WinchCommand.Hold;
                 }
                 // Seated when a capture bond joins the two parts, otherwise InternalIgnored.
-                pair.WinchStatus = IsSeated(world, pair) ? WinchStatus.Seated : WinchStatus.InternalIgnored;
+                pair.WinchStatus = IsSeated(world, pair) ? WinchStatus.Seated : WinchStatus.Dormant;
                 return;
             }
             // Both ends idle: the previous status is kept and no energy is drawn.

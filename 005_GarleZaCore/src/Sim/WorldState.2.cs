@@ -220,14 +220,10 @@ public sealed partial class WorldState
         // The search status is read before the reset. The id is switched first so that
         // CanBeginGravityAssistSearch evaluates the new vessel when deciding whether to requeue.
         var status = GravityAssistSearchStatus;
-        bool searchWasLive = status is GravityAssistSearchStatus.Searching
-            or GravityAssistSearchStatus.Refining
-            or GravityAssistSearchStatus.Proposed
-            or GravityAssistSearchStatus.Queued
-            or GravityAssistSearchStatus.Restarting;
+        bool searchWasLive = status is GravityAssistSearchStatus.Searching;
         ActiveVesselId = vesselId;
         ResetGravityAssist(searchWasLive && CanBeginGravityAssistSearch()
-            ? GravityAssistSearchStatus.Queued
+            ? GravityAssistSearchStatus.Searching
             : GravityAssistSearchStatus.None);
         if (handOver)
             FlightProgramRunner.Flying(this, vessel)?.TakeSelection(this);
@@ -537,7 +533,7 @@ public sealed partial class WorldState
         // the gravity model as initialised.
         if (CanonicalBodies != null && model != GravityModel)
             throw new InvalidOperationException("Gravity model edits require a new canonical environment revision.");
-        if (model != GravityModel.Rails && model != GravityModel.NBody)
+        if (model != GravityModel.PatchedConics && model != GravityModel.NBody)
             throw new ArgumentOutOfRangeException(nameof(model));
         GravityModelInitialized = true;
         if (model == GravityModel) return;
@@ -567,7 +563,7 @@ public sealed partial class WorldState
     {
         if (CanonicalBodies != null)
             throw new InvalidOperationException("Canonical environments cannot restore private body dynamics.");
-        if (model != GravityModel.Rails && model != GravityModel.NBody)
+        if (model != GravityModel.PatchedConics && model != GravityModel.NBody)
             throw new ArgumentOutOfRangeException(nameof(model));
         // N-body requires an ephemeris whose epoch equals EvalTime. Rails must not carry one.
         if (model == GravityModel.NBody && (ephemeris == null || ephemeris.EvalTime != EvalTime))

@@ -272,7 +272,7 @@ public sealed partial class WorldState
         foreach (RopePair rope in arriving.RopePairs)
             RopePairs.Add(new RopePair(rope));
         Galaxy.CurrentSystemId = destination.Id;
-        Survey.Sanitize(SolarSystem.TryById);
+        Survey.Sanitize(SolarSystem.TryById, dropUnresolved: false);
       if (SurveyResolver.RunsIn(this))
             GarleZa.Core.Colony.ResourceRegionMigration.Apply(this);
         Navigation.KeepWithin(this);

@@ -723,14 +723,14 @@ public sealed partial class WorldState
             {
                 MissionId = state.MissionId,
                 Status = state.Status,
-                SatisfiedObjectiveIds = [.. state.SatisfiedObjectiveIds],
+                SatisfiedObjectiveIds = new HashSet<string>(state.SatisfiedObjectiveIds),
                 CompletedAtSimTime = state.CompletedAtSimTime,
                 CompletionCount = state.CompletionCount,
                 ObjectiveProgress = new Dictionary<string, double>(state.ObjectiveProgress),
                 AnchorVesselId = state.AnchorVesselId,
                 CurrentPhaseIndex = state.CurrentPhaseIndex,
-                CompletedPhaseIds = [.. state.CompletedPhaseIds],
-                CompletedBonusIds = [.. state.CompletedBonusIds],
+                CompletedPhaseIds = new HashSet<string>(state.CompletedPhaseIds),
+                CompletedBonusIds = new HashSet<string>(state.CompletedBonusIds),
             };
         }
         return copy;

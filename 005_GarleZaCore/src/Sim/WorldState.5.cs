@@ -20,7 +20,7 @@ public sealed partial class WorldState
             double.IsFinite(time.Hi) && double.IsFinite(time.Lo) && double.IsFinite(time.Seconds);
         // Resuming needs an empty system with no transit, the piecewise N-body model, finite
         // times, and a switchable target.
-        if (CanonicalBodies is not null || GravityModel != GravityModel.PiecewiseNBody
+        if (CanonicalBodies is not null || GravityModel != GravityModel.NBody
             || Vessels.Count > 0 || Galaxy.InterstellarVessels.Count > 0 || !fin(universeNow)
             || !fin(UniverseTime) || !double.IsFinite(SimTime) || !CanSwitchToFormationVessel(vesselId))
             return false;

@@ -157,7 +157,7 @@ public sealed partial class WorldState
         if (item.Craft.Kind != VesselKind.Craft) return RefusedStorage(GarleZa.Loc.T("Reuse the recovered suit directly; vehicle refits require a stored spacecraft."));
         if (design.Parts.Count == 0) return RefusedStorage(GarleZa.Loc.T("A refit needs at least one surviving or newly purchased part."));
         // A refit edits one connected vessel; detached pieces stay in storage.
-        IReadOnlyList<(int Start, int Count)> components =
+        var components =
             VesselPartitioner.Partition(design, VesselPartitioner.MechanicalPair);
         if (components.Count > 1)
             return RefusedStorage(GarleZa.Loc.T("Connect the refitted layout before assembly; keep detached pieces in storage."));
@@ -177,7 +177,7 @@ public sealed partial class WorldState
                     if (previous.InstanceId == part.InstanceId) { existing = previous; break; }
             // Only new or changed parts are charged; a part kept with identical hardware is free.
             if (existing is null || !SameHardware(existing, part))
-                usedSinceLaunch += MaterialCost.Launched(part, def);
+                usedSinceLaunch += MaterialCost.Launched(part, def, null);
         }
         // The launch quote only validates the design; its price is not used.
         ProgramLaunchQuote launch = ProgramLaunch.Quote(Progression, design);
@@ -520,7 +520,7 @@ public sealed partial class WorldState
         // Archiving runs on a copy rebuilt from captured terrain, and the result is read back
         // under the current system id.
         WorldState arrived = CopySimulationState(SolarSystem.CaptureTerrainState().CreateSystem());
-        arrived.ArchiveLoadedSystem();
+        arrived.ArchiveLoadedSystem(new HashSet<Vessel>());
         return arrived.Galaxy.DormantSystems[Galaxy.CurrentSystemId];
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using GarleZa.Core;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Craft;
 
 namespace GarleZa.Net.Authority;
 

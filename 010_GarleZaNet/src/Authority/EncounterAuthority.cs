@@ -306,7 +306,7 @@ public sealed class EncounterAuthority
                 && (binding.Pilot.Automation is null || binding.Pilot.Automation.Completed)
                 && binding.Pilot.PendingAction is
                 {
-                    Kind: PilotActionKind.Throttle
+                    Kind: PilotActionKind.SetThrottle
                 })
             {
                 binding.Pilot.Input.ThrottleAbsolute = 0;

@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Text.Json;
 using GarleZa.Core.Sim;
-using GarleZa.Net.Operations;
 using GarleZa.Net.Transport;
 
 namespace GarleZa.Net.Authority;

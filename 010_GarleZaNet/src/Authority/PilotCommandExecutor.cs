@@ -74,7 +74,7 @@ public sealed class PilotCommandExecutor
         receipt = default;
         // Only the reliable lane is admitted, and a revoked lease refuses every packet; the out
         // values are set first so a refusal never leaves them unassigned.
-        return !_revoked && lane == PacketLane.Reliable && _journal.TrySubmitPacket(packet, out admission, out receipt);
+        return !_revoked && lane == PacketLane.Control && _journal.TrySubmitPacket(packet, out admission, out receipt);
     }
 
     public PilotCommandAck Acknowledge(ulong id) => _journal.Acknowledge(id);

@@ -128,7 +128,7 @@ public sealed class PilotCommandOutbox
         // unmarked, so it is retried on the next pump.
         while (sent < MaximumSendsPerPump &&
             TryWriteNext(now, _packet, out ulong id, out int length) &&
-            session.TrySendGame(PacketLane.State, _packet.AsSpan(0, length)) ==
+            session.TrySendGame(PacketLane.Control, _packet.AsSpan(0, length)) ==
                 GamePacketSendResult.Sent)
         {
             MarkSent(id, now);

@@ -3,7 +3,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Scenario;
 
 namespace GarleZa.Net.Authority;
 

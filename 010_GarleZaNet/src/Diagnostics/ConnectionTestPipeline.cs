@@ -3,7 +3,6 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using GarleZa.Core.Diagnostics;
 using GarleZa.Net.Transport;
 
 namespace GarleZa.Net.Diagnostics;

@@ -1,4 +1,3 @@
-using GarleZa.Core.Diagnostics;
 
 namespace GarleZa.Net.Diagnostics;
 

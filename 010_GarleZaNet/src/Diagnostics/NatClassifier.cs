@@ -1,5 +1,4 @@
 using GarleZa;
-using GarleZa.Net.Mission;
 using System.Net;
 
 namespace GarleZa.Net.Diagnostics;
@@ -31,7 +30,7 @@ public static class NatClassifier
 
         if (observed.Count == 0)
         {
-            return new NatAssessment(NatKind.UdpBlocked, false, ProbeStatus.Bad,
+            return new NatAssessment(NatKind.UdpBlocked, false, ProbeStatus.Fail,
                 Loc.T("No STUN server answered over UDP."),
                 Loc.T("UDP looks blocked (a strict firewall, a school or work network, or a VPN). Direct connections will not work, so multiplayer falls back to the slower relay."));
         }
@@ -50,7 +49,7 @@ public static class NatClassifier
         // classify.
         if (atLocal)
         {
-            return new NatAssessment(NatKind.Open, portPreserved, ProbeStatus.Good,
+            return new NatAssessment(NatKind.Open, portPreserved, ProbeStatus.Pass,
                 Loc.T("This device has a public address: no NAT in the way."),
                 Loc.T("Friends can connect directly. This is the best case for hosting."));
         }
@@ -59,7 +58,7 @@ public static class NatClassifier
         // unknown.
         if (observed.Count < 2)
         {
-            return new NatAssessment(NatKind.Unknown, portPreserved, ProbeStatus.Warning,
+            return new NatAssessment(NatKind.Unknown, portPreserved, ProbeStatus.Warn,
                 Loc.T("Behind a NAT, but only one STUN server answered, so its type could not be compared."),
                 Loc.T("Run the test again; if it stays like this the network may filter some UDP traffic."));
         }
@@ -72,14 +71,14 @@ public static class NatClassifier
 
         if (portStable && addressStable)
         {
-            return new NatAssessment(NatKind.EndpointIndependent, portPreserved, ProbeStatus.Good,
+            return new NatAssessment(NatKind.EndpointIndependent, portPreserved, ProbeStatus.Pass,
                 Loc.T("Behind a NAT that keeps one public port for every destination (friendly)."),
                 Loc.T("Direct connections should work for most players."));
         }
 
         // Any difference in port or address lands here. The summary only says which of the two
         // changed.
-        return new NatAssessment(NatKind.Symmetric, portPreserved, ProbeStatus.Warning,
+        return new NatAssessment(NatKind.Symmetric, portPreserved, ProbeStatus.Warn,
             addressStable
                 ? Loc.T("Behind a NAT that picks a new public port for every destination (symmetric).")
                 : Loc.T("The public address changes with the destination (several exits, or carrier-grade NAT)."),

@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace GarleZa.Net.Diagnostics;
 
-/// <summary>The state of a check.</summary>
-public enum ProbeStatus { Pending, Running, Passed, Warning, Failed, Skipped }
-
 /// <summary>One check's outcome.
 /// Prefer the factory helpers over the constructor to keep the discovery code terse.</summary>
 public sealed record ProbeResult(
@@ -40,5 +37,5 @@ public sealed record ProbeResult(
         => new(id, title, ProbeStatus.Skipped, reason, []);
 
     public static ProbeResult Failed(string id, string title, string summary, string? advice = null)
-        => new(id, title, ProbeStatus.Failed, summary, [], advice);
+        => new(id, title, ProbeStatus.Fail, summary, [], advice);
 }

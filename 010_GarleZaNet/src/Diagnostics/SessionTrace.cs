@@ -1,10 +1,8 @@
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using GarleZa.Content.TerrainConditioning;
 using GarleZa.Core;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Craft;
 using GarleZa.Core.Sim;
 
 namespace GarleZa.Net.Diagnostics;

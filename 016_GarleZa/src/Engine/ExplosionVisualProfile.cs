@@ -137,7 +137,7 @@ public static class ExplosionVisualProfile
         var direction = velocity / speed;
         // X is the flow across up and Y is minus the flow along up. The basis is orthonormal, so
         // the length equals ramShare.
-        return new(direction.Dot(new Vec2D(-up.Y, up.X)), -direction.Dot(up)) * ramShare;
+        return new Vec2D(direction.Dot(new Vec2D(-up.Y, up.X)), -direction.Dot(up)) * ramShare;
     }
 
     /// <summary>

@@ -174,9 +174,9 @@ internal static class AnimationTemplates
                             // The X scale swings by -0.9 every 0.16 s about the pivot at the blade
                             // strip's centre, so the blades narrow toward edge-on. It follows the
                             // throttle and reaches full speed over 1 s.
-                            Kind = PieceMotionKind.Oscillate,
-                            Trigger = PieceMotionTrigger.Running,
-                            Property = PieceMotionProperty.XScale,
+                            Kind = PieceMotionKind.Wave,
+                            Trigger = PieceMotionTrigger.EngineFiring,
+                            Property = PieceMotionProperty.Scale,
                             Wave = PieceMotionWave.Sine,
                             Amount = new Vec2D(PropellerEdgeOnSquash, 0.0),
                             PeriodSeconds = PropellerSweepSeconds,
@@ -216,7 +216,7 @@ internal static class AnimationTemplates
                         new PieceMotionSpec
                         {
                             Kind = PieceMotionKind.Spin,
-                            Trigger = PieceMotionTrigger.Running,
+                            Trigger = PieceMotionTrigger.EngineFiring,
                             RadPerSec = RotorRadPerSec,
                             FollowThrottle = true,
                             RampSeconds = SpinUpSeconds,
@@ -284,7 +284,7 @@ internal static class AnimationTemplates
                         {
                             // Opacity runs a triangle wave over 1 s while powered, with a 0.1 s
                             // ramp. It has no FollowThrottle.
-                            Kind = PieceMotionKind.Oscillate,
+                            Kind = PieceMotionKind.Wave,
                             Trigger = PieceMotionTrigger.Powered,
                             Property = PieceMotionProperty.Opacity,
                             Wave = PieceMotionWave.Triangle,
@@ -380,7 +380,7 @@ internal static class AnimationTemplates
             // FaceDepth scales by the vertical factor alone, even when the width changes.
             return m with
             {
-                Amount = m.Property == PieceMotionProperty.Translate ? ScaleVec(m.Amount) : m.Amount,
+                Amount = m.Property == PieceMotionProperty.Offset ? ScaleVec(m.Amount) : m.Amount,
                 FaceDepth = m.FaceDepth * ky,
             };
         }

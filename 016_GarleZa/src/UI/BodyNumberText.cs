@@ -66,7 +66,7 @@ internal static class BodyNumberText
 	{
 		shown = text;
 		var outcome = NumberFieldCommit.Settle(text, (string literal, out double v) => TryParsePlain(literal, culture, out v));
-		if (outcome.Kind != NumberFieldCommit.Kind.Settled) { return false; }
+		if (outcome.Kind == NumberFieldCommit.Kind.Invalid) { return false; }
 
 		// The settled text is read in the invariant spelling.
 		double settled = double.Parse(outcome.Text, CultureInfo.InvariantCulture);

@@ -263,7 +263,7 @@ public sealed class BodyResourceSummary
 
     // The building that stores each kind: propellant is held in a fuel depot, every other resource in a
     // warehouse.
-    private static string StorageNeeded(ResourceKind kind) => kind == ResourceKind.Propellant
+    private static string StorageNeeded(ResourceKind kind) => kind == ResourceKind.Fuel
         ? Loc.T("Needs a fuel depot")
         : Loc.T("Needs a warehouse");
 

@@ -26,7 +26,7 @@ internal static class BuilderFinePlacement
     public const float MinMinorLinePx = 6f;
 
     /// <summary>The minor grid line spacing shown in <see cref="PlacementPrecision.Free"/>
-    /// mode, and the <see cref="PlacementPrecision.Fine100"/> step.</summary>
+    /// mode, and the <see cref="PlacementPrecision.Centi"/> step.</summary>
     public const double FreeGridLineMetres = 0.01;
 
     /// <summary>Tolerance for deciding that two edges touch or that two spans overlap.</summary>
@@ -38,15 +38,15 @@ internal static class BuilderFinePlacement
     /// <summary>
     /// Every level except Cell counts as fine, including Free.
     /// </summary>
-    public static bool IsFine(PlacementPrecision p) => p != PlacementPrecision.Cell;
+    public static bool IsFine(PlacementPrecision p) => p != PlacementPrecision.Grid;
 
     /// <summary>This level's own snap step; <see cref="PlacementPrecision.Free"/> has none
     /// and returns 0.</summary>
     public static double StepMetres(PlacementPrecision p) => p switch
     {
-        PlacementPrecision.FineTenth => 0.10,
-        PlacementPrecision.Fine => 0.05,
-        PlacementPrecision.Fine100 => FreeGridLineMetres,
+        PlacementPrecision.Tenth => 0.10,
+        PlacementPrecision.Twentieth => 0.05,
+        PlacementPrecision.Centi => FreeGridLineMetres,
         PlacementPrecision.Free => 0.0,
         _ => Cell,
     };
@@ -56,9 +56,9 @@ internal static class BuilderFinePlacement
     /// </summary>
     public static string Label(PlacementPrecision p) => p switch
     {
-        PlacementPrecision.FineTenth => "0.1 m",
-        PlacementPrecision.Fine => "0.05 m",
-        PlacementPrecision.Fine100 => "0.01 m",
+        PlacementPrecision.Tenth => "0.1 m",
+        PlacementPrecision.Twentieth => "0.05 m",
+        PlacementPrecision.Centi => "0.01 m",
         PlacementPrecision.Free => Loc.T("FREE"),
         _ => Loc.T("GRID 0.2 m"),
     };
@@ -66,22 +66,22 @@ internal static class BuilderFinePlacement
     /// <summary>Just the level's own metre value, without <see cref="Label"/>'s unit text.</summary>
     public static string ShortLabel(PlacementPrecision p) => p switch
     {
-        PlacementPrecision.FineTenth => "0.1",
-        PlacementPrecision.Fine => "0.05",
-        PlacementPrecision.Fine100 => "0.01",
+        PlacementPrecision.Tenth => "0.1",
+        PlacementPrecision.Twentieth => "0.05",
+        PlacementPrecision.Centi => "0.01",
         PlacementPrecision.Free => Loc.T("FREE"),
         _ => "0.2",
     };
 
     /// <summary>Steps one level finer, wrapping from <see cref="PlacementPrecision.Free"/>
-    /// back to <see cref="PlacementPrecision.Cell"/>.</summary>
+    /// back to <see cref="PlacementPrecision.Grid"/>.</summary>
     public static PlacementPrecision Next(PlacementPrecision p) => p switch
     {
-        PlacementPrecision.Cell => PlacementPrecision.FineTenth,
-        PlacementPrecision.FineTenth => PlacementPrecision.Fine,
-        PlacementPrecision.Fine => PlacementPrecision.Fine100,
-        PlacementPrecision.Fine100 => PlacementPrecision.Free,
-        _ => PlacementPrecision.Cell,
+        PlacementPrecision.Grid => PlacementPrecision.Tenth,
+        PlacementPrecision.Tenth => PlacementPrecision.Twentieth,
+        PlacementPrecision.Twentieth => PlacementPrecision.Centi,
+        PlacementPrecision.Centi => PlacementPrecision.Free,
+        _ => PlacementPrecision.Grid,
     };
 
     /// <summary>
@@ -89,10 +89,10 @@ internal static class BuilderFinePlacement
     /// </summary>
     public static PlacementPrecision Previous(PlacementPrecision p) => p switch
     {
-        PlacementPrecision.Free => PlacementPrecision.Fine100,
-        PlacementPrecision.Fine100 => PlacementPrecision.Fine,
-        PlacementPrecision.Fine => PlacementPrecision.FineTenth,
-        PlacementPrecision.FineTenth => PlacementPrecision.Cell,
+        PlacementPrecision.Free => PlacementPrecision.Centi,
+        PlacementPrecision.Centi => PlacementPrecision.Twentieth,
+        PlacementPrecision.Twentieth => PlacementPrecision.Tenth,
+        PlacementPrecision.Tenth => PlacementPrecision.Grid,
         _ => PlacementPrecision.Free,
     };
 
@@ -114,7 +114,7 @@ internal static class BuilderFinePlacement
     }
 
     /// <summary>Snaps a corner coordinate given in cells to <paramref name="p"/>'s own step:
-    /// a plain whole-cell round at <see cref="PlacementPrecision.Cell"/>, a metres-based
+    /// a plain whole-cell round at <see cref="PlacementPrecision.Grid"/>, a metres-based
     /// <see cref="Snap"/> at a finer mode.</summary>
     public static double SnapCornerCells(double cells, PlacementPrecision p)
         => IsFine(p) ? Snap(cells * Cell, StepMetres(p)) / Cell : Math.Round(cells);

@@ -31,10 +31,10 @@ internal static class BuilderGroupScale
         // Working in the part's own axes, the size and the size-like fields merely scale (lx along one
         // axis, hy along the other). The piston travel and the sleeve length follow hy; the winch cable
         // scales by the geometric mean of both factors.
-        var pPart = PartVariants.KeepPreset(p, p with
+        var pPart = PartVariants.KeepPreset(p, new GridPart(p)
         {
-            WidthMetres = GridPart.NormalizeFreeSizeMetres(pw * lx, sized: true),
-            HeightMetres = GridPart.NormalizeFreeSizeMetres(ph * hy, sized: true),
+            WidthMetres = GridPart.NormalizeFreeSizeMetres(pw * lx, precise: true),
+            HeightMetres = GridPart.NormalizeFreeSizeMetres(ph * hy, precise: true),
             CornerOffsetsMetres = SelectionScale.ScaleOffsets(p.CornerOffsetsMetres, lx, hy),
             SleeveTopWidthMeters = Scaled(p.SleeveTopWidthMeters, lx),
             SleeveLengthMeters = Scaled(p.SleeveLengthMeters, hy),

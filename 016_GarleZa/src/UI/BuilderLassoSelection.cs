@@ -9,7 +9,7 @@ namespace GarleZa.UI
     //     Shift          lasso      + select
     //     Shift+Ctrl     lasso      - deselect
     // Plain left-drag is not a lasso, which is why the lasso takes Shift.
-    internal enum BuilderLassoMode
+    public enum BuilderLassoMode
     {
         // No modifier: the selection becomes the lassoed parts.
         Replace,

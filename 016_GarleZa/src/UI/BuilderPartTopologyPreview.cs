@@ -30,7 +30,7 @@ internal static class BuilderPartTopologyPreview
             var offset = drag.OffsetFor(part.InstanceId);
             // Parts with a zero offset keep their instance, and order is kept by index.
             if (offset.X != 0 || offset.Y != 0)
-                parts[index] = part with { GridX = part.GridX + offset.X, GridY = part.GridY + offset.Y };
+                parts[index] = new GridPart(part) { GridX = part.GridX + offset.X, GridY = part.GridY + offset.Y };
         }
         return source.With(null, parts, null);
     }
@@ -60,12 +60,12 @@ internal static class BuilderPartTopologyPreview
     {
         // The distinct stems keep the primary and mirror ids apart, since each is checked only
         // against the source.
-        var primary = placed with { InstanceId = UniqueId(source, PrimaryIdStem) };
+        var primary = new GridPart(placed) { InstanceId = UniqueId(source, PrimaryIdStem) };
         var parts = new List<GridPart>(source.Parts) { primary };
         GridPart? mirror = null;
         if (mirrorPlaced is not null)
         {
-            mirror = mirrorPlaced with { InstanceId = UniqueId(source, MirrorIdStem) };
+            mirror = new GridPart(mirrorPlaced) { InstanceId = UniqueId(source, MirrorIdStem) };
             parts.Add(mirror);
         }
         return (source.With(null, parts, null), primary, mirror);
@@ -82,7 +82,7 @@ internal static class BuilderPartTopologyPreview
         // Every placement field of this fresh part is overwritten below, for both primary and
         // mirror.
         var recorded = PartVariants.NewPart(def, "", 0, 0);
-        var primary = recorded with
+        var primary = new GridPart(recorded)
         {
             InstanceId = UniqueId(source, PrimaryIdStem),
             GridX = gridX,
@@ -100,10 +100,10 @@ internal static class BuilderPartTopologyPreview
             // The mirror takes the primary's rotation and flip composed with a horizontal screen
             // flip, on the same row and frame.
             var mirrorShape = PartOrientation.ComposeScreenFlipH(rotation, mirrored);
-            mirror = recorded with
+            mirror = new GridPart(recorded)
             {
                 InstanceId = UniqueId(source, MirrorIdStem), GridX = mirrorX, GridY = gridY,
-                Rotation = mirrorShape.rotation, Mirrored = mirrorShape.mirrored, FrameId = frameId,
+                Rotation = mirrorShape.Rotation, Mirrored = mirrorShape.Mirrored, FrameId = frameId,
             };
             parts.Add(mirror);
         }

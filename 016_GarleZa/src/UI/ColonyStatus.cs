@@ -51,13 +51,13 @@ public sealed class ColonyStatus
     /// </summary>
     public string RefuelLine => Refuel.Refusal switch
     {
-        ColonyRefuelRefusal.DepotEmpty when ResourceLimits => Loc.T("No stored fuel. Mine fuel or transfer it from a tanker."),
-        ColonyRefuelRefusal.DepotThin when ResourceLimits => Loc.T("Too little stored fuel for another refill."),
+        ColonyRefuelRefusal.NoFuelBudget when ResourceLimits => Loc.T("No stored fuel. Mine fuel or transfer it from a tanker."),
+        ColonyRefuelRefusal.OverFuelBudget when ResourceLimits => Loc.T("Too little stored fuel for another refill."),
         ColonyRefuelRefusal.None when ResourceLimits => Loc.F("Refuel {0} from {1} stored fuel", Tonnes(Refuel.AddedKg), Tonnes(Refuel.BudgetKg)),
         ColonyRefuelRefusal.None => double.IsPositiveInfinity(Refuel.BudgetKg)
             ? Loc.F("Refuel {0}", Tonnes(Refuel.AddedKg))
             : Loc.F("Refuel {0}, up to the {1} fuel budget", Tonnes(Refuel.AddedKg), Tonnes(Refuel.BudgetKg)),
-        ColonyRefuelRefusal.NothingThere => Loc.T("No craft nearby needs fuel."),
+        ColonyRefuelRefusal.NoCraft => Loc.T("No craft nearby needs fuel."),
         _ => Loc.T(ColonyRefuel.Text(Refuel.Refusal)),
     };
     /// <summary>What the colony still needs, in the player's vocabulary.</summary>
@@ -179,20 +179,17 @@ public sealed class ColonyStatus
             ? (PadObstacle?)null
             : ColonyLaunch.Site(world, pad)?.OnDeck();
         // Weld supply exists only for EVA packs; every other craft gets null.
-        MaterialBill? weldSupply = active.Kind != VesselKind.EvaPack
+        MaterialBill? weldSupply = active.Kind != VesselKind.Astronaut
             ? (MaterialBill?)null
             : GarleZa.Core.Sim.EvaConstruction.WeldSupply(world, active, playerKey).Available;
 
         var refuelTarget = ColonyRefuel.TargetFor(world, active, playerKey);
-        // With no target, the quote carries zero amounts and a refusal: Remote on a private
-        // timeline, NothingThere for an EVA pack (worded as no craft needing fuel), otherwise
-        // NotAdmissible.
+        // With no target, the quote carries zero amounts and a refusal: PrivateTimeline on a private
+        // timeline, otherwise NoCraft (worded as no craft needing fuel).
         var refuel = refuelTarget != null
             ? ColonyRefuel.Quote(world, active, refuelTarget, playerKey)
             : new ColonyRefuelQuote(0, 0, 0,
-                world.PrivateTimeline ? ColonyRefuelRefusal.Remote
-                    : active.Kind == VesselKind.EvaPack ? ColonyRefuelRefusal.NothingThere
-                    : ColonyRefuelRefusal.NotAdmissible);
+                world.PrivateTimeline ? ColonyRefuelRefusal.PrivateTimeline : ColonyRefuelRefusal.NoCraft);
 
         // Sharing applies only in a shared world, for a player key other than the placeholder
         // tested here. Home counts only when paying from stock, and the player must have mines or

@@ -23,15 +23,15 @@ public static class CommLinkText
     public static string Reason(CommLink link) => link.Status switch
     {
         CommLinkStatus.NoDish => Loc.T("This craft has no dish. Only a program can fly it."),
-        CommLinkStatus.Stowed => Loc.T("Deploy the dish to link this craft."),
+        CommLinkStatus.DishStowed => Loc.T("Deploy the dish to link this craft."),
         _ => Loc.T("No line of sight to crew or a ground station."),
     };
 
     /// <summary>What the craft did on its own to stay safe, or null when it did nothing.</summary>
     public static string? FailSafe(CommLink link) => link.FailSafe switch
     {
-        CommFailSafe.MotorsCut => Loc.T("Engines cut to keep the craft safe."),
-        CommFailSafe.DescentHeld => Loc.T("Throttle held: the craft is on a path into the ground."),
+        CommFailSafe.Cut => Loc.T("Engines cut to keep the craft safe."),
+        CommFailSafe.Held => Loc.T("Throttle held: the craft is on a path into the ground."),
         _ => null,
     };
 }

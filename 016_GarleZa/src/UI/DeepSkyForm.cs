@@ -38,7 +38,7 @@ internal sealed partial class DeepSkyForm
 
 		try
 		{
-			_position = DeepSkyJson.ReadPlacement(Json, nameof(entry)).Position;
+			_position = DeepSkyJson.ReadPlacement(Json, nameof(entry)).MapPosition;
 		}
 		catch (InvalidDataException)
 		{
@@ -162,6 +162,23 @@ internal sealed partial class DeepSkyForm
 				: PlacementText(key);
 	}
 
+	/// <summary>A placement field's text: the entry's own, else what its position gives a key of another form.</summary>
+	public string PlacementText(string key)
+	{
+		if (Node(key) is not null) return Text(key);
+		// The map plane keeps no latitude: an equatorial entry's comes from its angles, else 0.
+		double? value = key switch
+		{
+			DeepSkyJson.MapXKey => _position.X,
+			DeepSkyJson.MapYKey => _position.Y,
+			"distanceLightYears" => _position.Length,
+			"galacticLongitudeDeg" => GalacticProjection.LongitudeOf(_position),
+			"galacticLatitudeDeg" => EquatorialLatitude() ?? 0,
+			_ => null,
+		};
+		return value is { } v && _position.Length > 0 ? v.ToString("0.####", CultureInfo.InvariantCulture) : string.Empty;
+	}
+
 	/// <summary>The node at this dot-separated path, null when it is missing or an array hides a step.</summary>
 	public JsonNode? Node(string path)
 	{
@@ -193,7 +210,7 @@ internal sealed partial class DeepSkyForm
 		           && Json["declinationDeg"] is JsonValue declination
 		           && declination.TryGetValue<double>(out var dec)
 		           && double.IsFinite(ra) && double.IsFinite(dec)
-				? GalacticProjection.ToGalactic(ra, dec).Latitude
+				? GalacticProjection.ToGalactic(ra, dec).LatitudeDeg
 				: null;
 	}
 
@@ -387,7 +404,7 @@ internal sealed partial class DeepSkyForm
 	private string Noun => Kind switch
 	{
 		DeepSkyKind.Nebula => Loc.Mark("nebula"),
-		DeepSkyKind.StarCluster => Loc.Mark("star cluster"),
+		DeepSkyKind.Cluster => Loc.Mark("star cluster"),
 		_ => Loc.Mark("galaxy"),
 	};
 

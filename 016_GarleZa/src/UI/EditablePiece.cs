@@ -186,7 +186,7 @@ internal sealed class EditablePiece
             MirrorX = p.MirrorX,
             Motions = new List<PieceMotionSpec>(p.Motions),
             HasCollision = c is not null,
-            CollisionShape = c?.Shape ?? DeployableCollisionShape.Auto,
+            CollisionShape = c?.Shape ?? DeployableCollisionShape.Rect,
             CollisionThickness = c?.ThicknessMetres ?? 0.1,
             CollisionPolygons = c?.Polygons,
         };
@@ -346,10 +346,12 @@ internal sealed class EditablePiece
             m?.Stowed ?? basis, m?.Deployed ?? basis, m?.Mids?.Select(k => (k.At, k.Value)));
         if (keys is not null)
         {
-            var result = new DeployableLerpVec2(keys[0], keys[1]);
-            result.Mids = keys.Count <= 2 ? null
-                : keys.Where(k => k.Key > 0 && k.Key < 1)
-                    .Select(k => new DeployableVec2Key(k.Key, k.Value)).ToArray();
+            var result = new DeployableLerpVec2(keys[0], keys[1])
+            {
+                Mids = keys.Count <= 2 ? null
+                    : keys.Where(k => k.Key > 0 && k.Key < 1)
+                        .Select(k => new DeployableVec2Key(k.Key, k.Value)).ToArray(),
+            };
             return result;
         }
 

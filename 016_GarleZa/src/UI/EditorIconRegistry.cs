@@ -36,13 +36,6 @@ public enum PaintTool
     Eyedropper
 }
 
-public enum BuilderLassoMode
-{
-    Replace,
-    Add,
-    Subtract
-}
-
 public enum CareerHubDestination
 {
     Program,

@@ -194,7 +194,7 @@ public sealed class MineFeedbackWatcher
         // A missing report counts as decided, so the rig is not judged again.
         if (DepositProspect.JudgeRig(world, vessel, entry.Part, entry.Def, playerKey) is not { } report)
             return true;
-        if (report.Verdict == MineVerdict.Pending)
+        if (report.Verdict == MineVerdict.NotCounted)
             return false;
         string? line = ProspectText.MineLine(report, bodyName, out bool caution);
         // A decided rig with no line to say still counts as told.

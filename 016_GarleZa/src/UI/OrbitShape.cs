@@ -31,20 +31,20 @@ internal static class OrbitShape
     public static OrbitShapeInput FromSetting(Persistence.BodyStudioOrbitShape setting)
         => setting switch
         {
-            Persistence.BodyStudioOrbitShape.SemiMajorAxisEccentricity => OrbitShapeInput.SemiMajorAxisEccentricity,
-            Persistence.BodyStudioOrbitShape.PeriodEccentricity => OrbitShapeInput.PeriodEccentricity,
+            Persistence.BodyStudioOrbitShape.SemiMajorAxis => OrbitShapeInput.SemiMajorAxisEccentricity,
+            Persistence.BodyStudioOrbitShape.Period => OrbitShapeInput.PeriodEccentricity,
             _ => OrbitShapeInput.Apsides
         };
 
     /// <summary>
-    /// The reverse of FromSetting: apsides is written back as PeriapsisApoapsis.
+    /// The reverse of FromSetting: apsides is written back as Apsides.
     /// </summary>
     public static Persistence.BodyStudioOrbitShape ToSetting(OrbitShapeInput input)
         => input switch
         {
-            OrbitShapeInput.SemiMajorAxisEccentricity => Persistence.BodyStudioOrbitShape.SemiMajorAxisEccentricity,
-            OrbitShapeInput.PeriodEccentricity => Persistence.BodyStudioOrbitShape.PeriodEccentricity,
-            _ => Persistence.BodyStudioOrbitShape.PeriapsisApoapsis
+            OrbitShapeInput.SemiMajorAxisEccentricity => Persistence.BodyStudioOrbitShape.SemiMajorAxis,
+            OrbitShapeInput.PeriodEccentricity => Persistence.BodyStudioOrbitShape.Period,
+            _ => Persistence.BodyStudioOrbitShape.Apsides
         };
 
     /// <summary>Period from the semi-major axis, with <paramref name="mu"/> in m³/s².</summary>

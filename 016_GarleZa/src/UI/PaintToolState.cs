@@ -261,13 +261,13 @@ public sealed class PaintToolState
 
     public void CycleSymmetry()
     {
-        // Cycles None, Horizontal, Vertical, Both. Any other value goes back to None.
+        // Cycles Off, Horizontal, Vertical, Quad. Any other value goes back to Off.
         Prefs.Symmetry = Prefs.Symmetry switch
         {
-            SymmetryMode.None => SymmetryMode.Horizontal,
+            SymmetryMode.Off => SymmetryMode.Horizontal,
             SymmetryMode.Horizontal => SymmetryMode.Vertical,
-            SymmetryMode.Vertical => SymmetryMode.Both,
-            _ => SymmetryMode.None,
+            SymmetryMode.Vertical => SymmetryMode.Quad,
+            _ => SymmetryMode.Off,
         };
         Dirty = true;
     }

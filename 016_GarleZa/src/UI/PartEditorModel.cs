@@ -115,7 +115,7 @@ internal static class PartEditorModel
         bool dimension = key is "width" or "height";
 
         var commit = GarleZa.Core.Maths.NumberFieldCommit.Settle(text, GarleZa.Core.Maths.NumberInput.TryParse);
-        if (commit.Kind != GarleZa.Core.Maths.NumberFieldCommit.Kind.Rejected
+        if (commit.Kind != GarleZa.Core.Maths.NumberFieldCommit.Kind.Invalid
             && (!dimension || commit.Value > 0))
         {
             s.CommittedText[key] = commit.Text;
@@ -240,21 +240,21 @@ internal static class PartEditorModel
             JointMax = NullableText("jointMax", def.JointMaxAngle),
             IsSeparator = def.ActsAsSeparator,
             NaturalObject = def.NaturalObject,
-            FuelType = def.Tank?.FuelType ?? def.Engine?.FuelType ?? FuelType.Liquid,
+            FuelType = def.Tank?.FuelType ?? def.Engine?.FuelType ?? FuelType.Kerolox,
             CustomFuel = PropellantFamily.CustomFuelName(def) ?? "",
             FuelTag = FuelTags.Authored(def) ?? "",
-            RcsFuelType = def.Rcs?.FuelType ?? FuelType.Liquid,
+            RcsFuelType = def.Rcs?.FuelType ?? FuelType.Kerolox,
             RcsCustomFuel = def.Rcs?.CustomFuel ?? "",
-            AirBehaviour = def.Engine?.AirBehaviour ?? EngineAirBehaviour.Normal,
-            FuelFeed = def.Engine?.FuelFeed ?? EngineFuelFeed.AttachedTanks,
-            AirFailure = def.Engine?.AirFailure ?? EngineAirFailure.OffhighPressure,
+            AirBehaviour = def.Engine?.AirBehaviour ?? EngineAirBehaviour.LosesThrust,
+            FuelFeed = def.Engine?.FuelFeed ?? EngineFuelFeed.Network,
+            AirFailure = def.Engine?.AirFailure ?? EngineAirFailure.None,
             Collider = def.Collider,
             Com = def.CentreOfMassOffset,
             Deploy = def.Deploy,
             MovingPartsMode = def.Deploy?.HasMotion == true,
             Description = def.Description,
             BuilderCategory = def.BuilderCategory ?? "",
-            LaserMode = def.Laser?.Mode ?? LaserMode.Bolt,
+            LaserMode = def.Laser?.Mode ?? LaserMode.Pulse,
             LaserColor = ColorText(def.Laser?.BoltColor ?? LaserSpec.DefaultBoltColor),
             NoShutdown = def.Engine?.NoShutdown ?? false,
             RequiresCrew = def.Command?.RequiresCrew ?? false,
@@ -284,10 +284,10 @@ internal static class PartEditorModel
             Compound = def.Compound == null ? null : new List<CompoundPartChild>(def.Compound.Children),
             // Faces exactly as the RCS mount choice sets them.
             FacesFromRcsMount = def.Rcs != null && def.HasAuthoredFaceKinds
-                && def.FaceRight == FaceKind.Thrusters
-                && def.FaceLeft == FaceKind.Flat
-                && def.FaceTop == FaceKind.Flat
-                && def.FaceBottom == FaceKind.Flat,
+                && def.FaceRight == FaceKind.Mount
+                && def.FaceLeft == FaceKind.Structural
+                && def.FaceTop == FaceKind.Structural
+                && def.FaceBottom == FaceKind.Structural,
             AllowsPartOverlap = def.AllowsPartOverlap,
         };
         // Roles are a set, so a role tag listed twice in the definition is added once.
@@ -728,8 +728,8 @@ internal static class PartEditorModel
         "wheelDamping" => def.Wheel?.Tuning?.DampingRatio,
         "ropeStiffness" => def.Rope?.StiffnessNewtonsPerMetre,
         "ropeDamping" => def.Rope?.DampingNewtonsPerMetrePerSec,
-        "textureRepeatCols" => (double?)def.TextureCellSize?.Columns,
-        "textureRepeatRows" => (double?)def.TextureCellSize?.Rows,
+        "textureRepeatCols" => (double?)def.TextureCellSize?.Width,
+        "textureRepeatRows" => (double?)def.TextureCellSize?.Height,
         "laserMuzzleY" => def.Laser is { } laser && Math.Abs(laser.MuzzleY - def.Height / 2) > 1e-9
             ? laser.MuzzleY : null,
         _ => null,
@@ -756,24 +756,24 @@ internal static class PartEditorModel
     internal static string CategoryDisplayName(PartCategory c) => c switch
     {
         PartCategory.Command => Loc.T("Command pod"),
-        PartCategory.Habitat => Loc.T("Habitation module"),
-        PartCategory.Tank => Loc.T("Fuel tank"),
-        PartCategory.Engine => Loc.T("Engine"),
+        PartCategory.Habitation => Loc.T("Habitation module"),
+        PartCategory.Fuel => Loc.T("Fuel tank"),
+        PartCategory.Propulsion => Loc.T("Engine"),
         PartCategory.Rcs => Loc.T("RCS thrusters"),
         PartCategory.Generic => Loc.T("Generic"),
-        PartCategory.Solar => Loc.T("Solar panel"),
+        PartCategory.SolarPanel => Loc.T("Solar panel"),
         PartCategory.Docking => Loc.T("Docking port"),
         PartCategory.Grabber => Loc.T("Grabber"),
         PartCategory.Joint => Loc.T("Hinge joint"),
-        PartCategory.Parachute => Loc.T("Parachute"),
+        PartCategory.Recovery => Loc.T("Parachute"),
         PartCategory.Wheel => Loc.T("Wheel"),
-        PartCategory.Battery => Loc.T("Battery"),
-        PartCategory.Heatshield => Loc.T("Heat shield"),
+        PartCategory.Power => Loc.T("Battery"),
+        PartCategory.HeatShield => Loc.T("Heat shield"),
         PartCategory.Rope => Loc.T("Rope / tether"),
         PartCategory.Fairing => Loc.T("Fairing"),
         PartCategory.Separator => Loc.T("Stage separator"),
         PartCategory.Fin => Loc.T("Fin"),
-        PartCategory.Wing => Loc.T("Wing / aircraft"),
+        PartCategory.Aero => Loc.T("Wing / aircraft"),
         PartCategory.Bomb => Loc.T("Bomb"),
         PartCategory.FlightTermination => Loc.T("Flight termination system"),
         PartCategory.Drill => Loc.T("Drill"),
@@ -1105,8 +1105,8 @@ internal static class PartEditorModel
         {
             s.CustomFaces = true;
             s.FacesFromRcsMount = true;
-            s.FaceTop = s.FaceBottom = s.FaceLeft = FaceKind.Flat;
-            s.FaceRight = FaceKind.Thrusters;
+            s.FaceTop = s.FaceBottom = s.FaceLeft = FaceKind.Structural;
+            s.FaceRight = FaceKind.Mount;
         }
         else if (s.FacesFromRcsMount)
         {
@@ -1415,8 +1415,8 @@ internal static class PartEditorModel
         double grainReference = Req("grainReferenceKg", template.Engine?.ReferenceGrainKg ?? 0, false, true);
         double grainMax = Req("grainMaxScale", template.Engine?.MaxGrainScale ?? 2.0, true, false);
 
-        double? textureRepeatCols = NullableReq("textureRepeatCols", template.TextureCellSize?.Columns);
-        double? textureRepeatRows = NullableReq("textureRepeatRows", template.TextureCellSize?.Rows);
+        double? textureRepeatCols = NullableReq("textureRepeatCols", template.TextureCellSize?.Width);
+        double? textureRepeatRows = NullableReq("textureRepeatRows", template.TextureCellSize?.Height);
         (int Columns, int Rows)? textureCellSize = null;
         // For example, 2 and 3 give (2, 3). A value of 1.5 or 0 is refused, and so is only one of
         // the two boxes filled. Both errors land on textureRepeatCols.
@@ -1598,7 +1598,7 @@ internal static class PartEditorModel
         double pistonMinSpeed = Req("pistonMinSpeed", pistonSeed.MinSpeedMetresPerSecond, true, false);
         double pistonMaxSpeed = Req("pistonMaxSpeed", pistonSeed.MaxSpeedMetresPerSecond, true, false);
         double pistonServoDraw = Req("pistonServoDraw", pistonSeed.ServoDrawKw, true, false);
-        if (s.JointKind == JointKind.Piston)
+        if (s.JointKind == JointKind.Prismatic)
         {
             // The limits are only compared when they were edited or the part is a new piston, so a
             // stored piston keeps saving as it was.
@@ -1622,7 +1622,7 @@ internal static class PartEditorModel
             foreach (var field in PartEditorFields.Piston)
                 fieldErrors.Remove(field.Key);
         }
-        if (s.JointKind != JointKind.Hinge)
+        if (s.JointKind != JointKind.Revolute)
             fieldErrors.Remove(PartEditorFields.HingeServoDraw.Key);
         // A laser field the chosen mode does not use must not block saving.
         foreach (var field in PartEditorFields.ForAbility(PartAbility.Laser))
@@ -1743,10 +1743,10 @@ internal static class PartEditorModel
             DragCoefficient = dragCoefficient,
             MaxTemperatureK = maxTemperatureK,
             ImpactToleranceMps = impactTolerance,
-            FaceTop = s.CustomFaces ? s.FaceTop : FaceKind.Flat,
-            FaceBottom = s.CustomFaces ? s.FaceBottom : FaceKind.Flat,
-            FaceLeft = s.CustomFaces ? s.FaceLeft : FaceKind.Flat,
-            FaceRight = s.CustomFaces ? s.FaceRight : FaceKind.Flat,
+            FaceTop = s.CustomFaces ? s.FaceTop : FaceKind.Structural,
+            FaceBottom = s.CustomFaces ? s.FaceBottom : FaceKind.Structural,
+            FaceLeft = s.CustomFaces ? s.FaceLeft : FaceKind.Structural,
+            FaceRight = s.CustomFaces ? s.FaceRight : FaceKind.Structural,
             FaceKindsAuthored = s.CustomFaces,
             FaceTopSpan = faceSpans[0],
             FaceBottomSpan = faceSpans[2],
@@ -1944,14 +1944,14 @@ internal static class PartEditorModel
                 SleeveStretch = s.SleeveStretch,
                 SleeveOpen = s.SleeveOpen,
             } : null,
-            Hinge = s.JointKind == JointKind.Hinge ? new HingeSpec
+            Hinge = s.JointKind == JointKind.Revolute ? new HingeSpec
             {
                 MinAngle = jointMin,
                 MaxAngle = jointMax,
                 RestAngle = jointRestAngle,
                 ServoDrawKw = hingeServoDraw,
             } : null,
-            Piston = s.JointKind == JointKind.Piston ? new PistonSpec
+            Piston = s.JointKind == JointKind.Prismatic ? new PistonSpec
             {
                 MinLengthMetres = pistonMinLength,
                 MaxLengthMetres = pistonMaxLength,
@@ -2069,7 +2069,7 @@ internal static class PartEditorModel
             warnings.Add(Loc.T("A launch escape tower needs the Engine and Fuel tank abilities too: its own motor and propellant. Without fuel a tap just throws the tower off. It must also sit right above a command pod."));
 
         // A power part without a battery or a generator is a reaction wheel.
-        var mainName = built.Category == PartCategory.Battery
+        var mainName = built.Category == PartCategory.Power
             && built.Battery == null && built.Radioisotope == null ? Loc.T("a reaction wheel") : MainTypeNoun(built.Category);
         // Inactive lists abilities the main type overrides. Several names are joined as "A, B and
         // C".
@@ -2085,7 +2085,7 @@ internal static class PartEditorModel
         }
 
         // The engine still pushes on a part of another main type; say what that costs.
-        if (built.Engine != null && built.Category != PartCategory.Engine)
+        if (built.Engine != null && built.Category != PartCategory.Propulsion)
             warnings.Add(Loc.F("The engine still pushes, but the game treats this part as {0} first: it draws no flame, and players cannot switch this one engine by tapping it or stage it on its own.", mainName));
         if (built.Wheel != null && built.Category != PartCategory.Wheel)
             warnings.Add(Loc.F("The wheel still rolls and drives, but the game treats this part as {0} first: players cannot switch its motor by tapping or staging, and other craft hit its box, not a round tire. The ground still only meets the wheel (a circle of the Wheel size at the bottom edge), not the rest of the part.", mainName));
@@ -2099,7 +2099,7 @@ internal static class PartEditorModel
     private static string MainTypeName(PartCategory category) =>
         category switch
         {
-            PartCategory.Parachute => Loc.T("the parachute"),
+            PartCategory.Recovery => Loc.T("the parachute"),
             PartCategory.Docking => Loc.T("the docking port"),
             PartCategory.Fairing => Loc.T("the fairing"),
             PartCategory.Rope => Loc.T("the rope"),
@@ -2113,19 +2113,19 @@ internal static class PartEditorModel
         category switch
         {
             PartCategory.Command => Loc.T("a command pod"),
-            PartCategory.Habitat => Loc.T("a crew cabin"),
-            PartCategory.Tank => Loc.T("a fuel tank"),
-            PartCategory.Engine => Loc.T("an engine"),
+            PartCategory.Habitation => Loc.T("a crew cabin"),
+            PartCategory.Fuel => Loc.T("a fuel tank"),
+            PartCategory.Propulsion => Loc.T("an engine"),
             PartCategory.Rcs => Loc.T("an RCS thruster block"),
-            PartCategory.Solar => Loc.T("a solar panel"),
+            PartCategory.SolarPanel => Loc.T("a solar panel"),
             PartCategory.Sail => Loc.T("a solar sail"),
-            PartCategory.Battery => Loc.T("a power part"),
-            PartCategory.Parachute => Loc.T("a parachute"),
+            PartCategory.Power => Loc.T("a power part"),
+            PartCategory.Recovery => Loc.T("a parachute"),
             PartCategory.Wheel => Loc.T("a wheel"),
             PartCategory.Docking => Loc.T("a docking port"),
-            PartCategory.Heatshield => Loc.T("a heat shield"),
+            PartCategory.HeatShield => Loc.T("a heat shield"),
             PartCategory.Fairing => Loc.T("a fairing"),
-            PartCategory.Wing => Loc.T("a wing"),
+            PartCategory.Aero => Loc.T("a wing"),
             PartCategory.Fin => Loc.T("a fin"),
             PartCategory.Rope => Loc.T("a rope"),
             PartCategory.Winch => Loc.T("a winch"),
@@ -2144,7 +2144,7 @@ internal static class PartEditorModel
         // The way to have the part start opened.
         var openingFlow = Loc.T("set \"At launch\" to Deployed in the builder");
         var cat = built.Category;
-        bool cabinIsStandard = cat is PartCategory.Command or PartCategory.Habitat;
+        bool cabinIsStandard = cat is PartCategory.Command or PartCategory.Habitation;
 
         // The first match wins, in this order: winch, escape, separator, standard cabin with crew
         // and battery, cabin with battery, category, then laser, drill and control surface.
@@ -2162,8 +2162,8 @@ internal static class PartEditorModel
                 PartCategory.Docking => Loc.T("undocks it"),
                 PartCategory.Rcs => Loc.T("switches the RCS"),
                 PartCategory.Fairing => Loc.T("works the fairing"),
-                PartCategory.Battery => Loc.T("selects its battery"),
-                PartCategory.Tank => Loc.T("selects the tank for a fuel transfer"),
+                PartCategory.Power => Loc.T("selects its battery"),
+                PartCategory.Fuel => Loc.T("selects the tank for a fuel transfer"),
                 _ => built.Laser != null ? Loc.T("fires the weapon")
                     : built.Drill != null ? Loc.T("switches the drill")
                     : built.WingControlDeflectionRad > 0 ? Loc.T("switches the control surface") : null,
@@ -2187,10 +2187,10 @@ internal static class PartEditorModel
         // them.
         if (built.Category == PartCategory.Bomb)
             return Loc.T("A part answers a tap in one way. Tapping this one opens and closes it, so players set off the bomb with staging.");
-        if (built.Category == PartCategory.Engine && built.Engine != null)
+        if (built.Category == PartCategory.Propulsion && built.Engine != null)
             return Loc.T("A part answers a tap in one way. Tapping this one opens and closes it, so players switch the engine by pressing and holding it, or with staging (which also opens the part).")
                 + (built.Sail != null ? Loc.T(" Staged in air, its sail opens and can tear, taking the engine with it.") : "");
-        var balloonTapJob = built.Category == PartCategory.Parachute ? Loc.T("open the parachute")
+        var balloonTapJob = built.Category == PartCategory.Recovery ? Loc.T("open the parachute")
             : built.Category == PartCategory.Wheel ? Loc.T("switch the wheel's motor") : null;
         if (balloonTapJob != null)
             return Loc.F("A part answers a tap in one way. Tapping this one opens and closes it, so players {0} with staging (which also opens the part).", balloonTapJob);
@@ -2391,7 +2391,7 @@ internal static class PartEditorModel
     internal static string LayerKindFor(PartCategory mainType) => mainType switch
     {
         PartCategory.Wheel => "wheelSpin",
-        PartCategory.Wing => "controlSurface",
+        PartCategory.Aero => "controlSurface",
         _ => "engineGimbal",
     };
 
@@ -2405,11 +2405,11 @@ internal static class PartEditorModel
         bool wingLayer = kind.Equals("controlSurface", StringComparison.OrdinalIgnoreCase);
         return mainType switch
         {
-            PartCategory.Engine => wheelLayer || wingLayer
+            PartCategory.Propulsion => wheelLayer || wingLayer
                 ? Loc.T("On an engine the moving picture always turns with engine steering.") : null,
             PartCategory.Wheel => wheelLayer ? null
                 : Loc.T("On a wheel only Wheel rolling is drawn; with this choice the part shows the pink placeholder."),
-            PartCategory.Wing => wingLayer ? null
+            PartCategory.Aero => wingLayer ? null
                 : Loc.T("On a wing only Fin steering is drawn; with this choice the part shows the pink placeholder."),
             _ => Loc.T("Not drawn on this part: the moving layer works only on a part that is mainly an engine, a wheel or a wing. The part shows its base picture instead, or the pink placeholder without one."),
         };

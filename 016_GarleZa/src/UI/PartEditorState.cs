@@ -12,7 +12,7 @@ namespace GarleZa.UI
     internal sealed class PartEditorState
     {
         public string Name = ""; public readonly HashSet<PartAbility> Abilities = new HashSet<PartAbility>(); public bool CustomFaces;
-        public FaceKind FaceTop=FaceKind.Straight, FaceBottom = FaceKind.Straight, FaceLeft = FaceKind.Straight, FaceRight = FaceKind.Straight;
+        public FaceKind FaceTop=FaceKind.Structural, FaceBottom = FaceKind.Structural, FaceLeft = FaceKind.Structural, FaceRight = FaceKind.Structural;
         /// <summary>
         /// Each array has exactly four slots, one per face. Readonly keeps the same array in place,
         /// so only its entries change. Span texts start empty, not null.

@@ -203,7 +203,7 @@ public static class PartPalette
             }
             // The fit-up is per size line: each line keeps one tile at the wanted step.
             lineSteps ??= new();
-            var choice = new PartChoice(def.Id, def.VariantKey);
+            var choice = new PartChoice(def.Id, def.VariantKey, 0, 0);
             // Both steps are resolved once per id and variant, not once per rung. Wanted honours
             // the availability filter; Up resolves step 2 with no filter.
             if (!lineSteps.TryGetValue(choice, out var steps))
@@ -319,7 +319,7 @@ public static class PartPalette
 
     /// <summary>Whether a part is a nose cone: a structure part whose id names a nose.</summary>
     public static bool IsNoseCone(PartDef def) =>
-        def.Category is PartCategory.Structure && def.Id.Contains("nose", StringComparison.Ordinal);
+        def.Category is PartCategory.Generic && def.Id.Contains("nose", StringComparison.Ordinal);
 
     /// <summary>Whether a part is the half-cone nose.</summary>
     public static bool IsHalfNoseCone(PartDef def) => IsNoseCone(def) && PartVariants.PartOf(def).Id.StartsWith("half_", StringComparison.Ordinal);
@@ -367,10 +367,10 @@ public static class PartPalette
         return tab switch
         {
             BuilderPaletteTab.Commands => def.Command is not null,
-            BuilderPaletteTab.Structures => def.Category is PartCategory.Structure
+            BuilderPaletteTab.Structures => def.Category is PartCategory.Generic
                 && def.Storage is null && !IsColonyPart(def)
                 && !IsLandingLeg(def) && !IsNoseCone(def) && !IsFlotationPart(def),
-            BuilderPaletteTab.Tanks => def.Category is PartCategory.FuelTank && !IsMaterialBin(def) || IsNoseCone(def),
+            BuilderPaletteTab.Tanks => def.Category is PartCategory.Fuel && !IsMaterialBin(def) || IsNoseCone(def),
             // Launch-escape motors live on Safety with the towers they belong to.
             BuilderPaletteTab.Engines =>
                 def.LaunchEscape is null && !IsAtmosphericPropulsion(def)
@@ -387,7 +387,7 @@ public static class PartPalette
             BuilderPaletteTab.Land => IsLandingLeg(def) || def.Wheel is { } || def.Drill is { },
             // The structural tab: mechanical links, docking ports, storage and tethers.
             BuilderPaletteTab.Station =>
-                def.Docking != null || def.Category is PartCategory.ReactionControl
+                def.Docking != null || def.Category is PartCategory.Rcs
                 || def.Storage is { } || def.Hinge is { } || def.Piston is { }
                 || def.Grabber is { } || def.Rope is { } || def.Winch is { },
             // Dedicated power only: dedicated batteries, isotope generators and solar panels.
@@ -417,11 +417,11 @@ public static class PartPalette
 
     /// <summary>Whether a part is a dedicated reaction wheel: a control part with reaction torque.</summary>
     private static bool IsDedicatedReactionWheel(PartDef def) =>
-        def.Category is PartCategory.Control && def.ReactionWheelTorque > 0;
+        def.Category is PartCategory.Power && def.ReactionWheelTorque > 0;
 
     /// <summary>Whether a part is a dedicated battery: a control part without reaction torque that is no colony part.</summary>
     internal static bool IsDedicatedBattery(PartDef def) =>
-        def.Category is PartCategory.Control && def.ReactionWheelTorque <= 0 && !IsColonyPart(def);
+        def.Category is PartCategory.Power && def.ReactionWheelTorque <= 0 && !IsColonyPart(def);
 
     /// <summary>Whether a part is flown rather than launched: a propeller or an engine that needs a medium.</summary>
     private static bool IsAtmosphericPropulsion(PartDef def) =>
@@ -504,7 +504,7 @@ public static class PartPalette
         if (def.Telescope is { }) return 87;
         if (def.GeoScanner is { }) return 88;
         if (def.Extractor is { }) return 89;
-        if (def.Warehouse is { } bin) return bin.Resource is ResourceKind.Electric ? 91 : 90;
+        if (def.Warehouse is { } bin) return bin.Resource is ResourceKind.Fuel ? 91 : 90;
         if (IsMaterialBin(def)) return 93;
         if (def.Anchor is { }) return 94;
         if (def.LaunchPad is { }) return 95;
@@ -512,7 +512,7 @@ public static class PartPalette
 
         // This check runs before Fin, Wing and the others, so a Structure part is ranked here
         // whatever else it carries, unless it is a landing leg.
-        if (def.Category is PartCategory.Structure && !IsLandingLeg(def))
+        if (def.Category is PartCategory.Generic && !IsLandingLeg(def))
         {
             if (HasTag(def, "pontoon")) return 114;
             if (HasTag(def, "flotation")) return 113;
@@ -574,7 +574,7 @@ public static class PartPalette
             return 84;
         }
 
-        if (def.Category is PartCategory.ReactionControl)
+        if (def.Category is PartCategory.Rcs)
         {
             return 85;
         }

@@ -26,15 +26,15 @@ public static class PartRectDragResize
         // -1 is the left side, 1 the right. Top, Bottom and any other handle leave X alone.
         var sideX = handle switch
         {
-            GridRectHandle.TopLeft or GridRectHandle.BottomLeft or GridRectHandle.Left => -1,
-            GridRectHandle.TopRight or GridRectHandle.BottomRight or GridRectHandle.Right => 1,
+            GridRectHandle.CornerMinXMinY or GridRectHandle.CornerMinXMaxY or GridRectHandle.EdgeMinX => -1,
+            GridRectHandle.CornerMaxXMinY or GridRectHandle.CornerMaxXMaxY or GridRectHandle.EdgeMaxX => 1,
             _ => 0,
         };
 
         var sideY = handle switch
         {
-            GridRectHandle.TopLeft or GridRectHandle.TopRight or GridRectHandle.Top => -1,
-            GridRectHandle.BottomLeft or GridRectHandle.BottomRight or GridRectHandle.Bottom => 1,
+            GridRectHandle.CornerMinXMinY or GridRectHandle.CornerMaxXMinY or GridRectHandle.EdgeMinY => -1,
+            GridRectHandle.CornerMinXMaxY or GridRectHandle.CornerMaxXMaxY or GridRectHandle.EdgeMaxY => 1,
             _ => 0,
         };
 

@@ -718,8 +718,8 @@ public static class PartSearch
             // The fuel type adds its enum name as one lowercased word, since Tokenize does not
             // split on case.
             add("engine rocket motor thruster propulsion " + def.Engine.FuelType);
-            if (def.Engine.FuelType == FuelType.SolidRocket) add("solid booster srb srm");
-            if (def.Engine.FuelType == FuelType.NuclearSalt) add("nuke");
+            if (def.Engine.FuelType == FuelType.Solid) add("solid booster srb srm");
+            if (def.Engine.FuelType == FuelType.Nuclear) add("nuke");
             // An engine that needs air and isn't a propeller is a jet.
             if (def.Engine.NeedsMedium && def.LayeredArt?.LayerKind != "propellerSpin")
                 add("jet air breathing");
@@ -727,7 +727,7 @@ public static class PartSearch
                 add("booster lifter");
         }
         if (def.LayeredArt?.LayerKind == "propellerSpin") add("propeller prop");
-        if (def.Category == PartCategory.FuelTank && !PartPalette.IsMaterialBin(def))
+        if (def.Category == PartCategory.Fuel && !PartPalette.IsMaterialBin(def))
             add("tank fuel propellant");
         if (def.Rcs is not null) add("rcs thruster attitude control");
         if (def.Parachute is not null) add("parachute chute recovery landing");
@@ -755,13 +755,13 @@ public static class PartSearch
         if (def.Balloon is not null) add("balloon aerostat lift float helium hydrogen gas");
         if (def.Storage is not null) add("storage cargo container crate box spares inventory");
         // Reaction wheels and batteries among the parts that are neither solar nor radioisotope.
-        if (def.Category == PartCategory.Cosmetic && def.Solar is null && def.Radioisotope is null)
+        if (def.Category == PartCategory.Power && def.Solar is null && def.Radioisotope is null)
         {
             if (def.ReactionWheelTorque > 0) add("reaction wheel gyro sas torque attitude control");
             else if (PartPalette.IsDedicatedBattery(def)) add("battery power electricity");
         }
         AddColonyKeywords(def, add);
-        if (def.Category == PartCategory.Utility) add("habitat crew station module");
+        if (def.Category == PartCategory.Habitation) add("habitat crew station module");
         if (PartPalette.IsLandingLeg(def)) add("landing leg gear");
         if (PartPalette.IsNoseCone(def)) add("nose cone aero");
         // This runs last so that "truss" from any earlier source (tab label, tag, id) brings in
@@ -802,8 +802,8 @@ public static class PartSearch
     private static string ResourceWord(ResourceKind kind) => kind switch
     {
         ResourceKind.Metal => "metal",
-        ResourceKind.RareElement => "rare elements",
-        ResourceKind.Exotics => "exotic matter",
+        ResourceKind.Rare => "rare elements",
+        ResourceKind.Exotic => "exotic matter",
         _ => "fuel",
     };
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using GarleZa.Core.Colony;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.UI;
 
@@ -112,13 +111,13 @@ public static class ProspectText
     /// <summary>The storage a kind needs before its mine adds to the budget.</summary>
     public static string StorageNeeded(ResourceKind kind) => kind switch
     {
-        ResourceKind.ExoticMatter => Loc.T("an exotic matter warehouse"),
-        ResourceKind.FuelConcentrate => Loc.T("a fuel depot"),
+        ResourceKind.Exotic => Loc.T("an exotic matter warehouse"),
+        ResourceKind.Fuel => Loc.T("a fuel depot"),
         _ => Loc.F<string>("a {0} warehouse", ResourceKinds.Name(kind).ToLowerInvariant()),
     };
 
     /// <summary>More of the storage a kind needs once the existing storage is full.</summary>
-    static string MoreStorage(ResourceKind kind) => kind == ResourceKind.FuelConcentrate
+    static string MoreStorage(ResourceKind kind) => kind == ResourceKind.Fuel
         ? Loc.T("another fuel depot")
         : Loc.F<string>("another {0} warehouse", ResourceKinds.Name(kind).ToLowerInvariant());
 
@@ -147,17 +146,17 @@ public static class ProspectText
     {
         // Caution is cleared only for a Found verdict that carries a deposit. A full region is
         // always a caution.
-        caution = report.Verdict != RigSpot.Found || report.Deposit == null;
+        caution = report.Verdict != RigSpot.OnDeposit || report.Deposit == null;
         switch (report.Verdict)
         {
-            case RigSpot.Full:
+            case RigSpot.RegionFull:
                 // Full or Found without a deposit falls through to the no-region line.
                 if (report.Deposit is { } deposit)
                     return Loc.F<string, string>("Region full: {0} mines{1}",
                         BodyResourceSummary.CapText(report.Mines, deposit.MineCap),
                         SharedSuffix(report.SharedMines));
                 break;
-            case RigSpot.Found:
+            case RigSpot.OnDeposit:
                 if (report.Deposit is { } found)
                     return Loc.F<string, string, string, string>("On {0} region: mine {1}{2}, {3}",
                         DepositName(found),
@@ -184,7 +183,7 @@ public static class ProspectText
         {
             case MineVerdict.NoDeposit:
                 return NoDepositLine;
-            case MineVerdict.Full:
+            case MineVerdict.RegionFull:
                 // The shared count is named only when other players' rigs are part of the cap.
                 if (deposit != null)
                     return report.Region.SharedMines <= 0
@@ -198,7 +197,7 @@ public static class ProspectText
                             BodyResourceSummary.CapText(deposit.MineCap, deposit.MineCap),
                             report.Region.SharedMines.ToString(CultureInfo.CurrentCulture));
                 break;
-            case MineVerdict.Running:
+            case MineVerdict.Counted:
                 if (deposit != null)
                 {
                     string mines = BodyResourceSummary.CapText(report.Region.Mines, deposit.MineCap);

@@ -35,7 +35,7 @@ public static class ReadoutPreviewSamples
         };
         switch (situation)
         {
-            case FlightSituation.Landed:
+            case FlightSituation.Ground:
                 // Setting Moving to false hides the orbit rows, and the engine being off keys as
                 // "THR OFF".
                 s.AltitudeAboveGround = true; s.Altitude = 0;
@@ -46,7 +46,7 @@ public static class ReadoutPreviewSamples
                 s.PowerFraction = 1.0; s.Gravity = 9.81;
                 s.InAtmosphere = true; s.DynamicPressurePa = 0; s.AirPressurePa = 101325;
                 break;
-            case FlightSituation.Flying:
+            case FlightSituation.Atmosphere:
                 s.Altitude = 12400; s.Speed = 842; s.VerticalSpeed = 126; s.HorizontalSpeed = 310;
                 s.InAtmosphere = true; s.DynamicPressurePa = 24600; s.AirPressurePa = 18900;
                 // Only SecondsToApoapsis is set, so T-PE and PERIOD stay hidden. A negative
@@ -54,14 +54,14 @@ public static class ReadoutPreviewSamples
                 s.ApoapsisAltitude = 82400; s.PeriapsisAltitude = -6102000; s.SecondsToApoapsis = 151;
                 s.Eccentricity = 0.94; s.HeatFraction = 0.34;
                 break;
-            case FlightSituation.SubOrbital:
+            case FlightSituation.Space:
                 s.Altitude = 96000; s.Speed = 3140; s.VerticalSpeed = 412; s.HorizontalSpeed = 3113;
                 s.ApoapsisAltitude = 182400; s.PeriapsisAltitude = -4870000; s.SecondsToApoapsis = 204;
                 s.Eccentricity = 0.59; s.Gravity = 9.52;
                 s.ThrustToWeight = 0.94; s.Acceleration = 8.9; s.MaxAcceleration = 8.9;
                 s.MaxThrustToWeight = 0.94; s.ThrustNewtons = 310000; s.MassKg = 34600;
                 break;
-            case FlightSituation.Orbiting:
+            case FlightSituation.Orbit:
                 s.Altitude = 182400; s.Speed = 7790; s.VerticalSpeed = 0; s.HorizontalSpeed = 7790;
                 s.ApoapsisAltitude = 184200; s.PeriapsisAltitude = 104900;
                 s.SecondsToApoapsis = 151; s.SecondsToPeriapsis = 2467; s.PeriodSeconds = 5352;
@@ -70,7 +70,7 @@ public static class ReadoutPreviewSamples
                 s.MaxAcceleration = 6.6; s.MaxThrustToWeight = 0.71; s.ThrustNewtons = 0;
                 s.MassKg = 12400; s.FuelFraction = 0.38; s.DeltaV = 1240; s.BurnSeconds = 62;
                 break;
-            case FlightSituation.Independent:
+            case FlightSituation.Astronaut:
                 // The Independent situation hides the engine, heat and part rows. Zero mass, no
                 // engines and NaN fuel, delta-v, burn and power hide their rows too.
                 s.AltitudeAboveGround = true; s.Altitude = 3; s.Speed = 1.2; s.VerticalSpeed = 0; s.HorizontalSpeed = 1;

@@ -1,5 +1,4 @@
 using System;
-using GarleZa.Foundation;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Sim.Readout;
 using GarleZa.Core.Galaxy;
@@ -50,7 +49,7 @@ public static class ReadoutText
     /// galaxy clocks.
     /// </summary>
     public static bool IsSlowChanging(ReadoutStat stat)
-        => stat is ReadoutStat.TimeDilation or ReadoutStat.ShipElapsed or ReadoutStat.GalaxyElapsed;
+        => stat is ReadoutStat.Gamma or ReadoutStat.ShipClock or ReadoutStat.UniverseClock;
 
     /// <summary>
     /// The change-key the catalogue compares: equal means same row text. Never allocates,
@@ -80,10 +79,10 @@ public static class ReadoutText
                     : Quantize(s.Speed, 10);
             case ReadoutStat.VerticalSpeed: return Quantize(s.VerticalSpeed, 1);
             case ReadoutStat.HorizontalSpeed: return Quantize(s.HorizontalSpeed, 1);
-            case ReadoutStat.EngineState:
+            case ReadoutStat.Throttle:
                 // -1 is the "THR OFF" key. A running engine keys whole throttle percent, so a
                 // throttle of 1.0 gives 100.
-                return s.Situation == FlightSituation.Independent ? Hidden
+                return s.Situation == FlightSituation.Astronaut ? Hidden
                     : s.EngineOn ? Quantize(s.Throttle, 100) : -1;
             case ReadoutStat.ThrustToWeight:
                 if (!s.HasEngines || double.IsNaN(s.MaxThrustToWeight)) return Hidden;
@@ -99,7 +98,7 @@ public static class ReadoutText
                     ? Quantize(s.Acceleration, 10) * 10_000_000L + Quantize(s.MaxAcceleration, 10)
                     : Hidden;
             // The ×16 leaves four bits for the condition, so condition values must stay below 16.
-            case ReadoutStat.SunPush:
+            case ReadoutStat.Sail:
                 // The force at 4 significant figures, the sail condition and the too-fast flag, packed.
                 return s.SailCondition != SolarSail.Condition.None
                     ? ((Significant(s.SailForceNewtons, 4) * 16L + (int)s.SailCondition) * 2L
@@ -110,21 +109,21 @@ public static class ReadoutText
             case ReadoutStat.Mass:
                 return s.MassKg > 0 ? Significant(s.MassKg, 6) : Hidden;
             // A NaN fraction hides the row through Quantize.
-            case ReadoutStat.FuelPercent: return Quantize(s.FuelFraction, 100);
+            case ReadoutStat.Fuel: return Quantize(s.FuelFraction, 100);
             case ReadoutStat.DeltaV: return Quantize(s.DeltaV, 1);
             case ReadoutStat.BurnTime: return Quantize(s.BurnSeconds, 1);
-            case ReadoutStat.ApoapsisAltitude:
+            case ReadoutStat.Apoapsis:
                 // The key steps by 100 m, so 182,400 m keys as 1,824. NaN is hidden first;
                 // QuantizeOpen then gives an infinite apoapsis one shared key instead of hiding
                 // it.
                 return !s.Moving || double.IsNaN(s.ApoapsisAltitude) ? Hidden : QuantizeOpen(s.ApoapsisAltitude, 0.01);
-            case ReadoutStat.PeriapsisAltitude:
+            case ReadoutStat.Periapsis:
                 return !s.Moving ? Hidden : Quantize(s.PeriapsisAltitude, 0.01);
             case ReadoutStat.TimeToApoapsis:
                 return !s.Moving ? Hidden : Quantize(s.SecondsToApoapsis, 1);
             case ReadoutStat.TimeToPeriapsis:
                 return !s.Moving ? Hidden : Quantize(s.SecondsToPeriapsis, 1);
-            case ReadoutStat.OrbitalPeriod:
+            case ReadoutStat.Period:
                 return !s.Moving ? Hidden : Quantize(s.PeriodSeconds, 1);
             case ReadoutStat.Eccentricity:
                 return !s.Moving ? Hidden : Quantize(s.Eccentricity, 1000);
@@ -133,34 +132,34 @@ public static class ReadoutText
             case ReadoutStat.AirPressure:
                 return !s.InAtmosphere ? Hidden : Significant(s.AirPressurePa, 7);
             case ReadoutStat.Gravity: return Quantize(s.Gravity, 100);
-            case ReadoutStat.CurrentBody:
+            case ReadoutStat.Body:
                 // String hashes are stable only within one process, so this key must never be
                 // stored across runs.
                 return string.IsNullOrEmpty(s.BodyName) || s.Interstellar ? Hidden : s.BodyName.GetHashCode();
-            case ReadoutStat.PowerStress: return Quantize(s.PowerFraction, 100);
-            case ReadoutStat.ReentryHeat:
-                return s.Situation == FlightSituation.Independent ? Hidden : Quantize(s.HeatFraction, 100);
-            case ReadoutStat.PartCount:
-                return s.Situation == FlightSituation.Independent ? Hidden : s.PartCount;
-            case ReadoutStat.TimeWarp:
+            case ReadoutStat.Power: return Quantize(s.PowerFraction, 100);
+            case ReadoutStat.Heat:
+                return s.Situation == FlightSituation.Astronaut ? Hidden : Quantize(s.HeatFraction, 100);
+            case ReadoutStat.Parts:
+                return s.Situation == FlightSituation.Astronaut ? Hidden : s.PartCount;
+            case ReadoutStat.Warp:
                 // Sub-real-time slowdown gets an extra decimal and the open tag (0.97x and
                 // 0.95x would otherwise both read 1x).
                 return s.WarpRate < 1 ? Quantize(s.WarpRate, 100) | (1L << 61) : Quantize(s.WarpRate, 10);
             // This is the raw minute of day. Row splits it into hours and minutes, so 1307 reads
             // 21:47.
-            case ReadoutStat.MissionClock: return s.ClockMinuteOfDay;
-            case ReadoutStat.TimeDilation:
+            case ReadoutStat.Clock: return s.ClockMinuteOfDay;
+            case ReadoutStat.Gamma:
                 // A gamma below 1.0001 hides the row.
                 return s.Interstellar && s.Relativity.Gamma >= 1.0001 ? Significant(s.Relativity.Gamma, 6) : Hidden;
-            case ReadoutStat.ShipElapsed:
+            case ReadoutStat.ShipClock:
                 return s.Interstellar ? Significant(s.Relativity.ShipElapsedSeconds, 9) : Hidden;
-            case ReadoutStat.GalaxyElapsed:
+            case ReadoutStat.UniverseClock:
                 return s.Interstellar ? Significant(s.Relativity.UniverseElapsedSeconds, 9) : Hidden;
             // The warning text never varies, so a constant key is enough.
-            case ReadoutStat.SlingshotWarning: return s.Interstellar && !s.Relativity.CanArrive ? 1 : Hidden;
-            case ReadoutStat.FrameRate: return Quantize(s.FramesPerSecond, 1);
+            case ReadoutStat.StopWarning: return s.Interstellar && !s.Relativity.CanArrive ? 1 : Hidden;
+            case ReadoutStat.Fps: return Quantize(s.FramesPerSecond, 1);
             case ReadoutStat.FrameTime: return Quantize(s.FrameMilliseconds, 10);
-            case ReadoutStat.WorldObjects: return s.ObjectCount;
+            case ReadoutStat.Objects: return s.ObjectCount;
             // This matches Row's empty default.
             default: return Hidden;
         }
@@ -193,22 +192,22 @@ public static class ReadoutText
                 return s.HorizontalSpeed >= 10000
                     ? Loc.F("HS  {0:#,0.0} km/s", s.HorizontalSpeed / 1000)
                     : Loc.F("HS  {0:0} m/s", s.HorizontalSpeed);
-            case ReadoutStat.EngineState:
+            case ReadoutStat.Throttle:
                 return s.EngineOn ? Loc.F("THR  {0:0}%", s.Throttle * 100) : Loc.T("THR  OFF");
             case ReadoutStat.ThrustToWeight:
                 return Loc.T("TWR") + Gap + TelemetryText.ThrustToWeight(s.ThrustToWeight) + "/" + TelemetryText.ThrustToWeight(s.MaxThrustToWeight);
             case ReadoutStat.Acceleration:
                 return Loc.F("ACC  {0:0.0}/{1:0.0} m/s²", s.Acceleration, s.MaxAcceleration);
-            case ReadoutStat.SunPush:
+            case ReadoutStat.Sail:
                 string label = Loc.T("SAIL");
                 // Key hides the None condition, and any condition not listed here shows the force.
                 string state = s.SailCondition switch
                 {
                     SolarSail.Condition.Stowed => Loc.T("STOWED / COVERED"),
-                    SolarSail.Condition.NeedsVacuum => Loc.T("NEEDS VACUUM"),
-                    SolarSail.Condition.NoLight => s.TooFastForStarlight
+                    SolarSail.Condition.InAir => Loc.T("NEEDS VACUUM"),
+                    SolarSail.Condition.Dark => s.TooFastForStarlight
                         ? Loc.T("TOO FAST FOR STARLIGHT") : Loc.T("NO STARLIGHT"),
-                    SolarSail.Condition.Shaded => Loc.T("IN SHADOW"),
+                    SolarSail.Condition.Shadow => Loc.T("IN SHADOW"),
                     SolarSail.Condition.EdgeOn => Loc.T("EDGE ON"),
                     _ => SailForce(s.SailForceNewtons),
                 };
@@ -217,21 +216,21 @@ public static class ReadoutText
                 return Loc.T("THRUST") + Gap + Force(s.ThrustNewtons);
             case ReadoutStat.Mass:
                 return Loc.T("MASS") + Gap + Mass(s.MassKg);
-            case ReadoutStat.FuelPercent:
+            case ReadoutStat.Fuel:
                 return Loc.F("FUEL  {0:0}%", s.FuelFraction * 100);
             case ReadoutStat.DeltaV:
                 return Loc.F("DV  {0:#,0} m/s", s.DeltaV);
             case ReadoutStat.BurnTime:
                 return Loc.T("BURN") + Gap + TelemetryText.Duration(s.BurnSeconds);
-            case ReadoutStat.ApoapsisAltitude:
+            case ReadoutStat.Apoapsis:
                 return Loc.T("AP") + Gap + TelemetryText.ShortLength(s.ApoapsisAltitude);
-            case ReadoutStat.PeriapsisAltitude:
+            case ReadoutStat.Periapsis:
                 return Loc.T("PE") + Gap + TelemetryText.ShortLength(s.PeriapsisAltitude);
             case ReadoutStat.TimeToApoapsis:
                 return Loc.T("T-AP") + Gap + TelemetryText.Duration(s.SecondsToApoapsis);
             case ReadoutStat.TimeToPeriapsis:
                 return Loc.T("T-PE") + Gap + TelemetryText.Duration(s.SecondsToPeriapsis);
-            case ReadoutStat.OrbitalPeriod:
+            case ReadoutStat.Period:
                 return Loc.T("PERIOD") + Gap + TelemetryText.Duration(s.PeriodSeconds);
             case ReadoutStat.Eccentricity:
                 return Loc.F("ECC  {0:0.000}", s.Eccentricity);
@@ -245,31 +244,31 @@ public static class ReadoutText
                     : Loc.F("PRES  {0:0} Pa", s.AirPressurePa);
             case ReadoutStat.Gravity:
                 return Loc.F("GRAV  {0:F2} m/s²", s.Gravity);
-            case ReadoutStat.CurrentBody:
+            case ReadoutStat.Body:
                 return Loc.T("AT") + Gap + s.BodyName.ToUpperInvariant();
-            case ReadoutStat.PowerStress:
+            case ReadoutStat.Power:
                 return Loc.F("PWR  {0:0}%", s.PowerFraction * 100);
-            case ReadoutStat.ReentryHeat:
+            case ReadoutStat.Heat:
                 return Loc.F("HEAT  {0:0}%", s.HeatFraction * 100);
-            case ReadoutStat.PartCount:
+            case ReadoutStat.Parts:
                 return Loc.F("PARTS  {0}", s.PartCount);
-            case ReadoutStat.TimeWarp:
+            case ReadoutStat.Warp:
                 return Loc.T("WARP") + Gap + Warp(s.WarpRate);
-            case ReadoutStat.MissionClock:
+            case ReadoutStat.Clock:
                 return Loc.F("TIME  {0:00}:{1:00}", s.ClockMinuteOfDay / 60, s.ClockMinuteOfDay % 60);
-            case ReadoutStat.TimeDilation:
+            case ReadoutStat.Gamma:
                 return Loc.T("GAMMA") + Gap + InterstellarReadout.FormatGamma(s.Relativity.Gamma);
-            case ReadoutStat.ShipElapsed:
+            case ReadoutStat.ShipClock:
                 return Loc.T("SHIP") + Gap + InterstellarReadout.FormatDuration(s.Relativity.ShipElapsedSeconds);
-            case ReadoutStat.GalaxyElapsed:
+            case ReadoutStat.UniverseClock:
                 return Loc.T("GALAXY") + Gap + InterstellarReadout.FormatDuration(s.Relativity.UniverseElapsedSeconds);
-            case ReadoutStat.SlingshotWarning:
+            case ReadoutStat.StopWarning:
                 return Loc.T("TOO FAST TO STOP");
-            case ReadoutStat.FrameRate:
+            case ReadoutStat.Fps:
                 return Loc.F("FPS  {0:F0}", s.FramesPerSecond);
             case ReadoutStat.FrameTime:
                 return Loc.F("FRAME  {0:F1} ms", s.FrameMilliseconds);
-            case ReadoutStat.WorldObjects:
+            case ReadoutStat.Objects:
                 return Loc.F("OBJ  {0}", s.ObjectCount);
             default:
                 return "";
@@ -280,14 +279,14 @@ public static class ReadoutText
     public static ReadoutTone Tone(ReadoutStat stat, in ReadoutSample s) => stat switch
     {
         ReadoutStat.DynamicPressure => s.DynamicPressurePa > 35000 ? ReadoutTone.Warn : ReadoutTone.Normal,
-        ReadoutStat.FuelPercent => s.FuelFraction <= 0 ? ReadoutTone.Danger
+        ReadoutStat.Fuel => s.FuelFraction <= 0 ? ReadoutTone.Danger
             : s.FuelFraction < LowFuelFraction ? ReadoutTone.Warn : ReadoutTone.Normal,
-        ReadoutStat.PowerStress => s.PowerFraction < CriticalPowerFraction ? ReadoutTone.Danger
+        ReadoutStat.Power => s.PowerFraction < CriticalPowerFraction ? ReadoutTone.Danger
             : s.PowerFraction < LowPowerFraction ? ReadoutTone.Warn : ReadoutTone.Normal,
-        ReadoutStat.ReentryHeat => s.HeatFraction >= 0.9 ? ReadoutTone.Danger
+        ReadoutStat.Heat => s.HeatFraction >= 0.9 ? ReadoutTone.Danger
             : s.HeatFraction >= 0.67 ? ReadoutTone.Warn : ReadoutTone.Normal,
-        ReadoutStat.SlingshotWarning => ReadoutTone.Warn,
-        ReadoutStat.FrameRate => s.FramesPerSecond >= GoodFps ? ReadoutTone.Good
+        ReadoutStat.StopWarning => ReadoutTone.Warn,
+        ReadoutStat.Fps => s.FramesPerSecond >= GoodFps ? ReadoutTone.Good
             : s.FramesPerSecond >= PoorFps ? ReadoutTone.Warn : ReadoutTone.Danger,
         _ => ReadoutTone.Normal,
     };

@@ -99,7 +99,7 @@ internal static class TouchHitTest
         where TTree : struct, ITouchHitTree<TNode> where TNode : class
     {
         TouchHitKind kind = tree.Kind(node);
-        if (kind == TouchHitKind.CanvasLayer || kind == TouchHitKind.Other)
+        if (kind == TouchHitKind.CanvasLayer || kind == TouchHitKind.Node)
             return false; // Not searched as a child.
         bool descends;
         if (kind != TouchHitKind.Viewport)

@@ -253,9 +253,9 @@ public static partial class PartDefCodec
             ImpactToleranceMps = OptionalDouble(json, "impactTolerance", 8d),
             SpecificHeat = OptionalDouble(json, "specificHeat", 900d),
             HeatRetention = OptionalDouble(json, "heatRetention", 1d),
-            SolarAbsorptivity = UnitInterval(json, "solarAbsorptivity", 0.6d, path, errors, openBelow: true),
+            SolarAbsorptivity = UnitInterval(json, "solarAbsorptivity", 0.6d, path, errors, allowZero: false),
             InfraredEmissivity =
-                UnitInterval(json, "infraredEmissivity", 0.85d, path, errors, openBelow: false),
+                UnitInterval(json, "infraredEmissivity", 0.85d, path, errors, allowZero: true),
             RopeLengthMetres = OptionalDouble(json, "ropeLengthMetres", 0d),
             SubBodySpawn = SubBodySpawn(json, "subBodySpawn", path, errors),
             Compound = CompoundFromJson(json, path, errors),

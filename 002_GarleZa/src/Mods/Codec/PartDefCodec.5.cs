@@ -57,7 +57,7 @@ public static partial class PartDefCodec
         }
 
         // A "collision" value that is absent or not an array leaves this empty list.
-        var collision = Array.Empty<DeployableCollisionSpec>();
+        IReadOnlyList<DeployableCollisionSpec> collision = Array.Empty<DeployableCollisionSpec>();
         if (obj["collision"] is JsonArray cArr)
         {
             var tmp = new List<DeployableCollisionSpec>(cArr.Count);

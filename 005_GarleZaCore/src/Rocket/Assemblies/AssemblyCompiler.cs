@@ -43,7 +43,7 @@ namespace GarleZa.Core.Rocket.Assemblies
         /// <summary>Cut a placed craft into its <see cref="Assembly"/>, cached per blueprint configuration.</summary>
         public static Assembly Compile(GridBlueprint builderGrid)
         {
-            List<GridPart> parts = builderGrid.Parts;
+            var parts = builderGrid.Parts;
             // An empty craft returns Assembly.Empty at once and never reaches the cache.
             if (parts.Count == 0) return Assembly.Empty;
             return Cache.Get(builderGrid);
@@ -77,7 +77,7 @@ namespace GarleZa.Core.Rocket.Assemblies
             {
                 PartDef def = PartCatalog.Resolve(part);
                 // An unresolved part has a null def and is skipped here.
-                if (def?.Category != PartCategory.Joint || def.JointKind == JointKind.None) continue;
+                if (def?.Category != PartCategory.Joint || def.JointKind == JointKind.Weld) continue;
                 IReadOnlySet<string> childSide = JointTopology.FlatChildSideOf(builderGrid, part.InstanceId);
                 // A child side that is empty, or that holds every part but one, leaves nothing to
                 // split off, so the joint is ignored.
@@ -434,7 +434,7 @@ namespace GarleZa.Core.Rocket.Assemblies
             BlueprintContactGraph.Contact contact = graph.Contacts[contactIndex];
             BlueprintContactGraph.PartInfo a = graph.Parts[contact.A];
             BlueprintContactGraph.PartInfo b = graph.Parts[contact.B];
-            BlueprintContactGraph.BondCell[] bonds = graph.FaceBonds(contactIndex);
+            bool bonds = graph.FaceBonds(contactIndex);
             return VesselPartitioner.TryContactFaces(in a, in b, contact.AFace, contact.BFace,
                        contact.Overlap, bonds, out FaceKind aFace, out FaceKind bFace, out FacePair pair) &&
                    VesselPartitioner.MechanicalPair(a.Part, a.Def, aFace, b.Part, b.Def, bFace, pair);

@@ -1,5 +1,6 @@
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
+using GarleZa.Core.Sim;
 
 namespace GarleZa.Core.Rocket.Assemblies;
 
@@ -33,6 +34,50 @@ public sealed class AssemblyPhysicsSnapshot
 
 public static class AssemblyPhysics
 {
+    /// <summary>
+    /// The posed assembly rolled up into one body: each segment's physics (live fuel, crew and stored items where given)
+    /// placed by its pose transform, masses and thrust summed, inertia taken about the joint centre of mass.
+    /// </summary>
+    public static AssemblyPhysicsSnapshot Compute(AssemblyPose pose,
+        IReadOnlyDictionary<string, double>? tankFuelKg = null,
+        IReadOnlyDictionary<string, IReadOnlyList<CrewMember>>? crewByPart = null,
+        IReadOnlyDictionary<string, IReadOnlyList<InventoryItem>>? inventoryByPart = null)
+    {
+        var segments = pose.Assembly.Segments;
+        var transforms = pose.SegmentTransforms;
+        var physics = new GridBlueprintPhysics[segments.Count];
+        var coms = new Vec2D[segments.Count];
+        double total = 0, dry = 0, vacuum = 0, seaLevel = 0, wheel = 0;
+        Vec2D weighted = Vec2D.Zero;
+        for (int i = 0; i < segments.Count; i++)
+        {
+            var phys = physics[i] = GridBlueprintPhysics.Of(segments[i], tankFuelKg, crewByPart, inventoryByPart);
+            coms[i] = transforms[i].Apply(SegmentComInSegmentFrame(segments[i], phys));
+            total += phys.TotalMass;
+            dry += phys.DryMass;
+            vacuum += phys.MaxThrustVacuum;
+            seaLevel += phys.MaxThrustSeaLevel;
+            wheel += phys.ReactionWheelTorque;
+            weighted += coms[i] * phys.TotalMass;
+        }
+        Vec2D com = total > 0 ? weighted / total : Vec2D.Zero;
+        double inertia = 0, radius = 0;
+        for (int i = 0; i < segments.Count; i++)
+        {
+            var phys = physics[i];
+            // Parallel axis: each segment's own inertia plus its mass at its offset from the joint centre.
+            inertia += phys.MomentOfInertia + phys.TotalMass * (coms[i] - com).LengthSquared;
+            var c = phys.BboxCentre;
+            foreach (var (x, y) in new[] { phys.BboxMin, phys.BboxMax, (phys.BboxMin.X, phys.BboxMax.Y), (phys.BboxMax.X, phys.BboxMin.Y) })
+                radius = Math.Max(radius, (transforms[i].Apply(new Vec2D(x - c.X, -(y - c.Y))) - com).Length);
+        }
+        return new AssemblyPhysicsSnapshot
+        {
+            TotalMass = total, DryMass = dry, CentreOfMassBody = com, MomentOfInertia = inertia,
+            BoundingRadius = radius, VacuumThrustN = vacuum, SeaLevelThrustN = seaLevel, ReactionWheelTorque = wheel,
+        };
+    }
+
     /// <summary>
     /// A segment's aggregate centre of mass in the segment frame: measured from the grid's bounding
     /// box centre with y flipped to point up, metres.

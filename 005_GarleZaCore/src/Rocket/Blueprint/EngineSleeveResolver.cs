@@ -343,15 +343,15 @@ public static class EngineSleeveResolver
 
         // The separator's cross span ACROSS the face.
         var (faceCross0, faceCross1) = SeparatorEngineGap.FaceCrossSpan(sepInfo, worldDir,
-            worldDir is PartOrientation.Up or PartOrientation.Down ? span.Left : span.Bottom,
-            worldDir is PartOrientation.Up or PartOrientation.Down ? span.Right : span.Top);
+            worldDir is PartOrientation.Up or PartOrientation.Down ? span.MinX : span.MinY,
+            worldDir is PartOrientation.Up or PartOrientation.Down ? span.MaxX : span.MaxY);
 
         double edge = worldDir switch
         {
-            PartOrientation.Up => span.Top,
-            PartOrientation.Right => span.Right,
-            PartOrientation.Down => span.Bottom,
-            _ => span.Left
+            PartOrientation.Up => span.MaxY,
+            PartOrientation.Right => span.MaxX,
+            PartOrientation.Down => span.MinY,
+            _ => span.MinX
         };
 
         var column = SleeveColumn.Build(graph, worldDir, edge, faceCross0, faceCross1, fullScan);
@@ -448,9 +448,9 @@ public static class EngineSleeveResolver
         // (3) gives right (1).
         int far = worldDir + 2 & 3;
         // The run's own edge is the shield's near side toward the far direction; it runs across the shield.
-        double edge = far switch { 0 => span.Bottom, 1 => span.Left, 2 => span.Top, _ => span.Right };
+        double edge = far switch { 0 => span.MinY, 1 => span.MinX, 2 => span.MaxY, _ => span.MaxX };
         bool nsFace = far is PartOrientation.Up or PartOrientation.Down;
-        double faceLength = nsFace ? span.Top - span.Bottom : span.Right - span.Left;
+        double faceLength = nsFace ? span.MaxY - span.MinY : span.MaxX - span.MinX;
 
         var contactIndices = graph.ContactIndicesForPart(shieldIndex);
         for (int c = 0; c < contactIndices.Length; c++)
@@ -473,11 +473,11 @@ public static class EngineSleeveResolver
             else if (myFace != worldDir) continue; // the separator stands on another side of the shield
             bool ns = far is PartOrientation.Up or PartOrientation.Down;
             var (cross0, cross1) = SeparatorEngineGap.FaceCrossSpan(other, far,
-                ns ? otherSpan.Left : otherSpan.Bottom, ns ? otherSpan.Right : otherSpan.Top);
+                ns ? otherSpan.MinX : otherSpan.MinY, ns ? otherSpan.MaxX : otherSpan.MaxY);
             // The sleeve covers the cross span the shield and the separator's face share. Example:
             // shield 0..10 and face 4..14 give 4..10. Shares under 1e-4 wide are skipped.
-            double max0 = Math.Max(ns ? span.Left : span.Bottom, cross0);
-            double min1 = Math.Min(ns ? span.Right : span.Top, cross1);
+            double max0 = Math.Max(ns ? span.MinX : span.MinY, cross0);
+            double min1 = Math.Min(ns ? span.MaxX : span.MaxY, cross1);
             if (max0 >= min1 - 1e-4) continue;
             // Heat-shield sleeves add nothing to the covered engine ids or to fitted.
             sleeves.Add(new Sleeve(other.Part.InstanceId, far,
@@ -565,16 +565,16 @@ public static class EngineSleeveResolver
 
                 var part = info.Part;
                 var span = index?.Span(p) ?? PartPlacement.TrueCellSpan(info.Def, part);
-                double spanBegin = alongX ? span.Left : span.Bottom;
-                double spanEnd = alongX ? span.Right : span.Top;
+                double spanBegin = alongX ? span.X0 : span.Y0;
+                double spanEnd = alongX ? span.X1 : span.Y1;
                 // A part that only touches the run's side within Eps is left out.
                 if (spanEnd <= cross0 + SleeveColumn.Eps || spanBegin >= cross1 - SleeveColumn.Eps)
                 {
                     continue; // off to the side of the run, not in it
                 }
 
-                double begin = alongX ? span.Bottom : span.Left;
-                double end = alongX ? span.Top : span.Right;
+                double begin = alongX ? span.Y0 : span.X0;
+                double end = alongX ? span.Y1 : span.X1;
                 // The forward distance along the egress from the run's own edge, of each side.
                 double near = egressPositive ? begin - edge : edge - end;
                 double far = egressPositive ? end - edge : edge - begin;

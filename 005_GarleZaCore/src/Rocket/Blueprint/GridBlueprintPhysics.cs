@@ -21,6 +21,7 @@ public sealed class GridBlueprintPhysics
     /// <summary>Summed thrust of the enabled engines (launch escape excluded), vacuum and sea level (N).</summary>
     public double MaxThrustVacuum { get; private set; }
     public double MaxThrustSeaLevel { get; private set; }
+    /// <summary>Torque of the parts whose reaction wheels are switched on (N·m).</summary>
     public double ReactionWheelTorque { get; private set; }
     public double Width { get; private set; }
     public double Height { get; private set; }
@@ -31,7 +32,7 @@ public sealed class GridBlueprintPhysics
     /// <summary>Moment of inertia about the centre of mass, each part a uniform rectangle (kg m²).</summary>
     public double MomentOfInertia { get; private set; }
 
-    private static readonly ConditionalWeakTable<GridBlueprint, (int Generation, GridBlueprintPhysics Physics)> Cache = new();
+    private static readonly ConditionalWeakTable<GridBlueprint, Tuple<int, GridBlueprintPhysics>> Cache = new();
 
     /// <summary>
     /// The blueprint's physics. Live tables (fuel per tank, crew and stored items per part) override
@@ -44,11 +45,11 @@ public sealed class GridBlueprintPhysics
     {
         bool plain = tankFuelKg is null && crewByPart is null && inventoryByPart is null;
         int generation = PartCatalog.Generation;
-        if (plain && Cache.TryGetValue(blueprint, out var hit) && hit.Generation == generation)
-            return hit.Physics.Snapshot();
+        if (plain && Cache.TryGetValue(blueprint, out var hit) && hit.Item1 == generation)
+            return hit.Item2.Snapshot();
         var physics = new GridBlueprintPhysics();
         physics.Compute(blueprint, tankFuelKg, crewByPart, inventoryByPart);
-        if (plain) Cache.AddOrUpdate(blueprint, (generation, physics.Snapshot()));
+        if (plain) Cache.AddOrUpdate(blueprint, Tuple.Create(generation, physics.Snapshot()));
         return physics;
     }
 
@@ -101,7 +102,7 @@ public sealed class GridBlueprintPhysics
                 vacuum += thrust;
                 seaLevel += thrust * def.DesignThrustScale();
             }
-            wheel += def.ReactionWheelTorque;
+            if (part.ReactionWheelEnabled) wheel += def.ReactionWheelTorque;
 
             // The floor keeps every part from being massless.
             double mass = Math.Max(0.001d, partDry + partFuel + partCrew + partStored);

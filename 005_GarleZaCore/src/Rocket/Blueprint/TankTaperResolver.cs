@@ -100,7 +100,7 @@ public static class TankTaperResolver
             if (topLeft <= 0 && topRight <= 0 && bottomLeft <= 0 && bottomRight <= 0)
                 continue;
 
-            var effW = PartOrientation.EffectiveMetres(def, p).WidthMetres;
+            var effW = PartOrientation.EffectiveMetres(def, p).Width;
             var faceLen = PartOrientation.EffectiveCells(def, p).Width;
 
             // Insets found by the cell probe are corrected for the part's

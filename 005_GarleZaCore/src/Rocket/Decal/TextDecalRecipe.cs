@@ -28,7 +28,7 @@ public sealed record TextDecalRecipe
 
     public required string Text { get; init; }
     public bool Outline { get; init; }
-    public string Font { get; init; } = DecalTextLayout.DefaultFontName;
+    public string Font { get; init; } = DecalTextStyle.DefaultFont;
     public bool Bold { get; init; }
     public bool Italic { get; init; }
     /// <summary>Gap between outlines as a fraction of the slot height — the saved

@@ -21,4 +21,10 @@ public sealed class LaserSpec
     public double BeamSeconds { get; init; } = 3;
     public double CooldownSeconds { get; init; } = 8;
     public FlameColor BoltColor { get; init; } = DefaultBoltColor;
+
+    /// <summary>One whole cycle, seconds: charge, beam and cooldown for a beam; the gap between shots for pulses.</summary>
+    public double CycleSeconds => Mode == LaserMode.Beam ? ChargeSeconds + BeamSeconds + CooldownSeconds : 1 / ShotsPerSecond;
+
+    /// <summary>The bolt colour of a placed laser: its own colour (0xRRGGBB) where it has one, else the spec's.</summary>
+    public FlameColor BoltColorFor(int? rgb) => rgb is { } c ? FlameColor.FromRgb(c) : BoltColor;
 }

@@ -13,33 +13,36 @@ public sealed partial record PartDef
     public static bool IsValidSize(double metres) => double.IsFinite(metres) && metres is >= MinSizeMetres and <= MaxSizeMetres;
 
     /// <summary>
-    /// The part's main category: a specialised role (<see cref="PartMainType.NeedsToBeMainType"/>) wins, then
-    /// command, propulsion, crew and the rest; a part with none of them is <see cref="PartCategory.Generic"/>.
+    /// The part's main category. The roles that must be a part's main type and that parts carry on their own
+    /// (joint, rope, grabber, bomb) come first; then the order the part editor sorts its probe in (command, crew,
+    /// engine, RCS, generators, tank, solar, sail, battery, parachute, wheel, docking, heat shield, fairing, wing);
+    /// then the remaining single-purpose blocks. A part with none of them is <see cref="PartCategory.Generic"/>.
     /// </summary>
     public PartCategory Category =>
-        Fairing != null ? PartCategory.Fairing
-        : Separator != null ? PartCategory.Separator
-        : Docking != null ? PartCategory.Docking
-        : Hinge != null || Piston != null ? PartCategory.Joint
+        Hinge != null || Piston != null ? PartCategory.Joint
         : Rope != null ? PartCategory.Rope
-        : Winch != null ? PartCategory.Winch
         : Grabber != null ? PartCategory.Grabber
         : Bomb != null ? PartCategory.Bomb
-        : FlightTermination != null ? PartCategory.FlightTermination
-        : Laser != null ? PartCategory.Laser
-        : Drill != null ? PartCategory.Drill
-        : Parachute != null ? PartCategory.Recovery
         : Command != null ? PartCategory.Command
+        : Crew != null ? PartCategory.Habitation
         : Engine != null || LaunchEscape != null ? PartCategory.Propulsion
         : Rcs != null ? PartCategory.Rcs
-        : Crew != null ? PartCategory.Habitation
-        : Wheel != null ? PartCategory.Wheel
-        : HeatShield != null ? PartCategory.HeatShield
+        : Radioisotope != null || FuelCell != null ? PartCategory.Power
         : Tank != null ? PartCategory.Fuel
         : Solar != null ? PartCategory.SolarPanel
         : Sail != null ? PartCategory.Sail
-        : Battery != null || Radioisotope != null || FuelCell != null || ReactionWheelTorque > 0 ? PartCategory.Power
+        : Battery != null || ReactionWheelTorque > 0 ? PartCategory.Power
+        : Parachute != null ? PartCategory.Recovery
+        : Wheel != null ? PartCategory.Wheel
+        : Docking != null ? PartCategory.Docking
+        : HeatShield != null ? PartCategory.HeatShield
+        : Fairing != null ? PartCategory.Fairing
         : Wing != null ? PartCategory.Aero
+        : Separator != null ? PartCategory.Separator
+        : Winch != null ? PartCategory.Winch
+        : Drill != null ? PartCategory.Drill
+        : Laser != null ? PartCategory.Laser
+        : FlightTermination != null ? PartCategory.FlightTermination
         : Fin != null ? PartCategory.Fin
         : PartCategory.Generic;
 

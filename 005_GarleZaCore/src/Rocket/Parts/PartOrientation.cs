@@ -7,6 +7,9 @@ namespace GarleZa.Core.Rocket.Parts;
 /// </summary>
 public static class PartOrientation
 {
+    /// <summary>World face directions, clockwise from up (+Y): the order every face index here uses.</summary>
+    public const int Up = 0, Right = 1, Down = 2, Left = 3;
+
     /// <summary>The authored footprint in grid cells (the cell is 0.2 metres).</summary>
     public static (long Width, long Height) AuthoredCells(PartDef def)
     {

@@ -22,9 +22,9 @@ public static class VesselExplosionAudioProfile
         VesselExplosionSoundKind kind,
         double fuelMassKg)
     {
-        // Only Roll and Pop scale with fuel; other kinds keep full volume and unchanged pitch.
-        if (kind != VesselExplosionSoundKind.Roll &&
-            kind != VesselExplosionSoundKind.Pop)
+        // Only the fueled-tank kinds scale with fuel; other kinds keep full volume and unchanged pitch.
+        if (kind != VesselExplosionSoundKind.FueledTankAtmosphere &&
+            kind != VesselExplosionSoundKind.FueledTankVacuum)
         {
             return new Profile(1, 1);
         }

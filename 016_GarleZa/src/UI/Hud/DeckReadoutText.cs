@@ -2,7 +2,6 @@ using System;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Sim.Readout;
-using GarleZa.Core.Sim.SolarSail;
 
 namespace GarleZa.UI.Hud;
 
@@ -38,7 +37,7 @@ public static class DeckReadoutText
         ReadoutStat.TimeToApoapsis => Loc.T("Time to Ap"),
         ReadoutStat.Periapsis => Loc.T("Periapsis"),
         ReadoutStat.TimeToPeriapsis => Loc.T("Time to Pe"),
-        ReadoutStat.OrbitalPeriod => Loc.T("Period"),
+        ReadoutStat.Period => Loc.T("Period"),
         ReadoutStat.Eccentricity => Loc.T("Eccentricity"),
         ReadoutStat.DynamicPressure => Loc.T("Dynamic pressure"),
         ReadoutStat.AirPressure => Loc.T("Air pressure"),
@@ -52,8 +51,8 @@ public static class DeckReadoutText
         ReadoutStat.Gamma => Loc.T("Time dilation"),
         ReadoutStat.ShipClock => Loc.T("Ship time"),
         ReadoutStat.UniverseClock => Loc.T("Galaxy time"),
-        ReadoutStat.Arrival => Loc.T("Arrival"),
-        ReadoutStat.FrameRate => Loc.T("Frame rate"),
+        ReadoutStat.StopWarning => Loc.T("Arrival"),
+        ReadoutStat.Fps => Loc.T("Frame rate"),
         ReadoutStat.FrameTime => Loc.T("Frame time"),
         ReadoutStat.Objects => Loc.T("Objects"),
         _ => "",
@@ -101,9 +100,9 @@ public static class DeckReadoutText
                 value = s.SailCondition switch
                 {
                     GarleZa.Core.Sim.SolarSail.Condition.Stowed => Loc.T("Stowed"),
-                    GarleZa.Core.Sim.SolarSail.Condition.Vacuum => Loc.T("Needs vacuum"),
-                    GarleZa.Core.Sim.SolarSail.Condition.NoSunlight => s.TooFastForStarlight ? Loc.T("Too fast for starlight") : Loc.T("No starlight"),
-                    GarleZa.Core.Sim.SolarSail.Condition.Shadowed => Loc.T("In shadow"),
+                    GarleZa.Core.Sim.SolarSail.Condition.InAir => Loc.T("Needs vacuum"),
+                    GarleZa.Core.Sim.SolarSail.Condition.Dark => s.TooFastForStarlight ? Loc.T("Too fast for starlight") : Loc.T("No starlight"),
+                    GarleZa.Core.Sim.SolarSail.Condition.Shadow => Loc.T("In shadow"),
                     GarleZa.Core.Sim.SolarSail.Condition.EdgeOn => Loc.T("Edge on"),
                     _ => "",
                 };
@@ -119,7 +118,7 @@ public static class DeckReadoutText
             case ReadoutStat.Periapsis: SplitUnit(TelemetryText.ShortLength(s.PeriapsisAltitude), out value, out unit); return;
             case ReadoutStat.TimeToApoapsis: SplitUnit(TelemetryText.Duration(s.SecondsToApoapsis), out value, out unit); return;
             case ReadoutStat.TimeToPeriapsis: SplitUnit(TelemetryText.Duration(s.SecondsToPeriapsis), out value, out unit); return;
-            case ReadoutStat.OrbitalPeriod: SplitUnit(TelemetryText.Duration(s.PeriodSeconds), out value, out unit); return;
+            case ReadoutStat.Period: SplitUnit(TelemetryText.Duration(s.PeriodSeconds), out value, out unit); return;
             case ReadoutStat.Eccentricity: value = s.Eccentricity.ToString("0.000"); return;
             // Always shown in kPa, unlike air pressure below.
             case ReadoutStat.DynamicPressure: value = (s.DynamicPressurePa / 1000).ToString("F1"); unit = "kPa"; return;
@@ -145,8 +144,8 @@ public static class DeckReadoutText
             case ReadoutStat.Gamma: value = InterstellarReadout.FormatGamma(s.Relativity.Gamma); return;
             case ReadoutStat.ShipClock: SplitUnit(InterstellarReadout.FormatDuration(s.Relativity.ShipElapsedSeconds), out value, out unit); return;
             case ReadoutStat.UniverseClock: SplitUnit(InterstellarReadout.FormatDuration(s.Relativity.UniverseElapsedSeconds), out value, out unit); return;
-            case ReadoutStat.Arrival: value = Loc.T("Too fast to stop"); return;
-            case ReadoutStat.FrameRate: value = s.FramesPerSecond.ToString("F0"); unit = "fps"; return;
+            case ReadoutStat.StopWarning: value = Loc.T("Too fast to stop"); return;
+            case ReadoutStat.Fps: value = s.FramesPerSecond.ToString("F0"); unit = "fps"; return;
             case ReadoutStat.FrameTime: value = s.FrameMilliseconds.ToString("F1"); unit = "ms"; return;
             case ReadoutStat.Objects: value = s.ObjectCount.ToString(); return;
             default: value = ""; return;
