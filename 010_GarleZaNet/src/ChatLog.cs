@@ -102,12 +102,12 @@ internal static class ChatReadMemory
         if (previous is not { } old) { log.ReadSeq = log.LastSeq; return; }
         var absorbedIds = new HashSet<(string FromId, string FromName, string Text)>();
         foreach (var e in old.Log.Snapshot())
-            if (e.Kind == ChatKind.Manual && (e.Seq <= old.Log.ReadSeq || e.FromId == old.OwnId))
+            if (e.Kind == ChatKind.Player && (e.Seq <= old.Log.ReadSeq || e.FromId == old.OwnId))
                 absorbedIds.Add((e.FromId, e.FromName, e.Text));
         // The read marker only moves forward.
         long seq = log.ReadSeq;
         foreach (var e in log.Snapshot())
-            if (e.Kind == ChatKind.Manual &&
+            if (e.Kind == ChatKind.Player &&
                 absorbedIds.Contains((e.FromId, e.FromName, e.Text)))
                 seq = Math.Max(seq, e.Seq);
         log.ReadSeq = seq;

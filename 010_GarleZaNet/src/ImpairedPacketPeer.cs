@@ -48,7 +48,7 @@ public sealed class ImpairedPacketPeer : IRtcPacketPeer
     public PacketPeerStatistics Statistics => _inner.Statistics;
 
     public void StartOffer() => _inner.StartOffer();
-    public bool TryTakeSignal(out RtcSignal? signal) => _inner.TryTakeSignal(out signal);
+    public bool TryTakeSignal(out RtcSignal signal) => _inner.TryTakeSignal(out signal);
     public bool ApplySignal(RtcSignal signal) => _inner.ApplySignal(signal);
 
     public PacketSendResult TrySend(PacketLane lane, ReadOnlySpan<byte> packet)

@@ -327,7 +327,7 @@ public sealed partial class SessionClient
                     // lane-specific handling.
                     var replicationResult = _groupReplication.Receive(_packetSession,
                         RealTime(), header.Lane, packet);
-                    if (replicationResult != ReplicationReceive.Ignored) break;
+                    if (replicationResult != RuntimeContentReceive.NotContent) break;
                     if (header.Lane == PacketLane.Motion)
                     {
                         if (MotionFragments.IsBundle(packet))
@@ -771,7 +771,7 @@ public sealed partial class SessionClient
         // for the next flush.
         while (_authorityStates.TryPeekAcks(_authorityPacket, out int ackLength, out int sent) &&
             _packetSession.TrySendGame(PacketLane.Motion,
-                _authorityPacket.AsSpan(0, ackLength)) == SessionSendResult.Sent)
+                _authorityPacket.AsSpan(0, ackLength)) == PacketSendResult.Sent)
             _authorityStates.CommitAcks(sent);
     }
 

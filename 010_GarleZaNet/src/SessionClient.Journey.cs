@@ -46,7 +46,7 @@ public sealed partial class SessionClient
             if (!_journeyResumeExpected || IsJourney)
                 return false;
             var phase = State;
-            if (phase != Phase.Creating && phase != Phase.Joined)
+            if (phase != Phase.Connecting && phase != Phase.Joined)
                 return false;
             // The wait is reported for at most 30 s after the resume was expected.
             return RealTime.Invoke() - _journeyResumeExpectedAt <= 30;

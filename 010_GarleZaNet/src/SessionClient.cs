@@ -994,7 +994,7 @@ public sealed partial class SessionClient {
 
         // The first join completes only from `JoinRequested`, with the checkpoint installed, a
         // playable session and the welcome still held. Any missing piece waits for a later pump.
-        if (State != Phase.JoinRequested || _checkpointTransfer?.Installed != true ||
+        if (State != Phase.Connecting || _checkpointTransfer?.Installed != true ||
             _packetSession?.CanPlay != true || _checkpointWelcome == null) {
             return;
         }
@@ -1050,7 +1050,7 @@ public sealed partial class SessionClient {
     private void ShowCheckpointProgress(CheckpointTransfer transfer) {
         // Progress is shown only for the first join. A route migration replaces the checkpoint
         // silently while play continues.
-        if (State != Phase.JoinRequested || _routeMigration) {
+        if (State != Phase.Connecting || _routeMigration) {
             return;
         }
 

@@ -6,7 +6,7 @@ using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
 using GarleZa.Persistence;
-using GarleZa.Persistence.SavegameAdapter;
+using static GarleZa.Persistence.SavegameAdapter;
 
 namespace GarleZa.Net;
 
@@ -467,6 +467,9 @@ public sealed partial class SessionHost {
         if (TryQueueAuthorityMessage(peer, personalized)) return;
         peer.Link.Send(personalized.ToJsonString());
     }
+
+    /// <summary>Disposing closes the host.</summary>
+    public void Dispose() => Close();
 
     public void Close() {
         // Close runs once. Later calls return here.

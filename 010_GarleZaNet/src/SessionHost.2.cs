@@ -258,7 +258,7 @@ public sealed partial class SessionHost
 
             // Prediction-group traffic is tried before the ack and input parsing, so its packets
             // are never read as either.
-            if (peer.GroupReplication.Receive(header.Lane, payload) != GroupReplicationPacketResult.NotHandled)
+            if (peer.GroupReplication.Receive(header.Lane, payload) != RuntimeContentReceive.NotContent)
             {
                 continue; // Prediction-group traffic, own form; never pilot input.
             }
@@ -287,7 +287,7 @@ public sealed partial class SessionHost
                 var size = PilotCommandCodec.WriteAck(_authorityPacket.AsSpan(), binding.Address, binding.Acknowledge(receiptCommand.Id));
                 // If the Control lane does not queue the receipt, it goes over the link
                 // instead.
-                if (peer.PacketSession.TrySendGame(PacketLane.Control, _authorityPacket.AsSpan(0, size)) != PacketSendResult.Queued)
+                if (peer.PacketSession.TrySendGame(PacketLane.Control, _authorityPacket.AsSpan(0, size)) != PacketSendResult.Sent)
                 {
                     SendAuthorityPacket(peer.Link, AuthorityReceipt, _authorityPacket.AsSpan(0, size));
                 }

@@ -182,12 +182,12 @@ public sealed partial class SessionHost
             out receipt)) return false;
 
         // Tell the player when an admitted control was rejected or expired.
-        if (peer != null && admission == CommandAdmission.Accepted
+        if (peer != null && admission == CommandAdmission.Recorded
             && receipt.State is CommandState.Rejected or CommandState.Expired)
             NoteDroppedCommand(peer, receipt);
 
         // Any admitted command, including one the queue itself refused, is evidence the pilot's inputs are arriving.
-        if (peer != null && admission == CommandAdmission.Accepted
+        if (peer != null && admission == CommandAdmission.Recorded
             && PilotCommandCodec.TryReadCommand(packet, binding.Address, out var commanded, out _))
             peer.InputArrival.Observe(
                 binding.Inputs.ArrivalSlackSeconds(commanded.Tick),
@@ -302,7 +302,7 @@ public sealed partial class SessionHost
                         _relayPacket, out var length)) break;
                     // A send that is not queued ends this viewer's turn. Its remaining inputs are
                     // not retried, because the relay is cleared below.
-                    if (target.PacketSession.TrySendGame(PacketLane.Motion, _relayPacket.AsSpan(0, length)) != QueuedSendResult.Queued) break;
+                    if (target.PacketSession.TrySendGame(PacketLane.Motion, _relayPacket.AsSpan(0, length)) != PacketSendResult.Sent) break;
                     ForwardedInputPacketsSent++;
                 }
             }

@@ -540,13 +540,13 @@ namespace GarleZa.Net
         private void OperatorLine(string line)
         {
             // Any level other than Silent logs, including levels that get no periodic health line.
-            if (OperatorLog != OperatorLogLevel.Silent)
+            if (OperatorLog != OperatorLogLevel.Quiet)
                 Log?.Invoke(line);
         }
 
         private void LogOperatorEvents(List<SimEvent> events)
         {
-            if (OperatorLog == OperatorLogLevel.Silent)
+            if (OperatorLog == OperatorLogLevel.Quiet)
                 return;
             for (var i = 0; i < events.Count; i++)
                 switch (events[i])

@@ -480,7 +480,7 @@ public static class BlueprintCodec
         if (p.PistonTravelMetres is double pistonTravel && pistonTravel > 0.0) s.Value("pistonTravel", pistonTravel);
         if (p.PistonExtendSpeed is double extendSpeed && extendSpeed > 0.0) s.Value("pistonExtendSpeed", extendSpeed);
         if (p.PistonRetractSpeed is double retractSpeed && retractSpeed > 0.0) s.Value("pistonRetractSpeed", retractSpeed);
-        if (p.PistonDetach != PistonDetachMode.None)
+        if (p.PistonDetach != PistonDetachMode.Off)
             s.Value("pistonDetach", p.PistonDetach == PistonDetachMode.OnIgnition ? "ignition" : "trigger");
         if (p.PistonHeadReleased) s.Value("pistonReleased", true);
         // Turn-to targets are clamped to ±π radians, and hinge limits and speeds go through the
@@ -1023,7 +1023,7 @@ public static class BlueprintCodec
             {
                 "ignition" => PistonDetachMode.OnIgnition,
                 "trigger" => PistonDetachMode.OnTrigger,
-                _ => PistonDetachMode.None,
+                _ => PistonDetachMode.Off,
             };
             bool pistonHeadReleased = OptionalBool(entry, "pistonReleased", false);
             double? hingeTurnsToRad = OptionalNullableDouble(entry, "hingeTurnsTo") is double turnsTo

@@ -20,10 +20,10 @@ public static class BuilderTestFlight
         // terrain and mods from the source when there is one, otherwise from the arguments.
         if (source == null || source.IsPreFlight)
         {
-            world = SavegameAdapter.FreshLaunchWorld(tested.Blueprint, bodyId, structureId, bodyScale: source?.SolarSystemScale ?? scale,
-                terrain: source?.TerrainGeneration ?? GarleZa.Core.Bodies.TerrainGeneration.Legacy,
-                requiredMods: source?.RequiredMods,
-                orbit: orbit, homeSystemId: homeSystemId, source: source);
+            world = SavegameAdapter.FreshLaunchWorld(tested.Blueprint, bodyId, structureId, solarSystemScale: source?.SolarSystemScale ?? scale,
+                terrainGeneration: source?.TerrainGeneration ?? GarleZa.Core.Bodies.TerrainGeneration.Legacy,
+                contentMods: source?.RequiredMods,
+                orbit: orbit, homeSystemId: homeSystemId, groundOf: source);
         }
         else
         {

@@ -25,11 +25,11 @@ public static partial class CustomInstrumentCodec
     /// <summary>Action ids by kind: the tokens a window file may use for a button.</summary>
     private static readonly (string Id, HudActionKind Kind)[] Actions =
     [
-        ("stage", HudActionKind.ActivateStage),
+        ("stage", HudActionKind.Stage),
         ("toggleSas", HudActionKind.ToggleSas),
         ("toggleRcs", HudActionKind.ToggleRcs),
         ("toggleEngines", HudActionKind.ToggleEngines),
-        ("warpTo", HudActionKind.WarpToEvent),
+        ("warpTo", HudActionKind.WarpTo),
         ("openMap", HudActionKind.OpenMap),
         ("programSignal", HudActionKind.ProgramSignal),
     ];
@@ -427,7 +427,7 @@ public static partial class CustomInstrumentCodec
         // ignored.
         switch (action)
         {
-            case HudActionKind.WarpToEvent:
+            case HudActionKind.WarpTo:
                 if (!TryParseEvent(String(node, "event"), out var evt))
                 {
                     warnings.Add(Loc.F<int>("Button {0} warps to an unknown event and was skipped.", number));

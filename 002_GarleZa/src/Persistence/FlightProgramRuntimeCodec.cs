@@ -117,8 +117,8 @@ public static class FlightProgramRuntimeCodec
             ["sourceParts"] = SortedIds(transfer.SourcePartIds),
             ["destinationParts"] = SortedIds(transfer.DestPartIds)
         };
-        // Omitted for LiquidFuel, the default; anything else makes it explicit.
-        if (transfer.Kind != TransferResource.LiquidFuel)
+        // Omitted for Fuel, the default; anything else makes it explicit.
+        if (transfer.Kind != TransferResource.Fuel)
             node["resource"] = transfer.Kind.ToString();
         return node;
     }
@@ -153,7 +153,7 @@ public static class FlightProgramRuntimeCodec
         {
             VesselId = RequiredText(node, "vessel"),
             Kind = node["resource"] == null
-                ? TransferResource.LiquidFuel
+                ? TransferResource.Fuel
                 : EnumValue<TransferResource>(node, "resource"),
             SourceTankInstanceId = source,
             DestTankInstanceId = destination,

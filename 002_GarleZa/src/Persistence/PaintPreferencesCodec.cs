@@ -18,7 +18,7 @@ public static class PaintPreferencesCodec
             ["color"] = AotJson.V((long)p.ColorArgb),
             ["secondaryColor"] = AotJson.V((long)p.SecondaryColorArgb),
             ["stabilizer"] = AotJson.V(p.StabilizerStrength),
-            ["stabilizerMode"] = AotJson.V(p.StabilizerMode == StabilizerMode.String ? "rope" : "streamline"),
+            ["stabilizerMode"] = AotJson.V(p.StabilizerMode == StabilizerMode.Rope ? "rope" : "streamline"),
             ["postCorrection"] = AotJson.V(p.PostCorrection),
             ["finishLine"] = AotJson.V(p.FinishLine),
             ["shapeSnap"] = AotJson.V(p.ShapeSnap),
@@ -58,7 +58,7 @@ public static class PaintPreferencesCodec
         if (Num(o, "stabilizer") is { } s) p.StabilizerStrength = s;
         // Unlike the guarded fields, this is always assigned. A missing or unknown value becomes
         // Streamline, not the constructor default.
-        p.StabilizerMode = Str(o, "stabilizerMode") == "rope" ? StabilizerMode.String : StabilizerMode.Streamline;
+        p.StabilizerMode = Str(o, "stabilizerMode") == "rope" ? StabilizerMode.Rope : StabilizerMode.Streamline;
         if (Bool(o, "postCorrection") is { } pc) p.PostCorrection = pc;
         if (Bool(o, "finishLine") is { } fl) p.FinishLine = fl;
         if (Bool(o, "shapeSnap") is { } sn) p.ShapeSnap = sn;

@@ -102,8 +102,7 @@ public static partial class SavegameAdapter
             WorldState craftWorld = FromSavegame(
                 envelope,
                 systemId == world.Galaxy.CurrentSystemId ? LoadedSystemOf(world) : null,
-                scientificCatalogPreflight: false,
-                unsignedOwnerGeometryPreflight: false);
+                restoreTerrain: false);
             // A missing vessel means the rebuild dropped it, and throwing here rejects the whole
             // save rather than skipping one entry.
             Vessel? crafted = craftWorld.ById(entry.Id);

@@ -194,8 +194,8 @@ public static partial class SavegameCodec
             // the later row wins.
             var missionId = missionIdNode.GetValue<string>();
             var statusText = row["status"]?.GetValue<string>();
-            var status = MissionStatus.Active;
-            // Matching ignores case. A missing or unrecognised status leaves the mission Active.
+            var status = MissionStatus.InProgress;
+            // Matching ignores case. A missing or unrecognised status leaves the mission InProgress.
             if (statusText != null && System.Enum.TryParse(statusText, true, out MissionStatus parsed)) status = parsed;
             var satisfied = new HashSet<string>();
             if (row["satisfied"]?.AsArray() is { } saved)

@@ -752,7 +752,7 @@ public static class CoevalPopulation
 
 		mass[0] = hottest.Mass;
 		logL[0] = hottest.LogLuminosity;
-		temperature[0] = hottest.TemperatureK;
+		temperature[0] = hottest.Temperature;
 		Array.Copy(OStarMass, 0, mass, 1, OStarMass.Length);
 		Array.Copy(OStarLogL, 0, logL, 1, OStarLogL.Length);
 		Array.Copy(OStarTemperature, 0, temperature, 1, OStarTemperature.Length);

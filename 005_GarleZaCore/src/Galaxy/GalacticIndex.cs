@@ -197,7 +197,7 @@ public static class GalacticIndex
         var radius = 8d;
         while (true)
         {
-            catalog.QueryCircleInto(originLightYears, radius, nearby, catalog.Systems.Count, includeFeatured: true);
+            catalog.QueryCircleInto(originLightYears, radius, nearby, catalog.Systems.Count);
             // Stop at strictly more than asked, so dropping the solar system below still leaves
             // enough. The radius runs 8, 16, 32 … and stops once past one billion, after 28
             // queries at most.

@@ -357,8 +357,7 @@ public static class GalaxyCorePlanets
             defs.Add(ProceduralStarSystemGenerator.KnownPlanet(
                 StarSystemBodyIds.Planet(systemId, id), ProceduralStarSystemGenerator.PlanetName(holeName, added), holeId,
                 radius, ProceduralStarSystemGenerator.SurfaceGravityFromDensity(density, radius),
-                new BodyOrbitDef(periapsis, apoapsis, phase, asc, true), hostSurface, knownDatasheet: true,
-                authoredMu: null, authoredSpinPeriod: null));
+                new BodyOrbitDef(periapsis, apoapsis, phase, asc, true), hostSurface));
 
             // The spacing state updates only after a planet is accepted.
             previousApoapsis = apoapsis;

@@ -147,7 +147,7 @@ public static class GalaxyWashBaker
                 }
                 // the map itself carries the detailed per-texel light
                 var (r, g, b, a) = WashOf(galaxy, light,
-                    detail.At(offset, texelLightYears), gain,
+                    GalaxyDetail.At(detail, offset, texelLightYears), gain,
                     lightYearsPerPixel, pixelScale);
                 // Zero-alpha texels stay at the zero the buffer already holds.
                 if (!(a > 0)) continue;

@@ -449,7 +449,7 @@ public static partial class InterstellarFlightResolver
     {
         if (world.Vessels.Count == 0 || !world.Galaxy.IsInterstellar(world.ActiveVesselId)) return;
         var state = world.ActiveVessel.State;
-        if (!state.SasEnabled || !state.SasTargetValid || state.SasMode == SasHoldMode.Off) return;
+        if (!state.SasEnabled || !state.SasTargetValid) return;
         if (!double.IsFinite(state.SasTargetAngle)) return;
         state.Angle = Angles.WrapPi(state.SasTargetAngle);
         state.AngularVelocity = 0;
@@ -1196,7 +1196,7 @@ public static partial class InterstellarFlightResolver
             GalacticCatalog.Default.Systems.Count);
         // Results are capped at 1600; the selected target is left out here and tested separately.
         GalacticCatalog.Default.QueryCircleInto(centre, candidateRadius, candidates,
-            maximumResults: 1600, includeSelection: false);
+            maximum: 1600);
 
         var radii = _arrivalCandidateRadii ??= new List<double>(candidates.Capacity);
         radii.Clear();
@@ -1209,7 +1209,7 @@ public static partial class InterstellarFlightResolver
             // Generated stars are queried in the square bounding the circle.
             var query = new Vec2D(candidateRadius, candidateRadius);
             ProceduralGalaxySampler.QueryInteractiveInto(centre - query, centre + query,
-                proceduralCandidates, maximumResults: 1600);
+                proceduralCandidates, maximum: 1600);
         }
         else
             proceduralCandidates.Clear();
@@ -1828,7 +1828,7 @@ public static partial class InterstellarFlightResolver
     private static Vec2D EngineDirection(Vessel vessel, VesselPoseSnapshot pose,
         in VesselBlueprintRuntimeInfo.EngineThrustUnit unit) => VesselCollisionGeometry.BodyLocalToWorld(
         pose.TransformBodyPose(unit.Part.InstanceId, unit.RestBodyPosition,
-            EngineGimbal.Rotate(unit.RestBodyDirection, ThrustGimbal.CentreFor(vessel.State, in unit))).Direction,
+            EngineGimbal.Rotate(unit.RestBodyDirection, ThrustGimbal.CentreFor(vessel.State, in unit))).direction,
         vessel.State.Angle);
 
     // A directionless resultant (opposing engines) has no axis to steer along;

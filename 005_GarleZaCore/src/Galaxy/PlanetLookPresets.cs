@@ -118,7 +118,7 @@ public static class PlanetLookPresets
         var rolls = PlanetLooks.Rolls.Draw(random) with { Air = airless ? 1 : 0 };
         var look = PlanetLooks.Dress(
             body, archetype, meanDensity, TypicalEquilibriumK(archetype), !airless,
-            seed, rolls: rolls, rings: body.Appearance?.Rings);
+            seed, giantIndex: 0, rolls: rolls, rings: body.Appearance?.Rings);
         var lookAppearance = look.Appearance;
         var appearance = body.Appearance;
         var art = lookAppearance.GeneratedArt;

@@ -185,7 +185,7 @@ namespace GarleZa.Core.Galaxy
 
         private static BodyDef Greenhouse(Context c)
         {
-            double hueDeg = GeneratedColour.ToHsv(c.Disc).H;
+            double hueDeg = GeneratedColour.ToHsv(c.Disc).Hue;
             uint ocean = GeneratedColour.Hsv(hueDeg - c.Between(14, 20),
                 c.Between(0.55, 0.7), c.Between(0.42, 0.52), 255);      // acid/methane
             uint seaDeep = GeneratedColour.Hsv(hueDeg - c.Between(10, 16),
@@ -260,7 +260,7 @@ namespace GarleZa.Core.Galaxy
                 : GeneratedColour.Hsv(c.Between(28, 42), c.Between(0.35, 0.5), c.Between(0.45, 0.6), 255);
             uint plainsDeep = GeneratedColour.Hsv(c.Between(22, 36), c.Between(0.25, 0.4), c.Between(0.45, 0.58), 255);
             uint plainsDark = GeneratedColour.Hsv(c.Between(18, 30), c.Between(0.3, 0.45), c.Between(0.28, 0.38), 255);
-            double hueDeg = GeneratedColour.ToHsv(c.Disc).H;
+            double hueDeg = GeneratedColour.ToHsv(c.Disc).Hue;
             uint ocean = GeneratedColour.Hsv(hueDeg + c.Between(-4, 2), c.Between(0.5, 0.62), c.Between(0.72, 0.82), 255);
             uint seaDeep = GeneratedColour.Hsv(hueDeg + c.Between(4, 10), c.Between(0.75, 0.85), c.Between(0.16, 0.26), 255);
             uint seaShallow = GeneratedColour.Hsv(c.Between(38, 46), c.Between(0.3, 0.42), c.Between(0.72, 0.82), 255);

@@ -31,7 +31,7 @@ internal static partial class PlanetLooks
         }
 
         // Only rocky worlds drawn as plain rock and without a gas envelope are redrawn.
-        bool rocky = archetype is PlanetArchetype.Terrestrial or PlanetArchetype.Desert
+        bool rocky = archetype is PlanetArchetype.Temperate or PlanetArchetype.Desert
                             or PlanetArchetype.SuperEarth;
         bool plainRock = art.Style is "desert" or "badlands" or "cratered";
         if (!rocky || !plainRock || body.Gas is not null) return body;
@@ -140,7 +140,7 @@ internal static partial class PlanetLooks
         // shift of -4 and half of CoolSaturationGain.
         for (int i = 0; i < delivered.Length; i++)
             delivered[i] = cool > 0
-                ? GeneratedColour.Shift(art.Colors[i], -8 * cool, CoolSaturationGain * cool)
+                ? GeneratedColour.Shift(art.Colors[i], -8 * cool, CoolSaturationGain * cool, 0)
                 : StellarPalette.Ground(art.Colors[i], hostTemperatureK);
         return art.WithLook(colors: delivered);
     }

@@ -79,7 +79,7 @@ internal static partial class PlanetLooks
     /// <param name="Storms">Storm strength.</param>
     /// <param name="Turbulence">Turbulence strength.</param>
     /// <param name="Vortex">Vortex strength.</param>
-    private readonly record struct GasLook(
+    private record struct GasLook(
         uint Zone,
         uint Belt,
         uint Accent,

@@ -184,7 +184,7 @@ internal static partial class PlanetLooks
         }
         var tracker = _varietyTracker ?? new VarietyTracker();
         // Moons of one parent share one deck tracker.
-        return VaryCloudy(moon, art, seed, tracker.For(MoonKey(moon.ParentId) + "/deck"), banded: false);
+        return VaryCloudy(moon, art, seed, tracker.For(MoonKey(moon.ParentId) + "/deck"), strongColourPull: false);
     }
 
     /// <summary>

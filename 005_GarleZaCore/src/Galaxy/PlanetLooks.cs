@@ -393,8 +393,8 @@ internal static partial class PlanetLooks
             PlanetArchetype.HotRock => HotRock(context),
             PlanetArchetype.Desert => Desert(context),
             PlanetArchetype.Greenhouse => Greenhouse(context),
-            PlanetArchetype.Temperate => Temperate(context, ocean: false),
-            PlanetArchetype.OceanWorld => Temperate(context, ocean: true),
+            PlanetArchetype.Temperate => Temperate(context, oceanWorld: false),
+            PlanetArchetype.OceanWorld => Temperate(context, oceanWorld: true),
             PlanetArchetype.IceWorld => Ice(context),
             PlanetArchetype.SuperEarth => SuperEarth(context),
             PlanetArchetype.CarbonWorld => Carbon(context),
@@ -458,7 +458,7 @@ internal static partial class PlanetLooks
 
         uint? sky = atmosphere is not null
             ? moonLava
-                ? GeneratedColour.Hsv(GeneratedColour.ToHsv(glow).H - 8,
+                ? GeneratedColour.Hsv(GeneratedColour.ToHsv(glow).Hue - 8,
                     TidalLavaSkySaturation, TidalLavaSkyValue)
                 : DaySky(glow, c.Disc)
             : null;
@@ -502,7 +502,7 @@ internal static partial class PlanetLooks
         return c.Planet with
         {
             Atmosphere = atmosphere,
-            Terrain = Terrain(HotRockTerrain, c),
+            Terrain = Terrain(HotRockTerrain, c, 0),
             ThermalEnvironment = c.EquilibriumK >= HotSurfaceMinimumK ? SurfaceHeat(MercuryScaledFlux(c.EquilibriumK)) : null,
             Appearance = new BodyAppearance
             {

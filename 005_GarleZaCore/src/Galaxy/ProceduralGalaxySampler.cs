@@ -76,7 +76,7 @@ namespace GarleZa.Core.Galaxy
             double cellSize = VisualCellSize(lightYearsPerPixel);
             // Only this coarse visual path trims to the budget. The interactive and explicit-level
             // queries pass false.
-            GalaxyStarField.MilkyWay.QueryAtLevel(minLightYears, maxLightYears, cellSize, output, maximum, trimForBudget: true);
+            GalaxyStarField.MilkyWay.QueryAtLevel(minLightYears, maxLightYears, cellSize, output, maximum, allowVisualCoarsening: true);
         }
 
         /// <summary>Query the explorable leaf cells (<see cref="InteractiveCellSizeLightYears"/>) in the viewport, bounded by <paramref name="maximum"/>.</summary>
@@ -87,7 +87,7 @@ namespace GarleZa.Core.Galaxy
             if (maximum <= 0) return;
 
             output.EnsureCapacity(Math.Min(maximum, 1400));
-            GalaxyStarField.MilkyWay.QueryAtLevel(minLightYears, maxLightYears, InteractiveCellSizeLightYears, output, maximum, trimForBudget: false);
+            GalaxyStarField.MilkyWay.QueryAtLevel(minLightYears, maxLightYears, InteractiveCellSizeLightYears, output, maximum, allowVisualCoarsening: false);
         }
 
         /// <summary>Query the existing cells of the given visual level in the viewport.
@@ -103,7 +103,7 @@ namespace GarleZa.Core.Galaxy
                 return;
 
             output.EnsureCapacity(Math.Min(maximum, 20_000));
-            GalaxyStarField.MilkyWay.QueryAtLevel(minLightYears, maxLightYears, cellSizeLightYears, output, maximum, trimForBudget: false);
+            GalaxyStarField.MilkyWay.QueryAtLevel(minLightYears, maxLightYears, cellSizeLightYears, output, maximum, allowVisualCoarsening: false);
         }
 
         /// <summary>

@@ -557,11 +557,11 @@ public static class ProceduralStarSystemGenerator
     {
         if (planet.Orbit is not { } orbit || StarSystemBodyIds.LocalId(planet.Id) is not { } hostLocal)
             return;
-        KnownPlanetTraits traits = KnownPlanetTraits.Of(planet.Id, planet.Radius, planet.SurfaceGravity, orbit, host, archetype: archetype);
+        KnownPlanetTraits traits = KnownPlanetTraits.Of(planet.Id, planet.Radius, planet.SurfaceGravity, orbit, host, authoredArchetype: archetype);
         double semiMajorAxis = (orbit.Periapsis + orbit.Apoapsis) / 2;
         // Only giant archetypes beyond 0.5 AU × cbrt(M) get moons; for 8 solar masses that is 1
         // AU.
-        if (traits.Archetype is not (PlanetArchetype.SaturnLike or PlanetArchetype.JupiterLike or PlanetArchetype.IceGiant)
+        if (traits.Archetype is not (PlanetArchetype.WarmGiant or PlanetArchetype.ColdGiant or PlanetArchetype.HotJupiter or PlanetArchetype.PuffySaturn or PlanetArchetype.IceGiant)
             || semiMajorAxis / Au < KnownMoonMinimumAu * DeterministicMath.Cbrt(Math.Max(host.MassSolar, 0)))
             return;
         // e = (ra - rp) / (ra + rp), so 8 and 12 AU give 0.2. The guard avoids dividing by zero.

@@ -99,7 +99,7 @@ namespace GarleZa.Core.Galaxy
                 dropped.Add(new StarSystemEditDrop(
                     pass.BlameLayer,
                     layer.SourceId,
-                    isRemoval: false,
+                    IsRemoval: false,
                     pass.BlamePatch,
                     LocalIdOf(patch) ?? "",
                     NameOf(patch),

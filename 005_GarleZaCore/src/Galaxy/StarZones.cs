@@ -138,7 +138,7 @@ public readonly record struct StarZones(HabitableZone.Range? Habitable, double? 
     {
         ArgumentNullException.ThrowIfNull(system);
         ArgumentNullException.ThrowIfNull(host);
-        if (HabitableZoneLayout.Of(system, boundaryMetres, rainsRead: false).Around(host) is not { } z)
+        if (HabitableZoneLayout.Of(system, boundaryMetres).Around(host) is not { } z)
             return null;
         return new MapZone(z.InnerMetres, z.OuterMetres, z.Stable);
     }

@@ -264,8 +264,8 @@ public static class CargoBayResolver
 			{
 				child.Kind =
 					HasCommandOrCrew(child.Blueprint, child.State)
-						? VesselKind.Crewed
-						: VesselKind.Probe;
+						? VesselKind.Player
+						: VesselKind.Debris;
 				child.ContactPersistent = true;
 				child.Rails = null;
 			}
@@ -452,7 +452,7 @@ public static class CargoBayResolver
 				false
 			)
 			{
-				Kind = HasCommandOrCrew(pieceBlueprint, state) ? VesselKind.Crewed : VesselKind.Probe,
+				Kind = HasCommandOrCrew(pieceBlueprint, state) ? VesselKind.Player : VesselKind.Debris,
 				ContactPersistent = true,
 				Rails = null,
 				Stages = StageOps.FilterTo(originalStages, ids, false),
@@ -660,7 +660,7 @@ public static class CargoBayResolver
 			// overlapping craft ends the scan.
 			if (fitsInside && cohort.HoldsContent)
 			{
-				if (other.Kind is VesselKind.Crewed or VesselKind.Probe)
+				if (other.Kind is VesselKind.Player or VesselKind.Debris)
 					capturable.Add(other);
 			}
 			else if (overlaps)

@@ -93,8 +93,22 @@ public sealed class ControlInput
         RenameCrewMemberId != null || CrewSidearmDamageMemberId != null || ProgramSignalName != null
         || ProgramParameterName != null || ProgramPauseRequest != null || ProgramTakeOverRequested;
 
+    /// <summary>An edge that commands the vessel itself (throttle, controls or parts), not just records.</summary>
+    public bool HasVesselCommand => HasThrottleEdge || HasPhysicalControlEdge || HasWorldEdge;
+
     /// <summary>Any edge at all is waiting, throttle included.</summary>
     public bool HasPendingEdge => HasThrottleEdge || HasPhysicalControlEdge || HasWorldEdge || HasBookkeepingEdge;
+
+    /// <summary>
+    /// The engine master key: toggles the engines, and an ignition (engines off) also sets the
+    /// throttle, full when <paramref name="ignitionFullThrottle"/>, else kept where it is, unless a
+    /// throttle is already requested.
+    /// </summary>
+    public void PressEngineToggle(VesselState state, bool ignitionFullThrottle)
+    {
+        EngineToggle = true;
+        if (!state.EngineOn) ThrottleAbsolute ??= ignitionFullThrottle ? 1.0 : state.Throttle;
+    }
 
     /// <summary>Drops every one-shot edge; held and SAS axes stay.</summary>
     public void ClearEdges()

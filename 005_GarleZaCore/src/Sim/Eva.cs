@@ -109,6 +109,13 @@ public enum EvaBuildRefusal : byte
     StagingUnavailable,
     MissingPart,
     NotYourSuit,
+    VesselDockingLocked,
+    OversizedDraft,
+    CraftLimitExceeded,
+    DraftOriginalStale,
+    PartLocked,
+    LimitReached,
+    PersistenceClaimChanged,
 }
 
 /// <summary>

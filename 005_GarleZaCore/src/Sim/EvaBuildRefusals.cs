@@ -166,6 +166,21 @@ public static class EvaBuildRefusals {
                 Loc.T("Invalid build position or motion."),
             EvaBuildRefusal.RopeEndsFree =>
                 Loc.T("Tie both ends of each rope to new parts built here."),
+            EvaBuildRefusal.EvaActionInvalid => Loc.T("That action is not possible here."),
+            EvaBuildRefusal.OverlapsSuit => Loc.T("An astronaut is in the way."),
+            EvaBuildRefusal.PushedIntoSurface => Loc.T("Would push the craft into the ground."),
+            EvaBuildRefusal.OrientationOutOfReach => Loc.T("Too far away to turn this part."),
+            EvaBuildRefusal.ImportGroupInvalid => Loc.T("The imported parts do not fit together."),
+            EvaBuildRefusal.StagingUnavailable => Loc.T("The build cannot be tried right now."),
+            EvaBuildRefusal.MissingPart => Loc.T("A part of this edit is missing."),
+            EvaBuildRefusal.NotYourSuit => Loc.T("That astronaut is not yours."),
+            EvaBuildRefusal.VesselDockingLocked => Loc.T("The craft is docking. Try again after."),
+            EvaBuildRefusal.OversizedDraft => Loc.T("This build is too large."),
+            EvaBuildRefusal.CraftLimitExceeded => Loc.T("Too many craft in this world."),
+            EvaBuildRefusal.DraftOriginalStale => Loc.T("The craft changed since this edit was drafted."),
+            EvaBuildRefusal.PartLocked => Loc.T("This part is locked."),
+            EvaBuildRefusal.LimitReached => Loc.T("A build limit is reached."),
+            EvaBuildRefusal.PersistenceClaimChanged => Loc.T("The craft's owner changed."),
             _ => "",
         };
 }

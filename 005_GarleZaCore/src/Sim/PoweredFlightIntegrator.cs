@@ -65,6 +65,27 @@ public static partial class PoweredFlightIntegrator
         return (top > 0 && AtmosphereAltitude(vessel) < top) || WaterDisplacement.IsNearWater(vessel) || vessel.TouchingSurface;
     }
 
+    /// <summary>
+    /// Moves a free-flying vessel's joints for <paramref name="dt"/> seconds where no other step
+    /// does (between stars): servos toward their set angles, unlocked joints coasting and damping.
+    /// </summary>
+    public static void StepFreeSpaceJoints(WorldState world, Vessel vessel, double dt)
+    {
+        if (!(dt > 0) || vessel.Blueprint is null) return;
+        ArticulatedJointControl.StepServoTargets(vessel, dt, world.SimEvents);
+        ArticulatedJointControl.StepUnlockedJoints(vessel, dt);
+    }
+
+    /// <summary>
+    /// How far ahead (s) to draw a vessel so it moves smoothly between steps: background debris is
+    /// integrated in batches, so it is led by the seconds its integration still owes
+    /// (<see cref="Vessel.BackgroundDebrisIntegrationSeconds"/>); everything else is drawn where it is.
+    /// </summary>
+    public static double BackgroundDebrisRenderLeadSeconds(Vessel vessel, bool background)
+        => background && vessel.Kind == VesselKind.Debris && !vessel.Sleeping && !vessel.Pinned
+            ? Math.Max(0.0, vessel.BackgroundDebrisIntegrationSeconds)
+            : 0.0;
+
     /// <summary>The active vessel burns (engines or sail) while time runs faster than real time.</summary>
     public static bool WarpedBurn(WorldState world, Vessel vessel)
         => world.TimeScale > 1.0 && (VesselFuel.IsThrusting(vessel) || SolarSail.Drives(world, vessel));

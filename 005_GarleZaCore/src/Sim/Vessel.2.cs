@@ -10,10 +10,10 @@ public enum VesselKind
     Debris,
     Asteroid,
     Astronaut,
-    // Names other files give these kinds: a flown craft (crewed or probe) is a Player vessel,
-    // a crew member on EVA is an Astronaut.
-    Rocket = Player, Craft = Player, Probe = Player, Vessel = Player, Rover = Player, Ship = Player,
-    Vehicle = Player, PlayerRocket = Player, Crewed = Player, CrewedRocket = Player, Spacecraft = Player,
+    // Names other files give these kinds: the flown craft is a Player vessel, a crew member on
+    // EVA is an Astronaut.
+    Rocket = Player, Craft = Player, Vessel = Player, Ship = Player,
+    Vehicle = Player, PlayerRocket = Player, CrewedRocket = Player, Spacecraft = Player,
     Eva = Astronaut, EVA = Astronaut, Suit = Astronaut, EvaSuit = Astronaut, CrewEvaSuit = Astronaut, Spacesuit = Astronaut,
 }
 

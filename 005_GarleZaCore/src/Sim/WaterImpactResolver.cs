@@ -149,6 +149,19 @@ internal static class WaterImpactResolver {
             }
         }
 
+        /// <summary>
+        /// Stamps every part now wetted as wet for the next pass, with no splash, so a vessel
+        /// placed or moved into the water does not splash on arrival.
+        /// </summary>
+        internal void MarkCurrentContactsWet(Vessel vessel) {
+            EnsureLayout(vessel);
+            if (!ReferenceEquals(_body, vessel.PrimaryBody)) { Array.Clear(_lastWet); _body = vessel.PrimaryBody; }
+            var contacts = vessel.WaterWork!.PartContacts;
+            for (int c = 0; c < contacts.Length; c++)
+                if (contacts[c].Area >= 0.01 && contacts[c].Fraction > EntryFraction)
+                    _lastWet[contacts[c].PartIndex] = _pass;
+        }
+
         private bool IsWet(string id) =>
             _parts is not null && _parts.TryIndexOf(id, out int index)
             && _lastWet[index] == _pass;

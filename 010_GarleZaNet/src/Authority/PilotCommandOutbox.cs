@@ -129,7 +129,7 @@ public sealed class PilotCommandOutbox
         while (sent < MaximumSendsPerPump &&
             TryWriteNext(now, _packet, out ulong id, out int length) &&
             session.TrySendGame(PacketLane.Control, _packet.AsSpan(0, length)) ==
-                GamePacketSendResult.Sent)
+                PacketSendResult.Sent)
         {
             MarkSent(id, now);
             sent++;

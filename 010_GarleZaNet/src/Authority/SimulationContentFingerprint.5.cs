@@ -61,12 +61,12 @@ internal static partial class SimulationContentFingerprint
         w.Leave();
     }
 
-    internal static void WriteResourceRegionPlan(ContentHashWriter w, GarleZa.Core.Bodies.ResourceRegionPlan value)
+    internal static void WriteResourceRegionPlan(ContentHashWriter w, GarleZa.Core.Colony.ResourceRegionPlan value)
     {
         w.Bool(value is not null);
         if (value is null) return;
         w.Enter();
-        w.String(nameof(GarleZa.Core.Bodies.ResourceRegionPlan));
+        w.String(nameof(GarleZa.Core.Colony.ResourceRegionPlan));
         // Enums are hashed by their numeric value, not their name. Renumbering or reordering enum
         // members changes the fingerprint, while renaming a member does not.
         w.Long((int)value.Mode);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Career;
+using GarleZa.Core.Colony;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket.Parts;

@@ -282,7 +282,7 @@ internal static partial class SimulationContentFingerprint
         w.Leave();
     }
 
-    internal static void WriteAuthoredResourceRegion(ContentHashWriter w, global::GarleZa.Core.Bodies.AuthoredResourceRegion value)
+    internal static void WriteAuthoredResourceRegion(ContentHashWriter w, global::GarleZa.Core.Colony.AuthoredResourceRegion value)
     {
         w.Bool(value is not null);
         if (value is null)

@@ -30,7 +30,7 @@ public static class NatClassifier
 
         if (observed.Count == 0)
         {
-            return new NatAssessment(NatKind.UdpBlocked, false, ProbeStatus.Fail,
+            return new NatAssessment(NatKind.Blocked, false, ProbeStatus.Fail,
                 Loc.T("No STUN server answered over UDP."),
                 Loc.T("UDP looks blocked (a strict firewall, a school or work network, or a VPN). Direct connections will not work, so multiplayer falls back to the slower relay."));
         }
@@ -78,7 +78,7 @@ public static class NatClassifier
 
         // Any difference in port or address lands here. The summary only says which of the two
         // changed.
-        return new NatAssessment(NatKind.Symmetric, portPreserved, ProbeStatus.Warn,
+        return new NatAssessment(NatKind.PerDestination, portPreserved, ProbeStatus.Warn,
             addressStable
                 ? Loc.T("Behind a NAT that picks a new public port for every destination (symmetric).")
                 : Loc.T("The public address changes with the destination (several exits, or carrier-grade NAT)."),

@@ -7,7 +7,7 @@ using System.Text;
 namespace GarleZa.Net.Transport;
 
 /// <summary>libdatachannel transport for WebRTC native targets.</summary>
-public sealed class RtcPacketPeer : IRtcPacketPeer, IContinuationAwarePacketPeer
+public sealed partial class RtcPacketPeer : IRtcPacketPeer, IContinuationAwarePacketPeer
 {
     /// <summary>
     /// LaneCount is also the width of the _openChannels bitmask, one bit per lane. MaxSignals caps

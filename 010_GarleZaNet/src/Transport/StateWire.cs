@@ -27,7 +27,7 @@ internal static class StateFrameCodec
 	/// Worst-case header size. Frame buffers and the message limit are checked against this bound,
 	/// not against the header actually written.
 	/// </summary>
-	internal const int HeaderBytes = 1 + 1 + WireVarint.MaximumSize + 8 + WireVarint.MaximumSize + WireVarint.MaximumSize + WireVarint.MaximumSize + 4;
+	internal const int HeaderBytes = 1 + 1 + WireVarint.MaximumBytes + 8 + WireVarint.MaximumBytes + WireVarint.MaximumBytes + WireVarint.MaximumBytes + 4;
 	private const byte Mark = 213;
 	private const byte KindFlag = 1;
 	internal const int AckHeaderBytes = 5;
@@ -426,7 +426,7 @@ internal static class StateFrameCodec
 	{
 		// Reserves room for the worst-case encoding, then advances only by the bytes actually
 		// written.
-		var span = writer.GetSpan(1 + WireVarint.MaximumSize * 2);
+		var span = writer.GetSpan(1 + WireVarint.MaximumBytes * 2);
 		span[0] = CopyOperation;
 		int offset = 1;
 		offset += WireVarint.Write(span[offset..], (ulong)source);
@@ -436,7 +436,7 @@ internal static class StateFrameCodec
 
 	private static void WriteLiteral(ArrayBufferWriter<byte> writer, ReadOnlySpan<byte> literal)
 	{
-		var span = writer.GetSpan(1 + WireVarint.MaximumSize + literal.Length);
+		var span = writer.GetSpan(1 + WireVarint.MaximumBytes + literal.Length);
 		span[0] = LiteralOperation;
 		int header = 1 + WireVarint.Write(span[1..], (ulong)literal.Length);
 		literal.CopyTo(span[header..]);

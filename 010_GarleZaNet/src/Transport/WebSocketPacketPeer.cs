@@ -252,9 +252,9 @@ public sealed class WebSocketPacketPeer : IPacketPeer
     /// </summary>
     private static PacketQueue[] CreateQueues(int capacity) =>
     [
-        new(capacity, 1_200, dropOldest: false, maxResends: 64),
-        new(Math.Min(capacity, 64), 1_200, dropOldest: true, maxResends: int.MaxValue),
-        new(capacity, 1_200, dropOldest: false, maxResends: 64),
+        new(capacity, 1_200, replaceOldest: false),
+        new(Math.Min(capacity, 64), 1_200, replaceOldest: true),
+        new(capacity, 1_200, replaceOldest: false),
     ];
 
     private static bool TryDequeue(PacketQueue[] queues, Span<byte> destination, out PacketLane lane, out int length)
