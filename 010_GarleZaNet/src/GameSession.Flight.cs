@@ -146,3 +146,60 @@ public sealed partial class GameSession
         IsSpectating && SpectatingPeerId is { } watched ? PlayerName(watched)
             : World.HasActiveVessel ? PilotOf(World.ActiveVessel) : null;
 }
+
+/// <summary>Deleting, renaming and repainting craft in a shared world, and the warp step.</summary>
+public sealed partial class GameSession
+{
+    /// <summary>Why this player may not delete the craft, or null: the host and co-hosts delete any, others only their own that nobody else flies.</summary>
+    public string? VesselDeletionRefusal(Vessel vessel)
+    {
+        if (!IsNetworked || IsAdmin) return null;
+        var owners = OwnersOf(vessel);
+        bool mine = MyKey is { } me && CraftLockPolicy.Contains(owners, me);
+        return (owners.Count > 0 && !mine) || PilotPeerOf(vessel) != null ? OnlyYourOwnCraft : null;
+    }
+
+    public string? BulkDeletionRefusal(Vessel vessel) => VesselDeletionRefusal(vessel);
+
+    /// <summary>A craft the map may not put in a bulk selection: one this player could not delete.</summary>
+    public string? BulkSelectionRefusal(Vessel vessel) => VesselDeletionRefusal(vessel);
+
+    /// <summary>Whether this player may rename or repaint the craft: the host asks its own rule, others need to own it or be an admin.</summary>
+    public bool CanEditAppearance(Vessel vessel, bool? admin = null)
+    {
+        if (!IsNetworked) return true;
+        if (Host != null) return Host.VesselAppearanceRefusal(NetProtocol.HostPeerId, vessel.Id) == null;
+        var owners = OwnersOf(vessel);
+        return (admin ?? IsAdmin) || owners.Count == 0 || (MyKey is { } me && CraftLockPolicy.Contains(owners, me));
+    }
+
+    /// <summary>Publishes a craft's name, icon and color after this player changed them.</summary>
+    public void ShareAppearance(Vessel vessel)
+    {
+        if (Host != null) Host.SetVesselAppearance(vessel.Id, vessel.Name, vessel.MapIconOverride, vessel.MapColorArgb);
+        else Client?.RequestVesselAppearance(vessel);
+    }
+
+    /// <summary>Moves the commanded warp by <paramref name="delta"/> rungs, when this player holds the warp.</summary>
+    public void StepWarp(int delta)
+    {
+        if (!CanControlTime) return;
+        Sim.TimeWarp.SetCommandedIndex(Sim.TimeWarp.CommandedIndex + delta);
+    }
+}
+
+public sealed partial class GameSession
+{
+    private double _lastSharedFrameAt = double.NaN;
+
+    /// <summary>
+    /// Wall-clock seconds since the previous shared frame (the frame's own delta on the first), so a shared world keeps
+    /// real time whichever screen pumps it.
+    /// </summary>
+    public double SharedFrameSeconds(double nowSeconds, double frameDelta)
+    {
+        double elapsed = double.IsNaN(_lastSharedFrameAt) ? frameDelta : nowSeconds - _lastSharedFrameAt;
+        _lastSharedFrameAt = nowSeconds;
+        return Math.Max(0.0, elapsed);
+    }
+}

@@ -65,6 +65,13 @@ public sealed partial class GameSession
         return null;
     }
 
+    /// <summary>Uses a power on every other player in turn; each refusal is told to this player.</summary>
+    public void UsePowerOnEveryone(string kind, TeleportDestination? destination = null)
+    {
+        foreach (var row in AdminTargets())
+            if (UsePower(kind, row.Id, destination) is { Length: > 0 } refusal) Notify(refusal);
+    }
+
     private void AdminPower(string kind, string peerId)
     {
         if (Host != null)
@@ -163,6 +170,25 @@ public sealed partial class GameSession
     public void RefreshSharedRockets() => Client?.RequestSharedRockets();
     public void LoadSharedRocket(string id, Action<string, string> done) => Client?.RequestSharedRocket(id, done);
     public void DeleteSharedRocket(string id, Action<string, string> done) => Client?.DeleteSharedRocket(id, done);
+
+    /// <summary>Stores a rocket in the world's shared library (a new one when <paramref name="id"/> is null); done gets the stored id or an error.</summary>
+    public void ShareRocket(string? id, string name, string code, Action<string, string> done)
+    {
+        if (Client != null)
+        {
+            Client.UploadSharedRocket(id, name, code, done);
+            return;
+        }
+        if (Host == null) return;
+        string? error = Host.PutRocket(NetProtocol.HostPeerId, id, name, code, out string? storedId);
+        done(storedId, error);
+    }
+
+    /// <summary>A client sends the picture of a flag it planted to the host once; a host's peers get it from the host's world.</summary>
+    public void ShareFlagPicture(string hash)
+    {
+        if (Client != null && World.FlagPictures.TryGet(hash, out string png)) Client.UploadFlagPicture(hash, png);
+    }
 
     // ---- client presentation ----
     internal MovingPartPresentation? MovingPartsFor(Vessel vessel) => Client?.MovingPartsFor(vessel);

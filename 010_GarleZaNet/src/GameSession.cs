@@ -176,12 +176,21 @@ public sealed partial class GameSession
     public Func<string>? DiagnosticsScene { get; set; }
     public Func<string>? BugReportFlight { get; set; }
 
+    /// <summary>One frame: a shared world pumps its link and steps the authority frame; alone, the simulator steps.</summary>
     public void Tick(double dt)
     {
         LastWallDt = dt;
         PruneCues();
-        if (Host != null) Host.Pump();
-        else if (Client != null) Client.Pump();
+        if (Host != null)
+        {
+            Host.Pump();
+            Host.TickAuthority(dt);
+        }
+        else if (Client != null)
+        {
+            Client.Pump();
+            Client.TickAuthority(dt);
+        }
         else Sim.Tick(dt);
     }
 

@@ -225,7 +225,7 @@ public sealed partial class SessionClient
         foreach (Vessel vessel in local.Vessels)
             if (vessel.Remote && !InOwnBubble(vessel.Id) && server.ById(vessel.Id) == null)
                 _bubbleScratch.Add(vessel.Id);
-        foreach (string id in _bubbleScratch) HandleVesselRemoved(id, null, reportReaping: false);
+        foreach (string id in _bubbleScratch) HandleVesselRemoved(id, null);
         _bubbleScratch.Clear();
 
         foreach (Vessel serverVessel in server.Vessels)

@@ -410,7 +410,7 @@ public sealed partial class SessionHost
         if (!on)
         {
             // Runs only on demotion.
-            EnforceAllowedCheats(enable: true);
+            EnforceAllowedCheats();
         }
         return true;
     }

@@ -162,9 +162,9 @@ namespace GarleZa.Net
             _meteors.Add(new MeteorFlight(rock.Id, targetVesselId, byName, world.SimTime));
             // Tagging, recording the hull key and broadcasting make the rock visible to peers, as
             // with any other added craft.
-            TagParts(rock, HostPeerId, co: false);
+            TagParts(rock, HostPeerId, false);
             _publishedHulls[rock.Id] = new VesselWire.HullKey(rock);
-            BroadcastVesselAdded(rock, carriesYou: false, world);
+            BroadcastVesselAdded(rock, false, world);
             if (!quiet)
                 NotifyOwnerOf(targetVesselId,
                     Loc.Wire("{0} dropped a meteor on you. Look up.", byName));

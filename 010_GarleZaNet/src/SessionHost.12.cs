@@ -47,7 +47,7 @@ public sealed partial class SessionHost
         bool releasedOwnHuman = wasActive && LeaseOwner(vessel.Id) != null;
 
         if (world.NavTargetVesselId == vessel.Id) world.SetNavTargetVessel(null);
-        ReleaseLease(vessel.Id);
+        ReleaseLease(vessel.Id, false);
         _publishedHulls.Remove(vessel.Id);
         if (deletion) VesselDeletion.Delete(world, vessel);
         else world.RemoveVessel(vessel);

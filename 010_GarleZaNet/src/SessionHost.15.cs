@@ -128,7 +128,7 @@ public sealed partial class SessionHost
 			_publishedHulls.Remove(id);
 			// The lease goes quietly because the vessel_removed below already tells every peer the
 			// vessel is gone.
-			if (_leases.ContainsKey(id)) ReleaseLease(id, announce: false);
+			if (_leases.ContainsKey(id)) ReleaseLease(id, false);
 			var removed = NetProtocol.Message("vessel_removed");
 			removed["id"] = id;
 			// The one death that is not a death. Someone docked this vessel and it is gone from
@@ -211,14 +211,14 @@ public sealed partial class SessionHost
 			{
 				TagUntaggedParts(previous, HostPeerId);
 				TagUntaggedCrew(previous, HostPeerId);
-				BroadcastVesselAdded(previous, lease: false, world);
+				BroadcastVesselAdded(previous, false, world);
 				continue;
 			}
 			TagUntaggedCrew(previous, owner);
 			// Crew is tagged and the lease granted before the vessel_added and lease_changed go
 			// out, so both messages carry the new owner.
 			GrantLease(previous, owner);
-			BroadcastVesselAdded(previous, lease: false, world);
+			BroadcastVesselAdded(previous, false, world);
 			var e = NetProtocol.Message("lease_changed");
 			e["vessel"] = previous.Id;
 			e["owner"] = owner;
@@ -639,7 +639,7 @@ public sealed partial class SessionHost
 			LaunchBodyOf(peer.Id), PlayerKey(peer.Id), out _))
 			return Loc.Wire("That craft could not enter storage.", Array.Empty<object>());
 		// Held items are cleaned up only on delete. Rebuild and recover keep them.
-		RemoveVessel(vessel, cleanupHeld: operation == "delete", peer.Name);
+		RemoveVessel(vessel, operation == "delete", peer.Name);
 		if (operation == "recover")
 		{
 			ShareRecoveredServiceSequences();

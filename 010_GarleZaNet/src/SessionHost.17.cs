@@ -268,7 +268,7 @@ public sealed partial class SessionHost
                 var gone = NetProtocol.Message("vessel_removed");
                 gone["id"] = replaceId;
                 gone["into"] = vesselId;
-                Broadcast(gone, except: null, exceptVessel: replaceId, art: null, world: membershipWorld);
+                Broadcast(gone, except: null, changedVesselId: replaceId, art: null, world: membershipWorld);
                 // The launch domain is committed further down; a different domain that lost the
                 // replaced craft is committed here.
                 if (membershipTarget != targetDomain)
@@ -288,7 +288,7 @@ public sealed partial class SessionHost
 
         // Membership is committed before the focus moves, so the focus lands on a craft the domain
         // already counts.
-        _authorityScheduler.CommitMembership(targetDomain.Domain, Now); CommitAuthorityFocus(peer, vesselId, transferOwnership: true);
+        _authorityScheduler.CommitMembership(targetDomain.Domain, Now); CommitAuthorityFocus(peer, vesselId);
         string viewing = NetProtocol.OptStr(message, "viewing");
         // A rider returns to the shared world in one of three ways: leaving a journey, moving to
         // another system than the one they view, or a plain domain move.
@@ -305,7 +305,7 @@ public sealed partial class SessionHost
                                    StringComparison.Ordinal))
         {
             _authorityPeerDomains[peer.Id] = targetDomain;
-            SendEnvironmentTransfer(peer, targetDomain, vesselId, checkpointClock: 0);
+            SendEnvironmentTransfer(peer, targetDomain, vesselId);
         }
         else MovePeerToDomain(peer, targetDomain, vesselId);
         // A pad launch from the surface keeps the launch site the rider already held, when there
@@ -546,7 +546,7 @@ public sealed partial class SessionHost
         // a craft nobody leases.
         if (current == newOwner || current == null && newOwner == HostPeerId)
             return;
-        if (current != null) ReleaseLease(vessel.Id, replicate: false);
+        if (current != null) ReleaseLease(vessel.Id, false);
         // A takeover marks the craft's parts as the new owner's, except those
         // another builder has not unlocked.
         if (retag) TagParts(vessel, newOwner, true);
@@ -556,7 +556,7 @@ public sealed partial class SessionHost
         var changed = NetProtocol.Message("lease_changed");
         changed["vessel"] = vessel.Id;
         changed["owner"] = newOwner == HostPeerId ? null : newOwner;
-        AttachOwners(changed, vessel, remote: true);
+        AttachOwners(changed, vessel);
         Broadcast(changed);
     }
 

@@ -340,7 +340,7 @@ public sealed partial class SessionHost {
             if (AuthorityRuntimeForVessel(vesselId) is { } authorityDomain &&
                 authorityDomain.Encounter.HandControlsToRiderOf(vesselId) is { } heir &&
                 authorityDomain.Encounter.State.ById(vesselId) is { Remote: false } hostedVessel)
-                TransferLease(hostedVessel, heir, notify: true);
+                TransferLease(hostedVessel, heir);
         }
         // Peers that never joined were never announced, so no departure is sent for them.
         if (!peer.Joined) return;

@@ -324,7 +324,7 @@ namespace GarleZa.Net
                 {
                     case EvaPartDroppedEvent dropped
                         when domainWorld.ById(dropped.LooseVesselId) is { } drop:
-                        TagParts(drop, EvaBuilder(domainWorld, dropped.VesselId), lock_: false);
+                        TagParts(drop, EvaBuilder(domainWorld, dropped.VesselId), false);
                         break;
                     // Moved parts keep their existing tag; only newly placed parts are tagged to
                     // the builder.

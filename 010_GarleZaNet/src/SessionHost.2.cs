@@ -127,7 +127,7 @@ public sealed partial class SessionHost
 
         if (peer.Joined && peer.CheckpointTransfer?.Complete == true && peer.PacketSession.CanPlay)
         {
-            LogJoinCheckpointSent(peer, peer.CheckpointTransfer, refresh: false);
+            LogJoinCheckpointSent(peer, peer.CheckpointTransfer, true);
             peer.CheckpointTransfer.Dispose();
             peer.CheckpointTransfer = null;
             FlushPendingStructure(peer);
@@ -140,7 +140,7 @@ public sealed partial class SessionHost
         {
             if (peer.CheckpointTransfer is { } checkpoint)
             {
-                LogJoinCheckpointSent(peer, checkpoint, refresh: true);
+                LogJoinCheckpointSent(peer, checkpoint, false);
             }
 
             peer.CheckpointTransfer?.Dispose();

@@ -183,11 +183,11 @@ public sealed partial class SessionHost
         Peer? losing = current == peer.Id ? null
             : current is not null && PeerById(current) is { Joined: true } held ? held
             : ConnectedBuilderOf(arriving, peer);
-        TransferLease(arriving, peer.Id, primary: true);
+        TransferLease(arriving, peer.Id);
         if (losing is not null)
             Notify(losing, Loc.Wire("{0} took the controls of {1}.", peer.Name,
                 arriving.Name == arriving.Id ? Loc.Wire("your craft") : arriving.Name));
-        CommitAuthorityFocus(peer, vesselId, primary: true);
+        CommitAuthorityFocus(peer, vesselId);
         peer.SwitchedCraft = true;
         _authorityPeerDomains[peer.Id] = runtime;
         SendEnvironmentTransfer(peer, runtime, vesselId);
@@ -475,16 +475,16 @@ public sealed partial class SessionHost
         _publishedHulls[moved.Id] = new VesselWire.HullKey(moved);
         _publishedHullWorlds[moved.Id] = arrival;
         var add = BuildVesselAdded(moved, false, arrival, out var encoded);
-        AttachOwners(add, moved, register: true);
+        AttachOwners(add, moved);
         Broadcast(add, exempt, moved.Id, encoded, arrival);
         // Viewers of the arriving world have not seen the freeze, so it is broadcast again.
-        if (moved.FrozenByHost) BroadcastFreeze(moved.Id, true, byName);
+        if (moved.FrozenByHost) BroadcastFreeze(moved.Id, true, byName, false);
         _provenanceDirty = true;
         if (owner is not null && owner.Joined)
         {
             if (ownerBeside)
             {
-                CommitAuthorityFocus(owner, moved.Id, primary: true);
+                CommitAuthorityFocus(owner, moved.Id);
                 if (owner.ActiveVesselId == moved.Id) MovePeerToDomain(owner, target, moved.Id);
             }
             // Watchers carried with the pilot go on watching across into the craft's
@@ -582,7 +582,7 @@ public sealed partial class SessionHost
             {
                 string? home = HomeCraftOf(peer);
                 if (home is not null && !InAnotherSystem(peer.Id, home))
-                    CommitAuthorityFocus(peer, home, primary: true);
+                    CommitAuthorityFocus(peer, home);
                 if (owner is not null && !string.Equals(
                         AuthorityWorldForPeer(peer.Id).Galaxy.CurrentSystemId,
                         runtime.Encounter.State.Galaxy.CurrentSystemId, StringComparison.Ordinal))

@@ -349,7 +349,7 @@ namespace GarleZa.Net
          }
          // Focus is committed before the transfer so the transfer names the craft the peer now
          // controls.
-         if (peer.ActiveVesselId != focus) CommitAuthorityFocus(peer, focus, sendNavigation: true);
+         if (peer.ActiveVesselId != focus) CommitAuthorityFocus(peer, focus);
          SendEnvironmentTransfer(peer, runtime, focus, 0);
       }
 

@@ -62,10 +62,10 @@ namespace GarleZa.Net
             HandOver(runtime, world, astronaut, targetPeerId);
             // A remote target's focus is moved through the authority path. The host's focus is set
             // on the world directly.
-            if (target != null) CommitAuthorityFocus(target, astronaut.Id, replaceClient: true);
+            if (target != null) CommitAuthorityFocus(target, astronaut.Id);
             else { world.ActiveVesselId = astronaut.Id; _session.FocusSignal.Mark(astronaut.Id); }
             string goneId = vessel.Id;
-            ReleaseLease(goneId, relabelParts: false);
+            ReleaseLease(goneId, false);
             _publishedHulls.Remove(goneId);
             world.RemoveVessel(vessel);
             JsonObject removed = NetProtocol.Message("vessel_removed");
@@ -143,7 +143,7 @@ namespace GarleZa.Net
             // Membership is committed before ownership changes, so the new owner applies to the
             // committed domain.
             _authorityScheduler.CommitMembership(runtime.Domain, Now);
-            TagParts(vessel, peerId, relabelSources: false);
+            TagParts(vessel, peerId, false);
             TagCrew(vessel, peerId);
             // The host takes no lease, so no lease_changed is sent for it.
             if (peerId != HostPeerId)
@@ -209,7 +209,7 @@ namespace GarleZa.Net
 
             // Parts and crew are tagged after the rebuild so the new hull belongs to the caller,
             // not to the copied player.
-            TagParts(craft, byPeerId, relabelSources: false);
+            TagParts(craft, byPeerId, false);
             TagCrew(craft, byPeerId);
             Tell(byPeerId, Loc.Wire("Your rocket is now a copy of {0}'s.", NameOf(targetPeerId)));
             return null;

@@ -47,7 +47,7 @@ public static class PocketWorldDebugScenario
         // The mod is expected to define a home body. The `!` only silences the null warning.
         string body = select.Catalog.HomeBodyId!;
         var world = SavegameAdapter.FreshLaunchWorld(blueprint, body, null, null, null, true, 1.0,
-            TerrainGeneration.Lunar, select.Mods,
+            TerrainGeneration.ContinuousSeams, select.Mods,
             0, new OrbitSpawn(OrbitAltitude, 0, false), "sol");
         // Set on the world after it is created, so it applies from the first step.
         world.SetGravityModel(GravityModel.NBody);

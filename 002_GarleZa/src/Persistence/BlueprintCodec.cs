@@ -432,7 +432,7 @@ public static class BlueprintCodec
         if (tank != 1.0) s.Value("tankFill", tank);
         // Custom fuel needs a trimmed name of 1..40 characters, or the save throws. No file holds
         // a custom tank without a fuel name. The decoder enforces the same limit.
-        if (p.Propellant != TankPropellant.Stored)
+        if (p.Propellant != TankPropellant.Liquid)
         {
             s.Value("propellant", p.Propellant == TankPropellant.Custom ? "custom" : "solid");
             if (p.Propellant == TankPropellant.Custom)
@@ -481,7 +481,7 @@ public static class BlueprintCodec
         if (p.PistonExtendSpeed is double extendSpeed && extendSpeed > 0.0) s.Value("pistonExtendSpeed", extendSpeed);
         if (p.PistonRetractSpeed is double retractSpeed && retractSpeed > 0.0) s.Value("pistonRetractSpeed", retractSpeed);
         if (p.PistonDetach != PistonDetachMode.Off)
-            s.Value("pistonDetach", p.PistonDetach == PistonDetachMode.OnIgnition ? "ignition" : "trigger");
+            s.Value("pistonDetach", p.PistonDetach == PistonDetachMode.AtIgnition ? "ignition" : "trigger");
         if (p.PistonHeadReleased) s.Value("pistonReleased", true);
         // Turn-to targets are clamped to ±π radians, and hinge limits and speeds go through the
         // same HingeTravel clamps on read.
@@ -957,7 +957,7 @@ public static class BlueprintCodec
             // group 1 and LeavesOverlapUnwelded treating 0 as 1. Example: 257 reads as group 1.
             byte collisionGroups = (byte)(OptionalInt(entry, "collide", 1) & 0xFF);
             if (collisionGroups == 0) collisionGroups = 1;
-            OverlapWeldMode overlapWeld = OptionalString(entry, "overlapWeld") == OverlapWeldByGroupToken ? OverlapWeldMode.ByGroup : OverlapWeldMode.None;
+            OverlapWeldMode overlapWeld = OptionalString(entry, "overlapWeld") == OverlapWeldByGroupToken ? OverlapWeldMode.ByGroup : OverlapWeldMode.Legacy;
             int layer = GridPart.ClampLayer(OptionalInt(entry, "layer", 0));
             bool aboveFairings = OptionalBool(entry, "aboveFairings", false);
             // This key is only read, never written by WritePart. A host with it set to false makes
@@ -974,7 +974,7 @@ public static class BlueprintCodec
             {
                 "solid" => TankPropellant.Solid,
                 "custom" => TankPropellant.Custom,
-                _ => TankPropellant.Stored,
+                _ => TankPropellant.Liquid,
             };
             // The encoder always writes schema 32 for custom fuel, so a custom tank in a file that
             // claims an older schema is rejected.
@@ -1021,8 +1021,8 @@ public static class BlueprintCodec
                 && retract > 0.0 ? retract : null;
             PistonDetachMode pistonDetach = OptionalString(entry, "pistonDetach") switch
             {
-                "ignition" => PistonDetachMode.OnIgnition,
-                "trigger" => PistonDetachMode.OnTrigger,
+                "ignition" => PistonDetachMode.AtIgnition,
+                "trigger" => PistonDetachMode.WhenTriggered,
                 _ => PistonDetachMode.Off,
             };
             bool pistonHeadReleased = OptionalBool(entry, "pistonReleased", false);

@@ -73,10 +73,10 @@ public static class BuilderTestFlight
         // and the fresh-world path never set these.
         world.Progression.Program = null;
         world.Progression.Mode = GarleZa.Core.Sim.GameMode.Sandbox;
-        // Any balance other than "forgiving", including when there is no source, gives Simulation.
+        // Any balance other than "forgiving", including when there is no source, gives Standard.
         world.Progression.VehicleBalance = source?.VehicleBalance == "forgiving"
             ? GarleZa.Core.Sim.VehicleBalance.Forgiving
-            : GarleZa.Core.Sim.VehicleBalance.Simulation;
+            : GarleZa.Core.Sim.VehicleBalance.Standard;
         world.Progression.AcceptedMissionId = null;
         world.MissionStates = new Dictionary<string, GarleZa.Core.Missions.MissionState>();
         if (tested.Program != null)

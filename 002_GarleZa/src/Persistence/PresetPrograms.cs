@@ -188,7 +188,7 @@ public static class PresetPrograms
         foreach (var part in blueprint.Parts)
         {
             var def = PartCatalog.Resolve(part);
-            if (def is null || def.Category != PartCategory.Legs || def.JointKind != JointKind.Revolute)
+            if (def is null || def.Category != PartCategory.Joint || def.JointKind != JointKind.Revolute)
                 continue;
             var x = part.OriginXMetres;
             List<GridPart>? column = null;

@@ -431,9 +431,9 @@ public sealed record Savegame
                 // Kind is matched case-insensitively. A Kind that fails to parse, including null,
                 // counts as Player, so such a vessel still makes HasPlayerVessel true.
                 VesselKind kind = Enum.TryParse(snapshot.Kind, ignoreCase: true, out VesselKind parsed) ? parsed : VesselKind.Player;
-                // Stations count alongside player craft. Every other parsed kind is left out of
+                // Player craft (stations among them) count. Every other parsed kind is left out of
                 // the total.
-                if (kind is VesselKind.Player or VesselKind.Station)
+                if (kind is VesselKind.Player)
                     players++;
             }
             // An empty Vessels list gives zero, which makes HasPlayerVessel false and sends a
@@ -498,7 +498,7 @@ public sealed record Savegame
             Name = name,
             StartBodyId = "earth",
             SolarSystemScale = solarSystemScale,
-            TerrainGeneration = GarleZa.Core.Bodies.TerrainGeneration.LaplacianContinents,
+            TerrainGeneration = GarleZa.Core.Bodies.TerrainGeneration.ContinuousSeams,
             SimTime = 0.0,
             EpochSimTime = 0.0,
             ActiveVesselId = "",

@@ -31,7 +31,7 @@ public static partial class SavegameAdapter
         // spawned on a home pad.
         if (GarleZa.Core.Colony.ColonyPad.IsPadSite(padStructureId) && colonySite is null)
         {
-            throw new GarleZa.Core.Colony.ColonyLaunchRefusedException(GarleZa.Core.Colony.ColonyLaunchRefusal.UnknownPad);
+            throw new GarleZa.Core.Colony.ColonyLaunchRefusedException(GarleZa.Core.Colony.ColonyLaunchRefusal.NoPad);
         }
         // Colony launches spawn by angle and clearance, not at a named structure.
         string? spawnStructure = colonySite is null ? padStructureId : null;
@@ -136,7 +136,7 @@ public static partial class SavegameAdapter
         // Orbit launches never take the colony path, even from a colony pad id.
         if (orbit is null && GarleZa.Core.Colony.ColonyPad.TryDecode(spawnBodyId, spawnStructureId, out var pad))
         {
-            if (newBlueprint.Parts.Count == 0) { throw new GarleZa.Core.Colony.ColonyLaunchRefusedException(GarleZa.Core.Colony.ColonyLaunchRefusal.NothingForged); }
+            if (newBlueprint.Parts.Count == 0) { throw new GarleZa.Core.Colony.ColonyLaunchRefusedException(GarleZa.Core.Colony.ColonyLaunchRefusal.EmptyDesign); }
             newBlueprint = GarleZa.Core.Colony.ColonyLaunch.Prepare(
                 world, EffectiveLaunchBlueprint(newBlueprint),
                 GarleZa.Core.Colony.ColonyLaunch.BudgetAt(world, pad, colonyPlayerKey, retiringVesselId));
@@ -151,9 +151,9 @@ public static partial class SavegameAdapter
                 newBlueprint = GarleZa.Core.Colony.ColonyProvenance.Stamp(newBlueprint, colonyProducer, colonyQuote.Budget, out colonyBorrowed);
             }
             var c = GarleZa.Core.Colony.ColonyLaunch.Site(world, pad, retiringVesselId)
-                ?? throw new GarleZa.Core.Colony.ColonyLaunchRefusedException(GarleZa.Core.Colony.ColonyLaunchRefusal.UnknownPad);
+                ?? throw new GarleZa.Core.Colony.ColonyLaunchRefusedException(GarleZa.Core.Colony.ColonyLaunchRefusal.NoPad);
             colonySupply = GarleZa.Core.Colony.ColonyLaunch.Supply(world, pad, colonyPlayerKey, retiringVesselId)
-                ?? throw new GarleZa.Core.Colony.ColonyLaunchRefusedException(GarleZa.Core.Colony.ColonyLaunchRefusal.UnknownPad);
+                ?? throw new GarleZa.Core.Colony.ColonyLaunchRefusedException(GarleZa.Core.Colony.ColonyLaunchRefusal.NoPad);
             colonySite = (c.Angle, c.Clearance);
             colonyClearance = GarleZa.Core.Colony.ColonyLaunch.SuitsOnPad(world, pad, c, newBlueprint);
             // A colony launch spawns at its own site, so every vessel in the world is protected
@@ -253,7 +253,7 @@ public static partial class SavegameAdapter
         try
         {
             var prepared = GarleZa.Core.Colony.ColonyProvenance.Stamp(LaunchableIn(world, blueprint), null);
-            if (prepared.Parts.Count == 0) { return GarleZa.Core.Colony.ColonyLaunchRefusal.NothingForged; }
+            if (prepared.Parts.Count == 0) { return GarleZa.Core.Colony.ColonyLaunchRefusal.EmptyDesign; }
             var budget = GarleZa.Core.Colony.ColonyLaunch.BudgetAt(world, pad, playerKey, retiringVesselId);
             // With production on, the world-aware preparation is used. Otherwise the supplied
             // pricing function decides, which the public overload fixes to ColonyPriced.

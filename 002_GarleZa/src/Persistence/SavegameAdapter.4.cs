@@ -131,7 +131,7 @@ public static partial class SavegameAdapter
                 relocatedJourneyIds.Add(vs.Id);
             // The multiplier applies only under RealPlanetary. For example, Mu 3.986e14 with
             // multiplier 1.5 gives 5.979e14.
-            double effectiveMu = save.GravityModel == GravityModel.RealPlanetary &&
+            double effectiveMu = save.GravityModel == GravityModel.NBody &&
                                  save.GravityMultipliers.TryGetValue(primary.Id, out var multiplier)
                 ? primary.Mu * multiplier
                 : primary.Mu;
@@ -572,7 +572,7 @@ public static partial class SavegameAdapter
             // current system. RealPlanetary also needs a saved ephemeris. Otherwise only mu scales
             // and the model are applied.
             if (savedSystemId == currentSystemId &&
-                (savedModel != GravityModel.RealPlanetary || save.BodyEphemeris != null))
+                (savedModel != GravityModel.NBody || save.BodyEphemeris != null))
             {
                 try
                 {
@@ -695,7 +695,7 @@ public static partial class SavegameAdapter
         {
             var target = world.ById(save.NavTargetVesselId);
             var policy = NavigationTargetPolicy.Evaluate(world, world.ActiveVessel, target);
-            if (policy.Allowed || policy.Reason == NavigationTargetReason.BlockingMission)
+            if (policy.Allowed)
             {
                 world.NavTargetVesselId = save.NavTargetVesselId;
                 world.NavTargetBodyId = null;

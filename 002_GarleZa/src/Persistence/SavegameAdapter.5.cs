@@ -139,16 +139,16 @@ namespace GarleZa.Persistence
                 "story" => GameMode.Story,
                 "training" => GameMode.Training,
                 "assignment" => GameMode.Assignment,
-                _ => GameMode.FreeFlight,
+                _ => GameMode.Sandbox,
             };
             progression.Program = save.Program?.Restore();
             progression.AssignmentDisqualified = save.AssignmentDisqualified;
             progression.CareerVersion = save.CareerVersion;
             // Only the exact, case-sensitive "forgiving" selects Forgiving. Null or anything else
-            // loads as Real.
+            // loads as Standard.
             progression.VehicleBalance = string.Equals(save.VehicleBalance, "forgiving", StringComparison.Ordinal)
                 ? VehicleBalance.Forgiving
-                : VehicleBalance.Real;
+                : VehicleBalance.Standard;
             progression.ResearchXp = save.ResearchXp;
             progression.LaunchCount = save.LaunchCount;
             // Each set is cleared before the union, so applying to a world that already has
@@ -394,7 +394,7 @@ namespace GarleZa.Persistence
             double? fallbackSurfaceClearanceMetres = null,
             bool includeDefaultWorldObjects = false,
             double solarSystemScale = 1.0,
-            TerrainGeneration terrainGeneration = TerrainGeneration.Smooth,
+            TerrainGeneration terrainGeneration = TerrainGeneration.ContinuousSeams,
             IReadOnlyList<WorldModReference> contentMods = null,
             int nextCrewOrdinal = 0,
             OrbitSpawn orbit = null,

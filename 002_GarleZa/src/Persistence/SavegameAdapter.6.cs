@@ -47,7 +47,7 @@ public static partial class SavegameAdapter
                 if (!component.Contains(part.InstanceId)) continue;
                 pieceParts.Add(part);
                 PartDef? def = PartCatalog.Resolve(part);
-                if (def is { Category: PartCategory.Structure }) hasPillar = true;
+                if (def is { Category: PartCategory.Generic }) hasPillar = true;
             }
             // A group whose ids match no blueprint part yields no piece.
             if (pieceParts.Count == 0) continue;

@@ -279,7 +279,7 @@ public static partial class SavegameAdapter
     }
 
     private static FlightLogCategory FlightLogCategoryFromInt(int c)
-        => c is >= 0 and <= (int)FlightLogCategory.System ? (FlightLogCategory)c : default;
+        => c is >= 0 and <= (int)FlightLogCategory.Loss ? (FlightLogCategory)c : default;
 
     private static bool LegacyLogShowsFlight(VesselSnapshot vessel) {
         for (var i = 0; i < vessel.FlightLog.Count; i++)

@@ -46,7 +46,7 @@ public static partial class SavegameAdapter
             && Mods.WorldContent.ActiveMods.SequenceEqual(admittedContent.ContentMods),
             "mod releases differ");
         RequireJourney(double.IsFinite(save.SimTime) && double.IsFinite(save.EpochSimTime), "nonfinite clock");
-        RequireJourney(save.GravityModel != GravityModel.Body2Dt || save.BodyEphemeris is not null,
+        RequireJourney(save.GravityModel != GravityModel.NBody || save.BodyEphemeris is not null,
             "missing integrated celestial state");
         GalacticCatalog catalog = GalacticCatalog.Default;
         var systems = new Dictionary<string, SolarSystem>(StringComparer.Ordinal);

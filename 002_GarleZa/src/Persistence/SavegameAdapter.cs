@@ -96,7 +96,7 @@ public static partial class SavegameAdapter
             if (vesselSnapshots)
                 vessels.Add(SnapshotOf(
                     v, Career.ProgramPolicy.Allows(
-                        source.World.Progression, Career.ProgramCapability.AutomationEditor),
+                        source.World.Progression, Career.ProgramCapability.FlightAutomation),
                     source.TimelineTime,
                     source.World.Galaxy.CurrentSystemId));
             savedIds.Add(v.Id);
@@ -113,7 +113,7 @@ public static partial class SavegameAdapter
             if (vesselSnapshots)
                 vessels.Add(SnapshotOf(
                     v,
-                    Career.ProgramPolicy.Allows(world.Progression, Career.ProgramCapability.AutomationEditor),
+                    Career.ProgramPolicy.Allows(world.Progression, Career.ProgramCapability.FlightAutomation),
                     double.IsNaN(v.TimelineTime) ? system.StoredAtSimTime : v.TimelineTime,
                     systemId));
             savedIds.Add(v.Id);
@@ -137,7 +137,7 @@ public static partial class SavegameAdapter
                 if (vesselSnapshots)
                     vessels.Add(SnapshotOf(
                         v,
-                        Career.ProgramPolicy.Allows(world.Progression, Career.ProgramCapability.AutomationEditor),
+                        Career.ProgramPolicy.Allows(world.Progression, Career.ProgramCapability.FlightAutomation),
                         double.IsNaN(v.TimelineTime) ? world.SimTime : v.TimelineTime,
                         world.Galaxy.CurrentSystemId,
                         world.SolarSystem.Sun.Id,
@@ -359,7 +359,7 @@ public static partial class SavegameAdapter
 	            RopePairs = ropePairs,
 	            ContactExclusions = contactExclusions,
                 ActiveProgram = Career.ProgramPolicy.Allows(
-                    world.Progression, Career.ProgramCapability.AutomationEditor)
+                    world.Progression, Career.ProgramCapability.FlightAutomation)
                     ? EncodeAutomation(world.ActiveScript, null) : null,
                 Incidents = IncidentsToSnapshots(world),
                 VesselsLost = world.Incidents.VesselsLost,
@@ -469,7 +469,7 @@ public static partial class SavegameAdapter
         var program = save.Program;
         return program != null && Career.ProgramResearch.IsCapabilityAvailable(
             program.Rules, program.Restore().Economy,
-            Career.ProgramCapability.AutomationEditor, null);
+            Career.ProgramCapability.FlightAutomation, null);
     }
 
     static Sim.WorldCheats? CheatsOf(WorldState world)

@@ -296,7 +296,7 @@ public static partial class SavegameCodec
                     "Saved body dynamics require a gravity model.");
             return;
         }
-        if (save.GravityModel is not (GravityModel.TwoBody or GravityModel.NBody))
+        if (save.GravityModel is not (GravityModel.PatchedConics or GravityModel.NBody))
             throw new SavegameCodecException("Unknown saved gravity model.");
         if (save.GravityModel == GravityModel.NBody)
         {
@@ -417,7 +417,7 @@ public static partial class SavegameCodec
             // Kind is parsed case-insensitively, and an unparseable kind counts as a rocket, so it
             // still adds to the estimate.
             var kind = Enum.TryParse(vessel.Kind, true, out VesselKind parsed) ? parsed : VesselKind.Rocket;
-            bool flownKind = kind == VesselKind.Rocket || kind == VesselKind.Probe;
+            bool flownKind = kind == VesselKind.Rocket;
             if (flownKind)
             {
                 anyFlownVessel = true;

@@ -113,7 +113,7 @@ public sealed class SponsoredAssignmentSession
 	    WorldState world = SavegameAdapter.FreshLaunchWorld(
 		 ProgramResearchCatalog.StarterBlueprint(), WorldContent.HomeBodyId);
             world.Progression.Mode = GameMode.Sandbox;
-            world.Progression.VehicleBalance = VehicleBalance.FlightTest;
+            world.Progression.VehicleBalance = VehicleBalance.Standard;
             // Program must stay null, or Validate and RequireIsolated reject every checkpoint.
             world.Progression.Program = null;
             world.Progression.AcceptedMissionId =

@@ -70,6 +70,12 @@ public static class DeterministicMath
         return y > 0 ? t : -t;
     }
 
+    public static double Asin(double x)
+    {
+        if (!(Math.Abs(x) <= 1)) return double.NaN;
+        return Math.Abs(x) == 1 ? Math.CopySign(Math.PI / 2, x) : Atan(x / Math.Sqrt((1 - x) * (1 + x)));
+    }
+
     public static double Exp(double x)
     {
         if (double.IsNaN(x)) return x;

@@ -6,7 +6,7 @@ namespace GarleZa.Core.Bodies;
 /// Column-aligned ground chain for the static surface paths: per-column
 /// envelope radius, water distance and the void bands below the surface.
 /// </summary>
-public sealed class SurfaceChain
+public sealed partial class SurfaceChain
 {
     // Per-column sampling.
     private double[] _envelope = System.Array.Empty<double>();

@@ -126,7 +126,7 @@ public sealed record AuthoredWorld
         {
             body = body with { Water = null };
             if (appearance?.GeneratedArt is { } dry)
-                appearance = appearance.With(generatedArt: dry.WithLook(generatedOceanCoverage: 0.0));
+                appearance = appearance.With(generatedArt: dry.WithLook(oceanLevel: 0.0));
         }
         // The lava sea: an opaque molten liquid whose wave period follows the deep-water
         // relation sqrt(2*pi*wavelength/gravity) for its 40 m wavelength.
@@ -159,7 +159,7 @@ public sealed record AuthoredWorld
                 if (appearance?.GeneratedArt is { } magma)
                 {
                     appearance = appearance.With(generatedArt: magma.WithLook(
-                        generatedOceanCoverage: MagmaOceanArtShare));
+                        oceanLevel: MagmaOceanArtShare));
                 }
             }
         // A sky thick enough to read as opaque from orbit: its haze layers get a floor opacity

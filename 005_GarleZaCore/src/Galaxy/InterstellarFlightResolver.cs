@@ -1090,10 +1090,10 @@ public static partial class InterstellarFlightResolver
             Vessel vessel = world.Vessels[i];
             if (world.Galaxy.IsInterstellar(vessel.Id)) vessel.State.Velocity -= common;
         }
-        DockingResolver.Tick(world, debugLog, interstellarLocal: true);
+        DockingResolver.Tick(world, debugLog);
         DockingResolver.CaptureAssistStep(world, dt);
         WinchResolver.SeatReeledLoads(world);
-        OrbitalContactResolver.Tick(world, dt, debugLog, interstellarLocal: true);
+        OrbitalContactResolver.Tick(world, dt, debugLog);
         GrabberResolver.Tick(world);
         for (int i = 0; i < world.Vessels.Count; i++) world.Vessels[i].State.Velocity += common;
         // A mechanical transfer can change the active vessel.

@@ -131,8 +131,8 @@ internal static partial class PlanetLooks
                         Math.Min(air.TopAltitude * 0.3, c.Between(25000, 40000)),
                         brightCap,
                         c.Between(0.12, 0.22),
-                        rim: 0.2,
-                        thickness: c.Between(20, 60)),
+                        grain: 0.2,
+                        wind: c.Between(20, 60)),
                 ],
             };
         }
@@ -217,7 +217,7 @@ internal static partial class PlanetLooks
                     Turbulence = 0.35f,
                     MinCameraZoom = 0.01,
                 });
-                haze = HazeLayer("photochemical-haze", 0, c.Between(30000, 40000), sky, c.Between(0.25, 0.4), rim: 0.12, thickness: c.Between(60, 200));
+                haze = HazeLayer("photochemical-haze", 0, c.Between(30000, 40000), sky, c.Between(0.25, 0.4), grain: 0.12, wind: c.Between(60, 200));
                 style = "cloudy";
                 bands = look.Bands;
                 storms = look.Storms;
@@ -249,7 +249,7 @@ internal static partial class PlanetLooks
                     // 40% of ice giants get an extra storm layer above the methane deck.
                     layers.Add(StormLayer(c, 19000, 11000, uint.MaxValue, trench, c.Between(0.05, 0.1)));
                 }
-                haze = HazeLayer("methane-haze", 0, c.Between(36000, 42000), c.Disc, c.Between(0.18, 0.25), rim: 0.1, thickness: c.Between(80, 300));
+                haze = HazeLayer("methane-haze", 0, c.Between(36000, 42000), c.Disc, c.Between(0.18, 0.25), grain: 0.1, wind: c.Between(80, 300));
                 style = "ice-giant";
                 bands = look.Bands;
                 storms = look.Storms;
@@ -293,7 +293,7 @@ internal static partial class PlanetLooks
                 {
                     layers.Add(StormLayer(c, c.Between(15000, 17000), c.Between(12000, 13000), GeneratedColour.Shift(zone, 0, -0.05, MoonBadlandsCratersMinimum), accent, c.Between(0.1, 0.2)));
                 }
-                haze = HazeLayer("upper-haze", c.Between(7000, 8000), c.Between(40000, 46000), GeneratedColour.Shift(c.Disc, 0, MoonBadlandsCratersMinimum, MoonVapourExtraThickness), hazeOpacity, rim: 0.18, thickness: c.Between(150, 230));
+                haze = HazeLayer("upper-haze", c.Between(7000, 8000), c.Between(40000, 46000), GeneratedColour.Shift(c.Disc, 0, MoonBadlandsCratersMinimum, MoonVapourExtraThickness), hazeOpacity, grain: 0.18, wind: c.Between(150, 230));
                 style = "giant-bands";
                 bands = look.Bands;
                 storms = look.Storms;

@@ -290,14 +290,14 @@ internal static partial class PlanetLooks
     {
         var palette = BadlandsColours(c, family);
         return Art(c, "badlands", palette,
-            seed: c.Between(0.10, 0.95),
-            scale: 0,
-            contrast: c.Next() < 0.30 ? 0 : c.Between(craterMin, craterMax),
-            simplicity: DeterministicMath.Pow(c.Next(), 2.2) * 0.85,
-            chaos: cold ? c.Between(0.25, DaySkyValuePull) : c.Next() < 0.70 ? 0 : c.Between(0.1, 0.4),
-            dust: dusty ? c.Between(0.0, 0.4) : 0,
-            canyons: c.Between(0.10, 0.90),
-            ridges: c.Between(0.20, 0.90));
+            bands: c.Between(0.10, 0.95),
+            storms: 0,
+            craters: c.Next() < 0.30 ? 0 : c.Between(craterMin, craterMax),
+            oceanLevel: DeterministicMath.Pow(c.Next(), 2.2) * 0.85,
+            iceCaps: cold ? c.Between(0.25, DaySkyValuePull) : c.Next() < 0.70 ? 0 : c.Between(0.1, 0.4),
+            clouds: dusty ? c.Between(0.0, 0.4) : 0,
+            cracks: c.Between(0.10, 0.90),
+            turbulence: c.Between(0.20, 0.90));
     }
 
     /// <summary>A barren terrestrial's ground: a few fixed dry looks, otherwise the disc's own

@@ -124,7 +124,7 @@ internal static partial class PlanetLooks
         // Only the sulfur variant also gets a coverage from c.Between(0.12, 0.95).
         return variant != MoonArtLook.Variant.Sulfur
             ? art
-            : art.WithLook(coverage: c.Between(0.12, 0.95));
+            : art.WithLook(volcanoes: c.Between(0.12, 0.95));
     }
 
     /// <summary>

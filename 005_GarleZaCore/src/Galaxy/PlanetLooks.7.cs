@@ -99,6 +99,9 @@ internal static partial class PlanetLooks
         new("ash", 30.0, 0.20, 0.70)
     };
 
+    /// <summary>One deck's wash: its hue offset, the tint it takes and the mean colour it is mixed toward.</summary>
+    private struct DeckWash { public double delta; public DeckTint tint; public uint mean; }
+
     /// <summary>
     /// The hue is offset by wash.delta, and the source's top byte is passed on as alpha.
     /// </summary>

@@ -221,7 +221,7 @@ internal static partial class PlanetLooks
         {
             PlanetArchetype.Temperate or PlanetArchetype.OceanWorld => new BodyCloudCover
             {
-                Style = random.NextDouble() < 0.22 ? CloudCoverStyle.Cirrus : CloudCoverStyle.Vortices,
+                Style = random.NextDouble() < 0.22 ? CloudCoverStyle.Haze : CloudCoverStyle.Storms,
                 Coverage = Between(0.42, 0.62) +
                            (archetype == PlanetArchetype.OceanWorld ? 0.08 : 0),
                 TopColor = uint.MaxValue,
@@ -238,7 +238,7 @@ internal static partial class PlanetLooks
             },
             PlanetArchetype.Greenhouse => new BodyCloudCover
             {
-                Style = CloudCoverStyle.Overcast,
+                Style = CloudCoverStyle.Deck,
                 Coverage = Between(IcePinkScheme, 0.97),
                 TopColor = GeneratedColour.Shift(0xFFFFF2D2u, Between(-8, 8), Between(-0.05, 0.08), 0),
                 BaseColor = GeneratedColour.Shift(0xFFD9B66Au, Between(-10, 10), Between(-0.08, 0.1), Between(-0.08, 0.04)),
@@ -253,7 +253,7 @@ internal static partial class PlanetLooks
             PlanetArchetype.SuperEarth when hasRealAtmosphere => ToxicCover(random.NextDouble() < 0.5, Between),
             PlanetArchetype.IceWorld when hasRealAtmosphere => new BodyCloudCover
             {
-                Style = CloudCoverStyle.StackedHaze,
+                Style = CloudCoverStyle.Haze,
                 Coverage = Between(0.3, 0.55),
                 TopColor = GeneratedColour.Shift(0xFFEFF7FFu, Between(-10, 10), 0, 0),
                 BaseColor = GeneratedColour.Shift(0xFFB8D2E6u, Between(-15, 15), Between(-0.05, 0.05), 0),
@@ -265,7 +265,7 @@ internal static partial class PlanetLooks
             },
             PlanetArchetype.Desert when hasRealAtmosphere => new BodyCloudCover
             {
-                Style = CloudCoverStyle.DustSwirls,
+                Style = CloudCoverStyle.Dust,
                 Coverage = Between(0.12, 0.28),
                 TopColor = GeneratedColour.Shift(0xFFE8CFA6u, Between(-8, 8), Between(-0.05, 0.05), 0),
                 BaseColor = GeneratedColour.Shift(0xFFB98E5Eu, Between(-8, 8), Between(-0.05, 0.05), 0),
@@ -308,7 +308,7 @@ internal static partial class PlanetLooks
             visuals = visuals with { CloudLayers = layers };
         }
 
-        return dressed with { Appearance = appearance.With(cloud: cover, visuals: visuals) };
+        return dressed with { Appearance = appearance.With(cloudCover: cover, atmosphereVisuals: visuals) };
 
         // Each call uses one draw from this method's stream. A draw of 0.5 in Between(0.42, 0.62)
         // gives 0.52. ToxicCover and GiantCover get this delegate and draw from the same stream.
@@ -321,7 +321,7 @@ internal static partial class PlanetLooks
     /// </summary>
     private static BodyCloudCover ToxicCover(bool green, Func<double, double, double> between) => new()
     {
-        Style = CloudCoverStyle.SwirlingAcid,
+        Style = CloudCoverStyle.Swirls,
         Coverage = between(0.4, 0.6),
         TopColor = green
             ? GeneratedColour.Shift(0xFFE3EA8Cu, between(-12, 12), between(-0.05, 0.1), 0)
@@ -348,7 +348,7 @@ internal static partial class PlanetLooks
         var surfaceColor = appearance.SurfaceColor;
         return new BodyCloudCover
         {
-            Style = haze ? CloudCoverStyle.StackedHaze : CloudCoverStyle.StackedBands,
+            Style = haze ? CloudCoverStyle.Haze : CloudCoverStyle.Bands,
             Coverage = haze ? between(0.4, 0.6) : between(0.5, NearSkyMaximum),
             TopColor = GeneratedColour.Shift(surfaceColor, between(-6, 6), -0.12, IceGiantOpacityMin),
             BaseColor = GeneratedColour.Shift(surfaceColor, between(-6, 6), MoonBadlandsCratersMinimum, -0.12),
@@ -453,8 +453,8 @@ internal static partial class PlanetLooks
         double octaveSpread = DeterministicMath.Pow(c.Next(), 1.5) * IcePinkScheme;
         if (moonLava) octaveSpread = System.Math.Min(octaveSpread, 0.4);
         var art = Art(c, "lava", lavaTints, 0, 0, 0,
-            octaveSpread: octaveSpread,
-            octaveBase: octaveBase, bandBase: c.Between(0.15, IcePinkScheme));
+            oceanLevel: octaveSpread,
+            cracks: octaveBase, turbulence: c.Between(0.15, IcePinkScheme));
 
         uint? sky = atmosphere is not null
             ? moonLava

@@ -325,7 +325,7 @@ public static class RareWorlds
         var rolls = PlanetLooks.Rolls.Draw(new ProceduralStarSystemGenerator.StableRandom(seed));
         var hostTemperature = HostTemperature(defs, pick.Planet);
         defs[pick.Index] = PlanetLooks.Dress(bare, archetype, density, pick.EquilibriumK, holdsAir, seed,
-            generation: 0, rolls, star: null, hostTemperature, gas: null, atmosphere: null, liquid: AuthoredLiquid.Default);
+            giantIndex: 0, rolls, rings: null, hostTemperature, moon: null, authoredAir: null, authoredLiquid: AuthoredLiquid.Default);
         taken.Add(pick.Planet.Id);
         GenerationTags.Retag(pick.Planet.Id, archetype);
         return true;
@@ -384,9 +384,9 @@ public static class RareWorlds
             Water = null,
             Appearance = appearance.With(
                 surfaceColor: GeneratedColour.Mix(haze, slab, 0.5) | 0xFF000000u,
-                landColor: GeneratedColour.Mix(haze, slab, 0.45),
+                interiorColor: GeneratedColour.Mix(haze, slab, 0.45),
                 oceanColor: GeneratedColour.Shift(GeneratedColour.Mix(haze, slab, 0.45), 0, 0, -0.15),
-                texture: new BodySurfaceTexture
+                surfaceTexture: new BodySurfaceTexture
                 {
                     Style = "basalt_plates",
                     BaseColor = GeneratedColour.Mix(haze, slab, 0.45),

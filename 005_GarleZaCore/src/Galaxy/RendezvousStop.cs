@@ -23,4 +23,10 @@ public enum RendezvousStop
 
     /// <summary>The mutual close approach entered its designated arrival distance.</summary>
     Arrival = 6,
+
+    /// <summary>The coasting pursuer reached its closest approach; the step ends there and warp runs on.</summary>
+    Closing = 7,
+
+    /// <summary>The coasting pursuer entered the final approach distance of its target.</summary>
+    Approach = 8,
 }

@@ -152,7 +152,7 @@ public static class UniverseBodyScale
                 next = next with
                 {
                     Appearance = appearance.With(
-                        proceduralSurface: look with
+                        star: look with
                         {
                             Stage = StarSurface.StageKey(StarLook.StageOf(body)),
                         })

@@ -318,7 +318,7 @@ public sealed class DriveDistanceObjective : ProgressObjective {
     public double MaxSpeed { get; init; } = 30.0;
     public override bool ResetsOnBreak => false;
     public override double? TickDelta(WorldState world, Vessel active, double dtSeconds) {
-        if (active.Kind != VesselKind.Rover) return null;
+        if (active.Kind != VesselKind.Player) return null;
         if (active.PrimaryBody.Id != BodyId) return null;
         if (!MissionCraftChecks.HasWheels(active)) return null;
         // The 6 m ceiling is fixed here, and equals the default MaxAltitudeMetres of the other
@@ -343,7 +343,7 @@ public sealed class SurfaceCruiseRightObjective : ProgressObjective {
     public double MaxSpeed { get; init; } = 30.0;
     public override bool ResetsOnBreak => false;
     public override double? TickDelta(WorldState world, Vessel active, double dtSeconds) {
-        if (active.Kind != VesselKind.Rover) return null;
+        if (active.Kind != VesselKind.Player) return null;
         var body = active.PrimaryBody;
         if (body.Id != BodyId) return null;
         if (RequireWheels && !MissionCraftChecks.HasWheels(active)) return null;
@@ -406,7 +406,7 @@ public sealed class HeavyRoverObjective : ProgressObjective {
     public double MaxSpeed { get; init; } = 30.0;
     public override bool ResetsOnBreak => false;
     public override double? TickDelta(WorldState world, Vessel active, double dtSeconds) {
-        if (active.Kind != VesselKind.Rover) return null;
+        if (active.Kind != VesselKind.Player) return null;
         if (active.PrimaryBody.Id != BodyId) return null;
         if (!MissionCraftChecks.HasWheels(active)) return null;
         var bp = active.Blueprint;
@@ -432,9 +432,9 @@ public sealed class HeavyBoatObjective : ProgressObjective {
     public double MaxSpeed { get; init; } = 40.0;
     public override bool ResetsOnBreak => false;
     public override double? TickDelta(WorldState world, Vessel active, double dtSeconds) {
-        // Boats are checked as VesselKind.Rover as well. Only the ocean test tells them apart from
+        // Boats are checked as VesselKind.Player as well. Only the ocean test tells them apart from
         // rovers.
-        if (active.Kind != VesselKind.Rover) return null;
+        if (active.Kind != VesselKind.Player) return null;
         var body = active.PrimaryBody;
         if (body.Id != BodyId) return null;
         Water? water = body.Water;

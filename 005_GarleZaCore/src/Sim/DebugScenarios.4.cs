@@ -362,8 +362,8 @@ public static partial class DebugScenarios
                 Parts = new[]
                 {
                     Part("cc_pod", new PartChoice("command_vesta", null, 1.6, 1.6), -4, 34, false),
-                    AnchoredDoor("cc_bay_lo", 10, null, singleDoor, halfDoor),
-                    AnchoredDoor("cc_bay_mid", 18, new[]
+                    MakePart("cc_bay_lo", 10, null, singleDoor, halfDoor),
+                    MakePart("cc_bay_mid", 18, new[]
                     {
                         new PartDecal
                         {
@@ -372,7 +372,7 @@ public static partial class DebugScenarios
                             WidthCells = 20, HeightCells = 2
                         }
                     }, singleDoor, halfDoor),
-                    AnchoredDoor("cc_bay_hi", 26, null, singleDoor, halfDoor),
+                    MakePart("cc_bay_hi", 26, null, singleDoor, halfDoor),
                     Part("cc_cargo_pod", new PartChoice("command_vesta", null, 1.6, 1.6), -9, 20, false),
                     Part("cc_cargo_tank", new PartChoice("fuel_tank", null, 1.6, 0.8), -9, 16, false),
                     Part("cc_tank", new PartChoice("fuel_tank", null, 1.6, 3.2), -4, -6, false),
@@ -385,7 +385,7 @@ public static partial class DebugScenarios
             Parts = new[]
             {
                 Part("cc_pod", new PartChoice("command_vesta", null, 1.6, 1.6), -4, 34, false),
-                AnchoredDoor("cc_bay_lo", 10, new[]
+                MakePart("cc_bay_lo", 10, new[]
                 {
                     new PartDecal
                     {
@@ -394,7 +394,7 @@ public static partial class DebugScenarios
                         WidthCells = 6, HeightCells = 4
                     }
                 }, singleDoor, halfDoor),
-                AnchoredDoor("cc_bay_mid", 18, new[]
+                MakePart("cc_bay_mid", 18, new[]
                 {
                     new PartDecal
                     {
@@ -403,7 +403,7 @@ public static partial class DebugScenarios
                         WidthCells = 20, HeightCells = 2
                     }
                 }, singleDoor, halfDoor),
-                AnchoredDoor("cc_bay_hi", 26, new[]
+                MakePart("cc_bay_hi", 26, new[]
                 {
                     new PartDecal
                     {

@@ -544,7 +544,7 @@ public static partial class DebugScenarios
     /// <summary>A cluster's member star at the given rank.</summary>
     private static string ClusterMember(string clusterId, int rank)
     {
-        StarCluster cluster = StarClusterCatalog.TryById(clusterId)
+        StarClusterDef cluster = StarClusterCatalog.TryById(clusterId)
             ?? throw new InvalidOperationException($"Star cluster '{clusterId}' is not cataloged.");
         return StarClusterMembers.SystemId(cluster, rank);
     }
@@ -552,7 +552,7 @@ public static partial class DebugScenarios
     /// <summary>The nearest member star to a cluster's own midpoint -- an interior, always in-catalog anchor.</summary>
     private static string ClusterStar(string clusterId)
     {
-        StarCluster cluster = StarClusterCatalog.TryById(clusterId)
+        StarClusterDef cluster = StarClusterCatalog.TryById(clusterId)
             ?? throw new InvalidOperationException($"Star cluster '{clusterId}' is not cataloged.");
         // The result is null when no member lies within StarSearchLightYears of the midpoint.
         string? id = StarClusterMembers.NearestSystem(cluster.PositionLightYears, StarSearchLightYears)?.Id;

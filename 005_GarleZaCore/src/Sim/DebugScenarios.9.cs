@@ -306,7 +306,8 @@ public static partial class DebugScenarios
         var system = StarSystemContent.Build(starSystem, SolarSystemScale.Full, TerrainGeneration.ContinuousSeams);
         var body = pick(system, starSystem.Id);
         var blueprint = RuntimeBlueprint(craft ?? TwoStagesBlueprint());
-        var vessel = Vessel("v1", craft?.Name ?? $"{body.DisplayName} Explorer", body, blueprint);
+        var vessel = Vessel("v1", craft?.Name ?? $"{body.DisplayName} Explorer", body, blueprint,
+            new Vec2D(SafeOrbitRadius(body), 0d), Vec2D.Zero, 0d);
         // The craft starts with its batteries full.
         vessel.State.ChargeKwh = BatteryCapacity(blueprint);
         var world = new WorldState(

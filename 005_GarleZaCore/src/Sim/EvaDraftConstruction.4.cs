@@ -171,7 +171,7 @@ public static partial class EvaDraftConstruction
         if (bodyId is not null)
         {
             // Only parts that actually cost something are tagged with the body that paid.
-            game = game.Select(p => deltas.TryGetValue(p.InstanceId, out var delta) && delta != MaterialBill.Zero ? new GridPart(p) { CostPaidOnBodyId = bodyId } : p).ToList();
+            game = game.Select(p => deltas.TryGetValue(p.InstanceId, out var delta) && delta != MaterialBill.Zero ? new GridPart(p) { MadeOnBodyId = bodyId } : p).ToList();
             retainedById = game.ToDictionary(p => p.InstanceId, StringComparer.Ordinal);
             geometryDraft = geometryDraft.With(parts: [.. geometryDraft.Parts.Select(p => retainedById.GetValueOrDefault(p.InstanceId, p))]);
         }

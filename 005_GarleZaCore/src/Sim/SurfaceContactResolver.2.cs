@@ -17,6 +17,25 @@ public static partial class SurfaceContactResolver
     /// </summary>
     private static void ResolveMaterialContact(
         WorldState world, Vessel vessel, MaterialField2D field, double dt)
+        // The boundary search reaches past the hull by four samples of the coarser grid plus 2 m.
+        // For example, a 10 m radius with 0.5 m spacing and 1 m pixels gives 10 + 4 + 2 = 16 m.
+        => ResolveFieldContact(world, vessel, VesselCollisionGeometry.BoundingRadius(vessel)
+            + Math.Max(field.SampleSpacing, field.BaseMask?.MetresPerPixel ?? 0) * 4 + 2,
+            (Vec2D point, double reach, out TerrainContact contact) =>
+            {
+                contact = default;
+                return field.IsSolidAt(point) && field.TryNearestBoundary(point, reach, out contact);
+            }, dt);
+
+    /// <summary>A hull point inside solid ground and the nearest boundary it is pushed out through.</summary>
+    private delegate bool SolidProbe(Vec2D point, double searchRadius, out TerrainContact contact);
+
+    /// <summary>
+    /// The contact sequence of <see cref="ResolveMaterialContact"/> against any field that can say
+    /// where a point is solid and which boundary is nearest.
+    /// </summary>
+    private static void ResolveFieldContact(
+        WorldState world, Vessel vessel, double searchRadius, SolidProbe probe, double dt)
     {
         // Resolves the static envelope — polygons, stability, lean switch are shared verbatim;
         // depth and boundary come from the raster, and a boundary switch re-seats the contact
@@ -54,14 +73,10 @@ public static partial class SurfaceContactResolver
         double penetrationDepth = 0;
         Vec2D deepest = Vec2D.Zero;
         TerrainContact deepestContact = default;
-        // The boundary search reaches past the hull by four samples of the coarser grid plus 2 m.
-        // For example, a 10 m radius with 0.5 m spacing and 1 m pixels gives 10 + 4 + 2 = 16 m.
-        double searchRadius = VesselCollisionGeometry.BoundingRadius(vessel)
-            + Math.Max(field.SampleSpacing, field.BaseMask?.MetresPerPixel ?? 0) * 4 + 2;
         for (int candidateIndex = 0; candidateIndex < candidates.Count; candidateIndex++)
         {
             Vec2D point = candidates[candidateIndex];
-            if (!field.IsSolidAt(point) || !field.TryNearestBoundary(point, searchRadius, out TerrainContact contact))
+            if (!probe(point, searchRadius, out TerrainContact contact))
             {
                 continue;
             }

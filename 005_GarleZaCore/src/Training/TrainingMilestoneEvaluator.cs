@@ -35,7 +35,7 @@ public static class TrainingMilestoneEvaluator
         {
             TrainingMilestone.SuitHasSpare => world.Vessels.Any(v => v.Kind == VesselKind.Astronaut
                 && v.State.Astronaut is { IsDead: false } && SuitInventory.Bag(v).Any(i => i.Id == objective.TargetId)),
-            TrainingMilestone.SpareStored => world.Vessels.Any(v => v.Kind == VesselKind.Rover
+            TrainingMilestone.SpareStored => world.Vessels.Any(v => v.Kind == VesselKind.Player
                 && v.State.InventoryByPart.Values.Any(items => items.Any(i => i.Id == objective.TargetId))),
             TrainingMilestone.PistonExtended => vessel is not null && PistonControl.Extension(vessel, objective.TargetId ?? "") >= objective.Threshold,
             TrainingMilestone.PistonRetracted => vessel is not null && vessel.Blueprint?.ByInstanceId(objective.TargetId ?? "") is not null
@@ -46,9 +46,9 @@ public static class TrainingMilestoneEvaluator
                 && Math.Abs(vessel.State.JointAngle.GetValueOrDefault(objective.TargetId ?? "")) <= objective.Threshold,
             TrainingMilestone.GrabReleased => vessel is not null && vessel.State.GrabberAnchors.Count == 0,
             TrainingMilestone.GrabCaptured => vessel is not null && vessel.State.GrabberAnchors.Count > 0,
-            TrainingMilestone.BatteryAdded => world.ById(objective.TargetId ?? "") is { Kind: VesselKind.Rover } added
+            TrainingMilestone.BatteryAdded => world.ById(objective.TargetId ?? "") is { Kind: VesselKind.Player } added
                 && added.Blueprint?.Parts.Count(p => PartCatalog.Resolve(p) is { Battery: not null, Category: PartCategory.Power, ReactionWheelTorque: <= 0 }) > objective.Threshold,
-            TrainingMilestone.SpareFitted => world.Vessels.Any(v => v.Kind == VesselKind.Rover
+            TrainingMilestone.SpareFitted => world.Vessels.Any(v => v.Kind == VesselKind.Player
                 && v.Blueprint?.Parts.Any(p => p.InstanceId == objective.TargetId) == true),
             TrainingMilestone.WinchPaidOut => world.RopePairs.Any(pair => pair.MaxLength >= objective.Threshold),
             TrainingMilestone.WinchReeledIn => world.RopePairs.Any(pair => pair.MaxLength <= objective.Threshold),
@@ -61,7 +61,7 @@ public static class TrainingMilestoneEvaluator
                 when vessel?.Blueprint is { } blueprint => BlueprintSatisfies(blueprint, objective.Kind),
             TrainingMilestone.SurveyComplete => objective.TargetId is { } bodyId && world.Survey.IsSurveyed(bodyId),
             TrainingMilestone.MaterialsProduced => ColonyHasMetal(world, objective),
-            TrainingMilestone.LocalLaunch => vessel is { Kind: VesselKind.Rover } rover
+            TrainingMilestone.LocalLaunch => vessel is { Kind: VesselKind.Player } rover
                 && rover.PrimaryBody.Id == objective.TargetId && rover.LaunchLineageIds.Any(id => world.FlightGuidanceCompletedStepIds.Contains(LocalLaunchProof(objective.TargetId ?? "", id))),
             TrainingMilestone.InterstellarDestinationChosen => world.StellarTarget?.StarSystemId == objective.TargetId,
             TrainingMilestone.InterstellarOnCourse => vessel is not null && world.StellarTarget?.StarSystemId == objective.TargetId && (world.Galaxy.IsInterstellar(vessel.Id) || world.StellarDeparture is { IsOnCourse: true, BurnNow: false } departure && departure.TargetSystemId == objective.TargetId && !vessel.State.EngineOn),
@@ -113,7 +113,7 @@ public static class TrainingMilestoneEvaluator
         foreach (var id in launchedIds)
         {
             var vessel = world.ById(id);
-            if (vessel is { Kind: VesselKind.Rover } && vessel.PrimaryBody.Id == bodyId)
+            if (vessel is { Kind: VesselKind.Player } && vessel.PrimaryBody.Id == bodyId)
                 foreach (var lineage in vessel.LaunchLineageIds)
                     world.FlightGuidanceCompletedStepIds.Add(LocalLaunchProof(bodyId, lineage));
         }

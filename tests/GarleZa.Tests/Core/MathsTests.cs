@@ -21,6 +21,7 @@ public class MathsTests
             Close(Math.Log(positive), DeterministicMath.Log(positive));
             Close(1.0, DeterministicMath.Pow(positive, 2.5) / Math.Pow(positive, 2.5), 1e-14);
             Close(Math.Cbrt(x), DeterministicMath.Cbrt(x));
+            Close(Math.Asin(x / 40), DeterministicMath.Asin(x / 40));
         }
         Assert.Equal(1.0, DeterministicMath.Sin(1e6) / Math.Sin(1e6), 12);
     }

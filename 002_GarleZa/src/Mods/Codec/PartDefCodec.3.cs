@@ -83,7 +83,7 @@ public static partial class PartDefCodec
         ["gimbalOnByDefault"] = e.GimbalOnByDefault is bool g ? AotJson.V(g) : null,
         ["electricDrawKw"] = AotJson.V(e.ElectricDrawKw),
         ["thrustScalesWithPressure"] = AotJson.V(e.ThrustScalesWithPressure),
-        ["airBehaviour"] = e.AirBehaviour == EngineAirBehaviour.None
+        ["airBehaviour"] = e.AirBehaviour == EngineAirBehaviour.LosesThrust
             ? null
             : AotJson.V(ToCamelCase(e.AirBehaviour.ToString())),
         ["airFailure"] = e.AirFailure == EngineAirFailure.None
@@ -94,7 +94,7 @@ public static partial class PartDefCodec
             : AotJson.V(e.AirFailurePressureKpa),
         ["customFuel"] = e.CustomFuel is null ? null : AotJson.V(e.CustomFuel),
         // Omit unset feed or tag on disk.
-        ["fuelFeed"] = e.FuelFeed == EngineFuelFeed.Default
+        ["fuelFeed"] = e.FuelFeed == EngineFuelFeed.Network
             ? null
             : AotJson.V(ToCamelCase(e.FuelFeed.ToString())),
         ["fuelTag"] = e.FuelTag is null ? null : AotJson.V(e.FuelTag),
@@ -241,10 +241,10 @@ public static partial class PartDefCodec
             Tags = StringList(json, "tags"),
             BuilderCategory = BuilderCategoryFrom(json, path, errors),
             FaceKindsAuthored = HasAnyFaceKey(json),
-            FaceTop = OptionalEnum(json, "faceTop", FaceKind.Solid),
-            FaceBottom = OptionalEnum(json, "faceBottom", FaceKind.Solid),
-            FaceLeft = OptionalEnum(json, "faceLeft", FaceKind.Solid),
-            FaceRight = OptionalEnum(json, "faceRight", FaceKind.Solid),
+            FaceTop = OptionalEnum(json, "faceTop", FaceKind.Structural),
+            FaceBottom = OptionalEnum(json, "faceBottom", FaceKind.Structural),
+            FaceLeft = OptionalEnum(json, "faceLeft", FaceKind.Structural),
+            FaceRight = OptionalEnum(json, "faceRight", FaceKind.Structural),
             FaceTopSpan = OptionalFaceSpan(json, "faceTopSpan", width, path, errors),
             FaceBottomSpan = OptionalFaceSpan(json, "faceBottomSpan", width, path, errors),
             FaceLeftSpan = OptionalFaceSpan(json, "faceLeftSpan", height, path, errors),

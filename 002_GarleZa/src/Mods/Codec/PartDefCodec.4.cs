@@ -40,7 +40,7 @@ public static partial class PartDefCodec
                 IspVacuum = OptionalDouble(en, "ispVacuum", 0),
                 IspSeaLevel = OptionalDouble(en, "ispSeaLevel", 0),
                 FuelFlowRate = OptionalDouble(en, "fuelFlowRate", 0),
-                FuelType = OptionalEnum(en, "fuelType", FuelType.Lox),
+                FuelType = OptionalEnum(en, "fuelType", FuelType.Kerolox),
                 FlameLengthCells = OptionalDouble(en, "flameLength", 0),
                 FlameWidthCells = OptionalDouble(en, "flameWidth", 0),
                 Flame = FlameFromJson(en, "flame", JoinPath(path, "engine"), errors),
@@ -48,12 +48,12 @@ public static partial class PartDefCodec
                 GimbalOnByDefault = en["gimbalOnByDefault"] is JsonValue gv && gv.TryGetValue<bool>(out var gOn) ? gOn : null,
                 ElectricDrawKw = OptionalDouble(en, "electricDrawKw", 0),
                 AirBehaviour = OptionalBool(en, "thrustScalesWithPressure", false)
-                    ? EngineAirBehaviour.CompressedAir
-                    : OptionalEnum(en, "airBehaviour", EngineAirBehaviour.Standard),
+                    ? EngineAirBehaviour.NeedsAir
+                    : OptionalEnum(en, "airBehaviour", EngineAirBehaviour.LosesThrust),
                 AirFailure = OptionalEnum(en, "airFailure", EngineAirFailure.None),
                 AirFailurePressureKpa = System.Math.Clamp(OptionalDouble(en, "airFailurePressureKpa", 0.1), 0, MaxAirFailurePressureKpa),
                 CustomFuel = CustomFuelName(en),
-                FuelFeed = OptionalEnum(en, "fuelFeed", EngineFuelFeed.PressureFed),
+                FuelFeed = OptionalEnum(en, "fuelFeed", EngineFuelFeed.Network),
                 FuelTag = FuelTags.Clean(OptionalNullableString(en, "fuelTag")),
                 NoShutdown = OptionalBool(en, "noShutdown", false),
                 FullThrottleOnly = OptionalBool(en, "fullThrottleOnly", false),
@@ -70,7 +70,7 @@ public static partial class PartDefCodec
             c.Tank = new TankSpec
             {
                 Capacity = OptionalDouble(tk, "capacity", 0),
-                FuelType = OptionalEnum(tk, "fuelType", FuelType.Lox),
+                FuelType = OptionalEnum(tk, "fuelType", FuelType.Kerolox),
                 CustomFuel = CustomFuelName(tk),
                 FuelTag = FuelTags.Clean(OptionalNullableString(tk, "fuelTag")),
                 AutoTaper = OptionalBool(tk, "autoTaper", true),
@@ -91,7 +91,7 @@ public static partial class PartDefCodec
         {
             c.Rcs = new RcsSpec
             {
-                FuelType = OptionalEnum(rc, "fuelType", FuelType.Lox),
+                FuelType = OptionalEnum(rc, "fuelType", FuelType.Kerolox),
                 CustomFuel = CustomFuelName(rc),
                 Isp = OptionalDouble(rc, "isp", 780),
                 ElectricDrawKw = OptionalDouble(rc, "electricDrawKw", 0),

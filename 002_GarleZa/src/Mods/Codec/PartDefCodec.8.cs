@@ -12,7 +12,7 @@ public static partial class PartDefCodec {
     {
         // The || chain stops at the first bad enum, so only that one is reported and the later
         // keys are not checked.
-        if (!TryMotionEnum(obj, "type", path, errors, PieceMotionKind.RotatePassThrough, out PieceMotionKind kind) ||
+        if (!TryMotionEnum(obj, "type", path, errors, PieceMotionKind.Spin, out PieceMotionKind kind) ||
             !TryMotionEnum(obj, "when", path, errors, PieceMotionTrigger.Always, out PieceMotionTrigger trigger) ||
             !TryMotionEnum(obj, "property", path, errors, PieceMotionProperty.Rotation, out PieceMotionProperty property) ||
             !TryMotionEnum(obj, "source", path, errors, PieceMotionSource.Throttle, out PieceMotionSource source) ||
@@ -21,7 +21,7 @@ public static partial class PartDefCodec {
             return null;
         }
 
-        if (kind == PieceMotionKind.WheelRollFollow && source == PieceMotionSource.Roll &&
+        if (kind == PieceMotionKind.Follow && source == PieceMotionSource.WheelRoll &&
             property is not (PieceMotionProperty.Rotation or PieceMotionProperty.Turn))
         {
             errors.Add(path + ": a wheelRoll follower turns the picture; property must be rotation or turn");
@@ -42,9 +42,9 @@ public static partial class PartDefCodec {
             Phase = Wrap01(OptionalDouble(obj, "phase", 0)),
         };
         switch (kind) {
-            case PieceMotionKind.RotatePassThrough:
+            case PieceMotionKind.Spin:
                 return motion with { RadPerSec = Math.Clamp(OptionalDouble(obj, "rpm", 30) * RadPerRpm, -400, 400) };
-            case PieceMotionKind.ScrollTexture: {
+            case PieceMotionKind.Scroll: {
                 Vec2D speed = ParseVec2OrPair(obj, "speed", path, new Vec2D(0, 1), errors);
                 return motion with { ScrollSpeed = new Vec2D(ClampAbs(speed.X, 50), ClampAbs(speed.Y, 50)) };
             }
@@ -61,11 +61,11 @@ public static partial class PartDefCodec {
     }
 
     /// <summary>
-    /// The `or` pattern binds inside `is`, so all three sources count only for WheelRollFollow.
+    /// The `or` pattern binds inside `is`, so all three sources count only for Follow.
     /// </summary>
     static bool FollowsAngle(PieceMotionKind kind, PieceMotionSource source)
-        => kind == PieceMotionKind.WheelRollFollow &&
-           source is PieceMotionSource.Roll or PieceMotionSource.Thrust or PieceMotionSource.Lateral;
+        => kind == PieceMotionKind.Follow &&
+           source is PieceMotionSource.WheelRoll or PieceMotionSource.Gimbal or PieceMotionSource.ControlDeflection;
 
     /// <summary>
     /// Scalar properties keep their value in X, with Y at 0. Rotation and Turn use degrees,
@@ -76,7 +76,7 @@ public static partial class PartDefCodec {
         PieceMotionSource source, string path, CodecErrors errors)
     {
         switch (property) {
-            case PieceMotionProperty.Position: {
+            case PieceMotionProperty.Offset: {
                 Vec2D offset = ParseVec2OrPair(obj, "offset", path, new Vec2D(0, 0.2), errors);
                 return new Vec2D(ClampAbs(offset.X, 100), ClampAbs(offset.Y, 100));
             }
@@ -84,7 +84,7 @@ public static partial class PartDefCodec {
                 Vec2D scale = ParseVec2OrPair(obj, "scale", path, new Vec2D(0.1, 0.1), errors);
                 return new Vec2D(Math.Clamp(scale.X, -1, 20), Math.Clamp(scale.Y, -1, 20));
             }
-            case PieceMotionProperty.Fade:
+            case PieceMotionProperty.Opacity:
                 return new Vec2D(Math.Clamp(OptionalDouble(obj, "depth", 1), 0, 1), 0);
         }
         return FollowsAngle(kind, source)
@@ -106,20 +106,20 @@ public static partial class PartDefCodec {
     static JsonObject PieceMotionToJson(PieceMotionSpec m)
     {
         var o = new JsonObject { ["type"] = AotJson.V(ToCamelCase(m.Kind.ToString())) };
-        if (m.Kind != PieceMotionKind.WheelRollFollow) {
+        if (m.Kind != PieceMotionKind.Follow) {
             o["when"] = AotJson.V(ToCamelCase(m.Trigger.ToString()));
             o["rampSeconds"] = AotJson.V(m.RampSeconds);
             if (m.FollowThrottle) o["followThrottle"] = AotJson.V(true);
         }
         switch (m.Kind) {
-            case PieceMotionKind.RotatePassThrough:
+            case PieceMotionKind.Spin:
                 // The stored rate is already clamped, so an out-of-range rpm comes back clamped.
                 o["rpm"] = AotJson.V(m.RadPerSec / RadPerRpm);
                 return o;
-            case PieceMotionKind.ScrollTexture:
+            case PieceMotionKind.Scroll:
                 o["speed"] = PairToJson(m.ScrollSpeed);
                 return o;
-            case PieceMotionKind.WheelRollFollow:
+            case PieceMotionKind.Follow:
                 o["source"] = AotJson.V(ToCamelCase(m.Source.ToString()));
                 // A wheel follower has rampSeconds written only when it follows throttle.
                 if (m.Source == PieceMotionSource.Throttle) o["rampSeconds"] = AotJson.V(m.RampSeconds);
@@ -132,13 +132,13 @@ public static partial class PartDefCodec {
         }
         o["property"] = AotJson.V(ToCamelCase(m.Property.ToString()));
         switch (m.Property) {
-            case PieceMotionProperty.Position:
+            case PieceMotionProperty.Offset:
                 o["offset"] = PairToJson(m.Amount);
                 break;
             case PieceMotionProperty.Scale:
                 o["scale"] = PairToJson(m.Amount);
                 break;
-            case PieceMotionProperty.Fade:
+            case PieceMotionProperty.Opacity:
                 o["depth"] = AotJson.V(m.Amount.X);
                 break;
             default:
