@@ -203,3 +203,85 @@ public sealed partial class GameSession
         return Math.Max(0.0, elapsed);
     }
 }
+
+/// <summary>Launch protection in the spawn safe zones.</summary>
+public sealed partial class GameSession
+{
+    /// <summary>The craft still has its launch protection: others pass through it.</summary>
+    public bool IsProtected(Vessel vessel) => SafeZones.IsProtected(vessel.Id);
+
+    /// <summary>The craft gave up its protection yet still reaches into a safe zone.</summary>
+    public bool IsUnprotectedInZone(Vessel vessel) =>
+        !SafeZones.IsProtected(vessel.Id) && SafeZones.InsideZone(World, vessel);
+
+    /// <summary>Makes this player's craft solid: the host releases it and tells everyone, a client asks the host.</summary>
+    public void DisableProtection(Vessel vessel)
+    {
+        if (Host != null) Host.MakeSolid(vessel.Id);
+        else if (Client != null) Client.RequestSolid(vessel.Id);
+        else SafeZones.Release(World, vessel.Id);
+    }
+}
+
+/// <summary>Watching a craft or a player in this world, and when the watch is over.</summary>
+public sealed partial class GameSession
+{
+    /// <summary>Another player's craft nobody flies is watched as a craft; one with a pilot is watched through them.</summary>
+    public bool WatchesAsCraft(Vessel vessel) => OthersCraftHeldByNobody(vessel);
+
+    /// <summary>Moves the view to the craft, remembering the craft to come back to.</summary>
+    public bool StartCraftWatch(Vessel vessel)
+    {
+        if (World.ById(vessel.Id) is null) return false;
+        if (!IsSpectating) SpectateReturnVesselId = World.Vessels.Count > 0 ? World.ActiveVesselId : null;
+        SpectatingPeerId = null;
+        SpectatingVesselId = vessel.Id;
+        World.ActiveVesselId = vessel.Id;
+        return true;
+    }
+
+    /// <summary>Why a craft watch is over: the craft is gone or a player took its controls; null while it goes on.</summary>
+    public string? EndedCraftWatchNotice()
+    {
+        if (SpectatingVesselId is not { } id) return null;
+        if (World.ById(id) is not { } craft) return Loc.Wire("The craft you were watching is gone.");
+        return PilotOf(craft) is { } pilot ? Loc.Wire("{0} took the controls of the craft you were watching.", pilot) : null;
+    }
+
+    /// <summary>The craft the watched player moved to, when it is not the one in view.</summary>
+    public Vessel? WatchedPlayerSwitchedCraft() =>
+        SpectatingPeerId is { } peer && ActiveVesselOf(peer) is { } flown && flown.Id != World.ActiveVesselId ? flown : null;
+
+    /// <summary>Why a player watch is over: they left, or have no craft here any more; null while it goes on.</summary>
+    public string? EndedSpectateNotice()
+    {
+        if (SpectatingPeerId is not { } peer) return null;
+        if (PlayerName(peer) is not { } name) return Loc.Wire("The player you were watching left.");
+        return ActiveVesselOf(peer) == null && !FliesInAnotherSystem(peer)
+            ? Loc.Wire("{0} has no craft to watch now.", name) : null;
+    }
+}
+
+public sealed partial class GameSession
+{
+    /// <summary>Deletes a craft: the host removes it from the shared world, a client asks the host, alone it leaves the world.</summary>
+    public bool DeleteVesselLocally(Vessel vessel)
+    {
+        if (VesselDeletionRefusal(vessel) is { } refusal)
+        {
+            Notify(refusal);
+            return false;
+        }
+        if (Host != null) return Host.RemoveVesselAsHost(vessel);
+        if (Client != null)
+        {
+            Client.RequestRemoveVessel(vessel.Id);
+            return true;
+        }
+        return World.RemoveVessel(vessel);
+    }
+
+    /// <summary>What deleting the craft would also do to other players, to confirm first; null when it touches nobody else.</summary>
+    public string? VesselDeletionConfirmation(Vessel vessel) =>
+        IsNetworked && PlayerNameOf(vessel) is { } pilot ? Loc.Wire("{0} is flying it.", pilot) : null;
+}

@@ -57,8 +57,13 @@ public sealed partial class GameSession
         _strikeCues.RemoveAll(c => !double.IsNaN(c.FiredAt) ? now - c.FiredAt > BeamSeconds : now > c.AimEndsAt + BeamSeconds);
     }
 
-    /// <summary>Shows a notice to the local player through the world's event stream.</summary>
-    public void Notify(string text) => World.SimEvents.Add(new SessionNoticeEvent { Text = text });
+    /// <summary>Shows a notice to the local player: through the host's or client's notice queue, else the world's event stream.</summary>
+    public void Notify(string text)
+    {
+        if (Host != null) Host.NotifyHost(text);
+        else if (Client != null) Client.NotifyLocal(text);
+        else World.SimEvents.Add(new SessionNoticeEvent { Text = text });
+    }
 
     /// <summary>This player's own peer id: the host's, the client's, or none alone.</summary>
     private string? OwnPeerId => Host != null ? NetProtocol.HostPeerId : Client?.PeerId;

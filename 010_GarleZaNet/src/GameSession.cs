@@ -138,10 +138,31 @@ public sealed partial class GameSession
 
     internal void RaiseLaunched(SavegameAdapter.LiveLaunchResult result) => Launched?.Invoke(result);
 
-    public static bool IsRefusedLaunch(InvalidOperationException e) => e is LaunchRefusedException;
+    /// <summary>A launch the program or the colony refused: its message is shown to the player as is.</summary>
+    public static bool IsRefusedLaunch(InvalidOperationException e) =>
+        e is GarleZa.Core.Career.ProgramLaunchRefusedException or GarleZa.Core.Colony.ColonyLaunchRefusedException;
 
-    /// <summary>A launch the rules of the session refuse; the message is shown as is.</summary>
-    public sealed class LaunchRefusedException(string message) : InvalidOperationException(message);
+    /// <summary>
+    /// Puts a new craft of <paramref name="blueprint"/> on a pad (or in orbit) of this world and flies it; the previous
+    /// craft keeps flying unless it is the one the launch replaces. Throws what the launch refuses.
+    /// </summary>
+    public SavegameAdapter.LiveLaunchResult LaunchNewRocket(GridBlueprint blueprint, string? bodyId = null,
+        string? structureId = null, OrbitSpawn? spawn = null, string? replaceVesselId = null)
+    {
+        var result = SavegameAdapter.LaunchIntoWorld(World, SaveName ?? "", StartBodyId,
+            LaunchBlueprint ?? GridBlueprint.Empty, StartStructureId, blueprint, bodyId, structureId,
+            ProtectedLaunchVessels?.Invoke(), spawn, replaceVesselId);
+        StartBodyId = result.StartBodyId;
+        StartStructureId = result.StartStructureId;
+        LaunchBlueprint = result.LaunchBlueprint;
+        LaunchVesselId = World.ActiveVesselId;
+        LaunchReplacedVesselId = replaceVesselId;
+        LaunchColonyPad = GarleZa.Core.Colony.ColonyPad.IsPadSite(structureId) ? structureId : null;
+        ForgetDeletedFlight();
+        EndSpectateForOwnLaunch();
+        RaiseLaunched(result);
+        return result;
+    }
 
     public static string TeleportRefusal(TeleportOutcome outcome) => outcome switch
     {
@@ -151,6 +172,26 @@ public sealed partial class GameSession
         TeleportOutcome.Occupied => Loc.Wire("Something is already there."),
         _ => Loc.Wire("The craft could not be moved there."),
     };
+
+    /// <summary>Puts a fresh copy of the craft on its pad in place of the one flying (alone or as host), with its launch automation.</summary>
+    public SavegameAdapter.LiveLaunchResult RelaunchFromPad(GridBlueprint design, string bodyId, FlightProgramLaunch? automation = null)
+    {
+        var result = SavegameAdapter.RelaunchIntoWorld(World, SaveName ?? "", StartBodyId,
+            LaunchBlueprint ?? GridBlueprint.Empty, StartStructureId, design, bodyId, ProtectedLaunchVessels?.Invoke());
+        StartBodyId = result.StartBodyId;
+        StartStructureId = result.StartStructureId;
+        LaunchBlueprint = result.LaunchBlueprint;
+        LaunchVesselId = World.ActiveVesselId;
+        LaunchAutomation = automation;
+        LaunchAutomationRecorded = automation != null;
+        ForgetDeletedFlight();
+        RaiseLaunched(result);
+        return result;
+    }
+
+    /// <summary>A client asks the host for the relaunch; the host answers with the new craft.</summary>
+    public void RequestRelaunch(GridBlueprint design, string bodyId, string? structureId, FlightProgramLaunch? automation = null) =>
+        Client?.RequestRelaunch(design, bodyId, structureId, null, automation);
 
     // ---- links ----
     public void AttachHost(SessionHost host) { Host = host; Client = null; }

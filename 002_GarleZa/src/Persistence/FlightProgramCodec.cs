@@ -15,7 +15,7 @@ public static class FlightProgramCodec
     /// </summary>
     public const int CurrentSchemaVersion = 1;
     /// <summary>
-    /// Written only when some StayWhen block carries a condition, so programs without one keep the
+    /// Written only when some Guidance block carries an exit condition, so programs without one keep the
     /// older stamp that readers accepting only 1 still load.
     /// </summary>
     public const int ExitConditionSchemaVersion = 3;
@@ -59,10 +59,10 @@ public static class FlightProgramCodec
         for (int i = 0; i < blocks.Count; i++)
         {
             ProgramBlock block = blocks[i];
-            // Only StayWhen with a non-null condition raises the version; a StayWhen without a
+            // Only Guidance with a non-null exit condition raises the version; a Guidance without a
             // condition still saves as schema 1.
-            if (block.Kind == ProgramBlockKind.StayWhen && block.Condition != null) return true;
-            // Recurse into both branches, because a conditioned StayWhen nested at any depth of an
+            if (block.Kind == ProgramBlockKind.Guidance && block.Condition != null) return true;
+            // Recurse into both branches, because a conditioned Guidance nested at any depth of an
             // if/else still needs the newer stamp.
             if (UsesExitConditions(block.Body) || UsesExitConditions(block.ElseBody)) return true;
         }
@@ -212,7 +212,7 @@ public static class FlightProgramCodec
                 ["canvasX"] = CanvasCoordinate(stack.CanvasX), ["canvasY"] = CanvasCoordinate(stack.CanvasY)
             };
             Add(node, "condition", stack.Condition is null ? null : EncodeExpression(stack.Condition));
-            AddButtonText(node, "message", stack.Message, stack.Kind == ProgramEventKind.PlayerButton);
+            AddButtonText(node, "message", stack.Message, stack.Kind == ProgramEventKind.OnPlayerSignal);
             Add(node, "role", stack.Role);
             Add(node, "bodyId", stack.BodyId);
             AddColor(node, stack.Color);
@@ -248,9 +248,9 @@ public static class FlightProgramCodec
             Add(node, "value", block.Value is null ? null : EncodeExpression(block.Value));
             Add(node, "secondaryValue", block.SecondaryValue is null ? null : EncodeExpression(block.SecondaryValue));
             Add(node, "condition", block.Condition is null ? null : EncodeExpression(block.Condition));
-            // A name may be blank on both button block kinds, but a message only on PlayerButton.
-            AddButtonText(node, "name", block.Name, block.Kind is ProgramBlockKind.ButtonClicked or ProgramBlockKind.PlayerButton);
-            AddButtonText(node, "message", block.Message, block.Kind == ProgramBlockKind.PlayerButton);
+            // A name may be blank on both button block kinds, but a message only on SetButtonText.
+            AddButtonText(node, "name", block.Name, block.Kind is ProgramBlockKind.SetButtonColor or ProgramBlockKind.SetButtonText);
+            AddButtonText(node, "message", block.Message, block.Kind == ProgramBlockKind.SetButtonText);
             AddColor(node, block.Color);
             Add(node, "guidance", block.Guidance is null ? null : EncodeGuidance(block.Guidance));
             // Empty child lists are not written; DecodeBlocks reads a missing "body" or "else" as
@@ -302,7 +302,7 @@ public static class FlightProgramCodec
     {
         var node = new JsonObject { ["id"] = expression.Id, ["kind"] = expression.Kind.ToString(), ["type"] = EncodeType(expression.Type) };
         // Kind-specific payloads are written only for their kind. On load a missing number is 0.0,
-        // a missing boolean is false, and a missing sensor is CurrentHeightM.
+        // a missing boolean is false, and a missing sensor is AltitudeAgl.
         if (expression.Kind == ProgramExpressionKind.Number) node["number"] = expression.Number;
         if (expression.Kind == ProgramExpressionKind.Boolean) node["boolean"] = expression.Boolean;
         Add(node, "name", expression.Name);
@@ -322,20 +322,20 @@ public static class FlightProgramCodec
         for (int i = 0; i < operands.Length; i++) operands[i] = DecodeExpression(Obj(values[i], $"operands[{i}]"));
         return new(Text(node, "id"), EnumValue<ProgramExpressionKind>(node, "kind"), DecodeType(Obj(node["type"], "type")),
             Number(node, "number", 0.0), Bool(node, "boolean", false), OptionalText(node, "name"),
-            EnumValue<ProgramSensorKind>(node, "sensor", ProgramSensorKind.CurrentHeightM), operands);
+            EnumValue<ProgramSensorKind>(node, "sensor", ProgramSensorKind.AltitudeAgl), operands);
     }
 
     private static JsonObject EncodeType(ProgramType type) => new() { ["kind"] = type.Kind.ToString(), ["unit"] = type.Unit.ToString() };
-    private static ProgramType DecodeType(JsonObject node) => new(EnumValue<ProgramValueKind>(node, "kind"), EnumValue<ProgramUnit>(node, "unit", ProgramUnit.None));
+    private static ProgramType DecodeType(JsonObject node) => new(EnumValue<ProgramValueKind>(node, "kind"), EnumValue<ProgramUnit>(node, "unit", ProgramUnit.Scalar));
     private static JsonObject EncodeAction(ProgramAction action)
     {
-        // sasMode is always written. On load a missing mode falls back to AutomaticForFlightEntry,
+        // sasMode is always written. On load a missing mode falls back to Hold,
         // and every mode, fallback included, must pass ProgramSelectable.
         var node = new JsonObject { ["kind"] = action.Kind.ToString(), ["value"] = action.Value, ["sasMode"] = action.SasMode.ToString() };
-        // Sound and target are written only for their action kinds; missing values decode as Beep
-        // and Body.
+        // Sound and target are written only for their action kinds; missing values decode as Click
+        // and Nearest.
         if (action.Kind == ActionKind.PlaySound) node["sound"] = action.Sound.ToString();
-        if (action.Kind == ActionKind.SetTarget)
+        if (action.Kind == ActionKind.SetTargetVessel)
         {
             node["target"] = action.Target.ToString();
             Add(node, "targetName", action.TargetName);
@@ -345,8 +345,8 @@ public static class FlightProgramCodec
         return node;
     }
     private static ProgramAction DecodeAction(JsonObject node) => new(EnumValue<ActionKind>(node, "kind"), Number(node, "value", 0.0),
-        OptionalText(node, "role"), OptionalText(node, "bodyId"), ProgramSasMode(node), EnumValue<ProgramSound>(node, "sound", ProgramSound.Beep),
-        EnumValue<ProgramTargetChoice>(node, "target", ProgramTargetChoice.Body), OptionalText(node, "targetName"));
+        OptionalText(node, "role"), OptionalText(node, "bodyId"), ProgramSasMode(node), EnumValue<ProgramSound>(node, "sound", ProgramSound.Click),
+        EnumValue<ProgramTargetChoice>(node, "target", ProgramTargetChoice.Nearest), OptionalText(node, "targetName"));
 
     internal static JsonObject EncodeGuidance(GuidanceTaskSpec guidance)
     {
@@ -370,19 +370,19 @@ public static class FlightProgramCodec
 
     /// <summary>
     /// The encoder writes every field, so these fallbacks only matter for files that omit keys.
-    /// Several are not zero: auto-stage and auto-legs default to true, turn shape to 1.0, and the
-    /// landing angle to -π/2 (about -1.5708 rad).
+    /// Several are not zero: auto-stage and auto-legs default to true, turn shape to 1.0, the burn
+    /// to DeltaVPrograde, and the landing angle to -π/2 (about -1.5708 rad).
     /// </summary>
     internal static GuidanceTaskSpec DecodeGuidance(JsonObject node) => new()
     {
         Kind = EnumValue<GuidanceTaskKind>(node, "kind"), TargetAltitudeM = Number(node, "targetAltitudeM", 0.0),
-        At = EnumValue<CircularizeAt>(node, "at", CircularizeAt.Auto), Burn = EnumValue<BurnKind>(node, "burn", BurnKind.Prograde),
+        At = EnumValue<CircularizeAt>(node, "at", CircularizeAt.Apoapsis), Burn = EnumValue<BurnKind>(node, "burn", BurnKind.DeltaVPrograde),
         DeltaV = Number(node, "deltaV", 0.0), TargetBodyId = OptionalText(node, "targetBodyId"),
         VoyageToCraft = Bool(node, "voyageToCraft", false), TimeoutSeconds = Number(node, "timeoutSeconds", 0.0),
-        AscentDirection = EnumValue<LaunchDirection>(node, "ascentDirection", LaunchDirection.Prograde),
+        AscentDirection = EnumValue<LaunchDirection>(node, "ascentDirection", LaunchDirection.Clockwise),
         AscentStopAtApoapsis = Bool(node, "ascentStopAtApoapsis", false), AscentAutoStage = Bool(node, "ascentAutoStage", true),
         AscentTurnShape = Number(node, "ascentTurnShape", 1.0),
-        LandingSite = EnumValue<LandingSiteKind>(node, "landingSite", LandingSiteKind.AnyHabitable),
+        LandingSite = EnumValue<LandingSiteKind>(node, "landingSite", LandingSiteKind.CurrentDescent),
         LandingBodyId = OptionalText(node, "landingBodyId"),
         LandingStructureId = OptionalText(node, "landingStructureId"),
         LandingAngleRadians = Number(node, "landingAngleRadians", -Math.PI / 2.0),
@@ -468,7 +468,7 @@ public static class FlightProgramCodec
     private static GarleZa.Core.Sim.SasHoldMode ProgramSasMode(JsonObject node)
     {
         var mode = EnumValue<GarleZa.Core.Sim.SasHoldMode>(
-            node, "sasMode", GarleZa.Core.Sim.SasHoldMode.AutomaticForFlightEntry);
+            node, "sasMode", GarleZa.Core.Sim.SasHoldMode.Hold);
         if (!GarleZa.Core.Sim.SasAimRule.ProgramSelectable(mode))
         {
             throw new FlightProgramCodecException($"unknown sasMode '{mode}'");

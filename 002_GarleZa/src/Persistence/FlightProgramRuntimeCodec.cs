@@ -316,7 +316,7 @@ public static class FlightProgramRuntimeCodec
             // The count is omitted for a single write, and the decoder turns a missing count back
             // into 1.
             if (entry.Count > 1) child["count"] = entry.Count;
-            if (entry.Color != ProgramColor.White) child["color"] = entry.Color.ToString();
+            if (entry.Color != ProgramColor.Default) child["color"] = entry.Color.ToString();
             AotJson.Add(log, child);
         }
         node["log"] = log;
@@ -471,7 +471,7 @@ public static class FlightProgramRuntimeCodec
                 Text(child, "blockId", 80),
                 // An entry without a count decodes as a single write.
                 child["count"] == null ? 1 : Math.Max(1, Integer(child, "count")),
-                child["color"] == null ? ProgramColor.White : EnumValue<ProgramColor>(child, "color")));
+                child["color"] == null ? ProgramColor.Default : EnumValue<ProgramColor>(child, "color")));
         }
         var actions = Array(node, "pendingActions", 2048);
         for (var i = 0; i < actions.Count; i++)

@@ -334,7 +334,7 @@ public static class LegacyPartSizeMigration
         if (oldHeight == 0) return;
         double width = part["freeH"]?.GetValue<double>() ?? oldHeight;
         double height = part["freeH"] is not null ? width * oldWidth / oldHeight : oldWidth;
-        int renderedAxis = PartOrientation.WorldDirOfLocalFace(part["rotation"]?.GetValue<int>() ?? 0, part["mirrored"]?.GetValue<bool>() ?? false, PartFace.Top);
+        int renderedAxis = PartOrientation.WorldDirOfLocalFace(part["rotation"]?.GetValue<int>() ?? 0, part["mirrored"]?.GetValue<bool>() ?? false, (int)GarleZa.Core.Rocket.Blueprint.BuildFace.Top);
         // Each size counts as at least one 0.2 cell.
         int topDelta = Math.Max(1, (int)Math.Round(width / 0.2)) - Math.Max(1, (int)Math.Round(height / 0.2));
         if (renderedAxis == 1) part["x"] = (JsonCells.TryLong(part["x"], out long x) ? x : 0) + topDelta;

@@ -61,13 +61,13 @@ public static class PresetPrograms
             Move("push", "stand_hips", StrideDegrees)]);
         var blocks = new List<ProgramBlock>
         {
-            new("note", ProgramBlockKind.Note, text: Loc.Mark("The outer legs and the inner legs take turns. The stepping pair lifts, reaches forward and plants while the standing pair swings upright and pushes the body along.")),
+            new("note", ProgramBlockKind.Comment, message: Loc.Mark("The outer legs and the inner legs take turns. The stepping pair lifts, reaches forward and plants while the standing pair swings upright and pushes the body along.")),
         };
 
         // The panels are extended once before the loop, and only when a deployable solar role
         // exists.
         if (panels != null)
-            blocks.Add(new ProgramBlock("open-panels", ProgramBlockKind.Action, new ProgramAction(ActionKind.ExtendPanels, 0, panels.Name)));
+            blocks.Add(new ProgramBlock("open-panels", ProgramBlockKind.Action, new ProgramAction(ActionKind.DeployPart, 0, panels.Name)));
 
         // With wait off here, set-inner and set-outer are issued back to back, putting the two hip
         // pairs at opposite angles of plus and minus 17 degrees.
@@ -84,19 +84,19 @@ public static class PresetPrograms
         // steps. The order must match stepHips, stepKnees, standHips.
         body.Add(Call("outer-stride", "stride", "outer_hips", "outer_knees", "inner_hips"));
         body.Add(Call("inner-stride", "stride", "inner_hips", "inner_knees", "outer_hips"));
-        blocks.Add(new ProgramBlock("forever", ProgramBlockKind.Forever, condition: ProgramExpression.Flag("always", true), body: body));
+        blocks.Add(new ProgramBlock("forever", ProgramBlockKind.While, condition: ProgramExpression.Flag("always", true), body: body));
 
         // Stopping straightens only the knees, and the hips keep whatever angle they had.
         return new FlightProgram(Loc.Mark("Spider Walk"), [
-            new ProgramEventStack("walk", Loc.Mark("Walk"), ProgramEventKind.Launch, blocks),
-            new ProgramEventStack("halt", Loc.Mark("Stop walking"), ProgramEventKind.Shortcut,
+            new ProgramEventStack("walk", Loc.Mark("Walk"), ProgramEventKind.OnStart, blocks),
+            new ProgramEventStack("halt", Loc.Mark("Stop walking"), ProgramEventKind.OnPlayerSignal,
                 new List<ProgramBlock>
                 {
                     Move("stand-outer", "outer_knees", 0, wait: false),
                     Move("stand-inner", "inner_knees", 0, wait: false),
-                    new("stopped", ProgramBlockKind.Announce, text: Loc.Mark("Stopped")),
+                    new("stopped", ProgramBlockKind.Log, message: Loc.Mark("Stopped"), notice: true),
                 },
-                shortcutKey: "stop", width: 980, height: 40, colour: ProgramColor.Red),
+                message: "stop", color: ProgramColor.Red),
         ], operations: [stride], roles: roleDefinitions);
     }
 
@@ -111,22 +111,22 @@ public static class PresetPrograms
         var charge = ProgramExpression.SensorValue("charge", ProgramSensorKind.BatteryCharge);
         var walkingAgain = ProgramExpression.SensorValue("recharged-charge", ProgramSensorKind.BatteryCharge);
         return new ProgramBlock("low-battery", ProgramBlockKind.If,
-            condition: ProgramExpression.Apply("is-low", ProgramExpressionKind.LessThan, ProgramType.Boolean,
+            condition: ProgramExpression.Apply("is-low", ProgramExpressionKind.Less, ProgramType.Boolean,
                 charge, ProgramExpression.Constant("rest-below", RestBelowCharge, ProgramUnit.Fraction)),
             body: new List<ProgramBlock>
             {
-                new("resting", ProgramBlockKind.Say, text: Loc.Mark("Battery low: resting while the solar panels recharge it")),
+                new("resting", ProgramBlockKind.Log, message: Loc.Mark("Battery low: resting while the solar panels recharge it")),
                 new("recharge", ProgramBlockKind.WaitUntil,
-                    condition: ProgramExpression.Apply("is-charged", ProgramExpressionKind.AtLeast, ProgramType.Boolean,
+                    condition: ProgramExpression.Apply("is-charged", ProgramExpressionKind.GreaterOrEqual, ProgramType.Boolean,
                         walkingAgain, ProgramExpression.Constant("walk-above", WalkAboveCharge, ProgramUnit.Fraction))),
-                new("walking-on", ProgramBlockKind.Say, text: Loc.Mark("Recharged: walking on")),
+                new("walking-on", ProgramBlockKind.Log, message: Loc.Mark("Recharged: walking on")),
             });
     }
 
     // Turns one joint to an angle given in degrees; the action itself takes radians.
     static ProgramBlock Move(string id, string part, double degrees, bool wait = true)
         => new ProgramBlock(id, ProgramBlockKind.Action,
-            new ProgramAction(ActionKind.RotateJoint, degrees * Math.PI / 180, part), wait: wait);
+            new ProgramAction(ActionKind.MoveJoint, degrees * Math.PI / 180, part), waitForCompletion: wait);
 
     // Calls an operation, passing each named role as a part argument.
     static ProgramBlock Call(string id, string operation, params string[] parts)
@@ -134,7 +134,7 @@ public static class PresetPrograms
         var arguments = new ProgramExpression[parts.Length];
         for (var i = 0; i < parts.Length; i++)
             arguments[i] = ProgramExpression.PartRef($"{id}-part-{i}", parts[i]);
-        return new ProgramBlock(id, ProgramBlockKind.CallOperation, commandName: operation, arguments: arguments);
+        return new ProgramBlock(id, ProgramBlockKind.CallOperation, name: operation, arguments: arguments);
     }
 
     // Each joint role holds the matching instance from every leg, in one sort order.

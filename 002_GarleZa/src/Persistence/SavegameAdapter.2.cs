@@ -350,7 +350,7 @@ public static partial class SavegameAdapter
         }
         return SnapshotOf(
             v, GarleZa.Core.Career.ProgramPolicy.Allows(world.Progression,
-                   GarleZa.Core.Career.ProgramCapability.SeeStationLeases),
+                   GarleZa.Core.Career.ProgramCapability.FlightAutomation),
             double.IsNaN(v.TimelineTime) ? world.SimTime : v.TimelineTime, world.Galaxy.CurrentSystemId, null, null);
     }
 

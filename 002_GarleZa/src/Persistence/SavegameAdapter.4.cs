@@ -767,7 +767,7 @@ public static partial class SavegameAdapter
                     throw new SavegameCodecException("Invalid network world automation: " + ex.Message);
             }
         if (restoreTerrain)
-            RestoreTerrainEdits(save, id => world.SolarSystem.TryBySelectableId(id));
+            RestoreTerrainEdits(save, id => world.SolarSystem.TryById(id));
         // Each system loaded during this call that has no dormant entry yet is stored with no
         // vessels.
         foreach (var kvp in systemsById)
@@ -797,7 +797,7 @@ public static partial class SavegameAdapter
             world.Galaxy.StoreDormant(new DormantStellarSystem
             {
                 SystemId = systemId,
-                BuildSystem = () => galaxy.Generate(star, terrainGeneration),
+                BuildSystem = () => StarSystemContent.Build(star, scale, terrainGeneration, overlay),
                 SavedFingerprint = fingerprint,
                 Structures = StructuresFor(systemId),
                 Vessels = new List<Vessel>(),

@@ -624,7 +624,14 @@ namespace GarleZa.Persistence
                 // silhouette-to-box horizontal offset, at zero height, with no drawn minimum.
                 if (bp.HasFrames)
                 {
-                    return PartFrames.PlanarSpawn(bp);
+                    // As DebugScenarios sets a framed craft down: the body grid's box centre sits
+                    // this far from the silhouette's horizontal midpoint and lowest edge, and the
+                    // craft turns by the body grid's angle.
+                    FramePose grid = PartFrames.BodyGrid(bp);
+                    (double boxX, double boxY) = GridBlueprintPhysics.Of(bp).BboxCentre;
+                    Vec2D centre = grid.Apply(new Vec2D(boxX, boxY));
+                    (double MinX, double MinY, double MaxX, double MaxY) silhouette = PartFrames.CraftSilhouette(bp);
+                    return (new Vec2D(centre.X - (silhouette.MinX + silhouette.MaxX) * 0.5, centre.Y - silhouette.MinY), grid.AngleRad);
                 }
                 GarleZa.Core.Rocket.Blueprint.GridBlueprintPhysics phys =
                     GarleZa.Core.Rocket.Blueprint.GridBlueprintPhysics.Of(bp);

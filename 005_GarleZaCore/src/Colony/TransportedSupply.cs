@@ -51,6 +51,17 @@ public sealed class TransportedSupply
         return null;
     }
 
+    private readonly List<MaterialBill> _scheduled = new();
+
+    /// <summary>
+    /// Dry material booked for parts loaded into stores, one bill per booking in order. It is
+    /// kept apart from the quoted pool: the bills are a schedule, not a draw.
+    /// </summary>
+    public IReadOnlyList<MaterialBill> ScheduledConsumption => _scheduled;
+
+    /// <summary>Books one loaded part's dry material on the schedule.</summary>
+    public void RecordScheduledConsumption(MaterialBill bill) => _scheduled.Add(bill);
+
     /// <summary>True when a payment drew from a loaded crate in the suit bag.</summary>
     public bool CratesPaid { get; private set; }
 

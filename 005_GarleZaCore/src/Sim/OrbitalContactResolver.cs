@@ -4169,6 +4169,9 @@ public static partial class OrbitalContactResolver
 		return true;
 	}
 
+	/// <summary>What PairKey puts between the two vessel ids.</summary>
+	public const string PairSeparator = "|";
+
 	public static string PairKey(string vesselA, string vesselB)
 	{
 		if (string.CompareOrdinal(vesselA, vesselB) > 0)

@@ -16,5 +16,5 @@ public static class StockAsteroidOrbit
 
     /// <summary>Position and velocity about <paramref name="body"/> at apoapsis.</summary>
     public static (Vec2D Position, Vec2D Velocity) StateAtApogee(CelestialBody body)
-        => AsteroidSpawn.StateAt(Orbit with { TrueAnomalyAtSpawnRad = Math.PI }, body, body.Mu);
+        => AsteroidSpawn.StateAt(Orbit, body, body.Mu);
 }

@@ -6,7 +6,7 @@ using GarleZa.Core.Maths;
 /// <summary>
 /// The sea-side of a vessel's submerged cross-section.
 /// </summary>
-internal sealed class WaterRadialClip
+internal sealed partial class WaterRadialClip
 {
     internal Result MeasurePolygon(
         CelestialBody body,

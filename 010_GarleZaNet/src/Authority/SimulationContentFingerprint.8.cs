@@ -9,7 +9,7 @@ using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket.Parts;
 
 /// <summary>Stable current-content identity for one shared explicit simulation host.</summary>
-internal static class SimulationContentFingerprint
+internal static partial class SimulationContentFingerprint
 {
     /// <summary>Canonical SHA-256 hex digest of the bounded effective content.</summary>
     public static string Of(IEnumerable<PartDef> parts, IEnumerable<BodyDef> bodies, IEnumerable<StructureDef>? structures = null, IEnumerable<MissionDef>? missions = null)

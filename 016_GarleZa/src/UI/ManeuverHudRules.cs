@@ -140,7 +140,7 @@ public static class TelemetryText
 
         // Rounding comes after the day check: 3725.4 gives "1:02:05", 150 gives "2:30" and 95
         // gives "95 s".
-        long s = (long)Math.Round(seconds);
+        long s = (long)Math.Round(seconds, MidpointRounding.AwayFromZero);
         return s >= 3600 ? $"{s / 3600}:{s / 60 % 60:00}:{s % 60:00}" : s >= 120 ? $"{s / 60}:{s % 60:00}" : $"{s} s";
     }
 }

@@ -345,10 +345,10 @@ public static class ReadoutText
     static long QuantizeOpen(double value, double perUnit)
     {
         // Both infinities and NaN share long.MaxValue. Clamping to ±(2^61 − 1) keeps bits 61 and
-        // 62 of a non-negative key free for the form tags. Math.Round rounds halves to even, so
-        // 0.5 keys as 0 and 1.5 as 2.
+        // 62 of a non-negative key free for the form tags. Halves round away from zero, as the
+        // row texts' "0" and "F" formats do, so 0.5 keys as 1 and 1.5 as 2.
         if (!double.IsFinite(value)) return long.MaxValue;
-        return Math.Clamp((long)Math.Round(value * perUnit), -KeyLimit, KeyLimit);
+        return Math.Clamp((long)Math.Round(value * perUnit, MidpointRounding.AwayFromZero), -KeyLimit, KeyLimit);
     }
 
     /// <summary>The value rounded to <paramref name="digits"/> significant figures, with its decade folded in.</summary>

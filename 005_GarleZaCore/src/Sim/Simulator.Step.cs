@@ -1,0 +1,240 @@
+using GarleZa.Core.Bodies;
+using GarleZa.Core.Colony;
+using GarleZa.Core.Galaxy;
+using GarleZa.Core.Maths;
+
+namespace GarleZa.Core.Sim;
+
+public sealed partial class Simulator
+{
+    /// <summary>
+    /// One step of the loaded physical world, <paramref name="scaled"/> sim seconds long: resources
+    /// and mechanisms, the clock, each vessel on rails or integrated, then contacts, hazards, crew
+    /// and rest. With explicit pilots the controls fly their vessels and nothing else reads input.
+    /// </summary>
+    private void AdvancePhysicalWorld(double scaled, double effRate, ControlInput? activePhysicalInput,
+        ReadOnlySpan<VesselControl> controls, bool explicitPilots, System.Action<double>? advancePilotTransfers)
+    {
+        // The prelude of an ordinary tick has already checked dormancy; a re-check keeps it honest.
+        if (_dormancyCheckedThisTick) RecheckDormancy();
+        else CheckDormancy(controls, explicitPilots);
+        _dormancyCheckedThisTick = false;
+        if (!(scaled > 0.0)) return;
+        if (!explicitPilots && ActiveIsInterstellar())
+        {
+            AdvanceInterstellarWorld(scaled, effRate, activePhysicalInput);
+            return;
+        }
+        var dormant = _dormantThisTick;
+        double start = State.SimTime, end = start + scaled;
+        PrepareGrabCarry(start, effRate, activePhysicalInput, controls, explicitPilots);
+        if (State.AnyInfiniteFuel)
+            foreach (var vessel in State.Vessels)
+                if (!vessel.Pinned && State.InfiniteFuelFor(vessel)) VesselFuel.TopOffAllTanks(vessel);
+        using (Profile("Sim.ElectricSource"))
+        {
+            if (dormant != null) ElectricSource.Tick(State, scaled, dormant); else ElectricSource.Tick(State, scaled);
+            ColonyProduction.Tick(State, scaled);
+        }
+        using (Profile("Sim.FuelTransfer"))
+        {
+            FuelTransferResolver.Tick(State, scaled);
+            AdvanceAutomationResources(scaled);
+        }
+        using (Profile("Sim.Mechanisms"))
+        {
+            if (dormant != null)
+            {
+                DeployableTweenResolver.Step(State, scaled, dormant);
+                CargoBayResolver.Step(State, scaled, dormant);
+                PistonIgnitionResolver.Tick(State, dormant);
+            }
+            else
+            {
+                DeployableTweenResolver.Step(State, scaled);
+                CargoBayResolver.Step(State, scaled);
+                PistonIgnitionResolver.Tick(State);
+            }
+            if (explicitPilots) DrillResolver.Tick(State, scaled, LivePilots(controls), dormant);
+            else DrillResolver.Tick(State, scaled, dormant);
+        }
+        WinchResolver.SampleApproach(State);
+
+        // The clock moves first, so the bodies and every resolver below see the step's end.
+        State.SimTime = end;
+        if (State.GravityModel == GravityModel.NBody)
+        {
+            State.Bodies.StepTo(State.EvalTime, false);
+            _nbodyCoast.Begin(State, start + State.EpochSimTime, State.EvalTime);
+        }
+        using (Profile("Sim.Vessels"))
+        {
+            var graph = State.GrabGroups;
+            for (int i = 0; i < State.Vessels.Count; i++)
+            {
+                var vessel = State.Vessels[i];
+                if (vessel.Pinned || vessel.Sleeping || graph.IsCarriedFollower(vessel)) continue;
+                if (dormant?.Skips(i) == true)
+                {
+                    ResolveSoi(vessel, start, end);
+                    continue;
+                }
+                AdvanceVessel(vessel, PhysicalInputFor(vessel, activePhysicalInput, controls, explicitPilots),
+                    effRate, start, end, explicitPilots && IsPiloted(vessel, controls));
+            }
+        }
+        FinishGrabCarry(start);
+
+        using (Profile("Sim.Contacts"))
+        {
+            DockingResolver.Tick(State, DebugLog);
+            OrbitalContactResolver.Tick(State, scaled, DebugLog);
+            GrabberResolver.Tick(State);
+            RopeConstraintResolver.Step(State, scaled);
+        }
+        using (Profile("Sim.Parachutes"))
+        {
+            ParachuteResolver.TickAutoFullDeploy(State, dormant);
+            ParachuteResolver.TickLandedAutoCut(State, dormant);
+        }
+        using (Profile("Sim.Hazards"))
+        {
+            if (dormant != null) RailsImpactResolver.Apply(State, start, dormant); else RailsImpactResolver.Apply(State, start);
+            OverheatAll();
+            BeamHazardResolver.Tick(State, scaled);
+            BlackHoleResolver.Tick(State, scaled);
+            OrbitalStrikeResolver.Consume(State);
+            TerrainRestoreResolver.Consume(State);
+            FlightTerminationResolver.ConsumeRequests(State);
+            BombDetonationResolver.ConsumeImpactRequests(State);
+            WeaponResolver.Tick(State, scaled);
+        }
+        using (Profile("Sim.Eva"))
+        {
+            if (explicitPilots)
+                foreach (var pilot in LivePilots(controls)) OxygenResolver.Tick(State, pilot, scaled);
+            else
+                OxygenResolver.Tick(State, scaled);
+            LifeSupportResolver.Tick(State, scaled);
+            if (State.HasActiveVessel)
+            {
+                EvaResolver.UpdateBoardCandidate(State, State.ActiveVessel);
+                RockResolver.UpdateGrabCandidate(State, State.ActiveVessel);
+            }
+            RockResolver.TickThrown(State, scaled);
+        }
+        using (Profile("Sim.Sleep"))
+        {
+            LiftSettleGrace.Tick(State, scaled);
+            if (explicitPilots) SleepResolver.Tick(State, scaled, LivePilots(controls), dormant);
+            else SleepResolver.Tick(State, scaled, dormant);
+        }
+        advancePilotTransfers?.Invoke(scaled);
+    }
+
+    // One awake vessel's step: on rails or under N-body coast when nothing needs integration,
+    // the background entry resolver for an unflown vessel reaching air under warp, else numeric.
+    private void AdvanceVessel(Vessel vessel, ControlInput? input, double effRate, double start, double end, bool piloted)
+    {
+        bool active = vessel.Id == State.ActiveVesselId || piloted;
+        if (!PoweredFlightIntegrator.RequiresNumericIntegration(State, vessel, input))
+        {
+            if (State.GravityModel == GravityModel.NBody && CoastUnderNBody(vessel, input, end - start))
+                return;
+            if (!active && effRate > 1.0 && BackgroundAtmosphericEntryResolver.WillHandle(State, vessel, start, end))
+            {
+                BackgroundAtmosphericEntryResolver.Advance(State, vessel, start, end);
+                return;
+            }
+            if (vessel.Rails == null || !RailsSignaturesMatch(vessel))
+            {
+                vessel.Rails = PoweredFlightIntegrator.CaptureRails(vessel, start, State.EffectiveMu(vessel.PrimaryBody));
+                LogRailsCapture(vessel, true, start, end);
+                RefreshHazard(vessel);
+            }
+            if (vessel.Rails != null)
+            {
+                ResolveSoi(vessel, start, end);
+                PoweredFlightIntegrator.ApplyRotationalCoast(State, vessel, input, end - start);
+                return;
+            }
+        }
+        else if (!active && effRate > 1.0 && !PoweredFlightIntegrator.RequiresForcedIntegration(State, vessel, input, false)
+                 && BackgroundAtmosphericEntryResolver.WillHandle(State, vessel, start, end))
+        {
+            BackgroundAtmosphericEntryResolver.Advance(State, vessel, start, end);
+            return;
+        }
+        vessel.Rails = null;
+        vessel.HazardPoint = null;
+        PoweredFlightIntegrator.Integrate(State, vessel, input, end - start);
+        if (!State.ContainsVessel(vessel)) return;
+        PoweredFlightIntegrator.StepFreeSpaceJoints(State, vessel, end - start);
+        SoiResolver.Resolve(State.SolarSystem, vessel, State.EvalTime, State.BodyMotion);
+        EngineAirFailureResolver.Resolve(State, vessel);
+        SolarSail.ResolveTear(State, vessel);
+    }
+
+    private void OverheatAll()
+    {
+        _overheatSnapshotScratch.Clear();
+        _overheatSnapshotScratch.AddRange(State.Vessels);
+        foreach (var vessel in _overheatSnapshotScratch)
+        {
+            if (!State.ContainsVessel(vessel) || vessel.Pinned || BackgroundAtmosphericEntryResolver.HeatCannotDamage(State, vessel))
+                continue;
+            // Each pass destroys at most one part, so the part count bounds the loop.
+            for (int guard = vessel.Blueprint?.Parts.Count ?? 0; guard > 0 && State.ContainsVessel(vessel); guard--)
+                if (OverheatResolver.DestroyHottestPart(vessel, State, State.EvalTime) is null) break;
+        }
+        _overheatSnapshotScratch.Clear();
+    }
+
+    private static bool IsPiloted(Vessel vessel, ReadOnlySpan<VesselControl> controls)
+    {
+        foreach (var control in controls)
+            if (ReferenceEquals(control.Vessel, vessel)) return true;
+        return false;
+    }
+
+    // A vessel is quiet when nothing flies or drives it and it coasts on rails that still hold, on
+    // a conic that keeps clear of the surface and everything above it. The record it leaves lets
+    // the next check settle it with StaysQuiet.
+    private bool Quiet(Vessel v, VesselCaches c, Vessel? active, ReadOnlySpan<VesselControl> controls)
+    {
+        if (v.Remote || v.Ghost || v.FrozenByHost || v.SuspendedByWarp || v.Sleeping || v.RestHeld ||
+            v.ClearingAfterSync || ReferenceEquals(v, active) || v.Autopilot != null || v.AutopilotInput != null ||
+            ScriptBoundTo(v) || v.RailsDeferred || IsPiloted(v, controls) || InFuelTransfer(v) ||
+            State.Galaxy.IsInterstellar(v.Id) || v.Rails is not { } rails || !RailsSignaturesMatch(v) ||
+            PoweredFlightIntegrator.RequiresNumericIntegration(State, v, null))
+            return false;
+        var e = rails.Elements;
+        if (e.IsRadialRail) return false;
+        double lowest = e.PeriapsisRadius;
+        // The slowest point: apoapsis of an ellipse, the excess speed of an open conic.
+        double slowest = e.IsElliptic ? e.Mu * (2.0 / e.ApoapsisRadius - 1.0 / e.SemiMajorAxis)
+            : e.SemiMajorAxis < 0 ? -e.Mu / e.SemiMajorAxis : 0.0;
+        ref var record = ref c.Dormancy;
+        record.Rails = rails;
+        record.Blueprint = v.Blueprint;
+        record.Kind = v.Kind;
+        record.Clock = v.State.ConfigClock;
+        record.ClockValue = v.State.ConfigClock.Value;
+        record.Lowest = lowest;
+        record.SlowestSquared = slowest;
+        record.ImpactLowest = lowest;
+        record.ImpactMaxSpeed = ConicSpeedBound(e);
+        record.EntryClear = BackgroundAtmosphericEntryResolver.ConicNeverEnters(v, e, 0.0);
+        return OnQuietConic(v, lowest, slowest);
+    }
+
+    // A vessel settled at the previous check stays quiet while its record holds: the same rails,
+    // blueprint and configuration, nothing flying it, and its conic still quiet.
+    private bool StaysQuiet(Vessel v, VesselCaches c, Vessel? active, ReadOnlySpan<VesselControl> controls)
+    {
+        ref readonly var record = ref c.Dormancy;
+        return StillOnRecord(v, c, active) && !IsPiloted(v, controls) && !InFuelTransfer(v) &&
+            ReferenceEquals(record.Clock, v.State.ConfigClock) && record.ClockValue == v.State.ConfigClock.Value &&
+            OnQuietConic(v, record.Lowest, record.SlowestSquared);
+    }
+}
