@@ -320,8 +320,8 @@ public sealed class SavegameStore
 
     /// <summary>Labelled archives of `name`, sorted oldest to newest.</summary>
     /// <remarks>Matches the exact `label` segment, never a prefix: "before-vab-change" must not also
-    /// pick up "before-vab-change-again". Timestamps are zero-padded fixed width, so ordinal string
-    /// order here is also chronological order.</remarks>
+    /// pick up "before-vab-change-again". Takes sort by their time, then by their number within
+    /// that second (-2 … -10 …).</remarks>
     public List<(string Path, DateTime TakenUtc)> LabelledArchives(string name, string label)
     {
         lock (WorldSaveTransaction.Sync)
@@ -334,6 +334,7 @@ public sealed class SavegameStore
             // The label must be followed directly by "-", eight digits, "T", six digits and "Z".
             // For label "before-vab-change", a file from "before-vab-change-again" fails because
             // "again" sits where the digits are expected. Unlabelled takes never match.
+            var found = new List<(string Path, DateTime TakenUtc, int Take)>();
             var pattern = new Regex($"^{Regex.Escape(stem + "." + label + "-")}(\\d{{8}}T\\d{{6}}Z)(-\\d+)?{Regex.Escape(FileExtension)}$");
             foreach (var file in OrdinalListing.Files(folder))
             {
@@ -343,14 +344,13 @@ public sealed class SavegameStore
                 // Both styles are set so the parsed value has Kind Utc.
                 var taken = DateTime.ParseExact(match.Groups[1].Value, "yyyyMMdd'T'HHmmss'Z'",
                     CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-                archives.Add((file, taken));
+                // Within one second the takes are numbered: none is the first, then -2, -3, … -10.
+                int take = match.Groups[2].Success ? int.Parse(match.Groups[2].ValueSpan[1..], CultureInfo.InvariantCulture) : 1;
+                found.Add((file, taken, take));
             }
 
-            // With the extension removed, a take without a suffix is a prefix of its "-2" sibling
-            // and sorts before it.
-            archives.Sort((a, b) => string.CompareOrdinal(
-                Path.GetFileNameWithoutExtension(a.Path), Path.GetFileNameWithoutExtension(b.Path)));
-            return archives;
+            found.Sort((a, b) => a.TakenUtc != b.TakenUtc ? a.TakenUtc.CompareTo(b.TakenUtc) : a.Take.CompareTo(b.Take));
+            return found.ConvertAll(f => (f.Path, f.TakenUtc));
         }
     }
 

@@ -101,7 +101,7 @@ public sealed class MineFeedbackWatcher
         {
             Vessel vessel = list[v];
             // The body matches either by reference or by id.
-            if (vessel.Kind != VesselKind.Rover || vessel.Blueprint is not { } blueprint ||
+            if (vessel.Kind != VesselKind.Player || vessel.Blueprint is not { } blueprint ||
                 (vessel.PrimaryBody != anchorBody && vessel.PrimaryBody.Id != anchorBody.Id))
                 continue;
 
@@ -170,7 +170,7 @@ public sealed class MineFeedbackWatcher
             Vessel vessel = list[v];
             // Unlike Tick, no ownership, colony or interstellar check is made here. The body
             // matches only by id.
-            if (vessel.Kind != VesselKind.Rover || vessel.Blueprint is not { } blueprint ||
+            if (vessel.Kind != VesselKind.Player || vessel.Blueprint is not { } blueprint ||
                 vessel.PrimaryBody.Id != anchorBody.Id ||
                 (vessel.State.Position - anchor.State.Position).Length > RangeMeters)
                 continue;

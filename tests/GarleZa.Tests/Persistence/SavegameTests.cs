@@ -1,0 +1,154 @@
+using System.Text.Json.Nodes;
+using GarleZa.Core.Career;
+using GarleZa.Core.Sim;
+using GarleZa.Persistence;
+
+namespace GarleZa.Tests.Persistence;
+
+/// <summary>A world captured by SavegameAdapter and kept by SavegameStore, as the flight screen autosaves it and
+/// the main menu reads it; its restore points; and the migration and refusal rules of a load.</summary>
+[Collection("PartCatalog")]
+public sealed class SavegameTests : IDisposable
+{
+    private readonly TestData _data = new();
+
+    public void Dispose() => _data.Dispose();
+
+    [Fact]
+    public void SavedWorldLoadsBackWithItsVesselsTimeAndCareer()
+    {
+        var world = TestData.World(out var pad, out var orbiter);
+        world.SimTime = 4321.5;
+        var career = world.Progression;
+        career.Mode = GameMode.Story;
+        career.Program = new ProgramState(ProgramRules.Career, new ProgramEconomy(funds: 42_000, science: 17));
+        career.ResearchXp = 120;
+        career.LaunchCount = 3;
+        career.EarnedBadgeIds.Add("first-orbit");
+        career.LandedBodyIds.Add("moon");
+
+        new SavegameStore(_data.Root).Save(TestData.Save(world, "Voyage"));
+        var save = new SavegameStore(_data.Root).Load("Voyage");
+
+        Assert.Equal(4321.5, save.SimTime);
+        Assert.Equal(pad.Id, save.ActiveVesselId);
+        Assert.Equal(new[] { orbiter.Id, pad.Id }, save.Vessels.Select(v => v.Id).Order());
+        var back = save.Vessels.Single(v => v.Id == orbiter.Id);
+        Assert.Equal((orbiter.State.Position, orbiter.State.Velocity), (back.Position, back.Velocity));
+        Assert.Equal(new[] { "eng", "tank", "pod" }, back.Blueprint.Parts.Select(p => p.InstanceId));
+        Assert.Equal(("story", 2, 120, 3), (save.Mode, save.CareerVersion, save.ResearchXp, save.LaunchCount));
+        var program = save.Program!.Restore();
+        Assert.Equal((42_000L, 17), (program.Economy.Funds, program.Economy.Science));
+        Assert.Contains("first-orbit", save.EarnedBadgeIds);
+        Assert.Contains("moon", save.LandedBodyIds);
+    }
+
+    /// <summary>DedicatedWorld.BackupOnStart's round: archive under a label, skip when the newest take is
+    /// byte-equal, list the takes oldest first, prune the old ones.</summary>
+    [Fact]
+    public void ArchivedWorldIsFoundUnchangedUntilSavedAgainAndListedUnderItsLabelOnly()
+    {
+        var world = TestData.World(out _, out _);
+        var store = new SavegameStore(_data.Root);
+        store.Save(TestData.Save(world, "Station"));
+
+        var first = store.Archive("Station", "start")!;
+        Assert.True(store.StoredBytesEqual("Station", first));
+        store.Archive("Station", "start-again");
+        store.Archive("Station");
+        world.SimTime += 60;
+        store.Save(TestData.Save(world, "Station"));
+        Assert.False(store.StoredBytesEqual("Station", first));
+        var second = store.Archive("Station", "start")!;
+
+        var takes = store.LabelledArchives("Station", "start");
+        Assert.Equal(new[] { Path.GetFileName(first), Path.GetFileName(second) }, takes.Select(t => Path.GetFileName(t.Path)));
+        File.Delete(takes[0].Path);
+        Assert.Equal(Path.GetFileName(second), Path.GetFileName(Assert.Single(store.LabelledArchives("Station", "start")).Path));
+        Assert.Null(store.Archive("Nowhere", "start"));
+    }
+
+    /// <summary>Takes within one second get -2, -3, … suffixes; the list must keep them in the order taken, since
+    /// DedicatedWorld compares against the last one and prunes by position.</summary>
+    [Fact]
+    public void TakesOfOneSecondAreListedInTheOrderTheyWereTaken()
+    {
+        var store = new SavegameStore(_data.Root);
+        store.Save(TestData.Save(TestData.World(out _, out _), "Station"));
+
+        var taken = Enumerable.Range(0, 11).Select(_ => Path.GetFileName(store.Archive("Station", "start")!)).ToList();
+
+        Assert.Equal(taken, store.LabelledArchives("Station", "start").Select(t => Path.GetFileName(t.Path)));
+    }
+
+    /// <summary>A v60 story save from before the mode, career-version and launch-count keys: it loads as a
+    /// career (story, version 2), its XP comes from researchEarned, its launch count is estimated, and the
+    /// career migration gives it a program funded from that XP.</summary>
+    [Fact]
+    public void OldStorySaveMigratesToACareerWithItsEarnedResearch()
+    {
+        var store = new SavegameStore(_data.Root);
+        var path = store.Save(TestData.Save(TestData.World(out _, out _), "Old career"));
+        var root = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+        foreach (var key in new[] { "mode", "careerVersion", "program", "researchXp", "launchCount", "worldInitialized",
+                     "terrainGeneration", "decalImages" })
+            root.Remove(key);
+        root["schemaVersion"] = 60;
+        root["researchEarned"] = 40;
+        root["acceptedMissionId"] = "reach-orbit";
+        File.WriteAllText(path, root.ToJsonString());
+
+        var save = store.Load("Old career");
+        Assert.Equal(("story", 2, 40), (save.Mode, save.CareerVersion, save.ResearchXp));
+        Assert.True(save.WorldInitialized);
+        // Two flown rockets of two launches count as two.
+        Assert.Equal(2, save.LaunchCount);
+
+        // FromSavegame's first step: the story save gains a career program funded from that XP.
+        var upgraded = CareerProgramMigration.Upgrade(save);
+        Assert.Equal(40, upgraded.Program!.Restore().Economy.Science);
+        Assert.Null(upgraded.AcceptedMissionId);
+        Assert.Same(upgraded, CareerProgramMigration.Upgrade(upgraded));
+    }
+
+    public static TheoryData<string, string> Refusals => new()
+    {
+        { "", "damaged" },
+        { """{ "schemaVersion": 102 }""", "newer version" },
+        { """{ "activeVesselId": "gone" }""", "not in the vessels list" },
+        { """{ "solarSystemScale": 0 }""", "solarSystemScale" },
+        { """{ "terrainGeneration": "fractal" }""", "terrain generation" },
+    };
+
+    /// <summary>A save the game cannot trust is refused with a SavegameCodecException (which the menu shows) and
+    /// left out of the world list; an empty patch stands for a file cut off mid-write.</summary>
+    [Theory]
+    [MemberData(nameof(Refusals))]
+    public void DamagedOrForeignSaveIsRefusedAndLeftOutOfTheList(string patch, string reason)
+    {
+        var store = new SavegameStore(_data.Root);
+        var path = store.Save(TestData.Save(TestData.World(out _, out _), "Bad"));
+        var text = File.ReadAllText(path);
+        if (patch.Length == 0) text = text[..(text.Length / 2)];
+        else
+        {
+            var root = JsonNode.Parse(text)!.AsObject();
+            foreach (var (key, value) in JsonNode.Parse(patch)!.AsObject()) root[key] = value?.DeepClone();
+            text = root.ToJsonString();
+        }
+        File.WriteAllText(path, text);
+
+        var error = Assert.Throws<SavegameCodecException>(() => store.Load("Bad"));
+        Assert.Contains(reason, error.Message, StringComparison.OrdinalIgnoreCase);
+        Assert.Empty(store.List());
+    }
+
+    [Fact]
+    public void WorldAwaitingItsMultiplayerJourneyIsRefusedAlone()
+    {
+        var save = TestData.Save(TestData.World(out _, out _), "Shared") with { AuthorityRestartRequired = true };
+
+        Assert.Throws<InvalidDataException>(() => SavegameAdapter.FromSavegame(save));
+        Assert.Throws<InvalidDataException>(() => save.ForSingleplayer());
+    }
+}
