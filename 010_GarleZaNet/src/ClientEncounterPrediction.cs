@@ -3063,7 +3063,7 @@ internal sealed class ClientEncounterPrediction
     {
         for (var index = _nextCommand; index < _commands.Count; index++)
         {
-            if (_commands[index].Action.Kind == PilotActionKind.FlyStageActive)
+            if (_commands[index].Action.Kind == PilotActionKind.EditStages)
             {
                 return true;
             }
@@ -3090,7 +3090,7 @@ internal sealed class ClientEncounterPrediction
     {
         for (var index = 0; index < _nextCommand && index < _commands.Count; index++)
         {
-            if (_commands[index].Action.Kind == PilotActionKind.DecoupleParts)
+            if (_commands[index].Action.Kind == PilotActionKind.StageNext)
             {
                 return true;
             }

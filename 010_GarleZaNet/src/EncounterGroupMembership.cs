@@ -219,7 +219,7 @@ internal sealed class EncounterGroupMembership
             {
                 foreach (GrabberAnchor anchor in vessel.State.GrabberAnchors.Values)
                 {
-                    if (anchor.Kind != GrabberAnchorKind.Attached || anchor.TargetVesselId is null)
+                    if (anchor.Kind != GrabberAnchorKind.Vessel || anchor.TargetVesselId is null)
                         continue;
                     if (_members.Contains(vessel.Id) && !Add(world, anchor.TargetVesselId, ref added))
                         return false;

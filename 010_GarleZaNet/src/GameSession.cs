@@ -104,7 +104,7 @@ public sealed partial class GameSession
     public TeleportDestination? OwnLaunchSite { get; set; }
     public GridBlueprint? LaunchBlueprint { get; set; }
     public string? LaunchVesselId { get; set; }
-    public string? LaunchColonyPad { get; set; }
+    public GarleZa.Core.Colony.ColonyPad? LaunchColonyPad { get; set; }
     public string? LaunchReplacedVesselId { get; set; }
     public FlightProgramLaunch? LaunchAutomation { get; set; }
     public bool LaunchAutomationRecorded { get; set; }
@@ -157,7 +157,7 @@ public sealed partial class GameSession
         LaunchBlueprint = result.LaunchBlueprint;
         LaunchVesselId = World.ActiveVesselId;
         LaunchReplacedVesselId = replaceVesselId;
-        LaunchColonyPad = GarleZa.Core.Colony.ColonyPad.IsPadSite(structureId) ? structureId : null;
+        LaunchColonyPad = GarleZa.Core.Colony.ColonyPad.TryDecode(bodyId ?? result.StartBodyId, structureId!, out var pad) ? pad : null;
         ForgetDeletedFlight();
         EndSpectateForOwnLaunch();
         RaiseLaunched(result);

@@ -89,7 +89,7 @@ public sealed class HostedWorld
     {
         // Checked before the authority-restart exemption, so an N-body world is refused even when
         // it is resuming an authority program.
-        if (save.GravityModel == GravityModel.Instability)
+        if (save.GravityModel == GravityModel.NBody)
             return Loc.T("Worlds with N-body gravity are singleplayer.");
 
         // A world resuming an authority program is not refused.

@@ -36,7 +36,7 @@ internal sealed class InputLeadController
         if (!double.IsFinite(slackSeconds) || !double.IsFinite(now) || now < _holdUntil)
             return;
 
-        _recent.Observe(slackSeconds, first: false, now);
+        _recent.Observe(slackSeconds, late: false, now);
         if (double.IsNaN(_evidenceSince)) _evidenceSince = now;
 
         // A single low sample raises the margin at once. Lowering needs LowerEvidenceSeconds of

@@ -1210,11 +1210,11 @@ public sealed class MotionRecord
 				string id = _stageIds[ps + j];
 				if (stage.PartIds[j] != id) return false;
 				// A part's expected action comes from an explicit action first, then the off set,
-				// then the force-on set, else None. It must equal what ActionFor reports for the
+				// then the force-on set, else Toggle. It must equal what ActionFor reports for the
 				// running stage.
 				StagedAction expected = _stageActionLookup.TryGetValue(id, out var action) ? action
-					: _stageOff.Contains(id) ? StagedAction.Disable
-					: _stageOn.Contains(id) ? StagedAction.ForceOn : StagedAction.None;
+					: _stageOff.Contains(id) ? StagedAction.ForceOff
+					: _stageOn.Contains(id) ? StagedAction.ForceOn : StagedAction.Toggle;
 				if (stage.ActionFor(id) != expected) return false;
 			}
 		}

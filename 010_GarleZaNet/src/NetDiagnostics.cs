@@ -310,7 +310,7 @@ namespace GarleZa.Net
             // therefore yields one sample rather than a burst of catch-up samples.
             _nextSample = now + SampleSeconds;
             if (_frames > 0)
-                Line("frame", FormattableString.Invariant(
+                Line("frame", string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"n={_frames} dt_avg={_dtSum / _frames * 1000:0.0}ms dt_max={_dtMax * 1000:0.0}ms " +
                     $"tick_avg={_tickSum / _frames * 1000:0.00}ms tick_max={_tickMax * 1000:0.00}ms " +
                     $"slow_ticks={_slowTicks} hitches={_hitches}"));

@@ -189,6 +189,33 @@ public sealed partial class RemoteMotion
         angularVelocity = turn * (d01 / span) + older.AngularVelocity * d10 + newer.AngularVelocity * d11;
     }
 
+    /// <summary>
+    /// The offset and velocity relative to the newest record's anchor at <paramref name="time"/>, from
+    /// the records that name that anchor; false when the bracketing history names another.
+    /// </summary>
+    private bool AnchoredPlayback(double time, double scale, out Vec2D rel, out Vec2D relVel)
+    {
+        ref var newest = ref Newest;
+        rel = newest.AnchorRel; relVel = newest.AnchorRelVel;
+        // Past the newest record the offset runs on for at most 0.25 s × scale, as playback does.
+        if (_count == 1 || time >= newest.Time)
+        {
+            rel += relVel * Math.Clamp(time - newest.Time, 0, MaxExtrapolationSeconds * scale);
+            return true;
+        }
+        int bi = 1;
+        while (bi < _count - 1 && At(bi).Time > time) bi++;
+        ref var b = ref At(bi);
+        ref var a = ref At(bi - 1);
+        if (b.AnchorId != newest.AnchorId || a.AnchorId != newest.AnchorId) return false;
+        if (time <= b.Time) { rel = b.AnchorRel; relVel = b.AnchorRelVel; return true; }
+        double span = a.Time - b.Time, s = (time - b.Time) / span, s2 = s * s, s3 = s2 * s;
+        Vec2D delta = a.AnchorRel - b.AnchorRel;
+        rel = b.AnchorRel + delta * (-2 * s3 + 3 * s2) + b.AnchorRelVel * ((s3 - 2 * s2 + s) * span) + a.AnchorRelVel * ((s3 - s2) * span);
+        relVel = delta * ((-6 * s2 + 6 * s) / span) + b.AnchorRelVel * (3 * s2 - 4 * s + 1) + a.AnchorRelVel * (3 * s2 - 2 * s);
+        return true;
+    }
+
     /// <summary>The turn between two records, taking whole revolutions from their spin.</summary>
     private static double Turn(ref Record older, ref Record newer, double span)
     {

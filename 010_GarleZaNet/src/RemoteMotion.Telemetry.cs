@@ -20,9 +20,9 @@ public sealed partial class RemoteMotion
             ? Gravity.AccelerationAtPoint(v.State.Position, world.EffectiveMu(v.PrimaryBody), v.PrimaryBody.Radius)
             : Vec2D.Zero;
         Vec2D unassigned = Vec2D.Zero; double torque = 0;
-        // The step is capped at PhysicsState.MaxDt, and the mass is taken as at least 1.
+        // The step is capped at 0.1 s, and the mass is taken as at least 1.
         ParachuteDynamics.Accumulate(
-            world, v, Math.Min(simDt, PhysicsState.MaxDt), gravity, Math.Max(1, v.Mass), 1.0,
+            world, v, Math.Min(simDt, 0.1), gravity, Math.Max(1, v.Mass), 1.0,
             ref unassigned, ref torque);
     }
 

@@ -112,7 +112,7 @@ internal sealed class ServerJourney
     /// <summary>A journey recovered from its saved state.</summary>
     internal static ServerJourney Restore(
         byte[] payload, WorldState content, string ownerKey, string sourceSystemId, bool suspended) =>
-        new(JourneyWorldCodec.Decode(payload, content, synchroniseInertClocks: true), ownerKey, sourceSystemId)
+        new(JourneyWorldCodec.Decode(payload, content, stored: true), ownerKey, sourceSystemId)
         {
             Suspended = suspended,
         };
@@ -129,7 +129,7 @@ internal sealed class ServerJourney
         world.PrivateInterstellarAuthority = true;
         // The split claim key, the pilot's owner key and OwnerKey start equal; RetagOwner keeps
         // all three in step.
-        Sim = new Simulator(world, missions: null) { SplitClaimKey = ownerKey };
+        Sim = new Simulator(world, missionCatalog: null) { SplitClaimKey = ownerKey };
         OwnerKey = ownerKey;
         SourceSystemId = sourceSystemId;
         _pilot = new EncounterPilot(world, ownerKey, world.ActiveVesselId, Sim.Input,

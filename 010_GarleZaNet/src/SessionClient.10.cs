@@ -417,7 +417,7 @@ public sealed partial class SessionClient {
             _environmentRefresh = new((uint)generation, starSystem, coverageFloor, (JsonObject)safeZones.DeepClone(), null);
             _rtcRouteSetup?.Dispose(); _rtcRouteSetup = null;
             _joinedPacketPeer = new(_link, HeldMotionCrafts);
-            BeginPacketRoute(_joinedPacketPeer, (uint)generation, prepareResponder: false, joinedRoute: State == Phase.Connecting);
+            BeginPacketRoute(_joinedPacketPeer, (uint)generation, native: false, initialRefresh: State == Phase.Connecting);
         } catch (Exception exception) when (exception is not OutOfMemoryException) {
             if (CanReconnect) BeginReconnect(Loc.F("Canonical environment refresh failed: {0}", exception.Message));
             else Reject(Loc.F("Canonical environment refresh failed: {0}", exception.Message));
@@ -449,7 +449,7 @@ public sealed partial class SessionClient {
         // Ropes are kept from this world where end A is not private, and taken from the message
         // where end B is not private.
         if (retained["ropes"] is JsonArray wireArray)
-            retained["ropes"] = SavegameCodec.EncodeRopePairs(world.RopePairs.Where(pair => !privateVessels.Contains(pair.A)).Concat(SavegameCodec.DecodeRopePairs(wireArray).Where(pair => !privateVessels.Contains(pair.B))).ToArray());
+            retained["ropes"] = SavegameCodec.EncodeRopePairs(world.RopePairs.Where(pair => !privateVessels.Contains(pair.VesselIdA)).Concat(SavegameCodec.DecodeRopePairs(wireArray).Where(pair => !privateVessels.Contains(pair.VesselIdB))).ToArray());
         VesselWire.ApplyWorldItems(world, retained);
     }
 

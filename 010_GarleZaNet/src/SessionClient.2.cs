@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
 using GarleZa.Persistence;

@@ -284,7 +284,7 @@ public sealed partial class SessionClient
         }
 
         _drawnCraftsBeforePump.Clear();
-        RefreshRemoteMotion(refreshAnchors: true);
+        RefreshRemoteMotion(deferRidden: true);
         FollowRiddenClock();
         DrawRiddenCrafts();
         PresentRemoteCanopies(world, dt);
@@ -354,7 +354,7 @@ public sealed partial class SessionClient
             ObserveArrivalSlack(input, now);
             var tick = AuthorityInputTick(now);
             input.Capture(tick, Session.Sim.Input, world.Navigation);
-            FuelTransferResolver.Revalidate(world, validateVolume: true);
+            FuelTransferResolver.Revalidate(world);
             input.CaptureTransfer(world.ActiveVesselId, world.FuelTransfer, world.BackgroundFuelTransfers);
             // The same buffer is reused for the input and for each command, so each send happens
             // before the next write into it.

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
-using GarleZa.Content;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation;
 using GarleZa.Net.Transport;
 using GarleZa.Persistence;
 

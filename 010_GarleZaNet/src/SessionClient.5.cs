@@ -134,7 +134,7 @@ public sealed partial class SessionClient
     {
         // The checks run in this order, so only the first failing reason is reported.
         if (State != Phase.Joined) return Loc.T("Not connected to the host.");
-        if (IsJourney || SyncState != SaveSyncState.Current)
+        if (IsJourney || SyncState != SyncPhase.InSync)
             return Loc.T("Sync first, then switch to a craft in another system.");
         if (LaunchAwaitingCraft) return Loc.T("Wait for your launch to finish.");
         var msg = NetProtocol.Message("craft_elsewhere_fly");

@@ -17,6 +17,13 @@ public sealed partial class SessionClient
     private double ServerClockNow =>
         Session is { } session && !OutOfSync && !IsJourney && !_riding ? session.World.SimTime : _serverClockTime;
 
+    /// <summary>Sets the host's clock as this client tracks it: the world's own clock while in sync.</summary>
+    private void SetServerClock(double time)
+    {
+        if (Session is { } session && !OutOfSync && !IsJourney && !_riding) session.World.SimTime = time;
+        else _serverClockTime = time;
+    }
+
     /// <summary>How far the world this client shows runs ahead of the host's clock.</summary>
     public double SecondsAheadOfServer => Session is { } session ? session.World.SimTime - ServerClockNow : 0.0;
 

@@ -9,11 +9,9 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Scripting;
-using GarleZa.Content;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
-using GarleZa.PlanetArt;
 using GarleZa.Persistence;
 
 namespace GarleZa.Net;
@@ -54,7 +52,7 @@ public sealed partial class SessionClient {
     // A refused width can still carry readable material, historical conditions,
     // or a later state tick, so the public mismatch flag is not enough.
     private GarleZa.Net.Authority.EncounterContentContext? _checkpointContent;
-    private GarleZa.Net.Authority.EncounterCheckpointAddress? _checkpointAddress;
+    private GarleZa.Net.Authority.EncounterCheckpointAddress _checkpointAddress;
     private JsonObject? _checkpointWelcome;
     private Savegame? _checkpointSave;
     // Exact current book beyond packet index 511. Kept as an explicit nullable
@@ -378,7 +376,7 @@ public sealed partial class SessionClient {
     // pilot's question at `IsAlive` and traded in the one wearing it.
     private string? _pendingLaunchRequestId;
     private string? _launchAwaitingCraftId;
-    private (string CraftId, ulong Tick)? _confirmedLaunchFocus;
+    private (string VesselId, ulong Focus)? _confirmedLaunchFocus;
 
     // Distinguishes two messages sent in the same real-clock instant.
     private int _requestOrdinal;
@@ -514,7 +512,7 @@ public sealed partial class SessionClient {
     private const double ArtRetryCheckSeconds = 0.5;
     private const double DepartedMotionSeconds = 2;
     private const int MaximumDepartedMotions = 16;
-    private (Vessel, double)? _departedFocus;
+    private (Vessel Craft, double At)? _departedFocus;
     private string? _lostActiveId;
     private HashSet<string>? _lostParts;
     private string? _lostBodyId;

@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using GarleZa.Content;
 using GarleZa.Persistence;
 using GarleZa.Core.Career;
 using GarleZa.Core.Sim;

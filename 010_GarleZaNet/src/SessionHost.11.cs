@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.Json.Nodes;
-using GarleZa.Content;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation;
 using GarleZa;
 using Vec2 = GarleZa.Core.Maths.Vec2D;
 
@@ -339,7 +337,7 @@ namespace GarleZa.Net
                         () => HandleTeleport(peer, message), null, peer.Id))
                     return;          // the trip was sent; now it runs there
                 var outcome = TeleportTo(vesselId, destination);
-                if (outcome != TeleportOutcome.Success)
+                if (outcome != TeleportOutcome.Placed)
                 {
                     Notify(peer, TakeCrossSystemRefusal()
                         ?? GameSession.TeleportRefusal(outcome));

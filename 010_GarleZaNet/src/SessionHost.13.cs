@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using GarleZa.Content;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
@@ -13,7 +12,6 @@ using GarleZa.Core.Sim;
 using GarleZa.Mods;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
-using GarleZa.PlanetArt;
 using GarleZa.Persistence;
 
 namespace GarleZa.Net;

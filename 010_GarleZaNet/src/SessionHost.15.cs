@@ -5,13 +5,11 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using GarleZa.Content;
 using GarleZa.Core;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Net;
 

@@ -127,7 +127,7 @@ public sealed partial class SessionHost
         FlightProgramLaunch launchedProgram = null;
         // A program is only read when progression allows launching programs. Otherwise any program
         // in the message is ignored without notice.
-        if (ProgramPolicy.Allows(launchState.Progression, ProgramCapability.Launch))
+        if (ProgramPolicy.Allows(launchState.Progression, ProgramCapability.FlightAutomation))
         {
             launchedProgram = NetProtocol.ReadProgram(message, out string badProgram);
             // An unreadable program does not stop the launch. The rocket goes up without it and

@@ -184,21 +184,21 @@ namespace GarleZa.Net
             string targetId = action.TargetId;
             if (string.Equals(targetId, binding.Pilot.VesselId, StringComparison.Ordinal))
             {
-                // A build on the pilot's own suit is allowed unless a FitPart weld plan reaches
+                // A build on the pilot's own suit is allowed unless a Weld plan reaches
                 // another craft the peer may not touch. Entries on a context nut, with no craft
                 // reference, naming the suit itself, or naming a part planned in the same draft
                 // (PlannedIndex ≥ 0) are skipped.
                 if (EvaBuildCommand.TryDecode(targetId, action.SubjectId, out EvaBuildCommand planned)
-                    && planned.Op == EvaBuildOp.FitPart && WeldPlan.TryDecode(planned.ItemId, out List<WeldEntry> plansPlanned))
+                    && planned.Op == EvaBuildOp.Weld && WeldPlan.TryDecode(planned.ItemId, out List<WeldEntry> plansPlanned))
                 {
                     foreach (WeldEntry entry in plansPlanned)
                     {
-                        if (entry.Mount == WeldMount.ContextNut || entry.VesselRef == null
+                        if (entry.Mount != WeldMount.Craft || entry.VesselRef == null
                             || string.Equals(entry.VesselRef, targetId, StringComparison.Ordinal)
                             || WeldEntry.PlannedIndex(entry.VesselRef) >= 0)
                             continue;
                         if (CraftForbidden(id, entry.VesselRef, runtime, out EvaBuildRefusal leasedRefusal))
-                            return RefuseEvaBuild(id, binding, runtime, EvaBuildOp.FitPart, leasedRefusal, planned.WeldSequence);
+                            return RefuseEvaBuild(id, binding, runtime, EvaBuildOp.Weld, leasedRefusal, planned.WeldSequence);
                     }
                 }
                 // The suit's builder is recorded only when the action is allowed, so later part
@@ -210,11 +210,11 @@ namespace GarleZa.Net
             bool decoded = EvaBuildCommand.TryDecode(targetId, action.SubjectId, out EvaBuildCommand command);
             if (!CraftForbidden(id, targetId, runtime, out EvaBuildRefusal refusal))
             {
-                // A locked vessel still gates RemovePart and ToggleNode per part: the part's lineage owner is
+                // A locked vessel still gates Take and Toggle per part: the part's lineage owner is
                 // the one who may act on it, anyone else is refused here where the suit is known. The gate
                 // reads the craft the action currently names.
                 if (decoded
-                    && command.Op is EvaBuildOp.RemovePart or EvaBuildOp.ToggleNode
+                    && command.Op is EvaBuildOp.Take or EvaBuildOp.Toggle
                     && command.PartId is { } partId
                     && !HasHostPowers(id)
                     && runtime.Encounter.State.ById(targetId) is { } leased
@@ -229,9 +229,9 @@ namespace GarleZa.Net
                 return false;
             }
             // If the command could not be decoded, the refusal is still reported, labelled as
-            // RemovePart.
+            // Take.
             return RefuseEvaBuild(id, binding, runtime,
-                decoded ? command.Op : EvaBuildOp.RemovePart, refusal);
+                decoded ? command.Op : EvaBuildOp.Take, refusal);
         }
 
         PilotAction? StampEvaBuildPayer(
@@ -240,10 +240,10 @@ namespace GarleZa.Net
             AuthorityDomainRuntime runtime,
             PilotAction action)
         {
-            // Only ApplyTool and FitPart are charged to a payer; every other action passes through
+            // Only Place and Weld are charged to a payer; every other action passes through
             // unchanged.
             if (!EvaBuildCommand.TryDecode(action.TargetId, action.SubjectId, out EvaBuildCommand command)
-                || command.Op is not (EvaBuildOp.ApplyTool or EvaBuildOp.FitPart))
+                || command.Op is not (EvaBuildOp.Place or EvaBuildOp.Weld))
                 return action;
             string payer = PlayerKey(id);
             var stamped = command;

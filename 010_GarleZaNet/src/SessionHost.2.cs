@@ -1,6 +1,4 @@
 using System.Text.Json.Nodes;
-using GarleZa.Content;
-using GarleZa.PlanetArt;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;

@@ -16,7 +16,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Persistence;
-using GarleZa.Content;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
 

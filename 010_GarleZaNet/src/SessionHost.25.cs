@@ -5,7 +5,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation;
 using GarleZa.Persistence;
 
 namespace GarleZa.Net;

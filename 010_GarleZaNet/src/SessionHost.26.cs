@@ -70,7 +70,7 @@ public sealed partial class SessionHost {
       _navTarget = world.NavTargetVesselId == vessel.Id;
       foreach (var resident in world.Vessels)
         foreach (var (deviceId, anchor) in resident.State.GrabberAnchors)
-          if (anchor.Kind == GrabberAnchorKind.Grabbing && anchor.TargetVesselId == vessel.Id)
+          if (anchor.Kind == GrabberAnchorKind.Vessel && anchor.TargetVesselId == vessel.Id)
             _grabs.Add((resident, deviceId, anchor, resident.State.DeployedDeployableIds.Contains(deviceId)));
       foreach (var entry in world.DockSuppressionUntil)
         if (entry.Key.VesselA == vessel.Id || entry.Key.VesselB == vessel.Id) _suppression.Add(entry);

@@ -9,7 +9,6 @@ using GarleZa.Core.Rocket;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
 using GarleZa.Persistence;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Net;
 

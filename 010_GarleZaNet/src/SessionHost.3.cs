@@ -2,7 +2,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using GarleZa.Content;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
@@ -560,12 +559,12 @@ public sealed partial class SessionHost : IDisposable
     {
         // Mooring, claiming control and conducting leases are refused when another player owns the
         // subject or target.
-        if (action.Kind == PilotActionKind.Moor && OtherPlayerOwning(action.SubjectId, id) != null)
+        if (action.Kind == PilotActionKind.ToggleGrabber && OtherPlayerOwning(action.SubjectId, id) != null)
             return null;
         if (action.Kind == PilotActionKind.EvaBuild)
             return EvaBuildForbidden(id, binding, runtime, action) ? null : StampEvaBuildPayer(id, binding, runtime, action);
         if (action.Kind == PilotActionKind.ColonyRefuel) return AuthorizeColonyRefuel(id, binding, runtime, action);
-        if ((action.Kind == PilotActionKind.ClaimControl || action.Kind == PilotActionKind.ConductLease)
+        if ((action.Kind == PilotActionKind.Board || action.Kind == PilotActionKind.Undock)
             && OtherPlayerOwning(action.TargetId, id) != null) return null;
         if (action.Kind == PilotActionKind.Board
             && runtime.Encounter.State.ById(binding.Pilot.VesselId) is { } boardingSuit

@@ -7,7 +7,6 @@ using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Persistence;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Net;
 

@@ -1,9 +1,7 @@
 using System.Net.Sockets;
-using GarleZa.Content;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Net;
 

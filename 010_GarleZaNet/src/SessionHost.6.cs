@@ -54,13 +54,13 @@ public sealed partial class SessionHost
         }
 
         Vessel? craft = runtime.Encounter.State.ById(target);
-        var refusal = ColonyRefuelRefusal.CraftPilotedByAnother;
+        var refusal = ColonyRefuelRefusal.OtherPlayersCraft;
         // A remote-run craft is refused for everyone, the host included, and this gets its own
         // refusal kind.
         if (!refusedByCoordinator && craft is { Remote: true })
         {
             refusedByCoordinator = true;
-            refusal = ColonyRefuelRefusal.PeerCannotOperateRemoteRunner;
+            refusal = ColonyRefuelRefusal.PrivateTimeline;
         }
         // Without takeover, a non-host may not refuel a craft holding another player's parts. This
         // reports the default refusal.

@@ -5,7 +5,6 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Net;
 
@@ -239,7 +238,7 @@ public sealed partial class SessionHost
             string? pilot = LeaseOwner(vessel.Id);
             var outcome = TeleportPlacement.Place(world, vessel, destination,
                 candidate => LeaseOwner(candidate.Id) != pilot);
-            if (outcome != TeleportOutcome.Success) return outcome;
+            if (outcome != TeleportOutcome.Placed) return outcome;
             vessel.HasFlown = true;
             // The encounter is reset after placement changed the world directly.
             runtime.Encounter.ResetAfterExternalMutation();
@@ -250,24 +249,24 @@ public sealed partial class SessionHost
         // navigable is not opened by travel.
         bool navigable = !world.Progression.IsStory
             && GalacticCatalog.Default.TryById(targetSystem) is { IsNavigable: true };
-        if (!navigable) return TeleportOutcome.TargetNotFound;
+        if (!navigable) return TeleportOutcome.UnknownBody;
         // Stays a refusal unless the placement in the arriving world was attempted;
         // its own outcome is then the answer.
-        TeleportOutcome placed = TeleportOutcome.TargetNotFound;
+        TeleportOutcome placed = TeleportOutcome.UnknownBody;
         if (MoveCraftToDomain(runtime, vessel, LiveSystemRuntime(targetSystem), targetSystem, (world, arriving) =>
         {
             placed = TeleportPlacement.Place(world, arriving, destination);
-            return placed == TeleportOutcome.Success;
-        }, notice, byName)) return TeleportOutcome.Success;
+            return placed == TeleportOutcome.Placed;
+        }, notice, byName)) return TeleportOutcome.Placed;
         // Reached when the move failed. If placement ran and refused, its own outcome is the
-        // answer. If the move was refused before placement, this is TargetNotFound and the move
+        // answer. If the move was refused before placement, this is UnknownBody and the move
         // has already recorded its reason.
-        if (placed != TeleportOutcome.Success) return placed;
+        if (placed != TeleportOutcome.Placed) return placed;
         // Only reached when placement succeeded but the commit was refused afterwards; a generic
         // reason is kept if none was recorded.
         if (_crossSystemRefusal is null)
             _crossSystemRefusal = CrossSystemMoveRefusal;
-        return TeleportOutcome.TargetNotFound;
+        return TeleportOutcome.UnknownBody;
     }
 
     /// <summary>What a refused cross-system move says when it refused without speaking.</summary>

@@ -111,7 +111,7 @@ namespace GarleZa.Net
             EncounterBodyTimeline bodies = null;
             // Body history exists only under the Keplerian ellipse model. Otherwise bodies stays
             // null.
-            if (world.GravityModel == GravityModel.EllipseKeplerian)
+            if (world.GravityModel == GravityModel.PatchedConics)
             {
                bodyHistory = new(world.SolarSystem, world.Bodies);
                bodyCursor = bodyHistory.CreateCursor(id);

@@ -13,12 +13,7 @@ using GarleZa.Core.Rocket;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Foundation;
 using GarleZa.Core.Scripting;
-using GarleZa.Content;
-using PlanetArtRenderer = GarleZa.PlanetArt.PlanetArtRenderer;
-using PlanetVisualSignature = GarleZa.PlanetArt.PlanetVisualSignature;
-using PlanetVisualProfile = GarleZa.PlanetArt.PlanetVisualProfile;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
 
@@ -79,13 +74,13 @@ namespace GarleZa.Net
             FollowAuthorityPilots();
             bool standing = false;
             // At most 8 tries, each with a random solid world and a random start angle in [0, 2π).
-            // Only a Relanded outcome counts. If all fail, the astronaut keeps the old craft's
+            // Only a Placed outcome counts. If all fail, the astronaut keeps the old craft's
             // position and velocity.
             for (int attempt = 0; attempt < 8 && !standing; attempt++)
             {
                 CelestialBody spot = worlds[_powerRandom.Next(worlds.Count)];
                 double angle = SurfaceSpawnSite.FlattestDryAngle(spot, _powerRandom.NextDouble() * (Math.PI * 2.0));
-                standing = TeleportPlacement.PlaceOnSurfaceAt(world, astronaut, spot, angle) == TeleportOutcome.Relanded;
+                standing = TeleportPlacement.PlaceOnSurfaceAt(world, astronaut, spot, angle) == TeleportOutcome.Placed;
             }
             // Placement moved the astronaut, so the encounter is reset and the pilots follow
             // again.

@@ -339,7 +339,7 @@ public sealed partial class SessionHost
         if (peer.InBuilder) return Loc.Wire("Leave the builder first.");
         // The order of checks decides which refusal the player sees. Being out of sync already, or
         // in the builder, outranks everything else.
-        if (ServerWorld.GravityModel == GravityModel.Fictional)
+        if (ServerWorld.GravityModel == GravityModel.NBody)
             return Loc.Wire("Warp is not available in this world.");
         // Server-only entry debounce.
         if (!journey && _bubbleCooldown.TryGetValue(peer.Id, out double until) && Now < until)
@@ -436,12 +436,11 @@ public sealed partial class SessionHost
         {
             Owner = peer, Runtime = pilotDomain, Clock = _nextAuthorityDomainId++, SpawnPrefix = spawnPrefix,
             SpawnScope = spawnScope,
-            Check = new BubbleCommitCheck(entry, spawnPrefix), Entry = entry
+            Check = new BubbleCommitCheck(entry, spawnPrefix), Entry = entry,
+            EntryTime = galacticBubble.SimTime, OpenedAt = Now
         };
         // A player with infinite fuel may report tanks fuller than the entry copies.
         bubble.Check.TanksMayBeFull = JourneyOwnerCheats(peer).InfiniteFuel;
-        bubble.EntryTime = galacticBubble.SimTime;
-        bubble.OpenedAt = Now;
         // The bubble clock starts at the shared time, and that is the floor for the first report.
         bubble.BubbleTime = galacticBubble.SimTime;
         if (journey)

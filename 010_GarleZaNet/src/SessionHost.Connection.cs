@@ -776,7 +776,7 @@ public sealed partial class SessionHost
     /// </summary>
     private string JourneyRefusal(Peer peer, WorldState world, IReadOnlySet<string> group)
     {
-        if (!ProgramPolicy.Allows(world.Progression, ProgramCapability.AccessJourney) || world.GravityModel != GravityModel.PlanetStar)
+        if (!ProgramPolicy.Allows(world.Progression, ProgramCapability.InterstellarTravel) || world.GravityModel != GravityModel.PatchedConics)
             return JourneyUnavailableRefusal;
         if (HostPlayerAboard(group))
             return HostAboardRefusal;

@@ -3,7 +3,6 @@ using GarleZa.Core.Sim;
 using GarleZa.Net.Authority;
 using GarleZa.Net.Transport;
 using GarleZa.Persistence;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Net;
 

@@ -258,7 +258,7 @@ public sealed partial class SessionHost
                 // Hooks on remote craft are not followed.
                 if (vessel.Remote) continue;
                 foreach (var anchor in vessel.State.GrabberAnchors.Values)
-                    if (anchor.Kind == GrabberAnchorKind.HookedVessel && anchor.TargetVesselId is { } target)
+                    if (anchor.Kind == GrabberAnchorKind.Vessel && anchor.TargetVesselId is { } target)
                     {
                         if (group.Contains(vessel.Id) && group.Add(target)) changed = true;
                         if (group.Contains(target) && group.Add(vessel.Id)) changed = true;

@@ -332,7 +332,7 @@ public sealed partial class SessionHost
                     != world.Galaxy.CurrentSystemId;
                 var teleport = PlaceAtDestination(domain, vessel, destination,
                     otherSystem ? Loc.Wire("{0} moved your craft.", byName) : null, byName, true);
-                if (teleport != TeleportOutcome.Applied)
+                if (teleport != TeleportOutcome.Placed)
                     return TakeCrossSystemRefusal() ?? GameSession.TeleportRefusal(teleport);
                 if (!otherSystem) Tell(targetPeerId, Loc.Wire("{0} moved your craft.", byName));
                 return null;

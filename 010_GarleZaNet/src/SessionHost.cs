@@ -1,6 +1,4 @@
 using System.Text.Json.Nodes;
-using GarleZa.Content;
-using GarleZa.Foundation;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Career;
 using GarleZa.Core.Galaxy;

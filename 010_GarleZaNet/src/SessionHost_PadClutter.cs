@@ -581,6 +581,10 @@ public sealed partial class SessionHost
         if (Fly(fallback) is not { } host || LeaseOwner(host.Id) is not null ||
             CarriesAnotherPlayer(host, key)) return "";
         return host.Id;
+
+        // A craft among those being saved, by id; a seat counts only when it carries the player.
+        Vessel? Fly(string? id) => id == null ? null : saved.Find(src => src.Vessel.Id == id)?.Vessel;
+        bool HoldsSeat(Vessel vessel, string player) => VesselKindPolicy.IsControllable(vessel) && CarriesPlayer(vessel, player);
     }
 
     /// <summary>

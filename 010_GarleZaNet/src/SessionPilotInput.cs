@@ -239,7 +239,7 @@ internal sealed class SessionPilotInput
             PilotActionKind.Winch, winchPart, null, (double)input.WinchAction)))
         {
             input.WinchPartInstanceId = null;
-            input.WinchAction = WinchCommand.Neutral;
+            input.WinchAction = WinchCommand.Hold;
         }
         Part(enqueue, ref input.DrainBatteryInstanceId, PilotActionKind.DrainBattery);
         Part(enqueue, ref input.ReactivateBatteryInstanceId, PilotActionKind.ReactivateBattery);
@@ -430,9 +430,9 @@ internal sealed class SessionPilotInput
     private void CaptureGravityAssist(PilotNavigationState navigation)
     {
         var desired = default(PilotActionKind?);
-        // Clear is sent only on the transition into Inactive, not on every capture while the stage
-        // stays inactive.
-        if (navigation.GravityAssistStage == GravityAssistStage.Inactive
+        // Clear is sent only on the transition into no stage (inactive), not on every capture while
+        // the stage stays inactive.
+        if (navigation.GravityAssistStage == null
             && navigation.GravityAssistStage != _gravityAssistStage)
         {
             desired = PilotActionKind.DismissGravityAssist;
@@ -440,12 +440,12 @@ internal sealed class SessionPilotInput
         else if (navigation.GravityAssistSearchGeneration != _gravityAssistGeneration)
         {
             desired = navigation.GravityAssistSearchStatus is GravityAssistSearchStatus.Searching
-                or GravityAssistSearchStatus.Requeued
+                or GravityAssistSearchStatus.AwaitingStableOrbit
                 ? PilotActionKind.BeginGravityAssistSearch
                 : PilotActionKind.CancelGravityAssistSearch;
         }
-        else if (navigation.GravityAssistSearchStatus == GravityAssistSearchStatus.Complete
-            && _gravityAssistStatus != GravityAssistSearchStatus.Complete)
+        // A local selection starts the stage (AwaitingEncounter).
+        else if (navigation.GravityAssistStage != null && _gravityAssistStage == null)
         {
             desired = PilotActionKind.SelectGravityAssist;
         }

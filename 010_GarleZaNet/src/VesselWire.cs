@@ -229,8 +229,8 @@ public static class VesselWire
             o["body"] = deposit.BodyId;
             o["res"] = (int)deposit.Kind;
             o["rich"] = deposit.Richness;
-            // "how" is left out for Scan, so a missing "how" has to decode as Scan.
-            if (deposit.Method != GarleZa.Core.Colony.RevealMethod.Scan) o["how"] = (int)deposit.Method;
+            // "how" is left out for Telescope (0), so a missing "how" has to decode as Telescope.
+            if (deposit.Method != GarleZa.Core.Colony.RevealMethod.Telescope) o["how"] = (int)deposit.Method;
             return o;
         }
         if (ev is GarleZa.Core.Colony.SectorSampledEvent sampled)
@@ -708,8 +708,8 @@ public static class VesselWire
             return new StagingHeardEvent
             {
                 VesselId = NetProtocol.Str(o, "id"),
-                Kind = kind == "fairing" ? StagingSoundKind.FairingSeparation
-                    : NetProtocol.Bool(o, "rad", false) ? StagingSoundKind.Radial : StagingSoundKind.Separation,
+                Kind = kind == "fairing" ? StagingSoundKind.Fairing
+                    : NetProtocol.Bool(o, "rad", false) ? StagingSoundKind.RadialSeparator : StagingSoundKind.AxialSeparator,
                 WasActive = true
             };
         }
@@ -768,17 +768,17 @@ public static class VesselWire
                 VesselId = NetProtocol.Str(o, "id"),
                 Kind = kind switch
                 {
-                    "dock" => CraftHeardKind.Docking,
-                    "undock" => CraftHeardKind.Undocking,
-                    "chutecut" => CraftHeardKind.ChuteCut,
-                    "chuterefused" => CraftHeardKind.ChuteRefused,
-                    "eva" => CraftHeardKind.EvaExit,
+                    "dock" => CraftHeardKind.Docked,
+                    "undock" => CraftHeardKind.Undocked,
+                    "chutecut" => CraftHeardKind.ParachuteCut,
+                    "chuterefused" => CraftHeardKind.ParachuteRefused,
+                    "eva" => CraftHeardKind.EvaExited,
                     "flag" => CraftHeardKind.FlagPlanted,
                     "flagrefused" => CraftHeardKind.FlagRefused,
                     "bombrefused" => CraftHeardKind.BombRefused,
-                    "bayopen" => CraftHeardKind.BayOpen,
-                    "bayclose" => CraftHeardKind.BayClose,
-                    _ => NetProtocol.Bool(o, "full", false) ? CraftHeardKind.ChuteFull : CraftHeardKind.ChuteDrogue
+                    "bayopen" => CraftHeardKind.CargoBayOpening,
+                    "bayclose" => CraftHeardKind.CargoBayClosing,
+                    _ => NetProtocol.Bool(o, "full", false) ? CraftHeardKind.ParachuteFull : CraftHeardKind.ParachuteReefed
                 },
                 WasActive = true,
                 SpeedMps = NetProtocol.Num(o, "spd"),
@@ -1148,11 +1148,8 @@ public static class VesselWire
     internal static void ApplySurvey(WorldState world, JsonNode node)
     {
         SolarSystem system = world.SolarSystem;
-        ResourceSurvey decoded = SavegameCodec.DecodeResourceSurvey(node, new ResourceSurvey.RecordScope
-        {
-            BodyOf = system.TryById,
-            Galaxy = GarleZa.Core.Galaxy.GalacticCatalog.Default
-        });
+        // Ids of bodies this system lacks are dropped by Sanitize and AdoptFrom below.
+        ResourceSurvey decoded = SavegameCodec.DecodeResourceSurvey(node);
         decoded.Sanitize(system.TryById, false, null);
         world.Survey.AdoptFrom(decoded, bodyId => system.TryById(bodyId) != null);
     }

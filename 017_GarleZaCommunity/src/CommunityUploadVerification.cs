@@ -18,19 +18,15 @@ public sealed class CommunityUploadVerification(CommunityClient client)
                 ImportPolicy.MaxTicketTotalBytes,
                 cancellationToken))
             .TicketId;
-        var browserUrl = identity.PendingVerificationUrl;
-        // A saved link is kept only if it parses as an absolute http or https address; otherwise
-        // one is requested for this ticket.
-        if (!IsBrowserUrl(browserUrl))
-        {
-            browserUrl = (await client.VerificationUrlAsync(
-                ticketId,
-                cancellationToken))
-                .BrowserUrl;
-            if (!IsBrowserUrl(browserUrl))
-                throw new InvalidDataException(
-                    "The community verification address was not secure.");
-        }
+        // The Hangar is asked about this ticket every time: its answer carries no address once
+        // the check is done, and a saved address would reopen the browser forever.
+        var browserUrl = (await client.VerificationUrlAsync(
+            ticketId,
+            cancellationToken))
+            .BrowserUrl;
+        if (browserUrl is not null && !IsBrowserUrl(browserUrl))
+            throw new InvalidDataException(
+                "The community verification address was not secure.");
         SavePending(ticketId, browserUrl);
         return new CommunityUploadCheck(ticketId, browserUrl);
     }

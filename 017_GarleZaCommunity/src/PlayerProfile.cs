@@ -190,9 +190,9 @@ public sealed class PlayerProfile(IPlayerNameStore store)
 
         var changed = profileChanged || identity.DisplayName != name;
         identity.DisplayName = name;
-        // The name the server returned is final, so pending is cleared even when nothing is saved.
+        // The name the server returned is final, so pending is cleared and saved.
         identity.DisplayNamePending = false;
-        if (changed) identity.Save();
+        if (changed || pending) identity.Save();
 
         var cleanName = MultiplayerForm(name);
 

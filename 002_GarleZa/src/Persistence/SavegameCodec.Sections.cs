@@ -28,7 +28,7 @@ public static partial class SavegameCodec
     private static double? Number(JsonObject o, string key) =>
         o[key] is JsonValue v && v.TryGetValue(out double d) && double.IsFinite(d) ? d : null;
 
-    private static JsonArray EncodeRopePairs(IReadOnlyList<RopePair>? pairs)
+    internal static JsonArray EncodeRopePairs(IReadOnlyList<RopePair>? pairs)
     {
         var array = new JsonArray();
         foreach (var p in pairs ?? [])
@@ -47,7 +47,7 @@ public static partial class SavegameCodec
         return array;
     }
 
-    private static IReadOnlyList<RopePair> DecodeRopePairs(JsonNode? node)
+    internal static IReadOnlyList<RopePair> DecodeRopePairs(JsonNode? node)
     {
         var result = new List<RopePair>();
         if (node is not JsonArray array) return result;
@@ -94,7 +94,7 @@ public static partial class SavegameCodec
         return result;
     }
 
-    private static IReadOnlyList<PlantedFlag> DecodePlantedFlags(JsonNode? node)
+    internal static IReadOnlyList<PlantedFlag> DecodePlantedFlags(JsonNode? node)
     {
         var result = new List<PlantedFlag>();
         if (node is not JsonArray array) return result;
@@ -137,7 +137,7 @@ public static partial class SavegameCodec
         return result;
     }
 
-    private static IReadOnlyList<DroppedRock> DecodeDroppedRocks(JsonNode? node)
+    internal static IReadOnlyList<DroppedRock> DecodeDroppedRocks(JsonNode? node)
     {
         var result = new List<DroppedRock>();
         if (node is not JsonArray array) return result;
@@ -170,7 +170,7 @@ public static partial class SavegameCodec
     }
 
     /// <summary>The survey's bodies, deposits and sampled sectors; null when nothing is surveyed.</summary>
-    private static JsonObject? EncodeResourceSurvey(ResourceSurvey survey)
+    internal static JsonObject? EncodeResourceSurvey(ResourceSurvey survey)
     {
         if (survey.IsEmpty) return null;
         var bodies = new JsonArray();
@@ -192,7 +192,7 @@ public static partial class SavegameCodec
         return new JsonObject { ["surveyed"] = bodies, ["revealed"] = revealed, ["sampled"] = sampled };
     }
 
-    private static ResourceSurvey DecodeResourceSurvey(JsonNode? node)
+    internal static ResourceSurvey DecodeResourceSurvey(JsonNode? node)
     {
         var survey = new ResourceSurvey();
         if (node is not JsonObject o) return survey;

@@ -36,6 +36,7 @@ public static class ColonyLaunch
         ColonyLaunchRefusal.PadNotLevel => Loc.T("The launch pad is not level. Weld it UPRIGHT on flat ground."),
         ColonyLaunchRefusal.EmptyDesign => Loc.T("Add parts to the rocket first."),
         ColonyLaunchRefusal.CrossingUnderWay => Loc.T("A crossing between stars is under way. Launch from the colony once it has arrived."),
+        ColonyLaunchRefusal.NotOnPad => Loc.T("An orbital launch does not start from a launch pad."),
         _ => ""
     };
 

@@ -41,4 +41,7 @@ public enum ColonyLaunchRefusal : byte
 
     /// <summary>The loader has cast off and is crossing the galaxy.</summary>
     CrossingUnderWay = 12,
+
+    /// <summary>An orbital launch named a pad site; it launches from no pad.</summary>
+    NotOnPad = 13,
 }

@@ -37,6 +37,8 @@ public enum TeleportOutcome
     UnknownSite,
     NoSurface,
     Occupied,
+    /// <summary>The craft can't be moved now: it is on a journey, or no domain holds it.</summary>
+    Unavailable,
 }
 
 public enum GrabberAnchorKind

@@ -74,9 +74,10 @@ public sealed partial class Simulator
             {
                 var vessel = State.Vessels[i];
                 if (vessel.Pinned || vessel.Sleeping || graph.IsCarriedFollower(vessel)) continue;
+                // A dormant vessel only moves along its conic.
                 if (dormant?.Skips(i) == true)
                 {
-                    ResolveSoi(vessel, start, end);
+                    if (vessel.Rails != null) CoastOnRails(vessel, start, end);
                     continue;
                 }
                 AdvanceVessel(vessel, PhysicalInputFor(vessel, activePhysicalInput, controls, explicitPilots),
@@ -154,7 +155,7 @@ public sealed partial class Simulator
             }
             if (vessel.Rails != null)
             {
-                ResolveSoi(vessel, start, end);
+                CoastOnRails(vessel, start, end);
                 PoweredFlightIntegrator.ApplyRotationalCoast(State, vessel, input, end - start);
                 return;
             }
@@ -173,6 +174,13 @@ public sealed partial class Simulator
         SoiResolver.Resolve(State.SolarSystem, vessel, State.EvalTime, State.BodyMotion);
         EngineAirFailureResolver.Resolve(State, vessel);
         SolarSail.ResolveTear(State, vessel);
+    }
+
+    // The conic carries the vessel to the step's end, then across any sphere-of-influence boundary.
+    private void CoastOnRails(Vessel vessel, double start, double end)
+    {
+        PropagateOnRails(vessel, end);
+        ResolveSoi(vessel, start, end);
     }
 
     private void OverheatAll()

@@ -15,6 +15,8 @@ public enum VesselKind
     Rocket = Player, Craft = Player, Vessel = Player, Ship = Player,
     Vehicle = Player, PlayerRocket = Player, CrewedRocket = Player, Spacecraft = Player,
     Eva = Astronaut, EVA = Astronaut, Suit = Astronaut, EvaSuit = Astronaut, CrewEvaSuit = Astronaut, Spacesuit = Astronaut,
+    // Kinds the multiplayer and flight code rule out by name; nothing in this version makes them.
+    Probe, Surface, OrbitCensus, Telescope, GuestCopy, Thrown, Creation, Enemy,
 }
 
 public enum VesselMapIcon

@@ -27,7 +27,7 @@ internal static class AutomationCheckpointCodec
         CheckpointBinary.Writer? enclosing = null)
     {
         var writer = new CheckpointBinary.Writer(maximumBytes: 4 * 1024 * 1024,
-            resource: "automation", maximumElements: 512 * 1024);
+            section: "automation", maximumElements: 512 * 1024);
         writer.Int(Magic); writer.Int(Version);
         Visit(value, new CheckpointStateArchive.Writer(writer, references));
         // The enclosing writer counts this nested blob's elements, so its element limit also
@@ -42,9 +42,9 @@ internal static class AutomationCheckpointCodec
         if (bytes.Length < 8 || bytes.Length > 4 * 1024 * 1024)
             throw new InvalidDataException("Invalid automation checkpoint length.");
         var reader = new CheckpointStateArchive.Reader(bytes, references);
-        if (reader.Integer() != Magic)
+        if (reader.Integer(0) != Magic)
             throw new InvalidDataException("Invalid automation checkpoint schema.");
-        int schemaVersion = reader.Integer();
+        int schemaVersion = reader.Integer(0);
         if (schemaVersion < OldestReadableVersion || schemaVersion > Version)
             throw new InvalidDataException("Invalid automation checkpoint schema.");
         // The stored version reaches every visitor through the reader.

@@ -455,7 +455,7 @@ namespace GarleZa.Net.Authority
             // Object initializers run in textual order, so this initializer is the read order:
             // moving a member moves where its bytes are taken from. Fields read behind a
             // generation test sit at the end. Older content gets the defaults shown:
-            // OverlapWeldMode.Off, no custom fuel, LiftingGas.Hydrogen, no balloon fill,
+            // OverlapWeldMode.Legacy, no custom fuel, LiftingGas.Hydrogen, no balloon fill,
             // GeneratorOff and HingeFreeSwing false, and no opacity. Before generation 3, GridX
             // and GridY were stored as Int and are widened to long here. The && and ?: forms
             // consume no bytes when the generation is too old; evaluating r.Bool() first would
@@ -488,7 +488,7 @@ namespace GarleZa.Net.Authority
                 FrameId = r.String(4096), CornerOffsetsMetres = r.Bool() ? ReadListdouble(ref r) : null, Precise = r.Bool(), OffsetXMetres = ReadFiniteDouble(ref r),
                 OffsetYMetres = ReadFiniteDouble(ref r), TintRgb = r.Bool() ? r.Int() : null,
                 Decals = ReadListPartDecal(ref r, generation),
-                OverlapWeld = generation >= 2 ? ReadEnum<OverlapWeldMode>(ref r) : OverlapWeldMode.Off,
+                OverlapWeld = generation >= 2 ? ReadEnum<OverlapWeldMode>(ref r) : OverlapWeldMode.Legacy,
                 CustomTankFuel = generation >= 4 ? r.String(4096) : null,
                 BalloonGas = generation >= 6 ? ReadEnum<LiftingGas>(ref r) : LiftingGas.Hydrogen,
                 BalloonFillFraction = generation < 6 ? null : r.Bool() ? ReadFiniteDouble(ref r) : null,
@@ -597,10 +597,9 @@ namespace GarleZa.Net.Authority
                 SurfaceShading = r.Bool(), ClipToPartShape = r.Bool(), CustomPngBase64 = r.LargeString(), Text = r.String(4096), TextOutline = r.Bool(), TextVertical = r.Bool(),
                 TextFont = r.RequiredString(), TextBold = r.Bool(), TextItalic = r.Bool(), TextLetterSpacing = ReadFiniteDouble(ref r), SubX = ReadFiniteDouble(ref r), SubY = ReadFiniteDouble(ref r),
                 FreeW = r.Bool() ? ReadFiniteDouble(ref r) : null, FreeH = r.Bool() ? ReadFiniteDouble(ref r) : null, CornerOffsets = r.Bool() ? ReadListdouble(ref r) : null, MirrorX = r.Bool(),
+                // Read last, matching the writer, which emits GroupId after MirrorX.
+                GroupId = generation >= 5 ? r.String(4096) : null,
             };
-            // Assigned after the initializer but still read last, matching the writer, which emits
-            // GroupId after MirrorX.
-            value.GroupId = generation >= 5 ? r.String(4096) : null;
             return value;
         }
         /// <summary>

@@ -93,8 +93,8 @@ internal static class CheckpointObjectTableCodec
                 // task, so it is refused at save time. Task types not listed here are refused too.
                 var expected = task is CircularizeTask ? GuidanceTaskKind.Circularize
                     : task is ExecuteBurnTask ? GuidanceTaskKind.ExecuteBurn
-                    : task is AscentProfileTask ? GuidanceTaskKind.AscendToOrbit
-                    : task is PoweredLandingTask ? GuidanceTaskKind.Land
+                    : task is AscentProfileTask ? GuidanceTaskKind.AscentProfile
+                    : task is PoweredLandingTask ? GuidanceTaskKind.PoweredLanding
                     : task is AutoVoyageTask ? GuidanceTaskKind.AutoVoyage
                     : throw new InvalidDataException("Unsupported checkpoint guidance.");
                 if (expected != task.Spec.Kind)
@@ -536,7 +536,7 @@ internal static class CheckpointObjectTableCodec
         for (var i = 0; i < bodies.Count; i++)
         {
             // Body i in the knot must sit at catalog index i; any reordering is refused.
-            if (!catalog.TryIndex(bodies[i].BodyId, ref index) || index != i)
+            if (!catalog.TryIndex(bodies[i].BodyId, out index) || index != i)
             {
                 throw new InvalidDataException("Canonical checkpoint body order changed.");
             }
@@ -922,7 +922,7 @@ internal static class CheckpointObjectTableCodec
                 !bondIds.Add(bond.Id) ||
                 !Finite(bond.RestAngle, bond.PivotParent, bond.PivotChild) ||
                 !Finite(0.0, bond.Axis, bond.Axis) ||
-                (bond.Kind == BondKind.Suspension &&
+                (bond.Kind == BondKind.Prismatic &&
                  Math.Abs(bond.Axis.LengthSquared - 1.0) > 1e-6))
                   throw new InvalidDataException("Invalid checkpoint structure bond.");
         }
@@ -1742,7 +1742,7 @@ internal static class CheckpointObjectTableCodec
     /// Duplicates are refused. The writer emits a HashSet, so it never produces them.
     /// </summary>
     private static HashSet<string> ReadSet(ref CheckpointBinary.Reader r)
-    { var set = new HashSet<string>(); for (var count = r.Count(4), i = 0; i < count; i++) { if (!set.Add(r.RequiredString())) throw new InvalidDataException("Duplicate checkpoint transfer part."); } return set; }
+    { var set = new HashSet<string>(); for (int count = r.Count(4), i = 0; i < count; i++) { if (!set.Add(r.RequiredString())) throw new InvalidDataException("Duplicate checkpoint transfer part."); } return set; }
 
     private static void WriteStellarNavigation(CheckpointBinary.Writer w,
         PilotNavigationState navigation, CheckpointReferences.Writer refs)

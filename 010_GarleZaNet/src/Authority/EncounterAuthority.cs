@@ -423,9 +423,9 @@ public sealed class EncounterAuthority
         {
             throw new InvalidOperationException("Authority pilot admission limit reached.");
         }
-        foreach (var binding in _bindings)
+        foreach (var existing in _bindings)
         {
-            if (binding.PilotId == pilotId)
+            if (existing.PilotId == pilotId)
             {
                 throw new ArgumentException("Pilot already has a binding.", nameof(pilotId));
             }
@@ -557,7 +557,7 @@ public sealed class EncounterAuthority
             // Advance calls PrepareTerrainInputs back, which opens per-binding transactions and
             // composes inputs.
             var result = terrain.Advance(out _, _prepareTerrainInputs!, validatePhysics);
-            if (result != EncounterTerrainAdvance.Stepped)
+            if (result != EncounterTerrainAdvance.Advanced)
             {
                 // A non-stepped result closes any opened transactions and adopts a replaced world
                 // if there is one.
@@ -625,7 +625,7 @@ public sealed class EncounterAuthority
         try
         {
             var result = terrain.Resynchronize(maximumBaselineBytes, preserveWorldIdentity);
-            if (result == EncounterTerrainResync.Resynchronized)
+            if (result == EncounterTerrainResync.Ready)
             {
                 RebindControlledWorld();
             }

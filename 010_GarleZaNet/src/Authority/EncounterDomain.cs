@@ -45,7 +45,7 @@ internal sealed class EncounterDomain
         authority.RequireTerrainTimeline();
         bodies?.RequireEncounter(encounter);
         // Full N-body gravity cannot step without a canonical body timeline.
-        if (encounter.State.GravityModel == GravityModel.FullNBody && bodies is null)
+        if (encounter.State.GravityModel == GravityModel.NBody && bodies is null)
             throw new ArgumentException("N-body domains require a canonical body timeline.");
         if (!double.IsFinite(encounter.State.SimTime) || !double.IsFinite(encounter.State.EvalTime))
             throw new ArgumentException("Domain requires a finite simulation epoch.");
@@ -134,10 +134,10 @@ internal sealed class EncounterDomain
                     maximumMilliseconds, clock);
                 bodySteps = bodies.Steps;
                 bodyIntegrations = bodies.IntegrationSteps;
-                // Integrating means body work progressed but the tick is not ready. The clock does
+                // Pending means body work progressed but the tick is not ready. The clock does
                 // not advance in either case.
                 if (bodies.Status != CanonicalBodyAdvanceStatus.Ready)
-                    return Finish(bodies.Status == CanonicalBodyAdvanceStatus.Integrating
+                    return Finish(bodies.Status == CanonicalBodyAdvanceStatus.Pending
                         ? EncounterDomainStatus.Advanced : EncounterDomainStatus.BudgetExhausted,
                         bodySteps, bodyIntegrations);
                 // Terrain stepping is not started once body work has used up the time budget.
@@ -147,7 +147,7 @@ internal sealed class EncounterDomain
             EncounterTerrainAdvance terrain;
             using (HostProfile.Measure("Dom.StepDomain"))
                 terrain = _authority.StepDomain(this, _prepareOwnership, _commitOwnership);
-            if (terrain == EncounterTerrainAdvance.Sampled)
+            if (terrain == EncounterTerrainAdvance.Advanced)
             {
                 // Exact comparison: one step must add exactly 1/60 s, computed the same way as
                 // here, and must leave the epoch untouched.
@@ -161,13 +161,13 @@ internal sealed class EncounterDomain
             }
             return terrain switch
             {
-                EncounterTerrainAdvance.NeedsTerrainBaseline => Finish(
+                EncounterTerrainAdvance.NeedsBaseline => Finish(
                     EncounterDomainStatus.NeedsTerrainBaseline, bodySteps, bodyIntegrations),
                 EncounterTerrainAdvance.BudgetExceeded => Finish(
                     EncounterDomainStatus.TerrainBudgetExceeded, bodySteps, bodyIntegrations),
-                EncounterTerrainAdvance.RevisionConflict => Finish(
+                EncounterTerrainAdvance.StaleRevision => Finish(
                     EncounterDomainStatus.RevisionConflict, bodySteps, bodyIntegrations),
-                EncounterTerrainAdvance.SourceConflict => Finish(
+                EncounterTerrainAdvance.StaleSource => Finish(
                     EncounterDomainStatus.SourceConflict, bodySteps, bodyIntegrations),
                 _ => throw new InvalidOperationException("Unexpected terrain advancement result.")
             };

@@ -276,7 +276,7 @@ internal sealed class EncounterOwnership
                 vessel.State.GrabberAnchors.Values)
             {
                 // A grab whose target id is null fails here, because HasVessel is false for null.
-                if (anchor.Kind == GrabberAnchorKind.Grabbed &&
+                if (anchor.Kind == GrabberAnchorKind.Vessel &&
                     !HasVessel(anchor.TargetVesselId))
                 {
                     throw new InvalidOperationException(
@@ -641,7 +641,7 @@ internal sealed class EncounterOwnership
             foreach (GrabberAnchor grab in
                 world.Vessels[i].State.GrabberAnchors.Values)
             {
-                if (grab.Kind != GrabberAnchorKind.Grabbed) continue;
+                if (grab.Kind != GrabberAnchorKind.Vessel) continue;
                 // A grab from a local vessel must target a local vessel of this domain. A null
                 // target fails.
                 if (grab.TargetVesselId == null ||

@@ -23,16 +23,25 @@ internal static class ForwardedPilotInputCodec
         /// </summary>
         internal static bool IsPacket(ReadOnlySpan<byte> packet) => packet.Length >= HeaderBytes && packet[0] == MessageKind;
 
+        /// <summary>
+        /// The vessel verbs a peer's prediction replays: engines, attitude hold, staging, chutes,
+        /// fairings, mechanisms and docking. Throttle rides in the controls; targeting, planner,
+        /// program, transfer and crew verbs stay with the host.
+        /// </summary>
         internal static bool Forwards(Core.Sim.PilotActionKind kind) => kind is
-            Core.Sim.PilotActionKind.BindVessel or Core.Sim.PilotActionKind.ResetLoadout
-            or Core.Sim.PilotActionKind.SelectAimTarget or Core.Sim.PilotActionKind.Fire or Core.Sim.PilotActionKind.Ignite
-            or Core.Sim.PilotActionKind.StageSeparate or Core.Sim.PilotActionKind.BeginEngineRelight or Core.Sim.PilotActionKind.ToggleRcsPower
-            or Core.Sim.PilotActionKind.SetCameraDistanceScale or Core.Sim.PilotActionKind.SetCameraMode or Core.Sim.PilotActionKind.SetAutopilotSplitScreen
-            or Core.Sim.PilotActionKind.ClearBrakingMarker or Core.Sim.PilotActionKind.SelectManeuverTarget
-            or Core.Sim.PilotActionKind.RetryParachute or Core.Sim.PilotActionKind.ManualClose or Core.Sim.PilotActionKind.AbortDock
-            or Core.Sim.PilotActionKind.SelectDockingPortGeometric or Core.Sim.PilotActionKind.RequestAutoPilot or Core.Sim.PilotActionKind.RequestCourseAutopilot
-            or Core.Sim.PilotActionKind.SelectSurfacePad or Core.Sim.PilotActionKind.Initiate or Core.Sim.PilotActionKind.ManualCourseCorrect
-            or Core.Sim.PilotActionKind.SelectHelmMode or Core.Sim.PilotActionKind.SelectThermalHold or Core.Sim.PilotActionKind.SelectHelmWaypoint;
+            Core.Sim.PilotActionKind.ToggleEngineMaster or Core.Sim.PilotActionKind.Cutoff or Core.Sim.PilotActionKind.ForceEngineOff
+            or Core.Sim.PilotActionKind.ToggleEngine or Core.Sim.PilotActionKind.ToggleRcs or Core.Sim.PilotActionKind.ToggleSas
+            or Core.Sim.PilotActionKind.SasMode or Core.Sim.PilotActionKind.SasOffset or Core.Sim.PilotActionKind.SasAimAngle
+            or Core.Sim.PilotActionKind.FireSeparator or Core.Sim.PilotActionKind.LaunchEscape or Core.Sim.PilotActionKind.FlightTermination
+            or Core.Sim.PilotActionKind.DetonateBomb or Core.Sim.PilotActionKind.StageNext or Core.Sim.PilotActionKind.ActivateStage
+            or Core.Sim.PilotActionKind.AdvanceParachutes or Core.Sim.PilotActionKind.CutParachutes or Core.Sim.PilotActionKind.AdvanceParachute
+            or Core.Sim.PilotActionKind.CutParachute or Core.Sim.PilotActionKind.DeployParachutes or Core.Sim.PilotActionKind.DeployParachute
+            or Core.Sim.PilotActionKind.SetParachutesDeployment or Core.Sim.PilotActionKind.SetParachuteDeployment
+            or Core.Sim.PilotActionKind.JettisonFairing or Core.Sim.PilotActionKind.ToggleDeployable or Core.Sim.PilotActionKind.ToggleCargoBay
+            or Core.Sim.PilotActionKind.ToggleWheel or Core.Sim.PilotActionKind.ToggleControlSurface or Core.Sim.PilotActionKind.ToggleGrabber
+            or Core.Sim.PilotActionKind.ToggleJoint or Core.Sim.PilotActionKind.JointTarget or Core.Sim.PilotActionKind.Winch
+            or Core.Sim.PilotActionKind.HingeTurnsTo or Core.Sim.PilotActionKind.HingeCwLimit or Core.Sim.PilotActionKind.HingeCcwLimit
+            or Core.Sim.PilotActionKind.HingeTurnSpeed or Core.Sim.PilotActionKind.HingeReturnSpeed or Core.Sim.PilotActionKind.Undock;
 
         /// <summary>
         /// An identifier must be non-empty, hold no control characters and fit in 128 UTF-8 bytes,

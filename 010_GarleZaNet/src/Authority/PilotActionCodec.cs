@@ -30,9 +30,9 @@ public static class PilotActionCodec
     public static bool IsReliableAction(in PilotAction action)
     {
         return action.IsValid && action.Kind is
-            not PilotActionKind.TargetObject and
+            not PilotActionKind.TargetBody and
             not PilotActionKind.TargetVessel and
-            not PilotActionKind.ExecuteManeuver;
+            not PilotActionKind.TargetLagrange;
     }
 
     /// <summary>Writes and returns the exact payload size. The destination must be at least
@@ -71,9 +71,9 @@ public static class PilotActionCodec
             return false;
         var target = BinaryPrimitives.ReadUInt16LittleEndian(payload[2..]);
         var subject = BinaryPrimitives.ReadUInt16LittleEndian(payload[4..]);
-        var maxSubject = payload[0] == (byte)PilotActionKind.SetEngineThrustOrder ? 800 : 256;
+        var maxSubject = payload[0] == (byte)PilotActionKind.EvaBuild ? 800 : 256;
         // The length must match exactly, so trailing bytes are rejected. The 800-byte subject cap
-        // applies only to SetEngineThrustOrder and is checked on the raw kind byte before the kind
+        // applies only to EvaBuild and is checked on the raw kind byte before the kind
         // is validated.
         if (target > 256 || subject > maxSubject || payload.Length != HeaderBytes + target + subject)
             return false;

@@ -24,7 +24,7 @@ public readonly record struct PilotCommandAck(
     public bool IsValid => NextExpectedId != 0
                            && CompletedThrough < NextExpectedId
                            && NextExpectedId - CompletedThrough <= 65UL
-                           && (Receipt.State == CommandState.Missing
+                           && (Receipt.State == CommandState.None
                                ? Receipt.Id == 0UL && Receipt.CompletionTick == 0UL
                                : Receipt.Id != 0UL
                                  && Receipt.Id < NextExpectedId

@@ -185,8 +185,8 @@ public sealed class PilotCommandExecutor
             throw new InvalidOperationException("Command receipts require the same completed authoritative tick.");
         if (_inFlight != 0)
         {
-            PilotActionResult applied = _preparedPilot.LastActionResult;
-            // A queued action must leave a result. None means the advance never processed it.
+            PilotActionResult applied = _preparedPilot.LastActionResult ?? PilotActionResult.None;
+            // A queued action must leave a result. None (or no result) means the advance never processed it.
             if (applied == PilotActionResult.None)
                 throw new InvalidOperationException("The queued pilot action did not complete.");
             _journal.Complete(_inFlight,
@@ -282,10 +282,10 @@ public sealed class PilotCommandExecutor
     bool FollowsSplit(EncounterPilot pilot)
     {
         Vessel vessel = _encounter.State.ById(pilot.VesselId);
-        // The pilot's new vessel must have split from the leased vessel, must not be a docking
-        // module, and must contain only parts already present in the leased blueprint.
+        // The pilot's new vessel must have split from the leased vessel, must not be an EVA
+        // suit, and must contain only parts already present in the leased blueprint.
         if (vessel is null || vessel.Remote || vessel.SplitSourceId != _vesselId ||
-            vessel.Kind == VesselKind.DockingModule || vessel.Blueprint?.Parts is not { Count: > 0 } parts ||
+            vessel.Kind == VesselKind.Astronaut || vessel.Blueprint?.Parts is not { Count: > 0 } parts ||
             _blueprint is not { } known)
             return false;
         for (int i = 0; i < parts.Count; i++)

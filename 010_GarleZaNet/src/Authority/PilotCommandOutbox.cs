@@ -148,7 +148,7 @@ public sealed class PilotCommandOutbox
             return false;
 
         PilotCommandReceipt receipt = ack.Receipt;
-        if (receipt.State != CommandState.New)
+        if (receipt.State != CommandState.None)
         {
             ref Entry entry = ref _entries[Slot(receipt.Id)];
             if (entry.Header.Id == receipt.Id)

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using GarleZa.Net.Transport;
 
 namespace GarleZa.Net.Authority;
 
@@ -35,6 +36,92 @@ public static class PilotInputCodec
         // maps to 1, so 0 is never a tag.
         uint tag = (uint)(state ^ (state >> 32));
         return tag == 0 ? 1u : tag;
+    }
+
+    /// <summary>
+    /// Writes up to four ordered samples: kind, count, address tag, then per sample a flag byte
+    /// (bit n: axis n nonzero, ThrottleBit: throttle present), varint tick and sequence, the
+    /// nonzero axes, and the throttle with its varint sequence. Returns the byte count.
+    /// </summary>
+    public static int Write(Span<byte> destination, PilotInputAddress address, ReadOnlySpan<PilotInputFrame> frames)
+    {
+        if (!address.IsValid || frames.Length is < 1 or > MaximumFrames || destination.Length < MaximumBytes)
+            throw new ArgumentException("Pilot input address, samples or buffer is invalid.");
+        destination[0] = MessageKind;
+        destination[1] = (byte)frames.Length;
+        BinaryPrimitives.WriteUInt32LittleEndian(destination[2..], AddressTag(address));
+        Span<byte> fixedFrame = stackalloc byte[FrameBytes];
+        var offset = HeaderBytes;
+        for (var i = 0; i < frames.Length; i++)
+        {
+            if (!frames[i].IsValid || i > 0 && !Ordered(frames[i - 1], frames[i]))
+                throw new ArgumentException("Pilot input samples are invalid or out of order.");
+            WriteFrame(fixedFrame, frames[i]);
+            var flags = offset++;
+            destination[flags] = frames[i].ThrottleSequence != 0 ? ThrottleBit : (byte)0;
+            offset += WireVarint.Write(destination[offset..], frames[i].Tick);
+            offset += WireVarint.Write(destination[offset..], frames[i].Sequence);
+            for (var axis = 0; axis < Axes; axis++)
+            {
+                var value = BinaryPrimitives.ReadInt16LittleEndian(fixedFrame[AxisOffset(axis)..]);
+                if (value == 0) continue;
+                destination[flags] |= (byte)(1 << axis);
+                BinaryPrimitives.WriteInt16LittleEndian(destination[offset..], value);
+                offset += sizeof(short);
+            }
+            if (frames[i].ThrottleSequence == 0) continue;
+            fixedFrame.Slice(28, sizeof(ushort)).CopyTo(destination[offset..]);
+            offset += sizeof(ushort);
+            offset += WireVarint.Write(destination[offset..], frames[i].ThrottleSequence);
+        }
+        return offset;
+    }
+
+    /// <summary>
+    /// Reads a packet tagged for this address. Every sample must be valid and ordered after the
+    /// one before it, and trailing bytes are refused.
+    /// </summary>
+    public static bool TryRead(ReadOnlySpan<byte> packet, PilotInputAddress address, Span<PilotInputFrame> frames, out int count)
+    {
+        count = 0;
+        if (!address.IsValid || packet.Length <= HeaderBytes || packet.Length > MaximumBytes || packet[0] != MessageKind ||
+            packet[1] is < 1 or > MaximumFrames || packet[1] > frames.Length ||
+            BinaryPrimitives.ReadUInt32LittleEndian(packet[2..]) != AddressTag(address)) return false;
+        Span<byte> fixedFrame = stackalloc byte[FrameBytes];
+        var offset = HeaderBytes;
+        for (var i = 0; i < packet[1]; i++)
+        {
+            fixedFrame.Clear();
+            if (offset >= packet.Length) return false;
+            var flags = packet[offset++];
+            if (!WireVarint.TryRead(packet, ref offset, out var tick) || !WireVarint.TryRead(packet, ref offset, out var sequence))
+                return false;
+            BinaryPrimitives.WriteUInt64LittleEndian(fixedFrame, tick);
+            BinaryPrimitives.WriteUInt64LittleEndian(fixedFrame[8..], sequence);
+            for (var axis = 0; axis < Axes; axis++)
+            {
+                if ((flags & (1 << axis)) == 0) continue;
+                // A flagged axis must carry a nonzero value, as Write produces.
+                if (offset + sizeof(short) > packet.Length || BinaryPrimitives.ReadInt16LittleEndian(packet[offset..]) == 0)
+                    return false;
+                packet.Slice(offset, sizeof(short)).CopyTo(fixedFrame[AxisOffset(axis)..]);
+                offset += sizeof(short);
+            }
+            if ((flags & ThrottleBit) != 0)
+            {
+                if (offset + sizeof(ushort) > packet.Length) return false;
+                packet.Slice(offset, sizeof(ushort)).CopyTo(fixedFrame[28..]);
+                offset += sizeof(ushort);
+                if (!WireVarint.TryRead(packet, ref offset, out var throttleSequence) || throttleSequence == 0) return false;
+                BinaryPrimitives.WriteUInt64LittleEndian(fixedFrame[30..], throttleSequence);
+            }
+            var frame = ReadFrame(fixedFrame);
+            if (!frame.IsValid || i > 0 && !Ordered(frames[i - 1], frame)) return false;
+            frames[i] = frame;
+        }
+        if (offset != packet.Length) return false;
+        count = packet[1];
+        return true;
     }
 
     /// <summary>Returns the sample exactly as it reads back after a round trip through the wire form.</summary>

@@ -124,9 +124,7 @@ public sealed class PilotInputPublisher
         {
             if (progress != current)
             {
-                var revoked = current;
-                revoked.Revoked = true;
-                revoked.Neutral = true;
+                var revoked = current with { Revoked = true, Neutral = true };
                 if (progress != revoked)
                     return false;
             }

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using GarleZa.Net.Transport;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Net.Authority;
 

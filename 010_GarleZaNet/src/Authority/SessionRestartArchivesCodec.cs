@@ -24,7 +24,7 @@ internal static class SessionRestartArchivesCodec
     {
         // Vessel lists stay empty and no vessel is active, because Decode rejects a frame that has
         // an active vessel or a live journey.
-        var captured = SavegameAdapter.ToSavegame(root, [], [], "session-archives", root.SolarSystem.Sun.Id, GridBlueprint.Empty, null, forRestart: true, externalContentCanonical: false, dormantSystems: archives, restartSupplement: true) with { ActiveVesselId = "", GalaxyGeneration = 9 };
+        var captured = SavegameAdapter.ToSavegame(root, [], [], "session-archives", root.SolarSystem.Sun.Id, GridBlueprint.Empty, null, includeDebris: false, seedCrew: false, externalDormantSystems: archives) with { ActiveVesselId = "", GalaxyGeneration = 9 };
         // A flag survives only if its body is found in the root system or in one of the archives.
         var surviving = captured.PlantedFlags.Where(flag => Exists(flag.BodyId)).ToList();
         // A picture is kept only when a surviving flag's decal hashes to its key, so pictures of

@@ -62,7 +62,7 @@ internal static class SessionRestartCheckpointCodec
         // The envelope is read in full and its hash checked before the fingerprint is compared, so
         // damaged bytes report damage rather than a content change.
         var payload = ReadEnvelope(bytes, out var fingerprint, out var version);
-        var content = new EncounterContentContext(admitted, produceAfterVerification: false);
+        var content = new EncounterContentContext(admitted);
         // Content is compared before any domain is built, so a content change never reaches the
         // ECS decoders.
         if (!content.MatchesStored(fingerprint))
@@ -192,7 +192,7 @@ internal static class SessionRestartCheckpointCodec
     {
         // The length is checked before any parsing so oversized input costs no allocation.
         if (bytes.Length > MaximumBytes)
-            throw CheckpointBudget.Exceeded("restart", bytes.Length, MaximumBytes);
+            throw CheckpointBudget.Exceeded("restart", bytes.Length, MaximumBytes, true);
         var reader = new CheckpointBinary.Reader(bytes, 524288);
         // version is assigned only after the magic matches; any value outside 1..9 is rejected
         // before the fingerprint is read.
@@ -453,7 +453,7 @@ internal static class SessionRestartCheckpointCodec
                 || !spawnScopes.Add(spawnIds.Scope)
                 || (checkpoint.NextSpawnScope != 0ul && spawnIds.Scope >= checkpoint.NextSpawnScope))
                 throw new InvalidDataException("Invalid restart spawn namespace.");
-            if (state.GravityModel == GravityModel.Canonical)
+            if (state.GravityModel == GravityModel.NBody)
             {
                 if (canonicals == null || state.CanonicalBodies?.Catalog != canonicals.Catalog)
                     throw new InvalidDataException("Restart domain does not share its canonical producer.");

@@ -92,7 +92,7 @@ internal static class VesselCheckpointCodec
         w.Int(refs.Register(v.FlightProgram)); w.Int(refs.Register(v.Autopilot));
         w.Int(refs.Register(v.AutopilotInput));
         WritePhysics(w, internals.Physics);
-        w.Bool(internals.PhysicsCachedMath); w.Long(v.PhysicsRevision); w.Int(internals.PhysicsGeneration);
+        w.Bool(internals.CatalogCurrent); w.Long(v.PhysicsRevision); w.Int(internals.NextManeuver);
         w.Int((int)v.Kind);
         w.Bool(v.MapIconOverride.HasValue); if (v.MapIconOverride.HasValue) w.Int((int)v.MapIconOverride.Value);
         w.Bool(v.MapColorArgb.HasValue);

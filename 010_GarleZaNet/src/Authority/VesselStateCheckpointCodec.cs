@@ -263,7 +263,7 @@ internal static class VesselStateCheckpointCodec
     private static void WriteListRockSample(CheckpointBinary.Writer w, IReadOnlyList<RockSample> values) => WriteList(w, values, WriteRockSample);
     private static IReadOnlyList<RockSample> ReadListRockSample(ref CheckpointBinary.Reader r) => ReadList(ref r, ReadRockSample);
     private static void WriteListInventoryItem(CheckpointBinary.Writer w, IReadOnlyList<InventoryItem> values) => WriteList(w, values, WriteInventoryItem);
-    private static IReadOnlyList<InventoryItem> ReadListInventoryItem(ref CheckpointBinary.Reader r) => SuitInventory.Sanitize(ReadList(ref r, ReadInventoryItem));
+    private static IReadOnlyList<InventoryItem> ReadListInventoryItem(ref CheckpointBinary.Reader r) => SuitInventory.Sanitize(ReadList(ref r, ReadInventoryItem), SuitInventory.MaxStacksPerStore);
     private static void WriteGridPart(CheckpointBinary.Writer w, GridPart value) => CheckpointContentCodec.WriteGridPart(w, value);
     /// <summary>
     /// Uses the generation set by ReadSection, so inventory parts from older checkpoints decode

@@ -217,10 +217,10 @@ internal static class WorldCheckpointCodec
         WorldCheckpointValues.LargeList(w, s.RopePairs, WorldCheckpointValues.Rope,
             "ropes");
         Nullable(w, s.EvaBoardCandidate, WorldCheckpointValues.Board);
-        // A block whose reason is EditorInventory is written as absent, so it always restores as
+        // A block whose reason is NoRoomForBag is written as absent, so it always restores as
         // null.
         Nullable(w, s.EvaBoardBlocked?.Reason ==
-            EvaBoardBlockReason.EditorInventory ? null : s.EvaBoardBlocked,
+            EvaBoardBlockReason.NoRoomForBag ? null : s.EvaBoardBlocked,
             WorldCheckpointValues.Blocked);
         Nullable(w, s.RockGrabCandidate, WorldCheckpointValues.Grab);
         w.Int(s.NextCrewOrdinal); w.Int(s.NextFlagOrdinal);

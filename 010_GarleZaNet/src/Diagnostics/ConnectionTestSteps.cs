@@ -9,7 +9,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using GarleZa.Core;
-using Loc = GarleZa.Core.Localizer;
+using Loc = GarleZa.Loc;
 
 namespace GarleZa.Net.Diagnostics;
 

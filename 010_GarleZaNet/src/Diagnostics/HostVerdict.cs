@@ -84,9 +84,10 @@ public sealed record HostVerdict(
     ];
 
     /// <summary>
-    /// A null count makes the capacity sentence say that too little was measured.
+    /// A null count makes the capacity sentence say that too little was measured. An unmeasured
+    /// setup is judged Marginal, as an unfinished step is.
     /// </summary>
-    public static HostVerdict Unknown => new(HostLevel.Unknown,
+    public static HostVerdict Unknown => new(HostLevel.Marginal,
         Loc.T("Not enough was measured to judge."), [], []) { Capacity = DescribeCapacity(null, HostLimit.None) };
 
     /// <summary>How many other players this setup can host comfortably, or 0 when it cannot host at all.</summary>

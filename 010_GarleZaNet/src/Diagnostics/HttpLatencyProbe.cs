@@ -45,7 +45,7 @@ public static class HttpLatencyProbe
             FamilyConnect ipv6 = await ipv6Task.ConfigureAwait(false);
             // The faster family that answered counts as the connect time; for example IPv4 at 40
             // ms with IPv6 not offered gives 40. If neither answered it becomes NaN.
-            double connectMs = Math.Min(ipv4.Answered ? ipv4.Ms : double.MaxValue, ipv6.Answered ? ipv6.Ms : double.MaxValue);
+            double connectMs = Math.Min(ipv4.Connected ? ipv4.Ms : double.MaxValue, ipv6.Connected ? ipv6.Ms : double.MaxValue);
             if (connectMs == double.MaxValue)
                 connectMs = double.NaN;
 
@@ -126,7 +126,7 @@ public static class HttpLatencyProbe
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
             timeout.CancelAfter(ConnectTimeout);
             using Socket socket = await HappyEyeballs.ConnectSocketAsync(address, port, timeout.Token).ConfigureAwait(false);
-            return new FamilyConnect(true, clock.Elapsed.TotalMilliseconds);
+            return new FamilyConnect(true, clock.Elapsed.TotalMilliseconds, null);
         }
         catch (Exception exception) when ((exception is SocketException or OperationCanceledException) && !cancellation.IsCancellationRequested)
         {

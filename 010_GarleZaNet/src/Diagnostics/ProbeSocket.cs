@@ -1,6 +1,6 @@
 using System.Net.WebSockets;
 using System.Threading.Channels;
-using static GarleZa.Foundation.HappyEyeballs;
+using static GarleZa.Net.HappyEyeballs;
 using System.Buffers;
 using System.Buffers.Binary;
 using System.Net.Sockets;

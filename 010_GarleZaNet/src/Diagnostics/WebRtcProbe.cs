@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using GarleZa.Content;
 using GarleZa.Net.Transport;
 
 namespace GarleZa.Net.Diagnostics;

@@ -342,7 +342,7 @@ public sealed class MovingPartPresentation
             if (_blueprint.Parts[i].FairingIsCargoBay &&
                 !Add(new Channel(_blueprint.Parts[i].InstanceId, Kind.Cargo))) return;
         foreach (var link in _structure.Links)
-            if (link.Kind == LinkKind.Joint &&
+            if (link.Kind == LinkKind.Revolute &&
                 !Add(new Channel(link.AnchorPartId, Kind.Joint))) return;
         for (int i = 0; i < _blueprint.Parts.Count; i++)
         {

@@ -41,7 +41,7 @@ internal sealed class AuthorityStateReceiver
 			// This view stays valid only until the next packed frame is unpacked.
 			body = _unpacked.AsSpan(0, unpacked);
 		}
-		if (header.Kind == StateFrame.KindFull)
+		if (header.Kind == StateFrameKind.Full)
 		{
 			if (body.Length != header.DecodedLength)
 				return false;

@@ -13,7 +13,7 @@ namespace GarleZa.Net.Transport;
 /// WouldBlock so the already-reliable SessionSendQueue can retain the decoded packet and try
 /// again after WebSocketSession flushes. Nothing here performs socket IO.
 /// </summary>
-internal sealed class JoinedLinkPacketPeer : IPacketPeer, IContinuationAwarePacketPeer, ILargeFramePacketPeer
+internal sealed partial class JoinedLinkPacketPeer : IPacketPeer, IContinuationAwarePacketPeer, ILargeFramePacketPeer
 {
 	/// <summary>
 	/// Lanes are indexed by their PacketLane value. TrySend rejects any value of 3 or more before

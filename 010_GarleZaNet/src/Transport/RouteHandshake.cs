@@ -118,6 +118,24 @@ public sealed class RouteHandshake(Guid session, bool isHost)
         return true;
     }
 
+    /// <summary>
+    /// Sends the control message queued for this generation on <paramref name="route"/>. Once a
+    /// joiner's RouteAck is out its route is Active.
+    /// </summary>
+    public bool TryFlushControl(PacketRoute route)
+    {
+        if (_pending is not { } kind || route.Generation != Generation) return false;
+        Span<byte> payload = stackalloc byte[ControlBytes];
+        Checkpoint.Id.TryWriteBytes(payload[..16], bigEndian: true, out _);
+        BinaryPrimitives.WriteUInt64LittleEndian(payload[16..24], Checkpoint.InputAck);
+        BinaryPrimitives.WriteUInt64LittleEndian(payload[24..32], Checkpoint.CommandAck);
+        BinaryPrimitives.WriteUInt64LittleEndian(payload[32..40], Checkpoint.StructureRevision);
+        if (route.TrySend(kind, PacketLane.Control, payload) != PacketSendResult.Sent) return false;
+        _pending = null;
+        if (kind == PacketKind.RouteAck) Phase = RoutePhase.Active;
+        return true;
+    }
+
     public void Abort()
     {
         Phase = RoutePhase.Failed;

@@ -6,7 +6,7 @@ namespace GarleZa.Net.Transport;
 
 // Moves checkpoint content from the host to its peer. The host owns at most
 // one live transfer, and every transfer is bounded in size and duration.
-internal sealed class RuntimeContentTransfer : IDisposable
+internal sealed partial class RuntimeContentTransfer : IDisposable
 {
     private const uint Magic = 0x54434652;
     private const byte Version = 1;
