@@ -115,6 +115,32 @@ public static class DedicatedWorld
         }
     }
 
+    /// <summary>Startup backups kept by position when a caller names no other count.</summary>
+    public const int DefaultStartBackupsKept = 5;
+
+    /// <summary>
+    /// Opens the world a server starts from: an existing save is backed up first (<see cref="BackupOnStart"/>),
+    /// then its mods are changed as asked and activated; a new or missing one is created as the mode asks.
+    /// Null when an <see cref="StartMode.Existing"/> world is not there.
+    /// </summary>
+    public static GameSession? Open(SavegameStore store, string saveName, StartMode mode, string hostName,
+        Action<string> log, Action<string>? warn = null, ModChanges? mods = null, ModStore? library = null,
+        WorldModStore? retained = null, int keepBackups = DefaultStartBackupsKept)
+    {
+        mods ??= ModChanges.None;
+        library ??= new ModStore();
+        retained ??= new WorldModStore();
+        bool exists = store.Exists(saveName);
+        if (exists) BackupOnStart(store, saveName, keepBackups, log, warn);
+        if (mode == StartMode.New || (mode == StartMode.CreateIfMissing && !exists))
+            return CreateFresh(store, saveName, hostName, log, mods, library, retained);
+        if (!exists) return null;
+        var save = store.Load(saveName);
+        PrepareContent(store, saveName, ref save, mods, library, retained, log);
+        return GameSession.LoadSavegame(save, gravityModel: save.GravityModel.GetValueOrDefault(),
+            hostName: hostName, simulateOtherVessels: true);
+    }
+
     /// <summary>Which world state a dedicated launch starts from.</summary>
     public enum StartMode
     {
@@ -177,7 +203,7 @@ public static class DedicatedWorld
         // The content's own home body, or Earth for stock content.
         var home = content?.Catalog.HomeBodyId ?? "earth";
         var fresh = SavegameAdapter.FreshLaunchWorld(
-            DefaultBlueprints.Starter(), home, seed: null);
+            DefaultBlueprints.Starter(), home);
         // One rocket: every other vessel the fresh launch world holds is removed.
         for (var index = fresh.Vessels.Count - 1; index >= 0; index--)
         {
@@ -185,7 +211,7 @@ public static class DedicatedWorld
         }
         fresh.ActiveVesselId = "";
         var save = SavegameAdapter.ToSavegame(
-            fresh, saveName, home, DefaultBlueprints.Starter(), retired: false);
+            fresh, saveName, home, DefaultBlueprints.Starter());
         if (content is not null)
         {
             // RequiredMods is set before WithContentStart sees the save.

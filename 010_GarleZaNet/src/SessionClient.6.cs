@@ -118,7 +118,7 @@ public sealed partial class SessionClient
     private readonly Dictionary<string, ulong> _hullRevisions = new(StringComparer.Ordinal);
     private readonly Dictionary<string, (double, int)> _artRequests = new(StringComparer.Ordinal);
     private double _nextArtRetryAt = double.NegativeInfinity;
-    private readonly List<(Vessel, RemoteMotion, double, bool)> _departedMotions = new();
+    private readonly List<(Vessel Vessel, RemoteMotion Motion, double At, bool Predicted)> _departedMotions = new();
     private readonly Dictionary<string, string> _unrestoredHulls = new(StringComparer.Ordinal);
     private double _viewReportedAt = double.NegativeInfinity;
     private readonly HashSet<string> _uploadedFlagPictures = new(StringComparer.Ordinal);

@@ -117,7 +117,7 @@ public sealed partial class SessionClient
                 {
                     // Server-domain craft use the server clock for both times and a send rate of
                     // 1.0.
-                    motion.Apply(v, authorityNextTime, authorityNextTime, sendRate: 1.0,
+                    motion.Apply(v, authorityNextTime, authorityNextTime, rate: 1.0,
                         _resolveAnchor, world, PresentationLeadSeconds);
                 }
                 else if (riddenDomain != 0 && vDomain == (ulong)riddenDomain)

@@ -219,7 +219,7 @@ public sealed partial class SessionClient
             case "fx":
                 if (IsJourney)
                 {
-                    if (VesselWire.DecodeFx(message, fromOwn: false) is {} journeyEffect)
+                    if (VesselWire.DecodeFx(message, wasActive: false) is {} journeyEffect)
                         ApplyJourneySourceEffect(journeyEffect);
                     break;
                 }
@@ -231,7 +231,7 @@ public sealed partial class SessionClient
                 if (NetProtocol.OptStr(message, "kind") == "lost")
                 {
                     if (fromMine)
-                        _pendingEffects.Add(VesselWire.DecodeLost(message, fromOwn: true));
+                        _pendingEffects.Add(VesselWire.DecodeLost(message, wasActive: true));
                     break;
                 }
                 if (VesselWire.DecodeFx(message, fromMine) is { } effect)

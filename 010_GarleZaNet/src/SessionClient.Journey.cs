@@ -250,7 +250,7 @@ public sealed partial class SessionClient
             // Unpacked size is capped at 8 * 1024 * 1024 = 8,388,608 bytes.
             if (!PayloadCompression.TryUnpack(packed, 8 * 1024 * 1024, out var bytes))
                 throw new InvalidDataException("The journey could not be unpacked.");
-            clone = JourneyWorldCodec.Decode(bytes, replica, keepVesselActivity: false);
+            clone = JourneyWorldCodec.Decode(bytes, replica, stored: false);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {

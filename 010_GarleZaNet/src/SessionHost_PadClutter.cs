@@ -583,7 +583,11 @@ public sealed partial class SessionHost
         return host.Id;
 
         // A craft among those being saved, by id; a seat counts only when it carries the player.
-        Vessel? Fly(string? id) => id == null ? null : saved.Find(src => src.Vessel.Id == id)?.Vessel;
+        Vessel? Fly(string? id)
+        {
+            foreach (var src in saved) if (id != null && src.Vessel.Id == id) return src.Vessel;
+            return null;
+        }
         bool HoldsSeat(Vessel vessel, string player) => VesselKindPolicy.IsControllable(vessel) && CarriesPlayer(vessel, player);
     }
 

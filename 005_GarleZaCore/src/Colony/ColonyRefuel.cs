@@ -115,16 +115,17 @@ public static class ColonyRefuel
 		if (!hasTanks)
 			return Refused(ColonyRefuelRefusal.NoTanks);
 		var paid = ColonyStockPayment.Required(world, playerKey);
-		// WHY: a paying player draws on their own charged stock at this body; otherwise the
-		// colony's fuel budget counts the fuel the craft already carries. Unlimited
-		// resources, training or a program without resource limits make the pool infinite.
+		// WHY: a paying player draws on their own charged stock at this body, as Apply takes
+		// it; otherwise the colony's fuel budget counts the fuel the craft already carries.
+		// Unlimited resources, training or a program without resource limits make that
+		// budget infinite.
 		// WHY slack: floating-point rounding leaves an exactly full craft a hair short;
 		// under FullSlackKg the tanks read as full.
-		var pool = !world.ResourcesUnlimitedFor(playerKey) && !world.Progression.IsTraining
+		var pool = paid ? ColonyStockPayment.Available(world, body.Id, playerKey).Fuel
+			: !world.ResourcesUnlimitedFor(playerKey) && !world.Progression.IsTraining
 			&& world.Progression.Program?.Rules.ResourceLimits != false
-			? paid ? ColonyStockPayment.Available(world, body.Id, playerKey).Fuel
-				: ColonyBudget.Measure(world, body, playerKey).Budget(ResourceKind.Fuel)
-			: double.PositiveInfinity;
+				? ColonyBudget.Measure(world, body, playerKey).Budget(ResourceKind.Fuel)
+				: double.PositiveInfinity;
 		// A paying player is limited by their stock. Otherwise the budget is net of the fuel
 		// already carried. Example: budget 1000, carried 700, missing 500 gives 300 kg.
 		var amount = double.IsPositiveInfinity(pool)

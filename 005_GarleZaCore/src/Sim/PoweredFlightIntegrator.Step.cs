@@ -78,7 +78,9 @@ public static partial class PoweredFlightIntegrator
         // The flow frame is the blueprint's, whose Y is flipped from the body: the turn reverses.
         double alpha = -air.Pressure * couple / inertia;
         double omega = vessel.State.AngularVelocity;
-        double damping = air.Pressure * (air.Aero.DragArea + air.Aero.FinStabilityArea) * vessel.Height * vessel.Height / (4.0 * inertia);
+        // Pitch damping: the drag of a hull turning at ω through air at speed v, q·S·L²/(4·I·v).
+        double speed = Math.Max(1e-3, vessel.State.Velocity.Length);
+        double damping = air.Pressure * (air.Aero.DragArea + air.Aero.FinStabilityArea) * vessel.Height * vessel.Height / (4.0 * inertia * speed);
         double damp = step > 0 ? Math.Min(damping, 1.0 / step) : damping;
         alpha -= omega * damp;
         return double.IsFinite(alpha) ? alpha : 0.0;

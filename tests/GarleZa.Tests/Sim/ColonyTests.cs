@@ -1,0 +1,92 @@
+using GarleZa.Core.Colony;
+using GarleZa.Core.Rocket.Blueprint;
+using GarleZa.Core.Sim;
+
+namespace GarleZa.Tests.Sim;
+
+/// <summary>A landed base on a fuel deposit mines into its colony stock (the production pass the
+/// simulator runs after its power step), and a refuel is paid from that stock.</summary>
+[Collection("PartCatalog")]
+public sealed class ColonyTests : IDisposable
+{
+    private const double Step = 600;
+
+    private readonly SimWorld _parts = new();
+
+    public void Dispose() => _parts.Dispose();
+
+    // Rig, depot, an empty tank and a pod, resting (asleep) on the earth's fuel deposit in a
+    // training world, where colony production runs.
+    private static WorldState Base(out Vessel craft, out ResourceDeposit deposit)
+    {
+        var earth = SimWorld.System().ById("earth");
+        deposit = ResourceDeposits.Of(earth).First(d => d.Kind == ResourceKind.Fuel);
+        var bp = new GridBlueprint
+        {
+            Name = "Base",
+            Parts =
+            [
+                SimWorld.Part("rig", SimWorld.Rig, 0), SimWorld.Part("depot", SimWorld.Depot, 8),
+                new GridPart(SimWorld.Part("tank", SimWorld.Tank, 16)) { TankFillFraction = 0 },
+                SimWorld.Part("pod", SimWorld.Pod, 32),
+            ],
+        };
+        var world = SimWorld.OnPad(bp, out craft, deposit.CenterAngle);
+        world.Progression.Mode = GameMode.Training;
+        craft.Sleeping = true;
+        craft.State.DeployedDeployableIds.Add("rig");
+        return world;
+    }
+
+    private static void Mine(WorldState world, double seconds)
+    {
+        world.ColonyProductionWork.BeginPowerStep(seconds);
+        world.ColonyProductionWork.RecordPower("v1", "rig", seconds);
+        ColonyProduction.Tick(world, seconds);
+    }
+
+    private static double Stock(WorldState world) => ColonyStockPayment.Available(world, "earth", null).Fuel;
+
+    [Fact]
+    public void BaseMinesItsDepositAndARefuelIsPaidFromTheStock()
+    {
+        var world = Base(out var craft, out var deposit);
+        Assert.True(ColonyProduction.RunsIn(world));
+        Mine(world, Step);
+        double mined = deposit.KgPerFullMine * Step / ColonyProduction.FullMineProductionSeconds;
+        Assert.Equal(mined, Stock(world), 6);
+
+        Assert.Equal(ColonyRefuelRefusal.None, ColonyRefuel.Apply(world, craft, craft.Id, null));
+        Assert.Equal(240, craft.State.TankFuelKg["tank"], 6);
+        Assert.Equal(mined - 240, Stock(world), 6);
+        Assert.Contains(world.SimEvents, e => e is ColonyRefueledEvent { Kg: 240 });
+    }
+
+    [Fact]
+    public void RefuelIsRefusedWithoutStockAndWhenTheTanksAreFull()
+    {
+        var world = Base(out var craft, out _);
+        var refused = ColonyRefuel.Apply(world, craft, craft.Id, null);
+        Assert.NotEqual(ColonyRefuelRefusal.None, refused);
+        Assert.Equal(0, craft.State.TankFuelKg.GetValueOrDefault("tank"), 6);
+        // The quote behind the refuel prompt says so too, rather than offering an unlimited pool.
+        Assert.Equal(refused, ColonyRefuel.Quote(world, craft, craft, null).Refusal);
+
+        Mine(world, Step);
+        Assert.Equal(ColonyRefuelRefusal.None, ColonyRefuel.Apply(world, craft, craft.Id, null));
+        double left = Stock(world);
+        Assert.Equal(ColonyRefuelRefusal.AlreadyFull, ColonyRefuel.Apply(world, craft, craft.Id, null));
+        Assert.Equal(left, Stock(world), 9);
+    }
+
+    [Fact]
+    public void MiningIsOffOutsideTrainingAndResourceLimitedPrograms()
+    {
+        var world = Base(out _, out _);
+        world.Progression.Mode = GameMode.Sandbox;
+        Assert.False(ColonyProduction.RunsIn(world));
+        ColonyProduction.Tick(world, Step);
+        Assert.Equal(0, Stock(world));
+        Assert.Throws<ArgumentOutOfRangeException>(() => ColonyProduction.Tick(world, -1));
+    }
+}

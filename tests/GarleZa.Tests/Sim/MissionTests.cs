@@ -1,0 +1,59 @@
+using GarleZa.Core.Missions;
+using GarleZa.Core.Sim;
+
+namespace GarleZa.Tests.Sim;
+
+/// <summary>A story mission met in flight: the simulator's mission pass marks it done, counts it
+/// once and lets go of it as the accepted mission. (No reward: granting one reads the stock career,
+/// which needs the stock part files.)</summary>
+[Collection("PartCatalog")]
+public sealed class MissionTests : IDisposable
+{
+    private readonly SimWorld _parts = new();
+
+    public void Dispose() => _parts.Dispose();
+
+    private static MissionDef Orbit(string id, params string[] prerequisites) => new()
+    {
+        Id = id, Title = "Orbit", Summary = "Reach orbit",
+        Objectives = [new AchieveOrbitObjective { Id = "orbit", BodyId = "earth", MinPeriapsisAltitudeMetres = 70_000 }],
+        PrerequisiteIds = prerequisites,
+    };
+
+    private static (WorldState World, Simulator Sim) Story(params MissionDef[] missions)
+    {
+        double r = SimWorld.EarthRadius + 200_000;
+        var world = SimWorld.InOrbit(SimWorld.Rocket(), r, r, 0, out _);
+        world.Progression.Mode = GameMode.Story;
+        return (world, new Simulator(world, new MissionCatalog(missions)));
+    }
+
+    [Fact]
+    public void OrbitMissionIsCompletedCountedOnceAndReleased()
+    {
+        var (world, sim) = Story(Orbit("first_orbit"));
+        world.Progression.AcceptedMissionId = "first_orbit";
+        sim.Tick(1.0 / 60);
+
+        var state = world.MissionStates["first_orbit"];
+        Assert.True(state.IsCompleted);
+        Assert.Equal(1, state.CompletionCount);
+        Assert.Null(world.Progression.AcceptedMissionId);
+        Assert.Contains(world.SimEvents, e => e is MissionCompletedEvent { MissionId: "first_orbit" });
+
+        SimWorld.Run(sim, 1);
+        Assert.Equal(1, world.MissionStates["first_orbit"].CompletionCount);
+    }
+
+    [Fact]
+    public void MissionWaitsForItsPrerequisiteEvenWhenItsObjectiveIsMet()
+    {
+        var (world, sim) = Story(Orbit("second", "first"), Orbit("first"));
+        sim.Tick(1.0 / 60);
+        Assert.True(world.MissionStates["first"].IsCompleted);
+        Assert.False(world.MissionStates["second"].IsCompleted);
+
+        sim.Tick(1.0 / 60);
+        Assert.True(world.MissionStates["second"].IsCompleted);
+    }
+}

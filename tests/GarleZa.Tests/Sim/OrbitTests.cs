@@ -1,0 +1,71 @@
+using GarleZa.Core.Bodies;
+using GarleZa.Core.Orbit;
+using GarleZa.Core.Sim;
+using GarleZa.Core.Sim.Readout;
+
+namespace GarleZa.Tests.Sim;
+
+/// <summary>A craft in orbit read and predicted as the HUD readout and the map's orbit legs do.</summary>
+[Collection("PartCatalog")]
+public sealed class OrbitTests : IDisposable
+{
+    private const double Periapsis = SimWorld.EarthRadius + 100_000, Apoapsis = SimWorld.MoonOrbit;
+
+    private readonly SimWorld _parts = new();
+
+    public void Dispose() => _parts.Dispose();
+
+    private static double Direction(CelestialBody moon, CelestialBody earth, double time)
+    {
+        var p = moon.StateAtTime(time).Position - earth.StateAtTime(time).Position;
+        return Math.Atan2(p.Y, p.X);
+    }
+
+    // The transfer orbit's periapsis is put opposite to where the moon will be at apoapsis (offset
+    // 0), or a quarter turn away from it (no encounter).
+    [Theory]
+    [InlineData(0.0, true)]
+    [InlineData(Math.PI / 2, false)]
+    public void TransferOrbitReadsItsApsidesAndMeetsTheMoonOnlyWhenPhased(double offset, bool meets)
+    {
+        var probe = SimWorld.System();
+        CelestialBody earth = probe.ById("earth"), moon = probe.ById("moon");
+        double a = (Periapsis + Apoapsis) / 2, halfPeriod = Math.PI * Math.Sqrt(a * a * a / earth.Mu);
+        var world = SimWorld.InOrbit(SimWorld.Rocket(), Periapsis, Apoapsis, 0, out _);
+        double now = world.EvalTime;
+        earth = world.SolarSystem.ById("earth");
+        double angle = Direction(world.SolarSystem.ById("moon"), earth, now + halfPeriod) + Math.PI + offset;
+        world = SimWorld.InOrbit(SimWorld.Rocket(), Periapsis, Apoapsis, angle, out var vessel);
+        earth = world.SolarSystem.ById("earth");
+
+        var sample = new ReadoutSampler().Sample(world, vessel, ReadoutNeeds.Orbit);
+        Assert.Equal(100_000, sample.PeriapsisAltitude, 1.0);
+        Assert.Equal(Apoapsis - SimWorld.EarthRadius, sample.ApoapsisAltitude, 10.0);
+
+        var elements = OrbitSolver.FromStateVector(vessel.State.Position, vessel.State.Velocity, world.EffectiveMu(earth))!;
+        Assert.Null(PatchedConicsPredictor.PredictExit(elements, earth, world.EvalTime, world.Gravity));
+        var entry = PatchedConicsPredictor.PredictEntry(elements, earth, world.EvalTime, world.SolarSystem.Bodies, null, world.Gravity);
+        Assert.Equal(meets, entry is not null);
+        if (!meets) return;
+        Assert.Equal("moon", entry!.EntryPrimary.Id);
+        Assert.InRange(entry.EntryEvalTime - world.EvalTime, 0.5 * halfPeriod, halfPeriod);
+        Assert.True(entry.EntryElements.PeriapsisRadius < entry.EntryPrimary.SoiRadius);
+    }
+
+    [Fact]
+    public void EscapeTrajectoryLeavesForTheSunAtTheEdgeOfTheSphereOfInfluence()
+    {
+        var world = SimWorld.InOrbit(SimWorld.Rocket(), Periapsis, Apoapsis, 0, out var vessel);
+        var earth = vessel.PrimaryBody;
+        // Half again the escape speed: a hyperbola.
+        vessel.State.Velocity = vessel.State.Velocity * (1.5 * Math.Sqrt(2 * earth.Mu / Periapsis) / vessel.State.Velocity.Length);
+        var elements = OrbitSolver.FromStateVector(vessel.State.Position, vessel.State.Velocity, world.EffectiveMu(earth))!;
+        Assert.True(elements.IsHyperbolic);
+
+        var exit = PatchedConicsPredictor.PredictExit(elements, earth, world.EvalTime, world.Gravity);
+        Assert.NotNull(exit);
+        Assert.Equal("sun", exit!.PostPrimary.Id);
+        Assert.Equal(earth.SoiRadius, exit.ExitPositionInPrimary.Length, earth.SoiRadius * 1e-6);
+        Assert.True(exit.ExitEvalTime > world.EvalTime);
+    }
+}

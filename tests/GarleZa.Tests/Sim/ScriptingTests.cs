@@ -1,0 +1,62 @@
+using GarleZa.Core.Rocket.Blueprint;
+using GarleZa.Core.Scripting;
+using GarleZa.Core.Sim;
+
+namespace GarleZa.Tests.Sim;
+
+/// <summary>A flight program installed at launch, as the flight screen installs it, flying its craft
+/// through the simulator; and the programs the compiler refuses.</summary>
+[Collection("PartCatalog")]
+public sealed class ScriptingTests : IDisposable
+{
+    private readonly SimWorld _parts = new();
+
+    public void Dispose() => _parts.Dispose();
+
+    private static ProgramBlock Act(string id, ActionKind kind, double value = 0) =>
+        new(id, ProgramBlockKind.Action, new ProgramAction(kind, value));
+
+    private static FlightProgram OnStart(params ProgramBlock[] blocks) =>
+        new("Test", [new ProgramEventStack("start", "Start", ProgramEventKind.OnStart, blocks)]);
+
+    [Fact]
+    public void LaunchProgramStagesLightsTheEngineAndSetsTheThrottle()
+    {
+        // The engine is off until its stage fires.
+        var rocket = SimWorld.Rocket();
+        rocket = new GridBlueprint
+        {
+            Name = rocket.Name,
+            Parts = [new GridPart(rocket.Parts[0]) { EngineEnabled = false }, rocket.Parts[1], rocket.Parts[2]],
+            Stages = [new StageSpec { PartIds = ["eng"], ForceOnIds = new HashSet<string> { "eng" } }],
+        };
+        var world = SimWorld.OnPad(rocket, out var vessel);
+        var sim = SimWorld.Flight(world);
+        var program = OnStart(Act("stage", ActionKind.StageNext), Act("light", ActionKind.EngineOn),
+            Act("half", ActionKind.SetThrottle, 0.5));
+
+        Assert.True(new FlightProgramLaunch(program, armed: true).InstallOn(world, vessel));
+        Assert.IsType<FlightProgramRunner>(vessel.Autopilot);
+        SimWorld.Run(sim, 1);
+
+        Assert.Empty(vessel.Stages);
+        Assert.False(vessel.State.DisabledEngineIds.Contains("eng"));
+        Assert.True(vessel.State.EngineOn);
+        Assert.Equal(0.5, vessel.State.Throttle, 9);
+        // Half of the 30 kg/s flow for most of the second.
+        Assert.InRange(VesselFuel.PropellantKg(vessel), 240 - 15, 240 - 15 * 0.8);
+    }
+
+    [Fact]
+    public void ProgramsWithoutEventsOrActionsAreRefusedAndADisarmedLaunchIsFlownByHand()
+    {
+        Assert.Throws<ArgumentException>(() => new FlightProgram("Empty", []));
+        Assert.Throws<ArgumentException>(() => OnStart(new ProgramBlock("bare", ProgramBlockKind.Action)));
+        // A disarmed launch keeps the program on the craft but flies it by hand.
+        var world = SimWorld.OnPad(SimWorld.Rocket(), out var vessel);
+        var program = OnStart(Act("light", ActionKind.EngineOn));
+        Assert.False(new FlightProgramLaunch(program, armed: false).InstallOn(world, vessel));
+        Assert.Same(program, vessel.FlightProgram);
+        Assert.Null(vessel.Autopilot);
+    }
+}
