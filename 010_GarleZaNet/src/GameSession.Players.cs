@@ -208,12 +208,15 @@ public sealed partial class GameSession
         FocusSignal.Mark(World.ActiveVesselId);
     }
 
-    /// <summary>Swaps in the world an authority admitted (a journey or a refreshed environment), then runs the caller's bookkeeping.</summary>
-    internal void InstallAdmittedEnvironment(WorldState world, bool first, EncounterSpawnIds spawnIds, Action installed)
+    /// <summary>
+    /// Installs the world an authority admitted (a journey or a refreshed environment) into this one in place; the
+    /// caller's bookkeeping runs before the loaded system changes. A new frame makes the scenes rebind.
+    /// </summary>
+    internal void InstallAdmittedEnvironment(WorldState world, bool privateTimeline, EncounterSpawnIds? spawnIds,
+        Action installed, bool sameFrame = false)
     {
-        string? focus = World.ActiveVesselId;
-        RestoreReplica(world);
-        if (!first && focus != null && world.ById(focus) != null) world.ActiveVesselId = focus;
-        installed();
+        World.InstallAdmittedEnvironment(world, privateTimeline, spawnIds, installed);
+        Sim.ResetAfterRewind();
+        if (!sameFrame) ReplicaSceneRevision++;
     }
 }

@@ -74,7 +74,7 @@ public sealed partial class SessionClient
         if (text.Length == 0) return;
         string name = CleanName(NetProtocol.Str(o, "name"));
         string key = CleanName(NetProtocol.Str(o, "id"));
-        ChatKind kind = NetProtocol.Bool(o, "sys", false) ? ChatKind.System : ChatKind.Normal;
+        ChatKind kind = NetProtocol.Bool(o, "sys", false) ? ChatKind.System : ChatKind.Player;
         Session.Chat.Add(new ChatEntry(
             (long)NetProtocol.Num(o, "seq", 0), key, name, text, RealTime(), kind));
         // Stored already cleaned and cut to length, the same way MergeChatHistory cleans the lines

@@ -508,7 +508,7 @@ public sealed partial class SessionClient
         // The template is built from the frame before installing, keeping the old template's name,
         // start body, blueprint and structure.
         var template = SavegameAdapter.ToSavegame(frame, frame.Vessels.Select(vessel => new SaveVesselSource(frame, vessel, frame.SimTime)).ToArray(),
-            frame.RopePairs, _template.Name, _template.StartBodyId, _template.LaunchBlueprint, _template.StartStructureId);
+            frame.RopePairs, _template.Name, _template.StartBodyId, _template.LaunchBlueprint, _template.StartStructureId, false, true);
         Session.InstallAdmittedEnvironment(frame, false, frame.SpawnIds, () =>
         {
             // Journey state is cleared first so no journey flag outlives the arrival.

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using GarleZa.Core.Bodies;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
 using GarleZa.Persistence;

@@ -935,9 +935,7 @@ public sealed partial class SessionClient {
                 // commits or a fresh join completes.
                 if (!_routeFailureLogged) {
                     Log?.Invoke(FormattableString.Invariant(
-                        $"Packet route unavailable; waiting for relay recovery: {packetFailure} " +
-                        $"(route delay {(_packetSession?.RouteDelaySeconds ?? 0) * 1000:0} ms, " +
-                        $"link round trip {RttSeconds * 1000:0} ms, link queue {_link.QueuedSendCharacters} chars)"));
+                        $"Packet route unavailable; waiting for relay recovery: {packetFailure} (route delay {(_packetSession?.RouteDelaySeconds ?? 0) * 1000:0} ms, link round trip {RttSeconds * 1000:0} ms, link queue {_link.QueuedSendCharacters} chars)"));
                 }
 
                 _routeFailureLogged = true;

@@ -727,13 +727,13 @@ public sealed partial class SessionHost
         {
             // A kind that does not allow appearance changes is skipped only while it is unnamed.
             // Once named, it is restyled.
-            if (vessel is null || found || (!VesselKindPolicy.AllowsAppearance(vessel) && string.IsNullOrEmpty(vessel.Name)))
+            if (vessel is null || found || (!VesselKindPolicy.IsPersistent(vessel) && string.IsNullOrEmpty(vessel.Name)))
             {
                 return;
             }
             vessel.Name = name;
-            vessel.MapIcon = icon;
-            vessel.AccentColor = color;
+            vessel.MapIconOverride = icon;
+            vessel.MapColorArgb = color;
             found = true;
         }
         // The found flag makes the second call a no-op, so at most one world's copy changes: the

@@ -87,7 +87,7 @@ namespace GarleZa.Net
             string phrase = CraftPhrase(vesselId);
             TellOthersAboard(OthersAboard(vessel), byName, on
                 ? Loc.Wire("{0} froze {1}, with you aboard.", byName, phrase)
-                : Loc.Wire("{0} released {1}, with you aboard.", byName, phrase));
+                : Loc.Wire("{0} released {1}, with you aboard.", byName, phrase), null);
             return true;
         }
 
@@ -168,7 +168,7 @@ namespace GarleZa.Net
                     Loc.Wire("{0} dropped a meteor on you. Look up.", byName));
             TellOthersAboard(OthersAboard(target), byName,
                 Loc.Wire("{0} dropped a meteor on {1}, with you aboard. Look up.",
-                    byName, CraftPhrase(targetVesselId)));
+                    byName, CraftPhrase(targetVesselId)), null);
             Log?.Invoke(byName + " dropped a meteor on " + target.Name);
             return rock;
         }

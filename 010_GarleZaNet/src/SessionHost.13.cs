@@ -91,7 +91,7 @@ public sealed partial class SessionHost
     private readonly List<(WorldState World, SimEvent Event)> _betweenFrameEffects = new();
 
     private readonly List<AuthorityMotionCandidate> _authorityMotionCandidates = new();
-    private readonly List<(double Score, int Candidate, bool Final)> _authorityMotionQueue = new();
+    private readonly List<(double Blindness, int Index, bool Interactive)> _authorityMotionQueue = new();
     /// <summary>
     /// Keyed by instance, not by Vessel equality, so two distinct vessel objects never share an
     /// entry even if they compare equal.
@@ -120,7 +120,7 @@ public sealed partial class SessionHost
     private Dictionary<Vessel, ulong> _previousPartPoseKeys = new(ReferenceEqualityComparer.Instance);
     private Dictionary<Vessel, double> _stillAt = new(ReferenceEqualityComparer.Instance);
     private Dictionary<Vessel, double> _previousStillAt = new(ReferenceEqualityComparer.Instance);
-    private readonly Dictionary<Vessel, (double Stopped, double Changed)> _pendingHeldUntil =
+    private readonly Dictionary<Vessel, (double HeldUntil, double SetAt)> _pendingHeldUntil =
         new(ReferenceEqualityComparer.Instance);
     private readonly List<Vessel> _pendingHeldUntilScratch = new();
     private readonly List<Vessel> _neighbourScratch = new();
@@ -237,7 +237,7 @@ public sealed partial class SessionHost
     private readonly Dictionary<string, ServerJourney> _heldJourneys = new(StringComparer.Ordinal);
     private readonly List<RestartJourneyCheckpoint> _undecodedJourneys = new();
     private readonly List<Bubble> _journeyScratch = new();
-    private readonly Dictionary<EncounterSimulator, (double Started, CheckpointSize ConfigurationSize)> _launchMeasures = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<EncounterSimulator, (double Measured, CheckpointSize Size)> _launchMeasures = new(ReferenceEqualityComparer.Instance);
     private readonly List<EncounterSimulator> _retiredMeasures = new();
     private readonly List<(byte[] Configuration, int Cost, GridBlueprint Design)> _launchDesigns = new();
     private readonly List<LaunchPreparation> _launchPreparations = new();

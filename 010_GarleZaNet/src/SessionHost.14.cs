@@ -498,10 +498,10 @@ public sealed partial class SessionHost
                 // Breaking here keeps this peer's messages in order.
                 if (!parsing.IsCompleted) break; // Head-of-line for this peer only; others keep pumping.
                 peer.LargeParse = null;
-                incoming = parsing.Result.Message;
+                incoming = parsing.Result.Document;
                 // Charges the inflated length of a packed frame. Plain large frames pass 0 because
                 // their raw length was already charged when received.
-                peer.InputAllowance -= parsing.Result.Chars;
+                peer.InputAllowance -= parsing.Result.InputBytes;
                 if (incoming == null)
                 {
                     // Damaged or larger than any message this peer may send: count it, and log now and then.

@@ -246,8 +246,7 @@ namespace GarleZa.Net
                 || command.Op is not (EvaBuildOp.Place or EvaBuildOp.Weld))
                 return action;
             string payer = PlayerKey(id);
-            var stamped = command;
-            stamped.PayerKey = payer;
+            var stamped = command with { PayerKey = payer };
             string encoded = stamped.Encode();
             // Limits are in UTF-8 bytes, not characters: the payer key may take at most 128 bytes
             // and the stamped command at most 800. When either is exceeded, a refusal is queued
@@ -257,9 +256,7 @@ namespace GarleZa.Net
                 RefuseEvaBuild(id, binding, runtime, command.Op, EvaBuildRefusal.OversizedDraft, command.WeldSequence);
                 return null;
             }
-            PilotAction rewritten = action;
-            rewritten.SubjectId = encoded;
-            return rewritten;
+            return action with { SubjectId = encoded };
         }
 
         bool RefuseEvaBuild(string id, PilotAuthorityBinding binding, AuthorityDomainRuntime runtime,

@@ -162,7 +162,7 @@ public sealed partial class SessionHost
         peer.RouteItemsSignature = signature;
         // The recipient may still hold the pre-launch system; its apply fetches packs the rest of
         // this session never advertised, so the client re-checks against its own identity.
-        var message = VesselWire.EncodeWorldItems(world, refreshDiscovery: true);
+        var message = VesselWire.EncodeWorldItems(world, survey: true);
         message["canonicalRefreshSystem"] = world.Galaxy.CurrentSystemId;
         // If the authority queue refuses, the message is sent over the link.
         if (!TryQueueAuthorityMessage(peer, message, PacketLane.Control))
@@ -334,7 +334,7 @@ public sealed partial class SessionHost
             // it stays in setup and is checked again on the next pump.
             if (peer.PacketMessages.QueuedBytes == 0 && setup.TryTakeOpen(out var route))
             {
-                StartAuthorityRoute(peer, route, setup.Generation, migration: true);
+                StartAuthorityRoute(peer, route, setup.Generation, native: true);
                 peer.NativeRouteOpenedAt = Now;
                 peer.FailedRouteSetups = 0;
                 peer.PacketRouteKind = DescribeNativeRoute(route, out var throughTurn);
@@ -529,7 +529,7 @@ public sealed partial class SessionHost
         var replay = !peer.PacketRouteNative && !peer.RoutePlayed && peer.CheckpointTransfer is { Acknowledged: false };
         peer.JoinedPacketPeer = new JoinedLinkPacketPeer(peer.Link);
         peer.PacketRouteKind = "link fallback";
-        StartAuthorityRoute(peer, peer.JoinedPacketPeer, generation, migration: false, replayCheckpoint: replay);
+        StartAuthorityRoute(peer, peer.JoinedPacketPeer, generation, native: false, sameCheckpoint: replay);
         // Nothing succeeded on the relay; back to native only after more than a plain backoff.
         peer.PacketRouteRetryAt = Now + NativeRouteRetryDelay(peer.NativeRouteFailures);
         // The native retry uses NativeRouteRetryDelay with the capped failure count.

@@ -524,11 +524,11 @@ public sealed partial class SessionHost
         // vessel sources or rope pairs. Both use "Shared World" when the session has no save name.
         using (HostProfile.Measure("Join.BuildSave"))
             return ReferenceEquals(world, _session.World)
-                ? BuildSave(_session.SaveName ?? "Shared World", _session.LaunchBlueprint ?? GridBlueprint.Empty)
+                ? BuildSave(_session.SaveName ?? "Shared World", _session.LaunchBlueprint ?? GridBlueprint.Empty, true)
                 : SavegameAdapter.ToSavegame(world, Array.Empty<SaveVesselSource>(),
                     Array.Empty<RopePair>(), _session.SaveName ?? "Shared World",
                     _session.StartBodyId, _session.LaunchBlueprint ?? GridBlueprint.Empty,
-                    _session.StartStructureId);
+                    _session.StartStructureId, true, true);
     }
 
     /// <summary>Encode and pack the save for the welcome.</summary>

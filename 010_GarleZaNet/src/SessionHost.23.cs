@@ -74,7 +74,7 @@ namespace GarleZa.Net
             // Only the combined measure gets these extra elements, not the cached craft-alone
             // size, and the reported measurement includes them. A ten-part design adds 2 * 10 + 2
             // = 22 elements.
-            size.Elements += 2 * blueprint.Parts.Count + 2;
+            size = size with { Elements = size.Elements + 2 * blueprint.Parts.Count + 2 };
             measured = size;
             return LaunchRefusal(current, size, out detail);
         }
@@ -190,7 +190,7 @@ namespace GarleZa.Net
             GridBlueprint blueprint;
             try
             {
-                blueprint = CraftBlueprintCodec.DecodeImported(json, strict: true).Blueprint;
+                blueprint = CraftBlueprintCodec.DecodeImported(json).Blueprint;
             }
             catch (Exception e)
             {
@@ -279,7 +279,7 @@ namespace GarleZa.Net
                     prepared.Blueprint = blueprint;
                     if (SharedCraftLimits.Refusal(blueprint) != null)
                         return;
-                    SavegameAdapter.WarmLaunch(blueprint, storyMode, countless: true);
+                    SavegameAdapter.WarmLaunch(blueprint, storyMode, sharedWorld: true);
                     // Run for its side effect of filling CraftAloneSizes; the size itself is
                     // discarded here.
                     MeasureCraftAlone(blueprint, startBodyId);
@@ -336,7 +336,7 @@ namespace GarleZa.Net
                 // While an earlier launch of the same player is still waiting, this one
                 // keeps its place in the queue.
                 for (var j = 0; j < i && !queued; j++)
-                    queued = _awaitingLaunches[j].Peer == dispatched;
+                    queued = _awaitingLaunches[j].Owner == dispatched;
                 if (queued)
                 {
                     i += 1;

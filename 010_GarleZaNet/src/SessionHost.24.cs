@@ -294,7 +294,7 @@ public sealed partial class SessionHost
         if (current is not null && _restartContentInputs == inputs &&
             current.IsCurrent(_session.Sim))
             return current;
-        _restartContent = new Authority.EncounterContentContext(_session.Sim, validate: false);
+        _restartContent = new Authority.EncounterContentContext(_session.Sim, acceptDifferences: true);
         _restartContentInputs = inputs;
         return _restartContent;
     }

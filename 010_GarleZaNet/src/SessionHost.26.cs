@@ -336,7 +336,7 @@ public sealed partial class SessionHost {
     /// <summary>This peer's in-channel packet session while it plays one; null otherwise. SPEC sec. 17.8.2.</summary>
     internal PacketSession? PacketSession;
     internal uint EnvironmentRefreshGeneration;
-    internal EncounterCheckpointAddress? CheckpointAddress;
+    internal EncounterCheckpointAddress CheckpointAddress;
     internal readonly GroupReplicationSender GroupReplication = new();
     internal PeerArtLedger Art => GroupReplication.Art;
     public long RtcInputPacketsAccepted { get; internal set; }

@@ -141,7 +141,7 @@ public sealed partial class SessionHost
         private CheckpointPayload? _payload;
         private Exception? _error;
         internal PacketSession Session = null!;
-        internal RouteCheckpoint Point = null!;
+        internal RouteCheckpoint Point;
         internal long StartedAt;
         private bool _done;
         /// <summary>

@@ -455,7 +455,7 @@ public sealed partial class SessionHost : IDisposable
                 NetProtocol.Int(message, "generation", 0) != (int)(Math.Max(peer.PacketGeneration, 1u) + 1u))
                 return true;
             peer.PacketRouteSetup = new SessionRtcRouteSetup(
-                peer.PacketRouteId, Math.Max(peer.PacketGeneration, 1u) + 1u, peer.Link, RtcInputFactory, Now, expectReady: true);
+                peer.PacketRouteId, Math.Max(peer.PacketGeneration, 1u) + 1u, peer.Link, RtcInputFactory, Now, offer: true);
             return true;
         }
 

@@ -14,6 +14,20 @@ public sealed partial class SessionHost
 {
     private sealed partial class cf
     {
+        public string draftCheckpointError;
+        public GarleZa.Core.Sim.EvaDraftConstruction.DraftResult committed;
+        public string editing;
+        public Scope asg;
+
+        /// <summary>What the draft closures share: the host, the domain, the builder and their suit.</summary>
+        internal sealed class Scope
+        {
+            public SessionHost ase;
+            public AuthorityDomainRuntime runtime;
+            public Peer peer;
+            public string suitId;
+        }
+
         /// <summary>
         /// Any non-null refusal text is kept in draftCheckpointError for the caller and reported as
         /// PersistenceClaimChanged; each call overwrites it, so a later success clears an earlier
@@ -134,7 +148,7 @@ public sealed partial class SessionHost
 
         internal void Paint(Vessel v)
         {
-            v.SetBlueprint(painted, invalidateAnalysis: true);
+            v.SetBlueprint(painted);
         }
     }
 

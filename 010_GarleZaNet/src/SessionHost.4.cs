@@ -173,7 +173,6 @@ public sealed partial class SessionHost
                 new GroupFrameProgress(binding.Progress.InputSequence,
                         binding.Progress.ThrottleSequence,
                         binding.CompletedCommand,
-                        Pilot: true,
                         ResumeThrottle: binding.Inputs.PendingResumeThrottle),
                     () => ++_authorityMotionSequence);
         if (encoded is null)
@@ -332,7 +331,7 @@ public sealed partial class SessionHost
                                 holder.Domain.Id,
                                 _syncGhosts.Contains(vessel.Id),
                                 topology,
-                                FrameSequence: recordSequence,
+                                Sequence: recordSequence,
                                 HeldUntil: candidate.HeldUntil));
                 }
                 else

@@ -31,12 +31,11 @@ public sealed partial class SessionHost
 			text.Append(FormattableString.Invariant($"checkpoint {state.Galaxy.CurrentSystemId}: "));
 			try {
 				var clear = EncounterStateCheckpointCodec.CaptureSections(
-					sibling.Encounter, wrapped: false,
-					galaxyVersion: null, mapId: null);
+					sibling.Encounter);
 				// The runtime section is held to 4L << 20, that is 4,194,304 bytes.
-				text.Append(FormattableString.Invariant($"captured in {clock.Elapsed.TotalMilliseconds:0} ms; objects {Share(clear.Objects.Length, LaunchDesignMaxDecodedBytes)}, " +
+				text.Append(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"captured in {clock.Elapsed.TotalMilliseconds:0} ms; objects {Share(clear.Objects.Length, LaunchDesignMaxDecodedBytes)}, " +
 					$"runtime {Share(clear.Runtime.Length, 4L << 20)}, encoded {Share(clear.EncodedLength, MaximumIndexedArtBytes)}, " +
-					$"elements {clear.ElementCount:N0}/{CheckpointBudget.MaximumElements:N0}, references {clear.References:N0}"));
+					$"elements {clear.ElementCount:N0}/{CheckpointBinary.MaximumElements:N0}, references {clear.References:N0}"));
 			}
 			catch (Exception problem) when (problem is not OutOfMemoryException)
 			{
@@ -198,7 +197,7 @@ public sealed partial class SessionHost
 		if (key == HostKey) return WorldCheats.All;
 
 		// A seat left open by a player whose co-host status was saved still knows their tier.
-		if (PersistentCoHosts?.Find(key) is not null) return WorldCheats.All;
+		if (PersistentCoHosts?.Find(key, "") is not null) return WorldCheats.All;
 		return Rules.AllowedCheats;
 	}
 
@@ -428,7 +427,7 @@ public sealed partial class SessionHost
 		var mine = new StringBuilder();
 		if (me is not null)
 		{
-			DescribePeer(me, mine);
+			DescribePeer(me, mine, Diagnostics!);
 			text.Append("you: ").Append(mine).AppendLine();
 			text.AppendLine(Invariant($"your clock: offset={me.Clock.Offset:0.000}s measured={(me.Clock.Measured ? 1 : 0)} co_host={(me.CoHost ? 1 : 0)} away={(me.Away ? 1 : 0)}"));
 		}

@@ -113,18 +113,18 @@ namespace GarleZa.Net
             // null.
             if (world.GravityModel == GravityModel.PatchedConics)
             {
-               bodyHistory = new(world.SolarSystem, world.Bodies);
+               bodyHistory = new(world.SolarSystem, world.Bodies, 1UL);
                bodyCursor = bodyHistory.CreateCursor(id);
                var request = new CanonicalBodyWindowRequest(bodyHistory, bodyCursor, world.EvalTime, world.EvalTime);
                CanonicalBodyAdvance advance;
                // The window spans a single instant at EvalTime. It is pumped in budgets of 8 until
-               // it reports anything other than Budget.
-               do advance = request.Pump(8); while (advance.Status == CanonicalBodyAdvanceStatus.Budget);
+               // it leaves Pending.
+               do advance = request.Pump(8); while (advance.Status == CanonicalBodyAdvanceStatus.Pending);
                bodies = new EncounterBodyTimeline(encounter, bodyHistory, bodyCursor,
                   request.Result ?? throw new InvalidOperationException("Canonical body baseline is unavailable."));
             }
             var terrainJournal = new CanonicalTerrainJournal(world.SolarSystem, ColonyOwnersRecheckTicks);
-            windowTerrain = new EncounterTerrainTimeline(encounter, terrainJournal, terrainJournal.CreateWriter(id),
+            windowTerrain = new EncounterTerrainTimeline(encounter, terrainJournal, terrainJournal.CreateWriter(id, 1UL),
                terrainJournal.CaptureBaseline(), ColonyOwnersRecheckTicks);
             var authority = new EncounterAuthority(encounter, id, 1, windowTerrain);
             var domain = new EncounterDomain(encounter, authority, networkTime, bodies);
@@ -355,7 +355,7 @@ namespace GarleZa.Net
 
       void HandleViewReport(Peer peer, JsonObject message)
       {
-         string system = message.OptStr("system");
+         string system = NetProtocol.OptStr(message, "system");
          // A missing or empty report is ignored.
          if (system == null || system.Length == 0 || !HasOrdinaryView(peer)) return;
          // Near the handoff the newest ownership may have outrun this delayed sample.

@@ -186,7 +186,7 @@ namespace GarleZa.Net
             // staging, tank fuel and battery charge.
             Mutate(destinationRuntime, craft, v =>
             {
-                VesselRuntimeState.Prune(v.State, keep: new HashSet<string>()); // none of its old hardware survives
+                VesselRuntimeState.Prune(v.State, new HashSet<string>()); // none of its old hardware survives
                 v.SetBlueprint(design, true);
                 // A new list, so adding or removing stages on one craft leaves the other's list
                 // alone.
@@ -330,8 +330,7 @@ namespace GarleZa.Net
                 || revision == 0
                 || revision > _authorityStructureRevision)
                 throw new InvalidOperationException("Prepared structural publication has no committed revision.");
-            DeliverBroadcast(message, except, changedVesselId, art, world, discardStale: true,
-                             allowIngress: true);
+            DeliverBroadcast(message, except, changedVesselId, art, world, structure: true);
         }
 
         internal void DeliverPreparedJourneyMessage(JsonObject message, Peer? except = null)
@@ -342,8 +341,7 @@ namespace GarleZa.Net
             if (type == "vessel_added" || type == "vessel_removed")
                 throw new InvalidOperationException(
                     "Structural publications require their committed revision and environment.");
-            DeliverBroadcast(message, except, null, null, null, discardStale: false,
-                             allowIngress: true);
+            DeliverBroadcast(message, except, null, null, null, structure: false);
         }
 
         private void CloseFailedPreparedRecipient(Peer peer, Exception error)

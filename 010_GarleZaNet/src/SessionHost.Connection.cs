@@ -318,7 +318,7 @@ public sealed partial class SessionHost
                 // only the recorded list changes.
                 if (!peer.Joined)
                     peer.ProvenKeyIdentity = JoinIdentity.KeyIdentity(key);
-                if (IdentityKeys.Record(identity, key, preferViaHost: true))
+                if (IdentityKeys.Record(identity, key, replace: true))
                 {
                     Log?.Invoke($"Recorded the key {peer.Name} proved for their relay identity");
                     IdentityKeysChanged?.Invoke();
@@ -373,7 +373,7 @@ public sealed partial class SessionHost
                 return;
             }
         }
-        else if (OwnsAnything(identity) || !IdentityKeys.Record(identity, key, preferViaHost: false))
+        else if (OwnsAnything(identity) || !IdentityKeys.Record(identity, key, replace: false))
         {
             // Something here is listed under the named identity but no key is recorded for it, or the key could not
             // be recorded: joining anonymously keeps what is held under the identity where it is.

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using GarleZa.Core.Galaxy;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Net.Transport;
@@ -84,6 +85,85 @@ public sealed partial class SessionHost
 
     /// <summary>The checkpoint view of a domain a route is prepared from.</summary>
     private static EncounterSimulator CaptureRouteView(AuthorityDomainRuntime runtime) => runtime.Encounter;
+
+    private readonly byte[] _motionFragment = new byte[MotionFragments.HeaderBytes + MotionFragments.FragmentBytes];
+
+    /// <summary>
+    /// One motion record on the peer's motion lane: into this publish's bundle when bundling, else as its
+    /// fragments. A refused send starts (or extends) the peer's refusal streak.
+    /// </summary>
+    private bool TrySendAuthorityMotionCore(Peer peer, ReadOnlySpan<byte> message, ulong sequence, string? craftId)
+    {
+        if (peer.PacketSession is not { CanPlay: true } session || message.Length is 0 or > MotionFragments.MaximumMessageBytes)
+        { NoteMotionRefused(peer); return false; }
+        if (peer.BundleThisPublish && message.Length <= MotionFragments.MaximumBundledMessageBytes)
+        {
+            if (!peer.MotionBundle.Fits(message.Length) && !FlushMotionBundle(peer)) return false;
+            peer.MotionBundle.Add(sequence, message, craftId);
+            return true;
+        }
+        int count = MotionFragments.Count(message.Length);
+        for (int i = 0; i < count; i++)
+        {
+            int length = MotionFragments.Write(_motionFragment, message, sequence, i);
+            if (session.TrySendGame(PacketLane.Motion, _motionFragment.AsSpan(0, length), i > 0) != PacketSendResult.Sent)
+            { NoteMotionRefused(peer); return false; }
+        }
+        peer.MotionRefusedSince = double.NaN;
+        return true;
+    }
+
+    // ---- systems nobody is in -------------------------------------------------------------------
+
+    /// <summary>
+    /// A system domain that no player views, flies, leases a craft in or holds a journey from is put back to sleep as
+    /// an archive (unless <see cref="RetainUnobservedSystems"/>); the root system never is.
+    /// </summary>
+    private void RetireUnobservedAuthoritySystems()
+    {
+        if (RetainUnobservedSystems || _authorityScheduler == null) return;
+        for (int i = _authorityDomains.Count - 1; i >= 0; i--)
+        {
+            var runtime = _authorityDomains[i];
+            if (runtime.Root || runtime.Domain.Failure != null || IsObserved(runtime)) continue;
+            var world = runtime.Encounter.State;
+            string systemId = world.Galaxy.CurrentSystemId;
+            DormantStellarSystem archive;
+            try { archive = world.CaptureDormantStellarSystem(); }
+            catch (InvalidOperationException error) { Log?.Invoke($"Kept {systemId} running: {error.Message}"); continue; }
+            _authorityScheduler.Remove(runtime.Domain);
+            runtime.Terrain.Dispose();
+            if (runtime.BodyHistory != null && runtime.BodyCursor != null) runtime.BodyHistory.Release(runtime.BodyCursor);
+            // Fresh collections, as an admission swaps them in, so a held reference never sees a half change.
+            _authorityDomains = [.. _authorityDomains.Where(other => !ReferenceEquals(other, runtime))];
+            _authoritySystems = new(_authoritySystems.Where(pair => !ReferenceEquals(pair.Value, runtime)), StringComparer.Ordinal);
+            _authorityArchives = new(_authorityArchives, StringComparer.Ordinal) { [systemId] = archive };
+            Log?.Invoke($"Put {systemId} to sleep: nobody is there ({archive.Vessels.Count} craft kept).");
+        }
+    }
+
+    private bool IsObserved(AuthorityDomainRuntime runtime)
+    {
+        if (_authorityPeerDomains.Values.Contains(runtime) || _authorityPilotDomains.Values.Contains(runtime)) return true;
+        foreach (var bubble in _bubbles.Values) if (ReferenceEquals(bubble.Runtime, runtime)) return true;
+        string systemId = runtime.Encounter.State.Galaxy.CurrentSystemId;
+        foreach (var held in _heldJourneys.Values) if (held.SourceSystemId == systemId) return true;
+        foreach (var vessel in runtime.Encounter.State.Vessels) if (LeaseOwner(vessel.Id) != null) return true;
+        return false;
+    }
+
+    /// <summary>A returning player whose last craft sleeps in an archived system finds that system running again.</summary>
+    private void ActivateArchivedSystemForReturningPeer(Peer peer)
+    {
+        if (!_lastFlownByKey.TryGetValue(PlayerKey(peer.Id), out string? craft) || AuthorityRuntimeForVessel(craft) != null) return;
+        foreach (var (systemId, archive) in _authorityArchives)
+            foreach (var vessel in archive.Vessels)
+                if (vessel.Id == craft)
+                {
+                    AdmitAuthoritySystem(PrepareAuthoritySystem(systemId));
+                    return;
+                }
+    }
 
     // ---- spectating ---------------------------------------------------------------------------
 

@@ -96,7 +96,7 @@ public sealed partial class SessionHost
             _authorityScheduler?.CommitMembership(_pilotsLeftDomains[i].Domain, Now);
         _pilotsLeftDomains.Clear();
         if (!Dedicated && !_session.InBuilder && _session.SpectatingVesselId != _session.World.ActiveVesselId)
-            MoveAuthorityPeerId(HostPeerId, _session.World.ActiveVesselId);
+            AddAuthorityPilot(HostPeerId, _session.World.ActiveVesselId);
         foreach (var peer in _peers)
         {
             if (!peer.Joined || peer.Away) continue;
@@ -107,7 +107,7 @@ public sealed partial class SessionHost
                     && (peer.WatchingPeerId == null || _destroyedCraft.Contains(peer.ActiveVesselId)))
                 CommitAuthorityFocus(peer, _destroyedCraft.Contains(peer.ActiveVesselId)
                     ? null : ActiveVesselIdOf(peer.Id));
-            if (!peer.InBuilder) MoveAuthorityPeerId(peer.Id, peer.ActiveVesselId);
+            if (!peer.InBuilder) AddAuthorityPilot(peer.Id, peer.ActiveVesselId);
             // SwitchedCraft is reset only after SwitchedAwayFrom has read it, so it reflects only
             // switches made since the previous pass.
             peer.SwitchedCraft = false;
@@ -321,7 +321,7 @@ public sealed partial class SessionHost
                     _localAuthorityInput = new SessionPilotInput(localPilot.Address,
                         _session.World.ActiveVessel.State.Throttle);
                 _localAuthorityInput.Capture(_encounter.Tick, _session.Sim.Input, _session.World.Navigation);
-                FuelTransferResolver.Revalidate(_session.World, localAuthority: false);
+                FuelTransferResolver.Revalidate(_session.World);
                 _localAuthorityInput.CaptureTransfer(_session.World.ActiveVesselId,
                     _session.World.FuelTransfer, _session.World.BackgroundFuelTransfers);
                 int length = _localAuthorityInput.Inputs.WriteRecent(_authorityPacket);
@@ -384,7 +384,7 @@ public sealed partial class SessionHost
         RecoverAuthorityDomains();
         RehomeForeignBoundCraft();
         PublishCanonicalProgramToRoot();
-        PublishProgramAuthorityState(economyCurrent: false);
+        PublishProgramAuthorityState();
         ReconcileAuthorityWorldItems();
         using (HostProfile.Measure("Host.SyncGhostsProvenance"))
         {
@@ -407,7 +407,7 @@ public sealed partial class SessionHost
         {
             var encounter = _authorityDomains[i].Encounter;
             EncounterSimulator.WarpChange change = default;
-            bool changed = encounter.TakeWarpChangedByStep(ref change);
+            bool changed = encounter.TakeWarpChangedByStep(out change);
             // Either the standing commanded index or a higher index wanted by the step counts as
             // the request. Either way the clock is forced back to index 0.
             int authority = encounter.TimeWarp.CommandedIndex;

@@ -296,14 +296,14 @@ public sealed partial class SessionHost
                 Tell(targetPeerId, Loc.Wire("{0} stole all your fuel.", byName));
                 return null;
             case "spin":
-                Mutate(domain, vessel, v => VesselSpin.Enter(v, Random.Shared, RocketConfig.Default));
+                Mutate(domain, vessel, v => v.State.AngularVelocity += (_powerRandom.Next(2) == 0 ? -1 : 1) * 6.0);
                 Tell(targetPeerId, Loc.Wire("{0} put you through the spin cycle.", byName));
                 return null;
             case "stage":
                 var fired = false;
                 // Mutate runs the edit straight away, so fired is already set when it is read
                 // below.
-                Mutate(domain, vessel, v => fired = VesselStaging.FireNecessary(v));
+                Mutate(domain, vessel, v => fired = PilotCommandResolver.FireNextStage(world, v));
                 if (!fired) return Loc.Wire("Their craft has no stage left to fire.");
                 Tell(targetPeerId, Loc.Wire("{0} fired your next stage.", byName));
                 return null;
@@ -320,7 +320,7 @@ public sealed partial class SessionHost
                 // rather than layering the ledger for an identical craft.
                 if (ReferenceEquals(painted, blueprint))
                     return Loc.Wire("That craft has nothing to paint.");
-                Mutate(domain, vessel, v => v.Blueprint = painted);
+                Mutate(domain, vessel, v => v.SetBlueprint(painted));
                 Tell(targetPeerId, Loc.Wire("{0} repainted your rocket.", byName));
                 return null;
             case "teleport_to":
@@ -340,7 +340,7 @@ public sealed partial class SessionHost
                 var system = world.SolarSystem;
                 var position = TeleportPlacement.DeepSpacePosition(system,
                     _powerRandom.NextDouble() * Math.PI * 2);
-                Mutate(domain, vessel, v => TeleportPlacement.PlaceAt(system, v, system.Star, position));
+                Mutate(domain, vessel, v => TeleportPlacement.PlaceAt(world, v, system.Sun, position, Vec2D.Zero, v.State.Angle));
                 Tell(targetPeerId, Loc.Wire("{0} flung you into deep space.", byName));
                 return null;
             case "earth_core":
@@ -367,7 +367,7 @@ public sealed partial class SessionHost
                         ?? Loc.Wire("That craft could not be moved to Earth.")
                         : null;
                 }
-                Mutate(domain, vessel, v => TeleportPlacement.PlaceAt(world.SolarSystem, v, earth, new Vec2D(1, 0)));
+                Mutate(domain, vessel, v => TeleportPlacement.PlaceAt(world, v, earth, new Vec2D(1, 0), Vec2D.Zero, 0));
                 Tell(targetPeerId, Loc.Wire("{0} dropped you at the center of the Earth.", byName));
                 return null;
             case "eva":

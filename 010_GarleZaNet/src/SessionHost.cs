@@ -72,7 +72,7 @@ public sealed partial class SessionHost
     internal const double RateChangeClockSeconds = 0.1;
 
     /// <summary>The physical pilot's latest local instrument frame. Host work never reads it directly.</summary>
-    private SessionPilotInput _localAuthorityInput = new();
+    private SessionPilotInput? _localAuthorityInput;
 
     internal Action TickProbe;
 

@@ -503,9 +503,9 @@ public sealed partial class SessionHost
         using (HostProfile.Measure("Save.Adapter"))
             save = SavegameAdapter.ToSavegame(worldForSite, authoritySources.Vessels,
                 authoritySources.Ropes, name, _session.StartBodyId, launchBlueprint,
-                _session.StartStructureId, includeDebris, extraWorlds: extraWorlds,
-                retainAbsentProgression: true,
-                retainedDormantSystems: _authorityArchives,
+                _session.StartStructureId, includeDebris, seedCrew: true, activeWorlds: extraWorlds,
+                rootOwnsProvenance: true,
+                externalDormantSystems: _authorityArchives,
                 vesselSnapshots: vesselSnapshots);
         var site = _session.WithLaunchSites(save) with
         {

@@ -143,7 +143,8 @@ public static class AstronautClimbResolver
         Vec2D target = frame.CarrierVelocity + frame.Up * climb;
         Vec2D acceleration = (nearest - state.Position) * HoldStiffness + (target - state.Velocity) * HoldDamping;
         if (dt > 0) acceleration = acceleration.Length * dt > 50 ? acceleration * (50 / (acceleration.Length * dt)) : acceleration;
-        double upright = Math.Atan2(frame.Up.Y, frame.Up.X) - Math.PI / 2;
+        // The nose of angle θ points along (sin θ, −cos θ); the suit stands up the ladder.
+        double upright = Math.Atan2(frame.Up.X, -frame.Up.Y);
         state.AngularVelocity = frame.CarrierAngularVelocity + Angles.WrapPi(upright - state.Angle) * 10.0;
         return acceleration;
     }

@@ -141,17 +141,16 @@ public static partial class PoweredFlightIntegrator
         }
         int steps = (int)Math.Min(MaxSubsteps, Math.Ceiling(dt / MaxSubstepSeconds));
         double h = dt / steps;
+        if (AstronautClimbResolver.IsClimbing(vessel))
+        {
+            Climb(world, vessel, input, steps, h);
+            return;
+        }
         var controls = input ?? NoInput;
         for (int k = 0; k < steps && world.ContainsVessel(vessel) && !vessel.Sleeping; k++)
         {
             double t = start + k * h, evalTime = world.EpochSimTime + t;
             var state = vessel.State;
-            if (AstronautClimbResolver.IsClimbing(vessel))
-            {
-                state.Velocity += AstronautClimbResolver.Step(world, vessel, input, h) * h;
-                state.MoveBy(state.Velocity * h);
-                continue;
-            }
             WaterImpactResolver.ResolveBeforeIntegration(world, vessel, evalTime);
             double inertia = Math.Max(1e-3, vessel.Physics?.MomentOfInertia ?? 1.0);
             Vec2D thrust = Thrust(world, vessel, h, out double thrustTorque);
@@ -192,6 +191,23 @@ public static partial class PoweredFlightIntegrator
         if (world.ContainsVessel(vessel))
             ThermalSource.Apply(vessel, dt, world.EvalTime, world.NoScorchMarksFor(vessel), world.BodyMotion,
                 world.SolarSystem.LightSources, RadiationNeighbourhood.Of(vessel.PrimaryBody, world.SolarSystem.Bodies));
+    }
+
+    /// <summary>
+    /// A climbing suit moves against its ladder as the carrier stood at the step's start (the
+    /// simulator steps climbers before their carriers), then with the carrier's displacement.
+    /// </summary>
+    private static void Climb(WorldState world, Vessel suit, ControlInput? input, int steps, double h)
+    {
+        var state = suit.State;
+        Vec2D carrier = AstronautClimbResolver.TryGetHeldFrame(world, suit, out var frame) ? frame.CarrierVelocity : state.Velocity;
+        for (int k = 0; k < steps && AstronautClimbResolver.IsClimbing(suit); k++)
+        {
+            state.Velocity += AstronautClimbResolver.Step(world, suit, input, h) * h;
+            state.MoveBy((state.Velocity - carrier) * h);
+            state.Angle = Angles.WrapPi(state.Angle + state.AngularVelocity * h);
+        }
+        state.MoveBy(carrier * (steps * h));
     }
 
     /// <summary>

@@ -39,7 +39,7 @@ public static partial class PoweredFlightIntegrator
 
     /// <summary>
     /// Something aboard must be integrated step by step whatever the surroundings: a burn, an open
-    /// sail, a tether, a joint in motion, running automation, or held pilot axes. A sleeping or pinned
+    /// sail, a tether, a climb, a joint in motion, running automation, or held pilot axes. A sleeping or pinned
     /// vessel needs none unless <paramref name="frozen"/> asks about it as it stands.
     /// </summary>
     public static bool RequiresForcedIntegration(WorldState world, Vessel vessel, ControlInput? input, bool frozen)
@@ -47,7 +47,8 @@ public static partial class PoweredFlightIntegrator
         if (!frozen && (vessel.Sleeping || vessel.Pinned)) return false;
         if (VesselFuel.IsThrusting(vessel) || VesselFuel.HasUnstoppableBurn(vessel)) return true;
         if (vessel.HasActiveAutomation || vessel.HasJointServoInMotion) return true;
-        if (SolarSail.Drives(world, vessel) || RopeConstraintResolver.IsTethered(world, vessel)) return true;
+        if (SolarSail.Drives(world, vessel) || RopeConstraintResolver.IsTethered(world, vessel)
+            || AstronautClimbResolver.IsClimbing(vessel)) return true;
         return input is not null && (Math.Abs(input.EffectiveRotation) > AxisEpsilon || Math.Abs(input.RcsTranslateX) > AxisEpsilon
             || Math.Abs(input.RcsTranslateY) > AxisEpsilon || Math.Abs(input.EffectiveRcsYaw) > AxisEpsilon
             || Math.Abs(input.WheelDrive) > AxisEpsilon || Math.Abs(input.JointRotation) > AxisEpsilon);

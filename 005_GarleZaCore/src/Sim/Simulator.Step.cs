@@ -1,7 +1,5 @@
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Colony;
-using GarleZa.Core.Galaxy;
-using GarleZa.Core.Maths;
 
 namespace GarleZa.Core.Sim;
 
@@ -70,10 +68,13 @@ public sealed partial class Simulator
         using (Profile("Sim.Vessels"))
         {
             var graph = State.GrabGroups;
+            // Climbing suits go first, while their carriers still stand where the step began.
+            for (int pass = 0; pass < 2; pass++)
             for (int i = 0; i < State.Vessels.Count; i++)
             {
                 var vessel = State.Vessels[i];
-                if (vessel.Pinned || vessel.Sleeping || graph.IsCarriedFollower(vessel)) continue;
+                if (vessel.Pinned || vessel.Sleeping || graph.IsCarriedFollower(vessel)
+                    || AstronautClimbResolver.IsClimbing(vessel) != (pass == 0)) continue;
                 // A dormant vessel only moves along its conic.
                 if (dormant?.Skips(i) == true)
                 {
