@@ -223,7 +223,7 @@ public sealed partial class SessionHost
             return;
         }
         // The ghosts left behind at departure go; the craft come back where the journey is now.
-        foreach (string id in new List<string>(bubble.Vessels)) RemoveBubbleProjection(bubble, id);
+        DropDepartureGhosts(bubble);
         var riders = new List<Peer>(bubble.Riders);
         bubble.Riders.Clear();
         _journeySent.Remove(journey);
@@ -237,6 +237,15 @@ public sealed partial class SessionHost
         EndJourneyView(owner, target, active, clock);
         foreach (var rider in riders) ReturnJourneyRider(rider, target, clock);
         Log?.Invoke($"{owner.Name} synced their journey in {systemId} with {arriving.Count} craft.");
+    }
+
+    /// <summary>Takes the shared world's ghosts of the departed craft away, and tells the domain its craft changed.</summary>
+    private void DropDepartureGhosts(Bubble bubble)
+    {
+        if (bubble.Vessels.Count == 0) return;
+        foreach (string id in new List<string>(bubble.Vessels)) RemoveBubbleProjection(bubble, id);
+        bubble.Runtime.Encounter.ResetAfterExternalMutation();
+        _authorityScheduler.CommitMembership(bubble.Runtime.Domain, Now);
     }
 
     private void RefuseJourneySync(Bubble bubble, ulong sequence, string reason)
@@ -268,7 +277,7 @@ public sealed partial class SessionHost
         journey.Id = bubble.Clock;
         journey.Suspended = suspended;
         _journeySent.Remove(journey);
-        foreach (string id in new List<string>(bubble.Vessels)) RemoveBubbleProjection(bubble, id);
+        DropDepartureGhosts(bubble);
         var riders = new List<Peer>(bubble.Riders);
         bubble.Riders.Clear();
         ForgetBubble(bubble, false);

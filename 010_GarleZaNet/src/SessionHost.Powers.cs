@@ -222,7 +222,7 @@ public sealed partial class SessionHost
     }
 
     public string UsePower(string kind, string targetPeerId, string byPeerId, string byName,
-        TeleportDestination? destination)
+        TeleportDestination? destination = null)
     {
         // This runs before every kind, copy_rocket included.
         if (ShieldsHost(targetPeerId, byPeerId)) return Loc.Wire("The host cannot be targeted.");
