@@ -147,12 +147,6 @@ public sealed partial class GameSession
         else Client?.RequestCommNetwork(on);
     }
 
-    public void SetColonySharing(string bodyId, bool share)
-    {
-        if (Host != null) Host.SetColonySharing(bodyId, share);
-        else Client?.RequestColonySharing(bodyId, share);
-    }
-
     public ulong CraftLocksRevision => Host?.CraftLocksRevision ?? 0;
 
     // ---- control requests ----

@@ -54,6 +54,7 @@ public sealed partial class GameSession
             LaunchBlueprint = save.LaunchBlueprint,
             LaunchAutomation = save.LaunchAutomation,
             MyName = hostName,
+            DiscardedRestartReason = save.RejectedAuthorityRestart,
         };
         foreach (var (key, site) in save.PlayerLaunchSites) session.PlayerLaunchSites[key] = site;
         foreach (var (id, key) in save.PlayerIdentityKeys) session.PlayerIdentityKeys[id] = key;
@@ -63,6 +64,9 @@ public sealed partial class GameSession
     }
 
     public Simulator Sim { get; private set; }
+
+    /// <summary>Why the save's multiplayer restart was not resumed (its rejection marker), or null.</summary>
+    public string? DiscardedRestartReason { get; private init; }
 
     public WorldState World => Sim.State;
 

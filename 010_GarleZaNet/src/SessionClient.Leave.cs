@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
+using GarleZa.Net.Authority;
 using GarleZa.Persistence;
 
 namespace GarleZa.Net;
@@ -23,8 +24,57 @@ public sealed partial class SessionClient
                     NetProtocol.Bool(message, "cut"), KeptBinding(message));
             return true;
         }
+        if (kind == SessionHost.AuthorityBinding) { HandleAuthorityBinding(message); return true; }
+        if (kind == SessionHost.AuthorityNavigation) { HandleAuthorityNavigation(message); return true; }
         return HandleEnvironmentRefresh(message) || HandleBubbleMessage(message, kind);
     }
+
+    /// <summary>
+    /// The host bound this player to a pilot at an input address: inputs and commands go there from now on. A binding
+    /// answering an activity older than the last change of craft or builder is stale and dropped.
+    /// </summary>
+    private void HandleAuthorityBinding(JsonObject message)
+    {
+        if (Session is not { } session || State != Phase.Joined
+            || !SessionHost.ReadAuthorityCounter(message, "activity", out ulong activity) || activity < _authorityContextSequence
+            || !SessionHost.ReadAuthorityCounter(message, "domain", out ulong domain)
+            || !SessionHost.ReadAuthorityCounter(message, "epoch", out ulong epoch)
+            || !SessionHost.ReadAuthorityCounter(message, "pilot", out ulong pilot)
+            || !SessionHost.ReadAuthorityCounter(message, "lease", out ulong lease)) return;
+        string vesselId = NetProtocol.Str(message, "vessel");
+        if (SessionHost.ReadAuthorityCounter(message, "focus", out ulong revision) && revision != 0
+            && !ApplyAuthorityFocus(revision, vesselId, NetProtocol.Bool(message, "cut"), KeptBinding(message))) return;
+        var address = new PilotInputAddress(domain, epoch, pilot, lease);
+        if (!address.IsValid || session.World.ById(vesselId) is not { } craft || _authorityInput?.Inputs.Address == address) return;
+        _authorityInput?.Commands.Revoke();
+        _authorityInput = new SessionPilotInput(address, craft.State.Throttle);
+        _authorityInput.SynchronizeNavigation(session.World.Navigation);
+        _authorityVessel = vesselId;
+        if (SessionHost.ReadAuthorityCounter(message, "tick", out ulong tick)) HearAuthorityTick(tick, RealTime());
+        // The next activity names the bound address, which the host takes as the acknowledgement.
+        SendAuthorityActivity();
+    }
+
+    /// <summary>The navigation computer's answer for this pilot: adopted as the world's plan, and as already sent.</summary>
+    private void HandleAuthorityNavigation(JsonObject message)
+    {
+        if (Session is not { } session || State != Phase.Joined) return;
+        byte[] bytes;
+        try { bytes = Convert.FromBase64String(NetProtocol.Str(message, "data")); }
+        catch (FormatException) { return; }
+        if (!PilotNavigationWireCodec.TryDecode(bytes, session.World.SolarSystem, out var navigation)) return;
+        session.World.Navigation.CopyFrom(navigation, session.World.SolarSystem);
+        _authorityInput?.SynchronizeNavigation(navigation);
+    }
+
+    /// <summary>The warp rate of the other clock the craft in view runs on while riding or watching it, or null.</summary>
+    public double? RiddenWarpRate =>
+        Session is { World: { HasActiveVessel: true } world } && !OutOfSync && world.ActiveVessel.Remote
+        && DomainOf(world.ActiveVessel) is var domain && domain != _serverDomainId
+        && ReportedRate(domain) is var rate && double.IsFinite(rate) ? rate : null;
+
+    /// <summary>The player flies out of sync, on their own bubble's clock.</summary>
+    internal bool PeerOnOwnClock(string peerId) => _peerBubbles.ContainsKey(peerId);
 
     /// <summary>Why this player may not warp now, or null.</summary>
     public string? WarpRefusal() => WarpRefusalFor(interplanetary: false);
@@ -34,7 +84,7 @@ public sealed partial class SessionClient
     {
         if (Session is not { } session || State != Phase.Joined) return Loc.T("Not connected.");
         var world = session.World;
-        if (world.GravityModel == GravityModel.Fictional) return Loc.T("Warp is not available in this world.");
+        if (world.GravityModel == GravityModel.NBody) return Loc.T("Warp is not available in this world.");
         if (session.InBuilder) return Loc.T("Leave the builder first.");
         if (session.IsSpectating || !world.HasActiveVessel || !IsMine(world.ActiveVesselId)
             || interplanetary && world.ActiveVessel.Kind == VesselKind.Astronaut)

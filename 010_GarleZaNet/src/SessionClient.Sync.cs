@@ -14,7 +14,7 @@ public sealed partial class SessionClient
     public bool OutOfSync => SyncState is SyncPhase.OutOfSync or SyncPhase.Syncing;
 
     /// <summary>The host's clock as this client tracks it; in sync that is the world's own clock.</summary>
-    private double ServerClockNow =>
+    internal double ServerClockNow =>
         Session is { } session && !OutOfSync && !IsJourney && !_riding ? session.World.SimTime : _serverClockTime;
 
     /// <summary>Sets the host's clock as this client tracks it: the world's own clock while in sync.</summary>

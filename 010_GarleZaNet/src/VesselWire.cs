@@ -1211,13 +1211,13 @@ public static class VesselWire
             {
                 for (int part = 0; part < parts.Length && encodedCount < MaxColonyOwners; part++)
                 {
-                    // A foundation part always counts as evidence. A member part needs the vessel
+                    // A launch pad always counts as evidence. Infrastructure needs the vessel
                     // to be a colony member. Any other role also needs it to be away from the home
                     // body in the home system.
                     bool evidence = parts[part].Role switch
                     {
-                        ColonyPartRole.Foundation => true,
-                        ColonyPartRole.Member => member,
+                        ColonyPartRole.LaunchPad => true,
+                        ColonyPartRole.Infrastructure => member,
                         _ => member && !home
                     };
                     if (!evidence)
