@@ -34,11 +34,11 @@ public sealed class TestData : IDisposable
 
     private static readonly BodyDef[] HomeBodies =
     [
-        new BodyDef { Id = "sun", Name = "Sun", Kind = "star", Radius = 2.6e8, SurfaceGravity = 274, Luminosity = 1 },
+        new BodyDef { Id = "sun", Name = "Sun", Kind = "star", Radius = 2.6e8, SurfaceGravity = 274, Luminosity = 1, Appearance = new() },
         new BodyDef { Id = "earth", Name = "Earth", Radius = EarthRadius, SurfaceGravity = 9.81, ParentId = "sun",
-            Orbit = new BodyOrbitDef(1.36e10, 1.36e10) },
+            Orbit = new BodyOrbitDef(1.36e10, 1.36e10), Appearance = new() },
         new BodyDef { Id = "moon", Name = "Moon", Radius = 200_000, SurfaceGravity = 1.63, ParentId = "earth",
-            Orbit = new BodyOrbitDef(12_000_000, 12_000_000) },
+            Orbit = new BodyOrbitDef(12_000_000, 12_000_000), Appearance = new() },
     ];
 
     private readonly string? _previousRoot = AppPaths.OverrideRoot;

@@ -1,0 +1,99 @@
+using System.Text.Json.Nodes;
+using GarleZa.Core.Codec;
+using GarleZa.Core.Rocket.Parts;
+using GarleZa.Mods;
+using GarleZa.Mods.Codec;
+using GarleZa.Tests.Persistence;
+using static GarleZa.Tests.Mods.ModFolders;
+
+namespace GarleZa.Tests.Mods;
+
+/// <summary>Installed mods enabled for a world (WorldContent, as the new-world menu does) or applied by ModManager
+/// (as the Mods screen and Body Studio do) and published into Catalogs. Catalogs starts from the game's stock
+/// content: its stock missions name the stock part roster, which is loaded from assets/parts as the game's
+/// StockPartFolderLoader loads it.</summary>
+[Collection("PartCatalog")]
+public sealed class ModCompositionTests : IDisposable
+{
+    private static readonly IReadOnlyList<PartDef> StockParts = ReadStockParts();
+
+    private readonly TestData _data = new();
+    private readonly ModFolders _mods;
+
+    public ModCompositionTests()
+    {
+        _mods = new ModFolders(_data.Root);
+        PartCatalog.MergeIntoStock(StockParts);
+    }
+
+    public void Dispose()
+    {
+        try { WorldContent.ActivateStock(); }
+        finally { _data.Dispose(); }
+    }
+
+    /// <summary>StockPartFolderLoader.LoadAll without Godot: every part.json under the repository's assets/parts.</summary>
+    private static IReadOnlyList<PartDef> ReadStockParts()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "assets", "parts")))
+            root = root.Parent ?? throw new DirectoryNotFoundException("assets/parts not found above the test folder");
+        var parts = new List<PartDef>();
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(root.FullName, "assets", "parts"), "part.json", SearchOption.AllDirectories))
+        {
+            var errors = new CodecErrors();
+            var part = PartDefCodec.TryFromJson((JsonObject)JsonNode.Parse(File.ReadAllText(file))!, file, errors);
+            Assert.True(part is not null && errors.IsEmpty, errors.ToString());
+            parts.Add(part!);
+        }
+        return parts;
+    }
+
+    [Fact]
+    public void ModInstalledAndEnabledForAWorldPutsItsPartInTheCatalogs()
+    {
+        var store = _mods.Install(_mods.Spacemod(Manifest("test.lifters"), Part("test.wide-tank", 250)));
+        var mod = Assert.Single(store.List());
+        Assert.Null(mod.IdentityError);
+
+        WorldContent.Activate(WorldContent.Capture(["test.lifters"], store, new WorldModStore(_data.Root)));
+
+        Assert.Equal(new[] { "test.lifters" }, WorldContent.ActiveMods.Select(m => m.Id));
+        Assert.Equal(250, Assert.Single(Catalogs.Parts, p => p.Id == "test.wide-tank").DryMass);
+        Assert.NotNull(PartCatalog.TryById("test.wide-tank"));
+        WorldContent.ActivateStock();
+        Assert.Null(PartCatalog.TryById("test.wide-tank"));
+    }
+
+    [Fact]
+    public void HigherLoadOrderWinsASharedPartAndABrokenModIsLeftOutAlone()
+    {
+        _mods.Install(_mods.Spacemod(Manifest("test.base", loadOrder: 200), Part("test.tank", 300)));
+        _mods.Install(_mods.Spacemod(Manifest("test.patch", loadOrder: 100), Part("test.tank", 100), Part("test.fin", 20)));
+        var store = _mods.Install(_mods.Spacemod(Manifest("test.broken"), Part("test.bad", -5)));
+
+        var report = ModManager.ApplyAll(store.List(), ["test.base", "test.broken", "test.patch"]);
+
+        Assert.Equal(300, PartCatalog.ById["test.tank"].DryMass);
+        Assert.Contains("test.tank", report.ShadowedIds);
+        Assert.NotNull(PartCatalog.TryById("test.fin"));
+        Assert.Null(PartCatalog.TryById("test.bad"));
+        var broken = Assert.Single(report.ModStatuses, s => !s.Applied);
+        Assert.Equal("test.broken", broken.Id);
+        Assert.Contains(broken.Errors, e => e.Contains("dryMass", StringComparison.Ordinal));
+        Assert.Equal(new[] { "test.base", "test.patch" }, report.AppliedModIds.Order());
+    }
+
+    [Fact]
+    public void AppliedBodyPatchReachesTheSystemCatalog()
+    {
+        var store = _mods.Install(_mods.Spacemod(Manifest("test.bigmoon"),
+            ("bodies/moon/body.json", """{ "id": "moon", "radius": 250000 }""")));
+
+        Assert.Empty(ModManager.ApplyAll(store.List(), ["test.bigmoon"]).ParseErrors);
+
+        Assert.Equal(250_000, Catalogs.System.Single(b => b.Id == "moon").Radius);
+        ModManager.DisableAll();
+        Assert.Equal(200_000, Catalogs.System.Single(b => b.Id == "moon").Radius);
+    }
+}
