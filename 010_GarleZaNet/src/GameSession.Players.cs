@@ -80,9 +80,14 @@ public sealed partial class GameSession
                         peer.HasRtt, peer.RttSeconds));
         }
         else if (Client != null)
+        {
+            if (Client.PeerId is { } self && !Client.Peers.ContainsKey(self))
+                rows.Add(new PlayerRow(self, Client.PlayerName ?? MyName, true, Client.IsHosting, Client.IsCoHost, false,
+                    false, 0, false, 0));
             foreach (var (id, info) in Client.Peers)
                 rows.Add(new PlayerRow(id, info.Name, id == Client.PeerId, info.Hosting, info.CoHost, info.Away,
                     false, 0, false, 0));
+        }
         return rows;
     }
 

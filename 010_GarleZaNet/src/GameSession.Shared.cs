@@ -12,10 +12,15 @@ public sealed partial class GameSession
     internal NetDiagnostics? Diagnostics => Host?.Diagnostics;
 
     // ---- chat and server log ----
-    public void SendChat(string text)
+    private readonly ChatThrottle _chatThrottle = new();
+
+    /// <summary>Sends a chat line: null when sent, else why it was refused (the rate limit the host also applies).</summary>
+    public string? SendChat(string text)
     {
+        if (!_chatThrottle.Allow(Environment.TickCount64 / 1000.0)) return Loc.Mark("You are sending messages too quickly.");
         if (Host != null) Host.SendChat(text);
         else Client?.SendChat(text);
+        return null;
     }
 
     public List<string> ServerLogLines() => Client?.ServerLogLines() ?? new List<string>();

@@ -230,6 +230,7 @@ public sealed partial class GameSession
         {
             Host.Pump();
             Host.TickAuthority(dt);
+            Host.AfterTick();
         }
         else if (Client != null)
         {
@@ -245,6 +246,7 @@ public sealed partial class GameSession
         PruneCues();
         Host?.HoldEmptyWorldStill();
         Host?.Pump();
+        Host?.AfterTick();
         Client?.Pump();
     }
 

@@ -498,7 +498,7 @@ public sealed partial class SessionClient {
     internal const int MaximumLaunchRequestChars = 3932160;
     internal const string ViewedSystemKey = "viewing";
     internal Action<JsonObject>? HandleProbe;
-    private WelcomeBuild? _welcomeBuild;
+    private WelcomeBuild _welcomeBuild;
     private double _serverClockSkips;
     private bool _clockSkipPending;
     private const double LinkStallSeconds = 1;

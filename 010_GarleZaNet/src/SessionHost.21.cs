@@ -524,7 +524,7 @@ public sealed partial class SessionHost
         // vessel sources or rope pairs. Both use "Shared World" when the session has no save name.
         using (HostProfile.Measure("Join.BuildSave"))
             return ReferenceEquals(world, _session.World)
-                ? BuildSave(_session.SaveName ?? "Shared World", _session.LaunchBlueprint ?? GridBlueprint.Empty, true)
+                ? BuildSave(_session.SaveName ?? "Shared World", _session.LaunchBlueprint ?? GridBlueprint.Empty, true, includeRestart: false)
                 : SavegameAdapter.ToSavegame(world, Array.Empty<SaveVesselSource>(),
                     Array.Empty<RopePair>(), _session.SaveName ?? "Shared World",
                     _session.StartBodyId, _session.LaunchBlueprint ?? GridBlueprint.Empty,

@@ -60,6 +60,8 @@ internal sealed class EncounterScheduler
             throw;
         }
         _domains.Add(domain);
+        // A domain that brings its own scope of this session holds it: later domains get scopes after it.
+        if (domain.World.SpawnIds is { } ids && ids.Session == SpawnSession && ids.Scope >= NextSpawnScope) NextSpawnScope = ids.Scope + 1;
     }
 
     internal void Remove(EncounterDomain domain)

@@ -15,38 +15,19 @@ namespace GarleZa.Tests.Mods;
 [Collection("PartCatalog")]
 public sealed class ModCompositionTests : IDisposable
 {
-    private static readonly IReadOnlyList<PartDef> StockParts = ReadStockParts();
-
     private readonly TestData _data = new();
     private readonly ModFolders _mods;
 
     public ModCompositionTests()
     {
         _mods = new ModFolders(_data.Root);
-        PartCatalog.MergeIntoStock(StockParts);
+        PartCatalog.MergeIntoStock(TestData.StockParts);
     }
 
     public void Dispose()
     {
         try { WorldContent.ActivateStock(); }
         finally { _data.Dispose(); }
-    }
-
-    /// <summary>StockPartFolderLoader.LoadAll without Godot: every part.json under the repository's assets/parts.</summary>
-    private static IReadOnlyList<PartDef> ReadStockParts()
-    {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(root.FullName, "assets", "parts")))
-            root = root.Parent ?? throw new DirectoryNotFoundException("assets/parts not found above the test folder");
-        var parts = new List<PartDef>();
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(root.FullName, "assets", "parts"), "part.json", SearchOption.AllDirectories))
-        {
-            var errors = new CodecErrors();
-            var part = PartDefCodec.TryFromJson((JsonObject)JsonNode.Parse(File.ReadAllText(file))!, file, errors);
-            Assert.True(part is not null && errors.IsEmpty, errors.ToString());
-            parts.Add(part!);
-        }
-        return parts;
     }
 
     [Fact]

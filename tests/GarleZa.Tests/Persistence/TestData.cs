@@ -1,3 +1,6 @@
+using System.Text.Json.Nodes;
+using GarleZa.Core.Codec;
+using GarleZa.Mods.Codec;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
@@ -9,13 +12,32 @@ namespace GarleZa.Tests.Persistence;
 
 /// <summary>
 /// A temporary data root, with AppPaths pointed at it too so that no default-root store reaches the
-/// player's folder; a three-part roster; and a sun-earth-moon home system installed as the stock
-/// bodies (the repository carries none of the game's content files). The roster and AppPaths are
+/// player's folder; a three-part roster; a sun-earth-moon home system installed as the stock
+/// bodies; and the stock parts of assets/parts, which the stock career names. The roster and AppPaths are
 /// process-wide, so every class using this runs in the "PartCatalog" collection.
 /// </summary>
 public sealed class TestData : IDisposable
 {
     public const double EarthRadius = 600_000;
+
+    public static readonly IReadOnlyList<PartDef> StockParts = ReadStockParts();
+
+    /// <summary>StockPartFolderLoader.LoadAll without Godot: every part.json under the repository's assets/parts.</summary>
+    private static IReadOnlyList<PartDef> ReadStockParts()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "assets", "parts")))
+            root = root.Parent ?? throw new DirectoryNotFoundException("assets/parts not found above the test folder");
+        var parts = new List<PartDef>();
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(root.FullName, "assets", "parts"), "part.json", SearchOption.AllDirectories))
+        {
+            var errors = new CodecErrors();
+            var part = PartDefCodec.TryFromJson((JsonObject)JsonNode.Parse(File.ReadAllText(file))!, file, errors);
+            Assert.True(part is not null && errors.IsEmpty, errors.ToString());
+            parts.Add(part!);
+        }
+        return parts;
+    }
 
     public static readonly PartDef Pod = new()
     {

@@ -1,0 +1,67 @@
+using GarleZa.Core.Sim;
+using GarleZa.Net;
+using GarleZa.Tests.Persistence;
+
+namespace GarleZa.Tests.Net;
+
+/// <summary>A world hosted on a loopback port and joined by address, as `--mp-host PORT` and `--mp-join ADDR` do.</summary>
+[Collection("PartCatalog")]
+public class SessionJobTests
+{
+    private static bool Lists(GameSession session, string name) => session.Players().Any(row => row.Name == name);
+
+    [Fact]
+    public void ClientJoinsByAddressAndBothSeeEachOtherInThePlayerList()
+    {
+        using var room = new LoopbackRoom();
+        var bob = room.Join("Bob");
+        room.StepUntil(() => Lists(room.Hostess.Session!, "Bob") && Lists(bob.Session!, "Hostess"),
+            () => "players: " + string.Join(", ", bob.Session!.Players().Select(p => p.Name)) + " / "
+                + string.Join(", ", room.Hostess.Session!.Players().Select(p => p.Name)));
+        Assert.Equal(2, room.World.Host.ConnectedPeerCount);
+        Assert.Contains(bob.Session!.Players(), row => row.IsSelf && row.Name == "Bob");
+    }
+
+    [Fact]
+    public void ChatArrivesBothWaysAndALineInsideTheThrottleGapIsRefused()
+    {
+        using var room = new LoopbackRoom();
+        var bob = room.Join("Bob");
+        var host = room.Hostess.Session!;
+        bob.Session!.SendChat("hello host");
+        Assert.NotNull(bob.Session.SendChat("too soon")); // inside ChatThrottle.MinGapSeconds of the first
+        host.SendChat("hello bob");
+        room.StepUntil(() => bob.Session.Chat.Snapshot().Any(e => e.Text == "hello bob")
+                && host.Chat.Snapshot().Any(e => e.Text == "hello host"),
+            () => "host chat: " + string.Join(" | ", host.Chat.Snapshot().Select(e => e.Text)));
+        room.StepFor(0.3);
+        Assert.DoesNotContain(host.Chat.Snapshot(), e => e.Text == "too soon");
+        Assert.DoesNotContain(bob.Session.Chat.Snapshot(), e => e.Text == "too soon");
+        Assert.Contains(bob.Session.Chat.Snapshot(), e => e.Text == "hello host" && e.FromName == "Bob");
+    }
+
+    [Fact]
+    public void VesselLaunchedByTheClientReplicatesToTheHost()
+    {
+        using var room = new LoopbackRoom();
+        var bob = room.Join("Bob");
+        bob.RequestLaunch(TestData.Rocket("Bob's lifter"), "earth", null!);
+        room.StepUntil(() => bob.LastLaunchedVesselId is { } id && room.World.Session.World.ById(id) != null,
+            () => $"launched {bob.LastLaunchedVesselId}, error {bob.LastLaunchError}");
+        var craft = room.World.Session.World.ById(bob.LastLaunchedVesselId!)!;
+        Assert.Equal(bob.PeerId, room.World.Host.LeaseOwner(craft.Id));
+        Assert.NotNull(bob.Session!.World.ById(craft.Id));
+    }
+
+    [Fact]
+    public void ClientLeavesAndTheHostSeesItGo()
+    {
+        using var room = new LoopbackRoom();
+        var bob = room.Join("Bob");
+        room.StepUntil(() => Lists(room.Hostess.Session!, "Bob"), () => "Bob never listed");
+        bob.Leave();
+        room.StepUntil(() => !Lists(room.Hostess.Session!, "Bob") && room.World.Host.ConnectedPeerCount == 1,
+            () => $"{room.World.Host.ConnectedPeerCount} peers still joined");
+        Assert.Equal(SessionClient.Phase.Disconnected, bob.State);
+    }
+}
