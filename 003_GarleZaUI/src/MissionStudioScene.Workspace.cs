@@ -2,17 +2,6 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GarleZa.Core.Flight;
-using GarleZa.Core.System;
-using GarleZa.Foundation.Game;
-using GarleZa.GameUi.Automation;
-using GarleZa.GameUi.Input;
-using GarleZa.GameUi.Navigation;
-using GarleZa.PresentationModel.FlightStatus;
-using GarleZa.UiComponents.Layout;
-using GarleZa.UiComponents.Status;
-using GarleZa.Content.Visuals;
-using GarleZa.Core.Constants;
 using GarleZa.Core.Scripting;
 namespace GarleZa.UI;
 

@@ -3,37 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using GarleZa.Content;
-using GarleZa.Content.Localization;
-using GarleZa.Content.Repositories;
 using GarleZa.Core;
-using GarleZa.Core.FlightPresets.Attitude;
-using GarleZa.Core.Foundation;
-using GarleZa.Core.GuidancePresets;
-using GarleZa.Core.Maps;
-using GarleZa.Core.Rocket.Alignment;
-using GarleZa.Core.Rocket.Behavior;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Rocket.Physics;
-using GarleZa.Core.Rocket.Validation;
 using GarleZa.Core.Scripting;
-using GarleZa.Core.Steering;
-using GarleZa.Core.Units;
-using GarleZa.GameUi.Blueprint;
-using GarleZa.GameUi.Shell;
-using GarleZa.MapPresentation;
 using GarleZa.Net;
-using GarleZa.Net.Scripting;
-using GarleZa.PresentationModel.MainGame;
-using GarleZa.PresentationModel.RocketBlueprint;
-using GarleZa.UI.Hardware;
-using GarleZa.UI.Visuals;
-using FstmBlueprint = GarleZa.Core.FlightPresets.Maneuver.ManeuverBlueprint;
-using FstmBlueprintItem = GarleZa.Core.FlightPresets.Maneuver.ManeuverBlueprintItem;
-using FstmState = GarleZa.Core.FlightPresets.Maneuver.ManeuverState;
-using FstmEvent = GarleZa.Core.FlightPresets.Attitude.AttitudeEvent;
-using Yaml = GarleZa.Content.Yaml;
 #nullable enable
 
 namespace GarleZa.UI

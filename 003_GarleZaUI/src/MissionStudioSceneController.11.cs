@@ -5,7 +5,6 @@ using Godot;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Scripting;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

@@ -3,13 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using GarleZa.App;
-using GarleZa.Core.Design;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Flightplan;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Scripting;
-using GarleZa.GameUi;
 
 namespace GarleZa.UI;
 

@@ -1,9 +1,5 @@
 using GarleZa.Core.Scripting;
 using Godot;
-using GarleZa.GameUi;
-using GarleZa.PresentationModel;
-using GarleZa.UiComponents;
-using GarleZa.Content;
 using static GarleZa.Loc;
 
 namespace GarleZa.UI;

@@ -2,10 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GarleZa.Core.Scripting;
 using Godot;
-using GarleZa.GameUi;
-using GarleZa.PresentationModel;
-using GarleZa.UiComponents;
-using GarleZa.Content;
 using static GarleZa.Loc;
 
 namespace GarleZa.UI;

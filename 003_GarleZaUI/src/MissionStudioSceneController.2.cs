@@ -13,11 +13,11 @@ internal sealed partial class MissionStudioSceneController
     private void AddButtonPropertyPicker(VBoxContainer target, DraftBlock block)
     {
         target.AddChild(Picker(Loc.T("SET BUTTON"), [Loc.T("Color"), Loc.T("Text")], 
-            block.Kind == ProgramBlockKind.SetHotkeyLabel ? 1 : 0, index =>
+            block.Kind == ProgramBlockKind.SetButtonText ? 1 : 0, index =>
         {
             block.Kind = index == 0
-                ? ProgramBlockKind.SetHotkeyColor
-                : ProgramBlockKind.SetHotkeyLabel;
+                ? ProgramBlockKind.SetButtonColor
+                : ProgramBlockKind.SetButtonText;
             if (index == 0)
             {
                 // A color block carries no label text. Switching back to Text keeps whatever
@@ -28,12 +28,12 @@ internal sealed partial class MissionStudioSceneController
             RebuildAll();
             RefreshDetachedInspector(target);
         },
-        [BlockDescription(ProgramBlockKind.SetHotkeyColor, ActionKind.None),
-         BlockDescription(ProgramBlockKind.SetHotkeyLabel, ActionKind.None)], wide: true));
+        [BlockDescription(ProgramBlockKind.SetButtonColor, ActionKind.SetThrottle),
+         BlockDescription(ProgramBlockKind.SetButtonText, ActionKind.SetThrottle)], wide: true));
     }
 
     private static bool IsTargetCommand(ActionKind action) =>
-        action is ActionKind.TargetBody or ActionKind.TargetVessel;
+        action is ActionKind.SetNavTarget or ActionKind.SetTargetVessel;
 
     /// <summary>
     /// Returns the picker index: 0 Rocket, 1 Body, 2 None. TargetBody wins whatever Target holds.
@@ -41,7 +41,7 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private static int TargetMode(DraftBlock block)
     {
-        if (block.Action == ActionKind.TargetBody) return 1;
+        if (block.Action == ActionKind.SetNavTarget) return 1;
         return block.Target == ProgramTargetChoice.None ? 2 : 0;
     }
 
@@ -52,18 +52,18 @@ internal sealed partial class MissionStudioSceneController
         {
             // There is no separate "none" action. Mode 2 stays TargetVessel with Target None,
             // which is how TargetMode reads it back as 2.
-            block.Action = index == 1 ? ActionKind.TargetBody : ActionKind.TargetVessel;
+            block.Action = index == 1 ? ActionKind.SetNavTarget : ActionKind.SetTargetVessel;
             block.Role = null;
             block.WaitForCompletion = false;
             if (index == 2)
                 block.Target = ProgramTargetChoice.None;
             else if (index == 0 && block.Target == ProgramTargetChoice.None)
-                block.Target = ProgramTargetChoice.RocketRoot;
+                block.Target = ProgramTargetChoice.Nearest;
             RebuildAll();
             RefreshDetachedInspector(target);
         }, [
-            BlockDescription(ProgramBlockKind.Action, ActionKind.TargetVessel),
-            BlockDescription(ProgramBlockKind.Action, ActionKind.TargetBody),
+            BlockDescription(ProgramBlockKind.Action, ActionKind.SetTargetVessel),
+            BlockDescription(ProgramBlockKind.Action, ActionKind.SetNavTarget),
             TargetChoiceHelp(ProgramTargetChoice.None),
         ], wide: true));
 
@@ -85,7 +85,7 @@ internal sealed partial class MissionStudioSceneController
     }
 
     private static bool IsDisplayBlock(DraftBlock block)
-        => block.Kind is ProgramBlockKind.SaveValueDisplay or ProgramBlockKind.SaveValueLabel;
+        => block.Kind is ProgramBlockKind.ShowValue or ProgramBlockKind.ShowGauge;
 
     private static ExpressionSlotKey GaugeMaxSlot(DraftBlock block)
         => new(block.Id, false, ExpressionField.Argument, 0);
@@ -120,12 +120,12 @@ internal sealed partial class MissionStudioSceneController
         // Only gauges with a numeric value qualify, and only a constant maximum is rewritten. A
         // formula maximum is left alone even if its unit differs.
         var value = block.EffectiveValue();
-        if (block.Kind != ProgramBlockKind.SaveValueLabel || value?.Type.Kind != ProgramValueKind.Number)
+        if (block.Kind != ProgramBlockKind.ShowGauge || value?.Type.Kind != ProgramValueKind.Number)
         {
             return;
         }
         var max = GaugeMax(block);
-        if (max.Kind != ProgramExpressionKind.Constant || max.Type == value.Type)
+        if (max.Kind != ProgramExpressionKind.Number || max.Type == value.Type)
         {
             return;
         }
@@ -141,7 +141,7 @@ internal sealed partial class MissionStudioSceneController
             AddProgramWords(row, Loc.T("clear displays"));
             return;
         }
-        bool gauge = block.Kind == ProgramBlockKind.SaveValueLabel;
+        bool gauge = block.Kind == ProgramBlockKind.ShowGauge;
         AddProgramWords(row, gauge ? Loc.T("show gauge") : Loc.T("show value"));
         AddInlineTextSocket(row, string.IsNullOrWhiteSpace(block.Name) ? Loc.T("name") : block.Name,
             block, selectForInlineEdit, value => block.Name = value.Trim(), 32,
@@ -159,17 +159,17 @@ internal sealed partial class MissionStudioSceneController
     {
         if (block.Kind == ProgramBlockKind.ClearDisplays)
         {
-            target.AddChild(InspectorHint(BlockDescription(block.Kind, ActionKind.None)));
+            target.AddChild(InspectorHint(BlockDescription(block.Kind, ActionKind.SetThrottle)));
             return;
         }
-        bool gauge = block.Kind == ProgramBlockKind.SaveValueLabel;
+        bool gauge = block.Kind == ProgramBlockKind.ShowGauge;
         target.AddChild(Picker(Loc.T("SHOW AS"), [Loc.T("Value"), Loc.T("Gauge")],
             gauge ? 1 : 0, index =>
                 {
                     bool asGauge = index == 1;
                     // Reselecting the current option must not reset the value or the maximum.
                     if (asGauge == gauge) return;
-                    block.Kind = asGauge ? ProgramBlockKind.SaveValueLabel : ProgramBlockKind.SaveValueDisplay;
+                    block.Kind = asGauge ? ProgramBlockKind.ShowGauge : ProgramBlockKind.ShowValue;
                     if (asGauge)
                     {
                         // A gauge only shows numbers, so a value of any other
@@ -199,8 +199,8 @@ internal sealed partial class MissionStudioSceneController
                     RebuildAll();
                     RefreshDetachedInspector(target);
                 },
-        [BlockDescription(ProgramBlockKind.SaveValueDisplay, ActionKind.None),
-         BlockDescription(ProgramBlockKind.SaveValueLabel, ActionKind.None)],
+        [BlockDescription(ProgramBlockKind.ShowValue, ActionKind.SetThrottle),
+         BlockDescription(ProgramBlockKind.ShowGauge, ActionKind.SetThrottle)],
         wide: true));
         target.AddChild(InspectorCaption(Loc.T("NAME")));
         // A blank name is stored as null, which the title shows as "?".
@@ -227,7 +227,7 @@ internal sealed partial class MissionStudioSceneController
         if (gauge)
         {
             var max = GaugeMax(block);
-            if (max.Kind == ProgramExpressionKind.Constant)
+            if (max.Kind == ProgramExpressionKind.Number)
             {
                 // The field edits in the maximum's own unit. Each change replaces Arguments with a
                 // single constant.
@@ -253,8 +253,8 @@ internal sealed partial class MissionStudioSceneController
 
     private static string DisplayBlockTitle(DraftBlock block) => block.Kind switch
     {
-        ProgramBlockKind.SaveValueDisplay => Loc.F("VALUE  {0}", block.Name ?? "?"),
-        ProgramBlockKind.SaveValueLabel => Loc.F("GAUGE  {0}", block.Name ?? "?"),
+        ProgramBlockKind.ShowValue => Loc.F("VALUE  {0}", block.Name ?? "?"),
+        ProgramBlockKind.ShowGauge => Loc.F("GAUGE  {0}", block.Name ?? "?"),
         _ => Loc.T("CLEAR DISPLAYS"),
     };
 
@@ -264,21 +264,21 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private static ProgramEventKind[] EventFamily(ProgramEventKind kind) => kind switch
     {
-        ProgramEventKind.Docked or ProgramEventKind.Undocked => DockingEvents,
-        ProgramEventKind.Separated or ProgramEventKind.SeparationBlocked => SeparationEvents,
-        ProgramEventKind.PartDamaged or ProgramEventKind.PartCrushed
-            or ProgramEventKind.PartOverheated or ProgramEventKind.PartDestroyed => PartLossEvents,
-        ProgramEventKind.ParachuteDeployed or ProgramEventKind.ParachuteCut
-            or ProgramEventKind.ParachuteRefused => ParachuteEvents,
-        ProgramEventKind.CrewBoarded or ProgramEventKind.CrewExited
-            or ProgramEventKind.CrewKilled or ProgramEventKind.LifeSupportCritical => CrewEvents,
-        ProgramEventKind.CargoCaptured or ProgramEventKind.CargoReleased
-            or ProgramEventKind.CloseBlocked => CargoEvents,
-        ProgramEventKind.GuidanceFailed or ProgramEventKind.TransferTimedOut
-            or ProgramEventKind.OutOfFuel or ProgramEventKind.ControlLost
-            or ProgramEventKind.TransferUnreachable => GuidanceFailureEvents,
-        ProgramEventKind.StageActivated or ProgramEventKind.LaunchAbort => PlayerControlEvents,
-        ProgramEventKind.LinkLost or ProgramEventKind.LinkRestored => LinkEvents,
+        ProgramEventKind.OnDocked or ProgramEventKind.OnUndocked => DockingEvents,
+        ProgramEventKind.OnSeparation or ProgramEventKind.OnSeparationBlocked => SeparationEvents,
+        ProgramEventKind.OnPartLost or ProgramEventKind.OnPartCrushed
+            or ProgramEventKind.OnPartOverheated or ProgramEventKind.OnPartShot => PartLossEvents,
+        ProgramEventKind.OnParachuteDeployed or ProgramEventKind.OnParachuteCut
+            or ProgramEventKind.OnParachuteRefused => ParachuteEvents,
+        ProgramEventKind.OnCrewBoarded or ProgramEventKind.OnCrewExited
+            or ProgramEventKind.OnCrewDied or ProgramEventKind.OnLifeSupportCritical => CrewEvents,
+        ProgramEventKind.OnCargoCaptured or ProgramEventKind.OnCargoReleased
+            or ProgramEventKind.OnCargoCloseBlocked => CargoEvents,
+        ProgramEventKind.OnGuidanceFailed or ProgramEventKind.OnGuidanceTimedOut
+            or ProgramEventKind.OnGuidanceOutOfFuel or ProgramEventKind.OnGuidanceLostControl
+            or ProgramEventKind.OnGuidanceUnreachable => GuidanceFailureEvents,
+        ProgramEventKind.OnPlayerStage or ProgramEventKind.OnPlayerAbort => PlayerControlEvents,
+        ProgramEventKind.OnLinkLost or ProgramEventKind.OnLinkRestored => LinkEvents,
         _ => [],
     };
 
@@ -287,53 +287,53 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private static string EventGroupTitle(ProgramEventKind kind) => kind switch
     {
-        ProgramEventKind.Docked or ProgramEventKind.Undocked => Loc.T("On docking"),
-        ProgramEventKind.Separated or ProgramEventKind.SeparationBlocked => Loc.T("On separation"),
-        ProgramEventKind.PartDamaged or ProgramEventKind.PartCrushed
-            or ProgramEventKind.PartOverheated or ProgramEventKind.PartDestroyed => Loc.T("On part lost"),
-        ProgramEventKind.ParachuteDeployed or ProgramEventKind.ParachuteCut
-            or ProgramEventKind.ParachuteRefused => Loc.T("On parachute"),
-        ProgramEventKind.CrewBoarded or ProgramEventKind.CrewExited
-            or ProgramEventKind.CrewKilled or ProgramEventKind.LifeSupportCritical => Loc.T("On crew"),
-        ProgramEventKind.CargoCaptured or ProgramEventKind.CargoReleased
-            or ProgramEventKind.CloseBlocked => Loc.T("On cargo"),
-        ProgramEventKind.GuidanceFailed or ProgramEventKind.TransferTimedOut
-            or ProgramEventKind.OutOfFuel or ProgramEventKind.ControlLost
-            or ProgramEventKind.TransferUnreachable => Loc.T("On guidance failed"),
-        ProgramEventKind.StageActivated or ProgramEventKind.LaunchAbort => Loc.T("On player control"),
-        ProgramEventKind.LinkLost or ProgramEventKind.LinkRestored => Loc.T("On comm link"),
+        ProgramEventKind.OnDocked or ProgramEventKind.OnUndocked => Loc.T("On docking"),
+        ProgramEventKind.OnSeparation or ProgramEventKind.OnSeparationBlocked => Loc.T("On separation"),
+        ProgramEventKind.OnPartLost or ProgramEventKind.OnPartCrushed
+            or ProgramEventKind.OnPartOverheated or ProgramEventKind.OnPartShot => Loc.T("On part lost"),
+        ProgramEventKind.OnParachuteDeployed or ProgramEventKind.OnParachuteCut
+            or ProgramEventKind.OnParachuteRefused => Loc.T("On parachute"),
+        ProgramEventKind.OnCrewBoarded or ProgramEventKind.OnCrewExited
+            or ProgramEventKind.OnCrewDied or ProgramEventKind.OnLifeSupportCritical => Loc.T("On crew"),
+        ProgramEventKind.OnCargoCaptured or ProgramEventKind.OnCargoReleased
+            or ProgramEventKind.OnCargoCloseBlocked => Loc.T("On cargo"),
+        ProgramEventKind.OnGuidanceFailed or ProgramEventKind.OnGuidanceTimedOut
+            or ProgramEventKind.OnGuidanceOutOfFuel or ProgramEventKind.OnGuidanceLostControl
+            or ProgramEventKind.OnGuidanceUnreachable => Loc.T("On guidance failed"),
+        ProgramEventKind.OnPlayerStage or ProgramEventKind.OnPlayerAbort => Loc.T("On player control"),
+        ProgramEventKind.OnLinkLost or ProgramEventKind.OnLinkRestored => Loc.T("On comm link"),
         _ => EventKindTitle(kind),
     };
 
     private static string EventModeTitle(ProgramEventKind kind) => kind switch
     {
-        ProgramEventKind.Docked => Loc.T("Docked"),
-        ProgramEventKind.Undocked => Loc.T("Undocked"),
-        ProgramEventKind.Separated => Loc.T("Separated"),
-        ProgramEventKind.SeparationBlocked => Loc.T("Blocked"),
-        ProgramEventKind.PartDamaged => Loc.T("Any damage"),
-        ProgramEventKind.PartCrushed => Loc.T("Crushed"),
-        ProgramEventKind.PartOverheated => Loc.T("Overheated"),
-        ProgramEventKind.PartDestroyed => Loc.T("Shot"),
-        ProgramEventKind.ParachuteDeployed => Loc.T("Deployed"),
-        ProgramEventKind.ParachuteCut => Loc.T("Cut"),
-        ProgramEventKind.ParachuteRefused => Loc.T("Refused"),
-        ProgramEventKind.CrewBoarded => Loc.T("Boarded"),
-        ProgramEventKind.CrewExited => Loc.T("Exited"),
-        ProgramEventKind.CrewKilled => Loc.T("Died"),
-        ProgramEventKind.LifeSupportCritical => Loc.T("Life support critical"),
-        ProgramEventKind.CargoCaptured => Loc.T("Captured"),
-        ProgramEventKind.CargoReleased => Loc.T("Released"),
-        ProgramEventKind.CloseBlocked => Loc.T("Close blocked"),
-        ProgramEventKind.GuidanceFailed => Loc.T("Any failure"),
-        ProgramEventKind.TransferTimedOut => Loc.T("Timed out"),
-        ProgramEventKind.OutOfFuel => Loc.T("Out of fuel"),
-        ProgramEventKind.ControlLost => Loc.T("Lost control"),
-        ProgramEventKind.TransferUnreachable => Loc.T("Unreachable"),
-        ProgramEventKind.StageActivated => Loc.T("Stage"),
-        ProgramEventKind.LaunchAbort => Loc.T("Abort"),
-        ProgramEventKind.LinkLost => Loc.T("Lost"),
-        ProgramEventKind.LinkRestored => Loc.T("Restored"),
+        ProgramEventKind.OnDocked => Loc.T("Docked"),
+        ProgramEventKind.OnUndocked => Loc.T("Undocked"),
+        ProgramEventKind.OnSeparation => Loc.T("Separated"),
+        ProgramEventKind.OnSeparationBlocked => Loc.T("Blocked"),
+        ProgramEventKind.OnPartLost => Loc.T("Any damage"),
+        ProgramEventKind.OnPartCrushed => Loc.T("Crushed"),
+        ProgramEventKind.OnPartOverheated => Loc.T("Overheated"),
+        ProgramEventKind.OnPartShot => Loc.T("Shot"),
+        ProgramEventKind.OnParachuteDeployed => Loc.T("Deployed"),
+        ProgramEventKind.OnParachuteCut => Loc.T("Cut"),
+        ProgramEventKind.OnParachuteRefused => Loc.T("Refused"),
+        ProgramEventKind.OnCrewBoarded => Loc.T("Boarded"),
+        ProgramEventKind.OnCrewExited => Loc.T("Exited"),
+        ProgramEventKind.OnCrewDied => Loc.T("Died"),
+        ProgramEventKind.OnLifeSupportCritical => Loc.T("Life support critical"),
+        ProgramEventKind.OnCargoCaptured => Loc.T("Captured"),
+        ProgramEventKind.OnCargoReleased => Loc.T("Released"),
+        ProgramEventKind.OnCargoCloseBlocked => Loc.T("Close blocked"),
+        ProgramEventKind.OnGuidanceFailed => Loc.T("Any failure"),
+        ProgramEventKind.OnGuidanceTimedOut => Loc.T("Timed out"),
+        ProgramEventKind.OnGuidanceOutOfFuel => Loc.T("Out of fuel"),
+        ProgramEventKind.OnGuidanceLostControl => Loc.T("Lost control"),
+        ProgramEventKind.OnGuidanceUnreachable => Loc.T("Unreachable"),
+        ProgramEventKind.OnPlayerStage => Loc.T("Stage"),
+        ProgramEventKind.OnPlayerAbort => Loc.T("Abort"),
+        ProgramEventKind.OnLinkLost => Loc.T("Lost"),
+        ProgramEventKind.OnLinkRestored => Loc.T("Restored"),
         _ => EventKindTitle(kind),
     };
 
@@ -349,9 +349,9 @@ internal sealed partial class MissionStudioSceneController
                 // KeyPressed needs a permitted hotkey in Message, so a disallowed one falls back
                 // to "K". Intercept only applies to key presses and is cleared for every other
                 // kind.
-                if (evt.Kind == ProgramEventKind.KeyPressed && !ProgramHotkeys.IsAllowed(evt.Message))
+                if (evt.Kind == ProgramEventKind.OnPlayerKey && !ProgramHotkeys.IsAllowed(evt.Message))
                     evt.Message = "K";
-                if (evt.Kind != ProgramEventKind.KeyPressed) evt.Intercept = false; refresh(); },
+                if (evt.Kind != ProgramEventKind.OnPlayerKey) evt.Intercept = false; refresh(); },
             Array.ConvertAll(EventGroups, ProgramHelp.Event), wide: true));
         if (family.Length != 0)
             target.AddChild(Picker(Loc.T("STATE"), Array.ConvertAll(family, EventModeTitle),

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using GarleZa.Core.Scripting;
-using GarleZa.GameUi;
 
 namespace GarleZa.UI;
 

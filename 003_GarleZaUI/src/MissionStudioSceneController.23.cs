@@ -1,27 +1,10 @@
 using Godot;
-using GarleZa.Core.Catalogue;
-using GarleZa.Core.Blueprints;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Scripting;
-using GarleZa.Core.Stages;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Simulation;
-using GarleZa.Foundation.Navigation;
-using GarleZa.MapPresentation;
-using GarleZa.PresentationModel.Catalogue;
-using GarleZa.Core.DeltaV;
-using GarleZa.PresentationModel.Missions;
 using GarleZa.Net;
-using GarleZa.UiComponents.Ui;
-using GarleZa.GameUi.UI;
-using static GarleZa.GameUi.UI.BlueprintStudioBlockLayout;
-using static GarleZa.GameUi.UI.BlueprintStudioUiFactory;
-using BPS = GarleZa.GameUi.UI.BlueprintStudioImportedText;
-using GarleZa.Content.Ui.Media;
-using GarleZa.Content.Blueprints;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using Units = GarleZa.Core.Units.Units;
 
 namespace GarleZa.UI;
 internal sealed partial class MissionStudioSceneController

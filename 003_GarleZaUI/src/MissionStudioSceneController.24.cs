@@ -1,12 +1,6 @@
 using Godot;
 using GarleZa.Core;
-using GarleZa.Core.Content;
 using GarleZa.Core.Scripting;
-using GarleZa.GameUi;
-using GarleZa.Presentation;
-using GarleZa.PresentationModel;
-using GarleZa.PresentationModel.Store;
-using UiColor = GarleZa.GameUi.UiColor;
 
 namespace GarleZa.UI;
 

@@ -2,7 +2,6 @@ namespace GarleZa.UI;
 
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Scripting;
 
 internal sealed partial class MissionStudioSceneController

@@ -4,16 +4,10 @@ using System.Linq;
 using Godot;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Scripting;
-using GarleZa.Content;
 using GarleZa.Engine.Audio;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Naming;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.PresentationModel.Core;
-using GarleZa.MapPresentation.Missions;
-using GarleZa.Presentation.Launches;
-using GarleZa.UiComponents.Components;
 
 namespace GarleZa.UI;
 

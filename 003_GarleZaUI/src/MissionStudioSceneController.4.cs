@@ -4,12 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using GarleZa.Core.Formats;
 using GarleZa.Core.Missions;
-using GarleZa.Core.Parts;
 using GarleZa.Core.Scripting;
-using GarleZa.Simulation;
-using GarleZa.Widgets;
 using static GarleZa.Loc;
 // --- Expression workspace state/behavior: selection, undo, clipboard, menus. ---
 

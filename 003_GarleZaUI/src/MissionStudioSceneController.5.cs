@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using GarleZa.AppRuntime;
-using GarleZa.Content;
 using GarleZa.Core;
 using GarleZa.Core.Scripting;
-using GarleZa.GameUi.Designer;
 
 namespace GarleZa.UI;
 

@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using MapPres = GarleZa.MapPresentation;
-using GarleZa.Content;
 using GarleZa.Core;
 using GarleZa.Core.Navigation;
 using GarleZa.Core.Scripting;
-using GarleZa.Foundation;
-using GarleZa.GameUi;
-using GarleZa.MapPresentation;
 using GarleZa.Net;
-using GarleZa.PresentationModel;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

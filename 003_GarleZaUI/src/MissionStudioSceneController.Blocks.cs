@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using Godot;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Parts;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
-using GarleZa.UI.Components;
 
 namespace GarleZa.UI;
 

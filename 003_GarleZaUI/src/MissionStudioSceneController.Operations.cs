@@ -1,7 +1,6 @@
 namespace GarleZa.UI;
 
 using Godot;
-using GarleZa.Core.Geometry;
 using GarleZa.Core.Scripting;
 using GarleZa.Mods;
 using GarleZa.Persistence;

@@ -1,4 +1,3 @@
-using UiColor = global::GarleZa.Foundation.UiColor;
 
 namespace GarleZa.UI;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using UiColor = global::GarleZa.Foundation.UiColor;
 
 namespace GarleZa.UI;
 

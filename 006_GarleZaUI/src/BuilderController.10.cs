@@ -6,7 +6,6 @@ using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
 using GarleZa.Persistence;
-using GarleZa.PresentationModel;
 
 namespace GarleZa.UI;
 

@@ -6,6 +6,7 @@ using GarleZa.Core.Career;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
 using GarleZa.Engine.Audio;

@@ -1,22 +1,13 @@
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Catalog;
-using GarleZa.Core.Rocket.Export;
-using GarleZa.Core.Technical.Sim;
-using GarleZa.Core.Utils;
-using GarleZa.Paint.Shapes;
 using GarleZa.Community;
 using GarleZa.Engine.Audio;
 using Godot;
-using GarleZa.Rendering;
-using GarleZa.UI.Builder;
-using GarleZa.UI.Localization;
 
 namespace GarleZa.UI;
 
 internal sealed partial class BuilderController
 {
-    private readonly BuilderLayerVisibility _layerVisibility;
 
     // --------------------------------------------------------------- Layers
 

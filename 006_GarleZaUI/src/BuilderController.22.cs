@@ -1,6 +1,7 @@
 using Godot;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;

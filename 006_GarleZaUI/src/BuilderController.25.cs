@@ -5,22 +5,9 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
-using GarleZa.Core.Rocket.FairingGeometry;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Rocket.Physics;
-using GarleZa.Core.Rocket.Stages;
-using GarleZa.Core.Rocket.Storage;
-using GarleZa.Core.Rules;
 using GarleZa.Engine.Audio;
-using GarleZa.Engine.Input;
-using GarleZa.HangarUi;
-using GarleZa.UiComponents;
 using GarleZa.UI;
-using GarleZa.GameApp;
-using GarleZa.Engine.Session;
-using GarleZa.InfoModel;
-using GarleZa.Render.Graphics;
-using GarleZa.FrameTheme;
 
 namespace GarleZa.UI;
 

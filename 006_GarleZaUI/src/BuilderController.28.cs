@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Engine;
 using GarleZa.Engine.Audio;
 using GarleZa.Core.Rocket.Blueprint;

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using GameUi;
 using GarleZa.Core.Career;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI {
     internal sealed partial class BuilderController {

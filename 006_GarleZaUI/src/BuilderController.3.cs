@@ -4,8 +4,6 @@ using System.Linq;
 using Godot;
 using GarleZa.Persistence;
 using GarleZa.Engine.Audio;
-using GarleZa.Foundation;
-using GarleZa.Paint;
 
 namespace GarleZa.UI;
 

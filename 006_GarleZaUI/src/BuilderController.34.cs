@@ -1,25 +1,11 @@
 using System;
 using System.Linq;
 using GarleZa.Community;
-using GarleZa.Content;
-using GarleZa.Core.Achievement;
-using GarleZa.Core.Solar;
-using GarleZa.UI.Debug;
-using GarleZa.Core.Astro;
 using GarleZa.Core.Career;
-using GarleZa.Core.Geo;
-using GarleZa.Core.Hearth;
-using GarleZa.Core.Main;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Rocket.Reentry;
 using GarleZa.Core.Sim;
 using GarleZa.Engine.Audio;
-using GarleZa.Foundation;
-using GarleZa.Paint;
-using GarleZa.Presentation;
-using GarleZa.Presentation.Blueprints;
-using GarleZa.UiComponents.Components;
 using Godot;
 
 namespace GarleZa.UI;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Geometry;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
 using GarleZa.Engine.Audio;

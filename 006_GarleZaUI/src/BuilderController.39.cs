@@ -4,12 +4,9 @@ using System.Text.Json;
 using Core = GarleZa.Core;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Crew;
 using GarleZa.Core.Career;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Programs;
-using GarleZa.Core.Rocket.Report;
 using GarleZa.Core.Sim;
 using GarleZa.Engine.Audio;
 

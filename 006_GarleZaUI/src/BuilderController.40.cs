@@ -4,23 +4,15 @@ using System.Linq;
 using System.Threading.Tasks;
 using Godot;
 using GarleZa.Community;
-using GarleZa.Content;
 using GarleZa.Core;
-using GarleZa.Paint;
 using GarleZa.Persistence;
-using GarleZa.Rendering;
 using GarleZa.Core.Physics;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
 using GarleZa.Engine.Audio;
-using GarleZa.GameUi;
-using GarleZa.Foundation;
 using GarleZa.Core.Maths;
 using GarleZa.Net;
-using GarleZa.PresentationModel;
-using GarleZa.UiComponents;
-using GarleZa.WindowShell;
 
 namespace GarleZa.UI
 {

@@ -4,9 +4,8 @@ using System.Linq;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.GameUi.Components;
-using GarleZa.GameUi.Controls;
 using GarleZa.Mods;
 using Godot;
 

@@ -4,21 +4,13 @@ using System.Globalization;
 using System.Linq;
 using Godot;
 using GarleZa.Community;
-using GarleZa.Content.Accessories;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
-using GarleZa.Core.Rocket.Delta;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Rocket.Simulation;
 using GarleZa.Engine.Audio;
-using GarleZa.Engine.Hud;
-using GarleZa.Engine.Rocket.Parts;
-using GarleZa.GameUi.Debris;
 using GarleZa.Net;
-using GarleZa.Paint;
-using GarleZa.UiComponents;
-using GarleZa.UiComponents.Art;
 
 namespace GarleZa.UI;
 

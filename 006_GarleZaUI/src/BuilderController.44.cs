@@ -14,21 +14,17 @@ using GarleZa;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.Genetics;
 using GarleZa.Community;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Guidance;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
 using GarleZa.Mods.Catalogs;
 using Godot;
 using FileAccess = Godot.FileAccess;
 using GarleZa.Engine.Audio;
-using GarleZa.Gameplay;
 using GarleZa.Mods;
 using GarleZa.Net;
-using GarleZa.Progression;
 
 namespace GarleZa.UI;
 

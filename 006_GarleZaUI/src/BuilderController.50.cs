@@ -13,7 +13,6 @@ using GarleZa.Engine.Audio;
 using GarleZa.Mods;
 using GarleZa.Net;
 using GarleZa.Persistence;
-using GarleZa.UI.Controls;
 
 namespace GarleZa.UI
 {

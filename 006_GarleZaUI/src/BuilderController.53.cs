@@ -1,22 +1,13 @@
-using GarleZa.Content;
-using GarleZa.Content.Loading;
 using GarleZa.Core.Career;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.GameUi;
-using GarleZa.GameUi.Document;
 using GarleZa.Net;
 using GarleZa.Persistence;
 using GarleZa.Engine;
-using GarleZa.Engine.Input;
-using GarleZa.Engine.Rendering;
-using GarleZa.PresentationModel;
-using GarleZa.Rendering;
 using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Util;
 
 namespace GarleZa.UI;
 

@@ -8,6 +8,7 @@ using GarleZa.Engine.Audio;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Sim;
 using GarleZa.Persistence;
 

@@ -1,7 +1,6 @@
 using System;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Engine.Audio;
-using GarleZa.Engine.Rendering.Parts;
 using Godot;
 
 namespace GarleZa.UI

@@ -5,6 +5,7 @@ using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 
 internal sealed partial class BuilderController
 {

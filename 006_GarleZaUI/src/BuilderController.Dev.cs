@@ -7,11 +7,9 @@ using GarleZa.Core;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Catalog;
 using GarleZa.Core.Rocket.Decal;
-using GarleZa.Core.Rocket.Paint;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.World;
 using GarleZa.Engine;
 using GarleZa.Persistence;
 

@@ -4,7 +4,7 @@ using GarleZa.Engine;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Rocket.Decal;
-using static GarleZa.UI.BuilderCatalogFilters;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 
 namespace GarleZa.UI;
 

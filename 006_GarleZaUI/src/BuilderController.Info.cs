@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Engine.Audio;
-using GarleZa.GameUi;
-using GarleZa.Paint;
-using GarleZa.PresentationModel;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI
 {

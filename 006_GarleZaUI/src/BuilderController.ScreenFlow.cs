@@ -6,12 +6,7 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.GameUi;
-using GarleZa.PresentationModel;
-using GarleZa.UiComponents;
 using GarleZa.Persistence;
-using GarleZa.Paint;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 

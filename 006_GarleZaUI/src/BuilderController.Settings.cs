@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using GarleZa.Core.Career;
-using GarleZa.Core.Engine.Interaction;
-using GarleZa.Core.Engine.Modules;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Core.Colours;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.Rendering.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
 using Vec2 = GarleZa.Core.Maths.Vec2D;
@@ -17,7 +15,7 @@ internal sealed partial class GridCanvasController
 {
     void DrawBackdrop(float overscan)
     {
-        var size = Size;
+        var size = _host.Size;
         float pxPerCell = BasePxPerCell * _zoom;
         float cx = size.X * 0.5f;
         float cy = size.Y * 0.5f;
@@ -50,16 +48,16 @@ internal sealed partial class GridCanvasController
                 top = new Vector2((float)start.X, (float)start.Y);
                 bottom = new Vector2((float)end.X, (float)end.Y);
             }
-            DrawLine(top, bottom, (Color)lineColour, width);
+            _drawTarget.DrawLine(top, bottom, (Color)lineColour, width);
         }
     }
 
-    void DrawPartsContent(float overscan, PartsSegment segment = PartsSegment.Parts, bool backdrop = true)
+    void DrawPartsContent(float overscan, PartsSegment segment = PartsSegment.All, bool backdrop = true)
     {
-        var size = Size;
+        var size = _host.Size;
         // The backdrop and bay interiors belong to the base layer only, so the drag segment does
         // not repaint them.
-        bool baseLayer = segment == PartsSegment.Parts || segment == PartsSegment.Body;
+        bool baseLayer = segment == PartsSegment.All || segment == PartsSegment.Below;
         float pxPerCell = BasePxPerCell * _zoom;
         float overscanX = size.X * overscan;
         float overscanY = size.Y * overscan;
@@ -69,7 +67,7 @@ internal sealed partial class GridCanvasController
 
         var overlaps = PaintOverlaps(bp);
         var topology = PaintTopology(bp);
-        bool partsOnly = segment != PartsSegment.Parts;
+        bool partsOnly = segment != PartsSegment.All;
         var dragSet = _partDragPreview.InstanceIds;
         var split = default(DragPaintSplit);
 
@@ -362,7 +360,7 @@ internal sealed partial class GridCanvasController
                 // before this scale.
                 var metresXf = new Transform2D(new Vector2(pxPerMetre, 0f), new Vector2(0f, -pxPerMetre),
                     new Vector2((float)originPx.X, (float)originPx.Y));
-                DrawSetTransformMatrix(framed
+                _drawTarget.DrawSetTransformMatrix(framed
                     ? metresXf * new Transform2D(
                         new Vector2((float)bodyPose.Cos, -(float)bodyPose.Sin),
                         new Vector2((float)bodyPose.Sin, (float)bodyPose.Cos),
@@ -372,9 +370,9 @@ internal sealed partial class GridCanvasController
                 // metre, 0.05 m draws as 2 px.
                 float lineWidth = 2f / pxPerMetre;
                 for (int i = 0; i < _colliderOverlayPolys.Count; i++)
-                    DrawPolyline(_colliderOverlayPolys[i], ColliderOverlayGreen, lineWidth);
+                    _drawTarget.DrawPolyline(_colliderOverlayPolys[i], ColliderOverlayGreen, lineWidth);
                 // Reset so the markers below are drawn in screen pixels.
-                DrawSetTransformMatrix(Transform2D.Identity);
+                _drawTarget.DrawSetTransformMatrix(Transform2D.Identity);
             }
         }
 
@@ -390,9 +388,9 @@ internal sealed partial class GridCanvasController
                 var at = BodyToScreen(aero.Item1, aero.Item2);
                 // The wide white ring goes under the coloured ring so the marker reads on any
                 // background.
-                DrawCircle(at, AppTheme.S(9f), AppTheme.WithA(Colors.White, PistonGhostAlpha), false, AppTheme.S(4.5f), true);
-                DrawCircle(at, AppTheme.S(9f), (Color)AeroCentreMarker, false, AppTheme.S(2.5f), true);
-                DrawCircle(at, AppTheme.S(2.2f), (Color)AeroCentreMarker, true, -1f, true);
+                _drawTarget.DrawCircle(at, AppTheme.S(9f), AppTheme.WithA(Colors.White, PistonGhostAlpha), false, AppTheme.S(4.5f), true);
+                _drawTarget.DrawCircle(at, AppTheme.S(9f), (Color)AeroCentreMarker, false, AppTheme.S(2.5f), true);
+                _drawTarget.DrawCircle(at, AppTheme.S(2.2f), (Color)AeroCentreMarker, true, -1f, true);
             }
         }
 
@@ -403,8 +401,8 @@ internal sealed partial class GridCanvasController
             if (phys.TotalMass > 0)
             {
                 var com = BodyToScreen(phys.CentreOfMass.Item1, phys.CentreOfMass.Item2);
-                DrawCircle(com, AppTheme.S(7f), Colors.White, true, -1f, true);
-                DrawCircle(com, AppTheme.S(5.2f), (Color)CentreOfMassMarker, true, -1f, true);
+                _drawTarget.DrawCircle(com, AppTheme.S(7f), Colors.White, true, -1f, true);
+                _drawTarget.DrawCircle(com, AppTheme.S(5.2f), (Color)CentreOfMassMarker, true, -1f, true);
             }
         }
 
@@ -426,14 +424,14 @@ internal sealed partial class GridCanvasController
                     ? _selectionOverlayAeroGrid.Apply(new Vec2(selAero.Item1, selAero.Item2))
                     : new Vec2(selAero.Item1, selAero.Item2);
                 var at = CraftToScreen(grid.X, grid.Y, dragX, dragY);
-                DrawCircle(at, AppTheme.S(6f), AppTheme.WithA(Colors.White, PistonGhostAlpha), false, AppTheme.S(3.2f), true);
-                DrawCircle(at, AppTheme.S(6f), (Color)AeroCentreMarker, false, AppTheme.S(1.8f), true);
+                _drawTarget.DrawCircle(at, AppTheme.S(6f), AppTheme.WithA(Colors.White, PistonGhostAlpha), false, AppTheme.S(3.2f), true);
+                _drawTarget.DrawCircle(at, AppTheme.S(6f), (Color)AeroCentreMarker, false, AppTheme.S(1.8f), true);
             }
             if (centreOfMass && _selectionOverlayCom is { } selCom)
             {
                 var at = CraftToScreen(selCom.Item1, selCom.Item2, dragX, dragY);
-                DrawCircle(at, AppTheme.S(3.8f), Colors.White, true, -1f, true);
-                DrawCircle(at, AppTheme.S(2.6f), (Color)CentreOfMassMarker, true, -1f, true);
+                _drawTarget.DrawCircle(at, AppTheme.S(3.8f), Colors.White, true, -1f, true);
+                _drawTarget.DrawCircle(at, AppTheme.S(2.6f), (Color)CentreOfMassMarker, true, -1f, true);
             }
         }
     }
@@ -458,8 +456,8 @@ internal sealed partial class GridCanvasController
         var tipStart = at + unit * (reticleRadius + AppTheme.S(12f));
         // Keeps the dashes at least 12 scaled px long when the assembly is tiny or zoomed far out.
         var tipEnd = at + unit * Math.Max(assemblyBound, reticleRadius + AppTheme.S(24f));
-        DrawDashedLine(tipStart, tipEnd, AppTheme.WithA(Colors.White, 0.55f), AppTheme.S(3.5f), AppTheme.S(7f));
-        DrawDashedLine(tipStart, tipEnd, ThrustCentreMarker, AppTheme.S(1.6f), AppTheme.S(7f));
+        _drawTarget.DrawDashedLine(tipStart, tipEnd, AppTheme.WithA(Colors.White, 0.55f), AppTheme.S(3.5f), AppTheme.S(7f));
+        _drawTarget.DrawDashedLine(tipStart, tipEnd, ThrustCentreMarker, AppTheme.S(1.6f), AppTheme.S(7f));
 
         // Arrow head just outside the reticle, pointing along the thrust, with a white halo.
         var arrowTail = at + unit * (reticleRadius + AppTheme.S(1f));
@@ -475,12 +473,12 @@ internal sealed partial class GridCanvasController
         _thrustArrow[0] = arrowTip;
         _thrustArrow[1] = arrowTail + halfWidth;
         _thrustArrow[2] = arrowTail - halfWidth;
-        DrawColoredPolygon(_thrustArrowHalo, reticle);
-        DrawColoredPolygon(_thrustArrow, ThrustCentreMarker);
+        _drawTarget.DrawColoredPolygon(_thrustArrowHalo, reticle);
+        _drawTarget.DrawColoredPolygon(_thrustArrow, ThrustCentreMarker);
 
         // The reticle is drawn last so it covers the line and arrow where they start.
-        DrawCircle(at, reticleRadius, reticle, false, AppTheme.S(4.5f), true);
-        DrawCircle(at, reticleRadius, ThrustCentreMarker, false, AppTheme.S(2.5f), true);
-        DrawCircle(at, AppTheme.S(2.2f), ThrustCentreMarker, true, -1f, true);
+        _drawTarget.DrawCircle(at, reticleRadius, reticle, false, AppTheme.S(4.5f), true);
+        _drawTarget.DrawCircle(at, reticleRadius, ThrustCentreMarker, false, AppTheme.S(2.5f), true);
+        _drawTarget.DrawCircle(at, AppTheme.S(2.2f), ThrustCentreMarker, true, -1f, true);
     }
 }

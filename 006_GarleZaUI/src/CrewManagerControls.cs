@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Core.Rocket.Blueprint.Seats;
 using GarleZa.Engine;
-using GarleZa.Foundation;
-using GarleZa.GameUi.Controls;
 
 namespace GarleZa.UI;
 

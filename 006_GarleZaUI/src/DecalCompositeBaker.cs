@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Godot;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Engine;
 
 namespace GarleZa.UI;

@@ -5,6 +5,7 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Rocket.Parts;
 using Godot;
 using GarleZa.Engine;
@@ -62,7 +63,7 @@ internal sealed partial class GridCanvasController
             // The count is decremented before the test, so the final sample queues no further
             // redraw. Deferring the call keeps the next redraw request outside the current draw.
             if (--_benchRemaining > 0)
-                Callable.From(QueueRedraw).CallDeferred();
+                Callable.From(_host.QueueRedraw).CallDeferred();
             return;
         }
         DrawCanvas();
@@ -112,10 +113,10 @@ internal sealed partial class GridCanvasController
     // others stay off; with one the layers take the back fringe, the dragged parts and the front fringe.
     private PartsSegment SegmentOf(int layerIndex) => (layerIndex, PartsSplit) switch
     {
-        (0, false) => PartsSegment.Idle,
-        (0, true) => PartsSegment.IdleInFringe,
-        (1, true) => PartsSegment.Dragged,
-        (2, true) => PartsSegment.FringeFlagged,
+        (0, false) => PartsSegment.All,
+        (0, true) => PartsSegment.Below,
+        (1, true) => PartsSegment.Moving,
+        (2, true) => PartsSegment.Above,
         _ => PartsSegment.None,
     };
 
@@ -140,7 +141,7 @@ internal sealed partial class GridCanvasController
 
     private PartsLayerView CurrentView()
     {
-        Vector2 size = Size;
+        Vector2 size = _host.Size;
         return new(_panCells.X, _panCells.Y, BasePxPerCell * _zoom, size.X, size.Y);
     }
 
@@ -242,8 +243,8 @@ internal sealed partial class GridCanvasController
     // Which layer rewrites the dragged parts: the dragged layer always, and the idle
     // layer while a drag is live.
     private bool PaintsDraggedParts(PartsSegment segment)
-        => segment == PartsSegment.Dragged
-           || (segment == PartsSegment.Idle && _partDragPreview.Count > 0);
+        => segment == PartsSegment.Moving
+           || (segment == PartsSegment.All && _partDragPreview.Count > 0);
 
     // A carried record stays valid only while it still paints the same parts and overlaps;
     // a changed topology that paints the same is adopted in place.
@@ -252,7 +253,7 @@ internal sealed partial class GridCanvasController
     {
         // The dragged layer is never judged here; its changes arrive through the drag stamp
         // instead. A layer with no recorded topology has nothing to compare against.
-        if (segment == PartsSegment.Dragged || layer.Topology == null) return false;
+        if (segment == PartsSegment.Moving || layer.Topology == null) return false;
         if (!ReferenceEquals(layer.Topology, topology))
         {
             if (!PartsLayerTopology.SamePainted(layer.Topology, topology, bp, moving))
@@ -353,7 +354,7 @@ internal sealed partial class GridCanvasController
     private void DrawCanvas()
     {
         _drawTarget = _host;
-        Vector2 size = Size;
+        Vector2 size = _host.Size;
         float pxPerCell = BasePxPerCell * _zoom;
         float cx = size.X * 0.5f;
         float cy = size.Y * 0.5f;
@@ -370,7 +371,7 @@ internal sealed partial class GridCanvasController
         if (UsePartsLayer)
             SyncPartsLayer(bp);
         else
-            DrawPartsContent(0f, PartsSegment.Idle, true);
+            DrawPartsContent(0f, PartsSegment.All, true);
 
         // A decal without a hosting surface paints in its owner's frame.
         foreach (Decal unprojected in _unprojectedDecals)
@@ -516,8 +517,8 @@ internal sealed partial class GridCanvasController
         if (_lassoing)
         {
             Rect2 rect = RectFromPoints(_lassoStart, _lassoCurrent);
-            DrawRect(rect, LassoFill, true, -1f, false);
-            DrawRect(rect, MarqueeChrome.Stroke, false, SizeArrowHaloWidth, false);
+            _drawTarget.DrawRect(rect, LassoFill, true, -1f, false);
+            _drawTarget.DrawRect(rect, MarqueeChrome.Stroke, false, SizeArrowHaloWidth, false);
         }
 
         PartDef? paletteDragPart = _paletteDragPart;
@@ -626,7 +627,7 @@ internal sealed partial class GridCanvasController
             (float)(Builder.ReferenceImageRotationDeg * Math.PI / 180.0), centreScreen);
         _drawTarget.DrawSetTransformMatrix(xf);
         // The rect is centred on the origin, so the transform's origin becomes the image centre.
-        DrawTextureRect(texture, new Rect2(-sizeScreen * 0.5f, sizeScreen), false,
+        _drawTarget.DrawTextureRect(texture, new Rect2(-sizeScreen * 0.5f, sizeScreen), false,
             AppTheme.WithA(Colors.White, Builder.ReferenceImageOpacity), false);
         _drawTarget.DrawSetTransformMatrix(Transform2D.Identity);
     }

@@ -1,18 +1,12 @@
 #pragma warning disable
 using Godot;
-using GarleZa.Content;
 using GarleZa.Community;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
-using GarleZa.GameUi;
-using GarleZa.Paint;
-using GarleZa.PresentationModel;
-using GarleZa.Rendering;
 using GarleZa.UI;
-using GarleZa.UiComponents;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,7 +44,7 @@ internal sealed partial class GridCanvasController
         float c = (float)Math.Cos(theta);
         float s = (float)Math.Sin(theta);
         // Rotates and scales about the rect centre, so hull points are taken as centre-relative.
-        DrawSetTransformMatrix(new Transform2D(
+        _drawTarget.DrawSetTransformMatrix(new Transform2D(
             new Vector2(c * sc, s * sc), new Vector2(-s * sc, c * sc), rect.GetCenter()));
         // Free-size parts stretch the hull by the ratio of free to catalog size, e.g. a 2 m part
         // set to 3 m gives 1.5. A zero catalog size keeps 1 instead of dividing by zero.
@@ -65,7 +59,7 @@ internal sealed partial class GridCanvasController
         {
             // Large parts are drawn in double precision and clipped per segment, instead of
             // pushing huge coordinates through the float canvas transform.
-            DrawSetTransformMatrix(Transform2D.Identity);   // screen px — move, never scale
+            _drawTarget.DrawSetTransformMatrix(Transform2D.Identity);   // screen px — move, never scale
             var (hcX, hcY) = CellRectCentre(gx, gy, rotation, wc, hc);
             var basis = ExactOutlineBasis(hcX, hcY, theta, sc);
             double ex = def.Width > 0 && freeWidthMetres.HasValue
@@ -87,12 +81,12 @@ internal sealed partial class GridCanvasController
         for (int i = 0; i < hull.Count; i++)
         {
             Vec2D a = hull[i].From, b = hull[i].To;
-            DrawLine(new Vector2((float)a.X * scaleX, -(float)a.Y * scaleY),
+            _drawTarget.DrawLine(new Vector2((float)a.X * scaleX, -(float)a.Y * scaleY),
                      new Vector2((float)b.X * scaleX, -(float)b.Y * scaleY),
                      ring, w, false);
         }
         // Reset so later drawing is not rotated or scaled by this part's transform.
-        DrawSetTransformMatrix(Transform2D.Identity);
+        _drawTarget.DrawSetTransformMatrix(Transform2D.Identity);
     }
 
     private void DrawConnectionEdges(double gx, double gy, PartDef def,
@@ -223,13 +217,13 @@ internal sealed partial class GridCanvasController
     {
         (double x0, double y0) = basis.Apply(ax, ay);
         (double x1, double y1) = basis.Apply(bx, by);
-        Vector2 size = Size;
+        Vector2 size = _host.Size;
         // The clip box reaches a full surface size past every edge. Clipping changes nothing
         // visible but keeps coordinates small before the float conversion below.
         float margin = Mathf.Max(size.X, size.Y) + widthPx;
         if (!ClipSegment(ref x0, ref y0, ref x1, ref y1,
                 -margin, -margin, size.X + margin, size.Y + margin)) return;
-        DrawLine(new Vector2((float)x0, (float)y0), new Vector2((float)x1, (float)y1),
+        _drawTarget.DrawLine(new Vector2((float)x0, (float)y0), new Vector2((float)x1, (float)y1),
             colour, widthPx, false);
     }
 
@@ -240,10 +234,10 @@ internal sealed partial class GridCanvasController
         // Liang–Barsky: [t0, t1] is the kept part of the segment, and each boundary narrows it or
         // rejects the segment.
         double t0 = 0, t1 = 1, dx = x1 - x0, dy = y1 - y0;
-        if (!Bars(-dx, x0 - minX, ref t0, ref t1)) return false;
-        if (!Bars(dx, maxX - x0, ref t0, ref t1)) return false;
-        if (!Bars(-dy, y0 - minY, ref t0, ref t1)) return false;
-        if (!Bars(dy, maxY - y0, ref t0, ref t1)) return false;
+        if (!ClipEdge(-dx, x0 - minX, ref t0, ref t1)) return false;
+        if (!ClipEdge(dx, maxX - x0, ref t0, ref t1)) return false;
+        if (!ClipEdge(-dy, y0 - minY, ref t0, ref t1)) return false;
+        if (!ClipEdge(dy, maxY - y0, ref t0, ref t1)) return false;
         // The original start is saved because both new end points are measured from it.
         double sx = x0, sy = y0;
         x0 = sx + t0 * dx; y0 = sy + t0 * dy;
@@ -254,7 +248,7 @@ internal sealed partial class GridCanvasController
     private Rect2 CellRect(double gx, double gy, PartDef def, int rotation,
         long? wCells = null, long? hCells = null)
     {
-        Vector2 size = Size;
+        Vector2 size = _host.Size;
         float px = BasePxPerCell * _zoom;
         float hx = size.X * 0.5f, hy = size.Y * 0.5f;
         long w = wCells ?? BuilderController.WidthCells(def);
@@ -275,7 +269,7 @@ internal sealed partial class GridCanvasController
     /// </summary>
     private (double X, double Y) CellRectCentre(double gx, double gy, int rotation, long wCells, long hCells)
     {
-        Vector2 size = Size;
+        Vector2 size = _host.Size;
         double pxCell = BasePxPerCell * _zoom;
         long swapW, swapH;
         if ((rotation & 1) != 0) { swapW = hCells; swapH = wCells; }
@@ -411,7 +405,7 @@ internal sealed partial class GridCanvasController
     /// <summary>A decal drawn over the grid, in screen pixels.</summary>
     private Rect2 DecalRect(long gx, long gy, long w, long h)
     {
-        Vector2 size = Size;
+        Vector2 size = _host.Size;
         float px = BasePxPerCell * _zoom;
         float hx = size.X * 0.5f, hy = size.Y * 0.5f;
         double x = hx + (gx - _panCells.X) * px;
@@ -436,7 +430,7 @@ internal sealed partial class GridCanvasController
 
     private Vector2 CellPointToScreen(double cellX, double cellY)
     {
-        var size = Size;
+        var size = _host.Size;
         float px = BasePxPerCell * _zoom;
         return new Vector2((float)(size.X * 0.5 + (cellX - _panCells.X) * px),
                            (float)(size.Y * 0.5 - (cellY - _panCells.Y) * px));
@@ -446,7 +440,7 @@ internal sealed partial class GridCanvasController
     /// transform), for placement of free-size decals.</summary>
     private Vec2D ScreenToCellD(Vector2 pos)
     {
-        var size = Size;
+        var size = _host.Size;
         double px = BasePxPerCell * _zoom;
         // Inverse of CellPointToScreen. The y axis is flipped because grid y grows upward.
         return new Vec2D((pos.X - size.X * 0.5) / px + _panCells.X,

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
-using GarleZa.Core.Rocket.Assembly;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.UiComponents;
 using Godot;
 using GColor = Godot.Color;
 using GFont = Godot.Font;
@@ -50,8 +48,8 @@ internal sealed partial class GridCanvasController
             // Screen Y grows downward, so world Y is subtracted. The pan centre lands mid-control,
             // and one cell spans BasePxPerCell × zoom pixels. At 2× zoom, a point one cell right
             // of the pan sits 2·BasePxPerCell pixels right of centre.
-            var p = new Vec2D(Size.X * 0.5 + (world.X / CellMetresD - _panCells.X) * px,
-                Size.Y * 0.5 - (world.Y / CellMetresD - _panCells.Y) * px);
+            var p = new Vec2D(_host.Size.X * 0.5 + (world.X / CellMetresD - _panCells.X) * px,
+                _host.Size.Y * 0.5 - (world.Y / CellMetresD - _panCells.Y) * px);
             // The section-preview transform moves only the selected instances, so their box has to
             // follow it. It is applied here as a 2D affine: X and Y columns plus origin.
             if (SectionPreviewLive && Builder.IsSelectedInstance(part.InstanceId))
@@ -106,16 +104,16 @@ internal sealed partial class GridCanvasController
     /// </summary>
     public void GuiInput(InputEvent @event)
     {
-        if (UiScrollInput.BlocksWorldScroll(GetViewport(), @event, GetGlobalTransformWithCanvas())) return;
+        if (UiScrollInput.BlocksWorldScroll(_host.GetViewport(), @event, _host.GetGlobalTransformWithCanvas())) return;
         if (Builder.LaunchOnly) { HandleLaunchOnlyNavigation(@event); return; }
-        if (PointerInput.IsEmulatedMouse(@event)) { AcceptEvent(); return; }
+        if (PointerInput.IsEmulatedMouse(@event)) { _host.AcceptEvent(); return; }
         if (@event is InputEventScreenTouch touch) { HandleTouch(touch); return; }
         if (@event is InputEventScreenDrag touchDrag) { HandleTouchDrag(touchDrag); return; }
         if (@event is InputEventMagnifyGesture trackpadZoom &&
             trackpadZoom.Factor > 0)
         {
             ZoomAround(GesturePosition(trackpadZoom), (float)trackpadZoom.Factor);
-            AcceptEvent();
+            _host.AcceptEvent();
             return;
         }
         if (@event is InputEventPanGesture wheelZoom)
@@ -126,7 +124,7 @@ internal sealed partial class GridCanvasController
             if (factor > 0 && Math.Abs(factor - 1f) > 0.0001f)
             {
                 ZoomAround(GesturePosition(wheelZoom), factor);
-                AcceptEvent();
+                _host.AcceptEvent();
                 return;
             }
         }
@@ -134,7 +132,7 @@ internal sealed partial class GridCanvasController
         if (@event is InputEventMouseMotion mouseMotion)
         {
             NotePenPressure(mouseMotion.Pressure, mouseMotion.Tilt);
-            if (HandlePaintMotionEvent(mouseMotion)) { AcceptEvent(); return; }
+            if (HandlePaintMotionEvent(mouseMotion)) { _host.AcceptEvent(); return; }
             HandlePointerMotion(mouseMotion.Position);
             return;
         }
@@ -175,7 +173,7 @@ internal sealed partial class GridCanvasController
         /// </summary>
         void HandleLaunchOnlyNavigation(InputEvent @event)
     {
-        if (PointerInput.IsEmulatedMouse(@event)) { AcceptEvent(); return; }
+        if (PointerInput.IsEmulatedMouse(@event)) { _host.AcceptEvent(); return; }
         if (@event is InputEventScreenTouch touch)
         {
             if (touch.Pressed)
@@ -213,7 +211,7 @@ internal sealed partial class GridCanvasController
                         break;
                     }
             }
-            AcceptEvent(); return;
+            _host.AcceptEvent(); return;
         }
         if (@event is InputEventScreenDrag touchDrag)
         {
@@ -222,23 +220,23 @@ internal sealed partial class GridCanvasController
             _touchPoints[touchDrag.Index] = touchDrag.Position;
             if (_touchPinching && _touchPoints.Count >= 2) UpdateTouchPinch();
             else if (_touchActive && touchDrag.Index == _touchIndex) HandlePointerMotion(touchDrag.Position);
-            AcceptEvent(); return;
+            _host.AcceptEvent(); return;
         }
         if (@event is InputEventMagnifyGesture trackpadZoom && trackpadZoom.Factor > 0)
-        { ZoomAround(GesturePosition(trackpadZoom), (float)trackpadZoom.Factor); AcceptEvent(); return; }
+        { ZoomAround(GesturePosition(trackpadZoom), (float)trackpadZoom.Factor); _host.AcceptEvent(); return; }
         if (@event is InputEventPanGesture wheelZoom)
         {
             float factor = Mathf.Pow(ZoomStep, -wheelZoom.Delta.Y);
             if (factor > 0 && Math.Abs(factor - 1f) > 0.0001f) ZoomAround(GesturePosition(wheelZoom), factor);
-            AcceptEvent(); return;
+            _host.AcceptEvent(); return;
         }
         if (@event is InputEventMouseMotion mouseMotion)
-        { HandlePointerMotion(mouseMotion.Position); AcceptEvent(); return; }
+        { HandlePointerMotion(mouseMotion.Position); _host.AcceptEvent(); return; }
         if (@event is not InputEventMouseButton button) return;
         if (button.ButtonIndex == MouseButton.WheelUp && button.Pressed) ZoomAround(button.Position, ZoomStep);
         else if (button.ButtonIndex == MouseButton.WheelDown && button.Pressed) ZoomAround(button.Position, 0.86956525f);
         else if (button.ButtonIndex is MouseButton.Left or MouseButton.Right or MouseButton.Middle)
         { _panning = button.Pressed; _panMoved = false; _panLast = button.Position; }
-        AcceptEvent();
+        _host.AcceptEvent();
     }
 }

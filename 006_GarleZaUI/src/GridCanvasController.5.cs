@@ -4,10 +4,10 @@ using System.Text;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Engine;
 using Godot;
-using GarleZa.UiComponents.Presentation;
 using GarleZa.UI;
 
 namespace GarleZa.UI
@@ -481,7 +481,7 @@ namespace GarleZa.UI
 						_firstTouchSelected = true;
 					HandleLeftPress(touch.Position, true, null);
 				}
-				AcceptEvent();
+				_host.AcceptEvent();
 				return;
 			}
 
@@ -525,7 +525,7 @@ namespace GarleZa.UI
 				HandleLeftRelease(touch.Position);
 			}
 			_firstTouchSelected = false;
-			AcceptEvent();
+			_host.AcceptEvent();
 		}
 
 		private void HandleTouchDrag(InputEventScreenDrag drag)
@@ -536,12 +536,12 @@ namespace GarleZa.UI
 			if (_touchPinching && _touchPoints.Count >= 2)
 			{
 				UpdateTouchPinch();
-				AcceptEvent();
+				_host.AcceptEvent();
 			}
 			else if (_touchActive && drag.Index == _touchIndex)
 			{
 				HandlePointerMotion(drag.Position);
-				AcceptEvent();
+				_host.AcceptEvent();
 			}
 		}
 

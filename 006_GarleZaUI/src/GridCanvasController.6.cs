@@ -1,17 +1,11 @@
 using System;
 using System.Collections.Generic;
-using GarleZa.Content;
-using GarleZa.Content.Decal;
-using GarleZa.Content.Rocket.Blueprint;
-using GarleZa.Content.Rocket.Parts;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Rocket.Paint;
 using GarleZa.Engine.Audio;
-using GarleZa.Paint;
-using GarleZa.Rendering;
 using Godot;
 
 namespace GarleZa.UI {
@@ -36,7 +30,7 @@ internal sealed partial class GridCanvasController {
                 allowLockedFallback: Builder.StagingAssignActive);
             if (hit != null && Builder.StagingAssignActive) {
                 Builder.ToggleStagePart(hit.InstanceId);
-                QueueRedraw();
+                _host.QueueRedraw();
                 return;
             }
             _pendingEmptyPress = true;
@@ -129,7 +123,7 @@ internal sealed partial class GridCanvasController {
         // Zero means no arrow was hit.
         if (arrowIdx != 0) {
             _sizeArrowPress = arrowIdx;
-            _sizeArrowPressViewportPos = GetGlobalTransformWithCanvas() * screenPos;
+            _sizeArrowPressViewportPos = _host.GetGlobalTransformWithCanvas() * screenPos;
             _sizeArrowSlopPx = BuilderPartDragGate.ThresholdPixels(
                 touchFriendlyPartPick,
                 AppTheme.UiScale);
@@ -243,7 +237,7 @@ internal sealed partial class GridCanvasController {
 
         if (!Builder.IsDecalDrawModeActive
             && TryBeginSectionGesture(ref screenPos, touchFriendlyPartPick)) {
-            QueueRedraw();
+            _host.QueueRedraw();
             return;
         }
 
@@ -331,7 +325,7 @@ internal sealed partial class GridCanvasController {
     private void HandleLeftRelease(Vector2 screenPos) {
         // Release checks run in a fixed order, and each active gesture ends and returns before any
         // fallback reset.
-        if (_sectionGesture != BuilderSectionGesture.None) {
+        if (_sectionGesture != SectionGesture.None) {
             EndSectionGesture();
             return;
         }
@@ -343,7 +337,7 @@ internal sealed partial class GridCanvasController {
                 && Builder.TryResizeSelected(arrow)) {
                 UiAudio.Instance?.PlayClick();
             }
-            QueueRedraw();
+            _host.QueueRedraw();
             return;
         }
         if (_paintPointerDown) {
@@ -363,21 +357,21 @@ internal sealed partial class GridCanvasController {
             _decalResizeGrabOffset = Vector2.Zero;
             FinishDecalGeometryGesture();
             EndDecalDrag();
-            QueueRedraw();
+            _host.QueueRedraw();
             return;
         }
         if (_distortingDecal) {
             _distortingDecal = false;
             FinishDecalGeometryGesture();
             EndDecalDrag();
-            QueueRedraw();
+            _host.QueueRedraw();
             return;
         }
         if (_rotatingDecal) {
             _rotatingDecal = false;
             FinishDecalGeometryGesture();
             EndDecalDrag();
-            QueueRedraw();
+            _host.QueueRedraw();
             return;
         }
         // A pending empty press reaching release never turned into a lasso or pan.
@@ -391,7 +385,7 @@ internal sealed partial class GridCanvasController {
                 Builder.Select(null);
                 UiAudio.Instance?.PlayClack();
             }
-            QueueRedraw();
+            _host.QueueRedraw();
             return;
         }
         if (_lassoing && !_lassoIsRight) {
@@ -428,7 +422,7 @@ internal sealed partial class GridCanvasController {
             // Dropping on the palette deletes every part in the drag preview. An empty preview
             // deletes just the pressed part.
             if (moved && instanceId != null) {
-                Vector2 palettePos = GetGlobalTransformWithCanvas() * screenPos;
+                Vector2 palettePos = _host.GetGlobalTransformWithCanvas() * screenPos;
                 if (Builder.PaletteDropAt(palettePos)) {
                     var deleteIds = new List<string>(_partDragPreview.InstanceIds);
                     if (deleteIds.Count == 0) {
@@ -482,7 +476,7 @@ internal sealed partial class GridCanvasController {
                 _lastDecalTapId = doubleClick ? null : instanceId;
                 _lastDecalTapMs = nowMs;
                 if (doubleClick && Builder.TryEditDecalOnDoubleTap(instanceId)) {
-                    QueueRedraw();
+                    _host.QueueRedraw();
                     return;
                 }
 
@@ -493,19 +487,19 @@ internal sealed partial class GridCanvasController {
                 } else if (wasSelected) {
                     UiAudio.Instance?.PlayClack();
                 }
-                QueueRedraw();
+                _host.QueueRedraw();
                 return;
             } else if (_movingDecal) {
                 _movingDecal = false;
                 GridBlueprint decalDragStart = _decalDragStartBlueprint;
                 _decalDragStartBlueprint = null;
-                Vector2 decalSlot = GetGlobalTransformWithCanvas() * screenPos;
+                Vector2 decalSlot = _host.GetGlobalTransformWithCanvas() * screenPos;
                 // Dropping moved decals on the palette deletes them (S-3071).
                 if (decalDragStart != null && Builder.PaletteDropAt(decalSlot)) {
                     Builder.DeleteDraggedDecals(decalDragStart, _moveUndoPushed);
                     _decalGestureAutoTargets = null;
                     _moveUndoPushed = false;
-                    QueueRedraw();
+                    _host.QueueRedraw();
                     return;
                 }
                 Builder.GainMissingDecalMirrorTwins(_moveUndoPushed);
@@ -513,7 +507,7 @@ internal sealed partial class GridCanvasController {
                 EndDecalDrag();
                 UiAudio.Instance?.PlayClack();
                 Builder.RestoreSelection(_preTouchSelection);
-                QueueRedraw();
+                _host.QueueRedraw();
                 return;
             }
         }
@@ -710,7 +704,7 @@ internal sealed partial class GridCanvasController {
         }
         Builder.ShowPartInfo(
             def,
-            GetGlobalTransformWithCanvas() * screenPos,
+            _host.GetGlobalTransformWithCanvas() * screenPos,
             infoPart,
             null);
     }
@@ -832,7 +826,7 @@ internal sealed partial class GridCanvasController {
         }
         // Resolve the final placement once the gesture releases.
         Builder.FlushDeferredRefresh();
-        QueueRedraw();
+        _host.QueueRedraw();
     }
 
     private Vector2 GesturePosition(InputEventGesture gesture) {
@@ -840,7 +834,7 @@ internal sealed partial class GridCanvasController {
         Vector2 position = gesture.Position;
         if (!IsInside(position)) {
             // Falls back to the canvas centre.
-            return Size * 0.5f;
+            return _host.Size * 0.5f;
         }
         return position;
     }
@@ -850,7 +844,7 @@ internal sealed partial class GridCanvasController {
         // 0.6 is clamped into the allowed zoom range.
         _zoom = Mathf.Clamp(0.6f, MinZoom, MaxZoom);
         _panCells = new Vec2D(cellX, cellY);
-        Vector2 screen = new(Size.X * 0.5f, Size.Y * 0.5f);
+        Vector2 screen = new(_host.Size.X * 0.5f, _host.Size.Y * 0.5f);
         HandleLeftPress(screen);
         _touchActive = true;
         // Do not wait the real 400 ms in an automation frame.
@@ -860,7 +854,7 @@ internal sealed partial class GridCanvasController {
         }
         // The drag arrives 0.25 s later as a real mouse-motion event through the viewport, so it
         // takes the normal input path. Processing continues while the tree is paused.
-        GetTree().CreateTimer(0.25, true, false, false).Timeout += () => {
+        _host.GetTree().CreateTimer(0.25, true, false, false).Timeout += () => {
             // PushInput expects viewport coordinates, so the canvas-local point goes through the
             // canvas transform.
             Vector2 p = GetGlobalTransformWithCanvas() * (screen + dragDelta);

@@ -114,10 +114,10 @@ internal sealed partial class GridCanvasController {
         return new GodotArrow((float)lx, (float)ly);
     }
     internal Vec2D? HoverCell() {
-        var hovered = GetViewport()?.GuiGetHoveredControl();
+        var hovered = _host.GetViewport()?.GuiGetHoveredControl();
         bool overSelf = hovered is not null && (hovered == (Godot.Control)_host || _host.IsAncestorOf((global::Godot.Node)hovered));
         if (!overSelf) return null;    // mirror the select highlight: no target while a modal or sibling is over us
-        var mp = GetLocalMousePosition();
+        var mp = _host.GetLocalMousePosition();
         return IsInside(mp) ? ScreenToCellD(mp) : null;
     }
     /// <summary>Stylus-seen gate: only a partial pressure or a tilt marks a stylus as seen.
@@ -157,7 +157,7 @@ internal sealed partial class GridCanvasController {
         // The setting is saved before it is overridden, so release and cancel can restore it.
         _accumulatedInputWas = Godot.Input.UseAccumulatedInput;
         Godot.Input.UseAccumulatedInput = false; // crisp point sequence at low FPS: no motion smoothing
-        QueueRedraw();
+        _host.QueueRedraw();
         return true;
     }
     /// <summary>Pointer motion during a paint stroke; the per-tick poll covers events
@@ -188,7 +188,7 @@ internal sealed partial class GridCanvasController {
         if (layer is null) return;
         layer.PointerUp(PaintCellAt(position), CurrentPressure, GodotTime.GetTicksMsec());
         Builder.RefreshFabVisibility(); // a fresh shape / cleared drawing may flip the Draw FAB's gate
-        QueueRedraw();
+        _host.QueueRedraw();
     }
     /// <summary>Cancels an open stroke, leaving the layer to undo it, and restores the
     /// accumulated-input setting.</summary>
@@ -211,7 +211,7 @@ internal sealed partial class GridCanvasController {
             if (!drawing || mouseReleased) {
                 // The release point is the current mouse position, since the actual release event
                 // was missed.
-                if (drawing) HandlePaintRelease(GetLocalMousePosition()); // close the stroke, don't abort it
+                if (drawing) HandlePaintRelease(_host.GetLocalMousePosition()); // close the stroke, don't abort it
                 else CancelPaintGesture();
             }
         }
@@ -219,13 +219,13 @@ internal sealed partial class GridCanvasController {
         Builder.TickPaintPrefs();
         if (SnapshotMode) return;
         float ppx = BasePxPerCell * _zoom;
-        float cx = Size.X * 0.5f, cy = Size.Y * 0.5f;
+        float cx = _host.Size.X * 0.5f, cy = _host.Size.Y * 0.5f;
         var (ox, oy) = layer.Origin;
         // Cell y grows upward and screen y downward, hence the minus. For example, with a width of
         // 800, ppx 20, ox 5 and pan.X 3, x = 400 + 2·20 = 440.
         var origin = new GodotArrow((float)(cx + (ox - _panCells.X) * ppx), (float)(cy - (oy - _panCells.Y) * ppx));
         // This converts the layer's own pixels per cell to screen pixels.
-        layer.UpdateView(origin, ppx / layer.PixelsPerCell, new Godot.Rect2(GodotArrow.Zero, Size),
+        layer.UpdateView(origin, ppx / layer.PixelsPerCell, new Godot.Rect2(GodotArrow.Zero, _host.Size),
             drawing, (GodotColor)AppTheme.Accent);
     }
     /// <summary>A touch finger went down — starts a tap candidate unless one is armed inside
@@ -274,7 +274,7 @@ internal sealed partial class GridCanvasController {
         var layer = Builder.PaintLayerIfCreated;
         if (layer is null || SnapshotMode || !Builder.IsDecalDrawModeActive) return;
         float ppx = BasePxPerCell * _zoom;
-        float cx = Size.X * 0.5f, cy = Size.Y * 0.5f;
+        float cx = _host.Size.X * 0.5f, cy = _host.Size.Y * 0.5f;
         var symT = layer.Tools;
         if (symT.Prefs.Symmetry != SymmetryMode.None) {
             var axisLine = AppTheme.WithA(AppTheme.Accent, 0.55f);
@@ -282,11 +282,11 @@ internal sealed partial class GridCanvasController {
                 // The mirror axis is a vertical line at the layer origin plus the axis offset, in
                 // screen space.
                 float ax = (float)(cx + (layer.Origin.X - _panCells.X + layer.SymmetryAxisX) * ppx);
-                target.DrawDashedLine(new GodotArrow(ax, 0f), new GodotArrow(ax, Size.Y), (GodotColor)axisLine, 1f, AppTheme.S(8));
+                target.DrawDashedLine(new GodotArrow(ax, 0f), new GodotArrow(ax, _host.Size.Y), (GodotColor)axisLine, 1f, AppTheme.S(8));
             }
             if (symT.Prefs.Symmetry is SymmetryMode.Radial or SymmetryMode.RadialAndMirror) {
                 float ay = (float)(cy - (layer.Origin.Y - _panCells.Y + layer.SymmetryAxisY) * ppx);
-                target.DrawDashedLine(new GodotArrow(0f, ay), new GodotArrow(Size.X, ay), (GodotColor)axisLine, 1f, AppTheme.S(8));
+                target.DrawDashedLine(new GodotArrow(0f, ay), new GodotArrow(_host.Size.X, ay), (GodotColor)axisLine, 1f, AppTheme.S(8));
             }
         }
         if (_hoverPos is GodotArrow h && IsInside(h)) {
@@ -401,7 +401,7 @@ internal sealed partial class GridCanvasController {
             if (headOnLeftOrBottom) right = left + extendCells;
             else left = right - extendCells;
         }
-        var sz = Size;
+        var sz = _host.Size;
         float ppx = BasePxPerCell * _zoom;
         float x0 = (float)(sz.X * 0.5f + (left - _panCells.X) * ppx), x1 = (float)(sz.X * 0.5f + (right - _panCells.X) * ppx);
         // Screen y is flipped, so the top edge maps to the smaller y.

@@ -5,6 +5,7 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Engine;
 
@@ -38,9 +39,9 @@ internal sealed partial class GridCanvasController
         // Pan is the bounds centre in cells, offset by how far the free rect's centre sits from
         // the canvas centre. The Y term has the opposite sign, so cell Y runs against screen Y.
         _panCells = new Vec2D(
-            ((double)minX + maxX) * 0.5 - (center.X - Size.X / 2f) / px,
-            ((double)minY + maxY) * 0.5 + (center.Y - Size.Y / 2f) / px);
-        QueueRedraw();
+            ((double)minX + maxX) * 0.5 - (center.X - _host.Size.X / 2f) / px,
+            ((double)minY + maxY) * 0.5 + (center.Y - _host.Size.Y / 2f) / px);
+        _host.QueueRedraw();
     }
 
     /// <summary>Arms a one-shot pan that brings the selection into the free
@@ -279,9 +280,9 @@ internal sealed partial class GridCanvasController
             // The first of the three layers serves as the parts layer.
             _partsLayer = _layers[0].Node;
         }
-        MouseFilter = Control.MouseFilterEnum.Stop;
+        _host.MouseFilter = Control.MouseFilterEnum.Stop;
         _desktopPartDragAutoPan = AppTheme.IsDesktop;
-        Resized += QueuePanRedraw;
+        _host.Resized += QueuePanRedraw;
     }
 
     /// <summary>Global point the palette drag target follows: on mobile it is
@@ -297,7 +298,7 @@ internal sealed partial class GridCanvasController
                 PalettePreviewHeightPixels(), PartDragClearancePixels);
             return new Vector2(globalPos.X, (float)y);
         }
-        Transform2D effective = GetGlobalTransformWithCanvas();
+        Transform2D effective = _host.GetGlobalTransformWithCanvas();
         return effective * PaletteHoverPosition(effective.AffineInverse() * globalPos);
     }
 
@@ -371,7 +372,7 @@ internal sealed partial class GridCanvasController
         _paletteDragHoverPos = null;
         _paletteDragPointerPos = null;
         ClearPalettePartTopologyPreview();
-        QueueRedraw();
+        _host.QueueRedraw();
         return placed;
     }
 
@@ -399,7 +400,7 @@ internal sealed partial class GridCanvasController
             return;
         _paletteDragOrientation = orientation;
         if (_paletteDragPointerPos is { } hover)
-            UpdatePaletteDrag(GetGlobalTransformWithCanvas() * hover);
+            UpdatePaletteDrag(_host.GetGlobalTransformWithCanvas() * hover);
     }
 
     public void BeginPaletteDecalDrag(string assetId, Vector2 globalPos)
@@ -411,13 +412,13 @@ internal sealed partial class GridCanvasController
 
     public void UpdatePaletteDrag(Vector2 globalPos)
     {
-        Vector2 local = GetGlobalTransformWithCanvas().AffineInverse() * globalPos;
+        Vector2 local = _host.GetGlobalTransformWithCanvas().AffineInverse() * globalPos;
         _paletteDragPointerPos = local;
         // The hover is set only inside the canvas and where the palette does not take the drop.
         if (IsInside(local) && !Builder.PaletteDropAt(globalPos))
             // Must precede RefreshPalettePartTopologyPreview, which reads it.
             _paletteDragHoverPos = Builder.ExternalWorldView && AppTheme.IsMobile
-                ? GetGlobalTransformWithCanvas().AffineInverse() * PaletteFollowAnchorGlobal(globalPos)
+                ? _host.GetGlobalTransformWithCanvas().AffineInverse() * PaletteFollowAnchorGlobal(globalPos)
                 : PaletteHoverPosition(local);
         else
             _paletteDragHoverPos = null;
@@ -428,7 +429,7 @@ internal sealed partial class GridCanvasController
     private bool IsInside(Vector2 local)
     {
         // The edges count as inside.
-        return local.X >= 0f && local.Y >= 0f && local.X <= Size.X && local.Y <= Size.Y;
+        return local.X >= 0f && local.Y >= 0f && local.X <= _host.Size.X && local.Y <= _host.Size.Y;
     }
 
     /// <summary>

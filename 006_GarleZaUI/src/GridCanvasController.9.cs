@@ -83,7 +83,7 @@ internal sealed partial class GridCanvasController
         if (Input.IsMouseButtonPressed(MouseButton.Left)
             || Input.IsMouseButtonPressed(MouseButton.Right)
             || Input.IsMouseButtonPressed(MouseButton.Middle))
-            HandlePointerMotion(GetLocalMousePosition());
+            HandlePointerMotion(_host.GetLocalMousePosition());
 
         // Dragging to the window edge pans the canvas.
         if (!Builder.ExternalWorldView) StepDragAutoPan(delta);
@@ -110,7 +110,7 @@ internal sealed partial class GridCanvasController
                 _movingPart = false;
                 _resizingTank = false;
                 // The panel is placed from the press point converted to global canvas coordinates.
-                var global = GetGlobalTransformWithCanvas() * _pendingPartPressPos;
+                var global = _host.GetGlobalTransformWithCanvas() * _pendingPartPressPos;
                 Builder.ShowPartInfo(info, global, onPart);
                 // One long-press, one panel.
                 _pendingPartInfoShown = true;
@@ -615,7 +615,7 @@ internal sealed partial class GridCanvasController
         // coordinates.
         bool embedded = _host.GetGlobalTransform().Rotation != 0f;
         Vector2 winPoint = embedded ? ToGlobal(pointer.Value) : pointer.Value;
-        Vector2 winSize = embedded ? _host.GetViewportRect().Size : Size;
+        Vector2 winSize = embedded ? _host.GetViewportRect().Size : _host.Size;
         // Without desktop auto-pan, a pointer off the canvas never pans.
         if (!_desktopPartDragAutoPan)
         {
@@ -649,7 +649,7 @@ internal sealed partial class GridCanvasController
             QueuePanRedraw();
             return;
         }
-        QueueRedraw();
+        _host.QueueRedraw();
     }
 
     /// <summary>
@@ -719,7 +719,7 @@ internal sealed partial class GridCanvasController
         // A first-sight entry does not count as movement. Here only a change of blueprint or
         // catalog generation clears this flag again.
         _deploySettled = !any;
-        if (any) QueueRedraw();   // authors the deploy fold list (parts layer)
+        if (any) _host.QueueRedraw();   // authors the deploy fold list (parts layer)
     }
 
     /// <summary>
@@ -778,7 +778,7 @@ internal sealed partial class GridCanvasController
             foreach (var id in _deployPruneScratch) _cabinLightFractions.Remove(id);
         }
         _cabinLightsSettled = !any;
-        if (any) QueueRedraw();   // authors the deploy fold list (parts layer)
+        if (any) _host.QueueRedraw();   // authors the deploy fold list (parts layer)
     }
 
     #endregion

@@ -5,7 +5,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Engine.Audio;
-using GarleZa.UI.Theming;
 
 namespace GarleZa.UI;
 
@@ -209,7 +208,7 @@ internal sealed partial class GridCanvasController
              if (!bp.HasFrames || frameId == active) return Transform2D.Identity;
              // Every cached transform is in screen space, so any change of blueprint, pan, zoom,
              // canvas size or active frame drops the whole cache.
-             var key = (bp, _panCells, _zoom, Size, active);
+             var key = (bp, _panCells, _zoom, _host.Size, active);
              if (!key.Equals(_frameXfKey))
              {
                 _frameXfCache.Clear();
@@ -259,7 +258,7 @@ internal sealed partial class GridCanvasController
                 Vec2D moved = to.ApplyInverse(from.Apply(new Vec2D(pv.Item1, pv.Item2)));
                 _turnPivotMetres = (moved.X, moved.Y);
             }
-            QueueRedraw();
+            _host.QueueRedraw();
         }
 				private Vector2 FromGlobal(Vector2 global) => _host.GetGlobalTransform().AffineInverse() * global;
         private Vector2 ToGlobal(Vector2 local) => _host.GetGlobalTransform() * local;
@@ -279,7 +278,7 @@ internal sealed partial class GridCanvasController
             }
             return new Godot.Rect2(FromGlobal(global.GetCenter()) - size * 0.5f, size);
         }
-        private Rect2 VisibleCanvasRect() => _host.GetGlobalTransform().Rotation == 0f ? new Rect2(Vector2.Zero, Size) : FromGlobal(_host.GetViewportRect());
+        private Rect2 VisibleCanvasRect() => _host.GetGlobalTransform().Rotation == 0f ? new Rect2(Vector2.Zero, _host.Size) : FromGlobal(_host.GetViewportRect());
 
         /// <summary>Keeps active touches attached while the canvas's parent rotates it underneath the fingers.</summary>
         private void RebaseTouchPoints(bool toGlobal)
@@ -323,7 +322,7 @@ internal sealed partial class GridCanvasController
             _sectionGesture = SectionGesture.None;
             _sectionMoved = false;
             _sectionPreviewXf = Transform2D.Identity;
-            QueueRedraw();
+            _host.QueueRedraw();
         }
 
 

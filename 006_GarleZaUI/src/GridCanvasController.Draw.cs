@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using Godot;
 using GarleZa.Core.Sim;
 using Font = Godot.Font;
-using GarleZa.Content;
 using GarleZa.Core;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Random;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Rocket.Parts;
@@ -177,7 +175,7 @@ internal sealed partial class GridCanvasController
         // to the painter.
         DecalDraw.DrawPreview((CanvasItem)_host, asset, rect, asset.DefaultWidthCells, asset.DefaultHeightCells,
             asset.DefaultRotation, 0.45f, asset.PlacementTintArgb(Builder.ShapeTintArgb));
-        DrawRect(rect, AppTheme.WithA(GizmoAccent, 0.7f), false, SizeArrowHaloWidth);
+        _drawTarget.DrawRect(rect, AppTheme.WithA(GizmoAccent, 0.7f), false, SizeArrowHaloWidth);
 
         // Mirrored echo where the builder mirrors the drop.
         if (Builder.TryGetDecalMirrorPlacement(asset, cx, cy, out long mirrorCx))
@@ -189,7 +187,7 @@ internal sealed partial class GridCanvasController
             DecalDraw.DrawPreview((CanvasItem)_host, asset, mirrorRect, asset.DefaultWidthCells, asset.DefaultHeightCells,
                 (4 - asset.DefaultRotation) % 4, OverlapPartAlpha,
                 asset.PlacementTintArgb(Builder.ShapeTintArgb), shapeMirrored: true);
-            DrawRect(mirrorRect, AppTheme.WithA(GizmoAccent, 0.5f), false, SizeArrowHaloWidth);
+            _drawTarget.DrawRect(mirrorRect, AppTheme.WithA(GizmoAccent, 0.5f), false, SizeArrowHaloWidth);
         }
     }
 
@@ -308,7 +306,7 @@ internal sealed partial class GridCanvasController
         int onlyIndex = -1)
     {
         float pxPerCell = BasePxPerCell * _zoom;
-        var centre = Size;
+        var centre = _host.Size;
         float cx = centre.X * 0.5f, cy = centre.Y * 0.5f;
         // Cell → canvas: zoom, Y flipped, panned about the centre.
         var basis = new Transform2D(
@@ -385,7 +383,7 @@ internal sealed partial class GridCanvasController
         var def = part == null ? null : PartCatalog.Resolve(part);
         if (part == null || def == null) return false;
         var cellRect = PartDrawRect(part, def);
-        var c2g = GetGlobalTransformWithCanvas();
+        var c2g = _host.GetGlobalTransformWithCanvas();
         var itemG = c2g * FrameXfOf(part.FrameId);
         // All four corners are transformed because the frame may rotate the part, and the box must
         // enclose the turned rect.
@@ -451,13 +449,13 @@ internal sealed partial class GridCanvasController
                             : (hot ? AppTheme.AccentBright : AppTheme.Accent);
 
         // Halo + translucent canvas fill + hover tint + ring.
-        DrawCircle(centre, r + AppTheme.S(SizeArrowHaloWidth),
+        _drawTarget.DrawCircle(centre, r + AppTheme.S(SizeArrowHaloWidth),
             AppTheme.WithA(AppTheme.Canvas, 0.55f), true, -1f, true);
-        DrawCircle(centre, r, AppTheme.WithA(AppTheme.Canvas, WindowGlowGain), true, -1f, true);
-        if (hot || held) DrawCircle(centre, r, AppTheme.WithA(AppTheme.Accent, 0.14f), true, -1f, true);
+        _drawTarget.DrawCircle(centre, r, AppTheme.WithA(AppTheme.Canvas, WindowGlowGain), true, -1f, true);
+        if (hot || held) _drawTarget.DrawCircle(centre, r, AppTheme.WithA(AppTheme.Accent, 0.14f), true, -1f, true);
         float ringW = Math.Max(1f, AppTheme.S(SizeArrowHaloWidth));
         // The radius is inset by half the stroke so the ring's outer edge lies on r.
-        DrawCircle(centre, r - ringW * 0.5f, colour, false, ringW, true);
+        _drawTarget.DrawCircle(centre, r - ringW * 0.5f, colour, false, ringW, true);
 
         // The chevron, pointing in the step direction.
         float arm = r * SizeArrowChevronArm;
@@ -465,7 +463,7 @@ internal sealed partial class GridCanvasController
         // 5.5 left, so it points right.
         float tipX = centre.X + direction * arm * 0.55f;
         float baseX = centre.X - direction * arm * 0.55f;
-        DrawPolyline(new[]
+        _drawTarget.DrawPolyline(new[]
         {
             new Vector2(baseX, centre.Y - arm),
             new Vector2(tipX, centre.Y),
@@ -540,14 +538,14 @@ internal sealed partial class GridCanvasController
         // Example: rotation 1 plus 30 degrees gives 120 degrees, about 2.094 rad.
         float theta = rotation * Mathf.Pi / 2f + (float)(freeAngleDeg * Math.PI / 180.0);
         float cos = (float)Math.Cos(theta), sin = (float)Math.Sin(theta);
-        DrawSetTransformMatrix(new Transform2D(new Vector2(cos * pxPerCell, sin * pxPerCell),
+        _drawTarget.DrawSetTransformMatrix(new Transform2D(new Vector2(cos * pxPerCell, sin * pxPerCell),
             new Vector2(-sin * pxPerCell, cos * pxPerCell), new Vector2(cx, cy)));
         // Only unwarped parts take the exact huge-part outline.
         if (!PartWarp.HasWarp(cornerOffsets)
             && Engine.HugePartRaster.Needed(baseW, baseH, pxPerCell))
         {
             // Huge parts: an exact double-precision outline instead of the matrix above.
-            DrawSetTransformMatrix(Transform2D.Identity);
+            _drawTarget.DrawSetTransformMatrix(Transform2D.Identity);
             var (cxCells, cyCells) = CellRectCentre(gx, gy, rotation, w, h);
             var screen = ExactOutlineBasis(cxCells, cyCells, theta, pxPerCell);
             DrawExactRectOutline(screen, baseW, baseH, colour, width);
@@ -563,7 +561,7 @@ internal sealed partial class GridCanvasController
             // A mirrored part flips the quad's X.
             if (mirrored)
                 for (int i = 0; i < quad.Length; i++) quad[i] = new Vector2(-quad[i].X, quad[i].Y);
-            DrawPolyline(new[] { quad[0], quad[1], quad[2], quad[3], quad[0] }, colour, w2);
+            _drawTarget.DrawPolyline(new[] { quad[0], quad[1], quad[2], quad[3], quad[0] }, colour, w2);
         }
         else
         {
@@ -572,9 +570,9 @@ internal sealed partial class GridCanvasController
                                     baseW - w2, baseH - w2);
             // If the stroke is wider than the part, nothing is drawn.
             if (outline.Size.X > 0 && outline.Size.Y > 0)
-                DrawRect(outline, colour, false, w2);
+                _drawTarget.DrawRect(outline, colour, false, w2);
         }
         // This restores identity for the draws that follow.
-        DrawSetTransformMatrix(Transform2D.Identity);
+        _drawTarget.DrawSetTransformMatrix(Transform2D.Identity);
     }
 }

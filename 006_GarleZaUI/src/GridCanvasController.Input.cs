@@ -35,7 +35,7 @@ internal sealed partial class GridCanvasController
             // The slop is measured in viewport pixels, so the local position is first mapped
             // through the canvas transform. Once the pointer moves past the slop, the size-arrow
             // press becomes a pan.
-            var movedPx = (GetGlobalTransformWithCanvas() * position)
+            var movedPx = (_host.GetGlobalTransformWithCanvas() * position)
                 .DistanceTo(_sizeArrowPressViewportPos);
             if (movedPx > _sizeArrowSlopPx)
             {
@@ -656,13 +656,13 @@ internal sealed partial class GridCanvasController
                 || HitTestPartSizeGizmo(position) != RectGizmoHandle.None
                 || HitTestGroupScaleGizmo(position) != RectGizmoHandle.None
                 || HitTestDecalGroupScaleGizmo(position) != RectGizmoHandle.None
-                || HitTestDecalGizmo(position) != DecalGizmoHandle.None);
-        MouseDefaultCursorShape = overSizeHandle ? CursorShape.PointingHand
+                || HitTestDecalGizmo(position) != RectGizmoHandle.None);
+        _host.MouseDefaultCursorShape = overSizeHandle ? Control.CursorShape.PointingHand
             : (Builder.IsDecalDrawModeActive && !_paintPointerDown
                 && Builder.PaintLayerIfCreated is { } paintLayer
                 && (paintLayer.Tools.ToolUsesBrush || Builder.EyedropperArmed)
-                    ? CursorShape.Cross
-                    : CursorShape.Arrow);
+                    ? Control.CursorShape.Cross
+                    : Control.CursorShape.Arrow);
 
         bool resizingDrag = _movingDecal || _resizingDecal || _rotatingDecal
             || _distortingDecal || _resizingPartFree || _distortingPart || _scalingGroup || _paintPointerDown
@@ -681,7 +681,7 @@ internal sealed partial class GridCanvasController
         }
         else
         {
-            QueueRedraw();
+            _host.QueueRedraw();
         }
     }
 

@@ -2,17 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Godot;
-using GarleZa.Foundation;
-using GarleZa.Presentation;
-using GarleZa.RenderingKit;
-using GarleZa.UiComponents;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
-using GarleZa.Engine.Rendering;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 
@@ -297,7 +291,7 @@ internal sealed partial class GridCanvasController
                 return;
             }
         }
-        QueueRedraw();
+        _host.QueueRedraw();
     }
 
     /// Commits the gesture as one step; an unmoved move or pivot press taps the part under it instead.
@@ -318,7 +312,7 @@ internal sealed partial class GridCanvasController
                 var tapped = PickPartAtScreen(_sectionPressPos, false, false, false, false);
                 if (tapped != null) TapPart(tapped.InstanceId);
             }
-            QueueRedraw();
+            _host.QueueRedraw();
             return;
         }
 
@@ -344,7 +338,7 @@ internal sealed partial class GridCanvasController
                 }
                 break;
         }
-        QueueRedraw();
+        _host.QueueRedraw();
     }
 
     private bool SelectionHasGridPart()
@@ -362,7 +356,7 @@ internal sealed partial class GridCanvasController
         // For example, gx = 3 with a footprint width of 2 puts the centre at cell 4.
         double sx = gx + fw * 0.5;
         double sy = gy + fh * 0.5;
-        var s = Size; float unit = BasePxPerCell * _zoom;
+        var s = _host.Size; float unit = BasePxPerCell * _zoom;
         // Cell Y grows upwards and screen Y downwards. The view centre sits at `_panCells`.
         var hingePos = new Vector2((float)(s.X * 0.5 + (sx - _panCells.X) * unit),
             (float)(s.Y * 0.5 - (sy - _panCells.Y) * unit));

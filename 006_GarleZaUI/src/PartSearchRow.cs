@@ -1,9 +1,6 @@
 using Godot;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.PresentationModel.UiModels;
-using GarleZa.RuntimeNative;
-using GarleZa.UI.Theme;
 
 namespace GarleZa.UI;
 

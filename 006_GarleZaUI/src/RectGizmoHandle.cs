@@ -1,6 +1,5 @@
 using Godot;
 using GarleZa.Engine;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
@@ -449,28 +448,28 @@ public partial class HeatWarningPanel : Control
         {
             return def.Category switch
             {
-                PartCategory.Pod => Loc.T("Pod"),
-                PartCategory.Habitat => Loc.T("Habitat"),
-                PartCategory.Tank => Loc.T("Tank"),
-                PartCategory.Engine => Loc.T("Engine"),
+                PartCategory.Command => Loc.T("Pod"),
+                PartCategory.Habitation => Loc.T("Habitat"),
+                PartCategory.Fuel => Loc.T("Tank"),
+                PartCategory.Propulsion => Loc.T("Engine"),
                 PartCategory.Rcs => Loc.T("RCS"),
                 PartCategory.SolarPanel => Loc.T("Solar panel"),
-                PartCategory.DockingPort => Loc.T("Dock"),
+                PartCategory.Docking => Loc.T("Dock"),
                 PartCategory.Grabber => Loc.T("Grabber"),
                 PartCategory.Joint => Loc.T("Joint"),
-                PartCategory.Chute => Loc.T("Chute"),
+                PartCategory.Recovery => Loc.T("Chute"),
                 PartCategory.Wheel => Loc.T("Wheel"),
-                PartCategory.Battery => Loc.T("Battery"),
-                PartCategory.Shield => Loc.T("Shield"),
+                PartCategory.Power => Loc.T("Battery"),
+                PartCategory.HeatShield => Loc.T("Shield"),
                 PartCategory.Rope => Loc.T("Rope"),
                 PartCategory.Fairing => Loc.T("Fairing"),
-                PartCategory.Decoupler => Loc.T("Decoupler"),
+                PartCategory.Separator => Loc.T("Decoupler"),
                 PartCategory.Fin => Loc.T("Fin"),
-                PartCategory.Wing => Loc.T("Wing"),
+                PartCategory.Aero => Loc.T("Wing"),
                 PartCategory.Bomb => Loc.T("Bomb"),
-                PartCategory.FlightTerminationSystem => Loc.T("FTS"),
+                PartCategory.FlightTermination => Loc.T("FTS"),
                 PartCategory.Drill => Loc.T("Drill"),
-                PartCategory.Weapon => Loc.T("Weapon"),
+                PartCategory.Laser => Loc.T("Weapon"),
                 PartCategory.Sail => Loc.T("Sail"),
                 _ => Loc.T(entry.Name),
             };
@@ -488,28 +487,28 @@ public partial class HeatWarningPanel : Control
         {
             return def.Category switch
             {
-                PartCategory.Pod => Loc.T("POD"),
-                PartCategory.Habitat => Loc.T("HABITAT"),
-                PartCategory.Tank => Loc.T("TANK"),
-                PartCategory.Engine => Loc.T("ENGINE"),
+                PartCategory.Command => Loc.T("POD"),
+                PartCategory.Habitation => Loc.T("HABITAT"),
+                PartCategory.Fuel => Loc.T("TANK"),
+                PartCategory.Propulsion => Loc.T("ENGINE"),
                 PartCategory.Rcs => Loc.T("RCS"),
                 PartCategory.SolarPanel => Loc.T("SOLAR PANEL"),
-                PartCategory.DockingPort => Loc.T("DOCK"),
+                PartCategory.Docking => Loc.T("DOCK"),
                 PartCategory.Grabber => Loc.T("GRABBER"),
                 PartCategory.Joint => Loc.T("JOINT"),
-                PartCategory.Chute => Loc.T("CHUTE"),
+                PartCategory.Recovery => Loc.T("CHUTE"),
                 PartCategory.Wheel => Loc.T("WHEEL"),
-                PartCategory.Battery => Loc.T("BATTERY"),
-                PartCategory.Shield => Loc.T("SHIELD"),
+                PartCategory.Power => Loc.T("BATTERY"),
+                PartCategory.HeatShield => Loc.T("SHIELD"),
                 PartCategory.Rope => Loc.T("ROPE"),
                 PartCategory.Fairing => Loc.T("FAIRING"),
-                PartCategory.Decoupler => Loc.T("DECOUPLER"),
+                PartCategory.Separator => Loc.T("DECOUPLER"),
                 PartCategory.Fin => Loc.T("FIN"),
-                PartCategory.Wing => Loc.T("WING"),
+                PartCategory.Aero => Loc.T("WING"),
                 PartCategory.Bomb => Loc.T("BOMB"),
-                PartCategory.FlightTerminationSystem => Loc.T("FTS"),
+                PartCategory.FlightTermination => Loc.T("FTS"),
                 PartCategory.Drill => Loc.T("DRILL"),
-                PartCategory.Weapon => Loc.T("WEAPON"),
+                PartCategory.Laser => Loc.T("WEAPON"),
                 PartCategory.Sail => Loc.T("SAIL"),
                 _ => Loc.T(entry.Name).ToUpperInvariant(),
             };

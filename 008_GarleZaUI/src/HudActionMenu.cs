@@ -57,7 +57,7 @@ public sealed partial class HudActionMenu : Control
                 Width = width * 0.8f,
                 // The panel handles outside presses itself: a clean tap
                 // dismisses, a drag across to the map does not.
-                Outside = DeckContextPanel.OutsidePress.DismissDragTolerant,
+                Outside = DeckContextPanel.OutsidePress.CloseOnTap,
             };
             _panel.Closed += OnPanelClosed;
             _columns.AddThemeConstantOverride("separation",

@@ -70,7 +70,7 @@ public static class HudShareCodeDialog
 
 			// Clears any error left by an earlier bad code.
 			modal.SetStatus("", true);
-			preview.AddChild(UiKit.SectionLabel(Loc.T("THIS CODE HOLDS"), accent: false));
+			preview.AddChild(UiKit.SectionLabel(Loc.T("THIS CODE HOLDS")));
 			var facts = HudLayoutSummary.Describe(decoded);
 			preview.AddChild(UiKit.FactsGrid(facts.ToArray()));
 		};

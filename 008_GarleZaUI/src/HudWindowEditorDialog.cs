@@ -38,7 +38,7 @@ public static class HudWindowEditorDialog
         HudServices services, Action<CustomInstrumentDef> save, Action? delete)
     {
         var modal = UiModal.Open(host,
-            existing == null ? Loc.T("NEW WINDOW") : Loc.T("EDIT WINDOW"), 600, scrollable: true);
+            existing == null ? Loc.T("NEW WINDOW") : Loc.T("EDIT WINDOW"), 600);
 
         // Body must exist before Rebuild fills it, and Load must run before Rebuild so the cards
         // reflect the drafts.
@@ -87,7 +87,7 @@ public static class HudWindowEditorDialog
                 // open.
                 modal.SetStatus(problems.Count == 1
                     ? Loc.T(problems[0])
-                    : Loc.F("{0} ({1} more to fix)", Loc.T(problems[0]), problems.Count - 1), error: true);
+                    : Loc.F("{0} ({1} more to fix)", Loc.T(problems[0]), problems.Count - 1), problem: true);
                 return;
             }
             save(def);
@@ -197,7 +197,7 @@ public static class HudWindowEditorDialog
                     Stat = draft.Stat,
                     Label = label.Length > 0 ? label : null,
                 },
-                CustomRowKind.Note => new CustomInstrumentRow
+                CustomRowKind.Text => new CustomInstrumentRow
                 {
                     Kind = draft.Kind,
                     Text = Clean(draft.Text, 200),
@@ -226,8 +226,8 @@ public static class HudWindowEditorDialog
                 // An empty label keeps the action's own, as the line editor's placeholder said.
                 Label = label.Length > 0 ? label : HudActionText.DefaultLabel(draft.Action, draft.Target, draft.Signal),
                 Action = draft.Action,
-                WarpTarget = draft.Action == HudActionKind.Warp ? draft.Target : null,
-                Signal = draft.Action == HudActionKind.Program ? Clean(draft.Signal, 64) : null,
+                WarpTarget = draft.Action == HudActionKind.WarpTo ? draft.Target : null,
+                Signal = draft.Action == HudActionKind.ProgramSignal ? Clean(draft.Signal, 64) : null,
             });
         }
 
@@ -295,7 +295,7 @@ public static class HudWindowEditorDialog
         foreach (var (kind, caption) in new[]
         {
             (CustomRowKind.Stat, Loc.T("ADD STAT")), (CustomRowKind.Formula, Loc.T("ADD FORMULA")),
-            (CustomRowKind.Bar, Loc.T("ADD BAR")), (CustomRowKind.Note, Loc.T("ADD NOTE")),
+            (CustomRowKind.Bar, Loc.T("ADD BAR")), (CustomRowKind.Text, Loc.T("ADD NOTE")),
         })
         {
             var button = UiKit.OutlinedButton(caption, () =>
@@ -304,7 +304,7 @@ public static class HudWindowEditorDialog
                 if (kind == CustomRowKind.Stat)
                 {
                     // A new stat row starts with a stat chosen, so it is never saved without one.
-                    draft.Stat = ReadoutStat.CommandedThrottle;
+                    draft.Stat = ReadoutStat.Throttle;
                 }
                 if (kind == CustomRowKind.Bar)
                 {
@@ -434,7 +434,7 @@ public static class HudWindowEditorDialog
                 fields.AddChild(Field(draft.Label, Loc.T("Label (optional, the stat's own name otherwise)"),
                     32, s => draft.Label = s));
                 break;
-            case CustomRowKind.Note:
+            case CustomRowKind.Text:
                 fields.AddChild(Field(draft.Text, Loc.T("A note shown in the window"),
                     200, s => draft.Text = s));
                 break;
@@ -506,7 +506,7 @@ public static class HudWindowEditorDialog
         var action = UiKit.OutlinedButton(Loc.T(HudActionText.ActionName(draft.Action)).ToUpperInvariant(),
             () => PickAction(editor, draft), icon: LucideIcons.ChevronDown);
         line.AddChild(action);
-        if (draft.Action == HudActionKind.Warp)
+        if (draft.Action == HudActionKind.WarpTo)
         {
             var targetCaption = draft.Target is { } target
                 ? Loc.T(HudActionText.TargetCaption(target))
@@ -515,7 +515,7 @@ public static class HudWindowEditorDialog
                 () => PickTarget(editor, draft), icon: LucideIcons.ChevronDown));
         }
         fields.AddChild(line);
-        if (draft.Action == HudActionKind.Program)
+        if (draft.Action == HudActionKind.ProgramSignal)
         {
             fields.AddChild(Field(draft.Signal, Loc.T("The program button's name, as in Mission Lab"),
                 64, s => draft.Signal = s));
@@ -534,7 +534,7 @@ public static class HudWindowEditorDialog
             MaxLength = maxLength,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        UiKit.ApplyLineEdit(field, new Vector2(0, 40), 13, expand: true);
+        UiKit.ApplyLineEdit(field, new Vector2(0, 40), 13);
         field.TextChanged += value => changed(value);
         return field;
     }
@@ -652,7 +652,7 @@ public static class HudWindowEditorDialog
     // ----- pickers -----
 
     private static UiModal Picker(Editor editor, string title)
-        => UiModal.Open(editor.Modal.GetParent(), title, 480, scrollable: true);
+        => UiModal.Open(editor.Modal.GetParent(), title, 480);
 
     /// <summary>A stat to read: its group as a header, its name, its example reading, its definition as tip text.</summary>
     private static void PickStat(Editor editor, RowDraft draft)
@@ -697,7 +697,7 @@ public static class HudWindowEditorDialog
             }
             var name = ProgramFormula.SensorName(kind);
             var type = ProgramSensorTypes.TypeOf(kind);
-            var unit = type.Kind == ProgramValueKind.Bool ? Loc.T("yes/no") : ProgramUnitDisplay.Suffix(type.Unit).Trim();
+            var unit = type.Kind == ProgramValueKind.Boolean ? Loc.T("yes/no") : ProgramUnitDisplay.Suffix(type.Unit).Trim();
             var row = UiKit.LinkRow(name, () =>
             {
                 modal.Close();
@@ -757,7 +757,7 @@ public static class HudWindowEditorDialog
             modal.Content.AddChild(UiKit.LinkRow(Loc.T(HudActionText.ActionName(action)), () =>
             {
                 draft.Action = chosen;
-                if (chosen == HudActionKind.Warp)
+                if (chosen == HudActionKind.WarpTo)
                 {
                     // Keeps a target picked earlier; otherwise periapsis becomes the default.
                     draft.Target ??= HudEventKind.Periapsis;

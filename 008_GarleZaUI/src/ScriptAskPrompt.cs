@@ -127,14 +127,14 @@ internal sealed class ScriptAskPrompt
         }
         // Every answer path reads this local, in program units. A bool is carried as 1 or 0.
         double value = request.Current;
-        if (request.Type.Kind == ProgramValueKind.Bool)
+        if (request.Type.Kind == ProgramValueKind.Boolean)
         {
             modal.Content.AddChild(UiKit.ToggleRow(request.Label, value != 0, enabled => value = enabled ? 1 : 0));
         }
         else
         {
             var unit = request.Type.Unit;
-            if (unit != ProgramUnit.None)
+            if (unit != ProgramUnit.Scalar)
                 modal.Content.AddChild(UiKit.SectionLabel(T(ProgramUnitDisplay.Label(unit)).ToUpperInvariant()));
             var input = new SpinBox
             {

@@ -97,7 +97,7 @@ public partial class ScriptStatusPanel : Control
         var head = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore, SizeFlagsHorizontal = SizeFlags.ExpandFill };
         head.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(6)));
         outer.AddChild(head);
-        _title = DeckLabel(Loc.T("AUTOMATION"), true, AppTheme.Type.Xs, AppTheme.Deck.Title);
+        _title = DeckLabel(Loc.T("AUTOMATION"), true, AppTheme.FontCaption, AppTheme.Deck.Title);
         _title.VerticalAlignment = VerticalAlignment.Center;
         _title.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         head.AddChild(_title);
@@ -107,7 +107,7 @@ public partial class ScriptStatusPanel : Control
         TouchTapHandler.Attach(_close, ClosePanel);
         head.AddChild(_close);
 
-        _subtitle = DeckLabel("", false, AppTheme.Type.Sm, AppTheme.Deck.Label);
+        _subtitle = DeckLabel("", false, AppTheme.FontSmall, AppTheme.Deck.Label);
         outer.AddChild(_subtitle);
         outer.AddChild(new DeckRule { Vertical = false });
 
@@ -160,10 +160,10 @@ public partial class ScriptStatusPanel : Control
             root.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.Deck.S(2)));
             var head = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
             head.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.Deck.S(16)));
-            var name = DeckLabel("", false, AppTheme.Type.Sm, AppTheme.Deck.Label);
+            var name = DeckLabel("", false, AppTheme.FontSmall, AppTheme.Deck.Label);
             name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             head.AddChild(name);
-            var value = DeckLabel("", false, AppTheme.Type.Md, AppTheme.Deck.Ink);
+            var value = DeckLabel("", false, AppTheme.FontMedium, AppTheme.Deck.Ink);
             value.HorizontalAlignment = HorizontalAlignment.Right;
             head.AddChild(value);
             root.AddChild(head);
@@ -201,7 +201,7 @@ public partial class ScriptStatusPanel : Control
             if (numberKey != row.Key)
             {
                 row.Key = numberKey;
-                HudValueFormat.Format(value, type, null, out var number, out var unit);
+                HudValueFormat.Format(value, type, null, null, out var number, out var unit);
                 // An empty unit shows the number alone, with no trailing space.
                 row.Value.Text = unit.Length > 0 ? number + " " + unit : number;
             }
@@ -235,7 +235,7 @@ public partial class ScriptStatusPanel : Control
     /// <summary>The authored color as a lamp; Gray, and colours without a deck shade, light
     /// none.</summary>
     static Color LampOf(ProgramColor color) =>
-        color == ProgramColor.Gray ? Colors.Transparent : ProgramColorStyle.DeckOf(color) ?? Colors.Transparent;
+        color == ProgramColor.Grey ? Colors.Transparent : ProgramColorStyle.DeckOf(color) ?? Colors.Transparent;
 
     /// <summary>Modals open on this panel's parent, else on the current scene.</summary>
     Node ModalHost() => GetParent() ?? (GetTree().CurrentScene as Node ?? this);
@@ -342,7 +342,7 @@ public partial class ScriptStatusPanel : Control
                 // automation type gets no take-over request.
                 if (automation is not (ProgramRunner or FlightProgramRunner)) return;
                 Simulator.Input.ProgramTakeOverRequested = true;
-            }, danger: false);
+            }, destructive: false);
     }
 
     /// <summary>Restart a completed program by sending it the <c>rf:reboot</c> signal. The button
@@ -369,7 +369,7 @@ public partial class ScriptStatusPanel : Control
         if (Runner is not FlightProgramRunner runner) return;
         // Non-blocking: flight and map actions stay clickable under the sheet.
         var modal = UiModal.OpenNonBlocking(ModalHost(), Loc.T("PROGRAM VALUES"), 440f, true,
-            UiModal.Placement.ScreenCenter, ValuesContentHeightFraction, null, ValuesContentHeightFraction);
+            UiModal.Placement.Center, ValuesContentHeightFraction, null, ValuesContentHeightFraction);
         if (AppTheme.IsMobile)
             modal.KeepClearOfRightEdge(FlightHudRail.InstrumentRightInsetPx());
         modal.UseCompactHeaderSpacing();
@@ -379,7 +379,7 @@ public partial class ScriptStatusPanel : Control
         // Rows built for an earlier sheet are dropped, so new rows get created inside this sheet's
         // content.
         _valueRows.Clear();
-        _valuesEmpty = UiKit.SansLabel(Loc.T("This program has no variables or parameters."), AppTheme.Type.Xs, AppTheme.TextSecondary);
+        _valuesEmpty = UiKit.SansLabel(Loc.T("This program has no variables or parameters."), AppTheme.FontCaption, AppTheme.TextSecondary);
         modal.Content.AddChild(_valuesEmpty);
         FillValues(runner);
     }
@@ -412,11 +412,11 @@ public partial class ScriptStatusPanel : Control
         {
             var row = new HBoxContainer();
             row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
-            var name = UiKit.SansLabel("", AppTheme.Type.Xs, AppTheme.TextSecondary);
+            var name = UiKit.SansLabel("", AppTheme.FontCaption, AppTheme.TextSecondary);
             name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             name.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             row.AddChild(name);
-            var value = UiKit.MonoLabel("", AppTheme.Type.Xs, AppTheme.TextPrimary);
+            var value = UiKit.MonoLabel("", AppTheme.FontCaption, AppTheme.TextPrimary);
             value.HorizontalAlignment = HorizontalAlignment.Right;
             row.AddChild(value);
             modal.Content.AddChild(row);
@@ -494,7 +494,7 @@ public partial class ScriptStatusPanel : Control
                 () => _programInputs.EnqueueSignal(World?.ActiveVesselId, Runner, name));
             var color = visual.ButtonColor(i);
             button.Lamp = LampOf(color);
-            button.Muted = color == ProgramColor.Gray;
+            button.Muted = color == ProgramColor.Grey;
             // A published label replaces the authored name on the key.
             var text = visual.ButtonText(i);
             if (text is not null) button.Text = text.ToUpperInvariant();
@@ -525,7 +525,7 @@ public partial class ScriptStatusPanel : Control
             {
                 row.Color = color;
                 row.Button.Lamp = LampOf(color);
-                row.Button.Muted = color == ProgramColor.Gray;
+                row.Button.Muted = color == ProgramColor.Grey;
             }
             var text = visual.ButtonText(i);
             if (text != row.Text)
@@ -588,7 +588,7 @@ public partial class ScriptStatusPanel : Control
         if (LinkLocked || Runner is not FlightProgramRunner flight || flight.Completed) return;
         var program = flight.Program;
         var modal = UiModal.Open(ModalHost(), Loc.T("ADJUST PROGRAM"), 440f);
-        var hint = UiKit.BodyLabel(Loc.T("Changes apply to this flight while the program runs."), AppTheme.Type.Xs, AppTheme.TextSecondary);
+        var hint = UiKit.BodyLabel(Loc.T("Changes apply to this flight while the program runs."), AppTheme.FontCaption, AppTheme.TextSecondary);
         hint.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         modal.Content.AddChild(hint);
         // current is the value snapshot taken at open; values holds the edits. Both key on the
@@ -610,7 +610,7 @@ public partial class ScriptStatusPanel : Control
                 continue;
             }
             var unit = parameter.Type.Unit;
-            modal.Content.AddChild(UiKit.SectionLabel(unit == ProgramUnit.Unitless
+            modal.Content.AddChild(UiKit.SectionLabel(unit == ProgramUnit.Scalar
                 ? parameter.Label.ToUpperInvariant()
                 : Loc.F("{0}  ·  {1}", parameter.Label.ToUpperInvariant(), Loc.T(ProgramUnitDisplay.Label(unit))), hasIcon: false));
             // Spin in the display unit; open ranges get a wide finite bound.
@@ -626,7 +626,7 @@ public partial class ScriptStatusPanel : Control
                 SizeFlagsHorizontal = SizeFlags.ExpandFill,
                 SelectAllOnFocus = true,
             };
-            UiKit.ApplyLineEdit(input.GetLineEdit(), fontSize: AppTheme.Type.Md);
+            UiKit.ApplyLineEdit(input.GetLineEdit(), fontSize: AppTheme.FontMedium);
             // Edits are converted back from the display unit before they are stored.
             input.ValueChanged += value => values[name] = ProgramUnitDisplay.FromDisplay(value, unit);
             modal.Content.AddChild(input);
@@ -754,11 +754,11 @@ public partial class ScriptStatusPanel : Control
             if (i >= items.Count) continue;
             var item = items[i];
             Color stateColor = ColorFor(item.State, failed, status.Completed);
-            // Every Current item is bold, and so is the first Active item. Later Active items are
-            // not, because only an Active item sets foundCurrent; for example Active, Active,
-            // Current bolds the first and the third.
-            var bold = item.State == FlightScriptProgressState.Current || (item.State == FlightScriptProgressState.Active && !foundCurrent);
-            if (item.State == FlightScriptProgressState.Active && bold) foundCurrent = true;
+            // Every Active item is bold, and so is the first Pending item. Later Pending items are
+            // not, because only a Pending item sets foundCurrent; for example Pending, Pending,
+            // Active bolds the first and the third.
+            var bold = item.State == FlightScriptProgressState.Active || (item.State == FlightScriptProgressState.Pending && !foundCurrent);
+            if (item.State == FlightScriptProgressState.Pending && bold) foundCurrent = true;
             SetText(row.State, StateText(item.State, failed, status.Completed));
             SetText(row.Label, item.Label);
             // Detail text shows only on bold rows, and only when it has visible characters.
@@ -766,7 +766,7 @@ public partial class ScriptStatusPanel : Control
             SetVisible(row.Detail, bold && !string.IsNullOrWhiteSpace(item.Detail));
             SetFontColor(row.State, stateColor);
             // The label is drawn in ink only for the current item of a program still running.
-            SetFontColor(row.Label, item.State == FlightScriptProgressState.Current && !status.Completed ? AppTheme.Deck.Ink : AppTheme.Deck.Label);
+            SetFontColor(row.Label, item.State == FlightScriptProgressState.Active && !status.Completed ? AppTheme.Deck.Ink : AppTheme.Deck.Label);
             SetFontColor(row.Detail, AppTheme.Deck.Label);
         }
     }
@@ -878,17 +878,17 @@ public partial class ScriptStatusPanel : Control
             var root = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore, SizeFlagsHorizontal = SizeFlags.ExpandFill };
             root.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.Deck.S(8)));
             _rows.AddChild(root);
-            var st = DeckLabel("", true, AppTheme.Type.Xs, AppTheme.Deck.Unit);
+            var st = DeckLabel("", true, AppTheme.FontCaption, AppTheme.Deck.Unit);
             st.CustomMinimumSize = new Vector2(AppTheme.Deck.S(52), 0);
             st.VerticalAlignment = VerticalAlignment.Top;
             root.AddChild(st);
             var body = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore, SizeFlagsHorizontal = SizeFlags.ExpandFill };
             body.AddThemeConstantOverride("separation", 0);
             root.AddChild(body);
-            var lb = DeckLabel("", false, AppTheme.Type.Sm, AppTheme.Deck.Ink);
+            var lb = DeckLabel("", false, AppTheme.FontSmall, AppTheme.Deck.Ink);
             lb.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             body.AddChild(lb);
-            var dt = DeckLabel("", false, AppTheme.Type.Sm, AppTheme.Deck.Label);
+            var dt = DeckLabel("", false, AppTheme.FontSmall, AppTheme.Deck.Label);
             dt.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             body.AddChild(dt);
             _rowViews.Add(new RowView { Root = root, State = st, Label = lb, Detail = dt });
@@ -991,20 +991,20 @@ public partial class ScriptStatusPanel : Control
     }
 
     /// <summary>
-    /// A Current item that failed reads FAILED even after completion. Other non-Complete items read
+    /// An Active item that failed reads FAILED even after completion. Other non-Complete items read
     /// SKIPPED once the program is done, and ARMED until then.
     /// </summary>
     static string StateText(FlightScriptProgressState state, bool failed, bool completed) => state switch
     {
         FlightScriptProgressState.Complete => Loc.T("DONE"),
-        FlightScriptProgressState.Current => failed ? Loc.T("FAILED") : completed ? Loc.T("DONE") : Loc.T("NOW"),
+        FlightScriptProgressState.Active => failed ? Loc.T("FAILED") : completed ? Loc.T("DONE") : Loc.T("NOW"),
         _ => completed ? Loc.T("SKIPPED") : Loc.T("ARMED"),
     };
 
     static Color ColorFor(FlightScriptProgressState state, bool failed, bool completed) => state switch
     {
         FlightScriptProgressState.Complete => AppTheme.Deck.Label,
-        FlightScriptProgressState.Current => failed ? AppTheme.Deck.Red : completed ? AppTheme.Deck.Label : AppTheme.Deck.Green,
+        FlightScriptProgressState.Active => failed ? AppTheme.Deck.Red : completed ? AppTheme.Deck.Label : AppTheme.Deck.Green,
         _ => AppTheme.Deck.Unit,
     };
 }

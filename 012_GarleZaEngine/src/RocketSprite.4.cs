@@ -108,9 +108,9 @@ public partial class RocketSprite : Node2D
                 var until = node.Remaining > 0
                     ? EngineToggleFlashStyle.Modulate(node.Enabled, node.Remaining)
                     : GuidanceFeedbackStyle.PartTint(node.PulseElapsed);
-                // The backing fade applies only once the flash has finished.
+                // The tint takes over from a glow only once the flash has finished.
                 GuidanceFeedbackStyle.ApplyPartTint(node, until,
-                    fadeBacking: node.Remaining <= 0);
+                    force: node.Remaining <= 0);
             }
             // A playing flash sits one layer above the guidance feedback.
             int z = node.Remaining > 0 ? 6 : 5;

@@ -481,7 +481,8 @@ public static partial class PlanetArtBaker
                                 r += sample.R; g += sample.G; b += sample.B;
                             }
                             colour = new Rgb(r * inverseSamples, g * inverseSamples, b * inverseSamples);
-                            alpha = 1f;
+                            // Outside the disc the edge fades as on the single-sample path.
+                            alpha = px * px + py * py <= 1f ? 1f : OutsideRimAlpha(local, px, py);
                         }
 
                         unsafe

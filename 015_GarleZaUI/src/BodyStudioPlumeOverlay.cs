@@ -113,7 +113,7 @@ internal sealed partial class BodyStudioPlumeOverlay : Control
             // Same column the handles are drawn on: Px(ArcLiftPx) + half of Px(ArcBandPx) is 4 +
             // 1.5 = 5.5 = PinHeadRadiusPx, so pointer and dot agree. Dividing by zoom turns screen
             // pixels into world units.
-            float lift = -AppTheme.S(PinHeadRadiusPx) * k / _camera.Zoom;
+            float lift = (float)(-AppTheme.S(PinHeadRadiusPx) * k / _camera.Zoom);
             Vec2D view = new(Size.X, Size.Y);
             int hit = EditorHandleTargets.PickArcEnd(pointer,
                 Screen(body, arc.Center - arc.Width * 0.5, lift, view),
@@ -122,7 +122,7 @@ internal sealed partial class BodyStudioPlumeOverlay : Control
                 new Rect2(Vector2.Zero, Size), touch);
             // A negative result maps to the start end and a positive one to the end end; zero
             // falls through to the next arc.
-            if (hit != 0) return hit < 0 ? PlumeArcEnd.Start : PlumeArcEnd.End;
+            if (hit != 0) return hit < 0 ? PlumeArcEnd.Low : PlumeArcEnd.High;
         }
         return PlumeArcEnd.None;
     }

@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using static Godot.Control;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using static System.Globalization.CultureInfo;

@@ -141,7 +141,7 @@ internal sealed partial class BodyStudioSceneController
             _plumeGroups[gesture.Item.Index] = gesture.End == PlumeArcEnd.None
                 ? BodyStudioPlumeEditing.MovedArc(original, (original.ArcCenterRad ?? 0.0) + delta)
                 : BodyStudioPlumeEditing.ResizedArc(_plumeGroups[gesture.Item.Index], gesture.End,
-                    (original.ArcCenterRad ?? 0.0) + (gesture.End == PlumeArcEnd.Start ? -0.5 : 0.5) * original.ArcWidthRad + delta);
+                    (original.ArcCenterRad ?? 0.0) + (gesture.End == PlumeArcEnd.Low ? -0.5 : 0.5) * original.ArcWidthRad + delta);
         }
         RefreshPlumeFieldSnapshot();
         RefreshPlumeFields();

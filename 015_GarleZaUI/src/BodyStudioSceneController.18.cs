@@ -69,9 +69,7 @@ internal sealed partial class BodyStudioSceneController
     private int _plumeSampledVersion = -1;
     private double _plumeWindowStart = double.NaN;
     private double _plumeWindowSpan = 3600;
-    private int _plumeShownActive = -1;
     private int _plumeShownConsidered = -1;
-    private long _plumeShownClock = long.MinValue;
     private readonly Dictionary<string, bool> _plumeGroupOpen = new(StringComparer.Ordinal);
     private double _plumeLaunchAngle = double.NaN;
     private readonly ArtMapSlot _ringMap = new(BodyArtFile.RingProfile, "appearance.rings.profileFile");

@@ -26,7 +26,6 @@ internal sealed partial class BodyStudioSceneController
     private const double DefaultRockSizeMetres = 20d;
     private const double DefaultRockMassKg = 1000d;
     private const double DefaultRockRelativeDensity = 2d;
-    private JsonObject? _parkedGradient;
     private const string TerrainCavesPath = "terrain.caves";
     private const string FreeTracksPath = "terrain.freeTracks";
     private const string MaterialMaskPath = "terrain.materialMask";

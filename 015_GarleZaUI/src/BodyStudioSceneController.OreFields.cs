@@ -7,6 +7,7 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Maths;
 using Godot;
+using static Godot.Control;
 
 sealed partial class BodyStudioSceneController
 {

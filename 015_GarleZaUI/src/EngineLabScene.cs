@@ -27,8 +27,7 @@ public partial class EngineLabScene : Node2D
     /// <summary>The fuels the exhaust picker offers after its "same as propellant" entry.</summary>
     private static readonly FuelType[] ExhaustChoices =
     [
-        FuelType.LiquidHydrogen, FuelType.LiquidOxygen, FuelType.RP1, FuelType.LiquidMethane,
-        FuelType.MonoPropellant, FuelType.HypergolicFuel, FuelType.HypergolicOxidizer,
+        FuelType.Hydrolox, FuelType.Kerolox, FuelType.Methalox, FuelType.Hypergolic,
     ];
 
     private readonly SolarSystem _system = SolarSystem.Standard();
@@ -200,14 +199,14 @@ public partial class EngineLabScene : Node2D
 
     private void ConfigurePlumeUi()
     {
-        _gimbalToggle = UiKit.ToggleRow("Follows the gimbal", true, on =>
+        _gimbalToggle = (BaseButton)UiKit.ToggleRow("Follows the gimbal", true, on =>
         {
             EditPlume(p => p with { FollowGimbal = on });
         });
         _gimbalToggle.TooltipText = "Off pins the plume to the part while the bell swivels (a fixed vent or turbine exhaust)";
         _gimbalSlot.AddChild(_gimbalToggle);
 
-        _ownLookToggle = UiKit.ToggleRow("Own look for this plume", false, on =>
+        _ownLookToggle = (BaseButton)UiKit.ToggleRow("Own look for this plume", false, on =>
         {
             Remember();
             _style = FlamePlumeEdits.SetOwnLook(_style, _outlet, on);
@@ -400,7 +399,7 @@ public partial class EngineLabScene : Node2D
         var pulseable = _def is not null
             && ((_def.Engine is null && _def.Rcs is not null)
                 || (_def.LaunchEscape is null
-                    && LayeredEngineArtCache.For(PartArtKey.For(_def)) is not { Kind: LayeredPartKind.MainEngine }));
+                    && LayeredEngineArtCache.For(PartArtKey.For(_def)) is not { Kind: LayeredPartKind.EngineGimbal }));
         // Only an engine, never a thruster block, gets per-plume editing.
         _plumesEditable = pulseable && _def.Engine is not null;
 
@@ -791,7 +790,7 @@ public partial class EngineLabScene : Node2D
         // A handed-off preview always takes focus. Otherwise the editor's requested engine is
         // used, then the RF_LAB_ENGINE environment variable, and with none of these the first
         // engine.
-        var focusId = EngineLabHandoff.PreviewDef is not null ? PreviewCatalogId : EngineLabHandoff.FocusEngineId ?? Environment.GetEnvironmentVariable("RF_LAB_ENGINE");
+        var focusId = EngineLabHandoff.PreviewDef is not null ? PreviewCatalogId : EngineLabHandoff.FocusEngineId ?? System.Environment.GetEnvironmentVariable("RF_LAB_ENGINE");
         var focus = focusId is not null ? _engines.FindIndex(d => d.Id == focusId) : -1;
         if (focus >= 0 && _picker is not null)
         {
@@ -996,7 +995,7 @@ public partial class EngineLabScene : Node2D
         var framing = _preview is not null && _preview.Size.X > 1 && _preview.Size.Y > 1
             ? _preview.GetGlobalRect() : screen;
         // Frame the part plus three flame lengths of exhaust.
-        var plume = _def.FlameLengthMetres * 3.0;
+        var plume = _def.FlameLengthCells * GridBlueprint.GridCellMetres * 3.0;
         // For example, a 4 m part with a 2 m flame gives 4 + 6 = 10 m, and 12.5 m with the margin.
         // A 500 px tall preview then frames it at zoom 40.
         var span = (float)(_def.Height + plume) * 1.25f;
@@ -1302,7 +1301,7 @@ public partial class EngineLabScene : Node2D
 
     private void ConfigureUi()
     {
-        _overPartsToggle = UiKit.ToggleRow("Draw over the part", false, on => EditLook(look => look with { DrawOverParts = on }));
+        _overPartsToggle = (BaseButton)UiKit.ToggleRow("Draw over the part", false, on => EditLook(look => look with { DrawOverParts = on }));
         _overPartsToggle.TooltipText = "Paints the flame on top of this engine's art instead of behind it (aerospikes)";
         _overPartsSlot.AddChild(_overPartsToggle);
         ConfigurePlumeUi();
@@ -1369,13 +1368,13 @@ public partial class EngineLabScene : Node2D
     {
         AppTheme.ApplyTo(_uiRoot);
         _uiRoot.AddThemeConstantOverride("separation", 0);
-        EditorTopBarChrome.LayoutSlot(_topBarSlot, visible: true);
+        EditorTopBarChrome.LayoutSlot(_topBarSlot, true);
         EditorTopBarChrome.StylePanel(_topBar);
         _topRow.AddThemeConstantOverride(
             "separation", Mathf.RoundToInt(AppTheme.S(AppTheme.IsCompact ? 4f : 6f)));
         LucideIcons.ApplyTo(_backButton, LucideIcons.ChevronLeft);
         EditorTopBarChrome.StyleIconButton(_backButton, AppTheme.TextSecondary, 20);
-        EditorTopBarChrome.StylePad(_topPad, leadingBack: true, _backButton);
+        EditorTopBarChrome.StylePad(_topPad, true, _backButton);
         EditorTopBarChrome.StyleToolTitle(_title);
         _title.TextOverrunBehavior = TextServer.OverrunBehavior.NoTrimming;
         _title.Visible = !AppTheme.IsPortrait; // The picker already names the engine
@@ -1411,8 +1410,8 @@ public partial class EngineLabScene : Node2D
         var portrait = AppTheme.IsPortrait;
         _workspace.Vertical = portrait;
         EditorTopBarChrome.StyleDock(_dock, portrait
-            ? EditorTopBarChrome.DockEdge.PortraitBottomSheet
-            : EditorTopBarChrome.DockEdge.LandscapeRight);
+            ? EditorTopBarChrome.DockEdge.Bottom
+            : EditorTopBarChrome.DockEdge.Right);
         // In portrait the dock takes 45% of the viewport height. In landscape it is a 340 px
         // column, scaled for the screen.
         _dock.CustomMinimumSize = portrait
@@ -1433,7 +1432,7 @@ public partial class EngineLabScene : Node2D
             if (child is Label section &&
                 ((string)section.Name).StartsWith("Section", StringComparison.Ordinal))
             {
-                UiKit.ApplySectionLabel(section, primary: false);
+                UiKit.ApplySectionLabel(section);
                 // The first heading gets no gap above it, and every later heading gets 16 px to
                 // separate the sections.
                 section.CustomMinimumSize = new Vector2(0,
@@ -1469,7 +1468,7 @@ public partial class EngineLabScene : Node2D
     private void PickColor(ColorSwatchButton swatch, string title, Action<FlameColor> apply)
     {
         UiAudio.Instance?.PlayClick();
-        BuilderColorPicker.Open(GetNode("UiLayer"), title, swatch.Argb, showSwatches: false,
+        BuilderColorPicker.Open(GetNode("UiLayer"), title, swatch.Argb, false,
             argb =>
             {
                 if (argb is not { } hex)

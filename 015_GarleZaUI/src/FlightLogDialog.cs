@@ -104,9 +104,9 @@ public static class FlightLogDialog
         // Any category not listed here is coloured as Success.
         UiColor color = entry.Category switch
         {
-            FlightLogCategory.Throttle => AppTheme.TextPrimary,
-            FlightLogCategory.Staged => AppTheme.Caution,
-            FlightLogCategory.Hazard => AppTheme.DangerBright,
+            FlightLogCategory.Action => AppTheme.TextPrimary,
+            FlightLogCategory.Caution => AppTheme.Caution,
+            FlightLogCategory.Loss => AppTheme.DangerBright,
             _ => AppTheme.Success,
         };
         var text = UiKit.SansLabel(entry.Text, 12, color);

@@ -323,13 +323,6 @@ internal sealed partial class ModsScreenController
         return null;
     }
 
-    // Re-opens the draft's editor.
-    private void ReturnToDraft(string draftId)
-    {
-        var draft = FindDraft(draftId);
-        if (draft != null) ShowDraftEditor(draft);
-    }
-
     private void ShowMessage(string title, string message)
     {
         OpenPrompt(title, message, confirmLabel: GarleZa.Loc.T("OK"), confirmColor: AppTheme.AccentBright, onConfirm: null);

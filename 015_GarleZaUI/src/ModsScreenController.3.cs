@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Godot;
+using static Godot.Control;
 using GarleZa.Core;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Bodies;

@@ -19,7 +19,6 @@ namespace GarleZa.UI;
 /// </summary>
 internal sealed partial class ModsScreenController
 {
-    private ModsScreenController.DeepSkyEditorSession _deepSkyEditor;
     private const float PreviewColumnWidth = 300f;
     private const float PreviewHeight = 270f;
     private const double DialStep = 0.01;

@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using static Godot.Control;
 using GarleZa.Core.Bodies;
 
 namespace GarleZa.UI;

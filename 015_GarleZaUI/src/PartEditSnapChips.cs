@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using static Godot.Control;
 
 namespace GarleZa.UI;
 

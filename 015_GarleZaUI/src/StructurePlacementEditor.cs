@@ -526,14 +526,14 @@ public sealed partial class StructurePlacementEditor : Node2D
         // Edge to edge - see EditorTopBarChrome.LayoutSlot for why the chrome is inset
         // per-edge rather than the whole root.
         var outer = new MarginContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
-        EditorTopBarChrome.LayoutSlot(outer, topBar: true);
+        EditorTopBarChrome.LayoutSlot(outer, includeSafeTop: true);
 
         var panel = new PanelContainer();
         EditorTopBarChrome.StylePanel(panel);
         outer.AddChild(panel);
 
         var pad = new MarginContainer();
-        EditorTopBarChrome.StylePad(pad, topBar: true);
+        EditorTopBarChrome.StylePad(pad, includeSafeTop: true);
         panel.AddChild(pad);
 
         var row = new HBoxContainer();
@@ -590,7 +590,7 @@ public sealed partial class StructurePlacementEditor : Node2D
     {
         // Styled to the same theme as the top bar, docked along the bottom edge.
         var outer = new MarginContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
-        EditorTopBarChrome.LayoutSlot(outer, topBar: false);
+        EditorTopBarChrome.LayoutSlot(outer, includeSafeTop: false);
         // Zero minimum height - the children set the dock's height with their own natural size.
         outer.CustomMinimumSize = Vector2.Zero;
 
@@ -599,7 +599,7 @@ public sealed partial class StructurePlacementEditor : Node2D
         outer.AddChild(panel);
 
         var pad = new MarginContainer();
-        EditorTopBarChrome.StylePad(pad, topBar: false);
+        EditorTopBarChrome.StylePad(pad, includeSafeTop: false);
         // A small fixed padding above and below, so the fields' own row height sets the
         // height of this strip.
         int overlayPad = Mathf.RoundToInt(AppTheme.S(4f));

@@ -202,6 +202,30 @@ public sealed class ShaderOverrideStore
         TryDelete(Path.Combine(_root, name));
     }
 
+    /// <summary>Removes every stored file that Load accepts; the markers stay, and a missing directory is not an error.</summary>
+    public void DeleteAll()
+    {
+        try
+        {
+            if (!Directory.Exists(_root))
+            {
+                return;
+            }
+
+            foreach (var path in OrdinalListing.Files(_root, "*", SearchOption.TopDirectoryOnly))
+            {
+                if (IsValidName(Path.GetFileName(path)))
+                {
+                    TryDelete(path);
+                }
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            // Files deleted so far stay deleted.
+        }
+    }
+
     /// <summary>
     /// True while the suspension marker exists; setting it creates or removes
     /// the marker.

@@ -281,6 +281,21 @@ public static class PlanetLayerCost
     }
 
     /// <summary>
+    /// Whether every sample lies above the body's ground and water over their span, so the
+    /// layer shows only air there.
+    /// </summary>
+    public static bool IsAirOnly(CelestialBody body, ReadOnlySpan<Vec2D> samples)
+    {
+        if (samples.Length == 0)
+            return false;
+        double top = GroundTop(body, samples);
+        for (int i = 0; i < samples.Length; i++)
+            if (samples[i].Length <= top)
+                return false;
+        return true;
+    }
+
+    /// <summary>
     /// Mean <see cref="SampleMs"/> over precomputed body-local samples, so callers that test
     /// each sample against several bodies do the frame maths once.
     /// Empty spans answer zero.

@@ -26,6 +26,9 @@ public sealed class HudEventLog
     /// full.</summary>
     public long Dropped { get; private set; }
 
+    /// <summary>The entry at <paramref name="index"/>, oldest first; only the first <see cref="Count"/> are set.</summary>
+    public HudLogEntry this[int index] => _entries[(_start + index) % Capacity];
+
     public void Add(double simTime, double missionSeconds, string text, HudEventTone tone)
     {
         // A blank event is ignored and does not bump Revision.

@@ -32,6 +32,9 @@ public sealed class ResourceRatesSampler
     /// <summary>Groups sampled this frame.</summary>
     public int Count { get; private set; }
 
+    /// <summary>The group at <paramref name="index"/>; only the first <see cref="Count"/> are set.</summary>
+    public ref readonly ResourceGroupRow this[int index] => ref _rows[index];
+
     public double ChargeKwh { get; private set; }
     public double MaxChargeKwh { get; private set; }
     public double NetKw { get; private set; }

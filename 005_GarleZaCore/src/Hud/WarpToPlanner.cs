@@ -88,6 +88,27 @@ public static class WarpToPlanner
         world.OrbitTapWarpTargetPrimaryRel = null;
         world.OrbitTapWarpTargetPrimaryId = null;
     }
+
+    /// <summary>Whether the recorded warp target is this event's stop time, within a second.</summary>
+    public static bool IsFor(WorldState world, in HudEvent target, double burnLeadSeconds = 30.0)
+        => world.OrbitTapWarpTargetEvalTime is { } stop
+            && Math.Abs(stop - StopTime(in target, burnLeadSeconds)) <= 1.0;
+
+    /// <summary>Whether a warp target is recorded and not yet reached.</summary>
+    public static bool CanStop(WorldState world)
+        => world.OrbitTapWarpTargetEvalTime is { } stop && stop > world.EvalTime;
+
+    /// <summary>The timeline's event that the recorded warp target stops at, if any.</summary>
+    public static bool TryWantedEvent(WorldState world, HudEventTimeline timeline, double burnLeadSeconds,
+        out HudEvent wanted)
+    {
+        for (int i = 0; i < timeline.Count; i++)
+        {
+            if (IsFor(world, timeline[i], burnLeadSeconds)) { wanted = timeline[i]; return true; }
+        }
+        wanted = default;
+        return false;
+    }
     private static Vec2D? PositionAt(WorldState world, Vessel vessel, double evalTime)
     {
         double mu = world.EffectiveMu(vessel.PrimaryBody);

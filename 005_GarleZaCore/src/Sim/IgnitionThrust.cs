@@ -41,9 +41,9 @@ public static class IgnitionThrust
     }
 
     /// <summary>
-    /// The blueprint's idle-throttle drive potential. Enabled
-    /// air-breathing engines and solid motors that are not among
-    /// <see cref="VesselFuel.CoveredEngineIds"/> are examined:
+    /// The blueprint's idle-throttle drive potential. Engines among
+    /// <see cref="VesselFuel.CoveredEngineIds"/> do not count. Enabled
+    /// air-breathing engines and solid motors that are not covered are examined:
     /// air-breathing thrust is collected into the air-breathing share,
     /// and a solid motor's thrust is corrected by its thrust curve at the
     /// burned fraction of its fuel network. Launch-escape engines are
@@ -68,18 +68,24 @@ public static class IgnitionThrust
             EngineSpec engine = def.Engine;
             if (engine is null || def.LaunchEscape is not null) continue;
 
+            double thrust = def.MaxThrust * part.EngineMultiplier
+                * TankTaperResolver.OverrideAreaRatio(def, part)
+                * SolidGrain.ScaleFor(blueprint, part.InstanceId);
+
+            // Covered engines are looked up lazily, only once an engine is found. A covered
+            // engine does not fire at lift-off, so its share leaves the physics totals.
+            covered ??= VesselFuel.CoveredEngineIds(blueprint);
+            if (covered.Contains(part.InstanceId))
+            {
+                vacuum -= thrust;
+                seaLevel -= thrust * def.DesignThrustScale();
+                continue;
+            }
+
             bool needsAir = engine.AirBehaviour == EngineAirBehaviour.NeedsAir;
             // Only solid motors and air-breathing engines need adjusting; other engines stay as
             // the physics totals give them.
             if (!engine.IsSolidMotor && !needsAir) continue;
-
-            // Covered engines are looked up lazily, only once a candidate engine is found.
-            covered ??= VesselFuel.CoveredEngineIds(blueprint);
-            if (covered.Contains(part.InstanceId)) continue;
-
-            double thrust = def.MaxThrust * part.EngineMultiplier
-                * TankTaperResolver.OverrideAreaRatio(def, part)
-                * SolidGrain.ScaleFor(blueprint, part.InstanceId);
             // The air share is added before the solid check, so an air-breathing solid motor feeds
             // both the air share and the curve correction.
             if (needsAir)

@@ -140,6 +140,8 @@ public enum SasHoldMode
     SailAccelerate,
     SailBrake,
     Aim,
+    /// <summary>A request that switches SAS off; a vessel's stored mode is never Off.</summary>
+    Off,
 }
 
 public enum StationCommand

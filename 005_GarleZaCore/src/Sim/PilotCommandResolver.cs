@@ -266,7 +266,13 @@ namespace GarleZa.Core.Sim
             // to the current attitude.
             if (input.SasModeRequest is { } sasMode && shipAttitude && sasMode != SasHoldMode.Aim)
             {
-                if (policy.Autopilot || !vessel.State.SasEnabled || vessel.State.SasMode != sasMode)
+                // Off switches SAS off as a toggle of an engaged SAS does, whatever its state.
+                if (sasMode == SasHoldMode.Off)
+                {
+                    vessel.State.SasEnabled = false;
+                    vessel.State.SasMode = SasHoldMode.Hold;
+                }
+                else if (policy.Autopilot || !vessel.State.SasEnabled || vessel.State.SasMode != sasMode)
                 {
                     vessel.State.SasEnabled = true;
                     vessel.State.SasMode = sasMode;
@@ -275,7 +281,7 @@ namespace GarleZa.Core.Sim
                 {
                     vessel.State.SasMode = SasHoldMode.Hold;
                 }
-                vessel.State.SasTargetValid = true;
+                vessel.State.SasTargetValid = vessel.State.SasEnabled;
                 vessel.State.SasTargetAngle = vessel.State.Angle;
                 vessel.State.SasReferenceAngle = null;
                 vessel.State.SasRcsDeadbandActive = false;

@@ -335,7 +335,7 @@ public sealed class AutomationInstrument : IHudInstrument
             // 0 done, 1 failed, 2 now, 3 skipped, 4 armed.
             var state = item.State switch
             {
-                FlightScriptProgressState.Done => 0,
+                FlightScriptProgressState.Complete => 0,
                 FlightScriptProgressState.Active => failed ? 1 : runner.Completed ? 0 : 2,
                 _ => runner.Completed ? 3 : 4,
             };
@@ -420,7 +420,7 @@ public sealed class AutomationInstrument : IHudInstrument
             // A display that cannot be read is skipped without using up a readout or bar slot, so
             // later displays move up.
             if (!visual!.TryGetDisplay(
-                    i, ref name, ref type, ref value, ref gauge, ref max))
+                    i, out name, out type, out value, out gauge, out max))
                 continue;
             if (gauge)
                 SetGauge(gaugeIndex++, name, type, value, max);
@@ -560,7 +560,7 @@ public sealed class AutomationInstrument : IHudInstrument
             key.Text = visual!.ButtonText(i) ?? template;
             var color = visual.ButtonColor(i);
             // An unchanged colour mutes the key and turns its lamp off.
-            key.Muted = color == ProgramColor.Unchanged;
+            key.Muted = color == ProgramColor.Default;
             key.Lamp = LampOf(color);
             SetDisabled(key, !relevant || linkLocked);
         }
@@ -586,7 +586,7 @@ public sealed class AutomationInstrument : IHudInstrument
     /// <summary>The deck swatch for a signal's programmed colour, transparent (lamp off) for
     /// <c>unchanged</c> and colours without a swatch.</summary>
     private static Color LampOf(ProgramColor color) =>
-        color == ProgramColor.Unchanged ? Colors.Transparent : ProgramColorStyle.DeckOf(color) ?? Colors.Transparent;
+        color == ProgramColor.Default ? Colors.Transparent : ProgramColorStyle.DeckOf(color) ?? Colors.Transparent;
 
     /// <summary>The player's own command keys: Pause/Resume, Take over, Adjust, Values, Log and
     /// Reboot, shown and enabled by the program's state, the link and the stop lock.</summary>
@@ -632,7 +632,7 @@ public sealed class AutomationInstrument : IHudInstrument
         Show(_values!, visual is not null && visual.WatchCount > 0);
         Show(_log!, live && panel.ProgramLogRequested is not null);
         var lit = panel.ProgramLogShown?.Invoke() == true
-            ? DeckAnnunciator.Lamp.Green
+            ? DeckAnnunciator.Lamp.On
             : DeckAnnunciator.Lamp.Off;
         if (_log!.State != lit)
             _log.State = lit;

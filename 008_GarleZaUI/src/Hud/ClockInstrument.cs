@@ -40,6 +40,7 @@ public sealed class ClockInstrument : IHudInstrument
         /// always writes the countdown text.
         /// </summary>
         public long CountdownKey = long.MinValue;
+        public long StopSerial = long.MinValue;
     }
 
     private readonly HudServices _services;
@@ -79,7 +80,7 @@ public sealed class ClockInstrument : IHudInstrument
     /// <summary>
     /// The clock stays off only in the Any and AtPad contexts.
     /// </summary>
-    public bool IsRelevant(HudContext context) => context != HudContext.Any && context != HudContext.AtPad;
+    public bool IsRelevant(HudContext context) => context != HudContext.Eva && context != HudContext.Launch;
 
     public Control BuildContent()
     {
@@ -210,7 +211,7 @@ public sealed class ClockInstrument : IHudInstrument
         var evt = new HudEvent();
         // The row's event is looked up again by kind, so the warp targets the timeline's current
         // event of that kind, not a stored copy. If none is found, nothing happens.
-        if (!_services.Navigation.Timeline.TryFind(row.Kind, ref evt))
+        if (!_services.Navigation.Timeline.TryFind(row.Kind, out evt))
         {
             return;
         }
@@ -223,9 +224,9 @@ public sealed class ClockInstrument : IHudInstrument
         }
         else
         {
-            WarpToRefusal refusal = WarpToPlanner.TryRequest(world, _services.TimeWarp(), ref evt, lead);
+            WarpToRefusal refusal = WarpToPlanner.TryRequest(world, _services.TimeWarp(), in evt, lead);
             // A refused request returns without the click sound or a forced refresh.
-            if (refusal != WarpToRefusal.Accepted)
+            if (refusal != WarpToRefusal.None)
             {
                 return;
             }
@@ -246,23 +247,27 @@ public sealed class ClockInstrument : IHudInstrument
         }
 
         // Dirty-gated: the formatted strings differ only when a second goes by.
-        long serial = frame.Navigation.Timeline.Serial;
+        frame.Navigation.Update(frame);
+        long serial = frame.Navigation.Generation;
+        double now = frame.World.EvalTime;
+        double lead = MapViewController.BurnPointWarpLeadFor(frame.World);
+        bool warping = _services.TimeWarp()?.EffectiveRate > 1;
         // The primary readout is rewritten only when its countdown key changes.
-        long metKey = TimeFormat.CountdownKey(frame.World.UniverseTimeSeconds);
+        long metKey = MissionClock.CountdownKey(frame.World.UniverseTime.Seconds);
         if (_metKey != metKey)
         {
             _metKey = metKey;
-            _met.Text = TimeFormat.Countdown(frame.World.UniverseTimeSeconds);
+            _met.Set(Loc.T("Time"), MissionClock.FormatCountdown(frame.World.UniverseTime.Seconds), "", AppTheme.Deck.Ink);
         }
         // The universe-time row changes once per whole second, so the floored second is its key.
-        long universeKey = (long)Math.Floor(frame.World.UniverseTimeSeconds);
+        long universeKey = (long)Math.Floor(frame.World.UniverseTime.Seconds);
         if (_universeKey != universeKey)
         {
             _universeKey = universeKey;
-            _rows.Set(_universeRow, TimeFormat.UniverseTime(frame.World.UniverseTimeSeconds), "");
+            _rows.Text(_universeRow, MissionClock.FormatUniverse(frame.World.UniverseTime.Seconds), AppTheme.Deck.Ink);
         }
         // The warp row has no key and is set on every frame.
-        _rows.Set(_warpRow, TimeFormat.WarpMultiplier(frame.World.TimeSimulation.TimeWarp), "", AppTheme.Deck.Ink);
+        _rows.Text(_warpRow, ReadoutText.Warp(_services.TimeWarp()?.EffectiveRate ?? double.NaN), AppTheme.Deck.Ink);
 
         _sinceRefresh += frame.RealDelta;
         // While the grid is hidden the row work is skipped but the timer is not reset, so the
@@ -281,7 +286,7 @@ public sealed class ClockInstrument : IHudInstrument
         for (int i = 0; i < frame.Navigation.Timeline.Count && shown < _events.Length; i++)
         {
             var evt = frame.Navigation.Timeline[i];
-            if (evt.InPast)
+            if (evt.EvalTime <= now)
             {
                 continue;
             }
@@ -289,35 +294,35 @@ public sealed class ClockInstrument : IHudInstrument
             // Kind goes in the high 32 bits and whole seconds remaining in the low 32. For
             // example, kind 2 at 90.3 s gives (2 << 32) | 91. The text changes only when the
             // rounded-up second or the kind changes.
-            long key = ((long)(uint)evt.Kind << 32) | (uint)(long)Math.Ceiling(evt.TimeUntilSeconds);
+            long key = ((long)(uint)evt.Kind << 32) | (uint)(long)Math.Ceiling(evt.SecondsFrom(now));
             var row = _events[shown];
             if (!row.Box.Visible)
             {
                 row.Box.Visible = true;
             }
-            row.Active = _services.TimeWarp() > 1 && WarpToPlanner.IsFor(frame.World, in evt);
+            row.Active = warping && WarpToPlanner.IsFor(frame.World, in evt, lead);
             // The pair is read together: a still-running warp whose target has been passed reads as
             // ended, and its row claims Warp again rather than Stop.
-            bool stoppable = _services.TimeWarp() > 1 && WarpToPlanner.CanStop(frame.World);
+            bool stoppable = warping && WarpToPlanner.CanStop(frame.World);
             // Exactly one of Warp and Stop is visible on each row.
-            row.Stop.Visible = row.Active || (stoppable && WarpToPlanner.IsFor(frame.World, in evt));
+            row.Stop.Visible = row.Active || (stoppable && WarpToPlanner.IsFor(frame.World, in evt, lead));
             row.Warp.Visible = !row.Stop.Visible;
             // The lamp follows the planner only when the timeline serial moves.
-            if (serial != row.Stop.Serial)
+            if (serial != row.StopSerial)
             {
-                row.Stop.Serial = serial;
-                row.Stop.State = WarpToPlanner.IsFor(frame.World, in evt)
-                    ? WarpToPlanner.LampState(frame.World)
+                row.StopSerial = serial;
+                row.Stop.State = WarpToPlanner.IsFor(frame.World, in evt, lead)
+                    ? (WarpToPlanner.CanStop(frame.World) ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Caution)
                     : DeckAnnunciator.Lamp.Off;
             }
             if (row.CountdownKey != key)
             {
                 row.CountdownKey = key;
-                row.Countdown.Text = TimeFormat.Countdown(evt.TimeUntilSeconds);
+                row.Countdown.Text = MissionClock.FormatCountdown(evt.SecondsFrom(now));
             }
             _events[shown] = row;
             // The soonest event is the one with the least time remaining, not the first row.
-            if (soonest < 0 || evt.TimeUntilSeconds < candidates[soonest].TimeUntilSeconds)
+            if (soonest < 0 || evt.EvalTime < candidates[soonest].EvalTime)
             {
                 soonest = shown;
             }
@@ -326,10 +331,10 @@ public sealed class ClockInstrument : IHudInstrument
         // The next event of each kind is handed over above, so "the" event is an identity of kind
         // and body, not of position; it reads "settling" while the warp it asked for converges.
         HudEvent wanted = new HudEvent();
-        long jobSerial = frame.Navigation.Timeline.Serial;
-        bool haveWanted = _services.TimeWarp() > 1 && WarpToPlanner.TryWantedEvent(frame.World, out wanted);
+        long jobSerial = frame.Navigation.Generation;
+        bool haveWanted = warping && WarpToPlanner.TryWantedEvent(frame.World, frame.Navigation.Timeline, lead, out wanted);
         string settling = haveWanted
-            ? _services.WarpToJobs.Settling(jobSerial, in wanted)
+            ? (_services.TimeWarp()?.OrbitTapDescentActive == true ? Loc.T("Settling") : null)
             : null;
         for (int i = 0; i < shown; i++)
         {
@@ -345,11 +350,7 @@ public sealed class ClockInstrument : IHudInstrument
             }
             // The job's own readout rides the countdown while the warp still runs, so the row says
             // what the burn's warp is about.
-            string note = settling == null
-                ? null
-                : settling + ((frame.Navigation.ActivityNote ?? "") == ""
-                    ? ""
-                    : "   " + frame.Navigation.ActivityNote);
+            string note = settling;
             // The note's hash takes the countdown key slot, so the note replaces the countdown on
             // the wanted row and is rewritten only when its text changes.
             long noteKey = note == null ? long.MaxValue : note.GetHashCode();
@@ -358,7 +359,7 @@ public sealed class ClockInstrument : IHudInstrument
                 continue;
             }
             _events[i].CountdownKey = noteKey;
-            _events[i].Countdown.Text = note ?? TimeFormat.Countdown(candidates[i].TimeUntilSeconds);
+            _events[i].Countdown.Text = note ?? MissionClock.FormatCountdown(candidates[i].SecondsFrom(now));
         }
         // Rows past the shown count are hidden and unbound.
         for (int i = shown; i < _events.Length; i++)
@@ -374,7 +375,7 @@ public sealed class ClockInstrument : IHudInstrument
             // With no shown event the mini summary is empty.
             _miniSummary = shown == 0 || soonest < 0
                 ? ""
-                : Loc.T("T - ") + TimeFormat.Remaining(candidates[soonest].TimeUntilSeconds);
+                : Loc.T("T - ") + MissionClock.FormatCountdown(candidates[soonest].SecondsFrom(now));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Godot;
 using GarleZa.Core.Colony;
+using GarleZa.Core.Hud;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
 using Loc = GarleZa.Loc;
@@ -80,8 +81,8 @@ public sealed class ColonyInstrument : IHudInstrument, IHudWindowScroll
     /// </summary>
     public bool IsRelevant(HudContext context)
     {
-        return context == HudContext.Any || context == HudContext.AtColony
-            || context == HudContext.AtDistant || context == HudContext.AtPad;
+        return context == HudContext.Eva || context == HudContext.Surface
+            || context == HudContext.Descent || context == HudContext.Launch;
     }
 
     public Control BuildContent()
@@ -141,9 +142,9 @@ public sealed class ColonyInstrument : IHudInstrument, IHudWindowScroll
         _body.AddChild(_refuelLine);
         _table = new DeckTable { Markers = true, StretchColumn = 0 };
         _table.TextureFilter = CanvasItem.TextureFilterEnum.LinearWithMipmaps;
-        _table.AddColumn(Loc.T("Resource"), "", DeckTable.Align.Start, 0, 14);
-        _table.AddColumn(Loc.T("Available"), "", DeckTable.Align.End, 64, 14);
-        _table.AddColumn(Loc.T("Mines"), "", DeckTable.Align.End, 36, 14);
+        _table.AddColumn(Loc.T("Resource"), "", DeckTable.Align.Left, 0, 14);
+        _table.AddColumn(Loc.T("Available"), "", DeckTable.Align.Right, 64, 14);
+        _table.AddColumn(Loc.T("Mines"), "", DeckTable.Align.Right, 36, 14);
         // The table has four rows, and Apply writes no more rows than the table holds.
         _table.SetRowCount(4);
         for (int i = 0; i < ResourceKinds.All.Length; i++)

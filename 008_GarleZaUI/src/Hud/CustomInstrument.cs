@@ -4,7 +4,6 @@ using Godot;
 using GarleZa.Core.Hud;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim.Readout;
-using GarleZa.Core.Sim.World;
 using GarleZa.UI;
 using AppLoc = GarleZa.Loc;
 
@@ -105,7 +104,7 @@ public sealed class CustomInstrument : IHudInstrument
                     AddFormula(slot);
                     break;
 
-                case CustomRowKind.Note:
+                case CustomRowKind.Text:
                     grid = null;
                     stack.AddChild(new DeckNote { Text = row.Text ?? "" });
                     break;
@@ -117,7 +116,7 @@ public sealed class CustomInstrument : IHudInstrument
             }
             // The mini summary follows the first row that prints a value; it stays empty until
             // that row has been refreshed.
-            if (row.Kind != CustomRowKind.Note) _summarySlot ??= slot;
+            if (row.Kind != CustomRowKind.Text) _summarySlot ??= slot;
             _slots.Add(slot);
         }
         // Every bar gets the widest bar label, and never less than BarLabelMin, so all bars line
@@ -178,9 +177,9 @@ public sealed class CustomInstrument : IHudInstrument
     static string ActionHint(CustomInstrumentButton button) => button.Action switch
     {
         HudActionKind.Stage => AppLoc.T("Fire the next stage"),
-        HudActionKind.SasToggle => AppLoc.T("Turn SAS on or off"),
-        HudActionKind.RcsToggle => AppLoc.T("Turn RCS on or off"),
-        HudActionKind.EngineToggle => AppLoc.T("Turn the engines on or off"),
+        HudActionKind.ToggleSas => AppLoc.T("Turn SAS on or off"),
+        HudActionKind.ToggleRcs => AppLoc.T("Turn RCS on or off"),
+        HudActionKind.ToggleEngines => AppLoc.T("Turn the engines on or off"),
         HudActionKind.WarpTo => AppLoc.F("Warp to {0}", HudActionText.EventName(button.WarpTarget)),
         HudActionKind.OpenMap => AppLoc.T("Open the map"),
         HudActionKind.ProgramSignal => AppLoc.F("Press the program's {0} button", button.Signal!),
@@ -369,8 +368,8 @@ public sealed class CustomInstrument : IHudInstrument
 
     static Color ToneColor(ReadoutTone tone) => tone switch
     {
-        ReadoutTone.Caution => AppTheme.Deck.Amber,
-        ReadoutTone.Warning => AppTheme.Deck.Red,
+        ReadoutTone.Warn => AppTheme.Deck.Amber,
+        ReadoutTone.Danger => AppTheme.Deck.Red,
         _ => AppTheme.Deck.Ink,
     };
 

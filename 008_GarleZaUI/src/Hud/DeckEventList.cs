@@ -248,9 +248,9 @@ public partial class DeckEventList : Control
 
     public static Color ColorOf(HudEventTone tone) => tone switch
     {
-        HudEventTone.Go => AppTheme.Deck.Green,
+        HudEventTone.Nominal => AppTheme.Deck.Green,
         HudEventTone.Caution => AppTheme.Deck.Amber,
-        HudEventTone.Fault => AppTheme.Deck.Red,
+        HudEventTone.Warning => AppTheme.Deck.Red,
         _ => AppTheme.Deck.Ink,
     };
 

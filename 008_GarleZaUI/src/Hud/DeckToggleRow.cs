@@ -147,7 +147,7 @@ public partial class DeckToggleRow : BaseButton
 		if (_lit && !Disabled)
 		{
 			// The legend is placed in the area that LegendArea keeps clear of the bar.
-			DeckChrome.LitLegend(this, rect, _litColor, BarThickness, DeckChrome.BarEdge.Top);
+			DeckChrome.LitLegend(this, rect, _litColor, BarThickness, DeckChrome.BarEdge.Bottom);
 			label = DeckChrome.LegendArea(rect, _touch, DeckChrome.CapHeight(AppTheme.Deck.FontSize(11)));
 			ink = _litColor;
 		}

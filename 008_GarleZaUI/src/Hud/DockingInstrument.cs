@@ -52,7 +52,7 @@ public sealed class DockingInstrument : IHudInstrument
     public string MiniSummary => _miniSummary;
 
     public bool IsRelevant(HudContext context) =>
-        context is HudContext.DeepSpace or HudContext.Orbiting;
+        context is HudContext.Rendezvous or HudContext.Docking;
 
     public Control BuildContent()
     {
@@ -143,7 +143,7 @@ public sealed class DockingInstrument : IHudInstrument
         var target = targetId is null ? null : world.VesselAnywhere(targetId);
 
         // An astronaut on EVA gets no assistance, and the panel simply stays empty.
-        DockingSummary summary = vessel.Kind == VesselKind.EvaAstronaut
+        DockingSummary summary = vessel.Kind == VesselKind.Astronaut
             ? default
             : _sampler.Sample(world, vessel, target);
         // A default summary is taken as having no target, so an EVA astronaut gets the empty
@@ -232,9 +232,9 @@ public sealed class DockingInstrument : IHudInstrument
     /// </summary>
     private static Color Cue(DockingCue cue, bool closing) => cue switch
     {
-        DockingCue.Good => closing ? AppTheme.Deck.Green : AppTheme.Deck.Ink,
-        DockingCue.Warn => AppTheme.Deck.Amber,
-        DockingCue.Hot => AppTheme.Deck.Red,
+        DockingCue.Nominal => closing ? AppTheme.Deck.Green : AppTheme.Deck.Ink,
+        DockingCue.Caution => AppTheme.Deck.Amber,
+        DockingCue.Warning => AppTheme.Deck.Red,
         _ => AppTheme.Deck.Ink,
     };
 
@@ -250,26 +250,26 @@ public sealed class DockingInstrument : IHudInstrument
             return (Loc.T("NO FREE PORT PAIR"), AppTheme.Deck.Label);
         }
 
-        if (a.Closing == DockingCue.Hot)
+        if (a.Closing == DockingCue.Warning)
         {
             return (Loc.T("TOO FAST: PORTS WILL COLLIDE"), AppTheme.Deck.Red);
         }
-        if (a.Closing == DockingCue.Warn)
+        if (a.Closing == DockingCue.Caution)
         {
             return (Loc.T("SLOW DOWN FOR THE DISTANCE"), AppTheme.Deck.Amber);
         }
-        if (a.Alignment == DockingCue.Warn)
+        if (a.Alignment == DockingCue.Caution)
         {
             return (Loc.T("TURN TO LINE UP THE PORTS"), AppTheme.Deck.Amber);
         }
-        if (a.Lateral == DockingCue.Warn)
+        if (a.Lateral == DockingCue.Caution)
         {
             return (Loc.T("DRIFTING OFF THE AXIS"), AppTheme.Deck.Amber);
         }
         // Only closing faster than 0.05 counts as moving; at 0.03 a lined-up craft reads "LINED
         // UP: CLOSE IN".
         var moving = s.ClosingSpeed > MovingSpeed;
-        if (a.Overall == DockingCue.Good)
+        if (a.Overall == DockingCue.Nominal)
         {
             return moving
                 ? (Loc.T("ON APPROACH"), AppTheme.Deck.Green)

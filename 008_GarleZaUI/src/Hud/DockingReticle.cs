@@ -186,8 +186,8 @@ public partial class DockingReticle : Control
             float angle = (float)_alignment;
             // At angle 0 the normal points straight down, and it turns with the alignment angle.
             var normal = new Vector2(-Mathf.Sin(angle), Mathf.Cos(angle));
-            var headingColor = _alignmentCue == DockingCue.Bad ? AppTheme.Deck.Amber
-                : _alignmentCue == DockingCue.Good ? AppTheme.Deck.Green
+            var headingColor = _alignmentCue == DockingCue.Caution ? AppTheme.Deck.Amber
+                : _alignmentCue == DockingCue.Nominal ? AppTheme.Deck.Green
                 : AppTheme.Deck.Label;
             // The cue starts just past the cross's open center, so it does not cover the marker
             // point.

@@ -20,8 +20,8 @@ public sealed class EventLogInstrument : IHudInstrument
     public static HudEventTone ToneOf(UiColor tint)
     {
         // Matching uses exact color equality, so any tint not listed here falls back to Info.
-        if (tint == AppTheme.Success) return HudEventTone.Ok;
-        if (tint == AppTheme.Danger || tint == AppTheme.DangerBright) return HudEventTone.Critical;
+        if (tint == AppTheme.Success) return HudEventTone.Nominal;
+        if (tint == AppTheme.Danger || tint == AppTheme.DangerBright) return HudEventTone.Warning;
         if (tint == AppTheme.Caution || tint == AppTheme.Warning || tint == AppTheme.WarningBright) return HudEventTone.Caution;
         return HudEventTone.Info;
     }
@@ -33,12 +33,18 @@ public sealed class EventLogInstrument : IHudInstrument
     {
         public long Revision => log.Revision;
         public int Count => log.Count;
+        public double StampSeconds(int index) => log[index].MissionSeconds;
+        public string Text(int index) => log[index].Text;
+        public Color Color(int index) => DeckEventList.ColorOf(log[index].Tone);
     }
 
     public string Id => "log";
     public string Title => Loc.T("Event log");
     public bool HasContent => true;
     public string EmptyText => "";
+
+    /// <summary>The newest entry of the log, or "" while it is empty.</summary>
+    public string MiniSummary => _services.EventLog.Count > 0 ? _services.EventLog[_services.EventLog.Count - 1].Text : "";
 
     public bool IsRelevant(HudContext context) => true;
 

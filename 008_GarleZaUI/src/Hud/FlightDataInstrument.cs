@@ -136,7 +136,7 @@ public sealed class FlightDataInstrument : IHudInstrument, IHudTitleActions
         // Rows are keyed, toned and labelled against the latched situation they were built for,
         // not the raw one the sampler just reported.
         sample.Situation = situation;
-        sample.FramesPerSecond = Engine.GetFramesPerSecond();
+        sample.FramesPerSecond = Godot.Engine.GetFramesPerSecond();
         // Godot reports process time in seconds, so 0.0167 becomes 16.7 ms.
         if (_needsFrameTime)
             sample.FrameMilliseconds = Performance.GetMonitor(Performance.Monitor.TimeProcess) * 1000.0;
@@ -177,7 +177,7 @@ public sealed class FlightDataInstrument : IHudInstrument, IHudTitleActions
             anyContent = true;
             // The tone tints the value and is the alarm's reason to look, so it is
             // set every refresh even when the value itself did not move.
-            var color2 = ToneColor(color ? ReadoutText.Tone(stat, ref sample) : ReadoutTone.Neutral);
+            var color2 = ToneColor(color ? ReadoutText.Tone(stat, ref sample) : ReadoutTone.Normal);
             if (key == _keys[i])
             {
                 _grid.SetValueColor(row, color2);
@@ -187,7 +187,7 @@ public sealed class FlightDataInstrument : IHudInstrument, IHudTitleActions
             // The label is rewritten from the live sample, since at build time it came from a
             // blank one.
             _grid.SetLabel(row, DeckReadoutText.Label(stat, ref sample));
-            DeckReadoutText.Value(stat, ref sample, ref value, ref unit);
+            DeckReadoutText.Value(stat, ref sample, out value, out unit);
             _grid.SetValue(row, value, unit, color2);
         }
         // This counts the oxygen and deposit rows as well as the configured ones.
@@ -203,7 +203,7 @@ public sealed class FlightDataInstrument : IHudInstrument, IHudTitleActions
     private bool UpdateOxygen(WorldState world, Vessel vessel)
     {
         // Only a crewed vessel with a living astronaut gets the row.
-        var crew = vessel.Kind == VesselKind.Crewed && vessel.State.Astronaut is { IsDead: false } astronaut
+        var crew = vessel.Kind == VesselKind.Astronaut && vessel.State.Astronaut is { IsDead: false } astronaut
             ? astronaut : null;
         bool show = crew != null && !OxygenResolver.IsInBreathableAtmosphere(vessel);
         _grid.SetRowVisible(_oxygenRow, show);
@@ -287,7 +287,7 @@ public sealed class FlightDataInstrument : IHudInstrument, IHudTitleActions
             var blank = default(ReadoutSample);
             // No sample exists yet, so the initial label is formatted from a blank one. Refresh
             // replaces it once the row has a value.
-            int row = _grid.AddRow(DeckReadoutText.Label(stat, ref blank), stat != ReadoutStat.LaunchAdvice);
+            int row = _grid.AddRow(DeckReadoutText.Label(stat, ref blank), stat != ReadoutStat.StopWarning);
             _grid.SetRowVisible(row, false);
             _rows.Add((stat, row));
             // A visible key is never MinValue, so the first visible value is always formatted.
@@ -298,7 +298,7 @@ public sealed class FlightDataInstrument : IHudInstrument, IHudTitleActions
             _needsClock |= stat == ReadoutStat.Clock;
         }
         // The suit oxygen row sits below the configured rows.
-        _oxygenRow = _grid.AddRow(T("Suit oxygen"), situation == FlightSituation.Surface);
+        _oxygenRow = _grid.AddRow(T("Suit oxygen"), situation == FlightSituation.Ground);
         _grid.SetRowVisible(_oxygenRow, false);
         // A fresh row, so its first value must be written.
         _oxygenKey = long.MinValue;
@@ -311,12 +311,12 @@ public sealed class FlightDataInstrument : IHudInstrument, IHudTitleActions
 
     /// <summary>True for the three frame-pacing stats that <see cref="HideFramePacing"/> hides.</summary>
     private static bool IsFramePacing(ReadoutStat stat)
-        => stat is ReadoutStat.Clock or ReadoutStat.FrameRate or ReadoutStat.FrameTime;
+        => stat is ReadoutStat.Clock or ReadoutStat.Fps or ReadoutStat.FrameTime;
 
     private static Color ToneColor(ReadoutTone tone) => tone switch
     {
-        ReadoutTone.Warning => Amber,
-        ReadoutTone.Alarm => Red,
+        ReadoutTone.Warn => Amber,
+        ReadoutTone.Danger => Red,
         _ => Ink,
     };
 

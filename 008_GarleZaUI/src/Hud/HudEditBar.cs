@@ -256,11 +256,11 @@ public partial class HudEditBar : DeckPanel
         _contextMode.Text = live ? Loc.T("(auto)") : Loc.T("(editing)");
         foreach (var (id, key) in _instrumentKeys) key.State = layout.IsVisible(edited, id) ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
         _scopeAll = allContexts;
-        _allContexts.State = allContexts ? DeckAnnunciator.Lamp.Lit : DeckAnnunciator.Lamp.Off;
+        _allContexts.State = allContexts ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
         // This replaces the "Only in phase" text from the rebuild with the phase being edited.
         _onePhase.Text = Loc.F("Only {0}", HudContexts.Name(edited));
-        _onePhase.State = allContexts ? DeckAnnunciator.Lamp.Off : DeckAnnunciator.Lamp.Lit;
-        _simple.State = layout.Simple ? DeckAnnunciator.Lamp.Lit : DeckAnnunciator.Lamp.Off;
+        _onePhase.State = allContexts ? DeckAnnunciator.Lamp.Off : DeckAnnunciator.Lamp.On;
+        _simple.State = layout.Simple ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
         // The inverse of PercentOf: 125 % puts the tape at (125 - 50) / 150 = 0.5.
         _scale.Value = (layout.ScalePercent - 50) / 150f;
         // This shows the layout's percent even when the screen draws smaller. The amber colour

@@ -17,4 +17,6 @@ public sealed class HudFrame
     // Set when the vessel under them changes: a window's position is kept per vessel, since the one that
     // suited the lander says nothing about the rocket.
     public bool VesselChanged { get; internal set; }
+    // The surface's shared navigation samples; an instrument updates them before it reads.
+    public HudNavigationSamples Navigation { get; internal set; }
 }

@@ -67,53 +67,53 @@ public static class HudInstrumentCatalog
             _ => new OrbitInstrument(),
             // The panel is the orbit display and has nothing to show in the hangar,
             // where nothing flies.
-            context => context != HudContext.Editor
-                && context != HudContext.FlightLanded
-                && context != HudContext.Colony
-                && context != HudContext.Planetarium),
+            context => context != HudContext.Launch
+                && context != HudContext.Surface
+                && context != HudContext.Eva
+                && context != HudContext.Interstellar),
         new("nav", Loc.Mark("Navigation"), 5, HudColumn.Right, 10, HudHosts.Both,
             s => new NavigationInstrument(s),
-            context => context == HudContext.FlightOrbit
-                || context == HudContext.FlightManeuver
-                || context == HudContext.FlightDrift
-                || context == HudContext.FlightAnomaly
-                || context == HudContext.FlightApproach
-                || context == HudContext.Planetarium),
+            context => context == HudContext.Orbit
+                || context == HudContext.Transfer
+                || context == HudContext.Rendezvous
+                || context == HudContext.Docking
+                || context == HudContext.Descent
+                || context == HudContext.Interstellar),
         new("rendezvous", Loc.Mark("Rendezvous"), 6, HudColumn.Right, 20, HudHosts.Both,
             s => new RendezvousInstrument(s),
-            context => context == HudContext.FlightDrift || context == HudContext.FlightAnomaly),
+            context => context == HudContext.Rendezvous || context == HudContext.Docking),
         new("docking", Loc.Mark("Docking"), 7, HudColumn.Left, 40, HudHosts.Both,
             s => new DockingInstrument(s),
-            context => context == HudContext.FlightDrift || context == HudContext.FlightAnomaly),
+            context => context == HudContext.Rendezvous || context == HudContext.Docking),
         new("minimap", Loc.Mark("Orbit map"), 8, HudColumn.Left, 30, HudHosts.Both,
             s => new OrbitMapInstrument(s),
-            context => context == HudContext.FlightAscent || context == HudContext.FlightOrbit
-                || context == HudContext.FlightManeuver || context == HudContext.FlightDrift),
+            context => context == HudContext.Ascent || context == HudContext.Orbit
+                || context == HudContext.Transfer || context == HudContext.Rendezvous),
         new("clock", Loc.Mark("Clock"), 9, HudColumn.Right, 40, HudHosts.Both,
             s => new ClockInstrument(s),
-            context => context != HudContext.Editor && context != HudContext.Colony),
+            context => context != HudContext.Launch && context != HudContext.Eva),
         new("landing", Loc.Mark("Landing"), 10, HudColumn.Left, 20, HudHosts.Both,
             _ => new LandingInstrument(),
-            context => context == HudContext.FlightApproach || context == HudContext.FlightLanded),
+            context => context == HudContext.Descent || context == HudContext.Surface),
         new("stages", Loc.Mark("Stages"), 3, HudColumn.Right, 20, HudHosts.Both,
             _ => new StagesInstrument(),
-            context => context != HudContext.FlightAnomaly && context != HudContext.Colony),
+            context => context != HudContext.Docking && context != HudContext.Eva),
         new("resources", Loc.Mark("Resources"), 4, HudColumn.Right, 30, HudHosts.Both,
             _ => new ResourcesInstrument(),
-            context => context != HudContext.Colony),
+            context => context != HudContext.Eva),
         new("log", Loc.Mark("Event log"), 0, HudColumn.Right, 80, HudHosts.Both,
             s => new EventLogInstrument(s),
             _ => true),
         new("colony", Loc.Mark("Colony"), 11, HudColumn.Right, 25, HudHosts.Both,
             s => new ColonyInstrument(s),
-            context => context == HudContext.Editor || context == HudContext.FlightApproach
-                || context == HudContext.FlightLanded || context == HudContext.Colony),
+            context => context == HudContext.Launch || context == HudContext.Descent
+                || context == HudContext.Surface || context == HudContext.Eva),
         new("body", Loc.Mark("Body"), 0, HudColumn.Right, 85, HudHosts.Both,
             _ => new BodyInstrument(),
-            context => context != HudContext.Planetarium),
+            context => context != HudContext.Interstellar),
         new("heat", Loc.Mark("Thermal"), 0, HudColumn.Left, 90, HudHosts.Window,
             s => new ThermalInstrument(s),
-            context => context != HudContext.Colony),
+            context => context != HudContext.Eva),
         new("automation", Loc.Mark("Automation"), 0, HudColumn.Right, 80, HudHosts.Both,
             s => new AutomationInstrument(s),
             _ => true),

@@ -111,11 +111,11 @@ public partial class HudMiniCard : Control
     {
         switch (_gesture.Feed(@event))
         {
-            case HudTouchGesture.Phase.Began:
+            case HudTouchGesture.Phase.Down:
                 AcceptEvent(); QueueRedraw(); break;
-            case HudTouchGesture.Phase.Moved:
+            case HudTouchGesture.Phase.Move:
                 AcceptEvent(); break;
-            case HudTouchGesture.Phase.Ended:
+            case HudTouchGesture.Phase.Up:
                 AcceptEvent();
                 QueueRedraw();
                 // A tile without an id plays no click and reports nothing.

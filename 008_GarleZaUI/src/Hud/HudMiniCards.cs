@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Foundation;
 
 namespace GarleZa.UI.Hud;
 

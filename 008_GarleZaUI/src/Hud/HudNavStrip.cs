@@ -158,9 +158,9 @@ public partial class HudNavStrip : Control, ITouchHitArea
     {
         switch (_gesture.Feed(@event))
         {
-            case HudTouchGesture.Phase.Began: AcceptEvent(); QueueRedraw(); break;
-            case HudTouchGesture.Phase.Update: AcceptEvent(); break;
-            case HudTouchGesture.Phase.Ended:
+            case HudTouchGesture.Phase.Down: AcceptEvent(); QueueRedraw(); break;
+            case HudTouchGesture.Phase.Move: AcceptEvent(); break;
+            case HudTouchGesture.Phase.Up:
                 AcceptEvent(); QueueRedraw();
                 // Only a tap plays the click and raises Tapped; other gestures are consumed
                 // silently.

@@ -2,7 +2,6 @@ using Godot;
 
 using GarleZa.Engine.Audio;
 
-using GarleZa.Lessons;
 
 using GarleZa.UI;
 

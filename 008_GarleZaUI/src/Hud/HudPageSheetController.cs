@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.GameUi;
 using GarleZa.UI;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
@@ -24,8 +23,8 @@ internal sealed class HudPageSheetController
     private readonly Dictionary<string, Page> _built = new();
     private string _latchVesselId;
     private double _classifyTimer = double.MaxValue;
-    private HudContext _context = HudContext.None;
-    private HudContext _composedContext = HudContext.None;
+    private HudContext _context = HudContext.Launch;
+    private HudContext _composedContext = HudContext.Launch;
     private bool _composed;
     private int _composedRevision = -1;
     private int _composedGeneration = -1;
@@ -208,12 +207,11 @@ internal sealed class HudPageSheetController
         var keyboardTop = _host.Size.Y - _keyboardInset;
         // A region already above the keyboard is returned unchanged.
         if (region.Bottom <= keyboardTop) return region;
-        var raised = region;
-        raised.Bottom = keyboardTop;
+        var raised = region with { Bottom = keyboardTop };
         // A closed handle resting below the region is lifted only to the keyboard's top; 0 stays
         // 0.
-        raised.ClosedHandleBottom = region.ClosedHandleBottom > 0f
-            ? Math.Min(region.ClosedHandleBottom, keyboardTop) : 0f;
+        raised = raised with { ClosedHandleBottom = region.ClosedHandleBottom > 0f
+            ? Math.Min(region.ClosedHandleBottom, keyboardTop) : 0f };
         return raised;
     }
 
@@ -425,6 +423,7 @@ internal sealed class HudPageSheetController
 
         _frame.World = world;
         _frame.Vessel = vessel;
+        _frame.Navigation = Services.Navigation;
         _frame.Context = _context;
         _frame.TouchHud = true;
 
@@ -688,6 +687,7 @@ internal sealed class HudPageSheetController
         {
             _frame.World = world;
             _frame.Vessel = world.ActiveVessel;
+            _frame.Navigation = Services.Navigation;
             _frame.Context = _context;
             _frame.TouchHud = true;
             RefreshPage(target, world.ActiveVessel);
@@ -701,7 +701,7 @@ internal sealed class HudPageSheetController
         var current = CurrentPage;
         var shown = !Floating && current != null;
         if (_pin.Visible != shown) _pin.Visible = shown;
-        var state = current != null && Layout.IsPinned(current) ? DeckAnnunciator.Lamp.Active : DeckAnnunciator.Lamp.Dark;
+        var state = current != null && Layout.IsPinned(current) ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
         if (_pin.State != state) _pin.State = state;
     }
 
@@ -768,7 +768,7 @@ internal sealed class HudPageSheetController
             case HudPinResult.Pinned: Toast?.Invoke(Loc.F<string>("{0} card pinned", name)); break;
             case HudPinResult.Unpinned: Toast?.Invoke(Loc.F<string>("{0} card unpinned", name)); break;
             // A refused pin returns before saving or refreshing.
-            case HudPinResult.Refused: Toast?.Invoke(Loc.T("Three cards are pinned. Unpin one first.")); return;
+            case HudPinResult.Full: Toast?.Invoke(Loc.T("Three cards are pinned. Unpin one first.")); return;
             default: return;
         }
         ScheduleSave();

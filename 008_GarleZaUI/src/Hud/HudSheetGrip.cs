@@ -54,12 +54,12 @@ public partial class HudSheetGrip : Control
     {
         switch (_gesture.Feed(@event))
         {
-            case HudTouchGesture.Phase.Pressed:
+            case HudTouchGesture.Phase.Down:
                 AcceptEvent();
                 QueueRedraw();
                 break;
 
-            case HudTouchGesture.Phase.Moved:
+            case HudTouchGesture.Phase.Move:
                 AcceptEvent();
                 if (_gesture.Dragged)
                 {
@@ -74,7 +74,7 @@ public partial class HudSheetGrip : Control
                 }
                 break;
 
-            case HudTouchGesture.Phase.Released:
+            case HudTouchGesture.Phase.Up:
                 AcceptEvent();
                 // A tap that never became a drag ends without DragEnded.
                 if (_dragging)

@@ -122,11 +122,11 @@ namespace GarleZa.UI.Hud
         {
             switch (_gesture.Feed(@event))
             {
-                case HudTouchGesture.Phase.Began:
+                case HudTouchGesture.Phase.Down:
                     AcceptEvent();
                     QueueRedraw();
                     break;
-                case HudTouchGesture.Phase.Moved:
+                case HudTouchGesture.Phase.Move:
                     AcceptEvent();
                     // Once a long press has fired, further movement is not treated as a drag; the
                     // long press wins.
@@ -142,7 +142,7 @@ namespace GarleZa.UI.Hud
                         Dragged?.Invoke(GlobalOf(_gesture.Position));
                     }
                     break;
-                case HudTouchGesture.Phase.Ended:
+                case HudTouchGesture.Phase.Up:
                     AcceptEvent();
                     QueueRedraw();
                     // A release that ends a drag never also counts as a tap.

@@ -77,13 +77,13 @@ public partial class HudSheetMoveHandle : Control, ITouchHitArea
     {
         switch (_gesture.Feed(@event))
         {
-            case HudTouchGesture.Phase.Pressed:
+            case HudTouchGesture.Phase.Down:
                 // Accepted from the press on, so the sheet or game view behind never sees this
                 // touch.
                 AcceptEvent();
                 QueueRedraw();
                 break;
-            case HudTouchGesture.Phase.Held:
+            case HudTouchGesture.Phase.Move:
                 AcceptEvent();
                 if (_gesture.Dragged)
                 {
@@ -99,7 +99,7 @@ public partial class HudSheetMoveHandle : Control, ITouchHitArea
                     Dragged?.Invoke(GlobalOf(_gesture.Position));
                 }
                 break;
-            case HudTouchGesture.Phase.Released:
+            case HudTouchGesture.Phase.Up:
                 AcceptEvent();
                 // A tap that never passed the threshold ends with no drag callbacks.
                 if (_dragging) DragEnded?.Invoke(GlobalOf(_gesture.Position));

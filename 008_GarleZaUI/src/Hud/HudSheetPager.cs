@@ -3,7 +3,6 @@ using Godot;
 using GarleZa.Core.Hud;
 using GarleZa.Engine;
 using GarleZa.UI;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI.Hud;
 
@@ -401,12 +400,12 @@ public partial class HudSheetPager : Control
         bool dragged = _gesture.Dragged;
         switch (_gesture.Feed(@event))
         {
-            case HudTouchGesture.Phase.Started:
+            case HudTouchGesture.Phase.Down:
                 _horizontal = _vertical = false;
                 _swipeVelocity = 0f;
                 _lastMoveMsec = Time.GetTicksMsec();
                 break;
-            case HudTouchGesture.Phase.Dragging:
+            case HudTouchGesture.Phase.Move:
                 if (_gesture.Dragged)
                 {
                     if (!dragged) PropagateNotification((int)NotificationScrollBegin); // once, as the drag starts
@@ -436,7 +435,7 @@ public partial class HudSheetPager : Control
                     else _scroll -= _gesture.Step.Y;
                 }
                 break;
-            case HudTouchGesture.Phase.Released:
+            case HudTouchGesture.Phase.Up:
                 if (_gesture.Dragged) GetViewport().SetInputAsHandled();
                 if (_horizontal)
                 {

@@ -47,7 +47,7 @@ public partial class HudSheetResizeGrip : Control
     {
         switch (_gesture.Feed(@event))
         {
-            case HudTouchGesture.Phase.Press: AcceptEvent(); QueueRedraw(); break;
+            case HudTouchGesture.Phase.Down: AcceptEvent(); QueueRedraw(); break;
             case HudTouchGesture.Phase.Move:
                 AcceptEvent();
                 if (_gesture.Dragged)
@@ -62,7 +62,7 @@ public partial class HudSheetResizeGrip : Control
                     Dragged?.Invoke(GlobalOf(_gesture.Position));
                 }
                 break;
-            case HudTouchGesture.Phase.Release:
+            case HudTouchGesture.Phase.Up:
                 AcceptEvent();
                 if (_dragging) DragEnded?.Invoke(GlobalOf(_gesture.Position));
                 _dragging = false;

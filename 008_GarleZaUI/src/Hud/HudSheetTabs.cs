@@ -461,7 +461,7 @@ public partial class HudSheetTabs : Control
 	{
 		switch (_gesture.Feed(@event))
 		{
-			case HudTouchGesture.Phase.Press:
+			case HudTouchGesture.Phase.Down:
 				AcceptEvent();
 				var onTab = HitAt(_gesture.Start.X);
 				_pressedTab = onTab >= 0 ? onTab : -1;
@@ -521,7 +521,7 @@ public partial class HudSheetTabs : Control
 					while (_dragCarry >= threshold) { _dragCarry -= threshold; Step(-1); }
 				}
 				break;
-			case HudTouchGesture.Phase.Release:
+			case HudTouchGesture.Phase.Up:
 				AcceptEvent();
 				if (_verticalDrag) DragEnded?.Invoke(GlobalOf(_gesture.Position));
 				else if (_horizontalDrag && ScrollableStrip) ScrollTo(RestStop(_scrollOffset)); // settle at the nearest natural rest
@@ -633,7 +633,7 @@ public partial class HudSheetTabs : Control
 		{
 			if (_pressedArrow < 0) DrawRect(new Rect2(0f, 0f, Arrow, Size.Y), AppTheme.Deck.PressLift);
 			DeckChrome.Triangle(this, new Vector2(Mathf.Round(Arrow * 0.5f), mid), chevron,
-				DeckChrome.Direction.Degrees180, AppTheme.Deck.Label);
+				DeckChrome.Direction.Left, AppTheme.Deck.Label);
 			DeckChrome.VLine(this, AppTheme.Deck.SnapToPixel(Arrow) - AppTheme.Deck.Hairline,
 				inset, Size.Y - inset, AppTheme.Deck.Line);
 		}
@@ -642,7 +642,7 @@ public partial class HudSheetTabs : Control
 			var slot = Size.X - Arrow;
 			if (_pressedArrow > 0) DrawRect(new Rect2(slot, 0f, Arrow, Size.Y), AppTheme.Deck.PressLift);
 			DeckChrome.Triangle(this, new Vector2(Mathf.Round(slot + Arrow * 0.5f), mid), chevron,
-				DeckChrome.Direction.Degrees0, AppTheme.Deck.Label);
+				DeckChrome.Direction.Right, AppTheme.Deck.Label);
 			DeckChrome.VLine(this, AppTheme.Deck.SnapToPixel(slot), inset, Size.Y - inset, AppTheme.Deck.Line);
 		}
 	}
@@ -683,7 +683,7 @@ public partial class HudSheetTabs : Control
 		float right = Mathf.Min(inner.End.X, Size.X);
 		if (right <= left) return;
 		DeckChrome.SelectionBar(this, DeckChrome.Snap(this, new Rect2(left, inner.Position.Y, right - left, inner.Size.Y)),
-			AppTheme.Deck.Cyan, bar);
+			AppTheme.Deck.Cyan, bar, DeckChrome.BarEdge.Bottom);
 	}
 
 	/// <summary>
@@ -763,7 +763,7 @@ public partial class HudSheetTabs : Control
 		var chevron = AppTheme.Deck.S(8f);
 		float tip = right ? edge - AppTheme.Deck.S(6f) : edge + AppTheme.Deck.S(6f);
 		DeckChrome.Triangle(this, new Vector2(Mathf.Round(tip), Mathf.Round(Size.Y * 0.5f)),
-			chevron, right ? DeckChrome.Direction.Degrees0 : DeckChrome.Direction.Degrees180, AppTheme.Deck.Label);
+			chevron, right ? DeckChrome.Direction.Right : DeckChrome.Direction.Left, AppTheme.Deck.Label);
 	}
 
 	/// <summary>
@@ -780,12 +780,12 @@ public partial class HudSheetTabs : Control
 		DrawString(font, new Vector2(Mathf.Round((Size.X - tabWidth) * 0.5f), baseline), ShortTitle(_titles[_selected]), HorizontalAlignment.Left, -1f, fontSize, AppTheme.Deck.Cyan);
 		var bar = DeckChrome.SelectionBarThickness(true, AppTheme.Deck.S(1f));
 		// The bar spans the whole slot between the arrow slots, not just the text width.
-		DeckChrome.SelectionBar(this, DeckChrome.Snap(this, new Rect2(Arrow, 0f, Mathf.Max(0f, Size.X - 2f * Arrow), Size.Y)), AppTheme.Deck.Cyan, bar);
+		DeckChrome.SelectionBar(this, DeckChrome.Snap(this, new Rect2(Arrow, 0f, Mathf.Max(0f, Size.X - 2f * Arrow), Size.Y)), AppTheme.Deck.Cyan, bar, DeckChrome.BarEdge.Bottom);
 
 		var chevron = AppTheme.Deck.S(7f);
 		if (_selected > 0)
-			DeckChrome.Triangle(this, new Vector2(Arrow * 0.5f, Size.Y * 0.5f), chevron, DeckChrome.Direction.Degrees180, AppTheme.Deck.Label);
+			DeckChrome.Triangle(this, new Vector2(Arrow * 0.5f, Size.Y * 0.5f), chevron, DeckChrome.Direction.Left, AppTheme.Deck.Label);
 		if (_selected < _titles.Count - 1)
-			DeckChrome.Triangle(this, new Vector2(Size.X - Arrow * 0.5f, Size.Y * 0.5f), chevron, DeckChrome.Direction.Degrees0, AppTheme.Deck.Label);
+			DeckChrome.Triangle(this, new Vector2(Size.X - Arrow * 0.5f, Size.Y * 0.5f), chevron, DeckChrome.Direction.Right, AppTheme.Deck.Label);
 	}
 }

@@ -174,29 +174,29 @@ internal sealed class HudWindowManagerController
 		Title = "Ascent watch",
 		Rows =
 		[
-			new() { Kind = CustomRowKind.Flag, Stat = ReadoutStat.HasNextManeuver },
+			new() { Kind = CustomRowKind.Stat, Stat = ReadoutStat.BurnTime },
 			new()
 			{
-				Kind = CustomRowKind.Gauge, Label = "Ap minus Pe",
+				Kind = CustomRowKind.Formula, Label = "Ap minus Pe",
 				Formula = "apoapsis_altitude - periapsis_altitude", Unit = "km",
 			},
 			new()
 			{
-				Kind = CustomRowKind.Gauge, Label = "Speed to orbit",
+				Kind = CustomRowKind.Formula, Label = "Speed to orbit",
 				Formula = "circular_orbit_speed - speed",
 			},
 			new() { Kind = CustomRowKind.Bar, Label = "Throttle", Formula = "throttle", MaxValue = 1 },
 			new() { Kind = CustomRowKind.Bar, Label = "Fuel", Formula = "fuel_fraction", MaxValue = 1 },
-			new() { Kind = CustomRowKind.Note,
+			new() { Kind = CustomRowKind.Text,
 				Text = "Stage at 45 km, then hold prograde to the edge of space." },
 		],
 		Buttons =
 		[
 			new() { Label = "Stage", Action = HudActionKind.Stage },
-			new() { Label = "Warp Ap", Action = HudActionKind.TimeWarp,
+			new() { Label = "Warp Ap", Action = HudActionKind.WarpTo,
 				WarpTarget = HudEventKind.Apoapsis },
 			new() { Label = "SAS", Action = HudActionKind.ToggleSas },
-			new() { Label = "Map", Action = HudActionKind.ToggleMap },
+			new() { Label = "Map", Action = HudActionKind.OpenMap },
 		],
 	};
 
@@ -541,6 +541,7 @@ internal sealed class HudWindowManagerController
 		bool solid = Services.MapOpen();
 		_frame.World = world;
 		_frame.Vessel = vessel;
+		_frame.Navigation = Services.Navigation;
 		_frame.Context = context;
 		_frame.RealDelta = delta;
 		_frame.TouchHud = !AppTheme.UseDesktopFlightHud;
@@ -935,7 +936,7 @@ internal sealed class HudWindowManagerController
 			if (IsStacked(slot) && slot.Info.Column != HudColumn.Left)
 				stackedMax = Mathf.Max(stackedMax, slot.Natural.X);
 		var area = StackArea(screen);
-		stackedMax = Mathf.Min(stackedMax, Mathf.Max(0, area.Width));
+		stackedMax = Mathf.Min(stackedMax, (float)Mathf.Max(0, area.Width));
 		double rightLimit =
 			area.Right - (stackedMax > 0 ? stackedMax + gap : 0);
 		StackSide(HudColumn.Left, area, gap, rightLimit);

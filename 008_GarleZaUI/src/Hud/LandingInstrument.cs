@@ -55,7 +55,7 @@ public sealed class LandingInstrument : IHudInstrument
     public string MiniSummary => _miniSummary;
 
     public bool IsRelevant(HudContext context)
-        => context is HudContext.Launch or HudContext.Entry;
+        => context is HudContext.Launch or HudContext.Descent;
 
     public Control BuildContent()
     {

@@ -55,7 +55,7 @@ public partial class LandingTape : Control
     {
         // Width comes from its widest label, measured.
         var font = AppTheme.HudFont;
-        var labelSize = AppTheme.Deck.FontSize(Instrument.ReadoutLabel);
+        var labelSize = AppTheme.Deck.FontSize(AppTheme.Deck.FontLabel);
         var labelWidth = font.GetStringSize(WidestLabel, HorizontalAlignment.Left, -1,
                 labelSize, justificationFlags: TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound)
             .X;
@@ -146,7 +146,7 @@ public partial class LandingTape : Control
     public override void _Draw()
     {
         var font = AppTheme.HudFont;
-        var labelSize = AppTheme.Deck.FontSize(Instrument.ReadoutLabel);
+        var labelSize = AppTheme.Deck.FontSize(AppTheme.Deck.FontLabel);
         var ascent = AppTheme.LayoutFont(font).GetHeight(labelSize);
 
         // The track sits at the tape's right edge; half a label's height at

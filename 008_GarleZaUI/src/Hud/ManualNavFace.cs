@@ -6,7 +6,6 @@ using GarleZa.Core.Navigation.Manual;
 using GarleZa.Core.Sim;
 using GarleZa.Engine.Audio;
 using GarleZa.UI;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI.Hud;
 
@@ -242,7 +241,7 @@ public sealed class ManualNavFace
             {
                 HideFigures();
                 string text = blocked ? ManualNavText.Blocked(session.Block)
-                    : session.Status == ManualPlanStatus.Searching ? Loc.T("Working out the transfer.")
+                    : session.Searching ? Loc.T("Working out the transfer.")
                     : ManualNavText.Unplanned(session.Status);
                 Note(text, AppTheme.Deck.Label);
                 // The negative keys -1 and -2 keep these states apart from each other and from the
@@ -293,7 +292,7 @@ public sealed class ManualNavFace
             }
             else { _rows.Hide(_arrivalBurnRow); _rows.Hide(_totalRow); }
             if (onCourse) _rows.Hide(_efficiencyRow);
-            else _rows.Fixed(_efficiencyRow, selected.Efficiency * 100, 0, "%", ManualNavColors.Efficiency(selected.Efficiency), percentStyled: false);
+            else _rows.Fixed(_efficiencyRow, selected.Efficiency * 100, 0, "%", ManualNavColors.Efficiency(selected.Efficiency));
             // The advice shows only with tips on; the compact form leaves it out for an exact transfer.
             Note(!manual.ShowTips || (Compact && selected.Exact)
                 ? "" : ManualNavText.Advice(selected, onCourse),
@@ -317,8 +316,8 @@ public sealed class ManualNavFace
         ManualFinalKind kind = manual.FinalKind(world);
         Color color = kind switch
         {
-            ManualFinalKind.Capture => AppTheme.Deck.Green,
-            ManualFinalKind.Hit => AppTheme.Deck.Red,
+            ManualFinalKind.Near => AppTheme.Deck.Green,
+            ManualFinalKind.Impact => AppTheme.Deck.Red,
             _ => AppTheme.Deck.Amber,
         };
         Headline = ManualNavText.FinalHeadline(kind);
@@ -328,15 +327,15 @@ public sealed class ManualNavFace
         ApproachPoint approach = session.Closest;
         // At capture the live separation is shown. For any other verdict the predicted closest
         // approach is shown.
-        double distance = kind == ManualFinalKind.Capture ? relative.Length : approach.Distance;
-        string distanceCaption = kind == ManualFinalKind.Capture ? Loc.T("Distance") : Loc.T("Closest approach");
+        double distance = kind == ManualFinalKind.Near ? relative.Length : approach.Distance;
+        string distanceCaption = kind == ManualFinalKind.Near ? Loc.T("Distance") : Loc.T("Closest approach");
         if (Compact)
         {
             // Compact form: the distance as a row instead of the primary readout.
             _rows.Label(_distanceRow, distanceCaption);
             _rows.Length(_distanceRow, distance, color);
         }
-        else Primary(kind == ManualFinalKind.Capture ? 0 : 3, (long)Math.Round(distance), distanceCaption, TelemetryText.Length(distance), color);
+        else Primary(kind == ManualFinalKind.Near ? 0 : 3, (long)Math.Round(distance), distanceCaption, TelemetryText.Length(distance), color);
         _rows.Speed(_matchRow, relativeVelocity.Length, AppTheme.Deck.Magenta);
         // Without a valid closest approach there is no time to count down to.
         if (approach.Valid) _rows.Countdown(_closestInRow, approach.Time - world.SimTime, color);
@@ -390,8 +389,8 @@ public sealed class ManualNavFace
             _turns.SetValue(_shownTurns == 0 ? Loc.T("Off") : _shownTurns.ToString(System.Globalization.CultureInfo.InvariantCulture), _shownTurns.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
         if (session.Node != _shownNode) { _shownNode = session.Node; _crossing.Text = CrossingName(_shownNode); }
-        _transferKey.State = session.ShowTransfer ? DeckAnnunciator.Lamp.Armed : DeckAnnunciator.Lamp.Off;
-        _tipsKey.State = manual.ShowTips ? DeckAnnunciator.Lamp.Armed : DeckAnnunciator.Lamp.Off;
+        _transferKey.State = session.ShowTransfer ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
+        _tipsKey.State = manual.ShowTips ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
     }
 
     private static string CrossingName(ApproachNode node) => node switch
@@ -478,8 +477,8 @@ public sealed class ManualNavFace
         // here.
         if (_modeKeys == null) return;
         SetVisible(_modeKeys, shown);
-        _rendezvousKey.State = mode == ManualTransferMode.Rendezvous ? DeckAnnunciator.Lamp.Armed : DeckAnnunciator.Lamp.Off;
-        _flybyKey.State = mode == ManualTransferMode.Flyby ? DeckAnnunciator.Lamp.Armed : DeckAnnunciator.Lamp.Off;
+        _rendezvousKey.State = mode == ManualTransferMode.Rendezvous ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
+        _flybyKey.State = mode == ManualTransferMode.Flyby ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
     }
 
     /// <summary>

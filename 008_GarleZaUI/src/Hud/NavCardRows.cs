@@ -67,7 +67,7 @@ internal sealed class NavCardRows
 
 	/// <summary>Danger advice reads red; all other advice reads in ink.</summary>
 	public static Godot.Color SuggestionColor(NavAdviceTone tone)
-		=> tone == NavAdviceTone.Danger ? AppTheme.Deck.Red : AppTheme.Deck.Ink;
+		=> tone == NavAdviceTone.Alert ? AppTheme.Deck.Red : AppTheme.Deck.Ink;
 
 	public void Reset()
 	{
@@ -127,13 +127,13 @@ internal sealed class NavCardRows
 				case NavCardRowKind.DeltaV: deltaV = row.Value; break;
 				case NavCardRowKind.Distance: distance = row.Value; break;
 				case NavCardRowKind.RelativeSpeed: relative = row.Value; break;
-				case NavCardRowKind.ClosingSpeed: closing = row.Value; break;
+				case NavCardRowKind.Closing: closing = row.Value; break;
 				// A Speed row carries no value; the speed text is computed from the world and the
 				// active vessel.
-				case NavCardRowKind.Speed: haveSpeed = true; break;
-				case NavCardRowKind.Time: shipEta = row.Value; break;
-				case NavCardRowKind.TimeGalactic: galaxyEta = row.Value; break;
-				case NavCardRowKind.Destination: via = row.Text; break;
+				case NavCardRowKind.Velocity: haveSpeed = true; break;
+				case NavCardRowKind.ShipEta: shipEta = row.Value; break;
+				case NavCardRowKind.UniverseEta: galaxyEta = row.Value; break;
+				case NavCardRowKind.Via: via = row.Text; break;
 			}
 		}
 
@@ -186,13 +186,13 @@ internal sealed class NavCardRows
 		{
 			case NavCardRowKind.Distance: _rows.Hide(_distance); break;
 			case NavCardRowKind.DeltaV: _rows.Hide(_deltaV); break;
-			case NavCardRowKind.Speed: _rows.Hide(_speed); break;
+			case NavCardRowKind.Velocity: _rows.Hide(_speed); break;
 		}
 	}
 
 	/// <summary>Interstellar distances read in light-years, other far distances as a metres readout.</summary>
 	private static string FarDistance(NavCardDistanceScale scale, double metres)
-		=> Core.Galaxy.InterstellarReadout.Compact(scale == NavCardDistanceScale.Interstellar
+		=> Core.Galaxy.InterstellarReadout.Compact(scale == NavCardDistanceScale.LightYears
 			? Core.Galaxy.InterstellarReadout.FormatLightYears(metres / 9.4607304725808e+15)
 			: Core.Galaxy.InterstellarReadout.FormatDistanceMetres(metres));
 

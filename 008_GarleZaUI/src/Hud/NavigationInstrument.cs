@@ -172,8 +172,8 @@ public sealed class NavigationInstrument : IHudInstrument
     /// are both things a player does in Mission Control, and the card is the window onto it there.
     /// </remarks>
     public bool IsRelevant(HudContext context) =>
-        context is HudContext.Flight or HudContext.FlightAfterTarget or HudContext.FlightTargetApproach
-            or HudContext.FlightNearTarget or HudContext.FlightDocked or HudContext.MissionControl;
+        context is HudContext.Orbit or HudContext.Transfer or HudContext.Rendezvous
+            or HudContext.Docking or HudContext.Descent or HudContext.Interstellar;
 
     /// <summary>
     /// Opens the step list.
@@ -266,7 +266,7 @@ public sealed class NavigationInstrument : IHudInstrument
         _standardBox.AddChild(AppTheme.UseDesktopFlightHud ? new DeckReadoutSlot(_direction) : _direction);
 
         // The exact distances, speeds and altitudes behind the hero and the HUD strip above.
-        _rows = new NavCardRows(new DeckReadoutGrid(), forMiniNavBar: false,
+        _rows = new NavCardRows(new DeckReadoutGrid(), compact: false,
             NavCardRows.HostRows.In | NavCardRows.HostRows.Direction | NavCardRows.HostRows.Via);
         _standardBox.AddChild(_rows.Grid);
 
@@ -375,7 +375,7 @@ public sealed class NavigationInstrument : IHudInstrument
         ManeuverNode node = ManualManeuverNode.Active(vessel);
 
         // A lander gets no card, and nor does anything without a target or a burn to fly.
-        if (vessel.Kind == VesselKind.Lander ||
+        if (vessel.Kind == VesselKind.Surface ||
             (!NavCardComposer.HasTarget(world) && node == null))
         {
             _card = null;
@@ -540,7 +540,7 @@ public sealed class NavigationInstrument : IHudInstrument
         Vec2D remainingVector = default;
         double remainingDeltaV = 0.0;
         if (!card.ShowsTarget && node != null &&
-            BurnExecution.TryNodeRemaining(world, vessel, node, ref remainingVector, ref remainingDeltaV))
+            BurnExecution.TryNodeRemaining(world, vessel, node, out remainingVector, out remainingDeltaV))
         {
             // A node-remaining figure that has gone negative is clamped to zero.
             deltaVMagnitude = Math.Max(0.0, remainingDeltaV);
@@ -736,30 +736,30 @@ public sealed class NavigationInstrument : IHudInstrument
         _stripDeltaVKey = deltaVKey;
 
         _strip.Clear();
-        _strip.Add(new NavStripPart(lead, leadColor, label: false, gap: true));
+        _strip.Add(new NavStripPart(lead, leadColor, Caption: false, GroupStart: true));
         if (hasPrimary)
         {
             bool gap = true;
             if (_primaryCaption.Length > 0)
             {
-                _strip.Add(new NavStripPart(_primaryCaption, AppTheme.Deck.Label, label: true, gap: true));
+                _strip.Add(new NavStripPart(_primaryCaption, AppTheme.Deck.Label, Caption: true, GroupStart: true));
                 gap = false;
             }
-            _strip.Add(new NavStripPart(_primaryDigits, _primaryColor, label: false, gap));
+            _strip.Add(new NavStripPart(_primaryDigits, _primaryColor, Caption: false, GroupStart: gap));
             if (_primaryUnit.Length > 0)
             {
-                _strip.Add(new NavStripPart(_primaryUnit, AppTheme.Deck.Unit, label: true, gap: false));
+                _strip.Add(new NavStripPart(_primaryUnit, AppTheme.Deck.Unit, Caption: true, GroupStart: false));
             }
         }
         if (maneuverBud)
         {
             // The chained Δv, the value the Δv row already shows.
             DeckReadoutText.SplitUnit(TelemetryText.Speed(_stripDeltaV), out string value, out string unit);
-            _strip.Add(new NavStripPart("Δv", AppTheme.Deck.Label, label: true, gap: true));
-            _strip.Add(new NavStripPart(value, AppTheme.Deck.Ink, label: false, gap: false));
+            _strip.Add(new NavStripPart("Δv", AppTheme.Deck.Label, Caption: true, GroupStart: true));
+            _strip.Add(new NavStripPart(value, AppTheme.Deck.Ink, Caption: false, GroupStart: false));
             if (unit.Length > 0)
             {
-                _strip.Add(new NavStripPart(unit, AppTheme.Deck.Unit, label: true, gap: false));
+                _strip.Add(new NavStripPart(unit, AppTheme.Deck.Unit, Caption: true, GroupStart: false));
             }
         }
         StripRevision++;
@@ -831,7 +831,7 @@ public sealed class NavigationInstrument : IHudInstrument
         // present at that first build.
         if (_manualFace == null)
         {
-            _manualFace = new ManualNavFace(graphical: true, WrapWidth, 96f)
+            _manualFace = new ManualNavFace(controls: true, WrapWidth, 96f)
             {
                 ModeChosen = mode => manual.SetMode(mode),
                 HeightStepped = steps =>
@@ -882,7 +882,7 @@ public sealed class NavigationInstrument : IHudInstrument
             _strip.Clear();
             if (_miniSummary.Length > 0)
             {
-                _strip.Add(new NavStripPart(_miniSummary, AppTheme.Deck.Ink, label: false, gap: true));
+                _strip.Add(new NavStripPart(_miniSummary, AppTheme.Deck.Ink, Caption: false, GroupStart: true));
             }
             StripRevision++;
         }
@@ -922,15 +922,15 @@ public sealed class NavigationInstrument : IHudInstrument
         // Assists are offered only for a body target, and only while no assist stage is already
         // being flown.
         bool outbound = world.NavTargetBodyId != null && world.GravityAssistStage == null;
-        bool terminal = status is GravityAssistSearchStatus.NotWorthwhile
-            or GravityAssistSearchStatus.Unavailable;
+        bool terminal = status is GravityAssistSearchStatus.NoAdvantage
+            or GravityAssistSearchStatus.Unfinished;
         // A ready proposal counts only if it was made for this vessel and this target. Otherwise
         // it is left over and is hidden.
-        bool proposalCurrent = status == GravityAssistSearchStatus.Ready &&
+        bool proposalCurrent = status == GravityAssistSearchStatus.Available &&
             proposal != null &&
             proposal.ActiveVesselId == world.ActiveVessel.Id &&
             proposal.FinalBodyId == world.NavTargetBodyId;
-        bool searchPending = status == GravityAssistSearchStatus.Checking;
+        bool searchPending = status == GravityAssistSearchStatus.Searching;
         // "Checking" is real work and stays; a result line holds one beat, then goes.
         bool resultHeld = terminal && _assistElapsed <= AssistVerdictHoldSeconds;
         bool visible = outbound && (proposalCurrent || searchPending || resultHeld);
@@ -946,7 +946,7 @@ public sealed class NavigationInstrument : IHudInstrument
         if (terminal)
         {
             _assistRows.Text(_assistStateRow,
-                status == GravityAssistSearchStatus.Unavailable ? Loc.T("Could not finish") : Loc.T("None better"),
+                status == GravityAssistSearchStatus.Unfinished ? Loc.T("Could not finish") : Loc.T("None better"),
                 AppTheme.Deck.Label);
         }
         else
@@ -1026,9 +1026,8 @@ public sealed class NavigationInstrument : IHudInstrument
         SetVisible(_goal, guide.Goal.Length > 0);
         // Single-action phases show plain lines without numbers.
         bool numbered = guide.NextMove is not
-            (ManeuverPhase.Ignite or ManeuverPhase.Cutoff
-            or ManeuverPhase.EnableAutopilot or ManeuverPhase.ReorientRetrograde
-            or ManeuverPhase.AllStepsComplete);
+            (ManeuverPhase.CutEngineAfterDirectionMatch or ManeuverPhase.CutEngineForDirectionEscape
+            or ManeuverPhase.Arrived);
         // Context lines are not steps and never count, however many there are.
         int number = 1;
         // Only the first StepPool lines can show. Any guidance line beyond eight is not displayed.

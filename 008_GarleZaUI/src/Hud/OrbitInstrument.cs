@@ -20,7 +20,7 @@ public sealed class OrbitInstrument : IHudInstrument
     /// </summary>
     private const double RefreshSeconds = 0.1;
 
-    private const ReadoutNeeds Needs = ReadoutNeeds.State | ReadoutNeeds.Prediction;
+    private const ReadoutNeeds Needs = ReadoutNeeds.Altitude | ReadoutNeeds.Orbit;
 
     private enum Row
     {
@@ -62,7 +62,7 @@ public sealed class OrbitInstrument : IHudInstrument
     private string _mini = "";
 
     public string Id => "orbit";
-    public string Title => "Orbit".T();
+    public string Title => Loc.T("Orbit");
     public bool HasContent => true;
     public string EmptyText => "";
 
@@ -76,11 +76,11 @@ public sealed class OrbitInstrument : IHudInstrument
             _mini = _miniPath switch
             {
                 0 => "",
-                1 => "Landed".T(),
-                2 => "Between stars".T(),
-                3 => double.IsFinite(_miniImpact) ? "Suborbital · impact {0}".F(TelemetryText.Duration(_miniImpact)) : "Suborbital".T(),
-                4 => _miniPe < 0 ? "Suborbital".T() : "Ap {0} · Pe {1}".F(TelemetryText.ShortLength(_miniAp), TelemetryText.ShortLength(_miniPe)),
-                _ => "Escape · Pe {0}".F(TelemetryText.ShortLength(_miniPe))
+                1 => Loc.T("Landed"),
+                2 => Loc.T("Between stars"),
+                3 => double.IsFinite(_miniImpact) ? Loc.F("Suborbital · impact {0}", TelemetryText.Duration(_miniImpact)) : Loc.T("Suborbital"),
+                4 => _miniPe < 0 ? Loc.T("Suborbital") : Loc.F("Ap {0} · Pe {1}", TelemetryText.ShortLength(_miniAp), TelemetryText.ShortLength(_miniPe)),
+                _ => Loc.F("Escape · Pe {0}", TelemetryText.ShortLength(_miniPe))
             };
             return _mini;
         }
@@ -89,22 +89,22 @@ public sealed class OrbitInstrument : IHudInstrument
     /// <summary>
     /// Hidden in the None, Vab, Hangar and Launchpad contexts.
     /// </summary>
-    public bool IsRelevant(HudContext context) => context is not (HudContext.None or HudContext.Vab or HudContext.Hangar or HudContext.Launchpad);
+    public bool IsRelevant(HudContext context) => context is not (HudContext.Launch or HudContext.Surface or HudContext.Eva or HudContext.Interstellar);
 
     public Control BuildContent()
     {
         // Refresh writes to this grid, so BuildContent must run first.
         _grid = new DeckReadoutGrid { Name = "Orbit" };
-        _grid.AddRow("Path".T());
-        _grid.AddRow("Impact in".T());
-        _grid.AddRow("Apoapsis".T());
-        _grid.AddRow("Time to Ap".T());
-        _grid.AddRow("Periapsis".T());
-        _grid.AddRow("Time to Pe".T());
-        _grid.AddRow("Period".T());
-        _grid.AddRow("Eccentricity".T());
-        _grid.AddRow("Semi-major axis".T());
-        _grid.AddRow("Orbital speed".T());
+        _grid.AddRow(Loc.T("Path"));
+        _grid.AddRow(Loc.T("Impact in"));
+        _grid.AddRow(Loc.T("Apoapsis"));
+        _grid.AddRow(Loc.T("Time to Ap"));
+        _grid.AddRow(Loc.T("Periapsis"));
+        _grid.AddRow(Loc.T("Time to Pe"));
+        _grid.AddRow(Loc.T("Period"));
+        _grid.AddRow(Loc.T("Eccentricity"));
+        _grid.AddRow(Loc.T("Semi-major axis"));
+        _grid.AddRow(Loc.T("Orbital speed"));
 
         // A new grid is blank, so every row must repaint on the next Refresh.
         for (var i = 0; i < _keys.Length; i++) _keys[i] = long.MinValue;
@@ -127,8 +127,8 @@ public sealed class OrbitInstrument : IHudInstrument
         Vec2D p = vessel.State.Position;
         Vec2D v = vessel.State.Velocity;
 
-        bool landed = sample.Situation == FlightSituation.Landed;
-        bool between = sample.Situation == FlightSituation.BetweenStars;
+        bool landed = sample.Situation == FlightSituation.Ground;
+        bool between = sample.Situation == FlightSituation.Interstellar;
 
         double semiMajorAxis = OrbitInstrumentMath.SemiMajorAxis(p, v, mu);
         // Only a positive semi-major axis counts as a closed orbit. NaN or a negative value falls
@@ -148,11 +148,11 @@ public sealed class OrbitInstrument : IHudInstrument
             _keys[(int)Row.Path] = path;
             var (label, color) = path switch
             {
-                1 => ("Landed".T(), AppTheme.Deck.Ink),
-                2 => ("Between stars".T(), AppTheme.Deck.Ink),
-                3 => ("Suborbital".T(), AppTheme.Deck.Amber),
-                4 => ("Stable orbit".T(), AppTheme.Deck.Green),
-                _ => ("Escape".T(), AppTheme.Deck.Ink)
+                1 => (Loc.T("Landed"), AppTheme.Deck.Ink),
+                2 => (Loc.T("Between stars"), AppTheme.Deck.Ink),
+                3 => (Loc.T("Suborbital"), AppTheme.Deck.Amber),
+                4 => (Loc.T("Stable orbit"), AppTheme.Deck.Green),
+                _ => (Loc.T("Escape"), AppTheme.Deck.Ink)
             };
             _grid.SetText((int)Row.Path, label, color);
         }

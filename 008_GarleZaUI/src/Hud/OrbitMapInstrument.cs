@@ -52,7 +52,7 @@ public sealed class OrbitMapInstrument : IHudInstrument, IHudResizable
     public string MiniSummary => _miniSummary;
 
     public bool IsRelevant(HudContext context) =>
-        context is HudContext.Flight or HudContext.Maneuver or HudContext.Landing or HudContext.EngineOff;
+        context is HudContext.Ascent or HudContext.Orbit or HudContext.Transfer or HudContext.Rendezvous;
 
     public Control BuildContent()
     {

@@ -134,12 +134,12 @@ public partial class OrbitMapPainter : Control
         if (@event is InputEventScreenTouch { Canceled: true }) { _tap.Cancel(); return; }
         switch (_tap.Feed(@event))
         {
-            case HudTouchGesture.Phase.Pressed:
-            case HudTouchGesture.Phase.Moved:
+            case HudTouchGesture.Phase.Down:
+            case HudTouchGesture.Phase.Move:
                 // Held on the map: a scroll over it must not reach the camera beneath.
                 AcceptEvent();
                 return;
-            case HudTouchGesture.Phase.Released: break;
+            case HudTouchGesture.Phase.Up: break;
             default: return;
         }
         // A tap up reads as a click only where it began: a drag that wanders over is a scroll,

@@ -66,7 +66,7 @@ public sealed class RendezvousInstrument : IHudInstrument
     public string MiniSummary => _miniSummary;
 
     public bool IsRelevant(HudContext context) =>
-        context is HudContext.Orbit or HudContext.Navigation;
+        context is HudContext.Orbit or HudContext.Rendezvous;
 
     public Control BuildContent()
     {
@@ -118,14 +118,14 @@ public sealed class RendezvousInstrument : IHudInstrument
         var navigation = _services.Navigation;
 
         // The approach line stays with the instruments the approach actually belongs to.
-        navigation.Update(frame, needsApproach: false);
+        navigation.Update(frame);
         var target = navigation.TargetVessel;
         // This is a read-only reference into the navigation state, taken after Update so it holds
         // this refresh's figures.
         ref readonly var states = ref navigation.Rendezvous;
 
         // Only with a craft targeted, and not from a site.
-        _hasContent = target is not null && states.HasTarget && frame.Vessel.Kind != VesselKind.Site;
+        _hasContent = target is not null && states.HasTarget && frame.Vessel.Kind != VesselKind.Surface;
         // HasContent is set before the early return, so losing the target turns the window to its
         // empty text on this refresh.
         if (!_hasContent) { _miniSummary = ""; return; }

@@ -113,7 +113,7 @@ public sealed partial class ResourcesInstrument : IHudInstrument, IHudWindowScro
         }
     }
 
-    public bool IsRelevant(HudContext context) => context != HudContext.Stage;
+    public bool IsRelevant(HudContext context) => context != HudContext.Eva;
 
     public Control BuildContent()
     {
@@ -122,11 +122,11 @@ public sealed partial class ResourcesInstrument : IHudInstrument, IHudWindowScro
             Name = "Resources",
             StretchColumn = 1,
         };
-        _name = _table.AddColumn(Loc.T("Tank"), "", DeckTable.Align.Start, 0f, 12);
+        _name = _table.AddColumn(Loc.T("Tank"), "", DeckTable.Align.Left, 0f, 12);
         _bar = _table.AddBarColumn(56f, "");
-        _amount = _table.AddColumn(Loc.T("Left"), "", DeckTable.Align.End, 44f, 14);
-        _flow = _table.AddColumn(Loc.T("Flow"), "", DeckTable.Align.End, 40f, 14);
-        _time = _table.AddColumn(Loc.T("Time"), "", DeckTable.Align.End, 34f, 14);
+        _amount = _table.AddColumn(Loc.T("Left"), "", DeckTable.Align.Right, 44f, 14);
+        _flow = _table.AddColumn(Loc.T("Flow"), "", DeckTable.Align.Right, 40f, 14);
+        _time = _table.AddColumn(Loc.T("Time"), "", DeckTable.Align.Right, 34f, 14);
         // Every slot starts at long.MinValue, so the first comparison in each one counts as a
         // change and paints.
         Array.Fill(_keys, long.MinValue);

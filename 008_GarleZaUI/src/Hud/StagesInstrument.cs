@@ -66,7 +66,7 @@ public sealed partial class StagesInstrument : IHudInstrument, IHudTitleActions,
     }
 
     public bool IsRelevant(HudContext context) =>
-        context is not (HudContext.Multiplayer or HudContext.Menu);
+        context is not (HudContext.Docking or HudContext.Eva);
 
     public Control BuildContent()
     {
@@ -134,7 +134,7 @@ public sealed partial class StagesInstrument : IHudInstrument, IHudTitleActions,
         _table.FooterFrom = shown; // the total rides below the rule
         var context = frame.Context;
         bool brightenActivated =
-            context is HudContext.Flight or HudContext.MissionControl;
+            context is HudContext.Ascent or HudContext.Orbit;
         int row = 0;
         int selected = -1;
         for (int i = 0; i < _buffer.Count; i++)
@@ -163,7 +163,7 @@ public sealed partial class StagesInstrument : IHudInstrument, IHudTitleActions,
     private void KeepCurrentInView(int row, bool vesselChanged)
     {
         if (_window == null) return;
-        int current = row >= 0 ? _buffer[_shownStage[row]].Number : -1;
+        int current = row >= 0 ? _buffer.Row(_shownStage[row]).Number : -1;
         if (current == _revealedStage && !vesselChanged) return;
         _revealedStage = current;
         if (row < 0) return; // nothing started; there is nothing to put in view

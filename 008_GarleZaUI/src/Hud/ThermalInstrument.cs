@@ -19,7 +19,7 @@ public sealed class ThermalInstrument : IHudInstrument
     public string MiniSummary => "";
     public string EmptyText => Loc.T("Shows while a part runs hot");
     public bool HasContent => _services.HeatWarnings is { ActiveCount: > 0 };
-    public bool IsRelevant(HudContext context) => context is not HudContext.Menu;
+    public bool IsRelevant(HudContext context) => context is not HudContext.Eva;
 
     public Control BuildContent()
     {

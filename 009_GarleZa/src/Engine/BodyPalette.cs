@@ -14,12 +14,17 @@ internal static class BodyPalette
     /// <summary>A black hole's identity colour.</summary>
     private static readonly Color BlackHoleIdentity = new(1f, 0.78f, 0.52f);
 
+    /// <summary>The dark canvas the names are drawn over, and the WCAG AA contrast they keep against it.</summary>
+    private static readonly double CanvasLuminance = UiContrast.LuminanceOfHex("03060a");
+    private const double LabelContrast = 4.5;
+
     internal static Color Label(CelestialBody body)
     {
         // The lift is blended in linear space, then converted back to sRGB.
         Color identity = Identity(body).SrgbToLinear();
         // The strongest lift that still leaves enough room to stay legible.
-        double lift = UiContrast.LinearLiftForDarkText(identity.R, identity.G, identity.B);
+        double lift = UiContrast.LinearLiftForDarkText(
+            identity.R, identity.G, identity.B, CanvasLuminance, LabelContrast);
         return identity.Lerp(Colors.White, (float)lift).LinearToSrgb();
     }
 

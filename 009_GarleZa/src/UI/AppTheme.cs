@@ -271,7 +271,6 @@ public static class AppTheme
                 MsdfSize = compact.MsdfSize,
                 AllowSystemFallback = compact.AllowSystemFallback,
                 ForceAutohinter = compact.ForceAutohinter,
-                ModulateColorGlyphs = compact.ModulateColorGlyphs,
                 Hinting = compact.Hinting,
                 SubpixelPositioning = compact.SubpixelPositioning,
                 KeepRoundingRemainders = compact.KeepRoundingRemainders,

@@ -65,7 +65,7 @@ public partial class BuilderInspectorDock : PanelContainer, IKeyboardInsetHost
 		_header = new HBoxContainer();
 		_header.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8f)));
 		_headerPad.AddChild(_header);
-		_title = UiKit.HeadingLabel(DeckLegendCase.Apply(title));
+		_title = UiKit.HeadingLabel(DeckLegendCase.Apply(title), 13, AppTheme.TextPrimary);
 		_title.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 		_title.VerticalAlignment = VerticalAlignment.Center;
 		_title.AutowrapMode = TextServer.AutowrapMode.Off;
@@ -76,7 +76,7 @@ public partial class BuilderInspectorDock : PanelContainer, IKeyboardInsetHost
 		_headerExtras.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4f)));
 		_header.AddChild(_headerExtras);
 		_close = new Button { Text = LucideIcons.X, TooltipText = Loc.T("Close") };
-		EditorTopBarChrome.StyleIconButton(_close);
+		EditorTopBarChrome.StyleIconButton(_close, AppTheme.TextSecondary, 18);
 		_close.Pressed += Dismiss;
 		_header.AddChild(_close);
 
@@ -126,7 +126,7 @@ public partial class BuilderInspectorDock : PanelContainer, IKeyboardInsetHost
 		_bottom = bottom;
 		Theme = AppTheme.Shared;
 		_title.AddThemeFontSizeOverride("font_size", AppTheme.FontSize(13));
-		EditorTopBarChrome.StyleIconButton(_close);
+		EditorTopBarChrome.StyleIconButton(_close, AppTheme.TextSecondary, 18);
 		_header.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8f)));
 		_headerExtras.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4f)));
 		Content.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8f)));

@@ -53,7 +53,7 @@ public static class DeckAppChrome
 					AppDeck.LitLegend(item, bg, current, width, AppDeck.BarEdge.Bottom);
 					// Hover/press overlay
 					if (!disabled && (hoverT > 0.001f || pressT > 0.001f))
-						AppDeck.Frame(item, bg, new Color(pressLift) { A = pressLift.A * Mathf.Max(hoverT * 0.5f, pressT) });
+						AppDeck.Frame(item, bg, new Color(pressLift) { A = pressLift.A * Mathf.Max(hoverT * 0.5f, pressT) }, Colors.Transparent);
 					return;
 				}
 			default: // Key
@@ -64,7 +64,7 @@ public static class DeckAppChrome
 					var stroke = disabled ? new Color(rule) { A = rule.A * 0.6f } : rule.Lerp(ruleStrong, hoverT);
 					AppDeck.Frame(item, bg, AppTheme.KeyFace, stroke);
 					if (pressT > 0.001f && !disabled)
-						AppDeck.Frame(item, bg, new Color(pressLift) { A = pressLift.A * pressT });
+						AppDeck.Frame(item, bg, new Color(pressLift) { A = pressLift.A * pressT }, Colors.Transparent);
 					return;
 				}
 		}

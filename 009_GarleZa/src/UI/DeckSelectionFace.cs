@@ -69,11 +69,11 @@ public partial class DeckSelectionFace : Control
     {
         // Recording the frame makes Seen false for a face shown this frame.
         if (what == NotificationEnterTree || what == NotificationVisibilityChanged)
-            _shownSince = Engine.GetProcessFrames();
+            _shownSince = Godot.Engine.GetProcessFrames();
     }
 
     /// <summary>Whether the user actually saw this face: on screen, and shown before this frame.</summary>
-    private bool Seen() => SelectionGlide.OnScreen(this) && _shownSince < Engine.GetProcessFrames();
+    private bool Seen() => SelectionGlide.OnScreen(this) && _shownSince < Godot.Engine.GetProcessFrames();
 
     /// <summary>Registry key for the run this face selects within: the shared <see cref="Group"/>
     /// when set, otherwise the instance id of the button's parent.</summary>
@@ -102,7 +102,7 @@ public partial class DeckSelectionFace : Control
         // same frame has no place on screen worth gliding from.
         if (mine is not null && mine != this && GodotObject.IsInstanceValid(mine) && mine.Seen())
             from = mine.GetGlobalRect();
-        else if (Released.TryGetValue(id, out var rel) && Engine.GetProcessFrames() - rel.frame <= ReleaseReachFrames)
+        else if (Released.TryGetValue(id, out var rel) && Godot.Engine.GetProcessFrames() - rel.frame <= ReleaseReachFrames)
             from = rel.rect;
         // The holder changes and the release is consumed whether or not a glide starts, so a later
         // gain never glides from a stale rect.
@@ -127,7 +127,7 @@ public partial class DeckSelectionFace : Control
             // The whole map is dropped at the cap rather than evicting one entry, which keeps it
             // bounded at 64 runs.
             if (Released.Count >= MaxRememberedStrips) Released.Clear();
-            Released[id] = (GetGlobalRect(), Engine.GetProcessFrames());
+            Released[id] = (GetGlobalRect(), Godot.Engine.GetProcessFrames());
         }
         else Released.Remove(id);
         // Another face may already have taken over as holder; only clear the entry when it still
@@ -183,7 +183,7 @@ public partial class DeckSelectionFace : Control
         var pk = $"_deck_sel_{(uint)id.GetHashCode()}_p";
         var fk = $"_deck_sel_{(uint)id.GetHashCode()}_f";
         var shown = root.HasMeta(mk) ? root.GetMeta(mk).AsString() : null;
-        var frame = Engine.GetProcessFrames();
+        var frame = Godot.Engine.GetProcessFrames();
         if (_selected)
         {
             if (shown == Key)

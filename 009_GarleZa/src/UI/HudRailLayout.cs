@@ -21,10 +21,10 @@ public static class HudRailLayout
     /// the right safe-area inset in pixels is added.
     /// </summary>
     public static float InstrumentRightInsetPx()
-        => AppTheme.S((SplitColumns ? 124f : 82f) + 12f) + UiSafeArea.InsetsPx().right;
+        => AppTheme.S((SplitColumns ? 124f : 82f) + 12f) + UiSafeArea.InsetsPx().Right;
 
     public static float ActionColumnInsetPx()
-        => AppTheme.S(68f) + UiSafeArea.InsetsPx().right;
+        => AppTheme.S(68f) + UiSafeArea.InsetsPx().Right;
 
     /// <summary>
     /// The top row's bottom edge is the top edge plus one control height.
@@ -33,5 +33,5 @@ public static class HudRailLayout
 
     /// <summary>Top edge: the safe-area top inset or 12 u, whichever is larger.</summary>
     public static int TopEdgePx()
-        => Mathf.Max(UiSafeArea.InsetsPx().top, Mathf.RoundToInt(AppTheme.S(12f)));
+        => Mathf.Max(UiSafeArea.InsetsPx().Top, Mathf.RoundToInt(AppTheme.S(12f)));
 }

@@ -15,9 +15,9 @@ public static class Keycap
     public static float PressShift => MathF.Max(1f, MathF.Round(AppTheme.S(1f)));
 
     /// Styles the button as a keycap and returns its background, reusing one
-    /// already attached to the button.
+    /// already attached to the button. Margins left out keep the content flush.
     public static KeycapBg Attach(Button button, KeycapChrome.Variant variant,
-                                  float radius, float marginX, float marginY)
+                                  float radius = 2f, float marginX = 0f, float marginY = 0f)
     {
         // Whatever is added to the top margin is taken from the bottom, so the content height
         // stays the same. For example, with a margin of 4 and a shift of 1, the margins become top

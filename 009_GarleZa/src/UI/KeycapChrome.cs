@@ -44,7 +44,7 @@ public static partial class KeycapChrome
         }
 
         // Only HudAccent honours the caller's accent; every other variant ignores it.
-        var (face, accentColor) = variant switch
+        (DeckAppChrome.Face face, Color accentColor) = variant switch
         {
             Variant.Primary => (DeckAppChrome.Face.Lit, AppTheme.Cta),
             Variant.Accent or Variant.Segment => (DeckAppChrome.Face.Lit, AppTheme.Accent),

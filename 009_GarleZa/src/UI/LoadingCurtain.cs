@@ -107,22 +107,27 @@ public static class LoadingCurtain
 	static void SwapAfterPresent(SceneTree tree, CanvasLayer curtain, Func<Error> swap,
 			Action accepted = null)
 	{
+		// Godot 4.4 has no scene-changed signal: the tree's change is taken as the swap once the
+		// current scene is a new one.
+		Node before = tree.CurrentScene;
 		void Swapped()
 		{
-			tree.SceneChanged -= Swapped;
+			if (tree.CurrentScene == null || ReferenceEquals(tree.CurrentScene, before))
+				return;
+			tree.TreeChanged -= Swapped;
 			ReleaseAfterFirstRenderedFrame(curtain);
 		}
 
 		// Subscribed before swap runs so the change is caught; removed again on failure so a later
 		// scene change cannot release this curtain.
-		tree.SceneChanged += Swapped;
+		tree.TreeChanged += Swapped;
 		Error error = swap();
 		if (error == Error.Ok)
 		{
 			accepted?.Invoke();
 			return;
 		}
-		tree.SceneChanged -= Swapped;
+		tree.TreeChanged -= Swapped;
 		if (GodotObject.IsInstanceValid(curtain))
 			curtain.QueueFree();
 		GD.PushError($"Scene change failed: {error}");

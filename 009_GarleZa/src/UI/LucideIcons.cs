@@ -191,7 +191,7 @@ public static class LucideIcons
     public static readonly string Pickaxe = char.ConvertFromUtf32(0xE5C6);
     public static readonly string Gem = char.ConvertFromUtf32(0xE242);
     /// <summary>
-    /// Resource maps only Mana1, Mana2 and Mana3. Any other kind, including one added to
+    /// Resource maps only Metal, Rare and Exotic. Any other kind, including one added to
     /// ResourceKind later, gets the fuel glyph through the discard arm with no compiler warning.
     /// </summary>
     public static readonly string Atom = char.ConvertFromUtf32(0xE3D7);
@@ -202,9 +202,9 @@ public static class LucideIcons
     /// </summary>
     public static string Resource(ResourceKind kind) => kind switch
     {
-        ResourceKind.Mana1 => Pickaxe,
-        ResourceKind.Mana2 => Gem,
-        ResourceKind.Mana3 => Atom,
+        ResourceKind.Metal => Pickaxe,
+        ResourceKind.Rare => Gem,
+        ResourceKind.Exotic => Atom,
         _ => Fuel,
     };
 

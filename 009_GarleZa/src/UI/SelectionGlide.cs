@@ -144,7 +144,7 @@ internal static class SelectionGlideGroup
         Group? g = GroupOf(chip);
         if (g is null)
             return;
-        ulong frame = Engine.GetProcessFrames();
+        ulong frame = Godot.Engine.GetProcessFrames();
         if (!SelectionGlide.OnScreen(chip))
         {
             g.LitBg = null;
@@ -167,7 +167,7 @@ internal static class SelectionGlideGroup
     {
         if (!chip.IsInsideTree() || GroupOf(chip) is not { } g)
             return;
-        ulong frame = Engine.GetProcessFrames();
+        ulong frame = Godot.Engine.GetProcessFrames();
         if (!SelectionGlide.OnScreen(chip))
         {
             g.LitBg = null;

@@ -102,7 +102,20 @@ public sealed partial class SwipeBack : Node
         // Keep handling input and animating while the tree is paused.
         ProcessMode = ProcessModeEnum.Always;
         SetProcess(false);
-        GetTree().SceneChanged += OnSceneChanged;
+        _seenScene = GetTree().CurrentScene?.GetInstanceId() ?? 0;
+        GetTree().TreeChanged += OnTreeChanged;
+    }
+
+    // Godot 4.4 has no scene-changed signal: a tree change that brings a new current scene is one.
+    private ulong _seenScene;
+
+    private void OnTreeChanged()
+    {
+        var scene = GetTree().CurrentScene;
+        if (scene == null || scene.GetInstanceId() == _seenScene)
+            return;
+        _seenScene = scene.GetInstanceId();
+        OnSceneChanged();
     }
 
     private void OnSceneChanged()
@@ -124,7 +137,7 @@ public sealed partial class SwipeBack : Node
     {
         if (_instance == this)
             _instance = null;
-        GetTree().SceneChanged -= OnSceneChanged;
+        GetTree().TreeChanged -= OnTreeChanged;
         SetMenuRoot(null);
         _pending?.Snapshot.Release();
         _pending = null;

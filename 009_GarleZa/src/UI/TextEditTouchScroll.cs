@@ -179,21 +179,21 @@ internal sealed class TextEditTouchScroll
 	{
 		switch (ev.Kind)
 		{
-		case TouchTextEventKind.Scroll:
+		case TouchTextEventKind.ScrollBy:
 			BeginScrollSmooth();
 			ScrollBy(ev.X, ev.Y);
 			break;
-		case TouchTextEventKind.Caret:
+		case TouchTextEventKind.Tap:
 			PlaceCaret(ev.X, ev.Y, selectWord: false);
 			break;
-		case TouchTextEventKind.Select:
+		case TouchTextEventKind.DoubleTap:
 			PlaceCaret(ev.X, ev.Y, selectWord: true);
 			break;
-		case TouchTextEventKind.SelectionBegin:
+		case TouchTextEventKind.SelectWord:
 			PlaceCaret(ev.X, ev.Y, selectWord: true);
 			BeginSelection();
 			break;
-		case TouchTextEventKind.SelectionMove:
+		case TouchTextEventKind.ExtendSelection:
 			ExtendSelection(ev.X, ev.Y);
 			break;
 		}

@@ -50,7 +50,7 @@ public static class UiKeyboard
         {
             return 0;
         }
-        float scale = (Engine.GetMainLoop() as SceneTree)?.Root is { } root
+        float scale = (Godot.Engine.GetMainLoop() as SceneTree)?.Root is { } root
             ? root.GetStretchTransform().Scale.Y
             : 1f;
         // Example: 900 raw pixels at stretch scale 1.5 gives 600 UI units. Max keeps a zero scale

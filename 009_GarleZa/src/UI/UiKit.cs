@@ -61,7 +61,7 @@ public static class UiKit
             : UiBodyDot.HaloOfKind(body.Kind) ?? (BodyClass.IsStellar(body)
                 ? UiBodyDot.HaloKind.Star
                 : body.Atmosphere != null || body.Gas != null
-                    ? UiBodyDot.HaloKind.AtmosphereRing
+                    ? UiBodyDot.HaloKind.Atmosphere
                     : UiBodyDot.HaloKind.None),
         CustomMinimumSize = AppTheme.Size(10, 10),
         SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,

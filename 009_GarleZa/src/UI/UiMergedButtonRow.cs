@@ -32,7 +32,7 @@ public partial class UiMergedButtonRow : Control
         set { if (_selected == value) return;
             bool wasAny = _selected >= 0;
             _selected = value;
-            if (_selPos < 0 || !SelectionGlide.OnScreen(this) || _shownSince >= Engine.GetProcessFrames())
+            if (_selPos < 0 || !SelectionGlide.OnScreen(this) || _shownSince >= Godot.Engine.GetProcessFrames())
                 _selPos = value; // no glide from -1, off screen, or before the first frame since shown
             // Gaining or losing a selection switches MinCellWidth's rule, so the minimum size must
             // be recomputed.
@@ -46,7 +46,7 @@ public partial class UiMergedButtonRow : Control
         // Records the frame a row appears, so a selection set in that same frame snaps instead of
         // gliding.
         if (what == NotificationVisibilityChanged || what == NotificationEnterTree)
-            _shownSince = Engine.GetProcessFrames();
+            _shownSince = Godot.Engine.GetProcessFrames();
     }
 
     public override void _Process( double delta )

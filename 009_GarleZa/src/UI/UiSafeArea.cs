@@ -125,7 +125,7 @@ public static class UiSafeArea
         if (windowPx == 0) return 0;
         // Without a running SceneTree root there is no stretch transform, so the value passes
         // through unscaled.
-        if (Engine.GetMainLoop() is not SceneTree tree || tree.Root is not Window root)
+        if (Godot.Engine.GetMainLoop() is not SceneTree tree || tree.Root is not Window root)
             return windowPx;
 
         float scale = root.GetStretchTransform().Scale.Y;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using GarleZa.Core.Hud;
-using GarleZa.UiComponents;
 using GarleZa.UI.Hud;
 
 namespace GarleZa.UI;
@@ -210,7 +209,7 @@ public partial class AlertStack : Control
         {
             var entry = _chips[_orderedIds[i]];
             if (AlertStackRules.IsDuplicateToast(
-                entry.RemainingSeconds.HasValue, entry.Label.Text, isPersistentAction: true, text))
+                entry.RemainingSeconds.HasValue, entry.Label.Text, incomingIsTransient: true, text))
                 return entry;
         }
         return null;
@@ -562,7 +561,7 @@ public partial class AlertStack : Control
         var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
         // The max(0.01) keeps a zero scale from dividing by zero.
         panel.AddUiStyleboxOverride("panel", UiKit.RoundBox(AppTheme.Deck.Glass, AppTheme.Deck.Line, 1,
-            radius: AppTheme.Deck.S(10) / Math.Max(0.01f, AppTheme.S(1)), padH: AppTheme.Deck.S(5) / Math.Max(0.01f, AppTheme.S(1))));
+            cornerRadius: AppTheme.Deck.S(10) / Math.Max(0.01f, AppTheme.S(1)), marginX: AppTheme.Deck.S(5) / Math.Max(0.01f, AppTheme.S(1))));
 
         var label = UiKit.MonoLabel(text, 11, DeckTone.Of(color));
         label.AddThemeFontOverride("font", AppTheme.HudFont);

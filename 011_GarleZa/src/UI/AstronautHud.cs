@@ -222,9 +222,9 @@ public sealed partial class AstronautHud : Control
         EvaActionKey.Build => _buildButton,
         EvaActionKey.Clip => _clipButton,
         EvaActionKey.Board => _boardButton,
-        EvaActionKey.Take => _takeRockButton,
+        EvaActionKey.TakeRock => _takeRockButton,
         EvaActionKey.ThrowRock => _throwRockButton,
-        EvaActionKey.Flag => _flagButton,
+        EvaActionKey.PlantFlag => _flagButton,
         _ => _grabRockButton,
     };
 
@@ -551,7 +551,7 @@ public sealed partial class AstronautHud : Control
         // The block reason is read only when there is no board candidate.
         var blocked = candidate == null ? World.EvaBoardBlocked : null;
         // BOARD shows for a candidate, or for any block but a missing seat.
-        var boardAvailable = candidate != null || (blocked != null && blocked.Reason != EvaBoardBlockReason.NoSeat);
+        var boardAvailable = candidate != null || (blocked != null && blocked.Reason != EvaBoardBlockReason.NoCabin);
         if (boardAvailable != _lastBoardVisible)
         {
             _boardButton.Visible = boardAvailable;
@@ -573,9 +573,9 @@ public sealed partial class AstronautHud : Control
                 : blocked.Reason switch
                 {
                     EvaBoardBlockReason.NoPower => GarleZa.Loc.T("NO POWER"),
-                    EvaBoardBlockReason.HatchClosed => GarleZa.Loc.T("HATCH SHUT"),
-                    EvaBoardBlockReason.OnWrongBoard => GarleZa.Loc.T("OUT OF SYNC"),
-                    EvaBoardBlockReason.Full => GarleZa.Loc.T("CABIN FULL"),
+                    EvaBoardBlockReason.HatchBlocked => GarleZa.Loc.T("HATCH SHUT"),
+                    EvaBoardBlockReason.OutOfSync => GarleZa.Loc.T("OUT OF SYNC"),
+                    EvaBoardBlockReason.NoFreeSeat => GarleZa.Loc.T("CABIN FULL"),
                     _ => GarleZa.Loc.T("NO SEAT"),
                 };
             // When nothing blocks, the candidate is non-null here because BOARD only shows for a
@@ -666,10 +666,10 @@ public sealed partial class AstronautHud : Control
         if (build) mask |= EvaActionColumn.Bit(EvaActionKey.Build);
         if (clip) mask |= EvaActionColumn.Bit(EvaActionKey.Clip);
         if (board) mask |= EvaActionColumn.Bit(EvaActionKey.Board);
-        if (take) mask |= EvaActionColumn.Bit(EvaActionKey.Take);
+        if (take) mask |= EvaActionColumn.Bit(EvaActionKey.TakeRock);
         if (throwRock) mask |= EvaActionColumn.Bit(EvaActionKey.ThrowRock);
-        if (flag) mask |= EvaActionColumn.Bit(EvaActionKey.Flag);
-        if (grab) mask |= EvaActionColumn.Bit(EvaActionKey.Grab);
+        if (flag) mask |= EvaActionColumn.Bit(EvaActionKey.PlantFlag);
+        if (grab) mask |= EvaActionColumn.Bit(EvaActionKey.GrabRock);
         return mask;
     }
 

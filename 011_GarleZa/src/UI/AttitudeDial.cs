@@ -263,7 +263,7 @@ public partial class AttitudeDial : Control
         // The target pair shows when asked for, or while SAS holds one of them.
         bool showPair = ShowTargetPairGetter?.Invoke() ?? false;
         if (showPair
-            || current is SasHoldMode.Target or SasHoldMode.TargetRetrograde)
+            || current is SasHoldMode.Target or SasHoldMode.AntiTarget)
         {
             if (TargetDirectionGetter?.Invoke() is { } tgt)
             {
@@ -274,12 +274,12 @@ public partial class AttitudeDial : Control
                 }
 
                 if (showPair
-                    || current == SasHoldMode.TargetRetrograde)
+                    || current == SasHoldMode.AntiTarget)
                 {
                     visit(
-                        SasHoldMode.TargetRetrograde,
+                        SasHoldMode.AntiTarget,
                         -tgt,
-                        current == SasHoldMode.TargetRetrograde);
+                        current == SasHoldMode.AntiTarget);
                 }
             }
         }
@@ -367,7 +367,7 @@ public partial class AttitudeDial : Control
         }
 
         // The target direction enters the key only when the target pair could be drawn.
-        if ((showPair || (s.SasEnabled && s.SasMode is SasHoldMode.Target or SasHoldMode.TargetRetrograde))
+        if ((showPair || (s.SasEnabled && s.SasMode is SasHoldMode.Target or SasHoldMode.AntiTarget))
             && TargetDirectionGetter?.Invoke() is { } dir)
         {
             key ^= Q(Math.Atan2(dir.Y, dir.X)) << 23;
@@ -466,7 +466,7 @@ public partial class AttitudeDial : Control
         if (sasEnabled)
         {
             DeckChrome.LitLegend(this, frame, legend, DeckChrome.KeyBarThickness(true),
-                DeckChrome.BarEdge.None);
+                DeckChrome.BarEdge.Bottom);
         }
 
         // The dial sits above centre and is capped at 36% of the height, leaving the bottom of the
@@ -497,7 +497,7 @@ public partial class AttitudeDial : Control
             DrawCircle(dc, b + line, AppTheme.Deck.Scrim);
             // Holds pointing opposite a direction draw as hollow rings, the others as filled
             // discs.
-            if (mode is SasHoldMode.Retrograde or SasHoldMode.RadialIn or SasHoldMode.TargetRetrograde)
+            if (mode is SasHoldMode.Retrograde or SasHoldMode.RadialIn or SasHoldMode.AntiTarget)
             {
                 DrawArc(dc, b - line * 0.5f, 0f, Mathf.Tau, 16, col, line * 1.5f, true);
             }

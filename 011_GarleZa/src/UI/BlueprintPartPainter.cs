@@ -252,7 +252,7 @@ public static class BlueprintPartPainter
                     tile, tileRect, def, 1f, taper, p.SkinId, p.DeployFraction, p.TintRgb,
                     p.MarkingStyleId, p.SurfaceStyleId, p.BaseStyleId, p.HideFairingCentreSeam,
                     p.CabinLitFraction, p.SolidGrain, seatOccupied: p.SeatOccupied,
-                    flip: p.Mirrored, seatAlien: p.SeatAlien, gimbalRad: p.GimbalAngleRad));
+                    mirrored: p.Mirrored, seatAlien: p.SeatAlien, gimbalAngleRad: p.GimbalAngleRad));
             // Raster tells the caller to draw the decals inside this raster under the gimballed
             // transform.
             return PaintBodyResult.Raster;

@@ -1,4 +1,3 @@
-using ChatFocusRules = GarleZa.Paint.ChatUi.ChatFocusRules;
 using Godot;
 using System.Runtime.CompilerServices;
 
@@ -81,7 +80,7 @@ public partial class ChatFieldFocus : Node
 
 			Ended?.Invoke(end);
 
-			if (end == ChatFocusRules.TypingEnd.Submitted && !_field.HasFocus())
+			if (end == ChatFocusRules.TypingEnd.Sent && !_field.HasFocus())
 			{
 
 				Focus(_field);
@@ -153,7 +152,7 @@ public partial class ChatFieldFocus : Node
 			if (ChatFocusRules.ReleasesOnPointerPress(true, OnComposer(point)))
 			{
 
-				End(ChatFocusRules.TypingEnd.Released);
+				End(ChatFocusRules.TypingEnd.PointerElsewhere);
 			}
 			return;
 		}
@@ -162,7 +161,7 @@ public partial class ChatFieldFocus : Node
 
 			// Marked handled so no other node also acts on this cancel.
 			GetViewport().SetInputAsHandled();
-			End(ChatFocusRules.TypingEnd.Canceled);
+			End(ChatFocusRules.TypingEnd.Escape);
 		}
 	}
 

@@ -3,8 +3,6 @@ using Godot;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
-using GarleZa.Rendering;
-using GarleZa.UiComponents;
 using static GarleZa.Loc;
 
 namespace GarleZa.UI;

@@ -509,18 +509,18 @@ internal sealed partial class FlightControlsController
                 control.Visible = !astronaut;
         }
         UpdateDeckReadouts(vessel);
-        _desktopRcs.State = !rcsOn ? DeckAnnunciator.Lamp.Lockout
+        _desktopRcs.State = !rcsOn ? DeckAnnunciator.Lamp.Off
             : !_sim.State.InfiniteFuelFor(vessel) && !RcsResources.CanFire(vessel) ? DeckAnnunciator.Lamp.Warning
-            : DeckAnnunciator.Lamp.Lit;
+            : DeckAnnunciator.Lamp.On;
         // The RCS lamp is disabled without RCS parts, astronauts included.
         SetKeyDisabled(_desktopRcs, Locked || !hasRcs);
         if (astronaut) return;
 
-        _desktopIgnition.State = !state.EngineOn ? DeckAnnunciator.Lamp.Lockout
-            : thrustAvailable ? DeckAnnunciator.Lamp.Lit
+        _desktopIgnition.State = !state.EngineOn ? DeckAnnunciator.Lamp.Off
+            : thrustAvailable ? DeckAnnunciator.Lamp.On
             : VesselFuel.HasAnyPropulsion(vessel) && !VesselFuel.CanThrust(vessel) && !_sim.State.InfiniteFuelFor(vessel) ? DeckAnnunciator.Lamp.Warning
             : DeckAnnunciator.Lamp.Selected;
-        _desktopSas.State = state.SasEnabled ? DeckAnnunciator.Lamp.Lit : DeckAnnunciator.Lamp.Lockout;
+        _desktopSas.State = state.SasEnabled ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
         // Same rule as the rail key: without physical controls the key stays live only to shut a
         // running engine down.
         SetKeyDisabled(_desktopIgnition, Locked || (!_sim.TimeWarp.PhysicalControlsAvailable && !state.EngineOn));

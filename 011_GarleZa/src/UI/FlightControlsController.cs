@@ -676,20 +676,20 @@ internal sealed partial class FlightControlsController
     private void UpdateRailLamps(Vessel vessel, bool ignitionOn, bool thrustAvailable, bool rcsOn, bool sidearmDrawn)
     {
         VesselState state = vessel.State;
-        // Off gives Lockout and thrusting gives Lit. Propulsion that can't thrust, without
+        // Off gives Off and thrusting gives On. Propulsion that can't thrust, without
         // infinite fuel, gives Warning. Any other on-but-not-thrusting case gives Selected.
-        Lamp(_engineButton, !ignitionOn ? DeckAnnunciator.Lamp.Lockout
-            : thrustAvailable ? DeckAnnunciator.Lamp.Lit
+        Lamp(_engineButton, !ignitionOn ? DeckAnnunciator.Lamp.Off
+            : thrustAvailable ? DeckAnnunciator.Lamp.On
             : VesselFuel.HasAnyPropulsion(vessel) && !VesselFuel.CanThrust(vessel) && !_sim.State.InfiniteFuelFor(vessel) ? DeckAnnunciator.Lamp.Warning
             : DeckAnnunciator.Lamp.Selected);
         // Infinite fuel counts as able to fire.
-        Lamp(_rcsButton, !rcsOn ? DeckAnnunciator.Lamp.Lockout
-            : _sim.State.InfiniteFuelFor(vessel) || RcsResources.CanFire(vessel) ? DeckAnnunciator.Lamp.Lit
+        Lamp(_rcsButton, !rcsOn ? DeckAnnunciator.Lamp.Off
+            : _sim.State.InfiniteFuelFor(vessel) || RcsResources.CanFire(vessel) ? DeckAnnunciator.Lamp.On
             : DeckAnnunciator.Lamp.Warning);
-        Lamp(_sasButton, state.SasEnabled ? DeckAnnunciator.Lamp.Lit : DeckAnnunciator.Lamp.Lockout);
-        Lamp(_sidearmButton, sidearmDrawn ? DeckAnnunciator.Lamp.Lit : DeckAnnunciator.Lamp.Lockout);
-        Lamp(_runButton, RunLatched ? DeckAnnunciator.Lamp.Lit : DeckAnnunciator.Lamp.Lockout);
-        Lamp(_mapButton, MapVisible ? DeckAnnunciator.Lamp.Selected : DeckAnnunciator.Lamp.Lockout);
+        Lamp(_sasButton, state.SasEnabled ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off);
+        Lamp(_sidearmButton, sidearmDrawn ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off);
+        Lamp(_runButton, RunLatched ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off);
+        Lamp(_mapButton, MapVisible ? DeckAnnunciator.Lamp.Selected : DeckAnnunciator.Lamp.Off);
     }
 
     private static void Lamp(DeckKey key, DeckAnnunciator.Lamp lamp)

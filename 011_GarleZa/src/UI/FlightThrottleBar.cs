@@ -290,7 +290,7 @@ public partial class FlightThrottleBar : Control
 			new Color(0, 0, 0, 0),
 			AppTheme.ForModes(AppTheme.WithA(fillTint, outlineAlpha),
 				_interactionLocked ? AppTheme.Stroke : AppTheme.Stroke.Lerp(AppTheme.Danger, _thrustBlend)),
-			lineWidth: thick);
+			strokeWidth: thick);
 	}
 
 	// ----- Tape lever (vertical form) -------------------------------------------
@@ -366,7 +366,7 @@ public partial class FlightThrottleBar : Control
 			DrawRect(new Rect2(rod.Position.X, rod.End.Y - fillLength, rod.Size.X, fillLength), rodFill, true);
 		}
 		DeckChrome.Frame(this, track, Colors.Transparent, AppTheme.Deck.Line);
-		DeckChrome.Ticks(this, track, vertical: false, AppTheme.Deck.S(3f), AppTheme.Deck.S(LeverMajorTick));
+		DeckChrome.Ticks(this, track, horizontal: false, AppTheme.Deck.S(3f), AppTheme.Deck.S(LeverMajorTick));
 		if (scaleFits)
 			for (int anchor = 0; anchor <= 2; anchor++)
 			{

@@ -17,7 +17,7 @@ internal static class LazyArtDraw
 
 	static void Roll()
 	{
-		ulong frame = Engine.GetProcessFrames();
+		ulong frame = Godot.Engine.GetProcessFrames();
 		if (frame == _frame)
 			return;
 		_frame = frame;

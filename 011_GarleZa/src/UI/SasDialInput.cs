@@ -56,8 +56,8 @@ public static class SasDialInput
         if (sim == null || vessel == null || locked) return;
         var state = vessel.State;
         // SAS stays on. Only a tracking mode falls back to stability hold.
-        if (!state.SasEnabled || state.SasMode == SasHoldMode.StabilityHold) return;
+        if (!state.SasEnabled || state.SasMode == SasHoldMode.Hold) return;
         UiAudio.Instance?.PlayClick();
-        sim.Input.SasModeRequest = SasHoldMode.StabilityHold;
+        sim.Input.SasModeRequest = SasHoldMode.Hold;
     }
 }

@@ -13,11 +13,11 @@ public partial class SasModeMenu : DeckPanel, IKeyboardInsetHost
     /// This order sets the row order. Rows without an axis are dropped when the panel opens.
     /// </summary>
     static readonly SasHoldMode[] Rows = [
-        SasHoldMode.KeepSteady, SasHoldMode.Ascent, SasHoldMode.Prograde,
-        SasHoldMode.Retrograde, SasHoldMode.Normal, SasHoldMode.AntiNormal,
-        SasHoldMode.TargetPrograde, SasHoldMode.TargetRetrograde,
+        SasHoldMode.Hold, SasHoldMode.Ascent, SasHoldMode.Prograde,
+        SasHoldMode.Retrograde, SasHoldMode.RadialOut, SasHoldMode.RadialIn,
+        SasHoldMode.Target, SasHoldMode.AntiTarget,
         SasHoldMode.Maneuver, SasHoldMode.Node,
-        SasHoldMode.StarPoint, SasHoldMode.StarAntiPoint];
+        SasHoldMode.SailAccelerate, SasHoldMode.SailBrake];
     public Action<double>? AscentAltitudeSelected; public Func<double>? AscentAltitudeGetter;
     VBoxContainer? _ascentSection; LineEdit? _ascentAltitude; double _displayedAscentAltitude = double.NaN;
     public Action<SasHoldMode>? ModeSelected;
@@ -225,9 +225,9 @@ public partial class SasModeMenu : DeckPanel, IKeyboardInsetHost
         bool interstellar = world.Galaxy.IsInterstellar(world.ActiveVessel.Id);
         foreach (var mode in Rows)
         {
-            // The pattern binds as `mode is (Normal or AntiNormal)`, so both rows are dropped
+            // The pattern binds as `mode is (RadialOut or RadialIn)`, so both rows are dropped
             // between stars.
-            if (interstellar && mode is SasHoldMode.Normal or SasHoldMode.AntiNormal)
+            if (interstellar && mode is SasHoldMode.RadialOut or SasHoldMode.RadialIn)
                 continue;
             if (mode == SasHoldMode.Maneuver
                 && (ManeuverDirection is not null ? ManeuverDirection() : Orbit.ManeuverDirection.Of(world)) is null
@@ -236,10 +236,10 @@ public partial class SasModeMenu : DeckPanel, IKeyboardInsetHost
             if (mode == SasHoldMode.Node
                 && SasAimControls.NodeDirection(world!.ActiveVessel) is null)
                 continue;
-            if ((mode is SasHoldMode.TargetPrograde or SasHoldMode.TargetRetrograde)
+            if ((mode is SasHoldMode.Target or SasHoldMode.AntiTarget)
                 && Orbit.NavTargetDirection.Of(world) is null)
                 continue;   // No NAV target: no axis to hold.
-            if (mode is SasHoldMode.StarPoint or SasHoldMode.StarAntiPoint
+            if (mode is SasHoldMode.SailAccelerate or SasHoldMode.SailBrake
                 && (interstellar || !SolarSail.HasSail(world.ActiveVessel)))
                 continue;
             var button = new DeckSasRow { Mode = mode, Text = SasModeStyle.LabelOf(mode),
@@ -476,7 +476,7 @@ public partial class SasModeMenu : DeckPanel, IKeyboardInsetHost
         }
         // The offset only counts for an engaged, non-Keep Steady hold. This uses the commanded
         // SasMode, not the displayed mode.
-        bool editable = state.SasEnabled && state.SasMode != SasHoldMode.KeepSteady;
+        bool editable = state.SasEnabled && state.SasMode != SasHoldMode.Hold;
         if (_offsetEditable != editable)
         {
             _offsetEditable = editable;

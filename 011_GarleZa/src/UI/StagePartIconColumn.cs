@@ -71,9 +71,9 @@ public partial class StagePartIconColumn : Control
             // An explicit entry in actions wins, then offIds, then forceOnIds, so an id in both
             // sets counts as Off. The Count checks skip the lookup when a set is empty.
             var action = actions.TryGetValue(id, out var act) ? act
-                : offIds.Count > 0 && offIds.Contains(id) ? StagedAction.Off
-                : forceOnIds.Count > 0 && forceOnIds.Contains(id) ? StagedAction.On
-                : StagedAction.None;
+                : offIds.Count > 0 && offIds.Contains(id) ? StagedAction.ForceOff
+                : forceOnIds.Count > 0 && forceOnIds.Contains(id) ? StagedAction.ForceOn
+                : StagedAction.Toggle;
             IconGroup? group = null;
             // Linear search keyed on Def.Id, action and hinge state, so groups keep the order in
             // which each key first appears in partIds.
@@ -117,8 +117,8 @@ public partial class StagePartIconColumn : Control
         for (var i = 0; i < _groups.Count; i++)
         {
             var group = _groups[i];
-            StagePartPreviewTile.Draw(this, GroupRect(i), group.Def, group.Count, preview: false,
-                group.Action, shareBadge: true, group.FreeHinge);
+            StagePartPreviewTile.Draw(this, GroupRect(i), group.Def, group.Count, showBackground: false,
+                group.Action, deck: true, group.FreeHinge);
         }
     }
 
@@ -175,7 +175,7 @@ public partial class StagePartIconColumn : Control
         }
         // A miss returns an empty list rather than null.
         ids = Array.Empty<string>();
-        action = StagedAction.None;
+        action = StagedAction.Toggle;
         return false;
     }
 }

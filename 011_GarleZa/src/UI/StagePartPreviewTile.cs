@@ -27,18 +27,18 @@ internal static class StagePartPreviewTile
     {
         if (showBackground)
         {
-            // Included is tinted green and Jettisoned red. Every other action gets the neutral
+            // ForceOn is tinted green and ForceOff red. Every other action gets the neutral
             // surface.
             UiColor fill = action switch
             {
-                Core.Rocket.Blueprint.StagedAction.Included => AppTheme.WithA(AppTheme.Success, 0.22f),
-                Core.Rocket.Blueprint.StagedAction.Jettisoned => AppTheme.WithA(AppTheme.Danger, 0.22f),
+                Core.Rocket.Blueprint.StagedAction.ForceOn => AppTheme.WithA(AppTheme.Success, 0.22f),
+                Core.Rocket.Blueprint.StagedAction.ForceOff => AppTheme.WithA(AppTheme.Danger, 0.22f),
                 _ => AppTheme.WithA(AppTheme.SurfaceBright, 0.9f),
             };
             UiColor frame = action switch
             {
-                Core.Rocket.Blueprint.StagedAction.Included => AppTheme.WithA(AppTheme.Success, 0.7f),
-                Core.Rocket.Blueprint.StagedAction.Jettisoned => AppTheme.WithA(AppTheme.Danger, 0.7f),
+                Core.Rocket.Blueprint.StagedAction.ForceOn => AppTheme.WithA(AppTheme.Success, 0.7f),
+                Core.Rocket.Blueprint.StagedAction.ForceOff => AppTheme.WithA(AppTheme.Danger, 0.7f),
                 _ => AppTheme.WithA(AppTheme.TextDim, 0.6f),
             };
             var shape = HudChrome.RoundedRect(rect, AppTheme.S(3f));
@@ -54,9 +54,9 @@ internal static class StagePartPreviewTile
         // The artwork is inset only when a frame is drawn, so it does not cover the frame.
         Rect2 artwork = ArtworkRect(rect, showBackground);
         DrawArtwork(canvas, artwork, def, pose: null);
-        // A jettisoned part other than a piston or hinge is drawn dimmed.
+        // A part forced off, other than a piston or hinge, is drawn dimmed.
         if (Core.Rocket.Blueprint.StageOps.ActionBadge(def, action, freeHinge) is not null
-            && action == Core.Rocket.Blueprint.StagedAction.Jettisoned
+            && action == Core.Rocket.Blueprint.StagedAction.ForceOff
             && def.Piston is null
             && def.Hinge is null)
         {
@@ -86,11 +86,9 @@ internal static class StagePartPreviewTile
         string? badge = Core.Rocket.Blueprint.StageOps.ActionBadge(def, action, freeHinge);
         if (badge is not null)
         {
-            // Switchable uses the label colour, Jettisoned and Detonated use red, and every other
-            // action uses green.
-            bool danger = action == Core.Rocket.Blueprint.StagedAction.Jettisoned
-                || action == Core.Rocket.Blueprint.StagedAction.Detonated;
-            Color signal = action == Core.Rocket.Blueprint.StagedAction.Switchable
+            // Toggle uses the label colour, ForceOff uses red, and every other action uses green.
+            bool danger = action == Core.Rocket.Blueprint.StagedAction.ForceOff;
+            Color signal = action == Core.Rocket.Blueprint.StagedAction.Toggle
                 ? AppTheme.Deck.Label
                 : danger ? AppTheme.Deck.Red : AppTheme.Deck.Green;
             float width = Mathf.Ceil(font.GetStringSize(badge, HorizontalAlignment.Left, -1f, fontSize).X + 2 * pad);
@@ -132,10 +130,9 @@ internal static class StagePartPreviewTile
         String? badge = Core.Rocket.Blueprint.StageOps.ActionBadge(def, action, freeHinge);
         if (badge is not null)
         {
-            bool danger = action == Core.Rocket.Blueprint.StagedAction.Jettisoned
-                || action == Core.Rocket.Blueprint.StagedAction.Detonated;
+            bool danger = action == Core.Rocket.Blueprint.StagedAction.ForceOff;
             DrawActionBadge(canvas, rect, badge,
-                action == Core.Rocket.Blueprint.StagedAction.Switchable ? AppTheme.TextDim
+                action == Core.Rocket.Blueprint.StagedAction.Toggle ? AppTheme.TextDim
                 : danger ? AppTheme.Danger : AppTheme.Success);
         }
         if (count > 1)
@@ -143,7 +140,7 @@ internal static class StagePartPreviewTile
     }
 
     /// <summary>
-    /// off maps to Jettisoned, otherwise to Included. This overload always uses the regular, not
+    /// off maps to ForceOff, otherwise to ForceOn. This overload always uses the regular, not
     /// the deck, style.
     /// </summary>
     public static void Draw(
@@ -154,7 +151,7 @@ internal static class StagePartPreviewTile
         bool showBackground,
         bool off)
         => Draw(canvas, rect, def, count, showBackground,
-            off ? Core.Rocket.Blueprint.StagedAction.Jettisoned : Core.Rocket.Blueprint.StagedAction.Included);
+            off ? Core.Rocket.Blueprint.StagedAction.ForceOff : Core.Rocket.Blueprint.StagedAction.ForceOn);
 
     /// <summary>
     /// Draw the part's artwork fitted to its stowed bounds within the rect,

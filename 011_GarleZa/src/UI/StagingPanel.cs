@@ -1,11 +1,5 @@
 using Godot;
-using GarleZa.Core.Parts;
-using GarleZa.Core.Physics.Combustion;
-using GarleZa.Core.Serialization;
 using GarleZa.Core.Sim;
-using GarleZa.PresentationModel;
-using GarleZa.Rendering;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

@@ -492,14 +492,14 @@ namespace GarleZa.UI
 				if (TimeWarp.OrbitTapDescentActive)
 				{
 					Alerts?.Push(BlockedChipId, Loc.T("Auto-warp is descending to your target"),
-						AppTheme.Caution, durationSeconds: 3f);
+						AppTheme.Caution, lifetimeSeconds: 3f);
 					return;
 				}
 				if (Session?.IsNetworked != true
 					&& World is { } solo
 					&& ProgramWarpHold.Refuses(solo, from, steps))
 				{
-					Alerts?.Push(BlockedChipId, ProgramWarpHold.Notice, AppTheme.Caution, durationSeconds: 3f);
+					Alerts?.Push(BlockedChipId, ProgramWarpHold.Notice, AppTheme.Caution, lifetimeSeconds: 3f);
 					return;
 				}
 			}
@@ -524,7 +524,7 @@ namespace GarleZa.UI
 		{
 			string reason = WithLoadLimit(CachedCapReason());
 			if (reason != null)
-				Alerts?.Push(BlockedChipId, reason, AppTheme.Caution, durationSeconds: 3f);
+				Alerts?.Push(BlockedChipId, reason, AppTheme.Caution, lifetimeSeconds: 3f);
 		}
 
 		/// <summary>
@@ -589,7 +589,7 @@ namespace GarleZa.UI
 				?? (pilot == null
 					? Loc.T("Fly a craft of your own to warp.")
 					: WatchingText(pilot, Session?.RiddenWarpRate));
-			Alerts?.Push(BlockedChipId, text, AppTheme.Caution, durationSeconds: 3f);
+			Alerts?.Push(BlockedChipId, text, AppTheme.Caution, lifetimeSeconds: 3f);
 		}
 
 		internal static string WatchingText(string pilot, double? rate)
@@ -689,7 +689,7 @@ namespace GarleZa.UI
 		{
 			switch (phase)
 			{
-				case SyncPhase.Behind:
+				case SyncPhase.OutOfSync:
 					// A gap under one second counts as being in your own time, with no figure
 					// given.
 					if (Math.Abs(secondsAhead) < 1)
@@ -704,7 +704,7 @@ namespace GarleZa.UI
 						: (betweenStars
 							? Loc.F("You are {0} behind the other players. Reach a star system to sync.", FormatGap(-secondsAhead))
 							: Loc.F("You are {0} behind the other players. Sync to play together.", FormatGap(-secondsAhead)));
-				case SyncPhase.Requesting:
+				case SyncPhase.Leaving:
 					// A rate is named only when it is finite and above 1×. Anything else is read
 					// as a request to leave sync.
 					string what = double.IsFinite(requestedRate) && requestedRate > 1
@@ -712,7 +712,7 @@ namespace GarleZa.UI
 						: Loc.T("Asking the server to leave sync");
 					// The seconds counter appears only after the first whole second.
 					return what + (secondsWaiting > 0 ? $" ({secondsWaiting}s)" : "") + "...";
-				case SyncPhase.Releasing:
+				case SyncPhase.Syncing:
 					return Loc.F("Syncing with the other players{0}. Controls return when the server answers.", secondsWaiting > 0 ? $" ({secondsWaiting}s)" : "");
 				default:
 					return null;
@@ -764,24 +764,24 @@ namespace GarleZa.UI
 			if (Session == null || Alerts == null || !Session.IsNetworked)
 				return;
 			SyncPhase phase = Session.SyncState;
-			// Any phase other than Behind drops a pending confirmation, so it never outlives the
+			// Any phase other than OutOfSync drops a pending confirmation, so it never outlives the
 			// prompt it belongs to.
-			if (phase != SyncPhase.Behind)
+			if (phase != SyncPhase.OutOfSync)
 				_syncConfirming = false;
 			double ahead = Session.SecondsAheadOfServer;
 
 			double now = Time.GetTicksMsec() / 1000.0;
 			// The wait clock restarts on every phase change. waited counts whole seconds, and only
-			// while Requesting or Releasing.
+			// while Leaving or Syncing.
 			if (phase != _waitPhase)
 			{
 				_waitPhase = phase;
 				_waitSince = now;
 			}
-			int waited = phase == SyncPhase.Requesting || phase == SyncPhase.Releasing
+			int waited = phase == SyncPhase.Leaving || phase == SyncPhase.Syncing
 				? (int)(now - _waitSince) : 0;
 
-			int requestedIndex = phase == SyncPhase.Requesting ? Session.Client?.RequestedWarpIndex ?? -1 : -1;
+			int requestedIndex = phase == SyncPhase.Leaving ? Session.Client?.RequestedWarpIndex ?? -1 : -1;
 			bool betweenStars = Session.Client?.BetweenStars ?? false;
 			string preparing = Session.Client?.JourneyPreparationStatus;
 			if (Session.Client?.JourneyReturnPending == true)
@@ -789,13 +789,13 @@ namespace GarleZa.UI
 			// Sync is offered only inside a star system while no journey preparation is reported.
 			bool canSync = !betweenStars && Session.Client?.JourneyPreparationStatus == null;
 			bool canSuspend = Session.Client?.CanSuspendJourney == true;
-			// The gap only takes part in the key while Behind with no preparation text. In every
+			// The gap only takes part in the key while OutOfSync with no preparation text. In every
 			// other phase it is 0, so a drifting gap does not rebuild a chip that never shows it.
-			var key = (phase, _syncConfirming, phase == SyncPhase.Behind && preparing == null ? GapKey(ahead) : 0L,
+			var key = (phase, _syncConfirming, phase == SyncPhase.OutOfSync && preparing == null ? GapKey(ahead) : 0L,
 				waited, requestedIndex, preparing, canSuspend, canSync, betweenStars);
 			// Once synced, the chip and every cached key are cleared, so the next desync builds a
 			// fresh chip.
-			if (phase == SyncPhase.Synced)
+			if (phase == SyncPhase.InSync)
 			{
 				if (_syncChipKey != null)
 				{
@@ -811,8 +811,8 @@ namespace GarleZa.UI
 				return;
 			_syncTextKey = key;
 
-			// While Behind or returning, a preparation status replaces the normal gap text.
-			string text = phase == SyncPhase.Behind || Session.Client?.JourneyReturnPending == true
+			// While OutOfSync or returning, a preparation status replaces the normal gap text.
+			string text = phase == SyncPhase.OutOfSync || Session.Client?.JourneyReturnPending == true
 				? preparing : null;
 			if (text == null)
 				text = _syncConfirming
@@ -843,7 +843,7 @@ namespace GarleZa.UI
 			// The lambdas capture this local, so each button acts on the session that was current
 			// when the chip was built.
 			var session = Session;
-			if (phase == SyncPhase.Behind && canSync)
+			if (phase == SyncPhase.OutOfSync && canSync)
 			{
 				if (_syncConfirming)
 				{
@@ -872,7 +872,7 @@ namespace GarleZa.UI
 							session.Notify(error);
 					}));
 			}
-			if (phase == SyncPhase.Behind && canSuspend)
+			if (phase == SyncPhase.OutOfSync && canSuspend)
 				_syncActions.Add(new AlertStack.ChipAction(Loc.T("Return"), () =>
 				{
 					string error = session.Client?.SuspendJourney();
@@ -948,7 +948,7 @@ namespace GarleZa.UI
 				string explanation = AutoSlowText();
 				if (explanation != null)
 				{
-					Alerts?.Push(AutoSlowChipId, explanation, AppTheme.Caution, durationSeconds: 3.5f);
+					Alerts?.Push(AutoSlowChipId, explanation, AppTheme.Caution, lifetimeSeconds: 3.5f);
 				}
 			}
 
@@ -1008,7 +1008,7 @@ namespace GarleZa.UI
 			if (TimeWarp.OrbitTapDescentActive)
 			{
 				Alerts?.Push(BlockedChipId, Loc.T("Auto-warp is descending to your target"),
-					AppTheme.Caution, durationSeconds: 3f);
+					AppTheme.Caution, lifetimeSeconds: 3f);
 				return;
 			}
 			// The program warp hold is consulted only outside networked sessions.
@@ -1016,7 +1016,7 @@ namespace GarleZa.UI
 				&& World is { } solo
 				&& ProgramWarpHold.Refuses(solo, TimeWarp.CommandedIndex, 1))
 			{
-				Alerts?.Push(BlockedChipId, ProgramWarpHold.Notice, AppTheme.Caution, durationSeconds: 3f);
+				Alerts?.Push(BlockedChipId, ProgramWarpHold.Notice, AppTheme.Caution, lifetimeSeconds: 3f);
 				return;
 			}
 			if (TimeWarp.CanStepUp)
@@ -1030,7 +1030,7 @@ namespace GarleZa.UI
 					&& travel.Galaxy.IsInterstellar(travel.ActiveVesselId)
 					&& travel.StellarTarget == null
 					&& TimeWarp.RateAt(TimeWarp.CommandedIndex + 1) >= 1e12
-					&& InterstellarReadout.TryFor(travel, travel.ActiveVessel, ref readout))
+					&& InterstellarReadout.TryFor(travel, travel.ActiveVessel, out readout))
 				{
 					// A prompt is already open, so repeated presses are ignored rather than
 					// stacking modals.
@@ -1064,7 +1064,7 @@ namespace GarleZa.UI
 				string reason = WithLoadLimit(BlockedStepUpReason());
 				if (reason != null)
 				{
-					Alerts?.Push(BlockedChipId, reason, AppTheme.Caution, durationSeconds: 3f);
+					Alerts?.Push(BlockedChipId, reason, AppTheme.Caution, lifetimeSeconds: 3f);
 				}
 			}
 		}
@@ -1107,7 +1107,7 @@ namespace GarleZa.UI
 		{
 			switch (TimeWarp.LastAutoSlowCause)
 			{
-				case WarpAutoSlowCause.Proximity:
+				case WarpAutoSlowCause.Hazard:
 				{
 					string vesselId = TimeWarp.LastAutoSlowVesselId;
 					Vessel vessel = vesselId == null ? null : World?.ById(vesselId);
@@ -1115,7 +1115,7 @@ namespace GarleZa.UI
 					// found, the active craft's body is described instead.
 					if (vessel != null && vesselId != World?.ActiveVesselId)
 					{
-						string what = vessel.HazardPoint?.Kind == RailsHazardKind.Reentry
+						string what = vessel.HazardPoint?.Kind == RailsHazardKind.Atmosphere
 							? Loc.T("nears reentry")
 							: vessel.PrimaryBody.IsBlackHole
 								? Loc.T("nears the event horizon")
@@ -1131,31 +1131,31 @@ namespace GarleZa.UI
 						return Loc.T("Warp reduced: approaching terrain");
 					return Loc.T("Warp reduced: approaching atmosphere");
 				}
-				case WarpAutoSlowCause.CoastBurnPoint:
+				case WarpAutoSlowCause.BodyBurn:
 					return Loc.T("Warp reduced: burn point ahead");
-				case WarpAutoSlowCause.SoiEnter:
+				case WarpAutoSlowCause.SoiEntry:
 					return Loc.T("Warp reduced: entering another world's gravity");
-				case WarpAutoSlowCause.AtmosphereDense:
+				case WarpAutoSlowCause.AtmosphereEntry:
 					return Loc.T("Warp reset: entered atmosphere");
 				case WarpAutoSlowCause.BrakePoint:
 					return Loc.T("Warp reduced: time to brake");
-				case WarpAutoSlowCause.ProgradeKill:
+				case WarpAutoSlowCause.BrakeDone:
 					return Loc.T("Warp reduced: braking done, engine cut");
-				case WarpAutoSlowCause.ProgradeFloor:
+				case WarpAutoSlowCause.LowestSpeed:
 					return Loc.T("Warp reduced: lowest speed reached");
-				case WarpAutoSlowCause.AltimeterTarget:
+				case WarpAutoSlowCause.BurnDone:
 					return Loc.T("Warp reduced: burn done, engine cut");
-				case WarpAutoSlowCause.CrewWake:
+				case WarpAutoSlowCause.CrewWaking:
 					return Loc.T("Warp reduced: crew waking from hibernation");
-				case WarpAutoSlowCause.Clamp:
+				case WarpAutoSlowCause.Cap:
 					return TimeWarp.ClampReason switch
 					{
-						TimeWarpClampReason.Terrain => Loc.T("Warp capped: too close to terrain"),
+						TimeWarpClampReason.Surface => Loc.T("Warp capped: too close to terrain"),
 						TimeWarpClampReason.Atmosphere => Loc.T("Warp capped: inside atmosphere"),
-						TimeWarpClampReason.OtherVesselCap => NonActiveCapCulpritText() ?? ActiveCapCauseText(),
-						TimeWarpClampReason.TargetBelowClearanceFloor => LowAltitudeCapText(),
-						TimeWarpClampReason.PlanetaryApproach => Loc.T("Warp capped: worlds nearby pull on each other"),
-						TimeWarpClampReason.LeaveLocalSphere => ApproachText(),
+						TimeWarpClampReason.Numeric => NonActiveCapCulpritText() ?? ActiveCapCauseText(),
+						TimeWarpClampReason.RailsWarpGated => LowAltitudeCapText(),
+						TimeWarpClampReason.BodyDynamics => Loc.T("Warp capped: worlds nearby pull on each other"),
+						TimeWarpClampReason.BodyApproach => ApproachText(),
 						_ => null,
 					};
 				default:
@@ -1198,19 +1198,19 @@ namespace GarleZa.UI
 					// below is their priority.
 					if (!report.HoldsWarpCap || !report.IsActive)
 						continue;
-					if (report.Flags.Contains(WarpLimitFlag.PlanetaryApproach))
+					if (report.Flags.Contains(WarpLimitFlag.Perturbation))
 						return Loc.T("Warp capped: nearby worlds pull on your orbit");
-					if (report.Flags.Contains(WarpLimitFlag.UnstableOrbit))
+					if (report.Flags.Contains(WarpLimitFlag.DegenerateOrbit))
 						return Loc.T("Warp capped: no stable orbit yet");
-					if (report.Flags.Contains(WarpLimitFlag.Terrain))
+					if (report.Flags.Contains(WarpLimitFlag.NearSurface))
 						return Loc.T("Warp capped: too close to terrain");
-					if (report.Flags.Contains(WarpLimitFlag.Atmosphere))
+					if (report.Flags.Contains(WarpLimitFlag.InAtmosphere))
 						return Loc.T("Warp capped: inside atmosphere");
-					if (report.Flags.Contains(WarpLimitFlag.DescentLocked))
+					if (report.Flags.Contains(WarpLimitFlag.ProgramWait))
 						return Loc.T("Warp capped: program is waiting on a flight reading");
-					if (report.Flags.Contains(WarpLimitFlag.GenericScale))
+					if (report.Flags.Contains(WarpLimitFlag.NumericIntegration))
 					{
-						if (report.NumericCause == ForcedIntegrationCause.GroundedWheelReach)
+						if (report.NumericCause == ForcedIntegrationCause.WheelsOnHull)
 						{
 							Vessel deck = SurfaceContactResolver.WheelDeckInReach(World, report.Vessel);
 							if (deck != null)
@@ -1225,17 +1225,17 @@ namespace GarleZa.UI
 
 		private static string NumericCauseText(ForcedIntegrationCause cause) => cause switch
 		{
-			ForcedIntegrationCause.PartActuation => Loc.T("Warp capped: a hinge, rotor or piston is still moving"),
-			ForcedIntegrationCause.ActuatorAtRest => Loc.T("Warp capped: a hinge, rotor or piston has not reached its set point"),
-			ForcedIntegrationCause.OpenParachute => Loc.T("Warp capped: a parachute is open"),
-			ForcedIntegrationCause.SupportRope => Loc.T("Warp capped: a rope ties your craft to another"),
-			ForcedIntegrationCause.GroundedWheelReach => Loc.T("Warp capped: your wheels could reach another craft"),
-			ForcedIntegrationCause.Swimming => Loc.T("Warp capped: holding a ladder"),
-			ForcedIntegrationCause.Piloting => Loc.T("Warp capped: RCS or joint controls are in use"),
-			ForcedIntegrationCause.WaterBuoyancy => Loc.T("Warp capped: in water"),
-			ForcedIntegrationCause.Gas => Loc.T("Warp capped: inside atmosphere"),
-			ForcedIntegrationCause.GroundContact => Loc.T("Warp capped: too close to terrain"),
-			ForcedIntegrationCause.ExplicitOptOut => Loc.T("Warp capped: your Disable gravity cheat is on"),
+			ForcedIntegrationCause.JointMoving => Loc.T("Warp capped: a hinge, rotor or piston is still moving"),
+			ForcedIntegrationCause.ServoMoving => Loc.T("Warp capped: a hinge, rotor or piston has not reached its set point"),
+			ForcedIntegrationCause.Parachute => Loc.T("Warp capped: a parachute is open"),
+			ForcedIntegrationCause.Tethered => Loc.T("Warp capped: a rope ties your craft to another"),
+			ForcedIntegrationCause.WheelsOnHull => Loc.T("Warp capped: your wheels could reach another craft"),
+			ForcedIntegrationCause.ClimbingLadder => Loc.T("Warp capped: holding a ladder"),
+			ForcedIntegrationCause.PilotInput => Loc.T("Warp capped: RCS or joint controls are in use"),
+			ForcedIntegrationCause.Water => Loc.T("Warp capped: in water"),
+			ForcedIntegrationCause.Atmosphere => Loc.T("Warp capped: inside atmosphere"),
+			ForcedIntegrationCause.NearSurface => Loc.T("Warp capped: too close to terrain"),
+			ForcedIntegrationCause.NoGravity => Loc.T("Warp capped: your Disable gravity cheat is on"),
 			_ => Loc.T("Warp capped: your craft is not coasting freely"),
 		};
 
@@ -1250,10 +1250,10 @@ namespace GarleZa.UI
 				if (!report.HoldsWarpCap || report.IsActive)
 					continue;
 				string label = CulpritLabel(report.Vessel);
-				if (report.Flags.Contains(WarpLimitFlag.DescentLocked))
+				if (report.Flags.Contains(WarpLimitFlag.ProgramWait))
 					return Loc.F("Warp capped: program on {0} is waiting on a flight reading", label);
 				for (int f = 0; f < report.Flags.Count; f++)
-					if (report.Flags[f] == WarpLimitFlag.BurnPoint)
+					if (report.Flags[f] == WarpLimitFlag.Thrusting)
 						return Loc.F("Warp capped: {0} is still burning", label);
 				return Loc.F("Warp capped: {0} is not coasting freely", label);
 			}
@@ -1279,12 +1279,12 @@ namespace GarleZa.UI
 
 		private string BurnCapText(BurnWarpLimit limit) => limit switch
 		{
-			BurnWarpLimit.RailBranch => Loc.T("Warp capped: top warp for a burn in a star system"),
+			BurnWarpLimit.Vacuum => Loc.T("Warp capped: top warp for a burn in a star system"),
 			BurnWarpLimit.Automation => AutomationBurnCapText(),
-			BurnWarpLimit.UnsafeWorldPartState => Loc.T("Warp capped: a moving joint, open parachute or RCS in use"),
-			BurnWarpLimit.RemoteVessel => NonActiveCapCulpritText() ?? Loc.T("Warp capped: another craft is not coasting freely"),
-			BurnWarpLimit.Drilling => Loc.T("Warp capped: drill is digging"),
-			BurnWarpLimit.RadiationPressure => Loc.T("Warp capped: top warp while starlight pushes the sail"),
+			BurnWarpLimit.CraftPhysics => Loc.T("Warp capped: a moving joint, open parachute or RCS in use"),
+			BurnWarpLimit.NearbyCraft => NonActiveCapCulpritText() ?? Loc.T("Warp capped: another craft is not coasting freely"),
+			BurnWarpLimit.Drill => Loc.T("Warp capped: drill is digging"),
+			BurnWarpLimit.Sail => Loc.T("Warp capped: top warp while starlight pushes the sail"),
 			_ => SurfaceBurnCapText(),
 		};
 
@@ -1304,7 +1304,7 @@ namespace GarleZa.UI
 				return Loc.T("Warp capped: burning too close to a planet");
 			string bodyName = Loc.T(active.PrimaryBody.DisplayName);
 			foreach (VesselWarpReport report in WarpLimitInspector.Inspect(World))
-				if (report.IsActive && report.Flags.Contains(WarpLimitFlag.Atmosphere))
+				if (report.IsActive && report.Flags.Contains(WarpLimitFlag.InAtmosphere))
 					return Loc.F("Warp capped: burning inside {0}'s atmosphere", bodyName);
 			string motion = VesselFuel.IsThrusting(active) ? Loc.T("burning") : Loc.T("sailing");
 			return Loc.F("Warp capped: {0} too close to {1} for faster warp", motion, bodyName);
@@ -1316,7 +1316,7 @@ namespace GarleZa.UI
 				return Loc.T("Auto-warp is descending to your target");
 			TimeWarpClampReason clamp = TimeWarp.ClampReason;
 			// For a cap set by another craft, that craft is named first when it can be found.
-			if (clamp == TimeWarpClampReason.OtherVesselCap)
+			if (clamp == TimeWarpClampReason.Numeric)
 			{
 				string culprit = NonActiveCapCulpritText();
 				if (culprit != null)
@@ -1324,13 +1324,13 @@ namespace GarleZa.UI
 			}
 			return clamp switch
 			{
-				TimeWarpClampReason.BurnPoint => ActiveBetweenStars ? null : BurnCapText(TimeWarp.BurnLimit),
-				TimeWarpClampReason.Terrain => Loc.T("Warp capped: too close to terrain"),
+				TimeWarpClampReason.Thrust => ActiveBetweenStars ? null : BurnCapText(TimeWarp.BurnLimit ?? BurnWarpLimit.None),
+				TimeWarpClampReason.Surface => Loc.T("Warp capped: too close to terrain"),
 				TimeWarpClampReason.Atmosphere => Loc.T("Warp capped: inside atmosphere"),
-				TimeWarpClampReason.OtherVesselCap => ActiveCapCauseText(),
-				TimeWarpClampReason.TargetBelowClearanceFloor => LowAltitudeCapText(),
-				TimeWarpClampReason.PlanetaryApproach => Loc.T("Warp capped: worlds nearby pull on each other"),
-				TimeWarpClampReason.LeaveLocalSphere => ApproachText(),
+				TimeWarpClampReason.Numeric => ActiveCapCauseText(),
+				TimeWarpClampReason.RailsWarpGated => LowAltitudeCapText(),
+				TimeWarpClampReason.BodyDynamics => Loc.T("Warp capped: worlds nearby pull on each other"),
+				TimeWarpClampReason.BodyApproach => ApproachText(),
 				_ => TimeWarp.RailsWarpBlocked ? LowAltitudeCapText() : Loc.T("Already at maximum warp"),
 			};
 		}

@@ -91,7 +91,7 @@ public partial class BuilderFramingSmoke : Node
             && scene.IsVisibleInTree()
             && scene.Modulate.A > 0;
         _samples.Add(new Sample(
-            Engine.GetProcessFrames(), visible, state.Pan.X, state.Pan.Y,
+            Godot.Engine.GetProcessFrames(), visible, state.Pan.X, state.Pan.Y,
             state.PixelsPerMetre, free.Position.X, free.Position.Y,
             free.Size.X, free.Size.Y, craft.Position.X, craft.Position.Y,
             craft.Size.X, craft.Size.Y));

@@ -1,9 +1,8 @@
 using System.Reflection;
 using System.Runtime;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Godot;
-using GarleZa.Colony;
-using GarleZa.Content;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
@@ -11,11 +10,9 @@ using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.Editor;
 using GarleZa.Engine;
 using GarleZa.Persistence;
 using GarleZa.UI;
-using GarleZa.UiComponents;
 
 namespace GarleZa.Dev;
 

@@ -3,21 +3,14 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Godot;
-using GarleZa.Content;
-using GarleZa.Core.Constructs;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.GamePlay;
 using GarleZa.Core.Hud;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Net;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Orbit.KerbalLanguage;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
-using GarleZa.Hud.Features;
 using GarleZa.Net;
-using GarleZa.Physics;
 
 namespace GarleZa.Dev;
 

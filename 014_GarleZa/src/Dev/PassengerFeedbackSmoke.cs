@@ -1,5 +1,4 @@
 using System.Linq;
-using GarleZa.Content;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Engine.Audio;

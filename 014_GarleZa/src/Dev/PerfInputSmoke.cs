@@ -1,4 +1,3 @@
-using GarleZa.Content;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Net;
 using GarleZa.Engine;

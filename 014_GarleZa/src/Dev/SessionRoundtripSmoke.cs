@@ -2,6 +2,7 @@ using System.Reflection;
 using Godot;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
+using GarleZa.Core.Sim;
 using GarleZa.Engine;
 using GarleZa.Net;
 using GarleZa.Persistence;

@@ -1,9 +1,12 @@
 using GarleZa.Net.Transport;
 using System.Buffers.Binary;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace GarleZa.Dev;
 

@@ -4,7 +4,6 @@ using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
 using GarleZa.UI;
-using GarleZa.UI.Scripting;
 
 namespace GarleZa.Dev
 {

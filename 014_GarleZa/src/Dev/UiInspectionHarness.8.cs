@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using Godot;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Economy;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Scripting;
 using GarleZa.Engine;
-using GarleZa.Foundation;
 using GarleZa.Persistence;
 using GarleZa.UI;
 

@@ -20,13 +20,16 @@ internal static partial class AndroidCertificateStore
 	private const string Variable = "SSL_CERT_DIR";
 	private static readonly string[] Candidates = { "/apex/com.android.conscrypt/cacerts", "/system/etc/security/cacerts" };
 
+	[LibraryImport("libc", EntryPoint = "setenv", StringMarshalling = StringMarshalling.Utf8, SetLastError = true)]
+	private static partial int SetEnvironment(string name, string value, int overwrite);
+
 	internal static void Configure()
 	{
 		// Only ahead-of-time compiled Android builds continue; JIT runs and other platforms keep
 		// the TLS defaults.
 		if (RuntimeFeature.IsDynamicCodeCompiled || !OS.HasFeature("android")) { return; }
 		// A value already present is left as it is.
-		if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable(Variable))) { return; }
+		if (!string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable(Variable))) { return; }
 
 		// Array order is the preference, so the conscrypt directory wins when both exist.
 		string directory = Array.Find(Candidates, Directory.Exists);

@@ -26,7 +26,7 @@ public static class AndroidUserData
             // CreateDirectory can succeed on a folder that is not writable; this probe throws in
             // that case, so the caller falls back. The process id keeps probe names from
             // colliding.
-            string probe = System.IO.Path.Combine(candidate, ".write-probe-" + Environment.ProcessId); File.WriteAllText(probe, "ok"); File.Delete(probe);
+            string probe = System.IO.Path.Combine(candidate, ".write-probe-" + System.Environment.ProcessId); File.WriteAllText(probe, "ok"); File.Delete(probe);
             // A missing .nomedia is not fatal; the folder is still used.
             if (!MediaScanExclusion.EnsureMarker(candidate))
                 GD.Print("Could not write .nomedia; game pictures may show in the phone gallery");

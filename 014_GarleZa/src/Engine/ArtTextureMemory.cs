@@ -1,5 +1,4 @@
 using Godot;
-using GarleZa.Content;
 
 namespace GarleZa.Engine;
 

@@ -596,7 +596,7 @@ public partial class AtmosphericEntryFx : Node2D
             if (def == null) continue;
             PartSurfaceGeometry geometry = poseGeometry[part.InstanceId];
             Transform2D basis = vessel.Kind == VesselKind.EVA ? Transform2D.Identity
-                : sprite?.ScorchPartBasis(part, def, worldSpace: true) ??
+                : sprite?.ScorchPartBasis(part, def, applyPose: true) ??
                   RocketSprite.PartBasisFor(vessel, part, def, true);
             int index = rig.SurfaceVertices.Count;
             for (int v = 0; v < geometry.Points.Count; v++)

@@ -1031,7 +1031,7 @@ public partial class Bootstrap : Node, IFrontendHost
                 _ => Viewport.Msaa.Disabled,
             };
             vp.ScreenSpaceAA = capturedMode is "smaa" or "msaa4smaa"
-                ? Viewport.ScreenSpaceAAEnum.Smaa
+                ? Viewport.ScreenSpaceAAEnum.Fxaa
                 : Viewport.ScreenSpaceAAEnum.Disabled;
             ReportProfilingGraphics(vp);
             if (GetTree().CurrentScene is FlightScene captured)
@@ -1048,11 +1048,11 @@ public partial class Bootstrap : Node, IFrontendHost
                 vp.Msaa2D = Viewport.Msaa.Disabled;
                 vp.ScreenSpaceAA = Viewport.ScreenSpaceAAEnum.Disabled;
                 break;
-            case AntiAliasingLevel.MsaaSmaa:
+            case AntiAliasingLevel.Quality:
                 // Phones get 2x MSAA under SMAA, and desktop gets 4x.
                 vp.Msaa2D = OS.HasFeature("mobile")
                     ? Viewport.Msaa.Msaa2X : Viewport.Msaa.Msaa4X;
-                vp.ScreenSpaceAA = Viewport.ScreenSpaceAAEnum.Smaa;
+                vp.ScreenSpaceAA = Viewport.ScreenSpaceAAEnum.Fxaa;
                 break;
             // Every other level means 2x MSAA without SMAA.
             default:

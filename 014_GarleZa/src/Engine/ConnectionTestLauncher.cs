@@ -38,20 +38,20 @@ public static class ConnectionTestLauncher
         // IsNullOrWhiteSpace test below.
         string app = version.VariantType == Variant.Type.Nil ? "" : version.AsString();
 
-        // Every field is read once, here. MemoryMb stays -1 when the memory key was missing or
+        // Every field is read once, here. MemoryMegabytes stays -1 when the memory key was missing or
         // reported zero or less.
         return new DeviceSnapshot(
             Os: OS.GetName() + " " + OS.GetVersion(),
             Model: OS.GetModelName(),
             Cpu: OS.GetProcessorName(),
             Cores: OS.GetProcessorCount(),
-            MemoryMb: physical > 0 ? physical / MegabyteInBytes : -1,
+            MemoryMegabytes: physical > 0 ? physical / MegabyteInBytes : -1,
             Gpu: RenderingServer.GetVideoAdapterName(),
-            App: string.IsNullOrWhiteSpace(app) ? UpdateChecker.CurrentVersion : app,
-            Rendering: OS.IsDebugBuild() ? "debug" : "release",
-            DataFolder: AppPaths.Root,
-            Mobile: OS.HasFeature("mobile"),
-            Relay: MultiplayerRelay.BaseUrl);
+            AppVersion: string.IsNullOrWhiteSpace(app) ? UpdateChecker.CurrentVersion : app,
+            Build: OS.IsDebugBuild() ? "debug" : "release",
+            DataRoot: AppPaths.Root,
+            IsMobile: OS.HasFeature("mobile"),
+            ServiceUrl: MultiplayerRelay.BaseUrl);
     }
 
     /// <summary>

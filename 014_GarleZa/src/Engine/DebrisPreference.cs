@@ -12,11 +12,11 @@ namespace GarleZa.Engine;
 public static class DebrisPreference
 {
     /// <summary>
-    /// A null setting means no choice was made: mobile gets PredictOnly and everything else
-    /// Physics. A stored choice wins on any platform.
+    /// A null setting means no choice was made: mobile gets Explode and everything else
+    /// Keep. A stored choice wins on any platform.
     /// </summary>
     public static DebrisMode Mode(UserSettings settings)
-        => settings.DebrisMode ?? (OS.HasFeature("mobile") ? DebrisMode.PredictOnly : DebrisMode.Physics);
+        => settings.DebrisMode ?? (OS.HasFeature("mobile") ? DebrisMode.Explode : DebrisMode.Keep);
 
     /// <summary>
     /// Sets the preference only. Call <see cref="WorldState.CreateFreshDebris"/>

@@ -4,7 +4,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Maths;
 using GarleZa.UI;
-using GarleZa.UI.Kit;
 
 namespace GarleZa.Engine;
 
@@ -432,7 +431,7 @@ public sealed partial class DepositMarkNode : Node2D
         double[] radiiArr = ground.Radii;
         GroundArcSlice s0 = default, s1 = default;
         int nSpans = GroundArcSlice.Over(angles, Deposit!.CenterAngle, halfWidth,
-                                         ref s0, ref s1);
+                                         out s0, out s1);
         if (nSpans == 0)
         {
             _hasGeometry = false;

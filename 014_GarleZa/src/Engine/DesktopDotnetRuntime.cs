@@ -62,7 +62,7 @@ public static class DesktopDotnetRuntime
             // Runs on the thread pool, not the main thread. Other outcomes print nothing.
             if (t.Result is EmbeddedDotnetCache.Outcome.Removed
                 or EmbeddedDotnetCache.Outcome.Failed
-                or EmbeddedDotnetCache.Outcome.Refused)
+                or EmbeddedDotnetCache.Outcome.NotGodotCopy or EmbeddedDotnetCache.Outcome.InUse)
             {
                 GD.Print($".NET cache copy from older builds at {folder}: {t.Result}");
             }

@@ -66,7 +66,7 @@ public static class DesktopUpdateHelper
             // The marker holds this process id and is written first, so the launcher can tell the
             // helper started.
             File.WriteAllText(Path.Combine(staging, StartedMarker),
-                Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
+                System.Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -105,12 +105,12 @@ public static class DesktopUpdateHelper
         {
             var installer = new DesktopUpdateInstaller(plan, Log)
             {
-                CopyDirectory = plan.Platform == DesktopPlatform.MacOs ? Ditto : null,
+                CopyDirectory = plan.Platform == DesktopPlatform.MacOS ? Ditto : null,
             };
             result = installer.Apply();
             // The bundle is merged in place rather than replaced, so touch it to let macOS notice
             // the change.
-            if (result.Installed && plan.Platform == DesktopPlatform.MacOs)
+            if (result.Installed && plan.Platform == DesktopPlatform.MacOS)
                 DesktopUpdater.Run("/usr/bin/touch", plan.Target);
         }
         // The result is written before any relaunch, so it exists whatever the relaunch does.
@@ -234,7 +234,7 @@ public static class DesktopUpdateHelper
     private static void Relaunch(DesktopUpdatePlan plan, List<string> extra, Action<string> log)
     {
         int pid;
-        if (plan.Platform == DesktopPlatform.MacOs)
+        if (plan.Platform == DesktopPlatform.MacOS)
         {
             // -n starts a new instance even if one is still registered; arguments after --args go
             // to the app, not to open.

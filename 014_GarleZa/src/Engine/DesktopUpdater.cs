@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net.Http;
+using Environment = System.Environment;
 using System.Threading;
 using System.Threading.Tasks;
 using GarleZa.Persistence;
@@ -28,7 +29,7 @@ public static class DesktopUpdater
 	/// The infinite timeout keeps HttpClient's default 100-second limit from aborting a long
 	/// download. Stopping is left to the cancellation token.
 	/// </summary>
-	private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
+	private static readonly System.Net.Http.HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
 
 	private static CancellationTokenSource? _cancel;
 	private static Task? _cleanup;
@@ -86,7 +87,7 @@ public static class DesktopUpdater
 			// An editor run must keep its source tree.
 			if (!OS.HasFeature("template") || OS.HasFeature("editor") || OS.HasFeature("mobile")) return null;
 			if (OS.HasFeature("windows")) return DesktopPlatform.Windows;
-			if (OS.HasFeature("macos")) return DesktopPlatform.MacOs;
+			if (OS.HasFeature("macos")) return DesktopPlatform.MacOS;
 			// The linuxbsd feature also covers the BSDs, which OperatingSystem.IsLinux excludes.
 			return OS.HasFeature("linuxbsd") && OperatingSystem.IsLinux() ? DesktopPlatform.Linux : null;
 		}
@@ -95,7 +96,7 @@ public static class DesktopUpdater
 	private static DesktopPlatform? HostPlatform()
 	{
 		if (OperatingSystem.IsWindows()) return DesktopPlatform.Windows;
-		if (OperatingSystem.IsMacOS()) return DesktopPlatform.MacOs;
+		if (OperatingSystem.IsMacOS()) return DesktopPlatform.MacOS;
 		return OperatingSystem.IsLinux() ? DesktopPlatform.Linux : null;
 	}
 
@@ -108,7 +109,7 @@ public static class DesktopUpdater
 			if (_located) return _install;
 			_located = true;
 			if (Platform is DesktopPlatform platform)
-				_install = DesktopInstall.Locate(platform, TestExecutable ?? OS.GetExecutablePath(), ref _refusal);
+				_install = DesktopInstall.Locate(platform, TestExecutable ?? OS.GetExecutablePath(), out _refusal);
 			return _install;
 		}
 	}
@@ -233,7 +234,7 @@ public static class DesktopUpdater
 
 	private static bool CanWriteInstall(DesktopInstall install)
 	{
-		string? parent = install.Platform == DesktopPlatform.MacOs
+		string? parent = install.Platform == DesktopPlatform.MacOS
 			? Path.GetDirectoryName(install.Root)
 			: install.Root;
 		if (parent == null) return false;
@@ -290,7 +291,7 @@ public static class DesktopUpdater
 			// unpacked.
 			token.ThrowIfCancellationRequested();
 			string payloadParent = Path.Combine(staging, UnpackedName);
-			if (install.Platform == DesktopPlatform.MacOs)
+			if (install.Platform == DesktopPlatform.MacOS)
 			{
 				// ditto alone round-trips the relative symlinks (Versions/Current) that ZipArchive rejects.
 				if (Directory.Exists(payloadParent)) Directory.Delete(payloadParent, true);
@@ -307,7 +308,7 @@ public static class DesktopUpdater
 			string? payload = install.FindPayload(payloadParent);
 			if (payload == null) return Fail(Loc.T("The downloaded update does not contain the game."));
 
-			if (install.Platform == DesktopPlatform.MacOs)
+			if (install.Platform == DesktopPlatform.MacOS)
 			{
 				// This is the check that ties the new app to this installation.
 				string? faultWhen = MacSignatureProblem(install.Root, payload);
@@ -326,7 +327,7 @@ public static class DesktopUpdater
 
 			// On macOS the relaunch target is the executable inside the installed bundle's path,
 			// not install.Executable.
-			string relaunch = install.Platform == DesktopPlatform.MacOs
+			string relaunch = install.Platform == DesktopPlatform.MacOS
 				? install.PayloadExecutable(install.Root) : install.Executable;
 			var plan = new DesktopUpdatePlan(
 				install.Platform, install.Root, payload, install.BackupPath(staging), relaunch, fromVersion, toVersion);

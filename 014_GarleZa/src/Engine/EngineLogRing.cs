@@ -11,13 +11,13 @@ namespace GarleZa.Engine;
 /// Godot already writes the full log to <c>user://logs/godot.log</c>, but a player never finds that
 /// file. This ring holds the recent part of the run as values instead, so a report can carry them.
 ///
-/// It is a <see cref="Godot.Logger"/>, not an autoload or a scene node, because the engine calls it from
-/// <i>every</i> thread, not just main. <see cref="Godot.Logger._LogMessage"/> is a plain virtual, so one
-/// fixed, bounded buffer behind a lock sees all of it and never allocates past its cap.
+/// Godot 4.4 has no logger hook for scripts, so the ring reads what the engine appended to that log
+/// file since it was installed, each time it is read; one fixed, bounded buffer behind a lock sees all
+/// of it and never allocates past its cap.
 ///
 /// <see cref="Install"/> is idempotent and the buffer is fixed-size.
 /// </summary>
-internal sealed partial class EngineLogRing : Logger
+internal sealed partial class EngineLogRing : RefCounted
 {
     /// <summary>Lines kept: the most recent, which is the part of the run that produced the failure.</summary>
     public const int Capacity = 400;
@@ -32,6 +32,7 @@ internal sealed partial class EngineLogRing : Logger
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private long _count;
     private long _problems;
+    private long _fileOffset;
 
     /// <summary>Every <c>ERROR</c> and <c>WARNING</c> line of the run. 0 if not installed.</summary>
     public static long Problems => _installed?._problems ?? 0;
@@ -47,7 +48,42 @@ internal sealed partial class EngineLogRing : Logger
             return;
         }
         _installed = new EngineLogRing();
-        OS.AddLogger(_installed);
+        _installed._fileOffset = LogFile() is { Exists: true } file ? file.Length : 0;
+    }
+
+    private static System.IO.FileInfo LogFile() => new(ProjectSettings.GlobalizePath(
+        ProjectSettings.GetSetting("debug/file_logging/log_path", "user://logs/godot.log").AsString()));
+
+    /// <summary>Feeds the lines the engine wrote to its log file since the last read.</summary>
+    private void Pump()
+    {
+        System.IO.FileInfo file = LogFile();
+        if (!file.Exists)
+        {
+            return;
+        }
+        using var stream = new System.IO.FileStream(file.FullName, System.IO.FileMode.Open, System.IO.FileAccess.Read,
+            System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete);
+        // A shorter file is a new one (the engine rotates its logs at start).
+        stream.Seek(stream.Length < _fileOffset ? 0 : _fileOffset, System.IO.SeekOrigin.Begin);
+        using var reader = new System.IO.StreamReader(stream);
+        for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+        {
+            if (line.StartsWith("   at: ", StringComparison.Ordinal))
+            {
+                continue;
+            }
+            if (line.Contains("ERROR: ", StringComparison.Ordinal) || line.Contains("WARNING: ", StringComparison.Ordinal))
+            {
+                bool warning = line.Contains("WARNING: ", StringComparison.Ordinal);
+                _LogError("", "", 0, line[(line.IndexOf(": ", StringComparison.Ordinal) + 2)..], "", false, warning ? 1 : 0, null);
+            }
+            else
+            {
+                _LogMessage(line, false);
+            }
+        }
+        _fileOffset = stream.Length;
     }
 
     /// <summary>The retained lines, oldest first. Empty if never installed.</summary>
@@ -62,6 +98,7 @@ internal sealed partial class EngineLogRing : Logger
         }
         lock (ring._gate)
         {
+            ring.Pump();
             // Before the ring first fills, only _count slots hold lines.
             long kept = Math.Min(ring._count, Capacity);
             for (int i = 0; i < kept; i++)
@@ -86,11 +123,11 @@ internal sealed partial class EngineLogRing : Logger
         line.Contains(" ERROR ", StringComparison.Ordinal) ||
         line.Contains(" WARNING ", StringComparison.Ordinal);
 
-    public override void _LogMessage(string message, bool error) =>
+    public void _LogMessage(string message, bool error) =>
         Add(error ? "stderr" : "print", message);
 
-    public override void _LogError(string function, string file, int line, string code, string rationale,
-        bool editorNotify, int errorType, Godot.Collections.Array<ScriptBacktrace> scriptBacktraces) =>
+    public void _LogError(string function, string file, int line, string code, string rationale,
+        bool editorNotify, int errorType, Godot.Collections.Array scriptBacktraces) =>
         Add(errorType == 1 ? "WARNING" : "ERROR", $"{(string.IsNullOrEmpty(rationale) ? code : rationale + " (" + code + ")")} at {file}:{line} in {function}");
 
     private void Add(string kind, string message)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Career;
 using GarleZa.Core.Maths;
@@ -11,8 +10,8 @@ using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
 using GarleZa.Net;
 using GarleZa.Persistence;
-using GarleZa.Rendering;
 using GarleZa.UI;
+using Environment = System.Environment;
 
 namespace GarleZa.Engine;
 /// <summary>Per-scene flight coordinator: ties the simulator, the rocket visuals and the HUD together.</summary>

@@ -1,5 +1,4 @@
 using Godot;
-using GarleZa.Assets;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Physics;

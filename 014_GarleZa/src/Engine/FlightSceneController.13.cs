@@ -1,29 +1,15 @@
 using System.Collections.Generic;
 using Godot;
-using GarleZa.ContentEditor;
-using GarleZa.Builder;
 using GarleZa.Core;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Ops;
-using GarleZa.Core.Parts;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Hud;
-using GarleZa.Core.Nav;
-using GarleZa.Core.Mission;
 using GarleZa.Persistence;
-using GarleZa.Core.Plugins;
-using GarleZa.Rendering;
-using GarleZa.Core.Rendering;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Sim.Readout;
-using GarleZa.Core.Vehicles;
-using GarleZa.Core.Weather;
 using GarleZa.Engine.Audio;
-using GarleZa.Engine.Community;
 using GarleZa.UI;
 using GarleZa.UI.Hud;
-using GameKeyMap = GarleZa.Persistence.GameKeyMap;
-using GameAction = GarleZa.Persistence.GameAction;
 using SysConvert = System.Convert;
 
 namespace GarleZa.Engine;
@@ -138,11 +124,11 @@ internal sealed partial class FlightSceneController
                         // surroundings: water, vacuum, or open air.
                         Sound = shotVessel != null &&
                                 VesselSoundEnvironment.IsFullySubmerged(shotVessel, _world.EvalTime)
-                            ? VesselExplosionSoundKind.ConventionalInWater
+                            ? VesselExplosionSoundKind.Underwater
                             : shotVessel != null &&
                               VesselSoundEnvironment.IsVacuum(shotVessel, shotVessel.State.Position)
-                            ? VesselExplosionSoundKind.ConventionalThingInVacuum
-                            : VesselExplosionSoundKind.ConventionalThing,
+                            ? VesselExplosionSoundKind.ThingVacuum
+                            : VesselExplosionSoundKind.Thing,
                         SoundWasActive = shot.WasActive,
                     });
                     break;
@@ -310,8 +296,8 @@ internal sealed partial class FlightSceneController
         {
             // Only armed and in-vacuum sounds get the dramatic visual.
             var dramatic = spec.Sound is
-                VesselExplosionSoundKind.ConventionalArmed or
-                VesselExplosionSoundKind.ConventionalThingInVacuum;
+                VesselExplosionSoundKind.FueledTankAtmosphere or VesselExplosionSoundKind.FueledTankVacuum or
+                VesselExplosionSoundKind.ThingVacuum;
             SpawnExplosionAt(
                 spec.Position, spec.ImpactSpeed, spec.ExplodingFuelMassKg,
                 dramatic,
@@ -365,8 +351,8 @@ internal sealed partial class FlightSceneController
     }
 
     private static bool IsThingExplosion(VesselExplosionSoundKind kind) =>
-        kind is VesselExplosionSoundKind.ConventionalThing
-            or VesselExplosionSoundKind.ConventionalThingInVacuum;
+        kind is VesselExplosionSoundKind.Thing
+            or VesselExplosionSoundKind.ThingVacuum;
 
     /// <summary>
     /// This returns the first fragment still in the world, then the origin vessel, and null when

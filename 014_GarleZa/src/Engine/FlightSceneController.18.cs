@@ -11,13 +11,8 @@ using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
 using GarleZa.Net;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
-using GarleZa.UiComponents;
 using GarleZa.UI;
 using GarleZa.UI.Hud;
-using GarleZa.PresentationModel;
-using FoundryContent = GarleZa.Content;
 
 namespace GarleZa.Engine;
 

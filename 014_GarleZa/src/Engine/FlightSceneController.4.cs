@@ -5,14 +5,12 @@ using System.Text;
 using System.Threading.Tasks;
 using Godot;
 using GarleZa.Core.Bodies;
-using GarleZa.Content;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Hud;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Training;
 using GarleZa.Net;
-using GarleZa.Rendering;
 using GarleZa.UI;
 
 namespace GarleZa.Engine

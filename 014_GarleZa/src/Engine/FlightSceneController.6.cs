@@ -1,7 +1,6 @@
 using System;
 using Godot;
 using GarleZa.Core.Galaxy;
-using GarleZa.UiComponents;
 
 namespace GarleZa.Engine;
 

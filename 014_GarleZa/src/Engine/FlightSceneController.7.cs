@@ -1,21 +1,11 @@
 using System;
 using Godot;
-using GarleZa.Core.Geometry;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
-using GarleZa.Cosmetics;
-using GarleZa.Device;
 using GarleZa.Engine.Audio;
-using GarleZa.Engine.Render;
-using GarleZa.Engine.Services;
 using GarleZa.Engine.Telemetry;
-using GarleZa.FlightScene;
-using GarleZa.Foundation;
 using GarleZa.Net;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
 using GarleZa.UI;
-using GarleZa.UiComponents;
 
 namespace GarleZa.Engine;
 

@@ -10,7 +10,6 @@ using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
 using GarleZa.Net;
-using GarleZa.Net.Native;
 using GarleZa.Persistence;
 using GarleZa.UI;
 

@@ -241,8 +241,8 @@ internal sealed partial class FlightSceneController
 			surfaceNormal: blast.GroundBurst ? localNormal : null);
 
 		var soundKind = blast.Atmospheric
-			? VesselExplosionSoundKind.FuelInAtmosphere
-			: VesselExplosionSoundKind.FuelInVacuum;
+			? VesselExplosionSoundKind.FueledTankAtmosphere
+			: VesselExplosionSoundKind.FueledTankVacuum;
 		if (fromActive)
 			UiAudio.Instance?.PlayVesselExplosion(soundKind, tntKg);
 		else

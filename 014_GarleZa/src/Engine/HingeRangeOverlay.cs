@@ -96,7 +96,7 @@ public sealed partial class HingeRangeOverlay : Node2D
     /// </summary>
     public void Preview(HingeSetting setting, double value)
     {
-        if (setting is not (HingeSetting.JointRestAngle or HingeSetting.JointMinAngle or HingeSetting.JointMaxAngle))
+        if (setting is not (HingeSetting.TurnsTo or HingeSetting.CwLimit or HingeSetting.CcwLimit))
             return;
         // The enum value is the index, so every HingeSetting must lie in 0..SettingCount-1.
         _pending[(int)setting] = value;
@@ -190,7 +190,7 @@ public sealed partial class HingeRangeOverlay : Node2D
         if (!_painted)
             return;
         HingeTravelDrawing.Draw(this, _pivot, _reference, _radius,
-            _min, _max, _free ? double.NaN : _turnsTo, pixel: _pixel, headline: false);
+            _min, _max, _free ? double.NaN : _turnsTo, pixel: _pixel);
     }
 
     /// <summary>

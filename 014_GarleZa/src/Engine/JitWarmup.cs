@@ -147,7 +147,7 @@ public static class JitWarmup
             return;
 
         // A quarter of the cores, never more than two, leaving the rest to the game.
-        int workers = Math.Clamp(Environment.ProcessorCount / 4, 1, 2);
+        int workers = Math.Clamp(System.Environment.ProcessorCount / 4, 1, 2);
         var groups = new ConcurrentQueue<string[]>();
         // The last worker to finish prints the totals and sets ProfileDone.
         int pending = workers;

@@ -399,6 +399,20 @@ namespace GarleZa.Engine
                 $"engine max fps: {Godot.Engine.MaxFps}, vsync: {DisplayServer.WindowGetVsyncMode()}, time scale: {Godot.Engine.TimeScale}");
         }
 
+        /// <summary>Memory and GC section: the managed heap, the engine's own memory and the
+        /// collections so far.</summary>
+        private static string MemoryText()
+        {
+            GCMemoryInfo info = GC.GetGCMemoryInfo();
+            Process process = Process.GetCurrentProcess();
+            return string.Create(CultureInfo.InvariantCulture,
+                $"managed heap {GC.GetTotalMemory(false) / 1048576.0:0.0} MB, allocated in total {GC.GetTotalAllocatedBytes(false) / 1048576.0:0.0} MB\n" +
+                $"collections gen0 {GC.CollectionCount(0)}, gen1 {GC.CollectionCount(1)}, gen2 {GC.CollectionCount(2)}, paused {GC.GetTotalPauseDuration().TotalMilliseconds:0.#} ms in total\n" +
+                $"last GC heap {info.HeapSizeBytes / 1048576.0:0.0} MB, fragmented {info.FragmentedBytes / 1048576.0:0.0} MB\n" +
+                $"engine static {OS.GetStaticMemoryUsage() / 1048576.0:0.0} MB, peak {OS.GetStaticMemoryPeakUsage() / 1048576.0:0.0} MB\n" +
+                $"process working set {process.WorkingSet64 / 1048576.0:0.0} MB, private {process.PrivateMemorySize64 / 1048576.0:0.0} MB");
+        }
+
         private static string MonitorText()
         {
             var inv = CultureInfo.InvariantCulture;

@@ -100,6 +100,6 @@ public static class MultiplayerRelay
             Godot.GD.Print("MP relay: continuing without a signed identity: " + e.Message);
         }
         // A null sign means the relay client sends unsigned requests.
-        return new RelayClient(BaseUrl, signRequest: sign);
+        return new RelayClient(BaseUrl, sign: sign);
     }
 }

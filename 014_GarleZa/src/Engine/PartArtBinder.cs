@@ -256,19 +256,19 @@ public static class PartArtBinder
         if (def.ActsAsSeparator)
         {
             // Sleeve textures are only bound for parts that act as separators.
-            BindRef(key, baseDir, def.EngineSleeveTexture, "engineSleeveTexture",
+            BindRef(key, baseDir, def.Separator.SleeveTexture, "engineSleeveTexture",
                 path => EngineSleeveTextureCache.RegisterLoader(key, () => LoadTexture(path)));
-            BindRef(key, baseDir, def.EngineSleeveCapTexture, "sleeveCapTexture",
+            BindRef(key, baseDir, def.Separator.SleeveCapTexture, "sleeveCapTexture",
                 path => EngineSleeveTextureCache.RegisterCapLoader(key, () => LoadTexture(path)));
-            BindRef(key, baseDir, def.EngineSleeveCapShortTexture, "sleeveCapShortTexture",
+            BindRef(key, baseDir, def.Separator.SleeveCapShortTexture, "sleeveCapShortTexture",
                 path => EngineSleeveTextureCache.RegisterCapShortLoader(key, () => LoadTexture(path)));
             // The white variants pass no label, so an unresolved one is skipped silently. An
             // unsafe one is still warned by ResolvePath.
-            BindRef(key, baseDir, def.EngineSleeveTextureWhite, null,
+            BindRef(key, baseDir, def.Separator.SleeveTextureWhite, null,
                 path => EngineSleeveTextureCache.RegisterWhiteLoader(key, () => LoadTexture(path)));
-            BindRef(key, baseDir, def.EngineSleeveCapTextureWhite, null,
+            BindRef(key, baseDir, def.Separator.SleeveCapTextureWhite, null,
                 path => EngineSleeveTextureCache.RegisterCapWhiteLoader(key, () => LoadTexture(path)));
-            BindRef(key, baseDir, def.EngineSleeveCapShortTextureWhite, null,
+            BindRef(key, baseDir, def.Separator.SleeveCapShortTextureWhite, null,
                 path => EngineSleeveTextureCache.RegisterCapShortWhiteLoader(key, () => LoadTexture(path)));
         }
 

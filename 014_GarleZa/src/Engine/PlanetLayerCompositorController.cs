@@ -284,23 +284,24 @@ internal sealed class PlanetLayerCompositorController {
             : PlanetLayerCost.Worth(_estimateMs, scale, _gateOn, 2.8);
         var heavy = on && PlanetLayerResolution.Heavy(_estimateMs, _heavy);
         var dwell = GateDwellFrames;
-        // A learned verdict overrides the estimate: Demote and UpgradeHeavy force the layers on,
-        // UpgradeHeavy also forces heavy, and Restore forces both off. Each shortens the dwell
-        // from 30 to 6 frames.
+        // A learned verdict overrides the estimate: Reduced and ReducedHeavy force the layers on,
+        // ReducedHeavy also forces heavy, and OnTime or NoGain force both off. Each shortens the
+        // dwell from 30 to 6 frames.
         switch (_learned) {
-            case PlanetLayerLearning.Verdict.Demote:
-            case PlanetLayerLearning.Verdict.UpgradeHeavy:
-                heavy |= _learned == PlanetLayerLearning.Verdict.UpgradeHeavy;
+            case PlanetLayerLearning.Verdict.Reduced:
+            case PlanetLayerLearning.Verdict.ReducedHeavy:
+                heavy |= _learned == PlanetLayerLearning.Verdict.ReducedHeavy;
                 on = true;
                 dwell = LearnedDwellFrames;
                 break;
-            case PlanetLayerLearning.Verdict.Restore:
+            case PlanetLayerLearning.Verdict.OnTime:
+            case PlanetLayerLearning.Verdict.NoGain:
                 on = heavy = false;
                 dwell = LearnedDwellFrames;
                 break;
         }
         // REF:PAINT: a learned verdict on the view of the last toggle waits out the flip dwell.
-        var flipHeld = _learned is not (PlanetLayerLearning.Verdict.None or PlanetLayerLearning.Verdict.ForceTrialLowHeadroom)
+        var flipHeld = _learned is not PlanetLayerLearning.Verdict.Unknown
             && _learnedView == _toggleView
             && Godot.Time.GetTicksUsec() - _toggleUsec < LearnedFlipDwellUsec;
         if (on != _gateOn || heavy != _heavy) {
@@ -348,7 +349,7 @@ internal sealed class PlanetLayerCompositorController {
             Learning.Record(entry.PlanetId!, entry.Scale, entry.Active, msLastFrame, gpuMs);
         }
         _learnedView = (planetId, PlanetLayerLearning.OctaveOf(scale));
-        _learned = planetId == null || _airOnly ? PlanetLayerLearning.Verdict.None : Learning.Advice(planetId, scale, TargetIntervalMs());
+        _learned = planetId == null || _airOnly ? PlanetLayerLearning.Verdict.Unknown : Learning.Advice(planetId, scale, TargetIntervalMs());
     }
 
     private bool GetTreePaused() {
@@ -570,11 +571,11 @@ internal sealed class PlanetLayerCompositorController {
                 // With this flag, front children take the route below to the screen layer at full
                 // resolution.
                 if (target == PlanetLayerTarget.Front && PerfProbe.PlanetFrontFull) {
-                    target = PlanetLayerTarget.Back;
+                    target = PlanetLayerTarget.Screen;
                 }
                 // Only a canvas parent can host a proxy. Children of a non-canvas node stay on the
                 // planet layer.
-                if (target != PlanetLayerTarget.Skip && node is CanvasItem parent) {
+                if (target != PlanetLayerTarget.Back && node is CanvasItem parent) {
                     // Anything routed other than Front goes to the full-resolution screen layer.
                     itemLayer = target == PlanetLayerTarget.Front ? FrontLayer : ScreenLayer;
                     itemEscaped = true;
@@ -747,7 +748,7 @@ internal sealed class PlanetLayerCompositorController {
             return true;
         }
         var rect = default(Rect2);
-        if (!provider.TryGetLocalDrawRect(ref rect)) {
+        if (!provider.TryGetLocalDrawRect(out rect)) {
             return false;
         }
         var xform = item.GetGlobalTransformWithCanvas();

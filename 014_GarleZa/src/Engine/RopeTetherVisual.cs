@@ -124,13 +124,14 @@ public partial class RopeTetherVisual:Node2D
                 // Offsetting half the width to each side makes the ribbon _ribbonWidth wide in
                 // total.
                 Vec2D normal=new Vec2D(-tangent.Y,tangent.X).Normalized()*(_ribbonWidth*.5);
-                _vertices[i*2]=strand.Origin+(points[i]-normal).ToGodot(); _vertices[i*2+1]=strand.Origin+(points[i]+normal).ToGodot();
+                _vertices[i*2]=strand.Origin+ToGodot(points[i]-normal); _vertices[i*2+1]=strand.Origin+ToGodot(points[i]+normal);
                 // Repeat only along the selected braid; its source atlas row then remains one seamless segment.
                 _uvs[i*2]=new((float)(length/_repeatLength),0); _uvs[i*2+1]=new((float)(length/_repeatLength),1);
             }
             RenderingServer.CanvasItemAddTriangleArray(GetCanvasItem(),_indices,_vertices,_colors,_uvs,null,null,_texture.GetRid());
         }
     }
+    static Godot.Vector2 ToGodot(Vec2D v)=>new((float)v.X,(float)v.Y);
     sealed class Strand
     {
         public readonly RopePair Pair;
@@ -148,15 +149,15 @@ public partial class RopeTetherVisual:Node2D
         // The strand is hidden when a vessel is gone, the length is not positive or not finite, or
         // an anchor cannot be resolved.
         if(first==null||second==null||pair.MaxLength<=0||!double.IsFinite(pair.MaxLength)
-           || !RopeConstraintResolver.TryAnchorOffset(first,pair.PartInstanceIdA,pair.AnchorLocalA,ref offsetA)
-           || !RopeConstraintResolver.TryAnchorOffset(second,pair.PartInstanceIdB,pair.AnchorLocalB,ref offsetB))return false;
-        strand.Origin=ScenePositionForVessel(first)+offsetA.ToGodot();
+           || !RopeConstraintResolver.TryAnchorOffset(first,pair.PartInstanceIdA,pair.AnchorLocalA,out offsetA)
+           || !RopeConstraintResolver.TryAnchorOffset(second,pair.PartInstanceIdB,pair.AnchorLocalB,out offsetB))return false;
+        strand.Origin=ScenePositionForVessel(first)+ToGodot(offsetA);
         Vec2D target=ReferenceFrame.PrecisePosition(second.State.PrecisePosition,second.PrimaryBody,first.PrimaryBody,World.EvalTime,World.BodyMotion)
             -first.State.PrecisePosition+offsetB-offsetA;
         if(!double.IsFinite(target.LengthSquared)||!float.IsFinite(strand.Origin.X)||!float.IsFinite(strand.Origin.Y))
             return false;
         // Use the precise span only to cull its still midpoint; the shape receives the sampled separation.
-        Godot.Vector2 scenePosition=_canvas*(strand.Origin+(target*.5).ToGodot()); double radius=pair.MaxLength*_zoom*.6+2;
+        Godot.Vector2 scenePosition=_canvas*(strand.Origin+ToGodot(target*.5)); double radius=pair.MaxLength*_zoom*.6+2;
         if(scenePosition.X+radius<_viewport.Position.X||scenePosition.X-radius>_viewport.End.X||scenePosition.Y+radius<_viewport.Position.Y||scenePosition.Y-radius>_viewport.End.Y)
         {
             // Clearing the time makes the first frame after reappearing use delta 0, with no

@@ -34,7 +34,7 @@ public static class StockBodyCatalogLoader
             // end as a warning in the catch.
             JsonObject root = JsonNode.Parse(file.GetAsText())?.AsObject()
                 ?? throw new InvalidOperationException("catalog root is not an object");
-            StockBodyCatalog catalog = StockBodyCatalogCodec.FromJson(root, CatalogPath);
+            IReadOnlyList<BodyDef> catalog = StockBodyCatalogCodec.FromJson(root, CatalogPath);
             // False means a catalog was installed first, and that one is kept.
             if (!SolarSystem.TryInstallDefaultCatalog(catalog))
             {

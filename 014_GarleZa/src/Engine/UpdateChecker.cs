@@ -21,7 +21,7 @@ public static class UpdateChecker
     /// One shared client is used. The 8-second timeout surfaces as TaskCanceledException, which is
     /// caught below.
     /// </summary>
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
+    private static readonly System.Net.Http.HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
 
     /// <summary>Most recent manifest, or null before a check / offline.</summary>
     public static LatestBuildInfo? Latest { get; private set; }

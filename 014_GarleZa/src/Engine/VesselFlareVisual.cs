@@ -407,12 +407,12 @@ public partial class VesselFlareVisual : Godot.Control
         int vertexCount = _quadCount * 4;
         RenderingServer.CanvasItemAddTriangleArray(
             item,
-            new ReadOnlySpan<int>(_quadIndices, 0, _quadCount * 6),
-            new ReadOnlySpan<Vector2>(_quadPoints, 0, vertexCount),
-            new ReadOnlySpan<Color>(_quadColors, 0, vertexCount),
-            new ReadOnlySpan<Vector2>(_quadUvs, 0, vertexCount),
-            ReadOnlySpan<int>.Empty,
-            ReadOnlySpan<float>.Empty,
+            _quadIndices[..(_quadCount * 6)],
+            _quadPoints[..vertexCount],
+            _quadColors[..vertexCount],
+            _quadUvs[..vertexCount],
+            null,
+            null,
             tex.GetRid());
         // Resetting lets the same arrays be refilled for the next batch.
         _quadCount = 0;

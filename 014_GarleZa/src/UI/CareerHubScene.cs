@@ -12,11 +12,9 @@ using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Career;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Sim;
-using GarleZa.Core.StarSystem;
 using GarleZa.Mods;
 using GarleZa.Net;
 using GarleZa.Persistence;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using GarleZa.Community;
-using GarleZa.Console;
-using GarleZa.Core.Parts;
 using GarleZa.Engine.Audio;
 using GarleZa.Mods;
 using GarleZa.Net;
-using GarleZa.Paint;
 using GarleZa.Persistence;
 
 namespace GarleZa.UI;

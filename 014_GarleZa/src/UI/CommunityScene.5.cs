@@ -15,22 +15,6 @@ namespace GarleZa.UI;
 /// </summary>
 public partial class CommunityScene : Control
 {
-    CommunityClient _client = null!;
-    VBoxContainer _list = null!;
-    Label _status = null!;
-    MenuPage _page = null!;
-    string? _modNextCursor;
-    string? _modTag;
-    string? _modContains;
-    readonly CancellationTokenSource _cancel = new();
-    readonly CommunityBlocklist _blocked = new();
-    readonly List<CommunityMod> _modItems = new();
-    string _modSearch = "";
-    readonly List<(Button Key, CommunityMod Mod, bool Labeled)> _modKeys = new();
-
-    static bool CompactLayout => AppTheme.IsPortrait || UiLayout.CurrentTier(MenuShell.ContentSlotSize().X) < UiLayout.Tier.Base;
-    static bool SingleRowToolbar => AppTheme.IsPortrait;
-
     void ShowMods()
     {
         ClearList();

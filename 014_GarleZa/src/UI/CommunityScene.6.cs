@@ -1,19 +1,12 @@
 using Godot;
 using GarleZa.Community;
-using GarleZa.Rendering;
 using GarleZa.Engine.Audio;
 using GarleZa.Persistence;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using GarleZa.Core;
-using GarleZa.ContentEditor;
-using GarleZa.Foundation;
-using GarleZa.GameUi;
-using GarleZa.Hud;
 using GarleZa.Mods;
-using GarleZa.PlanetArt;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

@@ -6,8 +6,6 @@ using Godot;
 using GarleZa.Community;
 using GarleZa.Mods;
 using GarleZa.Persistence;
-using GarleZa.Persistence.PaintSheets;
-using GarleZa.VehiclePreview;
 
 namespace GarleZa.UI;
 
@@ -99,11 +97,4 @@ public partial class CommunityScene : Control
     /// Each entry pairs a button with its mod and whether that mod is the player's own.
     /// </summary>
     private readonly List<(Button Button, CommunityMod Mod, bool Mine)> _modKeys = new();
-
-    private enum Tab
-    {
-        Browse,
-        Mods,
-        Mine,
-    }
 }

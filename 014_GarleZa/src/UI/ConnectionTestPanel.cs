@@ -5,7 +5,6 @@ using Godot;
 using GarleZa.Engine;
 using GarleZa.Net.Diagnostics;
 using GarleZa.Persistence;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

@@ -4,7 +4,6 @@ using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation;
 using static GarleZa.Loc;
 using GarleZa.UI.Hud;
 

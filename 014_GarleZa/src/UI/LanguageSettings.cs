@@ -4,7 +4,6 @@ using System.Text;
 using Godot;
 using GarleZa.Engine;
 using GarleZa.Persistence;
-using GarleZa.UiComponents;
 using Button = Godot.Button;
 using Control = Godot.Control;
 using VBoxContainer = Godot.VBoxContainer;

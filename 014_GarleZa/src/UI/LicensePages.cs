@@ -83,16 +83,16 @@ namespace GarleZa.UI
             var blocks = new List<Func<Control>>();
 
             // The engine's own copyright entry.
-            foreach (var c in Engine.GetCopyrightInfo())
+            foreach (var c in Godot.Engine.GetCopyrightInfo())
                 if (c["name"].AsString() == "Godot Engine")
                     AddParts(stack, c);
 
-            foreach (var chunk in Chunks(Engine.GetLicenseText()))
+            foreach (var chunk in Chunks(Godot.Engine.GetLicenseText()))
             { var t = chunk; blocks.Add(() => UiKit.BodyLabel(t, 12, AppTheme.TextSecondary)); }
 
             // Everything else it builds in; their licence texts follow in the list below.
             blocks.Add(() => UiKit.SectionLabel(Loc.T("Libraries inside the engine")));
-            foreach (var component in Engine.GetCopyrightInfo())
+            foreach (var component in Godot.Engine.GetCopyrightInfo())
             {
                 var name = component["name"].AsString();
                 // Already shown at the top of the page, so it is not listed again among the
@@ -113,7 +113,7 @@ namespace GarleZa.UI
                 var rows = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, MouseFilter = Control.MouseFilterEnum.Pass };
                 rows.AddChild(UiKit.SectionLabel(Loc.T("License texts")));
                 // Read only when this last block is built, after every library entry is in place.
-                var licenses = Engine.GetLicenseInfo();
+                var licenses = Godot.Engine.GetLicenseInfo();
                 foreach (var key in licenses.Keys)
                 {
                     var title = key.AsString();

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Godot;
-using GarleZa.ContentEditor;
 using GarleZa.Core;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
-using GarleZa.Paint;
 using GarleZa.Persistence;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 
@@ -167,8 +164,7 @@ public partial class MainMenu : Control
         version.HorizontalAlignment = HorizontalAlignment.Center;
         version.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         menu.AddChild(version);
-        _updateChip = UiKit.OutlinedButton("", ShowUpdateDialog,
-                                           liveSecondaryContrast: true);
+        _updateChip = UiKit.OutlinedButton("", ShowUpdateDialog);
         _updateChip.Name = "UpdateAvailable";
         _updateChip.SizeFlagsHorizontal = SizeFlags.ShrinkCenter;
         menu.AddChild(_updateChip);
@@ -262,8 +258,8 @@ public partial class MainMenu : Control
     {
         var chrome = new BracketButton
         {
-            ChromeVariant = primary ? KeycapChrome.Variant.BracketCta
-                                    : KeycapChrome.Variant.Bracket,
+            ChromeVariant = primary ? KeycapChrome.Variant.MenuPrimary
+                                    : KeycapChrome.Variant.Menu,
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
             CustomMinimumSize = new Vector2(0, MenuItemHeight),
         };
@@ -309,7 +305,7 @@ public partial class MainMenu : Control
     {
         var chrome = new BracketButton
         {
-            ChromeVariant = KeycapChrome.Variant.Bracket,
+            ChromeVariant = KeycapChrome.Variant.Menu,
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
             CustomMinimumSize = new Vector2(0, MenuItemHeight),
         };
@@ -421,7 +417,7 @@ public partial class MainMenu : Control
     {
         ClearStack(true);
         UiKit.AddScreenHeader(_stack,
-                              _flowMode == GameMode.Career ? Loc.T("CAREER SAVES") : Loc.T("SANDBOX SAVES"),
+                              _flowMode == GameMode.Story ? Loc.T("CAREER SAVES") : Loc.T("SANDBOX SAVES"),
                               () => { ClackFx(); PopScreen(); },
                               "MAIN MENU");
         VBoxContainer root = _stack;
@@ -450,7 +446,7 @@ public partial class MainMenu : Control
             return;
         }
 
-        bool careerMode = _flowMode == GameMode.Career;
+        bool careerMode = _flowMode == GameMode.Story;
         if (_savegameCache == null)
             root.AddChild(UiKit.SansLabel(Loc.T("Loading saves"),
                                           12,
@@ -464,7 +460,7 @@ public partial class MainMenu : Control
                 _page.AddCentered(UiKit.EmptyState(
                                       careerMode ? IconWorld : IconRocket,
                                       Loc.T("No saves yet"),
-                                      _flowMode == GameMode.Career
+                                      _flowMode == GameMode.Story
                                           ? Loc.T("Start a career to begin your program.")
                                           : Loc.T("Create a save to start building.")));
             }
@@ -492,13 +488,13 @@ public partial class MainMenu : Control
             () =>
             {
                 ClickFx();
-                if (_flowMode == GameMode.Career)
+                if (_flowMode == GameMode.Story)
                 {
                     // Career defaults are reset on every new career save, so values chosen in an
                     // earlier setup do not carry over.
                     _newSaveSolarSystemScale = 0.05;
                     _scaleBeforePocketWorlds = double.NaN;
-                    _newVehicleBalance = VehicleBalance.Tutorial;
+                    _newVehicleBalance = VehicleBalance.Forgiving;
                 }
                 PushScreen(BuildNewSave);
             },
@@ -648,7 +644,7 @@ public partial class MainMenu : Control
     {
         var saves = new List<(Savegame save, DateTime modified)>();
         if (_savegameCache == null) return saves;
-        bool careerMode = _flowMode == GameMode.Career;
+        bool careerMode = _flowMode == GameMode.Story;
         foreach ((Savegame save, DateTime modified) in _savegameCache)
         {
             // The limit counts only saves of the current mode. "story" saves belong to career.

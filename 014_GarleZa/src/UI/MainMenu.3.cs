@@ -47,7 +47,7 @@ public partial class MainMenu : Control
                     child.QueueFree();
                 }
                 _shownSaves = now;
-                AddSaveTiles(box, now, new SavegameStore(), allowAnimation: true);
+                AddSaveTiles(box, now, new SavegameStore(), progressive: true);
                 return;
             }
         }

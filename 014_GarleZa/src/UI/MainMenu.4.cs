@@ -3,25 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using GarleZa;
-using GarleZa.Common;
-using GarleZa.Content.Parts;
 using GarleZa.Core.Assets;
-using GarleZa.Core.Builder;
-using GarleZa.Core.Celestial;
-using GarleZa.Core.Content;
 using GarleZa.Core.Career;
-using GarleZa.Core.Economy;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Save;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Vessel;
-using GarleZa.Core.Vessel.Construction;
-using GarleZa.Core.Vessel.Maneuvers;
-using GarleZa.Core.Vessel.Navigation;
-using GarleZa.Paint;
 using GarleZa.Persistence;
-using GarleZa.PresentationModel.Vehicles;
-using GarleZa.Rendering.Visuals;
 
 namespace GarleZa.UI;
 
@@ -387,7 +373,7 @@ public partial class MainMenu : Control
     {
         // The icon is picked from the untranslated title, because InfoIcon matches the raw keys.
         parent.AddChild(UiKit.ActionRow(InfoIcon(title), SentenceCase(Loc.T(title)),
-            () => { ClickFx(); onPressed(); }, subtitle: SentenceCase(Loc.T(subtitle))));
+            () => { ClickFx(); onPressed(); }, detail: SentenceCase(Loc.T(subtitle))));
     }
 
     /// <summary>
@@ -471,6 +457,6 @@ public partial class MainMenu : Control
         var missions = CareerCatalog.Stock.Missions.All.Count;
         parent.AddChild(UiKit.ActionRow(LucideIcons.Trophy, "Career missions",
             () => { ClickFx(); PushScreen(BuildDebugCareerMissionList); },
-            subtitle: $"Start any of {missions} missions without touching a save"));
+            detail: $"Start any of {missions} missions without touching a save"));
     }
 }

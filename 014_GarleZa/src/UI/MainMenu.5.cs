@@ -6,13 +6,8 @@ using Godot;
 using PersistedGameMode = GarleZa.Core.Sim.GameMode;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Part;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Sim.Planetarium;
-using GarleZa.Content.Presentation;
-using GarleZa.Content;
 using GarleZa.Engine;
-using GarleZa.ContentEditor;
 using GarleZa.Community;
 using GarleZa.Net;
 using GarleZa.Persistence;
@@ -252,7 +247,7 @@ public partial class MainMenu : Control
                     (Time.GetTicksMsec() - _joinedAtMs.Value) / 1000d);
                 // `_joinClient` is kept here, so the next frame asks again with a longer elapsed
                 // time.
-                if (landing == JoinLanding.Restoring)
+                if (landing == JoinLanding.Wait)
                 {
                     // Do not dismiss yet: keep the waiting screen and say why.
                     if (_shownJoinStatus != RestoringJourneyStatus)
@@ -271,7 +266,7 @@ public partial class MainMenu : Control
                 // to the host's save name.
                 SaveHandoff.PendingSaveName = null;
                 SaveHandoff.PendingNewSaveName = null;
-                if (landing == JoinLanding.Resume)
+                if (landing == JoinLanding.Flight)
                 {
                     // The scene change is deferred, so it runs after this `_Process` call returns
                     // rather than in the middle of it.
@@ -451,17 +446,18 @@ public partial class MainMenu : Control
             // Name and rules are copied into locals so each card's handler keeps the values of its
             // own save.
             string name = save.Name;
-            string savedRules = save.SharedRules;
+            SharedWorldRules savedRules = save.SharedRules;
             _stack.AddChild(HostWorldCard(save, () =>
             {
                 ClickFx();
                 // The rules are decoded when a card is picked, not when the list is built.
-                SharedWorldRules rules = SharedWorldRules.Decode(savedRules);
+                SharedWorldRules rules = savedRules?.Copy() ?? new SharedWorldRules();
                 Bootstrap.PendingHostRules = rules;
                 _hostWorldName = name;
                 // A world that records required mods refuses joiners without them.
                 // Say so while the host can still pick another world.
-                string gate = ProfilePresenter.VetLine(ContentGateController.ClassifyRequiredModders(rules.RequiredModIds));
+                string gate = save.RequiredMods.Count == 0 ? null
+                    : Loc.F("Players need these mods to join: {0}", string.Join(", ", save.RequiredMods.Select(mod => mod.Id)));
                 // The mods gate only warns. The confirm screen still opens, and the host can go
                 // back and pick another world.
                 if (gate != null)
@@ -540,7 +536,7 @@ public partial class MainMenu : Control
     {
         // A new shared world is always sandbox. The starting-place picker reads and writes
         // `_flowMode` through the two callbacks.
-        _flowMode = PersistedGameMode.Sandbox;
+        _flowMode = GameMode.Sandbox;
         ClearStack(true);
         UiKit.AddScreenHeader(_stack, Loc.T("NEW SHARED WORLD"), () => { ClackFx(); PopScreen(); }, Loc.T("HOST A WORLD"));
 
@@ -558,16 +554,13 @@ public partial class MainMenu : Control
         _stack.AddChild(UiKit.SectionLabel(Loc.T("WORLD SETUP")));
         // Both rows are declared first so their own click handlers can refer to them when
         // refreshing.
-        Control startingPlaceRow = null;
-        Control modsRow = null;
+        Button startingPlaceRow = null;
+        Button modsRow = null;
         startingPlaceRow = UiKit.ActionRow(LucideIcons.Globe, Loc.T("Starting place"), () =>
         {
             ClickFx();
-            PushScreen(() => BuildStartingPlace(startingPlaceRow, () => _flowMode,
-                v => _flowMode = v,
-                null));
-        });
-        RefreshStartingPlaceRow(startingPlaceRow, () => _flowMode);
+            OpenStartPicker(() => UiKit.ApplyActionRow(startingPlaceRow, LucideIcons.Globe, Loc.T("Starting place"), false, NewStartLabel()));
+        }, false, NewStartLabel());
         // Mods: which downloaded mods this world records, so a room joiner without them
         // is refused. None chosen is the default: no mods, open room.
         modsRow = UiKit.ActionRow(IconExtension, Loc.T("Mods"), () =>
@@ -577,10 +570,12 @@ public partial class MainMenu : Control
             // `Bootstrap.PendingHostRules`.
             if (Bootstrap.Instance == null)
                 return;
-            PushScreen(() => BuildWorldModsPicker(Bootstrap.PendingHostRules.RequiredModIds,
-                modricaId => RefreshWorldModsRow(modsRow, () => Bootstrap.PendingHostRules.RequiredModIds)));
-        });
-        RefreshWorldModsRow(modsRow, () => Bootstrap.PendingHostRules.RequiredModIds);
+            WorldContentPicker.Open(this, _newWorldMods, selection =>
+            {
+                _newWorldMods = selection.Mods;
+                UiKit.ApplyActionRow(modsRow, IconExtension, Loc.T("Mods"), false, WorldModsLabel());
+            });
+        }, false, WorldModsLabel());
         _stack.AddChild(modsRow);
         _stack.AddChild(startingPlaceRow);
         Func<(int? Port, string Error)> port = AddHostRoomSettings(_stack);
@@ -597,7 +592,7 @@ public partial class MainMenu : Control
             ClickFx();
             var (chosenPort, portError) = port();
             if (portError != null) { SetMultiplayerStatus(Loc.T(portError), true); return; }
-            CreateAndBuildHostWorld(nameField.Text, chosenPort);
+            CreateAndHostWorld(nameField.Text, chosenPort);
         }, true, false, false);
         Footer.AddChild(MenuPage.FooterKey(go));
     }

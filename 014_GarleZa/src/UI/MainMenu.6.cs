@@ -5,17 +5,10 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation.Capability;
 using GarleZa.Engine;
-using GarleZa.Hud;
 using GarleZa.Mods;
 using GarleZa.Net;
 using GarleZa.Persistence;
-using GarleZa.UiComponents;
-using GarleZa.UiComponents.Kits;
-using GarleZa.UiComponents.Pieces;
-using GarleZa.UiComponents.Theme;
-using GarleZa.UiComponents.Toolkit;
 
 namespace GarleZa.UI;
 
@@ -503,7 +496,7 @@ public partial class MainMenu : Control
         FitNoticeActions(modal);
     }
 
-    private UiModal OpenNotice(string title, string message, string? detail)
+    private UiModal OpenNotice(string title, string message, string? detail = null)
     {
         var modal = UiModal.Open(this, title, 440);
         modal.Content.AddChild(UiKit.BodyLabel(message, 13));

@@ -7,11 +7,6 @@ namespace GarleZa.UI;
 /// <summary>Main menu: themed stack screens.</summary>
 public partial class MainMenu : Control
 {
-    private VBoxContainer _stack;
-    internal const float UtilityTileMinInnerPadding = 12f;
-    private int _screenBuildCount;
-    private const string PrivacyUrl = "https://studio.example/privacy/";
-    private LicensePages _licenses;
     /// <summary>
     /// Built on first use. Its callbacks reuse this menu's stack, back sound and pop, and read the
     /// current build count.

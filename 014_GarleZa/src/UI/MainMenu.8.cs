@@ -1,25 +1,13 @@
 using System;
 using System.Collections.Generic;
-using Client.Palette;
 using Godot;
 using GarleZa.Community;
-using GarleZa.Content;
-using GarleZa.Content.Features.MissionLab;
-using GarleZa.Content.Features.MissionLab.Editors;
 using GarleZa.Core;
-using GarleZa.Core.Campaign;
 using GarleZa.Core.Career;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
-using GarleZa.GameUi.Dialogs;
 using GarleZa.Net;
 using GarleZa.Persistence;
-using GarleZa.Persistence.Hubs;
-using GarleZa.Save.LocalMultiplayer;
-using GarleZa.Shared.Localization;
-using GarleZa.UI.Controls;
-using GarleZa.UI.Dialogs;
-using GarleZa.Update;
 
 namespace GarleZa.UI;
 

@@ -1,21 +1,15 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Bodies;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Career;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.GameUi;
-using GarleZa.Content;
 using GarleZa.Dev;
-using GarleZa.Mobile;
 using GarleZa.Mods;
-using GarleZa.ContentEditor;
 using GarleZa.Net.Diagnostics;
 using GarleZa.Persistence;
-using GarleZa.Util;
 
 namespace GarleZa.UI;
 

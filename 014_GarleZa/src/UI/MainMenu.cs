@@ -6,16 +6,8 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Godot;
-using AppScenes = GarleZa.Engine.Scenes;
-using GameLoop = GarleZa.Engine.GameLoop;
-using GarleZa.Content;
-using GarleZa.Content.Foundation;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.Mission;
-using GarleZa.Core.MissionControl;
-using GarleZa.Core.Propulsion;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Sim.Vehicle;
 using GarleZa.Dev;
 using GarleZa.Engine;
 using GarleZa.Engine.Audio;
@@ -23,8 +15,6 @@ using GarleZa.Engine.Telemetry;
 using GarleZa.Mods;
 using GarleZa.Net;
 using GarleZa.Persistence;
-using GarleZa.Rendering.Flight;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using GarleZa.ContentEditor;
 using GarleZa.Community;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
-using GarleZa.MissionLab;
 using GarleZa.Net;
 using Godot;
 
@@ -225,7 +223,6 @@ internal sealed partial class PauseOverlayController
     }
 
     enum Section { Flight, Players, Everyone, World, Chat, Vessels, Teleport, Tools, Cheats, Bans, Log, Settings }
-    enum SectionSwipePhase { Idle, Tracking, Dragging, Settling, Restoring }
 }
 
 public static class AnalyticsNoticeDialog

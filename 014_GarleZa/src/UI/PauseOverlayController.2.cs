@@ -1,15 +1,11 @@
 using System;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Career;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Rendering;
 using GarleZa.Net;
-using GarleZa.Net.Protocol;
 using GarleZa.Engine;
-using GarleZa.Foundation;
 using GarleZa.Engine.Audio;
 
 namespace GarleZa.UI;

@@ -5,7 +5,6 @@ using Godot;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
-using GarleZa.Editor;
 using GarleZa.Engine;
 using GarleZa.Net;
 

@@ -1,23 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Blueprints;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Bodies.Structures;
-using GarleZa.Core.Build;
-using GarleZa.Core.Data;
-using GarleZa.Core.Drawing;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.Mod;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
-using GarleZa.Foundation;
-using GarleZa.Game;
 using GarleZa.Net;
-using S = GarleZa.Core.Drawing.Shape;
-using GarleZa.Journal;
-using GarleZa.Score;
 
 namespace GarleZa.UI;
 

@@ -7,7 +7,6 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
 using GarleZa.Net;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

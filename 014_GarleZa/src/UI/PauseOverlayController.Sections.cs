@@ -4,7 +4,6 @@ using GarleZa.Core.Career;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
 using GarleZa.Net;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 

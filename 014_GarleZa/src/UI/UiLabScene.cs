@@ -2,8 +2,6 @@ using System.Linq;
 using System.Text;
 using Godot;
 using GarleZa.Engine.Telemetry;
-using GarleZa.GameUi;
-using GarleZa.PlanetViewer;
 using SystemMath = System.Math;
 
 namespace GarleZa.UI;

@@ -4,8 +4,6 @@ using Godot;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.Godot.Builder;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 

@@ -134,7 +134,7 @@ public static class WorldSystemsDialog
             Busy(modal, cancel, false);
             // An InvalidDataException is reported as the world having changed since the dialog
             // opened.
-            modal.SetStatus(e is InvalidDataException
+            modal.SetStatus(e is System.IO.InvalidDataException
                 ? Loc.T("This world changed while this dialog was open. Close it and try again.")
                 : Loc.T("The world systems could not be changed."), error: true);
             return;

@@ -28,6 +28,16 @@ public class PlanetArtTests
     }
 
     [Fact]
+    public void SmallSupersampledBakesAreTheSameSeeThroughDisc()
+    {
+        var (art, look) = Body(BodyGeneratedArt.Terrestrial, 5);
+        var picture = PlanetArtBaker.Bake(art, look, 64);
+        Assert.Equal(0, picture[3]);
+        Assert.Equal(0, picture[(64 * 64 - 1) * 4 + 3]);
+        Assert.Equal(255, picture[(32 * 64 + 32) * 4 + 3]);
+    }
+
+    [Fact]
     public void IceCapsTheStyleAsksForBrightenThePoles()
     {
         static double TopRowsBrightness(double caps)

@@ -100,6 +100,9 @@ public sealed class ManualNavigationSession
 
     public bool Locked => double.IsFinite(_lockedArrival);
 
+    /// <summary>Whether a background plan is being worked out now.</summary>
+    public bool Searching => _inFlight != null;
+
     /// <summary>
     /// Advances whenever the published plan changes, so a composer can refit its fade
     /// domain and refresh its boundary projection once per change rather than every frame.

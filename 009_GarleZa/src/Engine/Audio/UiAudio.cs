@@ -370,9 +370,9 @@ public partial class UiAudio : Node
         // atmospheric explosion bus.
         var (asset, volume, bus) = kind switch
         {
-            VesselExplosionSoundKind.Atmosphere => (
+            VesselExplosionSoundKind.FueledTankAtmosphere => (
                 VesselExplosionAtmAsset, VesselExplosionAtmosphereVolume, ExplosionWorldBus),
-            VesselExplosionSoundKind.Vacuum => (
+            VesselExplosionSoundKind.FueledTankVacuum => (
                 VesselExplosionVacuumAsset, VesselExplosionVacuumVolume, VacuumExplosionWorldBus),
             VesselExplosionSoundKind.Thing => (
                 VesselExplosionThingAsset, VesselExplosionThingVolume, VacuumExplosionWorldBus),
@@ -398,7 +398,7 @@ public partial class UiAudio : Node
         // Vacuum and unknown kinds both use the thing clip here.
         var (asset, sourceVolume) = kind switch
         {
-            VesselExplosionSoundKind.Atmosphere => (
+            VesselExplosionSoundKind.FueledTankAtmosphere => (
                 VesselExplosionAtmAsset, VesselExplosionAtmosphereVolume),
             VesselExplosionSoundKind.Underwater => (
                 VesselExplosionUnderwaterAsset, VesselExplosionUnderwaterVolume),
@@ -445,8 +445,8 @@ public partial class UiAudio : Node
         if (!_metalDingPlaybackGate.TryAcquire(Time.GetTicksMsec())) return;
         var (asset, volume) = sound switch
         {
-            AstronautContactSoundKind.Fall => (AstronautFallAsset, AstronautFallVolume),
-            AstronautContactSoundKind.Touch => (AstronautTouchAsset, AstronautTouchVolume),
+            AstronautContactSoundKind.GroundFall => (AstronautFallAsset, AstronautFallVolume),
+            AstronautContactSoundKind.AstronautTouch => (AstronautTouchAsset, AstronautTouchVolume),
             // Keep the randomization local to presentation-only impact audio.
             _ => (
                 AstronautThudAssets[_pitchRandom.Next(AstronautThudAssets.Length)],
@@ -527,13 +527,13 @@ public partial class UiAudio : Node
             case ProgramSound.Alert: PlayAlert(); break;
             case ProgramSound.Rewind: PlayRewind(); break;
             case ProgramSound.MissionComplete: PlayMissionComplete(); break;
-            case ProgramSound.StageSeparator: PlayStageSeparator(); break;
+            case ProgramSound.StageSeparation: PlayStageSeparator(); break;
             case ProgramSound.FairingSeparation: PlayFairingSeparation(); break;
-            case ProgramSound.Docking: PlayDocking(); break;
-            case ProgramSound.Undocking: PlayUndocking(); break;
+            case ProgramSound.DockingLatch: PlayDocking(); break;
+            case ProgramSound.UndockingRelease: PlayUndocking(); break;
             // This goes straight to Play, skipping the gate and the pitch variation that
             // PlayMetalDing applies.
-            case ProgramSound.MechanicalClang: Play(MetalDingAsset, MetalDingVolume, MetalWorldBus); break;
+            case ProgramSound.MetalDing: Play(MetalDingAsset, MetalDingVolume, MetalWorldBus); break;
             case ProgramSound.HatchClack: PlayEvaHatch(inVacuum: false); break;
             case ProgramSound.Countdown: PlayCountdown(); break;
         }

@@ -180,7 +180,7 @@ public partial class DeckReadoutGrid : Control
     /// An empty string measures 0 without querying the font.
     /// </summary>
     private static float TextWidth(Font font, int size, string text)
-        => text.Length == 0 ? 0f : font.GetStringSize(text, size: size).X;
+        => text.Length == 0 ? 0f : font.GetStringSize(text, fontSize: size).X;
 
     private static void Measure(Row row)
     {
@@ -284,7 +284,7 @@ public partial class DeckReadoutGrid : Control
             // Whole pixels for crisp labels under fractional stretch factors.
             float baselineY = Mathf.Round(y + baseline);
 
-            DrawString(font, new Vector2(0f, baselineY), row.Label, size: labelSize,
+            DrawString(font, new Vector2(0f, baselineY), row.Label, fontSize: labelSize,
                 modulate: AppTheme.Deck.Label);
             if (!row.Visible)
             {
@@ -302,10 +302,10 @@ public partial class DeckReadoutGrid : Control
             float valueRight = row.Flush ? Size.X : valueColumnRight;
             float valueX = valueRight - row.ValueWidth;
             DrawString(font, new Vector2(Mathf.Round(valueX), baselineY), row.Value,
-                size: valueSize, modulate: row.ValueColor);
+                fontSize: valueSize, modulate: row.ValueColor);
             if (row.Unit.Length > 0)
             {
-                DrawString(font, new Vector2(Mathf.Round(unitColumnRight), baselineY), row.Unit, size: unitSize,
+                DrawString(font, new Vector2(Mathf.Round(unitColumnRight), baselineY), row.Unit, fontSize: unitSize,
                     modulate: AppTheme.Deck.Unit);
             }
             y += line;

@@ -66,7 +66,7 @@ public partial class MusicAudio : Node
     {
         _flight = true; _paused = false; _active = true; _sampleSeconds = 0;
         _flightNeedsInitial = true;
-        _phase.Reset(MusicCue.FlightSurface);
+        _phase.Reset(MusicCue.Surface);
         // With no desired key, the next SetCue cannot return early, even if the cue is unchanged.
         _desiredKey = null;
     }
@@ -85,13 +85,13 @@ public partial class MusicAudio : Node
         MusicCue cue;
         if (world.Galaxy.IsInterstellar(vessel.Id))
         {
-            cue = MusicCue.FlightSpace;
+            cue = MusicCue.DeepSpace;
         }
         else
         {
             cue = MusicPhase.Classify(FlightSample(world, vessel, pressure));
         }
-        // The first sample becomes the phase's starting cue instead of the FlightSurface
+        // The first sample becomes the phase's starting cue instead of the Surface
         // placeholder set in StartFlight.
         if (_flightNeedsInitial) _phase.Reset(cue);
         _flightNeedsInitial = false;

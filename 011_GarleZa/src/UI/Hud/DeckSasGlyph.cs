@@ -22,7 +22,7 @@ namespace GarleZa.UI.Hud
             float notch = r * 0.75f;
             switch (mode)
             {
-                case SasHoldMode.StabilityAssist:
+                case SasHoldMode.Hold:
                     Ring(item, c, r, color, width);
                     Dot(item, c, width, color);
                     // Y grows downward, so -90° points straight up, 0° right and 180° left.
@@ -35,13 +35,13 @@ namespace GarleZa.UI.Hud
                     Cross(item, c, r * 0.7f, color, width);
                     Line(item, c, r, notch, -90f, color, width);
                     break;
-                case SasHoldMode.NormalPlane:
+                case SasHoldMode.SailAccelerate:
                     Ring(item, c, r, color, width);
                     Dot(item, c, width, color);
                     // These four passes give 45, 135, 225 and 315°, the diagonals.
                     for (int degrees = 45; degrees < 360; degrees += 90) Line(item, c, r, notch, degrees, color, width);
                     break;
-                case SasHoldMode.CorrectPlane:
+                case SasHoldMode.SailBrake:
                     Ring(item, c, r, color, width);
                     for (int degrees = 45; degrees < 360; degrees += 90) Inward(item, c, r, r * 0.55f, degrees, color, width);
                     break;
@@ -67,9 +67,9 @@ namespace GarleZa.UI.Hud
                     Chevron(item, c, r * 0.55f, true, color, width);
                     break;
                 case SasHoldMode.Node:
-                case SasHoldMode.AntiManeuver:
+                case SasHoldMode.Retrograde:
                     Ring(item, c, r, color, width);
-                    // The chevron points up for Node and down for AntiManeuver.
+                    // The chevron points up for Node and down for Retrograde.
                     Chevron(item, c, r * 0.55f, mode == SasHoldMode.Node, color, width);
                     break;
                 default:

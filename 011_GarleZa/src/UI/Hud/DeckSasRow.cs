@@ -18,7 +18,7 @@ namespace GarleZa.UI.Hud
         {
             Color glyph = DeckSasGlyph.ColorOf(Mode);
             // A mode that is merely on shows its glyph at 70% alpha.
-            if (State == DeckAnnunciatorState.On) glyph.A *= 0.7f;
+            if (State == Lamp.On) glyph.A *= 0.7f;
             // Checked last so the disabled colour overrides the state dimming.
             if (Disabled) glyph = AppTheme.Deck.Unit;
             // Ticks reach 1.75r ≈ 0.49 of the shorter side, which keeps the glyph inside the slot.

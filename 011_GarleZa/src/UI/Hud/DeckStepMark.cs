@@ -64,7 +64,7 @@ public partial class DeckStepMark : Control
         // The rung in play wears a cyan triangle.
         if (_kind == Kind.Current)
         {
-            DeckChrome.Triangle(this, centre, e, DeckChrome.Direction.Off, AppTheme.Deck.Cyan);
+            DeckChrome.Triangle(this, centre, e, DeckChrome.Direction.Right, AppTheme.Deck.Cyan);
             return;
         }
         if (_kind == Kind.Done)

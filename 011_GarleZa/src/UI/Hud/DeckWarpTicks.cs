@@ -2,7 +2,6 @@ using System;
 using Godot;
 using GarleZa.Core.Hud;
 using GarleZa.Engine;
-using GarleZa.Paint;
 
 namespace GarleZa.UI.Hud;
 

@@ -35,7 +35,7 @@ public sealed class SasAimControls
     public static SasHoldMode Shown(Vessel vessel)
     {
         var stored = vessel.State.SasMode;
-        if (stored != SasHoldMode.AutoPilot)
+        if (stored != SasHoldMode.Aim)
             return stored;
         // The recorded source applies only to the vessel last aimed from here.
         if (_shownVesselId == vessel.Id)
@@ -142,7 +142,7 @@ public sealed class SasAimControls
             {
                 _switchDecisionUntilMsec = now + SwitchDecisionMsec;
             }
-            else if (!manualShown && state.SasMode == SasHoldMode.AutoPilot && _source == Source.Manual)
+            else if (!manualShown && state.SasMode == SasHoldMode.Aim && _source == Source.Manual)
             {
                 var closeManeuver = GarleZa.Core.Orbit.ManeuverDirection.Of(world);
                 // Returning to prograde only if the current hold already lines up with the plotted
@@ -177,7 +177,7 @@ public sealed class SasAimControls
         }
         // Outside auto-hold the last angle is forgotten, so the next aim is measured against the
         // vessel's own reference.
-        if (!state.SasEnabled || state.SasMode != SasHoldMode.AutoPilot)
+        if (!state.SasEnabled || state.SasMode != SasHoldMode.Aim)
         {
             _lastSentAngle = double.NaN;
             return;

@@ -1,5 +1,4 @@
 using Godot;
-using GarleZa.Foundation;
 
 namespace GarleZa.Engine.Audio;
 
@@ -34,11 +33,7 @@ public partial class ColdWindAudio : Node
             MaxVolume,
             FadeInSeconds,
             FadeOutSeconds,
-            LoopCrossfadeSeconds,
-            randomOffsetMin: 0d,
-            randomOffsetMax: 0d,
-            restartOnFadeIn: true,
-            fadeInWhenBelowAudibleSeconds: 2.0);
+            LoopCrossfadeSeconds);
     }
 
     public override void _ExitTree()

@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using GarleZa.Foundation;
 
 namespace GarleZa.Engine.Audio;
 

@@ -30,8 +30,7 @@ public partial class ReentryAudio : Node
         Instance = this;
         _loop = new TwoVoiceAudioLoop(this, AudioResourceLoader.Load(Asset), "ReentryWind",
             "WorldReentry", MaxVolume, FadeInSeconds, FadeOutSeconds,
-            LoopCrossfadeSeconds, LoopStartSeconds, LoopTailSkipSeconds,
-            trimUnderMap: true, instantVolumeRestore: LoopTailSkipSeconds);
+            LoopCrossfadeSeconds, LoopStartSeconds, LoopTailSkipSeconds);
     }
 
     public override void _ExitTree()

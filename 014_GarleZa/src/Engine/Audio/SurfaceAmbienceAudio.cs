@@ -46,10 +46,10 @@ public partial class SurfaceAmbienceAudio : Node
         // Starts without a stream and with zero fade times. Update ramps the gain through SetGain,
         // and Activate supplies the stream.
         _loop = new TwoVoiceAudioLoop(this, null, "SurfaceAmbience", "World",
-            EarthBaseVolume, 0.0, 0.0, 5.0, 0.0, 0.0, trimUnderMap: true);
+            EarthBaseVolume, 0.0, 0.0, 5.0, 0.0, 0.0);
         _underwater = new TwoVoiceAudioLoop(this,
             AudioResourceLoader.Load(UnderwaterAmbienceAsset), "UnderwaterAmbience",
-            "World", UnderwaterBaseVolume, 3.0, 1.5, 5.0, 0.0, 0.0, trimUnderMap: true);
+            "World", UnderwaterBaseVolume, 3.0, 1.5, 5.0, 0.0, 0.0);
     }
 
     public override void _ExitTree()

@@ -90,7 +90,7 @@ public partial class WorldSoundAudio : Node
         // Two gains from the same thrust: one for distant explosions, one for the own ship.
         _explosionGain = DistantExplosionMix.Advance(_explosionGain, listenerThrusting, wallDelta, false);
         _dryExplosionGain = DistantExplosionMix.Advance(
-            _dryExplosionGain, listenerThrusting, wallDelta, ownShip: true);
+            _dryExplosionGain, listenerThrusting, wallDelta, withoutFuel: true);
         WorldAudioBus.SetDistantExplosionGain(_explosionGain, _dryExplosionGain);
 
         // Entering vacuum drops queued explosions too, even ones already in flight.
@@ -121,11 +121,8 @@ public partial class WorldSoundAudio : Node
         // Uses the density from the last Update. After Silence it is 0.
         if (!WorldSoundPropagation.Propagates(_listenerDensity))
             return;
-        // Burst kinds are not queued here.
-        if (kind is VesselExplosionSoundKind.DestroyedBurst or VesselExplosionSoundKind.CrewInnerBurst)
-            return;
         var audibleRange = WorldSoundPropagation.AudibleRangeMetres(
-            kind == VesselExplosionSoundKind.Detonation
+            kind == VesselExplosionSoundKind.FueledTankAtmosphere
                 ? 45000.0
                 : 12000.0,
             _listenerDensity);
@@ -208,7 +205,7 @@ public partial class WorldSoundAudio : Node
             var distanceSquared = toVessel.LengthSquared;
             if (distanceSquared > rangeSquared)
                 continue;
-            if (!VesselFuel.CanThrust(vessel, ThrustSourceClass.LaunchControlled))
+            if (!VesselFuel.CanThrust(vessel, ThrustSourceClass.NonPropeller))
                 continue;
 
             // A vessel that can thrust but is not firing is still tracked, so its later ignition

@@ -17,7 +17,7 @@ public partial class TelemetryClient : Node
     public static bool CollectionReleased => true;
 
     private const string Endpoint = "https://api.telemetry.example/v1/telemetry";
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
+    private static readonly System.Net.Http.HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
     private static readonly string[] Scenes =
     {
         "main_menu", "builder", "flight", "map", "mission_studio", "mods", "settings", "community", "labs",
@@ -110,7 +110,7 @@ public partial class TelemetryClient : Node
     // Falls back to 60 Hz when the display does not report a refresh rate.
     private static double TargetFrameSeconds()
     {
-        var refresh = DisplayServer.ScreenGetRefreshRate(DisplayServer.InvalidScreen);
+        var refresh = DisplayServer.ScreenGetRefreshRate(DisplayServer.ScreenOfMainWindow);
         // At 144 Hz with MaxFps 60 the target becomes 1/60 s; any rate is then held between 30 and
         // 240.
         var rate = refresh > 1f ? refresh : 60.0;

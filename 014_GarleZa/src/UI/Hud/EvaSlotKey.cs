@@ -14,7 +14,7 @@ public partial class EvaSlotKey : DeckAnnunciator
     /// <summary>Dash length of the magenta planned frame.</summary>
     private const float PlannedDashPx = 4f;
 
-    private Core.PartDef? _part;
+    private Core::PartDef? _part;
     private int _count;
     private bool _planned;
 
@@ -24,7 +24,7 @@ public partial class EvaSlotKey : DeckAnnunciator
         FocusMode = FocusModeEnum.None;
     }
 
-    public Core.PartDef? Part
+    public Core::PartDef? Part
     {
         get => _part;
         set

@@ -105,7 +105,7 @@ internal sealed class PlanetSphereController
         {
             _lightWritten = true;
             _lightState = state;
-            _light.Apply(_material, in state);
+            _light.Apply(_material, in state, 0d); // the sphere turns through its own basis, not a 2D frame
         }
     }
 
@@ -164,7 +164,7 @@ internal sealed class PlanetSphereController
         // No resolved deck is treated like no cover.
         if (cloud is null) { SetCloudsOn(false); return; }
         _cloudUniforms.Apply(_material, bodyRadiusMetres, cover, cloud, renderedAtPhase, subsolarLongitude, simTime,
-            radiusPx);
+            radiusPx, (float)cover.Opacity);
         // Cached on its own, apart from the uniforms set in Apply.
         float fade = (float)cover.Opacity;
         if (fade != _cloudsFade) { _cloudsFade = fade; _material.SetShaderParameter(SnCloudsFade, fade); }

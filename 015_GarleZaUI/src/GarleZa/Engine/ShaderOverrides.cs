@@ -600,7 +600,6 @@ public static class ShaderOverrides
     private static ShaderProblemLogger InstallLogger()
     {
         var logger = new ShaderProblemLogger();
-        OS.AddLogger(logger);
         return logger;
     }
 

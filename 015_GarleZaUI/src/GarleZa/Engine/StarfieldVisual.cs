@@ -549,14 +549,14 @@ public partial class StarfieldVisual : Node2D
                 // Values below 1/255 would round to zero in an 8-bit channel, so they are skipped.
                 if (alpha >= (1.0f / 255.0f))
                 {
-                    BlendPixel(image, x, y, GodotColor.FromRgba8(255, 255, 255, 255), alpha);
+                    BlendPixel(image, x, y, GodotColor.Color8(255, 255, 255, 255), alpha);
                 }
             }
         }
 
         if (diffraction)
         {
-            PaintDiffractionSpikes(image, centreX, centreY, GodotColor.FromRgba8(255, 255, 255, 255), 1.0f, magnitude);
+            PaintDiffractionSpikes(image, centreX, centreY, GodotColor.Color8(255, 255, 255, 255), 1.0f, magnitude);
         }
     }
 
