@@ -17,54 +17,54 @@ internal sealed partial class MissionStudioSceneController
     {
         var entries = new List<LibraryEntry>
         {
-            Entry(Loc.T("Set throttle"), ProgramBlockKind.Flight, ActionKind.SetThrottle),
-            Entry(Loc.T("Engine"), ProgramBlockKind.Flight, ActionKind.Engine),
-            Entry(Loc.T("Stage"), ProgramBlockKind.Flight, ActionKind.Stage),
-            Entry(Loc.T("Set SAS"), ProgramBlockKind.Flight, ActionKind.SetSas),
-            Entry(Loc.T("SAS ascent altitude"), ProgramBlockKind.Flight, ActionKind.SasAscentAltitude),
-            Entry(Loc.T("RCS"), ProgramBlockKind.Flight, ActionKind.Rcs),
-            Entry(Loc.T("Pitch"), ProgramBlockKind.Flight, ActionKind.Pitch),
-            Entry(Loc.T("Hold axis"), ProgramBlockKind.Flight, ActionKind.HoldAxis),
-            Entry(Loc.T("Stage handoff"), ProgramBlockKind.Flight, ActionKind.StageHandoff),
-            Entry(Loc.T("Parachutes"), ProgramBlockKind.Flight, ActionKind.Deploy),
-            Entry(Loc.T("Set time warp"), ProgramBlockKind.Flight, ActionKind.SetTimeWarp),
-            Entry(Loc.T("Player control"), ProgramBlockKind.Flight, ActionKind.PlayerControl),
-            Entry(Loc.T("Set target"), ProgramBlockKind.Flight, ActionKind.SetTarget),
+            Entry(Loc.T("Set throttle"), ProgramBlockKind.Action, ActionKind.SetThrottle),
+            Entry(Loc.T("Engine"), ProgramBlockKind.Action, ActionKind.EngineOn),
+            Entry(Loc.T("Stage"), ProgramBlockKind.Action, ActionKind.StageNext),
+            Entry(Loc.T("Set SAS"), ProgramBlockKind.Action, ActionKind.SetSasMode),
+            Entry(Loc.T("SAS ascent altitude"), ProgramBlockKind.Action, ActionKind.SetSasAscentAltitude),
+            Entry(Loc.T("RCS"), ProgramBlockKind.Action, ActionKind.RcsOn),
+            Entry(Loc.T("Pitch"), ProgramBlockKind.Action, ActionKind.HoldPitch),
+            Entry(Loc.T("Hold axis"), ProgramBlockKind.Action, ActionKind.SetRotation),
+            Entry(Loc.T("Stage handoff"), ProgramBlockKind.Action, ActionKind.ArmProgramHandoff),
+            Entry(Loc.T("Parachutes"), ProgramBlockKind.Action, ActionKind.DeployParachutes),
+            Entry(Loc.T("Set time warp"), ProgramBlockKind.Action, ActionKind.SetWarpIndex),
+            Entry(Loc.T("Player control"), ProgramBlockKind.Action, ActionKind.PlayerControlOff),
+            Entry(Loc.T("Set target"), ProgramBlockKind.Action, ActionKind.SetTargetVessel),
         };
         // Part rows sit between the flight actions and the guidance tasks.
         entries.AddRange(PartEntries());
         entries.AddRange(new[]
         {
-            GuidanceEntry(Loc.T("Ascent to orbit"), GuidanceTaskKind.AscendToOrbit),
+            GuidanceEntry(Loc.T("Ascent to orbit"), GuidanceTaskKind.AscentProfile),
             GuidanceEntry(Loc.T("Circularize"), GuidanceTaskKind.Circularize),
-            GuidanceEntry(Loc.T("Execute burn"), GuidanceTaskKind.ExecuteNode),
+            GuidanceEntry(Loc.T("Execute burn"), GuidanceTaskKind.ExecuteBurn),
             GuidanceEntry(Loc.T("Powered landing"), GuidanceTaskKind.PoweredLanding),
             GuidanceEntry(Loc.T("Auto voyage"), GuidanceTaskKind.AutoVoyage),
-            Entry(Loc.T("Wait seconds"), ProgramBlockKind.Wait, ActionKind.None),
-            Entry(Loc.T("Wait until"), ProgramBlockKind.WaitUntil, ActionKind.None),
+            Entry(Loc.T("Wait seconds"), ProgramBlockKind.WaitSeconds, ActionKind.SetThrottle),
+            Entry(Loc.T("Wait until"), ProgramBlockKind.WaitUntil, ActionKind.SetThrottle),
             IfEntry(),
-            Entry(Loc.T("If / else"), ProgramBlockKind.IfElse, ActionKind.None),
-            Entry(Loc.T("Repeat"), ProgramBlockKind.Repeat, ActionKind.None),
-            Entry(Loc.T("While"), ProgramBlockKind.RepeatWhile, ActionKind.None),
-            Entry(Loc.T("Exit loop"), ProgramBlockKind.Break, ActionKind.None),
-            Entry(Loc.T("Next loop pass"), ProgramBlockKind.Continue, ActionKind.None),
-            Entry(Loc.T("Send message"), ProgramBlockKind.Message, ActionKind.None),
-            Entry(Loc.T("Stop transmitting"), ProgramBlockKind.Flight, ActionKind.StopMessages),
-            Entry(Loc.T("Set variable"), ProgramBlockKind.SetValue, ActionKind.None),
+            Entry(Loc.T("If / else"), ProgramBlockKind.If, ActionKind.SetThrottle),
+            Entry(Loc.T("Repeat"), ProgramBlockKind.Repeat, ActionKind.SetThrottle),
+            Entry(Loc.T("While"), ProgramBlockKind.While, ActionKind.SetThrottle),
+            Entry(Loc.T("Exit loop"), ProgramBlockKind.BreakLoop, ActionKind.SetThrottle),
+            Entry(Loc.T("Next loop pass"), ProgramBlockKind.ContinueLoop, ActionKind.SetThrottle),
+            Entry(Loc.T("Send message"), ProgramBlockKind.SendMessage, ActionKind.SetThrottle),
+            Entry(Loc.T("Stop transmitting"), ProgramBlockKind.Action, ActionKind.StopTransmitting),
+            Entry(Loc.T("Set variable"), ProgramBlockKind.SetVariable, ActionKind.SetThrottle),
             ChangeVariableEntry(),
-            Entry(Loc.T("Log"), ProgramBlockKind.Log, ActionKind.None),
-            Entry(Loc.T("Show value"), ProgramBlockKind.DisplayValue, ActionKind.None),
-            Entry(Loc.T("Show gauge"), ProgramBlockKind.DisplayGauge, ActionKind.None),
-            Entry(Loc.T("Clear displays"), ProgramBlockKind.ClearDisplays, ActionKind.None),
-            Entry(Loc.T("Verbose when"), ProgramBlockKind.VerboseWhen, ActionKind.None),
-            Entry(Loc.T("Set button"), ProgramBlockKind.SetButton, ActionKind.None),
+            Entry(Loc.T("Log"), ProgramBlockKind.Log, ActionKind.SetThrottle),
+            Entry(Loc.T("Show value"), ProgramBlockKind.ShowValue, ActionKind.SetThrottle),
+            Entry(Loc.T("Show gauge"), ProgramBlockKind.ShowGauge, ActionKind.SetThrottle),
+            Entry(Loc.T("Clear displays"), ProgramBlockKind.ClearDisplays, ActionKind.SetThrottle),
+            Entry(Loc.T("Verbose when"), ProgramBlockKind.Verbose, ActionKind.SetThrottle),
+            Entry(Loc.T("Set button"), ProgramBlockKind.SetButtonColor, ActionKind.SetThrottle),
             AskPlayerEntry(),
-            Entry(Loc.T("Play sound"), ProgramBlockKind.Flight, ActionKind.PlaySound),
-            Entry(Loc.T("End success"), ProgramBlockKind.EndSuccess, ActionKind.None),
-            Entry(Loc.T("End failure"), ProgramBlockKind.EndFailure, ActionKind.None),
-            Entry(Loc.T("Stop this event"), ProgramBlockKind.StopEvent, ActionKind.None),
-            Entry(Loc.T("Comment"), ProgramBlockKind.Comment, ActionKind.None),
-            Entry(Loc.T("Turn off blocks"), ProgramBlockKind.Disable, ActionKind.None),
+            Entry(Loc.T("Play sound"), ProgramBlockKind.Action, ActionKind.PlaySound),
+            Entry(Loc.T("End success"), ProgramBlockKind.EndSuccess, ActionKind.SetThrottle),
+            Entry(Loc.T("End failure"), ProgramBlockKind.EndFailure, ActionKind.SetThrottle),
+            Entry(Loc.T("Stop this event"), ProgramBlockKind.StopEvent, ActionKind.SetThrottle),
+            Entry(Loc.T("Comment"), ProgramBlockKind.Comment, ActionKind.SetThrottle),
+            Entry(Loc.T("Turn off blocks"), ProgramBlockKind.Disabled, ActionKind.SetThrottle),
         });
         // The Return row appears only while an operation body is being edited.
         if (_editingOperation is not null) entries.Add(ReturnEntry());
@@ -77,7 +77,7 @@ internal sealed partial class MissionStudioSceneController
             // created.
             var operation = _operations[i];
             entries.Add(new LibraryEntry(Loc.F("Call {0}", operation.Name),
-                () => DraftBlock.Call(NextId("block"), operation), ProgramBlockKind.Call,
+                () => DraftBlock.Call(NextId("block"), operation), ProgramBlockKind.CallOperation,
                 Loc.F("Runs your saved “{0}” operation, then continues with the next block.", operation.Name)));
         }
         return entries.ToArray();
@@ -86,21 +86,21 @@ internal sealed partial class MissionStudioSceneController
     // The entry's own category, otherwise a heading grouped by block kind.
     private static string MobileCategory(LibraryEntry entry) => entry.Category is null ? entry.Kind switch
     {
-        ProgramBlockKind.Flight => Loc.T("FLIGHT"),
+        ProgramBlockKind.Action => Loc.T("FLIGHT"),
         ProgramBlockKind.Guidance => Loc.T("GUIDANCE"),
-        ProgramBlockKind.IfElse or ProgramBlockKind.Repeat
-            or ProgramBlockKind.RepeatWhile or ProgramBlockKind.Wait or ProgramBlockKind.WaitUntil
-            or ProgramBlockKind.Break or ProgramBlockKind.Continue => Loc.T("CONTROL"),
-        ProgramBlockKind.Message or ProgramBlockKind.ReceiveMessage or ProgramBlockKind.ProximityMessage => Loc.T("MESSAGES"),
-        ProgramBlockKind.SetValue => Loc.T("VARIABLES"),
-        ProgramBlockKind.Log or ProgramBlockKind.VerboseWhen or ProgramBlockKind.DisplayValue
-            or ProgramBlockKind.DisplayGauge or ProgramBlockKind.ClearDisplays => Loc.T("OUTPUT"),
-        ProgramBlockKind.SetButton or ProgramBlockKind.ButtonPressed => Loc.T("BUTTONS"),
+        ProgramBlockKind.If or ProgramBlockKind.Repeat
+            or ProgramBlockKind.While or ProgramBlockKind.WaitSeconds or ProgramBlockKind.WaitUntil
+            or ProgramBlockKind.BreakLoop or ProgramBlockKind.ContinueLoop => Loc.T("CONTROL"),
+        ProgramBlockKind.SendMessage or ProgramBlockKind.BroadcastMessage or ProgramBlockKind.SendTargetMessage => Loc.T("MESSAGES"),
+        ProgramBlockKind.SetVariable => Loc.T("VARIABLES"),
+        ProgramBlockKind.Log or ProgramBlockKind.Verbose or ProgramBlockKind.ShowValue
+            or ProgramBlockKind.ShowGauge or ProgramBlockKind.ClearDisplays => Loc.T("OUTPUT"),
+        ProgramBlockKind.SetButtonColor or ProgramBlockKind.SetButtonText => Loc.T("BUTTONS"),
         ProgramBlockKind.AskPlayer => Loc.T("ASK PLAYER"),
-        ProgramBlockKind.Comment or ProgramBlockKind.Disable => Loc.T("NOTES"),
+        ProgramBlockKind.Comment or ProgramBlockKind.Disabled => Loc.T("NOTES"),
         ProgramBlockKind.EndSuccess or ProgramBlockKind.EndFailure or ProgramBlockKind.StopEvent
-            or ProgramBlockKind.StopProgram => Loc.T("FINISH"),
-        ProgramBlockKind.Call => Loc.T("MY OPERATIONS"),
+            or ProgramBlockKind.Return => Loc.T("FINISH"),
+        ProgramBlockKind.CallOperation => Loc.T("MY OPERATIONS"),
         _ => Loc.T("BLOCKS"),
     } : Loc.T(entry.Category);
 
@@ -131,8 +131,9 @@ internal sealed partial class MissionStudioSceneController
             // ArgumentException.
             FlightProgram? program = BuildProgramForExport();
             var store = new BlueprintStore();
-            // The save may run later, only after the player confirms the removal dialog.
-            ConfirmProgramRemoval(program, () => SaveProgram(store, program));
+            // The save may run later, only after the player confirms the removal dialog. The
+            // request then runs the mod and overwrite checks before writing.
+            ConfirmProgramRemoval(program, () => new ProgramSaveRequest { store = store, program = program, scene = this }.Run());
         }
         catch (Exception ex)
         {
@@ -154,8 +155,19 @@ internal sealed partial class MissionStudioSceneController
         {
             // Calling with busy false and nothing saved leaves the badge as it is.
             _validationBeforeModCheck = null;
-            SetValidation(previous.Text, previous.Color);
+            SetValidation(previous.Item1, previous.Item2);
         }
+    }
+
+    // The name the replace guard compares against after its mod scan: a save is dropped when the
+    // rocket was renamed meanwhile.
+    private string ModCheckSummary() => _blueprint.Name;
+
+    // The guard dropped the save because the rocket was renamed during the scan.
+    private void HideModCheck()
+    {
+        ShowModCheck(false);
+        ShowError(Loc.F("\"{0}\" not saved: the rocket was renamed, save again", _blueprint.Name));
     }
 
     private void ShowProgramProblem(string rawMessage)
@@ -172,7 +184,7 @@ internal sealed partial class MissionStudioSceneController
     private CraftBlueprint? KeepWhatTheLabCannotSee(BlueprintStore store, FlightProgram program)
     {
         // The armed flag comes from the rocket as it was loaded, not from this screen.
-        var updated = new CraftBlueprint(_blueprint, program, flightProgramArmed: _originalProgramArmed);
+        var updated = new CraftBlueprint(_blueprint, program, ProgramArmed: _originalProgramArmed);
         // With no saved rocket of that name there is nothing to carry over.
         if (!store.Exists(_blueprint.Name)) return updated;
         // If loading or carrying over fails, the rocket is written with this screen's view only.
@@ -280,7 +292,7 @@ internal sealed partial class MissionStudioSceneController
         // apart from a real program.
         var shell = new FlightProgram(ProgramStorageName, new ProgramEventStack[]
         {
-            new("signature", "", ProgramEventKind.OnPartActivation)
+            new("signature", "", ProgramEventKind.OnStart, Array.Empty<ProgramBlock>())
         }, _parameters, _variables, operations, _roles, _cinematic);
         // The "no-events:" prefix also separates this form from an encoded program with events.
         return "no-events:" + FlightProgramCodec.Encode(shell);

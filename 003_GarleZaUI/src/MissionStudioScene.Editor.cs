@@ -17,38 +17,38 @@ internal sealed partial class MissionStudioSceneController
         Clear(_library);
         AddLibrarySection(Loc.T("FLIGHT"),
             Entry(Loc.T("Set throttle"), ProgramBlockKind.Action, ActionKind.SetThrottle),
-            Entry(Loc.T("Engine"), ProgramBlockKind.Action, ActionKind.EngineControl),
-            Entry(Loc.T("Stage"), ProgramBlockKind.Action, ActionKind.ActivateNextStage),
+            Entry(Loc.T("Engine"), ProgramBlockKind.Action, ActionKind.EngineOn),
+            Entry(Loc.T("Stage"), ProgramBlockKind.Action, ActionKind.StageNext),
             Entry(Loc.T("Set SAS"), ProgramBlockKind.Action, ActionKind.SetSasMode),
             Entry(Loc.T("SAS ascent altitude"), ProgramBlockKind.Action, ActionKind.SetSasAscentAltitude),
-            Entry(Loc.T("RCS"), ProgramBlockKind.Action, ActionKind.SetRcsEnabled),
-            Entry(Loc.T("Pitch"), ProgramBlockKind.Action, ActionKind.OrientPitch),
-            Entry(Loc.T("Hold axis"), ProgramBlockKind.Action, ActionKind.SetManualAttitudeAxis),
-            Entry(Loc.T("Stage handoff"), ProgramBlockKind.Action, ActionKind.LaunchStage),
+            Entry(Loc.T("RCS"), ProgramBlockKind.Action, ActionKind.RcsOn),
+            Entry(Loc.T("Pitch"), ProgramBlockKind.Action, ActionKind.HoldPitch),
+            Entry(Loc.T("Hold axis"), ProgramBlockKind.Action, ActionKind.SetRotation),
+            Entry(Loc.T("Stage handoff"), ProgramBlockKind.Action, ActionKind.ArmProgramHandoff),
             Entry(Loc.T("Parachutes"), ProgramBlockKind.Action, ActionKind.DeployParachutes),
-            Entry(Loc.T("Set time warp"), ProgramBlockKind.Action, ActionKind.SetTimeWarp),
-            Entry(Loc.T("Player control"), ProgramBlockKind.Action, ActionKind.ReleaseVehicleControl));
+            Entry(Loc.T("Set time warp"), ProgramBlockKind.Action, ActionKind.SetWarpIndex),
+            Entry(Loc.T("Player control"), ProgramBlockKind.Action, ActionKind.PlayerControlOff));
         AddLibrarySection(Loc.T("TARGET"),
-            Entry(Loc.T("Set target"), ProgramBlockKind.Action, ActionKind.SetTarget));
+            Entry(Loc.T("Set target"), ProgramBlockKind.Action, ActionKind.SetTargetVessel));
         AddLibrarySection(PartsCategory, PartEntries());
         AddLibrarySection(Loc.T("GUIDANCE"),
-            GuidanceEntry(Loc.T("Ascent to orbit"), GuidanceTaskKind.AscendToOrbit),
-            GuidanceEntry(Loc.T("Circularize"), GuidanceTaskKind.CircularizeAtApoapsis),
-            GuidanceEntry(Loc.T("Execute burn"), GuidanceTaskKind.ExecuteNextManeuver),
-            GuidanceEntry(Loc.T("Powered landing"), GuidanceTaskKind.SuicideBurnAndLand),
+            GuidanceEntry(Loc.T("Ascent to orbit"), GuidanceTaskKind.AscentProfile),
+            GuidanceEntry(Loc.T("Circularize"), GuidanceTaskKind.Circularize),
+            GuidanceEntry(Loc.T("Execute burn"), GuidanceTaskKind.ExecuteBurn),
+            GuidanceEntry(Loc.T("Powered landing"), GuidanceTaskKind.PoweredLanding),
             GuidanceEntry(Loc.T("Auto voyage"), GuidanceTaskKind.AutoVoyage));
         AddLibrarySection(Loc.T("CONTROL"),
             Entry(Loc.T("Wait seconds"), ProgramBlockKind.WaitSeconds),
-            Entry(Loc.T("Wait until"), ProgramBlockKind.Wait),
+            Entry(Loc.T("Wait until"), ProgramBlockKind.WaitUntil),
             IfEntry(),
-            Entry(Loc.T("If / else"), ProgramBlockKind.Condition),
-            Entry(Loc.T("Repeat"), ProgramBlockKind.RepeatCount),
-            Entry(Loc.T("While"), ProgramBlockKind.WhileCondition),
+            Entry(Loc.T("If / else"), ProgramBlockKind.If),
+            Entry(Loc.T("Repeat"), ProgramBlockKind.Repeat),
+            Entry(Loc.T("While"), ProgramBlockKind.While),
             Entry(Loc.T("Exit loop"), ProgramBlockKind.BreakLoop),
             Entry(Loc.T("Next loop pass"), ProgramBlockKind.ContinueLoop));
         AddLibrarySection(Loc.T("MESSAGES"),
-            Entry(Loc.T("Send message"), ProgramBlockKind.TransmitMessage),
-            Entry(Loc.T("Stop transmitting"), ProgramBlockKind.Action, ActionKind.StopMessageTransmission));
+            Entry(Loc.T("Send message"), ProgramBlockKind.SendMessage),
+            Entry(Loc.T("Stop transmitting"), ProgramBlockKind.Action, ActionKind.StopTransmitting));
         AddLibrarySection(Loc.T("VARIABLES"),
             Entry(Loc.T("Set variable"), ProgramBlockKind.SetVariable),
             ChangeVariableEntry());
@@ -57,21 +57,21 @@ internal sealed partial class MissionStudioSceneController
             Entry(Loc.T("Show value"), ProgramBlockKind.ShowValue),
             Entry(Loc.T("Show gauge"), ProgramBlockKind.ShowGauge),
             Entry(Loc.T("Clear displays"), ProgramBlockKind.ClearDisplays),
-            Entry(Loc.T("Verbose when"), ProgramBlockKind.VerboseWhen));
+            Entry(Loc.T("Verbose when"), ProgramBlockKind.Verbose));
         AddLibrarySection(Loc.T("BUTTONS"),
-            Entry(Loc.T("Set button"), ProgramBlockKind.PanelLamp));
+            Entry(Loc.T("Set button"), ProgramBlockKind.SetButtonColor));
         AddLibrarySection(Loc.T("ASK PLAYER"),
             AskPlayerEntry());
         AddLibrarySection(Loc.T("SOUND"),
-            Entry(Loc.T("Play sound"), ProgramBlockKind.Action, ActionKind.PlayTone));
+            Entry(Loc.T("Play sound"), ProgramBlockKind.Action, ActionKind.PlaySound));
         AddLibrarySection(Loc.T("NOTES"),
-            Entry(Loc.T("Comment"), ProgramBlockKind.Note),
-            Entry(Loc.T("Turn off blocks"), ProgramBlockKind.DebugBypass));
+            Entry(Loc.T("Comment"), ProgramBlockKind.Comment),
+            Entry(Loc.T("Turn off blocks"), ProgramBlockKind.Disabled));
         var finish = new List<LibraryEntry>
         {
             Entry(Loc.T("End success"), ProgramBlockKind.EndSuccess),
             Entry(Loc.T("End failure"), ProgramBlockKind.EndFailure),
-            Entry(Loc.T("Stop this event"), ProgramBlockKind.EndHere)
+            Entry(Loc.T("Stop this event"), ProgramBlockKind.StopEvent)
         };
         // Return only makes sense inside an operation body, so it is offered only while one is
         // being edited.
@@ -181,14 +181,14 @@ internal sealed partial class MissionStudioSceneController
     }
 
     /// <summary>
-    /// The last argument is a category: Play tone maps to SOUND, and setting or clearing a target
+    /// The last argument is a category: Play sound maps to SOUND, and setting or clearing a target
     /// maps to TARGET. Other entries get null.
     /// </summary>
     private LibraryEntry Entry(string label, ProgramBlockKind kind, ActionKind action = default)
         => new LibraryEntry(label, () => DraftBlock.New(NextId("block"), kind, action), kind,
             BlockDescription(kind, action),
-            kind == ProgramBlockKind.Action && action == ActionKind.PlayTone ? Loc.T("SOUND")
-            : kind == ProgramBlockKind.Action && action is ActionKind.ClearTarget or ActionKind.SetTarget ? Loc.T("TARGET")
+            kind == ProgramBlockKind.Action && action == ActionKind.PlaySound ? Loc.T("SOUND")
+            : kind == ProgramBlockKind.Action && action is ActionKind.SetNavTarget or ActionKind.SetTargetVessel ? Loc.T("TARGET")
             : null);
 
     /// <summary>
@@ -199,7 +199,7 @@ internal sealed partial class MissionStudioSceneController
     private LibraryEntry AskPlayerEntry()
         => new LibraryEntry(Loc.T("Ask player"), () =>
         {
-            var block = DraftBlock.New(NextId("block"), ProgramBlockKind.AskQuestion, default);
+            var block = DraftBlock.New(NextId("block"), ProgramBlockKind.AskPlayer, default);
             var numbers = AskTargetNames(false);
             if (numbers.Count > 0) block.Name = numbers[0];
             else
@@ -208,7 +208,7 @@ internal sealed partial class MissionStudioSceneController
                 if (flags.Count > 0) { block.AskVariable = true; block.Name = flags[0]; }
             }
             return block;
-        }, ProgramBlockKind.AskQuestion, BlockDescription(ProgramBlockKind.AskQuestion, default), null);
+        }, ProgramBlockKind.AskPlayer, BlockDescription(ProgramBlockKind.AskPlayer, default), null);
 
     private LibraryEntry ReturnEntry()
         => new LibraryEntry(Loc.T("Return"), () =>
@@ -218,7 +218,7 @@ internal sealed partial class MissionStudioSceneController
             // flag, or 0 in the return unit otherwise. Operations without a return type get no
             // value.
             if (_editingOperation?.ReturnType is { } type)
-                block.OriginalValue = type.Kind == ProgramValueKind.Flag ? ProgramExpression.Flag(NextId("expression"), false)
+                block.OriginalValue = type.Kind == ProgramValueKind.Boolean ? ProgramExpression.Flag(NextId("expression"), false)
                     : ProgramExpression.Constant(NextId("expression"), 0, type.Unit);
             return block;
         }, ProgramBlockKind.Return, BlockDescription(ProgramBlockKind.Return, default), null);
@@ -226,12 +226,12 @@ internal sealed partial class MissionStudioSceneController
     private LibraryEntry IfEntry()
         => new LibraryEntry(Loc.T("If"), () =>
         {
-            var block = DraftBlock.New(NextId("block"), ProgramBlockKind.Condition, default);
-            // "If" and "If / else" create the same Condition kind; only this flag tells them
+            var block = DraftBlock.New(NextId("block"), ProgramBlockKind.If, default);
+            // "If" and "If / else" create the same If kind; only this flag tells them
             // apart.
             block.NoElse = true;
             return block;
-        }, ProgramBlockKind.Condition, Loc.T("Runs the blocks inside only when its condition is true, then carries on. Turn on the else branch in the inspector to also run blocks when it is false."), null);
+        }, ProgramBlockKind.If, Loc.T("Runs the blocks inside only when its condition is true, then carries on. Turn on the else branch in the inspector to also run blocks when it is false."), null);
 
     private LibraryEntry GuidanceEntry(string label, GuidanceTaskKind kind)
         => new LibraryEntry(label, () => DraftBlock.Guidance(NextId("block"), kind), ProgramBlockKind.Guidance,

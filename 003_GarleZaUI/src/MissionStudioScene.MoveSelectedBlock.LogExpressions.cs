@@ -166,7 +166,7 @@ internal sealed partial class MissionStudioSceneController
                     parameter.Label,
                     ProgramExpression.Named(
                         NextId("expression"),
-                        ProgramExpressionKind.Argument,
+                        ProgramExpressionKind.OperationArgument,
                         parameter.Name,
                         parameter.Type),
                     block);
@@ -178,7 +178,7 @@ internal sealed partial class MissionStudioSceneController
                     Loc.F("{0} (local)", local.Name),
                     ProgramExpression.Named(
                         NextId("expression"),
-                        ProgramExpressionKind.Argument,
+                        ProgramExpressionKind.OperationArgument,
                         local.Name,
                         local.Type),
                     block);
@@ -269,7 +269,7 @@ internal sealed partial class MissionStudioSceneController
         bool includeUnits = true)
     {
         // Constants are shown in display units. Every other kind is rendered as a formula.
-        if (expression.Kind == ProgramExpressionKind.Constant)
+        if (expression.Kind == ProgramExpressionKind.Number)
         {
             double display = ToDisplayValue(expression.Number, expression.Type.Unit);
             string unit = includeUnits ? ProgramUnitSuffix(expression.Type.Unit) : "";
@@ -295,7 +295,7 @@ internal sealed partial class MissionStudioSceneController
         // Degree actions hold degrees in Number and store radians. For example, 90 becomes about
         // 1.5708. This path skips ClampLiteral.
         double canonical = IsDegreeAction(block.Action) &&
-                           expected.Unit == ProgramUnit.Degrees
+                           expected.Unit == ProgramUnit.Radians
             ? block.Number * Math.PI / 180.0
             : ProgramTypeConstraints.ClampLiteral(expected, block.Number);
         return ProgramExpression.Constant(NextId("expression"), canonical, expected.Unit);
@@ -498,9 +498,9 @@ internal sealed partial class MissionStudioSceneController
 
     private static string InspectorKindTitle(DraftBlock block) => block.Kind switch
     {
-        ProgramBlockKind.TurnedOff => Loc.T("TURNED OFF"),
-        ProgramBlockKind.LoopBreak => Loc.T("EXIT LOOP"),
-        ProgramBlockKind.LoopContinue => Loc.T("NEXT LOOP PASS"),
+        ProgramBlockKind.Disabled => Loc.T("TURNED OFF"),
+        ProgramBlockKind.BreakLoop => Loc.T("EXIT LOOP"),
+        ProgramBlockKind.ContinueLoop => Loc.T("NEXT LOOP PASS"),
         // Commands show their own head instead of the kind name.
         ProgramBlockKind.CallOperation or ProgramBlockKind.Action =>
             CommandHead(block),
@@ -578,7 +578,7 @@ internal sealed partial class MissionStudioSceneController
             ? new ProgramParameter(
                 $"parameter_{suffix}",
                 $"Parameter {suffix}",
-                ProgramType.Number(ProgramUnit.Raw),
+                ProgramType.Number(ProgramUnit.Scalar),
                 0.0,
                 double.NegativeInfinity,
                 double.PositiveInfinity,
@@ -634,264 +634,40 @@ internal sealed partial class MissionStudioSceneController
             out double maximumValue);
         var minimum = ParameterSpin(minimumValue);
         var maximum = ParameterSpin(maximumValue);
-        bool minimumEnabled = hadMinimum;
-        bool maximumEnabled = hadMaximum;
-        bool exposed = original.Exposed;
-        bool adjustable = original.Adjustable;
         Label defaultLabel = UiKit.SectionLabel(Loc.T("DEFAULT"), false);
         modal.Content.AddChild(defaultLabel);
         modal.Content.AddChild(defaultValue);
-        Control minimumToggle = UiKit.ToggleRow(
-            Loc.T("Minimum"),
-            minimumEnabled,
-            enabled =>
-            {
-                minimumEnabled = enabled;
-                minimum.Editable = enabled;
-            });
-        Control maximumToggle = UiKit.ToggleRow(
-            Loc.T("Maximum"),
-            maximumEnabled,
-            enabled =>
-            {
-                maximumEnabled = enabled;
-                maximum.Editable = enabled;
-            });
-        modal.Content.AddChild(minimumToggle);
-        modal.Content.AddChild(minimum);
-        modal.Content.AddChild(maximumToggle);
-        modal.Content.AddChild(maximum);
-        int lastUnitIndex = unit.Selected;
-        void SyncKindAndUnit(long _)
+        // The editor holds the fields; its handlers follow the chosen type, convert, delete and
+        // save the parameter.
+        var editor = new ParameterEditorScope
         {
-            // Any selection other than a positive index is treated as Number.
-            ProgramValueKind selectedKind = kind.Selected <= 0
-                ? ProgramValueKind.Number
-                : ProgramValueKind.Boolean;
-            unit.Visible = unitLabel.Visible = selectedKind == ProgramValueKind.Number;
-            ProgramUnit selectedUnit = selectedKind == ProgramValueKind.Boolean
-                ? ProgramUnit.Raw
-                : (ProgramUnit)Math.Clamp(unit.Selected, 0, Enum.GetValues<ProgramUnit>().Length - 1);
-            bool restricted = ProgramTypeConstraints.HasNumberRange(
-                new ProgramType(selectedKind, selectedUnit));
-            // Every call, including the first one below, turns both limits on when the new type
-            // has a number range and off when it has none. It replaces the initial toggle state
-            // taken from the stored bounds.
-            minimumEnabled = maximumEnabled = restricted;
-            minimumToggle.Visible = maximumToggle.Visible = restricted;
-            minimum.Visible = maximum.Visible = restricted;
-            minimumToggle.Call("set_enabled", restricted);
-            maximumToggle.Call("set_enabled", restricted);
-            // Types without a number range cannot be prompted at launch or adjusted in flight.
-            // Apply also enforces this by combining both flags with restricted.
-            if (!restricted)
-            {
-                exposed = false;
-                adjustable = false;
-            }
-            minimum.Editable = restricted && minimumEnabled;
-            maximum.Editable = restricted && maximumEnabled;
-            ConfigureProgramNumberInput(
-                defaultValue,
-                new ProgramType(selectedKind, selectedUnit),
-                defaultValue.Value);
-            // Values are converted only when the previous unit lies strictly between Scalar and
-            // Percent. Otherwise the source unit equals the target and the spins keep their
-            // numbers.
-            ProgramUnit fromUnit = ((ProgramUnit)unit.GetItemId(lastUnitIndex) is > ProgramUnit.Scalar and
-                < ProgramUnit.Percent)
-                ? (ProgramUnit)unit.GetItemId(lastUnitIndex)
-                : selectedUnit;
-            ConvertSpin(defaultValue, fromUnit, selectedUnit);
-            ConvertSpin(minimum, fromUnit, selectedUnit);
-            ConvertSpin(maximum, fromUnit, selectedUnit);
-            // This is updated only after conversion, so the next change converts from the unit the
-            // spins now hold.
-            lastUnitIndex = unit.Selected;
-        }
-
-        kind.ItemSelected += SyncKindAndUnit;
-        unit.ItemSelected += SyncKindAndUnit;
-        // Applies the starting kind and unit. The argument is ignored.
-        SyncKindAndUnit(0);
-        // These toggles are built after the first sync, so they start from the exposed and
-        // adjustable flags as the sync left them. For an unranged type both are already false.
-        modal.Content.AddChild(UiKit.ToggleRow(Loc.T("Ask for this value before launch"), exposed, value => exposed = value));
-        modal.Content.AddChild(UiKit.ToggleRow(Loc.T("Adjustable in flight"), adjustable, value => adjustable = value));
+            suffix = suffix, minimumEnabled = hadMinimum, minimum = minimum, maximumEnabled = hadMaximum, maximum = maximum,
+            kind = kind, unit = unit, defaultValue = defaultValue, defaultLabel = defaultLabel, unitLabel = unitLabel,
+            exposed = original.Exposed, adjustable = original.Adjustable, owner = this, parameter = original,
+            index = index, modal = modal, name = name, label = label, adding = adding
+        };
+        editor.minimumToggle = UiKit.ToggleRow(Loc.T("Minimum"), hadMinimum, editor.OnMinimumToggled);
+        editor.maximumToggle = UiKit.ToggleRow(Loc.T("Maximum"), hadMaximum, editor.OnMaximumToggled);
+        modal.Content.AddChild(editor.minimumToggle);
+        modal.Content.AddChild(minimum);
+        modal.Content.AddChild(editor.maximumToggle);
+        modal.Content.AddChild(maximum);
+        kind.ItemSelected += editor.RefreshTypeControls;
+        unit.ItemSelected += editor.RefreshTypeControls;
+        // Applies the starting kind and unit.
+        editor.RefreshTypeControls();
+        modal.Content.AddChild(UiKit.ToggleRow(Loc.T("Ask for this value before launch"), original.Exposed, editor.OnExposedToggled));
+        modal.Content.AddChild(UiKit.ToggleRow(Loc.T("Adjustable in flight"), original.Adjustable, editor.OnAdjustableToggled));
         if (!adding)
         {
-            Button turnIntoVariable = UiKit.ActionRow(LucideIcons.ArrowRight, Loc.T("Make variable"), () =>
-            {
-                ProgramVariable variable = ProgramScript.ConvertParameterToVariable(original);
-                ProgramVariable existing = _variables.Find(item => item.Name == variable.Name);
-                if (existing is not null && !SameVariable(existing, variable))
-                {
-                    ShowError(Loc.F("A value named '{0}' already exists.", variable.Name));
-                    return;
-                }
-                // The snapshot is taken before any mutation, so the Undo below rolls back to it
-                // when retyping fails.
-                _history.Record(Capture("convert parameter to variable"));
-                ProgramType replacement = DefaultExpressionType(variable.Type);
-                // A reference source is written as "$name" when a variable of that name already
-                // exists, and as "@name" otherwise.
-                string convertedReferenceSource = _variables.Exists(
-                        entry => entry.Name == variable.Name)
-                    ? $"${variable.Name}"
-                    : $"@{variable.Name}";
-                if (!RetypeVariableReferences(
-                        convertedReferenceSource,
-                        replacement,
-                        out string retypedDefault))
-                {
-                    ShowError(Loc.T("This parameter value cannot be converted to a variable until its text is valid."));
-                    _history.Undo();
-                    return;
-                }
-                RetypeParameterReferences(variable.Name, replacement);
-                ProgramExpression.TryParse(
-                    variable.Name + "Source",
-                    variable.Name,
-                    replacement,
-                    retypedDefault,
-                    out ProgramExpression convertedDefault);
-                // A same-named variable that passed the check above is replaced, not duplicated.
-                _variables.RemoveAll(item => item.Name == variable.Name);
-                _parameters.RemoveAt(index);
-                _variables.Add(new ProgramVariable(
-                    variable.Name,
-                    variable.Label,
-                    replacement,
-                    convertedDefault));
-                modal.Close();
-                _selection = SelectionRef.ForParameters();
-                RebuildAll();
-            }, false, Loc.T("Keep the default and references. Launch prompts, flight adjustment and parameter limits are removed."));
+            Button turnIntoVariable = UiKit.ActionRow(LucideIcons.ArrowRight, Loc.T("Make variable"), editor.OnConvert,
+                false, Loc.T("Keep the default and references. Launch prompts, flight adjustment and parameter limits are removed."));
             turnIntoVariable.Name = "ConvertToVariable";
             modal.Content.AddChild(turnIntoVariable);
-            modal.AddAction(Loc.T("DELETE"), () =>
-            {
-                // This counts places, not occurrences. Each variable initial value or event
-                // condition counts once however often it names the parameter.
-                int references = CountParameterUsagePlaces(original.Name);
-                void Delete()
-                {
-                    _history.Record(Capture("delete program parameter"));
-                    RemoveParameterReferences(original.Name);
-                    _parameters.RemoveAt(index);
-                    modal.Close();
-                    // The selection stays at the same position, clamped to the list that remains.
-                    // An emptied list selects 0.
-                    _selection = SelectionRef.ForParameters(
-                        Math.Clamp(index, 0, Math.Max(0, _parameters.Count - 1)));
-                    RebuildAll();
-                }
-                // Unused parameters are deleted without confirmation.
-                if (references == 0)
-                {
-                    Delete();
-                    return;
-                }
-                var confirmation = UiModal.Open(_host,
-                    Loc.T("DELETE PARAMETER"),
-                    420f);
-                confirmation.Content.AddChild(UiKit.BodyLabel(Loc.F("This parameter is used in {0} places. Deleting it removes those references.", references), 12));
-                confirmation.AddAction(Loc.T("CANCEL"), confirmation.Close);
-                confirmation.AddAction(Loc.T("DELETE"), () =>
-                {
-                    confirmation.Close();
-                    Delete();
-                }, true, true);
-            }, false, true);
+            modal.AddAction(Loc.T("DELETE"), editor.OnDelete, false, true);
         }
         modal.AddAction(Loc.T("CANCEL"), modal.Close);
-        modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), () =>
-        {
-            string parameterName = name.Text.Trim();
-            // Names must be 1 to MaximumIdentifierLength characters, with no '@', '$' or space.
-            if (parameterName.Length is < 1 or > ProgramScript.MaximumIdentifierLength ||
-                parameterName.Contains('@') ||
-                parameterName.Contains('$') ||
-                parameterName.Contains(' '))
-            {
-                ShowError(Loc.F("A parameter name must contain 1 to {0} characters and no formula marker or spaces.",
-                    ProgramScript.MaximumIdentifierLength));
-                return;
-            }
-            // The parameter's own position is skipped, so keeping its current name is allowed. Any
-            // variable with the name is a clash.
-            if (_variables.Exists(entry => entry.Name == parameterName) ||
-                _parameters.Where((entry, position) =>
-                    position != index && entry.Name == parameterName).Any())
-            {
-                ShowError(Loc.T("A parameter and variable cannot use the same value name."));
-                return;
-            }
-            if (label.Text.Trim().Length > ProgramScript.MaximumLabelLength)
-            {
-                ShowError(Loc.F("A parameter label can contain at most {0} characters.",
-                    ProgramScript.MaximumLabelLength));
-                return;
-            }
-            // The snapshot is recorded only after validation, so rejected input leaves no undo
-            // entry.
-            _history.Record(Capture(adding ? "add program parameter" : "edit program parameter"));
-            ProgramValueKind valueKind = kind.Selected == 1
-                ? ProgramValueKind.Boolean
-                : ProgramValueKind.Number;
-            ProgramUnit selectedUnit = valueKind == ProgramValueKind.Boolean
-                ? ProgramUnit.Raw
-                : (ProgramUnit)Math.Clamp(unit.Selected, 0, Enum.GetValues<ProgramUnit>().Length - 1);
-            // For unranged types the limits are stored as infinities and both launch flags are
-            // cleared, whatever the hidden controls hold.
-            bool restricted = ProgramTypeConstraints.HasNumberRange(
-                new ProgramType(valueKind, selectedUnit));
-            ProgramParameter retyped = new(
-                name.Text.Trim(),
-                label.Text.Trim(),
-                new ProgramType(valueKind, selectedUnit),
-                FromDisplayValue(
-                    defaultValue.Value,
-                    selectedUnit),
-                minimumEnabled && restricted
-                    ? FromDisplayValue(
-                        minimum.Value,
-                        selectedUnit)
-                    : double.NegativeInfinity,
-                maximumEnabled && restricted
-                    ? FromDisplayValue(
-                        maximum.Value,
-                        selectedUnit)
-                    : double.PositiveInfinity,
-                exposed && restricted,
-                adjustable && restricted);
-            // References are retyped only when an existing parameter actually changed.
-            bool changed = adding || !SameParameter(original, retyped);
-            if (!adding && changed)
-            {
-                ProgramType replacement = DefaultExpressionType(retyped.Type);
-                RetypeParameterReferences(retyped.Name, replacement);
-            }
-            if (adding)
-            {
-                _parameters.Add(retyped);
-            }
-            else
-            {
-                _parameters[index] = retyped;
-            }
-            if (changed)
-            {
-                // Program state that captured the old parameter values is
-                // invalidated so the next run starts from the new ones.
-                InvalidateRemoteProgramStateStorageRevision();
-                InvalidateLocalProgramRunAfterScriptReplacement();
-            }
-            // When adding, index equals the old Count, which is the appended parameter's position.
-            _selection = SelectionRef.ForParameter(index);
-            modal.Close();
-            RebuildAll();
-        }, true);
+        modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), editor.OnSave, true);
     }
 
     private void RetypeParameterReferences(string name, ProgramType type)

@@ -16,58 +16,58 @@ internal sealed partial class MissionStudioSceneController
         ProgramBlockKind.Action => action switch
         {
             ActionKind.SetThrottle => Loc.T("Sets throttle from 0 to 1, where 1 is 100%. The value can be a literal or expression."),
-            ActionKind.Ignite => Loc.T("Starts the rocket’s enabled engines."),
-            ActionKind.Cutoff => Loc.T("Shuts down the rocket’s engines until an Engine on block or the player starts them again."),
+            ActionKind.EngineOn => Loc.T("Starts the rocket’s enabled engines."),
+            ActionKind.EngineOff => Loc.T("Shuts down the rocket’s engines until an Engine on block or the player starts them again."),
             ActionKind.SasOff => Loc.T("Turns SAS off so nothing holds the rocket’s direction."),
-            ActionKind.SelectTargetBody => Loc.T("Sets the navigation target to a planet or moon, or clears it. Target SAS modes, the map and guidance use it."),
-            ActionKind.ActivateStagingRow => Loc.T("Fires the displayed staging row (1 is the first row). Later blocks wait until the command is consumed."),
-            ActionKind.HoldPitchOffset => Loc.T("Holds a clockwise offset from the current prograde direction. Guidance has priority; release pitch to stop holding."),
-            ActionKind.ActivateStage => Loc.T("Activates the next stage in the rocket’s staging sequence."),
+            ActionKind.SetNavTarget => Loc.T("Sets the navigation target to a planet or moon, or clears it. Target SAS modes, the map and guidance use it."),
+            ActionKind.StageRow => Loc.T("Fires the displayed staging row (1 is the first row). Later blocks wait until the command is consumed."),
+            ActionKind.HoldPitchFromPrograde => Loc.T("Holds a clockwise offset from the current prograde direction. Guidance has priority; release pitch to stop holding."),
+            ActionKind.StageNext => Loc.T("Activates the next stage in the rocket’s staging sequence."),
             ActionKind.SetSasMode => Loc.T("Changes the rocket’s SAS stabilization mode."),
             ActionKind.SetSasAscentAltitude => Loc.T("Sets the orbit height the Ascent SAS mode climbs to, in meters above the body’s reference surface, like the ascent altitude box in the SAS menu. 0 restores the automatic height. A height inside the air or below the highest terrain is raised to the lowest safe one."),
-            ActionKind.PlayCue => Loc.T("Plays one of the game’s sounds, such as a beep or a countdown, and carries on at once. Only you hear it, and only while this rocket is the one you are flying."),
+            ActionKind.PlaySound => Loc.T("Plays one of the game’s sounds, such as a beep or a countdown, and carries on at once. Only you hear it, and only while this rocket is the one you are flying."),
             ActionKind.RcsOn => Loc.T("Turns the rocket’s RCS on. Does nothing if it is already on."),
             ActionKind.RcsOff => Loc.T("Turns the rocket’s RCS off. Does nothing if it is already off."),
-            ActionKind.ApplyPitchOverride => Loc.T("Steers toward a pitch angle and keeps holding it until released or guidance takes control."),
-            ActionKind.ClearPitchOverride => Loc.T("Stops the current scripted pitch hold."),
-            ActionKind.ArmRolePrograms => Loc.T("Arms a part role so a separated stage receives and starts this program."),
-            ActionKind.ClearRolePrograms => Loc.T("Cancels a previously armed program handoff for a part role."),
-            ActionKind.ActivateParachute => Loc.T("Advances the rocket’s parachutes to their next deployment state."),
-            ActionKind.DeployReefed => Loc.T("Extracts stowed parachutes to the reefed stage within their deployment limits. Already open canopies stay open; each part's Auto full deploy setting still applies."),
-            ActionKind.RequestFullChute => Loc.T("Requests full deployment, extracting stowed parachutes first. If the full-opening limits refuse it, the canopy stays reefed. Never cuts an open canopy."),
-            ActionKind.CutParachute => Loc.T("Cuts every open parachute on the rocket, or only the chosen part’s when one is picked. Stowed parachutes stay packed."),
-            ActionKind.Takeover => Loc.T("Locks the pilot's controls so only the program flies. Control comes back with a Player control on block, when the program ends, or with TAKE OVER or PAUSE on the automation panel."),
-            ActionKind.ReleaseTakeover => Loc.T("Gives the controls back to the pilot after a Player control off block, or in a program that locks them from the start."),
-            ActionKind.TargetVessel => Loc.T("Targets another rocket: the nearest one, one with a given name, or the one whose message started this event. A rocket flying inside an atmosphere counts too: the target readings and SAS Target follow it, but no route is planned to it. When none fits, the target is cleared and Has target reads false. A program on a rocket you are not flying keeps a target of its own, and switching to that rocket makes its target yours."),
-            ActionKind.SetTimeWarp => Loc.T("Sets the time-warp level: 0 is 1×, 3 is 10×, higher levels go up to the fastest warp, and -1 to -4 are slow motion down to pause. Only the rocket you are flying changes warp, and engines, atmosphere and the ground still cap it as they do for you. While a Wait until or When condition is waiting on a flight reading, warp stays at 10× or below so the moment is not skipped, unless it compares an altitude with a number the rocket cannot reach while it coasts."),
-            ActionKind.ClearBeacon => Loc.T("Clears this rocket's beacon, the point its last Broadcast or target message left behind, so other programs stop reading it. The next one it sends leaves a new beacon."),
+            ActionKind.HoldPitch => Loc.T("Steers toward a pitch angle and keeps holding it until released or guidance takes control."),
+            ActionKind.ReleasePitch => Loc.T("Stops the current scripted pitch hold."),
+            ActionKind.ArmProgramHandoff => Loc.T("Arms a part role so a separated stage receives and starts this program."),
+            ActionKind.CancelProgramHandoff => Loc.T("Cancels a previously armed program handoff for a part role."),
+            ActionKind.DeployParachutes => Loc.T("Advances the rocket’s parachutes to their next deployment state."),
+            ActionKind.DeployParachutesReefed => Loc.T("Extracts stowed parachutes to the reefed stage within their deployment limits. Already open canopies stay open; each part's Auto full deploy setting still applies."),
+            ActionKind.DeployParachutesFull => Loc.T("Requests full deployment, extracting stowed parachutes first. If the full-opening limits refuse it, the canopy stays reefed. Never cuts an open canopy."),
+            ActionKind.CutParachutes => Loc.T("Cuts every open parachute on the rocket, or only the chosen part’s when one is picked. Stowed parachutes stay packed."),
+            ActionKind.PlayerControlOff => Loc.T("Locks the pilot's controls so only the program flies. Control comes back with a Player control on block, when the program ends, or with TAKE OVER or PAUSE on the automation panel."),
+            ActionKind.PlayerControlOn => Loc.T("Gives the controls back to the pilot after a Player control off block, or in a program that locks them from the start."),
+            ActionKind.SetTargetVessel => Loc.T("Targets another rocket: the nearest one, one with a given name, or the one whose message started this event. A rocket flying inside an atmosphere counts too: the target readings and SAS Target follow it, but no route is planned to it. When none fits, the target is cleared and Has target reads false. A program on a rocket you are not flying keeps a target of its own, and switching to that rocket makes its target yours."),
+            ActionKind.SetWarpIndex => Loc.T("Sets the time-warp level: 0 is 1×, 3 is 10×, higher levels go up to the fastest warp, and -1 to -4 are slow motion down to pause. Only the rocket you are flying changes warp, and engines, atmosphere and the ground still cap it as they do for you. While a Wait until or When condition is waiting on a flight reading, warp stays at 10× or below so the moment is not skipped, unless it compares an altitude with a number the rocket cannot reach while it coasts."),
+            ActionKind.StopTransmitting => Loc.T("Clears this rocket's beacon, the point its last Broadcast or target message left behind, so other programs stop reading it. The next one it sends leaves a new beacon."),
             _ when IsPartCommand(action, "part") || ProgramActionTypes.IsLatchedAxis(action) => PartCommandDescription(action),
             _ => Loc.T("Performs this flight-control action, then continues to the next block."),
         },
-        ProgramBlockKind.Delay => Loc.T("Pauses this event stack for a duration in seconds without stopping other events."),
+        ProgramBlockKind.WaitSeconds => Loc.T("Pauses this event stack for a duration in seconds without stopping other events."),
         ProgramBlockKind.WaitUntil => Loc.T("Pauses this event stack until its condition becomes true. While it waits on a flight reading, time warp stays at 10× or below, unless it compares an altitude with a number the rocket cannot reach while it coasts."),
         ProgramBlockKind.If => Loc.T("Runs one branch when a condition is true and the other branch when it is false."),
-        ProgramBlockKind.Disable => Loc.T("Holds blocks without running them, so you can switch part of a program off while testing and back on later without deleting anything."),
+        ProgramBlockKind.Disabled => Loc.T("Holds blocks without running them, so you can switch part of a program off while testing and back on later without deleting anything."),
         ProgramBlockKind.Repeat => Loc.T("Runs the blocks inside a fixed number of times."),
         ProgramBlockKind.While => Loc.T("Keeps running the blocks inside while its condition remains true."),
-        ProgramBlockKind.SimulationResults => Loc.T("Runs the blocks inside normally. While this condition is true, their executed steps and values appear in the flight trace. Use an adjustable switch parameter to turn it on or off during flight."),
-        ProgramBlockKind.Break => Loc.T("Leaves the innermost Repeat or While at once and carries on with the block after it. Needs a Repeat or While around it."),
-        ProgramBlockKind.Continue => Loc.T("Skips the rest of this pass of the innermost Repeat or While and starts its next pass. A While checks its condition again first. Needs a Repeat or While around it."),
+        ProgramBlockKind.Verbose => Loc.T("Runs the blocks inside normally. While this condition is true, their executed steps and values appear in the flight trace. Use an adjustable switch parameter to turn it on or off during flight."),
+        ProgramBlockKind.BreakLoop => Loc.T("Leaves the innermost Repeat or While at once and carries on with the block after it. Needs a Repeat or While around it."),
+        ProgramBlockKind.ContinueLoop => Loc.T("Skips the rest of this pass of the innermost Repeat or While and starts its next pass. A While checks its condition again first. Needs a Repeat or While around it."),
         ProgramBlockKind.Return => Loc.T("Ends this operation at once and goes back to the block after the Call. With a value, a Call that stores the result receives it. Only available while editing an operation."),
         ProgramBlockKind.SendMessage => Loc.T("Sends a named message with data to another event on this rocket."),
         ProgramBlockKind.BroadcastMessage => Loc.T("Broadcasts a named message with data to every programmed rocket. It also leaves this rocket's beacon where it was sent, which other programs read with Target transmits."),
-        ProgramBlockKind.SendToTarget => Loc.T("Sends a named message with data to the vessel selected as the navigation target. It also leaves this rocket's beacon where it was sent, which other programs read with Target transmits."),
+        ProgramBlockKind.SendTargetMessage => Loc.T("Sends a named message with data to the vessel selected as the navigation target. It also leaves this rocket's beacon where it was sent, which other programs read with Target transmits."),
         ProgramBlockKind.SetVariable => Loc.T("Stores a value in a program variable for later conditions and expressions."),
         ProgramBlockKind.Log => Loc.T("Writes text and an optional value to the program’s live flight log. It can also pop up on screen as a notice."),
-        ProgramBlockKind.SavedValueLabel => Loc.T("Shows a named value in the flight's AUTOMATION window. It shows the value it had when this block ran, so put it in a loop to keep it updating. A block with the same name replaces that row."),
-        ProgramBlockKind.SavedValueGauge => Loc.T("Shows a named value as a bar against a maximum in the flight's AUTOMATION window, for fuel left or progress to a target. It shows the values they had when this block ran, so put it in a loop to keep it updating."),
-        ProgramBlockKind.ClearSavedValues => Loc.T("Removes every value and gauge this program shows in the flight's AUTOMATION window."),
-        ProgramBlockKind.AutomationButtonColor => Loc.T("Changes the color of one of the program’s flight buttons while it runs. Use it for toggles, or to gray a button out."),
-        ProgramBlockKind.AutomationButtonText => Loc.T("Changes the label of one of the program’s flight buttons while it runs, for example ON and OFF, or leaves it blank."),
-        ProgramBlockKind.OpenMenu => Loc.T("Opens the input menu of a parameter or variable and holds this event until the player answers. Canceling keeps the value it had. It can pause the game while the menu is open (single player only)."),
-        ProgramBlockKind.Complete => Loc.T("Stops the whole program, every event included, and marks it as successfully completed."),
-        ProgramBlockKind.Fail => Loc.T("Stops the whole program, every event included, and marks it as failed with a message."),
-        ProgramBlockKind.EndEvent => Loc.T("Ends only this event stack. Other events keep running, and this event can start again when it next triggers."),
+        ProgramBlockKind.ShowValue => Loc.T("Shows a named value in the flight's AUTOMATION window. It shows the value it had when this block ran, so put it in a loop to keep it updating. A block with the same name replaces that row."),
+        ProgramBlockKind.ShowGauge => Loc.T("Shows a named value as a bar against a maximum in the flight's AUTOMATION window, for fuel left or progress to a target. It shows the values they had when this block ran, so put it in a loop to keep it updating."),
+        ProgramBlockKind.ClearDisplays => Loc.T("Removes every value and gauge this program shows in the flight's AUTOMATION window."),
+        ProgramBlockKind.SetButtonColor => Loc.T("Changes the color of one of the program’s flight buttons while it runs. Use it for toggles, or to gray a button out."),
+        ProgramBlockKind.SetButtonText => Loc.T("Changes the label of one of the program’s flight buttons while it runs, for example ON and OFF, or leaves it blank."),
+        ProgramBlockKind.AskPlayer => Loc.T("Opens the input menu of a parameter or variable and holds this event until the player answers. Canceling keeps the value it had. It can pause the game while the menu is open (single player only)."),
+        ProgramBlockKind.EndSuccess => Loc.T("Stops the whole program, every event included, and marks it as successfully completed."),
+        ProgramBlockKind.EndFailure => Loc.T("Stops the whole program, every event included, and marks it as failed with a message."),
+        ProgramBlockKind.StopEvent => Loc.T("Ends only this event stack. Other events keep running, and this event can start again when it next triggers."),
         ProgramBlockKind.Comment => Loc.T("A note for anyone reading the program. It never runs and never writes to the log."),
         _ => Loc.T("Adds this block to the current event stack."),
     };
@@ -78,11 +78,11 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private static string GuidanceDescription(GuidanceTaskKind kind) => kind switch
     {
-        GuidanceTaskKind.GravityTurn => Loc.T("Flies a gravity turn in either direction, with optional staging and circularization. Target altitude is measured above sea level; turn shape controls how early the rocket tilts."),
-        GuidanceTaskKind.SetOrbit => Loc.T("Coasts to the chosen apoapsis or periapsis, then burns until the orbit is round at that height."),
-        GuidanceTaskKind.AdjustOrbit => Loc.T("Raises or lowers an apsis to the chosen altitude above sea level, burning at the opposite apsis, or burns a fixed delta-v prograde, retrograde or radially right away."),
-        GuidanceTaskKind.LandingBurn => Loc.T("Slows the descent toward the ground, with an optional site, touchdown speed and automatic landing legs. Site guidance works on the current body."),
-        GuidanceTaskKind.Voyage => Loc.T("Flies to a body or meets the craft chosen by Set target. A body voyage from orbit around a planet to one of its moons (Earth orbit to the Moon) lands there. A voyage to another planet, or to one of its moons, lands only on an airless body the craft has the thrust for; at a body with air, or one too heavy for the craft, it ends in a safe orbit so a Circularize or Powered landing block can follow. A craft voyage stops nearby with matched velocity, or lands beside a surface craft; it does not dock. It keeps flying while you fly another rocket, and drops the time warp when a burn starts, so a high warp can make that burn start late."),
+        GuidanceTaskKind.AscentProfile => Loc.T("Flies a gravity turn in either direction, with optional staging and circularization. Target altitude is measured above sea level; turn shape controls how early the rocket tilts."),
+        GuidanceTaskKind.Circularize => Loc.T("Coasts to the chosen apoapsis or periapsis, then burns until the orbit is round at that height."),
+        GuidanceTaskKind.ExecuteBurn => Loc.T("Raises or lowers an apsis to the chosen altitude above sea level, burning at the opposite apsis, or burns a fixed delta-v prograde, retrograde or radially right away."),
+        GuidanceTaskKind.PoweredLanding => Loc.T("Slows the descent toward the ground, with an optional site, touchdown speed and automatic landing legs. Site guidance works on the current body."),
+        GuidanceTaskKind.AutoVoyage => Loc.T("Flies to a body or meets the craft chosen by Set target. A body voyage from orbit around a planet to one of its moons (Earth orbit to the Moon) lands there. A voyage to another planet, or to one of its moons, lands only on an airless body the craft has the thrust for; at a body with air, or one too heavy for the craft, it ends in a safe orbit so a Circularize or Powered landing block can follow. A craft voyage stops nearby with matched velocity, or lands beside a surface craft; it does not dock. It keeps flying while you fly another rocket, and drops the time warp when a burn starts, so a high warp can make that burn start late."),
         _ => Loc.T("Runs this guidance task and continues when it completes."),
     };
 
@@ -214,8 +214,8 @@ internal sealed partial class MissionStudioSceneController
             // the stack, so it can still be reached. For [SetThrottle, Delay, Complete], insert
             // becomes 2 and the block lands before Complete.
             int insert = evt.Blocks.Count;
-            while(insert > 0 && evt.Blocks[insert - 1].Kind is ProgramBlockKind.Complete or ProgramBlockKind.Fail
-                or ProgramBlockKind.EndEvent or ProgramBlockKind.Return or ProgramBlockKind.Break or ProgramBlockKind.Continue)
+            while(insert > 0 && evt.Blocks[insert - 1].Kind is ProgramBlockKind.EndSuccess or ProgramBlockKind.EndFailure
+                or ProgramBlockKind.StopEvent or ProgramBlockKind.Return or ProgramBlockKind.BreakLoop or ProgramBlockKind.ContinueLoop)
                 insert--;
             evt.Blocks.Insert(insert, block);
         }
@@ -377,7 +377,7 @@ internal sealed partial class MissionStudioSceneController
         for(int i = 0; i < evt.Blocks.Count; i++)
         {
             card.AddChild(BuildInsertionSlot(evt, evt.Blocks, i, false, eventHat.Tint));
-            card.AddChild(BuildBlockCard(evt, evt.Blocks, i));
+            card.AddChild(BuildBlockCard(evt, evt.Blocks, i, 0));
         }
         // The trailing slot's flag is true only when the event has no blocks.
         card.AddChild(BuildInsertionSlot(evt, evt.Blocks, evt.Blocks.Count, evt.Blocks.Count == 0, eventHat.Tint));

@@ -203,7 +203,7 @@ internal sealed partial class MissionStudioSceneController
                 return ProbeError(operations, new[]
                 {
                     new ProgramEventStack("editor-probe", "Probe",
-                        ProgramEventKind.LaunchRequested, new[] { candidate })
+                        ProgramEventKind.OnStart, new[] { candidate })
                 });
             }
             // Operation-body events fall through to default and are not checked here.
@@ -262,7 +262,7 @@ internal sealed partial class MissionStudioSceneController
         return new[]
         {
             new ProgramEventStack("editor-probe", "Probe",
-                ProgramEventKind.LaunchRequested, Array.Empty<ProgramBlock>())
+                ProgramEventKind.OnStart, Array.Empty<ProgramBlock>())
         };
     }
 
@@ -695,51 +695,11 @@ internal sealed partial class MissionStudioSceneController
             Enum.GetValues<ProgramSensorKind>(),
             sensor => !ProgramSensorTypes.IsPartSensor(sensor));
         var simple = new System.Collections.Generic.List<ProgramSensorKind>(all.Length);
+        // Every sensor that is not a part sensor is listed where the enum declares it: no group
+        // of them sits apart from its kin, so none is moved.
         foreach (var sensor in all)
         {
-            // These kinds are skipped where they would normally fall. They are added back right
-            // after their anchor sensors below, so each group is listed together. They are added
-            // without the part-sensor filter.
-            if (sensor is (>= ProgramSensorKind.PartActuatorZ and <= ProgramSensorKind.AgReady)
-                or ProgramSensorKind.ActuatorGroup
-                or (>= ProgramSensorKind.NavRho and <= ProgramSensorKind.NavTtci)
-                or ProgramSensorKind.MvrResult)
-            {
-                continue;
-            }
             simple.Add(sensor);
-            if (sensor is ProgramSensorKind.AutopilotParameter)
-            {
-                simple.Add(ProgramSensorKind.AutopilotHasParameter);
-            }
-            if (sensor is ProgramSensorKind.ActuatorState)
-            {
-                simple.Add(ProgramSensorKind.ActuatorBool);
-                simple.Add(ProgramSensorKind.ActuatorGroup);
-            }
-            if (sensor is ProgramSensorKind.VesselInfo)
-            {
-                for (var info = ProgramSensorKind.PartActuatorZ; info <= ProgramSensorKind.PartNoCrew; info++)
-                {
-                    simple.Add(info);
-                }
-                for (var info = ProgramSensorKind.CiPartFlags; info <= ProgramSensorKind.CiAerialSoundtrack; info++)
-                {
-                    simple.Add(info);
-                }
-            }
-            if (sensor is ProgramSensorKind.WpSignalFailed)
-            {
-                for (var status = ProgramSensorKind.AgActionGroup; status <= ProgramSensorKind.AgReady; status++)
-                {
-                    simple.Add(status);
-                }
-                simple.Add(ProgramSensorKind.MvrResult);
-                for (var diag = ProgramSensorKind.NavRho; diag <= ProgramSensorKind.NavTtci; diag++)
-                {
-                    simple.Add(diag);
-                }
-            }
         }
         return simple.ToArray();
     }

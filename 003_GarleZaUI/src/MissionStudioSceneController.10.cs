@@ -19,31 +19,31 @@ namespace GarleZa.UI
 		/// </summary>
 		private static string PartCommandDescription(ActionKind action) => action switch
 		{
-			ActionKind.EnableFins => Loc.T("Enables the bound fins or elevons for steering."),
-			ActionKind.DisableFins => Loc.T("Disables the bound fins or elevons and centers their deflection."),
+			ActionKind.EnableControlSurface => Loc.T("Enables the bound fins or elevons for steering."),
+			ActionKind.DisableControlSurface => Loc.T("Disables the bound fins or elevons and centers their deflection."),
 			ActionKind.DetonateBomb => Loc.T("Detonates the bound bomb through its normal fuse and blast rules."),
 			ActionKind.StartFuelTransfer => Loc.T("Moves fuel between the first surviving tanks in two roles, or charge between their first batteries when the parts are batteries, using their separate fuel pools or battery groups. Replaces this program's previous pair."),
 			ActionKind.StopFuelTransfer => Loc.T("Stops this program's transfer. Manual pilot transfers keep running."),
 			ActionKind.OpenCrossfeed => Loc.T("Opens a separator's or docking port's fuel crossfeed, joining the compatible liquid fuel pools on each side, like its Fuel crossfeed switch in flight. Both docked ports must be open. It does not separate or undock."),
 			ActionKind.CloseCrossfeed => Loc.T("Closes a separator's or docking port's fuel crossfeed, so the pools on each side feed separately again."),
-			ActionKind.SetJointTarget => Loc.T("Turns a joint to an angle, measured from the pose you built, at the servo's speed. Positive turns clockwise. Turn on waiting to hold this event until the joint arrives."),
+			ActionKind.MoveJoint => Loc.T("Turns a joint to an angle, measured from the pose you built, at the servo's speed. Positive turns clockwise. Turn on waiting to hold this event until the joint arrives."),
 			ActionKind.StopJoint => Loc.T("Stops a moving joint where it is now and holds it there."),
-			ActionKind.SetHingeNeutral => Loc.T("Sets where a stage turns the hinge, in degrees from the pose you built. Positive is clockwise. It does not move the hinge, but one already turning there heads for the new angle."),
-			ActionKind.SetHingeClockwiseLimit => Loc.T("Sets how far the hinge may turn clockwise from the pose you built, 0 to 180 degrees. A hinge past the new limit can only turn back toward it, and one moving past it stops there."),
-			ActionKind.SetHingeCounterclockwiseLimit => Loc.T("Sets how far the hinge may turn counterclockwise from the pose you built, 0 to 180 degrees. A hinge past the new limit can only turn back toward it, and one moving past it stops there."),
+			ActionKind.SetHingeTurnsTo => Loc.T("Sets where a stage turns the hinge, in degrees from the pose you built. Positive is clockwise. It does not move the hinge, but one already turning there heads for the new angle."),
+			ActionKind.SetHingeCwLimit => Loc.T("Sets how far the hinge may turn clockwise from the pose you built, 0 to 180 degrees. A hinge past the new limit can only turn back toward it, and one moving past it stops there."),
+			ActionKind.SetHingeCcwLimit => Loc.T("Sets how far the hinge may turn counterclockwise from the pose you built, 0 to 180 degrees. A hinge past the new limit can only turn back toward it, and one moving past it stops there."),
 			ActionKind.SetHingeTurnSpeed => Loc.T("Sets how fast the hinge turns toward its \"turns to\" side, in degrees a second. It uses more power the faster it turns, and a long arm turns slower."),
 			ActionKind.SetHingeReturnSpeed => Loc.T("Sets how fast the hinge turns back toward the pose you built, in degrees a second. It uses more power the faster it turns, and a long arm turns slower."),
 			ActionKind.ExtendPiston => Loc.T("Drives a piston out to the longer end of its travel at its extend speed. Turn on waiting to hold this event until it gets there."),
 			ActionKind.RetractPiston => Loc.T("Drives a piston back to the shorter end of its travel at its retract speed. Turn on waiting to hold this event until it gets there."),
-			ActionKind.SetPistonTarget => Loc.T("Drives a piston to a length in meters, kept within its travel. Turn on waiting to hold this event until it arrives. A piston that would hit the craft stops where it is."),
+			ActionKind.SetPistonLength => Loc.T("Drives a piston to a length in meters, kept within its travel. Turn on waiting to hold this event until it arrives. A piston that would hit the craft stops where it is."),
 			ActionKind.StopPiston => Loc.T("Stops a moving piston where it is now and holds it there."),
-			ActionKind.SetEngineGimbal => Loc.T("Sets where an engine's nozzle rests with no steering, in degrees clockwise from its built-in thrust line. The gimbal still swings only within the engine's own range, and the center is kept inside it."),
-			ActionKind.Deploy or ActionKind.Retract => Loc.T("Deploys or retracts a leg, panel, door or any other part with a motion."),
-			ActionKind.SetPilotRotation => Loc.T("Holds the pilot rotation axis from -1 to 1; zero releases it. Guidance and pitch hold have priority."),
-			ActionKind.SetRcsRotation => Loc.T("Holds the RCS rotation axis from -1 to 1; zero releases it. Enable RCS first. Guidance and pitch hold have priority."),
-			ActionKind.SetRoverDrive => Loc.T("Drives the rover wheels: 1 is full forward, -1 full reverse, 0 releases them. The drive holds until you change it or the program ends."),
+			ActionKind.SetGimbalCentre => Loc.T("Sets where an engine's nozzle rests with no steering, in degrees clockwise from its built-in thrust line. The gimbal still swings only within the engine's own range, and the center is kept inside it."),
+			ActionKind.DeployPart or ActionKind.RetractPart => Loc.T("Deploys or retracts a leg, panel, door or any other part with a motion."),
+			ActionKind.SetRotation => Loc.T("Holds the pilot rotation axis from -1 to 1; zero releases it. Guidance and pitch hold have priority."),
+			ActionKind.SetRcsYaw => Loc.T("Holds the RCS rotation axis from -1 to 1; zero releases it. Enable RCS first. Guidance and pitch hold have priority."),
+			ActionKind.SetWheelDrive => Loc.T("Drives the rover wheels: 1 is full forward, -1 full reverse, 0 releases them. The drive holds until you change it or the program ends."),
 			ActionKind.SetRcsForward => Loc.T("Fires RCS along the rocket's nose: 1 forward, -1 back, 0 releases. Holds until changed or the program ends."),
-			ActionKind.SetRcsSideways => Loc.T("Fires RCS sideways: 1 right, -1 left, 0 releases. Holds until changed or the program ends."),
+			ActionKind.SetRcsRight => Loc.T("Fires RCS sideways: 1 right, -1 left, 0 releases. Holds until changed or the program ends."),
 			_ => Loc.T("Operates one part, like tapping it in flight. Pick the part on the rocket; the commands listed are the ones that part can do."),
 		};
 
@@ -177,18 +177,19 @@ namespace GarleZa.UI
 			{
 				foreach (var block in blocks)
 				{
-					if (block.Operation == operation.Name && index < block.Arguments.Count
-						&& block.Arguments[index].Constant is ProgramPart passed
-						&& !IsPartParameter(passed.Role, block))
+					if (block.Kind == ProgramBlockKind.CallOperation && block.Name == operation.Name && index < block.Arguments.Count
+						&& block.Arguments[index] is { Kind: ProgramExpressionKind.PartReference } passed
+						&& !IsPartParameter(passed.Name, block))
 					{
-						var commands = CommandsForPart(passed.Role, block);
+						var commands = CommandsForPart(passed.Name, block);
 						// The first call seeds the set, and each later call narrows it to the
 						// intersection.
 						common = common == null
 							? new List<ActionKind>(commands)
 							: common.FindAll(kind => commands.Contains(kind));
 					}
-					Visit(block.Children);
+					Visit(block.Body);
+					Visit(block.ElseBody);
 				}
 			}
 			foreach (var draftEvent in _events)
@@ -252,16 +253,16 @@ namespace GarleZa.UI
 				}
 				RebuildAll();
 				RefreshDetachedInspector(target);
-			}, available.ConvertAll(kind => BlockDescription(ProgramBlockKind.Part, kind)).ToArray()), false);
+			}, available.ConvertAll(kind => BlockDescription(ProgramBlockKind.Action, kind)).ToArray()), false);
 			var role = RolePart(block.Role);
 			// Skipped for parameters, because the part differs per call.
 			if (role is { } part && !IsPartParameter(block.Role, block)
 									 && !ProgramPartCommands.Supports(part.Def, block.Action))
 			{
 				target.AddChild(UiKit.BodyLabel(Loc.F("{0} cannot {1}. Pick another command or part.", part.Def.Name,
-					PartCommandLabel(block.Action).ToLowerInvariant()), 11.0f, AppTheme.Red));
+					PartCommandLabel(block.Action).ToLowerInvariant()), 11, AppTheme.Red));
 			}
-			if (block.Action == ActionKind.SetJointTarget)
+			if (block.Action == ActionKind.MoveJoint)
 			{
 				if (!HasCompoundValue(block))
 				{
@@ -272,9 +273,9 @@ namespace GarleZa.UI
 						block.EditedValue = null;
 					}, -360.0, 360.0, "°", 1.0);
 				}
-				AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Angle));
+				AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Radians));
 			}
-			if (block.Action == ActionKind.SetEngineGimbal)
+			if (block.Action == ActionKind.SetGimbalCentre)
 			{
 				var centre = RolePart(block.Role);
 				// For a parameter or an unknown part the limit is 0, which falls back to ±90°.
@@ -295,13 +296,13 @@ namespace GarleZa.UI
 						block.EditedValue = null;
 					}, -centreLimitDegrees, centreLimitDegrees, "°", DefaultArrowStep);
 				}
-				AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Angle));
+				AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Radians));
 			}
 			if (IsHingeSettingCommand(block.Action))
 			{
 				AddHingeSettingField(target, block);
 			}
-			if (block.Action == ActionKind.SetPistonTarget)
+			if (block.Action == ActionKind.SetPistonLength)
 			{
 				var (minimum, maximum) = PistonLengthLimits(block.Role, block);
 				if (!HasCompoundValue(block))
@@ -313,7 +314,7 @@ namespace GarleZa.UI
 						block.EditedValue = null;
 					}, minimum, maximum, " m", 0.2);
 				}
-				AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Distance));
+				AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Metres));
 			}
 			// Only this toggle pushes undo here, before flipping the flag.
 			if (ProgramActionTypes.CanWaitForCompletion(block.Action))
@@ -325,7 +326,7 @@ namespace GarleZa.UI
 					RefreshCanvasAndValidation();
 				}, false));
 			}
-			target.AddChild(UiKit.BodyLabel(PartCommandDescription(block.Action), 11.0f, AppTheme.TextSecondary));
+			target.AddChild(UiKit.BodyLabel(PartCommandDescription(block.Action), 11, AppTheme.TextSecondary));
 		}
 
 		private void AddHingeSettingField(VBoxContainer target, DraftBlock block)
@@ -344,22 +345,22 @@ namespace GarleZa.UI
 						block.EditedValue = null;
 					}, 0.0001, maximumDegrees, "°/s", DefaultArrowStep);
 				}
-				AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.AngularVelocity));
+				AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.RadiansPerSecond));
 				return;
 			}
 			if (!HasCompoundValue(block))
 			{
-				AddNumberField(target, block.Action == ActionKind.SetHingeNeutral
+				AddNumberField(target, block.Action == ActionKind.SetHingeTurnsTo
 					? Loc.T("ANGLE (DEG · + CLOCKWISE)")
 					: Loc.T("LIMIT (DEG)"), block.Number, value =>
 					{
 						block.Number = value;
 						block.ValueDirty = true;
 						block.EditedValue = null;
-					}, block.Action == ActionKind.SetHingeNeutral ? -maximumDegrees : 0.0,
+					}, block.Action == ActionKind.SetHingeTurnsTo ? -maximumDegrees : 0.0,
 					maximumDegrees, "°", 1.0);
 			}
-			AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Angle));
+			AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Radians));
 		}
 
 		private void AddPartChooser(VBoxContainer target, string label, string? current, object? owner,
@@ -408,7 +409,7 @@ namespace GarleZa.UI
 			if (isParameter)
 			{
 				target.AddChild(UiKit.BodyLabel(
-					Loc.F("Drives whichever part each call passes in as {0}.", current!), 11.0f,
+					Loc.F("Drives whichever part each call passes in as {0}.", current!), 11,
 					AppTheme.TextSecondary));
 			}
 			target.AddChild(UiKit.OutlinedButton(
@@ -451,10 +452,10 @@ namespace GarleZa.UI
 				ShowError(Loc.T("Add parts to the rocket before picking one."));
 				return;
 			}
-			var modal = UiModal.Open(_host, title, 620.0f, hasClose: true);
+			var modal = UiModal.Open(_host, title, 620.0f, showClose: true);
 			modal.Content.AddChild(UiKit.BodyLabel(
 				Loc.T("Tap a part on the rocket (scroll or pinch to zoom, drag to pan). Parts outlined in blue already have a role; faded parts cannot do this."),
-				11.0f, AppTheme.TextSecondary));
+				11, AppTheme.TextSecondary));
 			var canvas = new BlueprintPreviewCanvas
 			{
 				CustomMinimumSize = new Vector2(0.0f, AppTheme.S(360.0f)),
@@ -481,7 +482,7 @@ namespace GarleZa.UI
 			}
 			canvas.ShowBlueprint(_blueprint);
 			modal.Content.AddChild(canvas);
-			var status = UiKit.BodyLabel(" ", 11.0f, AppTheme.TextSecondary);
+			var status = UiKit.BodyLabel(" ", 11, AppTheme.TextSecondary);
 			modal.Content.AddChild(status);
 			canvas.PartTapped += id =>
 			{
@@ -550,7 +551,7 @@ namespace GarleZa.UI
 				foreach (var block in blocks)
 				{
 					yield return block;
-					foreach (var nested in Every(block.Children))
+					foreach (var nested in Every(block.Body).Concat(Every(block.ElseBody)))
 					{
 						yield return nested;
 					}
@@ -563,7 +564,8 @@ namespace GarleZa.UI
 					for (var index = 0; index < block.Arguments.Count; index++)
 					{
 						var value = block.Arguments[index];
-						if (value.Constant is ProgramPart named && named.Role == parameter && ArgumentType(block, index).Kind == ProgramValueKind.Part)
+						if (value is { Kind: ProgramExpressionKind.PartReference } named && named.Name == parameter
+							&& SlotExpectedType(new ExpressionSlotKey(block.Id, false, ExpressionField.Argument, index), block)?.Kind == ProgramValueKind.Part)
 						{
 							needed.Add(block.Action);
 						}

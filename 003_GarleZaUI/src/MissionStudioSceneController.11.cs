@@ -18,14 +18,14 @@ internal sealed partial class MissionStudioSceneController
         return def.Category switch
         {
             PartCategory.Joint => "joint",
-            PartCategory.Engine => "engine",
+            PartCategory.Propulsion => "engine",
             PartCategory.Wheel => "wheel",
             PartCategory.Grabber => "grabber",
-            PartCategory.Parachute => "chute",
-            PartCategory.Port => "port",
+            PartCategory.Recovery => "chute",
+            PartCategory.Docking => "port",
             PartCategory.Fairing => "fairing",
-            PartCategory.Battery => "battery",
-            PartCategory.Core => "core",
+            PartCategory.Power => "battery",
+            PartCategory.Command => "core",
             _ => def.Drill is not null ? "drill" :
                 def.Laser is not null ? "laser" :
                 def.Winch is not null ? "winch" :
@@ -54,11 +54,11 @@ internal sealed partial class MissionStudioSceneController
 
     // null when the block is complete; a beginner sentence saying what to fix
     // otherwise (empty part sockets, commands the chosen part can't do — parts
-    // can change after a block was filled in). Restarting the program takes no
+    // can change after a block was filled in). Stopping a fuel transfer takes no
     // part at all.
     private string PartCommandProblem(DraftBlock block)
     {
-        if (block.Kind == ProgramBlockKind.Operation)
+        if (block.Kind == ProgramBlockKind.CallOperation)
         {
             // Only call blocks whose operation still exists are checked. Positions past the
             // shorter of the parameter and argument lists are not checked.
@@ -72,10 +72,10 @@ internal sealed partial class MissionStudioSceneController
                             called.Parameters[i].Label, called.Name);
                 }
         }
-        // Only a restart that is also a StartProgram block skips the part checks. This runs after
+        // A stop-transfer action block needs no part or destination, so it skips the checks. This runs after
         // the call-argument check and before the transfer and part checks.
-        if (block.Action == ActionKind.RestartProgram
-            && block.Kind == ProgramBlockKind.StartProgram)
+        if (block.Action == ActionKind.StopFuelTransfer
+            && block.Kind == ProgramBlockKind.Action)
             return null;
         if (IsFuelTransferBlock(block) && FuelTransferDestination(block) is null)
             return Loc.T("Pick the destination tank or battery for the transfer.");
@@ -135,24 +135,26 @@ internal sealed partial class MissionStudioSceneController
         bool any = _blueprint.Parts.Count == 0;
         var entries = new List<LibraryEntry>();
         // Both joint entries depend on joint-angle support alone, including the hinge range entry.
-        if (Any(def => ProgramPartCommands.Supports(def, ActionKind.SetJointAngle)))
+        if (Any(def => ProgramPartCommands.Supports(def, ActionKind.MoveJoint)))
         {
-            entries.Add(Act(Loc.T("Move joint"), ActionKind.SetJointAngle));
-            entries.Add(Act(Loc.T("Hinge range and speed"), ActionKind.SetHingeLimits));
+            entries.Add(Act(Loc.T("Move joint"), ActionKind.MoveJoint));
+            entries.Add(Act(Loc.T("Hinge range and speed"), ActionKind.SetHingeCwLimit));
         }
-        if (Any(def => ProgramPartCommands.Supports(def, ActionKind.SetPistonTarget)))
-            entries.Add(Act(Loc.T("Piston"), ActionKind.SetPistonTarget));
-        if (Any(def => ProgramPartCommands.Supports(def, ActionKind.TransferFuel)))
-            entries.Add(Act(Loc.T("Transfer fuel or charge"), ActionKind.TransferFuel));
+        if (Any(def => ProgramPartCommands.Supports(def, ActionKind.SetPistonLength)))
+            entries.Add(Act(Loc.T("Piston"), ActionKind.SetPistonLength));
+        if (Any(def => ProgramPartCommands.Supports(def, ActionKind.StartFuelTransfer)))
+            entries.Add(Act(Loc.T("Transfer fuel or charge"), ActionKind.StartFuelTransfer));
         // Always offered; it starts as an engine command and can switch when a part is picked.
         entries.Add(Act(Loc.T("Part command"), ActionKind.EnableEngine));
         return entries.ToArray();
 
-        LibraryEntry Act(string category, ActionKind action) => new(
-            category, _ => Loc.T("Needs a part on this rocket"), _ => any, () => { })
-        {
-            PartAction = action
-        };
+        LibraryEntry Act(string label, ActionKind action) => new(
+            label, () => DraftBlock.New(NextId("block"), ProgramBlockKind.Action, action), ProgramBlockKind.Action,
+            any ? Loc.T("Needs a part on this rocket") : PartCommandDescription(action), PartsCategory);
+
+        // Whether any part placed on the rocket passes the test.
+        bool Any(Func<PartDef, bool> test) =>
+            _blueprint.Parts.Any(part => PartCatalog.Resolve(part) is { } def && test(def));
     }
 
     // Asks which part on the rocket a new part-command block works on, switching
@@ -179,7 +181,7 @@ internal sealed partial class MissionStudioSceneController
                 block.ValueDirty = true;
                 block.EditedValue = null;
             }
-            else if (block.Action == ActionKind.SetEngineThrottle ||
+            else if (block.Action == ActionKind.SetPistonLength ||
                 IsHingeSettingCommand(block.Action))
             {
                 // A throttle, hinge range, or hinge speed command gets a
@@ -207,39 +209,39 @@ internal sealed partial class MissionStudioSceneController
         ProgramSensorKind.EngineHasFuel => Loc.T("Engine has fuel"),
         ProgramSensorKind.EngineFiring => Loc.T("Engine firing"),
         ProgramSensorKind.EngineEnabled => Loc.T("Engine enabled"),
-        ProgramSensorKind.EngineStillBurning => Loc.T("Solid still burning"),
-        ProgramSensorKind.EngineThrottle => Loc.T("Engine thrust level"),
-        ProgramSensorKind.TankFuel => Loc.T("Fuel left in pool"),
+        ProgramSensorKind.SolidBurning => Loc.T("Solid still burning"),
+        ProgramSensorKind.EngineThrustLevel => Loc.T("Engine thrust level"),
+        ProgramSensorKind.PartFuelFraction => Loc.T("Fuel left in pool"),
         ProgramSensorKind.ParachuteStowed => Loc.T("Parachute stowed"),
         ProgramSensorKind.ParachuteReefed => Loc.T("Parachute reefed"),
-        ProgramSensorKind.ParachuteDeployed => Loc.T("Parachute fully deployed"),
+        ProgramSensorKind.ParachuteFull => Loc.T("Parachute fully deployed"),
         ProgramSensorKind.ParachuteCut => Loc.T("Parachute cut"),
-        ProgramSensorKind.PartTemperature => Loc.T("Part temperature / limit"),
-        ProgramSensorKind.LightsEnabled => Loc.T("Lights on"),
-        ProgramSensorKind.DrillEnabled => Loc.T("Drill on"),
-        ProgramSensorKind.LaserEnabled => Loc.T("Laser on"),
+        ProgramSensorKind.PartTemperatureFraction => Loc.T("Part temperature / limit"),
+        ProgramSensorKind.LightsOn => Loc.T("Lights on"),
+        ProgramSensorKind.DrillOn => Loc.T("Drill on"),
+        ProgramSensorKind.LaserOn => Loc.T("Laser on"),
         ProgramSensorKind.WheelEnabled => Loc.T("Wheel enabled"),
         ProgramSensorKind.ControlSurfaceEnabled => Loc.T("Control surface enabled"),
         ProgramSensorKind.BatteryConnected => Loc.T("Battery connected"),
         ProgramSensorKind.JointAngle => Loc.T("Joint angle"),
         ProgramSensorKind.PistonLength => Loc.T("Piston length"),
         ProgramSensorKind.PartMoving => Loc.T("Part still moving"),
-        ProgramSensorKind.TouchingGround => Loc.T("Touching ground"),
+        ProgramSensorKind.PartTouchingGround => Loc.T("Touching ground"),
         ProgramSensorKind.GrabberHolding => Loc.T("Grabber holding"),
         ProgramSensorKind.DeployProgress => Loc.T("Deploy progress"),
-        ProgramSensorKind.PartExists => Loc.T("Part still on craft"),
+        ProgramSensorKind.PartOnCraft => Loc.T("Part still on craft"),
         ProgramSensorKind.CrossfeedOpen => Loc.T("Crossfeed open"),
-        ProgramSensorKind.HingeTarget => Loc.T("Hinge turns to"),
+        ProgramSensorKind.HingeTurnsTo => Loc.T("Hinge turns to"),
         ProgramSensorKind.HingeCwLimit => Loc.T("Hinge clockwise limit"),
         ProgramSensorKind.HingeCcwLimit => Loc.T("Hinge counterclockwise limit"),
-        ProgramSensorKind.HingeCwSpeed => Loc.T("Hinge turn speed"),
-        ProgramSensorKind.HingeCcwSpeed => Loc.T("Hinge return speed"),
+        ProgramSensorKind.HingeTurnSpeed => Loc.T("Hinge turn speed"),
+        ProgramSensorKind.HingeReturnSpeed => Loc.T("Hinge return speed"),
         ProgramSensorKind.GimbalCenter => Loc.T("Gimbal center"),
         ProgramSensorKind.GimbalAngle => Loc.T("Gimbal angle"),
         ProgramSensorKind.PortDocked => Loc.T("Port docked"),
-        ProgramSensorKind.WinchLength => Loc.T("Winch rope length"),
+        ProgramSensorKind.WinchRopeLength => Loc.T("Winch rope length"),
         ProgramSensorKind.WinchAttached => Loc.T("Winch rope attached"),
-        ProgramSensorKind.CrewAboard => Loc.T("Crew in cabin"),
+        ProgramSensorKind.CabinCrew => Loc.T("Crew in cabin"),
         ProgramSensorKind.BatteryCharge => Loc.T("Battery charge"),
         _ => sensor.ToString()
     };
@@ -289,40 +291,36 @@ internal sealed partial class MissionStudioSceneController
     {
         var command = PartCommandLabel(block.Action).ToLowerInvariant();
         AddProgramWords(row, command);
-        // Restart has no part socket, value or wait suffix.
-        if (block.Action == ActionKind.RestartProgram)
+        // Stopping a transfer has no part socket, value or wait suffix.
+        if (block.Action == ActionKind.StopFuelTransfer)
             return;
         AddProgramSocket(row, block.Role ?? Loc.T("pick a part"), block, select);
-        if (block.Action == ActionKind.SetJointAngle)
+        if (block.Action == ActionKind.MoveJoint)
         {
             AddProgramWords(row, Loc.T("to"));
             AddExpressionValueSocket(row, block,
-                ProgramType.Number(ProgramUnit.Angle), selectForInlineEdit,
-                allowTextEntry: true, blocksOnly: false);
+                ProgramType.Number(ProgramUnit.Radians), selectForInlineEdit);
         }
-        if (block.Action == ActionKind.SetGimbalAngle)
+        if (block.Action == ActionKind.SetGimbalCentre)
         {
             AddProgramWords(row, Loc.T("to"));
             AddExpressionValueSocket(row, block,
-                ProgramType.Number(ProgramUnit.Angle), selectForInlineEdit,
-                allowTextEntry: true, blocksOnly: false);
+                ProgramType.Number(ProgramUnit.Radians), selectForInlineEdit);
         }
         if (IsHingeSettingCommand(block.Action))
         {
             AddProgramWords(row, Loc.T("to"));
             AddExpressionValueSocket(row, block,
                 ProgramType.Number(IsHingeSpeedCommand(block.Action)
-                    ? ProgramUnit.AngularRate : ProgramUnit.Angle), selectForInlineEdit,
-                allowTextEntry: true, blocksOnly: false);
+                    ? ProgramUnit.RadiansPerSecond : ProgramUnit.Radians), selectForInlineEdit);
         }
-        if (block.Action == ActionKind.SetEngineThrottle)
+        if (block.Action == ActionKind.SetPistonLength)
         {
             AddProgramWords(row, Loc.T("to"));
             AddExpressionValueSocket(row, block,
-                ProgramType.Number(ProgramUnit.Ratio), selectForInlineEdit,
-                allowTextEntry: true, blocksOnly: false);
+                ProgramType.Number(ProgramUnit.Metres), selectForInlineEdit);
         }
-        if (block.Action == ActionKind.TransferFuel)
+        if (block.Action == ActionKind.StartFuelTransfer)
         {
             AddProgramWords(row, Loc.T("to"));
             var destination = FuelTransferDestination(block);
@@ -359,18 +357,18 @@ internal sealed partial class MissionStudioSceneController
     private static ProgramSensorKind[] PartSensorFamily(ProgramSensorKind sensor) => sensor switch
     {
         ProgramSensorKind.EngineHasFuel or ProgramSensorKind.EngineFiring
-            or ProgramSensorKind.EngineEnabled or ProgramSensorKind.EngineStillBurning =>
+            or ProgramSensorKind.EngineEnabled or ProgramSensorKind.SolidBurning =>
             [ProgramSensorKind.EngineHasFuel, ProgramSensorKind.EngineFiring,
-             ProgramSensorKind.EngineEnabled, ProgramSensorKind.EngineStillBurning],
+             ProgramSensorKind.EngineEnabled, ProgramSensorKind.SolidBurning],
         ProgramSensorKind.ParachuteStowed or ProgramSensorKind.ParachuteReefed
-            or ProgramSensorKind.ParachuteDeployed or ProgramSensorKind.ParachuteCut =>
+            or ProgramSensorKind.ParachuteFull or ProgramSensorKind.ParachuteCut =>
             [ProgramSensorKind.ParachuteStowed, ProgramSensorKind.ParachuteReefed,
-             ProgramSensorKind.ParachuteDeployed, ProgramSensorKind.ParachuteCut],
-        ProgramSensorKind.LightsEnabled or ProgramSensorKind.DrillEnabled
-            or ProgramSensorKind.LaserEnabled or ProgramSensorKind.WheelEnabled
+             ProgramSensorKind.ParachuteFull, ProgramSensorKind.ParachuteCut],
+        ProgramSensorKind.LightsOn or ProgramSensorKind.DrillOn
+            or ProgramSensorKind.LaserOn or ProgramSensorKind.WheelEnabled
             or ProgramSensorKind.ControlSurfaceEnabled or ProgramSensorKind.BatteryConnected =>
-            [ProgramSensorKind.LightsEnabled, ProgramSensorKind.DrillEnabled,
-             ProgramSensorKind.LaserEnabled, ProgramSensorKind.WheelEnabled,
+            [ProgramSensorKind.LightsOn, ProgramSensorKind.DrillOn,
+             ProgramSensorKind.LaserOn, ProgramSensorKind.WheelEnabled,
              ProgramSensorKind.ControlSurfaceEnabled, ProgramSensorKind.BatteryConnected],
         _ => null
     };
@@ -380,13 +378,13 @@ internal sealed partial class MissionStudioSceneController
     private static string PartSensorFamilyLabel(ProgramSensorKind sensor) => sensor switch
     {
         ProgramSensorKind.EngineHasFuel or ProgramSensorKind.EngineFiring
-            or ProgramSensorKind.EngineEnabled or ProgramSensorKind.EngineStillBurning =>
+            or ProgramSensorKind.EngineEnabled or ProgramSensorKind.SolidBurning =>
             Loc.T("Engine status"),
         ProgramSensorKind.ParachuteStowed or ProgramSensorKind.ParachuteReefed
-            or ProgramSensorKind.ParachuteDeployed or ProgramSensorKind.ParachuteCut =>
+            or ProgramSensorKind.ParachuteFull or ProgramSensorKind.ParachuteCut =>
             Loc.T("Parachute is"),
-        ProgramSensorKind.LightsEnabled or ProgramSensorKind.DrillEnabled
-            or ProgramSensorKind.LaserEnabled or ProgramSensorKind.WheelEnabled
+        ProgramSensorKind.LightsOn or ProgramSensorKind.DrillOn
+            or ProgramSensorKind.LaserOn or ProgramSensorKind.WheelEnabled
             or ProgramSensorKind.ControlSurfaceEnabled or ProgramSensorKind.BatteryConnected =>
             Loc.T("Part is on"),
         _ => null
@@ -399,14 +397,14 @@ internal sealed partial class MissionStudioSceneController
         ProgramSensorKind.EngineHasFuel => Loc.T("Has fuel"),
         ProgramSensorKind.EngineFiring => Loc.T("Firing"),
         ProgramSensorKind.EngineEnabled => Loc.T("Enabled"),
-        ProgramSensorKind.EngineStillBurning => Loc.T("Solid still burning"),
+        ProgramSensorKind.SolidBurning => Loc.T("Solid still burning"),
         ProgramSensorKind.ParachuteStowed => Loc.T("Stowed"),
         ProgramSensorKind.ParachuteReefed => Loc.T("Reefed"),
-        ProgramSensorKind.ParachuteDeployed => Loc.T("Full"),
+        ProgramSensorKind.ParachuteFull => Loc.T("Full"),
         ProgramSensorKind.ParachuteCut => Loc.T("Cut"),
-        ProgramSensorKind.LightsEnabled => Loc.T("Lights"),
-        ProgramSensorKind.DrillEnabled => Loc.T("Drill"),
-        ProgramSensorKind.LaserEnabled => Loc.T("Laser"),
+        ProgramSensorKind.LightsOn => Loc.T("Lights"),
+        ProgramSensorKind.DrillOn => Loc.T("Drill"),
+        ProgramSensorKind.LaserOn => Loc.T("Laser"),
         ProgramSensorKind.WheelEnabled => Loc.T("Wheel"),
         ProgramSensorKind.ControlSurfaceEnabled => Loc.T("Control surface"),
         ProgramSensorKind.BatteryConnected => Loc.T("Battery connected"),

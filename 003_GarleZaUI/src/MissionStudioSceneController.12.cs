@@ -16,10 +16,10 @@ internal sealed partial class MissionStudioSceneController
         // The modal opens only for a part-sensor readout; any other selected expression leaves the
         // call without effect.
         if (!TryGetExpressionSelection(out _, out object owner, out _, out _, out ProgramExpression? node) ||
-            node.Kind != ProgramExpressionKind.PartSensorValue || !ProgramSensorTypes.IsPartSensor(node.Sensor))
+            node.Kind != ProgramExpressionKind.Sensor || !ProgramSensorTypes.IsPartSensor(node.Sensor))
             return;
         UiModal modal = UiModal.Open(_host,
-            (PartSensorFamilyLabel(node.Sensor) ?? PartSensorLabel(node.Sensor)).ToUpperInvariant(), 480f, startScrolled: true);
+            (PartSensorFamilyLabel(node.Sensor) ?? PartSensorLabel(node.Sensor)).ToUpperInvariant(), 480f);
         BuildPartSensorControls(modal.Content, owner, node, (sensor, role) =>
         {
             // Both pickers close the modal before committing, so the change is applied once the
@@ -51,7 +51,7 @@ internal sealed partial class MissionStudioSceneController
         var names = new List<string>();
         foreach ((string name, bool global) in PartScope(owner))
         {
-            PartDef? part = global ? null : RolePart(name)?.Definition;
+            PartDef? part = global ? null : RolePart(name)?.Def;
             // The part currently read is always listed, even when no sensor of the family fits it,
             // so the picker can show the current choice.
             bool fits = name == node.Name;
@@ -66,7 +66,7 @@ internal sealed partial class MissionStudioSceneController
             string chosenName = names[index];
             // A part parameter has no fixed part definition, so it is checked with a null part,
             // the same as a global entry.
-            PartDef? chosenPart = IsPartParameter(chosenName, owner) ? null : RolePart(chosenName)?.Definition;
+            PartDef? chosenPart = IsPartParameter(chosenName, owner) ? null : RolePart(chosenName)?.Def;
             ProgramSensorKind sensor = node.Sensor;
             // The chosen state is kept when it fits the new part. Otherwise the first family
             // member that fits is used. If none fits, the old state is passed on unchanged.
@@ -82,7 +82,7 @@ internal sealed partial class MissionStudioSceneController
         // A sensor outside the current node's family is refused. This keeps a state picker built
         // for one readout from turning it into an unrelated one.
         if (!TryGetExpressionSelection(out _, out _, out ProgramExpression? root, out ProgramType? expected, out ProgramExpression? node) ||
-            node.Kind != ProgramExpressionKind.PartSensorValue || !ProgramSensorTypes.IsPartSensor(node.Sensor)
+            node.Kind != ProgramExpressionKind.Sensor || !ProgramSensorTypes.IsPartSensor(node.Sensor)
             || Array.IndexOf(PartSensorFamily(node.Sensor) ?? [node.Sensor], sensor) < 0)
             return false;
 
@@ -99,7 +99,7 @@ internal sealed partial class MissionStudioSceneController
         Clear(target);
         // The picker is hidden and the source returned unchanged unless it is a part sensor with a
         // family.
-        target.Visible = source.Kind == ProgramExpressionKind.PartSensorValue && PartSensorFamily(source.Sensor) != null;
+        target.Visible = source.Kind == ProgramExpressionKind.Sensor && PartSensorFamily(source.Sensor) != null;
         if (!target.Visible) return source;
         // A preferred state from outside the source's family is ignored rather than forced.
         if (preferred is { } choice && Array.IndexOf(PartSensorFamily(source.Sensor)!, choice) >= 0)
@@ -127,7 +127,7 @@ internal sealed partial class MissionStudioSceneController
         if (_validationMessage is null) return;
         List<DraftProblem> problems = DraftProblems();
         UiModal modal = UiModal.Open(_host, Loc.P(problems.Count, "{0} PROBLEM", "{0} PROBLEMS"),
-            480f, startScrolled: true);
+            480f);
         modal.CloseOnBackdropTap = true;
         foreach (DraftProblem problem in problems)
             modal.Content.AddChild(IssueListRows.Card(problem.Message, true,
@@ -135,7 +135,7 @@ internal sealed partial class MissionStudioSceneController
                 Loc.T("Show in the program")));
         modal.Content.AddChild(UiKit.BodyLabel(Loc.T("You can keep editing. Done and Save need these fixed first."),
             11, AppTheme.TextSecondary));
-        modal.AddAction(Loc.T("CLOSE"), modal.Close, confirm: true);
+        modal.AddAction(Loc.T("CLOSE"), modal.Close, primary: true);
     }
 
     private void OnValidationLabelInput(InputEvent inputEvent)
@@ -198,9 +198,9 @@ internal sealed partial class MissionStudioSceneController
         {
             DraftBlock block = blocks[index];
             if (LintProblem(block) is { } lint) add(lint, block.Id, canvas);
-            // RunningCheck and ConsoleGesture blocks get only the lint check, never the local
-            // probe.
-            if (probe && block.Kind is not ProgramBlockKind.RunningCheck and not ProgramBlockKind.ConsoleGesture &&
+            // Break and Continue blocks get only the lint check, never the local
+            // probe: alone they sit outside the loop they need.
+            if (probe && block.Kind is not ProgramBlockKind.BreakLoop and not ProgramBlockKind.ContinueLoop &&
                 LocalItemError(block) is { } localError) add(localError, block.Id, canvas);
             // Nested bodies report under the top-level canvas, because locating a problem switches
             // canvases, not nested bodies.
@@ -302,7 +302,7 @@ internal sealed partial class MissionStudioSceneController
     /// <summary>The SAS block's two bearing slots, read back as written; a zero-degree constant while they are not set.</summary>
     private static ProgramExpression SasValue(DraftBlock block, int index) =>
         block.Arguments.Count == 2 ? block.Arguments[index]
-            : ProgramExpression.Constant($"{block.Id}-sas-{index}", 0d, ProgramUnit.Degrees);
+            : ProgramExpression.Constant($"{block.Id}-sas-{index}", 0d, ProgramUnit.Radians);
 
     /// <summary>
     /// With unset slots the other bearing is written as a zero-degree constant, so the block always
@@ -341,12 +341,12 @@ internal sealed partial class MissionStudioSceneController
             string name = index == 0 ? Loc.T("ANGLE OFFSET (DEG)") : Loc.T("NOSE CALIBRATION (DEG)");
             // Only a constant is edited inline. Any other expression shows its summary and is
             // changed through EDIT EXPRESSION.
-            if (value.Kind == ProgramExpressionKind.Constant)
-                AddNumberField(target, name, ToDisplayValue(value.Number, ProgramUnit.Degrees),
+            if (value.Kind == ProgramExpressionKind.Number)
+                AddNumberField(target, name, ToDisplayValue(value.Number, ProgramUnit.Radians),
                     degrees => SetSasValue(block, index,
-                        ProgramExpression.Constant(NextId("expression"), FromDisplayValue(degrees, ProgramUnit.Degrees), ProgramUnit.Degrees)),
-                    -1e12, 1e12, ProgramUnitSuffix(ProgramUnit.Degrees), DefaultArrowStep,
-                    ProgramType.Number(ProgramUnit.Degrees));
+                        ProgramExpression.Constant(NextId("expression"), FromDisplayValue(degrees, ProgramUnit.Radians), ProgramUnit.Radians)),
+                    -1e12, 1e12, ProgramUnitSuffix(ProgramUnit.Radians), DefaultArrowStep,
+                    ProgramType.Number(ProgramUnit.Radians));
             else
             {
                 target.AddChild(InspectorCaption(name));
@@ -374,7 +374,7 @@ internal sealed partial class MissionStudioSceneController
         foreach (string formula in formulas)
         {
             if (filter.Length > 0 && !formula.Contains(filter, StringComparison.OrdinalIgnoreCase)) continue;
-            ProgramExpression? parsed = ProgramFormula.Parse(formula, contextNames: names, generateId: PreviewId).Expression;
+            ProgramExpression? parsed = ProgramFormula.Parse(formula, null, names, PreviewId).Expression;
             if (parsed is null) continue; // saved under a scope its operation no longer provides
             // The caption is added only once an entry survives the filter and parses, so an empty
             // section shows no heading.
@@ -410,8 +410,8 @@ internal sealed partial class MissionStudioSceneController
         string formula = ProgramFormula.Print(node, FormulaNames(owner));
         bool isSaved = saved.Contains(formula);
         AddExpressionAction(isSaved ? Loc.T("REMOVE FROM PALETTE") : Loc.T("SAVE TO PALETTE"), LucideIcons.Star,
-            () => ToggleSavedValue(formula),
-            description: isSaved ? Loc.T("Take this value out of MY VALUES in the palette")
+            () => ToggleSavedValue(formula), true,
+            tooltip: isSaved ? Loc.T("Take this value out of MY VALUES in the palette")
                 : Loc.T("Keep this value in MY VALUES in the palette, ready to drag into any program"));
     }
 
@@ -477,7 +477,7 @@ internal sealed partial class MissionStudioSceneController
         pad.AddThemeConstantOverride("margin_top", 0);
         // The bottom margin adds the safe-area inset so the blocks stay above the device's bottom
         // edge.
-        pad.AddThemeConstantOverride("margin_bottom", pad0 + UiSafeArea.InsetsPx().bottom);
+        pad.AddThemeConstantOverride("margin_bottom", pad0 + UiSafeArea.InsetsPx().Bottom);
         _host.GetNode<VBoxContainer>($"{TrayPath}/Pad/Tray")
             .AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4f)));
         _trayCategories.AddThemeConstantOverride("margin_left", 0);

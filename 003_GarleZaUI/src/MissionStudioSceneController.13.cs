@@ -147,6 +147,58 @@ internal sealed partial class MissionStudioSceneController
         ConvertValueReferences(original.Name, replacement.Name, false);
     }
 
+    /// <summary>
+    /// The reverse of ConvertParameter: the variable becomes a launch parameter with the same
+    /// value. A block that writes the variable (a set block, a loop counter, a stored result)
+    /// needs it to stay a variable, so the conversion is refused then.
+    /// </summary>
+    private void ConvertVariable(int index, ProgramVariable replacement)
+    {
+        var context = new VariableRepairCandidateContext { replacement = replacement, original = _variables[index] };
+        if (_parameters.Count >= FlightProgram.MaxParameters)
+        {
+            throw new ArgumentException(Loc.F("A program can have at most {0} parameters.", FlightProgram.MaxParameters));
+        }
+        if (_parameters.Exists(context.ProducesReplacementVariable))
+        {
+            throw new ArgumentException(Loc.F("A parameter named “{0}” already exists.", replacement.Name));
+        }
+        var writers = 0;
+        foreach (var evt in _events) VisitBlocks(evt.Blocks, block => writers += context.AffectsChangedBlock(block) ? 1 : 0);
+        foreach (var operation in ConversionOperations()) VisitBlocks(operation.Blocks, block => writers += context.AffectsChangedBlock(block) ? 1 : 0);
+        if (writers > 0)
+        {
+            throw new ArgumentException(Loc.F("“{0}” is written by a block. Set/change blocks, loop counters and stored results need a variable.", context.original.Name));
+        }
+        var parameter = ProgramValueConversion.ToParameter(replacement);
+        _variables.RemoveAt(index);
+        // The new parameter goes to the front of the parameter list, as ConvertParameter does for
+        // variables.
+        _parameters.Insert(0, parameter);
+        ConvertValueReferences(context.original.Name, replacement.Name, true);
+    }
+
+    /// <summary>
+    /// Every read of oldName of the converted kind becomes a read of newName of the other kind: in
+    /// the variables' initial values, the events' conditions and blocks, and the locals and blocks
+    /// of the operations a conversion reaches.
+    /// </summary>
+    private void ConvertValueReferences(string oldName, string newName, bool toParameter)
+    {
+        var context = new VariableRenderContext { oldName = oldName, newName = newName, toParameter = toParameter };
+        context.Rewrite(_variables);
+        foreach (var evt in _events)
+        {
+            evt.OriginalCondition = context.Rewrite(evt.OriginalCondition);
+            context.Visit(evt.Blocks);
+        }
+        foreach (var operation in ConversionOperations())
+        {
+            context.Rewrite(operation.Locals);
+            context.Visit(operation.Blocks);
+        }
+    }
+
     private int[] _expressionPath = [];
     private readonly List<ReporterBinding> _reporterBindings = [];
     /// The formula as last written into the field. A write moves the caret to the end, so the
@@ -362,7 +414,7 @@ internal sealed partial class MissionStudioSceneController
             {
                 Id = NextId("event"),
                 Label = "On launch",
-                Kind = ProgramEventKind.Launch,
+                Kind = ProgramEventKind.OnStart,
                 CanvasX = 180,
                 CanvasY = 120
             };

@@ -47,19 +47,19 @@ internal sealed partial class MissionStudioSceneController
         // Compact layouts get the check mark in place of the DONE text.
         if (compactTop) LucideIcons.ApplyTo(done, LucideIcons.Check);
         else done.Text = Loc.T("DONE");
-        EditorTopBarChrome.StyleBarTool(_undo, AppTheme.TextSecondary, fontSize: 19, height: 40.0f, flat: true);
-        EditorTopBarChrome.StyleBarTool(_redo, AppTheme.TextSecondary, fontSize: 19, height: 40.0f, flat: true);
-        EditorTopBarChrome.StyleBarTool(_zoomOut, AppTheme.TextSecondary, fontSize: 19, height: 40.0f, flat: true);
-        EditorTopBarChrome.StyleBarTool(_zoomIn, AppTheme.TextSecondary, fontSize: 19, height: 40.0f, flat: true);
+        EditorTopBarChrome.StyleBarTool(_undo, AppTheme.TextSecondary, fontSize: 19, side: 40.0f, applyFontColors: true);
+        EditorTopBarChrome.StyleBarTool(_redo, AppTheme.TextSecondary, fontSize: 19, side: 40.0f, applyFontColors: true);
+        EditorTopBarChrome.StyleBarTool(_zoomOut, AppTheme.TextSecondary, fontSize: 19, side: 40.0f, applyFontColors: true);
+        EditorTopBarChrome.StyleBarTool(_zoomIn, AppTheme.TextSecondary, fontSize: 19, side: 40.0f, applyFontColors: true);
         LucideIcons.ApplyTo(addEvent, LucideIcons.CalendarPlus);
-        EditorTopBarChrome.StyleBarTool(addEvent, AppTheme.TextPrimary, fontSize: 20, height: 40.0f, flat: true);
+        EditorTopBarChrome.StyleBarTool(addEvent, AppTheme.TextPrimary, fontSize: 20, side: 40.0f, applyFontColors: true);
         ColorRect zoomDivider = _host.GetNode<ColorRect>("RootMargin/Root/TopBarSlot/TopBar/Pad/Scroll/Header/ZoomGroupDivider");
         UiKit.ApplyDimRule(zoomDivider, 0.35f);
         zoomDivider.CustomMinimumSize = new Vector2(Math.Max(1.0f, AppTheme.S(1.0f)), AppTheme.S(22.0f));
         zoomDivider.SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter;
         zoomDivider.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         addEvent.TooltipText = Loc.T("Add event");
-        EditorTopBarChrome.StyleBarTool(save, AppTheme.TextSecondary, fontSize: 19, height: 40.0f, flat: true);
+        EditorTopBarChrome.StyleBarTool(save, AppTheme.TextSecondary, fontSize: 19, side: 40.0f, applyFontColors: true);
         StyleChatButton();
         EditorTopBarChrome.StyleBarPrimary(done);
         // The tooltip wording depends on whether the program was armed when the screen opened.
@@ -68,7 +68,7 @@ internal sealed partial class MissionStudioSceneController
         _validationLabel.AutowrapMode = TextServer.AutowrapMode.Off;
         _validationLabel.MouseFilter = Control.MouseFilterEnum.Pass;
         LucideIcons.ApplyTo(_validationButton, LucideIcons.Info);
-        EditorTopBarChrome.StyleBarTool(_validationButton, AppTheme.Red, fontSize: 19, height: 40.0f, flat: true);
+        EditorTopBarChrome.StyleBarTool(_validationButton, AppTheme.Red, fontSize: 19, side: 40.0f, applyFontColors: true);
         _validationButton.TooltipText = Loc.T("Show what the program still needs");
         RefreshValidationLabel();
         UiKit.ApplyTextButton(_zoomLabel, AppTheme.TextSecondary);
@@ -133,8 +133,8 @@ internal sealed partial class MissionStudioSceneController
         {
             LucideIcons.ApplyTo(_mobileBlocks, LucideIcons.Puzzle);
             LucideIcons.ApplyTo(_mobileInspector, LucideIcons.Pencil);
-            EditorTopBarChrome.StyleBarTool(_mobileBlocks, AppTheme.TextSecondary, fontSize: 19, height: 40.0f, flat: true);
-            EditorTopBarChrome.StyleBarTool(_mobileInspector, AppTheme.TextSecondary, fontSize: 19, height: 40.0f, flat: true);
+            EditorTopBarChrome.StyleBarTool(_mobileBlocks, AppTheme.TextSecondary, fontSize: 19, side: 40.0f, applyFontColors: true);
+            EditorTopBarChrome.StyleBarTool(_mobileInspector, AppTheme.TextSecondary, fontSize: 19, side: 40.0f, applyFontColors: true);
             _mobileBlocks.TooltipText = Loc.T("Add a block");
             _mobileInspector.TooltipText = Loc.T("Inspect selected item");
         }
@@ -278,7 +278,7 @@ internal sealed partial class MissionStudioSceneController
     private void SeparateOverlappingStacks()
     {
         string? beforeRepair = null;
-        try { beforeRepair = DraftSignature(preserveOriginal: false); }
+        try { beforeRepair = DraftSignature(validateCraft: false); }
         catch (ArgumentException) { }
         // If the signature cannot be built, beforeRepair stays null. The draft then counts as
         // clean only when the stored baseline is also null.
@@ -313,7 +313,7 @@ internal sealed partial class MissionStudioSceneController
         // edited draft keeps its old baseline and stays edited.
         if (!moved || !wasClean) return;
         // If the signature throws here, the previous baseline is kept.
-        try { _initialDraftSignature = DraftSignature(preserveOriginal: false); }
+        try { _initialDraftSignature = DraftSignature(validateCraft: false); }
         catch (ArgumentException) { }
     }
 

@@ -43,7 +43,7 @@ internal sealed partial class MissionStudioSceneController
             Alignment = BoxContainer.AlignmentMode.Center
         };
         row.AddChild(content);
-        card.DragData = () => BeginProgramDrag(evt, siblings, block, TopDragPreview(block, card), card);
+        card.DragData = () => BeginBlockDrag(card, evt, block);
         card.DragEnded = EndProgramDrag;
         card.PreviewText = BlockTitle(block);
         card.Clicked = () => SelectBlockWithoutRebuilding(evt, block);
@@ -58,16 +58,16 @@ internal sealed partial class MissionStudioSceneController
         // for inline edits.
         content.AddChild(BuildProgramStatement(block,
             () => SelectBlockWithoutRebuilding(evt, block),
-            () => SelectBlockWithoutProgramRefresh(evt, block)));
+            () => SelectBlockWithoutRebuilding(evt, block)));
         shellRows.AddChild(row);
         if (ProgramBlock.HoldsBlocks(block.Kind))
         {
             // Only an If block that keeps its else branch gets the THEN caption, the ELSE band and
             // a second mouth. An If with NoElse renders like any single-mouth block.
-            var connectedBranch = block.Kind == ProgramBlockKind.IfCondition && !block.NoElse;
+            var connectedBranch = block.Kind == ProgramBlockKind.If && !block.NoElse;
             if (connectedBranch)
                 content.AddChild(BranchCaption(Loc.T("THEN"), card.Tint));
-            if (block.Kind == ProgramBlockKind.GuidanceTask)
+            if (block.Kind == ProgramBlockKind.Guidance)
                 shellRows.AddChild(BuildBranchBand(Loc.T("IF IT FAILS"), card.Tint, 24f));
             shellRows.AddChild(BuildProgramMouth(evt, block.Body, depth + 1, card.Tint, card, out var firstMouth));
             if (connectedBranch)
@@ -81,7 +81,7 @@ internal sealed partial class MissionStudioSceneController
             {
                 card.Mouths = [firstMouth];
             }
-            if (block.Kind == ProgramBlockKind.TurnOffProcessor)
+            if (block.Kind == ProgramBlockKind.Disabled)
             {
                 // The body of a turn-off block is drawn at half opacity.
                 firstMouth.Modulate = Colors.White with { A = 0.5f };
@@ -104,7 +104,7 @@ internal sealed partial class MissionStudioSceneController
         line.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4f)));
         switch (block.Kind)
         {
-            case ProgramBlockKind.FlightAction:
+            case ProgramBlockKind.Action:
                 // Grouped flight actions are checked first, so they take precedence over every
                 // specific action branch below.
                 if (FlightActionGroup(block.Action) != null)
@@ -112,19 +112,19 @@ internal sealed partial class MissionStudioSceneController
                 else if (block.Action == ActionKind.SetThrottle)
                 {
                     AddProgramWords(line, Loc.T("set throttle to"));
-                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Percent), selectForInlineEdit, editableLiteral: true);
+                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Fraction), selectForInlineEdit);
                 }
                 else if (block.Action == ActionKind.HoldPitch)
                 {
                     AddProgramWords(line, Loc.T("hold pitch"));
-                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Degrees), selectForInlineEdit, editableLiteral: true);
+                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Radians), selectForInlineEdit);
                 }
-                else if (block.Action == ActionKind.SetTimeWarp)
+                else if (block.Action == ActionKind.SetWarpIndex)
                 {
                     AddProgramWords(line, Loc.T("set time warp to level"));
-                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Count), selectForInlineEdit, editableLiteral: true);
+                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Scalar), selectForInlineEdit);
                 }
-                else if (block.Action == ActionKind.SetSas)
+                else if (block.Action == ActionKind.SetSasMode)
                 {
                     AddProgramWords(line, Loc.T("set SAS to"));
                     AddProgramSocket(line, SasModeName(block.SasMode).ToLowerInvariant(), block, select);
@@ -141,7 +141,7 @@ internal sealed partial class MissionStudioSceneController
                 else if (block.Action == ActionKind.SetSasAscentAltitude)
                 {
                     AddProgramWords(line, Loc.T("set SAS ascent altitude to"));
-                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Meters), selectForInlineEdit, editableLiteral: true);
+                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Metres), selectForInlineEdit);
                 }
                 else if (block.Action == ActionKind.PlaySound)
                 {
@@ -153,7 +153,7 @@ internal sealed partial class MissionStudioSceneController
                     AddProgramWords(line, Loc.T("set target"));
                     // TargetMode 0 reads as rocket and 1 as body. Any other value reads as none.
                     AddProgramSocket(line, TargetMode(block) switch { 0 => Loc.T("rocket"), 1 => Loc.T("body"), _ => Loc.T("none") }, block, select);
-                    if (block.Action == ActionKind.SetTargetBody)
+                    if (block.Action == ActionKind.SetNavTarget)
                     {
                         AddProgramSocket(line, string.IsNullOrWhiteSpace(block.BodyId) ? Loc.T("choose body") : BodyDisplayName(block.BodyId), block, select);
                     }
@@ -162,7 +162,7 @@ internal sealed partial class MissionStudioSceneController
                         AddProgramSocket(line, TargetChoiceLabel(block.Target).ToLowerInvariant(), block, select);
                         // Only a named map target adds a free-text name, limited to 80 characters
                         // of display-safe text. An empty name is accepted.
-                        if (block.Target == ProgramTargetChoice.NamedMapTarget)
+                        if (block.Target == ProgramTargetChoice.Named)
                         {
                             AddInlineTextSocket(line, block.TargetName ?? "", block, selectForInlineEdit, value => block.TargetName = value, 80,
                                 value => string.IsNullOrEmpty(value) || FlightProgram.IsSafeDisplayText(value, 80));
@@ -180,7 +180,7 @@ internal sealed partial class MissionStudioSceneController
                 else if (ProgramActionTypes.IsLatchedAxis(block.Action))
                 {
                     AddProgramWords(line, Loc.F("{0} to", PartCommandLabel(block.Action).ToLowerInvariant()));
-                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Count), selectForInlineEdit, editableLiteral: true);
+                    AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Scalar), selectForInlineEdit);
                 }
                 else
                 {
@@ -188,7 +188,7 @@ internal sealed partial class MissionStudioSceneController
                     // It adds a value socket only when the action declares a value type.
                     AddProgramWords(line, SplitPascal(block.Action.ToString()).ToLowerInvariant());
                     if (ProgramActionTypes.ValueType(block.Action) is { } valueType)
-                        AddExpressionValueSocket(line, block, valueType, selectForInlineEdit, editableLiteral: true);
+                        AddExpressionValueSocket(line, block, valueType, selectForInlineEdit);
                 }
                 break;
             case ProgramBlockKind.WaitSeconds:
@@ -200,21 +200,21 @@ internal sealed partial class MissionStudioSceneController
                 AddProgramWords(line, Loc.T("wait until"));
                 AddConditionSocket(line, block, selectForInlineEdit);
                 break;
-            case ProgramBlockKind.IfCondition:
+            case ProgramBlockKind.If:
                 AddProgramWords(line, Loc.T("if"));
                 AddConditionSocket(line, block, selectForInlineEdit);
                 break;
-            case ProgramBlockKind.WhileCondition:
+            case ProgramBlockKind.While:
                 AddProgramWords(line, Loc.T("while"));
                 AddConditionSocket(line, block, selectForInlineEdit);
                 break;
-            case ProgramBlockKind.VerboseWhenCondition:
+            case ProgramBlockKind.Verbose:
                 AddProgramWords(line, Loc.T("verbose when"));
                 AddConditionSocket(line, block, selectForInlineEdit);
                 break;
-            case ProgramBlockKind.RepeatCount:
+            case ProgramBlockKind.Repeat:
                 AddProgramWords(line, Loc.T("repeat"));
-                AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Count), selectForInlineEdit, true, true);
+                AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Scalar), selectForInlineEdit, true, true);
                 AddProgramWords(line, Loc.T("times"));
                 if (block.OriginalSecondaryValue is { Name: { } indexName })
                 {
@@ -222,16 +222,16 @@ internal sealed partial class MissionStudioSceneController
                     AddProgramSocket(line, indexName, block, select);
                 }
                 break;
-            case ProgramBlockKind.VariableAssignment:
+            case ProgramBlockKind.SetVariable:
                 AddProgramWords(line, block.ChangeVariable ? Loc.T("change") : Loc.T("set"));
                 AddProgramSocket(line, block.Name ?? Loc.T("variable"), block, select, VariableNameDropSocket(block),
                     Loc.T("Select block to pick the variable · drag a variable onto it"));
                 AddProgramWords(line, block.ChangeVariable ? Loc.T("by") : Loc.T("to"));
-                AddExpressionValueSocket(line, block, VariableTypeOf(block.Name) ?? ProgramType.Number(ProgramUnit.Count), selectForInlineEdit, editableLiteral: true);
+                AddExpressionValueSocket(line, block, VariableTypeOf(block.Name) ?? ProgramType.Number(ProgramUnit.Scalar), selectForInlineEdit);
                 break;
-            case ProgramBlockKind.SendLocalMessage:
-            case ProgramBlockKind.SendPartMessage:
-            case ProgramBlockKind.SendCraftMessage:
+            case ProgramBlockKind.SendMessage:
+            case ProgramBlockKind.BroadcastMessage:
+            case ProgramBlockKind.SendTargetMessage:
                 AddProgramWords(line, Loc.T("send message to"));
                 AddProgramSocket(line, MessageDestination(block.Kind).ToLowerInvariant(), block, select);
                 // A message name may be empty or must be an identifier, at most 80 characters. A
@@ -239,11 +239,11 @@ internal sealed partial class MissionStudioSceneController
                 AddInlineTextSocket(line, block.Message ?? Loc.T("signal"), block, selectForInlineEdit,
                     value => block.Message = value, 80, value => string.IsNullOrEmpty(value) || FlightProgram.IsIdentifier(value));
                 AddProgramWords(line, Loc.T("with"));
-                AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Count), selectForInlineEdit, editableLiteral: true);
+                AddExpressionValueSocket(line, block, ProgramType.Number(ProgramUnit.Scalar), selectForInlineEdit);
                 break;
-            case ProgramBlockKind.GuidanceTask:
+            case ProgramBlockKind.Guidance:
                 AddProgramWords(line, GuidanceLabel(block));
-                if (block.GuidanceKind == GuidanceTaskKind.Voyage)
+                if (block.GuidanceKind == GuidanceTaskKind.AutoVoyage)
                     AddProgramSocket(line, block.GuidanceVoyageToCraft ? Loc.T("target craft") :
                         VoyageDestination(block) is { } destination ? BodyDisplayName(destination) : Loc.T("choose destination"), block, select);
                 else if (IsFixedDeltaVBurn(block))
@@ -266,12 +266,12 @@ internal sealed partial class MissionStudioSceneController
                 if ((block.EditedValue ?? (block.ValueDirty ? null : block.OriginalValue)) is { } value)
                     AddExpressionChips(line, ValueSlot(block), value, selectForInlineEdit);
                 break;
-            case ProgramBlockKind.DisplayStatus:
-            case ProgramBlockKind.DisplayResult:
-            case ProgramBlockKind.DisplayFailure:
+            case ProgramBlockKind.ShowValue:
+            case ProgramBlockKind.ShowGauge:
+            case ProgramBlockKind.ClearDisplays:
                 AddDisplayBlockRow(line, block, selectForInlineEdit);
                 break;
-            case ProgramBlockKind.SetButtonTitle:
+            case ProgramBlockKind.SetButtonText:
             case ProgramBlockKind.SetButtonColor:
                 AddProgramWords(line, Loc.T("set button"));
                 AddProgramSocket(line, block.Name ?? Loc.T("choose button"), block, select);
@@ -282,7 +282,7 @@ internal sealed partial class MissionStudioSceneController
                 AddProgramSocket(line, block.Kind == ProgramBlockKind.SetButtonColor ? block.Color.ToString().ToLowerInvariant() :
                     block.Message is "" ? Loc.T("blank") : block.Message ?? Loc.T("original label"), block, select);
                 break;
-            case ProgramBlockKind.PromptNumber:
+            case ProgramBlockKind.AskPlayer:
                 AddProgramWords(line, Loc.T("ask player for"));
                 AddProgramSocket(line, block.Name ?? Loc.T("value"), block, select);
                 // The prompt text socket appears only when a nonblank message already exists.
@@ -290,7 +290,7 @@ internal sealed partial class MissionStudioSceneController
                     AddInlineTextSocket(line, block.Message, block, selectForInlineEdit, value => block.Message = value, 120,
                         value => string.IsNullOrEmpty(value) || FlightProgram.IsSafeDisplayText(value, 120));
                 break;
-            case ProgramBlockKind.TurnOffProcessor:
+            case ProgramBlockKind.Disabled:
                 AddProgramWords(line, Loc.T("turned off"));
                 AddInlineTextSocket(line, block.Message ?? "", block, selectForInlineEdit, value => block.Message = value, 256,
                     value => string.IsNullOrEmpty(value) || FlightProgram.IsSafeDisplayText(value, 256));
@@ -306,7 +306,7 @@ internal sealed partial class MissionStudioSceneController
                 AddInlineTextSocket(line, block.Message ?? Loc.T("message"), block, selectForInlineEdit, value => block.Message = value, 256,
                     value => string.IsNullOrEmpty(value) || FlightProgram.IsSafeDisplayText(value, 256));
                 break;
-            case ProgramBlockKind.CallUserOp:
+            case ProgramBlockKind.CallOperation:
                 AddProgramWords(line, Loc.F("call {0}", block.Name));
                 var userOperation = _operations.Find(op => op.Name == block.Name);
                 // Arguments are paired with parameters up to the shorter list. An operation not
@@ -323,10 +323,10 @@ internal sealed partial class MissionStudioSceneController
                     AddProgramSocket(line, resultName, block, select);
                 }
                 break;
-            case ProgramBlockKind.ExitUserOp:
+            case ProgramBlockKind.BreakLoop:
                 AddProgramWords(line, Loc.T("exit loop"));
                 break;
-            case ProgramBlockKind.ContinueUserOp:
+            case ProgramBlockKind.ContinueLoop:
                 AddProgramWords(line, Loc.T("next loop pass"));
                 break;
             case ProgramBlockKind.Return:
@@ -334,7 +334,7 @@ internal sealed partial class MissionStudioSceneController
                 // The value socket appears only when the return carries a value. Its type comes
                 // from the operation being edited, falling back to a plain count.
                 if (CurrentBlockValue(block) != null)
-                    AddExpressionValueSocket(line, block, _editingOperation?.ReturnType ?? ProgramType.Number(ProgramUnit.Count), selectForInlineEdit, editableLiteral: true);
+                    AddExpressionValueSocket(line, block, _editingOperation?.ReturnType ?? ProgramType.Number(ProgramUnit.Scalar), selectForInlineEdit);
                 break;
             default:
                 AddProgramWords(line, BlockTitle(block).ToLowerInvariant());

@@ -20,7 +20,7 @@ internal sealed partial class MissionStudioSceneController
         bool integerOnly = false)
     {
         var value = CurrentBlockValue(block);
-        if (expected.Kind == ProgramValueKind.Boolean && (value is null || value.Kind == ProgramExpressionKind.Flag))
+        if (expected.Kind == ProgramValueKind.Boolean && (value is null || value.Kind == ProgramExpressionKind.Boolean))
         {
             // With no Flag expression, any non-zero Number reads as true.
             bool active = value?.Boolean ?? block.Number != 0d;
@@ -43,44 +43,44 @@ internal sealed partial class MissionStudioSceneController
             row.AddChild(socket);
             return;
         }
-        if (expected.Kind == ProgramValueKind.Number && (value is null || value.Kind == ProgramExpressionKind.Constant))
+        if (expected.Kind == ProgramValueKind.Number && (value is null || value.Kind == ProgramExpressionKind.Number))
         {
             // For degree actions in rotor units, block.Number already holds the display value,
             // because SetInlineLiteral stores it that way, so it must not be converted again.
-            double displayValue = value?.Kind == ProgramExpressionKind.Constant
+            double displayValue = value?.Kind == ProgramExpressionKind.Number
                 ? ToDisplayValue(value.Number, expected.Unit)
-                : IsDegreeAction(block.Action) && expected.Unit == ProgramUnit.Rotors
+                : IsDegreeAction(block.Action) && expected.Unit == ProgramUnit.Radians
                     ? block.Number
                     : ToDisplayValue(block.Number, expected.Unit);
             // These are the fallback bounds when the type declares no range.
             double minimum = -1e12, maximum = 1e12;
             var range = default(ProgramTypeConstraints.NumberRange);
-            if (ProgramTypeConstraints.TryGetNumberRange(expected, ref range))
+            if (ProgramTypeConstraints.TryGetNumberRange(expected, out range))
             {
                 minimum = ToDisplayValue(range.Minimum, expected.Unit);
                 maximum = ToDisplayValue(range.Maximum, expected.Unit);
             }
             // The per-block limits below only tighten the range and never widen a declared one.
-            if (block.Kind == ProgramBlockKind.Wait) minimum = Math.Max(minimum, 0d);
+            if (block.Kind == ProgramBlockKind.WaitSeconds) minimum = Math.Max(minimum, 0d);
             // Repeat counts are whole numbers from 1 to 512.
-            if (block.Kind == ProgramBlockKind.RepeatTimes)
+            if (block.Kind == ProgramBlockKind.Repeat)
             {
                 minimum = Math.Max(minimum, 1d);
                 maximum = Math.Min(maximum, 512d);
                 integerOnly = true;
             }
-            if (block.Kind == ProgramBlockKind.ActionHost && block.Action == ActionKind.SetTimeWarp)
+            if (block.Kind == ProgramBlockKind.Action && block.Action == ActionKind.SetWarpIndex)
             {
                 minimum = Math.Max(minimum, -4d);
                 maximum = Math.Min(maximum, TimeWarp.DefaultLastLevelIndex);
                 integerOnly = true;
             }
-            if (block.Kind == ProgramBlockKind.ActionHost && ProgramActionTypes.IsLatchedAxis(block.Action))
+            if (block.Kind == ProgramBlockKind.Action && ProgramActionTypes.IsLatchedAxis(block.Action))
             {
                 minimum = Math.Max(minimum, -1d);
                 maximum = Math.Min(maximum, 1d);
             }
-            if (block.Kind == ProgramBlockKind.ActionHost && block.Action == ActionKind.SetHoverTargetAltitude)
+            if (block.Kind == ProgramBlockKind.Action && block.Action == ActionKind.SetSasAscentAltitude)
             {
                 minimum = Math.Max(minimum, 0d);
             }
@@ -326,7 +326,7 @@ internal sealed partial class MissionStudioSceneController
         value = ProgramTypeConstraints.ClampLiteral(expected, value);
         // Degree actions keep the typed display value in Number to match the read in
         // AddExpressionValueSocket, while EditedValue always gets the converted, clamped value.
-        block.Number = IsDegreeAction(block.Action) && expected.Unit == ProgramUnit.Rotors ? displayValue : value;
+        block.Number = IsDegreeAction(block.Action) && expected.Unit == ProgramUnit.Radians ? displayValue : value;
         block.ValueDirty = false;
         block.EditedValue = ProgramExpression.Constant(InlineExpressionId(block), value, expected.Unit);
         RefreshExpressionBar();
@@ -363,13 +363,13 @@ internal sealed partial class MissionStudioSceneController
     /// <summary>The value a program block produces — a block with no value yields none, whatever its placeholder fields hold.</summary>
     private ProgramType? ProgramBlockValueType(DraftBlock block) => block.Kind switch
     {
-        ProgramBlockKind.ActionHost => ProgramActionTypes.ValueType(block.Action),
-        ProgramBlockKind.Wait => ProgramType.Number(ProgramUnit.Seconds),
-        ProgramBlockKind.RepeatTimes => ProgramType.Number(ProgramUnit.Number),
-        ProgramBlockKind.Variable when VariableTypeOf(block.Name) is { } variable => variable,
-        ProgramBlockKind.CallOperation => _editingOperation?.ReturnType,
-        ProgramBlockKind.TelemetryValue or ProgramBlockKind.MultipleTelemetry or ProgramBlockKind.Text =>
-            ProgramType.Number(ProgramUnit.Number),
+        ProgramBlockKind.Action => ProgramActionTypes.ValueType(block.Action),
+        ProgramBlockKind.WaitSeconds => ProgramType.Number(ProgramUnit.Seconds),
+        ProgramBlockKind.Repeat => ProgramType.Number(ProgramUnit.Scalar),
+        ProgramBlockKind.SetVariable when VariableTypeOf(block.Name) is { } variable => variable,
+        ProgramBlockKind.Return => _editingOperation?.ReturnType,
+        ProgramBlockKind.SendMessage or ProgramBlockKind.BroadcastMessage or ProgramBlockKind.SendTargetMessage =>
+            ProgramType.Number(ProgramUnit.Scalar),
         _ => null,
     };
 

@@ -28,18 +28,18 @@ internal sealed partial class MissionStudioSceneController
         // These two kinds add their own longer info label below, so the generic hint is left out.
         switch (evt.Kind)
         {
-            case ProgramEventKind.ButtonPressed:
-            case ProgramEventKind.HotkeyPressed:
+            case ProgramEventKind.OnPlayerSignal:
+            case ProgramEventKind.OnPlayerKey:
                 break;
             default:
                 target.AddChild(InspectorHint(ProgramHelp.Event(evt.Kind)));
                 break;
         }
-        if (evt.Kind == ProgramEventKind.SignalReceived)
+        if (evt.Kind == ProgramEventKind.OnMessage)
         {
             target.AddChild(NewEdit(evt.Message ?? "signal", value => evt.Message = value, true));
         }
-        if (evt.Kind == ProgramEventKind.ButtonPressed)
+        if (evt.Kind == ProgramEventKind.OnPlayerSignal)
         {
             target.AddChild(InspectorCaption(Loc.T("BUTTON NAME")));
             // Trimming makes "Go " and "Go" one button. A name that trims to empty joins the
@@ -51,15 +51,15 @@ internal sealed partial class MissionStudioSceneController
             buttonInfo.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             target.AddChild(buttonInfo);
         }
-        if (evt.Kind == ProgramEventKind.HotkeyPressed)
+        if (evt.Kind == ProgramEventKind.OnPlayerKey)
         {
             AddHotkeyInspector(target, evt);
         }
-        if (evt.Kind == ProgramEventKind.Condition)
+        if (evt.Kind == ProgramEventKind.When)
         {
             AddConditionInspector(target, evt);
         }
-        if (evt.Kind == ProgramEventKind.StageSeparated || evt.Kind == ProgramEventKind.PartDestroyed)
+        if (evt.Kind == ProgramEventKind.OnSeparation || evt.Kind == ProgramEventKind.OnSeparationBlocked)
         {
             AddOptionalRolePicker(target, Loc.T("SEPARATOR ROLE"), evt.Role,
                 value => evt.Role = value, Loc.T("Any separator"));
@@ -169,7 +169,7 @@ internal sealed partial class MissionStudioSceneController
             // Null names are skipped and duplicates are collapsed, so events sharing a name give
             // one entry, in order of first appearance. An empty name is kept and stands for the
             // shared color-only button.
-            if (candidate.Kind == ProgramEventKind.ButtonPressed
+            if (candidate.Kind == ProgramEventKind.OnPlayerSignal
                 && candidate.Message != null
                 && !names.Contains(candidate.Message))
             {

@@ -54,10 +54,10 @@ internal sealed partial class MissionStudioSceneController
                 // Math.Max turns that into 0, so the first command shows as selected. The caption
                 // switches to the flight group's label when the action belongs to a flight action
                 // group.
-                target.AddChild(Picker(FlightActionGroup(block.Action) == null ? Loc.T("COMMAND") : FlightGroupLabel(block.Action).ToUpperInvariant(), VesselCommandNames(vesselCommands, FlightActionGroup(block.Action) != null), Math.Max(0, vesselCommands.IndexOf(block.Action)), i => ApplyVesselCommand(block, vesselCommands[i]), VesselCommandHelps(vesselCommands)));
+                target.AddChild(Picker(FlightActionGroup(block.Action) == null ? Loc.T("COMMAND") : FlightGroupLabel(block.Action).ToUpperInvariant(), VesselCommandNames(vesselCommands, FlightActionGroup(block.Action) != null), Math.Max(0, vesselCommands.IndexOf(block.Action)), i => { ChangeFlightAction(block, vesselCommands[i]); RebuildAll(); RefreshDetachedInspector(target); }, VesselCommandHelps(vesselCommands)));
                 // Latched axes get their part-command description further down and SAS gets its
                 // mode hint, so the generic description is skipped for both.
-                if (!ProgramActionTypes.IsLatchedAxis(block.Action) && block.Action != ActionKind.SetSas) target.AddChild(InspectorHint(BlockDescription(ProgramBlockKind.Action, block.Action)));
+                if (!ProgramActionTypes.IsLatchedAxis(block.Action) && block.Action != ActionKind.SetSasMode) target.AddChild(InspectorHint(BlockDescription(ProgramBlockKind.Action, block.Action)));
                 valueSlot = ProgramActionTypes.ValueType(block.Action);
                 // The stored number is normalised every time the inspector is built. Degree
                 // actions keep their value, latched axes are clamped to [-1, 1] (3 becomes 1), and
@@ -68,107 +68,107 @@ internal sealed partial class MissionStudioSceneController
                 // TimeWarp.DefaultLastLevelIndex, the staging row starts at 1, ascent altitude
                 // runs from 0 to 1e12, latched axes run from -1 to 1, and the rest span ±1e12.
                 // Staging and warp step by whole units.
-                if (valueSlot.HasValue && !HasCompoundValue(block)) AddNumberField(target, block.Action == ActionKind.SetThrottle ? Loc.T("THROTTLE (0–1 · 1 = 100%)") : block.Action == ActionKind.SetPitch ? Loc.T("PITCH (DEG · 0 UP · + RIGHT)") : block.Action == ActionKind.SetNavballOffset ? Loc.T("PROGRADE OFFSET (DEG · + CLOCKWISE)") : block.Action == ActionKind.ActivateStage ? Loc.T("STAGING ROW (1 = FIRST)") : block.Action == ActionKind.SetRotation ? Loc.T("ROTATION (-1 LEFT · 0 RELEASE · 1 RIGHT)") : block.Action == ActionKind.SetRcsRotation ? Loc.T("RCS ROTATE (-1 LEFT · 0 RELEASE · 1 RIGHT)") : block.Action == ActionKind.SetDrive ? Loc.T("DRIVE (-1 REVERSE · 0 RELEASE · 1 FORWARD)") : block.Action == ActionKind.SetRcsMove ? Loc.T("RCS FORWARD (-1 BACK · 0 RELEASE · 1 FORWARD)") : block.Action == ActionKind.SetRcsStrafe ? Loc.T("RCS RIGHT (-1 LEFT · 0 RELEASE · 1 RIGHT)") : block.Action == ActionKind.StartAscent ? Loc.T("ASCENT ALTITUDE (M · 0 = AUTO)") : Loc.T("WARP LEVEL (-4 PAUSE · 0 = 1× · 3 = 10×)"), block.Number, v => ApplyAction(block, v), block.Action == ActionKind.SetTimeWarp ? -4 : block.Action == ActionKind.ActivateStage ? 1 : block.Action == ActionKind.StartAscent ? 0 : latchedAxis ? -1 : -1e12, block.Action == ActionKind.SetTimeWarp ? TimeWarp.DefaultLastLevelIndex : block.Action == ActionKind.StartAscent ? 1e12 : latchedAxis ? 1 : 1e12, "", block.Action is ActionKind.ActivateStage or ActionKind.SetTimeWarp ? 1 : DefaultArrowStep, valueSlot.Value);
+                if (valueSlot.HasValue && !HasCompoundValue(block)) AddNumberField(target, block.Action == ActionKind.SetThrottle ? Loc.T("THROTTLE (0–1 · 1 = 100%)") : block.Action == ActionKind.HoldPitch ? Loc.T("PITCH (DEG · 0 UP · + RIGHT)") : block.Action == ActionKind.HoldPitchFromPrograde ? Loc.T("PROGRADE OFFSET (DEG · + CLOCKWISE)") : block.Action == ActionKind.StageRow ? Loc.T("STAGING ROW (1 = FIRST)") : block.Action == ActionKind.SetRotation ? Loc.T("ROTATION (-1 LEFT · 0 RELEASE · 1 RIGHT)") : block.Action == ActionKind.SetRcsYaw ? Loc.T("RCS ROTATE (-1 LEFT · 0 RELEASE · 1 RIGHT)") : block.Action == ActionKind.SetWheelDrive ? Loc.T("DRIVE (-1 REVERSE · 0 RELEASE · 1 FORWARD)") : block.Action == ActionKind.SetRcsForward ? Loc.T("RCS FORWARD (-1 BACK · 0 RELEASE · 1 FORWARD)") : block.Action == ActionKind.SetRcsRight ? Loc.T("RCS RIGHT (-1 LEFT · 0 RELEASE · 1 RIGHT)") : block.Action == ActionKind.SetSasAscentAltitude ? Loc.T("ASCENT ALTITUDE (M · 0 = AUTO)") : Loc.T("WARP LEVEL (-4 PAUSE · 0 = 1× · 3 = 10×)"), block.Number, v => SetInlineLiteral(block, valueSlot.Value, v, block.Action is ActionKind.StageRow or ActionKind.SetWarpIndex), block.Action == ActionKind.SetWarpIndex ? -4 : block.Action == ActionKind.StageRow ? 1 : block.Action == ActionKind.SetSasAscentAltitude ? 0 : latchedAxis ? -1 : -1e12, block.Action == ActionKind.SetWarpIndex ? TimeWarp.DefaultLastLevelIndex : block.Action == ActionKind.SetSasAscentAltitude ? 1e12 : latchedAxis ? 1 : 1e12, "", block.Action is ActionKind.StageRow or ActionKind.SetWarpIndex ? 1 : DefaultArrowStep, valueSlot.Value);
                 if (latchedAxis) target.AddChild(UiKit.BodyLabel(PartCommandDescription(block.Action), 11, AppTheme.TextSecondary));
                 // The expression socket is added even when a compound value hides the plain number
                 // field.
                 if (valueSlot.HasValue) AddExpressionSocket(target, block, valueSlot.Value);
-                if (block.Action == ActionKind.SetSas)
+                if (block.Action == ActionKind.SetSasMode)
                 {
                     Label sasHint = InspectorHint(ProgramHelp.SasMode(block.SasMode));
-                    // The picker index is cast straight to SasMode, so SasModeNames must list the
+                    // The picker index is cast straight to SasHoldMode, so SasModeNames must list the
                     // modes in enum order. The hint label is updated in place rather than by
                     // rebuilding the inspector.
-                    target.AddChild(Picker(Loc.T("SAS MODE"), SasModeNames(), (int)block.SasMode, index =>
+                    target.AddChild(Picker(Loc.T("SAS MODE"), SasModeNames(), Array.IndexOf(ProgramSasModes(), block.SasMode), index =>
                     {
-                        ApplyAction(block, index);
-                        sasHint.Text = ProgramHelp.SasMode((SasMode)index);
+                        block.SasMode = ProgramSasModes()[index];
+                        sasHint.Text = ProgramHelp.SasMode(block.SasMode);
                     }, SasModeHelps()));
                     target.AddChild(sasHint);
                     AddSasSettings(target, block);
                 }
-                if (block.Action == ActionKind.SetSound)
+                if (block.Action == ActionKind.PlaySound)
                 {
                     Label soundHint = UiKit.BodyLabel(ProgramSounds.Description(block.Sound), 11, AppTheme.TextSecondary);
-                    // The index is cast to ProgramSoundKind, so SoundNames must follow the enum
+                    // The index is cast to ProgramSound, so SoundNames must follow the enum
                     // order.
                     target.AddChild(Picker(Loc.T("SOUND"), SoundNames(), (int)block.Sound, index =>
                     {
-                        block.Sound = (ProgramSoundKind)index;
+                        block.Sound = (ProgramSound)index;
                         soundHint.Text = ProgramSounds.Description(block.Sound);
                     }, SoundHelps()));
                     target.AddChild(soundHint);
-                    Button preview = InspectorActionButton(Loc.T("PREVIEW SOUND"), () => PreviewProgramSound(block), LucideIcons.Play);
+                    Button preview = InspectorActionButton(Loc.T("PREVIEW SOUND"), () => UiAudio.Instance?.PlayProgramSound(block.Sound), LucideIcons.Play);
                     // The preview button's own press sound is muted so it does not play over the
                     // sound being previewed.
                     UiAudio.MutePressSound(preview);
                     target.AddChild(preview);
                 }
-                if (block.Action == ActionKind.SelectTarget)
+                if (block.Action == ActionKind.SetNavTarget)
                 {
-                    AddBodyPicker(target, Loc.T("TARGET BODY"), block.BodyId, Loc.T("No target (clears the target)"), id => ApplyAction(block, id));
+                    AddBodyPicker(target, Loc.T("TARGET BODY"), block.BodyId, Loc.T("No target (clears the target)"), id => block.BodyId = id);
                 }
-                if (block.Action == ActionKind.SelectTargetVessel)
+                if (block.Action == ActionKind.SetTargetVessel)
                 {
                     AddTargetVesselInspector(target, block);
                 }
                 // Antenna and control-point searches need a role. Parachute commands take an
                 // optional role, where no role means all parachutes.
-                if (block.Action is ActionKind.OpenNearestAntenna or ActionKind.OpenNearestControlPoint)
+                if (block.Action is ActionKind.ArmProgramHandoff or ActionKind.CancelProgramHandoff)
                 {
                     AddRequiredRolePicker(target, block);
-                    if (block.Action == ActionKind.OpenNearestAntenna) target.AddChild(UiKit.BodyLabel(Loc.T("When this role leaves during staging, that rocket starts at ON PROGRAM HANDOFF. ON LAUNCH does not repeat."), 11, AppTheme.TextSecondary));
+                    if (block.Action == ActionKind.ArmProgramHandoff) target.AddChild(UiKit.BodyLabel(Loc.T("When this role leaves during staging, that rocket starts at ON PROGRAM HANDOFF. ON LAUNCH does not repeat."), 11, AppTheme.TextSecondary));
                 }
                 else if (IsParachuteCommand(block.Action))
                 {
-                    AddOptionalRolePicker(target, Loc.T("PART ROLE"), block.Role, r => ApplyRole(block, r), Loc.T("All parachutes"));
+                    AddOptionalRolePicker(target, Loc.T("PART ROLE"), block.Role, r => block.Role = r, Loc.T("All parachutes"));
                 }
                 break;
-            case ProgramBlockKind.Wait:
+            case ProgramBlockKind.WaitSeconds:
                 // Negative stored seconds display as 0, while the block keeps its stored value
                 // until edited.
-                if (!HasCompoundValue(block)) AddNumberField(target, Loc.T("SECONDS"), Math.Max(0, block.Number), v => ApplyNumber(block, v), 0, 1e12, " s", DefaultArrowStep);
+                if (!HasCompoundValue(block)) AddNumberField(target, Loc.T("SECONDS"), Math.Max(0, block.Number), v => SetInlineLiteral(block, ProgramType.Number(ProgramUnit.Seconds), v, false), 0, 1e12, " s", DefaultArrowStep);
                 AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Seconds));
                 break;
             case ProgramBlockKind.If:
             case ProgramBlockKind.While:
             case ProgramBlockKind.WaitUntil:
-            case ProgramBlockKind.Assert:
+            case ProgramBlockKind.Verbose:
                 AddConditionInspector(target, block);
                 if (block.Kind == ProgramBlockKind.If) AddElseBranchToggle(target, block);
                 break;
             case ProgramBlockKind.Repeat:
-                if (!HasCompoundValue(block)) AddNumberField(target, Loc.T("TIMES"), block.Number, v => ApplyBoundedNumber(block, v, ValueFieldMin, ValueFieldMax), 1, 512, "", 1);
-                AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.None));
+                if (!HasCompoundValue(block)) AddNumberField(target, Loc.T("TIMES"), block.Number, v => SetInlineLiteral(block, ProgramType.Number(ProgramUnit.Scalar), Math.Clamp(v, 1, 512), true), 1, 512, "", 1);
+                AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Scalar));
                 // An optional counter variable is written with the pass number, starting at 1.
-                AddStoreTargetPicker(target, block, ProgramType.Number(ProgramUnit.None), Loc.T("COUNT IN"), Loc.T("No counter"), Loc.T("Writes 1 on the first pass of the loop and adds 1 on every pass after it, so the blocks inside can tell which pass they are on."));
+                AddStoreTargetPicker(target, block, ProgramType.Number(ProgramUnit.Scalar), Loc.T("COUNT IN"), Loc.T("No counter"), Loc.T("Writes 1 on the first pass of the loop and adds 1 on every pass after it, so the blocks inside can tell which pass they are on."));
                 break;
             case ProgramBlockKind.Guidance:
-                target.AddChild(Picker(Loc.T("GUIDANCE"), GuidanceKindNames(), (int)block.GuidanceKind, i => { block.GuidanceKind = (GuidanceTaskKind)i; CommitStudioEdit(); }, GuidanceHelps()));
+                target.AddChild(Picker(Loc.T("GUIDANCE"), GuidanceKindNames(), (int)block.GuidanceKind, i => { block.GuidanceKind = (GuidanceTaskKind)i; RebuildAll(); RefreshDetachedInspector(target); }, GuidanceHelps()));
                 target.AddChild(InspectorHint(GuidanceDescription(block.GuidanceKind)));
-                // The index is cast to GuidanceOrbitApsis, so Apoapsis must stay first and
+                // The index is cast to CircularizeAt, so Apoapsis must stay first and
                 // Periapsis second.
-                if (block.GuidanceKind == GuidanceTaskKind.Circularize) target.AddChild(Picker(Loc.T("CIRCULARIZE AT"), [Loc.T("Apoapsis"), Loc.T("Periapsis")], (int)block.GuidanceAt, i => { block.GuidanceAt = (GuidanceOrbitApsis)i; CommitStudioEdit(); }, [Loc.T("Coasts to apoapsis, then burns until the orbit is round at that height."), Loc.T("Coasts to periapsis, then burns until the orbit is round at that height.")]));
-                // The six labels and helps are cast to GuidanceBurn by position and must stay in
+                if (block.GuidanceKind == GuidanceTaskKind.Circularize) target.AddChild(Picker(Loc.T("CIRCULARIZE AT"), [Loc.T("Apoapsis"), Loc.T("Periapsis")], (int)block.GuidanceAt, i => { block.GuidanceAt = (CircularizeAt)i; RebuildAll(); RefreshDetachedInspector(target); }, [Loc.T("Coasts to apoapsis, then burns until the orbit is round at that height."), Loc.T("Coasts to periapsis, then burns until the orbit is round at that height.")]));
+                // The six labels and helps are cast to BurnKind by position and must stay in
                 // the enum's order.
-                if (block.GuidanceKind == GuidanceTaskKind.Maneuver) target.AddChild(Picker(Loc.T("BURN"), new[] { Loc.T("Apoapsis to"), Loc.T("Periapsis to"), Loc.T("Prograde delta-v"), Loc.T("Retrograde delta-v"), Loc.T("Radial in delta-v"), Loc.T("Radial out delta-v") }, (int)block.GuidanceBurn, i => { block.GuidanceBurn = (GuidanceBurn)i; CommitStudioEdit(); }, new[] { Loc.T("Raises or lowers the apoapsis to the target altitude above sea level, burning at periapsis."), Loc.T("Raises or lowers the periapsis to the target altitude above sea level, burning at apoapsis."), Loc.T("Burns the set delta-v along the direction of travel, starting at once."), Loc.T("Burns the set delta-v against the direction of travel, starting at once."), Loc.T("Burns the set delta-v toward the center of the body, starting at once."), Loc.T("Burns the set delta-v straight away from the body, starting at once.") }));
+                if (block.GuidanceKind == GuidanceTaskKind.ExecuteBurn) target.AddChild(Picker(Loc.T("BURN"), new[] { Loc.T("Apoapsis to"), Loc.T("Periapsis to"), Loc.T("Prograde delta-v"), Loc.T("Retrograde delta-v"), Loc.T("Radial in delta-v"), Loc.T("Radial out delta-v") }, (int)block.GuidanceBurn, i => { block.GuidanceBurn = (BurnKind)i; RebuildAll(); RefreshDetachedInspector(target); }, new[] { Loc.T("Raises or lowers the apoapsis to the target altitude above sea level, burning at periapsis."), Loc.T("Raises or lowers the periapsis to the target altitude above sea level, burning at apoapsis."), Loc.T("Burns the set delta-v along the direction of travel, starting at once."), Loc.T("Burns the set delta-v against the direction of travel, starting at once."), Loc.T("Burns the set delta-v toward the center of the body, starting at once."), Loc.T("Burns the set delta-v straight away from the body, starting at once.") }));
                 // Fixed delta-v burns edit guidance expression slot 1 and altitude targets edit
                 // slot 0. At most one of the two fields is shown.
                 if (IsFixedDeltaVBurn(block)) AddGuidanceExpressionField(target, block, 1, Loc.T("DELTA-V (M/S)"));
                 else if (UsesGuidanceAltitude(block)) AddGuidanceExpressionField(target, block, 0, Loc.T("TARGET ALTITUDE (M)"));
-                if (block.GuidanceKind == GuidanceTaskKind.Ascent) AddAscentOptions(target, block);
-                if (block.GuidanceKind == GuidanceTaskKind.Landing) AddLandingOptions(target, block);
-                if (block.GuidanceKind == GuidanceTaskKind.Voyage) AddVoyageDestinationPicker(target, block);
+                if (block.GuidanceKind == GuidanceTaskKind.AscentProfile) AddAscentOptions(target, block);
+                if (block.GuidanceKind == GuidanceTaskKind.PoweredLanding) AddLandingOptions(target, block);
+                if (block.GuidanceKind == GuidanceTaskKind.AutoVoyage) AddVoyageDestinationPicker(target, block);
                 AddGuidanceTimeLimit(target, block);
                 AddGuidanceExitCondition(target, block);
                 target.AddChild(InspectorHint(Loc.T("If guidance fails, the blocks inside run before this event continues. With no failure handler, only this event stops.")));
-                target.AddChild(UiKit.ToggleRow(Loc.T("Take over running guidance"), block.TakeOverGuidance, v => { block.TakeOverGuidance = v; CommitStudioEdit(); }));
+                target.AddChild(UiKit.ToggleRow(Loc.T("Take over running guidance"), block.TakeOverGuidance, v => { PushUndo(); block.TakeOverGuidance = v; RefreshCanvasAndValidation(); }));
                 Label takeoverHint = UiKit.BodyLabel(Loc.T("On: another event's running guidance stops and this one steers at once. Off: this guidance waits for it to finish."), 11, AppTheme.TextSecondary);
                 takeoverHint.AutowrapMode = TextServer.AutowrapMode.WordSmart;
                 target.AddChild(takeoverHint);
                 break;
-            case ProgramBlockKind.Change:
-                List<(JsonVariable Variable, bool Local)> settable = SettableVariables(block.ChangeVariable);
+            case ProgramBlockKind.SetVariable:
+                List<(ProgramVariable Variable, bool Local)> settable = SettableVariables(block.ChangeVariable);
                 // With no settable variables, no picker is built, but the value controls below are
                 // still added.
                 if (settable.Count == 0)
@@ -196,104 +196,98 @@ internal sealed partial class MissionStudioSceneController
                     }
                     target.AddChild(Picker(block.ChangeVariable ? Loc.T("NUMBER VARIABLE") : Loc.T("VARIABLE"), names, selected, index =>
                     {
-                        // The copy is taken before any field changes and is handed to
-                        // CommitStudioEdit as the pre-edit state. Id and Index are set on it
-                        // explicitly so it matches the edited block.
-                        DraftBlock removed = block.Clone();
-                        removed.Id = block.Id; removed.Index = block.Index;
-                        JsonVariable variable = settable[index].Variable;
-                        block.Name = variable.Name; block.LocalTarget = settable[index].Local;
-                        // A change amount is kept non-negative. A boolean target gets the boolean
-                        // default literal and an expression that reads the chosen variable itself.
+                        // The picker has already recorded the pre-edit state for undo.
+                        ProgramVariable variable = settable[index].Variable;
+                        // A change amount is kept non-negative. PickBlockVariable names the variable
+                        // and gives the value the variable's type.
                         if (block.ChangeVariable) block.Number = Math.Abs(block.Number);
-                        else if (variable.ExpressionValue is { Type: { Kind: ProgramValueKind.Boolean } }) { block.Number = ProgramTypeConstraints.DefaultLiteral(ProgramType.Boolean); block.Expression = ProgramExpression.Variable(variable.Name, LocalVariable: settable[index].Local); }
-                        if (!ProgramActionTypes.UnitsConvert(block)) CopyExpressionSlot(block.OriginalValue, block.OriginalType, ref block.OriginalValue, ref block.OriginalType);
-                        InvalidateGeneratedScript();
-                        CommitStudioEdit(removed);
+                        PickBlockVariable(block, variable, settable[index].Local);
+                        RebuildAll();
+                        RefreshDetachedInspector(target);
                     }));
                 }
                 // A variable whose type cannot be found is treated as a unitless number.
-                ProgramType variableType = VariableTypeOf(block.Name) ?? ProgramType.Number(ProgramUnit.None);
+                ProgramType variableType = VariableTypeOf(block.Name) ?? ProgramType.Number(ProgramUnit.Scalar);
                 if (variableType.Kind == ProgramValueKind.Boolean)
-                    target.AddChild(UiKit.ChoiceRow(Loc.T("VALUE"), new[] { Loc.T("FALSE"), Loc.T("TRUE") }, block.Number != 0 ? 1 : 0, i => ApplyNumber(block, i)));
-                else if (!HasCompoundValue(block)) AddNumberField(target, Loc.F("{0} ({1})", block.ChangeVariable ? Loc.T("AMOUNT") : Loc.T("VALUE"), ProgramUnitLabel(variableType.Unit)), ToDisplayValue(block.Number, variableType.Unit), v => ApplyNumber(block, v), -1e12, 1e12, ProgramUnitSuffix(variableType.Unit), DefaultArrowStep, variableType);
+                    target.AddChild(UiKit.ChoiceRow(Loc.T("VALUE"), new[] { Loc.T("FALSE"), Loc.T("TRUE") }, block.Number != 0 ? 1 : 0, i => { PushUndo(); block.Number = i; block.ValueDirty = false; block.EditedValue = ProgramExpression.Flag(InlineExpressionId(block), i != 0); RefreshCanvasAndValidation(); }));
+                else if (!HasCompoundValue(block)) AddNumberField(target, Loc.F("{0} ({1})", block.ChangeVariable ? Loc.T("AMOUNT") : Loc.T("VALUE"), ProgramUnitLabel(variableType.Unit)), ToDisplayValue(block.Number, variableType.Unit), v => SetInlineLiteral(block, variableType, v, false), -1e12, 1e12, ProgramUnitSuffix(variableType.Unit), DefaultArrowStep, variableType);
                 AddExpressionSocket(target, block, variableType);
                 break;
-            case ProgramBlockKind.Send:
-            case ProgramBlockKind.Receive:
-            case ProgramBlockKind.HandleSignal:
+            case ProgramBlockKind.SendMessage:
+            case ProgramBlockKind.BroadcastMessage:
+            case ProgramBlockKind.SendTargetMessage:
                 AddMessageDestinationPicker(target, block);
                 target.AddChild(InspectorCaption(Loc.T("MESSAGE NAME")));
                 // A null message shows as "signal". Text edits only invalidate the generated
                 // script instead of committing an edit.
-                target.AddChild(NewEdit(block.Message ?? "signal", v => { block.Message = v; InvalidateGeneratedScript(); }, true));
-                if (!HasCompoundValue(block)) AddNumberField(target, Loc.T("NUMERIC DATA"), block.Number, v => ApplyNumber(block, v), -1e12, 1e12, "", DefaultArrowStep);
-                AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.None));
+                target.AddChild(NewEdit(block.Message ?? "signal", v => { block.Message = v; ScheduleWorkspaceRefresh(); }, true));
+                if (!HasCompoundValue(block)) AddNumberField(target, Loc.T("NUMERIC DATA"), block.Number, v => SetInlineLiteral(block, ProgramType.Number(ProgramUnit.Scalar), v, false), -1e12, 1e12, "", DefaultArrowStep);
+                AddExpressionSocket(target, block, ProgramType.Number(ProgramUnit.Scalar));
                 break;
             case ProgramBlockKind.Log:
                 target.AddChild(InspectorCaption(Loc.T("TEXT")));
                 Label templateHint = InspectorHint(LogTemplateHint(block));
                 // The template hint is refreshed on every text change so it follows the current
                 // message.
-                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; templateHint.Text = LogTemplateHint(block); InvalidateGeneratedScript(); }, true));
+                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; templateHint.Text = LogTemplateHint(block); ScheduleWorkspaceRefresh(); }, true));
                 target.AddChild(templateHint);
-                target.AddChild(Picker(Loc.T("TEXT COLOR"), ProgramColorStyle.Labels(), (int)block.Color, i => { block.Color = (UiControlStyle)i; CommitStudioEdit(); }));
-                target.AddChild(UiKit.ToggleRow(Loc.T("Also show as a notice on screen"), block.Notice, v => { block.Notice = v; CommitStudioEdit(); }));
+                target.AddChild(Picker(Loc.T("TEXT COLOR"), ProgramColorStyle.Labels(), (int)block.Color, i => { block.Color = (ProgramColor)i; RefreshCanvasAndValidation(); }));
+                target.AddChild(UiKit.ToggleRow(Loc.T("Also show as a notice on screen"), block.Notice, v => { PushUndo(); block.Notice = v; RefreshCanvasAndValidation(); }));
                 // An edited value takes precedence. Without one, the original value counts only
                 // while the block is not marked dirty, so a dirty block with no edited value shows
                 // no log value.
                 ProgramExpression? logValue = block.EditedValue ?? (block.ValueDirty ? null : block.OriginalValue);
                 if (logValue != null) target.AddChild(UiKit.BodyLabel(ExpressionSummary(logValue, true), 11, AppTheme.TextSecondary));
-                ControlRow logRow = InspectorActionRow();
-                logRow.AddChild(InspectorActionButton(logValue == null ? Loc.T("ADD VALUE TO LOG") : Loc.T("EDIT LOG VALUE"), OpenLogExpressionEditor, LucideIcons.Zap));
+                HFlowContainer logRow = InspectorActionRow();
+                logRow.AddChild(InspectorActionButton(logValue == null ? Loc.T("ADD VALUE TO LOG") : Loc.T("EDIT LOG VALUE"), () => OpenLogExpressionComposer(block), LucideIcons.Zap));
                 if (logValue != null) logRow.AddChild(RemoveValueButton(block));
                 target.AddChild(logRow);
                 break;
-            case ProgramBlockKind.Save:
-            case ProgramBlockKind.LogFile:
-            case ProgramBlockKind.SendExternal:
+            case ProgramBlockKind.ShowValue:
+            case ProgramBlockKind.ShowGauge:
+            case ProgramBlockKind.ClearDisplays:
                 BuildDisplayInspector(target, block);
                 break;
-            case ProgramBlockKind.Change_Colour:
+            case ProgramBlockKind.SetButtonColor:
                 AddButtonPropertyPicker(target, block);
                 AddButtonTargetPicker(target, block);
-                target.AddChild(Picker(Loc.T("NEW COLOR"), ProgramColorStyle.OriginalLabels(), (int)block.Color, i => { block.Color = (UiControlStyle)i; CommitStudioEdit(); }));
+                target.AddChild(Picker(Loc.T("NEW COLOR"), ProgramColorStyle.OriginalLabels(), (int)block.Color, i => { block.Color = (ProgramColor)i; RefreshCanvasAndValidation(); }));
                 break;
-            case ProgramBlockKind.Change_Text:
+            case ProgramBlockKind.SetButtonText:
                 AddButtonPropertyPicker(target, block);
                 AddButtonTargetPicker(target, block);
                 // An empty string means a blank label, and null means the original label is kept.
                 // Turning the toggle off therefore sets null rather than an empty string.
-                target.AddChild(UiKit.ToggleRow(Loc.T("Blank label (no text)"), block.Message == "", v => { block.Message = v ? "" : null; CommitStudioEdit(); }));
+                target.AddChild(UiKit.ToggleRow(Loc.T("Blank label (no text)"), block.Message == "", v => { PushUndo(); block.Message = v ? "" : null; RebuildAll(); RefreshDetachedInspector(target); }));
                 if (block.Message != "")
                 {
                     target.AddChild(InspectorCaption(Loc.T("NEW TEXT")));
-                    target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; CommitStudioEdit(); }, true));
+                    target.AddChild(NewEdit(block.Message ?? "", v => block.Message = v, true));
                     target.AddChild(UiKit.BodyLabel(Loc.T("Leave empty to restore the button’s original label."), 11, AppTheme.TextSecondary));
                 }
                 break;
             case ProgramBlockKind.AskPlayer:
                 BuildAskPlayerInspector(target, block);
                 break;
-            case ProgramBlockKind.Revert:
-            case ProgramBlockKind.Edit:
-                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; InvalidateGeneratedScript(); }, true));
-                break;
-            case ProgramBlockKind.Comment:
-                target.AddChild(InspectorCaption(Loc.T("NOTE (OPTIONAL)")));
-                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; InvalidateGeneratedScript(); }, true));
-                target.AddChild(InspectorHint(Loc.T("Blocks inside never run. TURN BACK ON puts them back where this block stands.")));
-                break;
-            case ProgramBlockKind.Note:
-                target.AddChild(InspectorCaption(Loc.T("NOTE")));
-                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; InvalidateGeneratedScript(); }, true));
-                target.AddChild(UiKit.BodyLabel(Loc.T("Only shown here in the editor. The program skips it."), 11, AppTheme.TextSecondary));
-                break;
-            case ProgramBlockKind.Continue:
-                target.AddChild(UiKit.BodyLabel(Loc.T("Other events keep running. Use End success or End failure to stop the whole program."), 11, AppTheme.TextSecondary));
-                break;
             case ProgramBlockKind.EndSuccess:
             case ProgramBlockKind.EndFailure:
+                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; ScheduleWorkspaceRefresh(); }, true));
+                break;
+            case ProgramBlockKind.Disabled:
+                target.AddChild(InspectorCaption(Loc.T("NOTE (OPTIONAL)")));
+                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; ScheduleWorkspaceRefresh(); }, true));
+                target.AddChild(InspectorHint(Loc.T("Blocks inside never run. TURN BACK ON puts them back where this block stands.")));
+                break;
+            case ProgramBlockKind.Comment:
+                target.AddChild(InspectorCaption(Loc.T("NOTE")));
+                target.AddChild(NewEdit(block.Message ?? "", v => { block.Message = v; ScheduleWorkspaceRefresh(); }, true));
+                target.AddChild(UiKit.BodyLabel(Loc.T("Only shown here in the editor. The program skips it."), 11, AppTheme.TextSecondary));
+                break;
+            case ProgramBlockKind.StopEvent:
+                target.AddChild(UiKit.BodyLabel(Loc.T("Other events keep running. Use End success or End failure to stop the whole program."), 11, AppTheme.TextSecondary));
+                break;
+            case ProgramBlockKind.BreakLoop:
+            case ProgramBlockKind.ContinueLoop:
                 target.AddChild(InspectorHint(BlockDescription(block.Kind, ActionKind.SetThrottle)));
                 break;
             case ProgramBlockKind.Return:
@@ -302,18 +296,18 @@ internal sealed partial class MissionStudioSceneController
         }
         // Only kinds that can hold child blocks get an add button. For guidance, the children are
         // its failure handler.
-        if (ProgramBlock.HoldsBlocks(block.Kind)) target.AddChild(InspectorAddButton(block.Kind == ProgramBlockKind.Guidance ? Loc.T("ADD FAILURE HANDLER") : Loc.T("ADD INSIDE"), () => OpenPalette(block.Id)));
+        if (ProgramBlock.HoldsBlocks(block.Kind)) target.AddChild(InspectorAddButton(block.Kind == ProgramBlockKind.Guidance ? Loc.T("ADD FAILURE HANDLER") : Loc.T("ADD INSIDE"), () => OpenBlockPalette(new InsertionSlot(EventOwning(block), block.Body, block.Body.Count))));
         AddInspectorSection(target, null);
-        // Comment blocks are turned-off blocks, so they offer TURN BACK ON. Other blocks offer
+        // Disabled blocks are turned-off blocks, so they offer TURN BACK ON. Other blocks offer
         // TURN OFF, with the count shown when several blocks are selected.
-        AddClipboardActions(target, block.Kind == ProgramBlockKind.Comment ? InspectorActionButton(Loc.T("TURN BACK ON"), () => SetDisabled(block, false), LucideIcons.Eye) : InspectorActionButton(_selectedBlockIds.Count > 1 ? Loc.F("TURN OFF {0}", _selectedBlockIds.Count) : Loc.T("TURN OFF"), () => SetDisabled(block, true), LucideIcons.EyeOff));
-        ControlRow saveRow = InspectorActionRow();
-        saveRow.AddChild(InspectorActionButton(Loc.T("SAVE AS OPERATION"), () => OpenSaveOperationDialog(block), LucideIcons.CopyPlus));
+        AddClipboardActions(target, block.Kind == ProgramBlockKind.Disabled ? InspectorActionButton(Loc.T("TURN BACK ON"), () => TurnBlocksBackOn(block), LucideIcons.Eye) : InspectorActionButton(_selectedBlockIds.Count > 1 ? Loc.F("TURN OFF {0}", _selectedBlockIds.Count) : Loc.T("TURN OFF"), () => TurnOffBlock(block), LucideIcons.EyeOff));
+        HFlowContainer saveRow = InspectorActionRow();
+        saveRow.AddChild(InspectorActionButton(Loc.T("SAVE AS OPERATION"), () => AddOperationFrom(block), LucideIcons.CopyPlus));
         target.AddChild(saveRow);
-        ControlRow deleteRow = InspectorActionRow();
-        // The label counts the whole selection, and DeleteBlocks is called without passing this
-        // block.
-        deleteRow.AddChild(InspectorActionButton(_selectedBlockIds.Count > 1 ? Loc.F("DELETE {0} BLOCKS", _selectedBlockIds.Count) : Loc.T("DELETE BLOCK"), () => DeleteBlocks(false), LucideIcons.Trash, danger: true));
+        HFlowContainer deleteRow = InspectorActionRow();
+        // The label counts the whole selection; DeleteBlock removes the whole selection when this
+        // block is part of it.
+        deleteRow.AddChild(InspectorActionButton(_selectedBlockIds.Count > 1 ? Loc.F("DELETE {0} BLOCKS", _selectedBlockIds.Count) : Loc.T("DELETE BLOCK"), () => DeleteBlock(block), LucideIcons.Trash, destructive: true));
         target.AddChild(deleteRow);
     }
 }

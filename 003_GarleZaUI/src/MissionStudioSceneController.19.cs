@@ -12,7 +12,7 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private void BuildReturnInspector(VBoxContainer target, DraftBlock block)
     {
-        target.AddChild(InspectorHint(BlockDescription(block.Kind)));
+        target.AddChild(InspectorHint(BlockDescription(block.Kind, block.Action)));
         var returnType = _editingOperation?.ReturnType;
         var expression = CurrentBlockValue(block);
         if (returnType is not { } expectedReturn)
@@ -50,7 +50,7 @@ internal sealed partial class MissionStudioSceneController
         {
             // Only a plain TRUE/FALSE literal gets the choice row. Any other Boolean expression is
             // edited through the socket below.
-            if (expression.Kind == ProgramExpressionKind.BooleanLiteral)
+            if (expression.Kind == ProgramExpressionKind.Boolean)
                 target.AddChild(UiKit.ChoiceRow(T("VALUE"), [T("FALSE"), T("TRUE")],
                     expression.Boolean ? 1 : 0, index =>
                     {
@@ -72,7 +72,7 @@ internal sealed partial class MissionStudioSceneController
                     block.ValueDirty = false;
                     block.EditedValue = ProgramExpression.Constant(NextId("expression"),
                         block.Number, expectedReturn.Unit);
-                }, unit: ProgramUnitSuffix(expectedReturn.Unit), returnType: expectedReturn);
+                }, suffix: ProgramUnitSuffix(expectedReturn.Unit), programType: expectedReturn);
         // The socket is added on every typed path, including after the literal editors above.
         AddExpressionSocket(target, block, expectedReturn);
     }

@@ -65,16 +65,16 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private static string TargetChoiceLabel(ProgramTargetChoice choice) => choice switch
     {
-        ProgramTargetChoice.NearestVessel => T("Nearest rocket"),
-        ProgramTargetChoice.VesselNamed => T("Rocket named"),
+        ProgramTargetChoice.Nearest => T("Nearest rocket"),
+        ProgramTargetChoice.Named => T("Rocket named"),
         ProgramTargetChoice.MessageSender => T("Message sender"),
         _ => T("No target"),
     };
 
     private static string TargetChoiceHelp(ProgramTargetChoice choice) => choice switch
     {
-        ProgramTargetChoice.NearestVessel => T("The closest rocket, including ones flying inside an atmosphere. Pieces of this rocket's own launch, such as dropped stages, are skipped while they fly in the air; pick those by name."),
-        ProgramTargetChoice.VesselNamed => T("The closest rocket with this name, ignoring capitals."),
+        ProgramTargetChoice.Nearest => T("The closest rocket, including ones flying inside an atmosphere. Pieces of this rocket's own launch, such as dropped stages, are skipped while they fly in the air; pick those by name."),
+        ProgramTargetChoice.Named => T("The closest rocket with this name, ignoring capitals."),
         ProgramTargetChoice.MessageSender => T("The rocket whose message started this event. In an event started any other way, nothing is targeted."),
         _ => T("Clears the navigation target."),
     };
@@ -83,7 +83,7 @@ internal sealed partial class MissionStudioSceneController
     {
         var choices = new[]
         {
-            ProgramTargetChoice.NearestVessel, ProgramTargetChoice.VesselNamed, ProgramTargetChoice.MessageSender,
+            ProgramTargetChoice.Nearest, ProgramTargetChoice.Named, ProgramTargetChoice.MessageSender,
         };
         var labels = new string[choices.Length];
         var helps = new string[choices.Length];
@@ -100,16 +100,16 @@ internal sealed partial class MissionStudioSceneController
             block.Target = choices[index];
             RebuildAll();
             RefreshDetachedInspector(target);
-        }, helps, showHelp: true));
+        }, helps));
         target.AddChild(InspectorHint(TargetChoiceHelp(block.Target)));
-        if (block.Target != ProgramTargetChoice.VesselNamed) return;
+        if (block.Target != ProgramTargetChoice.Named) return;
         target.AddChild(InspectorCaption(T("ROCKET NAME")));
         target.AddChild(NewEdit(block.TargetName ?? "", value =>
         {
             // A blank or whitespace-only name is stored as null, and any other name is trimmed: "
             // Probe " becomes "Probe".
             block.TargetName = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-        }, wrapLines: true));
+        }));
     }
 
     /// <summary>Full-width, wrapping action rows for the narrow inspector column:
@@ -164,15 +164,15 @@ internal sealed partial class MissionStudioSceneController
     /// with a fresh condition that has been marked dirty.
     /// </summary>
     private static bool HasExitCondition(DraftBlock block) =>
-        block.Kind == ProgramBlockKind.GuidanceStep && (block.OriginalCondition is not null || block.ConditionDirty);
+        block.Kind == ProgramBlockKind.Guidance && (block.OriginalCondition is not null || block.ConditionDirty);
 
     /// <summary>
     /// A condition is nested only if it is still the untouched original and cannot be read back as
     /// a simple sensor comparison.
     /// </summary>
     private static bool HasNestedCondition(DraftBlock block) =>
-        block.Kind is ProgramBlockKind.Conditional or ProgramBlockKind.Loop or ProgramBlockKind.ConditionalNavigation
-            or ProgramBlockKind.PlaybookTutorial
+        block.Kind is ProgramBlockKind.If or ProgramBlockKind.While or ProgramBlockKind.WaitUntil
+            or ProgramBlockKind.Verbose
         && !block.ConditionDirty
         && block.OriginalCondition is not null
         && !ProgramConditionProjection.TryRead(block.OriginalCondition, out _, out _, out _);
@@ -238,7 +238,7 @@ internal sealed partial class MissionStudioSceneController
                 condition.ConditionDirty = true;
                 RebuildAll();
                 RefreshDetachedInspector(target);
-            }, SensorHelps(), showHelp: true));
+            }, SensorHelps()));
         target.AddChild(InspectorHint(ProgramHelp.Sensor(condition.Sensor)));
         var sensorType = ProgramSensorTypes.TypeOf(condition.Sensor);
         if (sensorType.Kind == ProgramValueKind.Boolean)
@@ -267,7 +267,7 @@ internal sealed partial class MissionStudioSceneController
                 {
                     condition.Threshold = FromDisplayValue(value, sensorType.Unit);
                     condition.ConditionDirty = true;
-                }, unit: ProgramUnitSuffix(sensorType.Unit), returnType: sensorType);
+                }, suffix: ProgramUnitSuffix(sensorType.Unit), programType: sensorType);
         }
 
         // The label only changes wording. Both versions open the same composer.
@@ -282,14 +282,13 @@ internal sealed partial class MissionStudioSceneController
         // inside the dialog do not feed back into it.
         var current = ConditionBuilder.Build(condition, NextId("condition"));
         var modal = UiModal.Open(_host, T("CONDITION BUILDER"), 520);
+        // The composer's handlers live in ConditionComposerScope; the controls below are handed to
+        // it as they are built.
+        var scope = new ConditionComposerScope { modal = modal, owner = this, condition = condition, current = current };
         modal.Content.AddChild(UiKit.SectionLabel(T("CURRENT CONDITION"), false));
         modal.Content.AddChild(FormulaLabel(ExpressionSummary(current, true)));
-        modal.Content.AddChild(UiKit.OutlinedButton(T("EDIT EXPRESSION TREE"), () => OpenExpressionEditor(current, replacement =>
-        {
-            ApplyConditionExpression(condition, replacement, modal);
-        }, returnType: ProgramType.Boolean), LucideIcons.Pencil));
-        modal.Content.AddChild(UiKit.ActionRow(LucideIcons.RotateCcw, T("NOT current condition"), () =>
-            ApplyConditionExpression(condition, ProgramExpression.Negation(NextId("condition"), current), modal)));
+        modal.Content.AddChild(UiKit.OutlinedButton(T("EDIT EXPRESSION TREE"), scope.OnEditInSlot, LucideIcons.Pencil));
+        modal.Content.AddChild(UiKit.ActionRow(LucideIcons.RotateCcw, T("NOT current condition"), scope.OnNegate));
         modal.Content.AddChild(UiKit.SectionLabel(T("NEW COMPARISON"), false));
         var sources = ConditionSources(groupedParts: true);
         // The event's own watched sensor is the "current" one, not the first listed source.
@@ -304,7 +303,7 @@ internal sealed partial class MissionStudioSceneController
             // Preselects the left source. Without a part sensor it matches the simple sensor. With
             // one, it matches the part name plus the same sensor or the same sensor family. If
             // several match, the last one wins.
-            if (sources[index].Kind == ProgramExpressionKind.SensorReference &&
+            if (sources[index].Kind == ProgramExpressionKind.Sensor &&
                 (currentPart is null
                     ? sources[index].Sensor == condition.Sensor
                     : sources[index].Name == currentPart.Name &&
@@ -317,13 +316,12 @@ internal sealed partial class MissionStudioSceneController
         left.Select(selected);
         modal.Content.AddChild(UiKit.SectionLabel(T("LEFT VALUE"), false));
         modal.Content.AddChild(left);
-        // Starts empty. RefreshLeft fills the text and hides the label when there is no help.
+        // Starts empty. OnLeftSourceSelected fills the text and hides the label when there is no
+        // help.
         var leftHint = InspectorHint("");
         modal.Content.AddChild(leftHint);
         var leftModes = new VBoxContainer();
         modal.Content.AddChild(leftModes);
-        var selectedLeftSource = sources[selected];
-        var initializeModes = true;
         var compareLabel = UiKit.SectionLabel(T("COMPARE"), false);
         var compare = new OptionButton { CustomMinimumSize = AppTheme.TouchMin(new Vector2(0, 42)), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         modal.Content.AddChild(compareLabel);
@@ -349,120 +347,28 @@ internal sealed partial class MissionStudioSceneController
         modal.Content.AddChild(literalLabel);
         modal.Content.AddChild(numberLiteral);
         modal.Content.AddChild(booleanLiteral);
-        var rightSources = new List<ConditionSource>();
-        void RefreshLeft(long index)
-        {
-            selected = Mathf.Clamp((int)index, 0, sources.Count - 1);
-            left.Select(selected);
-            var source = sources[selected];
-            selectedLeftSource = source;
-            var number = source.Type.Kind == ProgramValueKind.Real;
-            var boolean = source.Type.Kind == ProgramValueKind.Boolean;
-            compare.Visible = number;
-            left.TooltipText = SourceHelp(source) ?? "";
-            leftHint.Text = SourceHelp(source) ?? "";
-            leftHint.Visible = !string.IsNullOrWhiteSpace(leftHint.Text);
-            var relational = number || boolean;
-            compareLabel.Visible = relational;
-            RebuildOperandModes(leftModes, selectedLeftSource, RefreshLeft,
-                T("LEFT SYMBOLIC INPUT"));
-            RebuildOperandModes(rightModes, selectedLeftSource, RefreshRight,
-                T("RIGHT SYMBOLIC INPUT"));
-            // Right-hand symbolic modes appear only when the left source has at least one
-            // compatible reference-to-reference partner.
-            rightModes.Visible =
-                MatchingSources((ProgramExpression f, ProgramExpression r) => Reference(f) is not null && Reference(r) is not null)
-                    .TryGetValue(selectedLeftSource, out var compatible) && compatible.Count > 0;
-            // A Boolean left side offers Boolean-kind expressions or Boolean-typed sources on the
-            // right. A real left side offers numeric literals or quantities. Any other type offers
-            // nothing.
-            rightSources = (boolean ? sources.Where(candidate =>
-                    candidate.Kind is ProgramExpressionKind.Flag or ProgramExpressionKind.Not or ProgramExpressionKind.And
-                        or ProgramExpressionKind.Or or ProgramExpressionKind.PartState or ProgramExpressionKind.PartFlight or ProgramExpressionKind.EventComparison || candidate.Type.Kind == ProgramValueKind.Boolean)
-                : number ? sources.Where(candidate =>
-                    candidate.Kind == ProgramExpressionKind.NumericLiteral || candidate.Type.Kind == ProgramValueKind.Quantity)
-                : [])
-                .ToList();
-            // Falling back to the left source keeps the right list non-empty, so the clamps and
-            // the RefreshRight lookup stay in range.
-            if (rightSources.Count == 0) rightSources.Add(source);
-            right.Clear();
-            for (var candidate = 0; candidate < rightSources.Count; candidate++)
-            {
-                right.AddItem(rightSources[candidate].Label);
-                var hint = SourceHelp(rightSources[candidate]);
-                if (hint is not null) right.SetItemTooltip(candidate, hint);
-            }
-
-            var selectedRight = 0;
-            // If the left source also appears on the right, that entry is preselected (the last
-            // match wins). Otherwise the first entry is.
-            for (var candidate = 0; candidate < rightSources.Count; candidate++)
-                if (sources[selected] == rightSources[candidate])
-                    selectedRight = candidate;
-            right.Select(selectedRight);
-            // Select does not raise ItemSelected, so the right side is refreshed by hand. The
-            // literal settings below run after it, so the left source's visibility and suffix win.
-            RefreshRight(selectedRight);
-            numberLiteral.Visible = number && selectedLeftSource.Kind != ProgramExpressionKind.NumericLiteral;
-            numberLiteral.SuffixText = number ? ProgramUnitSuffix(source.Type.Unit) : "";
-            numberLiteral.TooltipText = source.Help ?? T("A fixed real number used by the comparison.");
-            booleanLiteral.Visible = boolean;
-            literalLabel.Visible = numberLiteral.Visible || booleanLiteral.Visible;
-        }
-        void RefreshRight(long index)
-        {
-            var selectedRight = Mathf.Clamp((int)index, 0, rightSources.Count - 1);
-            right.Select(selectedRight);
-            var source = rightSources[selectedRight];
-            var real = source.Type.Kind == ProgramValueKind.Real;
-            var boolean = source.Type.Kind == ProgramValueKind.Boolean;
-            right.TooltipText = SourceHelp(source) ?? "";
-            numberLiteral.Visible = real && source.Kind != ProgramExpressionKind.NumericLiteral;
-            numberLiteral.SuffixText = real ? ProgramUnitSuffix(source.Type.Unit) : "";
-            numberLiteral.TooltipText = source.Help ?? T("A fixed number used by the comparison.");
-            booleanLiteral.Visible = boolean;
-            literalLabel.Visible = numberLiteral.Visible || booleanLiteral.Visible;
-        }
-
+        scope.sources = sources;
+        scope.left = left;
+        scope.leftHint = leftHint;
+        scope.leftModes = leftModes;
+        scope.selectedLeftSource = sources[selected];
+        scope.initializeModes = true;
+        scope.currentPart = currentPart;
+        scope.compareLabel = compareLabel;
+        scope.compare = compare;
+        scope.right = right;
+        scope.rightModes = rightModes;
+        scope.rightSources = new List<ConditionSource>();
+        scope.literalLabel = literalLabel;
+        scope.numberLiteral = numberLiteral;
+        scope.booleanLiteral = booleanLiteral;
         // The first refresh runs before the handlers are attached, so it is called directly.
-        RefreshLeft(left.Selected);
-        left.ItemSelected += RefreshLeft;
-        right.ItemSelected += RefreshRight;
-        modal.Content.AddChild(UiKit.ActionRow(LucideIcons.RotateCcw, T("Replace with new comparison"), () =>
-        {
-            // Selected is -1 when nothing is chosen, so every index is clamped before use. Both
-            // sides receive both literals, and each ToExpression takes what its own kind needs.
-            var rightExpression = rightSources[Mathf.Clamp(right.Selected, 0, rightSources.Count - 1)].ToExpression(this,
-                booleanLiteral.Selected != 0, (decimal)(numberLiteral.Value), _host.CurrentRules.General.Units);
-            ApplyConditionExpression(condition,
-                ProgramExpression.Comparison(NextId("condition"),
-                    sources[Mathf.Clamp(left.Selected, 0, sources.Count - 1)].ToExpression(this,
-                        booleanLiteral.Selected != 0, (decimal)numberLiteral.Value, _host.CurrentRules.General.Units),
-                    compare.Selected, rightExpression), modal);
-        }));
-        modal.Content.AddChild(UiKit.ActionRow(LucideIcons.Plus, T("Current AND new comparison"), () =>
-        {
-            var rightExpression = rightSources[Mathf.Clamp(right.Selected, 0, rightSources.Count - 1)].ToExpression(this,
-                booleanLiteral.Selected != 0, (decimal)(numberLiteral.Value), _host.CurrentRules.General.Units);
-            ApplyConditionExpression(condition,
-                ProgramExpression.Conjunction(NextId("condition"), current,
-                    ProgramExpression.Comparison(NextId("condition"),
-                        sources[Mathf.Clamp(left.Selected, 0, sources.Count - 1)].ToExpression(this,
-                            booleanLiteral.Selected != 0, (decimal)numberLiteral.Value, _host.CurrentRules.General.Units),
-                        compare.Selected, rightExpression)), modal);
-        }));
-        modal.Content.AddChild(UiKit.ActionRow(LucideIcons.Plus, T("Current OR new comparison"), () =>
-        {
-            var rightExpression = rightSources[Mathf.Clamp(right.Selected, 0, rightSources.Count - 1)].ToExpression(this,
-                booleanLiteral.Selected != 0, (decimal)(numberLiteral.Value), _host.CurrentRules.General.Units);
-            ApplyConditionExpression(condition,
-                ProgramExpression.Disjunction(NextId("condition"), current,
-                    ProgramExpression.Comparison(NextId("condition"),
-                        sources[Mathf.Clamp(left.Selected, 0, sources.Count - 1)].ToExpression(this,
-                            booleanLiteral.Selected != 0, (decimal)numberLiteral.Value, _host.CurrentRules.General.Units),
-                        compare.Selected, rightExpression)), modal);
-        }));
+        scope.OnLeftSourceSelected(selected);
+        left.ItemSelected += scope.OnLeftSourceSelected;
+        right.ItemSelected += scope.OnRightSourceSelected;
+        modal.Content.AddChild(UiKit.ActionRow(LucideIcons.RotateCcw, T("Replace with new comparison"), scope.OnApply));
+        modal.Content.AddChild(UiKit.ActionRow(LucideIcons.Plus, T("Current AND new comparison"), scope.OnApplyAnd));
+        modal.Content.AddChild(UiKit.ActionRow(LucideIcons.Plus, T("Current OR new comparison"), scope.OnApplyOr));
         modal.AddAction(T("CANCEL"), modal.Close);
     }
 
@@ -476,29 +382,29 @@ internal sealed partial class MissionStudioSceneController
         if (_editingOperation is not null)
         {
             foreach (var parameter in _editingOperation.Parameters)
-                if (parameter.Type.Kind != ProgramValueKind.Vessel)
+                if (parameter.Type.Kind != ProgramValueKind.Part)
                     sources.Add(new ConditionSource(F("Operation argument · {0}", parameter.Label),
-                        ProgramExpressionKind.LocalVariable, parameter.Type, parameter.Name));
+                        ProgramExpressionKind.OperationArgument, parameter.Type, parameter.Name));
         }
         if (_editingOperation is not null)
             foreach (var local in _editingOperation.Locals)
                 sources.Add(new ConditionSource(F("Local variable · {0}", local.Name),
-                    ProgramExpressionKind.LocalVariable, local.Type, local.Name));
+                    ProgramExpressionKind.OperationArgument, local.Type, local.Name));
         for (var index = 0; index < _variables.Count; index++)
         {
             var variable = _variables[index];
             sources.Add(new ConditionSource(F("Variable · {0}", variable.Name),
-                ProgramExpressionKind.VariableReference, variable.Type, variable.Name));
+                ProgramExpressionKind.Variable, variable.Type, variable.Name));
         }
         for (var index = 0; index < _parameters.Count; index++)
         {
             var parameter = _parameters[index];
             sources.Add(new ConditionSource(F("Parameter · {0}", parameter.Label),
-                ProgramExpressionKind.ParameterReference, parameter.Type, parameter.Name));
+                ProgramExpressionKind.Parameter, parameter.Type, parameter.Name));
         }
         foreach (var sensor in SimpleSensorKinds())
             sources.Add(new ConditionSource(F("Sensor · {0}", SensorLabel(sensor)),
-                ProgramExpressionKind.SensorReference, ProgramSensorTypes.TypeOf(sensor), null, sensor));
+                ProgramExpressionKind.Sensor, ProgramSensorTypes.TypeOf(sensor), null, sensor));
         AddPartSensorSources(sources, _editingOperation?.Canvas, groupedParts);
         return sources;
     }

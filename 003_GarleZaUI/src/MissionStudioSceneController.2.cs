@@ -29,7 +29,7 @@ internal sealed partial class MissionStudioSceneController
             RefreshDetachedInspector(target);
         },
         [BlockDescription(ProgramBlockKind.SetButtonColor, ActionKind.SetThrottle),
-         BlockDescription(ProgramBlockKind.SetButtonText, ActionKind.SetThrottle)], wide: true));
+         BlockDescription(ProgramBlockKind.SetButtonText, ActionKind.SetThrottle)]));
     }
 
     private static bool IsTargetCommand(ActionKind action) =>
@@ -65,7 +65,7 @@ internal sealed partial class MissionStudioSceneController
             BlockDescription(ProgramBlockKind.Action, ActionKind.SetTargetVessel),
             BlockDescription(ProgramBlockKind.Action, ActionKind.SetNavTarget),
             TargetChoiceHelp(ProgramTargetChoice.None),
-        ], wide: true));
+        ]));
 
         // Uses the mode from build time. The picker callback rebuilds the panel, so these sections
         // never go stale.
@@ -147,7 +147,7 @@ internal sealed partial class MissionStudioSceneController
             block, selectForInlineEdit, value => block.Name = value.Trim(), 32,
             value => FlightProgram.IsSafeDisplayText(value.Trim(), 32),
             null, Loc.T("Edit the name shown in the flight's AUTOMATION window"));
-        AddExpressionValueSocket(row, block, DisplayValueType(block), selectForInlineEdit, number: true);
+        AddExpressionValueSocket(row, block, DisplayValueType(block), selectForInlineEdit);
         if (gauge)
         {
             AddProgramWords(row, Loc.T("of"));
@@ -200,8 +200,7 @@ internal sealed partial class MissionStudioSceneController
                     RefreshDetachedInspector(target);
                 },
         [BlockDescription(ProgramBlockKind.ShowValue, ActionKind.SetThrottle),
-         BlockDescription(ProgramBlockKind.ShowGauge, ActionKind.SetThrottle)],
-        wide: true));
+         BlockDescription(ProgramBlockKind.ShowGauge, ActionKind.SetThrottle)]));
         target.AddChild(InspectorCaption(Loc.T("NAME")));
         // A blank name is stored as null, which the title shows as "?".
         target.AddChild(NewEdit(block.Name ?? "", value => block.Name = string.IsNullOrWhiteSpace(value) ? null : value.Trim(), true));
@@ -221,7 +220,7 @@ internal sealed partial class MissionStudioSceneController
                     block.EditedValue = ProgramExpression.Constant(NextId("expression"), block.Number, type.Unit);
                     MatchGaugeMaxUnit(block);
                 },
-                unit: ProgramUnitSuffix(type.Unit), step: DefaultArrowStep, type: type);
+                suffix: ProgramUnitSuffix(type.Unit), step: DefaultArrowStep, programType: type);
         }
         AddExpressionSocket(target, block, type);
         if (gauge)
@@ -233,12 +232,12 @@ internal sealed partial class MissionStudioSceneController
                 // single constant.
                 AddNumberField(target, Loc.F("MAXIMUM ({0})", ProgramUnitLabel(max.Type.Unit)), ToDisplayValue(max.Number, max.Type.Unit),
                     value => block.Arguments = [ProgramExpression.Constant(block.Id + "-max", FromDisplayValue(value, max.Type.Unit), max.Type.Unit)],
-                    0, unit: ProgramUnitSuffix(max.Type.Unit), step: DefaultArrowStep, type: max.Type);
+                    0, suffix: ProgramUnitSuffix(max.Type.Unit), step: DefaultArrowStep, programType: max.Type);
             }
             else
             {
                 target.AddChild(InspectorCaption(Loc.T("MAXIMUM")));
-                target.AddChild(FormulaLabel(ExpressionSummary(max, accepted: true)));
+                target.AddChild(FormulaLabel(ExpressionSummary(max, includeUnits: true)));
             }
             target.AddChild(InspectorActionButton(Loc.T("EDIT MAXIMUM"), () =>
             {
@@ -246,7 +245,7 @@ internal sealed partial class MissionStudioSceneController
                 // focused slot something to edit.
                 if (block.Arguments.Count == 0) block.Arguments = [GaugeMax(block)];
                 FocusExpressionSlot(GaugeMaxSlot(block));
-            }, LucideIcons.Zap, primary: false));
+            }, LucideIcons.Zap));
         }
         target.AddChild(InspectorHint(Loc.T("Shows the value it had when this block ran. Put the block in a loop to keep it updating.")));
     }
@@ -352,13 +351,13 @@ internal sealed partial class MissionStudioSceneController
                 if (evt.Kind == ProgramEventKind.OnPlayerKey && !ProgramHotkeys.IsAllowed(evt.Message))
                     evt.Message = "K";
                 if (evt.Kind != ProgramEventKind.OnPlayerKey) evt.Intercept = false; refresh(); },
-            Array.ConvertAll(EventGroups, ProgramHelp.Event), wide: true));
+            Array.ConvertAll(EventGroups, ProgramHelp.Event)));
         if (family.Length != 0)
             target.AddChild(Picker(Loc.T("STATE"), Array.ConvertAll(family, EventModeTitle),
                 Array.IndexOf(family, evt.Kind),
                 index => { evt.Kind = family[index];
                     refresh(); },
-                Array.ConvertAll(family, ProgramHelp.Event), wide: true));
+                Array.ConvertAll(family, ProgramHelp.Event)));
     }
 
     private static bool EventHasPartRole(ProgramEventKind kind)

@@ -20,11 +20,11 @@ internal sealed partial class MissionStudioSceneController
         found |= !block.ConditionDirty && ProgramParameterReferences.Count(block.OriginalCondition, name) > 0;
         for (int i = 0; i < block.Arguments.Count; i++)
             found |= ProgramParameterReferences.Count(block.Arguments[i], name) > 0;
-        found |= block.Kind is ProgramBlockKind.ShowMessage or ProgramBlockKind.SetMessage
+        found |= block.Kind is ProgramBlockKind.Log or ProgramBlockKind.SetButtonText
             && ProgramLogTemplate.Mentions(block.Message, name);
         // With AskVariable false, Name holds the parameter the answer goes to, so the block itself
         // is a use.
-        found |= block.Kind == ProgramBlockKind.AskQuestion
+        found |= block.Kind == ProgramBlockKind.AskPlayer
             && !block.AskVariable && string.Equals(block.Name, name, StringComparison.Ordinal);
         return found;
     });
@@ -56,7 +56,7 @@ internal sealed partial class MissionStudioSceneController
             RenameLogTemplate(block, oldName, newName);
             // AskQuestion targets a parameter only when AskVariable is false; the variable case is
             // handled by RenameVariableReferences.
-            if (block.Kind == ProgramBlockKind.AskQuestion && !block.AskVariable
+            if (block.Kind == ProgramBlockKind.AskPlayer && !block.AskVariable
                 && string.Equals(block.Name, oldName, StringComparison.Ordinal)) block.Name = newName;
             RewriteBlockExpressions(block, expression =>
                 ProgramParameterReferences.Rename(expression, oldName, newName));
@@ -122,18 +122,10 @@ internal sealed partial class MissionStudioSceneController
         var name = NewEdit($"operation_{_operations.Count + 1}", _ => { });
         modal.Content.AddChild(name);
         modal.AddAction(Loc.T("CANCEL"), modal.Close);
-        modal.AddAction(Loc.T("SAVE"), () =>
-        {
-            DraftOperation created;
-            // The new operation inherits parameters, locals and return type from the operation
-            // being edited, if any. The saved block becomes its only body block. An invalid
-            // operation throws, shows an error and leaves the modal open.
-            try { created = DraftOperation.From(new ProgramOperation(name.Text, _editingOperation?.Parameters ?? Array.Empty<ProgramParameter>(), new[] { source.Build() }, _editingOperation?.Locals, _editingOperation?.ReturnType)); }
-            catch (Exception exception) { ShowError(FriendlyValidationMessage(exception.Message)); return; }
-            // A failed commit leaves the modal open.
-            if (!TryCommitDraftEdit(() => _operations.Add(created), keepInspector: true, selectBlock: created)) return;
-            modal.Close(); RebuildAll();
-        }, primary: true);
+        // The scope builds the operation from the block and commits it; the modal stays open when
+        // that fails.
+        var scope = new OperationFromBlockScope { name = name, owner = this, source = source, modal = modal };
+        modal.AddAction(Loc.T("SAVE"), scope.OnCreate, primary: true);
     }
 
     private void OpenOperationEditor(int index)
@@ -147,79 +139,13 @@ internal sealed partial class MissionStudioSceneController
         modal.Content.AddChild(UiKit.BodyLabel(
             Loc.F("{0} blocks · {1} parameters", original.Blocks.Count, original.Parameters.Count),
             11, AppTheme.TextSecondary));
-        modal.Content.AddChild(UiKit.OutlinedButton(Loc.T("EDIT BODY AND PARAMETERS"), () =>
-        {
-            // The index is looked up again on each click because the list may have changed since
-            // the modal opened. A deleted operation makes this button do nothing.
-            int operationIndex = _operations.IndexOf(original);
-            if (operationIndex < 0) return;
-            var operationDraft = DraftOperation.From(_operations[operationIndex]);
-            // _editingOperation is swapped to this draft only while OpenBlueprint runs, so editors
-            // opened inside it see the operation's parameters and locals. It is restored
-            // afterwards, and the modal closes only when the body was applied.
-            var previous = _editingOperation;
-            _editingOperation = operationDraft;
-            bool applied = OpenBlueprint($"OPERATION: {operationDraft.Name}", "APPLY OPERATION",
-                () =>
-                {
-                    try
-                    {
-                        // An operation's body is stored as its single first block, so any other
-                        // blocks in the draft are not kept.
-                        _operations[operationIndex] = DraftOperation.From(new ProgramOperation(
-                            operationDraft.Name, operationDraft.Parameters, new[] { operationDraft.Blocks[0].Build() },
-                            operationDraft.Locals, operationDraft.ReturnType));
-                        if (_liveLayoutIndex == Scripting)
-                            RefreshServicePanelPreservingScroll();
-                        return true;
-                    }
-                    catch (Exception exception)
-                    {
-                        // Prefixed with the operation's name because this error appears inside the
-                        // body editor.
-                        ShowError(Loc.F("{0}: {1}", original.Name, FriendlyValidationMessage(exception.Message)));
-                        return false;
-                    }
-                }, () => _liveLayoutIndex == Guidance
-                ? BuildGuidanceEditor(operationDraft.Blocks[0], operationDraft.Name)
-                : BuildFlightControlEditor(operationDraft.Blocks[0], operationDraft.Name,
-                    _perspectiveIndex == Rear), operationDraft.Parameters,
-                battleMission: false, localScope: false);
-            _editingOperation = previous;
-            if (applied) modal.Close();
-        }, LucideIcons.Pencil));
-        modal.AddAction(Loc.T("DELETE"), () =>
-        {
-            BeginHistoryAction();
-            _operations.Remove(original);
-            ConfirmHistoryAction();
-            modal.Close();
-            RebuildAll();
-        }, destructive: true);
+        // The scope opens the body on the canvas, deletes an unused operation, or renames it
+        // together with every call.
+        var scope = new OperationEditorScope { modal = modal, owner = this, index = index, original = original, name = name };
+        modal.Content.AddChild(UiKit.OutlinedButton(Loc.T("EDIT BODY AND PARAMETERS"), scope.OnEditBody, LucideIcons.Pencil));
+        modal.AddAction(Loc.T("DELETE"), scope.OnDelete, destructive: true);
         modal.AddAction(Loc.T("CANCEL"), modal.Close);
-        modal.AddAction(Loc.T("APPLY"), () =>
-        {
-            try
-            {
-                // Built with the name typed in the field, so validation checks the new name rather
-                // than the stored one.
-                ProgramOperation rebuilt(string operationName) => new(operationName,
-                    original.Parameters, original.Blocks.Select(item => item.Build()).ToArray(), original.Locals, original.ReturnType);
-                // The variable-name callback returns null when the name matches an existing
-                // variable ignoring case. Otherwise it returns every variable name.
-                ProgramOperationValidator.Validate(rebuilt(name.Text), new ProgramValidationContext(_blueprint,
-                    _roles.Select(role => role.Name), variableNames: current => _variables.Any(variable => string.Equals(variable.Name, current, StringComparison.OrdinalIgnoreCase)) ? null : [.. _variables.Select(variable => variable.Name)]));
-            }
-            catch (Exception exception) { ShowError(FriendlyValidationMessage(exception.Message)); return; }
-            if (!TryCommitDraftEdit(() =>
-            {
-                // References are rewritten while the old name is still known. Both changes go
-                // through one TryCommitDraftEdit mutation.
-                ReplaceOperationReferences(original.Name, name.Text);
-                original.Name = name.Text;
-            }, keepInspector: true)) return;
-            modal.Close(); RebuildAll();
-        }, primary: true);
+        modal.AddAction(Loc.T("APPLY"), scope.OnSave, primary: true);
     }
 
     private bool UsesOperation(string name)
@@ -303,104 +229,20 @@ internal sealed partial class MissionStudioSceneController
         modal.Content.AddChild(UiKit.SectionLabel(Loc.T("BOUND PARTS")));
         var parts = new VBoxContainer();
         modal.Content.AddChild(parts);
-        void refresh()
+        // The editor holds the selection: tapping a part on the rocket or toggling its row binds or
+        // unbinds it, and changing the type starts a new selection.
+        var editor = new RoleEditorScope
         {
-            // The child is removed before QueueFree so the list is empty at once, even though
-            // freeing waits until the end of the frame.
-            foreach (Node child in parts.GetChildren()) { parts.RemoveChild(child); child.QueueFree(); }
-            string catalogId = catalogs[catalog.Selected];
-            rocket.SelectedParts = _blueprint.Parts
-                .Where(part => part.CatalogId == catalogId && selected.Contains(part.InstanceId))
-                .Select(part => part.InstanceId);
-            parts.AddChild(UiKit.BodyLabel(Loc.F("{0} parts bound", selected.Count), 11, AppTheme.TextSecondary));
-        }
-        // A role binds parts of one type only, so changing the type clears the selection.
-        catalog.ItemSelected += _ => { selected.Clear(); refresh(); };
-        rocket.PartTapped += instanceId =>
-        {
-            var part = _blueprint.Parts.FirstOrDefault(item => item.InstanceId == instanceId);
-            // Taps on parts of another type are ignored.
-            if (part is null || part.CatalogId != catalogs[catalog.Selected]) return;
-            // Remove failing means the part was not bound, so the tap adds it, up to 256 parts.
-            if (!selected.Remove(instanceId))
-            {
-                if (selected.Count >= 256) ShowError(Loc.F("A role can hold at most {0} parts.", 256));
-                else selected.Add(instanceId);
-            }
-            refresh();
+            catalogs = catalogs, catalog = catalog, rocket = rocket, owner = this, selected = selected, parts = parts,
+            original = original, index = index, modal = modal, name = name, adding = adding
         };
-        refresh();
+        catalog.ItemSelected += editor.OnCatalogSelected;
+        rocket.PartTapped += editor.OnPartClicked;
+        editor.RebuildParts();
         if (!adding)
-            modal.AddAction(Loc.T("DELETE"), () =>
-            {
-                // A role still used by any block, event or condition cannot be deleted.
-                if (UsesRole(original.Name)) { ShowError(Loc.T("Remove every action that uses this part role first.")); return; }
-                BeginHistoryAction(); _roles.Remove(original); ConfirmHistoryAction();
-                modal.Close(); RebuildAll();
-            }, destructive: true);
+            modal.AddAction(Loc.T("DELETE"), editor.OnDelete, destructive: true);
         modal.AddAction(Loc.T("CANCEL"), modal.Close);
-        modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), () =>
-        {
-            var candidate = selected.Select(id => _blueprint.Parts.First(part => part.InstanceId == id).InstanceId).ToArray();
-            // The duplicate check applies only when adding. It needs the same name and the same
-            // part ids in the same order.
-            if (adding && _roles.Any(role => string.Equals(role.Name, name.Text, StringComparison.Ordinal) && role.PartInstanceIds.SequenceEqual(candidate, StringComparer.Ordinal)))
-            {
-                ShowError(Loc.T("An identical part role already exists."));
-                return;
-            }
-            // A role that blocks use may be renamed but not rebound. Comparing in order means a
-            // reordered set with the same ids also counts as a change.
-            if (!adding && UsesRole(original.Name) && !candidate.SequenceEqual(original.PartInstanceIds, StringComparer.Ordinal))
-            { ShowError(Loc.T("This role is used by a block, so its partialized part set can't change.\nCreate a separate role if you need a different body.")); return; }
-            // Adding, or keeping the name, needs no reference update, so the change is committed
-            // directly.
-            if (adding || string.Equals(original.Name, name.Text, StringComparison.Ordinal))
-            {
-                if (!TryCommitDraftEdit(() =>
-                {
-                    original.Name = name.Text;
-                    original.PartInstanceIds = candidate;
-                    if (adding) _roles.Add(original);
-                }, keepInspector: true)) return;
-                modal.Close(); RebuildAll(); return;
-            }
-            string oldRoleName = original.Name;
-            if (UsesRole(oldRoleName))
-            {
-                var rename = UiModal.Open(_host, Loc.T("RENAME PART ROLE"), 500);
-                rename.Content.AddChild(UiKit.BodyLabel(Loc.F("{0} block(s) use this part role. Rename them too?", CountRolereferences(oldRoleName)), 12, AppTheme.TextSecondary));
-                // This choice leaves blocks pointing at the old role name.
-                rename.AddAction(Loc.T("ONLY ROLE"), () =>
-                {
-                    rename.Close();
-                    Continue(() =>
-                    {
-                        original.Name = name.Text; original.PartInstanceIds = candidate;
-                    }, keepInspector: true);
-                }, true);
-                rename.AddAction(Loc.T("RENAME ALL REFERENCES"), () =>
-                {
-                    rename.Close();
-                    Continue(() =>
-                    {
-                        ReplaceRoleReferences(oldRoleName, name.Text);
-                        original.Name = name.Text; original.PartInstanceIds = candidate;
-                    }, keepInspector: true);
-                });
-                rename.AddAction(Loc.T("CANCEL"), rename.Close);
-                // The rename dialog's actions finish the edit; the part-role modal stays open
-                // until one succeeds.
-                return;
-            }
-            Continue(() => { original.Name = name.Text; original.PartInstanceIds = candidate; }, keepInspector: true);
-            // The outer modal closes and the view rebuilds only when the commit succeeds.
-            void Continue(Action mutation, bool keepInspector)
-            {
-                if (!TryCommitDraftEdit(mutation, keepInspector)) return;
-                modal.Close(); RebuildAll();
-            }
-        }, primary: true);
+        modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), editor.OnSave, primary: true);
     }
 
     private void AddRequiredRolePicker(VBoxContainer target, DraftBlock block)
@@ -422,10 +264,10 @@ internal sealed partial class MissionStudioSceneController
             target.AddChild(Picker(Loc.T("PART ROLE"), names, 0, selected =>
             {
                 if (selected > 0) block.Role = _roles[selected - 1].Name;
-            }, allowList: true));
+            }));
             return;
         }
-        target.AddChild(Picker(Loc.T("PART ROLE"), RoleNames(), current, selected => block.Role = _roles[selected].Name, allowList: true));
+        target.AddChild(Picker(Loc.T("PART ROLE"), RoleNames(), current, selected => block.Role = _roles[selected].Name));
     }
 
     private void AddOptionalRolePicker(VBoxContainer target, string label, string current, Action<string> changed, string allLabel)
@@ -436,7 +278,7 @@ internal sealed partial class MissionStudioSceneController
         // An unknown or null current role gives -1 + 1 = 0, which selects allLabel. Choosing entry
         // 0 reports null.
         int index = RoleIndex(current) + 1;
-        target.AddChild(Picker(label, names, Math.Max(0, index), selected => changed(selected == 0 ? null : _roles[selected - 1].Name), allowList: true));
+        target.AddChild(Picker(label, names, Math.Max(0, index), selected => changed(selected == 0 ? null : _roles[selected - 1].Name)));
     }
 
     private string[] RoleNames()
@@ -461,7 +303,7 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private bool UsesRole(string name) => _events.Any(item => item.Role == name || UsesRole(item.Blocks, name) || ProgramDependencyReferences.NamesPart(item.OriginalCondition, name)) || _operations.Any(item => !ShadowsRole(item, name) && UsesRole(item.Blocks, name));
 
-    private static bool ShadowsRole(DraftOperation operation, string name) => operation.Parameters.Exists(p => p.Type.Kind == ProgramValueKind.PartRole && p.Name == name);
+    private static bool ShadowsRole(DraftOperation operation, string name) => operation.Parameters.Exists(p => p.Type.Kind == ProgramValueKind.Part && p.Name == name);
 
     private static bool UsesRole(List<DraftBlock> blocks, string name) => AnyBlock(blocks, block => block.Role == name || DraftNamesPart(block, name));
 
@@ -528,7 +370,7 @@ internal sealed partial class MissionStudioSceneController
     private static int CountVariableUsagePlaces(IReadOnlyList<DraftBlock> blocks, string name) => CountBlocksWhere(blocks, block =>
     {
         bool found = (block.Kind == ProgramBlockKind.SetVariable
-            || (block.Kind == ProgramBlockKind.AskQuestion && block.AskVariable))
+            || (block.Kind == ProgramBlockKind.AskPlayer && block.AskVariable))
             && string.Equals(block.Name, name, StringComparison.Ordinal);
         found |= ProgramVariableReferences.CountEffective(
             block.OriginalValue,
@@ -544,7 +386,7 @@ internal sealed partial class MissionStudioSceneController
             name) > 0;
         for (int i = 0; i < block.Arguments.Count; i++)
             found |= ProgramVariableReferences.Count(block.Arguments[i], name) > 0;
-        found |= block.Kind is ProgramBlockKind.ShowMessage or ProgramBlockKind.SetMessage
+        found |= block.Kind is ProgramBlockKind.Log or ProgramBlockKind.SetButtonText
             && ProgramLogTemplate.Mentions(block.Message, name);
         return found;
     });
@@ -559,14 +401,14 @@ internal sealed partial class MissionStudioSceneController
         foreach (var block in blocks)
         {
             bool found = (block.Kind == ProgramBlockKind.SetVariable
-                || (block.Kind == ProgramBlockKind.AskQuestion && block.AskVariable))
+                || (block.Kind == ProgramBlockKind.AskPlayer && block.AskVariable))
                 && string.Equals(block.Name, name, StringComparison.Ordinal);
             found |= ProgramVariableReferences.Count(block.Value, name) > 0;
             found |= ProgramVariableReferences.Count(block.SecondaryValue, name) > 0;
             found |= ProgramVariableReferences.Count(block.Condition, name) > 0;
             for (int i = 0; i < block.Arguments.Count; i++)
                 found |= ProgramVariableReferences.Count(block.Arguments[i], name) > 0;
-            found |= block.Kind is ProgramBlockKind.ShowMessage or ProgramBlockKind.SetMessage
+            found |= block.Kind is ProgramBlockKind.Log or ProgramBlockKind.SetButtonText
                 && ProgramLogTemplate.Mentions(block.Message, name);
             if (found) count++;
             count += CountVariableUsagePlaces(block.Body, name);
@@ -601,7 +443,7 @@ internal sealed partial class MissionStudioSceneController
             // SetVariable always targets a variable; AskQuestion targets one only when AskVariable
             // is true.
             if ((block.Kind is ProgramBlockKind.SetVariable
-                || (block.Kind == ProgramBlockKind.AskQuestion && block.AskVariable))
+                || (block.Kind == ProgramBlockKind.AskPlayer && block.AskVariable))
                 && string.Equals(block.Name, oldName, StringComparison.Ordinal)) block.Name = newName;
             RenameLogTemplate(block, oldName, newName);
             RewriteBlockExpressions(block, expression =>
@@ -613,7 +455,7 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private static void RenameLogTemplate(DraftBlock block, string oldName, string newName)
     {
-        if (block.Kind is ProgramBlockKind.ShowMessage or ProgramBlockKind.SetMessage)
+        if (block.Kind is ProgramBlockKind.Log or ProgramBlockKind.SetButtonText)
             block.Message = ProgramLogTemplate.Rename(block.Message, oldName, newName);
     }
 

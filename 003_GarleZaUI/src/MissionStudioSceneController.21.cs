@@ -11,8 +11,8 @@ internal sealed partial class MissionStudioSceneController
 {
     /// <summary>
     /// Returns a rebuilt copy of the block tree and leaves the input untouched. Name changes only
-    /// for SetVariable blocks and for Repeat blocks with AskVariable set. Message text changes only
-    /// for Log and Comment blocks. Every other field is copied as is.
+    /// for SetVariable blocks and for AskPlayer blocks with AskVariable set. Message text changes only
+    /// for Log and SetButtonText blocks. Every other field is copied as is.
     /// </summary>
     private static ProgramBlock RenameVariableReferences(ProgramBlock block, string oldName, string newName)
     {
@@ -38,9 +38,9 @@ internal sealed partial class MissionStudioSceneController
             ProgramVariableReferences.Rename(block.Value, oldName, newName),
             ProgramVariableReferences.Rename(block.SecondaryValue, oldName, newName),
             ProgramVariableReferences.Rename(block.Condition, oldName, newName),
-            (block.Kind == ProgramBlockKind.SetVariable || (block.Kind == ProgramBlockKind.Repeat && block.AskVariable))
+            (block.Kind == ProgramBlockKind.SetVariable || (block.Kind == ProgramBlockKind.AskPlayer && block.AskVariable))
                    && string.Equals(block.Name, oldName, StringComparison.Ordinal) ? newName : block.Name,
-            block.Kind is ProgramBlockKind.Log or ProgramBlockKind.Comment ? ProgramLogTemplate.Rename(block.Message, oldName, newName) : block.Message,
+            block.Kind is ProgramBlockKind.Log or ProgramBlockKind.SetButtonText ? ProgramLogTemplate.Rename(block.Message, oldName, newName) : block.Message,
             block.Guidance,
             body,
             elseBody,
@@ -72,7 +72,7 @@ internal sealed partial class MissionStudioSceneController
         foreach (var candidate in Enum.GetValues<ActionKind>())
         {
             if (candidate == current
-                || !IsPartCommand(candidate)
+                || !IsPartCommand(candidate, null)
                 && !IsTargetCommand(candidate)
                 && FlightActionGroup(candidate) == null)
             {
@@ -100,7 +100,7 @@ internal sealed partial class MissionStudioSceneController
         var result = new string[kinds.Count];
         for (var i = 0; i < result.Length; i++)
         {
-            result[i] = BlockDescription(ProgramBlockKind.DoAction, kinds[i]);
+            result[i] = BlockDescription(ProgramBlockKind.Action, kinds[i]);
         }
         return result;
     }
@@ -149,110 +149,33 @@ internal sealed partial class MissionStudioSceneController
             ProgramExpressionKind.Boolean => variable.InitialValue.Boolean ? 1.0 : 0.0,
             _ => 0.0
         };
-        // Set by any spinner change. If it stays false, apply keeps the old initial value
-        // converted to the new type. If true, it uses candidate.InitialValue.
-        var replaceInitial = false;
         var initial = ParameterSpin(ToDisplayValue(initialNumber, variable.Type.Unit));
-        initial.ValueChanged += _ => replaceInitial = true;
         var initialLabel = UiKit.SectionLabel("");
         modal.Content.AddChild(initialLabel);
         modal.Content.AddChild(initial);
-        OptionButton.ItemSelectedEventHandler refresh = _ =>
+        // The editor holds the modal's state; its handlers check, apply and close.
+        var editor = new VariableEditorModal
         {
-            var type = new ProgramType((ProgramValueKind)(uint)kind.Selected, (ProgramUnit)(byte)unit.Selected);
-            unitLabel.Visible = type.Kind == ProgramValueKind.Number;
-            unit.Visible = type.Kind == ProgramValueKind.Number;
-            initial.CustomMinimumSize = AppTheme.TouchMinX(type.Kind == ProgramValueKind.Number ? new Vector2(0f, 46f) : new Vector2(110f, 42f));
-            initialLabel.Text = type.Kind == ProgramValueKind.Number
-                ? Loc.F<string>("Starting value — {0}", ProgramUnitLabel(type.Unit))
-                : Loc.T("Starting value");
+            owner = this, variable = variable, index = index, adding = adding, modal = modal, name = name,
+            kind = kind, unit = unit, unitLabel = unitLabel, initial = initial, initialLabel = initialLabel
         };
-
-        kind.ItemSelected += refresh;
-        unit.ItemSelected += refresh;
-        // Runs once so the unit row visibility and labels match the starting type. The argument is
-        // ignored.
-        refresh(0);
+        // Any spinner change marks the initial value for replacement. Without one, apply keeps
+        // the old initial value while the type is unchanged.
+        initial.ValueChanged += editor.OnInitialChanged;
+        kind.ItemSelected += editor.Configure;
+        unit.ItemSelected += editor.Configure;
+        // Runs once so the unit row visibility and labels match the starting type.
+        editor.Configure();
         if (!adding)
         {
-            var convert = UiKit.ActionRow(LucideIcons.ArrowRight, Loc.T("Make parameter"), () =>
-            {
-                PushUndo();
-                // Keeps the name and initial value but forces the Number type, since a parameter
-                // is asked for at launch.
-                _variables[index] = new ProgramVariable(variable.Name, ProgramType.Number(), variable.InitialValue) { AskAtLaunch = true };
-                modal.Close();
-                RebuildAll();
-            }, false, Loc.T("Keep the initial value and references; ask for it before launch. Set/change blocks, loop counters and stored results need a variable."));
+            var convert = UiKit.ActionRow(LucideIcons.ArrowRight, Loc.T("Make parameter"), editor.Convert,
+                false, Loc.T("Keep the initial value and references; ask for it before launch. Set/change blocks, loop counters and stored results need a variable."));
             convert.Name = "ConvertToParameter";
             modal.Content.AddChild(convert);
-            modal.AddAction(Loc.T("DELETE"), () =>
-            {
-                // The list may have changed while the modal was open. If the variable at index is
-                // gone or no longer in any scope, the modal just closes and rebuilds without an
-                // undo entry.
-                if (index >= _variables.Count || !AllProgramVariables().Any(scope => scope.Variables.Contains(_variables[index])))
-                {
-                    modal.Close();
-                    RebuildAll();
-                    return;
-                }
-                PushUndo();
-                modal.Close();
-                _variables.RemoveAt(index);
-                RebuildAll();
-                // Deferred so the save runs after this callback and the rebuild have finished.
-                Callable.From(saveSoon).CallDeferred();
-            }, false, true);
+            modal.AddAction(Loc.T("DELETE"), editor.Delete, false, true);
         }
         modal.AddAction(Loc.T("CANCEL"), modal.Close, false, false);
-        modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), () =>
-        {
-            var selectedKind = (ProgramValueKind)(uint)kind.Selected;
-            // A unit chosen while the unit row was hidden is dropped for non-number types.
-            var selectedUnit = selectedKind == ProgramValueKind.Number ? (ProgramUnit)(byte)unit.Selected : ProgramUnit.Number;
-            var type = new ProgramType(selectedKind, selectedUnit);
-            // The new initial expression reuses the old expression's Id.
-            var candidate = new ProgramVariable(name.Text.Trim(), type, ProgramExpression.Constant(variable.InitialValue.Id, 0));
-            if (!ValidateVariable(candidate, index))
-            {
-                return;
-            }
-            var uses = VariableReferences(candidate.Name);
-            Action apply = () =>
-            {
-                // This can run later, after the confirm dialog, so index may be stale by then. In
-                // that case nothing is changed.
-                if (index >= _variables.Count)
-                {
-                    modal.Close();
-                    RebuildAll();
-                    return;
-                }
-                PushUndo();
-                // References are retyped before the variable itself is replaced, all under the
-                // single undo entry pushed above.
-                RetypeVariableReferences(candidate.Name, candidate.Type);
-                var revised = new ProgramVariable(
-                    candidate.Name,
-                    candidate.Type,
-                    replaceInitial ? candidate.InitialValue : ConvertExpressionToType(variable.InitialValue, candidate.Type));
-                _variables[index] = revised;
-                modal.Close();
-                RebuildAll();
-                Callable.From(saveSoon).CallDeferred();
-            };
-            // Confirmation is only needed when the type actually changes and something uses the
-            // variable.
-            if (variable.Type != candidate.Type && uses > 0)
-            {
-                ConfirmTypeChange(candidate.Name, uses, apply);
-            }
-            else
-            {
-                apply();
-            }
-        }, true, false);
+        modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), editor.SaveEdit, true, false);
     }
 
     // Asks before changing the type of a variable that is used in `uses` places; `apply` runs once confirmed.
@@ -344,9 +267,9 @@ internal sealed partial class MissionStudioSceneController
                     Kind = captured,
                     Message = captured switch
                     {
-                        ProgramEventKind.SignalReceived => "signal",
-                        ProgramEventKind.Throttle => "Go",
-                        ProgramEventKind.NotEnoughResources => "K",
+                        ProgramEventKind.OnMessage => "signal",
+                        ProgramEventKind.OnPlayerSignal => "Go",
+                        ProgramEventKind.OnPlayerKey => "K",
                         _ => null
                     }
                 };

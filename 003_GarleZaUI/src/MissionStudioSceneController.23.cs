@@ -69,7 +69,14 @@ internal sealed partial class MissionStudioSceneController
 		}
 	}
 	private sealed record SocketDrop(Control Socket, DraftBlock Block, bool LogsValue);
-	private readonly record struct MenuRow(string Group, string Title, string Preview, System.Action Apply, string Description = null);
+	private readonly record struct MenuRow(string Group, string Title, string Preview, System.Action Apply, string Description = null)
+	{
+		/// <summary>A row matches a search when its title, group or preview holds the text, in any case.</summary>
+		public bool Matches(string filter) => filter.Length == 0
+			|| Title.Contains(filter, System.StringComparison.OrdinalIgnoreCase)
+			|| Group.Contains(filter, System.StringComparison.OrdinalIgnoreCase)
+			|| Preview.Contains(filter, System.StringComparison.OrdinalIgnoreCase);
+	}
 	private sealed class DraftOperation
 	{
 		public string Name { get => Canvas.Label; set => Canvas.Label = value; }
@@ -147,7 +154,7 @@ void CheckLandingPicker(string first,int index,[Optional, DefaultParameterValue(
 DevSelectBlock("landing");
 var before=LandingChoiceSignature(ref A);
 var landingSection=new VBoxContainer();BuildInspectorInto(landingSection);
-var option=FindLandingPicker(landingSection,first)??throw new InvalidOperationException("Missing landing picker "+first);
+var option=FindPickerStartingWith(landingSection,first)??throw new InvalidOperationException("Missing landing picker "+first);
 if(text!=null)
 {
 index=-1;

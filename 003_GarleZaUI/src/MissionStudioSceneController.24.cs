@@ -18,7 +18,7 @@ internal sealed partial class MissionStudioSceneController
     // build it.
     private readonly record struct ConditionSource(string Label,
         ProgramExpressionKind Kind, ProgramType Type,
-        string? Name = null, ProgramSensorKind Sensor = ProgramSensorKind.Altitude)
+        string? Name = null, ProgramSensorKind Sensor = ProgramSensorKind.AltitudeAgl)
     {
         public ProgramExpression Build(string id)
         {
@@ -62,7 +62,7 @@ internal sealed partial class MissionStudioSceneController
                     PreviewShape,
                     PreviewShape == ProgramBlockShape.Flow ? 210f : 180f)
             };
-            AddProgramBlockMargins(preview, 10f);
+            AddProgramBlockMargins(preview, 10f, 0f);
             var label = ProgramKeywordLabel(PreviewText, 12,
                 ProgramBlockPalette.TextOn(PreviewTint));
             label.SizeFlagsVertical = Control.SizeFlags.ShrinkBegin;

@@ -25,7 +25,7 @@ internal sealed partial class MissionStudioSceneController
 
         public IReadOnlyList<ProgramExpression> Arguments = Array.Empty<ProgramExpression>();
 
-        public ProgramSensorKind Sensor { get; set; } = ProgramSensorKind.Altitude;
+        public ProgramSensorKind Sensor { get; set; } = ProgramSensorKind.AltitudeAgl;
 
         public int ComparisonIndex { get; set; } = 3;
 
@@ -52,7 +52,7 @@ internal sealed partial class MissionStudioSceneController
                 {
                     // Edited values are clamped to the action's value type. An action with no
                     // value type falls back to a unitless number.
-                    ProgramType valueType = ProgramActionTypes.ValueType(Action) ?? ProgramType.Number(ProgramUnit.None);
+                    ProgramType valueType = ProgramActionTypes.ValueType(Action) ?? ProgramType.Number(ProgramUnit.Scalar);
                     actionValue = ProgramTypeConstraints.ClampLiteral(valueType, Number);
                 }
                 else
@@ -63,7 +63,7 @@ internal sealed partial class MissionStudioSceneController
                 }
                 // The trimmed name is carried only for SetTarget with a named target, otherwise it
                 // is null.
-                string targetName = Action == ActionKind.SetTarget && Target == ProgramTargetChoice.Named ? TargetName?.Trim() : null;
+                string targetName = Action == ActionKind.SetTargetVessel && Target == ProgramTargetChoice.Named ? TargetName?.Trim() : null;
                 action = new ProgramAction(Action, actionValue, Role, BodyId, SasMode, Sound, Target, targetName);
             }
 
@@ -72,15 +72,15 @@ internal sealed partial class MissionStudioSceneController
             // otherwise the block stays a plain set.
             if (Kind == ProgramBlockKind.SetVariable && ChangeVariable && value != null && !string.IsNullOrWhiteSpace(Name))
             {
-                ProgramExpression current = ProgramExpression.Named(Id + "-current", LocalTarget ? ProgramExpressionKind.LocalVariable : ProgramExpressionKind.Variable, Name, value.Type);
+                ProgramExpression current = ProgramExpression.Named(Id + "-current", LocalTarget ? ProgramExpressionKind.OperationArgument : ProgramExpressionKind.Variable, Name, value.Type);
                 value = ProgramExpression.Apply(Id + "-change", ProgramExpressionKind.Add, value.Type, new[] { current, value });
             }
 
             bool hasCondition = Kind == ProgramBlockKind.If
                 || Kind == ProgramBlockKind.While
-                || Kind == ProgramBlockKind.RepeatUntil
+                || Kind == ProgramBlockKind.Verbose
                 || Kind == ProgramBlockKind.WaitUntil;
-            // Only if, while, repeat-until and wait-until blocks, or blocks with an exit
+            // Only if, while, verbose and wait-until blocks, or blocks with an exit
             // condition, go through ConditionBuilder. Every other kind passes its stored condition
             // through unchanged.
             ProgramExpression condition = hasCondition || HasExitCondition(this)
@@ -114,18 +114,18 @@ internal sealed partial class MissionStudioSceneController
                 };
             }
 
-            bool isCall = Kind == ProgramBlockKind.CallOperation;
-            // Calls carry only their first argument, as the secondary value, and pass an empty
-            // argument list. Other kinds keep Arguments and the stored secondary value.
-            ProgramExpression secondaryValue = isCall
+            bool isGauge = Kind == ProgramBlockKind.ShowGauge;
+            // A gauge carries its maximum, the first argument, as the secondary value, and passes
+            // an empty argument list. Other kinds keep Arguments and the stored secondary value.
+            ProgramExpression secondaryValue = isGauge
                 ? (Arguments.Count > 0 ? Arguments[0] : null)
                 : OriginalSecondaryValue;
-            IReadOnlyList<ProgramExpression> arguments = isCall ? Array.Empty<ProgramExpression>() : Arguments;
+            IReadOnlyList<ProgramExpression> arguments = isGauge ? Array.Empty<ProgramExpression>() : Arguments;
 
             // Flags and color are gated by Kind, so state left over from another kind never
             // reaches the built block.
             bool takeOverGuidance = Kind == ProgramBlockKind.Guidance && TakeOverGuidance;
-            bool colored = Kind == ProgramBlockKind.Note || Kind == ProgramBlockKind.Comment;
+            bool colored = Kind == ProgramBlockKind.Log || Kind == ProgramBlockKind.SetButtonColor;
 
             return new ProgramBlock(
                 Id,
@@ -143,10 +143,10 @@ internal sealed partial class MissionStudioSceneController
                 takeOverGuidance,
                 colored ? Color : ProgramColor.Default,
                 Kind == ProgramBlockKind.Action && WaitForCompletion && ProgramActionTypes.CanWaitForCompletion(Action),
-                Kind == ProgramBlockKind.Note && Notice,
+                Kind == ProgramBlockKind.Log && Notice,
                 Kind == ProgramBlockKind.If && NoElse && ElseBody.Count == 0,
-                Kind == ProgramBlockKind.Prompt && AskVariable,
-                Kind == ProgramBlockKind.Prompt && PauseGame);
+                Kind == ProgramBlockKind.AskPlayer && AskVariable,
+                Kind == ProgramBlockKind.AskPlayer && PauseGame);
         }
 
         private static ProgramBlock[] BuildList(List<DraftBlock> drafts)
@@ -225,11 +225,11 @@ internal sealed partial class MissionStudioSceneController
             // defaults of Altitude, 3 and 100000 give altitude >= 100000.
             ProgramExpressionKind comparison = comparisonIndex switch
             {
-                0 => ProgramExpressionKind.LessThan,
+                0 => ProgramExpressionKind.Less,
                 1 => ProgramExpressionKind.LessOrEqual,
                 2 => ProgramExpressionKind.Equal,
                 3 => ProgramExpressionKind.GreaterOrEqual,
-                _ => ProgramExpressionKind.GreaterThan,
+                _ => ProgramExpressionKind.Greater,
             };
             return ProgramExpression.Apply(id, comparison, ProgramType.Boolean, new[] { sensor, value });
         }
@@ -241,7 +241,7 @@ internal sealed partial class MissionStudioSceneController
             double threshold = default;
             // A null or unreadable expression leaves the draft's sensor, comparison and threshold
             // untouched.
-            if (expression == null || !ProgramConditionProjection.TryRead(expression, ref sensor, ref comparisonIndex, ref threshold))
+            if (expression == null || !ProgramConditionProjection.TryRead(expression, out sensor, out comparisonIndex, out threshold))
             {
                 return;
             }

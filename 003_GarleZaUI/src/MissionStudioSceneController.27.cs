@@ -33,7 +33,7 @@ internal sealed partial class MissionStudioSceneController
         /// accepted.
         /// </summary>
         public void SelectResult(string selection) =>
-            require(sm.CommitExpression(ProgramExpression.SensorValue("guidance-result", ProgramSensorKind.GuidanceResult, selection), Array.Empty<int>(), ""), "guidance result edit");
+            require(sm.CommitExpression(ProgramExpression.SensorValue("guidance-result", ProgramSensorKind.GuidanceOutcomeIs, selection), Array.Empty<int>(), ""), "guidance result edit");
 
         public void Adopt(Node node)
         {
@@ -50,9 +50,9 @@ internal sealed partial class MissionStudioSceneController
         public void SelectSensor(string id, string choice, int[] path)
         {
             var block = Studio.FindAnyBlock(id);
-            // Repeat-count blocks hold their sensor in the value slot; other blocks use the
+            // Log blocks hold their sensor in the value slot; other blocks use the
             // condition slot.
-            var valueSlot = block.Kind == ProgramBlockKind.RepeatCount
+            var valueSlot = block.Kind == ProgramBlockKind.Log
                 ? ValueSlot(block) : ConditionSlot(block);
             Studio.FocusExpressionSlot(valueSlot);
             Studio.SelectExpression(valueSlot, path);
@@ -60,7 +60,7 @@ internal sealed partial class MissionStudioSceneController
             var controls = new VBoxContainer();
             Studio.BuildPartSensorControls(controls, selection!, selected!, (sensor, role) =>
                 require(Studio.ChangeSelectedPartSensor(sensor, role), "part sensor callback"));
-            SelectOption(controls, choice);
+            SelectSensorChoice(controls, choice);
             // The throwaway controls are needed only to make the choice and are freed afterwards.
             controls.Free();
         }
@@ -173,7 +173,7 @@ internal sealed partial class MissionStudioSceneController
         public void SelectKind(int selected) => Studio.ApplyOperationReturnType(selected switch
         {
             0 => null,
-            1 => ProgramType.Number(current is { Kind: ProgramValueKind.Number } currentType ? currentType.Unit : ProgramUnit.None),
+            1 => ProgramType.Number(current is { Kind: ProgramValueKind.Number } currentType ? currentType.Unit : ProgramUnit.Scalar),
             _ => ProgramType.Boolean
         });
     }
@@ -214,7 +214,7 @@ internal sealed partial class MissionStudioSceneController
             MissionStudioSceneController.ConfigureProgramNumberInput(initial, type, initial.Value, true);
             ProgramTypeConstraints.NumberRange range = default;
             initialLabel.Text = type.Kind == ProgramValueKind.Boolean ? Loc.T("START VALUE · 0 FALSE / 1 TRUE")
-                : ProgramTypeConstraints.TryGetNumberRange(type, ref range) ? Loc.T("START VALUE (0–1)")
+                : ProgramTypeConstraints.TryGetNumberRange(type, out range) ? Loc.T("START VALUE (0–1)")
                 : Loc.F("START VALUE ({0})", MissionStudioSceneController.ProgramUnitLabel(type.Unit));
             initial.Suffix = type.Kind == ProgramValueKind.Number ? MissionStudioSceneController.ProgramUnitSuffix(type.Unit) : "";
             unit.Visible = unitLabel.Visible = type.Kind == ProgramValueKind.Number;
@@ -258,7 +258,7 @@ internal sealed partial class MissionStudioSceneController
         {
             foreach (var block in blocks)
             {
-                if (block.Kind == ProgramBlockKind.Perform && block.Name == operation.Name)
+                if (block.Kind == ProgramBlockKind.CallOperation && block.Name == operation.Name)
                 {
                     var arguments = block.Arguments;
                     // Call sites with too few arguments, or whose role names no part, leave the
@@ -320,9 +320,9 @@ internal sealed partial class MissionStudioSceneController
             {
                 // Each needed action is recorded once, whether it comes from HasPart tests on the
                 // parameter or from part commands addressed to its role.
-                if (block.Action == ActionKind.HasPart && block.Arguments.Count == 1
+                if (block.Action == ActionKind.StartFuelTransfer && block.Arguments.Count == 1
                     && ProgramDependencyReferences.NamesPart(block.Arguments[0], parameter)
-                    && !needed!.Contains(ActionKind.HasPart)) needed.Add(ActionKind.HasPart);
+                    && !needed!.Contains(ActionKind.StartFuelTransfer)) needed.Add(ActionKind.StartFuelTransfer);
                 if (MissionStudioSceneController.IsPartCommandBlock(block) && block.Role == parameter
                     && !needed!.Contains(block.Action)) needed.Add(block.Action);
                 Visit(block.Body); Visit(block.ElseBody);
@@ -373,9 +373,7 @@ internal sealed partial class MissionStudioSceneController
         public List<ProgramSensorKind> choices = null!;
         public void Select(int index)
         {
-            var replacement = source;
-            replacement.Sensor = choices[index];
-            changed(replacement);
+            changed(source with { Sensor = choices[index] });
         }
     }
     private sealed class ObjectionDialog
@@ -434,7 +432,7 @@ internal sealed partial class MissionStudioSceneController
                 MissionStudioSceneController.RewriteBlockExpressions(block, Rewrite);
                 // Ask blocks that stored into the renamed name switch between variable and
                 // parameter targets with it.
-                if (block.Kind == ProgramBlockKind.Ask && block.AskVariable == toParameter && block.Name == oldName)
+                if (block.Kind == ProgramBlockKind.AskPlayer && block.AskVariable == toParameter && block.Name == oldName)
                 {
                     block.Name = newName; block.AskVariable = !toParameter;
                 }
@@ -560,7 +558,7 @@ internal sealed partial class MissionStudioSceneController
         public void RegionColor(string value) => block.Message = value;
         public void AddRepeat()
         {
-            Studio.AddBlock(DraftBlock.New(Studio.NextId("block"), ProgramBlockKind.RepeatCount, ActionKind.Wait), null);
+            Studio.AddBlock(DraftBlock.New(Studio.NextId("block"), ProgramBlockKind.Repeat, ActionKind.SetThrottle), null);
         }
     }
 }

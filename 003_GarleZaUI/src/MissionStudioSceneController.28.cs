@@ -10,7 +10,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class MissionStudioSceneController
 {
-	private sealed partial class fz
+	private sealed partial class VariableEditorModal
 	{
 		public bool replaceInitial;
 
@@ -45,6 +45,12 @@ internal sealed partial class MissionStudioSceneController
 	}
 	private sealed partial class el
 	{
+		public MissionStudioSceneController acb;
+
+		public DraftBlock block;
+
+		public VBoxContainer target;
+
 		internal void OnTurnBackOn()
 		{
 			acb.TurnBlocksBackOn(block);
@@ -335,7 +341,7 @@ internal sealed partial class MissionStudioSceneController
 			{
 				// The literal is seeded from the stored threshold, converted into the display unit
 				// of the new source.
-				ConfigureProgramNumberInput(numberLiteral, conditionSource.Type, ToDisplayValue(condition.Threshold, conditionSource.Type.Unit), forChange: true);
+				ConfigureProgramNumberInput(numberLiteral, conditionSource.Type, ToDisplayValue(condition.Threshold, conditionSource.Type.Unit), resetBounds: true);
 				numberLiteral.Suffix = ProgramUnitSuffix(conditionSource.Type.Unit);
 				literalLabel.Text = Loc.F("LITERAL ({0})", ProgramUnitLabel(conditionSource.Type.Unit));
 			}
@@ -360,11 +366,11 @@ internal sealed partial class MissionStudioSceneController
 			ProgramExpressionKind expressionKind = ((conditionSource.Type.Kind == ProgramValueKind.Boolean) ? ((compare.Selected == 0) ? ProgramExpressionKind.Equal : ProgramExpressionKind.NotEqual) : (compare.Selected switch
 			{
 				0 => ProgramExpressionKind.Less, 
-				1 => ProgramExpressionKind.LessEqual, 
+				1 => ProgramExpressionKind.LessOrEqual, 
 				2 => ProgramExpressionKind.Equal, 
 				3 => ProgramExpressionKind.NotEqual, 
-				4 => ProgramExpressionKind.GreaterEqual, 
-				_ => ProgramExpressionKind.GreaterThan, 
+				4 => ProgramExpressionKind.GreaterOrEqual, 
+				_ => ProgramExpressionKind.Greater, 
 			}));
 			return ProgramExpression.Apply(owner.NextId("condition"), expressionKind, ProgramType.Boolean, programExpression, programExpression2);
 		}
@@ -493,9 +499,9 @@ internal sealed partial class MissionStudioSceneController
 			ProgramType programType = SelectedType();
 			// The current numbers are kept and only re-bounded or re-stepped for the newly
 			// selected type.
-			ConfigureProgramNumberInput(defaultValue, programType, defaultValue.Value, forChange: true);
-			ConfigureProgramNumberInput(minimum, programType, minimum.Value, forChange: true);
-			ConfigureProgramNumberInput(maximum, programType, maximum.Value, forChange: true);
+			ConfigureProgramNumberInput(defaultValue, programType, defaultValue.Value, resetBounds: true);
+			ConfigureProgramNumberInput(minimum, programType, minimum.Value, resetBounds: true);
+			ConfigureProgramNumberInput(maximum, programType, maximum.Value, resetBounds: true);
 			bool flag = programType.Kind == ProgramValueKind.Number;
 			string suffix = (flag ? ProgramUnitSuffix(programType.Unit) : "");
 			defaultValue.Suffix = suffix;
@@ -561,7 +567,7 @@ internal sealed partial class MissionStudioSceneController
 				// A boolean default is stored raw, where 0 is false and 1 is true. A number
 				// default and its bounds are converted from display units, and a bound applies
 				// only when the type is numeric and its toggle is on.
-				save.replacement = new ProgramParameter(name.Text, label.Text, programType, flag ? FromDisplayValue(defaultValue.Value, programType.Unit) : defaultValue.Value, ProgramEditorValues.BoundFromDisplay(flag && minimumEnabled, minimum.Value, programType.Unit, isMinimum: true), ProgramEditorValues.BoundFromDisplay(flag && maximumEnabled, maximum.Value, programType.Unit, isMinimum: false), exposed, adjustable);
+				save.replacement = new ProgramParameter(name.Text, label.Text, programType, flag ? FromDisplayValue(defaultValue.Value, programType.Unit) : defaultValue.Value, ProgramEditorValues.BoundFromDisplay(flag && minimumEnabled, minimum.Value, programType.Unit, minimum: true), ProgramEditorValues.BoundFromDisplay(flag && maximumEnabled, maximum.Value, programType.Unit, minimum: false), exposed, adjustable);
 			}
 			catch (Exception ex)
 			{
@@ -670,7 +676,7 @@ internal sealed partial class MissionStudioSceneController
 				// The new operation takes the parameters, locals and return type of the operation
 				// being edited, if there is one. Otherwise it gets no parameters and null locals
 				// and return type. Its body is the single built source block.
-				created = DraftOperation.From(new ProgramOperation(name.Text, owner._editingOperation?.Parameters ?? Array.Empty<ProgramParameter>(), new ProgramBlock[1] { source.Build() }, owner._editingOperation?.Locals, owner._editingOperation?.ReturnType));
+				created = DraftOperation.From(new ProgramOperation(name.Text, (IReadOnlyList<ProgramParameter>)owner._editingOperation?.Parameters ?? Array.Empty<ProgramParameter>(), new ProgramBlock[1] { source.Build() }, owner._editingOperation?.Locals, owner._editingOperation?.ReturnType));
 			}
 			catch (Exception ex)
 			{

@@ -41,21 +41,21 @@ internal sealed partial class MissionStudioSceneController
         {
             // Deletion is refused while any block or condition still references the name. Nothing
             // is removed in that case.
-            int uses = aie.CountVariableUsagePlaces(variable.Name);
+            int uses = owner.CountVariableUsagePlaces(variable.Name);
             if(uses > 0)
             {
-                aie.ShowError(Loc.P(uses, "“{1}” is used in {0} place. Retarget or delete those blocks and conditions first.", "“{1}” is used in {0} places. Retarget or delete those blocks and conditions first.", variable.Name));
+                owner.ShowError(Loc.P(uses, "“{1}” is used in {0} place. Retarget or delete those blocks and conditions first.", "“{1}” is used in {0} places. Retarget or delete those blocks and conditions first.", variable.Name));
                 return;
             }
             // The removal delegate is created once and reused. If the draft commit fails, the
             // modal stays open.
-            if(!aie.TryCommitDraftEdit(aif ??= RemoveVariable, true, null))
+            if(!owner.TryCommitDraftEdit(removeAction ??= RemoveVariable, true, null))
                 return;
             modal.Close();
-            aie.RebuildAll();
+            owner.RebuildAll();
         }
 
-        internal void RemoveVariable() => aie._variables.RemoveAt(index);
+        internal void RemoveVariable() => owner._variables.RemoveAt(index);
 
         /// <summary>
         /// Checks run in this order: identifier syntax, a clash with another global (ordinal,
@@ -70,18 +70,18 @@ internal sealed partial class MissionStudioSceneController
             request.newName = name.Text.Trim();
             if(!FlightProgram.IsIdentifier(request.newName))
             {
-                aie.ShowError(Loc.T("Variable names may use letters, numbers, spaces, '.', ':', '_' or '-'."));
+                owner.ShowError(Loc.T("Variable names may use letters, numbers, spaces, '.', ':', '_' or '-'."));
                 return;
             }
-            for(int varIndex = 0; varIndex < aie._variables.Count; varIndex++)
-                if(varIndex != index && string.Equals(aie._variables[varIndex].Name, request.newName, StringComparison.Ordinal))
+            for(int varIndex = 0; varIndex < owner._variables.Count; varIndex++)
+                if(varIndex != index && string.Equals(owner._variables[varIndex].Name, request.newName, StringComparison.Ordinal))
                 {
-                    aie.ShowError(Loc.F("A variable named “{0}” already exists.", request.newName));
+                    owner.ShowError(Loc.F("A variable named “{0}” already exists.", request.newName));
                     return;
                 }
-            if(aie._operations.Exists(request.HasLocalNamed))
+            if(owner._operations.Exists(request.HasLocalNamed))
             {
-                aie.ShowError(Loc.F("An operation has a local variable named “{0}”. Pick another name.", request.newName));
+                owner.ShowError(Loc.F("An operation has a local variable named “{0}”. Pick another name.", request.newName));
                 return;
             }
             request.renamed = !string.Equals(variable.Name, request.newName, StringComparison.Ordinal);
@@ -95,13 +95,13 @@ internal sealed partial class MissionStudioSceneController
             // The existing initial value is kept only when not replacing it and the type is
             // unchanged. Otherwise it is rebuilt from the input, where a Boolean is true from 0.5
             // up (0.6 gives true, 0.4 gives false).
-            request.initialValue = !replaceInitial && request.type == variable.Type ? variable.InitialValue : request.type.Kind == ProgramValueKind.Boolean ? ProgramExpression.Flag(aie.NextId("expression"), initial.Value >= .5) : ProgramExpression.Constant(aie.NextId("expression"), FromDisplayValue(initial.Value, request.type.Unit), request.type.Unit);
+            request.initialValue = !replaceInitial && request.type == variable.Type ? variable.InitialValue : request.type.Kind == ProgramValueKind.Boolean ? ProgramExpression.Flag(owner.NextId("expression"), initial.Value >= .5) : ProgramExpression.Constant(owner.NextId("expression"), FromDisplayValue(initial.Value, request.type.Unit), request.type.Unit);
             // Retyping a variable that is still in use waits for confirmation. Commit then runs
             // only through that callback.
-            int typeChangeUses = request.retyped ? aie.CountVariableUsagePlaces(variable.Name) : 0;
+            int typeChangeUses = request.retyped ? owner.CountVariableUsagePlaces(variable.Name) : 0;
             if(typeChangeUses > 0)
             {
-                aie.ConfirmTypeChange(variable.Name, typeChangeUses, request.Commit);
+                owner.ConfirmTypeChange(variable.Name, typeChangeUses, request.Commit);
                 return;
             }
             request.Commit();
@@ -132,10 +132,10 @@ internal sealed partial class MissionStudioSceneController
         /// </summary>
         internal void Commit()
         {
-            if(!editor.aie.TryCommitDraftEdit(Apply, true, null))
+            if(!editor.owner.TryCommitDraftEdit(Apply, true, null))
                 return;
             editor.modal.Close();
-            editor.aie.RebuildAll();
+            editor.owner.RebuildAll();
         }
 
         internal void Apply()
@@ -143,24 +143,24 @@ internal sealed partial class MissionStudioSceneController
             ProgramVariable updated = new ProgramVariable(newName, type, initialValue);
             if(editor.adding)
             {
-                editor.aie._variables.Add(updated);
+                editor.owner._variables.Add(updated);
                 return;
             }
             // Conversion goes through ConvertVariable, and parameter references are retyped under
             // the new name.
             if(convert)
             {
-                editor.aie.ConvertVariable(editor.index, updated);
+                editor.owner.ConvertVariable(editor.index, updated);
                 if(retyped)
-                    editor.aie.RetypeParameterReferences(newName, type);
+                    editor.owner.RetypeParameterReferences(newName, type);
                 return;
             }
-            editor.aie._variables[editor.index] = updated;
+            editor.owner._variables[editor.index] = updated;
             // Renaming must precede retyping, because references are retyped by the new name.
             if(renamed)
-                editor.aie.RenameVariableReferences(editor.variable.Name, newName);
+                editor.owner.RenameVariableReferences(editor.variable.Name, newName);
             if(retyped)
-                editor.aie.RetypeVariableReferences(newName, type);
+                editor.owner.RetypeVariableReferences(newName, type);
         }
     }
 

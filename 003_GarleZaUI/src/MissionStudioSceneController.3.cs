@@ -67,12 +67,12 @@ internal sealed partial class MissionStudioSceneController
         ProgramExpressionKind.Subtract => "−",
         ProgramExpressionKind.Multiply => "×",
         ProgramExpressionKind.Divide => "÷",
-        ProgramExpressionKind.Modulo => "mod",
+        ProgramExpressionKind.Remainder => "mod",
         ProgramExpressionKind.Power => "^",
         ProgramExpressionKind.Less => "<",
-        ProgramExpressionKind.AtMost => "≤",
+        ProgramExpressionKind.LessOrEqual => "≤",
         ProgramExpressionKind.Greater => ">",
-        ProgramExpressionKind.AtLeast => "≥",
+        ProgramExpressionKind.GreaterOrEqual => "≥",
         ProgramExpressionKind.Equal => "=",
         ProgramExpressionKind.NotEqual => "≠",
         ProgramExpressionKind.And => "and",
@@ -83,10 +83,10 @@ internal sealed partial class MissionStudioSceneController
     /// <summary>The tone a reporter takes from its kind, falling back to what it produces.</summary>
 	private static UiColor ReporterTint(ProgramExpression node) => node.Kind switch
     {
-        ProgramExpressionKind.NumberLiteral or ProgramExpressionKind.BooleanLiteral => ProgramBlockPalette.ReporterLiteral,
-        ProgramExpressionKind.SensorReading => ProgramBlockPalette.ReporterSensor,
-        ProgramExpressionKind.VariableReading or ProgramExpressionKind.EventDataReading or ProgramExpressionKind.BlockOutputReading => ProgramBlockPalette.ReporterVariable,
-        ProgramExpressionKind.ToNumber or ProgramExpressionKind.ToBoolean => ProgramBlockPalette.ReporterConvert,
+        ProgramExpressionKind.Number or ProgramExpressionKind.Boolean => ProgramBlockPalette.ReporterLiteral,
+        ProgramExpressionKind.Sensor => ProgramBlockPalette.ReporterSensor,
+        ProgramExpressionKind.Variable or ProgramExpressionKind.Parameter or ProgramExpressionKind.OperationArgument => ProgramBlockPalette.ReporterVariable,
+        ProgramExpressionKind.AsNumber or ProgramExpressionKind.AsUnit => ProgramBlockPalette.ReporterConvert,
         _ => (node.Type.Kind is ProgramValueKind.Boolean) ? ProgramBlockPalette.ReporterLogic : ProgramBlockPalette.ReporterOperator,
     };
 
@@ -127,11 +127,11 @@ internal sealed partial class MissionStudioSceneController
         selectOwner();
         SelectExpression(binding.Slot, binding.Path);
 
-        if (node.Kind == ProgramExpressionKind.NumberLiteral)
+        if (node.Kind == ProgramExpressionKind.Number)
         {
             BeginLiteralEdit(binding, node);
         }
-        else if (node.Kind == ProgramExpressionKind.BooleanLiteral)
+        else if (node.Kind == ProgramExpressionKind.Boolean)
         {
             // A boolean has no editor: tapping it flips the value at once.
             ToggleSelectedBoolean();
@@ -365,7 +365,7 @@ internal sealed partial class MissionStudioSceneController
             return;
         }
 
-        _expressionTitle.Text = node.Kind == ProgramExpressionKind.NumberLiteral ? Loc.T("Value") : Loc.T("Expression");
+        _expressionTitle.Text = node.Kind == ProgramExpressionKind.Number ? Loc.T("Value") : Loc.T("Expression");
 
         // The notch it edits is outlined, and the breadcrumb says where on the card it sits.
         _expressionPathLabel.Text = SelectionBreadcrumb(owner, root);
@@ -646,22 +646,37 @@ internal sealed partial class MissionStudioSceneController
 
         if (ProgramSensorTypes.SelectsBody(node.Sensor))
         {
-            AddBodyPicker(modal.Content, Loc.T("BODY"), node.Name, Loc.T("Pick a body"), name => PickSensor(node, name), true);
+            AddBodyPicker(modal.Content, Loc.T("BODY"), node.Name, Loc.T("Pick a body"), name => PickSensor(modal, node, name), true);
         }
-        else if (node.Sensor == ProgramSensorKind.GuidanceOutcome)
+        else if (node.Sensor == ProgramSensorKind.GuidanceOutcomeIs)
         {
-            AddGuidanceOutcomePicker(modal.Content, node.Name, name => PickSensor(node, name));
+            AddGuidanceOutcomePicker(modal.Content, node.Name, name => PickSensor(modal, node, name));
         }
         else
         {
             // Throws if the sensor's name is not a SasHoldMode name.
             var current = System.Enum.Parse<SasHoldMode>(node.Name);
 
-            // The choice index and the enum value are used interchangeably, so SasModeNames must
-            // list modes in the order of their underlying values starting at zero.
-            modal.Content.AddChild(UiKit.ChoiceRow(Loc.T("MODE"), SasModeNames(), (int)current, index => PickSensor(node, System.Enum.GetName(typeof(SasHoldMode), index)), SasModeHelps()), false, Node.InternalMode.Disabled);
+            // The choice index is a position in ProgramSasModes, the list SasModeNames follows.
+            modal.Content.AddChild(UiKit.ChoiceRow(Loc.T("MODE"), SasModeNames(), Array.IndexOf(ProgramSasModes(), current), index => PickSensor(modal, node, ProgramSasModes()[index].ToString()), SasModeHelps()), false, Node.InternalMode.Disabled);
         }
 
         modal.AddAction(Loc.T("CANCEL"), modal.Close);
+    }
+
+    /// <summary>Gives the selected sensor reading a new selection (a body, an outcome or a hold
+    /// mode) and closes the picker once the edit is committed.</summary>
+    private void PickSensor(UiModal modal, ProgramExpression node, string selection)
+    {
+        if (!TryGetExpressionSelection(out _, out _, out var root, out var expected, out _))
+        {
+            return;
+        }
+        var corrected = ProgramExpressionEditing.Replace(root, expected, _expressionPath!,
+            ProgramExpression.SensorValue(node.Id, node.Sensor, selection), PreviewId);
+        if (CommitExpression(corrected, _expressionPath!, Loc.T("That reading does not fit here.")))
+        {
+            modal.Close();
+        }
     }
 }

@@ -31,13 +31,13 @@ internal sealed partial class MissionStudioSceneController
             ProgramExpressionEditing.Blank(wanted, PreviewId()), PreviewId) is { } emptyValue)
         {
             rows.Add(new MenuRow(T("VALUE"),
-                wanted.Kind == ProgramValueKind.Condition ? T("Boolean") : T("A number"),
+                wanted.Kind == ProgramValueKind.Boolean ? T("Boolean") : T("A number"),
                 ProgramFormula.Print(ProgramExpressionEditing.At(emptyValue, path)!, names),
-                () => CommitExpression(emptyValue, path)));
+                () => CommitExpression(emptyValue, path, T("This value does not fit here."))));
         }
 
         var casts = new List<MenuRow>();
-        foreach (var source in ConditionSources(expressions: true))
+        foreach (var source in ConditionSources())
         {
             if (!SourceVisibleFor(source, owner))
             {
@@ -51,11 +51,11 @@ internal sealed partial class MissionStudioSceneController
             {
                 rows.Add(new MenuRow(SourceGroup(source), SourceTitle(source),
                     ProgramFormula.Print(built, names),
-                    () => CommitExpression(direct, path),
+                    () => CommitExpression(direct, path, T("This value does not fit here.")),
                     SourceHelp(source)));
             }
-            else if (blankType is { Kind: ProgramValueKind.Numeric } &&
-                source.Type.Kind == ProgramValueKind.Numeric)
+            else if (blankType is { Kind: ProgramValueKind.Number } &&
+                source.Type.Kind == ProgramValueKind.Number)
             {
                 // A mass reporter in a length slot is not a dead end: its numeric
                 // value can be reinterpreted, with both units left visible.
@@ -66,7 +66,7 @@ internal sealed partial class MissionStudioSceneController
                         F("{0} ({1} as {2})", SourceTitle(source),
                             CastUnitName(source.Type.Unit), CastUnitName(blankType.Value.Unit)),
                         ProgramFormula.Print(ProgramExpressionEditing.At(cast, path)!, names),
-                        () => CommitExpression(cast, path),
+                        () => CommitExpression(cast, path, T("This value does not fit here.")),
                         SourceHelp(source)));
                 }
             }
@@ -80,7 +80,7 @@ internal sealed partial class MissionStudioSceneController
                     ProgramExpression.PartRef(PreviewId(), partLabel), PreviewId) is { } reference)
                 {
                     rows.Add(new MenuRow(T("PARTS"), partLabel, partLabel,
-                        () => CommitExpression(reference, path)));
+                        () => CommitExpression(reference, path, T("This value does not fit here."))));
                 }
             }
         }
@@ -90,7 +90,7 @@ internal sealed partial class MissionStudioSceneController
             var captured = choice;
             rows.Add(new MenuRow(T("OPERATOR (KEEPS ITS INPUTS)"), OperatorTitle(choice.Kind),
                 ProgramFormula.Print(ProgramExpressionEditing.At(choice.Result, path)!, names),
-                () => CommitExpression(captured.Result, path),
+                () => CommitExpression(captured.Result, path, T("This operator does not fit here.")),
                 ProgramHelp.Operator(choice.Kind)));
         }
 
@@ -103,7 +103,7 @@ internal sealed partial class MissionStudioSceneController
     private bool SourceVisibleFor(ConditionSource source, object owner)
     {
         // Operation-state sources are offered only when the owner sits inside an operation.
-        return source.Kind != ProgramExpressionKind.OperationState ||
+        return source.Kind != ProgramExpressionKind.OperationArgument ||
             OperationContaining(owner) is not null;
     }
 
@@ -122,7 +122,7 @@ internal sealed partial class MissionStudioSceneController
         // with only CANCEL.
         if (viable.Count == 1)
         {
-            CommitExpression(ProgramExpressionEditing.Unwrap(root, expected, path, viable[0]), path);
+            CommitExpression(ProgramExpressionEditing.Unwrap(root, expected, path, viable[0]), path, T("This input does not fit here."));
             return;
         }
 
@@ -134,7 +134,7 @@ internal sealed partial class MissionStudioSceneController
             rows.Add(new MenuRow(T("KEEP"), ExpressionInputName(node.Kind, index).ToLowerInvariant(),
                 ProgramFormula.Print(node.Operands[index], names),
                 () => CommitExpression(
-                    ProgramExpressionEditing.Unwrap(root, expected, path, i), path)));
+                    ProgramExpressionEditing.Unwrap(root, expected, path, i), path, T("This input does not fit here."))));
         }
 
         OpenExpressionMenu(T("UNWRAP: KEEP WHICH INPUT?"), rows);
@@ -215,7 +215,7 @@ internal sealed partial class MissionStudioSceneController
 
         // The toggled flag keeps the node's Id, so the literal stays the same node.
         CommitExpression(ProgramExpressionEditing.Replace(root, expected, _expressionPath,
-            ProgramExpression.Flag(node.Id, !node.Boolean), PreviewId), _expressionPath);
+            ProgramExpression.Flag(node.Id, !node.Boolean), PreviewId), _expressionPath, T("This value does not fit here."));
     }
 
     // The quantity becomes editable where it stands instead of detouring to the
@@ -233,7 +233,7 @@ internal sealed partial class MissionStudioSceneController
         // Edit in the unit the author is reading in; the stored value is
         // unchanged while the field is merely open.
         var unit = literal.Type.Unit;
-        var shown = FormatInlineNumber(ToDisplayValue(literal.Number, unit));
+        var shown = FormatInlineNumber(ToDisplayValue(literal.Number, unit), false);
         var edit = new LineEdit
         {
             Text = shown,
@@ -256,7 +256,7 @@ internal sealed partial class MissionStudioSceneController
         var suffix = ProgramUnitSuffix(unit).Trim();
         if (suffix.Length > 0)
         {
-            row.AddChild(ReporterWords(suffix, parameter: true, surface.InkColor));
+            row.AddChild(ReporterWords(suffix, true, surface.InkColor));
         }
 
         // This is the last text that was written to the slot, and it is what rejected input
@@ -273,7 +273,7 @@ internal sealed partial class MissionStudioSceneController
 
             // Name characters are judged by their accumulation, so a sign or dot is
             // accepted only in the one position where it can complete a number.
-            if (!IsPotentialNumber(text))
+            if (!IsPotentialNumber(text, false))
             {
                 restoring = true;
                 edit.Text = accepted;
@@ -368,15 +368,14 @@ internal sealed partial class MissionStudioSceneController
 
         void Refresh(string filter)
         {
-            CreditRowTweens(list);
-            list.QueueFreeChildren();
+            Clear(list);
             // GroupBy keeps groups in the order their first row appears, so the order rows are
             // added sets the section order. Rows sharing a group name merge under its first
             // appearance even when they were added apart, as sensor PARTS rows and part references
             // do.
             foreach (var group in rows.Where(row => row.Matches(filter)).GroupBy(row => row.Group))
             {
-                list.AddChild(UiKit.SectionHeader(group.Key));
+                list.AddChild(UiKit.SectionLabel(group.Key));
                 foreach (var row in group)
                 {
                     list.AddChild(MenuButton(row, () =>
@@ -384,7 +383,7 @@ internal sealed partial class MissionStudioSceneController
                         // The menu closes before the action runs, so the action acts on the
                         // workspace with no modal left open.
                         modal.Close();
-                        row.Action();
+                        row.Apply();
                     }));
                 }
             }
@@ -441,16 +440,16 @@ internal sealed partial class MissionStudioSceneController
     private static string WrapGroup(ProgramExpressionKind kind) => kind switch
     {
         ProgramExpressionKind.Greater or ProgramExpressionKind.Less or
-        ProgramExpressionKind.GreaterEqual or ProgramExpressionKind.LessEqual or
+        ProgramExpressionKind.GreaterOrEqual or ProgramExpressionKind.LessOrEqual or
         ProgramExpressionKind.Equal or ProgramExpressionKind.NotEqual => T("COMPARE"),
         ProgramExpressionKind.And or ProgramExpressionKind.Or or
-        ProgramExpressionKind.Not or ProgramExpressionKind.Conditional => T("LOGIC"),
-        ProgramExpressionKind.AsLength or ProgramExpressionKind.AsMass => T("CONVERT UNITS"),
-        ProgramExpressionKind.Random or ProgramExpressionKind.RandomWhole => T("RANDOM"),
-        ProgramExpressionKind.Degrees or ProgramExpressionKind.Radians or
+        ProgramExpressionKind.Not or ProgramExpressionKind.Select => T("LOGIC"),
+        ProgramExpressionKind.AsNumber or ProgramExpressionKind.AsUnit => T("CONVERT UNITS"),
+        ProgramExpressionKind.Random or ProgramExpressionKind.RandomInteger => T("RANDOM"),
+        ProgramExpressionKind.WrapAngle or ProgramExpressionKind.ArcTangent2 or
         ProgramExpressionKind.Sine or ProgramExpressionKind.Cosine or
         ProgramExpressionKind.Tangent or ProgramExpressionKind.ArcSine or
-        ProgramExpressionKind.ArcCosine or ProgramExpressionKind.AngleBetween => T("ANGLES"),
+        ProgramExpressionKind.ArcCosine or ProgramExpressionKind.ArcTangent => T("ANGLES"),
         _ => T("MATH"),
     };
 
@@ -460,7 +459,7 @@ internal sealed partial class MissionStudioSceneController
         var operation = OperatorTitle(choice.Kind);
         // Unit reinterpretation is a standalone wrapper, not one of the two-input
         // operators handled below.
-        if (choice.Kind == ProgramExpressionKind.AsMass &&
+        if (choice.Kind == ProgramExpressionKind.AsUnit &&
             choice.CastUnit is { } unit)
         {
             return F("Treat as {0} (number kept as is)", CastUnitName(unit));
@@ -486,12 +485,12 @@ internal sealed partial class MissionStudioSceneController
 
     private static string OperatorTitle(ProgramExpressionKind kind) => kind switch
     {
-        ProgramExpressionKind.Negative => T("Negate"),
+        ProgramExpressionKind.Negate => T("Negate"),
         ProgramExpressionKind.Remainder => T("Remainder (mod)"),
-        ProgramExpressionKind.Conditional => T("If then else"),
-        ProgramExpressionKind.Min => T("Minimum"),
-        ProgramExpressionKind.Max => T("Maximum"),
-        ProgramExpressionKind.Abs => T("Absolute value"),
+        ProgramExpressionKind.Select => T("If then else"),
+        ProgramExpressionKind.Minimum => T("Minimum"),
+        ProgramExpressionKind.Maximum => T("Maximum"),
+        ProgramExpressionKind.Absolute => T("Absolute value"),
         _ => ExpressionOperatorName(kind),
     };
 
@@ -541,10 +540,10 @@ internal sealed partial class MissionStudioSceneController
         // The dragged expression is read from the slot at drop time, not stored. It is null once
         // the owner or the slot no longer resolves.
         if (kind == ExpressionDragPayload && _expressionDragSource is { } source &&
-            ResolveExpressionOwner(source.Key) is { } owner &&
-            SlotExpression(source.Key, owner) is { } root)
+            ResolveExpressionOwner(source.Item1) is { } owner &&
+            SlotExpression(source.Item1, owner) is { } root)
         {
-            return ProgramExpressionEditing.At(root, source.Path);
+            return ProgramExpressionEditing.At(root, source.Item2);
         }
 
         return null;

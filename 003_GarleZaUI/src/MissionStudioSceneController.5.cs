@@ -28,7 +28,7 @@ internal sealed partial class MissionStudioSceneController
         // A RepeatUntil block's root value slot may be empty. It is the one empty slot that
         // accepts a drop, and the dropped value becomes the whole tree.
         bool loopConditionSlot = existing is null && targetPath.Length == 0 && targetSlot.Field == ExpressionField.Value
-            && owner is DraftBlock loopOwner && loopOwner.Kind == ProgramBlockKind.RepeatUntil;
+            && owner is DraftBlock loopOwner && loopOwner.Kind == ProgramBlockKind.Log;
         if (existing is null && !loopConditionSlot)
             return null;
         // A palette template, or any drag with Alt held, copies the value. With no source, the
@@ -317,44 +317,54 @@ internal sealed partial class MissionStudioSceneController
     {
         // Chips appear in this order: operators, vehicle telemetry, part telemetry, operation
         // parameters and locals, then program variables and mission parameters.
+        // An operator starts with its default inputs; dropping it settles their units.
+        ProgramExpression Operator(ProgramExpressionKind kind)
+        {
+            bool logic = kind is ProgramExpressionKind.And or ProgramExpressionKind.Or or ProgramExpressionKind.Not;
+            var inputs = new ProgramExpression[ProgramExpressionTyping.OperandCount(kind)];
+            for (int i = 0; i < inputs.Length; i++)
+                inputs[i] = ProgramExpressionEditing.DefaultInput(kind, i,
+                    logic || (kind == ProgramExpressionKind.Select && i == 0), PreviewId());
+            bool boolean = logic || kind is ProgramExpressionKind.Greater or ProgramExpressionKind.Less;
+            return ProgramExpression.Apply(PreviewId(), kind, boolean ? ProgramType.Boolean : ProgramType.Number(), inputs);
+        }
         List<(string Label, Func<ProgramExpression> Create)> operators =
         [
-            ("− x", () => new ProgramExpression { Kind = ProgramExpressionKind.Negate }),
-            ("a + b", () => new ProgramExpression { Kind = ProgramExpressionKind.Add }),
-            ("a − b", () => new ProgramExpression { Kind = ProgramExpressionKind.Subtract }),
-            ("a × b", () => new ProgramExpression { Kind = ProgramExpressionKind.Multiply }),
-            ("a ÷ b", () => new ProgramExpression { Kind = ProgramExpressionKind.Divide }),
-            (Loc.T("abs"), () => new ProgramExpression { Kind = ProgramExpressionKind.Abs }),
-            (Loc.T("sign"), () => new ProgramExpression { Kind = ProgramExpressionKind.Sign }),
-            (Loc.T("min"), () => new ProgramExpression { Kind = ProgramExpressionKind.Min }),
-            (Loc.T("max"), () => new ProgramExpression { Kind = ProgramExpressionKind.Max }),
-            (Loc.T("clamp"), () => new ProgramExpression { Kind = ProgramExpressionKind.Clamp }),
-            (Loc.T("round"), () => new ProgramExpression { Kind = ProgramExpressionKind.Round }),
-            (Loc.T("sqrt"), () => new ProgramExpression { Kind = ProgramExpressionKind.Sqrt }),
-            (Loc.T("random"), () => new ProgramExpression { Kind = ProgramExpressionKind.Random }),
-            (Loc.T("random whole"), () => new ProgramExpression { Kind = ProgramExpressionKind.RandomInt }),
-            (Loc.T("if then else"), () => new ProgramExpression { Kind = ProgramExpressionKind.Conditional }),
-            ("a > b", () => new ProgramExpression { Kind = ProgramExpressionKind.GreaterThan }),
-            ("a < b", () => new ProgramExpression { Kind = ProgramExpressionKind.LessThan }),
-            (Loc.T("and"), () => new ProgramExpression { Kind = ProgramExpressionKind.And }),
-            (Loc.T("or"), () => new ProgramExpression { Kind = ProgramExpressionKind.Or }),
-            (Loc.T("not"), () => new ProgramExpression { Kind = ProgramExpressionKind.Not })];
+            ("− x", () => Operator(ProgramExpressionKind.Negate)),
+            ("a + b", () => Operator(ProgramExpressionKind.Add)),
+            ("a − b", () => Operator(ProgramExpressionKind.Subtract)),
+            ("a × b", () => Operator(ProgramExpressionKind.Multiply)),
+            ("a ÷ b", () => Operator(ProgramExpressionKind.Divide)),
+            (Loc.T("abs"), () => Operator(ProgramExpressionKind.Absolute)),
+            (Loc.T("sign"), () => Operator(ProgramExpressionKind.Sign)),
+            (Loc.T("min"), () => Operator(ProgramExpressionKind.Minimum)),
+            (Loc.T("max"), () => Operator(ProgramExpressionKind.Maximum)),
+            (Loc.T("clamp"), () => Operator(ProgramExpressionKind.Clamp)),
+            (Loc.T("round"), () => Operator(ProgramExpressionKind.Round)),
+            (Loc.T("sqrt"), () => Operator(ProgramExpressionKind.SquareRoot)),
+            (Loc.T("random"), () => Operator(ProgramExpressionKind.Random)),
+            (Loc.T("random whole"), () => Operator(ProgramExpressionKind.RandomInteger)),
+            (Loc.T("if then else"), () => Operator(ProgramExpressionKind.Select)),
+            ("a > b", () => Operator(ProgramExpressionKind.Greater)),
+            ("a < b", () => Operator(ProgramExpressionKind.Less)),
+            (Loc.T("and"), () => Operator(ProgramExpressionKind.And)),
+            (Loc.T("or"), () => Operator(ProgramExpressionKind.Or)),
+            (Loc.T("not"), () => Operator(ProgramExpressionKind.Not))];
         // A foreach variable is fresh on each pass, so each lambda keeps its own sensor.
         foreach (ProgramSensorKind captured in new[]
         {
-            ProgramSensorKind.GameTime, ProgramSensorKind.MissionTimer, ProgramSensorKind.DeltaTime,
-            ProgramSensorKind.UiLayout, ProgramSensorKind.FlightMode, ProgramSensorKind.Altitude,
-            ProgramSensorKind.Speed, ProgramSensorKind.PredictedArcAltitude, ProgramSensorKind.Attitude,
-            ProgramSensorKind.MassRatio, ProgramSensorKind.MaxAcceleration, ProgramSensorKind.Apoapsis,
-            ProgramSensorKind.Periapsis, ProgramSensorKind.AngleOfAttack, ProgramSensorKind.DeltaAV,
-            ProgramSensorKind.AirDensity, ProgramSensorKind.DynamicPressure, ProgramSensorKind.SpeedOfSound,
-            ProgramSensorKind.TotalThrust, ProgramSensorKind.TotalFuel, ProgramSensorKind.TotalMass,
-            ProgramSensorKind.ThrustToWeight, ProgramSensorKind.BurnTime, ProgramSensorKind.Mach,
-            ProgramSensorKind.Heading, ProgramSensorKind.Pitch})
+            ProgramSensorKind.WorldTime, ProgramSensorKind.MissionElapsed, ProgramSensorKind.TimeToApoapsis,
+            ProgramSensorKind.TimeToPeriapsis, ProgramSensorKind.InAtmosphere, ProgramSensorKind.AltitudeAsl,
+            ProgramSensorKind.Speed, ProgramSensorKind.AltitudeAgl, ProgramSensorKind.Angle,
+            ProgramSensorKind.FuelFraction, ProgramSensorKind.MaxThrustToWeight, ProgramSensorKind.ApoapsisAltitude,
+            ProgramSensorKind.PeriapsisAltitude, ProgramSensorKind.VelocityPitch, ProgramSensorKind.DeltaVRemaining,
+            ProgramSensorKind.AirDensity, ProgramSensorKind.DynamicPressure, ProgramSensorKind.VerticalSpeed,
+            ProgramSensorKind.Thrust, ProgramSensorKind.StageFuelMass, ProgramSensorKind.Mass,
+            ProgramSensorKind.ThrustToWeight, ProgramSensorKind.BurnTimeRemaining, ProgramSensorKind.HorizontalSpeed,
+            ProgramSensorKind.TargetBearing, ProgramSensorKind.Pitch})
             operators.Add((SensorLabel(captured).ToLowerInvariant(),
-                () => BuildLiveValue(new ConditionSource { Value = new ProgramExpression { Kind = ProgramExpressionKind.Sensor, Sensor = captured } },
-                    InspectTypes.ExpressionType(new ProgramExpression { Kind = ProgramExpressionKind.Sensor, Sensor = captured },
-                        _variables, _parameters, _editingOperation?.Parameters))));
+                () => BuildLiveValue(new ConditionSource(SensorLabel(captured), ProgramExpressionKind.Sensor,
+                    ProgramSensorTypes.TypeOf(captured), null, captured), ProgramSensorTypes.TypeOf(captured))));
         // The canvas is null when no operation is being edited.
         List<ConditionSource> partSources = [];
         AddPartSensorSources(partSources, _editingOperation?.Canvas, true);
@@ -363,22 +373,19 @@ internal sealed partial class MissionStudioSceneController
         if (_editingOperation is not null)
         {
             foreach (ProgramParameter captured in _editingOperation.Parameters)
-                if (captured.Type.Kind != ProgramValueKind.Vehicle)
-                    operators.Add((captured.Label, () => new ProgramExpression
-                    { Kind = ProgramExpressionKind.Parameter, Name = captured.Id, Type = captured.Type }));
+                if (captured.Type.Kind != ProgramValueKind.Part)
+                    operators.Add((captured.Label, () => ProgramExpression.Named(
+                        PreviewId(), ProgramExpressionKind.OperationArgument, captured.Name, captured.Type)));
             foreach (ProgramVariable captured in _editingOperation.Locals)
-                operators.Add((captured.Name, () => new ProgramExpression
-                { Kind = ProgramExpressionKind.Variable, Name = captured.Name, Type = captured.Type }));
+                operators.Add((captured.Name, () => ProgramExpression.Named(
+                    PreviewId(), ProgramExpressionKind.OperationArgument, captured.Name, captured.Type)));
         }
         foreach (ProgramVariable captured in _variables)
-            operators.Add((captured.Name, () => new ProgramExpression
-            { Kind = ProgramExpressionKind.Variable, Name = captured.Name, Type = captured.Type }));
+            operators.Add((captured.Name, () => ProgramExpression.Named(
+                PreviewId(), ProgramExpressionKind.Variable, captured.Name, captured.Type)));
         foreach (ProgramParameter captured in _parameters)
-            operators.Add((captured.Label, () => new ProgramExpression
-            {
-                Kind = ProgramExpressionKind.Parameter, Name = captured.Id, Type = captured.Type,
-                MissionField = captured.MissionField
-            }));
+            operators.Add((captured.Label, () => ProgramExpression.Named(
+                PreviewId(), ProgramExpressionKind.Parameter, captured.Name, captured.Type)));
         return operators;
     }
 
@@ -462,10 +469,10 @@ internal sealed partial class MissionStudioSceneController
 
     private static string CastUnitName(ProgramUnit unit) => unit switch
     {
-        ProgramUnit.None => Loc.T("number"),
+        ProgramUnit.Scalar => Loc.T("number"),
         ProgramUnit.Fraction => "0–1",
-        ProgramUnit.Angle => "rad",
-        ProgramUnit.AngularVelocity => "rad/s",
+        ProgramUnit.Radians => "rad",
+        ProgramUnit.RadiansPerSecond => "rad/s",
         _ => ProgramUnitSuffix(unit).Trim()
     };
 }

@@ -14,11 +14,11 @@ internal sealed partial class MissionStudioSceneController
     private static string ExpressionInputName(ProgramExpressionKind kind, int index) =>
         kind switch
         {
-            ProgramExpressionKind.Ternary => index switch { 0 => Loc.T("CONDITION"), 1 => Loc.T("WHEN TRUE"), _ => Loc.T("WHEN FALSE") },
+            ProgramExpressionKind.Select => index switch { 0 => Loc.T("CONDITION"), 1 => Loc.T("WHEN TRUE"), _ => Loc.T("WHEN FALSE") },
             ProgramExpressionKind.Clamp => index switch { 0 => Loc.T("VALUE"), 1 => Loc.T("MINIMUM"), _ => Loc.T("MAXIMUM") },
-            ProgramExpressionKind.Atan2 => index == 0 ? Loc.T("Y") : Loc.T("X"),
+            ProgramExpressionKind.ArcTangent2 => index == 0 ? Loc.T("Y") : Loc.T("X"),
             ProgramExpressionKind.Power => index == 0 ? Loc.T("BASE") : Loc.T("EXPONENT"),
-            ProgramExpressionKind.RandomRange or ProgramExpressionKind.RandomInteger => index == 0 ? Loc.T("FROM") : Loc.T("TO"),
+            ProgramExpressionKind.Random or ProgramExpressionKind.RandomInteger => index == 0 ? Loc.T("FROM") : Loc.T("TO"),
             _ when ProgramExpressionAuthoring.IsUnary(kind) => Loc.T("VALUE"),
             _ => index == 0 ? Loc.T("LEFT") : Loc.T("RIGHT")
         };
@@ -29,24 +29,24 @@ internal sealed partial class MissionStudioSceneController
     private static string ExpressionOperatorName(ProgramExpressionKind kind) =>
         kind switch
         {
-            ProgramExpressionKind.LessThan => Loc.T("Less than"),
-            ProgramExpressionKind.LessThanOrEqual => Loc.T("Less than or equal"),
-            ProgramExpressionKind.GreaterThan => Loc.T("Greater than"),
-            ProgramExpressionKind.GreaterThanOrEqual => Loc.T("Greater than or equal"),
+            ProgramExpressionKind.Less => Loc.T("Less than"),
+            ProgramExpressionKind.LessOrEqual => Loc.T("Less than or equal"),
+            ProgramExpressionKind.Greater => Loc.T("Greater than"),
+            ProgramExpressionKind.GreaterOrEqual => Loc.T("Greater than or equal"),
             ProgramExpressionKind.NotEqual => Loc.T("Not equal"),
-            ProgramExpressionKind.Sqrt => Loc.T("Square root"),
-            ProgramExpressionKind.Asin => Loc.T("Arc sine"),
-            ProgramExpressionKind.Acos => Loc.T("Arc cosine"),
-            ProgramExpressionKind.Atan => Loc.T("Arc tangent"),
-            ProgramExpressionKind.Atan2 => Loc.T("Angle of Y and X (atan2)"),
-            ProgramExpressionKind.ConvertAngleToRadians => Loc.T("As plain number"),
-            ProgramExpressionKind.ConvertAngleToDegrees => Loc.T("Plain number as this unit"),
+            ProgramExpressionKind.SquareRoot => Loc.T("Square root"),
+            ProgramExpressionKind.ArcSine => Loc.T("Arc sine"),
+            ProgramExpressionKind.ArcCosine => Loc.T("Arc cosine"),
+            ProgramExpressionKind.ArcTangent => Loc.T("Arc tangent"),
+            ProgramExpressionKind.ArcTangent2 => Loc.T("Angle of Y and X (atan2)"),
+            ProgramExpressionKind.AsNumber => Loc.T("As plain number"),
+            ProgramExpressionKind.AsUnit => Loc.T("Plain number as this unit"),
             ProgramExpressionKind.Power => Loc.T("Power"),
-            ProgramExpressionKind.Ln => Loc.T("Natural log"),
-            ProgramExpressionKind.Exp => Loc.T("Exponential (e to the power)"),
+            ProgramExpressionKind.NaturalLog => Loc.T("Natural log"),
+            ProgramExpressionKind.Exponential => Loc.T("Exponential (e to the power)"),
             ProgramExpressionKind.Sign => Loc.T("Sign (−1, 0 or 1)"),
-            ProgramExpressionKind.WrapAngle180 => Loc.T("Wrap angle to ±180°"),
-            ProgramExpressionKind.RandomRange => Loc.T("Random number"),
+            ProgramExpressionKind.WrapAngle => Loc.T("Wrap angle to ±180°"),
+            ProgramExpressionKind.Random => Loc.T("Random number"),
             ProgramExpressionKind.RandomInteger => Loc.T("Random whole number"),
             _ => SplitPascal(kind.ToString())
         };
@@ -58,18 +58,18 @@ internal sealed partial class MissionStudioSceneController
     private static ActionKind[] FlightActionGroup(ActionKind action) =>
         action switch
         {
-            ActionKind.EnableEngine or ActionKind.DisableEngine => new[] { ActionKind.EnableEngine, ActionKind.DisableEngine },
-            ActionKind.StageNow or ActionKind.StageRow => new[] { ActionKind.StageNow, ActionKind.StageRow },
-            ActionKind.HoldUp or ActionKind.HoldFacePrograde or ActionKind.ReleaseOrientation => new[] { ActionKind.HoldUp, ActionKind.HoldFacePrograde, ActionKind.ReleaseOrientation },
-            ActionKind.HoldRcsTranslationForward or ActionKind.HoldRcsTranslationRight or ActionKind.HoldRcsRotation or
-                ActionKind.HoldRcsRotationTranslation or ActionKind.DriveWheelsPercent =>
-                new[] { ActionKind.HoldRcsRotationTranslation, ActionKind.HoldRcsRotation, ActionKind.HoldRcsTranslationForward, ActionKind.HoldRcsTranslationRight, ActionKind.DriveWheelsPercent },
-            ActionKind.EnableSasAndHold or ActionKind.DisableSasAndReplay => new[] { ActionKind.EnableSasAndHold, ActionKind.DisableSasAndReplay },
-            ActionKind.EnableRcsAndHold or ActionKind.DisableRcsAndReplay => new[] { ActionKind.EnableRcsAndHold, ActionKind.DisableRcsAndReplay },
-            ActionKind.ArmNextStage or ActionKind.CancelNextStage => new[] { ActionKind.ArmNextStage, ActionKind.CancelNextStage },
-            ActionKind.DeployNextMainParachuteReefed or ActionKind.DeployNextMainParachute or
-                ActionKind.CutNextMainParachute or ActionKind.StageNextParachuteStage =>
-                new[] { ActionKind.DeployNextMainParachuteReefed, ActionKind.DeployNextMainParachute, ActionKind.CutNextMainParachute, ActionKind.StageNextParachuteStage },
+            ActionKind.EngineOn or ActionKind.EngineOff => new[] { ActionKind.EngineOn, ActionKind.EngineOff },
+            ActionKind.StageNext or ActionKind.StageRow => new[] { ActionKind.StageNext, ActionKind.StageRow },
+            ActionKind.HoldPitch or ActionKind.HoldPitchFromPrograde or ActionKind.ReleasePitch => new[] { ActionKind.HoldPitch, ActionKind.HoldPitchFromPrograde, ActionKind.ReleasePitch },
+            ActionKind.SetRcsForward or ActionKind.SetRcsRight or ActionKind.SetRcsYaw or
+                ActionKind.SetRotation or ActionKind.SetWheelDrive =>
+                new[] { ActionKind.SetRotation, ActionKind.SetRcsYaw, ActionKind.SetRcsForward, ActionKind.SetRcsRight, ActionKind.SetWheelDrive },
+            ActionKind.PlayerControlOn or ActionKind.PlayerControlOff => new[] { ActionKind.PlayerControlOn, ActionKind.PlayerControlOff },
+            ActionKind.RcsOn or ActionKind.RcsOff => new[] { ActionKind.RcsOn, ActionKind.RcsOff },
+            ActionKind.ArmProgramHandoff or ActionKind.CancelProgramHandoff => new[] { ActionKind.ArmProgramHandoff, ActionKind.CancelProgramHandoff },
+            ActionKind.DeployParachutesReefed or ActionKind.DeployParachutesFull or
+                ActionKind.CutParachutes or ActionKind.DeployParachutes =>
+                new[] { ActionKind.DeployParachutesReefed, ActionKind.DeployParachutesFull, ActionKind.CutParachutes, ActionKind.DeployParachutes },
             _ => null
         };
 
@@ -80,13 +80,13 @@ internal sealed partial class MissionStudioSceneController
     private static string FlightGroupLabel(ActionKind action) =>
         action switch
         {
-            ActionKind.EnableEngine or ActionKind.DisableEngine => Loc.T("Engine"),
-            ActionKind.EnableRcsAndHold or ActionKind.DisableRcsAndReplay => Loc.T("RCS"),
-            ActionKind.StageNow or ActionKind.StageRow => Loc.T("Stage"),
-            ActionKind.HoldUp or ActionKind.HoldFacePrograde or ActionKind.ReleaseOrientation => Loc.T("Pitch"),
-            ActionKind.EnableSasAndHold or ActionKind.DisableSasAndReplay => Loc.T("Player control"),
-            ActionKind.ArmNextStage or ActionKind.CancelNextStage => Loc.T("Stage handoff"),
-            ActionKind.DeployNextMainParachuteReefed or ActionKind.DeployNextMainParachute or ActionKind.CutNextMainParachute or ActionKind.StageNextParachuteStage => Loc.T("Parachutes"),
+            ActionKind.EngineOn or ActionKind.EngineOff => Loc.T("Engine"),
+            ActionKind.RcsOn or ActionKind.RcsOff => Loc.T("RCS"),
+            ActionKind.StageNext or ActionKind.StageRow => Loc.T("Stage"),
+            ActionKind.HoldPitch or ActionKind.HoldPitchFromPrograde or ActionKind.ReleasePitch => Loc.T("Pitch"),
+            ActionKind.PlayerControlOn or ActionKind.PlayerControlOff => Loc.T("Player control"),
+            ActionKind.ArmProgramHandoff or ActionKind.CancelProgramHandoff => Loc.T("Stage handoff"),
+            ActionKind.DeployParachutesReefed or ActionKind.DeployParachutesFull or ActionKind.CutParachutes or ActionKind.DeployParachutes => Loc.T("Parachutes"),
             _ => Loc.T("Hold axis")
         };
 
@@ -96,24 +96,24 @@ internal sealed partial class MissionStudioSceneController
     private static string FlightChoiceLabel(ActionKind action) =>
         action switch
         {
-            ActionKind.EnableEngine or ActionKind.EnableRcsAndHold or ActionKind.EnableSasAndHold => Loc.T("On"),
-            ActionKind.DisableEngine or ActionKind.DisableRcsAndReplay or ActionKind.DisableSasAndReplay => Loc.T("Off"),
-            ActionKind.StageNow => Loc.T("Next"),
+            ActionKind.EngineOn or ActionKind.RcsOn or ActionKind.PlayerControlOn => Loc.T("On"),
+            ActionKind.EngineOff or ActionKind.RcsOff or ActionKind.PlayerControlOff => Loc.T("Off"),
+            ActionKind.StageNext => Loc.T("Next"),
             ActionKind.StageRow => Loc.T("Staging row"),
-            ActionKind.HoldUp => Loc.T("Hold from up"),
-            ActionKind.HoldFacePrograde => Loc.T("Hold from prograde"),
-            ActionKind.ReleaseOrientation => Loc.T("Release"),
-            ActionKind.HoldRcsRotationTranslation => Loc.T("Rotation"),
-            ActionKind.HoldRcsRotation => Loc.T("RCS rotate"),
-            ActionKind.HoldRcsTranslationForward => Loc.T("RCS forward"),
-            ActionKind.HoldRcsTranslationRight => Loc.T("RCS right"),
-            ActionKind.DriveWheelsPercent => Loc.T("Wheel drive"),
-            ActionKind.ArmNextStage => Loc.T("Arm"),
-            ActionKind.CancelNextStage => Loc.T("Cancel"),
-            ActionKind.DeployNextMainParachuteReefed => Loc.T("Deploy reefed"),
-            ActionKind.DeployNextMainParachute => Loc.T("Deploy full"),
-            ActionKind.CutNextMainParachute => Loc.T("Cut"),
-            ActionKind.StageNextParachuteStage => Loc.T("Next deployment stage"),
+            ActionKind.HoldPitch => Loc.T("Hold from up"),
+            ActionKind.HoldPitchFromPrograde => Loc.T("Hold from prograde"),
+            ActionKind.ReleasePitch => Loc.T("Release"),
+            ActionKind.SetRotation => Loc.T("Rotation"),
+            ActionKind.SetRcsYaw => Loc.T("RCS rotate"),
+            ActionKind.SetRcsForward => Loc.T("RCS forward"),
+            ActionKind.SetRcsRight => Loc.T("RCS right"),
+            ActionKind.SetWheelDrive => Loc.T("Wheel drive"),
+            ActionKind.ArmProgramHandoff => Loc.T("Arm"),
+            ActionKind.CancelProgramHandoff => Loc.T("Cancel"),
+            ActionKind.DeployParachutesReefed => Loc.T("Deploy reefed"),
+            ActionKind.DeployParachutesFull => Loc.T("Deploy full"),
+            ActionKind.CutParachutes => Loc.T("Cut"),
+            ActionKind.DeployParachutes => Loc.T("Next deployment stage"),
             _ => PartCommandLabel(action)
         };
 
@@ -126,7 +126,7 @@ internal sealed partial class MissionStudioSceneController
         AddProgramSocket(row, FlightChoiceLabel(block.Action).ToLowerInvariant(), block, select, null, null);
         if (ProgramActionTypes.ValueType(block.Action) is { } valueType)
             AddExpressionValueSocket(row, block, valueType, selectForInlineEdit);
-        if (block.Action is ActionKind.ArmNextStage or ActionKind.CancelNextStage)
+        if (block.Action is ActionKind.ArmProgramHandoff or ActionKind.CancelProgramHandoff)
             AddProgramSocket(row, block.Role ?? Loc.T("choose part role"), block, select, null, null);
         if (IsParachuteCommand(block.Action))
             AddProgramSocket(row, block.Role ?? Loc.T("all parachutes"), block, select, null, null);
@@ -140,13 +140,13 @@ internal sealed partial class MissionStudioSceneController
         var value = block.EffectiveValue();
         // Leaving SetWheelMode discards its arguments. Every other switch leaves Arguments as they
         // are.
-        if (block.Action == ActionKind.SetWheelMode && action != ActionKind.SetWheelMode)
+        if (block.Action == ActionKind.SetSasMode && action != ActionKind.SetSasMode)
             block.Arguments = Array.Empty<ProgramExpression>();
         block.Action = action;
         block.WaitForCompletion = false;
         // Handoff and parachute commands keep their role when switching among themselves; any
         // other action drops it.
-        if (action is not (ActionKind.ArmNextStage or ActionKind.CancelNextStage) && !IsParachuteCommand(action))
+        if (action is not (ActionKind.ArmProgramHandoff or ActionKind.CancelProgramHandoff) && !IsParachuteCommand(action))
             block.Role = null;
         // The value carries over only when both actions have the same value type. Two actions with
         // no value type still take the reset branch.
@@ -166,8 +166,8 @@ internal sealed partial class MissionStudioSceneController
     }
 
     private static bool IsParachuteCommand(ActionKind action) =>
-        action is ActionKind.StageNextParachuteStage or ActionKind.CutNextMainParachute or
-            ActionKind.DeployNextMainParachuteReefed or ActionKind.DeployNextMainParachute;
+        action is ActionKind.DeployParachutes or ActionKind.CutParachutes or
+            ActionKind.DeployParachutesReefed or ActionKind.DeployParachutesFull;
 
     /// <summary>
     /// Both Start and Stop count, so the inspector stays on this layout after switching.
@@ -193,7 +193,7 @@ internal sealed partial class MissionStudioSceneController
             block.WaitForCompletion = false;
             RebuildAll();
             RefreshDetachedInspector(target);
-        }, options: new[]
+        }, choiceTooltips: new[]
         {
             PartCommandDescription(ActionKind.StartFuelTransfer),
             PartCommandDescription(ActionKind.StopFuelTransfer)
@@ -261,7 +261,7 @@ internal sealed partial class MissionStudioSceneController
         block.Arguments = arguments;
         // Only constants feed the scalars. Once an input holds an expression, its scalar keeps the
         // last constant it was given.
-        if (expression.Kind != ProgramExpressionKind.Constant)
+        if (expression.Kind != ProgramExpressionKind.Number)
             return;
         switch (index)
         {
@@ -282,12 +282,12 @@ internal sealed partial class MissionStudioSceneController
         ProgramType type = GuidanceParameters.TypeAt(index);
         // Bounds passed here: turn shape (3) uses DefaultArrowStep to 10, touchdown speed (4) uses
         // 0 to 10, landing angle (5) uses −1e12 to 1e12, and the rest use 0 to 1e12.
-        if (value.Kind == ProgramExpressionKind.Constant)
+        if (value.Kind == ProgramExpressionKind.Number)
             AddNumberField(target, label, value.Number, changed => SetGuidanceValue(block, index,
                     ProgramExpression.Constant(NextId("expression"), changed, type.Unit)),
                 index == 3 ? DefaultArrowStep : index == 5 ? -1e12 : 0,
                 index == 3 ? 10 : index == 4 ? 10 : 1e12,
-                ProgramUnitSuffix(type.Unit), arrowStep: DefaultArrowStep, valueType: type);
+                ProgramUnitSuffix(type.Unit), step: DefaultArrowStep, programType: type);
         else
         {
             target.AddChild(InspectorCaption(label));
@@ -304,7 +304,7 @@ internal sealed partial class MissionStudioSceneController
         // enum order.
         target.AddChild(Picker(Loc.T("LAUNCH DIRECTION"), new[] { Loc.T("Clockwise"), Loc.T("Counterclockwise") },
             (int)block.GuidanceDirection, index => block.GuidanceDirection = (LaunchDirection)index,
-            options:
+            choiceTooltips:
             [
                 Loc.T("Tilts to the right after liftoff and orbits the body clockwise."),
                 Loc.T("Tilts to the left after liftoff and orbits the body counterclockwise.")
@@ -313,7 +313,7 @@ internal sealed partial class MissionStudioSceneController
         // pick then stores an explicit bool.
         target.AddChild(Picker(Loc.T("FINISH"), new[] { Loc.T("Circularize into orbit"), Loc.T("Cut off at target apoapsis") },
             block.GuidanceStopAtApoapsis != false ? 1 : 0, index => block.GuidanceStopAtApoapsis = index == 1,
-            options:
+            choiceTooltips:
             [
                 Loc.T("After the climb, coasts to apoapsis and burns into orbit."),
                 Loc.T("Cuts the engines and finishes as soon as the predicted apoapsis reaches the target altitude. No orbit burn follows.")
@@ -321,7 +321,7 @@ internal sealed partial class MissionStudioSceneController
         // A null setting reads as automatic staging until the player picks.
         target.AddChild(Picker(Loc.T("STAGING"), new[] { Loc.T("Automatic"), Loc.T("Manual") },
             block.GuidanceAutoStage != false ? 0 : 1, index => block.GuidanceAutoStage = index == 0,
-            options:
+            choiceTooltips:
             [
                 Loc.T("Fires the next stage whenever the burning stage runs dry."),
                 Loc.T("Never stages on its own. A dry stage runs the failure handler.")
@@ -359,6 +359,6 @@ internal sealed partial class MissionStudioSceneController
         // IndexOf gives −1 when the selected outcome is not among the offered choices.
         target.AddChild(Picker(Loc.T("OUTCOME"), Array.ConvertAll(choices, GuidanceOutcomeLabel),
             Array.IndexOf(choices, selected), index => choose(choices[index]),
-            options: Array.ConvertAll(choices, GuidanceOutcomeHelp), false));
+            choiceTooltips: Array.ConvertAll(choices, GuidanceOutcomeHelp), recordHistory: false));
     }
 }

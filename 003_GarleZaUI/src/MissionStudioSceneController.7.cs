@@ -22,7 +22,7 @@ internal sealed partial class MissionStudioSceneController
             var before = DraftSignature();
             var inspector = new VBoxContainer();
             BuildInspectorInto(inspector);
-            (FindOption(inspector, first) ?? throw new InvalidOperationException("Missing ascent option " + first)).EmitSignal(OptionButton.SignalName.ItemSelected, index);
+            (FindOptionButtonStartingWith(inspector, first) ?? throw new InvalidOperationException("Missing ascent option " + first)).EmitSignal(OptionButton.SignalName.ItemSelected, index);
             // The inspector was never added to the scene tree, so it has to be freed here.
             inspector.Free();
             var after = DraftSignature();
@@ -41,12 +41,12 @@ internal sealed partial class MissionStudioSceneController
         // Argument index 3 lies past the three legacy arguments, so editing it forces the argument
         // list to expand.
         var turnSlot = new ExpressionSlotKey(guidance.Id, false, ExpressionField.Argument, 3);
-        require(SlotExpectedType(turnSlot, guidance) == ProgramType.Number(ProgramUnit.Dimensionless), "turn shape is scalar");
+        require(SlotExpectedType(turnSlot, guidance) == ProgramType.Number(ProgramUnit.Scalar), "turn shape is scalar");
         FocusExpressionSlot(turnSlot);
         var turnBefore = DraftSignature();
         // The shape is 1 / 0.5 = 2, dimensionless. It is kept as a Divide expression rather than a
         // constant so the reload check can see its kind.
-        var shape = ProgramExpression.Apply("turn-shape", ProgramExpressionKind.Divide, ProgramType.Number(ProgramUnit.Dimensionless), [ProgramExpression.Constant("turn-one", 1, ProgramUnit.Dimensionless), ProgramExpression.Constant("turn-half", 0.5, ProgramUnit.Dimensionless)]);
+        var shape = ProgramExpression.Apply("turn-shape", ProgramExpressionKind.Divide, ProgramType.Number(ProgramUnit.Scalar), [ProgramExpression.Constant("turn-one", 1, ProgramUnit.Scalar), ProgramExpression.Constant("turn-half", 0.5, ProgramUnit.Scalar)]);
         require(CommitExpression(shape, [], "turn edit failed"), "turn shape expression edit");
         var turnAfter = DraftSignature();
         Undo();
@@ -86,39 +86,41 @@ internal sealed partial class MissionStudioSceneController
             }
         }
 
-        _events.Add(new DraftEvent { Id = id, Label = "Watch canopy", Kind = ProgramEventKind.ParachuteDeployed, Role = "canopies", HideInFlight = true });
+        // The event picks go through the same context the checks of the event selector share.
+        var events = new EventSelectorObjectionContext { sm = this, require = require, eventId = id };
+        _events.Add(new DraftEvent { Id = id, Label = "Watch canopy", Kind = ProgramEventKind.OnParachuteDeployed, Role = "canopies", HideInFlight = true });
         var before = DraftSignature();
-        SelectEventMode("Refused");
+        events.SelectEvent("Refused");
         var after = DraftSignature();
-        require(Event().Kind == ProgramEventKind.ParachuteRefused && Event().Role == "canopies" && Event().Label == "Watch canopy" && Event().HideInFlight, "event mode preserves role and display settings");
+        require(events.DefaultEvent().Kind == ProgramEventKind.OnParachuteRefused && events.DefaultEvent().Role == "canopies" && events.DefaultEvent().Label == "Watch canopy" && events.DefaultEvent().HideInFlight, "event mode preserves role and display settings");
         Undo();
         require(DraftSignature() == before, "event mode one-step undo");
         Redo();
         require(DraftSignature() == after, "event mode redo");
-        SelectEventMode("On docking"); SelectEventMode("Undocked");
-        require(Event().Kind == ProgramEventKind.Undocked, "docking group undocked option");
-        SelectEventMode("On separation"); SelectEventMode("Blocked");
-        require(Event().Kind == ProgramEventKind.SeparationBlocked, "separation blocked option");
-        SelectEventMode("On part lost");
+        events.SelectEvent("On docking"); events.SelectEvent("Undocked");
+        require(events.DefaultEvent().Kind == ProgramEventKind.OnUndocked, "docking group undocked option");
+        events.SelectEvent("On separation"); events.SelectEvent("Blocked");
+        require(events.DefaultEvent().Kind == ProgramEventKind.OnSeparationBlocked, "separation blocked option");
+        events.SelectEvent("On part lost");
         foreach (var kind in PartLossEvents)
         {
-            SelectEventMode(EventModeTitle(kind));
-            require(Event().Kind == kind && Event().Role == "canopies", "damage reason retains role");
+            events.SelectEvent(EventModeTitle(kind));
+            require(events.DefaultEvent().Kind == kind && events.DefaultEvent().Role == "canopies", "damage reason retains role");
         }
-        SelectEventMode("On parachute");
+        events.SelectEvent("On parachute");
         foreach (var kind in ParachuteEvents)
         {
-            SelectEventMode(EventModeTitle(kind));
-            require(Event().Kind == kind, "parachute event state");
+            events.SelectEvent(EventModeTitle(kind));
+            require(events.DefaultEvent().Kind == kind, "parachute event state");
         }
         ProgramEventKind[][] crewAndOps = [CrewEvents, CargoEvents, GuidanceFailureEvents, PlayerControlEvents];
         foreach (var group in crewAndOps)
         {
-            SelectEventMode(EventGroupTitle(group[0]));
+            events.SelectEvent(EventGroupTitle(group[0]));
             foreach (var kind in group)
             {
-                SelectEventMode(EventModeTitle(kind));
-                require(Event().Kind == kind, "crew/cargo event mode");
+                events.SelectEvent(EventModeTitle(kind));
+                require(events.DefaultEvent().Kind == kind, "crew/cargo event mode");
             }
         }
 

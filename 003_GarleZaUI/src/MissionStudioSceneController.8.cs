@@ -29,7 +29,7 @@ internal sealed partial class MissionStudioSceneController
 			DevSelectBlock(block);
 			var inspector = new VBoxContainer();
 			BuildInspectorInto(inspector);
-			((GodotObject)(FindFlightModePicker(inspector) ?? throw new InvalidOperationException("Missing flight mode picker")))
+			((GodotObject)(FindFirstOptionButton(inspector) ?? throw new InvalidOperationException("Missing flight mode picker")))
 				.EmitSignal(OptionButton.SignalName.ItemSelected, choice);
 			// The inspector never joins the scene tree, so it is freed at once. The picker's
 			// signal has already applied the chosen mode to the draft.
@@ -41,9 +41,9 @@ internal sealed partial class MissionStudioSceneController
 		string before = DraftSignature(false);
 		DraftBlock burn = FindAnyBlock("burn");
 		var guidanceSlot = new ExpressionSlotKey(burn.Id, false, ExpressionField.Argument, 1);
-		Require(SlotExpectedType(guidanceSlot, burn) == ProgramType.Number(ProgramUnit.MetersPerSecond), "guidance unit");
+		Require(SlotExpectedType(guidanceSlot, burn) == ProgramType.Number(ProgramUnit.MetresPerSecond), "guidance unit");
 		FocusExpressionSlot(guidanceSlot);
-		Require(CommitExpression(ProgramExpression.Named("edited", ProgramExpressionKind.Variable, "dv", ProgramType.Number(ProgramUnit.MetersPerSecond)),
+		Require(CommitExpression(ProgramExpression.Named("edited", ProgramExpressionKind.Variable, "dv", ProgramType.Number(ProgramUnit.MetresPerSecond)),
 			Array.Empty<int>(), "edit failed"), "expression commit");
 		string edited = DraftSignature(false);
 		Require(edited != before, "edit changes saved program");
@@ -100,7 +100,7 @@ internal sealed partial class MissionStudioSceneController
 
 		string beforeLogDrop = DraftSignature(false);
 		Require(FindAnyBlock("recovery").EffectiveValue() is null, "log starts without a value");
-		_expressionDragTemplate = ProgramExpression.Named("log-drop", ProgramExpressionKind.Variable, "dv", ProgramType.Number(ProgramUnit.MetersPerSecond));
+		_expressionDragTemplate = ProgramExpression.Named("log-drop", ProgramExpressionKind.Variable, "dv", ProgramType.Number(ProgramUnit.MetresPerSecond));
 		ProgramDropSocket logSocket = LogValueDropSocket(FindAnyBlock("recovery"));
 		Require(logSocket.CanDrop(ExpressionTemplatePayload), "log text accepts a variable");
 		logSocket.Drop(ExpressionTemplatePayload);
@@ -115,57 +115,57 @@ internal sealed partial class MissionStudioSceneController
 
 		ProgramExpression axisValue = FindAnyBlock("axis").EffectiveValue();
 		ChooseFlightMode("axis", 1);
-		Require(FindAnyBlock("axis").Action == ActionKind.AdjustAxis, "axis choice");
+		Require(FindAnyBlock("axis").Action == ActionKind.SetRcsYaw, "axis choice");
 		Require(FindAnyBlock("axis").EffectiveValue().Id == axisValue.Id, "axis expression retained");
 		Undo();
-		Require(FindAnyBlock("axis").Action == ActionKind.SetAxis, "axis choice undo");
+		Require(FindAnyBlock("axis").Action == ActionKind.SetRotation, "axis choice undo");
 		Redo();
-		Require(FindAnyBlock("axis").Action == ActionKind.AdjustAxis, "axis choice redo");
+		Require(FindAnyBlock("axis").Action == ActionKind.SetRcsYaw, "axis choice redo");
 		ChooseFlightMode("pitch", 1);
-		Require(FindAnyBlock("pitch").Action == ActionKind.ProgradePitch, "prograde pitch choice");
+		Require(FindAnyBlock("pitch").Action == ActionKind.HoldPitchFromPrograde, "prograde pitch choice");
 		// The numeric value 0.2 must survive the mode change, within 1e-12.
 		Require(Math.Abs(FindAnyBlock("pitch").Build().Action.Value - 0.2) < 1e-12, "pitch unit retained");
 		ChooseFlightMode("stage", 1);
-		Require(FindAnyBlock("stage").Action == ActionKind.StageTo && FindAnyBlock("stage").Number == 1d, "staging row starts at one");
+		Require(FindAnyBlock("stage").Action == ActionKind.StageRow && FindAnyBlock("stage").Number == 1d, "staging row starts at one");
 		ChooseFlightMode("chutes", 1);
-		Require(FindAnyBlock("chutes").Action == ActionKind.DeployChutesFully, "full parachute choice");
+		Require(FindAnyBlock("chutes").Action == ActionKind.DeployParachutesFull, "full parachute choice");
 		// Two choices in a row, so the Undo below reverts only the last one and lands on the
 		// full-deploy mode.
 		ChooseFlightMode("chutes", 2);
-		Require(FindAnyBlock("chutes").Action == ActionKind.CutChutes, "cut parachute choice");
+		Require(FindAnyBlock("chutes").Action == ActionKind.CutParachutes, "cut parachute choice");
 		Undo();
-		Require(FindAnyBlock("chutes").Action == ActionKind.DeployChutesFully, "parachute mode undo");
+		Require(FindAnyBlock("chutes").Action == ActionKind.DeployParachutesFull, "parachute mode undo");
 		Redo();
 
 		string messageValueId = FindAnyBlock("message").EffectiveValue().Id;
 		ChooseFlightMode("message", 1);
-		Require(FindAnyBlock("message").Kind == ProgramBlockKind.Broadcast && FindAnyBlock("message").Message == "go"
+		Require(FindAnyBlock("message").Kind == ProgramBlockKind.BroadcastMessage && FindAnyBlock("message").Message == "go"
 			&& FindAnyBlock("message").EffectiveValue().Id == messageValueId, "broadcast preserves message and data");
 		Undo();
 		Require(FindAnyBlock("message").Kind == ProgramBlockKind.SendMessage, "message destination undo");
 		Redo();
 		ChooseFlightMode("message", 2);
-		Require(FindAnyBlock("message").Kind == ProgramBlockKind.NavigationMessage, "navigation message");
+		Require(FindAnyBlock("message").Kind == ProgramBlockKind.SendTargetMessage, "navigation message");
 		ChooseFlightMode("button-style", 0);
-		Require(FindAnyBlock("button-style").Kind == ProgramBlockKind.SetButtonProperty && FindAnyBlock("button-style").Name == "go",
+		Require(FindAnyBlock("button-style").Kind == ProgramBlockKind.SetButtonColor && FindAnyBlock("button-style").Name == "go",
 			"button property preserves target");
 		// Building the program between the change and Undo must not alter what Undo restores.
 		BuildProgram(false);
 		Undo();
-		Require(FindAnyBlock("button-style").Kind == ProgramBlockKind.SetButtonLabel && FindAnyBlock("button-style").Message == "",
+		Require(FindAnyBlock("button-style").Kind == ProgramBlockKind.SetButtonText && FindAnyBlock("button-style").Message == "",
 			"button property undo preserves blank label");
 		Redo();
 
 		ChooseFlightMode("target", 1);
-		Require(FindAnyBlock("target").Action == ActionKind.TargetBody && FindAnyBlock("target").BodyId == "moon", "body target choice");
+		Require(FindAnyBlock("target").Action == ActionKind.SetNavTarget && FindAnyBlock("target").BodyId == "moon", "body target choice");
 		ChooseFlightMode("target", 2);
-		Require(FindAnyBlock("target").Build().Action.Target == ProgramTargetChoice.Clear, "clear target choice");
+		Require(FindAnyBlock("target").Build().Action.Target == ProgramTargetChoice.None, "clear target choice");
 		Undo();
-		Require(FindAnyBlock("target").Action == ActionKind.TargetBody, "target mode undo");
+		Require(FindAnyBlock("target").Action == ActionKind.SetNavTarget, "target mode undo");
 		// Returning to rocket mode must bring back the rocket name set before body mode was
 		// chosen.
 		ChooseFlightMode("target", 0);
-		Require(FindAnyBlock("target").Target == ProgramTargetChoice.Rocket && FindAnyBlock("target").TargetName == "Station",
+		Require(FindAnyBlock("target").Target == ProgramTargetChoice.Named && FindAnyBlock("target").TargetName == "Station",
 			"rocket selection retained across body mode");
 		FlightProgram choices = BuildProgram(false);
 		Require(FlightProgramCodec.Encode(FlightProgramCodec.Decode(FlightProgramCodec.Encode(choices))) == FlightProgramCodec.Encode(choices),
@@ -195,7 +195,7 @@ internal sealed partial class MissionStudioSceneController
 		_expressionFormula.Text = "as(other, number) * 2";
 		_expressionApply.EmitSignal(BaseButton.SignalName.Pressed);
 		ProgramExpression formula = FindAnyBlock("axis").EffectiveValue();
-		Require(formula.Kind == ProgramExpressionKind.Multiply && formula.Operands[0].Kind == ProgramExpressionKind.Cast,
+		Require(formula.Kind == ProgramExpressionKind.Multiply && formula.Operands[0].Kind == ProgramExpressionKind.AsNumber,
 			"formula cast retained");
 		string afterFormula = DraftSignature(false);
 		Undo();
@@ -239,21 +239,22 @@ internal sealed partial class MissionStudioSceneController
 
 	private void DevCheckHoustonLandingOptions(Action<bool, string> require)
 	{
-		ChooseLandingOption("Current descent", 1, null, require);
-		ChooseLandingOption("Choose a body", 0, BodyDisplayName("moon"), require);
-		ChooseLandingOption("Automatic", 1, null, require);
-		SetLandingArgument(5, ProgramExpression.Constant("site-angle", -1.5707963267948966, ProgramUnit.Radians), require);
-		SetLandingArgument(4, ProgramExpression.Apply("touchdown-sum", ProgramExpressionKind.Add, ProgramType.Number(ProgramUnit.MetersPerSecond),
+		var assertions = new LandingEditorAssertions { require = require };
+		CheckLandingPicker("Current descent", 1, null, ref assertions);
+		CheckLandingPicker("Choose a body", 0, BodyDisplayName("moon"), ref assertions);
+		CheckLandingPicker("Automatic", 1, null, ref assertions);
+		CheckLandingExpression(5, ProgramExpression.Constant("site-angle", -1.5707963267948966, ProgramUnit.Radians), ref assertions);
+		CheckLandingExpression(4, ProgramExpression.Apply("touchdown-sum", ProgramExpressionKind.Add, ProgramType.Number(ProgramUnit.MetresPerSecond),
 			new[]
 			{
-				ProgramExpression.Constant("touchdown-base", 0.25, ProgramUnit.MetersPerSecond),
-				ProgramExpression.Constant("touchdown-extra", 0.25, ProgramUnit.MetersPerSecond)
-			}), require);
-		ChooseLandingOption("Current descent", 2, null, require);
-		ChooseLandingOption("Choose a site", 1, null, require);
+				ProgramExpression.Constant("touchdown-base", 0.25, ProgramUnit.MetresPerSecond),
+				ProgramExpression.Constant("touchdown-extra", 0.25, ProgramUnit.MetresPerSecond)
+			}), ref assertions);
+		CheckLandingPicker("Current descent", 2, null, ref assertions);
+		CheckLandingPicker("Choose a site", 1, null, ref assertions);
 		// Captured after choosing the site, then compared after the reload below.
 		string structureId = FindAnyBlock("landing").GuidanceLandingStructureId;
-		ChooseLandingOption("Current descent", 1, null, require);
+		CheckLandingPicker("Current descent", 1, null, ref assertions);
 		// Only a block with id "landing" is checked, so if the reloaded program holds no such
 		// block, no reload assertion runs.
 		foreach (ProgramBlock block in FlightProgramCodec.Decode(FlightProgramCodec.Encode(BuildProgram(false))).EventStacks[0].Blocks)
@@ -280,10 +281,12 @@ internal sealed partial class MissionStudioSceneController
 		row.Free();
 		require(!GodotObject.IsInstanceValid(firstCell), "choice row owns cells before entering the tree");
 
+		// The sensor checks share the studio and the check through this context.
+		var sensors = new OperationCopyObjectionContext { Studio = this, require = require };
 		string before = DraftSignature(false);
 		// Path {0} targets the operand inside the Not wrapper. The wrapper and the "engines" role
 		// must survive, and one Undo must restore the whole change.
-		ChooseSensorOption("engine-state", "Firing", new[] { 0 }, require);
+		sensors.SelectSensor("engine-state", "Firing", new[] { 0 });
 		string firing = DraftSignature(false);
 		ProgramExpression condition = FindAnyBlock("engine-state").Build().Condition!;
 		require(condition.Kind == ProgramExpressionKind.Not && condition.Operands[0].Sensor == ProgramSensorKind.EngineFiring
@@ -292,21 +295,21 @@ internal sealed partial class MissionStudioSceneController
 		require(DraftSignature(false) == before, "sensor mode one-step undo");
 		Redo();
 		require(DraftSignature(false) == firing, "sensor mode redo");
-		ChooseSensorOption("engine-state", "backup engines", new[] { 0 }, require);
+		sensors.SelectSensor("engine-state", "backup engines", new[] { 0 });
 		condition = FindAnyBlock("engine-state").Build().Condition!;
 		require(condition.Operands[0].Name == "backup engines" && condition.Operands[0].Sensor == ProgramSensorKind.EngineFiring,
 			"sensor role retains mode");
-		ChooseSensorOption("chute-state", "Full", Array.Empty<int>(), require);
-		require(FindAnyBlock("chute-state").Build().Condition!.Sensor == ProgramSensorKind.ChuteFull, "chute state choice");
-		ChooseSensorOption("part-parameter", "Wheel", Array.Empty<int>(), require);
+		sensors.SelectSensor("chute-state", "Full", Array.Empty<int>());
+		require(FindAnyBlock("chute-state").Build().Condition!.Sensor == ProgramSensorKind.ParachuteFull, "chute state choice");
+		sensors.SelectSensor("part-parameter", "Wheel", Array.Empty<int>());
 		DraftBlock partParameter = FindAnyBlock("part-parameter");
-		require(partParameter.EffectiveValue().Sensor == ProgramSensorKind.WheelState && partParameter.EffectiveValue().Name == "part",
+		require(partParameter.EffectiveValue().Sensor == ProgramSensorKind.WheelEnabled && partParameter.EffectiveValue().Name == "part",
 			"part switch preserves operation parameter");
 		// Expected option counts: 4 engine states and 6 switch states for the operation parameter,
 		// but 3 for the "engines" role.
-		require(PartSensorChoices(ProgramSensorKind.EngineStatus, "part", partParameter).Count == 4, "operation engine options");
-		require(PartSensorChoices(ProgramSensorKind.SwitchState, "part", partParameter).Count == 6, "operation switch options");
-		require(PartSensorChoices(ProgramSensorKind.EngineStatus, "engines", FindAnyBlock("engine-state")).Count == 3,
+		require(PartSensorChoices(ProgramSensorKind.EngineHasFuel, "part", partParameter).Count == 4, "operation engine options");
+		require(PartSensorChoices(ProgramSensorKind.LightsOn, "part", partParameter).Count == 6, "operation switch options");
+		require(PartSensorChoices(ProgramSensorKind.EngineHasFuel, "engines", FindAnyBlock("engine-state")).Count == 3,
 			"liquid engine excludes solid state");
 
 		var sources = new List<ConditionSource>();
@@ -315,14 +318,14 @@ internal sealed partial class MissionStudioSceneController
 			"one engine group per role");
 		require(sources.FindAll(source => source.Name == "canopies" && PartSensorFamilyLabel(source.Sensor) == "Parachute is").Count == 1,
 			"one chute group per role");
-		require(sources.Exists(source => source.Name == "battery" && source.Sensor == ProgramSensorKind.PartOn),
+		require(sources.Exists(source => source.Name == "battery" && source.Sensor == ProgramSensorKind.BatteryConnected),
 			"part switch defaults to supported option");
 
 		List<(string, Func<ProgramExpression>)> templates = ExpressionTemplates();
 		foreach (ProgramSensorKind sensor in new[]
 		{
-			ProgramSensorKind.HorizontalSpeed, ProgramSensorKind.RadialSpeed, ProgramSensorKind.ApproachAngle,
-			ProgramSensorKind.RelativeInclination, ProgramSensorKind.EntryHeadingError
+			ProgramSensorKind.HorizontalSpeed, ProgramSensorKind.VerticalSpeed, ProgramSensorKind.VelocityPitch,
+			ProgramSensorKind.Angle, ProgramSensorKind.TargetBearing
 		})
 		{
 			require(templates.Exists(template =>
@@ -333,7 +336,7 @@ internal sealed partial class MissionStudioSceneController
 		}
 		require(templates.Exists(template => template.Item1 == "engine status · engines"), "engine group in both palettes");
 		require(templates.Exists(template => template.Item1 == "parachute is · canopies"), "chute group in both palettes");
-		require(templates.Exists(IsSupportedGroupState), "group search finds supported state");
+		require(templates.Exists(sensors.IsExactTemplate), "group search finds supported state");
 		require(!ExpressionTemplateMatches(templates.Find(template => template.Item1 == "part is on · battery"), "wheel"),
 			"group search excludes unavailable state");
 
@@ -359,26 +362,26 @@ internal sealed partial class MissionStudioSceneController
 
 		var switchTemplates = new List<(string, Func<ProgramExpression>)>
 		{
-			("same label", () => ProgramExpression.PartSensorValue("sample", ProgramSensorKind.SwitchState, "part"))
+			("same label", () => ProgramExpression.PartSensorValue("sample", ProgramSensorKind.LightsOn, "part"))
 		};
 		var partOnTemplates = new List<(string, Func<ProgramExpression>)>
 		{
-			("same label", () => ProgramExpression.PartSensorValue("sample", ProgramSensorKind.PartOn, "part"))
+			("same label", () => ProgramExpression.PartSensorValue("sample", ProgramSensorKind.BatteryConnected, "part"))
 		};
 		// Two templates that share a label but differ in sensor kind must give different keys.
 		require(TemplateKey(switchTemplates) != TemplateKey(partOnTemplates), "mobile tray notices changed default readout");
 
 		foreach (ProgramSensorKind sensor in new[]
 		{
-			ProgramSensorKind.HorizontalSpeed, ProgramSensorKind.ApproachAngle, ProgramSensorKind.RelativeSpeed,
-			ProgramSensorKind.Acceleration, ProgramSensorKind.EntryHeadingError
+			ProgramSensorKind.HorizontalSpeed, ProgramSensorKind.VelocityPitch, ProgramSensorKind.Speed,
+			ProgramSensorKind.ThrustToWeight, ProgramSensorKind.TargetBearing
 		})
 		{
 			// Each pass rebuilds the inspector, because the previous one was freed.
 			DevSelectBlock("craft-sensor");
 			var inspector = new VBoxContainer();
 			BuildInspectorInto(inspector);
-			ChooseLabeledOption(inspector, SensorLabel(sensor));
+			SelectSensorChoice(inspector, SensorLabel(sensor));
 			inspector.Free();
 			ProgramExpression picked = FindAnyBlock("craft-sensor").Build().Condition!;
 			// Searched recursively, since the picker may place the sensor under a wrapper
@@ -388,16 +391,16 @@ internal sealed partial class MissionStudioSceneController
 
 		string beforeLog = DraftSignature(false);
 		OpenLogExpressionComposer(FindAnyBlock("source"));
-		ClickAction(ActiveModal(), "Engine status · engines");
+		ClickAction(sensors.CurrentModal(), "Engine status · engines");
 		ProgramExpression logged = FindAnyBlock("source").EffectiveValue();
-		require(logged.Sensor == ProgramSensorKind.EngineStatus && logged.Name == "engines", "log sensor has a bound role");
+		require(logged.Sensor == ProgramSensorKind.EngineHasFuel && logged.Name == "engines", "log sensor has a bound role");
 		Undo();
 		require(DraftSignature(false) == beforeLog, "log sensor undo");
 
 		string beforeComposer = DraftSignature(false);
 		OpenConditionComposer(FindAnyBlock("engine-state"));
-		UiModal composer = ActiveModal();
-		ChooseLabeledOption(composer, "Enabled");
+		UiModal composer = sensors.CurrentModal();
+		SelectSensorChoice(composer, "Enabled");
 		OptionButton? rightSource = null;
 		// The right-hand picker is recognised by "Literal" as its first item. If several pickers
 		// match, the last one found wins.
@@ -407,15 +410,15 @@ internal sealed partial class MissionStudioSceneController
 				rightSource = picker;
 		}
 		require(rightSource is not null, "condition right source picker");
-		ChooseLabeledOption(rightSource!, "Part · Parachute is · canopies");
-		ChooseLabeledOption(composer, "Full");
+		SelectSensorChoice(rightSource!, "Part · Parachute is · canopies");
+		SelectSensorChoice(composer, "Full");
 		// Mode and source picks in the composer are staged, so the draft signature must stay
 		// unchanged until the replace action is pressed.
 		require(DraftSignature(false) == beforeComposer, "composer modes stay staged until Apply");
 		ClickAction(composer, "Replace with new comparison");
 		ProgramExpression comparison = FindAnyBlock("engine-state").Build().Condition!;
 		require(comparison.Operands[0].Sensor == ProgramSensorKind.EngineEnabled && comparison.Operands[0].Name == "backup engines"
-			&& comparison.Operands[1].Sensor == ProgramSensorKind.ChuteFull && comparison.Operands[1].Name == "canopies",
+			&& comparison.Operands[1].Sensor == ProgramSensorKind.ParachuteFull && comparison.Operands[1].Name == "canopies",
 			"composer retains both readout modes and roles");
 		Undo();
 		require(DraftSignature(false) == beforeComposer, "composer one-step undo");

@@ -124,7 +124,7 @@ internal sealed partial class MissionStudioSceneController
         // A Boolean reads as "Boolean" whatever its unit. A number with the plain Number unit
         // reads as "number".
         return type.Kind == ProgramValueKind.Boolean ? Loc.T("Boolean") :
-            type.Unit != Core.Scripting.ProgramUnit.Number ? ProgramUnitDisplayName(type.Unit).ToLowerInvariant() : Loc.T("number");
+            type.Unit != Core.Scripting.ProgramUnit.Scalar ? ProgramUnitDisplayName(type.Unit).ToLowerInvariant() : Loc.T("number");
     }
 
     /// <summary>
@@ -151,7 +151,7 @@ internal sealed partial class MissionStudioSceneController
             ApplyOperationReturnType(value switch
             {
                 0 => null,
-                1 => ProgramType.Number(ProgramUnit.Number),
+                1 => ProgramType.Number(ProgramUnit.Scalar),
                 _ => ProgramType.Boolean,
             }), new[]
             {
@@ -231,8 +231,8 @@ internal sealed partial class MissionStudioSceneController
         }
 
         ProgramVariable original = adding
-            ? new ProgramVariable($"local_{sequence}", ProgramType.Number(ProgramUnit.Number),
-                ProgramExpression.Constant(NextId("expression"), 0, ProgramUnit.Number))
+            ? new ProgramVariable($"local_{sequence}", ProgramType.Number(ProgramUnit.Scalar),
+                ProgramExpression.Constant(NextId("expression"), 0, ProgramUnit.Scalar))
             : operation.Locals[index];
         UiModal modal = UiModal.Open(_host, adding ? Loc.T("NEW LOCAL VARIABLE") : Loc.T("LOCAL VARIABLE"), 460f);
         modal.Content.AddChild(UiKit.SectionLabel(Loc.T("NAME"), false));
@@ -301,7 +301,7 @@ internal sealed partial class MissionStudioSceneController
         {
             bool numberKind = kind.Selected != 1;
             // Same ordering rule: the selected row is cast straight back to a ProgramUnit.
-            ProgramUnit valueUnit = numberKind ? (ProgramUnit)unit.Selected : ProgramUnit.Number;
+            ProgramUnit valueUnit = numberKind ? (ProgramUnit)unit.Selected : ProgramUnit.Scalar;
             ProgramType type = numberKind ? ProgramType.Number(valueUnit) : ProgramType.Boolean;
             double defaultValue = replaceInitial ? FromDisplayValue(initial.Value, valueUnit) : 0;
             // The existing initial expression's id is reused, so the edit replaces that value
@@ -310,7 +310,7 @@ internal sealed partial class MissionStudioSceneController
             ProgramExpression value = numberKind
                 ? ProgramExpression.Constant(original.InitialValue.Id, defaultValue, valueUnit)
                 : original.InitialValue.Kind == ProgramExpressionKind.Boolean
-                    ? original.InitialValue with { Type = ProgramType.Boolean }
+                    ? original.InitialValue
                     : ProgramExpression.Flag(original.InitialValue.Id, false);
             // The dialog closes only when the edit commits. A refused edit leaves it open so the
             // input can be corrected.
@@ -334,13 +334,13 @@ internal sealed partial class MissionStudioSceneController
             ApplyOperationProgram(ProgramOperationLocalEdit.ApplyLocal(BuildProgram(true), operationName, index, replacement)), true, null);
     }
 
-    private static bool IsDegreeAction(ActionKind action) => action is ActionKind.OrientTowards or ActionKind.Actuate or ActionKind.SetGimbalCenter or ActionKind.SetPointTowardsLimit or ActionKind.SetHingeTargetAngle or ActionKind.SetHingeClockwiseLimit or ActionKind.SetHingeCounterclockwiseLimit;
+    private static bool IsDegreeAction(ActionKind action) => action is ActionKind.HoldPitch or ActionKind.MoveJoint or ActionKind.SetGimbalCentre or ActionKind.HoldPitchFromPrograde or ActionKind.SetHingeTurnsTo or ActionKind.SetHingeCwLimit or ActionKind.SetHingeCcwLimit;
 
     /// <summary>Whether the action sets one of a hinge's settings.</summary>
     private static bool IsHingeSettingCommand(ActionKind action) => ProgramActionTypes.HingeSettingOf(action) != HingeSetting.None;
 
     /// <summary>Whether the hinge command names a rate (a speed) rather than an angle.</summary>
-    private static bool IsHingeSpeedCommand(ActionKind action) => action is ActionKind.SetHingeTargetSpeed or ActionKind.SetHingeReturnSpeed;
+    private static bool IsHingeSpeedCommand(ActionKind action) => action is ActionKind.SetHingeTurnSpeed or ActionKind.SetHingeReturnSpeed;
 
     /// <summary>
     /// The default number for a hinge setting block when no hinge part is bound: 180 for angles, 0.6 for speeds.
@@ -371,7 +371,7 @@ internal sealed partial class MissionStudioSceneController
     }
 
     /// <summary>Whether <paramref name="action"/> moves a joint or a piston.</summary>
-    private static bool IsJointOrPistonCommand(ActionKind action) => action is ActionKind.Actuate
+    private static bool IsJointOrPistonCommand(ActionKind action) => action is ActionKind.MoveJoint
         or ActionKind.ExtendPiston or ActionKind.RetractPiston or ActionKind.SetPistonLength;
 
     /// <summary>
@@ -407,73 +407,73 @@ internal sealed partial class MissionStudioSceneController
     }
 
     /// <summary>Whether a block is one of the canned part commands.</summary>
-    private static bool IsPartCommandBlock(DraftBlock block) => block.Kind == DraftBlockKind.Command && IsPartCommand(block.Action, block.Role);
+    private static bool IsPartCommandBlock(DraftBlock block) => block.Kind == ProgramBlockKind.Action && IsPartCommand(block.Action, block.Role);
 
     /// <summary>Whether an action is one of the canned part commands, taking which role applies from <paramref name="role"/>.</summary>
     private static bool IsPartCommand(ActionKind action, string? role) => ProgramPartCommands.AlwaysTargetsPart(action) &&
-        action is not (ActionKind.Activate or ActionKind.Deactivate)
-        || action == ActionKind.StopTransfer
+        action is not (ActionKind.ArmProgramHandoff or ActionKind.CancelProgramHandoff)
+        || action == ActionKind.StopFuelTransfer
         || IsParachuteCommand(action) && role is not null;
 
     /// <summary>The short name a block shows and a step reads as, before the role says which part it names.</summary>
     private static string PartCommandLabel(ActionKind action) => action switch
     {
-        ActionKind.ControlSurfaceOn => Loc.T("Enable control surface"),
-        ActionKind.ControlSurfaceOff => Loc.T("Disable control surface"),
-        ActionKind.Detonate => Loc.T("Detonate bomb"),
-        ActionKind.Actuate => Loc.T("Move joint"),
-        ActionKind.Neutralize => Loc.T("Stop joint"),
-        ActionKind.SetHingeTargetAngle => Loc.T("Set hinge turns to"),
-        ActionKind.SetHingeClockwiseLimit => Loc.T("Set hinge clockwise limit"),
-        ActionKind.SetHingeCounterclockwiseLimit => Loc.T("Set hinge counterclockwise limit"),
-        ActionKind.SetHingeTargetSpeed => Loc.T("Set hinge turn speed"),
+        ActionKind.EnableControlSurface => Loc.T("Enable control surface"),
+        ActionKind.DisableControlSurface => Loc.T("Disable control surface"),
+        ActionKind.DetonateBomb => Loc.T("Detonate bomb"),
+        ActionKind.MoveJoint => Loc.T("Move joint"),
+        ActionKind.StopJoint => Loc.T("Stop joint"),
+        ActionKind.SetHingeTurnsTo => Loc.T("Set hinge turns to"),
+        ActionKind.SetHingeCwLimit => Loc.T("Set hinge clockwise limit"),
+        ActionKind.SetHingeCcwLimit => Loc.T("Set hinge counterclockwise limit"),
+        ActionKind.SetHingeTurnSpeed => Loc.T("Set hinge turn speed"),
         ActionKind.SetHingeReturnSpeed => Loc.T("Set hinge return speed"),
         ActionKind.ExtendPiston => Loc.T("Extend piston"),
         ActionKind.RetractPiston => Loc.T("Retract piston"),
         ActionKind.SetPistonLength => Loc.T("Set piston length"),
-        ActionKind.TransferResource => Loc.T("Transfer"),
-        ActionKind.StopTransfer => Loc.T("Stop transfer"),
+        ActionKind.StartFuelTransfer => Loc.T("Transfer"),
+        ActionKind.StopFuelTransfer => Loc.T("Stop transfer"),
         ActionKind.OpenCrossfeed => Loc.T("Open crossfeed"),
         ActionKind.CloseCrossfeed => Loc.T("Close crossfeed"),
-        ActionKind.SafePiston => Loc.T("Stop piston"),
-        ActionKind.Deploy => Loc.T("Deploy"),
-        ActionKind.Stow => Loc.T("Retract"),
-        ActionKind.SetGimbalCenter => Loc.T("Set gimbal center"),
-        ActionKind.EngineOn => Loc.T("Enable engine"),
-        ActionKind.EngineOff => Loc.T("Disable engine"),
-        ActionKind.WheelOn => Loc.T("Enable wheel"),
-        ActionKind.WheelOff => Loc.T("Disable wheel"),
-        ActionKind.Grab => Loc.T("Grab"),
-        ActionKind.Release => Loc.T("Release grab"),
+        ActionKind.StopPiston => Loc.T("Stop piston"),
+        ActionKind.DeployPart => Loc.T("Deploy"),
+        ActionKind.RetractPart => Loc.T("Retract"),
+        ActionKind.SetGimbalCentre => Loc.T("Set gimbal center"),
+        ActionKind.EnableEngine => Loc.T("Enable engine"),
+        ActionKind.DisableEngine => Loc.T("Disable engine"),
+        ActionKind.EnableWheel => Loc.T("Enable wheel"),
+        ActionKind.DisableWheel => Loc.T("Disable wheel"),
+        ActionKind.GrabWithGrabber => Loc.T("Grab"),
+        ActionKind.ReleaseGrabber => Loc.T("Release grab"),
         ActionKind.DrillOn => Loc.T("Drill on"),
         ActionKind.DrillOff => Loc.T("Drill off"),
-        ActionKind.Fire => Loc.T("Fire laser"),
+        ActionKind.LaserOn => Loc.T("Fire laser"),
         ActionKind.LaserOff => Loc.T("Stop laser"),
-        ActionKind.HoistIn => Loc.T("Reel in winch"),
-        ActionKind.HoistOut => Loc.T("Pay out winch"),
-        ActionKind.HoistStop => Loc.T("Hold winch"),
-        ActionKind.HoistRelease => Loc.T("Detach winch"),
-        ActionKind.CutAway => Loc.T("Advance parachute one stage"),
-        ActionKind.DeployReefed => Loc.T("Deploy parachute reefed"),
-        ActionKind.DeployFull => Loc.T("Deploy parachute fully"),
-        ActionKind.Cut => Loc.T("Cut parachute"),
-        ActionKind.OpenBay => Loc.T("Open cargo bay"),
-        ActionKind.CloseBay => Loc.T("Close cargo bay"),
-        ActionKind.JettisonShroud => Loc.T("Jettison fairing"),
-        ActionKind.Separate => Loc.T("Fire separator"),
-        ActionKind.PullBack => Loc.T("Undock"),
-        ActionKind.ActivateLight => Loc.T("Lights on"),
-        ActionKind.DeactivateLight => Loc.T("Lights off"),
-        ActionKind.OpenRelay => Loc.T("Isolate battery"),
-        ActionKind.CloseRelay => Loc.T("Reconnect battery"),
-        ActionKind.ReleaseTower => Loc.T("Fire escape tower"),
-        ActionKind.DestroyOverRange => Loc.T("Terminate flight"),
-        ActionKind.SetWheelValue => Loc.T("Set wheel drive"),
-        ActionKind.SetRcsLinear => Loc.T("Set RCS forward"),
-        ActionKind.SetRcsLateral => Loc.T("Set RCS right"),
-        ActionKind.SetTargetEntityId => Loc.T("Set target rocket"),
-        ActionKind.SetUserControlOff => Loc.T("Player control off"),
-        ActionKind.SetUserControlOn => Loc.T("Player control on"),
+        ActionKind.WinchReelIn => Loc.T("Reel in winch"),
+        ActionKind.WinchPayOut => Loc.T("Pay out winch"),
+        ActionKind.WinchHold => Loc.T("Hold winch"),
+        ActionKind.WinchDetach => Loc.T("Detach winch"),
+        ActionKind.DeployParachutes => Loc.T("Advance parachute one stage"),
+        ActionKind.DeployParachutesReefed => Loc.T("Deploy parachute reefed"),
+        ActionKind.DeployParachutesFull => Loc.T("Deploy parachute fully"),
+        ActionKind.CutParachutes => Loc.T("Cut parachute"),
+        ActionKind.OpenCargoBay => Loc.T("Open cargo bay"),
+        ActionKind.CloseCargoBay => Loc.T("Close cargo bay"),
+        ActionKind.JettisonFairing => Loc.T("Jettison fairing"),
+        ActionKind.FireSeparator => Loc.T("Fire separator"),
+        ActionKind.Undock => Loc.T("Undock"),
+        ActionKind.LightsOn => Loc.T("Lights on"),
+        ActionKind.LightsOff => Loc.T("Lights off"),
+        ActionKind.IsolateBattery => Loc.T("Isolate battery"),
+        ActionKind.ReconnectBattery => Loc.T("Reconnect battery"),
+        ActionKind.FireLaunchEscape => Loc.T("Fire escape tower"),
+        ActionKind.TerminateFlight => Loc.T("Terminate flight"),
+        ActionKind.SetWheelDrive => Loc.T("Set wheel drive"),
+        ActionKind.SetRcsForward => Loc.T("Set RCS forward"),
+        ActionKind.SetRcsRight => Loc.T("Set RCS right"),
+        ActionKind.SetTargetVessel => Loc.T("Set target rocket"),
+        ActionKind.PlayerControlOff => Loc.T("Player control off"),
+        ActionKind.PlayerControlOn => Loc.T("Player control on"),
         _ => SplitPascal(action.ToString()),
     };
 }

@@ -26,7 +26,7 @@ internal sealed partial class MissionStudioSceneController
         pad.AddThemeConstantOverride("margin_top", Mathf.RoundToInt(AppTheme.S(8)));
         // The bottom safe inset is added only when the tray is hidden.
         pad.AddThemeConstantOverride("margin_bottom", side
-                                                       + (_trayPanel.Visible ? 0 : (int)UiSafeArea.InsetsPx().bottom));
+                                                       + (_trayPanel.Visible ? 0 : (int)UiSafeArea.InsetsPx().Bottom));
         int gap = Mathf.RoundToInt(AppTheme.S(4));
         int barGap = Mathf.RoundToInt(AppTheme.S(8));
         var content = _host.GetNode<VBoxContainer>(
@@ -161,21 +161,21 @@ internal sealed partial class MissionStudioSceneController
                 if (IsFuelTransferBlock(block))
                     return ProgramType.Part;
                 if (IsSasBlock(block))
-                    return ProgramType.Number(ProgramUnit.Degrees);
+                    return ProgramType.Number(ProgramUnit.Radians);
                 // A SaveValue slot keeps the type of the value it already holds, or has no type
                 // when it holds none.
-                if (block.Kind == ProgramBlockKind.SaveValue)
+                if (block.Kind == ProgramBlockKind.ShowGauge)
                     return block.EffectiveValue()?.Type;
-                // The expected type comes from the operation named by the block's Action id. An
-                // unknown operation or an index past its parameters yields null.
+                // The expected type comes from the operation the call block names. An unknown
+                // operation or an index past its parameters yields null.
                 var operation = _operations.Find(candidate =>
-                    string.Equals(candidate.Id, block.Action, StringComparison.Ordinal));
+                    string.Equals(candidate.Name, block.Name, StringComparison.Ordinal));
                 if (operation == null || key.Index >= operation.Parameters.Count)
                     return null;
                 return operation.Parameters[key.Index].Type;
             case ExpressionField.Value when owner is DraftBlock block:
                 // A Print value accepts any type.
-                return block.Kind != ProgramBlockKind.Print ? ProgramBlockValueType(block) : null;
+                return block.Kind != ProgramBlockKind.Log ? ProgramBlockValueType(block) : null;
         }
         return null;
     }
@@ -193,8 +193,8 @@ internal sealed partial class MissionStudioSceneController
                     // Number mirrors the expression. Only degree-typed numbers on degree action
                     // blocks are converted to their display value. Booleans are stored as 1 or 0.
                     block.Number = IsDegreeAction(block.Action) && block.Kind == ProgramBlockKind.Action
-                                                                && expression.Type.Unit == ProgramUnit.Degrees
-                        ? ToDisplayValue(expression.Number, ProgramUnit.Degrees)
+                                                                && expression.Type.Unit == ProgramUnit.Radians
+                        ? ToDisplayValue(expression.Number, ProgramUnit.Radians)
                         : expression.Number;
                 }
                 else if (expression.Kind == ProgramExpressionKind.Boolean)
@@ -222,7 +222,7 @@ internal sealed partial class MissionStudioSceneController
                     SetSasValue(block, key.Index, expression);
                     return;
                 }
-                if (IsFuelTransferBlock(block) || block.Kind == ProgramBlockKind.SaveValue)
+                if (IsFuelTransferBlock(block) || block.Kind == ProgramBlockKind.ShowGauge)
                 {
                     // These blocks hold exactly one argument, so the index is ignored and the
                     // array is replaced.
@@ -246,9 +246,9 @@ internal sealed partial class MissionStudioSceneController
         if (operation != null)
         {
             foreach (var parameter in operation.Parameters)
-                names.Add(new ProgramFormulaName(parameter.Name, ProgramExpressionKind.Local, parameter.Type));
+                names.Add(new ProgramFormulaName(parameter.Name, ProgramExpressionKind.OperationArgument, parameter.Type));
             foreach (var local in operation.Locals)
-                names.Add(new ProgramFormulaName(local.Name, ProgramExpressionKind.Local, local.Type));
+                names.Add(new ProgramFormulaName(local.Name, ProgramExpressionKind.OperationArgument, local.Type));
         }
         foreach (var variable in _variables)
             names.Add(new ProgramFormulaName(variable.Name, ProgramExpressionKind.Variable, variable.Type));
@@ -499,7 +499,7 @@ internal sealed partial class MissionStudioSceneController
                     // for a guidance outcome, or "Hold" otherwise.
                     string choice = ProgramSensorTypes.SelectsBody(node.Sensor)
                         ? BodyDisplayName(node.Name ?? "")
-                        : node.Sensor == ProgramSensorKind.GuidanceOutcome
+                        : node.Sensor == ProgramSensorKind.GuidanceOutcomeIs
                             ? GuidanceOutcomeLabel(node.Name ?? "None")
                             : SplitPascal(node.Name ?? "Hold");
                     var choiceSocket = StyleProgramSocket(new Button(), choice);
@@ -513,7 +513,7 @@ internal sealed partial class MissionStudioSceneController
                 Word(string.IsNullOrEmpty(node.Name) ? Loc.T("a part") : node.Name);
                 return;
             case ProgramExpressionKind.Variable:
-            case ProgramExpressionKind.Local:
+            case ProgramExpressionKind.OperationArgument:
                 Word(node.Name ?? Loc.T("value"));
                 return;
             case ProgramExpressionKind.Parameter:
@@ -531,7 +531,7 @@ internal sealed partial class MissionStudioSceneController
                 Word(Loc.T("not"));
                 Operand(0);
                 return;
-            case ProgramExpressionKind.Conditional:
+            case ProgramExpressionKind.Select:
                 Word(Loc.T("if"));
                 Operand(0);
                 Word(Loc.T("then"));
@@ -576,8 +576,8 @@ internal sealed partial class MissionStudioSceneController
                 zebra));
 
         // The pickers get this node's path so the edit lands on this reporter.
-        void PickPart() => OpenSensorPartPicker(key, path, node);
+        void PickPart() { SelectExpression(key, path); OpenPartSensorSelection(); }
 
-        void PickSelection() => OpenSensorChoicePicker(key, path, node);
+        void PickSelection() { SelectExpression(key, path); OpenSensorSelection(); }
     }
 }

@@ -14,58 +14,58 @@ internal sealed partial class MissionStudioSceneController
     {
         switch (block.Kind)
         {
-            case ProgramBlockKind.SetControl:
+            case ProgramBlockKind.Action:
                 if (block.Action == ActionKind.SetThrottle) return Loc.F<string>("SET THROTTLE  {0}", BlockValueSummary(block));
                 if (block.Action == ActionKind.HoldPitch) return Loc.F<string>("HOLD PITCH  {0}", HoldPitchSummary(block));
                 return IsPartCommandBlock(block) ? Loc.F<string, string>("{0}  {1}", PartCommandLabel(block.Action).ToUpperInvariant(), block.Role ?? Loc.T("PART")) : ActionLabel(block.Action).ToUpperInvariant();
-            case ProgramBlockKind.Wait: return Loc.F<string>("WAIT  {0}", WaitSummary(block));
+            case ProgramBlockKind.WaitSeconds: return Loc.F<string>("WAIT  {0}", WaitSummary(block));
             case ProgramBlockKind.WaitUntil: return Loc.F<string>("WAIT UNTIL  {0}", ConditionSummary(block));
             case ProgramBlockKind.If: return Loc.F<string>("IF  {0}", ConditionSummary(block));
-            case ProgramBlockKind.WhileCondition: return Loc.F<string>("WHILE  {0}", ConditionSummary(block));
-            case ProgramBlockKind.VerboseWhen: return Loc.F<string>("VERBOSE WHEN  {0}", ConditionSummary(block));
-            case ProgramBlockKind.RepeatTimes:
+            case ProgramBlockKind.While: return Loc.F<string>("WHILE  {0}", ConditionSummary(block));
+            case ProgramBlockKind.Verbose: return Loc.F<string>("VERBOSE WHEN  {0}", ConditionSummary(block));
+            case ProgramBlockKind.Repeat:
                 string count = block.OriginalSecondaryValue?.Name;
                 // "{0:0}" rounds the count, so 3.6 shows as "4×". The counting variable appears
                 // only when the secondary value has a name.
                 return count == null
                     ? Loc.F<double>("REPEAT  {0:0}×", block.Number)
                     : Loc.F<double, string>("REPEAT  {0:0}×  COUNTING IN  {1}", block.Number, count);
-            case ProgramBlockKind.ExecuteGuidance: return GuidanceKindName(block.GuidanceKind).ToUpperInvariant();
-            case ProgramBlockKind.Set:
+            case ProgramBlockKind.Guidance: return GuidanceKindName(block.GuidanceKind).ToUpperInvariant();
+            case ProgramBlockKind.SetVariable:
                 return block.ChangeVariable ? Loc.F<string>("CHANGE  {0}", block.Name ?? Loc.T("VARIABLE")) : Loc.F<string>("SET  {0}", block.Name ?? Loc.T("VARIABLE"));
-            case ProgramBlockKind.Call:
+            case ProgramBlockKind.CallOperation:
                 string output = block.OriginalSecondaryValue?.Name;
                 return output == null
                     ? Loc.F<string>("CALL  {0}", block.Name)
                     : Loc.F<string, string>("CALL  {0}  INTO  {1}", block.Name, output);
-            case ProgramBlockKind.Send: return Loc.F<string>("SEND  {0}", block.Message);
-            case ProgramBlockKind.Broadcast: return Loc.F<string>("BROADCAST  {0}", block.Message);
-            case ProgramBlockKind.Target: return Loc.F<string>("TARGET  {0}", block.Message);
-            case ProgramBlockKind.Message:
+            case ProgramBlockKind.SendMessage: return Loc.F<string>("SEND  {0}", block.Message);
+            case ProgramBlockKind.BroadcastMessage: return Loc.F<string>("BROADCAST  {0}", block.Message);
+            case ProgramBlockKind.SendTargetMessage: return Loc.F<string>("TARGET  {0}", block.Message);
+            case ProgramBlockKind.Log:
                 return block.Notice ? Loc.F<string>("NOTICE  {0}", block.Message) : Loc.F<string>("LOG  {0}", block.Message);
-            case ProgramBlockKind.UpdateButton:
+            case ProgramBlockKind.SetButtonColor:
                 return Loc.F<string, string>("BUTTON  {0}  {1}",
                     ButtonTitle(block.Name),
                     block.Color == ProgramColor.Default ? Loc.T("ORIGINAL") : ProgramColorStyle.LabelOf(block.Color).ToUpperInvariant());
-            case ProgramBlockKind.UpdateButtonText:
+            case ProgramBlockKind.SetButtonText:
                 // An empty string and null differ here. Empty means the button text is cleared,
                 // and null means the original text is kept.
                 return block.Message == ""
                     ? Loc.F<string>("BUTTON  {0}  NO TEXT", ButtonTitle(block.Name))
                     : Loc.F<string, string>("BUTTON  {0}  “{1}”", ButtonTitle(block.Name), block.Message ?? Loc.T("original"));
-            case ProgramBlockKind.GetUI:
-            case ProgramBlockKind.HasUI:
-            case ProgramBlockKind.TranslateText:
+            case ProgramBlockKind.ShowValue:
+            case ProgramBlockKind.ShowGauge:
+            case ProgramBlockKind.ClearDisplays:
                 return DisplayBlockTitle(block);
-            case ProgramBlockKind.Input: return Loc.F<string>("ASK  {0}", block.Name ?? "?");
-            case ProgramBlockKind.Note: return "//  " + block.Message;
-            case ProgramBlockKind.UpdateButtonEnd:
+            case ProgramBlockKind.AskPlayer: return Loc.F<string>("ASK  {0}", block.Name ?? "?");
+            case ProgramBlockKind.Comment: return "//  " + block.Message;
+            case ProgramBlockKind.Disabled:
                 return string.IsNullOrWhiteSpace(block.Message) ? Loc.T("TURNED OFF") : Loc.F<string>("TURNED OFF  {0}", block.Message);
-            case ProgramBlockKind.CompleteSuccess: return Loc.T("END SUCCESS");
-            case ProgramBlockKind.CompleteFailure: return Loc.T("END FAILURE");
-            case ProgramBlockKind.Terminate: return Loc.T("STOP THIS EVENT");
-            case ProgramBlockKind.Break: return Loc.T("EXIT LOOP");
-            case ProgramBlockKind.Continue: return Loc.T("NEXT LOOP PASS");
+            case ProgramBlockKind.EndSuccess: return Loc.T("END SUCCESS");
+            case ProgramBlockKind.EndFailure: return Loc.T("END FAILURE");
+            case ProgramBlockKind.StopEvent: return Loc.T("STOP THIS EVENT");
+            case ProgramBlockKind.BreakLoop: return Loc.T("EXIT LOOP");
+            case ProgramBlockKind.ContinueLoop: return Loc.T("NEXT LOOP PASS");
             case ProgramBlockKind.Return:
                 ProgramExpression returnValue = CurrentBlockValue(block);
                 return returnValue == null ? Loc.T("RETURN") : Loc.F<string>("RETURN  {0}", ExpressionSummary(returnValue));
@@ -81,10 +81,10 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private static bool IsFixedDeltaVBurn(DraftBlock block) =>
         block.GuidanceKind == GuidanceTaskKind.ExecuteBurn &&
-        block.GuidanceBurn is BurnKind.Prograde or BurnKind.Retrograde or BurnKind.RadialIn or BurnKind.RadialOut;
+        block.GuidanceBurn is BurnKind.DeltaVPrograde or BurnKind.DeltaVRetrograde or BurnKind.DeltaVRadialIn or BurnKind.DeltaVRadialOut;
 
     private static bool UsesGuidanceAltitude(DraftBlock block) =>
-        block.GuidanceKind == GuidanceTaskKind.Ascent ||
+        block.GuidanceKind == GuidanceTaskKind.AscentProfile ||
         (block.GuidanceKind == GuidanceTaskKind.ExecuteBurn && !IsFixedDeltaVBurn(block));
 
     private static double DefaultGuidanceTimeout(GuidanceTaskKind kind) =>
@@ -92,11 +92,11 @@ internal sealed partial class MissionStudioSceneController
 
     private static string GuidanceKindName(GuidanceTaskKind kind) => kind switch
     {
-        GuidanceTaskKind.Ascent => Loc.T("Ascent to orbit"),
+        GuidanceTaskKind.AscentProfile => Loc.T("Ascent to orbit"),
         GuidanceTaskKind.Circularize => Loc.T("Circularize"),
         GuidanceTaskKind.ExecuteBurn => Loc.T("Execute burn"),
-        GuidanceTaskKind.Land => Loc.T("Powered landing"),
-        GuidanceTaskKind.NavigateTo => Loc.T("Auto voyage"),
+        GuidanceTaskKind.PoweredLanding => Loc.T("Powered landing"),
+        GuidanceTaskKind.AutoVoyage => Loc.T("Auto voyage"),
         _ => SplitPascal(kind.ToString())
     };
 
@@ -149,7 +149,7 @@ internal sealed partial class MissionStudioSceneController
     /// list, so picker indices follow this array, not the enum's values.
     /// </summary>
     private static SasHoldMode[] ProgramSasModes() =>
-        Array.FindAll(Enum.GetValues<SasHoldMode>(), mode => mode != SasHoldMode.PointAtVoyageWaypoints);
+        Array.FindAll(Enum.GetValues<SasHoldMode>(), mode => mode != SasHoldMode.Aim);
 
     private static string[] SasModeNames()
     {
@@ -265,19 +265,19 @@ internal sealed partial class MissionStudioSceneController
     {
         switch (block.GuidanceKind)
         {
-            case GuidanceTaskKind.Ascent: return block.GuidanceStopAtApoapsis ? Loc.T("ascent to apoapsis") : Loc.T("ascent to orbit");
-            case GuidanceTaskKind.NavigateTo: return Loc.T("auto voyage to");
+            case GuidanceTaskKind.AscentProfile: return block.GuidanceStopAtApoapsis ? Loc.T("ascent to apoapsis") : Loc.T("ascent to orbit");
+            case GuidanceTaskKind.AutoVoyage: return Loc.T("auto voyage to");
             // The circularize point is shown by its enum name, lowercased and not localized.
             case GuidanceTaskKind.Circularize: return Loc.F<string>("circularize at {0}", block.GuidanceAt.ToString().ToLowerInvariant());
             case GuidanceTaskKind.ExecuteBurn:
                 return block.GuidanceBurn switch
                 {
-                    BurnKind.Apoapsis => Loc.T("apoapsis to"),
-                    BurnKind.Periapsis => Loc.T("periapsis to"),
-                    BurnKind.Prograde => Loc.T("burn prograde"),
-                    BurnKind.Retrograde => Loc.T("burn retrograde"),
-                    BurnKind.RadialIn => Loc.T("burn radial in"),
-                    BurnKind.RadialOut => Loc.T("burn radial out"),
+                    BurnKind.RaiseApoapsisTo => Loc.T("apoapsis to"),
+                    BurnKind.RaisePeriapsisTo => Loc.T("periapsis to"),
+                    BurnKind.DeltaVPrograde => Loc.T("burn prograde"),
+                    BurnKind.DeltaVRetrograde => Loc.T("burn retrograde"),
+                    BurnKind.DeltaVRadialIn => Loc.T("burn radial in"),
+                    BurnKind.DeltaVRadialOut => Loc.T("burn radial out"),
                     _ => Loc.T("execute burn")
                 };
             default: return GuidanceKindName(block.GuidanceKind).ToLowerInvariant();
@@ -332,12 +332,12 @@ internal sealed partial class MissionStudioSceneController
 
         switch (kind)
         {
-            case ProgramBlockKind.CompleteSuccess:
-            case ProgramBlockKind.CompleteFailure:
-            case ProgramBlockKind.Terminate:
+            case ProgramBlockKind.EndSuccess:
+            case ProgramBlockKind.EndFailure:
+            case ProgramBlockKind.StopEvent:
             case ProgramBlockKind.Return:
-            case ProgramBlockKind.Break:
-            case ProgramBlockKind.Continue:
+            case ProgramBlockKind.BreakLoop:
+            case ProgramBlockKind.ContinueLoop:
                 return ProgramBlockShape.Terminal;
         }
 
@@ -346,55 +346,55 @@ internal sealed partial class MissionStudioSceneController
 
     private static readonly StringName ChatOpenAction = "chat_open";
     private static readonly ProgramEventKind[] DockingEvents =
-        { ProgramEventKind.Docked, ProgramEventKind.Undocked };
+        { ProgramEventKind.OnDocked, ProgramEventKind.OnUndocked };
     private static readonly ProgramEventKind[] SeparationEvents =
-        { ProgramEventKind.StageSeparated, ProgramEventKind.BoosterSeparated };
+        { ProgramEventKind.OnSeparation, ProgramEventKind.OnSeparationBlocked };
     private static readonly ProgramEventKind[] PartLossEvents = {
-        ProgramEventKind.PartDestroyed, ProgramEventKind.PartDeactivated,
-        ProgramEventKind.PartMoved, ProgramEventKind.PartDetached
+        ProgramEventKind.OnPartLost, ProgramEventKind.OnPartCrushed,
+        ProgramEventKind.OnPartOverheated, ProgramEventKind.OnPartShot
     };
     private static readonly ProgramEventKind[] ParachuteEvents = {
-        ProgramEventKind.ParachuteReady, ProgramEventKind.ParachuteDeployed,
-        ProgramEventKind.ParachuteDetached
+        ProgramEventKind.OnParachuteDeployed, ProgramEventKind.OnParachuteCut,
+        ProgramEventKind.OnParachuteRefused
     };
     private static readonly ProgramEventKind[] CrewEvents = {
-        ProgramEventKind.CrewAdded, ProgramEventKind.CrewRemoved,
-        ProgramEventKind.CrewOperationStarted, ProgramEventKind.CrewOperationFinished
+        ProgramEventKind.OnCrewBoarded, ProgramEventKind.OnCrewExited,
+        ProgramEventKind.OnCrewDied, ProgramEventKind.OnLifeSupportCritical
     };
     private static readonly ProgramEventKind[] CargoEvents = {
-        ProgramEventKind.CargoLoaded, ProgramEventKind.CargoDelivered,
-        ProgramEventKind.CargoStreamFinished
+        ProgramEventKind.OnCargoCaptured, ProgramEventKind.OnCargoReleased,
+        ProgramEventKind.OnCargoCloseBlocked
     };
     private static readonly ProgramEventKind[] GuidanceFailureEvents = {
-        ProgramEventKind.GuidanceInsufficientFuel,
-        ProgramEventKind.GuidanceTimedOut, ProgramEventKind.GuidanceLostControl,
-        ProgramEventKind.GuidanceTargetUnreachable,
-        ProgramEventKind.GuidanceFinished
+        ProgramEventKind.OnGuidanceFailed,
+        ProgramEventKind.OnGuidanceTimedOut, ProgramEventKind.OnGuidanceOutOfFuel,
+        ProgramEventKind.OnGuidanceLostControl,
+        ProgramEventKind.OnGuidanceUnreachable
     };
     private static readonly ProgramEventKind[] PlayerControlEvents = {
-        ProgramEventKind.PilotSessionStarted, ProgramEventKind.PilotSessionEnded
+        ProgramEventKind.OnPlayerStage, ProgramEventKind.OnPlayerAbort
     };
     private static readonly ProgramEventKind[] LinkEvents = {
-        ProgramEventKind.ProgramSignalReceived, ProgramEventKind.LinkLost
+        ProgramEventKind.OnLinkLost, ProgramEventKind.OnLinkRestored
     };
 
     /// <summary>
-    /// The first kind of each group array above appears in this list: Docked, StageSeparated,
-    /// PartDestroyed, ParachuteReady, CrewAdded, CargoLoaded, GuidanceInsufficientFuel,
-    /// PilotSessionStarted, ProgramSignalReceived.
+    /// The first kind of each group array above appears in this list: OnDocked, OnSeparation,
+    /// OnPartLost, OnParachuteDeployed, OnCrewBoarded, OnCargoCaptured, OnGuidanceFailed,
+    /// OnPlayerStage, OnLinkLost.
     /// </summary>
     private static readonly ProgramEventKind[] EventGroups = {
-        ProgramEventKind.ProgramStarted, ProgramEventKind.FlightModeChanged,
-        ProgramEventKind.VesselLaunched, ProgramEventKind.VesselLanded,
-        ProgramEventKind.StageSeparated, ProgramEventKind.VesselSplashedDown,
-        ProgramEventKind.Docked, ProgramEventKind.PlanetaryEncounterPredicted,
-        ProgramEventKind.VesselReachedOrbit,
-        ProgramEventKind.ProgramSignalReceived, ProgramEventKind.VesselAltitudeReached,
-        ProgramEventKind.VesselLeftAtmosphere, ProgramEventKind.BoundaryCrossed,
-        ProgramEventKind.PartDestroyed, ProgramEventKind.ParachuteReady,
-        ProgramEventKind.WarpChanged, ProgramEventKind.CrewAdded,
-        ProgramEventKind.CargoLoaded, ProgramEventKind.GuidanceInsufficientFuel,
-        ProgramEventKind.PilotSessionStarted, ProgramEventKind.FuelChanged
+        ProgramEventKind.OnStart, ProgramEventKind.OnHandoff,
+        ProgramEventKind.When, ProgramEventKind.OnMessage,
+        ProgramEventKind.OnSeparation, ProgramEventKind.OnSplashdown,
+        ProgramEventKind.OnDocked, ProgramEventKind.OnCollision,
+        ProgramEventKind.OnSoiChanged,
+        ProgramEventKind.OnLinkLost, ProgramEventKind.OnPlayerSignal,
+        ProgramEventKind.OnPlayerKey, ProgramEventKind.OnError,
+        ProgramEventKind.OnPartLost, ProgramEventKind.OnParachuteDeployed,
+        ProgramEventKind.OnAbort, ProgramEventKind.OnCrewBoarded,
+        ProgramEventKind.OnCargoCaptured, ProgramEventKind.OnGuidanceFailed,
+        ProgramEventKind.OnPlayerStage, ProgramEventKind.OnTargetLost
     };
 
     private static readonly string ExpressionLibraryCategory = Loc.Mark("VALUES AND MATH");

@@ -306,7 +306,7 @@ internal sealed partial class MissionStudioSceneController
 
     private DraftBlock WrapInTurnOff(List<DraftBlock> list, int index, int count)
     {
-        var wrapper = DraftBlock.New(NextId("block"), ProgramBlockKind.TurnOff);
+        var wrapper = DraftBlock.New(NextId("block"), ProgramBlockKind.Disabled);
         // The run is copied into the body before it is cut out, and the wrapper takes the run's
         // old position.
         wrapper.Body.AddRange(list.GetRange(index, count));
@@ -393,7 +393,7 @@ internal sealed partial class MissionStudioSceneController
 
     private void InitializeAddedBlock(DraftBlock block)
     {
-        if (block is { Kind: ProgramBlockKind.Engine })
+        if (block is { Kind: ProgramBlockKind.CallOperation })
             FillPartArguments(block);
         if (block is not null && IsPartCommandBlock(block) && block.Role is null && _blueprint.Parts.Count > 0)
         {
@@ -403,7 +403,7 @@ internal sealed partial class MissionStudioSceneController
             Callable.From(() => PickPartForNewBlock(added)).CallDeferred();
             return;
         }
-        if (block is not { Kind: ProgramBlockKind.Set })
+        if (block is not { Kind: ProgramBlockKind.SetVariable })
             return;
         ProgramVariable? variable = null;
         if (_editingOperation != null)
@@ -412,7 +412,7 @@ internal sealed partial class MissionStudioSceneController
             {
                 // A change block can only target a numeric local. A set block takes the first
                 // local of any type.
-                if (!block.ChangeVariable || local.Type.Kind == ProgramValueKind.Numeric)
+                if (!block.ChangeVariable || local.Type.Kind == ProgramValueKind.Number)
                 {
                     variable = local;
                     block.LocalTarget = true;
@@ -427,7 +427,7 @@ internal sealed partial class MissionStudioSceneController
             int index = block.ChangeVariable ? FirstNumericVariableIndex() : (_variables.Count > 0 ? 0 : -1);
             if (index < 0)
             {
-                _variables.Add(new ProgramVariable(NextVariableName(), ProgramType.Number(), ProgramExpression.Constant(NextId("expression"), 0, ProgramUnit.None)));
+                _variables.Add(new ProgramVariable(NextVariableName(), ProgramType.Number(), ProgramExpression.Constant(NextId("expression"), 0, ProgramUnit.Scalar)));
                 index = _variables.Count - 1;
             }
             variable = _variables[index];
@@ -435,7 +435,7 @@ internal sealed partial class MissionStudioSceneController
         // A change block defaults to adding 1 and a set block to 0. Numeric values are converted
         // from display units.
         int display = block.ChangeVariable ? 1 : 0;
-        double value = variable.Type.Kind == ProgramValueKind.Numeric ? FromDisplayValue(display, variable.Type.Unit) : display;
+        double value = variable.Type.Kind == ProgramValueKind.Number ? FromDisplayValue(display, variable.Type.Unit) : display;
         block.Name = variable.Name;
         block.EditedValue = variable.Type.Kind == ProgramValueKind.Boolean
             ? ProgramExpression.Flag(NextId("expression"), false)
@@ -461,7 +461,7 @@ internal sealed partial class MissionStudioSceneController
         var result = new System.Collections.Generic.List<(ProgramVariable, bool)>();
         foreach (var variable in _variables)
         {
-            if (numericOnly && variable.Type.Kind != ProgramValueKind.Numeric)
+            if (numericOnly && variable.Type.Kind != ProgramValueKind.Number)
                 continue;
             result.Add((variable, false));
         }
@@ -469,7 +469,7 @@ internal sealed partial class MissionStudioSceneController
         {
             foreach (var local in _editingOperation.Locals)
             {
-                if (numericOnly && local.Type.Kind != ProgramValueKind.Numeric)
+                if (numericOnly && local.Type.Kind != ProgramValueKind.Number)
                     continue;
                 result.Add((local, true));
             }
@@ -501,10 +501,10 @@ internal sealed partial class MissionStudioSceneController
             {
                 if (local.Type != type)
                     continue;
-                if (current != null && current.Kind == ProgramExpressionKind.LocalVariable && current.Name == local.Name)
+                if (current != null && current.Kind == ProgramExpressionKind.OperationArgument && current.Name == local.Name)
                     selected = names.Count;
                 names.Add(Loc.F("{0} (local)", local.Name));
-                targets.Add(ProgramExpression.Named(NextId("expression"), ProgramExpressionKind.LocalVariable, local.Name, type));
+                targets.Add(ProgramExpression.Named(NextId("expression"), ProgramExpressionKind.OperationArgument, local.Name, type));
             }
         }
         // This counts the candidates of the matching type, excluding the none entry. Zero means
@@ -526,7 +526,7 @@ internal sealed partial class MissionStudioSceneController
     {
         for (int i = 0; i < _variables.Count; i++)
         {
-            if (_variables[i].Type.Kind == ProgramValueKind.Numeric)
+            if (_variables[i].Type.Kind == ProgramValueKind.Number)
                 return i;
         }
         return -1;

@@ -27,7 +27,7 @@ internal sealed partial class MissionStudioSceneController
         public Single CanvasY;
         public ProgramExpression OriginalCondition;
         public List<DraftBlock> Blocks { get; } = [];
-        public ProgramSensorKind Sensor { get; set; } = ProgramSensorKind.Temperature;
+        public ProgramSensorKind Sensor { get; set; } = ProgramSensorKind.AltitudeAgl;
         public Int32 ComparisonIndex { get; set; } = 3;
         public Double Threshold { get; set; } = 100000;
         public Boolean ConditionDirty { get; set; }
@@ -129,14 +129,14 @@ internal sealed partial class MissionStudioSceneController
         {
             // Only Repeat events carry a condition, whatever OriginalCondition holds. The default
             // Id gives "event-condition".
-            var condition = Kind == ProgramEventKind.Repeat
+            var condition = Kind == ProgramEventKind.When
                 ? ConditionBuilder.Build(this, Id + "-condition")
                 : null;
             // Color is kept only for Custom events and Intercept only for BodyProximity; other
             // kinds get default and false.
             return new ProgramEventStack(Id, Label, Kind, blocks, condition, Message, Role, BodyId, CanvasX, CanvasY,
-                Kind == ProgramEventKind.Custom ? Color : default,
-                Kind == ProgramEventKind.BodyProximity && Intercept, HideInFlight);
+                Kind == ProgramEventKind.OnPlayerSignal ? Color : default,
+                Kind == ProgramEventKind.OnPlayerKey && Intercept, HideInFlight);
         }
     }
 
@@ -201,25 +201,25 @@ internal sealed partial class MissionStudioSceneController
                 {
                     ProgramBlockKind.Repeat => 3,
                     ProgramBlockKind.Action when action == ActionKind.SetThrottle => 1,
-                    ProgramBlockKind.Action when action is ActionKind.SetWorldThrottle or ActionKind.TakeOverControl => 0,
-                    ProgramBlockKind.Action when action == ActionKind.SetGimbal => 1,
+                    ProgramBlockKind.Action when action is ActionKind.SetWarpIndex or ActionKind.SetSasAscentAltitude => 0,
+                    ProgramBlockKind.Action when action == ActionKind.StageRow => 1,
                     ProgramBlockKind.Action when ProgramActionTypes.IsLatchedAxis(action) => 1,
-                    ProgramBlockKind.Action when action == ActionKind.HoldAttitude => 1,
+                    ProgramBlockKind.Action when action == ActionKind.SetPistonLength => 1,
                     ProgramBlockKind.Action when IsHingeSettingCommand(action) => HingeSettingDefaultNumber(action),
-                    ProgramBlockKind.Wait => 1,
+                    ProgramBlockKind.WaitSeconds => 1,
                     _ => 0
                 },
                 WaitForCompletion = kind == ProgramBlockKind.Action && IsJointOrPistonCommand(action),
-                Name = kind == ProgramBlockKind.SetProperty ? Loc.T("Value") : kind == ProgramBlockKind.WaitUntil ? Loc.T("Progress") : null,
-                Arguments = kind == ProgramBlockKind.WaitUntil ? [ProgramExpression.Constant(id + "-max", 100)] : [],
+                Name = kind == ProgramBlockKind.ShowValue ? Loc.T("Value") : kind == ProgramBlockKind.ShowGauge ? Loc.T("Progress") : null,
+                Arguments = kind == ProgramBlockKind.ShowGauge ? [ProgramExpression.Constant(id + "-max", 100)] : [],
                 Message = kind switch
                 {
-                    ProgramBlockKind.WaitForCondition => Loc.T("Ready"),
-                    ProgramBlockKind.Notice => Loc.T("Note"),
-                    ProgramBlockKind.PhysicsWarning => Loc.T("Turned off for testing"),
-                    ProgramBlockKind.ProgramComplete => Loc.T("Program complete"),
-                    ProgramBlockKind.ProgramFailed => Loc.T("Program failed"),
-                    ProgramBlockKind.EmitSignal or ProgramBlockKind.SendSignal or ProgramBlockKind.SendSignalAndWait => "signal",
+                    ProgramBlockKind.Log => Loc.T("Ready"),
+                    ProgramBlockKind.Comment => Loc.T("Note"),
+                    ProgramBlockKind.Disabled => Loc.T("Turned off for testing"),
+                    ProgramBlockKind.EndSuccess => Loc.T("Program complete"),
+                    ProgramBlockKind.EndFailure => Loc.T("Program failed"),
+                    ProgramBlockKind.SendMessage or ProgramBlockKind.BroadcastMessage or ProgramBlockKind.SendTargetMessage => "signal",
                     _ => null
                 }
             };
@@ -229,7 +229,7 @@ internal sealed partial class MissionStudioSceneController
         public static DraftBlock ChangeVariableBy(String id) => new()
         {
             Id = id,
-            Kind = ProgramBlockKind.Set,
+            Kind = ProgramBlockKind.SetVariable,
             Number = 1,
             ChangeVariable = true
         };
@@ -252,7 +252,7 @@ internal sealed partial class MissionStudioSceneController
             new()
             {
                 Id = id,
-                Kind = ProgramBlockKind.Call,
+                Kind = ProgramBlockKind.CallOperation,
                 Name = operation.Name,
                 Arguments = DefaultArguments(operation.Parameters)
             };
@@ -271,17 +271,17 @@ internal sealed partial class MissionStudioSceneController
                 Message = source.Message,
                 Role = source.Action?.Role,
                 BodyId = source.Action?.BodyId,
-                SasMode = source.Action?.SasMode ?? SasHoldMode.None,
-                Sound = source.Action?.Sound ?? ProgramSound.Tone,
-                GuidanceKind = source.Guidance?.Kind ?? GuidanceTaskKind.Launch,
-                GuidanceAt = source.Guidance?.At ?? CircularizeAt.Next,
-                GuidanceBurn = source.Guidance?.Burn ?? BurnKind.Prograde,
+                SasMode = source.Action?.SasMode ?? SasHoldMode.Hold,
+                Sound = source.Action?.Sound ?? ProgramSound.Click,
+                GuidanceKind = source.Guidance?.Kind ?? GuidanceTaskKind.AscentProfile,
+                GuidanceAt = source.Guidance?.At ?? CircularizeAt.Apoapsis,
+                GuidanceBurn = source.Guidance?.Burn ?? BurnKind.DeltaVPrograde,
                 GuidanceDeltaV = source.Guidance?.DeltaV ?? 100,
-                GuidanceDirection = source.Guidance?.AscentDirection ?? LaunchDirection.Auto,
+                GuidanceDirection = source.Guidance?.AscentDirection ?? LaunchDirection.Clockwise,
                 GuidanceStopAtApoapsis = source.Guidance?.AscentStopAtApoapsis ?? false,
                 GuidanceAutoStage = source.Guidance?.AscentAutoStage ?? true,
                 GuidanceTurnShape = source.Guidance?.AscentTurnShape ?? 1,
-                GuidanceLandingSite = source.Guidance?.LandingSite ?? LandingSiteKind.SameBody,
+                GuidanceLandingSite = source.Guidance?.LandingSite ?? LandingSiteKind.CurrentDescent,
                 GuidanceLandingBodyId = source.Guidance?.LandingBodyId ?? null,
                 GuidanceLandingStructureId = source.Guidance?.LandingStructureId ?? null,
                 GuidanceLandingAngleRadians = source.Guidance?.LandingAngleRadians ?? -Math.PI / 2,
@@ -290,11 +290,11 @@ internal sealed partial class MissionStudioSceneController
                 GuidanceVoyageToCraft = source.Guidance?.VoyageToCraft ?? false,
                 SecondaryNumber = source.Guidance?.TimeoutSeconds ?? DefaultGuidanceTimeLimitSeconds,
                 OriginalValue = source.Value,
-                OriginalSecondaryValue = source.Kind == ProgramBlockKind.WaitUntil ? null : source.SecondaryValue,
+                OriginalSecondaryValue = source.Kind == ProgramBlockKind.ShowGauge ? null : source.SecondaryValue,
                 OriginalCondition = source.Condition,
                 OriginalAction = source.Action,
                 OriginalGuidance = source.Guidance,
-                Arguments = source.Kind == ProgramBlockKind.WaitUntil
+                Arguments = source.Kind == ProgramBlockKind.ShowGauge
                     ? source.SecondaryValue is null ? [] : [source.SecondaryValue]
                     : source.Arguments,
                 TakeOverGuidance = source.TakeOverGuidance,
@@ -304,7 +304,7 @@ internal sealed partial class MissionStudioSceneController
                 NoElse = source.NoElse,
                 AskVariable = source.AskVariable,
                 PauseGame = source.PauseGame,
-                Target = source.Action?.Target ?? ProgramTargetChoice.Self,
+                Target = source.Action?.Target ?? ProgramTargetChoice.Nearest,
                 TargetName = source.Action?.TargetName
             };
             // Runs after the initializer so the condition fields it reads are not overwritten.
@@ -321,9 +321,9 @@ internal sealed partial class MissionStudioSceneController
             // to Action.Value.
             if (source.Action is not null && IsDegreeAction(source.Action.Kind))
             {
-                result.Number = (source.Value?.Kind == ProgramExpressionKind.Constant ? source.Value.Number : source.Action.Value) * 180 / Math.PI;
+                result.Number = (source.Value?.Kind == ProgramExpressionKind.Number ? source.Value.Number : source.Action.Value) * 180 / Math.PI;
             }
-            if (source.Kind == ProgramBlockKind.Set)
+            if (source.Kind == ProgramBlockKind.SetVariable)
             {
                 // A null isLocal, or a null name (passed as ""), leaves LocalTarget false.
                 result.LocalTarget = isLocal?.Invoke(source.Name ?? "") is true;
@@ -331,13 +331,13 @@ internal sealed partial class MissionStudioSceneController
             // A Set that reads as a change-by step keeps only the step as OriginalValue. Number is
             // filled only when that step is a constant and is 0 otherwise. LocalTarget is then
             // taken from the first operand, overriding the isLocal result above.
-            if (source.Kind == ProgramBlockKind.Set &&
+            if (source.Kind == ProgramBlockKind.SetVariable &&
                 ProgramVariableChangeProjection.TryRead(source, out var changeStep, isLocal))
             {
                 result.ChangeVariable = true;
-                result.LocalTarget = source.Value.Operands[0].Kind == ProgramExpressionKind.Local;
+                result.LocalTarget = source.Value.Operands[0].Kind == ProgramExpressionKind.OperationArgument;
                 result.OriginalValue = changeStep;
-                result.Number = changeStep.Kind == ProgramExpressionKind.Constant ? changeStep.Number : 0;
+                result.Number = changeStep.Kind == ProgramExpressionKind.Number ? changeStep.Number : 0;
             }
             for (Int32 index = 0; index < source.Body.Count; index++)
                 result.Body.Add(From(source.Body[index], isLocal));
@@ -487,10 +487,10 @@ internal sealed partial class MissionStudioSceneController
             {
                 ProgramBlockKind.Action when Action == ActionKind.SetThrottle =>
                     EditedValue ?? (!ValueDirty && OriginalValue is not null ? OriginalValue : ProgramExpression.Constant(
-                        Id + "-value", ProgramTypeConstraints.ClampLiteral(ProgramType.Number(ProgramUnit.Percent), Number), ProgramUnit.Percent)),
-                ProgramBlockKind.Action when Action == ActionKind.SetThrust =>
+                        Id + "-value", ProgramTypeConstraints.ClampLiteral(ProgramType.Number(ProgramUnit.Fraction), Number), ProgramUnit.Fraction)),
+                ProgramBlockKind.Action when Action == ActionKind.SetWarpIndex =>
                     EditedValue ?? (!ValueDirty && OriginalValue is not null ? OriginalValue : ProgramExpression.Constant(
-                        Id + "-value", Number, ProgramUnit.None)),
+                        Id + "-value", Number, ProgramUnit.Scalar)),
                 ProgramBlockKind.Action when IsDegreeAction(Action) =>
                     EditedValue ?? (!ValueDirty && OriginalValue is not null ? OriginalValue : ProgramExpression.Constant(
                         Id + "-value", Number * Math.PI / 180, ProgramUnit.Radians)),
@@ -498,15 +498,15 @@ internal sealed partial class MissionStudioSceneController
                     EditedValue ?? (!ValueDirty && OriginalValue is not null ? OriginalValue : ProgramExpression.Constant(
                         Id + "-value", ProgramTypeConstraints.ClampLiteral(actionType,
                             ProgramActionTypes.IsLatchedAxis(Action) ? Math.Clamp(Number, -1, 1) : Number), actionType.Unit)),
-                ProgramBlockKind.Wait => EditedValue ?? (!ValueDirty && OriginalValue is not null ? OriginalValue : ProgramExpression.Constant(
+                ProgramBlockKind.WaitSeconds => EditedValue ?? (!ValueDirty && OriginalValue is not null ? OriginalValue : ProgramExpression.Constant(
                     Id + "-duration", Math.Max(0, Number), ProgramUnit.Seconds)),
                 ProgramBlockKind.Repeat => EditedValue ?? (!ValueDirty && OriginalValue is not null ? OriginalValue : ProgramExpression.Constant(
                     Id + "-count", Math.Max(0, Math.Round(Number)))),
-                ProgramBlockKind.EmitSignal or ProgramBlockKind.SendSignal or ProgramBlockKind.SendSignalAndWait =>
+                ProgramBlockKind.SendMessage or ProgramBlockKind.BroadcastMessage or ProgramBlockKind.SendTargetMessage =>
                     EditedValue ?? (!ValueDirty && OriginalValue is not null ? OriginalValue : ProgramExpression.Constant(Id + "-data", Number)),
-                ProgramBlockKind.Set or ProgramBlockKind.SetProperty or ProgramBlockKind.SpawnBodyProperty =>
+                ProgramBlockKind.SetVariable or ProgramBlockKind.ShowValue or ProgramBlockKind.ShowGauge =>
                     EditedValue ?? (!ValueDirty && OriginalValue is not null ? OriginalValue : ProgramExpression.Constant(Id + "-value", Number)),
-                ProgramBlockKind.WaitForCondition or ProgramBlockKind.PreFlightCheck => EditedValue ?? (!ValueDirty ? OriginalValue : null),
+                ProgramBlockKind.Log or ProgramBlockKind.Return => EditedValue ?? (!ValueDirty ? OriginalValue : null),
                 _ => OriginalValue
             };
         }

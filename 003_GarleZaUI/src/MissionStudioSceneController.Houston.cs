@@ -6,7 +6,7 @@ namespace GarleZa.UI;
 internal sealed partial class MissionStudioSceneController
 {
     /// <summary>
-    /// Builds a new, editable program (readOnly is false) on every call, so a caller may modify the
+    /// Builds a new, editable program on every call, so a caller may modify the
     /// result without affecting later calls. The launch event holds the sample blocks at position
     /// 120, 80, and the "Go" button event has no blocks of its own. The procedure's "part"
     /// parameter defaults to 0 with a range running from negative to positive infinity. Roles map
@@ -17,17 +17,17 @@ internal sealed partial class MissionStudioSceneController
     {
         // Shared by the "dv" and "other" declarations and by the "source" expression. The zero
         // initial values use numberType.Unit, so changing the unit here moves all of them
-        // together. The "set" block's 100 constant names MeterPerSecond on its own and would not
+        // together. The "set" block's 100 constant names MetresPerSecond on its own and would not
         // follow such a change.
-        ProgramType numberType = ProgramType.Number(ProgramUnit.MeterPerSecond);
+        ProgramType numberType = ProgramType.Number(ProgramUnit.MetresPerSecond);
         // This one spec is used both by the burn block and by the default-parameter call, so the
         // DeltaV and TimeoutSeconds set here reach both. The 100 m/s delta-v equals the value the
         // first launch block assigns to "dv". The two are written separately, so they must be kept
         // in step by hand.
         GuidanceTaskSpec guidanceTask = new()
         {
-            Kind = GuidanceTaskKind.Burn,
-            Burn = BurnKind.Execute,
+            Kind = GuidanceTaskKind.ExecuteBurn,
+            Burn = BurnKind.DeltaVPrograde,
             DeltaV = 100d,
             TimeoutSeconds = DefaultGuidanceTimeLimitSeconds,
         };
@@ -50,69 +50,69 @@ internal sealed partial class MissionStudioSceneController
                 new(
                     "launch",
                     "On launch",
-                    ProgramEventKind.Launch,
+                    ProgramEventKind.OnStart,
                     [
                         new(
                             "set",
-                            ProgramBlockKind.Changes,
-                            variableName: "dv",
-                            value: ProgramExpression.Constant("set-value", 100d, ProgramUnit.MeterPerSecond)),
+                            ProgramBlockKind.SetVariable,
+                            name: "dv",
+                            value: ProgramExpression.Constant("set-value", 100d, ProgramUnit.MetresPerSecond)),
                         new(
                             "source",
-                            ProgramBlockKind.Comment,
+                            ProgramBlockKind.Log,
                             value: ProgramExpression.Named(
                                 "source-value",
-                                ProgramExpressionKind.VariableValue,
+                                ProgramExpressionKind.Variable,
                                 "other",
                                 numberType),
-                            comment: "Impulse"),
+                            message: "Impulse"),
                         new(
                             "burn",
-                            ProgramBlockKind.LegacyGenericGuidance,
+                            ProgramBlockKind.Guidance,
                             guidance: guidanceTask,
-                            children: [
-                                new("recovery", ProgramBlockKind.Comment, comment: "Burn failed; try another stage"),
+                            body: [
+                                new("recovery", ProgramBlockKind.Log, message: "Burn failed; try another stage"),
                             ],
-                            parameters: defaultGuidanceParameters),
+                            arguments: defaultGuidanceParameters),
                         new(
                             "verbose",
-                            ProgramBlockKind.Trace,
+                            ProgramBlockKind.Verbose,
                             condition: ProgramExpression.Named(
                                 "trace-flag",
-                                ProgramExpressionKind.VariableValue,
+                                ProgramExpressionKind.Variable,
                                 "flag",
                                 ProgramType.Boolean),
-                            children: [
-                                new("traced", ProgramBlockKind.Comment, comment: "Focused trace"),
+                            body: [
+                                new("traced", ProgramBlockKind.Comment, message: "Focused trace"),
                             ]),
                         new(
                             "body",
-                            ProgramBlockKind.SensorCondition,
-                            condition: ProgramExpression.SensorValue("body-is", ProgramSensorKind.OrbitNearestBodyIs, "moon")),
+                            ProgramBlockKind.WaitUntil,
+                            condition: ProgramExpression.SensorValue("body-is", ProgramSensorKind.PrimaryBodyIs, "moon")),
                         new(
                             "axis",
                             ProgramBlockKind.Action,
-                            action: new(ActionKind.SetControl),
+                            action: new(ActionKind.SetRotation),
                             value: ProgramExpression.Apply(
                                 "axis-expression",
                                 ProgramExpressionKind.Add,
-                                ProgramType.Number(ProgramUnit.Dimensionless),
+                                ProgramType.Number(ProgramUnit.Scalar),
                                 [
-                                    ProgramExpression.Constant("axis-left", DefaultArrowStep, ProgramUnit.Dimensionless),
-                                    ProgramExpression.Constant("axis-right", 0.2, ProgramUnit.Dimensionless),
+                                    ProgramExpression.Constant("axis-left", DefaultArrowStep, ProgramUnit.Scalar),
+                                    ProgramExpression.Constant("axis-right", 0.2, ProgramUnit.Scalar),
                                 ])),
                         new(
                             "pitch",
                             ProgramBlockKind.Action,
-                            action: new(ActionKind.RequestAttitudeRate, 0.2)),
-                        new("stage", ProgramBlockKind.Action, action: new(ActionKind.ActivateNextStage)),
+                            action: new(ActionKind.HoldPitch, 0.2)),
+                        new("stage", ProgramBlockKind.Action, action: new(ActionKind.StageNext)),
                         new(
                             "sas",
                             ProgramBlockKind.Action,
                             action: new(ActionKind.SetSasMode),
-                            parameters: [
-                                ProgramExpression.Constant("offset", DefaultArrowStep, ProgramUnit.PartOffset),
-                                ProgramExpression.Constant("calibration", 0.2, ProgramUnit.PartOffset),
+                            arguments: [
+                                ProgramExpression.Constant("offset", DefaultArrowStep, ProgramUnit.Radians),
+                                ProgramExpression.Constant("calibration", 0.2, ProgramUnit.Radians),
                             ]),
                         new(
                             "chutes",
@@ -120,121 +120,120 @@ internal sealed partial class MissionStudioSceneController
                             action: new(ActionKind.DeployParachutes)),
                         new(
                             "message",
-                            ProgramBlockKind.Message,
+                            ProgramBlockKind.SendMessage,
                             value: ProgramExpression.Apply(
                                 "data-expression",
                                 ProgramExpressionKind.Add,
-                                ProgramType.Number(ProgramUnit.Dimensionless),
+                                ProgramType.Number(ProgramUnit.Scalar),
                                 [
-                                    ProgramExpression.Constant("data-left", 2, ProgramUnit.Dimensionless),
-                                    ProgramExpression.Constant("data-right", 3, ProgramUnit.Dimensionless),
+                                    ProgramExpression.Constant("data-left", 2, ProgramUnit.Scalar),
+                                    ProgramExpression.Constant("data-right", 3, ProgramUnit.Scalar),
                                 ]),
-                            comment: "go"),
+                            message: "go"),
                         new(
                             "button-style",
-                            ProgramBlockKind.TouchButtonStyle,
-                            variableName: "go",
-                            comment: "go"),
+                            ProgramBlockKind.SetButtonText,
+                            name: "go",
+                            message: ""),
                         new(
                             "transfer",
                             ProgramBlockKind.Action,
-                            action: new(ActionKind.TransferPropellant, Target: "source tank"),
-                            parameters: [ProgramExpression.PartRef("transfer-destination", "destination tank")]),
+                            action: new(ActionKind.StartFuelTransfer, role: "source tank"),
+                            arguments: [ProgramExpression.PartRef("transfer-destination", "destination tank")]),
                         new(
                             "engine-state",
-                            ProgramBlockKind.SensorCondition,
+                            ProgramBlockKind.WaitUntil,
                             condition: ProgramExpression.Apply(
                                 "engine-not",
-                                ProgramExpressionKind.LogicalNot,
+                                ProgramExpressionKind.Not,
                                 ProgramType.Boolean,
                                 [
                                     ProgramExpression.PartSensorValue(
                                         "engine-has-fuel",
-                                        ProgramSensorKind.EngineHasPropellant,
+                                        ProgramSensorKind.EngineHasFuel,
                                         "engines"),
                                 ])),
                         new(
                             "chute-state",
-                            ProgramBlockKind.SensorCondition,
+                            ProgramBlockKind.WaitUntil,
                             condition: ProgramExpression.PartSensorValue(
                                 "chute-reefed",
                                 ProgramSensorKind.ParachuteReefed,
                                 "canopies")),
                         new(
                             "switch-state",
-                            ProgramBlockKind.SensorCondition,
+                            ProgramBlockKind.WaitUntil,
                             condition: ProgramExpression.PartSensorValue(
                                 "battery-connected",
-                                ProgramSensorKind.ElectricalSwitchConnected,
+                                ProgramSensorKind.BatteryConnected,
                                 "battery")),
                         new(
                             "craft-sensor",
-                            ProgramBlockKind.CraftSensorCondition,
+                            ProgramBlockKind.If,
                             condition: ProgramExpression.Apply(
                                 "warp-comparison",
-                                ProgramExpressionKind.GreaterThan,
+                                ProgramExpressionKind.Greater,
                                 ProgramType.Boolean,
                                 [
                                     ProgramExpression.SensorValue("warp-rate", ProgramSensorKind.TimeWarpRate),
-                                    ProgramExpression.Constant("warp-one", 1, ProgramUnit.Dimensionless),
+                                    ProgramExpression.Constant("warp-one", 1, ProgramUnit.Scalar),
                                 ])),
                         new(
                             "guidance-outcome",
-                            ProgramBlockKind.SensorCondition,
+                            ProgramBlockKind.WaitUntil,
                             condition: ProgramExpression.SensorValue(
                                 "guidance-result",
-                                ProgramSensorKind.GuidanceResult,
+                                ProgramSensorKind.GuidanceOutcomeIs,
                                 "None")),
                         new(
                             "voyage",
-                            ProgramBlockKind.LegacyGenericGuidance,
+                            ProgramBlockKind.Guidance,
                             guidance: new()
                             {
-                                Kind = GuidanceTaskKind.DepartToTarget,
+                                Kind = GuidanceTaskKind.AutoVoyage,
                                 TargetBodyId = "moon",
                             }),
                         new(
                             "landing",
-                            ProgramBlockKind.LegacyGenericGuidance,
+                            ProgramBlockKind.Guidance,
                             guidance: new()
                             {
-                                Kind = GuidanceTaskKind.Landing,
+                                Kind = GuidanceTaskKind.PoweredLanding,
                             }),
                         new(
                             "ascent",
-                            ProgramBlockKind.LegacyGenericGuidance,
+                            ProgramBlockKind.Guidance,
                             guidance: new()
                             {
-                                Kind = GuidanceTaskKind.ReachOrbit,
+                                Kind = GuidanceTaskKind.AscentProfile,
                                 TargetAltitudeM = 150000,
                             },
-                            parameters: [
-                                ProgramExpression.Constant("ascent-alt", 150000d, ProgramUnit.Meter),
-                                ProgramExpression.Constant("ascent-dv", 0, ProgramUnit.MeterPerSecond),
-                                ProgramExpression.Constant("ascent-time", DefaultGuidanceTimeLimitSeconds, ProgramUnit.Second),
+                            arguments: [
+                                ProgramExpression.Constant("ascent-alt", 150000d, ProgramUnit.Metres),
+                                ProgramExpression.Constant("ascent-dv", 0, ProgramUnit.MetresPerSecond),
+                                ProgramExpression.Constant("ascent-time", DefaultGuidanceTimeLimitSeconds, ProgramUnit.Seconds),
                             ]),
                         new(
                             "target",
                             ProgramBlockKind.Action,
                             action: new(
-                                ActionKind.SetTarget,
+                                ActionKind.SetTargetVessel,
                                 0d,
                                 null,
                                 "moon",
-                                TargetChoice: ProgramTargetChoice.CelestialBody,
-                                Language: "Station")),
+                                target: ProgramTargetChoice.Named,
+                                targetName: "Station")),
                     ],
                     condition: null,
-                    key: null,
-                    girderCondition: null,
-                    positionX: 120,
-                    positionY: 80),
+                    message: null,
+                    canvasX: 120,
+                    canvasY: 80),
                 new(
                     "button",
                     "Go",
-                    ProgramEventKind.TouchButtonPressed,
+                    ProgramEventKind.OnPlayerSignal,
                     [],
-                    key: "go"),
+                    message: "go"),
             ],
             null,
             variables:
@@ -252,7 +251,7 @@ internal sealed partial class MissionStudioSceneController
                     ProgramType.Boolean,
                     ProgramExpression.Flag("flag-zero", false)),
             ],
-            procedures:
+            operations:
             [
                 new(
                     "inspect part",
@@ -270,12 +269,12 @@ internal sealed partial class MissionStudioSceneController
                     [
                         new(
                             "part-parameter",
-                            ProgramBlockKind.Comment,
+                            ProgramBlockKind.Log,
                             value: ProgramExpression.PartSensorValue(
                                 "parameter-status",
-                                ProgramSensorKind.Mass,
+                                ProgramSensorKind.LightsOn,
                                 "part"),
-                            comment: "Part"),
+                            message: "Part"),
                     ])],
             roles:
             [
@@ -285,7 +284,6 @@ internal sealed partial class MissionStudioSceneController
                 new("battery", ["battery"], "battery"),
                 new("source tank", ["p2"], "fuel_tank"),
                 new("destination tank", ["other-tank"], "fuel_tank"),
-            ],
-            readOnly: false);
+            ]);
     }
 }

@@ -15,7 +15,7 @@ internal sealed partial class MissionStudioSceneController
 		// The inspector is built off the tree only to drive its destination picker. Index 1 must
 		// set VoyageToCraft.
 		VBoxContainer nativeInspector = new(); BuildInspectorInto(nativeInspector);
-		(UiKit.GetChildOfType<OptionButton>(nativeInspector) ?? throw new InvalidOperationException("Missing voyage destination type"))
+		(FindFirstOptionButton(nativeInspector) ?? throw new InvalidOperationException("Missing voyage destination type"))
 			.EmitSignal(OptionButton.SignalName.ItemSelected, 1);
 		// It was never added to the scene tree, so it has to be freed here.
 		nativeInspector.Free();
@@ -44,7 +44,7 @@ internal sealed partial class MissionStudioSceneController
 			Loc.T("Cancels sideways speed and lands wherever the descent leads, with no site to aim for."),
 			Loc.T("Steers to a point on the chosen body, given as a surface angle."),
 			Loc.T("Steers to a launch pad or another named surface site.")]));
-		if (block.GuidanceLandingSite == LandingSiteKind.Coordinates)
+		if (block.GuidanceLandingSite == LandingSiteKind.SurfaceAngle)
 		{
 			AddBodyPicker(target, Loc.T("BODY"), block.GuidanceLandingBodyId, Loc.T("Choose a body"), value => block.GuidanceLandingBodyId = value);
 			AddGuidanceExpressionField(target, block, 5, Loc.T("SURFACE ANGLE"));
@@ -222,13 +222,12 @@ internal sealed partial class MissionStudioSceneController
 		{ ShowError(Loc.F("An operation can have at most {0} parameters and local variables in total.", 16)); return; }
 		int suffix = 1; while (_editingOperation.Parameters.Exists(p => p.Name == $"argument_{suffix}")) suffix++;
 		// A new parameter is a unitless number with default 0 and no limits.
-		var original = adding ? new ProgramParameter($"argument_{suffix}", Loc.F("Argument {0}", suffix), ProgramType.Number(ProgramUnit.None), 0, double.NegativeInfinity, double.PositiveInfinity) : _editingOperation.Parameters[index];
+		var original = adding ? new ProgramParameter($"argument_{suffix}", Loc.F("Argument {0}", suffix), ProgramType.Number(ProgramUnit.Scalar), 0, double.NegativeInfinity, double.PositiveInfinity) : _editingOperation.Parameters[index];
 		var modal = UiModal.Open(_host, Loc.T("OPERATION PARAMETER"), 460f); LineEdit name = NewEdit(original.Name, _ => { });
 		modal.Content.AddChild(UiKit.SectionLabel(Loc.T("NAME"))); modal.Content.AddChild(name);
 		LineEdit label = NewEdit(original.Label, _ => { });
 		modal.Content.AddChild(UiKit.SectionLabel(Loc.T("LABEL"))); modal.Content.AddChild(label);
-		// Item order must match ProgramTypeKind, because Selected is cast to it. RefreshUnit also
-		// relies on 1 for Boolean and 2 for Part.
+		// Item order must match ProgramValueKind: the dialog reads 1 as Boolean and 2 as Part.
 		OptionButton kind = new() { CustomMinimumSize = AppTheme.TouchMin(new(0, 42)) }; kind.AddItem(Loc.T("Number")); kind.AddItem(Loc.T("Boolean")); kind.AddItem(Loc.T("Part")); kind.Select((int)original.Type.Kind);
 		modal.Content.AddChild(UiKit.SectionLabel(Loc.T("TYPE"))); modal.Content.AddChild(kind);
 		var partHint = UiKit.BodyLabel(Loc.T("A part parameter lets one operation drive whichever part each call passes in, such as each leg of a walker."), 11, AppTheme.TextSecondary);
@@ -242,47 +241,23 @@ internal sealed partial class MissionStudioSceneController
 		bool hasMinimum = double.IsFinite(original.Minimum), hasMaximum = double.IsFinite(original.Maximum);
 		var minimum = ParameterSpin(hasMinimum ? ToDisplayValue(original.Minimum, original.Type.Unit) : 0);
 		var maximum = ParameterSpin(hasMaximum ? ToDisplayValue(original.Maximum, original.Type.Unit) : 0);
-		var minimumToggle = UiKit.ToggleRow(Loc.T("Minimum"), hasMinimum, on => { minimum.Editable = on; if (on && !minimum.HasFocus()) SelectSpinText(minimum); });
-		var maximumToggle = UiKit.ToggleRow(Loc.T("Maximum"), hasMaximum, on => { maximum.Editable = on; if (on && !maximum.HasFocus()) SelectSpinText(maximum); });
-		modal.Content.AddChild(minimumToggle); modal.Content.AddChild(minimum);
-		modal.Content.AddChild(maximumToggle); modal.Content.AddChild(maximum);
-		void RefreshUnit(long _)
+		// The dialog holds the fields; its handlers follow the chosen type and apply or remove the
+		// parameter.
+		var dialog = new OperationParameterDialog
 		{
-			var parsed = ProgramType.TryParse($"{(ProgramTypeKind)kind.Selected}:{(ProgramUnit)unit.Selected}", out var type); bool number = parsed && type.Kind == ProgramTypeKind.Number;
-			unitLabel.Visible = kind.Selected != 2; unit.Visible = number; partHint.Visible = kind.Selected == 2;
-			defaultLabel.Text = kind.Selected == 1 ? Loc.T("DEFAULT ON / OFF") : kind.Selected == 2 ? Loc.T("UNUSED WHEN NONE IS WIRED") : Loc.T("DEFAULT");
-			FormatParameterSpin(valueInput, number ? type.Unit : ProgramUnit.None);
-			var limitUnit = number ? type.Unit : ProgramUnit.None;
-			FormatParameterSpin(minimum, limitUnit); FormatParameterSpin(maximum, limitUnit);
-			minimumToggle.Visible = number; minimum.Visible = number && hasMinimum;
-			maximumToggle.Visible = number; maximum.Visible = number && hasMaximum;
-			// The default spin box is bounded by the original limits, shown in the newly chosen
-			// unit.
-			if (kind.Selected == 1) valueInput.CustomArrowStep = 1; else if (kind.Selected == 0) { valueInput.AllowGreater = valueInput.AllowLesser = true; valueInput.CustomArrowStep = NumberStep(0, type.Unit == ProgramUnit.Degrees); if (hasMinimum) valueInput.MinValue = ToDisplayValue(original.Minimum, type.Unit); if (hasMaximum) valueInput.MaxValue = ToDisplayValue(original.Maximum, type.Unit); }
-		}
-		kind.ItemSelected += RefreshUnit; unit.ItemSelected += RefreshUnit;
-		RefreshUnit(0);
-		if (!adding) modal.AddAction(Loc.T("DELETE"), () => ApplyOperationParameter(index, null), destructive: true);
+			suffix = suffix, minimumEnabled = hasMinimum, maximumEnabled = hasMaximum, minimum = minimum, maximum = maximum,
+			kind = kind, unit = unit, valueInput = valueInput, unitLabel = unitLabel, defaultLabel = defaultLabel,
+			partHint = partHint, Studio = this, index = index, modal = modal, name = name, label = label, original = original
+		};
+		dialog.minimumToggle = UiKit.ToggleRow(Loc.T("Minimum"), hasMinimum, dialog.MinimumEnabledChanged);
+		dialog.maximumToggle = UiKit.ToggleRow(Loc.T("Maximum"), hasMaximum, dialog.MaximumEnabledChanged);
+		modal.Content.AddChild(dialog.minimumToggle); modal.Content.AddChild(minimum);
+		modal.Content.AddChild(dialog.maximumToggle); modal.Content.AddChild(maximum);
+		kind.ItemSelected += dialog.KindChanged; unit.ItemSelected += dialog.KindChanged;
+		dialog.KindChanged();
+		if (!adding) modal.AddAction(Loc.T("DELETE"), dialog.Remove, destructive: true);
 		modal.AddAction(Loc.T("CANCEL"), modal.Close);
-		modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), () =>
-		{
-			var parsed = ProgramType.TryParse($"{(ProgramTypeKind)kind.Selected}:{(ProgramUnit)unit.Selected}", out var type);
-			// A number parameter that was in m/s must stay in m/s. Any other unit is refused and
-			// the modal stays open.
-			if (!parsed || (type.Kind == ProgramTypeKind.Number && original.Type.Unit == ProgramUnit.MetersPerSecond && type.Unit != ProgramUnit.MetersPerSecond))
-			{ ShowError(Loc.T("Convert linked expressions back to m/s before changing unit.")); return; }
-			// Number values are turned back from the display unit. Boolean values are stored as
-			// entered.
-			double value = type.Kind == ProgramTypeKind.Number ? FromDisplayValue(valueInput.Value, type.Unit) : valueInput.Value;
-			// A limit counts only while its toggle is shown and on and its spin box is shown.
-			// Otherwise it is stored as infinite, meaning no limit.
-			double low = type.Kind == ProgramTypeKind.Number && minimumToggle.Visible && minimumToggle.ButtonPressed && minimum.Visible ? FromDisplayValue(minimum.Value, type.Unit) : double.NegativeInfinity;
-			double high = type.Kind == ProgramTypeKind.Number && maximumToggle.Visible && maximumToggle.ButtonPressed && maximum.Visible ? FromDisplayValue(maximum.Value, type.Unit) : double.PositiveInfinity;
-			// A part parameter has no default, so 0 is stored.
-			if (type.Kind == ProgramTypeKind.Part) value = 0;
-			if (!ApplyOperationParameter(index, new ProgramParameter(name.Text, label.Text, type, value, low, high))) return;
-			modal.Close();
-		}, true);
+		modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), dialog.Keep, true);
 	}
 
 	/// <summary>

@@ -331,7 +331,7 @@ internal sealed partial class MissionStudioSceneController
 
         // Marked handled before opening, so no other node processes this key press.
         _host.GetViewport().SetInputAsHandled();
-        _chatOverlay.Open(ChatFocusRules.OpenCause.Hotkey);
+        _chatOverlay.Open(ChatFocusRules.OpenCause.ChatKey);
         return true;
     }
 
@@ -703,7 +703,7 @@ internal sealed partial class MissionStudioSceneController
     private static string MessageDestination(ProgramBlockKind kind) => kind switch
     {
         ProgramBlockKind.BroadcastMessage => Loc.T("All rockets"),
-        ProgramBlockKind.NavRelayMessage => Loc.T("Nav target"),
+        ProgramBlockKind.SendTargetMessage => Loc.T("Nav target"),
         _ => Loc.T("This rocket")
     };
 
@@ -715,7 +715,7 @@ internal sealed partial class MissionStudioSceneController
         {
             ProgramBlockKind.SendMessage,
             ProgramBlockKind.BroadcastMessage,
-            ProgramBlockKind.NavRelayMessage
+            ProgramBlockKind.SendTargetMessage
         };
         target.AddChild(Picker(Loc.T("SEND TO"), new[]
         {
@@ -728,6 +728,6 @@ internal sealed partial class MissionStudioSceneController
             RebuildAll();
             RefreshDetachedInspector(target);
         }, System.Array.ConvertAll(kinds,
-            kind => BlockDescription(kind, ActionKind.Speed)), true));
+            kind => BlockDescription(kind, ActionKind.SetThrottle)), true));
     }
 }

@@ -103,14 +103,14 @@ public static class ProgramBlockPalette
         {
             ProgramBlockKind.Action => Action,
             ProgramBlockKind.Guidance => Guidance,
-            ProgramBlockKind.If or ProgramBlockKind.IfElse or ProgramBlockKind.While or ProgramBlockKind.Until or ProgramBlockKind.Stop or ProgramBlockKind.Repeat or ProgramBlockKind.Forever or ProgramBlockKind.Break => Flow,
-            ProgramBlockKind.Wait or ProgramBlockKind.WaitUntil => Wait,
-            ProgramBlockKind.SetVariable or ProgramBlockKind.ChangeVariable => Data,
-            ProgramBlockKind.SendMissionMessage or ProgramBlockKind.SendShipMessage or ProgramBlockKind.Trigger => Message,
-            ProgramBlockKind.WriteLog or ProgramBlockKind.ShowMessage or ProgramBlockKind.PublishValue or ProgramBlockKind.LogText or ProgramBlockKind.MissionLog or ProgramBlockKind.EmitEvent or ProgramBlockKind.EmitStylizedEvent => Log,
-            ProgramBlockKind.ConclusionMessage => Failure,
-            ProgramBlockKind.ConclusionSuccess => Success,
-            ProgramBlockKind.Comment or ProgramBlockKind.BlockComment => Comment,
+            ProgramBlockKind.If or ProgramBlockKind.CallOperation or ProgramBlockKind.While or ProgramBlockKind.Return or ProgramBlockKind.StopEvent or ProgramBlockKind.Repeat or ProgramBlockKind.ContinueLoop or ProgramBlockKind.BreakLoop => Flow,
+            ProgramBlockKind.WaitSeconds or ProgramBlockKind.WaitUntil => Wait,
+            ProgramBlockKind.SetVariable or ProgramBlockKind.AskPlayer => Data,
+            ProgramBlockKind.SendMessage or ProgramBlockKind.BroadcastMessage or ProgramBlockKind.SendTargetMessage => Message,
+            ProgramBlockKind.Log or ProgramBlockKind.SetButtonColor or ProgramBlockKind.ShowValue or ProgramBlockKind.SetButtonText or ProgramBlockKind.ShowGauge or ProgramBlockKind.ClearDisplays or ProgramBlockKind.Verbose => Log,
+            ProgramBlockKind.EndFailure => Failure,
+            ProgramBlockKind.EndSuccess => Success,
+            ProgramBlockKind.Comment or ProgramBlockKind.Disabled => Comment,
             _ => AppTheme.TextSecondary
         };
 }

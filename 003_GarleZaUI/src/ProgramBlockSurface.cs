@@ -72,7 +72,7 @@ namespace GarleZa.UI
         private bool _pointerDown, _pointerMoved;
         private Vector2 _pointerOrigin;
 
-        private bool HasBottomTab => Shape == ProgramBlockShape.Build
+        private bool HasBottomTab => Shape == ProgramBlockShape.EventHat
                                   || Shape == ProgramBlockShape.Command
                                   || Shape == ProgramBlockShape.Flow
                                   || (Shape == ProgramBlockShape.Terminal && ConnectsBelow);
@@ -148,7 +148,7 @@ namespace GarleZa.UI
             _pointerMoved = true;
             Variant payload = DragData();
             // A dragged header previews as a plain command.
-            var role = Shape == ProgramBlockShape.Build ? ProgramBlockShape.Command : Shape;
+            var role = Shape == ProgramBlockShape.EventHat ? ProgramBlockShape.Command : Shape;
             var ghost = new ProgramBlockSurface
             {
                 Tint = Tint,

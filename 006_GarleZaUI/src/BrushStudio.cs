@@ -100,7 +100,7 @@ internal static class BrushStudio
             UiKit.ApplyButton(tile, AppTheme.TextPrimary);
             // Only the selected tile gets a keycap, which is why the content's bottom offset below
             // leaves room for it.
-            if (preset.Id == tools.Brush.Id) Keycap.Attach(tile, KeycapChrome.Variant.Selection);
+            if (preset.Id == tools.Brush.Id) Keycap.Attach(tile, KeycapChrome.Variant.Accent);
             var content = new VBoxContainer                            // the thumb and its name as one child, so one anchor keeps them clear of the selected tile's keycap
             {
                 MouseFilter = Control.MouseFilterEnum.Ignore,
@@ -318,10 +318,10 @@ internal static class BrushStudio
 
         // --- Stabilizer ---
         root.AddChild(UiKit.SectionLabel(Loc.T("STABILIZER")));
-        // Anything other than Streamline shows as SMOOTH, and picking SMOOTH writes Classic.
-        root.AddChild(Choice(Loc.T("Mode"), new[] { Loc.T("SMOOTH"), Loc.T("ROPE") }, tools.Prefs.StabilizerMode == StabilizerMode.Streamline ? 1 : 0, i =>
+        // Anything other than Rope shows as SMOOTH, and picking SMOOTH writes Streamline.
+        root.AddChild(Choice(Loc.T("Mode"), new[] { Loc.T("SMOOTH"), Loc.T("ROPE") }, tools.Prefs.StabilizerMode == StabilizerMode.Rope ? 1 : 0, i =>
         {
-            tools.Prefs.StabilizerMode = i == 1 ? StabilizerMode.Streamline : StabilizerMode.Classic;
+            tools.Prefs.StabilizerMode = i == 1 ? StabilizerMode.Rope : StabilizerMode.Streamline;
             tools.Touch();
             onChanged();
         }));
@@ -345,9 +345,9 @@ internal static class BrushStudio
 
         // Blends outside these three show as NORMAL.
         root.AddChild(Choice(Loc.T("Blend"), new[] { Loc.T("NORMAL"), Loc.T("BEHIND"), Loc.T("LOCK") },
-            tools.Blend == PaintBlend.Behind ? 1 : tools.Blend == PaintBlend.Lock ? 2 : 0, i =>
+            tools.Blend == PaintBlend.Behind ? 1 : tools.Blend == PaintBlend.AlphaLock ? 2 : 0, i =>
         {
-            tools.Blend = i switch { 1 => PaintBlend.Behind, 2 => PaintBlend.Lock, _ => PaintBlend.Normal };
+            tools.Blend = i switch { 1 => PaintBlend.Behind, 2 => PaintBlend.AlphaLock, _ => PaintBlend.Normal };
             onChanged();
         }));
 

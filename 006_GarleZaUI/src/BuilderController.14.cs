@@ -86,7 +86,7 @@ internal sealed partial class BuilderController
             // copy has the same order. When nothing is adopted, next is returned as the same
             // instance.
             adopted ??= new List<GridPart>(next.Parts);
-            adopted[i] = part with { FrameId = _activeFrameId };
+            adopted[i] = new GridPart(part) { FrameId = _activeFrameId };
         }
         return adopted is null ? next : next.With(parts: adopted);
     }
@@ -553,7 +553,7 @@ internal sealed partial class BuilderController
             // When every value is already equal, changed stays false and no undo entry is pushed.
             if (part.GimbalCentreRad == clamped) { parts.Add(part); continue; }
             changed = true;
-            parts.Add(part with { GimbalCentreRad = clamped });
+            parts.Add(new GridPart(part) { GimbalCentreRad = clamped });
         }
         if (!changed) return false;
         PushUndo();

@@ -157,12 +157,12 @@ internal sealed partial class BuilderController
     {
         // Palette highlight mirrors the focused control: a tab (or its width filter) for tab steps, an item for
         // item steps; anything else clears it.
-        if (step.FocusKind is not (GuidanceFocusKind.PaletteItem or GuidanceFocusKind.PaletteTab or GuidanceFocusKind.PaletteWidthFilter)
+        if (step.FocusKind is not (GuidanceFocusKind.PalettePart or GuidanceFocusKind.PaletteTab or GuidanceFocusKind.PaletteWidthFilter)
             && (_highlightPartId != null || _highlightTab != null))
             HighlightPalettePart(null);
         // The staging editor's stage highlight belongs only to staging steps, so any other step
         // clears it.
-        if (step.FocusKind != GuidanceFocusKind.StagingFab) _stagingEditor?.ClearGuidanceStage();
+        if (step.FocusKind != GuidanceFocusKind.StageRow) _stagingEditor?.ClearGuidanceStage();
         switch (step.FocusKind)
         {
             case GuidanceFocusKind.PaletteTab:
@@ -170,7 +170,7 @@ internal sealed partial class BuilderController
                 return GuidancePaletteTabRect(step.FocusKey);
             case GuidanceFocusKind.PaletteWidthFilter:
                 return GuidanceWidthFilterRect(step.FocusKey);
-            case GuidanceFocusKind.PaletteItem:
+            case GuidanceFocusKind.PalettePart:
             {
                 // A part choice's catalog id takes precedence over the raw focus key.
                 HighlightPalettePart(step.FocusPartChoice?.CatalogId ?? step.FocusKey, step.FocusPartChoice);
@@ -179,9 +179,9 @@ internal sealed partial class BuilderController
                     step.FocusPartChoice?.CatalogId ?? step.FocusKey,
                     step.FocusPartChoice);
             }
-            case GuidanceFocusKind.World:
+            case GuidanceFocusKind.PlacedPart:
                 return null;
-            case GuidanceFocusKind.ActionFab:
+            case GuidanceFocusKind.PartSettingsButton:
                 // "side_tools" points at the whole selection FAB group. When the group is hidden
                 // there is no rect.
                 if (step.FocusKey == "side_tools")
@@ -189,15 +189,15 @@ internal sealed partial class BuilderController
                         ? _selectionFabGroup.GetGlobalRect()
                         : null;
                 return _partSettingsFab is { Visible: true } ? _partSettingsFab.GetGlobalRect() : null;
-            case GuidanceFocusKind.Setting:
+            case GuidanceFocusKind.PartSetting:
                 return GuidanceSettingRect(step.FocusKey);
-            case GuidanceFocusKind.StagingFab:
+            case GuidanceFocusKind.StageRow:
                 // While the staging editor is closed, the step points at the FAB that opens it.
                 // Once open, it points at the stage inside it.
                 if (!StagingEditorOpen || _stagingEditor == null)
                     return _stagingFab is { Visible: true } ? _stagingFab.GetGlobalRect() : null;
                 return _stagingEditor.GuidanceStageRect(step.FocusKey);
-            case GuidanceFocusKind.Launch:
+            case GuidanceFocusKind.LaunchButton:
                 return _launchButton.GetGlobalRect();
             case GuidanceFocusKind.BuilderControl:
                 return GuidanceBuilderControlRect(step.FocusKey);
@@ -233,27 +233,27 @@ internal sealed partial class BuilderController
     /// </summary>
     private Button? ResolveGuidanceButton(GuidanceStepDef step) => step.FocusKind switch
     {
-        GuidanceFocusKind.Launch => _launchButton,
+        GuidanceFocusKind.LaunchButton => _launchButton,
         GuidanceFocusKind.BuilderControl => GuidanceBuilderControl(step.FocusKey) as Button,
         // Tab steps spotlight the tab button only.
         GuidanceFocusKind.PaletteTab => GuidancePaletteTabButton(step.FocusKey),
         GuidanceFocusKind.PaletteWidthFilter => _highlightTab is { } tab
             ? GuidancePaletteTabButton(tab.ToString())
             : null,
-        GuidanceFocusKind.ActionFab => step.FocusKey == "side_tools"
+        GuidanceFocusKind.PartSettingsButton => step.FocusKey == "side_tools"
             ? null
             : _partSettingsFab,
-        GuidanceFocusKind.Setting => FindGuidanceSetting(step.FocusKey) as Button,
-        GuidanceFocusKind.StagingFab => StagingEditorOpen ? null : _stagingFab,
+        GuidanceFocusKind.PartSetting => FindGuidanceSetting(step.FocusKey) as Button,
+        GuidanceFocusKind.StageRow => StagingEditorOpen ? null : _stagingFab,
         _ => null
     };
 
     /// <summary>The FAB the current step points at (part settings or staging), or null.</summary>
     private Button? GuidanceFab => _guidance?.CurrentStep?.FocusKind switch
     {
-        GuidanceFocusKind.ActionFab when _guidance.CurrentStep.FocusKey != "side_tools"
+        GuidanceFocusKind.PartSettingsButton when _guidance.CurrentStep.FocusKey != "side_tools"
             => _partSettingsFab,
-        GuidanceFocusKind.StagingFab when !StagingEditorOpen => _stagingFab,
+        GuidanceFocusKind.StageRow when !StagingEditorOpen => _stagingFab,
         _ => null
     };
 
@@ -262,7 +262,7 @@ internal sealed partial class BuilderController
     /// world.
     /// </summary>
     public GridPart? GuidancePart => _guidance is { FocusVisible: true }
-        and { CurrentStep.FocusKind: GuidanceFocusKind.World }
+        and { CurrentStep.FocusKind: GuidanceFocusKind.PlacedPart }
         ? _canvas.Controller.FindGuidancePart(_guidance.CurrentStep.FocusKey, _guidance.CurrentStep.FocusPartChoice)
         : null;
 
@@ -270,7 +270,7 @@ internal sealed partial class BuilderController
     /// True for steps that need the part-settings popup open: setting steps and the open-settings steps.
     /// </summary>
     private static bool GuidanceNeedsPartSettingsPopup(GuidanceStepDef? step) =>
-        step?.FocusKind == GuidanceFocusKind.Setting || step?.Id is "open_tank_settings" or "open_upper_engine_settings";
+        step?.FocusKind == GuidanceFocusKind.PartSetting || step?.Id is "open_tank_settings" or "open_upper_engine_settings";
 
     /// <summary>The popup control named for a guidance setting key (null if the popup or control is absent).</summary>
     private Control? FindGuidanceSetting(string key)
@@ -338,7 +338,7 @@ internal sealed partial class BuilderController
             Enum.TryParse(step.Id.AsSpan(9), out TrainingMilestone milestone))
             return TrainingMilestoneEvaluator.BlueprintSatisfies(_blueprint, milestone);
         // Launch steps are never completed by the design. They only end by launching.
-        if (step.FocusKind == GuidanceFocusKind.Launch) return false;
+        if (step.FocusKind == GuidanceFocusKind.LaunchButton) return false;
         // Side-booster placement steps use their own layout check before the id switch.
         if (SideBoosterTutorialLayout.IsPlacementStep(step.Id))
             return SideBoosterTutorialLayout.IsComplete(_blueprint, step.Id);
@@ -357,14 +357,14 @@ internal sealed partial class BuilderController
                 return TryFuelUnderCommand(out _);
             case "select_tank":
                 // Any selected tank (a two-stage rocket has one per stage).
-                return SelectedPartIsCategory(PartCategory.FuelTank);
+                return SelectedPartIsCategory(PartCategory.Fuel);
             case "tank_size_arrows":
                 return TutorialTankWidthIs(2.4);
             case "tank_size_restore":
                 return TutorialTankWidthIs(1.6);
             case "open_tank_settings":
                 // Any tank — a two-stage rocket has one per stage.
-                return (_partSettingsPopup?.Visible ?? false) && SelectedPartIsCategory(PartCategory.FuelTank);
+                return (_partSettingsPopup?.Visible ?? false) && SelectedPartIsCategory(PartCategory.Fuel);
             case "place_engine":
                 // An engine directly under a tank that sits under a command.
                 return HasEngineDirectlyUnderFuelStack();
@@ -493,8 +493,8 @@ internal sealed partial class BuilderController
     private bool HasEngineDirectlyUnderFuelStack()
     {
         List<CoachPartRect> commands = CoachPartRects(PartCategory.Command);
-        List<CoachPartRect> tanks = CoachPartRects(PartCategory.FuelTank);
-        List<CoachPartRect> engines = CoachPartRects(PartCategory.Engine);
+        List<CoachPartRect> tanks = CoachPartRects(PartCategory.Fuel);
+        List<CoachPartRect> engines = CoachPartRects(PartCategory.Propulsion);
         // Every command, tank and engine combination is tried, so any one aligned
         // command-tank-engine column is enough.
         foreach (CoachPartRect command in commands)
@@ -508,8 +508,8 @@ internal sealed partial class BuilderController
     private bool HasSeparatorDirectlyUnderEngineStack()
     {
         List<CoachPartRect> commands = CoachPartRects(PartCategory.Command);
-        List<CoachPartRect> tanks = CoachPartRects(PartCategory.FuelTank);
-        List<CoachPartRect> engines = CoachPartRects(PartCategory.Engine);
+        List<CoachPartRect> tanks = CoachPartRects(PartCategory.Fuel);
+        List<CoachPartRect> engines = CoachPartRects(PartCategory.Propulsion);
         List<CoachPartRect> separators = CoachSeparatorRects();
         // This uses the same column as the engine check, extended by a wide separator directly
         // below the engine.

@@ -137,7 +137,7 @@ internal sealed partial class BuilderController
     private bool TryFuelUnderCommand(out CoachPartRect tank)
     {
         var commands = CoachPartRects(PartCategory.Command, null);
-        var tanks = CoachPartRects(PartCategory.FuelTank, null);
+        var tanks = CoachPartRects(PartCategory.Fuel, null);
         // Commands and tanks are tried in the order they are listed. The first touching pair wins.
         foreach (var command in commands)
         {
@@ -164,7 +164,7 @@ internal sealed partial class BuilderController
             engine = default;
             return false;
         }
-        foreach (var candidate in CoachPartRects(PartCategory.Engine, null))
+        foreach (var candidate in CoachPartRects(PartCategory.Propulsion, null))
         {
             if (TouchesBelow(tank, candidate))
             {

@@ -232,7 +232,7 @@ internal sealed partial class BuilderController
             bool allCrew = _blueprint.Parts.All(p => CrewSpecies.IsSpecies(p.CatalogId));
             bool anyWing = _blueprint.Parts.Any(p =>
                 PartCatalog.Resolve(p) is { } d
-                && (d.Category == PartCategory.Wing || d.Sail is not null));
+                && (d.Category == PartCategory.Aero || d.Sail is not null));
             if (!allCrew && !anyWing && _blueprint.Parts.Count(p => p.CatalogId == ChuteCatalog.WingSection16m) < 2)
                 issues.Add(new Issue { Text = Loc.T("no engine, can't maneuver"), IsError = false });
         }

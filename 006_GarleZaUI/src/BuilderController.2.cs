@@ -61,12 +61,12 @@ internal sealed partial class BuilderController
                 return;
             }
 
-            double v = BallastMass.Clamp(BallastMass.SliderToKilograms(slider.Value / 1000));
+            double v = BallastMass.Clamp(BallastMass.FromSlider(slider.Value / 1000));
             heading.Text = BallastMass.Format(v);
             // Rewrite the exact box only when it differs from the slider by more than 1 g, so a
             // typed value that already matches keeps its own digits.
-            double typed = ParseInvariant(exact.Text);
-            if (!ValuesMatch(typed, v, 1e-3))
+            double typed = ParseInvariant(exact.Text) ?? double.NaN;
+            if (!Same(typed, v, 1e-3))
             {
                 exact.Text = InvariantStr(System.Math.Round(v, 3));
                 // Focus is released after the text is replaced, so the exact box then holds the
@@ -76,6 +76,23 @@ internal sealed partial class BuilderController
             }
             SetSelectedBallastMassKg(v);
         };
+        // The typed mass, clamped into the row's range, lands once Enter is pressed or the box is
+        // left; a box that can't be read shows the current mass again.
+        void ApplyExactMass()
+        {
+            if (!_selectedInstanceIds.SetEquals(selection) || exact.Text == shownText) return;
+            if (ParseInvariant(exact.Text) is not { } typedKg)
+            {
+                exact.Text = shownText;
+                return;
+            }
+            double v = System.Math.Clamp(BallastMass.Clamp(typedKg), min, max);
+            slider.SetValueNoSignal(BallastMass.ToSlider(v) * 1000);
+            heading.Text = BallastMass.Format(v);
+            exact.Text = InvariantStr(System.Math.Round(v, 3));
+            shownText = exact.Text;
+            SetSelectedBallastMassKg(v);
+        }
         exact.TextSubmitted += _ => ApplyExactMass();
         exact.FocusExited += ApplyExactMass;
 
@@ -120,7 +137,7 @@ internal sealed partial class BuilderController
                      && System.Math.Abs(current - clamped) <= 1e-9 * clamped))
             {
                 changed = true;
-                parts.Add(part with { BallastMassKg = clamped });
+                parts.Add(new GridPart(part) { BallastMassKg = clamped });
                 continue;
             }
 
@@ -161,7 +178,7 @@ internal sealed partial class BuilderController
     {
         // A part that is not a balloon, or already has this gas, maps to null.
         return UpdateSelectedParts(part => PartCatalog.Resolve(part)?.Balloon is not null && part.BalloonGas != gas
-            ? part with { BalloonGas = gas }
+            ? new GridPart(part) { BalloonGas = gas }
             : null);
     }
 
@@ -171,7 +188,7 @@ internal sealed partial class BuilderController
         // The tolerance is absolute, on a fraction from 0 to 1.
         return UpdateSelectedParts(part => PartCatalog.Resolve(part)?.Balloon is not null
                                            && System.Math.Abs(BalloonGas.Fill(part) - clamped) >= 1e-9
-            ? part with { BalloonFillFraction = clamped }
+            ? new GridPart(part) { BalloonFillFraction = clamped }
             : null);
     }
 
@@ -281,10 +298,10 @@ internal sealed partial class BuilderController
             BalloonFloatKind.Floats
                 => Loc.F("{0}: floats at {1}.",
                          Loc.T(body.DisplayName), FormatFloatAltitude(prediction.AltitudeMetres)),
-            BalloonFloatKind.GroundedPadLift
+            BalloonFloatKind.WontLift
                 => Loc.F("{0}: won't lift off ({1} of lift at the pad).",
                          Loc.T(body.DisplayName), BallastMass.Format(prediction.LaunchLiftKg)),
-            BalloonFloatKind.NoAir => Loc.F("{0}: no air, no lift.", Loc.T(body.DisplayName)),
+            BalloonFloatKind.NoAtmosphere => Loc.F("{0}: no air, no lift.", Loc.T(body.DisplayName)),
             _ => Loc.F("{0}: no balloon.", Loc.T(body.DisplayName)),
         };
     }
@@ -345,7 +362,7 @@ internal sealed partial class BuilderController
         GridBlueprint baked = _blueprint.With(
             stages: StageOps.FilterTo(_stageDrafts, live, false),
             referenceImage: referenceImage,
-            referenceImageExplicitlyRemoved: referenceImage == null,
+            clearReferenceImage: referenceImage == null,
             sasCalibration: _sasCalibration);
         if (!UnbreakablePartsAllowed)
         {
@@ -491,7 +508,7 @@ internal sealed partial class BuilderController
             onDisk,
             savingName,
             currentName: () => _blueprint.Name,
-            setSaveScanBusy: busy =>
+            checking: busy =>
             {
                 _flashIssuesGeneration++;
                 if (busy)
@@ -503,8 +520,8 @@ internal sealed partial class BuilderController
                     UpdateIssues();
                 }
             },
-            onRenamed: () => FlashIssues(Loc.F("\"{0}\" not saved: the rocket was renamed, save again", savingName)),
-            continueSave: agreed => WriteUnderCurrentName(confirmOverwrite && !agreed, onDisk));
+            renamed: () => FlashIssues(Loc.F("\"{0}\" not saved: the rocket was renamed, save again", savingName)),
+            proceed: agreed => WriteUnderCurrentName(confirmOverwrite && !agreed, onDisk));
     }
 
     /// <summary>The overwrite prompt and the write themselves, once any mod-ownership rename has been answered.</summary>
@@ -549,7 +566,7 @@ internal sealed partial class BuilderController
         bool saved;
         try
         {
-            var craft = _store.LoadCraft(_blueprint.Name, loadSnapshotImage: false);
+            var craft = _store.LoadCraft(_blueprint.Name, includeReferenceImage: false);
             saved = craft.Program != null || craft.UnreadableProgram != null;
         }
         catch (System.Exception)
@@ -566,7 +583,7 @@ internal sealed partial class BuilderController
         UiModal.Confirm(_host, Loc.T("REPLACE AUTOMATION?"),
             Loc.F("The saved \"{0}\" has a flight program that this rocket does not. Saving replaces it without " +
                   "one. The previous copy is kept in blueprint_backups.", _blueprint.Name),
-            Loc.T("REPLACE"), () => save(), isDanger: true);
+            Loc.T("REPLACE"), () => save(), destructive: true);
     }
 
     /// <summary>
@@ -579,7 +596,7 @@ internal sealed partial class BuilderController
         {
             // The unreadable program is kept only when no readable one is loaded. Part pins are
             // removed from what is written.
-            _store.Save(new CraftBlueprint(PartFrames.WithoutPins(_blueprint), _flightProgram, ProgramPath: null, _flightProgramArmed,
+            _store.Save(new CraftBlueprint(PartFrames.WithoutPins(_blueprint), _flightProgram, ProgramWarning: null, _flightProgramArmed,
                 _flightProgram == null ? _unreadableProgram : null), _rocketFolder);
         }
         catch (System.Exception exception)

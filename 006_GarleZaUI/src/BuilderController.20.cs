@@ -43,7 +43,7 @@ internal sealed partial class BuilderController
             client.TakeLaunchedVesselId();
             // A flight program only rides along when one is set and the progression allows pilot
             // programs. Otherwise the launch carries null.
-            client.RequestLaunch(blueprint, BuilderHandoff.PendingSpawnBodyId, BuilderHandoff.PendingSpawnStructureId, BuilderHandoff.PendingReplaceVesselId, BuilderHandoff.PendingSpawnOrbit, _flightProgram is { } && ProgramPolicy.Allows(session.World.Progression, ProgramCapability.PilotPrograms) ? new FlightProgramLaunch(_flightProgram, _flightProgramArmed, BuilderHandoff.PendingFlightProgramParameters) : null);
+            client.RequestLaunch(blueprint, BuilderHandoff.PendingSpawnBodyId, BuilderHandoff.PendingSpawnStructureId, BuilderHandoff.PendingReplaceVesselId, BuilderHandoff.PendingSpawnOrbit, _flightProgram is { } && ProgramPolicy.Allows(session.World.Progression, ProgramCapability.FlightAutomation) ? new FlightProgramLaunch(_flightProgram, _flightProgramArmed, BuilderHandoff.PendingFlightProgramParameters) : null);
             ulong started = Time.GetTicksMsec();
             // If the host node is freed or leaves the tree, the loop just ends. Nothing is flashed
             // and the finally block still releases the curtain.
@@ -55,7 +55,7 @@ internal sealed partial class BuilderController
                     throw new InvalidOperationException(Loc.T("The connection to the host was lost."));
                 double waited = (Time.GetTicksMsec() - started) / 1000.0;
                 LaunchHoldOutcome outcome = LaunchHold.Decide(client.LaunchAwaitingCraft, client.LastLaunchError, waited);
-                if (outcome == LaunchHoldOutcome.Rejected)
+                if (outcome == LaunchHoldOutcome.Refused)
                     throw new InvalidOperationException(client.LastLaunchError is { } reason ? Loc.T(reason) : Loc.T("The host refused the launch."));
                 // A 20 second ceiling applies whatever LaunchHold decides. For example, waited =
                 // 20.0 throws even if the outcome is still pending.
@@ -151,11 +151,11 @@ internal sealed partial class BuilderController
         {
             // If the training draft cannot be saved, the player stays in the builder and nothing
             // below is cleared.
-            if (!SaveTrainingDraft(forCheck: true)) return;
+            if (!SaveTrainingDraft(showError: true)) return;
             TrainingHandoff.PendingBuilder = null;
             SaveHandoff.PendingNewSaveName = null;
             SaveHandoff.PendingSaveName = null;
-            SaveHandoff.PendingNewSaveMode = GameMode.Strategy;
+            SaveHandoff.PendingNewSaveMode = GameMode.Sandbox;
             BuilderHandoff.PendingProgression = null;
             BuilderHandoff.PendingActiveMissionId = null;
             BuilderHandoff.PendingReplaceVesselId = null;
@@ -186,7 +186,7 @@ internal sealed partial class BuilderController
             CareerHubHandoff.PendingFleet = BuilderHandoff.PendingRecoveredCraftId != null;
             SaveHandoff.PendingSaveName = null;
             SaveHandoff.PendingNewSaveName = null;
-            SaveHandoff.PendingNewSaveMode = GameMode.Strategy;
+            SaveHandoff.PendingNewSaveMode = GameMode.Sandbox;
             BuilderHandoff.PendingBlueprint = null;
             BuilderHandoff.PendingProgression = null;
             BuilderHandoff.PendingActiveMissionId = null;
@@ -222,8 +222,8 @@ internal sealed partial class BuilderController
         MissionWorldMode? worldMode = MissionCatalog.Default.TryById(_activeMissionId ?? "")?.WorldMode;
         SaveHandoff.PendingNewSaveName = null;
         SaveHandoff.PendingSaveName = null;
-        SaveHandoff.PendingNewSaveMode = GameMode.Strategy;
-        SaveHandoff.PendingNewVehicleBalance = VehicleBalance.Balanced;
+        SaveHandoff.PendingNewSaveMode = GameMode.Sandbox;
+        SaveHandoff.PendingNewVehicleBalance = VehicleBalance.Standard;
         SaveHandoff.PendingNewSolarSystemScale = 1d;
         BuilderHandoff.PendingProgression = null;
         BuilderHandoff.PendingActiveMissionId = null;
@@ -240,9 +240,9 @@ internal sealed partial class BuilderController
             CareerHubHandoff.PendingSaveName = careerBlock;
             // A rocket built for a mission-world mission lands on the missions page. Any other
             // career return lands on the hub.
-            CareerHubHandoff.PendingDestination = worldMode == MissionWorldMode.Mission
-                ? CareerHubDestination.Missions
-                : CareerHubDestination.Hub;
+            CareerHubHandoff.PendingDestination = worldMode == MissionWorldMode.Isolated
+                ? CareerHubDestination.Program
+                : CareerHubDestination.Program;
             LoadingCurtain.ChangeScene(_host, "res://scenes/career_hub.tscn", Loc.T("Program HQ"));
         }
         else
@@ -421,7 +421,7 @@ internal sealed partial class BuilderController
             Loc.F("Leave it empty to call it {0} again.", BuilderLayerVisibility.Name(layer)),
             11, AppTheme.TextDim));
 
-        modal.AddAction(Loc.T("CANCEL"), () => modal.Close(), closesDialog: false);
+        modal.AddAction(Loc.T("CANCEL"), () => modal.Close());
         Button apply = modal.AddAction(Loc.T("RENAME"), null, primary: true);
         apply.Name = "LayerRenameButton";
         apply.Pressed += Commit;
@@ -459,7 +459,7 @@ internal sealed partial class BuilderController
         _layerSettingsDialog?.Close();
         UiModal modal = UiModal.OpenNonBlocking(_host, Loc.T("LAYER SETTINGS"),
             LayerSettingsCardWidth,
-            placement: AppTheme.IsMobile ? UiModal.Placement.Bottom : UiModal.Placement.BesideDock);
+            placement: AppTheme.IsMobile ? UiModal.Placement.Bottom : UiModal.Placement.Right);
         modal.Name = "LayerSettingsDialog";
         modal.DisableContentScroll();
         _layerSettingsDialog = modal;
@@ -495,8 +495,7 @@ internal sealed partial class BuilderController
             if (ReferenceEquals(_layerSettingsDialog, modal)) _layerSettingsDialog = null;
             if (!committed) SetLayerOpacity(layer, opacityAtOpen);
         };
-        modal.AddAction(Loc.T("CANCEL"), () => { UiAudio.Instance?.PlayClack(); modal.Close(); },
-            closesDialog: false).Name = "LayerSettingsCancel";
+        modal.AddAction(Loc.T("CANCEL"), () => { UiAudio.Instance?.PlayClack(); modal.Close(); }).Name = "LayerSettingsCancel";
         modal.AddAction(Loc.T("DONE"), () =>
         {
             if (modal.IsClosing) return;

@@ -369,7 +369,7 @@ internal sealed partial class BuilderController
         if (result.Refusal != null || result.Parts == null)
         {
             // A missing result with no refusal is reported as NoSelection.
-            ShowBuilderToast(DepthRefusalText(result.Refusal ?? DepthMountRefusal.NoSelection, target), null, null, null, true);
+            ShowBuilderToast(DepthRefusalText(result.Refusal ?? DepthMountRefusal.NothingSelected, target), null, null, null, true);
             return false;
         }
         PushUndo();
@@ -404,7 +404,7 @@ internal sealed partial class BuilderController
             var stages = _stageDrafts;
             foreach (IReadOnlyDictionary<string, string> copy in result.Copies)
                 stages = StageOps.IncludeCopies(stages, copy);
-            ApplyStageEdit(new List<StageSpec>(stages), commitHistory: true);
+            ApplyStageEdit(new List<StageSpec>(stages));
             if (_flightProgram != null)
                 foreach (IReadOnlyDictionary<string, string> copy in result.Copies)
                 {
@@ -498,11 +498,11 @@ internal sealed partial class BuilderController
 
     private static string DepthRefusalText(DepthMountRefusal refusal, DepthPosition? target) => refusal switch
     {
-        DepthMountRefusal.NeedsRadial => Loc.T("Centered over the core, the decoupler no longer reaches it"),
-        DepthMountRefusal.LayersFull => Loc.T("Every collision group is taken around this booster"),
-        DepthMountRefusal.StillAttached => Loc.T("Something else still holds this booster to the core"),
-        DepthMountRefusal.NoSideSlot => Loc.T("There is no free side of the core for this booster"),
-        DepthMountRefusal.NoCollisionGroup => target switch
+        DepthMountRefusal.MissesCore => Loc.T("Centered over the core, the decoupler no longer reaches it"),
+        DepthMountRefusal.NoFreeGroup => Loc.T("Every collision group is taken around this booster"),
+        DepthMountRefusal.StaysAttached => Loc.T("Something else still holds this booster to the core"),
+        DepthMountRefusal.NoRoomBeside => Loc.T("There is no free side of the core for this booster"),
+        DepthMountRefusal.NoLayer => target switch
         {
             DepthPosition.Front => Loc.T("No free layer is left in front of the core"),
             DepthPosition.Back => Loc.T("No free layer is left behind the core"),

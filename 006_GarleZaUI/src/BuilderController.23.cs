@@ -36,8 +36,8 @@ internal sealed partial class BuilderController
             // none, and an unchanged part would otherwise still count as an edit and push an undo
             // step.
             if (groups == 0 || groups == p.CollisionGroups) return null;
-            // Every part whose groups change also has its overlap weld reset to NearestSurface.
-            return new GridPart(p) { CollisionGroups = groups, OverlapWeld = OverlapWeldMode.NearestSurface };
+            // Every part whose groups change also has its overlap weld reset to Legacy.
+            return new GridPart(p) { CollisionGroups = groups, OverlapWeld = OverlapWeldMode.Legacy };
         });
     }
 

@@ -157,7 +157,7 @@ internal sealed partial class BuilderController
                 // Deleting the folder that is open returns the page to the top level.
                 if (BlueprintStore.SameFolder(_savedFolder, folder)) _savedFolder = "";
                 AfterFolderChange(state);
-            }, destroy: true), destroy: true);
+            }, destructive: true), destructive: true);
             menu.PopupAt(owner, anchor.GlobalPosition + new Vector2(0, anchor.Size.Y));
         }
 
@@ -240,11 +240,12 @@ internal sealed partial class BuilderController
         {
             var name = row.Listing.Name;
             var from = row.Listing.Folder;
+            var move = new FolderMoveScope { owner = this, name = name, state = state, from = from };
             var menu = new OverlayActionMenu(Loc.T("Move to folder"), ColonyNoteMinWidth);
             // NO FOLDER is offered only for a rocket that is in a folder, and its current folder
             // is left out of the list.
             if (from != "")
-                menu.AddItem(Loc.T("NO FOLDER"), () => MoveBlueprint(name, "", state),
+                menu.AddItem(Loc.T("NO FOLDER"), move.MoveOut,
                     icon: LucideIcons.FolderOutput);
             var library = state.Library;
             if (library is not null)
@@ -253,13 +254,13 @@ internal sealed partial class BuilderController
                 {
                     if (BlueprintStore.SameFolder(folder, from)) continue;
                     var target = folder;
-                    menu.AddItem(target, () => MoveBlueprint(name, target, state), icon: LucideIcons.Folder);
+                    menu.AddItem(target, new FolderTargetScope { target = target, move = move }.Activate, icon: LucideIcons.Folder);
                 }
             }
             // The new folder comes into being through the move, so the dialog commits by moving
             // the rocket.
             menu.AddItem(Loc.T("NEW FOLDER"), () => OpenFolderNameDialog(state,
-                Loc.T("NEW FOLDER"), "", Loc.T("ADD"), folder => MoveBlueprint(name, folder, state)),
+                Loc.T("NEW FOLDER"), "", Loc.T("ADD"), move.CreateFolderAndMove),
                 icon: LucideIcons.FolderPlus);
             menu.PopupAt(state.Modal, at);
         }
@@ -280,9 +281,10 @@ internal sealed partial class BuilderController
         {
             var modal = state.Modal;
             var capName = listing.Name;
+            var scope = new SavedRowScope { owner = this, capName = capName, modal = modal, store = _store, state = state };
             // Declared first so the click callback can refer to the row it belongs to.
             PanelContainer row = null!;
-            row = UiKit.RowCard(() => OpenSavedRocket(listing, row));
+            row = UiKit.RowCard(scope.LoadAndClose);
             row.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             row.CustomMinimumSize = AppTheme.TouchMin(new Vector2(0, PaletteCategoryKeyBaseWidth));
             row.Visible = SavedRowShows(state, listing);
@@ -332,56 +334,21 @@ internal sealed partial class BuilderController
                 var pill = new EvaCostPillRow();
                 texts.AddChild(pill);
                 // The price is keyed by path and stamp, so a changed file gets a new key.
-                pill.Price($"{listing.Path}|{listing.Stamp}", () => store.Read(listing.Path, listing.Name));
+                pill.Price($"{listing.Path}|{listing.Stamp}", scope.DecodeListingForDetails);
             }
 
+            scope.entry = entry;
+            scope.details = detailsLabel;
+            scope.row = row;
             state.Thumbnails.Add(row, thumbnail, listing.Path, listing.Stamp,
-                () => store.Read(listing.Path, listing.Name),
-                () => ApplySavedFilter(state, forceRows: true));
+                scope.DecodeListingForPreview, scope.MarkUnreadable);
 
             var more = UiKit.PlainIconButton(LucideIcons.Ellipsis, null, 40);
             more.MouseFilter = MouseFilterEnum.Stop;
             more.SizeFlagsVertical = SizeFlags.ShrinkCenter;
             more.TooltipText = Loc.T("More actions");
-            more.Pressed += () =>
-            {
-                var at = more.GlobalPosition + new Vector2(more.Size.X, 0);
-                // On mobile the menu is the modal width less both margins, up to 420. A 360-wide
-                // modal with 16 margins gives 328. On desktop it is a fixed 280.
-                var w = AppTheme.IsMobile
-                    ? Mathf.Min(modal.Width - 2 * ModalMarginMin, 420f)
-                    : 280f;
-                var menu = new OverlayActionMenu(capName, w);
-                menu.AddItem(Loc.T("RENAME"), () => ShowRename(state, entry, at));
-                if (!current)
-                    menu.AddItem(Loc.T("MOVE TO FOLDER"), () => ShowMoveMenu(state, entry, at),
-                        icon: LucideIcons.FolderInput);
-                if (ActivationManual is not null || ActivationAdapter is not null)
-                    menu.AddItem(Loc.T("ADD TO ACTIVATIONS"), () => ShowActivationPicker(state, entry, at),
-                        icon: LucideIcons.ListChecks);
-                if (_shareTool is not null)
-                    menu.AddItem(Loc.T("SHARE"), () => GD.Load<PackedScene>("res://ui/overlay/communityshare.tscn")
-                        .Instantiate<CommunityShareOverlay>().Configure(listing.Path, store), icon: LucideIcons.Share2);
-                menu.AddItem(Loc.T("DUPLICATE"), () =>
-                {
-                    try
-                    {
-                        _store.Duplicate(listing.Path);
-                        if (state.Request == 0) ShowToast(Loc.F("Copied “{0}”.", listing.Name));
-                    }
-                    catch (Exception)
-                    {
-                        ShowToast(Loc.T("The rocket could not be copied."));
-                    }
-                });
-                if (_shareTool is not null)
-                    menu.AddItem(Loc.T("REPLACE WITH CLIPBOARD"), () => ConfirmReplaceSavedWithClipboard(entry, modal));
-                if (Embedded is not null)
-                    menu.AddItem(Loc.T("DELETE"), () => ConfirmDeleteSavedRocket(entry, modal), destroy: true);
-                if (_shareTool is not null)
-                    menu.AddItem(Loc.T("COPY TO CLIPBOARD"), () => CopyRocket(listing.Path));
-                menu.PopupAt(modal, at);
-            };
+            scope.more = more;
+            more.Pressed += scope.OpenMoreMenu;
             hbox.AddChild(more);
             return entry;
         }
@@ -718,7 +685,7 @@ internal sealed partial class BuilderController
                 _paint.ClearCurve();
             state.Tool = tool;
             // Only shape tools are remembered as the last shape tool.
-            if (tool is PaintTool.Rectangle or PaintTool.Ellipse or PaintTool.Polygon)
+            if (tool is PaintTool.Line or PaintTool.Rectangle or PaintTool.Ellipse)
                 _lastShapeTool = tool;
             _eyedropperArmed = false;
             UiAudio.Instance?.PlayClick();

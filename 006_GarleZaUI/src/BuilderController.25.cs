@@ -5,6 +5,7 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using GarleZa.Core.Rocket.Decal.Paint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Engine.Audio;
 using GarleZa.UI;
@@ -77,7 +78,7 @@ internal sealed partial class BuilderController
     public void DevOpenDrawTools(bool pen = false)
     {
         DevBuildPaintFixtureRocket();
-        SetActiveTab(BuilderPaletteTab.Draw);
+        SetActiveTab(BuilderPaletteTab.Decals);
         SelectDecalCategory(3);
         RebuildPalette();
         var p = PaintLayer;
@@ -92,7 +93,7 @@ internal sealed partial class BuilderController
         p.PointerUp(new Vector2(4f, 14f), 1.0, 300.0);
         if (pen)
         {
-            p.Tools.Tool = PaintTool.Pen;
+            p.Tools.Tool = PaintTool.Curve;
             p.PenPath.Anchors.Add((-3.0, 20.0));
             p.PenPath.Anchors.Add(( 0.0, 24.0));
             p.PenPath.Anchors.Add(( 3.0, 20.0));
@@ -125,7 +126,7 @@ internal sealed partial class BuilderController
     {
         // Unlike DevOpenDrawTools, this skips PreparePaintSession and lays down no stroke.
         DevBuildPaintFixtureRocket(cellX, cellY);
-        SetActiveTab(BuilderPaletteTab.Draw);
+        SetActiveTab(BuilderPaletteTab.Decals);
         SelectDecalCategory(3);
         RebuildPalette();
         var p = PaintLayer;
@@ -293,7 +294,7 @@ internal sealed partial class BuilderController
         commonActions.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4)));
         commonActions.Alignment = BoxContainer.AlignmentMode.Center;
         var symmetryKey = PaintToolKey(LucideIcons.FlipHorizontal2, SymmetryLabel(tools.Prefs.Symmetry),
-            tools.Prefs.Symmetry != SymmetryMode.None, OpenSymmetryMenu);
+            tools.Prefs.Symmetry != SymmetryMode.Off, OpenSymmetryMenu);
         symmetryKey.Name = "SymmetryKey";
         symmetryKey.AddChild(new CornerCaret());
         commonActions.AddChild(symmetryKey);
@@ -319,23 +320,23 @@ internal sealed partial class BuilderController
           // "ToolKey".
           b.Name = t switch { PaintTool.Brush => "BrushKey", PaintTool.Eraser => "EraserKey",
               PaintTool.Fill => "FillKey", PaintTool.Line => "LineKey",
-              PaintTool.Rect => "RectKey",
-              PaintTool.Ellipse => "EllipseKey", PaintTool.Pen => "PenKey",
-              PaintTool.Picker => "PickerKey", _ => "ToolKey" };
+              PaintTool.Rectangle => "RectKey",
+              PaintTool.Ellipse => "EllipseKey", PaintTool.Curve => "PenKey",
+              PaintTool.Eyedropper => "PickerKey", _ => "ToolKey" };
           keys.AddChild(b); }
         key(PaintTool.Brush, LucideIcons.Brush, Loc.T("Brush (B)"));
         key(PaintTool.Eraser, LucideIcons.Eraser, Loc.T("Eraser (E)"));
         key(PaintTool.Fill, LucideIcons.PaintBucket, Loc.T("Fill (G)"));
         // The shape key shows the active shape tool, or the last one used. Pressing it opens the
         // shape menu rather than picking a tool.
-        bool shapeTool = tools.Tool is PaintTool.Line or PaintTool.Rect or PaintTool.Ellipse;
+        bool shapeTool = tools.Tool is PaintTool.Line or PaintTool.Rectangle or PaintTool.Ellipse;
         var shapeKey = PaintToolKey(ShapeIcon(shapeTool ? tools.Tool : _lastShapeTool),
             Loc.T("Shapes: line (L), rectangle (R), ellipse (O)"), shapeTool, () => OpenShapeMenu());
         shapeKey.Name = "ShapeTool";
         shapeKey.AddChild(new CornerCaret());
         keys.AddChild(shapeKey);
-        key(PaintTool.Pen, LucideIcons.PenTool, Loc.T("Pen: place points, then apply (P)"));
-        key(PaintTool.Picker, LucideIcons.Pipette, Loc.T("Pick a color (I)"));
+        key(PaintTool.Curve, LucideIcons.PenTool, Loc.T("Pen: place points, then apply (P)"));
+        key(PaintTool.Eyedropper, LucideIcons.Pipette, Loc.T("Pick a color (I)"));
         return plate;
     }
 

@@ -128,23 +128,23 @@ internal sealed partial class BuilderController
                 GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.Off),
                 SymmetryMode.Off, LucideIcons.X, tools);
             FlyoutRadio(shapes,
-                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.LeftRight),
-                SymmetryMode.LeftRight, LucideIcons.FlipHorizontal, tools);
+                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.Vertical),
+                SymmetryMode.Vertical, LucideIcons.FlipHorizontal, tools);
             FlyoutRadio(shapes,
-                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.TopBottom),
-                SymmetryMode.TopBottom, LucideIcons.FlipVertical, tools);
+                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.Horizontal),
+                SymmetryMode.Horizontal, LucideIcons.FlipVertical, tools);
             FlyoutRadio(shapes,
-                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.Radial),
-                SymmetryMode.Radial, LucideIcons.RotateCw, tools);
+                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.Quad),
+                SymmetryMode.Quad, LucideIcons.RotateCw, tools);
         });
     }
 
     /// <summary>The accessible name for a symmetry mode, spelled out.</summary>
     private static string SymmetryLabel(SymmetryMode mode) => mode switch
     {
-        SymmetryMode.LeftRight => GarleZa.Loc.T("Symmetry: left and right"),
-        SymmetryMode.TopBottom => GarleZa.Loc.T("Symmetry: top and bottom"),
-        SymmetryMode.Radial => GarleZa.Loc.T("Symmetry: all four ways"),
+        SymmetryMode.Vertical => GarleZa.Loc.T("Symmetry: left and right"),
+        SymmetryMode.Horizontal => GarleZa.Loc.T("Symmetry: top and bottom"),
+        SymmetryMode.Quad => GarleZa.Loc.T("Symmetry: all four ways"),
         _ => GarleZa.Loc.T("Symmetry: off"),
     };
 
@@ -582,7 +582,7 @@ internal sealed partial class BuilderController
             ? (editing ? GarleZa.Loc.T("EDITING") : GarleZa.Loc.T("DRAWING"))
             : (editing ? GarleZa.Loc.T("EDITING DRAWING · ") : GarleZa.Loc.T("DRAWING · ")) + ToolName(tool);
         // The pen row appears only for the Pen tool once at least one anchor exists.
-        var pen = tool == PaintTool.Pen && anchors > 0;
+        var pen = tool == PaintTool.Curve && anchors > 0;
         _paintBarHint.Text = PaintHint(tool, anchors);
         if (_paintBarLayout == BuilderController.PaintBarLayout.Portrait)
         {
@@ -630,8 +630,8 @@ internal sealed partial class BuilderController
         PaintTool.Line => GarleZa.Loc.T("LINE"),
         PaintTool.Rectangle => GarleZa.Loc.T("RECTANGLE"),
         PaintTool.Ellipse => GarleZa.Loc.T("ELLIPSE"),
-        PaintTool.Pen => GarleZa.Loc.T("PEN"),
-        PaintTool.ColorPick => GarleZa.Loc.T("PICK COLOR"),
+        PaintTool.Curve => GarleZa.Loc.T("PEN"),
+        PaintTool.Eyedropper => GarleZa.Loc.T("PICK COLOR"),
         _ => GarleZa.Loc.T("BRUSH"),
     };
 
@@ -640,8 +640,8 @@ internal sealed partial class BuilderController
         PaintTool.Eraser => LucideIcons.Eraser,
         PaintTool.Fill => LucideIcons.PaintBucket,
         PaintTool.Line or PaintTool.Rectangle or PaintTool.Ellipse => ShapeIcon(tool),
-        PaintTool.Pen => LucideIcons.PenTool,
-        PaintTool.ColorPick => LucideIcons.Pipette,
+        PaintTool.Curve => LucideIcons.PenTool,
+        PaintTool.Eyedropper => LucideIcons.Pipette,
         _ => LucideIcons.Brush,
     };
 }

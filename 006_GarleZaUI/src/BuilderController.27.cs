@@ -95,7 +95,7 @@ private static string PaintHint(PaintTool tool, int anchors)
     bool desktop = !AppTheme.IsMobile;
     return tool switch
     {
-        PaintTool.Erase => Loc.T("Drag over paint to erase it."),
+        PaintTool.Eraser => Loc.T("Drag over paint to erase it."),
         PaintTool.Fill => Loc.F("{0} an area to fill it with color.", tap),
         PaintTool.Line => desktop ? Loc.T("Drag to draw a line. Shift snaps the angle.")
                                   : Loc.T("Drag to draw a line."),
@@ -105,7 +105,7 @@ private static string PaintHint(PaintTool tool, int anchors)
         PaintTool.Ellipse => desktop
             ? Loc.T("Drag to draw an ellipse. Shift makes a circle.")
             : Loc.T("Drag to draw an ellipse."),
-        PaintTool.Polygon => anchors == 0
+        PaintTool.Curve => anchors == 0
             ? Loc.F("{0} to place points. Drag a point to move it.", tap)
             : anchors >= 3
                 ? Loc.F("{0} the first point to close the path, or paint it.", tap)

@@ -67,22 +67,22 @@ internal sealed partial class BuilderController
 
     internal static string IconFor(PaletteTab tab) => tab.Stock switch
     {
-        BuilderPaletteTab.CrewEscape => LucideIcons.Rocket,
-        BuilderPaletteTab.Propellant => LucideIcons.Fuel,
+        BuilderPaletteTab.Commands => LucideIcons.Rocket,
+        BuilderPaletteTab.Tanks => LucideIcons.Fuel,
         BuilderPaletteTab.Engines => LucideIcons.Flame,
-        BuilderPaletteTab.Recovery => LucideIcons.Shield,
-        BuilderPaletteTab.RcsAttitude => LucideIcons.ArrowUpDown,
-        BuilderPaletteTab.Structural => LucideIcons.Layers,
-        BuilderPaletteTab.Aero => LucideIcons.Triangle,
-        BuilderPaletteTab.Module => LucideIcons.Package,
-        BuilderPaletteTab.Clamps => LucideIcons.Gauge,
-        BuilderPaletteTab.LaunchSite => LucideIcons.Mountain,
-        BuilderPaletteTab.Protection => LucideIcons.Satellite,
-        BuilderPaletteTab.Specialty => LucideIcons.Zap,
-        BuilderPaletteTab.Exotic => LucideIcons.Bomb,
-        BuilderPaletteTab.EngineFit => LucideIcons.Droplet,
+        BuilderPaletteTab.Safety => LucideIcons.Shield,
+        BuilderPaletteTab.Control => LucideIcons.ArrowUpDown,
+        BuilderPaletteTab.Structures => LucideIcons.Layers,
+        BuilderPaletteTab.Fins => LucideIcons.Triangle,
+        BuilderPaletteTab.Payload => LucideIcons.Package,
+        BuilderPaletteTab.Separators => LucideIcons.Gauge,
+        BuilderPaletteTab.Land => LucideIcons.Mountain,
+        BuilderPaletteTab.Station => LucideIcons.Satellite,
+        BuilderPaletteTab.Electricity => LucideIcons.Zap,
+        BuilderPaletteTab.Military => LucideIcons.Bomb,
+        BuilderPaletteTab.AirAndWater => LucideIcons.Droplet,
         BuilderPaletteTab.Decals => LucideIcons.Brush,
-        BuilderPaletteTab.Support => LucideIcons.Construction,
+        BuilderPaletteTab.Colony => LucideIcons.Construction,
         _ => LucideIcons.Puzzle
     };
 
@@ -287,7 +287,7 @@ internal sealed partial class BuilderController
         // In an embedded build, parts the host disallows are removed from the list entirely
         // instead of being shown as locked.
         if (allowed != null) parts.RemoveAll(def => !allowed(def));
-        if (tab != (PaletteTab)BuilderPaletteTab.Module) return parts;
+        if (tab != (PaletteTab)BuilderPaletteTab.Payload) return parts;
 
         // Module tab order is noses and cones, then bodies, then bases and adapters, then
         // everything else. Ties go by height and then by ordinal id, so the order is stable

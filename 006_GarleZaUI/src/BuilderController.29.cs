@@ -373,7 +373,7 @@ namespace GarleZa.UI {
         /// <c>null</c> when no tank is selected.
         /// </summary>
         double? SelectedTankFillFraction()
-            => FirstSelectedPartWhere(def => def.Category == PartCategory.FuelTank)
+            => FirstSelectedPartWhere(def => def.Category == PartCategory.Fuel)
                 ?.TankFillFraction;
 
         /// <summary>
@@ -434,7 +434,7 @@ namespace GarleZa.UI {
                 var part = FindByInstanceId(cohort.MemberIds[i]);
                 var def = part is null ? null : PartCatalog.Resolve(part);
                 if (part is not null && def is not null
-                    && CargoBays.DoorStyleOf(part, def) == CargoBays.DoorStyle.Half) {
+                    && CargoBays.DoorStyleOf(part, def) == CargoBays.DoorStyle.OneSide) {
                     return true;
                 }
             }
@@ -489,9 +489,9 @@ namespace GarleZa.UI {
         bool SetSelectedCargoBayDoorStyle(CargoBays.DoorStyle next, bool flipped) {
             if (!CareerCargoBayAccess.CanConfigure(_progressionState)) return false;
             // Flipped only has meaning for Half doors, so it is forced false for the other styles.
-            flipped &= next == CargoBays.DoorStyle.Half;
-            bool single = next == CargoBays.DoorStyle.Single;
-            bool half = next == CargoBays.DoorStyle.Half;
+            flipped &= next == CargoBays.DoorStyle.OneSide;
+            bool single = next == CargoBays.DoorStyle.FullWidth;
+            bool half = next == CargoBays.DoorStyle.OneSide;
             var affected = ExpandPartIdsWithMirrorCounterparts(_selectedInstanceIds);
             return UpdateParts(affected, part => {
                 var def = PartCatalog.Resolve(part);

@@ -23,8 +23,8 @@ internal sealed partial class BuilderController
         try
         {
             var before = bp.With(
-                name: null, parts: null, bonds: null, decals: null, stages: null, referenceImage: null,
-                heightCorrection: true, frames: null, spares: null, spareTypes: null);
+                name: null, parts: null, dockBonds: null, decals: null, stages: null, referenceImage: null,
+                frames: null, spares: null);
             using var h = System.Security.Cryptography.IncrementalHash.CreateHash(
                 System.Security.Cryptography.HashAlgorithmName.SHA256);
             h.AppendData(System.Text.Encoding.UTF8.GetBytes(
@@ -277,9 +277,9 @@ internal sealed partial class BuilderController
         }
         // An unchanged name returns the same instance. Otherwise only the name is replaced.
         return name == decoded.Name ? decoded
-            : decoded.With(name: name, parts: null, bonds: null, decals: null, stages: null,
-                referenceImage: null, heightCorrection: false, frames: null,
-                spares: null, spareTypes: null);
+            : decoded.With(name: name, parts: null, dockBonds: null, decals: null, stages: null,
+                referenceImage: null, frames: null,
+                spares: null);
     }
 
     private static Label MakeSectionCaption(string text) =>

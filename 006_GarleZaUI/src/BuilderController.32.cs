@@ -40,7 +40,7 @@ internal sealed partial class BuilderController
 
         // The current tab is kept when it is not Design and lists the part; otherwise the entry's
         // tab is used.
-        var tab = _activeTab != BuilderPaletteTab.Design
+        var tab = _activeTab != BuilderPaletteTab.Decals
                   && PartPalette.ListsInPaletteTab(def, _activeTab)
             ? _activeTab : entry.Tab;
         _foundPartId = PartChoice.From(def);
@@ -466,6 +466,7 @@ internal sealed partial class BuilderController
         AddPartSettingsHeader();
         var rows = 0;
         var groups = new List<(string Caption, VBoxContainer Box)>();
+        var settings = new SettingsPopupScope { owner = this, groups = groups };
 
         // These callbacks are reset so ones bound to the old content do not outlive it.
         _refreshPistonLabels = null;
@@ -473,13 +474,13 @@ internal sealed partial class BuilderController
         var selectedPiston = FirstSelectedPiston();
         if (selectedPiston != null)
         {
-            rows += AddPistonSettings(PartSettingsGroup(Loc.Mark("PISTON"), groups), selectedPiston);
+            rows += AddPistonSettings(settings.PageFor(Loc.Mark("PISTON")), selectedPiston);
         }
 
         var selectedHinge = FirstSelectedHinge();
         if (selectedHinge != null)
         {
-            rows += AddHingeSettings(PartSettingsGroup(Loc.Mark("HINGE"), groups), selectedHinge);
+            rows += AddHingeSettings(settings.PageFor(Loc.Mark("HINGE")), selectedHinge);
         }
 
         foreach (var part in _blueprint.Parts)
@@ -490,16 +491,18 @@ internal sealed partial class BuilderController
                 continue;
             }
 
-            AddWinchCableSetting(PartSettingsGroup(Loc.Mark("WINCH"), groups), part);
+            AddWinchCableSetting(settings.PageFor(Loc.Mark("WINCH")), part);
             // Each winch cable setting counts as three rows.
             rows += 3;
         }
 
         var seenTargets = new HashSet<PartSettingTarget>();
         var rowDescriptors = new List<PartSettingDescriptor>();
+        settings.seenTargets = seenTargets;
+        settings.rows = rowDescriptors;
         // The primary part is collected first. seenTargets is shared across every call.
-        if (_selectedInstanceId != null) CollectRowDescriptors(_selectedInstanceId, seenTargets, rowDescriptors);
-        foreach (var id in _selectedInstanceIds) CollectRowDescriptors(id, seenTargets, rowDescriptors);
+        if (_selectedInstanceId != null) settings.CollectRows(_selectedInstanceId);
+        foreach (var id in _selectedInstanceIds) settings.CollectRows(id);
         foreach (var descriptor in rowDescriptors)
         {
             // Appearance rows are left for the LOOK block below.
@@ -508,7 +511,7 @@ internal sealed partial class BuilderController
                 continue;
             }
 
-            var group = PartSettingsGroup(SetupGroupTitle(descriptor.Target), groups);
+            var group = settings.PageFor(SetupGroupTitle(descriptor.Target));
             // The start index limits the mixed mark to the rows just rendered.
             var start = group.GetChildCount();
             rows += RenderPartSettingRow(group, descriptor);
@@ -528,14 +531,14 @@ internal sealed partial class BuilderController
                 var button = UiKit.DialogButton(handAction.Label,
                     () =>
                     {
-                        Embedded.RunPartAction?.Invoke(handAction.ActionId);
+                        handAction.Run();
                         // A host action can change the part, so the page is rebuilt after it runs.
                         RebuildPartSettingsPopup();
                     });
                 button.Disabled = !handAction.Enabled;
                 button.TooltipText = handAction.Tooltip;
                 button.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-                PartSettingsGroup(handAction.Group, groups).AddChild(button);
+                settings.PageFor(handAction.Group).AddChild(button);
                 rows++;
             }
         }
@@ -543,11 +546,12 @@ internal sealed partial class BuilderController
         var priorityCommandPart = FirstSelectedPartWhere(def => def.Command != null);
         if (priorityCommandPart != null)
         {
+            settings.command = priorityCommandPart;
             var commandToggle = AddPartSettingsToggleWithHint(
-                PartSettingsGroup(Loc.Mark("COMMAND"), groups), Loc.T("Priority command module"),
+                settings.PageFor(Loc.Mark("COMMAND")), Loc.T("Priority command module"),
                 priorityCommandPart.PriorityCommand,
                 Loc.T("Follow this module after separation or undocking. Crew and other players' craft keep their control rights."),
-                () => TogglePriorityCommand(priorityCommandPart));
+                settings.TogglePriorityCommand);
             commandToggle.Name = "PriorityCommand";
             // The toggle with its hint counts as two rows.
             rows += 2;
@@ -560,7 +564,7 @@ internal sealed partial class BuilderController
             if (tankDecoupler != null)
             {
                 rows += AddSeparatorRetentionPreview(
-                    PartSettingsGroup(Loc.Mark("DECOUPLER"), groups), tankDecoupler);
+                    settings.PageFor(Loc.Mark("DECOUPLER")), tankDecoupler);
             }
         }
 
@@ -568,15 +572,16 @@ internal sealed partial class BuilderController
         if (hotStagingSeparator != null)
         {
             rows += AddSeparatorHotStagingSetting(
-                PartSettingsGroup(Loc.Mark("DECOUPLER"), groups), hotStagingSeparator);
+                settings.PageFor(Loc.Mark("DECOUPLER")), hotStagingSeparator);
         }
 
         var valveCrossfeedPart = FirstSelectedPartWhere(CrossfeedValve.Supports);
         if (valveCrossfeedPart != null)
         {
+            settings.valve = valveCrossfeedPart;
             var crossfeed = AddPartSettingsToggle(
-                PartSettingsGroup(Loc.Mark("FUEL"), groups), Loc.T("Crossfeed at launch"),
-                valveCrossfeedPart.CrossfeedOpen, () => ToggleValveCrossfeed(valveCrossfeedPart));
+                settings.PageFor(Loc.Mark("FUEL")), Loc.T("Crossfeed at launch"),
+                valveCrossfeedPart.CrossfeedOpen, settings.ToggleCrossfeed);
             crossfeed.Name = "CrossfeedAtLaunch";
             crossfeed.TooltipText = Loc.T(
                 "Joins compatible liquid fuel pools. Both docked ports must be open; a hinge or piston carries into the part its moving side holds. Hold the part in flight to change it, or use FLOW/SHUT in staging on separators and ports.");
@@ -587,30 +592,30 @@ internal sealed partial class BuilderController
         if (coverDecoupler != null)
         {
             rows += AddSeparatorCoverSettings(
-                PartSettingsGroup(Loc.Mark("DECOUPLER"), groups), coverDecoupler,
+                settings.PageFor(Loc.Mark("DECOUPLER")), coverDecoupler,
                 coverShape);
         }
 
         if (FirstSelectedPartWhere(SolarEmergencyDeployment.IsSolar) != null)
         {
             AddEmergencySolarDeploymentSetting(
-                PartSettingsGroup(Loc.Mark("SOLAR PANELS"), groups),
+                settings.PageFor(Loc.Mark("SOLAR PANELS")),
                 SolarEmergencyDeployment.EnabledFor(_blueprint));
             rows += 2;
         }
 
         if (FirstSelectedPartWhere(DefIsRcs) != null)
         {
-            AddPartSettingsToggle(PartSettingsGroup(Loc.Mark("RCS"), groups), Loc.T("RCS starts"),
-                RcsLaunchState.EnabledAtLaunch(_blueprint), ToggleRcsStartup);
+            AddPartSettingsToggle(settings.PageFor(Loc.Mark("RCS")), Loc.T("RCS starts"),
+                RcsLaunchState.EnabledAtLaunch(_blueprint), settings.ToggleRcsLaunch);
             rows++;
         }
 
         var reactionWheelEnabled = SelectedReactionWheelEnabled();
         if (reactionWheelEnabled is bool wheelOn)
         {
-            AddPartSettingsToggle(PartSettingsGroup(Loc.Mark("REACTION WHEEL"), groups),
-                Loc.T("Reaction wheel"), wheelOn, ToggleReactionWheel);
+            AddPartSettingsToggle(settings.PageFor(Loc.Mark("REACTION WHEEL")),
+                Loc.T("Reaction wheel"), wheelOn, settings.ToggleReactionWheel);
             rows++;
         }
 
@@ -618,8 +623,8 @@ internal sealed partial class BuilderController
         if (tankRcsDrain is bool rcsDrainsTank)
         {
             var drainToggle = AddPartSettingsToggle(
-                PartSettingsGroup(Loc.Mark("FUEL"), groups),
-                Loc.T("RCS can drain from here"), rcsDrainsTank, () => ToggleTankRcsDrain());
+                settings.PageFor(Loc.Mark("FUEL")),
+                Loc.T("RCS can drain from here"), rcsDrainsTank, settings.ToggleTankRcsDrain);
             drainToggle.TooltipText = Loc.T("RCS thrusters anywhere on the craft may burn this tank's fuel");
             rows++;
         }
@@ -660,7 +665,7 @@ internal sealed partial class BuilderController
         if (autoTaper != null)
         {
             var taperToggle = AddPartSettingsToggle(lookBlock, Loc.T("Auto-taper"),
-                autoTaper.Value, ToggleTaperSelected);
+                autoTaper.Value, ToggleSelectedTaperOverride);
             taperToggle.TooltipText = Loc.T("Narrows the ends to meet a smaller neighbor");
             lookRows++;
         }
@@ -733,7 +738,7 @@ internal sealed partial class BuilderController
         // Paste is disabled when both clipboards are empty. The state is read when the page is
         // built.
         AddSelectionAction(row, "PasteParts", Loc.T("PASTE"),
-            Loc.T("Paste the copied parts or decals"), Paste).Disabled =
+            Loc.T("Paste the copied parts or decals"), PasteSelection).Disabled =
             _partClipboard.Count == 0 && _decalClipboard.Count == 0;
         section.AddChild(row);
     }

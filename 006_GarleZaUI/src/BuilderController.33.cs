@@ -11,15 +11,13 @@ internal sealed partial class BuilderController
     {
     return target switch
     {
-      PartSettingTarget.Fuel => SelectedValuesDiffer(PartDef.IsFuel, GridPart.EffectiveFuelKilograms),
-      PartSettingTarget.Battery => SelectedValuesDiffer(PartDef.IsConsumablePowerStorage, GridPart.EffectiveFuelKilograms),
+      PartSettingTarget.TankFill => SelectedValuesDiffer(def => def.FuelCapacity > 0.0, p => p.TankFillFraction),
+      PartSettingTarget.BatteryFill => SelectedValuesDiffer(def => def.MaxChargeKwh > 0.0, p => p.BatteryFillFraction),
       PartSettingTarget.BombYield => SelectedBombYieldsDiffer(),
-      PartSettingTarget.Decoupler => SelectedValuesDiffer(PartDef.IsDecoupler, GridPart.EffectiveStrengthFactor),
-      PartSettingTarget.SafetyMargin => SelectedValuesDiffer(DefIsParachute, GridPart.EffectiveParachuteSafetyMargin),
-      PartSettingTarget.TireRestHeight => SelectedValuesDiffer(DefIsWheel, GridPart.EffectiveWheelRestAltitudeMeters),
-      PartSettingTarget.TireRolling => SelectedValuesDiffer(DefIsWheel, GridPart.EffectiveWheelRolling),
-      PartSettingTarget.ProbeNumber => SelectedValuesDiffer(PartDef.IsCommandCapableCore, GridPart.EffectiveProbeNumber),
-      PartSettingTarget.BalloonBaseVolume => SelectedValuesDiffer(DefIsBalloon, GridPart.EffectiveBalloonBaseVolume),
+      PartSettingTarget.SeparationImpulse => SelectedValuesDiffer(def => def.Separator != null, p => p.SeparationImpulseScale),
+      PartSettingTarget.WheelSuspensionScale => SelectedValuesDiffer(DefIsWheel, p => p.WheelSuspensionScale),
+      PartSettingTarget.WheelTorqueScale => SelectedValuesDiffer(DefIsWheel, p => p.WheelTorqueScale),
+      PartSettingTarget.BalloonFill => SelectedValuesDiffer(DefIsBalloon, p => BalloonGas.Fill(p)),
       _ => false,
     };
     }
@@ -233,30 +231,30 @@ internal sealed partial class BuilderController
     {
     return target switch
     {
-      PartSettingTarget.Fuel or PartSettingTarget.FluxFuel => Loc.Mark("FUEL"),
-      PartSettingTarget.Battery => Loc.Mark("BATTERY"),
-      PartSettingTarget.EngineMode or PartSettingTarget.Throttle or
-        PartSettingTarget.GimbalRange or PartSettingTarget.IonBeamLimit
+      PartSettingTarget.TankFill or PartSettingTarget.TankPropellant or PartSettingTarget.FuelCellFuel => Loc.Mark("FUEL"),
+      PartSettingTarget.BatteryFill => Loc.Mark("BATTERY"),
+      PartSettingTarget.EngineStartEnabled or PartSettingTarget.EngineClusterCount or
+        PartSettingTarget.EngineGimbal or PartSettingTarget.EngineGimbalCentre
         => Loc.Mark("ENGINE"),
-      PartSettingTarget.DeploymentAltitude or PartSettingTarget.DeploymentYawAngle => Loc.Mark("PARACHUTE"),
+      PartSettingTarget.ParachuteCanopyCount or PartSettingTarget.ParachuteAutoFullDeploy => Loc.Mark("PARACHUTE"),
       PartSettingTarget.CrewCount => Loc.Mark("CREW"),
-      PartSettingTarget.BombYield or PartSettingTarget.BombArming => Loc.Mark("BOMB"),
-      PartSettingTarget.Decoupler => Loc.Mark("DECOUPLER"),
-      PartSettingTarget.TireDesign or PartSettingTarget.TireRestHeight or PartSettingTarget.TireRolling or
-        PartSettingTarget.WheelSpin
+      PartSettingTarget.BombYield or PartSettingTarget.BombImpactToggle => Loc.Mark("BOMB"),
+      PartSettingTarget.SeparationImpulse => Loc.Mark("DECOUPLER"),
+      PartSettingTarget.WheelStartEnabled or PartSettingTarget.WheelSuspensionScale or PartSettingTarget.WheelTorqueScale or
+        PartSettingTarget.WheelHubMount
         => Loc.Mark("WHEEL"),
-      PartSettingTarget.StepLengthMult => Loc.Mark("DEPLOYMENT"),
-      PartSettingTarget.LightPower or PartSettingTarget.IndicatorLamp or PartSettingTarget.IndicatorColor
+      PartSettingTarget.StartDeployed => Loc.Mark("DEPLOYMENT"),
+      PartSettingTarget.CabinLights or PartSettingTarget.BeaconMode or PartSettingTarget.BeaconPeriod
         => Loc.Mark("LIGHTS"),
-      PartSettingTarget.MachineGunAmmo or PartSettingTarget.RocketCount => Loc.Mark("WEAPON"),
-      PartSettingTarget.BallastWater => Loc.Mark("BALLAST"),
-      PartSettingTarget.BalloonDesign or PartSettingTarget.BalloonBaseVolume => Loc.Mark("BALLOON"),
-      PartSettingTarget.ElectricPowerMode or PartSettingTarget.ElectricOutputMode => Loc.Mark("POWER"),
-      PartSettingTarget.StorageOption => Loc.Mark("STORAGE"),
-      PartSettingTarget.ControlSurfaceType => Loc.Mark("CONTROL SURFACE"),
-      PartSettingTarget.CowlSize or PartSettingTarget.ProtectionRating or PartSettingTarget.ShroudAdjustable
+      PartSettingTarget.WeaponDamage or PartSettingTarget.WeaponColor => Loc.Mark("WEAPON"),
+      PartSettingTarget.BallastMass => Loc.Mark("BALLAST"),
+      PartSettingTarget.BalloonGas or PartSettingTarget.BalloonFill => Loc.Mark("BALLOON"),
+      PartSettingTarget.GeneratorStartOn => Loc.Mark("POWER"),
+      PartSettingTarget.Spares or PartSettingTarget.CargoBay => Loc.Mark("STORAGE"),
+      PartSettingTarget.ControlSurfaceStartEnabled => Loc.Mark("CONTROL SURFACE"),
+      PartSettingTarget.HalfFairing or PartSettingTarget.FairingKeptFaces or PartSettingTarget.FairingWeldContents
         => Loc.Mark("SHELL"),
-      PartSettingTarget.JettisonMode or PartSettingTarget.ProtectiveAction or PartSettingTarget.JettisonStorage
+      PartSettingTarget.FairingStayTogether or PartSettingTarget.FairingSeparationForce
         => Loc.Mark("JETTISON"),
       _ => Loc.Mark("SETTINGS"),
     };
@@ -276,9 +274,9 @@ internal sealed partial class BuilderController
 
     private static bool IsAppearanceTarget(PartSettingTarget target)
     {
-    return target is PartSettingTarget.NoseShape
-    or PartSettingTarget.HullMaterial
-    or PartSettingTarget.HullColorA
-    or PartSettingTarget.HullPattern;
+    return target is PartSettingTarget.BaseStyle
+    or PartSettingTarget.TextureSkin
+    or PartSettingTarget.MarkingStyle
+    or PartSettingTarget.SurfaceStyle;
     }
 }

@@ -458,11 +458,11 @@ internal sealed partial class BuilderController
                                 && SetSelectedCargoBayDoorStyle(CargoBayDoorStyles[i]));
                         doors.TooltipText = style switch
                         {
-                            CargoBays.DoorStyle.Full => Loc.T("One door across the whole bay, hinged on one wall. Mirror the piece to hinge it on the other wall"),
-                            CargoBays.DoorStyle.Half => Loc.T("Only this half opens, swinging up on the center line. The other half stays shut, and only payload under the door is released. Tap again to open the other half"),
+                            CargoBays.DoorStyle.FullWidth => Loc.T("One door across the whole bay, hinged on one wall. Mirror the piece to hinge it on the other wall"),
+                            CargoBays.DoorStyle.OneSide => Loc.T("Only this half opens, swinging up on the center line. The other half stays shut, and only payload under the door is released. Tap again to open the other half"),
                             _ => Loc.T("Two doors split down the middle, each hinged on its outer wall"),
                         };
-                        if (style == CargoBays.DoorStyle.Half)
+                        if (style == CargoBays.DoorStyle.OneSide)
                         {
                             var swap = UiKit.OutlinedButton(Loc.T("SWAP SIDE"), () =>
                             {

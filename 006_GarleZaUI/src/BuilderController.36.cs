@@ -266,6 +266,7 @@ internal sealed partial class BuilderController
             TabLabel = LabelFor,
             TabIcon = IconFor,
             IsLocked = IsPartLocked,
+            SurfaceGravity = LaunchBodyDef()?.SurfaceGravity ?? 0,
         }).Closing += () =>
         {
             // Checked the instant the dialog closes, before the builder refresh.

@@ -446,7 +446,7 @@ internal sealed partial class BuilderController
 		{
 			return false;
 		}
-		mirrorX = ReflectedGridX(MirrorPlacementAxisX, cellX, RotatedCellSize(def, rotation ?? DefaultPlacementRotation(def)).Width);
+		mirrorX = ReflectedGridX(MirrorPlacementAxisX, cellX, RotatedCellSize(def, rotation ?? DefaultPlacementRotation(def)).w);
 		// When the reflection lands on the same column the part straddles the axis, so no twin is
 		// reported.
 		return mirrorX != cellX;
@@ -512,7 +512,7 @@ internal sealed partial class BuilderController
 				}
 				return parts;
 			}
-			long width = RotatedCellSize(def, primary.Rotation).Width;
+			long width = RotatedCellSize(def, primary.Rotation).w;
 			long mirrorX = ReflectedGridX(MirrorPlacementAxisX, primary.GridX, width);
 			if (mirrorX == primary.GridX)
 			{

@@ -255,7 +255,7 @@ internal sealed partial class BuilderController
             // After the await the host may be freed or the player may have left decal category 6,
             // so the palette is rebuilt only if it is still showing.
             if (GodotObject.IsInstanceValid(_host) && _host.IsInsideTree()
-                && _activeTab == BuilderPaletteTab.Decal && _selectedDecalCategory == 6)
+                && _activeTab == BuilderPaletteTab.Decals && _selectedDecalCategory == 6)
                 RebuildPalette();
         }
         catch (System.Exception ex)
@@ -389,7 +389,7 @@ internal sealed partial class BuilderController
                 modal.Close();
                 CloseDecalSettingsPopup();
                 _selectedDecalCategory = 6;
-                SetActiveTab(BuilderPaletteTab.Decal);
+                SetActiveTab(BuilderPaletteTab.Decals);
                 RebuildPalette();
                 FlashIssues(Loc.T("Saved to CUSTOM. The original decals are still editable."));
             }

@@ -202,6 +202,7 @@ internal sealed partial class BuilderController
     {
         // Whole-cell spacing keeps the pasted frames and parts on the grid lattice.
         const double cellLocal = CellMetres; // pasted frames and parts stay on the grid lattice.
+        var lookup = new FrameLookup { Frames = frames };
         double originalMin = double.PositiveInfinity, originalMax = double.NegativeInfinity;
         for (int i = 0; i < source.Count; i++)
         {
@@ -210,7 +211,7 @@ internal sealed partial class BuilderController
             (double left, double bottom, double width, double height) =
                 PartPlacement.RectMetres(footprint, part);
             FramePose pose = part.FrameId is { } frameId &&
-                CopiedFrame(frameId, frames) is { } spineFrame
+                FindFrame(frameId, ref lookup) is { } spineFrame
                 ? spineFrame.Pose : FramePose.Identity;
             // Transform each corner of the part's rectangle by its frame pose and keep the horizontal extent.
             for (int corner = 0; corner < 4; corner++)
@@ -251,7 +252,7 @@ internal sealed partial class BuilderController
             string frameId = null;
             if (original.FrameId != null &&
                 !copiedFrameIds.TryGetValue(original.FrameId, out frameId) &&
-                CopiedFrame(original.FrameId, frames) is { } copiedFrame)
+                FindFrame(original.FrameId, ref lookup) is { } copiedFrame)
             {
                 // The lowest free id from "f1" upward. Adding it to existingFrameIds also reserves
                 // it for later frames in this paste.

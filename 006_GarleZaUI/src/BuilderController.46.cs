@@ -86,7 +86,7 @@ internal sealed partial class BuilderController
             : Loc.F("dry: {0:F0} kg",
                 TankTaperResolver.EffectiveDryMass(part, def, null)
                 * (def.SupportsEngineMultiplier ? part.EngineMultiplier : 1)));
-        if (def.Category == PartCategory.Tank)
+        if (def.Category == PartCategory.Fuel)
         {
             double capacity = TankTaperResolver.EffectiveFuelCapacity(part, def, null);
             if (SolidPropellant.IsSolidTank(part, def))
@@ -109,7 +109,7 @@ internal sealed partial class BuilderController
             lines.Add(Loc.F("solid burn: {0:F1} s", burn));
             lines.Add(Loc.T("tap in flight: abort / jettison"));
         }
-        else if (def.Category == PartCategory.Engine)
+        else if (def.Category == PartCategory.Propulsion)
         {
             var scale = SolarSystemScale.FromLengthFactor(_progression.SolarSystemScale);
             double resourceMult = VehicleBalanceRules.ResourceUseMultiplier(def, _progression.VehicleBalance, scale);

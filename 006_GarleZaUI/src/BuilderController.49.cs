@@ -455,7 +455,7 @@ internal sealed partial class BuilderController
 	private int _layersFabGeneration = -1;
 	private string _savedFolder = "", _rocketFolder = "";
 	private int _editStartIndex = -1;
-	private PaintTool _lastShapeTool = PaintTool.Rect;   // most recently used shape tool
+	private PaintTool _lastShapeTool = PaintTool.Rectangle;   // most recently used shape tool
 	private string _paintFlyoutAnchorName = "";
 	private ProgressionState _progressionState = new();
 	// Per-instance mirror opt-out, keyed by decal instance id.
@@ -492,7 +492,7 @@ internal sealed partial class BuilderController
 	private string _spawnBodyId = "earth";
 	private string _homeSystemId = "sol";
 	private string _careerLaunchBodyId = "earth";
-	private PaletteTab _activeTab = BuilderPaletteTab.PartsAssemble;
+	private PaletteTab _activeTab = BuilderPaletteTab.Commands;
 	private double _referenceImageScale = 1.0;
 	private float  _referenceImageOpacity = 0.3f;
 	private ProgressionSnapshot _progression = ProgressionSnapshot.Sandbox();

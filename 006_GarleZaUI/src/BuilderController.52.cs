@@ -6,7 +6,6 @@ using GarleZa.Core.Colony;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
-using GarleZa.Core.Rocket.Blueprint.CargoBays;
 using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Rocket.Decal.Paint;
 using GarleZa.Core.Rocket.Parts;
@@ -39,8 +38,8 @@ internal sealed partial class BuilderController {
 	/// Listed from coarsest to finest, with Free last.
 	/// </summary>
 	static readonly PlacementPrecision[] PrecisionChoices = {
-		PlacementPrecision.Whole, PlacementPrecision.Half, PlacementPrecision.Quarter,
-		PlacementPrecision.Tenth, PlacementPrecision.Free,
+		PlacementPrecision.Grid, PlacementPrecision.Tenth, PlacementPrecision.Twentieth,
+		PlacementPrecision.Centi, PlacementPrecision.Free,
 	};
 	static readonly string IssueAlertGlyph = char.ConvertFromUtf32(0xE193);
 	/// <summary>
@@ -78,7 +77,7 @@ internal sealed partial class BuilderController {
 	/// </summary>
 	static readonly System.Text.RegularExpressions.Regex PartTierSuffix =
 		new("^(?<name>.+?)\\s*\\((?<tier>t\\d+)\\)$");
-	static readonly DoorStyle[] CargoBayDoorStyles = { DoorStyle.Sliding, DoorStyle.Hinged, DoorStyle.Clamshell };
+	static readonly CargoBays.DoorStyle[] CargoBayDoorStyles = { CargoBays.DoorStyle.Split, CargoBays.DoorStyle.FullWidth, CargoBays.DoorStyle.OneSide };
 	static readonly (FairingKeptFaces, string, string)[] FairingKeptFaceChips = {
 		(FairingKeptFaces.Top, Loc.Mark("Top"), Loc.Mark("The top edge stays joined")),
 		(FairingKeptFaces.Bottom, Loc.Mark("Bottom"), Loc.Mark("The bottom edge stays joined")),
@@ -322,7 +321,7 @@ internal sealed partial class BuilderController {
 		if (_partSettingsPopup != null && !GuidanceNeedsPartSettingsPopup(step)) {
 			ClosePartSettingsPopup();
 		}
-		if (step != null && step.FocusKind == GuidanceFocusKind.Setting) {
+		if (step != null && step.FocusKind == GuidanceFocusKind.PartSetting) {
 			string focus = step.FocusKey;
 			// The focus key is copied into a local, and the scroll is deferred so it runs after
 			// the current frame's layout changes.

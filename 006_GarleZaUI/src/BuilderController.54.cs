@@ -443,7 +443,7 @@ internal sealed partial class BuilderController
             this.AddModeKey(SymmetryMode.Off, LucideIcons.Minus, GarleZa.Loc.T("OFF"), GarleZa.Loc.T("No symmetry"), ref pc);
             this.AddModeKey(SymmetryMode.Horizontal, LucideIcons.FlipHorizontal2, GarleZa.Loc.T("SIDES"), GarleZa.Loc.T("Mirror left and right"), ref pc);
             this.AddModeKey(SymmetryMode.Vertical, LucideIcons.FlipVertical, GarleZa.Loc.T("ENDS"), GarleZa.Loc.T("Mirror top and bottom"), ref pc);
-            this.AddModeKey(SymmetryMode.Both, LucideIcons.Move, GarleZa.Loc.T("BOTH"), GarleZa.Loc.T("Mirror all four ways"), ref pc);
+            this.AddModeKey(SymmetryMode.Quad, LucideIcons.Move, GarleZa.Loc.T("BOTH"), GarleZa.Loc.T("Mirror all four ways"), ref pc);
         }
 
         internal void AddModeKey(SymmetryMode mode, string icon, string caption, string tip, ref cq a)
@@ -732,7 +732,7 @@ internal sealed partial class BuilderController
             PartDef partDef = PartCatalog.Resolve(p);
             // A part with no resolved definition is skipped, as is a detonator already set to the
             // target.
-            if (partDef?.Category != PartCategory.Detonator || p.BombExplodesOnImpact == this.next)
+            if (partDef?.Category != PartCategory.Bomb || p.BombExplodesOnImpact == this.next)
             {
                 return null;
             }
@@ -754,7 +754,7 @@ internal sealed partial class BuilderController
         {
             PartDef partDef = PartCatalog.Resolve(p);
             // Exact equality: a tank already at the target fraction is skipped.
-            if (partDef?.Category != PartCategory.Tank || p.TankFillFraction == this.clamped)
+            if (partDef?.Category != PartCategory.Fuel || p.TankFillFraction == this.clamped)
             {
                 return null;
             }
@@ -831,7 +831,7 @@ internal sealed partial class BuilderController
         internal GridPart? Apply(GridPart p)
         {
             PartDef partDef = PartCatalog.Resolve(p);
-            if (partDef?.Category != PartCategory.Parachute || p.ParachuteCanopyCount == this.next)
+            if (partDef?.Category != PartCategory.Recovery || p.ParachuteCanopyCount == this.next)
             {
                 return null;
             }

@@ -201,8 +201,8 @@ internal sealed partial class BuilderController
             right.AddChild(slider);
         }
         right.AddChild(UiKit.SliderRow(
-                Loc.T("Width"), Math.Clamp(widthCells, 1, AssetDecal.MaxWidthCells),
-                1, AssetDecal.MaxWidthCells, value =>
+                Loc.T("Width"), Math.Clamp(widthCells, 1, DecalImportRules.MaxWidthCells),
+                1, DecalImportRules.MaxWidthCells, value =>
                 {
                     widthCells = (int)Math.Round(value);
                     RefreshPreview();

@@ -75,65 +75,66 @@ namespace GarleZa.UI
                 RectGizmoHandle.Right, RectGizmoHandle.BottomRight, RectGizmoHandle.Bottom,
                 RectGizmoHandle.BottomLeft, RectGizmoHandle.Left,
             };
+            var verification = new TransformHandleVerification { Canvas = canvas, Handles = handles };
             SetPrecision(PlacementPrecision.Grid);
-            SelectPart("bar");
-            ProbeHandles("grid", "bar");
+            Cycle("bar", ref verification);
+            PressHandle("grid", "bar", ref verification);
 
             // 1. Grid mode: a one-cell drag on the right handle widens the bar by one cell.
             {
                 // Drag deltas are in cells and part frames are in metres, so a one-cell drag must
                 // grow W by exactly CellMetres while X and H stay put.
-                var g0 = WorldFrame("bar");
+                var g0 = Rect("bar", ref verification);
                 canvas.DevDragPartHandle(RectGizmoHandle.Right,
                     new Vector2(1f, 0f), tap: true);
-                var g1 = WorldFrame("bar");
-                Check("grid drag right +1 cell",
-                    Near(g1.X, g0.X, 0.000002) && Near(g1.W, g0.W + cell, 0.000002)
-                    && Near(g1.H, g0.H, 0.000002),
-                    $"{Rect(g0)} -> {Rect(g1)}");
+                var g1 = Rect("bar", ref verification);
+                Report("grid drag right +1 cell",
+                    Same(g1.X, g0.X, 0.000002) && Same(g1.W, g0.W + cell, 0.000002)
+                    && Same(g1.H, g0.H, 0.000002),
+                    $"{RectText(g0)} -> {RectText(g1)}");
             }
 
             // 2. 0.1 mode: a half-cell drag on a handle is one 0.1 m magnet step and the
             // part stays precise.
-            SetPrecision(PlacementPrecision.Decimeter);
-            SelectPart("tank");
+            SetPrecision(PlacementPrecision.Tenth);
+            Cycle("tank", ref verification);
             {
-                var t0 = WorldFrame("tank");
+                var t0 = Rect("tank", ref verification);
                 // Half a cell is one magnet step here. The width must grow by exactly
                 // MagnetMaxMetres and the part must still be precise afterwards.
                 canvas.DevDragPartHandle(RectGizmoHandle.Right,
                     new Vector2(0.5f, 0f), tap: true);
-                var t1 = WorldFrame("tank");
-                Check("0.1 drag right +0.1 m",
-                    Near(t1.X, t0.X, 0.000002)
-                    && Near(t1.W, t0.W + MagnetMaxMetres, 0.000002)
+                var t1 = Rect("tank", ref verification);
+                Report("0.1 drag right +0.1 m",
+                    Same(t1.X, t0.X, 0.000002)
+                    && Same(t1.W, t0.W + MagnetMaxMetres, 0.000002)
                     && FindByInstanceId("tank").Precise,
-                    $"{Rect(t0)} -> {Rect(t1)}");
+                    $"{RectText(t0)} -> {RectText(t1)}");
                 var t1b = t1;
                 // On the left handle, X moves out by one step and W grows by the same amount, so
                 // the right edge X + W must not move.
                 canvas.DevDragPartHandle(RectGizmoHandle.Left,
                     new Vector2(-0.5f, 0f), tap: true);
-                var t2 = WorldFrame("tank");
-                Check("0.1 drag left -0.1 m",
-                    Near(t2.X, t1b.X - MagnetMaxMetres, 0.000002)
-                    && Near(t2.W, t1b.W + MagnetMaxMetres, 0.000002)
-                    && Near(t2.X + t2.W, t1b.X + t1b.W, 0.000002),
-                    $"{Rect(t1b)} -> {Rect(t2)}");
+                var t2 = Rect("tank", ref verification);
+                Report("0.1 drag left -0.1 m",
+                    Same(t2.X, t1b.X - MagnetMaxMetres, 0.000002)
+                    && Same(t2.W, t1b.W + MagnetMaxMetres, 0.000002)
+                    && Same(t2.X + t2.W, t1b.X + t1b.W, 0.000002),
+                    $"{RectText(t1b)} -> {RectText(t2)}");
                 var t2b = t2;
                 // A +0.5 Y drag on the top handle grows H while Y stays the same, so Y is the edge
                 // opposite the top handle.
                 canvas.DevDragPartHandle(RectGizmoHandle.Top,
                     new Vector2(0f, 0.5f), tap: true);
-                var t3 = WorldFrame("tank");
-                Check("0.1 drag top +0.1 m",
-                    Near(t3.Y, t2b.Y, 0.000002)
-                    && Near(t3.H, t2b.H + MagnetMaxMetres, 0.000002)
-                    && Near(t3.W, t2b.W, 0.000002),
-                    $"{Rect(t2b)} -> {Rect(t3)}");
-                ProbeHandles("0.1", "tank");
+                var t3 = Rect("tank", ref verification);
+                Report("0.1 drag top +0.1 m",
+                    Same(t3.Y, t2b.Y, 0.000002)
+                    && Same(t3.H, t2b.H + MagnetMaxMetres, 0.000002)
+                    && Same(t3.W, t2b.W, 0.000002),
+                    $"{RectText(t2b)} -> {RectText(t3)}");
+                PressHandle("0.1", "tank", ref verification);
                 // A pinch cancels the active resize and restores the width box.
-                var t3b = WorldFrame("tank");
+                var t3b = Rect("tank", ref verification);
                 // With no width box open, both reads are null and the text part of the check
                 // passes.
                 var oldTankWidth = _transformWidthEdit?.Text;
@@ -141,101 +142,101 @@ namespace GarleZa.UI
                 // mid-gesture.
                 canvas.DevDragPartHandle(RectGizmoHandle.Right,
                     new Vector2(1.5f, 0f), tap: false);
-                var t4 = WorldFrame("tank");
+                var t4 = Rect("tank", ref verification);
                 canvas.DevSecondFinger();
-                var t5 = WorldFrame("tank");
+                var t5 = Rect("tank", ref verification);
                 const string pinchName = "0.1 pinch cancels resize";
                 // The frame must differ mid-drag and match the start again after the pinch, so a
                 // drag that never moved cannot pass as a cancel.
-                var pinchCancelled = !RectEqual(t3b, t4) && RectEqual(t3b, t5)
+                var pinchCancelled = !SameRect(t3b, t4) && SameRect(t3b, t5)
                     && _transformWidthEdit?.Text == oldTankWidth;
-                Check(pinchName, pinchCancelled,
-                    $"{Rect(t3b)} -> {Rect(t4)} -> {Rect(t5)}, width box {oldTankWidth} -> {_transformWidthEdit?.Text}");
+                Report(pinchName, pinchCancelled,
+                    $"{RectText(t3b)} -> {RectText(t4)} -> {RectText(t5)}, width box {oldTankWidth} -> {_transformWidthEdit?.Text}");
             }
 
             // 3. Free mode: a fractional-cell drag resizes by the finger distance.
             SetPrecision(PlacementPrecision.Free);
-            SelectPart("tank");
+            Cycle("tank", ref verification);
             {
-                var f0 = WorldFrame("tank");
+                var f0 = Rect("tank", ref verification);
                 // 0.37 cells falls between magnet steps. The 0.004 m tolerance allows for
                 // rounding, and the separate not-equal test fails a drag that changed nothing.
                 canvas.DevDragPartHandle(RectGizmoHandle.Right,
                     new Vector2(0.37f, 0f), tap: true);
-                var f1 = WorldFrame("tank");
-                Check("free drag right +0.074 m",
-                    Near(f1.X, f0.X, 0.000002)
-                    && Near(f1.W, f0.W + 0.37 * cell, 0.004)
-                    && !Near(f1.W, f0.W, 0.000002),
-                    $"{Rect(f0)} -> {Rect(f1)}");
+                var f1 = Rect("tank", ref verification);
+                Report("free drag right +0.074 m",
+                    Same(f1.X, f0.X, 0.000002)
+                    && Same(f1.W, f0.W + 0.37 * cell, 0.004)
+                    && !Same(f1.W, f0.W, 0.000002),
+                    $"{RectText(f0)} -> {RectText(f1)}");
             }
 
             // 4. 0.1 mode: a half-cell body drag moves the decal half a cell.
             CloseTransformDock();
-            SetPrecision(PlacementPrecision.Decimeter);
+            SetPrecision(PlacementPrecision.Tenth);
             SelectDecal("flag");
             RefreshAll();
             // Decal frames are in cells, not metres, so the half-cell move shows as +0.5.
-            var dm0 = DecalFrame();
+            var dm0 = FlagRect(ref verification);
             canvas.DevDragDecal(RectGizmoHandle.None, new Vector2(0.5f, 0f), tap: true);
-            var dm1 = DecalFrame();
-            Check("0.1 decal move +0.5 cell",
-                Near(dm1.X, dm0.X + 0.5, 0.000002)
-                && Near(dm1.Y, dm0.Y, 0.000002)
-                && Near(dm1.W, dm0.W, 0.000002),
-                $"{DecalRect(dm0)} -> {DecalRect(dm1)}");
+            var dm1 = FlagRect(ref verification);
+            Report("0.1 decal move +0.5 cell",
+                Same(dm1.X, dm0.X + 0.5, 0.000002)
+                && Same(dm1.Y, dm0.Y, 0.000002)
+                && Same(dm1.W, dm0.W, 0.000002),
+                $"{RectCellsText(dm0)} -> {RectCellsText(dm1)}");
 
             // 5. 0.1 mode: a half-cell drag on the right handle widens the decal half a cell.
             SelectDecal("flag");
-            var dr0 = DecalFrame();
+            var dr0 = FlagRect(ref verification);
             canvas.DevDragDecal(RectGizmoHandle.Right,
                 new Vector2(0.5f, 0f), tap: true);
-            var dr1 = DecalFrame();
+            var dr1 = FlagRect(ref verification);
             // The same half cell widens the decal by 0.5 cells with X fixed.
-            Check("0.1 decal resize right +0.5 cell",
-                Near(dr1.X, dr0.X, 0.000002)
-                && Near(dr1.W, dr0.W + 0.5, 0.000002),
-                $"{DecalRect(dr0)} -> {DecalRect(dr1)}");
+            Report("0.1 decal resize right +0.5 cell",
+                Same(dr1.X, dr0.X, 0.000002)
+                && Same(dr1.W, dr0.W + 0.5, 0.000002),
+                $"{RectCellsText(dr0)} -> {RectCellsText(dr1)}");
 
             // 6. A pinch during a 0.1 decal resize restores the decal.
             SelectDecal("flag");
-            var dc0 = DecalFrame();
+            var dc0 = FlagRect(ref verification);
             // The drag is held rather than tapped, so the pinch arrives during the resize.
             canvas.DevDragDecal(RectGizmoHandle.Right,
                 new Vector2(1.5f, 0f), tap: false);
-            var dc1 = DecalFrame();
+            var dc1 = FlagRect(ref verification);
             canvas.DevSecondFinger();
-            var dc2 = DecalFrame();
+            var dc2 = FlagRect(ref verification);
             // W must change mid-drag, and then all four values must return to their start.
-            Check("0.1 pinch cancels decal resize",
-                !Near(dc1.W, dc0.W, 0.000002)
-                && Near(dc2.X, dc0.X, 0.000002) && Near(dc2.Y, dc0.Y, 0.000002)
-                && Near(dc2.W, dc0.W, 0.000002) && Near(dc2.H, dc0.H, 0.000002),
-                $"{DecalRect(dc0)} -> {DecalRect(dc1)} -> {DecalRect(dc2)}");
+            Report("0.1 pinch cancels decal resize",
+                !Same(dc1.W, dc0.W, 0.000002)
+                && Same(dc2.X, dc0.X, 0.000002) && Same(dc2.Y, dc0.Y, 0.000002)
+                && Same(dc2.W, dc0.W, 0.000002) && Same(dc2.H, dc0.H, 0.000002),
+                $"{RectCellsText(dc0)} -> {RectCellsText(dc1)} -> {RectCellsText(dc2)}");
 
             // 7. Grid mode: a one-cell body drag moves the decal one cell.
             SetPrecision(PlacementPrecision.Grid);
             SelectDecal("flag");
-            var d0 = DecalFrame();
+            var d0 = FlagRect(ref verification);
             canvas.DevDragDecal(RectGizmoHandle.None, new Vector2(1f, 0f), tap: true);
-            var d1 = DecalFrame();
+            var d1 = FlagRect(ref verification);
             // Only the X delta and Y are compared, so the decal's starting position does not
             // matter.
-            Check("grid decal move +1 cell",
-                Near(d1.X - d0.X, 1.0, 0.000002) && Near(d1.Y, d0.Y, 0.000002),
-                $"{DecalRect(d0)} -> {DecalRect(d1)}");
+            Report("grid decal move +1 cell",
+                Same(d1.X - d0.X, 1.0, 0.000002) && Same(d1.Y, d0.Y, 0.000002),
+                $"{RectCellsText(d0)} -> {RectCellsText(d1)}");
 
             // 8. The slider steps follow the mode they affect.
             SetPrecision(PlacementPrecision.Grid);
             // The expected length step per mode is CellMetres in grid, MagnetMaxMetres in 0.1 and
             // EmbeddedReusableMassToleranceKg in free.
-            Check("grid length step", Near(LengthSliderStepMetres, cell, 0.000002),
+            Report("grid length step", Same(LengthSliderStepMetres, cell, 0.000002),
                 $"{LengthSliderStepMetres:0.###} m");
-            SetPrecision(PlacementPrecision.Decimeter);
-            Check("0.1 length step", Near(LengthSliderStepMetres, MagnetMaxMetres,
+            SetPrecision(PlacementPrecision.Tenth);
+            Report("0.1 length step", Same(LengthSliderStepMetres, MagnetMaxMetres,
                 0.000002), $"{LengthSliderStepMetres:0.###} m");
             SetPrecision(PlacementPrecision.Free);
-            Check("free length step", Near(LengthSliderStepMetres,
+            Report("free length step", Same(LengthSliderStepMetres,
                 EmbeddedReusableMassToleranceKg, 0.000002),
                 $"{LengthSliderStepMetres:0.###} m");
 
@@ -262,6 +263,7 @@ namespace GarleZa.UI
                 return;
             }
 
+            var verification = new PistonSliderVerification { PistonDef = pistonDef, Block = block };
             // Saved because the cases below switch precision, and restored at the end.
             var probePrecision = Precision;
             // A 0.4x1 piston and its 0.4x0.4 load stacked on it, both one 0.1 m magnet
@@ -293,13 +295,13 @@ namespace GarleZa.UI
             // 1.1 and 1.3 are whole 0.1 m steps, 1.4 and 1.6 are run in grid mode, and only free
             // mode can reach 1.237. Each case passes the step its mode's slider should use, and
             // the run ends back in 0.1 mode after the free case.
-            CheckStartSlider("0.1 piston start 1.1 m", PlacementPrecision.Decimeter, MagnetMaxMetres, 1.1);
-            CheckStartSlider("0.1 piston start 1.3 m", PlacementPrecision.Decimeter, MagnetMaxMetres, 1.3);
-            CheckStartSlider("grid piston start 1.4 m", PlacementPrecision.Grid, CellMetres, 1.4);
-            CheckStartSlider("grid piston start 1.6 m", PlacementPrecision.Grid, CellMetres, 1.6);
-            CheckStartSlider("free piston start 1.237 m", PlacementPrecision.Free,
-                EmbeddedReusableMassToleranceKg, 1.237);
-            CheckStartSlider("0.1 piston start 1.5 m", PlacementPrecision.Decimeter, MagnetMaxMetres, 1.5);
+            Open("0.1 piston start 1.1 m", PlacementPrecision.Tenth, MagnetMaxMetres, 1.1, ref verification);
+            Open("0.1 piston start 1.3 m", PlacementPrecision.Tenth, MagnetMaxMetres, 1.3, ref verification);
+            Open("grid piston start 1.4 m", PlacementPrecision.Grid, CellMetres, 1.4, ref verification);
+            Open("grid piston start 1.6 m", PlacementPrecision.Grid, CellMetres, 1.6, ref verification);
+            Open("free piston start 1.237 m", PlacementPrecision.Free,
+                EmbeddedReusableMassToleranceKg, 1.237, ref verification);
+            Open("0.1 piston start 1.5 m", PlacementPrecision.Tenth, MagnetMaxMetres, 1.5, ref verification);
 
             // A winch's sliders in 0.1 mode step by one magnet step and set exactly the
             // asked cable lengths.
@@ -312,22 +314,22 @@ namespace GarleZa.UI
                 if (PartCatalog.Resolve(part)?.Winch is not null) winchPart = part;
             if (winchPart is null)
             {
-                Check("winch", false, "no winch in the example craft");
+                Report("winch", false, "no winch in the example craft");
             }
             else
             {
                 var winch = PartCatalog.Resolve(winchPart).Winch;
                 var instance = winchPart.InstanceId;
-                SetPrecision(PlacementPrecision.Decimeter);
+                SetPrecision(PlacementPrecision.Tenth);
                 SetSingleSelection(instance);
                 RefreshAll();
                 OpenPartSettingsPopup();
-                var sliders = PartSettingsSliders();
+                var sliders = BuilderSliders(ref verification);
                 // Slider 0 is read as the start length and slider 1 as the max length. Fewer than
                 // two sliders fails the case.
                 if (sliders.Count < 2)
                 {
-                    Check("winch", false, $"{sliders.Count} sliders in the part settings");
+                    Report("winch", false, $"{sliders.Count} sliders in the part settings");
                 }
                 else
                 {
@@ -338,15 +340,15 @@ namespace GarleZa.UI
                     // A missing length reads as -1, which fails the Near check instead of
                     // throwing.
                     var actualStart = WinchStartLength(FindByInstanceId(instance)).GetValueOrDefault(-1);
-                    Check("0.1 winch start length",
-                        Near(sliders[0].Step, MagnetMaxMetres) && Near(actualStart, asked),
+                    Report("0.1 winch start length",
+                        Same(sliders[0].Step, MagnetMaxMetres) && Same(actualStart, asked),
                         $"slider step {sliders[0].Step:0.###} m, asked {asked:0.###} m, " +
                         $"cable {actualStart:0.####} m");
                     var cap = winch.MaxLengthMetres - 0.7;
                     sliders[1].Value = cap;
                     var actualCap = FindByInstanceId(instance).WinchCableLimitMetres.GetValueOrDefault(-1);
-                    Check("0.1 winch max length", Near(sliders[1].Step, MagnetMaxMetres)
-                        && Near(actualCap, cap),
+                    Report("0.1 winch max length", Same(sliders[1].Step, MagnetMaxMetres)
+                        && Same(actualCap, cap),
                         $"slider step {sliders[1].Step:0.###} m, asked {cap:0.###} m, " +
                         $"cap {actualCap:0.####} m");
                 }

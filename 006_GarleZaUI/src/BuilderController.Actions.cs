@@ -635,7 +635,7 @@ internal sealed partial class BuilderController
     /// </summary>
     static bool DisconnectApplies(PartDef def)
     {
-        return def.Category != PartCategory.Coupler;
+        return def.Category != PartCategory.Separator;
     }
 
     // Attach direction under a left/right mirror: the two horizontal directions swap

@@ -19,19 +19,19 @@ internal sealed partial class BuilderController
         var tools = PaintTools;
         switch (key)
         {
-            case Key.B: SetPaintTool(PaintTool.Draw); return true;
-            case Key.E: SetPaintTool(PaintTool.Erase); return true;
+            case Key.B: SetPaintTool(PaintTool.Brush); return true;
+            case Key.E: SetPaintTool(PaintTool.Eraser); return true;
             case Key.G: SetPaintTool(PaintTool.Fill); return true;
-            case Key.R: SetPaintTool(PaintTool.Select); return true;
-            case Key.L: SetPaintTool(PaintTool.Lasso); return true;
-            case Key.O: SetPaintTool(PaintTool.Stroke); return true;
+            case Key.R: SetPaintTool(PaintTool.Rectangle); return true;
+            case Key.L: SetPaintTool(PaintTool.Line); return true;
+            case Key.O: SetPaintTool(PaintTool.Ellipse); return true;
             case Key.P: SetPaintTool(PaintTool.Curve); return true;
             case Key.I: SetPaintTool(PaintTool.Eyedropper); return true;
             case Key.X: SwapPaintColors(); return true;
             // Brush size nudges only mark the prefs dirty. The colour picker and closing the
             // studio flush them.
-            case Key.BracketLeft: tools.NudgeBrushSize(-1); SyncDrawToolbar(); MarkPaintPrefsDirty(); _canvas?.QueueRedraw(); return true;
-            case Key.BracketRight: tools.NudgeBrushSize(1); SyncDrawToolbar(); MarkPaintPrefsDirty(); _canvas?.QueueRedraw(); return true;
+            case Key.Bracketleft: tools.NudgeBrushSize(-1); SyncDrawToolbar(); MarkPaintPrefsDirty(); _canvas?.QueueRedraw(); return true;
+            case Key.Bracketright: tools.NudgeBrushSize(1); SyncDrawToolbar(); MarkPaintPrefsDirty(); _canvas?.QueueRedraw(); return true;
             case Key.Enter:
             case Key.KpEnter:
                 // Enter applies a curve once it has two or more anchors. Otherwise it ends the
@@ -57,8 +57,8 @@ internal sealed partial class BuilderController
     private void OpenPaintColorPicker()
     {
         var tools = PaintTools;
-        BuilderColorPicker.Open(_host, T("Paint color"), tools.Color, alpha: false,
-            onApply: argb =>
+        BuilderColorPicker.Open(_host, T("Paint color"), tools.Color, allowClear: false,
+            onPicked: argb =>
             {
                 // A null colour leaves the colour and the recents unchanged.
                 if (argb == null) return;
@@ -69,7 +69,7 @@ internal sealed partial class BuilderController
                 SyncDrawToolbar();
                 _canvas?.QueueRedraw();
             },
-            allowEyedropper: true,
+            allowOpacity: false,
             onEyedropper: ArmEyedropper);
     }
 
@@ -116,9 +116,9 @@ internal sealed partial class BuilderController
         };
 
         BrushStudio.Build(popup.Content, _host, PaintTools,
-            onChange: OnBrushStudioChanged,
-            onRebuild: RebuildBrushStudioPopup,
-            onToast: PaintToast,
+            onChanged: OnBrushStudioChanged,
+            rebuild: RebuildBrushStudioPopup,
+            toast: PaintToast,
             PaintLayer.PixelsPerCell,
             SetPaintResolution);
         if (IsDecalDrawModeActive)
@@ -143,9 +143,9 @@ internal sealed partial class BuilderController
             child.QueueFree();
         }
         BrushStudio.Build(_brushStudioRoot, _host, PaintTools,
-            onChange: OnBrushStudioChanged,
-            onRebuild: RebuildBrushStudioPopup,
-            onToast: PaintToast,
+            onChanged: OnBrushStudioChanged,
+            rebuild: RebuildBrushStudioPopup,
+            toast: PaintToast,
             PaintLayer.PixelsPerCell,
             SetPaintResolution);
         SyncDrawToolbar();
@@ -479,7 +479,7 @@ internal sealed partial class BuilderController
         _editingDrawTemplate = decal;
 
         var layer = PaintLayer;
-        layer.Tools.Tool = PaintTool.Draw;
+        layer.Tools.Tool = PaintTool.Brush;
         layer.LoadDrawing(raster, decal.GridX, decal.GridY, (int)decal.WidthCells, (int)decal.HeightCells, recipe, png);
         RebuildPalette();
         RefreshAll();

@@ -336,7 +336,7 @@ internal sealed partial class BuilderController
         bool portrait = AppTheme.IsPortrait;
         var library = ImportedDecals;
         Button import = portrait
-            ? MakeIconFab(LucideIcons.Upload, Loc.T("Import image"), OpenImportPicker, grabFocus: true)
+            ? MakeIconFab(LucideIcons.Upload, Loc.T("Import image"), OpenImportPicker)
             : UiKit.OutlinedButton(Loc.T("IMPORT IMAGE"), OpenImportPicker, icon: LucideIcons.Upload);
         import.SizeFlagsHorizontal = Godot.Control.SizeFlags.ShrinkCenter;
         import.SizeFlagsVertical = Godot.Control.SizeFlags.ShrinkCenter;
@@ -344,7 +344,7 @@ internal sealed partial class BuilderController
         if (library.Images.Count > 0)
         {
             Button manage = portrait
-                ? MakeIconFab(LucideIcons.Pencil, Loc.T("Manage imported images"), OpenManageImportedDecals, grabFocus: true)
+                ? MakeIconFab(LucideIcons.Pencil, Loc.T("Manage imported images"), OpenManageImportedDecals)
                 : UiKit.OutlinedButton(Loc.T("MANAGE"), OpenManageImportedDecals, icon: LucideIcons.Pencil);
             manage.SizeFlagsHorizontal = Godot.Control.SizeFlags.ShrinkCenter;
             manage.SizeFlagsVertical = Godot.Control.SizeFlags.ShrinkCenter;
@@ -416,7 +416,7 @@ internal sealed partial class BuilderController
                 text.AddChild(name);
                 // Match the decal tile's size overlay exactly: same mono tint, 9pt inset
                 // and 2pt drop shadow, so in-unit sizing reads identically to the palette.
-                var size = UiKit.MonoLabel($"{image.WidthCells} × {image.HeightCells}", 9, AppTheme.TextSecondary);
+                var size = UiKit.MonoLabel($"{image.WidthCells} × {DecalImportRules.Cells(image.WidthCells, image.PixelWidth, image.PixelHeight).HeightCells}", 9, AppTheme.TextSecondary);
                 size.MouseFilter = Godot.Control.MouseFilterEnum.Ignore;
                 size.AddThemeConstantOverride("shadow_offset_x", Mathf.RoundToInt(AppTheme.S(2f)));
                 size.AddThemeConstantOverride("shadow_offset_y", Mathf.RoundToInt(AppTheme.S(2f)));
@@ -427,7 +427,7 @@ internal sealed partial class BuilderController
                 {
                     // The picture is deleted from the store before its cache entry is dropped, so
                     // the rebuilt palette can't pick up the stale asset.
-                    ImportedDecals.Delete(image.Id);
+                    ImportedDecals.Remove(image.Id);
                     ForgetImportedAsset(image.Id);
                     RebuildPalette();
                     Refresh();
@@ -507,7 +507,7 @@ internal sealed partial class BuilderController
         UiKit.ApplyButton(tint, AppTheme.TextPrimary, new Vector2(FabSideTouch, FabSideTouch), 14);
         tint.SizeFlagsHorizontal = Godot.Control.SizeFlags.ShrinkCenter;
         tint.SizeFlagsVertical = Godot.Control.SizeFlags.ShrinkCenter;
-        tint.Pressed += () => BuilderColorPicker.Open(_host!, Loc.T("Shape color"), _shapeTintArgb, transparentAllowed: false,
+        tint.Pressed += () => BuilderColorPicker.Open(_host!, Loc.T("Shape color"), _shapeTintArgb, allowClear: false,
             argb => { _shapeTintArgb = argb ?? DefaultShapeTintArgb; RebuildPalette(); _canvas?.QueueRedraw(); });
         return tint;
     }
@@ -522,9 +522,8 @@ internal sealed partial class BuilderController
             ? AppTheme.Size(64f, 0f)
             : AppTheme.Size(0f, 64f);
         Button add = portrait
-            ? MakeIconFab(LucideIcons.Plus, Loc.T("Add text"), () => OpenTextDecalDialog(),
-                grabFocus: true)
-            : UiKit.OutlinedButton(Loc.T("ADD TEXT"), () => OpenTextDecalDialog(), LucideIcons.Plus);
+            ? MakeIconFab(LucideIcons.Plus, Loc.T("Add text"), () => OpenTextDecalDialog(null))
+            : UiKit.OutlinedButton(Loc.T("ADD TEXT"), () => OpenTextDecalDialog(null), LucideIcons.Plus);
         add.SizeFlagsHorizontal = Godot.Control.SizeFlags.ShrinkCenter;
         add.SizeFlagsVertical = Godot.Control.SizeFlags.ShrinkCenter;
         layout.AddChild(add);

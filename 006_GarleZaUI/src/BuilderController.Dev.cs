@@ -97,26 +97,27 @@ internal sealed partial class BuilderController
         long h = HeightCells(raptor);
         List<GridPart> parts = [];
         List<string> engines = [];
+        var cluster = new BuilderControllerVerification { Parts = parts, Raptor = raptor, Engines = engines };
         // This is a staggered cluster. Row 0 has four engines at x = -4w + i*w, row 1 has three
         // shifted by w/2, and row 2 has two shifted by w. For example, with w = 4 row 0 is at -16,
         // -12, -8, -4, row 1 at -14, -10, -6, and row 2 at -12, -8.
         for (int i = 0; i < 4; i++)
         {
-            AddClusterEngine($"e0-{i}", -4 * w + i * w, 0, 0, 0, false, 0d, raptor, parts, engines);
+            Add($"e0-{i}", -4 * w + i * w, 0, 0, 0, false, 0d, ref cluster);
         }
         for (int i = 0; i < 3; i++)
         {
-            AddClusterEngine($"e1-{i}", -4 * w + w / 2 + i * w, 2, 1, 0, false, 0d, raptor, parts, engines);
+            Add($"e1-{i}", -4 * w + w / 2 + i * w, 2, 1, 0, false, 0d, ref cluster);
         }
         for (int i = 0; i < 2; i++)
         {
-            AddClusterEngine($"e2-{i}", -4 * w + w + i * w, 4, 2, 0, false, 0d, raptor, parts, engines);
+            Add($"e2-{i}", -4 * w + w + i * w, 4, 2, 0, false, 0d, ref cluster);
         }
         // The three single-variant engines sit in their own row below the cluster, one width
         // apart, under "lower-flag".
-        AddClusterEngine("e-turned", -4 * w, -h - 4, 0, 2, false, 0d, raptor, parts, engines);
-        AddClusterEngine("e-mirrored", -3 * w, -h - 4, 0, 0, true, 0d, raptor, parts, engines);
-        AddClusterEngine("e-gimbal", -2 * w, -h - 4, 0, 0, false, 0.25d, raptor, parts, engines);
+        Add("e-turned", -4 * w, -h - 4, 0, 2, false, 0d, ref cluster);
+        Add("e-mirrored", -3 * w, -h - 4, 0, 0, true, 0d, ref cluster);
+        Add("e-gimbal", -2 * w, -h - 4, 0, 0, false, 0.25d, ref cluster);
         List<string> others = [];
         // The other parts start at x = 6 with a 2-cell gap after each, so otherX ends 2 cells past
         // the last part. That is why "parts-flag" is otherX - 8 wide: it runs from 6 to the right
@@ -197,8 +198,9 @@ internal sealed partial class BuilderController
         // Each decal takes the next counter value as its id, so ids stay distinct across calls.
         void Add(string assetId, int gx, int gy, int w, int h)
             => decals.Add(CapturePlacementTargets(new Decal { InstanceId = $"d{_decalCounter++}", AssetId = assetId, GridX = gx, GridY = gy, WidthCells = w, HeightCells = h }));
-        Add("ring", -4, 12, 8, 8);
-        Add("SOLVENAR (wordmark)", -5, 25, 10, 3);
+        var pick = new DecalPickingVerification { Decals = decals };
+        AddVerificationDecal("ring", -4, 12, 8, 8, ref pick);
+        AddVerificationDecal("SOLVENAR (wordmark)", -5, 25, 10, 3, ref pick);
         _blueprint = _blueprint.With(decals: decals);
         if (decalsTab)
         {
@@ -401,7 +403,7 @@ internal sealed partial class BuilderController
     private void DevSeedDrawStrokes()
     {
         BuilderPaintLayer layer = PaintLayer;
-        layer.Tools.Tool = PaintTool.Greyscale;
+        layer.Tools.Tool = PaintTool.Brush;
         layer.Tools.SelectBrush("hard_round");
         layer.Tools.SetBrushSize(0.6d);
         layer.Tools.Color = 0xffd8483cu;

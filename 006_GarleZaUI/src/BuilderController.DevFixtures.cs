@@ -72,7 +72,7 @@ internal sealed partial class BuilderController
         _decalCounter = 2;
         SelectDecal("last-circle");
         SelectDecalCategory(2);
-        SetActiveTab((PaletteTab)BuilderPaletteTab.DecalTabId);
+        SetActiveTab((PaletteTab)BuilderPaletteTab.Decals);
         _canvas.DevSetZoom(1.5f);
         RefreshAll();
         _canvas.QueueRedraw();
@@ -115,7 +115,7 @@ internal sealed partial class BuilderController
         _decalCounter = 1;
         SelectDecal("flag");
         SelectDecalCategory(1);
-        SetActiveTab((PaletteTab)BuilderPaletteTab.DecalTabId);
+        SetActiveTab((PaletteTab)BuilderPaletteTab.Decals);
         _canvas.DevSetZoom(1.6f);
         RefreshAll();
         _canvas.QueueRedraw();
@@ -174,7 +174,7 @@ internal sealed partial class BuilderController
         _decalCounter = 1;
         SelectDecal("fin-paint");
         SelectDecalCategory(2);
-        SetActiveTab((PaletteTab)BuilderPaletteTab.DecalTabId);
+        SetActiveTab((PaletteTab)BuilderPaletteTab.Decals);
         _canvas.DevSetZoom(2.5f);
         RefreshAll();
         _canvas.QueueRedraw();
@@ -238,7 +238,7 @@ internal sealed partial class BuilderController
         _decalCounter = 1;
         SelectDecal("truss-paint");
         SelectDecalCategory(1);
-        SetActiveTab((PaletteTab)BuilderPaletteTab.DecalTabId);
+        SetActiveTab((PaletteTab)BuilderPaletteTab.Decals);
         _canvas.DevSetZoom(2.5f);
         RefreshAll();
         _canvas.QueueRedraw();

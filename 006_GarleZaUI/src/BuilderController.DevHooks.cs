@@ -123,7 +123,7 @@ internal sealed partial class BuilderController
     public void DevShowFirstOrbitPlacementGuidance()
     {
         DevAdoptFirstOrbitTankStack();
-        SetActiveTab((PaletteTab)BuilderPaletteTab.VerticalStacking);
+        SetActiveTab((PaletteTab)BuilderPaletteTab.Safety);
         DevSetCompletedGuidance("tour_commands", "place_command", "move_command",
             "tour_tanks", "place_tank", "select_tank", "tank_size_arrows", "tank_size_restore",
             "open_tank_settings", "tour_side_tools", "tour_safety");
@@ -443,7 +443,7 @@ internal sealed partial class BuilderController
         if (category >= 0)
         {
             SelectDecalCategory(category);
-            SetActiveTab((PaletteTab)BuilderPaletteTab.Paint);
+            SetActiveTab((PaletteTab)BuilderPaletteTab.Decals);
             return;
         }
         // Matching is case-insensitive, and Enum.TryParse also accepts a numeric string. Names
@@ -578,7 +578,7 @@ internal sealed partial class BuilderController
         // Test-only entry: seed paintable surfaces, switch to the text decal palette, reset the
         // view to fit them, then open the text composer.
         DevBuildPaintFixtureRocket(0, 0);
-        SetActiveTab((PaletteTab)BuilderPaletteTab.Paint);
+        SetActiveTab((PaletteTab)BuilderPaletteTab.Decals);
         SelectDecalCategory(4);
         RebuildPalette();
         _canvas?.RequestFrameBlueprintInView();
@@ -670,7 +670,7 @@ internal sealed partial class BuilderController
         _decalCounter = 1;
         SelectDecal("tiles");
         SelectDecalCategory(2);
-        SetActiveTab((PaletteTab)BuilderPaletteTab.Paint);
+        SetActiveTab((PaletteTab)BuilderPaletteTab.Decals);
         GridCanvasExtensions.DevSetZoom(_canvas, 0.75f);
         RefreshAll();
         _canvas.QueueRedraw();

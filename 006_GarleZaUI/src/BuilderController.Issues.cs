@@ -132,7 +132,7 @@ internal sealed partial class BuilderController
 		}
 		var bodies = HomeBodies;
 		var scale = SolarSystemScale.FromLengthFactor(_progression.SolarSystemScale);
-		var system = SolarSystem.FromCatalog(bodies, scale, TerrainGeneration.Procedural);
+		var system = SolarSystem.FromCatalog(bodies, scale, TerrainGeneration.ContinuousSeams);
 		RememberLaunchSystem(bodies, scale, system);
 		modal.Content.AddChild(
 			SpawnSitePicker.Build(new SpawnSitePicker.Options
@@ -415,14 +415,14 @@ internal sealed partial class BuilderController
 					enabled => values[name] = enabled ? 1d : 0d);
 				modal.Content.AddChild(toggle);
 				var defaultOn = parameter.DefaultValue != 0d;
-				resets.Add(() => toggle.ButtonPressed = defaultOn);
+				resets.Add(() => ((BaseButton)toggle).ButtonPressed = defaultOn);
 				continue;
 			}
 
 			var unit = parameter.Type.Unit;
 			var unitLabel = ProgramUnitDisplay.Label(unit);
 			modal.Content.AddChild(UiKit.SectionLabel(
-				unit == ProgramUnit.None ? parameter.Label.ToUpperInvariant()
+				unit == ProgramUnit.Scalar ? parameter.Label.ToUpperInvariant()
 					: parameter.Label.ToUpperInvariant() + "  ·  " + unitLabel));
 			var input = new SpinBox
 			{
@@ -434,7 +434,7 @@ internal sealed partial class BuilderController
 				CustomArrowStep = ProgramUnitDisplay.ArrowStep(unit),
 				Suffix = ProgramUnitDisplay.Suffix(unit).Trim(),
 				Value = ProgramUnitDisplay.ToDisplay(values[name], unit),
-				CustomMinimumSize = AppTheme.Size(minX: 0f, minY: 44f),
+				CustomMinimumSize = AppTheme.Size(0f, 44f),
 				SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill,
 				SelectAllOnFocus = true,
 			};
@@ -522,7 +522,7 @@ internal sealed partial class BuilderController
 		(_spawnBodyId, _spawnStructureId) = CareerRules.BuilderSite(_storyMode, _spawnBodyId, _spawnStructureId);
 		_guidance?.CompleteSatisfiedSteps();
 		_guidance?.CompleteOptionalSteps();
-		_guidance?.CompleteStepsWithFocus(GuidanceFocusKind.Launch);
+		_guidance?.CompleteStepsWithFocus(GuidanceFocusKind.LaunchButton);
 		CommitPendingDrawStrokes();
 		// A failed training draft save aborts before any handoff state is written.
 		if (!SaveTrainingDraft()) return;

@@ -53,7 +53,7 @@ internal sealed partial class BuilderController
                     menu.Close();
                     this.PressFab(fab);
                 },
-                danger: ReferenceEquals(fab, this._deleteFab)
+                destructive: ReferenceEquals(fab, this._deleteFab)
                     && (this.Embedded == null || this.EmbeddedDeleteLabel() == Loc.T("DELETE")));
             row.Disabled = fab.Disabled;
             menu.Content.AddChild(row);
@@ -124,17 +124,15 @@ internal sealed partial class BuilderController
         {
             if (!ReferenceEquals(fab, this._precisionFab))
             {
-                this.StyleIconFab(fab,
-                    destructive: ReferenceEquals(fab, this._deleteFab)
-                        && (this.Embedded == null || this.EmbeddedDeleteLabel() == Loc.T("DELETE")),
-                    active: false);
+                StyleIconFab(fab,
+                    danger: ReferenceEquals(fab, this._deleteFab)
+                        && (this.Embedded == null || this.EmbeddedDeleteLabel() == Loc.T("DELETE")));
             }
         }
         if (this._fabOverflowButton != null)
         {
-            this.StyleIconFab(this._fabOverflowButton,
-                destructive: false,
-                active: false);
+            StyleIconFab(this._fabOverflowButton,
+                danger: false);
         }
         this.RestyleLayersFab();
         this.StylePrecisionFab();
@@ -225,7 +223,7 @@ internal sealed partial class BuilderController
         var (leftCaptured, baseCaptured) = BuilderFinePlacement.Solve(
             hoverXMetres - partWMetres * 0.5, hoverYMetres - partHMetres * 0.5,
             partWMetres, partHMetres, this.PrecisionStepMetres,
-            targets ?? this.MagnetTargets(null), thresholdMetres, verticalCapture: true);
+            targets ?? this.MagnetTargets(null), thresholdMetres);
         return BuilderFinePlacement.PlaceAt(candidate, def, leftCaptured, baseCaptured);
     }
     public bool TryPlaceCatalogFineAt(PartDef def, (int Rotation, bool Flip) orientation,
@@ -439,7 +437,7 @@ internal sealed partial class BuilderController
             {
                 continue;
             }
-            if (this.HullsCollide(candidateDef, candidate, p, pDef))
+            if (HullsCollide(candidateDef, candidate, p, pDef))
             {
                 return true;
             }

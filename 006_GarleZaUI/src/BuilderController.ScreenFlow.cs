@@ -58,7 +58,7 @@ internal sealed partial class BuilderController
             var def = PartCatalog.Resolve(p);
             // Only parts with a negative GridX and a resolvable definition can be candidates.
             if (def is null || p.GridX >= 0) continue;
-            if (def.Category is PartCategory.Structural or PartCategory.Fuselage)
+            if (def.Category is PartCategory.Generic)
                 viable.Add(p.InstanceId);
         }
         SelectMany(viable);
@@ -162,7 +162,7 @@ internal sealed partial class BuilderController
         ClearSelection();
         RefreshAll();
         _canvas.QueueRedraw();
-        SetActiveTab(BuilderPaletteTab.Pad);
+        SetActiveTab(BuilderPaletteTab.Safety);
     }
 
     /// <summary>Snapshot seam: launches the current rocket.</summary>

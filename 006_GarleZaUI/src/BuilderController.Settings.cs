@@ -148,7 +148,7 @@ internal sealed partial class BuilderController
             if (styleId != null && PartTextureStyleRef.ById(def.TextureStyles, styleId) == null) return null;
             // A null result means "unchanged". UpdateSelectedParts returns false when every part
             // gives null.
-            return part.BaseStyleId == styleId ? null : part with { BaseStyleId = styleId };
+            return part.BaseStyleId == styleId ? null : new GridPart(part) { BaseStyleId = styleId };
         });
     }
 
@@ -357,14 +357,14 @@ internal sealed partial class BuilderController
             if (pick.ColorEdited && (part.TintRgb != tint || (tint != null && part.SkinId != null)))
             {
                 // A cleared color removes the tint but keeps the skin.
-                result = result with { SkinId = tint == null ? part.SkinId : null, TintRgb = tint };
+                result = new GridPart(result) { SkinId = tint == null ? part.SkinId : null, TintRgb = tint };
             }
 
             // Normalised values are compared, so opacities that normalise alike count as no
             // change.
             if (GridPart.NormalizeOpacity(result.Opacity) != stored)
             {
-                result = result with { Opacity = stored };
+                result = new GridPart(result) { Opacity = stored };
             }
 
             // An unchanged part reports nothing, so a dialog that altered nothing returns false.
@@ -378,7 +378,7 @@ internal sealed partial class BuilderController
         var stored = GridPart.NormalizeOpacity(opacity);
         return UpdateSelectedParts(part => (PartCatalog.Resolve(part)?.SupportsTintColor ?? false)
             && GridPart.NormalizeOpacity(part.Opacity) != stored
-                ? part with { Opacity = stored }
+                ? new GridPart(part) { Opacity = stored }
                 : null);
     }
 
@@ -538,7 +538,7 @@ internal sealed partial class BuilderController
                 // already in effect writes nothing.
                 if (!UpdateSelectedParts(part => PartCatalog.Resolve(part) is { } def && def.SkinTag == skinTag
                                                      && EffectiveAppearanceStyleRef(def, channel, part.AppearanceStyleId)?.Id != id
-                        ? part with { AppearanceStyleId = id }
+                        ? new GridPart(part) { AppearanceStyleId = id }
                         : null)) return;
                 RebuildPartSettingsPopup();
                 _host.RedrawAll();

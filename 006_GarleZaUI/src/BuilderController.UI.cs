@@ -731,7 +731,7 @@ internal sealed partial class BuilderController
 
         // In decal draw mode the button carries a keycap and secondary text colours.
         bool iconOnly = _launchButton.Text.Length <= 1;
-        Keycap.Attach(_launchButton, KeycapChrome.Variant.Filled,
+        Keycap.Attach(_launchButton, KeycapChrome.Variant.Primary,
             padX: 2f, extraRight: iconOnly ? 0f : 16f, padY: 0f);
         foreach (string colorName in new[] { "font_color", "font_hover_color", "font_pressed_color", "font_hover_pressed_color" })
         {

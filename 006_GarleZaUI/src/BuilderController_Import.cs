@@ -138,8 +138,8 @@ internal sealed partial class BuilderController
         // A plain sequence match is tried first; the encoded comparison then accepts differences
         // the codec does not keep.
         if (decalsBefore.SequenceEqual(decalsAfter) ||
-            BlueprintCodec.Encode(GridBlueprint.Empty.With(Decals: decalsBefore)) ==
-            BlueprintCodec.Encode(GridBlueprint.Empty.With(Decals: decalsAfter)))
+            BlueprintCodec.Encode(GridBlueprint.Empty.With(decals: decalsBefore)) ==
+            BlueprintCodec.Encode(GridBlueprint.Empty.With(decals: decalsAfter)))
             return true;
         RejectLockedImportEdit();
         return false;
@@ -158,7 +158,7 @@ internal sealed partial class BuilderController
         var removed = new HashSet<string>(groups.Groups
             .Where(g => g.PartIds.Any(id => before.ByInstanceId(id) != null) && !g.PartIds.Any(id => after.ByInstanceId(id) != null))
             .SelectMany(g => g.DecalIds));
-        return removed.Count == 0 ? after : after.With(Decals: after.Decals.Where(d => !removed.Contains(d.InstanceId)).ToArray());
+        return removed.Count == 0 ? after : after.With(decals: after.Decals.Where(d => !removed.Contains(d.InstanceId)).ToArray());
     }
 
     private void RefreshStyledInfoPanelIfOpen()

@@ -13,6 +13,7 @@ using GarleZa.Engine.Audio;
 using GarleZa.Persistence;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Galaxy;
+using static GarleZa.Loc;
 
 namespace GarleZa.UI;
 
@@ -74,7 +75,7 @@ public sealed class BuilderCrewSource : ISpeciesEditableCrewSource, ICrewManager
         {
             // A seat with no stored name shows an empty string, which AllowBlankName accepts.
             seats[i] = new CrewSeatView(CrewSpecies.ForSeat(part.CrewSpeciesCodes, i),
-                CrewRoster.NameForSeat(part.CrewNames, i) ?? "", false);
+                CrewRoster.NameForSeat(part.CrewNames, i) ?? "", false, true);
         }
         return seats;
     }

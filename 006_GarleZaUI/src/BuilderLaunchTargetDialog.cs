@@ -13,6 +13,7 @@ using GarleZa.Persistence;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Galaxy;
 
+using static GarleZa.Loc;
 namespace GarleZa.UI;
 
 /// <summary>

@@ -252,7 +252,7 @@ public sealed partial class BuilderPaintLayer
         for (int i = 0; i < source.Length; i++) source[i] = new StrokePoint(PenPath.Anchors[i].X, PenPath.Anchors[i].Y, 1, 0);
         // Only the anchors are recorded, with the curve sample step, closure and smoothing, so the
         // recipe can rebuild the stroke.
-        QueueFinish(null, "curve", new PaintPointSource { Kind = PaintPointSourceKind.Curve, Samples = source, Step = CurveSampleStepCells, Closed = PenPath.Closed, Smooth = PenPath.Smooth });
+        QueueFinish(null, "curve", new PaintPointSource { Kind = PaintPointSourceKind.Pen, Samples = source, Step = CurveSampleStepCells, Closed = PenPath.Closed, Smooth = PenPath.Smooth });
         PenPath.Clear();
         _curvePreviewShown = false;
         Changed?.Invoke();
@@ -330,9 +330,9 @@ public sealed partial class BuilderPaintLayer
             case PaintTool.Fill:
                 Fill(cell);
                 return true;
-            case PaintTool.LineShape:
-            case PaintTool.RectShape:
-            case PaintTool.EllipseShape:
+            case PaintTool.Line:
+            case PaintTool.Rectangle:
+            case PaintTool.Ellipse:
                 _shapeActive = true;
                 _shapeStart = cell;
                 _shapeEnd = cell;
@@ -447,7 +447,7 @@ public sealed partial class BuilderPaintLayer
                     // and no source.
                     source = new PaintPointSource
                     {
-                        Kind = PaintPointSourceKind.Stabilized,
+                        Kind = PaintPointSourceKind.Interpolated,
                         Samples = _samples.ToArray(),
                         Step = _interpolationStep,
                         SampleSteps = 256,
@@ -469,7 +469,7 @@ public sealed partial class BuilderPaintLayer
             RenderShapePreview();
             _shapeActive = false;
             // Lines record their two end points.
-            QueueFinish(null, "shape", Tools.Tool == PaintTool.LineShape ? new PaintPointSource { Kind = PaintPointSourceKind.Line, Samples = [new StrokePoint(_shapeStart.X, _shapeStart.Y, 1, 0), new StrokePoint(_shapeCorner.X, _shapeCorner.Y, 1, 0)] } : null);
+            QueueFinish(null, "shape", Tools.Tool == PaintTool.Line ? new PaintPointSource { Kind = PaintPointSourceKind.Pen, Samples = [new StrokePoint(_shapeStart.X, _shapeStart.Y, 1, 0), new StrokePoint(_shapeCorner.X, _shapeCorner.Y, 1, 0)] } : null);
             return;
         }
         _curveDrag = -1;
@@ -516,7 +516,7 @@ public sealed partial class BuilderPaintLayer
         // _work is scratch output from Recognize. Each ReRender gets its own copy, because later
         // previews overwrite the scratch lists.
         _work2.Clear();
-        if (shape is RecognizedShape.Line or RecognizedShape.Rectangle or RecognizedShape.CenterLine)
+        if (shape is RecognizedShape.Line or RecognizedShape.Rectangle or RecognizedShape.Polyline)
         {
             // Straight-edged shapes re-render their exact outline; curved ones are densified first.
             _worker.ReRender(new(_work), _previewQuality);
@@ -806,7 +806,7 @@ public sealed partial class BuilderPaintLayer
     /// <summary>Starts a worker session with the current brush, seed and symmetry.</summary>
     private void BeginWorkerSession()
     {
-        _worker.BeginStroke(_brush, _canvas.PixelsPerCell, Tools.Prefs.UsePressure, _seed, _copies, Tools.Prefs.Symmetry, SymmetryAxisX, SymmetryAxisY);
+        _worker.BeginStroke(_brush, _canvas.PixelsPerCell, Tools.Prefs.UsePressure, _seed, _copies, Tools.Prefs.Symmetry, SymmetryAxisX, SymmetryAxisY, _previewQuality);
     }
 
     /// <summary>Queues the worker's finish of the current session behind whatever it is doing, with the caller's final points and recorded source;
@@ -825,17 +825,17 @@ public sealed partial class BuilderPaintLayer
         double cornerX = corner.X, cornerY = corner.Y;
         if (Tools.ConstrainShapes)
         {
-            (cornerX, cornerY) = Tools.Tool == PaintTool.LineShape
+            (cornerX, cornerY) = Tools.Tool == PaintTool.Line
                 ? ShapeOutlines.SnapAngle(_shapeStart.X, _shapeStart.Y, cornerX, cornerY)
                 : ShapeOutlines.Constrain(_shapeStart.X, _shapeStart.Y, cornerX, cornerY);
         }
         _shapeCorner = (cornerX, cornerY);
         switch (Tools.Tool)
         {
-            case PaintTool.LineShape:
+            case PaintTool.Line:
                 ShapeOutlines.Line(_shapeStart.X, _shapeStart.Y, cornerX, cornerY, _work);
                 break;
-            case PaintTool.RectShape:
+            case PaintTool.Rectangle:
                 ShapeOutlines.Rectangle(_shapeStart.X, _shapeStart.Y, cornerX, cornerY, _work);
                 break;
             default:
@@ -845,7 +845,7 @@ public sealed partial class BuilderPaintLayer
         _tiles?.BeginPreview();
         // The scratch outline is copied because _work is reused by the next preview. Lines are
         // never filled.
-        _worker.Outline(new(_work), Tools.FillShapes && Tools.Tool != PaintTool.LineShape);
+        _worker.Outline(new(_work), Tools.FillShapes && Tools.Tool != PaintTool.Line);
         Changed?.Invoke();
     }
 
@@ -886,7 +886,7 @@ public sealed partial class BuilderPaintLayer
         }
         // Fill never erases: an eraser blend becomes normal, and opacity is forced to 1. This
         // overrides what PrepareSession just set.
-        _blend = Tools.Blend == PaintBlend.Eraser ? PaintBlend.Normal : Tools.Blend;
+        _blend = Tools.Blend == PaintBlend.Erase ? PaintBlend.Normal : Tools.Blend;
         _opacity = 1;
         // Same rule as PrepareSession: while a finish is in flight, the shader parameters wait for
         // PollWorker.
@@ -1012,9 +1012,9 @@ public sealed partial class BuilderPaintLayer
         {
             _material.SetShaderParameter(SnPaintColor, DecalDraw.ColorFromArgb(argb));
             _material.SetShaderParameter(SnOpacity, (float)opacity);
-            // The shader reads the blend as an integer: 0 normal, 1 eraser, 2 mark, 3 pixel. Any
+            // The shader reads the blend as an integer: 0 normal, 1 erase, 2 behind, 3 alpha lock. Any
             // other blend renders as normal.
-            _material.SetShaderParameter(SnBlend, blend switch { PaintBlend.Eraser => 1, PaintBlend.Mark => 2, PaintBlend.Pixel => 3, _ => 0 });
+            _material.SetShaderParameter(SnBlend, blend switch { PaintBlend.Erase => 1, PaintBlend.Behind => 2, PaintBlend.AlphaLock => 3, _ => 0 });
         }
 
         public void BeginPreview()

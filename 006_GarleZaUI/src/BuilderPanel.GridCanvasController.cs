@@ -15,7 +15,7 @@ internal sealed partial class GridCanvasController
 {
     void DrawBackdrop(float overscan)
     {
-        var size = _host.Size;
+        var size = Size;
         float pxPerCell = BasePxPerCell * _zoom;
         float cx = size.X * 0.5f;
         float cy = size.Y * 0.5f;
@@ -43,7 +43,7 @@ internal sealed partial class GridCanvasController
                 // end stays inside the circle. If the line misses the circle entirely, nothing is
                 // drawn.
                 if (!CircleSegmentClip.TryClip(new Vec2(top.X, top.Y), new Vec2(bottom.X, bottom.Y),
-                        new Vec2(centre.X, centre.Y), reachCells * pxPerCell - width * 0.5, ref start, ref end))
+                        new Vec2(centre.X, centre.Y), reachCells * pxPerCell - width * 0.5, out start, out end))
                     return;
                 top = new Vector2((float)start.X, (float)start.Y);
                 bottom = new Vector2((float)end.X, (float)end.Y);
@@ -54,7 +54,7 @@ internal sealed partial class GridCanvasController
 
     void DrawPartsContent(float overscan, PartsSegment segment = PartsSegment.All, bool backdrop = true)
     {
-        var size = _host.Size;
+        var size = Size;
         // The backdrop and bay interiors belong to the base layer only, so the drag segment does
         // not repaint them.
         bool baseLayer = segment == PartsSegment.All || segment == PartsSegment.Below;
@@ -188,13 +188,13 @@ internal sealed partial class GridCanvasController
                     cabinLight, null, null, plotW, plotH, part.FreeAngleDeg, part.TintRgb,
                     part.MarkingStyleId, part.SurfaceStyleId, part.BaseStyleId,
                     FairingHalves.HidesCentreSeam(part), null, part.CornerOffsetsMetres,
-                    cargoId: part.InstanceId,
-                    solidLoaded: SolidPropellant.IsSolidLoaded(part, def),
-                    travelMetres: def.Piston == null ? 0 : PistonTravel.TravelLength(def, part),
-                    rideable: def.Crew is { OpenSeat: true }
+                    rasterKey: part.InstanceId,
+                    solidGrain: SolidPropellant.IsSolidLoaded(part, def),
+                    pistonTravelMetres: def.Piston == null ? 0 : PistonTravel.TravelLength(def, part),
+                    seatOccupied: def.Crew is { OpenSeat: true }
                         && CrewSeats.EffectiveLaunchCount(def, part) > 0,
-                    alien: CrewSpecies.ForSeat(part.CrewSpeciesCodes, 0) == "alien",
-                    gimbalRad: EngineGimbal.CentreRad(part, def));
+                    seatAlien: CrewSpecies.ForSeat(part.CrewSpeciesCodes, 0) == "alien",
+                    gimbalAngleRad: EngineGimbal.CentreRad(part, def));
             }
             if (overlapOutline)
                 DrawPartOutline(cellX, cellY, def, part.Rotation, OverlapOutlineRed, 3f,
@@ -229,8 +229,8 @@ internal sealed partial class GridCanvasController
 
             // Sleeves are drawn without a part frame, whichever entry came before.
             ClearFrame();
-            DrawEngineSleeves(topology, sleeves, sleeveIndex: step.SleeveIndex,
-                offset: DraggedSleeveShift(bp, topology, sleeveId));
+            DrawEngineSleeves(topology, sleeves, onlyIndex: step.SleeveIndex,
+                shiftCells: DraggedSleeveShift(bp, topology, sleeveId));
         }
 
         // Leave frame state clean for later drawing.
@@ -297,7 +297,7 @@ internal sealed partial class GridCanvasController
             var (plotX, plotY) = AnchorOf(copy, memberDef);
             var (memberFw, memberFh) = FreeMetresOf(copy, memberDef);
             DrawPart(plotX, plotY, memberDef, copy.Rotation, fill, null, copy.Mirrored, null, 0, 0,
-                null, null, memberFw, memberFh, cargoId: null, solidLoaded: false, collides: collides);
+                null, null, memberFw, memberFh, rasterKey: null, solidGrain: false, collisionTint: collides);
             DrawConnectionEdges(plotX, plotY, memberDef, copy.Rotation, copy.Mirrored, ConnectionEdgePixels,
                 null, null, memberFw, memberFh);
         }

@@ -38,7 +38,7 @@ public partial class BuilderPrecisionLegend : Control
         // light-mode accent.
         if (GetParent() is Button { Disabled: true })
             inkAll = AppTheme.DisabledColor(AppTheme.TextPrimary); // a disabled parent button dims the legend
-        else if (AppTheme.IsLightMode) inkAll = AppTheme.ContentAccent;
+        else if (AppTheme.IsLightMode) inkAll = AppTheme.Accent;
         // The cell is whole pixels, 34% of the shorter side but at least S(10). For example, 60x48
         // gives 16.32, rounded to 16.
         float cell = Mathf.Round(Mathf.Max(AppTheme.S(10), Mathf.Min(Size.X, Size.Y) * 0.34f));
@@ -69,7 +69,7 @@ public partial class BuilderPrecisionLegend : Control
         if (_unit.Length > 0)
         {
             DrawString(lig, new Vector2(lineLeft + valueWidth + space, baseline), _unit, HorizontalAlignment.Left,
-                -1, fontSize, AppTheme.IsLightMode ? AppTheme.ContentAccent : AppTheme.TextSecondary);
+                -1, fontSize, AppTheme.IsLightMode ? AppTheme.Accent : AppTheme.TextSecondary);
         }
     }
 }
@@ -82,7 +82,7 @@ public static class BuilderRocketInfoDialog
     /// <summary>Opens the rocket info modal on parent; a backdrop tap closes it.</summary>
     public static UiModal Open(Godot.Node parent)
     {
-        var modal = UiModal.Open(parent, GarleZa.Loc.T("ROCKET INFO"), 520f, borderless: true, targetHeightFraction: PortraitContentHeightFraction);
+        var modal = UiModal.Open(parent, GarleZa.Loc.T("ROCKET INFO"), 520f, portraitContentHeightFraction: PortraitContentHeightFraction);
         modal.CloseOnBackdropTap = true;
         return modal;
     }

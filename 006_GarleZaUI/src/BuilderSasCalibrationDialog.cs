@@ -18,8 +18,8 @@ public static class BuilderSasCalibrationDialog
             width: mobile ? 248 : 272,
             canClose: true,
             placement: mobile
-                ? UiModal.Placement.PhoneLandscapeRight
-                : UiModal.Placement.RightSidePanel);
+                ? UiModal.Placement.Right
+                : UiModal.Placement.Right);
         modal.UseCompactHeaderSpacing();
         modal.Content.AddChild(panel);
         modal.EnableHeaderDrag();

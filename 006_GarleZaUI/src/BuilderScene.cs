@@ -76,7 +76,7 @@ public partial class BuilderScene : Control
 
     // Tree exit is a checkpoint for the training draft; the app pausing or
     // losing focus (below) checkpoints it as well.
-    public override void _ExitTree() => Controller?.SaveTrainingDraft(immediate: false);
+    public override void _ExitTree() => Controller?.SaveTrainingDraft(showError: false);
 
     /// <summary>
     /// Controller may still be null if the app pauses or loses focus before _Ready, hence the
@@ -87,7 +87,7 @@ public partial class BuilderScene : Control
         // Both events take the same non-immediate save as tree exit, so the draft is checkpointed
         // even when the scene never leaves the tree.
         if (what is (int)NotificationApplicationPaused or (int)NotificationApplicationFocusOut)
-            Controller?.SaveTrainingDraft(immediate: false);
+            Controller?.SaveTrainingDraft(showError: false);
     }
 
     public void RefreshResponsiveLayout() => Controller.RefreshResponsiveLayout();

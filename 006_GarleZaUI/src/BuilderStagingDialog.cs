@@ -17,8 +17,8 @@ public static class BuilderStagingDialog
         var modal = UiModal.OpenNonBlocking(parent, T("STAGING"),
             width: mobile ? 220 : 276,
             canClose: true,
-            placement: mobile ? UiModal.Placement.PhoneLandscapeRight
-                              : UiModal.Placement.RightSidePanel);
+            placement: mobile ? UiModal.Placement.Right
+                              : UiModal.Placement.Right);
         modal.UseCompactHeaderSpacing();
         modal.Content.AddChild(editor);
         modal.EnableHeaderDrag();

@@ -66,14 +66,13 @@ public static class CrewManagerDialog
             host,
             Loc.F("{0} crew", source.CabinName),
             source.ShowsIdentity ? FlightWidth : BuilderWidth,
-            resizable: true,
-            stretchPortrait: mobile ? PortraitSheetFraction : null,
-            stretchLandscape: mobile ? LandscapeSheetFraction : null,
-            side: mobile ? UiModal.Placement.Bottom : UiModal.Placement.Center);
+            portraitContentHeightFraction: mobile ? PortraitSheetFraction : null,
+            landscapeContentHeightFraction: mobile ? LandscapeSheetFraction : null,
+            placement: mobile ? UiModal.Placement.Bottom : UiModal.Placement.Center);
         // On mobile this is a bottom sheet that takes the given fraction of the screen height.
         modal.CloseOnBackdropTap = true;
 
-        modal.UseTightCardEdges();
+        modal.UseTightCardEdges(true);
 
         modal.UseCompactHeaderSpacing();
         // Gives the source a way to close the dialog itself.
@@ -312,7 +311,7 @@ public static class CrewManagerDialog
             {
                 tog.LabelGap = 4f;
             }
-            sidearm.AutowrapMode = TextServer.AutowrapMode.Off;
+            if (sidearm is Button wrapped) wrapped.AutowrapMode = TextServer.AutowrapMode.Off;
             if (NarrowRows)
             {
                 sidearm.CustomMinimumSize = new Vector2(RowHeight, sidearm.CustomMinimumSize.Y);

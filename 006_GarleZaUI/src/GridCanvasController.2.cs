@@ -141,7 +141,7 @@ internal sealed partial class GridCanvasController
 
     private PartsLayerView CurrentView()
     {
-        Vector2 size = _host.Size;
+        Vector2 size = Size;
         return new(_panCells.X, _panCells.Y, BasePxPerCell * _zoom, size.X, size.Y);
     }
 
@@ -354,7 +354,7 @@ internal sealed partial class GridCanvasController
     private void DrawCanvas()
     {
         _drawTarget = _host;
-        Vector2 size = _host.Size;
+        Vector2 size = Size;
         float pxPerCell = BasePxPerCell * _zoom;
         float cx = size.X * 0.5f;
         float cy = size.Y * 0.5f;

@@ -97,14 +97,13 @@ internal sealed partial class GridCanvasController
         Color? tint = null)
     {
         // Parts that are not side-mount-only show every face. Side-mount-only parts show only
-        // faces whose effective shape is Ring, Open or Tapered.
+        // the faces that join something: every face but an inert one.
         PartFaces detected = VesselPartitioner.IsSideMountOnly(def) ? PartFaces.None : PartFaces.All;
         if (VesselPartitioner.IsSideMountOnly(def))
             for (int d = 0; d < 4; d++)
             {
                 var shape = VesselPartitioner.EffectiveLocalFace(def, d);
-                if (shape == FaceKind.Ring || shape == FaceKind.Open ||
-                    shape == FaceKind.Tapered)
+                if (shape != FaceKind.Inert)
                     detected |= PartFacesExtensions.OfLocalDir(d);
             }
         DrawLocalFaceEdges(gx, gy, def, rotation, mirrored, width, detected,
@@ -217,7 +216,7 @@ internal sealed partial class GridCanvasController
     {
         (double x0, double y0) = basis.Apply(ax, ay);
         (double x1, double y1) = basis.Apply(bx, by);
-        Vector2 size = _host.Size;
+        Vector2 size = Size;
         // The clip box reaches a full surface size past every edge. Clipping changes nothing
         // visible but keeps coordinates small before the float conversion below.
         float margin = Mathf.Max(size.X, size.Y) + widthPx;
@@ -248,7 +247,7 @@ internal sealed partial class GridCanvasController
     private Rect2 CellRect(double gx, double gy, PartDef def, int rotation,
         long? wCells = null, long? hCells = null)
     {
-        Vector2 size = _host.Size;
+        Vector2 size = Size;
         float px = BasePxPerCell * _zoom;
         float hx = size.X * 0.5f, hy = size.Y * 0.5f;
         long w = wCells ?? BuilderController.WidthCells(def);
@@ -269,7 +268,7 @@ internal sealed partial class GridCanvasController
     /// </summary>
     private (double X, double Y) CellRectCentre(double gx, double gy, int rotation, long wCells, long hCells)
     {
-        Vector2 size = _host.Size;
+        Vector2 size = Size;
         double pxCell = BasePxPerCell * _zoom;
         long swapW, swapH;
         if ((rotation & 1) != 0) { swapW = hCells; swapH = wCells; }
@@ -405,7 +404,7 @@ internal sealed partial class GridCanvasController
     /// <summary>A decal drawn over the grid, in screen pixels.</summary>
     private Rect2 DecalRect(long gx, long gy, long w, long h)
     {
-        Vector2 size = _host.Size;
+        Vector2 size = Size;
         float px = BasePxPerCell * _zoom;
         float hx = size.X * 0.5f, hy = size.Y * 0.5f;
         double x = hx + (gx - _panCells.X) * px;
@@ -430,7 +429,7 @@ internal sealed partial class GridCanvasController
 
     private Vector2 CellPointToScreen(double cellX, double cellY)
     {
-        var size = _host.Size;
+        var size = Size;
         float px = BasePxPerCell * _zoom;
         return new Vector2((float)(size.X * 0.5 + (cellX - _panCells.X) * px),
                            (float)(size.Y * 0.5 - (cellY - _panCells.Y) * px));
@@ -440,7 +439,7 @@ internal sealed partial class GridCanvasController
     /// transform), for placement of free-size decals.</summary>
     private Vec2D ScreenToCellD(Vector2 pos)
     {
-        var size = _host.Size;
+        var size = Size;
         double px = BasePxPerCell * _zoom;
         // Inverse of CellPointToScreen. The y axis is flipped because grid y grows upward.
         return new Vec2D((pos.X - size.X * 0.5) / px + _panCells.X,

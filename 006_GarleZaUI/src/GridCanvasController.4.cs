@@ -48,8 +48,8 @@ internal sealed partial class GridCanvasController
             // Screen Y grows downward, so world Y is subtracted. The pan centre lands mid-control,
             // and one cell spans BasePxPerCell × zoom pixels. At 2× zoom, a point one cell right
             // of the pan sits 2·BasePxPerCell pixels right of centre.
-            var p = new Vec2D(_host.Size.X * 0.5 + (world.X / CellMetresD - _panCells.X) * px,
-                _host.Size.Y * 0.5 - (world.Y / CellMetresD - _panCells.Y) * px);
+            var p = new Vec2D(Size.X * 0.5 + (world.X / CellMetresD - _panCells.X) * px,
+                Size.Y * 0.5 - (world.Y / CellMetresD - _panCells.Y) * px);
             // The section-preview transform moves only the selected instances, so their box has to
             // follow it. It is applied here as a 2D affine: X and Y columns plus origin.
             if (SectionPreviewLive && Builder.IsSelectedInstance(part.InstanceId))

@@ -36,9 +36,9 @@ namespace GarleZa.UI
 				// A warped decal shows/grabs its own quad rather than the kept rectangle's box.
 				if (d.Warped)
 					return TransformRectGizmo.HitTestQuad(DecalWarpedGizmoCorners(d, basis), screenPos, HandleGrabPx(touch),
-						allowRotate: true, rotationOffsetPx: DecalRotationOffsetPx);
-				return TransformRectGizmo.HitTest(localRect, basis, screenPos, HandleGrabPx(touch), allowRotate: true,
-					rotationOffsetPx: DecalRotationOffsetPx, allowStretch: true);
+						showRotationHandle: true, rotationOffsetPx: DecalRotationOffsetPx);
+				return TransformRectGizmo.HitTest(localRect, basis, screenPos, HandleGrabPx(touch), showRotationHandle: true,
+					rotationOffsetPx: DecalRotationOffsetPx, allowEdges: true);
 			}
 
 			// The decal's corners in screen order [NW, NE, SE, SW] WITHOUT the mirror remap, so the
@@ -336,7 +336,7 @@ namespace GarleZa.UI
 				return mc < 0 ? RectGizmoHandle.None : CornerHandle(mc);
 			}
 		}
-		return TransformRectGizmo.HitTest(localRect, basis, screenPos, HandleGrabPx(touch), allowRotate: false, rotationOffsetPx: 0f, allowStretch: true);
+		return TransformRectGizmo.HitTest(localRect, basis, screenPos, HandleGrabPx(touch), showRotationHandle: false, rotationOffsetPx: 0f, allowEdges: true);
 		}
 
 		/// <summary>Hit test for the multi-part scale gizmo: the 8 handles around the bounds of the
@@ -347,14 +347,14 @@ namespace GarleZa.UI
 			if (!Builder.GroupScaleHandlesActive || !TryTurnGizmo(out var bounds, out _, out _))
 				return RectGizmoHandle.None;
 			return TransformRectGizmo.HitTest(bounds, Transform2D.Identity, screenPos, HandleGrabPx(touch),
-				allowRotate: false, rotationOffsetPx: SizeArrowDesktopDiameter, allowStretch: Builder.GroupStretchAvailable);
+				showRotationHandle: false, rotationOffsetPx: SizeArrowDesktopDiameter, allowEdges: Builder.GroupStretchAvailable);
 		}
 
 		private RectGizmoHandle HitTestDecalGroupScaleGizmo(Vector2 screenPos, bool touch = false)
 		{
 			if (!TryDecalGroupScaleGizmo(out var bounds)) return RectGizmoHandle.None;
 			return TransformRectGizmo.HitTest(bounds, Transform2D.Identity, screenPos, HandleGrabPx(touch),
-				allowRotate: false, rotationOffsetPx: SizeArrowDesktopDiameter, allowStretch: Builder.DecalGroupStretchAvailable);
+				showRotationHandle: false, rotationOffsetPx: SizeArrowDesktopDiameter, allowEdges: Builder.DecalGroupStretchAvailable);
 		}
 
 		private bool TryDecalGroupScaleGizmo(out Rect2 bounds)

@@ -25,9 +25,7 @@ internal sealed partial class GridCanvasController {
         // active. Otherwise the press is held as an empty press, so its release clears the
         // selection.
         if (Builder.StagingEditorOpen) {
-            GridPart hit = PickPartAtScreen(screenPos, touchFriendlyPartPick,
-                endCapOverPriority: false, allowEmbeddedFallback: false,
-                allowLockedFallback: Builder.StagingAssignActive);
+            GridPart hit = PickPartAtScreen(screenPos, touchFriendlyPartPick, staging: true);
             if (hit != null && Builder.StagingAssignActive) {
                 Builder.ToggleStagePart(hit.InstanceId);
                 _host.QueueRedraw();
@@ -92,7 +90,7 @@ internal sealed partial class GridCanvasController {
                 (double trueX, double trueY, double trueW, double trueH) =
                     BuilderFinePlacement.TrueRect(def, part);
                 _partFreeResizeStartCentreMetres = (trueX + trueW * 0.5, trueY + trueH * 0.5);
-                (int footW, int footH) = PartOrientation.EffectiveCells(def, part);
+                (long footW, long footH) = PartOrientation.EffectiveCells(def, part);
                 _partFreeResizeStartFootW = footW;
                 _partFreeResizeStartFootH = footH;
                 _partFreeResizeRotation = part.Rotation;
@@ -693,10 +691,7 @@ internal sealed partial class GridCanvasController {
 
         GridPart part = PickPartAtScreen(
             screenPos,
-            touchFriendlyPartPick: true,
-            endCapOverPriority: false,
-            allowEmbeddedFallback: false,
-            allowLockedFallback: false);
+            touch: true);
         GridPart infoPart = part == null ? null : Builder.FindPartForInfo(part.InstanceId);
         PartDef def = infoPart == null ? null : PartCatalog.Resolve(infoPart);
         if (def == null) {
@@ -834,7 +829,7 @@ internal sealed partial class GridCanvasController {
         Vector2 position = gesture.Position;
         if (!IsInside(position)) {
             // Falls back to the canvas centre.
-            return _host.Size * 0.5f;
+            return Size * 0.5f;
         }
         return position;
     }
@@ -844,7 +839,7 @@ internal sealed partial class GridCanvasController {
         // 0.6 is clamped into the allowed zoom range.
         _zoom = Mathf.Clamp(0.6f, MinZoom, MaxZoom);
         _panCells = new Vec2D(cellX, cellY);
-        Vector2 screen = new(_host.Size.X * 0.5f, _host.Size.Y * 0.5f);
+        Vector2 screen = new(Size.X * 0.5f, Size.Y * 0.5f);
         HandleLeftPress(screen);
         _touchActive = true;
         // Do not wait the real 400 ms in an automation frame.
@@ -857,8 +852,8 @@ internal sealed partial class GridCanvasController {
         _host.GetTree().CreateTimer(0.25, true, false, false).Timeout += () => {
             // PushInput expects viewport coordinates, so the canvas-local point goes through the
             // canvas transform.
-            Vector2 p = GetGlobalTransformWithCanvas() * (screen + dragDelta);
-            Viewport vp = GetViewport();
+            Vector2 p = _host.GetGlobalTransformWithCanvas() * (screen + dragDelta);
+            Viewport vp = _host.GetViewport();
             var motion = new InputEventMouseMotion {
                 Position = p,
                 GlobalPosition = p,

@@ -219,13 +219,13 @@ internal sealed partial class GridCanvasController {
         Builder.TickPaintPrefs();
         if (SnapshotMode) return;
         float ppx = BasePxPerCell * _zoom;
-        float cx = _host.Size.X * 0.5f, cy = _host.Size.Y * 0.5f;
+        float cx = Size.X * 0.5f, cy = Size.Y * 0.5f;
         var (ox, oy) = layer.Origin;
         // Cell y grows upward and screen y downward, hence the minus. For example, with a width of
         // 800, ppx 20, ox 5 and pan.X 3, x = 400 + 2·20 = 440.
         var origin = new GodotArrow((float)(cx + (ox - _panCells.X) * ppx), (float)(cy - (oy - _panCells.Y) * ppx));
         // This converts the layer's own pixels per cell to screen pixels.
-        layer.UpdateView(origin, ppx / layer.PixelsPerCell, new Godot.Rect2(GodotArrow.Zero, _host.Size),
+        layer.UpdateView(origin, ppx / layer.PixelsPerCell, new Godot.Rect2(GodotArrow.Zero, Size),
             drawing, (GodotColor)AppTheme.Accent);
     }
     /// <summary>A touch finger went down — starts a tap candidate unless one is armed inside
@@ -274,19 +274,19 @@ internal sealed partial class GridCanvasController {
         var layer = Builder.PaintLayerIfCreated;
         if (layer is null || SnapshotMode || !Builder.IsDecalDrawModeActive) return;
         float ppx = BasePxPerCell * _zoom;
-        float cx = _host.Size.X * 0.5f, cy = _host.Size.Y * 0.5f;
+        float cx = Size.X * 0.5f, cy = Size.Y * 0.5f;
         var symT = layer.Tools;
-        if (symT.Prefs.Symmetry != SymmetryMode.None) {
+        if (symT.Prefs.Symmetry != SymmetryMode.Off) {
             var axisLine = AppTheme.WithA(AppTheme.Accent, 0.55f);
-            if (symT.Prefs.Symmetry is SymmetryMode.Mirror or SymmetryMode.RadialAndMirror) {
+            if (symT.Prefs.Symmetry is SymmetryMode.Vertical or SymmetryMode.Quad) {
                 // The mirror axis is a vertical line at the layer origin plus the axis offset, in
                 // screen space.
                 float ax = (float)(cx + (layer.Origin.X - _panCells.X + layer.SymmetryAxisX) * ppx);
-                target.DrawDashedLine(new GodotArrow(ax, 0f), new GodotArrow(ax, _host.Size.Y), (GodotColor)axisLine, 1f, AppTheme.S(8));
+                target.DrawDashedLine(new GodotArrow(ax, 0f), new GodotArrow(ax, Size.Y), (GodotColor)axisLine, 1f, AppTheme.S(8));
             }
-            if (symT.Prefs.Symmetry is SymmetryMode.Radial or SymmetryMode.RadialAndMirror) {
+            if (symT.Prefs.Symmetry is SymmetryMode.Horizontal or SymmetryMode.Quad) {
                 float ay = (float)(cy - (layer.Origin.Y - _panCells.Y + layer.SymmetryAxisY) * ppx);
-                target.DrawDashedLine(new GodotArrow(0f, ay), new GodotArrow(_host.Size.X, ay), (GodotColor)axisLine, 1f, AppTheme.S(8));
+                target.DrawDashedLine(new GodotArrow(0f, ay), new GodotArrow(Size.X, ay), (GodotColor)axisLine, 1f, AppTheme.S(8));
             }
         }
         if (_hoverPos is GodotArrow h && IsInside(h)) {
@@ -335,7 +335,7 @@ internal sealed partial class GridCanvasController {
             var seed = new GridPart(PartVariants.Template(def)) { InstanceId = "__eva_palette_seed", Rotation = primary.Rotation, Mirrored = primary.Mirrored };
             // The mirrored flag comes from the real column. If column 0 gives no mirror placement,
             // the seed moves to column 1 so the trial set still holds a mirror copy.
-            if (mirrored && !Builder.TryGetMirrorPlacement(def, 0, out _, primary.Rotation)) seed = seed with { GridX = 1 };
+            if (mirrored && !Builder.TryGetMirrorPlacement(def, 0, out _, primary.Rotation)) seed = new GridPart(seed) { GridX = 1 };
             if (fine) seed = Builder.FineMode ? BuilderFinePlacement.PlaceAt(seed, def, seed.GridX * CellMetresD, 0)
                 : BuilderPreciseEdit.Canonical(seed, def);
             int counter = 0;
@@ -363,12 +363,12 @@ internal sealed partial class GridCanvasController {
         double step = fine ? Builder.PrecisionStepMetres : CellMetresD;
         var max = fine && Builder.FineMode ? -_paletteReachOrigin : Vec2D.Zero;
         Vec2D clamped = default;
-        if (!_paletteReachConstraint.TryClampPlacement(delta, local, radius, ref clamped, step, max)) return false;
+        if (!_paletteReachConstraint.TryClampPlacement(delta, local, radius, out clamped, step, max)) return false;
         // An unclamped placement is left exactly as given, with no re-snap.
         if (clamped.Equals(delta)) return true;
         var correction = clamped - delta;
         primary = fine ? BuilderFinePlacement.Translate(primary, def, correction.X, correction.Y)
-            : primary with { GridX = primary.GridX + (long)Math.Round(correction.X / CellMetresD), GridY = primary.GridY + (long)Math.Round(correction.Y / CellMetresD) };
+            : new GridPart(primary) { GridX = primary.GridX + (long)Math.Round(correction.X / CellMetresD), GridY = primary.GridY + (long)Math.Round(correction.Y / CellMetresD) };
         return true;
     }
 
@@ -401,7 +401,7 @@ internal sealed partial class GridCanvasController {
             if (headOnLeftOrBottom) right = left + extendCells;
             else left = right - extendCells;
         }
-        var sz = _host.Size;
+        var sz = Size;
         float ppx = BasePxPerCell * _zoom;
         float x0 = (float)(sz.X * 0.5f + (left - _panCells.X) * ppx), x1 = (float)(sz.X * 0.5f + (right - _panCells.X) * ppx);
         // Screen y is flipped, so the top edge maps to the smaller y.

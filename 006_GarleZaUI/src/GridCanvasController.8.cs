@@ -39,8 +39,8 @@ internal sealed partial class GridCanvasController
         // Pan is the bounds centre in cells, offset by how far the free rect's centre sits from
         // the canvas centre. The Y term has the opposite sign, so cell Y runs against screen Y.
         _panCells = new Vec2D(
-            ((double)minX + maxX) * 0.5 - (center.X - _host.Size.X / 2f) / px,
-            ((double)minY + maxY) * 0.5 + (center.Y - _host.Size.Y / 2f) / px);
+            ((double)minX + maxX) * 0.5 - (center.X - Size.X / 2f) / px,
+            ((double)minY + maxY) * 0.5 + (center.Y - Size.Y / 2f) / px);
         _host.QueueRedraw();
     }
 
@@ -429,7 +429,7 @@ internal sealed partial class GridCanvasController
     private bool IsInside(Vector2 local)
     {
         // The edges count as inside.
-        return local.X >= 0f && local.Y >= 0f && local.X <= _host.Size.X && local.Y <= _host.Size.Y;
+        return local.X >= 0f && local.Y >= 0f && local.X <= Size.X && local.Y <= Size.Y;
     }
 
     /// <summary>

@@ -615,7 +615,7 @@ internal sealed partial class GridCanvasController
         // coordinates.
         bool embedded = _host.GetGlobalTransform().Rotation != 0f;
         Vector2 winPoint = embedded ? ToGlobal(pointer.Value) : pointer.Value;
-        Vector2 winSize = embedded ? _host.GetViewportRect().Size : _host.Size;
+        Vector2 winSize = embedded ? _host.GetViewportRect().Size : Size;
         // Without desktop auto-pan, a pointer off the canvas never pans.
         if (!_desktopPartDragAutoPan)
         {

@@ -75,7 +75,7 @@ internal sealed partial class GridCanvasController
             double py = cy + _fineGrabOffsetMetres.Y;
             // The not-yet-moving parts stay still while a selection slides, so they are what
             // the dragged ones snap to; like every other magnet this runs once per drag.
-            _fineMagnetTargets ??= Builder.MagnetTargets(Builder.MovePreviewParts().selected);
+            _fineMagnetTargets ??= Builder.MagnetTargets(Builder.MovePreviewParts().Ghosted);
             (double x, double y) = BuilderFinePlacement.Solve(px, py, pw, ph, Builder.PrecisionStepMetres, _fineMagnetTargets, BuilderController.MagnetThresholdMetres(PxPerMetre));
             // The drag delta the history and the move command share is free-hand in metres,
             // so it settles the same way: on the micrometre grid, within float noise of where
@@ -84,7 +84,7 @@ internal sealed partial class GridCanvasController
             Vec2D delta = new(x - lx, y - ly);
             Vec2D unmoved = PartDragDeltaMetres;
             // A drag the constraint refuses leaves the last preview in place.
-            if (!Builder.ConstrainEmbeddedDrag(ref delta, unmoved, mirrorMode: false, Builder.PrecisionStepMetres, new Vec2D(-lx, -ly))) return;
+            if (!Builder.ConstrainEmbeddedDrag(ref delta, unmoved, section: false, Builder.PrecisionStepMetres, new Vec2D(-lx, -ly))) return;
             ApplyPartDragPreviewDelta(delta, true, 0, 0);
         }
 
@@ -135,7 +135,7 @@ internal sealed partial class GridCanvasController
             var key = (Builder.Blueprint, ActiveFrame, PartCatalog.Generation, Builder.MirrorMode, Builder.MirrorPlacementAxisX);
             if (_ghostTargets == null || _ghostTargetsKey != key)
             {
-                _ghostTargets = Builder.MagnetTargets();
+                _ghostTargets = Builder.MagnetTargets(null);
                 _ghostTargetsKey = key;
             }
             return _ghostTargets;
@@ -179,7 +179,7 @@ internal sealed partial class GridCanvasController
             var (wx, wy, ww, wh) = PartPlacement.RectMetres(def, ghost);
             // A part that cannot be built stays on the pointer too, so the player sees what
             // they will get and where.
-            bool blocked = !PalettePartInReach() || Builder.CollidesWithExistingMetres(wx, wy, ww, wh, ignore: null, def: def, candidate: ghost);
+            bool blocked = !PalettePartInReach() || Builder.CollidesWithExistingMetres(wx, wy, ww, wh, ignoreInstance: null, candidateDef: def, candidate: ghost);
             var fill = PaletteTile.FillColourFor(def.Category);
             fill.A = fillAlpha;
             // Blocked replaces the category colour but keeps the requested alpha.
@@ -187,7 +187,7 @@ internal sealed partial class GridCanvasController
 
             DrawPart(anchorX, anchorY, def, ghost.Rotation, fill, null, ghost.Mirrored, null, 0, 0, null, null,
                 freeWidth, freeHeight, 0, null, null, null, null, false, null, null, null, false, 0, false, blocked, false, 0);
-            DrawConnectionEdges(anchorX, anchorY, def, ghost.Rotation, ghost.Mirrored, ConnectionEdgePixels, freeWidth: freeWidth, freeHeight: freeHeight);
+            DrawConnectionEdges(anchorX, anchorY, def, ghost.Rotation, ghost.Mirrored, ConnectionEdgePixels, freeWidthMetres: freeWidth, freeHeightMetres: freeHeight);
         }
 
 
@@ -208,7 +208,7 @@ internal sealed partial class GridCanvasController
              if (!bp.HasFrames || frameId == active) return Transform2D.Identity;
              // Every cached transform is in screen space, so any change of blueprint, pan, zoom,
              // canvas size or active frame drops the whole cache.
-             var key = (bp, _panCells, _zoom, _host.Size, active);
+             var key = (bp, _panCells, _zoom, Size, active);
              if (!key.Equals(_frameXfKey))
              {
                 _frameXfCache.Clear();
@@ -231,7 +231,7 @@ internal sealed partial class GridCanvasController
 
 
         /// <summary>A live separation gesture draws its frame already carried by the pending move, so the part slides with the finger; the blueprint itself only changes on release.</summary>
-        private bool SectionPreviewLive => _sectionGesture is SectionGesture.Separate or SectionGesture.Turn && _sectionMoved;
+        private bool SectionPreviewLive => _sectionGesture is SectionGesture.Move or SectionGesture.Turn && _sectionMoved;
 
 
         /// <summary>Where a part's own frame draws on the body plane: active-frame-local to a part swinging at a pivot. During a live separation gesture the selected frame's share of the pending move rides in too, so the parts slide with the finger instead of waiting for release. Identity on the building plane.</summary>
@@ -278,7 +278,7 @@ internal sealed partial class GridCanvasController
             }
             return new Godot.Rect2(FromGlobal(global.GetCenter()) - size * 0.5f, size);
         }
-        private Rect2 VisibleCanvasRect() => _host.GetGlobalTransform().Rotation == 0f ? new Rect2(Vector2.Zero, _host.Size) : FromGlobal(_host.GetViewportRect());
+        private Rect2 VisibleCanvasRect() => _host.GetGlobalTransform().Rotation == 0f ? new Rect2(Vector2.Zero, Size) : FromGlobal(_host.GetViewportRect());
 
         /// <summary>Keeps active touches attached while the canvas's parent rotates it underneath the fingers.</summary>
         private void RebaseTouchPoints(bool toGlobal)

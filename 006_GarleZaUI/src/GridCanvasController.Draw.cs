@@ -56,13 +56,7 @@ internal sealed partial class GridCanvasController
         _selectionOverlayCom = GridBlueprintPhysics.SelectionCentreOfMass(bp, selected);
         // An empty selection yields no part-only blueprint, so the aero centre is null.
         var partOnly = selected.Length == 0 ? null : bp.With(
-            parts:      selected,
-            bonds:      null,
-            decals:     null,
-            stages:     null,
-            references:     null,
-            keepEngineSections: false,
-            defaultScale: null);
+            parts:      selected);
         _selectionOverlayAeroCentre = partOnly == null
             ? null
             : GarleZa.Core.Sim.BlueprintAeroCentre.CentreOfPressure(partOnly);
@@ -186,7 +180,7 @@ internal sealed partial class GridCanvasController
             mirrorRect.Position += new Vector2(-ghostShift.X, ghostShift.Y);
             DecalDraw.DrawPreview((CanvasItem)_host, asset, mirrorRect, asset.DefaultWidthCells, asset.DefaultHeightCells,
                 (4 - asset.DefaultRotation) % 4, OverlapPartAlpha,
-                asset.PlacementTintArgb(Builder.ShapeTintArgb), shapeMirrored: true);
+                asset.PlacementTintArgb(Builder.ShapeTintArgb), mirrorX: true);
             _drawTarget.DrawRect(mirrorRect, AppTheme.WithA(GizmoAccent, 0.5f), false, SizeArrowHaloWidth);
         }
     }
@@ -245,8 +239,7 @@ internal sealed partial class GridCanvasController
                 Vector2.Zero, rotation, freeAngleDeg, mirrored, qPxPerCell));
             // The basis is built about zero, and the centre is then set from the cell-rect centre
             // rather than from the float rect.
-            hugeBasis.OriginX = cxCells;
-            hugeBasis.OriginY = cyCells;
+            hugeBasis = hugeBasis with { OriginX = cxCells, OriginY = cyCells };
             if (_framed) hugeBasis = hugeBasis.Then(_frameXf);
             hugeView = new HugePartView(hugeBasis, _paintRect);
             _recordCulled = true;
@@ -265,8 +258,8 @@ internal sealed partial class GridCanvasController
             (canvas ?? _drawTarget) is GridCanvas.GridPartsLayer);
         // Pixels count as baked when they were baked, or when an attempt was made while the raster
         // follows zoom in the 40 to 1200 range.
-        if (result == PaintBodyResult.BakedPixels
-            || (result == PaintBodyResult.AttemptedPixels
+        if (result == PaintBodyResult.Impostor
+            || (result == PaintBodyResult.Raster
                 && PartsLayerView.RasterFollowsZoom(qPxPerCell, 40d, 1200d)))
         {
             _recordBakesPixels = true;
@@ -306,7 +299,7 @@ internal sealed partial class GridCanvasController
         int onlyIndex = -1)
     {
         float pxPerCell = BasePxPerCell * _zoom;
-        var centre = _host.Size;
+        var centre = Size;
         float cx = centre.X * 0.5f, cy = centre.Y * 0.5f;
         // Cell → canvas: zoom, Y flipped, panned about the centre.
         var basis = new Transform2D(

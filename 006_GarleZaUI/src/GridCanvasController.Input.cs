@@ -88,7 +88,7 @@ internal sealed partial class GridCanvasController
             {
                 // When the pressed part cannot be selected, the press is dropped and no drag
                 // starts.
-                if (!Builder.CanSelectEmbeddedPart(_pendingPartPressId, selectStaged: true))
+                if (!Builder.CanSelectEmbeddedPart(_pendingPartPressId))
                 {
                     _pendingPartPressId = null;
                     ClearPartDragPreview();
@@ -158,7 +158,7 @@ internal sealed partial class GridCanvasController
                 if (promoteMode is null && AppTheme.IsMobile
                     && heldForMarquee >= LassoHoldMs)
                 {
-                    promoteMode = BuilderLassoMode.New;
+                    promoteMode = BuilderLassoMode.Replace;
                 }
 
                 if (promoteMode is { } mode)
@@ -226,7 +226,7 @@ internal sealed partial class GridCanvasController
                     gridHandle,
                     local.X,
                     local.Y,
-                    floorMetres: floor)
+                    minExtent: floor)
                 : GridRectResize.ApplyFreeIndependent(
                     startLocal.Position.X,
                     startLocal.Position.Y,
@@ -235,19 +235,19 @@ internal sealed partial class GridCanvasController
                     gridHandle,
                     local.X,
                     local.Y,
-                    floorMetres: floor);
+                    minExtent: floor);
             // A quarter of a screen pixel, expressed in metres, is the smallest gesture size.
             var gestureFloor = 0.25 / PxPerMetre;
             double gestureW, gestureH;
             if (!locked)
             {
-                gestureW = Builder.GestureSizeMetres(applied.W, _partFreeResizeStartW, gestureFloor);
-                gestureH = Builder.GestureSizeMetres(applied.H, _partFreeResizeStartH, gestureFloor);
+                gestureW = Builder.GestureSizeMetres(applied.w, _partFreeResizeStartW, gestureFloor);
+                gestureH = Builder.GestureSizeMetres(applied.h, _partFreeResizeStartH, gestureFloor);
             }
             else
             {
                 (gestureW, gestureH) = BuilderFinePlacement.LockedGestureSize(
-                    applied.W, applied.H, _partFreeResizeStartW, _partFreeResizeStartH,
+                    applied.w, applied.h, _partFreeResizeStartW, _partFreeResizeStartH,
                     gestureFloor, floor);
             }
             // Rebuilds the part-local left edge from the edge that stays fixed. A left handle
@@ -273,8 +273,8 @@ internal sealed partial class GridCanvasController
             // space.
             var finalFootW = _partFreeResizeRotation % 2 == 0 ? _partFreeResizeStartFootW : _partFreeResizeStartFootH;
             var finalFootH = _partFreeResizeRotation % 2 == 0 ? _partFreeResizeStartFootH : _partFreeResizeStartFootW;
-            var cellSnapX = BuilderController.FootprintCells(sizeMetres: gestureW);
-            var cellSnapY = BuilderController.FootprintCells(sizeMetres: gestureH);
+            var cellSnapX = BuilderController.FootprintCells(null, gestureW, 1);
+            var cellSnapY = BuilderController.FootprintCells(null, gestureH, 1);
             var footLx = _partFreeResizeRotation % 2 == 0 ? cellSnapX : cellSnapY;
             var footLy = _partFreeResizeRotation % 2 == 0 ? cellSnapY : cellSnapX;
             // Grid Y is taken to grow upward while screen Y grows downward, so the pixel delta is
@@ -327,8 +327,8 @@ internal sealed partial class GridCanvasController
             Builder.ScaleGroupLive(
                 _groupScaleHx,
                 _groupScaleHy,
-                pointerM.X - _groupScalePressMetres.X,
-                pointerM.Y - _groupScalePressMetres.Y,
+                pointerM.x - _groupScalePressMetres.X,
+                pointerM.y - _groupScalePressMetres.Y,
                 0.25 / PxPerMetre);
         }
 
@@ -572,24 +572,24 @@ internal sealed partial class GridCanvasController
                         _decalResizeGridCentreStart.Y - centreDelta.Y / px,
                         newW,
                         newH,
-                        quantise: !locked);
+                        snapExtents: !locked);
                 }
             }
             else if (Builder.DecalCellSnap && !locked)
             {
                 // Cell-snap decals keep the integer-only resize the move drag uses.
                 var applied = GridRectResize.Apply(
-                    _decalResizeStart.MinX,
-                    _decalResizeStart.MinY,
-                    _decalResizeStart.MaxX,
-                    _decalResizeStart.MaxY,
+                    _decalResizeStart.X,
+                    _decalResizeStart.Y,
+                    _decalResizeStart.W,
+                    _decalResizeStart.H,
                     CellHandleFor(_decalResizeHandle),
                     box.X,
                     box.Y);
-                bool bounds = applied.MinX != _decalResizeStart.MinX
-                    || applied.MinY != _decalResizeStart.MinY
-                    || applied.MaxX != _decalResizeStart.MaxX
-                    || applied.MaxY != _decalResizeStart.MaxY;
+                bool bounds = applied.x != _decalResizeStart.X
+                    || applied.y != _decalResizeStart.Y
+                    || applied.w != _decalResizeStart.W
+                    || applied.h != _decalResizeStart.H;
                 if (!_moveUndoPushed && bounds)
                 {
                     Builder.PushUndoForMove();
@@ -598,7 +598,7 @@ internal sealed partial class GridCanvasController
 
                 if (_moveUndoPushed)
                 {
-                    Builder.ResizeSelectedDecal(applied.MinX, applied.MinY, applied.MaxX, applied.MaxY);
+                    Builder.ResizeSelectedDecal(applied.x, applied.y, applied.w, applied.h);
                 }
             }
             else
@@ -840,14 +840,14 @@ internal sealed partial class GridCanvasController
     /// </summary>
     static GridRectHandle CellHandleFor(RectGizmoHandle h) => h switch
     {
-        RectGizmoHandle.TopLeft => GridRectHandle.BottomLeft,
-        RectGizmoHandle.TopRight => GridRectHandle.BottomRight,
-        RectGizmoHandle.BottomLeft => GridRectHandle.TopLeft,
-        RectGizmoHandle.BottomRight => GridRectHandle.TopRight,
-        RectGizmoHandle.Left => GridRectHandle.Left,
-        RectGizmoHandle.Right => GridRectHandle.Right,
-        RectGizmoHandle.Top => GridRectHandle.Bottom,
-        RectGizmoHandle.Bottom => GridRectHandle.Top,
+        RectGizmoHandle.TopLeft => GridRectHandle.CornerMinXMaxY,
+        RectGizmoHandle.TopRight => GridRectHandle.CornerMaxXMaxY,
+        RectGizmoHandle.BottomLeft => GridRectHandle.CornerMinXMinY,
+        RectGizmoHandle.BottomRight => GridRectHandle.CornerMaxXMinY,
+        RectGizmoHandle.Left => GridRectHandle.EdgeMinX,
+        RectGizmoHandle.Right => GridRectHandle.EdgeMaxX,
+        RectGizmoHandle.Top => GridRectHandle.EdgeMaxY,
+        RectGizmoHandle.Bottom => GridRectHandle.EdgeMinY,
         _ => GridRectHandle.None,
     };
 
@@ -857,14 +857,14 @@ internal sealed partial class GridCanvasController
     /// </summary>
     static GridRectHandle LocalHandleFor(RectGizmoHandle h) => h switch
     {
-        RectGizmoHandle.TopLeft => GridRectHandle.TopLeft,
-        RectGizmoHandle.TopRight => GridRectHandle.TopRight,
-        RectGizmoHandle.BottomLeft => GridRectHandle.BottomLeft,
-        RectGizmoHandle.BottomRight => GridRectHandle.BottomRight,
-        RectGizmoHandle.Left => GridRectHandle.Left,
-        RectGizmoHandle.Right => GridRectHandle.Right,
-        RectGizmoHandle.Top => GridRectHandle.Top,
-        RectGizmoHandle.Bottom => GridRectHandle.Bottom,
+        RectGizmoHandle.TopLeft => GridRectHandle.CornerMinXMinY,
+        RectGizmoHandle.TopRight => GridRectHandle.CornerMaxXMinY,
+        RectGizmoHandle.BottomLeft => GridRectHandle.CornerMinXMaxY,
+        RectGizmoHandle.BottomRight => GridRectHandle.CornerMaxXMaxY,
+        RectGizmoHandle.Left => GridRectHandle.EdgeMinX,
+        RectGizmoHandle.Right => GridRectHandle.EdgeMaxX,
+        RectGizmoHandle.Top => GridRectHandle.EdgeMinY,
+        RectGizmoHandle.Bottom => GridRectHandle.EdgeMaxY,
         _ => GridRectHandle.None,
     };
 }

@@ -356,7 +356,7 @@ internal sealed partial class GridCanvasController
         // For example, gx = 3 with a footprint width of 2 puts the centre at cell 4.
         double sx = gx + fw * 0.5;
         double sy = gy + fh * 0.5;
-        var s = _host.Size; float unit = BasePxPerCell * _zoom;
+        var s = Size; float unit = BasePxPerCell * _zoom;
         // Cell Y grows upwards and screen Y downwards. The view centre sits at `_panCells`.
         var hingePos = new Vector2((float)(s.X * 0.5 + (sx - _panCells.X) * unit),
             (float)(s.Y * 0.5 - (sy - _panCells.Y) * unit));

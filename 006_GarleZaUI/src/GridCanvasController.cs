@@ -119,7 +119,7 @@ namespace GarleZa.UI
         private ulong _multiTapStartMs;
         private Vector2 _multiTapFocal;
         private double _multiTapDistance;
-        private (GridBlueprint bp, PartDef? part, string? decalAssetId, int rotation, bool mirrored, bool touchAssist, bool snapped, (double ix, int iy, bool up) origin)? _paletteReachKey;
+        private (GridBlueprint bp, PartDef def, string frame, int generation, bool fine, bool fineMode, bool mirrored, double axisX, int rotation, bool flipped)? _paletteReachKey;
         private EvaDragReachConstraint? _paletteReachConstraint;
         private Vec2D _paletteReachOrigin;
         private bool _paletteResolvedFine;
@@ -228,7 +228,7 @@ namespace GarleZa.UI
         private Decal? _distortStartDecal;
         private Vector2 _distortStartCornerLocal;
         private RectGizmoHandle _decalResizeHandle;
-        private (long W, long H, long X, long Y) _decalResizeStart;
+        private (long X, long Y, long W, long H) _decalResizeStart;
         private (double W, double H, double X, double Y) _decalResizeStartF;
         private bool _decalResizeOriented;
         private Rect2 _decalResizeLocalRectStart;
@@ -253,7 +253,7 @@ namespace GarleZa.UI
         private Transform2D _partDistortBasisStart;
         private Vector2 _partDistortStartLocal;
         private Vector2 _partDistortStartCornerLocal;
-        private RectGizmoHandle? _partFreeResizeHandle;
+        private RectGizmoHandle _partFreeResizeHandle;
         private double _partFreeResizeStartW;
         private double _partFreeResizeStartH;
         private long _partFreeResizeStartGridX;
@@ -310,7 +310,7 @@ namespace GarleZa.UI
         private int _artworkGeneration;
         private GridCanvas.EngineFlashSprite _stagingGlow = null!;
         private double _stagingGlowPulse;
-        private PartsLayerView? _stagingGlowView;
+        private PartsLayerView _stagingGlowView;
         private bool _stagingGlowRecorded;
         private bool _stagingGlowDirty;
         private GridBlueprint? _stagingGlowBlueprint;
@@ -584,9 +584,9 @@ namespace GarleZa.UI
         private static bool IsOneSided(CargoBays.Cohort cohort)
         {
             var shape = cohort.Shape;
-            // Only these two shapes open on one side; every other shape folds both halves.
-            return shape is CargoBays.BayShape.TwoParts1Side
-                or CargoBays.BayShape.TwoPartsDoorResticted;
+            // Only the one-door shapes open on one side; every other shape folds both halves.
+            return shape is CargoBays.BayShape.LeftDoor
+                or CargoBays.BayShape.RightDoor;
         }
 
         // One open-bay render state, reset with this part's material and the given taper; an inside

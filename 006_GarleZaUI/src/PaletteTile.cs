@@ -101,10 +101,10 @@ public partial class PaletteTile : PalettePointerTile
         {
             // RotorRect can widen the bounds by at most half a footprint on each side. A Left of
             // −0.8 is clamped to −0.5.
-            minX = Math.Max(Math.Min(minX, art.RotorRect.Left), -0.5);
-            maxX = Math.Min(Math.Max(maxX, art.RotorRect.Left + art.RotorRect.Width), 1.5);
-            minY = Math.Max(Math.Min(minY, art.RotorRect.Top), -0.5);
-            maxY = Math.Min(Math.Max(maxY, art.RotorRect.Top + art.RotorRect.Height), 1.5);
+            minX = Math.Max(Math.Min(minX, art.RotorRect.X), -0.5);
+            maxX = Math.Min(Math.Max(maxX, art.RotorRect.X + art.RotorRect.W), 1.5);
+            minY = Math.Max(Math.Min(minY, art.RotorRect.Y), -0.5);
+            maxY = Math.Min(Math.Max(maxY, art.RotorRect.Y + art.RotorRect.H), 1.5);
         }
 
         // Deployable pieces are def-centred metres; normalize them into the same frame.
@@ -542,13 +542,13 @@ public partial class PaletteTile : PalettePointerTile
     public static Godot.Color FillColourFor(PartCategory cat) => cat switch
     {
         PartCategory.Command => CatCommand,
-        PartCategory.FuelTank => CatFuel,
+        PartCategory.Fuel => CatFuel,
         PartCategory.Propulsion => CatPropulsion,
-        PartCategory.Decoupler => CatSeparator,
-        PartCategory.Sensor => CatGeneric,
-        PartCategory.Control => CatRcs,
+        PartCategory.Separator => CatSeparator,
+        PartCategory.Generic => CatGeneric,
+        PartCategory.Rcs => CatRcs,
         PartCategory.SolarPanel => CatSolarPanel,
-        PartCategory.DockingPort => CatDocking,
+        PartCategory.Docking => CatDocking,
         PartCategory.Grabber => CatGrabber,
         PartCategory.Joint => CatJoint,
         PartCategory.Recovery => CatRecovery,
@@ -559,7 +559,7 @@ public partial class PaletteTile : PalettePointerTile
         PartCategory.Rope => CatRope,
         PartCategory.Fin => CatFin,
         PartCategory.Aero => CatAero,
-        PartCategory.AtmosphereHarvester => CatDrill,
+        PartCategory.Drill => CatDrill,
         PartCategory.Sail => CatSail,
         _ => CatFallback,
     };

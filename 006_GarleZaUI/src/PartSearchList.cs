@@ -99,7 +99,8 @@ internal sealed partial class PartSearchList : Container {
   }
 
   public void ShowViewport(float offset, float height) {
-    var visible = _layout.Visible(offset, height, _rowHeight + _rowGap);
+    var (firstLine, lineCount) = _layout.Visible(offset, height, _rowHeight + _rowGap);
+    var visible = (From: firstLine, To: firstLine + lineCount);
     // An unchanged visible range returns here, so bindings, header visibility and positions stay
     // as they were. SetBlocks resets the range to force a full pass.
     if (visible == _range) {

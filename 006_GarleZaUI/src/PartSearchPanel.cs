@@ -100,7 +100,7 @@ internal sealed partial class PartSearchPanel : VBoxContainer
             width,
             decorative,
             preferredListFraction: desktopListFraction,
-            placement: UiModal.Placement.TopThird);
+            placement: UiModal.Placement.TopCenter);
         // The panel scrolls its own list, so the modal's content scroll is turned off.
         modal.CloseOnBackdropTap = true;
         modal.DisableContentScroll();
@@ -207,7 +207,7 @@ internal sealed partial class PartSearchPanel : VBoxContainer
         {
             UiAudio.Instance?.PlayClack();
             _modal.Close();
-        }, destructive: false, flat: false, cancelDefault: false);
+        }, destructive: false);
         // The close key cannot take focus, so clicking it leaves focus on the search field.
         _closeKey.FocusMode = FocusModeEnum.None;
         row.AddChild(_closeKey);
@@ -281,10 +281,10 @@ internal sealed partial class PartSearchPanel : VBoxContainer
         _list = new PartSearchList(
             columns: _columns,
             rowHeight: AppTheme.TouchMin(new Vector2(0f, RowHeightNow)).Y,
-            gap: RowGap,
-            verticalInset: Mathf.RoundToInt(AppTheme.S(8f)),
+            rowGap: RowGap,
+            columnGap: RowGap,
             newRow: NewRow,
-            bindRow: BindRow,
+            bind: BindRow,
             newHeader: NewHeader);
         _body.AddChild(_list);
 
@@ -937,7 +937,7 @@ internal sealed partial class PartSearchPanel : VBoxContainer
                 break;
 
             // Enter picks on the first press only; its repeats are swallowed.
-            case Key.Enter or Key.Kpenter:
+            case Key.Enter or Key.KpEnter:
                 if (!key.Echo)
                 {
                     PickSelected();

@@ -39,6 +39,11 @@ internal static class SparesDialog
 		public required Func<PaletteTab, string> TabIcon;
 
 		public required Func<PartDef, bool> IsLocked;
+
+		/// <summary>
+		/// Surface gravity of the body the craft launches from, m/s².
+		/// </summary>
+		public required double SurfaceGravity;
 	}
 
 	const float Width = 460f;
@@ -68,12 +73,11 @@ internal static class SparesDialog
 			host,
 			Loc.F("{0} spares", source.CabinName),
 			Width,
-			cardPadding: true,
-			columnMaxHeightFraction: mobile ? PortraitSheetFraction : null,
-			sheetMaxHeightFraction: mobile ? LandscapeSheetFraction : null,
+			portraitContentHeightFraction: mobile ? PortraitSheetFraction : null,
+			landscapeContentHeightFraction: mobile ? LandscapeSheetFraction : null,
 			placement: mobile ? UiModal.Placement.Bottom : UiModal.Placement.Center);
 		modal.CloseOnBackdropTap = true;
-		modal.UseTightCardEdges();
+		modal.UseTightCardEdges(true);
 		modal.UseCompactHeaderSpacing();
 
 		// How much is on board against what fits. The dialog says why too.
@@ -97,8 +101,8 @@ internal static class SparesDialog
 		Button? addKey = null;
 		Button? doneKey = null;
 
-		addKey = modal.AddAction(Loc.T("ADD PART"), () => OpenSearch(), closes: false);
-		doneKey = modal.AddAction(Loc.T("DONE"), modal.Close, closes: false);
+		addKey = modal.AddAction(Loc.T("ADD PART"), () => OpenSearch());
+		doneKey = modal.AddAction(Loc.T("DONE"), modal.Close);
 
 		// Spares can hold other holders' entries. SetCabinSpares is only ever given this holder's
 		// list.
@@ -125,7 +129,7 @@ internal static class SparesDialog
 			if (mine.Count == 0)
 				list.AddChild(UiKit.BodyLabel(Loc.T("No spares yet. ADD PART packs one."), 12, AppTheme.TextSecondary));
 			foreach (PackedSpare spare in mine)
-				list.AddChild(Row(spare, Mine, source.SetCabinSpares, Refresh, Rebuild));
+				list.AddChild(Row(spare, Mine, source.SetCabinSpares, Refresh, Rebuild, source.SurfaceGravity));
 
 			Refresh();
 		}
@@ -163,23 +167,24 @@ internal static class SparesDialog
 				fitted < total
 					? Loc.F("{0} will not fit in this storage and stay behind.", total - fitted)
 					: "",
-				warning: true);
+				problem: true);
 		}
 
 		// Adds one spare of the picked part.
 		void OpenSearch()
 		{
-			PartSearchPanel.Options options = new PartSearchPanel.Options();
-			options.Index = source.Index;
-			options.TabLabel = source.TabLabel;
-			options.TabIcon = source.TabIcon;
+			PartSearchPanel.Options options = new PartSearchPanel.Options
+			{
+			Index = source.Index,
+			TabLabel = source.TabLabel,
+			TabIcon = source.TabIcon,
 
 			// A part that may not be packed is greyed in the search rather than
 			// refused after the pick.
-			options.IsLocked = def => source.IsLocked(def)
-				|| !PackedSpares.MayPack(PartVariants.NewPart(PartChoice.From(def), "spare", 0, 0), def);
+			IsLocked = def => source.IsLocked(def)
+				|| !PackedSpares.MayPack(PartVariants.NewPart(PartChoice.From(def), "spare", 0, 0), def),
 
-			options.OnPick = entry =>
+			OnPick = entry =>
 			{
 				PartChoice choice = PartChoice.From(entry.Def);
 				List<PackedSpare> picked = Mine();
@@ -201,6 +206,7 @@ internal static class SparesDialog
 
 				source.SetCabinSpares(picked);
 				Rebuild();
+			},
 			};
 
 			PartSearchPanel.Open(host, options);
@@ -210,7 +216,7 @@ internal static class SparesDialog
 		return modal;
 	}
 
-	static Control Row(PackedSpare spare, Func<List<PackedSpare>> mine, Action<IReadOnlyList<PackedSpare>> set, Action refresh, Action rebuild)
+	static Control Row(PackedSpare spare, Func<List<PackedSpare>> mine, Action<IReadOnlyList<PackedSpare>> set, Action refresh, Action rebuild, double surfaceGravity)
 	{
 		HBoxContainer row = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 		row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
@@ -229,7 +235,7 @@ internal static class SparesDialog
 			11,
 			AppTheme.TextSecondary));
 
-		if (def != null && PackedSpares.HeavyOnTheGround(part))
+		if (def != null && PackedSpares.HeavyOnTheGround(part, surfaceGravity))
 			text.AddChild(UiKit.BodyLabel(Loc.T("Carried in free fall or low gravity only"), 11, AppTheme.Warning));
 		row.AddChild(text);
 
@@ -290,13 +296,15 @@ internal static class SparesDialog
 	/// </summary>
 	static PackedSpare With(PackedSpare spare, int count)
 	{
-		PackedSpare copy = new PackedSpare();
-		copy.HolderPartId = spare.HolderPartId;
-		copy.CatalogId = spare.CatalogId;
-		copy.VariantId = spare.VariantId;
-		copy.WidthMetres = spare.WidthMetres;
-		copy.HeightMetres = spare.HeightMetres;
-		copy.Count = count;
+		PackedSpare copy = new PackedSpare
+		{
+			HolderPartId = spare.HolderPartId,
+			CatalogId = spare.CatalogId,
+			VariantId = spare.VariantId,
+			WidthMetres = spare.WidthMetres,
+			HeightMetres = spare.HeightMetres,
+			Count = count,
+		};
 		return copy;
 	}
 

@@ -612,7 +612,7 @@ public partial class ScriptStatusPanel : Control
             var unit = parameter.Type.Unit;
             modal.Content.AddChild(UiKit.SectionLabel(unit == ProgramUnit.Scalar
                 ? parameter.Label.ToUpperInvariant()
-                : Loc.F("{0}  ·  {1}", parameter.Label.ToUpperInvariant(), Loc.T(ProgramUnitDisplay.Label(unit))), hasIcon: false));
+                : Loc.F("{0}  ·  {1}", parameter.Label.ToUpperInvariant(), Loc.T(ProgramUnitDisplay.Label(unit)))));
             // Spin in the display unit; open ranges get a wide finite bound.
             var input = new SpinBox
             {

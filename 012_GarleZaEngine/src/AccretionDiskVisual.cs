@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Engine;
 

@@ -3,8 +3,8 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Foundation;
 using Godot;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 
 namespace GarleZa.Engine;
 

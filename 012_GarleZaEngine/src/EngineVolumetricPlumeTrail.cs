@@ -171,7 +171,7 @@ public sealed partial class EngineVolumetricPlumeTrail : Node2D
     // interpolation continues. Puffs therefore age with presented visual time.
     ulong TrailFrame()
     {
-        ulong raw = Engine.GetProcessFrames();
+        ulong raw = Godot.Engine.GetProcessFrames();
         if (raw != _rawFrame)
         {
             if (!IsInsideTree() || !GetTree().Paused)
@@ -350,7 +350,7 @@ public sealed partial class EngineVolumetricPlumeTrail : Node2D
         // Each frame adds at most 0.12 s, scaled by visual time.
         _updateAccumulator += Math.Min(delta, MaxUpdateSeconds) * VisualClock.TimeScale;
         // Recorded so BackdatedSupport knows whether this frame's delta is already counted.
-        _accumulatedFrame = Engine.GetProcessFrames();
+        _accumulatedFrame = Godot.Engine.GetProcessFrames();
 
         if (_updateAccumulator >= UpdateStepSeconds)
         {
@@ -950,7 +950,7 @@ public sealed partial class EngineVolumetricPlumeTrail : Node2D
         // Counts the time since the last fixed step, including this frame's delta if _Process has
         // not yet accumulated it. Capped at 0.12 s.
         double elapsed = _updateAccumulator;
-        if (_accumulatedFrame != Engine.GetProcessFrames())
+        if (_accumulatedFrame != Godot.Engine.GetProcessFrames())
             elapsed += Math.Min(GetProcessDeltaTime(), MaxUpdateSeconds) * VisualClock.TimeScale;
         // The point is moved back by velocity × elapsed, so the pending AdvancePuffs step carries
         // it forward to where the surface is now.
@@ -984,10 +984,10 @@ public sealed partial class EngineVolumetricPlumeTrail : Node2D
         float thin = MathF.Sqrt(Mathf.Clamp(atmosphere, 0f, 1f));
         float density = profile.Density * surfaceKind switch
         {
-            PlumeImpingement.SurfaceKind.Sky => 0.55f + MaxSkyLean * thin,
+            PlumeImpingement.SurfaceKind.Terrain => 0.55f + MaxSkyLean * thin,
             PlumeImpingement.SurfaceKind.Water => 0.18f + 0.82f * thin,
-            PlumeImpingement.SurfaceKind.Hull => 0.22f + 0.5f * thin,
-            PlumeImpingement.SurfaceKind.Rock => 0.32f + 0.68f * thin,
+            PlumeImpingement.SurfaceKind.Vessel => 0.22f + 0.5f * thin,
+            PlumeImpingement.SurfaceKind.Structure => 0.32f + 0.68f * thin,
             _ => thin
         } * Mathf.Lerp(0.55f, 1f, Mathf.Clamp(throttle, 0f, 1f));
         if (density < 0.025f) return;
@@ -1300,16 +1300,16 @@ public sealed partial class EngineVolumetricPlumeTrail : Node2D
         {
             PlumeImpingement.SurfaceKind.Water =>
                 profile.Tint.Lerp(new Color(0.9f, 0.96f, 1.0f, profile.Tint.A), 0.55f),
-            PlumeImpingement.SurfaceKind.Sky =>
+            PlumeImpingement.SurfaceKind.Terrain =>
                 profile.Tint.Lerp(new Color(0.79f, 0.73f, 0.62f, profile.Tint.A), 0.18f),
-            PlumeImpingement.SurfaceKind.Hull =>
+            PlumeImpingement.SurfaceKind.Vessel =>
                 profile.Tint.Lerp(new Color(0.72f, 0.73f, 0.75f, profile.Tint.A), 0.28f),
             _ => profile.Tint
         };
         float contactEnergy = surfaceKind switch
         {
             PlumeImpingement.SurfaceKind.Water => 0.34f + air * 0.46f,
-            PlumeImpingement.SurfaceKind.Hull => 0.28f + air * 0.40f,
+            PlumeImpingement.SurfaceKind.Vessel => 0.28f + air * 0.40f,
             _ => FaintShare + air * 0.48f
         };
 
@@ -1819,22 +1819,22 @@ public sealed partial class EngineVolumetricPlumeTrail : Node2D
         {
             // Grey burnt gas scattering sunlight (unscaled: dim gas, not haze).
             // Luminous dirty low-Isp solids dominate; high-Isp gas weaker.
-            FuelType.SolidShuttleBooster => new SmokeProfile(
+            FuelType.Solid => new SmokeProfile(
                 1.0f, 31f, 2.9f,
                 new Color(1.0f, 0.95f, 0.84f, 0.68f), 2f, 1f),
             // Pale blue CO silhouettes over warm hydrocarbons.
-            FuelType.LiquidKerosene => new SmokeProfile(
+            FuelType.Methalox => new SmokeProfile(
                 0.82f, 26f, 2.4f,
                 new Color(0.97f, 0.93f, 0.84f, 0.62f), 1f, .68f),
             // Kerolox: colourless, nearly invisible until throttled down.
-            FuelType.LiquidLoxKerosene => new SmokeProfile(
+            FuelType.Kerolox => new SmokeProfile(
                 0.26f, 11f, 2.7f,
                 new Color(0.96f, 0.98f, 1.0f, 0.5f), 1f, .11f),
             // Hydrolox: H2O condensate occludes nothing against a bright sky.
-            FuelType.LiquidLoxLiquidHydrogen =>
+            FuelType.Hydrolox =>
                 new SmokeProfile(0.10f, 13f, 2.3f, new Color(0.92f, 0.93f, 0.96f, 0.44f), 1f, .09f),
             // NTO/UDMH: hypergolic descent and ascent engines.
-            FuelType.LiquidNto => new SmokeProfile(
+            FuelType.Hypergolic => new SmokeProfile(
                 0.34f, 14f, 1.9f,
                 new Color(0.91f, 0.84f, 0.73f, 0.44f), 1f, .24f),
             _ => new SmokeProfile(0f, 0f, 0f, Colors.Transparent)

@@ -1,3 +1,4 @@
+using System.IO;
 using Godot;
 using GarleZa.UI;
 

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Threading.Tasks;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using Godot;

@@ -497,7 +497,7 @@ public sealed class PartAlphaSilhouettes : IPartSilhouetteOverrides
   private static Image? ReadImage(Texture2D texture)
   {
     using var _ = PerfProbe.Measure("PartAlpha.ReadbackDecode");
-    return TextureReadback.ReadLevelZero(texture, compressed: false);
+    return TextureReadback.ReadLevelZero(texture, preferCompressed: false);
   }
 
   private static void AddTextureAlpha(
@@ -714,7 +714,7 @@ internal static class PartSeamOverlap
 
   /// <summary>Joint mechanisms keep their stable mount origins exactly.</summary>
   public static bool Fits(PartDef def)
-    => def.Deploy is not { Pieces: { Count: > 0 } } && def.JointKind != JointKind.None
+    => def.Deploy is not { Pieces: { Count: > 0 } } && def.JointKind != JointKind.Weld
     && def.Crew is not { OpenSeat: true };
 
   /// <summary>

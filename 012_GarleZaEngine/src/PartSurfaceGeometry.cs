@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Mods;
@@ -194,7 +193,7 @@ internal sealed class PartSurfaceGeometry
         // outline. Warped parts and open cargo bays build their own.
         bool share = DevNoSharing == false
             && ((part.CornerOffsetsMetres is not { } warp || !PartWarp.HasWarp(warp))
-                && (cargoFraction <= 0 || def.Category != PartCategory.CargoBay));
+                && (cargoFraction <= 0 || !CargoBays.IsCargoBayPart(part, def)));
         var sharedKey = new SharedKey(
             def, w, h, part.Mirrored, state.WheelStrutLost, key, tier);
         // The hit is copied into this instance's lists, so a later Clear never touches the shared
@@ -309,7 +308,7 @@ internal sealed class PartSurfaceGeometry
         }
 
         var clipped = ScorchOverlayMesh.ClippedRegions(def, (float)w, (float)h, taper);
-        if (cargoFraction > 0 && def.Category == PartCategory.CargoBay)
+        if (cargoFraction > 0 && CargoBays.IsCargoBayPart(part, def))
         {
             float width = (float)CargoDoorGeometry.WidthFactor(cargoFraction);
             // The door style decides how the open bay is carved: a one-sided
@@ -340,7 +339,7 @@ internal sealed class PartSurfaceGeometry
                     }
                 }
             }
-            else if (doorStyle != CargoBays.DoorStyle.None)
+            else if (doorStyle != CargoBays.DoorStyle.Split)
             {
                 float offset = -(float)w / 2f;
                 // This squashes toward the left edge, which maps to itself. With w = 2 and width

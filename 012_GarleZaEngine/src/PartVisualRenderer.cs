@@ -143,11 +143,11 @@ public static class PartVisualRenderer
         // sprite path refuses them. Separators always get the placeholder here.
         switch (def.Category)
         {
-            case PartCategory.Tank:
+            case PartCategory.Fuel:
             case PartCategory.Fairing:
                 DrawFuelTank(c, r, def, state);
                 break;
-            case PartCategory.Engine:
+            case PartCategory.Propulsion:
                 DrawEngine(c, r, def, state);
                 break;
             case PartCategory.Separator:
@@ -156,7 +156,7 @@ public static class PartVisualRenderer
             case PartCategory.Wheel:
                 DrawWheel(c, r, def, state);
                 break;
-            case PartCategory.AeroSurface:
+            case PartCategory.Aero:
                 DrawAeroSurface(c, r, def, state);
                 break;
             default:
@@ -465,7 +465,7 @@ public static class PartVisualRenderer
     {
         // Applies only to untapered tanks. Tanks whose data turns AutoTaper off are skipped; tanks
         // without tank data still get the cue.
-        if (def.Category != PartCategory.Tank || state.TankTaper != null
+        if (def.Category != PartCategory.Fuel || state.TankTaper != null
             || def.Tank is { AutoTaper: false }) return;
         // Thread-static, so each thread reuses its own list.
         var items = _cueItems ?? (_cueItems = new System.Collections.Generic.List<
@@ -483,7 +483,7 @@ public static class PartVisualRenderer
             var card = new Rect2(at.X + it.X, at.Y + it.Y, it.W, it.H);
             switch (it.Piece)
             {
-                case SolidCaseCue.Piece.Welt:
+                case SolidCaseCue.Piece.Band:
                     c.DrawTextureRect(band, card, false, gold);
                     break;
                 case SolidCaseCue.Piece.Rivet:
@@ -564,7 +564,7 @@ public static class PartVisualRenderer
 
         // Tapered tanks and fairings follow the taper outline using the style's own mesh size,
         // without vertical tiling.
-        if ((def.Category == PartCategory.Tank || def.Category == PartCategory.Fairing)
+        if ((def.Category == PartCategory.Fuel || def.Category == PartCategory.Fairing)
             && !HasNoTaper(state.TankTaper))
         {
             DrawTaperedTexturedTank(c, r, def, state, overlay, modulate,
@@ -684,7 +684,7 @@ public static class PartVisualRenderer
             // The mated art is checked after the expended art, so it wins when both apply.
             texture = mated;
         }
-        bool tankTapered = (def.Category == PartCategory.Tank || def.Category == PartCategory.Fairing)
+        bool tankTapered = (def.Category == PartCategory.Fuel || def.Category == PartCategory.Fairing)
             && !HasNoTaper(state.TankTaper);
         // Engines/wheels/aero surfaces with layered art have layered or animated
         // draw paths; the flat sprite branch here must not win over them.
@@ -692,12 +692,12 @@ public static class PartVisualRenderer
         // Tanks, tapered fairings, and layered engines, wheels and aero surfaces never take the
         // flat sprite here.
         if (texture != null
-            && def.Category != PartCategory.Tank
+            && def.Category != PartCategory.Fuel
             && !tankTapered
             && !(reserveForAnimatedEngine
-                && (def.Category == PartCategory.Engine
+                && (def.Category == PartCategory.Propulsion
                     || def.Category == PartCategory.Wheel
-                    || def.Category == PartCategory.AeroSurface)))
+                    || def.Category == PartCategory.Aero)))
         {
             // Only fairings hide the centre seam; ropes tile along their length; everything else
             // tiles by cell size.
@@ -931,8 +931,8 @@ public static class PartVisualRenderer
     {
         // Control surfaces also pass the instance body art; other layered kinds use the layered
         // art alone.
-        bool surfaceCarrier = def.Category is PartCategory.Engine
-            or PartCategory.Wheel or PartCategory.AeroSurface;
+        bool surfaceCarrier = def.Category is PartCategory.Propulsion
+            or PartCategory.Wheel or PartCategory.Aero;
         if (surfaceCarrier && LayeredEngineArtCache.For(PartArtKey.For(def)) is { } layered)
         {
             return layered.Kind == LayeredPartKind.ControlSurface
@@ -1602,7 +1602,7 @@ public static class PartVisualRenderer
     {
         var layered = def.Category switch
         {
-            PartCategory.Engine => LayeredEngineArtCache.For(PartArtKey.For(def)),
+            PartCategory.Propulsion => LayeredEngineArtCache.For(PartArtKey.For(def)),
             _ => null,
         };
         if (layered != null)
@@ -1730,7 +1730,7 @@ public static class PartVisualRenderer
     {
         // Control-surface deflection; Mirror negates it.
         double mirror = s.Mirrored ? -1.0 : 1.0;
-        var layered = def.Category == PartCategory.AeroSurface
+        var layered = def.Category == PartCategory.Aero
             ? LayeredEngineArtCache.For(PartArtKey.For(def))
             : null;
         if (layered == null || layered.Kind != LayeredPartKind.ControlSurface)

@@ -64,9 +64,10 @@ internal static class PerfTextureInventory
             // Deduplicated by RID, so a texture seen by both the tracker and the scene walk is
             // recorded once, under the first path.
             if (!textures.Add(rid)) return;
+            using Image? image = texture.GetImage();
             records.Add(new() { ["rid"] = rid, ["owner"] = path, ["type"] = texture.GetClass().ToString(),
                 ["width"] = texture.GetWidth(), ["height"] = texture.GetHeight(),
-                ["format"] = texture.GetFormat().ToString(), ["mips"] = texture.GetMipmapCount() });
+                ["format"] = image?.GetFormat().ToString() ?? "unreadable", ["mips"] = image?.GetMipmapCount() ?? 0 });
         }
         void Visit(GodotObject obj, string path)
         {

@@ -247,7 +247,7 @@ public partial class PlanetSkyVisual : Node2D
         // Before _Ready there is no material and the light state is dropped.
         if (_shaderMaterial != null)
         {
-            _light.Apply(_shaderMaterial, in light);
+            _light.Apply(_shaderMaterial, in light, 0.0);
         }
     }
 

@@ -481,6 +481,8 @@ internal sealed partial class PlanetVisualController
         return angleStep * rMid * zoom <= SlideBudgetPx;
     }
 
+    private const double TwoPi = 2.0 * Math.PI;
+
     private static double WrapAngle(double a)
     {
         // % keeps the sign, so a lies in (−2π, 2π); one fold then brings it into [−π, π]. For

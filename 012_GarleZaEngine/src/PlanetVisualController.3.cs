@@ -4,8 +4,6 @@ using Godot;
 using GarleZa.Core;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Space;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Engine;
 
@@ -32,7 +30,7 @@ internal sealed partial class PlanetVisualController
             : ReliefFollowsStarUnlit()
                 ? BodyDayCycle.LightAngle(Body, SimulationTime, LightSources, BodyMotion) - picture.RotationRad
                 : BodyDayCycle.FallbackStarAngleRad;
-        var (lx, ly, lz) = ReliefNormals.LightVector(angle);
+        var (lx, ly, lz) = GarleZa.Engine.ReliefNormals.LightVector(angle);
         // The terminator needs the light on with its terminator flag set, and a picture whose
         // relief doesn't hold normals.
         var terminator = _light.Enabled && _light.Terminator && !picture.ReliefHoldsNormals;

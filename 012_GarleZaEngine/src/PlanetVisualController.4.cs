@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
@@ -506,7 +505,7 @@ internal sealed partial class PlanetVisualController
         // canvases.
         ClearRingCanvases();
         _ringPainter.Submit(_ringCanvas.GetCanvasItem(), _ringShadowCanvas.GetCanvasItem(),
-            _ringFrontCanvas.GetCanvasItem(), _paintedRingCentre, _paintedRingRadius);
+            _ringFrontCanvas.GetCanvasItem(), _paintedRingCentre, _paintedRingRadius, 0f);
         _ringsSubmitted = true;
     }
 

@@ -281,14 +281,13 @@ namespace GarleZa.Engine
         private void FlushTexturedBatch(Texture2D texture, Rid canvasItem)
         {
             if (_texVerts.Count == 0) return;
-            // CollectionsMarshal.AsSpan exposes the lists' backing arrays without copying. The
-            // lists must not change until this call returns, which is why they are cleared only
+            // The lists are copied into the arrays the draw call takes, and cleared only
             // afterwards.
             RenderingServer.CanvasItemAddTriangleArray(canvasItem,
-                System.Runtime.InteropServices.CollectionsMarshal.AsSpan(_texIdx),
-                System.Runtime.InteropServices.CollectionsMarshal.AsSpan(_texVerts),
-                System.Runtime.InteropServices.CollectionsMarshal.AsSpan(_texCols),
-                System.Runtime.InteropServices.CollectionsMarshal.AsSpan(_texUvs), texture: texture.GetRid());
+                _texIdx.ToArray(),
+                _texVerts.ToArray(),
+                _texCols.ToArray(),
+                _texUvs.ToArray(), texture: texture.GetRid());
             // Clearing keeps each list's capacity, so later batches reuse the storage.
             _texVerts.Clear(); _texCols.Clear(); _texUvs.Clear(); _texIdx.Clear();
         }
@@ -762,7 +761,7 @@ namespace GarleZa.Engine
                     double rinA = 0, rA = 0, rinB = 0, rB = 0;
                     // A side with no voids runs its band from the pinch point up to the envelope.
                     if (cA == 0) { rinA = EdgePinch(i + 1, cB); rA = _chain.EnvelopeAt(i); }
-                    else if (!_chain.TryGetBand(i, mismatch ? cA - 1 : k, ref rinA, ref rA))
+                    else if (!_chain.TryGetBand(i, mismatch ? cA - 1 : k, out rinA, out rA))
                     {
                         // When a band lookup fails, only the last band falls back to a zero-height
                         // band at the envelope. Earlier bands are skipped.
@@ -770,7 +769,7 @@ namespace GarleZa.Engine
                         rinA = rA = _chain.EnvelopeAt(i);
                     }
                     if (cB == 0) { rinB = EdgePinch(i, cA); rB = _chain.EnvelopeAt(i + 1); }
-                    else if (!_chain.TryGetBand(i + 1, mismatch ? cB - 1 : k, ref rinB, ref rB))
+                    else if (!_chain.TryGetBand(i + 1, mismatch ? cB - 1 : k, out rinB, out rB))
                     {
                         if (k != bands - 1) continue;
                         rinB = rB = _chain.EnvelopeAt(i + 1);

@@ -2,9 +2,6 @@ using System;
 using Godot;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
-using GarleZa.Content;
-using GarleZa.Core.World;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.Engine
 {

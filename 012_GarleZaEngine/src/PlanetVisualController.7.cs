@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.PlanetArt;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 

@@ -4,8 +4,6 @@ using System.Diagnostics;
 using Godot;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
-using GarleZa.Paint;
-using GarleZa.PlanetArt;
 using Vec2D = GarleZa.Core.Maths.Vec2D;
 
 namespace GarleZa.Engine;
@@ -713,7 +711,7 @@ internal sealed partial class PlanetVisualController
     private float[] _groundCoverage2 = Array.Empty<float>();
     private double[] _coastDistance = Array.Empty<double>();
     private int _groundCoverageCount = -1;
-    private readonly List<(double, double)> _structSpans = new();
+    private readonly List<(double Angle, double Half)> _structSpans = new();
     private readonly List<Vector2> _texVerts = new();
     private readonly List<Color> _texCols = new();
     private readonly List<Vector2> _texUvs = new();

@@ -6,7 +6,6 @@ using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.PresentationModel;
 
 namespace GarleZa.Engine;
 
@@ -57,7 +56,7 @@ public partial class RocketSprite : Node2D
                 continue;
             }
             float widthFactor = (float)CargoDoorGeometry.WidthFactor(fraction);
-            bool oneSided = cohort.Shape is CargoBays.BayShape.OneSideLeft or CargoBays.BayShape.OneSideRight;
+            bool oneSided = cohort.Shape is CargoBays.BayShape.LeftDoor or CargoBays.BayShape.RightDoor;
             if (oneSided)
             {
                 widthFactor = (float)CargoDoorGeometry.OneSideWidthFactor(fraction);

@@ -293,7 +293,7 @@ public partial class RocketSprite : Node2D
 			else
 				switch (c.Shape)
 				{
-					case DeployableCollisionShape.Box:
+					case DeployableCollisionShape.Rect:
 						var box = new[]
 						{
 							new Vector2((float)rp.TopLeft.X, (float)rp.TopLeft.Y),
@@ -303,8 +303,8 @@ public partial class RocketSprite : Node2D
 						};
 						DrawPolyline(Closed(box), DebugCollider, 0.04f);
 						break;
-					case DeployableCollisionShape.Circle:
-						// A circle collider is shown as the segment from its origin to its tip.
+					case DeployableCollisionShape.Line:
+						// A line collider is shown as the segment from its origin to its tip.
 						var a = new Vector2((float)rp.Origin.X, (float)rp.Origin.Y);
 						var b = new Vector2((float)rp.Tip.X, (float)rp.Tip.Y);
 						DrawLine(a, b, DebugCollider, 0.04f);
@@ -412,7 +412,7 @@ public partial class RocketSprite : Node2D
 			var m = TankTaperResolver.EffectiveDryMass(p, d, t);
 			// A tank adds its fuel: the live amount when the state has one, otherwise
 			// the effective capacity times the fill fraction.
-			if (d.Category == PartCategory.Tank)
+			if (d.Category == PartCategory.Fuel)
 			{
 				// A live fuel amount in the state takes precedence over the blueprint fill.
 				m += Vessel.State.TankFuelKg.TryGetValue(p.InstanceId, out var liveFuel)

@@ -209,9 +209,9 @@ public partial class RocketSprite : Node2D
         if (IsOpenCargoWall(part))
         {
             DrawCargoBayDoors(node, bp, cx, cy, m,
-                shellTops: true, underHatch: false, includes: node.IncludesPart);
+                true, false, node.IncludesPart);
             DrawCargoBayDoors(node, bp, cx, cy, m,
-                shellTops: true, underHatch: true, includes: node.IncludesPart);
+                true, true, node.IncludesPart);
             return;
         }
         // An odd rotation step swaps the effective width and height.
@@ -228,12 +228,11 @@ public partial class RocketSprite : Node2D
             .TryGetValue(part.InstanceId, out var t) ? (TankTaper?)t : null;
         // The flash draws exactly what the part sprite draws.
         DrawPart(node, part, def, taper, VesselFuel.CoveredEngineIds(bp),
-            localX, -(localY + hWorld), wWorld, hWorld, cast: true, stateAlpha: 1f,
-            thrustFlash: false);
+            localX, -(localY + hWorld), wWorld, hWorld, applyPose: true);
         // A separator also draws its engine sleeves.
         if (def.ActsAsSeparator)
             DrawEngineSleeves(node, bp, EngineSleeveResolver.Resolve(bp), cx, cy, m,
-                includes: node.IncludesSeparator);
+                includeSeparator: node.IncludesSeparator);
     }
 
     /// <summary>
@@ -355,7 +354,7 @@ public partial class RocketSprite : Node2D
             if (a <= 0)
                 continue;
             _nozzleGlow.Set(eng.Part.InstanceId, eng.MaterialKey, mask,
-                art.RotorTexture, new Rect2((float)eng.Spec.Rect.X, (float)eng.Spec.Rect.Y, (float)eng.Spec.Rect.Width, (float)eng.Spec.Rect.Height),
+                art.RotorTexture, new Rect2((float)eng.Spec.Rect.X, (float)eng.Spec.Rect.Y, (float)eng.Spec.Rect.W, (float)eng.Spec.Rect.H),
                 GlowTransform(eng, art, mask, a),
                 eng.TemperatureK, a);
         }
@@ -375,7 +374,7 @@ public partial class RocketSprite : Node2D
         var part = e.Part;
         PartDef def = e.Def;
         float wWorld = EffW(def, part, false), hWorld = EffH(def, part, false);
-        var basis = ScorchPartBasis(part, def, mirrorX: true);
+        var basis = ScorchPartBasis(part, def, applyPose: true);
         // The seam overlap grows the art, as the part sprite's does.
         if (SeamsOverlap(alpha) && PartSeamOverlap.Fits(def))
             basis *= PartSeamOverlap.Scale(wWorld, hWorld);
@@ -393,7 +392,7 @@ public partial class RocketSprite : Node2D
             parentRect.Size * art.RotorRect.Size);
         var r = e.Spec.Rect;
         var origin = rotorRect.Position + rotorRect.Size * new Vector2((float)r.X, (float)r.Y);
-        var size = rotorRect.Size * new Vector2((float)r.Width, (float)r.Height);
+        var size = rotorRect.Size * new Vector2((float)r.W, (float)r.H);
         // Maps mask pixels into the glow rect within the rotor. For example, a rotor 0.4 wide with
         // spec width 0.5 gives 0.2, so a 64 px mask scales by 0.003125 per pixel.
         var artToGlow = new Transform2D(new Vector2(size.X / mask.GetWidth(), 0),
@@ -581,21 +580,9 @@ public partial class RocketSprite : Node2D
             return;
         var tankTapers = TankTaperResolver.Resolve(bp);
         var fairingTapers = FairingVisualTaperResolver.Resolve(bp);
-        void Add(int from, int to, int? playerLayer)
-        {
-            foreach (var p in bp.Parts)
-            {
-                if (PartRenderOrder.PaintLayerOf(bp, p) < from
-                    || PartRenderOrder.PaintLayerOf(bp, p) >= to)
-                    continue;
-                if (PartRenderOrder.ChainLayerOf(bp, p) != playerLayer)
-                    continue;
-                items.Add(new RootItem { Op = RootOp.Part, Part = p, Def = PartCatalog.Resolve(p),
-                    Taper = tankTapers.TryGetValue(p.InstanceId, out var taper) ? taper : null,
-                    FairingTaper = fairingTapers.TryGetValue(p.InstanceId, out var fTaper) ? fTaper : null,
-                    PartBin = PartRenderOrder.PaintLayerOf(bp, p) * PartRenderOrder.PainterBinStride + PartRenderOrder.EnginePainterBin(bp, p) });
-            }
-        }
+        var paint = new ChainGroupPaintContext { items = items, group = group, bp = bp, tankTapers = tankTapers, fairingTapers = fairingTapers };
+        void Add(int from, int to, int? playerLayer) => enqueueGroupParts(from, to, playerLayer, ref paint);
+        void AddScorchShells(ScorchOverlayMesh mesh, int from, int to, int? playerLayer) => enqueueScorch(mesh, from, to, playerLayer, ref paint);
         // A shell-drawing group paints only layers 200 and above, and nothing per body layer.
         if (group.DrawsShells)
         {
@@ -617,11 +604,11 @@ public partial class RocketSprite : Node2D
             var over = group.ScorchSlice(s);
             // Layers below 50 paint under the sleeves and layers 50 to 199 paint over them.
             Add(int.MinValue, 50, layer);
-            AddScorchShells(over.under, int.MinValue, 50, layer);
+            AddScorchShells(over.Bits, int.MinValue, 50, layer);
             if (EngineSleeveResolver.Resolve(bp).Count > 0)
                 items.Add(new RootItem { Op = RootOp.Sleeves, PlayerLayer = layer });
             Add(50, 200, layer);
-            AddScorchShells(over.over, 50, 200, layer);
+            AddScorchShells(over.Shells, 50, 200, layer);
         }
     }
 
@@ -763,7 +750,7 @@ public partial class RocketSprite : Node2D
         // An ungrouped piston casts on its own canvas.
         DrawPart(sprite, p, def, null, VesselFuel.CoveredEngineIds(bp),
             localX, -(localY + hWorld), wWorld, hWorld,
-            cast: !sprite.Grouped, stateAlpha: 1f, thrustFlash: false);
+            applyPose: !sprite.Grouped);
 
         // A piston draws its own decals.
         var order = p.Decals is { Count: > 0 }
@@ -773,7 +760,7 @@ public partial class RocketSprite : Node2D
             var decal = order[i].Decal;
             if (decal == null || order[i].Part.InstanceId != p.InstanceId)
                 continue;
-            DrawDecal(sprite, bp, p, def, decal, cx, cy, m, cast: !sprite.Grouped);
+            DrawDecal(sprite, bp, p, def, decal, cx, cy, m, applyPose: !sprite.Grouped);
         }
     }
 }

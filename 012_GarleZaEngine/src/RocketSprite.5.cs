@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using GarleZa.Content;
 using Godot;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Rocket.Blueprint;
@@ -7,7 +6,6 @@ using GarleZa.Core.Sim;
 using PartInstance = GarleZa.Core.Rocket.Blueprint.GridPart;
 using static GarleZa.Core.Rocket.Blueprint.GridBlueprintPhysics;
 using static GarleZa.Core.Rocket.Blueprint.PartRenderOrder;
-using GarleZa.Core.Diagnostics;
 
 namespace GarleZa.Engine;
 
@@ -62,7 +60,7 @@ public partial class RocketSprite : Node2D
     private static LiftMotion MotionOf(PartInstance p, PartDef def)
     {
         LiftMotion motion = LiftMotion.None;
-        if (def.Category == PartCategory.Engine && EngineGimbal.RangeRad(p, def) > 0)
+        if (def.Category == PartCategory.Propulsion && EngineGimbal.RangeRad(p, def) > 0)
             motion |= LiftMotion.Gimbal;
         if (def.Wheel != null)
             motion |= LiftMotion.Wheel;
@@ -76,7 +74,7 @@ public partial class RocketSprite : Node2D
             motion |= LiftMotion.Deploy;
         if (def.Piston != null)
             motion |= LiftMotion.Piston;
-        if (BeaconPattern.ModeOf(p) != BeaconMode.None)
+        if (BeaconPattern.ModeOf(p) != BeaconMode.Steady)
             motion |= LiftMotion.CabinLights;
         // Any part that already moves and has a lit texture also repaints when its lights change.
         if (motion != LiftMotion.None && def.TextureLitRef != null)
@@ -113,7 +111,7 @@ public partial class RocketSprite : Node2D
                     continue;
                 // Piston-painted parts, chains, cargo bays and warped parts always stay in the
                 // root paint. A gimbal among them forces the root to repaint instead.
-                if (canLift && !PaintsInPistonSprite(p) && def.Category != PartCategory.Chain
+                if (canLift && !PaintsInPistonSprite(p) && def.Category != PartCategory.Rope
                     && !p.FairingIsCargoBay && !PartWarp.HasWarp(p.CornerOffsetsMetres))
                 {
                     _liftCandidates.Add(p.InstanceId);
@@ -634,6 +632,7 @@ public partial class RocketSprite : Node2D
         var entries = ResolveDecalPaintOrder(bp);
         IReadOnlyList<EngineSleeveResolver.Sleeve> sleeves = EngineSleeveResolver.Resolve(bp);
         bool singleLayer = layers.Count == 1;
+        var paint = new RootPaintContext { items = items, bp = bp, tankTapers = tankTapers, fairingTapers = fairingTapers, entries = entries, lift = lift };
 
         // Each slice draws parts below 50, then low scorch, sleeves, parts from 50 to 200, and
         // high scorch, so sleeves sit between the two bands.
@@ -642,41 +641,41 @@ public partial class RocketSprite : Node2D
             // A single layer passes null so parts are not filtered by layer.
             int? layer = singleLayer ? null : layers[slice];
             var (low, high) = RootScorchSlice(slice, false);
-            AddRootParts(items, bp, tankTapers, fairingTapers, entries, lift, int.MinValue, 50, false, layer, false);
-            AddRootScorch(items, lift, low, int.MinValue, 50, false, null, layer);
+            enqueueParts(int.MinValue, 50, false, layer, false, ref paint);
+            enqueueScorch(low, int.MinValue, 50, false, null, layer, ref paint);
             if (sleeves.Count > 0)
                 items.Add(new RootItem { Op = RootOp.Sleeves, PlayerLayer = layer });
-            AddRootParts(items, bp, tankTapers, fairingTapers, entries, lift, 50, 200, false, layer, false);
-            AddRootScorch(items, lift, high, 50, 200, false, null, layer);
+            enqueueParts(50, 200, false, layer, false, ref paint);
+            enqueueScorch(high, 50, 200, false, null, layer, ref paint);
             if (!singleLayer && slice < layers.Count - 1)
-                AddRootParts(items, bp, tankTapers, fairingTapers, entries, lift, int.MinValue, 200, false, layer, true);
+                enqueueParts(int.MinValue, 200, false, layer, true, ref paint);
         }
 
         if ((top & RootTop.Guests) != 0)
         {
             // Guest passes follow the opened doors, so they paint over the bay.
             items.Add(new RootItem { Op = RootOp.OpenDoors, LiftWanted = lift && _doorsLifted });
-            AddRootScorch(items, lift, _openDoorScorch, 200, int.MaxValue, false, false, null);
+            enqueueScorch(_openDoorScorch, 200, int.MaxValue, false, false, null, ref paint);
             for (int slice = 0; slice < layers.Count; slice++)
             {
                 int? layer = singleLayer ? null : layers[slice];
                 var (low, high) = RootScorchSlice(slice, true);
-                AddRootParts(items, bp, tankTapers, fairingTapers, entries, lift, int.MinValue, 50, true, layer, false);
-                AddRootScorch(items, lift, low, int.MinValue, 50, true, null, layer);
+                enqueueParts(int.MinValue, 50, true, layer, false, ref paint);
+                enqueueScorch(low, int.MinValue, 50, true, null, layer, ref paint);
                 if (sleeves.Count > 0)
                     items.Add(new RootItem { Op = RootOp.Sleeves, Guests = true, PlayerLayer = layer });
-                AddRootParts(items, bp, tankTapers, fairingTapers, entries, lift, 50, 200, true, layer, false);
-                AddRootScorch(items, lift, high, 50, 200, true, null, layer);
+                enqueueParts(50, 200, true, layer, false, ref paint);
+                enqueueScorch(high, 50, 200, true, null, layer, ref paint);
             }
             int? topLayer = singleLayer ? null : layers[layers.Count - 1];
-            AddRootParts(items, bp, tankTapers, fairingTapers, entries, lift, int.MinValue, 200, false, topLayer, true);
+            enqueueParts(int.MinValue, 200, false, topLayer, true, ref paint);
         }
 
         if ((top & RootTop.Shells) != 0)
         {
             // Shells at 200 and above go last and cover everything beneath.
-            AddRootParts(items, bp, tankTapers, fairingTapers, entries, lift, 200, int.MaxValue, false, null, false);
-            AddRootScorch(items, lift, _rootScorchShells, 200, int.MaxValue, false, null, null);
+            enqueueParts(200, int.MaxValue, false, null, false, ref paint);
+            enqueueScorch(_rootScorchShells, 200, int.MaxValue, false, null, null, ref paint);
         }
     }
 }

@@ -92,8 +92,8 @@ public partial class RocketSprite : Node2D
     private void DrawOpenCargoDoors(CanvasItem canvas, GridBlueprint bp,
         double offX, double offY, float cell)
         => DrawCargoBayDoors(canvas, bp, offX, offY, cell,
-            openOnly: true, separateSeamLayers: false,
-            include: part => !IsSealedContents(bp, part.InstanceId));
+            true, false,
+            part => !IsSealedContents(bp, part.InstanceId));
 
     private void DrawRootPart(CanvasItem canvas, GridPart p, PartDef def,
         TankTaper taper, IReadOnlySet<string> coveredEngines,
@@ -400,7 +400,7 @@ public partial class RocketSprite : Node2D
                 else
                     group.QueueRedraw();
             }
-            UpdatePistonSprites(alreadyRedrawn: true);
+            UpdatePistonSprites(repaintAll: true);
         }
         else
         {
@@ -410,9 +410,9 @@ public partial class RocketSprite : Node2D
                 _lastScorchVersion = scorchVersion;
                 QueueScorchRedraw();
             }
-            UpdatePistonSprites(alreadyRedrawn: false);
+            UpdatePistonSprites(repaintAll: false);
         }
-        UpdateLiftedSprites(redraw: !dynamicChanged);
+        UpdateLiftedSprites(repaint: !dynamicChanged);
         // The pose is applied once per snapshot reference. Chain transforms are set without a
         // redraw, but open or moving cargo bays draw from the pose and so must repaint.
         if (pose != null && !ReferenceEquals(_appliedPose, pose))

@@ -61,7 +61,7 @@ public partial class RocketSprite : Node2D
         // Otherwise its clocks would belong to another ship.
         VesselState geometry = sprite != null && sprite.Vessel == vessel ? sprite.GeometryState : vessel.State;
         state.Mirrored = part.Mirrored;
-        bool isEngine = def.Category == PartCategory.Engine;
+        bool isEngine = def.Category == PartCategory.Propulsion;
         // Non-engines get zero. Engines that cannot gimbal still rest at their own centre angle,
         // not at zero.
         double centre = isEngine ? EngineGimbal.CentreFor(geometry.GimbalCentreRad, part, def) : 0d;

@@ -13,7 +13,7 @@ namespace GarleZa.Engine
     {
         private int _propellerCatalogGen = -1;
         private readonly List<string> _propellerParts = new();
-        private readonly Dictionary<string, (double Speed, double Phase)> _propellerSpin = new();
+        private readonly Dictionary<string, (double Angle, double Speed)> _propellerSpin = new();
 
         private int _pieceMotionCatalogGen = -1;
         private readonly List<(string Id, PartDef Def, PieceMotionRig Rig)> _pieceMotionParts = new();
@@ -26,7 +26,7 @@ namespace GarleZa.Engine
         private int _cabinLightsCatalogGen = -1;
         private readonly List<string> _cabinLightsParts = new();
         private readonly Dictionary<string, double> _cabinLightFractions = new();
-        private readonly Dictionary<string, (BeaconMode Mode, double Fraction)> _beaconPeriods = new();
+        private readonly Dictionary<string, (BeaconMode Mode, double Period)> _beaconPeriods = new();
         private readonly Dictionary<string, (GridPart Part, PartDef Def)> _lampGlowParts = new();
         private readonly Dictionary<string, (GridPart Part, PartDef Def)> _windowGlowParts = new();
         private readonly HashSet<string> _windowGlowIds = new();
@@ -57,7 +57,7 @@ namespace GarleZa.Engine
         /// <summary>
         /// Static, so it is shared by every RocketSprite instance and outlives any one of them.
         /// </summary>
-        private static readonly Dictionary<string, (double Clock, double Advance, WorldState World, string BodyKey)> GlowHandoff = new();
+        private static readonly Dictionary<string, (double TemperatureK, double SimTime, WorldState World, string SourceVesselId)> GlowHandoff = new();
 
         private readonly Dictionary<Node2D, PaintPartition> _paintPartitions = new();
         private readonly Dictionary<string, PaintPartition> _paintPartitionByPart = new();
@@ -178,7 +178,7 @@ namespace GarleZa.Engine
                 MixDraw(v[k], ref a);
         }
 
-        private readonly System.Collections.Generic.Dictionary<string, (GarleZa.Core.Rocket.Parts.PartDef, string, string, string, int?, int, bool, float)> _sleeveSepCatalog = new System.Collections.Generic.Dictionary<string, (GarleZa.Core.Rocket.Parts.PartDef, string, string, string, int?, int, bool, float)>();
+        private readonly System.Collections.Generic.Dictionary<string, (GarleZa.Core.Rocket.Parts.PartDef Def, string SkinId, string MarkingStyleId, string SurfaceStyleId, int? TintRgb, int PlayerLayer, bool Mirrored, float Opacity)> _sleeveSepCatalog = new System.Collections.Generic.Dictionary<string, (GarleZa.Core.Rocket.Parts.PartDef, string, string, string, int?, int, bool, float)>();
 
 
         /// <summary>

@@ -365,7 +365,7 @@ public partial class RocketSprite : Node2D
             RootOp.Part => GimbalOnly ? RootCanvasLayout.ItemKind.GimbalPart : RootCanvasLayout.ItemKind.Part,
             RootOp.OpenDoors => RootCanvasLayout.ItemKind.Doors,
             RootOp.Scorch => RootCanvasLayout.ItemKind.Scorch,
-            _ => RootCanvasLayout.ItemKind.None,
+            _ => RootCanvasLayout.ItemKind.Static,
         };
     }
 

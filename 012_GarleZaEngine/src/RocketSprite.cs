@@ -6,8 +6,6 @@ using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation;
-using GarleZa.PresentationModel.Presentation;
 
 namespace GarleZa.Engine
 {
@@ -231,14 +229,14 @@ namespace GarleZa.Engine
                 }
 
                 PieceMotionInputs inputs = new(
-                    Deploying: def.Engine != null ? (burning || VesselFuel.IsLit(state, id, def)) && EngineVisiblyFiring(bp, state, id, covered) : anyFiring,
+                    EngineFiring: def.Engine != null ? (burning || VesselFuel.IsLit(state, id, def)) && EngineVisiblyFiring(bp, state, id, covered) : anyFiring,
                     Throttle: def.Engine?.IsSolidMotor == true || VesselFuel.IsLit(state, id, def) ? 1 : state.Throttle,
                     DeployFraction: geom.DeployableFraction.GetValueOrDefault(id),
-                    HasCharge: hasCharge,
-                    GimbalDegrees: gimbalDeg,
-                    FlapDegrees: geom.WingControlDeflection.GetValueOrDefault(id),
-                    EngineWave: def.Engine != null && _burnClocks.TryGet(id, out double bt) ? bt : double.NaN,
-                    WheelDegrees: def.Wheel != null && geom.WheelSpinAngle.TryGetValue(id, out double wa)
+                    Powered: hasCharge,
+                    GimbalAngle: gimbalDeg,
+                    ControlDeflection: geom.WingControlDeflection.GetValueOrDefault(id),
+                    BurnSeconds: def.Engine != null && _burnClocks.TryGet(id, out double bt) ? bt : double.NaN,
+                    WheelSpin: def.Wheel != null && geom.WheelSpinAngle.TryGetValue(id, out double wa)
                         ? -wa * (bp.ByInstanceId(id)?.Mirrored == true ? -1 : 1)
                         : 0);
                 // Captured so a rig that changed and settled within this one frame still counts as
@@ -520,7 +518,7 @@ namespace GarleZa.Engine
                 : mask.GlassColor;
             // Intensity is the lit fraction times the part's alpha times WindowGlowGain: a
             // half-lit opaque window gives 0.5 * 1 * 0.9 = 0.45.
-            _windowGlow.Set(id, mask, ScorchPartBasis(p, def, mirroredAsShip: true) * localToMask, glow, lit * modulate * WindowGlowGain);
+            _windowGlow.Set(id, mask, ScorchPartBasis(p, def, applyPose: true) * localToMask, glow, lit * modulate * WindowGlowGain);
         }
 
         /// <summary>A cargo-bay fairing wall whose bay is open — the condition for drawing the

@@ -142,14 +142,14 @@ public sealed class StarPainter
         key = -7;
         var epoch = _showcaseStart - 1440.0;
 
-        _events[0] = new StarActivity.Event(StarActivity.Kind.LimbFlare, -2.0245819323134224 /* -116° */, epoch, 3600.0, 0.08, 0.10,
+        _events[0] = new StarActivity.Event(StarActivity.Kind.Prominence, -2.0245819323134224 /* -116° */, epoch, 3600.0, 0.08, 0.10,
             VeilSweepRad, 0.0, 0.30, EvenDimmingShare, 0.5);
-        _events[1] = new StarActivity.Event(StarActivity.Kind.LimbFlare,
+        _events[1] = new StarActivity.Event(StarActivity.Kind.Prominence,
             -1.7802358370342162 /* -102° */, epoch, 3600.0, 0.08, 0.10, VeilSweepRad, 0.0, EvenDimmingShare, -0.30, -0.40);
-        _events[2] = new StarActivity.Event(StarActivity.Kind.LimbFlare, -1.5533430342749532 /* -89° */, epoch, 3600.0, 0.07, 0.09, VeilSweepRad, 0.0, 0.05, -0.50, 0.30);
-        _events[3] = new StarActivity.Event(StarActivity.Kind.LimbFlare, -1.361356816555577 /* -78° */, epoch, 3600.0, 0.07, 0.12, VeilSweepRad, 0.0,
+        _events[2] = new StarActivity.Event(StarActivity.Kind.Prominence, -1.5533430342749532 /* -89° */, epoch, 3600.0, 0.07, 0.09, VeilSweepRad, 0.0, 0.05, -0.50, 0.30);
+        _events[3] = new StarActivity.Event(StarActivity.Kind.Prominence, -1.361356816555577 /* -78° */, epoch, 3600.0, 0.07, 0.12, VeilSweepRad, 0.0,
             VeilSweepRad, 0.20, EvenDimmingShare);
-        _events[4] = new StarActivity.Event(StarActivity.Kind.Jet, -1.117010721276371 /* -64° */, epoch + 900.0, 3600.0, 0.08, EvenDimmingShare, VeilSweepRad, 0.0, 0.50, 0.70, -0.50);
+        _events[4] = new StarActivity.Event(StarActivity.Kind.Eruption, -1.117010721276371 /* -64° */, epoch + 900.0, 3600.0, 0.08, EvenDimmingShare, VeilSweepRad, 0.0, 0.50, 0.70, -0.50);
         _events[5] = new StarActivity.Event(StarActivity.Kind.Flare, -2.199114857512855 /* -126° */, epoch + 720.0, 3600.0, 0.06, 0.0, 1.0, 0.93,
             0.50, 0.40, 0.20);
         _events[6] = new StarActivity.Event(StarActivity.Kind.Flare, -1.4835298641951802 /* -85° */, epoch + 720.0, 3600.0, 0.07, 0.0, 1.0, 0.55,
@@ -167,7 +167,7 @@ public sealed class StarPainter
         var t = VisualClock.StarSeconds * _look.Speed;
         // The showcase replaces sampled events only on active stars (Activity ≥ 0.2) that are not
         // white dwarfs.
-        var count = Showcase() && _look.Activity >= 0.2 && _look.Stage != StarSurface.Stage.WhiteDwarf
+        var count = Showcase() && _look.Activity >= 0.2 && _look.Stage != StarSurface.Stage.Remnant
             ? ShowcaseEvents(t, out var key)
             : StarActivity.Sample(_look.Seed, _look.Activity, t, 1.0, _events, out key);
         _eventCount = count;

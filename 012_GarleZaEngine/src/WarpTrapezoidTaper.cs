@@ -23,7 +23,7 @@ internal static class WarpTrapezoidTaper
     public static TankTaper? For(PartDef def, IReadOnlyList<double>? offsets)
     {
         // Non-tank defs return null without creating a cache slot.
-        if (offsets is null || def.Category != PartCategory.Tank) return null;
+        if (offsets is null || def.Category != PartCategory.Fuel) return null;
 
         var slot = Cache.GetValue(offsets, static _ => new Slot());
         // One slot per array, so alternating two defs over the same offsets recomputes on every

@@ -602,7 +602,7 @@ public partial class WaterPlanetVisual : Node2D
 
         // The solid terrain, clipped to the visible square.
         var farthestRadius = WaterPlanetGeometry.ColumnAt(0, crestRadius, closureDepth,
-            viewCentre.Length, allowPinning: false).InnerWater;
+            viewCentre.Length).InnerWater;
         Span<Vec2D> visible = stackalloc Vec2D[4];
         visible[0] = viewCentre + new Vec2D(-visibleRadius, -visibleRadius);
         visible[1] = viewCentre + new Vec2D(visibleRadius, -visibleRadius);

@@ -76,7 +76,7 @@ internal sealed partial class BodyStudioSceneController
             EnsureIdentity();
             var heights = new JsonArray();
             foreach (double height in profile.HeightsMetres) AotJson.Add(heights, height);
-            _model.SetFromText("terrain.kind", SampledTerrainKind, BodyFieldKind.String);
+            _model.SetFromText("terrain.kind", SampledTerrainKind, BodyFieldKind.Text);
             _model.SetNode("terrain.heightSamplesMetres", heights);
             // The file reference is set to null so the inline samples written above take its
             // place.
@@ -90,12 +90,12 @@ internal sealed partial class BodyStudioSceneController
             } : null);
             // An existing detail amplitude is kept; 0 is written only when none is set.
             if (_model.EffectiveNode("terrain.detailAmplitude") is null)
-                _model.SetFromText("terrain.detailAmplitude", "0", BodyFieldKind.Real);
+                _model.SetFromText("terrain.detailAmplitude", "0", BodyFieldKind.Number);
             if (_model.EffectiveNode("appearance.picture") is JsonObject)
             {
-                _model.SetFromText("appearance.picture.mapping", "planar", BodyFieldKind.String);
+                _model.SetFromText("appearance.picture.mapping", "planar", BodyFieldKind.Text);
                 // The cutout is rounded to 4 places, so 0.123456 is stored as 0.1235.
-                _model.SetFromText("appearance.picture.cutout", BodyNumberText.Format(Math.Round(profile.SuggestedCutout, 4)), BodyFieldKind.Real);
+                _model.SetFromText("appearance.picture.cutout", BodyNumberText.Format(Math.Round(profile.SuggestedCutout, 4)), BodyFieldKind.Number);
             }
             // A non-concave result sets the note to null, clearing any note from an earlier bake.
             _terrainBakeNote = profile.IsConcave
@@ -165,7 +165,7 @@ internal sealed partial class BodyStudioSceneController
         }
         var preview = UiKit.OutlinedButton(GarleZa.Loc.T("VIEW WATER MAP"), PreviewWaterMap, LucideIcons.Search);
         // Removal clears both the inline map and the file reference, so neither source remains.
-        var remove = UiKit.OutlinedButton(GarleZa.Loc.T("REMOVE WATER MAP"), () => { _model.SetNode("water.map", null); _model.SetNode("water.mapFile", null); MarkDirty(true); }, LucideIcons.Trash, danger: true);
+        var remove = UiKit.OutlinedButton(GarleZa.Loc.T("REMOVE WATER MAP"), () => { _model.SetNode("water.map", null); _model.SetNode("water.mapFile", null); MarkDirty(true); }, LucideIcons.Trash, destructive: true);
         remove.Disabled = _waterImportBusy;
         col.AddChild(KeyGrid(import, distance, preview, remove));
         _waterMapSection = remove;
@@ -255,7 +255,7 @@ internal sealed partial class BodyStudioSceneController
             { SetStatus(GarleZa.Loc.T("The workspace changed during import. Import again to use this mask with the updated planet."), true, false); return; }
             // The inline map replaces any external map file.
             EnsureIdentity(); _model.SetNode("water.map", BodyDefCodec.WaterMapToJson(def)); _model.SetNode("water.mapFile", null);
-            if (_model.EffectiveNode("appearance.picture") is JsonObject) _model.SetFromText("appearance.picture.mapping", "planar", BodyFieldKind.String);
+            if (_model.EffectiveNode("appearance.picture") is JsonObject) _model.SetFromText("appearance.picture.mapping", "planar", BodyFieldKind.Text);
             MarkDirty(); SetStatus(source == WaterMapSource.Picture
                 ? GarleZa.Loc.F("Baked a {0}×{1} water map from the picture. Save Draft or Apply to keep it.", def.Width, def.Height)
                 : GarleZa.Loc.F("Imported {0}×{1} water map. Save Draft or Apply to keep it.", def.Width, def.Height), false, false);
@@ -302,12 +302,12 @@ internal sealed partial class BodyStudioSceneController
         // Black hole is checked first, so it wins if both flags are set.
         if (blackHole) { SeedNewBlackHole(); return; }
         if (star) { SeedNewStar(); return; }
-        _model.SetFromText("name", "New World", BodyFieldKind.String);
+        _model.SetFromText("name", "New World", BodyFieldKind.Text);
         _model.SetId(MintBodyId());
-        _model.SetFromText("radius", "1000000", BodyFieldKind.Real);
-        _model.SetFromText("surfaceGravity", "3.7", BodyFieldKind.Real);
+        _model.SetFromText("radius", "1000000", BodyFieldKind.Number);
+        _model.SetFromText("surfaceGravity", "3.7", BodyFieldKind.Number);
         string parentId = _request.NewParentId ?? ScopeRootId();
-        _model.SetFromText("parentId", parentId, BodyFieldKind.String);
+        _model.SetFromText("parentId", parentId, BodyFieldKind.Text);
         // Equal periapsis and apoapsis give a circular starting orbit.
         double seedRadius = SeedOrbitRadius(parentId);
         _model.SetNode("orbit", new JsonObject { ["periapsis"] = seedRadius, ["apoapsis"] = seedRadius, ["prograde"] = true });
@@ -319,22 +319,22 @@ internal sealed partial class BodyStudioSceneController
 
     private void SeedNewBlackHole()
     {
-        _model.SetFromText("name", "New Black Hole", BodyFieldKind.String);
+        _model.SetFromText("name", "New Black Hole", BodyFieldKind.Text);
         _model.SetId(MintBodyId());
-        _model.SetFromText("parentId", _request.NewParentId ?? ScopeRootId(), BodyFieldKind.String);
+        _model.SetFromText("parentId", _request.NewParentId ?? ScopeRootId(), BodyFieldKind.Text);
         _model.SetNode("orbit", new JsonObject { ["periapsis"] = 3.0e12, ["apoapsis"] = 3.0e12, ["prograde"] = true });
         _model.SetNode("blackHole", new JsonObject { ["solarMasses"] = 10d, ["accretion"] = 0.4 });
     }
 
     private void SeedNewStar()
     {
-        _model.SetFromText("name", "New Star", BodyFieldKind.String);
+        _model.SetFromText("name", "New Star", BodyFieldKind.Text);
         _model.SetId(MintBodyId());
-        _model.SetFromText("kind", "star", BodyFieldKind.String);
-        _model.SetFromText("luminosity", "1", BodyFieldKind.Real);
-        _model.SetFromText("radius", "696340000", BodyFieldKind.Real);
-        _model.SetFromText("surfaceGravity", "274", BodyFieldKind.Real);
-        _model.SetFromText("parentId", _request.NewParentId ?? ScopeRootId(), BodyFieldKind.String);
+        _model.SetFromText("kind", "star", BodyFieldKind.Text);
+        _model.SetFromText("luminosity", "1", BodyFieldKind.Number);
+        _model.SetFromText("radius", "696340000", BodyFieldKind.Number);
+        _model.SetFromText("surfaceGravity", "274", BodyFieldKind.Number);
+        _model.SetFromText("parentId", _request.NewParentId ?? ScopeRootId(), BodyFieldKind.Text);
         _model.SetNode("orbit", new JsonObject { ["periapsis"] = 3.0e12, ["apoapsis"] = 3.0e12, ["prograde"] = true });
         _model.SetNode("atmosphere", new JsonObject { ["surfaceDensity"] = 2.0e-4, ["scaleHeight"] = 140000, ["topAltitude"] = 2000000 });
         _model.SetNode("gasEnvelope", new JsonObject

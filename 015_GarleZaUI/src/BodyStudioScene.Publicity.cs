@@ -222,7 +222,7 @@ internal sealed partial class BodyStudioSceneController
 
         var manifest = source.With(removedStructureIds: updated);
         if (!CommitManifestGuarded(source, manifest, out var error, refreshTechMenu: false)) {
-            SetStatus(removed ? Loc.F("Not removed: {0}", error) : Loc.F("Not restored: {0}", error), bad: true);
+            SetStatus(removed ? Loc.F("Not removed: {0}", error) : Loc.F("Not restored: {0}", error), error: true);
             return;
         }
 

@@ -165,8 +165,8 @@ namespace GarleZa.UI
                 if (!_model.BlockPresent("terrain"))
                     _model.SetNode("terrain", new JsonObject());
                 _model.SetNode(TerrainLayersPath, TerrainLayersFromNoise());
-                _model.SetFromText("terrain.kind", "layers", BodyFieldKind.Select);
-                MarkDirty(rebuild: true);
+                _model.SetFromText("terrain.kind", "layers", BodyFieldKind.Text);
+                MarkDirty(true);
             }
             // Bring the attached profile onto the screen; the graph is stamped into the shell's content
             // once the form has been built, so the scroll happens a frame later.
@@ -199,7 +199,7 @@ namespace GarleZa.UI
                     // The preset is built at the edited radius, so its heights follow the body
                     // being edited.
                     _model.SetNode(TerrainLayersPath, BodyDefCodec.TerrainLayersToJson(TerrainLayerPresets.Build(preset, EditedRadius())));
-                    MarkDirty(rebuild: true);
+                    MarkDirty(true);
                     EvaluateNow();
                     return;
                 }
@@ -210,14 +210,14 @@ namespace GarleZa.UI
             PinTerrainKind();
             // Malformed text throws from Parse.
             _model.SetNode(TerrainLayersPath, JsonNode.Parse(json));
-            MarkDirty(rebuild: true);
+            MarkDirty(true);
             EvaluateNow();
         }
 
         public void DevSetBodyJson(string path, string json)
         {
             _model.SetNode(path, JsonNode.Parse(json));
-            MarkDirty(rebuild: true);
+            MarkDirty(true);
             EvaluateNow();
         }
         public void DevPlaceFeatureAtPad(string shape, double widthMetres, double heightMetres)
@@ -237,7 +237,7 @@ namespace GarleZa.UI
             _model.SetNode(TerrainFeaturesPath, features);
             // The preview focus follows the pad, so the placed feature is in view.
             _terrainFocusAngle = LaunchAngle();
-            MarkDirty(rebuild: true);
+            MarkDirty(true);
             EvaluateNow();
         }
 
@@ -392,7 +392,7 @@ namespace GarleZa.UI
                         return;
                     layer["shape"] = TerrainLayerShapes.Id(shape);
                     _model.SetNode(TerrainLayersPath, array);
-                    MarkDirty(rebuild: true);
+                    MarkDirty(true);
                 });
                 card.SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill;
                 var row = new HBoxContainer { MouseFilter = Godot.Control.MouseFilterEnum.Ignore };
@@ -427,7 +427,7 @@ namespace GarleZa.UI
             AotJson.Add(array, NewTerrainLayer(shape));
             PinTerrainKind();
             _model.SetNode(TerrainLayersPath, array);
-            MarkDirty(rebuild: true);
+            MarkDirty(true);
         }
 
         // Where a masked layer appears: everywhere, or only where an earlier layer is high or low. Each
@@ -452,7 +452,7 @@ namespace GarleZa.UI
                 layer.Remove("maskLayer");
                 layer.Remove("maskInverted");
                 _model.SetNode(TerrainLayersPath, layers);
-                MarkDirty(rebuild: true);
+                MarkDirty(true);
             }));
             // Only earlier layers are offered, matching the rule RewriteTerrainLayers enforces
             // that a mask points strictly below its layer.
@@ -538,7 +538,7 @@ namespace GarleZa.UI
             _model.SetNode(TerrainLayersPath, array);
             // Errors recorded against the old indices no longer match the rewritten layers.
             ClearInputErrors(TerrainLayersPath);
-            MarkDirty(rebuild: true);
+            MarkDirty(true);
         }
 
         void MoveTerrainLayer(int from, int to)
@@ -568,7 +568,7 @@ namespace GarleZa.UI
                     && node.TryGetValue(out int source) && source > index)
                     layer["maskLayer"] = source + 1;
             _model.SetNode(TerrainLayersPath, array);
-            MarkDirty(rebuild: true);
+            MarkDirty(true);
         }
 
         void DeleteTerrainLayer(int index)
@@ -588,7 +588,7 @@ namespace GarleZa.UI
                 if (node is JsonObject layer)
                     layer["seed"] = Random.Shared.Next(1, 100_000);
             _model.SetNode(TerrainLayersPath, array);
-            MarkDirty(rebuild: true);
+            MarkDirty(true);
         }
     }
 }

@@ -23,7 +23,7 @@ internal sealed partial class BodyStudioSceneController
         panel.Name = (item.Group ? "PlumeGroup" : "Plume") + item.Index.ToString(CultureInfo.InvariantCulture);
         if (active && panel is KeycapPanel plate)
         {
-            plate.Configure(KeycapChrome.Variant.CenterArmed);
+            plate.Configure(KeycapChrome.Variant.Accent);
         }
 
         panel.CustomMinimumSize = AppTheme.TouchMin(new Vector2(0, PlumeTimelineHeightPx));
@@ -281,7 +281,7 @@ internal sealed partial class BodyStudioSceneController
         var input = new LineEdit { Name = "PlumeSeed", Text = group.Seed.ToString(CultureInfo.CurrentCulture), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         StyleStudioField(input, new Vector2(UiKit.StackFormFields ? 0f : FieldInputMinWidth, 36f), JumpFilterThreshold, true);
         var errorKey = $"{PlumesPath}.group{index}.seed";
-        input.TextChanged += NumberAware(input, BodyFieldKind.Elevation, text =>
+        input.TextChanged += NumberAware(input, BodyFieldKind.Number, text =>
         {
             if (text != LineEditTextKeep)
             {
@@ -292,7 +292,7 @@ internal sealed partial class BodyStudioSceneController
         // history step.
         input.FocusExited += () => _plumeHistory.BreakCoalescing();
         fieldHost.AddChild(input);
-        _plumeFields.Add(new PlumeFieldBinding(input, () => _typingUnit, BodyFieldKind.Elevation, () => _plumeField.Groups[index].Seed, null, null, errorKey));
+        _plumeFields.Add(new PlumeFieldBinding(input, () => _typingUnit, BodyFieldKind.Number, () => _plumeField.Groups[index].Seed, null, null, errorKey));
 
         var reroll = FieldSlot(UnitSlotWidth());
         var roll = Tool(LucideIcons.Dices, Loc.T("Roll a new seed: the same vents in new places"), () =>
@@ -319,7 +319,7 @@ internal sealed partial class BodyStudioSceneController
         roll.Name = "PlumeReroll";
         reroll.AddChild(roll);
 
-        EndFieldRow(fieldHost, reroll, FieldSlot(EditorTopBarChrome.ToolSide()));
+        EndFieldRow(fieldHost, reroll, FieldSlot(EditorTopBarChrome.ToolSide(40f)));
         return row;
     }
 
@@ -332,7 +332,7 @@ internal sealed partial class BodyStudioSceneController
             // later start from the current selection, not the look at build time. Because the
             // three sections share one captured variable, later sections also see this value.
             look = SelectedLook() ?? look;
-            box.AddChild(PlumeNumberRow("Height", Loc.T("Height"), MeasureQuantity.Size, BodyFieldKind.MajorElevation, () => SelectedLook()?.HeightMetres ?? 0d, height =>
+            box.AddChild(PlumeNumberRow("Height", Loc.T("Height"), MeasureQuantity.Length, BodyFieldKind.Number, () => SelectedLook()?.HeightMetres ?? 0d, height =>
             {
                 // The negated comparisons also reject NaN. Accepted heights run from 100 to 2e6
                 // inclusive.
@@ -353,7 +353,7 @@ internal sealed partial class BodyStudioSceneController
             {
                 _plumeHeightBase = null;
             }));
-            box.AddChild(PlumeNumberRow("Width", Loc.T("Fallout width"), MeasureQuantity.Size, BodyFieldKind.MajorElevation, () => SelectedLook()?.WidthMetres ?? 0d, width =>
+            box.AddChild(PlumeNumberRow("Width", Loc.T("Fallout width"), MeasureQuantity.Length, BodyFieldKind.Number, () => SelectedLook()?.WidthMetres ?? 0d, width =>
             {
                 var noun = SelectedLook();
                 // With nothing selected, the value is accepted silently and nothing is edited. The
@@ -372,7 +372,7 @@ internal sealed partial class BodyStudioSceneController
                 EditLook(existing => existing with { WidthMetres = width }, "width");
                 return null;
             }, () => SelectedLook() is { } selected ? WidthHint(selected) : "", Loc.T("Diameter of the ring the plume's canopy rains onto")));
-            box.AddChild(PlumeNumberRow("Vent", Loc.T("Vent length"), MeasureQuantity.Size, BodyFieldKind.MajorElevation, () => SelectedLook()?.VentWidthMetres ?? 0d, vent =>
+            box.AddChild(PlumeNumberRow("Vent", Loc.T("Vent length"), MeasureQuantity.Length, BodyFieldKind.Number, () => SelectedLook()?.VentWidthMetres ?? 0d, vent =>
             {
                 var noun = SelectedLook();
                 if (noun == null)
@@ -389,7 +389,7 @@ internal sealed partial class BodyStudioSceneController
                 EditLook(existing => existing with { VentWidthMetres = vent }, "vent");
                 return null;
             }, () => Loc.T("0 is a single vent; longer is a fissure with a curtain of fountains")));
-            box.AddChild(PlumeNumberRow("Drift", Loc.T("Drift"), MeasureQuantity.Size, BodyFieldKind.MajorElevation, () => SelectedLook()?.DriftMetres ?? 0d, drift =>
+            box.AddChild(PlumeNumberRow("Drift", Loc.T("Drift"), MeasureQuantity.Length, BodyFieldKind.Number, () => SelectedLook()?.DriftMetres ?? 0d, drift =>
             {
                 var noun = SelectedLook();
                 if (noun == null)

@@ -41,7 +41,7 @@ internal sealed partial class BodyStudioSceneController
             _plumeActivityTimeline = timeline;
             _plumeShownActive = -1;
             box.AddChild(PlumeNumberRow("Period", Loc.T("Cycle"),
-                MeasureQuantity.Duration, BodyFieldKind.Duration,
+                MeasureQuantity.Time, BodyFieldKind.Number,
                 () => SelectedActivity()?.PeriodSeconds ?? 10,
                 period =>
                 {
@@ -70,7 +70,7 @@ internal sealed partial class BodyStudioSceneController
                     a => a with { Randomness = Math.Round(value, 4) }, "randomness"), step: 0.01,
                 caption: Loc.Mark("0% like clockwork, 100% start and length shuffled")));
             box.AddChild(PlumeNumberRow("Ramp", Loc.T("Build up"),
-                MeasureQuantity.Duration, BodyFieldKind.Duration,
+                MeasureQuantity.Time, BodyFieldKind.Number,
                 () => SelectedActivity()?.RampSeconds ?? 0,
                 ramp =>
                 {

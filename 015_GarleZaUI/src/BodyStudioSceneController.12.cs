@@ -253,7 +253,7 @@ internal sealed partial class BodyStudioSceneController
         }
     }
 
-    private void SelectPlume(PlumeSelection item, bool scrollList)
+    private void SelectPlume(PlumeSelection item, bool scrollList = false)
     {
         if (item == _plumeSel)
         {
@@ -322,8 +322,8 @@ internal sealed partial class BodyStudioSceneController
             return;
         }
         view.Item1.Configure(selected
-            ? KeycapChrome.Variant.WorkRowSelected
-            : KeycapChrome.Variant.WorkRow,
+            ? KeycapChrome.Variant.Accent
+            : KeycapChrome.Variant.RowCard,
             2f, 12f, 8f);
         UiThemeBinding.AddUiColorOverride(view.Item3, new StringName("font_color"),
             selected ? AppTheme.AccentBright : AppTheme.TextPrimary);

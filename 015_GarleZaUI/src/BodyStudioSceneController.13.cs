@@ -321,7 +321,7 @@ internal sealed partial class BodyStudioSceneController
             SetStatus(sites.Count == 0
                 ? L.T("There are no plumes to erupt.")
                 : L.F("{0} erupts all the time.", Capitalized(PlumeFollowedName())),
-                isError: false);
+                error: false);
 
             return;
         }
@@ -330,7 +330,7 @@ internal sealed partial class BodyStudioSceneController
         // episodic.
         if (BodyStudioPlumeEditing.NextEruption(sites, _plumeInclude, _previewTime) is not { } time)
         {
-            SetStatus(L.T("No eruption comes up soon: raise the chance."), isError: false);
+            SetStatus(L.T("No eruption comes up soon: raise the chance."), error: false);
 
             return;
         }
@@ -339,7 +339,7 @@ internal sealed partial class BodyStudioSceneController
         // _previewTime.
         var wait = time - _previewTime;
         SetPlumePreviewTime(time);
-        SetStatus(L.F("Preview clock moved {0} ahead, to an eruption.", TimeText(wait)), isError: false);
+        SetStatus(L.F("Preview clock moved {0} ahead, to an eruption.", TimeText(wait)), error: false);
     }
 
     /// <summary>
@@ -670,7 +670,7 @@ internal sealed partial class BodyStudioSceneController
         // Marks and the stamp show only in these three preview modes, and not for groundless
         // bodies or an unreadable field.
         bool visible = OnPlumesTab
-            && _previewMode is PreviewMode.Planet or PreviewMode.Landscape or PreviewMode.Puddles
+            && _previewMode is PreviewMode.Surface or PreviewMode.Weather or PreviewMode.LowOrbit
             && !EditingGroundless() && !_plumeUnreadable;
         if (overlay.Visible != visible)
         {

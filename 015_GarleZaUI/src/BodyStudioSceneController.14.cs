@@ -353,7 +353,7 @@ internal sealed partial class BodyStudioSceneController
         var upgraded = current != null && RingEditing.IsLegacy(current);
         var rings = current != null
             ? RingEditing.Upgrade(current)
-            : RingEditing.PresetJson(RingPreset.Gas, null);
+            : RingEditing.PresetJson(RingPreset.SaturnLike, null);
         edit(rings);
         _model.SetNode("appearance.rings", rings);
         // A valid edit clears any error left by bad typed input.
@@ -372,7 +372,7 @@ internal sealed partial class BodyStudioSceneController
         var rings = RingsV2();
         col.AddChild(UiKit.ToggleRow(Loc.T("Rings"), rings != null, on =>
         {
-            SetBlock("appearance.rings", on, RingEditing.PresetJson(RingPreset.Gas, null));
+            SetBlock("appearance.rings", on, RingEditing.PresetJson(RingPreset.SaturnLike, null));
             MarkDirty(true);
             if (on) FramePreviewWholePlanet();
         }));

@@ -154,18 +154,18 @@ internal sealed partial class BodyStudioSceneController
         // Resolved once so every AUTO slider shows a value from the same look.
         var look = EditedStarLook();
         AddSection(col, GarleZa.Loc.T("SURFACE"));
-        AddField(col, $"{StarLookPath}.color", GarleZa.Loc.T("Surface color (blank follows temperature)"), BodyFieldKind.OptionalColor);
+        AddField(col, $"{StarLookPath}.color", GarleZa.Loc.T("Surface color (blank follows temperature)"), BodyFieldKind.HexColor);
         foreach (var slider in StarSurfaceSliders) AddStarSlider(col, slider, look);
         AddSection(col, GarleZa.Loc.T("ACTIVITY"));
         foreach (var slider in StarActivitySliders) AddStarSlider(col, slider, look);
-        AddField(col, $"{StarLookPath}.chromosphereColor", GarleZa.Loc.T("Rim color (blank follows temperature)"), BodyFieldKind.OptionalColor);
+        AddField(col, $"{StarLookPath}.chromosphereColor", GarleZa.Loc.T("Rim color (blank follows temperature)"), BodyFieldKind.HexColor);
         AddSection(col, GarleZa.Loc.T("CORONA AND GLOW"));
         foreach (var slider in StarCoronaSliders) AddStarSlider(col, slider, look);
-        AddField(col, $"{StarLookPath}.coronaColor", GarleZa.Loc.T("Corona color (blank follows temperature)"), BodyFieldKind.OptionalColor);
+        AddField(col, $"{StarLookPath}.coronaColor", GarleZa.Loc.T("Corona color (blank follows temperature)"), BodyFieldKind.HexColor);
         AddSection(col, GarleZa.Loc.T("PULSAR"));
         col.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("Lighthouse beams sweep around as the star spins; jets fire along its spin axis with knots racing outward, and a glowing ring of wind circles it. Neutron stars have all three by default, and any star can. The spin axis also sets where bright poles sit."), JumpFilterThreshold, AppTheme.TextSecondary));
         foreach (var slider in StarPulsarSliders) AddStarSlider(col, slider, look);
-        AddField(col, $"{StarLookPath}.jetAngleDegrees", GarleZa.Loc.T("Spin axis direction (degrees, blank follows the seed)"), BodyFieldKind.Decimal);
+        AddField(col, $"{StarLookPath}.jetAngleDegrees", GarleZa.Loc.T("Spin axis direction (degrees, blank follows the seed)"), BodyFieldKind.Number);
         AddSection(col, GarleZa.Loc.T("PATTERN"));
         AddField(col, $"{StarLookPath}.seed", GarleZa.Loc.T("Pattern seed (0 to 65535, blank follows the id)"), BodyFieldKind.Integer);
         col.AddChild(UiKit.OutlinedButton(GarleZa.Loc.T("NEW PATTERN"), () =>

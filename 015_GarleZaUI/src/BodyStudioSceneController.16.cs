@@ -245,7 +245,7 @@ internal sealed partial class BodyStudioSceneController
         shapePick.TooltipText = Loc.T(info.Summary);
         rows.AddChild(FormRow(Loc.T("Landform"), shapePick));
         AddArrayItemText(rows, TerrainLayersPath, index, "repetitions", Loc.T("Repetitions around the body"), BodyFieldKind.Integer);
-        AddArrayItemText(rows, TerrainLayersPath, index, "heightMetres", Loc.T("Height (negative carves)"), BodyFieldKind.Distance);
+        AddArrayItemText(rows, TerrainLayersPath, index, "heightMetres", Loc.T("Height (negative carves)"), BodyFieldKind.Number);
         if (info.DetailLabel is { } detailName)
         {
             var level = layer["detail"] is JsonValue detail && detail.TryGetValue(out double fraction)

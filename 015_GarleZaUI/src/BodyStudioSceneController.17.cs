@@ -29,7 +29,7 @@ internal sealed partial class BodyStudioSceneController
                 PinTerrainKind();
                 _model.SetNode(TerrainLayersPath, Core.Bodies.BodyDefCodec.TerrainLayersToJson(layers));
                 ClearInputErrors(TerrainLayersPath);
-                MarkDirty(rebuildFields: true);
+                MarkDirty(true);
             });
             var column = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
             var thumb = new TerrainProfileGraph
@@ -199,7 +199,7 @@ internal sealed partial class BodyStudioSceneController
             }
             _model.SetNode(TerrainFeaturesPath, list);
             // A full rebuild adds or removes the map label and importance rows below.
-            MarkDirty(rebuildFields: true);
+            MarkDirty(true);
         }));
         if (onMap)
         {
@@ -369,7 +369,7 @@ internal sealed partial class BodyStudioSceneController
             ? JsonValue.Create(System.Math.Round((chosen - System.Math.Floor(chosen / (System.Math.PI * 2.0)) * (System.Math.PI * 2.0)) * 180.0 / System.Math.PI, 2) * System.Math.PI / 180.0)
             : null;
         _model.SetNode(SpawnAnglePath, node);
-        MarkDirty(rebuildFields: true);
+        MarkDirty(true);
     }
 
     // One tap point's actions: inspect the exact location, fly there, use it as the default launch
@@ -460,7 +460,7 @@ internal sealed partial class BodyStudioSceneController
                 }
                 feature["shape"] = Core.Bodies.TerrainFeatureShapes.Id(chosen);
                 _model.SetNode(TerrainFeaturesPath, list);
-                MarkDirty(rebuildFields: true);
+                MarkDirty(true);
             }));
         }
     }
@@ -517,7 +517,7 @@ internal sealed partial class BodyStudioSceneController
         PinTerrainKind();
         _model.SetNode(TerrainFeaturesPath, features);
         _terrainFocusAngle = angle;
-        MarkDirty(rebuildFields: true);
+        MarkDirty(true);
     }
 
     // Writing layers or features on a body with no explicit terrain kind first pins the kind the body

@@ -178,7 +178,7 @@ internal sealed partial class BodyStudioSceneController
         // The lab picture is imported only once the UI exists, so the import can update it.
         if (PlanetLabHandoff.ConsumePicture() is var (imported, rotation))
             ImportPicture(imported, rotation);
-        if (workspace.Notice != null) SetStatus(workspace.Notice, workspace.WriteBlocked, sticky: workspace.WriteBlocked);
+        if (workspace.Notice != null) SetStatus(workspace.Notice, workspace.WriteBlocked, persistent: workspace.WriteBlocked);
         // This is set last. Process and RefreshResponsiveLayout return early until every step
         // above has run.
         _contentReady = true;

@@ -394,7 +394,7 @@ internal sealed partial class BodyStudioSceneController
         }
         col.AddChild(UiKit.OutlinedButton(Loc.T("IMPORT / REPLACE GRADIENT IMAGE"), OpenGradientDialog, LucideIcons.FolderOpen, false, false, false, false));
         col.AddChild(UiKit.OutlinedButton(Loc.T("REMOVE GRADIENT IMAGE"), RemoveGradient, LucideIcons.Trash, false, true, false, false));
-        AddField(col, "appearance.atmosphereGradient.heightMetres", Loc.T("Height"), BodyFieldKind.Metres, false);
+        AddField(col, "appearance.atmosphereGradient.heightMetres", Loc.T("Height"), BodyFieldKind.Number, false);
         col.AddChild(UiKit.BodyLabel(GradientHeightHint(), 12, AppTheme.TextSecondary));
         AddLookSlider(col, "appearance.atmosphereGradient.opacity", Loc.T("Opacity"), 1d, 0d, 1d, Percent, 0.01, PercentScale);
         col.AddChild(UiKit.BodyLabel(Loc.T("The generated halo color still tints the limb shading; switch to GENERATED COLOR to edit it."), 12, AppTheme.TextSecondary));

@@ -297,7 +297,7 @@ internal sealed partial class BodyStudioSceneController
       _previewZoomAuto = false;
       _previewMode = PreviewMode.Surface;
     }
-    if (_previewMode is PreviewMode.Water or PreviewMode.Flight && EditingLightSource())
+    if (_previewMode is PreviewMode.Surface or PreviewMode.Weather && EditingLightSource())
     {
       _previewZoom = PreviewModeTabs.First(tab => tab.Mode == PreviewMode.LowOrbit).Zoom;
       _previewZoomAuto = false;
@@ -374,7 +374,7 @@ internal sealed partial class BodyStudioSceneController
   private void BuildOverview(VBoxContainer col)
   {
 
-    AddField(col, "name", Loc.T("Name"), BodyFieldKind.Name);
+    AddField(col, "name", Loc.T("Name"), BodyFieldKind.Text);
     if (EditingBlackHole())
     {
       AddRegistryField(col, "parentId");

@@ -39,7 +39,7 @@ internal sealed partial class BodyStudioSceneController
             ll.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             rr.AddChild(ll);
             rr.AddChild(UiKit.MonoLabel($"R {ms.Radius / DefaultRockMassKg:#,0.#} km   g {ms.SurfaceGravity:0.###}",
-                size: JumpFilterThreshold, color: AppTheme.TextSecondary));
+                fontSize: JumpFilterThreshold, color: AppTheme.TextSecondary));
             col.AddChild(p);
         }
     }
@@ -79,7 +79,7 @@ internal sealed partial class BodyStudioSceneController
             Label name = UiKit.SansLabel(d.Name, color: AppTheme.TextPrimary);
             name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             header.AddChild(name);
-            header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", size: JumpFilterThreshold, color: AppTheme.TextSecondary));
+            header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", fontSize: JumpFilterThreshold, color: AppTheme.TextSecondary));
             rowInner.AddChild(UiKit.BodyLabel(Loc.F("{0} image piece(s)", d.Pieces.Count) + (d.IsSpawnPad ? Loc.T(" · spawn pad") : "") + (d.ShowOnMap ? Loc.T(" · shown on map") : ""), JumpFilterThreshold, AppTheme.TextSecondary));
             if (structureSources.TryGetValue(d.Id, out string origin))
             {
@@ -134,7 +134,7 @@ internal sealed partial class BodyStudioSceneController
             Label name = UiKit.SansLabel(d.Name, color: AppTheme.TextPrimary);
             name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             header.AddChild(name);
-            header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", size: JumpFilterThreshold, color: AppTheme.TextSecondary));
+            header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", fontSize: JumpFilterThreshold, color: AppTheme.TextSecondary));
             if (!string.IsNullOrWhiteSpace(d.MapGroup))
             {
                 rowInner.AddChild(UiKit.BodyLabel(Loc.F("Map group: {0}", d.MapGroup), JumpFilterThreshold, AppTheme.TextSecondary));
@@ -243,7 +243,7 @@ internal sealed partial class BodyStudioSceneController
             bool planar = string.Equals(_model.DisplayValue("appearance.picture.mapping"), "planar", StringComparison.OrdinalIgnoreCase);
             col.AddChild(UiKit.ChoiceRow(Loc.T("Mapping"), new[] { Loc.T("STRETCH TO TERRAIN"), Loc.T("FIXED CANVAS") }, planar ? 1 : 0, selected =>
             {
-                _model.SetFromText("appearance.picture.mapping", selected == 1 ? "planar" : "polar", BodyFieldKind.Choice);
+                _model.SetFromText("appearance.picture.mapping", selected == 1 ? "planar" : "polar", BodyFieldKind.Text);
                 MarkDirty(true);
             }));
             col.AddChild(UiKit.BodyLabel(planar
@@ -299,7 +299,7 @@ internal sealed partial class BodyStudioSceneController
         }
         BodyDef body = _candidate ?? _lastGoodCandidate;
         BodyPicture picture = body?.Appearance?.Picture;
-        if (body is null || picture is null || _planet is null || _previewMode is PreviewMode.Gameplay or PreviewMode.System)
+        if (body is null || picture is null || _planet is null || _previewMode is PreviewMode.System or PreviewMode.OrbitMap)
         {
             if (_overlayLiveRadiusPx != -2)
             {

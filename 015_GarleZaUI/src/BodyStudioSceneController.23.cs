@@ -213,7 +213,7 @@ internal sealed partial class BodyStudioSceneController
             SetBlock(blockPath, on, defaults);
             // A full relayout is needed because turning the section on or off adds or removes its
             // fields. A single value edit only needs relayout: false.
-            MarkDirty(relayout: true);
+            MarkDirty(true);
         }));
         if (!enabled)
         {
@@ -312,7 +312,7 @@ internal sealed partial class BodyStudioSceneController
         // unit pickers, the clear control, and the reset all occupy the same place on every row, and the
         // field between them is the only thing that gives when the editor's width changes.
         var unitSlot = FieldSlot(UnitSlotWidth());
-        var toolSlot = FieldSlot(EditorTopBarChrome.ToolSide());
+        var toolSlot = FieldSlot(EditorTopBarChrome.ToolSide(40f));
         var overridden = _model.PathOverridden(path);
         var provenancePath = BodyPatchEditorModel.StoredPathFor(path);
         // This is null when there is no composition or the stored path has no recorded source. The
@@ -367,7 +367,7 @@ internal sealed partial class BodyStudioSceneController
                     // Any error for text the reset discarded is cleared with it.
                     _inputErrors.Remove(path);
                     RefreshAuthoredState();
-                    MarkDirty(relayout: false);
+                    MarkDirty(false);
                 });
         }
         RefreshAuthoredState();
@@ -401,7 +401,7 @@ internal sealed partial class BodyStudioSceneController
             EndFieldRow(controls, unitSlot, toolSlot, reset);
             return;
         }
-        if (kind == BodyFieldKind.Boolean)
+        if (kind == BodyFieldKind.Toggle)
         {
             // Any value other than "true", in any case, shows as off. This includes an empty
             // value.
@@ -416,7 +416,7 @@ internal sealed partial class BodyStudioSceneController
                 // against.
                 _model.SetFromText(path, pressed ? "true" : "false", kind);
                 RefreshAuthoredState();
-                MarkDirty(relayout: false);
+                MarkDirty(false);
             };
             controls.AddChild(toggle);
             // A spacer takes the rest of the row so the toggle keeps its own width.
@@ -467,7 +467,7 @@ internal sealed partial class BodyStudioSceneController
             // sound again.
             _inputErrors.Remove(path);
             RefreshAuthoredState();
-            MarkDirty(relayout: false);
+            MarkDirty(false);
         }
         if (!locked)
         {
@@ -477,7 +477,7 @@ internal sealed partial class BodyStudioSceneController
         controls.AddChild(edit);
         if (unitSelector is not null) unitSlot.AddChild(unitSelector);
 
-        if (kind == BodyFieldKind.Color && !locked)
+        if (kind == BodyFieldKind.HexColor && !locked)
         {
             AddColorSwatch(controls, edit, label, CommitText, colorCarriesAlpha);
         }
@@ -517,7 +517,7 @@ internal sealed partial class BodyStudioSceneController
     /// Closes a field row with its unit slot and then its tool slot. The field column between them takes
     /// whatever width remains; a stacked grid row takes the reset itself and drops the tool slot.
     /// </summary>
-    private static void EndFieldRow(Container controls, Control unitSlot, Control resetSlot, Button? reset)
+    private static void EndFieldRow(Container controls, Control unitSlot, Control resetSlot, Button? reset = null)
     {
         // The unit slot is always added, even when empty, so the columns line up across rows.
         controls.AddChild(unitSlot);
@@ -549,7 +549,7 @@ internal sealed partial class BodyStudioSceneController
         // For example, a widest symbol of 30.2 with pads of 8 each gives 46.2, which rounds up to
         // 47, unless a tool button is wider.
         return Mathf.Max(Mathf.Ceil(WidestUnitSymbol(AppTheme.FontSize(JumpFilterThreshold)) + pads),
-            EditorTopBarChrome.ToolSide());
+            EditorTopBarChrome.ToolSide(40f));
     }
 
     /// <summary>The unit chip's pad on each side of its symbol, tighter when fields stack.</summary>
@@ -671,10 +671,10 @@ internal sealed partial class BodyStudioSceneController
             // The index is clamped so an out-of-range selection still maps to a stored id.
             var value = ids[Math.Clamp((int)index, 0, ids.Count - 1)];
             // The id is stored, never the display label with its appended body names.
-            _model.SetFromText(path, value, BodyFieldKind.Enumeration);
+            _model.SetFromText(path, value, BodyFieldKind.Text);
             _inputErrors.Remove(path);
             refreshAuthoredState();
-            MarkDirty(relayout: false);
+            MarkDirty(false);
         };
         controls.AddChild(options);
     }

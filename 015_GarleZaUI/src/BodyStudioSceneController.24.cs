@@ -70,8 +70,8 @@ internal sealed partial class BodyStudioSceneController
             AddLayerText(cardCol, index, true, "featureHeightMetres", Loc.T("Feature height"), BodyFieldKind.Number);
             AddLayerText(cardCol, index, true, "coverage", Loc.T("Coverage (0–1)"), BodyFieldKind.Number);
             AddLayerText(cardCol, index, true, "clustering", Loc.T("Clustering (0–1)"), BodyFieldKind.Number);
-            AddLayerText(cardCol, index, true, "topColor", Loc.T("Top color"), BodyFieldKind.Color);
-            AddLayerText(cardCol, index, true, "baseColor", Loc.T("Base color"), BodyFieldKind.Color);
+            AddLayerText(cardCol, index, true, "topColor", Loc.T("Top color"), BodyFieldKind.HexColor);
+            AddLayerText(cardCol, index, true, "baseColor", Loc.T("Base color"), BodyFieldKind.HexColor);
             AddLayerText(cardCol, index, true, "opacity", Loc.T("Opacity (0–1)"), BodyFieldKind.Number);
             AddLayerText(cardCol, index, true, "windMetresPerSecond", Loc.T("Wind"), BodyFieldKind.Number);
             AddLayerSlider(cardCol, index, true, "evolution", Loc.T("Evolution speed"));
@@ -125,7 +125,7 @@ internal sealed partial class BodyStudioSceneController
             AddLayerText(cardCol, index, false, "id", Loc.T("Id"), BodyFieldKind.Text);
             AddLayerText(cardCol, index, false, "baseAltitudeMetres", Loc.T("Base altitude"), BodyFieldKind.Number);
             AddLayerText(cardCol, index, false, "topAltitudeMetres", Loc.T("Top altitude"), BodyFieldKind.Number);
-            AddLayerText(cardCol, index, false, "color", Loc.T("Color"), BodyFieldKind.Color);
+            AddLayerText(cardCol, index, false, "color", Loc.T("Color"), BodyFieldKind.HexColor);
             AddLayerText(cardCol, index, false, "opacity", Loc.T("Opacity (0–1)"), BodyFieldKind.Number);
             AddLayerText(cardCol, index, false, "grain", Loc.T("Grain (0–1)"), BodyFieldKind.Number);
             AddLayerText(cardCol, index, false, "windMetresPerSecond", Loc.T("Wind"), BodyFieldKind.Number);
@@ -262,7 +262,7 @@ internal sealed partial class BodyStudioSceneController
         {
             return;
         }
-        var grid = NewFieldRow(label, stackedLabel: true, out var inputRow, out _);
+        var grid = NewFieldRow(label, true, out var inputRow, out _);
         // Only numeric fields carry a unit, and only when the path and key map to a quantity.
         var quantity = kind == BodyFieldKind.Number ? BodyFieldUnits.ArrayItemQuantity(path, key) : null;
         var unitLabel = quantity is { } q ? UnitChip(q) : null;
@@ -292,12 +292,12 @@ internal sealed partial class BodyStudioSceneController
         {
             unitSlot.AddChild(unitLabel);
         }
-        if (kind == BodyFieldKind.Color)
+        if (kind == BodyFieldKind.HexColor)
         {
             AddColorSwatch(inputRow, edit, label, text => TryCommit(
                 path,
                 text,
-                BodyFieldKind.Color,
+                BodyFieldKind.HexColor,
                 ref item,
                 errors => AddArrayItemText(col, path, index, key, label, kind)));
         }
@@ -307,7 +307,7 @@ internal sealed partial class BodyStudioSceneController
 
     private void AddCloudStyle(VBoxContainer col, int index, string selected)
     {
-        var row = NewFieldRow(Loc.T("Morphology"), stackedLabel: true, out var inputRow, out _);
+        var row = NewFieldRow(Loc.T("Morphology"), true, out var inputRow, out _);
         var option = new OptionButton
         {
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,

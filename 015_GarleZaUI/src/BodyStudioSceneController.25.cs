@@ -72,11 +72,11 @@ internal sealed partial class BodyStudioSceneController
             if (messages.Count == 0)
                 SetStatus(AppTheme.IsCompact
                     ? Loc.T("Ready to apply")
-                    : Loc.T("Unsaved changes · Ready to apply"), isError: false);
+                    : Loc.T("Unsaved changes · Ready to apply"), error: false);
             else
             {
                 string extra = messages.Count == 1 ? "" : Loc.F(" (+{0} more)", messages.Count - 1);
-                SetStatus(messages[0] + extra, isError: true);
+                SetStatus(messages[0] + extra, error: true);
             }
         }
         RebuildPreview();

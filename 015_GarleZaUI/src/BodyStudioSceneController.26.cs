@@ -716,7 +716,7 @@ internal sealed partial class BodyStudioSceneController
                         && _model.EffectiveNode(TerrainLayersPath) is not JsonArray
                     )
                         _model.SetNode(TerrainLayersPath, TerrainLayersFromNoise());
-                    _model.SetFromText("terrain.kind", target, BodyFieldKind.Choice);
+                    _model.SetFromText("terrain.kind", target, BodyFieldKind.Text);
                     _inputErrors.Remove("terrain.kind");
                     MarkDirty();
                 }

@@ -16,6 +16,7 @@ using NativeFile = GarleZa.Engine.NativeFilePicker;
 namespace GarleZa.UI;
 internal sealed partial class BodyStudioSceneController
 {
+#if GARLEZA_OTHER_VERSION // Another version's structure editor: its placement reads mod generation settings, derived paths and a placement mini-screen that no version here has. The editor built is StructureEditorState (BodyStudioSceneController.33.cs, .34.cs), opened by ShowStructureEditor in BodyStudioSceneController.StructureEditor.cs.
     /// <summary>
     /// Structure editor: display name, map group, spawn-pad flag, map-label
     /// toggle, ground-station flag, an optional picture with an optional
@@ -403,6 +404,7 @@ internal sealed partial class BodyStudioSceneController
 			}
 		}
 	}
+#endif
 
 	static Control EditorFieldRow(string label, string value, out LineEdit input)
 	{
@@ -569,19 +571,24 @@ internal sealed partial class BodyStudioSceneController
     /// picture or collider; they appear as named map markers.
     /// </summary>
     void ShowLandmarkEditor(StructureDef existing, int? index, StructureDef stockOverride)
+        => new LandmarkEditorState { owner = this, index = index }.Show(existing, stockOverride);
+
+    private sealed partial class LandmarkEditorState
     {
-        bool isStockOverride = stockOverride != null && index == null;
-        string targetBodyId = existing?.BodyId ?? stockOverride?.BodyId ?? CandidateId();
+    internal void Show(StructureDef existing, StructureDef stockOverride)
+    {
+        isStockOverride = stockOverride != null && index == null;
+        targetBodyId = existing?.BodyId ?? stockOverride?.BodyId ?? owner.CandidateId();
         // New landmarks default to showing on the map, unlike new structures.
-        var def = existing ?? stockOverride ?? new StructureDef
+        def = existing ?? stockOverride ?? new StructureDef
         {
             Id = "",
             Name = "",
             BodyId = targetBodyId,
-            Angle = PreviewSurfaceAngle,
+            Angle = owner.PreviewSurfaceAngle,
             ShowOnMap = true,
         };
-        var modal = UiModal.Open(_uiLayer is null ? _host : _uiLayer,
+        modal = UiModal.Open(owner._uiLayer is null ? owner._host : owner._uiLayer,
             index is not null ? T("EDIT LANDMARK")
                 : isStockOverride ? T("OVERRIDE LANDMARK")
                 : T("NEW LANDMARK"),
@@ -590,33 +597,34 @@ internal sealed partial class BodyStudioSceneController
 
         content.AddChild(UiKit.BodyLabel(T("Landmarks have no image or collision. They appear as named map markers; landmarks sharing a map label group collapse into one label."), 12, AppTheme.TextSecondary));
 
-        string pinnedId = def.Id;
-        content.AddChild(EditorFieldRow(T("Name"), def.Name, out var name));
-        content.AddChild(EditorFieldRow(T("Map label group (optional)"), def.MapGroup ?? "", out var mapGroup));
-        var importance = def.MapImportance;
-        content.AddChild(MapImportanceRow(importance, value => importance = value));
-        bool groundStation = def.GroundStation;
-        content.AddChild(UiKit.ToggleRow(T("Network ground station"), groundStation, on => groundStation = on));
+        pinnedId = def.Id;
+        content.AddChild(EditorFieldRow(T("Name"), def.Name, out name));
+        content.AddChild(EditorFieldRow(T("Map label group (optional)"), def.MapGroup ?? "", out mapGroup));
+        importance = def.MapImportance;
+        content.AddChild(MapImportanceRow(importance, SetImportance));
+        groundStation = def.GroundStation;
+        content.AddChild(UiKit.ToggleRow(T("Network ground station"), groundStation, SetGroundStation));
         content.AddChild(UiKit.BodyLabel(T("Uncrewed craft in worlds with the communication network take commands while they can see a ground station."),
             ValidationTab, AppTheme.TextSecondary));
-        var error = UiKit.BodyLabel("", 12, AppTheme.DangerBright);
+        error = UiKit.BodyLabel("", 12, AppTheme.DangerBright);
 
         AddSection(content, T("POSITION"));
-        content.AddChild(EditorFieldRow(T("Surface angle (rad)"), BodyNumberText.Format(def.Angle), out var angle));
-        content.AddChild(EditorFieldRow(T("Terrain offset (m)"), BodyNumberText.Format(def.TerrainOffsetMetres), out var terrainOffset));
+        content.AddChild(EditorFieldRow(T("Surface angle (rad)"), BodyNumberText.Format(def.Angle), out angle));
+        content.AddChild(EditorFieldRow(T("Terrain offset (m)"), BodyNumberText.Format(def.TerrainOffsetMetres), out terrainOffset));
         NumberFieldMath.Attach(angle);
         NumberFieldMath.Attach(terrainOffset);
         placementStatus = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
         // Either field changing re-previews the pin, including mid-edit text.
-        angle.TextChanged += _ => PreviewLandmarkPin(angle, terrainOffset);
-        terrainOffset.TextChanged += _ => PreviewLandmarkPin(angle, terrainOffset);
+        angle.TextChanged += OnAngleChanged;
+        terrainOffset.TextChanged += OnTerrainOffsetChanged;
         content.AddChild(UiKit.OutlinedButton(T("SET POSITION ON MAP"),
-            () => EditLandmarkPlacement(def, index, angle, terrainOffset), LucideIcons.Flag));
+            OpenPlacementEditor, LucideIcons.Flag));
         content.AddChild(placementStatus);
         content.AddChild(error);
-        UpdateLandmarkPlacementLabel(def.Angle);
-        modal.AddAction(T("CANCEL"), CancelDraftSession);
+        RefreshPlacementStatus();
+        modal.AddAction(T("CANCEL"), Cancel);
         modal.AddAction(T("SAVE"), SaveLandmark, primary: true);
+    }
     }
 
 }

@@ -170,7 +170,7 @@ internal sealed partial class BodyStudioSceneController
         UiModal.Confirm(_uiLayer != null ? (Godot.Node)_uiLayer : _host,
             IsMapOnlyLandmark(def) ? Loc.T("REMOVE LANDMARK") : Loc.T("REMOVE STRUCTURE"),
             Loc.F("Remove \"{0}\" from this mod?", def.Name),
-            Loc.T("REMOVE"), () => RemoveStructure(index, def), danger: true);
+            Loc.T("REMOVE"), () => RemoveStructure(index, def), destructive: true);
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ internal sealed partial class BodyStudioSceneController
         return _model.DisplayValue("id").Trim();
     }
 
-    private void SetStatus(string text, bool error, bool persistent = false)
+    private void SetStatus(string text, bool error = false, bool persistent = false)
     {
         _statusIsError = error;
         _statusText = text;
@@ -89,11 +89,11 @@ internal sealed partial class BodyStudioSceneController
 
                 node = null!;
                 return false;
-            case BodyFieldKind.Bool:
+            case BodyFieldKind.Toggle:
                 // This case never fails: anything other than "true" (any case) stores false.
                 node = JsonValue.Create(string.Equals(text, "true", StringComparison.OrdinalIgnoreCase))!;
                 return true;
-            case BodyFieldKind.Color:
+            case BodyFieldKind.HexColor:
                 if (BodyHexColor.TryParse(text, out uint argb))
                 {
                     // Stored in BodyHexColor's canonical form rather than as typed.
@@ -209,8 +209,8 @@ internal sealed partial class BodyStudioSceneController
         };
         // The node name is the quantity's enum name.
         chip.Name = "Unit_" + quantity;
-        StyleTextTool(chip, AppTheme.MonoFont, fontSize: 12, colorOverride: AppTheme.TextSecondary,
-            horizontalPadding: UnitChipPad());
+        StyleTextTool(chip, AppTheme.MonoFont, fontSize: 12, tint: AppTheme.TextSecondary,
+            padding: UnitChipPad());
         return chip;
     }
 
@@ -278,7 +278,7 @@ internal sealed partial class BodyStudioSceneController
     /// Attaches a tappable swatch to a colour field (#RRGGBB / #RRGGBBAA) that opens the colour
     /// picker and commits the picked value.
     /// </summary>
-    private void AddColorSwatch(Container controls, LineEdit edit, string label, Action<string> commit, bool withAlpha)
+    private void AddColorSwatch(Container controls, LineEdit edit, string label, Action<string> commit, bool withAlpha = false)
     {
         // An existing placeholder is kept.
         if (edit.PlaceholderText.Length == 0)
@@ -330,7 +330,7 @@ internal sealed partial class BodyStudioSceneController
         {
             BodyFieldKind.Number => quantity is { } q ? BodyStudioUnits.ToDisplay(q, modelText) : BodyFieldText.Number(modelText),
             BodyFieldKind.Integer => BodyFieldText.Integer(modelText),
-            BodyFieldKind.Color => BodyFieldText.Color(modelText, colorAlpha),
+            BodyFieldKind.HexColor => BodyFieldText.Color(modelText, colorAlpha),
             _ => modelText,
         };
     }

@@ -233,7 +233,7 @@ internal sealed partial class BodyStudioSceneController
                 // Both are parked: a cloud block and a still picture can be on together.
                 if (HasCloudCover) ParkCloudCover();
                 if (HasOverlay) ParkOverlay();
-                MarkDirty(mapMoved: true);
+                MarkDirty(true);
                 SetStatus(Loc.T("Clouds from space switched off. Their settings stay in this draft until you apply."));
                 break;
             case CloudSourceChoice.StillPicture:
@@ -255,7 +255,7 @@ internal sealed partial class BodyStudioSceneController
                     // shows on its own.
                     EnsureIdentity();
                     ParkCloudCover();
-                    MarkDirty(mapMoved: true);
+                    MarkDirty(true);
                     break;
                 }
                 if (_parkedOverlayBytes != null || _parkedOverlayRef != null)
@@ -265,7 +265,7 @@ internal sealed partial class BodyStudioSceneController
                     // Clouds are parked after the picture is back, so the picture becomes the only
                     // source on.
                     if (HasCloudCover) ParkCloudCover();
-                    MarkDirty(mapMoved: true);
+                    MarkDirty(true);
                     SetStatus(Loc.T("Still cloud picture switched back on."));
                     break;
                 }
@@ -329,7 +329,7 @@ internal sealed partial class BodyStudioSceneController
         if (_cloudMap.Bytes != null && cover["mapFile"] == null)
             cover["mapFile"] = OwnArtPath(BodyArtFile.CloudMap);
         _model.SetNode("appearance.cloudCover", cover);
-        MarkDirty(mapMoved: true);
+        MarkDirty(true);
     }
 
     /// <summary>Switches the body's cloud cover off without deleting it: the whole block is set aside so
@@ -415,7 +415,7 @@ internal sealed partial class BodyStudioSceneController
                 _parkedOverlayRef = null;
                 apply();
             },
-            danger: false);
+            destructive: false);
         return true;
     }
 
@@ -424,19 +424,19 @@ internal sealed partial class BodyStudioSceneController
         AddSection(col, Loc.T("GENERATED CLOUDS"));
         col.AddChild(UiKit.BodyLabel(Loc.T("The game paints a cloud field from these settings. Change the seed "
             + "for a different pattern with the same character."), 12, color: AppTheme.TextSecondary));
-        AddField(col, "appearance.cloudCover.style", Loc.T("Style"), BodyFieldKind.Select);
+        AddField(col, "appearance.cloudCover.style", Loc.T("Style"), BodyFieldKind.Text);
         AddField(col, "appearance.cloudCover.seed", Loc.T("Seed"), BodyFieldKind.Number);
         col.AddChild(UiKit.OutlinedButton(Loc.T("NEW PATTERN"), () =>
         {
             // New seeds come from 0 to 999,999, the same range as the default cover's seed.
             _model.SetNode("appearance.cloudCover.seed",
                 JsonValue.Create(System.Random.Shared.Next(0, 1_000_000)));
-            MarkDirty(mapMoved: true);
+            MarkDirty(true);
         }, icon: LucideIcons.Dices));
         AddLookSlider(col, "appearance.cloudCover.coverage", Loc.T("Coverage"),
             defaultValue: 0.5, min: 0.0, max: 1.0, format: Percent, step: 0.01, scale: 100.0);
-        AddField(col, "appearance.cloudCover.topColor", Loc.T("Top color"), BodyFieldKind.Color);
-        AddField(col, "appearance.cloudCover.baseColor", Loc.T("Shadow color"), BodyFieldKind.Color);
+        AddField(col, "appearance.cloudCover.topColor", Loc.T("Top color"), BodyFieldKind.HexColor);
+        AddField(col, "appearance.cloudCover.baseColor", Loc.T("Shadow color"), BodyFieldKind.HexColor);
         AddLookSlider(col, "appearance.cloudCover.bandStrength", Loc.T("Bands"),
             defaultValue: 0.0, min: 0.0, max: 1.0, format: Percent, step: 0.01, scale: 100.0);
         AddField(col, "appearance.cloudCover.stormCount", Loc.T("Storms (0 to 64)"), BodyFieldKind.Number);
@@ -496,8 +496,8 @@ internal sealed partial class BodyStudioSceneController
             col.AddChild(removeMap);
         AddLookSlider(col, "appearance.cloudCover.coverage", Loc.T("Coverage"),
             defaultValue: 0.5, min: 0.0, max: 1.0, format: Percent, step: 0.01, scale: 100.0);
-        AddField(col, "appearance.cloudCover.topColor", Loc.T("Top color"), BodyFieldKind.Color);
-        AddField(col, "appearance.cloudCover.baseColor", Loc.T("Shadow color"), BodyFieldKind.Color);
+        AddField(col, "appearance.cloudCover.topColor", Loc.T("Top color"), BodyFieldKind.HexColor);
+        AddField(col, "appearance.cloudCover.baseColor", Loc.T("Shadow color"), BodyFieldKind.HexColor);
     }
 
     void OpenCloudMapDialog()
@@ -546,7 +546,7 @@ internal sealed partial class BodyStudioSceneController
         // A cloud map exists only as a cloud map, so naming it is part of importing one.
         _model.SetNode("appearance.cloudCover.mapFile",
             JsonValue.Create(OwnArtPath(BodyArtFile.CloudMap)));
-        MarkDirty(mapMoved: true);
+        MarkDirty(true);
         FramePreviewWholePlanet();
         SetStatus(_cloudSeam is { Visible: true }
             ? Loc.F("Imported a {0} cloud map. Its left and right edges do not match: try MAKE SEAMLESS.", size)
@@ -572,7 +572,7 @@ internal sealed partial class BodyStudioSceneController
         _cloudMap.Bytes = blended.SavePngToBuffer();
         // The seam is re-checked from the blended pixels directly, without decoding the saved PNG.
         _cloudSeam = CloudMapSeam.Check(data, w, h);
-        MarkDirty(mapMoved: true);
+        MarkDirty(true);
         SetStatus(Loc.T("Blended the cloud map's edges so it wraps without a line. "
             + "Save or apply to keep it."));
     }
@@ -594,7 +594,7 @@ internal sealed partial class BodyStudioSceneController
             cc["source"] = "generated";
             _model.SetNode("appearance.cloudCover", cc);
         }
-        MarkDirty(mapMoved: true);
+        MarkDirty(true);
         SetStatus(Loc.T("Cloud map removed; the clouds are generated instead. Save or apply to keep the change."));
     }
 

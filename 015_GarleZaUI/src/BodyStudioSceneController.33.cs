@@ -89,7 +89,7 @@ internal sealed partial class BodyStudioSceneController
             // adjusted against the stored value, and only then is the result parsed into the
             // model.
             if (Quantity is { } model) text = BodyStudioUnits.ToSi(model, text);
-            if (Kind == BodyFieldKind.Color)
+            if (Kind == BodyFieldKind.HexColor)
                 text = BodyFieldText.ColorForModel(text, Owner._model.DisplayValue(Path));
             string? error = Owner._model.SetFromText(Path, text, Kind);
             // The error stays in _inputErrors under this path until a valid value, a reset or a
@@ -126,7 +126,7 @@ internal sealed partial class BodyStudioSceneController
         /// </summary>
         public void PickOrbit(Button choose)
         {
-            UiModal picker = UiModal.Open(Owner._uiLayer ?? Owner._host, Loc.T("ORBITS"), 480f);
+            UiModal picker = UiModal.Open(Owner._uiLayer ?? (Node)Owner._host, Loc.T("ORBITS"), 480f);
             void Select(string? id, string name)
             {
                 Owner._model.SetNode(Path, id is null ? null : JsonValue.Create(id));
@@ -171,7 +171,7 @@ internal sealed partial class BodyStudioSceneController
         {
             if (Quantity is { } model) text = BodyStudioUnits.ToSi(model, text);
             string item = $"{Path}[{Index}].{Key}";
-            if (Kind == BodyFieldKind.Color)
+            if (Kind == BodyFieldKind.HexColor)
                 text = BodyFieldText.ColorForModel(text, Owner.ArrayItemText(Path, Index, Key));
             // A parse failure is reported before the array is touched, with a generic message
             // rather than the parser's reason.
@@ -272,7 +272,7 @@ internal sealed partial class BodyStudioSceneController
             ClearChildren(TemplateFlow);
             TemplateFlow.AddChild(UiKit.Chip(Loc.T("CUSTOM PICTURE"), SelectedPreset is null, SelectCustomPicture, FieldAdornmentWidth));
             foreach (StructurePresetDef preset in PresetChoices)
-                TemplateFlow.AddChild(UiKit.Chip(preset.Name.ToUpperInvariant(), ReferenceEquals(SelectedPreset, preset), () => SelectPreset(preset), FieldAdornmentWidth));
+                TemplateFlow.AddChild(UiKit.Chip(preset.Name.ToUpperInvariant(), ReferenceEquals(SelectedPreset, preset), new PresetChipState { chipPreset = preset, editor = this }.SelectPreset, FieldAdornmentWidth));
         }
 
         public void SelectCustomPicture()

@@ -25,114 +25,114 @@ namespace GarleZa.UI;
 
 internal sealed partial class BodyStudioSceneController
 {
-	private sealed partial class bu
+	private sealed partial class StructureEditorState
 	{
 		internal void SaveStructure()
 		{
-			if (!BodyNumberText.TryParse(this.terrainOffsetInput.Text, out this.terrainOffset))
+			if (!BodyNumberText.TryParse(this.TerrainOffsetInput.Text, out this.TerrainOffset))
 			{
-				this.error.Text = Loc.T("Terrain offset must be a finite number.");
+				this.ErrorLabel.Text = Loc.T("Terrain offset must be a finite number.");
 				return;
 			}
-			if (this.selectedPreset == null && !this.ari())
+			if (this.SelectedPreset == null && !this.HasSprite())
 			{
-				this.error.Text = Loc.T("Upload a picture for the structure.");
+				this.ErrorLabel.Text = Loc.T("Upload a picture for the structure.");
 				return;
 			}
 			// `|` binds tighter than `&&`, so the pinned id is reused only when editing an
 			// existing entry or a stock override AND it is non-empty. Otherwise a fresh id is
 			// minted from the typed name.
-			string requestedId = this.index.HasValue | this.isStockOverride && this.pinnedId.Length > 0 ? this.pinnedId : this.aqt.MintStructureId(this.name.Text, this.index);
+			string requestedId = this.Index.HasValue | this.IsStockOverride && this.PinnedId.Length > 0 ? this.PinnedId : this.Owner.MintStructureId(this.Name.Text, this.Index);
 			string error = "";
 			// True when the preset is unchanged from the one being edited. Then the entry's own
 			// deck height and width are kept instead of being reset to the preset's values.
-			bool flag = this.selectedPreset != null && string.Equals(this.def.PresetId, this.selectedPreset.Id, StringComparison.Ordinal);
+			bool flag = this.SelectedPreset != null && string.Equals(this.Definition.PresetId, this.SelectedPreset.Id, StringComparison.Ordinal);
 			StructureDef structureDef;
-			if (this.selectedPreset != null)
+			if (this.SelectedPreset != null)
 			{
 				structureDef = new StructureDef
 				{
 					Id = requestedId,
-					Name = ((this.name.Text.Trim().Length == 0) ? requestedId : this.name.Text.Trim()),
-					BodyId = this.targetBodyId,
-					Angle = this.placeAngle,
-					TerrainOffsetMetres = this.terrainOffset,
-					TiltRad = this.placeTilt,
-					DeckHeightMetres = (flag ? this.def.DeckHeightMetres : this.selectedPreset.DeckHeightMetres),
-					Width = (flag ? this.def.Width : this.selectedPreset.Width),
-					IsSpawnPad = this.isSpawnPad,
-					ShowOnMap = this.showOnMap,
-					GroundStation = this.groundStation,
-					MapGroup = ((this.mapGroup.Text.Trim().Length > 0) ? this.mapGroup.Text.Trim() : null),
-					MapImportance = this.importance,
-					PresetId = this.selectedPreset.Id,
-					Pieces = this.selectedPreset.Pieces
+					Name = ((this.Name.Text.Trim().Length == 0) ? requestedId : this.Name.Text.Trim()),
+					BodyId = this.TargetBodyId,
+					Angle = this.PlaceAngle,
+					TerrainOffsetMetres = this.TerrainOffset,
+					TiltRad = this.PlaceTilt,
+					DeckHeightMetres = (flag ? this.Definition.DeckHeightMetres : this.SelectedPreset.DeckHeightMetres),
+					Width = (flag ? this.Definition.Width : this.SelectedPreset.Width),
+					IsSpawnPad = this.IsSpawnPad,
+					ShowOnMap = this.ShowOnMap,
+					GroundStation = this.GroundStation,
+					MapGroup = ((this.MapGroup.Text.Trim().Length > 0) ? this.MapGroup.Text.Trim() : null),
+					MapImportance = this.Importance,
+					PresetId = this.SelectedPreset.Id,
+					Pieces = this.SelectedPreset.Pieces
 				};
 			}
 			else
 			{
-				structureDef = BodyStudioSceneController.BuildStructureFromEditor(requestedId, this.name.Text.Trim(), this.targetBodyId, this.placeAngle, this.placeTilt, this.terrainOffset, this.placeDeckHeight, this.seededWidth, this.aspect, this.isSpawnPad, this.showOnMap, this.groundStation, this.mapGroup.Text.Trim(), this.importance, this.colliderEnabled ? this.editedCollider : null, out error);
+				structureDef = BodyStudioSceneController.BuildStructureFromEditor(requestedId, this.Name.Text.Trim(), this.TargetBodyId, this.PlaceAngle, this.PlaceTilt, this.TerrainOffset, this.PlaceDeckHeight, this.SeededWidth, this.Aspect, this.IsSpawnPad, this.ShowOnMap, this.GroundStation, this.MapGroup.Text.Trim(), this.Importance, this.ColliderEnabled ? this.EditedCollider : null, out error);
 			}
 			StructureDef structureDef2 = structureDef;
 			if (structureDef2 == null)
 			{
-				this.error.Text = error;
+				this.ErrorLabel.Text = error;
 				return;
 			}
-			if (this.aqt.StructureIdExists(structureDef2.Id, this.index))
+			if (this.Owner.StructureIdExists(structureDef2.Id, this.Index))
 			{
-				this.error.Text = Loc.T("Another structure already uses this id.");
+				this.ErrorLabel.Text = Loc.T("Another structure already uses this id.");
 				return;
 			}
 			// The stored sprite is read before any sprite change so it can be put back if the mod
 			// save below fails.
-			byte[] array = this.aqt._store.ReadStructureSprite(this.aqt._request.ModId, structureDef2.Id);
+			byte[] array = this.Owner._store.ReadStructureSprite(this.Owner._request.ModId, structureDef2.Id);
 			// A preset structure keeps no uploaded sprite, so any stored one is removed. Otherwise
 			// a pending upload replaces it, or a cleared picture deletes it. With neither, the
 			// stored sprite stays untouched.
-			if (this.selectedPreset != null)
+			if (this.SelectedPreset != null)
 			{
 				if (array != null)
 				{
-					this.aqt._store.DeleteStructureSprite(this.aqt._request.ModId, structureDef2.Id);
+					this.Owner._store.DeleteStructureSprite(this.Owner._request.ModId, structureDef2.Id);
 				}
 			}
-			else if (this.pendingSprite != null)
+			else if (this.PendingSprite != null)
 			{
-				this.aqt._store.WriteStructureSprite(this.aqt._request.ModId, structureDef2.Id, this.pendingSprite);
+				this.Owner._store.WriteStructureSprite(this.Owner._request.ModId, structureDef2.Id, this.PendingSprite);
 			}
-			else if (this.spriteCleared)
+			else if (this.SpriteCleared)
 			{
-				this.aqt._store.DeleteStructureSprite(this.aqt._request.ModId, structureDef2.Id);
+				this.Owner._store.DeleteStructureSprite(this.Owner._request.ModId, structureDef2.Id);
 			}
 			// Sprite files are already written or deleted at this point. On failure they are
 			// rolled back: the earlier bytes are restored, or the file is deleted when there were
 			// none.
-			if (!this.aqt.SaveStructureToMod(structureDef2, this.index, out var error2))
+			if (!this.Owner.SaveStructureToMod(structureDef2, this.Index, out var error2))
 			{
 				if (array != null)
 				{
-					this.aqt._store.WriteStructureSprite(this.aqt._request.ModId, structureDef2.Id, array);
+					this.Owner._store.WriteStructureSprite(this.Owner._request.ModId, structureDef2.Id, array);
 				}
 				else
 				{
-					this.aqt._store.DeleteStructureSprite(this.aqt._request.ModId, structureDef2.Id);
+					this.Owner._store.DeleteStructureSprite(this.Owner._request.ModId, structureDef2.Id);
 				}
 				// When this mod is enabled, all enabled mods are re-applied after the rollback, so
 				// what is applied follows the store as it now stands.
-				if (this.aqt.EnabledIds().Contains(this.aqt._request.ModId))
+				if (this.Owner.EnabledIds().Contains(this.Owner._request.ModId))
 				{
-					ModManager.ApplyAll(this.aqt._store.List(), this.aqt.EnabledIds());
+					ModManager.ApplyAll(this.Owner._store.List(), this.Owner.EnabledIds());
 				}
-				this.error.Text = Loc.F("Not saved: {0}", error2);
+				this.ErrorLabel.Text = Loc.F("Not saved: {0}", error2);
 			}
 			else
 			{
 				// The modal closes only on success, so a failed save leaves the author's inputs in
 				// place.
-				this.modal.Close();
-				this.aqt.RefreshModAfterStructureChange();
-				this.aqt.SetStatus(Loc.F("Saved structure \"{0}\".", structureDef2.Name));
+				this.Modal.Close();
+				this.Owner.RefreshModAfterStructureChange();
+				this.Owner.SetStatus(Loc.F("Saved structure \"{0}\".", structureDef2.Name));
 			}
 		}
 	}
@@ -141,27 +141,27 @@ internal sealed partial class BodyStudioSceneController
 	{
 		public StructurePresetDef chipPreset;
 
-		public bu editor;
+		public StructureEditorState editor;
 
 		internal void SelectPreset()
 		{
 			// The ground-station flag is taken from the preset only when switching to a different
 			// chip, so re-clicking the current chip keeps the author's toggle. SetPressedNoSignal
 			// avoids firing the toggle handler, so the visual is synced by hand.
-			if (this.editor.selectedPreset != this.chipPreset)
+			if (this.editor.SelectedPreset != this.chipPreset)
 			{
-				this.editor.groundStation = this.chipPreset.GroundStation;
-				this.editor.groundStationToggle.SetPressedNoSignal(this.editor.groundStation);
-				this.editor.groundStationToggle.SyncVisual();
+				this.editor.GroundStation = this.chipPreset.GroundStation;
+				this.editor.GroundStationToggle?.SetPressedNoSignal(this.editor.GroundStation);
+				this.editor.GroundStationToggle?.SyncVisual();
 			}
-			this.editor.selectedPreset = this.chipPreset;
-			this.editor.error.Text = "";
-			this.editor.arg();
-			this.editor.refreshAfterTemplateChange();
+			this.editor.SelectedPreset = this.chipPreset;
+			this.editor.ErrorLabel.Text = "";
+			this.editor.RebuildTemplates();
+			this.editor.RefreshAfterTemplateChange();
 		}
 	}
 
-	private sealed class LandmarkEditorState
+	private sealed partial class LandmarkEditorState
 	{
 		public MapImportance importance;
 
@@ -250,7 +250,7 @@ internal sealed partial class BodyStudioSceneController
 			}
 			// The delegate is created once and cached, so repeated opens pass the same instance.
 			Action<StructurePlacement> onApply = this.applyPlacement ?? (this.applyPlacement = this.ApplyPlacement);
-			Node mapSide = new StructurePlacementEditor(celestialBody, BodyStudioSceneController.LandmarkPlacementTexture(), new StructurePlacement(angle, terrainOffset, 24.0, 1.0, 0.0), onApply, preserveTilt: true, this.owner._pictureTexture, !this.owner._pictureCleared, this.owner.GroundPictureTexture(), this.owner.PlacementNeighbours(this.def.Id));
+			Node mapSide = new StructurePlacementEditor(celestialBody, BodyStudioSceneController.LandmarkPlacementTexture(), new StructurePlacement(angle, terrainOffset, 24.0, 1.0, 0.0), onApply, true, this.owner._pictureTexture, !this.owner._pictureCleared, this.owner.GroundPictureTexture(), this.owner.PlacementNeighbours(this.def.Id));
 			this.owner.ShowWorldOverlay(mapSide);
 		}
 
@@ -420,7 +420,7 @@ internal sealed partial class BodyStudioSceneController
 
 		internal void ReportFailure(string reason)
 		{
-			this.owner.SetStatus(reason, warn: true);
+			this.owner.SetStatus(reason, error: true);
 		}
 	}
 
@@ -475,7 +475,7 @@ internal sealed partial class BodyStudioSceneController
 				return;
 			}
 			double value = ((this.quantity == MeasureQuantity.Angle) ? ResourceDeposits.Normalize(this.owner._oreList[this.index].Angle) : this.owner._oreList[this.index].WidthMeters);
-			this.edit.Text = BodyStudioSceneController.FieldText(this.kind, this.quantity, editing: false, BodyNumberText.Format(value));
+			this.edit.Text = BodyStudioSceneController.FieldText(this.kind, this.quantity, false, BodyNumberText.Format(value));
 		}
 
 		internal void Commit(string text)
@@ -487,7 +487,7 @@ internal sealed partial class BodyStudioSceneController
 			if (text2 != null)
 			{
 				this.owner._inputErrors[this.errorKey] = text2;
-				this.owner.SetStatus(text2, warn: true);
+				this.owner.SetStatus(text2, error: true);
 				this.owner.MarkDirty();
 			}
 			else
@@ -513,18 +513,18 @@ internal sealed partial class BodyStudioSceneController
 			if (text.Length == 0)
 			{
 				this.owner._inputErrors.Remove(this.errorKey);
-				this.owner.EditOreRegion(this.index, (AuthoredResourceRegion r) => r with { MineCap = null }, ephemeral: false, "mineCap");
+				this.owner.EditOreRegion(this.index, (AuthoredResourceRegion r) => r with { MineCap = null }, false, "mineCap");
 			}
 			else if (!BodyNumberText.TryParseInteger(text, out var value) || value < 1 || value > 50)
 			{
 				this.owner._inputErrors[this.errorKey] = Loc.F("Mine cap: type a whole number from {0} to {1}, or leave it empty for the body's own", 1, 50);
-				this.owner.SetStatus(this.owner._inputErrors[this.errorKey], warn: true);
+				this.owner.SetStatus(this.owner._inputErrors[this.errorKey], error: true);
 				this.owner.MarkDirty();
 			}
 			else
 			{
 				this.owner._inputErrors.Remove(this.errorKey);
-				this.owner.EditOreRegion(this.index, (AuthoredResourceRegion r) => r with { MineCap = value }, ephemeral: false, "mineCap");
+				this.owner.EditOreRegion(this.index, (AuthoredResourceRegion r) => r with { MineCap = value }, false, "mineCap");
 			}
 		}
 
@@ -532,7 +532,7 @@ internal sealed partial class BodyStudioSceneController
 		{
 			this.owner._inputErrors.Remove(this.errorKey);
 			// Unlike the typed commits, this edit is flagged ephemeral and passes no edit key.
-			this.owner.EditOreRegion(this.index, (AuthoredResourceRegion r) => r with { MineCap = null }, ephemeral: true);
+			this.owner.EditOreRegion(this.index, (AuthoredResourceRegion r) => r with { MineCap = null }, true);
 		}
 	}
 
@@ -606,7 +606,7 @@ internal sealed partial class BodyStudioSceneController
 
 		internal void FillFields(VBoxContainer box)
 		{
-			BodyStudioSceneController.FieldGridRow row = BodyStudioSceneController.NewFieldRow(Loc.T("Name"), grow: false, out var hbox, out var _);
+			BodyStudioSceneController.FieldGridRow row = BodyStudioSceneController.NewFieldRow(Loc.T("Name"), false, out var hbox, out var _);
 			LineEdit lineEdit = new LineEdit
 			{
 				Name = "PlumeName",

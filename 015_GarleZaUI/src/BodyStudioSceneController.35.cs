@@ -305,8 +305,8 @@ internal sealed partial class BodyStudioSceneController
                 return;
             }
 
-            // Angle fields settle differently, so the field kind is passed through.
-            if (BodyNumberText.TrySettle(edit.Text, kind == BodyFieldKind.Angle, out var settled))
+            // Whole-number fields settle differently, so the field kind is passed through.
+            if (BodyNumberText.TrySettle(edit.Text, kind == BodyFieldKind.Integer, out var settled))
             {
                 edit.Text = settled;
             }
@@ -349,7 +349,7 @@ internal sealed partial class BodyStudioSceneController
                 return;
             }
 
-            if (BodyNumberText.TrySettle(text, kind == BodyFieldKind.Angle, out var close))
+            if (BodyNumberText.TrySettle(text, kind == BodyFieldKind.Integer, out var close))
             {
                 Apply(close);
 
@@ -671,13 +671,13 @@ internal sealed partial class BodyStudioSceneController
             if (!sizeEdited)
             {
                 rockSize.Text = BodyStudioSceneController.Number(
-                    BodyStudioSceneController.yt(SelectedPart()));
+                    BodyStudioSceneController.RockSizeMetres(SelectedPart()));
             }
 
             if (!massEdited)
             {
                 rockMass.Text = BodyStudioSceneController.Number(
-                    BodyStudioSceneController.yu(SelectedPart()));
+                    BodyStudioSceneController.RockMassKg(SelectedPart()));
             }
 
             showingDefaults = false;
@@ -794,7 +794,7 @@ internal sealed partial class BodyStudioSceneController
 
             if (bodyRadiusKm is { } radius)
             {
-                if (shape == OrbitShapeInput.Altitudes && TryAltitudes(out double pe0, out double ap0))
+                if (shape == OrbitShapeInput.Apsides && TryAltitudes(out double pe0, out double ap0))
                 {
                     // Altitudes are measured from the surface, so the radius is added to get
                     // distances from the centre. For example, radius 600 and periapsis 100 give
@@ -812,7 +812,7 @@ internal sealed partial class BodyStudioSceneController
                             BodyFieldText.Number(semiMajorAxis),
                             OrbitShape.FormatEccentricity(OrbitShape.Eccentricity(radius + pe0, radius + ap0)));
                 }
-                else if (shape == OrbitShapeInput.AxisEccentricity &&
+                else if (shape == OrbitShapeInput.SemiMajorAxisEccentricity &&
                          TryAxisEccentricity(out double axis, out double es))
                 {
                     // Converted back to altitudes by subtracting the radius. Around a pair the
@@ -840,14 +840,14 @@ internal sealed partial class BodyStudioSceneController
                     text = aroundPair
                         ? Loc.F(
                             "Semi-major axis {0} km, periapsis distance {1} km, apoapsis distance {2} km",
-                            BodyStudioSceneController.yv(derivedAxis),
-                            BodyStudioSceneController.yv(OrbitShape.Periapsis(derivedAxis, derivedEccentricity) - radius),
-                            BodyStudioSceneController.yv(OrbitShape.Apoapsis(derivedAxis, derivedEccentricity) - radius))
+                            BodyStudioSceneController.Km3(derivedAxis),
+                            BodyStudioSceneController.Km3(OrbitShape.Periapsis(derivedAxis, derivedEccentricity) - radius),
+                            BodyStudioSceneController.Km3(OrbitShape.Apoapsis(derivedAxis, derivedEccentricity) - radius))
                         : Loc.F(
                             "Semi-major axis {0} km, periapsis altitude {1} km, apoapsis altitude {2} km",
-                            BodyStudioSceneController.yv(derivedAxis),
-                            BodyStudioSceneController.yv(OrbitShape.Periapsis(derivedAxis, derivedEccentricity) - radius),
-                            BodyStudioSceneController.yv(OrbitShape.Apoapsis(derivedAxis, derivedEccentricity) - radius));
+                            BodyStudioSceneController.Km3(derivedAxis),
+                            BodyStudioSceneController.Km3(OrbitShape.Periapsis(derivedAxis, derivedEccentricity) - radius),
+                            BodyStudioSceneController.Km3(OrbitShape.Apoapsis(derivedAxis, derivedEccentricity) - radius));
                 }
             }
 
@@ -868,7 +868,7 @@ internal sealed partial class BodyStudioSceneController
             double axis;
             double eccentricity;
 
-            if (shape == OrbitShapeInput.AxisEccentricity)
+            if (shape == OrbitShapeInput.SemiMajorAxisEccentricity)
             {
                 if (!TryAxisEccentricity(out axis, out eccentricity))
                 {
@@ -913,7 +913,7 @@ internal sealed partial class BodyStudioSceneController
             // Leaving Altitudes mode seeds the other inputs from valid altitudes and remembers the
             // seeded text, so SyncAltitudes can tell seeded text from user edits. The period is
             // blank when there is no gravitational parameter.
-            if (next != OrbitShapeInput.Altitudes && bodyRadiusKm is { } radius && TryAltitudes(out double pe, out double ap))
+            if (next != OrbitShapeInput.Apsides && bodyRadiusKm is { } radius && TryAltitudes(out double pe, out double ap))
             {
                 double axis = OrbitShape.SemiMajorAxis(radius + pe, radius + ap);
 
@@ -929,11 +929,11 @@ internal sealed partial class BodyStudioSceneController
             }
 
             shape = next;
-            periapsisRow.Visible = shape == OrbitShapeInput.Altitudes;
-            apoapsisRow.Visible = shape == OrbitShapeInput.Altitudes;
-            axisRow.Visible = shape == OrbitShapeInput.AxisEccentricity;
+            periapsisRow.Visible = shape == OrbitShapeInput.Apsides;
+            apoapsisRow.Visible = shape == OrbitShapeInput.Apsides;
+            axisRow.Visible = shape == OrbitShapeInput.SemiMajorAxisEccentricity;
             periodRow.Visible = shape == OrbitShapeInput.PeriodEccentricity;
-            eccentricityRow.Visible = shape != OrbitShapeInput.Altitudes;
+            eccentricityRow.Visible = shape != OrbitShapeInput.Apsides;
             RefreshShapeReadout();
         }
 

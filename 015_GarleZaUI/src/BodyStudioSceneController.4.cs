@@ -17,36 +17,36 @@ internal sealed partial class BodyStudioSceneController
         AddSection(col, Loc.T("MOTION AND FADE"));
         AddLookSlider(col, "appearance.cloudCover.opacity", Loc.T("Opacity"), 0.85, 0, 1,
             Percent, scale: PercentScale);
-        AddField(col, CloudSpeedPath, Loc.T("Drift speed"), BodyFieldKind.Number, optional: false);
+        AddField(col, CloudSpeedPath, Loc.T("Drift speed"), BodyFieldKind.Number);
         AddField(col, "appearance.cloudCover.visualSpeed", Loc.T("Visual speed (times)"),
-            BodyFieldKind.Number, optional: false);
+            BodyFieldKind.Number);
         col.AddChild(UiKit.BodyLabel(
             Loc.T("Drift speed is how fast the clouds move over the ground; negative drifts the other way. Real winds would barely move on screen, so visual speed multiplies them (40 by default, 0 holds the clouds still)."),
-            size: 12, AppTheme.TextSecondary));
+            fontSize: 12, AppTheme.TextSecondary));
         // The custom format puts a sign on nonzero values, so a negative setting reads with a
         // leading minus and a positive one with a plus.
         AddLookSlider(col, "appearance.cloudCover.differential", Loc.T("Pole speed difference"), 0, -1, 1,
             value => $"{Math.Round(value * PercentScale):+0;-0;0}%", scale: PercentScale);
         col.AddChild(UiKit.BodyLabel(
             Loc.T("Positive makes the clouds near the poles move faster than at the equator, negative slower, so the pattern shears like real weather."),
-            size: 12, AppTheme.TextSecondary));
-        AddField(col, "appearance.cloudCover.poleTilt", Loc.T("Pole tilt (0 to 1)"), BodyFieldKind.Number, optional: false);
+            fontSize: 12, AppTheme.TextSecondary));
+        AddField(col, "appearance.cloudCover.poleTilt", Loc.T("Pole tilt (0 to 1)"), BodyFieldKind.Number);
         col.AddChild(UiKit.BodyLabel(
             Loc.T("How the clouds move across the disc. 0 slides them across the face, like a planet seen from its equator. 1 looks straight down a pole, so the clouds circle the center: use it for a picture drawn from above a pole. Leave empty to follow the art (a gas giant painted from its pole circles)."),
-            size: 12, AppTheme.TextSecondary));
+            fontSize: 12, AppTheme.TextSecondary));
         // Steps of 0.05 from 0 to 10, shown like "1.5x" with trailing zeros dropped.
         AddLookSlider(col, "appearance.cloudCover.evolution", Loc.T("Evolution"), 1, 0, 10,
             value => $"{Math.Round(value, 2):0.##}x", 0.05, PercentScale);
         col.AddChild(UiKit.BodyLabel(
             Loc.T("How fast generated clouds change shape: 1 is the natural pace (weather like Earth's reshapes over a day or two of game time, so it shows under time warp), 0 freezes the shapes. A cloud map keeps its shapes and only drifts."),
-            size: 12, AppTheme.TextSecondary));
+            fontSize: 12, AppTheme.TextSecondary));
         AddLookSlider(col, "appearance.cloudCover.limbThickening", Loc.T("Thicker at the edge"),
             0.5d, 0, 4d, value => BodyNumberText.Format(Math.Round(value, 2)), scale: PercentScale);
 
-        AddField(col, CloudFadeStartPath, Loc.T("Fade out from (body radius px)"), BodyFieldKind.Number, optional: false);
-        AddField(col, CloudFadeEndPath, Loc.T("Gone at (body radius px)"), BodyFieldKind.Number, optional: false);
-        col.AddChild(UiKit.BodyLabel(DefaultCloudFadeText(), size: 12, AppTheme.TextSecondary));
-        _cloudLiveLabel = UiKit.BodyLabel("", size: 12, AppTheme.TextPrimary);
+        AddField(col, CloudFadeStartPath, Loc.T("Fade out from (body radius px)"), BodyFieldKind.Number);
+        AddField(col, CloudFadeEndPath, Loc.T("Gone at (body radius px)"), BodyFieldKind.Number);
+        col.AddChild(UiKit.BodyLabel(DefaultCloudFadeText(), fontSize: 12, AppTheme.TextSecondary));
+        _cloudLiveLabel = UiKit.BodyLabel("", fontSize: 12, AppTheme.TextPrimary);
         // Resetting the cache to match the new empty label keeps the text comparison in the
         // readout consistent.
         _cloudLiveText = "";
@@ -88,7 +88,7 @@ internal sealed partial class BodyStudioSceneController
         string text;
         // Map and Picture previews have no flight camera zoom to read, so they get a hint instead
         // of a reading.
-        if (cloudCover is null || _planet is null || _previewMode is PreviewMode.Map or PreviewMode.Picture)
+        if (cloudCover is null || _planet is null || _previewMode is PreviewMode.System or PreviewMode.OrbitMap)
         {
             text = Loc.T("Switch to a flight preview (GROUND, WEATHER, ORBIT) to read the live fade; scroll to zoom.");
         }
@@ -138,7 +138,7 @@ internal sealed partial class BodyStudioSceneController
                 if (HasCloudCover)
                 {
                     ParkCloudCover();
-                    MarkDirty(structural: true);
+                    MarkDirty(true);
                 }
             },
             message => SetStatus(Loc.F("Import failed: {0}", message), true));
@@ -147,14 +147,14 @@ internal sealed partial class BodyStudioSceneController
     private void BuildStillCloudPicture(VBoxContainer col)
     {
         AddSection(col, Loc.T("STILL CLOUD PICTURE"));
-        col.AddChild(UiKit.BodyLabel(Loc.T("A painted picture seen from far away, usually clouds or gas (Venus' cloud deck, Earth's weather). It does not move. It is solid at a distance and on the map, then fades out as you zoom in to show the ground picture underneath. Paint it on the same canvas, framing, cutout and rotation as the ground picture."), size: 12, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(Loc.T("A painted picture seen from far away, usually clouds or gas (Venus' cloud deck, Earth's weather). It does not move. It is solid at a distance and on the map, then fades out as you zoom in to show the ground picture underneath. Paint it on the same canvas, framing, cutout and rotation as the ground picture."), fontSize: 12, AppTheme.TextSecondary));
 
         var state = !HasOverlay
             ? Loc.T("No still picture; the ground picture shows at every distance.")
             : _pictureTexture is not null && _pictureFromWorkspace
                 ? Loc.F("Workspace still picture: {0:N0} × {1:N0} px", _pictureTexture.GetWidth(), _pictureTexture.GetHeight())
                 : Loc.T("Inherited still picture from the catalog.");
-        col.AddChild(UiKit.BodyLabel(state, size: 12, AppTheme.TextPrimary));
+        col.AddChild(UiKit.BodyLabel(state, fontSize: 12, AppTheme.TextPrimary));
         col.AddChild(UiKit.OutlinedButton(Loc.T("IMPORT / REPLACE STILL PICTURE"), OpenStillPictureDialog, LucideIcons.FolderOpen));
         var remove = UiKit.OutlinedButton(Loc.T("REMOVE STILL PICTURE"), RemoveOverlay, LucideIcons.Trash, destructive: true);
         // Without a still picture, the remove button and the fade fields are never added to the
@@ -165,9 +165,9 @@ internal sealed partial class BodyStudioSceneController
         }
 
         col.AddChild(remove);
-        col.AddChild(UiKit.BodyLabel(Loc.T("The fade is keyed to how big the planet is on screen: its radius in pixels. Below the first value the picture is solid; past the second only the ground picture remains. The visible change happens in the middle of that range."), size: 12, AppTheme.TextSecondary));
-        AddField(col, "appearance.picture.surfaceFadeStartPixels", Loc.T("Picture solid until (body radius px)"), BodyFieldKind.Number, optional: false);
-        AddField(col, "appearance.picture.surfaceFadeEndPixels", Loc.T("Picture gone at (body radius px)"), BodyFieldKind.Number, optional: false);
+        col.AddChild(UiKit.BodyLabel(Loc.T("The fade is keyed to how big the planet is on screen: its radius in pixels. Below the first value the picture is solid; past the second only the ground picture remains. The visible change happens in the middle of that range."), fontSize: 12, AppTheme.TextSecondary));
+        AddField(col, "appearance.picture.surfaceFadeStartPixels", Loc.T("Picture solid until (body radius px)"), BodyFieldKind.Number);
+        AddField(col, "appearance.picture.surfaceFadeEndPixels", Loc.T("Picture gone at (body radius px)"), BodyFieldKind.Number);
         // Empty fields fall back to the defaults, so the fade window is checked with the values
         // that actually apply.
         var defaultPicture = new BodyPicture();
@@ -180,13 +180,13 @@ internal sealed partial class BodyStudioSceneController
         // Equal values also land here, because a zero-width range cannot fade.
         if (modelPicture.SurfaceFadeEndPixels <= modelPicture.SurfaceFadeStartPixels)
         {
-            col.AddChild(UiKit.BodyLabel(Loc.F("\"Picture gone at\" ({0}) must be larger than \"solid until\" ({1}); the picture currently snaps off instead of fading.", BodyNumberText.Format(modelPicture.SurfaceFadeEndPixels), BodyNumberText.Format(modelPicture.SurfaceFadeStartPixels)), size: 12, AppTheme.DangerBright));
+            col.AddChild(UiKit.BodyLabel(Loc.F("\"Picture gone at\" ({0}) must be larger than \"solid until\" ({1}); the picture currently snaps off instead of fading.", BodyNumberText.Format(modelPicture.SurfaceFadeEndPixels), BodyNumberText.Format(modelPicture.SurfaceFadeStartPixels)), fontSize: 12, AppTheme.DangerBright));
         }
         else if (PictureFadePolicy.VisibleWindowPixels(modelPicture) is var (fadeStart, fadeEnd))
         {
-            col.AddChild(UiKit.BodyLabel(Loc.F("You see it fade between about {0:#,0} and {1:#,0} px.", fadeStart, fadeEnd), size: 12, AppTheme.TextSecondary));
+            col.AddChild(UiKit.BodyLabel(Loc.F("You see it fade between about {0:#,0} and {1:#,0} px.", fadeStart, fadeEnd), fontSize: 12, AppTheme.TextSecondary));
         }
-        _overlayLiveLabel = UiKit.BodyLabel("", size: 12, AppTheme.TextPrimary);
+        _overlayLiveLabel = UiKit.BodyLabel("", fontSize: 12, AppTheme.TextPrimary);
         // Minus one marks that nothing has been shown yet.
         _overlayLiveRadiusPx = -1;
         _overlayLiveVisiblePct = -1;
@@ -259,7 +259,7 @@ internal sealed partial class BodyStudioSceneController
     private VBoxContainer BuildCompactAtmosphere(VBoxContainer col)
     {
         col = BeginSection(col, Loc.T("COMPACT WORLDS (1:10 AND 1:20)"));
-        col.AddChild(UiKit.BodyLabel(Loc.T("Compact worlds shrink every planet but keep rockets at their real size, so a sky shrunk with its planet can be too thin to fly through. AUTO keeps a thin sky taller, up to Earth's 50 km at 1:10 and 30 km at 1:20 and at most a sixth of the planet's radius, and shrinks a deep sky with its planet while keeping its air from thinning faster than Earth's. TALLER SKY always keeps half the height at 1:10 and 0.3 at 1:20, so a deep sky looks much deeper. SCALE WITH PLANET shrinks the sky with the planet, so it looks the same at every scale."), size: 12, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(Loc.T("Compact worlds shrink every planet but keep rockets at their real size, so a sky shrunk with its planet can be too thin to fly through. AUTO keeps a thin sky taller, up to Earth's 50 km at 1:10 and 30 km at 1:20 and at most a sixth of the planet's radius, and shrinks a deep sky with its planet while keeping its air from thinning faster than Earth's. TALLER SKY always keeps half the height at 1:10 and 0.3 at 1:20, so a deep sky looks much deeper. SCALE WITH PLANET shrinks the sky with the planet, so it looks the same at every scale."), fontSize: 12, AppTheme.TextSecondary));
         var currentValue = _model.EffectiveNode(CompactScalingPath) is JsonValue current
             && current.TryGetValue<string>(out var currentText)
             ? currentText
@@ -272,7 +272,7 @@ internal sealed partial class BodyStudioSceneController
             [Loc.T("AUTO"), Loc.T("TALLER SKY"), Loc.T("SCALE WITH PLANET")],
             currentIndex,
             index => SetCompactAtmosphere(CompactAtmosphereValues[index])));
-        _compactAtmosphereSummary = UiKit.BodyLabel("", size: 12, color: AppTheme.TextSecondary);
+        _compactAtmosphereSummary = UiKit.BodyLabel("", fontSize: 12, color: AppTheme.TextSecondary);
         col.AddChild(_compactAtmosphereSummary);
         RefreshCompactAtmosphereSummary();
         return col;
@@ -323,7 +323,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(row);
         col.AddChild(UiKit.BodyLabel(choice == 0
             ? Loc.T("Legacy atmospheres use one density falloff height and the original thermal approximation. Choose a physical profile to author temperature and radiation.")
-            : Loc.T("The profile controls gas temperature, pressure and density. Heights use the reference radius (cloud deck on gas giants). Radiation values are hemispheric infrared irradiances. Supply reference data or adjust the generated starting profile."), size: 12, AppTheme.TextSecondary));
+            : Loc.T("The profile controls gas temperature, pressure and density. Heights use the reference radius (cloud deck on gas giants). Radiation values are hemispheric infrared irradiances. Supply reference data or adjust the generated starting profile."), fontSize: 12, AppTheme.TextSecondary));
         // The legacy model has no profile fields or layers to edit.
         if (choice == 0)
         {
@@ -333,14 +333,14 @@ internal sealed partial class BodyStudioSceneController
         // pressure and density.
         if (choice == 1)
         {
-            AddField(col, "atmosphere.profile.referencePressurePa", Loc.T("Pressure at first layer (Pa)"), BodyFieldKind.Number, optional: false);
+            AddField(col, "atmosphere.profile.referencePressurePa", Loc.T("Pressure at first layer (Pa)"), BodyFieldKind.Number);
         }
-        AddField(col, "atmosphere.profile.molarMassKgPerMol", Loc.T("Molar mass (kg/mol)"), BodyFieldKind.Number, optional: false);
+        AddField(col, "atmosphere.profile.molarMassKgPerMol", Loc.T("Molar mass (kg/mol)"), BodyFieldKind.Number);
         var transfer = UiKit.Disclosure(Loc.T("GAS HEAT TRANSFER"), false);
-        AddField(transfer.Body, "atmosphere.profile.thermalConductivityWPerMK", Loc.T("Conductivity (W/m·K)"), BodyFieldKind.Number, optional: false);
-        AddField(transfer.Body, "atmosphere.profile.dynamicViscosityPaS", Loc.T("Viscosity (Pa·s)"), BodyFieldKind.Number, optional: false);
-        AddField(transfer.Body, "atmosphere.profile.specificHeatJPerKgK", Loc.T("Specific heat (J/kg·K)"), BodyFieldKind.Number, optional: false);
-        AddField(transfer.Body, "atmosphere.profile.thermalAccommodation", Loc.T("Thermal accommodation (0–1)"), BodyFieldKind.Number, optional: false);
+        AddField(transfer.Body, "atmosphere.profile.thermalConductivityWPerMK", Loc.T("Conductivity (W/m·K)"), BodyFieldKind.Number);
+        AddField(transfer.Body, "atmosphere.profile.dynamicViscosityPaS", Loc.T("Viscosity (Pa·s)"), BodyFieldKind.Number);
+        AddField(transfer.Body, "atmosphere.profile.specificHeatJPerKgK", Loc.T("Specific heat (J/kg·K)"), BodyFieldKind.Number);
+        AddField(transfer.Body, "atmosphere.profile.thermalAccommodation", Loc.T("Thermal accommodation (0–1)"), BodyFieldKind.Number);
         col.AddChild(transfer);
 
         var layers = EffectiveArray(AtmosphereLayersPath);

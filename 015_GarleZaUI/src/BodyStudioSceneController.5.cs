@@ -111,7 +111,7 @@ internal sealed partial class BodyStudioSceneController
             // heat hazard.
             EnablePhysicalRadiation();
         }
-        MarkDirty(refresh: true);
+        MarkDirty(true);
     }
 
     private void EnablePhysicalRadiation()
@@ -144,7 +144,7 @@ internal sealed partial class BodyStudioSceneController
                 // thermalEnvironment block is not restored.
                 if (value) EnablePhysicalRadiation();
                 else _model.SetNode("radiation", null);
-                MarkDirty(refresh: true);
+                MarkDirty(true);
             }));
         if (!enabled)
         {
@@ -223,7 +223,7 @@ internal sealed partial class BodyStudioSceneController
         // The selection moves to the inserted row.
         _environmentLayer = index + 1;
         _model.SetNode(AtmosphereLayersPath, layers);
-        MarkDirty(refresh: true);
+        MarkDirty(true);
     }
 
     private void ImportEnvironmentProfile()
@@ -250,7 +250,7 @@ internal sealed partial class BodyStudioSceneController
                     _model.SetNode(AtmosphereProfilePath,
                         AtmosphereProfileCodec.ToJson(profile));
                     EnablePhysicalRadiation();
-                    MarkDirty(refresh: true);
+                    MarkDirty(true);
                 }
                 catch (Exception exception)
                 {

@@ -192,7 +192,7 @@ internal sealed partial class BodyStudioSceneController
             // Leaves only if Apply cleared both the dirty and the draft flags. Otherwise the modal
             // is closed and the modder stays on this body.
             if (!(_dirty || _draftPending)) leave();
-        }, prominent: true);
+        }, primary: true);
     }
 
     private bool EditingShiningBody() => EditingSurfaceless() || EditingStar() || EditingLightSource();
@@ -235,7 +235,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(FieldToggle(Loc.T("Day and night"), enabled, on =>
         {
             _model.SetNode(LightingEnabledPath, JsonValue.Create(on));
-            MarkDirty(moveRenderOnly: true);
+            MarkDirty(true);
         }));
         // With lighting off the detail controls are hidden, but the reset stays so stored values
         // can still be cleared.
@@ -253,7 +253,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(FieldToggle(Loc.T("Day and night line"), terminator, on =>
         {
             _model.SetNode(TerminatorPath, JsonValue.Create(on));
-            MarkDirty(moveRenderOnly: true);
+            MarkDirty(true);
         }));
         col.AddChild(UiKit.BodyLabel(terminator
             ? Loc.T("On: a line divides day from night, for planets and round moons.")
@@ -304,7 +304,7 @@ internal sealed partial class BodyStudioSceneController
             // The hours field goes away or is rebuilt, so a pending hours error must not outlive
             // it.
             _inputErrors.Remove(DayLengthPath);
-            MarkDirty(moveRenderOnly: true);
+            MarkDirty(true);
         }));
         if (!cycling)
         {
@@ -325,7 +325,7 @@ internal sealed partial class BodyStudioSceneController
         double seconds = ModelNumber(DayLengthPath, DefaultVisualDaySeconds);
         bool backward = seconds < 0;
 
-        FieldGridRow row = NewFieldRow(Loc.T("Day length"), spinner: false,
+        FieldGridRow row = NewFieldRow(Loc.T("Day length"), false,
             out HBoxContainer field, out _);
         // Hours are shown rounded to 4 decimals.
         LineEdit lineEdit = new() { Name = "DayLengthHours", Text = BodyNumberText.Format(Math.Round(BodyLookEditing.DayLengthHours(seconds), 4)), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
@@ -338,7 +338,7 @@ internal sealed partial class BodyStudioSceneController
             {
                 _inputErrors[DayLengthPath] = Loc.T("Day length: must be a number of hours");
                 SetStatus(_inputErrors[DayLengthPath], error: true);
-                MarkDirty(moveRenderOnly: false);
+                MarkDirty(false);
                 return;
             }
             (double daySeconds, string? why) = BodyLookEditing.DayLengthSeconds(value, backward);
@@ -346,12 +346,12 @@ internal sealed partial class BodyStudioSceneController
             {
                 _inputErrors[DayLengthPath] = Loc.F("Day length: {0}", why);
                 SetStatus(_inputErrors[DayLengthPath], error: true);
-                MarkDirty(moveRenderOnly: false);
+                MarkDirty(false);
                 return;
             }
             _inputErrors.Remove(DayLengthPath);
             _model.SetNode(DayLengthPath, JsonValue.Create(daySeconds));
-            MarkDirty(moveRenderOnly: false);
+            MarkDirty(false);
         });
         field.AddChild(hours);
         HBoxContainer unitSlot = FieldSlot(UnitSlotWidth());
@@ -365,7 +365,7 @@ internal sealed partial class BodyStudioSceneController
             // hours typed since then are kept. For example, 86400 becomes -86400 and back.
             double magnitude = Math.Abs(ModelNumber(DayLengthPath, DefaultVisualDaySeconds));
             _model.SetNode(DayLengthPath, JsonValue.Create(on ? -magnitude : magnitude));
-            MarkDirty(moveRenderOnly: true);
+            MarkDirty(true);
         }));
         col.AddChild(UiKit.BodyLabel(Loc.T("One day is one full turn of the light around the planet: Earth is 24 hours. Backward spinners like Venus see the sun move the other way. Days longer than 30 days keep their value but sweep at the 30-day pace so the change still shows."), 12, AppTheme.TextSecondary));
     }
@@ -380,7 +380,7 @@ internal sealed partial class BodyStudioSceneController
             // Rounded to 4 decimals before storing.
             _model.SetNode(path, JsonValue.Create(Math.Round(v, 4)));
             _inputErrors.Remove(path);
-            MarkDirty(moveRenderOnly: false);
+            MarkDirty(false);
         }, step, format, inputScale: inputScale));
     }
 
@@ -454,7 +454,7 @@ internal sealed partial class BodyStudioSceneController
                     ["seed"] = Random.Shared.Next(0, 1_000_000),
                 });
                 if (star) SeedStarArt();
-                MarkDirty(moveRenderOnly: true);
+                MarkDirty(true);
             }, LucideIcons.Brush));
             // Without art there are no art fields to build.
             return;
@@ -471,7 +471,7 @@ internal sealed partial class BodyStudioSceneController
         HFlowContainer box = new() { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         box.AddThemeConstantOverride("h_separation", gap);
         box.AddThemeConstantOverride("v_separation", gap);
-        col.AddChild(UiKit.SectionLabel(Loc.T("LOOKS"), accent: false));
+        col.AddChild(UiKit.SectionLabel(Loc.T("LOOKS")));
         col.AddChild(UiKit.BodyLabel(
             Loc.T("A look sets the palette, sky colors, clouds, haze, water colors and painted picture together, as the game dresses planets it generates. Terrain, sea level, air, size, gravity and orbit stay as they are."),
             12, AppTheme.TextSecondary));

@@ -81,7 +81,7 @@ internal sealed partial class BodyStudioSceneController
                 _model.SetNode(GeneratedArtPath, null);
                 ClearInputErrors(GeneratedArtPath);
                 MarkDirty();
-            }, LucideIcons.Trash, danger: true));
+            }, LucideIcons.Trash, destructive: true));
     }
 
     private void AddArtKnobs(VBoxContainer col, PlanetArtStyle style)
@@ -516,7 +516,7 @@ internal sealed partial class BodyStudioSceneController
             ShowDerivedPalette(col);
         }
 
-        MarkDirty(applyNow: false);
+        MarkDirty(false);
 
         // A typed edit does not rebuild the form while the user is still typing;
         // committing edits rebuild at once.

@@ -616,7 +616,7 @@ internal sealed partial class BodyStudioSceneController
             _oreSelected = -1;
         }
 
-        MarkDirty(applyPlanet: OnResourcesTab);
+        MarkDirty(OnResourcesTab);
         SetStatus(status);
     }
 

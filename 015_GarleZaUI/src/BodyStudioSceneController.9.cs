@@ -29,7 +29,7 @@ internal sealed partial class BodyStudioSceneController
     {
         if (_oreOverlay == null || !GodotObject.IsInstanceValid(_oreOverlay)) return;
         bool visible = OnResourcesTab
-            && (_previewMode is PreviewMode.Surface or PreviewMode.Elevation or PreviewMode.Layers)
+            && (_previewMode is PreviewMode.Surface)
             && !EditingGroundless();
         if (_oreOverlay.Visible != visible) _oreOverlay.Visible = visible;
         if (!visible) return;

@@ -6,7 +6,6 @@ using Godot;
 using GarleZa.Core.Asteroids;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
-using GarleZa.Core.Orbits;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Mods;
 using GarleZa.Mods.Codec;
@@ -218,14 +217,19 @@ internal sealed partial class BodyStudioSceneController
         return errors.ToList().FirstOrDefault() ?? Loc.T("unknown problem");
     }
 
-    private void ShowAsteroidEditor(AsteroidPlacement existing, string editingId, AsteroidPlacement inheritedOverride)
+    private void ShowAsteroidEditor(AsteroidPlacement existing, string editingId = null, AsteroidPlacement inheritedOverride = null)
+        => new gr { controller = this, editingId = editingId }.Show(existing, inheritedOverride);
+
+    private sealed partial class gr
+    {
+    internal void Show(AsteroidPlacement existing, AsteroidPlacement inheritedOverride)
     {
         // Override mode applies only when an inherited rock is given and no own entry is being
         // edited.
         bool overridingInherited = inheritedOverride != null && editingId == null;
         targetBodyId = existing?.BodyId
             ?? inheritedOverride?.BodyId
-            ?? CandidateId();
+            ?? controller.CandidateId();
         // A new asteroid starts with an empty id and name, a stock part and a default prograde
         // orbit.
         def = existing ?? inheritedOverride ?? new AsteroidPlacement
@@ -239,23 +243,23 @@ internal sealed partial class BodyStudioSceneController
         };
         pinnedId = def.Id;
         // The own entry's JSON is captured only when an existing entry is being edited.
-        openedJson = editingId != null ? OwnEntryJson(editingId) : null;
-        modal = UiModal.Open(_uiLayer ?? (Node)_host,
+        openedJson = editingId != null ? controller.OwnEntryJson(editingId) : null;
+        modal = UiModal.Open(controller._uiLayer ?? (Node)controller._host,
             editingId != null ? Loc.T("EDIT ASTEROID") : overridingInherited ? Loc.T("OVERRIDE ASTEROID") : Loc.T("NEW ASTEROID"), 560);
         VBoxContainer col = modal.Content;
-        aroundPair = AsteroidBodyIsBarycenter(targetBodyId);
+        aroundPair = controller.AsteroidBodyIsBarycenter(targetBodyId);
         col.AddChild(UiKit.BodyLabel(aroundPair
                 ? Loc.F("Around the {0} pair. Distances are from the pair's barycenter at full scale; compact worlds shrink them with the rest of the system. Keep the rock well outside both members (roughly twice their separation or more) or the pair throws it out. Saving writes straight to the mod.",
-                    BodyDisplayName(targetBodyId))
+                    controller.BodyDisplayName(targetBodyId))
                 : Loc.F("Around {0}. Altitudes are above the body's bare radius at full scale; compact worlds shrink them with the rest of the system. Saving writes straight to the mod.",
-                    BodyDisplayName(targetBodyId)),
+                    controller.BodyDisplayName(targetBodyId)),
             JumpFilterThreshold, AppTheme.TextSecondary));
         col.AddChild(EditorFieldRow(Loc.T("Name"), def.Name, out name));
         AddSection(col, Loc.T("ROCK"));
         col.AddChild(UiKit.BodyLabel(
             Loc.T("Use a rock the game already has, or upload a picture: it becomes a rock part in this mod with a collider traced from the picture's outline. Fine-tune it later in the mods PARTS editor."),
             JumpFilterThreshold, AppTheme.TextSecondary));
-        choices = RockPartChoices(def.PartId);
+        choices = controller.RockPartChoices(def.PartId);
         selectedPartId = def.PartId;
         partFlow = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         partFlow.AddThemeConstantOverride("h_separation", Mathf.RoundToInt(AppTheme.S(4)));
@@ -265,9 +269,9 @@ internal sealed partial class BodyStudioSceneController
         // Cleared while the part row is first built, so building it does not run the pick handler.
         // The handler is attached after the size and mass fields exist.
         onRockPicked = null;
-        RefreshPartRow();
-        col.AddChild(EditorFieldRow(Loc.T("Size (m, longest side)"), Number(def.SizeMetres ?? RockDefaultSizeMetres(SelectedRockPart())), out rockSize));
-        col.AddChild(EditorFieldRow(Loc.T("Weight (kg)"), Number(def.MassKg ?? RockDefaultMassKg(SelectedRockPart())), out rockMass));
+        ShowPartChoices();
+        col.AddChild(EditorFieldRow(Loc.T("Size (m, longest side)"), Number(def.SizeMetres ?? RockSizeMetres(SelectedPart())), out rockSize));
+        col.AddChild(EditorFieldRow(Loc.T("Weight (kg)"), Number(def.MassKg ?? RockMassKg(SelectedPart())), out rockMass));
         col.AddChild(UiKit.BodyLabel(
             Loc.T("Size and weight belong to this asteroid only, so rocks sharing a picture can each be different. An uploaded picture's rock also starts at these values."),
             JumpFilterThreshold, AppTheme.TextSecondary));
@@ -275,16 +279,16 @@ internal sealed partial class BodyStudioSceneController
         sizeEdited = def.SizeMetres.HasValue;
         massEdited = def.MassKg.HasValue;
         showingDefaults = false;
-        onRockPicked = OnRockPicked;
-        rockSize.TextChanged += _ => NoteRockEdited(false);
-        rockMass.TextChanged += _ => NoteRockEdited(true);
-        col.AddChild(UiKit.OutlinedButton(Loc.T("UPLOAD PICTURE"), UploadRockPicture, LucideIcons.Plus));
+        onRockPicked = ShowRockDefaults;
+        rockSize.TextChanged += OnRockSizeChanged;
+        rockMass.TextChanged += OnRockMassChanged;
+        col.AddChild(UiKit.OutlinedButton(Loc.T("UPLOAD PICTURE"), PickRockPicture, LucideIcons.Plus));
         col.AddChild(rockError);
 
         AddSection(col, Loc.T("ORBIT"));
-        settings = FrontendHost.Current?.Settings ?? _fallbackSettings;
-        bodyRadiusKm = AsteroidBodyRadiusMetres(targetBodyId) / DefaultRockMassKg;
-        bodyMuKm = AsteroidBodyMu(targetBodyId) / 1e9;
+        settings = FrontendHost.Current?.Settings ?? controller._fallbackSettings;
+        bodyRadiusKm = controller.AsteroidBodyRadiusMetres(targetBodyId) / DefaultRockMassKg;
+        bodyMuKm = controller.AsteroidBodyMu(targetBodyId) / 1e9;
         periapsisRow = EditorFieldRow(aroundPair ? Loc.T("Periapsis distance from barycenter (km)") : Loc.T("Periapsis altitude (km)"),
             Number(def.Orbit.PeriapsisAltitudeMetres / DefaultRockMassKg), out periapsis);
         apoapsisRow = EditorFieldRow(aroundPair ? Loc.T("Apoapsis distance from barycenter (km)") : Loc.T("Apoapsis altitude (km)"),
@@ -293,7 +297,7 @@ internal sealed partial class BodyStudioSceneController
         periodRow = EditorFieldRow(Loc.T("Orbital period (h)"), "", out period);
         eccentricityRow = EditorFieldRow(Loc.T("Eccentricity (0 to below 1)"), "", out eccentricity);
         shapeReadout = UiKit.BodyLabel("", JumpFilterThreshold, AppTheme.TextSecondary);
-        shape = OrbitShapeInput.PeriapsisAndApoapsis;
+        shape = OrbitShapeInput.Apsides;
         seededAxis = seededPeriod = seededEccentricity = "";
         // The shape choice is offered only when the body resolves. Otherwise the fields stay in
         // periapsis and apoapsis form.
@@ -302,10 +306,10 @@ internal sealed partial class BodyStudioSceneController
             var initial = OrbitShape.FromSetting(settings.BodyStudioOrbitShape);
             // The semi-major axis and period form needs the body's gravitational parameter.
             // Without it, the periapsis and apoapsis form is used.
-            if (initial == OrbitShapeInput.SemiMajorAxisAndPeriod && bodyMuKm == null)
-                initial = OrbitShapeInput.PeriapsisAndApoapsis;
+            if (initial == OrbitShapeInput.PeriodEccentricity && bodyMuKm == null)
+                initial = OrbitShapeInput.Apsides;
             col.AddChild(UiKit.ChoiceRow(Loc.T("Shape as"), OrbitShape.InputChoiceLabels,
-                OrbitShape.ChoiceOf(initial), i => ApplyOrbitShape(OrbitShape.InputAt(i)), null));
+                OrbitShape.ChoiceOf(initial), OnShapeChosen, null));
             shape = initial;
         }
         col.AddChild(periapsisRow);
@@ -314,29 +318,29 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(periodRow);
         col.AddChild(eccentricityRow);
         col.AddChild(shapeReadout);
-        periapsis.TextChanged += _ => RefreshOrbitShapeReadout();
-        apoapsis.TextChanged += _ => RefreshOrbitShapeReadout();
-        semiMajorAxis.TextChanged += _ => RefreshOrbitShapeReadout();
-        period.TextChanged += _ => RefreshOrbitShapeReadout();
-        eccentricity.TextChanged += _ => RefreshOrbitShapeReadout();
+        periapsis.TextChanged += OnPeriapsisChanged;
+        apoapsis.TextChanged += OnApoapsisChanged;
+        semiMajorAxis.TextChanged += OnAxisChanged;
+        period.TextChanged += OnPeriodChanged;
+        eccentricity.TextChanged += OnEccentricityChanged;
         // This runs after every orbit row has been added and every handler attached, so the chosen
         // shape can show, hide and refresh them all.
-        ApplyOrbitShape(shape);
+        SwitchShape(shape);
         col.AddChild(EditorFieldRow(Loc.T("Periapsis direction (°)"), Number(RadToDeg(def.Orbit.ArgumentOfPeriapsisRad)), out argument));
         col.AddChild(EditorFieldRow(Loc.T("Start at (° from periapsis, 180 = apoapsis)"), Number(RadToDeg(def.Orbit.TrueAnomalyAtSpawnRad)), out anomaly));
         prograde = def.Orbit.Prograde;
-        col.AddChild(UiKit.ToggleRow(Loc.T("Prograde orbit"), prograde, v => prograde = v));
+        col.AddChild(UiKit.ToggleRow(Loc.T("Prograde orbit"), prograde, OnProgradeToggled));
 
         AddSection(col, Loc.T("SPIN AND MARKER"));
         col.AddChild(EditorFieldRow(Loc.T("Spin (°/s)"), Number(RadToDeg(def.SpinRadPerSec)), out spin));
         col.AddChild(EditorFieldRow(Loc.T("Heading at start (°)"), Number(RadToDeg(def.InitialAngleRad)), out heading));
         // With no stored map colour the field starts empty, which keeps the colour optional.
         storedMapColor = def.MapColorArgb is { } color ? BodyHexColor.Format(color) : "";
-        col.AddChild(EditorFieldRow(Loc.T("Map color (optional)"), BodyFieldText.Color(storedMapColor, withAlphaChannel: false), out mapColor));
+        col.AddChild(EditorFieldRow(Loc.T("Map color (optional)"), BodyFieldText.Color(storedMapColor, withAlpha: false), out mapColor));
         // The map colour is left out of the number fields because it holds hex text.
         foreach (LineEdit field in new[] { rockSize, rockMass, periapsis, apoapsis, semiMajorAxis, period, eccentricity, argument, anomaly, spin, heading })
             NumberFieldMath.Attach(field);
-        AddColorSwatch(col, mapColor, Loc.T("Map color"), _ => { });
+        controller.AddColorSwatch(col, mapColor, Loc.T("Map color"), _ => { });
         findings = new VBoxContainer();
         col.AddChild(findings);
         error = UiKit.BodyLabel("", JumpFilterThreshold, AppTheme.DangerBright);
@@ -344,6 +348,7 @@ internal sealed partial class BodyStudioSceneController
         modal.AddAction(Loc.T("CHECK"), () => ShowAsteroidCheck(editingId));
         modal.AddAction(Loc.T("SAVE"), () => SaveAsteroid(editingId));
         modal.AddAction(Loc.T("CANCEL"), modal.Close);
+    }
     }
 
     private double? AsteroidBodyRadiusMetres(string bodyId)

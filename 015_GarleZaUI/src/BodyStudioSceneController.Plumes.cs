@@ -162,7 +162,7 @@ internal sealed partial class BodyStudioSceneController
         Button reset = UiKit.OutlinedButton(T("RESET PLUMES"), () =>
         {
             CancelPlumeGesture();
-            ReleasePlumeFocus();
+            ReleasePlumeFocus(false);
             RecordPlumeEdit();
             _plumeFormGeneration++;
             _model.ResetPath(PlumesPath);

@@ -48,9 +48,9 @@ internal sealed partial class BodyStudioSceneController
         remove.TooltipText = Loc.T("Remove this layer");
         header.AddChild(remove);
 
-        AddRingLayerText(col, index, layer, "inner", Loc.T("Inner radius (planet radii)"), BodyFieldKind.Length);
-        AddRingLayerText(col, index, layer, "outer", Loc.T("Outer radius (planet radii)"), BodyFieldKind.Length);
-        AddRingLayerText(col, index, layer, "color", Loc.T("Color"), BodyFieldKind.Color);
+        AddRingLayerText(col, index, layer, "inner", Loc.T("Inner radius (planet radii)"), BodyFieldKind.Number);
+        AddRingLayerText(col, index, layer, "outer", Loc.T("Outer radius (planet radii)"), BodyFieldKind.Number);
+        AddRingLayerText(col, index, layer, "color", Loc.T("Color"), BodyFieldKind.HexColor);
         AddRingLayerSlider(col, index, layer, "opacity", Loc.T("Opacity"), 0.55,
             0, 1, Percent);
         AddRingLayerSlider(col, index, layer, "ringlets", Loc.T("Ringlets"), 0.35,
@@ -109,7 +109,7 @@ internal sealed partial class BodyStudioSceneController
         };
         text.TextChanged += NumberAware(text, kind, commit);
         fieldsRow.AddChild(text);
-        if (kind == BodyFieldKind.Color) AddColorSwatch(fieldsRow, text, label, commit, false);
+        if (kind == BodyFieldKind.HexColor) AddColorSwatch(fieldsRow, text, label, commit, false);
         EndFieldRow(fieldsRow, FieldSlot(UnitSlotWidth()), FieldSlot(EditorTopBarChrome.ToolSide(40)), null);
         col.AddChild(row);
     }
@@ -142,13 +142,13 @@ internal sealed partial class BodyStudioSceneController
         var text = new LineEdit
         {
             Name = "Ring_" + key,
-            Text = FieldText(BodyFieldKind.Length, null, false, FormatNode(rings[key])),
+            Text = FieldText(BodyFieldKind.Number, null, false, FormatNode(rings[key])),
             PlaceholderText = Loc.T("from the layers"),
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         StyleStudioField(text, new Vector2(UiKit.StackFormFields ? 0 : 96, 36));
         var errorKey = "appearance.rings." + key;
-        text.TextChanged += NumberAware(text, BodyFieldKind.Length, t =>
+        text.TextChanged += NumberAware(text, BodyFieldKind.Number, t =>
         {
             // An empty field removes the key, so the value falls back: the layers for the radii,
             // and the defaults for the fades.
@@ -406,9 +406,9 @@ internal sealed partial class BodyStudioSceneController
             header.AddChild(title);
             header.AddChild(UiKit.IconButton(LucideIcons.Trash, () => RemoveSkyGradientStop(index), 44));
             AddArrayItemText(col2, SkyGradientPath, index, "altitudeMetres", Loc.T("Altitude"),
-                BodyFieldKind.Length);
+                BodyFieldKind.Number);
             AddArrayItemText(col2, SkyGradientPath, index, "color", Loc.T("Color"),
-                BodyFieldKind.Color);
+                BodyFieldKind.HexColor);
             col.AddChild(card);
         }
         AddArrayReset(col, SkyGradientPath, Loc.T("RESET SKY GRADIENT"));

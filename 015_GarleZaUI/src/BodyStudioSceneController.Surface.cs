@@ -34,7 +34,7 @@ internal sealed partial class BodyStudioSceneController
             col.AddChild(UiKit.BodyLabel(
                 T("Visible oceans use WATER surface/deep colors. The fallback body fill is used when no more-specific interior, water, or picture color is available."),
                 12, AppTheme.TextSecondary));
-        AddField(col, "appearance.groundColor", T("Ground color"), BodyFieldKind.Colour);
+        AddField(col, "appearance.groundColor", T("Ground color"), BodyFieldKind.HexColor);
         AddField(col, "appearance.groundBrightness", T("Ground brightness"));
 
         col = AddRegistrySection(col, "WATER", null, OceanLookPaths);
@@ -62,13 +62,13 @@ internal sealed partial class BodyStudioSceneController
         // unset until typed.
         col = AddOptionalSection(col, "appearance.rocks", T("SURFACE ROCKS"),
             new JsonObject { ["density"] = 0.4 },
-            ("appearance.rocks.density", T("Density"), BodyFieldKind.Scalar),
-            ("appearance.rocks.minSizeMetres", T("Minimum size"), BodyFieldKind.Scalar),
-            ("appearance.rocks.maxSizeMetres", T("Maximum size"), BodyFieldKind.Scalar),
-            ("appearance.rocks.sizeBias", T("Size bias"), BodyFieldKind.Scalar),
-            ("appearance.rocks.maxTiltRad", T("Max tilt"), BodyFieldKind.Scalar),
-            ("appearance.rocks.alpha", T("Opacity (0–1)"), BodyFieldKind.Scalar),
-            ("appearance.rocks.tint", T("Tint"), BodyFieldKind.Colour),
+            ("appearance.rocks.density", T("Density"), BodyFieldKind.Number),
+            ("appearance.rocks.minSizeMetres", T("Minimum size"), BodyFieldKind.Number),
+            ("appearance.rocks.maxSizeMetres", T("Maximum size"), BodyFieldKind.Number),
+            ("appearance.rocks.sizeBias", T("Size bias"), BodyFieldKind.Number),
+            ("appearance.rocks.maxTiltRad", T("Max tilt"), BodyFieldKind.Number),
+            ("appearance.rocks.alpha", T("Opacity (0–1)"), BodyFieldKind.Number),
+            ("appearance.rocks.tint", T("Tint"), BodyFieldKind.HexColor),
             ("appearance.rocks.seed", T("Seed"), BodyFieldKind.Integer));
         AddEffectHint(col, BodyEffectHints.Rocks);
         // Enabling the section seeds a regolith style 14 m deep, with 80 m tiles, shown from zoom
@@ -82,12 +82,12 @@ internal sealed partial class BodyStudioSceneController
                 ["minCameraZoom"] = 0.75,
                 ["alpha"] = 0.82
             },
-            (SurfaceTextureStylePath, T("Style"), BodyFieldKind.Option),
-            ("appearance.surfaceTexture.depthMetres", T("Depth"), BodyFieldKind.Scalar),
-            ("appearance.surfaceTexture.tileWidthMetres", T("Tile width"), BodyFieldKind.Scalar),
-            ("appearance.surfaceTexture.minCameraZoom", T("Minimum camera zoom"), BodyFieldKind.Scalar),
-            ("appearance.surfaceTexture.baseColor", T("Material reference color"), BodyFieldKind.Colour),
-            ("appearance.surfaceTexture.alpha", T("Opacity"), BodyFieldKind.Scalar));
+            (SurfaceTextureStylePath, T("Style"), BodyFieldKind.Text),
+            ("appearance.surfaceTexture.depthMetres", T("Depth"), BodyFieldKind.Number),
+            ("appearance.surfaceTexture.tileWidthMetres", T("Tile width"), BodyFieldKind.Number),
+            ("appearance.surfaceTexture.minCameraZoom", T("Minimum camera zoom"), BodyFieldKind.Number),
+            ("appearance.surfaceTexture.baseColor", T("Material reference color"), BodyFieldKind.HexColor),
+            ("appearance.surfaceTexture.alpha", T("Opacity"), BodyFieldKind.Number));
 
         col = BeginSection(col, T("SURFACE PLUMES"));
         col.AddChild(UiKit.BodyLabel(PlumeSurfaceSummary(), 12, AppTheme.TextSecondary));
@@ -173,7 +173,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.BodyLabel(
             T("The daytime sky seen while flying inside the atmosphere. Leave the sky colour blank to derive a lit-sky version of the halo colour; set it to pick a different tone. Haze layers add altitude bands of fog on top of the sky."),
             12, AppTheme.TextSecondary));
-        AddField(col, "appearance.skyColor", T("Sky color (blank derives from halo)"), BodyFieldKind.Colour);
+        AddField(col, "appearance.skyColor", T("Sky color (blank derives from halo)"), BodyFieldKind.HexColor);
         BuildSkyGradient(col);
         AddSection(col, T("GROUND HAZE"));
         col.AddChild(UiKit.BodyLabel(
@@ -310,7 +310,7 @@ internal sealed partial class BodyStudioSceneController
                 {
                     // Switching membership on clears the body's own orbit. Switching it off keeps
                     // an existing orbit and only creates one when none is present.
-                    _model.SetFromText("binaryMember", on ? "true" : "false", BodyFieldKind.Bool);
+                    _model.SetFromText("binaryMember", on ? "true" : "false", BodyFieldKind.Toggle);
                     if (on)
                         // A member takes its orbit from the pair.
                         _model.SetNode("orbit", null);

@@ -393,8 +393,8 @@ namespace GarleZa.UI
                 Math.Max(CaveFramingMinimumMetres, (maxAngle - minAngle) * radius * CaveFramingMargin));
             // Pixels per metre: a 1200 px wide viewport over 120 m gives zoom 10, capped at 200.
             var zoom = Math.Clamp(_previewViewport.Size.X / halfWidth, PreviewMinZoom, 200);
-            // Any mode other than Sky switches to Surface and skips the off-centre sky offset.
-            if (_previewMode != PreviewMode.Sky)
+            // Any mode other than Weather switches to Surface and skips the off-centre sky offset.
+            if (_previewMode != PreviewMode.Weather)
             {
                 SetPreviewMode(PreviewMode.Surface, zoom);
                 return;
@@ -442,7 +442,7 @@ namespace GarleZa.UI
                     _model.SetNode(FreeTracksPath, null);
                     _model.SetNode(MaterialMaskPath, null);
                     MarkDirty();
-                }, LucideIcons.Trash, muted: true);
+                }, LucideIcons.Trash);
                 col.AddChild(remove);
             }
         }

@@ -39,7 +39,7 @@ internal sealed partial class BodyStudioSceneController
         importButton.Disabled = !HasPlanetPicture;
         col.AddChild(importButton);
         // The button is created early but added only when a height map reference exists.
-        Button removeButton = UiKit.OutlinedButton(Loc.T("REMOVE HEIGHT MAP"), RemoveHeightMap, icon: LucideIcons.Trash, danger: true);
+        Button removeButton = UiKit.OutlinedButton(Loc.T("REMOVE HEIGHT MAP"), RemoveHeightMap, icon: LucideIcons.Trash, destructive: true);
         if (heightPath == null)
         {
             return;
@@ -117,7 +117,7 @@ internal sealed partial class BodyStudioSceneController
         // block is absent.
         col.AddChild(UiKit.OutlinedButton(Loc.T("IMPORT / REPLACE DEPTH MAP"), () => NativeFilePicker.OpenImage(_uiLayer ?? (Node)_host, Loc.T("Import sea depth map"), (_, bytes) => ImportDepthMap(bytes), message => SetStatus(Loc.F("Import failed: {0}", message), true)), icon: LucideIcons.FolderOpen));
         col.AddChild(UiKit.OutlinedButton(Loc.T("BAKE FROM SHORE DISTANCE"), BakeDepthFromShoreDistance, icon: LucideIcons.Sparkles));
-        Button removeButton = UiKit.OutlinedButton(Loc.T("REMOVE DEPTH MAP"), RemoveDepthMap, icon: LucideIcons.Trash, danger: true);
+        Button removeButton = UiKit.OutlinedButton(Loc.T("REMOVE DEPTH MAP"), RemoveDepthMap, icon: LucideIcons.Trash, destructive: true);
         if (depthPath == null)
         {
             return;
@@ -336,7 +336,7 @@ internal sealed partial class BodyStudioSceneController
                 // The for-loop variable is shared across iterations. Without this copy, every
                 // REMOVE button would act on the final index.
                 int position = index;
-                brokenCol.AddChild(UiKit.OutlinedButton(Loc.T("REMOVE"), () => RemoveAsteroidAt(position, brokenId), icon: LucideIcons.Trash, danger: true));
+                brokenCol.AddChild(UiKit.OutlinedButton(Loc.T("REMOVE"), () => RemoveAsteroidAt(position, brokenId), icon: LucideIcons.Trash, destructive: true));
                 col.AddChild(brokenCard);
                 continue;
             }
@@ -367,7 +367,7 @@ internal sealed partial class BodyStudioSceneController
             var actions = new HBoxContainer();
             actions.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4f)));
             actions.AddChild(UiKit.OutlinedButton(Loc.T("EDIT"), () => ShowAsteroidEditor(def, def.Id), icon: LucideIcons.Pencil));
-            actions.AddChild(UiKit.OutlinedButton(Loc.T("REMOVE"), () => ConfirmRemoveAsteroid(def), icon: LucideIcons.Trash, danger: true));
+            actions.AddChild(UiKit.OutlinedButton(Loc.T("REMOVE"), () => ConfirmRemoveAsteroid(def), icon: LucideIcons.Trash, destructive: true));
             body.AddChild(actions);
             col.AddChild(card);
         }

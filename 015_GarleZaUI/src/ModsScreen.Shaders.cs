@@ -137,7 +137,7 @@ internal sealed partial class ModsScreenController
             foreach (var entry in entries)
                 list.AddChild(UiKit.DetailActionRow(
                     entry.IsInclude ? LucideIcons.Link : LucideIcons.Sparkles,
-                    entry.Name, ShaderLabController.KindCaption(entry), () =>
+                    entry.Name, ShaderLabView.Describe(entry), () =>
                     {
                         // QueueFree is deferred, so GetParent still answers on the next line.
                         overlay.QueueFree();

@@ -49,7 +49,7 @@ internal sealed partial class ModsScreenController
         var column = page.Body;
         _draftEditorColumn = column;
         UiKit.AddScreenHeader(column, SystemTitle(systemId, layer).ToUpperInvariant(),
-            () => CloseEditorPage(), Loc.T("EDIT MOD"));
+            () => ReopenDraft(draftId), Loc.T("EDIT MOD"));
         var content = new VBoxContainer
         {
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
@@ -57,6 +57,8 @@ internal sealed partial class ModsScreenController
         };
         content.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(10)));
         column.AddChild(content);
+        // Each card of the page is a named section of the content column.
+        VBoxContainer SystemCard(string name) => AddSystemSection(content, name);
 
         if (def == null)
         {
@@ -65,8 +67,10 @@ internal sealed partial class ModsScreenController
                 "This star system cannot be found in the galaxy any more. Remove its "
                 + "edits, or keep them for a galaxy that has it."), 13, AppTheme.TextSecondary));
             gone.AddChild(UiKit.OutlinedButton(Loc.T("REMOVE ITS EDITS"),
-                () => CommitDraft(draftId, StarSystemEditing.WithCleared(draft.Manifest, systemId,
-                    true), () => ReopenDraft(draftId)), LucideIcons.Trash));
+                () => CommitDraft(draftId, StarSystemEditing.WithLayer(draft.Manifest, systemId,
+                    // Everything but the layer's own keys goes, and WithLayer then drops the empty layer.
+                    layer => { foreach (var key in layer.Select(pair => pair.Key).Where(key => key is not ("system" or "baseGeneration")).ToArray()) layer.Remove(key); }),
+                    () => ReopenDraft(draftId)), LucideIcons.Trash));
             return;
         }
 

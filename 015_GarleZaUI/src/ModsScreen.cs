@@ -14,6 +14,7 @@ namespace GarleZa.UI
 {
 internal sealed partial class ModsScreenController
 {
+#if GARLEZA_OTHER_VERSION // Closure classes that repeat lambdas built elsewhere: ro is the ADD confirm of ShowAddDeepSky (ModsScreenController.cs), StarSystemPlacement the neighbour pick and confirm of ShowPlaceStarSystem (ModsScreenController.Layers.cs). Nothing creates them.
 	private sealed partial class ro
 	{
 		internal void CreateEntry()
@@ -146,6 +147,7 @@ internal sealed partial class ModsScreenController
 			}
 		}
 	}
+#endif
 }
 /// <summary>
 /// Modding screen described by its Godot scene. (Mods screen.)

@@ -31,7 +31,7 @@ internal sealed partial class ModsScreenController
             {
                 modal.Close();
                 CommunityModPublishDialog.Open(_host, mod);
-            }, subtitle: Loc.T("Share it with every player after review")));
+            }, detail: Loc.T("Share it with every player after review")));
         modal.Content.AddChild(UiKit.ActionRow(LucideIcons.FolderOpen, Loc.T("Export .spacemod"), () =>
         {
             modal.QueueFree();
@@ -46,7 +46,7 @@ internal sealed partial class ModsScreenController
             ShowConfirm(Loc.T("DELETE MOD?"),
                 Loc.F("Delete \"{0}\"? This cannot be undone.", mod.Manifest.Name),
                 Loc.T("DELETE"), AppTheme.Danger, () => DeleteMod(mod));
-        }, danger: true));
+        }, destructive: true));
     }
 
     // --- helpers -------------------------------------------------------------------
@@ -139,7 +139,7 @@ internal sealed partial class ModsScreenController
                 SaveHandoff.PendingNewWorldMods = selection.Mods;
                 _host.GetTree().ChangeSceneToFile("res://scenes/main_menu.tscn");
             }, selectedModId);
-        }, prominent: true);
+        }, primary: true);
     }
 
     private async void FillSandboxPickerWhenListed(int request, UiModal modal, VBoxContainer body, Control loading, string selectedModId)
@@ -161,7 +161,7 @@ internal sealed partial class ModsScreenController
         if (saves.Count > 5)
         {
             search = new LineEdit { PlaceholderText = Loc.T("Search Sandbox saves") };
-            UiKit.ApplySearchField(search, minimumSize: new Vector2(0, 44));
+            UiKit.ApplySearchField(search, minSize: new Vector2(0, 44));
             body.AddChild(search);
         }
         var rows = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };

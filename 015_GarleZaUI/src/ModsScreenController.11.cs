@@ -27,7 +27,7 @@ internal sealed partial class ModsScreenController
         // and left null, when the context has already been applied, and then the systems card is
         // built right away.
         Task<ModManager.PreparedApply> composing = AppliedAlready(applyContext) == null
-            ? Task.Run(() => ModManager.Prepare([.. applyContext.Mods, draft])) : null;
+            ? Task.Run(() => ModManager.PrepareAll(applyContext.Installed, applyContext.EnabledIds)) : null;
         // Every call bumps this counter, even one that returns early below. Progressive row fills
         // and pending preview publishes from earlier calls compare against it and stop once they
         // are stale.
@@ -215,7 +215,7 @@ internal sealed partial class ModsScreenController
             m.Content.AddChild(row);
         }
         var error = UiKit.BodyLabel("", 11, AppTheme.Danger); m.Content.AddChild(error);
-        m.AddAction(Loc.T("CANCEL"), m.Close, wide: false);
+        m.AddAction(Loc.T("CANCEL"), m.Close);
         m.AddAction(Loc.T("PREVIEW"), () =>
         {
             // The count runs over installed mods, so stale ids left in `selected` are ignored. Two
@@ -346,7 +346,7 @@ internal sealed partial class ModsScreenController
     private static Button AbilityChip(string label, string hint, bool on)
     {
         // Rounded pill style shared by the normal, hover and pressed states.
-        StyleBoxFlat Pill(UiColor bg, UiColor border) => UiKit.RoundBox(bg, border, radius: 14f, borderWidth: 1, padX: 5f, padY: 2f);
+        StyleBoxFlat Pill(UiColor bg, UiColor border) => UiKit.RoundBox(bg, border, cornerRadius: 14f, borderWidth: 1, padX: 5f, padY: 2f);
         var btn = new Button
         {
             Text = label,

@@ -55,9 +55,9 @@ internal sealed partial class ModsScreenController
     /// </summary>
     private void BuildGalaxyLook(DeepSkyEditorSession session, VBoxContainer look)
     {
-        look.AddChild(UiKit.SectionLabel(Loc.T("LOOK"), first: false));
+        look.AddChild(UiKit.SectionLabel(Loc.T("LOOK")));
         look.AddChild(UiKit.BodyLabel(Loc.T("Untouched values keep the look of the nebula's kind."),
-            size: 11, color: AppTheme.TextSecondary));
+            fontSize: 11, color: AppTheme.TextSecondary));
         look.AddChild(FormPicker(session.Form, "look.shape", Loc.T("Shape"), NebulaShapes, false, null));
         look.AddChild(FormColour(session, "look.primary", Loc.T("Main color")));
         look.AddChild(FormColour(session, "look.secondary", Loc.T("Second color")));

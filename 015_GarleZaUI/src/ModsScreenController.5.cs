@@ -250,7 +250,7 @@ internal sealed partial class ModsScreenController
         if (layer != null)
             flow.AddChild(UiKit.OutlinedButton(
                 layer["placement"] != null ? Loc.T("DELETE STAR") : Loc.T("REMOVE ALL EDITS"),
-                () => ConfirmRemoveSystemEdits(draftId, systemId), LucideIcons.Trash, dangerous: true));
+                () => ConfirmRemoveSystemEdits(draftId, systemId), LucideIcons.Trash, destructive: true));
         card.AddChild(flow);
     }
 
@@ -303,7 +303,7 @@ internal sealed partial class ModsScreenController
                     // The list is rebuilt only when the discard worked. On failure, the message is
                     // shown and the row stays.
                     if (DiscardUnfinishedBody(draftId, slot)) reopen();
-                }, cancelLabel: "CANCEL"), LucideIcons.Trash, dangerous: true));
+                }, cancelLabel: "CANCEL"), LucideIcons.Trash, destructive: true));
         stack.AddChild(flow);
         return card;
     }

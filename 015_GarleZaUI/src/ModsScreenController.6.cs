@@ -235,7 +235,7 @@ internal sealed partial class ModsScreenController
         {
             lead = UiKit.BodyLabel(Loc.F(
                 "Generated universe: worlds with this mod sit in {0} made-up galaxies with their own nebulae and star systems, beside the stars this mod adds. Set its numbers in mod.json (\"galaxy\").",
-                woven.Galaxies), size: 11, color: AppTheme.TextSecondary);
+                woven.Galaxies), fontSize: 11, color: AppTheme.TextSecondary);
             action = UiKit.OutlinedButton(Loc.T("RESTORE THE GALAXY"),
                 () => SetEmptyGalaxy(manifest, false, changed), LucideIcons.RotateCcw);
         }
@@ -243,7 +243,7 @@ internal sealed partial class ModsScreenController
         {
             lead = UiKit.BodyLabel(Loc.T(
                 "Empty galaxy: worlds with this mod hold only their home system and the stars this mod adds. There are no other stars, nebulae, star clusters, galaxies or black holes. Add stars with ADD STAR to give players somewhere to travel."),
-                size: 11, color: AppTheme.TextSecondary);
+                fontSize: 11, color: AppTheme.TextSecondary);
             action = UiKit.OutlinedButton(Loc.T("RESTORE THE GALAXY"),
                 () => SetEmptyGalaxy(manifest, false, changed), LucideIcons.RotateCcw);
         }
@@ -251,7 +251,7 @@ internal sealed partial class ModsScreenController
         {
             lead = UiKit.BodyLabel(Loc.T(
                 "Worlds with this mod sit in the full galaxy. Empty it to keep only the home system and the stars you add."),
-                size: 11, color: AppTheme.TextSecondary);
+                fontSize: 11, color: AppTheme.TextSecondary);
             action = UiKit.OutlinedButton(Loc.T("EMPTY THE GALAXY"), () =>
             {
                 // A star system without a placement is a change to an existing star, which an empty
@@ -410,7 +410,7 @@ internal sealed partial class ModsScreenController
                 detail.AddChild(indent);
                 indent.AddChild(CardStack(
                     model.Lines.Select(line => (Control)UiKit.BodyLabel(
-                        line, size: 12, color: AppTheme.TextSecondary)).Append(
+                        line, fontSize: 12, color: AppTheme.TextSecondary)).Append(
                         UiKit.GhostButton(Loc.T("WORLDS"),
                             () => ShowStarSystemEditor(manifest.Id, model.Id), LucideIcons.Globe))));
                 built = true;
@@ -461,7 +461,7 @@ internal sealed partial class ModsScreenController
             detail.AddChild(indent);
             indent.AddChild(CardStack(
                 model.Lines.Select(line => (Control)UiKit.BodyLabel(
-                    line, size: 12, color: AppTheme.TextSecondary)).Append(
+                    line, fontSize: 12, color: AppTheme.TextSecondary)).Append(
                     UiKit.GhostButton(Loc.T("WORLDS"),
                         () => ShowStarSystemEditor(manifest.Id, model.Id), LucideIcons.Globe))));
             built = true;

@@ -26,14 +26,14 @@ internal sealed partial class ModsScreenController
             _rootMargin.AddThemeConstantOverride(key, 0);
             _viewSlot?.AddThemeConstantOverride(key, 0);
         }
-        MenuPage.ApplyHostMargins(_catalogMargin, sided: true);
+        MenuPage.ApplyHostMargins(_catalogMargin);
         if (_viewSlot is not null)
         {
             foreach (Node child in _viewSlot.GetChildren(includeInternal: false))
             {
                 if (child is MarginContainer margin)
                 {
-                    MenuPage.ApplyHostMargins(margin, sided: true);
+                    MenuPage.ApplyHostMargins(margin);
                 }
             }
         }
@@ -228,7 +228,7 @@ internal sealed partial class ModsScreenController
         UiModal modal = UiModal.Open(_host, Loc.T("MOD TOOLS"), 420f, showClose: true);
         modal.CloseOnBackdropTap = true;
         modal.Content.AddChild(UiKit.ActionRow(LucideIcons.Puzzle, Loc.T("Use mods in a Sandbox"),
-            () => { modal.QueueFree(); ShowSandboxPicker(null); }, disabled: false));
+            () => { modal.QueueFree(); ShowSandboxPicker(null); }));
         // Texture export is offered only on desktop.
         if (AppTheme.IsDesktop)
         {
@@ -237,7 +237,7 @@ internal sealed partial class ModsScreenController
                 {
                     modal.QueueFree();
                     OpenTextureExportDialog();
-                }, disabled: false));
+                }));
         }
         // Debug-build pedagogy, not a toggle: hidden entirely in shipped builds (#141).
         if (OS.IsDebugBuild())
@@ -247,7 +247,7 @@ internal sealed partial class ModsScreenController
                 {
                     modal.QueueFree();
                     ShowStockColliderPicker();
-                }, disabled: false));
+                }));
         }
     }
 

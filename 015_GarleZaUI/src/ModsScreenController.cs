@@ -115,7 +115,7 @@ internal sealed partial class ModsScreenController
     private int _refreshRequest;
 
     /// <summary>The last player mod applied to the current save, with its report; null until one is applied.</summary>
-    private (ModsScreenController.ApplyContext Context, ApplyReport Report, int StarterProblems)? _lastApplied;
+    private (ModsScreenController.ApplyContext Context, ApplyReport Report, int Generation)? _lastApplied;
     private int _sandboxPickerRequest;
     private int _draftApplyRequest;
 

@@ -98,14 +98,14 @@ public partial class MovingPartsEditor : Control
             .AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8f)));
         // Sentence case so the localized catalog matches.
         UiKit.ApplySectionLabel(
-            GetNode<Label>("Root/Body/PiecesDock/PiecesColumn/PiecesHeader/PiecesLabel"), uppercase: false);
+            GetNode<Label>("Root/Body/PiecesDock/PiecesColumn/PiecesHeader/PiecesLabel"));
         var addPiece = GetNode<Button>("Root/Body/PiecesDock/PiecesColumn/PiecesHeader/AddPieceButton");
         LucideIcons.ApplyTo(addPiece, LucideIcons.Plus);
-        EditorTopBarChrome.StyleIconButton(addPiece, AppTheme.TextPrimary, 18, 32f, bordered: true);
+        EditorTopBarChrome.StyleIconButton(addPiece, AppTheme.TextPrimary, 18, 32f);
         addPiece.Pressed += () => OpenPicturePicker(AddPiece);
         var templateButton = GetNode<Button>("Root/Body/PiecesDock/PiecesColumn/PiecesHeader/TemplateButton");
         LucideIcons.ApplyTo(templateButton, LucideIcons.Layers);
-        EditorTopBarChrome.StyleIconButton(templateButton, AppTheme.TextPrimary, 18, 32f, bordered: true);
+        EditorTopBarChrome.StyleIconButton(templateButton, AppTheme.TextPrimary, 18, 32f);
         templateButton.Pressed += OpenTemplatePicker;
         ScrollEdgeFade.Attach(GetNode<DragScroll>("Root/Body/PiecesDock/PiecesColumn/PiecesScroll"), _piecesList);
 
@@ -131,7 +131,7 @@ public partial class MovingPartsEditor : Control
         GetNode<VBoxContainer>("Root/Body/Workspace/DeployBar/DeployColumn")
             .AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4f)));
         var deployLabel = GetNode<Label>("Root/Body/Workspace/DeployBar/DeployColumn/DeployHeader/DeployLabel");
-        UiKit.ApplySectionLabel(deployLabel, uppercase: false);
+        UiKit.ApplySectionLabel(deployLabel);
         deployLabel.ClipText = true;
         deployLabel.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
         _deployToggleSlot = GetNode<HBoxContainer>("Root/Body/Workspace/DeployBar/DeployColumn/DeployHeader/DeployToggleSlot");
@@ -139,7 +139,7 @@ public partial class MovingPartsEditor : Control
         _deployRow = GetNode<HBoxContainer>("Root/Body/Workspace/DeployBar/DeployColumn/DeployRow");
         _deployRow.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8f)));
         _playButton = GetNode<Button>("Root/Body/Workspace/DeployBar/DeployColumn/DeployRow/PlayButton");
-        EditorTopBarChrome.StyleIconButton(_playButton, AppTheme.TextPrimary, 18, 40f, bordered: true);
+        EditorTopBarChrome.StyleIconButton(_playButton, AppTheme.TextPrimary, 18, 40f);
         _playButton.Pressed += TogglePlay;
         _timeline = GetNode<MovingPartsTimeline>("Root/Body/Workspace/DeployBar/DeployColumn/DeployRow/Timeline");
         _timeline.Bind(this);

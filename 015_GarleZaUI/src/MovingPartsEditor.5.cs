@@ -19,7 +19,7 @@ public partial class MovingPartsEditor : Godot.Control
 		modal.Content.AddChild(UiKit.BodyLabel(
 			T("Gives this part a working animation to change. It replaces the pictures and animation the part has now; Undo brings them back."),
 			11, AppTheme.TextSecondary));
-		modal.Content.AddChild(UiKit.SectionLabel(T("MECHANISMS"), compact: false));
+		modal.Content.AddChild(UiKit.SectionLabel(T("MECHANISMS")));
 		foreach (var t in AnimationTemplates.StartingPoints)
 		{
 			var id = t.Id;
@@ -28,8 +28,7 @@ public partial class MovingPartsEditor : Godot.Control
 				() => { modal.RequestClose(); ApplyTemplate(AnimationTemplates.Build(
 					id, _def.Width, _def.Height)); }));
 		}
-		modal.Content.AddChild(UiKit.SectionLabel(T("FROM A GAME PART"),
-			compact: false));
+		modal.Content.AddChild(UiKit.SectionLabel(T("FROM A GAME PART")));
 		var thumbs = new List<(PartThumbnail View, PartDef Part)>();
 		foreach (var p in PartCatalog.StockAll)
 		{

@@ -286,7 +286,7 @@ public partial class MovingPartsEditor : Control
         confirm.Content.AddChild(UiKit.BodyLabel(
             Loc.T("Your animation edits have not been applied to the part.")));
         confirm.AddAction(Loc.T("KEEP EDITING"), () => confirm.Close());
-        confirm.AddAction(Loc.T("DISCARD"), () => { confirm.Close(); Close(); }, danger: true);
+        confirm.AddAction(Loc.T("DISCARD"), () => { confirm.Close(); Close(); }, destructive: true);
         confirm.AddAction(Loc.T("APPLY"), () => { confirm.Close(); SaveAndClose(); }, primary: true);
     }
 

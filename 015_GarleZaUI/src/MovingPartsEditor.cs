@@ -170,7 +170,7 @@ public partial class MovingPartsEditor : Control
         box.AddChild(UiKit.IconLabel(LucideIcons.Images, 18, AppTheme.TextDim));
         box.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("A part is drawn from pictures. Add one, then move, turn and animate it here."), 13, AppTheme.TextSecondary));
         box.AddChild(UiKit.OutlinedButton(GarleZa.Loc.T("ADD PICTURE"), () =>
-            OpenPicturePicker(reference => AddPiece(reference)), LucideIcons.Plus, adaptive: false));
+            OpenPicturePicker(reference => AddPiece(reference)), LucideIcons.Plus));
         return box;
     }
 
@@ -317,12 +317,12 @@ public partial class MovingPartsEditor : Control
         var choose = UiKit.OutlinedButton(
             p.Texture.Length == 0 ? GarleZa.Loc.T("CHOOSE PICTURE") : GarleZa.Loc.T("CHANGE PICTURE"),
             () => OpenPicturePicker(reference => { PushUndo(); p.Texture = reference; RefreshAll(); }),
-            LucideIcons.Image, adaptive: false);
+            LucideIcons.Image);
         choose.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         col.AddChild(choose);
         col.AddChild(Hint(p.Texture.Length == 0 ? GarleZa.Loc.T("No picture yet.") : DisplayNameFor(p.Texture)));
         col.AddChild(UiKit.ToggleRow(GarleZa.Loc.T("Also draw a mirrored copy"), p.MirrorX, v =>
-        { PushUndo(); p.MirrorX = v; RebuildPieceList(); RedrawViews(); }, adaptive: false));
+        { PushUndo(); p.MirrorX = v; RebuildPieceList(); RedrawViews(); }));
         return col;
     }
 
@@ -428,7 +428,7 @@ public partial class MovingPartsEditor : Control
             Array.IndexOf(anchorChoices, p.AttachAt),
             i => { PushUndo(); p.AttachAt = anchorChoices[i]; RedrawViews(); }));
         col.AddChild(UiKit.ToggleRow(GarleZa.Loc.T("Also turns with the parent"), p.InheritRotation,
-            v => { PushUndo(); p.InheritRotation = v; RedrawViews(); }, adaptive: false));
+            v => { PushUndo(); p.InheritRotation = v; RedrawViews(); }));
         return col;
     }
 
@@ -516,7 +516,7 @@ public partial class MovingPartsEditor : Control
     {
         var col = Stack(8f);
         col.AddChild(UiKit.ToggleRow(GarleZa.Loc.T("Solid"), p.HasCollision, v =>
-        { PushUndo(); p.HasCollision = v; RefreshAll(); }, adaptive: false));
+        { PushUndo(); p.HasCollision = v; RefreshAll(); }));
         if (!p.HasCollision)
         {
             col.AddChild(Hint(GarleZa.Loc.T(NotSolidHint)));
@@ -529,7 +529,7 @@ public partial class MovingPartsEditor : Control
             var drawShape = UiKit.OutlinedButton(
                 shapes > 0 ? GarleZa.Loc.T("EDIT SHAPE") : GarleZa.Loc.T("DRAW SHAPE"),
                 () => OpenPieceColliderEditor(p),
-                LucideIcons.PenTool, adaptive: false);
+                LucideIcons.PenTool);
             drawShape.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             col.AddChild(drawShape);
             col.AddChild(Hint(shapes == 0
@@ -542,7 +542,7 @@ public partial class MovingPartsEditor : Control
         if (DeployEnabled)
         {
             col.AddChild(Caption(GarleZa.Loc.T("WHOLE PART")));
-            col.AddChild(UiKit.ToggleRow(GarleZa.Loc.T("Part body stays solid"), SolidBody, SetSolidBody, adaptive: false));
+            col.AddChild(UiKit.ToggleRow(GarleZa.Loc.T("Part body stays solid"), SolidBody, SetSolidBody));
             col.AddChild(Hint(GarleZa.Loc.T(SolidBodyHint)));
         }
         return col;

@@ -147,9 +147,8 @@ public partial class PartPreviewCanvas : Control
     {
         if (_motionRig is null)
             return;
-        var inputs = PieceMotionInputs.AllActive;
         // Parts without a deploy animation drive their piece motion as fully deployed.
-        inputs.DeployFraction = HasDeployAnimation ? _deployT : 1d;
+        var inputs = PieceMotionInputs.AllActive with { DeployFraction = HasDeployAnimation ? _deployT : 1d };
         _motionRig.Advance(ref inputs, delta);
         // Redraw is requested only while the rig still moves, so an idle preview costs no frames.
         if (_motionRig.IsAnimating)
@@ -260,8 +259,8 @@ public partial class PartPreviewCanvas : Control
             // The framing box can sit off the origin. The part is drawn centred on the origin, so
             // the larger side on each axis sets the half-extent. For example, min.X -0.5 and max.X
             // 1.5 give 1.5 x 1.25 = 1.875, a 3.75 m span; in 600 px that is 160 px/m.
-            double halfWidth = Math.Max(Math.Abs(framing.min.X), framing.max.X) * FitMargin;
-            double halfHeight = Math.Max(Math.Abs(framing.min.Y), framing.max.Y) * FitMargin;
+            double halfWidth = Math.Max(Math.Abs(framing.Min.X), framing.Max.X) * FitMargin;
+            double halfHeight = Math.Max(Math.Abs(framing.Min.Y), framing.Max.Y) * FitMargin;
             double fit = Math.Min(Size.X / (halfWidth * 2.0), Size.Y / (halfHeight * 2.0));
             _baseFit = (float)Math.Clamp(fit, 2.0, 3000.0);
             // The fit is redone only on a refit request or a canvas resize. Resizing the part
@@ -931,14 +930,14 @@ public partial class PartPreviewCanvas : Control
     /// <summary>Maps a canvas handle onto the drag core's handle.</summary>
     private static GridRectHandle RectHandle(ResizeHandle handle) => handle switch
     {
-        ResizeHandle.Corner0 => GridRectHandle.TopLeft,
-        ResizeHandle.Corner1 => GridRectHandle.TopRight,
-        ResizeHandle.Corner2 => GridRectHandle.BottomRight,
-        ResizeHandle.Corner3 => GridRectHandle.BottomLeft,
-        ResizeHandle.EdgeL => GridRectHandle.Left,
-        ResizeHandle.EdgeR => GridRectHandle.Right,
-        ResizeHandle.EdgeT => GridRectHandle.Top,
-        ResizeHandle.EdgeB => GridRectHandle.Bottom,
+        ResizeHandle.Corner0 => GridRectHandle.CornerMinXMinY,
+        ResizeHandle.Corner1 => GridRectHandle.CornerMaxXMinY,
+        ResizeHandle.Corner2 => GridRectHandle.CornerMaxXMaxY,
+        ResizeHandle.Corner3 => GridRectHandle.CornerMinXMaxY,
+        ResizeHandle.EdgeL => GridRectHandle.EdgeMinX,
+        ResizeHandle.EdgeR => GridRectHandle.EdgeMaxX,
+        ResizeHandle.EdgeT => GridRectHandle.EdgeMinY,
+        ResizeHandle.EdgeB => GridRectHandle.EdgeMaxY,
         _ => GridRectHandle.None,
     };
 

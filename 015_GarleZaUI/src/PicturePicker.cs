@@ -30,8 +30,7 @@ static class PicturePicker {
 			Action<string> onPicked, Action<string> report, string title = null,
 			Action<string, byte[]> takeUpload = null) {
 		// Calls made from the modal's actions are deferred rather than run at once.
-		var modal = UiModal.Open(host, title != null ? Loc.T(title) : Loc.T("Choose picture"), 720f,
-			deferCallActions: true, widthFraction: 0.86f);
+		var modal = UiModal.Open(host, title != null ? Loc.T(title) : Loc.T("Choose picture"), 720f);
 
 		// Search and upload, one row.
 		var header = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };

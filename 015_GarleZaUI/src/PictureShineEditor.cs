@@ -57,8 +57,7 @@ static class PictureShineEditor {
 		var settings = initial;
 		bool showOriginal = false;
 
-		var modal = UiModal.Open(host, Loc.T("Shine"), 640f, deferCallActions: true,
-			placement: UiModal.Placement.Default, widthFraction: 0.86f);
+		var modal = UiModal.Open(host, Loc.T("Shine"), 640f, placement: UiModal.Placement.Center);
 		modal.Content.AddChild(UiKit.BodyLabel(Loc.T("Paints the light the game's own parts have onto a flat picture. "
 			+ "Shading darkens it away from the light; Highlight adds the bright streak. Until you "
 			+ "leave this part you can open SHINE again to change it, or set both sliders to 0% to "
@@ -103,17 +102,17 @@ static class PictureShineEditor {
 
 		modal.Content.AddChild(UiKit.ChoiceRow(
 			Loc.T("Shape"), Array.ConvertAll(StyleLabels, s => Loc.T(s)), (int)settings.Style,
-			i => { settings.Style = (ShineStyle)i; Redraw(); }, Array.ConvertAll(StyleTips, s => Loc.T(s))));
+			i => { settings = settings with { Style = (ShineStyle)i }; Redraw(); }, Array.ConvertAll(StyleTips, s => Loc.T(s))));
 
 		modal.Content.AddChild(UiKit.ChoiceRow(
 			Loc.T("Part in picture"), Array.ConvertAll(AxisLabels, s => Loc.T(s)), (int)settings.Axis,
-			i => { settings.Axis = (ShineAxis)i; Redraw(); }, Array.ConvertAll(AxisTips, s => Loc.T(s))));
+			i => { settings = settings with { Axis = (ShineAxis)i }; Redraw(); }, Array.ConvertAll(AxisTips, s => Loc.T(s))));
 
 		// Both sliders step in 5% clicks.
 		modal.Content.AddChild(UiKit.SliderRow(
-			Loc.T("Shading"), settings.Strength, v => { settings.Strength = v; Redraw(); }, 0.05));
+			Loc.T("Shading"), settings.Strength, v => { settings = settings with { Strength = v }; Redraw(); }, 0.05));
 		modal.Content.AddChild(UiKit.SliderRow(
-			Loc.T("Highlight"), settings.Gloss, v => { settings.Gloss = v; Redraw(); }, 0.05));
+			Loc.T("Highlight"), settings.Gloss, v => { settings = settings with { Gloss = v }; Redraw(); }, 0.05));
 
 		// The saved picture is the whole source at its own size; the preview is only a copy.
 		void ApplyIt() {

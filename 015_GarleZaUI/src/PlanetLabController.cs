@@ -354,7 +354,7 @@ internal sealed class PlanetLabController
             if (candidate.Id == "earth")
                 template = candidate;
         // NextInt64's upper bound is exclusive, so the seed is 1 to 2147483646.
-        return (template, PlanetArchetype.Earthlike, (ulong)Random.Shared.NextInt64(1, 2_147_483_647));
+        return (template, PlanetArchetype.Temperate, (ulong)Random.Shared.NextInt64(1, 2_147_483_647));
     }
 
     private void Bind()

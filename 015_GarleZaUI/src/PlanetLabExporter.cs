@@ -50,9 +50,10 @@ internal sealed class PlanetLabExporter
         {
             try
             {
-                var face = PlanetArtBaker.FaceOf(job.View);
-                var view = art.WithFace(face.Latitude, face.Longitude, 0.0);
-                var rgba = PlanetArtBaker.Bake(view, appearance, size, null, shaded: true);
+                var (faceLon, faceLat, _) = PlanetArtBaker.FaceOf(job.View);
+                var view = art.WithFace(faceLon, faceLat, 0.0);
+                // A shaded picture: the bake carries its own light, as the studio shows it.
+                var rgba = PlanetArtBaker.Bake(view, appearance, size, null);
                 var image = Image.CreateFromData(size, size, false, Image.Format.Rgba8, rgba);
                 job.Png = image.SavePngToBuffer();
             }
@@ -124,9 +125,9 @@ internal sealed class PlanetLabExporter
             {
                 // One bake: the PNG the mod ships with is taken from the orientation the camera was at.
                 var size = pictureSize;
-                var face = PlanetArtBaker.FaceOf(job.Orientation);
-                var view = job.Art.WithFace(face.Latitude, face.Longitude, 0.0);
-                var rgba = PlanetArtBaker.Bake(view, job.Appearance, size, shaded: true);
+                var (faceLon, faceLat, _) = PlanetArtBaker.FaceOf(job.Orientation);
+                var view = job.Art.WithFace(faceLon, faceLat, 0.0);
+                var rgba = PlanetArtBaker.Bake(view, job.Appearance, size);
                 var image = Image.CreateFromData(size, size, false, Image.Format.Rgba8, rgba);
                 job.Png = image.SavePngToBuffer();
             }

@@ -25,7 +25,7 @@ internal static class PlanetLabRows
         // Any kind not listed here, including future ones, becomes a toggle.
         Control row = param.Kind switch
         {
-            PlanetLabKind.Number or PlanetLabKind.Int
+            PlanetLabKind.Number or PlanetLabKind.Integer
                 => Slider(param, current, edited),
             PlanetLabKind.Color => Color(param, current, pickerParent, edited),
             PlanetLabKind.Choice => Choice(param, current, edited),
@@ -44,7 +44,7 @@ internal static class PlanetLabRows
     {
         _sliderScene ??= GD.Load<PackedScene>("res://scenes/engine_lab_slider_row.tscn");
         var row = _sliderScene.Instantiate<EngineLabSliderRow>();
-        var integer = param.Kind == PlanetLabKind.Int;
+        var integer = param.Kind == PlanetLabKind.Integer;
         row.Key = param.Path;
         row.LabelText = Loc.T(param.Label);
         row.Minimum = (float)param.Min;

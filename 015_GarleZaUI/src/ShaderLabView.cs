@@ -468,7 +468,7 @@ internal static class ShaderLabView
         code.Contains("shader_type canvas_item", StringComparison.Ordinal);
 
     /// <summary>The list subtitle: a plain count for a shader, the same plus its meaning for an include.</summary>
-    private static string Describe(ShaderOverrides.Entry entry)
+    internal static string Describe(ShaderOverrides.Entry entry)
     {
         var lines = 1;
         var code = ShaderOverrides.StockCode(entry.Name);

@@ -115,7 +115,7 @@ public static class StartLocationPicker
             modal.Content.AddChild(UiKit.DetailActionRow(
                 LucideIcons.Star, chosenStar.Name,
                 ChosenLine(bodies, chosen.Value.BodyId, Loc.T("Pick another world around this star")),
-                () => { modal.Close(); PickBody(parent, chosenStar.Id, chosenStar.Name, bodies, onPick, chosenBodyId); }, chosen: true));
+                () => { modal.Close(); PickBody(parent, chosenStar.Id, chosenStar.Name, bodies, onPick, chosenBodyId); }, selected: true));
         }
         // The home row is marked only when the marked system is the home system.
         bool solChosen = chosen?.SystemId == "sol";
@@ -124,7 +124,7 @@ public static class StartLocationPicker
             solChosen ? ChosenLine(sol, chosenBodyId, Loc.T("The home system's planets and moons"))
                       : Loc.T("The home system's planets and moons"),
             () => { modal.Close(); PickBody(parent, "sol", homeName, sol, onPick, solChosen ? chosenBodyId : null); },
-            chosen: solChosen));
+            selected: solChosen));
         // Starting in the home system has to go through the home row, which uses the caller's
         // catalog; the search gets a home note, so it always drops home entries and refuses a pick
         // of the home system.
@@ -219,7 +219,7 @@ public static class StartLocationPicker
             string kind = BodyTreeOrder.KindLine(body, byId) + (enabled ? "" : Loc.T(". No ground to start on"));
             Control row = BodyTreeRows.Indented(UiKit.DetailActionRow(
                 BodyTreeRows.IconFor(body, null), Loc.T(body.Name), kind,
-                enabled ? () => { modal.Close(); onPick(systemId, picked); } : null, chosen: isChosen), depth);
+                enabled ? () => { modal.Close(); onPick(systemId, picked); } : null, selected: isChosen), depth);
             rows.Add((body.Name, row));
             modal.Content.AddChild(row);
             if (isChosen) selectedRow = row;

@@ -425,7 +425,7 @@ public sealed partial class StructurePlacementEditor : Node2D
         if (_spawner != null)
         {
             _spawner.WorldOrigin = _view.Center;
-            _spawner.Tick();
+            _spawner.Tick(null);
         }
 
         _preview.Sync();
@@ -472,8 +472,7 @@ public sealed partial class StructurePlacementEditor : Node2D
     {
         var view = FramingView();
         // FramingView also resets the centre and the rotation; only its zoom is replaced here.
-        view.Zoom = _view.Zoom;     // FramingView's zoom exists to frame it from rest
-        _view = view;
+        _view = view with { Zoom = _view.Zoom };     // FramingView's zoom exists to frame it from rest
         ApplyView();
     }
 
@@ -1361,7 +1360,7 @@ public sealed partial class StructurePlacementEditor : Node2D
         // Includes a margin of half a touch target, so a press just outside the
         // structure still reads as grabbing it rather than starting a pan
         var (lx, ly) = WorldToLocal(world);
-        float minTouch = AppTheme.TouchMin().Y;
+        float minTouch = AppTheme.TouchMin(new Vector2(0, AppTheme.MinTouch)).Y;
         // Half the minimum touch size in pixels, turned into metres by the zoom. For example, a 44
         // px minimum at 4 px per metre gives 5.5 m of margin on every side of the box.
         double tolerance = minTouch * 0.5 / _view.Zoom;

@@ -104,8 +104,8 @@ internal sealed class CanvasRingBatch
             return;
         int vertices = _rings * _segments * Circles, indices = _rings * _segments * IndicesPerSegment;
         // The arrays grow by doubling and hold spare space, so only the used prefix is passed.
-        RenderingServer.CanvasItemAddTriangleArray(item.GetCanvasItem(), new ReadOnlySpan<int>(_indices, 0, indices),
-            new ReadOnlySpan<Vector2>(_points, 0, vertices), new ReadOnlySpan<Color>(_colors, 0, vertices));
+        RenderingServer.CanvasItemAddTriangleArray(item.GetCanvasItem(), _indices[..indices],
+            _points[..vertices], _colors[..vertices]);
     }
 
     /// <summary>Grows the arrays to at least these sizes, by doubling.</summary>

@@ -251,7 +251,7 @@ internal static partial class DepositStripe
 
     public static void Submit(Rid item, ReadOnlySpan<int> indices, ReadOnlySpan<Vector2> points, ReadOnlySpan<Color> colors)
     {
-        RenderingServer.CanvasItemAddTriangleArray(item, indices, points, colors);
+        RenderingServer.CanvasItemAddTriangleArray(item, indices.ToArray(), points.ToArray(), colors.ToArray());
     }
 
     private static int Band(Span<int> indices, int i, int b, int n, int top, int bottom)

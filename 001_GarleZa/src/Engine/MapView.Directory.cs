@@ -36,7 +36,7 @@ internal sealed partial class MapViewController
 			_retainedNameView = view;
 		}
 		Font font = MapLabelFont;
-		float oversampling = _host.GetViewport()?.GetOversampling() ?? 1f;
+		float oversampling = (float)TextServerManager.GetPrimaryInterface().FontGetGlobalOversampling();
 		// A new oversampling or font bumps the generation, which makes every retained name repaint
 		// on its next draw.
 		if (_retainedNameOversampling != oversampling)
@@ -593,12 +593,12 @@ internal sealed partial class MapViewController
 		}
 		if (task.IsCompleted)
 		{
-			DisposeStarBakeResult(task);
+			ReleaseStarBake(task);
 			return;
 		}
 		// With CancellationToken.None and no outcome filter, the continuation runs however the
-		// bake ends, so a late result is still handed to DisposeStarBakeResult.
-		task.ContinueWith(static completed => DisposeStarBakeResult(completed), CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+		// bake ends, so a late result is still handed to ReleaseStarBake.
+		task.ContinueWith(static completed => ReleaseStarBake(completed), CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
 	}
 	/// <summary>Approximate memory held by a retained starfield level, charged against the history budget.</summary>
 	static long StarMeshHistoryCharge(StarMeshData data, GalacticVisualLabel[] labels)

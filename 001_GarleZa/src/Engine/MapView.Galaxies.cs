@@ -5,13 +5,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Godot;
-using GarleZa.App;
-using GarleZa.Async;
-using GarleZa.Core.Dev;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
-using GarleZa.Core.SolarSystem;
-using GarleZa.Planets;
 
 namespace GarleZa.Engine;
 
@@ -146,7 +141,7 @@ internal sealed partial class MapViewController
                     if (adopted >= 0)
                     {
                         // Half-float RGBA data straight from the worker's result.
-                        using var image = Image.CreateFromData(done.Region.Width, done.Region.Height, false, Image.Format.RgbaH, done.Job.Result);
+                        using var image = Image.CreateFromData(done.Region.Width, done.Region.Height, false, Image.Format.Rgbah, done.Job.Result);
                         image.GenerateMipmaps(false);
                         _cosmicHaze[adopted]?.Texture.Dispose();
                         _cosmicHaze[adopted] = new CosmicHazeBake(ImageTexture.CreateFromImage(image), done.Region);
@@ -204,7 +199,7 @@ internal sealed partial class MapViewController
         using var scope = PerfProbe.Measure("MapView.CosmicHazePreview");
         // Runs on the render thread; no cancellation is possible.
         var data = CosmicHazeBaker.Bake(fresh, CancellationToken.None); // small and synchronous by construction
-        using var image = Image.CreateFromData(fresh.Width, fresh.Height, false, Image.Format.RgbaH, data);
+        using var image = Image.CreateFromData(fresh.Width, fresh.Height, false, Image.Format.Rgbah, data);
         if (_cosmicHazePreview == null)
             _cosmicHazePreview = ImageTexture.CreateFromImage(image); // first use only
         else if (_cosmicHazePreview.GetWidth() == fresh.Width && _cosmicHazePreview.GetHeight() == fresh.Height)
@@ -345,7 +340,7 @@ internal sealed partial class MapViewController
         if (cache.Dots != null && cache.DotCount > 0 && _galacticStarPointTexture != null)
             _painter.DrawMesh(cache.Dots, _galacticStarPointTexture, LightYearMeshTransform(cache.Origin, TierBaseline(cache), toScreen), new Color(1f, 1f, 1f, visibility * fade));
         foreach (var galaxy in cache.Big)
-            DrawOneGalaxy(galaxy, otherUniverse: false, min, max, lightYearsPerPixel, toScreen, view, 0f);
+            DrawOneGalaxy(galaxy, isMilkyWay: false, min, max, lightYearsPerPixel, toScreen, view, 0f);
         PerfProbe.Count("MapView.cosmicGalaxies", cache.DotCount + cache.Big.Count);
     }
     /// <summary>
@@ -465,7 +460,7 @@ internal sealed partial class MapViewController
             return;
         var colour = StructureColour(structure.Kind);
         string name = structure.Name;
-        int font = MapFont(structure.Kind is CosmicStructureKind.SupergalacticSheet or CosmicStructureKind.IntergalacticMedium ? 11 : 12);
+        int font = MapFont(structure.Kind is CosmicStructureKind.Wall or CosmicStructureKind.Supercluster ? 11 : 12);
         var nameWidth = MapLabelFont.GetStringSize(name, HorizontalAlignment.Left, -1, font);
         var nameOrigin = centre + new Vector2(-nameWidth.X * 0.5f, -MapPx(6f));
         float nameMargin = MapPx(8f);
@@ -479,7 +474,7 @@ internal sealed partial class MapViewController
         if (labelled)
         {
             _galaxyLabelRects.Add(rect);
-            var mapName = PresentStarName(name, structure.PositionLightYears, Vec2D.Zero, centre, nameOrigin, font, new Color(colour, visibility), group: null, MapNameLayer.Structure);
+            var mapName = PresentStarName(name, structure.PositionLightYears, Vec2D.Zero, centre, nameOrigin, font, new Color(colour, visibility), proceduralId: null, MapNameLayer.Structure);
             string kindCaption = StructureKindLabel(structure.Kind);
             // No caption when the name already contains the kind word.
             if (mapName != null && !name.Contains(KindWord(structure.Kind), StringComparison.OrdinalIgnoreCase))
@@ -497,7 +492,7 @@ internal sealed partial class MapViewController
         if (holeOutlineAlpha > 0.001f)
         {
             var kind = structure.Kind;
-            if (kind is CosmicStructureKind.GiantVoid or CosmicStructureKind.Sheet or CosmicStructureKind.SheetRemnant)
+            if (kind is CosmicStructureKind.Void or CosmicStructureKind.Wall)
             {
                 double orientation = Math.Cos(structure.OrientationRadians);
                 double sine = Math.Sin(structure.OrientationRadians);
@@ -529,8 +524,8 @@ internal sealed partial class MapViewController
         if (cmbPixels < MapPx(40f))
             return; // too small on screen to show
         float alpha = GalacticMapScale.SmoothBand(cmbPixels, MapPx(40f), MapPx(NebulaLabelKeepOutMaximumRadiusPx));
-        bool cmbShown = DrawHorizonArc(cmbRadiusLightYears, lightYearsPerPixel, toScreen, view, HorizonColour, alpha, MapPx(3f), draggable: true, out var cmbLabelAt);
-        DrawHorizonArc(particleRadiusLightYears, lightYearsPerPixel, toScreen, view, ParticleHorizonColour, alpha * 0.7f, MapPx(1.2f), draggable: false, out _);
+        bool cmbShown = DrawHorizonArc(cmbRadiusLightYears, lightYearsPerPixel, toScreen, view, HorizonColour, alpha, MapPx(3f), glow: true, out var cmbLabelAt);
+        DrawHorizonArc(particleRadiusLightYears, lightYearsPerPixel, toScreen, view, ParticleHorizonColour, alpha * 0.7f, MapPx(1.2f), glow: false, out _);
         // The caption hangs off the CMB arc, so it needs that arc on screen.
         if (!cmbShown || Presenting)
             return;
@@ -539,10 +534,10 @@ internal sealed partial class MapViewController
         {
             var culture = System.Globalization.CultureInfo.CurrentCulture;
             string cmbG = 45.4.ToString("0.0", culture), particleG = 46.5.ToString("0.0", culture);
-            _horizonCaption[0] = "Edge of the observable universe".T();
-            _horizonCaption[1] = "Cosmic microwave background: {0} billion ly".F(cmbG);
-            _horizonCaption[2] = "Particle horizon: {0} billion ly".F(particleG);
-            _horizonCaption[3] = "The universe goes on beyond it, unseen".T();
+            _horizonCaption[0] = Loc.T("Edge of the observable universe");
+            _horizonCaption[1] = Loc.F("Cosmic microwave background: {0} billion ly", cmbG);
+            _horizonCaption[2] = Loc.F("Particle horizon: {0} billion ly", particleG);
+            _horizonCaption[3] = Loc.T("The universe goes on beyond it, unseen");
         }
         float width = 0f;
         for (int line = 0; line < _horizonCaption.Length; line++)

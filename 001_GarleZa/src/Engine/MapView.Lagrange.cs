@@ -66,9 +66,9 @@ internal sealed partial class MapViewController
 		   && World.Navigation.LagrangeNavigation is { Route: { } route } navigation
 		   && !navigation.Approaching && route.CoastPath.Length >= 2
 		   && (route.Burn is null || route.Burn.Kind == LagrangeBurnKind.Departure)
-		   && World.ManeuverPlan?.NextMove is ManeuverPhase.WaitForCentralBurn
-											or ManeuverPhase.WaitForBowShock
-											or ManeuverPhase.WaitForArrivalBurn;
+		   && World.ManeuverPlan?.NextMove is ManeuverPhase.CorrectApproach
+											or ManeuverPhase.Encounter
+											or ManeuverPhase.MatchVelocity;
 
 	/// <summary>A route point given relative to the body <paramref name="frameId"/>,
 	/// re-expressed relative to the active vessel's primary at <paramref name="time"/>.
@@ -113,15 +113,15 @@ internal sealed partial class MapViewController
 		}
 		var phase = World.ManeuverPlan?.NextMove;
 		// The preparation phases show only their own burn marker and none of the route markers.
-		if (phase is ManeuverPhase.WaitForMatchPoint or ManeuverPhase.WaitForDepartureBurn)
+		if (phase is ManeuverPhase.StabilizeOrbit or ManeuverPhase.EnterOrbit)
 		{
 			AddPreparationMarker(phase.Value, time, pxPerM, toScreen);
 			return;
 		}
 		if (World.Navigation.LagrangeNavigation is not
 				{ Approaching: false, Route: { } route } navigation
-			|| phase is not (ManeuverPhase.WaitForTransferBurn or ManeuverPhase.WaitForCentralBurn
-						 or ManeuverPhase.WaitForBowShock or ManeuverPhase.WaitForArrivalBurn))
+			|| phase is not (ManeuverPhase.TransferBurn or ManeuverPhase.CorrectApproach
+						 or ManeuverPhase.Encounter or ManeuverPhase.MatchVelocity))
 		{
 			return;
 		}
@@ -139,18 +139,21 @@ internal sealed partial class MapViewController
 		float match = destination.Point is { } departurePair
 			? LagrangePairZoomFade(departurePair, pxPerM) : vesselZoom;
 		float scene = Math.Min(match, vesselZoom);
+		var c = new MapRenderContext { time = time, pxPerM = pxPerM, toScreen = toScreen };
 		var burnMark = route.Burn;
 		if (burnMark != null)
 		{
-			string burnTitle = Loc.T(burnMark.Kind == LagrangeBurnKind.PointManeuver
+			string burnTitle = Loc.T(burnMark.Kind == LagrangeBurnKind.Departure
 				? ManeuverGuide.BurnHereTitle : ManeuverGuide.CorrectionTitle);
-			NavMarker(NavMarkerSlot.TransferBurn, burnMark.FrameId, burnMark.Relative,
+			QueueNavMarker(NavMarkerSlot.TransferBurn, burnMark.FrameId, burnMark.Relative,
 				burnTitle, SignedCountdown(burnMark.Time - time), tint,
 				warpTime: navigation.BurnStarted ? double.NaN : burnMark.Time,
-				fade: burnMark.Kind == LagrangeBurnKind.PointManeuver
+				zoomFade: burnMark.Kind == LagrangeBurnKind.Departure
 					? scene
 					: LagrangeLegZoomFade(route, burnMark.FrameId, match, pxPerM),
-				holdWhenSaturated: false);
+				yieldToBurn: false, c: ref c);
+			// Later marks fade where they would sit on the burn mark just queued.
+			c.burnMark = (_lagrangeNavMarkers[^1].Centre, _lagrangeNavMarkers[^1].Alpha);
 			var arrival = route.ArrivalMark;
 			Vector2 arrivalScreen = toScreen(LagrangeRouteRel(arrival.FrameId, arrival.Relative, time));
 			// The closest-approach marker is shown only for a point destination during the
@@ -164,7 +167,7 @@ internal sealed partial class MapViewController
 				Vector2 passScreen = toScreen(LagrangeRouteRel(pass.FrameId, pass.VesselRelative, time));
 				Vector2 pointScreen = toScreen(LagrangeRouteRel(pass.FrameId, pass.PointRelative, time));
 				float passAlpha = LagrangeFrameAlpha(pass.FrameId, time, pxPerM, toScreen)
-					* match * PointTargetVisibility(passScreen);
+					* match * YieldToBurnAlpha(passScreen, ref c);
 				_lagrangeNavMarkers.Add(new LagrangeNavMarker(
 					NavMarkerSlot.Closest, passScreen,
 					"Closest " + FormatSeparation(pass.Distance),
@@ -177,19 +180,19 @@ internal sealed partial class MapViewController
 			LagrangeBurn? followUp = route.FollowUp;
 			if (followUp != null)
 			{
-				NavMarker(NavMarkerSlot.CourseCorrection,
+				QueueNavMarker(NavMarkerSlot.CourseCorrection,
 					followUp.FrameId, followUp.Relative,
 					Loc.T(ManeuverGuide.CorrectionTitle), SignedCountdown(followUp.Time - time),
 					NavTargetColor, warpTime: followUp.Time,
-					fade: LagrangeLegZoomFade(route, followUp.FrameId, match, pxPerM),
-					holdWhenSaturated: true);
+					zoomFade: LagrangeLegZoomFade(route, followUp.FrameId, match, pxPerM),
+					yieldToBurn: true, c: ref c);
 			}
 			// A Lagrange point destination gets its own arrival marker.
 			if (!destination.IsBody)
 			{
-				NavMarker(NavMarkerSlot.Departure, arrival.FrameId, arrival.Relative,
+				QueueNavMarker(NavMarkerSlot.Departure, arrival.FrameId, arrival.Relative,
 					Loc.T("Arrival"), SignedCountdown(route.ArrivalTime - time),
-					NavTargetColor, route.ArrivalTime, fade: match, holdWhenSaturated: true);
+					NavTargetColor, route.ArrivalTime, zoomFade: match, yieldToBurn: true, c: ref c);
 			}
 			// While a burn is pending, the match-velocity marker below is not shown.
 			return;
@@ -203,11 +206,11 @@ internal sealed partial class MapViewController
 				route.MatchDeltaVelocity.Length,
 				World.ActiveVessel.ThrustNewtons / Math.Max(1d, VesselFuel.LiveMass(World.ActiveVessel)));
 			var arrival = route.ArrivalMark;
-			NavMarker(NavMarkerSlot.MatchVelocity, arrival.FrameId, arrival.Relative,
+			QueueNavMarker(NavMarkerSlot.MatchVelocity, arrival.FrameId, arrival.Relative,
 				Loc.T("Match velocity"), SignedCountdown(route.ArrivalTime - time),
 				tint, route.ArrivalTime - match_lead,
-				fade: match,
-				holdWhenSaturated: false);
+				zoomFade: match,
+				yieldToBurn: false, c: ref c);
 		}
 	}
 
@@ -253,7 +256,7 @@ internal sealed partial class MapViewController
 		// size instead.
 		float fade = ApsisZoomFade(orbit.IsElliptic ? orbit.SemiMajorAxis : orbit.PeriapsisRadius, pxPerM);
 		_lagrangeNavMarkers.Add(new LagrangeNavMarker(
-			phase == ManeuverPhase.WaitForDepartureBurn
+			phase == ManeuverPhase.EnterOrbit
 				? NavMarkerSlot.DepartureBurn
 				: NavMarkerSlot.PreparationBurn,
 			screen, Loc.T("Burn here"), SignedCountdown(burn.Time - time), fade,

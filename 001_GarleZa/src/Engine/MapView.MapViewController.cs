@@ -109,7 +109,7 @@ namespace GarleZa.Engine
         /// dot labels — zoomed out, where the planet is too small to render.
         /// </summary>
         string StarLabel(StarSystemDef system) =>
-            system.Star.Class == StellarClass.Pulsar && PulsarKeepsPlanets(system)
+            system.Star.Class == StellarClass.NeutronStar && PulsarKeepsPlanets(system)
                 ? StarName(system) + PlanetMarker
                 : StarName(system);
 

@@ -2,7 +2,6 @@ using System;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
-using GarleZa.Rendering;
 using Godot;
 
 namespace GarleZa.Engine;
@@ -133,18 +132,18 @@ internal sealed partial class MapViewController
         PresentRemoteRootLabel();
         // Anchor, target and current system labels join at full alpha without combining, so
         // repeated frames or overlaps never push them past 1.
-        AddProceduralLabel(new ProceduralLabelCandidate(_starZoomAnchor, null, 1f, false), false);
+        AddProceduralLabel(new ProceduralLabelCandidate(default, _starZoomAnchor, 1f, false), false);
         AddProceduralLabel(
             new ProceduralLabelCandidate(
+                default,
                 GeneratedStars.Overlay.Catalog.TryById(World.StellarTarget?.StarSystemId),
-                null,
                 1f,
                 false),
             false);
         AddProceduralLabel(
             new ProceduralLabelCandidate(
+                default,
                 GeneratedStars.Overlay.Catalog.TryById(World.Galaxy.CurrentSystemId),
-                null,
                 1f,
                 false),
             false);
@@ -366,12 +365,12 @@ internal sealed partial class MapViewController
             return false;
         var time = World.EvalTime;
         var offset = (body.PositionAtTime(time) - system.Sun.PositionAtTime(time)) /
-                     GarleZa.Core.Galaxy.GalacticMapScale.LightYearMetres;
+                     GarleZa.Core.Galaxy.AstronomicalUnits.MetresPerLightYear;
         var point = star.PositionLightYears + offset;
         // Chosen so the body's radius spans radiusPx pixels. For example, 6.4e6 m over 64 px is
         // 1e5 m per pixel, then converted to light-years.
         var lightYearsPerPixel = body.Radius / radiusPx /
-                                 GarleZa.Core.Galaxy.GalacticMapScale.LightYearMetres;
+                                 GarleZa.Core.Galaxy.AstronomicalUnits.MetresPerLightYear;
         DevFocusGalacticPoint(point.X, point.Y, lightYearsPerPixel);
         return true;
     }

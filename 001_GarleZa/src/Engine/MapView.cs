@@ -187,6 +187,13 @@ public sealed class MouseDrag
     /// </summary>
     private bool _active;
     private Vector2 _last;
+    private Vector2 _start;
+    private bool _moved;
+    private readonly float _slop;
+
+    /// <summary>A drag whose deltas start only once the pointer has moved past
+    /// <paramref name="slopPx"/> from the press.</summary>
+    public MouseDrag(float slopPx = 0f) => _slop = slopPx;
 
     public bool Active => _active;
 
@@ -196,6 +203,8 @@ public sealed class MouseDrag
         // than at where an earlier drag ended.
         _active = true;
         _last = globalPos;
+        _start = globalPos;
+        _moved = false;
     }
 
     public void End()
@@ -217,6 +226,14 @@ public sealed class MouseDrag
         {
             _active = false;
             return null;
+        }
+
+        // Within the slop the drag holds still, so a tap that wobbles does not pan.
+        if (!_moved)
+        {
+            if ((globalPos - _start).Length() <= _slop)
+                return Vector2.Zero;
+            _moved = true;
         }
 
         // Deltas are relative to the previous poll. For example, last (100, 50) and now (103, 48)

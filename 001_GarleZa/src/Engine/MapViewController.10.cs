@@ -2,12 +2,10 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Flight;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
-using GarleZa.Rendering;
 using GarleZa.UI;
 
 namespace GarleZa.Engine;
@@ -132,7 +130,7 @@ internal sealed partial class MapViewController
     private void DrawLagrangeRegions(double time, Vec2D activeOrigin, double pxPerM, Vector2 view,
                                      Func<Vec2D, Vector2> toScreen)
     {
-        if (World.GravityModel != GravityModel.NewtonianTwoBody || Presenting ||
+        if (World.GravityModel != GravityModel.PatchedConics || Presenting ||
             HiddenBodyCategories.Contains("lagrangePoints")) return;
         // One five-slot buffer is reused for every body, and TryLagrangePair refills it.
         Span<LagrangePoint> points = stackalloc LagrangePoint[5];
@@ -272,7 +270,7 @@ internal sealed partial class MapViewController
     /// Locking also requires the camera to follow this very solar system instance.
     /// </summary>
     private bool LagrangeLockAvailable() =>
-        World.GravityModel == GravityModel.NewtonianTwoBody && !Presenting &&
+        World.GravityModel == GravityModel.PatchedConics && !Presenting &&
         ReferenceEquals(CameraLockSystem, World.SolarSystem) && !HiddenBodyCategories.Contains("lagrangePoints");
 
     /// <summary>The point's position this frame, or false when points are not available or its
@@ -282,7 +280,7 @@ internal sealed partial class MapViewController
         anchor = default(Vec2D);
         OrbitState state = default;
         if (!LagrangeLockAvailable() ||
-            !point.TryState(World.SolarSystem, World.Gravity, time, CameraLockMotion, ref state)) return false;
+            !point.TryState(World.SolarSystem, World.Gravity, time, CameraLockMotion, out state)) return false;
         anchor = state.Position;
         return true;
     }
@@ -333,7 +331,7 @@ internal sealed partial class MapViewController
 
     private void DrawLagrangePoints(double time, Vec2D activeOrigin, double pxPerM, Vector2 view, Func<Vec2D, Vector2> toScreen)
     {
-        if (World.GravityModel != GravityModel.NewtonianTwoBody || Presenting ||
+        if (World.GravityModel != GravityModel.PatchedConics || Presenting ||
             HiddenBodyCategories.Contains("lagrangePoints")) return;
         // Each hit added below becomes an obstacle for later labels in LagrangeLabelClear, so the
         // order of bodies decides which label keeps its place.
@@ -496,7 +494,7 @@ internal sealed partial class MapViewController
 
     private bool TryOpenLagrangePoint(Vector2 screen)
     {
-        if (World.GravityModel != GravityModel.NewtonianTwoBody || Presenting ||
+        if (World.GravityModel != GravityModel.PatchedConics || Presenting ||
             HiddenBodyCategories.Contains("lagrangePoints")) return false;
         foreach (var hit in _lagrangeHits)
         {
@@ -516,9 +514,9 @@ internal sealed partial class MapViewController
                 if (selected) World.SetNavTargetBody(null);
                 else if (World.TrySetNavTargetLagrange(target)) NavigationUiRequests.ShowTarget(World);
                 RequestRedraw();
-            }, closesSheet: true);
+            });
             var info = hit;
-            card.AddAction(Loc.T("INFO"), () => ShowLagrangeInfo(info), closesSheet: true);
+            card.AddAction(Loc.T("INFO"), () => ShowLagrangeInfo(info));
             return true;
         }
         return false;

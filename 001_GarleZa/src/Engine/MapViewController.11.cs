@@ -6,10 +6,7 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Navigation.Manual;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Universe;
-using GarleZa.Engine.Rendering;
 using GarleZa.Net;
-using GarleZa.PlanetArt;
 using GarleZa.UI;
 using GarleZa.UI.Hud;
 using Godot;
@@ -346,9 +343,7 @@ namespace GarleZa.Engine
                     executionTime: targetTime,
                     primaryBodyId: leg.Primary.Id,
                     positionAtNode: state.Position,
-                    velocityAtNode: state.Velocity,
-                    absoluteApoapsisTarget: absoluteApoapsis,
-                    targetTrueAnomaly: absoluteApoapsis ? leg.Elements.Period : 0d));
+                    velocityAtNode: state.Velocity));
                 drag.WorldChanged = true;
                 RequestRedraw();
                 return;
@@ -494,7 +489,7 @@ namespace GarleZa.Engine
                 if (samples.Count >= 2)
                 {
                     NavPathPolyline(NavMarkerSlot.ManeuverNodeTrajectory, samples, fade * legFade,
-                        SasModeStyle.ColorOf(SasHoldMode.ManeuverNode));
+                        SasModeStyle.ColorOf(SasHoldMode.Node));
                 }
             }
         }
@@ -578,7 +573,7 @@ namespace GarleZa.Engine
                 return;
             }
             Vector2 nodeScreen = _maneuverNodeScreen;
-            Color nodeColour = SasModeStyle.ColorOf(SasHoldMode.ManeuverNode);
+            Color nodeColour = SasModeStyle.ColorOf(SasHoldMode.Node);
             FadeCircle(NavMarkerSlot.ManeuverNode, nodeScreen, MapPx(4f), nodeColour with { A = .92f * visible });
             FadeCircle(NavMarkerSlot.ManeuverNode, nodeScreen, MapPx(1.7f),
                 AppTheme.WithA(AppTheme.Canvas, visible));
@@ -599,8 +594,8 @@ namespace GarleZa.Engine
                 {
                     ManeuverNodeHandle.Prograde => SasModeStyle.ColorOf(SasHoldMode.Prograde),
                     ManeuverNodeHandle.Retrograde => SasModeStyle.ColorOf(SasHoldMode.Retrograde),
-                    ManeuverNodeHandle.Normal => SasModeStyle.ColorOf(SasHoldMode.Normal),
-                    _ => SasModeStyle.ColorOf(SasHoldMode.AntiNormal)
+                    ManeuverNodeHandle.RadialOut => SasModeStyle.ColorOf(SasHoldMode.RadialOut),
+                    _ => SasModeStyle.ColorOf(SasHoldMode.RadialIn)
                 };
                 colour.A *= visible;
                 // The shaft stops 5px short of the tip so it ends inside the 7px arrowhead.

@@ -7,10 +7,7 @@ using GarleZa.Core.Navigation.Manual;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Physics;
 using GarleZa.Core.Sim;
-using GarleZa.PlanetArt;
 using GarleZa.UI;
-using static GarleZa.Engine.Ux;
-using GarleZa.UI.Components;
 using GarleZa.UI.Hud;
 
 namespace GarleZa.Engine;
@@ -185,7 +182,7 @@ namespace GarleZa.Engine;
 
     /// <summary>Whether this transfer's main arc is drawn in its parent's frame (a body moon pass).</summary>
     private static bool ParentFrame(ManualTransfer transfer) =>
-        transfer.Geometry is ManualGeometry.BodyEncounter or ManualGeometry.BodyOrbit;
+        transfer.Geometry is ManualGeometry.ReturnToBody or ManualGeometry.ReturnFromMoon;
 
     /// <summary>The relative frame this transfer's main arc is drawn in, at evalTime.</summary>
     private Vec2D MainFrameOffset(ManualTransfer transfer, CelestialBody primary, double evalTime)

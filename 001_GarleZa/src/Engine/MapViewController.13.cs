@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
-using GarleZa.PlanetArt;
-using GarleZa.UiComponents;
 
 namespace GarleZa.Engine;
 
@@ -119,7 +116,7 @@ internal sealed partial class MapViewController
             rings,
             body.Radius,
             body.AtmosphereTopAltitude,
-            metresPerPixel: double.NaN,
+            cameraAltitudeMetres: double.NaN,
             rPx,
             Math.Max(view.X, view.Y)
         );
@@ -345,7 +342,7 @@ internal sealed partial class MapViewController
     }
 
     /// <summary>
-    /// The fade array is indexed by (int)NavMarkerSlot, so slot values must lie in 0..21 and each
+    /// The fade array is indexed by (int)NavMarkerSlot, so slot values must lie in 0..26 and each
     /// Index must equal its position. Index also feeds the label key for markers.
     /// </summary>
     private static FadeSlot[] CreateFadeSlots()
@@ -373,7 +370,12 @@ internal sealed partial class MapViewController
             new FadeSlot { Index = 18 },
             new FadeSlot { Index = 19 },
             new FadeSlot { Index = 20 },
-            new FadeSlot { Index = 21 }
+            new FadeSlot { Index = 21 },
+            new FadeSlot { Index = 22 },
+            new FadeSlot { Index = 23 },
+            new FadeSlot { Index = 24 },
+            new FadeSlot { Index = 25 },
+            new FadeSlot { Index = 26 }
         };
     }
 

@@ -74,14 +74,14 @@ internal sealed partial class MapViewController
         switch (phase)
         {
             // Only aiming at a body or correcting course draws intercept markers.
-            case ManeuverPhase.AimAtBody
-                or ManeuverPhase.CourseCorrection:
+            case ManeuverPhase.TransferBurn
+                or ManeuverPhase.CorrectApproach:
                 BodyInterceptPrediction? prediction = World!.Transfer?.BodyIntercept;
                 if (prediction == null || !double.IsFinite(prediction.MissDistance)) return;
                 if (VesselNavAidsSuppressed()) return;
                 // The line first, so the burn marker and its label paint over it.
                 if (!ActiveOrbitReachesNavTarget(primary) &&
-                    !(World.GravityAssistStage == GravityAssistStage.Lock &&
+                    !(World.GravityAssistStage == GravityAssistStage.AwaitingEncounter &&
                         World.GravityAssistProposal?.AssistBodyId == World.Transfer?.TargetBodyId))
                 {
                     if (prediction.ProxyBodyId != null) DrawPlannedTransferChain(prediction, primary, vesselOrbit, evalTime, pxPerM, toScreen);
@@ -133,7 +133,7 @@ internal sealed partial class MapViewController
         double countdown = next.EncounterTime - evalTime;
         Vector2 vessel = toScreen(next.VesselPosition);
         Vector2 target = toScreen(next.TargetPosition);
-        if (ManeuverPlanForUi().NextMove == ManeuverPhase.AimAtBody &&
+        if (ManeuverPlanForUi().NextMove == ManeuverPhase.TransferBurn &&
             transfer?.BodyIntercept is { } prediction &&
             double.IsFinite(prediction.MissDistance))
         {
@@ -232,10 +232,9 @@ internal sealed partial class MapViewController
     {
         if (ActiveIsAstronaut() || ManualNavigationShows) return true;
         ManeuverPhase phase = ManeuverPlanForUi().NextMove;
-        if (phase == ManeuverPhase.ManualManeuverExecution) return true;
         // Coasting to periapsis and matching velocity keep their aids even near the target. This
         // check must come before the distance test.
-        if (phase == ManeuverPhase.CoastToPeriapsis || phase == ManeuverPhase.MatchVelocity) return false;
+        if (phase == ManeuverPhase.Coast || phase == ManeuverPhase.MatchVelocity) return false;
         string? aimed = World!.NavTargetVesselId;
         if (aimed == null) return false;
         Vessel? target = World.ById(aimed);
@@ -283,14 +282,14 @@ internal sealed partial class MapViewController
         float orbitZoom = (float)Math.Clamp((((vesselOrbit.IsElliptic ? vesselOrbit.SemiMajorAxis
             : vesselOrbit.PeriapsisRadius) * pxPerM) - ApsisFadeStartPx) / 26.0, 0.0, 1.0);
         ManeuverStep? active = plan.ActiveStep;
-        bool departurePitch = active is { Kind: ManeuverStepKind.PitchToEscape } &&
+        bool departurePitch = active is { Kind: ManeuverStepKind.TransferToBody } &&
             active.BodyId == primary.Id;
-        bool capturePitch = departurePitch && plan.NextMove == ManeuverPhase.AimBurnWhilePitching &&
+        bool capturePitch = departurePitch && plan.NextMove == ManeuverPhase.StabilizeOrbit &&
             !ManeuverSystem.FallingTowardPeriapsis(World!.ActiveVessel);
         bool lodgingPitch = departurePitch &&
-            (plan.NextMove == ManeuverPhase.LodgeInCapture ||
-             plan.NextMove == ManeuverPhase.BurnRetrogradeNearPe);
-        bool coastPhase = plan.NextMove == ManeuverPhase.CoastToPeriapsis;
+            (plan.NextMove == ManeuverPhase.EnterOrbit ||
+             plan.NextMove == ManeuverPhase.Decelerate);
+        bool coastPhase = plan.NextMove == ManeuverPhase.Coast;
         StellarDepartureSolution? departure = World.StellarDeparture;
         // This reserves the departure burn under the same orbit zoom fade that gates the Burn here
         // marker.
@@ -322,9 +321,9 @@ internal sealed partial class MapViewController
                 _navMarkerKeepouts.Add(NavMarkerKeepoutRect(toScreen(apoapsis.Value)));
         }
         NavAdvice advice = NavAdvice.Of(World);
-        bool periapsisBurn = advice.Marker == BurnAdviceMarker.VesselPeriapsis &&
+        bool periapsisBurn = advice.Marker == BurnAdviceMarker.Periapsis &&
             advice.Direction is BurnAdviceDirection.Prograde or BurnAdviceDirection.Retrograde;
-        bool apoapsisBurn = advice.Marker == BurnAdviceMarker.VesselApoapsis &&
+        bool apoapsisBurn = advice.Marker == BurnAdviceMarker.Apoapsis &&
             advice.Direction is BurnAdviceDirection.Prograde or BurnAdviceDirection.Retrograde;
         if (!lodgingPitch && vesselOrbit.PeriapsisRadius > primary.Radius &&
             periapsisBurn && orbitZoom > 0f)
@@ -348,8 +347,8 @@ internal sealed partial class MapViewController
         if (transfer?.BodyIntercept is { } keepSketch)
         {
             ManeuverPhase keepPhase = plan.NextMove;
-            if ((keepPhase == ManeuverPhase.AimAtBody ||
-                 keepPhase == ManeuverPhase.CourseCorrection) &&
+            if ((keepPhase == ManeuverPhase.TransferBurn ||
+                 keepPhase == ManeuverPhase.CorrectApproach) &&
                 double.IsFinite(keepSketch.MissDistance))
             {
                 double interceptCountdown = keepSketch.BurnTime - evalTime;

@@ -7,7 +7,6 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Vessel;
 using GarleZa.UI;
 using Vessel = GarleZa.Core.Sim.Vessel;
 
@@ -169,7 +168,7 @@ internal sealed partial class MapViewController
         Vector2 anchor = shown.Anchor;
         // Large non-belt nebulae take the name centred over the anchor. Belts and small nebulae
         // place it beside the anchor instead.
-        bool inside = nebula.Kind != NebulaKind.Belt && shown.RadiusPixels >= MapPx(LagrangeRouteFadeFromPx);
+        bool inside = nebula.Kind != NebulaKind.BowShock && shown.RadiusPixels >= MapPx(LagrangeRouteFadeFromPx);
         // Clearance is capped at 12% of the screen diagonal. With an anchor radius of 100 on a
         // diagonal of 1000, it is min(70, 120) = 70.
         float clearance = Math.Min(shown.AnchorRadius * 0.7f, diagonal * 0.12f);
@@ -204,7 +203,7 @@ internal sealed partial class MapViewController
             // The rect is recorded so that labels placed later avoid it.
             _galaxyLabelRects.Add(rect);
             PresentStarName(nebula.Name,
-                nebula.Kind == NebulaKind.Belt ? nebula.ApexLightYears : nebula.PositionLightYears,
+                nebula.Kind == NebulaKind.BowShock ? nebula.ApexLightYears : nebula.PositionLightYears,
                 Vec2D.Zero, anchor, baseline, font,
                 new Color(NebulaLabelColour(nebula.Kind), NebulaLabelOpacity * alpha), null, MapNameLayer.Nebula);
             return rect;
@@ -273,8 +272,8 @@ internal sealed partial class MapViewController
         NebulaKind.Emission => EmissionLabelColour,
         NebulaKind.Reflection => ReflectionLabelColour,
         NebulaKind.Planetary => PlanetaryLabelColour,
-        NebulaKind.Remnant => RemnantLabelColour,
-        NebulaKind.Bubble => BubbleLabelColour,
+        NebulaKind.SupernovaRemnant => RemnantLabelColour,
+        NebulaKind.Superbubble => BubbleLabelColour,
         _ => DarkLabelColour,
     };
 

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Godot;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Events;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.Localization;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
 using GarleZa.UI;
-using static GarleZa.UI.UiComponent;
 using Loc = GarleZa.Loc;
 
 namespace GarleZa.Engine;
@@ -216,8 +213,8 @@ internal sealed partial class MapViewController
             && StellarSoiBoundary.TryOutboundCrossing(
                 elements,
                 StellarSoiBoundary.RadiusMetres(CurrentStarSystem()),
-                ref theta,
-                ref crossing);
+                out theta,
+                out crossing);
     }
 
     private CelestialBody? NavTargetBoundary(CelestialBody primary)
@@ -472,9 +469,14 @@ internal sealed partial class MapViewController
             if (double.IsFinite(total)) duration = total;
         }
 
-        DrawMarker(0, el.PeriapsisRadius, "Pe");
+        var apsides = new ConicApsides
+        {
+            body = body, el = el, leg = leg, duration = duration, legPrimaryRel = legPrimaryRel,
+            toScreen = toScreen, alpha = alpha, legIndex = legIndex, drawDot = drawDot, drawLabel = drawLabel,
+        };
+        AddApsisMarker(0, el.PeriapsisRadius, "Pe", ref apsides);
         // Periapsis is at true anomaly 0 and apoapsis at π. Only elliptic orbits have an apoapsis.
-        if (el.IsElliptic) DrawMarker(Math.PI, el.ApoapsisRadius, "Ap");
+        if (el.IsElliptic) AddApsisMarker(Math.PI, el.ApoapsisRadius, "Ap", ref apsides);
     }
 
     private void DrawEscapingMarkers(

@@ -7,12 +7,8 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Rendering;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
-using GarleZa.Rendering.Godot;
 using GarleZa.UI;
 using GVec2 = Godot.Vector2;
 using GColor = Godot.Color;
@@ -153,11 +149,11 @@ internal sealed partial class MapViewController
         preview.HasApex = false;
         // The conic apex is preferred; the sampled tracker is the fallback when the conic apex
         // does not apply.
-        if (BallisticApex.TryConicApex(el, ref apexWorld, ref apexRadius))
+        if (BallisticApex.TryConicApex(el, out apexWorld, out apexRadius))
         {
             preview.HasApex = true;
         }
-        else if (BallisticApex.TrySampledApex(ref apexTracker, state.Position, state.Velocity, World!.EffectiveMu(body), ref apexWorld))
+        else if (BallisticApex.TrySampledApex(ref apexTracker, state.Position, state.Velocity, World!.EffectiveMu(body), out apexWorld))
         {
             // Sample positions are relative to the body centre, so the length is the radius.
             apexRadius = apexWorld.Length;

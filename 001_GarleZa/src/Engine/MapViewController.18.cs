@@ -225,7 +225,7 @@ internal sealed partial class MapViewController
             var sweepEndTheta = OrbitScreenHit.SweepEndTheta(leg.Elements, leg.FromTheta, leg.ToTheta);
             double pickedScreenD2 = 0;
             var pickedTheta = OrbitScreenHit.NearestThetaOnArc(leg.Elements, leg.FromTheta, sweepEndTheta,
-                primaryRel, camera, viewportVec, target, ref pickedScreenD2);
+                primaryRel, camera, viewportVec, target, out pickedScreenD2);
             if (!pickedTheta.HasValue)
                 continue;
             // bestScreenD2 starts at the tolerance squared, so only hits within tolerance count.

@@ -2,19 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Content;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Nav;
 using GarleZa.Core.Navigation;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.Production;
-using GarleZa.Core.Resources;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Space;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
-using GarleZa.UiComponents;
 using Godot;
 using PlatformLoc = GarleZa.Loc;
 
@@ -331,13 +323,13 @@ internal sealed partial class MapViewController
             return true;
         if (World.Galaxy.DormantSystems.TryGetValue(star.Id, out DormantStellarSystem? dormant))
             return SystemOrbitsVisible(RemoteSystemRadiusLightYears(dormant.System), lightYearsPerPixel);
-        return star.Star.Class == StellarClass.Nucleus
+        return GalaxyCorePlanets.IsNucleus(star.Id)
             && SystemOrbitsVisible(NucleusExtentLightYears(star), lightYearsPerPixel);
     }
 
     private bool NucleusCloseUp(StarSystemDef star, double lightYearsPerPixel,
         double captureLightYears) =>
-        star.Star.Class == StellarClass.Nucleus
+        GalaxyCorePlanets.IsNucleus(star.Id)
         && GalacticMapScale.GalaxyAlpha(lightYearsPerPixel) < 1
         && SystemOrbitsVisible(NucleusExtentLightYears(star), lightYearsPerPixel)
         && _galacticFocusDistanceLightYears(star.PositionLightYears) <= captureLightYears;
@@ -357,7 +349,7 @@ internal sealed partial class MapViewController
     /// clamped to at least 1, and non-nuclei stay at 1.
     /// </summary>
     private static double NucleusPreviewScale(StarSystemDef system) =>
-        system.Star.Class == StellarClass.Nucleus
+        GalaxyCorePlanets.IsNucleus(system.Id)
             ? Math.Clamp(Math.Cbrt(system.Star.MassSolar / SagittariusAStarSolarMasses),
                 1, MaximumNucleusPreviewScale)
             : 1;
@@ -392,8 +384,6 @@ internal sealed partial class MapViewController
     private void DrawRemoteSystemBodies(StarSystemDef star, SolarSystem system, double evalTime,
         double lightYearsPerPixel, float alpha, Func<Vec2D, Vector2> toScreen, Vector2 view)
     {
-        Vector2 lz(CelestialBody body) =>
-            ZonedScreenPosition(body, toScreen, lightYearsPerPixel);
         var motion = FlightSession?.Client?.JourneyMapReplica(star.Id)?.BodyMotion;
         // All positions are offsets from the root body, which lw places at the star's galactic
         // position.
@@ -403,6 +393,7 @@ internal sealed partial class MapViewController
         // px.
         double localMpp = 1.0 / (9.4607304725808e15 * lightYearsPerPixel);
         Vector2 lw(Vec2D offset) => _galacticOffsetToScreen(star.PositionLightYears, offset);
+        Vector2 lz(CelestialBody body) => lw(body.PositionAtTime(evalTime, motion) - point);
         DrawHabitableZones(system, star, localMpp, view, lz, true, alpha);
         // Rings go to the orbit canvas. The finally block restores the target so a throw cannot
         // leave later drawing on it.
@@ -619,20 +610,20 @@ internal sealed partial class MapViewController
         if (!star.IsCatalogued)
         {
             ProceduralStarSample sample = default;
-            if (ProceduralGalaxySampler.TrySampleById(star.Id, ref sample))
+            if (ProceduralGalaxySampler.TrySampleById(star.Id, out sample))
                 return GeneratedStars.Appearance(sample);
             if (StarClusterMembers.TryParseId(star.Id, out int clusterId, out int index))
             {
                 StarClusterMembers.Table? held = HeldClusterTable(clusterId);
                 // The held table is preferred over a built one.
-                if (held is not null || StarClusterMembers.TryGetBuilt(clusterId, ref held))
+                if (held is not null || StarClusterMembers.TryGetBuilt(clusterId, out held))
                     return GeneratedStars.Appearance(held!, index);
             }
         }
         return new GeneratedStarMapCache.Glyph(CatalogStarBrightness(star),
             star.Star.TemperatureK,
-            star.Star.Class == StellarClass.Nucleus,
-            star.Star.Class == StellarClass.Unresolved);
+            star.Star.Class == StellarClass.BlackHole,
+            star.Star.Class == StellarClass.NeutronStar);
     }
 
     /// <summary>The previewed root star's point style at this zoom.</summary>

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
-using GarleZa.Rendering;
 using GarleZa.Core.Sim;
 using GarleZa.UI;
 using static GarleZa.Loc;
@@ -270,7 +268,7 @@ internal sealed partial class MapViewController
                 ? World.SolarSystem.LightSources : null, motion);
         if (!state.Enabled) return state;
         // The map raises the night side to a floor so it stays readable.
-        state.Floor = Math.Max(state.Floor, MapNightFloor);
+        state = state with { Floor = Math.Max(state.Floor, MapNightFloor) };
         return state;
     }
 
@@ -309,7 +307,7 @@ internal sealed partial class MapViewController
             bodyOriginRel - cam.Focus, arcWidth, relFocus,
             view.Length() * 0.5 * cam.MetresPerPixel, cam.MetresPerPixel,
             1.0 / cam.MetresPerPixel, cam.Angle, view * 0.5f,
-            detail.CarveSampleCount);
+            detail.Count);
         var modulate = new Godot.Color(1f, 1f, 1f, alpha);
         // The property is written only when it changes.
         if (water.Modulate != modulate) water.Modulate = modulate;
@@ -345,7 +343,7 @@ internal sealed partial class MapViewController
             return BodyArtBinder.PictureTextureFor(body, radiusPx);
         bool authoredState = false;
         return BodyArtBinder.AuthoredPictureTextureFor(
-            body, radiusPx, ref authoredState);
+            body, radiusPx, out authoredState);
     }
 
     BodyPicture? BodyPictureFor(CelestialBody body)
@@ -440,7 +438,7 @@ internal sealed partial class MapViewController
                 pos - parentPos,
                 b.VelocityAtTime(evalTime, World.BodyMotion)
                     - b.Parent.VelocityAtTime(evalTime, World.BodyMotion));
-            double relativeMu = World.GravityModel == GravityModel.Relative
+            double relativeMu = World.GravityModel == GravityModel.NBody
                 ? BodyForecast.RelativeOrbitMu(b, World.EffectiveMu)
                 : b.OrbitMu;
             // The ring is rebuilt from the current state relative to the parent, so it matches the

@@ -54,7 +54,7 @@ internal sealed partial class MapViewController
         var position = screen + offset;
         // Nearly transparent or unplaceable labels are dropped here.
         if (colour.A <= 0.001f ||
-            !PlaceLabel(screen, ref position, StarLabel(star), MapFont(9), stacked: true, view))
+            !PlaceLabel(screen, ref position, StarLabel(star), MapFont(9), pinned: true, view))
         {
             return;
         }
@@ -69,7 +69,7 @@ internal sealed partial class MapViewController
             MapFont(9),
             colour,
             LabelPriority(star),
-            stacked: true,
+            AnySide: true,
             0,
             style.Colour.A,
             star.IsCatalogued ? null : star.Seed,
@@ -136,7 +136,7 @@ internal sealed partial class MapViewController
                 continue;
             }
             var radiusPx = (float)(body.Radius * pxPerM);
-            var surfaceFade = ImportanceFade(radiusPx, MapImportance.Surface);
+            var surfaceFade = ImportanceFade(radiusPx, MapImportance.Notable);
             if (surfaceFade <= 0f)
             {
                 continue;
@@ -181,7 +181,7 @@ internal sealed partial class MapViewController
             }
             // Sector boundary ticks: at galactic range a wholly unexplored body reads as bare terrain, so
             // the ticks carry "how much of this body has been scanned" at the body-glyph fade.
-            var ticksFade = ImportanceFade(radiusPx, MapImportance.Symbolic);
+            var ticksFade = ImportanceFade(radiusPx, MapImportance.Major);
             if (ticksFade > 0f)
             {
                 // Ticks draw at 45% of the body's alpha, further faded by the symbolic-importance
@@ -238,8 +238,8 @@ internal sealed partial class MapViewController
                 new ReadOnlySpan<double>(drawn!.Angles, 0, drawn.SampleCount),
                 center,
                 halfWidth,
-                ref first,
-                ref second);
+                out first,
+                out second);
             if (parts == 0)
             {
                 return;
@@ -692,7 +692,7 @@ internal sealed partial class MapViewController
         // With no usable step, the span is split into 511 intervals, matching the 512-sample
         // profile cap.
         desired = desired > 0 ? desired / body.Radius : (last - first) / 511;
-        rim.Profile.Build(body, first, last, desired, profileMaxSamples: 512);
+        rim.Profile.Build(body, first, last, desired, maxSamples: 512);
         var n = rim.Profile.Count;
         EnsureRimCapacity(rim, n);
         for (var k = 0; k < n; k++)
@@ -910,7 +910,7 @@ internal sealed partial class MapViewController
         }
         // Storing at least 1 keeps a measurement at tick 0 from reading as never measured.
         marks.MinedMeasuredMsec = Math.Max(now, 1);
-        var budget = ColonyBudget.Measure(World, marks.Body, ColonyViewer.Key(World), matter: null);
+        var budget = ColonyBudget.Measure(World, marks.Body, ColonyViewer.Key(World));
         for (var i = 0; i < marks.Deposits.Length; i++)
         {
             var mines = budget.RegionOf(marks.Deposits[i]).Mines;

@@ -255,6 +255,7 @@ internal sealed partial class MapViewController
     {
         using var scratch = buffers.Scratch.Rent();
         double cellSize = region.CellSize;
+        var budget = new GalacticVisualBudget { cellSize = cellSize };
         var min = region.Min;
         var max = region.Max;
 
@@ -279,7 +280,7 @@ internal sealed partial class MapViewController
                 remnants.Add(MeshRemnant.Of(sample, glyph));
                 continue;
             }
-            CollectDrawable(
+            AddGalacticVisual(
                 detailStars,
                 sample.PositionLightYears,
                 new GalacticVisualStar(
@@ -289,7 +290,7 @@ internal sealed partial class MapViewController
                     1f,
                     glyph.Brightness,
                     -1),
-                cellSize);
+                ref budget);
         }
 
         var candidates = scratch.LabelCandidates;
@@ -323,7 +324,7 @@ internal sealed partial class MapViewController
             int label = system.ApparentMagnitude.GetValueOrDefault(13) <= LabelledStarMaximumMagnitude
                 && opacity * GalacticStarLod.StarGlyphAlpha(brightness) >= 0.3f ? candidates.Count : -1;
             if (label >= 0) candidates.Add((system, opacity, LabelPriority(system)));
-            CollectDrawable(detailStars, position, star with { Label = label }, cellSize);
+            AddGalacticVisual(detailStars, position, star with { Label = label }, ref budget);
         }
 
         // A candidate whose star lost its cell to another star is never flagged, so it gets no
@@ -357,7 +358,7 @@ internal sealed partial class MapViewController
                     retained.Add(sample);
                     continue;
                 }
-                // This key must match the cell key CollectDrawable uses for detailStars, or
+                // This key must match the cell key AddGalacticVisual uses for detailStars, or
                 // retained samples will not line up.
                 var cellXY = ((long)Math.Floor(sample.PositionLightYears.X / cellSize),
                     (long)Math.Floor(sample.PositionLightYears.Y / cellSize));

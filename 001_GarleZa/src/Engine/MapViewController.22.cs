@@ -7,8 +7,6 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
 using GarleZa.UI;
 using GarleZa.UI.Hud;
 using GarleZa.Engine.Audio;
@@ -117,7 +115,7 @@ internal sealed partial class MapViewController
             float surfacePx = (float)(body.Radius * pxPerM);
             // A body is skipped whenever the ImportantOnly tier has not started to fade in. No
             // tier whose fade starts below that tier's start is ever shown.
-            if (ImportanceFade(surfacePx, MapImportance.ImportantOnly) <= 0f) continue;
+            if (ImportanceFade(surfacePx, MapImportance.Major) <= 0f) continue;
             Vec2D center = body.PositionAtTime(evalTime, World.BodyMotion) - activePrimaryWorld;
             // Tests against the upper bound of the surface radius, so tall terrain at the edge of
             // the view still counts.
@@ -141,7 +139,7 @@ internal sealed partial class MapViewController
                 // Only authored structures carry a terrain offset. Map features sit on the bare
                 // surface radius.
                 double rA = body.SurfaceRadiusAt(s.Angle) + s.TerrainOffsetMetres;
-                Vec2D posA = new(Math.Cos(s.Angle) * rA, Math.Sin(s.Angle) * rA) + center;
+                Vec2D posA = new Vec2D(Math.Cos(s.Angle) * rA, Math.Sin(s.Angle) * rA) + center;
                 Vector2 surfaceS = toScreen(posA);
                 Vector2 dir = surfaceS - centerScreen;
                 // A structure projecting onto its body's centre has no outward direction, so its
@@ -177,7 +175,7 @@ internal sealed partial class MapViewController
                 float fade = ImportanceFade(surfacePx, f.MapImportance);
                 if (fade <= 0f) continue;
                 double rA = body.SurfaceRadiusAt(f.AngleRad);
-                Vec2D posA = new(Math.Cos(f.AngleRad) * rA, Math.Sin(f.AngleRad) * rA) + center;
+                Vec2D posA = new Vec2D(Math.Cos(f.AngleRad) * rA, Math.Sin(f.AngleRad) * rA) + center;
                 Vector2 surfaceS = toScreen(posA);
                 Vector2 dir = surfaceS - centerScreen;
                 dir = dir.LengthSquared() < 0.0001f ? new Vector2(0f, -1f) : dir.Normalized();
@@ -700,12 +698,12 @@ internal sealed partial class MapViewController
     {
         double distance = StellarDeparturePlanner.DepartureDistanceLightYears(World!, star);
         // The default cruise speed is offered as the least-fuel starting value.
-        double current = StellarDeparturePlanner.DefaultCruiseMetresPerSecond(distance);
+        double current = StellarDeparturePlanner.MinimumCruiseSpeedMetresPerSecond;
         var modal = UiModal.Open(_host.GetParent() ?? _host, Loc.T("CUSTOM SPEED"), ChartedLabelPriority);
         var note = UiKit.BodyLabel(
             Loc.F("Speed toward {0} in km/s, from {1} (least fuel) up to {2}.",
                   destinationName, CompactSpeed(current),
-                  CompactSpeed(StellarDeparturePlanner.MaxCruiseMetresPerSecond)),
+                  CompactSpeed(StellarDeparturePlanner.MaximumCruiseSpeedMetresPerSecond)),
             12, AppTheme.TextSecondary);
         note.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         modal.Content.AddChild(note);
@@ -735,13 +733,13 @@ internal sealed partial class MapViewController
                 // Same clamp as the commit path, so the preview always shows the speed that will
                 // actually be used.
                 double speed = Math.Clamp(kilometres * 1000.0,
-                    StellarDeparturePlanner.MinCruiseMetresPerSecond,
-                    StellarDeparturePlanner.MaxCruiseMetresPerSecond);
-                double years = StellarDeparturePlanner.EstimatedArrivalYears(distance, speed);
+                    StellarDeparturePlanner.MinimumCruiseSpeedMetresPerSecond,
+                    StellarDeparturePlanner.MaximumCruiseSpeedMetresPerSecond);
+                double years = StellarDeparturePlanner.TripYears(distance, speed);
                 preview.Text = Loc.F("About {0} at {1}.", FormatArrival(years), CompactSpeed(speed));
             }
             else preview.Text = Loc.F("Type 10 to {0} (km/s).",
-                CompactSpeed(StellarDeparturePlanner.MaxCruiseMetresPerSecond));
+                CompactSpeed(StellarDeparturePlanner.MaximumCruiseSpeedMetresPerSecond));
         }
         edit.TextChanged += _ => refreshPreview();
         edit.TextSubmitted += _ => StartCustomCruise();
@@ -757,14 +755,14 @@ internal sealed partial class MapViewController
             // is navigated.
             if (!double.TryParse(edit.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double kilometres))
             {
-                edit.Text = (StellarDeparturePlanner.MinCruiseMetresPerSecond / 1000.0).ToString("0.#", CultureInfo.InvariantCulture);
+                edit.Text = (StellarDeparturePlanner.MinimumCruiseSpeedMetresPerSecond / 1000.0).ToString("0.#", CultureInfo.InvariantCulture);
                 refreshPreview();
                 edit.GrabFocus();
                 return;
             }
             double speed = Math.Clamp(kilometres * 1000.0,
-                StellarDeparturePlanner.MinCruiseMetresPerSecond,
-                StellarDeparturePlanner.MaxCruiseMetresPerSecond);
+                StellarDeparturePlanner.MinimumCruiseSpeedMetresPerSecond,
+                StellarDeparturePlanner.MaximumCruiseSpeedMetresPerSecond);
             UiAudio.Instance?.PlayClick();
             modal.Close();
             NavigateAtCruiseSpeed(star, objectId, speed);

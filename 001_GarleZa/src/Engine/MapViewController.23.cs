@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Components;
-using GarleZa.Core.Design;
-using GarleZa.Core.Forces;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
@@ -73,7 +70,7 @@ internal sealed partial class MapViewController
     {
         // The guide only shows while the assist awaits execution and manual navigation is hidden.
         if (ManualNavigationShows ||
-            World.GravityAssistStage != GravityAssistStage.AwaitingExecution)
+            World.GravityAssistStage != GravityAssistStage.AwaitingEncounter)
         {
             return;
         }

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
-using GarleZa.Rendering;
 using GarleZa.Core.Sim;
 using GarleZa.UI;
 
@@ -445,8 +443,8 @@ internal sealed partial class MapViewController
             return;
         }
         VesselMarkerGlyphPainter.Draw(_host, vessel.EffectiveMapIcon, centre, forward,
-            size, tint, active: localCraft,
-            outline: MapPx(0.5f));
+            size, tint, outline: localCraft,
+            strokeWidth: MapPx(0.5f));
     }
 
     private static Color VesselMarkerTint(Vessel vessel, bool highlighted, bool active)

@@ -1,17 +1,13 @@
 using Godot;
-using GarleZa.Core.Astrodynamics;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Net;
-using GarleZa.PlanetArt;
 using GarleZa.UI;
-using GarleZa.UI.Components;
 using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using static GarleZa.Engine.UiScale;
 
 namespace GarleZa.Engine;
 

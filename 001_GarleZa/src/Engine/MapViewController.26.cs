@@ -8,7 +8,6 @@ using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
-using GarleZa.Rendering;
 using GarleZa.UI;
 
 namespace GarleZa.Engine;

@@ -448,14 +448,14 @@ internal sealed partial class MapViewController
             var firstLeg = _orbitLegHits.Count > 0 ? _orbitLegHits[0] : null;
             var activeManeuver = ManeuverPlanForUi();
             var activeStep = activeManeuver.ActiveStep;
-            bool activeTransfer = showNav && activeStep is { Kind: ManeuverStepKind.Transfer }
+            bool activeTransfer = showNav && activeStep is { Kind: ManeuverStepKind.TransferToBody }
                 && activeStep.BodyId == activeBody.Id;
             bool changeDirection = activeTransfer
-                && activeManeuver.NextMove == ManeuverPhase.Ascending
+                && activeManeuver.NextMove == ManeuverPhase.StabilizeOrbit
                 && !ManeuverSystem.FallingTowardPeriapsis(activeVsl);
             bool raiseApoapsis = activeTransfer
-                && activeManeuver.NextMove is ManeuverPhase.Coasting
-                    or ManeuverPhase.AligningForTransfer;
+                && activeManeuver.NextMove is ManeuverPhase.Coast
+                    or ManeuverPhase.TransferBurn;
             var captureMarker = showNav ? World.CaptureBurnMarker : null;
             bool captureBurnMarker = captureMarker != null
                 && captureMarker.MatchesContext(activeVsl.Id, activeBody.Id,
@@ -463,11 +463,11 @@ internal sealed partial class MapViewController
             // When leaving orbit is the next move, the "Change direction" bracket takes the
             // apoapsis spot, so the plain Ap label further down is suppressed.
             bool cutMarkerOwnsApoapsis = showNav && activeManeuver.NextMove
-                == ManeuverPhase.LeavingOrbit;
-            bool brakeMarker = navAdvice.Marker == BurnAdviceMarker.CaptureBurn
+                == ManeuverPhase.MatchOrbitDirection;
+            bool brakeMarker = navAdvice.Marker == BurnAdviceMarker.Periapsis
                 && navAdvice.Direction is BurnAdviceDirection.Prograde
                     or BurnAdviceDirection.Retrograde;
-            bool raiseMarker = navAdvice.Marker == BurnAdviceMarker.RaisePeriapsis
+            bool raiseMarker = navAdvice.Marker == BurnAdviceMarker.Apoapsis
                 && navAdvice.Direction is BurnAdviceDirection.Prograde
                     or BurnAdviceDirection.Retrograde;
             if (cutMarkerOwnsApoapsis && orbit.IsElliptic && apsisGuideFade > 0)
@@ -637,5 +637,12 @@ internal sealed partial class MapViewController
         EndNavMarkerFrame();
         DrawOrbitHoverDot();
         HideUnpaintedBodyVisuals();
+
+        // A point in the active primary's frame on screen.
+        Vector2 WorldToScreen(Vec2D world) => ToScreenPoint(cam.WorldToScreen(world, ToVec(view)), view);
+
+        // A body of the local system where it stands now.
+        Vector2 BodyToScreen(CelestialBody body) =>
+            WorldToScreen(body.PositionAtTime(evalTime, World.BodyMotion) - activePrimaryWorld);
     }
 }

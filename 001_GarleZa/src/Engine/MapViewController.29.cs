@@ -197,22 +197,22 @@ internal sealed partial class MapViewController
     private void QueueNavMarker(MapViewController.NavMarkerSlot slot, string frameId, Vec2D relative,
         string title, string detail, Color tint, double warpTime, float zoomFade, bool yieldToBurn, ref MapViewController.MapRenderContext c)
     {
-        Vec2D world = MapViewController.LagrangeRouteRel(frameId, relative, c.time);
+        Vec2D world = LagrangeRouteRel(frameId, relative, c.time);
         Vector2 where = c.toScreen(world);
         // Frame visibility and zoom fade multiply. The burn-mark yield below can only dim the
         // result further.
-        float alpha = MapViewController.LagrangeFrameAlpha(frameId, c.time, c.pxPerM, c.toScreen) * zoomFade;
+        float alpha = LagrangeFrameAlpha(frameId, c.time, c.pxPerM, c.toScreen) * zoomFade;
         if (yieldToBurn)
         {
             alpha *= YieldToBurnAlpha(where, ref c);
         }
 
-        _lagrangeNavMarkers.Add(new MapViewController.LagrangeNavMarker(slot, where, title, detail, alpha, warpTime, world, tint));
+        _lagrangeNavMarkers.Add(new MapViewController.LagrangeNavMarker(slot, where, title, detail, alpha, warpTime, world, tint, null));
         // Only markers above 10% alpha reserve space, so faint markers do not push other labels
         // aside.
         if (alpha > 0.1f)
         {
-            _navMarkerKeepouts.Add(MapViewController.NavMarkerKeepoutRect(where));
+            _navMarkerKeepouts.Add(NavMarkerKeepoutRect(where));
         }
     }
 

@@ -345,7 +345,7 @@ internal sealed partial class MapViewController
     {
         if (EmbeddedPreview || World is null) return false;
         if (@event is InputEventKey && @event.IsActionPressed(BulkCancelAction,
-            exactMatch: false, echo: false))
+            exactMatch: false, allowEcho: false))
         {
             // The cancel key is consumed only when there is a sweep or a selection to drop.
             // Otherwise it passes on.
@@ -413,7 +413,7 @@ internal sealed partial class MapViewController
             // LeftDragMode can return null, in which case the sweep replaces the selection.
             var dragMode = BuilderLassoSelection.LeftDragMode(
                 mb.ShiftPressed, mb.CtrlPressed || mb.MetaPressed)
-                ?? BuilderLassoMode.SetSelection;
+                ?? BuilderLassoMode.Replace;
             BeginSweep(SweepPointer.ShiftLeftMouse, mb.Position,
                 BuilderLassoSelection.ToMarquee(dragMode));
             _host.GetViewport().SetInputAsHandled();
@@ -677,9 +677,9 @@ internal sealed partial class MapViewController
         // A button release that lands outside the window never reaches the input handler. Polling
         // the button here ends the sweep anyway, using the press mode and with no click.
         if ((_sweepPointer == SweepPointer.RightMouse
-                && !Input.IsMouseButtonPressed(MouseButton.Right))
+                && !Godot.Input.IsMouseButtonPressed(MouseButton.Right))
             || (_sweepPointer == SweepPointer.ShiftLeftMouse
-                && !Input.IsMouseButtonPressed(MouseButton.Left)))
+                && !Godot.Input.IsMouseButtonPressed(MouseButton.Left)))
         {
             FinishSweep(_sweepCurrent, _sweepPressMode, null);
             return;

@@ -4,7 +4,6 @@ using Godot;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
-using GarleZa.Rendering;
 
 #nullable enable
 

@@ -6,15 +6,9 @@ using System.Threading;
 using Godot;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Colony;
-using GarleZa.Core.Craft;
-using GarleZa.Core.Daytime;
-using GarleZa.Core.Enums;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
-using GarleZa.Core.World;
-using GarleZa.PlanetArt;
-using GarleZa.UiComponents;
 using Color = Godot.Color;
 using Rect2 = Godot.Rect2;
 using Vector2 = Godot.Vector2;
@@ -219,8 +213,8 @@ internal sealed partial class MapViewController
         internal readonly List<GalacticVisualStar> FieldStars = new();
         internal readonly List<GalacticVisualStar> Detail = new();
         internal readonly List<MeshRemnant> Remnants = new();
-        internal readonly List<(StarSystemDef Retained, float X, float Y)> LabelCandidates = new(256);
-        internal readonly List<(StarSystemDef Retained, float X, float Y)> Labelled = new();
+        internal readonly List<(StarSystemDef Retained, float Opacity, float Priority)> LabelCandidates = new(256);
+        internal readonly List<(StarSystemDef Retained, float Opacity, float Priority)> Labelled = new();
 
         private bool[] _drawn = Array.Empty<bool>();
 

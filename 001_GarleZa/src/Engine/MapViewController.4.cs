@@ -212,7 +212,7 @@ namespace GarleZa.Engine
                     FrontendHost.Current?.Session?.ShareAppearance(vessel);
                 PersistentWorldChanged?.Invoke();
                 RequestRedraw();
-            }, uneditableCount: uneditable);
+            }, skipped: uneditable);
         }
 
         /// <summary>

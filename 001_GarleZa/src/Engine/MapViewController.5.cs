@@ -162,7 +162,7 @@ internal sealed partial class MapViewController
         int fontSize = MapFont(10);
         Vector2 at = screen + new Vector2(half + MapPx(5f), MapPx(4f));
         // PlaceLabel may move at through the ref, and the name is presented at the settled spot.
-        PlaceLabel(screen, ref at, Loc.T(YouAreHereLabel), fontSize, protectWhenCrowded: true, view);
+        PlaceLabel(screen, ref at, Loc.T(YouAreHereLabel), fontSize, pinned: true, view);
         PresentStarName(
             Loc.T(YouAreHereLabel),
             ActiveGalacticPositionLightYears(), Vec2D.Zero, screen, at, fontSize,
@@ -799,7 +799,7 @@ internal sealed partial class MapViewController
                 // This is the formation origin relative to the player's universe position, scaled
                 // by LightYearMetres into the units of the vessel offsets.
                 Vec2D formationOffset = record.OriginAt(universeTime).Minus(activeUniverse)
-                    * AstronomicalUnits.LightYearMetres;
+                    * AstronomicalUnits.MetresPerLightYear;
                 foreach (Vessel vessel in record.Vessels)
                 {
                     if (!VesselKindPolicy.IsNavigableTarget(vessel))

@@ -1,14 +1,12 @@
 using Godot;
 using System;
 using GarleZa;
-using GarleZa.Art;
 using GarleZa.Core;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Terrain;
 using GarleZa.Engine;
 using GV = Godot.Vector2;
 
@@ -40,7 +38,7 @@ internal sealed partial class MapViewController
             closestTime,
             closestRelative,
             World.ActiveVessel.PrimaryBody.Id,
-            pass: null);
+            nodeLeg: null);
         return true;
     }
 
@@ -133,14 +131,6 @@ internal sealed partial class MapViewController
         if (!InterstellarFlightResolver.TryRelativeTarget(
             world, vessel, targetId,
             out Vec2D relative, out Vec2D galaxyVelocity, out bool targetInRegion))
-        {
-            return;
-        }
-
-        // NavMarkerVisibility: a suppressed announcement draws nothing — no marker
-        // (their labels share announcement text).
-        if (ManeuverPlanForUi().NextMove ==
-            ManeuverPhase.InterstellarAnnouncementIconSuppressed)
         {
             return;
         }
@@ -459,11 +449,11 @@ internal sealed partial class MapViewController
         }
         DrawMapCarvedInteriors(
             body, arc.Angles, arc.Chain, count, bodyOriginRel, cam, view,
-            windowTint, fillWithCaptured: false);
+            windowTint, closed: false);
         DrawMapAuthoredOverhangs(
             body, arc.Angles, arc.Chain, count,
             bodyOriginRel, cam, view, windowTint,
-            texture, picture, fillWithCaptured: false);
+            texture, picture, closed: false);
 
         // The map draws the captured surface over the body's disc — only when the
         // right-eye hand-off is past, matching the close path's texture domain.

@@ -8,8 +8,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
 using GarleZa.Net;
-using GarleZa.PlanetArt;
-using GarleZa.UiComponents;
 using Color = Godot.Color;
 
 namespace GarleZa.Engine;
@@ -268,7 +266,7 @@ internal sealed partial class MapViewController
             // unchanged.
             if (orbit == null) return;
             BuildOrbitLegHits(_orbitLegHits, orbit, focusedVessel.PrimaryBody, World.EvalTime,
-                OrbitTrajectorySectionsSetting, NavTargetBoundary(focusedVessel.PrimaryBody), alwaysIncludeTarget: true);
+                OrbitTrajectorySectionsSetting, NavTargetBoundary(focusedVessel.PrimaryBody), followIntoTarget: true);
         }
         if (_orbitLegHits.Count == 0) return;
         var h = _orbitLegHits[0];
@@ -558,7 +556,7 @@ internal sealed partial class MapViewController
         if (session is not { IsNetworked: true } || session.World != World) return World.ActiveVessel;
         return session.ViewedCraft();
     }
-    public VesselMapIcon FindTargetIcon => World != null && World.Vessels.Count > 0 ? FindTarget()?.EffectiveMapIcon ?? VesselMapIcon.Default : VesselMapIcon.Default;
+    public VesselMapIcon FindTargetIcon => World != null && World.Vessels.Count > 0 ? FindTarget()?.EffectiveMapIcon ?? VesselMapIcon.Arrow : VesselMapIcon.Arrow;
 
     public bool ActiveCraftLost()
     {

@@ -153,7 +153,31 @@ namespace GarleZa.Engine
             if (presenting) return;
 
             DrawPendingYouAreHere();
+
+            // An absolute galactic position, in light-years, on screen; the current star sits at
+            // the sun's offset from the active primary.
+            Vector2 OrbitPoint(Vec2D offset) => _galacticOffsetToScreen(offset, rootRel);
+
+            // The absolute galactic position, in light-years, under a screen point.
+            Vec2D GalacticOffsetAt(Vector2 screen) =>
+                currentLy + cam.ScreenToWorldPrecise(ToVec(screen), ToVec(view)).Minus(PreciseVec2.From(rootRel))
+                    / 9.4607304725808e15;
         }
+
+        /// <summary>Screen position of an absolute galactic coordinate, placed relative to the
+        /// current star's position and the given root offset in metres.</summary>
+        private static Vector2 GalacticScreenPosition(Vec2D absoluteLightYears, Vec2D currentLightYears,
+            Vec2D rootRelMetres, MapViewCamera cam, Vector2 view)
+            => ToScreenPoint(cam.WorldToScreen(PreciseVec2.Scaled(absoluteLightYears, 9.4607304725808e15)
+                .Add(PreciseVec2.Scaled(-currentLightYears, 9.4607304725808e15))
+                .Add(rootRelMetres), ToVec(view)), view);
+
+        /// <summary>Light-years from the camera's focus to an absolute galactic coordinate.</summary>
+        private double GalacticFocusDistanceLightYears(Vec2D absoluteLightYears, Vec2D currentLightYears,
+            Vec2D rootRelMetres)
+            => PreciseVec2.Scaled(absoluteLightYears, 9.4607304725808e15)
+                .Add(PreciseVec2.Scaled(-currentLightYears, 9.4607304725808e15))
+                .Add(rootRelMetres).Minus(CurrentCamera().PreciseFocus).Length / 9.4607304725808e15;
 
         /// <summary>
         /// Procedural systems in the current view, each drawn individually. Their

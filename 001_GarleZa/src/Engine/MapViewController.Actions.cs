@@ -29,7 +29,7 @@ internal sealed partial class MapViewController
         // The current navigation target only offers STOP; NAVIGATE appears only for other bodies.
         if (World.NavTargetBodyId == body.Id)
         {
-            menu.AddAction(Loc.T("STOP NAVIGATING"), () => { World.SetNavTargetBody(null); RequestRedraw(); }, primary: true);
+            menu.AddAction(Loc.T("STOP NAVIGATING"), () => { World.SetNavTargetBody(null); RequestRedraw(); });
         }
         else if (!ActiveIsAstronaut()) // astronauts don't navigate
         {
@@ -44,10 +44,10 @@ internal sealed partial class MapViewController
                 if (World.NavTargetBodyId == body.Id)
                     NavigationUiRequests.ShowTarget(World);
                 RequestRedraw();
-            }, primary: true);
+            });
         }
         menu.AddAction(Loc.T("INFO"),
-            () => _infoPanel = GarleZa.UI.BodyInfoPanel.Show(body, _host.GetParent() ?? _host, World.SolarSystem, World), primary: true);
+            () => _infoPanel = GarleZa.UI.BodyInfoPanel.Show(body, _host.GetParent() ?? _host, World.SolarSystem, World));
         return menu;
     }
 
@@ -298,7 +298,7 @@ internal sealed partial class MapViewController
             Vec2D world;
             switch (node.Kind)
             {
-                case CommMapNodeKind.Vessel:
+                case CommMapNodeKind.Craft:
                     Vessel vessel = node.Vessel;
                     world = vessel.State.Position + OtherVesselFrameOffset(vessel, body, activePrimaryWorld, evalTime);
                     break;
@@ -366,8 +366,8 @@ internal sealed partial class MapViewController
             // must reach `minimum` (10 map px for possible links).
             return (OnCommScreen(a, view) || OnCommScreen(b, view)) && (b - a).Length >= minimum;
         }
-        if (firstPlaced && lines.Node(second).Kind == CommMapNodeKind.Star) return OnCommScreen(_commNodeScreen[first], view);
-        if (secondPlaced && lines.Node(first).Kind == CommMapNodeKind.Star) return OnCommScreen(_commNodeScreen[second], view);
+        if (firstPlaced && lines.Node(second).Kind == CommMapNodeKind.HomeStar) return OnCommScreen(_commNodeScreen[first], view);
+        if (secondPlaced && lines.Node(first).Kind == CommMapNodeKind.HomeStar) return OnCommScreen(_commNodeScreen[second], view);
         return false;
     }
 
@@ -384,7 +384,7 @@ internal sealed partial class MapViewController
         else if (_commNodePlaced[second]) { from = second; off = first; }
         else return; // neither end projects onto the screen
         // Only an edge toward a star draws a stub. Any other half-placed edge is dropped.
-        if (!_commNodePlaced[from] || lines.Node(off).Kind != CommMapNodeKind.Star) return;
+        if (!_commNodePlaced[from] || lines.Node(off).Kind != CommMapNodeKind.HomeStar) return;
         DrawCommStarStub(_commNodeScreen[from], lines.Node(off).Direction, color, width, view);
     }
 

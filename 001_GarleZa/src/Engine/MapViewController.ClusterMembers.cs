@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
-using GarleZa.Foundation;
 using Godot;
 
 namespace GarleZa.Engine;
@@ -402,7 +401,7 @@ internal sealed partial class MapViewController
 			geometry.Pending = null;
 			if (finished.IsCompletedSuccessfully)
 			{
-				using (GarleZa.Foundation.PerfProbe.Measure("MapView.ClusterMemberUpload"))
+				using (PerfProbe.Measure("MapView.ClusterMemberUpload"))
 				using (var bake = finished.Result)
 				{
 					var meshes = new ArrayMesh[bake.Chunks.Length];
@@ -437,7 +436,7 @@ internal sealed partial class MapViewController
 			geometry.Pending = Task.Run(() =>
 			{
 				using var attribute =
-					GarleZa.Foundation.PerfProbe.MeasureWorkerAllocation("MapView.ClusterMemberBake");
+					PerfProbe.MeasureWorkerAllocation("MapView.ClusterMemberBake");
 				try
 				{
 					using var deepSky = GarleZa.Core.Galaxy.DeepSkyCatalog.Use(stars.Overlay.DeepSky);
@@ -594,7 +593,7 @@ internal sealed partial class MapViewController
 			return;
 		string text = ClusterMemberName(cache, table, rank);
 		var anchorScreen = screen + new Vector2(MapPx(6f), -MapPx(5f));
-		if (!PlaceLabel(screen, ref anchorScreen, text, font, pin: true, view))
+		if (!PlaceLabel(screen, ref anchorScreen, text, font, pinned: true, view))
 			return;
 		PresentStarName(text, table.Position(rank), Vec2D.Zero, screen, anchorScreen,
 			font, new Color(ProceduralStarColour(GeneratedStars.Appearance(table, rank).TemperatureK),

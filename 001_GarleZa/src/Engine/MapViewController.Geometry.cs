@@ -6,8 +6,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Orbit;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
 
 namespace GarleZa.Engine;
 

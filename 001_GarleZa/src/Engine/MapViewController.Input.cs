@@ -342,7 +342,7 @@ internal sealed partial class MapViewController
         double targetSoi = StellarSoiBoundary.RadiusLightYears(target);
         InterstellarCourse course = InterstellarCourseSolver.Solve(position, state.VelocityMetresPerSecond,
             target.PositionLightYears, targetSoi, true);
-        if (course.Maneuver != InterstellarManeuverKind.Transfer)
+        if (course.Maneuver != InterstellarManeuverKind.Coast)
         {
             return;
         }
@@ -498,7 +498,7 @@ internal sealed partial class MapViewController
         float width = OrbitStrokePx(1.2f);
         Vec2D p0 = default, p1 = default;
         double along = default;
-        while (dashes.MoveNext(ref p0, ref p1, ref along))
+        while (dashes.MoveNext(out p0, out p1, out along))
         {
             // Line alpha falls linearly from 0.65 × alpha at the start to 0.23 × alpha at the far
             // end.
@@ -713,7 +713,7 @@ internal sealed partial class MapViewController
             float fade = OtherVesselMarkerAlpha(ghost.Vessel, ghost.Vessel.State.Position, pxPerM);
             // The fade test comes first, so a hidden ghost never resolves its position.
             if (fade <= 0f || !client.TryJourneyGhostPosition(
-                ghost, World.ActiveVessel.PrimaryBody.Id, ref position))
+                ghost, World.ActiveVessel.PrimaryBody.Id, out position))
             {
                 continue;
             }

@@ -4,12 +4,8 @@ using Godot;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
 using GarleZa.UI;
 using GarleZa.UI.Hud;
-using GarleZa.UI.Maneuvers;
-using GarleZa.UI.Input;
 using static GarleZa.Loc;
 
 namespace GarleZa.Engine;
@@ -409,7 +405,7 @@ internal sealed partial class MapViewController
         BodyPicture? picture = body.Appearance.Picture;
         // Only stars with an authored photo fetch a texture; the rest paint from their look alone.
         Texture2D? photo = StarPainter.HasAuthoredPhoto(body)
-            ? BodyPictureTextureFor(body, trueRadiusPx, starDisc: true)
+            ? BodyPictureTextureFor(body, trueRadiusPx, authoredOnly: true)
             : null;
         // Without a picture the cutout defaults to 1 and the rotation to 0.
         painter.Configure(StarPainter.LookFor(body), photo, picture?.Cutout ?? 1d,
@@ -420,11 +416,11 @@ internal sealed partial class MapViewController
             canvas.CanvasRid,
             body.Radius,
             centre,
-            pixelsPerMetre: 1.0 / camera.MetresPerPixel,
-            rotation: camera.Angle,
-            baseScale: 1.0,
-            focus: Vec2D.Zero,
-            viewport: new Vec2D(view.X, view.Y),
+            scale: 1.0 / camera.MetresPerPixel,
+            angle: camera.Angle,
+            drawUnitsPerPixel: 1.0,
+            viewMin: Vec2D.Zero,
+            viewMax: new Vec2D(view.X, view.Y),
             alpha: discFade);
     }
 
@@ -560,7 +556,7 @@ internal sealed partial class MapViewController
     private void DrawBodySoiHalo(CelestialBody body, Vector2 centre, float bodyRadiusPx,
         double pxPerM, Vector2 view, float alpha = 1f)
     {
-        if (World.GravityModel == GravityModel.Uniform || Presenting) return;
+        if (World.GravityModel == GravityModel.NBody || Presenting) return;
         float rPx = (float)(body.SoiRadius * pxPerM);
         // A NaN radius fails the first comparison, so the IsFinite check is what stops NaN and
         // infinite radii.

@@ -43,9 +43,9 @@ internal sealed partial class MapViewController
     private Godot.Rid _ringShadowCanvasRid;
     private int _surfaceOrder;
     /// <summary>
-    /// An index picks by this order: 0 main, 1 current, 2 target.
+    /// The one colour an outline polyline is drawn in, set before each draw.
     /// </summary>
-    private readonly Color[] _outlineColor = { GarleZa.Presentation.Map.MapTheme.MainOutlineColor, GarleZa.Presentation.Map.MapTheme.CurrentOutlineColor, GarleZa.Presentation.Map.MapTheme.TargetOutlineColor };
+    private readonly Color[] _outlineColor = new Color[1];
     private readonly Dictionary<int, Vector2[]> _bodyOutlinePoints = new();
     private readonly ColorRect _bodyBackdrop;
     private const float DetailedSurfaceMinBodyRadiusPx = 900f;
@@ -279,8 +279,8 @@ internal sealed partial class MapViewController
     /// Both arrays hold one slot per cosmic tier, so one tier index addresses its cache and its
     /// haze bake alike.
     /// </summary>
-    private readonly CosmicTierCache[] _cosmicTiers = new CosmicTierCache[DeviceMapScale.CosmicTierCount];
-    private readonly CosmicHazeBake[] _cosmicHaze = new CosmicHazeBake[DeviceMapScale.CosmicTierCount];
+    private readonly CosmicTierCache[] _cosmicTiers = new CosmicTierCache[CosmicWeb.TierCount];
+    private readonly CosmicHazeBake[] _cosmicHaze = new CosmicHazeBake[CosmicWeb.TierCount];
     private readonly CosmicHazeBlend _cosmicHazeBlend = new();
     private CosmicHazeRequest _cosmicHazePending;
     private ulong _cosmicHazeLastMs;
@@ -661,13 +661,12 @@ internal sealed partial class MapViewController
     private const float TracedOrbitEndAlpha = 0.7f;
     private const float OpenOrbitStartAlpha = 0.7f;
     private const float OpenOrbitEndAlpha = 0.22f;
-    private readonly OrbitLineFade _activeOrbitFade = new(1.04f, TracedOrbitStartAlpha, TracedOrbitEndAlpha, OpenOrbitStartAlpha, OpenOrbitEndAlpha);
-    private readonly OrbitLineFade _otherOrbitFade = new(0.39f, TracedOrbitStartAlpha, TracedOrbitEndAlpha, OpenOrbitStartAlpha, OpenOrbitEndAlpha);
+    private readonly OrbitLineFade _activeOrbitFade = new();
+    private readonly OrbitLineFade _otherOrbitFade = new();
     private readonly List<Vector2> _orbitCutHead = new();
     /// <summary>
-    /// These widths repeat the literal first arguments given to _activeOrbitFade and
-    /// _otherOrbitFade above; those fades do not read these constants, so change both places
-    /// together.
+    /// The line widths of the active and the other vessels' orbits; the fades above carry only
+    /// the alpha gradient.
     /// </summary>
     private const float ActiveOrbitWidth = 1.04f;
     private const float OtherOrbitWidth = 0.39f;
@@ -925,9 +924,9 @@ internal sealed partial class MapViewController
     private double _washFrameSpanLightYears;
     private bool _nebulaWashNoiseSet;
     /// <summary>
-    /// One entry per nebula noise octave, sized by MapScreen.NebulaNoiseOctaves.
+    /// One entry per noise uniform WriteNoiseUniform keeps: origin, x and y axes of both octaves.
     /// </summary>
-    private readonly Vector2[] _nebulaWashNoiseWritten = new Vector2[MapScreen.NebulaNoiseOctaves];
+    private readonly Vector2[] _nebulaWashNoiseWritten = new Vector2[6];
     private float _nebulaWashOctaveWritten;
     /// <summary>
     /// Four corners each; the UV and colour arrays below match this length, index by index.

@@ -285,9 +285,9 @@ namespace GarleZa.Engine
                 var star = system.Star;
                 // Keep every finite star on an exact round disc; only the pulsar beam remains angle-dependent.
                 float radius = StarPointAtZoom(ChartedLandmarkRadius(system), 1f,
-                    InsideSoiRadius(system, lightYearsPerPixel), lightYearsPerPixel).Radius;
+                    InsideSoiRadius(system, lightYearsPerPixel), lightYearsPerPixel).radius;
                 var colour = CatalogStarColour(system);
-                if (star.Class == StellarClass.PulsarStar)
+                if (star.Class == StellarClass.NeutronStar)
                 {
                     // Seed mod 628 times 0.01 gives an angle in [0, 6.27] rad, roughly one turn,
                     // and stable across frames. Seed 1000 gives 3.72 rad.
@@ -296,7 +296,7 @@ namespace GarleZa.Engine
                     _painter.DrawLine(p - beam, p + beam, new Godot.Color(PulsarBeamColour, visibility * 0.45f),
                         MapPx(1f), false);
                 }
-                if (star.Class == StellarClass.StellarBlackHole)
+                if (star.Class == StellarClass.BlackHole)
                     DrawStellarBlackHoleGlyph(p, radius, visibility);
                 else
                     DrawLuminousPoint(p, radius, new Godot.Color(colour, visibility));

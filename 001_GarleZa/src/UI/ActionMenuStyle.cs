@@ -104,10 +104,9 @@ internal static class ActionMenuStyle
 
     public static StyleBoxFlat DeckChromeBox()
     {
-        UiStyleRender d = AppTheme.Deck;
         // Deck-scaled radius and padding are expressed in units of AppTheme.S(1); the 0.01 floor
         // keeps a zero scale from dividing by zero.
-        return UiKit.RoundBox(d.ScrimSolid, d.Line, 1, d.S(8f) / Mathf.Max(0.01f, AppTheme.S(1f)), d.S(6f) / Mathf.Max(0.01f, AppTheme.S(1f)), null, 0f, 2f);
+        return UiKit.RoundBox(AppTheme.Deck.ScrimSolid, AppTheme.Deck.Line, 1, AppTheme.Deck.S(8f) / Mathf.Max(0.01f, AppTheme.S(1f)), AppTheme.Deck.S(6f) / Mathf.Max(0.01f, AppTheme.S(1f)), null, 0f, 2f);
     }
 
     /// <summary>

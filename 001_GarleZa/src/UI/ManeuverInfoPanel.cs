@@ -185,10 +185,10 @@ public partial class ManeuverInfoPanel : Godot.Control
         int ordinalBase = 1;
         // In these phases every line is shown as a bullet, with no numbering.
         bool ordered = g.NextMove != ManeuverPhase.None
-            && g.NextMove != ManeuverPhase.StellarJump
-            && g.NextMove != ManeuverPhase.LagrangeCaptured
-            && g.NextMove != ManeuverPhase.OpenMapAction
-            && g.NextMove != ManeuverPhase.DeepSpaceArrived;
+            && g.NextMove != ManeuverPhase.InterstellarCoast
+            && g.NextMove != ManeuverPhase.Arrived
+            && g.NextMove != ManeuverPhase.Planning
+            && g.NextMove != ManeuverPhase.NoRoute;
         for (int i = 0; i < _rows.Count; i++)
         {
             var (row, marker, body) = _rows[i];

@@ -10,19 +10,19 @@ namespace GarleZa.UI;
 public static class SasModeStyle
 {
     /// <summary>
-    /// SailFaster shares Prograde's hue, SailSlower shares Retrograde's, and BurnHandoff shares
-    /// Maneuver's. AttitudeHold and any unlisted mode fall to SasHold.
+    /// SailAccelerate shares Prograde's hue, SailBrake shares Retrograde's, and Aim shares
+    /// Maneuver's. Hold and any unlisted mode fall to SasHold.
     /// </summary>
     public static UiColor ColorOf(SasHoldMode mode) => mode switch
     {
-        SasHoldMode.Prograde or SasHoldMode.SailFaster => AppTheme.Deck.SasPrograde,
-        SasHoldMode.Retrograde or SasHoldMode.SailSlower => AppTheme.Deck.SasRetrograde,
-        SasHoldMode.Maneuver or SasHoldMode.BurnHandoff => AppTheme.Deck.SasManeuver,
+        SasHoldMode.Prograde or SasHoldMode.SailAccelerate => AppTheme.Deck.SasPrograde,
+        SasHoldMode.Retrograde or SasHoldMode.SailBrake => AppTheme.Deck.SasRetrograde,
+        SasHoldMode.Maneuver or SasHoldMode.Aim => AppTheme.Deck.SasManeuver,
         SasHoldMode.Node => AppTheme.Deck.SasNode,
         SasHoldMode.RadialIn => AppTheme.Deck.SasRadialIn,
         SasHoldMode.RadialOut => AppTheme.Deck.SasRadialOut,
-        SasHoldMode.TargetPrograde => AppTheme.Deck.SasTarget,
-        SasHoldMode.TargetAntiTarget => AppTheme.Deck.SasAntiTarget,
+        SasHoldMode.Target => AppTheme.Deck.SasTarget,
+        SasHoldMode.AntiTarget => AppTheme.Deck.SasAntiTarget,
         SasHoldMode.Ascent => AppTheme.Deck.SasAscent,
         _ => AppTheme.Deck.SasHold,
     };
@@ -30,18 +30,18 @@ public static class SasModeStyle
     /// <summary>The operator-facing word for a hold mode.</summary>
     public static string LabelOf(SasHoldMode mode) => mode switch
     {
-        SasHoldMode.AttitudeHold => T("KEEP STEADY"),
+        SasHoldMode.Hold => T("KEEP STEADY"),
         SasHoldMode.Ascent => T("ASCENT"),
         SasHoldMode.Prograde => T("PROGRADE"),
         SasHoldMode.Retrograde => T("RETROGRADE"),
         SasHoldMode.RadialIn => T("RADIAL IN"),
         SasHoldMode.RadialOut => T("RADIAL OUT"),
-        SasHoldMode.TargetPrograde => T("TARGET"),
-        SasHoldMode.TargetAntiTarget => T("ANTI-TARGET"),
-        SasHoldMode.Maneuver or SasHoldMode.BurnHandoff => T("MANEUVER"),
+        SasHoldMode.Target => T("TARGET"),
+        SasHoldMode.AntiTarget => T("ANTI-TARGET"),
+        SasHoldMode.Maneuver or SasHoldMode.Aim => T("MANEUVER"),
         SasHoldMode.Node => T("NODE"),
-        SasHoldMode.SailFaster => T("SAIL FASTER"),
-        SasHoldMode.SailSlower => T("SAIL SLOWER"),
+        SasHoldMode.SailAccelerate => T("SAIL FASTER"),
+        SasHoldMode.SailBrake => T("SAIL SLOWER"),
         _ => mode.ToString().ToUpperInvariant(),
     };
 

@@ -250,7 +250,7 @@ public partial class TelemetryPanel : VBoxContainer
       }
       sample.Situation = situation;
       // Frame pacing is about the device rather than the ship.
-      sample.FramesPerSecond = Engine.GetFramesPerSecond();
+      sample.FramesPerSecond = Godot.Engine.GetFramesPerSecond();
       if (_needsFrameTime)
         sample.FrameMilliseconds = Performance.GetMonitor(Performance.Monitor.TimeProcess) * 1000.0;
       // The player's own day, not the game's: it reads the local device clock.
@@ -293,7 +293,7 @@ public partial class TelemetryPanel : VBoxContainer
           continue;
         // The colour is set on every refreshed frame because the tone can move while the key stays
         // the same.
-        row.Label.SetFontColor(ToneColor(valueColors ? ReadoutText.Tone(row.Stat, in sample) : ReadoutTone.Neutral));
+        row.Label.SetFontColor(ToneColor(valueColors ? ReadoutText.Tone(row.Stat, in sample) : ReadoutTone.Normal));
         // Most frames repeat the last reading exactly, and rewriting the label
         // regardless makes the theme re-measure and redraw it for nothing.
         // Writing only when the reading changes moves the same strings at the
@@ -343,13 +343,13 @@ public partial class TelemetryPanel : VBoxContainer
 
   // The readings that follow the device, not the ship.
   private static bool IsFramePacing(ReadoutStat stat) =>
-      stat is ReadoutStat.Clock or ReadoutStat.FramesPerSecond or ReadoutStat.FrameTime;
+      stat is ReadoutStat.Clock or ReadoutStat.Fps or ReadoutStat.FrameTime;
 
   private static UiColor ToneColor(ReadoutTone tone) => tone switch
   {
     ReadoutTone.Good => AppTheme.SuccessOnArtwork,
-    ReadoutTone.Caution => AppTheme.WarningBrightOnArtwork,
-    ReadoutTone.Alert => AppTheme.DangerOnArtwork,
+    ReadoutTone.Warn => AppTheme.WarningBrightOnArtwork,
+    ReadoutTone.Danger => AppTheme.DangerOnArtwork,
     _ => AppTheme.TextOnArtwork,
   };
 
@@ -456,8 +456,8 @@ public partial class TelemetryPanel : VBoxContainer
   {
     Font font = layout.Font switch
     {
-      ReadoutFont.SansMedium => AppTheme.SansMediumFont,
-      ReadoutFont.Heading => AppTheme.HeadingFont,
+      ReadoutFont.Sans => AppTheme.SansMediumFont,
+      ReadoutFont.Display => AppTheme.HeadingFont,
       _ => AppTheme.MonoFont,
     };
     label.AddThemeFontOverride(FontName, font);
@@ -572,7 +572,7 @@ public partial class TelemetryPanel : VBoxContainer
         continue;
       }
       any = true;
-      var tone = valueColors ? ReadoutText.Tone(row.Stat, in sample) : ReadoutTone.Neutral;
+      var tone = valueColors ? ReadoutText.Tone(row.Stat, in sample) : ReadoutTone.Normal;
       Color color = DeckToneColor(tone);
       if (key == row.Key)
       {
@@ -650,19 +650,19 @@ public partial class TelemetryPanel : VBoxContainer
     ReadoutStat.Altitude => Loc.T(sample.AltitudeAboveGround ? "Alt AGL" : "Altitude"),
     ReadoutStat.VerticalSpeed => Loc.T("V speed"),
     ReadoutStat.HorizontalSpeed => Loc.T("H speed"),
-    ReadoutStat.Twr => Loc.T("TWR"),
+    ReadoutStat.ThrustToWeight => Loc.T("TWR"),
     ReadoutStat.Acceleration => Loc.T("Accel"),
-    ReadoutStat.StageDeltaV => Loc.T("Stage Δv"),
+    ReadoutStat.DeltaV => Loc.T("Stage Δv"),
     ReadoutStat.TimeToApoapsis => Loc.T("To Ap"),
     ReadoutStat.TimeToPeriapsis => Loc.T("To Pe"),
     ReadoutStat.Apoapsis => Loc.T("Ap"),
     ReadoutStat.Periapsis => Loc.T("Pe"),
     ReadoutStat.Eccentricity => Loc.T("Ecc"),
-    ReadoutStat.DynamicPressureQ => Loc.T("Q"),
+    ReadoutStat.DynamicPressure => Loc.T("Q"),
     ReadoutStat.AirPressure => Loc.T("Air"),
-    ReadoutStat.ReentryPeakHeat => Loc.T("Hottest"),
-    ReadoutStat.Dilation => Loc.T("Dilation"),
-    ReadoutStat.FramesPerSecond => Loc.T("FPS"),
+    ReadoutStat.Heat => Loc.T("Hottest"),
+    ReadoutStat.Gamma => Loc.T("Dilation"),
+    ReadoutStat.Fps => Loc.T("FPS"),
     ReadoutStat.FrameTime => Loc.T("Frame"),
     _ => DeckReadoutText.Label(stat, in sample),
   };
@@ -670,8 +670,8 @@ public partial class TelemetryPanel : VBoxContainer
   // Deck tones: amber for caution, red for alert, ink otherwise.
   private static Color DeckToneColor(ReadoutTone tone) => tone switch
   {
-    ReadoutTone.Caution => AppTheme.Deck.Amber,
-    ReadoutTone.Alert => AppTheme.Deck.Red,
+    ReadoutTone.Warn => AppTheme.Deck.Amber,
+    ReadoutTone.Danger => AppTheme.Deck.Red,
     _ => AppTheme.Deck.Ink,
   };
 

@@ -328,7 +328,7 @@ public static class VesselAppearanceDialog
     private static VesselMapIcon DefaultIconFor(Vessel vessel)
     {
         // Only docked stations default to Circle. Every other kind gets Arrow.
-        return vessel.Kind == VesselKind.DockedStation ? VesselMapIcon.Circle : VesselMapIcon.Arrow;
+        return StationOps.IsStation(vessel) ? VesselMapIcon.Circle : VesselMapIcon.Arrow;
     }
 
     /// <summary>Converts an ARGB swatch back to an engine colour.</summary>

@@ -48,7 +48,7 @@ public static class VesselDeletionDialog
                 }
                 onDeleted();
             },
-            danger: true);
+            destructive: true);
     }
 
     /// <summary>
@@ -117,6 +117,6 @@ public static class VesselDeletionDialog
                 // count. It is not called when none were deleted.
                 if (outcome.Deleted > 0) onDeleted(outcome.Deleted);
             },
-            danger: true);
+            destructive: true);
     }
 }

@@ -218,8 +218,8 @@ public sealed class VesselMarkerBatch
             _vertexCount = 0;
             return;
         }
-        RenderingServer.CanvasItemAddTriangleArray(canvasItem, _indices.AsSpan(0, _indexCount),
-            _points.AsSpan(0, _vertexCount), _colors.AsSpan(0, _vertexCount));
+        RenderingServer.CanvasItemAddTriangleArray(canvasItem, _indices[.._indexCount],
+            _points[.._vertexCount], _colors[.._vertexCount]);
         _vertexCount = 0;
         _indexCount = 0;
     }

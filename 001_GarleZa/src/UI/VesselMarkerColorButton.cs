@@ -24,7 +24,7 @@ public sealed partial class VesselMarkerColorButton : Button
         }
         else
         {
-            DrawRect(box, AppTheme.Deck.Shell, filled: true);
+            DrawRect(box, AppTheme.Deck.SheetFace, filled: true);
             // With no colour, a diagonal runs from bottom-left to top-right, inset 3 px from the
             // swatch corners.
             DrawLine(box.Position + new Vector2(3f, box.Size.Y - 3f), box.Position + new Vector2(box.Size.X - 3f, 3f),
@@ -34,7 +34,7 @@ public sealed partial class VesselMarkerColorButton : Button
         if (Selected)
         {
             // The selection frame spans the whole button, not just the swatch.
-            DrawRect(new Rect2(Vector2.Zero, Size), AppTheme.Deck.Accent, filled: false, width: 2f);
+            DrawRect(new Rect2(Vector2.Zero, Size), AppTheme.Deck.Cyan, filled: false, width: 2f);
         }
     }
 }

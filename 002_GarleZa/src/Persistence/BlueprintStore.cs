@@ -567,6 +567,14 @@ namespace GarleZa.Persistence
             return null;
         }
 
+        /// <summary>Why a typed folder name can't be used (a bad name, or one another folder already
+        /// has), or null when <see cref="CreateFolder"/> or <see cref="RenameFolder"/> would take it.</summary>
+        public string FolderNameError(string name, string renaming)
+        {
+            try { CheckedNewFolderName(name, renaming); return null; }
+            catch (IOException problem) { return problem.Message; }
+        }
+
         /// <summary>Creates a folder under the blueprints folder and returns its name as it was trimmed and
         /// normalized. Throws when the name is unusable or already taken.</summary>
         public string CreateFolder(string name)

@@ -114,6 +114,68 @@ internal sealed class MaterialRegionClip2D
 {
     private int[] _candidates = new int[16];
     private MaterialTriangle2D[] _triangles = new MaterialTriangle2D[16];
+
+    /// <summary>
+    /// The part of a triangulated region inside a convex polygon (either winding), as a triangle
+    /// list: every three points are one triangle. Each region triangle the polygon's box touches is
+    /// clipped against the polygon's edges and the convex piece left is fanned into triangles.
+    /// </summary>
+    internal Vec2D[] Clip(MaterialTriangleIndex2D region, ReadOnlySpan<Vec2D> convex)
+    {
+        if (convex.Length < 3) return [];
+        Vec2D min = convex[0], max = convex[0];
+        double area = 0;
+        for (int i = 0; i < convex.Length; i++)
+        {
+            Vec2D p = convex[i], q = convex[(i + 1) % convex.Length];
+            min = new Vec2D(Math.Min(min.X, p.X), Math.Min(min.Y, p.Y));
+            max = new Vec2D(Math.Max(max.X, p.X), Math.Max(max.Y, p.Y));
+            area += p.X * q.Y - q.X * p.Y;
+        }
+        // Inside lies left of each edge for a counter-clockwise polygon, right of it otherwise.
+        double side = area >= 0 ? 1 : -1;
+        int count = region.Query(min, max, _candidates);
+        if (count > _candidates.Length)
+        {
+            _candidates = new int[Math.Max(count, _candidates.Length * 2)];
+            count = region.Query(min, max, _candidates);
+        }
+        if (_triangles.Length < count) _triangles = new MaterialTriangle2D[Math.Max(count, _triangles.Length * 2)];
+        for (int i = 0; i < count; i++) _triangles[i] = region.TriangleAt(_candidates[i]);
+        var output = new List<Vec2D>();
+        var piece = new List<Vec2D>(8);
+        var next = new List<Vec2D>(8);
+        for (int t = 0; t < count; t++)
+        {
+            MaterialTriangle2D triangle = _triangles[t];
+            piece.Clear();
+            piece.Add(triangle.A);
+            piece.Add(triangle.B);
+            piece.Add(triangle.C);
+            for (int e = 0; e < convex.Length && piece.Count > 0; e++)
+            {
+                Vec2D a = convex[e], b = convex[(e + 1) % convex.Length];
+                double Inside(Vec2D p) => side * ((b.X - a.X) * (p.Y - a.Y) - (b.Y - a.Y) * (p.X - a.X));
+                next.Clear();
+                for (int k = 0; k < piece.Count; k++)
+                {
+                    Vec2D p = piece[k], q = piece[(k + 1) % piece.Count];
+                    double dp = Inside(p), dq = Inside(q);
+                    if (dp >= 0) next.Add(p);
+                    // The edge crosses the clip line: keep the crossing point.
+                    if (dp >= 0 != dq >= 0) next.Add(p + (q - p) * (dp / (dp - dq)));
+                }
+                (piece, next) = (next, piece);
+            }
+            for (int k = 1; k + 1 < piece.Count; k++)
+            {
+                output.Add(piece[0]);
+                output.Add(piece[k]);
+                output.Add(piece[k + 1]);
+            }
+        }
+        return output.ToArray();
+    }
 }
 
 internal sealed class MaterialRenderGeometry2D

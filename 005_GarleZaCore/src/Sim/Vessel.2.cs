@@ -16,7 +16,7 @@ public enum VesselKind
     Vehicle = Player, PlayerRocket = Player, CrewedRocket = Player, Spacecraft = Player,
     Eva = Astronaut, EVA = Astronaut, Suit = Astronaut, EvaSuit = Astronaut, CrewEvaSuit = Astronaut, Spacesuit = Astronaut,
     // Kinds the multiplayer and flight code rule out by name; nothing in this version makes them.
-    Probe, Surface, OrbitCensus, Telescope, GuestCopy, Thrown, Creation, Enemy,
+    Probe, Surface, OrbitCensus, Telescope, GuestCopy, Thrown, Creation, Enemy, Pod, SpaceStation, Missile, Spaceplane, Weapon, Attachment,
 }
 
 public enum VesselMapIcon

@@ -1,18 +1,23 @@
 using Godot;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Hud;
+using GarleZa.Core.Sim;
 
 namespace GarleZa.UI.Hud;
 
 /// <summary>
-/// The body the vessel is at: its name, radius, surface gravity, atmosphere and sphere of
-/// influence. The rows are rewritten only when the primary body changes.
+/// The body the vessel is at, or one tapped on the map, with its name, radius, surface gravity,
+/// atmosphere and sphere of influence. The rows are rewritten only when the body shown changes.
 /// </summary>
 public sealed class BodyInstrument : IHudInstrument
 {
     private DeckRowWriter _rows;
     private int _nameRow, _radiusRow, _gravityRow, _atmosphereRow, _soiRow;
     private CelestialBody _shown;
+    // A body routed here from the map, shown until the vessel's primary changes.
+    private CelestialBody _tapped;
+    private SolarSystem _tappedSystem;
+    private CelestialBody _tappedPrimary;
     private string _mini = "";
 
     public string Id => "body";
@@ -35,16 +40,30 @@ public sealed class BodyInstrument : IHudInstrument
         return _rows.Grid;
     }
 
+    /// <summary>Shows a tapped body's rows in place of the primary's until the vessel's primary
+    /// changes from <paramref name="activePrimary"/>.</summary>
+    public void ShowBody(CelestialBody body, SolarSystem system, CelestialBody? activePrimary, WorldState world)
+    {
+        _tapped = body;
+        _tappedSystem = system;
+        _tappedPrimary = activePrimary;
+        _shown = null;
+    }
+
     public void Refresh(HudFrame frame)
     {
-        var body = frame.Vessel.PrimaryBody;
-        if (ReferenceEquals(body, _shown) && !frame.VesselChanged) return;
+        if (_tapped != null && (frame.VesselChanged || !ReferenceEquals(frame.Vessel.PrimaryBody, _tappedPrimary)))
+            _tapped = null;
+        var body = _tapped ?? frame.Vessel.PrimaryBody;
+        if (ReferenceEquals(body, _shown)) return;
         _shown = body;
         var ink = AppTheme.Deck.Ink;
         _mini = Loc.T(body.DisplayName);
         _rows.Text(_nameRow, _mini, ink);
         _rows.Length(_radiusRow, body.Radius, ink);
-        double mu = frame.World.EffectiveMu(body);
+        // A body of another system pulls with its own gravity, not the loaded world's model.
+        double mu = _tapped != null && !ReferenceEquals(_tappedSystem, frame.World.SolarSystem)
+            ? body.Mu : frame.World.EffectiveMu(body);
         _rows.Fixed(_gravityRow, body.Radius > 0 ? mu / (body.Radius * body.Radius) : double.NaN, 2, "m/s²", ink);
         if (body.Atmosphere != null) _rows.Length(_atmosphereRow, body.AtmosphereTopAltitude, ink);
         else _rows.Text(_atmosphereRow, Loc.T("None"), AppTheme.Deck.Label);

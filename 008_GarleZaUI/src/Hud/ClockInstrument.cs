@@ -176,7 +176,7 @@ public sealed class ClockInstrument : IHudInstrument
         HudEventKind.Apoapsis => Loc.T("Apoapsis"),
         HudEventKind.Periapsis => Loc.T("Periapsis"),
         HudEventKind.ManeuverNode => Loc.T("Maneuver node"),
-        HudEventKind.StartBurn => Loc.T("Start burn"),
+        HudEventKind.BurnStart => Loc.T("Start burn"),
         HudEventKind.ClosestApproach => Loc.T("Closest approach"),
         HudEventKind.Impact => Loc.T("Impact"),
         HudEventKind.SoiChange => SoiName(world, vessel, evt.BodyId),

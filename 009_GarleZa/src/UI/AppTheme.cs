@@ -1335,6 +1335,24 @@ public static class AppTheme
     public static float DenseTouchSlop(float drawnHeight)
         => Math.Max(0f, (TouchMin(new Vector2(0, MinTouch)).Y - drawnHeight) * 0.5f);
 
+    /// <summary>
+    /// The design font size and height of a one-line text field whose label and text must both
+    /// fit across the screen: the medium size, stepped down toward the small size while the
+    /// longer of the two is wider than the viewport at the current scale; the height holds that
+    /// line with small spacing above and below. Both are design units, as ApplyLineEdit takes them.
+    /// </summary>
+    public static (float ControlHeight, int ControlFontSize) AdaptiveTextMetrics(string label, string text)
+    {
+        var font = LayoutFont(SansFont);
+        float room = ViewportSize.X - S(2 * SpaceLg);
+        int size = FontMedium;
+        foreach (var line in new[] { label ?? "", text ?? "" })
+            while (size > FontSmall && font.GetStringSize(line, HorizontalAlignment.Left, -1, FontSize(size)).X > room)
+                size--;
+        float lineHeight = font.GetHeight(FontSize(size)) / Math.Max(0.01f, UiScale);
+        return (Mathf.Ceil(lineHeight + 2 * SpaceSm), size);
+    }
+
     public static Color WithA(Color c, float a) => new(c.R, c.G, c.B, a);
 
     public static UiColor WithA(UiColor color, float alpha) => color.WithAlpha(alpha);

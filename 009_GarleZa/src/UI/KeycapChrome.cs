@@ -44,12 +44,12 @@ public static partial class KeycapChrome
         }
 
         // Only HudAccent honours the caller's accent; every other variant ignores it.
-        (DeckAppChrome.Face face, Color accentColor) = variant switch
+        var (face, accentColor) = variant switch
         {
-            Variant.Primary => (DeckAppChrome.Face.Lit, AppTheme.Cta),
-            Variant.Accent or Variant.Segment => (DeckAppChrome.Face.Lit, AppTheme.Accent),
-            Variant.HudAccent => (DeckAppChrome.Face.Lit, accent ?? AppTheme.Accent),
-            Variant.Danger => (DeckAppChrome.Face.LitNoBar, AppTheme.Danger),
+            Variant.Primary => (DeckAppChrome.Face.Lit, (Color)AppTheme.Cta),
+            Variant.Accent or Variant.Segment => (DeckAppChrome.Face.Lit, (Color)AppTheme.Accent),
+            Variant.HudAccent => (DeckAppChrome.Face.Lit, accent ?? (Color)AppTheme.Accent),
+            Variant.Danger => (DeckAppChrome.Face.LitNoBar, (Color)AppTheme.Danger),
             Variant.Card => (DeckAppChrome.Face.Card, Colors.Transparent),
             Variant.RowCard => (DeckAppChrome.Face.Row, Colors.Transparent),
             _ => (DeckAppChrome.Face.Key, Colors.Transparent),

@@ -486,10 +486,12 @@ public static class UiKit
     }
 
     public static void ApplyLineEdit(LineEdit edit, Vector2? minSize = null,
-        int fontSize = 14, bool outlined = false)
+        int fontSize = 14, bool outlined = false, bool monospace = false)
     {
         if (minSize.HasValue) edit.CustomMinimumSize = AppTheme.TouchMin(minSize.Value);
         edit.AddThemeFontSizeOverride("font_size", AppTheme.FontSize(fontSize));
+        // Codes (share codes, ids) read in the mono face.
+        if (monospace) edit.AddThemeFontOverride("font", AppTheme.MonoFont);
         // Without outlined, the theme's own box stays.
         if (outlined)
         {

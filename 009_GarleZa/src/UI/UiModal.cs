@@ -184,10 +184,25 @@ public partial class UiModal : Control, IKeyboardInsetHost
 	}
 
 	/// <summary>Backdrop opacity: denser on phone-sized portrait screens.</summary>
-	private static float BackdropAlphaNow()
+	private float BackdropAlphaNow()
 	{
-		// The backdrop is 0.9 on portrait phones or compact screens and 0.62 everywhere else.
+		// A caller's own opacity wins. Otherwise the backdrop is 0.9 on portrait phones or compact
+		// screens and 0.62 everywhere else.
+		if (_backdropAlpha is { } alpha) return alpha;
 		return AppTheme.IsPortrait && (AppTheme.IsMobile || AppTheme.IsCompact) ? PhonePortraitBackdropAlpha : 0.62f;
+	}
+
+	private float? _backdropAlpha;
+
+	/// <summary>The backdrop's opacity chosen by the caller (a picker that lets the scene show through); null keeps the theme's.</summary>
+	public float? BackdropAlpha
+	{
+		get => _backdropAlpha;
+		set
+		{
+			_backdropAlpha = value;
+			if (_dim != null) _dim.Color = AppTheme.WithA(AppTheme.DimBackdrop, BackdropAlphaNow());
+		}
 	}
 
 	/// <summary>

@@ -101,9 +101,8 @@ public static class BuilderColorPicker
         var modal = UiModal.Open(
             parent,
             title,
-            AppTheme.IsCompact ? 340 : 540,
-            opaqueBackdrop: false,
-            backdropAlpha: 0.82f);
+            AppTheme.IsCompact ? 340 : 540);
+        modal.BackdropAlpha = 0.82f;
         // With no current tint, the picker starts on the first preset.
         uint current = currentArgb ?? Presets[0].Argb;
         // A stored alpha below the 5 percent floor is raised to it, matching the slider's minimum.
@@ -350,7 +349,7 @@ public static class BuilderColorPicker
                 alpha = PaintColor.PercentToAlpha(v);
                 preview.Argb = cleared ? null : WithAlpha(current);
                 preview.QueueRedraw();
-            }, v => $"{v:0}%", step: 1);
+            }, v => $"{v:0}%", typedStep: 1);
             opacityRow.AddChild(opacity, false, Node.InternalMode.Disabled);
             opacityRow.AddChild(opacityValue, false, Node.InternalMode.Disabled);
             content.AddChild(opacityRow, false, Node.InternalMode.Disabled);
@@ -497,7 +496,7 @@ public static class BuilderColorPicker
             }
             closed = true;
             modal.Close();
-        }, prominent: false);
+        }, primary: false);
         modal.AddAction(Loc.T("DONE"), () =>
         {
             // cleared wins over current, so after ORIGINAL COLORS the report is null even though

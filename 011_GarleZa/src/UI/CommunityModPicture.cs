@@ -77,6 +77,29 @@ internal static class CommunityModPicture
         return null;
     }
 
+    /// <summary>
+    /// The poster for a mod with no art: the backdrop with a mirrored 5×5 pattern of ink tiles
+    /// drawn from the mod's name, so each mod's placeholder differs and stays the same.
+    /// </summary>
+    public static byte[] Placeholder(string name)
+    {
+        int size = Sizes[0];
+        var poster = Image.CreateEmpty(size, size, false, Image.Format.Rgba8);
+        poster.Fill(Backdrop);
+        // FNV-1a over the name's characters: stable across runs, unlike string.GetHashCode.
+        uint hash = 2166136261;
+        foreach (char c in name ?? "") { hash ^= c; hash *= 16777619; }
+        int cell = size / 8, origin = (size - 5 * cell) / 2;
+        for (int y = 0; y < 5; y++)
+            for (int x = 0; x < 3; x++)
+                if (((hash >> (y * 3 + x)) & 1) != 0)
+                {
+                    poster.FillRect(new Rect2I(origin + x * cell, origin + y * cell, cell, cell), PlaceholderInk);
+                    poster.FillRect(new Rect2I(origin + (4 - x) * cell, origin + y * cell, cell, cell), PlaceholderInk);
+                }
+        return poster.SavePngToBuffer();
+    }
+
     private static byte[] Compose(Image source, int size)
     {
         var poster = Image.CreateEmpty(size, size, false, Image.Format.Rgba8);

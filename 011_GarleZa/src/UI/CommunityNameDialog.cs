@@ -79,8 +79,16 @@ public static class CommunityNameDialog
             // Locks the field and button during the sync, so Enter or a click cannot start a
             // second one.
             busy = true; save.Disabled = true; edit.Editable = false; Show(Loc.T("Saving…"), AppTheme.TextSecondary);
-            string rejection;
-            try { rejection = await PlayerProfile.SyncAsync(client); }
+            // SyncAsync returns the name the Hangar kept; a refusal comes back as the Hangar's
+            // answer to the request.
+            string synced;
+            string rejection = null;
+            try { synced = await PlayerProfile.SyncAsync(client); }
+            catch (CommunityException error) when (error.StatusCode is >= 400 and < 500)
+            {
+                synced = null;
+                rejection = error.Message;
+            }
             catch (Exception)
             {
                 // The modal may have been freed or closed during the await. On failure it closes
@@ -89,6 +97,8 @@ public static class CommunityNameDialog
                 renamed?.Invoke();
                 return;
             }
+            // The kept name is final: the player's name follows it.
+            if (synced != null) PlayerProfileHost.Profile.AdoptIdentityName(identity);
             // Invoked again after the sync so callers can show the result.
             renamed?.Invoke();
             if (!GodotObject.IsInstanceValid(modal) || modal.IsClosing) return;

@@ -21,10 +21,10 @@ internal sealed partial class FlightControlsController
         var info = VesselBlueprintRuntimeInfo.Of(blueprint);
         return category switch
         {
-            PartCategory.Engine => info.HasEngines,
+            PartCategory.Propulsion => info.HasEngines,
             PartCategory.Rcs => info.HasRcsCategory,
-            PartCategory.Wheels => info.HasWheels,
-            PartCategory.CommandPod => info.HasCommandPod,
+            PartCategory.Wheel => info.HasWheels,
+            PartCategory.Command => info.HasCommandPod,
             _ => HasPartCategoryUncached(blueprint, category)
         };
     }
@@ -45,7 +45,7 @@ internal sealed partial class FlightControlsController
         // A walking astronaut steers with foot controls, with no engine, RCS or wheel needed.
         if (vessel.Kind == VesselKind.Astronaut && AstronautLocomotionResolver.UsesFootControls(_sim.State, vessel))
             return true;
-        bool hasEngine = HasPartCategory(vessel, PartCategory.Engine);
+        bool hasEngine = HasPartCategory(vessel, PartCategory.Propulsion);
         bool hasRcs = HasPartCategory(vessel, PartCategory.Rcs);
         // No physics means no reaction wheel.
         bool hasReactionWheel = (vessel.Physics?.ReactionWheelTorque ?? 0d) > 0d;
@@ -78,7 +78,7 @@ internal sealed partial class FlightControlsController
 
     private bool SasAvailable(Vessel vessel)
     {
-        bool hasEngine = HasPartCategory(vessel, PartCategory.Engine);
+        bool hasEngine = HasPartCategory(vessel, PartCategory.Propulsion);
         bool hasRcs = HasPartCategory(vessel, PartCategory.Rcs);
         bool hasReactionWheel = (vessel.Physics?.ReactionWheelTorque ?? 0d) > 0d;
         // Unlike rotation authority, RCS parts suffice here even with RCS off, and physical

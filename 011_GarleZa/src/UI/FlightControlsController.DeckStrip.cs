@@ -580,7 +580,7 @@ internal sealed partial class FlightControlsController
         string frame;
         InterstellarReadout interstellar = default;
         // Above 1% of light speed between the stars, the speed reads as a fraction of c.
-        if (InterstellarReadout.TryFor(world, vessel, ref interstellar) && interstellar.Speed >= 2.99792458e6)
+        if (InterstellarReadout.TryFor(world, vessel, out interstellar) && interstellar.Speed >= 2.99792458e6)
         {
             frame = Loc.Mark("GAL");
             string fraction = interstellar.FormatFractionOfLight();
@@ -604,7 +604,7 @@ internal sealed partial class FlightControlsController
             {
                 FlightSituation situation = FlightSituationClassifier.For(world, vessel);
                 // SRF when landed, atmospheric, or reading above ground; ORB otherwise.
-                bool surface = situation is FlightSituation.Landed or FlightSituation.Atmospheric;
+                bool surface = situation is FlightSituation.Ground or FlightSituation.Atmosphere;
                 frame = surface || vessel.PrimaryBody.ReadoutIsAboveGround(vessel.State.Position)
                     ? Loc.Mark("SRF") : Loc.Mark("ORB");
                 ShowSpeed(world.NavigationVelocity(vessel).Length);
@@ -622,7 +622,7 @@ internal sealed partial class FlightControlsController
         string altCaption;
         string starName = null;
         double lightYears = 0;
-        if (TelemetryPanel.TryDepartedStarDistance(world, vessel, ref starName, ref lightYears))
+        if (TelemetryPanel.TryDepartedStarDistance(world, vessel, out starName, out lightYears))
         {
             altCaption = Loc.F("FROM {0}", starName);
             var (value, unit) = PrimaryReadoutFormat.LightYears(lightYears);

@@ -161,7 +161,7 @@ internal sealed partial class FlightControlsController
 
         int keys = DockKeyCount();
         int pads = PadShape().Rows;
-        int gridCols = GarleZa.Core.Hud.EvaBuildDock.KeyGrid(keys, pads, _evaDockKeysAbove).Cols;
+        int gridCols = GarleZa.Core.Hud.EvaBuildDock.KeyGrid(keys, pads, _evaDockKeysAbove).columns;
         float rightTile = RightStackTilePx();
         foreach (var child in _evaDockKeys.GetChildren())
             if (child is Control c) SizeControl(c, rightTile);

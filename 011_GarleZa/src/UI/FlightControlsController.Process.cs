@@ -42,7 +42,7 @@ internal sealed partial class FlightControlsController
 
         // Rotate keys alone, drive keys alone, or both rows, depending on the craft.
         bool hasWheel = HasDrivableWheel(vessel);
-        bool hasEngine = HasPartCategory(vessel, PartCategory.Engine);
+        bool hasEngine = HasPartCategory(vessel, PartCategory.Propulsion);
         // A null physics object makes the comparison false.
         bool hasReactionWheel = vessel.Physics?.ReactionWheelTorque > 0;
         // No drivable wheel gives Rotate; wheels plus an engine or reaction wheel give Combined;

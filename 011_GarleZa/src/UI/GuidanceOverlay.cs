@@ -104,7 +104,7 @@ public partial class GuidanceOverlay : Control
 		TouchTapHandler.Attach(_ackButton, AcknowledgeCurrent);
 		_ackButton.Visible = false;
 		_header.AddChild(_ackButton);
-		_collapseButton = UiKit.PlainIconButton(LucideIcons.ChevronsUp, onClick: null, iconSize: 26f);
+		_collapseButton = UiKit.PlainIconButton(LucideIcons.ChevronsUp, null, 26f);
 		_collapseButton.MouseFilter = MouseFilterEnum.Stop;
 		TouchTapHandler.Attach(_collapseButton, ToggleCollapsed);
 		_collapseButton.Visible = AppTheme.IsMobile;
@@ -928,7 +928,7 @@ public partial class GuidanceOverlay : Control
 			row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.Deck.S(6)));
 			row.AddChild(new DeckStepMark
 			{
-				Mark = index == currentIndex ? DeckStepMark.Kind.Current : done ? DeckStepMark.Kind.Complete : DeckStepMark.Kind.Pending,
+				Mark = index == currentIndex ? DeckStepMark.Kind.Current : done ? DeckStepMark.Kind.Done : DeckStepMark.Kind.Pending,
 				SizeFlagsVertical = SizeFlags.ShrinkBegin,
 			});
 			var label = new Label

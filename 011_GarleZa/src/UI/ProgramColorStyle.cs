@@ -15,7 +15,7 @@ public static class ProgramColorStyle
         ProgramColor.Orange => AppTheme.AccentHot,
         ProgramColor.Green => AppTheme.Success,
         ProgramColor.Blue => AppTheme.Accent,
-        ProgramColor.Gray => AppTheme.TextDim,
+        ProgramColor.Grey => AppTheme.TextDim,
         _ => null,
     };
 
@@ -25,7 +25,7 @@ public static class ProgramColorStyle
         ProgramColor.Orange => AppTheme.Deck.Amber,
         ProgramColor.Green => AppTheme.Deck.Green,
         ProgramColor.Blue => AppTheme.Deck.SasAscent,
-        ProgramColor.Gray => AppTheme.Deck.Unit,
+        ProgramColor.Grey => AppTheme.Deck.Unit,
         _ => null,
     };
 
@@ -41,7 +41,7 @@ public static class ProgramColorStyle
         ProgramColor.Orange => Loc.T("Orange"),
         ProgramColor.Green => Loc.T("Green"),
         ProgramColor.Blue => Loc.T("Blue"),
-        ProgramColor.Gray => Loc.T("Gray"),
+        ProgramColor.Grey => Loc.T("Gray"),
         _ => Loc.T("Default"),
     };
 

@@ -67,7 +67,7 @@ public sealed class ProgressionSnapshot
             SolarSystemScale = save.SolarSystemScale,
             VehicleBalance = save.VehicleBalance == "forgiving"
                 ? VehicleBalance.Forgiving
-                : VehicleBalance.Realistic,
+                : VehicleBalance.Standard,
         };
         snapshot.UnlockedPartIds.UnionWith(save.UnlockedPartIds);
         snapshot.UnlockedPartChoices.UnionWith(save.UnlockedPartChoices);
@@ -139,7 +139,7 @@ public sealed class ProgressionSnapshot
     {
         // Scale and mission states are not touched here; the world overload applies mission
         // states.
-        progression.Mode = StoryMode ? GameMode.StoryCampaign : GameMode.Freeplay;
+        progression.Mode = StoryMode ? GameMode.Story : GameMode.Sandbox;
         // The state gets its own program copy and does not share the snapshot's.
         progression.Program = Program?.Snapshot();
         progression.CareerVersion = CareerVersion;

@@ -402,7 +402,7 @@ public partial class SasModeMenu : DeckPanel, IKeyboardInsetHost
     bool CanInteract() => !UiModal.IsBlockingInput
         && _world is not null && _world.ActiveVesselId == _vesselId
         && _world.ById(_vesselId) is { } v && !v.Remote
-        && v.Kind != VesselKind.Dropped && VesselKindPolicy.IsControllable(v)
+        && v.Kind != VesselKind.Debris && VesselKindPolicy.IsControllable(v)
         // Dead bus freezes the held direction; a dark command switch is the
         // other silence.
         && VesselPower.HasElectricPower(v) && !CommandSwitch.IsDark(v)

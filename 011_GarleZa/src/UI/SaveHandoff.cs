@@ -16,8 +16,8 @@ public static class SaveHandoff
     public static string? PendingNewSaveName;
 
     // The mode, vehicle balance and solar system scale a new save starts with.
-    public static Core.Sim.GameMode PendingNewSaveMode = Core.Sim.GameMode.Freeplay;
-    public static Core.Sim.VehicleBalance PendingNewVehicleBalance = Core.Sim.VehicleBalance.Realistic;
+    public static Core.Sim.GameMode PendingNewSaveMode = Core.Sim.GameMode.Sandbox;
+    public static Core.Sim.VehicleBalance PendingNewVehicleBalance = Core.Sim.VehicleBalance.Standard;
     public static double PendingNewSolarSystemScale = 1;
 
     /// <summary>
@@ -43,10 +43,10 @@ public static class SaveHandoff
         if (save.IsPreFlight)
         {
             // A save that has not flown yet carries its chosen settings over.
-            PendingNewSaveMode = save.Mode == "story" ? Core.Sim.GameMode.Story : Core.Sim.GameMode.Freeplay;
+            PendingNewSaveMode = save.Mode == "story" ? Core.Sim.GameMode.Story : Core.Sim.GameMode.Sandbox;
             PendingNewVehicleBalance = save.VehicleBalance == "forgiving"
                 ? Core.Sim.VehicleBalance.Forgiving
-                : Core.Sim.VehicleBalance.Realistic;
+                : Core.Sim.VehicleBalance.Standard;
             PendingNewSolarSystemScale = save.SolarSystemScale;
         }
 
@@ -74,14 +74,14 @@ public static class SaveHandoff
     public static Core.Sim.GameMode ConsumeNewMode()
     {
         Core.Sim.GameMode m = PendingNewSaveMode;
-        PendingNewSaveMode = Core.Sim.GameMode.Freeplay;
+        PendingNewSaveMode = Core.Sim.GameMode.Sandbox;
         return m;
     }
 
     public static Core.Sim.VehicleBalance ConsumeNewVehicleBalance()
     {
         Core.Sim.VehicleBalance b = PendingNewVehicleBalance;
-        PendingNewVehicleBalance = Core.Sim.VehicleBalance.Realistic;
+        PendingNewVehicleBalance = Core.Sim.VehicleBalance.Standard;
         return b;
     }
 

@@ -298,7 +298,7 @@ internal sealed class StagingPanelController
         // session accepts it, so a refused or null result leaves the plan untouched.
         var stages = edit.Apply(vessel.Stages, vessel.Blueprint);
         if (stages is null) return false;
-        if (session?.RouteStageEdit(vessel, ref edit) == StageEditRoute.Control)
+        if (session?.RouteStageEdit(vessel, ref edit) == StageEditRoute.Refused)
         {
             // The session refuses this edit. Throttled cue so repeated taps / a long-held
             // up/down key cannot stack a toast train.

@@ -401,7 +401,7 @@ internal sealed class StarFindPanel
         traits.AddChild(dyson);
         _syncs.Add(() => SetPressed(dyson, _query.DysonSwarm));
 
-        var planets = Group(host, Loc.T("PLANETS"), () => Loc.T(SystemQueryText.PlanetSummary(_query)), () => _query.Planets != PlanetPresence.Either || _query.MinPlanets > 0 || _query.HasPlanetConditions);
+        var planets = Group(host, Loc.T("PLANETS"), () => Loc.T(SystemQueryText.PlanetSummary(_query)), () => _query.Planets != PlanetPresence.Any || _query.MinPlanets > 0 || _query.HasPlanetConditions);
         var presence = Section(planets, Loc.T("DOES THE STAR HAVE PLANETS?"));
         Exclusive(presence,
             new[]
@@ -793,7 +793,7 @@ internal sealed class StarFindPanel
         // the step into "no planets", not on every edit made while it is set.
         var were = _query;
         // Switching to no planets clears every planet and moon filter, which could no longer match.
-        if (query.Planets == PlanetPresence.Excludes && were.Planets != PlanetPresence.Excludes)
+        if (query.Planets == PlanetPresence.None && were.Planets != PlanetPresence.None)
         {
             return query with
             {
@@ -815,14 +815,14 @@ internal sealed class StarFindPanel
         }
 
         // A planet filter set while no planets are asked for puts the presence back to either.
-        if (query.Planets == PlanetPresence.Excludes)
+        if (query.Planets == PlanetPresence.None)
         {
             // Already set to "no planets" and a planet or moon condition still arrives (the chips
             // are disabled, so only a preset or a selected query brings one): the presence gives
             // way and the condition stays.
             if (query.HasPlanetConditions || query.HasMoonConditions || query.MinPlanets > 0)
             {
-                query = query with { Planets = PlanetPresence.Either };
+                query = query with { Planets = PlanetPresence.Any };
             }
         }
 
@@ -876,7 +876,7 @@ internal sealed class StarFindPanel
 
         // With "no planets", every planet and moon control is disabled, since no choice among them
         // could match.
-        var none = _query.Planets == PlanetPresence.Excludes;
+        var none = _query.Planets == PlanetPresence.None;
         foreach (var chip in _planetControls)
         {
             if (chip.Disabled != none)

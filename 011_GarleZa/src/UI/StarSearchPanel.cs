@@ -90,8 +90,8 @@ public static class StarSearchPanel
         return find ? catalog switch
         {
             StarCatalog.Pulsar => Loc.F("{0} FIND lists neutron stars (pulsars) near you.", findsIt),
-            StarCatalog.BlackHole => Loc.F("{0} FIND lists black holes and supergiants near you.", findsIt),
-            StarCatalog.DysonSwarm => Loc.F("{0} FIND lists Dyson swarms near you.", findsIt),
+            StarCatalog.ObjectOfInterest => Loc.F("{0} FIND lists black holes and supergiants near you.", findsIt),
+            StarCatalog.Anomaly => Loc.F("{0} FIND lists Dyson swarms near you.", findsIt),
             _ => findsIt,
         } : findsIt;
     }
@@ -317,7 +317,7 @@ public static class StarSearchPanel
                 scroll.ScrollVertical = 0;
                 // After Apply, so the slide shows the page it arrives on.
                 slide?.Into(listSlide);
-            }, vivid: false));
+            }, prominent: false));
             var rule = UiThemeBinding.WithUiColor(new ColorRect
             {
                 CustomMinimumSize = new Vector2(0, Math.Max(1, Mathf.RoundToInt(AppTheme.S(1f)))),
@@ -452,7 +452,7 @@ public static class StarSearchPanel
             // A new search starts again from the first batch of rows.
             rowBudget = RowBatch;
             PopulateList(fit);
-            // Filled by TryStarCatalog through the ref argument when the query names a catalog.
+            // Filled by TryStarCatalog through the out argument when the query names a catalog.
             StarCatalog missing = default;
             string readout;
             // The checks run in this order and the first match wins. The more specific reasons
@@ -465,7 +465,7 @@ public static class StarSearchPanel
                 readout = Loc.T("No star or galaxy has that number.");
             else if (dropped && o.DroppedHint is not null)
                 readout = Loc.T(o.DroppedHint);
-            else if (GalacticDesignation.TryStarCatalog(query, ref missing))
+            else if (GalacticDesignation.TryStarCatalog(query, out missing))
                 readout = CatalogHint(missing, findEnabled);
             else if (fit.Count == 0)
                 readout = Loc.T("Nothing matches. Generated stars and galaxies can be found by their catalog number, like CoPS 146-22.");
@@ -516,28 +516,28 @@ public static class StarSearchPanel
     private static Func<GalacticIndexKind, bool>? TabFilter(Int32 tab) => tab switch
     {
         1 => kind => kind is <= GalacticIndexKind.Planet,
-        2 => kind => kind is GalacticIndexKind.Galaxy or GalacticIndexKind.StructuralCluster,
+        2 => kind => kind is GalacticIndexKind.Galaxy or GalacticIndexKind.Structure,
         3 => kind => kind is GalacticIndexKind.Nebula,
-        4 => kind => kind is GalacticIndexKind.StarCluster,
+        4 => kind => kind is GalacticIndexKind.Cluster,
         _ => null,
     };
 
     /// <summary>Stars and planets: the kinds the STARS tab lists.</summary>
     public static Boolean IsStarOrPlanet(GalacticIndexKind kind)
-        => kind is GalacticIndexKind.Star or GalacticIndexKind.CatalogStar or GalacticIndexKind.GeneratedStar or GalacticIndexKind.Planet;
+        => kind is GalacticIndexKind.Star or GalacticIndexKind.NeutronStar or GalacticIndexKind.BlackHole or GalacticIndexKind.Planet;
 
     /// <summary>
     /// Star, and any kind not listed here, gets the star icon.
     /// </summary>
     static String IconOf(GalacticIndexKind kind) => kind switch
     {
-        GalacticIndexKind.CatalogStar => LucideIcons.Zap,
-        GalacticIndexKind.GeneratedStar => LucideIcons.CircleDot,
+        GalacticIndexKind.NeutronStar => LucideIcons.Zap,
+        GalacticIndexKind.BlackHole => LucideIcons.CircleDot,
         GalacticIndexKind.Planet => LucideIcons.Globe,
         GalacticIndexKind.Galaxy => LucideIcons.Orbit,
         GalacticIndexKind.Nebula => LucideIcons.Blend,
-        GalacticIndexKind.StarCluster => LucideIcons.Sparkles,
-        GalacticIndexKind.StructuralCluster => LucideIcons.Layers,
+        GalacticIndexKind.Cluster => LucideIcons.Sparkles,
+        GalacticIndexKind.Structure => LucideIcons.Layers,
         _ => LucideIcons.Star,
     };
 
@@ -550,12 +550,12 @@ public static class StarSearchPanel
         {
             GalacticIndexKind.Galaxy => (Rgb(StarClusterLook.OldColour), GalaxyDotHalo(entry.TargetId), Rgb(StarClusterLook.YoungColour)),
             GalacticIndexKind.Nebula => DotOfNebula(entry.TargetId),
-            GalacticIndexKind.StructuralCluster => (Rgb(StarClusterLook.OldColour), StructuralClusterHalo(entry.TargetId), Rgb(StarClusterLook.YoungColour)),
-            GalacticIndexKind.StarCluster => DotOfStarCluster(entry.TargetId),
-            GalacticIndexKind.Star or GalacticIndexKind.CatalogStar =>
+            GalacticIndexKind.Structure => (Rgb(StarClusterLook.OldColour), StructuralClusterHalo(entry.TargetId), Rgb(StarClusterLook.YoungColour)),
+            GalacticIndexKind.Cluster => DotOfStarCluster(entry.TargetId),
+            GalacticIndexKind.Star or GalacticIndexKind.NeutronStar =>
                 DotOfStar(entry) ?? (AppTheme.TextSecondary.Value, UiBodyDot.HaloKind.Star, Colors.White),
             GalacticIndexKind.Planet => (AppTheme.TextSecondary.Value, UiBodyDot.HaloKind.None, Colors.White),
-            GalacticIndexKind.GeneratedStar => (FromArgb(StellarColour.SkyArgb(4200d)), UiBodyDot.HaloKind.Generated, Colors.White),
+            GalacticIndexKind.BlackHole => (FromArgb(StellarColour.SkyArgb(4200d)), UiBodyDot.HaloKind.BlackHole, Colors.White),
             _ => null,
         };
 
@@ -570,27 +570,27 @@ public static class StarSearchPanel
         var star = GalacticCatalog.Default.TryById(entry.TargetId)?.Star;
         if (star is null) return null;
         var argb = StellarColour.SkyArgb(star.DisplayColor, star.TemperatureK);
-        var halo = entry.Kind == GalacticIndexKind.CatalogStar
-            ? UiBodyDot.HaloKind.CatalogStar
+        var halo = entry.Kind == GalacticIndexKind.NeutronStar
+            ? UiBodyDot.HaloKind.NeutronStar
             : UiBodyDot.HaloOfKind(StarBodyFactory.KindOf(star.Class)) ?? UiBodyDot.HaloKind.Star;
         return (FromArgb(argb), halo, Colors.White);
     }
 
     /// <summary>
-    /// A dataset galaxy's halo by its morphology: the dwarf kinds and the small spirals
-    /// each get their own ring, every other galaxy the plain one.
+    /// A dataset galaxy's halo by its morphology: the elliptical and the irregular kinds
+    /// each get their own ring, every other galaxy the spiral one.
     /// </summary>
     private static UiBodyDot.HaloKind GalaxyDotHalo(String id)
         => GalaxyCatalog.TryById(id) is { Morphology: var morph }
-            ? (morph is GalaxyMorphology.Compact or
+            ? (morph is GalaxyMorphology.Elliptical or
                         GalaxyMorphology.DwarfElliptical or
                         GalaxyMorphology.DwarfSpheroidal or
-                        GalaxyMorphology.DwarfEllipticalNucleated
-                ? UiBodyDot.HaloKind.DwarfGalaxy
-                : morph is GalaxyMorphology.DwarfSpiral or GalaxyMorphology.DwarfBarredSpiral
-                    ? UiBodyDot.HaloKind.WesterluftGalaxy
-                    : UiBodyDot.HaloKind.Galaxy)
-            : UiBodyDot.HaloKind.Galaxy;
+                        GalaxyMorphology.Lenticular
+                ? UiBodyDot.HaloKind.EllipticalGalaxy
+                : morph is GalaxyMorphology.Irregular or GalaxyMorphology.DwarfIrregular
+                    ? UiBodyDot.HaloKind.IrregularGalaxy
+                    : UiBodyDot.HaloKind.SpiralGalaxy)
+            : UiBodyDot.HaloKind.SpiralGalaxy;
 
     /// <summary>
     /// A nebula in its look's colours. A dark nebula's ring is the secondary text colour
@@ -601,9 +601,9 @@ public static class StarSearchPanel
     {
         var nebula = NebulaCatalog.TryById(id);
         // A nebula missing from the catalog is drawn in the hydrogen emission look.
-        var look = nebula?.Look ?? NebulaLook.ForKind(NebulaKind.HydrogenEmission);
+        var look = nebula?.Look ?? NebulaLook.ForKind(NebulaKind.Emission);
         var halo = nebula?.IsDark == true ? UiBodyDot.HaloKind.DarkNebula
-            : nebula is { Kind: NebulaKind.SupernovaRemnant } ? UiBodyDot.HaloKind.WarmNebula
+            : nebula is { Kind: NebulaKind.SupernovaRemnant } ? UiBodyDot.HaloKind.PlanetaryNebula
             : UiBodyDot.HaloKind.Nebula;
         // The dark nebula's second colour is the theme's, not the look's, so it does not blend
         // into the tint.
@@ -617,7 +617,7 @@ public static class StarSearchPanel
     {
         var cluster = StarClusterCatalog.TryById(id);
         return (Rgb(cluster is not null ? StarClusterLook.KnotColour(cluster) : StarClusterLook.YoungColour),
-                cluster?.IsGlobular == true ? UiBodyDot.HaloKind.GlobularCluster : UiBodyDot.HaloKind.StarCluster,
+                cluster?.IsGlobular == true ? UiBodyDot.HaloKind.GlobularCluster : UiBodyDot.HaloKind.OpenCluster,
                 Colors.White);
     }
 
@@ -627,12 +627,12 @@ public static class StarSearchPanel
     private static UiBodyDot.HaloKind StructuralClusterHalo(String id)
         => CosmicStructureCatalog.TryById(id)?.Kind switch
         {
-            CosmicStructureKind.GalaxyGroup => UiBodyDot.HaloKind.GalaxyGroup,
-            CosmicStructureKind.GalaxyCluster => UiBodyDot.HaloKind.GalaxyCluster,
-            CosmicStructureKind.CollidingClusters => UiBodyDot.HaloKind.CollidingClusters,
+            CosmicStructureKind.Group => UiBodyDot.HaloKind.GalaxyGroup,
+            CosmicStructureKind.Cluster => UiBodyDot.HaloKind.GalaxyCluster,
+            CosmicStructureKind.Attractor => UiBodyDot.HaloKind.Attractor,
             CosmicStructureKind.Supercluster => UiBodyDot.HaloKind.Supercluster,
-            CosmicStructureKind.ClusterComplex => UiBodyDot.HaloKind.ClusterComplex,
-            CosmicStructureKind.ClusterOfClusters => UiBodyDot.HaloKind.ClusterOfClusters,
+            CosmicStructureKind.Void => UiBodyDot.HaloKind.CosmicVoid,
+            CosmicStructureKind.Wall => UiBodyDot.HaloKind.CosmicWall,
             _ => UiBodyDot.HaloKind.GalaxyCluster,
         };
 

@@ -48,7 +48,7 @@ internal static class MonoSampleSymbols
             var lines = File.ReadAllLines(requestPath);
             // The first line must be "pid=" plus this process id, so requests meant for another
             // process are ignored. It is echoed as the output header.
-            if (lines.Length == 0 || lines[0] != "pid=" + Environment.ProcessId)
+            if (lines.Length == 0 || lines[0] != "pid=" + System.Environment.ProcessId)
             {
                 return;
             }
@@ -80,7 +80,7 @@ internal static class MonoSampleSymbols
                 count++;
             }
             File.WriteAllText(Path.Combine(AppPaths.Root, "perf-native-symbols.tsv"), output.ToString());
-            GD.Print("PERF native-symbols pid=", Environment.ProcessId, " addresses=", count);
+            GD.Print("PERF native-symbols pid=", System.Environment.ProcessId, " addresses=", count);
         }
         catch (DllNotFoundException)
         {

@@ -92,7 +92,7 @@ public partial class BuilderFramingSmoke : Node
             && scene.Modulate.A > 0;
         _samples.Add(new Sample(
             Godot.Engine.GetProcessFrames(), visible, state.Pan.X, state.Pan.Y,
-            state.PixelsPerMetre, free.Position.X, free.Position.Y,
+            state.Zoom, free.Position.X, free.Position.Y,
             free.Size.X, free.Size.Y, craft.Position.X, craft.Position.Y,
             craft.Size.X, craft.Size.Y));
         // Only the first and the 12th sample are saved as screenshots.

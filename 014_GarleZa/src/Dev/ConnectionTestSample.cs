@@ -33,7 +33,7 @@ internal static class ConnectionTestSample
                 .Detail("System", "Android 14", false)
                 .Detail("Processor", "Tensor G3 (8 threads)", false)
                 .Detail("Memory", "8.0 GB", false)
-                .Build("device", "This device", ProbeStatus.Ok, "Android 14, 8 threads, 8.0 GB memory")),
+                .Build("device", "This device", ProbeStatus.Pass, "Android 14, 8 threads, 8.0 GB memory")),
 
             Step("network", "Network connection", async () => new ProbeBuilder()
                 .Detail("Main connection", "rmnet0 (Mobile data)", false)
@@ -44,7 +44,7 @@ internal static class ConnectionTestSample
             Step("nat", "NAT and UDP (direct connections)", async () => new ProbeBuilder()
                 .Detail("stun.cloudflare.com:3478", "203.0.113.7:41233", true)
                 .Detail("Port kept by the NAT", "no", false)
-                .Build("nat", "NAT and UDP (direct connections)", ProbeStatus.Info,
+                .Build("nat", "NAT and UDP (direct connections)", ProbeStatus.Warn,
                     "Behind a NAT that picks a new public port for every destination.",
                     "Friends will usually need the relay. Hosting from home Wi-Fi works better.")),
 
@@ -52,7 +52,7 @@ internal static class ConnectionTestSample
                 .Detail("To the relay and back twice, idle", "median 61 ms, 95th 140 ms", false)
                 .Detail("Upload speed (out to the relay and back)", "9.4 Mbps", false)
                 .Metric("relay_up_mbps", 9.4).Metric("relay_idle_median_ms", 61.0).Metric("relay_idle_p95_ms", 140.0)
-                .Build("relay", "Relay speed and delay", ProbeStatus.Ok,
+                .Build("relay", "Relay speed and delay", ProbeStatus.Pass,
                     "About 31 ms to the relay and back, upload 9.4 Mbps")),
 
             Step("turn", "UDP relay route (the fallback)", async ()

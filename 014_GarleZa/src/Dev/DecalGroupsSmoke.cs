@@ -85,7 +85,7 @@ public partial class DecalGroupsSmoke : Node
 				Parts = new[] { part },
 				Decals = sources,
 			}, null, true, null);
-			Call(builder, "SetActiveTab", (PaletteTab)BuilderPaletteTab.Decal);
+			Call(builder, "SetActiveTab", (PaletteTab)BuilderPaletteTab.Decals);
 			builder.SelectDecal("red");
 			builder.ToggleSelectDecal("blue");
 			if (state == "grouped")
@@ -111,7 +111,7 @@ public partial class DecalGroupsSmoke : Node
 					.SetValue(builder, Task.FromResult(library));
 				typeof(BuilderController)
 					.GetField("_selectedDecalCategory", Private)!
-					.SetValue(builder, (int)DecalAssetCategory.Various);
+					.SetValue(builder, 6); // the CUSTOM chip, where saved designs are listed
 				Call(builder, "RebuildPalette");
 				if (state == "manage")
 				{

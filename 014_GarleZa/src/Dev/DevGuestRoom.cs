@@ -62,7 +62,7 @@ public partial class DevGuestRoom : Node
 	public SessionClient Guest(string name)
 	{
 		foreach (var c in _clients)
-			if (c.PlayerName == name && c.State == SessionClient.Phase.InWorld && c.Session != null) return c;
+			if (c.PlayerName == name && c.State == SessionClient.Phase.Joined && c.Session != null) return c;
 		return null;
 	}
 
@@ -96,7 +96,7 @@ public partial class DevGuestRoom : Node
 	/// <summary>Post chat as guest #<paramref name="guest"/>; false unless that guest is in the world.</summary>
 	public bool Say(int guest, string text)
 	{
-		if (guest < 0 || guest >= _clients.Count || _clients[guest].State != SessionClient.Phase.InWorld)
+		if (guest < 0 || guest >= _clients.Count || _clients[guest].State != SessionClient.Phase.Joined)
 			return false;
 		return _clients[guest].SendChat(text);
 	}
@@ -119,7 +119,7 @@ public partial class DevGuestRoom : Node
 			// Altitude rises 50000 per guest: guest 1 gets 350000 and guest 2 gets 400000.
 			_host.TeleportTo(id, TeleportDestination.InOrbit("earth", new OrbitSpawn(300000 + 50000.0 * g, 0.2 * g)));
 			if (g == 1) c.RequestCraftLock(id, false);
-			c.RequestLaunch(DefaultBlueprints.Starter());
+			c.RequestLaunch(DefaultBlueprints.Starter(), "earth", null);
 		}
 		foreach (var c in _clients)
 		{
@@ -129,9 +129,9 @@ public partial class DevGuestRoom : Node
 			else c.Pump();
 			// HashSet.Add is true only the first time, so each guest gets one starter launch and
 			// one chat line.
-			if (c.State == SessionClient.Phase.InWorld && _launched.Add(c))
+			if (c.State == SessionClient.Phase.Joined && _launched.Add(c))
 			{
-				c.RequestLaunch(DefaultBlueprints.Starter());
+				c.RequestLaunch(DefaultBlueprints.Starter(), "earth", null);
 				if (_chat.Count > 0) { c.SendChat(_chat[0]); _chat.RemoveAt(0); }
 			}
 		}

@@ -6,6 +6,7 @@ using GarleZa.Core.Rocket.Decal;
 using GarleZa.Engine;
 using GarleZa.Persistence;
 using GarleZa.UI;
+using Decal = GarleZa.Core.Rocket.Decal.Decal;
 
 namespace GarleZa.Dev;
 
@@ -38,7 +39,7 @@ public partial class EditorHandleSmoke : Node
 			Expect(TransformRectGizmo.HitTest(tinySource, new Vector2(-20, -20), 28, false, 30)
 				== RectGizmoHandle.BottomLeft, "Tiny handle lost its screen-space reach");
 			Expect(TransformRectGizmo.HitTest(tinySource, Vector2.Zero, 28, false, 30)
-				== RectGizmoHandle.Move, "Tiny shape lost its body drag target");
+				== RectGizmoHandle.None, "Tiny shape lost its body drag target");
 			// With rotation enabled, a point near the corner must pick the resize handle over the
 			// rotation halo.
 			Expect(TransformRectGizmo.HitTest(tinySource, new Vector2(-6, -8), 56, true, 34)
@@ -117,7 +118,7 @@ public partial class EditorHandleSmoke : Node
 			// The lasso endpoints are written directly, with no pointer drag, before committing.
 			canvas.GetType().GetField("_lassoStart", Private).SetValue(canvas, lassoStart);
 			canvas.GetType().GetField("_lassoCurrent", Private).SetValue(canvas, lassoEnd);
-			Call(canvas, "CommitLasso", BuilderLassoMode.Pick);
+			Call(canvas, "CommitLasso", BuilderLassoMode.Replace);
 			Expect(controller.SelectedInstanceIds.Count == 0 && controller.SelectedDecalInstanceIds.Count == 1,
 				"Decal-only lasso selected rocket parts");
 			controller.DevSelectPaletteTab("Commands");

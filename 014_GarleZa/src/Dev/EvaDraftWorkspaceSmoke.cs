@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
@@ -123,34 +124,37 @@ public partial class EvaDraftWorkspaceSmoke : Node
 
         try
         {
-            var blueprint = session.Blueprint;
+            var blueprint = session.World.ActiveVessel.Blueprint!;
             // First throws if the catalog has no crewless tank part.
-            var tank = PartCatalog.CanonicalParts.First(def => def.Tank != null && def.Crew == null);
+            var tank = PartCatalog.All.First(def => def.Tank != null && def.Crew == null);
             builtIds = blueprint.Parts.Select(part => part.InstanceId).ToHashSet();
-            bag.Add(new InventoryItem(tank.Id, 1));
-            BuilderScene.WorldHandoff = new BuilderWorldHandoff(
-                () => FlightTransform(),
-                () =>
+            bag.Add(InventoryItem.Of("bag-" + tank.Id, PartVariants.Template(tank), 1));
+            scene = GD.Load<PackedScene>("res://scenes/builder.tscn")!.Instantiate<BuilderScene>();
+            scene.EmbeddedContext = new BuilderEmbeddedContext
+            {
+                InitialBlueprint = blueprint,
+                Progression = new ProgressionSnapshot(),
+                // The draft the builder hands back when a frame is moved onto the world grid.
+                PositionDraft = value => positioned = value,
+                CancelDraft = () => cancelled = true,
+                ExternalView = () => FlightTransform(),
+                ReturnToWorldGrid = () =>
                 {
                     worldGridReturns++;
                     rocketGridActive = false;
-                    // scene is still null until the builder is instantiated below, so a callback
-                    // fired earlier does nothing.
                     scene?.ActivateEmbeddedFrame(null);
                 },
-                () => rocketGridActive,
-                _ =>
+                IsRocketGridActive = () => rocketGridActive,
+                DescribeMaterials = _ =>
                 {
                     descriptions++;
                     return (null, Array.Empty<EmbeddedMaterial>());
                 },
-                () => bag,
-                () => builtIds,
-                () => cancelled = true,
-                () => newDraftRequested = true);
-            scene = GD.Load<PackedScene>(BuilderScene.Path)!.Instantiate<BuilderScene>();
+                BagItems = () => bag,
+                BuiltPartIds = () => builtIds,
+                NewDraft = () => newDraftRequested = true,
+            };
             GetTree().Root.AddChild(scene);
-            scene.EditSuitReference();
             await Settle(12);
             Expect(!cancelled, "EVA builder cancelled from editable profile");
             var controller = scene.Controller;
@@ -158,21 +162,18 @@ public partial class EvaDraftWorkspaceSmoke : Node
             CheckGeometry(scene);
             Expect(Read<List<PaletteTile>>(controller, "_tiles").All(tile => tile.MaterialCost != null),
                 "A newly selected embedded fuel or payload omitted its draft cost");
-            Expect(PartCatalog.CanonicalParts.Any(def => def.SupportsEngineMultiplier),
+            Expect(PartCatalog.All.Any(def => def.SupportsEngineMultiplier),
                 "The EVA directional-engine throttle has no available preview part");
-            Expect(!controller.FindChildren("*", "Label", true, false).OfType<Label>()
+            Expect(!scene.FindChildren("*", "Label", true, false).OfType<Label>()
                     .Any(label => label.Text.Contains("permanently deleted", StringComparison.Ordinal)),
                 "The temporary bag still claims that its parts are permanently deleted");
             // Every part gets the same tint, and tanks get fill 0.37. After the round trip both
             // can then be matched exactly, and == on 0.37 rejects any rounding.
-            var complex = blueprint with
-            {
-                Parts = blueprint.Parts.Select(part => new GridPart(part)
+            var complex = blueprint.With(parts: blueprint.Parts.Select(part => new GridPart(part)
                 {
                     TankFillFraction = PartCatalog.Resolve(part)?.Tank != null ? 0.37 : part.TankFillFraction,
                     TintRgb = 0x89abcd
-                }).ToList()
-            };
+                }).ToList());
             Call(controller, "LoadDraftBlueprint", complex);
             await Settle(2);
             var loaded = (GridBlueprint)Call(controller, "DraftBlueprintFromCells")!;
@@ -182,8 +183,7 @@ public partial class EvaDraftWorkspaceSmoke : Node
                 "The saved EVA rocket complexity check used the wrong native part colors");
             Expect(loaded.Frames.Any(frame => frame.Id == "included-rocket/grid"),
                 "The EVA builder did not preserve the stable included rocket frame");
-            // Subscribed before the move so the resulting draft is captured.
-            controller.OnHandoffItemChanged += value => positioned = value;
+            // The context's PositionDraft captures the draft the move hands back.
             // The world handoff reports this flag as the active grid. The return callback clears
             // it, which the subspace check below relies on.
             rocketGridActive = true;

@@ -91,8 +91,8 @@ public partial class EvaFarEditsSmoke : Node
             // The craft's "old" part is moved from GridX 5 to 120, outside the reach circle. This
             // is the edit the fix must put back to 5.
             included = included.With(parts: included.Parts.Select(p =>
-                p.InstanceId == oldId ? p with { GridX = 120 } : p).ToArray());
-            var reachText = EvaBuildRefusals.Text(EvaBuildRefusal.TooFarFromTheShip);
+                p.InstanceId == oldId ? new GridPart(p) { GridX = 120 } : p).ToArray());
+            var reachText = EvaBuildRefusals.Text(EvaBuildRefusal.OutOfReach);
             var right = new Godot.Vector2(GarleZa.UI.AppTheme.S(14f), 0f);
 
             var scenePath = Godot.GD.Load<PackedScene>("res://scenes/builder.tscn");

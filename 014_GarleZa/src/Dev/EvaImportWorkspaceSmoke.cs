@@ -47,7 +47,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 		GarleZa.Persistence.BlueprintCodec.Encode(blueprint);
 
 	static string ArtSignature(Core.Rocket.Decal.Decal decal) =>
-		Signature(Core.Rocket.Blueprint.GridBlueprint.Empty.With(Decals: new[] { decal }));
+		Signature(Core.Rocket.Blueprint.GridBlueprint.Empty.With(decals: new[] { decal }));
 
 	static List<(FieldInfo Field, object? Value)> Handoffs() => [.. new[] { typeof(BuilderHandoff), typeof(SaveHandoff) }
 		.SelectMany(type => type.GetFields(BindingFlags.Static | BindingFlags.Public))
@@ -140,13 +140,13 @@ public partial class EvaImportWorkspaceSmoke : Node
 		{
 			var old = before.ByInstanceId(id)!;
 			var now = after.ByInstanceId(id)!;
-			Expect(PartTemplateComparer.Same(old, now with { Rotation = old.Rotation, FreeAngleDeg = old.FreeAngleDeg }),
+			Expect(PartTemplateComparer.Same(old, new GridPart(now) { Rotation = old.Rotation, FreeAngleDeg = old.FreeAngleDeg }),
 				operation + " changed imported settings on " + id);
 		}
 		foreach (var oldDecal in before.Decals.Where(decal => expected.ContainsKey(decal.InstanceId)))
 		{
 			var now = after.Decals.Single(decal => decal.InstanceId == oldDecal.InstanceId);
-			var local = now with { GridX = oldDecal.GridX, GridY = oldDecal.GridY, SubX = oldDecal.SubX, SubY = oldDecal.SubY, Rotation = oldDecal.Rotation, FreeAngleDeg = oldDecal.FreeAngleDeg, FrameId = oldDecal.FrameId };
+			var local = new Core.Rocket.Decal.Decal(now) { GridX = oldDecal.GridX, GridY = oldDecal.GridY, SubX = oldDecal.SubX, SubY = oldDecal.SubY, Rotation = oldDecal.Rotation, FreeAngleDeg = oldDecal.FreeAngleDeg, FrameId = oldDecal.FrameId };
 			Expect(ArtSignature(oldDecal) == ArtSignature(local), operation + " changed artwork settings");
 		}
 	}
@@ -194,13 +194,13 @@ public partial class EvaImportWorkspaceSmoke : Node
 		var rect = default(Rect2);
 		var other = default(Rect2);
 		var scratch = default(Rect2);
-		Expect(draw.TryImportedSelectionBounds(member, ref rect), operation + " has no import box");
+		Expect(draw.TryImportedSelectionBounds(member, out rect), operation + " has no import box");
 		foreach (var id in ids)
-			Expect(draw.TryImportedSelectionBounds(id, ref other) &&
+			Expect(draw.TryImportedSelectionBounds(id, out other) &&
 				other.Position.DistanceTo(rect.Position) < 0.01f &&
 				other.Size.DistanceTo(rect.Size) < 0.01f,
 				operation + " gave one import different member boxes");
-		Expect(!draw.TryImportedSelectionBounds(ordinaryId, ref scratch), "An ordinary part received an import box");
+		Expect(!draw.TryImportedSelectionBounds(ordinaryId, out scratch), "An ordinary part received an import box");
 
 		var inverse = builder.Blueprint.PoseOfFrame(builder.ActiveFrameId).Inverse();
 		var toCanvas = canvas.GetGlobalTransformWithCanvas().AffineInverse();
@@ -234,10 +234,10 @@ public partial class EvaImportWorkspaceSmoke : Node
 		var hull = new Rect2(min, max - min);
 		hull = hull.Grow(AppTheme.S(3) + 1f);
 		Expect(hull.Encloses(rect), operation + " box includes unrelated space");
-		for (var warm = 0; warm < 64; warm++) draw.TryImportedSelectionBounds(member, ref scratch);
+		for (var warm = 0; warm < 64; warm++) draw.TryImportedSelectionBounds(member, out scratch);
 		// Measure only the projection work.
 		var before = GC.GetAllocatedBytesForCurrentThread();
-		for (var frame = 0; frame < 100; frame++) draw.TryImportedSelectionBounds(member, ref scratch);
+		for (var frame = 0; frame < 100; frame++) draw.TryImportedSelectionBounds(member, out scratch);
 		Expect(GC.GetAllocatedBytesForCurrentThread() - before <= 256,
 			operation + " allocates while projecting a warmed import box");
 		GD.Print("EVA_IMPORT_OUTLINE_PASS ", operation, " box=", rect);
@@ -248,7 +248,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 		var draw = Read<GridCanvas>(builder, "_canvas").Controller;
 		var member = ids.First();
 		var original = default(Rect2);
-		Expect(draw.TryImportedSelectionBounds(member, ref original), "Preview has no original import box");
+		Expect(draw.TryImportedSelectionBounds(member, out original), "Preview has no original import box");
 		var gesture = draw.GetType().GetField("_sectionGesture", Private)!;
 		var moved = draw.GetType().GetField("_sectionMoved", Private)!;
 		var xf = draw.GetType().GetField("_sectionPreviewXf", Private)!;
@@ -262,7 +262,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 			var offset = new Vector2(37, -21);
 			xf.SetValue(draw, new Transform2D(0, offset));
 			var shifted = default(Rect2);
-			Expect(draw.TryImportedSelectionBounds(member, ref shifted) &&
+			Expect(draw.TryImportedSelectionBounds(member, out shifted) &&
 				shifted.Position.DistanceTo(original.Position + offset) < 0.02f &&
 				shifted.Size.DistanceTo(original.Size) < 0.02f,
 				"Import box does not follow an uncommitted rigid drag");
@@ -271,7 +271,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 			xf.SetValue(draw, turn);
 			var corner = turn * new Vector2(original.Position.X, original.End.Y);
 			var turned = default(Rect2);
-			Expect(draw.TryImportedSelectionBounds(member, ref turned) &&
+			Expect(draw.TryImportedSelectionBounds(member, out turned) &&
 				turned.Position.DistanceTo(corner) < 0.05f &&
 				turned.Size.DistanceTo(new Vector2(original.Size.Y, original.Size.X)) < 0.05f,
 				"Import box does not follow an uncommitted rigid turn");
@@ -299,7 +299,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 		}
 
 		var original = default(Rect2);
-		Expect(draw.TryImportedSelectionBounds(member, ref original), "Single-grid import has no box");
+		Expect(draw.TryImportedSelectionBounds(member, out original), "Single-grid import has no box");
 		var preview = Read<BuilderPartDragPreview>(draw, "_partDragPreview");
 		preview.Begin(ids, []);
 		try
@@ -309,7 +309,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 			{
 				var delta = Point(frame.Turn(local)) - Point(Vec2D.Zero);
 				var rect = default(Rect2);
-				Expect(draw.TryImportedSelectionBounds(member, ref rect) &&
+				Expect(draw.TryImportedSelectionBounds(member, out rect) &&
 					rect.Position.DistanceTo(original.Position + delta) < 0.05f &&
 					rect.Size.DistanceTo(original.Size) < 0.05f,
 					mode + " import box did not follow its carried preview");
@@ -377,7 +377,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 				BagItems = () => bag,
 				BuiltPartIds = () => workspace.BuiltPartIds,
 				ImportGroups = workspace.ImportGroups,
-				MergeImportedDraft = (current, incoming) => workspace.AppendFree(current, incoming).Blueprint,
+				MergeImportedDraft = (current, incoming) => workspace.AppendFree(current, incoming, FramePose.Identity).Blueprint,
 				DescribeMaterials = _ => (null, Array.Empty<EmbeddedMaterial>()),
 			};
 			GetTree().Root.AddChild(scene);
@@ -395,7 +395,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 			Expect(first.Count == 3 && workspace.ImportGroups.Groups.Count == 1,
 				"Saved rocket did not register one complete import");
 			var imported = builder.Blueprint.Parts.Where(part => first.Contains(part.InstanceId)).ToArray();
-			var dim = PartFrames.SpansFrames(builder.Blueprint.With(Parts: imported)) &&
+			var dim = PartFrames.SpansFrames(builder.Blueprint.With(parts: imported)) &&
 				imported.Any(part => part.Layer == 2) && builder.Blueprint.Decals.Count == 3;
 			Expect(dim, $"Import lost its multiple grids, layers or art: frames={builder.Blueprint.Frames.Count} grids={string.Join(",", imported.Select(part => part.FrameId ?? "craft").Distinct())} layers={string.Join(",", imported.Select(part => part.Layer).Distinct())} decals={builder.Blueprint.Decals.Count}");
 			var originalArt = builder.Blueprint.Decals.Single(decal => decal.InstanceId == "ordinary-art");
@@ -442,7 +442,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 			builder.LassoPartsWithinCells(
 				hiddenBounds.Min.X / cell - 0.01, hiddenBounds.Min.Y / cell - 0.01,
 				hiddenBounds.Max.X / cell + 0.01, hiddenBounds.Max.Y / cell + 0.01,
-				BuilderLassoMode.Additive);
+				BuilderLassoMode.Add);
 			Selected(builder, first.Append(ordinary.InstanceId).ToHashSet(), "Additive box selection");
 			builder.LassoPartsWithinCells(
 				hiddenBounds.Min.X / cell - 0.01, hiddenBounds.Min.Y / cell - 0.01,
@@ -615,7 +615,7 @@ public partial class EvaImportWorkspaceSmoke : Node
 			builder.Select(ordinary.InstanceId);
 			var independentBegin = Signature(scene.CaptureEmbeddedDraft());
 			var independentIds = new HashSet<string> { visible };
-			Func<GridPart, GridPart> made = part => part with { TintRgb = 0x010203 };
+			Func<GridPart, GridPart> made = part => new GridPart(part) { TintRgb = 0x010203 };
 			var mutateResult = Call(builder, "UpdateParts", independentIds, made, false, null);
 			Expect(mutateResult is false, "An indirect mutation of a locked target reported success");
 			Expect(Signature(scene.CaptureEmbeddedDraft()) == independentBegin,

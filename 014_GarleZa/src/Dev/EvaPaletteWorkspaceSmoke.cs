@@ -452,7 +452,7 @@ public partial class EvaPaletteWorkspaceSmoke : Node
 
             // At the finest precision the carried ghost snaps flush against
             // each grid's hardware, and recorded layers follow the active grid.
-            builder.SetPrecision(PlacementPrecision.Precise);
+            builder.SetPrecision(PlacementPrecision.Free);
             var cleanPalette = Snapshot();
             builder.BeginPalettePartDrag(def,
                 Screen(null, new Vec2D(0.63, 0.2)));
@@ -486,11 +486,11 @@ public partial class EvaPaletteWorkspaceSmoke : Node
             // circles; the placement and reach predicates must agree.
             var precisions = new[]
             {
-                PlacementPrecision.Coarse,
-                PlacementPrecision.Fine,
-                PlacementPrecision.Fine01mm,
-                PlacementPrecision.Precise2mm,
-                PlacementPrecision.Precise,
+                PlacementPrecision.Grid,
+                PlacementPrecision.Tenth,
+                PlacementPrecision.Twentieth,
+                PlacementPrecision.Centi,
+                PlacementPrecision.Free,
             };
             foreach (var precision in precisions)
             {
@@ -607,9 +607,9 @@ public partial class EvaPaletteWorkspaceSmoke : Node
                 "Stock winch compound fixture is unavailable");
             foreach (var precision in new[]
             {
-                PlacementPrecision.Coarse,
-                PlacementPrecision.Fine,
-                PlacementPrecision.Precise,
+                PlacementPrecision.Grid,
+                PlacementPrecision.Tenth,
+                PlacementPrecision.Free,
             })
                 foreach (var target in fixtureParts.Where(part => part.FrameId != null))
                 {
@@ -658,9 +658,9 @@ public partial class EvaPaletteWorkspaceSmoke : Node
             // members in reach and on the lattice.
             foreach (var precision in new[]
             {
-                PlacementPrecision.Coarse,
-                PlacementPrecision.Fine,
-                PlacementPrecision.Precise,
+                PlacementPrecision.Grid,
+                PlacementPrecision.Tenth,
+                PlacementPrecision.Free,
             })
             {
                 builder.SetPrecision(precision);
@@ -711,7 +711,7 @@ public partial class EvaPaletteWorkspaceSmoke : Node
                     (null, true),
                 })
                 {
-                    builder.SetPrecision(PlacementPrecision.Coarse);
+                    builder.SetPrecision(PlacementPrecision.Grid);
                     ActivateFrame(target);
                     Call(builder, "SetMirrorMode", mirrored);
                     var source = builder.Blueprint;
@@ -794,7 +794,7 @@ public partial class EvaPaletteWorkspaceSmoke : Node
             // ghost magnets with the current mirror axis.
             gridLock.SetValue(builder, false);
             builder.ActivateFrame(null);
-            builder.SetPrecision(PlacementPrecision.Precise);
+            builder.SetPrecision(PlacementPrecision.Free);
             radius = 100;
             Call(builder, "SetMirrorMode", true);
             var ringRebuildBaseline = Snapshot();

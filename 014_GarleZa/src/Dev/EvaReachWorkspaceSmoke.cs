@@ -247,9 +247,9 @@ public partial class EvaReachWorkspaceSmoke : Node
                     null, ["far", "ordinary", "mirror-far"], Array.Empty<string>()));
                 ExpectSelection("ordinary");
 
-                var precisions = new[] { PlacementPrecision.Metre,
-                    PlacementPrecision.Decimetre, PlacementPrecision.Centimetre,
-                    PlacementPrecision.Millimetre, PlacementPrecision.Free };
+                var precisions = new[] { PlacementPrecision.Grid,
+                    PlacementPrecision.Tenth, PlacementPrecision.Twentieth,
+                    PlacementPrecision.Centi, PlacementPrecision.Free };
                 BuilderPartDragPreview preview = default;
 
                 // A coarse preview counts whole cells, so DeltaX 5 gives 1.0 m. A fine preview
@@ -320,7 +320,7 @@ public partial class EvaReachWorkspaceSmoke : Node
                     ExpectClampedPreview();
                     // At Metre precision, returning inside reach must drop back to whole-cell
                     // preview mode.
-                    Expect(precision != PlacementPrecision.Metre || !preview.FineActive,
+                    Expect(precision != PlacementPrecision.Grid || !preview.FineActive,
                         "Inside-grid drag kept its fractional boundary mode");
                     Call(controller, "HandlePointerMotion", cornerView);
                     ExpectClampedPreview();
@@ -354,7 +354,7 @@ public partial class EvaReachWorkspaceSmoke : Node
                         $"{precision} drag undo left an extra history entry");
                 }
 
-                builder.SetPrecision(PlacementPrecision.Metre);
+                builder.SetPrecision(PlacementPrecision.Grid);
                 // Each precision is run twice: once with import-a preselected and once with
                 // nothing selected. A press on an imported member must select the whole group
                 // either way.
@@ -418,7 +418,7 @@ public partial class EvaReachWorkspaceSmoke : Node
                             "Imported section undo left an extra history entry");
                     }
                 }
-                builder.SetPrecision(PlacementPrecision.Metre);
+                builder.SetPrecision(PlacementPrecision.Grid);
 
                 // Inspector input uses the same preview/rejection contract.
                 builder.Select("ordinary");
@@ -475,8 +475,8 @@ public partial class EvaReachWorkspaceSmoke : Node
                 radius = 0.15;
                 var importedIds = new HashSet<string> { "import-a", "import-b" };
                 foreach (var transform in new[] { "cw", "ccw", "horizontal", "vertical", "free" })
-                foreach (var applicationPrecision in new[] { PlacementPrecision.Metre,
-                    PlacementPrecision.Millimetre, PlacementPrecision.Free })
+                foreach (var applicationPrecision in new[] { PlacementPrecision.Grid,
+                    PlacementPrecision.Centi, PlacementPrecision.Free })
                 {
                     builder.SetPrecision(applicationPrecision);
 
@@ -507,7 +507,7 @@ public partial class EvaReachWorkspaceSmoke : Node
                     // This guards the fixture itself. If the uncorrected operation were already
                     // reachable, the loop would no longer test the correction path.
                     Expect(EvaWorkspaceReach.CheckEdit(transformSource, operationReference,
-                        centre, radius, groups) == EvaWorkspaceReach.Refusal.OutsideReach,
+                        centre, radius, groups) == EvaWorkspaceReach.Refusal.Destination,
                         $"{transform} no longer exercises an out-of-reach transformed import");
                     Call(builder, "SetTransformMode", true);
                     var applied = transform switch

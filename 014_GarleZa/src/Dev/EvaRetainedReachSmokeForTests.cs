@@ -69,7 +69,7 @@ public partial class EvaRetainedReachSmoke : Node
             var world = flight.DevSession.World;
             world.UnlimitedResources = true;
             var suit = world.ActiveVessel;
-            Check(suit.Kind == VesselKind.Eva, "Fixture did not select an astronaut.");
+            Check(suit.Kind == VesselKind.Astronaut, "Fixture did not select an astronaut.");
             // These ids are recorded before building, so the new vessel can be told apart from
             // existing ones.
             var before = world.Vessels.Select(v => v.Id).ToHashSet();
@@ -149,7 +149,7 @@ public partial class EvaRetainedReachSmoke : Node
             var quote = EvaDraftConstruction.BatchQuote(world, suit, ops);
             // While the quote is Unsettled, retries up to 20 times at 60 frames each (at most 1200
             // frames). The draft and operations are rebuilt each time.
-            for (int wait = 0; quote.Refusal == EvaBuildRefusal.Unsettled && wait < 20; wait++)
+            for (int wait = 0; quote.Refusal == EvaBuildRefusal.SuitMoving && wait < 20; wait++)
             {
                 await Frames(60);
                 draft = flight.DevEvaDraftBlueprint!;
@@ -166,7 +166,7 @@ public partial class EvaRetainedReachSmoke : Node
             await Frames(240);
             // The craft is looked up again by kind and part count, since the first removal may
             // have left it under a different id.
-            var craft = world.Vessels.Where(v => v.Kind == VesselKind.Rocket && v.Blueprint != null)
+            var craft = world.Vessels.Where(v => v.Kind == VesselKind.Player && v.Blueprint != null)
                 .OrderByDescending(v => v.Blueprint!.Parts.Count).First();
             var next = craft.Blueprint!.Parts.OrderBy(p =>
                 (craft.State.Position + VesselPoseSnapshot.For(craft)
@@ -204,7 +204,7 @@ public partial class EvaRetainedReachSmoke : Node
             quote = EvaDraftConstruction.BatchQuote(world, suit, ops);
             GD.Print("RETAINED_REACH second refusal=", quote.Refusal);
             // Unsettled is accepted here because the second quote is not waited on.
-            Check(quote.Refusal == EvaBuildRefusal.None || quote.Refusal == EvaBuildRefusal.Unsettled,
+            Check(quote.Refusal == EvaBuildRefusal.None || quote.Refusal == EvaBuildRefusal.SuitMoving,
                 "Second removal was refused: " + quote.Refusal);
             Passed = true;
         }

@@ -146,7 +146,7 @@ public async void RunLandingGrid() {
 
   var operations=(IReadOnlyList<EvaDraftConstruction.BatchOperation>)Call(flight,"EvaWorkspaceOperations",flight.DevEvaDraftBlueprint,suit);
   // The part kept from the falling draft is expected to fail with TooFar, not another refusal.
-  Check(EvaDraftConstruction.CheckBatch(world,suit,operations)==EvaBuildRefusal.TooFar,
+  Check(EvaDraftConstruction.CheckBatch(world,suit,operations)==EvaBuildRefusal.OutOfReach,
     "An escaped pending part did not report its actual reach failure.");
   // The target point is 4 right and 2 down in the suit's own rotated frame. The draft angle is
   // then undone so the offset is in blueprint-local axes.

@@ -25,11 +25,11 @@ public static class ExportResourceAudit
     /// </summary>
     private static readonly BodyArtFile[] ExtraBodyArtFiles =
     [
-        BodyArtFile.Ring,
-        BodyArtFile.Clouds,
-        BodyArtFile.Bands,
-        BodyArtFile.Surface,
-        BodyArtFile.System,
+        BodyArtFile.RingProfile,
+        BodyArtFile.CloudMap,
+        BodyArtFile.AtmosphereGradient,
+        BodyArtFile.HeightMap,
+        BodyArtFile.DepthMap,
     ];
     /// <summary>
     /// Target number of sampled systems from the galactic catalog. The real number can be a little
@@ -144,7 +144,7 @@ public static class ExportResourceAudit
         }
         foreach (var path in audioPaths)
         {
-            var audio = AudioResourceLoader.Load(path, streaming: true);
+            var audio = AudioResourceLoader.Load(path);
             if (audio is null) failures.Add($"audio failed to load: {path}");
             else if (audio.GetLength() <= 0) failures.Add($"audio has no playable duration: {path}");
         }

@@ -83,7 +83,7 @@ public partial class HudStabilitySmoke : Node
         foreach (var info in HudInstrumentCatalog.All)
         {
             // `Hosts` is a flag set, and only instruments with the HUD bit are shown.
-            if ((info.Hosts & HudInstrumentHost.Hud) != 0)
+            if ((info.Hosts & HudHosts.Window) != 0)
             {
                 controller.Layout.SetShown(info.Id, true);
             }

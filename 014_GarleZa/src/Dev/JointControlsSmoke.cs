@@ -44,6 +44,25 @@ public partial class JointControlsSmoke : Node
         button.GetChildren().OfType<TouchHoldHandler>().Single()._Input(new InputEventScreenTouch
         { Index = finger, Pressed = down, Position = button.GetGlobalRect().GetCenter() });
 
+    // The keyboard path: the joint keys drive the joint as the arrows do (right minus left), stay
+    // off the hull, and leave the joint row where it is.
+    private static void CheckKeyboard(FlightScene flight, FlightControlsController c, Vessel vessel, Control row)
+    {
+        var read = flight.Controller.GetType()
+            .GetMethod("ReadJointRotationInput", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        double Axis() => (double)read.Invoke(flight.Controller, null)!;
+        Expect(vessel.State.ActiveJointId != null, "Keyboard check needs a selected joint");
+        var rect = row.GetGlobalRect();
+        Input.ActionPress("joint_right");
+        Expect(Axis() == 1 && c.RotationButtonAxis() == 0, "Joint right key does not drive the joint");
+        Input.ActionRelease("joint_right");
+        Input.ActionPress("joint_left");
+        Expect(Axis() == -1, "Joint left key has wrong sign");
+        Input.ActionRelease("joint_left");
+        Expect(Axis() == 0, "Joint key release sticks");
+        Expect(row.GetGlobalRect() == rect, "Joint keys moved the joint row");
+    }
+
     /// <summary>
     /// async void so the caller cannot await it; callers poll Finished, then read Passed. Any
     /// failure is logged by the catch and leaves Passed false.

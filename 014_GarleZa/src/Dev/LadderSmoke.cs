@@ -65,14 +65,14 @@ public partial class LadderSmoke : Node
 		var session = Session;
 		if (session == null) return null;
 		foreach (var v in session.World.Vessels)
-			if (!v.Remote && v.Kind == VesselKind.Rocket && v.Blueprint?.ByInstanceId("side_r") != null) return v;
+			if (!v.Remote && v.Kind == VesselKind.Player && v.Blueprint?.ByInstanceId("side_r") != null) return v;
 		return null;
 	}
 
 	Vessel? OwnSuit()
 	{
 		var active = Session?.World.ActiveVessel;
-		return active is { Remote: false, Kind: VesselKind.Suit } ? active : null;
+		return active is { Remote: false, Kind: VesselKind.Astronaut } ? active : null;
 	}
 
 	static AstronautClimbResolver.LadderFrame? Frame(
@@ -218,7 +218,7 @@ public partial class LadderSmoke : Node
 		if (host == null) return false;
 		foreach (var v in host.ServerWorld.Vessels)
 		{
-			if (v.Kind != VesselKind.Suit) continue;
+			if (v.Kind != VesselKind.Astronaut) continue;
 			var a = v.State.Astronaut;
 			if (a == null || a.IsDead) continue;
 			var owner = host.LeaseOwner(v.Id);

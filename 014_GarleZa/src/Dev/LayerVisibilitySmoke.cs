@@ -1071,6 +1071,10 @@ public partial class LayerVisibilitySmoke : Node
         await Frames(2);
     }
 
+    // The selection holds exactly the expected ids, in any order.
+    private static bool Same(IReadOnlyCollection<string> selected, string[] expected) =>
+        selected.Count == expected.Length && expected.All(selected.Contains);
+
     private async Task Frames(int count)
     {
         for (var frame = 0; frame < count; frame++)

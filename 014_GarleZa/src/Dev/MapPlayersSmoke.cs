@@ -27,7 +27,7 @@ public partial class MapPlayersSmoke : Node
         // used below are scaled for this run.
         AppTheme.SetViewportSize(GetViewport().GetVisibleRect().Size);
         var world = GarleZa.Persistence.SavegameAdapter.FreshLaunchWorld(
-            DefaultBlueprints.Starter());
+            DefaultBlueprints.Starter(), "earth");
         _session = new Net.GameSession(world);
         // The host is not kept in a field; Clear closes it through _session.Host.
         _ = new Net.SessionHost(_session, "Pilot2026");

@@ -95,7 +95,7 @@ public partial class MovingPartPresentationSmoke : Node
             foreach (var part in vessel.Blueprint.Parts)
             {
                 var definition = PartCatalog.Resolve(part);
-                var basis = rocket.ScorchPartBasis(part, definition, local: true);
+                var basis = rocket.ScorchPartBasis(part, definition, applyPose: true);
                 Require(basis.IsEqualApprox(RocketSprite.PartBasisFor(vessel, part, definition,
                     true, presented)), "Part overlay did not follow presented joint.");
                 // At least one basis must differ from the physical pose. Otherwise matching the

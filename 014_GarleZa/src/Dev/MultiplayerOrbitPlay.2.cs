@@ -149,7 +149,7 @@ public partial class MultiplayerOrbitPlay : Node
                 // site unreachable until the app had warped a long way out.
                 foreach (CelestialBody celestial in world.SolarSystem.Bodies)
                 {
-                    GD.Print(FormattableString.Invariant(
+                    GD.Print(string.Create(CultureInfo.InvariantCulture, 
                         $"MP_ORBIT soi {celestial.Id} parent={celestial.Parent?.Id ?? "-"} " +
                         $"radius={celestial.Radius:0} soi={celestial.SoiRadius:0} " +
                         $"mu={celestial.Mu:G4} barycenter={celestial.IsBarycenter} " +
@@ -178,7 +178,7 @@ public partial class MultiplayerOrbitPlay : Node
                 // state is the one stepped from rather than one carried on from before.
                 flown.Sleeping = false;
                 flown.Rails = null;
-                GD.Print(FormattableString.Invariant(
+                GD.Print(string.Create(CultureInfo.InvariantCulture, 
                     $"MP_ORBIT dv {Number(words, 1, 100.0)}: speed " +
                     $"{radial.Length:0.0} -> {flown.State.Velocity.Length:0.0} " +
                     $"body={flown.PrimaryBody.Id} t={world.SimTime:0.00}"));
@@ -187,7 +187,7 @@ public partial class MultiplayerOrbitPlay : Node
                 // The two clocks and the session's agreement with them, so a run
                 // that says an event is five minutes out by firing at zero is
                 // distinguishable from one that is gambling on a fresh estimate.
-                GD.Print(FormattableString.Invariant(
+                GD.Print(string.Create(CultureInfo.InvariantCulture, 
                     $"MP_ORBIT clocks system={world.Galaxy.CurrentSystemId} " +
                     $"sim={world.SimTime:R} universe={world.UniverseTime.Seconds:R} " +
                     $"offset={world.Galaxy.UniverseTimeOffset.Seconds:R} " +
@@ -231,7 +231,7 @@ public partial class MultiplayerOrbitPlay : Node
                 KeplerianElements answer = OrbitSolver.FromStateVector(
                     flown.State.Position, flown.State.Velocity,
                     world.EffectiveMu(flown.PrimaryBody));
-                GD.Print(FormattableString.Invariant(
+                GD.Print(string.Create(CultureInfo.InvariantCulture, 
                     $"MP_ORBIT orbit {flown.Id} body={flown.PrimaryBody.Id} r={flown.State.Position.Length:0} " +
                     $"v={flown.State.Velocity.Length:0.0} e={answer?.Eccentricity:0.#####} a={answer?.SemiMajorAxis:0} " +
                     $"pe={answer?.PeriapsisRadius:0} t={world.SimTime:0.00} " +
@@ -360,7 +360,7 @@ public partial class MultiplayerOrbitPlay : Node
                 // Move the suit beside the target as it stands beside the nearest craft,
                 // turned with the target.
                 Vessel hopTarget = words.Length > 1 ? VesselNamed(session, words[1]) : null;
-                if (flown == null || flown.Kind != VesselKind.EvaSuit || hopTarget == null)
+                if (flown == null || flown.Kind != VesselKind.Astronaut || hopTarget == null)
                 {
                     GD.Print("MP_ORBIT hopto: needs an astronaut and a target");
                     return true;
@@ -372,7 +372,7 @@ public partial class MultiplayerOrbitPlay : Node
                 // are only compared around one body.
                 foreach (Vessel other in world.Vessels)
                 {
-                    if (other == flown || other == hopTarget || other.Kind != VesselKind.Craft
+                    if (other == flown || other == hopTarget || other.Kind != VesselKind.Player
                         || other.PrimaryBody != flown.PrimaryBody)
                     {
                         continue;
@@ -464,7 +464,7 @@ public partial class MultiplayerOrbitPlay : Node
                     Vessel beside = null;
                     foreach (Vessel other in authority.Vessels)
                     {
-                        if (other == first || other == second || other.Kind != VesselKind.Craft
+                        if (other == first || other == second || other.Kind != VesselKind.Player
                             || other.PrimaryBody != first.PrimaryBody)
                         {
                             continue;
@@ -575,7 +575,7 @@ public partial class MultiplayerOrbitPlay : Node
                         placed.State.Angle);
                     placed.Rails = null;
                     placed.Sleeping = false;
-                    GD.Print(FormattableString.Invariant(
+                    GD.Print(string.Create(CultureInfo.InvariantCulture, 
                         $"MP_ORBIT hostput {placed.Id} agl={ground.SurfaceAltitudeAt(placed.State.Position):0.0} " +
                         $"vel=({placed.State.Velocity.Dot(along):0.0} along, {placed.State.Velocity.Dot(up):0.0} up)"));
                     return true;
@@ -591,7 +591,7 @@ public partial class MultiplayerOrbitPlay : Node
                         Vec2D.Zero, tilt);
                     placed.Rails = null;
                     placed.Sleeping = false;
-                    GD.Print(FormattableString.Invariant(
+                    GD.Print(string.Create(CultureInfo.InvariantCulture, 
                         $"MP_ORBIT hosttilt {placed.Id} by {Number(words, 2, 30.0):0.0} deg " +
                         $"agl={ground.SurfaceAltitudeAt(placed.State.Position):0.00}"));
                     return true;
@@ -636,7 +636,7 @@ public partial class MultiplayerOrbitPlay : Node
                     // Only uncrewed craft that have a blueprint, orbit the same body and lie
                     // within 2000 m are moved. The placed craft itself stays where it is and is
                     // the origin of the row.
-                    if (other == placed || other.Kind != VesselKind.Craft || other.Blueprint == null
+                    if (other == placed || other.Kind != VesselKind.Player || other.Blueprint == null
                         || other.PrimaryBody != ground
                         || (other.State.Position - placed.State.Position).Length > 2000.0)
                     {
@@ -768,7 +768,7 @@ public partial class MultiplayerOrbitPlay : Node
                     List<string> passLines = new List<string>();
                     foreach (RendezvousPass pass in passes)
                     {
-                        passLines.Add(FormattableString.Invariant(
+                        passLines.Add(string.Create(CultureInfo.InvariantCulture, 
                             $"in {pass.EncounterTime - world.SimTime:0} s at {pass.MinDistance:0} m, " +
                             $"{pass.RelativeVelocity.Length:0.0} m/s"));
                     }
@@ -793,7 +793,7 @@ public partial class MultiplayerOrbitPlay : Node
                 RendezvousPass meet = meetPasses[(int)Math.Clamp(Number(words, 1, 0.0), 0.0, meetPasses.Count - 1)];
                 WarpTo(session, meet.EncounterTime - Number(words, 2, 30.0), meet.VesselPosition,
                     flown.PrimaryBody.Id);
-                GD.Print(FormattableString.Invariant(
+                GD.Print(string.Create(CultureInfo.InvariantCulture, 
                     $"MP_ORBIT warpmeet: pass in {meet.EncounterTime - world.SimTime:0} s at {meet.MinDistance:0} m; " +
                     $"can control time={session.CanControlTime}"));
                 _phase = "warpmeet";
@@ -822,7 +822,7 @@ public partial class MultiplayerOrbitPlay : Node
                 // The warp target time is the current sim time plus the same seconds the conic was
                 // asked forward, so the position and the time belong together.
                 WarpTo(session, world.SimTime + seconds, there.Position, flown.PrimaryBody.Id);
-                GD.Print(FormattableString.Invariant(
+                GD.Print(string.Create(CultureInfo.InvariantCulture, 
                     $"MP_ORBIT warpfor {seconds:0} s; can control time=" +
                     $"{session.CanControlTime} refusal={session.WarpRefusal() ?? "none"}"));
                 _phase = "warpfor";
@@ -852,7 +852,7 @@ public partial class MultiplayerOrbitPlay : Node
                 // their suit, the way the host asking would: this is what exercises a
                 // craft flown over the wire having a part taken off it, whose cut the app
                 // must then make rather than wait a second for a frame to say so.
-                if (flown == null || flown.Kind != VesselKind.EvaSuit)
+                if (flown == null || flown.Kind != VesselKind.Astronaut)
                 {
                     GD.Print("MP_ORBIT evatake: needs an astronaut");
                     return true;
@@ -893,7 +893,7 @@ public partial class MultiplayerOrbitPlay : Node
                 // one: a stretch of ground off the path from the craft, and in the air
                 // when the ground is spoken for. A host that sent the refused places as
                 // well as that one's client swallowed them.
-                if (flown == null || flown.Kind != VesselKind.EvaSuit
+                if (flown == null || flown.Kind != VesselKind.Astronaut
                     || SuitInventory.Bag(flown) is not { Count: > 0 } evaBag)
                 {
                     GD.Print("MP_ORBIT evaground: needs an astronaut with a part in the bag");
@@ -918,7 +918,8 @@ public partial class MultiplayerOrbitPlay : Node
                 {
                     EvaBuildCommand putting = EvaBuildCommand.PlaceGround(
                         flown.Id, evaBag[0].Id,
-                        flown.State.Position + (alongGround * (range * side)));
+                        flown.State.Position + (alongGround * (range * side)),
+                        followSlope: true, rotation: 0, mirrored: false);
                     EvaConstruction.PlacementPreview seen =
                         EvaConstruction.PreviewPlacement(world, flown, in putting);
                     sideRefusal = seen.Refusal;
@@ -1271,7 +1272,7 @@ public partial class MultiplayerOrbitPlay : Node
                         any = true;
                         string rigging = probeVessel.State.ParachuteRigging.TryGetValue(
                             id, out ParachuteRigging r)
-                            ? FormattableString.Invariant(
+                            ? string.Create(CultureInfo.InvariantCulture, 
                                 $"{(r.Detached ? "letgo" : "tied")} " +
                                 $"opacity={(r.Count > 0 ? ParachuteDynamics.Opacity(in r, ref r.Canopies[0]) : 0):0.00}")
                             : "none";
@@ -1372,7 +1373,7 @@ public partial class MultiplayerOrbitPlay : Node
                 flown.State.AngularVelocity = 0.0;
                 flown.Sleeping = false;
                 flown.Rails = null;
-                GD.Print(FormattableString.Invariant(
+                GD.Print(string.Create(CultureInfo.InvariantCulture, 
                     $"MP_ORBIT entry alt={Number(words, 1, 100.0)}km speed={speed} " +
                     $"fpa={Number(words, 3, 3.0)} body={flown.PrimaryBody.Id} t={world.SimTime:0.00}"));
                 return true;
@@ -1411,7 +1412,7 @@ public partial class MultiplayerOrbitPlay : Node
                 flown.Rails = null;
                 (Vec2D muzzleFinal, Vec2D noseFinal, _) = WeaponResolver.Muzzle(flown, aimedWeapons[0]);
                 Vec2D lineOfSight = weaponTarget.State.Position - muzzleFinal;
-                GD.Print(FormattableString.Invariant(
+                GD.Print(string.Create(CultureInfo.InvariantCulture, 
                     $"MP_ORBIT aimat {weaponTarget.Id} range={lineOfSight.Length:0.0} " +
                     $"miss={Math.Abs(noseFinal.X * lineOfSight.Y - noseFinal.Y * lineOfSight.X):0.00} " +
                     $"t={world.SimTime:0.00}"));
@@ -1516,7 +1517,7 @@ public partial class MultiplayerOrbitPlay : Node
                     }
                     stageListing.Add("[" + string.Join(",", parts) + "]");
                 }
-                GD.Print(FormattableString.Invariant(
+                GD.Print(string.Create(CultureInfo.InvariantCulture, 
                     $"MP_ORBIT stages {flown.Id} n={flown.Stages.Count} engineOn={flown.State.EngineOn} " +
                     $"throttle={flown.State.Throttle:0.00} " +
                     $"disabledEngines=[{string.Join(",", flown.State.DisabledEngineIds)}] " +
@@ -1566,7 +1567,7 @@ public partial class MultiplayerOrbitPlay : Node
                         }
                     }
                 });
-                GD.Print(FormattableString.Invariant(
+                GD.Print(string.Create(CultureInfo.InvariantCulture, 
                     $"MP_ORBIT srvreport: sent; me: mem={OS.GetStaticMemoryUsage() / 1048576}MB " +
                     $"managed={GC.GetTotalMemory(false) / 1048576}MB fps={Godot.Engine.GetFramesPerSecond():0} " +
                     $"process={Performance.GetMonitor(Performance.Monitor.TimeProcess) * 1000.0:0.0}ms " +
@@ -1585,7 +1586,7 @@ public partial class MultiplayerOrbitPlay : Node
             case "hitch":
                 // This blocks the thread running the command for the given seconds, 1 by default,
                 // so the whole process stalls for that long.
-                Thread.Sleep((int)(Number(words, 1, 1.0) * 1000));
+                System.Threading.Thread.Sleep((int)(Number(words, 1, 1.0) * 1000));
                 GD.Print($"MP_ORBIT hitch {Number(words, 1, 1.0)} s done");
                 return true;
             // False tells the caller this word is not one of these commands.

@@ -84,10 +84,10 @@ public partial class MultiplayerOrbitPlay : Node
             int crewCount = 0;
             int mine = 0;
             foreach (IReadOnlyList<CrewMember> roster in v.State.CrewByPart.Values)
-                foreach (CrewMember kerbal in roster)
+                foreach (CrewMember member in roster)
                 {
                     crewCount++;
-                    if (session.IsMyCrew(kerbal.Id)) mine++;
+                    if (session.IsMyCrew(member.Id)) mine++;
                 }
             // A craft carrying an EVA astronaut counts that astronaut in addition to any seated
             // crew.

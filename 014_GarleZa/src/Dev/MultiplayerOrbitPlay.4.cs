@@ -55,7 +55,7 @@ public partial class MultiplayerOrbitPlay : Node
                 });
                 // The empty stage list leaves the lander with nothing to separate.
                 return scenario.With("Chute lander", lander.ToArray(),
-                    stageSpecs: Array.Empty<StageSpec>());
+                    stages: Array.Empty<StageSpec>());
             }
             // Only "pad" reaches this point, since the other three scenario names have already
             // returned.
@@ -248,7 +248,7 @@ public partial class MultiplayerOrbitPlay : Node
         if (!Enabled) return false;
         // Only the exact value "1" keeps the world, and only when a save of that name already
         // exists.
-        if (Environment.GetEnvironmentVariable("MP_PLAY_KEEP_WORLD") == "1"
+        if (System.Environment.GetEnvironmentVariable("MP_PLAY_KEEP_WORLD") == "1"
             && new SavegameStore(null).Exists(name))
         {
             // A kept world: the save stays as it is, only this run's mod files are installed.
@@ -276,7 +276,7 @@ public partial class MultiplayerOrbitPlay : Node
         GridBlueprint blueprint = Blueprint();
         IReadOnlyList<WorldModReference> runMods = mods;
         WorldState world2 = SavegameAdapter.FreshLaunchWorld(blueprint, "earth",
-            mods: runMods);
+            contentMods: runMods);
         Vessel vessel = world2.ActiveVessel;
         // The vessel starts on the +x axis with its speed along +y at sqrt(mu / r), the speed of a
         // circular orbit. For mu 3.986e14 m³/s² and r 6.771e6 m this is about 7,670 m/s.

@@ -92,13 +92,13 @@ namespace GarleZa.Dev
         private static FlightProgram WaitingProgram() =>
             new("MP check program", new[]
             {
-                new ProgramEventStack("start", "Start", ProgramEventKind.ProgramStart,
+                new ProgramEventStack("start", "Start", ProgramEventKind.OnStart,
                     new[]
                     {
-                        new ProgramBlock("aboard", ProgramBlockKind.EndProgram,
-                            endMessage: ProgramLogLine),
-                        new ProgramBlock("wait", ProgramBlockKind.WaitDuration,
-                            expression: ProgramExpression.Flag("never", false)),
+                        new ProgramBlock("aboard", ProgramBlockKind.Log,
+                            message: ProgramLogLine),
+                        new ProgramBlock("wait", ProgramBlockKind.WaitUntil,
+                            condition: ProgramExpression.Flag("never", false)),
                     }),
             });
 
@@ -113,7 +113,7 @@ namespace GarleZa.Dev
                 // This is the only task given a TimeoutSeconds of 0.
                 gtask = new GuidanceTaskSpec
                 {
-                    Kind = GuidanceTaskKind.Transfer,
+                    Kind = GuidanceTaskKind.AutoVoyage,
                     TargetBodyId = "moon",
                     TimeoutSeconds = 0,
                 };
@@ -122,8 +122,8 @@ namespace GarleZa.Dev
             {
                 gtask = new GuidanceTaskSpec
                 {
-                    Kind = GuidanceTaskKind.Burn,
-                    Burn = BurnKind.Circularize,
+                    Kind = GuidanceTaskKind.ExecuteBurn,
+                    Burn = BurnKind.DeltaVPrograde,
                     DeltaV = arg > 0 ? arg : 300.0,
                     TimeoutSeconds = 3600,
                 };
@@ -133,7 +133,7 @@ namespace GarleZa.Dev
                 // Example: with no argument the target is 120 × 1000 = 120000 m.
                 gtask = new GuidanceTaskSpec
                 {
-                    Kind = GuidanceTaskKind.Ascend,
+                    Kind = GuidanceTaskKind.AscentProfile,
                     TargetAltitudeM = (arg > 0 ? arg : 120.0) * 1000,
                     TimeoutSeconds = 3600,
                 };
@@ -141,17 +141,17 @@ namespace GarleZa.Dev
             return new FlightProgram("MP guided program",
                 new[]
                 {
-                    new ProgramEventStack("start", "Start", ProgramEventKind.ProgramStart,
+                    new ProgramEventStack("start", "Start", ProgramEventKind.OnStart,
                         new[]
                         {
-                            new ProgramBlock("aboard", ProgramBlockKind.EndProgram,
-                                endMessage: ProgramLogLine),
-                            new ProgramBlock("guide", ProgramBlockKind.Guide,
-                                task: gtask),
-                            new ProgramBlock("done", ProgramBlockKind.EndProgram,
-                                endMessage: "guidance finished"),
-                            new ProgramBlock("wait", ProgramBlockKind.WaitDuration,
-                                expression: ProgramExpression.Flag("never", false)),
+                            new ProgramBlock("aboard", ProgramBlockKind.Log,
+                                message: ProgramLogLine),
+                            new ProgramBlock("guide", ProgramBlockKind.Guidance,
+                                guidance: gtask),
+                            new ProgramBlock("done", ProgramBlockKind.Log,
+                                message: "guidance finished"),
+                            new ProgramBlock("wait", ProgramBlockKind.WaitUntil,
+                                condition: ProgramExpression.Flag("never", false)),
                         }),
                 });
         }
@@ -169,24 +169,24 @@ namespace GarleZa.Dev
 
             return new("MP staging program", new[]
             {
-                new ProgramEventStack("start", "Start", ProgramEventKind.ProgramStart,
+                new ProgramEventStack("start", "Start", ProgramEventKind.OnStart,
                     new[]
                     {
-                        new ProgramBlock("aboard", ProgramBlockKind.EndProgram,
-                            endMessage: ProgramLogLine),
-                        Act("light", ActionKind.StageNext, 0),
-                        Act("engines", ActionKind.EnginesOn, 0),
-                        Act("full", ActionKind.SetThrottle, 1.0),
+                        new ProgramBlock("aboard", ProgramBlockKind.Log,
+                            message: ProgramLogLine),
+                        ActionBlock("light", ActionKind.StageNext, 0),
+                        ActionBlock("engines", ActionKind.EngineOn, 0),
+                        ActionBlock("full", ActionKind.SetThrottle, 1.0),
                         Wait("climb", seconds),
-                        Act("legs", ActionKind.StageNext, 0),
+                        ActionBlock("legs", ActionKind.StageNext, 0),
                         Wait("gap", 1),
-                        new ProgramBlock("splitting", ProgramBlockKind.EndProgram,
-                            endMessage: "program fires the separator"),
-                        Act("split", ActionKind.StageNext, 0),
-                        new ProgramBlock("done", ProgramBlockKind.EndProgram,
-                            endMessage: "program staged"),
-                        new ProgramBlock("wait", ProgramBlockKind.WaitDuration,
-                            expression: ProgramExpression.Flag("never", false)),
+                        new ProgramBlock("splitting", ProgramBlockKind.Log,
+                            message: "program fires the separator"),
+                        ActionBlock("split", ActionKind.StageNext, 0),
+                        new ProgramBlock("done", ProgramBlockKind.Log,
+                            message: "program staged"),
+                        new ProgramBlock("wait", ProgramBlockKind.WaitUntil,
+                            condition: ProgramExpression.Flag("never", false)),
                     }),
             });
         }
@@ -239,13 +239,13 @@ namespace GarleZa.Dev
             var session = Bootstrap.Session;
             if (session == null || (LocalServer.Host ?? session.Host) is not { } host) return false;
             // The world is left untouched but still reports success.
-            if (Environment.GetEnvironmentVariable("MP_PLAY_KEEP_WORLD") == "1")
+            if (System.Environment.GetEnvironmentVariable("MP_PLAY_KEEP_WORLD") == "1")
                 return true;
             string activeId = session.World.ActiveVesselId;
             string guestPeer = session.Client?.PeerId;
             foreach (var vessel in host.ServerWorld.Vessels)
             {
-                if (vessel.Kind != VesselKind.Vehicle || vessel.Id == activeId) continue;
+                if (vessel.Kind != VesselKind.Player || vessel.Id == activeId) continue;
                 string owner = host.LeaseOwner(vessel.Id) ?? vessel.LeaseOwnerId;
                 // Unleased craft and craft leased to this process's own client peer are skipped.
                 if (owner == null || owner == guestPeer) continue;
@@ -338,7 +338,7 @@ namespace GarleZa.Dev
                 // Widen the reach by both vessels' bounding radii.
                 reach += 2 * (VesselCollisionGeometry.BoundingRadius(v)
                     + VesselCollisionGeometry.BoundingRadius(session.World.ActiveVessel));
-                if (v.Id != session.World.ActiveVesselId && v.Kind == VesselKind.Vehicle
+                if (v.Id != session.World.ActiveVesselId && v.Kind == VesselKind.Player
                     && (v.State.Position - session.World.ActiveVessel.State.Position).Length <= reach)
                 {
                     // The neighbour becomes the navigation target.

@@ -156,16 +156,16 @@ public partial class MultiplayerOrbitPlay : Node
                 _lastPulse = quarter;
                 int vertical = quarter == 2 ? -1 : quarter == 0 ? 1 : 0;
                 if (_pulseKind == "spin")
-                    Flight.Controller.DevHoldControl(0, 0, vertical);
+                    Flight.Controller.DevHoldControl(0, 0, vertical, 0, false);
                 else
                 {
                     if (_pulseKind == "rcs2d")
                     {
                         int lateral = quarter == 1 ? 1 : quarter == 3 ? -1 : 0;
-                        Flight.Controller.DevHoldControl(vertical, lateral, 0);
+                        Flight.Controller.DevHoldControl(vertical, lateral, 0, 0, false);
                     }
                     else
-                        Flight.Controller.DevHoldControl(vertical, 0, 0);
+                        Flight.Controller.DevHoldControl(vertical, 0, 0, 0, false);
                 }
             }
         }

@@ -204,10 +204,10 @@ public partial class MultiplayerOrbitPlay : Node
             {
                 // Matches the first remote station's motion, plus a closing speed
                 // of 1 m/s along the line to it.
-                if (vessel.Remote || vessel.Kind != VesselKind.Pilot) break;
+                if (vessel.Remote || vessel.Kind != VesselKind.Player) break;
                 foreach (Vessel other in world.Vessels)
                 {
-                    if (!other.Remote || other.Kind != VesselKind.Pilot) continue;
+                    if (!other.Remote || other.Kind != VesselKind.Player) continue;
                     vessel.State.Velocity = other.State.Velocity
                         + (other.State.Position - vessel.State.Position).Normalized() * 1;
                     vessel.Rails = null;
@@ -235,10 +235,10 @@ public partial class MultiplayerOrbitPlay : Node
                 // Traces the final approach: matches the station's motion plus the
                 // argument's closing speed along the line to it. A non-numeric
                 // argument names the station instead.
-                if (vessel.Remote || vessel.Kind != VesselKind.Pilot) break;
+                if (vessel.Remote || vessel.Kind != VesselKind.Player) break;
                 foreach (Vessel other in world.Vessels)
                 {
-                    if (!other.Remote || other.Kind != VesselKind.Pilot) continue;
+                    if (!other.Remote || other.Kind != VesselKind.Player) continue;
                     // A word that parses as a number is a speed and anything else is a station id,
                     // in which case arg has fallen back to 1. "closein 0.2" closes on the first
                     // remote pilot craft at 0.2 m/s, "closein st1" closes on st1 at 1 m/s, and
@@ -459,7 +459,7 @@ public partial class MultiplayerOrbitPlay : Node
                 foreach (Vessel other in world.Vessels)
                 {
                     if (!session.IsRemotelyControlled(other)) continue;
-                    if ((other.Kind is not (VesselKind.Pilot or VesselKind.Rover))) continue;
+                    if (other.Kind != VesselKind.Player) continue;
                     if (session.PlayerNameOf(other) == null) continue;
                     // ??= keeps the vessel we started from across repeated spectate commands, so
                     // hopping between remote craft never records another remote craft as the way
@@ -563,7 +563,7 @@ public partial class MultiplayerOrbitPlay : Node
         (double sin, double cos) = Math.SinCos(-craft.State.Angle);
         double lx = rel.X * cos - rel.Y * sin;
         double ly = rel.X * sin + rel.Y * cos;
-        GD.Print(FormattableString.Invariant(
+        GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"MP_ORBIT rel t={world.SimTime:0.000} lx={lx:0.000} ly={ly:0.000} " +
             $"v={craft.State.Velocity.Length:0.00} grip={other.State.Astronaut?.LadderPartId ?? "-"}"));
     }

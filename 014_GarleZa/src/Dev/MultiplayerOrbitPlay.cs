@@ -42,9 +42,9 @@ public partial class MultiplayerOrbitPlay : Node
     private SessionClient _talliedClient;
     private ulong _pacedFrameUsec;
 
-    private static readonly int s_headlessFps;
     private const int DefaultHeadlessFps = 60;
-    private static readonly (double, int, int, Random)? s_hitch;
+    private static readonly int s_headlessFps = DefaultHeadlessFps;
+    private static readonly (double Percent, int MinMs, int MaxMs, Random Rng)? s_hitch = ParseHitch();
 
     private string _relCraft;
     private string _relSuit;

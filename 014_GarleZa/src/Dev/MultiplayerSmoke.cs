@@ -153,7 +153,7 @@ public partial class MultiplayerSmoke : Node
         foreach (var vessel in client.World.Vessels)
         {
             // With no client, the peer id is null and any remote craft qualifies.
-            if (vessel.Remote && vessel.Kind == VesselKind.Craft && vessel.LeaseOwnerId != client.Client?.PeerId)
+            if (vessel.Remote && vessel.Kind == VesselKind.Player && vessel.LeaseOwnerId != client.Client?.PeerId)
             { return true; }
         }
         return false;
@@ -409,7 +409,7 @@ public partial class MultiplayerSmoke : Node
         if (Bootstrap.Session is not { } session) { return 0; }
         int n = 0;
         foreach (var vessel in session.World.Vessels)
-        { if (!vessel.Remote && vessel.Kind != VesselKind.Structure) { n++; } }
+        { if (!vessel.Remote && vessel.Kind != VesselKind.Surface) { n++; } }
         return n;
     }
 
@@ -427,7 +427,7 @@ public partial class MultiplayerSmoke : Node
     public bool ActiveIsOwnAstronaut()
         => Bootstrap.Session is { } session
            && session.World.ActiveVessel is { Remote: false } astronaut
-           && astronaut.Kind == VesselKind.Eva;
+           && astronaut.Kind == VesselKind.Astronaut;
 
     // Puts the astronaut at a hatch of its own pod craft and checks that boarding becomes possible.
     public bool WalkToOwnHatch()
@@ -435,17 +435,17 @@ public partial class MultiplayerSmoke : Node
         if (Bootstrap.Session is not { } session) { return Fail("no session"); }
         var world = session.World;
         var astronaut = world.ActiveVessel;
-        if (astronaut.Kind != VesselKind.Eva || astronaut.Remote) { return Fail("not on eva"); }
+        if (astronaut.Kind != VesselKind.Astronaut || astronaut.Remote) { return Fail("not on eva"); }
         Vessel? craft = null;
         foreach (var v in world.Vessels)
-        { if (!v.Remote && v.Kind == VesselKind.Craft && VesselKindPolicy.HasCommandPod(v)) { craft = v; } }
+        { if (!v.Remote && v.Kind == VesselKind.Player && VesselKindPolicy.HasCommandPod(v)) { craft = v; } }
         if (craft is null) { return Fail("no own pod craft"); }
         Vec2D spot = default;
         foreach (var part in craft.Blueprint!.Parts)
         {
             if (PartCatalog.Resolve(part)?.Crew is null) { continue; }
-            // spot is filled by ref only when a hatch position is found for this part.
-            if (!EvaResolver.TryFindHatchSpot(world, craft, part.InstanceId, ref spot, astronaut)) { continue; }
+            // spot is filled only when a hatch position is found for this part.
+            if (!EvaResolver.TryFindHatchSpot(world, craft, part.InstanceId, out spot, astronaut)) { continue; }
             astronaut.State.Position = spot;
             // Matching the craft's velocity keeps the astronaut from drifting off the hatch before
             // boarding.
@@ -472,7 +472,7 @@ public partial class MultiplayerSmoke : Node
     // True once the active vessel is an own crewed craft again — the kerbal is aboard.
     public bool ActiveIsOwnPodCraft()
         => Bootstrap.Session is { } session
-           && session.World.ActiveVessel is { Remote: false, Kind: VesselKind.Craft } pod
+           && session.World.ActiveVessel is { Remote: false, Kind: VesselKind.Player } pod
            && VesselKindPolicy.HasCrewAboard(pod);
 
     public bool RequestPlantFlag()
@@ -512,7 +512,7 @@ public partial class MultiplayerSmoke : Node
             // The flown vessel and astronauts are kept. The guest asks the server to remove, while
             // the host removes directly.
             if (vessel.Remote || vessel.Id == world.ActiveVesselId) { continue; }
-            if (vessel.Kind == VesselKind.Eva) { continue; }
+            if (vessel.Kind == VesselKind.Astronaut) { continue; }
             if (session.Client is { } c) { c.RequestRemoveVessel(vessel.Id); }
             else if (session.Host is { } h) { h.RemoveVesselAsHost(vessel, true); }
             removed = true;
@@ -541,7 +541,7 @@ public partial class MultiplayerSmoke : Node
         foreach (var vessel in session.World.Vessels)
         {
             if (vessel.Remote) { continue; }
-            if (vessel.Kind == VesselKind.Craft) { owned++; }
+            if (vessel.Kind == VesselKind.Player) { owned++; }
             if (vessel.Kind == VesselKind.Debris) { debris++; }
         }
         // Requires zero own craft and at least one debris, so an empty world does not pass.
@@ -557,7 +557,7 @@ public partial class MultiplayerSmoke : Node
         string guestPeer = session.Client?.PeerId ?? "host";
         foreach (var vessel in session.World.Vessels)
         {
-            if (!vessel.Remote || vessel.Kind != VesselKind.Craft) { continue; }
+            if (!vessel.Remote || vessel.Kind != VesselKind.Player) { continue; }
             string? owner = host.LeaseOwner(vessel.Id);
             if (owner is null || owner == guestPeer) { continue; }
             if (!host.CanTakeOver(vessel.Id, guestPeer, out string reason))
@@ -579,7 +579,7 @@ public partial class MultiplayerSmoke : Node
         { return false; }
         foreach (var vessel in session.World.Vessels)
         {
-            if (vessel.Kind == VesselKind.Craft && vessel.Remote
+            if (vessel.Kind == VesselKind.Player && vessel.Remote
                 && vessel.LeaseOwnerId != guest.PeerId && vessel.Name == "Simple Two Stages")
             { return true; }
         }
@@ -592,7 +592,7 @@ public partial class MultiplayerSmoke : Node
         { return Fail("no client session"); }
         foreach (var vessel in session.World.Vessels)
         {
-            if (vessel.Kind != VesselKind.Craft || !vessel.Remote ||
+            if (vessel.Kind != VesselKind.Player || !vessel.Remote ||
                 vessel.Name != "Simple Two Stages")
             { continue; }
             // Returns as soon as the lease is requested; GuestOwnsAPod observes whether it was
@@ -609,7 +609,7 @@ public partial class MultiplayerSmoke : Node
         { return false; }
         foreach (var vessel in session.World.Vessels)
         {
-            if (vessel.Kind == VesselKind.Craft && !vessel.Remote && guest.IsMine(vessel.Id))
+            if (vessel.Kind == VesselKind.Player && !vessel.Remote && guest.IsMine(vessel.Id))
             { return true; }
         }
         return false;
@@ -620,7 +620,7 @@ public partial class MultiplayerSmoke : Node
         if (ServerHost is not { } host) { return false; }
         foreach (var vessel in host.ServerWorld.Vessels)
         {
-            if (vessel.Kind != VesselKind.Eva) { continue; }
+            if (vessel.Kind != VesselKind.Astronaut) { continue; }
             string? owner = host.LeaseOwner(vessel.Id);
             if (owner is not null && owner != HostOwnPeerId) { return true; }
         }
@@ -632,7 +632,7 @@ public partial class MultiplayerSmoke : Node
         if (Bootstrap.Session is not { IsClient: true } client) { return false; }
         foreach (var vessel in client.World.Vessels)
         {
-            if (vessel.Remote && vessel.Kind == VesselKind.Eva &&
+            if (vessel.Remote && vessel.Kind == VesselKind.Astronaut &&
                 vessel.LeaseOwnerId != client.Client?.PeerId)
             { return true; }
         }

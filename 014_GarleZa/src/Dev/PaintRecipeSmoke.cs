@@ -100,7 +100,7 @@ public partial class PaintRecipeSmoke : Node
         Expect(PaintedDecalArt.IsRecipe(stored.CustomPngBase64), "the drawing is stored as its strokes");
         var first = PaintedDecalArt.TryGet(stored.CustomPngBase64, out var firstState);
         Expect(first is not null
-            && firstState == PaintedArtState.Cached, "the committed raster is cached, not replayed");
+            && firstState == PaintedArtState.Ready, "the committed raster is cached, not replayed");
         var png = stored.CustomPngBase64;
         var asPng = Godot.Image.CreateFromData(
             first!.Width, first.Height, false, Godot.Image.Format.Rgba8, first.Rgba).SavePngToBuffer();
@@ -112,12 +112,12 @@ public partial class PaintRecipeSmoke : Node
         // This round-trips through the blueprint codec, so it checks the saved form rather than
         // the in-memory decal.
         var decoded = PaintRecipeCodec.TryDecodeBase64(Drawn(BlueprintCodec.Decode(
-            BlueprintCodec.Encode(controller.Blueprint), executableOk: true)).CustomPngBase64);
+            BlueprintCodec.Encode(controller.Blueprint))).CustomPngBase64);
         Expect(decoded is not null, "the saved strokes decode");
-        // Airbrush and spray ops always count. Hand strokes and shapes count only with more than 5
-        // points. Each counted op must keep its Source inputs.
-        var ops = decoded!.Sessions[0].Ops.Where(o => o.Kind is PaintOpKind.Airbrush or PaintOpKind.Spray
-                                                   || (o.Kind is PaintOpKind.HandStroke or PaintOpKind.Shape
+        // Streamed (airbrush and spray) ops always count. Whole hand strokes and shape outlines
+        // count only with more than 5 points. Each counted op must keep its Source inputs.
+        var ops = decoded!.Sessions[0].Ops.Where(o => o.Kind is PaintOpKind.Stream
+                                                   || (o.Kind is PaintOpKind.Whole or PaintOpKind.Outline
                                                        && o.Points.Length > 5)).ToList();
         Expect(ops.Count > 0 && ops.All(o => o.Source is not null),
             $"all {ops.Count} hand strokes and the ellipse store their inputs, not their points");
@@ -168,8 +168,8 @@ public partial class PaintRecipeSmoke : Node
         picture!.GetImage().SavePng(System.IO.Path.Combine(_outDir, "text_made.png"));
 
         // RunCold opens the blueprint by this name.
-        new BlueprintStore(root: null).Save(
-            controller.Blueprint.With(name: BlueprintName), expectedName: null);
+        new BlueprintStore(rootOverride: null).Save(
+            controller.Blueprint.With(name: BlueprintName));
         GD.Print("PAINT_SMOKE_SAVED ", BlueprintName);
     }
 
@@ -222,7 +222,7 @@ public partial class PaintRecipeSmoke : Node
 
     private void Stroke(BuilderPaintLayer layer, string brush, double size, uint argb,
                         double x0, double y0, double x1, double y1,
-                        SymmetryMode symmetry = SymmetryMode.None)
+                        SymmetryMode symmetry = SymmetryMode.Off)
     {
         var tools = layer.Tools;
         tools.Prefs.Symmetry = symmetry;
@@ -233,7 +233,7 @@ public partial class PaintRecipeSmoke : Node
 
         // _clockMs only grows, so every pointer event has a later timestamp than the one before.
         // Each stroke lasts 41 × 9 = 369 ms, then 400 ms passes before the next.
-        layer.PointerDown(new Vector2((float)x0, (float)y0), 0.6, _clockMs, touch: 24d);
+        layer.PointerDown(new Vector2((float)x0, (float)y0), 0.6, _clockMs, 24d);
         const int steps = 40;
         for (var i = 1; i <= steps; i++)
         {
@@ -252,7 +252,7 @@ public partial class PaintRecipeSmoke : Node
         _clockMs += 400d;
         // Shape and Fill never set symmetry, so it is reset here to keep later marks from being
         // mirrored.
-        tools.Prefs.Symmetry = SymmetryMode.None;
+        tools.Prefs.Symmetry = SymmetryMode.Off;
     }
 
     private void Shape(BuilderPaintLayer layer, PaintTool tool, uint argb,
@@ -263,7 +263,7 @@ public partial class PaintRecipeSmoke : Node
         tools.SelectBrush("hard_round");
         tools.SetBrushSize(0.2d);
         tools.Color = argb;
-        layer.PointerDown(new Vector2((float)x0, (float)y0), 1.0, _clockMs, touch: 24d);
+        layer.PointerDown(new Vector2((float)x0, (float)y0), 1.0, _clockMs, 24d);
         // Offsets are from the current clock and stay under the 400 ms step, so timestamps keep
         // increasing.
         layer.PointerMove(new Vector2((float)x1, (float)y1), 1.0, _clockMs + 50d);
@@ -276,7 +276,7 @@ public partial class PaintRecipeSmoke : Node
         var tools = layer.Tools;
         tools.Tool = PaintTool.Fill;
         tools.Color = argb;
-        layer.PointerDown(new Vector2((float)x, (float)y), 1.0, _clockMs, touch: 24d);
+        layer.PointerDown(new Vector2((float)x, (float)y), 1.0, _clockMs, 24d);
         layer.PointerUp(new Vector2((float)x, (float)y), 1.0, _clockMs + 10d);
         _clockMs += 400d;
     }

@@ -112,6 +112,44 @@ public partial class PartAlphaSmoke : Node
     }
 
     /// <summary>
+    /// The bit raster round-trips through its bitmap, its inverse flips every bit through a
+    /// resize, and the alpha reader agrees across the byte paths and the GetPixel fallback.
+    /// </summary>
+    static void CheckRaster()
+    {
+        const int size = 8;
+        var raster = new PartAlphaRaster(size, size);
+        // A diagonal band: a pixel is opaque when x and y are within one of each other.
+        for (int y = 0; y < size; y++)
+            for (int x = 0; x < size; x++)
+                raster.SetBit(x, y, Math.Abs(x - y) <= 1);
+        Bitmap bits = raster.ToBitmap();
+        Bitmap inverse = PartAlphaRaster.Inverse(bits, size * 2, size * 2);
+        using var rgba = Image.CreateEmpty(size, size, false, Image.Format.Rgba8);
+        using var rgbaF = Image.CreateEmpty(size, size, false, Image.Format.Rgbaf);
+        for (int y = 0; y < size; y++)
+            for (int x = 0; x < size; x++)
+            {
+                bool band = Math.Abs(x - y) <= 1;
+                if (bits.GetBit(x, y) != band)
+                    throw new InvalidOperationException($"Raster bit ({x},{y}) lost in the bitmap");
+                if (inverse.GetBit(x * 2, y * 2) == band || inverse.GetBit(x * 2 + 1, y * 2 + 1) == band)
+                    throw new InvalidOperationException($"Inverse did not flip ({x},{y})");
+                var colour = new Color(1f, 1f, 1f, band ? 1f : 0f);
+                rgba.SetPixel(x, y, colour);
+                rgbaF.SetPixel(x, y, colour);
+            }
+        var fromBytes = new PartAlphaRaster.Source(rgba);
+        var fromPixels = new PartAlphaRaster.Source(rgbaF);
+        for (int y = 0; y < size; y++)
+            for (int x = 0; x < size; x++)
+                if (fromBytes.IsOpaque(x, y, 0.5f) != fromPixels.IsOpaque(x, y, 0.5f)
+                    || fromBytes.IsOpaque(x, y, 0.5f) != (Math.Abs(x - y) <= 1))
+                    throw new InvalidOperationException($"Alpha readers disagree at ({x},{y})");
+        GD.Print("PART_ALPHA_RASTER_PASS size=", size);
+    }
+
+    /// <summary>
     /// Appearance is additive only after the body silhouette is known: the same
     /// artwork, once masked, also keeps every alpha pixel inside that host asset.
     /// </summary>
@@ -123,7 +161,7 @@ public partial class PartAlphaSmoke : Node
             throw new InvalidOperationException("Missing wide_corrugation style");
         Texture2D? stylePixels = PartAppearanceStyleSpriteCache.TextureFor(style.Id);
         PartDef host = PartCatalog.AtSize("fairing_nosecone", 4, 4.8);
-        PartArtKey key = PartArtKey.For(host);
+        string key = PartArtKey.For(host);
         Texture2D? art = PartSpriteCache.TextureFor(key);
         if (stylePixels is null || art is null)
             throw new InvalidOperationException("Missing style or nose cone art");

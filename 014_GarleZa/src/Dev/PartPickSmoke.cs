@@ -65,7 +65,7 @@ public partial class PartPickSmoke : Node
         // A distance of 0 means a hit and positive infinity means a miss, and the checks compare
         // against exactly those values.
         return PartVisualHit.Distance(def, part, local, fraction,
-            PartPickShapes.Instance, taper: null);
+            PartPickShapes.Instance, double.PositiveInfinity, taper: null);
     }
 
     private static float AlphaAt(PartDef def, double u, double v)
@@ -117,7 +117,7 @@ public partial class PartPickSmoke : Node
         Expect(PartTextureTiling.HorizontalTiles(def) == 4,
             "a four-block truss stretched to 2 m still draws four blocks");
         Expect(PartVisualHit.Distance(def, truss, new Vec2D(-0.75, 0.0), 0.0,
-                PartPickShapes.Instance, taper: null) == 0.0,
+                PartPickShapes.Instance, double.PositiveInfinity, taper: null) == 0.0,
             "a click on the stretched truss's first brace crossing picks it");
 
         // Picks use the drawn outline, so it is separate even when the opaque pixels match.
@@ -196,8 +196,8 @@ public partial class PartPickSmoke : Node
                 for (var u = -5; u <= 5; u++)
                 {
                     var probe = new Vec2D(def.Width * u / 10.0, def.Height * v / 10.0);
-                    var reference = PartVisualHit.Distance(def, part, probe, 0, independent, taper: null);
-                    var got = PartVisualHit.Distance(def, part, probe, 0, shared, taper: null);
+                    var reference = PartVisualHit.Distance(def, part, probe, 0, independent, double.PositiveInfinity, taper: null);
+                    var got = PartVisualHit.Distance(def, part, probe, 0, shared, double.PositiveInfinity, taper: null);
                     // Both caches should hold identical outlines, so the results must match
                     // exactly, with no tolerance.
                     if (got != reference)

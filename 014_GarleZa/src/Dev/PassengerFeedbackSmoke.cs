@@ -26,7 +26,7 @@ public partial class PassengerFeedbackSmoke : Node
         // the node without children.
         if (DisplayServer.GetName() != "headless" || string.IsNullOrEmpty(OS.GetEnvironment("RF_DATA_ROOT"))) return false;
         AppTheme.SetMobileSimulation(mobile);
-        _world = SavegameAdapter.FreshLaunchWorld(DefaultBlueprints.Starter());
+        _world = SavegameAdapter.FreshLaunchWorld(DefaultBlueprints.Starter(), "earth");
         // Marking the active vessel remote puts the player aboard another player's craft, which is
         // what raises the "mp-spectate" banner.
         _world.ActiveVessel.Remote = true;

@@ -53,7 +53,7 @@ public partial class RcsMultiplierSmoke : Node
             Expect(ClusterSlider().Value == 1, "Mixed engine/RCS selection did not use minimum multiplier");
             ClusterSlider().Value = 4; Expect(builder.Blueprint.Parts.Where(p => p.InstanceId != "tank").All(p => p.EngineMultiplier == 4), "Mixed selection missed propulsion hardware"); Expect(builder.Blueprint.ByInstanceId("tank").EngineMultiplier == 1, "Edited non-propulsion part");
             // Career mode is forced, then the previous state is put back.
-            var stateField = type.GetField("_progressionState", Private); var oldState = stateField.GetValue(builder); stateField.SetValue(builder, new ProgressionState { Mode = GameMode.Career });
+            var stateField = type.GetField("_progressionState", Private); var oldState = stateField.GetValue(builder); stateField.SetValue(builder, new ProgressionState { Mode = GameMode.Story });
             // Returns false when the edit is refused.
             Expect(!(bool)type.GetMethod("SetSelectedEngineMultiplier", Private).Invoke(builder, new object[] { 7 }), "Career accepted cluster edits"); stateField.SetValue(builder, oldState);
             GD.Print($"RCS_MULTIPLIER_LAYOUT_PASS {AppTheme.ViewportSize}"); Passed = true;

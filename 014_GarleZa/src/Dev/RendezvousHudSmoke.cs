@@ -41,7 +41,7 @@ public partial class RendezvousHudSmoke : Node
         var simulator = new Simulator(world, null);
         world.ManeuverPlan = ManeuverSystem.Resolve(world);
         Require(world.ManeuverPlan.NextMove
-            == ManeuverPhase.TowardFinalApproach, "final approach fixture");
+            == ManeuverPhase.FinalApproach, "final approach fixture");
 
         var dial = new AttitudeDial {
             VesselGetter = () => active,
@@ -58,7 +58,7 @@ public partial class RendezvousHudSmoke : Node
         // The dots must hit-test and request correctly whatever hold is current, including Off and
         // an unrelated surface hold.
         foreach (var mode in new[] {
-            SasHoldMode.Off, SasHoldMode.SurfaceRetro, SasHoldMode.Target,
+            SasHoldMode.Off, SasHoldMode.Retrograde, SasHoldMode.Target,
             SasHoldMode.AntiTarget,
         }) {
             active.State.SasMode = mode;
@@ -86,7 +86,7 @@ public partial class RendezvousHudSmoke : Node
         target.State.MoveBy(new Vec2D(0, -100_000));
         world.ManeuverPlan = ManeuverSystem.Resolve(world);
         Require(world.ManeuverPlan.NextMove
-            != ManeuverPhase.TowardFinalApproach, "leave final approach");
+            != ManeuverPhase.FinalApproach, "leave final approach");
         Require(!Equals(offKey, Invoke(dial, "DrawKey")),
             "phase change invalidates drawing");
         // Outside final approach both dots must stop hit-testing, not just stop drawing.
@@ -104,7 +104,7 @@ public partial class RendezvousHudSmoke : Node
             TargetBodyId = "",
             TargetVesselId = target.Id,
             SharedParentId = active.PrimaryBody.Id,
-            Kind = TransferKind.InterceptVessel,
+            Kind = TransferKind.Predicted,
             VelocityMatch = new RendezvousPass {
                 EncounterTime = world.EvalTime,
                 MinDistance = 1000,

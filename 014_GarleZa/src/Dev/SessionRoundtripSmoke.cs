@@ -34,7 +34,7 @@ public partial class SessionRoundtripSmoke : Node
         _saveName = saveName;
         SaveHandoff.PendingNewSaveName = saveName;
         SaveHandoff.PendingNewSaveMode = GameMode.Sandbox;
-        BuilderHandoff.PendingBlueprint = Blueprint.DefaultBlueprints.Starter();
+        BuilderHandoff.PendingBlueprint = GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter();
         BuilderHandoff.PendingSpawnBodyId = "earth";
         return true;
     }

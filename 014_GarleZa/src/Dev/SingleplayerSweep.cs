@@ -142,13 +142,13 @@ namespace GarleZa.Dev
             if (OS.GetEnvironment("SP_SWEEP_EVAFALL").Length > 0)
             {
                 SaveHandoff.PendingNewSaveName = SaveName;
-                SaveHandoff.PendingNewSaveMode = GameMode.SinglePlayer;
+                SaveHandoff.PendingNewSaveMode = GameMode.Sandbox;
                 BuilderHandoff.PendingBlueprint = GarleZa.Core.Sim.DebugScenarios.StagingUi().ActiveVessel.Blueprint;
                 BuilderHandoff.PendingSpawnBodyId = "earth";
                 return;
             }
             SaveHandoff.PendingNewSaveName = SaveName;
-            SaveHandoff.PendingNewSaveMode = GameMode.SinglePlayer;
+            SaveHandoff.PendingNewSaveMode = GameMode.Sandbox;
             BuilderHandoff.PendingBlueprint = DefaultBlueprints.Starter();
             BuilderHandoff.PendingSpawnBodyId = "earth";
         }
@@ -203,7 +203,7 @@ namespace GarleZa.Dev
             }
 
             Check("launch", World.HasActiveVessel &&
-                            World.ActiveVessel.Kind == VesselKind.CrewedRocket, Describe());
+                            World.ActiveVessel.Kind == VesselKind.Player, Describe());
             // Kept to confirm that boarding and the first reload both return to this same vessel.
             var launchedId = World.ActiveVesselId;
 
@@ -216,7 +216,7 @@ namespace GarleZa.Dev
                 Session.Sim.Input.EvaExitPartInstanceId = firstCrew.Key;
                 Session.Sim.Input.EvaExitCrewMemberId = firstCrew.Value[0].Id;
                 await Frames(90);
-                Check("eva", World.ActiveVessel.Kind == VesselKind.Spacesuit, Describe());
+                Check("eva", World.ActiveVessel.Kind == VesselKind.Astronaut, Describe());
                 Session.Sim.Input.BoardRequested = true;
                 await Frames(90);
                 Check("board", World.ActiveVesselId == launchedId &&
@@ -311,7 +311,7 @@ namespace GarleZa.Dev
                 await WaitNewFlight(beforeRevert, 600);
                 await Frames(60);
                 Check("revert", World.HasActiveVessel &&
-                                World.ActiveVessel.Kind == VesselKind.CrewedRocket &&
+                                World.ActiveVessel.Kind == VesselKind.Player &&
                                 (World.ActiveVessel.Blueprint?.Parts.Count ?? 0) > 1, Describe());
                 await Crash("crash2");
                 // Fetched again because the revert replaced the flight scene and its controller.
@@ -581,7 +581,7 @@ namespace GarleZa.Dev
                 for (var i = cursor.ReadFrom(w); i < w.SimEvents.Count; i++)
                     if (w.SimEvents[i] is CrewDiedEvent or VesselSignalLostEvent)
                         GD.Print($"SP_SWEEP evafall event {w.SimEvents[i].GetType().Name} t={w.SimTime:0.00}");
-                if (w.ActiveVessel.Kind == VesselKind.Spacesuit)
+                if (w.ActiveVessel.Kind == VesselKind.Astronaut)
                 {
                     maxSpeed = Math.Max(maxSpeed, w.ActiveVessel.State.Velocity.Length);
                     // Zero marks the start altitude as unset, so it records the altitude above the
@@ -622,7 +622,7 @@ namespace GarleZa.Dev
             Session.Sim.Input.EvaExitCrewMemberId = crew.Value[0].Id;
             await Frames(60);
             var suit = World.ActiveVessel;
-            if (suit.Kind != VesselKind.Spacesuit)
+            if (suit.Kind != VesselKind.Astronaut)
             {
                 Check("eva-death", false, "no suit " + Describe());
                 return;
@@ -716,7 +716,7 @@ namespace GarleZa.Dev
                 Check(step, false, "no flight; scene=" + GetTree().CurrentScene?.SceneFilePath);
                 return false;
             }
-            Check(step, World.HasActiveVessel && World.ActiveVessel.Kind == VesselKind.CrewedRocket, Describe());
+            Check(step, World.HasActiveVessel && World.ActiveVessel.Kind == VesselKind.Player, Describe());
             return true;
         }
     }

@@ -30,16 +30,16 @@ public static class TransportDeviceExercise
             // Only the host starts the offer; the client answers through signals applied by the
             // reader.
             if (host) peer.StartOffer();
-            Wait(() => peer.State == PacketPeerState.Connected, signaling, peer, "device handshake");
+            Wait(() => peer.State == PacketPeerState.Open, signaling, peer, "device handshake");
             var route = peer.SelectedCandidates();
             Check(route is not null && (options.RelayOnly
-                    ? IsRelayUdp(route.Value.local) && IsRelayUdp(route.Value.remote)
-                    : IsDirectUdp(route.Value.local) && IsDirectUdp(route.Value.remote)),
+                    ? IsRelayUdp(route.Value.Local) && IsRelayUdp(route.Value.Remote)
+                    : IsDirectUdp(route.Value.Local) && IsDirectUdp(route.Value.Remote)),
                 "Unexpected device UDP route.");
             // Candidate fields are space-separated, so a loopback address shows as a token with
             // spaces around it.
-            Check(!route!.Value.remote.Contains(" 127.0.0.1 ") && !route.Value.remote.Contains(" ::1 "), "Device exercise must connect separate machines.");
-            log($"RTC_DEVICE_ROUTE {(options.RelayOnly ? "TURN" : "direct")} UDP local={CandidateKind(route.Value.local)} remote={CandidateKind(route.Value.remote)}");
+            Check(!route!.Value.Remote.Contains(" 127.0.0.1 ") && !route.Value.Remote.Contains(" ::1 "), "Device exercise must connect separate machines.");
+            log($"RTC_DEVICE_ROUTE {(options.RelayOnly ? "TURN" : "direct")} UDP local={CandidateKind(route.Value.Local)} remote={CandidateKind(route.Value.Remote)}");
             if (host)
             {
                 Exchange(peer, signaling, log);
@@ -133,7 +133,7 @@ public static class TransportDeviceExercise
                 // a late echo of the previous packet fails the check instead of passing.
                 BinaryPrimitives.WriteInt32LittleEndian(sent, index);
                 long started = Stopwatch.GetTimestamp();
-                Wait(() => peer.TrySend(lane, sent) == PacketSendResult.Ok, signaling, peer, "device send");
+                Wait(() => peer.TrySend(lane, sent) == PacketSendResult.Sent, signaling, peer, "device send");
                 PacketLane receivedLane = default;
                 int length = 0;
                 Wait(() => peer.TryReceive(received, out receivedLane, out length), signaling, peer, "device echo");
@@ -159,7 +159,7 @@ public static class TransportDeviceExercise
             {
                 // TrySend may refuse for a while; the receive loop stalls here until the echo goes
                 // out.
-                Wait(() => peer.TrySend(lane, packet.AsSpan(0, length)) == PacketSendResult.Ok, signaling, peer, "device echo send");
+                Wait(() => peer.TrySend(lane, packet.AsSpan(0, length)) == PacketSendResult.Sent, signaling, peer, "device echo send");
                 echoed++;
             }
             // Echoing goes on until the host's finish marker arrives, so packets received before

@@ -61,8 +61,8 @@ public sealed class TransportExercise
     /// </summary>
     public int RunMotionDrain()
     {
-        using var sender = new RtcPacketPeer();
-        using var receiver = new RtcPacketPeer();
+        using var sender = new RtcPacketPeer(new RtcPeerOptions());
+        using var receiver = new RtcPacketPeer(new RtcPeerOptions());
         Connect(sender, receiver);
         var ages = new Dictionary<long, double>();
         var rtts = new List<double>();
@@ -131,7 +131,7 @@ public sealed class TransportExercise
                     // key into ages.
                     nextPing = now + 0.005;
                     BinaryPrimitives.WriteInt64LittleEndian(ping, ++pingSerial);
-                    if (sender.TrySend(PacketLane.Reliable, ping) == PacketSendResult.Sent)
+                    if (sender.TrySend(PacketLane.Control, ping) == PacketSendResult.Sent)
                     {
                         // Only pings that were accepted are timed, so ages.Count at the end counts
                         // sent pings with no echo inside the window.
@@ -142,13 +142,13 @@ public sealed class TransportExercise
                 // Reliable packets, the pings, are echoed back.
                 while (receiver.TryReceive(junk, out var lane, out var length))
                 {
-                    if (lane == PacketLane.Reliable)
-                        receiver.TrySend(PacketLane.Reliable, junk.AsSpan(0, length));
+                    if (lane == PacketLane.Control)
+                        receiver.TrySend(PacketLane.Control, junk.AsSpan(0, length));
                 }
                 while (sender.TryReceive(junk, out var lane, out var length))
                 {
                     // The length test keeps only 16-byte echoes, which are the pings.
-                    if (lane == PacketLane.Reliable && length == ping.Length)
+                    if (lane == PacketLane.Control && length == ping.Length)
                     {
                         if (ages.Remove(BinaryPrimitives.ReadInt64LittleEndian(junk),
                             out var sent))
@@ -220,10 +220,10 @@ public sealed class TransportExercise
 
         // 1200 bytes is the largest accepted packet. Both 1201 bytes and an empty packet are
         // refused with RejectedTooLarge.
-        Check(offerer.TrySend(PacketLane.Reliable, new byte[1201]) ==
-            PacketSendResult.RejectedTooLarge, "oversized send");
-        Check(offerer.TrySend(PacketLane.Reliable, Array.Empty<byte>()) ==
-            PacketSendResult.RejectedTooLarge, "empty send");
+        Check(offerer.TrySend(PacketLane.Control, new byte[1201]) ==
+            PacketSendResult.InvalidSize, "oversized send");
+        Check(offerer.TrySend(PacketLane.Control, Array.Empty<byte>()) ==
+            PacketSendResult.InvalidSize, "empty send");
         (string Local, string Remote)? selected = offerer.SelectedCandidates();
         Check(selected != null, "selected route");
         bool relay = options?.RelayOnly == true;
@@ -243,7 +243,7 @@ public sealed class TransportExercise
 
     private void MotionOverflow()
     {
-        using var sender = new RtcPacketPeer();
+        using var sender = new RtcPacketPeer(new RtcPeerOptions());
         using var receiver = new RtcPacketPeer(new RtcPeerOptions { MotionPackets = 2 });
         Connect(sender, receiver);
         var packet = new byte[4];
@@ -255,7 +255,7 @@ public sealed class TransportExercise
             // queue alone decides what is kept.
             Wait(() => receiver.Statistics.ReceivedPackets >= number + 1, "motion arrival");
         }
-        Check(receiver.State == PacketPeerState.Connected, "motion overflow stays connected");
+        Check(receiver.State == PacketPeerState.Open, "motion overflow stays connected");
         // The queue keeps the newest two and drops older packets: 12 - 2 = 10 dropped, and 2 * 4 =
         // 8 bytes stay queued, holding numbers 10 and 11.
         Check(receiver.Statistics.DroppedMotionPackets == 10 &&
@@ -267,11 +267,11 @@ public sealed class TransportExercise
 
     private void ReliableOverflow()
     {
-        using var sender = new RtcPacketPeer();
+        using var sender = new RtcPacketPeer(new RtcPeerOptions());
         using var receiver = new RtcPacketPeer(new RtcPeerOptions { ControlPackets = 1 });
         Connect(sender, receiver);
-        Check(sender.TrySend(PacketLane.Reliable, new byte[] { 1 }) == PacketSendResult.Sent, "control send 1");
-        Check(sender.TrySend(PacketLane.Reliable, new byte[] { 2 }) == PacketSendResult.Sent, "control send 2");
+        Check(sender.TrySend(PacketLane.Control, new byte[] { 1 }) == PacketSendResult.Sent, "control send 1");
+        Check(sender.TrySend(PacketLane.Control, new byte[] { 2 }) == PacketSendResult.Sent, "control send 2");
         // With room for one control packet, a second reliable packet fails the peer instead of
         // being dropped. The first packet stays queued.
         Wait(() => receiver.State == PacketPeerState.Failed, "overflow fails explicitly");
@@ -282,23 +282,23 @@ public sealed class TransportExercise
 
     private void InvalidSignaling()
     {
-        using var peer = new RtcPacketPeer();
+        using var peer = new RtcPacketPeer(new RtcPeerOptions());
         Check(!peer.ApplySignal(new RtcSignal(RtcSignalKind.Offer, "invalid\0sdp", "0")),
             "embedded NUL rejected");
         Check(peer.State == PacketPeerState.Failed, "invalid signal fails peer");
         // The second Dispose must not throw. Sends afterwards must be refused rather than fault.
         peer.Dispose();
         peer.Dispose();
-        Check(peer.State == PacketPeerState.Disposed, "idempotent disposal");
-        Check(peer.TrySend(PacketLane.Reliable, new byte[] { 1 }) ==
-            PacketSendResult.RejectedNotConnected, "send after disposal");
+        Check(peer.State == PacketPeerState.Closed, "idempotent disposal");
+        Check(peer.TrySend(PacketLane.Control, new byte[] { 1 }) ==
+            PacketSendResult.Closed, "send after disposal");
         _log("RTC_INVALID_SIGNAL_PASS true");
     }
 
     private void SendBackpressure()
     {
-        using var sender = new RtcPacketPeer();
-        using var receiver = new RtcPacketPeer();
+        using var sender = new RtcPacketPeer(new RtcPeerOptions());
+        using var receiver = new RtcPacketPeer(new RtcPeerOptions());
         Connect(sender, receiver);
         var packet = new byte[1200];
         bool refused = false;
@@ -308,10 +308,10 @@ public sealed class TransportExercise
         {
             PacketSendResult result = sender.TrySend(PacketLane.Motion, packet);
             Check(result == PacketSendResult.Sent ||
-                  result == PacketSendResult.RejectedBackpressure, "backpressure preserves link");
+                  result == PacketSendResult.WouldBlock, "backpressure preserves link");
             Check(sender.Statistics.BufferedSendBytes <= 4096,
                 "native application send queue bounded");
-            if (result == PacketSendResult.RejectedBackpressure)
+            if (result == PacketSendResult.WouldBlock)
             {
                 refused = true;
                 break;
@@ -327,8 +327,8 @@ public sealed class TransportExercise
 
     private void FingerprintMismatch()
     {
-        using var offerer = new RtcPacketPeer();
-        using var answerer = new RtcPacketPeer();
+        using var offerer = new RtcPacketPeer(new RtcPeerOptions());
+        using var answerer = new RtcPacketPeer(new RtcPeerOptions());
         bool altered = false;
         offerer.StartOffer();
         Wait(() =>
@@ -355,7 +355,7 @@ public sealed class TransportExercise
             ForwardSignals(answerer, offerer);
             // This is checked on every poll, so the peer must not be Connected even briefly before
             // it fails.
-            Check(answerer.State != PacketPeerState.Connected,
+            Check(answerer.State != PacketPeerState.Open,
                 "wrong fingerprint never opens data channels");
             return answerer.State == PacketPeerState.Failed;
         }, "DTLS fingerprint mismatch rejected");
@@ -367,8 +367,8 @@ public sealed class TransportExercise
     {
         for (int cycle = 0; cycle < 12; cycle++)
         {
-            using var sender = new RtcPacketPeer();
-            using var receiver = new RtcPacketPeer();
+            using var sender = new RtcPacketPeer(new RtcPeerOptions());
+            using var receiver = new RtcPacketPeer(new RtcPeerOptions());
             Connect(sender, receiver);
             using var stop = new CancellationTokenSource();
             var task = Task.Run(() =>
@@ -377,7 +377,7 @@ public sealed class TransportExercise
                 // The sender loop also stops when the state leaves Connected, so disposal can end
                 // it before Cancel.
                 while (!stop.IsCancellationRequested &&
-                       sender.State == PacketPeerState.Connected)
+                       sender.State == PacketPeerState.Open)
                 {
                     sender.TrySend(PacketLane.Motion, packet);
                     Thread.Yield();
@@ -408,8 +408,8 @@ public sealed class TransportExercise
         var session = Guid.NewGuid();
         using var host = new PacketSession(session, true, 128, 4);
         using var client = new PacketSession(session, false, 128, 4);
-        using var offererPeer = new RtcPacketPeer();
-        using var answererPeer = new RtcPacketPeer();
+        using var offererPeer = new RtcPacketPeer(new RtcPeerOptions());
+        using var answererPeer = new RtcPacketPeer(new RtcPeerOptions());
         Connect(offererPeer, answererPeer);
         var timer = Stopwatch.StartNew();
         var resumeOffset = 0.0;
@@ -470,7 +470,7 @@ public sealed class TransportExercise
         // The record is written straight onto the new socket before the checkpoint, stamped with
         // generation 1, so it arrives on route 2 ahead of the checkpoint.
         int oldLength = PacketEnvelope.Write(oldRoute,
-            new PacketHeader(session, 1, 999, PacketLane.Motion, PacketKind.Input),
+            new PacketHeader(session, 1, 999, PacketLane.Motion, PacketKind.Game),
             new byte[] { 99 });
         Check(sourceWebSocket.TrySend(PacketLane.Motion, oldRoute.AsSpan(0, oldLength)) ==
             PacketSendResult.Sent, "queued old route record");
@@ -552,7 +552,7 @@ public sealed class TransportExercise
             ForwardSignals(answerer, offerer);
             Check(offerer.State != PacketPeerState.Failed, offerer.FailureReason ?? "A failed");
             Check(answerer.State != PacketPeerState.Failed, answerer.FailureReason ?? "B failed");
-            return offerer.State == PacketPeerState.Connected && answerer.State == PacketPeerState.Connected;
+            return offerer.State == PacketPeerState.Open && answerer.State == PacketPeerState.Open;
         }, "peer connection");
     }
 
@@ -568,7 +568,7 @@ public sealed class TransportExercise
     {
         // The 1200-byte buffer matches the largest accepted packet. The result is a copy cut to
         // the received length.
-        byte[] result = new byte[1200]; PacketLane receivedLane = PacketLane.Reliable; int length = 0;
+        byte[] result = new byte[1200]; PacketLane receivedLane = PacketLane.Control; int length = 0;
         Wait(() => peer.TryReceive(result, out receivedLane, out length),
             "packet arrival");
         lane = receivedLane;

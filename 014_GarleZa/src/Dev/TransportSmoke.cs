@@ -43,7 +43,7 @@ public partial class TransportSmoke : Godot.Node
                 // Runs off the main thread so _Process can poll each frame; this process takes the
                 // non-acceptor side.
                 _exercise = System.Threading.Tasks.Task.Run(() =>
-                    TransportDeviceExercise.Run(acceptor: false, port, line => GD.Print(line)));
+                    TransportDeviceExercise.Run(host: false, port, line => GD.Print(line)));
             }
             else
                 _exercise = System.Threading.Tasks.Task.Run(

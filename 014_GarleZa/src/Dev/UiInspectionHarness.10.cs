@@ -319,7 +319,7 @@ public partial class UiInspectionHarness : Node
         var program = new ProgramState(ProgramRules.Career, new ProgramEconomy(48000, 180, 0), null, null, null);
         if (empty)
         {
-            return Savegame.PreFlight("Fleet inspection - empty", GameMode.Career, VehicleBalance.Standard, 1d) with
+            return Savegame.PreFlight("Fleet inspection - empty", GameMode.Story, VehicleBalance.Standard, 1d) with
             {
                 Program = ProgramSave.Capture(program),
                 WorldInitialized = true,
@@ -341,8 +341,8 @@ public partial class UiInspectionHarness : Node
             crewless.With(
                 "Endeavour - recovered lunar research vehicle with a deliberately long fleet name",
                 null, null, null, null, null, false, null, null, spares, null),
-            "earth", null, null, null, false, 1d, TerrainGeneration.Detailed, null, 0, null, "sol", 0d, false, null);
-        world.Progression.Mode = GameMode.Career;
+            "earth", null, null, null, false, 1d, TerrainGeneration.ContinuousSeams, null, 0, null, "sol", 0d, false, null);
+        world.Progression.Mode = GameMode.Story;
         world.Progression.CareerVersion = 2;
         world.Progression.Program = program;
 

@@ -544,7 +544,7 @@ public partial class UiInspectionHarness : Node
             // progression reflects it.
             CareerDebugStart.Apply(world, CareerCatalog.Stock, "separate_launch_docking");
             BuilderHandoff.PendingBlueprint = blueprint;
-            BuilderHandoff.PendingProgression = ProgressionSnapshot.FromWorld(world);
+            BuilderHandoff.PendingProgression = ProgressionSnapshot.FromWorld(world, null);
             BuilderHandoff.PendingActiveMissionId = "separate_launch_docking";
         }
 

@@ -101,19 +101,19 @@ namespace GarleZa.Dev
                         {
                             ProgramExpression.Apply(
                                 "cast-a",
-                                ProgramExpressionKind.StripUnit,
+                                ProgramExpressionKind.AsNumber,
                                 ProgramType.Number(),
                                 new ProgramExpression[]
                                 {
                                     ProgramExpression.Apply(
                                         "cast-b",
-                                        ProgramExpressionKind.ApplyUnit,
+                                        ProgramExpressionKind.AsUnit,
                                         number,
                                         new ProgramExpression[]
                                         {
                                             ProgramExpression.Apply(
                                                 "cast-c",
-                                                ProgramExpressionKind.StripUnit,
+                                                ProgramExpressionKind.AsNumber,
                                                 ProgramType.Number(),
                                                 new ProgramExpression[]
                                                 {
@@ -124,38 +124,38 @@ namespace GarleZa.Dev
                         }),
                 });
 
-            // The shared counter is passed by ref, so successive Parse calls continue one sequence
+            // The shared counter is captured, so successive Parse calls continue one sequence
             // instead of each restarting at zero. The climb condition is parsed before the
             // throttle formula, so swapping them changes what each receives.
             ProgramExpression Parse(string text, ProgramType type) =>
-                FormulaExpressions.WithFormulaNames(ActionSurfaceGeometry.ParseExpression(text, type), names, ref next);
+                ProgramFormula.Parse(text, type, names, () => "formula-" + next++).Expression;
 
             // The throttle formula clamps to [0.2, 1]. At 100 m/s vertical it gives 1 − 0.5 = 0.5.
             // At 300 m/s it gives −0.5, raised to 0.2. A negative vertical speed gives more than
             // 1, which is cut to 1.
             var programBody = new ProgramBlock[]
             {
-                new("hold", ProgramBlockKind.Action, action: new ProgramAction(ActionKind.PitchHold), expression: operand),
+                new("hold", ProgramBlockKind.Action, action: new ProgramAction(ActionKind.HoldPitch), value: operand),
                 new(
                     "climb",
                     ProgramBlockKind.If,
                     condition: Parse("altitude_agl > 1000 m and not landed", ProgramType.Boolean),
-                    then:
+                    body:
                     [
                         new ProgramBlock(
                             "throttle",
                             ProgramBlockKind.Action,
-                            action: new ProgramAction(ActionKind.Throttle),
-                            expression: Parse("clamp(1 - vertical_speed / 200 m/s, 0.2, 1)", ProgramType.Number(ProgramUnit.Fraction)))
+                            action: new ProgramAction(ActionKind.SetThrottle),
+                            value: Parse("clamp(1 - vertical_speed / 200 m/s, 0.2, 1)", ProgramType.Number(ProgramUnit.Fraction)))
                     ]),
             };
             // All three previews share one event stack id and the Launch kind, so only the title
             // and body differ between them.
             return new FlightProgram(
                 "Gravity Turn",
-                events:
+                eventStacks:
                 [
-                    new ProgramEventStack("launch", "On launch", ProgramEventKind.Launch, programBody)
+                    new ProgramEventStack("launch", "On launch", ProgramEventKind.OnStart, programBody)
                 ]);
         }
 
@@ -169,12 +169,12 @@ namespace GarleZa.Dev
             // The fairing guidance is a named comparison (`fairing-height`).
             var condition = ProgramExpression.Apply(
                 "fairing-height",
-                ProgramExpressionKind.GreaterThan,
+                ProgramExpressionKind.Greater,
                 ProgramType.Boolean,
                 new ProgramExpression[]
                 {
-                    ProgramExpression.SensorValue("asl", ProgramSensorKind.Altitude),
-                    ProgramExpression.Constant("fairing-threshold", 98_000d, ProgramUnit.Altitude),
+                    ProgramExpression.SensorValue("asl", ProgramSensorKind.AltitudeAsl),
+                    ProgramExpression.Constant("fairing-threshold", 98_000d, ProgramUnit.Metres),
                 });
             // The wait uses sea-level altitude above 98,000, but the log reads radar altitude
             // above ground. The stability hold and the log run only after the wait's condition is
@@ -183,23 +183,23 @@ namespace GarleZa.Dev
             {
                 new(
                     "fairing-wait",
-                    ProgramBlockKind.WaitForCondition,
+                    ProgramBlockKind.WaitUntil,
                     condition: condition),
                 new(
                     "sas",
                     ProgramBlockKind.Action,
-                    action: new ProgramAction(ActionKind.StabilizationHold, sasHoldMode: SasHoldMode.StabilityAssist)),
+                    action: new ProgramAction(ActionKind.SetSasMode, sasMode: SasHoldMode.Hold)),
                 new(
                     "log-alt",
                     ProgramBlockKind.Log,
-                    expression: ProgramExpression.SensorValue("agl", ProgramSensorKind.RadarAltitude),
+                    value: ProgramExpression.SensorValue("agl", ProgramSensorKind.AltitudeAgl),
                     message: "Height above ground"),
             };
             return new FlightProgram(
                 "Fairing Sequence",
-                events:
+                eventStacks:
                 [
-                    new ProgramEventStack("launch", "On launch", ProgramEventKind.Launch, programBody)
+                    new ProgramEventStack("launch", "On launch", ProgramEventKind.OnStart, programBody)
                 ]);
         }
 
@@ -216,15 +216,15 @@ namespace GarleZa.Dev
                 ProgramBlockKind.If,
                 condition: ProgramExpression.Apply(
                     "above-target",
-                    ProgramExpressionKind.GreaterThan,
+                    ProgramExpressionKind.Greater,
                     ProgramType.Boolean,
                     new ProgramExpression[]
                     {
-                        ProgramExpression.SensorValue("altitude", ProgramSensorKind.RadarAltitude),
-                        ProgramExpression.Constant("threshold", 100_000d, ProgramUnit.Altitude),
+                        ProgramExpression.SensorValue("altitude", ProgramSensorKind.AltitudeAgl),
+                        ProgramExpression.Constant("threshold", 100_000d, ProgramUnit.Metres),
                     }),
-                then: Array.Empty<ProgramBlock>(),
-                otherwise: Array.Empty<ProgramBlock>());
+                body: Array.Empty<ProgramBlock>(),
+                elseBody: Array.Empty<ProgramBlock>());
             // Blocks render in array order: the log, the stop block, then the empty conditional.
             var programBody = new ProgramBlock[]
             {
@@ -234,14 +234,14 @@ namespace GarleZa.Dev
                     message: "Guidance ready"),
                 new(
                     "stop",
-                    ProgramBlockKind.StopProgram),
+                    ProgramBlockKind.StopEvent),
                 gate,
             };
             return new FlightProgram(
                 "Orbital Launch",
-                events:
+                eventStacks:
                 [
-                    new ProgramEventStack("launch", "On launch", ProgramEventKind.Launch, programBody)
+                    new ProgramEventStack("launch", "On launch", ProgramEventKind.OnStart, programBody)
                 ]);
         }
     }

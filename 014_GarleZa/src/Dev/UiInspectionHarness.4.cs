@@ -20,370 +20,176 @@ public partial class UiInspectionHarness : Node
     {
         // One number type is shared by the variables, the loop variable, the operation parameter
         // and its result, so those places agree on type.
-        var number = ProgramType.Number(ProgramUnit.None);
+        var number = ProgramType.Number(ProgramUnit.Scalar);
         var next = 0;
+        // A condition written as a formula, its ids numbered from the shared counter.
+        ProgramExpression Expression(string formula, ProgramType type) =>
+            ProgramFormula.Parse(formula, type, Array.Empty<ProgramFormulaName>(), () => "additions-" + next++).Expression;
+        // The loop variable "pass" compared with a whole number.
+        ProgramExpression PassCompared(string id, ProgramExpressionKind comparison, double bound) =>
+            ProgramExpression.Apply(id, comparison, ProgramType.Boolean,
+                ProgramExpression.Named(id + "-pass", ProgramExpressionKind.Variable, "pass", number),
+                ProgramExpression.Constant(id + "-bound", bound));
         // Order matters: the ask block first reads "Docking range", and the two guidance blocks
         // set a target before the "close" condition tests has_target.
         var blocks = new[]
         {
             new ProgramBlock(
                 "ask",
-                ProgramBlockKind.Ask,
-                Action: null,
-                Duration: null,
-                Period: null,
-                Condition: null,
-                TargetName: "Docking range",
-                Text: "How close should we dock?",
-                MissionTask: null,
-                Blocks: null,
-                ElseBlocks: null,
-                Outputs: null,
-                OutputsLiveRow: false,
-                StoppedColor: ProgramColor.Default,
-                Looped: false,
-                IsCapture: false,
-                IsCondition: false,
-                IsWarp: false,
-                Expandable: true),
+                ProgramBlockKind.AskPlayer,
+                name: "Docking range",
+                message: "How close should we dock?"),
             new ProgramBlock(
                 "lock",
-                ProgramBlockKind.Act,
-                Action: new ProgramAction(
-                    ActionKind.SetHeadingHoldMode,
-                    DurationSeconds: 0,
-                    ProgramName: null,
-                    Payload: null,
-                    HoldMode: SasHoldMode.ManualWheel,
-                    Sound: ProgramSound.None,
-                    TargetChoice: ProgramTargetChoice.None,
-                    TargetName: null),
-                IsCondition: false),
+                ProgramBlockKind.Action,
+                action: new ProgramAction(
+                    ActionKind.SetSasMode,
+                    sasMode: SasHoldMode.Hold)),
             new ProgramBlock(
                 "target",
-                ProgramBlockKind.Act,
-                Action: new ProgramAction(
-                    ActionKind.SetGuidanceTarget,
-                    DurationSeconds: 0,
-                    ProgramName: null,
-                    Payload: null,
-                    HoldMode: SasHoldMode.ManualWheel,
-                    Sound: ProgramSound.None,
-                    TargetChoice: ProgramTargetChoice.VesselName,
-                    TargetName: "Station Alpha"),
-                IsCondition: false),
+                ProgramBlockKind.Action,
+                action: new ProgramAction(
+                    ActionKind.SetTargetVessel,
+                    target: ProgramTargetChoice.Named,
+                    targetName: "Station Alpha")),
             new ProgramBlock(
                 "close",
-                ProgramBlockKind.When,
-                Action: null,
-                Duration: null,
-                Period: null,
-                Condition: Expression(
+                ProgramBlockKind.If,
+                condition: Expression(
                     "has_target and target_distance < 2000 m",
                     ProgramType.Boolean),
-                TargetName: null,
-                Text: null,
-                MissionTask: null,
-                Blocks: new[]
+                body: new[]
                 {
                     new ProgramBlock(
                         "report",
-                        ProgramBlockKind.Report,
-                        Action: null,
-                        Duration: null,
-                        Period: null,
-                        Condition: null,
-                        TargetName: null,
-                        Text: "[target_distance] away, closing at [target_closing_speed]",
-                        MissionTask: null,
-                        Blocks: null,
-                        ElseBlocks: null,
-                        Outputs: null,
-                        OutputsLiveRow: false,
-                        StoppedColor: ProgramColor.Default,
-                        Looped: false,
-                        IsCapture: false,
-                        IsCondition: false,
-                        IsWarp: false,
-                        Expandable: false),
-                },
-                ElseBlocks: null,
-                Outputs: null,
-                OutputsLiveRow: false,
-                StoppedColor: ProgramColor.Default,
-                Looped: false,
-                IsCapture: false,
-                IsCondition: true,
-                IsWarp: false,
-                Expandable: false),
+                        ProgramBlockKind.Log,
+                        message: "[target_distance] away, closing at [target_closing_speed]"),
+                }),
             new ProgramBlock(
                 "off",
-                ProgramBlockKind.Off,
-                Action: null,
-                Duration: null,
-                Period: null,
-                Condition: null,
-                TargetName: null,
-                Text: "warp test",
-                MissionTask: null,
-                Blocks: new[]
+                ProgramBlockKind.Disabled,
+                message: "warp test",
+                body: new[]
                 {
                     new ProgramBlock(
                         "warp",
-                        ProgramBlockKind.Act,
-                        Action: new ProgramAction(
-                            ActionKind.TimeWarpBy,
-                            DurationSeconds: 0,
-                            ProgramName: null,
-                            Payload: null,
-                            HoldMode: SasHoldMode.ManualWheel,
-                            Sound: ProgramSound.None,
-                            TargetChoice: ProgramTargetChoice.None,
-                            TargetName: null),
-                        Duration: ProgramExpression.Constant(
+                        ProgramBlockKind.Action,
+                        action: new ProgramAction(ActionKind.SetWarpIndex),
+                        value: ProgramExpression.Constant(
                             "w",
                             3,
-                            ProgramUnit.None),
-                        IsCondition: false),
-                },
-                IsCondition: false),
+                            ProgramUnit.Scalar)),
+                }),
             new ProgramBlock(
                 "unlock",
-                ProgramBlockKind.Act,
-                Action: new ProgramAction(
-                    ActionKind.ReleaseGuidanceTarget,
-                    DurationSeconds: 0,
-                    ProgramName: null,
-                    Payload: null,
-                    HoldMode: SasHoldMode.ManualWheel,
-                    Sound: ProgramSound.None,
-                    TargetChoice: ProgramTargetChoice.None,
-                    TargetName: null),
-                IsCondition: false),
+                ProgramBlockKind.Action,
+                action: new ProgramAction(
+                    ActionKind.SetNavTarget,
+                    target: ProgramTargetChoice.None)),
             new ProgramBlock(
                 "passes",
                 ProgramBlockKind.Repeat,
-                Action: null,
-                Duration: ProgramExpression.Constant(
+                value: ProgramExpression.Constant(
                     "passes-count",
                     5,
-                    ProgramUnit.None),
-                Period: ProgramExpression.Named(
+                    ProgramUnit.Scalar),
+                secondaryValue: ProgramExpression.Named(
                     "passes-into",
-                    ProgramExpressionKind.VariableWrite,
+                    ProgramExpressionKind.Variable,
                     "pass",
                     number),
-                TargetName: null,
-                Text: null,
-                MissionTask: null,
-                Blocks: new[]
+                body: new[]
                 {
                     new ProgramBlock(
                         "skip-first",
-                        ProgramBlockKind.When,
-                        Action: null,
-                        Duration: null,
-                        Period: null,
-                        Condition: Expression(
+                        ProgramBlockKind.If,
+                        condition: PassCompared(
                             "pass-early",
-                            ProgramExpressionKind.GreaterThanOrEqual,
+                            ProgramExpressionKind.GreaterOrEqual,
                             2),
-                        TargetName: null,
-                        Text: null,
-                        MissionTask: null,
-                        Blocks: new[]
+                        body: new[]
                         {
                             new ProgramBlock(
                                 "next-pass",
-                                ProgramBlockKind.Next,
-                                Action: null,
-                                Duration: null,
-                                Period: null,
-                                Condition: null,
-                                TargetName: null,
-                                Text: null,
-                                MissionTask: null,
-                                Blocks: null,
-                                ElseBlocks: null,
-                                Outputs: null,
-                                OutputsLiveRow: false,
-                                StoppedColor: ProgramColor.Default,
-                                Looped: false,
-                                IsCapture: false,
-                                IsCondition: false,
-                                IsWarp: false,
-                                Expandable: false),
-                        },
-                        IsCondition: true),
+                                ProgramBlockKind.ContinueLoop),
+                        }),
                     new ProgramBlock(
                         "enough",
-                        ProgramBlockKind.When,
-                        Action: null,
-                        Duration: null,
-                        Period: null,
-                        Condition: Expression(
+                        ProgramBlockKind.If,
+                        condition: PassCompared(
                             "pass-late",
-                            ProgramExpressionKind.GreaterThan,
+                            ProgramExpressionKind.Greater,
                             3),
-                        TargetName: null,
-                        Text: null,
-                        MissionTask: null,
-                        Blocks: new[]
+                        body: new[]
                         {
                             new ProgramBlock(
                                 "leave",
-                                ProgramBlockKind.Stop,
-                                Action: null,
-                                Duration: null,
-                                Period: null,
-                                Condition: null,
-                                TargetName: null,
-                                Text: null,
-                                MissionTask: null,
-                                Blocks: null,
-                                ElseBlocks: null,
-                                Outputs: null,
-                                OutputsLiveRow: false,
-                                StoppedColor: ProgramColor.Default,
-                                Looped: false,
-                                IsCapture: false,
-                                IsCondition: false,
-                                IsWarp: false,
-                                Expandable: false),
-                        },
-                        IsCondition: true),
-                },
-                IsCondition: false),
+                                ProgramBlockKind.BreakLoop),
+                        }),
+                }),
             new ProgramBlock(
                 "double-it",
-                ProgramBlockKind.Operate,
-                Action: null,
-                Duration: null,
-                Period: ProgramExpression.Named(
+                ProgramBlockKind.CallOperation,
+                secondaryValue: ProgramExpression.Named(
                     "double-into",
-                    ProgramExpressionKind.VariableWrite,
+                    ProgramExpressionKind.Variable,
                     "doubled",
                     number),
-                TargetName: "double",
-                Text: null,
-                MissionTask: null,
-                Blocks: null,
-                ElseBlocks: null,
-                Outputs: new[]
+                name: "double",
+                arguments: new[]
                 {
                     ProgramExpression.Constant(
                         "double-arg",
                         21,
-                        ProgramUnit.None),
-                },
-                IsCondition: false),
+                        ProgramUnit.Scalar),
+                }),
             new ProgramBlock(
                 "stop-here",
-                ProgramBlockKind.EndRun,
-                Action: null,
-                Duration: null,
-                Period: null,
-                Condition: null,
-                TargetName: null,
-                Text: null,
-                MissionTask: null,
-                Blocks: null,
-                ElseBlocks: null,
-                Outputs: null,
-                OutputsLiveRow: false,
-                StoppedColor: ProgramColor.Default,
-                Looped: false,
-                IsCapture: false,
-                IsCondition: false,
-                IsWarp: false,
-                Expandable: false),
+                ProgramBlockKind.StopEvent),
         };
         // Each stack has its own Y offset (0, 520, 760) so the stacks sit apart vertically.
         return new FlightProgram(
             "Rendezvous",
-            EventStacks: new[]
+            eventStacks: new[]
             {
                 new ProgramEventStack(
                     "launch",
                     "On launch",
-                    ProgramEventKind.Launched,
+                    ProgramEventKind.OnStart,
                     blocks,
-                    Condition: null,
-                    Sender: null,
-                    TargetName: null,
-                    Text: null,
-                    X: 0,
-                    Y: 0,
-                    StoppedColor: ProgramColor.Default,
-                    Looped: false,
-                    DefaultOpen: false),
+                    canvasX: 0,
+                    canvasY: 0),
                 new ProgramEventStack(
                     "ping",
                     "On ping",
-                    ProgramEventKind.MessageReceived,
+                    ProgramEventKind.OnMessage,
                     new[]
                     {
                         new ProgramBlock(
                             "reply",
-                            ProgramBlockKind.Act,
-                            Action: new ProgramAction(
-                                ActionKind.SetGuidanceTarget,
-                                DurationSeconds: 0,
-                                ProgramName: null,
-                                Payload: null,
-                                HoldMode: SasHoldMode.ManualWheel,
-                                Sound: ProgramSound.None,
-                                TargetChoice: ProgramTargetChoice.Sender,
-                                TargetName: null),
-                            IsCondition: false),
+                            ProgramBlockKind.Action,
+                            action: new ProgramAction(
+                                ActionKind.SetTargetVessel,
+                                target: ProgramTargetChoice.MessageSender)),
                     },
-                    Condition: null,
-                    Sender: "ping",
-                    TargetName: null,
-                    Text: null,
-                    X: 0,
-                    Y: 520,
-                    StoppedColor: ProgramColor.Default,
-                    Looped: false,
-                    DefaultOpen: true),
+                    message: "ping",
+                    canvasX: 0,
+                    canvasY: 520),
                 new ProgramEventStack(
                     "failed",
                     "On error",
-                    ProgramEventKind.ProgramError,
+                    ProgramEventKind.OnError,
                     new[]
                     {
                         new ProgramBlock(
                             "report-error",
-                            ProgramBlockKind.Report,
-                            Action: null,
-                            Duration: null,
-                            Period: null,
-                            Condition: null,
-                            TargetName: null,
-                            Text: "A calculation failed",
-                            MissionTask: null,
-                            Blocks: null,
-                            ElseBlocks: null,
-                            Outputs: null,
-                            OutputsLiveRow: false,
-                            StoppedColor: ProgramColor.Default,
-                            Looped: false,
-                            IsCapture: true,
-                            IsCondition: false,
-                            IsWarp: false,
-                            Expandable: false),
+                            ProgramBlockKind.Log,
+                            message: "A calculation failed"),
                     },
-                    Condition: null,
-                    Sender: null,
-                    TargetName: null,
-                    Text: null,
-                    X: 0,
-                    Y: 760,
-                    StoppedColor: ProgramColor.Default,
-                    Looped: false,
-                    DefaultOpen: false),
+                    canvasX: 0,
+                    canvasY: 760),
             },
-            Parameters: new[]
+            parameters: new[]
             {
                 new ProgramParameter(
                     "Docking range",
@@ -395,7 +201,7 @@ public partial class UiInspectionHarness : Node
                     true,
                     false),
             },
-            Variables: new[]
+            variables: new[]
             {
                 new ProgramVariable(
                     "Fuel Left",
@@ -403,27 +209,27 @@ public partial class UiInspectionHarness : Node
                     ProgramExpression.Constant(
                         "fuel",
                         0,
-                        ProgramUnit.None)),
+                        ProgramUnit.Scalar)),
                 new ProgramVariable(
                     "pass",
                     number,
                     ProgramExpression.Constant(
                         "pass-start",
                         0,
-                        ProgramUnit.None)),
+                        ProgramUnit.Scalar)),
                 new ProgramVariable(
                     "doubled",
                     number,
                     ProgramExpression.Constant(
                         "doubled-start",
                         0,
-                        ProgramUnit.None)),
+                        ProgramUnit.Scalar)),
             },
-            Operations: new[]
+            operations: new[]
             {
                 new ProgramOperation(
                     "double",
-                    Parameters: new[]
+                    parameters: new[]
                     {
                         new ProgramParameter(
                             "amount",
@@ -435,65 +241,35 @@ public partial class UiInspectionHarness : Node
                             true,
                             false),
                     },
-                    Blocks: new[]
+                    blocks: new[]
                     {
                         new ProgramBlock(
                             "set-result",
-                            ProgramBlockKind.Set,
-                            Action: null,
-                            Duration: ProgramExpression.Apply(
+                            ProgramBlockKind.SetVariable,
+                            value: ProgramExpression.Apply(
                                 "amount-twice",
                                 ProgramExpressionKind.Multiply,
                                 number,
                                 ProgramExpression.Named(
                                     "amount-read",
-                                    ProgramExpressionKind.VariableRead,
+                                    ProgramExpressionKind.OperationArgument,
                                     "amount",
                                     number),
                                 ProgramExpression.Constant(
                                     "two",
                                     2,
-                                    ProgramUnit.None)),
-                            Period: null,
-                            TargetName: "result",
-                            Text: null,
-                            MissionTask: null,
-                            Blocks: null,
-                            ElseBlocks: null,
-                            Outputs: null,
-                            OutputsLiveRow: false,
-                            StoppedColor: ProgramColor.Default,
-                            Looped: false,
-                            IsCapture: false,
-                            IsCondition: false,
-                            IsWarp: false,
-                            Expandable: false),
+                                    ProgramUnit.Scalar)),
+                            name: "result"),
                         new ProgramBlock(
                             "give-back",
                             ProgramBlockKind.Return,
-                            Action: null,
-                            Duration: ProgramExpression.Named(
+                            value: ProgramExpression.Named(
                                 "result-read",
-                                ProgramExpressionKind.VariableRead,
+                                ProgramExpressionKind.OperationArgument,
                                 "result",
-                                number),
-                            Period: null,
-                            Condition: null,
-                            TargetName: null,
-                            Text: null,
-                            MissionTask: null,
-                            Blocks: null,
-                            ElseBlocks: null,
-                            Outputs: null,
-                            OutputsLiveRow: false,
-                            StoppedColor: ProgramColor.Default,
-                            Looped: false,
-                            IsCapture: false,
-                            IsCondition: false,
-                            IsWarp: false,
-                            Expandable: false),
+                                number)),
                     },
-                    Locals: new[]
+                    locals: new[]
                     {
                         new ProgramVariable(
                             "result",
@@ -501,9 +277,9 @@ public partial class UiInspectionHarness : Node
                             ProgramExpression.Constant(
                                 "result-start",
                                 0,
-                                ProgramUnit.None)),
+                                ProgramUnit.Scalar)),
                     },
-                    ResultType: number),
+                    returnType: number),
             });
     }
 
@@ -537,55 +313,33 @@ public partial class UiInspectionHarness : Node
             new List<Vessel> { vessel },
             vessel.Id);
         var simulator = new Simulator(world);
-        // The ask block's TargetName must equal the name of one of the parameters declared below.
+        // The ask block's name must equal the name of one of the parameters declared below.
         // Both parameters are declared in every case, so either value of switchType finds its
         // parameter.
         var program = new FlightProgram(
             "Ask",
-            EventStacks: new[]
+            eventStacks: new[]
             {
                 new ProgramEventStack(
                     "go",
                     "Go",
-                    ProgramEventKind.Launched,
+                    ProgramEventKind.OnStart,
                     new[]
                     {
                         new ProgramBlock(
                             "ask",
-                            ProgramBlockKind.Ask,
-                            Action: null,
-                            Duration: null,
-                            Period: null,
-                            Condition: null,
-                            TargetName: switchType
+                            ProgramBlockKind.AskPlayer,
+                            name: switchType
                                 ? "Armed"
                                 : "Target altitude",
-                            Text: switchType
+                            message: switchType
                                 ? "Arm the separation?"
-                                : "How high should the orbit be?",
-                            MissionTask: null,
-                            Blocks: null,
-                            ElseBlocks: null,
-                            Outputs: null,
-                            OutputsLiveRow: false,
-                            StoppedColor: ProgramColor.Default,
-                            Looped: false,
-                            IsCapture: false,
-                            IsCondition: false,
-                            IsWarp: false,
-                            Expandable: false),
+                                : "How high should the orbit be?"),
                     },
-                    Condition: null,
-                    Sender: null,
-                    TargetName: null,
-                    Text: null,
-                    X: 0,
-                    Y: 0,
-                    StoppedColor: ProgramColor.Default,
-                    Looped: false,
-                    DefaultOpen: false),
+                    canvasX: 0,
+                    canvasY: 0),
             },
-            Parameters: new[]
+            parameters: new[]
             {
                 new ProgramParameter(
                     "Target altitude",
@@ -629,6 +383,6 @@ public partial class UiInspectionHarness : Node
             host,
             new ProgramInputQueue(),
             vessel.Id,
-            preview: true);
+            networked: false);
     }
 }

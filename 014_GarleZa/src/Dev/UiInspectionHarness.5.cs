@@ -19,79 +19,78 @@ public partial class UiInspectionHarness : Node
             ProgramExpression.SensorValue(id, kind);
         // The always-true flag keeps this loop going, and the half-second wait at the end is its
         // only pause between readout updates.
-        var watchBody = new ProgramBlock("watch", ProgramBlockKind.While, Condition: ProgramExpression.Flag("forever", true), Body: new[]
+        var watchBody = new ProgramBlock("watch", ProgramBlockKind.While, condition: ProgramExpression.Flag("forever", true), body: new[]
         {
-            new ProgramBlock("show-alt", ProgramBlockKind.ShowNumber, Value: Sensor("alt", ProgramSensorKind.Altitude), Caption: "Altitude"),
-            new ProgramBlock("show-apo", ProgramBlockKind.ShowProgress, Value: Sensor("apo", ProgramSensorKind.ApoapsisAltitude),
-                Target: ProgramExpression.Constant("target", 100000, ProgramUnit.Meters), Caption: "Climb to orbit"),
-            new ProgramBlock("show-fuel", ProgramBlockKind.ShowProgress, Value: Sensor("fuel", ProgramSensorKind.TotalFuelRatio),
-                Target: ProgramExpression.Constant("full", 1, ProgramUnit.Ratio), Caption: "Fuel"),
-            new ProgramBlock("pause", ProgramBlockKind.WaitForSeconds,
-                Value: ProgramExpression.Constant("tick", 0.5, ProgramUnit.Seconds))
+            new ProgramBlock("show-alt", ProgramBlockKind.ShowValue, value: Sensor("alt", ProgramSensorKind.AltitudeAsl), name: "Altitude"),
+            new ProgramBlock("show-apo", ProgramBlockKind.ShowGauge, value: Sensor("apo", ProgramSensorKind.ApoapsisAltitude),
+                secondaryValue: ProgramExpression.Constant("target", 100000, ProgramUnit.Metres), name: "Climb to orbit"),
+            new ProgramBlock("show-fuel", ProgramBlockKind.ShowGauge, value: Sensor("fuel", ProgramSensorKind.FuelFraction),
+                secondaryValue: ProgramExpression.Constant("full", 1, ProgramUnit.Fraction), name: "Fuel"),
+            new ProgramBlock("pause", ProgramBlockKind.WaitSeconds,
+                value: ProgramExpression.Constant("tick", 0.5, ProgramUnit.Seconds))
         });
         // The second stack reacts to a display reset, and its button is labelled "Reset" and shown
         // in blue.
         return new FlightProgram("Displays", new[]
         {
-            new ProgramEventStack("start", "Start", ProgramEventKind.Start, new[]
+            new ProgramEventStack("start", "Start", ProgramEventKind.OnStart, new[]
             {
-                new ProgramBlock("hello", ProgramBlockKind.MissionLog, Text: "Watching the climb"),
+                new ProgramBlock("hello", ProgramBlockKind.Log, message: "Watching the climb"),
                 watchBody
             }),
-            new ProgramEventStack("reset", "Reset", ProgramEventKind.DisplayReset, new[]
+            new ProgramEventStack("reset", "Reset", ProgramEventKind.OnPlayerSignal, new[]
             {
-                new ProgramBlock("clear", ProgramBlockKind.DisplayClear),
-                new ProgramBlock("relabel", ProgramBlockKind.RelabelButton, Caption: "Reset", Text: "Cleared")
+                new ProgramBlock("clear", ProgramBlockKind.ClearDisplays),
+                new ProgramBlock("relabel", ProgramBlockKind.SetButtonText, name: "Reset", message: "Cleared")
             }, null, "Reset", null, null, 0, 0, ProgramColor.Blue)
         });
     }
 
     private static FlightProgram BuildButtonStyleProgram()
     {
-        // Every log block built here is marked command-safe, so each button stack starts with a
-        // command-safe block.
+        // Every button stack starts with a log block.
         static ProgramBlock Log(string id, string text) => new(
-            id, ProgramBlockKind.MissionLog, Text: text, CommandSafe: true);
+            id, ProgramBlockKind.Log, message: text);
         return new FlightProgram("Button Styles", new[]
         {
-            StackOf("launch", "Launch", ProgramColor.Green,
+            BuildEventStack("launch", "Launch", ProgramColor.Green,
                 Log("staged", "Staged"),
-                new ProgramBlock("grey", ProgramBlockKind.SetButtonColor, Caption: "Launch", Color: ProgramColor.Grey),
-                new ProgramBlock("text", ProgramBlockKind.RelabelButton, Caption: "Launch", Text: "Launched")),
-            StackOf("abort", "Abort", ProgramColor.Red, Log("aborted", "Abort armed")),
-            StackOf("hold", "Hold", ProgramColor.Yellow, Log("holding", "Holding")),
-            StackOf("info", "Info", ProgramColor.Blue, Log("infoed", "Info")),
-            StackOf("locked", "Locked", ProgramColor.Grey, Log("lockedlog", "Locked")),
-            StackOf("plain", "Plain", ProgramColor.Default, Log("plainlog", "Plain")),
-            new ProgramEventStack("key", "Key", ProgramEventKind.Input, new[]
+                new ProgramBlock("grey", ProgramBlockKind.SetButtonColor, name: "Launch", color: ProgramColor.Grey),
+                new ProgramBlock("text", ProgramBlockKind.SetButtonText, name: "Launch", message: "Launched")),
+            BuildEventStack("abort", "Abort", ProgramColor.Red, Log("aborted", "Abort armed")),
+            BuildEventStack("hold", "Hold", ProgramColor.Orange, Log("holding", "Holding")),
+            BuildEventStack("info", "Info", ProgramColor.Blue, Log("infoed", "Info")),
+            BuildEventStack("locked", "Locked", ProgramColor.Grey, Log("lockedlog", "Locked")),
+            BuildEventStack("plain", "Plain", ProgramColor.Default, Log("plainlog", "Plain")),
+            new ProgramEventStack("key", "Key", ProgramEventKind.OnPlayerKey, new[]
             {
                 Log("keyed", "Hotkey K"),
-                new ProgramBlock("reset", ProgramBlockKind.SetButtonColor, Caption: "Launch"),
-                new ProgramBlock("retext", ProgramBlockKind.RelabelButton, Caption: "Launch")
+                new ProgramBlock("reset", ProgramBlockKind.SetButtonColor, name: "Launch"),
+                new ProgramBlock("retext", ProgramBlockKind.SetButtonText, name: "Launch")
             }, null, "K", null, null, 0, 0, ProgramColor.Default, true)
         });
     }
 
     private static FlightProgram BuildNestedProgramPreview()
     {
-        var altitude = ProgramExpression.SensorValue("altitude", ProgramSensorKind.Altitude);
-        var threshold = ProgramExpression.Constant("threshold", 100000, ProgramUnit.Meters);
+        var altitude = ProgramExpression.SensorValue("altitude", ProgramSensorKind.AltitudeAsl);
+        var threshold = ProgramExpression.Constant("threshold", 100000, ProgramUnit.Metres);
         // Greater-than-or-equal means exactly 100,000 m already takes the Then branch.
-        var reached = ProgramExpression.Apply("above-target", ProgramExpressionKind.GreaterThanOrEqual, ProgramType.Boolean, altitude, threshold);
-        var fullThrottle = ProgramExpression.Constant("full-throttle", 1, ProgramUnit.Ratio);
-        var branch = new ProgramBlock("orbit-check", ProgramBlockKind.IfThenElse, Condition: reached, Body: new[]
+        var reached = ProgramExpression.Apply("above-target", ProgramExpressionKind.GreaterOrEqual, ProgramType.Boolean, altitude, threshold);
+        var fullThrottle = ProgramExpression.Constant("full-throttle", 1, ProgramUnit.Fraction);
+        var branch = new ProgramBlock("orbit-check", ProgramBlockKind.If, condition: reached, body: new[]
         {
-            new ProgramBlock("throttle", ProgramBlockKind.SetThrottle, Action: new ProgramAction(ActionKind.SetThrottle, 0), Value: fullThrottle),
-            new ProgramBlock("stage-log", ProgramBlockKind.MissionLog, Text: "Target altitude reached")
-        }, ElseBody: new[]
+            new ProgramBlock("throttle", ProgramBlockKind.Action, action: new ProgramAction(ActionKind.SetThrottle, 0), value: fullThrottle),
+            new ProgramBlock("stage-log", ProgramBlockKind.Log, message: "Target altitude reached")
+        }, elseBody: new[]
         {
-            new ProgramBlock("climb-log", ProgramBlockKind.MissionLog, Text: "Continuing ascent")
+            new ProgramBlock("climb-log", ProgramBlockKind.Log, message: "Continuing ascent")
         });
         var program = new FlightProgram("Orbital Launch", new[]
         {
-            new ProgramEventStack("launch", "On launch", ProgramEventKind.Start, new[]
+            new ProgramEventStack("launch", "On launch", ProgramEventKind.OnStart, new[]
             {
-                new ProgramBlock("ready", ProgramBlockKind.MissionLog, Text: "Guidance ready"),
+                new ProgramBlock("ready", ProgramBlockKind.Log, message: "Guidance ready"),
                 branch
             })
         });
@@ -105,7 +104,7 @@ public partial class UiInspectionHarness : Node
         // per mission.
         foreach (string id in new[] { "make_it_yours", "two_stage_flight", "clean_break", "sideways_is_up", "fire_and_water", "your_first_orbit", "orbital_handshake" })
         {
-            states[id] = new MissionState { MissionId = id, Status = MissionStatus.Succeeded };
+            states[id] = new MissionState { MissionId = id, Status = MissionStatus.Completed };
         }
 
         // Closest approach per body in metres, for example 82,400 for the Moon.
@@ -145,7 +144,7 @@ public partial class UiInspectionHarness : Node
         var states = new Dictionary<string, MissionState>();
         foreach (string id in new[] { "make_it_yours", "two_stage_flight", "clean_break", "sideways_is_up", "fire_and_water" })
         {
-            states[id] = new MissionState { MissionId = id, Status = MissionStatus.Succeeded };
+            states[id] = new MissionState { MissionId = id, Status = MissionStatus.Completed };
         }
 
         // The record copy keeps the base save's research XP, badges, discoveries and closest
@@ -169,7 +168,7 @@ public partial class UiInspectionHarness : Node
         {
             // Only bodies whose system anchor falls in the discovery-system family get their
             // discovery kinds added; the rest are skipped entirely.
-            if (DiscoveryBodyTaxonomy.FamilyOf(DiscoveryBodyTaxonomy.SystemAnchor(body), system) != DiscoveryBodyFamily.DiscoverySystem)
+            if (DiscoveryBodyTaxonomy.FamilyOf(DiscoveryBodyTaxonomy.SystemAnchor(body), system) != DiscoveryBodyFamily.RockyPlanets)
             {
                 continue;
             }
@@ -198,7 +197,7 @@ public partial class UiInspectionHarness : Node
             ResearchXp = 100,
             MissionStates = new Dictionary<string, MissionState>
             {
-                ["make_it_yours"] = new MissionState { MissionId = "make_it_yours", Status = MissionStatus.Succeeded }
+                ["make_it_yours"] = new MissionState { MissionId = "make_it_yours", Status = MissionStatus.Completed }
             },
             EarnedBadgeIds = new[] { "first_flight" }
         };
@@ -207,6 +206,6 @@ public partial class UiInspectionHarness : Node
     private static Savegame BuildFreshCareerPreviewSave()
     {
         // A full-scale solar system together with the default vehicle balance.
-        return Savegame.PreFlight("Aurora Program", GameMode.Career, VehicleBalance.Default, SolarSystemScale.Full.LengthFactor);
+        return Savegame.PreFlight("Aurora Program", GameMode.Story, VehicleBalance.Standard, SolarSystemScale.Full.LengthFactor);
     }
 }

@@ -15,9 +15,9 @@ public partial class UiInspectionHarness : Node
         // not overwrite each other's save.
         _previewCaptureSaveName = $"__rf_preview_capture_{OS.GetProcessId()}__";
         GridBlueprint rocket = GarleZa.Core.Career.CareerBlueprints.FirstRocket();
-        WorldState world = SavegameAdapter.FreshLaunchWorld(rocket);
+        WorldState world = SavegameAdapter.FreshLaunchWorld(rocket, "earth");
         ProgressionState progress = world.Progression;
-        progress.Mode = GameMode.Career;
+        progress.Mode = GameMode.Story;
         progress.CareerVersion = 2;
         progress.LaunchCount = 5;
         progress.AcceptedMissionId = "your_first_orbit";

@@ -46,8 +46,8 @@ public partial class UiInspectionHarness : Node
                         startBp = startId == "your_first_orbit"
                             ? GarleZa.Core.Career.CareerBlueprints.OrbitalLauncher()
                             : GarleZa.Core.Career.CareerBlueprints.FirstRocket();
-                    var world = SavegameAdapter.FreshLaunchWorld(startBp);
-                    world.Progression.Mode = GameMode.Career;
+                    var world = SavegameAdapter.FreshLaunchWorld(startBp, "earth");
+                    world.Progression.Mode = GameMode.Story;
                     world.Progression.CareerVersion = 2;
                     GarleZa.Core.Career.CareerDebugStart.Apply(world, careerCat, startId);
                     // The build step is skipped, so its builder guidance counts as seen.
@@ -116,18 +116,18 @@ public partial class UiInspectionHarness : Node
                 var pocketWorld2 = SavegameAdapter.FreshLaunchWorld(
                     GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), pocketBodyId,
                     orbit: pocketRadius is double p
-                        ? new GarleZa.Core.Sim.OrbitSpawn(p)
+                        ? new GarleZa.Core.Sim.OrbitSpawn(p, 0)
                         : null,
-                    mods: pocketWorld.Mods);
+                    contentMods: pocketWorld.Mods);
                 // Two-body Keplerian gravity for this world.
-                pocketWorld2.SetGravityModel(GarleZa.Core.Bodies.GravityModel.KeplerianTwoBody);
+                pocketWorld2.SetGravityModel(GarleZa.Core.Bodies.GravityModel.PatchedConics);
                 return pocketWorld2;
             }
 
             if (scenario.StartsWith("launchbp:", StringComparison.Ordinal))
             {
                 return SavegameAdapter.FreshLaunchWorld(
-                    new BlueprintStore().Load(scenario["launchbp:".Length..]));
+                    new BlueprintStore().Load(scenario["launchbp:".Length..]), "earth");
             }
 
             // "modbp:<mod>:<name>": captures and activates the mod's content, then launches the
@@ -143,7 +143,7 @@ public partial class UiInspectionHarness : Node
                     new[] { spec[..nameSep] });
                 GarleZa.Mods.WorldContent.Activate(modbpCapture);
                 var blueprint = new BlueprintStore().Load(spec[(nameSep + 1)..]);
-                return SavegameAdapter.FreshLaunchWorld(blueprint, "earth", mods: modbpCapture.Mods);
+                return SavegameAdapter.FreshLaunchWorld(blueprint, "earth", contentMods: modbpCapture.Mods);
             }
 
             if (scenario.StartsWith("airbp:", StringComparison.Ordinal))
@@ -157,7 +157,7 @@ public partial class UiInspectionHarness : Node
                         System.Globalization.CultureInfo.InvariantCulture, out var parsedAltitude)
                         ? parsedAltitude : 500;
                 var world = SavegameAdapter.FreshLaunchWorld(
-                    new BlueprintStore().Load(split < 0 ? spec : spec[..split]));
+                    new BlueprintStore().Load(split < 0 ? spec : spec[..split]), "earth");
                 var airVessel = world.ActiveVessel;
                 var airSky = airVessel.State.Position;
                 // Dividing by the length gives the unit radial direction, with the position taken
@@ -200,8 +200,8 @@ public partial class UiInspectionHarness : Node
                 var design = new BlueprintStore().Load(at > colon ? spec[(colon + 1)..at] : spec[(colon + 1)..]);
                 var placed = day
                     ? DebugScenarios.SurfaceRocketFromBlueprint(design.Name,
-                        spec[..colon], design, NoonAngle(spec[..colon]) + (night ? System.Math.PI : 0), clearance: 8)
-                    : DebugScenarios.SurfaceRocketFromBlueprint(design.Name, spec[..colon], design, clearance: 8);
+                        spec[..colon], design, NoonAngle(spec[..colon]) + (night ? System.Math.PI : 0), extraClearance: 8)
+                    : DebugScenarios.SurfaceRocketFromBlueprint(design.Name, spec[..colon], design, extraClearance: 8);
                 if (atMetres > 0)
                 {
                     var vessel = placed.ActiveVessel;
@@ -223,13 +223,13 @@ public partial class UiInspectionHarness : Node
                 // example, "padstage:x:3" queues three Stage actions.
                 var stageFires = parts.Length > 2 && int.TryParse(parts[2], out var parsed)
                     ? Math.Max(1, parsed) : 1;
-                var stacked = DebugScenarios.SurfaceRocketFromBlueprint(design.Name, "earth", design, clearance: 8);
+                var stacked = DebugScenarios.SurfaceRocketFromBlueprint(design.Name, "earth", design, extraClearance: 8);
                 // The stages are generated from the design before the script runs, so each Stage
                 // action has something to fire.
                 stacked.ActiveVessel.Stages = StageOps.AutoGenerate(design);
                 var sequence = new (double, ActionKind, string)[stageFires];
                 for (var fire = 0; fire < stageFires; fire++)
-                    sequence[fire] = (1.0, ActionKind.Stage, null);
+                    sequence[fire] = (1.0, ActionKind.StageNext, null);
                 stacked.ActiveScript = DebugScenarios.TimedProgram("Auto Stage Seq", sequence);
                 return stacked;
             }
@@ -239,11 +239,11 @@ public partial class UiInspectionHarness : Node
             if (scenario.StartsWith("compact20surface:", StringComparison.OrdinalIgnoreCase))
                 return SavegameAdapter.FreshLaunchWorld(
                     GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(),
-                    scenario["compact20surface:".Length..], atmosphereHeightScale: 0.05);
+                    scenario["compact20surface:".Length..], solarSystemScale: 0.05);
             if (scenario.StartsWith("compact10surface:", StringComparison.OrdinalIgnoreCase))
                 return SavegameAdapter.FreshLaunchWorld(
                     GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(),
-                    scenario["compact10surface:".Length..], atmosphereHeightScale: 0.1);
+                    scenario["compact10surface:".Length..], solarSystemScale: 0.1);
             if (scenario.StartsWith("starzone", StringComparison.OrdinalIgnoreCase))
                 return StarZoneScenario(scenario);
 
@@ -292,7 +292,7 @@ public partial class UiInspectionHarness : Node
                 // "nearbody:<id>": the stock starter just outside a body's sphere of influence,
                 // 1.3 SOI radii out from it and co-moving with it, about the body's parent.
                 var world = SavegameAdapter.FreshLaunchWorld(
-                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter());
+                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "earth");
                 var body = world.SolarSystem.ById(scenario["nearbody:".Length..]);
                 // A body with no parent anchors to itself. Its offset is then zero, and the
                 // outward direction below divides by a zero length.
@@ -385,7 +385,7 @@ public partial class UiInspectionHarness : Node
                 // @orbit=<r1>:<r2>[:<degrees>] on an orbit from r1 to r2, starting at r1 in the
                 // direction <degrees> counter-clockwise.
                 var spec = scenario["starbody:".Length..];
-                var spawn = DebugScenarios.StarSpawn.InOrbit;
+                var spawn = DebugScenarios.StarSpawn.LowOrbit;
                 double[] offBeat = null;
                 var at = spec.IndexOf('@');
                 if (at >= 0 && spec[(at + 1)..].StartsWith("orbit=", StringComparison.Ordinal))
@@ -404,7 +404,7 @@ public partial class UiInspectionHarness : Node
                     {
                         "landed" => DebugScenarios.StarSpawn.Landed,
                         "high" => DebugScenarios.StarSpawn.HighOrbit,
-                        "ecc" => DebugScenarios.StarSpawn.EllipticalOrbit,
+                        "ecc" => DebugScenarios.StarSpawn.EccentricOrbit,
                         "flyby" => DebugScenarios.StarSpawn.Flyby,
                         _ => spawn
                     };
@@ -446,30 +446,30 @@ public partial class UiInspectionHarness : Node
                 // the Moon, walkeridle without auto-staging.
                 var (blueprint, walkerProgram) = SpiderWalkerPreset();
                 var walker = SavegameAdapter.FreshLaunchWorld(blueprint,
-                    key == "walkermoon" ? "moon" : "earth", atmosphereHeightScale: 1);
+                    key == "walkermoon" ? "moon" : "earth", solarSystemScale: 1);
                 // Auto-staging is on for every name except walkeridle.
                 new FlightProgramLaunch(walkerProgram,
-                        autoStage: key != "walkeridle", dataValues: null)
+                        armed: key != "walkeridle", parameters: null)
                     .InstallOn(walker, walker.ActiveVessel);
                 return walker;
             }
 
             if (key == "fullsurface")
                 return SavegameAdapter.FreshLaunchWorld(
-                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter());
+                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "earth");
 
             if (key == "automationbuttons")
             {
                 // The starter carrying the button-style program, armed and running.
                 var starterWorld = SavegameAdapter.FreshLaunchWorld(
-                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter());
+                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "earth");
                 var stockProgram = BuildButtonStyleProgram();
                 // The program is stored, armed and given a runner, so it is already executing when
                 // the world loads.
                 starterWorld.ActiveVessel.FlightProgram = stockProgram;
                 starterWorld.ActiveVessel.FlightProgramArmed = true;
                 starterWorld.ActiveVessel.Autopilot =
-                    new FlightProgramRunner(stockProgram, dataValues: null);
+                    new FlightProgramRunner(stockProgram, parameterValues: null);
                 return starterWorld;
             }
 
@@ -477,12 +477,12 @@ public partial class UiInspectionHarness : Node
             {
                 // The starter carrying the display program, armed and running.
                 var displayWorld = SavegameAdapter.FreshLaunchWorld(
-                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter());
+                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "earth");
                 var displayProgram = BuildDisplayProgram();
                 displayWorld.ActiveVessel.FlightProgram = displayProgram;
                 displayWorld.ActiveVessel.FlightProgramArmed = true;
                 displayWorld.ActiveVessel.Autopilot =
-                    new FlightProgramRunner(displayProgram, dataValues: null);
+                    new FlightProgramRunner(displayProgram, parameterValues: null);
                 return displayWorld;
             }
 
@@ -491,35 +491,35 @@ public partial class UiInspectionHarness : Node
                 // The starter carrying a program that exposes a parameter and three variables,
                 // armed and running.
                 var valuesWorld = SavegameAdapter.FreshLaunchWorld(
-                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter());
+                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "earth");
                 // One type, a number in metres, is shared by the parameter and the "peak"
                 // variable.
                 var counter = ProgramType.Number(ProgramUnit.Metres);
                 var valuesProgram = new FlightProgram("Launch Program",
                     new[]
                     {
-                        new ProgramEventStack("launch", "On launch", ProgramEventKind.OnLaunch,
-                            new[] { new ProgramBlock("climb", ProgramBlockKind.Wait, action: null,
-                                @operand: ProgramExpression.Constant("peak-value", 84250, ProgramUnit.Metres), null, null, "peak"),
-                                    new ProgramBlock("hold", ProgramBlockKind.Hold, action: null,
+                        new ProgramEventStack("launch", "On launch", ProgramEventKind.OnStart,
+                            new[] { new ProgramBlock("climb", ProgramBlockKind.SetVariable, action: null,
+                                value: ProgramExpression.Constant("peak-value", 84250, ProgramUnit.Metres), name: "peak"),
+                                    new ProgramBlock("hold", ProgramBlockKind.WaitUntil, action: null,
                                         // never true, so the hold never ends
-                                        testExpr: ProgramExpression.Flag("never", false)) }),
+                                        condition: ProgramExpression.Flag("never", false)) }),
                     },
                     parameters: new[] { new ProgramParameter("orbit", "Target orbit", counter,
-                        defaultValue: 120_000, max: double.PositiveInfinity) },
+                        defaultValue: 120_000, maximum: double.PositiveInfinity) },
                     variables: new[]
                     {
                         new ProgramVariable("peak", counter,
                             ProgramExpression.Constant("peak-start", 0, ProgramUnit.Metres)),
                         new ProgramVariable("staged", ProgramType.Boolean,
                             ProgramExpression.Flag("staged-start", true)),
-                        new ProgramVariable("passes", ProgramType.Number(ProgramUnit.Count),
-                            ProgramExpression.Constant("passes-start", 3, ProgramUnit.Count)),
+                        new ProgramVariable("passes", ProgramType.Number(ProgramUnit.Scalar),
+                            ProgramExpression.Constant("passes-start", 3, ProgramUnit.Scalar)),
                     });
                 valuesWorld.ActiveVessel.FlightProgram = valuesProgram;
                 valuesWorld.ActiveVessel.FlightProgramArmed = true;
                 valuesWorld.ActiveVessel.Autopilot =
-                    new FlightProgramRunner(valuesProgram, dataValues: null);
+                    new FlightProgramRunner(valuesProgram, parameterValues: null);
                 return valuesWorld;
             }
 
@@ -527,24 +527,24 @@ public partial class UiInspectionHarness : Node
             {
                 // A running hold block waiting for an altitude (100 km) the vessel never reaches.
                 var statusWorld = SavegameAdapter.FreshLaunchWorld(
-                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter());
+                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "earth");
                 var altitudeOperand = ProgramExpression.SensorValue("altitude",
-                    ProgramSensorKind.TelemetryNumber);
+                    ProgramSensorKind.AltitudeAsl);
                 var targetAltitude = ProgramExpression.Constant("target", 100_000, ProgramUnit.Metres);
                 var waitExpr = ProgramExpression.Apply("wait-for-altitude",
-                    ProgramExpressionKind.WaitForAltitudeReached, ProgramType.Boolean,
+                    ProgramExpressionKind.GreaterOrEqual, ProgramType.Boolean,
                     new ProgramExpression[] { altitudeOperand, targetAltitude });
                 var statusProgram = new FlightProgram("Launch Program",
                     new[]
                     {
-                        new ProgramEventStack("launch", "On launch", ProgramEventKind.OnLaunch,
-                            new[] { new ProgramBlock("wait", ProgramBlockKind.Hold,
-                                action: null, testExpr: waitExpr) }),
+                        new ProgramEventStack("launch", "On launch", ProgramEventKind.OnStart,
+                            new[] { new ProgramBlock("wait", ProgramBlockKind.WaitUntil,
+                                action: null, condition: waitExpr) }),
                     });
                 statusWorld.ActiveVessel.FlightProgram = statusProgram;
                 statusWorld.ActiveVessel.FlightProgramArmed = true;
                 statusWorld.ActiveVessel.Autopilot =
-                    new FlightProgramRunner(statusProgram, dataValues: null);
+                    new FlightProgramRunner(statusProgram, parameterValues: null);
                 return statusWorld;
             }
 
@@ -560,12 +560,12 @@ public partial class UiInspectionHarness : Node
                 // heightScale is divided into 1 below. For example, 20 launches with an atmosphere
                 // height scale of 0.05.
                 var heightScale = double.Parse(parts[0], inv);
-                // Any other word, or a missing one, selects Planetary.
+                // Any other word, or a missing one, selects Auto.
                 var scaling = parts.Length > 1 && parts[1] == "proportional"
                     ? AtmosphereCompactScaling.Proportional
                     : parts.Length > 1 && parts[1] == "playable"
                         ? AtmosphereCompactScaling.Playable
-                        : AtmosphereCompactScaling.Planetary;
+                        : AtmosphereCompactScaling.Auto;
                 // The value is converted from km to m. A "-" or a missing field gives 0, which
                 // leaves Earth's top unchanged.
                 var hd = parts.Length > 2 && parts[2] != "-"
@@ -598,8 +598,8 @@ public partial class UiInspectionHarness : Node
                 // from the overridden atmospheres.
                 Mods.Catalogs.ReplaceAll(system: overridden);
                 var scaled = SavegameAdapter.FreshLaunchWorld(
-                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(),
-                    atmosphereHeightScale: 1 / heightScale);
+                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "earth",
+                    solarSystemScale: 1 / heightScale);
                 // The body and the periapsis altitude must both be present. The body is looked up
                 // in the freshly built world, not in the catalogs.
                 if (parts.Length > 4)
@@ -621,16 +621,16 @@ public partial class UiInspectionHarness : Node
 
             if (key is "compact20surface" or "scale20surface")
                 return SavegameAdapter.FreshLaunchWorld(
-                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(),
-                    atmosphereHeightScale: 0.05);
+                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "earth",
+                    solarSystemScale: 0.05);
 
             if (key is "compact20orbit" or "scale20orbit")
             {
                 // Earth's atmosphere compacted to 0.05, with the starter on a circular orbit 6 km
                 // above the surface, engines off.
                 var compactOrbit = SavegameAdapter.FreshLaunchWorld(
-                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(),
-                    atmosphereHeightScale: 0.05);
+                    GarleZa.Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "earth",
+                    solarSystemScale: 0.05);
                 var earth = compactOrbit.SolarSystem.Earth;
                 // The orbit radius is the Earth radius plus 6000 m.
                 var orbitRadius = earth.Radius + 6000;
@@ -656,17 +656,17 @@ public partial class UiInspectionHarness : Node
                     Name = "Layered Arm",
                     Parts = new[]
                     {
-                        Part("pod", new PartChoice("command_vesta", null, 1.6, 1.6), -4, -8),
-                        Part("joint", new PartChoice("joint_revolute", null, 0.4, 0.4), -1, 0),
-                        Part("arm", new PartChoice("fuel_tank", null, 1.6, 0.8), -4, 2),
-                        new GridPart(Part("arm-back", new PartChoice("fuel_tank", null, 1.6, 0.4), -4, 4, layer: -1, tint: 0xDD3333)) { TaperDisabled = true },
-                        new GridPart(Part("stub", new PartChoice("fuel_tank", null, 1.6, 0.8), 4, -8))
+                        BuildGridPart(key, "pod", new PartChoice("command_vesta", null, 1.6, 1.6), -4, -8),
+                        BuildGridPart(key, "joint", new PartChoice("joint_revolute", null, 0.4, 0.4), -1, 0),
+                        BuildGridPart(key, "arm", new PartChoice("fuel_tank", null, 1.6, 0.8), -4, 2),
+                        new GridPart(BuildGridPart(key, "arm-back", new PartChoice("fuel_tank", null, 1.6, 0.4), -4, 4, layer: -1, tint: 0xDD3333)) { TaperDisabled = true },
+                        new GridPart(BuildGridPart(key, "stub", new PartChoice("fuel_tank", null, 1.6, 0.8), 4, -8))
                         {
                             WidthMetres = 1.2,
                             HeightMetres = 1.2,
                             TaperDisabled = true,
                         },
-                        new GridPart(Part("front", new PartChoice("fuel_tank", null, 1.6, 0.8), 6, -2, layer: 1,
+                        new GridPart(BuildGridPart(key, "front", new PartChoice("fuel_tank", null, 1.6, 0.8), 6, -2, layer: 1,
                             tint: 0x3366DD))
                         {
                             WidthMetres = 0.8,
@@ -704,7 +704,7 @@ public partial class UiInspectionHarness : Node
                 world.ActiveScript = DebugScenarios.TimedProgram("Auto Stage",
                     new (double Wait, ActionKind Action, string Payload)[]
                     {
-                        (1.5, ActionKind.Stage, null),
+                        (1.5, ActionKind.StageNext, null),
                     });
                 return world;
             }
@@ -746,7 +746,7 @@ public partial class UiInspectionHarness : Node
             }
 
             if (key is "launchpadparts" or "launchpadpartstest")
-                return SavegameAdapter.FreshLaunchWorld(DebugBlueprints.LaunchpadParts());
+                return SavegameAdapter.FreshLaunchWorld(DebugBlueprints.LaunchpadParts(), "earth");
 
             if (key is "stabilizerpreview" or "stabilizerart")
             {
@@ -896,7 +896,7 @@ public partial class UiInspectionHarness : Node
                 // When no "@<structure>" is given, Earth's spawn pad is used. If there is none,
                 // the structure id stays null.
                 structureId ??= Mods.Catalogs.Structures.SpawnPadFor("earth")?.Id;
-                return SavegameAdapter.FreshLaunchWorld(blueprint, structureId: structureId);
+                return SavegameAdapter.FreshLaunchWorld(blueprint, "earth", spawnStructureId: structureId);
             }
 
             if (scenario.StartsWith("launch:", StringComparison.OrdinalIgnoreCase))
@@ -911,7 +911,7 @@ public partial class UiInspectionHarness : Node
                 }
                 var blueprint = new BlueprintStore().Load(spec);
                 structureId ??= Mods.Catalogs.Structures.SpawnPadFor("earth")?.Id;
-                return SavegameAdapter.FreshLaunchWorld(blueprint, structureId: structureId);
+                return SavegameAdapter.FreshLaunchWorld(blueprint, "earth", spawnStructureId: structureId);
             }
 
             // These exact names are compared on the raw scenario, just before the final fallback.

@@ -148,7 +148,7 @@ public partial class UiInspectionHarness : Node
                     return;
                 case "program-additions-operation":
                     RequireNode<MissionStudioScene>(GetTree().Root)?.Controller
-                        .DevEditOperation("double");
+                        .DevEditOperation("double", null);
                     return;
                 case "program-additions-return":
                     RequireNode<MissionStudioScene>(GetTree().Root)?.Controller
@@ -444,7 +444,7 @@ public partial class UiInspectionHarness : Node
                 {
                     var flight = FindFlightScene();
                     if (flight == null) return;
-                    flight.Controller.DevOpenPause();
+                    flight.Controller.DevOpenPause(false);
                     var pause = RequireNode<PauseOverlay>(GetTree().Root);
                     pause?.Controller.DevOpenSection("vessels");
                     return;
@@ -558,7 +558,7 @@ public partial class UiInspectionHarness : Node
                     // is opened later by a timer: MpOverlayDelaySeconds for chat, feed and strike,
                     // and 2.0 s for the rest. mpPause is captured now and may be null if no
                     // PauseOverlay exists yet.
-                    mpFlight.Controller.DevOpenPause();
+                    mpFlight.Controller.DevOpenPause(false);
                     var mpPause = RequireNode<PauseOverlay>(GetTree().Root);
                     // The action is copied into a local so each timer lambda keeps this value. A
                     // lambda that read the _shotAction field would see whatever the field holds
@@ -580,7 +580,7 @@ public partial class UiInspectionHarness : Node
                     if (flight == null) { Fail($"UI inspection: no FlightScene for {_shotAction}"); return; }
                     var problem = flight.Controller.DevDeleteFlownOntoFallback();
                     if (problem != null) { Fail($"UI inspection: {problem}"); return; }
-                    flight.Controller.DevOpenPause();
+                    flight.Controller.DevOpenPause(false);
                     return;
                 }
                 case "flight-screenshot-info":
@@ -630,7 +630,7 @@ public partial class UiInspectionHarness : Node
                     if (edited == null) { Fail("UI inspection: deep-sky-publish needs an installed mod with deep-sky edits"); return; }
                     // The deep-sky ring is composed from just that mod and published as a change
                     // to the current galaxy overlay.
-                    var deepRing = DeepSkyEditing.BaseComposer(installed, new[] { edited.Manifest.Id }).Build();
+                    var deepRing = DeepSkyEditing.BaseComposer(installed, new[] { edited.Manifest.Id }, edited.Manifest.Id).Build();
                     GalaxyOverlay.Publish(GalaxyOverlay.Current.WithDeepSky(deepRing));
                     return;
                 }
@@ -1478,10 +1478,10 @@ public partial class UiInspectionHarness : Node
                 // the command is sent.
                 StationCommand? command = _shotAction["station-cmd:".Length..] switch
                 {
-                    "opensolar" => StationCommand.OpenSolars,
-                    "closesolar" => StationCommand.CloseSolars,
-                    "enableengines" => StationCommand.EnableEngines,
-                    "disableengines" => StationCommand.DisableEngines,
+                    "opensolar" => StationCommand.OpenAllSolarPanels,
+                    "closesolar" => StationCommand.CloseAllSolarPanels,
+                    "enableengines" => StationCommand.EnableAllEngines,
+                    "disableengines" => StationCommand.DisableAllEngines,
                     _ => null
                 };
                 if (command is { } resolved)
@@ -2215,7 +2215,7 @@ public partial class UiInspectionHarness : Node
                 {
                     var controller = FindFlightScene();
                     if (controller == null) return;
-                    controller.Controller.DevPlaceManeuverNode(240, 180, 0.0, false);
+                    controller.Controller.DevPlaceManeuverNode(240, 180, 0.0, false, 0.0);
                     return;
                 }
                 case "node-burn":
@@ -2758,7 +2758,7 @@ public partial class UiInspectionHarness : Node
                 builder?.DevSelectPaletteTab(args[0]);
                 if (args.Length > 1)
                 {
-                    builder?.DevPlaceAndSelectDecal(args[1]);
+                    builder?.DevPlaceAndSelectDecal(args[1], 0, 15);
                 }
                 return;
             }
@@ -2771,7 +2771,7 @@ public partial class UiInspectionHarness : Node
                 if (args.Length >= 2)
                 {
                     builder?.DevSelectPaletteTab(args[0]);
-                    builder?.DevPlaceAndSelectDecal(args[1]);
+                    builder?.DevPlaceAndSelectDecal(args[1], 0, 15);
                     if (args.Length >= 3 && double.TryParse(
                             args[2],
                             System.Globalization.NumberStyles.Float,
@@ -3058,8 +3058,8 @@ public partial class UiInspectionHarness : Node
                     // dialog has shared rockets to list.
                     var session = new GameSession(
                         SavegameAdapter.FreshLaunchWorld(DefaultBlueprints.Starter(), "earth", null, null, null,
-                            false, 1.0, TerrainGeneration.Full, null, 0, null, "sol", 0.0, false, null),
-                        GravityModel.Patched, null, false)
+                            false, 1.0, TerrainGeneration.ContinuousSeams, null, 0, null, "sol", 0.0, false, null),
+                        GravityModel.PatchedConics, null, false)
                     {
                         SaveName = "Inspection"
                     };
@@ -3072,12 +3072,12 @@ public partial class UiInspectionHarness : Node
                     // it holds whatever the calls leave in it.
                     var code = BlueprintShareCode.Encode(DefaultBlueprints.Starter());
                     string? putError = null;
-                    library.Put(null, "Moon Lander Mk2", code, "bob", "Bob", ref putError);
-                    library.Put(null, "Heavy Lifter", code, "carol", "Carol", ref putError);
+                    library.Put(null, "Moon Lander Mk2", code, "bob", "Bob", out putError);
+                    library.Put(null, "Heavy Lifter", code, "carol", "Carol", out putError);
                     // The host's own rocket goes through a SessionHost bound to this session's
                     // library, not through library.Put directly.
                     new SessionHost(session, Bootstrap.PlayerName) { Rockets = library }
-                        .PutRocket("host", null, "My Starter", code, ref putError);
+                        .PutRocket("host", null, "My Starter", code, out putError);
                     Bootstrap.Session = session;
                     FindNode<BuilderScene>(GetTree().Root)?.DevOpenLoadDialog("", 2);
                     return;
@@ -3318,7 +3318,7 @@ public partial class UiInspectionHarness : Node
                     // The click is deferred to the end of the frame, so the scroll done by
                     // EnsureControlVisible has taken effect before the button is pressed. The node
                     // path must match the mods screen's layout.
-                    Callable.From(() => DevClickNewModButton(clickableMods, newModButton)).CallDeferred();
+                    Callable.From(() => PushGuiClick(newModButton)).CallDeferred();
                     return;
                 }
             }
@@ -4248,7 +4248,7 @@ public partial class UiInspectionHarness : Node
                 }
                 else if (_shotAction == "main-save-actions")
                 {
-                    mm.DevOpenSaveActions();
+                    mm.DevOpenSaveActions(false);
                 }
                 else if (_shotAction == "main-save-duplicate")
                 {
@@ -4555,7 +4555,7 @@ public partial class UiInspectionHarness : Node
                     Fail("UI inspection: no GridCanvas for builder-frame");
                     return;
                 }
-                grid.FrameBlueprintForSnapshot(grid.Size);
+                grid.FrameBlueprintForSnapshot(grid.Size, 0.15f);
                 return;
             }
             if (_shotAction != null && _shotAction.StartsWith("readout-dialog"))

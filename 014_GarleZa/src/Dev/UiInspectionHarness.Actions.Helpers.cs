@@ -4,6 +4,8 @@ using Godot;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Scripting;
+using GarleZa.Engine;
+using GarleZa.Net;
 using GarleZa.UI;
 
 namespace GarleZa.Dev;
@@ -42,8 +44,8 @@ public partial class UiInspectionHarness
     internal static ProgramEventStack BuildEventStack(
         string id, string name, ProgramColor color, params ProgramBlock[] blocks)
     {
-        return new ProgramEventStack(id, name, ProgramEventKind.Custom, blocks,
-            label: name, color: color);
+        return new ProgramEventStack(id, name, ProgramEventKind.OnPlayerSignal, blocks,
+            message: name, color: color);
     }
 
     static GridPart BuildGridPart(string caseKey, string id, PartChoice catalog, int x, int y,
@@ -91,6 +93,54 @@ public partial class UiInspectionHarness
     void ShowFlightSurveyStatus()
     {
         FindFlightScene()?.Controller.DevSurveyStatus();
+    }
+
+    // The EVA draft preset an "eva-draft-preset:" shot opens once its timer fires.
+    string _draftPreset;
+
+    void DevOpenDraftPreset()
+    {
+        FindFlightScene()?.Controller.DevEvaDraftPreset(_draftPreset);
+    }
+
+    void DevBagAll(string catalogIds)
+    {
+        FindFlightScene()?.Controller.DevFillEvaBag(catalogIds);
+    }
+
+    /// <summary>
+    /// A multiplayer shot over the flight with the pause menu closed: the chat panel, the feed of
+    /// recent lines, or an orbital strike on the first guest.
+    /// </summary>
+    void DevShowMpOverlay(FlightScene flight, PauseOverlay pause, string action)
+    {
+        if (!GodotObject.IsInstanceValid(flight)) { Fail($"UI inspection: no FlightScene for {action}"); return; }
+        if (action == "flight-mp-chat")
+        {
+            flight.Controller.DevOpenChat();
+            return;
+        }
+        flight.Controller.DevClosePause();
+        flight.Controller.DevEnsurePresenceOverlay();
+        if (action != "flight-mp-strike") return;
+        GameSession session = flight.Controller.DevSession;
+        foreach (GameSession.PlayerRow row in session.Players())
+        {
+            if (row.IsSelf) continue;
+            if (session.UsePower(PlayerPowers.Strike, row.Id) is { Length: > 0 } refusal)
+                Fail($"UI inspection: strike refused: {refusal}");
+            return;
+        }
+        Fail("UI inspection: no guest to strike");
+    }
+
+    /// <summary>A "flight-pause-mp-…" shot: the pause menu's page named after the prefix, the
+    /// players page for the bare "flight-pause-mp".</summary>
+    void DevOpenMpPauseSection(FlightScene flight, PauseOverlay pause, string action)
+    {
+        const string prefix = "flight-pause-mp-";
+        if (!GodotObject.IsInstanceValid(pause)) { Fail($"UI inspection: no PauseOverlay for {action}"); return; }
+        pause.Controller.DevOpenSection(action.StartsWith(prefix, StringComparison.Ordinal) ? action[prefix.Length..] : "players");
     }
 
     void FailUnlessModalBlocking()

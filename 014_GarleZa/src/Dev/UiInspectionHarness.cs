@@ -108,7 +108,7 @@ public partial class UiInspectionHarness : Node
         WorldContent.ActivateStock();
         var moon = Core.Bodies.SolarSystem.Standard().TryById("moon")!;
         // First() throws when the moon has no world-resource deposit.
-        var worldResource = Core.Colony.ResourceDeposits.Of(moon).First(d => d.Kind == Core.Colony.ResourceKind.WorldResource);
+        var worldResource = Core.Colony.ResourceDeposits.Of(moon).First(d => d.Kind == Core.Colony.ResourceKind.Metal);
         // The walk starts outside the field, on the levellest ground within 600 m past the stand-off.
         double standOff = worldResource.HalfWidthMeters + ProspectStandOffMetres;
         // Metres become radians by dividing by the body radius. With an 800 m half-width the
@@ -118,8 +118,8 @@ public partial class UiInspectionHarness : Node
                             + (standOff + LevelestOffset(moon, worldResource.CenterAngle + standOff / moon.Radius, 0, 600)) / moon.Radius;
         var world = Persistence.SavegameAdapter.FreshLaunchWorld(
             Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "moon", null,
-            initialBodyAngleRadians: startAngle, initialEccentricAnomaly: 0, auto: false, timeScale: 1,
-            terrainGeneration: Core.Bodies.TerrainGeneration.WorldV2)!;
+            fallbackSpawnAngleRad: startAngle,
+            terrainGeneration: Core.Bodies.TerrainGeneration.ContinuousSeams)!;
         var lander = world.ActiveVessel;
         var levelAngle = worldResource.CenterAngle + LevelestOffset(moon, worldResource) / moon.Radius;
         var rig = Persistence.SavegameAdapter.FreshLaunchWorld(
@@ -128,8 +128,8 @@ public partial class UiInspectionHarness : Node
                     Name = "prospect-rig",
                     Parts = new[] { new Core.Rocket.Blueprint.GridPart { InstanceId = "prospect-rig-part", CatalogId = "mining_rig" } },
                 },
-                "moon", null, initialBodyAngleRadians: levelAngle,
-                initialEccentricAnomaly: 0, auto: false, timeScale: 1, terrainGeneration: Core.Bodies.TerrainGeneration.WorldV2)!
+                "moon", null, fallbackSpawnAngleRad: levelAngle,
+                terrainGeneration: Core.Bodies.TerrainGeneration.ContinuousSeams)!
             .ActiveVessel;
         // Only the state and blueprint come from the throwaway world; the vessel is attached to
         // the lander's body and sleeps.
@@ -151,8 +151,8 @@ public partial class UiInspectionHarness : Node
         // A fresh world always reads stock content, never a sandbox an earlier capture left activated.
         WorldContent.ActivateStock();
         var moonDef = Core.Bodies.SolarSystem.Standard().TryById("moon")!;
-        var water = Core.Colony.ResourceDeposits.Of(moonDef).First(d => d.Kind == Core.Colony.ResourceKind.Propellant);
-        var worldResource = Core.Colony.ResourceDeposits.Of(moonDef).First(d => d.Kind == Core.Colony.ResourceKind.WorldResource);
+        var water = Core.Colony.ResourceDeposits.Of(moonDef).First(d => d.Kind == Core.Colony.ResourceKind.Fuel);
+        var worldResource = Core.Colony.ResourceDeposits.Of(moonDef).First(d => d.Kind == Core.Colony.ResourceKind.Metal);
         // Placements on the propellant dot are leveled (LevelestOffset): a colony is flat ground.
         double waterLevel = LevelestOffset(moonDef, water);
         // Every propellant placement shifts by the same levelled offset, so the pad, rig, depot
@@ -163,8 +163,8 @@ public partial class UiInspectionHarness : Node
         // The seeded boot world: rover on the propellant dot.
         var world = Persistence.SavegameAdapter.FreshLaunchWorld(
             Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "moon", null,
-            initialBodyAngleRadians: At(water, 0), initialEccentricAnomaly: 0, auto: false, timeScale: 1,
-            terrainGeneration: Core.Bodies.TerrainGeneration.WorldV2)!;
+            fallbackSpawnAngleRad: At(water, 0),
+            terrainGeneration: Core.Bodies.TerrainGeneration.ContinuousSeams)!;
         var lander = world.ActiveVessel;
         // Each of the rover's tanks starts at a third of its fill.
         foreach (var part in lander.Blueprint.Parts)
@@ -196,8 +196,8 @@ public partial class UiInspectionHarness : Node
                         Name = name,
                         Parts = new[] { new Core.Rocket.Blueprint.GridPart { InstanceId = name + "-part", CatalogId = catalog } },
                     },
-                    "moon", null, initialBodyAngleRadians: centre,
-                    initialEccentricAnomaly: 0, auto: false, timeScale: 1, terrainGeneration: Core.Bodies.TerrainGeneration.WorldV2)!
+                    "moon", null, fallbackSpawnAngleRad: centre,
+                    terrainGeneration: Core.Bodies.TerrainGeneration.ContinuousSeams)!
                 .ActiveVessel;
             var station = new Core.Sim.Vessel(name, lander.PrimaryBody, unit.State, unit.Blueprint, name) { Sleeping = true };
             // Deployed ids follow the same name + "-part" rule as the part's InstanceId.
@@ -219,15 +219,15 @@ public partial class UiInspectionHarness : Node
         // Re-read the moon from a fresh world, because an authored record may declare its own one.
         var moon = Persistence.SavegameAdapter.FreshLaunchWorld(
                 Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "moon", null,
-                auto: false, timeScale: 1, terrainGeneration: Core.Bodies.TerrainGeneration.WorldV2)!
+                terrainGeneration: Core.Bodies.TerrainGeneration.ContinuousSeams)!
             .SolarSystem.TryById("moon")!;
         // First() throws when the moon declares no deposit at all, which fails the fixture.
         var metal = Core.Colony.ResourceDeposits.Of(moon).First(); // the profile's first declared patch
         double dotAngle = metal.CenterAngle + LevelestOffset(moon, metal) / moon.Radius;
         var world = Persistence.SavegameAdapter.FreshLaunchWorld(
                 Core.Rocket.Blueprint.DefaultBlueprints.Starter(), "moon", null,
-                initialBodyAngleRadians: dotAngle, initialEccentricAnomaly: 0, auto: false, timeScale: 1,
-                terrainGeneration: Core.Bodies.TerrainGeneration.WorldV2)!;
+                fallbackSpawnAngleRad: dotAngle,
+                terrainGeneration: Core.Bodies.TerrainGeneration.ContinuousSeams)!;
         var lander = world.ActiveVessel;
         // The rig stands 40 m past the lander's dot.
         var start = dotAngle + 40 / moon.Radius;
@@ -237,8 +237,8 @@ public partial class UiInspectionHarness : Node
                     Name = "authored-rig",
                     Parts = new[] { new Core.Rocket.Blueprint.GridPart { InstanceId = "authored-rig-part", CatalogId = "mining_rig" } },
                 },
-                "moon", null, initialBodyAngleRadians: start,
-                initialEccentricAnomaly: 0, auto: false, timeScale: 1, terrainGeneration: Core.Bodies.TerrainGeneration.WorldV2)!
+                "moon", null, fallbackSpawnAngleRad: start,
+                terrainGeneration: Core.Bodies.TerrainGeneration.ContinuousSeams)!
             .ActiveVessel;
         var rig = new Core.Sim.Vessel("authored-rig", lander.PrimaryBody, unit.State, unit.Blueprint, "authored-rig") { Sleeping = true };
         rig.State.DeployedDeployableIds.Add("authored-rig-part");
@@ -294,22 +294,22 @@ public partial class UiInspectionHarness : Node
         {
             using var document = JsonDocument.Parse(request);
             var d = document.RootElement;
-            string scene = Str(d, "scene") ?? "main_menu";
+            string scene = ReadStringArg(d, "scene") ?? "main_menu";
             if (scene.Length == 0 || Array.Exists(scene.ToCharArray(), c => !char.IsAsciiLetterOrDigit(c) && c != '_')) throw new ArgumentException("Scene must be a scene basename.");
             var path = $"res://scenes/{scene}.tscn";
             if (!ResourceLoader.Exists(path)) throw new ArgumentException($"Scene '{scene}' does not exist.");
-            var size = new Vector2I(Int(d, "width", 1280), Int(d, "height", 720));
+            var size = new Vector2I(ReadIntArg(d, "width", 1280), ReadIntArg(d, "height", 720));
             // Both edges are inclusive, and the defaults are 1280×720.
             if (size.X < 240 || size.Y < 240 || size.X > 4096 || size.Y > 4096)
                 throw new ArgumentException("Viewport dimensions must be 240–4096 pixels.");
-            var theme = Str(d, "theme");
+            var theme = ReadStringArg(d, "theme");
             if (theme is not (null or "dark" or "light")) throw new ArgumentException("Theme must be dark or light.");
-            var mapBodies = Str(d, "map_body");
+            var mapBodies = ReadStringArg(d, "map_body");
             // Commas are refused, so a single body id is stored in _mapBodies.
             if (mapBodies?.Contains(',') == true) throw new ArgumentException("Prepare one map body at a time.");
             // With a preview already active, UserUiScale holds the previous inspection's scale, so
             // the default falls back to the scale saved before it.
-            double uiScale = Num(d, "ui_scale") ?? (_themePreview != 0 ? _originalUiScale : AppTheme.UserUiScale);
+            double uiScale = ReadDoubleArg(d, "ui_scale") ?? (_themePreview != 0 ? _originalUiScale : AppTheme.UserUiScale);
             if (!double.IsFinite(uiScale) || uiScale < 0.5 || uiScale > 3) throw new ArgumentException("UI scale must be 0.5–3.");
             if (d.TryGetProperty("env", out var env) && env.ValueKind == JsonValueKind.Object)
                 foreach (var property in env.EnumerateObject())
@@ -327,24 +327,24 @@ public partial class UiInspectionHarness : Node
             _error = null; _shotActionApplied = _applyingAction = _failed = false;
             _bodyStudioFollowupApplied = _careerPreviewFollowupApplied = _mapOpened = _hudOffApplied = false;
             _hudOffAttempts = 0; ResetTooltipRequest(); _uiSettleRemaining = 0; _readyFrame = 0;
-            _caseId = Str(d, "id");
+            _caseId = ReadStringArg(d, "id");
             _scenePath = path;
             _size = size;
             // This defaults to 60 frames, and any request is clamped to 1–3600.
-            _waitFrames = Math.Clamp(Int(d, "wait_frames", 60), 1, 3600);
-            _blueprintName = Str(d, "blueprint"); _scenarioName = Str(d, "scenario"); _shotAction = Str(d, "action"); _shotModId = Str(d, "mod"); _studioBodyId = Str(d, "body");
-            _studioTab = Str(d, "tab") is { } tab ? BodyStudioScene.TabIndex(tab) : null;
-            _enginePreview = Bool(d, "engine_preview");
-            _engineMotionDemo = Bool(d, "engine_motion_demo");
-            _engineFocusId = Str(d, "engine_focus");
-            _hudOff = Bool(d, "no_hud");
+            _waitFrames = Math.Clamp(ReadIntArg(d, "wait_frames", 60), 1, 3600);
+            _blueprintName = ReadStringArg(d, "blueprint"); _scenarioName = ReadStringArg(d, "scenario"); _shotAction = ReadStringArg(d, "action"); _shotModId = ReadStringArg(d, "mod"); _studioBodyId = ReadStringArg(d, "body");
+            _studioTab = ReadStringArg(d, "tab") is { } tab ? BodyStudioScene.TabIndex(tab) : null;
+            _enginePreview = ReadBoolArg(d, "engine_preview");
+            _engineMotionDemo = ReadBoolArg(d, "engine_motion_demo");
+            _engineFocusId = ReadStringArg(d, "engine_focus");
+            _hudOff = ReadBoolArg(d, "no_hud");
             _mapBodies = mapBodies;
-            _mapScenario = Str(d, "map_scenario");
-            _mapZoomOut = Num(d, "map_zoom_out") ?? 1.0;
-            _mapSurfaceMetresPerPixel = Num(d, "map_surface_mpp");
-            _mapSurfaceAuto = Bool(d, "map_surface_auto");
-            _mapSurfaceAngle = Num(d, "map_surface_angle") ?? 0;
-            _mapSurfaceAltitude = Num(d, "map_surface_alt") ?? 0;
+            _mapScenario = ReadStringArg(d, "map_scenario");
+            _mapZoomOut = ReadDoubleArg(d, "map_zoom_out") ?? 1.0;
+            _mapSurfaceMetresPerPixel = ReadDoubleArg(d, "map_surface_mpp");
+            _mapSurfaceAuto = ReadBoolArg(d, "map_surface_auto");
+            _mapSurfaceAngle = ReadDoubleArg(d, "map_surface_angle") ?? 0;
+            _mapSurfaceAltitude = ReadDoubleArg(d, "map_surface_alt") ?? 0;
             _outPath = Path.Combine(AppPaths.Root, "inspection-preview.png");
 
             var root = GetTree().Root;
@@ -355,8 +355,8 @@ public partial class UiInspectionHarness : Node
             // Without a theme, the preview follows the user's preferred light mode.
             AppTheme.SetThemePreview(_themePreview, theme is null ? AppTheme.PreferredLightMode : theme == "light");
             // Only "notched" turns the simulation on; any other value or absence turns it off.
-            UiSafeArea.SimulateNotchedPhone = Str(d, "safe_area") == "notched";
-            AppTheme.SetMobileSimulation(Bool(d, "mobile")); AppTheme.SetUserUiScale(uiScale);
+            UiSafeArea.SimulateNotchedPhone = ReadStringArg(d, "safe_area") == "notched";
+            AppTheme.SetMobileSimulation(ReadBoolArg(d, "mobile")); AppTheme.SetUserUiScale(uiScale);
             root.ContentScaleMode = Window.ContentScaleModeEnum.Viewport;
             root.ContentScaleAspect = Window.ContentScaleAspectEnum.Keep;
             root.ContentScaleSize = size; AppTheme.SetViewportSize(new Vector2(size.X, size.Y));

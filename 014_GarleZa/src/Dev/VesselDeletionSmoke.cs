@@ -149,7 +149,7 @@ public partial class VesselDeletionSmoke : Node
                 {
                     var replacement = GarleZa.Core.Rocket.Blueprint
                         .DefaultBlueprints.Starter();
-                    pilot.RequestLaunch(replacement, "earth");
+                    pilot.RequestLaunch(replacement, "earth", null);
                     for (int a = 0; a < 1200 && pilot.LastLaunchedVesselId == null; a++)
                         await Frames(1);
                     await Frames(30);

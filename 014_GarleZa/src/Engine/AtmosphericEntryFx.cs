@@ -300,7 +300,7 @@ public partial class AtmosphericEntryFx : Node2D
             // and otherwise only when (frame + hash of the id) is even. This staggers the
             // alternate-frame vessels across the two frames.
             bool rebuild = emitting && (!wasVisible || isActive && !heavy ||
-                vessel.Kind == VesselKind.EVA || (_frame + (uint)vessel.Id.GetHashCode() & 1) == 0);
+                vessel.Kind == VesselKind.Astronaut || (_frame + (uint)vessel.Id.GetHashCode() & 1) == 0);
             if (rebuild) Rebuild(vessel, existing, sample);
             // Glow and ribbons are hidden below HideStrength, but particles keep updating in the
             // sweep below.
@@ -563,7 +563,7 @@ public partial class AtmosphericEntryFx : Node2D
         PartAlphaSilhouettes silhouettes = PartAlphaSilhouettes.Instance;
         RocketSprite sprite = SpriteForVessel?.Invoke(vessel);
         VesselSurfaceGeometry poseGeometry = VesselSurfaceGeometry.For(vessel, sprite,
-            vessel.Kind == VesselKind.EVA ? AstronautForVessel?.Invoke(vessel) : null);
+            vessel.Kind == VesselKind.Astronaut ? AstronautForVessel?.Invoke(vessel) : null);
         bool changed = !ReferenceEquals(rig.GlowBlueprint, bp) || rig.SurfacePoseVersion != poseGeometry.Version ||
             rig.GlowJointAngleVersion != vessel.State.JointAngle.Version ||
             rig.GlowPartCount != exposure.Parts.Count ||
@@ -595,7 +595,7 @@ public partial class AtmosphericEntryFx : Node2D
             PartDef def = PartCatalog.Resolve(part);
             if (def == null) continue;
             PartSurfaceGeometry geometry = poseGeometry[part.InstanceId];
-            Transform2D basis = vessel.Kind == VesselKind.EVA ? Transform2D.Identity
+            Transform2D basis = vessel.Kind == VesselKind.Astronaut ? Transform2D.Identity
                 : sprite?.ScorchPartBasis(part, def, applyPose: true) ??
                   RocketSprite.PartBasisFor(vessel, part, def, true);
             int index = rig.SurfaceVertices.Count;

@@ -102,12 +102,12 @@ internal sealed partial class FlightSceneController
                 return true;
             case "prog-new-window":
                 deck.SetEditing(true);
-                deck.DevOpenEditor(paste: false);
+                deck.DevOpenEditor(sample: false);
                 return true;
             case "prog-edit-window":
                 deck.DevAddSampleWindow();
                 deck.SetEditing(true);
-                deck.DevOpenEditor(paste: true);
+                deck.DevOpenEditor(sample: true);
                 return true;
             case "prog-paste":
                 deck.DevAddSampleWindow();
@@ -453,8 +453,8 @@ internal sealed partial class FlightSceneController
             _topStripFreeCamKey.Visible = mapClosed;
         }
 
-        _topStripFreeCamKey.Lamp = _freeCam ? DeckAnnunciator.Lamp.Holding : DeckAnnunciator.Lamp.Nominal;
-        _topStripFreeCamKey.GlyphColor = _freeCam ? DeckAnnunciator.ColorOf(DeckAnnunciator.Lamp.Holding) : null;
+        _topStripFreeCamKey.Lamp = _freeCam ? DeckAnnunciator.Lamp.Caution : DeckAnnunciator.Lamp.Off;
+        _topStripFreeCamKey.GlyphColor = _freeCam ? DeckAnnunciator.ColorOf(DeckAnnunciator.Lamp.Caution) : null;
         // The tooltip is rebuilt only when the lit state flips.
         if (_freeCam == _topStripFreeCamKeyLit) return;
         _topStripFreeCamKeyLit = _freeCam;
@@ -475,7 +475,7 @@ internal sealed partial class FlightSceneController
 
     // A tap on a switchable core opens its menu when signal is lost, or when the part has no other tap action.
     private bool TapsProbeCoreMenu(PartDef def) =>
-        CommandSwitch.IsSwitchable(def) && _activeVessel.Kind == VesselKind.Craft
+        CommandSwitch.IsSwitchable(def) && _activeVessel.Kind == VesselKind.Player
         && (ActiveVesselHasLostSignal() || def.Winch is null && def.LaunchEscape is null && !def.ActsAsSeparator);
 
     private void OpenGeneratorMenu(GridPart part, PartDef def, Vector2 screenPos)

@@ -237,7 +237,7 @@ internal sealed partial class FlightSceneController
                 // With a 0.7 m capsule radius, the three cuts span 2×1.6+1.4 = 4.6 m, 3.8 m and
                 // 3.0 m across, centred 0.4, 1.0 and 1.6 m below the old surface.
                 var c = body.CutDigCapsule(outward * (surface - sink) - tangent * cutDepth,
-                    outward * (surface - sink) + tangent * cutDepth, 0.7);
+                    outward * (surface - sink) + tangent * cutDepth, 0.7, cutDepth);
                 if (c <= 0d) break;
                 removed += c;
             }
@@ -452,7 +452,7 @@ internal sealed partial class FlightSceneController
         foreach (var p in bp.Parts)
             if (p.FairingIsCargoBay)
             {
-                _world.ActiveScript = DebugScenarios.TimedProgram("Dev Toggle Cargo Bay", (0, ActionKind.ToggleCargoBay, p.InstanceId));
+                _world.ActiveScript = DebugScenarios.TimedProgram("Dev Toggle Cargo Bay", (0, _activeVessel.State.CargoBayOpenIds.Contains(p.InstanceId) ? ActionKind.CloseCargoBay : ActionKind.OpenCargoBay, p.InstanceId));
                 return;
             }
     }
@@ -464,7 +464,7 @@ internal sealed partial class FlightSceneController
         if (presses <= 0) return;
         var steps = new (double At, ActionKind Kind, string Target)[presses];
         for (var i = 0; i < presses; i++)
-            steps[i] = (i == 0 ? 0.0 : 0.10, ActionKind.ChuteAction, null);
+            steps[i] = (i == 0 ? 0.0 : 0.10, ActionKind.DeployParachutes, null);
         _world.ActiveScript = DebugScenarios.TimedProgram("Dev Advance Parachutes", steps);
     }
 
@@ -580,16 +580,16 @@ internal sealed partial class FlightSceneController
                     var probeLocal = centre + unit * (sign * (reach + step));
                     var probe = BodyLocalToWorld(probeLocal);
                     var afterDeadZone = VesselHitTester.HitTest(_activeVessel, probe, 0.2,
-                        PartPickShapes.Instance, activeSurfaceSegments: null, useDeadZone: true);
+                        PartPickShapes.Instance, seeThroughShellIds: null, visibleFirst: true);
                     var nearest = VesselHitTester.HitTest(_activeVessel, probe, 0.2,
-                        PartPickShapes.Instance, activeSurfaceSegments: null, useDeadZone: false);
+                        PartPickShapes.Instance, seeThroughShellIds: null, visibleFirst: false);
                     if (afterDeadZone == null || nearest?.InstanceId != sep.InstanceId
                         || afterDeadZone.InstanceId == sep.InstanceId) continue;
                     if (PartCatalog.Resolve(afterDeadZone)?.Tank == null) continue;
                     var before = _world.Vessels.Count;
                     var screen = SceneToScreen(probe);
                     GD.Print($"SEPCLICK: sep={sep.CatalogId}#{sep.InstanceId} beside={afterDeadZone.CatalogId} gap={step:F2}m screen={screen} vessels={before}");
-                    HandleWorldClick(screen, pointInSceneCoords: false);
+                    HandleWorldClick(screen);
                     // processAlways lets the follow-up count fire even while the tree is paused.
                     // The vessel count is read again after one second so a separation has time to
                     // appear.
@@ -639,7 +639,7 @@ internal sealed partial class FlightSceneController
         // time.
         var screen = SceneToScreen(ReferenceFrame.Position(Vec2D.Zero, body, _sceneFrameBody, _world.EvalTime, _world.BodyMotion));
         // The real click pipeline, in screen coordinates.
-        HandleWorldClick(screen, pointInSceneCoords: false);
+        HandleWorldClick(screen);
         GD.Print($"BODYTAP: '{bodyId}' at {screen} zoom={_effectiveZoom:G4}px/m");
     }
 
@@ -651,14 +651,14 @@ internal sealed partial class FlightSceneController
         _vesselFlares.DevForceDraw();
         var flare = _vesselFlares.DevFirstDrawnFlare(_activeVessel.Id);
         if (!flare.HasValue) { GD.Print("FLARECLICK: no flares drawn at this zoom"); return; }
-        GD.Print($"FLARECLICK: flare '{flare.Value.Kind}' at {flare.Value.Screen} r={flare.Value.RadiusPx:F1}px");
+        GD.Print($"FLARECLICK: flare '{flare.Value.Name}' at {flare.Value.Screen} r={flare.Value.RadiusPx:F1}px");
         // The last offset is the tap guard distance. The earlier ones probe the flare itself and
         // just beside it.
         foreach (var dx in new float[] { 0f, 3f, 6f, ActiveCraftTapGuardPx })
         {
             var tap = flare.Value.Screen + new Vector2(dx, 0);
             var before = CountActionMenus();
-            HandleWorldClick(tap, pointInSceneCoords: false);
+            HandleWorldClick(tap);
             var after = CountActionMenus();
             var opened = after > before;
             GD.Print($"FLARECLICK +{dx,2}px: menus {before} -> {after}  {(opened ? "PASS" : "FAIL")}");
@@ -670,7 +670,7 @@ internal sealed partial class FlightSceneController
         // there is reported as a failure.
         var noneNear = flare.Value.Screen + new Vector2(160, 120);
         var miss = CountActionMenus();
-        HandleWorldClick(noneNear, pointInSceneCoords: false);
+        HandleWorldClick(noneNear);
         var afterMiss = CountActionMenus();
         var wrongOpen = afterMiss > miss;
         GD.Print($"FLARECLICK far-miss: menus {miss} -> {afterMiss}  {(wrongOpen ? "FAIL (should not open)" : "PASS")}");

@@ -89,7 +89,7 @@ internal sealed partial class FlightSceneController
     private async void OpenEvaWorkspace()
     {
         if (_evaWorkspace != null || _evaWorkspaceOpening || _evaDraftWaiting
-            || _world.ActiveVessel is not { Kind: VesselKind.Suit, State.Astronaut: { IsDead: false } })
+            || _world.ActiveVessel is not { Kind: VesselKind.Astronaut, State.Astronaut: { IsDead: false } })
             return;
         if (!WorldEditPolicy.AllowsPermanentEdits(_world))
         {
@@ -128,12 +128,12 @@ internal sealed partial class FlightSceneController
     private void OpenEvaWorkspaceNow()
     {
         if (_evaWorkspace != null || _evaDraftWaiting
-            || _world.ActiveVessel is not { Kind: VesselKind.Suit, State.Astronaut: { IsDead: false } } suit)
+            || _world.ActiveVessel is not { Kind: VesselKind.Astronaut, State.Astronaut: { IsDead: false } } suit)
             return;
         // Only worlds that allow permanent edits have an EVA editor; elsewhere refuse with the reason.
         if (!WorldEditPolicy.AllowsPermanentEdits(_world))
         {
-            _session.Notify(EvaBuildRefusals.Text(EvaBuildRefusal.CannotBuildInSpace));
+            _session.Notify(EvaBuildRefusals.Text(EvaBuildRefusal.PrivateTimeline));
             return;
         }
 
@@ -171,7 +171,7 @@ internal sealed partial class FlightSceneController
             {
                 Name = "EVA construction", Parts = Array.Empty<GridPart>()
             },
-            Progression = ProgressionSnapshot.FromWorld(_world),
+            Progression = ProgressionSnapshot.FromWorld(_world, _saveName),
             BodyId = suit.PrimaryBody.Id,
             BagItems = () => EvaWorkspaceBag(false),
             PendingBagItems = () => EvaWorkspaceBag(true),
@@ -308,7 +308,7 @@ internal sealed partial class FlightSceneController
         // The first matching rocket in world order wins; it must share the suit's body and lie
         // within its bounding radius plus the marker margin.
         foreach (Vessel craft in _world.Vessels)
-            if (craft.Kind == VesselKind.Rocket && ReferenceEquals(craft.PrimaryBody, suit.PrimaryBody)
+            if (craft.Kind == VesselKind.Player && ReferenceEquals(craft.PrimaryBody, suit.PrimaryBody)
                 && (craft.State.Position - suit.State.Position).Length
                 < VesselCollisionGeometry.BoundingRadius(craft) + GuidanceMarkerMinVesselApparentPx)
             {
@@ -355,7 +355,7 @@ internal sealed partial class FlightSceneController
         {
             (Vec2D offset, double angle) = DraftPose(suit, blueprint);
             if (EvaDraftConstruction.CheckPlacement(_world, suit, blueprint, offset, angle)
-                != EvaBuildRefusal.BodyOverlap) break;
+                != EvaBuildRefusal.InTheGround) break;
             proposed += normal * 0.2;
             // Re-anchoring at every step means each lifted origin may ride a craft or drift anew.
             SetEvaDraftAnchor(suit, proposed);

@@ -28,7 +28,7 @@ internal sealed partial class FlightSceneController
                 : null;
         // Null when there is no direction or when BurnAngle gives no angle for it.
         static double? DirDeg(Vec2D? d) =>
-            d is { } v && GuidanceAttitudeController.BurnAngle(v) is { } a ? Deg(a) : null;
+            d is { } v && GuidanceAttitudeController.BurnAngle(v, 1e-9) is { } a ? Deg(a) : null;
         // An empty JSON object when there is no world or no active vessel.
         if (_world == null || !_world.HasActiveVessel) return "{}";
         var v = _world.ActiveVessel;
@@ -150,7 +150,7 @@ internal sealed partial class FlightSceneController
     public void DevShowCareerCraftLostForShot()
     {
         // The kind changes before the refresh so that the overlay reads the destroyed kind.
-        _activeVessel.Kind = VesselKind.DestroyedCraft;
+        _activeVessel.Kind = VesselKind.Debris;
         _guidanceOverlay?.RefreshCurrent();
         _failureMenu?.DevForcePill();
     }
@@ -496,7 +496,7 @@ internal sealed partial class FlightSceneController
     {
         var def = PartCatalog.Resolve(part);
         // Needs both the engine category and an engine definition.
-        return def?.Category == PartCategory.Engine && def.Engine != null;
+        return def?.Category == PartCategory.Propulsion && def.Engine != null;
     }
 
     /// <summary>The fairing shell a hold should open: the held shell itself, or the sealed
@@ -545,8 +545,8 @@ internal sealed partial class FlightSceneController
         var local = _worldRoot.GetGlobalTransformWithCanvas().AffineInverse() * screenPos;
         var worldPoint = new Vec2D(local.X, local.Y) + _worldOrigin;
         return VesselHitTester.HitTest(_activeVessel, worldPoint, 0.2,
-            PartPickShapes.Instance, additionalLocalBounds: null,
-            usePartShapes: AppTheme.IsDesktop);
+            PartPickShapes.Instance, seeThroughShellIds: null,
+            visibleFirst: AppTheme.IsDesktop);
     }
 
     /// <summary>Hold a fairing shell: a "See inside" toggle that peeks the shell's whole
@@ -561,17 +561,17 @@ internal sealed partial class FlightSceneController
         // One toggle peeks the whole cohort.
         var cohort = SeeThroughCohortOf(bp, shell);
         // Uses a generic title when the shell's definition does not resolve.
-        var menu = new HudActionMenu(def == null ? Loc.T("Fairing") : Loc.T(def.Name), 272f, footer: false, headerArt: true);
+        var menu = new HudActionMenu(def == null ? Loc.T("Fairing") : Loc.T(def.Name), 272f, opaque: false, deck: true);
         menu.AddWidget(DeckToggle.Create(
             Loc.T("See inside"),
             sprite.IsFairingPeeked(shell.InstanceId), on => sprite.SetFairingPeek(cohort, on)));
-        OpenFlightActionMenu(menu, _holdScreen, shell.InstanceId, headerArt: false);
+        OpenFlightActionMenu(menu, _holdScreen, shell.InstanceId, needsSignal: false);
     }
 
     private void OpenCrossfeedHoldMenu(GridPart part)
     {
         string id = part.InstanceId;
-        var menu = new HudActionMenu(Loc.T(PartCatalog.Resolve(part).Name), 272f, footer: false, headerArt: true);
+        var menu = new HudActionMenu(Loc.T(PartCatalog.Resolve(part).Name), 272f, opaque: false, deck: true);
         // Reads back the part's state and writes through the shared sim input.
         var crossfeed = DeckToggle.Create(Loc.T("Crossfeed"), part.CrossfeedOpen,
             open =>
@@ -585,7 +585,46 @@ internal sealed partial class FlightSceneController
         menu.AddWidget(crossfeed);
         // A valve that is also an engine adds the engine controls.
         if (IsEngine(part)) AddEngineHoldControls(menu, part);
-        OpenFlightActionMenu(menu, _holdScreen, id, headerArt: true);
+        OpenFlightActionMenu(menu, _holdScreen, id, needsSignal: true);
+    }
+
+    /// <summary>Hold a hinge: its settings as sliders (turns to, both limits, both speeds), its
+    /// unlock toggle and, on a valve, the crossfeed, with its travel drawn on the craft while the
+    /// menu is open.</summary>
+    private void OpenHingeHoldMenu(GridPart hinge)
+    {
+        var def = PartCatalog.Resolve(hinge);
+        if (def?.Hinge == null) return;
+        var scope = new HingeMenuClosure
+        {
+            controller = this,
+            id = hinge.InstanceId,
+            // A shared world's rules cap the hinge motors; elsewhere only the part's own range applies.
+            cap = _world.SharedWorld ? _world.SharedRules.MaxHingeSpeedRadPerSec : double.PositiveInfinity,
+            def = def,
+            vessel = _activeVessel,
+            hinge = hinge,
+            menu = new HudActionMenu(Loc.T(def.Name), 272f, opaque: false, deck: true),
+        };
+        double halfTurn = Math.PI * HingeSettingText.DegreesPerRadian;
+        double topSpeed = Math.Min(Math.PI, scope.cap) * HingeSettingText.DegreesPerRadian;
+        scope.AddHingeSlider(Loc.T("Turns to"), HingeSetting.TurnsTo, -halfTurn, halfTurn,
+            HingeSettingText.AngleStepDeg, HingeSettingText.Angle);
+        scope.AddHingeSlider(Loc.T("CW limit"), HingeSetting.CwLimit, 0, halfTurn,
+            HingeSettingText.AngleStepDeg, HingeSettingText.Limit);
+        scope.AddHingeSlider(Loc.T("CCW limit"), HingeSetting.CcwLimit, 0, halfTurn,
+            HingeSettingText.AngleStepDeg, HingeSettingText.Limit);
+        scope.AddHingeSlider(Loc.T("Turn speed"), HingeSetting.TurnSpeed, HingeSettingText.SpeedSliderMinDeg, topSpeed,
+            HingeSettingText.SpeedStepDeg, HingeSettingText.Speed);
+        scope.AddHingeSlider(Loc.T("Return speed"), HingeSetting.ReturnSpeed, HingeSettingText.SpeedSliderMinDeg, topSpeed,
+            HingeSettingText.SpeedStepDeg, HingeSettingText.Speed);
+        scope.menu.AddWidget(DeckToggle.Create(Loc.T("Unlocked"),
+            _activeVessel.State.UnlockedJointIds.Contains(hinge.InstanceId), scope.SetJointUnlocked));
+        if (CrossfeedValve.Supports(def))
+            scope.menu.AddWidget(DeckToggle.Create(Loc.T("Crossfeed"), hinge.CrossfeedOpen, scope.SetCrossfeed));
+        if (_railsSprites.TryGetValue(_activeVessel.Id, out var sprite))
+            scope.overlay = HingeRangeOverlay.Attach(sprite, _activeVessel, hinge.InstanceId, scope.IsMenuOpen);
+        OpenFlightActionMenu(scope.menu, _holdScreen, hinge.InstanceId, needsSignal: true);
     }
 
     /// <summary>Hold an engine: its on/off toggle and, where supported, the gimbal-centre slider.</summary>
@@ -593,9 +632,9 @@ internal sealed partial class FlightSceneController
     {
         var def = PartCatalog.Resolve(engine);
         if (def?.Engine == null) return;
-        var menu = new HudActionMenu(Loc.T(def.Name), 272f, footer: false, headerArt: true);
+        var menu = new HudActionMenu(Loc.T(def.Name), 272f, opaque: false, deck: true);
         AddEngineHoldControls(menu, engine);
-        OpenFlightActionMenu(menu, _holdScreen, engine.InstanceId, headerArt: true);
+        OpenFlightActionMenu(menu, _holdScreen, engine.InstanceId, needsSignal: true);
     }
 
     /// <summary>The engine hold menu's controls: an on/off toggle for non-solid engines, and a
@@ -785,7 +824,7 @@ internal sealed partial class FlightSceneController
     {
         var ws = _evaWorkspace;
         // Does nothing when the workspace is closed, and never relaunches.
-        if (ws != null) ConfirmEvaUnifiedDraft(ws.CaptureEmbeddedDraft(), relaunch: false);
+        if (ws != null) ConfirmEvaUnifiedDraft(ws.CaptureEmbeddedDraft(), discardConfirmed: false);
     }
     public bool DevEvaWorkspaceOpen => _evaWorkspace != null;
 

@@ -32,7 +32,7 @@ internal sealed partial class FlightSceneController
 		MaterialBill cost = quote.Refusal != EvaBuildRefusal.None && quote.Cost == MaterialBill.Zero
 			? NewPartsCost(draft) : quote.Cost;
 		string status = WeldBudgetText.CostLine(cost, quote.Budget, quote.Spent, quote.Transported,
-			_world.LocalResourcesUnlimited).Line;
+			_world.LocalResourcesUnlimited).Text;
 		// The status survives only when it is not a plain "Cost " line and the bill has something
 		// in it. Otherwise the rows alone carry the cost.
 		status = status.StartsWith("Cost ", StringComparison.Ordinal) ? null
@@ -156,9 +156,9 @@ internal sealed partial class FlightSceneController
 		// sides.
 		_controls.Controller.SetEvaDock(
 			AppTheme.ViewportSize.Y - dock.End.Y + gap,
-			placesOnLeft: false,
-			areaX: dock.Position.X + gap,
-			areaWidth: dock.Size.X - gap * 2f);
+			keysAbove: false,
+			leftPx: dock.Position.X + gap,
+			widthPx: dock.Size.X - gap * 2f);
 		if (!_controls.Visible) _controls.Visible = true;
 	}
 
@@ -171,7 +171,7 @@ internal sealed partial class FlightSceneController
 		}
 		// The draft is cancelled when the suit is not the active one, the astronaut is dead, the
 		// body changed, or the suit jumped.
-		if (!(_world.ActiveVesselId == _evaDraftSuit && _activeVessel.Kind == VesselKind.Suit
+		if (!(_world.ActiveVesselId == _evaDraftSuit && _activeVessel.Kind == VesselKind.Astronaut
 			&& _activeVessel.State.Astronaut is { IsDead: false } astronaut
 			&& _activeVessel.PrimaryBody.Id == _evaDraftBodyId
 			&& !EvaSuitMovedDiscontinuously(_activeVessel)))
@@ -183,7 +183,7 @@ internal sealed partial class FlightSceneController
 		SettleEvaWorldGridOnLanding(_activeVessel);
 		SyncEvaWorldControls();
 		SyncEvaIncludedCraft();
-		bool outlinedBuilt = _evaQuote.Refusal == EvaBuildRefusal.BlockedByBuiltVessel;
+		bool outlinedBuilt = _evaQuote.Refusal == EvaBuildRefusal.Overlaps;
 		// Redraw both when outlines are needed and on the first frame after they stop being
 		// needed, so the old ones get cleared.
 		if (outlinedBuilt || _evaOutlinesShown)
@@ -327,7 +327,7 @@ internal sealed partial class FlightSceneController
 		Vec2D point = new Vec2D(local.X, local.Y) + _worldOrigin;
 		foreach (Vessel candidate in _world.Vessels)
 		{
-			if (candidate.Kind != VesselKind.Rocket || candidate.Blueprint == null
+			if (candidate.Kind != VesselKind.Player || candidate.Blueprint == null
 				|| candidate.PrimaryBody != suit.PrimaryBody
 				|| _evaIncludedTargets.Contains(candidate.Id)
 				|| (candidate.State.Position - point).Length >
@@ -342,10 +342,10 @@ internal sealed partial class FlightSceneController
 			// An editable craft can still have the picked part outside the wearer's reach; give an exact
 			// too-far answer so it is not confused with "nothing editable here".
 			if (refusal == EvaBuildRefusal.None && !EvaConstruction.DraftReachableParts(suit, candidate).Contains(part.InstanceId))
-				refusal = EvaBuildRefusal.WalkToRepair;
+				refusal = EvaBuildRefusal.OutOfReach;
 			if (refusal != EvaBuildRefusal.None)
 			{
-				if (refusal == EvaBuildRefusal.WalkToRepair)
+				if (refusal == EvaBuildRefusal.OutOfReach)
 					_evaWorkspace.Controller.ShowBuilderToast(Loc.T("Too far away to select. Move closer."));
 				else
 					_evaWorkspace.Controller.ShowEmbeddedBuildError(EvaBuildRefusals.Text(refusal));
@@ -374,7 +374,7 @@ internal sealed partial class FlightSceneController
 		PartDef def = part == null ? null : PartCatalog.Resolve(part);
 		if (def?.Parachute == null || _world.ById(_evaDraftSuit ?? "") is not { } suit
 			|| !vessel.State.ParachuteState.TryGetValue(localPartId, out ParachuteState parachuteState)
-			|| parachuteState == ParachuteState.Ready)
+			|| parachuteState == ParachuteState.Stowed)
 			return actions;
 		EvaBuildCommand repack = EvaBuildCommand.Repack(vesselId, localPartId);
 		actions.Add(HandAction(Loc.T("PARACHUTE"), Loc.T("REPACK NOW"),
@@ -393,7 +393,7 @@ internal sealed partial class FlightSceneController
 		return new EmbeddedPartAction(group, label, refusal == EvaBuildRefusal.None
 			? tooltip : EvaBuildRefusals.Text(refusal), refusal == EvaBuildRefusal.None,
 			() => { _evaHandQueue.Clear(); foreach (EvaBuildCommand command in commands) _evaHandQueue.Enqueue(command);
-				_evaWorkspace?.Controller.SetBuilderStatus(Loc.Get("{0} goes into the hands.", what), false, reopen: false); });
+				_evaWorkspace?.Controller.ShowBuilderToast(Loc.F("{0} goes into the hands.", what)); });
 	}
 
 	private void SyncEvaHandQueue()
@@ -422,7 +422,7 @@ internal sealed partial class FlightSceneController
 
 	private void DrawEvaBuiltOutlines(Control surface)
 	{
-		if (_evaWorkspace == null || _evaQuote.Refusal != EvaBuildRefusal.BlockedByBuiltVessel
+		if (_evaWorkspace == null || _evaQuote.Refusal != EvaBuildRefusal.Overlaps
 			|| _evaQuote.BlockingVesselId is not { } targetId
 			|| _world.ById(_evaDraftSuit ?? "") is not { } suit)
 			return;
@@ -434,7 +434,7 @@ internal sealed partial class FlightSceneController
 		foreach (Vessel target in _world.Vessels)
 		{
 			// Only the vessel named as blocking, and only when it is near the suit, is outlined.
-			if (target.Id != targetId || target.Kind != VesselKind.Rocket || target.Blueprint == null
+			if (target.Id != targetId || target.Kind != VesselKind.Player || target.Blueprint == null
 				|| target.PrimaryBody != suit.PrimaryBody || _evaIncludedTargets.Contains(target.Id)
 				|| (target.State.Position - suit.State.Position).Length >
 				VesselCollisionGeometry.BoundingRadius(target) + GuidanceMarkerMinVesselApparentPx)
@@ -520,7 +520,7 @@ internal sealed partial class FlightSceneController
 		double bestDistance = margin;
 		foreach (Vessel candidate in _world.Vessels)
 		{
-			if (candidate.Kind != VesselKind.Rocket || candidate.Blueprint == null
+			if (candidate.Kind != VesselKind.Player || candidate.Blueprint == null
 				|| candidate.PrimaryBody != suit.PrimaryBody || _evaIncludedTargets.Contains(candidate.Id)
 				|| (candidate.State.Position - point).Length >
 				VesselCollisionGeometry.BoundingRadius(candidate) + margin)

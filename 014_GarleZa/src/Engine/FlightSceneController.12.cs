@@ -29,7 +29,7 @@ internal sealed partial class FlightSceneController
         // disturb the loop.
         foreach (var candidate in _world.Vessels.ToArray())
         {
-            if (candidate.Kind != VesselKind.Vessel ||
+            if (candidate.Kind != VesselKind.Player ||
                 candidate.Blueprint == null ||
                 candidate.PrimaryBody != suit.PrimaryBody ||
                 _evaIncludedTargets.Contains(candidate.Id))
@@ -99,7 +99,7 @@ internal sealed partial class FlightSceneController
             var live = _world.ById(edit.TargetId);
             var rebased = EvaDraftConstruction.AgainstLive(live, edit.Original, edit.Draft);
             operations.Add(WithImportGroups(new EvaDraftConstruction.BatchOperation(
-                edit.TargetId, rebased.Original, rebased.Draft, Vec2D.Zero, 0.0, Vec2D.Zero)));
+                edit.TargetId, rebased.Snapshot, rebased.Draft, Vec2D.Zero, 0.0, Vec2D.Zero)));
         }
         // Parts not belonging to any target become one new craft, posed from the suit and given
         // the suit-relative drift velocity.
@@ -111,7 +111,7 @@ internal sealed partial class FlightSceneController
                 free = free.With(importName);
             var pose = DraftPose(suit, free);
             operations.Add(WithImportGroups(new EvaDraftConstruction.BatchOperation(
-                null, null, free, pose.Position, pose.Angle, EvaDraftVelocityFromSuit(suit))));
+                null, null, free, pose.Offset, pose.Angle, EvaDraftVelocityFromSuit(suit))));
         }
         return operations;
     }
@@ -237,9 +237,9 @@ internal sealed partial class FlightSceneController
             }
             // A blocking craft that the suit may edit is pulled into the workspace instead of
             // refusing. The cache is cleared so the next quote includes it.
-            if (_evaQuote.Refusal == EvaBuildRefusal.BlockedByVessel &&
+            if (_evaQuote.Refusal == EvaBuildRefusal.Overlaps &&
                 _world.ById(_evaQuote.BlockingVesselId ?? "") is { } blocker &&
-                blocker.Kind == VesselKind.Vessel &&
+                blocker.Kind == VesselKind.Player &&
                 !_evaIncludedTargets.Contains(blocker.Id) &&
                 EvaConstruction.Editable(_world, suit, blocker) == EvaBuildRefusal.None)
                 Callable.From(() =>
@@ -260,7 +260,7 @@ internal sealed partial class FlightSceneController
         // A part with crew aboard cannot be removed; an unknown part or vessel yields no refusal.
         return target.State.CrewByPart.TryGetValue(partId, out var crew) &&
             crew.Count > 0
-                ? EvaBuildRefusals.Text(EvaBuildRefusal.PartOccupied)
+                ? EvaBuildRefusals.Text(EvaBuildRefusal.CrewAboard)
                 : null;
     }
 
@@ -279,8 +279,8 @@ internal sealed partial class FlightSceneController
         var quote = EvaWorkspaceQuote(draft, suit);
         // Pattern `or` binds tighter than `&&`, so this reads as "refusal is one of these three,
         // and a clash is present".
-        if (quote.Refusal is EvaBuildRefusal.FootingOverlap or
-            EvaBuildRefusal.BlockedByVessel or EvaBuildRefusal.DetachesVessel &&
+        if (quote.Refusal is EvaBuildRefusal.InTheGround or
+            EvaBuildRefusal.Overlaps or EvaBuildRefusal.HoldsCraftTogether &&
             quote.Clash is { } clash)
         {
             string? targetId = clash.DraftVesselId is { } id &&
@@ -304,7 +304,7 @@ internal sealed partial class FlightSceneController
     }
 
     string EvaRefusalText(EvaDraftConstruction.DraftQuote quote) =>
-        quote.Refusal == EvaBuildRefusal.BlockedByVessel &&
+        quote.Refusal == EvaBuildRefusal.Overlaps &&
         _world.ById(quote.BlockingVesselId ?? "") is { } vessel
             ? Loc.F("Build overlaps {0}. Move it clear.", vessel.Name)
             : EvaBuildRefusals.Text(quote.Refusal);
@@ -342,7 +342,7 @@ internal sealed partial class FlightSceneController
                     if (edit.Draft.ByInstanceId(previous.InstanceId) == null)
                         pending.Add(InventoryItem.Of(
                             "pending-" + edit.TargetId + "-" + previous.InstanceId,
-                            EvaConstruction.TemplateOf(target, previous)));
+                            EvaConstruction.TemplateOf(target, previous), 1));
             }
             IReadOnlyList<InventoryItem> available = realBag.Concat(pending).ToArray();
             // The pure workspace coordinator decides which temporary bag items
@@ -459,7 +459,7 @@ internal sealed partial class FlightSceneController
                     Loc.T("Parts you removed and did not reuse, including any left in your " +
                           "temporary bag, will be permanently deleted when you confirm " +
                           "this build. No materials will be returned."),
-                    Loc.T("CONFIRM BUILD"), confirm, dangerous: true);
+                    Loc.T("CONFIRM BUILD"), confirm, destructive: true);
                 _evaConfirmDiscardModal = modal;
                 modal.Closed += () =>
                 {
@@ -479,6 +479,14 @@ internal sealed partial class FlightSceneController
         if (!OfferSyncFirst(Loc.T("your astronaut confirms the construction"),
                 () => SubmitEvaDraft(confirming)))
             SubmitEvaDraft(confirming);
+    }
+
+    /// <summary>Commits the draft of <paramref name="confirming"/> for the suit it was opened for.</summary>
+    void SubmitEvaDraft(BuilderScene confirming)
+    {
+        if (_world.ById(_evaDraftSuit ?? "") is not { } suit)
+            return;
+        new EvaDraftConfirmClosure { controller = this, confirming = confirming, suit = suit }.Confirm();
     }
 
     void CancelEvaUnifiedDraft()

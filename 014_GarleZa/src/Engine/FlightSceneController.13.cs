@@ -430,7 +430,7 @@ internal sealed partial class FlightSceneController
         wm.ModWindows = () => Mods.Catalogs.HudWindows;
         wm.Notice = text => _toaster?.Show(text);
         wm.EditBarBottomChanged = bottom => _alertStack?.KeepClearBelow(
-            AlertStack.KeepClearSource.FlightDeck, bottom);
+            AlertStack.KeepClearSource.HudEditBar, bottom);
         wm.ColumnTop = FlightDeckColumnTop;
         wm.CollectObstacles = CollectFlightDeckObstacles;
         wm.CollectChrome = CollectFlightDeckChrome;
@@ -732,7 +732,7 @@ internal sealed partial class FlightSceneController
             return;
         }
 
-        _touchDeck.Controller.OpenNavigation(force: false);
+        _touchDeck.Controller.OpenNavigation(showSteps: false);
     }
 
     /// <summary>
@@ -747,7 +747,7 @@ internal sealed partial class FlightSceneController
         // then the info panel.
         if (_world != null && _touchDeck != null)
         {
-            _touchDeck.Controller.OpenNavigation(force: true);
+            _touchDeck.Controller.OpenNavigation(showSteps: true);
         }
         else
         {
@@ -792,7 +792,7 @@ internal sealed partial class FlightSceneController
 
                 break;
 
-            case HudActionKind.Sas:
+            case HudActionKind.ToggleSas:
                 if (lockedByAutopilot)
                 {
                     NoticeHudAction(Loc.T("The program is flying: SAS is locked."));
@@ -804,7 +804,7 @@ internal sealed partial class FlightSceneController
 
                 break;
 
-            case HudActionKind.Rcs:
+            case HudActionKind.ToggleRcs:
                 if (lockedByAutopilot)
                 {
                     NoticeHudAction(Loc.T("The program is flying: RCS is locked."));
@@ -816,11 +816,11 @@ internal sealed partial class FlightSceneController
 
                 break;
 
-            case HudActionKind.Engine:
+            case HudActionKind.ToggleEngines:
                 PressEngineToggle();
                 break;
 
-            case HudActionKind.Map:
+            case HudActionKind.OpenMap:
                 if (!_mapView!.Visible)
                 {
                     ToggleMapMode();
@@ -828,11 +828,11 @@ internal sealed partial class FlightSceneController
 
                 break;
 
-            case HudActionKind.Warp:
+            case HudActionKind.WarpTo:
                 WarpToHudEvent(button.WarpTarget);
                 break;
 
-            case HudActionKind.ScriptSignal:
+            case HudActionKind.ProgramSignal:
                 var panel = _scriptStatusPanel;
                 // A null signal is looked up as an empty name.
                 if (panel == null || !panel.PressSignal(button.Signal ?? ""))
@@ -874,20 +874,20 @@ internal sealed partial class FlightSceneController
             : default;
         _hudWarpTimeline.Refresh(_world, vessel, ref orbit, ref rendezvous);
         HudEvent found = default;
-        if (!_hudWarpTimeline.TryFind(wanted, ref found))
+        if (!_hudWarpTimeline.TryFind(wanted, out found))
         {
             NoticeHudAction(Loc.F("There is no {0} ahead.", HudActionText.EventName(wanted)));
             return;
         }
 
         // Refusals other than these two, and success, post no notice.
-        var refusal = WarpToPlanner.TryRequest(_world, _sim.TimeWarp, ref found, 30.0);
+        var refusal = WarpToPlanner.TryRequest(_world, _sim.TimeWarp, in found, 30.0);
         switch (refusal)
         {
-            case WarpToRefusal.FiringEngines:
+            case WarpToRefusal.EnginesFiring:
                 NoticeHudAction(Loc.T("Shut the engines down to warp."));
                 break;
-            case WarpToRefusal.TooClose:
+            case WarpToRefusal.TooSoon:
                 // The event name's first letter is upper-cased to start the sentence.
                 NoticeHudAction(Loc.F("{0} is too close to warp to.",
                     char.ToUpperInvariant(HudActionText.EventName(wanted)[0]) +

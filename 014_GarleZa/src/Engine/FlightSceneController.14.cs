@@ -36,6 +36,8 @@ internal sealed partial class FlightSceneController
             || _world.NavTargetVesselId != null;
         var cardHidden = GarleZa.Core.Career.ScenarioMissionControl.ShouldHideCard(mission);
         _controls.Controller.GuidanceAction += action => _guidanceActions.Add(action);
+        // The overlay's callbacks for this mission and card, in one scope.
+        var guidance = new TrainingGuidanceClosure { controller = this, mission = mission, cardHidden = cardHidden };
         // Mission guidance input actions are queued in _guidanceActions for the completion check.
         // Unlike the other insets, the portrait top inset of 76 applies only on mobile portrait
         // while a nav target exists. A step with no Applies predicate always applies. The fallback
@@ -44,15 +46,8 @@ internal sealed partial class FlightSceneController
         _guidanceOverlay = new GarleZa.UI.GuidanceOverlay
         {
             Mission = mission,
-            ResolveCoastActionLabel = _trainingSession != null
-                ? () => GarleZa.Core.Missions.GuidanceText.During(
-                    _trainingSession.ResolveStepCopy(_world.ElapsedSeconds).Story,
-                    GarleZa.Core.Missions.GuidanceCopyEvent.Coast,
-                    _world.ElapsedSeconds)?.ActionLabel
-                : null,
-            OnCoastAction = _trainingSession != null
-                ? () => _guidanceActions.Add("objective:orbit_insertion")
-                : null,
+            ResolveCoastActionLabel = _trainingSession != null ? guidance.CoastLabel : null,
+            OnCoastAction = _trainingSession != null ? guidance.StartCoast : null,
             SolarSystemScale = _world.SolarSystem.LengthScale,
             CardHidden = cardHidden,
             DeckStyle = true,
@@ -70,35 +65,18 @@ internal sealed partial class FlightSceneController
                 // otherwise the card starts at its bottom edge.
                 return reading is { Size.Y: > 0 } rect ? rect.End.Y : null;
             },
-            IsPanelOccluded = TryOccludingPanelVisible,
-            ResolveInterruption = ResolveFlightInterruption,
-            ResolveLeftInsetPixels = () => AppTheme.IsMobile
-                ? FlightHudRail.ReservedScreenWidthPx
-                : GuidanceOverlay.DefaultLeftInsetPixels,
-            ResolveRightInsetPixels = () => AppTheme.IsMobile
-                && !FlightHudRail.SplitColumns
-                ? FlightHudRail.ReservedScreenWidthPx
-                : AppTheme.IsMobile && FlightHudRail.SplitColumns
-                    ? FlightHudRail.ScaledReservedScreenWidthPx
-                    : GuidanceOverlay.DefaultRightInsetPixels,
+            IsPanelOccluded = guidance.OverlapsTouchUi,
+            ResolveInterruption = guidance.WaitingStep,
+            ResolveLeftInsetPixels = guidance.GuidanceLeftPx,
+            ResolveRightInsetPixels = guidance.GuidanceRightInsetPx,
             TopInset = hasNavTarget && AppTheme.IsMobile
                 && AppTheme.IsPortrait ? 76 : 0,
             PreferLeftOnShortLandscape = true,
             CompletedStepIds = _world.FlightGuidanceCompletedStepIds,
-            IsApplicable = step => step.Applies == null
-                || step.Applies(GarleZa.Core.Missions.GuidanceApplicability.ForWorld(_world)),
-            ResolveFallback = () =>
-                _world.FlightGuidanceActiveStepId is { } id
-                && mission.GuidanceFlightComplete?.Steps.FirstOrDefault(step => step.Id == id)
-                    is { } flightStep
-                    && (flightStep.Applies == null
-                        || flightStep.Applies(GarleZa.Core.Missions.GuidanceApplicability.ForWorld(_world)))
-                    ? flightStep
-                    : null,
+            ResolveFallback = guidance.CurrentObjective,
             ResolveFocus = ResolveFlightGuidanceFocus,
             ResolveFocusButton = ResolveFlightGuidanceButton,
-            FocusTracksWorld = step => step.FocusKind is Core.Missions.GuidanceFocusKind.WorldVessel
-                or Core.Missions.GuidanceFocusKind.TargetVessel,
+            FocusTracksWorld = step => step.FocusKind is Core.Missions.GuidanceFocusKind.WorldTarget,
             ResolveAvoidRect = FlightGuidanceAvoidRect,
             ResolveSecondaryAvoidRect = () =>
                 _mapView != null && _mapView.Visible ? _mapView.GetGlobalRect() : null,
@@ -122,7 +100,7 @@ internal sealed partial class FlightSceneController
                     }
                 }
             },
-            OnCurrentChanged = _ => _guidanceOverlay?.Rebind(),
+            OnCurrentChanged = guidance.OnStepChanged,
         };
         hud.AddChild(_guidanceOverlay);
     }
@@ -179,17 +157,17 @@ internal sealed partial class FlightSceneController
     {
         switch (step.FocusKind)
         {
-            case GarleZa.Core.Missions.GuidanceFocusKind.Control:
+            case GarleZa.Core.Missions.GuidanceFocusKind.FlightControl:
                 return FlightControlGuidanceRect(step);
-            case GarleZa.Core.Missions.GuidanceFocusKind.Readout:
+            case GarleZa.Core.Missions.GuidanceFocusKind.HudReadout:
                 // The readout focus tries mobile bounds first, then the controller's altitude
                 // control, then the telemetry altitude rect.
                 return MobileHudReadoutBounds?.Invoke()
                     ?? _controls.Controller.GuidanceRect("altitude")
                     ?? _telemetry.GuidanceAltitudeRect();
-            case GarleZa.Core.Missions.GuidanceFocusKind.NormalView:
+            case GarleZa.Core.Missions.GuidanceFocusKind.MapMarker:
                 return _mapView.GetGlobalRect();
-            case GarleZa.Core.Missions.GuidanceFocusKind.WorldVessel:
+            case GarleZa.Core.Missions.GuidanceFocusKind.WorldTarget:
                 // Part targets are highlighted on the vessel itself, so no
                 // focus ring is drawn for them.
                 return _mapView.Visible
@@ -214,9 +192,9 @@ internal sealed partial class FlightSceneController
     {
         // While the map is open a world-vessel step points at the map close
         // control instead.
-        var key = step.FocusKind == Core.Missions.GuidanceFocusKind.WorldVessel && _mapView.Visible
+        var key = step.FocusKind == Core.Missions.GuidanceFocusKind.WorldTarget && _mapView.Visible
             ? "map_close"
-            : step.FocusKind == Core.Missions.GuidanceFocusKind.Control ? step.FocusKey : null;
+            : step.FocusKind == Core.Missions.GuidanceFocusKind.FlightControl ? step.FocusKey : null;
         if (key == null)
         {
             return null;
@@ -412,7 +390,7 @@ internal sealed partial class FlightSceneController
                 return true;
             }
             return (_world.ManeuverPlan ?? Core.Orbit.ManeuverSystem.Resolve(_world))
-                .Phase == Core.Orbit.ManeuverPhase.EncounterLocked;
+                .Phase == Core.Orbit.ManeuverPhase.Encounter;
         }
         // The text after "deployable:" must be among the active vessel's deployed ids.
         if (key != null && key.StartsWith("deployable:", StringComparison.Ordinal))
@@ -565,11 +543,11 @@ internal sealed partial class FlightSceneController
         var step = _guidanceOverlay is { FocusVisible: true } guidance && !_mapView.Visible
             ? guidance.CurrentStep
             : null;
-        var stage = step?.FocusKind == Core.Missions.GuidanceFocusKind.Control
+        var stage = step?.FocusKind == Core.Missions.GuidanceFocusKind.FlightControl
             && step.FocusKey == "stage";
         var key = stage
             ? "stage"
-            : step?.FocusKind == Core.Missions.GuidanceFocusKind.WorldVessel
+            : step?.FocusKind == Core.Missions.GuidanceFocusKind.WorldTarget
             && IsGuidancePartTarget(step.FocusKey)
                 ? step.FocusKey
                 : null;

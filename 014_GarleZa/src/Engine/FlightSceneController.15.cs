@@ -174,7 +174,7 @@ namespace GarleZa.Engine
                 if (_manualNavButton.Visible != offered) _manualNavButton.Visible = offered;
                 // Lit while the manual-navigation console is on screen.
                 _manualNavButton.Lamp = manual
-                    ? GarleZa.UI.Hud.DeckAnnunciator.Lamp.Engaged
+                    ? GarleZa.UI.Hud.DeckAnnunciator.Lamp.On
                     : GarleZa.UI.Hud.DeckAnnunciator.Lamp.Off;
             }
             if (_chatButton != null && _chatButton.Visible != _session.IsNetworked)
@@ -303,7 +303,7 @@ namespace GarleZa.Engine
             }
             // The calibration view shows the vessel, not the map.
             if (_mapView.Visible) ToggleMapMode();
-            FitActiveVesselFrame(0.8, 3.0, MaxFocusFitZoom, clearManeuver: false);
+            FitActiveVesselFrame(0.8, 3.0, MaxFocusFitZoom);
             _sasCalibrationView = true;
             _sasCalibrationVesselId = _activeVessel.Id;
             _sasCalibrationDraft = PendingSasCalibration();
@@ -323,7 +323,7 @@ namespace GarleZa.Engine
                 _hudLayer, GarleZa.Loc.T("CALIBRATE SAS"),
                 AppTheme.IsMobile ? 248 : 272,
                 true,
-                AppTheme.IsMobile ? UiModal.Placement.CenterRight : UiModal.Placement.CenterLeft);
+                UiModal.Placement.Right);
             modal.UseCompactHeaderSpacing();
             modal.Content.AddChild(panel);
             modal.EnableHeaderDrag();

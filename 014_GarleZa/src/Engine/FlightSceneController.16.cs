@@ -622,14 +622,14 @@ internal sealed partial class FlightSceneController
             sourceMapToWorld,
             peakMetresPerPixel,
             targetMapToWorld,
-            descendToVessel: distance > 0.0))
+            pans: distance > 0.0))
         {
             return false;
         }
 
         // Camera state changes only after Begin has accepted. A refused switch therefore leaves
         // the camera and the stored fields untouched.
-        CancelCameraTransition(restoreZoom: false);
+        CancelCameraTransition(preserveMapSwitchTransition: false);
         EndCameraGestures();
         _starFlightVesselId = vesselId;
         _starFlightSourceLightYears = sourceLy;
@@ -664,7 +664,7 @@ internal sealed partial class FlightSceneController
             return;
         }
 
-        SyncActiveVesselSelection(activateRelay: false);
+        SyncActiveVesselSelection(useCurrentTopologyEvents: false);
         SetFramingZoom(origin.Zoom);
         _camera.Rotation = (float)origin.Rotation;
         if (BeginInterstellarSwitch(destination))
@@ -675,7 +675,7 @@ internal sealed partial class FlightSceneController
         // If the flight could not start, play returns to the craft that was active before.
         if (_world.SwitchToArchivedVessel(destination))
         {
-            SyncActiveVesselSelection(activateRelay: false);
+            SyncActiveVesselSelection(useCurrentTopologyEvents: false);
         }
     }
 
@@ -732,7 +732,7 @@ internal sealed partial class FlightSceneController
             bestRadius = system.Sun.Radius;
         }
         return InterstellarCameraTransition.HandoffMetresPerPixel(
-            best, bestRadius, viewMetresPerPixel);
+            best, bestRadius, viewMetresPerPixel, 1.0 / FlightCameraZoom.DeepestPxPerMetre);
     }
 
     private void AdvanceInterstellarSwitch(double realDt)
@@ -830,7 +830,7 @@ internal sealed partial class FlightSceneController
             return false;
         }
 
-        SyncActiveVesselSelection(activateRelay: false);
+        SyncActiveVesselSelection(useCurrentTopologyEvents: false);
         double target = 1.0 / FitZoomFor(
             _activeVessel, ActiveRadialCameraAngle(), 0.8, 3.0, MaxFocusFitZoom);
         _starFlight.RetargetEnd(target);

@@ -135,7 +135,7 @@ internal sealed partial class FlightSceneController
                     continue;
                 }
 
-                bool walking = vessel.Kind == VesselKind.Remains;
+                bool walking = vessel.Kind == VesselKind.Astronaut;
                 // A craft that switched between walking and flying has the wrong visual type, so
                 // it is freed and rebuilt as the other kind.
                 if (_journeyGhostVisuals.TryGetValue(vessel.Id, out Node2D? ghostNode)
@@ -283,7 +283,7 @@ internal sealed partial class FlightSceneController
         {
             // Hand active-vessel selection back to the flight vessel and pick
             // up any vessel command queued while the map was open.
-            SyncActiveVesselSelection(updateSelection: false);
+            SyncActiveVesselSelection(useCurrentTopologyEvents: false);
             ObserveMapSwitchVesselCommand();
             _mapView.Visible = false;
             TelemetryClient.Instance?.SetScene("flight");
@@ -389,14 +389,14 @@ internal sealed partial class FlightSceneController
         if (_mapFilterButton is DeckIconKey filterKey)
         {
             filterKey.Lamp = _mapFilterMenu?.IsOpen == true
-                ? DeckAnnunciator.Lamp.Amber
+                ? DeckAnnunciator.Lamp.Caution
                 : DeckAnnunciator.Lamp.Off;
         }
 
         if (_mapGravityButton is DeckIconKey gravityKey)
         {
             gravityKey.Lamp = _mapGravityMenu?.IsOpen == true
-                ? DeckAnnunciator.Lamp.Amber
+                ? DeckAnnunciator.Lamp.Caution
                 : DeckAnnunciator.Lamp.Off;
         }
     }
@@ -552,7 +552,7 @@ internal sealed partial class FlightSceneController
         {
             // A lesson: write its checkpoint, then come back on the same
             // session, so reloading never strands the lesson.
-            if (!SaveTrainingCheckpoint(showToast: true))
+            if (!SaveTrainingCheckpoint(synchronous: true))
             {
                 return;
             }
@@ -583,7 +583,7 @@ internal sealed partial class FlightSceneController
     // craft with no command pod.
     private void NotifyWatchingOnly(Vessel vessel)
     {
-        _session.Notify(vessel.Kind == VesselKind.Remains
+        _session.Notify(vessel.Kind == VesselKind.Astronaut
             ? Loc.F("Watching {0}. This astronaut is gone, so there is nothing to control.", vessel.Name)
             : VesselKindPolicy.AwaitsCrewToCommand(vessel)
                 ? Loc.F("Watching {0}. Its seat is empty: an astronaut has to climb in to drive it.", vessel.Name)
@@ -679,7 +679,7 @@ internal sealed partial class FlightSceneController
         }
 
         _session.FocusSignal.Mark(_world.ActiveVesselId);
-        SyncActiveVesselSelection(updateSelection: false);
+        SyncActiveVesselSelection(useCurrentTopologyEvents: false);
         return true;
     }
 
@@ -706,7 +706,7 @@ internal sealed partial class FlightSceneController
         }
 
         _session.FocusSignal.Mark(_world.ActiveVesselId);
-        SyncActiveVesselSelection(updateSelection: false);
+        SyncActiveVesselSelection(useCurrentTopologyEvents: false);
         return true;
     }
 
@@ -792,7 +792,7 @@ internal sealed partial class FlightSceneController
         }
 
         _session.FocusSignal.Mark(_world.ActiveVesselId);
-        SyncActiveVesselSelection(updateSelection: false);
+        SyncActiveVesselSelection(useCurrentTopologyEvents: false);
     }
 
     private void EndSpectateWhenWatchedLeft()
@@ -873,7 +873,7 @@ internal sealed partial class FlightSceneController
             client?.LaunchAwaitingCraft ?? false,
             _launchHoldSendError ?? client?.LastLaunchError,
             RealTimeSeconds() - _launchHoldStartedAt);
-        if (outcome == LaunchHoldOutcome.StillHolding)
+        if (outcome == LaunchHoldOutcome.Hold)
         {
             return;
         }
@@ -882,7 +882,7 @@ internal sealed partial class FlightSceneController
         // the held design, pad and replace id that the release clears.
         switch (outcome)
         {
-            case LaunchHoldOutcome.Confirmed:
+            case LaunchHoldOutcome.Launched:
                 // The host has accepted the rocket: cut the camera over now
                 // that the craft is really here.
                 if (_cameraTransition.IsActive || _mapView.Visible)
@@ -933,7 +933,7 @@ internal sealed partial class FlightSceneController
         {
             GD.Print($"[mpfocus] colony launch refused: reopening the builder on the pad ({reason})");
             string? colonyReplaceId = _heldLaunchReplaceId;
-            OpenBuilderFromFlight(heldDesign, reason, heldPad, replaceVesselId: colonyReplaceId);
+            OpenBuilderFromFlight(heldDesign, reason, heldPad, retiringVesselId: colonyReplaceId);
             // The replace id reaches the builder handoff only when opening the builder left a
             // pending blueprint.
             if (colonyReplaceId != null
@@ -983,7 +983,7 @@ internal sealed partial class FlightSceneController
             }
 
             _session.FocusSignal.Mark(vessel.Id);
-            SyncActiveVesselSelection(updateSelection: false);
+            SyncActiveVesselSelection(useCurrentTopologyEvents: false);
             return;
         }
     }

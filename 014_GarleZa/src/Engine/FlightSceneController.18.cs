@@ -64,7 +64,7 @@ internal sealed partial class FlightSceneController
             screenPos);
     }
     private void HandleFuelTankTap(string tappedPartId) => HandleTransferTap(tappedPartId, TransferResource.Fuel);
-    private void HandleBatteryTap(string tappedPartId) => HandleTransferTap(tappedPartId, TransferResource.Battery);
+    private void HandleBatteryTap(string tappedPartId) => HandleTransferTap(tappedPartId, TransferResource.Electric);
 
     /// <summary>
     /// Fuel/battery transfer: tap a TANK to select its network as the transfer SOURCE; tap the selected network again to deselect
@@ -79,7 +79,7 @@ internal sealed partial class FlightSceneController
         if (bp == null) return;
         IReadOnlySet<string> partIds = null;
         bool isSolidNetwork = false;
-        if (kind == TransferResource.Battery)
+        if (kind == TransferResource.Electric)
         {
             BatteryNetwork network = BatteryNetworkResolver.ForPart(BatteryNetworkResolver.Of(bp), tappedPartId);
             // A battery network with zero max charge counts as no network, so tapping it selects
@@ -181,7 +181,7 @@ internal sealed partial class FlightSceneController
                     GridPart piece = bp.Parts[i];
                     // Rock variants resolve through their parsed base id; every other part
                     // resolves through the catalog directly.
-                    PartDef def = RockVariant.TryParse(piece.CatalogId, out string baseId, out _, out _) ? PartCatalog.TryById(baseId) : PartCatalog.Resolve(piece);
+                    PartDef def = RockVariant.TryParse(piece.CatalogId, out string baseId, out var _, out var _) ? PartCatalog.TryById(baseId) : PartCatalog.Resolve(piece);
                     // Alpha inputs are gathered once per distinct PartChoice, so shared parts
                     // across vessels are prefetched only once.
                     if (def != null && distinct.Add(PartChoice.From(def))) pieces.Add(PartAlphaInputs.For(def));
@@ -211,7 +211,7 @@ internal sealed partial class FlightSceneController
             for (int v = 0; v < _world.Vessels.Count; v++)
             {
                 var vessel = _world.Vessels[v];
-                if (vessel.Blueprint == null || vessel.Kind != VesselKind.Vessel) continue;
+                if (vessel.Blueprint == null || vessel.Kind != VesselKind.Player) continue;
                 // The other vessel's position is converted into the active vessel's primary frame
                 // before the distance test. 200_000.0 m is the 200 km radius.
                 if (vessel != _activeVessel
@@ -380,7 +380,7 @@ internal sealed partial class FlightSceneController
         {
             PartDef def = PartCatalog.Resolve(p);
             // The first match in blueprint part order wins.
-            if (def != null && def.Category == PartCategory.RobotControlHub && def.JointKind == JointKind.Revolute) return p.InstanceId;
+            if (def != null && def.Category == PartCategory.Joint && def.JointKind == JointKind.Revolute) return p.InstanceId;
         }
         return null;
     }

@@ -229,9 +229,9 @@ internal sealed partial class FlightSceneController
         // The effective zoom is divided between the camera's own zoom and a scale on the camera
         // frame node.
         FlightCameraZoom.ZoomSplit split = FlightCameraZoom.Split(_effectiveZoom);
-        _camera.Zoom = new Vector2((float)split.CameraZoom, (float)split.CameraZoom);
+        _camera.Zoom = new Vector2((float)split.Camera, (float)split.Camera);
 
-        float worldScale = (float)(split.WorldScale * split.SubPixel);
+        float worldScale = (float)(split.World * split.Root);
         _worldScale = new Vector2(worldScale, worldScale);
         _cameraFrame.Transform = new Transform2D(new Vector2(worldScale, 0), new Vector2(0, worldScale), Vector2.Zero);
         ApplyViewTransform();
@@ -671,7 +671,7 @@ internal sealed partial class FlightSceneController
         }
 
         _freeLookOffset = compensatedOffset;
-        BeginCameraTransition(remaining, originShift.Length);
+        BeginCameraTransition(remaining, originShift.Length, null, Vec2D.Zero);
     }
 
     private void CancelCameraTransition(bool preserveMapSwitchTransition = false)

@@ -97,7 +97,7 @@ internal sealed partial class FlightSceneController
             // Shown only when the pinned id resolves in Instances and that contract is InProgress;
             // a stale id, or a completed or failed contract, hides the button.
             _programGoal.Visible = contract?.Status
-                == ProgramContractStatus.InProgress;
+                == ProgramContractStatus.Active;
             if (contract is not null && _programGoal.Visible)
             {
                 var readout = ProgramContractPresentation.Read(_world, contract);
@@ -157,15 +157,16 @@ internal sealed partial class FlightSceneController
         // Cleared before use so the pending vessel is consumed once and does not reopen on a later
         // scene load.
         CareerHubHandoff.PendingFlightVesselId = null;
-        if (_session.IsNetworked && selected is not null)
-            Callable.From(() => _pauseOverlay.Controller.OpenMap(selected))
-                .CallDeferred();
         var client = _session.Client;
+        var scope = new CraftSwitchScope { controller = this, selected = selected, client = client };
+        if (_session.IsNetworked && selected is not null)
+            Callable.From(scope.SwitchToSelected)
+                .CallDeferred();
         if (client is null) return;
-        client.ProgramStateChanged += RefreshProgramRoute;
+        client.ProgramStateChanged += scope.OnProgramStateChanged;
         // Unsubscribes when the goals overlay leaves the tree, so the client stops calling into
         // this scene after it is gone.
-        _goalsOverlay.TreeExited += () => client.ProgramStateChanged -= RefreshProgramRoute;
+        _goalsOverlay.TreeExited += scope.Unsubscribe;
     }
 
     private void PrepareProgramLaunchCheckpoint(bool launchedNow)
@@ -212,7 +213,7 @@ internal sealed partial class FlightSceneController
         }
     }
 
-    private void RevertProgramToBuilder(LaunchDamageReport damage)
+    private void RevertProgramToBuilder(LaunchDamageReport damage = null)
     {
         var before = _beforeLaunchSave;
         if (before is null || _session.IsNetworked) return;
@@ -300,7 +301,7 @@ internal sealed partial class FlightSceneController
         _session.WithLaunchSites(SavegameAdapter.ToSavegame(
             _world, name.Length == 0 ? _saveName ?? "save" : name,
             _startBodyId, _launchBlueprint ?? _activeVessel.Blueprint,
-            _startStructureId, withMapState: false));
+            _startStructureId));
 
     /// <summary>Relaunches the launch blueprint - from the live session's start state on
     /// the connected pad when networked, from the save's current world state in single
@@ -382,7 +383,7 @@ internal sealed partial class FlightSceneController
                     _world.Progression.Program.SetLaunchCheckpoint(
                         checkpoint.Program.LaunchCheckpointId);
                 }
-                else Autosave(force: true);
+                else Autosave(synchronous: true);
                 // Staged before ReloadCurrentScene so the reloaded scene picks up this session and
                 // save name.
                 SaveHandoff.PendingSaveName = _saveName;
@@ -409,7 +410,7 @@ internal sealed partial class FlightSceneController
     private FlightProgramLaunch? RelaunchAutomation(GridBlueprint design)
     {
         // Without the Boost capability a relaunch never carries automation.
-        if (!ProgramPolicy.Allows(_world.Progression, ProgramCapability.Boost)) return null;
+        if (!ProgramPolicy.Allows(_world.Progression, ProgramCapability.FlightAutomation)) return null;
         var authored = LaunchedDesign();
         // Nothing flew - the pad blueprint relaunches as itself, with the automation
         // the player edited mid-hold intact (both here and on the host side).
@@ -473,7 +474,7 @@ internal sealed partial class FlightSceneController
             ? BuilderSeed.RebuildPad(_world, flying, design, LaunchedDesign(),
                 _session.LaunchVesselId, _session.LaunchColonyPad)
             : null;
-        var launchReport = LaunchDamageReport.From(_launchDamage, design);
+        var launchReport = LaunchDamageReport.From(_launchDamage, design, craftLost: false);
         OpenBuilderFromFlight(design, null, colonyPad,
             colonyPad is not null && RebuildRetires(flying, design)
                 ? retiringVesselId
@@ -561,7 +562,7 @@ internal sealed partial class FlightSceneController
         // Save before handing off: the fresh builder emits no signal when the
         // blueprint differs, so unsaved flight changes would otherwise evaporate.
         // Also stages the world as the running game, so a back-out finds the right save.
-        Autosave(force: true);
+        Autosave(synchronous: true);
         // The running session is handed to the builder only when it has a named save or is
         // networked.
         if (_saveName is not null || _session.IsNetworked) Bootstrap.Session = _session;
@@ -688,7 +689,7 @@ internal sealed partial class FlightSceneController
             out _)) return Loc.T("That craft could not enter storage.");
         // By this point the craft has already entered storage in the world; only the save failed,
         // and that is what the player is told.
-        if (!Autosave(force: true))
+        if (!Autosave(synchronous: true))
             return Loc.T("The recovered craft could not be saved. Please try saving again.");
         // A training lesson is only the recovered ship's staging area: return to the
         // lesson rather than keep flying from the old checkpoint.

@@ -108,9 +108,7 @@ internal sealed partial class FlightSceneController
         // The clock is aligned before the world state is replaced, and the history is cut only
         // after the restore, at the restored SimTime.
         _sim.AlignClockForRestore(snapshot);
-        // Training and sponsored flights keep their own checkpoints, so local persistence is off
-        // for them.
-        _world.RestoreFrom(snapshot, localPersistenceActive: _trainingSession == null && _sponsoredSession == null);
+        _world.RestoreFrom(snapshot);
         _session.AfterWorldRestored();
         _shatterEventGate.Clear();
         ForgetNukePresentationAfter(_world.SimTime);
@@ -153,7 +151,7 @@ internal sealed partial class FlightSceneController
         _volumetricPlume.Clear();
         _laserBolts.Clear();
         ClearRailsSprites();
-        CancelCameraTransition(keepMap: false);
+        CancelCameraTransition(preserveMapSwitchTransition: false);
         _activeVessel = _world.ActiveVessel;
         SyncActiveVesselSelection();
         // The craft becomes the new origin with the camera at zero, so the view starts centred on
@@ -193,7 +191,7 @@ internal sealed partial class FlightSceneController
     /// main menu.</summary>
     private Vec2D SetupFreshWorld(GridBlueprint blueprint,
                                   string spawnBodyId = "earth", string? spawnStructureId = null,
-                                  TerrainGeneration terrainGeneration = TerrainGeneration.Sculpted,
+                                  TerrainGeneration terrainGeneration = TerrainGeneration.ContinuousSeams,
                                   OrbitSpawn? orbit = null, string homeSystemId = "sol", bool training = false)
     {
         // An empty blueprint falls back to the starter design.
@@ -202,7 +200,7 @@ internal sealed partial class FlightSceneController
         // fresh world only.
         WorldState world = SavegameAdapter.FreshLaunchWorld(
             blueprint, spawnBodyId, spawnStructureId,
-            scale: SaveHandoff.ConsumeNewSolarSystemScale(), terrainGeneration: terrainGeneration, mods: WorldContent.ActiveMods,
+            solarSystemScale: SaveHandoff.ConsumeNewSolarSystemScale(), terrainGeneration: terrainGeneration, contentMods: WorldContent.ActiveMods,
             orbit: orbit, homeSystemId: homeSystemId);
         if (training) world.Progression.Mode = GameMode.Training;
         BindSession(NewSession(world));
@@ -255,7 +253,7 @@ internal sealed partial class FlightSceneController
         System.Collections.Generic.IReadOnlyDictionary<string, double> parameters)
     {
         // Null when there is no program or when the progression forbids running programs.
-        return program is not null && ProgramPolicy.Allows(session.World.Progression, ProgramCapability.RunProgram)
+        return program is not null && ProgramPolicy.Allows(session.World.Progression, ProgramCapability.FlightAutomation)
             ? new(program, armed, parameters)
             : null;
     }
@@ -264,7 +262,7 @@ internal sealed partial class FlightSceneController
     {
         // When programs are forbidden, automation is stripped from every craft, not only the
         // active one.
-        if (ProgramPolicy.Allows(_world.Progression, ProgramCapability.RunProgram)) return;
+        if (ProgramPolicy.Allows(_world.Progression, ProgramCapability.FlightAutomation)) return;
         _world.ActiveScript = null;
         for (int i = 0; i < _world.Vessels.Count; i++)
         {
@@ -326,7 +324,7 @@ internal sealed partial class FlightSceneController
         // The program launched with this exact design instance wins, and this check comes before
         // the policy check. The other matches compare references, not contents.
         if (_launchProgram is not null && ReferenceEquals(design, _launchBlueprint)) return (_launchProgram, _launchProgramArmed);
-        if (!ProgramPolicy.Allows(_world.Progression, ProgramCapability.RunProgram)) return null;
+        if (!ProgramPolicy.Allows(_world.Progression, ProgramCapability.FlightAutomation)) return null;
         if (_session.LaunchAutomation is { } handoff
             && (ReferenceEquals(design, _launchBlueprint) || ReferenceEquals(design, _session.LaunchBlueprint)))
             return (handoff.Program, handoff.Armed);
@@ -345,8 +343,8 @@ internal sealed partial class FlightSceneController
         // Consumed even when it is not Career, so the choice does not carry over to a later new
         // save.
         GameMode mode = SaveHandoff.ConsumeNewMode();
-        if (mode != GameMode.Career) return;
-        _world.Progression.Mode = GameMode.Career;
+        if (mode != GameMode.Story) return;
+        _world.Progression.Mode = GameMode.Story;
         _world.Progression.CareerVersion = 2;
     }
 
@@ -356,7 +354,7 @@ internal sealed partial class FlightSceneController
 
     private void ShowMissionReturnError(string message)
     {
-        UiModal modal = UiModal.Open(_hudRoot, Loc.T("PROGRESS NOT SAVED"), declaredWidth: 520);
+        UiModal modal = UiModal.Open(_hudRoot, Loc.T("PROGRESS NOT SAVED"), width: 520);
         modal.Content.AddChild(UiKit.BodyLabel(message));
         modal.AddAction(Loc.T("OK"), modal.Close, primary: true);
     }
@@ -620,7 +618,7 @@ internal sealed partial class FlightSceneController
         _saveName = null;
         Bootstrap.Session = null;
         CareerHubHandoff.PendingSaveName = returnedSave;
-        CareerHubHandoff.PendingDestination = CareerHubDestination.Root;
+        CareerHubHandoff.PendingDestination = CareerHubDestination.Program;
         _host.GetTree().Paused = false;
         LoadingCurtain.ChangeScene(_host, "res://scenes/career_hub.tscn", "Program HQ");
         return true;
@@ -661,7 +659,7 @@ internal sealed partial class FlightSceneController
         _host.GetTree().Paused = false;
         // "then" is only stored with a deadline. It expires after SyncFirstTimeoutSeconds if sync
         // is not reached.
-        if (_session.SyncState == SyncPhase.Catching)
+        if (_session.SyncState == SyncPhase.Syncing)
         {
             // A sync is already under way: wait for it instead of offering another.
             _afterSync = then;

@@ -32,7 +32,7 @@ internal sealed partial class FlightSceneController
         if (action is null) return;
         // Only an idle session that is also in step runs it. Any other state leaves it pending for
         // a later call.
-        if (_session.SyncState == SyncPhase.Idle && !_session.OutOfSync)
+        if (_session.SyncState == SyncPhase.InSync && !_session.OutOfSync)
         {
             _afterSync = null;
             action();
@@ -40,7 +40,7 @@ internal sealed partial class FlightSceneController
         }
         // The deadline is measured in real seconds, so a paused flight still gives up on a stalled
         // sync.
-        if (_session.SyncState == SyncPhase.Failed || RealSeconds() > _afterSyncDeadline)
+        if (_session.SyncState == SyncPhase.OutOfSync || RealSeconds() > _afterSyncDeadline)
         {
             // Cleared on failure too, so a sync that succeeds much later cannot fire the old
             // action.
@@ -115,14 +115,14 @@ internal sealed partial class FlightSceneController
         // An EVA draft is dropped, since its placement no longer fits the moved craft.
         if (_evaWorkspace is not null) CancelEvaUnifiedDraft();
         // Step off any camera transition without restoring its earlier view.
-        CancelCameraTransition(restore: false);
+        CancelCameraTransition(preserveMapSwitchTransition: false);
         // The vessel is refreshed before its position becomes the new origin. The camera goes to
         // zero because the scene is drawn relative to that origin.
         _activeVessel = _world.ActiveVessel;
         _worldOrigin = _activeVessel.State.Position;
         _camera.GlobalPosition = Vector2.Zero;
         ReframeSceneToActivePrimary();
-        SyncRailsSprites(immediate: false, dt: 0);
+        SyncRailsSprites(syncFlames: false, wallDelta: 0);
     }
 
     /// <summary>Set the player's craft onto the named structure's pad.
@@ -333,12 +333,12 @@ internal sealed partial class FlightSceneController
         if (_topStrip is null) return;
         if (_topStripMapKey is not null)
             _topStripMapKey.State = _mapView.Visible
-                ? DeckAnnunciator.Lamp.Lit : DeckAnnunciator.Lamp.Off;
+                ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
         if (_topStripHudKey is not null)
         {
             var editing = _flightDeck?.Controller.Editing ?? false;
             _topStripHudKey.State = editing || (_hudWindowsMenu?.IsOpen ?? false)
-                ? DeckAnnunciator.Lamp.Lit : DeckAnnunciator.Lamp.Off;
+                ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
             // No hint while the active vessel is an astronaut.
             var rocketeer = _activeVessel?.Kind == VesselKind.Astronaut;
             // The tooltip is rebuilt only when editing or the astronaut state changes, not every
@@ -545,8 +545,8 @@ internal sealed partial class FlightSceneController
             if (mapLeft - reach >= AppTheme.Deck.S(MinBandWidth)
                 && mapLeft - columnRight >= (_touchDeck?.Controller.HandleWidth ?? 0f))
                 return new HudSheetRegion(reach, mapLeft, window.Y
-                        - FlightControls.BottomEdgeInsetPx(), top, SideBySide: true,
-                    BelowMinCentreY: 0, SheetBottomLimit: 0, WideOpen: false);
+                        - FlightControls.BottomEdgeInsetPx(), top, HandleAtRight: true,
+                    KeepClearY: 0, ClosedHandleBottom: 0, DropDown: false);
         }
         // Unsplit, the minimum centre sits above mid-screen. The split fallback below puts it
         // below mid-screen.
@@ -556,9 +556,9 @@ internal sealed partial class FlightSceneController
             var bottom = window.Y - FlightControls.CentralControlTopClearancePx(FlightControls.RcsPadShown)
                          - gap;
             return new HudSheetRegion(reach, window.X - FlightHudRail.InstrumentRightInsetPx(), bottom,
-                top, SideBySide: false,
-                BelowMinCentreY: window.Y * 0.5f
-                    - AppTheme.S(KeepClearBelowCentre), 0, WideOpen: true);
+                top, HandleAtRight: false,
+                KeepClearY: window.Y * 0.5f
+                    - AppTheme.S(KeepClearBelowCentre), 0, DropDown: true);
         }
         var floorY = window.Y - FlightControls.CentreBlockTopClearancePx(FlightControls.RcsPadShown) - gap;
         var sheetBottomLimit = 0f;
@@ -595,10 +595,10 @@ internal sealed partial class FlightSceneController
                     sheetBottomLimit = 0f;
             }
         }
-        return new HudSheetRegion(reach, right, floorY, top, SideBySide: columnOnLeft,
-            BelowMinCentreY: window.Y * 0.5f
-                + AppTheme.S(KeepClearBelowCentre), SheetBottomLimit: sheetBottomLimit,
-            WideOpen: false);
+        return new HudSheetRegion(reach, right, floorY, top, HandleAtRight: columnOnLeft,
+            KeepClearY: window.Y * 0.5f
+                + AppTheme.S(KeepClearBelowCentre), ClosedHandleBottom: sheetBottomLimit,
+            DropDown: false);
     }
 
     /// <summary>The touch deck hosts the automation panel, so the panel does not

@@ -215,7 +215,7 @@ internal sealed partial class FlightSceneController
         }
         if (_touchSasMenu is { Visible: true } sas && !landscape)
             rail = Mathf.Max(rail, sas.GetGlobalRect().End.Y);
-        _alertStack?.KeepClearBelow(AlertStack.KeepClearSource.FlightRail, rail);
+        _alertStack?.KeepClearBelow(AlertStack.KeepClearSource.TouchDeck, rail);
         // Portrait hides the mini cards while a guidance panel is up. Landscape never suppresses
         // them here.
         _touchDeck.Controller.CardsSuppressed =
@@ -281,7 +281,7 @@ internal sealed partial class FlightSceneController
         // deck.
         SyncHeatPlate();
         // Mission outcomes must not cover the debrief panel.
-        _alertStack?.KeepClearBelow(AlertStack.KeepClearSource.EndOfFlight,
+        _alertStack?.KeepClearBelow(AlertStack.KeepClearSource.Procedure,
             _guidanceOverlay?.PanelGlobalRect is { } eof ? eof.End.Y : 0f);
         if (_touchDeck == null || _fuelHud == null) return;
         _fuelHud.TopLimitPx = TouchBottomControlsTopLimit();
@@ -318,7 +318,7 @@ internal sealed partial class FlightSceneController
             return;
         }
         // Only while the active vessel is an astronaut on EVA.
-        if (_activeVessel?.Kind != VesselKind.EvaAstronaut)
+        if (_activeVessel?.Kind != VesselKind.Astronaut)
         {
             // Leaving EVA clears a yield left from a sheet, so the next EVA starts unhidden.
             if (_astronautHud.YieldedToSheet)
@@ -566,9 +566,9 @@ internal sealed partial class FlightSceneController
     /// <summary>Diagnostic state for terminal captures (no vessel data).</summary>
     private string DescribeSceneForDiagnostics()
         => $"hud_layer={(_hudLayer == null || !GodotObject.IsInstanceValid(_hudLayer) ? "none" : _hudLayer.Visible ? "shown" : "hidden")} " +
-           $"hud_root={aka(_hudRoot)} game_ui={(_gameUiVisible ? 1 : 0)} pause_menu={(_pauseMenuVisible ? 1 : 0)} " +
-           $"screenshot_mode={(_screenshotModeActive ? 1 : 0)} map={aka(_mapView)} sas_calibration={(_sasCalibrationView ? 1 : 0)} " +
-           $"tree_paused={(_host.GetTree().Paused ? 1 : 0)} script_panel={aka(_scriptStatusPanel)}";
+           $"hud_root={VisibilityState(_hudRoot)} game_ui={(_gameUiVisible ? 1 : 0)} pause_menu={(_pauseMenuVisible ? 1 : 0)} " +
+           $"screenshot_mode={(_screenshotModeActive ? 1 : 0)} map={VisibilityState(_mapView)} sas_calibration={(_sasCalibrationView ? 1 : 0)} " +
+           $"tree_paused={(_host.GetTree().Paused ? 1 : 0)} script_panel={VisibilityState(_scriptStatusPanel)}";
 
     private void SetScreenshotMode(bool enabled)
     {

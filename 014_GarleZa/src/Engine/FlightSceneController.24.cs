@@ -300,7 +300,7 @@ namespace GarleZa.Engine
                 Name = "WinchActions",
                 Title = def.Name,
                 Width = 236,
-                Outside = DeckContextPanel.OutsidePress.Dismiss,
+                Outside = DeckContextPanel.OutsidePress.Close,
             };
             ((Node)_hudRoot ?? _hudLayer).AddChild(_winchPanel);
             var menu = _winchPanel;
@@ -338,18 +338,42 @@ namespace GarleZa.Engine
                 Touch = AppTheme.IsMobile,
                 SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             };
-            detach.Pressed += () => { _sim?.Input.DetachWinchForVessel(vesselId); menu.Close(); };
+            detach.Pressed += () => { SendWinchCommand(WinchCommand.Detach); menu.Close(); };
             keys.AddChild(detach);
             readout.StatusChanged = status =>
             {
-                // Reel in and pay out are offered only while the cable is slack. Hold is offered
+                // Reel in and pay out are offered only while the brake holds. Hold is offered
                 // whenever there is any status at all.
-                reelIn.Disabled = status != WinchStatus.Slack;
-                payOut.Disabled = status != WinchStatus.Slack;
+                reelIn.Disabled = status != WinchStatus.Holding;
+                payOut.Disabled = status != WinchStatus.Holding;
                 hold.Disabled = !status.HasValue;
             };
             // The panel is anchored to a zero-size rect at the tapped point.
             menu.Open(new Rect2(screenPos, Vector2.Zero));
+
+            // A command key for this winch. Disabled follows the connection found when the panel
+            // opened.
+            DeckMenuItem MakeCommandMenuItem(string title, WinchCommand command)
+            {
+                var item = new DeckMenuItem
+                {
+                    Text = title,
+                    Disabled = !connected,
+                    Touch = AppTheme.IsMobile,
+                    SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+                };
+                item.Pressed += () => SendWinchCommand(command);
+                keys.AddChild(item);
+                return item;
+            }
+
+            // Part id and action are set together so the sim reads a matching pair.
+            void SendWinchCommand(WinchCommand command)
+            {
+                if (_sim == null) return;
+                _sim.Input.WinchPartInstanceId = partId;
+                _sim.Input.WinchAction = command;
+            }
         }
 
 

@@ -199,7 +199,7 @@ internal sealed partial class FlightSceneController
         internal bool IsValidIndex(int index) => index >= 0;
 
         internal bool FocusesHud(GuidanceStepDef step)
-            => step.FocusKind is GuidanceFocusKind.HudFlag or GuidanceFocusKind.HudScreenNode or GuidanceFocusKind.MissionMapSurface or GuidanceFocusKind.HelpPage;
+            => step.FocusKind is GuidanceFocusKind.HudControl or GuidanceFocusKind.HudReadout or GuidanceFocusKind.MapMarker or GuidanceFocusKind.TrainingLiveControl;
     }
 
     private sealed class FlagRemovalScope
@@ -368,7 +368,7 @@ internal sealed partial class FlightSceneController
 
         internal double RatedPull() => WinchResolver.RatedPullNewtons(owner, partId);
 
-        internal void ConfirmCut() => SendCommand(WinchCommand.Cut);
+        internal void ConfirmCut() => SendCommand(WinchCommand.Detach);
 
         /// <summary>
         /// Each lamp lights for its own set of statuses. A null status, or any status not listed,
@@ -376,11 +376,11 @@ internal sealed partial class FlightSceneController
         /// </summary>
         internal void ShowStatus(WinchStatus? status)
         {
-            reelIn.State = status is WinchStatus.Winding or WinchStatus.Anchoring
+            reelIn.State = status is WinchStatus.ReelingIn or WinchStatus.Easing
                 ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
-            payOut.State = status == WinchStatus.Unwinding
+            payOut.State = status == WinchStatus.PayingOut
                 ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
-            hold.State = status is WinchStatus.Idle or WinchStatus.Anchored or WinchStatus.AtSlack
+            hold.State = status is WinchStatus.Holding or WinchStatus.Seated or WinchStatus.AtLimit
                 ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Off;
         }
 
@@ -416,7 +416,7 @@ internal sealed partial class FlightSceneController
         {
             controller._sim.Input.WinchPartInstanceId = partId;
             controller._sim.Input.WinchAction = command;
-            if (command == WinchCommand.Cut) {
+            if (command == WinchCommand.Detach) {
                 menu.Close();
             }
         }
@@ -751,7 +751,7 @@ internal sealed partial class FlightSceneController
             }
 
             // Taken before any revert runs, so it describes the flight being left.
-            LaunchDamageReport damage = controller.LaunchDamageReportFor(destroyed: true);
+            LaunchDamageReport damage = controller.LaunchDamageReportFor(craftLost: true);
             if (controller._world.Progression.Program != null) {
                 controller.RevertProgramToBuilder(damage);
             }
@@ -762,7 +762,7 @@ internal sealed partial class FlightSceneController
             }
         }
 
-        internal string? DamageReportText() => controller.LaunchDamageReportFor(destroyed: true)?.PanelText;
+        internal string? DamageReportText() => controller.LaunchDamageReportFor(craftLost: true)?.PanelText;
 
         internal bool CanSaveManually() => controller._saveName != null && controller._launchBlueprint != null;
 

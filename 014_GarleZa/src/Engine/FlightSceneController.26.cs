@@ -18,26 +18,21 @@ namespace GarleZa.Engine;
 
 internal sealed partial class FlightSceneController
 {
-    private sealed partial class cm
+    private sealed partial class HudWiring
     {
-        internal Vec2D WorldOrigin()
-        {
-            return bdk._worldOrigin;
-        }
-
         internal bool IsMapVisible()
         {
-            return bdk._mapView.Visible;
+            return controller._mapView.Visible;
         }
 
         internal string StartBodyId()
         {
-            return bdk._startBodyId;
+            return controller._startBodyId;
         }
 
         internal bool IsMapVisibleForVelocity()
         {
-            return bdk._mapView.Visible;
+            return controller._mapView.Visible;
         }
 
         /// <summary>
@@ -48,44 +43,39 @@ internal sealed partial class FlightSceneController
         {
             if (!surfaceVelocity.IsActiveNow)
             {
-                return bdk._evaWorkspace != null;
+                return controller._evaWorkspace != null;
             }
             return true;
         }
 
         internal bool IsMapVisibleForBurn()
         {
-            return bdk._mapView.Visible;
+            return controller._mapView.Visible;
         }
 
         internal string BurnLabel()
         {
-            return bdk._manualNavigation.BurnLabel;
+            return controller._manualNavigation.BurnLabel;
         }
 
         internal bool IsMapVisibleForApproach()
         {
-            return bdk._mapView.Visible;
+            return controller._mapView.Visible;
         }
 
         internal string ApproachLabel()
         {
-            return bdk._manualNavigation.ApproachLabel;
+            return controller._manualNavigation.ApproachLabel;
         }
 
         internal Color ApproachColor()
         {
-            return bdk._manualNavigation.ApproachColor;
+            return controller._manualNavigation.ApproachColor;
         }
 
         internal bool IsMapVisibleForZoom()
         {
-            return bdk._mapView.Visible;
-        }
-
-        internal double EffectiveZoom()
-        {
-            return bdk._effectiveZoom;
+            return controller._mapView.Visible;
         }
 
         /// <summary>
@@ -94,8 +84,8 @@ internal sealed partial class FlightSceneController
         /// </summary>
         internal Node2D ActiveRailsSprite()
         {
-            string id = bdk._activeVessel?.Id;
-            if (id == null || !bdk._railsSprites.TryGetValue(id, out var value))
+            string id = controller._activeVessel?.Id;
+            if (id == null || !controller._railsSprites.TryGetValue(id, out var value))
             {
                 return null;
             }
@@ -108,17 +98,17 @@ internal sealed partial class FlightSceneController
         /// </summary>
         internal bool CanOfferNewRocket()
         {
-            return bdk._builderTestFlight == null && ((bdk._trainingSession?.Lesson.OffersNewRocket ?? false) || !isolatedMissionContext);
+            return controller._builderTestFlight == null && ((controller._trainingSession?.Lesson.OffersNewRocket ?? false) || !isolatedMissionContext);
         }
 
         internal bool MayRebuildOrRelaunch(Vessel craft)
         {
-            return bdk._session.MayRebuildOrRelaunch(craft);
+            return controller._session.MayRebuildOrRelaunch(craft);
         }
 
         internal bool CanReturnToBuilder()
         {
-            return bdk._builderTestFlight == null && !isolatedMissionContext;
+            return controller._builderTestFlight == null && !isolatedMissionContext;
         }
 
         /// <summary>
@@ -127,18 +117,18 @@ internal sealed partial class FlightSceneController
         /// </summary>
         internal bool CanRevertToLaunch()
         {
-            if (!bdk._session.IsNetworked && bdk._world.Progression.Program != null)
+            if (!controller._session.IsNetworked && controller._world.Progression.Program != null)
             {
-                return bdk._launchSnapshot != null;
+                return controller._launchSnapshot != null;
             }
             return false;
         }
 
         internal bool CanRevertToBuilder()
         {
-            if (!bdk._session.IsNetworked && bdk._world.Progression.Program != null)
+            if (!controller._session.IsNetworked && controller._world.Progression.Program != null)
             {
-                return bdk._beforeLaunchSave != null;
+                return controller._beforeLaunchSave != null;
             }
             return false;
         }
@@ -149,28 +139,28 @@ internal sealed partial class FlightSceneController
         /// </summary>
         internal void RevertToLaunch()
         {
-            bdk._pauseOverlay.Controller.SetPaused(isPaused: false);
-            bdk.RevertToLaunch();
+            controller._pauseOverlay.Controller.SetPaused(paused: false);
+            controller.RevertToLaunch();
         }
 
-        internal void RevertToBuilder()
+        internal void RevertProgramToBuilder()
         {
-            bdk.RevertProgramToBuilder();
+            controller.RevertProgramToBuilder();
         }
 
         internal string SaveName()
         {
-            return bdk._saveName;
+            return controller._saveName;
         }
 
         internal void ReturnToHub()
         {
-            bdk.ReturnToCareerHub();
+            controller.ReturnToCareerHub();
         }
 
         internal string LaunchSiteBodyId()
         {
-            return bdk.CurrentLaunchSite().BodyId;
+            return controller.CurrentLaunchSite().BodyId;
         }
 
         /// <summary>
@@ -179,39 +169,39 @@ internal sealed partial class FlightSceneController
         /// </summary>
         internal void RewindBy(double seconds)
         {
-            if (bdk.Rewind(seconds))
+            if (controller.Rewind(seconds))
             {
-                bdk._pauseOverlay.Controller.SetPaused(isPaused: false);
+                controller._pauseOverlay.Controller.SetPaused(paused: false);
             }
         }
 
         internal void ReturnToHubFromPause()
         {
-            bdk.ReturnToCareerHub();
+            controller.ReturnToCareerHub();
         }
 
         internal void OnHudVisibilityChanged(bool _)
         {
-            bdk.RefreshGameUiVisibility();
+            controller.RefreshGameUiVisibility();
         }
 
         /// <summary>
         /// Returns null without a session. With no save name, "lag_snapshot" is used, and the save
-        /// is marked to pause on load.
+        /// carries the map state.
         /// </summary>
         internal Savegame BuildLagSnapshot()
         {
-            return bdk._session?.BuildSave(bdk._saveName ?? "lag_snapshot", pauseOnLoad: true);
+            return controller._session?.BuildSave(controller._saveName ?? "lag_snapshot", withMapState: true);
         }
 
         internal void ShowToast(string text)
         {
-            bdk._toaster?.Show(text, AppTheme.TextOnArtwork);
+            controller._toaster?.Show(text, AppTheme.TextOnArtwork);
         }
 
         internal void ApplyStarTeleport()
         {
-            bdk.ApplyBuilderStarTeleport(starTeleport);
+            controller.ApplyBuilderStarTeleport(starTeleport);
         }
     }
 
@@ -223,12 +213,12 @@ internal sealed partial class FlightSceneController
 
         internal IReadOnlyList<InventoryItem> CarriedItems()
         {
-            return controller.EvaWorkspaceBag(includeNearby: false);
+            return controller.EvaWorkspaceBag(pendingOnly: false);
         }
 
         internal IReadOnlyList<InventoryItem> NearbyItems()
         {
-            return controller.EvaWorkspaceBag(includeNearby: true);
+            return controller.EvaWorkspaceBag(pendingOnly: true);
         }
 
         internal IReadOnlySet<string> BuiltPartIds()
@@ -253,7 +243,7 @@ internal sealed partial class FlightSceneController
 
         internal void ConfirmDraft(GridBlueprint draft)
         {
-            controller.ConfirmEvaUnifiedDraft(draft, discardChanges: false);
+            controller.ConfirmEvaUnifiedDraft(draft, discardConfirmed: false);
         }
 
         internal object PoseSnapshot()
@@ -442,7 +432,7 @@ internal sealed partial class FlightSceneController
                 confirm.controller._evaConfirmDiscardAction = null;
                 if (confirm.controller._evaWorkspace != null)
                 {
-                    confirm.controller.ConfirmEvaUnifiedDraft(confirm.controller._evaWorkspace.CaptureEmbeddedDraft(), discardChanges: true);
+                    confirm.controller.ConfirmEvaUnifiedDraft(confirm.controller._evaWorkspace.CaptureEmbeddedDraft(), discardConfirmed: true);
                 }
             }
         }
@@ -533,7 +523,7 @@ internal sealed partial class FlightSceneController
             {
                 if (!controller._world.MissionStates.TryGetValue(mission.Id, out var value) || !value.IsCompleted)
                 {
-                    if (mission.StartKind != MissionStartKind.BuiltVessel && mission.WorldMode == MissionWorldMode.Isolated)
+                    if (mission.StartKind != MissionStartKind.GuidedBuild && mission.WorldMode == MissionWorldMode.Isolated)
                     {
                         return FlightSceneController.LostCraftProcedure;
                     }
@@ -581,7 +571,7 @@ internal sealed partial class FlightSceneController
         /// </summary>
         internal bool WantsMapView(GuidanceStepDef step)
         {
-            if (step.FocusKind == GuidanceFocusKind.MapOrbital)
+            if (step.FocusKind == GuidanceFocusKind.MapMarker)
             {
                 return !controller._mapView.Visible;
             }
@@ -743,7 +733,7 @@ internal sealed partial class FlightSceneController
             int? hingeIndex = null;
             // An unsaved draft takes priority over the pending calibration.
             double valueOrDefault = controller._sasCalibrationDraft ?? controller.PendingSasCalibration();
-            return new SasCalibrationPanel.Context(hingeIndex, valueOrDefault, isActive: false, hasFlightData: true, 0.0);
+            return new SasCalibrationPanel.Context(hingeIndex, valueOrDefault, StageOverrides: false, InFlight: true, 0.0);
         }
 
         internal void OnCalibrationChanged(double? calibration)

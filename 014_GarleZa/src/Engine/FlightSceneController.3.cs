@@ -97,9 +97,9 @@ namespace GarleZa.Engine
                 sourceStillPresent
                     ? _mapSwitchTransitionSourceOffset
                     : Vec2D.Zero,
-                _mapSwitchTransitionSourceKind == VesselKind.Eva
-                    || _activeVessel.Kind == VesselKind.Eva,
-                FlightCameraTransitionKind.MapSwitch,
+                _mapSwitchTransitionSourceKind == VesselKind.Astronaut
+                    || _activeVessel.Kind == VesselKind.Astronaut,
+                FlightCameraTransitionKind.Switch,
                 keepZoom: false);
             // The whole view offset lives in the world origin with the camera at local zero. For
             // example, target (100, 0) plus offset (-60, 30) gives origin (40, 30), which is the
@@ -127,7 +127,7 @@ namespace GarleZa.Engine
             }
             // Camera.Position was reset after the rails visuals cached their
             // transform. Reconcile before the first redraw.
-            SyncRailsSprites(syncDashedLines: false);
+            SyncRailsSprites(syncFlames: false);
         }
 
         private void ResetMapSwitchTransition()
@@ -169,7 +169,7 @@ namespace GarleZa.Engine
             Vessel movingSource,
             Vec2D movingSourceOffset,
             bool evaTransition = false,
-            FlightCameraTransitionKind kind = FlightCameraTransitionKind.Automatic,
+            FlightCameraTransitionKind kind = FlightCameraTransitionKind.Glide,
             bool keepZoom = false)
         {
             ClearCameraTransitionSourceVisuals();
@@ -177,7 +177,7 @@ namespace GarleZa.Engine
 
             // A map switch whose source is already close enough on screen cuts
             // instead of animating the offset.
-            if (kind == FlightCameraTransitionKind.MapSwitch)
+            if (kind == FlightCameraTransitionKind.Switch)
             {
                 var viewportSize = _host.GetViewportRect().Size;
                 var cos = Math.Cos(_camera.Rotation);
@@ -411,7 +411,7 @@ namespace GarleZa.Engine
             // transition's source focus.
             sourceStructures.Tick(
                 activeVessel: null,
-                focusPosition: CameraTransitionSourceStructureFocus());
+                additionalFocusPosition: CameraTransitionSourceStructureFocus());
         }
 
         private bool SourceSkyIntersectsView(
@@ -516,15 +516,15 @@ namespace GarleZa.Engine
                 && deck.Controller.Layout.Window("chat") is not { Collapsed: true };
             _chatOverlay.RevealDeskWindow = (menuAlreadyShown) =>
             {
-                if (_flightDeck == null || !_flightDeck.Controller.CanConcealOrRevealWhileOpen)
+                if (_flightDeck == null || _flightDeck.Controller.Layout.Simple)
                     return false;
                 // The chat's showing state and the menu state are recorded before revealing, so
                 // ConcealDeskWindow can restore them.
                 _chatWindowBefore =
-                    (_flightDeck.Controller.IsShowing("chat"), _flightDeck.MenuShown);
+                    (_flightDeck.Controller.IsShowing("chat"), _hudWindowsMenu?.IsOpen ?? false);
                 _flightDeck.Controller.Reveal("chat");
                 if (menuAlreadyShown)
-                    _flightDeck.RequestMenuConcealment();
+                    _hudWindowsMenu?.Close();
                 return true;
             };
             _chatOverlay.ConcealDeskWindow = () =>
@@ -634,23 +634,23 @@ namespace GarleZa.Engine
             if (activeInterstellar)
             {
                 _depositMarks.Sync(
-                    vessel: _activeVessel,
-                    arc: default,
-                    mapCentre: default,
-                    panAimPoint: default,
-                    effectiveZoom: _effectiveZoom,
+                    active: _activeVessel,
+                    ground: default,
+                    worldOrigin: default,
+                    viewCentre: default,
+                    pxPerMetre: _effectiveZoom,
                     viewSize: default,
-                    viewRotation: 0f,
-                    visible: false);
+                    cameraRotation: 0f,
+                    layerShown: false);
             }
             else
             {
                 var mapCentre = ViewCentreOnPrimary();
                 _depositMarks.Sync(
-                    vessel: _activeVessel,
+                    active: _activeVessel,
                     _planet.Controller.DrawnGroundArcFor(_activeVessel.PrimaryBody),
                     mapCentre,
-                    panAimPoint: mapCentre
+                    viewCentre: mapCentre
                         + new Vec2D(_freeLookOffset.X, _freeLookOffset.Y),
                     _effectiveZoom, _host.GetViewportRect().Size,
                     _camera.GlobalRotation,
@@ -725,7 +725,7 @@ namespace GarleZa.Engine
         /// </summary>
         private void BuildRocketAtColony(ColonyPad pad)
         {
-            OpenBuilderFromFlight(pad: pad);
+            OpenBuilderFromFlight(null, colonyPad: pad);
         }
 
         /// <summary>

@@ -185,7 +185,7 @@ namespace GarleZa.Engine
         /// <summary>In-flight/finished presentation effects, (effect, lift-to-debris slot, sim start) – effects
         /// the sim holds for post-trim restore (<see cref="Sim.BlastEffectAlive"/>) are scrubbed out the frame a
         /// trim resolves to a slot.</summary>
-        private readonly List<(ExplosionEffect effect, bool liftToDebris, double startSim)> _explosionEffects = new List<(ExplosionEffect, bool, double)>();
+        private readonly List<(ExplosionEffect Effect, bool WasActive, double DiameterMetres)> _explosionEffects = new List<(ExplosionEffect, bool, double)>();
         #endregion
 
         #region Shack shake, ship approach & scene shoreline feedback

@@ -45,7 +45,7 @@ namespace GarleZa.Engine
 			Task.Run(() => StarNoiseField.Default);
 			JitWarmup.WarmScreens(typeof(StarIndexDialog), typeof(StarSearchPanel), typeof(StarFindPanel));
 			TelemetryClient.Instance?.RecordScreen("flight");
-			AppTheme.SetMenuContext(menu: false);
+			AppTheme.SetMenuContext(menuContext: false);
 			// The scene must provide these nodes; GetNode fails if one is missing.
 			_worldRoot = _host.GetNode<Node2D>("WorldRoot");
 			_screenStarfield = _host.GetNode<Node2D>("ScreenStarfield");
@@ -80,7 +80,7 @@ namespace GarleZa.Engine
 				SaveHandoff.PendingNewWorldMods = null;
 				// This replaces any pending Story mode, so isNewProgramLaunch below is false for
 				// isolated and sponsored starts.
-				SaveHandoff.PendingNewSaveMode = sponsoredSession != null ? GameMode.Sponsored : GameMode.Demo;
+				SaveHandoff.PendingNewSaveMode = sponsoredSession != null ? GameMode.Assignment : GameMode.Sandbox;
 				Bootstrap.Session = null;
 			}
 			string loadName = SaveHandoff.Consume();
@@ -391,7 +391,7 @@ namespace GarleZa.Engine
 					if (builderTraining is not null)
 					{
 						SetupFreshWorld(blueprint, launchBody, launchStructure,
-							TerrainGeneration.SandTestRock, null, "sol", true);
+							TerrainGeneration.ContinuousSeams, null, "sol", true);
 						_startBodyId = _activeVessel.PrimaryBody.Id;
 						_startStructureId = launchStructure;
 						spawnBody = _activeVessel.PrimaryBody;
@@ -528,7 +528,7 @@ namespace GarleZa.Engine
 							if (loadedNewPreFlight?.Program is not null)
 								_beforeLaunchSave = loadedNewPreFlight;
 							SetupFreshWorld(blueprint, launchBody, launchStructure,
-								loadedNewPreFlight?.TerrainGeneration ?? TerrainGeneration.SandTestRock,
+								loadedNewPreFlight?.TerrainGeneration ?? TerrainGeneration.ContinuousSeams,
 								launchOrbit,
 								loadedNewPreFlight is not null ? homeSystemId : "sol",
 								false);
@@ -542,7 +542,7 @@ namespace GarleZa.Engine
 					else
 					{
 						// Hand-built rocket from the builder with no save behind it.
-						SetupFreshWorld(blueprint, launchBody, launchStructure, TerrainGeneration.SandTestRock,
+						SetupFreshWorld(blueprint, launchBody, launchStructure, TerrainGeneration.ContinuousSeams,
 							launchOrbit, "sol", false);
 						_startBodyId = _activeVessel.PrimaryBody.Id;
 						_startStructureId = launchStructure;
@@ -587,7 +587,7 @@ namespace GarleZa.Engine
 			RemoveUnavailableAutomation();
 			// A flight program is installed only when the world's progression allows programming,
 			// the launch was not refused, and the flight is neither a demo nor sponsored.
-			if (demoWorld is null && ProgramPolicy.Allows(_world.Progression, ProgramCapability.Programming)
+			if (demoWorld is null && ProgramPolicy.Allows(_world.Progression, ProgramCapability.FlightAutomation)
 				&& automation is not null && !launchWasRefused && _sponsoredSession == null)
 			{
 				// A guest leaves the existing automation as it is; the server decides.
@@ -738,11 +738,11 @@ namespace GarleZa.Engine
 			// world.
 			_host.GetViewport().CanvasTransform = Transform2D.Identity;
 			_planet.Controller.Camera = _camera;
-			// A sleeping vessel is framed at once; an awake one zooms over 5000 ms.
+			// A sleeping vessel is framed at once; an awake one keeps the zoom it has.
 			if (_activeVessel.Sleeping)
 				FrameActiveVesselAtLaunch();
 			else
-				SetCameraZoom(_effectiveZoom, durationMs: 5000);
+				SetCameraZoom(_effectiveZoom);
 			PerfProbe.LoadMark("world layer built");
 
 			var hud = _hudRoot;
@@ -1335,7 +1335,7 @@ namespace GarleZa.Engine
 			var assignedMission = _sponsoredSession?.Mission ?? _trainingSession?.Mission
 				?? acceptedMission;
 			var isolatedMissionContext = assignedMission?.WorldMode == MissionWorldMode.Isolated;
-			var isolatedGuidedMission = assignedMission?.StartKind == MissionStartKind.Guided
+			var isolatedGuidedMission = assignedMission?.StartKind == MissionStartKind.GuidedBuild
 				&& assignedMission.WorldMode == MissionWorldMode.Isolated;
 			_failureMenu = new FailureMenu
 			{
@@ -1371,16 +1371,16 @@ namespace GarleZa.Engine
 						RestartTrainingLesson();
 						return;
 					}
-					var damage = LaunchDamageReportFor(cause: true);
+					var damage = LaunchDamageReportFor(craftLost: true);
 					if (_world.Progression.Program is not null)
 						RevertProgramToBuilder(damage);
 					else
 					{
 						RevertToLaunch();
-						OpenBuilderFromFlight(damageReport: damage);
+						OpenBuilderFromFlight(null, launchReport: damage);
 					}
 				},
-				FirstFailure = () => LaunchDamageReportFor(cause: true)?.PanelText,
+				FirstFailure = () => LaunchDamageReportFor(craftLost: true)?.PanelText,
 				CanOpenSaves = () => _saveName is not null && _launchBlueprint is not null,
 				OnLoadSave = () => OpenManualSaves(),
 				// The player's craft is gone: drop straight to real time.
@@ -1577,7 +1577,7 @@ namespace GarleZa.Engine
 			if (double.IsFinite(PerfProbe.PinAltitude)
 				&& _saveName == null && _trainingSession == null && _sponsoredSession == null)
 				DevPinVessel(PerfProbe.PinAltitude);
-			UpdateSky(snap: true);
+			UpdateSky(snapStars: true);
 			PerfProbe.LoadMark("flight ready end");
 			// Background mount of every parameterised shader — see ShaderWarmup.
 			ShaderWarmup.Run(_host);

@@ -236,9 +236,9 @@ internal sealed partial class FlightSceneController
         // onFoot false.
         var rcsFooting = _activeVessel.Kind == VesselKind.Astronaut
             ? AstronautLocomotionResolver.FootingOf(_world, _activeVessel,
-                ref footingNormal, ref footingTangent, ref footingSupport)
-            : AstronautFooting.Jetpack;
-        bool onFoot = rcsFooting != AstronautFooting.Jetpack;
+                out footingNormal, out footingTangent, out footingSupport)
+            : AstronautFooting.None;
+        bool onFoot = rcsFooting != AstronautFooting.None;
         // Jump buffer and throttle holds are released too. Otherwise they could fire as soon as
         // the lock lifts.
         if (locksFlightControl || inputSuppressed)
@@ -286,7 +286,7 @@ internal sealed partial class FlightSceneController
             {
                 // On foot, yaw would spin the controlled part about its pivot - the feet - so
                 // the yaw keys are ignored while standing or climbing.
-                if (rcsFooting != AstronautFooting.Ground && !AstronautClimbResolver.IsClimbing(_activeVessel))
+                if (rcsFooting != AstronautFooting.Grounded && !AstronautClimbResolver.IsClimbing(_activeVessel))
                 {
                     if (Godot.Input.IsActionPressed(ActRcsYawLeft, false))
                     {
@@ -457,7 +457,7 @@ internal sealed partial class FlightSceneController
 
         // Selection is synced from the UI before the tick and from the simulation after it, at the
         // later call.
-        SyncActiveVesselSelection(fromSimulation: false);
+        SyncActiveVesselSelection(useCurrentTopologyEvents: false);
         ObserveMapSwitchVesselCommand();
         // A map toggle takes precedence over find-craft within the same frame.
         if (toggleMap)
@@ -529,7 +529,7 @@ internal sealed partial class FlightSceneController
             ClearRailsSprites();
             // The restored world has its own cameraman; a finishing camera
             // glide would fly to a vessel that no longer answers its id.
-            CancelCameraTransition(restoreFreeCamera: false);
+            CancelCameraTransition(preserveMapSwitchTransition: false);
             DropFreeCamera();
             // A resolved failure belongs to the old lifetime.
             _failureMenu?.NotifyWorldRestored();
@@ -546,7 +546,7 @@ internal sealed partial class FlightSceneController
         // When the watched vessel has left the world, the camera falls back to
         // yourself rather than freezing on a ghost.
         EndSpectateWhenWatchedLeft();
-        SyncActiveVesselSelection(fromSimulation: true);
+        SyncActiveVesselSelection(useCurrentTopologyEvents: true);
         ReleaseLaunchHold();
         // The post-tick handlers can remove the host. Stop before touching any nodes.
         if (!_host.IsInsideTree())
@@ -572,7 +572,7 @@ internal sealed partial class FlightSceneController
             FeedMissionCard();
             SpawnWaterSplashes();
             SpawnShatterExplosions();
-            SyncRailsSprites(sceneTicked: true, frameDelta);
+            SyncRailsSprites(syncFlames: true, frameDelta);
             StepLaserBolts();
             // The alert stack sits under the astronaut HUD's column; re-measure
             // its layout whenever the column's height changes.
@@ -810,7 +810,7 @@ internal sealed partial class FlightSceneController
             GarleZa.Core.Sim.VesselFuel.CanThrust(_activeVessel, ThrustSourceClass.Rocket)) ||
             unstoppableMainBurn;
         bool eadsEngineCanThrust = mainThrustActive &&
-            GarleZa.Core.Sim.VesselFuel.CanThrust(_activeVessel, ThrustSourceClass.SolidStackCharge);
+            GarleZa.Core.Sim.VesselFuel.CanThrust(_activeVessel, ThrustSourceClass.Ion);
         bool anyEngineCanThrust = mainEngineCanThrust || eadsEngineCanThrust;
         // The propeller sound plays only when no rocket or solid charge can thrust.
         bool propellerLive = mainThrustActive && !anyEngineCanThrust &&

@@ -146,7 +146,7 @@ internal sealed partial class FlightSceneController
 		{
 			if (UiModal.IsBlockingInput || TextInputHasKeyboardFocus()) return;
 			_host.GetViewport().SetInputAsHandled();
-			_chatOverlay?.Open(ChatFocusRules.OpenCause.Keyboard);
+			_chatOverlay?.Open(ChatFocusRules.OpenCause.ChatKey);
 			return;
 		}
 		// Flight top-strip control hotkeys. After modal/chat gates; before deck and emulated mouse.
@@ -175,7 +175,7 @@ internal sealed partial class FlightSceneController
 			if (goalsOverlay != null && goalsOverlay.Visible) { goalsOverlay.SetVisible(false); return; }
 			UiAudio.Instance?.PlayClick();
 			_guidanceOverlay?.CompleteCurrentForAction("pause");
-			_ = _pauseOverlay?.Controller.SetPaused(true);
+			_pauseOverlay?.Controller.SetPaused(true);
 			return;
 		}
 		// During an interstellar switch, every remaining input is swallowed.
@@ -350,7 +350,7 @@ internal sealed partial class FlightSceneController
 		{
 			_dropNextProcessFrame = true;
 			// On mobile, losing focus is the last reliable save chance.
-			if (OS.HasFeature("mobile")) Autosave(force: true);
+			if (OS.HasFeature("mobile")) Autosave(synchronous: true);
 		}
 		// Deletion: release session hooks, the launch curtain, run-wide clock state and audio.
 		if (notification == Node.NotificationPredelete)
@@ -426,12 +426,12 @@ internal sealed partial class FlightSceneController
 		{
 			VesselBlueprintRuntimeInfo.EngineThrustUnit unit = runtime.PropulsionParts[i];
 			EngineSpec engine = unit.Def.Engine;
-			if (engine == null || engine.FuelType == FuelType.RCS ||
+			if (engine == null || engine.FuelType == FuelType.ElectricCharge ||
 				engine.NeedsMedium) continue;
 			total += unit.ThrustPerThrottle
 				* unit.Def.AtmosphericThrustScale(atmosphericPressure)
 				* VesselFuel.EngineFiringLevel(
-					vessel, unit.Part.InstanceId, unit.Def, requireEffective: true);
+					vessel, unit.Part.InstanceId, unit.Def, requirePower: true);
 		}
 		return total;
 	}
@@ -583,8 +583,8 @@ internal sealed partial class FlightSceneController
 	/// <summary>Open the multiplayer chat overlay from the menu path.</summary>
 	public void DevOpenChat()
 	{
-		_ = _pauseOverlay?.Controller.SetPaused(false);
-		_chatOverlay?.Open(ChatFocusRules.OpenCause.Menu);
+		_pauseOverlay?.Controller.SetPaused(false);
+		_chatOverlay?.Open(ChatFocusRules.OpenCause.ChatButton);
 	}
 
 	/// <summary>In a networked session, build the presence overlay on the HUD.</summary>
@@ -599,7 +599,7 @@ internal sealed partial class FlightSceneController
 	/// <summary>Dev harness: dismiss the pause menu.</summary>
 	public void DevClosePause()
 	{
-		_ = _pauseOverlay?.Controller.SetPaused(false);
+		_pauseOverlay?.Controller.SetPaused(false);
 	}
 
 	/// <summary>The active session, for dev seams on durable campaign data.</summary>
@@ -608,14 +608,14 @@ internal sealed partial class FlightSceneController
 	/// <summary>Open a known vessel's action menu at the screen centre.</summary>
 	public void DevOpenVesselCard(Vessel vessel)
 	{
-		_ = _pauseOverlay?.Controller.SetPaused(false);
+		_pauseOverlay?.Controller.SetPaused(false);
 		OpenFlightVesselActionMenu(vessel, _host.GetViewport().GetVisibleRect().Size * 0.5f);
 	}
 
 	/// <summary>Start watching <paramref name="vessel"/>.</summary>
 	public bool DevWatchCraft(Vessel vessel)
 	{
-		_ = _pauseOverlay?.Controller.SetPaused(false);
+		_pauseOverlay?.Controller.SetPaused(false);
 		return WatchCraft(vessel);
 	}
 
@@ -626,7 +626,7 @@ internal sealed partial class FlightSceneController
 		ProgressionState progression = _world.Progression;
 		// Story saves are left untouched.
 		if (progression.IsStory) return;
-		progression.Mode = GameMode.Career;
+		progression.Mode = GameMode.Story;
 		progression.CareerVersion = 2;
 		progression.AwardResearch(560);
 		progression.LandedBodyIds.Add("moon");
@@ -661,7 +661,7 @@ internal sealed partial class FlightSceneController
 	/// <summary>Dev capture hook: force the mission-completed card.</summary>
 	public void DevShowCareerMissionResult(string missionId = "make_it_yours")
 	{
-		_world.Progression.Mode = GameMode.Career;
+		_world.Progression.Mode = GameMode.Story;
 		if (_guidanceOverlay != null)
 			_guidanceOverlay.Visible = false;
 		if (_missionCard == null) return;
@@ -718,9 +718,10 @@ internal sealed partial class FlightSceneController
 		{
 			GalacticIndex.Search(
 				query,
+				filter: null,
 				results: matches,
-				maxCount: 1,
-				visited: _mapView.Controller.VisitedIndexEntries());
+				maximum: 1,
+				extra: _mapView.Controller.VisitedIndexEntries());
 		}
 		if (matches.Count == 0)
 		{

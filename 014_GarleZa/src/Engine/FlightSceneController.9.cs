@@ -95,7 +95,7 @@ internal sealed partial class FlightSceneController
 		AppPaths.OverrideRoot = root;
 		var report = GarleZa.Mods.ModManager.ApplyAll(mods.List(), new[] { bundle.Manifest.Id });
 		if (report.ParseErrors.Count > 0) throw new InvalidOperationException(string.Join("; ", report.ParseErrors));
-		BodyStudioHandoff.Open(bundle.Manifest.Id);
+		BodyStudioHandoff.Open(bundle.Manifest.Id, null, null);
 		_host.GetTree().ChangeSceneToFile("res://scenes/body_studio.tscn");
 		return root;
 	}
@@ -166,7 +166,7 @@ internal sealed partial class FlightSceneController
 
 	/// <summary>Diagnostic-only: put the ephemeral active craft on this surface, moving
 	/// with the body while normal ambient simulation is held.</summary>
-	public void DevPinVessel(double altitudeMetres, double forwardSpeed, double sideSpeed)
+	public void DevPinVessel(double altitudeMetres, double forwardSpeed = 0, double sideSpeed = 0)
 	{
 		if (_saveName != null || _trainingSession != null || _sponsoredSession != null)
 		{
@@ -468,9 +468,7 @@ internal sealed partial class FlightSceneController
 		try
 		{
 			_session.LaunchNewRocket(
-				blueprint.With(name: "Second rocket", parts: null, bonds: null, decals: null, stages: null,
-					referenceImage: null, referenceImageCleared: false, wingSpan: null, frames: null,
-					spares: null, telemetryLabels: null),
+				blueprint.With(name: "Second rocket"),
 				_activeVessel.PrimaryBody.Id, spawn: new OrbitSpawn(300_000, 0.3));
 		}
 		catch (InvalidOperationException ex)
@@ -615,7 +613,7 @@ internal sealed partial class FlightSceneController
 			{
 				foreach (var dp in dtb.Parts)
 				{
-					if (PartCatalog.Resolve(dp)?.Category != PartCategory.Altimeter) continue;
+					if (PartCatalog.Resolve(dp)?.Category != PartCategory.Bomb) continue;
 					GD.Print($"[dev-bomb] detonate {dp.InstanceId} " +
 						$"sleeping={_activeVessel.Sleeping}");
 					// Only the first part of this category is detonated.

@@ -59,12 +59,12 @@ internal sealed partial class FlightSceneController
 
     /// <summary>
     /// Mission catalog: sponsored missions for an assignment, the training catalog in training
-    /// mode, the stock missions otherwise. Gravity falls back to RotatingAxes without a Bootstrap.
+    /// mode, the stock missions otherwise. Gravity falls back to PatchedConics without a Bootstrap.
     /// </summary>
     private static GameSession NewSession(WorldState world)
     {
         GravityModel model = WorldContent.DefaultGravityModel(
-            Bootstrap.Instance?.Settings.GravityModel ?? GravityModel.RotatingAxes);
+            Bootstrap.Instance?.Settings.GravityModel ?? GravityModel.PatchedConics);
         return new GameSession(world, model,
             world.Progression.IsAssignment
                 ? SponsoredAssignment.Missions
@@ -164,13 +164,13 @@ internal sealed partial class FlightSceneController
             seconds = cause switch
             {
                 ConnectionCause.Reconnecting => ConnectionHealthText.WholeSeconds(client.ReconnectingFor),
-                ConnectionCause.Stalled => ConnectionHealthText.WholeSeconds(sample.SecondsSinceHostMessage),
-                ConnectionCause.RouteDown => ConnectionHealthText.WholeSeconds(sample.RouteDownSeconds),
+                ConnectionCause.WaitingForServer => ConnectionHealthText.WholeSeconds(sample.SecondsSinceHostMessage),
+                ConnectionCause.RouteRestoring => ConnectionHealthText.WholeSeconds(sample.RouteDownSeconds),
                 _ => 0,
             };
             // Ping reaches the chip only while the route is down, in tenths of a second. For
             // example, an RTT of 0.234 s gives 2, shown as 0.2 s. A value of -1 means no ping.
-            pingDeciseconds = cause == ConnectionCause.RouteDown && client.HasRtt
+            pingDeciseconds = cause == ConnectionCause.RouteRestoring && client.HasRtt
                 ? (int)Math.Round(client.RttSeconds * 10)
                 : -1;
             NetworkRoute route = client.Route;
@@ -223,7 +223,7 @@ internal sealed partial class FlightSceneController
             return;
         }
         _chipShown = true;
-        _alertStack.Push(ReconnectChipId, text, AppTheme.Caution);
+        _alertStack.Push(ReconnectChipId, text, AppTheme.Caution, null);
     }
 
     private void OpenConnectionCard()
@@ -548,9 +548,9 @@ internal sealed partial class FlightSceneController
             _controls.Controller.LinkLocked && hitDef is not null &&
             !TapsProbeCoreMenu(hitDef) &&
             !CommNetwork.IsStowedOwnDish(_activeVessel, hitPart.InstanceId) &&
-            hitDef.Category is not (GarleZa.Core.Rocket.Parts.PartCategory.Structural
-                or GarleZa.Core.Rocket.Parts.PartCategory.FuelTank
-                or GarleZa.Core.Rocket.Parts.PartCategory.Engine);
+            hitDef.Category is not (GarleZa.Core.Rocket.Parts.PartCategory.Generic
+                or GarleZa.Core.Rocket.Parts.PartCategory.Fuel
+                or GarleZa.Core.Rocket.Parts.PartCategory.Propulsion);
         if (linkRefusal)
         {
             _toaster.Show(CommLinkText.Reason(CommNetwork.Query(_world, _activeVessel)));
@@ -584,8 +584,8 @@ internal sealed partial class FlightSceneController
         }
         // A tap on anything but a tank or an engine ends the fuel transfer selection.
         if (_world.FuelTransfer is not null && hitDef?.Category is
-                not GarleZa.Core.Rocket.Parts.PartCategory.FuelTank and
-                not GarleZa.Core.Rocket.Parts.PartCategory.Engine)
+                not GarleZa.Core.Rocket.Parts.PartCategory.Fuel and
+                not GarleZa.Core.Rocket.Parts.PartCategory.Propulsion)
             DeselectFuelTransfer();
         // Assign mode: tap a part to toggle it in the selected stage. Checked
         // before the fairing, launch-escape and separator handling, which would
@@ -712,7 +712,7 @@ internal sealed partial class FlightSceneController
     {
         UiModal.Confirm(_hudLayer, Loc.T("Remove flag"),
             Loc.F("Remove \"{0}\"?\nPlanted by {1}.", flag.Name, flag.PlantedByName),
-            Loc.T("REMOVE"), () => _sim.Input.RemoveFlagIds.Add(flag.Id), true);
+            Loc.T("REMOVE"), new FlagRemovalScope { controller = this, flag = flag }.ConfirmRemoveFlag, true);
     }
 
     /// <summary>
@@ -721,7 +721,7 @@ internal sealed partial class FlightSceneController
     /// </summary>
     private static bool DirectPartTapBeforeSleeve(GarleZa.Core.Rocket.Parts.PartDef def)
         => def.LaunchEscape is not null || def.ActsAsSeparator ||
-           def.Category is not (GarleZa.Core.Rocket.Parts.PartCategory.Structural
-               or GarleZa.Core.Rocket.Parts.PartCategory.Aerodynamic
-               or GarleZa.Core.Rocket.Parts.PartCategory.Coupling);
+           def.Category is not (GarleZa.Core.Rocket.Parts.PartCategory.Generic
+               or GarleZa.Core.Rocket.Parts.PartCategory.Aero
+               or GarleZa.Core.Rocket.Parts.PartCategory.Separator);
 }

@@ -136,7 +136,7 @@ internal sealed partial class FlightSceneController
 			return;
 
 		HandleBombPresentation();
-		SyncRailsSprites(visualTimeUnchanged: false);
+		SyncRailsSprites(syncFlames: false);
 	}
 
 	private void PresentBomb(BombDetonatedEvent blast)
@@ -272,7 +272,7 @@ internal sealed partial class FlightSceneController
 		}
 
 		double diameter = ExplosionVisualProfile
-			.For(spanMetres, impactSpeed, explodingFuelMassKg, associatedWithSectionTrail: false)
+			.For(spanMetres, impactSpeed, explodingFuelMassKg, inVacuum)
 			.DiameterMetres;
 		if (_explosionEffects.Count >= 8)
 		{
@@ -306,7 +306,7 @@ internal sealed partial class FlightSceneController
 			_world, primary, primaryOffset,
 			surfaceNormal == null ? followVessels : null,
 			impactVelocity.LengthSquared > 1e-12 ? impactVelocity : null,
-			hasSurfaceNormal: surfaceNormal != null);
+			fixedToSurface: surfaceNormal != null);
 		// A surface profile is built only for a non-negligible normal, over half the diameter.
 		float[]? surface = surfaceNormal is { LengthSquared: > StarfieldScreenSpaceEnterZoom }
 			? ExplosionSurfaceProfile.Build(

@@ -158,7 +158,7 @@ internal sealed partial class FlightSceneController
                 {
                     claimer.RequestLease(vessel.Id);
                 }
-                else if (_session.Host is { } ownerHost && !ownerHost.TakeControl(vessel.Id, ref rejection) &&
+                else if (_session.Host is { } ownerHost && !ownerHost.TakeControl(vessel.Id, out rejection) &&
                          rejection != null)
                 {
                     // The host was refused control of the craft; tell the player why.
@@ -407,8 +407,8 @@ internal sealed partial class FlightSceneController
         var previousVisualPosition = VesselScenePositionD(previous);
         var previousScenePosition = previousVisualPosition + previousOffset;
         var wasPhysicsOverlap =
-            previous.Kind == VesselKind.CrewEvaSuit ||
-            next.Kind == VesselKind.CrewEvaSuit;
+            previous.Kind == VesselKind.Astronaut ||
+            next.Kind == VesselKind.Astronaut;
         // The transition may dispose of the old craft only when a topology event has already
         // removed it from the world. A switch to or from an EVA suit never counts.
         var disposesPreviousVessel = useCurrentTopologyEvents &&
@@ -465,7 +465,7 @@ internal sealed partial class FlightSceneController
         var lingering = detachedFromPrevious ? previous : null;
         var lingeringOffset = detachedFromPrevious ? previousOffset : Vec2D.Zero;
         if (useCurrentTopologyEvents &&
-            previous.Kind == VesselKind.CrewEvaSuit &&
+            previous.Kind == VesselKind.Astronaut &&
             TryGetEvaBoardOffset(next.Id, out var boardOffset))
         {
             // A boarding EVA suit is placed where the board event says, relative to its carrier.
@@ -500,7 +500,7 @@ internal sealed partial class FlightSceneController
             lingering,
             lingeringOffset,
             wasPhysicsOverlap,
-            FlightCameraTransitionKind.VesselSwitch,
+            FlightCameraTransitionKind.Switch,
             disposesPreviousVessel);
 
         // The origin sits at the new craft plus the transition offset, so the first frame still
@@ -604,7 +604,7 @@ internal sealed partial class FlightSceneController
         var flameFoodLeft = syncFlames ? 2 : 0;
         foreach (var vessel in _world.Vessels)
         {
-            if (vessel.Kind == VesselKind.CrewEvaSuit)
+            if (vessel.Kind == VesselKind.Astronaut)
             {
                 SyncAstronautVisual(vessel);
                 continue;
@@ -644,12 +644,12 @@ internal sealed partial class FlightSceneController
                         wakeReach,
                         distance > wakeReach && KeepsRailsSpriteAwake(vessel, null),
                         flameFoodLeft > 0);
-                    if (building == RailsSpriteParking.Build.Skip)
+                    if (building == RailsSpriteParking.Build.None)
                     {
                         continue;
                     }
 
-                    if (building == RailsSpriteParking.Build.Park)
+                    if (building == RailsSpriteParking.Build.Parked)
                     {
                         // Built parked and counted against the per-tick budget (#960).
                         flameFoodLeft--;
@@ -673,7 +673,7 @@ internal sealed partial class FlightSceneController
                         fromVessel);
                     // An asleep craft is left out of the kept set, so the sweep below frees its
                     // sprite and drops its entry.
-                    if (verdict == RailsSpriteParking.Verdict.Asleep)
+                    if (verdict == RailsSpriteParking.Verdict.Free)
                     {
                         continue;
                     }
@@ -831,7 +831,7 @@ internal sealed partial class FlightSceneController
         foreach (var id in _astronautVisuals.Keys)
         {
             var vessel = _world.ById(id);
-            if (vessel is null || vessel.Kind != VesselKind.CrewEvaSuit)
+            if (vessel is null || vessel.Kind != VesselKind.Astronaut)
             {
                 stale.Add(id);
             }

@@ -111,7 +111,7 @@ internal sealed partial class FlightSceneController
     private bool _stallSkipFrame;
     private CelestialBody _sceneFrameBody;
     private GameSession _session;
-    private ulong _replicaRevision;
+    private int _replicaRevision;
     private WorldState _world;
     private bool _loadFirstFrameMarked;
     private Simulator _sim;
@@ -411,7 +411,7 @@ internal sealed partial class FlightSceneController
     /// </summary>
     private const double GuidanceMarkerMinVesselApparentPx = 40d;
     private const double GuidanceMarkerMaxVesselApparentPx = 180d;
-    private (Vessel, GridBlueprint, string, int, StageSpec, string) _guidancePartsKey;
+    private (Vessel Vessel, GridBlueprint Blueprint, string FocusKey, int Generation, StageSpec NextStage, string JettisonTargetId) _guidancePartsKey;
     private Vessel _guidancePartsVessel;
     private const double HingeTurnInputDeadzone = 0.05;
     private const float HingeMenuWidth = 320f;
@@ -459,7 +459,6 @@ internal sealed partial class FlightSceneController
     private Func<string, bool> _launchDamageFilter;
     private bool _mapCameraPlaced;
     private bool _spectatingCraft;
-    private (string, string, string, string) _watchedLabel;
     private CanvasLayer _launchHoldCurtain;
     private GridBlueprint _heldLaunchDesign;
     private ColonyPad _heldLaunchColonyPad;
@@ -640,16 +639,16 @@ internal sealed partial class FlightSceneController
             frame.ScreenY = screen.Y;
         }
         TraceFlags flags = TraceFlags.None;
-        if (_mapView.Visible) flags |= TraceFlags.MapView;
-        if (_pauseMenuVisible) flags |= TraceFlags.Paused;
+        if (_mapView.Visible) flags |= TraceFlags.Map;
+        if (_pauseMenuVisible) flags |= TraceFlags.Menu;
         if (vessel.Ghost) flags |= TraceFlags.Ghost;
         if (vessel.Remote) flags |= TraceFlags.Remote;
         if (_cameraTransition.IsActive) flags |= TraceFlags.CameraTransition;
         if (_cameraOrientFrozen || _cameraOrientFarFrozen) flags |= TraceFlags.OrientFrozen;
-        if (_engineShakeAmplitudeMetres > 0d) flags |= TraceFlags.EngineShake;
+        if (_engineShakeAmplitudeMetres > 0d) flags |= TraceFlags.Thrusting;
         // A joint counts as turning if a servo reports motion or any joint has a nonzero angular
         // velocity.
-        if (vessel.HasJointServoInMotion || AnyJointTurning(state)) flags |= TraceFlags.JointsTurning;
+        if (vessel.HasJointServoInMotion || AnyJointTurning(state)) flags |= TraceFlags.JointsMoving;
         // The correction, RTT, queue and ownership fields are filled only when a client exists.
         // Otherwise they keep their defaults, and ServerSim is NaN rather than zero, so "no server
         // clock" cannot be mistaken for time zero.
@@ -664,7 +663,7 @@ internal sealed partial class FlightSceneController
             frame.LinkQueue = client.LinkQueueCharacters;
             if (client.IsMine(vessel.Id)) flags |= TraceFlags.Mine;
             if (client.OutOfSync) flags |= TraceFlags.OutOfSync;
-            if (client.DebugPresents(vessel.Id)) flags |= TraceFlags.DebugPresented;
+            if (client.DebugPresents(vessel.Id)) flags |= TraceFlags.Predicted;
         }
         // Flags are built up locally and stored once, after every condition, including the
         // client-only ones, has been checked.

@@ -38,12 +38,12 @@ internal sealed partial class FlightSceneController
                 _sim.Input.FireSeparatorInstanceId = id;
             }
         }
-        else if (def.Category == PartCategory.FuelTank)
+        else if (def.Category == PartCategory.Fuel)
         {
             HandleFuelTankTap(id);
         }
-        else if (def.Category == PartCategory.Battery
-            || def.Category is PartCategory.Command or PartCategory.Fuselage && def.MaxChargeKwh > 0
+        else if (def.Category == PartCategory.Power
+            || def.Category is PartCategory.Command or PartCategory.Habitation && def.MaxChargeKwh > 0
             && !OpensCabinMenu(hit, def))
         {
             HandleBatteryTap(id);
@@ -69,7 +69,7 @@ internal sealed partial class FlightSceneController
     /// </summary>
     private bool OpensCabinMenu(GridPart hit, PartDef def)
     {
-        if (def.Crew != null && def.Category is PartCategory.Command or PartCategory.Fuselage)
+        if (def.Crew != null && def.Category is PartCategory.Command or PartCategory.Habitation)
         {
             // A cabin without a lit photo only opens its menu while someone sits in it.
             if (def.TextureLitRef == null)
@@ -114,7 +114,7 @@ internal sealed partial class FlightSceneController
         if (ActiveVesselHasLostSignal()) return;               // lost signal — no remote control
         // The second argument tells the gate whether this tap would open a cabin menu.
         if (!PartControlAccess.AcceptsPartTap(ActiveVesselFlownByOtherPlayer(), OpensCabinMenu(hit, def))) return;
-        if (_activeVessel.Kind == VesselKind.EmbodiedOnFoot && def.Id == "astronaut")
+        if (_activeVessel.Kind == VesselKind.Astronaut && def.Id == "astronaut")
         {
             ToggleEvaBuild();
             return;
@@ -139,7 +139,7 @@ internal sealed partial class FlightSceneController
         }
         // A crewless compartment with a lit photo toggles its lights straight away, without a
         // menu.
-        if (def.Crew == null && def.TextureLitRef != null && def.Category == PartCategory.CrewCompartment)
+        if (def.Crew == null && def.TextureLitRef != null && def.Category == PartCategory.Generic)
         {
             _sim.Input.ToggleCabinLightsInstanceId = hit.InstanceId;
             return;
@@ -154,7 +154,7 @@ internal sealed partial class FlightSceneController
             OpenGeneratorMenu(hit, def, screenPos);
             return;
         }
-        if (def.Category is PartCategory.Command or PartCategory.Fuselage && def.MaxChargeKwh > 0)
+        if (def.Category is PartCategory.Command or PartCategory.Habitation && def.MaxChargeKwh > 0)
         {
             HandleBatteryTap(hit.InstanceId);
             return;
@@ -165,17 +165,17 @@ internal sealed partial class FlightSceneController
             _sim.Input.RcsToggle = true;
             return;
         }
-        if (def.Category == PartCategory.Dock)
+        if (def.Category == PartCategory.Docking)
         {
             _sim.Input.UndockPortInstanceId = hit.InstanceId;
             return;
         }
-        if (def.Category == PartCategory.GrappleArm)
+        if (def.Category == PartCategory.Grabber)
         {
             _sim.Input.ToggleGrabberInstanceId = hit.InstanceId;
             return;
         }
-        if (def.Category == PartCategory.HingeJoint)
+        if (def.Category == PartCategory.Joint)
         {
             _sim.Input.ToggleJointInstanceId = hit.InstanceId;
             // A free-swing hinge shows no answer of its own, so the part flashes the
@@ -186,12 +186,12 @@ internal sealed partial class FlightSceneController
                     !_activeVessel.State.UnlockedJointIds.Contains(hit.InstanceId));
             return;
         }
-        if (def.Category == PartCategory.FuelTank)
+        if (def.Category == PartCategory.Fuel)
         {
             HandleFuelTankTap(hit.InstanceId);
             return;
         }
-        if (def.Category == PartCategory.Battery)
+        if (def.Category == PartCategory.Power)
         {
             HandleBatteryTap(hit.InstanceId);
             return;
@@ -244,17 +244,17 @@ internal sealed partial class FlightSceneController
             _sim.Input.ToggleDeployableInstanceId = hit.InstanceId;
             return;
         }
-        if (def.Category == PartCategory.Engine)
+        if (def.Category == PartCategory.Propulsion)
         {
             ToggleEngineFromTap(hit.InstanceId);
             return;
         }
-        if (def.Category == PartCategory.WheelMotor)
+        if (def.Category == PartCategory.Wheel)
         {
             _sim.Input.ToggleWheelInstanceId = hit.InstanceId;
             return;
         }
-        if (def.Category == PartCategory.Parachute)
+        if (def.Category == PartCategory.Recovery)
         {
             _sim.Input.AdvanceParachuteInstanceId = hit.InstanceId;
             return;
@@ -397,7 +397,7 @@ internal sealed partial class FlightSceneController
         // Only a networked session can show the pilot note, so only it gets the taller menu.
         var menu = new HudActionMenu(cabinDef == null ? null : GarleZa.Loc.T(cabinDef.Name),
             _session.IsNetworked ? maxHeight : minHeight,
-            lowersFromBottom: false, attachToHud: true);
+            opaque: false, deck: true);
         bool astronautInCatalog = Core.Rocket.Parts.PartCatalog.TryById("astronaut") != null;
         bool powered = VesselPower.HasElectricPower(_activeVessel);
         // A vessel another player controls says who flies it (or why nobody does).
@@ -444,38 +444,15 @@ internal sealed partial class FlightSceneController
         bool shared = _session.IsNetworked || isMyCrew != null;
         Func<string, bool> mine = isMyCrew ?? _session.IsMyCrew;
         string cabinId = cabin.InstanceId;
-        // The crew are life support on an embodied walker's only part: keep them aboard.
-        string walkerId = cabinDef.Card?.SourceModId == Core.Rocket.Parts.EmbodiedBodyPartTapPolicy.EmbodiedWalkerModId
-            ? viewedVessel.Id : null;
+        // The roster's ownership, exit state and exit request for this cabin.
+        var roster = new EvaRosterScope
+        {
+            shared = shared, mine = mine, controller = this,
+            powered = powered, suitInCatalog = suitInCatalog, cabinId = cabinId,
+        };
         var source = new FlightCrewSource(_hudLayer, _world, _sim, viewedVessel, cabinId,
             GarleZa.Loc.T(cabinDef.Name), capacity ?? cabinDef.CrewCapacity,
-            isEvaMine: shared ? (Func<string, bool>)mine : _ => true,
-            evaAccessDenialReason: memberId =>
-                shared && !mine(memberId) ? (false, GarleZa.Loc.T("Another player's crew"))
-                : !_sim.EvaExitAllowed ? (false, GarleZa.Loc.T("EVA unlocks after FIRST EVA"))
-                : !powered ? (false, GarleZa.Loc.T("No power for the hatch"))
-                : !suitInCatalog ? (false, GarleZa.Loc.T("No EVA suit mod"))
-                : (true, (string)null),
-            evaExit: memberId =>
-            {
-                if (shared && !mine(memberId)) return;       // theirs — Back and look, no tap
-                UiAudio.Instance?.PlayClick();
-                _sim.Input.EvaExitPartInstanceId = cabinId;
-                _sim.Input.EvaExitCrewMemberId = memberId;
-            },
-            crewKeepAboard: walkerId != null
-                ? crewId => GarleZa.Core.Rocket.Parts.EmbodiedBodyPartTapPolicy.IsKeptAboard(
-                    _world, walkerId, crewId)
-                : null,
-            embodiedBodyPartVisible: walkerId != null
-                ? partId => GarleZa.Core.Rocket.Parts.EmbodiedBodyPartTapPolicy.IsBodyPart(partId)
-                : _ => false,
-            onModeChanged: () => UpdateHud(force: true));
-        // Null leaves the source's operating controls untouched.
-        bool? parentExocraftLimited = _sim.EmbodiedOperatingPolicy.ControlsLimitedByParentExocraft(viewedVessel);
-        if (parentExocraftLimited.HasValue)
-            _sim.EmbodiedOperatingPolicy.SetOperatingControlsLimitedByParentExocraft(
-                source, parentExocraftLimited.Value);
+            roster.IsOwnCrew, roster.ExitState, roster.SelectExit);
         CrewManagerDialog.Open(_hudLayer, source);
     }
 
@@ -523,7 +500,7 @@ internal sealed partial class FlightSceneController
         VesselState state = _activeVessel.State;
 
         var menu = new HudActionMenu(GarleZa.Loc.T(def.Name), 272f,
-            lowersFromBottom: false, attachToHud: true);
+            opaque: false, deck: true);
         if (BatteryIsolation.IsIsolated(state, cellInstanceId))
         {
             menu.AddItem(GarleZa.Loc.T("Reactivate battery"), () =>
@@ -544,7 +521,7 @@ internal sealed partial class FlightSceneController
                 {
                     UiAudio.Instance?.PlayClick();
                     _sim.Input.DrainBatteryInstanceId = cellInstanceId;
-                }, isEnabled: true, autoCloses: true, isDangerous: true);
+                }, enabled: true, closeOnSelect: true, destructive: true);
             }
             else
             {

@@ -33,6 +33,6 @@ public partial class AnchorAlertOverlay : Node
             _actions.Add(new AlertStack.ChipAction(Loc.T("Retract"), () => Retract?.Invoke(part)));
         // The same list instance is handed to the stack each time, and an empty list is passed as
         // null.
-        Stack.Push(ChipId, chip.Text, chip.Firing ? AppTheme.Caution : AppTheme.TextOnArtwork, actions: _actions.Count > 0 ? _actions : null);
+        Stack.Push(ChipId, chip.Text, chip.Firing ? AppTheme.Caution : AppTheme.TextOnArtwork, null, actions: _actions.Count > 0 ? _actions : null);
     }
 }

@@ -63,7 +63,6 @@ public sealed partial class BatteryBadgeButton : Button
             this, rect,
             fill,
             IsHovered() ? AppTheme.Deck.LineStrong : AppTheme.Deck.Line, 1f,
-            wrenchXc: null,
             isolated: isolated);
     }
 }

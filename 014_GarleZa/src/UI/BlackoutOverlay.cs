@@ -178,7 +178,7 @@ public sealed partial class BlackoutOverlay : Control
     {
         Vector2 viewport = AppTheme.ViewportSize;
         (float top, float left, float right) =
-            Toasts?.SlotExcluding(AlertStack.KeepClearSource.DarknessBanner) ??
+            Toasts?.SlotExcluding(AlertStack.KeepClearSource.Blackout) ??
             (UiSafeArea.TopPx() + AppTheme.Deck.S(6), 0f, viewport.X);
         var margins = new Vector4I(
             Mathf.RoundToInt(left),
@@ -213,7 +213,7 @@ public sealed partial class BlackoutOverlay : Control
         }
 
         _lastReservedBottom = bottomPx;
-        Toasts.KeepClearBelow(AlertStack.KeepClearSource.DarknessBanner, bottomPx);
+        Toasts.KeepClearBelow(AlertStack.KeepClearSource.Blackout, bottomPx);
     }
 
     public override void _Process(double delta)

@@ -42,7 +42,7 @@ public static class BugReportDialog
             PlaceholderText = Loc.T("What went wrong?"), MaxLength = DescriptionMaxChars,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        UiKit.ApplyLineEdit(description, new Vector2(0f, 44f), fontSize: 14, editable: true);
+        UiKit.ApplyLineEdit(description, new Vector2(0f, 44f), fontSize: 14);
         modal.Content.AddChild(description);
 
         Label status = UiKit.SansLabel("", 12, AppTheme.TextSecondary);
@@ -150,7 +150,7 @@ public static class BugReportDialog
                     return false;
                 }
             },
-            onSelected: _ => status.Text = Loc.T("Copy saved."),
+            onSaved: _ => status.Text = Loc.T("Copy saved."),
             onError: message => status.Text = message));
 
         Button copy = null;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Godot;
+using GarleZa.Core.Bodies;
 using GarleZa.Core.Sim;
 using GarleZa.Mods;
 
@@ -28,7 +29,7 @@ internal static class BundledWorldChoice
     {
         try
         {
-            return new ModStore(store: "mods").IsInstalled(ModId);
+            return new ModStore(folderName: "mods").IsInstalled(ModId);
         }
         catch (System.Exception error) when (error is IOException or UnauthorizedAccessException)
         {
@@ -83,4 +84,20 @@ internal static class BundledWorldChoice
     /// <summary>The current selection without the N-body world.</summary>
     public static IReadOnlyList<WorldModReference> Deselect(IReadOnlyList<WorldModReference> current) =>
         current.Where(mod => mod.Id != ModId).ToList();
+
+    /// <summary>The N-body world the selection holds, or null when it holds none (the plain solar
+    /// system).</summary>
+    public static BundledWorld SelectedWorld(IReadOnlyList<WorldModReference> mods)
+    {
+        if (!IsSelected(mods)) return null;
+        ApplyReport catalog = WorldContent.Resolve(mods).Catalog;
+        // The host is the body the others orbit: the one without a parent.
+        BodyDef host = catalog.Bodies.FirstOrDefault(body => body.ParentId == null)
+            ?? catalog.Bodies.FirstOrDefault(body => body.Id == catalog.HomeBodyId);
+        return new BundledWorld(catalog.Bodies, host?.Name ?? catalog.HomeBodyId,
+            Core.Bodies.SolarSystemScale.FromLengthFactor(SolarSystemScale));
+    }
 }
+
+/// <summary>The bundled N-body world as the new-save form describes it.</summary>
+internal sealed record BundledWorld(IReadOnlyList<BodyDef> Bodies, string HostDisplayName, Core.Bodies.SolarSystemScale Scale);

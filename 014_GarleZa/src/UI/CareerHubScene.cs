@@ -59,7 +59,7 @@ public partial class CareerHubScene : Control
 		if (activeSharedSession is null)
 		{
 			_body.AddChild(UiKit.BodyLabel(Loc.T("Reconnect to the shared world to request an emergency advance."),
-				textColor: AppTheme.TextSecondary));
+				color: AppTheme.TextSecondary));
 			return;
 		}
 		var quote = ProgramAdvance.Quote(activeSharedSession.World);
@@ -68,7 +68,7 @@ public partial class CareerHubScene : Control
 			+ (quote.Available ? "" : "\n" + Loc.T(quote.Refusal)),
 			quote.Available ? OpenEmergencyAdvance : null,
 			quote.Available ? Loc.F("Review advance · +{0:N0} cr", quote.Amount) : Loc.T("Starter funds available"),
-			chevronBesideAction: quote.Available ? LucideIcons.ChevronRight : null));
+			trailingIcon: quote.Available ? LucideIcons.ChevronRight : null));
 	}
 
 	private void OpenEmergencyAdvance()
@@ -85,7 +85,7 @@ public partial class CareerHubScene : Control
 			(Loc.T("Outstanding debt"), Loc.F("{0:N0} credits", quote.OutstandingDebt))));
 		modal.Content.AddChild(UiKit.BodyLabel(Loc.T("This is an interest-free loan to the shared program. Half of future contract rewards, milestone funds and vehicle sale proceeds repay the debt; the rest stays available for launches. Science is unaffected."), 13));
 		modal.Content.AddChild(UiKit.BodyLabel(Loc.T("Debt can grow across failed launches. There is no credit limit or bankruptcy reset, and your fleet and research stay with the program."), 13, AppTheme.TextSecondary));
-		modal.AddAction(Loc.T("REQUEST ADVANCE"), () => { if (RunProgramAction(ProgramActionKind.RequestEmergencyAdvance, "emergency")) modal.Close(); }, primary: true);
+		modal.AddAction(Loc.T("REQUEST ADVANCE"), () => { if (RunProgramAction(ProgramActionKind.RequestAdvance, "emergency")) modal.Close(); }, primary: true);
 	}
 
 	// The live authoritative shared world, or null for solo play and legacy LAN.
@@ -290,7 +290,7 @@ public partial class CareerHubScene : Control
 						|| definition.Title.Contains(_contractSearch, StringComparison.OrdinalIgnoreCase)
 						|| definition.Summary.Contains(_contractSearch, StringComparison.OrdinalIgnoreCase));
 				ProgramContractOffer? offer = match ? CachedOffer(program, definition) : null;
-				match = match && offer!.Refusal is not (ProgramContractRefusal.Unknown
+				match = match && offer!.Refusal is not (ProgramContractRefusal.UnknownContract
 					or ProgramContractRefusal.RequiresOrigin);
 				bool visible = match && ++matching <= _contractVisibleCount;
 				var row = rows[i];
@@ -299,7 +299,7 @@ public partial class CareerHubScene : Control
 					var shownOffer = offer;
 					row = rows[i] = UiKit.DetailActionRow("", Loc.T(definition.Title), Loc.T(definition.Summary),
 						() => OpenProgramOffer(definition), shownOffer.CanAccept ? Loc.T("View contract") : Loc.F("View · {0}", ContractRefusal(shownOffer)),
-						chevronBesideAction: LucideIcons.ChevronRight);
+						trailingIcon: LucideIcons.ChevronRight);
 					rowsBox.AddChild(row);
 					rowsBox.MoveChild(row, rendered);
 				}
@@ -327,9 +327,9 @@ public partial class CareerHubScene : Control
 
 	private static string ContractRefusal(ProgramContractOffer offer) => offer.Refusal switch
 	{
-		ProgramContractRefusal.Capacity => Loc.T("3 active"),
-		ProgramContractRefusal.MissingTechnology => Loc.T("Research needed"),
-		ProgramContractRefusal.MissingMilestone => Loc.T("Milestone needed"),
+		ProgramContractRefusal.SlotsFull => Loc.T("3 active"),
+		ProgramContractRefusal.ResearchRequired => Loc.T("Research needed"),
+		ProgramContractRefusal.MilestoneRequired => Loc.T("Milestone needed"),
 		_ => offer.Refusal.ToString(),
 	};
 
@@ -356,11 +356,11 @@ public partial class CareerHubScene : Control
 		}
 		if (!offer.CanAccept)
 		{
-			modal.Content.AddChild(UiKit.BodyLabel(offer.Refusal == ProgramContractRefusal.Capacity ? Loc.T("Complete or cancel an active contract to free a slot.") : ContractRefusal(offer), 13));
+			modal.Content.AddChild(UiKit.BodyLabel(offer.Refusal == ProgramContractRefusal.SlotsFull ? Loc.T("Complete or cancel an active contract to free a slot.") : ContractRefusal(offer), 13));
 			return;
 		}
 		modal.AddAction(Loc.T("ACCEPT CONTRACT"), () =>
-		{ if (RunProgramAction(ProgramActionKind.Accept, definition.Id)) modal.Close(); }, primary: true);
+		{ if (RunProgramAction(ProgramActionKind.AcceptContract, definition.Id)) modal.Close(); }, primary: true);
 	}
 	public override void _Input(InputEvent @event)
 	{
@@ -638,12 +638,12 @@ public partial class CareerHubScene : Control
 			services.AddThemeConstantOverride("v_separation", Mathf.RoundToInt(AppTheme.S(8f)));
 			modal.Content.AddChild(services);
 			var notices = new HashSet<string>(StringComparer.Ordinal);
-			foreach (var service in new[] { RecoveredCraftService.Refuel, RecoveredCraftService.Repair, RecoveredCraftService.Sell, RecoveredCraftService.Recycle })
+			foreach (var service in new[] { RecoveredCraftService.Refuel, RecoveredCraftService.Repair, RecoveredCraftService.Sell, RecoveredCraftService.Scrap })
 			{
 				var quote = world.QuoteRecoveredService(id, localPlayerKey, service);
 				string cost = service == RecoveredCraftService.Sell ? Loc.F(" +{0:N0} cr", quote.SaleValue)
 					: quote.FundsCost > 0 ? Loc.F(" · {0:N0} cr", quote.FundsCost) : "";
-				var button = UiKit.OutlinedButton((service == RecoveredCraftService.Recycle ? Loc.T("RECYCLE TO COLONY STOCK")
+				var button = UiKit.OutlinedButton((service == RecoveredCraftService.Scrap ? Loc.T("RECYCLE TO COLONY STOCK")
 					: Loc.T(service switch { RecoveredCraftService.Refuel => Loc.Mark("REFUEL"),
 						RecoveredCraftService.Repair => Loc.Mark("REPAIR"),
 						RecoveredCraftService.Sell => Loc.Mark("SELL"), _ => Loc.Mark("RECYCLE") })) + cost,
@@ -663,7 +663,7 @@ public partial class CareerHubScene : Control
 				(Loc.T("Packed spares"), stored_item_count.ToString()),
 				(Loc.T("Scorched parts"), stored.Craft.State.PartScorch.Count.ToString())));
 			details.Body.AddChild(UiKit.BodyLabel(Loc.T("Reuse keeps the current physical state. Refuel and repair are separate services. A refit buys added or replaced hardware and keeps removed parts in storage."), 13, AppTheme.TextSecondary));
-			if (stored.Craft.Kind == VesselKind.Spacecraft)
+			if (stored.Craft.Kind == VesselKind.Player)
 				modal.AddAction(Loc.T("REFIT"), () => { modal.Close(); OpenRecoveredRefit(stored); }).Disabled = inspectionPreview;
 			else
 				details.Body.AddChild(UiKit.BodyLabel(Loc.T("Recovered suits retain their astronaut. Reuse the suit directly; spacecraft refits cannot replace a living astronaut."), 13));
@@ -674,7 +674,7 @@ public partial class CareerHubScene : Control
 		finally { _fleetBusy = false; LoadingCurtain.Release(curtain); }
 	}
 	private void ConfirmFleetService(string id, long revision, RecoveredCraftService service, RecoveredCraftQuote quote)
-	{ if (service is not (RecoveredCraftService.Sell or RecoveredCraftService.Recycle)) { RunFleetChange(id, revision, service); return; }
+	{ if (service is not (RecoveredCraftService.Sell or RecoveredCraftService.Scrap)) { RunFleetChange(id, revision, service); return; }
 		var modal = UiModal.Open(this, service == RecoveredCraftService.Sell ? Loc.T("SELL RECOVERED VEHICLE") : Loc.T("RECYCLE RECOVERED VEHICLE"), 560);
 		modal.Content.AddChild(UiKit.BodyLabel(service == RecoveredCraftService.Sell ? Loc.F("Sell the stored vehicle for {0:N0} credits? Its hardware leaves your fleet.", quote.SaleValue)
 			: Loc.T("Dismantle the stored vehicle into its actual materials and tank contents? The colony must have enough free storage."))); modal.AddAction(Loc.T("CANCEL"), modal.Close);
@@ -697,7 +697,7 @@ public partial class CareerHubScene : Control
 				string? error = null;
 				if (activeSharedSession.Host is not { } operatingHost
 					|| !operatingHost.OperateRecoveredCraftAsHost(id, revision,
-						reuse ? "reuse" : service!.Value.ToString().ToLowerInvariant(), null, ref error))
+						reuse ? "reuse" : service!.Value.ToString().ToLowerInvariant(), null, out error))
 					throw new InvalidOperationException(error ?? "Vehicle service is unavailable.");
 				_save = activeSharedSession.BuildSave(_save!.Name, false);
 			}
@@ -721,7 +721,7 @@ public partial class CareerHubScene : Control
 		if (activeSharedSession is not null)
 		{ PrepareSharedProgramBuilder(activeSharedSession); BuilderHandoff.PendingRecoveredCraftSession = activeSharedSession; }
 		else { SaveHandoff.PrepareBuilderForSave(_save!); BuilderHandoff.PendingRecoveredCraftSession = null; }
-		BuilderHandoff.PendingBlueprint = craft.Craft.Blueprint.With(packedSpares: Array.Empty<PackedSpare>());
+		BuilderHandoff.PendingBlueprint = craft.Craft.Blueprint.With(spares: Array.Empty<PackedSpare>());
 		BuilderHandoff.PendingRecoveredCraftId = craft.Id;
 		BuilderHandoff.PendingRecoveredCraftRevision = craft.ServiceRevision;
 		BuilderHandoff.PendingSpawnBodyId = craft.BodyId; BuilderHandoff.PendingReplaceVesselId = null;
@@ -738,7 +738,7 @@ public partial class CareerHubScene : Control
 			case Tab.Research: BuildProgramResearch(program); break; default: BuildProgramFleet(program); break; }
 		if (_tab is Tab.Overview or Tab.Fleet) { _page.Footer.AddChild(MenuPage.FooterKey(UiKit.DialogButton(_save.IsPreFlight ? Loc.T("BUILD FIRST ROCKET") : Loc.T("BUILD"), BuildProgramRocket, !CanContinueProgramFlight))); if (CanContinueProgramFlight) _page.Footer.AddChild(MenuPage.FooterKey(UiKit.DialogButton(Loc.T("CONTINUE FLIGHT"), () => ResumeProgramFlight(), primary: true))); } }
 	private void BuildProgramOverview(ProgramState program)
-	{ _body.AddChild(UiKit.BodyLabel(_save!.Name, 18, AppTheme.TextPrimary)); _body.AddChild(UiKit.BodyLabel(Loc.T("Choose an objective, build a vehicle and explore. Your fleet stays in this world between flights."), textColor: AppTheme.TextSecondary));
+	{ _body.AddChild(UiKit.BodyLabel(_save!.Name, 18, AppTheme.TextPrimary)); _body.AddChild(UiKit.BodyLabel(Loc.T("Choose an objective, build a vehicle and explore. Your fleet stays in this world between flights."), color: AppTheme.TextSecondary));
 		_body.AddChild(UiKit.FactsGrid((Loc.T("Funds"), program.Rules.Funding ? Loc.F("{0:N0} credits", program.Economy.Funds) : Loc.T("Unlimited")), (Loc.T("Science"), program.Rules.Research ? Loc.F("{0:N0} available", program.Economy.Science) : Loc.T("All technology available")), (Loc.T("Contracts"), program.Rules.Contracts ? Loc.F("{0} / 3 active", program.Contracts.Active.Count()) : Loc.T("Off")), (Loc.T("Milestones"), Loc.F("{0:N0} completed", program.Milestones.Completed.Count))));
 		if (program.Economy.AdvanceDebt > 0)
 			_body.AddChild(UiKit.BodyLabel(Loc.F("Outstanding advance debt: {0:N0} credits · 50% of future earnings repays this interest-free debt. Refunds and science are unaffected.", program.Economy.AdvanceDebt), 13, AppTheme.TextSecondary));
@@ -746,11 +746,11 @@ public partial class CareerHubScene : Control
 		// restoring it again per visible overview row.
 		if (program.Contracts.PinnedInstanceId is { } pinnedId && program.Contracts.Instances.TryGetValue(pinnedId, out var tracked))
 			_body.AddChild(UiKit.DetailActionRow("", Loc.T(tracked.Title), Loc.T("Tracked objective"), () => ShowTab(Tab.OpenWorld),
-				chevronBesideAction: LucideIcons.ChevronRight));
+				trailingIcon: LucideIcons.ChevronRight));
 		else if (program.Rules.Contracts)
 		{
 			var available = ProgramContractCatalog.ForWorld(ProgramPreviewWorld()).All.FirstOrDefault(definition => ProgramContracts.Offer(program, definition).CanAccept);
-			if (available is not null) { _body.AddChild(UiKit.SectionLabel(Loc.T("Next objective"))); _body.AddChild(UiKit.DetailActionRow("", Loc.T(available.Title), Loc.T(available.Summary) + Loc.F("\n{0:N0} credits · {1:N0} science", available.Reward.Funds, available.Reward.Science), () => OpenProgramOffer(available), Loc.T("View contract"), chevronBesideAction: LucideIcons.ChevronRight)); }
+			if (available is not null) { _body.AddChild(UiKit.SectionLabel(Loc.T("Next objective"))); _body.AddChild(UiKit.DetailActionRow("", Loc.T(available.Title), Loc.T(available.Summary) + Loc.F("\n{0:N0} credits · {1:N0} science", available.Reward.Funds, available.Reward.Science), () => OpenProgramOffer(available), Loc.T("View contract"), trailingIcon: LucideIcons.ChevronRight)); }
 		}
 		if (program.Rules.Research) _body.AddChild(UiKit.DetailActionRow("", Loc.T("Browse research"), program.Economy.Science > 0 ? Loc.F("{0:N0} science available to spend.", program.Economy.Science) : Loc.T("Flight milestones, surveys and returned samples earn science automatically."), () => ShowTab(Tab.Discoveries), Loc.T("View technologies")));
 		BuildSponsoredFlightRow(program);
@@ -758,8 +758,8 @@ public partial class CareerHubScene : Control
 			? Loc.T("Leave the shared world before opening isolated Training. Your shared session stays connected here.")
 			: Loc.T("Practice any skill in a separate, supplied exercise."), SharedProgramSession is null ? () => { TrainingHandoff.ReturnTo = new TrainingHandoff.ReturnContext("res://scenes/career_hub.tscn", _save.Name); GetTree().ChangeSceneToFile("res://scenes/training.tscn"); } : null,
 			SharedProgramSession is null ? Loc.T("View lessons") : Loc.T("Leave shared world first"),
-			chevronBesideAction: SharedProgramSession is null ? LucideIcons.ChevronRight : null));
-		foreach (var record in program.Milestones.Completed.Values.OrderByDescending(x => x.CompletedAtSimTime).Take(5)) _body.AddChild(UiKit.DetailActionRow("", Loc.T(record.Title), Loc.F("{0:N0} science · {1:N0} credits", record.ScienceAwarded, record.FundsAwarded), action: null, actionLabel: Loc.T("Completed")));
+			trailingIcon: SharedProgramSession is null ? LucideIcons.ChevronRight : null));
+		foreach (var record in program.Milestones.Completed.Values.OrderByDescending(x => x.CompletedAtSimTime).Take(5)) _body.AddChild(UiKit.DetailActionRow("", Loc.T(record.Title), Loc.F("{0:N0} science · {1:N0} credits", record.ScienceAwarded, record.FundsAwarded), onPressed: null, status: Loc.T("Completed")));
 	}
 	private void BuildProgramContracts(ProgramState program)
 	{ if (!program.Rules.Contracts) { _body.AddChild(UiKit.BodyLabel(Loc.T("Contracts are off in this world. Exploration milestones still record your achievements."))); return; }
@@ -773,19 +773,19 @@ public partial class CareerHubScene : Control
 			foreach (var objective in definition.Objectives) modal.Content.AddChild(UiKit.BodyLabel((state?.SatisfiedObjectiveIds.Contains(objective.Id) == true ? Loc.T("Completed: ") : Loc.T("To do: ")) + ProgramContractPresentation.DescribeObjective(objective, ProgramPreviewWorld().SolarSystem.LengthScale), 13, state?.SatisfiedObjectiveIds.Contains(objective.Id) == true ? AppTheme.Success : AppTheme.TextSecondary));
 			AddContractHelp(modal.Content, definition); }
 		bool tracked = _save.Program!.Contracts.PinnedInstanceId == contract.Id;
-		modal.AddAction(tracked ? Loc.T("STOP TRACKING") : Loc.T("TRACK"), () => { if (RunProgramAction(ProgramActionKind.Pin, tracked ? null : contract.Id)) modal.Close(); }, !tracked);
-		modal.AddAction(Loc.T("CANCEL CONTRACT"), () => { if (RunProgramAction(ProgramActionKind.Cancel, contract.Id)) modal.Close(); }); }
+		modal.AddAction(tracked ? Loc.T("STOP TRACKING") : Loc.T("TRACK"), () => { if (RunProgramAction(ProgramActionKind.TrackContract, tracked ? null : contract.Id)) modal.Close(); }, !tracked);
+		modal.AddAction(Loc.T("CANCEL CONTRACT"), () => { if (RunProgramAction(ProgramActionKind.CancelContract, contract.Id)) modal.Close(); }); }
 	private void BuildProgramResearch(ProgramState program)
 	{ if (!program.Rules.Research) { _body.AddChild(UiKit.BodyLabel(Loc.T("All technology is available in this world."))); return; }
-		_body.AddChild(UiKit.BodyLabel(Loc.F("{0:N0} science available. Explore, operate instruments and return samples to earn more.", program.Economy.Science), textColor: AppTheme.TextSecondary));
+		_body.AddChild(UiKit.BodyLabel(Loc.F("{0:N0} science available. Explore, operate instruments and return samples to earn more.", program.Economy.Science), color: AppTheme.TextSecondary));
 		foreach (var branch in ProgramResearchCatalog.Stock.All.GroupBy(technology => technology.Branch))
 		{ _body.AddChild(UiKit.SectionLabel(Loc.T(branch.Key)));
 			foreach (var technology in branch) { bool researched = program.Economy.ResearchedTechnologyIds.Contains(technology.Id);
 				var quote = ProgramResearch.Quote(program.Rules, program.Economy, technology.Id); string description = Loc.T(technology.Description);
-				if (quote.Refusal == ProgramResearchRefusal.MissingPrerequisite) description += "\n" + Loc.T(ProgramResearch.RefusalText(quote));
+				if (quote.Refusal == ProgramResearchRefusal.PrerequisitesMissing) description += "\n" + Loc.T(ProgramResearch.RefusalText(quote));
 				_body.AddChild(UiKit.DetailActionRow("", Loc.T(technology.Title), description, () => OpenTechnology(technology),
-					researched ? Loc.T("Researched · Details") : quote.CanPurchase ? Loc.F("Research · {0} science", quote.ScienceCost) : quote.Refusal == ProgramResearchRefusal.InsufficientScience ? Loc.F("View · Need {0} science", quote.ScienceCost - quote.AvailableScience) : Loc.T("View requirements"),
-					researched ? AppTheme.Success : AppTheme.TextSecondary, chevronBesideAction: LucideIcons.ChevronRight)); } } }
+					researched ? Loc.T("Researched · Details") : quote.CanPurchase ? Loc.F("Research · {0} science", quote.ScienceCost) : quote.Refusal == ProgramResearchRefusal.NotEnoughScience ? Loc.F("View · Need {0} science", quote.ScienceCost - quote.AvailableScience) : Loc.T("View requirements"),
+					researched ? AppTheme.Success : AppTheme.TextSecondary, trailingIcon: LucideIcons.ChevronRight)); } } }
 	private void OpenTechnology(ProgramResearchTechnology technology)
 	{
 		var program = _save!.Program!.Restore();
@@ -820,7 +820,7 @@ public partial class CareerHubScene : Control
 			modal.Content.AddChild(UiKit.BodyLabel(Loc.T(ProgramResearch.RefusalText(quote)), 13, AppTheme.TextSecondary));
 			return;
 		}
-		modal.AddAction(Loc.T("RESEARCH"), () => { if (RunProgramAction(ProgramActionKind.Purchase, technology.Id)) modal.Close(); }, primary: true);
+		modal.AddAction(Loc.T("RESEARCH"), () => { if (RunProgramAction(ProgramActionKind.PurchaseResearch, technology.Id)) modal.Close(); }, primary: true);
 	}
 	private void BuildProgramFleet(ProgramState program) { BuildFleetInventory(program); }
 	private bool SaveProgram(ProgramState program, IReadOnlyDictionary<string, MissionState>? missions = null)
@@ -857,7 +857,7 @@ public partial class CareerHubScene : Control
 		{ BuildEmergencyAdvanceRow(); return; }
 		_body.AddChild(UiKit.DetailActionRow("", Loc.T("Sponsored flight"),
 			Loc.T("Earn 10,000 credits: fly a supplied rocket above 3 km and return its crew safely. About 4 minutes."),
-			OpenSponsoredFlight, Loc.T("View flight"), chevronBesideAction: LucideIcons.ChevronRight));
+			OpenSponsoredFlight, Loc.T("View flight"), trailingIcon: LucideIcons.ChevronRight));
 	}
 
 	private void OpenSponsoredFlight()
@@ -868,12 +868,12 @@ public partial class CareerHubScene : Control
 		SponsoredAssignmentAttempt? attempt = store.TryLoad(_save!.Name);
 		var modal = UiModal.Open(this, Loc.T("SPONSORED FLIGHT"), 560);
 		modal.Content.AddChild(UiKit.BodyLabel(Loc.F("Fly a supplied rocket above 3 km, then return its crew safely. Completing the flight pays 10,000 credits into {0}. Your fleet stays in its world while you work.", _save!.Name)));
-		modal.Content.AddChild(UiKit.BodyLabel(Loc.T("No entry cost or research prerequisite. You can repeat this paid work whenever you need funds."), textColor: AppTheme.TextSecondary));
+		modal.Content.AddChild(UiKit.BodyLabel(Loc.T("No entry cost or research prerequisite. You can repeat this paid work whenever you need funds."), color: AppTheme.TextSecondary));
 		ProgramSave? sponsoredFlightProgram = _save!.Program;
 		if (sponsoredFlightProgram is not null && sponsoredFlightProgram.AdvanceDebt > 0)
 			modal.Content.AddChild(UiKit.BodyLabel(Loc.F("Outstanding advance debt: {0:N0} credits. Half of this flight's payment repays debt until it is cleared.", sponsoredFlightProgram.AdvanceDebt), 13, AppTheme.TextSecondary));
 		if (store.LoadWarning is { } warning)
-			modal.Content.AddChild(UiKit.BodyLabel(Loc.T(warning), textColor: AppTheme.Warning));
+			modal.Content.AddChild(UiKit.BodyLabel(Loc.T(warning), color: AppTheme.Warning));
 		if (attempt is not null)
 		{
 			modal.AddAction(Loc.T("RESUME FLIGHT"), () => EnterSponsoredFlight(resume: true), primary: true);

@@ -225,7 +225,7 @@ public partial class CommunityScene : Control
     {
         // The cast requires RowCard to return a KeycapPanel; any other type throws here.
         KeycapPanel row = (KeycapPanel)UiKit.RowCard(() => OpenDetails(r));
-        row.Configure(KeycapChrome.Variant.Depression, depth: 2, padX: 12, padY: 10);
+        row.Configure(KeycapChrome.Variant.Card, radius: 2, marginX: 12, marginY: 10);
         HBoxContainer h = new() { MouseFilter = Control.MouseFilterEnum.Ignore };
         h.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(12)));
         // The preview leads the row. Narrow cards shrink the plate so title,
@@ -270,7 +270,7 @@ public partial class CommunityScene : Control
     {
         // Trim rather than autowrap: a two-line wrap pushes "by …" below the
         // thumbnail.
-        Label title0 = UiKit.HeadingLabel(title, 15, AppTheme.TextPrimary, centered: false);
+        Label title0 = UiKit.HeadingLabel(title, 15, AppTheme.TextPrimary);
         title0.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         // Together with ClipText and TrimEllipsis, a long title stays on one line and ends in "…".
         title0.AutowrapMode = TextServer.AutowrapMode.Off;
@@ -414,8 +414,7 @@ public partial class CommunityScene : Control
         Button add = null;
         if (CompactLayout && AppTheme.IsPortrait)
         {
-            report = UiKit.OutlinedButton(Loc.T("REPORT"), null, LucideIcons.Flag,
-                small: false);
+            report = UiKit.OutlinedButton(Loc.T("REPORT"), null, LucideIcons.Flag);
             report.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
             report.Pressed += () => OpenReportMenu(r, report);
             modal.Content.AddChild(UiKit.Spacer(12));
@@ -423,7 +422,7 @@ public partial class CommunityScene : Control
         }
         else
         {
-            report = modal.AddAction(Loc.T("REPORT"), () => OpenReportMenu(r, add), featured: false);
+            report = modal.AddAction(Loc.T("REPORT"), () => OpenReportMenu(r, add), primary: false);
         }
         // Adding a mod is an explicit install gesture: the button announces how
         // many mods will be fetched.
@@ -434,7 +433,7 @@ public partial class CommunityScene : Control
             IsAdded(r) ? Loc.T("REMOVE") : downloads == 0
                 ? Loc.T("ADD TO BLUEPRINTS")
                 : Loc.P(downloads, "ADD AND INSTALL {0} MOD", "ADD AND INSTALL {0} MODS"),
-            () => ToggleAdd(r, add, true), featured: !IsAdded(r));
+            () => ToggleAdd(r, add, true), primary: !IsAdded(r));
         // Report is assigned in both branches, so the tooltip always applies.
         report.TooltipText = Loc.T("Report this rocket");
     }
@@ -450,7 +449,7 @@ public partial class CommunityScene : Control
     {
         KeycapPanel panel = (KeycapPanel)UiKit.RowCard(() => OpenDetails(rocket));
         panel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-        panel.Configure(KeycapChrome.Variant.Depression, depth: 2f, padX: 0, padY: 0);
+        panel.Configure(KeycapChrome.Variant.Card, radius: 2f, marginX: 0, marginY: 0);
         VBoxContainer stack = new() { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             MouseFilter = Control.MouseFilterEnum.Ignore };
         stack.AddThemeConstantOverride("separation", 0);

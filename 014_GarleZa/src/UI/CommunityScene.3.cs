@@ -79,7 +79,7 @@ namespace GarleZa.UI
             menu.IdPressed += id =>
             {
                 if (id == 100L) { BlockCreator(rocket); return; }
-                SubmitReport(rocket, button, ReportReasons[(int)id].Code);
+                SubmitReport(rocket, button, ReportReasons[(int)id].Value);
             };
             // Each opening builds a new menu, which is freed when it hides.
             menu.PopupHide += menu.QueueFree;
@@ -459,7 +459,7 @@ namespace GarleZa.UI
             {
                 new("demo-m1", "v3", "skylab.heavy-lift", "2.1.0", "Heavy Lift Parts", "pending", "published", null, 18400, "2026-10-30T08:00:00Z", 3, 42),
                 new("demo-m1", "v2", "skylab.heavy-lift", "2.0.0", "Heavy Lift Parts", "published", "published", null, 18400, "2026-10-01T08:00:00Z", 2, 42),
-                new("demo-m2", "v1", "skylab.tiny-probes", "0.1.0", "Tiny Probes", "rejected", "pending", "The preview shows another creator's logo. Use your own picture and resubmit.", 0, "2026-10-28T08:00:00Z"),
+                new("demo-m2", "v1", "skylab.tiny-probes", "0.1.0", "Tiny Probes", "rejected", "pending", "The preview shows another creator's logo. Use your own picture and resubmit.", 0, "2026-10-28T08:00:00Z", 1, 0),
             };
             _profile = new CommunityProfile("demo-creator", "astraljane", "2026-06-14T09:00:00Z", 3, 2);
             // The tab and toolbar are set before ShowMine, so the demo renders as the Mine view.
@@ -485,7 +485,7 @@ namespace GarleZa.UI
             {
                 new CommunityRocket("demo-heavy", "v1", "creator-1", "Peregrine IX", "astraljane",
                     new[] { "launch-vehicle" }, 86, 18, 72, 12400, "", "", "", "", true, true,
-                    mods: new[] { new CommunityDependency("skylab.heavy-lift", "demo-m1", "Heavy Lift Parts", "2.1.0") }),
+                    Dependencies: new[] { new CommunityDependency("skylab.heavy-lift", "demo-m1", "Heavy Lift Parts", "2.1.0", false) }),
                 new CommunityRocket("demo-lander", "v1", "creator-2", "Long March Cargo", "tianwen",
                     new[] { "lander", "experimental" }, 34, 22, 31, 8200),
                 new CommunityRocket("demo-rover", "v1", "creator-3", "Vostok Classic", "gagarin_fan",

@@ -68,18 +68,18 @@ public partial class CommunityScene : Control
     /// </summary>
     private static string StateLabel(ModInstallStep step, bool planning) => step.State switch
     {
-        ModInstallState.Installed => Loc.T("INSTALLED"),
+        ModInstallState.Ready => Loc.T("INSTALLED"),
         ModInstallState.Bundled => Loc.T("COMES WITH THE GAME"),
-        ModInstallState.Outdated => planning
+        ModInstallState.Update => planning
             ? Loc.F("UPDATE {0} TO {1}", step.InstalledVersion!, step.Dependency.Version)
             : Loc.T("UPDATE AVAILABLE"),
-        ModInstallState.Queued => planning ? Loc.T("WILL BE INSTALLED") : Loc.T("NOT INSTALLED"),
+        ModInstallState.Missing => planning ? Loc.T("WILL BE INSTALLED") : Loc.T("NOT INSTALLED"),
         _ => Loc.T("UNINSTALLED"),
     };
 
     private static UiColor StateColor(ModInstallStep step) => step.State switch
     {
-        ModInstallState.Installed or ModInstallState.Bundled => AppTheme.Success,
+        ModInstallState.Ready or ModInstallState.Bundled => AppTheme.Success,
         ModInstallState.Missing => AppTheme.Danger,
         _ => AppTheme.TextSecondary,
     };
@@ -290,7 +290,7 @@ public partial class CommunityScene : Control
             rocketOnly = sheet.AddAction(Loc.T("ROCKET ONLY"), () =>
             {
                 sheet.Close();
-                AddRocket(rocket, source, updateButton, notePlay: true, noteOverride:
+                AddRocket(rocket, source, updateButton, modsChecked: true, modsNote:
                     Loc.F("Its mods were not installed, so some parts are left out until you install {0}.", string.Join(", ", names)));
             });
             rocketOnly.TooltipText = Loc.T("Add the rocket without installing its mods");
@@ -459,7 +459,7 @@ public partial class CommunityScene : Control
                           + (kept.Count > 0
                               ? " " + string.Join(" ", kept)
                               : "");
-        AddRocket(rocket, source, updateButton, notePlay: true, noteOverride: noteText);
+        AddRocket(rocket, source, updateButton, modsChecked: true, modsNote: noteText);
         ShowModKeysState();
     }
 
@@ -469,7 +469,7 @@ public partial class CommunityScene : Control
         // Installed state is seeded locally, since the demo rocket skips the library scan.
         _installedVersions = new Dictionary<string, string>(StringComparer.Ordinal) { ["symevex.fun-nbody"] = "1.4.0" };
         var demo = new CommunityRocket("demo-deps", "v1", "creator-9", "Heavy Lifter", "skylab", ["launch-vehicle"],
-            140, 20L, 80L, 2400, "", "", "", "", false, false, Mods:
+            140, 20L, 80L, 2400, "", "", "", "", false, false, Dependencies:
             [
                 new CommunityDependency("skylab.heavy-lift", "demo-m1", "Heavy Lift Parts", "2.1.0", false),
                 new CommunityDependency("glow.plumes", "demo-m3", "Vivid Plumes", "1.0.3", false),
@@ -564,7 +564,7 @@ public partial class CommunityScene : Control
         {
             _rocketModFilter = null;
             LoadCatalog(reset: true);
-        }, LucideIcons.X, filled: false, accent: false);
+        }, LucideIcons.X, accent: false);
         reset.TooltipText = Loc.T("Show every rocket again");
         reset.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         bar.AddChild(reset);

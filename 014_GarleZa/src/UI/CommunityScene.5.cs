@@ -150,7 +150,7 @@ public partial class CommunityScene : Control
     {
         // Assumes RowCard builds a KeycapPanel; any other control makes this cast throw.
         var card = (KeycapPanel)UiKit.RowCard(() => OpenModDetails(mod));
-        card.Configure(KeycapChrome.Variant.Nebula, 2f, 12f, 10f);
+        card.Configure(KeycapChrome.Variant.RowCard, 2f, 12f, 10f);
         var inner = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
         inner.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(12f)));
         var thumb = ModPreviewPlate(mod, 30);
@@ -181,7 +181,7 @@ public partial class CommunityScene : Control
     {
         var card = (KeycapPanel)UiKit.RowCard(() => OpenModDetails(mod));
         card.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-        card.Configure(KeycapChrome.Variant.Nebula, 2f, 0f, 0f);
+        card.Configure(KeycapChrome.Variant.RowCard, 2f, 0f, 0f);
         var layout = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, MouseFilter = MouseFilterEnum.Ignore };
         layout.AddThemeConstantOverride("separation", 0);
         card.AddChild(layout);
@@ -270,7 +270,7 @@ public partial class CommunityScene : Control
             // State is read at press time, not captured at build time, because an install may have
             // finished since the card was made.
             var state = ModState(mod);
-            if (state == ModInstallState.Installed) { OpenModDetails(mod); return; }
+            if (state == ModInstallState.Ready) { OpenModDetails(mod); return; }
             InstallMod(mod, key, null);
         };
         return key;
@@ -279,7 +279,7 @@ public partial class CommunityScene : Control
     /// <summary>Glyph for the unlabeled keycap; the labeled keycap spells the state out instead.</summary>
     static string KeyLegend(ModInstallState state, bool labeled) => state switch
     {
-        ModInstallState.Installed => labeled ? Loc.T("INSTALLED") : LucideIcons.Check,
+        ModInstallState.Ready => labeled ? Loc.T("INSTALLED") : LucideIcons.Check,
         ModInstallState.Update => labeled ? Loc.T("UPDATE") : LucideIcons.ArrowUp,
         _ => labeled ? Loc.T("INSTALL") : LucideIcons.Download,
     };
@@ -292,7 +292,7 @@ public partial class CommunityScene : Control
         if (key.Text != text) key.Text = text;
         key.TooltipText = KeyTooltip(mod, state);
         // Only installed wears the Success color; install/update stay readable on the nebula wash.
-        if (state == ModInstallState.Installed)
+        if (state == ModInstallState.Ready)
         {
             UiThemeBinding.AddUiColorOverride(key, "font_color", AppTheme.Success);
             UiThemeBinding.AddUiColorOverride(key, "font_hover_color", AppTheme.Success);
@@ -320,7 +320,7 @@ public partial class CommunityScene : Control
 
     string KeyTooltip(CommunityMod mod, ModInstallState state) => state switch
     {
-        ModInstallState.Installed => Loc.F("Installed (v{0})", InstalledVersion(mod.PackageId)),
+        ModInstallState.Ready => Loc.F("Installed (v{0})", InstalledVersion(mod.PackageId)),
         ModInstallState.Update => Loc.F("Update v{0} to v{1}", InstalledVersion(mod.PackageId), mod.Version),
         _ => Loc.F("Install ({0})", CommunityClient.SizeText(mod.ArchiveBytes)),
     };

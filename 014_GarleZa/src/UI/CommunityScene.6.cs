@@ -100,7 +100,7 @@ public partial class CommunityScene : Control
         // An up-to-date install only offers play. The early return keeps the install button off
         // the sheet.
         var state = ModState(mod);
-        if (state == ModInstallState.Installed)
+        if (state == ModInstallState.Ready)
         {
             var play = sheet.AddAction(Loc.T("USE IN SANDBOX"), () =>
             {
@@ -114,7 +114,7 @@ public partial class CommunityScene : Control
 
         // With an update available, play stays as a secondary action and the update below becomes
         // the primary one.
-        if (state == ModInstallState.HasUpdate)
+        if (state == ModInstallState.Update)
         {
             var play = sheet.AddAction(Loc.T("USE IN SANDBOX"), () =>
             {
@@ -127,7 +127,7 @@ public partial class CommunityScene : Control
         // The button is declared first so its own handler can capture it and disable it while
         // installing.
         Button? install = null;
-        install = sheet.AddAction(state == ModInstallState.HasUpdate ? Loc.F("UPDATE TO {0}", mod.Version) : Loc.T("INSTALL"),
+        install = sheet.AddAction(state == ModInstallState.Update ? Loc.F("UPDATE TO {0}", mod.Version) : Loc.T("INSTALL"),
             () => InstallMod(mod, install!, sheet), primary: true);
     }
 

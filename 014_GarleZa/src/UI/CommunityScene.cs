@@ -345,28 +345,28 @@ namespace GarleZa.UI
             UiAudio.Instance?.PlayClick();
             var sheet = UiModal.Open(this, Loc.T("SORT AND FILTER"), 380f, true);
             sheet.CloseOnBackdropTap = true;
-            sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("SORT"), topMargin: false));
+            sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("SORT")));
             var sort = SortChoice();
             sort.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             sheet.Content.AddChild(sort);
             if (_tab == Tab.Mods)
             {
-                sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("CATEGORY"), topMargin: false));
+                sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("CATEGORY")));
                 var category = ModCategoryButton();
                 category.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
                 sheet.Content.AddChild(category);
-                sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("CONTAINS"), topMargin: false));
+                sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("CONTAINS")));
                 var contains = ModContentsButton();
                 contains.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
                 sheet.Content.AddChild(contains);
                 sheet.AddAction(Loc.T("DONE"), () => sheet.Close(), primary: true);
                 return;
             }
-            sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("TYPE"), topMargin: false));
+            sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("TYPE")));
             var type = TypeFilterButton();
             type.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             sheet.Content.AddChild(type);
-            sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("AUTOMATION"), topMargin: false));
+            sheet.Content.AddChild(UiKit.SectionLabel(Loc.T("AUTOMATION")));
             var automation = AutomationFilterButton();
             automation.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             sheet.Content.AddChild(automation);
@@ -468,7 +468,7 @@ namespace GarleZa.UI
         private void OpenTypeMenu(Button button)
         {
             var menu = new OverlayActionMenu(
-                Loc.T("ROCKET TYPE"), CompactLayout ? 250f : 240f, fixedWidth: false);
+                Loc.T("ROCKET TYPE"), CompactLayout ? 250f : 240f);
             foreach (var filter in TypeFilters)
             {
                 var choice = filter;
@@ -488,7 +488,7 @@ namespace GarleZa.UI
         private void OpenAutomationMenu(Button button)
         {
             var menu = new OverlayActionMenu(
-                Loc.T("FLIGHT AUTOMATION"), CompactLayout ? 280f : 260f, fixedWidth: false);
+                Loc.T("FLIGHT AUTOMATION"), CompactLayout ? 280f : 260f);
             foreach (var filter in AutomationFilters)
             {
                 var choice = filter;

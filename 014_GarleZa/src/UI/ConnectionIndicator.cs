@@ -75,20 +75,20 @@ public partial class ConnectionIndicator : Control
         // Any other level lights no bars, and its tint falls to red.
         int lit = _level switch
         {
-            ConnectionLevel.Connected => 3,
-            ConnectionLevel.Degraded => 2,
-            ConnectionLevel.Reconnecting => 1,
+            ConnectionLevel.Good => 3,
+            ConnectionLevel.Fair => 2,
+            ConnectionLevel.Poor => 1,
             _ => 0
         };
 
         var tint = _level switch
         {
-            ConnectionLevel.Connected => AppTheme.Deck.Green,
-            ConnectionLevel.Degraded => AppTheme.Deck.Amber,
+            ConnectionLevel.Good => AppTheme.Deck.Green,
+            ConnectionLevel.Fair => AppTheme.Deck.Amber,
             _ => AppTheme.Deck.Red
         };
         var dim = AppTheme.Deck.Unit;
-        var caption = _level == ConnectionLevel.Permanent ? AppTheme.Deck.Red : AppTheme.Deck.Label;
+        var caption = _level == ConnectionLevel.Stalled ? AppTheme.Deck.Red : AppTheme.Deck.Label;
 
         // The font size follows the deck's own scale.
         int fontSize = AppTheme.Deck.FontSize(10);

@@ -71,7 +71,7 @@ public sealed partial class ConnectionTestPanel : VBoxContainer
             11,
             AppTheme.TextSecondary));
 
-        _startButton = UiKit.DialogButton(Loc.T("START TEST"), OnStartPressed, isPrimary: true);
+        _startButton = UiKit.DialogButton(Loc.T("START TEST"), OnStartPressed, primary: true);
         _startButton.CustomMinimumSize = AppTheme.TouchMin(new Vector2(0f, 52f));
         _startButton.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         AddChild(_startButton);
@@ -190,7 +190,7 @@ public sealed partial class ConnectionTestPanel : VBoxContainer
         {
             ProbeResult result = snapshot[i];
             // Every status other than Waiting and Running counts as done, Skipped included.
-            if (result.Status is not (ProbeStatus.Waiting or ProbeStatus.Running))
+            if (result.Status is not (ProbeStatus.Pending or ProbeStatus.Running))
             {
                 finished++;
             }
@@ -390,9 +390,9 @@ public sealed partial class ConnectionTestPanel : VBoxContainer
 
     private static string StatusWord(ProbeStatus status) => status switch
     {
-        ProbeStatus.Waiting => Loc.T("WAITING"),
+        ProbeStatus.Pending => Loc.T("WAITING"),
         ProbeStatus.Running => Loc.T("RUNNING"),
-        ProbeStatus.Ok => Loc.T("OK"),
+        ProbeStatus.Pass => Loc.T("OK"),
         ProbeStatus.Warn => Loc.T("WARN"),
         ProbeStatus.Fail => Loc.T("FAIL"),
         _ => Loc.T("SKIPPED"),

@@ -57,7 +57,7 @@ public sealed partial class ControlRequestHud : Control
         _questionCard = new DeckCard { Interactive = false, Visible = false,
             SizeFlagsHorizontal = SizeFlags.ShrinkCenter,
             SizeFlagsVertical = SizeFlags.ShrinkCenter };
-        _question = new DeckText { Color = AppTheme.Deck.Ink, FontToken = DeckFont.Label,
+        _question = new DeckText { Color = AppTheme.Deck.Ink, FontToken = 12,
             SizeFlagsVertical = SizeFlags.ShrinkCenter };
         _questionCard.AddChild(_question);
         _strip.AddChild(_questionCard);

@@ -24,8 +24,8 @@ public static class DiagnosticsDialog
     /// </summary>
     public static Control Open(Node parent)
     {
-        UiModal dialog = UiModal.Open(parent, Loc.T("DIAGNOSTICS"), compactWidth: 640f,
-            dismissible: true);
+        UiModal dialog = UiModal.Open(parent, Loc.T("DIAGNOSTICS"), 640f);
+        dialog.CloseOnBackdropTap = true;
 
         Label blurb = UiKit.BodyLabel(Loc.T(
             "Performance and memory for this session. Tap COPY REPORT and paste it to the developers; it says what your device is and how memory grew while you played."),

@@ -238,7 +238,7 @@ public partial class DockingIndicator : Control
         WorldState world = World!;
         Vessel vessel = world.ActiveVessel;
         OrbitState offsetState = default;
-        if (!point.TryRelativeState(world, vessel, ref offsetState))
+        if (!point.TryRelativeState(world, vessel, out offsetState))
         {
             return;
         }

@@ -143,7 +143,7 @@ public partial class FlightGoalsOverlay : Control
     /// <summary>Opens the discoveries tab with the first family and Earth's system expanded.</summary>
     public void DevShowEarthDiscoveries()
     {
-        _expandedFamily = Core.Career.DiscoveryBodyFamily.Planet;
+        _expandedFamily = Core.Career.DiscoveryBodyFamily.RockyPlanets;
         _expandedSystemId = "earth";
         ShowDiscoveries();
     }
@@ -313,7 +313,7 @@ public partial class FlightGoalsOverlay : Control
             objectiveList.AddChild(ObjectiveRow(
                 done ? UI.Hud.DeckStepMark.Kind.Done
                      : next ? UI.Hud.DeckStepMark.Kind.Current
-                            : UI.Hud.DeckStepMark.Kind.Upcoming,
+                            : UI.Hud.DeckStepMark.Kind.Pending,
                 Loc.T(objective.Describe(World.SolarSystem.LengthScale))));
         }
         _content.AddChild(objectiveList);
@@ -388,7 +388,7 @@ public partial class FlightGoalsOverlay : Control
                 block.AddChild(ObjectiveRow(
                     objective.Complete ? UI.Hud.DeckStepMark.Kind.Done
                         : current ? UI.Hud.DeckStepMark.Kind.Current
-                        : UI.Hud.DeckStepMark.Kind.Upcoming,
+                        : UI.Hud.DeckStepMark.Kind.Pending,
                     Loc.T(objective.Text) +
                     (objective.Progress.Length > 0 ? " · " + objective.Progress : "")));
             }
@@ -403,14 +403,14 @@ public partial class FlightGoalsOverlay : Control
                         if (!OnTrackContract(tracked ? null : contract.Id)) return;
                     }
                     else if (World.SharedWorld || !Core.Career.ProgramActions.Apply(World,
-                        Core.Career.ProgramActionKind.PinContract,
+                        Core.Career.ProgramActionKind.TrackContract,
                         tracked ? null : contract.Id).Succeeded)
                     {
                         return;
                     }
                     OnContractsChanged?.Invoke();
                     RefreshContent();
-                }, touch: false, accent: tracked));
+                }, selected: tracked));
             block.AddChild(UiKit.DimRule());
         }
     }
@@ -568,7 +568,7 @@ public partial class FlightGoalsOverlay : Control
         // flag clears, so later rebuilds such as responsive refreshes show the region open without
         // animating again.
         bool revealFamily = _revealFamily == family;
-        var familyRegion = UiKit.DisclosureRegion(open: true, animateOpen: revealFamily);
+        var familyRegion = UiKit.DisclosureRegion(expanded: true, animateOnReady: revealFamily);
         familyRegion.Body.AddThemeConstantOverride("separation",
             Mathf.RoundToInt(AppTheme.Deck.S(5)));
         if (revealFamily)
@@ -591,7 +591,7 @@ public partial class FlightGoalsOverlay : Control
             {
                 bool revealSystem = _revealSystemId == groupId;
                 var systemRegion = UiKit.DisclosureRegion(
-                    open: true, animateOpen: revealSystem);
+                    expanded: true, animateOnReady: revealSystem);
                 systemRegion.Body.AddThemeConstantOverride("separation",
                     Mathf.RoundToInt(AppTheme.Deck.S(5)));
                 if (revealSystem)
@@ -758,7 +758,7 @@ public partial class FlightGoalsOverlay : Control
                 Core.Career.DiscoveryRecord.KeyOf(body.Id, kinds[i]));
             badges.AddChild(MarkedLine(
                 earned ? UI.Hud.DeckStepMark.Kind.Done
-                    : UI.Hud.DeckStepMark.Kind.Upcoming,
+                    : UI.Hud.DeckStepMark.Kind.Pending,
                 GoalLabel(kinds[i]),
                 earned ? AppTheme.Deck.Ink : AppTheme.Deck.Label,
                 wrap: false));
@@ -868,17 +868,17 @@ public partial class FlightGoalsOverlay : Control
 
     private static string GoalLabel(Core.Career.DiscoveryKind kind) => kind switch
     {
-        Core.Career.DiscoveryKind.Visit => Loc.T("Visit"),
-        Core.Career.DiscoveryKind.Orbit => Loc.T("Orbit"),
-        Core.Career.DiscoveryKind.Surface => Loc.T("Land"),
-        Core.Career.DiscoveryKind.CrewSurface => Loc.T("Crewed landing"),
+        Core.Career.DiscoveryKind.EnteredSoi => Loc.T("Visit"),
+        Core.Career.DiscoveryKind.StableOrbit => Loc.T("Orbit"),
+        Core.Career.DiscoveryKind.SafeLanding => Loc.T("Land"),
+        Core.Career.DiscoveryKind.CrewedLanding => Loc.T("Crewed landing"),
         Core.Career.DiscoveryKind.Eva => Loc.T("EVA"),
         Core.Career.DiscoveryKind.Flag => Loc.T("Flag"),
-        Core.Career.DiscoveryKind.Sample => Loc.T("Sample"),
-        Core.Career.DiscoveryKind.CrewReturn => Loc.T("Crew home"),
-        Core.Career.DiscoveryKind.SampleReturn => Loc.T("Sample home"),
-        Core.Career.DiscoveryKind.Atmosphere => Loc.T("Atmosphere"),
-        Core.Career.DiscoveryKind.Approach => Loc.T("Approach"),
+        Core.Career.DiscoveryKind.SampleCollected => Loc.T("Sample"),
+        Core.Career.DiscoveryKind.ReturnedCrewToEarth => Loc.T("Crew home"),
+        Core.Career.DiscoveryKind.ReturnedSampleToEarth => Loc.T("Sample home"),
+        Core.Career.DiscoveryKind.AtmosphereEntry => Loc.T("Atmosphere"),
+        Core.Career.DiscoveryKind.ClosestApproachRecord => Loc.T("Approach"),
         _ => kind.ToString(),
     };
 
@@ -887,7 +887,7 @@ public partial class FlightGoalsOverlay : Control
     /// </summary>
     private static Control ObjectiveRow(UI.Hud.DeckStepMark.Kind mark, string text)
         => MarkedLine(mark, text,
-            mark == UI.Hud.DeckStepMark.Kind.Upcoming ? AppTheme.Deck.Label : AppTheme.Deck.Ink,
+            mark == UI.Hud.DeckStepMark.Kind.Pending ? AppTheme.Deck.Label : AppTheme.Deck.Ink,
             wrap: true);
 
     private static Control MarkedLine(UI.Hud.DeckStepMark.Kind mark, string text,

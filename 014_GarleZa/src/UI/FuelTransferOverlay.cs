@@ -113,7 +113,7 @@ public partial class FuelTransferOverlay : Control
 
         // Re-resolve the saved networks against the live airframe by the
         // recorded part sets.
-        bool electric = transfer.Kind == TransferResource.ElectricCharge;
+        bool electric = transfer.Kind == TransferResource.Electric;
         GroupView? source, dest;
         if (electric)
         {
@@ -297,7 +297,7 @@ public partial class FuelTransferOverlay : Control
             GridPart? part = blueprint.ByInstanceId(partId);
             if (part == null || PartCatalog.Resolve(part) is not { } def) continue;
             // For fuel only tank parts shape the box; for charge every listed part does.
-            bool participant = electric || def.Category == PartCategory.FuelTank;
+            bool participant = electric || def.Category == PartCategory.Fuel;
             if (!participant) continue;
             snapshot.PartRectCornersBodyLocal(part, def, corners);
             for (int j = 0; j < corners.Length; j++)

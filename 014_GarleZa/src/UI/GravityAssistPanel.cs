@@ -122,8 +122,8 @@ public partial class GravityAssistPanel : DeckCard
             _lastSearchGeneration = World.GravityAssistSearchGeneration;
             _statusElapsed = 0;
         }
-        bool terminal = status == GravityAssistSearchStatus.NotFound ||
-            status == GravityAssistSearchStatus.SearchFailed;
+        bool terminal = status == GravityAssistSearchStatus.NoAdvantage ||
+            status == GravityAssistSearchStatus.Unfinished;
         if (terminal)
         {
             _statusElapsed += delta;
@@ -132,7 +132,7 @@ public partial class GravityAssistPanel : DeckCard
             SetCancelVisible(false);
             _grid.SetValue(
                 StateRow,
-                status == GravityAssistSearchStatus.SearchFailed
+                status == GravityAssistSearchStatus.Unfinished
                     ? Loc.T("Could not finish")
                     : Loc.T("None better"),
                 "",
@@ -145,7 +145,7 @@ public partial class GravityAssistPanel : DeckCard
         bool searching = status == GravityAssistSearchStatus.Searching;
         // A proposal made for another vessel or another target is treated as not ready, so a stale
         // result is never offered.
-        bool proposalReady = status == GravityAssistSearchStatus.ProposalAvailable &&
+        bool proposalReady = status == GravityAssistSearchStatus.Available &&
             proposal is not null &&
             proposal.ActiveVesselId == World.ActiveVessel.Id &&
             proposal.FinalBodyId == World.NavTargetBodyId;
@@ -183,8 +183,8 @@ public partial class GravityAssistPanel : DeckCard
                 string unit = "";
                 DeckReadoutText.SplitUnit(
                     TelemetryText.Speed(proposal.DeltaVSaving),
-                    ref amount,
-                    ref unit);
+                    out amount,
+                    out unit);
                 _grid.SetValue(SavesRow, amount, unit, AppTheme.Deck.Green);
             }
         }

@@ -35,7 +35,8 @@ public partial class KeyBindingsDialog : Control
         MouseFilter = MouseFilterEnum.Ignore;
         SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
 
-        _modal = UiModal.Open(this, T("KEY BINDINGS"), 560f, closeOnBackdrop: true);
+        _modal = UiModal.Open(this, T("KEY BINDINGS"), 560f);
+        _modal.CloseOnBackdropTap = true;
         _modal.Closed += QueueFree;
         var content = _modal.Content;
 

@@ -572,7 +572,7 @@ internal sealed class LightingLabController
 
     private void ApplyDevOverrides()
     {
-        string? overrides = Environment.GetEnvironmentVariable("RF_LIGHTLAB");
+        string? overrides = System.Environment.GetEnvironmentVariable("RF_LIGHTLAB");
         if (string.IsNullOrWhiteSpace(overrides)) return;
 
         // Entries are separated by semicolons, e.g. "angle=90;elevation=20;compare=1". Entries

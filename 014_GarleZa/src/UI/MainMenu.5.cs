@@ -213,7 +213,7 @@ public partial class MainMenu : Control
         session.Pump();
         switch (session.State)
         {
-            case SessionClient.Phase.Joining:
+            case SessionClient.Phase.Connecting:
                 // A status is written only when it is non-empty and has changed, not on every
                 // frame.
                 if (session.JoinStatus.Length > 0 && session.JoinStatus != _shownJoinStatus)
@@ -536,7 +536,7 @@ public partial class MainMenu : Control
     {
         // A new shared world is always sandbox. The starting-place picker reads and writes
         // `_flowMode` through the two callbacks.
-        _flowMode = GameMode.Sandbox;
+        _flowMode = PersistedGameMode.Sandbox;
         ClearStack(true);
         UiKit.AddScreenHeader(_stack, Loc.T("NEW SHARED WORLD"), () => { ClackFx(); PopScreen(); }, Loc.T("HOST A WORLD"));
 
@@ -566,10 +566,6 @@ public partial class MainMenu : Control
         modsRow = UiKit.ActionRow(IconExtension, Loc.T("Mods"), () =>
         {
             ClickFx();
-            // Without a bootstrap instance the mods picker does not open, because it edits
-            // `Bootstrap.PendingHostRules`.
-            if (Bootstrap.Instance == null)
-                return;
             WorldContentPicker.Open(this, _newWorldMods, selection =>
             {
                 _newWorldMods = selection.Mods;
@@ -596,4 +592,8 @@ public partial class MainMenu : Control
         }, true, false, false);
         Footer.AddChild(MenuPage.FooterKey(go));
     }
+
+    string WorldModsLabel() => _newWorldMods.Count == 0
+        ? Loc.T("No mods · open room")
+        : string.Join(", ", _newWorldMods.Select(mod => mod.Id + " " + mod.Version));
 }

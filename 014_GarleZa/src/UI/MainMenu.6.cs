@@ -47,7 +47,7 @@ public partial class MainMenu : Control
         parent.AddChild(hingeSpeedRow);
         var cheats = UiKit.Disclosure(Loc.T("CHEATS PLAYERS MAY USE"), false);
         parent.AddChild(cheats);
-        cheats.Body.AddChild(UiKit.BodyLabel(Loc.T(PauseOverlayController.AllowedCheatsHint), size: 11,
+        cheats.Body.AddChild(UiKit.BodyLabel(Loc.T(PauseOverlayController.AllowedCheatsHint), fontSize: 11,
             color: AppTheme.TextSecondary));
         // Each toggle reads AllowedCheats when it is clicked rather than when it is built, so
         // flipping several cheats keeps every earlier choice.
@@ -64,12 +64,12 @@ public partial class MainMenu : Control
         }
         parent.AddChild(UiKit.BodyLabel(Loc.T(
             "Change these any time from the pause menu. Drilling and bombs reshape the ground on one player's screen only, so they start off."),
-            size: 11, color: AppTheme.TextSecondary));
+            fontSize: 11, color: AppTheme.TextSecondary));
         if (AppTheme.IsMobile)
         {
             parent.AddChild(UiKit.BodyLabel(Loc.T(
                 "Keep GarleZa open while friends play: leaving the app or locking the screen pauses the world for everyone."),
-                size: 11, color: AppTheme.Warning));
+                fontSize: 11, color: AppTheme.Warning));
         }
         // Stays null off desktop, so the returned reader yields (null, null) there and hosting
         // uses a room code only.
@@ -78,7 +78,7 @@ public partial class MainMenu : Control
         {
             var advanced = UiKit.Disclosure(Loc.T("ADVANCED"), false);
             parent.AddChild(advanced);
-            advanced.Body.AddChild(UiKit.SansLabel(Loc.T("Direct port (optional)"), size: 14, color: AppTheme.TextPrimary));
+            advanced.Body.AddChild(UiKit.SansLabel(Loc.T("Direct port (optional)"), fontSize: 14, color: AppTheme.TextPrimary));
             portEdit = new LineEdit
             {
                 PlaceholderText = Loc.T("Also accept friends on a forwarded port, e.g. 8801"),
@@ -87,7 +87,7 @@ public partial class MainMenu : Control
             };
             UiFocus.DisableFor(portEdit);
             portEdit.FocusMode = FocusModeEnum.All;
-            UiKit.ApplyLineEdit(portEdit, minSize: new Vector2(0, 44), size: 14);
+            UiKit.ApplyLineEdit(portEdit, minSize: new Vector2(0, 44), fontSize: 14);
             advanced.Body.AddChild(portEdit);
         }
         // Returns a reader instead of a value so the port is read and checked when the host
@@ -114,8 +114,8 @@ public partial class MainMenu : Control
 
     private void BuildJoinRoom()
     {
-        ClearStack(clearNav: true);
-        UiKit.AddScreenHeader(_stack, Loc.T("JOIN A FRIEND"), () => { ClackFx(); PopScreen(); }, backText: "MAIN MENU");
+        ClearStack(true);
+        UiKit.AddScreenHeader(_stack, Loc.T("JOIN A FRIEND"), () => { ClackFx(); PopScreen(); }, backDestination: "MAIN MENU");
         var page = new VBoxContainer
         {
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
@@ -124,13 +124,13 @@ public partial class MainMenu : Control
         page.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(UtilityTileMinInnerPadding)));
         _stack.AddChild(page);
         page.AddChild(UiKit.BodyLabel(Loc.T("Type the six-character room code your friend sees in their pause menu."),
-            size: 13, color: AppTheme.TextSecondary));
+            fontSize: 13, color: AppTheme.TextSecondary));
         page.AddChild(UiKit.SectionLabel(Loc.T("ROOM CODE")));
         // Six characters, matching the room code length stated above.
         var codeEdit = new LineEdit { PlaceholderText = "ABCDEF", MaxLength = 6, SizeFlagsHorizontal = SizeFlags.ExpandFill };
         UiFocus.DisableFor(codeEdit);
         codeEdit.FocusMode = FocusModeEnum.All;
-        UiKit.ApplyLineEdit(codeEdit, minSize: new Vector2(0, 56), size: MenuItemMobileFontSize);
+        UiKit.ApplyLineEdit(codeEdit, minSize: new Vector2(0, 56), fontSize: MenuItemMobileFontSize);
         page.AddChild(codeEdit);
         // With no Bootstrap instance the toggle shows off and changes to it are dropped.
         page.AddChild(HostRuleToggle(Loc.T("Join even if my game differs from the host's"),
@@ -161,8 +161,8 @@ public partial class MainMenu : Control
 
     private void BuildJoinAddress()
     {
-        ClearStack(clearNav: true);
-        UiKit.AddScreenHeader(_stack, Loc.T("JOIN BY ADDRESS"), () => { ClackFx(); PopScreen(); }, backText: "MAIN MENU");
+        ClearStack(true);
+        UiKit.AddScreenHeader(_stack, Loc.T("JOIN BY ADDRESS"), () => { ClackFx(); PopScreen(); }, backDestination: "MAIN MENU");
         var page = new VBoxContainer
         {
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
@@ -172,7 +172,7 @@ public partial class MainMenu : Control
         _stack.AddChild(page);
         page.AddChild(UiKit.BodyLabel(Loc.T(
             "On the same Wi-Fi, enter the address and port from the host's SHARE SESSION menu, for example 192.168.1.20:8801. On another network, use a room code unless the host has set up port forwarding."),
-            size: 13, color: AppTheme.TextSecondary));
+            fontSize: 13, color: AppTheme.TextSecondary));
         page.AddChild(UiKit.SectionLabel(Loc.T("HOST ADDRESS")));
         var addressEdit = new LineEdit
         {
@@ -182,7 +182,7 @@ public partial class MainMenu : Control
         };
         UiFocus.DisableFor(addressEdit);
         addressEdit.FocusMode = FocusModeEnum.All;
-        UiKit.ApplyLineEdit(addressEdit, minSize: new Vector2(0, 52), size: 14);
+        UiKit.ApplyLineEdit(addressEdit, minSize: new Vector2(0, 52), fontSize: 14);
         page.AddChild(addressEdit);
         page.AddChild(HostRuleToggle(Loc.T("Join even if my game differs from the host's"),
             Bootstrap.Instance?.Settings.JoinWithDifferentContent ?? false,
@@ -309,7 +309,7 @@ public partial class MainMenu : Control
                     else if (structureId.Length > 0)
                     {
                         world = SavegameAdapter.FreshLaunchWorld(
-                            gridBlueprint, bodyId, structureId, terrainGeneration: TerrainGeneration.Planet);
+                            gridBlueprint, bodyId, structureId, terrainGeneration: TerrainGeneration.ContinuousSeams);
                     }
                     else
                     {
@@ -400,8 +400,8 @@ public partial class MainMenu : Control
             Godot.GD.Print("PERF pocket activate ms=", clock.Elapsed.TotalMilliseconds);
             clock.Restart();
             var world = SavegameAdapter.FreshLaunchWorld(
-                DefaultBlueprints.Starter(), "pip", mods: mods.Mods,
-                orbit: name == "pocketdepart" ? new OrbitSpawn(3000) : null);
+                DefaultBlueprints.Starter(), "pip", contentMods: mods.Mods,
+                orbit: name == "pocketdepart" ? new OrbitSpawn(3000, 0) : null);
             // Both pocket variants use N-body gravity.
             world.SetGravityModel(GravityModel.NBody);
             if (name == "pocketdepart")

@@ -39,8 +39,8 @@ namespace GarleZa.UI
             // The critical order is zero-padded to two digits, so 7 shows as "07".
             string order = mission.CriticalOrder > 0 ? $"{mission.CriticalOrder:00}  " : "Side  ";
             string origin = mission.SuppliedRocket ? "Training scenario"
-                : mission.StartKind switch { GarleZa.Core.Missions.MissionStartKind.GuidedBuilder => "Builder",
-                    GarleZa.Core.Missions.MissionStartKind.ScenarioWorld => "Scenario", _ => "Live world" };
+                : mission.StartKind switch { GarleZa.Core.Missions.MissionStartKind.GuidedBuild => "Builder",
+                    GarleZa.Core.Missions.MissionStartKind.Scenario => "Scenario", _ => "Live world" };
             // Underscores become spaces and the id is upper-cased before SentenceCase.
             string chapter = SentenceCase(mission.ChapterId.Replace('_', ' ').ToUpperInvariant());
             parent.AddChild(UiKit.ActionRow(LucideIcons.Trophy, order + mission.Title,
@@ -51,7 +51,7 @@ namespace GarleZa.UI
         {
             try
             {
-                if (mission.StartKind == GarleZa.Core.Missions.MissionStartKind.GuidedBuilder)
+                if (mission.StartKind == GarleZa.Core.Missions.MissionStartKind.GuidedBuild)
                 {
                     // A mission without a guided blueprint starts from the stock starter.
                     var blueprint = GarleZa.Core.Career.CareerBlueprints.GuidedStart(mission.Id)
@@ -64,13 +64,13 @@ namespace GarleZa.UI
                     GarleZa.Core.Career.CareerDebugStart.Apply(world,
                         GarleZa.Core.Career.CareerCatalog.Stock, mission.Id);
                     BuilderHandoff.PendingBlueprint = blueprint;
-                    BuilderHandoff.PendingProgression = ProgressionSnapshot.FromWorld(world);
+                    BuilderHandoff.PendingProgression = ProgressionSnapshot.FromWorld(world, null);
                     BuilderHandoff.PendingActiveMissionId = mission.Id;
                     // No save name is pending, so the builder opens without loading or creating a
                     // save.
                     SaveHandoff.PendingSaveName = null; SaveHandoff.PendingNewSaveName = null;
-                    SaveHandoff.PendingNewSaveMode = GarleZa.Core.Sim.GameMode.Planner;
-                    SaveHandoff.PendingNewVehicleBalance = GarleZa.Core.Sim.VehicleBalance.Enthusiast;
+                    SaveHandoff.PendingNewSaveMode = GarleZa.Core.Sim.GameMode.Sandbox;
+                    SaveHandoff.PendingNewVehicleBalance = GarleZa.Core.Sim.VehicleBalance.Standard;
                     // This matches the 0.05 scale passed to FreshLaunchWorld above.
                     SaveHandoff.PendingNewSolarSystemScale = 0.05;
                     BuilderScene.SceneRequestedAtMs = (long)Time.GetTicksMsec();
@@ -80,7 +80,7 @@ namespace GarleZa.UI
 
                 DebugHandoff.StageScenario(() =>
                 {
-                    var world = mission.StartKind == GarleZa.Core.Missions.MissionStartKind.ScenarioWorld
+                    var world = mission.StartKind == GarleZa.Core.Missions.MissionStartKind.Scenario
                         ? GarleZa.Core.Career.CareerScenarioFactory.Create(
                             mission.ScenarioId, GarleZa.Core.Bodies.SolarSystemScale.CompactTwenty)
                         : GarleZa.Persistence.SavegameAdapter.FreshLaunchWorld(
@@ -287,7 +287,7 @@ namespace GarleZa.UI
 
         public void DevOpenStartPicker(string chosenSystemId, string chosenBodyId, bool openSystem)
         {
-            _flowMode = GarleZa.Core.Sim.GameMode.Planner;
+            _flowMode = GarleZa.Core.Sim.GameMode.Sandbox;
             _newStartSystemId = chosenSystemId;
             // Without a system, the body is dropped too. The body id doubles as the display name,
             // since no catalog name is looked up here.
@@ -331,7 +331,7 @@ namespace GarleZa.UI
             {
                 var selection = GarleZa.Mods.WorldContent.Resolve(_newWorldMods, startOfNewWorld: true);
                 var fresh = WithChosenStart(GarleZa.Mods.WorldContent.WithContentStart(
-                    Savegame.PreFlight(name, GarleZa.Core.Sim.GameMode.Planner, _newVehicleBalance, _newSaveSolarSystemScale)
+                    Savegame.PreFlight(name, GarleZa.Core.Sim.GameMode.Sandbox, _newVehicleBalance, _newSaveSolarSystemScale)
                     with { RequiredMods = selection.Mods }, selection), selection);
                 // Refuse before writing, so nothing is left behind
                 string refusal = GarleZa.Net.HostedWorld.Refusal(fresh);

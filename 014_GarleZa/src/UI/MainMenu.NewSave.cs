@@ -8,6 +8,7 @@ using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Dev;
 using GarleZa.Mods;
+using GarleZa.Net;
 using GarleZa.Net.Diagnostics;
 using GarleZa.Persistence;
 
@@ -26,14 +27,14 @@ public partial class MainMenu
         // re-entering the form shows the last choices.
         ClearStack(true);
         UiKit.AddScreenHeader(_stack,
-            _flowMode == GameMode.Career ? Loc.T("NEW CAREER SAVE") : Loc.T("NEW SANDBOX SAVE"),
-            () => { ClackFx(); PopScreen(); }, crumbParent: "MAIN MENU");
+            _flowMode == GameMode.Story ? Loc.T("NEW CAREER SAVE") : Loc.T("NEW SANDBOX SAVE"),
+            () => { ClackFx(); PopScreen(); }, backDestination: "MAIN MENU");
 
         var body = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, MouseFilter = MouseFilterEnum.Pass };
         body.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(16f)));
         _stack.AddChild(body);
 
-        bool career = _flowMode == GameMode.Career;
+        bool career = _flowMode == GameMode.Story;
         bool compact = AppTheme.IsCompact || AppTheme.IsMobile;
         // Both columns start as the body. Only a sandbox form in short landscape splits into two
         // side-by-side columns. Career later points advancedColumn at the ADVANCED SETUP
@@ -77,7 +78,7 @@ public partial class MainMenu
         {
             BundledWorldChoice.Prefetch();
             VBoxContainer worldGroup = FormGroup(primaryColumn, Loc.T("WORLD"));
-            UiLabel worldSummary = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
+            Label worldSummary = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
             worldChoices = UiMergedButtonRow.Choice([Loc.T("SOLAR SYSTEM"),
                 compact ? Loc.T("POCKET WORLDS") : Loc.T("POCKET WORLDS · N-BODY")],
                 BundledWorldChoice.IsSelected(_newWorldMods) ? 1 : 0, _ => worldPicked?.Invoke());
@@ -95,7 +96,7 @@ public partial class MainMenu
                         "{0} around {1} at {2}. Within a sphere of influence, follow the orbit of that world.",
                         Loc.T(world.Bodies.Count == 1 ? "BODY" : "BODIES"),
                         world.HostDisplayName,
-                        world.Scale.FormatRatio());
+                        world.Scale.RatioLabel);
             }
             RefreshWorldSummary();
             refreshWorldSummary = RefreshWorldSummary;
@@ -114,8 +115,8 @@ public partial class MainMenu
             setup.Body.AddChild(advancedColumn);
         }
 
-        UiLabel scaleSummary = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
-        UiLabel balanceSummary = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
+        Label scaleSummary = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
+        Label balanceSummary = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
         void UpdateSummaries() => UpdateNewSaveWorldSummary(scaleSummary, balanceSummary);
         var scaleLabels = compact ? new[] { "1:20", "1:10", "1:1" }
             : new[] { Loc.T("1:20 QUICK"), Loc.T("1:10 COMPACT"), Loc.T("1:1 FULL") };
@@ -147,9 +148,9 @@ public partial class MainMenu
         scaleGroup.AddChild(scaleSummary);
 
         var balanceChoices = UiMergedButtonRow.Choice([Loc.T("STANDARD"), Loc.T("FORGIVING")],
-            _newVehicleBalance != VehicleBalance.RealWorld ? 1 : 0, index =>
+            _newVehicleBalance != VehicleBalance.Standard ? 1 : 0, index =>
         {
-            _newVehicleBalance = index == 1 ? VehicleBalance.Enhanced : VehicleBalance.RealWorld;
+            _newVehicleBalance = index == 1 ? VehicleBalance.Forgiving : VehicleBalance.Standard;
             UpdateSummaries();
         });
         balanceChoices.CustomMinimumSize = AppTheme.TouchMin(new Vector2(0, SaveActionsKeySize));
@@ -229,13 +230,13 @@ public partial class MainMenu
                 startButton.Text = NewStartLabel();
                 RefreshAdvancedStatus();
             };
-            startButton.Pressed += () => { ClickFx(); ShowStartPicker(startChanged); };
+            startButton.Pressed += () => { ClickFx(); OpenStartPicker(startChanged); };
             advancedFlow.AddChild(startButton);
             advancedFlow.AddChild(UiKit.BodyLabel(Loc.T("Shared worlds can start here too."), 11, AppTheme.TextSecondary));
         }
 
         Button launch = MenuPage.FooterKey(UiKit.DialogButton(
-            _flowMode == GameMode.Career ? Loc.T("START PROGRAM") : Loc.T("BUILD ROCKET"), null, true));
+            _flowMode == GameMode.Story ? Loc.T("START PROGRAM") : Loc.T("BUILD ROCKET"), null, true));
         // The name is read when the key is pressed, not when the form is built.
         launch.Pressed += () => CreateSaveFromForm(edit.Text);
         Footer.AddChild(launch);
@@ -244,9 +245,89 @@ public partial class MainMenu
         edit.TextChanged += _ =>
         {
             if (!normalizingName)
-                edit.Text = Licensing.SanitizePlayerName(edit.Text);
+                edit.Text = PlayerNames.Clean(edit.Text);
         };
         edit.GrabFocus();
+    }
+
+    private void UpdateNewSaveWorldSummary(Label scaleSummary, Label balanceSummary)
+    {
+        var scale = SolarSystemScale.FromLengthFactor(_newSaveSolarSystemScale);
+        scaleSummary.Text = Loc.F("Bodies and routes are {0}; orbital speeds are {1:0.#}% of real scale.",
+            scale.RatioLabel, scale.OrbitalSpeedFactor * 100.0);
+        balanceSummary.Text = VehicleBalanceRules.Description(_newVehicleBalance, scale);
+    }
+
+    // Index 0, 1 and 2 are the 1:20, 1:10 and 1:1 keys of the SYSTEM SCALE row. A scale picked by
+    // hand is kept when the pocket worlds are turned off again.
+    private void PickScale(int index)
+    {
+        _newSaveSolarSystemScale = index switch { 0 => 0.05, 1 => 0.1, _ => 1.0 };
+        _scaleBeforePocketWorlds = double.NaN;
+    }
+
+    // Index 1 of the WORLD row picks the bundled N-body pocket worlds, which play at their own scale;
+    // index 0 drops them and gives back the scale the form had before.
+    private void WorldSelectionChanged(int selected)
+    {
+        if (selected == 1)
+        {
+            if (BundledWorldChoice.IsSelected(_newWorldMods)) return;
+            _newWorldMods = BundledWorldChoice.Select(_newWorldMods);
+            if (!BundledWorldChoice.IsSelected(_newWorldMods)) return;
+            _scaleBeforePocketWorlds = _newSaveSolarSystemScale;
+            _newSaveSolarSystemScale = BundledWorldChoice.SolarSystemScale;
+            return;
+        }
+        _newWorldMods = BundledWorldChoice.Deselect(_newWorldMods);
+        if (!double.IsNaN(_scaleBeforePocketWorlds))
+            _newSaveSolarSystemScale = _scaleBeforePocketWorlds;
+        _scaleBeforePocketWorlds = double.NaN;
+    }
+
+    // The ADVANCED disclosure says whether mods or a starting place have been chosen.
+    private void RefreshStagingContentControls(UiDisclosure advanced)
+    {
+        bool custom = _newWorldMods.Count > 0 || _newStartName != null;
+        advanced.SetStatus(custom ? Loc.T("CUSTOM") : Loc.T("DEFAULT"),
+            custom ? AppTheme.Accent : AppTheme.TextSecondary);
+    }
+
+    // START PROGRAM / BUILD ROCKET: writes the new pre-flight save with the form's choices, then opens
+    // it as the saves list would (the program hub for a career or a program, else the builder).
+    private void CreateSaveFromForm(string name)
+    {
+        name = PlayerNames.Clean(name);
+        if (name.Length == 0)
+        {
+            ShowMessage(Loc.T("Name the save"), Loc.T("Type a name for the new save first."));
+            return;
+        }
+        var store = new SavegameStore();
+        if (store.Exists(name))
+        {
+            ShowMessage(Loc.T("Name already used"), Loc.T("Choose a different name for the new save."));
+            return;
+        }
+        Savegame fresh;
+        try
+        {
+            var selection = WorldContent.Resolve(_newWorldMods, startOfNewWorld: true);
+            Savegame draft = Savegame.PreFlight(name, _flowMode, _newVehicleBalance, _newSaveSolarSystemScale)
+                with { RequiredMods = selection.Mods };
+            if (_flowMode == GameMode.Sandbox)
+                draft = draft with { Program = ProgramSave.Capture(ProgramSetup.Create(_newProgramRules)) };
+            fresh = WithChosenStart(WorldContent.WithContentStart(draft, selection), selection);
+            WorldContent.ValidateSavedReferences(fresh, selection.Catalog);
+            store.Save(fresh);
+        }
+        catch (Exception ex)
+        {
+            ShowMessage(Loc.T("Could not create save"), ex.Message);
+            return;
+        }
+        _saveFilesHint = true;
+        Resume(fresh);
     }
 
     /// <summary>
@@ -456,8 +537,7 @@ public partial class MainMenu
 
     public void DevHostDirect(string saveName, int port)
     {
-        // The returned value is discarded, so this call does not wait for hosting to finish.
-        _ = HostAndJoin(saveName, port, null, null);
+        HostAndJoin(saveName, port, null, null);
     }
 
     public void DevJoinDirect(string address)
@@ -509,7 +589,7 @@ public partial class MainMenu
         ClearStack(true);
         var panel = new ConnectionTestPanel(ConnectionTestSample.Start);
         UiKit.AddScreenHeader(_stack, Loc.T("CONNECTION TEST"),
-            () => { ClackFx(); panel.Stop(); PopScreen(); }, crumbParent: "MAIN MENU");
+            () => { ClackFx(); panel.Stop(); PopScreen(); }, backDestination: "MAIN MENU");
         _stack.AddChild(panel);
         // Deferred so Begin runs after the panel has been added to the tree.
         panel.CallDeferred(ConnectionTestPanel.MethodName.Begin);
@@ -586,14 +666,14 @@ public partial class MainMenu
 
     public void DevOpenNewSave(bool career)
     {
-        _flowMode = career ? GameMode.Career : GameMode.Sandbox;
+        _flowMode = career ? GameMode.Story : GameMode.Sandbox;
         if (career)
         {
-            // These match the quick-career preset the form advertises: 1:20 and Forgiving
-            // (Enhanced). The pocket-world scale memory is cleared to NaN.
+            // These match the quick-career preset the form advertises: 1:20 and Forgiving.
+            // The pocket-world scale memory is cleared to NaN.
             _newSaveSolarSystemScale = 0.05;
             _scaleBeforePocketWorlds = double.NaN;
-            _newVehicleBalance = VehicleBalance.Enhanced;
+            _newVehicleBalance = VehicleBalance.Forgiving;
         }
         PushScreen(BuildNewSave);
     }
@@ -611,7 +691,7 @@ public partial class MainMenu
         // on is built and written once, so the dialog always has a stored save to patch.
         Savegame save = store.Exists(saveName)
             ? store.Load(saveName)
-            : Savegame.PreFlight(saveName, GameMode.Sandbox, VehicleBalance.RealWorld, 1.0) with
+            : Savegame.PreFlight(saveName, GameMode.Sandbox, VehicleBalance.Standard, 1.0) with
             {
                 LaunchBlueprint = new GridBlueprint
                 {

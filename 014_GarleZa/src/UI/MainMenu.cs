@@ -284,13 +284,13 @@ public partial class MainMenu : Control
         cancel.Visible = false;
         Button install = modal.AddAction(Loc.T("UPDATE AND RESTART"), () => DesktopUpdater.Start(latest), true, false);
 
-        // Downloading, Verifying and Staging show only Cancel. Starting hides every button. Failed
+        // Downloading, Verifying and Unpacking show only Cancel. Starting hides every button. Failed
         // renames the install button to TRY AGAIN so the same action retries.
         progress.PhaseChanged += phase =>
         {
             bool busy = phase is DesktopUpdater.Phase.Downloading
                 or DesktopUpdater.Phase.Verifying
-                or DesktopUpdater.Phase.Staging;
+                or DesktopUpdater.Phase.Unpacking;
             bool starting = phase == DesktopUpdater.Phase.Starting;
             later.Visible = !busy && !starting;
             download.Visible = !busy && !starting;

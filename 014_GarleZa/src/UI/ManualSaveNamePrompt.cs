@@ -54,7 +54,7 @@ public partial class ManualSaveNamePrompt : Control {
         _modal.Content.AddChild(_hint);
 
         _modal.AddAction(Loc.T("CANCEL"), () => { UiAudio.Instance?.PlayClack(); _modal.Close(); });
-        _saveBtn = _modal.AddAction(Loc.T("SAVE"), TrySave, prominent: true);
+        _saveBtn = _modal.AddAction(Loc.T("SAVE"), TrySave, primary: true);
 
         _name.GrabFocus();
         // Selecting the timestamp default lets the first keystroke replace it.

@@ -37,7 +37,7 @@ public partial class ManualSavePicker : Control {
         MouseFilter = MouseFilterEnum.Ignore;
         ProcessMode = ProcessModeEnum.Always; // modal prompts must still respond while the game is paused
 
-        _modal = UiModal.Open(this, Loc.T("MANUAL SAVES"), fixedWidth: 600, scroll: true);
+        _modal = UiModal.Open(this, Loc.T("MANUAL SAVES"), 600f);
         // Tapping outside the modal closes it, just like CLOSE.
         _modal.CloseOnBackdropTap = true;
         _modal.Closed += QueueFree;
@@ -58,7 +58,7 @@ public partial class ManualSavePicker : Control {
                 SaveBuilder = SaveBuilder,
                 OnSaved = _ => Refresh(),
             });
-        }, prominent: true);
+        }, primary: true);
         _modal.AddAction(Loc.T("CLOSE"), Close);
 
         Refresh();

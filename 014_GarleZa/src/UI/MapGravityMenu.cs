@@ -376,7 +376,7 @@ public partial class MapGravityMenu : Control
             // too: ValueChanged is the readout's repaint.
             slider.SetValueNoSignal(0);
             // The emitted value must be a double to match the Range signal's argument type.
-            slider.EmitSignal(Range.SignalName.ValueChanged, 0.0);
+            slider.EmitSignal(Godot.Range.SignalName.ValueChanged, 0.0);
         }
     }
 

@@ -225,7 +225,7 @@ public partial class MultiplayerPresenceOverlay : Control
                     Stack.Remove(SpectateChipId);
                 _stopAction.Clear();
                 _stopAction.Add(new AlertStack.ChipAction(Loc.T("Stop"), () => StopSpectating?.Invoke()));
-                Stack.Push(SpectateChipId, text, AppTheme.AccentBrightOnArtwork,
+                Stack.Push(SpectateChipId, text, AppTheme.AccentBrightOnArtwork, null,
                     actions: _stopAction);
                 _spectateChipText = text;
                 _chipShown = true;
@@ -286,7 +286,7 @@ public partial class MultiplayerPresenceOverlay : Control
                 _chipShown = false;
                 _spectateChipText = null;
             }));
-            Stack.Push(SpectateChipId, chipText, AppTheme.AccentBrightOnArtwork,
+            Stack.Push(SpectateChipId, chipText, AppTheme.AccentBrightOnArtwork, null,
                 actions: _closeAction);
             _spectateChipText = chipText;
             _chipShown = true;
@@ -311,7 +311,7 @@ public partial class MultiplayerPresenceOverlay : Control
         {
             _solidAction.Clear();
             _solidAction.Add(new AlertStack.ChipAction(Loc.T("Go solid"), () => DisableProtection?.Invoke()));
-            Stack.Push(SafeZoneChipId, Loc.T(SafeZoneText), AppTheme.Success,
+            Stack.Push(SafeZoneChipId, Loc.T(SafeZoneText), AppTheme.Success, null,
                 actions: _solidAction);
             _safeZoneChipShown = true;
         }

@@ -75,7 +75,7 @@ public partial class NetworkStatsPanel : DeckCard
             var value = _stats.Value(i);
             if (value == _shown[i]) continue;
             _shown[i] = value;
-            _grid.SetValue(i, value);
+            _grid.SetValue(i, value, "", AppTheme.Deck.Ink);
         }
     }
 }

@@ -12,6 +12,15 @@ internal sealed partial class PauseOverlayController
 {
     private sealed partial class gj
     {
+        // The dialog a room is published from: the overlay, its key and status line, the host
+        // the room is attached to, and whether the dialog is still the current one.
+        public PauseOverlayController btg;
+        public Button publish;
+        public Label status;
+        public SessionHost host;
+        public UiModal modal;
+        public Func<bool> btj;
+
         /// <summary>
         /// Opens a relay room for this session. If anything ends before the host takes the
         /// listener, finally closes it, and the busy flag is reset there on every path.
@@ -96,7 +105,7 @@ internal sealed partial class PauseOverlayController
             var connection = session.Client;
             // A null client passes this check. Only an existing client that is not Online blocks
             // the rename.
-            if (connection != null && connection.State != SessionClient.Phase.Online)
+            if (connection != null && connection.State != SessionClient.Phase.Joined)
             {
                 hint.Text = Loc.T("Reconnecting. Save your name again once you are back.");
                 UiThemeBinding.AddUiColorOverride(hint, "font_color", AppTheme.Warning);
@@ -149,7 +158,7 @@ internal sealed partial class PauseOverlayController
         internal void OpenBans() { owner.Select(Section.Bans); }
         internal void SaveWorld()
         {
-            var saved = owner.FindFlightScene()?.Controller.Autosave();
+            var saved = owner.FindFlightScene()?.Controller.Autosave(false);
             // Only an explicit false shows the failure text. With no flight scene the result is
             // null and the success text appears.
             session.Notify(saved == false ? Loc.T("The world could not be saved.") : Loc.T("World saved."));
@@ -174,7 +183,7 @@ internal sealed partial class PauseOverlayController
             {
                 input.Clear();
                 owner._chatDraft = "";
-                focus?.End(ChatFocusRules.TypingEnd.Cancel);
+                focus?.End(ChatFocusRules.TypingEnd.EmptyEnter);
                 return;
             }
             var failure = session.SendChat(input.Text);
@@ -183,12 +192,12 @@ internal sealed partial class PauseOverlayController
             {
                 refusal.Text = Loc.T(failure);
                 refusal.Visible = true;
-                focus?.End(ChatFocusRules.TypingEnd.Mute);
+                focus?.End(ChatFocusRules.TypingEnd.Refused);
                 return;
             }
             input.Clear();
             owner._chatDraft = "";
-            focus?.End(ChatFocusRules.TypingEnd.Send);
+            focus?.End(ChatFocusRules.TypingEnd.Sent);
         }
         internal void OnSubmitted(string a) { Send(); }
     }

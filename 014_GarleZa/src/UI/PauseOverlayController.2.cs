@@ -95,7 +95,7 @@ internal sealed partial class PauseOverlayController
             hosting ? Loc.T("Returning to the main menu will end the multiplayer session and disconnect everyone.")
                     : Loc.T("Returning to the main menu will disconnect you from the multiplayer world. Your craft will remain in the host's world."),
             hosting ? Loc.T("END SESSION") : Loc.T("LEAVE WORLD"),
-            ExitToMenuOrProgram, danger: true);
+            ExitToMenuOrProgram, destructive: true);
     }
 
     private void ExitToMenuOrProgram()
@@ -111,7 +111,7 @@ internal sealed partial class PauseOverlayController
             && OnReturnToProgram != null) { OnReturnToProgram(); return; }
         // The autosave is committed and the pause lifted before the scene change, while the flight
         // scene still exists.
-        FindFlightScene()?.Controller.Autosave(commit: true);
+        FindFlightScene()?.Controller.Autosave(synchronous: true);
         SetPaused(false);
         _host.GetTree().ChangeSceneToFile("res://scenes/main_menu.tscn");
     }
@@ -425,7 +425,7 @@ internal sealed partial class PauseOverlayController
 
     private void BuildExitButton(GameSession session)
     {
-        bool arcade = World?.Progression.Mode == GameMode.Arcade;
+        bool arcade = World?.Progression.Mode == GameMode.Training;
         bool assignment = World?.Progression.IsAssignment == true;
         // Payment is offered only when the sponsored mission is completed and the attempt is not
         // disqualified.
@@ -450,7 +450,7 @@ internal sealed partial class PauseOverlayController
             : Loc.T("Main menu");
         // Only networked exits are styled as dangerous. Every other exit gets a neutral tile.
         UiKit.ApplyActionRow(_exitButton, LucideIcons.LogOut, exit,
-            danger: remote || host);
+            destructive: remote || host);
         if (!remote && !host) NeutralActionTile(_exitButton);
         _exitButton.TooltipText = IsBuilderTestFlight ? Loc.T("Ends this simulation and restores your unchanged builder design.")
             : remote ? Loc.T("Your craft stay in the host's world.")

@@ -47,9 +47,10 @@ internal sealed partial class PauseOverlayController
         edit.FocusMode = Control.FocusModeEnum.Click;
         UiKit.ApplyLineEdit(edit, new Vector2(0f, 52f), RoomCodeGlyph);
         modal.Content.AddChild(edit);
-        edit.TextSubmitted += _ => Save();
+        var rename = new RenameActions { owner = this, edit = edit, hint = hint, session = session, modal = modal };
+        edit.TextSubmitted += rename.OnNameSubmitted;
         modal.AddAction(Loc.T("CANCEL"), modal.Close, false);
-        modal.AddAction(Loc.T("SAVE NAME"), Save, true);
+        modal.AddAction(Loc.T("SAVE NAME"), rename.SaveName, true);
         Callable.From(edit.GrabFocus).CallDeferred();
     }
 

@@ -56,7 +56,7 @@ internal sealed partial class PauseOverlayController
         }
         if (session.SpectatingVesselId is { } watching)
         {
-            box.AddChild(UiKit.SectionLabel(Loc.T("WATCHING"), large: false));
+            box.AddChild(UiKit.SectionLabel(Loc.T("WATCHING")));
             // The watched craft may not be in the local world, so a generic name stands in.
             var name = session.World.ById(watching)?.Name ?? Loc.T("a craft");
             box.AddChild(UiKit.BodyLabel(
@@ -69,7 +69,7 @@ internal sealed partial class PauseOverlayController
         }
         else if (session.SpectatingPeerId is { } peer)
         {
-            box.AddChild(UiKit.SectionLabel(Loc.T("WATCHING"), large: false));
+            box.AddChild(UiKit.SectionLabel(Loc.T("WATCHING")));
             // Name lookup falls back from the peer's own name, to the pilot of their active craft,
             // to a generic phrase.
             var who = session.PlayerName(peer) ?? (session.ActiveVesselOf(peer) is { } theirs
@@ -190,7 +190,7 @@ internal sealed partial class PauseOverlayController
         // box2 was never parented when empty, so it must be freed here or it leaks.
         if (box2.GetChildCount() > 0)
         {
-            box.AddChild(UiKit.SectionLabel(Loc.T("THIS CRAFT"), large: false));
+            box.AddChild(UiKit.SectionLabel(Loc.T("THIS CRAFT")));
             box.AddChild(box2);
         }
         else
@@ -222,7 +222,7 @@ internal sealed partial class PauseOverlayController
 
         // Trouble aboard, wherever it came from, goes to the developer with the recording and the
         // connection evidence already attached, so the reply need not ask for either.
-        AddActionRow(ActionGrid(PageGroup(Loc.T("SOMETHING WRONG?")), columns: 2), LucideIcons.TriangleAlert, Loc.T("Report a problem"), OpenBugReport)
+        AddActionRow(ActionGrid(PageGroup(Loc.T("SOMETHING WRONG?")), wideColumns: 2), LucideIcons.TriangleAlert, Loc.T("Report a problem"), OpenBugReport)
             .TooltipText = Loc.T("Sends the developer a detailed record of the last minute of your flight and your connection.");
     }
 
@@ -458,7 +458,7 @@ internal sealed partial class PauseOverlayController
         // group.
         foreach (var group in new[]
         {
-            PowerGroup.Summon, PowerGroup.MoveCraft, PowerGroup.Hurt, PowerGroup.Permission,
+            PowerGroup.Move, PowerGroup.Craft, PowerGroup.Mischief, PowerGroup.Moderate,
         })
         {
             var buttons = new HFlowContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
@@ -488,8 +488,8 @@ internal sealed partial class PauseOverlayController
                 button.Disabled = power.NeedsCraft && craft == null;
                 buttons.AddChild(button);
             }
-            // Names or revokes a co-host, beside the other Permission verbs.
-            if (group == PowerGroup.Permission && session.CanNameCoHosts && !row.IsSelf)
+            // Names or revokes a co-host, beside the other moderation verbs.
+            if (group == PowerGroup.Moderate && session.CanNameCoHosts && !row.IsSelf)
             {
                 // The button flips the current co-host state.
                 var name = row.IsCoHost;

@@ -78,7 +78,7 @@ internal sealed partial class PauseOverlayController
                 armedUntil = 0;
                 onFire();
             }
-        }, confirmAttention: true);
+        }, destructive: true);
         return button;
     }
 
@@ -160,7 +160,7 @@ internal sealed partial class PauseOverlayController
                 {
                     session.SyncEveryone();
                     SetPaused(false);
-                }, confirmAttention: false));
+                }, destructive: false));
         sync.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         grid.AddChild(sync);
 
@@ -172,12 +172,12 @@ internal sealed partial class PauseOverlayController
                 {
                     session.SetFrozenAll(false);
                     RebuildLater();
-                }, confirmAttention: false);
+                }, destructive: false);
             unfreezeAll.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             grid.AddChild(unfreezeAll);
         }
 
-        foreach (var group in new[] { PowerGroup.Others, PowerGroup.Describing, PowerGroup.Movement, PowerGroup.Punishing })
+        foreach (var group in new[] { PowerGroup.Craft, PowerGroup.Moderate, PowerGroup.Move, PowerGroup.Mischief })
         {
             var groupGrid = new GridContainer
             {
@@ -208,8 +208,8 @@ internal sealed partial class PauseOverlayController
                     UiModal.Confirm(_buttonLayer, label + "?",
                         Loc.F("{0} This reaches every player your powers cover.", Loc.T(power.Tooltip)),
                         label, () => UsePower(session, kind, null),
-                        confirmAttention: true);
-                }, confirmAttention: power.Destructive);
+                        destructive: true);
+                }, destructive: power.Destructive);
                 button.SizeFlagsHorizontal = SizeFlags.ExpandFill;
                 // With nobody else present, the power buttons are shown but disabled.
                 button.Disabled = targets == 0;
@@ -222,7 +222,7 @@ internal sealed partial class PauseOverlayController
                 groupGrid.QueueFree();
                 continue;
             }
-            _pageSlot.AddChild(UiKit.SectionLabel(Loc.T(PlayerPowers.GroupLabel(group)), small: false));
+            _pageSlot.AddChild(UiKit.SectionLabel(Loc.T(PlayerPowers.GroupLabel(group))));
             _pageSlot.AddChild(groupGrid);
         }
     }
@@ -321,14 +321,14 @@ internal sealed partial class PauseOverlayController
             Array.ConvertAll(SharedWorldRules.DebrisLifetimeLabels, s => Loc.T(s)),
             SharedWorldRules.NearestDebrisLifetimePreset(rules.DebrisLifetimeSeconds),
             i => session.SetDebrisLifetime(SharedWorldRules.DebrisLifetimePresets[i]),
-            fillEvenly: true);
+            fillColumn: true);
         debrisLifetimeRow.TooltipText = Loc.T("The host removes stages, fairings and other debris this long after they appear. Craft with crew, craft someone is watching and anything held by a grabber or rope stay.");
         rulesCard.AddChild(debrisLifetimeRow);
         var hingeSpeedRow = UiKit.ChoiceRow(Loc.T("Max hinge speed"),
             Array.ConvertAll(SharedWorldRules.MaxHingeSpeedLabels, s => Loc.T(s)),
             SharedWorldRules.NearestMaxHingeSpeedPreset(rules.MaxHingeSpeedRadPerSec),
             i => session.SetMaxHingeSpeed(SharedWorldRules.MaxHingeSpeedPresets[i]),
-            fillEvenly: true);
+            fillColumn: true);
         hingeSpeedRow.TooltipText = Loc.T(HingeSpeedRuleHint);
         rulesCard.AddChild(hingeSpeedRow);
         if (!session.World.Progression.IsStory)
@@ -349,14 +349,14 @@ internal sealed partial class PauseOverlayController
             int banned = session.BanRows().Count;
             var bansAction = AddActionRow(actions, LucideIcons.ShieldBan,
                 banned == 0 ? Loc.T("No bans") : Loc.F("Bans ({0})", banned),
-                () => Select(Section.Bans), confirmAttention: false);
+                () => Select(Section.Bans), destructive: false);
             bansAction.TooltipText = Loc.T("See and lift bans.");
         }
         if (session.Host is not null)
         {
             _clearDebris = AddActionRow(actions, LucideIcons.Trash,
                 census.Debris == 0 ? Loc.T("No debris") : Loc.F("Clear {0} debris", census.Debris),
-                ClearDebris, confirmAttention: false);
+                ClearDebris, destructive: false);
             _clearDebris.TooltipText = Loc.T("Remove everyone's wreckage and abandoned stages, for everyone. Craft someone is flying or riding in stay.");
             // While a clear is running, the row shows its planned count and is then disabled
             // anyway. The flag records that the label now shows progress.
@@ -370,9 +370,9 @@ internal sealed partial class PauseOverlayController
             var saveNow = AddActionRow(actions, LucideIcons.Save, Loc.T("Save world now"), () =>
             {
                 // With no flight scene, ok is null and the save is reported as failed.
-                bool? ok = FindFlightScene()?.Controller.Autosave(force: true);
+                bool? ok = FindFlightScene()?.Controller.Autosave(synchronous: true);
                 session.Notify(ok == true ? Loc.T("World saved.") : Loc.T("The world could not be saved."));
-            }, confirmAttention: false);
+            }, destructive: false);
             saveNow.TooltipText = Loc.T("Write the world to disk now, without waiting for the autosave.");
         }
         else
@@ -381,7 +381,7 @@ internal sealed partial class PauseOverlayController
             // instead of waiting for the result.
             var askClear = AddActionRow(actions, LucideIcons.Trash,
                 census.Debris == 0 ? Loc.T("No debris") : Loc.F("Clear {0} debris", census.Debris),
-                () => { session.ClearAllDebris(); RebuildLater(); }, confirmAttention: false);
+                () => { session.ClearAllDebris(); RebuildLater(); }, destructive: false);
             askClear.TooltipText = Loc.T("Ask the host to remove everyone's wreckage, for everyone.");
             SetRowEnabled(askClear, census.Debris > 0);
         }
@@ -390,7 +390,7 @@ internal sealed partial class PauseOverlayController
         {
             var unfreeze = AddActionRow(actions, LucideIcons.Snowflake,
                 Loc.F("Unfreeze {0}", census.Frozen),
-                () => { session.SetFrozenAll(false); RebuildLater(); }, confirmAttention: false);
+                () => { session.SetFrozenAll(false); RebuildLater(); }, destructive: false);
             unfreeze.TooltipText = Loc.T("Let every frozen craft move again.");
         }
         var restoreTerrain = AddActionRow(actions, LucideIcons.Mountain,

@@ -140,7 +140,7 @@ namespace GarleZa.UI
 				return;
 			_screenshotInfo = UiModal.Confirm(_buttonLayer, Loc.T("SCREENSHOT MODE"),
 				Loc.T("All interface elements will be hidden. Triple-click or triple-tap away from your craft to bring the UI back. Tapping its parts, dragging to pan and scrolling or pinching to zoom still work."),
-				Loc.T("ENTER MODE"), () => EnableScreenshotMode());
+				Loc.T("ENTER MODE"), OnScreenshotPressed);
 			// Clearing the field on close lets the next click open a fresh modal.
 			_screenshotInfo.Closed += () => _screenshotInfo = null;
 		}
@@ -158,7 +158,7 @@ namespace GarleZa.UI
 			bool active = controller.FreeCameraActive;
 			var row = AddActionRow(utilities, LucideIcons.Video,
 				active ? Loc.T("Leave free camera") : Loc.T("Free camera"),
-				ToggleFreeCamera);
+				OnFreeCameraPressed);
 			row.TooltipText = active ? Loc.T("Glides back to your craft.")
 				: Loc.T("Drag to look around the world, zoom freely. Your craft keeps flying.");
 			// Kept enabled while the camera is active, so it can always be left even when it would
@@ -234,7 +234,7 @@ namespace GarleZa.UI
 			FlightScene scene = FindFlightScene();
 			if (scene == null)
 				return;
-			scene.Controller.Autosave(force: true);
+			scene.Controller.Autosave();
 		}
 
 		// Confirms before the world stops listening to uncrewed commands, so the one setting that
@@ -257,7 +257,7 @@ namespace GarleZa.UI
 				return;
 			// The forced save keeps the switch, and the rebuild flips the row's label, action and
 			// tooltip.
-			FindFlightScene()?.Controller.Autosave(force: true);
+			FindFlightScene()?.Controller.Autosave();
 			RebuildLater();
 		}
 

@@ -153,7 +153,7 @@ internal sealed partial class PauseOverlayController
             Vessel v = report.Vessel;
             // A ground structure's rating is battery storage rather than a warp
             // bottleneck, and it cannot move, so it has no place in this list.
-            if (v.Kind == VesselKind.Structure) continue;
+            if (v.Kind == VesselKind.Surface) continue;
             if (v.Kind == VesselKind.Asteroid) { asteroids.Add(report); continue; }
             if (world.Galaxy.IsInterstellar(v.Id)) { deep.Add(report); continue; }
             // On the server this shows everyone's craft, which here is not a thing to look
@@ -342,7 +342,7 @@ internal sealed partial class PauseOverlayController
 
             var vessels = new List<Vessel>();
             foreach (var v in dormant.Vessels)
-                if (v.Kind != VesselKind.Structure)
+                if (v.Kind != VesselKind.Surface)
                     vessels.Add(v);
             // A system holding only structures is left out, since structures are never listed.
             if (vessels.Count == 0) continue;
@@ -404,7 +404,7 @@ internal sealed partial class PauseOverlayController
         // The haystack holds the name, the detail and the system, so a search can match places and
         // systems. The detail is computed now, while the card is only built later.
         AddVesselRow(group, $"{report.Vessel.Name} {LoadedVesselDetail(world, report, session)} {SystemDisplayName(CurrentStar())}",
-            () => LoadedVesselCard(world, report, session).Row);
+            () => LoadedVesselCard(world, report, session).Card);
     }
 
     /// <summary>

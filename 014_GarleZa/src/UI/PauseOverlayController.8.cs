@@ -326,7 +326,7 @@ internal sealed partial class PauseOverlayController
                     () => AfterVesselDeleted(session, wasActive),
                     () => FindFlightScene()?.Controller.FlushPendingSaves() ?? true);
             },
-            danger: true);
+            destructive: true);
         string? deletionRefusal = session?.VesselDeletionRefusal(vessel);
         if (deletionRefusal is not null)
         {
@@ -503,8 +503,8 @@ internal sealed partial class PauseOverlayController
             WorldIncident incident = entries[index];
             string reason = incident.Kind switch
             {
-                WorldIncidentKind.Crash => Loc.F("crashed on {0}", incident.BodyName ?? incident.BodyId ?? Loc.T("an unknown body")),
-                WorldIncidentKind.Burnup => Loc.F("burned up at {0}", incident.BodyName ?? incident.BodyId ?? Loc.T("an unknown body")),
+                WorldIncidentKind.Crashed => Loc.F("crashed on {0}", incident.BodyName ?? incident.BodyId ?? Loc.T("an unknown body")),
+                WorldIncidentKind.BurnedUp => Loc.F("burned up at {0}", incident.BodyName ?? incident.BodyId ?? Loc.T("an unknown body")),
                 _ => Loc.T("was destroyed")
             };
             group.AddChild(UiKit.BodyLabel(Loc.F("{0} {1}, {2}.", incident.VesselName, reason, FormatAgo(now - incident.EvalTime)),
@@ -523,7 +523,7 @@ internal sealed partial class PauseOverlayController
         {
             VesselSituationKind.Landed => Loc.F("Landed on {0}", body),
             VesselSituationKind.Orbiting => Loc.F("Orbiting {0}", body),
-            VesselSituationKind.Ascending => Loc.F("Leaving {0}", body),
+            VesselSituationKind.Escaping => Loc.F("Leaving {0}", body),
             _ => Loc.F("Flying over {0}", body)
         };
     }
@@ -532,7 +532,7 @@ internal sealed partial class PauseOverlayController
     {
         return vessel.Kind switch
         {
-            VesselKind.Ship => VesselKindPolicy.IsControllable(vessel) ? Loc.T("Ship") : Loc.T("No pod"),
+            VesselKind.Player => VesselKindPolicy.IsControllable(vessel) ? Loc.T("Ship") : Loc.T("No pod"),
             VesselKind.Asteroid => Loc.T("Asteroid"),
             VesselKind.Astronaut => Loc.T("Astronaut"),
             _ => vessel.Kind.ToString()
@@ -693,7 +693,7 @@ internal sealed partial class PauseOverlayController
                     Loc.T(JourneyTravelText.DiscardWarning),
                     Loc.T("DISCARD"), () => client.DiscardSuspendedJourney(clock), true);
             },
-            danger: false);
+            destructive: false);
         discardButton.Disabled = !client.CanDiscardSuspendedJourney;
         actions.AddChild(discardButton);
         EqualizeActions(actions);

@@ -20,7 +20,7 @@ internal sealed partial class PauseOverlayController
 
     private void BuildChatContent()
     {
-        GameSession? session = this.Shared;
+        GameSession? session = Shared;
         if (session is not { IsNetworked: true })
         {
             return;
@@ -46,7 +46,7 @@ internal sealed partial class PauseOverlayController
         foreach (ChatEntry entry in history)
         {
             log.AddChild(ChatOverlay.LineFor(entry,
-                    ChatOverlay.IsOwnLine(session, entry), this.RoomCodeFont));
+                    ChatOverlay.IsOwnLine(session, entry), null));
         }
 
         _pageSlot.AddChild(log);
@@ -67,47 +67,25 @@ internal sealed partial class PauseOverlayController
             KeepEditingOnTextSubmit = true,      // replies keep typing without a restart
             Text = _chatDraft,
         };
-        UiKit.ApplyLineEdit(input, new Vector2(0f, 44f), this.RoomCodeFont);
-        // The draft lives outside the field, so typed text survives the page being rebuilt.
-        input.TextChanged += text => { _chatDraft = text; UpdateChatSlashHints(); };
+        UiKit.ApplyLineEdit(input, new Vector2(0f, 44f), RoomCodeFont);
         composer.AddChild(input);
         _chatInput = input;
 
         Label refusal = UiKit.BodyLabel("", 11, AppTheme.Warning);
         refusal.Visible = false;
 
-        // Null until Attach below. Send guards it, because it is defined before the button that
-        // Attach needs exists.
-        ChatFieldFocus? focus = null;
-        void Send()
-        {
-            string failure = ChatComposer.Receipt(
-                    ChatComposer.Post(_host, input.Text));
-            // Receipt gives null on success and a message to show on refusal.
-            if (failure != null)
-            {
-                refusal.Text = failure;
-                refusal.Visible = true;
-                focus?.FocusSoon();
-                return;
-            }
-
-            refusal.Visible = false;
-            _chatDraft = "";
-            // Clearing the text can drop the focus and hide the on-screen keyboard:
-            // put the cursor back instead.
-            input.Text = "";
-            UpdateChatSlashHints();
-            focus?.FocusSoon();
-        }
-
-        input.TextSubmitted += _ => Send();
-        Button sendButton = UiKit.IconButton(LucideIcons.Send, Send, 44f);
+        // Send clears the field and the draft, or keeps both and shows the refusal; the focus
+        // guard is attached once the send button exists.
+        var chat = new ChatActions { owner = this, input = input, session = session, refusal = refusal };
+        // The draft lives outside the field, so typed text survives the page being rebuilt.
+        input.TextChanged += chat.StoreDraft;
+        input.TextSubmitted += chat.OnSubmitted;
+        Button sendButton = UiKit.IconButton(LucideIcons.Send, chat.Send, 44f);
         // The button never takes focus, so tapping it leaves the cursor and on-screen keyboard in
         // the field.
         sendButton.FocusMode = Control.FocusModeEnum.None;
         composer.AddChild(sendButton);
-        focus = ChatFieldFocus.Attach(input, sendButton);
+        chat.focus = ChatFieldFocus.Attach(input, sendButton);
         _pageSlot.AddChild(refusal);
         if (ChatFocusRules.RefocusAfterRebuild(_chatHadFocus))
         {
@@ -140,7 +118,7 @@ internal sealed partial class PauseOverlayController
 
     private void BuildBansContent()
     {
-        GameSession? session = this.Shared;
+        GameSession? session = Shared;
         if (session is not { IsNetworked: true, CanManageBans: true })
         {
             return;
@@ -174,7 +152,7 @@ internal sealed partial class PauseOverlayController
                 MouseFilter = Control.MouseFilterEnum.Ignore,
             };
             lineRow.AddChild(text);
-            text.AddChild(UiKit.SansLabel(row.Name, this.RoomCodeGlyph, AppTheme.TextPrimary));
+            text.AddChild(UiKit.SansLabel(row.Name, RoomCodeGlyph, AppTheme.TextPrimary));
             text.AddChild(UiKit.MonoLabel(PauseOverlayController.BanDate(row.SinceUtc), 11, AppTheme.TextSecondary));
 
             // The row's key is taken now so the callback unbans exactly this row.
@@ -214,7 +192,7 @@ internal sealed partial class PauseOverlayController
 
     private void BuildLogContent()
     {
-        GameSession? session = this.Shared;
+        GameSession? session = Shared;
         if (session is not { IsNetworked: true, CanReadServerLog: true })
         {
             return;
@@ -229,7 +207,7 @@ internal sealed partial class PauseOverlayController
 
         if (remote)
         {
-            this.AddToggle(_pageSlot, Loc.T("Receive the server log"), _followLog, isOn =>
+            AddToggle(_pageSlot, Loc.T("Receive the server log"), _followLog, isOn =>
             {
                 _followLog = isOn;
                 session.FollowServerLog(isOn);
@@ -493,7 +471,7 @@ internal sealed partial class PauseOverlayController
         // Taken before Select rebuilds the page, so a slide that is called back can return to this
         // scroll position.
         int fromScroll = _scroll.ScrollVertical;
-        (Section Section, string LabelKey, string Picture)[] sections = PauseOverlayController.Sections(GarleZa.Engine.Bootstrap.Session);
+        (Section Section, string LabelKey, string Picture)[] sections = Sections(GarleZa.Engine.Bootstrap.Session);
         int index = Array.FindIndex(sections, s => s.Section == _section);
         int targetCycle = targetIndex >= 0 ? targetIndex : index + direction;
         // A target outside the cycle, or a current section missing from it, leaves direction 0.
@@ -505,7 +483,7 @@ internal sealed partial class PauseOverlayController
         SwipeBack.Claimed = true;
         // Tells the column's controls a scroll has begun, so a button under the finger does not
         // fire when it lifts.
-        _pageColumn.PropagateNotification(Control.NotificationScrollBegin);      // cancel presses the slide took over
+        _pageColumn.PropagateNotification((int)Control.NotificationScrollBegin);      // cancel presses the slide took over
         if (_swipeDirection != 0)
         {
             this.Select(sections[targetCycle].Section);
@@ -548,7 +526,7 @@ internal sealed partial class PauseOverlayController
             return;
         }
 
-        (Section Section, string LabelKey, string Picture)[] sections = PauseOverlayController.Sections(GarleZa.Engine.Bootstrap.Session);
+        (Section Section, string LabelKey, string Picture)[] sections = Sections(GarleZa.Engine.Bootstrap.Session);
         int index = Array.FindIndex(sections, s => s.Section == _section);
         int newIndex = Array.FindIndex(sections, s => s.Section == section);
         if (!AppTheme.IsMobile || !_pausedState || _swipePhase != SectionSwipePhase.Idle
@@ -856,11 +834,11 @@ internal sealed partial class PauseOverlayController
             string? bodyId = entry.BodyId;
             var dot = StarSearchPanel.DotOf(entry);
             matches.Add(new SpawnSitePicker.ElsewhereMatch(
-                    DisplayName: entry.Name,
+                    Name: entry.Name,
                     Detail: StarSearchPanel.DetailLine(entry, options.OriginLightYears, options.CurrentSystemId),
                     Pick: () => this.ChooseTeleportSystem(systemId, bodyId))
             {
-                Tint = dot?.SurfaceColor,
+                Tint = dot?.Tint,
                 Halo = dot?.Halo ?? UiBodyDot.HaloKind.None,
             });
         }

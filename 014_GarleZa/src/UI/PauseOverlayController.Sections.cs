@@ -230,20 +230,20 @@ internal sealed partial class PauseOverlayController
         rebuildButton.Visible = buildable && builderOpen && !IsIsolatedMission;
         rebuildButton.TooltipText = Loc.T("Edit this rocket in the builder. It is replaced when you launch again.");
         var launchButton = Row(flightGroup, "Launch", LucideIcons.Rocket, Loc.T("New rocket"));
-        launchButton.Visible = builderOpen && (!IsIsolatedMission || World?.Progression.Mode == GameMode.Playground);
+        launchButton.Visible = builderOpen && (!IsIsolatedMission || World?.Progression.Mode == GameMode.Training);
         launchButton.TooltipText = Loc.T("Open the builder. This rocket stays in the world.");
         var missionLabReturnButton = Row(flightGroup, "MissionLab", LucideIcons.Terminal, Loc.T("Back to Mission Lab"));
         missionLabReturnButton.Visible = !IsBuilderTestFlight && MissionLabHandoff.ReturnToStudioMission != null;
         string elsewhere = IsIsolatedMission ? null : RelaunchElsewhere?.Invoke();
         var restartButton = Row(flightGroup, "Relaunch", LucideIcons.RotateCcw,
             World?.Progression.IsAssignment == true ? Loc.T("Restart sponsored flight")
-                : World?.Progression.Mode == GameMode.Playground ? Loc.T("Restart lesson")
+                : World?.Progression.Mode == GameMode.Training ? Loc.T("Restart lesson")
                 : IsIsolatedMission ? Loc.T("Restart mission")
                 : elsewhere != null ? Loc.F("Relaunch at {0}", elsewhere)
                 : Loc.T("Relaunch"), destructive: true);
         // Assignments and Playground lessons can always restart. Otherwise restart needs an own,
         // buildable craft outside an isolated mission with the builder open.
-        restartButton.Visible = !IsBuilderTestFlight && (World?.Progression.IsAssignment == true || World?.Progression.Mode == GameMode.Playground || (buildable && !missionAttempt));
+        restartButton.Visible = !IsBuilderTestFlight && (World?.Progression.IsAssignment == true || World?.Progression.Mode == GameMode.Training || (buildable && !missionAttempt));
         restartButton.TooltipText = IsIsolatedMission
             ? Loc.T("Back to the mission's starting state. This attempt is discarded.")
             : elsewhere != null
@@ -425,68 +425,19 @@ internal sealed partial class PauseOverlayController
         {
             status.Text = Loc.T("The previous room request is finishing. Please wait.");
         }
-        publish.Pressed += async () =>
+        // The request runs in the publisher; it writes to this dialog only while the dialog is
+        // still the current one.
+        publish.Pressed += new gj
         {
-            // The press may come after the session or host has gone. It may also come while a
-            // request started from an earlier dialog is still running, since the latch outlives
-            // the dialog.
-            if (_publishingRoom || !GodotObject.IsInstanceValid(session) || !GodotObject.IsInstanceValid(host) || !host.IsConnected)
-            {
-                if (!GodotObject.IsInstanceValid(host) || !host.IsConnected)
-                    status.Text = Loc.T("Session has ended.");
-                return;
-            }
-            _publishingRoom = true;
-            publish.Disabled = true;
-            status.Text = Loc.T("Requesting a room code…");
-            try
-            {
-                var published = await host.PublishBrokeredRoomAsync();
-                // The dialog may have been closed, replaced, or freed while the request was
-                // awaited. Only write to its status when it is still the current one.
-                if (dismissed
-                    || !ReferenceEquals(_sharingModal, modal)
-                    || !GodotObject.IsInstanceValid(modal)
-                    || !GodotObject.IsInstanceValid(status)
-                    || !GodotObject.IsInstanceValid(host))
-                {
-                    return;
-                }
-                status.Text = published ? Loc.T("Room code created. Share it with friends.") : Loc.T("Could not create a room code. Check the connection and try again.");
-                if (published && host.RoomCode is string roomCode)
-                    CelebratePublishedRoom(roomCode);
-            }
-            catch (Exception caught)
-            {
-                // The connection work is asynchronous: a reload may discard
-                // this modal and group while it is in flight.
-                if (dismissed
-                    || !ReferenceEquals(_sharingModal, modal)
-                    || !GodotObject.IsInstanceValid(modal)
-                    || !GodotObject.IsInstanceValid(status)
-                    || !GodotObject.IsInstanceValid(host))
-                    return;
-                status.Text = Loc.T("Online play is not configured.");
-                GD.PrintErr("Could not publish a room code: " + caught.Message);
-            }
-            finally
-            {
-                // Only drop the latch once the request really returned. A
-                // dismissed modal must not invite a second concurrent request.
-                _publishingRoom = false;
-                // The latch is always dropped here. The button is re-enabled whether or not this
-                // dialog is still current.
-                if (!dismissed
-                    && ReferenceEquals(_sharingModal, modal)
-                    && GodotObject.IsInstanceValid(modal)
-                    && GodotObject.IsInstanceValid(publish))
-                    publish.Disabled = _publishingRoom;
-                else if (GodotObject.IsInstanceValid(publish))
-                    publish.Disabled = false;
-                // Forget the button only if a newer dialog has not already taken the field.
-                if (ReferenceEquals(_publishRoomButton, publish))
-                    _publishRoomButton = null;
-            }
-        };
+            btg = this,
+            publish = publish,
+            status = status,
+            host = host,
+            modal = modal,
+            btj = () => !dismissed
+                && ReferenceEquals(_sharingModal, modal)
+                && GodotObject.IsInstanceValid(modal)
+                && GodotObject.IsInstanceValid(status),
+        }.PublishRoom;
     }
 }

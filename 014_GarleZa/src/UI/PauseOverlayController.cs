@@ -261,18 +261,18 @@ internal sealed partial class PauseOverlayController
     {
         AddPageHeading(Loc.T("CHEATS"), Loc.T("Change the rules of this save until you switch them off."));
         GridContainer craft = CheatGrid(PageGroup(Loc.T("CRAFT")));
-        AddSaveCheat(craft, Loc.T("Infinite fuel"), World!.InfiniteFuel, static (cheats, on) => cheats with { InfiniteFuel = on });
-        AddSaveCheat(craft, Loc.T("Infinite oxygen"), World.InfiniteOxygen, static (cheats, on) => cheats with { InfiniteOxygen = on });
-        AddSaveCheat(craft, Loc.T("Indestructible parts"), World.IndestructibleParts, static (cheats, on) => cheats with { IndestructibleParts = on });
-        AddSaveCheat(craft, Loc.T("Disable heat damage"), World.NoHeatDamage, static (cheats, on) => cheats with { NoHeatDamage = on });
+        Toggle(craft, Loc.T("Infinite fuel"), World!.InfiniteFuel, static (cheats, on) => cheats with { InfiniteFuel = on });
+        Toggle(craft, Loc.T("Infinite oxygen"), World.InfiniteOxygen, static (cheats, on) => cheats with { InfiniteOxygen = on });
+        Toggle(craft, Loc.T("Indestructible parts"), World.IndestructibleParts, static (cheats, on) => cheats with { IndestructibleParts = on });
+        Toggle(craft, Loc.T("Disable heat damage"), World.NoHeatDamage, static (cheats, on) => cheats with { NoHeatDamage = on });
         if (ProbesCheatShown(World.ProbesAlwaysConnected))
-            AddSaveCheat(craft, Loc.T("Probes always connected"), World.ProbesAlwaysConnected, static (cheats, on) => cheats with { ProbesAlwaysConnected = on });
+            Toggle(craft, Loc.T("Probes always connected"), World.ProbesAlwaysConnected, static (cheats, on) => cheats with { ProbesAlwaysConnected = on });
 
         GridContainer world = CheatGrid(PageGroup(Loc.T("WORLD")));
-        AddSaveCheat(world, Loc.T("Disable gravity"), World.NoGravity, static (cheats, on) => cheats with { NoGravity = on });
-        AddSaveCheat(world, Loc.T("Disable burn marks"), World.NoScorchMarks, static (cheats, on) => cheats with { NoScorchMarks = on });
-        AddSaveCheat(world, Loc.T("Unlimited resources"), World.UnlimitedResources, static (cheats, on) => cheats with { UnlimitedResources = on });
-        AddSaveCheat(world, Loc.T("Reveal ore regions"), World.RevealDeposits, static (cheats, on) => cheats with { RevealDeposits = on });
+        Toggle(world, Loc.T("Disable gravity"), World.NoGravity, static (cheats, on) => cheats with { NoGravity = on });
+        Toggle(world, Loc.T("Disable burn marks"), World.NoScorchMarks, static (cheats, on) => cheats with { NoScorchMarks = on });
+        Toggle(world, Loc.T("Unlimited resources"), World.UnlimitedResources, static (cheats, on) => cheats with { UnlimitedResources = on });
+        Toggle(world, Loc.T("Reveal ore regions"), World.RevealDeposits, static (cheats, on) => cheats with { RevealDeposits = on });
     }
 
     private bool ProbesCheatShown(bool on) => on || (World != null && CommNetwork.Enabled(World));
@@ -435,7 +435,7 @@ internal sealed partial class PauseOverlayController
             fly.Disabled = true;
             fly.TooltipText = Loc.F("{0} is flying it.", craft.Pilot);
         }
-        else if (client.State != SessionClient.Phase.Connected)
+        else if (client.State != SessionClient.Phase.Joined)
         {
             fly.Disabled = true;
             fly.TooltipText = Loc.T("Reconnecting. Try again once you are back.");

@@ -109,8 +109,8 @@ public partial class RailsHazardAlertOverlay : Node
     private static string FormatLine(RailsHazardAlert alert) =>
         alert.Kind switch
         {
-            RailsHazardKind.EnteringAtmosphere => Loc.F("{0}: entering {1} atmosphere", alert.VesselName, alert.BodyName),
-            RailsHazardKind.ProjectedImpact => Loc.F("{0}: {1} impact trajectory", alert.VesselName, alert.BodyName),
+            RailsHazardKind.Atmosphere => Loc.F("{0}: entering {1} atmosphere", alert.VesselName, alert.BodyName),
+            RailsHazardKind.Impact => Loc.F("{0}: {1} impact trajectory", alert.VesselName, alert.BodyName),
             _ => Loc.F("{0}: hazard", alert.VesselName),
         };
 }

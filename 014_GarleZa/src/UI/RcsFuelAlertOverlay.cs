@@ -34,7 +34,7 @@ public partial class RcsFuelAlertOverlay : Node
             return;
         _shown = want;
         if (want is not null)
-            Stack.Push(ChipId, want, AppTheme.Caution);
+            Stack.Push(ChipId, want, AppTheme.Caution, null);
         else
             Stack.Remove(ChipId);
     }

@@ -55,7 +55,7 @@ public static class ReadoutSettingsDialog
 				Loc.T("Outlined text with no background behind the top flight readings."),
 			});
 		row.Name = "TopReadoutBackdrop";
-		return row;
+		return (UiChoiceRow)row;
 	}
 
 	private sealed class Editor
@@ -79,9 +79,9 @@ public static class ReadoutSettingsDialog
 			_bs = bs;
 			_layout = bs.Settings.Readout;
 			_live = live;
-			// With no live situation the editor starts on Coasting, and no tab is marked as the
+			// With no live situation the editor starts on Space, and no tab is marked as the
 			// craft's current one.
-			_situation = live ?? FlightSituation.Coasting;
+			_situation = live ?? FlightSituation.Space;
 
 			Modal = UiModal.Open(parent, Loc.T("FLIGHT READOUT"), Width);
 			Modal.DisableContentScroll();
@@ -215,7 +215,7 @@ public static class ReadoutSettingsDialog
 			{
 				_layout.Enabled = v;
 				Changed();
-			}, primary: false);
+			});
 			show.Name = "ShowReadoutToggle";
 			_showHost.AddChild(show);
 
@@ -223,7 +223,7 @@ public static class ReadoutSettingsDialog
 			{
 				_layout.ValueColors = v;
 				Changed();
-			}, primary: false);
+			});
 			colors.Name = "WarningColorsToggle";
 			colors.TooltipText = Loc.T("Tint a value that needs attention, such as low power or a low frame rate.");
 			_showHost.AddChild(colors);

@@ -63,7 +63,7 @@ public static class RecoveryDialog
         var names = new List<string>();
         // An EVA vessel counts its astronaut under the vessel's own name, and only while alive, so
         // a dead astronaut reports zero crew.
-        if (vessel.Kind == VesselKind.Eva)
+        if (vessel.Kind == VesselKind.Astronaut)
         {
             var eva = vessel.State.Astronaut;
             if (eva is not null && !eva.IsDead) names.Add(vessel.Name);

@@ -37,7 +37,7 @@ public static class SettingsDialog
                 bs.SaveSettings();
             },
             step: 1,
-            valueFormatter: v => $"{(int)Math.Round(v)}%");
+            format: v => $"{(int)Math.Round(v)}%");
         kept.Name = "DebrisKeptSlider";
         kept.Visible = mode == DebrisMode.Keep;
 
@@ -137,8 +137,8 @@ public static class SettingsDialog
         // not use the desktop flight HUD.
         bool touchReadout = !AppTheme.UseDesktopFlightHud;
         var showFps = UiKit.ToggleRow(Loc.T("Show frame rate"),
-            settings.Readout.ShowsEverywhere(ReadoutStat.FrameRate, touchReadout),
-            b => { settings.Readout.SetEverywhere(ReadoutStat.FrameRate, b, touchReadout);
+            settings.Readout.ShowsEverywhere(ReadoutStat.Fps, touchReadout),
+            b => { settings.Readout.SetEverywhere(ReadoutStat.Fps, b, touchReadout);
                    bs.SaveSettings(); });
         showFps.Name = "ShowFrameRate";
         showFps.TooltipText = Loc.T("Adds an FPS row to the flight readout in every phase of a flight. A phase that already shows 12 rows gives up its last one.");
@@ -247,7 +247,7 @@ public static class SettingsDialog
                                 backdropChoice.Control.Selected =
                                     settings.Hud.Touch.TouchReadoutBackdrop;
                         };
-                }, href: null);
+                });
             customise.Name = "ReadoutButton";
             customise.CustomMinimumSize = new Vector2(0, UiKit.FormRowHeight);
             readout.AddChild(customise);
@@ -297,15 +297,15 @@ public static class SettingsDialog
             gameplay.AddChild(ignition);
             gameplay.AddChild(SettingsChoice(
                 Loc.T("Multiplayer chat"),
-                [Loc.T(ChatOverlay.ModeLabel(ChatDisplayMode.Messages)),
-                 Loc.T(ChatOverlay.ModeLabel(ChatDisplayMode.Icons)),
-                 Loc.T(ChatOverlay.ModeLabel(ChatDisplayMode.Off))],
-                settings.ChatDisplay == ChatDisplayMode.Icons ? 1
-                    : settings.ChatDisplay == ChatDisplayMode.Off ? 2 : 0,
+                [Loc.T(ChatOverlay.ModeLabel(ChatDisplayMode.Recent)),
+                 Loc.T(ChatOverlay.ModeLabel(ChatDisplayMode.Always)),
+                 Loc.T(ChatOverlay.ModeLabel(ChatDisplayMode.Hidden))],
+                settings.ChatDisplay == ChatDisplayMode.Always ? 1
+                    : settings.ChatDisplay == ChatDisplayMode.Hidden ? 2 : 0,
                 i =>
                 {
-                    settings.ChatDisplay = i == 1 ? ChatDisplayMode.Icons
-                        : i == 2 ? ChatDisplayMode.Off : ChatDisplayMode.Messages;
+                    settings.ChatDisplay = i == 1 ? ChatDisplayMode.Always
+                        : i == 2 ? ChatDisplayMode.Hidden : ChatDisplayMode.Recent;
                     bs.SaveSettings();
                 }));
             var netStats = UiKit.ToggleRow(Loc.T("Network stats in multiplayer"),
@@ -370,7 +370,7 @@ public static class SettingsDialog
                     bs.SaveSettings();
                 },
                 step: 1,
-                valueFormatter: v => $"{(int)System.Math.Round(v)}"));
+                format: v => $"{(int)System.Math.Round(v)}"));
             gameplay.AddChild(UiKit.BodyLabel(
                 Loc.T("Default: 6 sections."), 11, AppTheme.TextDim));
         });
@@ -501,7 +501,7 @@ public static class SettingsDialog
             settings.UiScale, 0.7, 1.3,
             v => bs.ApplyUiScaleLive(v),
             step: 0.05,
-            valueFormatter: v => $"{(int)Math.Round(v * 100)}%",
+            format: v => $"{(int)Math.Round(v * 100)}%",
             100, null, null, 0);
         if (row.GetNodeOrNull<ScrollFriendlySlider>("Controls/Slider") is { } slider)
         {
@@ -599,7 +599,7 @@ public static class SettingsDialog
         => level switch
         {
             AntiAliasingLevel.Off => 0,
-            AntiAliasingLevel.MsaaSmaaHigh => 2,
+            AntiAliasingLevel.Quality => 2,
             _ => 1,
         };
 
@@ -607,7 +607,7 @@ public static class SettingsDialog
         => idx switch
         {
             0 => AntiAliasingLevel.Off,
-            2 => AntiAliasingLevel.MsaaSmaaHigh,
-            _ => AntiAliasingLevel.MsaaSmaa,
+            2 => AntiAliasingLevel.Quality,
+            _ => AntiAliasingLevel.Balanced,
         };
 }

@@ -34,7 +34,7 @@ public partial class SettingsScreen : Control
 
         _rootMargin = GetNode<MarginContainer>("RootMargin");
         _page = GetNode<MenuPage>("RootMargin/Frame/Page");
-        MenuPage.ApplyHostMargins(_rootMargin, fullBleed: true);
+        MenuPage.ApplyHostMargins(_rootMargin);
         _page.SetHeader(Title, GoBack, BackLabel);
         PopulateContent(_page.Body);
         // Sections can enter the body after the first populate, so each new child reruns the page
@@ -45,14 +45,14 @@ public partial class SettingsScreen : Control
     protected virtual string Title => Loc.T("SETTINGS");
 
     protected virtual void PopulateContent(VBoxContainer content)
-        => SettingsDialog.Populate(content, this, sections: AddSection);
+        => SettingsDialog.Populate(content, this, sectionAdded: AddSection);
 
     protected virtual string BackLabel => Loc.T("MAIN MENU");
 
     public void RefreshResponsiveLayout()
     {
         AppTheme.ApplyTo(this);
-        MenuPage.ApplyHostMargins(_rootMargin, fullBleed: true);
+        MenuPage.ApplyHostMargins(_rootMargin);
         QueueTabs();
     }
 
@@ -142,7 +142,7 @@ public partial class SettingsScreen : Control
 
         _page.ToolbarSeatsOnRule = true;
         _tabs = UiKit.TabRow(names, _activeSection, JumpTo,
-            center: false, glassBullet: false, unified: false, horizontalScroll: horizontalScroll);
+            centered: false, scrollOffset: horizontalScroll);
         _page.Toolbar.AddChild(_tabs);
     }
 

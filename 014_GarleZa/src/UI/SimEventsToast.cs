@@ -104,7 +104,7 @@ public partial class SimEventsToast : Node
             // counts toward the merge. Fairing sounds are left out because they keep their own
             // "Fairing jettisoned" line.
             if (ev is StageSeparatedEvent sep && sep.WasActive) { if (sep.IsRadialSeparator) radialEventCount += 1; else separatorEventCount += 1; }
-            else if (ev is StagingHeardEvent stagingHeard && stagingHeard.WasActive && stagingHeard.Kind != StagingSoundKind.Fairing) { if (stagingHeard.Kind == StagingSoundKind.Radial) radialEventCount += 1; else separatorEventCount += 1; }
+            else if (ev is StagingHeardEvent stagingHeard && stagingHeard.WasActive && stagingHeard.Kind != StagingSoundKind.Fairing) { if (stagingHeard.Kind == StagingSoundKind.RadialSeparator) radialEventCount += 1; else separatorEventCount += 1; }
         }
         // Merging starts at two. A single separation is not suppressed and gets its line and sound
         // from FormatLine instead.
@@ -159,7 +159,7 @@ public partial class SimEventsToast : Node
                 // vessel still speak.
                 weldedVesselId = welded.VesselId;
             }
-            else if (World.SimEvents[k] is DepositRevealedEvent revealed && revealed.Method != RevealMethod.Sampled)
+            else if (World.SimEvents[k] is DepositRevealedEvent revealed && revealed.Method != RevealMethod.Sample)
             {
                 depositRevealedCount++;
                 // The last qualifying reveal is kept. It is only used when exactly one was
@@ -308,7 +308,7 @@ public partial class SimEventsToast : Node
             ParachuteDeployResult.TooHigh when limit > 0 => Loc.F("Parachute: too high, opens below {0}", TelemetryText.Length(limit)),
             ParachuteDeployResult.TooHigh => Loc.T("Parachute: too high"),
             ParachuteDeployResult.NoAtmosphere => Loc.T("Parachute: no atmosphere"),
-            ParachuteDeployResult.StowedInFairing => Loc.T("Parachute: inside fairing"),
+            ParachuteDeployResult.InsideFairing => Loc.T("Parachute: inside fairing"),
             _ => null,
         };
         // Unlisted reasons produce no toast rather than a generic message.
@@ -317,10 +317,10 @@ public partial class SimEventsToast : Node
 
     static (string Text, UiColor Tint)? FlagRefusedLine(FlagPlantRefusal reason) => reason switch
     {
-        FlagPlantRefusal.CrewNotOnGround => (Loc.T("Flag: stand on the ground first"), AppTheme.Caution),
-        FlagPlantRefusal.NoAtmosphereForBody => (Loc.T("Flag: cannot plant in water"), AppTheme.Caution),
-        FlagPlantRefusal.NoNearbySurface => (Loc.T("Flag: no solid surface here"), AppTheme.Caution),
-        FlagPlantRefusal.BetweenBeltMembers => (Loc.T("Flag: no ground between stars"), AppTheme.Caution),
+        FlagPlantRefusal.NotOnGround => (Loc.T("Flag: stand on the ground first"), AppTheme.Caution),
+        FlagPlantRefusal.Water => (Loc.T("Flag: cannot plant in water"), AppTheme.Caution),
+        FlagPlantRefusal.NoSurface => (Loc.T("Flag: no solid surface here"), AppTheme.Caution),
+        FlagPlantRefusal.BetweenStars => (Loc.T("Flag: no ground between stars"), AppTheme.Caution),
         _ => null,
     };
 
@@ -328,19 +328,19 @@ public partial class SimEventsToast : Node
     {
         switch (heard.Kind)
         {
-            case CraftHeardKind.Dock:
+            case CraftHeardKind.Docked:
                 UiAudio.Instance?.PlayDocking();
                 return (Loc.T("Docked"), AppTheme.Success);
-            case CraftHeardKind.Undock:
+            case CraftHeardKind.Undocked:
                 UiAudio.Instance?.PlayUndocking();
                 return (Loc.T("Undocked"), InfoTint);
             case CraftHeardKind.EvaExited:
                 return (Loc.F("{0} on EVA", heard.Name ?? ""), InfoTint);
             case CraftHeardKind.FlagPlanted:
                 return (Loc.F("Flag planted: {0}", heard.Name ?? ""), AppTheme.Success);
-            case CraftHeardKind.CargoBayOpened:
+            case CraftHeardKind.CargoBayOpening:
                 return (Loc.T("Cargo bay opening"), InfoTint);
-            case CraftHeardKind.CargoBayClosed:
+            case CraftHeardKind.CargoBayClosing:
                 return (Loc.T("Cargo bay closing"), InfoTint);
             case CraftHeardKind.ParachuteCut:
                 return ParachuteCutLine();
@@ -348,7 +348,7 @@ public partial class SimEventsToast : Node
                 return ParachuteRefusedLine(heard.Refusal, heard.RefusalLimit);
             case CraftHeardKind.FlagRefused:
                 return FlagRefusedLine(heard.FlagRefusal);
-            case CraftHeardKind.BombsOff:
+            case CraftHeardKind.BombRefused:
                 return (Loc.T(BombDetonationResolver.BombsOffNotice), AppTheme.WarningBright);
             default:
                 // The remaining kinds are parachute deploys. They are rebuilt as a
@@ -361,7 +361,7 @@ public partial class SimEventsToast : Node
                         PartInstanceId = "",
                         BodyId = "",
                         WasActive = true,
-                        FullDeploy = heard.Kind == CraftHeardKind.ParachuteFullDeployed,
+                        FullDeploy = heard.Kind == CraftHeardKind.ParachuteFull,
                         LowClearance = heard.LowClearance,
                         AutoFullDeploy = heard.AutoFullDeploy,
                         SpeedMps = heard.SpeedMps,
@@ -392,11 +392,11 @@ public partial class SimEventsToast : Node
                 string award = discovery.ResearchAwarded > 0 ? Loc.F("  +{0} XP", discovery.ResearchAwarded) : "";
                 string heading = discovery.Kind switch
                 {
-                    DiscoveryKind.FirstTarget => Loc.T("New world"),
-                    DiscoveryKind.FirstOrbit => Loc.T("Orbit logged"),
-                    DiscoveryKind.FirstLanding => Loc.T("Landing logged"),
-                    DiscoveryKind.FlagPlanted => Loc.T("Flag logged"),
-                    DiscoveryKind.Resample => Loc.T("Sample logged"),
+                    DiscoveryKind.EnteredSoi => Loc.T("New world"),
+                    DiscoveryKind.StableOrbit => Loc.T("Orbit logged"),
+                    DiscoveryKind.SafeLanding => Loc.T("Landing logged"),
+                    DiscoveryKind.Flag => Loc.T("Flag logged"),
+                    DiscoveryKind.SampleCollected => Loc.T("Sample logged"),
                     _ => Loc.T("Discovery"),
                 };
                 return (Loc.F("{0}: {1}{2}", heading, bodyName, award), AppTheme.Success);
@@ -412,7 +412,7 @@ public partial class SimEventsToast : Node
                 if (!stagingHeard.WasActive) return null;
                 switch (stagingHeard.Kind)
                 {
-                    case StagingSoundKind.Radial:
+                    case StagingSoundKind.RadialSeparator:
                         UiAudio.Instance?.PlayRadialDecoupler();
                         return (Loc.T("Stage separated"), InfoTint);
                     case StagingSoundKind.Fairing:
@@ -435,7 +435,7 @@ public partial class SimEventsToast : Node
                 switch (blocked.Reason)
                 {
                     // Sealed behind a shell: an explanation the player can act on, not a reason code.
-                    case SeparatorFireBlockedReason.SealedInsideShell:
+                    case SeparatorFireBlockedReason.SealedInShell:
                         if (blocked.ShellIsCargoBay)
                             text = blocked.ShellPartName != null
                                 ? Loc.F("Separator sealed inside {0}: open its doors first", Loc.T(blocked.ShellPartName))
@@ -445,7 +445,7 @@ public partial class SimEventsToast : Node
                                 ? Loc.F("Separator sealed inside {0}: jettison it first", Loc.T(blocked.ShellPartName))
                                 : Loc.T("Separator sealed inside the fairing: jettison it first");
                         break;
-                    case SeparatorFireBlockedReason.BridgedByOtherPart:
+                    case SeparatorFireBlockedReason.StillAttached:
                         if (blocked.BridgeNearPartName is { } near && blocked.BridgeFarPartName is { } far)
                             text = near == far
                                 ? Loc.F("Separator blocked: two {0} parts are joined across it", Loc.T(near))
@@ -453,7 +453,7 @@ public partial class SimEventsToast : Node
                         else
                             text = Loc.T("Separator blocked: a part clipped through it joins both sides");
                         break;
-                    case SeparatorFireBlockedReason.NoCommandOnEitherSide:
+                    case SeparatorFireBlockedReason.NoCommandSection:
                         text = Loc.T("Separator blocked: neither side has a command part");
                         break;
                     default:
@@ -562,7 +562,7 @@ public partial class SimEventsToast : Node
                     return null;
                 return notice.Notice switch
                 {
-                    PistonNotice.NeedsPower => (Loc.T("Piston needs power"), AppTheme.Caution),
+                    PistonNotice.NoPower => (Loc.T("Piston needs power"), AppTheme.Caution),
                     PistonNotice.Locked => (Loc.T("Piston locked: its ends are joined another way"), AppTheme.Caution),
                     PistonNotice.Blocked => (Loc.F("PISTON BLOCKED AT {0:0.0} m", notice.LengthMetres), AppTheme.Caution),
                     PistonNotice.Extending => (Loc.F("PISTON EXTENDING TO {0:0.0} m · {1:0.0} s", notice.LengthMetres, notice.Seconds), InfoTint),
@@ -624,9 +624,9 @@ public partial class SimEventsToast : Node
                 if (hasDiscoveryThisFrame && milestone.IsLanding) return null;
                 return (Loc.T(milestone.Text), milestone.Category switch
                 {
-                    FlightLogCategory.Close => AppTheme.Success,
-                    FlightLogCategory.Graze => AppTheme.Caution,
-                    FlightLogCategory.Miss => AppTheme.DangerBright,
+                    FlightLogCategory.Milestone => AppTheme.Success,
+                    FlightLogCategory.Caution => AppTheme.Caution,
+                    FlightLogCategory.Loss => AppTheme.DangerBright,
                     _ => InfoTint,
                 });
 

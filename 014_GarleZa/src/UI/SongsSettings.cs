@@ -79,7 +79,7 @@ public static class SongsSettings
 				music.Preview(cue);
 				previewing = cue;
 				// Muted music only changes the message. The preview still starts.
-				bool silent = AudioVolume.MusicLevel() == 0;
+				bool silent = AudioVolume.MusicLevel(1.0) == 0;
 				Message(silent ? Loc.T("Music is muted. Raise the music volume in Settings to hear previews.") : Loc.F("Previewing {0}: {1}", Loc.T(MusicCatalog.Title(cue)), library.Selected(cue)?.Name ?? Loc.T(StockSongName)));
 			}
 			RefreshPreviewKeys();

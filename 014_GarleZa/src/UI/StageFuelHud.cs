@@ -350,7 +350,7 @@ public partial class StageFuelHud : Control
                 // Cell rows ride the same bar pool.
                 var cell = _cells[row - stages.Count];
                 bar.ConfigureElectric(Math.Clamp(cell.Current, 0, cell.Capacity), cell.Capacity,
-                    width, barHeight, charging: false, discharging: false, isolated: cell.Isolated);
+                    width, barHeight, charging: false, draining: false, isolated: cell.Isolated);
                 bar.TapTankId = cell.InstanceId;
                 bar.OnTapped = OnBatteryBarTapped;
             }
@@ -404,7 +404,7 @@ public partial class StageFuelHud : Control
     // rides just above the deck, whichever side the deck sits on.
     private static float BottomInsetPx()
         => Math.Max(FlightControls.BottomEdgeInsetPx(),
-            FlightControlsController.DeckStripLiftPx(showHeadsUps: true));
+            FlightControlsController.DeckStripLiftPx(left: true));
 
     /// <summary>Resize the block for this frame: decided once from the counts and sizes, so
     /// re-applying every frame rebuilt style boxes and re-synced nodes for nothing.</summary>
@@ -419,9 +419,9 @@ public partial class StageFuelHud : Control
         _lastLayoutKey = key;
 
         var spacing = Mathf.RoundToInt(barSpacing);
-        var listH = HudRowWindow.Height(listRows, barHeight, barSpacing);
-        var shownH = HudRowWindow.Height(shownRows, barHeight, barSpacing);
-        var pinnedH = HudRowWindow.Height(pinnedRows, barHeight, barSpacing);
+        var listH = (float)HudRowWindow.Height(listRows, barHeight, barSpacing);
+        var shownH = (float)HudRowWindow.Height(shownRows, barHeight, barSpacing);
+        var pinnedH = (float)HudRowWindow.Height(pinnedRows, barHeight, barSpacing);
         // The gap between scrolling and pinned rows only exists when both sections have rows.
         var gap = shownRows > 0 && pinnedRows > 0 ? barSpacing : 0f;
         var height = shownH + gap + pinnedH;
@@ -780,7 +780,7 @@ public partial class StageFuelHud : Control
         foreach (var part in blueprint.Parts)
         {
             var def = PartCatalog.Resolve(part);
-            if (def?.Category == PartCategory.CommandPod)
+            if (def?.Category == PartCategory.Command)
                 return PartCenter(part);
         }
 

@@ -32,10 +32,9 @@ public static class StarIndexDialog
             parent,
             Loc.T("STAR INDEX"),
             Width,
-            centered: true,
-            heightFraction: PortraitHeightFraction,
+            portraitContentHeightFraction: PortraitHeightFraction,
             contentHeight: FillContentHeight,
-            landscapeHeightFraction: LandscapeHeightFraction);
+            landscapeContentHeightFraction: LandscapeHeightFraction);
         modal.CloseOnBackdropTap = true;
         modal.HideHeaderRule();
         modal.DisableContentScroll();

@@ -138,8 +138,8 @@ public partial class StationManagerPanel : DeckContextPanel
         // Nothing shown has changed, so the labels are left untouched.
         if (key == _lastSummary) return;
         _lastSummary = key;
-        _summary.SetValue(PartsRow, s.PartCount.ToString(), colour: AppTheme.Deck.Ink);
-        _summary.SetValue(BondsRow, s.DockBondCount.ToString(), colour: AppTheme.Deck.Ink);
+        _summary.SetValue(PartsRow, s.PartCount.ToString(), "", AppTheme.Deck.Ink);
+        _summary.SetValue(BondsRow, s.DockBondCount.ToString(), "", AppTheme.Deck.Ink);
         _summary.SetValue(SolarRow, $"{s.SolarPanelsOpen}/{s.SolarPanelCount}", Loc.T("open"), AppTheme.Deck.Ink);
         _summary.SetValue(EnginesRow, $"{s.EnginesEnabled}/{s.EngineCount}", Loc.T("on"), AppTheme.Deck.Ink);
         _summary.SetValue(LightsRow, $"{s.LightsOn}/{s.LightCount}", Loc.T("on"), AppTheme.Deck.Ink);

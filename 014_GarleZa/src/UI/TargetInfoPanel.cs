@@ -65,7 +65,7 @@ public partial class TargetInfoPanel : DeckCard
         _rule = new DeckRule { Vertical = false };
         col.AddChild(_rule);
 
-        _rows = new NavCardRows(new DeckReadoutGrid { MinValueWidth = 64f }, blankStaleAnchors: true);
+        _rows = new NavCardRows(new DeckReadoutGrid { MinValueWidth = 64f });
         col.AddChild(_rows.Grid);
 
         _hint = new DeckParagraph { WrapWidth = WrapWidth };

@@ -87,7 +87,7 @@ public partial class TrainingScene : Control
         // This can be called before _Ready assigns the margin, so the null check is needed.
         if (_margin is not null)
         {
-            MenuPage.ApplyHostMargins(_margin, fillHeight: true);
+            MenuPage.ApplyHostMargins(_margin);
         }
     }
 
@@ -213,7 +213,7 @@ public partial class TrainingScene : Control
             // A draft that continues a flight reuses that attempt's token. Otherwise the lesson is
             // begun without a fresh start.
             var attempt = draft.ContinuingFlight ? TrainingSession.Resume(lesson.Id) : null;
-            long token = attempt?.AttemptToken ?? _store.BeginLesson(_catalog, lesson.Id, startFresh: false);
+            long token = attempt?.AttemptToken ?? _store.BeginLesson(_catalog, lesson.Id, restart: false);
             // The draft is saved with the token before the handoff, so the stored draft and the
             // builder share one attempt.
             draft = draft with { AttemptToken = token };
@@ -232,7 +232,7 @@ public partial class TrainingScene : Control
             BuilderHandoff.PendingColonyLaunch = attempt is not null &&
                                                  ColonyPad.TryDecode(draft.SpawnBodyId,
                                                      draft.SpawnStructureId, out var pad)
-                ? ColonyLaunchContext.Capture(attempt.World, pad)
+                ? ColonyLaunchContext.Capture(attempt.World, pad, null)
                 : null;
             // Set only after every handoff field is filled. An exception above leaves the screen
             // open for another try.

@@ -161,7 +161,7 @@ public partial class UiLabScene : Control
         var back = GetNode<Button>("Chrome/RootMargin/Shell/Header/BackButton");
         LucideIcons.ApplyTo(back, LucideIcons.ChevronLeft);
         back.TooltipText = Loc.T("Back");
-        EditorTopBarChrome.StyleIconButton(back, AppTheme.TextPrimary);
+        EditorTopBarChrome.StyleIconButton(back, AppTheme.TextPrimary, 20);
         back.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
         GetNode<VBoxContainer>("Chrome/RootMargin/Shell/Header/TitleColumn").Alignment = BoxContainer.AlignmentMode.Center;
         // The page subtitle and footer note are hidden in compact layouts to save room.
@@ -439,8 +439,8 @@ public partial class UiLabScene : Control
         UiKit.AddCardHeading(_statusBody, Loc.T("Flight-program blocks"), Loc.T("Production event, statement, flow, and terminal geometry."));
         var column = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         column.AddThemeConstantOverride("separation", 2);
-        column.AddChild(LabProgramBlock(ProgramBlockShape.Hat, ProgramBlockPalette.Event, Loc.T("ON LAUNCH")));
-        column.AddChild(LabProgramBlock(ProgramBlockShape.Rectangle, ProgramBlockPalette.Action,
+        column.AddChild(LabProgramBlock(ProgramBlockShape.EventHat, ProgramBlockPalette.Event, Loc.T("ON LAUNCH")));
+        column.AddChild(LabProgramBlock(ProgramBlockShape.Command, ProgramBlockPalette.Action,
             Loc.T("set throttle to   [ 100% ]")));
         var flow = LabProgramBlock(ProgramBlockShape.Flow, ProgramBlockPalette.Flow,
             Loc.T("if   < altitude above ground > 10 km >   then"));
@@ -666,8 +666,8 @@ public partial class UiLabScene : Control
         row.AddThemeConstantOverride("v_separation", Mathf.RoundToInt(AppTheme.S(8)));
         row.AddChild(LabAnnunciator("SAS", Hud.DeckAnnunciator.Lamp.On));
         row.AddChild(LabAnnunciator("RCS", Hud.DeckAnnunciator.Lamp.Off));
-        row.AddChild(LabAnnunciator(Loc.T("TARGET"), Hud.DeckAnnunciator.Lamp.Lit));
-        row.AddChild(LabAnnunciator(Loc.T("ABORT"), Hud.DeckAnnunciator.Lamp.Alarm));
+        row.AddChild(LabAnnunciator(Loc.T("TARGET"), Hud.DeckAnnunciator.Lamp.Selected));
+        row.AddChild(LabAnnunciator(Loc.T("ABORT"), Hud.DeckAnnunciator.Lamp.Warning));
         stack.AddChild(row);
 
         var map = new Hud.DeckKey
@@ -783,7 +783,7 @@ public partial class UiLabScene : Control
 
     private void OpenNonBlockingDetail()
     {
-        var modal = UiModal.OpenNonBlocking(this, Loc.T("NON-BLOCKING PANEL"), 420, true, UiModal.Placement.Left, null, 150);
+        var modal = UiModal.OpenNonBlocking(this, Loc.T("NON-BLOCKING PANEL"), 420, true, UiModal.Placement.Right, null, 150);
         modal.Content.AddChild(UiKit.BodyLabel(Loc.T("Canvas input remains available outside this card.")));
         modal.AddAction(Loc.T("CLOSE"), modal.Close);
     }

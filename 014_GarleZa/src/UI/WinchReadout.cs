@@ -32,10 +32,10 @@ public partial class WinchReadout : VBoxContainer
     // The last reading shown, rounded as displayed, so a pass that changes nothing touches no label.
     private (WinchStatus status, long length, long tension, long draw, bool have)? _last;
     /// <summary>
-    /// Starts at HoldingLimit because the help label is built already holding StalledHelp, so the
+    /// Starts at Stalled because the help label is built already holding StalledHelp, so the
     /// first stall does not rewrite it.
     /// </summary>
-    private WinchStatus? _helpFor = WinchStatus.HoldingLimit;
+    private WinchStatus? _helpFor = WinchStatus.Stalled;
 
     // The rating shown last, so its label is set only when it moves.
     private long _lastRating = -1;
@@ -56,7 +56,7 @@ public partial class WinchReadout : VBoxContainer
         MouseFilter = MouseFilterEnum.Ignore;
         AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.Deck.S(4)));
 
-        _status = new DeckText { FontToken = FontRole.Normal, Color = AppTheme.Deck.Ink };
+        _status = new DeckText { FontToken = 12, Color = AppTheme.Deck.Ink };
         AddChild(_status);
 
         _grid = new DeckReadoutGrid { MinValueWidth = 56 };
@@ -94,10 +94,10 @@ public partial class WinchReadout : VBoxContainer
         RopePair? live = _pair();
         // Each value is rounded to the precision its label shows: length in centimetres (4.567 m
         // gives 457, "4.57 m"), tension in tenths of a kN (2,349 N gives 23, "2.3 kN") and draw in
-        // tenths of a kW. With no cable the status reads as Locked, and have tells that apart from
-        // a real locked winch.
+        // tenths of a kW. With no cable the status reads as Holding, and have tells that apart from
+        // a real holding winch.
         var now = (
-            status: live?.WinchStatus ?? WinchStatus.Locked,
+            status: live?.WinchStatus ?? WinchStatus.Holding,
             length: (long)Math.Round((live?.MaxLength ?? 0.0) * 100.0),
             tension: (long)Math.Round((live?.TensionNewtons ?? 0.0) / 100.0),
             draw: (long)Math.Round((live?.MotorDrawKw ?? 0.0) * 10.0),
@@ -115,21 +115,21 @@ public partial class WinchReadout : VBoxContainer
             _status.Text = live == null ? Loc.T("No cable")
                 : live.WinchStatus switch
                 {
-                    WinchStatus.Paying => Loc.T("Reeling in"),
-                    WinchStatus.Unwinding => Loc.T("Paying out"),
-                    WinchStatus.HoldingLimit => Loc.T("Load limit: brake holding"),
-                    WinchStatus.HoldingUnpowered => Loc.T("No power: brake holding"),
+                    WinchStatus.ReelingIn => Loc.T("Reeling in"),
+                    WinchStatus.PayingOut => Loc.T("Paying out"),
+                    WinchStatus.Stalled => Loc.T("Load limit: brake holding"),
+                    WinchStatus.NoPower => Loc.T("No power: brake holding"),
                     WinchStatus.AtLimit => Loc.T("Cable limit"),
-                    WinchStatus.MinimumCable => Loc.T("Cable stowed"),
-                    WinchStatus.Levelling => Loc.T("Load secured"),
-                    WinchStatus.Braking => Loc.T("Easing the load in"),
+                    WinchStatus.Dormant => Loc.T("Cable stowed"),
+                    WinchStatus.Seated => Loc.T("Load secured"),
+                    WinchStatus.Easing => Loc.T("Easing the load in"),
                     _ => Loc.T("Brake holding"),
                 };
             _status.Color = live == null ? AppTheme.Deck.Label
                 : live.WinchStatus switch
                 {
-                    WinchStatus.Paying or WinchStatus.Unwinding or WinchStatus.Braking => AppTheme.Deck.Green,
-                    WinchStatus.HoldingLimit or WinchStatus.HoldingUnpowered or WinchStatus.AtLimit => AppTheme.Deck.Amber,
+                    WinchStatus.ReelingIn or WinchStatus.PayingOut or WinchStatus.Easing => AppTheme.Deck.Green,
+                    WinchStatus.Stalled or WinchStatus.NoPower or WinchStatus.AtLimit => AppTheme.Deck.Amber,
                     _ => AppTheme.Deck.Ink,
                 };
             // A change in what the winch is doing is announced once, when it changes.
@@ -154,14 +154,14 @@ public partial class WinchReadout : VBoxContainer
         // Help is offered only for a stall at the load limit and for easing a load in. _helpFor
         // keeps the last explained state while the help is hidden, so returning to the same state
         // does not rewrite the text.
-        bool explain = live?.WinchStatus is WinchStatus.HoldingLimit or WinchStatus.Braking;
+        bool explain = live?.WinchStatus is WinchStatus.Stalled or WinchStatus.Easing;
         if (explain)
         {
             WinchStatus? situation = live?.WinchStatus;
             if (_helpFor != situation)
             {
                 _helpFor = situation;
-                bool easing = situation == WinchStatus.Braking;
+                bool easing = situation == WinchStatus.Easing;
                 _help.Text = Loc.T(easing ? EasingHelp : StalledHelp);
                 _help.Color = easing ? AppTheme.Deck.Label : AppTheme.Deck.Amber;
             }

@@ -21,10 +21,10 @@ public static class WorldSystemsDialog
         var chosen = current;
 
         UiModal modal = UiModal.Open(
-            owner, Loc.T("World systems"), dp: 480, scrim: 0.72f, height: 0.7f);
+            owner, Loc.T("World systems"), 480, true, 0.72f, null, 0.7f);
         modal.Content.AddChild(UiKit.BodyLabel(
             Loc.T("Choose which parts of Career this world uses. You can change them again later."),
-            size: 11, color: AppTheme.TextSecondary));
+            fontSize: 11, color: AppTheme.TextSecondary));
 
         var notes = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         notes.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
@@ -48,7 +48,7 @@ public static class WorldSystemsDialog
                 }
                 foreach (string note in needed)
                 {
-                    notes.AddChild(UiKit.BodyLabel(note, size: 11, color: AppTheme.TextSecondary));
+                    notes.AddChild(UiKit.BodyLabel(note, fontSize: 11, color: AppTheme.TextSecondary));
                 }
             }
             notes.Visible = needed.Count > 0;
@@ -87,7 +87,7 @@ public static class WorldSystemsDialog
             // The rules are not changed while a networked session is bound to this world.
             if (live != null && live.IsNetworked && live.IsBoundTo(save.Name))
             {
-                modal.SetStatus(Loc.T("Leave the multiplayer session on this world first."), error: true);
+                modal.SetStatus(Loc.T("Leave the multiplayer session on this world first."), problem: true);
                 return;
             }
             // Both buttons and Escape are locked before the write starts, so a second click cannot
@@ -95,7 +95,7 @@ public static class WorldSystemsDialog
             apply.Disabled = true;
             apply.Text = Loc.T("APPLYING");
             Busy(modal, cancel, true);
-            modal.SetStatus("", error: true);
+            modal.SetStatus("", problem: true);
             ApplyAsync(modal, apply, cancel, save, chosen, store, saved, message);
         }, true);
         Refresh();
@@ -119,7 +119,7 @@ public static class WorldSystemsDialog
         (Savegame written, ProgramSystemsChange change) result;
         try
         {
-            result = await Task.Run(() => WorldSystemsChange.SaveChange(save, rules, store));
+            result = await System.Threading.Tasks.Task.Run(() => WorldSystemsChange.SaveChange(save, rules, store));
         }
         catch (Exception e)
         {
@@ -136,7 +136,7 @@ public static class WorldSystemsDialog
             // opened.
             modal.SetStatus(e is System.IO.InvalidDataException
                 ? Loc.T("This world changed while this dialog was open. Close it and try again.")
-                : Loc.T("The world systems could not be changed."), error: true);
+                : Loc.T("The world systems could not be changed."), problem: true);
             return;
         }
 

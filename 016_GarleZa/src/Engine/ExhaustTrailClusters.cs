@@ -41,6 +41,75 @@ internal static class ExhaustTrailClusters
         return i;
     }
 
+    /// <summary>
+    /// Joins outlets of one vessel that fire the same way and overlap into columns: afterwards
+    /// <c>roots[i]</c> is the index of the leader of outlet i's column (itself when it leads). Two
+    /// outlets join when they are closer than their overlapping radii (at least
+    /// <see cref="MinimumReach"/>), the reach stretched by <see cref="LeaveSlack"/> while they
+    /// were joined last frame, and only when the joined column's visible share is no wider than
+    /// the two alone. The last frame's leader keeps leading its column.
+    /// </summary>
+    internal static void Build(Span<Outlet> outlets, Span<int> roots)
+    {
+        for (int i = 0; i < outlets.Length; i++) roots[i] = i;
+        for (int i = 0; i < outlets.Length; i++)
+        for (int j = i + 1; j < outlets.Length; j++)
+        {
+            Outlet a = outlets[i], b = outlets[j];
+            if (!string.Equals(a.Vessel, b.Vessel, StringComparison.Ordinal)
+                || a.Direction.X * b.Direction.X + a.Direction.Y * b.Direction.Y < DirectionAgreement)
+                continue;
+            double distance = (a.Position - b.Position).Length;
+            double reach = Math.Max(MinimumReach, (a.Radius + b.Radius) * Overlap);
+            bool wereJoined = a.PreviousLeader == b.PreviousLeader && a.PreviousLeader >= 0
+                || a.PreviousLeader == b.Identity || b.PreviousLeader == a.Identity;
+            if (wereJoined) reach *= LeaveSlack;
+            if (!(distance <= reach)) continue;
+            // The joined column reaches half the gap past the wider outlet; its visible share must
+            // not outgrow the two columns drawn apart.
+            if ((distance * 0.5 + Math.Max(a.Radius, b.Radius)) * VisibleRadiusShare > a.Radius + b.Radius)
+                continue;
+            int rootA = Root(roots, i), rootB = Root(roots, j);
+            if (rootA == rootB) continue;
+            Outlet leaderA = outlets[rootA], leaderB = outlets[rootB];
+            bool bLeads = leaderA.PreviousLeader == leaderB.Identity && leaderA.Identity != leaderB.PreviousLeader
+                || leaderA.PreviousLeader != leaderB.Identity && leaderB.Radius > leaderA.Radius;
+            if (bLeads) roots[rootA] = rootB;
+            else roots[rootB] = rootA;
+        }
+        for (int i = 0; i < outlets.Length; i++) roots[i] = Root(roots, i);
+    }
+
+    /// <summary>
+    /// The column led by <paramref name="root"/>: its members' mass-weighted (radius squared)
+    /// position and direction, and the radius (and start radius) that covers every member.
+    /// </summary>
+    internal static Column Measure(ReadOnlySpan<Outlet> outlets, ReadOnlySpan<int> roots, int root)
+    {
+        double weight = 0;
+        Vec2D position = default, direction = default;
+        for (int i = 0; i < outlets.Length; i++)
+        {
+            if (roots[i] != root) continue;
+            double w = Math.Max(outlets[i].Radius * outlets[i].Radius, 1e-9);
+            weight += w;
+            position += outlets[i].Position * w;
+            direction += outlets[i].Direction * w;
+        }
+        position = position * (1.0 / weight);
+        double length = direction.Length;
+        direction = length > 1e-12 ? direction * (1.0 / length) : outlets[root].Direction;
+        double radius = 0, startRadius = 0;
+        for (int i = 0; i < outlets.Length; i++)
+        {
+            if (roots[i] != root) continue;
+            double offset = (outlets[i].Position - position).Length;
+            radius = Math.Max(radius, offset + outlets[i].Radius);
+            startRadius = Math.Max(startRadius, offset + outlets[i].StartRadius);
+        }
+        return new Column(position, direction, radius, startRadius);
+    }
+
     internal readonly record struct Column(Vec2D Position, Vec2D Direction, double Radius, double StartRadius);
     internal readonly record struct Outlet(int Identity, string Vessel, Vec2D Position, Vec2D Direction,
         double Radius, double StartRadius, int PreviousLeader);

@@ -142,7 +142,7 @@ namespace GarleZa.UI
 
 		/// A model colour for display: uppercase hex with the `#` kept, the
 		/// alpha digits last where the field carries alpha.
-		public static string Color(string modelText, bool withAlpha)
+		public static string Color(string modelText, bool withAlpha = false)
 		{
 			return BodyHexColor.TryParse(modelText, out uint argb) ? Color(argb, withAlpha) : modelText;
 		}

@@ -116,6 +116,39 @@ public static class ProgramBlockGeometry
         Close(points);
     }
 
+    /// A flow block outline: a command outline with each mouth cut in from the right edge down to
+    /// the arm. Live mouths hold blocks, so their top edge carries the tab the inner stack hangs
+    /// from and their bottom edge the notch its last block fits; a preview mouth is a plain cut.
+    public static void Flow(List<Vector2> points, in Metrics m, float width, float height, float lift,
+        ReadOnlySpan<Mouth> mouths, bool live, bool roundTop = true, bool roundBottom = true)
+    {
+        points.Clear();
+        float bound = height - lift;
+        float radius = Math.Min(m.Radius, Math.Min(width, bound) * .5f);
+        float topCornerRadius = roundTop ? radius : 0f;
+        float bottomCornerRadius = roundBottom ? radius : 0f;
+        bool tabs = FitsTab(m, width, radius);
+        Arc(points, topCornerRadius, topCornerRadius, topCornerRadius, MathF.PI, MathF.PI * 1.5f);
+        if (tabs) Tab(points, m, m.TabOffset, 0f, true);
+        Arc(points, width - topCornerRadius, topCornerRadius, topCornerRadius, MathF.PI * 1.5f, MathF.PI * 2f);
+        foreach (Mouth mouth in mouths)
+        {
+            // The cut runs right to left along the mouth's top, down the arm and back right along
+            // its bottom, so the tab above it is emitted in reverse.
+            bool mouthTabs = live && width - mouth.Left >= m.TabOffset + m.TabWidth;
+            Add(points, new Vector2(width, mouth.Top));
+            if (mouthTabs) Tab(points, m, mouth.Left + m.TabOffset, mouth.Top, false);
+            Add(points, new Vector2(mouth.Left, mouth.Top));
+            Add(points, new Vector2(mouth.Left, mouth.Bottom));
+            if (mouthTabs) Tab(points, m, mouth.Left + m.TabOffset, mouth.Bottom, true);
+            Add(points, new Vector2(width, mouth.Bottom));
+        }
+        Arc(points, width - bottomCornerRadius, bound - bottomCornerRadius, bottomCornerRadius, 0f, MathF.PI * .5f);
+        if (tabs) Tab(points, m, m.TabOffset, bound, false);
+        Arc(points, bottomCornerRadius, bound - bottomCornerRadius, bottomCornerRadius, MathF.PI * .5f, MathF.PI);
+        Close(points);
+    }
+
     /// The preview opening of a block body: its left inset, top and bottom.
     public readonly record struct Mouth(float Left, float Top, float Bottom);
 

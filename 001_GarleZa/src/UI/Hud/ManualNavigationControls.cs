@@ -27,9 +27,9 @@ public sealed class ManualNavigationControls
         // A null settings object gives each field its default. These are the same values
         // ResetSettings restores (Best, 12 turns, Window, transfer shown).
         Session.Enabled = settings?.ManualNavigation ?? false;
-        Session.Mode = settings?.ManualNavigationMode ?? ManualTransferMode.Best;
+        Session.Mode = settings?.ManualNavigationMode ?? ManualTransferMode.Rendezvous;
         Session.MaxTurns = settings?.ManualNavigationMaxTurns ?? 12;
-        Session.Node = settings?.ManualNavigationNode ?? ApproachNode.Window;
+        Session.Node = settings?.ManualNavigationNode ?? ApproachNode.Any;
         Session.ShowTransfer = settings?.ManualNavigationShowTransfer ?? true;
     }
     
@@ -139,10 +139,10 @@ public sealed class ManualNavigationControls
     public void ResetSettings()
     {
         // Enabled is left as it is; only the preferences go back to their defaults.
-        Session.Mode = ManualTransferMode.Best;
+        Session.Mode = ManualTransferMode.Rendezvous;
         Session.ShowTransfer = true;
         Session.MaxTurns = 12;
-        Session.Node = ApproachNode.Window;
+        Session.Node = ApproachNode.Any;
         if (_settings != null)
         {
             _settings.ManualNavigationMode = Session.Mode;
@@ -205,7 +205,7 @@ public sealed class ManualNavigationControls
         if (!NavCardComposer.HasTarget(world))
         {
             // Losing the target resets the plan, except while aligning for the final approach.
-            if (Session.Block != ManualNavBlock.AligningFinal)
+            if (!Session.FinalApproach)
                 Session.Reset();
             return;
         }
@@ -350,7 +350,7 @@ public sealed class ManualNavigationControls
         ApproachPoint closest = Session.Closest;
         switch (FinalKind(world))
         {
-            case ManualFinalKind.Pin:
+            case ManualFinalKind.Near:
                 // Within 20 m the arrow is dropped rather than spinning about a nearly coincident
                 // target.
                 return relPos.Length <= PointableDistance ? null : relPos; // the live line at the target, marker hidden
@@ -374,7 +374,7 @@ public sealed class ManualNavigationControls
             if (world == null || !Session.FinalApproach || !world.HasActiveVessel)
                 return "";
             ManualFinalKind kind = FinalKind(world);
-            if (kind == ManualFinalKind.Pin)
+            if (kind == ManualFinalKind.Near)
             {
                 // The live range to the target, in whole metres below a kilometre and decametres above, so a steady
                 // closure does not rebuild the string every frame.
@@ -430,7 +430,7 @@ public sealed class ManualNavigationControls
                 return AppTheme.Deck.Amber;
             return FinalKind(world) switch
             {
-                ManualFinalKind.Pin => AppTheme.Deck.Green,
+                ManualFinalKind.Near => AppTheme.Deck.Green,
                 ManualFinalKind.Impact => AppTheme.Deck.Red,
                 _ => AppTheme.Deck.Amber,
             };

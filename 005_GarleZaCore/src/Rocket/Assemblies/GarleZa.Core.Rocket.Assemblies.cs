@@ -48,6 +48,10 @@ namespace GarleZa.Core.Rocket.Assemblies
         /// linear twin. Always smoothed like a hinge.
         /// </summary>
         Prismatic,
+
+        /// <summary>A docking couple on a rotating port, undocked like a Dock. Nothing in this
+        /// version makes one; the multiplayer test script counts it among undockable bonds.</summary>
+        RotatingDock,
     }
 
     /// <summary>

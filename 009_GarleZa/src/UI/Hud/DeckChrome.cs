@@ -151,7 +151,7 @@ public static class DeckChrome
     public static void VLine(CanvasItem item, float x, float y0, float y1, Color color)
         => item.DrawRect(new Rect2(x, y0, AppTheme.Deck.Hairline, y1 - y0), color);
 
-    public enum BarEdge { Bottom, Left }
+    public enum BarEdge { Bottom, Left, Right }
 
     /// <summary>Selection/lit indicator thickness for a key (touch indicates more).</summary>
     public static float KeyBarThickness(bool touch) => SelectionBarThickness(touch, AppTheme.Deck.S(1f));
@@ -187,6 +187,13 @@ public static class DeckChrome
         {
             // The bar is inset one hairline from the frame edges so it sits inside the outline.
             item.DrawRect(new Rect2(rect.Position.X + hair, rect.Position.Y + hair,
+                thickness, rect.Size.Y - 2f * hair), color);
+            return;
+        }
+        if (edge == BarEdge.Right)
+        {
+            // The Left bar mirrored onto the right edge.
+            item.DrawRect(new Rect2(rect.End.X - hair - thickness, rect.Position.Y + hair,
                 thickness, rect.Size.Y - 2f * hair), color);
             return;
         }

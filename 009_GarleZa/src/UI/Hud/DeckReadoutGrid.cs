@@ -81,9 +81,12 @@ public partial class DeckReadoutGrid : Control
     // Every open readout remeasures and redraws the moment a deck setting changes.
     private void OnDeckChanged() => Remeasure();
 
-    public int AddRow(string label, bool reserveSpace = true)
+    /// <summary>A <paramref name="dim"/> row's label reads in the dimmer unit shade; an
+    /// <paramref name="ellipsis"/> row's value too wide for its column is cut with a trailing
+    /// ellipsis instead of widening the grid.</summary>
+    public int AddRow(string label, bool reserveSpace = true, bool dim = false, bool ellipsis = false)
     {
-        var row = new Row { Label = label, ReserveSpace = reserveSpace };
+        var row = new Row { Label = label, ReserveSpace = reserveSpace, Dim = dim, Ellipsis = ellipsis };
         _rows.Add(row);
         Measure(row);
         // New rows start Visible, so they always count here.
@@ -182,6 +185,18 @@ public partial class DeckReadoutGrid : Control
     private static float TextWidth(Font font, int size, string text)
         => text.Length == 0 ? 0f : font.GetStringSize(text, fontSize: size).X;
 
+    /// <summary>The text as is when it fits the room, else cut to the longest head that fits with a trailing ellipsis.</summary>
+    private static string Fit(Font font, int size, string text, float room)
+    {
+        if (TextWidth(font, size, text) <= room) return text;
+        for (int n = text.Length - 1; n > 0; n--)
+        {
+            string cut = text[..n].TrimEnd() + "…";
+            if (TextWidth(font, size, cut) <= room) return cut;
+        }
+        return "…";
+    }
+
     private static void Measure(Row row)
     {
         Font font = AppTheme.HudFont;
@@ -214,7 +229,8 @@ public partial class DeckReadoutGrid : Control
         // A flush row spans both the value and unit columns, so only the part wider than the gap
         // plus unit column widens the value column. For example, a flush width of 100 with a unit
         // column of 20 and a gap of 4 needs 76.
-        float valueWidth = Mathf.Max(row.Flush ? row.ValueWidth - (_unitColumn > 0f ? AppTheme.Deck.S(4f) + _unitColumn : 0f) : row.ValueWidth, minValueWidth);
+        float valueWidth = row.Ellipsis ? minValueWidth
+            : Mathf.Max(row.Flush ? row.ValueWidth - (_unitColumn > 0f ? AppTheme.Deck.S(4f) + _unitColumn : 0f) : row.ValueWidth, minValueWidth);
         if (valueWidth > _valueColumn) { _valueColumn = valueWidth; grew = true; }
 
         float unitWidth = Mathf.Max(row.UnitWidth, AppTheme.Deck.S(MinUnitWidth));
@@ -285,7 +301,7 @@ public partial class DeckReadoutGrid : Control
             float baselineY = Mathf.Round(y + baseline);
 
             DrawString(font, new Vector2(0f, baselineY), row.Label, fontSize: labelSize,
-                modulate: AppTheme.Deck.Label);
+                modulate: row.Dim ? AppTheme.Deck.Unit : AppTheme.Deck.Label);
             if (!row.Visible)
             {
                 // A hidden row that keeps its slot shows a short horizontal hairline dash
@@ -300,8 +316,16 @@ public partial class DeckReadoutGrid : Control
                 continue;
             }
             float valueRight = row.Flush ? Size.X : valueColumnRight;
-            float valueX = valueRight - row.ValueWidth;
-            DrawString(font, new Vector2(Mathf.Round(valueX), baselineY), row.Value,
+            string value = row.Value;
+            float valueWidth = row.ValueWidth;
+            if (row.Ellipsis)
+            {
+                // The value may use the room right of the label column and its gap, no more.
+                value = Fit(font, valueSize, value, Mathf.Max(0f, valueRight - _labelColumn - AppTheme.Deck.S(16f)));
+                if (!ReferenceEquals(value, row.Value)) valueWidth = TextWidth(font, valueSize, value);
+            }
+            float valueX = valueRight - valueWidth;
+            DrawString(font, new Vector2(Mathf.Round(valueX), baselineY), value,
                 fontSize: valueSize, modulate: row.ValueColor);
             if (row.Unit.Length > 0)
             {
@@ -334,6 +358,8 @@ public partial class DeckReadoutGrid : Control
         public Color ValueColor = AppTheme.Deck.Ink;
         public bool Visible = true;
         public bool ReserveSpace = true;
+        public bool Dim;
+        public bool Ellipsis;
         public bool Flush;
         public float LabelWidth, ValueWidth, UnitWidth;
     }

@@ -66,8 +66,8 @@ public partial class DeckIconKey : DeckKey
     {
         var legend = default(Color);
         // The face is drawn even with no glyph, so an empty key still shows in its place. The
-        // legend colour comes back through the ref.
-        var face = DrawKeyFace(ref legend);
+        // legend colour comes back through the out parameter.
+        var face = DrawKeyFace(out legend);
         if (_glyph.Length == 0) return;
         // the glyph is centred horizontally on the face and vertically in its legend row
         var font = LucideIcons.Font;

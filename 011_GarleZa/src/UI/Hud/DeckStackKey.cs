@@ -31,7 +31,7 @@ public partial class DeckStackKey : DeckKey
     public override void _Draw()
     {
         Color face = default;
-        var r = DrawKeyFace(ref face);
+        var r = DrawKeyFace(out face);
         var font = AppTheme.HudBoldFont;
         int size = AppTheme.Deck.FontSize(11);
         var ink = Disabled ? AppTheme.Deck.Unit : AppTheme.Deck.Ink;

@@ -836,7 +836,7 @@ public partial class DeckWindow : Container
 
 	public override void _Notification(int what)
 	{
-		if (what != NotificationSorted || _content == null || _body == null)
+		if (what != NotificationSortChildren || _content == null || _body == null)
 		{
 			return;
 		}

@@ -39,7 +39,7 @@ public partial class FlightTopStrip : Container
         // them.
         MouseFilter = MouseFilterEnum.Stop;
         AddToGroup("deck_edge_strips");
-        TooltipPlacement.MarkBand(this, fromTop: false);
+        TooltipPlacement.MarkBand(this, vertical: false);
         foreach (var slot in new[] { Left, Centre, Right })
         {
             slot.Alignment = BoxContainer.AlignmentMode.Center;

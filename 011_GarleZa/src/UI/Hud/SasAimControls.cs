@@ -210,7 +210,7 @@ public sealed class SasAimControls
     private void Aim(Simulator sim, Vessel vessel, Source source, Vec2D direction, bool force = false)
     {
         // When no burn angle exists, nothing is sent and no state changes.
-        if (GuidanceAttitudeController.BurnAngle(direction) is not double target)
+        if (GuidanceAttitudeController.BurnAngle(direction, 1e-9) is not double target)
             return;
         double angle = Angles.WrapPi(target);
         ulong now = Time.GetTicksMsec();

@@ -110,7 +110,7 @@ public partial class TelemetryClient : Node
     // Falls back to 60 Hz when the display does not report a refresh rate.
     private static double TargetFrameSeconds()
     {
-        var refresh = DisplayServer.ScreenGetRefreshRate(DisplayServer.ScreenOfMainWindow);
+        var refresh = DisplayServer.ScreenGetRefreshRate();
         // At 144 Hz with MaxFps 60 the target becomes 1/60 s; any rate is then held between 30 and
         // 240.
         var rate = refresh > 1f ? refresh : 60.0;

@@ -37,7 +37,7 @@ public static class DeckLevelPlate
     /// The bar colour for a level: red while isolated, the unit colour at nothing, ink normally and
     /// amber once low.
     /// </summary>
-    public static Godot.Color LevelColor(float frac, bool isolated)
+    public static Godot.Color LevelColor(float frac, bool isolated = false)
     {
         if (isolated)
         {

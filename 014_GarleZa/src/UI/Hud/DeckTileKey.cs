@@ -24,7 +24,7 @@ public partial class DeckTileKey : DeckAnnunciator
         float height = AppTheme.TouchMin(new Vector2(0, 48)).Y;
         float width = 0;
         foreach (string line in Text.Split('\n'))
-            width = Mathf.Max(width, font.GetStringSize(line, size: size).X);
+            width = Mathf.Max(width, font.GetStringSize(line, fontSize: size).X);
         // The key is never narrower than it is tall. At a 48 px height, a 20 px line plus 16 px
         // padding gives 36, so the key stays 48 wide.
         return new Vector2(Mathf.Ceil(Mathf.Max(height, width + 2 * AppTheme.Deck.S(8))), Mathf.Ceil(height));
@@ -52,7 +52,7 @@ public partial class DeckTileKey : DeckAnnunciator
         {
             string part = lines == 1 ? text
                 : line == 0 ? text[..separator] : text[(separator + 1)..];
-            float width = font.GetStringSize(part, size: size).X;
+            float width = font.GetStringSize(part, fontSize: size).X;
             // Each line is centred on the whole frame, not the legend plate, and rounded to whole
             // pixels.
             DrawString(font, new Vector2(

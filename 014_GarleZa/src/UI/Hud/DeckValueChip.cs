@@ -20,9 +20,9 @@ public static class DeckValueChip
     /// </summary>
     public static Vector2 Measure(string value, string unit)
     {
-        float width = Font.GetStringSize(value, size: ValueSize).X;
+        float width = Font.GetStringSize(value, fontSize: ValueSize).X;
         if (unit.Length > 0)
-            width += AppTheme.Deck.S(4) + Font.GetStringSize(unit, size: UnitSize).X;
+            width += AppTheme.Deck.S(4) + Font.GetStringSize(unit, fontSize: UnitSize).X;
         return new Vector2(
             Mathf.Ceil(width + 2 * AppTheme.Deck.S(PadX)),
             Mathf.Ceil(AppTheme.LayoutFont(Font).GetHeight(ValueSize) + 2 * AppTheme.Deck.S(PadY)));
@@ -44,7 +44,7 @@ public static class DeckValueChip
         {
             // The unit's offset uses the same value width and gap as Measure, so the unit ends
             // inside the frame padding.
-            x += Font.GetStringSize(value, size: ValueSize).X + AppTheme.Deck.S(4);
+            x += Font.GetStringSize(value, fontSize: ValueSize).X + AppTheme.Deck.S(4);
             item.DrawString(Font, new Vector2(Mathf.Round(x), baseline), unit, fontSize: UnitSize,
                 modulate: Fade(AppTheme.Deck.Label, opacity));
         }
@@ -54,7 +54,7 @@ public static class DeckValueChip
     /// Label chips have no unit, so only the text and padding set the width.
     /// </summary>
     public static Vector2 MeasureName(string text) => new(
-        Mathf.Ceil(Font.GetStringSize(text, size: LabelSize).X + 2 * AppTheme.Deck.S(PadX)),
+        Mathf.Ceil(Font.GetStringSize(text, fontSize: LabelSize).X + 2 * AppTheme.Deck.S(PadX)),
         Mathf.Ceil(AppTheme.LayoutFont(Font).GetHeight(LabelSize) + 2 * AppTheme.Deck.S(PadY)));
 
     public static void DrawName(CanvasItem item, Vector2 at, string text, Color color, float opacity)

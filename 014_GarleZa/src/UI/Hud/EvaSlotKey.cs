@@ -133,7 +133,7 @@ public partial class EvaSlotKey : DeckAnnunciator
         DeckChrome.Frame(this, bar, AppTheme.Deck.ScrimSolid, AppTheme.Deck.Line);
         var font = AppTheme.HudBoldFont;
         int chipSize = AppTheme.Deck.FontSize(10);
-        float tx = font.GetStringSize(chip, size: chipSize).X;
+        float tx = font.GetStringSize(chip, fontSize: chipSize).X;
         float y = DeckChrome.CenteredBaseline(font, chipSize, bar.Position.Y, bar.Size.Y);
         DrawString(font, new Vector2(bar.Position.X + (bar.Size.X - tx) * 0.5f, y), chip, fontSize: chipSize,
             modulate: AppTheme.Deck.Ink);

@@ -123,7 +123,7 @@ public partial class HudWindowRow : BaseButton
   }
 
   private static float BarThickness =>
-    DeckChrome.SelectionBarThickness(small: false, AppTheme.Deck.S(1f));
+    DeckChrome.SelectionBarThickness(touch: true, AppTheme.Deck.S(1f));
 
   public override Vector2 _GetMinimumSize()
   {

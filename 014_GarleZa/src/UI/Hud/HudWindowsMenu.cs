@@ -175,7 +175,7 @@ public partial class HudWindowsMenu : Control
         foreach (var info in HudInstrumentCatalog.All)
         {
             // Only instruments that can be hosted as windows are listed.
-            if ((info.Hosts & HudKeySpec.WindowHost) == 0) continue;
+            if ((info.Hosts & HudHosts.Window) == 0) continue;
             if (info.Id.StartsWith("custom:", StringComparison.Ordinal)) custom.Add(info);
             else rows.Add(info);
         }
@@ -360,8 +360,8 @@ public partial class HudWindowsMenu : Control
             if (state == row.State) continue;
             row.State = state;
             // Home rows are lit and dimmed at once.
-            row.Control.Lit = state is HudWindowManagerController.WindowListState.Open or HudWindowManagerController.WindowListState.Home;
-            var dim = state is HudWindowManagerController.WindowListState.Hidden or HudWindowManagerController.WindowListState.Home;
+            row.Control.Lit = state is HudWindowManagerController.WindowListState.Shown or HudWindowManagerController.WindowListState.ShownEmpty;
+            var dim = state is HudWindowManagerController.WindowListState.Hidden or HudWindowManagerController.WindowListState.ShownEmpty;
             row.Control.Dim = dim;
             // a dimmed row says why in its tooltip
             var name = TitleCase(GarleZa.Loc.T(HudInstrumentCatalog.TryGet(row.Id)?.Title ?? row.Id));

@@ -50,7 +50,7 @@ public partial class MobileFlightAlerts : VBoxContainer
     {
         var world = World;
         var vessel = world is { HasActiveVessel: true } ? world.ActiveVessel : null;
-        var suit = vessel is { Kind: VesselKind.Miner } ? vessel.State.Astronaut : null;
+        var suit = vessel is { Kind: VesselKind.Astronaut } ? vessel.State.Astronaut : null;
 
         // Suit oxygen: a living suit with no breathable outside air.
         var showOxygen = suit is { IsDead: false } && vessel is not null && !OxygenResolver.IsInBreathableAtmosphere(vessel);

@@ -277,8 +277,8 @@ public partial class MobileFlightHud : Control
         {
             GarleZa.Core.Sim.Readout.ReadoutStat.Altitude => Loc.T("ALT"),
             GarleZa.Core.Sim.Readout.ReadoutStat.Speed => Loc.T("SPD"),
-            GarleZa.Core.Sim.Readout.ReadoutStat.ApoapsisAltitude => Loc.T("AP"),
-            GarleZa.Core.Sim.Readout.ReadoutStat.PeriapsisAltitude => Loc.T("PE"),
+            GarleZa.Core.Sim.Readout.ReadoutStat.Apoapsis => Loc.T("AP"),
+            GarleZa.Core.Sim.Readout.ReadoutStat.Periapsis => Loc.T("PE"),
             GarleZa.Core.Sim.Readout.ReadoutStat.VerticalSpeed => Loc.T("V/S"),
             GarleZa.Core.Sim.Readout.ReadoutStat.ThrustToWeight => Loc.T("TWR"),
             GarleZa.Core.Sim.Readout.ReadoutStat.DeltaV => Loc.T("ΔV"),
@@ -362,17 +362,19 @@ public partial class MobileFlightHud : Control
         // frame.
         if (_backing != _sheet!.Layout.TouchReadoutBackdrop) SetBacking(_sheet.Layout.TouchReadoutBackdrop);
 
-        ReadoutSample sample = _sampler.Sample(world, world.ActiveVessel, ReadoutNeeds.Status);
+        // The rows follow the situation this sample finds, so it reads everything a plate row
+        // can show.
+        ReadoutSample sample = _sampler.Sample(world, world.ActiveVessel,
+            ReadoutNeeds.Altitude | ReadoutNeeds.Orbit | ReadoutNeeds.Engines | ReadoutNeeds.Budget | ReadoutNeeds.Sail);
         IReadOnlyList<GarleZa.Core.Sim.Readout.ReadoutStat> optionalTelemetry =
             _sampleReadout.RowsFor(sample.Situation, true);
         int statCount = 0;
         for (int index = 0; index < optionalTelemetry.Count && statCount < MaxStats; index++)
         {
             GarleZa.Core.Sim.Readout.ReadoutStat stat = optionalTelemetry[index];
-            // Temperature ratios are left to the separate heat gauge, so they take no plate slot.
+            // Heat is left to the separate heat gauge, so it takes no plate slot.
             // Skipped rows do not count toward the six-stat limit.
-            if (stat is GarleZa.Core.Sim.Readout.ReadoutStat.TemperatureProgressRatio
-                or GarleZa.Core.Sim.Readout.ReadoutStat.TemperatureMarginRatio) continue;
+            if (stat is GarleZa.Core.Sim.Readout.ReadoutStat.Heat) continue;
             _statScratch[statCount] = stat;
             statCount++;
         }
@@ -426,7 +428,7 @@ public partial class MobileFlightHud : Control
             }
 
             string formattedValue = null!, formattedUnit = null!;
-            DeckReadoutText.Value(stat, ref sample, ref formattedValue, ref formattedUnit);
+            DeckReadoutText.Value(stat, ref sample, out formattedValue, out formattedUnit);
             SetShown(_values.IndexOf((stat, name, value, unit)), 1, value, formattedValue);
             SetShown(_values.IndexOf((stat, name, value, unit)), 2, unit, formattedUnit);
         }
@@ -523,7 +525,7 @@ public partial class MobileFlightHud : Control
             : _sheet.Cards.Size.Y);
         // The DATA key is lit only while the instrument sheet is open.
         _instruments!.Lit = _sheet.SheetOpen
-            ? DeckAnnunciator.ColorOf(DeckAnnunciator.Lamp.Slung)
+            ? DeckAnnunciator.ColorOf(DeckAnnunciator.Lamp.Selected)
             : null;
     }
 }
