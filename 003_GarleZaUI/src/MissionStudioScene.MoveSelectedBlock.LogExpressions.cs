@@ -148,11 +148,7 @@ internal sealed partial class MissionStudioSceneController
         dialog.Content.AddChild(UiKit.BodyLabel(Loc.T("The text is written first, followed by the selected live value. No formatting syntax is required."), 11, AppTheme.TextSecondary));
         if ((block.EditedValue ?? (!block.ValueDirty ? block.OriginalValue : null)) is not null)
         {
-            dialog.Content.AddChild(UiKit.OutlinedButton(Loc.T("EDIT EXPRESSION TREE"), () =>
-            {
-                dialog.Close();
-                FocusExpressionSlot(ValueSlot(block));
-            }, LucideIcons.Pencil));
+            dialog.Content.AddChild(UiKit.OutlinedButton(Loc.T("EDIT EXPRESSION TREE"), new ValueSlotScope { modal = dialog, owner = this, block = block }.OnEditInSlot, LucideIcons.Pencil));
         }
         if (_editingOperation is not null)
         {
@@ -567,11 +563,14 @@ internal sealed partial class MissionStudioSceneController
         // Starts at Count + 1 and skips taken names. For example, with parameter_1 and
         // parameter_3, Count is 2, parameter_3 is taken, and the result is parameter_4. Only
         // parameter names are checked here; a clash with a variable is rejected on apply.
-        int suffix = _parameters.Count + 1;
-        while (_parameters.Exists(entry => entry.Name == $"parameter_{suffix}"))
+        // The editor scope holds the dialog's state and handlers; the fields are handed to it as
+        // they are built.
+        var editor = new ParameterEditorScope { owner = this, index = index, adding = adding, suffix = _parameters.Count + 1 };
+        while (_parameters.Exists(editor.IsSuggestedName))
         {
-            suffix++;
+            editor.suffix++;
         }
+        int suffix = editor.suffix;
         // A new parameter is a raw number with default 0 and no bounds. It starts with the launch
         // prompt on and flight adjustment off.
         ProgramParameter original = adding
@@ -639,13 +638,10 @@ internal sealed partial class MissionStudioSceneController
         modal.Content.AddChild(defaultValue);
         // The editor holds the fields; its handlers follow the chosen type, convert, delete and
         // save the parameter.
-        var editor = new ParameterEditorScope
-        {
-            suffix = suffix, minimumEnabled = hadMinimum, minimum = minimum, maximumEnabled = hadMaximum, maximum = maximum,
-            kind = kind, unit = unit, defaultValue = defaultValue, defaultLabel = defaultLabel, unitLabel = unitLabel,
-            exposed = original.Exposed, adjustable = original.Adjustable, owner = this, parameter = original,
-            index = index, modal = modal, name = name, label = label, adding = adding
-        };
+        editor.minimumEnabled = hadMinimum; editor.minimum = minimum; editor.maximumEnabled = hadMaximum; editor.maximum = maximum;
+        editor.kind = kind; editor.unit = unit; editor.defaultValue = defaultValue; editor.defaultLabel = defaultLabel; editor.unitLabel = unitLabel;
+        editor.exposed = original.Exposed; editor.adjustable = original.Adjustable; editor.parameter = original;
+        editor.modal = modal; editor.name = name; editor.label = label;
         editor.minimumToggle = UiKit.ToggleRow(Loc.T("Minimum"), hadMinimum, editor.OnMinimumToggled);
         editor.maximumToggle = UiKit.ToggleRow(Loc.T("Maximum"), hadMaximum, editor.OnMaximumToggled);
         modal.Content.AddChild(editor.minimumToggle);

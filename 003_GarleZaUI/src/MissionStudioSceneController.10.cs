@@ -167,40 +167,24 @@ namespace GarleZa.UI
 		/// </summary>
 		private List<ActionKind>? CommandsPassedTo(DraftOperation operation, string parameter)
 		{
-			var index = operation.Parameters.FindIndex(candidate => candidate.Name == parameter);
-			if (index < 0)
+			// The dependency context holds the parameter's position and intersects the commands of
+			// the fixed parts passed to it: the first call seeds the set, and each later call
+			// narrows it to the intersection.
+			var dependency = new OperationPartDependencyContext { parameter = parameter, operation = operation, Studio = this };
+			dependency.index = operation.Parameters.FindIndex(dependency.MatchesParameter);
+			if (dependency.index < 0)
 			{
 				return null;
 			}
-			List<ActionKind>? common = null;
-			void Visit(List<DraftBlock> blocks)
-			{
-				foreach (var block in blocks)
-				{
-					if (block.Kind == ProgramBlockKind.CallOperation && block.Name == operation.Name && index < block.Arguments.Count
-						&& block.Arguments[index] is { Kind: ProgramExpressionKind.PartReference } passed
-						&& !IsPartParameter(passed.Name, block))
-					{
-						var commands = CommandsForPart(passed.Name, block);
-						// The first call seeds the set, and each later call narrows it to the
-						// intersection.
-						common = common == null
-							? new List<ActionKind>(commands)
-							: common.FindAll(kind => commands.Contains(kind));
-					}
-					Visit(block.Body);
-					Visit(block.ElseBody);
-				}
-			}
 			foreach (var draftEvent in _events)
 			{
-				Visit(draftEvent.Blocks);
+				dependency.Collect(draftEvent.Blocks);
 			}
 			foreach (var other in _operations)
 			{
-				Visit(other.Blocks);
+				dependency.Collect(other.Blocks);
 			}
-			return common;
+			return dependency.common;
 		}
 
 		private void BuildPartCommandInspector(VBoxContainer target, DraftBlock block)
@@ -484,29 +468,9 @@ namespace GarleZa.UI
 			modal.Content.AddChild(canvas);
 			var status = UiKit.BodyLabel(" ", 11, AppTheme.TextSecondary);
 			modal.Content.AddChild(status);
-			canvas.PartTapped += id =>
-			{
-				var part = _blueprint.ByInstanceId(id);
-				var def = part == null ? null : PartCatalog.Resolve(part);
-				if (part == null || def == null)
-				{
-					return;
-				}
-				// The modal stays open on a part that does not fit, so the user can tap another.
-				if (fits != null && !fits(def))
-				{
-					status.Text = Loc.F("{0} cannot do that. Pick another part.", def.Name);
-					return;
-				}
-				var role = RoleForPart(part, def);
-				// RoleForPart already reported the role cap, so the modal stays open.
-				if (role == null)
-				{
-					return;
-				}
-				modal.Close();
-				picked(role);
-			};
+			// The modal stays open on a part that does not fit, so the user can tap another, and
+			// when RoleForPart reports the role cap.
+			canvas.PartTapped += new RolePartPickerContext { Studio = this, fits = fits, status = status, modal = modal, picked = picked }.SelectPart;
 			modal.AddAction(Loc.T("CANCEL"), modal.Close, false);
 		}
 
@@ -545,7 +509,10 @@ namespace GarleZa.UI
 		/// </summary>
 		private Func<PartDef,bool>? ParameterFits(DraftOperation? operation, string? parameter)
 		{
-			var needed = new List<ActionKind>();
+			// Part commands addressed to the parameter's role and fuel transfers from it are found
+			// by the fit context; blocks that take the parameter as a Part argument are added below.
+			var fit = new OperationFitContext { parameter = parameter, needed = new List<ActionKind>() };
+			var needed = fit.needed;
 			IEnumerable<DraftBlock> Every(List<DraftBlock> blocks)
 			{
 				foreach (var block in blocks)
@@ -574,10 +541,11 @@ namespace GarleZa.UI
 			}
 			if (operation != null)
 			{
+				fit.Visit(operation.Blocks);
 				Collect(operation.Blocks);
 			}
 			// Duplicate actions in needed only repeat a check and do not change the result.
-			return needed.Count == 0 ? OperablePart : def => needed.All(action => ProgramPartCommands.Supports(def, action));
+			return needed.Count == 0 ? OperablePart : fit.FitsDefinition;
 		}
 
 		/// <summary>

@@ -131,30 +131,22 @@ internal sealed partial class MissionStudioSceneController
     private LibraryEntry[] PartEntries()
     {
         // True only when the blueprint has no parts. Every entry captures it, together with the
-        // "Needs a part on this rocket" text.
-        bool any = _blueprint.Parts.Count == 0;
+        // "Needs a part on this rocket" text, and every entry is then listed.
+        var catalog = new PartCommandCatalog { Studio = this, any = _blueprint.Parts.Count == 0 };
         var entries = new List<LibraryEntry>();
         // Both joint entries depend on joint-angle support alone, including the hinge range entry.
-        if (Any(def => ProgramPartCommands.Supports(def, ActionKind.MoveJoint)))
+        if (catalog.HasFittingPart(def => ProgramPartCommands.Supports(def, ActionKind.MoveJoint)))
         {
-            entries.Add(Act(Loc.T("Move joint"), ActionKind.MoveJoint));
-            entries.Add(Act(Loc.T("Hinge range and speed"), ActionKind.SetHingeCwLimit));
+            entries.Add(catalog.Command(Loc.T("Move joint"), ActionKind.MoveJoint));
+            entries.Add(catalog.Command(Loc.T("Hinge range and speed"), ActionKind.SetHingeCwLimit));
         }
-        if (Any(def => ProgramPartCommands.Supports(def, ActionKind.SetPistonLength)))
-            entries.Add(Act(Loc.T("Piston"), ActionKind.SetPistonLength));
-        if (Any(def => ProgramPartCommands.Supports(def, ActionKind.StartFuelTransfer)))
-            entries.Add(Act(Loc.T("Transfer fuel or charge"), ActionKind.StartFuelTransfer));
+        if (catalog.HasFittingPart(def => ProgramPartCommands.Supports(def, ActionKind.SetPistonLength)))
+            entries.Add(catalog.Command(Loc.T("Piston"), ActionKind.SetPistonLength));
+        if (catalog.HasFittingPart(def => ProgramPartCommands.Supports(def, ActionKind.StartFuelTransfer)))
+            entries.Add(catalog.Command(Loc.T("Transfer fuel or charge"), ActionKind.StartFuelTransfer));
         // Always offered; it starts as an engine command and can switch when a part is picked.
-        entries.Add(Act(Loc.T("Part command"), ActionKind.EnableEngine));
+        entries.Add(catalog.Command(Loc.T("Part command"), ActionKind.EnableEngine));
         return entries.ToArray();
-
-        LibraryEntry Act(string label, ActionKind action) => new(
-            label, () => DraftBlock.New(NextId("block"), ProgramBlockKind.Action, action), ProgramBlockKind.Action,
-            any ? Loc.T("Needs a part on this rocket") : PartCommandDescription(action), PartsCategory);
-
-        // Whether any part placed on the rocket passes the test.
-        bool Any(Func<PartDef, bool> test) =>
-            _blueprint.Parts.Any(part => PartCatalog.Resolve(part) is { } def && test(def));
     }
 
     // Asks which part on the rocket a new part-command block works on, switching

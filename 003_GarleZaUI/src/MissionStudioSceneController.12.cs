@@ -20,13 +20,9 @@ internal sealed partial class MissionStudioSceneController
             return;
         UiModal modal = UiModal.Open(_host,
             (PartSensorFamilyLabel(node.Sensor) ?? PartSensorLabel(node.Sensor)).ToUpperInvariant(), 480f);
-        BuildPartSensorControls(modal.Content, owner, node, (sensor, role) =>
-        {
-            // Both pickers close the modal before committing, so the change is applied once the
-            // modal is gone.
-            modal.Close();
-            ChangeSelectedPartSensor(sensor, role);
-        });
+        // Both pickers close the modal before committing, so the change is applied once the modal
+        // is gone.
+        BuildPartSensorControls(modal.Content, owner, node, new PartSensorModalHost { modal = modal, Studio = this }.Select);
         modal.Content.AddChild(InspectorHint(node.Type.Kind == ProgramValueKind.Boolean
             ? Loc.T("True while any surviving eligible part in this role matches.")
             : Loc.T("Reads the first surviving eligible part in this role.")));
@@ -107,7 +103,7 @@ internal sealed partial class MissionStudioSceneController
 
         List<ProgramSensorKind> choices = PartSensorChoices(source.Sensor, source.Name, owner);
         target.AddChild(Picker(Loc.T("STATE"), [.. choices.Select(PartSensorChoiceLabel)],
-            choices.IndexOf(source.Sensor), index => changed(source with { Sensor = choices[index] }),
+            choices.IndexOf(source.Sensor), new ChoiceChangedContext { changed = changed, source = source, choices = choices }.Select,
             [.. choices.Select(ProgramHelp.Sensor)]));
         // The source is returned with the preferred state applied, so the caller can store what
         // the picker now shows.
@@ -129,9 +125,11 @@ internal sealed partial class MissionStudioSceneController
         UiModal modal = UiModal.Open(_host, Loc.P(problems.Count, "{0} PROBLEM", "{0} PROBLEMS"),
             480f);
         modal.CloseOnBackdropTap = true;
+        // Each card's link closes the list and locates its problem.
+        var dialog = new ObjectionDialog { modal = modal, Studio = this };
         foreach (DraftProblem problem in problems)
             modal.Content.AddChild(IssueListRows.Card(problem.Message, true,
-                problem.Canvas is null ? null : () => { modal.Close(); LocateProblem(problem); },
+                problem.Canvas is null ? null : new ProblemContext { problem = problem, dialog = dialog }.Select,
                 Loc.T("Show in the program")));
         modal.Content.AddChild(UiKit.BodyLabel(Loc.T("You can keep editing. Done and Save need these fixed first."),
             11, AppTheme.TextSecondary));
@@ -153,9 +151,9 @@ internal sealed partial class MissionStudioSceneController
     private List<DraftProblem> DraftProblems()
     {
         var problems = new List<DraftProblem>();
-
-        void add(string message, string blockId, DraftEvent canvas) =>
-            problems.Add(new DraftProblem(message, blockId, canvas));
+        // The set stores each message in its friendly form and lists identical problems once.
+        var set = new DraftProblemSetContext { Studio = this, problems = problems };
+        Action<string, string, DraftEvent> add = set.Add;
 
         string contextProblem = ContextError();
         // A context problem replaces the craft check and also turns off the header and block
@@ -183,8 +181,10 @@ internal sealed partial class MissionStudioSceneController
         if (first is null) return problems;
 
         first = FriendlyValidationMessage(first);
+        set.first = first;
+        set.firstBlockId = firstBlockId;
         // The same sentence as the sidebar line, whether or not that block already had a card of its own, so it is listed first once.
-        int stated = problems.FindIndex(problem => problem.Message == first);
+        int stated = problems.FindIndex(set.MatchesFirstProblem);
         DraftProblem lead = stated >= 0 ? problems[stated]
             : new DraftProblem(first, firstBlockId, firstBlockId is null ? null : CanvasHolding(firstBlockId));
         if (stated >= 0) problems.RemoveAt(stated);

@@ -43,10 +43,13 @@ internal sealed partial class MissionStudioSceneController
             Alignment = BoxContainer.AlignmentMode.Center
         };
         row.AddChild(content);
-        card.DragData = () => BeginBlockDrag(card, evt, block);
+        // The card's drag and clicks go through one context: a click with Shift, Ctrl or Meta
+        // toggles the block in the multi-selection, a plain click selects it alone.
+        var rail = new ExpressionRailRebuildContext { Studio = this, block = block, card = card, evt = evt };
+        card.DragData = rail.DragData;
         card.DragEnded = EndProgramDrag;
         card.PreviewText = BlockTitle(block);
-        card.Clicked = () => SelectBlockWithoutRebuilding(evt, block);
+        card.Clicked = rail.Select;
         card.TooltipText = Loc.T("Drag to reorder or nest, drag out to delete · tap to inspect");
         card.MouseDefaultCursorShape = Control.CursorShape.Move;
         _blockSurfaces.Add(new BlockSurfaceBinding(card, evt, block));
@@ -57,8 +60,8 @@ internal sealed partial class MissionStudioSceneController
         // Sockets get the plain select action, and inline editors and chips get the variant used
         // for inline edits.
         content.AddChild(BuildProgramStatement(block,
-            () => SelectBlockWithoutRebuilding(evt, block),
-            () => SelectBlockWithoutRebuilding(evt, block)));
+            rail.SelectWithoutRebuilding,
+            rail.SelectWithoutRebuilding));
         shellRows.AddChild(row);
         if (ProgramBlock.HoldsBlocks(block.Kind))
         {

@@ -26,20 +26,13 @@ internal sealed partial class MissionStudioSceneController
             bool active = value?.Boolean ?? block.Number != 0d;
             var socket = LiteralValueSocket(block, active ? Loc.T("true") : Loc.T("false"), out var words);
             socket.TooltipText = Loc.T("Tap to toggle · drag values onto it");
-            socket.Clicked = () =>
+            // Undo is pushed before the toggle so the snapshot holds the old state.
+            socket.Clicked = new BooleanInlineReference
             {
-                selectForInlineEdit();
-                // Undo is pushed before the toggle so the snapshot holds the old state.
-                PushUndo();
-                active = !active;
-                block.Number = active ? 1 : 0;
-                block.ValueDirty = false;
-                block.EditedValue = ProgramExpression.Flag(InlineExpressionId(block), active);
-                words.Text = active ? Loc.T("true") : Loc.T("false");
-                RebuildInspector();
-                ValidateDraft();
-                UpdateHistoryButtons();
-            };
+                value = active,
+                words = words,
+                Inline = new InlineLiteralContext { selectForInlineEdit = selectForInlineEdit, Studio = this, block = block, expected = expected, integerOnly = integerOnly },
+            }.Toggle;
             row.AddChild(socket);
             return;
         }
@@ -84,9 +77,9 @@ internal sealed partial class MissionStudioSceneController
             {
                 minimum = Math.Max(minimum, 0d);
             }
-            // The lambda captures integerOnly after the block rules above may have forced it on.
+            // The context takes integerOnly after the block rules above may have forced it on.
             AddInlineNumberSocket(row, displayValue, block, selectForInlineEdit,
-                displayValue => SetInlineLiteral(block, expected, displayValue, integerOnly),
+                new InlineLiteralContext { selectForInlineEdit = selectForInlineEdit, Studio = this, block = block, expected = expected, integerOnly = integerOnly }.ValueChanged,
                 minimum, maximum, includeUnits ? ProgramUnitSuffix(expected.Unit) : string.Empty,
                 integerOnly, acceptsValues: true);
             return;

@@ -205,6 +205,9 @@ internal sealed partial class MissionStudioSceneController
     private void AddConditionInspector(VBoxContainer target, IConditionDraft condition)
     {
         var original = ConditionBuilder.Original(condition);
+        // The inspector's handlers live in ConditionInspectorScope; the sensor list and type are
+        // handed to it once known.
+        var scope = new ConditionInspectorScope { owner = this, condition = condition, target = target };
         // The read-only preserved view appears only for an untouched original that the simple
         // editor cannot show.
         if (!condition.ConditionDirty && original is not null &&
@@ -215,65 +218,38 @@ internal sealed partial class MissionStudioSceneController
             target.AddChild(UiKit.BodyLabel(
                 T("This nested condition is preserved exactly. Extend it with more logic, or replace it with a simple sensor comparison."),
                 11, AppTheme.TextSecondary));
-            target.AddChild(UiKit.OutlinedButton(T("EDIT CONDITION LOGIC"), () =>
-                OpenConditionComposer(condition), LucideIcons.Zap));
-            target.AddChild(UiKit.OutlinedButton(T("REPLACE WITH SIMPLE CONDITION"), () =>
-            {
-                PushUndo();
-                // Marking the condition dirty switches to the simple editor. The nested original
-                // is not cleared here.
-                condition.ConditionDirty = true;
-                RebuildInspector();
-                RefreshCanvasAndValidation();
-            }, LucideIcons.RotateCcw));
+            target.AddChild(UiKit.OutlinedButton(T("EDIT CONDITION LOGIC"), scope.OnEditExpression, LucideIcons.Zap));
+            // Marking the condition dirty switches to the simple editor. The nested original is
+            // not cleared here.
+            target.AddChild(UiKit.OutlinedButton(T("REPLACE WITH SIMPLE CONDITION"), scope.MarkConditionEdited, LucideIcons.RotateCcw));
             return;
         }
 
         var sensors = SimpleSensorKinds();
+        scope.simpleSensors = sensors;
         // A sensor missing from the simple list gives an index of -1.
         target.AddChild(Picker(T("SENSOR"), SensorNames(), System.Array.IndexOf(sensors, condition.Sensor),
-            index =>
-            {
-                condition.Sensor = sensors[index];
-                condition.ConditionDirty = true;
-                RebuildAll();
-                RefreshDetachedInspector(target);
-            }, SensorHelps()));
+            scope.OnSensorSelected, SensorHelps()));
         target.AddChild(InspectorHint(ProgramHelp.Sensor(condition.Sensor)));
         var sensorType = ProgramSensorTypes.TypeOf(condition.Sensor);
+        scope.sensorType = sensorType;
         if (sensorType.Kind == ProgramValueKind.Boolean)
             target.AddChild(UiKit.ChoiceRow(T("STATE"), [T("FALSE"), T("TRUE")],
-                condition.ComparisonIndex != 0 ? 1 : 0, index =>
-                {
-                    PushUndo();
-                    // TRUE is stored as comparison index 3 and FALSE as 0, and any nonzero index
-                    // reads back as TRUE.
-                    condition.ComparisonIndex = index == 0 ? 0 : 3;
-                    condition.ConditionDirty = true;
-                    RefreshCanvasAndValidation();
-                }));
+                // TRUE is stored as comparison index 3 and FALSE as 0, and any nonzero index reads
+                // back as TRUE.
+                condition.ComparisonIndex != 0 ? 1 : 0, scope.OnBooleanComparisonSelected));
         else
         {
             target.AddChild(UiKit.ChoiceRow(T("COMPARE"), ["<", "≤", "=", "≥", ">"],
-                condition.ComparisonIndex, index =>
-                {
-                    PushUndo();
-                    condition.ComparisonIndex = index;
-                    condition.ConditionDirty = true;
-                    RefreshCanvasAndValidation();
-                }));
+                condition.ComparisonIndex, scope.OnComparisonSelected));
             AddNumberField(target, F("VALUE ({0})", ProgramUnitLabel(sensorType.Unit)),
-                ToDisplayValue(condition.Threshold, sensorType.Unit), value =>
-                {
-                    condition.Threshold = FromDisplayValue(value, sensorType.Unit);
-                    condition.ConditionDirty = true;
-                }, suffix: ProgramUnitSuffix(sensorType.Unit), programType: sensorType);
+                ToDisplayValue(condition.Threshold, sensorType.Unit), scope.OnThresholdChanged, suffix: ProgramUnitSuffix(sensorType.Unit), programType: sensorType);
         }
 
         // The label only changes wording. Both versions open the same composer.
         target.AddChild(UiKit.OutlinedButton((_variables.Count > 0 || _parameters.Count > 0)
             ? T("USE VARIABLE, PARAMETER, OR SENSOR") : T("BUILD ADVANCED CONDITION"),
-            () => OpenConditionComposer(condition), LucideIcons.Zap));
+            scope.OnComposeRequested, LucideIcons.Zap));
     }
 
     private void OpenConditionComposer(IConditionDraft condition)

@@ -400,6 +400,8 @@ internal sealed partial class MissionStudioSceneController
             ? slot != null ? Loc.T("Choose a block below. It is placed where you tapped.") : Loc.T("Choose a block below. It is inserted after the selected block.")
             : Loc.T("Edit the selected item below."), 11, AppTheme.TextSecondary);
         modal.Content.AddChild(help);
+        // The picker carries the modal and the slot to every entry and to the inspector release.
+        var picker = new BlockPicker { scene = this, slot = slot, modal = modal };
         if (library)
         {
             string currentCategory = null;
@@ -414,21 +416,12 @@ internal sealed partial class MissionStudioSceneController
                     currentCategory = category;
                 }
                 var capturedEntry = entry;
-                var suppressNextPress = false;
-                var button = UiKit.ActionRow(LucideIcons.Plus, capturedEntry.Label, () =>
-                {
-                    if (suppressNextPress)
-                    {
-                        suppressNextPress = false;
-                        return;
-                    }
-                    // A null slot means the block goes after the selected block, matching the help
-                    // text above.
-                    AddBlock(capturedEntry.Create(), slot);
-                    modal.Close();
-                });
+                // A null slot means the block goes after the selected block, matching the help
+                // text above. A press that ends a touch description is swallowed once.
+                var pick = new BlockPickerEntry { captured = capturedEntry, picker = picker };
+                var button = UiKit.ActionRow(LucideIcons.Plus, capturedEntry.Label, pick.Pick);
                 button.TooltipText = capturedEntry.Description;
-                AttachTouchDescription(button, capturedEntry.Label, capturedEntry.Description, () => suppressNextPress = true);
+                AttachTouchDescription(button, capturedEntry.Label, capturedEntry.Description, pick.SuppressNextPress);
                 modal.Content.AddChild(button);
             }
             return;
@@ -450,18 +443,9 @@ internal sealed partial class MissionStudioSceneController
         _detachedInspector = inspectorHost;
         _detachedUndo = undoButton;
         _detachedRedo = redoButton;
-        modal.Closed += () =>
-        {
-            // Another inspector modal may have been opened since. Only clear the references if
-            // they still belong to this one.
-            if (!ReferenceEquals(_detachedInspector, inspectorHost))
-            {
-                return;
-            }
-            _detachedInspector = null;
-            _detachedUndo = null;
-            _detachedRedo = null;
-        };
+        // Another inspector modal may have been opened since. The release clears the references
+        // only if they still belong to this one.
+        modal.Closed += new DetachedInspectorRelease { host = inspectorHost, picker = picker }.Release;
         BuildInspectorInto(inspectorHost);
         UpdateHistoryButtons();
         modal.AddAction(Loc.T("CLOSE"), modal.Close, true, false);

@@ -262,10 +262,11 @@ internal sealed partial class MissionStudioSceneController
                 {
                     var arguments = block.Arguments;
                     // Call sites with too few arguments, or whose role names no part, leave the
-                    // list unchanged.
-                    if (index < arguments.Count)
+                    // list unchanged. Calls that pass another part parameter are skipped, so only
+                    // fixed roles are resolved.
+                    if (index < arguments.Count && arguments[index] is { Kind: ProgramExpressionKind.PartReference } partReference
+                        && !Studio.IsPartParameter(partReference.Name, block))
                     {
-                        var partReference = arguments[index];
                         var argumentPart = Studio.RolePart(partReference.Name);
                         if (argumentPart.HasValue)
                         {
@@ -273,7 +274,7 @@ internal sealed partial class MissionStudioSceneController
                             // otherwise commands come from the definition alone.
                             var commands = ProgramPartCommands.For(argumentPart.Value.Item2, argumentPart.Value.Item1.InstanceId.Length > 0 ? argumentPart.Value.Item1 : null);
                             if (common == null) common = new(commands);
-                            else common.RemoveAll(kind => !MissionStudioSceneController.Contains(commands, kind));
+                            else common.RemoveAll(new OperationPartCommandContext { commands = commands }.IsMissing);
                         }
                     }
                 }
@@ -345,7 +346,7 @@ internal sealed partial class MissionStudioSceneController
 
         public LibraryEntry Command(string label, ActionKind action) =>
             new(label, () => MissionStudioSceneController.DraftBlock.New(Studio.NextId("block"), ProgramBlockKind.Action, action),
-                ProgramBlockKind.Action, PartCommandDescription(action), PartsCategory);
+                ProgramBlockKind.Action, any ? Loc.T("Needs a part on this rocket") : PartCommandDescription(action), PartsCategory);
         /// <summary>
         /// Returns true when some blueprint part passes the test and otherwise falls back to any.
         /// </summary>

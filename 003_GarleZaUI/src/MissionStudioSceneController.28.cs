@@ -95,7 +95,12 @@ internal sealed partial class MissionStudioSceneController
 			// Indices past the settable list belong to extra picker entries and are ignored here.
 			if (selected < settable.Count)
 			{
+				// A change amount is kept non-negative. PickBlockVariable names the variable and
+				// gives the value the variable's type; the inspector is rebuilt for that type.
+				if (blockScope.block.ChangeVariable) blockScope.block.Number = Math.Abs(blockScope.block.Number);
 				blockScope.acb.PickBlockVariable(blockScope.block, settable[selected].Variable, settable[selected].Exposed);
+				blockScope.acb.RebuildAll();
+				blockScope.acb.RefreshDetachedInspector(blockScope.target);
 			}
 		}
 
@@ -123,8 +128,8 @@ internal sealed partial class MissionStudioSceneController
 
 		internal void OnSasModeSelected(int index)
 		{
-			// The picker item order must match the SasHoldMode declaration order.
-			actionScope.blockScope.block.SasMode = (SasHoldMode)index;
+			// The picker lists the modes of ProgramSasModes in that order.
+			actionScope.blockScope.block.SasMode = ProgramSasModes()[index];
 			sasHint.Text = ProgramHelp.SasMode(actionScope.blockScope.block.SasMode);
 		}
 	}

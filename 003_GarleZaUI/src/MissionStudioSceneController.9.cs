@@ -147,13 +147,9 @@ internal sealed partial class MissionStudioSceneController
         // These positions must match the switch below: 0 means none, 1 a plain number, 2 a
         // Boolean.
         int selected = current is null ? 0 : current.Value.Kind == ProgramValueKind.Boolean ? 2 : 1;
-        target.AddChild(Picker(Loc.T("RESULT"), new[] { Loc.T("No result"), Loc.T("Number"), Loc.T("Boolean") }, selected, value =>
-            ApplyOperationReturnType(value switch
-            {
-                0 => null,
-                1 => ProgramType.Number(ProgramUnit.Scalar),
-                _ => ProgramType.Boolean,
-            }), new[]
+        // A number result keeps the current unit when it is already a number.
+        var policy = new OperationReturnPolicy { current = current, Studio = this };
+        target.AddChild(Picker(Loc.T("RESULT"), new[] { Loc.T("No result"), Loc.T("Number"), Loc.T("Boolean") }, selected, policy.SelectKind, new[]
             {
                 Loc.T("The operation hands nothing back."),
                 Loc.T("Return blocks hand back a number, which a Call can store in a variable."),
@@ -171,7 +167,7 @@ internal sealed partial class MissionStudioSceneController
             // Casting the unit to a list position only works while ProgramUnit's values run 0, 1,
             // 2 … in the order Enum.GetValues returns them.
             target.AddChild(Picker(Loc.T("RESULT UNIT"), names, (int)current.Value.Unit,
-                value => ApplyOperationReturnType(ProgramType.Number(units[value]))));
+                new UnitChoice { units = units, Policy = policy }.Select));
         }
         target.AddChild(InspectorHint(current is null ? Loc.T("Pick a result type to let Return blocks hand a value back to the caller.") :
             Loc.T("A call can store the result in a variable of this exact type. Changing the type is refused while a Return value or a stored result uses it.")));
@@ -256,9 +252,11 @@ internal sealed partial class MissionStudioSceneController
         modal.Content.AddChild(unitLabel);
         modal.Content.AddChild(unit);
 
-        bool replaceInitial = false;
-        // A Boolean initial value seeds the hidden number field as 1 or 0. An expression of any
-        // other kind seeds it as 0.
+        // The dialog's handlers live in OperationLocalDialog; the controls are handed to it as they
+        // are built.
+        var dialog = new OperationLocalDialog { Studio = this, index = index, modal = modal, original = original, name = name, kind = kind, unit = unit, unitLabel = unitLabel };
+        // A Boolean initial value seeds the number field as 1 or 0. An expression of any other
+        // kind seeds it as 0.
         double initialDefault = original.InitialValue.Kind switch
         {
             ProgramExpressionKind.Number => original.InitialValue.Number,
@@ -266,59 +264,33 @@ internal sealed partial class MissionStudioSceneController
             _ => 0,
         };
         SpinBox initial = ParameterSpin(ToDisplayValue(initialDefault, original.Type.Unit));
-        // Records that the spin box was changed after the dialog opened.
-        initial.ValueChanged += _ => replaceInitial = true;
+        dialog.initial = initial;
         Label initialLabel = UiKit.SectionLabel("", false);
+        dialog.initialLabel = initialLabel;
         modal.Content.AddChild(initialLabel);
         modal.Content.AddChild(initial);
         modal.Content.AddChild(UiKit.BodyLabel(Loc.T("Every call starts with this value. Read it like a parameter; change it with a Set variable block."),
             11, AppTheme.TextSecondary));
 
-        void SyncKind()
-        {
-            // Anything but the Boolean row, including no selection (-1), counts as a number.
-            bool numberKind = kind.Selected != 1;
-            unit.Visible = numberKind;
-            unitLabel.Visible = initial.Visible = initialLabel.Visible = numberKind;
-        }
-
-        kind.ItemSelected += _ => SyncKind();
-        unit.ItemSelected += _ => SyncKind();
-        SyncKind();
+        // The type controls set the start value's bounds, caption and suffix and show the unit
+        // only for numbers.
+        kind.ItemSelected += dialog.KindChanged;
+        unit.ItemSelected += dialog.KindChanged;
+        dialog.KindChanged();
+        // Records that the start value was changed after the dialog opened; hooked after the
+        // first KindChanged so its bounds clamp does not count as an edit.
+        initial.ValueChanged += dialog.InitialValueChanged;
 
         if (!adding)
         {
-            modal.AddAction(Loc.T("DELETE"), () =>
-            {
-                // Deletion closes the dialog whether or not the edit commits.
-                ApplyOperationLocal(index, null);
-                modal.Close();
-            }, false, true);
+            // The dialog closes only when the removal commits.
+            modal.AddAction(Loc.T("DELETE"), dialog.Remove, false, true);
         }
 
         modal.AddAction(Loc.T("CANCEL"), modal.Close);
-        modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), () =>
-        {
-            bool numberKind = kind.Selected != 1;
-            // Same ordering rule: the selected row is cast straight back to a ProgramUnit.
-            ProgramUnit valueUnit = numberKind ? (ProgramUnit)unit.Selected : ProgramUnit.Scalar;
-            ProgramType type = numberKind ? ProgramType.Number(valueUnit) : ProgramType.Boolean;
-            double defaultValue = replaceInitial ? FromDisplayValue(initial.Value, valueUnit) : 0;
-            // The existing initial expression's id is reused, so the edit replaces that value
-            // rather than adding a new expression. A Boolean keeps its existing Boolean value; any
-            // other kind becomes false.
-            ProgramExpression value = numberKind
-                ? ProgramExpression.Constant(original.InitialValue.Id, defaultValue, valueUnit)
-                : original.InitialValue.Kind == ProgramExpressionKind.Boolean
-                    ? original.InitialValue
-                    : ProgramExpression.Flag(original.InitialValue.Id, false);
-            // The dialog closes only when the edit commits. A refused edit leaves it open so the
-            // input can be corrected.
-            if (ApplyOperationLocal(index, new ProgramVariable(name.Text.Trim(), type, value)))
-            {
-                modal.Close();
-            }
-        }, true, false);
+        // The dialog closes only when the edit commits. A refused edit leaves it open so the input
+        // can be corrected. An untouched start value of unchanged type keeps its expression.
+        modal.AddAction(adding ? Loc.T("ADD") : Loc.T("APPLY"), dialog.Keep, true, false);
     }
 
     /// <summary>

@@ -81,20 +81,18 @@ internal sealed partial class MissionStudioSceneController
 		if (_operations.Count >= HistoryLimit) { ShowError(Loc.F("A program can have at most {0} operations.", HistoryLimit)); return; }
 		// Picks the first unused default name. With operation_1 and operation_2 taken, this is
 		// operation_3.
-		int suffix = 1; while (_operations.Exists(op => op.Name == $"operation_{suffix}")) suffix++;
+		var copy = new OperationCopyContext { Studio = this, suffix = 1 };
+		while (_operations.Exists(copy.HasOperation)) copy.suffix++;
 		var modal = UiModal.Open(_host, Loc.T("NEW OPERATION"), 440f);
+		copy.modal = modal;
 		modal.Content.AddChild(UiKit.SectionLabel(Loc.T("NAME")));
-		LineEdit name = NewEdit($"operation_{suffix}", _ => { });
+		LineEdit name = NewEdit($"operation_{copy.suffix}", _ => { });
+		copy.name = name;
 		modal.Content.AddChild(name);
 		modal.AddAction(Loc.T("CANCEL"), modal.Close);
-		modal.AddAction(Loc.T("CREATE"), () =>
-		{
-			// If the commit fails the modal stays open. On success the new operation is the last
-			// one and its body opens at once.
-			if (!TryCommitDraftEdit(() => _operations.Add(DraftOperation.From(new ProgramOperation(name.Text, Array.Empty<ProgramParameter>(), Array.Empty<ProgramBlock>(), null, null))), true)) return;
-			modal.Close();
-			BeginOperationBodyEdit(_operations.Count - 1);
-		}, true);
+		// If the commit fails the modal stays open. On success the new operation is the last one
+		// and its body opens at once.
+		modal.AddAction(Loc.T("CREATE"), copy.Keep, true);
 	}
 
 	public void DevEditOperation(string name, string? blockId)
@@ -220,7 +218,10 @@ internal sealed partial class MissionStudioSceneController
 		// The 16-slot cap, shared with local variables, is checked only when adding.
 		if (adding && _editingOperation.SlotCount >= 16)
 		{ ShowError(Loc.F("An operation can have at most {0} parameters and local variables in total.", 16)); return; }
-		int suffix = 1; while (_editingOperation.Parameters.Exists(p => p.Name == $"argument_{suffix}")) suffix++;
+		// The dialog holds the fields and handlers; the first free argument_N name is found with it.
+		var dialog = new OperationParameterDialog { suffix = 1, Studio = this, index = index };
+		while (_editingOperation.Parameters.Exists(dialog.HasParameter)) dialog.suffix++;
+		int suffix = dialog.suffix;
 		// A new parameter is a unitless number with default 0 and no limits.
 		var original = adding ? new ProgramParameter($"argument_{suffix}", Loc.F("Argument {0}", suffix), ProgramType.Number(ProgramUnit.Scalar), 0, double.NegativeInfinity, double.PositiveInfinity) : _editingOperation.Parameters[index];
 		var modal = UiModal.Open(_host, Loc.T("OPERATION PARAMETER"), 460f); LineEdit name = NewEdit(original.Name, _ => { });
@@ -243,7 +244,7 @@ internal sealed partial class MissionStudioSceneController
 		var maximum = ParameterSpin(hasMaximum ? ToDisplayValue(original.Maximum, original.Type.Unit) : 0);
 		// The dialog holds the fields; its handlers follow the chosen type and apply or remove the
 		// parameter.
-		var dialog = new OperationParameterDialog
+		dialog = new OperationParameterDialog
 		{
 			suffix = suffix, minimumEnabled = hasMinimum, maximumEnabled = hasMaximum, minimum = minimum, maximum = maximum,
 			kind = kind, unit = unit, valueInput = valueInput, unitLabel = unitLabel, defaultLabel = defaultLabel,

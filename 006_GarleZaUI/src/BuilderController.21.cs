@@ -286,15 +286,28 @@ internal sealed partial class BuilderController
     private void AddLayerStepKeys(HBoxContainer row)
     {
         bool desktop = AppTheme.IsDesktop;
+        // One square key of the row; the layer rows follow a step that moved something.
+        void AddLayerStepKey(string name, string icon, string tooltip, Func<bool> step)
+        {
+            var button = UiKit.OutlinedButton("", () =>
+            {
+                UiAudio.Instance?.PlayClick();
+                if (step()) SyncLayersUi();
+            }, icon);
+            button.Name = name;
+            button.TooltipText = tooltip;
+            button.CustomMinimumSize = new Vector2(AppTheme.S(UiKit.FormRowHeight), AppTheme.S(UiKit.FormRowHeight));
+            row.AddChild(button);
+        }
 
         AddLayerStepKey("LayerToBack", LucideIcons.ChevronsDown,
-            desktop ? Loc.T("Send to back (Shift+[)") : Loc.T("Send to back"), LayerToBack);
+            desktop ? Loc.T("Send to back (Shift+[)") : Loc.T("Send to back"), () => MoveSelectedLayerToExtreme(front: false));
         AddLayerStepKey("LayerBackward", LucideIcons.ChevronDown,
-            desktop ? Loc.T("Send backward ([)") : Loc.T("Send backward"), LayerBackward);
+            desktop ? Loc.T("Send backward ([)") : Loc.T("Send backward"), () => ShiftSelectedLayer(-1));
         AddLayerStepKey("LayerForward", LucideIcons.ChevronUp,
-            desktop ? Loc.T("Bring forward (])") : Loc.T("Bring forward"), LayerForward);
+            desktop ? Loc.T("Bring forward (])") : Loc.T("Bring forward"), () => ShiftSelectedLayer(1));
         AddLayerStepKey("LayerToFront", LucideIcons.ChevronsUp,
-            desktop ? Loc.T("Bring to front (Shift+])") : Loc.T("Bring to front"), LayerToFront);
+            desktop ? Loc.T("Bring to front (Shift+])") : Loc.T("Bring to front"), () => MoveSelectedLayerToExtreme(front: true));
     }
 
     // Sync the rows to the blueprint: ~60 Hz and cheap when nothing has changed.

@@ -106,37 +106,13 @@ internal sealed partial class BuilderController
     private void OpenShapeMenu()
     {
         var tools = PaintTools;
-        ShowPaintFlyout("ShapeTool", shapes =>
-        {
-            // Brush is the only entry with closeOnPick set to false, so picking it leaves the
-            // flyout open.
-            FlyoutRadio(shapes, GarleZa.Loc.T("Brush") + " " + GarleZa.Loc.T("gesture"),
-                PaintTool.Brush, LucideIcons.Brush, tools, closeOnPick: false);
-            shapes.AddChild(FlyoutRule());
-            FlyoutRadio(shapes, GarleZa.Loc.T("Line"), PaintTool.Line, ShapeIcon(PaintTool.Line), tools);
-            FlyoutRadio(shapes, GarleZa.Loc.T("Rectangle"), PaintTool.Rectangle, ShapeIcon(PaintTool.Rectangle), tools);
-            FlyoutRadio(shapes, GarleZa.Loc.T("Ellipse"), PaintTool.Ellipse, ShapeIcon(PaintTool.Ellipse), tools);
-        });
+        ShowPaintFlyout("ShapeTool", new ShapesFlyoutScope { tools = tools, owner = this }.BuildKeys);
     }
 
     private void OpenSymmetryMenu()
     {
         var tools = PaintTools;
-        ShowPaintFlyout("SymmetryKey", shapes =>
-        {
-            FlyoutRadio(shapes,
-                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.Off),
-                SymmetryMode.Off, LucideIcons.X, tools);
-            FlyoutRadio(shapes,
-                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.Vertical),
-                SymmetryMode.Vertical, LucideIcons.FlipHorizontal, tools);
-            FlyoutRadio(shapes,
-                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.Horizontal),
-                SymmetryMode.Horizontal, LucideIcons.FlipVertical, tools);
-            FlyoutRadio(shapes,
-                GarleZa.Loc.T("Symmetry") + " " + SymmetryLabel(SymmetryMode.Quad),
-                SymmetryMode.Quad, LucideIcons.RotateCw, tools);
-        });
+        ShowPaintFlyout("SymmetryKey", new SymmetryFlyoutScope { tools = tools, owner = this }.BuildKeys);
     }
 
     /// <summary>The accessible name for a symmetry mode, spelled out.</summary>
@@ -436,37 +412,37 @@ internal sealed partial class BuilderController
             var hint = AppTheme.Surface;
             penRow.AddChild(CaptionKey(LucideIcons.X, GarleZa.Loc.T("CLEAR"),
                 GarleZa.Loc.T("Clear the path"),
-                warm: false, onPress: () => _paint?.ClearCurve(), keyColor: hint));
+                active: false, onPressed: () => _paint?.ClearCurve(), ground: hint));
             _paintBarCloseButton = CaptionKey(LucideIcons.CircleDashed,
                 GarleZa.Loc.T("CLOSE"), GarleZa.Loc.T("Join the last point back to the first"),
-                warm: false, onPress: ToggleClosed, keyColor: hint);
+                active: false, onPressed: ToggleClosed, ground: hint);
             penRow.AddChild(_paintBarCloseButton);
             _paintBarFillButton = CaptionKey(LucideIcons.Contrast,
                 GarleZa.Loc.T("FILL"), GarleZa.Loc.T("Fill the closed path"),
-                warm: false, onPress: ToggleFill, keyColor: hint);
+                active: false, onPressed: ToggleFill, ground: hint);
             penRow.AddChild(_paintBarFillButton);
             _paintBarApplyButton = CaptionKey(LucideIcons.Brush,
                 GarleZa.Loc.T("PAINT"), GarleZa.Loc.T("Paint along the path with the brush (Enter)"),
-                warm: false, onPress: () => _paint?.ApplyCurve(), keyColor: hint);
+                active: false, onPressed: () => _paint?.ApplyCurve(), ground: hint);
             penRow.AddChild(_paintBarApplyButton);
         }
         else
         {
             var clear = UiKit.OutlinedButton(GarleZa.Loc.T("CLEAR"), () => _paint?.ClearCurve(),
-                LucideIcons.X, expand: false, warm: false, primary: false);
+                LucideIcons.X, primary: false);
             clear.TooltipText = GarleZa.Loc.T("Clear the path");
             penRow.AddChild(clear);
             _paintBarCloseButton = UiKit.OutlinedButton(
                 GarleZa.Loc.T("CLOSE PATH"), ToggleClosed, LucideIcons.CircleDashed,
-                expand: false, warm: false, primary: false);
+                primary: false);
             _paintBarCloseButton.TooltipText = GarleZa.Loc.T("Join the last point back to the first");
             penRow.AddChild(_paintBarCloseButton);
             _paintBarFillButton = UiKit.OutlinedButton(
-                GarleZa.Loc.T("FILL"), ToggleFill, LucideIcons.Contrast, expand: false, warm: false, primary: false);
+                GarleZa.Loc.T("FILL"), ToggleFill, LucideIcons.Contrast, primary: false);
             _paintBarFillButton.TooltipText = GarleZa.Loc.T("Fill the closed path");
             penRow.AddChild(_paintBarFillButton);
             _paintBarApplyButton = UiKit.OutlinedButton(GarleZa.Loc.T("PAINT PATH"), () => _paint?.ApplyCurve(),
-                LucideIcons.Brush, expand: false, warm: false, primary: false);
+                LucideIcons.Brush, primary: false);
             // Desktop composes the Enter shortcut into the tooltip; the mobile tooltip carries it
             // in the text.
             _paintBarApplyButton.TooltipText = TooltipKeys.Compose(GarleZa.Loc.T("Paint along the path with the brush"), "Enter");
@@ -483,12 +459,12 @@ internal sealed partial class BuilderController
         else
         {
             discard = UiKit.OutlinedButton(GarleZa.Loc.T("DISCARD"), DiscardDrawSession, LucideIcons.Trash,
-                expand: false, warm: false, primary: false);
+                primary: false);
         }
         discard.TooltipText = GarleZa.Loc.T("Throw this drawing away");
 
         var done = UiKit.OutlinedButton(GarleZa.Loc.T("DONE"), FinishDrawSession, LucideIcons.Check,
-            expand: true, warm: false, primary: false);
+            primary: false);
         done.TooltipText = TooltipKeys.Compose(GarleZa.Loc.T("Add the drawing to the rocket and stop drawing"), "Esc");
         _paintBarDoneButton = done;
 

@@ -457,10 +457,10 @@ internal sealed partial class BuilderController
     // joined to what the arms hold, else one issue for the arms that would leave with the rocket.
     private void AddTowerIssues(List<Issue> issues, List<string> armed)
     {
-        var (outcome, looseTowers) = PistonLayout.ReleaseCheck(_blueprint, armed);
+        var (outcome, looseTowers) = GarleZa.Core.Rocket.Blueprint.PistonLayout.ReleaseCheck(_blueprint, armed);
         // The "stays joined" warning takes precedence, and the loose arms are not listed alongside
         // it.
-        if (outcome == PistonLayout.TowerOutcome.OnlyWhenTapped)
+        if (outcome == GarleZa.Core.Rocket.Blueprint.PistonLayout.TowerOutcome.OnlyWhenTapped)
             issues.Add(new Issue
             {
                 Text = Loc.T("arms let go, but the rocket stays joined to what they hold"),

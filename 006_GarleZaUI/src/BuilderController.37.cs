@@ -262,10 +262,10 @@ internal sealed partial class BuilderController
 			// keep the same end fixed. When it is null, the hold is recomputed on every call.
 			if (_pistonResizeHolds == null || !_pistonResizeHolds.TryGetValue(id, out var hold))
 			{
-				hold = PistonLayout.HoldOf(_blueprint, part, headEnd: true);
+				hold = GarleZa.Core.Rocket.Blueprint.PistonLayout.HoldOf(_blueprint, part, headEnd: true);
 				_pistonResizeHolds?.Add(id, hold);
 			}
-			GridBlueprint resized = (fineMode ? PistonLayout.WithLengthMetres(_blueprint, part, metres, hold) : PistonLayout.WithLength(_blueprint, part, cells, hold));
+			GridBlueprint resized = (fineMode ? GarleZa.Core.Rocket.Blueprint.PistonLayout.WithLengthMetres(_blueprint, part, metres, hold) : GarleZa.Core.Rocket.Blueprint.PistonLayout.WithLength(_blueprint, part, cells, hold));
 			if (resized != _blueprint)
 			{
 				// Undo is pushed once, on the first real change. Nothing is pushed when every
@@ -293,7 +293,7 @@ internal sealed partial class BuilderController
 			GridPart part = FindByInstanceId(id);
 			if (part != null)
 			{
-				GridBlueprint fitted = PistonLayout.FitToGap(_blueprint, part);
+				GridBlueprint fitted = GarleZa.Core.Rocket.Blueprint.PistonLayout.FitToGap(_blueprint, part);
 				if (fitted != _blueprint)
 				{
 					if (!changed)

@@ -116,6 +116,22 @@ internal sealed partial class BuilderController
 
 		Font editFont = null;
 		Font previewFont = null;
+		// The edit field and the preview in the chosen font and style; a style change drops the
+		// fonts, so they are built again here.
+		void RefreshTextDialog()
+		{
+			editFont ??= DecalAuthoring.CreateTextFont(textFont, textBold, textItalic, textLetterSpacing,
+				edit.GetThemeFontSize("font_size"), null);
+			previewFont ??= DecalAuthoring.CreateTextFont(textFont, textBold, textItalic, textLetterSpacing, previewSize, null);
+			edit.AddThemeFontOverride("font", editFont);
+			previewLabel.AddThemeFontOverride("font", previewFont);
+			string shown = edit.Text.Trim();
+			previewLabel.Text = shown.Length == 0 ? "" : verticalOn ? VerticalizeText(shown) : shown;
+			UiThemeBinding.AddUiColorOverride(previewLabel, "font_color", DecalDraw.ColorFromArgb(textArgb));
+			previewLabel.AddThemeConstantOverride("outline_size", outlineOn ? Mathf.RoundToInt(previewSize * 0.1f) : 0);
+			UiThemeBinding.AddUiColorOverride(previewLabel, "font_outline_color", DecalAuthoring.TextOutlineColor);
+			if (placeButton is not null) placeButton.Disabled = shown.Length == 0;
+		}
 		// The cached fonts are released once the edit field leaves the tree.
 		edit.TreeExited += () => { editFont = null; previewFont = null; };
 		edit.TextChanged += _ =>
@@ -165,6 +181,15 @@ internal sealed partial class BuilderController
 		Container styleRow = AppTheme.IsPortrait ? new GridContainer { Columns = 2 } as Container : new HFlowContainer();
 		styleRow.AddThemeConstantOverride("h_separation", Mathf.RoundToInt(AppTheme.S(8)));
 		styleRow.AddThemeConstantOverride("v_separation", Mathf.RoundToInt(AppTheme.S(8)));
+		// One style switch in the style row.
+		Button ToggleChip(string label, bool on, string tooltip, Action<bool> changed)
+		{
+			var chip = new Button { Text = label, ToggleMode = true, ButtonPressed = on, TooltipText = tooltip };
+			UiKit.ApplyButton(chip, AppTheme.TextPrimary);
+			chip.Toggled += value => changed(value);
+			styleRow.AddChild(chip);
+			return chip;
+		}
 		ToggleChip(Loc.T("BOLD"), textBold, Loc.T("Heavier letters"), v =>
 		{
 			textBold = v;
@@ -187,6 +212,13 @@ internal sealed partial class BuilderController
 		styleColumn.AddChild(styleRow);
 		var swatch = new ColorSwatchButton { Argb = textArgb, TooltipText = Loc.T("Text color"), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
 		UiKit.ApplyButton(swatch, AppTheme.TextPrimary, new GVec(FabSideTouch, 44), 14);
+		void OpenTextColorPopup() => BuilderColorPicker.Open(_host, Loc.T("Text color"), textArgb, allowClear: false, argb =>
+		{
+			if (argb is not { } picked) return;
+			textArgb = picked;
+			swatch.Argb = picked;
+			RefreshTextDialog();
+		});
 		swatch.Pressed += OpenTextColorPopup;
 		var colorLabel = UiKit.SansLabel(Loc.T("Color"), 13, AppTheme.TextPrimary);
 		colorLabel.VerticalAlignment = VerticalAlignment.Center;
@@ -214,18 +246,17 @@ internal sealed partial class BuilderController
 		{
 			// Whitespace-only text is rejected, and a null raster is treated the same way.
 			string text = edit.Text.Trim();
-			if (text.Length == 0) { Hud.Toast("Type some text first"); return; }
-			using (var image = RenderTextDecalImage(text, textArgb, outlineOn,
-				DecalTextStyle.ClearLegacyOutline(textArgb) ? "none" : verticalOn ? "vertical_bold"
-					: verticalOn ? (outlineOn ? "vertical_bold" : "vertical") : (outlineOn ? "outline_black" : "shadow_af"), textFont, textBold, textItalic, textLetterSpacing))
+			if (text.Length == 0) { ShowBuilderToast(Loc.T("Type some text first")); return; }
+			// The raster lands a frame later; a null one is dropped with the same note.
+			DecalAuthoring.RasterizeTextAsync(_host, text, outlineOn, image =>
 			{
 				if (image is null)
 				{
-					Hud.Toast("Type some text first");
+					ShowBuilderToast(Loc.T("Type some text first"));
 					return;
 				}
 				ApplyTextDecalRaster(existing?.InstanceId, text, textArgb, outlineOn, verticalOn, image, textFont, textBold, textItalic, textLetterSpacing);
-			}
+			}, textFont, textBold, textItalic, textLetterSpacing);
 			modal.Close();
 		}, primary: true);
 		// Enter in the text field runs the same handler as the place button.
@@ -254,16 +285,11 @@ internal sealed partial class BuilderController
 		bool textVertical, Image image, string textFont = "inter",
 		bool textBold = false, bool textItalic = false, double textLetterSpacing = 0)
 	{
-		// This must pick the same support string as the PLACE handler so the encoded recipe
-		// describes the image that was rendered.
-		string support = DecalTextStyle.ClearLegacyOutline(textArgb) ? "none" : textVertical ? "vertical_bold"
-			: textVertical ? (textOutline ? "vertical_bold" : "vertical") : (textOutline ? "outline_black" : "shadow_af");
 		float aspect = (float)image.GetWidth() / image.GetHeight();
 		string dataUri = new TextDecalRecipe
 		{
 			Text = textVertical ? VerticalizeText(text) : text,
 			Outline = textOutline,
-			Support = support,
 			Font = textFont,
 			Bold = textBold,
 			Italic = textItalic,
@@ -288,7 +314,7 @@ internal sealed partial class BuilderController
 			// The twin is looked up from the unedited decal, and Reflect receives both the old and
 			// the new version so the mirrored copy follows the resize.
 			Decal twin = _mirrorMode ? DecalMirrorTwin.Find(existing, _blueprint.Decals, MirrorPlacementAxisX) : null;
-			decals[index] = existing.With(sizeW: resizedWidth, sizeH: resizedHeight).WithTint(textArgb)
+			decals[index] = existing.With(widthCells: resizedWidth, heightCells: resizedHeight).WithTint(textArgb)
 				.WithCustomContent(dataUri, text, textOutline, textVertical, textFont, textBold, textItalic, textLetterSpacing);
 			if (twin is not null)
 			{

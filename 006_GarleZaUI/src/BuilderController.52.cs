@@ -266,7 +266,7 @@ internal sealed partial class BuilderController {
 	}
 
 	// (slider value m, end metres, load bottom y m).
-	(double Value, double End, double LoadBottom) PistonLayout(ref PistonSliderVerification verification) {
+	(double Value, double End, double LoadBottom) PistonSliderLayout(ref PistonSliderVerification verification) {
 		GridPart piston = FindByInstanceId("piston");
 		(double X, double Y, double W, double H) box = PartPlacement.RectMetres(verification.PistonDef, piston);
 		(double X, double Y, double W, double H) load = PartPlacement.RectMetres(verification.Block, FindByInstanceId("load"));
@@ -284,7 +284,7 @@ internal sealed partial class BuilderController {
 			return;
 		}
 		ScrollFriendlySlider slider = sliders[0];
-		double start = PistonLayout(ref verification).Value;
+		double start = PistonSliderLayout(ref verification).Value;
 		// The slider keeps the precision step only when the built length already sits on that
 		// grid. Otherwise it falls back to a 0.001 m step so that an off-grid length is not moved
 		// just by opening the popup. For example, a start of 1.3 m on a 0.5 m grid is off-grid, so
@@ -294,7 +294,7 @@ internal sealed partial class BuilderController {
 		// Assigning Value on a Godot Range emits value_changed, which is what should move the
 		// piston. The layout is read again afterwards to see the effect.
 		slider.Value = target;
-		(double Value, double End, double LoadBottom) after = PistonLayout(ref verification);
+		(double Value, double End, double LoadBottom) after = PistonSliderLayout(ref verification);
 		ReportFlag(label,
 			armed && CellsEqual(after.Value, target) && CellsEqual(after.End, after.LoadBottom),
 			"opened at " + start.ToString("0.####") + " m on a "

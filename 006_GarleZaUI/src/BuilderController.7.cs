@@ -207,7 +207,7 @@ internal sealed partial class BuilderController
                 // The popup is rebuilt only when the order edit reports a change, which keeps the
                 // place label current.
                 if (action()) RebuildDecalSettingsPopup();
-            }, icon, aspectFit: true);
+            }, icon);
             button.Name = node;
             button.TooltipText = tip;
             button.CustomMinimumSize = new Vector2(
@@ -217,16 +217,16 @@ internal sealed partial class BuilderController
         }
         OrderButton("DecalToBack", LucideIcons.ChevronsDown,
             desktop ? Loc.T("Send to back (Shift+[)") : Loc.T("Send to back"),
-            () => ApplyDecalOrderEdit(d => DecalStackOrder.ToBack(d, decal.InstanceId)));
+            () => RestackSelectedDecals(forward: false, toExtreme: true));
         OrderButton("DecalBackward", LucideIcons.ChevronDown,
             desktop ? Loc.T("Send backward ([)") : Loc.T("Send backward"),
-            () => ApplyDecalOrderEdit(d => DecalStackOrder.Backward(d, decal.InstanceId)));
+            () => RestackSelectedDecals(forward: false, toExtreme: false));
         OrderButton("DecalForward", LucideIcons.ChevronUp,
             desktop ? Loc.T("Bring forward (])") : Loc.T("Bring forward"),
-            () => ApplyDecalOrderEdit(d => DecalStackOrder.Forward(d, decal.InstanceId)));
+            () => RestackSelectedDecals(forward: true, toExtreme: false));
         OrderButton("DecalToFront", LucideIcons.ChevronsUp,
             desktop ? Loc.T("Bring to front (Shift+])") : Loc.T("Bring to front"),
-            () => ApplyDecalOrderEdit(d => DecalStackOrder.ToFront(d, decal.InstanceId)));
+            () => RestackSelectedDecals(forward: true, toExtreme: true));
         row.TooltipText = Loc.T("Higher decals draw over the decals they overlap");
         root.AddChild(row);
     }
@@ -491,16 +491,16 @@ internal sealed partial class BuilderController
         for (int i = 0; i < 4; i++)
         {
             RotateSelected();
-            Relayout(1);
+            RequireTopology(1);
         }
         // Each flip is done twice, so the part returns to its original facing.
-        FlipSelected(); Relayout(1);
-        FlipSelected(); Relayout(1);
-        FlipSelectedVertical(); Relayout(1);
-        FlipSelectedVertical(); Relayout(1);
+        FlipSelected(); RequireTopology(1);
+        FlipSelected(); RequireTopology(1);
+        FlipSelectedVertical(); RequireTopology(1);
+        FlipSelectedVertical(); RequireTopology(1);
         var grabber = FindByInstanceId(winchId + ":end");
         TryMoveSelected(grabber.GridX + 3, grabber.GridY + 2);
-        Relayout(1);
+        RequireTopology(1);
         DuplicateSelected();
         // The duplicate has its own three parts and becomes the selection.
         Require(_blueprint.Parts.Count == 6 && _selectedInstanceIds.Count == 3,
@@ -513,18 +513,18 @@ internal sealed partial class BuilderController
         Require(_blueprint.Parts.Count == 6, "undo group deletion");
         Redo();
         Require(_blueprint.Parts.Count == 3, "redo group deletion");
-        Relayout(1);
+        RequireTopology(1);
         _blueprint = new GridBlueprint();
         ClearSelection();
         // A fresh blueprint with mirror mode on exercises edits on mirrored pairs.
         _mirrorMode = true;
         TryPlaceCatalogAt("winch_4_4", 20, 0);
         Select(_blueprint.Parts[0].InstanceId + ":end");
-        RotateSelected(); Relayout(2);
-        FlipSelected(); Relayout(2);
+        RotateSelected(); RequireTopology(2);
+        FlipSelected(); RequireTopology(2);
         var mirrored = FindByInstanceId(_selectedInstanceId!);
         TryMoveSelected(mirrored.GridX + 2, mirrored.GridY + 1);
-        Relayout(2);
+        RequireTopology(2);
         // Mirror mode is reset so it does not carry into the snapshot scene below.
         _mirrorMode = false;
         GD.Print("COMPOUND BUILDER PASS: placement, selection, toggle, rotation, flips, move, duplicate, delete, undo, redo, mirrored pairs");

@@ -44,6 +44,12 @@ internal sealed partial class BuilderController
         public IReadOnlyDictionary<string, BlueprintFrame> Frames;
     }
 
+    /// <summary>The key row the Symmetry flyout fills.</summary>
+    private struct cq
+    {
+        public Godot.HBoxContainer keys;
+    }
+
     /// <summary>The sliders found in the part settings popup, in tree order.</summary>
     private struct SliderCollector
     {

@@ -221,7 +221,7 @@ namespace GarleZa.Engine
             var run = _ribbons[slot];
             run.HeadFade = fadeWidths;
             run.HeadLive = true; run.HeadFrame = frame; run.HeadPosition = position;
-            run.HeadRadius = radius; run.HeadDensity = density; run.HeadAlong = along;
+            run.HeadRadius = radius * (1f + HeadBloomScale); run.HeadDensity = density; run.HeadAlong = along;
         }
 
         public void Clear()
@@ -427,11 +427,25 @@ namespace GarleZa.Engine
         private const float BridgeWidths = 4f;
         private const float BridgeOpacity = 0.85f;
 
-        public override void _Draw()
+        public override void _Draw() => DrawRibbons(GetCanvasItem());
+
+        /// <summary>The ribbons' silhouettes, for the world drop shadow.</summary>
+        public IDropShadowCaster Shadow => _shadow ??= new RibbonShadow(this);
+
+        private IDropShadowCaster _shadow;
+
+        /// <summary>How much a fresh head blooms beyond its measured radius (0.1 is ten per cent).</summary>
+        public float HeadBloomScale { get; init; }
+
+        private sealed class RibbonShadow(EngineSmokeRibbons ribbons) : IDropShadowCaster
+        {
+            public void DrawShadow(Rid canvas) => ribbons.DrawRibbons(canvas);
+        }
+
+        private void DrawRibbons(Rid canvas)
         {
             if (_ribbons.Length == 0) return;
             ulong now = FrameClock?.Invoke() ?? Godot.Engine.GetProcessFrames();
-            Rid canvas = GetCanvasItem();
             foreach (var r in _ribbons)
             {
                 _warmth = r.Warmth;

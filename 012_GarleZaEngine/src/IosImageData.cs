@@ -116,6 +116,49 @@ internal static class IosImageData
 		finally { UIGraphicsEndImageContext(); }
 	}
 
+	/// <summary>
+	/// Asks an item provider (a Photos pick) for its picture and completes with it as PNG bytes
+	/// within the limits. The provider answers on a background thread through an Objective-C block
+	/// that carries the request's id back to <see cref="ImageLoaded"/>.
+	/// </summary>
+	internal static unsafe Task<byte[]> LoadProvider(IntPtr provider, int maxBytes, int maxDimension, long maxPixels)
+	{
+		long id = System.Threading.Interlocked.Increment(ref _nextId);
+		var completion = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+		Pending[id] = new PendingImage(completion, maxBytes, maxDimension, maxPixels);
+		var block = new ImageBlock
+		{
+			Isa = StackBlockClass.Value,
+			Invoke = (IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, void>)&ImageLoaded,
+			Descriptor = Descriptor.Value,
+			RequestId = id,
+		};
+		// The stack block is copied to the heap; the provider keeps its own copy until it answers.
+		IntPtr heapBlock = _Block_copy((IntPtr)(&block));
+		try { Send(provider, Sel("loadObjectOfClass:completionHandler:"), objc_getClass("UIImage"), heapBlock); }
+		catch (Exception exception)
+		{
+			Pending.TryRemove(id, out _);
+			completion.TrySetException(exception);
+		}
+		finally { _Block_release(heapBlock); }
+		return completion.Task;
+	}
+
+	[UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvCdecl)])]
+	private static unsafe void ImageLoaded(IntPtr block, IntPtr image, IntPtr error)
+	{
+		if (!Pending.TryRemove(((ImageBlock*)block)->RequestId, out PendingImage pending)) return;
+		IntPtr pool = objc_autoreleasePoolPush();
+		try
+		{
+			if (image == IntPtr.Zero) throw new InvalidOperationException("Photos did not return a picture.");
+			pending.Completion.TrySetResult(EncodePng(image, pending.MaxBytes, pending.MaxDimension, pending.MaxPixels));
+		}
+		catch (Exception exception) { pending.Completion.TrySetException(exception); }
+		finally { objc_autoreleasePoolPop(pool); }
+	}
+
 	private static unsafe IntPtr CreateDescriptor()
 	{
 		IntPtr buffer = Marshal.AllocHGlobal(sizeof(BlockDescriptor));

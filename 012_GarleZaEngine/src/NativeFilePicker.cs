@@ -44,7 +44,7 @@ public static class NativeFilePicker
     /// choice counts.
     internal static void ChooseIosImageSource(Node owner, string title, Action openFiles, Action openPhotos)
     {
-        var modal = UiModal.Open(owner, title, 420, sheet: true);
+        var modal = UiModal.Open(owner, title, 420, placement: UiModal.Placement.Bottom);
         var instruction = UiKit.SansLabel(Loc.T("Choose a picture from Photos or Files."), 13, AppTheme.TextPrimary);
         instruction.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         modal.Content.AddChild(instruction);
@@ -124,7 +124,7 @@ public static class NativeFilePicker
             {
                 GD.PushWarning("iOS export picker failed: " + error);
                 onError?.Invoke(Loc.T("The Files picker could not be opened."));
-            }, onDismissed: () => TryDelete(staging));
+            }, onFinished: () => TryDelete(staging));
             return;
         }
         if (OS.HasFeature("android"))

@@ -706,7 +706,7 @@ public static class ProceduralBodyArtCache
 				encoded = File.ReadAllBytes(path);
 			}
 
-			var decoded = ImageUpload.Decode(encoded, artEdge: true, 16L << 20);
+			var decoded = ImageUpload.Decode(encoded, allowJpeg: true, 16L << 20);
 			BodyArtRgbDilation.Apply(decoded);
 			var small = ToTintSource(decoded);
 			if (!ReferenceEquals(small, decoded))

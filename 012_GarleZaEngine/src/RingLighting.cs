@@ -22,7 +22,7 @@ internal static class RingLighting
             return RingLightParams.Unlit;
         RingLightParams lit = RingView.Light(rings, planetLight.AngleRad, 1.0);
         double gain = EclipseFloor + (0.85 * Math.Clamp(planetLight.Strength, 0, 1));
-        lit.Brightness *= gain;
+        lit = lit with { Brightness = lit.Brightness * gain };
         return lit;
     }
 }

@@ -59,9 +59,8 @@ internal sealed partial class BodyStudioSceneController
             }
             // Both traces run off the main thread on the same RGBA buffer. The code after the
             // await touches the model.
-            var (profile, materialMask) = await Task.Run(() => (
-                RadialProfileBaker.FromRgba32(size, size, rgba),
-                RadialProfileBaker.MaterialMaskOrNull(size, size, rgba)));
+            var (profile, materialMask) = await Task.Run(
+                new ProfileBakeJob { Width = size, Height = size, Rgba = rgba, Radius = radius }.Bake);
             // After the await the host node may be freed or detached, so no UI or model work
             // happens then. The catch and finally blocks apply the same check.
             if (!GodotObject.IsInstanceValid(_host) || !_host.IsInsideTree()) return;
@@ -208,10 +207,10 @@ internal sealed partial class BodyStudioSceneController
     }
 
     /// <summary>
-    /// This overload only yields Mask or DistanceJson, never Picture.
+    /// This overload only yields MaskPng or DistanceJson, never Picture.
     /// </summary>
     private void ImportWaterMap(byte[] bytes, bool distanceMap) =>
-        ImportWaterMap(bytes, distanceMap ? WaterMapSource.DistanceJson : WaterMapSource.Mask);
+        ImportWaterMap(bytes, distanceMap ? WaterMapSource.DistanceJson : WaterMapSource.MaskPng);
 
     private async void ImportWaterMap(byte[] bytes, WaterMapSource source)
     {
@@ -244,10 +243,10 @@ internal sealed partial class BodyStudioSceneController
                     throw new InvalidDataException(GarleZa.Loc.T("Use a square PNG or WebP between 2 and 4096 pixels wide."));
                 image.Convert(Godot.Image.Format.Rgba8);
                 byte[] rgba = image.GetData();
-                // Only the Picture source applies the water colour rule; Mask reads the grayscale
+                // Only the Picture source applies the water colour rule; MaskPng reads the grayscale
                 // image as-is.
                 def = await Task.Run(() => (source == WaterMapSource.Picture
-                    ? WaterMapBaker.FromPicture(width, height, rgba, waterColor: rule)
+                    ? WaterMapBaker.FromPicture(width, height, rgba, rule: rule)
                     : WaterMapBaker.FromRgba32(width, height, rgba)).ToDef());
             }
             if (!GodotObject.IsInstanceValid(_host) || !_host.IsInsideTree()) return;

@@ -108,7 +108,7 @@ internal sealed partial class BodyStudioSceneController
         if (_previewStructures != null)
         {
             _previewStructures.WorldOrigin = origin;
-            _previewStructures.Tick();
+            _previewStructures.Tick(null);
         }
     }
 

@@ -221,7 +221,7 @@ internal sealed partial class BodyStudioSceneController
         }
 
         var manifest = source.With(removedStructureIds: updated);
-        if (!CommitManifestGuarded(source, manifest, out var error, refreshTechMenu: false)) {
+        if (!CommitManifestGuarded(source, manifest, out var error)) {
             SetStatus(removed ? Loc.F("Not removed: {0}", error) : Loc.F("Not restored: {0}", error), error: true);
             return;
         }
@@ -306,7 +306,7 @@ internal sealed partial class BodyStudioSceneController
         var flagTexture = ImageTexture.CreateFromImage(image);
         var startPlacement = new StructurePlacement(PreviewSurfaceAngle, 0.0, 200.0, 2.0, 0.0);
         // The callback discards the result, so nothing moved in this overlay is saved.
-        var overlay = new StructurePlacementEditor(commissionBody, flagTexture, startPlacement, _ => { }, hasPicture: false, pictureTexture: _pictureTexture, pictureActive: !_pictureCleared, groundPictureTexture: GroundPictureTexture(), placementNeighbours: PlacementNeighbours(null));
+        var overlay = new StructurePlacementEditor(commissionBody, flagTexture, startPlacement, _ => { }, markerOnly: false, bodyPictureOverride: _pictureTexture, bodyPictureVisible: !_pictureCleared, surfacePictureOverride: GroundPictureTexture(), neighbours: PlacementNeighbours(null));
         ShowWorldOverlay(overlay);
     }
 

@@ -471,6 +471,21 @@ namespace GarleZa.UI
                 picker.Content.AddChild(UiKit.ActionRow(LucideIcons.ArrowDown, F("Where {0} is low", sourceRef),
                     () => ApplyMask(index, sourceNumber, inverted: true)));
             }
+
+            // Masks the layer on an earlier one; only a low-part mask stores maskInverted.
+            void ApplyMask(int layerIndex, int source, bool inverted)
+            {
+                picker.Close();
+                // Re-read at click time, for the same reason as the landform picker.
+                var layers = EffectiveArray(TerrainLayersPath);
+                if (layerIndex >= layers.Count || layers[layerIndex] is not JsonObject layer)
+                    return;
+                layer["maskLayer"] = source;
+                if (inverted) layer["maskInverted"] = true;
+                else layer.Remove("maskInverted");
+                _model.SetNode(TerrainLayersPath, layers);
+                MarkDirty(true);
+            }
         }
         void OpenTerrainLayerMenu(int index, int count)
         {

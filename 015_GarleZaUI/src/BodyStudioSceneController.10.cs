@@ -23,7 +23,7 @@ internal sealed partial class BodyStudioSceneController
         panel.Name = (item.Group ? "PlumeGroup" : "Plume") + item.Index.ToString(CultureInfo.InvariantCulture);
         if (active && panel is KeycapPanel plate)
         {
-            plate.Configure(KeycapChrome.Variant.Accent);
+            plate.Configure(KeycapChrome.Variant.Accent, 2f, 12f, 8f);
         }
 
         panel.CustomMinimumSize = AppTheme.TouchMin(new Vector2(0, PlumeTimelineHeightPx));
@@ -152,8 +152,10 @@ internal sealed partial class BodyStudioSceneController
     private Control PlumeEditor(int index, PlumeSpec plume)
     {
         var box = PlumeEditorBox();
-        box.AddChild(PlumeEditorActions(new PlumeSelection(false, index), () => CopyTo(_plumeField, PlumeLayout.AllFootRings(false), 0, 1, [plume])));
-        PlumeGroup(box, PlacementGroup, sec => BuildPlumeSiteFields(_plumeField, [], sec, new PlumeSelection(false, index)));
+        // The plume's own fields: its name, place and tilt.
+        var fields = new PlumeEditorState { owner = this, index = index, plume = plume };
+        box.AddChild(PlumeEditorActions(new PlumeSelection(false, index), fields.FocusPlume));
+        PlumeGroup(box, PlacementGroup, fields.FillFields);
         BuildPlumeLookFields(box, plume.Look);
         BuildPlumeActivityFields(box, plume.Activity, null);
         box.AddChild(UiKit.AccentRule(0.2f));
@@ -164,8 +166,10 @@ internal sealed partial class BodyStudioSceneController
     private Control PlumeGroupEditor(int index, PlumeScatter group)
     {
         var box = PlumeEditorBox();
-        box.AddChild(PlumeEditorActions(new PlumeSelection(true, index), () => CopyTo(_plumeField, PlumeLayout.AllFootRings(false), 1, 0, [group])));
-        PlumeGroup(box, PlacementGroup, sec => BuildPlumeSiteFields(_plumeField, PlumeLayout.AllFootRings(false), sec, new PlumeSelection(true, index), SpacingHint(group), FirstSiteAngle(index)));
+        // The group's own fields: vent count, seed, spread, arc, spacing and variations.
+        var fields = new eg { owner = this, index = index, group = group };
+        box.AddChild(PlumeEditorActions(new PlumeSelection(true, index), fields.FocusGroup));
+        PlumeGroup(box, PlacementGroup, fields.FillFields);
         BuildPlumeLookFields(box, group.Look);
         // Only groups pass an index to the activity fields; a single plume passes null.
         BuildPlumeActivityFields(box, group.Activity, index);
@@ -281,6 +285,10 @@ internal sealed partial class BodyStudioSceneController
         var input = new LineEdit { Name = "PlumeSeed", Text = group.Seed.ToString(CultureInfo.CurrentCulture), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         StyleStudioField(input, new Vector2(UiKit.StackFormFields ? 0f : FieldInputMinWidth, 36f), JumpFilterThreshold, true);
         var errorKey = $"{PlumesPath}.group{index}.seed";
+        // Typed seeds and the reroll both go through the group's seed handlers.
+        var seedField = new PlumeSeedField { controller = this, errorKey = errorKey, index = index };
+        input.TextChanged += NumberAware(input, BodyFieldKind.Integer, seedField.Submit);
+#if GARLEZA_OTHER_VERSION // Another version's handlers of this row, on a plume field with Groups; the row's handlers are PlumeSeedField's (BodyStudioSceneController.35.cs).
         input.TextChanged += NumberAware(input, BodyFieldKind.Number, text =>
         {
             if (text != LineEditTextKeep)
@@ -288,14 +296,17 @@ internal sealed partial class BodyStudioSceneController
                 ClearError(errorKey);
             }
         });
+#endif
         // Leaving the field ends history coalescing, so the next typed seed becomes its own
         // history step.
         input.FocusExited += () => _plumeHistory.BreakCoalescing();
         fieldHost.AddChild(input);
-        _plumeFields.Add(new PlumeFieldBinding(input, () => _typingUnit, BodyFieldKind.Number, () => _plumeField.Groups[index].Seed, null, null, errorKey));
+        _plumeFields.Add(new PlumeFieldBinding(input, () => null, BodyFieldKind.Integer, seedField.CurrentSeed, null, null, errorKey));
 
         var reroll = FieldSlot(UnitSlotWidth());
-        var roll = Tool(LucideIcons.Dices, Loc.T("Roll a new seed: the same vents in new places"), () =>
+        var roll = Tool(LucideIcons.Dices, Loc.T("Roll a new seed: the same vents in new places"), seedField.RerollSeed, 17);
+#if GARLEZA_OTHER_VERSION
+        var otherRoll = Tool(LucideIcons.Dices, Loc.T("Roll a new seed: the same vents in new places"), () =>
         {
             var current = _plumeField.Groups[index];
             // Counts this group's sites plus every site that does not attach to the field; the
@@ -316,6 +327,7 @@ internal sealed partial class BodyStudioSceneController
                 Groups = ReplaceAt(_plumeField.Groups, index, current with { Seed = seed }),
             });
         }, 17);
+#endif
         roll.Name = "PlumeReroll";
         reroll.AddChild(roll);
 

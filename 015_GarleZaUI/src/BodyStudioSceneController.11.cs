@@ -196,32 +196,33 @@ internal sealed partial class BodyStudioSceneController
             Mathf.RoundToInt(AppTheme.S(8f)));
         actions.AddThemeConstantOverride("v_separation",
             Mathf.RoundToInt(AppTheme.S(8f)));
+        var items = new PlumeItemActions { compact = compact, actions = actions, controller = this, item = item };
         var show_button = UiKit.OutlinedButton(
             compact ? Loc.T("SHOW") : Loc.T("SHOW ON PREVIEW"), show, LucideIcons.Crosshair);
         show_button.Name = "PlumeShow";
         show_button.TooltipText = Loc.T("Fly the preview to it");
-        AddPlumeAction(show_button);
+        items.AddAction(show_button);
         var preset_button = UiKit.OutlinedButton(
             compact ? Loc.T("USE PRESET") : Loc.T("RESET TO A PRESET"),
-            () => ShowPlumePopup(PlumesTabController.PlumeFormPath),
+            items.OpenPreset,
             LucideIcons.RotateCcw);
         preset_button.Name = "PlumePreset";
         preset_button.TooltipText = Loc.T(
             "Take every look and activity value from a preset; the place stays");
-        AddPlumeAction(preset_button);
+        items.AddAction(preset_button);
         var duplicate = UiKit.OutlinedButton(Loc.T("DUPLICATE"),
-            () => PlumeDuplicate(item), LucideIcons.CopyPlus);
+            items.Duplicate, LucideIcons.CopyPlus);
         duplicate.Name = "PlumeDuplicate";
         // A group copy takes the whole group's slots, a plume copy one, so
         // the button is disabled when there is no room either way.
         duplicate.Disabled = SitesLeft() < (item.Group
             ? Math.Max(1, CurrentGroup(item.Index)?.Count ?? 1) : 1);
-        AddPlumeAction(duplicate);
+        items.AddAction(duplicate);
         var delete = UiKit.OutlinedButton(compact
             ? Loc.T("DELETE") : item.Group ? Loc.T("DELETE GROUP") : Loc.T("DELETE PLUME"),
-            () => PlumeDelete(item), LucideIcons.Trash, false, true);
+            items.Delete, LucideIcons.Trash, false, true);
         delete.Name = "PlumeDelete";
-        AddPlumeAction(delete);
+        items.AddAction(delete);
         return actions;
     }
 
@@ -252,6 +253,15 @@ internal sealed partial class BodyStudioSceneController
         var note = PlumeHintLabel(hint?.Invoke() ?? "");
         var owner = _plumeSel;
         var generation = _plumeFormGeneration;
+        var typing = new BodyStudioPlumeEditing.FieldTyping();
+        // The box's handlers: typing applies what parses, submit and focus loss settle it.
+        var field = new PlumeNumberField
+        {
+            edit = edit, controller = this, owner = owner, generation = generation, label = label,
+            unit = unit, typing = typing, live = live, commit = commit, errorKey = errorKey, note = note,
+            hint = hint, kind = kind, settled = settled, q = quantity ?? default,
+        };
+#if GARLEZA_OTHER_VERSION // Another version's commit and settle for this box; the box's handlers are PlumeNumberField's (BodyStudioSceneController.35.cs).
         var typing = new BodyStudioPlumeEditing.FieldTyping();
         void Commit()
         {
@@ -313,6 +323,10 @@ internal sealed partial class BodyStudioSceneController
             typing.FocusLeft();
             SettleOnCommit();
         };
+#endif
+        edit.TextChanged += field.OnTextChanged;
+        edit.TextSubmitted += field.OnTextSubmitted;
+        edit.FocusExited += field.Settle;
         edit.FocusEntered += typing.FocusEntered;
         if (focused != null) edit.FocusEntered += focused;
         if (tooltip != null) row.TooltipText = tooltip;
@@ -321,28 +335,18 @@ internal sealed partial class BodyStudioSceneController
         if (quantity is { } q2)
         {
             var chip = UnitChip(q2);
-            void RefreshChip() => chip.Text = PlumeUnit(q2, live()).Symbol;
-            RefreshChip();
-            _unitRows.Add((q2, chip, RefreshChip));
-            chip.Pressed += () =>
-            {
-                // The chip only exists when a quantity was given, so unit was set at build. A new
-                // unit changes only how the same SI value is shown.
-                UnitPicker.Open(UiKit.PopupHost(this), chip, q2, unit!.Value, value =>
-                {
-                    unit = value;
-                    edit.Text = PlumeFieldText(kind, unit, live());
-                    RefreshChip();
-                    RefreshUnitPickers();
-                });
-            };
+            // A unit change shows the same SI value in the quantity's next unit, on every row of it.
+            var chipState = new PlumeUnitChip { chip = chip, field = field };
+            chipState.ShowUnit();
+            _unitRows.Add((q2, chip, chipState.RefreshUnit));
+            chip.Pressed += field.CycleUnit;
             unitSlot.AddChild(chip);
         }
         EndFieldRow(inputSlot, unitSlot, FieldSlot(EditorTopBarChrome.ToolSide(40f)), null);
         block.AddChild(row);
         block.AddChild(PlumeUnderInput(note));
         _plumeFields.Add(new PlumeFieldBinding(
-            edit, () => unit, kind, live, note, hint, errorKey));
+            edit, field.CurrentUnit, kind, live, note, hint, errorKey));
         return block;
     }
 

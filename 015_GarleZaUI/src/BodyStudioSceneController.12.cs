@@ -38,11 +38,17 @@ internal sealed partial class BodyStudioSceneController
             AppTheme.DangerBright);
         var owner = _plumeSel;
         var generation = _plumeFormGeneration;
-        edit.TextChanged += _ => Validate();
-        edit.TextSubmitted += _ => Validate(true);
-        edit.FocusExited += () => Validate(true);
+        // Typing applies a readable colour; submit, focus loss and a swatch pick settle it.
+        var field = new PlumeColorField
+        {
+            edit = edit, controller = this, owner = owner, generation = generation,
+            errorKey = errorKey, label = label, note = note, set = set,
+        };
+        edit.TextChanged += field.Apply;
+        edit.TextSubmitted += field.OnTextSubmitted;
+        edit.FocusExited += field.Settle;
         editBox.AddChild(edit);
-        AddColorSwatch(editBox, edit, label, _ => Validate(), false);
+        AddColorSwatch(editBox, edit, label, field.Apply, false);
         EndFieldRow(editBox, FieldSlot(UnitSlotWidth()), FieldSlot(EditorTopBarChrome.ToolSide(40f)), null);
         var wrap = new VBoxContainer
         {
@@ -217,19 +223,9 @@ internal sealed partial class BodyStudioSceneController
         var center = OreBody() is { } body
             ? ViewCenterAngle(body)
             : 0.0;
-        // With arc set, the group spans a full turn around the view centre with spacing FullTurn /
-        // (4 * Count); Count 4 gives FullTurn / 16. Without it, the centre is null and the width
-        // is 0.
-        EditGroup(index,
-            g => arc
-                ? g with
-                {
-                    ArcCenterRad = GarleZa.Core.Bodies.PlumeLayout.Wrap(center),
-                    ArcWidthRad = GarleZa.Core.Bodies.PlumeLayout.FullTurn,
-                    MinSpacingRad = GarleZa.Core.Bodies.PlumeLayout.FullTurn / (4 * g.Count),
-                }
-                : g with { ArcCenterRad = null, ArcWidthRad = 0 },
-            null, true);
+        // With arc set, the group gathers into an arc around its centre (the view centre when it
+        // has none); without it, it spreads over the whole body.
+        EditGroup(index, new PlumeArcToggle { arc = arc, center = center }.Apply, null, true);
     }
 
     private void AfterPlumeEdit(bool rebuild)

@@ -515,7 +515,7 @@ internal sealed partial class BodyStudioSceneController
         {
             // Applied on every tab so the preview's eruptions follow the clock everywhere.
             BodyStudioPlumePreviewHooks.Apply(_planet, _previewTime,
-                stageAll: OnPlumesTab && _plumesAllErupting);
+                allErupting: OnPlumesTab && _plumesAllErupting);
         }
 
         if (!OnPlumesTab)

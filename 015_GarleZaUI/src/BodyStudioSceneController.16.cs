@@ -373,7 +373,7 @@ internal sealed partial class BodyStudioSceneController
                 var placed = features[feature];
                 // A bowl valley with positive height is worded as a depth; every other feature
                 // shows a signed height.
-                var size = placed.Shape == TerrainFeatureShape.BowlValley && placed.HeightMetres > 0
+                var size = placed.Shape == TerrainFeatureShape.Basin && placed.HeightMetres > 0
                     ? Loc.F("{0} wide, {1} deep", ShortSpan(placed.WidthMetres), ShortSpan(placed.HeightMetres))
                     : Loc.F("{0} wide, {1}", ShortSpan(placed.WidthMetres), TerrainProfileGraph.FormatHeight(placed.HeightMetres));
                 var text = Loc.F("{0} · {1}", size, PadDistance(placed.AngleRad));

@@ -76,7 +76,7 @@ internal sealed partial class BodyStudioSceneController
             {
                 // Detail maps octaves linearly and clamps it: 1 octave gives 0, 4 or more give 1,
                 // and the default 8 gives 1.
-                Shape = Core.Bodies.TerrainLayerShape.Fractal,
+                Shape = Core.Bodies.TerrainLayerShape.Rough,
                 Repetitions = frequency,
                 HeightMetres = Core.Bodies.TerrainLayerPresets.RoundSignificant(amplitude, 2),
                 Detail = System.Math.Clamp((octaves - 1) / 3.0, 0.0, 1.0),
@@ -84,7 +84,7 @@ internal sealed partial class BodyStudioSceneController
             },
             new Core.Bodies.TerrainLayerDef
             {
-                Shape = Core.Bodies.TerrainLayerShape.Gradient,
+                Shape = Core.Bodies.TerrainLayerShape.Rough,
                 Repetitions = System.Math.Min(4_000_000, frequency * (int)SkyGradientPreviewTexels),
                 HeightMetres = System.Math.Max(1.0, Core.Bodies.TerrainLayerPresets.RoundSignificant(amplitude * 0.01, 2)),
                 Seed = seed + 1,
@@ -213,7 +213,7 @@ internal sealed partial class BodyStudioSceneController
                     return;
                 }
                 // Marker is the default and is stored as an absent key.
-                if (value == Core.Bodies.MapImportance.Marker)
+                if (value == Core.Bodies.MapImportance.Major)
                 {
                     item.Remove("mapImportance");
                 }

@@ -37,10 +37,10 @@ namespace GarleZa.UI;
 
 internal sealed partial class BodyStudioSceneController
 {
-    private readonly ArtMapSlot _heightMap = new(BodyArtFile.Height, "appearance.picture.heightMap");
-    private readonly ArtMapSlot _cloudMap = new(BodyArtFile.CloudCover, "appearance.cloudCover.mapFile");
-    private readonly ArtMapSlot _depthMap = new(BodyArtFile.Depth, "water.depthMapFile");
-    private readonly ArtMapSlot _gradientMap = new(BodyArtFile.Gradient, "appearance.atmosphereGradient.file");
+    private readonly ArtMapSlot _heightMap = new(BodyArtFile.HeightMap, "appearance.picture.heightMap");
+    private readonly ArtMapSlot _cloudMap = new(BodyArtFile.CloudMap, "appearance.cloudCover.mapFile");
+    private readonly ArtMapSlot _depthMap = new(BodyArtFile.DepthMap, "water.depthMapFile");
+    private readonly ArtMapSlot _gradientMap = new(BodyArtFile.AtmosphereGradient, "appearance.atmosphereGradient.file");
     private readonly Dictionary<string, ArtCanvas?> _inheritedCanvas = new(StringComparer.Ordinal);
     private readonly List<(Label subtitle, int view)> _terrainCaveSubtitles = new();
     private string _cloudLiveText = "";
@@ -193,7 +193,7 @@ internal sealed partial class BodyStudioSceneController
         // of its own resolves against the stock art.
         var bodyId = _targetBodyId ?? CandidateId();
         var source = Catalogs.BodySourceFor(bodyId);
-        var directory = source?.DirFor(HasOverlay ? BodyArtFile.Close : BodyArtFile.Far) ?? StockBodyArtRoot;
+        var directory = source?.DirFor(HasOverlay ? BodyArtFile.SurfacePicture : BodyArtFile.Picture) ?? StockBodyArtRoot;
         if (ModAssetPathPolicy.ResolveTextureRef(directory, node) is not { } reference) return null;
         if (reference.StartsWith("res://", StringComparison.Ordinal))
         {

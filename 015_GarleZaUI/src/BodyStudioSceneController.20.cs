@@ -314,7 +314,7 @@ internal sealed partial class BodyStudioSceneController
         formPage.SizeFlagsStretchRatio = FormStretchRatio;
         row.AddChild(formPage);
         var previewPanel = new PanelContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(AppTheme.S(380), 0) };
-        EditorTopBarChrome.StyleDock(previewPanel, EditorTopBarChrome.DockEdge.End, 12f, 12f);
+        EditorTopBarChrome.StyleDock(previewPanel, EditorTopBarChrome.DockEdge.Right, 12f, 12f);
         previewPanel.AddChild(BuildPreviewPanel());
         row.AddChild(previewPanel);
     }
@@ -385,7 +385,7 @@ internal sealed partial class BodyStudioSceneController
     private Control BuildTabRail()
     {
         var panel = new PanelContainer { SizeFlagsVertical = SizeFlags.ExpandFill, CustomMinimumSize = new Vector2(AppTheme.S(180), 0) };
-        EditorTopBarChrome.StyleDock(panel, EditorTopBarChrome.DockEdge.Start, 8f, 8f);
+        EditorTopBarChrome.StyleDock(panel, EditorTopBarChrome.DockEdge.Left, 8f, 8f);
         var scroll = new DragScroll { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
         var rail = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         rail.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4)));

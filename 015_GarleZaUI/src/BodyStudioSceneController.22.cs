@@ -431,7 +431,7 @@ internal sealed partial class BodyStudioSceneController
         }
         else if (ClosePictureNode() is string closeRef)
         {
-            string ground = MovedPictureReference(BodyArtFile.SurfaceTexture, closeRef, BodyArtFile.Texture, out byte[] groundBytes);
+            string ground = MovedPictureReference(BodyArtFile.SurfacePicture, closeRef, BodyArtFile.Picture, out byte[] groundBytes);
             Texture2D texture = groundBytes is null ? null : LoadPictureTexture(groundBytes);
             if (texture is not null)
             {

@@ -332,6 +332,13 @@ internal sealed partial class BodyStudioSceneController
         sourceIndicator.VerticalAlignment = VerticalAlignment.Center;
         sourceIndicator.MouseFilter = Control.MouseFilterEnum.Pass;
         markerSlot.AddChild(sourceIndicator);
+        // The row's handlers: typed text, the orbit pick, the clear tool and the inherited hint.
+        var binding = new PathFieldBinding
+        {
+            Owner = this, Path = path, ProvenancePath = provenancePath, SourceIndicator = sourceIndicator,
+            Marker = marker as ColorRect, Kind = kind, FieldLabel = Loc.T(label), Quantity = quantity,
+            DisplayQuantity = quantity ?? default, ColorAlpha = BodyFieldText.ColorCarriesAlpha(path),
+        };
         void ShowAuthoredState(bool isOverridden, string? from)
         {
             if (marker is not null)
@@ -339,10 +346,7 @@ internal sealed partial class BodyStudioSceneController
                 ShowWhen(marker, isOverridden);
                 marker.TooltipText = Loc.T("This is authored here — it will be written to this group's mod.");
             }
-            sourceIndicator.Visible = !isOverridden;
-            sourceIndicator.TooltipText = string.IsNullOrWhiteSpace(from)
-                ? Loc.T("Inherited from its source")
-                : Loc.F("Inherited from {0}", BodyProvenanceLabel(from));
+            binding.UpdateSourceIndicator(isOverridden, from);
         }
         void RefreshAuthoredState()
         {
@@ -396,7 +400,7 @@ internal sealed partial class BodyStudioSceneController
                 new Vector2(0, 38), null, 14);
             picker.Name = "ParentBodyPicker";
             picker.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-            picker.Pressed += ShowParentTargetPicker;
+            picker.Pressed += () => binding.PickOrbit(picker);
             controls.AddChild(picker);
             EndFieldRow(controls, unitSlot, toolSlot, reset);
             return;
@@ -450,6 +454,8 @@ internal sealed partial class BodyStudioSceneController
             // value in the newly chosen unit.
             if (unitSelector is not null) RegisterUnitRow(q2, unitSelector, () => edit.Text = FieldText(kind, q2, colorCarriesAlpha, _model.DisplayValue(path)));
         }
+        binding.Edit = edit;
+#if GARLEZA_OTHER_VERSION // Another version's commit of this row's text; the row applies it through PathFieldBinding.ApplyText (BodyStudioSceneController.33.cs).
         void CommitText(string text)
         {
             // A rejected value leaves the model untouched, and the form is not marked dirty.
@@ -469,22 +475,23 @@ internal sealed partial class BodyStudioSceneController
             RefreshAuthoredState();
             MarkDirty(false);
         }
+#endif
         if (!locked)
         {
             // Only editable fields commit text, so a locked field never writes to the model.
-            edit.TextChanged += NumberAware(edit, kind, CommitText);
+            edit.TextChanged += NumberAware(edit, kind, binding.ApplyText);
         }
         controls.AddChild(edit);
         if (unitSelector is not null) unitSlot.AddChild(unitSelector);
 
         if (kind == BodyFieldKind.HexColor && !locked)
         {
-            AddColorSwatch(controls, edit, label, CommitText, colorCarriesAlpha);
+            AddColorSwatch(controls, edit, label, binding.ApplyText, colorCarriesAlpha);
         }
         // Optional values can be cleared once they hold something.
         if (!locked && NullableBodyFieldPaths.Contains(path) && _model.EffectiveNode(path) is not null)
             unitSlot.AddChild(Tool(LucideIcons.X, Loc.T("Clear this optional value"),
-                () => { _model.SetFromText(path, "", kind); _inputErrors.Remove(path); RefreshAuthoredState(); MarkDirty(false); }));
+                binding.Clear));
 
         EndFieldRow(controls, unitSlot, toolSlot, reset);
     }

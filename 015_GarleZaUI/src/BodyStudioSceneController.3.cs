@@ -163,9 +163,9 @@ internal sealed partial class BodyStudioSceneController
             // it: they would clip against the contour instead of covering a globe. It gets a still
             // picture, or nothing; never moving clouds.
             col.AddChild(UiKit.ChoiceRow(Loc.T("Source"), new[] { Loc.T("OFF"), Loc.T("STILL PICTURE") },
-                index: active == CloudSourceChoice.StillPicture ? 1 : 0,
+                index: active == CloudSourceChoice.Still ? 1 : 0,
                 onChange: idx => SetCloudSource(idx == 1
-                    ? CloudSourceChoice.StillPicture : CloudSourceChoice.Off)));
+                    ? CloudSourceChoice.Still : CloudSourceChoice.Off)));
             col.AddChild(UiKit.BodyLabel(Loc.T("Moving clouds need a round planet to wrap around. This "
                 + "body's shape comes from its picture outline, so only a still picture is offered."),
                 12, color: AppTheme.TextSecondary));
@@ -186,7 +186,7 @@ internal sealed partial class BodyStudioSceneController
                 col.AddChild(UiKit.BodyLabel(Loc.T("No clouds from space. Low clouds below still show up close."),
                     12, color: AppTheme.TextSecondary));
                 break;
-            case CloudSourceChoice.StillPicture:
+            case CloudSourceChoice.Still:
                 BuildStillCloudPicture(col);
                 break;
             case CloudSourceChoice.Generated:
@@ -236,7 +236,7 @@ internal sealed partial class BodyStudioSceneController
                 MarkDirty(true);
                 SetStatus(Loc.T("Clouds from space switched off. Their settings stay in this draft until you apply."));
                 break;
-            case CloudSourceChoice.StillPicture:
+            case CloudSourceChoice.Still:
                 // Without a ground picture nothing is changed; the form is rebuilt only so the row
                 // snaps back to the source still in effect.
                 if (!HasPlanetPicture)
@@ -312,7 +312,7 @@ internal sealed partial class BodyStudioSceneController
         EnsureIdentity();
         // A still picture is parked only when it is the sole source. An overlay under a cloud mode
         // stays when switching between Generated and Map.
-        if (CurrentCloudSource() == CloudSourceChoice.StillPicture) ParkOverlay();
+        if (CurrentCloudSource() == CloudSourceChoice.Still) ParkOverlay();
         // Precedence: the live block is edited in place, then a clone of the parked block, then
         // defaults. The default seed is drawn from 0 to 999,999, since the upper bound of Next is
         // exclusive.

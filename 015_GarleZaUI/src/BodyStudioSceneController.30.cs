@@ -94,11 +94,11 @@ namespace GarleZa.UI
             new(Loc.Mark("LAVA TUBE"), Loc.Mark("A long tube under a collapsed skylight, like the Marius Hills Hole on the Moon."), LucideIcons.CircleDashed,
                 new TerrainCaveDef { Shape = TerrainCaveShape.LavaTube, LengthMetres = 2000, HeightMetres = 120, DepthMetres = 50, Entrance = TerrainCaveEntrance.Skylight, EntranceWidthMetres = 140 }),
             new(Loc.Mark("PIT CAVE"), Loc.Mark("A deep vertical pit that opens sideways into a cave at its bottom."), LucideIcons.ChevronsDown,
-                new TerrainCaveDef { Shape = TerrainCaveShape.LavaTube, LengthMetres = 500, HeightMetres = 80, DepthMetres = 120, Entrance = TerrainCaveEntrance.ShaftRight, EntranceWidthMetres = 120 }),
+                new TerrainCaveDef { Shape = TerrainCaveShape.LavaTube, LengthMetres = 500, HeightMetres = 80, DepthMetres = 120, Entrance = TerrainCaveEntrance.RightShaft, EntranceWidthMetres = 120 }),
             new(Loc.Mark("CAVERN"), Loc.Mark("One big domed chamber with a drivable ramp down to its mouth."), LucideIcons.Circle,
-                new TerrainCaveDef { Shape = TerrainCaveShape.Cavern, LengthMetres = 800, HeightMetres = 200, DepthMetres = 60, Entrance = TerrainCaveEntrance.RampLeft }),
+                new TerrainCaveDef { Shape = TerrainCaveShape.Cavern, LengthMetres = 800, HeightMetres = 200, DepthMetres = 60, Entrance = TerrainCaveEntrance.LeftRamp }),
             new(Loc.Mark("MINE TUNNEL"), Loc.Mark("A straight, flat tunnel with ramps at both ends."), LucideIcons.ArrowLeftRight,
-                new TerrainCaveDef { Shape = TerrainCaveShape.Tunnel, LengthMetres = 400, HeightMetres = 20, DepthMetres = 20, Entrance = TerrainCaveEntrance.RampsBothEnds }),
+                new TerrainCaveDef { Shape = TerrainCaveShape.Tunnel, LengthMetres = 400, HeightMetres = 20, DepthMetres = 20, Entrance = TerrainCaveEntrance.BothRamps }),
             new(Loc.Mark("SEALED POCKET"), Loc.Mark("A hidden chamber with no way in: drill down to find it."), LucideIcons.Lock,
                 new TerrainCaveDef { Shape = TerrainCaveShape.Cavern, LengthMetres = 300, HeightMetres = 60, DepthMetres = 40, Entrance = TerrainCaveEntrance.None }),
         };
@@ -113,11 +113,11 @@ namespace GarleZa.UI
         private static readonly (TerrainCaveEntrance Value, string Label, string Tooltip)[] CaveEntranceKinds =
         {
             (TerrainCaveEntrance.Skylight, Loc.Mark("SKYLIGHT"), Loc.Mark("A vertical pit over the middle")),
-            (TerrainCaveEntrance.ShaftLeft, Loc.Mark("SHAFT ON THE LEFT"), Loc.Mark("A vertical pit over the left end")),
-            (TerrainCaveEntrance.ShaftRight, Loc.Mark("SHAFT ON THE RIGHT"), Loc.Mark("A vertical pit over the right end")),
-            (TerrainCaveEntrance.RampLeft, Loc.Mark("RAMP ON THE LEFT"), Loc.Mark("A sloping trench rovers can drive down")),
-            (TerrainCaveEntrance.RampRight, Loc.Mark("RAMP ON THE RIGHT"), Loc.Mark("A sloping trench rovers can drive down")),
-            (TerrainCaveEntrance.RampsBothEnds, Loc.Mark("RAMPS AT BOTH ENDS"), Loc.Mark("Drive in one side and out the other")),
+            (TerrainCaveEntrance.LeftShaft, Loc.Mark("SHAFT ON THE LEFT"), Loc.Mark("A vertical pit over the left end")),
+            (TerrainCaveEntrance.RightShaft, Loc.Mark("SHAFT ON THE RIGHT"), Loc.Mark("A vertical pit over the right end")),
+            (TerrainCaveEntrance.LeftRamp, Loc.Mark("RAMP ON THE LEFT"), Loc.Mark("A sloping trench rovers can drive down")),
+            (TerrainCaveEntrance.RightRamp, Loc.Mark("RAMP ON THE RIGHT"), Loc.Mark("A sloping trench rovers can drive down")),
+            (TerrainCaveEntrance.BothRamps, Loc.Mark("RAMPS AT BOTH ENDS"), Loc.Mark("Drive in one side and out the other")),
             (TerrainCaveEntrance.None, Loc.Mark("SEALED"), Loc.Mark("No opening: only drills get in")),
         };
 
@@ -183,9 +183,9 @@ namespace GarleZa.UI
         private static readonly (DepositDetection? Value, string Label, string Tooltip)[] DetectionChoices =
         {
             (null, Loc.Mark("AUTOMATIC"), Loc.Mark("Like a generated region: richer regions show from farther away")),
-            (DepositDetection.Telescope, Loc.Mark("TELESCOPE"), Loc.Mark("A deep space telescope passing near this world can spot it")),
-            (DepositDetection.GeoScanner, Loc.Mark("GEO SCANNER"), Loc.Mark("A geo scanner in low orbit finds it")),
-            (DepositDetection.Samples, Loc.Mark("SAMPLES"), Loc.Mark("Only rock samples or a drill in its area find it")),
+            (DepositDetection.DeepSpace, Loc.Mark("TELESCOPE"), Loc.Mark("A deep space telescope passing near this world can spot it")),
+            (DepositDetection.Geo, Loc.Mark("GEO SCANNER"), Loc.Mark("A geo scanner in low orbit finds it")),
+            (DepositDetection.Sampling, Loc.Mark("SAMPLES"), Loc.Mark("Only rock samples or a drill in its area find it")),
         };
 
         // The plume tabs: how often the vents erupt, and where they may be placed.
@@ -270,15 +270,15 @@ namespace GarleZa.UI
         {
             new(TerrainLayerShape.Hills, Loc.Mark("ROLLING HILLS"),
                 Loc.Mark("Smooth rises and valleys. The base of most worlds."), Loc.Mark("Detail"), 12, 0.0003),
-            new(TerrainLayerShape.MountainRange, Loc.Mark("MOUNTAIN RANGES"),
+            new(TerrainLayerShape.Mountains, Loc.Mark("MOUNTAIN RANGES"),
                 Loc.Mark("Sharp crests and ridgelines. A negative height carves canyons."), Loc.Mark("Ridge detail"), 60, 0.0005),
-            new(TerrainLayerShape.Roughness, Loc.Mark("ROUGH GROUND"),
+            new(TerrainLayerShape.Rough, Loc.Mark("ROUGH GROUND"),
                 Loc.Mark("Small bumps layered at many sizes."), Loc.Mark("Roughness"), 5000, 0.000005),
             new(TerrainLayerShape.Craters, Loc.Mark("CRATERS"),
                 Loc.Mark("Bowls with raised rims, scattered at random."), Loc.Mark("Crater coverage"), 200, 0.0002),
             new(TerrainLayerShape.Volcanoes, Loc.Mark("VOLCANOES"),
                 Loc.Mark("Lone cones with a crater at the summit."), Loc.Mark("Volcano count"), 12, 0.002),
-            new(TerrainLayerShape.Mesa, Loc.Mark("MESAS"),
+            new(TerrainLayerShape.Mesas, Loc.Mark("MESAS"),
                 Loc.Mark("Flat tops and steep cliffs in stepped terraces."), Loc.Mark("Terrace steps"), 80, 0.0004),
             new(TerrainLayerShape.Dunes, Loc.Mark("DUNES"),
                 Loc.Mark("Wind-built ripples with a gentle side and a steep side."), Loc.Mark("Steepness"), 3000, 0.00003),

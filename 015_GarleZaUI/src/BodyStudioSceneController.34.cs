@@ -321,6 +321,7 @@ internal sealed partial class BodyStudioSceneController
 		}
 	}
 
+#if GARLEZA_OTHER_VERSION // NumberFieldState: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class NumberFieldState
 	{
 		public Action<string> commit;
@@ -391,6 +392,7 @@ internal sealed partial class BodyStudioSceneController
 			this.commit(text2);
 		}
 	}
+#endif
 
 	private sealed class JumpPickerState
 	{
@@ -409,7 +411,7 @@ internal sealed partial class BodyStudioSceneController
 			// The picker modal is closed before the star picker opens. The callbacks are created
 			// once and reused on later opens.
 			this.modal.Close();
-			StartLocationPicker.PickStarSystem(this.owner._uiLayer ?? this.owner._host, Loc.T("EDIT ANOTHER STAR SYSTEM"), Loc.T("Pick any star, charted or generated, to list its planets and moons."), this.onStarPicked ?? (this.onStarPicked = this.ShowSystem), this.onStarFailed ?? (this.onStarFailed = this.ReportFailure), null, null, null, null);
+			StartLocationPicker.PickStarSystem(this.owner._uiLayer ?? (Node)this.owner._host, Loc.T("EDIT ANOTHER STAR SYSTEM"), Loc.T("Pick any star, charted or generated, to list its planets and moons."), this.onStarPicked ?? (this.onStarPicked = this.ShowSystem), this.onStarFailed ?? (this.onStarFailed = this.ReportFailure), null, null, null, null);
 		}
 
 		internal void ShowSystem(StarSystemDef star)
@@ -450,6 +452,7 @@ internal sealed partial class BodyStudioSceneController
 		}
 	}
 
+#if GARLEZA_OTHER_VERSION // OreNumberFieldState: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class OreNumberFieldState
 	{
 		public int index;
@@ -496,7 +499,9 @@ internal sealed partial class BodyStudioSceneController
 			}
 		}
 	}
+#endif
 
+#if GARLEZA_OTHER_VERSION // OreMineCapState: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class OreMineCapState
 	{
 		public string errorKey;
@@ -535,7 +540,9 @@ internal sealed partial class BodyStudioSceneController
 			this.owner.EditOreRegion(this.index, (AuthoredResourceRegion r) => r with { MineCap = null }, true);
 		}
 	}
+#endif
 
+#if GARLEZA_OTHER_VERSION // MineCapValue: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class MineCapValue
 	{
 		public int value;
@@ -545,7 +552,9 @@ internal sealed partial class BodyStudioSceneController
 			return r with { MineCap = this.value };
 		}
 	}
+#endif
 
+#if GARLEZA_OTHER_VERSION // LazyDisclosureState: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class LazyDisclosureState
 	{
 		public bool filled;
@@ -578,6 +587,7 @@ internal sealed partial class BodyStudioSceneController
 			}
 		}
 	}
+#endif
 
 	private sealed class PlumeEditorState
 	{
@@ -675,6 +685,7 @@ internal sealed partial class BodyStudioSceneController
 		}
 	}
 
+#if GARLEZA_OTHER_VERSION // PlumeNameValue: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class PlumeNameValue
 	{
 		public string trimmed;
@@ -687,7 +698,9 @@ internal sealed partial class BodyStudioSceneController
 			};
 		}
 	}
+#endif
 
+#if GARLEZA_OTHER_VERSION // PlumeAngleValue: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class PlumeAngleValue
 	{
 		public double angle;
@@ -700,7 +713,9 @@ internal sealed partial class BodyStudioSceneController
 			};
 		}
 	}
+#endif
 
+#if GARLEZA_OTHER_VERSION // PlumeTiltValue: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class PlumeTiltValue
 	{
 		public double value;
@@ -713,6 +728,7 @@ internal sealed partial class BodyStudioSceneController
 			};
 		}
 	}
+#endif
 
 	private sealed partial class eg
 	{
@@ -771,7 +787,7 @@ internal sealed partial class BodyStudioSceneController
 			}
 			box.AddChild(this.owner.PlumeNumberRow("MinSpacing", Loc.T("Least spacing"), MeasureQuantity.Angle, BodyFieldKind.Number, this.SpacingValue, this.CommitSpacing, this.SpacingHintText, Loc.T("How far apart vents stand, from each other and from every other plume")));
 			box.AddChild(this.owner.PlumeSlider(Loc.Mark("Size variation"), this.group.SizeVariation, 0.0, 0.9, this.SetSizeVariation, null, 0.01, null, Loc.Mark("Each vent is up to this much smaller than the size below"), "%"));
-			box.AddChild(this.owner.PlumeSlider(Loc.Mark("Tilt variation"), this.group.TiltVariationRad, 0.0, 0.6, this.azb, BodyStudioSceneController.DegreesNumber, 0.005, DegreesPerRadian, Loc.Mark("Largest random lean of a vent off straight up"), "°"));
+			box.AddChild(this.owner.PlumeSlider(Loc.Mark("Tilt variation"), this.group.TiltVariationRad, 0.0, 0.6, this.SetTiltVariation, BodyStudioSceneController.DegreesNumber, 0.005, DegreesPerRadian, Loc.Mark("Largest random lean of a vent off straight up"), "°"));
 		}
 
 		internal double CountValue()

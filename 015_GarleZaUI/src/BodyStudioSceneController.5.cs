@@ -532,6 +532,8 @@ internal sealed partial class BodyStudioSceneController
             JumpPickerWidth, true, JumpContentHeightFraction, null, JumpContentHeightFraction);
         modal.CloseOnBackdropTap = true;
         if (StarSearchPanel.IsShortScreen) modal.UseCompactHeaderSpacing();
+        // The picker's actions: open a body, step into another system, or search for a star.
+        var picker = new JumpPickerState { modal = modal, owner = this, systemId = systemId };
 
         modal.Content.AddChild(UiKit.SectionLabel(
             JumpSystemName(systemId).ToUpperInvariant()));
@@ -560,7 +562,7 @@ internal sealed partial class BodyStudioSceneController
             // A removed body gets a row without an action.
             var row = BodyTreeRows.Indented(UiKit.DetailActionRow(
                 entry.Icon, entry.Name, entry.Detail,
-                entry.Removed ? null : editing ? modal.Close : () => Choose(chosen),
+                entry.Removed ? null : editing ? modal.Close : new JumpBodyChoice { chosen = chosen, picker = picker }.OpenChosen,
                 editing ? Loc.T("EDITING") : null, editing ? AppTheme.Accent : null,
                 editing), JumpDepth(entry, parents));
             names.Add((entry.Name, row));
@@ -582,15 +584,11 @@ internal sealed partial class BodyStudioSceneController
                 // A null system id is the home system, drawn with the sun icon.
                 modal.Content.AddChild(UiKit.DetailActionRow(
                     chosenSys == null ? LucideIcons.Sun : LucideIcons.Star,
-                    name, desc, () => OpenSystem(chosenSys)));
+                    name, desc, new JumpSystemChoice { chosen = chosenSys, picker = picker }.ShowChosen));
             }
         }
 
-        modal.AddAction(Loc.T("FIND A STAR"), () =>
-        {
-            modal.Close();
-            ShowStarSearch();
-        });
+        modal.AddAction(Loc.T("FIND A STAR"), picker.PickOtherSystem);
     }
 
     // The heading of the system the picker is standing in.

@@ -276,7 +276,7 @@ internal sealed partial class BodyStudioSceneController
         // Read the layout before _oreMode changes: OreLayout rolls from the current mode, so this
         // seeds the count from what the user sees now. The seed is capped at 32, so a 40-deposit
         // layout starts as a count of 32.
-        if (mode == ResourceRegionMode.FlatTest && _oreCount is null)
+        if (mode == ResourceRegionMode.Random && _oreCount is null)
         {
             _oreCount = Math.Min(OreLayout().Count, 32);
         }
@@ -498,7 +498,7 @@ internal sealed partial class BodyStudioSceneController
         // An Automatic plan with no count and no list is the empty default. It is written only
         // when a resources block already exists, so a default plan never creates a block by
         // itself.
-        bool removing = plan.Mode == ResourceRegionMode.Automatic && plan.Count is null && plan.List.Count == 0;
+        bool removing = plan.Mode == ResourceRegionMode.Generated && plan.Count is null && plan.List.Count == 0;
         if (!removing || _model.EffectiveNode(ResourcesPath) is System.Text.Json.Nodes.JsonObject)
         {
             // With no base value under it, the default plan is dropped from the patch. If the base

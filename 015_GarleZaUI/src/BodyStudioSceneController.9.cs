@@ -36,7 +36,7 @@ internal sealed partial class BodyStudioSceneController
         var body = _planet?.Controller.Body;
         CollectOreArcs(body);
         _oreOverlay.SetRegions(body, CurrentPreviewCamera(), _oreArcs, _oreSelected,
-            _oreMode == ResourceRegionMode.Authored && _oreSelected >= 0);
+            _oreMode == ResourceRegionMode.Manual && _oreSelected >= 0);
     }
 
     private void CollectOreArcs(CelestialBody body)
@@ -44,7 +44,7 @@ internal sealed partial class BodyStudioSceneController
         _oreArcs.Clear();
         // The negated test also rejects a NaN radius, which leaves the arc list empty.
         if (body == null || !(body.Radius > 0)) return;
-        if (_oreMode == ResourceRegionMode.Authored)
+        if (_oreMode == ResourceRegionMode.Manual)
             foreach (AuthoredResourceRegion region in _oreList)
                 _oreArcs.Add(new OreRegionOverlay.Arc(
                     GarleZa.Core.Colony.ResourceDeposits.Normalize(region.Angle),
@@ -162,7 +162,7 @@ internal sealed partial class BodyStudioSceneController
         gesture.Edge = edge;
         // Misses and generated layouts pass through, so the preview still gets the input and a tap
         // can still select on release.
-        gesture.PassThrough = index < 0 || _oreMode != ResourceRegionMode.Authored;
+        gesture.PassThrough = index < 0 || _oreMode != ResourceRegionMode.Manual;
         if (!gesture.PassThrough)
         {
             gesture.Original = _oreList[index];
@@ -265,7 +265,7 @@ internal sealed partial class BodyStudioSceneController
         pointer = Math.Atan2(local.Y, local.X);
         edge = _oreOverlay.PickSelectedHandle(position, touch);
         // In authored mode, a handle of the selected region wins over any arc beneath it.
-        if (edge != ResourceRegionEdge.None && _oreMode == ResourceRegionMode.Authored) return _oreSelected;
+        if (edge != ResourceRegionEdge.None && _oreMode == ResourceRegionMode.Manual) return _oreSelected;
         float pad = AppTheme.S(AppTheme.IsMobile ? 20 : 8);
         double radius = body.SurfaceRadiusAt(pointer);
         // The hit band runs from pad below the local surface up past the handle stripe. Pixel
@@ -309,17 +309,17 @@ internal sealed partial class BodyStudioSceneController
         switch (mode)
         {
             case "manual":
-                if (_oreMode != ResourceRegionMode.Authored || _oreList.Count == 0) CopyLayoutToManual();
+                if (_oreMode != ResourceRegionMode.Manual || _oreList.Count == 0) CopyLayoutToManual();
                 SelectOreRegion(_oreList.Count > 0 ? 0 : -1, true);
                 break;
             case "authored":
                 // Recorded before the list is replaced, so the fixed sample set can be undone.
                 RecordResourceEdit();
-                _oreMode = ResourceRegionMode.Authored;
+                _oreMode = ResourceRegionMode.Manual;
                 _oreList.Clear();
                 _oreList.Add(new AuthoredResourceRegion(ResourceKind.Crystal, 1, 120000, 3));
                 _oreList.Add(new AuthoredResourceRegion(ResourceKind.Metal, 1.6, 60000, 2,
-                    null, DepositDetection.Exposed));
+                    null, DepositDetection.DeepSpace));
                 _oreList.Add(new AuthoredResourceRegion(ResourceKind.Gas, 2.6, 30000, 1,
                     5));
                 _oreSelected = -1;

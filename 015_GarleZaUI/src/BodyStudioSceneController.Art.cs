@@ -443,7 +443,7 @@ internal sealed partial class BodyStudioSceneController
         // Moves the far picture's reference into the close slot. Readable bytes of an inherited
         // file are copied into this body's own close picture. Otherwise the reference returned by
         // the move is kept.
-        string reference = MovedPictureReference(BodyArtFile.Far, ground, BodyArtFile.Close, out byte[]? bytes);
+        string reference = MovedPictureReference(BodyArtFile.Picture, ground, BodyArtFile.SurfacePicture, out byte[]? bytes);
         if (bytes != null)
         {
             Texture2D? texture = LoadPictureTexture(bytes);
@@ -557,7 +557,7 @@ internal sealed partial class BodyStudioSceneController
         }
         if (_parkedGradient?["file"] != null && _gradientMap.Bytes != null)
         {
-            _parkedGradient["file"] = OwnArtPath(BodyArtFile.Gradient);
+            _parkedGradient["file"] = OwnArtPath(BodyArtFile.AtmosphereGradient);
         }
     }
 
@@ -607,7 +607,7 @@ internal sealed partial class BodyStudioSceneController
         // With an overlay the close picture is the ground. Otherwise the far picture is.
         string? reference = HasOverlay ? ClosePictureNode() : FarPictureNode();
         return reference == null ? null : InheritedCanvas(
-            HasOverlay ? BodyArtFile.Close : BodyArtFile.Far,
+            HasOverlay ? BodyArtFile.SurfacePicture : BodyArtFile.Picture,
             reference);
     }
 

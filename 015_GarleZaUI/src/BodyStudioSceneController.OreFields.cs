@@ -192,7 +192,7 @@ sealed partial class BodyStudioSceneController
                     12, AppTheme.TextSecondary);
                 col.AddChild(_oreSummary);
                 break;
-            case ResourceRegionMode.Count:
+            case ResourceRegionMode.Random:
                 col.AddChild(OreCountRow());
                 col.AddChild(UiKit.BodyLabel(Loc.T(
                     "Placed and chosen like generated regions, the same in every world. Regions never sit under open water."),
@@ -476,7 +476,7 @@ sealed partial class BodyStudioSceneController
 
     private static string DetectionText(DepositDetection detection) => detection switch
     {
-        DepositDetection.Telescope => Loc.T("a telescope can spot it"),
+        DepositDetection.DeepSpace => Loc.T("a telescope can spot it"),
         DepositDetection.Geo => Loc.T("a geo scanner finds it"),
         _ => Loc.T("only samples find it"),
     };

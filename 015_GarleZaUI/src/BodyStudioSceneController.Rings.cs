@@ -216,7 +216,7 @@ internal sealed partial class BodyStudioSceneController
             OpenRingStripDialog();  // no strip yet: pick the picture right away
         }
         else
-            EditRings(o => o["profileFile"] = OwnArtPath(BodyArtFile.Ring), true);
+            EditRings(o => o["profileFile"] = OwnArtPath(BodyArtFile.RingProfile), true);
     }
 
     private void OpenRingStripDialog()
@@ -253,7 +253,7 @@ internal sealed partial class BodyStudioSceneController
         // The bytes are stored before profileFile is written, so the entry never names a picture
         // the buffer lacks.
         _ringMap.Bytes = png;
-        EditRings(o => o["profileFile"] = OwnArtPath(BodyArtFile.Ring), true);
+        EditRings(o => o["profileFile"] = OwnArtPath(BodyArtFile.RingProfile), true);
         FramePreviewWholePlanet();
         SetStatus(note is null
             ? Loc.F("Imported a {0} ring strip into the workspace.", _ringMap.Canvas)
@@ -278,7 +278,7 @@ internal sealed partial class BodyStudioSceneController
         var image = new Image();
         if (image.LoadPngFromBuffer(bytes) != Error.Ok) return;
         if (RingProfileTextures.Collapse(image) is { } texture)
-            RingProfileTextures.SetPreview(OwnArtPath(BodyArtFile.Ring), texture);
+            RingProfileTextures.SetPreview(OwnArtPath(BodyArtFile.RingProfile), texture);
     }
 
     private void BuildRingFade(VBoxContainer col)

@@ -63,8 +63,8 @@ namespace GarleZa.UI
             // The parse result is ignored, so an unknown id leaves whatever shape TryParse reports
             // on failure.
             _ = TerrainCaveShapes.TryParse(StringAt(cave, "shape"), out var shape);
-            // A missing entrance key reads as Mouth; the key is parsed only when present.
-            var entrance = TerrainCaveEntrance.Mouth;
+            // A missing entrance key reads as a skylight; the key is parsed only when present.
+            var entrance = TerrainCaveEntrance.Skylight;
             if (cave["entrance"] is not null)
             {
                 _ = TerrainCaveEntrances.TryParse(StringAt(cave, "entrance"), out entrance);
@@ -368,14 +368,14 @@ namespace GarleZa.UI
             var mouth = Math.Min(cave.EntranceWidthMetres, cave.LengthMetres);
             // Picks the point to frame and the span around it. A shaft aims half an opening inside
             // its chamber end, a ramp aims at the chamber end it climbs from (RampBoth uses the
-            // left end), and a mouth aims at the centre.
+            // left end), and a skylight aims at the centre.
             var (targetAngle, tilt) = cave.Entrance switch
             {
-                TerrainCaveEntrance.ShaftLeft => (cave.AngleRad - chamberAngle + mouth * 0.5 / radius, mouth),
-                TerrainCaveEntrance.ShaftRight => (cave.AngleRad + chamberAngle - mouth * 0.5 / radius, mouth),
-                TerrainCaveEntrance.RampLeft or TerrainCaveEntrance.RampRight or TerrainCaveEntrance.RampBoth =>
-                    (cave.AngleRad + (cave.Entrance == TerrainCaveEntrance.RampRight ? 1 : -1) * chamberAngle, rise),
-                TerrainCaveEntrance.Mouth => (cave.AngleRad, mouth),
+                TerrainCaveEntrance.LeftShaft => (cave.AngleRad - chamberAngle + mouth * 0.5 / radius, mouth),
+                TerrainCaveEntrance.RightShaft => (cave.AngleRad + chamberAngle - mouth * 0.5 / radius, mouth),
+                TerrainCaveEntrance.LeftRamp or TerrainCaveEntrance.RightRamp or TerrainCaveEntrance.BothRamps =>
+                    (cave.AngleRad + (cave.Entrance == TerrainCaveEntrance.RightRamp ? 1 : -1) * chamberAngle, rise),
+                TerrainCaveEntrance.Skylight => (cave.AngleRad, mouth),
                 _ => (cave.AngleRad, cave.LengthMetres),
             };
             _terrainFocusAngle = targetAngle;

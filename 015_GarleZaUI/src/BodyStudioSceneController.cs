@@ -92,7 +92,7 @@ internal sealed partial class BodyStudioSceneController
         EnsureIdentity();
         _heightMap.Bytes = png;
         // The bytes stay in _heightMap. The model records only the body's own art file path.
-        _model.SetNode(_heightMap.Path, Json.JsonValue.Create(OwnArtPath(BodyArtFile.HeightMapPng)));
+        _model.SetNode(_heightMap.Path, Json.JsonValue.Create(OwnArtPath(BodyArtFile.HeightMap)));
         MarkDirty();
         SetStatus(Loc.F("Imported a {0} height map into the workspace.", _heightMap.Canvas), false);
     }
@@ -162,7 +162,7 @@ internal sealed partial class BodyStudioSceneController
     {
         EnsureIdentity();
         _depthMap.Bytes = png;
-        _model.SetNode(_depthMap.Path, Json.JsonValue.Create(OwnArtPath(BodyArtFile.DepthMapPng)));
+        _model.SetNode(_depthMap.Path, Json.JsonValue.Create(OwnArtPath(BodyArtFile.DepthMap)));
         MarkDirty();
     }
 

@@ -16,6 +16,7 @@ public sealed class ChatInstrument : IHudInstrument
     private ScrollContainer _scroll;
     private LineEdit _input;
     private Label _refusal;
+    private ChatFieldFocus _focus;
     private GameSession _session;
     private int _shownRevision = -1;
     private string _mini = "";
@@ -54,6 +55,8 @@ public sealed class ChatInstrument : IHudInstrument
         };
         _input.TextSubmitted += _ => Send();
         column.AddChild(_input);
+        // Typing hands focus back once it ends, so the line never keeps the flight's hotkeys.
+        _focus = ChatFieldFocus.Attach(_input);
         _shownRevision = -1;
         return column;
     }
@@ -81,6 +84,12 @@ public sealed class ChatInstrument : IHudInstrument
         if (_lines.IsVisibleInTree()) log.ReadSeq = log.LastSeq;
     }
 
+    /// <summary>Puts the caret in the line to type into, once the window is in the tree.</summary>
+    public void FocusInput()
+    {
+        if (_input != null) ChatFieldFocus.Focus(_input);
+    }
+
     private void Rebuild(ChatLog log)
     {
         foreach (Node child in _lines.GetChildren()) child.QueueFree();
@@ -102,6 +111,7 @@ public sealed class ChatInstrument : IHudInstrument
         if (ChatText.Clean(_input.Text).Length == 0)
         {
             _input.Clear();
+            _focus.End(ChatFocusRules.TypingEnd.EmptyEnter);
             return;
         }
         string failure = _session.SendChat(_input.Text);
@@ -109,8 +119,10 @@ public sealed class ChatInstrument : IHudInstrument
         if (failure != null)
         {
             _refusal.Text = Loc.T(failure);
+            _focus.End(ChatFocusRules.TypingEnd.Refused);
             return;
         }
         _input.Clear();
+        _focus.End(ChatFocusRules.TypingEnd.Sent);
     }
 }

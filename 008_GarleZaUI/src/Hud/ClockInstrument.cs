@@ -78,7 +78,7 @@ public sealed class ClockInstrument : IHudInstrument
     public string MiniSummary => _miniSummary;
 
     /// <summary>
-    /// The clock stays off only in the Any and AtPad contexts.
+    /// The clock stays off only in the Eva and Launch contexts.
     /// </summary>
     public bool IsRelevant(HudContext context) => context != HudContext.Eva && context != HudContext.Launch;
 

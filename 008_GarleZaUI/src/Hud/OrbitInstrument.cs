@@ -87,7 +87,7 @@ public sealed class OrbitInstrument : IHudInstrument
     }
 
     /// <summary>
-    /// Hidden in the None, Vab, Hangar and Launchpad contexts.
+    /// Hidden in the Launch, Surface, Eva and Interstellar contexts.
     /// </summary>
     public bool IsRelevant(HudContext context) => context is not (HudContext.Launch or HudContext.Surface or HudContext.Eva or HudContext.Interstellar);
 
