@@ -71,20 +71,6 @@ internal sealed partial class MissionStudioSceneController
     private void DevCheckHoustonEventGroups(Action<bool, string> require)
     {
         const string id = "houston-event-choice";
-        OptionButton? outcomePicker = null;
-
-        // Depth-first search that keeps the last OptionButton it finds. It does not descend into
-        // an OptionButton's own children.
-        void FindOutcomePicker(Node root)
-        {
-            foreach (var child in root.GetChildren())
-            {
-                if (child is OptionButton option)
-                    outcomePicker = option;
-                else
-                    FindOutcomePicker(child);
-            }
-        }
 
         // The event picks go through the same context the checks of the event selector share.
         var events = new EventSelectorObjectionContext { sm = this, require = require, eventId = id };
@@ -129,12 +115,15 @@ internal sealed partial class MissionStudioSceneController
         SelectExpression(condition, []);
         var beforeOutcome = DraftSignature();
         var picker = new VBoxContainer();
-        AddGuidanceOutcomePicker(picker, "None", value => outcomePicker?.Select(Array.IndexOf(GuidanceOutcomeChoices, value)));
+        // A picked outcome is committed as the guidance-result sensor at the selected root.
+        AddGuidanceOutcomePicker(picker, "None", events.SelectResult);
         // The picker does not offer PlayerOverrode, so the expected count and indices come from
         // this filtered list.
         var outcomes = Array.FindAll(GuidanceOutcomeChoices, value => value != "PlayerOverrode");
-        outcomePicker = null;
-        FindOutcomePicker(picker);
+        // Depth-first search that keeps the last OptionButton it finds.
+        events.outcomePicker = null;
+        events.Adopt(picker);
+        var outcomePicker = events.outcomePicker;
         require(outcomePicker is not null && outcomePicker.ItemCount == outcomes.Length, "guidance result options");
         var timedOut = Array.IndexOf(outcomes, "TimedOut");
         outcomePicker!.Select(timedOut);

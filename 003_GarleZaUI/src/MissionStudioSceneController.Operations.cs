@@ -244,12 +244,9 @@ internal sealed partial class MissionStudioSceneController
 		var maximum = ParameterSpin(hasMaximum ? ToDisplayValue(original.Maximum, original.Type.Unit) : 0);
 		// The dialog holds the fields; its handlers follow the chosen type and apply or remove the
 		// parameter.
-		dialog = new OperationParameterDialog
-		{
-			suffix = suffix, minimumEnabled = hasMinimum, maximumEnabled = hasMaximum, minimum = minimum, maximum = maximum,
-			kind = kind, unit = unit, valueInput = valueInput, unitLabel = unitLabel, defaultLabel = defaultLabel,
-			partHint = partHint, Studio = this, index = index, modal = modal, name = name, label = label, original = original
-		};
+		dialog.minimumEnabled = hasMinimum; dialog.maximumEnabled = hasMaximum; dialog.minimum = minimum; dialog.maximum = maximum;
+		dialog.kind = kind; dialog.unit = unit; dialog.valueInput = valueInput; dialog.unitLabel = unitLabel; dialog.defaultLabel = defaultLabel;
+		dialog.partHint = partHint; dialog.modal = modal; dialog.name = name; dialog.label = label; dialog.original = original;
 		dialog.minimumToggle = UiKit.ToggleRow(Loc.T("Minimum"), hasMinimum, dialog.MinimumEnabledChanged);
 		dialog.maximumToggle = UiKit.ToggleRow(Loc.T("Maximum"), hasMaximum, dialog.MaximumEnabledChanged);
 		modal.Content.AddChild(dialog.minimumToggle); modal.Content.AddChild(minimum);

@@ -248,7 +248,7 @@ internal sealed partial class BuilderController
         _embeddedTitle.AddThemeFontOverride(
             "font", AppTheme.HeadingFont);
         _embeddedTitle.VerticalAlignment = VerticalAlignment.Center;
-        _embeddedTitleIcon = EvaIcons.Create(EvaIcons.Symbol.EvaPackThruster, 32f);
+        _embeddedTitleIcon = EvaIcons.Create(EvaIcons.Symbol.Hammer, 32f);
         _topBarRow.AddChild(_embeddedTitleIcon);
         // The icon goes right after the back button and the title right after the icon.
         _topBarRow.MoveChild(_embeddedTitleIcon, _backButton.GetIndex() + 1);

@@ -682,7 +682,7 @@ namespace GarleZa.UI
             body.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
             body.AddThemeConstantOverride("separation", 0);
             _embeddedBagIcon = EvaIcons.Create(
-                EvaIcons.Symbol.Backpack, FabSideTight);
+                EvaIcons.Symbol.Bag, FabSideTight);
             body.AddChild(_embeddedBagIcon);
             _embeddedBagName = UiKit.SansLabel(
                 Loc.T("TEMPORARY BAG"), 11, AppTheme.TextPrimary);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Godot;
 using GarleZa.Core.Career;
 using GarleZa.Core.Rocket;
-using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
@@ -67,7 +66,7 @@ internal sealed partial class BuilderController
         var booster = default(SideBoosterPlacement);
         // A suggested side-booster placement wins over every step id below, including the ones the
         // switch knows.
-        if (SideBoosterTutorialLayout.TrySuggestedPlacement(_blueprint, stepId, ref booster))
+        if (SideBoosterTutorialLayout.TrySuggestedPlacement(_blueprint, stepId, out booster))
         {
             var (boosterW, boosterH) = PartOrientation.CellSize(def, booster.Rotation);
             return _canvas.Controller.GuidanceCellRect(booster.GridX, booster.GridY, def, booster.Rotation, boosterW, boosterH);
@@ -245,10 +244,8 @@ internal sealed partial class BuilderController
 
     private void AddHingeIssues(List<Issue> issues)
     {
-        // These sets are built only once a hinge turns up, so a blueprint without hinges never
-        // compiles its assemblies.
+        // The staged set is built only once a hinge turns up.
         HashSet<string>? staged = null;
-        HashSet<string>? mirrored = null;
         List<string>? ids = null;
         foreach (var part in _blueprint.Parts)
         {
@@ -258,19 +255,10 @@ internal sealed partial class BuilderController
                 staged = new HashSet<string>();
                 foreach (var stage in _stageDrafts) staged.UnionWith(stage.PartIds);
             }
-            // Only hinges that some stage draft lists are reported. Those skipped by clipping, or
-            // that anchor a rotation-mirror link, are left out next.
+            // Only hinges that some stage draft lists are reported, and those skipped by clipping
+            // are left out next.
             if (!staged.Contains(part.InstanceId)) continue;
             if (JointTopology.IsLockedByClipping(_blueprint, part.InstanceId)) continue;
-            if (mirrored == null)
-            {
-                mirrored = new HashSet<string>();
-                foreach (var link in AssemblyCompiler.Compile(_blueprint).Links)
-                {
-                    if (link.Kind == LinkKind.RotationMirror) mirrored.Add(link.AnchorPartId);
-                }
-            }
-            if (mirrored.Contains(part.InstanceId)) continue;
             (ids ??= new List<string>()).Add(part.InstanceId);
         }
         // Nothing is added when no hinge passed every filter.
@@ -349,7 +337,7 @@ internal sealed partial class BuilderController
             // so only a real difference marks the field as mixed.
             if (preSet) turnsLabel.ShowMixed();
             turnsLabel.Bind(turnsSlider, turns * HingeDegreesPerRadian, v => OnHingeTurnsChanged(v),
-                    selectionGuard: SliderSelectionGuard());
+                    canCommit: SliderSelectionGuard());
             count += 3;
         }
 
@@ -411,12 +399,12 @@ internal sealed partial class BuilderController
             if (HingesDiffer((p, _) => HingeTravel.ReturnSpeed(p), motorsOnly: true)) returnLabel.ShowMixed();
             turnLabel.Bind(turnSlider, turnSpeed * HingeDegreesPerRadian,
                 v => OnHingeTurnSpeedChanged(v),
-                selectionGuard: SliderSelectionGuard(),
-                typedMinimum: minDegrees, typedMaximum: maxTurnsPerSec);
+                canCommit: SliderSelectionGuard(),
+                typedMin: minDegrees, typedMax: maxTurnsPerSec);
             returnLabel.Bind(returnSlider, returnSpeed * HingeDegreesPerRadian,
                 v => OnHingeReturnSpeedChanged(v),
-                selectionGuard: SliderSelectionGuard(),
-                typedMinimum: minDegrees, typedMaximum: maxTurnsPerSec);
+                canCommit: SliderSelectionGuard(),
+                typedMin: minDegrees, typedMax: maxTurnsPerSec);
             // Math.PI rad/s is 180°/s, the typed maximum set above, so this tooltip and
             // maxTurnsPerSec have to change together.
             turnLabel.TooltipText = Loc.F("How fast it swings out to \"Turns to\". Type up to {0}.", FormatHingeSpeed(Math.PI));
@@ -425,10 +413,61 @@ internal sealed partial class BuilderController
         }
 
         cwLabel.Bind(cwSlider, cw * HingeDegreesPerRadian, v => OnHingeRangeChanged(counterClockwise: false, v),
-                selectionGuard: SliderSelectionGuard());
+                canCommit: SliderSelectionGuard());
         ccwLabel.Bind(ccwSlider, ccw * HingeDegreesPerRadian, v => OnHingeRangeChanged(counterClockwise: true, v),
-                selectionGuard: SliderSelectionGuard());
+                canCommit: SliderSelectionGuard());
         return count;
+
+        // Drive: 0 is Motor, 1 is Free. The rows differ between the two, so the popup is built
+        // again after the callback returns (rebuilding now would free this row under its own
+        // callback).
+        void OnHingeDrive(int pick)
+        {
+            bool freeSwing = pick == 1;
+            if (EditSelectedHinges((p, _) => p.HingeFreeSwing == freeSwing
+                    ? null : new GridPart(p) { HingeFreeSwing = freeSwing }))
+                Callable.From(RebuildPartSettingsPopup).CallDeferred();
+        }
+
+        // The sliders run in degrees. A hinge that reads mirrored (a twin on the other side)
+        // takes the number as it reads it: its own target is the negated one. Free-swing hinges
+        // have no motor fields and are left alone.
+        void OnHingeTurnsChanged(double degrees)
+        {
+            double radians = degrees / HingeDegreesPerRadian;
+            EditSelectedHinges((p, twin) => p.HingeFreeSwing ? null : HingeTravel.WithTurnsTo(p, twin ? -radians : radians));
+            turnsLabel?.SetValueNoSignal(degrees, FormatHingeAngle(radians));
+        }
+
+        // A twin's CW row is its CCW limit and the other way round, as the rows read them.
+        void OnHingeRangeChanged(bool counterClockwise, double degrees)
+        {
+            double radians = degrees / HingeDegreesPerRadian;
+            EditSelectedHinges((p, twin) => counterClockwise != twin
+                ? HingeTravel.WithCcwLimit(p, radians)
+                : HingeTravel.WithCwLimit(p, radians));
+            (counterClockwise ? ccwLabel : cwLabel)?.SetValueNoSignal(degrees, FormatHingeLimit(radians));
+            if (FindByInstanceId(hinge.InstanceId) is { } now && PartCatalog.Resolve(now) is { } nowDef)
+            {
+                var (nowCcw, nowCw) = HingeTravel.Limits(nowDef, now);
+                fullTurnHint.Visible = IsFullTurn(nowCcw, nowCw);
+                fullTurnHint.Text = FullTurnText(nowDef, now);
+            }
+        }
+
+        void OnHingeTurnSpeedChanged(double degreesPerSecond)
+        {
+            double radians = degreesPerSecond / HingeDegreesPerRadian;
+            EditSelectedHinges((p, _) => p.HingeFreeSwing ? null : HingeTravel.With(p, HingeSetting.TurnSpeed, radians));
+            turnLabel?.SetValueNoSignal(degreesPerSecond, FormatHingeSpeed(HingeTravel.ClampSpeed(radians)));
+        }
+
+        void OnHingeReturnSpeedChanged(double degreesPerSecond)
+        {
+            double radians = degreesPerSecond / HingeDegreesPerRadian;
+            EditSelectedHinges((p, _) => p.HingeFreeSwing ? null : HingeTravel.With(p, HingeSetting.ReturnSpeed, radians));
+            returnLabel?.SetValueNoSignal(degreesPerSecond, FormatHingeSpeed(HingeTravel.ClampSpeed(radians)));
+        }
     }
 
     /// <summary>How a motor drives, for the Drive row's hint, with the power it

@@ -59,7 +59,7 @@ internal sealed partial class BuilderController
         {
             // An embedded draft with a problem reports only that problem and skips every other
             // check.
-            string? embeddedProblem = EmbeddedDraftProblem(BakedBlueprint(unframed: false));
+            string? embeddedProblem = EmbeddedDraftProblem(BakedBlueprint(includeReferenceImage: false));
             if (embeddedProblem is not null)
             {
                 AddEmbeddedProblemIssues(issues, embeddedProblem);
@@ -71,7 +71,7 @@ internal sealed partial class BuilderController
             if (underground != null && underground.Any)
                 AddEmbeddedProblemIssues(
                     issues,
-                    EvaBuildRefusals.Text(EvaBuildRefusal.PartInSolidGround));
+                    EvaBuildRefusals.Text(EvaBuildRefusal.InTheGround));
             return issues;
         }
         // An empty blueprint yields this single blocking issue, and every later check runs only
@@ -227,13 +227,13 @@ internal sealed partial class BuilderController
         }
         if (!hasEngine)
         {
-            // The no-engine warning is skipped when every part is crew, when any wing or sail is
-            // present, or when at least two WingSection16m parts are placed.
+            // The no-engine warning is skipped when every part is crew, or when any wing or sail
+            // is present.
             bool allCrew = _blueprint.Parts.All(p => CrewSpecies.IsSpecies(p.CatalogId));
             bool anyWing = _blueprint.Parts.Any(p =>
                 PartCatalog.Resolve(p) is { } d
                 && (d.Category == PartCategory.Aero || d.Sail is not null));
-            if (!allCrew && !anyWing && _blueprint.Parts.Count(p => p.CatalogId == ChuteCatalog.WingSection16m) < 2)
+            if (!allCrew && !anyWing)
                 issues.Add(new Issue { Text = Loc.T("no engine, can't maneuver"), IsError = false });
         }
         if (needsPropellant && !hasTank)

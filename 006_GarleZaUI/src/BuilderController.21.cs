@@ -174,7 +174,7 @@ internal sealed partial class BuilderController
     {
         // The rows are about to be discarded, so a drag in progress is dropped without putting its
         // row back.
-        EndLayerRowDrag(putBack: false);
+        EndLayerRowDrag(apply: false);
         _layerSettingsDialog?.Close();
         _layerRows.Clear();
         _layerRowsBox = null;
@@ -454,7 +454,7 @@ internal sealed partial class BuilderController
                 // Double-click renames on desktop.
                 case InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: true } button
                     when button.DoubleClick && !AppTheme.IsMobile:
-                    EndLayerRowDrag(putBack: false);
+                    EndLayerRowDrag(apply: false);
                     // The first press of the double-click already armed a drag, and it is dropped
                     // here before the rename opens.
                     OpenRenameLayerDialog(row.Layer);
@@ -643,9 +643,9 @@ internal sealed partial class BuilderController
             return;
         // Releasing the button, or the row or the box going away, ends the drag and puts the row
         // back.
-        if (!GodotObject.IsInstanceValid(row.Panel) || _layerRowsBox == null || !Input.IsMouseButtonPressed(MouseButton.Left))
+        if (!GodotObject.IsInstanceValid(row.Panel) || _layerRowsBox == null || !Godot.Input.IsMouseButtonPressed(MouseButton.Left))
         {
-            EndLayerRowDrag(putBack: true);
+            EndLayerRowDrag(apply: true);
             return;
         }
 
@@ -670,7 +670,7 @@ internal sealed partial class BuilderController
 
             if (movedFar && AppTheme.IsMobile)
             {
-                EndLayerRowDrag(putBack: false);
+                EndLayerRowDrag(apply: false);
                 return;
             }
             if (!movedFar && !heldLongEnoughOnDesktop)

@@ -51,13 +51,12 @@ namespace GarleZa.UI {
             return UpdateSelectedParts(part => {
                 // An unchanged skin returns null so the part is not rewritten.
                 if (part.SkinId == skinId) return null;
-                // A skin change clears the surface, pack and marking styles. It takes the skin's
+                // A skin change clears the surface and marking styles. It takes the skin's
                 // tint, or keeps the current tint when the skin has none or is not found.
                 return new GridPart(part) {
                     SkinId = skinId,
                     TintRgb = skin?.TintRgb ?? part.TintRgb,
                     SurfaceStyleId = null,
-                    SurfacePackId = null,
                     MarkingStyleId = null
                 };
             });
@@ -233,9 +232,9 @@ namespace GarleZa.UI {
         bool SetSelectedTankPropellant(TankPropellant propellant, string? customFuel = null) {
             // A Custom propellant needs a non-blank fuel name. Otherwise nothing is edited.
             if (propellant == TankPropellant.Custom && string.IsNullOrWhiteSpace(customFuel)) return false;
-            // Setting Empty is allowed without career access, so unloading a tank is never
-            // blocked. Loading any propellant requires it.
-            if (propellant != TankPropellant.Empty
+            // Setting Liquid is allowed without career access, so reverting a tank is never
+            // blocked. Loading any other propellant requires it.
+            if (propellant != TankPropellant.Liquid
                 && !CareerSolidMotorAccess.CanConfigure(_progressionState))
                 return false;
             if (_selectedInstanceIds.Count == 0) return false;
@@ -283,7 +282,7 @@ namespace GarleZa.UI {
                 selectedIndex < 0 ? 0 : selectedIndex,
                 index => SetSelectedSolidGrain(SolidGrainProfiles.All[index]),
                 Array.ConvertAll(SolidGrainTooltips, Loc.T),
-                wrap: wrap);
+                wrapGroup: wrap);
             root.AddChild(grainRow);
             // The refresh closure passes the same 64 so the redraw matches this initial preview.
             var burn = SolidBurnProfile.ForNetwork(_blueprint, network, 64);

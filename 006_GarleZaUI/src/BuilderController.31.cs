@@ -14,7 +14,7 @@ internal sealed partial class BuilderController
         ToggleSelectedPartFlag(
             DefIsParachute,
             static part => part.ParachuteAutoFullDeploy,
-            static (part, value) => CopyPartWith(part, AutoFullDeployOverride: value));
+            static (part, value) => CopyPartWith(part, parachuteAutoFullDeploy: value));
 
     /// <summary>
     /// The part stores "off" while the toggle works on "on", so both the read and the write invert.
@@ -50,15 +50,14 @@ internal sealed partial class BuilderController
         }
         // Parts with no entry in switched map to null and are not replaced.
         return UpdateParts(ids,
-            part => switched.GetValueOrDefault(part.InstanceId),
-            selectNew: false, traySet: null);
+            part => switched.GetValueOrDefault(part.InstanceId));
     }
 
     public bool ToggleSelectedCabinLights() =>
         ToggleSelectedPartFlag(
             DefHasCabinLights,
             static part => part.CabinLightsOn,
-            static (part, value) => CopyPartWith(part, CabinLightsOn: value));
+            static (part, value) => CopyPartWith(part, cabinLightsOn: value));
 
     public bool ToggleSelectedCargoBayStartOpen() =>
         ToggleSelectedPartFlag(
@@ -125,8 +124,7 @@ internal sealed partial class BuilderController
         return UpdateParts(null, part => part.RcsEnabledAtSpawn == next ||
             !RcsLaunchState.IsRcs(PartCatalog.Resolve(part))
             ? null
-            : CopyPartWith(part, RcsEnabledAtSpawn: next),
-            selectNew: false, traySet: null);
+            : CopyPartWith(part, rcsEnabledAtSpawn: next));
     }
 
     /// <summary>Sets the engine cluster multiplier (1–9) on the selected clusterable engines, when the
@@ -139,19 +137,19 @@ internal sealed partial class BuilderController
         return UpdateSelectedParts(part =>
             !IsClusterableBuilderPart(PartCatalog.Resolve(part)) || part.EngineMultiplier == next
                 ? null
-                : CopyPartWith(part, EngineMultiplier: next));
+                : CopyPartWith(part, engineMultiplier: next));
     }
 
-    /// <summary>Sets the canopy count (1–4) on the selected paired parachutes.</summary>
+    /// <summary>Sets the canopy count (1–4) on the selected parachutes.</summary>
     private bool SetSelectedParachuteCanopyCount(int count)
     {
         var next = Math.Clamp(count, 1, 4);
         return UpdateSelectedParts(part =>
         {
             var def = PartCatalog.Resolve(part);
-            return def == null || !ParachuteCanopies.IsPaired(def) || part.ParachuteCanopyCount == next
+            return def == null || !DefIsParachute(def) || part.ParachuteCanopyCount == next
                 ? null
-                : CopyPartWith(part, ParachuteCanopyCount: next);
+                : CopyPartWith(part, parachuteCanopyCount: next);
         });
     }
 
@@ -192,13 +190,13 @@ internal sealed partial class BuilderController
         UpdateSelectedParts(part => PartCatalog.Resolve(part)?.CrewCapacity is not > 0
             || part.CrewSpeciesCodes == CrewSpecies.NormalizeCodes(codes)
             ? null
-            : CopyPartWith(part, CrewSpeciesCodes: CrewSpecies.NormalizeCodes(codes)));
+            : CopyPartWith(part, crewSpeciesCodes: CrewSpecies.NormalizeCodes(codes)));
 
     private bool SetSelectedCrewNames(string names) =>
         UpdateSelectedParts(part => PartCatalog.Resolve(part)?.CrewCapacity is not > 0
             || part.CrewNames == CrewRoster.NormalizeNames(names)
             ? null
-            : CopyPartWith(part, CrewNames: CrewRoster.NormalizeNames(names)));
+            : CopyPartWith(part, crewNames: CrewRoster.NormalizeNames(names)));
 
 
     /// <summary>Stores -1 when the count matches the cabin's launch default.</summary>
@@ -212,11 +210,11 @@ internal sealed partial class BuilderController
             // Example: with 3 seats and a launch default of 2, a count of 5 clamps to 3 and stores
             // 3, while a count of 2 stores -1.
             var stored = next == def.CrewLaunchDefault ? -1 : next;
-            return part.CrewCount == stored ? null : CopyPartWith(part, CrewCount: stored);
+            return part.CrewCount == stored ? null : CopyPartWith(part, crewCount: stored);
         });
 
     private static string PartSearchTooltip => AppTheme.IsDesktop
-        ? TooltipKeys.Compose(Loc.T("Find a part"), TooltipKeys.Command("F"), "/")
+        ? TooltipKeys.Compose(Loc.T("Find a part"), new[] { TooltipKeys.Command("F"), "/" })
         : Loc.T("Find a part");
 
     // The Find control sits either in a dock header or as a tile in the tab strip.

@@ -717,13 +717,14 @@ internal sealed partial class BuilderController
                 foreach (var part in _blueprint.Parts)
                 {
                     // Only movable parts are selected.
-                    if (IsPartMovable(part))
+                    if (PartCatalog.Resolve(part) is { } movableDef && !IsPlacedPartLocked(part, movableDef))
                     {
                         _selectedInstanceIds.Add(part.InstanceId);
                     }
                 }
 
-                DeselectDecal();
+                _selectedDecalInstanceId = null;
+                _selectedDecalInstanceIds.Clear();
                 // The primary becomes the last id in the set's enumeration order, or null when no
                 // part is movable.
                 _selectedInstanceId = _selectedInstanceIds.Count == 0

@@ -58,7 +58,7 @@ internal sealed partial class BuilderController
                         return 1;
                     }
 
-                    var solidGrain = selectedPropellant == TankPropellant.SolidGrain;
+                    var solidGrain = selectedPropellant == TankPropellant.Solid;
                     var group = new UiChoiceRow.WrapGroup();
                     var propellant = UiKit.ChoiceRow(
                         Loc.T(row.Label ?? Loc.Mark("Propellant")),
@@ -90,7 +90,7 @@ internal sealed partial class BuilderController
                                 Callable.From(RebuildPartSettingsPopup).CallDeferred();
                             }
                         },
-                        group: group, expand: true);
+                        wrapGroup: group, fillColumn: true);
                     // Custom is checked first, so a named fuel never gets the liquid or solid
                     // tooltip.
                     propellant.TooltipText = selectedPropellant == TankPropellant.Custom
@@ -119,22 +119,22 @@ internal sealed partial class BuilderController
                     return 4;
                 }
                 return 0;
-            case PartSettingTarget.Markings:
+            case PartSettingTarget.MarkingStyle:
                 // The row appears only when the catalog holds at least one decal style for this
                 // tag. An empty list adds nothing.
-                if (SelectedSkinTag() is { } markingTag && PartAppearanceStyleCatalog.ForTag(markingTag, PartAppearanceChannel.Decal).Count > 0)
+                if (SelectedSkinTag() is { } markingTag && PartAppearanceStyleCatalog.ForTag(markingTag, PartAppearanceChannel.Marking).Count > 0)
                 {
-                    AddAppearanceStyleSetting(root, markingTag, PartAppearanceChannel.Decal,
-                        Loc.T(row.Label ?? Loc.Mark("Markings")), SelectedAppearanceStyleId(PartAppearanceChannel.Decal));
+                    AddAppearanceStyleSetting(root, markingTag, PartAppearanceChannel.Marking,
+                        Loc.T(row.Label ?? Loc.Mark("Markings")), SelectedAppearanceStyleId(PartAppearanceChannel.Marking));
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.Surface:
+            case PartSettingTarget.SurfaceStyle:
                 // Same rule for the surface material channel: no styles for the tag means no row.
-                if (SelectedSkinTag() is { } surfaceTag && PartAppearanceStyleCatalog.ForTag(surfaceTag, PartAppearanceChannel.SurfaceMaterial).Count > 0)
+                if (SelectedSkinTag() is { } surfaceTag && PartAppearanceStyleCatalog.ForTag(surfaceTag, PartAppearanceChannel.Surface).Count > 0)
                 {
-                    AddAppearanceStyleSetting(root, surfaceTag, PartAppearanceChannel.SurfaceMaterial,
-                        Loc.T(row.Label ?? Loc.Mark("Surface")), SelectedAppearanceStyleId(PartAppearanceChannel.SurfaceMaterial));
+                    AddAppearanceStyleSetting(root, surfaceTag, PartAppearanceChannel.Surface,
+                        Loc.T(row.Label ?? Loc.Mark("Surface")), SelectedAppearanceStyleId(PartAppearanceChannel.Surface));
                     return 1;
                 }
                 return 0;
@@ -173,7 +173,7 @@ internal sealed partial class BuilderController
                     return 4;
                 }
                 return 0;
-            case PartSettingTarget.BombImpact:
+            case PartSettingTarget.BombImpactToggle:
                 if (SelectedBombExplodesOnImpact() is bool bombOnImpact)
                 {
                     AddPartSettingsToggle(root, Loc.T(row.Label ?? Loc.Mark("Explode on impact")), bombOnImpact,
@@ -197,14 +197,14 @@ internal sealed partial class BuilderController
                     return 2;
                 }
                 return 0;
-            case PartSettingTarget.SeparationForce:
+            case PartSettingTarget.SeparationImpulse:
                 if (FirstSelectedPartWhere(def => def.Separator != null) is { } separatorInstance)
                 {
                     AddSeparationImpulseSetting(root, separatorInstance.SeparationImpulseScale, row.Label, row.Min, row.Max);
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.EngineCount:
+            case PartSettingTarget.EngineClusterCount:
                 // Shown only when Career allows engine clusters and the selection yields a count.
                 // Either failing gives 0.
                 if (CareerEngineClusterAccess.CanConfigure(_progressionState)
@@ -214,7 +214,7 @@ internal sealed partial class BuilderController
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.EngineEnabled:
+            case PartSettingTarget.EngineStartEnabled:
                 if (SelectionHasConventionalEngine())
                 {
                     var engineOn = SelectedEnginesEnabledByDefault();
@@ -247,14 +247,14 @@ internal sealed partial class BuilderController
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.ParachuteCanopy:
+            case PartSettingTarget.ParachuteCanopyCount:
                 if (FirstSelectedPartWhere(DefIsParachute) is { } chute)
                 {
                     AddParachuteCanopySetting(root, chute.ParachuteCanopyCount, row.Label, row.Min, row.Max);
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.ParachuteAutoFull:
+            case PartSettingTarget.ParachuteAutoFullDeploy:
                 if (FirstSelectedPartWhere(DefIsParachute) is not null)
                 {
                     var autoFull = SelectedPartFlagEnabled(_selectedInstanceIds, DefIsParachute,
@@ -275,7 +275,7 @@ internal sealed partial class BuilderController
                     return 2;
                 }
                 return 0;
-            case PartSettingTarget.Payload:
+            case PartSettingTarget.Spares:
                 // A single store gets only the spares row.
                 if (SelectedSingleStore() is { } storePart)
                 {
@@ -283,7 +283,7 @@ internal sealed partial class BuilderController
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.ControlSurfaceEnabled:
+            case PartSettingTarget.ControlSurfaceStartEnabled:
                 if (FirstSelectedPartWhere(def => def.WingControlDeflectionRad > 0) is not null)
                 {
                     var surfaceEnabled = SelectedPartFlagEnabled(_selectedInstanceIds,
@@ -295,7 +295,7 @@ internal sealed partial class BuilderController
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.HubMount:
+            case PartSettingTarget.WheelHubMount:
                 if (SelectedHubMountState() is bool mounted)
                 {
                     AddPartSettingsToggleWithHint(root, Loc.T(row.Label ?? Loc.Mark("Hub mount")), mounted,
@@ -306,7 +306,7 @@ internal sealed partial class BuilderController
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.WheelEnabled:
+            case PartSettingTarget.WheelStartEnabled:
                 // Requires a wheel category in the selection and a part whose def passes
                 // DefIsWheel.
                 if (SelectionHasCategory(PartCategory.Wheel)
@@ -318,7 +318,7 @@ internal sealed partial class BuilderController
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.WheelSuspension:
+            case PartSettingTarget.WheelSuspensionScale:
                 if (SelectionHasCategory(PartCategory.Wheel)
                     && FirstSelectedPartWhere(DefIsWheel) is { } suspensionSource)
                 {
@@ -327,12 +327,12 @@ internal sealed partial class BuilderController
                     // in 0.25 steps.
                     AddWheelScaleSetting(root, Loc.T(row.Label ?? Loc.Mark("Stiffness")),
                         suspensionSource.WheelSuspensionScale, Math.Max(0.25, row.Min ?? 0.25),
-                        Math.Min(4.0, row.Max ?? 4.0), snap: 0.25,
+                        Math.Min(4.0, row.Max ?? 4.0), step: 0.25,
                         SetSelectedWheelSuspensionScale);
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.WheelTorque:
+            case PartSettingTarget.WheelTorqueScale:
                 if (SelectionHasCategory(PartCategory.Wheel)
                     && FirstSelectedPartWhere(DefIsWheel) is { } torqueSource)
                 {
@@ -340,12 +340,12 @@ internal sealed partial class BuilderController
                     // falls back to those limits.
                     AddWheelScaleSetting(root, Loc.T(row.Label ?? Loc.Mark("Torque")),
                         torqueSource.WheelTorqueScale, Math.Max(0, row.Min ?? 0),
-                        Math.Min(10.0, row.Max ?? 10.0), snap: 0.5,
+                        Math.Min(10.0, row.Max ?? 10.0), step: 0.5,
                         SetSelectedWheelTorqueScale);
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.Deploy:
+            case PartSettingTarget.StartDeployed:
                 if (SelectedPartHasDeploy())
                 {
                     var deployed = SelectedPartFlagEnabled(_selectedInstanceIds, DefHasDeploy, p => p.DeployedAtSpawn);
@@ -356,7 +356,7 @@ internal sealed partial class BuilderController
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.GeneratorSwitch:
+            case PartSettingTarget.GeneratorStartOn:
                 if (FirstSelectedPartWhere(GeneratorSwitch.IsSwitchable) is not null)
                 {
                     var generatorOn = SelectedPartFlagEnabled(_selectedInstanceIds,
@@ -401,7 +401,7 @@ internal sealed partial class BuilderController
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.BeaconPattern:
+            case PartSettingTarget.BeaconMode:
                 if (FirstSelectedPartWhere(BeaconPattern.IsNavLight) is { } beaconSource)
                 {
                     var beaconMode = BeaconPattern.ModeOf(beaconSource);
@@ -423,7 +423,7 @@ internal sealed partial class BuilderController
                     return 1;
                 }
                 return 0;
-            case PartSettingTarget.HalfShell:
+            case PartSettingTarget.HalfFairing:
                 if (SelectedHalfFairingState() is bool halfShell)
                 {
                     AddPartSettingsToggle(root, Loc.T(row.Label ?? Loc.Mark("Half fairing")), halfShell,
@@ -448,14 +448,14 @@ internal sealed partial class BuilderController
                     {
                         return 1;
                     }
-                    var halfShell = FairingHalves.IsHalf(bayDef);
-                    if (!halfShell)
+                    var bayIsHalf = FairingHalves.IsHalf(bayDef);
+                    if (!bayIsHalf)
                     {
                         var style = CargoBays.DoorStyleOf(bayInstance, bayDef);
                         var doors = AddPartSettingsChoice(root, Loc.T("Doors"),
                             new[] { Loc.T("Split"), Loc.T("Full width"), Loc.T("One side") },
                             CargoBayDoorStyleIndex(style), i => i != CargoBayDoorStyleIndex(style)
-                                && SetSelectedCargoBayDoorStyle(CargoBayDoorStyles[i]));
+                                && SetSelectedCargoBayDoorStyle(CargoBayDoorStyles[i], bayInstance.CargoBayHalfDoorFlipped));
                         doors.TooltipText = style switch
                         {
                             CargoBays.DoorStyle.FullWidth => Loc.T("One door across the whole bay, hinged on one wall. Mirror the piece to hinge it on the other wall"),
@@ -488,10 +488,10 @@ internal sealed partial class BuilderController
                         : Loc.T("The bay launches closed");
                     // A half shell skips the door style row, leaving the bay toggle and the launch
                     // doors row for 2. A full shell adds the door style row for 3.
-                    return halfShell ? 2 : 3;
+                    return bayIsHalf ? 2 : 3;
                 }
                 return 0;
-            case PartSettingTarget.FairingWeldsContents:
+            case PartSettingTarget.FairingWeldContents:
                 if (FirstSelectedPartWhere(DefIsFairing) is not null)
                 {
                     AddPartSettingsToggleWithHint(root, Loc.T(row.Label ?? Loc.Mark("Weld to parts inside")),
@@ -510,7 +510,7 @@ internal sealed partial class BuilderController
                     return 2;
                 }
                 return 0;
-            case PartSettingTarget.FairingStaysTogether:
+            case PartSettingTarget.FairingStayTogether:
                 if (FirstSelectedPartWhereInstance(IsSplittableFairing) is not null)
                 {
                     AddPartSettingsToggleWithHint(root, Loc.T(row.Label ?? Loc.Mark("Stay together")),

@@ -272,14 +272,14 @@ sealed partial class BuilderController
         // Each binding takes its own selection snapshot, so a drag that outlives the selection
         // stops writing to the blueprint.
         startLabel.Bind(startSlider, start, v => WithWinchPart(winch.InstanceId!, w => w.With(winchStartLengthMetres: v)),
-            isCurrent: SliderSelectionGuard());
+            canCommit: SliderSelectionGuard());
         maxLabel.Bind(maxSlider, Math.Max(limit, start), v => WithWinchPart(winch.InstanceId!,
                 w => w.With(winchCableLimitMetres: IsFullWinchLength(v, spec) ? null : v)),
-            isCurrent: SliderSelectionGuard());
+            canCommit: SliderSelectionGuard());
         gearLabel.Bind(gearSlider, winch.WinchGear, v => WithWinchPart(winch.InstanceId!, w => w.With(winchGear: v)),
-            isCurrent: SliderSelectionGuard());
+            canCommit: SliderSelectionGuard());
         powerLabel.Bind(powerSlider, winch.WinchPowerScale, v => WithWinchPart(winch.InstanceId!, w => w.With(winchPowerScale: v)),
-            inputScale: ratedKw, isCurrent: SliderSelectionGuard());
+            inputScale: ratedKw, canCommit: SliderSelectionGuard());
         root.AddChild(powerRow);
     }
 
@@ -399,7 +399,7 @@ sealed partial class BuilderController
         ScrollFriendlySlider slider = NewSettingSlider(min, max, step, value);
         label.Bind(slider, value, v => onChanged(v, label),
             inputScale: inputScale, toInput: toInput, fromInput: fromInput, typedStep: typedStep,
-            isCurrent: SliderSelectionGuard());
+            canCommit: SliderSelectionGuard());
         row.AddChild(slider);
         root.AddChild(row);
         return row;

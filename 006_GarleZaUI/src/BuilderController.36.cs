@@ -115,7 +115,7 @@ internal sealed partial class BuilderController
                 // Chips show the state read when the popup was built, so the popup is rebuilt
                 // after each toggle.
                 RebuildPartSettingsPopup();
-            }, height: 14);
+            });
             chip.Name = "FairingKeep" + name;
             chip.CustomMinimumSize = AppTheme.TouchMin(new Vector2(0, FabSideTight));
             chip.TooltipText = Loc.T(tip);
@@ -259,8 +259,7 @@ internal sealed partial class BuilderController
             Capacity = store,
             IsCargo = FindByInstanceId(instanceId) is { } held
                       && PartCatalog.Resolve(held) is { Crew: null },
-            Spares = () => PackedSpares.StoreFor(
-                _blueprint.Spares, instanceId, store, out _),
+            Spares = () => _blueprint.Spares,
             SetCabinSpares = SetCabinSpares,
             Index = PartSearchIndex(),
             TabLabel = LabelFor,
@@ -271,14 +270,44 @@ internal sealed partial class BuilderController
         {
             // Checked the instant the dialog closes, before the builder refresh.
             if (part != null)
-                AnnounceSparesReport.ReportUnknownKinds(
-                    SparesReport.Unknown(_blueprint.Spares, part.InstanceId));
+                ReportUnknownSpareKinds(part.InstanceId);
             // Adding spares already refreshed the builder: leave well alone.
             if (pushed)
                 return;
-            RefreshChrome();
+            RefreshAll();
             RebuildPartSettingsPopup();
         };
+
+        // The dialog hands back this holder's whole list; the other holders' entries are kept as
+        // they are. One undo step per change, like every other part edit.
+        void SetCabinSpares(IReadOnlyList<PackedSpare> mine)
+        {
+            var next = new List<PackedSpare>(_blueprint.Spares.Count + mine.Count);
+            foreach (var spare in _blueprint.Spares)
+                if (spare.HolderPartId != instanceId)
+                    next.Add(spare);
+            next.AddRange(mine);
+            PushUndo();
+            _blueprint = _blueprint.With(spares: next);
+            pushed = true;
+            RefreshAll();
+            _canvas.QueueRedraw();
+        }
+    }
+
+    /// <summary>
+    /// Spares of this holder whose part no longer resolves (a removed mod, a renamed part) pack
+    /// nothing: the builder says so once, when the spares dialog closes.
+    /// </summary>
+    private void ReportUnknownSpareKinds(string holderId)
+    {
+        int unknown = 0;
+        foreach (var spare in _blueprint.Spares)
+            if (spare.HolderPartId == holderId && PartCatalog.Resolve(PackedSpares.PartOf(spare)) is null)
+                unknown++;
+        if (unknown > 0)
+            ShowBuilderToast(Loc.P(unknown, "{0} spare is an unknown part and stays behind",
+                "{0} spares are unknown parts and stay behind"));
     }
 
     // The visual crew manager: per-seat species, the human crew's names, and the alien crew's look.
@@ -317,7 +346,7 @@ internal sealed partial class BuilderController
             {
                 label.Text = $"{v * 100:0}%";
                 apply(v);
-            }, stepDivisor: 100);
+            }, inputScale: 100);
     }
 
     /// <summary>
@@ -371,13 +400,13 @@ internal sealed partial class BuilderController
     /// </summary>
     private bool SetSelectedWheelScale(double scale, bool suspension)
         => UpdateSelectedParts(p => PartCatalog.Resolve(p) is not { } def ||
-                                  !PartKindRules.IsWheelSteerable(def) ||
+                                  !DefIsWheel(def) ||
                                   p.WheelSuspensionScale == scale && suspension ||
                                   p.WheelTorqueScale == scale && !suspension
             ? null
             : suspension
-                ? new GridPart(p, WheelSuspensionScale: scale)
-                : new GridPart(p, WheelTorqueScale: scale));
+                ? new GridPart(p) { WheelSuspensionScale = scale }
+                : new GridPart(p) { WheelTorqueScale = scale });
 
     // Sets the push force on every selected part that has a separator, clamped to 0–500×.
     private bool SetSelectedSeparationImpulseScale(double scale)
@@ -412,7 +441,7 @@ internal sealed partial class BuilderController
             bool travels = System.Math.Abs(PistonTravel.TravelOffset(def, part)) > 1e-6;
             // A piston with no detach mode is only flagged when it actually travels and its ends
             // also join another way.
-            if (part.PistonDetach == PistonDetachMode.None)
+            if (part.PistonDetach == PistonDetachMode.Off)
             {
                 if (travels && ends.Looped)
                     (clipping ??= new()).Add(part.InstanceId);
@@ -422,7 +451,7 @@ internal sealed partial class BuilderController
             else
             {
                 (armed ??= new()).Add(part.InstanceId);
-                if (part.PistonDetach == PistonDetachMode.Stage)
+                if (part.PistonDetach == PistonDetachMode.WhenTriggered)
                 {
                     // Built once and only if a stage-release piston exists; it holds every part id
                     // listed in any stage draft.
@@ -460,7 +489,7 @@ internal sealed partial class BuilderController
         var (outcome, looseTowers) = GarleZa.Core.Rocket.Blueprint.PistonLayout.ReleaseCheck(_blueprint, armed);
         // The "stays joined" warning takes precedence, and the loose arms are not listed alongside
         // it.
-        if (outcome == GarleZa.Core.Rocket.Blueprint.PistonLayout.TowerOutcome.OnlyWhenTapped)
+        if (outcome == GarleZa.Core.Rocket.Blueprint.PistonLayout.TowerOutcome.StillJoined)
             issues.Add(new Issue
             {
                 Text = Loc.T("arms let go, but the rocket stays joined to what they hold"),

@@ -27,15 +27,14 @@ internal sealed partial class BuilderController
 		SliderValueField startLabel = AddSliderHeader(row, Loc.T("Start length"), FormatLength(builtMetres), AppTheme.TextPrimary);
 		double tallestMetres = PistonSliderMaxMetres(spec, shortestMetres);
 		ScrollFriendlySlider startSlider = NewSettingSlider(shortestMetres, tallestMetres, startStep, builtMetres);
-		// Undo is pushed when the drag starts and committed when it ends, so a whole drag becomes
-		// one undo step.
-		startSlider.GestureStarted += delegate
+		// NewSettingSlider already folds a whole drag into one undo step. The resize holds are
+		// kept for the drag, so every tick keeps the same end fixed; the labels are read again
+		// when the drag ends.
+		startSlider.GestureStarted += () => _pistonResizeHolds = new Dictionary<string, PistonLayout.ResizeHold>();
+		startSlider.GestureEnded += () =>
 		{
-			PushUndo();
-		};
-		startSlider.GestureEnded += delegate
-		{
-			CommitSliderGestureEdit();
+			_pistonResizeHolds = null;
+			_refreshPistonLabels?.Invoke();
 		};
 		row.AddChild(startSlider);
 		HBoxContainer hintRow = new HBoxContainer
@@ -47,12 +46,8 @@ internal sealed partial class BuilderController
 		lengthHint.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 		lengthHint.TooltipText = Loc.T("Unless the head holds the rocket: then the base side moves");
 		hintRow.AddChild(lengthHint);
-		Button fitButton = UiKit.OutlinedButton(Loc.T("FIT TO GAP"), delegate
-		{
-			PushUndo();
-			FitSelectedPistonsToGap();
-			CommitSliderGestureEdit();
-		});
+		// FitSelectedPistonsToGap pushes its own undo step and reads the labels again.
+		Button fitButton = UiKit.OutlinedButton(Loc.T("FIT TO GAP"), FitSelectedPistonsToGap);
 		fitButton.TooltipText = Loc.T("Stretch or shorten it so its head just reaches the next part");
 		fitButton.SizeFlagsHorizontal = Control.SizeFlags.ShrinkEnd;
 		fitButton.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
@@ -68,21 +63,28 @@ internal sealed partial class BuilderController
 		row.AddChild(travelHint);
 		root.AddChild(row);
 		// When the travel target is shorter than the built length the piston retracts first, so
-		// the two speed fields swap which direction each one edits.
-		bool startingAboveActive = travelMetres < builtMetres;
-		var (firstSpeedField, secondSpeedField) = FieldPair(root);
-		BindPistonSpeedField(firstSpeedField, def, !startingAboveActive);
-		BindPistonSpeedField(secondSpeedField, def, startingAboveActive);
+		// the first field edits the speed of the first move and the second the way back.
+		bool retractsFirst = travelMetres < builtMetres;
+		HBoxContainer speedFields = FieldPair(root);
+		speedFields.Name = "PistonSpeeds";
+		LineEdit firstSpeedField = NumericFieldRow(speedFields,
+			retractsFirst ? Loc.T("Retracts at (m/s)") : Loc.T("Extends at (m/s)"),
+			SpeedText(retractsFirst ? PistonTravel.RetractSpeed(def, piston) : PistonTravel.ExtendSpeed(def, piston)));
+		LineEdit secondSpeedField = NumericFieldRow(speedFields,
+			retractsFirst ? Loc.T("Extends back at (m/s)") : Loc.T("Retracts back at (m/s)"),
+			SpeedText(retractsFirst ? PistonTravel.ExtendSpeed(def, piston) : PistonTravel.RetractSpeed(def, piston)));
+		BindPistonSpeedField(firstSpeedField, def, extending: !retractsFirst);
+		BindPistonSpeedField(secondSpeedField, def, extending: retractsFirst);
 		Label explanation = PartSettingsHint(Loc.T(PistonDetachExplanations[(int)piston.PistonDetach]));
 		row = SettingRow();
 		Control detachChoice = UiKit.ChoiceRow(Loc.T("Head lets go"), Array.ConvertAll(PistonDetachOptions, Loc.T), (int)piston.PistonDetach, delegate(int pick)
 		{
-			PushUndo();
-			EditSelectedPistons((GridPart p) => new GridPart(p)
-			{
-				PistonDetach = (PistonDetach)pick
-			});
+			// The options follow PistonDetachMode's order: Off, AtIgnition, WhenTriggered.
+			var mode = (PistonDetachMode)pick;
+			EditSelectedPistons(p => p.PistonDetach == mode ? null : new GridPart(p) { PistonDetach = mode });
 			explanation.Text = Loc.T(PistonDetachExplanations[pick]);
+			// A piston without its own travel takes a default that depends on the detach mode.
+			_refreshPistonLabels?.Invoke();
 		});
 		row.AddChild(detachChoice);
 		row.AddChild(explanation);
@@ -90,22 +92,57 @@ internal sealed partial class BuilderController
 		root.AddChild(PartSettingsHint(Loc.F("Uses {0:0.0#} kW while moving.", def.JointServoDrawKw)));
 		_refreshPistonLabels = delegate
 		{
-			SelectedPistonPaused p = SelectedPistonPaused(piston.InstanceId);
-			double l = LengthAtPhaseMetres(p.Piston, spec.FullyActiveLimit);
-			double l2 = LengthAtPhaseMetres(p.Piston, spec.FullyRetractedLimit);
-			startLabel.Bind(startSlider, l);
-			travelLabel.Bind(travelSlider, l2);
-			travelHint.Text = PistonTravelHint(l, l2);
+			if (!GodotObject.IsInstanceValid(startLabel) || FindByInstanceId(piston.InstanceId) is not { } now)
+			{
+				return;
+			}
+			double built = PistonTravel.BuiltLength(def, now);
+			double travel = PistonTravel.TravelLength(def, now);
+			startLabel.SetValueNoSignal(built, FormatLength(built));
+			travelLabel.SetValueNoSignal(travel, FormatLength(travel));
+			travelHint.Text = PistonTravelHint(built, travel);
 		};
-		startLabel.Bind(startSlider, builtMetres, delegate(double length)
+		startLabel.Bind(startSlider, builtMetres, length =>
 		{
-			ApplyPausedPistonEdit((GridPart p) => PistonTravel.WithPausedLength(_blueprint, def, p, length, offHead: true));
-		}, null, 1.0, null, null, 0.0, SliderSelectionGuard(), null, null, spec.MaxLengthMetres);
-		travelLabel.Bind(travelSlider, travelMetres, delegate(double length)
+			SetSelectedPistonsLength(length);
+			if (FindByInstanceId(piston.InstanceId) is { } now)
+			{
+				travelHint.Text = PistonTravelHint(PistonTravel.BuiltLength(def, now), PistonTravel.TravelLength(def, now));
+			}
+		}, FormatLength, canCommit: SliderSelectionGuard(), typedMax: spec.MaxLengthMetres);
+		travelLabel.Bind(travelSlider, travelMetres, length =>
 		{
-			ApplyPausedPistonEdit((GridPart p) => PistonTravel.WithTravelTarget(_blueprint, def, p, length, offHead: true));
-		}, null, 1.0, null, null, 0.0, SliderSelectionGuard(), null, null, spec.MaxLengthMetres);
+			SetSelectedPistonsTravel(length);
+			if (FindByInstanceId(piston.InstanceId) is { } now)
+			{
+				travelHint.Text = PistonTravelHint(PistonTravel.BuiltLength(def, now), PistonTravel.TravelLength(def, now));
+			}
+		}, FormatLength, canCommit: SliderSelectionGuard(), typedMax: spec.MaxLengthMetres);
 		return 8;
+	}
+
+	private static string SpeedText(double metresPerSecond)
+	{
+		return metresPerSecond.ToString("0.0##", CultureInfo.InvariantCulture);
+	}
+
+	/// <summary>
+	/// The travel target of every selected piston (mirror counterparts included), snapped like the
+	/// start length and clamped to each piston's spec.
+	/// </summary>
+	private void SetSelectedPistonsTravel(double metres)
+	{
+		metres = SnapLength(metres);
+		EditSelectedPistons(p =>
+		{
+			PistonSpec spec = PartCatalog.Resolve(p)?.Piston;
+			if (spec == null)
+			{
+				return null;
+			}
+			double clamped = Math.Clamp(metres, spec.MinLengthMetres, spec.MaxLengthMetres);
+			return p.PistonTravelMetres == clamped ? null : new GridPart(p) { PistonTravelMetres = clamped };
+		});
 	}
 
 	private void BindPistonSpeedField(LineEdit field, PartDef def, bool extending)
@@ -123,34 +160,34 @@ internal sealed partial class BuilderController
 		field.FocusExited += CommitPistonSpeedField;
 		void CommitPistonSpeedField()
 		{
-			// Unchanged or unparsable text commits nothing and pushes no undo. The text is parsed
-			// in the current culture, so the decimal separator follows the user's locale.
-			if (field.Text == shownText || !double.TryParse(field.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var speed))
+			// Unchanged or unparsable text commits nothing and pushes no undo.
+			if (field.Text == shownText || ParseInvariant(field.Text) is not { } typed || !double.IsFinite(typed))
 			{
+				if (field.Text != shownText)
+				{
+					field.Text = shownText;
+				}
 				return;
 			}
-			PushUndo();
-			// The typed speed always goes to FullyRetractedMetresPerSecond.
-			// FullyActiveMetresPerSecond is derived from the spec: the negated active speed when
-			// extending, otherwise the active speed times SpeedAtFullRetractedFraction.
-			double speedAtFullRetractedMetresPerSecond = (extending ? (0.0 - def.Piston.SpeedAtFullyActiveMetresPerSecond) : (def.Piston.SpeedAtFullyActiveMetresPerSecond * def.Piston.SpeedAtFullRetractedFraction));
-			foreach (string boundId in boundIds)
+			// The speed is clamped to the spec's range; UpdateParts pushes one undo step for all
+			// the bound pistons.
+			double speed = PistonTravel.ClampSpeed(def, typed);
+			UpdateParts(boundIds, p =>
 			{
-				GridPart part = FindByInstanceId(boundId);
-				if (part != null)
+				if (PartCatalog.Resolve(p)?.Piston == null)
 				{
-					_blueprint = _blueprint.With((string)null, new GridPart(part)
-					{
-						FullyActiveMetresPerSecond = speedAtFullRetractedMetresPerSecond,
-						FullyRetractedMetresPerSecond = speed
-					}.WithPins(_blueprint, def));
+					return null;
 				}
-			}
+				if (extending)
+				{
+					return p.PistonExtendSpeed == speed ? null : new GridPart(p) { PistonExtendSpeed = speed };
+				}
+				return p.PistonRetractSpeed == speed ? null : new GridPart(p) { PistonRetractSpeed = speed };
+			});
 			// Recording the committed text stops a FocusExited that follows TextSubmitted from
-			// applying the same edit and undo step twice.
+			// applying the same edit twice.
+			field.Text = SpeedText(speed);
 			shownText = field.Text;
-			RefreshAll();
-			_canvas.QueueRedraw();
 		}
 	}
 
@@ -262,7 +299,7 @@ internal sealed partial class BuilderController
 			// keep the same end fixed. When it is null, the hold is recomputed on every call.
 			if (_pistonResizeHolds == null || !_pistonResizeHolds.TryGetValue(id, out var hold))
 			{
-				hold = GarleZa.Core.Rocket.Blueprint.PistonLayout.HoldOf(_blueprint, part, headEnd: true);
+				hold = GarleZa.Core.Rocket.Blueprint.PistonLayout.HoldOf(_blueprint, part, carry: true);
 				_pistonResizeHolds?.Add(id, hold);
 			}
 			GridBlueprint resized = (fineMode ? GarleZa.Core.Rocket.Blueprint.PistonLayout.WithLengthMetres(_blueprint, part, metres, hold) : GarleZa.Core.Rocket.Blueprint.PistonLayout.WithLength(_blueprint, part, cells, hold));
@@ -549,9 +586,12 @@ internal sealed partial class BuilderController
 	{
 		if (!CompoundParts.CanInstantiate(def))
 		{
-			UiModal.Confirm(_host, Loc.T("INCOMPLETE PART"), Loc.T("This part places other parts with it, and one of them is missing or places parts of its own. Fix it in the mod's part editor under ADVANCED, Placed with it."), Loc.T("OK"), delegate
-			{
-			}, danger: false);
+			// A notice, not a question: one OK that closes it.
+			UiModal notice = UiModal.Open(_host, Loc.T("INCOMPLETE PART"), 420f);
+			Label body = UiKit.BodyLabel(Loc.T("This part places other parts with it, and one of them is missing or places parts of its own. Fix it in the mod's part editor under ADVANCED, Placed with it."), 14, AppTheme.TextPrimary);
+			body.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+			notice.Content.AddChild(body);
+			notice.AddAction(Loc.T("OK"), notice.Close);
 			return false;
 		}
 		int rotation = orientation?.Rotation ?? DefaultPlacementRotation(def);
@@ -597,7 +637,7 @@ internal sealed partial class BuilderController
 			edited = PartFlushSnap.Snap(edited, placed.ToHashSet());
 		}
 		// If any check fails, the blueprint is untouched and no undo is pushed.
-		if (!CanPlaceEmbeddedParts(edited, placed, checkFixedOverlap: true) || !AcceptEmbeddedReachEdit(_blueprint, edited) || !AcceptLockedImportEdit(_blueprint, edited))
+		if (!CanPlaceEmbeddedParts(edited, placed, notify: true) || !AcceptEmbeddedReachEdit(_blueprint, edited) || !AcceptLockedImportEdit(_blueprint, edited))
 		{
 			_instanceCounter = counterBefore;
 			return false;

@@ -79,14 +79,14 @@ internal sealed partial class BuilderController
 
     /// <summary>
     /// Automation is always allowed for a training request. Without a program it is allowed outside
-    /// story mode; with one, it requires the MissionAssist capability.
+    /// story mode; with one, it requires the FlightAutomation capability.
     /// </summary>
     private bool BuilderAutomationAllowed
         => _trainingRequest != null
             || (_progression.Program is not { } program
                 ? !_storyMode
                 : ProgramResearch.IsCapabilityAvailable(
-                    program.Rules, program.Economy, ProgramCapability.MissionAssist));
+                    program.Rules, program.Economy, ProgramCapability.FlightAutomation));
 
     /// Launch funding is a cost view rather than a generic build bank. This banner
     /// uses the narrow launch quote; reusable carriers show the available funds.
@@ -359,19 +359,19 @@ internal sealed partial class BuilderController
         // accept every edit.
         if (_trustedEmbeddedReach || _adoptingEmbeddedExisting
             || !ExternalWorldView || Embedded?.ReachCircle == null) return true;
-        // A constraint whose circle is currently unavailable is refused as FrameFarAway rather
-        // than allowed.
+        // A constraint whose circle is currently unavailable is refused as out of reach (Source)
+        // rather than allowed.
         var refusal = EmbeddedReachCircle is var (centre, radius)
             ? EvaWorkspaceReach.CheckEdit(before, after, centre, radius, Embedded.ImportGroups)
-            : EvaWorkspaceReach.Refusal.FrameFarAway;
+            : EvaWorkspaceReach.Refusal.Source;
         if (refusal == EvaWorkspaceReach.Refusal.None) return true;
         ShowReachToast(
-            refusal == EvaWorkspaceReach.Refusal.RemovesLink
+            refusal == EvaWorkspaceReach.Refusal.Removal
                 ? Loc.T("Too far away to delete. Move closer.")
-                : refusal == EvaWorkspaceReach.Refusal.ImportWouldBreak
+                : refusal == EvaWorkspaceReach.Refusal.Destination
                 ? Loc.T("Keep each piece or import touching build range.")
                 : Loc.T("Too far away to edit. Move closer."),
-            refusal == EvaWorkspaceReach.Refusal.RemovesLink);
+            refusal == EvaWorkspaceReach.Refusal.Removal);
         return false;
     }
 
@@ -403,10 +403,10 @@ internal sealed partial class BuilderController
     /// cleanup as a fix when it would change the blueprint.
     private void AddEmbeddedProblemIssues(List<Issue> issues, string problem)
     {
-        // For the RemainingParts refusal, the problem issue itself carries the parts and fix.
+        // For the OutOfReach refusal (far edits left in the draft), the problem issue itself carries the parts and fix.
         // Otherwise the problem is listed as-is, followed by a separate issue that counts the
         // out-of-range parts.
-        bool locked = problem == EvaBuildRefusals.Text(EvaBuildRefusal.RemainingParts);
+        bool locked = problem == EvaBuildRefusals.Text(EvaBuildRefusal.OutOfReach);
         var primaryBase = new Issue { Text = Loc.T(problem), IsError = true, BlocksLaunch = true };
         var cleanup = EmbeddedFarEdits();
         // When there are no far edits, only the problem issue is reported.

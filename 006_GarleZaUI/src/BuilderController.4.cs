@@ -51,7 +51,7 @@ internal sealed partial class BuilderController
             int side = clicked.Contains(part.InstanceId) ? gridDir : MirroredGridDir(gridDir);
             // The world side becomes a part-local face bit through the part's rotation and mirror
             // flag, so the mark stays on the same physical side when the part is later turned.
-            PartFaces bit = PartOrientation.LocalDirOfWorldFace(part.Rotation, part.Mirrored, side).OfLocalDir();
+            PartFaces bit = PartFacesExtensions.OfLocalDir(PartOrientation.LocalDirOfWorldFace(part.Rotation, part.Mirrored, side));
             PartFaces faces = allDisconnected ? part.DisconnectedFaces | bit : part.DisconnectedFaces & ~bit;
             // Unchanged parts are reused as they are, so a click that changes nothing leaves
             // changed false and pushes no undo step.
@@ -359,7 +359,7 @@ internal sealed partial class BuilderController
         // selected.
         if (sources.Select(d => d.FrameId).Distinct().Count() != 1)
         { FlashIssues(Loc.T("Select decals on the same grid")); return; }
-        var modal = UiModal.Open(_host, Loc.T("SAVE CUSTOM DECAL"), 440f, true, null, null, null, UiModal.Placement.Centered);
+        var modal = UiModal.Open(_host, Loc.T("SAVE CUSTOM DECAL"), 440f, true, null, null, null, UiModal.Placement.Center);
         modal.Content.AddChild(UiKit.BodyLabel(Loc.T("Save the artwork as one reusable decal in CUSTOM. These decals stay editable on the rocket. Part clipping and lighting apply where the new decal is placed."), 13, AppTheme.TextSecondary));
         var name = new LineEdit { Text = Loc.T("Custom decal"), SelectAllOnFocus = true };
         UiKit.ApplyLineEdit(name, new Vector2(0, FabSideTouch), 14);

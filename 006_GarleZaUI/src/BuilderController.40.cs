@@ -76,7 +76,7 @@ namespace GarleZa.UI
                 // the main thread.
                 if (world == null)
                 {
-                    Savegame source = await Task.Run(() => store.Load());
+                    Savegame source = await Task.Run(() => store.Load(name!));
                     world = await Task.Run(() => SavegameAdapter.FromSavegame(source));
                 }
                 string? playerKey = network?.LocalPlayerKey;
@@ -94,7 +94,7 @@ namespace GarleZa.UI
                 var modal = UiModal.Open(
                     _host,
                     Loc.T("REFIT RECOVERED VEHICLE"),
-                    minW: EmbeddedTitleWithNewMinWidth);
+                    width: EmbeddedTitleWithNewMinWidth);
                 reviewOpened = true;
                 // Once the review modal exists it owns the pending flag. Whichever action closes
                 // it, KEEP EDITING or APPLY REFIT, this handler releases the flag and clears every
@@ -232,7 +232,7 @@ namespace GarleZa.UI
         private void AddReferenceImageControls(VBoxContainer box)
         {
             AddInfoSectionHeader(box, Loc.T("REFERENCE IMAGE"));
-            var row = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+            var row = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
             row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(7)));
             var upload = new HudButton
             {
@@ -241,7 +241,7 @@ namespace GarleZa.UI
                 Outlined = true,
                 Cut = 2f, ClipText = false,
                 CustomMinimumSize = new Vector2(0, AppTheme.S(34)),
-                SizeFlagsHorizontal = SizeFlags.ExpandFill,
+                SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
                 TooltipText = Loc.T("Choose a rocket photo to trace on the builder grid"),
             };
             upload.AddThemeFontSizeOverride("font_size", InfoPopupFontSize(11, 12));
@@ -347,8 +347,8 @@ namespace GarleZa.UI
             var layerLabel = new Label
             {
                 Text = Loc.T("Picture layer"),
-                SizeFlagsHorizontal = SizeFlags.ExpandFill,
-                SizeFlagsVertical = SizeFlags.ShrinkCenter,
+                SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+                SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
             };
             layerLabel.AddThemeFontSizeOverride("font_size", InfoPopupFontSize(11, 12));
             layerLabel.AddUiColorOverride("font_color", AppTheme.TextSecondary);
@@ -369,7 +369,7 @@ namespace GarleZa.UI
 
         private static HFlowContainer MakeReferencePairRow()
         {
-            var row = new HFlowContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+            var row = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
             row.AddThemeConstantOverride("h_separation", Mathf.RoundToInt(AppTheme.S(14)));
             row.AddThemeConstantOverride("v_separation", Mathf.RoundToInt(AppTheme.S(8)));
             return row;
@@ -381,13 +381,13 @@ namespace GarleZa.UI
                                                               string inputTooltip, List<Action> refreshers,
                                                               LineEdit.VirtualKeyboardTypeEnum keyboardType = LineEdit.VirtualKeyboardTypeEnum.NumberDecimal)
         {
-            var row = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsStretchRatio = 1f };
+            var row = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsStretchRatio = 1f };
             row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(7)));
             var label = new Label
             {
                 Text = labelText,
-                SizeFlagsHorizontal = SizeFlags.ExpandFill,
-                SizeFlagsVertical = SizeFlags.ShrinkCenter,
+                SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+                SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
                 CustomMinimumSize = new Vector2(AppTheme.S(64), 0),
             };
             label.AddThemeFontSizeOverride("font_size", InfoPopupFontSize(11, 12));
@@ -426,7 +426,7 @@ namespace GarleZa.UI
             {
                 Text = valueText(),
                 Alignment = HorizontalAlignment.Center,
-                SizeFlagsVertical = SizeFlags.ShrinkCenter,
+                SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
                 CustomMinimumSize = AppTheme.Size(80, 30),
                 SelectAllOnFocus = true,
                 VirtualKeyboardType = keyboardType,
@@ -604,11 +604,11 @@ namespace GarleZa.UI
             button.AddUiStyleboxOverride("normal", UiKit.RoundBox(
                 AppTheme.WithA(AppTheme.SurfaceRaised, 0.55f),
                 AppTheme.WithA(AppTheme.Accent, 0.25f),
-                border: 1, radius: 12, cut: 8));
+                borderWidth: 1, cornerRadius: 12, marginX: 8));
             button.AddUiStyleboxOverride("hover", UiKit.RoundBox(
                 AppTheme.WithA(AppTheme.SurfaceRaised, 0.9f),
                 AppTheme.WithA(AppTheme.Accent, 0.6f),
-                border: 1, radius: 12, cut: 8));
+                borderWidth: 1, cornerRadius: 12, marginX: 8));
             return button;
         }
 

@@ -88,7 +88,7 @@ internal sealed partial class BuilderController
     public void Select(string instanceId)
     {
         // A null id skips the reach check and clears the part selection.
-        if (instanceId != null && !CanSelectEmbeddedPart(instanceId, reject: true))
+        if (instanceId != null && !CanSelectEmbeddedPart(instanceId, notify: true))
             return;
         SetSingleSelection(instanceId);
         _selectedDecalInstanceId = null;
@@ -102,7 +102,7 @@ internal sealed partial class BuilderController
     {
         if (FindByInstanceId(instanceId) == null)
             return;
-        if (!CanSelectEmbeddedPart(instanceId, reject: true))
+        if (!CanSelectEmbeddedPart(instanceId, notify: true))
             return;
         // The clicked part's whole compound and imported group is toggled together. Whether the
         // clicked id itself is selected decides between adding and removing.
@@ -128,7 +128,7 @@ internal sealed partial class BuilderController
 
     public bool SelectConnectedVessel(string instanceId)
     {
-        if (FindByInstanceId(instanceId) == null || !CanSelectEmbeddedPart(instanceId, reject: true))
+        if (FindByInstanceId(instanceId) == null || !CanSelectEmbeddedPart(instanceId, notify: true))
             return false;
         // Only the vessel joined by mechanical links to the clicked part is selected. Returns
         // false if the part is in none.
@@ -250,7 +250,7 @@ internal sealed partial class BuilderController
             return false;
         hits = DecalGroups.Expand(_blueprint.Decals, hits).ToList();
 
-        if (mode == BuilderLassoMode.Deselect)
+        if (mode == BuilderLassoMode.Subtract)
             return DeselectLassoDecals(hits);
 
         // In Add mode the decal selection carries over only when no parts are selected. Otherwise
@@ -345,7 +345,7 @@ internal sealed partial class BuilderController
             return;
 
         string oldPrimary = _selectedInstanceId;
-        if (mode == BuilderLassoMode.Deselect)
+        if (mode == BuilderLassoMode.Subtract)
         {
             if (_selectedInstanceIds.Count == 0)
                 return;
@@ -522,7 +522,7 @@ internal sealed partial class BuilderController
         CompoundParts.ExpandSelection(_blueprint, _selectedInstanceIds);
         ExpandImportedSelection(_selectedInstanceIds);
         // Filtering may drop the clicked part itself. The primary is then left null.
-        FilterEmbeddedSelection(reject: false);
+        FilterEmbeddedSelection(notify: false);
         if (_selectedInstanceIds.Contains(instanceId))
             _selectedInstanceId = instanceId;
     }
@@ -567,7 +567,7 @@ internal sealed partial class BuilderController
         // primary is picked.
         CompoundParts.ExpandSelection(_blueprint, _selectedInstanceIds);
         ExpandImportedSelection(_selectedInstanceIds);
-        FilterEmbeddedSelection(reject: false);
+        FilterEmbeddedSelection(notify: false);
         if (_selectedInstanceId != null &&
             _selectedInstanceIds.Contains(_selectedInstanceId) &&
             FindByInstanceId(_selectedInstanceId) != null)
@@ -604,7 +604,7 @@ internal sealed partial class BuilderController
             foreach (string id in instanceIds)
                 if (!reachable.Contains(id))
                 {
-                    ShowReachToast(Loc.T("Too far away to delete. Move closer."), error: true);
+                    ShowReachToast(Loc.T("Too far away to delete. Move closer."));
                     return true;
                 }
 
@@ -762,7 +762,7 @@ internal sealed partial class BuilderController
         for (int i = 0; i < sources.Count; i++)
         {
             Decal o = DecalTargets.Reattach(_blueprint, transformed[i],
-                autoTargets: DecalTargetsAreAuto(sources[i]));
+                recapture: DecalTargetsAreAuto(sources[i]));
             byId[sources[i].InstanceId] = o;
         }
         // Each twin is reflected from its original's state before and after the change. Its result
@@ -779,7 +779,7 @@ internal sealed partial class BuilderController
                 continue;
             Decal twinOut = DecalMirrorTwin.Reflect(twinIn, origPre, updatedOrig, MirrorPlacementAxisX);
             byId[twinId] =
-                DecalTargets.Reattach(_blueprint, twinOut, autoTargets: DecalTargetsAreAuto(twinIn));
+                DecalTargets.Reattach(_blueprint, twinOut, recapture: DecalTargetsAreAuto(twinIn));
         }
 
         // The list is rebuilt in blueprint order, so the decals' order does not change.

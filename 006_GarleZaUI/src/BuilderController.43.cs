@@ -70,10 +70,10 @@ internal sealed partial class BuilderController
             }
             hint.Text = preview.Blocked switch
             {
-                SeparatorFireBlockedReason.NoCommand => T("Add a command module before this can separate."),
-                SeparatorFireBlockedReason.Held => T("A closed shell holds it: it fires once the shell opens or jettisons."),
-                SeparatorFireBlockedReason.EmbeddedTie => T("Another connection holds both sides together."),
-                SeparatorFireBlockedReason.NoBond => T("There is no separate section to release here."),
+                SeparatorFireBlockedReason.NoCommandSection => T("Add a command module before this can separate."),
+                SeparatorFireBlockedReason.SealedInShell => T("A closed shell holds it: it fires once the shell opens or jettisons."),
+                SeparatorFireBlockedReason.StillAttached => T("Another connection holds both sides together."),
+                SeparatorFireBlockedReason.NoDetachableSection => T("There is no separate section to release here."),
                 _ => preview.CarrierPartIds.Count == 1
                     ? T("This decoupler releases on its own; it keeps no other parts.")
                     : T("The green section keeps this decoupler. Other sections separate from it."),
@@ -272,7 +272,7 @@ internal sealed partial class BuilderController
             }
             // The selection changed since the field was built: the shown text is restored and
             // nothing is written.
-            if (!SelectionIs(boundIds))
+            if (!boundIds.SetEquals(_selectedInstanceIds))
             {
                 edit.Text = shownText;
                 return;
@@ -439,14 +439,17 @@ internal sealed partial class BuilderController
             }
             // A listing of the player's with the same name, compared case-sensitively, turns a
             // plain share into a replace.
-            bool replacing = replaceId != null
-                || session.SharedRockets.Any(r => r.Mine && r.Name == _blueprint.Name);
+            // SharedRocket is a struct: a listing that is not there reads back with a null Id
+            // and Name.
+            string replaceTarget = replaceId
+                ?? session.SharedRockets.FirstOrDefault(r => r.Mine && r.Name == _blueprint.Name).Id;
+            bool replacing = replaceTarget != null;
             // A listing of the player's whose name differs only in case is refused rather
             // than shared a second time under a near-identical name.
             var sameName = session.SharedRockets.FirstOrDefault(
                 r => r.Mine && string.Equals(r.Name, _blueprint.Name, StringComparison.OrdinalIgnoreCase));
             // An exact name match passes here and goes out as a replace.
-            if (sameName != null && sameName.Name != _blueprint.Name)
+            if (sameName.Name != null && sameName.Name != _blueprint.Name)
             {
                 Say(Loc.F("You already shared a rocket called “{0}”. Rename this one, or update that listing.", sameName.Name), true);
                 return;
@@ -467,10 +470,11 @@ internal sealed partial class BuilderController
             // Captured before the request, so the message names what was sent even if the rocket
             // is renamed while waiting.
             string built = _blueprint.Name;
-            session.ShareRocket(code, replacing, (error, result) =>
+            // The answer is the stored id, or an error.
+            session.ShareRocket(replaceTarget, built, code, (storedId, error) =>
             {
-                Say(error != null ? T(error) : (result.Updated
-                    ? Loc.F("Updated “{0}” to version {1} for your world.", built, result.Version)
+                Say(error != null ? T(error) : (replacing
+                    ? Loc.F("Updated “{0}” for your world.", built)
                     : Loc.F("Shared “{0}” with your world.", built)), error != null);
             });
         }

@@ -19,7 +19,7 @@ using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
-using GarleZa.Mods.Catalogs;
+using GarleZa.Mods;
 using Godot;
 using FileAccess = Godot.FileAccess;
 using GarleZa.Engine.Audio;
@@ -45,11 +45,11 @@ internal sealed partial class BuilderController
         if (!StageOps.IsStageable(def))
         { FlashIssues(Loc.F("{0} can't be staged", Loc.T(def.Name))); return; }
         ApplyStageEdit(StageOps.TogglePart(_stageDrafts, stage, instanceId, def));
-        _stagingEditor.Refresh(alignToSelection: true);
+        _stagingEditor.Refresh(force: true);
     }
 
     /// <summary>Records one association paint over several parts. <paramref name="mode"/>:
-    /// Toggle = each part flips its membership; Inside = the parts join the active stage; Outside = the parts leave it
+    /// Replace = each part flips its membership; Add = the parts join the active stage; Subtract = the parts leave it
     /// (<see cref="GarleZa.Core.Rocket.Blueprint.StageOps.SetPartsMembership(System.Collections.Generic.IReadOnlyList{StageSpec}, int, System.Collections.Generic.IReadOnlyList{string}, bool, GridBlueprint)"/>).
     /// Parts that can't be staged are skipped.</summary>
     private void AssignStageParts(List<string> ids, BuilderLassoMode mode)
@@ -73,15 +73,16 @@ internal sealed partial class BuilderController
                 FlashIssues(Loc.T("None of those parts can be staged"));
             return;
         }
-        // Any mode other than Inside or Outside is treated as Toggle.
+        // Add (Shift) joins the parts to the stage, Subtract (Shift + Ctrl) takes them out, and
+        // a plain lasso toggles each part.
         List<StageSpec> edited = mode switch
         {
-            BuilderLassoMode.Inside => StageOps.SetPartsMembership(_stageDrafts, stage, stageable, true, _blueprint),
-            BuilderLassoMode.Outside => StageOps.SetPartsMembership(_stageDrafts, stage, stageable, false, _blueprint),
+            BuilderLassoMode.Add => StageOps.SetPartsMembership(_stageDrafts, stage, stageable, true, _blueprint),
+            BuilderLassoMode.Subtract => StageOps.SetPartsMembership(_stageDrafts, stage, stageable, false, _blueprint),
             _ => StageOps.ToggleParts(_stageDrafts, stage, stageable, _blueprint),
         };
         ApplyStageEdit(edited);
-        _stagingEditor.Refresh(alignToSelection: true);
+        _stagingEditor.Refresh(force: true);
     }
 
     private void SeedStageDrafts(double sasCalibration)
@@ -95,7 +96,7 @@ internal sealed partial class BuilderController
         _stageEditHistory.Clear();
         _pinnedStatsStage = null;
         _stagingEditor?.Select(null);
-        _stagingEditor?.Refresh(alignToSelection: true);
+        _stagingEditor?.Refresh(force: true);
     }
 
     // -------------------------------------------------------------------------------------------
@@ -189,7 +190,7 @@ internal sealed partial class BuilderController
         GD.Print($"STAGEBENCH preview-compute main-thread {ec.Elapsed.TotalMilliseconds:F2}ms");
         bool hoverFlip = false;
         await Measure("canvas-redraw", reps, () => { _canvas.QueueRedraw(); });
-        await Measure("refresh-force", reps, () => { editor.Refresh(alignToSelection: true); });
+        await Measure("refresh-force", reps, () => { editor.Refresh(force: true); });
         await Measure("select", reps, () =>
         {
             hoverFlip = !hoverFlip;
@@ -481,7 +482,7 @@ internal sealed partial class BuilderController
         _launchSystem = null;
         try
         {
-            _launchSystem = SolarSystem.FromCatalog(bodies, scale, TerrainGeneration.Slab);
+            _launchSystem = SolarSystem.FromCatalog(bodies, scale, TerrainGeneration.ContinuousSeams);
         }
         catch (Exception e) when (e is ArgumentException or InvalidOperationException)
         {
@@ -533,7 +534,7 @@ internal sealed partial class BuilderController
         string bodyName = Loc.F("{0} · {1}", Loc.T(system?.Name ?? target.SystemId), Loc.T(body?.Name ?? destination.BodyId));
         if (destination.Orbit is { } orbit)
             return Loc.F("{0} / {1:#,0.#} km orbit", bodyName, orbit.AltitudeMetres / 1000.0);
-        var site = destination.StructureId == null ? null : Structures.TryById(destination.StructureId);
+        var site = destination.StructureId == null ? null : Catalogs.Structures.TryById(destination.StructureId);
         return site == null ? bodyName : Loc.F("{0} / {1}", bodyName, Loc.T(site.Name));
     }
 

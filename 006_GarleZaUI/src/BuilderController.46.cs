@@ -170,22 +170,22 @@ internal sealed partial class BuilderController
                 lines.Add(Loc.F("makes power: {0:F1} kW firing", -def.ElectricDrawKw * areaRatio * part.EngineMultiplier));
             }
             lines.Add(Loc.F("fuel: {0}", FuelLabel(def)));
-            if (def.Engine?.AirBehaviour == EngineAirBehaviour.Flies)
+            if (def.Engine?.AirBehaviour == EngineAirBehaviour.KeepsThrust)
             {
                 lines.Add(Loc.T("in air: keeps thrust, burns more"));
             }
-            if (def.Engine?.AirBehaviour == EngineAirBehaviour.AirOnly)
+            if (def.Engine?.AirBehaviour == EngineAirBehaviour.NeedsAir)
             {
                 lines.Add(Loc.T("needs air: thrust follows air density"));
             }
-            if (def.Engine?.AirBehaviour == EngineAirBehaviour.WaterOnly)
+            if (def.Engine?.AirBehaviour == EngineAirBehaviour.NeedsWater)
             {
                 lines.Add(Loc.T("needs water: pushes only when submerged"));
             }
             // Only these two failure modes add a line; any other mode adds nothing.
-            if (def.Engine?.AirFailure is EngineAirFailure.Destruction or EngineAirFailure.Explosion)
+            if (def.Engine?.AirFailure is EngineAirFailure.DestroysCraft or EngineAirFailure.DestroysEngine)
             {
-                lines.Add(def.Engine.AirFailure == EngineAirFailure.Destruction
+                lines.Add(def.Engine.AirFailure == EngineAirFailure.DestroysCraft
                     ? Loc.T("fired in air: destroys the craft")
                     : Loc.T("fired in air: explodes"));
             }
@@ -271,7 +271,7 @@ internal sealed partial class BuilderController
         {
             // foreach gives each lambda its own fuel value, so every button applies its own row's
             // fuel.
-            var option = UiKit.DialogButton(Loc.T(fuel), () => ApplyFuelName(selection, fuel), framed: false);
+            var option = UiKit.DialogButton(Loc.T(fuel), () => ApplyFuelName(selection, fuel));
             option.TooltipText = Loc.T(fuel);
             rows.AddChild(option);
         }
@@ -286,7 +286,7 @@ internal sealed partial class BuilderController
                 // Every child of rows is cast to Button, so rows must only ever hold the fuel
                 // buttons; the empty label is added to Content, not rows, for that reason. The
                 // match runs on the localized button text.
-                bool show = query.Length == 0 || ((Button)child).Text.ContainsN(query);
+                bool show = query.Length == 0 || ((Button)child).Text.Contains(query, StringComparison.OrdinalIgnoreCase);
                 ((Control)child).Visible = show;
                 if (show) visible++;
             }
@@ -297,6 +297,20 @@ internal sealed partial class BuilderController
         // available at all.
         Apply("");
         modal.AddAction(Loc.T("CANCEL"), modal.Close);
+
+        // The fuel goes to the selection the picker was opened for. If the selection changed
+        // while the picker was open, nothing is set and the player is told.
+        void ApplyFuelName(string forSelection, string fuel)
+        {
+            modal.Close();
+            if (PartSettingsSelectionKey() != forSelection)
+            {
+                FlashIssues(Loc.T("The selection changed: pick the fuel again."));
+                return;
+            }
+            if (SetSelectedTankPropellant(TankPropellant.Custom, fuel))
+                RebuildPartSettingsPopup();
+        }
     }
 
     /// <summary>True when the open craft may launch a test flight: outside training,
@@ -320,14 +334,14 @@ internal sealed partial class BuilderController
         {
             // Pending strokes are committed first so the baked blueprint includes them.
             CommitPendingDrawStrokes();
-            var craft = new CraftBlueprint(BakedBlueprint(stage: true), _flightProgram, null,
+            var craft = new CraftBlueprint(BakedBlueprint(includeReferenceImage: false), _flightProgram, null,
                 _flightProgramArmed, _flightProgram == null ? _unreadableProgram : null);
             var live = FrontendHost.Session;
             string donorName = SaveHandoff.PendingNewSaveName ?? SaveHandoff.PendingSaveName;
-            // The donor world is a paused snapshot of the live session. Without one it is loaded
-            // from disk if a save by that name exists, and is otherwise null.
+            // The donor world is a snapshot of the live session. Without one it is loaded from disk
+            // if a save by that name exists, and is otherwise null.
             var donor = live != null
-                ? live.BuildSave(donorName ?? "Builder world", paused: true)
+                ? live.BuildSave(donorName ?? "Builder world")
                 : donorName != null && new SavegameStore().Exists(donorName)
                     ? new SavegameStore().Load(donorName) : null;
             // Story mode always launches from the career site and passes no orbit.

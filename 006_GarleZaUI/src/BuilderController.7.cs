@@ -420,7 +420,7 @@ internal sealed partial class BuilderController
         if (string.IsNullOrWhiteSpace(systemId))
             ShowStarSearchPage(frame);
         else
-            ShowStarSitesPage(frame, systemId);
+            ShowStarSitesPage(frame, systemId, null);
     }
 
     /// <summary>Dev-only: reset the launch orbit to the body's default altitude and
@@ -430,10 +430,9 @@ internal sealed partial class BuilderController
         // A catalog system is built here only to resolve the spawn body. An unknown id leaves the
         // current orbit untouched.
         var body = SolarSystem.FromCatalog(HomeBodies,
-                SolarSystemScale.FromLengthFactor(_progression.SolarSystemScale),
-                TerrainGeneration.Deferred).TryById(_spawnBodyId);
+                SolarSystemScale.FromLengthFactor(_progression.SolarSystemScale)).TryById(_spawnBodyId);
         if (body != null)
-            _spawnOrbit = new OrbitSpawn(OrbitSpawn.DefaultAltitude(body));
+            _spawnOrbit = new OrbitSpawn(OrbitSpawn.DefaultAltitude(body), OrbitSpawn.DefaultAngleRad);
         OpenSpawnBodyDialog();
     }
 
@@ -574,7 +573,7 @@ internal sealed partial class BuilderController
         ApplyStageEdit(stages);
         // Index 1 is the second stage. A single stage falls back to 0.
         _stagingEditor!.Select(stages.Count > 1 ? 1 : 0);
-        _stagingEditor!.Refresh(rowsChanged: true);
+        _stagingEditor!.Refresh(force: true);
         GridCanvasExtensions.DevSetZoom(_canvas!, _canvas!.Controller.DevOverviewZoom);
         _canvas!.QueueRedraw();
     }
@@ -586,7 +585,7 @@ internal sealed partial class BuilderController
         DevOpenStagingPanel();
         _pinnedStatsStage = pinned;
         _stagingEditor!.Select(select);
-        _stagingEditor!.Refresh(rowsChanged: true);
+        _stagingEditor!.Refresh(force: true);
         // Closing happens after the pin and selection are set. The stats are then updated, so the
         // pin applies with the panel closed too.
         if (close) ToggleStagingPanel();

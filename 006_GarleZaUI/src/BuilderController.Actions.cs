@@ -107,7 +107,7 @@ internal sealed partial class BuilderController
                     }
                     MergeBlueprintIntoCurrent(picked);
                     modal.Close();
-                }, closes: true);
+                });
                 actions.PopupAt(modal,
                     more.GlobalPosition + new Vector2(0, more.Size.Y));
             };
@@ -510,11 +510,9 @@ internal sealed partial class BuilderController
         }
         if (_colonyBanner == null) return;
         bool atPad = AtColonyPad;
-        bool training = GarleZa.Core.Training.TrainingFunds.Limited(
-            _trainingRequest == null ? null : _training, _progression.Record, _progression.Program);
         // Funding shows only away from the colony pad and outside a training request.
         bool funded = !atPad && _trainingRequest == null && _progression.Program is { Rules.Funding: true };
-        bool show = atPad || training || funded;
+        bool show = atPad || funded;
         if (_colonyBanner.Visible != show) _colonyBanner.Visible = show;
         if (!show) return;
         // Built lazily, the first time the banner shows.
@@ -530,19 +528,19 @@ internal sealed partial class BuilderController
         ColonyLaunchQuote cost = ColonyQuote();
         ResourceKind? refused = cost.Refusal switch
         {
-            ColonyLaunchRefusal.OverBudgetOre => ResourceKind.Ore,
-            ColonyLaunchRefusal.OverBudgetMetal => ResourceKind.Metal,
-            ColonyLaunchRefusal.OverBudgetFuel => ResourceKind.Fuel,
-            ColonyLaunchRefusal.OverBudgetPower => ResourceKind.Power,
+            ColonyLaunchRefusal.NotEnoughMetal => ResourceKind.Metal,
+            ColonyLaunchRefusal.NotEnoughRare => ResourceKind.Rare,
+            ColonyLaunchRefusal.NotEnoughExotic => ResourceKind.Exotic,
+            ColonyLaunchRefusal.NotEnoughFuel => ResourceKind.Fuel,
             _ => null,
         };
         _colonySite.Value = context.BodyName;
         foreach (ResourceKind kind in ResourceKinds.All)
         {
             BuilderStatReadout row = _colonyCosts[kind];
-            // The ore row always shows, even at zero. The other resources show only when they cost
-            // something.
-            bool visible = kind == ResourceKind.Ore || cost.Cost[kind] > 0;
+            // The metal row always shows, even at zero. The other resources show only when they
+            // cost something.
+            bool visible = kind == ResourceKind.Metal || cost.Cost[kind] > 0;
             if (row.Visible != visible) row.Visible = visible;
             if (!visible) continue;
             row.Value = BodyResourceSummary.FormatTonnes(cost.Cost[kind]);
@@ -558,7 +556,7 @@ internal sealed partial class BuilderController
         crewRow.Value = !context.HousingUnlimited
             ? cost.Crew.ToString(CultureInfo.CurrentCulture) + " / " + context.HousingSeats.ToString(CultureInfo.CurrentCulture)
             : cost.Crew.ToString(CultureInfo.CurrentCulture);
-        crewRow.ValueColor = cost.Refusal == ColonyLaunchRefusal.NoHousing
+        crewRow.ValueColor = cost.Refusal == ColonyLaunchRefusal.NotEnoughHousing
             ? AppTheme.Danger : (UiColor?)null;
         string note = context.ResourceLimits
             ? Loc.T("Launch consumes stored supplies and nearby bins. Loaded bins and packed supplies are included in the cost.")
@@ -590,8 +588,8 @@ internal sealed partial class BuilderController
     void BuildColonyBanner()
     {
         // Dock styling with square edges.
-        EditorTopBarChrome.StyleDock(_colonyBanner, EditorTopBarChrome.DockEdge.BottomCenter,
-            cornerRadius: 12, padY: 6, rounded: false);
+        EditorTopBarChrome.StyleDock(_colonyBanner, EditorTopBarChrome.DockEdge.Bottom,
+            marginY: 6);
         int gap = Mathf.RoundToInt(AppTheme.S(12f));
         _colonyFlow.AddThemeConstantOverride("h_separation", gap);
         _colonyFlow.AddThemeConstantOverride("v_separation",

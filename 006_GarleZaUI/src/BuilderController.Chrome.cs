@@ -194,9 +194,9 @@ namespace GarleZa.UI
             if (_topBarPad != null)
             {
                 EditorTopBarChrome.StylePad(_topBarPad,
-                    ui: true, _backButton, centerBackOnFlatLayout: true);
+                    includeSafeTop: true, leadingBack: _backButton);
                 CenterBackOverPortraitDock();
-                EditorTopBarChrome.AddMobileKeyAir(_topBarPad, ui: true);
+                EditorTopBarChrome.AddMobileKeyAir(_topBarPad, includeSafeTop: true);
                 StylePaintSessionBar();
             }
             StyleTopBarIconButton(_loadButton, AppTheme.TextSecondary, 19);

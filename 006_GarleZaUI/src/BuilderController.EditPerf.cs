@@ -159,19 +159,19 @@ internal sealed partial class BuilderController
 
         if (bench("rotate"))
         {
-            await BenchMeasure("rotate", reps, () => RotateSelectedPart(1));
+            await BenchMeasure("rotate", reps, () => RotateSelected());
             // Each undo first needs a rotation to pop, which is pushed outside the timed part.
-            await BenchMeasure("undo", reps, () => PopUndo(_blueprintUndoStack, _blueprintRedoStack),
-                before: () => RotateSelectedPart(1));
+            await BenchMeasure("undo", reps, () => Undo(),
+                before: () => RotateSelected());
             // The setup rotates and then undoes, which leaves one redo entry. Afterwards, an undo
             // returns the part to its earlier rotation.
-            await BenchMeasure("redo", reps, () => PopUndo(_blueprintRedoStack, _blueprintUndoStack),
-                before: () => { RotateSelectedPart(1); PopUndo(_blueprintUndoStack, _blueprintRedoStack); },
-                after: () => PopUndo(_blueprintUndoStack, _blueprintRedoStack));
+            await BenchMeasure("redo", reps, () => Redo(),
+                before: () => { RotateSelected(); Undo(); },
+                after: () => Undo());
 
             // Each op leaves the rocket as it found it, so the later ops measure the same design.
             await BenchMeasure("delete", reps,
-                () => _deleteSelectedFab.EmitSignal(BaseButton.SignalName.Pressed),
+                () => _deleteFab.EmitSignal(BaseButton.SignalName.Pressed),
                 before: () => Select(picks[0]),
                 after: () => _undoFab.EmitSignal(BaseButton.SignalName.Pressed));
         }

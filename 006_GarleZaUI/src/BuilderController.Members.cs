@@ -145,4 +145,22 @@ internal sealed partial class BuilderController
         modal.AddAction(Loc.T("IMPORT"), import, primary: true);
         modal.Closing += source.Dispose;
     }
+
+    /// <summary>Whether a top-bar control exists and is showing.</summary>
+    private static bool IsShown(Control control) =>
+        control is not null && GodotObject.IsInstanceValid(control) && control.Visible;
+
+    /// <summary>Sets the starting fuel of every selected tank, clamped to empty..full.</summary>
+    private bool SetSelectedTankFillFraction(double fraction)
+        => UpdateSelectedParts(new TankFillScope { clamped = Math.Clamp(fraction, 0.0, 1.0) }.Apply);
+
+    /// <summary>Sets the starting charge of every selected battery, clamped to empty..full.</summary>
+    private bool SetSelectedBatteryFillFraction(double fraction)
+        => UpdateSelectedParts(new BatteryFillScope { clamped = Math.Clamp(fraction, 0.0, 1.0) }.Apply);
+
+    /// <summary>Whether any of the top-bar controls is showing.</summary>
+    private static bool Any(params Control[] controls) => controls.Any(IsShown);
+
+    /// <summary>The width a top-bar control takes in its row.</summary>
+    private static float OuterWidth(Control control) => control.GetCombinedMinimumSize().X;
 }

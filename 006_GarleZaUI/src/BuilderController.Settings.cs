@@ -26,7 +26,7 @@ internal sealed partial class BuilderController
             buttons[i].AddUiStyleboxOverride("hover", SwatchStyle(on, hover: true));
             // The pressed look is always the selected one, so a click lights the swatch before the
             // popup rebuilds.
-            buttons[i].AddUiStyleboxOverride("pressed", SwatchStyle(isSelected: true, hover: false));
+            buttons[i].AddUiStyleboxOverride("pressed", SwatchStyle(selected: true, hover: false));
         }
     }
 
@@ -69,7 +69,7 @@ internal sealed partial class BuilderController
     {
         var section = SettingRow();
         var lampSelection = BeaconPattern.IsNavLight(refDef);
-        section.AddChild(UiKit.SectionLabel(lampSelection ? Loc.T("LAMP COLOR") : Loc.T("BASE TEXTURE"), small: false));
+        section.AddChild(UiKit.SectionLabel(lampSelection ? Loc.T("LAMP COLOR") : Loc.T("BASE TEXTURE")));
         var materialSkin = MaterialSkinOverridingBaseStyles();
         // A material skin replaces the base texture. The section then shows only the hint and no
         // swatches.
@@ -120,7 +120,7 @@ internal sealed partial class BuilderController
                 // current style.
                 if (!SetSelectedPartBaseStyle(id)) return;
                 RebuildPartSettingsPopup();
-                _host.RedrawAll();
+                _canvas.QueueRedraw();
             };
             buttons.Add(btn);
             flow.AddChild(btn);
@@ -158,7 +158,7 @@ internal sealed partial class BuilderController
     {
         var section = SettingRow();
         section.Name = "GuidanceSetting_skin";
-        section.AddChild(UiKit.SectionLabel(Loc.T("COLOR"), small: false));
+        section.AddChild(UiKit.SectionLabel(Loc.T("COLOR")));
 
         var skinDef = SelectedSkinDef(skinTag);
         // Without a tag there are no skins, only palette and universal colours.
@@ -241,7 +241,7 @@ internal sealed partial class BuilderController
             {
                 if (!SetSelectedPartSkinOrTint(id, tint)) return;
                 RebuildPartSettingsPopup();
-                _host.RedrawAll();
+                _canvas.QueueRedraw();
             };
             buttons.Add(btn);
             flow.AddChild(btn);
@@ -267,7 +267,7 @@ internal sealed partial class BuilderController
         custom.AddUiColorOverride("font_pressed_color", AppTheme.AccentBright);
         custom.AddUiStyleboxOverride("normal", SwatchStyle(customActive, hover: false));
         custom.AddUiStyleboxOverride("hover", SwatchStyle(customActive, hover: true));
-        custom.AddUiStyleboxOverride("pressed", SwatchStyle(isSelected: true, hover: false));
+        custom.AddUiStyleboxOverride("pressed", SwatchStyle(selected: true, hover: false));
         custom.Pressed += OpenPartColorPicker;
         flow.AddChild(custom);
 
@@ -499,7 +499,7 @@ internal sealed partial class BuilderController
         string label, string? currentStyleId)
     {
         var section = SettingRow();
-        section.AddChild(UiKit.SectionLabel(label.ToUpperInvariant(), small: false));
+        section.AddChild(UiKit.SectionLabel(label.ToUpperInvariant()));
 
         var styles = PartAppearanceStyleCatalog.ForTag(skinTag, channel);
         var flow = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
@@ -541,7 +541,7 @@ internal sealed partial class BuilderController
                         ? new GridPart(part) { AppearanceStyleId = id }
                         : null)) return;
                 RebuildPartSettingsPopup();
-                _host.RedrawAll();
+                _canvas.QueueRedraw();
             };
             buttons.Add(btn);
             flow.AddChild(btn);

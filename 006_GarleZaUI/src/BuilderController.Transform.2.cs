@@ -32,10 +32,10 @@ internal sealed partial class BuilderController
 		}
 
 		var positionPair = FieldPair(body);
-		var positionX = InlineFieldRow(positionPair, Loc.T(LocKeys.X), MetresText(box.Centre.X));
+		var positionX = InlineFieldRow(positionPair, Loc.T("X"), MetresText(box.Centre.X));
 		positionX.Name = "TransformPositionX";
 		positionX.TooltipText = Loc.T("Center of the selection, from the craft origin");
-		var positionY = InlineFieldRow(positionPair, Loc.T(LocKeys.Y), MetresText(box.Centre.Y));
+		var positionY = InlineFieldRow(positionPair, Loc.T("Y"), MetresText(box.Centre.Y));
 		positionY.Name = "TransformPositionY";
 		positionY.TooltipText = Loc.T("Center of the selection, from the craft origin");
 		(_transformXEdit, _transformYEdit) = (positionX, positionY);
@@ -82,10 +82,10 @@ internal sealed partial class BuilderController
 		{
 			var (width, height) = SharedSelectionSize();
 			var sizePair = FieldPair(body);
-			widthEdit = InlineFieldRow(sizePair, Loc.T(FineMode ? LocKeys.WidthMm : LocKeys.Width), width is { } w ? TransformSizeText(w) : "");
+			widthEdit = InlineFieldRow(sizePair, (FineMode ? Loc.T("Width (mm)") : Loc.T("Width")), width is { } w ? TransformSizeText(w) : "");
 			widthEdit.Name = "TransformWidth";
 			widthEdit.VirtualKeyboardType = LineEdit.VirtualKeyboardTypeEnum.NumberDecimal;
-			heightEdit = InlineFieldRow(sizePair, Loc.T(FineMode ? LocKeys.HeightMm : LocKeys.Height), height is { } h ? TransformSizeText(h) : "");
+			heightEdit = InlineFieldRow(sizePair, (FineMode ? Loc.T("Height (mm)") : Loc.T("Height")), height is { } h ? TransformSizeText(h) : "");
 			heightEdit.Name = "TransformHeight";
 			heightEdit.VirtualKeyboardType = LineEdit.VirtualKeyboardTypeEnum.NumberDecimal;
 			if (width is null)
@@ -380,6 +380,14 @@ internal sealed partial class BuilderController
 	/// Commits the panel's changed fields as one undoable edit: size first, then the angle, then
 	/// the position. Returns whether the blueprint changed.
 	/// </summary>
+	/// <summary>A field's number when its text differs from what the panel last showed there;
+	/// null when it is unchanged, missing or not a number.</summary>
+	private static double? TryReadTransformField(LineEdit? edit)
+	{
+		if (edit is null || !GodotObject.IsInstanceValid(edit) || edit.Text == TransformBaseline(edit)) return null;
+		return ParseInvariant(edit.Text) is { } value && double.IsFinite(value) ? value : null;
+	}
+
 	private bool ApplyTransformFields()
 	{
 		if (_transformXEdit is not { } xEdit || _transformYEdit is not { } yEdit || _transformAngleEdit is not { } angleEdit)
@@ -589,6 +597,17 @@ internal sealed partial class BuilderController
 			Alignment = BoxContainer.AlignmentMode.Center,
 		};
 		row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4f)));
+		// One arrow: a press nudges the selection one step that way and shows the new place.
+		void AddNudgeArrow(HBoxContainer arrows, string icon, string tooltip, int dirX, int dirY)
+		{
+			var arrow = UiKit.OutlinedButton("", () =>
+			{
+				if (TryNudgeSelected(dirX, dirY, false, false)) RefreshTransformFields(true);
+			}, icon);
+			arrow.TooltipText = tooltip;
+			arrow.CustomMinimumSize = new Vector2(AppTheme.S(UiKit.FormRowHeight), AppTheme.S(UiKit.FormRowHeight));
+			arrows.AddChild(arrow);
+		}
 		AddNudgeArrow(row, LucideIcons.ArrowLeft, Loc.T("Nudge left"), -1, 0);
 		AddNudgeArrow(row, LucideIcons.ArrowRight, Loc.T("Nudge right"), 1, 0);
 		AddNudgeArrow(row, LucideIcons.ArrowUp, Loc.T("Nudge up"), 0, 1);

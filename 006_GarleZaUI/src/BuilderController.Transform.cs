@@ -41,9 +41,9 @@ internal sealed partial class BuilderController
             // This is the midpoint of the craft bounds, not a half size, and it is not snapped to
             // cells. For example, Min (0,0) and Max (4,2) turn about (2,1).
             var lockedHalfExtents = (lockedBounds.Value.Min + lockedBounds.Value.Max) * 0.5;
-            // Locked imports pass allowBlockedTwins true; the section path below passes false.
+            // A locked import turns as one piece; PlaceGroups leaves its mirror twins alone.
             return PlaceSelection(FramePose.TurnAbout(lockedHalfExtents,
-                kind == SelectionTransformKind.RotateClockwise ? ReferenceImageRotationStepDeg : -ReferenceImageRotationStepDeg), rigidTransform: true, allowBlockedTwins: true);
+                kind == SelectionTransformKind.RotateClockwise ? ReferenceImageRotationStepDeg : -ReferenceImageRotationStepDeg));
         }
         // The mirrored path commits only when it succeeds. On false nothing has changed, and the
         // plain group transform runs instead.
@@ -116,7 +116,7 @@ internal sealed partial class BuilderController
             {
                 // The width comes from the primary's new rotation, so the reflected left edge
                 // accounts for the turned footprint.
-                long primaryCellWidth = RotatedCellSize(primary, def).Width;
+                long primaryCellWidth = RotatedCellSize(primary, def).w;
                 (int mirroredRotation, bool mirroredFlag) = PartOrientation.ComposeScreenFlipH(primary.Rotation, primary.Mirrored);
                 twinPoses[twin.InstanceId] = new GridPart(twin)
                 {
@@ -168,7 +168,7 @@ internal sealed partial class BuilderController
             return BuilderPreciseEdit.TwinFrom(primary, twin, partDefinition, MirrorAxisSumMetres);
         }
         // A part with no definition is reflected as one cell wide.
-        long primaryCellWidth = partDefinition is null ? 1L : RotatedCellSize(primary, partDefinition).Width;
+        long primaryCellWidth = partDefinition is null ? 1L : RotatedCellSize(primary, partDefinition).w;
         (int mirroredRotation, bool mirroredFlag) = PartOrientation.ComposeScreenFlipH(primary.Rotation, primary.Mirrored);
         // Catalog id, size, preset size and corner offsets are copied from the primary so the twin
         // keeps its shape. The gimbal centre is not set here; callers negate it themselves.
@@ -231,7 +231,7 @@ internal sealed partial class BuilderController
                 continue;
             }
 
-            long cellWidth = RotatedCellSize(move, movedDef).Width;
+            long cellWidth = RotatedCellSize(move, movedDef).w;
             long reflectedLeft = ReflectedGridX(MirrorPlacementAxisX, move.GridX, cellWidth);
             // The same rule applies on the grid: skip when the reflection is itself (straddling
             // the axis) or when a counterpart is already found.
@@ -283,7 +283,7 @@ internal sealed partial class BuilderController
                 System.Math.Round(half.X / step) * step,
                 System.Math.Round(half.Y / step) * step);
             return PlaceSelection(FramePose.TurnAbout(centre,
-                kind == SelectionTransformKind.RotateClockwise ? ReferenceImageRotationStepDeg : -ReferenceImageRotationStepDeg), rigidTransform: true, allowBlockedTwins: false);
+                kind == SelectionTransformKind.RotateClockwise ? ReferenceImageRotationStepDeg : -ReferenceImageRotationStepDeg));
         }
 
         var selectedParts = new List<GridPart>(_selectedInstanceIds.Count);

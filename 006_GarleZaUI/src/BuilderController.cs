@@ -492,7 +492,7 @@ internal sealed partial class BuilderController
     private Button _builderSettingsButton;
     private Button _topBarOverflow;
     private UiModal _topBarMenuPopup;
-    private (bool HasLoad, bool HasAutomation, bool HasClear, (int R, int O, int YCta, int V) Tint, float Alpha)? _topBarStyleKey;
+    private (bool IsCompact, bool IsPortrait, bool IsMobile, (int Left, int Top, int Right, int Bottom) Insets, float UiScale)? _topBarStyleKey;
     private FlightProgram _automationButtonProgram;
     private bool? _automationButtonArmedState;
     private Control _paletteDock;

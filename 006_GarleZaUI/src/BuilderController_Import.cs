@@ -10,22 +10,28 @@ namespace GarleZa.UI;
 
 internal sealed partial class BuilderController
 {
-    private void EditSelectedHinges(Func<GridPart, bool, GridPart> edit)
+    /// <summary>
+    /// Edits the selected hinges and their mirror counterparts; <paramref name="edit"/> gets each
+    /// hinge and whether it reads mirrored, and a null result leaves the hinge alone. Returns
+    /// whether anything changed.
+    /// </summary>
+    private bool EditSelectedHinges(Func<GridPart, bool, GridPart?> edit)
     {
         var own = new HashSet<string>(_selectedInstanceIds);
         // Compound members count as the user's own, so they are not flagged as counterparts.
         CompoundParts.ExpandSelection(_blueprint, own);
         var mirrored = SelectedHingesReadMirrored(); // decided once, before any edit
-        UpdateParts(ExpandPartIdsWithMirrorCounterparts(_selectedInstanceIds), p =>
+        bool changed = UpdateParts(ExpandPartIdsWithMirrorCounterparts(_selectedInstanceIds), p =>
         {
             if (PartCatalog.Resolve(p)?.Hinge == null) return null;
             // The flag is true for mirror counterparts outside the selection and for selected
             // hinges read as mirrored.
             var next = edit(p, !own.Contains(p.InstanceId) || mirrored.Contains(p.InstanceId));
-            // Non-hinge parts and hinges whose settings did not change yield null.
-            return HingeTravel.SameSettings(p, next) ? null : next;
+            // Non-hinge parts, refused edits and hinges whose settings did not change yield null.
+            return next == null || HingeTravel.SameSettings(p, next) ? null : next;
         }, false, null);
         _canvas.QueueRedraw();
+        return changed;
     }
 
     private string HingeTipHint(GridPart hinge)

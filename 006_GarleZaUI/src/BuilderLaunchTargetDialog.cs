@@ -40,9 +40,8 @@ public static class BuilderLaunchTargetDialog
         // always takes 82% of the screen height whatever the content. On a 1000-pt screen that is
         // 820.
         var modal = UiModal.Open(parent, T("LAUNCH TARGET"), 760f,
-            contentHeightFraction: ContentHeightFraction,
-            minContentHeight: FillContentHeight,
-            maxHeightFraction: ContentHeightFraction);
+            portraitContentHeightFraction: ContentHeightFraction,
+            landscapeContentHeightFraction: ContentHeightFraction);
         modal.CloseOnBackdropTap = true;
         modal.DisableContentScroll(); // the galaxy host owns its own scrolling
 

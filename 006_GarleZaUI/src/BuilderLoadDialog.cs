@@ -34,8 +34,7 @@ public static class BuilderLoadDialog
         // The size comes from a screen fraction, not from the rows, so an async refill leaves the
         // frame still. On a 1000-pt screen the content asks for 760 under a 780 cap.
         var modal = UiModal.Open(parent, T("LOAD BLUEPRINT"), 640f,
-            contentHeightFraction: 0.76f,
-            maxHeightFraction: 0.78f);
+            portraitContentHeightFraction: 0.76f);
         modal.CloseOnBackdropTap = true;
         modal.HideHeaderRule();
         return modal;

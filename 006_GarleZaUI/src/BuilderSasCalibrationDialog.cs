@@ -16,7 +16,7 @@ public static class BuilderSasCalibrationDialog
         // right edge in landscape, and desktops use the right side panel.
         var modal = UiModal.OpenNonBlocking(parent, T("CALIBRATE SAS"),
             width: mobile ? 248 : 272,
-            canClose: true,
+            showClose: true,
             placement: mobile
                 ? UiModal.Placement.Right
                 : UiModal.Placement.Right);

@@ -16,7 +16,7 @@ public static class BuilderStagingDialog
         // right-edge placements and stay non-blocking.
         var modal = UiModal.OpenNonBlocking(parent, T("STAGING"),
             width: mobile ? 220 : 276,
-            canClose: true,
+            showClose: true,
             placement: mobile ? UiModal.Placement.Right
                               : UiModal.Placement.Right);
         modal.UseCompactHeaderSpacing();

@@ -326,7 +326,7 @@ public partial class CommunityPublishDialog : Control
         }
         content.AddChild(_tag);
         content.AddChild(UiKit.SectionLabel(Loc.T("DESCRIPTION (OPTIONAL)")));
-        _description = CommunityFormFields.MultiLine("", Loc.T("How to fly it, what it carries, staging tips"));
+        _description = CommunityFormFields.MultiLine("", Loc.T("How to fly it, what it carries, staging tips"), 120f);
         content.AddChild(_description);
 
         // The mods the rocket needs to fly.

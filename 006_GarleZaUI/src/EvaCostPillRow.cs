@@ -27,7 +27,7 @@ public partial class EvaCostPillRow : Control
     public EvaCostPillRow()
     {
         MouseFilter = MouseFilterEnum.Ignore;
-        TextureFilter = TextureFilterEnum.Lanczos;
+        TextureFilter = TextureFilterEnum.LinearWithMipmaps;
         Visible = false;
     }
 

@@ -19,7 +19,7 @@ public partial class EvaCostTag : Control
     public EvaCostTag()
     {
         MouseFilter = MouseFilterEnum.Ignore;
-        TextureFilter = TextureFilterEnum.Lanczos;
+        TextureFilter = TextureFilterEnum.LinearWithMipmaps;
     }
 
     public void Set(string caption, IEnumerable<(ResourceKind Kind, double Kg)> items)
@@ -71,7 +71,7 @@ public partial class EvaCostTag : Control
         float captionBaseline = captionY + (ascent - descent) * 0.5f;
         if (BuildIcon)
         {
-            EvaIcons.Draw(this, EvaIcons.Symbol.Factory, new Rect2(x, captionY - captionHeight * 0.5f, captionHeight, captionHeight));
+            EvaIcons.Draw(this, EvaIcons.Symbol.Hammer, new Rect2(x, captionY - captionHeight * 0.5f, captionHeight, captionHeight));
         }
         else
         {

@@ -99,7 +99,7 @@ internal sealed partial class PartSearchPanel : VBoxContainer
             title,
             width,
             decorative,
-            preferredListFraction: desktopListFraction,
+            portraitContentHeightFraction: desktopListFraction,
             placement: UiModal.Placement.TopCenter);
         // The panel scrolls its own list, so the modal's content scroll is turned off.
         modal.CloseOnBackdropTap = true;

@@ -64,7 +64,7 @@ namespace GarleZa.UI
             int labelSize = AppTheme.FontSize(11);
             float pad = AppTheme.S(4f);
 
-            float yMax = SolidBurnProfile.AxisCeiling(p.PeakThrustNewtons);
+            float yMax = (float)SolidBurnProfile.AxisCeiling(p.PeakThrustNewtons);
             string yLabel = Kn(yMax);
             float yLabelW = font.GetStringSize(yLabel, HorizontalAlignment.Left, -1f, labelSize).X;
 

@@ -212,12 +212,12 @@ public partial class StagePartIconStrip : Control
             if (def == null) continue;
             bool freeHinge = IsFreeHinge?.Invoke(id) == true;
             // An explicit action wins over Off, and Off wins over ForceOn. A part in neither set
-            // gets None.
+            // gets Toggle.
             StagedAction action = Actions.TryGetValue(id, out var staged)
                 ? staged
-                : OffIds.Count > 0 && OffIds.Contains(id) ? StagedAction.Off
+                : OffIds.Count > 0 && OffIds.Contains(id) ? StagedAction.ForceOff
                 : ForceOnIds.Count > 0 && ForceOnIds.Contains(id) ? StagedAction.ForceOn
-                : StagedAction.None;
+                : StagedAction.Toggle;
             // Groups keep first-seen order, and a part joins an existing group only if its def,
             // action and hinge flag all match.
             IconGroup group = null;

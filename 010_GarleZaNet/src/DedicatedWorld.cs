@@ -207,7 +207,7 @@ public static class DedicatedWorld
         // One rocket: every other vessel the fresh launch world holds is removed.
         for (var index = fresh.Vessels.Count - 1; index >= 0; index--)
         {
-            if (fresh.Vessels[index].Kind != VesselKind.PlayerRocket) fresh.RemoveVessel(fresh.Vessels[index]);
+            if (fresh.Vessels[index].Kind != VesselKind.Player) fresh.RemoveVessel(fresh.Vessels[index]);
         }
         fresh.ActiveVesselId = "";
         var save = SavegameAdapter.ToSavegame(

@@ -118,7 +118,7 @@ public sealed partial class SessionClient
             return Loc.T("Journeys between stars are not available in this world.");
         // For the no-craft refusal, an EVA active vessel gets the board-first text and anything
         // else, including none, the fly-a-craft text.
-        if (ordinary == Loc.T("Fly a craft of your own to warp.") && (Session?.World.ById(Session.World.ActiveVesselId)?.Kind != VesselKind.Eva))
+        if (ordinary == Loc.T("Fly a craft of your own to warp.") && (Session?.World.ById(Session.World.ActiveVesselId)?.Kind != VesselKind.Astronaut))
             return JourneyWithoutCraftRefusal;
         return ordinary == Loc.T("Fly a craft of your own to warp.")
             ? JourneyOnEvaRefusal

@@ -503,7 +503,7 @@ public sealed partial class SessionHost
         foreach (string id in peer.Leases)
         {
             Vessel vessel = AuthorityRuntimeForVessel(id)?.Encounter.State.ById(id);
-            if (vessel != null && vessel.Kind != VesselKind.Eva) held++;
+            if (vessel != null && vessel.Kind != VesselKind.Astronaut) held++;
         }
         return held;
     }
@@ -514,7 +514,7 @@ public sealed partial class SessionHost
     /// </summary>
     private bool RetiresOnLaunch(Peer peer, Vessel replaced)
     {
-        return replaced.Kind != VesselKind.Probe
+        return !VesselKindPolicy.IsProbe(replaced)
                && LeaseOwner(replaced.Id) == peer.Id
                && OtherPlayersCrewAboard(replaced, peer.Id) == null
                && OwnerByProvenance(replaced, peer.Id) == peer.Id

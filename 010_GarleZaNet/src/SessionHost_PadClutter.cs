@@ -143,7 +143,7 @@ public sealed partial class SessionHost
     /// </summary>
     internal string? StarterChange(Vessel vessel, UntouchedStarter record, AuthorityDomainRuntime runtime)
     {
-        if (vessel.Kind != VesselKind.Craft || vessel.Remote) return "kind";
+        if (vessel.Kind != VesselKind.Player || vessel.Remote) return "kind";
         if (vessel.HasFlown || vessel.FlightLog.Count != 0) return "flown";
         var blueprint = vessel.Blueprint;
         if (blueprint is null || !IsStockStarter(blueprint)) return "design";

@@ -1194,7 +1194,7 @@ public static class VesselWire
         for (int index = 0; index < vessels.Count && encodedCount < MaxColonyOwners; index++)
         {
             Vessel vessel = vessels[index];
-            if (vessel.Kind != VesselKind.Rocket)
+            if (vessel.Kind != VesselKind.Player)
                 continue;
             GridBlueprint? blueprint = vessel.Blueprint;
             if (blueprint == null)
@@ -1246,7 +1246,7 @@ public static class VesselWire
         for (int index = 0; index < vessels.Count; index++)
         {
             Vessel vessel = vessels[index];
-            if (vessel.Kind != VesselKind.Rocket)
+            if (vessel.Kind != VesselKind.Player)
                 continue;
             GridBlueprint? blueprint = vessel.Blueprint;
             if (blueprint == null)

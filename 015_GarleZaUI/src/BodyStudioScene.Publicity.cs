@@ -232,7 +232,7 @@ internal sealed partial class BodyStudioSceneController
         SetStatus(removed ? Loc.F("\"{0}\" is now hidden while this mod is enabled.", displayName) : Loc.F("Restored \"{0}\".", displayName));
     }
 
-    private void OpenStructureEditor(int? index, bool landmarkOnly, string? overrideStructureId = null) {
+    private void OpenStructureEditor(int? index = null, bool landmarkOnly = false, string? overrideStructureId = null) {
         StructureDef? original = null;
         // An index that is out of range or does not parse leaves original null but still passes
         // the index on. The override lookup below is skipped in that case.

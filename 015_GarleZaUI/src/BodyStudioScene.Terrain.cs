@@ -318,7 +318,7 @@ namespace GarleZa.UI
             }.ToJsonString();
         }
 
-        void SetTerrainLayerValue(int index, string key, JsonNode value, bool rebuild)
+        void SetTerrainLayerValue(int index, string key, JsonNode value, bool rebuild = false)
         {
             var array = EffectiveArray(TerrainLayersPath);
             // An index past the end, or an entry that is not an object, leaves the stack

@@ -203,7 +203,7 @@ internal sealed partial class BodyStudioSceneController
                 // For example, a drag to 0.4567 is stored as 0.46.
                 _model.SetNode(path, JsonValue.Create(Math.Round(delta, 2)));
                 MarkDirty(false);
-            }, displayValue: slider.Max > 1
+            }, format: slider.Max > 1
                 ? v => v.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture)
                 : null));
     }

@@ -8,7 +8,8 @@ internal sealed partial class BodyStudioSceneController
     // Terrain archetype preset picker presenting illustrated terrain cards (one per disclosed preset).
     private void OpenTerrainPresetPicker()
     {
-        var picker = UiModal.Open(_uiLayer ?? (Node)_host, Loc.T("TERRAIN PRESETS"), JumpPickerWidth, closeOnOutsideClick: true);
+        var picker = UiModal.Open(_uiLayer ?? (Node)_host, Loc.T("TERRAIN PRESETS"), JumpPickerWidth);
+        picker.CloseOnBackdropTap = true;
         // With no current layers, the replacement warning is left out.
         var layerCount = EffectiveArray(TerrainLayersPath).Count;
         picker.Content.AddChild(UiKit.BodyLabel(layerCount > 0
@@ -39,8 +40,8 @@ internal sealed partial class BodyStudioSceneController
                 SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             };
             // The thumbnail shows a π/10 (18°) window centred on angle 0, with no sea level.
-            thumb.ShowTerrain(new Core.Bodies.LayeredTerrain(layers), radius, displaySurfaceHeight: null,
-                centreAngle: 0.0, windowSpanRadians: System.Math.PI / 10.0, seaLevel: null);
+            thumb.ShowTerrain(new Core.Bodies.LayeredTerrain(layers), radius,
+                centreAngle: 0.0, window: System.Math.PI / 10.0, seaLevelMetres: null);
             column.AddChild(thumb);
             column.AddChild(UiKit.MonoLabel(Loc.T(chosen.Name).ToUpperInvariant(), JumpFilterThreshold, AppTheme.TextPrimary));
             var summary = UiKit.BodyLabel(Loc.P((long)layers.Length, "{1} · {0} layer", "{1} · {0} layers", Loc.T(chosen.Summary)), 11, AppTheme.TextSecondary);
@@ -376,7 +377,8 @@ internal sealed partial class BodyStudioSceneController
     // spot, place a feature there, and the cave action.
     private void OpenTerrainSpotSheet(double angle)
     {
-        var sheet = UiModal.Open(_uiLayer ?? (Node)_host, Loc.T("AT THIS SPOT"), 420f, closeOnOutsideClick: true);
+        var sheet = UiModal.Open(_uiLayer ?? (Node)_host, Loc.T("AT THIS SPOT"), 420f);
+        sheet.CloseOnBackdropTap = true;
         var layers = EditedLayers(out var features, out _);
         // NaN stands for no layered terrain. Every later use checks IsFinite first.
         var ground = layers == null
@@ -439,7 +441,8 @@ internal sealed partial class BodyStudioSceneController
 
     private void OpenFeaturePicker(int index, double angle)
     {
-        var picker = UiModal.Open(_uiLayer ?? (Node)_host, index < 0 ? Loc.T("PLACE A FEATURE") : Loc.T("LANDFORM"), 420f, closeOnOutsideClick: true);
+        var picker = UiModal.Open(_uiLayer ?? (Node)_host, index < 0 ? Loc.T("PLACE A FEATURE") : Loc.T("LANDFORM"), 420f);
+        picker.CloseOnBackdropTap = true;
         foreach (var kind in FeatureKinds)
         {
             var chosen = kind.Shape;

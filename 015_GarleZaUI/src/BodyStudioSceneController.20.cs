@@ -75,7 +75,7 @@ internal sealed partial class BodyStudioSceneController
         ApplySectionButton();
         ApplyBodyRemovalAction();
         ApplyTool(_headerUndoButton, LucideIcons.Undo, AppTheme.IsDesktop ? TooltipKeys.Compose(Loc.T("Undo"), TooltipKeys.Command("Z")) : Loc.T("Undo"));
-        ApplyTool(_headerRedoButton, LucideIcons.Redo, AppTheme.IsDesktop ? TooltipKeys.Compose(Loc.T("Redo"), TooltipKeys.Command("Shift+Z"), TooltipKeys.Command("Y")) : Loc.T("Redo"));
+        ApplyTool(_headerRedoButton, LucideIcons.Redo, AppTheme.IsDesktop ? TooltipKeys.Compose(Loc.T("Redo"), [TooltipKeys.Command("Shift+Z"), TooltipKeys.Command("Y")]) : Loc.T("Redo"));
         RefreshHeaderHistoryButtons();
         ApplyTool(_headerSaveButton, LucideIcons.Save, Loc.T("Save draft (APPLY adds the body to the mod)"));
         _headerPreviewButton.Visible = shortLandscape;

@@ -127,7 +127,7 @@ internal sealed partial class BodyStudioSceneController
     var row = UiKit.TabRow(labels, selected, index =>
     {
       var tab = modes[index];
-      SetPreviewMode(tab.Mode, tab.Zoom);
+      SetPreviewMode(tab.Mode, tab.ZoomMultiplier);
     });
     row.Name = "PreviewModes";
     return row;
@@ -299,7 +299,7 @@ internal sealed partial class BodyStudioSceneController
     }
     if (_previewMode is PreviewMode.Surface or PreviewMode.Weather && EditingLightSource())
     {
-      _previewZoom = PreviewModeTabs.First(tab => tab.Mode == PreviewMode.LowOrbit).Zoom;
+      _previewZoom = PreviewModeTabs.First(tab => tab.Mode == PreviewMode.LowOrbit).ZoomMultiplier;
       _previewZoomAuto = false;
       _previewMode = PreviewMode.LowOrbit;
     }
@@ -430,7 +430,7 @@ internal sealed partial class BodyStudioSceneController
     var bodies = CurrentComparisonBodies();
     // Either lookup can come back null when a picked id is absent from the composed bodies, which
     // the check below reports.
-    BodyDef first = FindMember(members[0], bodies), second = FindMember(members[1], bodies);
+    BodyDef first = FindBody(members[0], bodies), second = FindBody(members[1], bodies);
     if (first is null || second is null)
     {
       col.AddChild(UiKit.BodyLabel(Loc.T("One of the picked members is missing from the composed catalog. Check VALIDATION."), 12, AppTheme.DangerBright));

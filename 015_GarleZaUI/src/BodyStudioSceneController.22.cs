@@ -34,7 +34,7 @@ internal sealed partial class BodyStudioSceneController
             PanelContainer p = UiKit.RowCard(null);
             HBoxContainer rr = new();
             p.AddChild(rr);
-            Label ll = UiKit.SansLabel(ms.Name, color: ms.Id == _candidate.Id
+            Label ll = UiKit.SansLabel(ms.Name, 13, color: ms.Id == _candidate.Id
                 ? AppTheme.Accent : AppTheme.TextPrimary);
             ll.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             rr.AddChild(ll);
@@ -76,7 +76,7 @@ internal sealed partial class BodyStudioSceneController
             rowCard.AddChild(rowInner);
             HBoxContainer header = new();
             rowInner.AddChild(header);
-            Label name = UiKit.SansLabel(d.Name, color: AppTheme.TextPrimary);
+            Label name = UiKit.SansLabel(d.Name, 13, color: AppTheme.TextPrimary);
             name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             header.AddChild(name);
             header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", fontSize: JumpFilterThreshold, color: AppTheme.TextSecondary));
@@ -131,7 +131,7 @@ internal sealed partial class BodyStudioSceneController
             rowCard.AddChild(rowInner);
             HBoxContainer header = new();
             rowInner.AddChild(header);
-            Label name = UiKit.SansLabel(d.Name, color: AppTheme.TextPrimary);
+            Label name = UiKit.SansLabel(d.Name, 13, color: AppTheme.TextPrimary);
             name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             header.AddChild(name);
             header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", fontSize: JumpFilterThreshold, color: AppTheme.TextSecondary));
@@ -146,7 +146,7 @@ internal sealed partial class BodyStudioSceneController
             HBoxContainer buttons = new();
             buttons.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4)));
             buttons.AddChild(UiKit.OutlinedButton(Loc.T("EDIT / PLACE"), () =>
-                OpenStructureEditor(index, markerOnly: true), LucideIcons.Flag));
+                OpenStructureEditor(index, landmarkOnly: true), LucideIcons.Flag));
             buttons.AddChild(UiKit.OutlinedButton(Loc.T("DUPLICATE"), () =>
                 DuplicateStructure(index, d), LucideIcons.CopyPlus));
             buttons.AddChild(UiKit.OutlinedButton(Loc.T("REMOVE"), () =>
@@ -159,7 +159,7 @@ internal sealed partial class BodyStudioSceneController
         {
             col.AddChild(UiKit.BodyLabel(Loc.T("No landmarks in this mod target this body.")));
         }
-        col.AddChild(UiKit.OutlinedButton(Loc.T("ADD LANDMARK"), () => OpenStructureEditor(markerOnly: true), LucideIcons.Plus));
+        col.AddChild(UiKit.OutlinedButton(Loc.T("ADD LANDMARK"), () => OpenStructureEditor(landmarkOnly: true), LucideIcons.Plus));
         BuildInheritedRows(col, candidateId, true);
     }
 

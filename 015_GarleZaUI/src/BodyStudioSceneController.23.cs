@@ -203,7 +203,7 @@ internal sealed partial class BodyStudioSceneController
         string blockPath,
         string title,
         JsonObject defaults,
-        IReadOnlyList<(string Path, string Label, BodyFieldKind Kind)> fields)
+        params (string Path, string Label, BodyFieldKind Kind)[] fields)
     {
         col = BeginSection(col, title);
         // An inherited block also counts as enabled, not only one written in this draft.
@@ -302,7 +302,7 @@ internal sealed partial class BodyStudioSceneController
         }
     }
 
-    private void AddField(VBoxContainer col, string path, string label, BodyFieldKind kind, bool locked = false)
+    private void AddField(VBoxContainer col, string path, string label, BodyFieldKind kind = BodyFieldKind.Number, bool locked = false)
     {
         var fieldAuthored = UiKit.StackFormFields;
         var row = NewFieldRow(SentenceCase(Loc.T(label)), false,
@@ -589,14 +589,14 @@ internal sealed partial class BodyStudioSceneController
         {
             var items = new (string Id, string Label)[BodyEditorFields.LiquidKinds.Length];
             for (var i = 0; i < items.Length; i++)
-                items[i] = (BodyEditorFields.LiquidKinds[i].Id, Loc.T(BodyEditorFields.LiquidKinds[i].Label));
+                items[i] = (BodyEditorFields.LiquidKinds[i].Key, Loc.T(BodyEditorFields.LiquidKinds[i].Label));
             return items;
         }
         if (path == "appearance.cloudCover.style")
         {
             var items = new (string Id, string Label)[BodyLookEditing.CloudStyles.Length];
             for (var i = 0; i < items.Length; i++)
-                items[i] = (BodyLookEditing.CloudStyles[i].Id, Loc.T(BodyLookEditing.CloudStyles[i].Label));
+                items[i] = (BodyLookEditing.CloudStyles[i].Value, Loc.T(BodyLookEditing.CloudStyles[i].Text));
             return items;
         }
         // Any other path has no closed list and is edited as free text.

@@ -279,13 +279,13 @@ internal sealed partial class BodyStudioSceneController
             // converted to the new unit.
             RegisterUnitRow(rowQuantity, unitLabel, () => AddArrayItemText(col, path, index, key, label, kind));
         }
-        edit.TextChanged += NumberAware(edit, kind, text => TryCommit(
-            path,
-            text,
-            kind,
-            ref item,
-            errors => AddArrayItemText(col, path, index, key, label, kind),
-            quantity: quantity));
+        // The field's text is applied to this one entry of the array.
+        var binding = new ArrayItemFieldBinding
+        {
+            Owner = this, Path = path, Index = index, Edit = edit, Kind = kind, Key = key,
+            Quantity = quantity, DisplayQuantity = quantity ?? default, FieldLabel = Loc.T(label),
+        };
+        edit.TextChanged += NumberAware(edit, kind, binding.ApplyText);
         inputRow.AddChild(edit);
         var unitSlot = FieldSlot(UnitSlotWidth());
         if (unitLabel is not null)
@@ -294,12 +294,7 @@ internal sealed partial class BodyStudioSceneController
         }
         if (kind == BodyFieldKind.HexColor)
         {
-            AddColorSwatch(inputRow, edit, label, text => TryCommit(
-                path,
-                text,
-                BodyFieldKind.HexColor,
-                ref item,
-                errors => AddArrayItemText(col, path, index, key, label, kind)));
+            AddColorSwatch(inputRow, edit, label, binding.ApplyText);
         }
         EndFieldRow(inputRow, unitSlot, FieldSlot(EditorTopBarChrome.ToolSide(40)));
         col.AddChild(grid);
@@ -321,7 +316,7 @@ internal sealed partial class BodyStudioSceneController
             option.AddItem(Loc.T(CloudMorphologies[i].Label));
             // Style ids match without regard to case. An unknown or missing style leaves the first
             // morphology selected, but it is not written until the user picks one.
-            if (string.Equals(CloudMorphologies[i].Id, selected, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(CloudMorphologies[i].Value, selected, System.StringComparison.OrdinalIgnoreCase))
             {
                 chosen = i;
             }
@@ -337,7 +332,7 @@ internal sealed partial class BodyStudioSceneController
             {
                 return;
             }
-            layer["style"] = CloudMorphologies[next].Id;
+            layer["style"] = CloudMorphologies[next].Value;
             _model.SetNode("appearance.atmosphereVisuals.cloudLayers", list);
             MarkDirty();
         };
@@ -547,14 +542,14 @@ internal sealed partial class BodyStudioSceneController
             }));
         switch (shape)
         {
-            case OrbitShapeInput.SemiMajor:
+            case OrbitShapeInput.SemiMajorAxisEccentricity:
                 AddField(col, BodyPatchEditorModel.SemiMajorAxisPathOf(block),
                     block == "binary" ? Loc.T("semi-major axis (average separation)") : Loc.T("semi-major axis"),
                     BodyFieldKind.Number);
                 AddField(col, BodyPatchEditorModel.EccentricityPathOf(block),
                     Loc.T("eccentricity (0 to below 1)"), BodyFieldKind.Number);
                 break;
-            case OrbitShapeInput.Period:
+            case OrbitShapeInput.PeriodEccentricity:
                 AddField(col, BodyPatchEditorModel.PeriodPathOf(block), periodLabel, BodyFieldKind.Number);
                 AddField(col, BodyPatchEditorModel.EccentricityPathOf(block),
                     Loc.T("eccentricity (0 to below 1)"), BodyFieldKind.Number);

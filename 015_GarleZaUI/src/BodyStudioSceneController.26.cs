@@ -228,7 +228,7 @@ internal sealed partial class BodyStudioSceneController
 
     private void OpenPictureDialog()
     {
-        Godot.Node opener = _uiLayer ?? _host;
+        Godot.Node opener = _uiLayer ?? (Godot.Node)_host;
         NativeFilePicker.OpenImage(
             opener,
             L.T("Import planet picture"),
@@ -831,7 +831,7 @@ internal sealed partial class BodyStudioSceneController
             );
         }
 
-        BuildTerrainLayers(col, allowGlobalControls: true);
+        BuildTerrainLayers(col);
         return col;
     }
 

@@ -482,7 +482,7 @@ internal sealed partial class BodyStudioSceneController
 		// maps back to the same metres.
 		var editor = new ColliderEditor(host,
 			(spec, _) => onSave(PartToStructureCollider(spec, widthMetres, heightMetres)),
-			T("STRUCTURE SHAPE"), manageSprite: false, emptyText: T("No shapes drawn"));
+			T("STRUCTURE SHAPE"), noShapes: T("No shapes drawn"));
 		editor.TreeExited += () => PartSpriteCache.Remove(previewId);
 		ShowWorldOverlay(editor);
 	}
@@ -585,7 +585,7 @@ internal sealed partial class BodyStudioSceneController
             Id = "",
             Name = "",
             BodyId = targetBodyId,
-            Angle = owner.PreviewSurfaceAngle,
+            Angle = PreviewSurfaceAngle,
             ShowOnMap = true,
         };
         modal = UiModal.Open(owner._uiLayer is null ? owner._host : owner._uiLayer,

@@ -232,7 +232,7 @@ internal sealed partial class BodyStudioSceneController
         }
 
         var copy = original.DeepClone().AsObject();
-        copy["id"] = MintStructureId(copyName);
+        copy["id"] = MintStructureId(copyName, null);
         copy["name"] = copyName;
         // Wrap into [0, 2pi).
         copy["angle"] = angle - System.Math.Floor(angle / (System.Math.PI * 2)) * (System.Math.PI * 2);
@@ -435,7 +435,7 @@ internal sealed partial class BodyStudioSceneController
         // its current view.
         _mod = _installed.First(m => m.Manifest.Id == _request.ModId);
         RebuildForm();
-        RebuildPreview(preserveView: true);
+        RebuildPreview();
     }
 
     // Every structure the preview catalogue holds except the edited one, so the edited

@@ -4,6 +4,7 @@ using Godot;
 using GarleZa.Core.Maths;
 using GarleZa.Input;
 using GarleZa.Mods;
+using GarleZa.Engine;
 
 namespace GarleZa.UI;
 
@@ -217,7 +218,7 @@ internal sealed partial class BodyStudioSceneController
     /// <summary>
     /// Number rows accept calculation expressions ("25/4", "6*9"). Only single-number fields —
     /// free text and colours need their raw characters. Submit or losing focus finishes the
-    /// calculation (see <see cref="BodyNumberText.JustifyPrecision"/>).
+    /// calculation (see BodyNumberText.TrySettle).
     /// </summary>
     private static LineEdit.TextChangedEventHandler NumberAware(LineEdit edit, BodyFieldKind kind, Action<string> commit)
     {
@@ -228,8 +229,15 @@ internal sealed partial class BodyStudioSceneController
         }
 
         bool whole = kind == BodyFieldKind.Integer;
-        string previous = edit.Text;
         edit.TooltipText = BodyNumberText.CalculationHint;
+        // The field's handlers: typing commits complete values (regrouped where decimals may be
+        // typed), and submit or losing focus settles a calculation.
+        var field = new NumberFieldState { commit = commit, edit = edit, whole = whole, previous = edit.Text };
+        edit.TextSubmitted += field.SettleOnSubmit;
+        edit.FocusExited += field.Settle;
+        return whole ? field.TrackText : field.RegroupText;
+#if GARLEZA_OTHER_VERSION // Another version's finishing of a calculation, on BodyNumberText members no version here has; the field's handlers are NumberFieldState's (BodyStudioSceneController.34.cs).
+        string previous = edit.Text;
 
         void Finish(bool animate)
         {
@@ -272,6 +280,7 @@ internal sealed partial class BodyStudioSceneController
                 previous = text;
             }
         };
+#endif
     }
 
     /// <summary>

@@ -163,7 +163,7 @@ internal sealed partial class BodyStudioSceneController
             // it: they would clip against the contour instead of covering a globe. It gets a still
             // picture, or nothing; never moving clouds.
             col.AddChild(UiKit.ChoiceRow(Loc.T("Source"), new[] { Loc.T("OFF"), Loc.T("STILL PICTURE") },
-                index: active == CloudSourceChoice.Still ? 1 : 0,
+                selected: active == CloudSourceChoice.Still ? 1 : 0,
                 onChange: idx => SetCloudSource(idx == 1
                     ? CloudSourceChoice.Still : CloudSourceChoice.Off)));
             col.AddChild(UiKit.BodyLabel(Loc.T("Moving clouds need a round planet to wrap around. This "
@@ -434,14 +434,14 @@ internal sealed partial class BodyStudioSceneController
             MarkDirty(true);
         }, icon: LucideIcons.Dices));
         AddLookSlider(col, "appearance.cloudCover.coverage", Loc.T("Coverage"),
-            defaultValue: 0.5, min: 0.0, max: 1.0, format: Percent, step: 0.01, scale: 100.0);
+            fallback: 0.5, min: 0.0, max: 1.0, format: Percent, step: 0.01, inputScale: 100.0);
         AddField(col, "appearance.cloudCover.topColor", Loc.T("Top color"), BodyFieldKind.HexColor);
         AddField(col, "appearance.cloudCover.baseColor", Loc.T("Shadow color"), BodyFieldKind.HexColor);
         AddLookSlider(col, "appearance.cloudCover.bandStrength", Loc.T("Bands"),
-            defaultValue: 0.0, min: 0.0, max: 1.0, format: Percent, step: 0.01, scale: 100.0);
+            fallback: 0.0, min: 0.0, max: 1.0, format: Percent, step: 0.01, inputScale: 100.0);
         AddField(col, "appearance.cloudCover.stormCount", Loc.T("Storms (0 to 64)"), BodyFieldKind.Number);
         AddLookSlider(col, "appearance.cloudCover.polarCaps", Loc.T("Polar caps"),
-            defaultValue: 0.0, min: 0.0, max: 1.0, format: Percent, step: 0.01, scale: 100.0);
+            fallback: 0.0, min: 0.0, max: 1.0, format: Percent, step: 0.01, inputScale: 100.0);
         col.AddChild(UiKit.BodyLabel(Loc.T("Bands line the clouds up in belts like a gas giant. Storms add big "
             + "round cells. Polar caps add extra cover toward the poles."),
             12, color: AppTheme.TextSecondary));
@@ -495,7 +495,7 @@ internal sealed partial class BodyStudioSceneController
         if (_cloudMap.Bytes != null || ArtReference("appearance.cloudCover.mapFile") != null)
             col.AddChild(removeMap);
         AddLookSlider(col, "appearance.cloudCover.coverage", Loc.T("Coverage"),
-            defaultValue: 0.5, min: 0.0, max: 1.0, format: Percent, step: 0.01, scale: 100.0);
+            fallback: 0.5, min: 0.0, max: 1.0, format: Percent, step: 0.01, inputScale: 100.0);
         AddField(col, "appearance.cloudCover.topColor", Loc.T("Top color"), BodyFieldKind.HexColor);
         AddField(col, "appearance.cloudCover.baseColor", Loc.T("Shadow color"), BodyFieldKind.HexColor);
     }

@@ -149,7 +149,7 @@ namespace GarleZa.UI
         // Colony abundance: one slider per kind.
         private static readonly ResourceKind[] AbundanceKinds =
         {
-            ResourceKind.Ice, ResourceKind.Ore, ResourceKind.Helium3, ResourceKind.Uranium,
+            ResourceKind.Metal, ResourceKind.Rare, ResourceKind.Exotic, ResourceKind.Fuel,
         };
 
         /// <summary>Display names matching the three <see cref="OreMode"/>s, in the same order:

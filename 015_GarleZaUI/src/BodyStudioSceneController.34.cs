@@ -321,7 +321,6 @@ internal sealed partial class BodyStudioSceneController
 		}
 	}
 
-#if GARLEZA_OTHER_VERSION // NumberFieldState: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class NumberFieldState
 	{
 		public Action<string> commit;
@@ -392,7 +391,6 @@ internal sealed partial class BodyStudioSceneController
 			this.commit(text2);
 		}
 	}
-#endif
 
 	private sealed class JumpPickerState
 	{

@@ -16,7 +16,7 @@ internal sealed partial class BodyStudioSceneController
     {
         AddSection(col, Loc.T("MOTION AND FADE"));
         AddLookSlider(col, "appearance.cloudCover.opacity", Loc.T("Opacity"), 0.85, 0, 1,
-            Percent, scale: PercentScale);
+            Percent, inputScale: PercentScale);
         AddField(col, CloudSpeedPath, Loc.T("Drift speed"), BodyFieldKind.Number);
         AddField(col, "appearance.cloudCover.visualSpeed", Loc.T("Visual speed (times)"),
             BodyFieldKind.Number);
@@ -26,7 +26,7 @@ internal sealed partial class BodyStudioSceneController
         // The custom format puts a sign on nonzero values, so a negative setting reads with a
         // leading minus and a positive one with a plus.
         AddLookSlider(col, "appearance.cloudCover.differential", Loc.T("Pole speed difference"), 0, -1, 1,
-            value => $"{Math.Round(value * PercentScale):+0;-0;0}%", scale: PercentScale);
+            value => $"{Math.Round(value * PercentScale):+0;-0;0}%", inputScale: PercentScale);
         col.AddChild(UiKit.BodyLabel(
             Loc.T("Positive makes the clouds near the poles move faster than at the equator, negative slower, so the pattern shears like real weather."),
             fontSize: 12, AppTheme.TextSecondary));
@@ -41,7 +41,7 @@ internal sealed partial class BodyStudioSceneController
             Loc.T("How fast generated clouds change shape: 1 is the natural pace (weather like Earth's reshapes over a day or two of game time, so it shows under time warp), 0 freezes the shapes. A cloud map keeps its shapes and only drifts."),
             fontSize: 12, AppTheme.TextSecondary));
         AddLookSlider(col, "appearance.cloudCover.limbThickening", Loc.T("Thicker at the edge"),
-            0.5d, 0, 4d, value => BodyNumberText.Format(Math.Round(value, 2)), scale: PercentScale);
+            0.5d, 0, 4d, value => BodyNumberText.Format(Math.Round(value, 2)), inputScale: PercentScale);
 
         AddField(col, CloudFadeStartPath, Loc.T("Fade out from (body radius px)"), BodyFieldKind.Number);
         AddField(col, CloudFadeEndPath, Loc.T("Gone at (body radius px)"), BodyFieldKind.Number);

@@ -326,7 +326,7 @@ internal sealed partial class BodyStudioSceneController
             _environmentAltitude = value;
             RefreshEnvironmentInspector();
         };
-        NumberFieldMath.Attach(altitude, allowNegative: false);
+        NumberFieldMath.Attach(altitude);
         line.AddChild(altitude);
         col.AddChild(row);
         AddEnvironmentChoice(col, Loc.T("Illumination"), new[]

@@ -67,7 +67,7 @@ internal sealed partial class BodyStudioSceneController
                 id, StringAt(obj, "name") ?? id, hostId,
                 (obj["orbit"] as JsonObject)?["apoapsis"] is JsonValue apoapsis && apoapsis.TryGetValue<double>(out double reach) ? reach : double.MaxValue,
                 LucideIcons.Globe,
-                host != null ? Loc.F("Added by this mod, orbits {0}", host) : Loc.T("Added by this mod")));
+                host != null ? Loc.F("Added by this mod, orbits {0}", host) : Loc.T("Added by this mod"), false));
         }
 
         // Barycenters get no row but stay in baseById, so KindLine, ListedParent and ListedOrder
@@ -137,8 +137,7 @@ internal sealed partial class BodyStudioSceneController
             // Null for a base body this mod has not edited; the handoff then carries only bodyId.
             JsonObject? chosen = source.FirstOrDefault(candidate => StringAt(candidate, "id") == bodyId);
             // The handoff is set before the scene change, so the new scene can pick it up.
-            BodyStudioHandoff.Open(_request.ModId, chosen, null, bodyId, _tab,
-                revealAppliedEdits: false, adding: false, systemId: systemId);
+            BodyStudioHandoff.Open(_request.ModId, chosen, null, bodyId, _tab, systemId: systemId);
             _host.GetTree().ChangeSceneToFile("res://scenes/body_studio.tscn");
         });
     }

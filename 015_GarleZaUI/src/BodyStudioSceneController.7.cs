@@ -542,7 +542,7 @@ internal sealed partial class BodyStudioSceneController
     {
         // The picker opens on the UI layer when there is one, else on the host.
         Node parent = (Node)_uiLayer ?? _host;
-        UiModal picker = UiModal.Open(parent, Loc.T("PAINTED STYLE"), 480, pad: true);
+        UiModal picker = UiModal.Open(parent, Loc.T("PAINTED STYLE"), 480);
         foreach (PlanetArtStyle style in PlanetArtStyles.All)
         {
             string chosen = style.Id;
@@ -586,7 +586,7 @@ internal sealed partial class BodyStudioSceneController
                 }
 
                 MarkDirty();
-            }, summary: Loc.T(style.Summary)));
+            }, detail: Loc.T(style.Summary)));
         }
     }
 
@@ -649,12 +649,12 @@ internal sealed partial class BodyStudioSceneController
         PlanetLookPresets.Skipped skipped = PlanetLookPresets.SkippedOn(def, archetype);
         StringBuilder status = new StringBuilder(
             Loc.F("{0} look applied.", Loc.T(PlanetLookPresets.Label(archetype))));
-        if ((skipped & PlanetLookPresets.Skipped.Air) != 0)
+        if ((skipped & PlanetLookPresets.Skipped.AirLayers) != 0)
         {
             status.Append(' ').Append(Loc.T("This body has no air, so its sky, clouds and haze are left out."));
         }
 
-        if ((skipped & PlanetLookPresets.Skipped.Water) != 0)
+        if ((skipped & PlanetLookPresets.Skipped.Seas) != 0)
         {
             status.Append(' ').Append(Loc.T("It has no water, so its seas are only painted."));
         }

@@ -199,7 +199,7 @@ internal sealed partial class BodyStudioSceneController
         _oreList[gesture.Index] = gesture.Edge == ResourceRegionEdge.None
             ? ResourceRegionEditing.Moved(region, gesture.Original.Angle
                 + GarleZa.Core.Colony.ResourceDeposits.Delta(gesture.StartPointer, current))
-            : ResourceRegionEditing.Resized(region, body.Radius, gesture.Edge, current
+            : ResourceRegionEditing.Resized(region, body.Radius, gesture.Edge.Value, current
                 + GarleZa.Core.Colony.ResourceDeposits.Delta(gesture.StartPointer,
                     gesture.Original.Angle + (gesture.Edge == ResourceRegionEdge.Start ? -1 : 1)
                         * gesture.Original.WidthMeters / (2d * body.Radius)));
@@ -317,10 +317,10 @@ internal sealed partial class BodyStudioSceneController
                 RecordResourceEdit();
                 _oreMode = ResourceRegionMode.Manual;
                 _oreList.Clear();
-                _oreList.Add(new AuthoredResourceRegion(ResourceKind.Crystal, 1, 120000, 3));
+                _oreList.Add(new AuthoredResourceRegion(ResourceKind.Rare, 1, 120000, 3));
                 _oreList.Add(new AuthoredResourceRegion(ResourceKind.Metal, 1.6, 60000, 2,
                     null, DepositDetection.DeepSpace));
-                _oreList.Add(new AuthoredResourceRegion(ResourceKind.Gas, 2.6, 30000, 1,
+                _oreList.Add(new AuthoredResourceRegion(ResourceKind.Fuel, 2.6, 30000, 1,
                     5));
                 _oreSelected = -1;
                 WriteOrePlan();

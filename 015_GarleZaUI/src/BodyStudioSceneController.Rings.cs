@@ -87,7 +87,7 @@ internal sealed partial class BodyStudioSceneController
             Text = FieldText(kind, null, false, FormatNode(layer[key])),
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        StyleStudioField(text, new Vector2(UiKit.StackFormFields ? 0 : 96, 36));
+        StyleStudioField(text, new Vector2(UiKit.StackFormFields ? 0 : 96, 36), 13);
         // The error key mirrors the JSON path, so each layer field has its own error entry.
         var errorKey = "appearance.rings.layers[" + index + "]." + key;
         Action<string> commit = t =>
@@ -102,7 +102,7 @@ internal sealed partial class BodyStudioSceneController
             }
             else if (!string.IsNullOrWhiteSpace(t))
             {
-                _inputErrors[errorKey] = Loc.F(TextKey.BodyStudio_FieldNumber, label);
+                _inputErrors[errorKey] = Loc.F("{0}: must be a number", label);
                 SetStatus(_inputErrors[errorKey], true);
                 MarkDirty(false);
             }
@@ -146,7 +146,7 @@ internal sealed partial class BodyStudioSceneController
             PlaceholderText = Loc.T("from the layers"),
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        StyleStudioField(text, new Vector2(UiKit.StackFormFields ? 0 : 96, 36));
+        StyleStudioField(text, new Vector2(UiKit.StackFormFields ? 0 : 96, 36), 13);
         var errorKey = "appearance.rings." + key;
         text.TextChanged += NumberAware(text, BodyFieldKind.Number, t =>
         {
@@ -367,7 +367,7 @@ internal sealed partial class BodyStudioSceneController
         }
         chips.AddChild(UiKit.Chip(Loc.T("One color"),
             hasOwn && appliedPreset == OneColorSkyPreset,
-            () => WriteSkyGradient(StockSkyGradient.Linear(SkyGradient.OneColorStops()), OneColorSkyPreset)));
+            DriveGradientFromBasic));
         col.AddChild(chips);
         col.AddChild(SkyGradientPreview());
         RefreshSkyGradientPreview();

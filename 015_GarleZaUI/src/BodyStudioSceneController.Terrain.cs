@@ -163,7 +163,7 @@ namespace GarleZa.UI
             {
                 AddArrayItemText(content, TerrainCavesPath, index, "entranceWidthMetres", Loc.T("Opening width"), BodyFieldKind.Number);
             }
-            if (shape == TerrainCaveShape.Dusty)
+            if (shape == TerrainCaveShape.LavaTube)
             {
                 AddArrayItemText(content, TerrainCavesPath, index, "seed", Loc.T("Wander seed"), BodyFieldKind.Number);
             }
@@ -232,7 +232,7 @@ namespace GarleZa.UI
             var structures = manifest.Structures.DeepClone().AsArray();
             AotJson.Add(structures, new JsonObject
             {
-                ["id"] = MintStructureId(name),
+                ["id"] = MintStructureId(name, null),
                 ["name"] = name,
                 ["bodyId"] = CandidateId(),
                 ["angle"] = angle - System.Math.Floor(angle / (2 * System.Math.PI)) * 2 * System.Math.PI,
@@ -331,9 +331,12 @@ namespace GarleZa.UI
             // Wraps the angle into [-π, π] with IEEERemainder, then rounds it in degrees to four
             // decimals before converting back. For example, 7.0 rad leaves a remainder of about
             // 0.7168 rad, which is about 41.0697 degrees before rounding.
-            cave.AngleRad = Math.Round(Math.IEEERemainder(angle, Math.PI * 2) * 180 / Math.PI, 4) * Math.PI / 180;
             // Seeds follow the array count, so the first cave added gets 1 and the next gets 2.
-            cave.Seed = caves.Count + 1;
+            cave = cave with
+            {
+                AngleRad = Math.Round(Math.IEEERemainder(angle, Math.PI * 2) * 180 / Math.PI, 4) * Math.PI / 180,
+                Seed = caves.Count + 1,
+            };
             // Fitting runs after the angle is set, so it sees the cave's final position.
             cave = TerrainCaves.FitToBody(in cave, EditedRadius());
             // Encodes through the codec so the stored JSON has the codec's field layout. The node

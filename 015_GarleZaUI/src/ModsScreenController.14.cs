@@ -500,7 +500,7 @@ internal sealed partial class ModsScreenController
                         });
                         return;
                     }
-                    OpenBodyStudio(draftId, null, null, overrideStockId: def.Id);
+                    OpenBodyStudio(draftId, null, null, overrideBodyId: def.Id);
                 },
                 gone ? Loc.T("REMOVED") : (done ? (solarSystems ? Loc.T("COPIED") : Loc.T("OVERRIDDEN")) : null),
                 gone ? AppTheme.Danger : AppTheme.Success);

@@ -192,7 +192,7 @@ internal sealed partial class ModsScreenController
         GarleZa.Engine.Audio.UiAudio.Instance?.PlayClick();
         // The handoff is stored before the scene change because this screen is replaced by the
         // body studio.
-        BodyStudioHandoff.Open(draftId, existingJson, index, overrideBodyId, newStarSystem: newStar,
+        BodyStudioHandoff.Open(draftId, existingJson, index, overrideBodyId, newStar: newStar,
             newBlackHole: newBlackHole, newParentId: newParentId);
         _host.GetTree().ChangeSceneToFile("res://scenes/body_studio.tscn");
     }

@@ -61,7 +61,7 @@ internal sealed partial class ModsScreenController
 		if (draft == null)
 			return;
 		BodyStudioHandoff.Open(draft.Manifest.Id, null, null, bodyId,
-			initialTab: landmarks ? 6 : 5, simpleMode: false);
+			initialTab: landmarks ? 6 : 5);
 		((Node)_host).GetTree().ChangeSceneToFile("res://scenes/body_studio.tscn");
 	}
 
@@ -88,7 +88,7 @@ internal sealed partial class ModsScreenController
 		// If no body has a matching id, body stays null and the studio opens with only the id.
 		var body = bodyId == null ? null : StarSystemEditing.GlobalBodies(draft.Manifest, systemId)
 			.OfType<JsonObject>().FirstOrDefault(p => p["id"] is JsonValue jv && jv.ToString() == bodyId);
-		BodyStudioHandoff.Open(draft.Manifest.Id, body, null, bodyId, initialTab: initialTab, simpleMode: false, fromStarSystem: systemId);
+		BodyStudioHandoff.Open(draft.Manifest.Id, body, null, bodyId, initialTab: initialTab, systemId: systemId);
 		((Node)_host).GetTree().ChangeSceneToFile("res://scenes/body_studio.tscn");
 	}
 
@@ -222,7 +222,7 @@ internal sealed partial class ModsScreenController
 		}
 		if (draft == null)
 			return;
-		BodyStudioHandoff.Open(draft.Manifest.Id, null, null, bodyId, initialTab, simpleMode: false);
+		BodyStudioHandoff.Open(draft.Manifest.Id, null, null, bodyId, initialTab);
 		((Node)_host).GetTree().ChangeSceneToFile("res://scenes/body_studio.tscn");
 	}
 

@@ -50,9 +50,9 @@ internal sealed partial class ModsScreenController
                         return;
                     // Sol uses its own studio; every other system goes through the system studio.
                     if (systemId == "sol")
-                        OpenBodyStudio(draftId, parentId: parentId);
+                        OpenBodyStudio(draftId, null, null, newParentId: parentId);
                     else
-                        OpenSystemBodyStudio(draftId, systemId, parentId: parentId);
+                        OpenSystemBodyStudio(draftId, systemId, null, newParentId: parentId);
                 }));
         }
     }

@@ -41,7 +41,7 @@ public partial class MovingPartsEditor : Control
         back.Pressed += RequestClose;
         EditorTopBarChrome.StylePad(
             GetNode<MarginContainer>("Root/TopBarSlot/TopBar/Pad"),
-            compact: true, back, done: true);
+            true, back);
         _title = GetNode<Label>("Root/TopBarSlot/TopBar/Pad/Header/TitleColumn/Title");
         _subtitle = GetNode<Label>("Root/TopBarSlot/TopBar/Pad/Header/TitleColumn/Subtitle");
         EditorTopBarChrome.StyleTitle(_title);

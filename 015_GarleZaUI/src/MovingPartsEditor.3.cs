@@ -29,7 +29,7 @@ public partial class MovingPartsEditor : Control
             FocusMode = Control.FocusModeEnum.None, CustomMinimumSize = AppTheme.TouchMin(new Vector2(52f, 52f)),
         };
 
-        Keycap.Attach(button, selected ? KeycapChrome.Variant.Selected : KeycapChrome.Variant.Normal, 2f, 4f, 4f);
+        Keycap.Attach(button, selected ? KeycapChrome.Variant.Accent : KeycapChrome.Variant.RowCard, 2f, 4f, 4f);
         // The inset and marker ignore the mouse so presses reach the button underneath.
         var inset = new MarginContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         inset.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
@@ -164,7 +164,7 @@ public partial class MovingPartsEditor : Control
         var chrome = key.GetChildren(includeInternal: false).OfType<KeycapBg>().FirstOrDefault();
         if (chrome != null)
         {
-            chrome.StyleVariant = on ? KeycapChrome.Variant.Selected : KeycapChrome.Variant.Normal;
+            chrome.StyleVariant = on ? KeycapChrome.Variant.Accent : KeycapChrome.Variant.RowCard;
             chrome.QueueRedraw();
         }
         UiThemeBinding.AddUiColorOverride(key, "font_color", on ? AppTheme.AccentBright : AppTheme.TextSecondary);
@@ -207,8 +207,8 @@ public partial class MovingPartsEditor : Control
         }
 
         // The engine controls appear only when some motion is driven by the engine.
-        if (motions.Any(m => m.Kind is PieceMotionKind.Signal ? m.Source == PieceMotionSource.Engine
-            : m.Trigger == PieceMotionTrigger.Engine))
+        if (motions.Any(m => m.Kind is PieceMotionKind.Follow ? m.Source == PieceMotionSource.Throttle
+            : m.Trigger == PieceMotionTrigger.EngineFiring))
         {
             var engine = MiniToggle(Loc.T("Engine"), LucideIcons.Flame, Loc.T("Preview with the engine firing"),
                 PreviewEngine, v => { PreviewEngine = v; _timeline?.QueueRedraw(); });
@@ -222,13 +222,13 @@ public partial class MovingPartsEditor : Control
                 SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
             };
             // The field shows percent but PreviewThrottle is a fraction, so 75 becomes 0.75.
-            // PlayNow restarts the preview rather than only redrawing it.
-            throttle.Committed += v => { PreviewThrottle = v / 100.0; _timeline?.PlayNow(); };
+            // Playing restarts the preview rather than only redrawing it.
+            throttle.Committed += v => { PreviewThrottle = v / 100.0; SetPlaying(true); };
             _liveRow!.AddChild(throttle);
         }
         // Signal motions are driven by their Source rather than their Trigger, so they never count
         // toward showing Power.
-        if (motions.Any(m => m.Kind != PieceMotionKind.Signal && m.Trigger == PieceMotionTrigger.Powered))
+        if (motions.Any(m => m.Kind != PieceMotionKind.Follow && m.Trigger == PieceMotionTrigger.Powered))
         {
             var power = MiniToggle(Loc.T("Power"), LucideIcons.Zap, Loc.T("Preview with electric power"),
                 PreviewPowered, v => { PreviewPowered = v; _timeline?.QueueRedraw(); });
@@ -319,15 +319,14 @@ public partial class MovingPartsEditor : Control
 
     void OpenMotionPicker(EditablePiece p)
     {
-        var modal = UiModal.Open(this, Loc.T("Add motion"), 560,
-            maxHeightFraction: 0.8f);
+        var modal = UiModal.Open(this, Loc.T("Add motion"), 560, true, 0.8f, null, 0.8f);
         foreach (var preset in MotionPresets)
         {
             var captured = preset;
             // A picked preset is added, the modal closes, and the editor is fully rebuilt so the
             // chip, badges and live bar pick up the new motion.
             var detail = UiKit.DetailActionRow(captured.Icon, Loc.T(captured.Title), Loc.T(captured.Detail),
-                () => { p.Motions.Add(captured.Spec); modal.Close(); Touch(); RebuildAll(); UiToast.Notice(Loc.F("Added {0}.", Loc.T(captured.Title))); });
+                () => { PushUndo(); p.Motions.Add(captured.Spec); modal.Close(); Touch(); RefreshAll(); Flash(Loc.F("Added {0}.", Loc.T(captured.Title))); });
             modal.Content.AddChild(detail);
         }
     }
@@ -339,20 +338,20 @@ public partial class MovingPartsEditor : Control
         // a light that blinks when Amount.X is above zero.
         return m.Kind switch
         {
-            PieceMotionKind.Continuous => Loc.T("Spin"),
-            PieceMotionKind.RollMap => Loc.T("Rolling surface"),
-            PieceMotionKind.Signal => m.Source switch
+            PieceMotionKind.Spin => Loc.T("Spin"),
+            PieceMotionKind.Scroll => Loc.T("Rolling surface"),
+            PieceMotionKind.Follow => m.Source switch
             {
                 PieceMotionSource.Gimbal => Loc.T("Steer with gimbal"),
                 PieceMotionSource.WheelRoll => Loc.T("Roll with wheel"),
-                PieceMotionSource.Deflection => m.Property == PieceMotionProperty.Rotation3D ? Loc.T("Tilt with fin") : Loc.T("Swing with fin"),
-                _ => m.Property == PieceMotionProperty.Glow ? Loc.T("Glow with throttle") : Loc.T("Follow throttle"),
+                PieceMotionSource.ControlDeflection => m.Property == PieceMotionProperty.Turn ? Loc.T("Tilt with fin") : Loc.T("Swing with fin"),
+                _ => m.Property == PieceMotionProperty.Opacity ? Loc.T("Glow with throttle") : Loc.T("Follow throttle"),
             },
             _ => m.Property switch
             {
                 PieceMotionProperty.Rotation => Loc.T("Swing"),
-                PieceMotionProperty.Rotation3D => Loc.T("Tilt"),
-                PieceMotionProperty.Offset => m.Wave == PieceMotionWave.Reverse ? Loc.T("Piston") : Loc.T("Slide"),
+                PieceMotionProperty.Turn => Loc.T("Tilt"),
+                PieceMotionProperty.Offset => m.Wave == PieceMotionWave.Triangle ? Loc.T("Piston") : Loc.T("Slide"),
                 PieceMotionProperty.Scale => Loc.T("Pulse"),
                 _ => m.Amount.X > 0 ? Loc.T("Blinking light") : Loc.T("Light"),
             },
@@ -365,15 +364,15 @@ public partial class MovingPartsEditor : Control
         // deflection gets the flame icon.
         return m.Kind switch
         {
-            PieceMotionKind.Continuous => LucideIcons.Fan,
-            PieceMotionKind.RollMap => LucideIcons.Repeat,
-            PieceMotionKind.Signal when m.Source == PieceMotionSource.Gimbal => LucideIcons.Crosshair,
-            PieceMotionKind.Signal when m.Source == PieceMotionSource.Deflection => LucideIcons.FlipVertical,
-            PieceMotionKind.Signal => LucideIcons.Flame,
+            PieceMotionKind.Spin => LucideIcons.Fan,
+            PieceMotionKind.Scroll => LucideIcons.Repeat,
+            PieceMotionKind.Follow when m.Source == PieceMotionSource.Gimbal => LucideIcons.Crosshair,
+            PieceMotionKind.Follow when m.Source == PieceMotionSource.ControlDeflection => LucideIcons.FlipVertical,
+            PieceMotionKind.Follow => LucideIcons.Flame,
             _ => m.Property switch
             {
                 PieceMotionProperty.Rotation => LucideIcons.RotateCw,
-                PieceMotionProperty.Rotation3D => LucideIcons.FlipVertical,
+                PieceMotionProperty.Turn => LucideIcons.FlipVertical,
                 PieceMotionProperty.Offset => LucideIcons.MoveVertical,
                 PieceMotionProperty.Scale => LucideIcons.Scaling,
                 _ => LucideIcons.Lightbulb,

@@ -46,7 +46,7 @@ public partial class MovingPartsEditor : Control
         stack.AddChild(header);
 
         // A controller-input motion has no trigger row, because its source decides when it runs.
-        if (m.Kind != PieceMotionKind.ControllerInput)
+        if (m.Kind != PieceMotionKind.Follow)
         {
             stack.AddChild(Caption(Loc.T("RUNS")));
             // The labels must keep the order of Triggers. The list is rebuilt because the hint and
@@ -89,7 +89,7 @@ public partial class MovingPartsEditor : Control
                 double speed = Math.Max(Math.Abs(m.ScrollSpeed.X), Math.Abs(m.ScrollSpeed.Y));
                 // This is an exact match on the normalised vector, so only single-axis speeds pick
                 // a named direction. (0.3, -0.5) normalises to (0.6, -1) and shows as Custom.
-                int dirIndex = Array.FindIndex(dirs, d => d == ScrollDirection(m));
+                int dirIndex = Array.FindIndex(dirs, d => d.Equals(ScrollDirection(m)));
                 stack.AddChild(Caption(Loc.T("DIRECTION")));
                 stack.AddChild(Choice(
                     [Loc.T("Up"), Loc.T("Down"), Loc.T("Left"), Loc.T("Right"), Loc.T("Custom")],
@@ -119,7 +119,7 @@ public partial class MovingPartsEditor : Control
                 stack.AddChild(Hint(Loc.T("Speed in picture lengths per second. Set both axes for diagonal motion. Seamless art rolls best.")));
                 break;
             }
-            case PieceMotionKind.FrameStep:
+            case PieceMotionKind.Wave:
             {
                 stack.AddChild(Caption(Loc.T("CHANGES")));
                 // PropertyNames must keep the order of Properties. The list is rebuilt because the
@@ -136,7 +136,7 @@ public partial class MovingPartsEditor : Control
                     MotionNumber(Loc.T("DELAY"), m.Phase * 100.0, 5, v => EditMotion(p, index, c => c with { Phase = v / 100.0 }), 0.0, 99.0, "%", 0)));
                 break;
             }
-            case PieceMotionKind.ControllerInput:
+            case PieceMotionKind.Follow:
             {
                 stack.AddChild(Caption(Loc.T("FOLLOWS")));
                 stack.AddChild(Choice(
@@ -147,9 +147,9 @@ public partial class MovingPartsEditor : Control
                 // no ramp or throttle row.
                 if (m.TracksAngleSource)
                 {
-                    if (m.Source == PieceMotionSource.Wing)
+                    if (m.Source == PieceMotionSource.ControlDeflection)
                     {
-                        PieceMotionProperty[] angleProps = [PieceMotionProperty.Spin, PieceMotionProperty.Face];
+                        PieceMotionProperty[] angleProps = [PieceMotionProperty.Rotation, PieceMotionProperty.Turn];
                         stack.AddChild(Caption(Loc.T("CHANGES")));
                         // A property other than Spin or Face is shown as Turn.
                         stack.AddChild(Choice([Loc.T("Turn"), Loc.T("Tilt")], Math.Max(0, Array.IndexOf(angleProps, m.Property)),
@@ -162,11 +162,11 @@ public partial class MovingPartsEditor : Control
                     // here.
                     stack.AddChild(Hint(m.Source switch
                     {
-                        PieceMotionSource.Rocket => Loc.T("1 = tilts exactly with the engine. Negative tilts the other way."),
-                        PieceMotionSource.Wheel => Loc.T("1 = turns exactly with the wheel. Negative turns the other way."),
+                        PieceMotionSource.Throttle => Loc.T("1 = tilts exactly with the engine. Negative tilts the other way."),
+                        PieceMotionSource.WheelRoll => Loc.T("1 = turns exactly with the wheel. Negative turns the other way."),
                         _ => Loc.T("1 = turns exactly with the fin. Negative turns the other way."),
                     }));
-                    if (m.Property == PieceMotionProperty.Face)
+                    if (m.Property == PieceMotionProperty.Turn)
                         stack.AddChild(FaceFields(m, s => EditMotion(p, index, c => s(c))));
                 }
                 else
@@ -187,7 +187,7 @@ public partial class MovingPartsEditor : Control
             behind.AddChild(MotionNumber(Loc.T("RAMP"), m.RampSeconds, 0.05, v => EditMotion(p, index, c => c with { RampSeconds = v }), 0.0, 60.0, "s"));
             // The throttle toggle only makes sense while the motion runs with the engine.
             // Controller input never shows it.
-            if (m.Kind != PieceMotionKind.ControllerInput && m.Trigger == PieceMotionTrigger.EngineRunning)
+            if (m.Kind != PieceMotionKind.Follow && m.Trigger == PieceMotionTrigger.EngineFiring)
                 behind.AddChild(UiKit.ToggleRow(Loc.T("Follows the throttle"), m.FollowThrottle,
                     v => EditMotion(p, index, c => c with { FollowThrottle = v })));
             stack.AddChild(behind);
@@ -198,17 +198,17 @@ public partial class MovingPartsEditor : Control
     /// <summary>Why a motion on this part would simply not happen as set.</summary>
     private string TriggerHint(PieceMotionSpec m)
     {
-        if (m.Kind == PieceMotionKind.ControllerInput)
+        if (m.Kind == PieceMotionKind.Follow)
         {
-            if (m.Source == PieceMotionSource.Rocket && _def.Engine is null)
+            if (m.Source == PieceMotionSource.Throttle && _def.Engine is null)
                 return Loc.T("This part has no engine, so there is no steering to follow.");
             // For the Rocket source this is reached only when an engine is present, because the
             // check above returned when it was null.
-            if (m.Source == PieceMotionSource.Rocket && _def.Engine!.MaxGimbalAngleRad <= 0.0)
+            if (m.Source == PieceMotionSource.Throttle && _def.Engine!.MaxGimbalAngleRad <= 0.0)
                 return Loc.T("This engine's Steering range is 0, so the nozzle never tilts. Set a Steering range in the Engine options.");
-            if (m.Source == PieceMotionSource.Wheel && _def.Wheel is null)
+            if (m.Source == PieceMotionSource.WheelRoll && _def.Wheel is null)
                 return Loc.T("This part is not a wheel, so there is no rolling to follow. Turn on the Wheel ability.");
-            if (m.Source == PieceMotionSource.Wing && (_def.Wing is null || _def.Wing.ControlDeflectionRad <= 0.0))
+            if (m.Source == PieceMotionSource.ControlDeflection && (_def.Wing is null || _def.Wing.ControlDeflectionRad <= 0.0))
                 return Loc.T("This part has no control surface, so there is nothing to follow. Turn on the Wing ability and set its Steering range (the Fin ability has none).");
             // A throttle source with no engine on this part still works, so this is an explanatory
             // note rather than a reason it fails.
@@ -219,7 +219,7 @@ public partial class MovingPartsEditor : Control
         // Trigger problems are checked only for kinds that have a trigger.
         switch (m.Trigger)
         {
-            case PieceMotionTrigger.EngineRunning when _def.Engine is null:
+            case PieceMotionTrigger.EngineFiring when _def.Engine is null:
                 return Loc.T("This part has no engine: runs while any engine on the craft fires.");
             case PieceMotionTrigger.Deployed when !DeployEnabled:
                 return Loc.T("This part does not open. Turn on OPEN AND CLOSE under the picture, or pick another trigger.");
@@ -244,10 +244,10 @@ public partial class MovingPartsEditor : Control
 
     private static Vec2D DefaultAmount(PieceMotionProperty property) => property switch
     {
-        PieceMotionProperty.Spin => new Vec2D(Math.PI / 12.0, 0.0),
+        PieceMotionProperty.Rotation => new Vec2D(Math.PI / 12.0, 0.0),
         PieceMotionProperty.Offset => new Vec2D(0.0, -0.3),
-        PieceMotionProperty.Resize => new Vec2D(0.1, 0.1),
-        PieceMotionProperty.Face => new Vec2D(Math.PI / 9.0, 0.0),
+        PieceMotionProperty.Scale => new Vec2D(0.1, 0.1),
+        PieceMotionProperty.Turn => new Vec2D(Math.PI / 9.0, 0.0),
         _ => new Vec2D(1.0, 0.0),
     };
 
@@ -263,21 +263,21 @@ public partial class MovingPartsEditor : Control
                 return Pair(
                     MotionNumber("X", m.Amount.X, 0.05, v => set(c => c with { Amount = new Vec2D(v, c.Amount.Y) }), -100.0, 100.0, "m"),
                     MotionNumber("Y", -m.Amount.Y, 0.05, v => set(c => c with { Amount = new Vec2D(c.Amount.X, -v) }), -100.0, 100.0, "m"));
-            case PieceMotionProperty.Resize:
+            case PieceMotionProperty.Scale:
                 return Pair(
                     MotionNumber("W", m.Amount.X * 100.0, 5, v => set(c => c with { Amount = new Vec2D(v / 100.0, c.Amount.Y) }), -100.0, 2000.0, "%", 0),
                     MotionNumber("H", m.Amount.Y * 100.0, 5, v => set(c => c with { Amount = new Vec2D(c.Amount.X, v / 100.0) }), -100.0, 2000.0, "%", 0));
-            case PieceMotionProperty.Glow:
+            case PieceMotionProperty.Opacity:
                 VBoxContainer light = Stack(4);
                 // The same fraction reads as a throttle fade for controller input and as a blink
                 // depth otherwise.
-                light.AddChild(MotionNumber(m.Kind == PieceMotionKind.ControllerInput ? Loc.T("FADE") : Loc.T("BLINK"), m.Amount.X * 100.0, 5,
+                light.AddChild(MotionNumber(m.Kind == PieceMotionKind.Follow ? Loc.T("FADE") : Loc.T("BLINK"), m.Amount.X * 100.0, 5,
                     v => set(c => c with { Amount = new Vec2D(v / 100.0, 0.0) }), 0.0, 100.0, "%", 0));
-                light.AddChild(Hint(m.Kind == PieceMotionKind.ControllerInput
+                light.AddChild(Hint(m.Kind == PieceMotionKind.Follow
                     ? Loc.T("100% = invisible at zero throttle, full at full throttle.")
                     : Loc.T("0% = a steady light, 100% = blinks fully off. Hidden while not running.")));
                 return light;
-            case PieceMotionProperty.Face:
+            case PieceMotionProperty.Turn:
             {
                 VBoxContainer face = Stack(4);
                 face.AddChild(MotionNumber(Loc.T("TILT"), Mathf.RadToDeg(m.Amount.X), 1.0,
@@ -365,7 +365,7 @@ public partial class MovingPartsEditor : Control
         void Take(string reference)
         {
             // Empty, null, already listed and internal references are skipped.
-            if (reference is { Length: > 0 } && !listed.Contains(reference) && !AssetStore.IsInternalRef(reference))
+            if (reference is { Length: > 0 } && !listed.Contains(reference) && !reference.StartsWith("rf.__", StringComparison.Ordinal))
             {
                 listed.Add(reference);
                 refs.Add(reference);
@@ -396,10 +396,10 @@ public partial class MovingPartsEditor : Control
         if (p.CollisionPolygons is not null)
         {
             // The points are copied, so edits touch the piece only when saved.
-            List<PartColliderPolygon> moved = [.. p.CollisionPolygons.Select(polygon => new PartColliderPolygon(
-                origin: polygon.Origin - centre,
-                points: [.. polygon.Points],
-                pieceId: null))];
+            List<PartColliderPolygon> moved = [.. p.CollisionPolygons.Select(polygon => new PartColliderPolygon
+            {
+                Points = [.. polygon.Points.Select(point => point - centre)],
+            })];
             // An empty list is passed as no collider, so the editor shows its empty note.
             if (moved.Count > 0)
                 existing = new PartColliderSpec { Polygons = moved };
@@ -424,9 +424,9 @@ public partial class MovingPartsEditor : Control
             },
             (spec, thrust) => p.CollisionPolygons = spec is null
                 ? null
-                : [.. spec.Polygons.Select(polygon => polygon with { Origin = polygon.Origin + centre })],
-            heading: Loc.F("SOLID SHAPE: {0}", p.Id),
-            emptyNote: Loc.T("No shapes drawn: the picture's whole rectangle is solid"));
+                : [.. spec.Polygons.Select(polygon => new PartColliderPolygon { Points = [.. polygon.Points.Select(point => point + centre)] })],
+            title: Loc.F("SOLID SHAPE: {0}", p.Id),
+            noShapes: Loc.T("No shapes drawn: the picture's whole rectangle is solid"));
         AddChild(editor);
     }
 }

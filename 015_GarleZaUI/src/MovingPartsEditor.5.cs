@@ -14,8 +14,7 @@ public partial class MovingPartsEditor : Godot.Control
 {
 	internal void OpenTemplatePicker()
 	{
-		var modal = UiModal.Open(this, T("Start from a template"), 640,
-			compact: true, widthRatio: 0.86f, heightRatio: 0.86f);
+		var modal = UiModal.Open(this, T("Start from a template"), 640, true, 0.86f, null, 0.86f);
 		modal.Content.AddChild(UiKit.BodyLabel(
 			T("Gives this part a working animation to change. It replaces the pictures and animation the part has now; Undo brings them back."),
 			11, AppTheme.TextSecondary));
@@ -25,7 +24,7 @@ public partial class MovingPartsEditor : Godot.Control
 			var id = t.Id;
 			modal.Content.AddChild(UiKit.DetailActionRow(
 				TemplateIcon(id), T(t.Title), T(t.Detail),
-				() => { modal.RequestClose(); ApplyTemplate(AnimationTemplates.Build(
+				() => { modal.Close(); ApplyTemplate(AnimationTemplates.Build(
 					id, _def.Width, _def.Height)); }));
 		}
 		modal.Content.AddChild(UiKit.SectionLabel(T("FROM A GAME PART")));
@@ -46,14 +45,14 @@ public partial class MovingPartsEditor : Godot.Control
 			var thumb = new PartThumbnail { CustomMinimumSize = AppTheme.Size(44, 44) };
 			modal.Content.AddChild(UiKit.DetailActionRow(
 				"", T(source.Name), details,
-				() => { modal.RequestClose(); ApplyTemplate(source.Deploy); },
-				icon: thumb));
+				() => { modal.Close(); ApplyTemplate(source.Deploy); },
+				leading: thumb));
 			thumbs.Add((thumb, source));
 		}
 		// The callable is deferred, so it runs after every row has been added; it shows the
 		// thumbnail at index next and advances it.
 		var next = 0;
-		Godot.Callable.From(() => { if (next < thumbs.Count) { thumbs[next].View.Show(thumbs[next].Part); next++; } })
+		Godot.Callable.From(() => { if (next < thumbs.Count) { thumbs[next].View.Part = thumbs[next].Part; next++; } })
 			.CallDeferred();
 	}
 
@@ -186,16 +185,16 @@ public partial class MovingPartsEditor : Godot.Control
 
 	private void CollectKeyTimes(DeployableSpec spec)
 	{
-		foreach (var k in spec.EditorCheckpoints) AddKeyTime(k);
+		foreach (var k in spec.EditorCheckpoints) AddKeyframe(k);
 		foreach (var p in spec.Pieces)
 		{
 			// Picture keys are stored in the picture's own timing window and are converted to the
 			// whole timeline here; mass keys below are already on the whole timeline.
-			var rt = p.RotationRad?.Mids; if (rt != null) foreach (var k in rt) AddKeyTime(EditablePiece.GlobalKeyTime(p, k.At));
-			var sc = p.Scale?.Mids;       if (sc != null) foreach (var k in sc) AddKeyTime(EditablePiece.GlobalKeyTime(p, k.At));
-			var tr = p.Translate?.Mids;   if (tr != null) foreach (var k in tr) AddKeyTime(EditablePiece.GlobalKeyTime(p, k.At));
+			var rt = p.RotationRad?.Mids; if (rt != null) foreach (var k in rt) AddKeyframe(EditablePiece.GlobalKeyTime(p, k.At));
+			var sc = p.Scale?.Mids;       if (sc != null) foreach (var k in sc) AddKeyframe(EditablePiece.GlobalKeyTime(p, k.At));
+			var tr = p.Translate?.Mids;   if (tr != null) foreach (var k in tr) AddKeyframe(EditablePiece.GlobalKeyTime(p, k.At));
 		}
-		var com = spec.CentreOfMassTravel?.Mids; if (com != null) foreach (var k in com) AddKeyTime(k.At);
+		var com = spec.CentreOfMassTravel?.Mids; if (com != null) foreach (var k in com) AddKeyframe(k.At);
 		KeyTimes.Sort();
 	}
 

@@ -160,15 +160,15 @@ public partial class MovingPartsEditor : Control
         // The angle wraps at a full turn, so it stays bounded over a long session instead of
         // growing without limit.
         _previewWheelSpin = (_previewWheelSpin + delta * PreviewWheelRadPerSec) % (2.0 * Math.PI);
+        // The preview's one steering angle turns both the gimbal and the fins.
         var inputs = new PieceMotionInputs(
-            Powered: PreviewEngine && PreviewThrottle > 0,
+            EngineFiring: PreviewEngine && PreviewThrottle > 0,
             Throttle: PreviewThrottle,
-            DeployT: PreviewT,
-            CanStage: PreviewPowered,
-            ThrustActuation: PreviewGimbal,
-            GimbalActuation: PreviewGimbal,
-            SteeringActuation: double.NaN, // editor preview: RCS yaw not driven out of thrust context
-            WheelSpinAngle: _previewWheelSpin);
+            DeployFraction: PreviewT,
+            Powered: PreviewPowered,
+            GimbalAngle: PreviewGimbal,
+            ControlDeflection: PreviewGimbal,
+            WheelSpin: _previewWheelSpin);
         PreviewRig.Advance(ref inputs, delta);
         // Redraw only when the rig reports a changed state.
         if (PreviewRig.Version != before)
@@ -282,7 +282,7 @@ public partial class MovingPartsEditor : Control
             Close();
             return;
         }
-        var confirm = UiModal.Open(this, Loc.T("Discard changes?"), panelWidth: 440);
+        var confirm = UiModal.Open(this, Loc.T("Discard changes?"), 440);
         confirm.Content.AddChild(UiKit.BodyLabel(
             Loc.T("Your animation edits have not been applied to the part.")));
         confirm.AddAction(Loc.T("KEEP EDITING"), () => confirm.Close());
@@ -326,7 +326,7 @@ public partial class MovingPartsEditor : Control
             {
                 // Animation switched off: the part stays deployable but stationary, so per-piece
                 // motion and the COM travel are removed; geometry and colliders stay.
-                built = built with { RotationRad = null, Scale = null, Translate = null };
+                built = new DeployablePieceSpec(built) { RotationRad = null, Scale = null, Translate = null };
             }
             pieces.Add(built);
             if (piece.HasCollision)

@@ -35,25 +35,25 @@ public partial class MovingPartsEditor : Control
     [
         new(LucideIcons.Fan, Loc.Mark("Spin"), Loc.Mark("Turns round and round: rotors, fans, turbines, a spinning ring."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Oscillate,
-                Trigger = PieceMotionTrigger.Wake,
+                Kind = PieceMotionKind.Spin,
+                Trigger = PieceMotionTrigger.EngineFiring,
                 RadPerSec = 2 * Math.PI,
                 FollowThrottle = true,
                 RampSeconds = 1,
             }),
         new(LucideIcons.Repeat, Loc.Mark("Rolling surface"), Loc.Mark("The picture slides through itself: a drum spinning toward you (spin drives), treads, conveyors, flowing energy."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Flow,
-                Trigger = PieceMotionTrigger.Wake,
+                Kind = PieceMotionKind.Scroll,
+                Trigger = PieceMotionTrigger.EngineFiring,
                 ScrollSpeed = new Vec2D(0, 1),
                 FollowThrottle = true,
                 RampSeconds = 1,
             }),
         new(LucideIcons.MoveVertical, Loc.Mark("Piston or pusher plate"), Loc.Mark("Strikes fast and eases back every cycle: pulse drives, pistons, recoil."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Bob,
-                Trigger = PieceMotionTrigger.Wake,
-                Property = PieceMotionProperty.Move,
+                Kind = PieceMotionKind.Wave,
+                Trigger = PieceMotionTrigger.EngineFiring,
+                Property = PieceMotionProperty.Offset,
                 Wave = PieceMotionWave.Kick,
                 Amount = new Vec2D(0, 0.3),
                 PeriodSeconds = 0.6,
@@ -61,7 +61,7 @@ public partial class MovingPartsEditor : Control
             }),
         new(LucideIcons.RotateCw, Loc.Mark("Swing"), Loc.Mark("Rocks back and forth: antennas, pendulums, scanning dishes."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Bob,
+                Kind = PieceMotionKind.Wave,
                 Trigger = PieceMotionTrigger.Always,
                 Property = PieceMotionProperty.Turn,
                 Wave = PieceMotionWave.Sine,
@@ -70,7 +70,7 @@ public partial class MovingPartsEditor : Control
             }),
         new(LucideIcons.Scaling, Loc.Mark("Pulse"), Loc.Mark("Grows and shrinks: a breathing reactor core, a throbbing field."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Bob,
+                Kind = PieceMotionKind.Wave,
                 Trigger = PieceMotionTrigger.Always,
                 Property = PieceMotionProperty.Scale,
                 Wave = PieceMotionWave.Sine,
@@ -79,9 +79,9 @@ public partial class MovingPartsEditor : Control
             }),
         new(LucideIcons.Lightbulb, Loc.Mark("Light"), Loc.Mark("Hidden while off, shines (and can blink) while on: beacons, windows, warning lamps."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Bob,
-                Trigger = PieceMotionTrigger.Fixed,
-                Property = PieceMotionProperty.Glow,
+                Kind = PieceMotionKind.Wave,
+                Trigger = PieceMotionTrigger.Powered,
+                Property = PieceMotionProperty.Opacity,
                 Wave = PieceMotionWave.Square,
                 Amount = new Vec2D(1, 0),
                 PeriodSeconds = 1,
@@ -89,17 +89,17 @@ public partial class MovingPartsEditor : Control
             }),
         new(LucideIcons.Flame, Loc.Mark("Glow with throttle"), Loc.Mark("Fades in as the engine throttles up: hot nozzles, energy rings."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Coupling,
+                Kind = PieceMotionKind.Follow,
                 Source = PieceMotionSource.Throttle,
-                Property = PieceMotionProperty.Glow,
+                Property = PieceMotionProperty.Opacity,
                 Amount = new Vec2D(1, 0),
                 RampSeconds = 0.4,
             }),
         new(LucideIcons.FlipVertical, Loc.Mark("Tilt with fin"), Loc.Mark("Turns about its own horizontal axis with the fin's steering, seen from the side: grid fins, flaps. Draw the picture face-on; FACE sets where it points at rest."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Coupling,
-                Source = PieceMotionSource.Fin,
-                Property = PieceMotionProperty.Tilt,
+                Kind = PieceMotionKind.Follow,
+                Source = PieceMotionSource.ControlDeflection,
+                Property = PieceMotionProperty.Rotation,
                 Amount = new Vec2D(1, 0),
                 FaceAngleRad = -Math.PI / 2,
                 FaceDepth = 0.1,
@@ -107,15 +107,15 @@ public partial class MovingPartsEditor : Control
             }),
         new(LucideIcons.CircleDot, Loc.Mark("Roll with wheel"), Loc.Mark("Turns exactly as the wheel rolls: hubs, spokes, tire treads. Add the turning piece as its own picture and put its pivot at the axle."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Coupling,
-                Source = PieceMotionSource.DriveWheel,
+                Kind = PieceMotionKind.Follow,
+                Source = PieceMotionSource.WheelRoll,
                 Property = PieceMotionProperty.Turn,
                 Amount = new Vec2D(1, 0),
                 RampSeconds = 0,
             }),
         new(LucideIcons.Crosshair, Loc.Mark("Steer with gimbal"), Loc.Mark("Tilts with the engine's steering, like a real nozzle. Put the pivot at the nozzle's throat."),
             new PieceMotionSpec {
-                Kind = PieceMotionKind.Coupling,
+                Kind = PieceMotionKind.Follow,
                 Source = PieceMotionSource.Gimbal,
                 Property = PieceMotionProperty.Turn,
                 Amount = new Vec2D(1, 0),
@@ -124,24 +124,25 @@ public partial class MovingPartsEditor : Control
     ];
 
     private static readonly PieceMotionTrigger[] Triggers =
-        [PieceMotionTrigger.Always, PieceMotionTrigger.Wake, PieceMotionTrigger.Reverse, PieceMotionTrigger.Fixed];
+        [PieceMotionTrigger.Always, PieceMotionTrigger.EngineFiring, PieceMotionTrigger.Deployed, PieceMotionTrigger.Powered];
     private static readonly PieceMotionProperty[] Properties =
-        [PieceMotionProperty.Turn, PieceMotionProperty.Move, PieceMotionProperty.Scale, PieceMotionProperty.Glow, PieceMotionProperty.Tilt];
+        [PieceMotionProperty.Turn, PieceMotionProperty.Offset, PieceMotionProperty.Scale, PieceMotionProperty.Opacity, PieceMotionProperty.Rotation];
     /// <summary>
     /// PropertyNames is read by index alongside Properties, so the two arrays must keep the same
     /// order and length. Scale is shown as "Size" and Glow as "Light".
     /// </summary>
     private static readonly string[] PropertyNames = [Loc.Mark("Turn"), Loc.Mark("Move"), Loc.Mark("Size"), Loc.Mark("Light"), Loc.Mark("Tilt")];
     private static readonly PieceMotionSource[] Sources =
-        [PieceMotionSource.Throttle, PieceMotionSource.Gimbal, PieceMotionSource.Fin, PieceMotionSource.DriveWheel];
+        [PieceMotionSource.Throttle, PieceMotionSource.Gimbal, PieceMotionSource.ControlDeflection, PieceMotionSource.WheelRoll];
     private static readonly PieceMotionWave[] Waves =
-        [PieceMotionWave.Sine, PieceMotionWave.Triangle, PieceMotionWave.Sawtooth, PieceMotionWave.Square, PieceMotionWave.Kick];
+        [PieceMotionWave.Sine, PieceMotionWave.Triangle, PieceMotionWave.Saw, PieceMotionWave.Square, PieceMotionWave.Kick];
 
     /// <summary>One entry of the motion library: the icon shown on the picture's card, a
     /// plain-English name, a line about what it looks like, and a full starting spec. Every field is
     /// adjustable afterward -- the preset is a starting point, not a mode.</summary>
     internal readonly record struct MotionPreset(string Icon, string Title, string Detail, PieceMotionSpec Spec);
 
+#if GARLEZA_OTHER_VERSION // The compiled form of a reference-gathering local function (a display struct passed by ref); StockImageRefs gathers references through its own Take (MovingPartsEditor.4.cs).
     private static void PushReference(string reference, ref ReferenceAudit a)
     {
         if (reference == null || !reference.StartsWith("res://", StringComparison.Ordinal) || a.listed.Contains(reference)
@@ -153,6 +154,7 @@ public partial class MovingPartsEditor : Control
         // refs gets each reference at most once, and only after it has passed every check above.
         a.refs.Add(reference);
     }
+#endif
 
     /// <summary>
     /// A keyframe -- a fold-state time that stays visible. A handle dropped in empty timeline space

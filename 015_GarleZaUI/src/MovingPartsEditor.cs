@@ -5,6 +5,7 @@ using System.Text.Json;
 using Godot;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Parts;
+using GarleZa.Mods;
 using GarleZa.Engine.Art;
 using GarleZa.Engine.Rendering;
 using GarleZa.Engine.Save;
@@ -269,7 +270,7 @@ public partial class MovingPartsEditor : Control
         {
             // If Sanitize yields null, the raw text is used. An unchanged result pushes no undo
             // and does nothing.
-            var id = UniqueId((PartSchema.Sanitize(txt) ?? txt) ?? "");
+            var id = UniqueId(ModIdentity.SlugSegment(txt) is { Length: > 0 } slug ? slug : txt ?? "");
             if (id == p.Id) return;
             PushUndo();
             RenamePiece(p, id);
@@ -279,7 +280,7 @@ public partial class MovingPartsEditor : Control
         // from pushing a duplicate undo entry.
         name.FocusExited += () =>
         {
-            var id = UniqueId((PartSchema.Sanitize(name.Text) ?? name.Text) ?? "");
+            var id = UniqueId(ModIdentity.SlugSegment(name.Text) is { Length: > 0 } slug ? slug : name.Text ?? "");
             if (id == p.Id) return;
             PushUndo();
             RenamePiece(p, id);
@@ -303,8 +304,8 @@ public partial class MovingPartsEditor : Control
             RebuildPieceList(); RedrawViews();
         }, idx < Pieces.Count - 1));
         actions.AddChild(new Control { SizeFlagsHorizontal = SizeFlags.ExpandFill });
-        actions.AddChild(IconButton(LucideIcons.CopyPlus, GarleZa.Loc.T("Duplicate"), Duplicate, true));
-        var deleteButton = IconButton(LucideIcons.Trash, GarleZa.Loc.T("Delete picture"), Delete, true);
+        actions.AddChild(IconButton(LucideIcons.CopyPlus, GarleZa.Loc.T("Duplicate"), () => DuplicatePiece(idx), true));
+        var deleteButton = IconButton(LucideIcons.Trash, GarleZa.Loc.T("Delete picture"), () => DeletePiece(idx), true);
         actions.AddChild(deleteButton);
         UiThemeBinding.AddUiColorOverride(deleteButton, "font_color", AppTheme.DangerBright);
         col.AddChild(actions);
@@ -418,10 +419,10 @@ public partial class MovingPartsEditor : Control
         // maps straight back into this array.
         DeployableAttachAnchor[] anchorChoices =
         {
-            DeployableAttachAnchor.Centre,
+            DeployableAttachAnchor.Center,
             DeployableAttachAnchor.Tip,
-            DeployableAttachAnchor.PivotEnd,
-            DeployableAttachAnchor.FarEnd
+            DeployableAttachAnchor.Start,
+            DeployableAttachAnchor.TipX
         };
         col.AddChild(Hint(GarleZa.Loc.T("Placement X and Y slide the picture against this point.")));
         col.AddChild(Choice(new[] { GarleZa.Loc.T("Middle"), GarleZa.Loc.T("Tip"), GarleZa.Loc.T("Hinge"), GarleZa.Loc.T("Far edge") },
@@ -469,19 +470,19 @@ public partial class MovingPartsEditor : Control
 
         // Rotation is stored in radians and edited in degrees. The ±3600 range allows up to ten
         // full turns.
-        col.AddChild(Number(GarleZa.Loc.T("ROTATE"), Mathf.RadToDeg(pose.RotationRad), 1, v => { p.SetRotationDegrees(keyTime, v); }, min: -3600, max: 3600, unit: "°", decimals: 1));
+        col.AddChild(Number(GarleZa.Loc.T("ROTATE"), Mathf.RadToDeg(pose.RotationRad), 1, v => { var q = p.PoseAt(active); q.RotationRad = v * Math.PI / 180.0; p.SetPose(active, q); }, min: -3600, max: 3600, unit: "°", decimals: 1));
         // Attached pieces take their position from the parent, so only free pieces get shift
         // fields.
         if (p.AttachTo == null)
             col.AddChild(Pair(
-                Number(GarleZa.Loc.T("SHIFT X"), pose.Translate.X, 0.05, v => { p.SetTranslation(keyTime, new Vec2D(v, pose.Translate.Y)); }, unit: "m"),
-                Number(GarleZa.Loc.T("SHIFT Y"), -pose.Translate.Y, 0.05, v => { p.SetTranslation(keyTime, new Vec2D(pose.Translate.X, -v)); }, unit: "m")));
+                Number(GarleZa.Loc.T("SHIFT X"), pose.Translate.X, 0.05, v => { var q = p.PoseAt(active); q.Translate = new Vec2D(v, pose.Translate.Y); p.SetPose(active, q); }, unit: "m"),
+                Number(GarleZa.Loc.T("SHIFT Y"), -pose.Translate.Y, 0.05, v => { var q = p.PoseAt(active); q.Translate = new Vec2D(pose.Translate.X, -v); p.SetPose(active, q); }, unit: "m")));
         else col.AddChild(Hint(GarleZa.Loc.T("Position follows the parent, so there is no shift.")));
         // Scale is edited as a percentage: 1.0 shows as 100, and the range 0–2500% covers 0 to
         // 25×.
         col.AddChild(Pair(
-            Number(GarleZa.Loc.T("STRETCH W"), pose.Scale.X * 100, 5, v => { p.SetScale(keyTime, new Vec2D(v / 100, pose.Scale.Y)); }, min: 0, max: 2500, unit: "%", decimals: 0),
-            Number(GarleZa.Loc.T("STRETCH H"), pose.Scale.Y * 100, 5, v => { p.SetScale(keyTime, new Vec2D(pose.Scale.X, v / 100)); }, min: 0, max: 2500, unit: "%", decimals: 0)));
+            Number(GarleZa.Loc.T("STRETCH W"), pose.Scale.X * 100, 5, v => { var q = p.PoseAt(active); q.Scale = new Vec2D(v / 100, pose.Scale.Y); p.SetPose(active, q); }, min: 0, max: 2500, unit: "%", decimals: 0),
+            Number(GarleZa.Loc.T("STRETCH H"), pose.Scale.Y * 100, 5, v => { var q = p.PoseAt(active); q.Scale = new Vec2D(pose.Scale.X, v / 100); p.SetPose(active, q); }, min: 0, max: 2500, unit: "%", decimals: 0)));
 
         if (!writable)
             col.AddChild(Hint(GarleZa.Loc.T("This picture has finished its move by this point. Change its timing to pose it here.")));

@@ -514,9 +514,9 @@ internal sealed partial class MapViewController
                 if (selected) World.SetNavTargetBody(null);
                 else if (World.TrySetNavTargetLagrange(target)) NavigationUiRequests.ShowTarget(World);
                 RequestRedraw();
-            });
+            }, closesSheet: true);
             var info = hit;
-            card.AddAction(Loc.T("INFO"), () => ShowLagrangeInfo(info));
+            card.AddAction(Loc.T("INFO"), () => ShowLagrangeInfo(info), closesSheet: true);
             return true;
         }
         return false;

@@ -343,7 +343,9 @@ namespace GarleZa.Engine
                     executionTime: targetTime,
                     primaryBodyId: leg.Primary.Id,
                     positionAtNode: state.Position,
-                    velocityAtNode: state.Velocity));
+                    velocityAtNode: state.Velocity,
+                    absoluteApoapsisTarget: absoluteApoapsis,
+                    targetTrueAnomaly: absoluteApoapsis ? leg.Elements.Period : 0d));
                 drag.WorldChanged = true;
                 RequestRedraw();
                 return;

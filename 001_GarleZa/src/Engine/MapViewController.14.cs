@@ -232,6 +232,7 @@ internal sealed partial class MapViewController
     {
         if (ActiveIsAstronaut() || ManualNavigationShows) return true;
         ManeuverPhase phase = ManeuverPlanForUi().NextMove;
+        if (phase == ManeuverPhase.ManualManeuverExecution) return true;
         // Coasting to periapsis and matching velocity keep their aids even near the target. This
         // check must come before the distance test.
         if (phase == ManeuverPhase.Coast || phase == ManeuverPhase.MatchVelocity) return false;

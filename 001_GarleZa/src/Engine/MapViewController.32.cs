@@ -66,6 +66,21 @@ internal sealed partial class MapViewController
         public ulong PaintedUsec;
 
         public float Blend = 1f;
+
+        /// <summary>The line's width, and the gradient of a traced (closed) line and of an open one;
+        /// the live ends start on the traced gradient.</summary>
+        public readonly float Width, TracedStart, TracedEnd, OpenStart, OpenEnd;
+
+        public OrbitLineFade(float width, float tracedStart, float tracedEnd, float openStart, float openEnd)
+        {
+            Width = width;
+            TracedStart = tracedStart;
+            TracedEnd = tracedEnd;
+            OpenStart = openStart;
+            OpenEnd = openEnd;
+            Start = TargetStart = tracedStart;
+            End = TargetEnd = tracedEnd;
+        }
     }
 
     private readonly record struct TargetApsisOverlay(

@@ -135,6 +135,14 @@ internal sealed partial class MapViewController
             return;
         }
 
+        // NavMarkerVisibility: a suppressed announcement draws nothing — no marker
+        // (their labels share announcement text).
+        if (ManeuverPlanForUi().NextMove ==
+            ManeuverPhase.InterstellarAnnouncementIconSuppressed)
+        {
+            return;
+        }
+
         (double closestTime, double closestRange) = DeepSpaceRendezvous.ClosestMoment(
             relative, galaxyVelocity);
         // A positive time means the closest approach is still ahead. Zero or negative means it is

@@ -29,7 +29,7 @@ internal sealed partial class MapViewController
         // The current navigation target only offers STOP; NAVIGATE appears only for other bodies.
         if (World.NavTargetBodyId == body.Id)
         {
-            menu.AddAction(Loc.T("STOP NAVIGATING"), () => { World.SetNavTargetBody(null); RequestRedraw(); });
+            menu.AddAction(Loc.T("STOP NAVIGATING"), () => { World.SetNavTargetBody(null); RequestRedraw(); }, primary: true);
         }
         else if (!ActiveIsAstronaut()) // astronauts don't navigate
         {
@@ -44,10 +44,10 @@ internal sealed partial class MapViewController
                 if (World.NavTargetBodyId == body.Id)
                     NavigationUiRequests.ShowTarget(World);
                 RequestRedraw();
-            });
+            }, primary: true);
         }
         menu.AddAction(Loc.T("INFO"),
-            () => _infoPanel = GarleZa.UI.BodyInfoPanel.Show(body, _host.GetParent() ?? _host, World.SolarSystem, World));
+            () => _infoPanel = GarleZa.UI.BodyInfoPanel.Show(body, _host.GetParent() ?? _host, World.SolarSystem, World), primary: true);
         return menu;
     }
 

@@ -663,12 +663,13 @@ internal sealed partial class MapViewController
     private const float TracedOrbitEndAlpha = 0.7f;
     private const float OpenOrbitStartAlpha = 0.7f;
     private const float OpenOrbitEndAlpha = 0.22f;
-    private readonly OrbitLineFade _activeOrbitFade = new();
-    private readonly OrbitLineFade _otherOrbitFade = new();
+    private readonly OrbitLineFade _activeOrbitFade = new(1.04f, TracedOrbitStartAlpha, TracedOrbitEndAlpha, OpenOrbitStartAlpha, OpenOrbitEndAlpha);
+    private readonly OrbitLineFade _otherOrbitFade = new(0.39f, TracedOrbitStartAlpha, TracedOrbitEndAlpha, OpenOrbitStartAlpha, OpenOrbitEndAlpha);
     private readonly List<Vector2> _orbitCutHead = new();
     /// <summary>
-    /// The line widths of the active and the other vessels' orbits; the fades above carry only
-    /// the alpha gradient.
+    /// These widths repeat the literal first arguments given to _activeOrbitFade and
+    /// _otherOrbitFade above; those fades do not read these constants, so change both places
+    /// together.
     /// </summary>
     private const float ActiveOrbitWidth = 1.04f;
     private const float OtherOrbitWidth = 0.39f;

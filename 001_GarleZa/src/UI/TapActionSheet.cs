@@ -29,8 +29,11 @@ public sealed class TapActionSheet
     public void AddNote(string text) => Card.AddNote(text);
     public void AddNotice(string text) => Card.AddNotice(text);
 
-    /// An action button.
-    public BaseButton AddAction(string text, Action action, bool enabled = true, bool destructive = false, string tooltip = null)
+    /// An action button. Pressing it closes the sheet before the action runs (closesSheet; the deck
+    /// card closes on every press), and a primary action is one the object's own menu offers
+    /// (the deck card draws primary and other actions alike).
+    public BaseButton AddAction(string text, Action action, bool enabled = true, bool destructive = false, string tooltip = null,
+        bool closesSheet = true, bool primary = false)
         => Card.AddAction(text, action, enabled, destructive, tooltip);
 
     /// Lays the actions in a grid.

@@ -488,7 +488,7 @@ namespace GarleZa.Persistence
                         pieceDrawnMinY);
                     // Every piece starts as a rocket. Lone crew pieces are turned into astronauts
                     // further down.
-                    vessel.Kind = VesselKind.Rocket;
+                    vessel.Kind = VesselKind.Player;
                     // Every piece of the stack shares the first piece's launch lineage.
                     if (multi.Count > 0)
                     {

@@ -371,7 +371,7 @@ public static partial class SavegameAdapter
         // Case-insensitive; null or unknown text falls back to Vessel. Numeric strings also parse,
         // even ones that name no member.
         var parsed = Enum.TryParse<VesselKind>(kind, ignoreCase: true, out var result);
-        return parsed ? result : VesselKind.Vessel;
+        return parsed ? result : VesselKind.Player;
     }
 
     /// <summary>True if any snapshot in <paramref name="list"/> already has id

@@ -416,8 +416,8 @@ public static partial class SavegameCodec
         {
             // Kind is parsed case-insensitively, and an unparseable kind counts as a rocket, so it
             // still adds to the estimate.
-            var kind = Enum.TryParse(vessel.Kind, true, out VesselKind parsed) ? parsed : VesselKind.Rocket;
-            bool flownKind = kind == VesselKind.Rocket;
+            var kind = Enum.TryParse(vessel.Kind, true, out VesselKind parsed) ? parsed : VesselKind.Player;
+            bool flownKind = kind == VesselKind.Player;
             if (flownKind)
             {
                 anyFlownVessel = true;

@@ -26,11 +26,11 @@ public static class WorldSystemsChange
         {
             // Kind is parsed ignoring case; an unknown kind counts as a rocket, so its design is
             // still checked.
-            VesselKind kind = Enum.TryParse<VesselKind>(craft.Kind, true, out VesselKind parsed) ? parsed : VesselKind.Rocket;
-            if (kind == VesselKind.Eva) crewOutside = true;
+            VesselKind kind = Enum.TryParse<VesselKind>(craft.Kind, true, out VesselKind parsed) ? parsed : VesselKind.Player;
+            if (kind == VesselKind.Astronaut) crewOutside = true;
             // Only rockets and EVA crew carry designs and flight programs; every other kind adds
             // nothing.
-            if (kind is not (VesselKind.Rocket or VesselKind.Eva)) return;
+            if (kind is not (VesselKind.Player or VesselKind.Astronaut)) return;
             designs.Add(craft.Blueprint);
             programs |= craft.FlightProgram is not null;
         }

@@ -112,7 +112,10 @@ public sealed class PlanetLayerLearning
         Reduced,
         /// <summary>The layer still straggles, and its GPU time reaches <see cref="HeavyGpuShare"/>
         /// of the interval.</summary>
-        ReducedHeavy
+        ReducedHeavy,
+        /// <summary>A trial forced while the frame has little headroom; nothing in this version
+        /// advises it.</summary>
+        ForceTrialLowHeadroom
     }
 
     /// <summary>

@@ -107,7 +107,7 @@ namespace GarleZa.Core.Career
         // Astronauts never, and a player rocket only while it is still inside a star system.
         internal static bool QuietFor(WorldState world, Vessel vessel)
             => vessel.Kind != VesselKind.Astronaut
-               && (vessel.Kind != VesselKind.PlayerRocket || !world.Galaxy.IsInterstellar(vessel.Id));
+               && (vessel.Kind != VesselKind.Player || !world.Galaxy.IsInterstellar(vessel.Id));
 
         // Both the entry and a stable orbit must be on record before the approach record is read back.
         internal static bool RecordsKeptAround(WorldState world, CelestialBody body, out double approachRecord)
@@ -166,7 +166,7 @@ namespace GarleZa.Core.Career
                 if (dormant != null && dormant.Skips(vi)) continue;
                 var vessel = world.Vessels[vi];
                 if (world.Progression.Program != null && vessel.Remote) continue;
-                if (vessel.Kind != VesselKind.PlayerRocket && vessel.Kind != VesselKind.Astronaut) continue;
+                if (vessel.Kind != VesselKind.Player && vessel.Kind != VesselKind.Astronaut) continue;
                 if (world.Galaxy.IsInterstellar(vessel.Id)) continue;
                 var body = vessel.PrimaryBody;
                 if (!fast || body != lastSoi)
@@ -186,7 +186,7 @@ namespace GarleZa.Core.Career
                 UpdateClosestApproach(world, vessel, body, award, emitEvents, ref approachHas, ref approachRecord);
 
                 // Only the rocket: an astronaut has a position too, and would earn this.
-                if (vessel.Kind == VesselKind.PlayerRocket)
+                if (vessel.Kind == VesselKind.Player)
                 {
                     // lastStable stays unset when the orbit is not yet stable, so the next rocket
                     // on that body is checked again. Once set, other rockets on the body are not

@@ -226,7 +226,7 @@ public sealed class ProgramStationObjective : ProgramStateObjective
     public override bool IsSatisfied(WorldState world, Vessel? candidate)
     {
         // Only a flown craft with a blueprint can qualify.
-        if (candidate is null || candidate.Kind != VesselKind.Craft || candidate.Blueprint is null || !candidate.HasFlown) return false;
+        if (candidate is null || candidate.Kind != VesselKind.Player || candidate.Blueprint is null || !candidate.HasFlown) return false;
         if (world.Galaxy.IsInterstellar(candidate.Id) ||
             !MissionEvaluator.CheckState(ProgramContractCatalog.OrbitObjective(BodyId), world, candidate)) return false;
         int seats = 0, ports = 0; bool power = false;
@@ -271,7 +271,7 @@ public sealed class ProgramSurfaceDeliveryObjective : ProgramStateObjective
     public override string Describe() => Loc.F("Land at least {0:0} kg of stored equipment safely on {1}", MinimumCargoKg, BodyName);
     public override bool IsSatisfied(WorldState world, Vessel? candidate)
     {
-        if (candidate is null || !candidate.HasFlown || candidate.Kind != VesselKind.Craft ||
+        if (candidate is null || !candidate.HasFlown || candidate.Kind != VesselKind.Player ||
             !MissionEvaluator.CheckState(new LandOnBodyObjective { Id = Id, BodyId = BodyId }, world, candidate)) return false;
         double mass = 0;
         // Only stored inventory counts, as catalog dry mass times item count. For example, 3 items

@@ -140,7 +140,7 @@ public static class ProgramContracts
         // When a new flight is required and the baseline is not empty, a vessel qualifies only
         // with a flight id outside the baseline. Astronauts need not have flown.
         bool Eligible(Vessel vessel) => !vessel.Remote
-            && (vessel.Kind is VesselKind.Rocket or VesselKind.Astronaut)
+            && (vessel.Kind is VesselKind.Player or VesselKind.Astronaut)
             && (vessel.HasFlown || vessel.Kind == VesselKind.Astronaut) &&
                (!instance.BaselineFlightIds.Any() || !definition.RequiresNewFlight || ProgramContentIds.FlightIds(vessel)
                    .Any(id => !instance.BaselineFlightIds.Contains(id)));

@@ -22,7 +22,7 @@ public sealed class ProgramInterstellarObjective : ProgramStateObjective
     {
         // Only a ship that has actually flown can meet any outcome. An unflown or non-ship vessel
         // never counts.
-        if (candidate == null || candidate.Kind != VesselKind.Ship || !candidate.HasFlown)
+        if (candidate == null || candidate.Kind != VesselKind.Player || !candidate.HasFlown)
             return false;
         // Away means the current system is not the home system. Arrival and landing require it,
         // and a homecoming requires it to be false.

@@ -52,7 +52,7 @@ public static class ProgramMilestones
                 foreach (var vessel in candidates)
                 {
                     if (vessel.Remote ||
-                        vessel.Kind is not (VesselKind.Rocket or VesselKind.Astronaut) ||
+                        vessel.Kind is not (VesselKind.Player or VesselKind.Astronaut) ||
                         (!vessel.HasFlown && vessel.Kind != VesselKind.Astronaut)) continue;
                     var after = MissionEvaluator.EvaluateOutcome(
                         world, def.Id, def.Objectives, next, vessel, dtSeconds,

@@ -195,7 +195,7 @@ public sealed class ColonyBudget
         {
             var vessel = world.Vessels[i];
             // Bodies match by reference first and fall back to their ids.
-            if (vessel.Kind == VesselKind.Player && !VesselKindPolicy.HasCrewAboard(vessel)
+            if (VesselKindPolicy.IsProbe(vessel)
                 && vessel.Blueprint is { } blueprint
                 && (ReferenceEquals(vessel.PrimaryBody, body) || vessel.PrimaryBody.Id == body.Id)
                 && CarriesHardware.Get(blueprint))
@@ -221,7 +221,7 @@ public sealed class ColonyBudget
     /// interstellar, and sleeps or rests on the surface.</summary>
     public static bool IsColonyMember(WorldState world, Vessel vessel, CelestialBody body)
     {
-        if (vessel.Kind != VesselKind.Player || VesselKindPolicy.HasCrewAboard(vessel))
+        if (!VesselKindPolicy.IsProbe(vessel))
             return false;
         if (!ReferenceEquals(vessel.PrimaryBody, body) && vessel.PrimaryBody.Id != body.Id)
             return false;

@@ -100,7 +100,7 @@ public static class ColonyRefuel
 		// A private timeline is refused before any other check.
 		if (world.PrivateTimeline)
 			return Refused(ColonyRefuelRefusal.PrivateTimeline);
-		if (craft.Kind != VesselKind.Vehicle || craft.Blueprint == null || !TransportedSupply.AuthorityKeeps(world, craft))
+		if (craft.Kind != VesselKind.Player || craft.Blueprint == null || !TransportedSupply.AuthorityKeeps(world, craft))
 			return Refused(ColonyRefuelRefusal.NoCraft);
 		var body = craft.PrimaryBody!;
 		// A pilot refuelling their own vehicle skips the distance check.
@@ -261,7 +261,7 @@ public static class ColonyRefuel
 		{
 			// The cheap filters run first. InReach also guarantees the craft is on the astronaut's
 			// body.
-			if (craft == active || craft.Kind != VesselKind.Vehicle || !TransportedSupply.AuthorityKeeps(world, craft) || !InReach(active, craft))
+			if (craft == active || craft.Kind != VesselKind.Player || !TransportedSupply.AuthorityKeeps(world, craft) || !InReach(active, craft))
 				continue;
 			var to = craft.State.Position - active.State.Position;
 			var distance = to.Length;

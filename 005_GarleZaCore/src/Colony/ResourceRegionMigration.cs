@@ -74,7 +74,7 @@ public static class ResourceRegionMigration
         for (var i = 0; i < vessels.Count; i++)
         {
             var vessel = vessels[i];
-            if (vessel.Kind != VesselKind.Vessel || vessel.Blueprint is not { } blueprint) continue;
+            if (vessel.Kind != VesselKind.Player || vessel.Blueprint is not { } blueprint) continue;
             // The body may be matched by id when the vessel holds a different instance of it.
             if (!ReferenceEquals(vessel.PrimaryBody, body) && vessel.PrimaryBody.Id != body.Id) continue;
             if (ColonyBudget.NearBody(world, vessel) == null) continue;

@@ -85,7 +85,7 @@ public sealed class TransportedSupply
         var loaded = new List<Sim.Vessel>();
         foreach (var v in world.Vessels)
         {
-            if (v.Kind != VesselKind.Vessel || v.Blueprint == null || !AuthorityKeeps(world, v)) continue;
+            if (v.Kind != VesselKind.Player || v.Blueprint == null || !AuthorityKeeps(world, v)) continue;
             if (ReferenceEquals(v, exclude)) continue;
             if (!ReferenceEquals(v.PrimaryBody, body) || world.Galaxy.IsInterstellar(v.Id)) continue;
             if (excludeVesselIds != null && excludeVesselIds.Contains(v.Id)) continue;

@@ -447,14 +447,14 @@ public static class MissionEvaluator
         switch (obj)
         {
             case ReachAltitudeObjective r:
-                if (active.Kind != VesselKind.Rocket) return false;
+                if (active.Kind != VesselKind.Player) return false;
                 if (active.PrimaryBody.Id != r.BodyId) return false;
                 // With ScaleWithSystem, a 70000 m threshold at LengthScale 0.1 becomes 7000 m.
                 return active.PrimaryBody.ReadoutAltitudeAt(active.State.Position) >=
                     (r.ScaleWithSystem ? r.ThresholdMetres * world.SolarSystem.LengthScale
                         : r.ThresholdMetres);
             case EnterSoiObjective soi:
-                if (active.Kind != VesselKind.Rocket) return false;
+                if (active.Kind != VesselKind.Player) return false;
                 if (active.PrimaryBody.Id == soi.BodyId) return true;
                 if (!soi.IncludeDescendants) return false;
                 // Walks parent bodies, so being inside a moon of the target body also counts.
@@ -464,7 +464,7 @@ public static class MissionEvaluator
                 return false;
             case ExitSoiCourseObjective exitSoi:
             {
-                if (active.Kind != VesselKind.Rocket) return false;
+                if (active.Kind != VesselKind.Player) return false;
                 // Already outside the body's sphere of influence counts as met.
                 if (active.PrimaryBody.Id != exitSoi.BodyId) return true;
                 var currentOrbit = VesselConicCache.Read(active,
@@ -486,10 +486,10 @@ public static class MissionEvaluator
                 return IsLandedOn(world, active, probe.BodyId) && active.Sleeping &&
                     MissionCraftChecks.IsUncrewedProbe(active);
             case DeployLandingLegsObjective _:
-                return active.Kind == VesselKind.Rocket &&
+                return active.Kind == VesselKind.Player &&
                     MissionCraftChecks.HasDeployedLandingLegs(active);
             case RefuelTankObjective refuel:
-                if (active.Kind != VesselKind.Rocket ||
+                if (active.Kind != VesselKind.Player ||
                     !MissionCraftChecks.IsTankFilled(active, refuel.TankInstanceId,
                         refuel.MinimumFillFraction)) return false;
                 // The single tank and every tank in the list must each reach the fill fraction.
@@ -527,11 +527,11 @@ public static class MissionEvaluator
                     !HasReturnedCrew(world, active, requiredLanding)) return false;
                 return true;
             case EngineStateObjective engine:
-                return active.Kind == VesselKind.Rocket &&
+                return active.Kind == VesselKind.Player &&
                     active.State.EngineOn == engine.EngineOn &&
                     (engine.EngineOn || !VesselFuel.HasUnstoppableBurn(active));
             case SeparationDistanceObjective separation:
-                if (active.Kind != VesselKind.Rocket) return false;
+                if (active.Kind != VesselKind.Player) return false;
                 for (var v = 0; v < world.Vessels.Count; v++)
                 {
                     var other = world.Vessels[v];
@@ -547,7 +547,7 @@ public static class MissionEvaluator
                 return false;
             case SasModeObjective sas:
             {
-                if (active.Kind != VesselKind.Rocket || !active.State.SasEnabled ||
+                if (active.Kind != VesselKind.Player || !active.State.SasEnabled ||
                     !SasAimRule.Satisfies(active.State.SasMode, sas.Mode)) return false;
                 if (!sas.RequireAlignment) return true;
                 // With alignment required, modes other than prograde, retrograde and ascent never
@@ -579,7 +579,7 @@ public static class MissionEvaluator
                 return false;
             case AchieveOrbitObjective orbit:
             {
-                if (active.Kind != VesselKind.Rocket) return false;
+                if (active.Kind != VesselKind.Player) return false;
                 if (!MatchesBody(active.PrimaryBody.Id, orbit.BodyId,
                         orbit.AlternativeBodyIds)) return false;
                 var elements = VesselConicCache.Read(active,
@@ -611,7 +611,7 @@ public static class MissionEvaluator
             }
             case ExitAtmosphereObjective atmosphere:
             {
-                if (active.Kind != VesselKind.Rocket) return false;
+                if (active.Kind != VesselKind.Player) return false;
                 if (active.PrimaryBody.Id != atmosphere.BodyId) return false;
                 // A body contact made while attempting the exit is a genuine
                 // final state, not an atmospheric violation.
@@ -628,7 +628,7 @@ public static class MissionEvaluator
             }
             case SurfaceInterceptCourseObjective intercept:
             {
-                if (active.Kind != VesselKind.Rocket) return false;
+                if (active.Kind != VesselKind.Player) return false;
                 if (active.PrimaryBody.Id != intercept.BodyId) return false;
                 if (intercept.AllowLandedCompletion &&
                     LandingAssessment.IsLandedOn(world, active, intercept.BodyId))
@@ -646,7 +646,7 @@ public static class MissionEvaluator
             }
             case OceanReentryCourseObjective ocean:
             {
-                if (active.Kind != VesselKind.Rocket) return false;
+                if (active.Kind != VesselKind.Player) return false;
                 if (active.PrimaryBody.Id != ocean.BodyId) return false;
                 return PredictsOceanReentry(world, active);
             }

@@ -5,7 +5,7 @@ namespace GarleZa.Core.Orbit;
 
 /// <summary>
 /// Immutable node: every change goes through With, which returns a new instance. Equality and
-/// hashing cover all nine fields.
+/// hashing cover all eleven fields.
 /// </summary>
 public sealed class ManeuverNode
 {
@@ -22,6 +22,11 @@ public sealed class ManeuverNode
 
     public bool Repeats { get; init; }
     public double RepeatPeriod { get; init; }
+
+    /// <summary>Set when the node was placed on an apoapsis-bound elliptic leg, with the true
+    /// anomaly it was aimed at.</summary>
+    public bool AbsoluteApoapsisTarget { get; init; }
+    public double TargetTrueAnomaly { get; init; }
 
     /// <summary>
     /// Length of the in-plane burn, e.g. prograde 3 and normal 4 give 5.
@@ -41,7 +46,9 @@ public sealed class ManeuverNode
         Vec2D? positionAtNode = null,
         Vec2D? velocityAtNode = null,
         bool? repeats = null,
-        double? repeatPeriod = null)
+        double? repeatPeriod = null,
+        bool? absoluteApoapsisTarget = null,
+        double? targetTrueAnomaly = null)
     {
         return new ManeuverNode
         {
@@ -54,6 +61,8 @@ public sealed class ManeuverNode
             VelocityAtNode = velocityAtNode ?? VelocityAtNode,
             Repeats = repeats ?? Repeats,
             RepeatPeriod = repeatPeriod ?? RepeatPeriod,
+            AbsoluteApoapsisTarget = absoluteApoapsisTarget ?? AbsoluteApoapsisTarget,
+            TargetTrueAnomaly = targetTrueAnomaly ?? TargetTrueAnomaly,
         };
     }
 
@@ -72,15 +81,18 @@ public sealed class ManeuverNode
             && n.PositionAtNode.Equals(PositionAtNode)
             && n.VelocityAtNode.Equals(VelocityAtNode)
             && n.Repeats == Repeats
-            && n.RepeatPeriod == RepeatPeriod;
+            && n.RepeatPeriod == RepeatPeriod
+            && n.AbsoluteApoapsisTarget == AbsoluteApoapsisTarget
+            && n.TargetTrueAnomaly == TargetTrueAnomaly;
     }
 
     public override int GetHashCode()
     {
-        // Nested because HashCode.Combine takes at most eight values and there are nine fields.
+        // Nested because HashCode.Combine takes at most eight values and there are eleven fields.
         return HashCode.Combine(
             HashCode.Combine(Id, ExecutionTime, Prograde, Normal),
-            HashCode.Combine(PrimaryBodyId, PositionAtNode, VelocityAtNode, Repeats, RepeatPeriod));
+            HashCode.Combine(PrimaryBodyId, PositionAtNode, VelocityAtNode, Repeats, RepeatPeriod),
+            HashCode.Combine(AbsoluteApoapsisTarget, TargetTrueAnomaly));
     }
 
     public override string ToString()

@@ -124,7 +124,7 @@ public readonly record struct AscentGuidance(
     {
         var vessel = world.ById(world.ActiveVesselId);
         world.AscentHoldDirection =
-            vessel is { Remote: false, Kind: VesselKind.Craft }
+            vessel is { Remote: false, Kind: VesselKind.Player }
                 ? SasDirection(world, vessel) : null;
     }
 

@@ -55,7 +55,7 @@ public static class AstronautContactSound
             other = aIsAstronaut ? b : a;
             // Only rockets and spacecraft give a thud; contacts with any other vessel kind emit
             // nothing.
-            bool astronautControlled = other.Kind is VesselKind.Rocket or VesselKind.Spacecraft;
+            bool astronautControlled = other.Kind is VesselKind.Player;
             if (!astronautControlled) return;
             sound = AstronautContactSoundKind.VesselThud;
         }

@@ -262,10 +262,7 @@ public static class CargoBayResolver
 			Vessel child = world.ById(release);
 			if (child != null)
 			{
-				child.Kind =
-					HasCommandOrCrew(child.Blueprint, child.State)
-						? VesselKind.Player
-						: VesselKind.Debris;
+				child.Kind = VesselKind.Player;
 				child.ContactPersistent = true;
 				child.Rails = null;
 			}
@@ -452,7 +449,7 @@ public static class CargoBayResolver
 				false
 			)
 			{
-				Kind = HasCommandOrCrew(pieceBlueprint, state) ? VesselKind.Player : VesselKind.Debris,
+				Kind = VesselKind.Player,
 				ContactPersistent = true,
 				Rails = null,
 				Stages = StageOps.FilterTo(originalStages, ids, false),
@@ -660,7 +657,7 @@ public static class CargoBayResolver
 			// overlapping craft ends the scan.
 			if (fitsInside && cohort.HoldsContent)
 			{
-				if (other.Kind is VesselKind.Player or VesselKind.Debris)
+				if (other.Kind is VesselKind.Player)
 					capturable.Add(other);
 			}
 			else if (overlaps)

@@ -78,7 +78,7 @@ public static class CommNetwork
         // With the network off, or probes connected, any beacon is readable. Otherwise only a
         // linked probe whose reach sees the point can read it.
         if (!Enabled(world) || world.ProbesConnectedFor(reader)) return true;
-        if (reader.Kind != VesselKind.Player || Classify(reader) != CommLinkStatus.Linked) return false;
+        if (!VesselKindPolicy.IsProbe(reader) || Classify(reader) != CommLinkStatus.Linked) return false;
         return Prepare(world).ReachSees(world, reader, body, remembered);
     }
 
@@ -228,7 +228,7 @@ public static class CommNetwork
     {
         var state = vessel.State;
         // Only local, burning probes are affected. The negated throttle test also rejects NaN.
-        if (!(state.Throttle > 0) || !state.EngineOn || vessel.Remote || vessel.Kind != VesselKind.Player)
+        if (!(state.Throttle > 0) || !state.EngineOn || vessel.Remote || !VesselKindPolicy.IsProbe(vessel))
             return;
         if (program is { Completed: false, CommandsCraft: true } && !CommandSwitch.IsDark(vessel))
             return;
@@ -393,7 +393,7 @@ public static class CommNetwork
     /// </summary>
     internal static CommLink? OwnAnswer(WorldState world, Vessel vessel)
     {
-        if (!Enabled(world) || vessel.Kind != VesselKind.Player || VesselKindPolicy.HasCrewAboard(vessel) ||
+        if (!Enabled(world) || !VesselKindPolicy.IsProbe(vessel) || VesselKindPolicy.HasCrewAboard(vessel) ||
             world.ProbesConnectedFor(vessel)) return default(CommLink);
         var status = Classify(vessel);
         return status == CommLinkStatus.Linked ? null : new CommLink(status, 0, CommFailSafe.None);
@@ -1230,7 +1230,7 @@ public static class CommNetwork
                 }
 
                 var flags = (byte)0;
-                if (vessel.Kind == VesselKind.Player)
+                if (VesselKindPolicy.IsProbe(vessel))
                 {
                     flags |= RawPlayer;
                     if (!galaxy.IsInterstellar(vessel.Id) && Classify(vessel) == CommLinkStatus.Linked)
@@ -1445,7 +1445,7 @@ public static class CommNetwork
             for (var i = 0; i < vessels.Count; i++)
             {
                 var vessel = vessels[i];
-                if (vessel.Kind != VesselKind.Player || vessel.Blueprint is null ||
+                if (!VesselKindPolicy.IsProbe(vessel) || vessel.Blueprint is null ||
                     !ReferenceEquals(vessel.PrimaryBody, body)) continue;
                 var info = VesselBlueprintRuntimeInfo.Of(vessel, vessel.Blueprint);
                 if (!info.CarriesLaunchPad && !info.CarriesCrewSeats) continue;
@@ -1561,7 +1561,7 @@ public static class CommNetwork
     public static void FillMapLines(WorldState world, Vessel subject, CommMapLines into, bool possible)
     {
         into.Clear();
-        if (!Enabled(world) || subject.Kind != VesselKind.Player || world.Galaxy.IsInterstellar(subject.Id)) return;
+        if (!Enabled(world) || !VesselKindPolicy.IsProbe(subject) || world.Galaxy.IsInterstellar(subject.Id)) return;
 
         var chained = Classify(subject) == CommLinkStatus.Linked &&
                       !VesselKindPolicy.HasCrewAboard(subject) && !world.ProbesConnectedFor(subject);
@@ -1580,7 +1580,7 @@ public static class CommNetwork
     /// </summary>
     public static CommLink Query(WorldState world, Vessel vessel)
     {
-        var network = Enabled(world) && vessel.Kind == VesselKind.Player && !VesselKindPolicy.HasCrewAboard(vessel) &&
+        var network = Enabled(world) && VesselKindPolicy.IsProbe(vessel) && !VesselKindPolicy.HasCrewAboard(vessel) &&
                       !world.ProbesConnectedFor(vessel);
         var link = network ? Search(world, vessel) : default;
 
@@ -1607,7 +1607,7 @@ public static class CommNetwork
     public static void FillConnected(WorldState world, Vessel from, List<Vessel> into)
     {
         into.Clear();
-        if (!Enabled(world) || from.Kind != VesselKind.Player || world.Galaxy.IsInterstellar(from.Id) ||
+        if (!Enabled(world) || !VesselKindPolicy.IsProbe(from) || world.Galaxy.IsInterstellar(from.Id) ||
             Classify(from) != CommLinkStatus.Linked) return;
 
         var built = Prepare(world);
@@ -1677,7 +1677,7 @@ public static class CommNetwork
     }
 
     internal static bool IsDishNode(Vessel vessel) =>
-        vessel.Kind == VesselKind.Player && Classify(vessel) == CommLinkStatus.Linked;
+        VesselKindPolicy.IsProbe(vessel) && Classify(vessel) == CommLinkStatus.Linked;
 
     /// <summary>
     /// The vessel's own link status from its blueprint, command switch, dish and electric power.

@@ -27,7 +27,7 @@ public static class CommandSwitch
     {
         var offIds = vessel.State.GeneratorOffIds;
         // Nothing switched off, not a ship, or no blueprint: never dark.
-        if (offIds.Count == 0 || vessel.Kind != VesselKind.Ship || vessel.Blueprint is not { } blueprint)
+        if (offIds.Count == 0 || vessel.Kind != VesselKind.Player || vessel.Blueprint is not { } blueprint)
             return false;
         var runtime = VesselBlueprintRuntimeInfo.Of(vessel, blueprint);
         var switchable = runtime.SwitchableCommandIds;
@@ -65,7 +65,7 @@ public static class CommandSwitch
     /// </summary>
     public static bool IsLastLiveCore(Vessel vessel, string partInstanceId)
     {
-        if (vessel.Kind != VesselKind.Ship || vessel.Blueprint is not { } blueprint)
+        if (vessel.Kind != VesselKind.Player || vessel.Blueprint is not { } blueprint)
             return false;
         var offIds = vessel.State.GeneratorOffIds;
         // Already off means switching it back on.

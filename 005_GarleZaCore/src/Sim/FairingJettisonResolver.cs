@@ -245,7 +245,7 @@ public static class FairingJettisonResolver
                 spawn, extra.Blueprint)
             {
                 Kind = HasCommandOrCrew(extra.Blueprint, spawn)
-                    ? VesselKind.Ship : VesselKind.Debris,
+                    ? VesselKind.Player : VesselKind.Debris,
                 ContactPersistent = true,
                 Rails = null,
                 Stages = StageOps.FilterTo(subs, extra.Ids),

@@ -84,7 +84,7 @@ public sealed class FlightLogRecorder
         _ceilingBody = null;
         foreach (Vessel vessel in state.Vessels)
         {
-            if (vessel.Kind == VesselKind.Vessel && !state.Galaxy.IsInterstellar(vessel.Id))
+            if (vessel.Kind == VesselKind.Player && !state.Galaxy.IsInterstellar(vessel.Id))
                 TrackVessel(state, vessel);
         }
     }
@@ -116,7 +116,7 @@ public sealed class FlightLogRecorder
             if (dormant?.Skips(rosterIndex) == true) continue;
             // Only ordinary vessels are tracked; interstellar craft drop their
             // tracker instead.
-            if (vessel.Kind != VesselKind.Vessel) continue;
+            if (vessel.Kind != VesselKind.Player) continue;
 
             if (state.Galaxy.IsInterstellar(vessel.Id))
             {
@@ -144,7 +144,7 @@ public sealed class FlightLogRecorder
     internal bool QuietFor(WorldState state, Vessel vessel)
     {
         // The quiet contract must hold for every kind Tick ignores.
-        if (vessel.Kind != VesselKind.Vessel) return true;
+        if (vessel.Kind != VesselKind.Player) return true;
         // Tick would drop this vessel's tracker and bump the generation, so it is not quiet.
         if (state.Galaxy.IsInterstellar(vessel.Id)) return false;
         TrackerLink? binding = vessel.Caches?.FlightLog;

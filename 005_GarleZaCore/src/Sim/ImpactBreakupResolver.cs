@@ -1078,7 +1078,7 @@ public static class ImpactBreakupResolver
                 state,
                 wreckBp)
             {
-                Kind = crewed || HasPod(wreckBp) ? VesselKind.Craft
+                Kind = crewed || HasPod(wreckBp) ? VesselKind.Player
                 : VesselKind.Debris,
                 ContactPersistent = true,
                 Rails = null,

@@ -18,7 +18,7 @@ public static class LandingAssessment
     /// <summary>True when the vessel is a rocket with a command pod at rest on its support.</summary>
     public static bool IsLandedOn(WorldState world, Vessel vessel, string? bodyId)
     {
-        if (vessel.Kind != VesselKind.Rocket)
+        if (vessel.Kind != VesselKind.Player)
         {
             return false;
         }

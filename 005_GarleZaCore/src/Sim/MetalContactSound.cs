@@ -76,7 +76,7 @@ public static class MetalContactSound
     /// </summary>
     private static void Collided(WorldState world, Vessel vessel, string? otherVesselId, double impactSpeed)
     {
-        if (vessel.Kind != VesselKind.Ship) return;
+        if (vessel.Kind != VesselKind.Player) return;
         world.SimEvents.Add(new VesselCollisionEvent
         {
             VesselId = vessel.Id,
@@ -102,6 +102,6 @@ public static class MetalContactSound
 
     private static bool IsMetalPartVessel(Vessel vessel)
     {
-        return vessel.Kind is VesselKind.Ship or VesselKind.Asteroid;
+        return vessel.Kind is VesselKind.Player or VesselKind.Asteroid;
     }
 }

@@ -10,13 +10,8 @@ public enum VesselKind
     Debris,
     Asteroid,
     Astronaut,
-    // Names other files give these kinds: the flown craft is a Player vessel, a crew member on
-    // EVA is an Astronaut.
-    Rocket = Player, Craft = Player, Vessel = Player, Ship = Player,
-    Vehicle = Player, PlayerRocket = Player, CrewedRocket = Player, Spacecraft = Player,
-    Eva = Astronaut, EVA = Astronaut, Suit = Astronaut, EvaSuit = Astronaut, CrewEvaSuit = Astronaut, Spacesuit = Astronaut,
     // Kinds the multiplayer and flight code rule out by name; nothing in this version makes them.
-    Probe, Surface, OrbitCensus, Telescope, GuestCopy, Thrown, Creation, Enemy, Pod, SpaceStation, Missile, Spaceplane, Weapon, Attachment,
+    Surface, OrbitCensus, Telescope, GuestCopy, Thrown, Creation, Enemy, Pod, SpaceStation, Missile, Spaceplane, Weapon, Attachment,
 }
 
 public enum VesselMapIcon

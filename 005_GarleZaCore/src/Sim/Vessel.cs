@@ -28,7 +28,7 @@ public sealed class Vessel
         MapIconOverride
         ?? (Kind is VesselKind.Asteroid or VesselKind.Astronaut
             ? VesselMapIcon.Circle
-            : Kind == VesselKind.Craft && !VesselKindPolicy.HasCommandPod(this)
+            : Kind == VesselKind.Player && !VesselKindPolicy.HasCommandPod(this)
                 ? VesselMapIcon.Circle
                 : VesselMapIcon.Arrow);
 

@@ -20,7 +20,7 @@ public static class VesselDeletion
         // no incident or casualties.
         if (world.Progression.IsStory && !LandingAssessment.IsAtRestOnSupport(world, vessel, "earth"))
         {
-            if (vessel.Kind == VesselKind.Rocket)
+            if (vessel.Kind == VesselKind.Player)
             {
                 world.Incidents.Add(world.EvalTime, vessel.Name, WorldIncidentKind.Destroyed,
                     vessel.PrimaryBody.Id, vessel.PrimaryBody.DisplayName);

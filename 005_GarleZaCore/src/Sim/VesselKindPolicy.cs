@@ -56,7 +56,7 @@ public static class VesselKindPolicy
             return astronaut is not null && !astronaut.IsDead;
         }
         // Debris, asteroids and every other kind are never controllable.
-        return vessel.Kind == VesselKind.Vessel
+        return vessel.Kind == VesselKind.Player
                && (HasCrewlessCommand(vessel) || HasCrewAboard(vessel));
     }
 
@@ -65,7 +65,7 @@ public static class VesselKindPolicy
     /// cannot be driven until someone boards it.
     /// </summary>
     public static bool AwaitsCrewToCommand(Vessel vessel)
-        => vessel.Kind == VesselKind.Vessel
+        => vessel.Kind == VesselKind.Player
            && HasCommandPod(vessel)
            && !HasCrewlessCommand(vessel)
            && !HasCrewAboard(vessel);
@@ -78,6 +78,13 @@ public static class VesselKindPolicy
         if (asm is null) return false;
         return VesselBlueprintRuntimeInfo.Of(vessel, asm).HasCrewlessCommand;
     }
+
+    /// <summary>
+    /// A probe: a flown craft steered by a crewless command part (a probe core). Crew riding
+    /// along do not make it another kind; the comm network then leaves the craft to them.
+    /// </summary>
+    public static bool IsProbe(Vessel vessel)
+        => vessel.Kind == VesselKind.Player && HasCrewlessCommand(vessel);
 
     /// <summary>Whether any part of the vessel carries crew.</summary>
     public static bool HasCrewAboard(Vessel vessel)
@@ -96,7 +103,7 @@ public static class VesselKindPolicy
 
     /// <summary>Targets a navigation computer may lock: any rocket, asteroid, or astronaut.</summary>
     public static bool IsNavigableTarget(Vessel vessel)
-        => vessel.Kind is VesselKind.Vessel or VesselKind.Asteroid or VesselKind.Astronaut;
+        => vessel.Kind is VesselKind.Player or VesselKind.Asteroid or VesselKind.Astronaut;
 
     /// <summary>
     /// Rockets, asteroids and astronauts with a blueprint take part in vessel contact,
@@ -104,7 +111,7 @@ public static class VesselKindPolicy
     /// </summary>
     public static bool ParticipatesInVesselContact(Vessel vessel)
         => vessel.Blueprint is not null
-           && (vessel.Kind is VesselKind.Vessel or VesselKind.Asteroid or VesselKind.Astronaut
+           && (vessel.Kind is VesselKind.Player or VesselKind.Asteroid or VesselKind.Astronaut
                || vessel.ContactPersistent);
 
     /// <summary>Someone can still be hurt here: a living astronaut, or a vessel with crew aboard.</summary>
@@ -125,7 +132,7 @@ public static class VesselKindPolicy
     /// </summary>
     public static bool ShouldMonitorRailsHazards(Vessel vessel)
         => vessel.Kind == VesselKind.Asteroid
-           || (vessel.Kind == VesselKind.Vessel && HasCommandPod(vessel))
+           || (vessel.Kind == VesselKind.Player && HasCommandPod(vessel))
            || vessel.Kind == VesselKind.Astronaut;
 
     /// <summary>Fate prediction additionally follows any explicitly locked navigation target.</summary>
@@ -151,7 +158,7 @@ public static class VesselKindPolicy
     public static bool ShouldClampWarpWhenNonActive(Vessel vessel)
     {
         // A pod alone is enough here, even with no crew and no crewless command.
-        if (vessel.Kind == VesselKind.Vessel
+        if (vessel.Kind == VesselKind.Player
             && HasCommandPod(vessel))
         {
             return true;

@@ -7,6 +7,10 @@ public enum VesselExplosionSoundKind
     FueledTankVacuum,
     ThingVacuum,
     Underwater,
+    // Bursts of a destroyed craft and of a crew cabin, which the world sound queue leaves out;
+    // nothing in this version raises them.
+    DestroyedBurst,
+    CrewInnerBurst,
 }
 
 public enum WarpLimitFlag

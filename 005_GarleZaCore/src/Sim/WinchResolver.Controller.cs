@@ -163,7 +163,7 @@ namespace GarleZa.Core.Sim
 
         private static bool CanSeat(WorldState world, Vessel vessel)
         {
-            if (vessel.Kind != VesselKind.Craft || vessel.Blueprint == null || vessel.Remote || vessel.Ghost
+            if (vessel.Kind != VesselKind.Player || vessel.Blueprint == null || vessel.Remote || vessel.Ghost
                 || vessel.FrozenByHost || vessel.SuspendedByWarp || vessel.Anchored
                 || vessel.State.GrabberAnchors.Count > 0)
             {

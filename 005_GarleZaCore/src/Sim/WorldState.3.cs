@@ -621,7 +621,7 @@ public sealed partial class WorldState
             if (!vessel.LaunchLineageIds.IsSubsetOf(craft.LaunchLineageIds)) continue;
             if (!CanClearAsDebris(vessel, null)) continue;
             // An ordinary craft is taken only as a dead hull or as spent hardware.
-            if (vessel.Kind != VesselKind.Craft || IsDeadHull(vessel) || IsSpentHardware(vessel)) into.Add(vessel);
+            if (vessel.Kind != VesselKind.Player || IsDeadHull(vessel) || IsSpentHardware(vessel)) into.Add(vessel);
         }
     }
 
@@ -728,7 +728,7 @@ public sealed partial class WorldState
             return true;
         if (MeteorStrike.IsMeteor(vessel))
             return true;
-        if (vessel.Kind != VesselKind.Craft)
+        if (vessel.Kind != VesselKind.Player)
             return false;
         if (IsDeadHull(vessel))
             return vessel.Blueprint is null || VesselBlueprintRuntimeInfo.Of(vessel.Blueprint).DockingPortCount == 0;

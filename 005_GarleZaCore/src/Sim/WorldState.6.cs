@@ -154,7 +154,7 @@ public sealed partial class WorldState
     {
         if (!CanQuoteRecoveredCraft(id, owner, out RecoveredCraft item))
             return RefusedStorage(GarleZa.Loc.T("That stored craft is unavailable or belongs to another player."));
-        if (item.Craft.Kind != VesselKind.Craft) return RefusedStorage(GarleZa.Loc.T("Reuse the recovered suit directly; vehicle refits require a stored spacecraft."));
+        if (item.Craft.Kind != VesselKind.Player) return RefusedStorage(GarleZa.Loc.T("Reuse the recovered suit directly; vehicle refits require a stored spacecraft."));
         if (design.Parts.Count == 0) return RefusedStorage(GarleZa.Loc.T("A refit needs at least one surviving or newly purchased part."));
         // A refit edits one connected vessel; detached pieces stay in storage.
         var components =

@@ -23,7 +23,7 @@ public sealed class TrainingCoastShortcut
         var vessel = world.ActiveVessel;
         // Any thrust, automation, tether, interstellar flight or nonzero rotation or RCS input
         // blocks the shortcut. Together with OnRails, this limits it to an unpowered coast.
-        bool busy = vessel.Kind != VesselKind.Vessel || vessel.Sleeping || vessel.HasActiveAutomation ||
+        bool busy = vessel.Kind != VesselKind.Player || vessel.Sleeping || vessel.HasActiveAutomation ||
             vessel.State.EngineOn ||
             VesselFuel.HasUnstoppableBurn(vessel) ||
             RopeConstraintResolver.IsTethered(world, vessel) ||

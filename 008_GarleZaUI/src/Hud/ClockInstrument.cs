@@ -350,7 +350,11 @@ public sealed class ClockInstrument : IHudInstrument
             }
             // The job's own readout rides the countdown while the warp still runs, so the row says
             // what the burn's warp is about.
-            string note = settling;
+            string note = settling == null
+                ? null
+                : settling + ((frame.Navigation.ActivityNote ?? "") == ""
+                    ? ""
+                    : "   " + frame.Navigation.ActivityNote);
             // The note's hash takes the countdown key slot, so the note replaces the countdown on
             // the wanted row and is rewritten only when its text changes.
             long noteKey = note == null ? long.MaxValue : note.GetHashCode();

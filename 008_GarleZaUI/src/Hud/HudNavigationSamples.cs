@@ -1,5 +1,6 @@
 using Godot;
 using GarleZa.Core.Hud;
+using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
 using GarleZa.UI;
 
@@ -28,6 +29,10 @@ public sealed class HudNavigationSamples
     public RendezvousSummary Rendezvous;
     /// <summary>Event-derived state, updated every sampling pass.</summary>
     public readonly HudEventTimeline Timeline = new();
+
+    /// <summary>What the navigation is doing now: the title of the planned maneuver's next move,
+    /// or null with no plan in hand. Refreshed with the samples.</summary>
+    public string ActivityNote { get; private set; }
 
     /// <summary>Advances on every sample, so consumers can detect a new result.</summary>
     public int Generation { get; private set; }
@@ -74,6 +79,8 @@ public sealed class HudNavigationSamples
         // Runs after both samplers so it sees this pass's results. They are passed by ref, so it
         // may change them in place.
         Timeline.Refresh(world, vessel, ref Orbit, ref Rendezvous);
+        ActivityNote = world.ManeuverPlan is { NextMove: not ManeuverPhase.None } plan
+            ? ManeuverGuide.BaseTitleFor(plan.NextMove) : null;
         Generation++;
     }
 }

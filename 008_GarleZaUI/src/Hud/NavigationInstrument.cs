@@ -1026,7 +1026,9 @@ public sealed class NavigationInstrument : IHudInstrument
         SetVisible(_goal, guide.Goal.Length > 0);
         // Single-action phases show plain lines without numbers.
         bool numbered = guide.NextMove is not
-            (ManeuverPhase.CutEngineAfterDirectionMatch or ManeuverPhase.CutEngineForDirectionEscape
+            (ManeuverPhase.Ignite or ManeuverPhase.CutEngineAfterDirectionMatch
+            or ManeuverPhase.CutEngineForDirectionEscape
+            or ManeuverPhase.EnableAutopilot or ManeuverPhase.ReorientRetrograde
             or ManeuverPhase.Arrived);
         // Context lines are not steps and never count, however many there are.
         int number = 1;

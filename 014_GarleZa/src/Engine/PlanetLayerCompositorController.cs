@@ -301,7 +301,7 @@ internal sealed class PlanetLayerCompositorController {
                 break;
         }
         // REF:PAINT: a learned verdict on the view of the last toggle waits out the flip dwell.
-        var flipHeld = _learned is not PlanetLayerLearning.Verdict.Unknown
+        var flipHeld = _learned is not (PlanetLayerLearning.Verdict.Unknown or PlanetLayerLearning.Verdict.ForceTrialLowHeadroom)
             && _learnedView == _toggleView
             && Godot.Time.GetTicksUsec() - _toggleUsec < LearnedFlipDwellUsec;
         if (on != _gateOn || heavy != _heavy) {

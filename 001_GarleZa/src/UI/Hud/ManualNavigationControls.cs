@@ -25,7 +25,7 @@ public sealed class ManualNavigationControls
         _settings = settings;
         _save = save;
         // A null settings object gives each field its default. These are the same values
-        // ResetSettings restores (Best, 12 turns, Window, transfer shown).
+        // ResetSettings restores (Rendezvous, 12 turns, any node, transfer shown).
         Session.Enabled = settings?.ManualNavigation ?? false;
         Session.Mode = settings?.ManualNavigationMode ?? ManualTransferMode.Rendezvous;
         Session.MaxTurns = settings?.ManualNavigationMaxTurns ?? 12;

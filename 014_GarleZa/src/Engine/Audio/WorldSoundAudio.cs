@@ -121,6 +121,9 @@ public partial class WorldSoundAudio : Node
         // Uses the density from the last Update. After Silence it is 0.
         if (!WorldSoundPropagation.Propagates(_listenerDensity))
             return;
+        // Burst kinds are not queued here.
+        if (kind is VesselExplosionSoundKind.DestroyedBurst or VesselExplosionSoundKind.CrewInnerBurst)
+            return;
         var audibleRange = WorldSoundPropagation.AudibleRangeMetres(
             kind == VesselExplosionSoundKind.FueledTankAtmosphere
                 ? 45000.0

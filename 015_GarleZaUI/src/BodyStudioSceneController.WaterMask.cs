@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GarleZa.Core.Bodies;
+using Godot;
+
+namespace GarleZa.UI;
+
+internal sealed partial class BodyStudioSceneController
+{
+    /// <summary>
+    /// Redraws the water preview of the picture under the current colour rule: pixels the rule
+    /// counts as water are tinted pink, the share of water is written under it, and the bake is
+    /// offered only when the picture holds both water and land.
+    /// </summary>
+    private void RefreshMaskPreview()
+    {
+        if (_maskPreview == null || !GodotObject.IsInstanceValid(_maskPreview)) return;
+        var source = MaskSource();
+        if (source == null) return;
+        int width = source.GetWidth(), height = source.GetHeight();
+        byte[] rgba = source.GetData();
+        byte[] mask;
+        try
+        {
+            mask = WaterMapBaker.ClassifyPictureMask(width, height, rgba, _waterRule);
+        }
+        catch (ArgumentException error)
+        {
+            _maskPreview.Texture = null;
+            if (_maskStats != null) _maskStats.Text = error.Message;
+            if (_maskBake != null) _maskBake.Disabled = true;
+            return;
+        }
+        var preview = new byte[rgba.Length];
+        int water = 0;
+        for (int i = 0; i < mask.Length; i++)
+        {
+            int o = i * 4;
+            // 0 marks water in the baker's mask; water is drawn half-way to pink.
+            bool isWater = mask[i] == 0;
+            if (isWater) water++;
+            preview[o] = isWater ? (byte)((rgba[o] + 255) / 2) : rgba[o];
+            preview[o + 1] = isWater ? (byte)(rgba[o + 1] / 2) : rgba[o + 1];
+            preview[o + 2] = isWater ? (byte)((rgba[o + 2] + 200) / 2) : rgba[o + 2];
+            preview[o + 3] = 255;
+        }
+        _maskPreview.Texture = ImageTexture.CreateFromImage(
+            Image.CreateFromData(width, height, false, Image.Format.Rgba8, preview));
+        double share = mask.Length == 0 ? 0 : (double)water / mask.Length;
+        if (_maskStats != null) _maskStats.Text = Loc.F("{0:0.#}% water, {1:0.#}% land", share * 100, (1 - share) * 100);
+        if (_maskWarnings != null)
+        {
+            ClearChildren(_maskWarnings);
+            if (water == 0)
+                _maskWarnings.AddChild(UiKit.BodyLabel(Loc.T("No pixel counts as water: pick the water color or raise the tolerance."), 12, AppTheme.Warning));
+            else if (water == mask.Length)
+                _maskWarnings.AddChild(UiKit.BodyLabel(Loc.T("Every pixel counts as water: pick the water color or lower the tolerance."), 12, AppTheme.Warning));
+        }
+        if (_maskBake != null) _maskBake.Disabled = water == 0 || water == mask.Length;
+    }
+
+    /// <summary>A typed water colour becomes the picked rule, keeping the tolerance.</summary>
+    private void CommitWaterColor(LineEdit edit, string text)
+    {
+        if (!BodyHexColor.TryParse(text, out uint argb))
+        {
+            SetStatus(Loc.T("Water color: type a color as #RRGGBB"), true);
+            return;
+        }
+        argb |= 0xFF000000u;
+        // The same colour typed again changes nothing and rebuilds nothing.
+        if (_waterRule.Argb == argb) return;
+        _waterRule = WaterColorRule.Picked(argb, _waterRule.Tolerance);
+        MarkDirty(true);
+        RebuildForm();
+    }
+
+    /// <summary>A press of the main button or a touch selects; hovering and releases do not.</summary>
+    private static bool SelectsBecauseTouched(InputEvent e) =>
+        e is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left }
+        || e is InputEventScreenTouch { Pressed: true };
+}
+
+internal sealed partial class BodyStudioSceneController
+{
+    /// <summary>What the gradient's height does, and what a blank height falls back to.</summary>
+    private string GradientHeightHint() =>
+        _model.EffectiveNode("appearance.atmosphereGradient.heightMetres") is null
+            ? Loc.F("Blank: the image reaches the atmosphere's top, or {0:0.#}% of the radius without an atmosphere.",
+                BodyAtmosphereGradient.FallbackHeightRadiusFraction * 100)
+            : Loc.T("The image's top row is drawn this high above the surface.");
+}
+
+internal sealed partial class BodyStudioSceneController
+{
+    /// <summary>The body with this id among the given ones; null for none or an empty id.</summary>
+    private static BodyDef FindBody(string id, IReadOnlyList<BodyDef> bodies) =>
+        string.IsNullOrEmpty(id) ? null : bodies.FirstOrDefault(body => string.Equals(body.Id, id, StringComparison.Ordinal));
+
+    /// <summary>The summed µ of a pair; null when either member or its µ is unknown.</summary>
+    private static double? MuSum(string primaryId, string secondaryId, IReadOnlyList<BodyDef> bodies) =>
+        FindBody(primaryId, bodies)?.AuthoredMu + FindBody(secondaryId, bodies)?.AuthoredMu;
+}
+
+internal sealed partial class BodyStudioSceneController
+{
+    /// <summary>The fields a patch node sets: every leaf of an object, and one for any other node (an explicit null included).</summary>
+    private static int LeafCount(System.Text.Json.Nodes.JsonNode node) =>
+        node is System.Text.Json.Nodes.JsonObject obj ? obj.Sum(pair => LeafCount(pair.Value)) : 1;
+}
