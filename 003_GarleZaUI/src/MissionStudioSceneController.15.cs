@@ -61,7 +61,7 @@ internal sealed partial class MissionStudioSceneController
         // for inline edits.
         content.AddChild(BuildProgramStatement(block,
             rail.SelectWithoutRebuilding,
-            rail.SelectWithoutRebuilding));
+            () => SelectBlockWithoutProgramRefresh(evt, block)));
         shellRows.AddChild(row);
         if (ProgramBlock.HoldsBlocks(block.Kind))
         {
@@ -425,6 +425,24 @@ internal sealed partial class MissionStudioSceneController
         RebuildInspector();
         ValidateDraft();
         RefreshExpressionBar();
+    }
+
+    /// <summary>
+    /// Selects the block for an inline edit: the selection and the inspector follow it, while the
+    /// program's validation and expression bar are left for the edit itself to refresh.
+    /// </summary>
+    private void SelectBlockWithoutProgramRefresh(DraftEvent evt, DraftBlock block)
+    {
+        _selectedBlockIds.Clear();
+        _selectedBlockIds.Add(block.Id);
+        _selectedEvent = evt;
+        _selectedBlock = block;
+        foreach (var binding in _blockSurfaces)
+        {
+            binding.Surface.Selected = binding.Block == block;
+            binding.Surface.QueueRedraw();
+        }
+        RebuildInspector();
     }
 
     private void AddProgramSocket(HBoxContainer row, string text, DraftBlock block, Action select, Button? socket = null,

@@ -18,9 +18,7 @@ internal sealed partial class MissionStudioSceneController
         public void SelectEvent(string label)
         {
             var probe = new VBoxContainer();
-            // A kind change rebuilds the studio as the inspector would; the probe itself is freed
-            // below.
-            sm.BuildEventKindControls(probe, DefaultEvent(), sm.RebuildAll);
+            sm.BuildEventKindControls(probe, DefaultEvent(), () => { });
             var selector = Find<OptionButton>(probe, label) ?? throw new InvalidOperationException("Missing event choice " + label);
             // If no item carries the label, nothing is selected and no error is raised; only a
             // missing control throws.

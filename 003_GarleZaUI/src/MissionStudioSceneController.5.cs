@@ -25,7 +25,7 @@ internal sealed partial class MissionStudioSceneController
         if (owner is null)
             return null;
         ProgramExpression? existing = SlotExpression(targetSlot, owner);
-        // A RepeatUntil block's root value slot may be empty. It is the one empty slot that
+        // A Log block's root value slot may be empty. It is the one empty slot that
         // accepts a drop, and the dropped value becomes the whole tree.
         bool loopConditionSlot = existing is null && targetPath.Length == 0 && targetSlot.Field == ExpressionField.Value
             && owner is DraftBlock loopOwner && loopOwner.Kind == ProgramBlockKind.Log;

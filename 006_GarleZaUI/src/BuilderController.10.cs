@@ -82,7 +82,7 @@ internal sealed partial class BuilderController
         // Keep historical entries consistent by adding any stage rows referencing the imported parts.
         var stages = StageOps.FilterTo(incoming.Stages.Where(stage =>
                 stage.PartIds.Any(added.Contains)).ToArray(),
-            added.ToHashSet(), preserveEmptyParallelCarriers: false);
+            added.ToHashSet(), keepEmpty: false);
         var spares = incoming.Spares
             .Where(spare => added.Contains(spare.HolderPartId))
             .ToArray();
@@ -212,7 +212,7 @@ internal sealed partial class BuilderController
             {
                 var def = PartCatalog.Resolve(part);
                 if (def == null)
-                    return EvaBuildRefusals.Text(EvaBuildRefusal.DefinitionUnavailable);
+                    return EvaBuildRefusals.Text(EvaBuildRefusal.MissingPart);
                 if (!allowed(def))
                     return Loc.F("{0} is unavailable during EVA.", Loc.T(def.Name));
             }
@@ -263,8 +263,7 @@ internal sealed partial class BuilderController
                 AppTheme.IsMobile ? Loc.T("NEW") : Loc.T("NEW BUILD"),
                 newDraft,
                 primary: false,
-                starting: false,
-                active: false);
+                selected: false);
             _embeddedNewKey.TooltipText = Loc.T("Start a separate build on the world grid");
             _topBarRow.AddChild(_embeddedNewKey);
             // Taking the load button's index places the new-build button just before it.

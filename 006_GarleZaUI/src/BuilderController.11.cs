@@ -168,7 +168,7 @@ namespace GarleZa.UI
                 Embedded?.ReachCircle?.Invoke() is not { } reach)
                 return false;
             Vec2D local =
-                _blueprint.PoseOfFrame(_activeFrameId).ApplyInverse(reach.Centre);
+                _blueprint.PoseOfFrame(_activeFrameId).ApplyInverse(reach.Center);
             // The radius is converted by the cell size alone. For example, 3 m with 0.5 m cells is
             // 6 cells.
             centre = new Vec2D(local.X / CellMetres, local.Y / CellMetres);
@@ -180,7 +180,7 @@ namespace GarleZa.UI
         {
             if (ExternalWorldView &&
                 Embedded?.ReachCircle?.Invoke() is { } reach)
-                return Math.Round(reach.Centre.X / CellMetres * 2) / 2;
+                return Math.Round(reach.Center.X / CellMetres * 2) / 2;
             return 0;
         }
 

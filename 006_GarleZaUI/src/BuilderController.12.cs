@@ -43,8 +43,8 @@ internal sealed partial class BuilderController
         // With no selection the cost tag keeps its old content, but it is hidden because showCost
         // stays false.
         if (selected is { } part)
-            _embeddedCostTag.Set(part.Label.TrimEnd(':'),
-                ResourceKinds.All.Where(k => part.Needs[k] > 0.5).Select(k => (k, part.Needs[k])));
+            _embeddedCostTag.Set(part.prefix.TrimEnd(':'),
+                ResourceKinds.All.Where(k => part.cost[k] > 0.5).Select(k => (k, part.cost[k])));
         (ResourceKind Kind, double NeedKg)[] build = materials.Where(m => m.NeedKg > 0.5).Select(m => (m.Kind, m.NeedKg)).ToArray();
         _embeddedBuildTag.Set(build.Length > 0 ? T("Build total") : T("Build total: nothing new"), build);
 
@@ -52,8 +52,9 @@ internal sealed partial class BuilderController
         float gap = AppTheme.S(8f), bag = _embeddedBagKey != null ? AppTheme.S(144f) + gap : 0f;
         float cost = selected.HasValue ? _embeddedCostTag.CustomMinimumSize.X + gap : 0f;
         float build0 = _embeddedBuildTag.CustomMinimumSize.X + gap;
-        // Four gauges plus 24 px of fixed spacing.
-        static float RowW(float g) => EvaMaterialGauge.WidthFor(g) * 4f + 24f;
+        // Four gauges (a gauge card is g unscaled pixels wide, see EvaMaterialGauge.SetCardWidth)
+        // plus 24 px of fixed spacing.
+        static float RowW(float g) => AppTheme.S(g) * 4f + 24f;
         // Fall back to 144-wide gauges only when the default row cannot also fit the build and
         // cost tags, but the narrower row still fits the build tag.
         float gauge = RowW(EmbeddedGaugeWidth) + build0 + cost > width && RowW(144f) + build0 <= width

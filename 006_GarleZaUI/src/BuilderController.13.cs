@@ -334,12 +334,12 @@ internal sealed partial class BuilderController
       UiThemeBinding.AddUiColorOverride(btn, "font_pressed_color", AppTheme.Accent);
       UiThemeBinding.AddUiColorOverride(btn, "font_hover_pressed_color", AppTheme.Accent);
       UiThemeBinding.AddUiColorOverride(btn, "font_disabled_color", AppTheme.DisabledColor(glyphColor));
-      var normal = UiKit.RoundBox(AppTheme.Surface, AppTheme.EdgeColor(0.14f, 0.20f), radius: 6, shadow: 2);
+      var normal = UiKit.RoundBox(AppTheme.Surface, AppTheme.EdgeColor(0.14f, 0.20f), cornerRadius: 6);
       UiThemeBinding.AddUiStyleboxOverride(btn, "normal", normal);
       // Disabled fabs keep the normal face, and only the glyph colour dims.
       UiThemeBinding.AddUiStyleboxOverride(btn, "disabled", normal);
       UiThemeBinding.AddUiStyleboxOverride(btn, "hover",
-         UiKit.RoundBox(AppTheme.SurfaceRaised, AppTheme.EdgeColor(0.24f, 0.30f), radius: 6, shadow: 2));
+         UiKit.RoundBox(AppTheme.SurfaceRaised, AppTheme.EdgeColor(0.24f, 0.30f), cornerRadius: 6));
       // Active tools tint the face as well as the glyph.
       var active = AppTheme.LitBox(AppTheme.Accent, 6f);
       active.BgColor = FabOnFill;
@@ -361,9 +361,9 @@ internal sealed partial class BuilderController
     private void SyncPrecisionFab()
     {
       if (_precisionFab is null || !GodotObject.IsInstanceValid(_precisionFab)) return;
-      bool snapped = Precision == PlacementPrecision.Unit;
+      bool snapped = Precision == PlacementPrecision.Grid;
       string letter = BuilderFinePlacement.ShortLabel(Precision);
-      // The unit suffix is dropped at Unit precision.
+      // The unit suffix is dropped at Grid precision.
       _precisionLegend?.Set(letter, snapped ? "" : "m", snapped);
       _precisionFab.TooltipText = GLoc.F("Placement precision: {0}", BuilderFinePlacement.Label(Precision));
     }

@@ -521,7 +521,7 @@ internal sealed partial class BuilderController
             var rad = v * Math.PI / 180d;
             valueLabel.Text = FormatGimbalCentre(rad);
             SetSelectedGimbalCentre(rad);
-        }, guard: SliderSelectionGuard());
+        }, canCommit: SliderSelectionGuard());
         row.AddChild(slider);
         var note = UiKit.SansLabel(Loc.T("Where the nozzle rests with no steering. It still swings only within the engine's own gimbal range."),
             11, AppTheme.TextSecondary);

@@ -24,7 +24,7 @@ internal sealed partial class BuilderController
         _groupScaleTwins = null;
         _groupScaleUndoPushed = false;
         FlushDeferredRefresh();
-        RefreshTransformFields(refreshPackedSelection: true);
+        RefreshTransformFields(force: true);
     }
 
     /// <summary>
@@ -68,7 +68,7 @@ internal sealed partial class BuilderController
         }
         // Career missions also restore builder steps seen in earlier sessions, so finished steps
         // are not shown again.
-        if (mission.WorldMode == MissionWorldMode.Career)
+        if (mission.WorldMode == MissionWorldMode.Persistent)
         {
             foreach (var phase in mission.Phases)
                 foreach (GuidanceStepDef step in phase.GuidanceSteps)
@@ -115,7 +115,8 @@ internal sealed partial class BuilderController
                 if (_trainingRequest == null) _progression.PersistCareerToSave();
                 if (_issuesLabel != null) UpdateIssues();
             },
-            OnCurrentChanged = HandleGuidanceStepChanged,
+            // The size tutorial's tank, the settings popup and the FAB column follow the step.
+            OnCurrentChanged = FitGuidanceControls,
         };
         AddChild(_guidance);
     }
@@ -132,7 +133,7 @@ internal sealed partial class BuilderController
         // if the builder is still in the tree.
         if (_guidance != null) _guidance.Visible = false;
         var modal = UiModal.Open(_host, Loc.T("WELCOME TO GARLEZA"),
-            widthPx: AppTheme.IsCompact ? 360 : 500);
+            width: AppTheme.IsCompact ? 360 : 500);
         string rocket = _activeMissionId switch
         {
             "make_it_yours" => Loc.T("This finless single-stage trainer is supplied for your first lesson."),

@@ -32,7 +32,7 @@ internal sealed partial class BuilderController
         var priorRight = _partInfoRightDismissal;
         _partInfoRightDismissal = null;
         if (priorRight is { } right
-            && right.Frame == Engine.GetProcessFrames()
+            && right.Frame == Godot.Engine.GetProcessFrames()
             && ReferenceEquals(right.Def, def)
             && right.InstanceId == placed?.InstanceId)
         {
@@ -336,7 +336,7 @@ internal sealed partial class BuilderController
                 }
             }
             if (VehicleBalanceRules.IsOrbitalPropulsion(def))
-                lines.Add((Loc.T("Orbital resources"), $"{resourceUse.FormatMultiplier()}x", null));
+                lines.Add((Loc.T("Orbital resources"), $"{VehicleBalanceRules.FormatMultiplier(resourceUse)}x", null));
             if (def.IspSeaLevel > 0)
             {
                 var effectiveSeaLevel = VehicleBalanceRules.EffectiveIsp(

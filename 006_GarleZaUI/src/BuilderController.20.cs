@@ -51,7 +51,7 @@ internal sealed partial class BuilderController
             {
                 // Abort if the frontend now holds a different session, or this client is no longer
                 // in the world. Waiting on could never be answered.
-                if (!ReferenceEquals(FrontendHost.Session, session) || client.State != SessionClient.Phase.InWorld)
+                if (!ReferenceEquals(FrontendHost.Session, session) || client.State != SessionClient.Phase.Joined)
                     throw new InvalidOperationException(Loc.T("The connection to the host was lost."));
                 double waited = (Time.GetTicksMsec() - started) / 1000.0;
                 LaunchHoldOutcome outcome = LaunchHold.Decide(client.LaunchAwaitingCraft, client.LastLaunchError, waited);

@@ -259,8 +259,7 @@ internal sealed partial class BuilderController
             }
             // The new folder comes into being through the move, so the dialog commits by moving
             // the rocket.
-            menu.AddItem(Loc.T("NEW FOLDER"), () => OpenFolderNameDialog(state,
-                Loc.T("NEW FOLDER"), "", Loc.T("ADD"), move.CreateFolderAndMove),
+            menu.AddItem(Loc.T("NEW FOLDER"), move.PromptNewFolder,
                 icon: LucideIcons.FolderPlus);
             menu.PopupAt(state.Modal, at);
         }

@@ -35,10 +35,10 @@ internal sealed partial class BuilderController
         // originals stay in place.
         var decals = new List<GarleZa.Core.Rocket.Decal.Decal>(_blueprint.Decals);
         var ids = new List<string>(selected.Count);
-        // Copies get fresh ids from a 32-hex-digit Guid generator ("N" format has no hyphens).
+        // Copies whose group already exists on the blueprint get a fresh group id.
         foreach (var source in DecalGroups.RemapCopies(
             selected,
-            () => Guid.NewGuid().ToString("N")))
+            _blueprint.Decals))
         {
             // Each copy takes the next "d" counter value as its instance id, one per copy.
             var copy = DecalMirror.MirrorAcrossVerticalAxis(
@@ -279,7 +279,7 @@ internal sealed partial class BuilderController
                     RefreshBrushChip();
                     return PaintToolState.SizeInputLabel(tools.Brush.SizeCells);
                 }, out refs.Size, out refs.SizeValue,
-                readMul: 1.0, toMetres: PaintToolState.SizeMetresFromSlider, toSlider: PaintToolState.SliderFromMetres),
+                toInput: PaintToolState.SizeMetresFromSlider, fromInput: PaintToolState.SliderFromMetres),
                 false);
         if (landscapeRail && _brushStudioPopup == null)
             dock.AddChild(PaintSlider(Loc.T("OPACITY"), tools.Brush.Opacity, 0.01, 1.0, 0.01,
@@ -315,7 +315,7 @@ internal sealed partial class BuilderController
             AppTheme.EdgeColor(0.14f, 0.2f), 1, pr, pr, default, 0.0f, 4.0f));
         plate.AddChild(keys);
         void key(PaintTool t, string icon, string tip)
-        { var b = PaintToolKey(icon, tip, tools.Tool == t, () => { tools.Tool = t; RefreshPaintDock(); });
+        { var b = PaintToolKey(icon, tip, tools.Tool == t, () => SetPaintTool(t));
           // Names give each key a stable node name to look it up by; unlisted tools fall back to
           // "ToolKey".
           b.Name = t switch { PaintTool.Brush => "BrushKey", PaintTool.Eraser => "EraserKey",

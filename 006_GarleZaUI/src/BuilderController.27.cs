@@ -375,7 +375,7 @@ private Button MakeTabStripKey(string glyph, int direction)
     key.TooltipText = direction < 0 ? Loc.T("Previous categories") : Loc.T("More categories");
     key.Visible = false;
     EditorTopBarChrome.StyleIconButton(key, AppTheme.TextSecondary,
-        14, 28f, flat: true);
+        14, 28f);
     key.Pressed += () =>
     {
         if (_tabsScroll is null) return;
@@ -568,8 +568,7 @@ private void OpenCategoryPopup()
     // units, used if it exceeds the base width.
     float naturalWidth = 3 * tileWidth + 2 * gap;
     float width = Mathf.Max(CategoryPopupBaseWidth, naturalWidth / AppTheme.UiScale + 32f);
-    popup = UiModal.Open(_host, Loc.T("PART CATEGORIES"), width,
-        usePortraitDrawerLimit: true);
+    popup = UiModal.Open(_host, Loc.T("PART CATEGORIES"), width);
     popup.CloseOnBackdropTap = true;
     _categoryPopup = popup;
     // Only the popup still held clears the field, so a closing older popup cannot drop a newer

@@ -57,15 +57,14 @@ internal sealed partial class BuilderController
             {
                 ShowBuilderToast(
                     Loc.T("No room for the strut: something sits where it would go."),
-                    warning: true);
+                    notice: true);
                 return false;
             }
         }
         // Parts that are not in the switched map map to null and stay as they are.
         return UpdateParts(
             affected,
-            part => switched.GetValueOrDefault(part.InstanceId),
-            attachmentCheck: true);
+            part => switched.GetValueOrDefault(part.InstanceId));
     }
 
     private static bool CanAutoTaper(PartDef def, GridPart part)
@@ -213,8 +212,7 @@ internal sealed partial class BuilderController
                 // Parts already at the target return null and stay unchanged.
                 if (def is null || !applies(def, p) || read(p) == next) return null;
                 return write(p, next);
-            },
-            attachmentCheck: false);
+            });
     }
 
     /// <summary>

@@ -271,16 +271,33 @@ sealed partial class BuilderController
         powerRow.AddChild(ratingLabel);
         // Each binding takes its own selection snapshot, so a drag that outlives the selection
         // stops writing to the blueprint.
-        startLabel.Bind(startSlider, start, v => WithWinchPart(winch.InstanceId!, w => w.With(winchStartLengthMetres: v)),
-            canCommit: SliderSelectionGuard());
-        maxLabel.Bind(maxSlider, Math.Max(limit, start), v => WithWinchPart(winch.InstanceId!,
-                w => w.With(winchCableLimitMetres: IsFullWinchLength(v, spec) ? null : v)),
-            canCommit: SliderSelectionGuard());
-        gearLabel.Bind(gearSlider, winch.WinchGear, v => WithWinchPart(winch.InstanceId!, w => w.With(winchGear: v)),
-            canCommit: SliderSelectionGuard());
-        powerLabel.Bind(powerSlider, winch.WinchPowerScale, v => WithWinchPart(winch.InstanceId!, w => w.With(winchPowerScale: v)),
+        // The start length is the cable part's own length: the compound re-lays its cable and
+        // the parts below it. The other three are the winch's own settings.
+        startLabel.Bind(startSlider, start, v =>
+            {
+                if (FindByInstanceId(winch.InstanceId!) is { } root)
+                    CommitWinchEdit(CompoundParts.WithCableLength(_blueprint, root, v, startStep));
+            }, FormatLength, canCommit: SliderSelectionGuard());
+        maxLabel.Bind(maxSlider, Math.Max(limit, start), v => CommitWinchEdit(WithWinchPart(winch.InstanceId!,
+                w => new GridPart(w) { WinchCableLimitMetres = IsFullWinchLength(v, spec) ? null : v })),
+            v => FormatWinchLimit(v, spec), canCommit: SliderSelectionGuard());
+        gearLabel.Bind(gearSlider, winch.WinchGear, v => CommitWinchEdit(WithWinchPart(winch.InstanceId!,
+                w => new GridPart(w) { WinchGear = v })),
+            FormatWinchGear, canCommit: SliderSelectionGuard());
+        powerLabel.Bind(powerSlider, winch.WinchPowerScale, v => CommitWinchEdit(WithWinchPart(winch.InstanceId!,
+                w => new GridPart(w) { WinchPowerScale = v })),
+            v => FormatWinchPower(def, new GridPart(winch) { WinchPowerScale = v }),
             inputScale: ratedKw, canCommit: SliderSelectionGuard());
         root.AddChild(powerRow);
+
+        // One undo step per drag (NewSettingSlider coalesces it); the rating line follows the
+        // gearing and power.
+        void CommitWinchEdit(GridBlueprint next)
+        {
+            if (!CommitPlacedSelection(next, pushUndo: true, keepImportsInReach: false)) return;
+            if (FindByInstanceId(winch.InstanceId!) is { } now && GodotObject.IsInstanceValid(ratingLabel))
+                ratingLabel.Text = WinchRatingText(def, now);
+        }
     }
 
     /// <summary>Returns a copy of the blueprint with one winch replaced by its edited self.</summary>

@@ -307,7 +307,7 @@ internal sealed partial class BuilderController
                 unknown++;
         if (unknown > 0)
             ShowBuilderToast(Loc.P(unknown, "{0} spare is an unknown part and stays behind",
-                "{0} spares are unknown parts and stay behind"));
+                "{0} spares are unknown parts and stay behind"), notice: true);
     }
 
     // The visual crew manager: per-seat species, the human crew's names, and the alien crew's look.

@@ -176,7 +176,7 @@ internal sealed partial class BuilderController
             if (part.Precise)
             {
                 GridPart twin = null;
-                if (BuilderPreciseEdit.TryFindTwin(part, def, _blueprint.Parts, MirrorAxisSumMetres, ref twin) && twin != null)
+                if (BuilderPreciseEdit.TryFindTwin(part, def, _blueprint.Parts, MirrorAxisSumMetres, out twin) && twin != null)
                     expanded.Add(twin.InstanceId);
             }
             else
@@ -380,7 +380,7 @@ internal sealed partial class BuilderController
         if (dragPairs == null)
             dragPairs = MirrorTwinsOfSelectedDecals();   // no pinned set: derive it now
         foreach (var pair in dragPairs)
-            dragIds.Add(pair.TwinId);
+            dragIds.Add(pair.Twin);
         EndDecalDrag();
         return DeleteDecals(dragIds);
     }

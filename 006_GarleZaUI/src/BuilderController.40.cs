@@ -51,7 +51,7 @@ namespace GarleZa.UI
                 return;
             SessionClient? client = network?.Client;
             // A shared refit can only be priced and sent while the client is in the world.
-            if (client != null && client.State != SessionClient.Phase.InWorld)
+            if (client != null && client.State != SessionClient.Phase.Joined)
             {
                 FlashIssues(Loc.T(
                     "Reconnect to the shared world before applying this refit."));
@@ -113,11 +113,12 @@ namespace GarleZa.UI
                 modal.AddAction(Loc.T("KEEP EDITING"), modal.Close);
                 modal.AddAction(Loc.T("APPLY REFIT"), () =>
                 {
-                    // Pass id, revision and design captured before the modal opened. Closing the
-                    // modal on the next line runs the TreeExited handler, which clears the handoff
-                    // fields, but this call has already taken its own copies.
-                    _ = AwaitRecoveredRefit(network, client, id, revision, design);
-                    modal.Close();
+                    // Pass the session, save name, id, revision and design captured before the
+                    // modal opened. The apply closes the modal, which runs the TreeExited handler
+                    // clearing the handoff fields, but the call has already taken its own copies.
+                    // It routes a joined peer through AwaitRecoveredRefit, a host through its own
+                    // authority, a local save through the file, then returns to Fleet.
+                    ApplyRecoveredRefitReturn(network, name, id, revision, design, modal);
                 }, primary: true);
             }
             catch (Exception e)
@@ -189,7 +190,7 @@ namespace GarleZa.UI
                     if (!ReferenceEquals(FrontendHost.Session, network)
                         || !network.IsNetworked
                         || !ReferenceEquals(network.Client, client)
-                        || client.State != SessionClient.Phase.InWorld)
+                        || client.State != SessionClient.Phase.Joined)
                     {
                         throw new InvalidOperationException(Loc.T(
                             "The connection to the host was lost. Your refit design is still in the builder."));

@@ -28,8 +28,9 @@ internal sealed partial class BuilderController
         PushUndo();
         var copies = new List<Decal>(_blueprint.Decals);
         var selected = new List<string>(sources.Count);
-        foreach (var copy in DecalGroups.RemapCopies(sources,
-            () => Guid.NewGuid().ToString("N")))
+        // Group ids that already exist on the blueprint get fresh ones, so a pasted group never
+        // joins its original.
+        foreach (var copy in DecalGroups.RemapCopies(sources, _blueprint.Decals))
         {
             var pasted = DecalTargets.Reattach(_blueprint, new Decal(ShiftedDecalCopy(
                 copy, "d" + _decalCounter++,
@@ -352,7 +353,7 @@ internal sealed partial class BuilderController
             bool found;
             GridPart matched = null;
             if (probe.Precise) found = BuilderPreciseEdit.TryFindTwin(
-                probe, def, source, MirrorAxisSumMetres, ref matched);
+                probe, def, source, MirrorAxisSumMetres, out matched);
             else
             {
                 long cellWidth = RotatedCellSize(probe, def).Item1;
@@ -416,7 +417,7 @@ internal sealed partial class BuilderController
         IReadOnlyDictionary<string, string> copyIds)
         => DecalGroups.RemapCopies(DecalTargets.CopyWithParts(decals,
                 sources, copies, copyIds, () => "d" + _decalCounter++),
-            () => Guid.NewGuid().ToString("N"));
+            decals);
 
     /// <summary>
     /// An empty copy list reuses the current decal list unchanged.
@@ -464,9 +465,9 @@ internal sealed partial class BuilderController
     {
         // A named rocket with no parts or decals still counts as something to clear.
         if (_blueprint.Parts.Count == 0 && _blueprint.Decals.Count == 0 && !HasRocketName) { FlashIssues(GarleZa.Loc.T("nothing to clear")); return; }
-        // cancelFirst makes Cancel the first choice in the dialog, since clearing removes the
-        // whole blueprint.
+        // Confirm puts CANCEL first; CLEAR is styled destructive, since clearing removes the whole
+        // blueprint.
         UiModal.Confirm(_host, GarleZa.Loc.T("CLEAR ROCKET"), GarleZa.Loc.T("Remove every part and decal and start over as an unnamed rocket?"), GarleZa.Loc.T("CLEAR"),
-            () => { UiAudio.Instance?.PlayClick(); ClearAll(); }, cancelFirst: true);
+            () => { UiAudio.Instance?.PlayClick(); ClearAll(); }, destructive: true);
     }
 }

@@ -9,7 +9,7 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
-using GarleZa.Mods.Catalogs;
+using GarleZa.Mods;
 
 namespace GarleZa.UI;
 
@@ -87,7 +87,7 @@ internal sealed partial class BuilderController
         modal.Content.AddChild(SpawnSitePicker.Build(new()
         {
             System = system,
-            Structures = Structures.InSystem(star.Id).ForScale(system.Scale),
+            Structures = Catalogs.Structures.InSystem(star.Id).ForScale(system.Scale),
             BodyId = chosenBody,
             Current = _starTeleport is { } t && t.SystemId == star.Id ? t.Destination : null,
             SitesCaption = Loc.T("TARGET SITES"),

@@ -47,7 +47,7 @@ internal sealed partial class BuilderController
 				continue;
 			}
 			fixedWidth += c == _issuesSlot && _issuesLabel.Visible
-				? IssuesChipWidth(IssuesChipCountText) : OuterWidth(c);
+				? IssuesChipWidth(IssuesChipCountText) : ControlSlotWidth(c);
 			fixedCount++;
 		}
 		float BarMax()
@@ -64,10 +64,10 @@ internal sealed partial class BuilderController
 		}
 		float RowWidth(int shown, bool withOverflow)
 		{
-			float w = fixedWidth + (withOverflow ? OuterWidth(_topBarOverflow) : 0f);
+			float w = fixedWidth + (withOverflow ? ControlSlotWidth(_topBarOverflow) : 0f);
 			for (int i = 0; i < shown; i++)
 			{
-				w += OuterWidth(tools[i]);
+				w += ControlSlotWidth(tools[i]);
 			}
 			int n = fixedCount + shown + (withOverflow ? 1 : 0);
 			// The gaps sit only between items. For example, 3 fixed controls, 4 tools and the
@@ -81,7 +81,7 @@ internal sealed partial class BuilderController
 		bool embeddedTest = Embedded == null
 			&& (WaitingJourneyAvailable || TestFlightAvailable);
 		bool spill = embeddedTest || RowWidth(shownCount, false) > rowMax;
-		float marksWidth = OuterWidth(_ruleSetup) + OuterWidth(_ruleFile) + gap * 2f;
+		float marksWidth = ControlSlotWidth(_ruleSetup) + ControlSlotWidth(_ruleFile) + gap * 2f;
 		bool showWorkshopMarks = DesktopStatsInTopBar && !spill
 			&& RowWidth(shownCount, false) + marksWidth <= rowMax;
 		if (spill)
@@ -121,10 +121,10 @@ internal sealed partial class BuilderController
 		}
 		// Each rule mark separates two visible groups. The file mark needs both the save and
 		// advanced groups visible.
-		bool setupVisible = showWorkshopMarks && Any(
+		bool setupVisible = showWorkshopMarks && AnyButtonShown(
 			_rocketInfoButton, _spawnBodyButton, _automationButton);
-		bool saveVisible = Any(_saveButton, _loadButton);
-		bool advancedVisible = Any(_clearButton, _builderSettingsButton);
+		bool saveVisible = AnyButtonShown(_saveButton, _loadButton);
+		bool advancedVisible = AnyButtonShown(_clearButton, _builderSettingsButton);
 		SetVisibleIfChanged(_ruleSetup, setupVisible && (saveVisible || advancedVisible));
 		SetVisibleIfChanged(_ruleFile, showWorkshopMarks && saveVisible && advancedVisible);
 		if (_topBarOverflow.Visible != spill)
@@ -396,7 +396,9 @@ internal sealed partial class BuilderController
 		}
 		if (SelectionResizable)
 		{
-			SetSelectedSizeAndTilt(0d);
+			// No angle and no size: the parts go back to their preset size. The undo entry was
+			// pushed above.
+			SetSelectedSizeAndTilt(0d, null, null, pushUndo: false);
 		}
 		var selected = new HashSet<string>(_selectedInstanceIds);
 		if (SelectionTurnAvailable)

@@ -421,7 +421,7 @@ internal sealed partial class BuilderController
         // The lists are copied into the snapshot, so later edits to the live lists or the stage
         // drafts leave history entries unchanged.
         var entry = new CraftBlueprint(
-            _blueprint.With(parts: new List<GridPart>(_blueprint.Parts), bonds: new List<DockBond>(_blueprint.DockBonds), decals: new List<Core.Rocket.Decal.Decal>(_blueprint.Decals),
+            _blueprint.With(parts: new List<GridPart>(_blueprint.Parts), dockBonds: new List<DockBond>(_blueprint.DockBonds), decals: new List<Core.Rocket.Decal.Decal>(_blueprint.Decals),
                 stages: new List<StageSpec>(_stageDrafts)),
             _flightProgram,
             null,

@@ -300,7 +300,7 @@ internal sealed partial class BuilderController
 			}
 			_resumingJourneyClient = client;
 			modal.Close();
-		}, prominent: true);
+		}, primary: true);
 		// Set once at open; this method does not update it later.
 		resume.Disabled = !client.CanResumeSuspendedJourney;
 	}

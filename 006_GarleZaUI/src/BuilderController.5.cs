@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Decal;
+using GarleZa.Core.Rocket.Parts;
 using Decal = GarleZa.Core.Rocket.Decal.Decal;
 using GarleZa.Engine;
 using GarleZa.Persistence;
@@ -130,18 +132,15 @@ internal sealed partial class BuilderController
 			UiThemeBinding.AddUiColorOverride(previewLabel, "font_color", DecalDraw.ColorFromArgb(textArgb));
 			previewLabel.AddThemeConstantOverride("outline_size", outlineOn ? Mathf.RoundToInt(previewSize * 0.1f) : 0);
 			UiThemeBinding.AddUiColorOverride(previewLabel, "font_outline_color", DecalAuthoring.TextOutlineColor);
+			// Vertical text stacks one glyph per line, so it previews smaller.
+			previewLabel.AddThemeFontSizeOverride("font_size", verticalOn ? AppTheme.FontSize(14) : previewSize);
 			if (placeButton is not null) placeButton.Disabled = shown.Length == 0;
 		}
 		// The cached fonts are released once the edit field leaves the tree.
 		edit.TreeExited += () => { editFont = null; previewFont = null; };
-		edit.TextChanged += _ =>
-		{
-			// Cached fonts are dropped on any text, font or style change so the next refresh
-			// builds them again.
-			editFont = null;
-			previewFont = null;
-			RefreshTextDialog();
-		};
+		// A text change keeps the fonts; font and style changes drop them, so the next refresh
+		// builds them again.
+		edit.TextChanged += _ => RefreshTextDialog();
 		column.AddChild(preview);
 		RefreshTextDialog();
 
@@ -447,6 +446,63 @@ internal sealed partial class BuilderController
 		popup.Closing += () => { if (ReferenceEquals(_decalSurfacePopup, popup)) CloseDecalSurfacePopup(); };
 		_refreshDecalSurfaceBody = () => RefreshDecalSurfaceBody(popup, candidates);
 		_refreshDecalSurfaceBody();
+	}
+
+	/// <summary>
+	/// The surface popup's body: what the decal paints now, automatic (the parts it covers), no
+	/// surface, and one toggle per part every selected decal overlaps. Each change is one undo
+	/// step through SetSelectedDecalTargets; the body is built again after the click returns.
+	/// </summary>
+	private void RefreshDecalSurfaceBody(BuilderInspectorDock popup, IReadOnlyList<GridPart> candidates)
+	{
+		if (!GodotObject.IsInstanceValid(popup) || SelectedDecal() is not { } decal) return;
+		foreach (Node child in popup.Content.GetChildren())
+		{
+			popup.Content.RemoveChild(child);
+			child.QueueFree();
+		}
+		var body = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+		body.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(6f)));
+		popup.Content.AddChild(body);
+		body.AddChild(UiKit.BodyLabel(DecalSurfaceSummary(decal), 13, AppTheme.TextPrimary));
+
+		void Apply(IReadOnlyList<string> targets)
+		{
+			SetSelectedDecalTargets(targets);
+			Callable.From(() => _refreshDecalSurfaceBody?.Invoke()).CallDeferred();
+		}
+
+		var choices = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+		choices.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(6f)));
+		var automatic = UiKit.OutlinedButton(Loc.T("AUTOMATIC"), () => Apply(null),
+			selected: DecalTargetsAreAuto(decal));
+		automatic.TooltipText = Loc.T("Paint every part the decal covers");
+		choices.AddChild(automatic);
+		var none = UiKit.OutlinedButton(Loc.T("NO SURFACE"), () => Apply(Array.Empty<string>()),
+			selected: decal.TargetPartInstanceIds is { Count: 0 });
+		none.TooltipText = Loc.T("The decal floats over the parts without painting any");
+		choices.AddChild(none);
+		body.AddChild(choices);
+
+		if (candidates.Count == 0)
+		{
+			body.AddChild(UiKit.BodyLabel(Loc.T("The selected decals share no part to paint."), 12, AppTheme.TextSecondary));
+			return;
+		}
+		// A decal without its own pick paints what it covers now, so the toggles start from that.
+		IReadOnlyList<string> current = decal.TargetPartInstanceIds ?? DecalTargets.CaptureVisible(_blueprint, decal);
+		foreach (GridPart part in candidates)
+		{
+			string id = part.InstanceId;
+			string name = PartCatalog.Resolve(part) is { } def ? Loc.T(def.Name) : part.CatalogId;
+			body.AddChild(UiKit.ToggleRow(name, current.Contains(id), on =>
+			{
+				var next = new List<string>(current);
+				next.Remove(id);
+				if (on) next.Add(id);
+				Apply(next);
+			}));
+		}
 	}
 
 	private void CloseDecalSurfacePopup()

@@ -340,7 +340,7 @@ internal sealed partial class BuilderController {
 	/// Freed, queued-for-deletion and hidden controls never count. The point is mapped into the
 	/// control's local space and tested against its own size.
 	/// </summary>
-	internal static bool FocusIsOn(Godot.Control control, Godot.Vector2 at) {
+	internal static bool IsInsideControl(Godot.Control control, Godot.Vector2 at) {
 		if (!Gd.GodotObject.IsInstanceValid(control) || control.IsQueuedForDeletion()
 			|| !control.IsVisibleInTree()) {
 			return false;
@@ -403,11 +403,6 @@ internal sealed partial class BuilderController {
 	bool BlueprintUndoViable() => !HasLockedImports && _stageEditHistory.CanUndo;
 
 	bool BlueprintRedoViable() => !HasLockedImports && _stageEditHistory.CanRedo;
-
-	/// <summary>
-	/// A null button does not count as muted; only an existing button that is hidden does.
-	/// </summary>
-	internal static bool ControlMuted(Godot.Button b) => b != null && !b.Visible;
 
 	/// <summary>
 	/// A null control takes no width.

@@ -297,6 +297,69 @@ internal sealed partial class BuilderController
         }
     }
 
+    /// <summary>A part's decal draw context — its definition, effective size
+    ///     and taper.</summary>
+    private sealed class DecalPartScope
+    {
+        public GridPart p;
+
+        public PartDef def;
+
+        public double effW;
+
+        public double effH;
+
+        public TankTaper? taper;
+
+        public BuilderController owner;
+    }
+
+    /// <summary>Draws one decal slice of its part.</summary>
+    private sealed class DecalSliceScope
+    {
+        public PartDecal slice;
+
+        public DecalPartScope part;
+
+        internal void Draw()
+        {
+            // Draws in the part's own space, with an identity transform.
+            GarleZa.Engine.DecalDraw.DrawPartDecal(this.part.owner._host, this.slice, this.part.def, this.slice.ClipToPartShape, this.part.effW, this.part.effH, Transform2D.Identity, 1f, this.part.taper, null, this.part.p.CornerOffsetsMetres);
+        }
+    }
+
+    /// <summary>Adds the paint bar's draw-tool keys.</summary>
+    private sealed class PaintKeysScope
+    {
+        public BoxContainer keys;
+
+        public PaintToolState tools;
+
+        public BuilderController owner;
+
+        internal void AddToolKey(PaintTool tool, string icon, string tip)
+        {
+            PaintKeyScope pc = new PaintKeyScope();
+            pc.keysScope = this;
+            pc.captured = tool;
+            // The key starts lit when its tool is the current one.
+            this.keys.AddChild(BuilderController.PaintToolKey(icon, tip, this.tools.Tool == tool, pc.Activate));
+        }
+    }
+
+    /// <summary>One paint-bar key's activate — selects its captured draw tool.</summary>
+    private sealed class PaintKeyScope
+    {
+        public PaintTool captured;
+
+        public PaintKeysScope keysScope;
+
+        internal void Activate()
+        {
+            this.keysScope.owner.SetPaintTool(this.captured);
+        }
+    }
+
     /// <summary>The Shapes flyout's keys — line, rectangle and ellipse and the
     ///     fill toggle.</summary>
     private sealed class ShapesFlyoutScope
@@ -412,6 +475,275 @@ internal sealed partial class BuilderController
         }
     }
 
+    /// <summary>Reserves the height of the palette's horizontal scroll bar while
+    ///     the bar is hidden.</summary>
+    private sealed class PaletteRoomScope
+    {
+        public Control room;
+
+        public HScrollBar bar;
+
+        public ScrollContainer scroll;
+
+        internal void Reserve()
+        {
+            if (!GodotObject.IsInstanceValid(this.room))
+            {
+                return;
+            }
+
+            // Reserves the hidden bar's height plus the theme's separation, and nothing while the
+            // bar is visible. For example, a bar needing 12 with a separation of 4 reserves 16.
+            float num = (this.bar.Visible ? 0f : (this.bar.GetCombinedMinimumSize().Y + this.scroll.GetThemeConstant("scrollbar_h_separation")));
+            // Assigning only on a real change avoids a relayout each time this runs.
+            if (!Mathf.IsEqualApprox(this.room.CustomMinimumSize.Y, num))
+            {
+                this.room.CustomMinimumSize = new Vector2(0f, num);
+            }
+        }
+    }
+
+    /// <summary>The part styles section — lights the selected style's swatch.</summary>
+    private sealed class BaseStyleScope
+    {
+        public List<Button> buttons;
+
+        public List<string> ids;
+
+        public BuilderController owner;
+
+        internal void Highlight(string selectedId)
+        {
+            // The buttons and ids lists are indexed in parallel and must be the same length.
+            ApplySwatchSelection(this.buttons, i => this.ids[i] == selectedId);
+        }
+    }
+
+    /// <summary>Selects a part's base style, and re-lights the section.</summary>
+    private sealed class BaseStyleKeyScope
+    {
+        public string id;
+
+        public BaseStyleScope section;
+
+        internal void Activate()
+        {
+            GarleZa.Engine.Audio.UiAudio.Instance?.PlayClick();
+            // The style is applied first, then the swatches are re-lit to the clicked id.
+            this.section.owner.SetSelectedPartBaseStyle(this.id);
+            this.section.Highlight(this.id);
+        }
+    }
+
+    /// <summary>The part textures section — which entry is lit, and applying one.</summary>
+    private sealed class TextureScope
+    {
+        public List<(string Id, int? Tint, string Label, PartSkinDef? Skin)> choices;
+
+        public List<Button> buttons;
+
+        public BuilderController owner;
+
+        /// <summary>
+        /// Tries three passes in order and returns the first hit. First an exact id and tint pair.
+        /// Then, for an untinted skin with no texture, a tint-only choice with the same RGB. Last,
+        /// a choice whose label matches the skin's name. Returns -1 when nothing matches, which
+        /// leaves every swatch unlit.
+        /// </summary>
+        internal int IndexOf(string selectedSkinId, int? selectedTintRgb)
+        {
+            for (int i = 0; i < this.choices.Count; i++)
+            {
+                if (this.choices[i].Id == selectedSkinId && this.choices[i].Tint == selectedTintRgb)
+                {
+                    return i;
+                }
+            }
+
+            if (selectedSkinId != null && !selectedTintRgb.HasValue)
+            {
+                PartSkinDef partSkinDef = PartSkinCatalog.TryById(selectedSkinId);
+                if (partSkinDef != null)
+                {
+                    // The TextureRef test sits in the loop condition, so textured skins skip this
+                    // pass entirely.
+                    for (int i = 0; partSkinDef.TextureRef == null && i < this.choices.Count; i++)
+                    {
+                        if (this.choices[i].Id == null && this.choices[i].Tint.HasValue && this.choices[i].Tint == partSkinDef.TintRgb)
+                        {
+                            return i;
+                        }
+                    }
+
+                    for (int i = 0; i < this.choices.Count; i++)
+                    {
+                        // Case-insensitive, and the first matching label wins when several share a
+                        // name.
+                        if (string.Equals(this.choices[i].Label, partSkinDef.Name, StringComparison.OrdinalIgnoreCase))
+                        {
+                            return i;
+                        }
+                    }
+                }
+            }
+
+            return -1;
+        }
+
+        internal void Highlight(string selectedSkinId, int? selectedTintRgb)
+        {
+            // The index is worked out once, not once per button.
+            int selectedIndex = this.IndexOf(selectedSkinId, selectedTintRgb);
+            BuilderController.ApplySwatchSelection(this.buttons, isSelected);
+            bool isSelected(int i)
+            {
+                return i == selectedIndex;
+            }
+        }
+    }
+
+    /// <summary>One part-texture lane's activate — a tinted entry sets the legacy
+    ///     tint, the rest set the skin; both rebuild the popup.</summary>
+    private sealed class TextureKeyScope
+    {
+        public (string Id, int? Tint, string Label, PartSkinDef? Skin) choice;
+
+        public TextureScope section;
+
+        internal void Activate()
+        {
+            GarleZa.Engine.Audio.UiAudio.Instance?.PlayClick();
+            ((!choice.Tint.HasValue) ? ((Action)delegate
+            {
+                this.section.owner.SetSelectedPartSkin(this.choice.Id);
+            }) : ((Action)delegate
+            {
+                var tuple = this.choice;
+                int value = tuple.Tint.GetValueOrDefault();
+                this.section.owner.SetSelectedPartTintRgb(value);
+            }))();
+            // The whole popup is rebuilt, not just re-lit, because a tint and a skin light
+            // different lanes.
+            this.section.owner.RebuildPartSettingsPopup();
+        }
+    }
+
+    /// <summary>One part-appearance lane — its swatch ids and the channel it
+    ///     recolours.</summary>
+    private sealed class AppearanceScope
+    {
+        public List<Button> buttons;
+
+        public List<string> ids;
+
+        public BuilderController owner;
+
+        public PartAppearanceChannel channel;
+
+        internal void Highlight(string selectedId)
+        {
+            ApplySwatchSelection(this.buttons, i => this.ids[i] == selectedId);
+        }
+    }
+
+    /// <summary>One part-appearance swatch's handler — applies its captured id.</summary>
+    private sealed class AppearanceKeyScope
+    {
+        public string id;
+
+        public AppearanceScope lane;
+
+        internal void Activate()
+        {
+            GarleZa.Engine.Audio.UiAudio.Instance?.PlayClick();
+            this.lane.owner.SetSelectedPartAppearance(this.lane.channel, this.id);
+            this.lane.Highlight(this.id);
+        }
+    }
+
+    /// <summary>Maps each selected part onto the selected catalog skin, or onto
+    ///     base (untinted).</summary>
+    private sealed class SkinScope
+    {
+        public string skinId;
+
+        public PartSkinDef? skin;
+
+        internal GridPart? Apply(GridPart p)
+        {
+            PartDef partDef = PartCatalog.Resolve(p);
+            string skinId = null;
+            bool flag = false;
+            // A null skin id means base. Only parts that support a tint colour are reset, and any
+            // other part is left untouched.
+            if (this.skinId == null)
+            {
+                flag = partDef?.SupportsTintColor ?? false;
+            }
+            else if (partDef?.SkinTag != null && this.skin != null)
+            {
+                // The chosen skin fits this part's tag directly. Otherwise the first skin under
+                // the part's own tag with the same display name stands in for it.
+                if (System.Linq.Enumerable.Contains(this.skin.Tags, partDef.SkinTag))
+                {
+                    flag = true;
+                    skinId = this.skinId;
+                }
+                else
+                {
+                    foreach (PartSkinDef item in PartSkinCatalog.ForTag(partDef.SkinTag))
+                    {
+                        if (item.Name == this.skin.Name)
+                        {
+                            flag = true;
+                            skinId = item.Id;
+                            break;
+                        }
+                    }
+                }
+            }
+
+            // Null leaves the part as it is. This covers a part the skin can't apply to, and a
+            // part already on the target skin with no tint.
+            if (!flag || (p.SkinId == skinId && !p.TintRgb.HasValue))
+            {
+                return null;
+            }
+
+            GridPart result = new GridPart(p)
+            {
+                SkinId = skinId
+            };
+            // A legacy tint is always cleared when a skin is applied, so a part never carries
+            // both.
+            int? tintRgb = null;
+            result.TintRgb = tintRgb;
+            return result;
+        }
+    }
+
+    /// <summary>Sets the explode-on-impact mode on every selected detonator.</summary>
+    private sealed class DetonatorModeScope
+    {
+        public bool next;
+
+        internal GridPart? Apply(GridPart p)
+        {
+            PartDef partDef = PartCatalog.Resolve(p);
+            // A part with no resolved definition is skipped, as is a detonator already set to the
+            // target.
+            if (partDef?.Category != PartCategory.Detonator || p.BombExplodesOnImpact == this.next)
+            {
+                return null;
+            }
+
+            return new GridPart(p)
+            {
+                BombExplodesOnImpact = this.next
+            };
+        }
+    }
+
     /// <summary>One tank's fill target — the same legal fraction on every
     ///     selected tank.</summary>
     private sealed class TankFillScope
@@ -453,6 +785,61 @@ internal sealed partial class BuilderController
             double? num = this.clamped;
             // The fill fraction goes in the sixth argument of CopyPartWith.
             return BuilderController.CopyPartWith(p2, null, null, null, null, null, num);
+        }
+    }
+
+    /// <summary>Matches a stored decal design by its id.</summary>
+    private sealed class DecalDesignScope
+    {
+        public string id;
+
+        internal bool Matches(CustomDecalLibrary.Design d)
+        {
+            return d.Id == this.id;
+        }
+    }
+
+    /// <summary>One fairing panel's keep toggle — its face bit across the
+    ///     selection.</summary>
+    private sealed class FairingFaceScope
+    {
+        public FairingKeptFaces face;
+
+        internal bool IsKept(GridPart p)
+        {
+            // True when any bit of this face is set in the part's kept faces.
+            return (p.FairingKeptFaces & this.face) != 0;
+        }
+
+        internal GridPart WithKept(GridPart p, bool v)
+        {
+            // Only this face's bits are set or cleared; the other faces keep their state.
+            return new GridPart(p)
+            {
+                FairingKeptFaces = (v ? (p.FairingKeptFaces | this.face) : (p.FairingKeptFaces & ~this.face))
+            };
+        }
+    }
+
+    /// <summary>One parachute's canopy-count target — the same legal count on
+    ///     every selected parachute, built as a full copy because the setting
+    ///     is a nullable int.</summary>
+    private sealed class CanopyCountScope
+    {
+        public int next;
+
+        internal GridPart? Apply(GridPart p)
+        {
+            PartDef partDef = PartCatalog.Resolve(p);
+            if (partDef?.Category != PartCategory.Parachute || p.ParachuteCanopyCount == this.next)
+            {
+                return null;
+            }
+
+            GridPart p2 = p;
+            int? num = this.next;
+            // The canopy count goes in the ninth argument of CopyPartWith.
+            return BuilderController.CopyPartWith(p2, null, null, null, null, null, null, null, null, num);
         }
     }
 

@@ -17,8 +17,8 @@ internal sealed partial class BuilderController
 {
     /// <summary>Applies a refit staged in this vehicle editor to the shared world or the local save, then returns to Fleet.</summary>
     private async void ApplyRecoveredRefitReturn(
-        GameSession? network, string name, string id, ulong revision,
-        VehicleDesign design, UiModal modal)
+        GameSession? network, string? name, string id, long revision,
+        GridBlueprint design, UiModal modal)
     {
         // This is async void, so a second click during the awaits would start a second refit. The
         // flag blocks that until the finally clears it.
@@ -59,15 +59,16 @@ internal sealed partial class BuilderController
             {
                 // Load, refit and save run off the main thread. An exception thrown inside comes
                 // back through the await into the catch below.
+                var saves = new SavegameStore();
                 await Task.Run(() =>
                 {
-                    var save = _store.Load(name);
+                    var save = saves.Load(name!);
                     WorldState expectedWorld = SavegameAdapter.FromSavegame(save);
                     bool refit = expectedWorld.TryRefitRecoveredCraft(
                         id, null, revision, design, out string err);
                     if (!refit)
                         throw new InvalidOperationException(err ?? "The stored craft changed.");
-                    _store.Save(FleetSaveCapture.CaptureFleetSave(save, expectedWorld));
+                    saves.Save(FleetSaveCapture.CaptureFleetSave(save, expectedWorld));
                 });
             }
             // After the awaits the host node may have been freed or removed from the tree. In that
@@ -84,7 +85,7 @@ internal sealed partial class BuilderController
             CareerHubHandoff.PendingSharedSession = network;
             CareerHubHandoff.PendingSaveName = name;
             CareerHubHandoff.PendingFleet = true;
-            CareerHubHandoff.PendingDestination = CareerHubDestination.Server;
+            CareerHubHandoff.PendingDestination = CareerHubDestination.Program;
             LoadingCurtain.ChangeScene(_host, "res://scenes/career_hub.tscn", "Fleet");
         }
         catch (Exception refusal)
@@ -200,7 +201,7 @@ internal sealed partial class BuilderController
                 ((Node)slider).GetNode<SliderValueField>("Controls/Value"), read));
             right.AddChild(slider);
         }
-        right.AddChild(UiKit.SliderRow(
+        right.AddChild(UiKit.RangedSliderRow(
                 Loc.T("Width"), Math.Clamp(widthCells, 1, DecalImportRules.MaxWidthCells),
                 1, DecalImportRules.MaxWidthCells, value =>
                 {
@@ -232,9 +233,9 @@ internal sealed partial class BuilderController
             crop = target;
             RefreshPreview();
         }
-        right.AddChild(UiKit.SecondaryMiniButton(Loc.T("Centre square"), () =>
+        right.AddChild(UiKit.TextButton(Loc.T("Centre square"), () =>
             SetAllCropSliders(DecalCrop.CentredSquare(source.GetWidth(), source.GetHeight()))));
-        right.AddChild(UiKit.SecondaryMiniButton(Loc.T("Use the whole picture"),
+        right.AddChild(UiKit.TextButton(Loc.T("Use the whole picture"),
             () => SetAllCropSliders(DecalCrop.None)));
 
         void Import()

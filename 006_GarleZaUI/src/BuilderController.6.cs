@@ -21,7 +21,7 @@ internal sealed partial class BuilderController
         if (original.GridX == gridX && original.GridY == gridY && original.WidthCells == widthCells && original.HeightCells == heightCells && !original.FreeW.HasValue && !original.FreeH.HasValue && original.SubX == 0.0 && original.SubY == 0.0)
             return false;
         // The sub-offsets are reset to 0 so the decal lands exactly on whole cells.
-        var resized = original.With(null, gridX, gridY, widthCells, heightCells, null, null, null, null, null, 0.0, 0.0).WithFreeSize();
+        var resized = original.With(null, gridX, gridY, widthCells, heightCells, null, null, null, null, null, 0.0, 0.0).WithFreeSize(null, null);
         var list = new List<Decal>(_blueprint.Decals);
         int index = list.FindIndex(q => q.InstanceId == original.InstanceId);
         if (index < 0) return false;

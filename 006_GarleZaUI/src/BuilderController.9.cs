@@ -302,7 +302,7 @@ sealed partial class BuilderController
             // At least 4 px per step, so the drag still moves at very low zoom. It makes six
             // one-cell steps to the right.
             float pitch = Math.Max(4f, _canvas.Controller.DevPixelsPerCell);
-            BenchMotion(s, Vector2.Zero);
+            BenchMotion(s, Vector2.Zero, (MouseButtonMask)0);
             BenchButton(s, MouseButton.Left, true);
             for (int i = 1; i <= 6; i++)
                 BenchMotion(s + new Vector2(pitch * i, 0f), new Vector2(pitch, 0f), MouseButtonMask.Left);
@@ -592,7 +592,7 @@ sealed partial class BuilderController
     {
         // Pending strokes are committed first so they are baked into the snapshot.
         CommitPendingDrawStrokes();
-        return BakedBlueprint(stripInternalDraws: false);
+        return BakedBlueprint();
     }
 
     /// <summary>Rebind the bay to the embedded editor's draft, reselecting the given
@@ -605,8 +605,7 @@ sealed partial class BuilderController
         _adoptingEmbeddedExisting = true;
         try
         {
-            AdoptBlueprint(blueprint, null,
-                preserveSelection: true, baselineSelectedPartId: null);
+            AdoptBlueprint(blueprint, null);
         }
         finally
         {

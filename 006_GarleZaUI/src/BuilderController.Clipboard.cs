@@ -52,12 +52,12 @@ internal sealed partial class BuilderController
                 selectedParts.Add(part);
             }
         }
-        return PasteParts(selectedParts, sourceSelectionIds: _selectedInstanceIds);
+        return PasteParts(selectedParts, picked: _selectedInstanceIds);
     }
 
     private bool DuplicateMirroredPair(GridPart primary, GridPart counterpart)
     {
-        (long offsetX, long offsetY) = DuplicateOffset(primary);
+        (long offsetX, long offsetY) = DuplicateOffset([primary]);
         // Ids come from a local copy of the counter. That copy, advanced past both clones, is
         // handed to CommitPartClones.
         int nextId = _instanceCounter;

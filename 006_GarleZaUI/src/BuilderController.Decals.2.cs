@@ -369,9 +369,11 @@ internal sealed partial class BuilderController
 
             foreach (var slice in p.Decals)
             {
+                // The slice is drawn in the part's own space with an identity transform; while
+                // capturing, the clipped path records its meshes instead of drawing them.
                 foreach (var captured in DecalDraw.CaptureGeometry(() =>
-                    DecalDraw.EmitGeometry(slice, def, taper, effW, effH, null,
-                        ReferenceFrame: p.ReferenceFrame, ParentPart: p)))
+                    DecalDraw.DrawPartDecal(_host, slice, def, slice.ClipToPartShape, effW, effH,
+                        Transform2D.Identity, 1f, taper, null, p.CornerOffsetsMetres)))
                 {
                     // A mesh with fewer than three indices has no triangle to rasterise.
                     if (captured.Indices.Length < 3) continue;
@@ -500,8 +502,9 @@ internal sealed partial class BuilderController
         if (PaintedDecalArt.IsRecipe(artwork))
         {
             recipe = PaintRecipeCodec.TryDecodeBase64(artwork);
-            var state = PaintedArtState.Unknown;
-            var pixels = recipe == null ? null : PaintedDecalArt.TryGet(artwork, ref state);
+            // A recipe that does not decode never reaches TryGet, and reads as failed.
+            var state = PaintedArtState.Failed;
+            var pixels = recipe == null ? null : PaintedDecalArt.TryGet(artwork, out state);
             if (pixels == null)
             {
                 // A pending flatten gets its own message, since trying again later can work.

@@ -382,63 +382,12 @@ internal sealed partial class BuilderController
     {
         UiAudio.Instance?.PlayClick();
         var modal = UiModal.Open(_host!, Loc.T("Imported decals"), AppTheme.IsCompact ? 320 : 460);
-        // Refresh captures this variable, so it must be assigned before the first Refresh call.
-        VBoxContainer list = null!;
-        void Refresh()
-        {
-            // QueueFree removes the old rows at the end of the frame, and the new rows are added
-            // right away.
-            foreach (Node child in list.GetChildren()) child.QueueFree();
-            var images = ImportedDecals.Images;
-            if (images.Count == 0)
-            {
-                var message = UiKit.SansLabel(Loc.T("You haven't imported any pictures."), 12, AppTheme.TextSecondary);
-                message.HorizontalAlignment = HorizontalAlignment.Center;
-                message.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-                list.AddChild(message);
-                return;
-            }
-            foreach (var image in images)
-            {
-                var row = new HBoxContainer();
-                row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8f)));
-                var preview = new TextureRect
-                {
-                    Texture = DecalCustomTextures.Resolve(Convert.ToBase64String(ImportedDecals.ReadPng(image))),
-                    ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
-                    StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
-                    CustomMinimumSize = AppTheme.Size(48f, 48f),
-                };
-                row.AddChild(preview);
-                var text = new VBoxContainer { SizeFlagsHorizontal = Godot.Control.SizeFlags.ExpandFill };
-                var name = UiKit.SansLabel(image.Name, 13, AppTheme.TextPrimary);
-                name.MouseFilter = Godot.Control.MouseFilterEnum.Ignore;
-                text.AddChild(name);
-                // Match the decal tile's size overlay exactly: same mono tint, 9pt inset
-                // and 2pt drop shadow, so in-unit sizing reads identically to the palette.
-                var size = UiKit.MonoLabel($"{image.WidthCells} × {DecalImportRules.Cells(image.WidthCells, image.PixelWidth, image.PixelHeight).HeightCells}", 9, AppTheme.TextSecondary);
-                size.MouseFilter = Godot.Control.MouseFilterEnum.Ignore;
-                size.AddThemeConstantOverride("shadow_offset_x", Mathf.RoundToInt(AppTheme.S(2f)));
-                size.AddThemeConstantOverride("shadow_offset_y", Mathf.RoundToInt(AppTheme.S(2f)));
-                text.AddChild(size);
-                row.AddChild(text);
-                row.AddChild(UiKit.OutlinedButton(Loc.T("EDIT"), () => OpenEditImportedDecal(image, Refresh)));
-                row.AddChild(UiKit.OutlinedButton(Loc.T("DELETE"), () =>
-                {
-                    // The picture is deleted from the store before its cache entry is dropped, so
-                    // the rebuilt palette can't pick up the stale asset.
-                    ImportedDecals.Remove(image.Id);
-                    ForgetImportedAsset(image.Id);
-                    RebuildPalette();
-                    Refresh();
-                }));
-                list.AddChild(row);
-            }
-        }
-        list = new VBoxContainer();
+        var list = new VBoxContainer();
         list.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8f)));
         modal.Content.AddChild(list);
-        Refresh();
+        // One row per imported picture, with EDIT and a confirmed DELETE; the section rebuilds
+        // itself after each change.
+        RebuildImportedDecalsSection(list, modal);
         modal.AddAction(Loc.T("DONE"), modal.Close, primary: true);
     }
 

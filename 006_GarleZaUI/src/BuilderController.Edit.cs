@@ -372,13 +372,13 @@ internal sealed partial class BuilderController
         width = 0;
 
         axis = MirrorPlacementAxisX;
-        long partWidth = RotatedCellSize(part, def).Widthx2;
+        long partWidth = RotatedCellSize(part, def).w;
         width = partWidth;
 
         // Precise parts are matched by metre position against MirrorAxisSumMetres instead of by
         // reflected column.
         if (part.Precise)
-            return BuilderPreciseEdit.TryFindTwin(part, def, _blueprint!.Parts, MirrorAxisSumMetres, ref counterpart);
+            return BuilderPreciseEdit.TryFindTwin(part, def, _blueprint!.Parts, MirrorAxisSumMetres, out counterpart);
         long targetX = ReflectedGridX(axis, part.GridX, partWidth);
         // A grid part that reflects onto its own column is treated as its own mirror and has no
         // counterpart.

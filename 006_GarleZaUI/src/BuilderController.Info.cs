@@ -82,7 +82,7 @@ namespace GarleZa.UI
             foreach (var stage in stages)
             {
                 // Built collapsed without animation. Only user toggles animate.
-                UiDisclosureRegion details = UiKit.DisclosureRegion(expanded: false, animated: false);
+                UiDisclosureRegion details = UiKit.DisclosureRegion(expanded: false, animateOnReady: false);
                 var caret = new Label
                 {
                     Text = LucideIcons.ChevronRight,
@@ -99,7 +99,7 @@ namespace GarleZa.UI
                 PanelContainer row = UiKit.RowCard(() =>
                 {
                     bool expand = !details.Expanded;
-                    details.SetExpanded(expand, animated: true);
+                    details.SetExpanded(expand, animate: true);
                     caret.Text = expand ? LucideIcons.ChevronDown : LucideIcons.ChevronRight;
                 });
                 row.TooltipText = Loc.T("Show this stage's breakdown");
@@ -315,7 +315,8 @@ namespace GarleZa.UI
                     stageCalibration.HasValue);
             }
 
-            return new SasCalibrationPanel.Context(null, _sasCalibration);
+            // The whole-rocket calibration is never a stage's own.
+            return new SasCalibrationPanel.Context(null, _sasCalibration, StageOverrides: false);
         }
 
         private void SetSasCalibration(double? calibration)
@@ -585,38 +586,20 @@ namespace GarleZa.UI
             }
         }
 
+        // The panel reads and edits the builder's stage drafts through these hooks.
         private StagingEditorPanel BuildStagingEditor() => new()
         {
-            GetStages = () => _stageDrafts,
+            GetStages = StageSnapshot,
             SetStages = ApplyStageEdit,
-            ResolvePart = id =>
-            {
-                GridPart? placed = _blueprint.ByInstanceId(id);
-                return placed is not null ? PartCatalog.Resolve(placed) : null;
-            },
-            IsFreeHinge = id => _blueprint.ByInstanceId(id)?.HingeFreeSwing == true,
-            CanSwitchOff = delegate(string id)
-            {
-                GridPart? placed = _blueprint.ByInstanceId(id);
-                PartDef? part = placed is null ? null : PartCatalog.Resolve(placed);
-                // A non-null part implies placed was non-null, so the null-forgiving operator
-                // holds.
-                return part is not null && StageOps.CanCycleAction(part, placed!);
-            },
-            OnAutoGenerate = () => ApplyStageEdit(StageOps.AutoGenerate(_blueprint)),
-            OnSelectedChanged = _ =>
-            {
-                UpdateLaunchStats();
-                _canvas.QueueStagingRedraw();
-            },
-            GetPinned = () => _pinnedStatsStage,
-            SetPinned = index =>
-            {
-                _pinnedStatsStage = index;
-                UpdateLaunchStats();
-            },
-            CanUndoStageEdit = () => !HasLockedImports && _stageEditHistory.CanUndo,
-            CanRedoStageEdit = () => !HasLockedImports && _stageEditHistory.CanRedo,
+            ResolvePart = PartNow,
+            IsFreeHinge = IsHingeHeldBack,
+            CanSwitchOff = CanCycleAction,
+            OnAutoGenerate = RunAutoGenerate,
+            OnSelectedChanged = ApplyCurrentStatsPeek,
+            GetPinned = CurrentStatsPeek,
+            SetPinned = SetStatsPeek,
+            CanUndoStageEdit = BlueprintUndoViable,
+            CanRedoStageEdit = BlueprintRedoViable,
             UndoStageEdit = UndoStageEdit,
             RedoStageEdit = RedoStageEdit,
             OnEditGestureStarted = _stageEditHistory.BeginGesture,

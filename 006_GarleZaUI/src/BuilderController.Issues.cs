@@ -306,6 +306,15 @@ internal sealed partial class BuilderController
 			ProceedToLaunch();
 	}
 
+	/// <summary>
+	/// The craft the player flew was deleted while in flight and its design came back to the
+	/// builder: say who deleted it. The notice is a wire text, so it renders in the active language.
+	/// </summary>
+	private void ShowDeletedFlightBuilderNotice(string notice)
+	{
+		ShowBuilderToast(Loc.Show(notice), notice: true);
+	}
+
 	private void ShowLaunchRefusal(string reason, string? title = null)
 	{
 		GD.Print($"BUILDER launch refusal shown: {reason}");

@@ -85,6 +85,8 @@ internal sealed partial class BuilderController
             return;
         }
         if (!state.Alive) return;
+        // A scan that lists what the page already shows changes nothing on it.
+        if (state.Library != null && SameLibrary(state.Library, library)) return;
         if (!TryFollowSavedLibrary(state, library)) ShowSavedListings(state, library);
     }
 
@@ -157,10 +159,4 @@ internal sealed partial class BuilderController
     /// <summary>Sets the starting charge of every selected battery, clamped to empty..full.</summary>
     private bool SetSelectedBatteryFillFraction(double fraction)
         => UpdateSelectedParts(new BatteryFillScope { clamped = Math.Clamp(fraction, 0.0, 1.0) }.Apply);
-
-    /// <summary>Whether any of the top-bar controls is showing.</summary>
-    private static bool Any(params Control[] controls) => controls.Any(IsShown);
-
-    /// <summary>The width a top-bar control takes in its row.</summary>
-    private static float OuterWidth(Control control) => control.GetCombinedMinimumSize().X;
 }

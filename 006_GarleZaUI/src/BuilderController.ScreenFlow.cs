@@ -123,7 +123,7 @@ internal sealed partial class BuilderController
 
     public void DevShowAppearancePreview(bool openSettings)
     {
-        AdoptBlueprint(DebugScenarios.AppearanceStylePreviewBlueprint(), null, persist: true);
+        AdoptBlueprint(DebugScenarios.AppearanceStylePreviewBlueprint(), null);
         _canvas.DevSetZoom(0.2f);
         SetSingleSelection("coarse_checker");
         RefreshAll();
@@ -145,7 +145,7 @@ internal sealed partial class BuilderController
     /// mid bay, and opens the settings popup on it.</summary>
     public void DevShowCargoBaySettings()
     {
-        AdoptBlueprint(DebugScenarios.CargoBayCarrierBlueprint(withCargo: true, complete: false), null, persist: true);
+        AdoptBlueprint(DebugScenarios.CargoBayCarrierBlueprint(), null);
         _canvas.FrameBlueprintForSnapshot(_canvas.Size, 0.16f);
         SetSingleSelection("cc_bay_mid");
         RefreshAll();
@@ -157,7 +157,7 @@ internal sealed partial class BuilderController
     /// and switches the palette to the Pad tab.</summary>
     public void DevShowLaunchEscapePreview()
     {
-        AdoptBlueprint(DebugScenarios.LaunchEscapeBlueprint(), null, persist: true);
+        AdoptBlueprint(DebugScenarios.LaunchEscapeBlueprint(), null);
         _canvas.FrameBlueprintForSnapshot(_canvas.Size, 0.16f);
         ClearSelection();
         RefreshAll();
@@ -172,10 +172,10 @@ internal sealed partial class BuilderController
     public void DevSetPartAppearance(string catalogPrefix, string channel, string styleId)
     {
         DevOpenPartSettings(catalogPrefix);
-        // Any channel other than "surface" (in any letter case) is treated as the colour channel.
+        // Any channel other than "surface" (in any letter case) is treated as the marking channel.
         var appearanceChannel = channel.Equals("surface", StringComparison.OrdinalIgnoreCase)
             ? PartAppearanceChannel.Surface
-            : PartAppearanceChannel.Colour;
+            : PartAppearanceChannel.Marking;
         SetSelectedPartAppearance(
             appearanceChannel,
             styleId == "default" ? null : styleId);

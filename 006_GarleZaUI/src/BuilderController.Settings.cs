@@ -239,10 +239,29 @@ internal sealed partial class BuilderController
 
             btn.Pressed += () =>
             {
-                if (!SetSelectedPartSkinOrTint(id, tint)) return;
+                if (!ApplySwatch()) return;
                 RebuildPartSettingsPopup();
                 _canvas.QueueRedraw();
             };
+
+            // A colour entry sets the tint, a skin entry the skin. Default clears both, folded
+            // into one undo step.
+            bool ApplySwatch()
+            {
+                if (tint.HasValue) return SetSelectedPartTintRgb(tint);
+                if (id != null) return SetSelectedPartSkin(id);
+                _undoCoalescing = true;
+                _undoCoalescedPushed = false;
+                try
+                {
+                    return SetSelectedPartSkin(null) | SetSelectedPartTintRgb(null);
+                }
+                finally
+                {
+                    _undoCoalescing = false;
+                    _undoCoalescedPushed = false;
+                }
+            }
             buttons.Add(btn);
             flow.AddChild(btn);
         }
@@ -332,7 +351,7 @@ internal sealed partial class BuilderController
     /// <summary>Opens the custom color dialog for the selected parts with their color and opacity, applies what it returns and rebuilds the popup.</summary>
     private void OpenPartColorPicker()
     {
-        BuilderColorPicker.OpenForPart(_host, Loc.T("Part color"), SelectedPartColorArgb(), SelectedPartOpacity(), allowOpacity: true, pick =>
+        BuilderColorPicker.OpenForPart(_host, Loc.T("Part color"), SelectedPartColorArgb(), SelectedPartOpacity(), allowClear: true, pick =>
         {
             SetSelectedPartColorAndOpacity(pick);
             RebuildPartSettingsPopup();
@@ -504,7 +523,7 @@ internal sealed partial class BuilderController
         var styles = PartAppearanceStyleCatalog.ForTag(skinTag, channel);
         var flow = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 
-        // First button: no channel at all ("None" for the effect channels, a plain hull finish for smoothed).
+        // First button: no channel at all ("None" for markings, a plain hull finish for the surface).
         var ids = new List<string?>(styles.Count + 1) { null };
         foreach (var s in styles) ids.Add(s.Id);
 
@@ -514,7 +533,7 @@ internal sealed partial class BuilderController
             var id = ids[i];
             // Same one-slot offset as ids: index 0 is the clearing button.
             var style = id == null ? null : styles[i - 1];
-            var btn = NewSwatchButton(style != null ? Loc.T(style.Name) : (channel == PartAppearanceChannel.Effect ? Loc.T("None") : Loc.T("Smooth")));
+            var btn = NewSwatchButton(style != null ? Loc.T(style.Name) : (channel == PartAppearanceChannel.Marking ? Loc.T("None") : Loc.T("Smooth")));
             // The plain base is added first, so the style preview added after it draws on top.
             var art = new ColorRect { Color = SwatchPreviewBase, MouseFilter = Control.MouseFilterEnum.Ignore };
             AddSwatchInset(btn, art);
@@ -533,13 +552,9 @@ internal sealed partial class BuilderController
 
             btn.Pressed += () =>
             {
-                // Only parts of this skin tag are touched. The comparison uses
-                // EffectiveAppearanceStyleRef rather than the raw stored id, so picking the style
-                // already in effect writes nothing.
-                if (!UpdateSelectedParts(part => PartCatalog.Resolve(part) is { } def && def.SkinTag == skinTag
-                                                     && EffectiveAppearanceStyleRef(def, channel, part.AppearanceStyleId)?.Id != id
-                        ? new GridPart(part) { AppearanceStyleId = id }
-                        : null)) return;
+                // SetSelectedPartAppearance touches only parts whose tag offers the style (or its
+                // same-named counterpart), and picking the style already in effect writes nothing.
+                if (!SetSelectedPartAppearance(channel, id)) return;
                 RebuildPartSettingsPopup();
                 _canvas.QueueRedraw();
             };

@@ -378,16 +378,9 @@ internal sealed partial class BuilderController
 
 	/// <summary>
 	/// Commits the panel's changed fields as one undoable edit: size first, then the angle, then
-	/// the position. Returns whether the blueprint changed.
+	/// the position. A field counts only when its text differs from what the panel last showed
+	/// there (TransformTyped). Returns whether the blueprint changed.
 	/// </summary>
-	/// <summary>A field's number when its text differs from what the panel last showed there;
-	/// null when it is unchanged, missing or not a number.</summary>
-	private static double? TryReadTransformField(LineEdit? edit)
-	{
-		if (edit is null || !GodotObject.IsInstanceValid(edit) || edit.Text == TransformBaseline(edit)) return null;
-		return ParseInvariant(edit.Text) is { } value && double.IsFinite(value) ? value : null;
-	}
-
 	private bool ApplyTransformFields()
 	{
 		if (_transformXEdit is not { } xEdit || _transformYEdit is not { } yEdit || _transformAngleEdit is not { } angleEdit)
@@ -395,13 +388,13 @@ internal sealed partial class BuilderController
 			return false;
 		}
 
-		double? x = TryReadTransformField(xEdit);
-		double? y = TryReadTransformField(yEdit);
-		double? angle = SelectionTurnAvailable ? TryReadTransformField(angleEdit) : null;
+		double? x = TransformTyped(xEdit);
+		double? y = TransformTyped(yEdit);
+		double? angle = SelectionTurnAvailable ? TransformTyped(angleEdit) : null;
 
 		// A size field counts only once it reads as changed; its text then parses as a size.
-		double? width = TryReadTransformField(_transformWidthEdit) is not null ? ParseTransformSize(_transformWidthEdit.Text) : null;
-		double? height = TryReadTransformField(_transformHeightEdit) is not null ? ParseTransformSize(_transformHeightEdit.Text) : null;
+		double? width = TransformTyped(_transformWidthEdit) is not null ? ParseTransformSize(_transformWidthEdit.Text) : null;
+		double? height = TransformTyped(_transformHeightEdit) is not null ? ParseTransformSize(_transformHeightEdit.Text) : null;
 		if (HasLockedImportSelection && (angle is not null || width is not null || height is not null))
 		{
 			RejectLockedImportEdit();

@@ -731,8 +731,9 @@ internal sealed partial class BuilderController
 
         // In decal draw mode the button carries a keycap and secondary text colours.
         bool iconOnly = _launchButton.Text.Length <= 1;
+        // A text label gets 16 px more room, split evenly on both sides.
         Keycap.Attach(_launchButton, KeycapChrome.Variant.Primary,
-            padX: 2f, extraRight: iconOnly ? 0f : 16f, padY: 0f);
+            marginX: iconOnly ? 2f : 10f, marginY: 0f);
         foreach (string colorName in new[] { "font_color", "font_hover_color", "font_pressed_color", "font_hover_pressed_color" })
         {
             UiThemeBinding.AddUiColorOverride(_launchButton, colorName, AppTheme.TextSecondary);

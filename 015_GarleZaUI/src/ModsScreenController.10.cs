@@ -112,7 +112,8 @@ internal sealed partial class ModsScreenController
     /// <summary>Choose an existing Sandbox save or create a new one, then select mods for it.</summary>
     private void ShowSandboxPicker(string selectedModId = null)
     {
-        var modal = UiModal.Open(_host, Loc.T("CHOOSE SANDBOX"), 600, scrim: true, minVerticalFraction: 0.65f, maxVerticalFraction: 0.65f);
+        var modal = UiModal.Open(_host, Loc.T("CHOOSE SANDBOX"), 600, portraitContentHeightFraction: 0.65f,
+            landscapeContentHeightFraction: 0.65f);
         var host = new MarginContainer
         {
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
@@ -148,7 +149,7 @@ internal sealed partial class ModsScreenController
         List<Savegame> saves = default; string error = null;
         // Listing saves runs off the calling thread. If it fails, the picker still opens with an
         // empty list and the error message.
-        try { saves = await Task.Run(() => store.List(includeAutosaves: false)); }
+        try { saves = await Task.Run(() => store.List()); }
         catch (Exception ex) { saves = []; error = ex.Message; }
         // The modal may have been closed or reopened while the listing ran. In that case its nodes
         // are gone or belong to a newer request, so nothing is added.
@@ -168,6 +169,7 @@ internal sealed partial class ModsScreenController
         rows.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
         body.AddChild(rows);
         if (saves.Count == 0) { rows.AddChild(UiKit.EmptyState(LucideIcons.FolderOpen, Loc.T("No Sandbox saves yet"), Loc.T("Create a new Sandbox to choose its mods."))); return; }
+#if GARLEZA_OTHER_VERSION // the rows of another version's save list (icons, save times and sizes that Savegame has not); the rows are built by ls below
         var built = new List<(Control, string)>(saves.Count);
         Label noMatch = null; var allBuilt = false;
         // Typing is ignored until every row is built. A blank query shows all rows. The no-match
@@ -186,6 +188,13 @@ internal sealed partial class ModsScreenController
             return row;
         }, () => allBuilt,
             () => { allBuilt = true; noMatch = NoMatchesLabel(); rows.AddChild(noMatch); }, 6);
+#else
+        // The rows, the search and the no-match label share one scope: ls.
+        var scope = new ls { owner = this, request = request, saves = saves, modal = modal, store = store,
+            selectedModId = selectedModId, rows = rows, search = search, built = new List<(Control, string)>(saves.Count) };
+        if (search != null) search.TextChanged += scope.OnSearchChanged;
+        AddRowsProgressively(rows, saves.Count, scope.BuildSaveRow, scope.IsCurrentRequest, scope.FinishBuilding, 6);
+#endif
     }
 
     // --- import / export / delete --------------------------------------------------
@@ -308,7 +317,7 @@ internal sealed partial class ModsScreenController
         {
             CloseCreateDraftView();
             Refresh();
-        }, Loc.T("MODS"), tallBar: true);
+        }, Loc.T("MODS"));
         var detailsCard = UiKit.Card(18f); detailsCard.Name = "NewModDetailsCard";
         detailsCard.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         body.AddChild(detailsCard);
@@ -405,6 +414,7 @@ internal sealed partial class ModsScreenController
         body.AddChild(text);
         var err = UiKit.SansLabel("", 11, AppTheme.Caution); err.AutowrapMode = TextServer.AutowrapMode.WordSmart; body.AddChild(err);
         AddEditorCancelAction(overlay);
+#if GARLEZA_OTHER_VERSION // another version's save, through a ModManifest.Parse that this one has not; ManifestJsonForm.Save saves here
         AddEditorAction(overlay, Loc.T("SAVE"), true).Pressed += () =>
         {
             try
@@ -421,5 +431,9 @@ internal sealed partial class ModsScreenController
             }
             catch (Exception ex) { err.Text = ex.Message; }
         };
+#else
+        var form = new ManifestJsonForm { editor = text, error = err, draft = draft, owner = this, overlay = overlay };
+        AddEditorAction(overlay, Loc.T("SAVE"), true).Pressed += form.Save;
+#endif
     }
 }

@@ -23,11 +23,12 @@ internal sealed partial class ModsScreenController
     private void ShowDraftEditor(InstalledMod draft)
     {
         var applyContext = AuthoringApplyContext(draft.Manifest.Id);
+        var form = new DraftEditorForm { applyContext = applyContext, owner = this, draft = draft, manifest = draft.Manifest };
         // The draft is composed on top of its preview mods on a worker thread. This is skipped,
         // and left null, when the context has already been applied, and then the systems card is
         // built right away.
         Task<ModManager.PreparedApply> composing = AppliedAlready(applyContext) == null
-            ? Task.Run(() => ModManager.PrepareAll(applyContext.Installed, applyContext.EnabledIds)) : null;
+            ? Task.Run(form.PrepareApply) : null;
         // Every call bumps this counter, even one that returns early below. Progressive row fills
         // and pending preview publishes from earlier calls compare against it and stop once they
         // are stale.
@@ -56,16 +57,17 @@ internal sealed partial class ModsScreenController
         var m = draft.Manifest;
         _draftEditorColumn = col;
         _draftEditorId = draft.Manifest.Id;
-        UiKit.AddScreenHeader(col, Loc.T("EDIT MOD"), () => ShowModsManager(), Loc.T("MODS"), true);
+        UiKit.AddScreenHeader(col, Loc.T("EDIT MOD"), form.Back, Loc.T("MODS"), true);
 
         var content = new VBoxContainer();
         content.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         content.MouseFilter = MouseFilterEnum.Pass;
         content.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(10f)));
         col.AddChild(content);
+        form.content = content;
 
         // -- details
-        var detailsSection = PrimaryCard("ModDetailsCard");
+        var detailsSection = form.AddSection("ModDetailsCard");
         detailsSection.AddChild(UiKit.SectionLabel(Loc.T("MOD DETAILS")));
         detailsSection.AddChild(DraftLine(Loc.T("Name"), m.Name, out var nameInput));
         detailsSection.AddChild(DraftLine(Loc.T("Version"), m.Version, out var versionInput));
@@ -73,10 +75,12 @@ internal sealed partial class ModsScreenController
         detailsSection.AddChild(DraftLine(Loc.T("Description"), m.Description, out var descInput));
         // Shown as text, so the value is edited as a string.
         detailsSection.AddChild(DraftLine(Loc.T("Load order"), m.LoadOrder.ToString(), out var orderInput));
+        (form.name, form.version, form.author, form.description, form.loadOrder) =
+            (nameInput, versionInput, authorInput, descInput, orderInput);
 
         // -- parts
-        var partsSection = PrimaryCard("ModPartsCard");
-        partsSection.AddChild(DraftSectionHeader(Loc.F("ROCKET PARTS ({0})", m.Parts.Count), Loc.T("ADD PART"), () => AddDraftRow(m, "Parts"), Loc.T("FROM GAME"), () => ImportDraftRows(m, "Parts")));
+        var partsSection = form.AddSection("ModPartsCard");
+        partsSection.AddChild(DraftSectionHeader(Loc.F("ROCKET PARTS ({0})", m.Parts.Count), Loc.T("ADD PART"), form.AddPart, Loc.T("FROM GAME"), form.AddStockPart));
         if (m.Parts.Count == 0)
         {
             partsSection.AddChild(EmptyDraftHint(Loc.T("No rocket parts yet.")));
@@ -85,31 +89,30 @@ internal sealed partial class ModsScreenController
         {
             // Removing a row rebuilds the whole editor. Every row closure then gets fresh indices,
             // so captured values of `i` never point past a shifted list.
-            AddRowsProgressively(partsSection, m.Parts.Count, i => DraftCatalogRow(
-                ((ModificatorSet)m.Parts).RawArray[i], "Parts",
-                () => ShowPartEditor(m, i), () => ShowJsonItemEditor(m, "Parts", i),
-                () => { m.Parts.RemoveAt(i); ShowDraftEditor(draft); }), request);
+            AddRowsProgressively(partsSection, m.Parts.Count, form.PartRow, request);
         }
 
         // -- systems; filled in once the composed system exists.
-        var systemsSection = PrimaryCard("ModSystemsCard");
+        var systemsSection = form.AddSection("ModSystemsCard");
+        form.systemsSection = systemsSection;
 
         // -- deep sky: nebula / galaxy storyboard.
-        AddDeepSkyCard(PrimaryCard("ModDeepSkyCard"), m.Id);
+        AddDeepSkyCard(form.AddSection("ModDeepSkyCard"), m.Id);
 
         // -- shaders: render effect replacements
-        AddShadersCard(PrimaryCard(ShadersCardName), m.Id);
+        AddShadersCard(form.AddSection(ShadersCardName), m.Id);
 
         // -- preview against other mods
-        var previewSection = PrimaryCard("ModPreviewCard");
+        var previewSection = form.AddSection("ModPreviewCard");
         previewSection.AddChild(UiKit.SectionLabel(Loc.T("EDITOR PREVIEW")));
         previewSection.AddChild(UiKit.BodyLabel(Loc.T("Choose other mods to preview alongside this one in the editor."), 11, AppTheme.TextSecondary));
-        previewSection.AddChild(UiKit.ActionRow(LucideIcons.Globe, Loc.T("Editor preview mods"), () => ShowPreviewContent(draft)));
+        previewSection.AddChild(UiKit.ActionRow(LucideIcons.Globe, Loc.T("Editor preview mods"), form.Preview));
 
         var error = UiKit.SansLabel("", 11, AppTheme.Caution);
         error.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         col.AddChild(UiKit.Spacer(6));
         col.AddChild(error);
+        form.error = error;
 
         // -- bottom actions, centered so this lone narrow pair doesn't sit flush left.
         col.AddChild(UiKit.Spacer(12));
@@ -124,21 +127,20 @@ internal sealed partial class ModsScreenController
         // A zero width on compact layouts lets both bottom buttons share the row. It is reused for
         // SAVE.
         int jsonWidth = compactActions ? 0 : 140;
-        AddListAction(actions, Loc.T("JSON"), jsonWidth, () =>
-            ShowWorkshopTextEditor(Loc.F("{0} MANIFEST", m.Id.ToUpperInvariant()), JsonWrite.Serialize(m.ToJson()), 11, 600f, undo => Mutate(draft, undo)));
-        AddListAction(actions, Loc.T("SAVE"), jsonWidth, () => SaveDraft(draft), primary: true);
+        AddListAction(actions, Loc.T("JSON"), jsonWidth, form.EditJson);
+        AddListAction(actions, Loc.T("SAVE"), jsonWidth, form.Save, primary: true);
 
         if (composing == null)
         {
             // No compose is pending, so the systems card can be filled now.
-            AddSystemsCard(systemsSection, m, _ => Mutate(draft));
+            form.AddSystems();
             return;
         }
         // Swallows mouse input on the page until the composed preview is published. It is freed
         // only when that publish runs.
         var blocker = new Control { MouseFilter = MouseFilterEnum.Stop };
         _draftEditorPage.AddChild(blocker);
-        PublishDraftPreviewWhenComposed(composing, applyContext, request, blocker, () => AddSystemsCard(systemsSection, m, _ => Mutate(draft)));
+        PublishDraftPreviewWhenComposed(composing, applyContext, request, blocker, form.AddSystems);
     }
 
     private void AddRowsProgressively(Container parent, int count, Func<int, Control> make, int request, Action done = null, int first = 6)
@@ -200,8 +202,7 @@ internal sealed partial class ModsScreenController
 
     private void ShowPreviewContent(InstalledMod editing)
     {
-        var m = new UiModal(Loc.T("EDITOR PREVIEW MODS"), 560f);
-        _host.AddChild(m);
+        var m = UiModal.Open(_host, Loc.T("EDITOR PREVIEW MODS"), 560f);
         m.Content.AddChild(UiKit.BodyLabel(Loc.T("Choose the other packs this draft builds on. This only changes the editor preview; saved worlds keep their own copies."), 13, AppTheme.TextSecondary));
         var selected = AuthoringContext.Bases(AuthoringSettings, _installed, editing.Manifest.Id).ToHashSet();
         // Neither the draft nor, when the draft replaces the solar system, any other solar-system
@@ -346,7 +347,7 @@ internal sealed partial class ModsScreenController
     private static Button AbilityChip(string label, string hint, bool on)
     {
         // Rounded pill style shared by the normal, hover and pressed states.
-        StyleBoxFlat Pill(UiColor bg, UiColor border) => UiKit.RoundBox(bg, border, cornerRadius: 14f, borderWidth: 1, padX: 5f, padY: 2f);
+        StyleBoxFlat Pill(UiColor bg, UiColor border) => UiKit.RoundBox(bg, border, cornerRadius: 14f, borderWidth: 1, marginX: 5f, marginY: 2f);
         var btn = new Button
         {
             Text = label,
@@ -467,7 +468,7 @@ internal sealed partial class ModsScreenController
             {
                 UiAudio.Instance?.PlayClick();
                 onEdit.Invoke();
-            }, uniform: UseCompactEditorLayout, minSide: 42f, labelNameLimit: ResumeLabelNameLimit);
+            }, expand: UseCompactEditorLayout, side: 42f);
         }
         if (onDuplicate != null)
         {
@@ -475,7 +476,7 @@ internal sealed partial class ModsScreenController
             {
                 UiAudio.Instance?.PlayClick();
                 onDuplicate.Invoke();
-            }, uniform: UseCompactEditorLayout, minSide: 42f, labelNameLimit: ResumeLabelNameLimit);
+            }, expand: UseCompactEditorLayout, side: 42f);
         }
         var jsonButton = UiKit.OutlinedButton(Loc.T("JSON"), () =>
         {
@@ -494,7 +495,7 @@ internal sealed partial class ModsScreenController
             UiAudio.Instance?.PlayAlert();
             ShowConfirm(Loc.F("REMOVE {0}?", kind.ToUpperInvariant()), Loc.F("Remove this {0} from the draft?", kind),
                 Loc.T("REMOVE"), AppTheme.Danger, () => onRemove(), "CANCEL");
-        }, uniform: UseCompactEditorLayout, minSide: 42f, labelNameLimit: ResumeLabelNameLimit);
+        }, expand: UseCompactEditorLayout, side: 42f);
         return panel;
     }
 }

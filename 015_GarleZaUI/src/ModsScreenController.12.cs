@@ -40,11 +40,11 @@ internal sealed partial class ModsScreenController
         Kind = kind,
         Index = index,
         Original = existing?.DeepClone().AsObject() ?? new JsonObject(),
-        Text = existing?.ToJsonString(PrettyJson) ?? "{}"
+        Text = existing?.ToJsonString(JsonOptions.Indented()) ?? "{}"
       };
       this._jsonItemEditor = jsonItemEditorSession;
       VBoxContainer layer;
-      var overlay = this.OpenEditorModal(GarleZa.Loc.F<string>("EDIT {0} JSON", kind.ToUpperInvariant()), out layer, 760f, 520f);
+      var overlay = this.OpenEditorModal(GarleZa.Loc.F<string>("EDIT {0} JSON", kind.ToUpperInvariant()), out layer, 760, 520);
       TextEdit textEdit = new TextEdit()
       {
         Text = jsonItemEditorSession.Text,
@@ -68,8 +68,9 @@ internal sealed partial class ModsScreenController
       this.AddEditorCancelAction(overlay, null, () =>
       {
         this._jsonItemEditor = null;
-        this.UpdateModsDetail();
+        this.ReturnToDraft(draftId);
       });
+#if GARLEZA_OTHER_VERSION // another version's save, which refreshed its mods list and detail panes; DraftItemJsonForm.Save saves here
       ((BaseButton) this.AddEditorAction(overlay, GarleZa.Loc.T("SAVE"), true)).Pressed += () =>
       {
         try
@@ -90,7 +91,7 @@ internal sealed partial class ModsScreenController
           }
           else
           {
-            jsonItemEditorSession.Text = raw.ToJsonString(PrettyJson);
+            jsonItemEditorSession.Text = raw.ToJsonString(JsonOptions.Indented());
             jsonItemEditorSession.Error = "";
             if (label != null)
               label.Text = "";
@@ -112,6 +113,11 @@ internal sealed partial class ModsScreenController
           overlay.QueueRedraw();
         }
       };
+#else
+      var form = new DraftItemJsonForm { session = jsonItemEditorSession, editor = textEdit, error = label, owner = this,
+        draftId = draftId, kind = kind, index = index, overlay = overlay };
+      AddEditorAction(overlay, GarleZa.Loc.T("SAVE"), true).Pressed += form.Save;
+#endif
     }
 
     private static JsonArray? DraftArrayForKind(ModManifest manifest, string kind) =>

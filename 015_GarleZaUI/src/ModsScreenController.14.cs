@@ -113,6 +113,17 @@ internal sealed partial class ModsScreenController
         return line;
     }
 
+    /// <summary>The named scale laws a part's scaling rules offer, in the order the pickers list them.</summary>
+    private static readonly (string Label, PartScaleLaw Law)[] ScaleLawChoices =
+    {
+        ("Area (width × height)", PartScaleLaw.Area),
+        ("Width", PartScaleLaw.Width),
+        ("Height", PartScaleLaw.Height),
+        ("Volume (width² × height)", PartScaleLaw.Volume),
+        ("Solid (width^1.5 × height^1.5)", PartScaleLaw.Solid),
+        ("Fixed (no change)", PartScaleLaw.Fixed),
+    };
+
     private Control ScaleLawLine(string label, PartScaleLaw current, Action<PartScaleLaw> write)
     {
         var choices = new List<string>(ScaleLawChoices.Length + 1);
@@ -252,7 +263,7 @@ internal sealed partial class ModsScreenController
             main,
             rotor,
             new Rect2((float)art.RotorRect.X, (float)art.RotorRect.Y, (float)art.RotorRect.W, (float)art.RotorRect.H),
-            new Vector2((float)art.RotorPivot.X, (float)art.RotorPivot.Y),
+            new Vector2((float)art.RotorPivot.U, (float)art.RotorPivot.V),
             kind);
     }
 
@@ -410,7 +421,7 @@ internal sealed partial class ModsScreenController
         // A null or out-of-range index appends the part instead of replacing one.
         if (index is { } i && i >= 0 && i < parts.Count) parts[i] = json;
         else AotJson.Add(parts, json);
-        SaveManifest(current.With(Parts: parts), Loc.F("Saved part \"{0}\".", def.Name));
+        SaveManifest(current.With(parts: parts), Loc.F("Saved part \"{0}\".", def.Name));
     }
 
     // ---- Numeric/colour parsing (shared by the part/body editors) ----
@@ -492,7 +503,7 @@ internal sealed partial class ModsScreenController
                         // The copy goes in as a clone because a JsonNode can belong to only one
                         // parent, and the original is handed to Body Studio on its own.
                         bodies.Add(copy.DeepClone());
-                        CommitDraft(draftId, draft.Manifest.With(Bodies: bodies), () =>
+                        CommitDraft(draftId, draft.Manifest.With(bodies: bodies), () =>
                         {
                             _summary.Text = Loc.F("Copied {0} into this system.", def.Name);
                             // Count - 1 is the index of the copy appended above.

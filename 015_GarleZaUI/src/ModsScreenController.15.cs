@@ -90,7 +90,9 @@ internal sealed partial class ModsScreenController
             var def = part;
             var thumb = new PartThumbnail { CustomMinimumSize = AppTheme.Size(44, 44) };
             var row = UiKit.DetailActionRow("", def.Name.Length > 0 ? def.Name : def.Id,
-                $"{def.Id} · {def.Category}", () =>
+                $"{def.Id} · {def.Category}",
+#if GARLEZA_OTHER_VERSION // another version's pick, which records secondary sources and placed shapes that no version here has; PickStockPart opens the editor here
+                () =>
             {
                 var source = def;
                 var halfDef = PartCatalog.Stock.Any(candidate => candidate.Id == def.Id + "_half")
@@ -121,8 +123,12 @@ internal sealed partial class ModsScreenController
                     ShowPartEditor(draftId, null, null, null, null, null, source, sprite);
                 }
                 else ShowPartEditor(draftId, null, null, null, null, null, source, null, stockHalf: isHalf);
-            }, overridden.Contains(def.Id) && !copyMode ? GarleZa.Loc.T("OVERRIDDEN") : null,
-                AppTheme.Accent, false, thumbnail: thumb);
+            }
+#else
+                () => PickStockPart(overlay, draftId, copyMode, def)
+#endif
+                , overridden.Contains(def.Id) && !copyMode ? GarleZa.Loc.T("OVERRIDDEN") : null,
+                AppTheme.Accent, false, leading: thumb);
             list.AddChild(row, false);
             rows.Add((row, thumb, def));
         }
@@ -133,19 +139,20 @@ internal sealed partial class ModsScreenController
             var matches = 0;
             foreach (var (card, thumb, def) in rows)
             {
-                var visible = needle.Length == 0 || Contains(def.Id, needle) || Contains(def.Name, needle);
+                var visible = needle.Length == 0 || def.Id.Contains(needle, System.StringComparison.OrdinalIgnoreCase)
+                    || def.Name.Contains(needle, System.StringComparison.OrdinalIgnoreCase);
                 card.Visible = visible;
                 if (!visible) continue;
                 matches++;
                 // fill a thumbnail only when its row is showing and it isn't done yet
-                if (PartThumbnail.ArtFor(def).Atlas == null && thumb.Sprite == null) thumb.Part = def.Id;
+                if (thumb.Part == null) thumb.Part = def;
             }
             empty.Text = GarleZa.Loc.T("No parts match that filter.");
             empty.Visible = matches == 0;
         };
         var next = 0;
         // Thumbnails load 16 per deferred call so the modal opens without waiting for every part.
-        // Hidden rows and rows with atlas art do not count toward the 16.
+        // Hidden rows and rows already filled do not count toward the 16.
         void Page()
         {
             var needle = search.Text.Trim();
@@ -153,11 +160,12 @@ internal sealed partial class ModsScreenController
             while (next < rows.Count && added < 16)
             {
                 var (card, thumb, def) = rows[next++];
-                var visible = needle.Length == 0 || Contains(def.Id, needle) || Contains(def.Name, needle);
+                var visible = needle.Length == 0 || def.Id.Contains(needle, System.StringComparison.OrdinalIgnoreCase)
+                    || def.Name.Contains(needle, System.StringComparison.OrdinalIgnoreCase);
                 card.Visible = visible;
-                if (visible && PartThumbnail.ArtFor(def).Atlas == null)
+                if (visible && thumb.Part == null)
                 {
-                    thumb.Part = def.Id;
+                    thumb.Part = def;
                     added++;
                 }
             }
@@ -202,10 +210,10 @@ internal sealed partial class ModsScreenController
     {
         // Proceeding opens a new planet straight away. The kind choice is shown only on the
         // discard path, and each kind opens only if discarding returns true.
-        AskAboutUnfinishedBody(draftId, editingIndexToForget: null, proceed: () =>
+        AskAboutUnfinishedBody(draftId, null, () =>
         {
             OpenBodyStudio(draftId, null, null);
-        }, onDiscardUnfinished: discard => ShowNewWorldKinds(draftId, discard));
+        }, discard => ShowNewWorldKinds(draftId, discard));
     }
 
     // worlds: the kinds of body
@@ -382,8 +390,8 @@ internal sealed partial class ModsScreenController
         _modal?.QueueFree();
         // Content height is capped at height minus 120 and never below 120. For example, 640 gives
         // 520 and 200 gives 120.
-        var modal = UiModal.Open(_host, title, width: width, scroll: false,
-            minContentHeight: 0.78f, maxContentHeight: System.Math.Max(120, height - 120));
+        var modal = UiModal.Open(_host, title, width: width,
+            portraitContentHeightFraction: 0.78f, contentHeight: System.Math.Max(120, height - 120));
         _modal = modal;
         modal.Closed += () => { if (_modal == modal) _modal = null; };
         col = modal.Content;

@@ -16,6 +16,38 @@ internal sealed partial class ModsScreenController
 {
     private sealed partial class ls
     {
+        public ModsScreenController owner;
+        public int request;
+        public List<Savegame> saves;
+        public UiModal modal;
+        public SavegameStore store;
+        public string selectedModId;
+        public VBoxContainer rows;
+        public LineEdit search;
+        public List<(Control, string)> built;
+        public Label noMatch;
+        public bool allBuilt;
+
+        /// <summary>A blank search matches every save; otherwise the name holds the search text.</summary>
+        internal bool MatchesSearch(string saveName)
+        {
+            string wanted = search?.Text.Trim() ?? "";
+            return wanted.Length == 0 || saveName.Contains(wanted, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Shows the rows the search matches. Typing is ignored until every row is built; the
+        /// no-match label shows only for a non-blank search that hides every row.
+        /// </summary>
+        internal void ApplySearch()
+        {
+            if (!allBuilt) return;
+            foreach (var (row, name) in built)
+                row.Visible = MatchesSearch(name);
+            if (noMatch != null)
+                noMatch.Visible = (search?.Text.Trim().Length ?? 0) > 0 && built.All(b => !b.Item1.Visible);
+        }
+
         internal Control BuildSaveRow(int index)
         {
             Savegame save = saves[index];
@@ -30,30 +62,30 @@ internal sealed partial class ModsScreenController
                     // The list modal closes before the picker opens. The chosen mods are saved for
                     // this save only.
                     modal.Close();
-                    WorldContentPicker.Open(cch._host, save.RequiredMods, selection =>
+                    WorldContentPicker.Open(owner._host, save.RequiredMods, selection =>
                     {
                         WorldContent.SaveSelection(save, selection, store);
-                        cch.ShowMessage(GarleZa.Loc.T("MODS UPDATED"),
+                        owner.ShowMessage(GarleZa.Loc.T("MODS UPDATED"),
                             GarleZa.Loc.F("Mods saved for {0}. Other worlds are unchanged.", save.Name));
                     }, selectedModId, save.Name);
                 });
             // Rows start hidden when they do not match the current search. They are kept in built
             // so later searches can re-filter them.
-            row.Visible = ccj(save.Name);
+            row.Visible = MatchesSearch(save.Name);
             built.Add((row, save.Name));
             return row;
         }
 
         internal void OnSearchChanged(string _)
         {
-            cck();
+            ApplySearch();
         }
 
         internal bool IsCurrentRequest()
         {
             // A newer picker request makes this builder stale; callers use this to stop adding
             // rows.
-            return request == cch._sandboxPickerRequest;
+            return request == owner._sandboxPickerRequest;
         }
 
         internal void FinishBuilding()
@@ -63,10 +95,11 @@ internal sealed partial class ModsScreenController
             noMatch = UiKit.BodyLabel(GarleZa.Loc.T("No Sandbox saves match your search."), 13, AppTheme.TextPrimary);
             rows.AddChild(noMatch);
             allBuilt = true;
-            cck();
+            ApplySearch();
         }
     }
 
+#if GARLEZA_OTHER_VERSION // CreateDraftForm: the compiled closure of ShowCreateDraftDialog (ModsScreenController.10.cs), which builds the same page with its own lambdas; nothing creates it
     private sealed class CreateDraftForm
     {
         public ModsScreenController owner;
@@ -102,6 +135,7 @@ internal sealed partial class ModsScreenController
             owner.CreateDraftAndOpenEditor(modName, author.Text.Trim(), description.Text.Trim(), error, false);
         }
     }
+#endif
 
     private sealed class ManifestJsonForm
     {
@@ -257,7 +291,7 @@ internal sealed partial class ModsScreenController
             {
                 owner.SaveManifest(updated, GarleZa.Loc.F("Saved \"{0}\".", updated.Name));
             }
-            catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is InvalidOperationException or System.IO.IOException or UnauthorizedAccessException)
             {
                 UiAudio.Instance?.PlayAlert();
                 error.Text = GarleZa.Loc.F("Not saved: {0}", ex.Message);
@@ -278,6 +312,7 @@ internal sealed partial class ModsScreenController
         }
     }
 
+#if GARLEZA_OTHER_VERSION // AuthoringBasesForm: the compiled closure of ShowPreviewContent (ModsScreenController.11.cs), which applies the same choice with its own lambdas; nothing creates it
     private sealed class AuthoringBasesForm
     {
         public HashSet<string> selected;
@@ -303,7 +338,9 @@ internal sealed partial class ModsScreenController
             modal.Close();
         }
     }
+#endif
 
+#if GARLEZA_OTHER_VERSION // AuthoringBaseToggle: the compiled closure of the toggles ShowPreviewContent builds with its own lambdas; nothing creates it
     private sealed class AuthoringBaseToggle
     {
         public InstalledMod mod;
@@ -320,6 +357,7 @@ internal sealed partial class ModsScreenController
             form.selected.Remove(mod.Manifest.Id);
         }
     }
+#endif
 
     private sealed class DraftItemJsonForm
     {
@@ -406,7 +444,7 @@ internal sealed partial class ModsScreenController
                     owner.ShowDraftEditor(refreshed);
             }
             catch (Exception ex) when (ex is JsonException or InvalidOperationException or ArgumentException
-                                           or FormatException or IOException or UnauthorizedAccessException
+                                           or FormatException or System.IO.IOException or UnauthorizedAccessException
                                            or ModCodecException)
             {
                 ShowError(GarleZa.Loc.F("{0} JSON error: {1}", kind, ex.Message));
@@ -414,6 +452,7 @@ internal sealed partial class ModsScreenController
         }
     }
 
+#if GARLEZA_OTHER_VERSION // DraftIdFilter: the compiled closure of the draft-id lambdas the callers write inline; nothing creates it
     private sealed class DraftIdFilter
     {
         public string draftId;
@@ -428,6 +467,7 @@ internal sealed partial class ModsScreenController
             return result.Id == draftId;
         }
     }
+#endif
 
     private sealed partial class mp
     {

@@ -29,7 +29,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class ModsScreenController
 {
-    private sealed partial class PartEditorScope
+    private sealed partial class mp
     {
         internal void PartPreviewGroup(VBoxContainer host)
         {
@@ -37,15 +37,15 @@ internal sealed partial class ModsScreenController
             var scaling = UiKit.Disclosure(Loc.T("Scaling rules"), open);
             scaling.ExpandedChanged += on => familyState.ScalingOpen = on;
             scaling.Body.AddChild(UiKit.BodyLabel((hasVersions ? Loc.T("How the part's numbers change when a player resizes it in the builder. ") : "") + Loc.T("Thrust and fuel burn always follow area."), 11, AppTheme.TextSecondary));
-            scaling.Body.AddChild(cfe.ScaleLawLine(Loc.T("Mass grows with"), familyState.MassLaw, law => ChangedScaling(() => familyState.MassLaw = law)));
-            scaling.Body.AddChild(cfe.ScaleLawLine(Loc.T("Capacity grows with"), familyState.CapacityLaw, law => ChangedScaling(() => familyState.CapacityLaw = law)));
-            scaling.Body.AddChild(cfe.ScaleLawLine(Loc.T("Torque grows with"), familyState.TorqueLaw, law => ChangedScaling(() => familyState.TorqueLaw = law)));
-            scaling.Body.AddChild(cfe.ScaleLawLine(Loc.T("Power use grows with"), familyState.PowerLaw, law => ChangedScaling(() => familyState.PowerLaw = law)));
-            scaling.Body.AddChild(cfe.ScaleLawLine(Loc.T("Generation grows with"), familyState.GenerationLaw, law => ChangedScaling(() => familyState.GenerationLaw = law)));
-            scaling.Body.AddChild(cfe.ScaleLawLine(Loc.T("Lift grows with"), familyState.LiftLaw, law => ChangedScaling(() => familyState.LiftLaw = law)));
+            scaling.Body.AddChild(owner.ScaleLawLine(Loc.T("Mass grows with"), familyState.MassLaw, law => ChangedScaling(() => familyState.MassLaw = law)));
+            scaling.Body.AddChild(owner.ScaleLawLine(Loc.T("Capacity grows with"), familyState.CapacityLaw, law => ChangedScaling(() => familyState.CapacityLaw = law)));
+            scaling.Body.AddChild(owner.ScaleLawLine(Loc.T("Torque grows with"), familyState.TorqueLaw, law => ChangedScaling(() => familyState.TorqueLaw = law)));
+            scaling.Body.AddChild(owner.ScaleLawLine(Loc.T("Power use grows with"), familyState.PowerLaw, law => ChangedScaling(() => familyState.PowerLaw = law)));
+            scaling.Body.AddChild(owner.ScaleLawLine(Loc.T("Generation grows with"), familyState.GenerationLaw, law => ChangedScaling(() => familyState.GenerationLaw = law)));
+            scaling.Body.AddChild(owner.ScaleLawLine(Loc.T("Lift grows with"), familyState.LiftLaw, law => ChangedScaling(() => familyState.LiftLaw = law)));
             if (familyState.Variants.Any(v => v.Key is null))
             {
-                scaling.Body.AddChild(cfe.ChoiceLine(Loc.T("Size steps follow"),
+                scaling.Body.AddChild(owner.ChoiceLine(Loc.T("Size steps follow"),
                     new[] { Loc.T("Width (most parts)"), Loc.T("Height (tall, narrow parts)") },
                     familyState.StepsByHeight ? 1 : 0, out var stepAxis));
                 stepAxis.ItemSelected += i => ChangedScaling(() => familyState.StepsByHeight = i == 1);
@@ -77,12 +77,12 @@ internal sealed partial class ModsScreenController
                 {
                     state = PartEditorModel.StateForRow(CurrentFamily()!, familyState, row);
                     variantRow = row;
-                    cfe.RenderEditorScreen();
+                    owner.RenderEditorScreen();
                 }));
-                cfe.AddIconButton(line, LucideIcons.Trash, row.Key is null ? Loc.T("Remove size preset") : Loc.T("Remove configuration"), AppTheme.Red, () =>
+                owner.AddIconButton(line, LucideIcons.Trash, row.Key is null ? Loc.T("Remove size preset") : Loc.T("Remove configuration"), AppTheme.Red, () =>
                 {
                     PartEditorModel.RemoveVariantRow(familyState, row);
-                    cfe.Changed();
+                    owner.Changed();
                 });
                 versions.Body.AddChild(line);
             }
@@ -108,10 +108,10 @@ internal sealed partial class ModsScreenController
             row.Name = "";
             if (!configuration)
             {
-                var dialog = UiModal.Open(cfe._host, Loc.T("ADD SIZE"), 440);
+                var dialog = UiModal.Open(owner._host, Loc.T("ADD SIZE"), 440);
                 dialog.Content.AddChild(UiKit.BodyLabel(Loc.T("Choose a new pair of dimensions. The new size starts with scaled shared defaults."), 11, AppTheme.TextSecondary));
-                dialog.Content.AddChild(cfe.PartFieldLine(Loc.T("Width (m)"), row.Width, out var addW));
-                dialog.Content.AddChild(cfe.PartFieldLine(Loc.T("Height (m)"), row.Height, out var addH));
+                dialog.Content.AddChild(owner.PartFieldLine(Loc.T("Width (m)"), row.Width, out var addW));
+                dialog.Content.AddChild(owner.PartFieldLine(Loc.T("Height (m)"), row.Height, out var addH));
                 addW.Name = "newPartSizeWidth";
                 addH.Name = "newPartSizeHeight";
                 var error = UiKit.BodyLabel("", 11, AppTheme.DangerBright);
@@ -136,7 +136,7 @@ internal sealed partial class ModsScreenController
                     state = PartEditorModel.StateForRow(CurrentFamily()!, familyState, row);
                     variantRow = row;
                     dialog.Close();
-                    cfe.RenderEditorScreen();
+                    owner.RenderEditorScreen();
                 }, primary: true);
                 return;
             }
@@ -152,7 +152,7 @@ internal sealed partial class ModsScreenController
             state = PartEditorModel.StateForRow(CurrentFamily()!, familyState, row);
             variantRow = row;
             familyState.VersionsOpen = true;
-            cfe.RenderEditorScreen();
+            owner.RenderEditorScreen();
         }
 
         internal void RefreshLiveColliderReadout()
@@ -164,7 +164,7 @@ internal sealed partial class ModsScreenController
 
         internal void OpenColliderFromEditor()
         {
-            var def = cfe.PreviewDefFromState(EditedFamily(), state, previewTemplate);
+            var def = owner.PreviewDefFromState(EditedFamily(), state, previewTemplate);
             var editor = new ColliderEditor(def, (spec, com) =>
             {
                 state.Collider = spec;
@@ -172,7 +172,7 @@ internal sealed partial class ModsScreenController
                 RefreshLiveColliderReadout();
                 RefreshPreview();
             });
-            cfe._host.GetTree().Root.AddChild(editor);
+            owner._host.GetTree().Root.AddChild(editor);
         }
 
         internal void PartNozzleGroup(VBoxContainer host, bool escape = false)
@@ -233,8 +233,8 @@ internal sealed partial class ModsScreenController
                     var headline = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
                     headline.AddChild(UiKit.MonoLabel(Loc.F("NOZZLE {0}", i + 1), 10, AppTheme.TextSecondary));
                     headline.AddChild(new Control { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill });
-                    cfe.AddIconButton(headline, LucideIcons.Trash, Loc.T("Remove nozzle"), AppTheme.Red,
-                        () => { PartEditorModel.RemoveNozzle(nozzle, rows); cfe.RenderEditorScreen(escape); });
+                    owner.AddIconButton(headline, LucideIcons.Trash, Loc.T("Remove nozzle"), AppTheme.Red,
+                        () => { PartEditorModel.RemoveNozzle(nozzle, rows); owner.RenderEditorScreen(escape); });
                     cardBox.AddChild(headline);
                     CompactCoordinateField(Loc.T(""), nozzle.X, value => nozzle.X = value, ref cardBox);
                     CompactCoordinateField(Loc.T(""), nozzle.Y, value => nozzle.Y = value, ref cardBox);
@@ -256,24 +256,24 @@ internal sealed partial class ModsScreenController
                 line.AddChild(NozzleField(nozzle.AngleDeg, v => nozzle.AngleDeg = v));
                 if (!escape)
                     line.AddChild(NozzleField(nozzle.Thrust, v => nozzle.Thrust = v));
-                cfe.AddIconButton(line, LucideIcons.Trash, Loc.T("Remove nozzle"), AppTheme.Red,
-                    () => { PartEditorModel.RemoveNozzle(nozzle, rows); cfe.RenderEditorScreen(escape); });
+                owner.AddIconButton(line, LucideIcons.Trash, Loc.T("Remove nozzle"), AppTheme.Red,
+                    () => { PartEditorModel.RemoveNozzle(nozzle, rows); owner.RenderEditorScreen(escape); });
                 host.AddChild(line);
             }
             var buttons = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
             buttons.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
-            buttons.AddChild(cfe.SectionHeaderButton(Loc.T("ADD NOZZLE"), () =>
+            buttons.AddChild(owner.SectionHeaderButton(Loc.T("ADD NOZZLE"), () =>
             {
                 var preset = PartEditorModel.NewNozzle(state.Height);
                 preset.X = FormatDouble(WorldToEditorX(EditorCanvasMetrics.NozzleInsetWorld));
                 PartEditorModel.AddNozzle(preset, rows);
-                cfe.RenderEditorScreen(escape);
+                owner.RenderEditorScreen(escape);
             }, 110));
             if (!escape)
-                buttons.AddChild(cfe.SectionHeaderButton(Loc.T("STANDARD SET"), () =>
+                buttons.AddChild(owner.SectionHeaderButton(Loc.T("STANDARD SET"), () =>
                 {
                     PartEditorModel.ApplyStandardSet(state.Height, rows);
-                    cfe.RenderEditorScreen();
+                    owner.RenderEditorScreen();
                 }, 130));
             host.AddChild(buttons);
         }

@@ -37,7 +37,7 @@ internal sealed partial class ModsScreenController
 				if (!state.Abilities.Contains(a)) continue;
 				if (a == PartAbility.Laser)
 				{
-					categoryBox.AddChild(cfe.ChoiceLine(Loc.T("Weapon type"),
+					categoryBox.AddChild(owner.ChoiceLine(Loc.T("Weapon type"),
 						PartEditorFields.LaserModeChoices.Select(Loc.T).ToArray(),
 						(int)state.LaserMode, out var laserModePicker));
 					laserModePicker.ItemSelected += i =>
@@ -88,7 +88,7 @@ internal sealed partial class ModsScreenController
 				}
 				if (a == PartAbility.Laser)
 				{
-					var color = cfe.PartFieldLine(Loc.T("Bolt or beam color"), state.LaserColor, out var colorBox);
+					var color = owner.PartFieldLine(Loc.T("Bolt or beam color"), state.LaserColor, out var colorBox);
 					colorBox.Name = "laserColor";
 					colorBox.PlaceholderText = "#FF2211";
 					colorBox.TextChanged += t => { state.LaserColor = t; MarkPreviewIfPlumeFeatured("laserColor"); };
@@ -115,7 +115,7 @@ internal sealed partial class ModsScreenController
 					// compass direction restores this angle. Once a rebuild happens while a
 					// compass direction is set, the extra choice is gone.
 					var authoredDirection = state.LaserDirection;
-					var direction = cfe.ChoiceLine(Loc.T("Fires"), directionChoices.ToArray(), directionPick, out var directionPicker);
+					var direction = owner.ChoiceLine(Loc.T("Fires"), directionChoices.ToArray(), directionPick, out var directionPicker);
 					directionPicker.ItemSelected += i =>
 						state.LaserDirection = i < 4 ? compass[i] : authoredDirection;
 					categoryBox.AddChild(FieldBox(direction,
@@ -145,7 +145,7 @@ internal sealed partial class ModsScreenController
 				&& !state.Abilities.Contains(PartAbility.Tank)
 				&& !state.Abilities.Contains(PartAbility.Engine))
 			{
-				var cellFuel = cfe.PartFieldLine(Loc.T("Custom fuel"), state.CustomFuel, out var cellFuelBox);
+				var cellFuel = owner.PartFieldLine(Loc.T("Custom fuel"), state.CustomFuel, out var cellFuelBox);
 				cellFuelBox.PlaceholderText = Loc.T("none (normal propellant)");
 				cellFuelBox.MaxLength = 40;
 				cellFuelBox.TextChanged += t => state.CustomFuel = t;
@@ -155,7 +155,7 @@ internal sealed partial class ModsScreenController
 			if (state.Abilities.Contains(PartAbility.Tank) || state.Abilities.Contains(PartAbility.Engine))
 			{
 				var fuelTypes = Enum.GetValues<FuelType>();
-				var fuel = cfe.ChoiceLine(Loc.T("Propellant"),
+				var fuel = owner.ChoiceLine(Loc.T("Propellant"),
 					fuelTypes.Select(f => f.Display()).ToArray(),
 					Array.IndexOf(fuelTypes, state.FuelType), out var fuelPicker);
 				// Rebuilds because Solid decides whether the grain fields and the burn-until-empty
@@ -164,7 +164,7 @@ internal sealed partial class ModsScreenController
 				categoryBox.AddChild(fuel);
 				// Propellants you made up: the custom tank the
 				// engine accepts, next to the stock propellants.
-				var customFuel = cfe.PartFieldLine(Loc.T("Custom fuel"), state.CustomFuel, out var customFuelBox);
+				var customFuel = owner.PartFieldLine(Loc.T("Custom fuel"), state.CustomFuel, out var customFuelBox);
 				customFuelBox.PlaceholderText = Loc.T("none (normal propellant)");
 				customFuelBox.MaxLength = 40;
 				customFuelBox.TextChanged += t => state.CustomFuel = t;
@@ -172,7 +172,7 @@ internal sealed partial class ModsScreenController
 					Loc.T("Name a fuel of your own (\"Antimatter\"). Tanks and engines with the same name share it; nothing else can use it. Propellant above still sets the plume and ion/solid behavior.")));
 				// The screen name the fuel bars use for this fuel
 				// (3 chars), next to the fuel name it labels.
-				var fuelTag = cfe.PartFieldLine(Loc.T("Fuel tag"), state.FuelTag, out var fuelTagBox);
+				var fuelTag = owner.PartFieldLine(Loc.T("Fuel tag"), state.FuelTag, out var fuelTagBox);
 				fuelTagBox.Name = "fuelTag";
 				fuelTagBox.PlaceholderText = Loc.T("automatic");
 				fuelTagBox.MaxLength = ResumeLabelNameLimit;
@@ -185,7 +185,7 @@ internal sealed partial class ModsScreenController
 				// The picker index goes straight into this array, so its order must match the two
 				// labels.
 				var feeds = new[] { EngineFuelFeed.ConnectedTanks, EngineFuelFeed.AllTanks };
-				var feed = cfe.ChoiceLine(Loc.T("Fuel source"),
+				var feed = owner.ChoiceLine(Loc.T("Fuel source"),
 					[Loc.T("Connected tanks only"), Loc.T("Every tank aboard")],
 					Array.IndexOf(feeds, state.FuelFeed), out var feedPicker);
 				feedPicker.ItemSelected += i => { state.FuelFeed = feeds[(int)i]; RenderCurveEditor(); };
@@ -200,7 +200,7 @@ internal sealed partial class ModsScreenController
 					EngineAirBehaviour.NeedsAir,
 					EngineAirBehaviour.NeedsWater
 				};
-				var air = cfe.ChoiceLine(Loc.T("In air"),
+				var air = owner.ChoiceLine(Loc.T("In air"),
 					[
 						Loc.T("Loses thrust (real rocket)"),
 						Loc.T("Keeps thrust, burns more fuel"),
@@ -221,7 +221,7 @@ internal sealed partial class ModsScreenController
 				// is added after the failure line so it sits below it.
 				var failPressure = FieldBox(LineForField(PartEditorFields.AirFailurePressure), "");
 				failPressure.Visible = state.AirFailure != EngineAirFailure.None;
-				var failure = cfe.ChoiceLine(Loc.T("Fired in air"),
+				var failure = owner.ChoiceLine(Loc.T("Fired in air"),
 					[Loc.T("Works fine"), Loc.T("Engine explodes"), Loc.T("Whole craft explodes")],
 					Array.IndexOf(failures, state.AirFailure), out var failurePicker);
 				failurePicker.ItemSelected += i =>
@@ -251,7 +251,7 @@ internal sealed partial class ModsScreenController
 				// handler maps them back the same way.
 				var gimbalPick = state.GimbalOnByDefault is null ? 0
 					: state.GimbalOnByDefault.Value ? 1 : 2;
-				var gimbalLine = cfe.ChoiceLine(Loc.T("Steering at launch"), gimbalChoices, gimbalPick,
+				var gimbalLine = owner.ChoiceLine(Loc.T("Steering at launch"), gimbalChoices, gimbalPick,
 					out var gimbalPicker);
 				gimbalPicker.ItemSelected += i => state.GimbalOnByDefault = i switch { 1 => true, 2 => false, _ => null };
 				categoryBox.AddChild(FieldBox(gimbalLine,
@@ -263,7 +263,7 @@ internal sealed partial class ModsScreenController
 				{
 					foreach (var f in PartEditorFields.SolidGrain)
 						categoryBox.AddChild(LineForField(f));
-					var curve = cfe.PartFieldLine(Loc.T("Thrust curve"), state.ThrustCurveText,
+					var curve = owner.PartFieldLine(Loc.T("Thrust curve"), state.ThrustCurveText,
 						out var curveBox);
 					curveBox.Name = "thrustCurve";
 					curveBox.PlaceholderText = Loc.T("empty = steady thrust");
@@ -277,13 +277,13 @@ internal sealed partial class ModsScreenController
 			if (state.Abilities.Contains(PartAbility.RCS))
 			{
 				var rcsFuels = Enum.GetValues<FuelType>();
-				var rcsFuel = cfe.ChoiceLine(Loc.T("RCS propellant look"),
+				var rcsFuel = owner.ChoiceLine(Loc.T("RCS propellant look"),
 					rcsFuels.Select(f => f.Display()).ToArray(),
 					Array.IndexOf(rcsFuels, state.RcsFuelType), out var rcsPicker);
 				categoryBox.AddChild(rcsFuel);
 				rcsPicker.Name = "rcsFuelType";
 				rcsPicker.ItemSelected += i => { state.RcsFuelType = rcsFuels[(int)i]; MarkPreviewIfPlumeFeatured(); };
-				var rcsCustom = cfe.PartFieldLine(Loc.T("RCS custom fuel"), state.RcsCustomFuel, out var rcsCustomBox);
+				var rcsCustom = owner.PartFieldLine(Loc.T("RCS custom fuel"), state.RcsCustomFuel, out var rcsCustomBox);
 				rcsCustomBox.Name = "rcsCustomFuel";
 				rcsCustomBox.MaxLength = 40;
 				rcsCustomBox.PlaceholderText = Loc.T("none (stock liquid)");
@@ -305,7 +305,7 @@ internal sealed partial class ModsScreenController
 					sideChoices.Add(Loc.T("As authored"));
 				// Only the label and help text change with this; the choices stay the same.
 				var block = PartEditorModel.MainTypeOf(state) == PartCategory.SideRCS;
-				var mount = cfe.ChoiceLine(block ? Loc.T("Fixed to the craft by") : Loc.T("Side against the hull"),
+				var mount = owner.ChoiceLine(block ? Loc.T("Fixed to the craft by") : Loc.T("Side against the hull"),
 					sideChoices.ToArray(), (int)state.RcsMount, out var mountPicker);
 				mountPicker.ItemSelected += i =>
 				{
@@ -350,11 +350,11 @@ internal sealed partial class ModsScreenController
 			{
 				if (state.Abilities.Contains(PartAbility.Engine))
 					categoryBox.AddChild(FieldBox(
-						cfe.SectionHeaderButton(Loc.T("EDIT ENGINE PLUME"), () => OpenPlumePainter(rcsLook: false), 150f),
+						owner.SectionHeaderButton(Loc.T("EDIT ENGINE PLUME"), () => OpenPlumePainter(rcsLook: false), 150f),
 						Loc.T("Tune the engine exhaust in a live preview. Saves this part first.")));
 				if (state.Abilities.Contains(PartAbility.RCS))
 					categoryBox.AddChild(FieldBox(
-						cfe.SectionHeaderButton(Loc.T("EDIT RCS PLUME"), () => OpenPlumePainter(rcsLook: true), 150f),
+						owner.SectionHeaderButton(Loc.T("EDIT RCS PLUME"), () => OpenPlumePainter(rcsLook: true), 150f),
 						Loc.T("Tune the thruster exhaust in a live preview. Saves this part first.")));
 			}
 		}

@@ -51,11 +51,12 @@ internal sealed partial class ModsScreenController
         session.Page = page;
         var body = page.Body;
         _draftEditorColumn = body;
-        UiKit.AddScreenHeader(body, DeepSkyTitle(mf, kind, id).ToUpperInvariant(), () => ShowDraftEditor(draftId),
+        UiKit.AddScreenHeader(body, DeepSkyTitle(mf, kind, id).ToUpperInvariant(), () => ReopenDraft(draftId),
             T("EDIT MOD"), true);
         var content = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, MouseFilter = Control.MouseFilterEnum.Pass };
         content.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(10f)));
         var noun = DeepSkyNoun(kind);
+        VBoxContainer DeepSkyCard(string name) => AddSystemSection(content, name);
 
         if (edit == DeepSkyEditing.EditState.Removed || source == null)
         {
@@ -126,7 +127,7 @@ internal sealed partial class ModsScreenController
         preview.ProblemChanged += p => { previewNote.Text = p ?? T(PreviewCaption); };
         // The preview gets a deep copy on every draw, so drawing can never alter the form's own
         // Json.
-        preview.Source = () => new DeepSkyPreviewCanvas.Subject(kind, form.Json.DeepClone().AsObject(), form.Problem);
+        preview.Source = () => new DeepSkyPreviewCanvas.Subject(kind, DeepSkyPreviewDef(kind, form), form.Problem);
         form.Edited += () =>
         {
             preview.QueueRedraw();
@@ -178,6 +179,17 @@ internal sealed partial class ModsScreenController
                 break;
         }
         BuildDeepSkyActions(page, DeepSkyCard("DeepSkyActionsCard"), session, edit, baseSource);
+    }
+
+    // What the preview draws: the form's values as a def, or null while they do not read.
+    private static object DeepSkyPreviewDef(DeepSkyKind kind, DeepSkyForm form)
+    {
+        if (!form.TryCollect(out var entry, out _))
+        {
+            return null;
+        }
+        DeepSkyEditing.TryParse(kind, entry, out var def, out _);
+        return def;
     }
 
     private static string DeepSkyOrigin(ModManifest manifest, DeepSkyKind kind, string id, DeepSkyEditing.EditState? state)
@@ -428,6 +440,14 @@ internal sealed partial class ModsScreenController
         var form = session.Form;
 
         about.AddChild(FormText(session, "name", T("Name"), true, false));
+        // The look card's bindings, released each time the kind rebuilds it.
+        var lookPaths = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+        void PreviewNebulaArt()
+        {
+            form.Release(lookPaths);
+            ClearChildren(look);
+            lookPaths = form.Section(() => BuildGalaxyLook(session, look));
+        }
         about.AddChild(FormPicker(form, "kind", T("Kind"), NebulaKinds, true, PreviewNebulaArt));
         about.AddChild(FormText(session, "description", T("Description"), true, true));
         about.AddChild(FormText(session, "centralSystemId", T("Central star id"), false, false));

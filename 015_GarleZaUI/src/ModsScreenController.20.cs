@@ -20,7 +20,7 @@ internal sealed partial class ModsScreenController
         {
             // The selected index is found by position in faceKinds, so faceLabels must list the
             // same kinds in the same order.
-            facesBox.AddChild(cfe.ChoiceLine(label, faceLabels, Array.IndexOf(faceKinds, current), out var choice));
+            facesBox.AddChild(owner.ChoiceLine(label, faceLabels, Array.IndexOf(faceKinds, current), out var choice));
             choice.ItemSelected += i =>
             {
                 write(faceKinds[(int)i]);
@@ -162,7 +162,7 @@ internal sealed partial class ModsScreenController
                 int row = h;
                 var setting = state.Settings[h];
                 var info = PartEditorFields.SettingInfo(setting.Target);
-                settingsBox.AddChild(cfe.ChoiceLine(GarleZa.Loc.F("Row {0}", h + 1),
+                settingsBox.AddChild(owner.ChoiceLine(GarleZa.Loc.F("Row {0}", h + 1),
                     offered.Select(t => GarleZa.Loc.T(PartEditorFields.SettingInfo(t).Name)).ToArray(),
                     Array.IndexOf(offered, setting.Target), out var targetChoice));
                 targetChoice.ItemSelected += t =>
@@ -174,7 +174,7 @@ internal sealed partial class ModsScreenController
                 };
                 if (info.TakesLabel)
                 {
-                    var labelLine = cfe.PartFieldLine(GarleZa.Loc.T("Shown as"), setting.Label ?? "", out var labelEdit);
+                    var labelLine = owner.PartFieldLine(GarleZa.Loc.T("Shown as"), setting.Label ?? "", out var labelEdit);
                     labelEdit.PlaceholderText = info.Name;
                     labelEdit.TextChanged += t =>
                         state.Settings[row] = aer(state.Settings[row], t, null, false, null, false, null);
@@ -183,7 +183,7 @@ internal sealed partial class ModsScreenController
                 var unit = info.RangeUnit;
                 if (unit != null)
                 {
-                    var minLine = cfe.PartFieldLine(
+                    var minLine = owner.PartFieldLine(
                         GarleZa.Loc.F("Smallest ({0})", unit == "×" ? GarleZa.Loc.T("times normal") : unit),
                         setting.Min is double min ? PartEditorModel.FormatValue("", min) : "", out var minEdit);
                     minEdit.PlaceholderText = GarleZa.Loc.T("the game's own");
@@ -194,7 +194,7 @@ internal sealed partial class ModsScreenController
                             NumberInput.TryParse(t, out var value) ? value : (double?)null, true, null, false, null);
                     };
                     settingsBox.AddChild(minLine);
-                    var maxLine = cfe.PartFieldLine(
+                    var maxLine = owner.PartFieldLine(
                         GarleZa.Loc.F("Largest ({0})", unit == "×" ? GarleZa.Loc.T("times normal") : unit),
                         setting.Max is double max ? PartEditorModel.FormatValue("", max) : "", out var maxEdit);
                     maxEdit.PlaceholderText = GarleZa.Loc.T("the game's own");
@@ -286,10 +286,10 @@ internal sealed partial class ModsScreenController
                 rowScope.crb = this;
                 rowScope.index = d;
                 var part = state.Compound[d];
-                var nameLine = cfe.PartFieldLine(GarleZa.Loc.T("Name"), part.Key, out var nameEdit);
+                var nameLine = owner.PartFieldLine(GarleZa.Loc.T("Name"), part.Key, out var nameEdit);
                 nameEdit.TextChanged += rowScope.crd;
                 compoundBox.AddChild(FieldBox(nameLine, GarleZa.Loc.T("Its own name in this list; saved rockets use it. Change it only before players use this part."), null));
-                var idLine = cfe.PartFieldLine(GarleZa.Loc.T("Part id"), part.CatalogId, out var idEdit);
+                var idLine = owner.PartFieldLine(GarleZa.Loc.T("Part id"), part.CatalogId, out var idEdit);
                 idEdit.PlaceholderText = GarleZa.Loc.T("for example cable_eyelet");
                 rowScope.idHint = UiKit.SansLabel("", 10, AppTheme.TextSecondary);
                 rowScope.idHint.AutowrapMode = TextServer.AutowrapMode.WordSmart;
@@ -302,7 +302,7 @@ internal sealed partial class ModsScreenController
                     (c, v) => aes(c, null, null, null, v, null, null),
                     GarleZa.Loc.T("Negative goes left or down. 1 cell = 0.2 m."));
                 // Masking keeps the turn index in 0–3. For example, 5 gives 1 and -1 gives 3.
-                compoundBox.AddChild(cfe.ChoiceLine(GarleZa.Loc.T("Turned"), turnLabels, part.Rotation & 3, out var turn));
+                compoundBox.AddChild(owner.ChoiceLine(GarleZa.Loc.T("Turned"), turnLabels, part.Rotation & 3, out var turn));
                 turn.ItemSelected += rowScope.crh;
                 var mirrored = new UiToggle { Text = GarleZa.Loc.T("Mirrored"), ButtonPressed = part.Mirrored };
                 mirrored.Toggled += rowScope.cri;
@@ -408,7 +408,7 @@ internal sealed partial class ModsScreenController
             PartEditorModel.AdoptVariants(familyState, built);
             // Notes are shown as non-error messages.
             cfw(string.Join(" ", notes), false);
-            if (cfe.PartIdExists(draftId, built.Id, index))
+            if (owner.PartIdExists(draftId, built.Id, index))
             {
                 cfw(GarleZa.Loc.F("This mod already has a part with the id \"{0}\". Remove that one first, or copy the part as a new one.", built.Id), true);
                 return null;
@@ -442,12 +442,12 @@ internal sealed partial class ModsScreenController
                 // The name comes from the SHA-256 of the image bytes, as 64 lowercase hex
                 // characters. Identical art always gets the same file name.
                 var fileName = "part-base-" + Convert.ToHexString(SHA256.HashData(sprite)).ToLowerInvariant() + ".png";
-                overrides["texture"] = AotJson.V(cfe._drafts.WriteImage(draftId, fileName, sprite));
+                overrides["texture"] = AotJson.V(owner._drafts.WriteImage(draftId, fileName, sprite));
                 variant.OverridesJson = overrides.ToJsonString();
             }
             // Rebuilt so the new texture overrides end up in the saved def.
             built = PartEditorModel.Build(built.Id, familyState, built, out _, out _, null);
-            cfe.SaveDraftPart(draftId, built, index);
+            owner.SaveDraftPart(draftId, built, index);
             // CodecErrors are discarded here, so the result can be null.
             return PartDefCodec.TryFromJson(PartDefCodec.ToJson(built), "part", new CodecErrors());
         }

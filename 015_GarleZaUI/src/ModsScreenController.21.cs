@@ -26,9 +26,9 @@ internal sealed partial class ModsScreenController
             // The delete runs before the write, so when a sprite was cleared and a new one picked,
             // the new one remains.
             if (form.SpriteCleared)
-                cfe._drafts.DeletePartSprite(draftId, id);
+                owner._drafts.DeletePartSprite(draftId, id);
             if (form.PendingSprite != null)
-                cfe._drafts.WritePartSprite(draftId, id, form.PendingSprite);
+                owner._drafts.WritePartSprite(draftId, id, form.PendingSprite);
         }
 
         /// <summary>Saves the part and opens it in the engine lab scene.</summary>
@@ -49,28 +49,28 @@ internal sealed partial class ModsScreenController
             EngineLabHandoff.ReturnDraftId = draftId;
             EngineLabHandoff.ResultStyle = null;
             EngineLabHandoff.PreviewDef = def;
-            EngineLabHandoff.PreviewLayeredArt = cfe.LayeredPreviewArt(draftId, def);
-            EngineLabHandoff.PreviewPieceTextures = cfe.PieceTexturesFor(draftId, def);
+            EngineLabHandoff.PreviewLayeredArt = owner.LayeredPreviewArt(draftId, def);
+            EngineLabHandoff.PreviewPieceTextures = owner.PieceTexturesFor(draftId, def);
             // Order of preference: a cleared sprite sends nothing, then the unsaved pick, then the
             // stored file. The stored file is read only when the part already has an id.
             EngineLabHandoff.PreviewSpriteBytes = state.SpriteCleared
                 ? null
                 : state.PendingSprite ?? (state.HasSavedSprite && existingPartId.Length > 0
-                    ? cfe._drafts.ReadPartSprite(draftId, existingPartId)
+                    ? owner._drafts.ReadPartSprite(draftId, existingPartId)
                     : null);
             Texture2D texture = null;
             // When the sprite was cleared, no texture is passed, so the lab does not show the
             // removed picture.
             if (!state.SpriteCleared)
                 texture = PartSpriteCache.TextureFor(PreviewSpriteId)
-                    ?? (def.TextureRef is { } textureRef ? cfe.ResolvePreviewPieceTexture(draftId, textureRef) : null);
+                    ?? (def.TextureRef is { } textureRef ? owner.ResolvePreviewPieceTexture(draftId, textureRef) : null);
             EngineLabHandoff.PreviewTexture = texture;
             // The editor reference and preview art are released before the scene changes, because
             // the change replaces the current scene.
-            cfe._partEditor = null;
+            owner._partEditor = null;
             preview.Hide();
-            cfe.CleanupPartEditorPreviewArt();
-            cfe._host.GetTree().ChangeSceneToFile("res://scenes/engine_lab.tscn");
+            owner.CleanupPartEditorPreviewArt();
+            owner._host.GetTree().ChangeSceneToFile("res://scenes/engine_lab.tscn");
         }
 
         /// <summary>A text that changes whenever anything saved with the whole part family changes.</summary>
@@ -114,10 +114,10 @@ internal sealed partial class ModsScreenController
         /// <summary>Closes the part editor without saving and returns to the draft.</summary>
         internal void Leave()
         {
-            cfe._partEditor = null;
+            owner._partEditor = null;
             preview.Hide();
-            cfe.CleanupPartEditorPreviewArt();
-            cfe.ReturnToDraft(draftId);
+            owner.CleanupPartEditorPreviewArt();
+            owner.ReturnToDraft(draftId);
         }
 
         /// <summary>Leaves at once when nothing changed, otherwise asks before discarding.</summary>
@@ -128,7 +128,7 @@ internal sealed partial class ModsScreenController
                 Leave();
                 return;
             }
-            UiModal.Confirm(cfe._host, Loc.T("DISCARD CHANGES?"),
+            UiModal.Confirm(owner._host, Loc.T("DISCARD CHANGES?"),
                 Loc.T("This part has changes that are not saved. Leaving now loses them."),
                 Loc.T("DISCARD"), Leave, true);
         }
@@ -141,25 +141,25 @@ internal sealed partial class ModsScreenController
             if (def == null)
                 return;
             clj(def);
-            cfe._partEditor = null;
+            owner._partEditor = null;
             preview.Hide();
-            cfe.CleanupPartEditorPreviewArt();
+            owner.CleanupPartEditorPreviewArt();
             overlay.QueueFree();
             // The modal is cleared only if it is still this overlay, so a dialog opened since then
             // is kept.
-            if (cfe._modal == overlay)
-                cfe._modal = null;
-            cfe.Refresh();
-            InstalledMod draft = cfe.FindDraft(draftId);
+            if (owner._modal == overlay)
+                owner._modal = null;
+            owner.Refresh();
+            InstalledMod draft = owner.FindDraft(draftId);
             // The draft may be gone after Refresh.
             if (draft != null)
-                cfe.ShowDraftEditor(draft);
+                owner.ShowDraftEditor(draft);
         }
 
         /// <summary>Restores the editor's scroll position once the rebuilt layout has settled.</summary>
         internal async void RestoreEditorScroll()
         {
-            SceneTree tree = cfe._host.GetTree();
+            SceneTree tree = owner._host.GetTree();
             // Two frames pass so the rebuilt containers can lay out first. Before that, the scroll
             // range still fits the old content and the stored position can be cut short.
             await tree.ToSignal(tree, SceneTree.SignalName.ProcessFrame);
@@ -261,7 +261,7 @@ internal sealed partial class ModsScreenController
 
         internal void ChoosePicture()
         {
-            PicturePicker.Open(owner.cpm.overlay, owner.cpm.cfe.BuildMovingPartsAssets(owner.cpm.draftId),
+            PicturePicker.Open(owner.cpm.overlay, owner.cpm.owner.BuildMovingPartsAssets(owner.cpm.draftId),
                 ApplyPicture, owner.cpm.chx, Loc.T("Choose this look's picture"), null);
         }
 
@@ -311,7 +311,7 @@ internal sealed partial class ModsScreenController
 
         internal void ChoosePicture()
         {
-            PicturePicker.Open(style.owner.cpm.overlay, style.owner.cpm.cfe.BuildMovingPartsAssets(style.owner.cpm.draftId),
+            PicturePicker.Open(style.owner.cpm.overlay, style.owner.cpm.owner.BuildMovingPartsAssets(style.owner.cpm.draftId),
                 ApplyPicture, style.owner.cpm.chy, Loc.F("Choose {0}", lookLabel.ToLowerInvariant()), null);
         }
 
@@ -340,10 +340,10 @@ internal sealed partial class ModsScreenController
             owner.editorSession.PendingImageDelete = null;
             try
             {
-                owner.cfe._drafts.DeleteImage(owner.draftId, file, owner.cig());
+                owner.owner._drafts.DeleteImage(owner.draftId, file, owner.cig());
                 // The cache is keyed by draft and file name, so a stale texture is not shown for a
                 // reused name.
-                owner.cfe._previewImageTextures.Remove(owner.draftId + "/" + file);
+                owner.owner._previewImageTextures.Remove(owner.draftId + "/" + file);
                 owner.cfw(Loc.F("Deleted unused image {0}.", file), false);
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
@@ -363,11 +363,11 @@ internal sealed partial class ModsScreenController
 
         internal void Apply(byte[] png, ShineSettings settings)
         {
-            string name = owner.cfe.ShinedImageName(owner.draftId, original);
-            string stored = owner.cfe._drafts.WriteImage(owner.draftId, name, png);
+            string name = owner.owner.ShinedImageName(owner.draftId, original);
+            string stored = owner.owner._drafts.WriteImage(owner.draftId, name, png);
             // The cache key uses the file name that ModStore derives from the given name.
             // References switch to the name WriteImage returned.
-            owner.cfe._previewImageTextures.Remove(owner.draftId + "/" + ModStore.SafeImageFileName(name));
+            owner.owner._previewImageTextures.Remove(owner.draftId + "/" + ModStore.SafeImageFileName(name));
             owner.cif(reference, stored);
             owner.cil();
             owner.cgd();
@@ -453,7 +453,7 @@ internal sealed partial class ModsScreenController
                 // the new overrides.
                 owner.variantRow.EditorTemplate = null;
                 dialog.Close();
-                owner.cfe.ShowPartEditor(owner.draftId, owner.existingJson, owner.index, owner.familyState,
+                owner.owner.ShowPartEditor(owner.draftId, owner.existingJson, owner.index, owner.familyState,
                     null, owner.stockOverride, owner.copyFrom, null);
             }
             catch (JsonException ex)
@@ -470,14 +470,14 @@ internal sealed partial class ModsScreenController
 
         internal void Pick()
         {
-            entry.scope.owner.cfe.PickDraftSpriteWithName(Store);
+            entry.scope.owner.owner.PickDraftSpriteWithName(Store);
         }
 
         internal void Store(string name, byte[] bytes)
         {
             mp owner = entry.scope.owner;
-            string stored = owner.cfe._drafts.WriteImage(owner.draftId, name, bytes);
-            owner.cfe._previewImageTextures.Remove(owner.draftId + "/" + ModStore.SafeImageFileName(name));
+            string stored = owner.owner._drafts.WriteImage(owner.draftId, name, bytes);
+            owner.owner._previewImageTextures.Remove(owner.draftId + "/" + ModStore.SafeImageFileName(name));
             owner.cif(capturedRef, stored);
             owner.cil();
             owner.cgd();
@@ -514,7 +514,7 @@ internal sealed partial class ModsScreenController
             // The draft is turned into text on the main thread and parsed again inside the task,
             // so the worker never touches the live JSON tree.
             string draftText = scope.owner.cig().ToJsonString();
-            ModStore store = scope.owner.cfe._drafts;
+            ModStore store = scope.owner.owner._drafts;
             ModImageUsage imageUsage;
             try
             {
@@ -546,12 +546,12 @@ internal sealed partial class ModsScreenController
                     row.TooltipText = blockReason;
                     return row;
                 }
-                scope.owner.cfe.AddIconButton(actions, LucideIcons.Trash, Loc.T("Delete this picture from the mod"),
+                scope.owner.owner.AddIconButton(actions, LucideIcons.Trash, Loc.T("Delete this picture from the mod"),
                     AppTheme.Red, () => scope.owner.cih(file), false, UseCompactEditorLayout ? 40 : 30, 13);
                 return row;
             }
 
-            scope.owner.cfe.AddRowsProgressively(shelf, scope.uploads.Count, UploadRow, IsShelfAlive, null, 6);
+            scope.owner.owner.AddRowsProgressively(shelf, scope.uploads.Count, UploadRow, IsShelfAlive, null, 6);
         }
 
         internal bool IsShelfAlive() => GodotObject.IsInstanceValid(shelf) && !shelf.IsQueuedForDeletion();
@@ -586,7 +586,7 @@ internal sealed partial class ModsScreenController
             owner.state.InheritedArtId = null;
             owner.spriteLabel.Text = Loc.T("(selected)");
             owner.cgy();
-            owner.cfe.RefreshPreviewSpriteRegistration(owner.draftId, owner.existingPartId, owner.state);
+            owner.owner.RefreshPreviewSpriteRegistration(owner.draftId, owner.existingPartId, owner.state);
             owner.cgd();
         }
     }
@@ -600,7 +600,7 @@ internal sealed partial class ModsScreenController
 
         internal void ConfirmRemove()
         {
-            UiModal.Confirm(owner.cfe._host, Loc.T("REMOVE VERSION"),
+            UiModal.Confirm(owner.owner._host, Loc.T("REMOVE VERSION"),
                 Loc.F("Remove {0} and its custom properties from this part?", row.Label),
                 Loc.T("REMOVE"), Remove, true);
         }
@@ -616,7 +616,7 @@ internal sealed partial class ModsScreenController
             // Removing a row shifts the indexes, so the selection is looked up again; -1 means the
             // base part is being edited.
             owner.familyState.SelectedVariant = owner.variantRow == null ? -1 : owner.familyState.Variants.IndexOf(owner.variantRow);
-            owner.cfe.ShowPartEditor(owner.draftId, owner.existingJson, owner.index, owner.familyState,
+            owner.owner.ShowPartEditor(owner.draftId, owner.existingJson, owner.index, owner.familyState,
                 null, owner.stockOverride, owner.copyFrom, null);
         }
     }

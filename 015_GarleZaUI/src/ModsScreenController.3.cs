@@ -12,6 +12,7 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Stars;
+using GarleZa.Engine.Audio;
 using GarleZa.Mods;
 using GarleZa.Rendering;
 using GarleZa.UI.Slabs;
@@ -36,7 +37,7 @@ internal sealed partial class ModsScreenController
 
         about.AddChild(FormText(session, "name", Loc.T("Name"), true));
         // CloseCutSections is the change hook, so picking a new type re-runs every section check.
-        about.AddChild(FormPicker(form, "morphology", Loc.T("Type"), GalaxyMorphologies, true, CloseCutSections));
+        about.AddChild(FormPicker(form, "morphology", Loc.T("Type"), GalaxyMorphologies, true, RebuildSizeAndLook));
         about.AddChild(FormText(session, "group", Loc.T("Group")));
 
         BuildPlacement(session, place);
@@ -45,8 +46,12 @@ internal sealed partial class ModsScreenController
         place.AddChild(FormDial(form, "axisRatio", Loc.T("Axis ratio"), 1, true));
 
         // This runs once at build time, so the sections reflect the saved values before any edit.
-        CloseCutSections();
+        RebuildSizeAndLook();
 
+        // A new type brings new typical values, so the size and look sections are built again.
+        void RebuildSizeAndLook() => sectionPaths = RebuildGalaxySizeAndLook(session, size, look, sectionPaths);
+
+#if GARLEZA_OTHER_VERSION // another version's disclosure sections of the galaxy look (line of sight, events, …); this one rebuilds the sections whole
         void CloseCutSections()
         {
             const string makesStars = "appearance.events.newStars";
@@ -103,6 +108,7 @@ internal sealed partial class ModsScreenController
         // without hex.
         bool ColourFilled(DeepSkyForm source, string picker) => DeepSkyEditing.ColourHex(source.Node(picker)) is not (null or { Length: 0 })
             || source.Node(picker + ".argb") is not null || source.Node(picker + ".colorKey") is not null;
+#endif
     }
 
     /// <summary>
@@ -204,8 +210,10 @@ internal sealed partial class ModsScreenController
         {
             // pick is a position in options, not a placement value. For example, with options {0,
             // 2}, a pick of 1 stores 2.
-            form.PlacementForm = options[pick];
+            form.SwitchPlacement(options[pick]);
+#if GARLEZA_OTHER_VERSION // a refit of the choice row's entry that UiChoiceRow has not
             choice?.FitEntryToLabels();
+#endif
             BuildFields();
             // The placement form is changed and the fields rebuilt before the edit is reported.
             form.NotifyEdited();
@@ -223,6 +231,7 @@ internal sealed partial class ModsScreenController
             // frame. Until then, the old children stay in fields beside the new ones.
             foreach (Node child in fields.GetChildren().ToList())
                 child.QueueFree();
+#if GARLEZA_OTHER_VERSION // another version's placement forms (line of sight, anchors typed in hours); this one's are DeepSkyJson.PlacementOptions
             switch (form.PlacementForm)
             {
                 case PlaceByLineOfSight:
@@ -259,8 +268,13 @@ internal sealed partial class ModsScreenController
                         Loc.T("Distance along the disk (ly)")));
                     break;
             }
+#else
+            foreach (string key in DeepSkyJson.PlacementOptions[form.PlacementForm])
+                fields.AddChild(FormPlacementNumber(session, key, Loc.T(PlacementFieldLabel(key))));
+#endif
         }
 
+#if GARLEZA_OTHER_VERSION // the line-of-sight form of another version
         void NormaliseLineOfSight()
         {
             // Here whitespace-only text counts as empty and gets the default. NumberFilled, by
@@ -270,6 +284,7 @@ internal sealed partial class ModsScreenController
             if (string.IsNullOrWhiteSpace(form.Text("lineOfSightSelector")))
                 form.SetNumberRaw("lineOfSightSelector", "galactic");
         }
+#endif
     }
 
     /// <summary>
@@ -320,7 +335,7 @@ internal sealed partial class ModsScreenController
         }
 
         BoxContainer row = EditorFieldRow();
-        Label caption = UiKit.SansLabel(label);
+        Label caption = UiKit.SansLabel(label, 13, AppTheme.TextPrimary);
         // The compact layout drops the fixed caption width.
         if (!UseCompactEditorLayout)
             caption.CustomMinimumSize = new Vector2(AppTheme.S(150), 0);
@@ -363,7 +378,7 @@ internal sealed partial class ModsScreenController
         input.TextChanged += _ => form.NotifyEdited();
         form.Add(new DeepSkyForm.Binding
         {
-            Path = path, Type = whole ? DeepSkyForm.FieldType.WholeNumber : DeepSkyForm.FieldType.Number,
+            Path = path, Type = whole ? DeepSkyForm.FieldType.Whole : DeepSkyForm.FieldType.Number,
             Label = label, Required = required,
             Read = () => input.Text, InitialText = initial
         });
@@ -399,7 +414,7 @@ internal sealed partial class ModsScreenController
         row.Name = "DeepSkyDial_" + path;
         form.Add(new DeepSkyForm.Binding
         {
-            Path = path, Type = DeepSkyForm.FieldType.Dial, Label = label, Read = () => currentText,
+            Path = path, Type = DeepSkyForm.FieldType.Number, Label = label, Read = () => currentText,
             InitialText = initial
         });
         return row;
@@ -461,7 +476,7 @@ internal sealed partial class ModsScreenController
         string? initial = form.Text(path) is { Length: > 0 } textual ? textual : null;
         DeepSkyForm.Binding binding = new()
         {
-            Path = path, Type = DeepSkyForm.FieldType.Selection, Label = label, Required = required,
+            Path = path, Type = DeepSkyForm.FieldType.Choice, Label = label, Required = required,
             Value = form.StartValue(path, initial), InitialValue = initial
         };
         form.Add(binding);
@@ -486,7 +501,7 @@ internal sealed partial class ModsScreenController
             return key is null ? Loc.T("Choose") : Loc.T(key);
         }
         BoxContainer row = EditorFieldRow();
-        Label caption = UiKit.SansLabel(label);
+        Label caption = UiKit.SansLabel(label, 13, AppTheme.TextPrimary);
         caption.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         if (!UseCompactEditorLayout)
             caption.CustomMinimumSize = new Vector2(AppTheme.S(150), 0);
@@ -503,7 +518,7 @@ internal sealed partial class ModsScreenController
         string? initial = form.Text(path);
         DeepSkyForm.Binding binding = new()
         {
-            Path = path, Type = DeepSkyForm.FieldType.Selection, Label = label, Required = true,
+            Path = path, Type = DeepSkyForm.FieldType.Choice, Label = label, Required = true,
             Value = form.StartValue(path, initial), InitialValue = initial
         };
         form.Add(binding);
@@ -538,6 +553,83 @@ internal sealed partial class ModsScreenController
             binding.Value = on ? "true" : null;
             form.NotifyEdited();
         });
+    }
+
+    /// <summary>The note under the deep-sky preview while the form reads cleanly.</summary>
+    private const string PreviewCaption = "Drawn the way the star map draws it.";
+
+    /// <summary>The ways a place can be given, by <see cref="DeepSkyForm"/>'s placement form.</summary>
+    private static readonly string[] PlacementLabels = { "Galactic", "Sky (RA/Dec)", "Map" };
+
+    private static readonly (string Code, string Key)[] GalaxyMorphologies =
+    {
+        ("spiral", "Spiral"), ("barred-spiral", "Barred spiral"), ("lenticular", "Lenticular"),
+        ("elliptical", "Elliptical"), ("dwarf-elliptical", "Dwarf elliptical"),
+        ("dwarf-spheroidal", "Dwarf spheroidal"), ("irregular", "Irregular"),
+        ("dwarf-irregular", "Dwarf irregular"), ("ring", "Ring"),
+    };
+
+    private static readonly (string Code, string Key)[] GalaxyArms =
+    {
+        ("grand-design", "Grand design"), ("multi-arm", "Many arms"), ("flocculent", "Flocculent"),
+    };
+
+    private static readonly (string Code, string Key)[] NebulaKinds =
+    {
+        ("emission", "Emission nebula"), ("reflection", "Reflection nebula"), ("dark", "Dark nebula"),
+        ("planetary", "Planetary nebula"), ("supernova-remnant", "Supernova remnant"),
+        ("superbubble", "Superbubble"), ("molecular-cloud", "Molecular cloud"), ("bow-shock", "Bow shock"),
+    };
+
+    private static readonly (string Code, string Key)[] ClusterKinds =
+    {
+        ("globular", "Globular"), ("open", "Open"), ("young massive", "Young massive"), ("nuclear", "Nuclear"),
+    };
+
+    private static readonly (string Code, string Key)[] NebulaShapes =
+    {
+        ("region", "Region"), ("cloud", "Cloud"), ("globule", "Globule"), ("column", "Column"),
+        ("front", "Front"), ("filament", "Filament"), ("ring", "Ring"), ("bipolar", "Bipolar"),
+        ("nested", "Nested"), ("shell", "Shell"), ("plerion", "Plerion"), ("bubble", "Bubble"),
+        ("bow", "Bow"), ("wake", "Wake"),
+    };
+
+    /// <summary>The galaxy dials whose start is the type's typical value, left out when that value is read.</summary>
+    private static readonly string[] GalaxyTypicalDials =
+    {
+        "nucleusAccretion", "appearance.armContrast", "appearance.dust", "appearance.starFormation",
+        "appearance.bulge", "appearance.bulgeAxisRatio", "appearance.bulgeRadius", "appearance.bar",
+        "appearance.innerRing", "appearance.jet", "appearance.tails", "appearance.tailWidth",
+        "appearance.lopsided", "appearance.ocular", "appearance.hiiGlow", "appearance.outflow",
+        "appearance.dustFilaments", "appearance.shells", "appearance.diskAxisRatio",
+    };
+
+    private static string PlacementFieldLabel(string key) => key switch
+    {
+        "galacticLongitudeDeg" => "Galactic longitude (°)",
+        "galacticLatitudeDeg" => "Galactic latitude (°)",
+        "distanceLightYears" => "Distance (ly)",
+        "rightAscensionDeg" => "Right ascension (°)",
+        "declinationDeg" => "Declination (°)",
+        DeepSkyJson.MapXKey => "Map X (ly)",
+        _ => "Map Y (ly)",
+    };
+
+    /// <summary>A list of the options in a sheet; tapping one hands its code on and closes the sheet.</summary>
+    private void OpenPicker((string Code, string Key)[] options, string title, Action<string> chosen, string? current)
+    {
+        UiAudio.Instance?.PlayClick();
+        UiModal modal = UiModal.Open(_host, title.ToUpperInvariant(), 440f);
+        modal.CloseOnBackdropTap = true;
+        foreach ((string code, string key) in options)
+        {
+            modal.Content.AddChild(UiKit.DetailActionRow("", Loc.T(key), "", () =>
+            {
+                modal.Close();
+                chosen(code);
+            }, selected: code == current));
+        }
+        modal.AddAction(Loc.T("CANCEL"), modal.Close);
     }
 
     /// <summary>

@@ -44,17 +44,17 @@ internal sealed partial class ModsScreenController
         // as it is.
         var stellar = layer?["star"] as JsonObject;
         var starText = StarSystemEditing.StarText(star.Star);
-        card.AddChild(DraftLine(Loc.T("Spectral type"), stellarValue("spectralType"), out var spectral));
+        card.AddChild(DraftLine(Loc.T("Spectral type"), StellarText(stellar, "spectralType"), out var spectral));
         spectral.PlaceholderText = star.Star.SpectralType;
-        card.AddChild(DraftLine(Loc.T("Temperature (K)"), stellarValue("temperatureK"), out var temperature));
+        card.AddChild(DraftLine(Loc.T("Temperature (K)"), StellarText(stellar, "temperatureK"), out var temperature));
         temperature.PlaceholderText = starText.Temperature;
-        card.AddChild(DraftLine(Loc.T("Mass (Suns)"), stellarValue("massSolar"), out var mass));
+        card.AddChild(DraftLine(Loc.T("Mass (Suns)"), StellarText(stellar, "massSolar"), out var mass));
         mass.PlaceholderText = starText.Mass;
-        card.AddChild(DraftLine(Loc.T("Radius (Suns)"), stellarValue("radiusSolar"), out var radius));
+        card.AddChild(DraftLine(Loc.T("Radius (Suns)"), StellarText(stellar, "radiusSolar"), out var radius));
         radius.PlaceholderText = starText.Radius;
-        card.AddChild(DraftLine(Loc.T("Luminosity (Suns)"), stellarValue("luminositySolar"), out var luminosity));
+        card.AddChild(DraftLine(Loc.T("Luminosity (Suns)"), StellarText(stellar, "luminositySolar"), out var luminosity));
         luminosity.PlaceholderText = starText.Luminosity;
-        card.AddChild(DraftLine(Loc.T("Sphere of influence (ly)"), stellarValue("soiLightYears"), out var soi));
+        card.AddChild(DraftLine(Loc.T("Sphere of influence (ly)"), StellarText(stellar, "soiLightYears"), out var soi));
         soi.PlaceholderText = StarSystemEditing.SoiText(star);
         // This loop must run before the check below, or it would make the sphere field editable
         // again for generated stars.
@@ -91,11 +91,12 @@ internal sealed partial class ModsScreenController
         }
         else longitude = distance = null;
         var save = ActionFlow();
-        var match = UiKit.OutlinedButton(Loc.T("MATCH SPECTRAL TYPE"), matchSpectralType, LucideIcons.Sparkles);
+        var match = UiKit.OutlinedButton(Loc.T("MATCH SPECTRAL TYPE"), () => FillStarFromSpectralType(spectral, star, temperature, mass, radius, luminosity), LucideIcons.Sparkles);
         // Matching writes star values, so it is blocked in the same cases as the fields.
         match.Disabled = frozen;
         save.AddChild(match);
-        save.AddChild(UiKit.OutlinedButton(Loc.T("SAVE SYSTEM"), saveSystem, LucideIcons.Check, primary: true));
+        save.AddChild(UiKit.OutlinedButton(Loc.T("SAVE SYSTEM"), () => SaveSystemStar(draftId, systemId, name, spectral, temperature, mass, radius,
+            luminosity, soi, placedAt, longitude, distance), LucideIcons.Check, primary: true));
         card.AddChild(save);
     }
 
@@ -107,7 +108,7 @@ internal sealed partial class ModsScreenController
         // With no edits left unmatched, the change is saved without asking.
         if (orphans.Count == 0)
         {
-            PersistSystemChange(updated);
+            CommitSystemManifest(draftId, systemId, updated);
             return;
         }
         // A system missing from the default catalog has no bodies to label against, so an empty
@@ -122,7 +123,7 @@ internal sealed partial class ModsScreenController
 
         void dropEditsAndMove()
         {
-            PersistSystemChange(updated);
+            RemoveSystemEdits(draftId, systemId, updated, orphans);
         }
     }
 
@@ -148,17 +149,18 @@ internal sealed partial class ModsScreenController
         string slot = BodyStudioWorkspace.NewSystemBodySlot(systemId);
 
         card.AddChild(DraftSectionHeader(Loc.F("BODIES ({0})", bodies.Count),
-            Loc.T("ADD PLANET"), () => addBody(systemId, rootId, newStar: false, newBlackHole: false),
-            Loc.T("ADD MOON"), () => addBody(systemId, rootId, newStar: false, newBlackHole: false)));
+            Loc.T("ADD PLANET"), () => StartSystemPlanet(draftId, systemId, slot, rootId),
+            Loc.T("ADD MOON"), () => StartSystemMoon(draftId, systemId, slot, bodies)));
         // A body saved but not yet applied is listed above the built bodies.
         if (UnfinishedBodyName(draftId, slot) is { } unfinished)
-            card.AddChild(UnfinishedBodyRow(draftId, slot, unfinished, () => addBody(systemId, rootId, false, false),
-                () => PersistCardUi()));
+            card.AddChild(UnfinishedBodyRow(draftId, slot, unfinished,
+                () => OpenSystemBodyStudio(draftId, systemId, null, null, false, false),
+                () => ShowStarSystemEditor(draftId, systemId)));
 
         foreach (var body in BodyTreeOrder.Ordered(bodies))
         {
             string line = BodyTreeOrder.KindLine(body, byId) + (changed.Contains(body.Id) ? Loc.T(". Changed by this mod") : "");
-            var row = UiKit.DetailActionRow(BodyTreeRows.IconFor(body, byId), body.Name, line, () => stopAt(systemId, body.Id));
+            var row = UiKit.DetailActionRow(BodyTreeRows.IconFor(body, byId), body.Name, line, () => EditSystemBody(draftId, systemId, body));
             card.AddChild(BodyTreeRows.Indented(row, BodyTreeOrder.ListedDepth(body, byId)));
         }
 
@@ -187,7 +189,7 @@ internal sealed partial class ModsScreenController
                 restoreRow.AddChild(UiKit.SansLabel(name, 13, AppTheme.TextSecondary));
                 restoreRow.AddChild(new Control { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill });
                 restoreRow.AddChild(UiKit.OutlinedButton(Loc.T("RESTORE"),
-                    () => restore(systemId, globalId), LucideIcons.RotateCcw));
+                    () => RestoreSystemBody(draftId, systemId, globalId, baseBodies), LucideIcons.RotateCcw));
                 card.AddChild(restoreRow);
             }
         }
@@ -317,7 +319,7 @@ internal sealed partial class ModsScreenController
             _store.WriteBodyWorkspace(draftId, slot, null, null, null, null, null, null, null, null, null, null, null, null);
             return true;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             ShowMessage(Loc.T("CANNOT DISCARD"), ex.Message);
             return false;

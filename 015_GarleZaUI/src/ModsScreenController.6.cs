@@ -46,7 +46,7 @@ internal sealed partial class ModsScreenController
             // This is set before the commit, so the rebuilt row for this system opens expanded.
             _systemExpansion[(draftId, system)] = true;
             CommitDraft(draftId, hosting.Manifest.With(start: start), () => ReopenDraft(draftId));
-        }, current: current, titleName: systemName);
+        }, chosen: current, homeSystemName: systemName);
     }
 
     // SYSTEMS
@@ -170,7 +170,7 @@ internal sealed partial class ModsScreenController
                 ShowStarSystemEditor(manifest.Id, star.Id);
             },
             reason => ShowMessage(Loc.T("EDIT A SYSTEM"), reason),
-            currentHomeSystemName: homeName), LucideIcons.Search);
+            homeSystemName: homeName), LucideIcons.Search);
         var header = AlignedRow(
             systemLabel,
             explore,
@@ -398,21 +398,19 @@ internal sealed partial class ModsScreenController
         {
             chevron!.Text = expanded ? LucideIcons.ChevronUp : LucideIcons.ChevronDown;
             region.Visible = expanded;
-            region.SizeFlagsVertical = AppTheme.DisclosureFlags(expanded);
+            region.SetExpanded(expanded);
             region.TooltipText = expanded ? Loc.T("Show this system's worlds") : "";
             if (expanded && !built)
             {
                 var detail = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
                 detail.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(6)));
-                region.AddChild(detail);
+                region.Body.AddChild(detail);
                 var indent = new MarginContainer();
                 indent.AddThemeConstantOverride("margin_left", Mathf.RoundToInt(AppTheme.S(22)));
                 detail.AddChild(indent);
-                indent.AddChild(CardStack(
-                    model.Lines.Select(line => (Control)UiKit.BodyLabel(
-                        line, fontSize: 12, color: AppTheme.TextSecondary)).Append(
-                        UiKit.GhostButton(Loc.T("WORLDS"),
-                            () => ShowStarSystemEditor(manifest.Id, model.Id), LucideIcons.Globe))));
+                var worlds = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+                indent.AddChild(worlds);
+                BuildExpandedSystem(worlds, manifest, model, content, changed);
                 built = true;
             }
         }
@@ -424,8 +422,8 @@ internal sealed partial class ModsScreenController
             {
                 expanded = !expanded;
                 Reveal();
-            }, badge: model.IsStart ? Loc.T("START") : null,
-            badgeColor: model.IsStart ? AppTheme.Accent : null, trailingIcon:
+            }, status: model.IsStart ? Loc.T("START") : null,
+            statusTint: model.IsStart ? AppTheme.Accent : null, trailingIcon:
             expanded ? LucideIcons.ChevronUp : LucideIcons.ChevronDown);
         // The chevron is found by the name "TrailingIcon"; the cast throws if that child is not a
         // Label.
@@ -455,15 +453,13 @@ internal sealed partial class ModsScreenController
             if (built) return;
             var detail = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
             detail.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(6)));
-            region.AddChild(detail);
+            region.Body.AddChild(detail);
             var indent = new MarginContainer();
             indent.AddThemeConstantOverride("margin_left", Mathf.RoundToInt(AppTheme.S(22)));
             detail.AddChild(indent);
-            indent.AddChild(CardStack(
-                model.Lines.Select(line => (Control)UiKit.BodyLabel(
-                    line, fontSize: 12, color: AppTheme.TextSecondary)).Append(
-                    UiKit.GhostButton(Loc.T("WORLDS"),
-                        () => ShowStarSystemEditor(manifest.Id, model.Id), LucideIcons.Globe))));
+            var worlds = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+            indent.AddChild(worlds);
+            BuildExpandedSystem(worlds, manifest, model, content, changed);
             built = true;
         };
         if (expanded)

@@ -54,11 +54,11 @@ internal sealed partial class ModsScreenController {
         var startActions = new List<Control>
             {
                 UiKit.OutlinedButton(model.IsStart ? Loc.T("CHANGE START WORLD") : Loc.T("SET AS START"),
-                    () => PickStartLocation(manifest.Id), LucideIcons.MapPin)
+                    () => ShowStartPicker(manifest.Id, model.Id, model.Name, model.StartBodyId), LucideIcons.MapPin)
             };
         // Resetting is offered only when this system holds a start that is not the default one.
         if (model.IsStart && !model.IsDefaultStart)
-            startActions.Add(UiKit.OutlinedButton(Loc.T("USE THE DEFAULT"), () => ResetStartLocation(manifest.Id), LucideIcons.RotateCcw));
+            startActions.Add(UiKit.OutlinedButton(Loc.T("USE THE DEFAULT"), () => ResetStartLocation(manifest.Id, changed), LucideIcons.RotateCcw));
         body.AddChild(AlignedRow(
             UiKit.BodyLabel(model.IsStart ? StartLine(model) : Loc.T("New Sandboxes start elsewhere."), 11, AppTheme.TextSecondary),
             [.. startActions]));
@@ -67,7 +67,7 @@ internal sealed partial class ModsScreenController {
         var worldActions = new List<Control>
             {
                 UiKit.OutlinedButton(Loc.T("ADD WORLD"),
-                    () => ShowBodyKindDialog(manifest.Id, systemId: model.Id), LucideIcons.Plus)
+                    () => ShowNewSystemWorld(manifest.Id, model.Id, [.. content.InheritedBodies, .. content.Bodies]), LucideIcons.Plus)
             };
         // The home system has no new-body slot. With a null slot there, the unfinished-body lookup
         // runs without a system slot.
@@ -75,19 +75,16 @@ internal sealed partial class ModsScreenController {
             ? null
             : BodyStudioWorkspace.NewSystemBodySlot(model.Id);
         worldActions.Add(UiKit.OutlinedButton(Loc.T("ADD MOON"),
-                () => EditSystemBody(manifest.Id, systemId: model.Id, no: null),
+                () => StartSystemMoon(manifest.Id, model.Id, slot, [.. content.InheritedBodies, .. content.Bodies]),
                 LucideIcons.Orbit));
         if (model.IsHome)
             worldActions.Add(manifest.ReplaceSolarSystem
-                ? UiKit.OutlinedButton(Loc.T("COPY STOCK WORLD"), OpenStockSolCopy, LucideIcons.Copy)
+                ? UiKit.OutlinedButton(Loc.T("COPY STOCK WORLD"), () => ShowStockBodyPicker(manifest.Id), LucideIcons.Copy)
                 : UiKit.OutlinedButton(Loc.T("EDIT STOCK WORLD"),
-                    () => ShowStockSolChoice(manifest.Id), LucideIcons.Pencil));
+                    () => ShowStockBodyPicker(manifest.Id), LucideIcons.Pencil));
         else
             worldActions.Add(UiKit.OutlinedButton(Loc.T("OPEN SYSTEM PAGE"), () =>
-                {
-                    ModContext.DefaultSelectionId = model.Id;
-                    _host.Navigate(ModScreen.Systems);
-                }, LucideIcons.ArrowRight));
+                    ShowStarSystemEditor(manifest.Id, model.Id), LucideIcons.ArrowRight));
         body.AddChild(AlignedRow(UiKit.SectionLabel(Loc.T("WORLDS")), [.. worldActions]));
 
         var unfinishedBody = UnfinishedBodyName(manifest.Id, slot);
@@ -96,8 +93,8 @@ internal sealed partial class ModsScreenController {
                 manifest.Id,
                 slot,
                 unfinishedBody,
-                () => EditSystemBody(manifest.Id, systemId: model.Id, no: null),
-                RemoveUnfinishedBody));
+                () => OpenSystemBodyStudio(manifest.Id, model.Id, null),
+                () => ReopenDraft(manifest.Id)));
 
         if (model.Changes.Count == 0)
             body.AddChild(UiKit.BodyLabel(Loc.T("No worlds added, edited or removed yet."), 11, AppTheme.TextSecondary));
@@ -125,21 +122,33 @@ internal sealed partial class ModsScreenController {
             i =>
             {
                 var item = listed[i];
-                return ModSystemsPage.BodyRow(item.Body, BodyTreeOrder.Depth(item.Body, byId), rowWidth: 0, (uint)Colors.Transparent.ToRgba32(), 12, 10,
-                    ChangeKindLabel(item.Change.Kind), item.Change.Identical || item.Change.Kind == ModSystemsModel.ChangeKind.Unchanged ? AppTheme.TextSecondary :
-                    item.Change.Kind == ModSystemsModel.ChangeKind.Removed ? AppTheme.Danger : AppTheme.Secondary, false, showSpotAction: false,
-                    canOpenPage: true, expanded: false, onRemove: () => RemoveSystemBodyFromCard(manifest.Id, model.Id, item.Body.Id),
-                    onOpenPage: () => EditSystemBody(manifest.Id, systemId: model.Id, no: item.Body.Id),
-                    onExpand: () =>
+                var row = UiKit.DetailActionRow(BodyTreeRows.IconFor(item.Body, byId), item.Body.Name,
+                    BodyTreeOrder.KindLine(item.Body, byId), () =>
                     {
-                        // Expanding only records the state for this mod and system pair. The row
-                        // is not rebuilt here.
+                        // Opening a body records the state for this mod and system pair, so its
+                        // row is open again on return.
                         _systemExpansion[(manifest.Id, model.Id)] = true;
-                    });
+                        OpenSystemBodyStudio(manifest.Id, model.Id, item.Body.Id);
+                    }, ChangeKindLabel(item.Change.Kind),
+                    item.Change.Kind == ModSystemsModel.ChangeKind.Removed ? AppTheme.Danger : AppTheme.AccentBright);
+                row.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+                var line = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+                line.AddChild(row);
+                line.AddChild(UiKit.PlainIconButton(LucideIcons.Trash,
+                    () => RemoveSystemBodyFromCard(manifest.Id, model.Id, item.Body.Id)));
+                return BodyTreeRows.Indented(line, BodyTreeOrder.ListedDepth(item.Body, byId));
             },
             _draftApplyRequest,
             () => { },
             2);
+    }
+
+    /// <summary>Drops the mod's start, so new Sandboxes start on the default world again.</summary>
+    private void ResetStartLocation(string draftId, Action<ModManifest> changed)
+    {
+        if (FindDraft(draftId) is not { } draft) return;
+        var reset = draft.Manifest.With(clearStart: true);
+        CommitDraft(draftId, reset, () => changed(reset));
     }
 
     private static string ChangeKindLabel(ModSystemsModel.ChangeKind kind) => kind switch
@@ -218,12 +227,12 @@ internal sealed partial class ModsScreenController {
         var rootId = bodies.FirstOrDefault(body => body.ParentId == null)?.Id
                      ?? StarSystemBodyIds.Star(systemId);
         AskAboutUnfinishedBody(draftId, BodyStudioWorkspace.NewSystemBodySlot(systemId),
-            () => EditSystemBody(draftId, StarSystemBodyIds.CreatedBodyParent(systemId, rootId)),
+            () => OpenSystemBodyStudio(draftId, systemId, null),
             discard =>
             {
                 // The editor opens only if discarding the unfinished body succeeded.
                 if (discard())
-                    EditSystemBody(draftId, StarSystemBodyIds.CreatedBodyParent(systemId, rootId));
+                    OpenSystemBodyStudio(draftId, systemId, null, rootId);
             });
     }
 
@@ -245,7 +254,7 @@ internal sealed partial class ModsScreenController {
                             if (currentDraft == null) return;
                             var currentManifest = currentDraft.Manifest;
                             string homeBodyId = selected.Id;
-                            var changedManifest = currentManifest.With(HomeBodyId: homeBodyId);
+                            var changedManifest = currentManifest.With(homeBodyId: homeBodyId);
                             CommitDraft(manifest.Id, changedManifest, () => changed(changedManifest));
                         }, null, null, ("sol", manifest.HomeBodyId), Loc.T("HOME PLANET")), LucideIcons.Globe),
                 UiKit.OutlinedButton(Loc.T("MOVE TO ITS OWN STAR"), () => ShowMoveHomeSystem(manifest),
@@ -368,7 +377,7 @@ internal sealed partial class ModsScreenController {
         // The second write is tried only when the first failed and the manifest has a Start. Its
         // own error is dropped, and a failure of both reports the first write's problem.
         bool fellBackToDefaultStart = !written && moved.Manifest.Start != null
-            && TryWriteDraft(manifest.Id, moved.Manifest.With(ClearStart: true), manifest, out _);
+            && TryWriteDraft(manifest.Id, moved.Manifest.With(clearStart: true), manifest, out _);
         if (!written && !fellBackToDefaultStart) {
             DeleteCopies(manifest.Id, copiedPictures);
             ShowMessage(failedTitle, problem!);
@@ -411,8 +420,8 @@ internal sealed partial class ModsScreenController {
                 {
                     // The previously selected system may not exist after this change, so the
                     // Systems page opens without a preselection.
-                    ModContext.DefaultSelectionId = null;
-                    var changedManifest = manifest.With(HomeBodyId: null, ReplaceSolarSystem: true);
+                    _pendingSystemsReveal = null;
+                    var changedManifest = SolarSystemTemplate.FromScratch(manifest);
                     CommitDraft(manifest.Id, changedManifest, () => changed(changedManifest));
                 });
         } else if (manifest.ReplaceSolarSystem) {
@@ -422,10 +431,8 @@ internal sealed partial class ModsScreenController {
                 {
                     // Returning to the Solar System drops the home planet, anchor system and spot,
                     // which only mean something for a replaced system.
-                    ModContext.DefaultSelectionId = null;
-                    var changedManifest = manifest.With(
-                        Clear: ["HomeBodyId", "AnchorSystemId", "HomeSystemSpot"],
-                        ReplaceSolarSystem: false);
+                    _pendingSystemsReveal = null;
+                    var changedManifest = SolarSystemTemplate.UseExistingSystem(manifest);
                     CommitDraft(manifest.Id, changedManifest, () => changed(changedManifest));
                 });
         } else {
@@ -433,14 +440,13 @@ internal sealed partial class ModsScreenController {
                 Loc.T("The Solar System goes back to how the game makes it.") + removed + kept,
                 Loc.T("REMOVE EDITS"), AppTheme.Danger, () =>
                 {
-                    ModContext.DefaultSelectionId = null;
+                    _pendingSystemsReveal = null;
                     // This branch applies when the Solar System is neither being replaced nor
                     // already replaced. Every home-system body, structure, region and removal is
                     // cleared, along with the home, anchor and spot fields.
-                    var changedManifest = manifest.With(
-                        Clear: ["HomeBodyId", "AnchorSystemId", "HomeSystemSpot"],
-                        SystemBodies: [], SystemStructures: [], SystemRegions: [],
-                        RemovedBodyIds: [], RemovedStructureIds: []);
+                    var changedManifest = manifest.With(bodies: new JsonArray(),
+                        structures: SolarSystemTemplate.OtherSystemStructures(manifest),
+                        removedBodyIds: [], removedStructureIds: []);
                     CommitDraft(manifest.Id, changedManifest, () => changed(changedManifest));
                 });
         }

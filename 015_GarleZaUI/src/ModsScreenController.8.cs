@@ -109,7 +109,7 @@ internal sealed partial class ModsScreenController
 			// The id is tied to the system, so the copy doesn't reuse the start body's id.
 			starter["id"] = StarSystemEditing.GlobalId(systemId, "dev-unfinished");
 			starter["name"] = "Unfinished World";
-			_store.WriteBodyWorkspace(draft.Manifest.Id, BodyStudioWorkspace.NewSystemBodySlot(systemId), starter);
+			_store.WriteBodyWorkspace(draft.Manifest.Id, BodyStudioWorkspace.NewSystemBodySlot(systemId), starter, null);
 		}
 		ShowStarSystemEditor(draft.Manifest.Id, systemId);
 		if (!prompt) return;
@@ -283,8 +283,8 @@ internal sealed partial class ModsScreenController
 		{
 			Name = "Ion thruster test",
 			Command = new CommandSpec { IdleDrawKw = 0 },
-			Engine = new EngineSpec { MaxThrust = 100, IspVacuum = 1000, IspSeaLevel = 1000, CustomFuel = "Hydrogen", FuelType = FuelType.Hydrogen },
-			Rcs = new RcsSpec(stock.Rcs) { CustomFuel = "Xenon", FuelType = FuelType.Xenon, ElectricDrawKw = 12, Isp = 6000 }
+			Engine = new EngineSpec { MaxThrust = 100, IspVacuum = 1000, IspSeaLevel = 1000, CustomFuel = "Hydrogen", FuelType = FuelType.Ion },
+			Rcs = new RcsSpec(stock.Rcs) { CustomFuel = "Xenon", FuelType = FuelType.Ion, ElectricDrawKw = 12, Isp = 6000 }
 		};
 		ShowPartEditor(draftId, null, null, null, null, null, ion);
 	}
@@ -363,7 +363,7 @@ internal sealed partial class ModsScreenController
 				image.SetPixel(x, y, y % 80 < PartThumbnailsPerFrame && y > 106 ? seam : hull);
 		}
 		var settings = ShineSettings.Default;
-		settings.Style = style switch { "panel" => ShineStyle.Panel, "dome" => ShineStyle.Dome, _ => ShineStyle.Round };
+		settings = settings with { Style = style switch { "panel" => ShineStyle.Panel, "dome" => ShineStyle.Dome, _ => ShineStyle.Round } };
 		// Both callbacks do nothing, so any edit made in the demo is discarded.
 		PictureShineEditor.Open(_host, image.SavePngToBuffer(), settings, (_, _) => { }, _ => { });
 	}
@@ -520,6 +520,9 @@ internal sealed partial class ModsScreenController
 		_toolsButton.Pressed += () => RunListAction(ShowModTools);
 		BackShortcut.Attach(_host, _page.BackButton);
 	}
+
+	private static readonly System.Lazy<PackedScene> MenuPageSceneResource =
+		new(() => GD.Load<PackedScene>("res://scenes/components/menu_page.tscn"));
 
 	private static PackedScene MenuPageScene => MenuPageSceneResource.Value;
 

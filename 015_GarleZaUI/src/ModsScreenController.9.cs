@@ -359,8 +359,8 @@ internal sealed partial class ModsScreenController
                     }
                     OpenStockColliderEditor(captured);
                 },
-                badge: hasCollider ? Loc.T("COLLIDER AUTHORED") : Loc.T("NEEDS COLLIDER"),
-                badgeColor: hasCollider ? AppTheme.Success : AppTheme.Warning);
+                status: hasCollider ? Loc.T("COLLIDER AUTHORED") : Loc.T("NEEDS COLLIDER"),
+                statusTint: hasCollider ? AppTheme.Success : AppTheme.Warning);
             list.AddChild(row);
         }
         AddEditorCancelAction(overlay, Loc.T("CLOSE"), null);
@@ -476,6 +476,9 @@ internal sealed partial class ModsScreenController
             child?.QueueFree();
         }
     }
+
+    /// <summary>The line under the catalogue while no action has anything newer to say.</summary>
+    private const string LibrarySummary = "Mods live as plain folders: edit, share, or pack them as .spacemod";
 
     private void ShowLibrary(LibraryScan scan)
     {

@@ -34,7 +34,7 @@ internal sealed partial class ModsScreenController
         {
             var spec = state.Deploy;
             var pieces = spec != null ? new List<DeployablePieceSpec>(spec.Pieces) : new List<DeployablePieceSpec>();
-            var template = cfe.PreviewDefFromState(SelectedId(), state, previewTemplate);
+            var template = owner.PreviewDefFromState(SelectedId(), state, previewTemplate);
             // The new piece is half the base picture's size but never smaller than DialStep, and
             // it is centred on the part's origin. A 2 × 1 template gives a 1 × 0.5 rect at (-0.5,
             // -0.25), provided DialStep is below 0.5.
@@ -116,7 +116,7 @@ internal sealed partial class ModsScreenController
         {
             PicturePicker.Open(
                 overlay,
-                cfe.BuildMovingPartsAssets(draftId),
+                owner.BuildMovingPartsAssets(draftId),
                 AddPictureToDeploy,
                 message => ShowNotice(message, true),
                 C.T("Add picture"));
@@ -143,7 +143,7 @@ internal sealed partial class ModsScreenController
 
         internal JsonObject BuildFilePartJson()
         {
-            var json = PartDefCodec.ToJson(cfe.PreviewDefFromState(SelectedId(), state, previewTemplate));
+            var json = PartDefCodec.ToJson(owner.PreviewDefFromState(SelectedId(), state, previewTemplate));
             // With a template, the saved part is the template's JSON with only "deploy" taken from
             // the editor state, so other edits in the state are not written here.
             var baseJson = template != null ? PartDefCodec.ToJson(template) : json;
@@ -179,7 +179,7 @@ internal sealed partial class ModsScreenController
                 C.T("Delete uploaded image?"),
                 C.F("Permanently delete {0} from this mod's image library? This cannot be undone by canceling the part editor.", file),
                 C.T("DELETE"),
-                () => cfe.DeleteUploadedImage(draftId, editorSession, file),
+                () => owner.DeleteUploadedImage(draftId, editorSession, file),
                 true);
             dialog.Closing += () => editorSession.PendingImageDelete = null;
         }
@@ -187,8 +187,8 @@ internal sealed partial class ModsScreenController
         internal void ShineExistingMovablePicture(string reference)
         {
             // The reference has to start with "images/". Draw offers shine only for such pieces.
-            var original = cfe.ShineSourceImage(draftId, reference.Substring("images/".Length));
-            var bytes = cfe._drafts.ReadImage(draftId, original);
+            var original = owner.ShineSourceImage(draftId, reference.Substring("images/".Length));
+            var bytes = owner._drafts.ReadImage(draftId, original);
             if (bytes == null)
             {
                 ReportAssetNotice(C.T("That picture could not be read."));
@@ -197,11 +197,11 @@ internal sealed partial class ModsScreenController
             PictureShineEditor.Open(overlay, bytes, ShineSettings.Default, (png, _) =>
             {
                 // A shine is a NEW image, so the original keeps whatever else uses it.
-                var name = cfe.ShinedImageName(draftId, original);
-                var newRef = cfe._drafts.WriteImage(draftId, name, png);
+                var name = owner.ShinedImageName(draftId, original);
+                var newRef = owner._drafts.WriteImage(draftId, name, png);
                 // The cached preview texture under this key is dropped so the preview loads the
                 // newly written image.
-                cfe._previewImageTextures.Remove(draftId + "/" + ModStore.SafeImageFileName(name));
+                owner._previewImageTextures.Remove(draftId + "/" + ModStore.SafeImageFileName(name));
                 ReplacePictureReference(reference, newRef);
                 Draw();               // the new picture appears straight away
                 RefreshPreview();
@@ -241,13 +241,13 @@ internal sealed partial class ModsScreenController
                 if (builtIn)
                 {
                     var capturedRef = piece.Texture;
-                    var replace = cfe.SectionHeaderButton(C.T("REPLACE"), () =>
+                    var replace = owner.SectionHeaderButton(C.T("REPLACE"), () =>
                     {
                         // REPLACEs THIS picture, and only this one: the image it points at stays,
                         // because some other part might still use it.
                         PicturePicker.Open(
                             overlay,
-                            cfe.BuildMovingPartsAssets(draftId),
+                            owner.BuildMovingPartsAssets(draftId),
                             added => { AddPictureToDeploy(added); RemoveMovingPiece(capturedId); },
                             message => { ShowNotice(message, true); });
                     }, 78f);
@@ -255,17 +255,17 @@ internal sealed partial class ModsScreenController
                 }
                 if (piece.Texture.StartsWith("images/", System.StringComparison.Ordinal))
                 {
-                    cfe.AddIconButton(actionRow, LucideIcons.Sparkles, C.T("Add shine"), AppTheme.TextPrimary,
+                    owner.AddIconButton(actionRow, LucideIcons.Sparkles, C.T("Add shine"), AppTheme.TextPrimary,
                         () => ShineExistingMovablePicture(piece.Texture), UseCompactEditorLayout, 30f, 13);
                 }
-                cfe.AddIconButton(actionRow, LucideIcons.CopyPlus, C.T("Duplicate picture"), AppTheme.TextPrimary,
+                owner.AddIconButton(actionRow, LucideIcons.CopyPlus, C.T("Duplicate picture"), AppTheme.TextPrimary,
                     () => DuplicateMovingPiece(capturedId), UseCompactEditorLayout, 30f, 13);
-                cfe.AddIconButton(actionRow, LucideIcons.Trash, C.T("Remove picture"), AppTheme.Red,
+                owner.AddIconButton(actionRow, LucideIcons.Trash, C.T("Remove picture"), AppTheme.Red,
                     () => RemoveMovingPiece(capturedId), UseCompactEditorLayout, 30f, 13);
                 picturesBox.AddChild(row);
             }
             // Pictures saved in the mod but not used on this part; ADD puts one on this part.
-            var uploads = cfe._drafts.ListImages(draftId).Where(f => !used.Contains("images/" + f)).ToList();
+            var uploads = owner._drafts.ListImages(draftId).Where(f => !used.Contains("images/" + f)).ToList();
             UiDisclosure? uploadsSection = null;
             if (uploads.Count > 0)
             {
@@ -288,7 +288,7 @@ internal sealed partial class ModsScreenController
                             AddPictureToDeploy(reference);
                         }
                         var row = PickerRow(reference, file.Replace('_', ' '));
-                        var add = cfe.SectionHeaderButton(C.T("ADD"), AddIt, 64f); row.Actions.AddChild(add);
+                        var add = owner.SectionHeaderButton(C.T("ADD"), AddIt, 64f); row.Actions.AddChild(add);
                         shelf.AddChild(row.Row);
                     }
                 }
@@ -350,7 +350,7 @@ internal sealed partial class ModsScreenController
                 CustomMinimumSize = AppTheme.Size(26f, 26f),
                 ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                 StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
-                Texture = cfe.ResolvePreviewPieceTexture(draftId, reference),
+                Texture = owner.ResolvePreviewPieceTexture(draftId, reference),
             };
             textBox.AddChild(thumb);
             var nameLabel = UiKit.SansLabel(display, 11, AppTheme.TextPrimary);
@@ -369,10 +369,10 @@ internal sealed partial class ModsScreenController
 
         internal void OpenDeployEditor()
         {
-            var dialogPart = cfe.PreviewDefFromState(SelectedId(), state, previewTemplate);
-            cfe.RefreshPreviewDeployArt(draftId, dialogPart);
+            var dialogPart = owner.PreviewDefFromState(SelectedId(), state, previewTemplate);
+            owner.RefreshPreviewDeployArt(draftId, dialogPart);
             // The callback is created once and the same delegate is reused on later opens.
-            MovingPartsEditor.Open(cfe._host, dialogPart, cfl ??= ApplyMovingParts, cfe.BuildMovingPartsAssets(draftId));
+            MovingPartsEditor.Open(owner._host, dialogPart, cfl ??= ApplyMovingParts, owner.BuildMovingPartsAssets(draftId));
         }
 
         /// <summary>Applies the spec the dialog returns, and keeps the collider consistent with it.</summary>

@@ -127,11 +127,11 @@ internal sealed partial class ModsScreenController
                     return;
                 // Workspaces are cleared for every body this mod patched or removed in the system,
                 // each id once.
-                var drafts = current.Manifest.GlobalBodies(systemId)
+                var drafts = StarSystemEditing.GlobalBodies(current.Manifest, systemId)
                     .OfType<JsonObject>()
                     .Select(patch => ((patch["id"] as JsonValue)?.ToString()))
                     .OfType<string>()
-                    .Concat(current.Manifest.GlobalRemoved(systemId))
+                    .Concat(StarSystemEditing.GlobalRemoved(current.Manifest, systemId))
                     .Distinct(StringComparer.Ordinal)
                     .ToArray();
                 var (cleared, removedSites) = WithoutSystemLayers(current.Manifest, systemId);
@@ -154,12 +154,12 @@ internal sealed partial class ModsScreenController
                         try
                         {
                             foreach (var bodyId in drafts)
-                                _store.WriteBodyWorkspace(draftId, bodyId, null);
+                                _store.WriteBodyWorkspace(draftId, bodyId, null, null);
                             // The unsaved new-body slot of this system is cleared as well.
                             _store.WriteBodyWorkspace(draftId,
-                                BodyStudioWorkspace.NewSystemBodySlot(systemId), null);
+                                BodyStudioWorkspace.NewSystemBodySlot(systemId), null, null);
                         }
-                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
+                        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException
                                                        or InvalidOperationException)
                         {
                             ShowMessage(Loc.T("DRAFTS KEPT"), ex.Message);
@@ -271,7 +271,7 @@ internal sealed partial class ModsScreenController
                 // Captured by the confirm action, so the last neighbor picked before confirming is
                 // the one used.
                 near = entry.PositionLightYears;
-                var star = entry.Kind == GalacticIndexKind.Sol;
+                var star = entry.Kind == GalacticIndexKind.Star;
                 // Offset from the galaxy's center: a fraction of its radius
                 // out is in its disk, not on top of its core.
                 var galaxy = entry.Kind == GalacticIndexKind.Galaxy

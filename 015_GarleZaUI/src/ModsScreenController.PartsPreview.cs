@@ -23,7 +23,7 @@ internal sealed partial class ModsScreenController
 			if ((selected >= 0)) {
 				familyState.Variants[selected].EditorTemplate = null;
 			}
-			cfe.ShowPartEditor(draftId, existingJson, index, familyState, default, stockOverride, copyFrom);
+			owner.ShowPartEditor(draftId, existingJson, index, familyState, default, stockOverride, copyFrom);
 			return true;
 		}
 		internal void ConfirmResetOverrides() {
@@ -32,7 +32,7 @@ internal sealed partial class ModsScreenController
 			}
 			// A null Key marks a size choice; any other value marks a configuration. The two texts
 			// differ because resetting a configuration also drops its dimensions.
-			UiModal.Confirm(cfe._host, Loc.T("RESET VERSION OVERRIDES"), ((variantRow.Key == null) ? Loc.T("Remove this size's custom properties, pictures and animation? The preset dimensions stay unchanged.") : Loc.T("Remove this configuration's custom properties, dimensions, pictures and animation? Its key and name stay unchanged.")), Loc.T("RESET OVERRIDES"), (cff ?? (cff = new Action(ResetOverrides))));
+			UiModal.Confirm(owner._host, Loc.T("RESET VERSION OVERRIDES"), ((variantRow.Key == null) ? Loc.T("Remove this size's custom properties, pictures and animation? The preset dimensions stay unchanged.") : Loc.T("Remove this configuration's custom properties, dimensions, pictures and animation? Its key and name stay unchanged.")), Loc.T("RESET OVERRIDES"), (cff ?? (cff = new Action(ResetOverrides))));
 		}
 		/// <summary>
 		/// All three fields are cleared before the rebuild, so the editor shows the inherited part
@@ -42,7 +42,7 @@ internal sealed partial class ModsScreenController
 			variantRow.OverridesJson = null;
 			variantRow.EditorState = null;
 			variantRow.EditorTemplate = null;
-			cfe.ShowPartEditor(draftId, existingJson, index, familyState, default, stockOverride, copyFrom);
+			owner.ShowPartEditor(draftId, existingJson, index, familyState, default, stockOverride, copyFrom);
 		}
 		internal void OpenOverridesEditor() {
 			var scope = new nb();
@@ -50,7 +50,7 @@ internal sealed partial class ModsScreenController
 			if (cli() is null) {
 				return;
 			}
-			scope.dialog = UiModal.Open(cfe._host, ((variantRow.Key == null) ? Loc.T("SIZE OVERRIDES") : Loc.T("CONFIGURATION OVERRIDES")), 680F);
+			scope.dialog = UiModal.Open(owner._host, ((variantRow.Key == null) ? Loc.T("SIZE OVERRIDES") : Loc.T("CONFIGURATION OVERRIDES")), 680F);
 			scope.dialog.Content.AddChild(UiKit.BodyLabel(Loc.T("Every part field is supported. Remove a field to inherit it again. Set a behavior or picture to null to remove it from this choice."), 11, AppTheme.TextSecondary));
 			scope.json = new TextEdit {
 				Text = variantRow.OverridesJson ?? "{}", CustomMinimumSize = AppTheme.Size(0, PreviewColumnWidth), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
@@ -95,7 +95,7 @@ internal sealed partial class ModsScreenController
 			state.Shine = null;
 			spriteLabel.Text = Loc.T("(selected)");
 			UpdateNoPictureHint();
-			cfe.RefreshPreviewSpriteRegistration(draftId, existingPartId, state);
+			owner.RefreshPreviewSpriteRegistration(draftId, existingPartId, state);
 			cgd();
 		}
 		internal void DropOldArt() {
@@ -135,7 +135,7 @@ internal sealed partial class ModsScreenController
 			// An empty existingPartId means the part has not been saved yet, so there is no sprite
 			// on disk to read.
 			if ((state.HasSavedSprite && (existingPartId.Length > 0))) {
-				saved = cfe._drafts.ReadPartSprite(draftId, existingPartId);
+				saved = owner._drafts.ReadPartSprite(draftId, existingPartId);
 				if ((saved != null)) {
 					return saved;
 				}
@@ -168,14 +168,14 @@ internal sealed partial class ModsScreenController
 			}));
 		}
 		internal void PickBasePicture() {
-			PicturePicker.Open(overlay, cfe.BuildMovingPartsAssets(draftId), new Action<string>(LoadPictureReference), new Action<string>(message => {
+			PicturePicker.Open(overlay, owner.BuildMovingPartsAssets(draftId), new Action<string>(LoadPictureReference), new Action<string>(message => {
 				cfw(message, true);
 			}), Loc.T("Choose base picture"), OnPictureBytesPicked);
 		}
 		internal void LoadPictureReference(string reference) {
 			// The comparison is ordinal. A reference like "images/nozzle.png" reads "nozzle.png"
 			// from the draft; any other reference is looked up among the built-in pictures.
-			var png = (reference.StartsWith("images/", StringComparison.Ordinal) ? cfe._drafts.ReadImage(draftId, reference.Substring("images/".Length)) : PicturePicker.BuiltInPng(reference));
+			var png = (reference.StartsWith("images/", StringComparison.Ordinal) ? owner._drafts.ReadImage(draftId, reference.Substring("images/".Length)) : PicturePicker.BuiltInPng(reference));
 			if ((png == null)) {
 				cfw(Loc.T("That picture could not be read."), true);
 				return;
@@ -200,7 +200,7 @@ internal sealed partial class ModsScreenController
 			DropOldArt();
 			spriteLabel.Text = Loc.T("(removed)");
 			UpdateNoPictureHint();
-			cfe.RefreshPreviewSpriteRegistration(draftId, existingPartId, state);
+			owner.RefreshPreviewSpriteRegistration(draftId, existingPartId, state);
 			cgd();
 		}
 		internal void RebuildMoreArt() {
@@ -237,7 +237,7 @@ internal sealed partial class ModsScreenController
 				slotScope.key = slotScope.slot.Key;
 				var current = state.Art.GetValueOrDefault(slotScope.key);
 				var label = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
-				var row = cfe.SpriteRow((current == null) ? Loc.T("none") : aep(current), label, new Action(slotScope.cqp), new Action(slotScope.cqr), Loc.T(slotScope.slot.Label), null, Loc.T("CHOOSE"), null, null);
+				var row = owner.SpriteRow((current == null) ? Loc.T("none") : aep(current), label, new Action(slotScope.cqp), new Action(slotScope.cqr), Loc.T(slotScope.slot.Label), null, Loc.T("CHOOSE"), null, null);
 				slotScope.cqn.body.AddChild(FieldBox(row, Loc.T(slotScope.slot.Hint)));
 			}
 			scope.body.AddChild(UiKit.SectionLabel(Loc.T("Moving layer")));
@@ -252,7 +252,7 @@ internal sealed partial class ModsScreenController
 				var textureLabel = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
 				// Both layer rows share RemoveLayeredArt, so removing either picture removes the
 				// whole moving layer.
-				layerScope.crt.body.AddChild(cfe.SpriteRow(string.IsNullOrEmpty(texture) ? Loc.T("none") : aep(texture), textureLabel, new Action(layerScope.crv), (cfi ?? (cfi = new Action(RemoveLayeredArt))), layerScope.layerLabel, null, Loc.T("CHOOSE"), null, null));
+				layerScope.crt.body.AddChild(owner.SpriteRow(string.IsNullOrEmpty(texture) ? Loc.T("none") : aep(texture), textureLabel, new Action(layerScope.crv), (cfi ?? (cfi = new Action(RemoveLayeredArt))), layerScope.layerLabel, null, Loc.T("CHOOSE"), null, null));
 			}
 			if ((scope.layered != null)) {
 				var kindScope = new ow();
@@ -266,7 +266,7 @@ internal sealed partial class ModsScreenController
 				OptionButton kindChoice;
 				// A layer kind missing from the list gives -1, which is clamped so the first entry
 				// is shown.
-				var kindLine = cfe.ChoiceLine(Loc.T("Moves with"), kindLabels.ToArray(), Math.Max(0, kindIndex), out kindChoice);
+				var kindLine = owner.ChoiceLine(Loc.T("Moves with"), kindLabels.ToArray(), Math.Max(0, kindIndex), out kindChoice);
 				kindScope.crx.body.AddChild(FieldBox(kindLine, kindHint));
 				if (warning != null) {
 					kindScope.crx.body.AddChild(UiKit.BodyLabel(warning, 11, AppTheme.WarningBright));
@@ -294,7 +294,7 @@ internal sealed partial class ModsScreenController
 			var skinChoices = new[]{ Loc.T("None") }.Concat(scope.skinTags.Select(aeo)).ToArray();
 			OptionButton skinChoice;
 			// Index 0 is "None", so tag positions are shifted up by one.
-			var skinLine = cfe.ChoiceLine(Loc.T("Paint skins"), skinChoices, ((state.SkinTag == null) ? 0 : (scope.skinTags.IndexOf(state.SkinTag) + 1)), out skinChoice);
+			var skinLine = owner.ChoiceLine(Loc.T("Paint skins"), skinChoices, ((state.SkinTag == null) ? 0 : (scope.skinTags.IndexOf(state.SkinTag) + 1)), out skinChoice);
 			skinChoice.ItemSelected += scope.cpp;
 			scope.body.AddChild(FieldBox(skinLine, Loc.T("Lets players pick one of the game's skins of this family for each placed part. Some skins replace the base picture; color skins tint it, so add a Paint base for bright colors.")));
 			if ((state.SkinTag != null)) {
@@ -305,14 +305,14 @@ internal sealed partial class ModsScreenController
 				// No matching skin gives -1, which becomes 0, the "None" entry.
 				var startSkinIndex = (startSkinScope.familySkins.FindIndex(IsStartSkin) + 1);
 				OptionButton startSkinChoice;
-				var startSkinLine = cfe.ChoiceLine(Loc.T("Starting skin"), startSkinChoices, startSkinIndex, out startSkinChoice);
+				var startSkinLine = owner.ChoiceLine(Loc.T("Starting skin"), startSkinChoices, startSkinIndex, out startSkinChoice);
 				startSkinChoice.ItemSelected += startSkinScope.csc;
 				startSkinScope.csb.body.AddChild(FieldBox(startSkinLine, Loc.T("The skin a newly placed copy wears before the player picks one.")));
 			}
 			scope.cpq(Loc.T("Starting look"), "startBaseStyle", state.StartBaseStyleId, state.Styles.Select(kc.brq ?? (kc.brq = new Func<PartTextureStyleRef, (string, string)>(kc.bpf.buu))), new Action<string>(SetStartBaseStyle));
 			scope.cpq(Loc.T("Starting markings"), "startMarkingStyle", state.StartMarkingStyleId, PartAppearanceStyleCatalog.ForTag(state.SkinTag ?? "", PartAppearanceChannel.Marking).Select(kc.brr ?? (kc.brr = new Func<PartAppearanceStyleDef, (string, string)>(kc.bpf.buv))), new Action<string>(SetStartMarkingStyle));
 			scope.cpq(Loc.T("Starting surface"), "startSurfaceStyle", state.StartSurfaceStyleId, PartAppearanceStyleCatalog.ForTag(state.SkinTag ?? "", PartAppearanceChannel.Surface).Select(kc.brs ?? (kc.brs = new Func<PartAppearanceStyleDef, (string, string)>(kc.bpf.buw))), new Action<string>(SetStartSurfaceStyle));
-			var tintLine = cfe.PartFieldLine(Loc.T("Starting color"), state.StartTintText, out var tintEdit);
+			var tintLine = owner.PartFieldLine(Loc.T("Starting color"), state.StartTintText, out var tintEdit);
 			tintEdit.Name = "startTint";
 			tintEdit.PlaceholderText = Loc.T("none");
 			tintEdit.TextChanged += OnStartTintChanged;
@@ -327,7 +327,7 @@ internal sealed partial class ModsScreenController
 				var lookTextureLabel = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
 				// An empty base texture reads as none, while the paint base and lit rows below
 				// treat null as none.
-				var lookRow = cfe.SpriteRow((lookScope.look.Texture.Length == 0) ? Loc.T("none") : aep(lookScope.look.Texture), lookTextureLabel, new Action(lookScope.cmc), new Action(lookScope.cme), Loc.F("Look {0}", (lookScope.index + 1)), null, Loc.T("CHOOSE"), null, Loc.T("REMOVE"));
+				var lookRow = owner.SpriteRow((lookScope.look.Texture.Length == 0) ? Loc.T("none") : aep(lookScope.look.Texture), lookTextureLabel, new Action(lookScope.cmc), new Action(lookScope.cme), Loc.F("Look {0}", (lookScope.index + 1)), null, Loc.T("CHOOSE"), null, Loc.T("REMOVE"));
 				lookScope.cma.body.AddChild(lookRow);
 				foreach (var (lookKey, lookLabel) in new[]{ ("white", Loc.T("Its paint base")), ("lit", Loc.T("Its lit windows")) }) {
 					var partScope = new mt();
@@ -336,15 +336,15 @@ internal sealed partial class ModsScreenController
 					partScope.lookLabel = lookLabel;
 					var partTexture = ((partScope.lookKey == "white") ? partScope.cmg.look.TextureWhite : partScope.cmg.look.TextureLit);
 					var partLabel = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
-					partScope.cmg.cma.body.AddChild(cfe.SpriteRow((partTexture == null) ? Loc.T("none") : aep(partTexture), partLabel, new Action(partScope.cmi), new Action(partScope.cmk), partScope.lookLabel, null, Loc.T("CHOOSE"), null, null));
+					partScope.cmg.cma.body.AddChild(owner.SpriteRow((partTexture == null) ? Loc.T("none") : aep(partTexture), partLabel, new Action(partScope.cmi), new Action(partScope.cmk), partScope.lookLabel, null, Loc.T("CHOOSE"), null, null));
 				}
-				var nameLine = cfe.PartFieldLine(Loc.T("Look name"), lookScope.look.Name, out var nameEdit);
+				var nameLine = owner.PartFieldLine(Loc.T("Look name"), lookScope.look.Name, out var nameEdit);
 				nameEdit.TextChanged += lookScope.cmf;
 				lookScope.cma.body.AddChild(FieldBox(nameLine, Loc.T("Shown when players pick a look. REMOVE above deletes this look.")));
 			}
 			var styleErrors = cgg("textureStyles");
 			scope.body.AddChild(styleErrors);
-			scope.body.AddChild(cfe.SectionHeaderButton(Loc.T("ADD LOOK"), new Action(chz), 120F));
+			scope.body.AddChild(owner.SectionHeaderButton(Loc.T("ADD LOOK"), new Action(chz), 120F));
 		}
 		/// <summary>
 		/// Mated art applies only to docking parts, and expended art only to drogue parts. Keys

@@ -169,7 +169,7 @@ internal sealed partial class ModsScreenController
         card.AddChild(AlignedRow(new Control(), new Control[]
         {
             UiKit.OutlinedButton(Loc.T("ADD NEBULA"), () => ShowAddDeepSky(draftId, DeepSkyKind.Nebula), LucideIcons.Plus),
-            UiKit.OutlinedButton(Loc.T("ADD CLUSTER"), () => ShowAddDeepSky(draftId, DeepSkyKind.StarCluster), LucideIcons.Plus),
+            UiKit.OutlinedButton(Loc.T("ADD CLUSTER"), () => ShowAddDeepSky(draftId, DeepSkyKind.Cluster), LucideIcons.Plus),
             UiKit.OutlinedButton(Loc.T("ADD GALAXY"), () => ShowAddDeepSky(draftId, DeepSkyKind.Galaxy), LucideIcons.Plus),
         }));
         foreach (DeepSkyEditing.EditRow row in rows)
@@ -199,21 +199,21 @@ internal sealed partial class ModsScreenController
     private static string DeepSkyIcon(DeepSkyKind kind) => kind switch
     {
         DeepSkyKind.Nebula => LucideIcons.Sparkles,
-        DeepSkyKind.StarCluster => LucideIcons.CircleDashed,
+        DeepSkyKind.Cluster => LucideIcons.CircleDashed,
         _ => LucideIcons.Orbit,
     };
 
     private static string DeepSkyNoun(DeepSkyKind kind) => kind switch
     {
         DeepSkyKind.Nebula => Loc.T("nebula"),
-        DeepSkyKind.StarCluster => Loc.T("star cluster"),
+        DeepSkyKind.Cluster => Loc.T("star cluster"),
         _ => Loc.T("galaxy"),
     };
 
     private static string DeepSkyKindTitle(DeepSkyKind kind) => kind switch
     {
         DeepSkyKind.Nebula => Loc.T("Nebula"),
-        DeepSkyKind.StarCluster => Loc.T("Star cluster"),
+        DeepSkyKind.Cluster => Loc.T("Star cluster"),
         _ => Loc.T("Galaxy"),
     };
 
@@ -234,7 +234,7 @@ internal sealed partial class ModsScreenController
         string name = kind switch
         {
             DeepSkyKind.Nebula => current.Nebula(id)?.Name ?? GarleZa.Core.Galaxy.DeepSkyCatalog.Stock.Nebula(id)?.Name,
-            DeepSkyKind.StarCluster => current.Cluster(id)?.Name ?? GarleZa.Core.Galaxy.DeepSkyCatalog.Stock.Cluster(id)?.Name,
+            DeepSkyKind.Cluster => current.Cluster(id)?.Name ?? GarleZa.Core.Galaxy.DeepSkyCatalog.Stock.Cluster(id)?.Name,
             _ => current.Galaxy(id)?.Name ?? GarleZa.Core.Galaxy.DeepSkyCatalog.Stock.Galaxy(id)?.Name,
         };
         return name ?? id;
@@ -266,7 +266,7 @@ internal sealed partial class ModsScreenController
                 GarleZa.Core.Galaxy.GalacticIndexLookup.ResolveDesignation(text, entries, null, null),
             Kinds = kind => kind is GarleZa.Core.Galaxy.GalacticIndexKind.Galaxy
                 or GarleZa.Core.Galaxy.GalacticIndexKind.Nebula
-                or GarleZa.Core.Galaxy.GalacticIndexKind.StarCluster,
+                or GarleZa.Core.Galaxy.GalacticIndexKind.Cluster,
             Placeholder = Loc.T("Search nebulae, clusters and galaxies"),
             BrowseHint = Loc.T("Famous objects first. Type a name, like Orion, Pleiades or Andromeda."),
             HeaderHost = modal.HeaderExtras,
@@ -275,7 +275,7 @@ internal sealed partial class ModsScreenController
                 DeepSkyKind kind = entry.Kind switch
                 {
                     GarleZa.Core.Galaxy.GalacticIndexKind.Nebula => DeepSkyKind.Nebula,
-                    GarleZa.Core.Galaxy.GalacticIndexKind.StarCluster => DeepSkyKind.StarCluster,
+                    GarleZa.Core.Galaxy.GalacticIndexKind.Cluster => DeepSkyKind.Cluster,
                     _ => DeepSkyKind.Galaxy,
                 };
                 // A refusal leaves the search modal open, so the creator can pick another object
@@ -306,7 +306,7 @@ internal sealed partial class ModsScreenController
         bool placed = kind switch
         {
             DeepSkyKind.Nebula => GarleZa.Core.Galaxy.DeepSkyCatalog.Current.Nebula(id) != null,
-            DeepSkyKind.StarCluster => GarleZa.Core.Galaxy.DeepSkyCatalog.Current.Cluster(id) != null,
+            DeepSkyKind.Cluster => GarleZa.Core.Galaxy.DeepSkyCatalog.Current.Cluster(id) != null,
             _ => GarleZa.Core.Galaxy.DeepSkyCatalog.Current.Galaxy(id) != null,
         };
         // Only objects in the current catalogue can be edited. Galaxies the game generates are not
