@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Godot;
 using GarleZa.Core.Career;
 using GarleZa.Core.Rocket;
+using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
@@ -244,8 +245,10 @@ internal sealed partial class BuilderController
 
     private void AddHingeIssues(List<Issue> issues)
     {
-        // The staged set is built only once a hinge turns up.
+        // These sets are built only once a hinge turns up, so a blueprint without hinges never
+        // compiles its assemblies.
         HashSet<string>? staged = null;
+        HashSet<string>? mirrored = null;
         List<string>? ids = null;
         foreach (var part in _blueprint.Parts)
         {
@@ -255,10 +258,19 @@ internal sealed partial class BuilderController
                 staged = new HashSet<string>();
                 foreach (var stage in _stageDrafts) staged.UnionWith(stage.PartIds);
             }
-            // Only hinges that some stage draft lists are reported, and those skipped by clipping
-            // are left out next.
+            // Only hinges that some stage draft lists are reported. Those skipped by clipping, or
+            // that anchor a rotation-mirror link, are left out next.
             if (!staged.Contains(part.InstanceId)) continue;
             if (JointTopology.IsLockedByClipping(_blueprint, part.InstanceId)) continue;
+            if (mirrored == null)
+            {
+                mirrored = new HashSet<string>();
+                foreach (var link in AssemblyCompiler.Compile(_blueprint).Links)
+                {
+                    if (link.Kind == LinkKind.RotationMirror) mirrored.Add(link.AnchorPartId);
+                }
+            }
+            if (mirrored.Contains(part.InstanceId)) continue;
             (ids ??= new List<string>()).Add(part.InstanceId);
         }
         // Nothing is added when no hinge passed every filter.

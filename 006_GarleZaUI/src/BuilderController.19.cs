@@ -227,13 +227,13 @@ internal sealed partial class BuilderController
         }
         if (!hasEngine)
         {
-            // The no-engine warning is skipped when every part is crew, or when any wing or sail
-            // is present.
+            // The no-engine warning is skipped when every part is crew, when any wing or sail is
+            // present, or when at least two WingSection16m parts are placed.
             bool allCrew = _blueprint.Parts.All(p => CrewSpecies.IsSpecies(p.CatalogId));
             bool anyWing = _blueprint.Parts.Any(p =>
                 PartCatalog.Resolve(p) is { } d
                 && (d.Category == PartCategory.Aero || d.Sail is not null));
-            if (!allCrew && !anyWing)
+            if (!allCrew && !anyWing && _blueprint.Parts.Count(p => p.CatalogId == ChuteCatalog.WingSection16m) < 2)
                 issues.Add(new Issue { Text = Loc.T("no engine, can't maneuver"), IsError = false });
         }
         if (needsPropellant && !hasTank)

@@ -51,12 +51,13 @@ namespace GarleZa.UI {
             return UpdateSelectedParts(part => {
                 // An unchanged skin returns null so the part is not rewritten.
                 if (part.SkinId == skinId) return null;
-                // A skin change clears the surface and marking styles. It takes the skin's
+                // A skin change clears the surface, pack and marking styles. It takes the skin's
                 // tint, or keeps the current tint when the skin has none or is not found.
                 return new GridPart(part) {
                     SkinId = skinId,
                     TintRgb = skin?.TintRgb ?? part.TintRgb,
                     SurfaceStyleId = null,
+                    SurfacePackId = null,
                     MarkingStyleId = null
                 };
             });

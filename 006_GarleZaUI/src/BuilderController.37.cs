@@ -586,12 +586,9 @@ internal sealed partial class BuilderController
 	{
 		if (!CompoundParts.CanInstantiate(def))
 		{
-			// A notice, not a question: one OK that closes it.
-			UiModal notice = UiModal.Open(_host, Loc.T("INCOMPLETE PART"), 420f);
-			Label body = UiKit.BodyLabel(Loc.T("This part places other parts with it, and one of them is missing or places parts of its own. Fix it in the mod's part editor under ADVANCED, Placed with it."), 14, AppTheme.TextPrimary);
-			body.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-			notice.Content.AddChild(body);
-			notice.AddAction(Loc.T("OK"), notice.Close);
+			UiModal.Confirm(_host, Loc.T("INCOMPLETE PART"), Loc.T("This part places other parts with it, and one of them is missing or places parts of its own. Fix it in the mod's part editor under ADVANCED, Placed with it."), Loc.T("OK"), delegate
+			{
+			}, destructive: false);
 			return false;
 		}
 		int rotation = orientation?.Rotation ?? DefaultPlacementRotation(def);

@@ -118,29 +118,32 @@ internal sealed partial class BuilderController
 
 		Font editFont = null;
 		Font previewFont = null;
-		// The edit field and the preview in the chosen font and style; a style change drops the
-		// fonts, so they are built again here.
+		// The text decal editor draws the edit field and the preview in the dialog's current
+		// choices; the fonts are built again only after a change dropped them.
+		var editor = new TextDecalEditor { Edit = edit, PreviewLabel = previewLabel, PreviewSize = previewSize };
 		void RefreshTextDialog()
 		{
-			editFont ??= DecalAuthoring.CreateTextFont(textFont, textBold, textItalic, textLetterSpacing,
-				edit.GetThemeFontSize("font_size"), null);
-			previewFont ??= DecalAuthoring.CreateTextFont(textFont, textBold, textItalic, textLetterSpacing, previewSize, null);
-			edit.AddThemeFontOverride("font", editFont);
-			previewLabel.AddThemeFontOverride("font", previewFont);
-			string shown = edit.Text.Trim();
-			previewLabel.Text = shown.Length == 0 ? "" : verticalOn ? VerticalizeText(shown) : shown;
-			UiThemeBinding.AddUiColorOverride(previewLabel, "font_color", DecalDraw.ColorFromArgb(textArgb));
-			previewLabel.AddThemeConstantOverride("outline_size", outlineOn ? Mathf.RoundToInt(previewSize * 0.1f) : 0);
-			UiThemeBinding.AddUiColorOverride(previewLabel, "font_outline_color", DecalAuthoring.TextOutlineColor);
-			// Vertical text stacks one glyph per line, so it previews smaller.
-			previewLabel.AddThemeFontSizeOverride("font_size", verticalOn ? AppTheme.FontSize(14) : previewSize);
-			if (placeButton is not null) placeButton.Disabled = shown.Length == 0;
+			(editor.TextFont, editor.TextBold, editor.TextItalic, editor.TextLetterSpacing) = (textFont, textBold, textItalic, textLetterSpacing);
+			(editor.TextArgb, editor.OutlineOn, editor.VerticalOn, editor.PlaceButton) = (textArgb, outlineOn, verticalOn, placeButton);
+			if (editFont is null || previewFont is null)
+			{
+				editor.RebuildFonts();
+				(editFont, previewFont) = (editor.EditFont, editor.PreviewFont);
+			}
+			else
+				editor.RefreshPreview();
 		}
 		// The cached fonts are released once the edit field leaves the tree.
 		edit.TreeExited += () => { editFont = null; previewFont = null; };
-		// A text change keeps the fonts; font and style changes drop them, so the next refresh
-		// builds them again.
-		edit.TextChanged += _ => RefreshTextDialog();
+		edit.TreeExited += editor.DisposeFonts;
+		edit.TextChanged += _ =>
+		{
+			// Cached fonts are dropped on any text, font or style change so the next refresh
+			// builds them again.
+			editFont = null;
+			previewFont = null;
+			RefreshTextDialog();
+		};
 		column.AddChild(preview);
 		RefreshTextDialog();
 

@@ -405,6 +405,11 @@ internal sealed partial class BuilderController {
 	bool BlueprintRedoViable() => !HasLockedImports && _stageEditHistory.CanRedo;
 
 	/// <summary>
+	/// A null button does not count as muted; only an existing button that is hidden does.
+	/// </summary>
+	internal static bool ControlMuted(Godot.Button b) => b != null && !b.Visible;
+
+	/// <summary>
 	/// A null control takes no width.
 	/// </summary>
 	internal static float ControlSlotWidth(Godot.Control c) => c?.GetCombinedMinimumSize().X ?? 0f;

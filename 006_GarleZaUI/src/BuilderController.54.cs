@@ -717,7 +717,7 @@ internal sealed partial class BuilderController
             // A legacy tint is always cleared when a skin is applied, so a part never carries
             // both.
             int? tintRgb = null;
-            result.TintRgb = tintRgb;
+            result = new GridPart(result) { TintRgb = tintRgb };
             return result;
         }
     }
@@ -732,7 +732,7 @@ internal sealed partial class BuilderController
             PartDef partDef = PartCatalog.Resolve(p);
             // A part with no resolved definition is skipped, as is a detonator already set to the
             // target.
-            if (partDef?.Category != PartCategory.Detonator || p.BombExplodesOnImpact == this.next)
+            if (partDef?.Category != PartCategory.Bomb || p.BombExplodesOnImpact == this.next)
             {
                 return null;
             }
@@ -831,7 +831,7 @@ internal sealed partial class BuilderController
         internal GridPart? Apply(GridPart p)
         {
             PartDef partDef = PartCatalog.Resolve(p);
-            if (partDef?.Category != PartCategory.Parachute || p.ParachuteCanopyCount == this.next)
+            if (partDef?.Category != PartCategory.Recovery || p.ParachuteCanopyCount == this.next)
             {
                 return null;
             }

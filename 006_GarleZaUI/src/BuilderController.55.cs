@@ -515,7 +515,7 @@ internal sealed partial class BuilderController
             Share.Disabled = false;
             string query = Search.Text.Trim();
             int shown = 0;
-            foreach (SessionHost.SharedRocket rocket in Session.SharedRockets())
+            foreach (SessionHost.SharedRocket rocket in Session.SharedRockets)
             {
                 if (query.Length > 0
                     && !rocket.Name.Contains(query, StringComparison.OrdinalIgnoreCase)

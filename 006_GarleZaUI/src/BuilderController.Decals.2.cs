@@ -366,14 +366,12 @@ internal sealed partial class BuilderController
             // For fairings the fairing's own visual taper takes the place of the tank taper.
             if (def.Category == PartCategory.Fairing)
                 fairingTapers.TryGetValue(p.InstanceId, out taper);
+            var part = new DecalPartScope { p = p, def = def, effW = effW, effH = effH, taper = taper, owner = this };
 
             foreach (var slice in p.Decals)
             {
-                // The slice is drawn in the part's own space with an identity transform; while
-                // capturing, the clipped path records its meshes instead of drawing them.
-                foreach (var captured in DecalDraw.CaptureGeometry(() =>
-                    DecalDraw.DrawPartDecal(_host, slice, def, slice.ClipToPartShape, effW, effH,
-                        Transform2D.Identity, 1f, taper, null, p.CornerOffsetsMetres)))
+                // While capturing, the clipped path records the slice's meshes instead of drawing them.
+                foreach (var captured in DecalDraw.CaptureGeometry(new DecalSliceScope { slice = slice, part = part }.Draw))
                 {
                     // A mesh with fewer than three indices has no triangle to rasterise.
                     if (captured.Indices.Length < 3) continue;

@@ -239,29 +239,10 @@ internal sealed partial class BuilderController
 
             btn.Pressed += () =>
             {
-                if (!ApplySwatch()) return;
+                if (!SetSelectedPartSkinOrTint(id, tint)) return;
                 RebuildPartSettingsPopup();
                 _canvas.QueueRedraw();
             };
-
-            // A colour entry sets the tint, a skin entry the skin. Default clears both, folded
-            // into one undo step.
-            bool ApplySwatch()
-            {
-                if (tint.HasValue) return SetSelectedPartTintRgb(tint);
-                if (id != null) return SetSelectedPartSkin(id);
-                _undoCoalescing = true;
-                _undoCoalescedPushed = false;
-                try
-                {
-                    return SetSelectedPartSkin(null) | SetSelectedPartTintRgb(null);
-                }
-                finally
-                {
-                    _undoCoalescing = false;
-                    _undoCoalescedPushed = false;
-                }
-            }
             buttons.Add(btn);
             flow.AddChild(btn);
         }
@@ -298,11 +279,32 @@ internal sealed partial class BuilderController
                 && entries[i].tint == currentTint);
         }
 
-        Sync(currentSkinId, selectedTint);
+        new TextureScope { choices = entries, buttons = buttons, owner = this }.Highlight(currentSkinId, selectedTint);
         FitSwatchGrid(flow);
         section.AddChild(flow);
         root.AddChild(section);
         AddPartOpacitySetting(root);
+    }
+
+    /// <summary>
+    /// One colour swatch: a colour entry sets the tint, a skin entry the skin, and Default clears
+    /// both, folded into one undo step.
+    /// </summary>
+    private bool SetSelectedPartSkinOrTint(string? id, int? tint)
+    {
+        if (tint.HasValue) return SetSelectedPartTintRgb(tint);
+        if (id != null) return SetSelectedPartSkin(id);
+        _undoCoalescing = true;
+        _undoCoalescedPushed = false;
+        try
+        {
+            return SetSelectedPartSkin(null) | SetSelectedPartTintRgb(null);
+        }
+        finally
+        {
+            _undoCoalescing = false;
+            _undoCoalescedPushed = false;
+        }
     }
 
     /// <summary>The "Opacity" slider under the color swatches, in percent; one value for the whole selection.</summary>

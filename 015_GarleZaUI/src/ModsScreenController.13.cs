@@ -30,7 +30,7 @@ internal sealed partial class ModsScreenController
 {
     // ───────────── part editor ─────────────
     private void ShowPartEditor(string draftId, JsonObject? existingJson, int? index,
-        PartEditorState? resume, PartAbility? presetAbility,
+        PartEditorState? resume, PartAbility? presetAbility = null,
         PartDef? stockOverride = null, PartDef? copyFrom = null, byte[]? copySprite = null)
     {
         // A row that fails to parse gives null, so the editor falls back to the other sources
@@ -190,6 +190,7 @@ internal sealed partial class ModsScreenController
         // disclosure above the fields. Desktop keeps the side-by-side preview.
         bool stackEditor = AppTheme.IsCompact || AppTheme.IsMobile || vp.Y > vp.X;
         var preview = new PartPreviewCanvas { AllowResize = true };
+#if GARLEZA_OTHER_VERSION // the rest of another version's part editor, whose state has Width, Pieces and edit origins and whose save runs through part-id occurrences and renderer stamps; this one's page is mp.Build, below
 
         var previewFrame = new PanelContainer();
         previewFrame.AddUiStyleboxOverride("panel", ModRowStyle(
@@ -1211,5 +1212,32 @@ internal sealed partial class ModsScreenController
         {
             RestorePendingImageDelete(pendingImageDelete);
         }
+#else
+        var editor = new mp
+        {
+            owner = this, draftId = draftId, existingJson = existingJson, index = index,
+            isStockOverride = isStockOverride, familyPartId = familyPartId, familyState = familyState, state = state,
+            variantRow = variantRow, def = def, template = template, previewTemplate = previewTemplate,
+            familyTemplate = familyTemplate, stockOverride = stockOverride, copyFrom = copyFrom,
+            existingPartId = existingPartId, editorSession = editorSession, overlay = overlay, preview = preview,
+        };
+        editor.Build(panel, stackEditor, vp);
+        // A resumed opening keeps the fingerprint of the session it continues, so the unsaved edits
+        // it carries still count as unsaved.
+        editorSession.CleanFingerprint = cleanFingerprint ?? editor.FamilyFingerprint();
+        editor.cleanScope = editor.ScopeFingerprint();
+        // Reopening after a version switch returns to the editing position the author left.
+        if (resume != null && familyState.EditorScroll > 0)
+            editor.RestoreEditorScroll();
+        if (familyState.OpeningNote is { } opening)
+        {
+            // The note is cleared before it is shown, so it appears once per opening.
+            familyState.OpeningNote = null;
+            editor.SetStatus(opening, false);
+        }
+        // An image delete that was waiting when the editor reopened is asked again.
+        if (pendingImageDelete != null)
+            editor.PendingImageDelete(pendingImageDelete);
+#endif
     }
 }

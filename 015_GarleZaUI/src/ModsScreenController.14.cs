@@ -20,7 +20,7 @@ internal sealed partial class ModsScreenController
     private static string AdvancedTitle(bool open) => Loc.T("ADVANCED") + "  " + (open ? "▾" : "▸");
 
     /// <summary>A field row plus optional inline error and helper text beneath it.</summary>
-    private static Control FieldBox(Control row, string hint, Label? error)
+    private static Control FieldBox(Control row, string hint, Label? error = null)
     {
         var box = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         box.AddThemeConstantOverride("separation", 1);

@@ -696,8 +696,8 @@ internal sealed partial class ModsScreenController
 
         internal Control FieldRow(PartEditorFields.Field f)
         {
-            var line = new mq();
-            line.cls = this;
+            var line = new NumberFieldEdit();
+            line.owner = this;
             line.f = f;
             string text = state.Values.TryGetValue(line.f.Key, out string? value) ? value : "";
             Control row = owner.PartFieldLine(GarleZa.Loc.T(line.f.Label), text, out line.input);
@@ -708,10 +708,10 @@ internal sealed partial class ModsScreenController
             // existing entry. An invalid initial value is therefore not committed.
             if (NumberInput.TryParse(text, out _) || string.IsNullOrWhiteSpace(text))
                 state.CommittedText.TryAdd(line.f.Key, text);
-            line.input.TextChanged += line.clt;
+            line.input.TextChanged += line.OnTextChanged;
             line.errLabel = ErrorLabel(line.f.Key);
-            line.input.TextSubmitted += line.clv;
-            line.input.FocusExited += line.clu;
+            line.input.TextSubmitted += line.OnSubmitted;
+            line.input.FocusExited += line.Commit;
             return FieldBox(row, GarleZa.Loc.T(line.f.Hint), line.errLabel);
         }
 
@@ -741,7 +741,7 @@ internal sealed partial class ModsScreenController
 
         internal void SelectNoVersion()
         {
-            cgr(-1);
+            SelectVariant(-1);
         }
 
         internal void RefreshVersionLabels()
@@ -764,7 +764,7 @@ internal sealed partial class ModsScreenController
         {
             // If the selection is refused, the picker reverts to the current variant. With no
             // variant it is cleared (-1) and shows a prompt.
-            if (!cgr((int)selected))
+            if (!SelectVariant((int)selected))
             {
                 versionPicker.Select(variantRow == null ? -1 : familyState.SelectedVariant);
                 if (variantRow == null)

@@ -73,17 +73,9 @@ internal sealed partial class ModsScreenController
                 labels.AddChild(title);
                 labels.AddChild(UiKit.BodyLabel((row.Key is null ? Loc.T("Size preset") : Loc.T("Configuration")) + (string.IsNullOrEmpty(row.OverridesJson) ? Loc.T(" · Uses shared defaults") : Loc.T(" · Has custom overrides")), 11, AppTheme.TextSecondary));
                 line.AddChild(labels);
-                line.AddChild(UiKit.OutlinedButton(Loc.T("EDIT"), () =>
-                {
-                    state = PartEditorModel.StateForRow(CurrentFamily()!, familyState, row);
-                    variantRow = row;
-                    owner.RenderEditorScreen();
-                }));
-                owner.AddIconButton(line, LucideIcons.Trash, row.Key is null ? Loc.T("Remove size preset") : Loc.T("Remove configuration"), AppTheme.Red, () =>
-                {
-                    PartEditorModel.RemoveVariantRow(familyState, row);
-                    owner.Changed();
-                });
+                line.AddChild(UiKit.OutlinedButton(Loc.T("EDIT"), new VariantRowActions { row = row, owner = this }.Select));
+                owner.AddIconButton(line, LucideIcons.Trash, row.Key is null ? Loc.T("Remove size preset") : Loc.T("Remove configuration"), AppTheme.Red,
+                    new VariantRowActions { row = row, owner = this }.ConfirmRemove);
                 versions.Body.AddChild(line);
             }
             var actions = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
@@ -133,10 +125,9 @@ internal sealed partial class ModsScreenController
                     row.Name = "";
                     row.Width = w.ToString("0.###", CultureInfo.InvariantCulture);
                     row.Height = h.ToString("0.###", CultureInfo.InvariantCulture);
-                    state = PartEditorModel.StateForRow(CurrentFamily()!, familyState, row);
-                    variantRow = row;
+                    familyState.Variants.Add(row);
                     dialog.Close();
-                    owner.RenderEditorScreen();
+                    SelectVariant(familyState.Variants.Count - 1);
                 }, primary: true);
                 return;
             }
@@ -149,10 +140,9 @@ internal sealed partial class ModsScreenController
                 row.Name = $"Configuration {uniqueIndex++}";
             }
             familyState.VersionsOpen = true;
-            state = PartEditorModel.StateForRow(CurrentFamily()!, familyState, row);
-            variantRow = row;
+            familyState.Variants.Add(row);
             familyState.VersionsOpen = true;
-            owner.RenderEditorScreen();
+            SelectVariant(familyState.Variants.Count - 1);
         }
 
         internal void RefreshLiveColliderReadout()
@@ -164,7 +154,7 @@ internal sealed partial class ModsScreenController
 
         internal void OpenColliderFromEditor()
         {
-            var def = owner.PreviewDefFromState(EditedFamily(), state, previewTemplate);
+            var def = owner.PreviewDefFromState(CurrentPartId(), state, previewTemplate);
             var editor = new ColliderEditor(def, (spec, com) =>
             {
                 state.Collider = spec;
@@ -180,13 +170,21 @@ internal sealed partial class ModsScreenController
             var rows = escape ? state.EscapeNozzles : state.Nozzles;
             foreach (var child in host.GetChildren()) child?.QueueFree();
             HBoxContainer NozzleField(string value, Action<string> set)
-                => FieldBox(UiTextField.PlainNumber(value, set, focusExited: () => RefreshPreview(true)), width: 72);
+            {
+                var box = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+                var input = new LineEdit { Text = value, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+                    CustomMinimumSize = new Vector2(AppTheme.S(72), 0) };
+                input.TextChanged += text => set(text);
+                input.FocusExited += RefreshNozzlePreview;
+                box.AddChild(input);
+                return box;
+            }
             var sub = UiKit.SansLabel(escape
                 ? Loc.T("Motor plume outlets. Leave the list empty to use the engine's ordinary outlet. These set the picture; the Engine ability sets total thrust. Arrows point opposite the exhaust.")
                 : Loc.T("Arrows in the preview show which way each nozzle pushes the craft; the plume fires the other way."), 10, AppTheme.TextSecondary);
             sub.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             host.AddChild(sub);
-            var rowError = FieldError(escape ? "escapeNozzle" : "nozzles");
+            var rowError = ErrorLabel(escape ? "escapeNozzle" : "nozzles");
             if (!escape)
                 nozzleError = rowError;
             host.AddChild(rowError);
@@ -210,16 +208,18 @@ internal sealed partial class ModsScreenController
                 ncols.AddChild(new Control { CustomMinimumSize = new Vector2(AppTheme.S(34), 0) });
                 host.AddChild(ncols);
             }
-            void RefreshNozzlePreview() => RefreshPreview(escape);
+            void RefreshNozzlePreview() => RefreshPreview();
             for (int i = 0; i < rows.Count; i++)
             {
                 var nozzle = rows[i];
-                if (!escape && state.RcsMount == RcsMountSide.Side)
+                if (!escape && state.RcsMount is RcsMountSide.Left or RcsMountSide.Right)
                 {
                     host.AddChild(UiKit.ToggleRow(Loc.F("Nozzle {0} enabled", i + 1), nozzle.Enabled, on =>
                     {
                         nozzle.Enabled = on;
+#if GARLEZA_OTHER_VERSION // another version's sync of the family's rows
                         PartEditorModel.ApplyFamilyEdit(familyState);
+#endif
                         RefreshLiveColliderReadout();
                         RefreshNozzlePreview();
                     }, false));
@@ -234,7 +234,7 @@ internal sealed partial class ModsScreenController
                     headline.AddChild(UiKit.MonoLabel(Loc.F("NOZZLE {0}", i + 1), 10, AppTheme.TextSecondary));
                     headline.AddChild(new Control { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill });
                     owner.AddIconButton(headline, LucideIcons.Trash, Loc.T("Remove nozzle"), AppTheme.Red,
-                        () => { PartEditorModel.RemoveNozzle(nozzle, rows); owner.RenderEditorScreen(escape); });
+                        () => { rows.Remove(nozzle); PartNozzleGroup(host, escape); RefreshNozzlePreview(); });
                     cardBox.AddChild(headline);
                     CompactCoordinateField(Loc.T(""), nozzle.X, value => nozzle.X = value, ref cardBox);
                     CompactCoordinateField(Loc.T(""), nozzle.Y, value => nozzle.Y = value, ref cardBox);
@@ -257,23 +257,24 @@ internal sealed partial class ModsScreenController
                 if (!escape)
                     line.AddChild(NozzleField(nozzle.Thrust, v => nozzle.Thrust = v));
                 owner.AddIconButton(line, LucideIcons.Trash, Loc.T("Remove nozzle"), AppTheme.Red,
-                    () => { PartEditorModel.RemoveNozzle(nozzle, rows); owner.RenderEditorScreen(escape); });
+                    () => { rows.Remove(nozzle); PartNozzleGroup(host, escape); RefreshNozzlePreview(); });
                 host.AddChild(line);
             }
             var buttons = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
             buttons.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
             buttons.AddChild(owner.SectionHeaderButton(Loc.T("ADD NOZZLE"), () =>
             {
-                var preset = PartEditorModel.NewNozzle(state.Height);
-                preset.X = FormatDouble(WorldToEditorX(EditorCanvasMetrics.NozzleInsetWorld));
-                PartEditorModel.AddNozzle(preset, rows);
-                owner.RenderEditorScreen(escape);
+                rows.Add(new PartNozzleRow());
+                PartNozzleGroup(host, escape);
+                RefreshNozzlePreview();
             }, 110));
             if (!escape)
                 buttons.AddChild(owner.SectionHeaderButton(Loc.T("STANDARD SET"), () =>
                 {
-                    PartEditorModel.ApplyStandardSet(state.Height, rows);
-                    owner.RenderEditorScreen();
+                    PartEditorModel.SeedDefaultRcsNozzles(state, PositiveValue("width", 1), PositiveValue("height", 1),
+                        rows.Count > 0 && NumberInput.TryParse(rows[0].Thrust, out var thrust) ? thrust : 1000);
+                    PartNozzleGroup(host, escape);
+                    RefreshNozzlePreview();
                 }, 130));
             host.AddChild(buttons);
         }

@@ -19,9 +19,11 @@ internal sealed partial class ModsScreenController
 		internal void RebuildAbilityFields()
 		{
 			// Runs before the old rows are queued for freeing below.
+#if GARLEZA_OTHER_VERSION // another version's wheel drum fields; this one's number fields store their text on each keystroke
 			SaveWheelDrumCenterFields();
+#endif
 			refreshMoreArt();
-			RebuildPartPictures();
+			Draw();
 			// QueueFree deletes at the end of the frame, so the old rows stay in the tree until
 			// then. Handlers on those rows can therefore still call back into this method safely.
 			foreach (var child in categoryBox.GetChildren())
@@ -64,8 +66,8 @@ internal sealed partial class ModsScreenController
 					if (f.Key is "crewSeatX" or "crewSeatY" && !state.OpenSeat) continue;
 					// Only Int and Float fields get a line here; fields of any other kind are
 					// skipped.
-					if (f.Kind is PartEditorFields.Kind.Int or PartEditorFields.Kind.Float)
-						categoryBox.AddChild(LineForField(f));
+					if (f.Kind is PartEditorFields.Kind.Number or PartEditorFields.Kind.NullableNumber)
+						categoryBox.AddChild(FieldRow(f));
 				}
 				if (a == PartAbility.Tank)
 				{
@@ -75,7 +77,7 @@ internal sealed partial class ModsScreenController
 					categoryBox.AddChild(FieldBox(taper,
 						Loc.T("On: the builder tapers the tank where it meets a narrower part, like stock tanks. Turn it off for round tanks (spheres, rings) whose shape would distort.")));
 				}
-				if (a == PartAbility.Flight)
+				if (a == PartAbility.Command)
 				{
 					var crew = new UiToggle { Text = Loc.T("Needs crew to fly"), ButtonPressed = state.RequiresCrew };
 					crew.Toggled += on => { state.RequiresCrew = on; };
@@ -91,9 +93,9 @@ internal sealed partial class ModsScreenController
 					var color = owner.PartFieldLine(Loc.T("Bolt or beam color"), state.LaserColor, out var colorBox);
 					colorBox.Name = "laserColor";
 					colorBox.PlaceholderText = "#FF2211";
-					colorBox.TextChanged += t => { state.LaserColor = t; MarkPreviewIfPlumeFeatured("laserColor"); };
+					colorBox.TextChanged += t => { state.LaserColor = t; RefreshPreview(); };
 					categoryBox.AddChild(FieldBox(color,
-						Loc.T("A color as #RRGGBB, for example #FF2211 red or #33CCFF blue."), FieldHeader("laserColor")));
+						Loc.T("A color as #RRGGBB, for example #FF2211 red or #33CCFF blue."), ErrorLabel("laserColor")));
 					// The firing direction in the part's own frame:
 					// turning the part turns the beam too.
 					var compass = new[] { new Vec2D(0, 1), new Vec2D(0, -1), new Vec2D(-1, 0), new Vec2D(1, 0) };
@@ -131,8 +133,8 @@ internal sealed partial class ModsScreenController
 				(PartAbility.Wheel, Loc.T("Wheel: the tire is a circle of the wheel size that touches the bottom edge of the part's box, with the axle above its middle.")),
 				(PartAbility.Drill, Loc.T("Drill: the bit digs from the bottom middle of the part's box, straight down the part.")),
 				(PartAbility.Laser, Loc.T("Energy weapon: it fires from its muzzle position the way set under Fires. An empty Muzzle height is the top edge of the box.")),
-				(PartAbility.DockingPort, Loc.T("Docking port: the top side of the part is the docking face.")),
-				(PartAbility.SolarSail, Loc.T("Solar sail: light pushes along the part's up and down direction, whichever way its pictures unfold."))
+				(PartAbility.Docking, Loc.T("Docking port: the top side of the part is the docking face.")),
+				(PartAbility.Sail, Loc.T("Solar sail: light pushes along the part's up and down direction, whichever way its pictures unfold."))
 			};
 			foreach (var (ability, text) in notes)
 			{
@@ -156,11 +158,11 @@ internal sealed partial class ModsScreenController
 			{
 				var fuelTypes = Enum.GetValues<FuelType>();
 				var fuel = owner.ChoiceLine(Loc.T("Propellant"),
-					fuelTypes.Select(f => f.Display()).ToArray(),
+					fuelTypes.Select(PartEditorFields.FuelTypeLabel).ToArray(),
 					Array.IndexOf(fuelTypes, state.FuelType), out var fuelPicker);
 				// Rebuilds because Solid decides whether the grain fields and the burn-until-empty
 				// toggle appear.
-				fuelPicker.ItemSelected += i => { state.FuelType = fuelTypes[i]; RebuildAbilityFields(); RebuildPartFigures(); RenderCurveEditor(); };
+				fuelPicker.ItemSelected += i => { state.FuelType = fuelTypes[i]; RebuildAbilityFields(); UpdateAbilityWarnings(); RefreshPreview(); };
 				categoryBox.AddChild(fuel);
 				// Propellants you made up: the custom tank the
 				// engine accepts, next to the stock propellants.
@@ -184,11 +186,11 @@ internal sealed partial class ModsScreenController
 			{
 				// The picker index goes straight into this array, so its order must match the two
 				// labels.
-				var feeds = new[] { EngineFuelFeed.ConnectedTanks, EngineFuelFeed.AllTanks };
+				var feeds = new[] { EngineFuelFeed.Network, EngineFuelFeed.Vessel };
 				var feed = owner.ChoiceLine(Loc.T("Fuel source"),
 					[Loc.T("Connected tanks only"), Loc.T("Every tank aboard")],
 					Array.IndexOf(feeds, state.FuelFeed), out var feedPicker);
-				feedPicker.ItemSelected += i => { state.FuelFeed = feeds[(int)i]; RenderCurveEditor(); };
+				feedPicker.ItemSelected += i => { state.FuelFeed = feeds[(int)i]; RefreshPreview(); };
 				categoryBox.AddChild(FieldBox(feed,
 					Loc.T("Connected tanks: the engine burns only from tanks in its own fuel group, as stock engines do. Every tank aboard: it burns from any tank holding its fuel, connected or not, like RCS. Solid motors always use their own grain.")));
 				// Kept in the same order as the four labels; the picked index reads from this
@@ -208,18 +210,18 @@ internal sealed partial class ModsScreenController
 						Loc.T("Needs water (boat propeller)")
 					],
 					Array.IndexOf(airModes, state.AirBehaviour), out var airPicker);
-				airPicker.ItemSelected += i => { state.AirBehaviour = airModes[(int)i]; RenderCurveEditor(); RebuildPartFigures(); };
+				airPicker.ItemSelected += i => { state.AirBehaviour = airModes[(int)i]; RefreshPreview(); UpdateAbilityWarnings(); };
 				categoryBox.AddChild(FieldBox(air,
 					Loc.T("How the sea-level efficiency applies: a real rocket pushes less in thick air; a drive that keeps thrust drinks more fuel instead.")));
 				var failures = new[]
 				{
 					EngineAirFailure.None,
-					EngineAirFailure.EngineExplodes,
-					EngineAirFailure.CraftExplodes
+					EngineAirFailure.DestroysEngine,
+					EngineAirFailure.DestroysCraft
 				};
 				// Built before the picker so the handler can show or hide it without a rebuild. It
 				// is added after the failure line so it sits below it.
-				var failPressure = FieldBox(LineForField(PartEditorFields.AirFailurePressure), "");
+				var failPressure = FieldBox(FieldRow(PartEditorFields.AirFailurePressure), "");
 				failPressure.Visible = state.AirFailure != EngineAirFailure.None;
 				var failure = owner.ChoiceLine(Loc.T("Fired in air"),
 					[Loc.T("Works fine"), Loc.T("Engine explodes"), Loc.T("Whole craft explodes")],
@@ -228,8 +230,8 @@ internal sealed partial class ModsScreenController
 				{
 					state.AirFailure = failures[(int)i];
 					failPressure.Visible = state.AirFailure != EngineAirFailure.None;
-					RenderCurveEditor();
-					RebuildPartFigures();
+					RefreshPreview();
+					UpdateAbilityWarnings();
 				};
 				categoryBox.AddChild(FieldBox(failure,
 					Loc.T("For drives that must never run inside an atmosphere.")));
@@ -262,27 +264,27 @@ internal sealed partial class ModsScreenController
 				if (grain || state.ThrustCurveText.Trim().Length > 0)
 				{
 					foreach (var f in PartEditorFields.SolidGrain)
-						categoryBox.AddChild(LineForField(f));
+						categoryBox.AddChild(FieldRow(f));
 					var curve = owner.PartFieldLine(Loc.T("Thrust curve"), state.ThrustCurveText,
 						out var curveBox);
 					curveBox.Name = "thrustCurve";
 					curveBox.PlaceholderText = Loc.T("empty = steady thrust");
-					curveBox.TextChanged += t => { state.ThrustCurveText = t; MarkPreviewIfPlumeFeatured("thrustCurve"); };
+					curveBox.TextChanged += t => { state.ThrustCurveText = t; RefreshPreview(); };
 					categoryBox.AddChild(FieldBox(curve,
-						Loc.T("Solid motors only. How thrust changes as the grain burns, as share burned : thrust pairs, for example 0:1, 0.5:0.7, 1:0.4. Burn time stays the same; the curve only moves thrust from later to earlier or back. A grain shape picked in the builder replaces it."), FieldHeader("thrustCurve")));
+						Loc.T("Solid motors only. How thrust changes as the grain burns, as share burned : thrust pairs, for example 0:1, 0.5:0.7, 1:0.4. Burn time stays the same; the curve only moves thrust from later to earlier or back. A grain shape picked in the builder replaces it."), ErrorLabel("thrustCurve")));
 				}
 				categoryBox.AddChild(UiKit.BodyLabel(Loc.T("Thrust comes from the middle of the part and the flame starts at the bottom of its box. If you draw the nozzle as an extra picture, move the flame to it with EDIT PLUME."),
 					11, AppTheme.TextSecondary));
 			}
-			if (state.Abilities.Contains(PartAbility.RCS))
+			if (state.Abilities.Contains(PartAbility.Rcs))
 			{
 				var rcsFuels = Enum.GetValues<FuelType>();
 				var rcsFuel = owner.ChoiceLine(Loc.T("RCS propellant look"),
-					rcsFuels.Select(f => f.Display()).ToArray(),
+					rcsFuels.Select(PartEditorFields.FuelTypeLabel).ToArray(),
 					Array.IndexOf(rcsFuels, state.RcsFuelType), out var rcsPicker);
 				categoryBox.AddChild(rcsFuel);
 				rcsPicker.Name = "rcsFuelType";
-				rcsPicker.ItemSelected += i => { state.RcsFuelType = rcsFuels[(int)i]; MarkPreviewIfPlumeFeatured(); };
+				rcsPicker.ItemSelected += i => { state.RcsFuelType = rcsFuels[(int)i]; RefreshPreview(); };
 				var rcsCustom = owner.PartFieldLine(Loc.T("RCS custom fuel"), state.RcsCustomFuel, out var rcsCustomBox);
 				rcsCustomBox.Name = "rcsCustomFuel";
 				rcsCustomBox.MaxLength = 40;
@@ -301,10 +303,10 @@ internal sealed partial class ModsScreenController
 				// The picker index is cast straight to RcsMountSide, so the label order must
 				// follow the enum values. "As authored" is added last, and only while it is the
 				// current value.
-				if (state.RcsMount == RcsMountSide.AuthoredMixed)
+				if (state.RcsMount == RcsMountSide.Authored)
 					sideChoices.Add(Loc.T("As authored"));
 				// Only the label and help text change with this; the choices stay the same.
-				var block = PartEditorModel.MainTypeOf(state) == PartCategory.SideRCS;
+				var block = PartEditorModel.MainTypeOf(state) == PartCategory.Rcs;
 				var mount = owner.ChoiceLine(block ? Loc.T("Fixed to the craft by") : Loc.T("Side against the hull"),
 					sideChoices.ToArray(), (int)state.RcsMount, out var mountPicker);
 				mountPicker.ItemSelected += i =>
@@ -312,7 +314,7 @@ internal sealed partial class ModsScreenController
 					// A false result means the side was not applied to the connections. The status
 					// line tells the user where to set it by hand.
 					if (!PartEditorModel.SetRcsMount(state, (RcsMountSide)i))
-						SetPartFormStatus(Loc.T("This part's connections are set by hand under ADVANCED: make that side the one that connects."), warn: false);
+						SetStatus(Loc.T("This part's connections are set by hand under ADVANCED: make that side the one that connects."), false);
 					// Face checkboxes show the effect right away.
 					refreshFaces();
 					// Advanced shows the resolved connections and
@@ -331,9 +333,9 @@ internal sealed partial class ModsScreenController
 				categoryBox.AddChild(nozzleBox);
 				// RCS rows use shortBoth: false; the escape motor outlets below reuse the same
 				// builder with true.
-				RebuildRcsNozzleRows(nozzleBox, shortBoth: false);
+				PartNozzleGroup(nozzleBox, false);
 			}
-			if (state.Abilities.Contains(PartAbility.EscapeSystem))
+			if (state.Abilities.Contains(PartAbility.LaunchEscape))
 			{
 				categoryBox.AddChild(UiKit.SectionLabel(
 					Loc.T("Escape motor outlets"), false));
@@ -344,17 +346,17 @@ internal sealed partial class ModsScreenController
 				outletBox.AddThemeConstantOverride("separation",
 					Mathf.RoundToInt(AppTheme.S(8f)));
 				categoryBox.AddChild(outletBox);
-				RebuildRcsNozzleRows(outletBox, shortBoth: true);
+				PartNozzleGroup(outletBox, true);
 			}
-			if (state.Abilities.Contains(PartAbility.Engine) || state.Abilities.Contains(PartAbility.RCS))
+			if (state.Abilities.Contains(PartAbility.Engine) || state.Abilities.Contains(PartAbility.Rcs))
 			{
 				if (state.Abilities.Contains(PartAbility.Engine))
 					categoryBox.AddChild(FieldBox(
-						owner.SectionHeaderButton(Loc.T("EDIT ENGINE PLUME"), () => OpenPlumePainter(rcsLook: false), 150f),
+						owner.SectionHeaderButton(Loc.T("EDIT ENGINE PLUME"), () => OpenEngineLab(false), 150f),
 						Loc.T("Tune the engine exhaust in a live preview. Saves this part first.")));
-				if (state.Abilities.Contains(PartAbility.RCS))
+				if (state.Abilities.Contains(PartAbility.Rcs))
 					categoryBox.AddChild(FieldBox(
-						owner.SectionHeaderButton(Loc.T("EDIT RCS PLUME"), () => OpenPlumePainter(rcsLook: true), 150f),
+						owner.SectionHeaderButton(Loc.T("EDIT RCS PLUME"), () => OpenEngineLab(true), 150f),
 						Loc.T("Tune the thruster exhaust in a live preview. Saves this part first.")));
 			}
 		}
@@ -365,7 +367,7 @@ internal sealed partial class ModsScreenController
 		/// </summary>
 		internal void RefreshPicturesThenAbilities()
 		{
-			RebuildPartPictures();
+			Draw();
 			Callable.From(RebuildAbilityFields).CallDeferred();
 		}
 
@@ -376,7 +378,7 @@ internal sealed partial class ModsScreenController
 			if (!resizeMovedContent)
 				return;
 			resizeMovedContent = false;
-			RebuildPartPictures();
+			Draw();
 			RebuildAbilityFields();
 		}
 
@@ -389,7 +391,7 @@ internal sealed partial class ModsScreenController
 				return;
 			var warnings = new List<string>();
 			// If the build fails, the list stays empty and the label is hidden.
-			var built = PartEditorModel.Build(CurrentMod(), state, template, out _, out _, null);
+			var built = PartEditorModel.Build(CurrentPartId(), state, template, out _, out _, null);
 			if (built != null)
 			{
 				var mix = PartEditorModel.AbilityMixWarning(built);

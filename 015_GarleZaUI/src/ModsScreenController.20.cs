@@ -66,26 +66,26 @@ internal sealed partial class ModsScreenController
         internal void OnJointMinChanged(string text)
         {
             state.JointMin = text;
-            cgh("jointMin");
+            HideError("jointMin");
         }
 
         internal void OnJointMaxChanged(string text)
         {
             state.JointMax = text;
-            cgh("jointMax");
+            HideError("jointMax");
         }
 
         internal void RefreshJointBoxes()
         {
-            hingeBox.Visible = state.JointKind == JointKind.Hinge;
-            sliderBox.Visible = state.JointKind == JointKind.Slider;
+            hingeBox.Visible = state.JointKind == JointKind.Revolute;
+            sliderBox.Visible = state.JointKind == JointKind.Prismatic;
         }
 
         internal void OnJointKindSelected(long i)
         {
             state.JointKind = (JointKind)i;
             RefreshJointBoxes();
-            ckd();
+            RefreshPreview();
         }
 
         internal void OnSleeveStretchToggled(bool on)
@@ -147,7 +147,7 @@ internal sealed partial class ModsScreenController
                 return;
             // A throwaway build finds the targets this part derives. If the build fails, every
             // target is offered.
-            var built = PartEditorModel.Build(cfv(), state, template, out _, out _, null);
+            var built = PartEditorModel.Build(CurrentPartId(), state, template, out _, out _, null);
             IEnumerable<PartSettingTarget> derived = built != null
                 ? PartSettingsSchema.DerivedFor(built).Select(r => r.Target)
                 : Enum.GetValues<PartSettingTarget>();
@@ -177,7 +177,7 @@ internal sealed partial class ModsScreenController
                     var labelLine = owner.PartFieldLine(GarleZa.Loc.T("Shown as"), setting.Label ?? "", out var labelEdit);
                     labelEdit.PlaceholderText = info.Name;
                     labelEdit.TextChanged += t =>
-                        state.Settings[row] = aer(state.Settings[row], t, null, false, null, false, null);
+                        state.Settings[row] = WithSetting(state.Settings[row], t, null, false, null, false, null);
                     settingsBox.AddChild(labelLine);
                 }
                 var unit = info.RangeUnit;
@@ -190,7 +190,7 @@ internal sealed partial class ModsScreenController
                     minEdit.TextChanged += t =>
                     {
                         var current = state.Settings[row];
-                        state.Settings[row] = aer(current, null,
+                        state.Settings[row] = WithSetting(current, null,
                             NumberInput.TryParse(t, out var value) ? value : (double?)null, true, null, false, null);
                     };
                     settingsBox.AddChild(minLine);
@@ -201,7 +201,7 @@ internal sealed partial class ModsScreenController
                     maxEdit.TextChanged += t =>
                     {
                         var current = state.Settings[row];
-                        state.Settings[row] = aer(current, null, null, false,
+                        state.Settings[row] = WithSetting(current, null, null, false,
                             NumberInput.TryParse(t, out var value) ? value : (double?)null, true, null);
                     };
                     settingsBox.AddChild(maxLine);
@@ -210,7 +210,7 @@ internal sealed partial class ModsScreenController
                 actions.AddThemeConstantOverride((StringName)"h_separation", Mathf.RoundToInt(AppTheme.S(8f)));
                 var hide = new UiToggle { Text = GarleZa.Loc.T("Hide this row in the builder"), ButtonPressed = setting.Hidden };
                 hide.Toggled += on =>
-                    state.Settings[row] = aer(state.Settings[row], null, null, false, null, false, on);
+                    state.Settings[row] = WithSetting(state.Settings[row], null, null, false, null, false, on);
                 settingsBox.AddChild(hide);
                 // The first row has nothing above it to swap with.
                 if (row > 0)
@@ -243,7 +243,7 @@ internal sealed partial class ModsScreenController
             if (addRow.Disabled)
                 addRow.TooltipText = GarleZa.Loc.T("Every setting this part has is already listed.");
             settingsBox.AddChild(addRow);
-            settingsBox.AddChild(cgg("settings"));
+            settingsBox.AddChild(ErrorLabel("settings"));
         }
 
         internal bool IsTargetUnused(PartSettingTarget target)
@@ -257,7 +257,7 @@ internal sealed partial class ModsScreenController
             // or left empty if the build fails. Switching it off discards all rows.
             if (on && state.Settings == null)
             {
-                var built = PartEditorModel.Build(cfv(), state, template, out _, out _, null);
+                var built = PartEditorModel.Build(CurrentPartId(), state, template, out _, out _, null);
                 state.Settings = built == null
                     ? new List<PartSettingDescriptor>()
                     : new List<PartSettingDescriptor>(PartSettingsSchema.DerivedFor(built));
@@ -282,39 +282,39 @@ internal sealed partial class ModsScreenController
             for (int d = 0; d < state.Compound.Count; d++)
             {
                 // Each row gets its own scope holding its index for the row's handlers.
-                var rowScope = new ol();
-                rowScope.crb = this;
+                var rowScope = new CompoundRowEdit();
+                rowScope.owner = this;
                 rowScope.index = d;
                 var part = state.Compound[d];
                 var nameLine = owner.PartFieldLine(GarleZa.Loc.T("Name"), part.Key, out var nameEdit);
-                nameEdit.TextChanged += rowScope.crd;
+                nameEdit.TextChanged += rowScope.OnKeyChanged;
                 compoundBox.AddChild(FieldBox(nameLine, GarleZa.Loc.T("Its own name in this list; saved rockets use it. Change it only before players use this part."), null));
                 var idLine = owner.PartFieldLine(GarleZa.Loc.T("Part id"), part.CatalogId, out var idEdit);
                 idEdit.PlaceholderText = GarleZa.Loc.T("for example cable_eyelet");
                 rowScope.idHint = UiKit.SansLabel("", 10, AppTheme.TextSecondary);
                 rowScope.idHint.AutowrapMode = TextServer.AutowrapMode.WordSmart;
                 compoundBox.AddChild(FieldBox(idLine, "", rowScope.idHint));
-                rowScope.cre(part.CatalogId);
-                idEdit.TextChanged += rowScope.crf;
-                rowScope.crg(GarleZa.Loc.T("Cells right"), part.GridX, "right",
-                    (c, v) => aes(c, null, null, v, null, null, null), "");
-                rowScope.crg(GarleZa.Loc.T("Cells up"), part.GridY, "up",
-                    (c, v) => aes(c, null, null, null, v, null, null),
+                rowScope.ShowIdHint(part.CatalogId);
+                idEdit.TextChanged += rowScope.OnIdChanged;
+                rowScope.AddCellsField(GarleZa.Loc.T("Cells right"), part.GridX, "right",
+                    (c, v) => WithChild(c, null, null, v, null, null, null), "");
+                rowScope.AddCellsField(GarleZa.Loc.T("Cells up"), part.GridY, "up",
+                    (c, v) => WithChild(c, null, null, null, v, null, null),
                     GarleZa.Loc.T("Negative goes left or down. 1 cell = 0.2 m."));
                 // Masking keeps the turn index in 0–3. For example, 5 gives 1 and -1 gives 3.
                 compoundBox.AddChild(owner.ChoiceLine(GarleZa.Loc.T("Turned"), turnLabels, part.Rotation & 3, out var turn));
-                turn.ItemSelected += rowScope.crh;
+                turn.ItemSelected += rowScope.OnTurnSelected;
                 var mirrored = new UiToggle { Text = GarleZa.Loc.T("Mirrored"), ButtonPressed = part.Mirrored };
-                mirrored.Toggled += rowScope.cri;
+                mirrored.Toggled += rowScope.OnMirroredToggled;
                 compoundBox.AddChild(mirrored);
-                compoundBox.AddChild(UiKit.OutlinedButton(GarleZa.Loc.T("REMOVE"), rowScope.crj));
+                compoundBox.AddChild(UiKit.OutlinedButton(GarleZa.Loc.T("REMOVE"), rowScope.Remove));
                 compoundBox.AddChild(UiKit.DimRule());
             }
             var addPart = UiKit.OutlinedButton(GarleZa.Loc.T("ADD PART"), AddCompoundChild);
             // A compound part holds at most 32 children.
             addPart.Disabled = state.Compound.Count >= 32;
             compoundBox.AddChild(addPart);
-            compoundBox.AddChild(cgg("compound"));
+            compoundBox.AddChild(ErrorLabel("compound"));
         }
 
         internal void AddCompoundChild()
@@ -374,7 +374,7 @@ internal sealed partial class ModsScreenController
             }
             // globalError must not be null; empty means there is none. A global error takes the
             // place of the field summary.
-            cfw(globalError.Length > 0 ? globalError
+            SetStatus(globalError.Length > 0 ? globalError
                 : fieldErrors.Count > 0 ? PartEditorModel.FieldErrorSummary(fieldErrors) : "", true);
         }
 
@@ -387,7 +387,7 @@ internal sealed partial class ModsScreenController
                 ShowErrors(new Dictionary<string, string>(), GarleZa.Loc.T("Give the part a name first."));
                 return null;
             }
-            var built = PartEditorModel.Build(cfv(), state, template, out var fieldErrors, out var globalError, notes);
+            var built = PartEditorModel.Build(CurrentPartId(), state, template, out var fieldErrors, out var globalError, notes);
             if (built == null)
             {
                 ShowErrors(fieldErrors, globalError);
@@ -398,7 +398,7 @@ internal sealed partial class ModsScreenController
             if (variantRow != null)
             {
                 PartEditorModel.CommitVariant(variantRow, built);
-                built = PartEditorModel.Build(cfu(), familyState, familyTemplate, out fieldErrors, out globalError, notes);
+                built = PartEditorModel.Build(ResolvePartId(), familyState, familyTemplate, out fieldErrors, out globalError, notes);
                 if (built == null)
                 {
                     ShowErrors(fieldErrors, globalError);
@@ -407,10 +407,10 @@ internal sealed partial class ModsScreenController
             }
             PartEditorModel.AdoptVariants(familyState, built);
             // Notes are shown as non-error messages.
-            cfw(string.Join(" ", notes), false);
+            SetStatus(string.Join(" ", notes), false);
             if (owner.PartIdExists(draftId, built.Id, index))
             {
-                cfw(GarleZa.Loc.F("This mod already has a part with the id \"{0}\". Remove that one first, or copy the part as a new one.", built.Id), true);
+                SetStatus(GarleZa.Loc.F("This mod already has a part with the id \"{0}\". Remove that one first, or copy the part as a new one.", built.Id), true);
                 return null;
             }
             var errors = new CodecErrors();
@@ -419,7 +419,7 @@ internal sealed partial class ModsScreenController
             var roundTripped = PartDefCodec.TryFromJson(PartDefCodec.ToJson(built), "part", errors);
             if (roundTripped == null || errors.IsNotEmpty)
             {
-                cfw(PartEditorModel.SaveRefusedMessage(errors.ToList()), true);
+                SetStatus(PartEditorModel.SaveRefusedMessage(errors.ToList()), true);
                 return null;
             }
             return roundTripped;
@@ -427,7 +427,7 @@ internal sealed partial class ModsScreenController
 
         internal PartDef SaveBuilt(PartDef built)
         {
-            clk(familyState, built.Id);
+            ApplySpriteChanges(familyState, built.Id);
             for (int i = 0; i < familyState.Variants.Count; i++)
             {
                 var variant = familyState.Variants[i];

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Godot;
+using GarleZa.Engine;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Parts;
@@ -34,10 +35,10 @@ internal sealed partial class ModsScreenController
         /// <summary>Saves the part and opens it in the engine lab scene.</summary>
         internal void OpenEngineLab(bool rcs)
         {
-            PartDef def = cli();
+            PartDef def = ValidateForSave();
             if (def == null)
                 return;
-            def = clj(def);
+            def = SaveBuilt(def);
             if (variantRow != null)
             {
                 PartEditorModel.EditVariant(def, variantRow);
@@ -76,8 +77,8 @@ internal sealed partial class ModsScreenController
         /// <summary>A text that changes whenever anything saved with the whole part family changes.</summary>
         internal string FamilyFingerprint()
         {
-            var text = new StringBuilder(aet(
-                PartEditorModel.Build(cfu(), familyState, familyTemplate, out _, out _, null), familyState));
+            var text = new StringBuilder(PartFingerprint(
+                PartEditorModel.Build(ResolvePartId(), familyState, familyTemplate, out _, out _, null), familyState));
             text.Append('|').Append(familyState.Name);
             foreach (PartEditorState form in new[] { familyState }
                 .Concat(familyState.Variants.Select(row => row.EditorState).OfType<PartEditorState>()))
@@ -101,7 +102,7 @@ internal sealed partial class ModsScreenController
             // The base part is already covered by FamilyFingerprint, so only a version adds its
             // own text.
             if (variantRow != null)
-                return aet(PartEditorModel.Build(cfv(), state, template, out _, out _, null), state);
+                return PartFingerprint(PartEditorModel.Build(CurrentPartId(), state, template, out _, out _, null), state);
             return "";
         }
 
@@ -136,11 +137,11 @@ internal sealed partial class ModsScreenController
         /// <summary>Saves the part, closes the editor and shows its draft again.</summary>
         internal void SaveAndReturn()
         {
-            PartDef def = cli();
+            PartDef def = ValidateForSave();
             // A null part means the save did not go through, and the editor stays open.
             if (def == null)
                 return;
-            clj(def);
+            SaveBuilt(def);
             owner._partEditor = null;
             preview.Hide();
             owner.CleanupPartEditorPreviewArt();
@@ -185,8 +186,8 @@ internal sealed partial class ModsScreenController
         {
             // Raw text is stored on every keystroke; it is checked only on commit.
             owner.state.Values[f.Key] = text;
-            owner.cgh(f.Key);
-            owner.cgd();
+            owner.HideError(f.Key);
+            owner.RefreshPreview();
         }
 
         /// <summary>Commits the typed number; a new width or height stretches art that follows the size.</summary>
@@ -219,7 +220,7 @@ internal sealed partial class ModsScreenController
                     input.Text = result.Text;
                     input.CaretColumn = result.Text.Length;
                     owner.state.Values[f.Key] = result.Text;
-                    owner.cgd();
+                    owner.RefreshPreview();
                 }
                 return;
             }
@@ -229,7 +230,7 @@ internal sealed partial class ModsScreenController
             owner.state.Values[f.Key] = result.Text;
             errLabel.Text = result.Message;
             errLabel.Visible = true;
-            owner.cgd();
+            owner.RefreshPreview();
         }
 
         internal void OnSubmitted(string text) => Commit();
@@ -240,7 +241,7 @@ internal sealed partial class ModsScreenController
         public string selected;
         public Action<string> set;
         public List<(string, string)> choices;
-        public nx owner;
+        public MoreArtScope owner;
 
         internal bool IsSelected((string, string) choice) => choice.Item1 == selected;
 
@@ -249,7 +250,7 @@ internal sealed partial class ModsScreenController
         internal void OnItemSelected(long index)
         {
             set(index == 0 ? null : choices[(int)index - 1].Item1);
-            owner.cpm.cgd();
+            owner.owner.RefreshPreview();
         }
     }
 
@@ -257,42 +258,42 @@ internal sealed partial class ModsScreenController
     {
         public PartTextureStyleRef look;
         public int index;
-        public nx owner;
+        public MoreArtScope owner;
 
         internal void ChoosePicture()
         {
-            PicturePicker.Open(owner.cpm.overlay, owner.cpm.owner.BuildMovingPartsAssets(owner.cpm.draftId),
-                ApplyPicture, owner.cpm.chx, Loc.T("Choose this look's picture"), null);
+            PicturePicker.Open(owner.owner.overlay, owner.owner.owner.BuildMovingPartsAssets(owner.owner.draftId),
+                ApplyPicture, owner.owner.ShowLookError, Loc.T("Choose this look's picture"), null);
         }
 
         internal void ApplyPicture(string reference)
         {
             if (look.TextureWhite != null || look.TextureLit != null)
-                owner.cpm.cfw(Loc.T("This look's own paint base and lit windows were made for its old picture, so they were removed."), false);
-            owner.cpm.state.Styles[index] = new PartTextureStyleRef
+                owner.owner.SetStatus(Loc.T("This look's own paint base and lit windows were made for its old picture, so they were removed."), false);
+            owner.owner.state.Styles[index] = new PartTextureStyleRef
             {
                 Id = look.Id,
-                Name = owner.cpm.state.Styles[index].Name,
+                Name = owner.owner.state.Styles[index].Name,
                 Texture = reference
             };
-            owner.cpm.chj();
+            owner.owner.RebuildMoreArt();
         }
 
         internal void Remove()
         {
             // The start look is cleared when it pointed at the removed look, so it never names a
             // look that no longer exists.
-            if (owner.cpm.state.StartBaseStyleId == look.Id)
-                owner.cpm.state.StartBaseStyleId = null;
-            owner.cpm.state.Styles.RemoveAt(index);
-            owner.cpm.chj();
+            if (owner.owner.state.StartBaseStyleId == look.Id)
+                owner.owner.state.StartBaseStyleId = null;
+            owner.owner.state.Styles.RemoveAt(index);
+            owner.owner.RebuildMoreArt();
         }
 
         internal void Rename(string name)
         {
-            PartTextureStyleRef current = owner.cpm.state.Styles[index];
+            PartTextureStyleRef current = owner.owner.state.Styles[index];
             // Entries are replaced, never changed in place, so every look field is copied by hand.
-            owner.cpm.state.Styles[index] = new PartTextureStyleRef
+            owner.owner.state.Styles[index] = new PartTextureStyleRef
             {
                 Id = current.Id,
                 Name = name,
@@ -311,20 +312,20 @@ internal sealed partial class ModsScreenController
 
         internal void ChoosePicture()
         {
-            PicturePicker.Open(style.owner.cpm.overlay, style.owner.cpm.owner.BuildMovingPartsAssets(style.owner.cpm.draftId),
-                ApplyPicture, style.owner.cpm.chy, Loc.F("Choose {0}", lookLabel.ToLowerInvariant()), null);
+            PicturePicker.Open(style.owner.owner.overlay, style.owner.owner.owner.BuildMovingPartsAssets(style.owner.owner.draftId),
+                ApplyPicture, style.owner.owner.ShowLookPartError, Loc.F("Choose {0}", lookLabel.ToLowerInvariant()), null);
         }
 
         internal void ApplyPicture(string reference)
         {
-            style.owner.cpm.state.Styles[style.index] = aen(style.owner.cpm.state.Styles[style.index], lookKey, reference);
-            style.owner.cpm.chj();
+            style.owner.owner.state.Styles[style.index] = WithLookLayer(style.owner.owner.state.Styles[style.index], lookKey, reference);
+            style.owner.owner.RebuildMoreArt();
         }
 
         internal void Clear()
         {
-            style.owner.cpm.state.Styles[style.index] = aen(style.owner.cpm.state.Styles[style.index], lookKey, null);
-            style.owner.cpm.chj();
+            style.owner.owner.state.Styles[style.index] = WithLookLayer(style.owner.owner.state.Styles[style.index], lookKey, null);
+            style.owner.owner.RebuildMoreArt();
         }
     }
 
@@ -340,21 +341,22 @@ internal sealed partial class ModsScreenController
             owner.editorSession.PendingImageDelete = null;
             try
             {
-                owner.owner._drafts.DeleteImage(owner.draftId, file, owner.cig());
+                owner.owner._drafts.DeleteImage(owner.draftId, file, owner.BuildFilePartJson());
                 // The cache is keyed by draft and file name, so a stale texture is not shown for a
                 // reused name.
                 owner.owner._previewImageTextures.Remove(owner.draftId + "/" + file);
-                owner.cfw(Loc.F("Deleted unused image {0}.", file), false);
+                owner.SetStatus(Loc.F("Deleted unused image {0}.", file), false);
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
             {
-                owner.cfw(ex.Message, true);
+                owner.SetStatus(ex.Message, true);
             }
-            owner.cil();
-            owner.cgd();
+            owner.Draw();
+            owner.RefreshPreview();
         }
     }
 
+#if GARLEZA_OTHER_VERSION // ShinedImageReplace: the compiled closure of the shine callback that ShineExistingMovablePicture writes inline; nothing creates it
     private sealed class ShinedImageReplace
     {
         public string original;
@@ -368,12 +370,14 @@ internal sealed partial class ModsScreenController
             // The cache key uses the file name that ModStore derives from the given name.
             // References switch to the name WriteImage returned.
             owner.owner._previewImageTextures.Remove(owner.draftId + "/" + ModStore.SafeImageFileName(name));
-            owner.cif(reference, stored);
-            owner.cil();
-            owner.cgd();
+            owner.ReplacePictureReference(reference, stored);
+            owner.Draw();
+            owner.RefreshPreview();
         }
     }
+#endif
 
+#if GARLEZA_OTHER_VERSION // UploadsScope: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class UploadsScope
     {
         public HashSet<string> usedRefs;
@@ -385,7 +389,9 @@ internal sealed partial class ModsScreenController
         /// </summary>
         internal bool IsUnused(string file) => !usedRefs.Contains("images/" + file);
     }
+#endif
 
+#if GARLEZA_OTHER_VERSION // UploadEntry: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class UploadEntry
     {
         public string capturedId;
@@ -395,6 +401,7 @@ internal sealed partial class ModsScreenController
 
         internal void OnSecondAction() => scope.owner.cic(capturedId);
     }
+#endif
 
     private sealed class OverridesJsonEdit
     {
@@ -426,7 +433,7 @@ internal sealed partial class ModsScreenController
                 // built with them. Any codec error puts the previous text back, so an override
                 // that breaks the part never stays on the row.
                 owner.variantRow.OverridesJson = overrides.ToJsonString();
-                PartDef def = PartEditorModel.Build(owner.cfu(), owner.familyState, owner.familyTemplate, out _, out _, null);
+                PartDef def = PartEditorModel.Build(owner.ResolvePartId(), owner.familyState, owner.familyTemplate, out _, out _, null);
                 var errors = new CodecErrors();
                 // The part is written to JSON and read back, so the overrides must survive the
                 // same codec a saved part goes through.
@@ -463,6 +470,7 @@ internal sealed partial class ModsScreenController
         }
     }
 
+#if GARLEZA_OTHER_VERSION // UploadPictureReplace: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class UploadPictureReplace
     {
         public string capturedRef;
@@ -478,20 +486,24 @@ internal sealed partial class ModsScreenController
             mp owner = entry.scope.owner;
             string stored = owner.owner._drafts.WriteImage(owner.draftId, name, bytes);
             owner.owner._previewImageTextures.Remove(owner.draftId + "/" + ModStore.SafeImageFileName(name));
-            owner.cif(capturedRef, stored);
-            owner.cil();
-            owner.cgd();
+            owner.ReplacePictureReference(capturedRef, stored);
+            owner.Draw();
+            owner.RefreshPreview();
         }
     }
+#endif
 
+#if GARLEZA_OTHER_VERSION // ShineEntry: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class ShineEntry
     {
         public string shineRef;
         public UploadEntry entry;
 
-        internal void Open() => entry.scope.owner.cij(shineRef);
+        internal void Open() => entry.scope.owner.ShineExistingMovablePicture(shineRef);
     }
+#endif
 
+#if GARLEZA_OTHER_VERSION // UploadsShelf: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class UploadsShelf
     {
         public bool filled;
@@ -513,7 +525,7 @@ internal sealed partial class ModsScreenController
             shelf.AddChild(checking);
             // The draft is turned into text on the main thread and parsed again inside the task,
             // so the worker never touches the live JSON tree.
-            string draftText = scope.owner.cig().ToJsonString();
+            string draftText = scope.owner.BuildFilePartJson().ToJsonString();
             ModStore store = scope.owner.owner._drafts;
             ModImageUsage imageUsage;
             try
@@ -536,7 +548,7 @@ internal sealed partial class ModsScreenController
             {
                 string file = scope.uploads[index];
                 string blockReason = imageUsage.DeletionBlockReason(file);
-                var (row, _, actions) = scope.owner.cim("images/" + file, file + (blockReason == null
+                var (row, _, actions) = scope.owner.PickerRow("images/" + file, file + (blockReason == null
                     ? Loc.T("  · not used anywhere")
                     : imageUsage.InspectionError == null
                         ? Loc.T("  · in use in this mod")
@@ -547,7 +559,7 @@ internal sealed partial class ModsScreenController
                     return row;
                 }
                 scope.owner.owner.AddIconButton(actions, LucideIcons.Trash, Loc.T("Delete this picture from the mod"),
-                    AppTheme.Red, () => scope.owner.cih(file), false, UseCompactEditorLayout ? 40 : 30, 13);
+                    AppTheme.Red, () => scope.owner.PendingImageDelete(file), false, UseCompactEditorLayout ? 40 : 30, 13);
                 return row;
             }
 
@@ -563,6 +575,7 @@ internal sealed partial class ModsScreenController
                 Fill();
         }
     }
+#endif
 
     private sealed class PartShineApply
     {
@@ -579,15 +592,15 @@ internal sealed partial class ModsScreenController
             if (owner.state.HasLayeredArt)
             {
                 owner.state.LayeredArt = null;
-                owner.cfw(Loc.T("SHINE made one flat picture, so it replaces the part's layered art (the moving bell or tread). Add moving pictures with ANIMATE."), false);
+                owner.SetStatus(Loc.T("SHINE made one flat picture, so it replaces the part's layered art (the moving bell or tread). Add moving pictures with ANIMATE."), false);
             }
             owner.state.SpriteCleared = false;
             // The part now has its own picture, so it stops using inherited art.
             owner.state.InheritedArtId = null;
             owner.spriteLabel.Text = Loc.T("(selected)");
-            owner.cgy();
+            owner.UpdateNoPictureHint();
             owner.owner.RefreshPreviewSpriteRegistration(owner.draftId, owner.existingPartId, owner.state);
-            owner.cgd();
+            owner.RefreshPreview();
         }
     }
 
@@ -596,7 +609,7 @@ internal sealed partial class ModsScreenController
         public PartVariantRow row;
         public mp owner;
 
-        internal void Select() => owner.cgr(owner.familyState.Variants.IndexOf(row));
+        internal void Select() => owner.SelectVariant(owner.familyState.Variants.IndexOf(row));
 
         internal void ConfirmRemove()
         {
@@ -608,7 +621,7 @@ internal sealed partial class ModsScreenController
         internal void Remove()
         {
             // Other edits are saved first. If that save fails, the version is kept.
-            if (owner.cli() == null)
+            if (owner.ValidateForSave() == null)
                 return;
             owner.familyState.Variants.Remove(row);
             if (owner.familyState.Variants.Count == 0)
@@ -621,10 +634,12 @@ internal sealed partial class ModsScreenController
         }
     }
 
+#if GARLEZA_OTHER_VERSION // nr: the partial closure of another version's add-a-version dialog; ShowAddVariant builds this one with its own lambdas, so nothing creates it
     private sealed partial class nr
     {
         public bool configuration;
         public PartVariantRow row;
         public mp owner;
     }
+#endif
 }

@@ -27,14 +27,14 @@ internal sealed partial class ModsScreenController
             state.Styles.Add(new PartTextureStyleRef { Id = id, Name = $"Look {state.Styles.Count + 1}", Texture = "" });
             // The new look shows up in the art section, so that section is opened first.
             familyState.MoreArtOpen = true;
-            RebuildEditorRows();
+            RebuildMoreArt();
         }
 
         internal void AddPictureToDeploy(string reference)
         {
             var spec = state.Deploy;
             var pieces = spec != null ? new List<DeployablePieceSpec>(spec.Pieces) : new List<DeployablePieceSpec>();
-            var template = owner.PreviewDefFromState(SelectedId(), state, previewTemplate);
+            var template = owner.PreviewDefFromState(CurrentPartId(), state, previewTemplate);
             // The new piece is half the base picture's size but never smaller than DialStep, and
             // it is centred on the part's origin. A 2 × 1 template gives a 1 × 0.5 rect at (-0.5,
             // -0.25), provided DialStep is below 0.5.
@@ -52,7 +52,7 @@ internal sealed partial class ModsScreenController
             OnMovingPartsChanged();
             RefreshPreview();
             preview.SelectPiece(pieceId);
-            ShowNotice(C.T("Added picture. Drag it in the preview to place it."), false);
+            SetStatus(C.T("Added picture. Drag it in the preview to place it."), false);
         }
 
         internal void DuplicateMovingPiece(string pieceId)
@@ -118,11 +118,11 @@ internal sealed partial class ModsScreenController
                 overlay,
                 owner.BuildMovingPartsAssets(draftId),
                 AddPictureToDeploy,
-                message => ShowNotice(message, true),
+                message => SetStatus(message, true),
                 C.T("Add picture"));
         }
 
-        internal void ReportAssetNotice(string message) => ShowNotice(message, true);
+        internal void ReportAssetNotice(string message) => SetStatus(message, true);
 
         /// <summary>
         /// Replaces one reference in each piece with another.
@@ -143,7 +143,7 @@ internal sealed partial class ModsScreenController
 
         internal JsonObject BuildFilePartJson()
         {
-            var json = PartDefCodec.ToJson(owner.PreviewDefFromState(SelectedId(), state, previewTemplate));
+            var json = PartDefCodec.ToJson(owner.PreviewDefFromState(CurrentPartId(), state, previewTemplate));
             // With a template, the saved part is the template's JSON with only "deploy" taken from
             // the editor state, so other edits in the state are not written here.
             var baseJson = template != null ? PartDefCodec.ToJson(template) : json;
@@ -179,7 +179,7 @@ internal sealed partial class ModsScreenController
                 C.T("Delete uploaded image?"),
                 C.F("Permanently delete {0} from this mod's image library? This cannot be undone by canceling the part editor.", file),
                 C.T("DELETE"),
-                () => owner.DeleteUploadedImage(draftId, editorSession, file),
+                new UnusedImageDelete { file = file, owner = this }.Delete,
                 true);
             dialog.Closing += () => editorSession.PendingImageDelete = null;
         }
@@ -205,10 +205,10 @@ internal sealed partial class ModsScreenController
                 ReplacePictureReference(reference, newRef);
                 Draw();               // the new picture appears straight away
                 RefreshPreview();
-            }, message => ShowNotice(message, true));
+            }, message => SetStatus(message, true));
         }
 
-        internal void ReportShineNotice(string message) => ShowNotice(message, true);
+        internal void ReportShineNotice(string message) => SetStatus(message, true);
 
         internal void Draw()
         {
@@ -249,7 +249,7 @@ internal sealed partial class ModsScreenController
                             overlay,
                             owner.BuildMovingPartsAssets(draftId),
                             added => { AddPictureToDeploy(added); RemoveMovingPiece(capturedId); },
-                            message => { ShowNotice(message, true); });
+                            message => { SetStatus(message, true); });
                     }, 78f);
                     actionRow.AddChild(replace);
                 }
@@ -369,10 +369,10 @@ internal sealed partial class ModsScreenController
 
         internal void OpenDeployEditor()
         {
-            var dialogPart = owner.PreviewDefFromState(SelectedId(), state, previewTemplate);
+            var dialogPart = owner.PreviewDefFromState(CurrentPartId(), state, previewTemplate);
             owner.RefreshPreviewDeployArt(draftId, dialogPart);
             // The callback is created once and the same delegate is reused on later opens.
-            MovingPartsEditor.Open(owner._host, dialogPart, cfl ??= ApplyMovingParts, owner.BuildMovingPartsAssets(draftId));
+            MovingPartsEditor.Open(owner._host, dialogPart, ApplyMovingParts, owner.BuildMovingPartsAssets(draftId));
         }
 
         /// <summary>Applies the spec the dialog returns, and keeps the collider consistent with it.</summary>
@@ -383,7 +383,7 @@ internal sealed partial class ModsScreenController
             var lostCollider = state.Collider;
             state.Collider = PartEditorModel.ColliderAfterAnimate(state.Collider, state.Deploy, spec);
             if (lostCollider != null && state.Collider == null)
-                ShowNotice(C.T("The part's own shape is its box again, because the part no longer folds away. Draw it under COLLISION if the body is a different shape."), false);
+                SetStatus(C.T("The part's own shape is its box again, because the part no longer folds away. Draw it under COLLISION if the body is a different shape."), false);
             // Deploy is assigned only after ColliderAfterAnimate, which compares the old
             // state.Deploy with the new spec.
             state.Deploy = spec;

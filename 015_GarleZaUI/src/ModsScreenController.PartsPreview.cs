@@ -4,6 +4,7 @@ using GarleZa.Core.Rocket.Parts;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Godot;
+using GarleZa.Engine;
 using GarleZa.Mods;
 
 namespace GarleZa.UI;
@@ -12,7 +13,7 @@ internal sealed partial class ModsScreenController
 {
 	sealed partial class mp {
 		internal bool SelectVariant(int selected) {
-			if (cli() is null) {
+			if (ValidateForSave() is null) {
 				return false;
 			}
 			// The scroll position is saved before ShowPartEditor rebuilds the editor, because the
@@ -27,12 +28,12 @@ internal sealed partial class ModsScreenController
 			return true;
 		}
 		internal void ConfirmResetOverrides() {
-			if (cli() is null) {
+			if (ValidateForSave() is null) {
 				return;
 			}
 			// A null Key marks a size choice; any other value marks a configuration. The two texts
 			// differ because resetting a configuration also drops its dimensions.
-			UiModal.Confirm(owner._host, Loc.T("RESET VERSION OVERRIDES"), ((variantRow.Key == null) ? Loc.T("Remove this size's custom properties, pictures and animation? The preset dimensions stay unchanged.") : Loc.T("Remove this configuration's custom properties, dimensions, pictures and animation? Its key and name stay unchanged.")), Loc.T("RESET OVERRIDES"), (cff ?? (cff = new Action(ResetOverrides))));
+			UiModal.Confirm(owner._host, Loc.T("RESET VERSION OVERRIDES"), ((variantRow.Key == null) ? Loc.T("Remove this size's custom properties, pictures and animation? The preset dimensions stay unchanged.") : Loc.T("Remove this configuration's custom properties, dimensions, pictures and animation? Its key and name stay unchanged.")), Loc.T("RESET OVERRIDES"), ResetOverrides);
 		}
 		/// <summary>
 		/// All three fields are cleared before the rebuild, so the editor shows the inherited part
@@ -45,9 +46,9 @@ internal sealed partial class ModsScreenController
 			owner.ShowPartEditor(draftId, existingJson, index, familyState, default, stockOverride, copyFrom);
 		}
 		internal void OpenOverridesEditor() {
-			var scope = new nb();
-			scope.cmy = this;
-			if (cli() is null) {
+			var scope = new OverridesJsonEdit();
+			scope.owner = this;
+			if (ValidateForSave() is null) {
 				return;
 			}
 			scope.dialog = UiModal.Open(owner._host, ((variantRow.Key == null) ? Loc.T("SIZE OVERRIDES") : Loc.T("CONFIGURATION OVERRIDES")), 680F);
@@ -59,7 +60,7 @@ internal sealed partial class ModsScreenController
 			scope.dialog.Content.AddChild(scope.json);
 			scope.error = UiKit.BodyLabel("", 11, AppTheme.DangerBright);
 			scope.dialog.Content.AddChild(scope.error);
-			scope.dialog.AddAction(Loc.T("APPLY"), new Action(scope.cmz), true);
+			scope.dialog.AddAction(Loc.T("APPLY"), new Action(scope.Apply), true);
 		}
 		internal void OnNameChanged(string t) {
 			state.Name = t;
@@ -96,12 +97,12 @@ internal sealed partial class ModsScreenController
 			spriteLabel.Text = Loc.T("(selected)");
 			UpdateNoPictureHint();
 			owner.RefreshPreviewSpriteRegistration(draftId, existingPartId, state);
-			cgd();
+			RefreshPreview();
 		}
 		internal void DropOldArt() {
 			var message = PartEditorModel.DropArtForOldPicture(state);
 			if ((message != null)) {
-				cfw(message, false);
+				SetStatus(message, false);
 			}
 			refreshMoreArt();
 		}
@@ -153,23 +154,23 @@ internal sealed partial class ModsScreenController
 			return null;
 		}
 		internal void OpenShineEditor() {
-			var scope = new nm();
-			scope.cnz = this;
+			var scope = new PartShineApply();
+			scope.owner = this;
 			// The shine editor prefers ShineOriginal over the current picture. That is why
 			// ApplyBaseSprite and ClearBaseSprite must reset ShineOriginal; otherwise a shine from
 			// the old picture would be reapplied to the new one.
 			scope.source = (state.ShineOriginal ?? CurrentBaseSprite());
 			if ((scope.source == null)) {
-				cfw(Loc.T("Choose a base picture first."), true);
+				SetStatus(Loc.T("Choose a base picture first."), true);
 				return;
 			}
-			PictureShineEditor.Open(overlay, scope.source, (state.Shine ?? ShineSettings.Default), scope.coa, new Action<string>(message => {
-				cfw(message, true);
+			PictureShineEditor.Open(overlay, scope.source, (state.Shine ?? ShineSettings.Default), scope.Apply, new Action<string>(message => {
+				SetStatus(message, true);
 			}));
 		}
 		internal void PickBasePicture() {
 			PicturePicker.Open(overlay, owner.BuildMovingPartsAssets(draftId), new Action<string>(LoadPictureReference), new Action<string>(message => {
-				cfw(message, true);
+				SetStatus(message, true);
 			}), Loc.T("Choose base picture"), OnPictureBytesPicked);
 		}
 		internal void LoadPictureReference(string reference) {
@@ -177,13 +178,13 @@ internal sealed partial class ModsScreenController
 			// from the draft; any other reference is looked up among the built-in pictures.
 			var png = (reference.StartsWith("images/", StringComparison.Ordinal) ? owner._drafts.ReadImage(draftId, reference.Substring("images/".Length)) : PicturePicker.BuiltInPng(reference));
 			if ((png == null)) {
-				cfw(Loc.T("That picture could not be read."), true);
+				SetStatus(Loc.T("That picture could not be read."), true);
 				return;
 			}
 			ApplyBaseSprite(png);
 		}
 		internal void ShowPictureError(string message) {
-			cfw(message, true);
+			SetStatus(message, true);
 		}
 		internal void OnPictureBytesPicked(string name, byte[] bytes) {
 			ApplyBaseSprite(bytes);
@@ -201,11 +202,11 @@ internal sealed partial class ModsScreenController
 			spriteLabel.Text = Loc.T("(removed)");
 			UpdateNoPictureHint();
 			owner.RefreshPreviewSpriteRegistration(draftId, existingPartId, state);
-			cgd();
+			RefreshPreview();
 		}
 		internal void RebuildMoreArt() {
-			var scope = new nx();
-			scope.cpm = this;
+			var scope = new MoreArtScope();
+			scope.owner = this;
 			if (!GodotObject.IsInstanceValid(moreArt)) {
 				return;
 			}
@@ -228,8 +229,8 @@ internal sealed partial class ModsScreenController
 			scope.body = disclosure.Body;
 			scope.body.AddChild(UiKit.BodyLabel(Loc.T("Optional art drawn with the base picture: lit windows, a paint base, lamps, an inside view, and other looks players can pick. Choose from this mod's pictures or the built-in ones."), 11, AppTheme.TextSecondary));
 			foreach (var slot in PartEditorModel.ArtSlots) {
-				var slotScope = new oi();
-				slotScope.cqn = scope;
+				var slotScope = new ArtSlotEdit();
+				slotScope.scope = scope;
 				slotScope.slot = slot;
 				if (!SlotApplies(slotScope.slot.Key)) {
 					continue;
@@ -237,51 +238,51 @@ internal sealed partial class ModsScreenController
 				slotScope.key = slotScope.slot.Key;
 				var current = state.Art.GetValueOrDefault(slotScope.key);
 				var label = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
-				var row = owner.SpriteRow((current == null) ? Loc.T("none") : aep(current), label, new Action(slotScope.cqp), new Action(slotScope.cqr), Loc.T(slotScope.slot.Label), null, Loc.T("CHOOSE"), null, null);
-				slotScope.cqn.body.AddChild(FieldBox(row, Loc.T(slotScope.slot.Hint)));
+				var row = owner.SpriteRow((current == null) ? Loc.T("none") : DescribeImage(current), label, new Action(slotScope.ChoosePicture), new Action(slotScope.Clear), Loc.T(slotScope.slot.Label), null, Loc.T("CHOOSE"), null, null);
+				slotScope.scope.body.AddChild(FieldBox(row, Loc.T(slotScope.slot.Hint)));
 			}
 			scope.body.AddChild(UiKit.SectionLabel(Loc.T("Moving layer")));
 			scope.body.AddChild(UiKit.BodyLabel(Loc.T("Two pictures drawn instead of the base picture: a fixed body and a moving piece, like the stock engines' swiveling nozzles. It works only on a part that is mainly an engine, a wheel or a wing; ANIMATE works on any part."), 11, AppTheme.TextSecondary));
 			scope.layered = state.LayeredArt;
 			foreach (var (which, layerLabel) in new[]{ ("main", Loc.T("Body picture")), ("rotor", Loc.T("Moving picture")) }) {
-				var layerScope = new ov();
-				layerScope.crt = scope;
+				var layerScope = new LayerPictureEdit();
+				layerScope.scope = scope;
 				layerScope.which = which;
 				layerScope.layerLabel = layerLabel;
-				var texture = ((layerScope.crt.layered == null) ? null : ((layerScope.which == "main") ? layerScope.crt.layered.MainTexture : layerScope.crt.layered.RotorTexture));
+				var texture = ((layerScope.scope.layered == null) ? null : ((layerScope.which == "main") ? layerScope.scope.layered.MainTexture : layerScope.scope.layered.RotorTexture));
 				var textureLabel = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
 				// Both layer rows share RemoveLayeredArt, so removing either picture removes the
 				// whole moving layer.
-				layerScope.crt.body.AddChild(owner.SpriteRow(string.IsNullOrEmpty(texture) ? Loc.T("none") : aep(texture), textureLabel, new Action(layerScope.crv), (cfi ?? (cfi = new Action(RemoveLayeredArt))), layerScope.layerLabel, null, Loc.T("CHOOSE"), null, null));
+				layerScope.scope.body.AddChild(owner.SpriteRow(string.IsNullOrEmpty(texture) ? Loc.T("none") : DescribeImage(texture), textureLabel, new Action(layerScope.ChoosePicture), RemoveLayeredArt, layerScope.layerLabel, null, Loc.T("CHOOSE"), null, null));
 			}
 			if ((scope.layered != null)) {
-				var kindScope = new ow();
-				kindScope.crx = scope;
+				var kindScope = new LayerKindEdit();
+				kindScope.scope = scope;
 				kindScope.kinds = new[]{ "engineGimbal", "wheelSpin", "controlSurface", "propellerSpin" };
 				var kindLabels = new List<string> { Loc.T("Engine steering"), Loc.T("Wheel rolling"), Loc.T("Fin steering"), Loc.T("Propeller spin") };
-				var kindIndex = Array.FindIndex(kindScope.kinds, kindScope.crx.cpn);
+				var kindIndex = Array.FindIndex(kindScope.kinds, kindScope.scope.IsLayerKind);
 				var mainType = PartEditorModel.MainTypeOf(state);
-				var warning = PartEditorModel.LayerKindWarning(kindScope.crx.layered.LayerKind, mainType);
-				var kindHint = (kindScope.crx.layered.LayerKind.Equals("propellerSpin", StringComparison.OrdinalIgnoreCase) ? Loc.T("The moving picture is one blade seen from the side: it narrows and widens as it spins. Only Pivot across is used.") : Loc.T("What makes the moving picture turn."));
+				var warning = PartEditorModel.LayerKindWarning(kindScope.scope.layered.LayerKind, mainType);
+				var kindHint = (kindScope.scope.layered.LayerKind.Equals("propellerSpin", StringComparison.OrdinalIgnoreCase) ? Loc.T("The moving picture is one blade seen from the side: it narrows and widens as it spins. Only Pivot across is used.") : Loc.T("What makes the moving picture turn."));
 				OptionButton kindChoice;
 				// A layer kind missing from the list gives -1, which is clamped so the first entry
 				// is shown.
 				var kindLine = owner.ChoiceLine(Loc.T("Moves with"), kindLabels.ToArray(), Math.Max(0, kindIndex), out kindChoice);
-				kindScope.crx.body.AddChild(FieldBox(kindLine, kindHint));
+				kindScope.scope.body.AddChild(FieldBox(kindLine, kindHint));
 				if (warning != null) {
-					kindScope.crx.body.AddChild(UiKit.BodyLabel(warning, 11, AppTheme.WarningBright));
+					kindScope.scope.body.AddChild(UiKit.BodyLabel(warning, 11, AppTheme.WarningBright));
 				}
-				kindChoice.ItemSelected += kindScope.cry;
-				kindScope.crx.cpo("pivotX", Loc.T("Pivot across"), kindScope.crx.layered.RotorPivot.Item1, Loc.T("Where it turns, as a share of the moving picture's box: 0 left edge, 1 right edge."), (kc.brg ?? (kc.brg = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.buk))));
-				kindScope.crx.cpo("pivotY", Loc.T("Pivot down"), kindScope.crx.layered.RotorPivot.Item2, Loc.T("0 top edge, 1 bottom edge. On an engine the flame bends about this point too."), (kc.brh ?? (kc.brh = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.bul))));
-				kindScope.crx.cpo("boxX", Loc.T("Box left"), kindScope.crx.layered.RotorRect.Item1, Loc.T("Where the moving picture sits, as shares of the part from its top-left corner. The whole part is 0, 0, 1, 1."), (kc.bri ?? (kc.bri = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.bum))));
-				kindScope.crx.cpo("boxY", Loc.T("Box top"), kindScope.crx.layered.RotorRect.Item2, "", (kc.brj ?? (kc.brj = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.bun))));
-				kindScope.crx.cpo("boxW", Loc.T("Box width"), kindScope.crx.layered.RotorRect.Item3, "", (kc.brk ?? (kc.brk = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.buo))));
-				kindScope.crx.cpo("boxH", Loc.T("Box height"), kindScope.crx.layered.RotorRect.Item4, "", (kc.brl ?? (kc.brl = new Func<LayeredArtRef, double, LayeredArtRef>(kc.bpf.bup))));
+				kindChoice.ItemSelected += kindScope.OnKindSelected;
+				kindScope.scope.AddLayerNumber("pivotX", Loc.T("Pivot across"), kindScope.scope.layered.RotorPivot.Item1, Loc.T("Where it turns, as a share of the moving picture's box: 0 left edge, 1 right edge."), (art, v) => art with { RotorPivot = (v, art.RotorPivot.V) });
+				kindScope.scope.AddLayerNumber("pivotY", Loc.T("Pivot down"), kindScope.scope.layered.RotorPivot.Item2, Loc.T("0 top edge, 1 bottom edge. On an engine the flame bends about this point too."), (art, v) => art with { RotorPivot = (art.RotorPivot.U, v) });
+				kindScope.scope.AddLayerNumber("boxX", Loc.T("Box left"), kindScope.scope.layered.RotorRect.Item1, Loc.T("Where the moving picture sits, as shares of the part from its top-left corner. The whole part is 0, 0, 1, 1."), (art, v) => art with { RotorRect = (v, art.RotorRect.Y, art.RotorRect.W, art.RotorRect.H) });
+				kindScope.scope.AddLayerNumber("boxY", Loc.T("Box top"), kindScope.scope.layered.RotorRect.Item2, "", (art, v) => art with { RotorRect = (art.RotorRect.X, v, art.RotorRect.W, art.RotorRect.H) });
+				kindScope.scope.AddLayerNumber("boxW", Loc.T("Box width"), kindScope.scope.layered.RotorRect.Item3, "", (art, v) => art with { RotorRect = (art.RotorRect.X, art.RotorRect.Y, v, art.RotorRect.H) });
+				kindScope.scope.AddLayerNumber("boxH", Loc.T("Box height"), kindScope.scope.layered.RotorRect.Item4, "", (art, v) => art with { RotorRect = (art.RotorRect.X, art.RotorRect.Y, art.RotorRect.W, v) });
 			}
-			scope.body.AddChild(cgg("layeredArt"));
+			scope.body.AddChild(ErrorLabel("layeredArt"));
 			foreach (var field in PartEditorFields.PictureRepeat) {
-				scope.body.AddChild(cgi(field));
+				scope.body.AddChild(FieldRow(field));
 			}
 			// Tags are deduplicated and sorted ordinally, which keeps the choice order stable
 			// between rebuilds.
@@ -291,60 +292,60 @@ internal sealed partial class ModsScreenController
 			if (((state.SkinTag != null) && !scope.skinTags.Contains(state.SkinTag))) {
 				scope.skinTags.Add(state.SkinTag);
 			}
-			var skinChoices = new[]{ Loc.T("None") }.Concat(scope.skinTags.Select(aeo)).ToArray();
+			var skinChoices = new[]{ Loc.T("None") }.Concat(scope.skinTags.Select(tag => Loc.T(tag))).ToArray();
 			OptionButton skinChoice;
 			// Index 0 is "None", so tag positions are shifted up by one.
 			var skinLine = owner.ChoiceLine(Loc.T("Paint skins"), skinChoices, ((state.SkinTag == null) ? 0 : (scope.skinTags.IndexOf(state.SkinTag) + 1)), out skinChoice);
-			skinChoice.ItemSelected += scope.cpp;
+			skinChoice.ItemSelected += scope.OnSkinTagSelected;
 			scope.body.AddChild(FieldBox(skinLine, Loc.T("Lets players pick one of the game's skins of this family for each placed part. Some skins replace the base picture; color skins tint it, so add a Paint base for bright colors.")));
 			if ((state.SkinTag != null)) {
-				var startSkinScope = new oy();
-				startSkinScope.csb = scope;
+				var startSkinScope = new StartSkinEdit();
+				startSkinScope.scope = scope;
 				startSkinScope.familySkins = PartSkinCatalog.All.Where(SkinInFamily).ToList();
-				var startSkinChoices = new[]{ Loc.T("None") }.Concat(startSkinScope.familySkins.Select(kc.bro ?? (kc.bro = new Func<PartSkinDef, string>(kc.bpf.bus)))).ToArray();
+				var startSkinChoices = new[]{ Loc.T("None") }.Concat(startSkinScope.familySkins.Select(skin => skin.Name)).ToArray();
 				// No matching skin gives -1, which becomes 0, the "None" entry.
 				var startSkinIndex = (startSkinScope.familySkins.FindIndex(IsStartSkin) + 1);
 				OptionButton startSkinChoice;
 				var startSkinLine = owner.ChoiceLine(Loc.T("Starting skin"), startSkinChoices, startSkinIndex, out startSkinChoice);
-				startSkinChoice.ItemSelected += startSkinScope.csc;
-				startSkinScope.csb.body.AddChild(FieldBox(startSkinLine, Loc.T("The skin a newly placed copy wears before the player picks one.")));
+				startSkinChoice.ItemSelected += startSkinScope.OnSkinSelected;
+				startSkinScope.scope.body.AddChild(FieldBox(startSkinLine, Loc.T("The skin a newly placed copy wears before the player picks one.")));
 			}
-			scope.cpq(Loc.T("Starting look"), "startBaseStyle", state.StartBaseStyleId, state.Styles.Select(kc.brq ?? (kc.brq = new Func<PartTextureStyleRef, (string, string)>(kc.bpf.buu))), new Action<string>(SetStartBaseStyle));
-			scope.cpq(Loc.T("Starting markings"), "startMarkingStyle", state.StartMarkingStyleId, PartAppearanceStyleCatalog.ForTag(state.SkinTag ?? "", PartAppearanceChannel.Marking).Select(kc.brr ?? (kc.brr = new Func<PartAppearanceStyleDef, (string, string)>(kc.bpf.buv))), new Action<string>(SetStartMarkingStyle));
-			scope.cpq(Loc.T("Starting surface"), "startSurfaceStyle", state.StartSurfaceStyleId, PartAppearanceStyleCatalog.ForTag(state.SkinTag ?? "", PartAppearanceChannel.Surface).Select(kc.brs ?? (kc.brs = new Func<PartAppearanceStyleDef, (string, string)>(kc.bpf.buw))), new Action<string>(SetStartSurfaceStyle));
+			scope.AddStartStyleChoice(Loc.T("Starting look"), "startBaseStyle", state.StartBaseStyleId, state.Styles.Select(look => (look.Id, look.Name)), new Action<string>(SetStartBaseStyle));
+			scope.AddStartStyleChoice(Loc.T("Starting markings"), "startMarkingStyle", state.StartMarkingStyleId, PartAppearanceStyleCatalog.ForTag(state.SkinTag ?? "", PartAppearanceChannel.Marking).Select(style => (style.Id, style.Name)), new Action<string>(SetStartMarkingStyle));
+			scope.AddStartStyleChoice(Loc.T("Starting surface"), "startSurfaceStyle", state.StartSurfaceStyleId, PartAppearanceStyleCatalog.ForTag(state.SkinTag ?? "", PartAppearanceChannel.Surface).Select(style => (style.Id, style.Name)), new Action<string>(SetStartSurfaceStyle));
 			var tintLine = owner.PartFieldLine(Loc.T("Starting color"), state.StartTintText, out var tintEdit);
 			tintEdit.Name = "startTint";
 			tintEdit.PlaceholderText = Loc.T("none");
 			tintEdit.TextChanged += OnStartTintChanged;
-			scope.body.AddChild(FieldBox(tintLine, Loc.T("The paint color a newly placed copy starts with, as #RRGGBB. Empty = the picture's own colors."), cgg("startTint")));
+			scope.body.AddChild(FieldBox(tintLine, Loc.T("The paint color a newly placed copy starts with, as #RRGGBB. Empty = the picture's own colors."), ErrorLabel("startTint")));
 			scope.body.AddChild(UiKit.SectionLabel(Loc.T("Other looks")));
 			scope.body.AddChild(UiKit.BodyLabel(Loc.T("Alternate base pictures players can pick for each placed part, like the banded and plain tanks."), 11, AppTheme.TextSecondary));
 			for (var index = 0; index < state.Styles.Count; index++) {
-				var lookScope = new ms();
-				lookScope.cma = scope;
+				var lookScope = new LookEdit();
+				lookScope.owner = scope;
 				lookScope.index = index;
 				lookScope.look = state.Styles[index];
 				var lookTextureLabel = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
 				// An empty base texture reads as none, while the paint base and lit rows below
 				// treat null as none.
-				var lookRow = owner.SpriteRow((lookScope.look.Texture.Length == 0) ? Loc.T("none") : aep(lookScope.look.Texture), lookTextureLabel, new Action(lookScope.cmc), new Action(lookScope.cme), Loc.F("Look {0}", (lookScope.index + 1)), null, Loc.T("CHOOSE"), null, Loc.T("REMOVE"));
-				lookScope.cma.body.AddChild(lookRow);
+				var lookRow = owner.SpriteRow((lookScope.look.Texture.Length == 0) ? Loc.T("none") : DescribeImage(lookScope.look.Texture), lookTextureLabel, new Action(lookScope.ChoosePicture), new Action(lookScope.Remove), Loc.F("Look {0}", (lookScope.index + 1)), null, Loc.T("CHOOSE"), null, Loc.T("REMOVE"));
+				lookScope.owner.body.AddChild(lookRow);
 				foreach (var (lookKey, lookLabel) in new[]{ ("white", Loc.T("Its paint base")), ("lit", Loc.T("Its lit windows")) }) {
-					var partScope = new mt();
-					partScope.cmg = lookScope;
+					var partScope = new LookLayerEdit();
+					partScope.style = lookScope;
 					partScope.lookKey = lookKey;
 					partScope.lookLabel = lookLabel;
-					var partTexture = ((partScope.lookKey == "white") ? partScope.cmg.look.TextureWhite : partScope.cmg.look.TextureLit);
+					var partTexture = ((partScope.lookKey == "white") ? partScope.style.look.TextureWhite : partScope.style.look.TextureLit);
 					var partLabel = UiKit.SansLabel("", 13, AppTheme.TextSecondary);
-					partScope.cmg.cma.body.AddChild(owner.SpriteRow((partTexture == null) ? Loc.T("none") : aep(partTexture), partLabel, new Action(partScope.cmi), new Action(partScope.cmk), partScope.lookLabel, null, Loc.T("CHOOSE"), null, null));
+					partScope.style.owner.body.AddChild(owner.SpriteRow((partTexture == null) ? Loc.T("none") : DescribeImage(partTexture), partLabel, new Action(partScope.ChoosePicture), new Action(partScope.Clear), partScope.lookLabel, null, Loc.T("CHOOSE"), null, null));
 				}
 				var nameLine = owner.PartFieldLine(Loc.T("Look name"), lookScope.look.Name, out var nameEdit);
-				nameEdit.TextChanged += lookScope.cmf;
-				lookScope.cma.body.AddChild(FieldBox(nameLine, Loc.T("Shown when players pick a look. REMOVE above deletes this look.")));
+				nameEdit.TextChanged += lookScope.Rename;
+				lookScope.owner.body.AddChild(FieldBox(nameLine, Loc.T("Shown when players pick a look. REMOVE above deletes this look.")));
 			}
-			var styleErrors = cgg("textureStyles");
+			var styleErrors = ErrorLabel("textureStyles");
 			scope.body.AddChild(styleErrors);
-			scope.body.AddChild(owner.SectionHeaderButton(Loc.T("ADD LOOK"), new Action(chz), 120F));
+			scope.body.AddChild(owner.SectionHeaderButton(Loc.T("ADD LOOK"), new Action(OnAddLookChosen), 120F));
 		}
 		/// <summary>
 		/// Mated art applies only to docking parts, and expended art only to drogue parts. Keys
@@ -355,7 +356,7 @@ internal sealed partial class ModsScreenController
 				case "matedTexture":
 					return state.Abilities.Contains(PartAbility.Docking);
 				case "expendedTexture":
-					return state.Abilities.Contains(PartAbility.Drogue);
+					return state.Abilities.Contains(PartAbility.Parachute);
 			}
 			return (!key.StartsWith("sleeve", StringComparison.Ordinal) || state.IsSeparator);
 		}
@@ -366,14 +367,14 @@ internal sealed partial class ModsScreenController
 			familyState.MoreArtOpen = open;
 		}
 		internal void ShowArtError(string message) {
-			cfw(message, true);
+			SetStatus(message, true);
 		}
 		internal void SetLayeredArt(LayeredArtRef next) {
 			state.LayeredArt = next;
-			cgd();
+			RefreshPreview();
 		}
 		internal void ShowLayerError(string message) {
-			cfw(message, true);
+			SetStatus(message, true);
 		}
 		/// <summary>
 		/// The rebuild drops the layer kind, pivot and box rows that exist only while a moving
@@ -401,13 +402,13 @@ internal sealed partial class ModsScreenController
 		}
 		internal void OnStartTintChanged(string t) {
 			state.StartTintText = t;
-			cgh("startTint");
+			HideError("startTint");
 		}
 		internal void ShowLookError(string message) {
-			cfw(message, true);
+			SetStatus(message, true);
 		}
 		internal void ShowLookPartError(string message) {
-			cfw(message, true);
+			SetStatus(message, true);
 		}
 	}
 }
