@@ -25,7 +25,7 @@ internal sealed partial class BuilderController
         var actionKey = key;
         // Deferred to Godot's idle time, so the step completes after this call has returned its
         // rect rather than during it.
-        Callable.From<bool?>(() => _guidance?.CompleteCurrentForAction(actionKey)).CallDeferred();
+        Callable.From(() => { _guidance?.CompleteCurrentForAction(actionKey); }).CallDeferred();
         return GuidancePaletteTabRect(tab.ToString());
     }
 

@@ -40,7 +40,12 @@ public sealed partial class GameSession
         return new Simulator(world, catalog);
     }
 
-    /// <summary>Opens a save as a session; the save's launch and player records come with it.</summary>
+    /// <summary>
+    /// Opens a save as a session; the save's launch and player records come with it. A server
+    /// (<paramref name="simulateOtherVessels"/>) simulates every player's craft: its world is a shared
+    /// one, as the host hands it to joiners. A session that is not the world's single active player
+    /// keeps its focus on its own craft and never falls back onto a craft flown elsewhere.
+    /// </summary>
     public static GameSession LoadSavegame(Savegame save, GravityModel gravityModel, string hostName,
         bool singleActivePlayer = true, MissionCatalog? catalog = null, bool forceNBody = false,
         bool simulateOtherVessels = false)
@@ -59,6 +64,8 @@ public sealed partial class GameSession
         foreach (var (key, site) in save.PlayerLaunchSites) session.PlayerLaunchSites[key] = site;
         foreach (var (id, key) in save.PlayerIdentityKeys) session.PlayerIdentityKeys[id] = key;
         if (save.UntouchedStarters is { } starters) session.AdoptUntouchedStarters(starters);
+        if (simulateOtherVessels) session.World.SharedWorld = true;
+        session.World.OwnFocusOnly = !singleActivePlayer;
         session.LastAutosaveSimTime = session.World.SimTime;
         return session;
     }

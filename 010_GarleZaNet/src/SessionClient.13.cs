@@ -11,12 +11,7 @@ namespace GarleZa.Net;
 
 public sealed partial class SessionClient
 {
-    public enum Phase
-    {
-        Connecting, Joined, Rejected, Disconnected, Reconnecting,
-        // Names other files give these phases.
-        Joining = Connecting, InWorld = Joined, Online = Joined, Connected = Joined, Lost = Disconnected, ClosedByHost = Disconnected,
-    }
+    public enum Phase { Connecting, Joined, Rejected, Disconnected, Reconnecting }
 
     public readonly record struct PeerBubble(ulong Clock, double Time, double Rate);
 

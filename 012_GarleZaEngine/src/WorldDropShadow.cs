@@ -14,7 +14,7 @@ public interface IDropShadowCaster
 /// tinted to a translucent dark and shifted a little down-screen, so the effect reads as standing
 /// above what lies beneath it.
 /// </summary>
-public static class WorldDropShadow
+public static partial class WorldDropShadow
 {
     /// <summary>Where the shadow falls relative to its caster, in the owner's units (metres).</summary>
     public static readonly Vector2 Offset = new(0.6f, 1.2f);

@@ -221,14 +221,7 @@ public static partial class PlanetArtBaker
         {
             Jovian,
             Saturnian,
-            IceGiant,
-            // The names the gas and ice-giant set-ups pick by: Saturn's narrow or flat belts, Jupiter's
-            // wide ones, and the ice giant's either way.
-            NarrowMixed = Saturnian,
-            Flat = Saturnian,
-            Wide = Jovian,
-            Choppy = IceGiant,
-            Smooth = IceGiant,
+            IceGiant
         }
 
         public const int MaxBands = 40;
@@ -1288,9 +1281,9 @@ public static partial class PlanetArtBaker
             PolarVortex = Unit01(art.PolarVortex);
             // Polar cyclones and pole tilt apply only to gas styles. Every other style gets zero
             // cyclones and an untilted pole (cos 1, sin 0).
-            PolarCyclones = Style == StyleKind.Gas ? Unit01(art.PolarCyclones) : 0f;
+            PolarCyclones = Style == StyleKind.GiantBands ? Unit01(art.PolarCyclones) : 0f;
             PolarJet = Unit01(art.PolarJet);
-            float poleTilt = Style == StyleKind.Gas ? Unit01(art.PoleTilt) * HalfPi : 0f;
+            float poleTilt = Style == StyleKind.GiantBands ? Unit01(art.PoleTilt) * HalfPi : 0f;
             PoleCos = MathF.Cos(poleTilt);
             PoleSin = MathF.Sin(poleTilt);
             Cells = Unit01(art.StarCellSize);

@@ -381,9 +381,8 @@ public static partial class PlanetArtBaker
         // seed.
         uint s = c.SeedFor(1);
         float contrast = GiantRoll(ref s);
-        BandLayout.Kind kind = contrast < 0.22f ? BandLayout.Kind.NarrowMixed
-                               : contrast < 0.36f ? BandLayout.Kind.Flat
-                               : BandLayout.Kind.Wide;
+        BandLayout.Kind kind = contrast < 0.36f ? BandLayout.Kind.Saturnian
+                               : BandLayout.Kind.Jovian;
         BandLayout layout = BandLayout.Build(c.SeedFor(21), kind, c.Bands * (dwarf ? 0.8f : 1f), true);
         // The band loops below run to this count, and the edge and train loops run to count
         // inclusive.

@@ -255,7 +255,7 @@ public static partial class PlanetArtBaker
         }
         d.AmplitudeSum = amp;
 
-        var layoutKind = d.Regime == 1 ? BandLayout.Kind.Choppy : BandLayout.Kind.Smooth;
+        var layoutKind = BandLayout.Kind.IceGiant;
         d.Layout = BandLayout.Build(c.SeedFor(23), layoutKind, Saturate(c.Bands * (d.Regime == 1 ? 0.8f : 1.2f)), false);
 
         // Regime 2 short-circuits the ||, so no roll is taken for it here.

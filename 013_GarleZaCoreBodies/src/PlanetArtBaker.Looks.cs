@@ -9,7 +9,7 @@ namespace GarleZa.Core.Bodies;
 public static partial class PlanetArtBaker
 {
     /// <summary>The painter a style id binds to (KindOf). Gas names the banded gas giant.</summary>
-    private enum StyleKind { GiantBands, IceGiant, BrownDwarf, Terrestrial, Ocean, Desert, Ice, Lava, Cratered, Hazy, Star, Sulfur, Tholin, Eyeball, City, Comet, Asteroid, Grooved, Cloudy, Badlands, Gas = GiantBands }
+    private enum StyleKind { GiantBands, IceGiant, BrownDwarf, Terrestrial, Ocean, Desert, Ice, Lava, Cratered, Hazy, Star, Sulfur, Tholin, Eyeball, City, Comet, Asteroid, Grooved, Cloudy, Badlands }
 
     private enum TerraLayout { Supercontinent, Continents, Scattered, Archipelago, InlandSea, Chain, IslandArcs, Atolls }
 

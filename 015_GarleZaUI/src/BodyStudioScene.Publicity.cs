@@ -7,20 +7,11 @@ using Godot;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Bodies.Ground;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Codec;
-using GarleZa.Core.Catalogs;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.InGame;
-using GarleZa.Core.Sky;
-using GarleZa.Core.Spacecraft;
-using GarleZa.Foundation;
-using GarleZa.GameUi;
 using GarleZa.Mods;
 using GarleZa.Mods.Codec;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
 
 internal sealed partial class BodyStudioSceneController
 {

@@ -3,9 +3,7 @@ using System.Globalization;
 using System.Linq;
 using Godot;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Materials;
 using GarleZa.Core.Maths;
-using GarleZa.Scenery;
 
 namespace GarleZa.UI;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Text.Json.Nodes;
 using GarleZa.Core.Bodies;
-using GarleZa.GameUi;
-using GarleZa.PlanetArt;
 using Godot;
 namespace GarleZa.UI;
 internal sealed partial class BodyStudioSceneController

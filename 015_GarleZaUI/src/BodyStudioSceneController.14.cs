@@ -9,7 +9,6 @@ using GarleZa;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Maths;
-using GarleZa.GameUi;
 using Control = Godot.Control;
 
 #pragma warning disable CS0618

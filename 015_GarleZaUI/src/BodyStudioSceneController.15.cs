@@ -6,10 +6,7 @@ using Godot;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Galaxy;
-using GarleZa.Rendering;
 using GarleZa.Mods;
-using GarleZa.PresentationModel.Panels;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

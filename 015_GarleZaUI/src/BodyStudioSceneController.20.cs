@@ -2,8 +2,6 @@ using Godot;
 using GarleZa.Core.Sim;
 using GarleZa.Engine.Audio;
 using GarleZa.Mods;
-using GarleZa.Platform;
-using GarleZa.PlanetArt;
 using System.Collections.Generic;
 using System.Text.Json;
 using static Godot.Control;

@@ -13,9 +13,6 @@ using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Maths;
 using GarleZa.Engine;
 using GarleZa.Mods;
-using GarleZa.PlanetArt;
-using GarleZa.PresentationModel;
-using GarleZa.UiComponents;
 
 internal sealed partial class BodyStudioSceneController
 {

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using Godot;
 using GarleZa.Core.Codec;
-using GarleZa.Core.Defs;
 using GarleZa.Core.Maths;
 using GarleZa.Persistence;
 

@@ -16,7 +16,6 @@ using GarleZa.Core.Sim;
 using GarleZa.Engine;
 using GarleZa.Engine.Structures;
 using GarleZa.Mods;
-using static GarleZa.UI.AppLayout;
 
 namespace GarleZa.UI;
 

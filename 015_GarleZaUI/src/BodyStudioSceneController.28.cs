@@ -9,7 +9,6 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Mods;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 

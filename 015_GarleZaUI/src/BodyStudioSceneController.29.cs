@@ -2,7 +2,6 @@ using System;
 using System.Text.Json.Nodes;
 using Godot;
 using GarleZa.Core.Maths;
-using GarleZa.Input;
 using GarleZa.Mods;
 using GarleZa.Engine;
 

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Godot;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.World;
 using GarleZa.Engine;
 using GarleZa.Mods;
 

@@ -6,7 +6,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI
 {

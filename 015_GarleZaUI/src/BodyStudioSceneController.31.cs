@@ -1,11 +1,8 @@
 using System.Globalization;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Colony;
-using GarleZa.Foundation;
 using GarleZa.Mods;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 

@@ -2,24 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using GarleZa.Core.Art.Skins;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Engine.Audio;
-using GarleZa.Engine.Input;
-using GarleZa.Engine.Rendering;
-using GarleZa.Engine.Rendering.Background;
-using GarleZa.Gui;
-using GarleZa.Gui.Components;
 using GarleZa.Mods;
-using GarleZa.MapView;
-using GarleZa.Presentation.ModulePicker;
-using GarleZa.Presentation.Surface;
-using GarleZa.Rendering.ModulePicker;
-using GarleZa.Rendering.Surface;
 
 namespace GarleZa.UI;
 

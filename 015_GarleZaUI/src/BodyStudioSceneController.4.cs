@@ -5,8 +5,6 @@ using System.Text.Json.Nodes;
 using Godot;
 using GarleZa.Core.Bodies;
 using GarleZa.Engine;
-using GarleZa.MapPresentation;
-using GarleZa.Rendering.Bodies;
 
 namespace GarleZa.UI;
 

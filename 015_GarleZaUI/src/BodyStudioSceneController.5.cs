@@ -15,8 +15,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Sim;
 using GarleZa.Engine;
 using GarleZa.Mods;
-using GarleZa.MapPresentation;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

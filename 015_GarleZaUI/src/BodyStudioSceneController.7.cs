@@ -8,8 +8,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.Simulation;
-using GarleZa.Core.Ships;
 using GarleZa.Engine;
 using GarleZa.Mods;
 

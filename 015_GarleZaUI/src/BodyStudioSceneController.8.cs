@@ -7,7 +7,6 @@ using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Maths;
-using GarleZa.PlanetArt;
 
 namespace GarleZa.UI;
 

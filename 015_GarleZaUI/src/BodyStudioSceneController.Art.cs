@@ -9,10 +9,7 @@ using GarleZa.Core.Bodies.Structures;
 using GarleZa.Core.Galaxy;
 using GarleZa.Engine;
 using GarleZa.Engine.Structures;
-using GarleZa.GameUi;
 using GarleZa.Mods;
-using GarleZa.Rendering;
-using GarleZa.UiComponents;
 using Godot;
 using FileAccess = Godot.FileAccess;
 

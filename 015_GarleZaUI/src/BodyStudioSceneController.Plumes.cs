@@ -3,8 +3,7 @@ using System;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Maths;
-using GarleZa.UiComponents;
-using IconGlyphs = GarleZa.GameUi.LucideIcons;
+using IconGlyphs = GarleZa.UI.LucideIcons;
 using static GarleZa.UI.AppTheme;
 using static GarleZa.Loc;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using GarleZa.Core;
 using GarleZa.Core.Bodies;
-using GarleZa.GameUi;
 using static GarleZa.Loc;
 using Node = Godot.Node;
 

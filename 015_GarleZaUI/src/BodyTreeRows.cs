@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Godot;
 using GarleZa.Core.Bodies;
-using GarleZa.GameUi.Ui;
 
 namespace GarleZa.UI;
 

@@ -1,7 +1,5 @@
 using Godot;
 using GarleZa.Engine;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 

@@ -3,13 +3,10 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Mods;
-using GarleZa.Rendering;
-using GarleZa.PlanetArt;
 namespace GarleZa.UI
 {
 internal sealed partial class ModsScreenController

@@ -5,12 +5,10 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Godot;
-using GarleZa.Content;
 using GarleZa.Engine;
 using GarleZa.Engine.Audio;
 using GarleZa.Mods;
 using GarleZa.Persistence;
-using GarleZa.Rendering;
 using GarleZa.UI;
 using static Godot.Control;
 

@@ -2,27 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
-using GarleZa.Content;
 using Godot;
-using GarleZa.Analysis;
-using GarleZa.AssetIntake;
-using GarleZa.AssetPipeline;
 using GarleZa.Core;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Mods;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Engine;
-using GarleZa.Foundation;
-using GarleZa.GameUi;
 using GarleZa.Mods;
 using GarleZa.Mods.Codec;
-using GarleZa.Mods.Validation;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
-using GarleZa.Save;
-using GarleZa.Shared;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

@@ -5,11 +5,9 @@ using GarleZa;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
 using GarleZa.Engine.Audio;
-using GarleZa.Engine.Rocket.RocketBuilder;
 using GarleZa.Mods;
 using GarleZa.Mods.Codec;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Content.Parts;
 namespace GarleZa.UI;
 
 internal sealed partial class ModsScreenController

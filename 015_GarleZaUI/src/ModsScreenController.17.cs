@@ -8,7 +8,6 @@ using GarleZa.Core.Rocket.Parts;
 using GarleZa.Engine.Audio;
 using GarleZa.Mods;
 using GarleZa.Persistence;
-using GarleZa.UiComponents;
 
 namespace GarleZa.UI;
 

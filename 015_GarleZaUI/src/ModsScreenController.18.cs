@@ -3,27 +3,9 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Godot;
-using GarleZa.Content.Authoring;
 using GarleZa.Core;
-using GarleZa.Core.Content;
-using GarleZa.Core.Content.Text;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Rocket.Orbits;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.Core.Worlds;
-using GarleZa.Foundation.Graphics.Shaders;
-using GarleZa.Foundation.Graphics.Text;
-using GarleZa.Foundation.Input;
-using GarleZa.GameUi.Blocks;
-using GarleZa.MapPresentation;
-using GarleZa.PlanetArt;
-using GarleZa.PresentationModel.Hierarchy;
-using GarleZa.Rendering.Api;
-using GarleZa.Rendering.Shaders;
-using GarleZa.UiComponents;
-using GarleZa.UiComponents.Style;
-using FoundryRenderBridge = global::GarleZa.Rendering.GodotAdapters.GodotRenderBridge;
-using FoundryShaderHost = global::GarleZa.Rendering.GodotAdapters.GodotShaderHost;
 
 namespace GarleZa.UI;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.PresentationModel;
 
 namespace GarleZa.UI;
 

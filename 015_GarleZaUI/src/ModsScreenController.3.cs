@@ -11,11 +11,8 @@ using GarleZa.Core.Codec;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
-using GarleZa.Core.Stars;
 using GarleZa.Engine.Audio;
 using GarleZa.Mods;
-using GarleZa.Rendering;
-using GarleZa.UI.Slabs;
 
 namespace GarleZa.UI;
 

@@ -9,7 +9,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Engine;
 using GarleZa.Engine.Audio;
 using GarleZa.Mods;
-using GarleZa.Rendering;
 
 namespace GarleZa.UI;
 

@@ -6,8 +6,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Engine;
-using GarleZa.GameUi;
-using GarleZa.UiComponents;
 namespace GarleZa.UI;
 
 /// <summary>

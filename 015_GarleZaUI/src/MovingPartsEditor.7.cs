@@ -3,11 +3,8 @@ namespace GarleZa.UI;
 using System;
 using System.Collections.Generic;
 using Godot;
-using GarleZa.Core.Math;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Parts;
-using GarleZa.PlanetArt;
-using GarleZa.Rendering;
 
 /// <summary>
 /// Per-part moving-parts editor: a per-piece timeline of DISCRETE, NAMED,

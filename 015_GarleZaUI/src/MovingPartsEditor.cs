@@ -6,24 +6,7 @@ using Godot;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Mods;
-using GarleZa.Engine.Art;
-using GarleZa.Engine.Rendering;
-using GarleZa.Engine.Save;
-using GarleZa.Engine.Input;
 using GarleZa.Engine.Audio;
-using GarleZa.Engine.Rocket;
-using GarleZa.Engine.Rocket.Simulation;
-using GarleZa.Engine.Theme;
-using GarleZa.Engine.Ui;
-using GarleZa.Engine.World;
-using GarleZa.UI.Components.Drawing;
-using GarleZa.Host.Presentation;
-using GarleZa.Foundation;
-using GarleZa.Authoring.Common;
-using GarleZa.Authoring.ContentEditor.Gameplay;
-using GarleZa.Authoring.ContentEditor.Presentation.Forms;
-using GarleZa.Authoring.ContentEditor.Resources;
-using GarleZa.UI.Components.DragAndDrop;
 
 namespace GarleZa.UI;
 

@@ -1,10 +1,7 @@
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
-using GarleZa.Core.Pcg;
 using GarleZa.Core.Galaxy;
-using GarleZa.Core.Galaxy.Requests;
 using GarleZa.Mods;
-using GarleZa.MapPresentation;
 using GarleZa.Engine;
 using GarleZa.Engine.Audio;
 using Godot;

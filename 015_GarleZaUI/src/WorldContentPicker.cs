@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using GarleZa.Core.Sim;
-using GarleZa.Foundation;
 using GarleZa.Mods;
-using GarleZa.UiComponents;
 using static GarleZa.Loc;
 
 namespace GarleZa.UI;

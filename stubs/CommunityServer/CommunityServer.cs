@@ -301,11 +301,29 @@ public sealed class CommunityServer : IDisposable
         {
             ["id"] = r.Id, ["versionId"] = $"{r.Id}-v{r.Version}", ["creatorId"] = r.CreatorId, ["title"] = r.Title,
             ["authorName"] = _creators[r.CreatorId].Name, ["tags"] = r.Tags.DeepClone(),
-            ["partCount"] = (craft?["parts"] as JsonArray)?.Count ?? 0, ["widthCells"] = 0, ["heightCells"] = 0,
+            ["partCount"] = (craft?["parts"] as JsonArray)?.Count ?? 0, ["widthCells"] = CellsAcross(craft, "x", "width"), ["heightCells"] = CellsAcross(craft, "y", "height"),
             ["downloads"] = r.Downloads, ["previewUrl"] = $"v1/rockets/{r.Id}/preview", ["downloadUrl"] = $"v1/rockets/{r.Id}/download",
             ["blueprintSha256"] = Sha(Encoding.UTF8.GetBytes(r.Craft)), ["previewSha256"] = Sha(r.Preview),
             ["featured"] = false, ["hasFlightProgram"] = HasProgram(r), ["description"] = r.Description, ["dependencies"] = dependencies,
         };
+    }
+
+    /// <summary>
+    /// How many 0.2 m cells the craft's parts span along one axis: from each part's cell and its size in
+    /// metres (turned a quarter when its rotation is odd); a part with no size written spans one cell.
+    /// </summary>
+    static long CellsAcross(JsonObject? craft, string cellKey, string sizeKey)
+    {
+        double low = double.PositiveInfinity, high = double.NegativeInfinity;
+        foreach (var part in (craft?["parts"] as JsonArray ?? []).OfType<JsonObject>())
+        {
+            var turned = ((part["rotation"]?.GetValue<int>() ?? 0) & 1) != 0;
+            var size = part[turned ? (sizeKey == "width" ? "height" : "width") : sizeKey]?.GetValue<double>() ?? 0.2;
+            var start = (part[cellKey]?.GetValue<long>() ?? 0) * 0.2;
+            low = Math.Min(low, start);
+            high = Math.Max(high, start + size);
+        }
+        return high > low ? (long)Math.Ceiling((high - low) / 0.2 - 1e-9) : 0;
     }
 
     JsonObject OwnedRocketJson(Rocket r) => new()
@@ -411,18 +429,21 @@ public sealed class CommunityServer : IDisposable
             ["summary"] = m.Listing["summary"]?.GetValue<string>() ?? "", ["tags"] = m.Listing["tags"]?.DeepClone() ?? new JsonArray(),
             ["contents"] = m.Contents.DeepClone(), ["archiveBytes"] = m.Archive.LongLength, ["downloads"] = m.Downloads, ["featured"] = false,
             ["previewUrl"] = $"v1/mods/{m.Id}/preview", ["downloadUrl"] = $"v1/mods/{m.Id}/download", ["archiveSha256"] = Sha(m.Archive),
-            ["previewSha256"] = Sha(m.Preview), ["rocketCount"] = _rockets.Count(r => r.Status == "published" && r.Mods.Any(x => x?.GetValue<string>() == m.PackageId)),
+            ["previewSha256"] = Sha(m.Preview), ["rocketCount"] = RocketsUsing(m),
             ["description"] = m.Listing["description"]?.GetValue<string>(), ["notes"] = m.Listing["notes"]?.GetValue<string>(),
             ["history"] = history, ["packageAuthor"] = m.Author,
         };
     }
+
+    /// <summary>The shared rockets that depend on the mod.</summary>
+    int RocketsUsing(Mod m) => _rockets.Count(r => r.Status == "published" && r.Mods.Any(x => x?.GetValue<string>() == m.PackageId));
 
     JsonObject OwnedModJson(Mod m) => new()
     {
         ["id"] = m.Id, ["versionId"] = $"{m.Id}-v{m.VersionNumber}", ["packageId"] = m.PackageId, ["version"] = m.Version,
         ["title"] = m.Listing["title"]?.GetValue<string>() ?? m.Name, ["status"] = m.Status == "published" ? "approved" : m.Status,
         ["modStatus"] = m.Status, ["reviewReason"] = null, ["downloads"] = m.Downloads, ["submittedAt"] = m.CreatedAt,
-        ["versionNumber"] = m.VersionNumber, ["rocketCount"] = 0,
+        ["versionNumber"] = m.VersionNumber, ["rocketCount"] = RocketsUsing(m),
     };
 
     Reply Lookup(JsonObject body)

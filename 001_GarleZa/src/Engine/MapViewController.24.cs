@@ -391,7 +391,7 @@ internal sealed partial class MapViewController
     {
         if (OtherVesselHighlighted(vessel))
             return 0.72f;
-        return vessel.Kind == VesselKind.Ship
+        return vessel.Kind == VesselKind.Player
             && !VesselKindPolicy.HasCommandPod(vessel)
             ? 0.42f : 0.6f;
     }
@@ -461,7 +461,7 @@ internal sealed partial class MapViewController
         if (vessel.Kind == VesselKind.Asteroid) return AsteroidMarkerColor;
         // Derelict: a dormant ship's own placeholder grey — dimmer blue-grey and
         // more transparent than an active ship
-        if (vessel.Kind == VesselKind.Ship && !VesselKindPolicy.HasCommandPod(vessel))
+        if (vessel.Kind == VesselKind.Player && !VesselKindPolicy.HasCommandPod(vessel))
             return new Color(0.62f, PortraitCardLowerCentre, 0.7f, 0.6f);
         return new Color(PassingRingAlpha, 0.80f, NucleusLabelFullViews, 0.85f);
     }

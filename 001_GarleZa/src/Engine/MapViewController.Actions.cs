@@ -267,7 +267,7 @@ internal sealed partial class MapViewController
     private void RefreshCommLines(WorldState world, bool possible)
     {
         Vessel subject = _selectedVesselId != null
-            && world.ById(_selectedVesselId) is { Kind: VesselKind.Vessel } selected
+            && world.ById(_selectedVesselId) is { Kind: VesselKind.Player } selected
             ? selected : world.ActiveVessel;
         ulong now = Time.GetTicksMsec();
         // The timer is unsigned milliseconds since engine start, and it rebuilds at the latest 250

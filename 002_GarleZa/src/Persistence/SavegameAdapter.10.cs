@@ -227,6 +227,108 @@ public static partial class SavegameAdapter
 
     // ===== Save: WorldState+SolarSystem -> Savegame =====
 
+    static void CollectRopePairs(IReadOnlyList<RopePair> pairs, ref SaveRecordScope scope) {
+        foreach (RopePair pair in pairs)
+        {
+            // A rope is saved only when both ends are saved vessels.
+            if (!scope.savedIds.Contains(pair.VesselIdA) || !scope.savedIds.Contains(pair.VesselIdB)) continue;
+            // With system sources present, a pair already seen is saved only once.
+            if (scope.systems is null || scope.ropeIds.Add((
+                    pair.VesselIdA, pair.PartInstanceIdA, pair.VesselIdB, pair.PartInstanceIdB)))
+                scope.ropePairs.Add(new RopePair(pair));
+        }
+    }
+    static void CollectTerrainEdits(SolarSystem bodySystem, ref SaveRecordScope scope) {
+        foreach (CelestialBody body in bodySystem.Bodies)
+        {
+            foreach (Crater crater in body.Craters)
+                scope.craters.Add(new CraterRecord
+                {
+                    BodyId = body.Id,
+                    CentreAngle = crater.CentreAngle,
+                    HalfWidthRad = crater.HalfWidthRad,
+                    DepthMetres = crater.DepthMetres,
+                });
+            foreach (DigSite dig in body.Digs)
+                scope.digs.Add(new DigRecord
+                {
+                    BodyId = body.Id,
+                    StartAngle = dig.StartAngle,
+                    StepRad = dig.StepRad,
+                    DepthsMetres = [.. dig.DepthsMetres],
+                    // A missing void list stays null rather than becoming an empty list.
+                    VoidRoofDepths = dig.VoidRoofDepths is { } roof ? [.. roof] : null,
+                    VoidFloorDepths = dig.VoidFloorDepths is { } floor ? [.. floor] : null,
+                    VoidBands = SnapshotBands(dig),
+                });
+
+            MaterialEditChunk2D[] edits = body.SnapshotMaterialEdits();
+            // Bodies without material edits produce no material record.
+            if (edits.Length == 0) continue;
+            var chunks = new List<MaterialEditChunkRecord>(edits.Length);
+            for (int c = 0; c < edits.Length; c++)
+            {
+                MaterialEditChunk2D chunk = edits[c];
+                // Little-endian u16 index + u8 density per sample.
+                var payload = new byte[chunk.SampleIndices.Length * 3];
+                for (int k = 0; k < chunk.SampleIndices.Length; k++)
+                {
+                    ushort index = chunk.SampleIndices[k];
+                    // Example: index 0x1234 with density 7 becomes bytes 34 12 07; indices above
+                    // 65535 cannot be stored.
+                    payload[k * 3]     = (byte)index;
+                    payload[k * 3 + 1] = (byte)(index >> 8);
+                    payload[k * 3 + 2] = chunk.Densities[k];
+                }
+                chunks.Add(new MaterialEditChunkRecord
+                {
+                    X = chunk.X,
+                    Y = chunk.Y,
+                    SamplesBase64 = Convert.ToBase64String(payload),
+                });
+            }
+            scope.materialEdits.Add(new MaterialEditRecord { BodyId = body.Id, Chunks = chunks });
+        }
+    }
+    static void CollectContactExclusions(WorldState source, ref ContactExclusionScope scope) {
+        // Placeholders only; TryParsePairKey fills both before they are read.
+        string first = default!, second = default!;
+        foreach (var entry in source.VesselContactPartExclusions) {
+            (string key, var excluded) = entry;
+            // Skips empty exclusions, unparsable keys, pairs with an unsaved vessel and keys
+            // already saved.
+            if (excluded.Count == 0 || !OrbitalContactResolver.TryParsePairKey(key, out first, out second)
+                || !scope.savedIds.Contains(first) || !scope.savedIds.Contains(second)
+                || !(scope.seen ??= new HashSet<string>(StringComparer.Ordinal)).Add(key))
+                continue;
+            var part = new List<string>(excluded);
+            // Ordinal sorting makes the saved part list independent of set iteration order.
+            part.Sort(StringComparer.Ordinal);
+            (scope.result ??= []).Add(new ContactExclusionRecord(first, second, part));
+        }
+    }
+
+    /// <summary>What a save gathers as it goes: the ids of the vessels it keeps, the ropes between
+    /// them (with the endpoints already written when the save draws on several systems), and the
+    /// craters, digs and material edits of every body it covers.</summary>
+    private struct SaveRecordScope
+    {
+        internal HashSet<string> savedIds;
+        internal ActiveSystemSaveSources? systems;
+        internal HashSet<(string, string, string, string)> ropeIds;
+        internal List<RopePair> ropePairs;
+        internal List<CraterRecord> craters;
+        internal List<DigRecord> digs;
+        internal List<MaterialEditRecord> materialEdits;
+    }
+
+    /// <summary>The contact exclusions a save keeps: between two saved vessels, each pair once.</summary>
+    private struct ContactExclusionScope
+    {
+        internal HashSet<string> savedIds;
+        internal HashSet<string>? seen;
+        internal List<ContactExclusionRecord>? result;
+    }
 
     private sealed partial class ActiveSystemSaveSources(WorldState root)
     {

@@ -22,8 +22,11 @@ public static partial class PoweredFlightIntegrator
     public readonly record struct AeroEval(AeroModel.Result Aero, double Pressure, Vec2D DragDir,
         double ComAlongFlow, double PrincipalAxisPerpFlow);
 
-    /// <summary>The air on the vessel now, or null outside the atmosphere, at rest in it, or with no blueprint.</summary>
-    public static AeroEval? EvaluateAero(Vessel vessel)
+    /// <summary>
+    /// The air on the vessel now, with its nose at <paramref name="angle"/> (its own angle when null), or null
+    /// outside the atmosphere, at rest in it, or with no blueprint.
+    /// </summary>
+    public static AeroEval? EvaluateAero(Vessel vessel, double? angle = null)
     {
         var state = vessel.State;
         if (vessel.PrimaryBody.Atmosphere is not { } atmosphere || vessel.Blueprint is not { } blueprint) return null;
@@ -33,7 +36,7 @@ public static partial class PoweredFlightIntegrator
         if (!(density > 0)) return null;
         Vec2D dragDir = state.Velocity * (-1.0 / speed);
         // Body frame is the blueprint's with Y flipped; the flow is the air's motion past the hull.
-        Vec2D body = dragDir.Rotated(-state.Angle), flow = new(body.X, -body.Y);
+        Vec2D body = dragDir.Rotated(-(angle ?? state.Angle)), flow = new(body.X, -body.Y);
         var work = vessel.WindwardWork ??= new WindwardExposure.Workspace();
         var exposure = WindwardExposure.ComputeReusable(blueprint, flow.X, flow.Y, work, vessel,
             static (v, id) => AtmosphericHull.Includes(v, id), AtmosphericHull.GeometryVersion(vessel));
@@ -73,16 +76,49 @@ public static partial class PoweredFlightIntegrator
         if (aero is not { } air) return 0.0;
         double inertia = vessel.Physics?.MomentOfInertia ?? 0;
         if (!(inertia > 0)) return 0.0;
-        double couple = AeroModel.FinTorqueCoefficient(air.Aero, air.ComAlongFlow)
-            + AeroModel.HullTorqueCoefficient(air.Aero, air.ComAlongFlow, air.PrincipalAxisPerpFlow);
-        // The flow frame is the blueprint's, whose Y is flipped from the body: the turn reverses.
-        double alpha = -air.Pressure * couple / inertia;
+        double alpha = AeroCouple(air, inertia);
         double omega = vessel.State.AngularVelocity;
         // Pitch damping: the drag of a hull turning at ω through air at speed v, q·S·L²/(4·I·v).
         double speed = Math.Max(1e-3, vessel.State.Velocity.Length);
         double damping = air.Pressure * (air.Aero.DragArea + air.Aero.FinStabilityArea) * vessel.Height * vessel.Height / (4.0 * inertia * speed);
         double damp = step > 0 ? Math.Min(damping, 1.0 / step) : damping;
         alpha -= omega * damp;
+        return double.IsFinite(alpha) ? alpha : 0.0;
+    }
+
+    /// <summary>The fins' and hull's weathervane couple over the moment of inertia (rad/s²).</summary>
+    private static double AeroCouple(AeroEval air, double inertia)
+    {
+        double couple = AeroModel.FinTorqueCoefficient(air.Aero, air.ComAlongFlow)
+            + AeroModel.HullTorqueCoefficient(air.Aero, air.ComAlongFlow, air.PrincipalAxisPerpFlow);
+        // The flow frame is the blueprint's, whose Y is flipped from the body: the turn reverses.
+        return -air.Pressure * couple / inertia;
+    }
+
+    /// <summary>
+    /// What the control surfaces turn the vessel with per full rotation input (rad/s²) with its nose at
+    /// <paramref name="angle"/>: each enabled surface, swung its full <see cref="WingSpec.ControlDeflectionRad"/>,
+    /// changes its wing's lift by q·S·a·δ, δ being what the stall angle leaves of the swing past the wing's
+    /// angle of attack, at the surface's arm from the centre of mass along the flow, over the moment of inertia.
+    /// </summary>
+    public static double WingControlAcceleration(Vessel vessel, AeroEval? aero, double angle)
+    {
+        if (aero is not { } air || vessel.Blueprint is not { } blueprint
+            || vessel.Physics is not { MomentOfInertia: > 0 } physics) return 0.0;
+        // The air's direction in the body frame; the nose lies along the body's Y axis.
+        Vec2D flow = air.DragDir.Rotated(-angle);
+        double attack = Math.Atan2(Math.Abs(flow.X), Math.Abs(flow.Y));
+        Vec2D com = VesselCollisionGeometry.CentreOfMassBodyLocal(vessel);
+        double sum = 0.0;
+        foreach (var part in blueprint.Parts)
+        {
+            if (PartCatalog.Resolve(part) is not { Wing: { ControlDeflectionRad: > 0 } wing } def
+                || vessel.State.DisabledControlSurfaceIds.Contains(part.InstanceId)) continue;
+            double swing = Math.Clamp(wing.StallAngleRad - attack, 0.0, wing.ControlDeflectionRad);
+            double arm = Math.Abs((VesselPoseSnapshot.RestPartCentreBodyLocal(vessel, part, def) - com).Dot(flow));
+            sum += wing.LiftAreaM2 * wing.LiftSlopePerRad * swing * arm;
+        }
+        double alpha = air.Pressure * sum / physics.MomentOfInertia;
         return double.IsFinite(alpha) ? alpha : 0.0;
     }
 
@@ -180,8 +216,9 @@ public static partial class PoweredFlightIntegrator
                 AstronautLocomotionResolver.Accumulate(world, vessel, controls, vessel.TouchingSurface, h, mass, inertia, ref force, ref torque);
             Vec2D rcs = ApplyFreeSpaceRcs(world, vessel, input, h);
             ApplyRotationalCoast(world, vessel, input, h);
+            double wings = controls.EffectiveRotation != 0 ? controls.EffectiveRotation * WingControlAcceleration(vessel, aero, state.Angle) : 0.0;
             Vec2D acceleration = gravity + drag + rcs + (thrust + force) / mass;
-            state.AngularVelocity += (torque / inertia + PassiveAeroAngularAcceleration(vessel, aero, h)) * h;
+            state.AngularVelocity += (torque / inertia + wings + PassiveAeroAngularAcceleration(vessel, aero, h)) * h;
             // Semi-implicit Euler: the new velocity carries the move.
             state.Velocity += acceleration * h;
             state.MoveBy(state.Velocity * h);

@@ -153,7 +153,7 @@ public static partial class PoweredFlightIntegrator
         public bool RcsAvailable { get; init; }
         /// <summary>Reaction-wheel torque over the moment of inertia.</summary>
         public double WheelAngularAcceleration { get; init; }
-        /// <summary>Control-surface authority the wings add (rad/s²); this model gives wings none.</summary>
+        /// <summary>Control-surface authority the wings add (rad/s²), in the air the vessel flies through.</summary>
         public double WingControlAngularAcceleration { get; init; }
         internal double MomentOfInertia { get; init; }
 
@@ -178,19 +178,30 @@ public static partial class PoweredFlightIntegrator
         double inertia = physics?.MomentOfInertia ?? 0;
         if (vessel.Blueprint is not { } blueprint || !(inertia > 0)) return default;
         bool rcs = vessel.State.RcsEnabled && VesselBlueprintRuntimeInfo.Of(vessel, blueprint).RcsNozzleParts.Length > 0;
+        // Between stars no air reaches the surfaces.
+        bool inAir = !world.Galaxy.IsInterstellar(vessel.Id);
         return new SasActuatorAuthority
         {
             RcsAvailable = rcs,
             WheelAngularAcceleration = physics!.ReactionWheelTorque / inertia,
+            WingControlAngularAcceleration = inAir ? WingControlAcceleration(vessel, EvaluateAero(vessel), vessel.State.Angle) : 0.0,
             MomentOfInertia = inertia,
         };
     }
 
     /// <summary>
-    /// The steady wing trim a hold at <paramref name="targetAngle"/> needs, as an angular
-    /// acceleration and the lag it adds. Control surfaces are not modelled here
-    /// (<see cref="SasActuatorAuthority.WingControlAngularAcceleration"/> is 0), so no trim is needed.
+    /// The steady wing trim a hold at <paramref name="targetAngle"/> needs: the turn the air gives the
+    /// vessel held still there (rad/s²), which the control surfaces must hold against, and their
+    /// authority at that angle (rad/s²), which then stands in for
+    /// <see cref="SasActuatorAuthority.WingControlAngularAcceleration"/> they have now. A vessel
+    /// without surface authority trims nothing.
     /// </summary>
     public static (double Acceleration, double Lag) WingTrimAt(Vessel vessel, in SasActuatorAuthority actuators, double targetAngle)
-        => (0.0, 0.0);
+    {
+        double inertia = vessel.Physics?.MomentOfInertia ?? 0;
+        if (!(actuators.WingControlAngularAcceleration > 0) || !(inertia > 0)
+            || EvaluateAero(vessel, targetAngle) is not { } air) return (0.0, 0.0);
+        double acceleration = AeroCouple(air, inertia);
+        return double.IsFinite(acceleration) ? (acceleration, WingControlAcceleration(vessel, air, targetAngle)) : (0.0, 0.0);
+    }
 }

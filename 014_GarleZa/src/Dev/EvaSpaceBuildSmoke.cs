@@ -13,7 +13,7 @@ using GarleZa.Persistence;
 using GarleZa.UI;
 namespace GarleZa.Dev {
 [Godot.ScriptPathAttribute("res://scripts/dev/EvaSpaceBuildSmoke.cs")]
-public class EvaSpaceBuildSmoke:Godot.Node {
+public partial class EvaSpaceBuildSmoke:Godot.Node {
 /// <summary>
 /// Read and Call see only private or protected instance members of the controller types.
 /// </summary>

@@ -26,7 +26,7 @@ internal sealed partial class FlightSceneController
 
     private void DisableActiveVesselProtection() => _session.DisableProtection(_activeVessel);
 
-    private bool IsActiveProbe() => _activeVessel?.Kind == VesselKind.Probe;
+    private bool IsActiveProbe() => _activeVessel is { } active && VesselKindPolicy.IsProbe(active);
 
     /// <summary>
     /// Sets a one-shot request flag rather than flipping it, so repeated calls before it is read

@@ -39,7 +39,7 @@ public partial class SessionPump:Node
         if(client==null) return;
         if(tree.CurrentScene is FlightScene or GarleZa.UI.MainMenu) return;
         var connectionState=client.State;
-        if(connectionState!=SessionClient.Phase.Lost && connectionState!=SessionClient.Phase.ClosedByHost) return;
+        if(connectionState!=SessionClient.Phase.Disconnected) return;
         // The notice opens only once per client, however many frames it stays lost.
         if(ReferenceEquals(_noticedClient,client)) return;
         _noticedClient=client;

@@ -139,7 +139,7 @@ public partial class TargetInfoPanel : DeckCard
         // The vessel count is checked before ActiveVessel is read; the short-circuit order keeps
         // an empty list from reaching that access.
         if (world is null || world.Vessels.Count <= 0
-            || world.ActiveVessel.Kind == VesselKind.Probe
+            || VesselKindPolicy.IsProbe(world.ActiveVessel)
             || (!NavCardComposer.HasTarget(world)
                 && ManualManeuverNode.Active(world.ActiveVessel) is null))
         {

@@ -94,6 +94,9 @@ internal sealed partial class DeepSkyForm
 	/// <summary>True once any placement value differs from the entry as opened.</summary>
 	public bool PlacementChanged => PlacementBindings.Any(c => c.Changed);
 
+	/// <summary>Why the typed values do not make a valid object, or null when they do.</summary>
+	public string? Problem => TryCollect(out var entry, out var problem) ? DeepSkyEditing.Problem(Kind, entry!) : problem;
+
 	/// <summary>The values the user has typed since the dialog opened. Can be restored into one later opening of the same dialog.</summary>
 	public State Snapshot()
 	{

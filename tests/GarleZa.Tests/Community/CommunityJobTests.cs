@@ -58,6 +58,8 @@ public sealed class CommunityJobTests : IDisposable
 
         Assert.Equal(["Orbital Tug", "Lunar Lander"], (await client.CatalogPageAsync("new", null, null, null)).Items.Select(r => r.Title));
         var lander = Assert.Single((await client.CatalogPageAsync("popular", null, "lunar lan", null)).Items);
+        // The lifter is 1.6 m wide and stands 4 m: 8 by 20 cells of 0.2 m.
+        Assert.Equal((8, 20, "1.6 × 4 m"), (lander.WidthCells, lander.HeightCells, lander.SizeText()));
         Assert.Equal("Orbital Tug", Assert.Single((await client.CatalogPageAsync("new", "station", null, null)).Items).Title);
         Assert.Equal("Lunar Lander", (await client.DownloadCraftAsync(lander)).Blueprint.Name);
         Assert.Equal("test.boosters", Assert.Single(lander.Mods).PackageId);
@@ -65,6 +67,9 @@ public sealed class CommunityJobTests : IDisposable
         var mod = Assert.Single((await client.ModsPageAsync("popular", "parts", null, "boost", null)).Items);
         Assert.Equal(("Heavy Boosters", "1.0.0", 1), ((await client.ModDetailAsync(mod.Id)).Title, mod.Version, mod.RocketCount));
         Assert.Empty((await client.ModsPageAsync("popular", "planets", null, null, null)).Items);
+        // The creator's own list counts the shared rockets that need each mod.
+        Assert.Equal([("test.boosters", 1), ("test.fairings", 0)],
+            (await client.MyModsAsync()).Select(m => (m.PackageId, m.RocketCount)).OrderBy(m => m.PackageId));
     }
 
     [Fact]

@@ -1,10 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
 using GarleZa.Community;
-using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Mods;
 using GarleZa.Persistence;
 using GarleZa.Stubs;
+using GarleZa.Tests.Sim;
 
 namespace GarleZa.Tests.Community;
 
@@ -26,6 +26,7 @@ public sealed class Hangar : IDisposable
 
     public Hangar()
     {
+        _ = new SimWorld();
         AppPaths.OverrideRoot = Folder;
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -57,7 +58,8 @@ public sealed class Hangar : IDisposable
 
     public static CommunityModListing Listing(string title) => new(title, "A summary.", "A description.", null, ["parts"]);
 
-    public static CraftBlueprint Craft(string name) => new(new GridBlueprint { Name = name });
+    /// <summary>The stock lifter under <paramref name="name"/>, as the builder hands a design to the publish dialog.</summary>
+    public static CraftBlueprint Craft(string name) => new(SimWorld.Rocket(name));
 
     public static async Task<CommunityModUploadResult> PublishModAsync(CommunityClient client, string id, string version, string title) =>
         await client.SubmitModAsync(ModArchive(id, version, title), Listing(title), await VerifiedTicketAsync(client), Png);

@@ -10,19 +10,15 @@ namespace GarleZa.Tests.Mods;
 
 /// <summary>Installed mods enabled for a world (WorldContent, as the new-world menu does) or applied by ModManager
 /// (as the Mods screen and Body Studio do) and published into Catalogs. Catalogs starts from the game's stock
-/// content: its stock missions name the stock part roster, which is loaded from assets/parts as the game's
-/// StockPartFolderLoader loads it.</summary>
+/// content: its stock missions name the stock part roster, which TestData loads from assets/parts/stock as the
+/// game's StockPartFolderLoader loads it.</summary>
 [Collection("PartCatalog")]
 public sealed class ModCompositionTests : IDisposable
 {
     private readonly TestData _data = new();
     private readonly ModFolders _mods;
 
-    public ModCompositionTests()
-    {
-        _mods = new ModFolders(_data.Root);
-        PartCatalog.MergeIntoStock(TestData.StockParts);
-    }
+    public ModCompositionTests() => _mods = new ModFolders(_data.Root);
 
     public void Dispose()
     {
@@ -75,6 +71,6 @@ public sealed class ModCompositionTests : IDisposable
 
         Assert.Equal(250_000, Catalogs.System.Single(b => b.Id == "moon").Radius);
         ModManager.DisableAll();
-        Assert.Equal(200_000, Catalogs.System.Single(b => b.Id == "moon").Radius);
+        Assert.Equal(StockMoonRadius, Catalogs.System.Single(b => b.Id == "moon").Radius);
     }
 }

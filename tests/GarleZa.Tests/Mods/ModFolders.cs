@@ -10,6 +10,9 @@ public sealed class ModFolders(string root)
 {
     private int _count;
 
+    /// <summary>The moon's radius in the embedded stock catalog (assets/bodies), which a mod's patch overrides.</summary>
+    public static double StockMoonRadius => GarleZa.Core.Bodies.SolarSystem.DefaultCatalog().Single(b => b.Id == "moon").Radius;
+
     public static string Manifest(string id, int loadOrder = 100) =>
         $$"""{ "schemaVersion": 4, "id": "{{id}}", "name": "{{id}}", "version": "1.0.0", "loadOrder": {{loadOrder}} }""";
 

@@ -82,6 +82,6 @@ public sealed class ModTests : IDisposable
         Assert.Equal("test.bigmoon", composed.Provenance["radius"]);
         Assert.Equal("stock", composed.Provenance["surfaceGravity"]);
         Assert.Equal(new[] { "test.bigmoon" }, composed.AppliedModIds);
-        Assert.Equal(200_000, without.Effective!["radius"]!.GetValue<double>());
+        Assert.Equal(StockMoonRadius, without.Effective!["radius"]!.GetValue<double>());
     }
 }

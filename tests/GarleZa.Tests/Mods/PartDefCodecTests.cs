@@ -1,7 +1,7 @@
 using GarleZa.Core.Codec;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Mods.Codec;
-using GarleZa.Tests.Persistence;
+using GarleZa.Tests.Sim;
 
 namespace GarleZa.Tests.Mods;
 
@@ -12,15 +12,16 @@ public sealed class PartDefCodecTests
     [Fact]
     public void PartWrittenByThePartEditorReadsBackTheSame()
     {
-        var part = TestData.Engine with { Id = "test.booster", Tank = TestData.Tank.Tank, Tags = ["heavy"] };
+        PartDef Stock(string id) => SimWorld.StockParts.Single(p => p.Id == id);
+        var part = Stock("engine_kestrel") with { Id = "test.booster", Tank = Stock("fuel_tank").Tank, Tags = ["heavy"] };
         var json = PartDefCodec.ToJson(part);
         var errors = new CodecErrors();
 
         var back = PartDefCodec.TryFromJson(json, "parts[0]", errors);
 
         Assert.True(errors.IsEmpty, errors.ToString());
-        Assert.Equal((30_000d, 102d, FuelType.Kerolox), (back!.Engine!.MaxThrust, back.Engine.IspVacuum, back.Engine.FuelType));
-        Assert.Equal(240, back.Tank!.Capacity);
+        Assert.Equal((120_000d, 310d, FuelType.Kerolox), (back!.Engine!.MaxThrust, back.Engine.IspVacuum, back.Engine.FuelType));
+        Assert.Equal(4000, back.Tank!.Capacity);
         Assert.Equal(json.ToJsonString(), PartDefCodec.ToJson(back).ToJsonString());
     }
 

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using GarleZa.Core.Rocket.Parts;
 using GarleZa.Net;
 using GarleZa.Persistence;
 using GarleZa.Tests.Persistence;
@@ -9,8 +8,8 @@ using GarleZa.Tests.Persistence;
 namespace GarleZa.Tests.Net;
 
 /// <summary>
-/// A world shared as `--mp-host PORT` shares it (LocalServer.Start: a dedicated SessionHost attached as
-/// HostedWorld.Open attaches it, a WebSocketListener on a free loopback port, the host's own player on
+/// A world shared as `--mp-host PORT` shares it (LocalServer.Start: the save opened and a dedicated SessionHost
+/// attached as HostedWorld.Open does, a WebSocketListener on a free loopback port, the host's own player on
 /// the local link, HostedWorld.Tick every frame), and clients that join as the main menu does
 /// (WebSocketLink.ConnectAsync to ws://address/, SessionClient.Connect, then pumping), all stepped
 /// from the test thread, every wait bounded by <see cref="Patience"/>.
@@ -28,10 +27,10 @@ public sealed class LoopbackRoom : IDisposable
 
     public LoopbackRoom(string saveName = "shared")
     {
-        // The TestData world, with the stock parts the stock career names merged in as the game's
-        // start-up does; the test roster stays among them.
-        PartCatalog.MergeIntoStock([.. TestData.StockParts, TestData.Pod, TestData.Tank, TestData.Engine]);
-        var session = new GameSession(TestData.World(out _, out _)) { SaveName = saveName, MyName = "Hostess" };
+        // HostedWorld.Open's first step: the saved world opened as a server opens it.
+        var store = new SavegameStore(Data.Root);
+        store.Save(TestData.Save(TestData.World(out _, out _), saveName));
+        var session = DedicatedWorld.Open(store, saveName, DedicatedWorld.StartMode.Existing, "Hostess", Note)!;
         var host = new SessionHost(session, "Hostess") { Log = Note, Dedicated = true };
         session.Log = Note;
         World = HostedWorld.Attach(session, host);

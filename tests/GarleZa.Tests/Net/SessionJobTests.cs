@@ -20,6 +20,8 @@ public class SessionJobTests
                 + string.Join(", ", room.Hostess.Session!.Players().Select(p => p.Name)));
         Assert.Equal(2, room.World.Host.ConnectedPeerCount);
         Assert.Contains(bob.Session!.Players(), row => row.IsSelf && row.Name == "Bob");
+        // The server simulates every player's craft: the world it hands a joiner is a shared one.
+        Assert.True(bob.Session.World.SharedWorld);
     }
 
     [Fact]
@@ -51,6 +53,23 @@ public class SessionJobTests
         var craft = room.World.Session.World.ById(bob.LastLaunchedVesselId!)!;
         Assert.Equal(bob.PeerId, room.World.Host.LeaseOwner(craft.Id));
         Assert.NotNull(bob.Session!.World.ById(craft.Id));
+    }
+
+    /// <summary>The flight scene opens a save with <c>singleActivePlayer: false</c>: its focus stays on its own
+    /// craft and never falls back onto one flown elsewhere (a copy another domain flies), as a session that is
+    /// the world's single active player may.</summary>
+    [Fact]
+    public void AFlightLoadKeepsItsFocusOnItsOwnCraft()
+    {
+        using var data = new TestData();
+        var save = TestData.Save(TestData.World(out var pad, out var orbiter), "Voyage");
+        foreach (bool single in new[] { true, false })
+        {
+            var world = GameSession.LoadSavegame(save, default, "Pilot", singleActivePlayer: single).World;
+            world.ById(orbiter.Id)!.Remote = true;
+            world.RemoveVessel(world.ById(pad.Id)!);
+            Assert.Equal(single, world.HasActiveVessel);
+        }
     }
 
     [Fact]

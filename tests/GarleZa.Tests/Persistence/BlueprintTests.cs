@@ -23,7 +23,7 @@ public sealed class BlueprintTests : IDisposable
         Assert.Equal(("Lifter", 3), (listing.Name, listing.PartCount));
         var craft = store.LoadCraft("Lifter");
         Assert.Equal(new[] { "eng", "tank", "pod" }, craft.Blueprint.Parts.Select(p => p.InstanceId));
-        Assert.Equal(TestData.Tank.Id, craft.Blueprint.Parts[1].CatalogId);
+        Assert.Equal("fuel_tank", craft.Blueprint.Parts[1].CatalogId);
 
         var code = BlueprintShareCode.Encode(craft);
         Assert.StartsWith(BlueprintShareCode.Magic, code);
@@ -31,7 +31,7 @@ public sealed class BlueprintTests : IDisposable
         store.Save(pasted with { Blueprint = pasted.Blueprint.With(name: "Lifter (2)") });
 
         Assert.Equal(new[] { "Lifter", "Lifter (2)" }, store.List().Select(b => b.Name));
-        Assert.Equal(3.2, store.Load("Lifter (2)").Parts[1].HeightMetres);
+        Assert.Equal(1.6, store.Load("Lifter (2)").Parts[1].HeightMetres);
     }
 
     private static string Gzipped(string text)

@@ -35,6 +35,8 @@ public sealed class SavegameTests : IDisposable
         Assert.Equal(new[] { orbiter.Id, pad.Id }, save.Vessels.Select(v => v.Id).Order());
         var back = save.Vessels.Single(v => v.Id == orbiter.Id);
         Assert.Equal((orbiter.State.Position, orbiter.State.Velocity), (back.Position, back.Velocity));
+        // The kind is written under its one name, as the first saves wrote it.
+        Assert.Equal("Player", back.Kind);
         Assert.Equal(new[] { "eng", "tank", "pod" }, back.Blueprint.Parts.Select(p => p.InstanceId));
         Assert.Equal(("story", 2, 120, 3), (save.Mode, save.CareerVersion, save.ResearchXp, save.LaunchCount));
         var program = save.Program!.Restore();

@@ -7,30 +7,22 @@ namespace GarleZa.Tests.Sim;
 /// <summary>A landed base on a fuel deposit mines into its colony stock (the production pass the
 /// simulator runs after its power step), and a refuel is paid from that stock.</summary>
 [Collection("PartCatalog")]
-public sealed class ColonyTests : IDisposable
+public sealed class ColonyTests
 {
     private const double Step = 600;
 
     private readonly SimWorld _parts = new();
 
-    public void Dispose() => _parts.Dispose();
-
-    // Rig, depot, an empty tank and a pod, resting (asleep) on the earth's fuel deposit in a
-    // training world, where colony production runs.
-    private static WorldState Base(out Vessel craft, out ResourceDeposit deposit)
+    // Mining rig, fuel depot, an empty tank and a probe core, resting (asleep) on the earth's fuel deposit
+    // in a training world, where colony production runs.
+    private static WorldState Base(out Vessel craft, out ResourceDeposit deposit, string command = "command_probe")
     {
         var earth = SimWorld.System().ById("earth");
         deposit = ResourceDeposits.Of(earth).First(d => d.Kind == ResourceKind.Fuel);
-        var bp = new GridBlueprint
-        {
-            Name = "Base",
-            Parts =
-            [
-                SimWorld.Part("rig", SimWorld.Rig, 0), SimWorld.Part("depot", SimWorld.Depot, 8),
-                new GridPart(SimWorld.Part("tank", SimWorld.Tank, 16)) { TankFillFraction = 0 },
-                SimWorld.Part("pod", SimWorld.Pod, 32),
-            ],
-        };
+        var bp = SimWorld.Stack("Base",
+            SimWorld.Part("rig", "mining_rig", 0), SimWorld.Part("depot", "fuel_depot", 0),
+            new GridPart(SimWorld.Part("tank", "fuel_tank", 0, 1.6, 0.8)) { TankFillFraction = 0 },
+            SimWorld.Part("pod", command, 0));
         var world = SimWorld.OnPad(bp, out craft, deposit.CenterAngle);
         world.Progression.Mode = GameMode.Training;
         craft.Sleeping = true;
@@ -56,10 +48,11 @@ public sealed class ColonyTests : IDisposable
         double mined = deposit.KgPerFullMine * Step / ColonyProduction.FullMineProductionSeconds;
         Assert.Equal(mined, Stock(world), 6);
 
+        double capacity = VesselFuel.PropellantCapacityKg(craft);
         Assert.Equal(ColonyRefuelRefusal.None, ColonyRefuel.Apply(world, craft, craft.Id, null));
-        Assert.Equal(240, craft.State.TankFuelKg["tank"], 6);
-        Assert.Equal(mined - 240, Stock(world), 6);
-        Assert.Contains(world.SimEvents, e => e is ColonyRefueledEvent { Kg: 240 });
+        Assert.Equal(capacity, craft.State.TankFuelKg["tank"], 6);
+        Assert.Equal(mined - capacity, Stock(world), 6);
+        Assert.Contains(world.SimEvents, e => e is ColonyRefueledEvent { Kg: var kg } && Math.Abs(kg - capacity) < 1e-6);
     }
 
     [Fact]
@@ -77,6 +70,18 @@ public sealed class ColonyTests : IDisposable
         double left = Stock(world);
         Assert.Equal(ColonyRefuelRefusal.AlreadyFull, ColonyRefuel.Apply(world, craft, craft.Id, null));
         Assert.Equal(left, Stock(world), 9);
+    }
+
+    /// <summary>A settlement is made of probes (craft a probe core steers); a base under a capsule that needs
+    /// its crew is not one of its members and mines nothing into its stock.</summary>
+    [Fact]
+    public void ABaseUnderACrewedCapsuleIsNoMemberOfTheSettlement()
+    {
+        var world = Base(out var craft, out _, "command_pallas");
+        Assert.False(ColonyBudget.IsColonyMember(world, craft, craft.PrimaryBody));
+        Mine(world, Step);
+        Assert.Equal(0, Stock(world));
+        Assert.True(ColonyBudget.IsColonyMember(Base(out var probe, out _), probe, probe.PrimaryBody));
     }
 
     [Fact]

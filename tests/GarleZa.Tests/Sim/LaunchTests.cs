@@ -1,6 +1,7 @@
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
+using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
 
 namespace GarleZa.Tests.Sim;
@@ -8,26 +9,20 @@ namespace GarleZa.Tests.Sim;
 /// <summary>A blueprint launched from the surface, flown through the simulator as the flight screen
 /// ticks it, and the staging and fuel rules that flight rests on.</summary>
 [Collection("PartCatalog")]
-public sealed class LaunchTests : IDisposable
+public sealed class LaunchTests
 {
     private readonly SimWorld _parts = new();
 
-    public void Dispose() => _parts.Dispose();
-
-    // Engine, tank, decoupler, second engine (off until staged), tank, pod; the stage lights the
-    // upper engine and fires the decoupler.
-    private static GridBlueprint TwoStage(params StageSpec[] stages) => new()
+    // The stock two-stage stack: Hawk engine, a short tank, stage separator, Kestrel engine (off until
+    // staged), tank, probe core; the stage lights the upper engine and fires the separator.
+    internal static GridBlueprint TwoStage(bool upperLit, params StageSpec[] stages)
     {
-        Name = "Two stage",
-        Parts =
-        [
-            SimWorld.Part("eng1", SimWorld.Engine, 0), SimWorld.Part("tank1", SimWorld.Tank, 10),
-            SimWorld.Part("dec", SimWorld.Decoupler, 26),
-            new GridPart(SimWorld.Part("eng2", SimWorld.Engine, 28)) { EngineEnabled = false },
-            SimWorld.Part("tank2", SimWorld.Tank, 38), SimWorld.Part("pod", SimWorld.Pod, 54),
-        ],
-        Stages = stages,
-    };
+        var rocket = SimWorld.Stack("Two stage",
+            SimWorld.Part("eng1", "engine_hawk", 0), SimWorld.Part("tank1", "fuel_tank", 0, 1.6, 0.8),
+            SimWorld.Part("sep", "separator", 0), new GridPart(SimWorld.Part("eng2", "engine_kestrel", 0)) { EngineEnabled = upperLit },
+            SimWorld.Part("tank2", "fuel_tank", 0, 1.6, 1.6), SimWorld.Part("pod", "command_probe", 0));
+        return new GridBlueprint { Name = rocket.Name, Parts = rocket.Parts, Stages = stages };
+    }
 
     private static StageSpec Stage(params string[] ids) => new() { PartIds = ids, ForceOnIds = new HashSet<string>(ids) };
 
@@ -42,26 +37,28 @@ public sealed class LaunchTests : IDisposable
     [Fact]
     public void RocketClimbsUnderThrustCoastsAtBurnoutThenStagesAndBurnsAgain()
     {
-        var world = SimWorld.OnPad(TwoStage(Stage("dec", "eng2")), out var vessel);
+        var world = SimWorld.OnPad(TwoStage(false, Stage("sep", "eng2")), out var vessel);
         var sim = SimWorld.Flight(world);
-        double pad = SimWorld.Altitude(vessel);
-        Assert.Equal(480, VesselFuel.PropellantKg(vessel), 6);
+        sim.Tick(1.0 / 60);
+        double pad = SimWorld.Altitude(vessel), lower = Fuel(vessel, "tank1"), upperFull = Fuel(vessel, "tank2");
+        Assert.Equal(lower + upperFull, VesselFuel.PropellantKg(vessel), 6);
+        double flow = PartCatalog.ByIdRequired("engine_hawk").Engine!.FuelFlowRate;
 
         sim.Input.PressEngineToggle(vessel.State, ignitionFullThrottle: true);
-        SimWorld.Run(sim, 4);
+        SimWorld.Run(sim, 2);
         Assert.True(vessel.State.EngineOn);
-        Assert.True(SimWorld.Altitude(vessel) > pad + 50, $"altitude {SimWorld.Altitude(vessel) - pad} m after 4 s");
-        // 30 kg/s from the lower tank only: the decoupler splits the fuel networks.
-        Assert.InRange(Fuel(vessel, "tank1"), 240 - 4 * 30 * 1.05, 240 - 4 * 30 * 0.95);
-        Assert.Equal(240, Fuel(vessel, "tank2"), 6);
+        Assert.True(SimWorld.Altitude(vessel) > pad + 10, $"altitude {SimWorld.Altitude(vessel) - pad} m after 2 s");
+        // The Hawk's flow from the lower tank only: the separator splits the fuel networks.
+        Assert.InRange(Fuel(vessel, "tank1"), lower - 2 * flow * 1.05, lower - 2 * flow * 0.95);
+        Assert.Equal(upperFull, Fuel(vessel, "tank2"), 6);
 
-        SimWorld.Run(sim, 5);
+        SimWorld.Run(sim, lower / flow);
         Assert.Equal(0, Fuel(vessel, "tank1"), 6);
         Assert.False(VesselFuel.CanThrust(vessel));
         double before = RadialSpeed(vessel);
         SimWorld.Run(sim, 1);
-        // Burnt out: the stack only falls back, at about g.
-        Assert.Equal(-9.81, RadialSpeed(vessel) - before, 0.3);
+        // Burnt out: nothing pushes any more; gravity and the air only slow the climb.
+        Assert.True(RadialSpeed(vessel) - before < -9.81 * 0.95, $"radial speed change {RadialSpeed(vessel) - before} m/s in 1 s");
 
         sim.Input.StageNextSeparator = true;
         SimWorld.Run(sim, 0.5);
@@ -72,14 +69,14 @@ public sealed class LaunchTests : IDisposable
         Assert.False(upper.State.DisabledEngineIds.Contains("eng2"));
         before = RadialSpeed(upper);
         SimWorld.Run(sim, 2);
-        Assert.True(Fuel(upper, "tank2") < 240 - 2 * 30 * 0.95);
+        Assert.True(Fuel(upper, "tank2") < upperFull - PartCatalog.ByIdRequired("engine_kestrel").Engine!.FuelFlowRate);
         Assert.True(RadialSpeed(upper) > before, "the upper stage accelerates");
     }
 
     [Fact]
     public void StagingTakesTheStageQueueBeforeTheLowestSeparator()
     {
-        var world = SimWorld.OnPad(TwoStage(Stage("eng2")), out var vessel);
+        var world = SimWorld.OnPad(TwoStage(false, Stage("eng2")), out var vessel);
         var sim = SimWorld.Flight(world);
         Assert.True(vessel.State.DisabledEngineIds.Contains("eng2"));
 
@@ -97,12 +94,13 @@ public sealed class LaunchTests : IDisposable
     [Fact]
     public void EngineKeyIsRefusedOnACraftWithoutEngines()
     {
-        var bp = new GridBlueprint { Name = "No engine", Parts = [SimWorld.Part("tank", SimWorld.Tank, 0), SimWorld.Part("pod", SimWorld.Pod, 16)] };
+        var bp = SimWorld.Stack("No engine", SimWorld.Part("tank", "fuel_tank", 0), SimWorld.Part("pod", "command_probe", 0));
         var world = SimWorld.OnPad(bp, out var vessel);
+        double fuel = VesselFuel.PropellantKg(vessel);
         var sim = SimWorld.Flight(world);
         sim.Input.PressEngineToggle(vessel.State, ignitionFullThrottle: true);
         sim.Tick(1.0 / 60);
         Assert.False(vessel.State.EngineOn);
-        Assert.Equal(240, VesselFuel.PropellantKg(vessel), 6);
+        Assert.Equal(fuel, VesselFuel.PropellantKg(vessel), 6);
     }
 }

@@ -4,14 +4,11 @@ using GarleZa.Core.Sim;
 namespace GarleZa.Tests.Sim;
 
 /// <summary>A story mission met in flight: the simulator's mission pass marks it done, counts it
-/// once and lets go of it as the accepted mission. (No reward: granting one reads the stock career,
-/// which needs the stock part files.)</summary>
+/// once and lets go of it as the accepted mission.</summary>
 [Collection("PartCatalog")]
-public sealed class MissionTests : IDisposable
+public sealed class MissionTests
 {
     private readonly SimWorld _parts = new();
-
-    public void Dispose() => _parts.Dispose();
 
     private static MissionDef Orbit(string id, params string[] prerequisites) => new()
     {

@@ -7,13 +7,11 @@ namespace GarleZa.Tests.Sim;
 
 /// <summary>A craft in orbit read and predicted as the HUD readout and the map's orbit legs do.</summary>
 [Collection("PartCatalog")]
-public sealed class OrbitTests : IDisposable
+public sealed class OrbitTests
 {
-    private const double Periapsis = SimWorld.EarthRadius + 100_000, Apoapsis = SimWorld.MoonOrbit;
+    private static readonly double Periapsis = SimWorld.EarthRadius + 100_000;
 
     private readonly SimWorld _parts = new();
-
-    public void Dispose() => _parts.Dispose();
 
     private static double Direction(CelestialBody moon, CelestialBody earth, double time)
     {
@@ -21,26 +19,30 @@ public sealed class OrbitTests : IDisposable
         return Math.Atan2(p.Y, p.X);
     }
 
-    // The transfer orbit's periapsis is put opposite to where the moon will be at apoapsis (offset
-    // 0), or a quarter turn away from it (no encounter).
+    // The transfer orbit reaches out to the moon's distance at apoapsis and has its periapsis opposite to
+    // where the moon will then be (offset 0), or a quarter turn away from it (no encounter).
     [Theory]
     [InlineData(0.0, true)]
     [InlineData(Math.PI / 2, false)]
     public void TransferOrbitReadsItsApsidesAndMeetsTheMoonOnlyWhenPhased(double offset, bool meets)
     {
-        var probe = SimWorld.System();
-        CelestialBody earth = probe.ById("earth"), moon = probe.ById("moon");
-        double a = (Periapsis + Apoapsis) / 2, halfPeriod = Math.PI * Math.Sqrt(a * a * a / earth.Mu);
-        var world = SimWorld.InOrbit(SimWorld.Rocket(), Periapsis, Apoapsis, 0, out _);
-        double now = world.EvalTime;
-        earth = world.SolarSystem.ById("earth");
-        double angle = Direction(world.SolarSystem.ById("moon"), earth, now + halfPeriod) + Math.PI + offset;
-        world = SimWorld.InOrbit(SimWorld.Rocket(), Periapsis, Apoapsis, angle, out var vessel);
+        var world = SimWorld.InOrbit(SimWorld.Rocket(), Periapsis, 2 * Periapsis, 0, out _);
+        CelestialBody earth = world.SolarSystem.ById("earth"), moon = world.SolarSystem.ById("moon");
+        double now = world.EvalTime, apoapsis = 0, halfPeriod = 0;
+        // The moon's distance sets the flight time, which sets where the moon is: a few rounds settle both.
+        for (int round = 0; round < 4; round++)
+        {
+            double a = (Periapsis + Math.Max(apoapsis, 2 * Periapsis)) / 2;
+            halfPeriod = Math.PI * Math.Sqrt(a * a * a / earth.Mu);
+            apoapsis = (moon.StateAtTime(now + halfPeriod).Position - earth.StateAtTime(now + halfPeriod).Position).Length;
+        }
+        double angle = Direction(moon, earth, now + halfPeriod) + Math.PI + offset;
+        world = SimWorld.InOrbit(SimWorld.Rocket(), Periapsis, apoapsis, angle, out var vessel);
         earth = world.SolarSystem.ById("earth");
 
         var sample = new ReadoutSampler().Sample(world, vessel, ReadoutNeeds.Orbit);
         Assert.Equal(100_000, sample.PeriapsisAltitude, 1.0);
-        Assert.Equal(Apoapsis - SimWorld.EarthRadius, sample.ApoapsisAltitude, 10.0);
+        Assert.Equal(apoapsis - earth.Radius, sample.ApoapsisAltitude, 10.0);
 
         var elements = OrbitSolver.FromStateVector(vessel.State.Position, vessel.State.Velocity, world.EffectiveMu(earth))!;
         Assert.Null(PatchedConicsPredictor.PredictExit(elements, earth, world.EvalTime, world.Gravity));
@@ -55,7 +57,7 @@ public sealed class OrbitTests : IDisposable
     [Fact]
     public void EscapeTrajectoryLeavesForTheSunAtTheEdgeOfTheSphereOfInfluence()
     {
-        var world = SimWorld.InOrbit(SimWorld.Rocket(), Periapsis, Apoapsis, 0, out var vessel);
+        var world = SimWorld.InOrbit(SimWorld.Rocket(), Periapsis, 2 * Periapsis, 0, out var vessel);
         var earth = vessel.PrimaryBody;
         // Half again the escape speed: a hyperbola.
         vessel.State.Velocity = vessel.State.Velocity * (1.5 * Math.Sqrt(2 * earth.Mu / Periapsis) / vessel.State.Velocity.Length);

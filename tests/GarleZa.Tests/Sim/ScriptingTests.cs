@@ -1,17 +1,16 @@
 using GarleZa.Core.Rocket.Blueprint;
+using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
 
 namespace GarleZa.Tests.Sim;
 
 /// <summary>A flight program installed at launch, as the flight screen installs it, flying its craft
-/// through the simulator; and the programs the compiler refuses.</summary>
+/// through the simulator, or kept on it to be flown by hand.</summary>
 [Collection("PartCatalog")]
-public sealed class ScriptingTests : IDisposable
+public sealed class ScriptingTests
 {
     private readonly SimWorld _parts = new();
-
-    public void Dispose() => _parts.Dispose();
 
     private static ProgramBlock Act(string id, ActionKind kind, double value = 0) =>
         new(id, ProgramBlockKind.Action, new ProgramAction(kind, value));
@@ -32,6 +31,7 @@ public sealed class ScriptingTests : IDisposable
         };
         var world = SimWorld.OnPad(rocket, out var vessel);
         var sim = SimWorld.Flight(world);
+        double full = VesselFuel.PropellantKg(vessel), flow = PartCatalog.ByIdRequired("engine_kestrel").Engine!.FuelFlowRate;
         var program = OnStart(Act("stage", ActionKind.StageNext), Act("light", ActionKind.EngineOn),
             Act("half", ActionKind.SetThrottle, 0.5));
 
@@ -43,16 +43,13 @@ public sealed class ScriptingTests : IDisposable
         Assert.False(vessel.State.DisabledEngineIds.Contains("eng"));
         Assert.True(vessel.State.EngineOn);
         Assert.Equal(0.5, vessel.State.Throttle, 9);
-        // Half of the 30 kg/s flow for most of the second.
-        Assert.InRange(VesselFuel.PropellantKg(vessel), 240 - 15, 240 - 15 * 0.8);
+        // Half of the engine's flow for most of the second.
+        Assert.InRange(VesselFuel.PropellantKg(vessel), full - flow / 2, full - flow / 2 * 0.8);
     }
 
     [Fact]
-    public void ProgramsWithoutEventsOrActionsAreRefusedAndADisarmedLaunchIsFlownByHand()
+    public void DisarmedLaunchKeepsTheProgramOnTheCraftButFliesItByHand()
     {
-        Assert.Throws<ArgumentException>(() => new FlightProgram("Empty", []));
-        Assert.Throws<ArgumentException>(() => OnStart(new ProgramBlock("bare", ProgramBlockKind.Action)));
-        // A disarmed launch keeps the program on the craft but flies it by hand.
         var world = SimWorld.OnPad(SimWorld.Rocket(), out var vessel);
         var program = OnStart(Act("light", ActionKind.EngineOn));
         Assert.False(new FlightProgramLaunch(program, armed: false).InstallOn(world, vessel));

@@ -1,80 +1,76 @@
+using System.Text.Json.Nodes;
 using GarleZa.Core.Bodies;
-using GarleZa.Core.Colony;
+using GarleZa.Core.Codec;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
+using GarleZa.Mods.Codec;
 
 namespace GarleZa.Tests.Sim;
 
 /// <summary>
-/// A small roster (probe pod, kerolox tank, engine, decoupler, extractor rig, fuel depot) with its
-/// faces as the part files author them (fuel flows engine top to tank, a decoupler stages), and a
-/// sun-earth-moon system, as the game's part and body files would give them. The sun takes the
-/// "planet" kind so that no star look (the galaxy tables) is resolved. The roster is process-wide,
-/// so every class using this runs in the "PartCatalog" collection.
+/// The game's own data as it loads it: the stock parts of assets/parts/stock merged into the roster
+/// (StockPartFolderLoader.LoadAll hands them to PartCatalog.MergeIntoStock; here the core's PartDefCodec
+/// reads the part.json files) and the home system of the embedded default body catalog (assets/bodies).
+/// The roster is process-wide, so every class using this runs in the "PartCatalog" collection.
 /// </summary>
-public sealed class SimWorld : IDisposable
+public sealed class SimWorld
 {
-    public const double EarthRadius = 600_000, MoonOrbit = 12_000_000;
+    public static readonly IReadOnlyList<PartDef> StockParts = ReadStockParts();
 
-    public static readonly PartDef Pod = new()
+    private static IReadOnlyList<PartDef> ReadStockParts()
     {
-        Id = "pod", Name = "Pod", Width = 1.6, Height = 1.6, DryMass = 400, Command = new CommandSpec(),
-    };
-    public static readonly PartDef Tank = new()
-    {
-        Id = "tank", Name = "Tank", Width = 1.6, Height = 3.2, DryMass = 100,
-        FaceKindsAuthored = true, FaceTop = FaceKind.StackTop, FaceBottom = FaceKind.StackBottom,
-        Tank = new TankSpec { Capacity = 240, FuelType = FuelType.Kerolox, AutoTaper = false },
-    };
-    public static readonly PartDef Engine = new()
-    {
-        Id = "engine", Name = "Engine", Width = 1.6, Height = 2.0, DryMass = 150,
-        FaceKindsAuthored = true, FaceTop = FaceKind.EngineTop, FaceBottom = FaceKind.StackBottom,
-        Engine = new EngineSpec { MaxThrust = 30_000, IspVacuum = 102, IspSeaLevel = 102, FuelFlowRate = 30, FuelType = FuelType.Kerolox },
-    };
-    public static readonly PartDef Decoupler = new()
-    {
-        Id = "decoupler", Name = "Decoupler", Width = 1.6, Height = 0.4, DryMass = 20, Separator = new SeparatorSpec(),
-        FaceKindsAuthored = true, FaceTop = FaceKind.SeparatorTop, FaceBottom = FaceKind.SeparatorBottom,
-    };
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "assets", "parts", "stock")))
+            root = root.Parent ?? throw new DirectoryNotFoundException("assets/parts/stock not found above the test folder");
+        var parts = new List<PartDef>();
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(root.FullName, "assets", "parts", "stock"), "part.json", SearchOption.AllDirectories))
+        {
+            var errors = new CodecErrors();
+            var part = PartDefCodec.TryFromJson((JsonObject)JsonNode.Parse(File.ReadAllText(file))!, file, errors);
+            Assert.True(part is not null && errors.IsEmpty, errors.ToString());
+            parts.Add(part!);
+        }
+        return parts;
+    }
 
-    public static readonly PartDef Rig = new()
+    public SimWorld() => PartCatalog.MergeIntoStock(StockParts);
+
+    /// <summary>A stock part centred on the stack axis with its bottom at <paramref name="gridY"/> (0.2 m cells), at
+    /// its catalog size or at one of its authored sizes.</summary>
+    public static GridPart Part(string id, string catalogId, long gridY, double? width = null, double? height = null)
     {
-        Id = "rig", Name = "Rig", Width = 1.6, Height = 1.6, DryMass = 300, Extractor = new ExtractorSpec(),
-    };
-    public static readonly PartDef Depot = new()
+        var def = PartCatalog.ByIdRequired(catalogId);
+        double w = width ?? def.Width, h = height ?? def.Height;
+        return new GridPart
+        {
+            InstanceId = id, CatalogId = catalogId, GridX = -(long)Math.Round(w / 0.2) / 2, GridY = gridY,
+            WidthMetres = w, HeightMetres = h,
+        };
+    }
+
+    /// <summary>The parts stacked bottom up, each on the one before it.</summary>
+    public static GridBlueprint Stack(string name, params GridPart[] parts)
     {
-        Id = "depot", Name = "Depot", Width = 1.6, Height = 1.6, DryMass = 300,
-        Warehouse = new WarehouseSpec { Resource = ResourceKind.Fuel },
-    };
+        long y = 0;
+        var placed = new List<GridPart>();
+        foreach (var part in parts)
+        {
+            placed.Add(new GridPart(part) { GridY = y });
+            y += (long)Math.Round(part.HeightMetres!.Value / 0.2);
+        }
+        return new GridBlueprint { Name = name, Parts = placed };
+    }
 
-    public SimWorld() => PartCatalog.ReplaceAll([Pod, Tank, Engine, Decoupler, Rig, Depot]);
+    /// <summary>A small stock lifter: Kestrel engine, a short fuel tank, probe core.</summary>
+    public static GridBlueprint Rocket(string name = "Lifter") => Stack(name,
+        Part("eng", "engine_kestrel", 0), Part("tank", "fuel_tank", 0, 1.6, 1.6), Part("pod", "command_probe", 0));
 
-    public void Dispose() => PartCatalog.ResetToStock();
+    public static SolarSystem System() => SolarSystem.FromCatalog(SolarSystem.DefaultCatalog());
 
-    public static GridPart Part(string id, PartDef def, int gridY) => new()
-    {
-        InstanceId = id, CatalogId = def.Id, GridX = 0, GridY = gridY, WidthMetres = def.Width, HeightMetres = def.Height,
-    };
-
-    /// <summary>The starter stack: engine at the bottom, tank, pod on top (0.2 m cells).</summary>
-    public static GridBlueprint Rocket() => new()
-    {
-        Name = "Test rocket",
-        Parts = [Part("eng", Engine, 0), Part("tank", Tank, 10), Part("pod", Pod, 26)],
-    };
-
-    public static SolarSystem System() => SolarSystem.FromCatalog(
-    [
-        new BodyDef { Id = "sun", Name = "Sun", Kind = "planet", Radius = 2.6e8, SurfaceGravity = 274, Luminosity = 1 },
-        new BodyDef { Id = "earth", Name = "Earth", Radius = EarthRadius, SurfaceGravity = 9.81, ParentId = "sun",
-            Orbit = new BodyOrbitDef(1.36e10, 1.36e10), Resources = new BodyResources(0.7, 0.25, 0.55, 0) },
-        new BodyDef { Id = "moon", Name = "Moon", Radius = 200_000, SurfaceGravity = 1.63, ParentId = "earth",
-            Orbit = new BodyOrbitDef(MoonOrbit, MoonOrbit) },
-    ]);
+    public static double EarthRadius => System().ById("earth").Radius;
 
     /// <summary>
     /// The vessel standing upright on the earth at <paramref name="angle"/>, as SavegameAdapter.SpawnVessel places a
@@ -106,7 +102,7 @@ public sealed class SimWorld : IDisposable
         return new WorldState(system, [vessel], vessel.Id);
     }
 
-    /// <summary>The flight simulator with no story missions (the stock career needs the stock part files).</summary>
+    /// <summary>The flight simulator with no story missions.</summary>
     public static Simulator Flight(WorldState world) => new(world, new MissionCatalog([]));
 
     public static double Altitude(Vessel vessel) => vessel.State.Position.Length - vessel.PrimaryBody.Radius;

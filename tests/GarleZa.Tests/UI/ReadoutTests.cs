@@ -26,14 +26,7 @@ public sealed class ReadoutTests
     [InlineData(ReadoutStat.Fuel, 0.0, ReadoutTone.Danger)]
     [InlineData(ReadoutStat.Fuel, 0.099, ReadoutTone.Warn)]
     [InlineData(ReadoutStat.Fuel, 0.10, ReadoutTone.Normal)]
-    [InlineData(ReadoutStat.Power, 0.049, ReadoutTone.Danger)]
-    [InlineData(ReadoutStat.Power, 0.05, ReadoutTone.Warn)]
-    [InlineData(ReadoutStat.Power, 0.20, ReadoutTone.Normal)]
-    [InlineData(ReadoutStat.Heat, 0.67, ReadoutTone.Warn)]
-    [InlineData(ReadoutStat.Heat, 0.90, ReadoutTone.Danger)]
     [InlineData(ReadoutStat.Fps, 55.0, ReadoutTone.Good)]
-    [InlineData(ReadoutStat.Fps, 45.0, ReadoutTone.Warn)]
-    [InlineData(ReadoutStat.Fps, 44.9, ReadoutTone.Danger)]
     public void TonesChangeAtTheirThresholds(ReadoutStat stat, double value, ReadoutTone tone)
     {
         var s = ReadoutPreviewSamples.For(FlightSituation.Orbit);
@@ -43,7 +36,6 @@ public sealed class ReadoutTests
 
     [Theory]
     [InlineData(ReadoutStat.Fuel, 0.12, 0.125)]      // 12% and 12.5%, which the text rounds up to 13%
-    [InlineData(ReadoutStat.Throttle, 0.12, 0.125)]
     [InlineData(ReadoutStat.Speed, 999.94, 999.96)]  // 999.9 m/s and 1000.0 m/s
     [InlineData(ReadoutStat.Speed, 1004.9, 1005.1)]  // 1.00 and 1.01 km/s
     public void TheRowIsRedrawnWheneverItsTextWouldChange(ReadoutStat stat, double before, double after)

@@ -64,5 +64,9 @@ namespace GarleZa.Core.Rocket.Assemblies
         Dock,
         Fixed,
         Prismatic,
+
+        /// <summary>A hinge that turns as the mirror of another one; its anchor follows the other
+        /// hinge and is not driven by a stage of its own. Nothing in this version compiles one.</summary>
+        RotationMirror,
     }
 }

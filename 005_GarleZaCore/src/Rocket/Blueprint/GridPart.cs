@@ -214,6 +214,7 @@ public sealed class GridPart
         BaseStyleId = source.BaseStyleId;
         MarkingStyleId = source.MarkingStyleId;
         SurfaceStyleId = source.SurfaceStyleId;
+        SurfacePackId = source.SurfacePackId;
         Rotation = source.Rotation;
         Mirrored = source.Mirrored;
         WidthMetres = source.WidthMetres;
@@ -422,6 +423,9 @@ public sealed class GridPart
     public string? BaseStyleId { get; init; }
     public string? MarkingStyleId { get; init; }
     public string? SurfaceStyleId { get; init; }
+
+    /// <summary>A pack of surface styles the part wears; a skin change clears it with the styles.</summary>
+    public string? SurfacePackId { get; init; }
 
     /// <summary>Rotation steps of the part's footprint. Default 0.</summary>
     public int Rotation { get; init; }

@@ -113,9 +113,20 @@ public sealed partial record PartDef
     public IReadOnlyList<RcsNozzle> RcsNozzles => Rcs?.Nozzles ?? [];
     /// <summary>The nozzles that fire; empty means all of them.</summary>
     public IReadOnlyList<int> ActiveRcsNozzleIndices => Rcs?.ActiveNozzleIndices ?? [];
-    /// <summary>Whether nozzle <paramref name="index"/> fires on the part placed by <paramref name="attachmentId"/>.</summary>
-    public bool IsNozzleActive(string? attachmentId, int index) =>
-        ActiveRcsNozzleIndices.Count == 0 || ActiveRcsNozzleIndices.Contains(index);
+    /// <summary>
+    /// Whether nozzle <paramref name="index"/> fires on the part placed by <paramref name="attachmentId"/>:
+    /// the listed nozzles; with none listed every nozzle, save that a part mounted by an attachment
+    /// keeps still those whose exhaust blows into its mount.
+    /// </summary>
+    public bool IsNozzleActive(string? attachmentId, int index)
+    {
+        if (ActiveRcsNozzleIndices.Count > 0) return ActiveRcsNozzleIndices.Contains(index);
+        if (attachmentId is null || index < 0 || index >= RcsNozzles.Count) return true;
+        foreach (var mount in Attachments)
+            // The thrust pushes opposite the exhaust, so a nozzle pushing away from the mount blows into it.
+            if (mount.Id == attachmentId) return RcsNozzles[index].ThrustDirection.Dot(mount.Facing) >= 0;
+        return true;
+    }
 
     // Crew, power, tanks.
     public int CrewCapacity => Crew?.Capacity ?? 0;

@@ -6,7 +6,6 @@ using GarleZa.Core.Codec;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Mods;
 using GarleZa.Mods.Codec;
-using GarleZa.Mods.Loading;
 using Godot;
 
 namespace GarleZa.Engine;

@@ -12,7 +12,6 @@ using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Mods;
 using GarleZa.Mods.Codec;
-using GarleZa.Mods.Loading;
 using Godot;
 
 namespace GarleZa.Engine;

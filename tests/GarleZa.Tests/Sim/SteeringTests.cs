@@ -1,0 +1,107 @@
+using GarleZa.Core.Maths;
+using GarleZa.Core.Rocket.Blueprint;
+using GarleZa.Core.Rocket.Parts;
+using GarleZa.Core.Sim;
+
+namespace GarleZa.Tests.Sim;
+
+/// <summary>What turns a craft beside its reaction wheels: the control surfaces of its wings, which the pilot's
+/// rotation and the SAS hold steer with in the air, and RCS nozzles, of which a side-mounted block keeps still
+/// those that would blow into its mount. The stock wings have no control surface and the stock RCS block no
+/// mount, so each test adds its part to the stock roster, as a mod part would be.</summary>
+[Collection("PartCatalog")]
+public sealed class SteeringTests : IDisposable
+{
+    private readonly SimWorld _parts = new();
+
+    public void Dispose() => PartCatalog.ResetToStock();
+
+    private static PartDef Stock(string id) => SimWorld.StockParts.Single(p => p.Id == id);
+
+    // A tank and a probe core (no wheel torque) with an elevon on the tail, climbing at 200 m/s through the
+    // air 3 km up, nose along its flight.
+    private static WorldState Climbing(out Vessel vessel)
+    {
+        var wing = Stock("wing");
+        PartCatalog.ReplaceAll([.. SimWorld.StockParts, wing with
+        {
+            Id = "test.elevon", Sizes = [], Wing = new WingSpec { LiftAreaM2 = wing.Wing!.LiftAreaM2, ControlDeflectionRad = 0.35 },
+        }]);
+        var stack = SimWorld.Stack("Glider", SimWorld.Part("tank", "fuel_tank", 0), SimWorld.Part("core", "probe_core", 0));
+        var bp = new GridBlueprint
+        {
+            Name = stack.Name,
+            Parts = [.. stack.Parts, new GridPart(SimWorld.Part("elevon", "test.elevon", 0)) { GridX = 4 }],
+        };
+        var world = SimWorld.OnPad(bp, out vessel);
+        vessel.State.Position = new Vec2D(vessel.PrimaryBody.Radius + 3000, 0);
+        vessel.State.Velocity = new Vec2D(200, 0);
+        return world;
+    }
+
+    private static double SpinAfterFullRotation(bool surfaces)
+    {
+        var world = Climbing(out var vessel);
+        if (!surfaces) ControlSurfaceControl.SetEnabled(vessel, "elevon", false);
+        var sim = SimWorld.Flight(world);
+        sim.Input.Rotation = 1;
+        SimWorld.Run(sim, 0.25);
+        return vessel.State.AngularVelocity;
+    }
+
+    [Fact]
+    public void ControlSurfacesTurnTheCraftInTheAirAndTheSasCountsAndTrimsWithThem()
+    {
+        var world = Climbing(out var vessel);
+        var actuators = PoweredFlightIntegrator.SasActuatorAuthorityFor(world, vessel);
+        Assert.True(actuators.WingControlAngularAcceleration > 0);
+        Assert.Equal(0, actuators.WheelAngularAcceleration);
+        // Held 0.2 rad off its flight, the air pushes the craft back, and the surfaces still bite there.
+        var trim = PoweredFlightIntegrator.WingTrimAt(vessel, actuators, vessel.State.Angle + 0.2);
+        Assert.NotEqual(0, trim.Acceleration);
+        Assert.True(trim.Lag > 0);
+
+        ControlSurfaceControl.SetEnabled(vessel, "elevon", false);
+        actuators = PoweredFlightIntegrator.SasActuatorAuthorityFor(world, vessel);
+        Assert.Equal(0, actuators.WingControlAngularAcceleration);
+        Assert.Equal((0.0, 0.0), PoweredFlightIntegrator.WingTrimAt(vessel, actuators, vessel.State.Angle + 0.2));
+
+        // The pilot's full rotation turns the craft through its surfaces; without them nothing turns it.
+        double steered = SpinAfterFullRotation(true), loose = SpinAfterFullRotation(false);
+        Assert.True(steered > 10 * Math.Abs(loose), $"spin {steered} rad/s with the surfaces, {loose} without");
+    }
+
+    [Fact]
+    public void SideMountedRcsKeepsStillTheNozzlesThatBlowIntoItsMount()
+    {
+        var block = Stock("rcs_2_3");
+        // Mounted by its left face: the nozzle pushing right blows its exhaust into the hull.
+        PartCatalog.ReplaceAll([.. SimWorld.StockParts, block with
+        {
+            Id = "test.side-rcs",
+            Attachments = [new AttachmentPoint { Id = "mount", Position = new Vec2D(-0.2, 0), Facing = new Vec2D(-1, 0) }],
+            Rcs = new RcsSpec(block.Rcs!)
+            {
+                Nozzles =
+                [
+                    new RcsNozzle { Position = new Vec2D(0.2, 0), ThrustDirection = new Vec2D(1, 0), MaxThrust = 500 },
+                    new RcsNozzle { Position = new Vec2D(0.2, 0), ThrustDirection = new Vec2D(-1, 0), MaxThrust = 500 },
+                    new RcsNozzle { Position = new Vec2D(0, 0.3), ThrustDirection = new Vec2D(0, 1), MaxThrust = 500 },
+                ],
+            },
+        }]);
+        var tank = SimWorld.Part("tank", "fuel_tank", 0);
+        var bp = new GridBlueprint
+        {
+            Parts =
+            [
+                tank, new GridPart(SimWorld.Part("side", "test.side-rcs", 4)) { GridX = 4 },
+                new GridPart(SimWorld.Part("block", "rcs_2_3", 10)) { GridX = 4 },
+            ],
+        };
+
+        var units = VesselBlueprintRuntimeInfo.Of(bp).RcsNozzleParts;
+        Assert.Equal([1, 2], units.Single(u => u.InstanceId == "side").Nozzles.Select(n => n.Index));
+        Assert.Equal([0, 1], units.Single(u => u.InstanceId == "block").Nozzles.Select(n => n.Index));
+    }
+}
