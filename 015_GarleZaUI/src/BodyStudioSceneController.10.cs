@@ -303,7 +303,7 @@ internal sealed partial class BodyStudioSceneController
 
         var reroll = FieldSlot(UnitSlotWidth());
         var roll = Tool(LucideIcons.Dices, Loc.T("Roll a new seed: the same vents in new places"), seedField.RerollSeed, 17);
-#if GARLEZA_OTHER_VERSION
+#if GARLEZA_OTHER_VERSION // another version's reroll, on a plume field with Groups; the button rolls through PlumeSeedField.RerollSeed above
         var otherRoll = Tool(LucideIcons.Dices, Loc.T("Roll a new seed: the same vents in new places"), () =>
         {
             var current = _plumeField.Groups[index];
