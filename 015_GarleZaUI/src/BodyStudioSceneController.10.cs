@@ -286,7 +286,7 @@ internal sealed partial class BodyStudioSceneController
         // Typed seeds and the reroll both go through the group's seed handlers.
         var seedField = new PlumeSeedField { controller = this, errorKey = errorKey, index = index };
         input.TextChanged += NumberAware(input, BodyFieldKind.Integer, seedField.Submit);
-#if GARLEZA_OTHER_VERSION // Another version's handlers of this row, on a plume field with Groups; the row's handlers are PlumeSeedField's (BodyStudioSceneController.35.cs).
+#if GARLEZA_OTHER_VERSION // another version's handler of this row (LineEditTextKeep, ClearError: no version here has them); PlumeSeedField.Submit (BodyStudioSceneController.35.cs) commits the seed and clears its error
         input.TextChanged += NumberAware(input, BodyFieldKind.Number, text =>
         {
             if (text != LineEditTextKeep)
@@ -303,7 +303,7 @@ internal sealed partial class BodyStudioSceneController
 
         var reroll = FieldSlot(UnitSlotWidth());
         var roll = Tool(LucideIcons.Dices, Loc.T("Roll a new seed: the same vents in new places"), seedField.RerollSeed, 17);
-#if GARLEZA_OTHER_VERSION // another version's reroll, on a plume field with Groups; the button rolls through PlumeSeedField.RerollSeed above
+#if GARLEZA_OTHER_VERSION // another version's reroll, on a plume field with Groups (PlumeLayout.Attaches/AllFootRings/NewSites, DrawsOf, BodyScatterSites, CommitPlumeField, ReplaceAt: no version here has them); the button rolls through PlumeSeedField.RerollSeed above
         var otherRoll = Tool(LucideIcons.Dices, Loc.T("Roll a new seed: the same vents in new places"), () =>
         {
             var current = _plumeField.Groups[index];

@@ -16,7 +16,6 @@ using NativeFile = GarleZa.Engine.NativeFilePicker;
 namespace GarleZa.UI;
 internal sealed partial class BodyStudioSceneController
 {
-#if GARLEZA_OTHER_VERSION // Another version's structure editor: its placement reads mod generation settings, derived paths and a placement mini-screen that no version here has. The editor built is StructureEditorState (BodyStudioSceneController.33.cs, .34.cs), opened by ShowStructureEditor in BodyStudioSceneController.StructureEditor.cs.
     /// <summary>
     /// Structure editor: display name, map group, spawn-pad flag, map-label
     /// toggle, ground-station flag, an optional picture with an optional
@@ -25,82 +24,88 @@ internal sealed partial class BodyStudioSceneController
     /// session draft until APPLY.
     /// </summary>
     void ShowStructureEditor(StructureDef existing, int? index, StructureDef stockOverride)
+        => new StructureEditorState { Owner = this, Index = index }.Show(existing, stockOverride);
+
+    private sealed partial class StructureEditorState
+    {
+    internal void Show(StructureDef existing, StructureDef stockOverride)
     {
         // Editing an existing entry (index set) wins over the stock-override path even when a
         // stock definition is also passed.
-        bool isStockOverride = stockOverride != null && index == null;
+        IsStockOverride = stockOverride != null && Index == null;
         // Existing structures and stock overrides belong to their own body;
         // a brand-new one goes to the session's candidate.
-        string targetBodyId = existing?.BodyId
+        TargetBodyId = existing?.BodyId
             ?? stockOverride?.BodyId
-            ?? CandidateId();
+            ?? Owner.CandidateId();
         // A brand-new structure starts with an empty Id, so no stored picture is looked up for it.
-        var def = existing ?? stockOverride ?? new StructureDef
+        Definition = existing ?? stockOverride ?? new StructureDef
         {
             Id = "",
             Name = "",
-            BodyId = targetBodyId,
+            BodyId = TargetBodyId,
             Angle = PreviewSurfaceAngle,
         };
-		var modal = UiModal.Open(_uiLayer is null ? _host : _uiLayer,
-			index is not null ? T("EDIT STRUCTURE")
-				: isStockOverride ? T("OVERRIDE STOCK STRUCTURE")
+		Modal = UiModal.Open(Owner._uiLayer is null ? Owner._host : Owner._uiLayer,
+			Index is not null ? T("EDIT STRUCTURE")
+				: IsStockOverride ? T("OVERRIDE STOCK STRUCTURE")
 				: T("NEW STRUCTURE"));
-		var content = modal.Content;
+		var content = Modal.Content;
 		content.AddChild(UiKit.BodyLabel(
 			Loc.F("On {0}. Saving writes straight to the mod; the body's own fields stay a draft until APPLY.",
-				BodyDisplayName(targetBodyId)),
+				Owner.BodyDisplayName(TargetBodyId)),
 			12, AppTheme.TextSecondary));
-		string pinnedId = def.Id;
-		content.AddChild(EditorFieldRow(T("Name"), def.Name, out var name));
-		content.AddChild(EditorFieldRow(T("Map label group (optional)"), def.MapGroup ?? "", out var mapGroup));
-		bool isSpawnPad = def.IsSpawnPad;
-		content.AddChild(UiKit.ToggleRow(T("Spawn pad"), isSpawnPad, on => isSpawnPad = on));
-		bool showOnMap = def.ShowOnMap;
-		content.AddChild(UiKit.ToggleRow(T("Show on map"), showOnMap, on => showOnMap = on));
-		bool groundStation = def.GroundStation;
-		var groundStationToggle = UiKit.ToggleRow(T("Network ground station"), groundStation, on => groundStation = on);
-		content.AddChild(groundStationToggle);
+		PinnedId = Definition.Id;
+		content.AddChild(EditorFieldRow(T("Name"), Definition.Name, out Name));
+		content.AddChild(EditorFieldRow(T("Map label group (optional)"), Definition.MapGroup ?? "", out MapGroup));
+		IsSpawnPad = Definition.IsSpawnPad;
+		content.AddChild(UiKit.ToggleRow(T("Spawn pad"), IsSpawnPad, on => IsSpawnPad = on));
+		ShowOnMap = Definition.ShowOnMap;
+		content.AddChild(UiKit.ToggleRow(T("Show on map"), ShowOnMap, on => ShowOnMap = on));
+		GroundStation = Definition.GroundStation;
+		GroundStationToggle = (UiToggle)UiKit.ToggleRow(T("Network ground station"), GroundStation, on => GroundStation = on);
+		content.AddChild(GroundStationToggle);
 		content.AddChild(UiKit.BodyLabel(T("Uncrewed craft in worlds with the communication network take commands while they can see a ground station."),
 			ValidationTab, AppTheme.TextSecondary));
-		var importance = def.MapImportance;
-		content.AddChild(MapImportanceRow(importance, value => importance = value));
-		var error = UiKit.BodyLabel("", 12, AppTheme.DangerBright);
+		Importance = Definition.MapImportance;
+		content.AddChild(MapImportanceRow(Importance, value => Importance = value));
+		ErrorLabel = UiKit.BodyLabel("", 12, AppTheme.DangerBright);
 
 		// Templates lead the editor; mod presets come first, then the
 		// stock ones by name.
-		var presetChoices = new List<StructurePresetDef>();
+		PresetChoices = new List<StructurePresetDef>();
 		// Mod presets go in first, so a mod preset whose id matches a stock preset hides the stock
 		// one.
 		var seenPreset = new HashSet<string>(StringComparer.Ordinal);
 		var modCodecErrors = new CodecErrors();
 		// A null result means no mod presets, and only the stock list is offered.
-		var modPresets = StructurePresets.DecodeModPresets(_mod.Manifest, modCodecErrors);
+		var modPresets = StructurePresets.DecodeModPresets(Owner._mod.Manifest, modCodecErrors);
 		if (modPresets is not null)
 		{
 			foreach (var preset in modPresets.Values)
 			{
-				if (seenPreset.Add(preset.Id)) presetChoices.Add(preset);
+				if (seenPreset.Add(preset.Id)) PresetChoices.Add(preset);
 			}
 		}
 		foreach (var preset in StructurePresets.Stock.Values.OrderBy(p => p.Name, StringComparer.Ordinal))
 		{
-			if (seenPreset.Add(preset.Id)) presetChoices.Add(preset);
+			if (seenPreset.Add(preset.Id)) PresetChoices.Add(preset);
 		}
 		// A missing or unknown PresetId leaves no preset selected, which shows the "Data-driven"
 		// chip as active.
-		StructurePresetDef selectedPreset = !string.IsNullOrEmpty(def.PresetId)
-			? presetChoices.FirstOrDefault(p => p.Id == def.PresetId) : null;
+		SelectedPreset = !string.IsNullOrEmpty(Definition.PresetId)
+			? PresetChoices.FirstOrDefault(p => p.Id == Definition.PresetId) : null;
 
-		var customSections = new VBoxContainer();
+		CustomSections = new VBoxContainer();
 		AddSection(content, T("TEMPLATE"));
 		// Re-renders the sections below it against the current template;
 		// reassigned once the widgets it refreshes exist.
-		Action refreshAfterTemplateChange = () => { };
-		var templateFlow = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-		templateFlow.AddThemeConstantOverride("h_separation", Mathf.RoundToInt(AppTheme.S(4)));
-		templateFlow.AddThemeConstantOverride("v_separation", Mathf.RoundToInt(AppTheme.S(4)));
-		content.AddChild(templateFlow);
+		RefreshAfterTemplateChange = () => { };
+		TemplateFlow = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+		TemplateFlow.AddThemeConstantOverride("h_separation", Mathf.RoundToInt(AppTheme.S(4)));
+		TemplateFlow.AddThemeConstantOverride("v_separation", Mathf.RoundToInt(AppTheme.S(4)));
+		content.AddChild(TemplateFlow);
+#if GARLEZA_OTHER_VERSION // another version's template chips ("Data-driven" and the presets by name); the state's RebuildTemplates builds this version's (CUSTOM PICTURE, and a preset's ground-station flag)
 		void RefreshTemplateChips()
 		{
 			// Snapshot the children before freeing them. QueueFree is deferred, and the whole chip
@@ -115,88 +120,85 @@ internal sealed partial class BodyStudioSceneController
 					() => { selectedPreset = option; RefreshTemplateChips(); refreshAfterTemplateChange(); }));
 			}
 		}
-		RefreshTemplateChips();
-		content.AddChild(customSections);
+#endif
+		RebuildTemplates();
+		content.AddChild(CustomSections);
 
 		// Only a data-driven structure (no PresetId) with at least one piece seeds the picture and
 		// collider. Otherwise size and collider start empty.
-		var firstPiece = def.PresetId is null && def.Pieces.Count > 0 ? def.Pieces[0] : null;
+		var firstPiece = Definition.PresetId is null && Definition.Pieces.Count > 0 ? Definition.Pieces[0] : null;
 		// Picking a new image replaces the existing file on Save; remove
 		// clears it without touching the browser.
-		byte[] pendingSprite = null;
-		bool spriteCleared = false;
+		PendingSprite = null;
+		SpriteCleared = false;
 		// Sprite presence is checked once, when the editor opens. Later picks and removals are
 		// tracked in pendingSprite and spriteCleared.
-		bool hasExistingSprite = def.Id.Length > 0 && _store.ReadStructureSprite(_request.ModId, def.Id) is not null;
+		HasExistingSprite = Definition.Id.Length > 0 && Owner._store.ReadStructureSprite(Owner._request.ModId, Definition.Id) is not null;
 		// Height-to-width ratio of the first piece, e.g. 40 m wide by 20 m high gives 0.5. A zero
 		// or missing width falls back to 1.0 so nothing divides by zero.
-		double aspect = firstPiece is { Rect.W: > 0 } p0 ? p0.Rect.H / p0.Rect.W : 1.0;
+		Aspect = firstPiece is { Rect.W: > 0 } p0 ? p0.Rect.H / p0.Rect.W : 1.0;
 		// An authored positive Width wins, then the first piece's width, else 0.
-		double seededWidth = def.Width > 0 ? def.Width : firstPiece?.Rect.W ?? 0;
-		double placeAngle = def.Angle, placeTilt = def.TiltRad;
-		double placeDeckHeight = def.DeckHeightMetres;
+		SeededWidth = Definition.Width > 0 ? Definition.Width : firstPiece?.Rect.W ?? 0;
+		PlaceAngle = Definition.Angle; PlaceTilt = Definition.TiltRad;
+		PlaceDeckHeight = Definition.DeckHeightMetres;
 		// Authored offset along the surface normal, in metres.
-		double terrainOffset = def.TerrainOffsetMetres;
-		var editedCollider = NormalisedOrNull(firstPiece?.Collider);
+		TerrainOffset = Definition.TerrainOffsetMetres;
+		EditedCollider = NormalisedOrNull(firstPiece?.Collider);
 		// Works for both edit and new-structure: an untouched template
 		// edit saves pieces: [] and keeps preset mode; a drawn collider
 		// converts the structure to explicit pieces on save.
-		AddSection(customSections, T("PICTURE"));
-		Label pictureStatus = UiKit.BodyLabel(HasSprite() ? T("Picture set.") : T("No picture yet."),
+		AddSection(CustomSections, T("PICTURE"));
+		PictureStatus = UiKit.BodyLabel(HasSprite() ? T("Picture set.") : T("No picture yet."),
 			JumpFilterThreshold, AppTheme.TextPrimary);
-		customSections.AddChild(pictureStatus);
-		// Position on moon picker button. Hidden when the session's scope
-		// is a body preview - an isolated preview is not a map - and on
-		// generated moons (the surface local frame is only valid for
-		// authored moons). Creation flow: the draft may not be applied
-		// from inside the modal, so the first click applies the draft as
-		// a new body for this preview and opens the placement below it;
-		// re-clicks just open it.
-		Button placeBtn = UiKit.OutlinedButton(T("SET POSITION ON MAP"), icon: LucideIcons.Earth);
+		CustomSections.AddChild(PictureStatus);
+		// Position on the body: Place opens the placement editor over the live planet render.
+		PlaceButton = UiKit.OutlinedButton(T("SET POSITION ON MAP"), icon: LucideIcons.Earth);
 		var pictureButtons = new HBoxContainer();
 		pictureButtons.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4)));
 		pictureButtons.AddChild(UiKit.OutlinedButton(T("PICK IMAGE"),
-			() => PickStructurePicture(SetPicture, message => error.Text = message), LucideIcons.FolderOpen));
+			() => Owner.PickStructurePicture(AcceptSprite, message => ErrorLabel.Text = message), LucideIcons.FolderOpen));
 		pictureButtons.AddChild(UiKit.OutlinedButton(T("PASTE"), PastePicture, LucideIcons.ClipboardPaste));
 		pictureButtons.AddChild(UiKit.OutlinedButton(T("REMOVE"), () =>
 		{
-			pendingSprite = null;
-			spriteCleared = true;
-			RefreshPicture();
+			PendingSprite = null;
+			SpriteCleared = true;
+			UpdatePictureStatus();
 		}, LucideIcons.Trash, false, true));
-		customSections.AddChild(pictureButtons);
-		AddSection(customSections, T("COLLIDER"));
+		CustomSections.AddChild(pictureButtons);
+		AddSection(CustomSections, T("COLLIDER"));
 		// The toggle starts on only when the loaded collider actually has geometry.
-		bool colliderEnabled = editedCollider is { HasGeometry: true };
-		var colliderStatus = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
-		var colliderToggleHost = new VBoxContainer();
-		colliderToggleHost.AddChild(UiKit.ToggleRow(T("Enable colliders"), colliderEnabled,
-			on => { colliderEnabled = on; RefreshCollider(); }));
-		customSections.AddChild(colliderToggleHost);
-		customSections.AddChild(UiKit.OutlinedButton(T("DRAW COLLIDER"),
-			OpenColliderEditor, LucideIcons.Pencil));
-		customSections.AddChild(colliderStatus);
-		RefreshPicture();
-		RefreshCollider();
+		ColliderEnabled = EditedCollider is { HasGeometry: true };
+		ColliderStatus = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
+		ColliderToggleHost = new VBoxContainer();
+		ColliderToggleHost.AddChild(UiKit.ToggleRow(T("Enable colliders"), ColliderEnabled,
+			on => { ColliderEnabled = on; UpdateColliderStatus(); }));
+		CustomSections.AddChild(ColliderToggleHost);
+		CustomSections.AddChild(UiKit.OutlinedButton(T("DRAW COLLIDER"),
+			EditCollider, LucideIcons.Pencil));
+		CustomSections.AddChild(ColliderStatus);
+		UpdatePictureStatus();
+		UpdateColliderStatus();
 		AddSection(content, T("PLACEMENT"));
 		content.AddChild(EditorFieldRow(T("Terrain offset (m)"),
-			BodyNumberText.Format(terrainOffset), out var terrainOffsetInput));
-		NumberFieldMath.Attach(terrainOffsetInput);
-		var placementStatus = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
+			BodyNumberText.Format(TerrainOffset), out TerrainOffsetInput));
+		NumberFieldMath.Attach(TerrainOffsetInput);
+		PlacementStatus = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
 		// The typed value is trusted at save. A typed value is only
 		// adopted once it parses - mid-edit states ("" / "-" / "57.")
 		// must not fight the user.
-		terrainOffsetInput.TextChanged += _ =>
+		TerrainOffsetInput.TextChanged += _ =>
 		{
-			var text = terrainOffsetInput.Text.Trim();
+			var text = TerrainOffsetInput.Text.Trim();
 			// Invariant culture, so "57.5" parses the same everywhere. Values outside ±10000 m are
 			// ignored and the last accepted value is kept.
 			if (double.TryParse(text, NumberStyles.Float,
 				CultureInfo.InvariantCulture, out double parsed) && parsed is >= -10000 and <= 10000)
 			{
-				terrainOffset = parsed;
+				TerrainOffset = parsed;
 			}
 		};
+		PlaceButton.Pressed += Place;
+#if GARLEZA_OTHER_VERSION // another version's placement: it applies the candidate for preview and opens a placement mini-screen (_placementPreviewBodyId, ActivatePlacementMiniScreen, ApplyCandidateForPreview) that no version here has; Place opens this version's StructurePlacementEditor
 		placeBtn.Pressed += () =>
 		{
 			void open()
@@ -226,20 +228,22 @@ internal sealed partial class BodyStudioSceneController
 				open();
 			}
 		};
-		content.AddChild(placeBtn);
-		content.AddChild(placementStatus);
-		var placementHint = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
-		UpdatePlacementFootnote();
-		content.AddChild(placementHint);
-		content.AddChild(error);
+#endif
+		content.AddChild(PlaceButton);
+		content.AddChild(PlacementStatus);
+		PlacementHint = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
+		UpdatePlacementHint();
+		content.AddChild(PlacementHint);
+		content.AddChild(ErrorLabel);
 		// Assigned only now because it touches placeBtn, placementStatus and placementHint. Until
 		// then the template chips call the no-op placeholder.
-		refreshAfterTemplateChange = () => { RefreshCollider(); RefreshPlacement(); };
-		RefreshPlacement();
-		RefreshCollider();
-		modal.AddAction(T("CANCEL"), CancelDraftSession);
-		modal.AddAction(T("SAVE"), SaveStructure, primary: true);
+		RefreshAfterTemplateChange = () => { UpdateColliderStatus(); RefreshAll(); };
+		RefreshAll();
+		UpdateColliderStatus();
+		Modal.AddAction(T("CANCEL"), CloseModal);
+		Modal.AddAction(T("SAVE"), SaveStructure, primary: true);
 
+#if GARLEZA_OTHER_VERSION // another version's handlers: placement from mod generation settings, streamed presets and derived paths (GenerationSettings, StructurePlacementStream, ReadDerivedPath), its own picture and collider refreshes; this version's are the state's (RefreshAll, UpdatePlacementStatus/Hint, CloseModal, AcceptSprite, PastePicture, UpdatePictureStatus, EditCollider, HasSprite, UpdateColliderStatus)
 		void RefreshPlacement()
         {
 			// A body counts as generated when generation is on and it has no authored override.
@@ -403,8 +407,9 @@ internal sealed partial class BodyStudioSceneController
 				colliderStatus.Text = baseText;
 			}
 		}
-	}
 #endif
+	}
+    }
 
 	static Control EditorFieldRow(string label, string value, out LineEdit input)
 	{

@@ -439,7 +439,6 @@ internal sealed partial class BodyStudioSceneController
 		}
 	}
 
-#if GARLEZA_OTHER_VERSION // OreNumberFieldState: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class OreNumberFieldState
 	{
 		public int index;
@@ -486,9 +485,7 @@ internal sealed partial class BodyStudioSceneController
 			}
 		}
 	}
-#endif
 
-#if GARLEZA_OTHER_VERSION // OreMineCapState: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class OreMineCapState
 	{
 		public string errorKey;
@@ -527,9 +524,7 @@ internal sealed partial class BodyStudioSceneController
 			this.owner.EditOreRegion(this.index, (AuthoredResourceRegion r) => r with { MineCap = null }, true);
 		}
 	}
-#endif
 
-#if GARLEZA_OTHER_VERSION // MineCapValue: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class MineCapValue
 	{
 		public int value;
@@ -539,9 +534,7 @@ internal sealed partial class BodyStudioSceneController
 			return r with { MineCap = this.value };
 		}
 	}
-#endif
 
-#if GARLEZA_OTHER_VERSION // LazyDisclosureState: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class LazyDisclosureState
 	{
 		public bool filled;
@@ -574,7 +567,6 @@ internal sealed partial class BodyStudioSceneController
 			}
 		}
 	}
-#endif
 
 	private sealed class PlumeEditorState
 	{
@@ -672,7 +664,6 @@ internal sealed partial class BodyStudioSceneController
 		}
 	}
 
-#if GARLEZA_OTHER_VERSION // PlumeNameValue: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class PlumeNameValue
 	{
 		public string trimmed;
@@ -685,9 +676,7 @@ internal sealed partial class BodyStudioSceneController
 			};
 		}
 	}
-#endif
 
-#if GARLEZA_OTHER_VERSION // PlumeAngleValue: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class PlumeAngleValue
 	{
 		public double angle;
@@ -700,9 +689,7 @@ internal sealed partial class BodyStudioSceneController
 			};
 		}
 	}
-#endif
 
-#if GARLEZA_OTHER_VERSION // PlumeTiltValue: a closure class that repeats a lambda built inline in its source method (number fields: NumberAware, BodyStudioSceneController.29.cs; ore fields and mine cap: BodyStudioSceneController.8.cs; disclosures: PlumeGroup, BodyStudioSceneController.10.cs; plume edits: PlumeEditorState's own lambdas). Nothing creates it.
 	private sealed class PlumeTiltValue
 	{
 		public double value;
@@ -715,7 +702,6 @@ internal sealed partial class BodyStudioSceneController
 			};
 		}
 	}
-#endif
 
 	private sealed partial class eg
 	{

@@ -29,7 +29,6 @@ internal sealed partial class BodyStudioSceneController
                 false);
     }
 
-#if GARLEZA_OTHER_VERSION // PlumeCountEdit: a closure class that repeats a lambda built inline (eg's group edits, PlumeSeedField's seed edits, SelectPlume's deferred rebuild in BodyStudioSceneController.12.cs). Nothing creates it.
     private sealed class PlumeCountEdit
     {
         public double value;
@@ -43,9 +42,7 @@ internal sealed partial class BodyStudioSceneController
                 Count = (int)value
             };
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // PlumeArcMove: a closure class that repeats a lambda built inline (eg's group edits, PlumeSeedField's seed edits, SelectPlume's deferred rebuild in BodyStudioSceneController.12.cs). Nothing creates it.
     private sealed class PlumeArcMove
     {
         public double angle;
@@ -53,9 +50,7 @@ internal sealed partial class BodyStudioSceneController
         internal PlumeScatter Apply(PlumeScatter g) =>
             BodyStudioPlumeEditing.MovedArc(g, angle);
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // PlumeArcWidthEdit: a closure class that repeats a lambda built inline (eg's group edits, PlumeSeedField's seed edits, SelectPlume's deferred rebuild in BodyStudioSceneController.12.cs). Nothing creates it.
     private sealed class PlumeArcWidthEdit
     {
         public double width;
@@ -66,9 +61,7 @@ internal sealed partial class BodyStudioSceneController
                 ArcWidthRad = width
             };
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // PlumeSpacingEdit: a closure class that repeats a lambda built inline (eg's group edits, PlumeSeedField's seed edits, SelectPlume's deferred rebuild in BodyStudioSceneController.12.cs). Nothing creates it.
     private sealed class PlumeSpacingEdit
     {
         public double spacing;
@@ -79,9 +72,7 @@ internal sealed partial class BodyStudioSceneController
                 MinSpacingRad = spacing
             };
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // PlumeSizeVariationEdit: a closure class that repeats a lambda built inline (eg's group edits, PlumeSeedField's seed edits, SelectPlume's deferred rebuild in BodyStudioSceneController.12.cs). Nothing creates it.
     private sealed class PlumeSizeVariationEdit
     {
         public double value;
@@ -96,9 +87,7 @@ internal sealed partial class BodyStudioSceneController
                 SizeVariation = Math.Round(value, 4)
             };
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // PlumeTiltVariationEdit: a closure class that repeats a lambda built inline (eg's group edits, PlumeSeedField's seed edits, SelectPlume's deferred rebuild in BodyStudioSceneController.12.cs). Nothing creates it.
     private sealed class PlumeTiltVariationEdit
     {
         public double value;
@@ -109,7 +98,6 @@ internal sealed partial class BodyStudioSceneController
                 TiltVariationRad = Math.Round(value, 4)
             };
     }
-#endif
 
     private sealed class PlumeSeedField
     {
@@ -173,7 +161,6 @@ internal sealed partial class BodyStudioSceneController
         }
     }
 
-#if GARLEZA_OTHER_VERSION // PlumeSeedEdit: a closure class that repeats a lambda built inline (eg's group edits, PlumeSeedField's seed edits, SelectPlume's deferred rebuild in BodyStudioSceneController.12.cs). Nothing creates it.
     private sealed class PlumeSeedEdit
     {
         public int seed;
@@ -184,9 +171,7 @@ internal sealed partial class BodyStudioSceneController
                 Seed = seed
             };
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // PlumeSeedReroll: a closure class that repeats a lambda built inline (eg's group edits, PlumeSeedField's seed edits, SelectPlume's deferred rebuild in BodyStudioSceneController.12.cs). Nothing creates it.
     private sealed class PlumeSeedReroll
     {
         public PlumeScatter g;
@@ -199,7 +184,6 @@ internal sealed partial class BodyStudioSceneController
                     Time.GetTicksUsec())
             };
     }
-#endif
 
     private sealed class PlumeItemActions
     {
@@ -533,7 +517,6 @@ internal sealed partial class BodyStudioSceneController
                   };
     }
 
-#if GARLEZA_OTHER_VERSION // PlumeEditorRebuild: a closure class that repeats a lambda built inline (eg's group edits, PlumeSeedField's seed edits, SelectPlume's deferred rebuild in BodyStudioSceneController.12.cs). Nothing creates it.
     private sealed class PlumeEditorRebuild
     {
         public int token;
@@ -557,7 +540,6 @@ internal sealed partial class BodyStudioSceneController
             controller.ScrollToPlumeRow(item, !scrollList);
         }
     }
-#endif
 
     private sealed partial class gr
     {

@@ -11,7 +11,7 @@ namespace GarleZa.UI
 {
 internal sealed partial class ModsScreenController
 {
-#if GARLEZA_OTHER_VERSION // Closure classes that repeat lambdas built elsewhere: ro is the ADD confirm of ShowAddDeepSky (ModsScreenController.cs), StarSystemPlacement the neighbour pick and confirm of ShowPlaceStarSystem (ModsScreenController.Layers.cs). Nothing creates them.
+#if GARLEZA_OTHER_VERSION // ro: the compiled ADD confirm of ShowAddDeepSky (ModsScreenController.cs), which runs the same code inline; its fields are declared in no piece, so it cannot compile
 	private sealed partial class ro
 	{
 		internal void CreateEntry()
@@ -67,7 +67,10 @@ internal sealed partial class ModsScreenController
 			}
 		}
 	}
+#endif
 
+	// The compiled neighbour pick and confirm of ShowPlaceStarSystem (ModsScreenController.Layers.cs), which
+	// writes the same steps inline.
 	private sealed class StarSystemPlacement
 	{
 		public ModsScreenController owner;
@@ -113,7 +116,7 @@ internal sealed partial class ModsScreenController
 			{
 				return;
 			}
-			if (!DeepSkyForm.TryParseNumber(offset.Text, System.Globalization.CultureInfo.CurrentCulture, allowNegative: false, out var c) || c < 0.0)
+			if (!DeepSkyForm.TryParseNumber(offset.Text, System.Globalization.CultureInfo.CurrentCulture, false, out var c) || c < 0.0)
 			{
 				owner.ShowMessage(Loc.T("INVALID DISTANCE"), Loc.T("Light-years away must be 0 or more."));
 				return;
@@ -144,7 +147,6 @@ internal sealed partial class ModsScreenController
 			}
 		}
 	}
-#endif
 }
 /// <summary>
 /// Modding screen described by its Godot scene. (Mods screen.)

@@ -169,7 +169,7 @@ internal sealed partial class ModsScreenController
         rows.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
         body.AddChild(rows);
         if (saves.Count == 0) { rows.AddChild(UiKit.EmptyState(LucideIcons.FolderOpen, Loc.T("No Sandbox saves yet"), Loc.T("Create a new Sandbox to choose its mods."))); return; }
-#if GARLEZA_OTHER_VERSION // the rows of another version's save list (icons, save times and sizes that Savegame has not); the rows are built by ls below
+#if GARLEZA_OTHER_VERSION // the rows of another version's save list (TextSearch, CompactListRow, GameAssets, WorldCatalog, Savegame.WorldId/IconId/SavedAtUtc/FileSize, Loc.Time/Bytes, NoMatchesLabel: no version here has them); the rows are built by ls below
         var built = new List<(Control, string)>(saves.Count);
         Label noMatch = null; var allBuilt = false;
         // Typing is ignored until every row is built. A blank query shows all rows. The no-match
@@ -414,7 +414,7 @@ internal sealed partial class ModsScreenController
         body.AddChild(text);
         var err = UiKit.SansLabel("", 11, AppTheme.Caution); err.AutowrapMode = TextServer.AutowrapMode.WordSmart; body.AddChild(err);
         AddEditorCancelAction(overlay);
-#if GARLEZA_OTHER_VERSION // another version's save, through a ModManifest.Parse that this one has not; ManifestJsonForm.Save saves here
+#if GARLEZA_OTHER_VERSION // another version's SAVE of this button, through a ModManifest.Parse that no version here has; ManifestJsonForm.Save (ModsScreenController.17.cs) saves it, with the codec's errors, the reload and the apply warning
         AddEditorAction(overlay, Loc.T("SAVE"), true).Pressed += () =>
         {
             try

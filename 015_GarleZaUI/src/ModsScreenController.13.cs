@@ -177,7 +177,21 @@ internal sealed partial class ModsScreenController
         // disclosure above the fields. Desktop keeps the side-by-side preview.
         bool stackEditor = AppTheme.IsCompact || AppTheme.IsMobile || vp.Y > vp.X;
         var preview = new PartPreviewCanvas { AllowResize = true };
-#if GARLEZA_OTHER_VERSION // the rest of another version's part editor, whose state has Width, Pieces and edit origins and whose save runs through part-id occurrences and renderer stamps; this one's page is mp.Build, below
+        var editor = new mp
+        {
+            owner = this, draftId = draftId, existingJson = existingJson, index = index,
+            isStockOverride = isStockOverride, familyPartId = familyPartId, familyState = familyState, state = state,
+            variantRow = variantRow, def = def, template = template, previewTemplate = previewTemplate,
+            familyTemplate = familyTemplate, stockOverride = stockOverride, copyFrom = copyFrom,
+            existingPartId = existingPartId, editorSession = editorSession, overlay = overlay, preview = preview,
+        };
+        editor.Build(panel, stackEditor, vp, resume, cleanFingerprint, pendingImageDelete);
+    }
+
+    private sealed partial class mp
+    {
+    internal void Build(VBoxContainer panel, bool stackEditor, Vector2 vp, PartEditorState? resume, string? cleanFingerprint, string? pendingImageDelete)
+    {
 
         var previewFrame = new PanelContainer();
         previewFrame.AddUiStyleboxOverride("panel", ModRowStyle(
@@ -204,14 +218,12 @@ internal sealed partial class ModsScreenController
             Value = preview.DeployFraction,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             CustomMinimumSize = new Vector2(0, AppTheme.S(22)) };
-        playBtn.Pressed += () => preview.PlayDeploy(!preview.DeployPlaying);
-        preview.DeployPlayingChanged += playing =>
-            playBtn.Text = playing ? Loc.T("STOP") : Loc.T("PLAY");
-        // Godot emits no ValueChanged when a slider is set to the value it already holds, so this
-        // two-way binding settles after one round.
-        preview.DeployFractionChanged += fraction =>
-            timeline.Value = fraction;
-        timeline.ValueChanged += value => preview.DeployFraction = value;
+        playBtn.Pressed += TogglePlay;
+        preview.DeployPlayingChanged += OnPlayingChanged;
+        // Playback moves the slider without its signal (OnDeployTime), because scrubbing pauses:
+        // a signalled move would stop the animation on its first frame.
+        preview.DeployFractionChanged += OnDeployTime;
+        timeline.ValueChanged += OnTimelineChanged;
         transport.AddChild(playBtn);
         transport.AddChild(timeline);
         previewColumn.AddChild(transport);
@@ -225,13 +237,14 @@ internal sealed partial class ModsScreenController
         previewHintRow.AddChild(previewHint);
         previewColumn.AddChild(previewHintRow);
         // The opening snap step comes from the smaller side of the previewed size.
-        var previewSize = PreviewDefFromState(previewScale(), state,
+        var previewSize = owner.PreviewDefFromState(CurrentPartId(), state,
             previewTemplate);
         preview.SnapStepMetres = PartEditSnap.OpeningStep(
             Math.Min(previewSize.Width, previewSize.Height));
         // Snap step chips under the preview.
+        // The chosen step is kept for the session, so a reopened editor starts from it.
         previewColumn.AddChild(PartEditSnapChips.Build(preview.SnapStepMetres,
-            step => preview.SnapStepMetres = step));
+            OnSnapStepChanged));
         previewFrame.AddChild(previewColumn);
 
         content = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
@@ -254,14 +267,18 @@ internal sealed partial class ModsScreenController
             {
                 // The author's choice is kept for the rest of this editor
                 // session and as the compact preview preference.
+#if GARLEZA_OTHER_VERSION // another version's compact-preview preference, which no version here stores
                 if(isOpen)
                 {
                     // The stored preference is synced before this opening overwrites it.
                     SyncCompactPreviewPreference();
                 }
                 _compactPreviewPreferenceObserved = false;
+#endif
                 familyState.PreviewOpen = isOpen;
+#if GARLEZA_OTHER_VERSION // another version's compact-preview preference, which no version here stores
                 _compactPreferredPreviewOpen = isOpen;
+#endif
             };
 
             previewDisclosure.Body.AddChild(previewFrame);
@@ -305,6 +322,9 @@ internal sealed partial class ModsScreenController
         // Pointed at the scope refresher once the version picker exists.
         refreshScope = null;
         preview.AllowPieceEdit = true;
+        // A moved piece gets its new rect in the state's moving parts.
+        preview.PieceRectEdited += OnPieceMoved;
+#if GARLEZA_OTHER_VERSION // another version's piece edit, on state.Pieces kept as metre texts with edit origins; OnPieceMoved moves this version's state.Deploy pieces
         // Pictures the state does not list are ignored. Values are stored with '.' and up to three
         // decimals in any locale, for example 1.23456 → "1.235" and 2 → "2".
         preview.PieceRectEdited += (pictureRef, rect) =>
@@ -326,7 +346,11 @@ internal sealed partial class ModsScreenController
             RecordPictureEdit(state, pictureRef);
             refreshMoreArt();
         };
-        bool resizeMovedContent = false;
+#endif
+        resizeMovedContent = false;
+        // A resize stores the new size and stretches or shifts the content with it.
+        preview.SizeEdited += OnResized;
+#if GARLEZA_OTHER_VERSION // another version's resize, on state.Width/Height with edit origins; OnResized stores this version's width and height values
         preview.SizeEdited += (width, height, offset) =>
         {
             state.Width = width.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
@@ -344,44 +368,46 @@ internal sealed partial class ModsScreenController
             RefreshPreviewSlots();
             refreshFaces();
         };
+#endif
         // A no-op until the pictures section is built.
         afterStretch = () => { };
 
         // ── part version: editing an existing part's properties ──
         // Optional accordion: shared defaults stay the primary workflow, and
         // version-only edits (properties, scoped art) only appear on demand.
-        var voLegacy = familyState.Variants.Count > 0;
-        content.AddChild(DraftSectionHeader(voLegacy ? Loc.T("SHARED SETTINGS")
+        var voLegacy = hasVersions = familyState.Variants.Count > 0;
+        content.AddChild(owner.DraftSectionHeader(voLegacy ? Loc.T("SHARED SETTINGS")
             : Loc.T("PART")));
         if(voLegacy)
         {
             content.AddChild(UiKit.BodyLabel(Loc.T("One part, with shared defaults and optional changes for each version."), 11, AppTheme.TextSecondary));
         }
-        content.AddChild(PartFieldLine(Loc.T("Part name"), familyState.Name, out var familyNameInput));
+        content.AddChild(owner.PartFieldLine(Loc.T("Part name"), familyState.Name, out var familyNameInput));
         familyNameInput.Name = "partFamilyName";
         familyNameInput.PlaceholderText = Loc.T("What the builder calls it");
-        // The label the version id below is suggested from follows the part's
-        // name while its id is still the guess it silently made (until the
-        // author writes their own id, or the part has a working sprite).
-        familyNameInput.TextChanged += _ => MaintainFamilyPartId();
+        // The name is the family's; a new part's id is made from it when it saves.
+        familyNameInput.TextChanged += SetName;
         familyNameInput.TextChanged += _ => refreshMoreArt();
-        var builderCategoryLine = PartFieldLine(
+        var builderCategoryLine = owner.PartFieldLine(
             Loc.T("Builder category"),
             familyState.BuilderCategory, out var builderCategoryInput);
         builderCategoryInput.Name = "partBuilderCategory";
         builderCategoryInput.PlaceholderText = Loc.T("Automatic");
         builderCategoryInput.MaxLength = 24;
-        builderCategoryInput.TextChanged += _ =>
-            state.BuilderCategory = builderCategoryInput.Text;
+        // The tab is the family's, like the name above it, also while a version is open.
+        builderCategoryInput.TextChanged += SetCategory;
         content.AddChild(FieldBox(builderCategoryLine,
             Loc.T("The builder tab that lists this part. Empty sorts it by its abilities. Type a built-in tab such as Engines or Station to move it there, or a new name to give your mod's parts a tab of their own."),
             null));
+        AddDescriptionField();
+#if GARLEZA_OTHER_VERSION // another version's part-id field; this one derives the id from the name when it saves (ResolvePartId)
         // Without versions the default id is maintained right after the name fields. With versions
         // it waits until the configuration fields exist.
         if (!voLegacy)
         {
             MaintainDefaultPartId();
         }
+#endif
 
         var sizeSection = new VBoxContainer();
         sizeSection.Name = PartSizesNodeName;
@@ -392,53 +418,47 @@ internal sealed partial class ModsScreenController
         // A Godot control has one parent, so the sizes box is added here only when versions exist.
         // Otherwise it is added under SIZES AND SCALING further down.
         if(voLegacy) content.AddChild(sizesBox);
-        RebuildSizesBox(sizesBox);
+        PartPreviewGroup(sizesBox);
 
         // For an existing version, the picker is the scope and the state field
         // is its working copy: shared defaults are the primary workflow.
+        // The version's edits stay in its working state; the editor reopens on the shared defaults.
         var voEditDefaults = UiKit.OutlinedButton(Loc.T("EDIT SHARED DEFAULTS"),
-            () => { variantRow?.SyncFrom(state);
-                // The version's edits are written back before the scope switches, or they would be
-                // lost.
-                variantRow = null; state = familyState;
-                // Godot's Select does not emit ItemSelected, so the scope text is refreshed here
-                // by hand.
-                voPicker.Select(-1); refreshScope?.Invoke(); },
-            hidden: variantRow == null);
+            SelectNoVersion);
         content.AddChild(voEditDefaults);
         var voHint = UiKit.BodyLabel(Loc.T("Shared pictures, animation and properties are the starting point. A version keeps any values it customizes. Free resizing uses the shared scaling rules."), 11, AppTheme.TextSecondary);
         content.AddChild(voHint);
         var voRule1 = UiKit.DimRule();
         content.AddChild(voRule1);
-        var voEditHeader = DraftSectionHeader(Loc.T("EDIT PROPERTIES"));
+        var voEditHeader = owner.DraftSectionHeader(Loc.T("EDIT PROPERTIES"));
         content.AddChild(voEditHeader);
 
-        voPicker = new OptionButton {
+        versionPicker = new OptionButton {
             Name = "partVariantPicker",
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             FitToLongestItem = false,
             ClipText = true };
         foreach(var candidate in familyState.Variants)
         {
-            voPicker.AddItem(candidate.Label);
+            versionPicker.AddItem(candidate.Label);
         }
-        voPicker.Select(variantRow == null ? -1 : familyState.SelectedVariant);
+        versionPicker.Select(variantRow == null ? -1 : familyState.SelectedVariant);
         if(variantRow == null)
         {
-            voPicker.Text = familyState.Variants.Count == 0
+            versionPicker.Text = familyState.Variants.Count == 0
                 ? Loc.T("No versions added")
                 : Loc.T("Choose a version to customize");
         }
-        voPicker.Disabled = familyState.Variants.Count == 0;
-        content.AddChild(voPicker);
+        versionPicker.Disabled = familyState.Variants.Count == 0;
+        content.AddChild(versionPicker);
 
         var voScope = variantRow == null
             ? Loc.T("Shared default properties")
             : Loc.F("Only this version: {0}", variantRow.Label);
-        voScopeHeading = UiKit.SectionLabel(voScope);
-        voScopeHeading.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-        voScopeHeading.Name = "partPropertyScope";
-        content.AddChild(voScopeHeading);
+        scopeHeading = UiKit.SectionLabel(voScope);
+        scopeHeading.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+        scopeHeading.Name = "partPropertyScope";
+        content.AddChild(scopeHeading);
         var voMsg = UiKit.BodyLabel(variantRow == null
             ? Loc.T("Editing the shared baseline, not a separate version. Width and height define the reference size for scaling.")
             : Loc.T("Changes below apply only to this version. Values without an override follow the shared defaults."),
@@ -448,7 +468,7 @@ internal sealed partial class ModsScreenController
         // way, but it is shown only when versions exist.
         foreach(var voLegacyChrome in new Control[] { voEditDefaults, voHint,
             voRule1, voEditHeader,
-            voPicker, voScopeHeading, voMsg })
+            versionPicker, scopeHeading, voMsg })
         {
             voLegacyChrome.Visible = voLegacy;
         }
@@ -461,19 +481,21 @@ internal sealed partial class ModsScreenController
         previewColumn.MoveChild(previewScope, 0);
         refreshScope = () =>
         {
-            voScopeHeading.Text = variantRow == null
+            scopeHeading.Text = variantRow == null
                 ? Loc.T("Shared default properties")
                 : Loc.F("Only this version: {0}", variantRow.Label);
             voMsg.Text = variantRow == null
                 ? Loc.T("Editing the shared baseline, not a separate version. Width and height define the reference size for scaling.")
                 : Loc.T("Changes below apply only to this version. Values without an override follow the shared defaults.");
         };
-        voPicker.ItemSelected += i =>
+        versionPicker.ItemSelected += OnVersionSelected;
+#if GARLEZA_OTHER_VERSION // another version's scope switch, which syncs the version's working copy back (SyncFrom); OnVersionSelected saves and reopens on the chosen version
+        versionPicker.ItemSelected += i =>
         {
             // An invalid choice puts the picker back on the current scope and changes nothing.
             if(!_isValidEditorScopeSelection(i))
             {
-                voPicker.Select(_editorScopeSelectionId(variantRow));
+                versionPicker.Select(_editorScopeSelectionId(variantRow));
                 return;
             }
             if(i < 0)
@@ -486,12 +508,13 @@ internal sealed partial class ModsScreenController
                     : IndexOfVariant(familyState, variantRow);
                 variantRow = null;
                 state = familyState;
-                voPicker.Select(-1);
+                versionPicker.Select(-1);
                 refreshScope?.Invoke();
                 return;
             }
             ReceiveSelectedEditorVersion(_partEditor, i);
         };
+#endif
 
         if (variantRow != null)
         {
@@ -501,20 +524,20 @@ internal sealed partial class ModsScreenController
             content.AddChild(voRow);
             content.AddChild(UiKit.BodyLabel(Loc.T("Optional: undo, or edit as text, what this version changes from the shared defaults."), 11, AppTheme.TextSecondary));
             voRow.AddChild(UiKit.OutlinedButton(Loc.T("RESET VERSION OVERRIDES"),
-                () => { OpenVersionResetDialog(); }));
+                () => { ConfirmResetOverrides(); }));
             voRow.AddChild(UiKit.OutlinedButton(Loc.T("EDIT OVERRIDES JSON"),
-                OpenVersionOverridesJsonDialog));
+                OpenOverridesEditor));
         }
 
         if (variantRow?.Key != null)
         {
-            var cfgLine = PartFieldLine(Loc.T("Configuration name"),
+            var cfgLine = owner.PartFieldLine(Loc.T("Configuration name"),
                 state.Name, out var cfgInput);
             cfgInput.Name = "partConfigurationName";
             cfgInput.TextChanged += _ => state.Name = cfgInput.Text;
             content.AddChild(FieldBox(cfgLine,
                 Loc.T("What players pick in the builder, e.g. Long legs."), null));
-            var keyLine = PartFieldLine(Loc.T("Configuration key"),
+            var keyLine = owner.PartFieldLine(Loc.T("Configuration key"),
                 variantRow.Key, out var keyInput);
             // The key is trimmed because files and saves refer to it.
             keyInput.TextChanged += _ => variantRow.Key = keyInput.Text.Trim();
@@ -522,12 +545,14 @@ internal sealed partial class ModsScreenController
                 Loc.T("Used in files and saves. Change it only before players use this part."), null));
         }
 
+#if GARLEZA_OTHER_VERSION // another version's part-id field; this one derives the id from the name when it saves (ResolvePartId)
         if (voLegacy) MaintainDefaultPartId();
+#endif
 
         // ── Abilities ──
         var abBox = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         abBox.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
-        abBox.AddChild(DraftSectionHeader(Loc.T("ABILITIES")));
+        abBox.AddChild(owner.DraftSectionHeader(Loc.T("ABILITIES")));
         var abHint = UiKit.SansLabel(Loc.T("What this part can do. Most mixes work, and a note appears below when one cannot. Plain structure (trusses, adapters) needs none."), 10, AppTheme.TextSecondary);
         abHint.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         abBox.AddChild(abHint);
@@ -558,7 +583,7 @@ internal sealed partial class ModsScreenController
 
         // ── Pictures ──
         addPictureAction = null;
-        content.AddChild(DraftSectionHeader(Loc.T("PICTURES"),
+        content.AddChild(owner.DraftSectionHeader(Loc.T("PICTURES"),
             Loc.T("+ ADD"), () => addPictureAction?.Invoke()));
         var picHint = UiKit.SansLabel(Loc.T("The part's art. The base picture fills the part; ADD more pictures (yours or built-in art) and drag them in the preview to compose a custom part."),
             10, AppTheme.TextSecondary);
@@ -575,7 +600,7 @@ internal sealed partial class ModsScreenController
 
         // The label's precedence runs from a new pick, to removed, to copied, to a saved sprite.
         // Otherwise it reports a version's picture, but only when a preview sprite is registered.
-        content.AddChild(SpriteRow(state.PendingSprite != null ? Loc.T("(selected)")
+        content.AddChild(owner.SpriteRow(state.PendingSprite != null ? Loc.T("(selected)")
             : state.SpriteCleared ? Loc.T("(removed)")
             : state.InheritedArtId != null ? Loc.T("(copied)")
             : state.HasSavedSprite ? Loc.T("(existing)")
@@ -587,16 +612,12 @@ internal sealed partial class ModsScreenController
                     ? Loc.T("(version override)")
                     : Loc.T("(shared picture)"),
             spriteLabel,
-            () => CleanSpriteDialog(draftId, state, index, () => ShowPartEditor(
-                draftId, existingJson, index, familyState, presetAbility, stockOverride,
-                copyFrom, copySprite)),
-            () => { state.SpriteProceduralOpen = !state.SpriteProceduralOpen;
-                ShowPartEditor(draftId, existingJson, index, familyState,
-                    presetAbility, stockOverride, copyFrom, copySprite); },
+            PickBasePicture,
+            ClearBaseSprite,
             Loc.T("Base picture"), null, Loc.T("CHOOSE"),
-            () => ChooseSprite(draftId, state, index, existingPartId), null));
+            OpenShineEditor, null));
         content.AddChild(noPictureHint);
-        RefreshSpriteLabel();
+        UpdateNoPictureHint();
 
         picturesBox = new VBoxContainer
         { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
@@ -604,33 +625,33 @@ internal sealed partial class ModsScreenController
         content.AddChild(picturesBox);
         moreArt = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         content.AddChild(moreArt);
-        RefreshPictures();
-        refreshMoreArt = RefreshPictures;
+        Draw();
+        refreshMoreArt = RebuildMoreArt;
 
         // ── Physical: the universal base fields ──
-        content.AddChild(DraftSectionHeader(Loc.T("PHYSICAL")));
+        content.AddChild(owner.DraftSectionHeader(Loc.T("PHYSICAL")));
         // The `or` belongs to the pattern, so both width and height are renamed only for the
         // shared scope of a part with versions.
         foreach (var f in PartEditorFields.Universal)
-            content.AddChild(BuildField(
+            content.AddChild(FieldRow(
                 voLegacy && variantRow == null && f.Key is "width" or "height"
                     ? f with { Label = Loc.F("Reference {0}", f.Label.ToLowerInvariant()) }
                     : f));
 
         // ── COLLISION ──
-        content.AddChild(DraftSectionHeader(Loc.T("COLLISION")));
+        content.AddChild(owner.DraftSectionHeader(Loc.T("COLLISION")));
         colliderStatus = UiKit.SansLabel("", 11, AppTheme.TextSecondary);
         colliderStatus.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         colliderStatus.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         colliderHint = UiKit.SansLabel("", 10, AppTheme.TextSecondary);
         colliderHint.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-        RefreshColliderStatus();
+        RefreshLiveColliderReadout();
         BoxContainer colRow = !UseCompactEditorLayout
             ? new HBoxContainer() : new VBoxContainer();
         colRow.AddThemeConstantOverride("separation",
             Mathf.RoundToInt(AppTheme.S(8)));
-        var colEdit = SectionHeaderButton(Loc.T("DRAW SHAPE"),
-            OpenHullColliderEditor, 124);
+        var colEdit = owner.SectionHeaderButton(Loc.T("DRAW SHAPE"),
+            OpenColliderFromEditor, 124);
         colRow.AddChild(colEdit);
         colRow.AddChild(colliderStatus);
         content.AddChild(colRow);
@@ -639,19 +660,19 @@ internal sealed partial class ModsScreenController
         // ── With an ability: its tuning fields ──
         content.AddChild(abBox);
 
-        categoryHeader = DraftSectionHeader(Loc.T("ABILITY OPTIONS"));
+        categoryHeader = owner.DraftSectionHeader(Loc.T("ABILITY OPTIONS"));
         content.AddChild(categoryHeader);
         categoryBox = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         categoryBox.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
         content.AddChild(categoryBox);
 
         // From here the header's + ADD works. Before this it did nothing.
-        addPictureAction = AddPictureToDraft;
-        // Stretching marks the picture edited only for copied art.
-        afterStretch = () => { state.SpriteEdited = state.InheritedArtId != null; refreshMoreArt(); };
-        // Letting go of the mouse commits the gesture: refit the preview
-        // slots and the connection visuals.
-        preview.ResizeEnded += () => { RefreshPreviewSlots(); refreshFaces(); };
+        addPictureAction = LoadMovablePictureFromImage;
+        // Stretching rebuilds the pictures, then the fields that hold positions.
+        afterStretch = RefreshPicturesThenAbilities;
+        // Letting go of the mouse commits the gesture: content that the resize moved rebuilds its
+        // rows.
+        preview.ResizeEnded += ApplyResizedContent;
         // Chip handlers are wired only now, because toggling rebuilds the category box, which is
         // created just above.
         foreach (var (chip, ab) in abilityChips)
@@ -660,14 +681,16 @@ internal sealed partial class ModsScreenController
             chip.Toggled += on =>
             {
                 if (on) state.Abilities.Add(captured); else state.Abilities.Remove(captured);
+#if GARLEZA_OTHER_VERSION // another version's category kept on the state; this one takes the category from the abilities when it builds the part
                 var abMetrics = _abilityMetrics(state.Abilities);
                 var abCategory = _categoryFromAbilities(abMetrics);
                 // The category always follows the ticked abilities, so a manual category does not
                 // survive an ability toggle.
                 state.Category = abCategory;
-                RebuildCategoryBody();
-                UpdateAbilityNote(abMetrics);
-                LayoutPreviewSize(refreshSlots: true);
+#endif
+                RebuildAbilityFields();
+                UpdateAbilityWarnings();
+                RefreshPreview();
                 refreshFaces();
             };
         }
@@ -676,7 +699,7 @@ internal sealed partial class ModsScreenController
         // Once a part has a version, each version owns its own sizes block.
         if (!voLegacy)
         {
-            content.AddChild(DraftSectionHeader(Loc.T("SIZES AND SCALING")));
+            content.AddChild(owner.DraftSectionHeader(Loc.T("SIZES AND SCALING")));
             content.AddChild(UiKit.BodyLabel(
                 Loc.T("Optional. Offer this part in more sizes or configurations, and choose how its numbers change when players resize it in the builder."),
                 11, AppTheme.TextSecondary));
@@ -706,7 +729,7 @@ internal sealed partial class ModsScreenController
             advToggle.Text = AdvancedTitle(state.AdvancedOpen);
             // Opening the section resorts the fields so the revealed rows are laid out.
             if (state.AdvancedOpen) content.QueueSort();
-            RefreshConnectionVisuals();
+            SyncCustomFaces();
         };
 
         // Connections: how each of the four sides attaches and how far along
@@ -723,7 +746,9 @@ internal sealed partial class ModsScreenController
         advBox.AddChild(facesBox);
         faceKinds = (FaceKind[])Enum.GetValues(typeof(FaceKind));
         faceLabels = faceKinds.Select(k => Loc.T(PartEditorFields.FaceKindLabel(k))).ToArray();
-        RefreshConnectionVisuals();
+        RefreshFaces();
+        customFaces.Toggled += OnCustomFacesToggled;
+#if GARLEZA_OTHER_VERSION // another version's switch, which applies automatic sides (ApplyAutoSides) that no version here derives; OnCustomFacesToggled takes the sides as they stand
         customFaces.Toggled += on =>
         {
             // Automatic sides are applied only on the switch from off to on, not when On is set
@@ -733,7 +758,8 @@ internal sealed partial class ModsScreenController
             facesBox.Visible = on;
             if (entered) ApplyAutoSides();
         };
-        refreshFaces = RefreshConnectionVisuals;
+#endif
+        refreshFaces = SyncCustomFaces;
 
         advBox.AddChild(FieldBox(UiKit.SectionLabel(Loc.T("Side reach")),
             Loc.T(PartEditorFields.FaceSpanHint)));
@@ -742,11 +768,11 @@ internal sealed partial class ModsScreenController
         foreach (var captured in new[] { 0, 2, 3, 1 })
         {
             var spanKey = PartEditorFields.FaceSpanKey(captured);
-            advBox.AddChild(ChoiceLine(Loc.T(PartEditorFields.FaceSpanLabel(captured)),
+            advBox.AddChild(owner.ChoiceLine(Loc.T(PartEditorFields.FaceSpanLabel(captured)),
                     PartEditorFields.FaceReachChoices.Select(choice => Loc.T(choice)).ToArray(),
                     (int) state.FaceReach[captured], out var reach));
             reach.Name = spanKey + "Reach";
-            var spanFrom = SpanFieldLine(Loc.T(
+            var spanFrom = owner.SpanFieldLine(Loc.T(
                     PartEditorFields.FaceSpanRangeLabel),
                 state.FaceSpanFrom[captured], state.FaceSpanTo[captured],
                 out var from, out var to);
@@ -754,8 +780,8 @@ internal sealed partial class ModsScreenController
             to.Name = spanKey + "To";
             from.TextChanged += _ => state.FaceSpanFrom[captured] = from.Text.Trim();
             to.TextChanged += _ => state.FaceSpanTo[captured] = to.Text.Trim();
-            var spanBox = FieldBox(spanFrom, "", cgg(spanKey));
-            spanBox.Visible = state.FaceReach[captured] == PartFaceReach.Range;
+            var spanBox = FieldBox(spanFrom, "", ErrorLabel(spanKey));
+            spanBox.Visible = state.FaceReach[captured] == PartFaceReach.Part;
             advBox.AddChild(spanBox);
             // The reach choice index is cast straight to PartFaceReach, so the choice list must
             // follow the enum's order. Index 2 must stay Range for the span box to show.
@@ -765,35 +791,35 @@ internal sealed partial class ModsScreenController
 
         // Joint: free, hinge or slider (piston rod).
         advBox.AddChild(UiKit.SectionLabel(Loc.T("Joint")));
-        var kindRow = ChoiceLine(Loc.T("Joint type"),
+        var kindRow = owner.ChoiceLine(Loc.T("Joint type"),
             PartEditorFields.JointKindChoices.Select(c => Loc.T(c)).ToArray(),
             (int) state.JointKind, out var kind);
         advBox.AddChild(FieldBox(kindRow, Loc.T(PartEditorFields.JointKindHint)));
         hingeBox = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         hingeBox.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
         advBox.AddChild(hingeBox);
-        hingeBox.AddChild(BuildField(PartEditorFields.JointRestAngle));
-        var minLine = PartFieldLine(Loc.T(PartEditorFields.JointMinAngle.Label),
+        hingeBox.AddChild(FieldRow(PartEditorFields.JointRestAngle));
+        var minLine = owner.PartFieldLine(Loc.T(PartEditorFields.JointMinAngle.Label),
             state.JointMin, out var minInput);
         minInput.TextChanged += _ => state.JointMin = minInput.Text;
         hingeBox.AddChild(FieldBox(minLine,
             Loc.T(PartEditorFields.JointMinAngle.Hint),
-            cgg("jointMin")));
-        var maxLine = PartFieldLine(Loc.T(PartEditorFields.JointMaxAngle.Label),
+            ErrorLabel("jointMin")));
+        var maxLine = owner.PartFieldLine(Loc.T(PartEditorFields.JointMaxAngle.Label),
             state.JointMax, out var maxInput);
         maxInput.TextChanged += _ => state.JointMax = maxInput.Text;
         hingeBox.AddChild(FieldBox(maxLine,
             Loc.T(PartEditorFields.JointMaxAngle.Hint),
-            cgg("jointMax")));
-        hingeBox.AddChild(BuildField(PartEditorFields.HingeServoDraw));
+            ErrorLabel("jointMax")));
+        hingeBox.AddChild(FieldRow(PartEditorFields.HingeServoDraw));
         sliderBox = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         sliderBox.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
         advBox.AddChild(sliderBox);
-        foreach (var pf in PartEditorFields.Piston) sliderBox.AddChild(BuildField(pf));
+        foreach (var pf in PartEditorFields.Piston) sliderBox.AddChild(FieldRow(pf));
         RefreshJointBoxes();
         // The choice index is cast straight to PartJointKind, so JointKindChoices must follow the
         // enum's order.
-        kind.ItemSelected += i => { state.JointKind = (PartJointKind) i; RefreshJointBoxes(); };
+        kind.ItemSelected += i => { state.JointKind = (JointKind) i; RefreshJointBoxes(); };
 
         // Staging: a separator fires its connection apart at launch; its
         // sleeve settings decide how the cover around engines below it works.
@@ -803,7 +829,7 @@ internal sealed partial class ModsScreenController
         advBox.AddChild(FieldBox(sepToggle,
             Loc.T("Staging fires this part: it lets go of what is attached above it and splits the craft in two."),
             null));
-        sepForceBox = BuildField(PartEditorFields.SeparationForce);
+        sepForceBox = FieldRow(PartEditorFields.SeparationForce);
         advBox.AddChild(sepForceBox);
         sleeveBox = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         var mirrorToggle = new UiToggle { Text = Loc.T("Stretch the sleeve picture"),
@@ -823,7 +849,7 @@ internal sealed partial class ModsScreenController
         sleeveBox.Visible = state.IsSeparator;
         sepToggle.Toggled += on => { state.IsSeparator = on;
             sepForceBox.Visible = on; sleeveBox.Visible = on; content.QueueSort();
-            RefreshPreviewSlots(); refreshFaces(); };
+            refreshMoreArt(); refreshFaces(); };
 
         // Special roles: extra meaning a part may carry beyond its abilities.
         advBox.AddChild(FieldBox(UiKit.SectionLabel(Loc.T("Special roles")),
@@ -837,12 +863,12 @@ internal sealed partial class ModsScreenController
             toggle.Toggled += on =>
             {
                 if (on) state.Roles.Add(capturedTag); else state.Roles.Remove(capturedTag);
-                RefreshConnectionVisuals();
+                SyncCustomFaces();
             };
             advBox.AddChild(FieldBox(toggle, Loc.T(hint)));
         }
 
-        var extTag = PartFieldLine(Loc.T("Other tags"), state.ExtraTagsText, out var extTagInput);
+        var extTag = owner.PartFieldLine(Loc.T("Other tags"), state.ExtraTagsText, out var extTagInput);
         extTagInput.Name = "extraTags";
         extTagInput.TextChanged += _ => state.ExtraTagsText = extTagInput.Text;
         advBox.AddChild(FieldBox(extTag,
@@ -857,7 +883,7 @@ internal sealed partial class ModsScreenController
         // Heat details: how the part warms up and cools down.
         advBox.AddChild(FieldBox(UiKit.SectionLabel(Loc.T("Heat details")),
             Loc.T("How the part warms up and cools down. The defaults suit ordinary metal parts.")));
-        foreach (var tf in PartEditorFields.Thermal) advBox.AddChild(BuildField(tf));
+        foreach (var tf in PartEditorFields.Thermal) advBox.AddChild(FieldRow(tf));
 
         advBox.AddChild(UiKit.SectionLabel(Loc.T("Asteroids and helper pieces")));
         var natural = new UiToggle { Text = Loc.T("Natural object (asteroid, not in the builder)"),
@@ -872,12 +898,13 @@ internal sealed partial class ModsScreenController
             // Turning it off leaves the values as they are.
             if (on)
             {
-                state.Width = state.Height = "10";
+                state.Values["width"] = state.Values["height"] = state.CommittedText["width"] = state.CommittedText["height"]
+                    = fieldInputs["width"].Text = fieldInputs["height"].Text = "10";
                 sizeError.Text = "";
-                dryMassInput.Text = "3500";
-                dryMassError.Text = "";
+                state.Values["dryMass"] = state.CommittedText["dryMass"] = fieldInputs["dryMass"].Text = "3500";
+                HideError("dryMass");
             }
-            RefreshPreviewSlots();
+            RefreshPreview();
         };
         var hiddenToggle = new UiToggle { Text = Loc.T("Hidden from the builder"),
             ButtonPressed = state.HiddenFromBuilder };
@@ -907,7 +934,7 @@ internal sealed partial class ModsScreenController
             layerIndex = layerChoices.Count - 1;
         }
         authoredLayer = state.RenderLayer;
-        var layerRow = ChoiceLine(Loc.T("Drawn"), layerChoices.ToArray(),
+        var layerRow = owner.ChoiceLine(Loc.T("Drawn"), layerChoices.ToArray(),
             layerIndex, out var layerChoice);
         layerChoice.ItemSelected += i =>
         {
@@ -918,7 +945,7 @@ internal sealed partial class ModsScreenController
         advBox.AddChild(FieldBox(layerRow,
             Loc.T("Which parts this one is painted over where they meet. Automatic suits almost every part.")));
 
-        var aliasesLine = PartFieldLine(Loc.T("Old part ids"),
+        var aliasesLine = owner.PartFieldLine(Loc.T("Old part ids"),
             state.AliasesText, out var aliasesInput);
         aliasesInput.PlaceholderText = Loc.T("none");
         aliasesInput.TextChanged += _ => state.AliasesText = aliasesInput.Text;
@@ -936,10 +963,10 @@ internal sealed partial class ModsScreenController
         {
             // Turning this off drops the rows. Turning it on again starts from an empty list, and
             // null means the builder derives the rows from the abilities.
-            state.Settings = on ? new List<SettingRule>() : null;
-            RebuildSettingsBox();
+            state.Settings = on ? new List<PartSettingDescriptor>() : null;
+            RebuildSettings();
         };
-        RebuildSettingsBox();
+        RebuildSettings();
 
         // Compound part: placing it also places other parts with it.
         advBox.AddChild(UiKit.SectionLabel(Loc.T("Placed with it")));
@@ -958,13 +985,13 @@ internal sealed partial class ModsScreenController
         compToggle.Toggled += on =>
         {
             // As with settings, off drops the attachments and on starts from an empty list.
-            state.Compound = on ? new List<CompoundAttachment>() : null;
-            RebuildCompoundBox();
+            state.Compound = on ? new List<CompoundPartChild>() : null;
+            RebuildCompound();
         };
-        RebuildCompoundBox();
+        RebuildCompound();
 
-        RebuildCategoryBody();
-        UpdateAbilityNote();
+        RebuildAbilityFields();
+        UpdateAbilityWarnings();
 
         // Reopening after a size editor or schematic returns to the editing
         // position the author left.
@@ -976,15 +1003,20 @@ internal sealed partial class ModsScreenController
         {
             // The note is cleared before it is shown, so it appears once per opening.
             familyState.OpeningNote = null;
-            ShowNote(opening, warning: false);
+            SetStatus(opening, false);
         }
 
         // A resumed opening keeps the fingerprint of the session it continues. Recomputing it here
         // would count the unsaved edits carried in the resumed state as clean.
         editorSession.CleanFingerprint = cleanFingerprint
-            ?? partEditorFingerprint(familyState);
-        cleanScope = PartEditorModel.EditScopeFingerprint(state);
+            ?? FamilyFingerprint();
+        cleanScope = ScopeFingerprint();
 
+        // Leaving asks first when the part has unsaved changes.
+        owner.AddEditorCancelAction(overlay, null, ConfirmLeave);
+        // SAVE builds and checks the part, writes it with its sprite into the draft and returns to it.
+        AddEditorAction(overlay, Loc.T("SAVE"), true).Pressed += SaveAndReturn;
+#if GARLEZA_OTHER_VERSION // another version's leave and save: image-edit rollback, part-id occurrences, renderer stamps and sprite families (PartEditDiscardGuard, PartDraftCodec, PartIdSelector, RendererRegistry) that no version here has; ConfirmLeave and SaveAndReturn leave and save this one
         // Both paths restore the opening's image edits before closing or asking. A kept-editing
         // answer therefore starts from the preview as it was at opening.
         AddEditorCancelAction(overlay, null, () =>
@@ -1192,39 +1224,14 @@ internal sealed partial class ModsScreenController
             ReportPreviewOnlyImageWorkAfterSave();
             editorSession.OpeningImageWork = null; overlay.QueueFree();
         };
+#endif
 
         // This runs last, once every control of this opening exists to reflect the restored
         // deletes.
         if (pendingImageDelete != null)
         {
-            RestorePendingImageDelete(pendingImageDelete);
+            PendingImageDelete(pendingImageDelete);
         }
-#else
-        var editor = new mp
-        {
-            owner = this, draftId = draftId, existingJson = existingJson, index = index,
-            isStockOverride = isStockOverride, familyPartId = familyPartId, familyState = familyState, state = state,
-            variantRow = variantRow, def = def, template = template, previewTemplate = previewTemplate,
-            familyTemplate = familyTemplate, stockOverride = stockOverride, copyFrom = copyFrom,
-            existingPartId = existingPartId, editorSession = editorSession, overlay = overlay, preview = preview,
-        };
-        editor.Build(panel, stackEditor, vp);
-        // A resumed opening keeps the fingerprint of the session it continues, so the unsaved edits
-        // it carries still count as unsaved.
-        editorSession.CleanFingerprint = cleanFingerprint ?? editor.FamilyFingerprint();
-        editor.cleanScope = editor.ScopeFingerprint();
-        // Reopening after a version switch returns to the editing position the author left.
-        if (resume != null && familyState.EditorScroll > 0)
-            editor.RestoreEditorScroll();
-        if (familyState.OpeningNote is { } opening)
-        {
-            // The note is cleared before it is shown, so it appears once per opening.
-            familyState.OpeningNote = null;
-            editor.SetStatus(opening, false);
-        }
-        // An image delete that was waiting when the editor reopened is asked again.
-        if (pendingImageDelete != null)
-            editor.PendingImageDelete(pendingImageDelete);
-#endif
+    }
     }
 }

@@ -98,7 +98,6 @@ internal sealed partial class ModsScreenController
         }
     }
 
-#if GARLEZA_OTHER_VERSION // CreateDraftForm: the compiled closure of ShowCreateDraftDialog (ModsScreenController.10.cs), which builds the same page with its own lambdas; nothing creates it
     private sealed class CreateDraftForm
     {
         public ModsScreenController owner;
@@ -134,7 +133,6 @@ internal sealed partial class ModsScreenController
             owner.CreateDraftAndOpenEditor(modName, author.Text.Trim(), description.Text.Trim(), error, false);
         }
     }
-#endif
 
     private sealed class ManifestJsonForm
     {
@@ -311,7 +309,6 @@ internal sealed partial class ModsScreenController
         }
     }
 
-#if GARLEZA_OTHER_VERSION // AuthoringBasesForm: the compiled closure of ShowPreviewContent (ModsScreenController.11.cs), which applies the same choice with its own lambdas; nothing creates it
     private sealed class AuthoringBasesForm
     {
         public HashSet<string> selected;
@@ -337,9 +334,7 @@ internal sealed partial class ModsScreenController
             modal.Close();
         }
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // AuthoringBaseToggle: the compiled closure of the toggles ShowPreviewContent builds with its own lambdas; nothing creates it
     private sealed class AuthoringBaseToggle
     {
         public InstalledMod mod;
@@ -356,7 +351,6 @@ internal sealed partial class ModsScreenController
             form.selected.Remove(mod.Manifest.Id);
         }
     }
-#endif
 
     private sealed class DraftItemJsonForm
     {
@@ -451,7 +445,6 @@ internal sealed partial class ModsScreenController
         }
     }
 
-#if GARLEZA_OTHER_VERSION // DraftIdFilter: the compiled closure of the draft-id lambdas the callers write inline; nothing creates it
     private sealed class DraftIdFilter
     {
         public string draftId;
@@ -466,7 +459,6 @@ internal sealed partial class ModsScreenController
             return result.Id == draftId;
         }
     }
-#endif
 
     private sealed partial class mp
     {

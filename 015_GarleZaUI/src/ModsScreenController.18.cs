@@ -199,7 +199,7 @@ internal sealed partial class ModsScreenController
                     host.AddChild(UiKit.ToggleRow(Loc.F("Nozzle {0} enabled", i + 1), nozzle.Enabled, on =>
                     {
                         nozzle.Enabled = on;
-#if GARLEZA_OTHER_VERSION // another version's sync of the family's rows
+#if GARLEZA_OTHER_VERSION // another version's sync of the family's rows (PartEditorModel.ApplyFamilyEdit: no version here has it); here the toggle edits the state's own nozzle row
                         PartEditorModel.ApplyFamilyEdit(familyState);
 #endif
                         RefreshLiveColliderReadout();

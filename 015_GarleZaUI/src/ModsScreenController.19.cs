@@ -18,7 +18,7 @@ internal sealed partial class ModsScreenController
 		internal void RebuildAbilityFields()
 		{
 			// Runs before the old rows are queued for freeing below.
-#if GARLEZA_OTHER_VERSION // another version's wheel drum fields; this one's number fields store their text on each keystroke
+#if GARLEZA_OTHER_VERSION // another version's wheel drum fields (SaveWheelDrumCenterFields: no version here has it); this one's number fields store their text on each keystroke
 			SaveWheelDrumCenterFields();
 #endif
 			refreshMoreArt();

@@ -356,7 +356,6 @@ internal sealed partial class ModsScreenController
         }
     }
 
-#if GARLEZA_OTHER_VERSION // ShinedImageReplace: the compiled closure of the shine callback that ShineExistingMovablePicture writes inline; nothing creates it
     private sealed class ShinedImageReplace
     {
         public string original;
@@ -375,9 +374,7 @@ internal sealed partial class ModsScreenController
             owner.RefreshPreview();
         }
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // UploadsScope: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class UploadsScope
     {
         public HashSet<string> usedRefs;
@@ -389,19 +386,16 @@ internal sealed partial class ModsScreenController
         /// </summary>
         internal bool IsUnused(string file) => !usedRefs.Contains("images/" + file);
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // UploadEntry: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class UploadEntry
     {
         public string capturedId;
         public UploadsScope scope;
 
-        internal void OnFirstAction() => scope.owner.cib(capturedId);
+        internal void OnFirstAction() => scope.owner.DuplicateMovingPiece(capturedId);
 
-        internal void OnSecondAction() => scope.owner.cic(capturedId);
+        internal void OnSecondAction() => scope.owner.RemoveMovingPiece(capturedId);
     }
-#endif
 
     private sealed class OverridesJsonEdit
     {
@@ -470,7 +464,6 @@ internal sealed partial class ModsScreenController
         }
     }
 
-#if GARLEZA_OTHER_VERSION // UploadPictureReplace: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class UploadPictureReplace
     {
         public string capturedRef;
@@ -491,9 +484,7 @@ internal sealed partial class ModsScreenController
             owner.RefreshPreview();
         }
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // ShineEntry: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class ShineEntry
     {
         public string shineRef;
@@ -501,9 +492,7 @@ internal sealed partial class ModsScreenController
 
         internal void Open() => entry.scope.owner.ShineExistingMovablePicture(shineRef);
     }
-#endif
 
-#if GARLEZA_OTHER_VERSION // UploadsShelf: a compiled closure of another version's uploads shelf (usage checks, replace and delete per picture); Draw builds this one's shelf with its own lambdas, so nothing creates it
     private sealed class UploadsShelf
     {
         public bool filled;
@@ -575,7 +564,6 @@ internal sealed partial class ModsScreenController
                 Fill();
         }
     }
-#endif
 
     private sealed class PartShineApply
     {
@@ -634,12 +622,10 @@ internal sealed partial class ModsScreenController
         }
     }
 
-#if GARLEZA_OTHER_VERSION // nr: the partial closure of another version's add-a-version dialog; ShowAddVariant builds this one with its own lambdas, so nothing creates it
     private sealed partial class nr
     {
         public bool configuration;
         public PartVariantRow row;
         public mp owner;
     }
-#endif
 }

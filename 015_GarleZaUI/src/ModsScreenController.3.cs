@@ -48,7 +48,7 @@ internal sealed partial class ModsScreenController
         // A new type brings new typical values, so the size and look sections are built again.
         void RebuildSizeAndLook() => sectionPaths = RebuildGalaxySizeAndLook(session, size, look, sectionPaths);
 
-#if GARLEZA_OTHER_VERSION // another version's disclosure sections of the galaxy look (line of sight, events, …); this one rebuilds the sections whole
+#if GARLEZA_OTHER_VERSION // another version's disclosure sections of the galaxy look (SetSection, LineOfSightX, StarQual and a look schema of line of sight and events that no version here has); RebuildGalaxySizeAndLook (ModsScreenController.22.cs) rebuilds this version's sections whole
         void CloseCutSections()
         {
             const string makesStars = "appearance.events.newStars";
@@ -208,7 +208,7 @@ internal sealed partial class ModsScreenController
             // pick is a position in options, not a placement value. For example, with options {0,
             // 2}, a pick of 1 stores 2.
             form.SwitchPlacement(options[pick]);
-#if GARLEZA_OTHER_VERSION // a refit of the choice row's entry that UiChoiceRow has not
+#if GARLEZA_OTHER_VERSION // a refit of the choice row's entry (UiChoiceRow.FitEntryToLabels: no version here has it)
             choice?.FitEntryToLabels();
 #endif
             BuildFields();
@@ -228,7 +228,7 @@ internal sealed partial class ModsScreenController
             // frame. Until then, the old children stay in fields beside the new ones.
             foreach (Node child in fields.GetChildren().ToList())
                 child.QueueFree();
-#if GARLEZA_OTHER_VERSION // another version's placement forms (line of sight, anchors typed in hours); this one's are DeepSkyJson.PlacementOptions
+#if GARLEZA_OTHER_VERSION // another version's placement forms (PlaceByLineOfSight/Equatorial/Map, DeepSkyForm.Anchors, AnchorFields, LineOfSightPointingOrder, FillAnchor, HoursText, DegreesText: no version here has them); this one's fields are the core's DeepSkyJson.PlacementOptions
             switch (form.PlacementForm)
             {
                 case PlaceByLineOfSight:
@@ -271,7 +271,7 @@ internal sealed partial class ModsScreenController
 #endif
         }
 
-#if GARLEZA_OTHER_VERSION // the line-of-sight form of another version
+#if GARLEZA_OTHER_VERSION // the line-of-sight form of another version (DeepSkyForm.SetNumberRaw: no version here has it); no placement form here is by line of sight
         void NormaliseLineOfSight()
         {
             // Here whitespace-only text counts as empty and gets the default. NumberFilled, by
