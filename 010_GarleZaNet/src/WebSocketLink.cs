@@ -203,8 +203,11 @@ public sealed class WebSocketLink : IPeerLink
                 // A socket already closed or aborted would throw here. Checking first skips that.
                 if (_socket.State == WebSocketState.Open)
                 {
+                    // The whole handshake: what the peer still sends is read off until its close,
+                    // so the dispose below never resets a socket holding unread data, a reset that
+                    // can cost the peer our last messages (a "bye") before it has read them.
                     using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-                    await _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", timeout.Token).ConfigureAwait(false);
+                    await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", timeout.Token).ConfigureAwait(false);
                 }
             }
             catch (Exception)
