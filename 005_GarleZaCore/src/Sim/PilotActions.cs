@@ -140,7 +140,7 @@ public enum SasHoldMode
     SailAccelerate,
     SailBrake,
     Aim,
-    /// <summary>A request that switches SAS off; a vessel's stored mode is never Off.</summary>
+    /// <summary>SAS off: as a request it switches SAS off; the map stores it when a maneuver hold loses its node.</summary>
     Off,
 }
 

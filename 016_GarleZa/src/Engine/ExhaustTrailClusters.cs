@@ -73,7 +73,8 @@ internal static class ExhaustTrailClusters
             if (rootA == rootB) continue;
             Outlet leaderA = outlets[rootA], leaderB = outlets[rootB];
             bool bLeads = leaderA.PreviousLeader == leaderB.Identity && leaderA.Identity != leaderB.PreviousLeader
-                || leaderA.PreviousLeader != leaderB.Identity && leaderB.Radius > leaderA.Radius;
+                || leaderA.PreviousLeader != leaderB.Identity && leaderB.PreviousLeader != leaderA.Identity
+                    && leaderB.Radius > leaderA.Radius;
             if (bLeads) roots[rootA] = rootB;
             else roots[rootB] = rootA;
         }

@@ -1,11 +1,13 @@
 using System.IO.Compression;
 using System.Text;
+using GarleZa.Core.Rocket.Blueprint;
+using GarleZa.Core.Scripting;
 using GarleZa.Persistence;
 
 namespace GarleZa.Tests.Persistence;
 
 /// <summary>Rocket designs kept by BlueprintStore and passed on as share codes, as the builder saves, lists,
-/// opens, copies and pastes them.</summary>
+/// opens, copies, pastes and files them in folders.</summary>
 [Collection("PartCatalog")]
 public sealed class BlueprintTests : IDisposable
 {
@@ -75,5 +77,49 @@ public sealed class BlueprintTests : IDisposable
         Assert.False(store.Exists("Lifter"));
         var newest = store.BackupFilesOf("Lifter")[0];
         Assert.Equal(0.6, BlueprintCodec.Decode(File.ReadAllText(newest)).SasCalibration, 9);
+    }
+
+    /// <summary>BuilderController.ImportShareCodeFromClipboard: a shared rocket carrying a mod part this game
+    /// lacks and a flight program is saved whole, and the import names the missing part.</summary>
+    [Fact]
+    public void ImportedRocketKeepsItsProgramAndNamesThePartsTheCatalogLacks()
+    {
+        var rocket = TestData.Rocket("Modded");
+        rocket = rocket.With(parts: [.. rocket.Parts, new GridPart(rocket.Parts[1]) { InstanceId = "extra", CatalogId = "mod.big-tank", GridY = 40 }]);
+        var program = new FlightProgram("Auto", [new ProgramEventStack("start", "Start", ProgramEventKind.OnStart,
+            [new ProgramBlock("light", ProgramBlockKind.Action, new ProgramAction(ActionKind.EngineOn))])]);
+        var store = new BlueprintStore(_data.Root);
+
+        var imported = BlueprintShareCode.DecodeCraft(BlueprintShareCode.Encode(new CraftBlueprint(rocket, program)), long.MaxValue);
+        store.Save(imported);
+        Assert.Equal(["mod.big-tank"], BlueprintPartCheck.MissingPartIds(imported.Blueprint));
+
+        var saved = store.LoadCraft("Modded");
+        Assert.Equal(4, saved.Blueprint.Parts.Count);
+        Assert.Equal(FlightProgramCodec.Encode(program), FlightProgramCodec.Encode(saved.Program!));
+    }
+
+    /// <summary>The saved-rockets page's folder dialog: FolderNameError refuses a bad or taken name as it is
+    /// typed, lets a folder keep its own name in another case, and a rocket moved into a folder goes with
+    /// it when the folder is renamed.</summary>
+    [Fact]
+    public void FolderNamesAreCheckedAsTypedAndARenamedFolderKeepsItsRockets()
+    {
+        var store = new BlueprintStore(_data.Root);
+        Assert.Equal("Probes", store.CreateFolder("  Probes "));
+        store.Save(TestData.Rocket("Scout"));
+        store.MoveToFolder("Scout", "Probes");
+
+        Assert.NotNull(store.FolderNameError(" ", null));
+        Assert.NotNull(store.FolderNameError("a/b", null));
+        Assert.NotNull(store.FolderNameError("con.txt", null));
+        Assert.Contains("already exists", store.FolderNameError("probes", null));
+        Assert.Null(store.FolderNameError("probes", "Probes"));
+        Assert.Null(store.FolderNameError("Landers", null));
+
+        Assert.Equal("Deep Probes", store.RenameFolder("Probes", "Deep Probes"));
+        Assert.Equal(["Deep Probes"], store.Folders());
+        Assert.Equal("Deep Probes", store.FolderOf("Scout"));
+        Assert.Equal(3, store.Load("Scout").Parts.Count);
     }
 }

@@ -1,4 +1,5 @@
 using GarleZa.Core.Bodies;
+using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
@@ -8,8 +9,9 @@ using GarleZa.UI;
 namespace GarleZa.Tests.UI;
 
 /// <summary>
-/// The builder's jobs through the classes its screen calls, over the stock parts: the part search,
-/// and the launch and stage numbers of the rocket on the grid at the home system's earth.
+/// The builder's jobs through the classes its screen calls, over the stock parts: the part search, a part
+/// placed with its mirror twin, checked and removed, the stage plan edited, and the launch and stage
+/// numbers of the rocket on the grid at the home system's earth.
 /// </summary>
 [Collection("PartCatalog")]
 public sealed class BuilderJobTests
@@ -91,5 +93,70 @@ public sealed class BuilderJobTests
         foreach (var stage in stages)
             Assert.Equal(stage.IspVacuum * G0 * Math.Log(stage.StartWetMass / stage.EndBurnMass), stage.DeltaVVacuum, 6);
         Assert.Equal(top.FuelMass / Engine("engine_kestrel").FuelFlowRate, upper.BurnSeconds, 9);
+    }
+
+    /// <summary>BuilderController.TryPlaceCatalogAt with mirror mode on (the axis down the stack's middle): the
+    /// part from its template, the twin reflected across the axis and flipped, the blueprint canonicalised;
+    /// then the launch checks' overlap and disconnected-group rules, and DeleteParts dropping the stage the
+    /// pair emptied.</summary>
+    [Fact]
+    public void PartPlacedWithItsMirrorTwinIsCheckedAndRemovedWithItsStage()
+    {
+        var rocket = SimWorld.Rocket();
+        var def = PartCatalog.ByIdRequired("srb_small");
+        var primary = new GridPart(PartVariants.Template(def)) { InstanceId = "p1", GridX = 4, GridY = 0 };
+        long width = PartOrientation.CellSize(primary, def).Width;
+        var (rotation, mirrored) = PartOrientation.ComposeScreenFlipH(primary.Rotation, primary.Mirrored);
+        var twin = new GridPart(primary) { InstanceId = "p2", GridX = -(4 + width), Rotation = rotation, Mirrored = mirrored };
+        GridBlueprint Placed(GridBlueprint on, params GridPart[] parts) => DockSeamDeriver.DropUnmatedBonds(
+            BuilderPreciseEdit.Canonical(PartFrameOps.Canonical(on.With(null,
+                [.. on.Parts, .. parts.SelectMany(CompoundParts.Instantiate)]))));
+
+        var placed = Placed(rocket, primary, twin);
+        Assert.Equal(["eng", "tank", "pod", "p1", "p2"], placed.Parts.Select(p => p.InstanceId));
+        Assert.Equal((-4 - width, !primary.Mirrored), (placed.ByInstanceId("p2")!.GridX, placed.ByInstanceId("p2")!.Mirrored));
+        Assert.Empty(GridBlueprintOverlaps.Resolve(placed));
+        Assert.Single(VesselPartitioner.Partition(placed, VesselPartitioner.MechanicalPair));
+        // Dropped onto the tank it overlaps it; left out in the open it is a vessel of its own.
+        Assert.Contains("p3", GridBlueprintOverlaps.Resolve(Placed(rocket, new GridPart(primary) { InstanceId = "p3", GridX = -1 })));
+        Assert.Equal(2, VesselPartitioner.Partition(Placed(rocket, new GridPart(primary) { InstanceId = "p3", GridX = 20 }),
+            VesselPartitioner.MechanicalPair).Count);
+
+        var stages = StageOps.AutoGenerate(placed);
+        Assert.Contains(stages, s => s.PartIds.Contains("p1") && s.PartIds.Contains("p2"));
+        var removed = new HashSet<string> { "p1", "p2" };
+        var trimmed = placed.WithoutParts(removed);
+        var kept = StageOps.DropEmptiedBy(stages, removed, trimmed.Parts.Select(p => p.InstanceId).ToHashSet());
+        Assert.Equal(StageOps.AutoGenerate(rocket).Select(s => s.PartIds.Except(removed).Order()), kept.Select(s => s.PartIds.Except(removed).Order()));
+        Assert.Equal(3, trimmed.Parts.Count);
+    }
+
+    /// <summary>The stage editor: the plan generated from the separated layers, a row dragged past its
+    /// neighbour as one undoable sweep, and a part toggled into a stage.</summary>
+    [Fact]
+    public void StagePlanIsGeneratedReorderedAndUndoneAsOneSweep()
+    {
+        var rocket = LaunchTests.TwoStage(false);
+        var stages = StageOps.AutoGenerate(rocket);
+        Assert.Equal([["eng1"], ["sep", "eng2"]], stages.Select(s => s.PartIds.ToArray()));
+
+        var history = new StageEditHistory();
+        history.BeginGesture();
+        var current = stages;
+        foreach (var _ in new[] { 0, 1, 2 })
+        {
+            history.Record(current, 0);
+            current = StageEdit.SwapWithNext(0).Apply(current, rocket)!;
+        }
+        history.EndGesture();
+        Assert.Equal(["sep", "eng2"], current[0].PartIds);
+        var undone = history.Undo(current, 1)!;
+        Assert.Equal(["eng1"], undone.Stages[0].PartIds);
+        Assert.False(history.CanUndo);
+        Assert.Equal(["sep", "eng2"], history.Redo(undone.Stages, 0)!.Stages[0].PartIds);
+
+        var toggled = StageOps.TogglePart(stages, 0, "eng2", PartCatalog.ByIdRequired("engine_kestrel"));
+        Assert.Equal(["eng1", "eng2"], toggled[0].PartIds);
+        Assert.Equal(["eng1"], stages[0].PartIds);
     }
 }

@@ -189,7 +189,7 @@ public static class ManualNavigationRequests
         }
 
         ConicTrack target = default;
-        if (geometry is ManualGeometry.FromChildBody or ManualGeometry.ReturnToBody)
+        if (geometry is ManualGeometry.Local or ManualGeometry.FromChildBody or ManualGeometry.ReturnToBody)
         {
             Vessel? targetCraft = route.TargetCraft;
             if (!(targetCraft != null
@@ -229,7 +229,7 @@ public static class ManualNavigationRequests
         WorldState world, Vessel craft, in ManualRoute route,
         ManualTransferRequest request, int maxTurns, ApproachNode node)
     {
-        if (request.Geometry is not (ManualGeometry.FromChildBody or ManualGeometry.ReturnToBody))
+        if (request.Geometry is not (ManualGeometry.Local or ManualGeometry.FromChildBody or ManualGeometry.ReturnToBody))
         {
             return null;
         }

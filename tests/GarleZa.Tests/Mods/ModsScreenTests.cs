@@ -1,0 +1,183 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using GarleZa.Core.Bodies;
+using GarleZa.Core.Bodies.Structures;
+using GarleZa.Core.Codec;
+using GarleZa.Core.Galaxy;
+using GarleZa.Core.Rocket.Parts;
+using GarleZa.Mods;
+using GarleZa.Mods.Codec;
+using GarleZa.Persistence;
+using GarleZa.Tests.Community;
+using GarleZa.Tests.Persistence;
+using GarleZa.UI;
+using static GarleZa.Tests.Mods.ModFolders;
+
+namespace GarleZa.Tests.Mods;
+
+/// <summary>The mods screen, body studio and planet lab (part 015) through the core calls they make: a body
+/// edited and applied into its mod, a structure placed on a body, the mods one world is made of, a deep-sky
+/// object's form and preview, and a planet exported as a mod of its own.</summary>
+[Collection("PartCatalog")]
+public sealed class ModsScreenTests : IDisposable
+{
+    private readonly TestData _data = new();
+    private readonly ModFolders _mods;
+
+    public ModsScreenTests() => _mods = new ModFolders(_data.Root);
+
+    public void Dispose()
+    {
+        try { WorldContent.ActivateStock(); }
+        finally { _data.Dispose(); }
+    }
+
+    /// <summary>BodyStudioSceneController: the form edits a patch over the body as the other mods leave it,
+    /// EvaluateNow decodes the merged body (a bad value shows in VALIDATION), and ApplyNow writes the patch
+    /// into the mod's manifest and reapplies the enabled mods.</summary>
+    [Fact]
+    public void BodyEditedInTheStudioIsValidatedAndAppliedIntoItsMod()
+    {
+        var store = _mods.Install(_mods.Spacemod(Manifest("test.moons")));
+        var stock = BodyCatalogComposition.ResolveBody(store.List(), ["test.moons"], "test.moons", "moon").Effective!;
+        var model = new BodyPatchEditorModel(stock, new JsonObject { ["id"] = "moon" });
+        BodyDef? Evaluate(out CodecErrors errors)
+        {
+            errors = new CodecErrors();
+            return BodyDefCodec.TryFromJson(model.Effective(), "body", errors);
+        }
+
+        model.SetNode("radius", -5);
+        Evaluate(out var errors);
+        Assert.False(errors.IsEmpty);
+        model.SetNode("radius", 300_000);
+        model.SetNode("surfaceGravity", stock["surfaceGravity"]!.DeepClone());
+        Assert.Equal(300_000, Evaluate(out errors)!.Radius);
+        Assert.True(errors.IsEmpty, errors.ToString());
+        Assert.Equal(["id", "radius"], model.Patch.Select(p => p.Key));
+
+        var manifest = store.List().Single().Manifest;
+        store.WriteManifest(manifest.With(bodies: [model.Patch.DeepClone()]));
+        Assert.Empty(ModManager.ApplyAll(store.List(), ["test.moons"]).ParseErrors);
+        Assert.Equal(300_000, Catalogs.System.Single(b => b.Id == "moon").Radius);
+    }
+
+    /// <summary>The body studio's structure editor (SaveStructure, SaveStructureToMod): the structure placed on
+    /// the body is written into the mod's structures and, the mod applied, stands in the catalog on that body;
+    /// a second one under the same id is refused.</summary>
+    [Fact]
+    public void StructurePlacedOnABodyIsSavedIntoItsMod()
+    {
+        var store = _mods.Install(_mods.Spacemod(Manifest("test.bases")));
+        var tower = new StructureDef
+        {
+            Id = "test.tower", Name = "Tower", BodyId = "moon", Angle = 0.5, TiltRad = 0.05, Width = 20,
+            Pieces = [new StructurePieceSpec { Id = "main", Texture = "main", Rect = new StructureRect(-10, 0, 20, 40) }],
+        };
+        var manifest = store.List().Single().Manifest;
+        store.WriteManifest(manifest.With(structures: [StructureDefCodec.ToJson(tower)]));
+
+        Assert.Empty(ModManager.ApplyAll(store.List(), ["test.bases"]).ParseErrors);
+        var placed = Assert.Single(Catalogs.Structures.ByBody("moon"), s => s.Id == "test.tower");
+        Assert.Equal(("Tower", 0.5, 0.05, 20.0), (placed.Name, placed.Angle, placed.TiltRad, placed.Width));
+
+        Assert.Throws<ArgumentException>(() =>
+            store.WriteManifest(manifest.With(structures: [StructureDefCodec.ToJson(tower), StructureDefCodec.ToJson(tower)])));
+        Assert.Single(Catalogs.Structures.ByBody("moon"), s => s.Id == "test.tower");
+    }
+
+    /// <summary>The mods screen's per-world list: WorldContentPicker's APPLY freezes the chosen mods and
+    /// WorldContent.SaveSelection writes them into that world's save alone; clearing them writes none.</summary>
+    [Fact]
+    public void ModsChosenForOneWorldAreSavedWithItAlone()
+    {
+        var library = _mods.Install(_mods.Spacemod(Manifest("test.lifters"), Part("test.wide-tank", 250)));
+        var retained = new WorldModStore(_data.Root);
+        var worlds = new SavegameStore(_data.Root);
+        foreach (var name in new[] { "Voyage", "Other" })
+            worlds.Save(TestData.Save(TestData.World(out _, out _), name));
+
+        var chosen = WorldContent.Resolve([retained.Freeze(library.List().Single())], library, retained);
+        WorldContent.SaveSelection(worlds.Load("Voyage"), chosen, worlds);
+        Assert.Equal(["test.lifters"], worlds.Load("Voyage").RequiredMods.Select(m => m.Id));
+        Assert.Empty(worlds.Load("Other").RequiredMods);
+        Assert.Empty(WorldContent.ActiveMods);
+        Assert.Null(PartCatalog.TryById("test.wide-tank"));
+
+        WorldContent.SaveSelection(worlds.Load("Voyage"), WorldContent.Resolve([], library, retained), worlds);
+        Assert.Empty(worlds.Load("Voyage").RequiredMods);
+    }
+
+    /// <summary>The deep-sky editor (ModsScreenController with DeepSkyForm): the note under the preview shows the
+    /// form's Problem as the values are typed, and the preview bakes what the form collects.</summary>
+    [Fact]
+    public void DeepSkyFormNamesTheProblemAndThePreviewBakesTheObject()
+    {
+        var pleiades = (JsonObject)JsonNode.Parse("""
+            { "id": "m45", "name": "Pleiades", "kind": "open", "galacticLongitudeDeg": 166.57, "galacticLatitudeDeg": -23.52,
+              "distanceLightYears": 444, "stars": 1000, "plummerRadiusLightYears": 4, "radiusLightYears": 43 }
+            """)!;
+        var form = new DeepSkyForm(DeepSkyKind.Cluster, pleiades, CultureInfo.InvariantCulture);
+        string typed = "4";
+        form.Add(new DeepSkyForm.Binding
+        {
+            Path = "plummerRadiusLightYears", Type = DeepSkyForm.FieldType.Number, Label = "Core radius",
+            Required = true, Read = () => typed, InitialText = "4",
+        });
+        Assert.Null(form.Problem);
+        typed = "";
+        Assert.Contains("Core radius", form.Problem);
+        typed = "60";
+        Assert.Contains("plummerRadiusLightYears", form.Problem);
+        typed = "2";
+        Assert.Null(form.Problem);
+
+        Assert.True(form.TryCollect(out var entry, out _));
+        Assert.True(DeepSkyEditing.TryParse(DeepSkyKind.Cluster, entry!, out var cluster, out _));
+        var picture = StarClusterPreviewBaker.Bake((StarClusterDef)cluster!, 128);
+        Assert.Equal(128 * 128 * 4, picture.Rgba.Length);
+        Assert.True(Brightness(picture.Rgba, 128, 64, 64) > Brightness(picture.Rgba, 128, 2, 2));
+
+        var orion = (JsonObject)JsonNode.Parse("""
+            { "id": "m42", "name": "Orion Nebula", "kind": "emission", "galacticLongitudeDeg": 209.01,
+              "galacticLatitudeDeg": -19.38, "distanceLightYears": 1344, "radiusLightYears": 12,
+              "description": "A bright star-forming region in Orion." }
+            """)!;
+        Assert.True(DeepSkyEditing.TryParse(DeepSkyKind.Nebula, orion, out var nebula, out _));
+        var glow = NebulaSpriteBaker.Bake((NebulaDef)nebula!, 128);
+        Assert.Equal(glow.Width * glow.Height * 4, glow.Rgba.Length);
+        Assert.Equal((0, true), (glow.Rgba[3], glow.Rgba[(glow.Height / 2 * glow.Width + glow.Width / 2) * 4 + 3] > 0));
+    }
+
+    private static int Brightness(byte[] rgba, int size, int x, int y)
+    {
+        int i = (y * size + x) * 4;
+        return rgba[i] + rgba[i + 1] + rgba[i + 2];
+    }
+
+    /// <summary>PlanetLabExporter's "Make mod": the workbench body becomes a new mod whose body carries the baked
+    /// picture in place of the generated art, under an id of its own, and the mod applies.</summary>
+    [Fact]
+    public void PlanetLabExportsTheBodyAsAModOfItsOwn()
+    {
+        // The workbench body: the moon dressed in the lab's generated art.
+        var workbench = BodyDefCodec.ToJson(SolarSystem.DefaultCatalog().Single(b => b.Id == "moon"));
+        var appearance = workbench["appearance"] as JsonObject ?? new JsonObject();
+        appearance["generatedArt"] = BodyDefCodec.GeneratedArtToJson(new BodyGeneratedArt { Style = BodyGeneratedArt.Cratered, Seed = 7 });
+        workbench["appearance"] = appearance;
+        var stock = SolarSystem.DefaultCatalog().Select(b => b.Id).ToHashSet();
+        var store = new ModStore(_data.Root, "mods");
+        float[] facingUs = [1, 0, 0, 0, 1, 0, 0, 0, 1];
+
+        string id = PlanetLabExport.WriteMod(store, "Red World", workbench, 12345, facingUs, Hangar.Png, stock);
+
+        var mod = Assert.Single(store.List(), m => m.Manifest.Id == id);
+        var body = Assert.Single(mod.Manifest.Bodies).AsObject();
+        Assert.DoesNotContain(body["id"]!.GetValue<string>(), stock);
+        Assert.Equal("Red World", body["name"]!.GetValue<string>());
+        Assert.Null(body["appearance"]!["generatedArt"]);
+        Assert.NotNull(body["appearance"]!["picture"]!["texture"]);
+        Assert.Empty(ModManager.ApplyAll(store.List(), [id]).ParseErrors);
+        Assert.Contains(Catalogs.System, b => b.Name == "Red World");
+    }
+}
