@@ -449,5 +449,50 @@ public static partial class SavegameAdapter
         }
     }
 
+    static WorldState BuildFreshLaunchWorld(double padOffsetMetres, ref FreshLaunchScope scope) {
+        using (HostProfile.Measure("Launch.FreshWorld"))
+        {
+        // Builds the launch world from the chosen spawn and the previous save's settings.
+        return FreshLaunchWorld(
+            scope.launchBlueprint, scope.padBodyId, scope.spawnStructure, scope.colonySite?.Angle, scope.colonySite?.Clearance,
+            false, scope.previous.SolarSystemScale, terrainGeneration: scope.previous.TerrainGeneration,
+            contentMods: scope.previous.RequiredMods, nextCrewOrdinal: scope.previous.NextCrewOrdinal,
+            homeSystemId: LaunchSystemOf(scope.previous, scope.padBodyId), padOffsetMetres: padOffsetMetres,
+            bareGround: scope.colonySite.HasValue, groundOf: scope.previous);
+        }
+    }
 
+    static void CollectPadOccupants(List<Vessel> craft, ref PadOccupancyScope scope) {
+        foreach (Vessel occupant in craft)
+        {
+            // Only hulls whose outward span overlaps the pad footprint count as occupants.
+            var span = SurfaceHullSpan.Of(occupant, scope.anchor, scope.tangent, scope.outward);
+            // Tolerances are asymmetric: a hull may end up to 30 m below the footprint but start
+            // no more than 3 m above it and still count.
+            if (!span.IsValid || span.MaxOutward < scope.footprint.MinOutward - 30.0
+                || span.MinOutward > scope.footprint.MaxOutward + 3.0)
+                continue;
+            scope.occupants.Add(span.Along);
+        }
+    }
+
+    /// <summary>What a pad launch's fresh world is built from: the craft, where it stands, and the
+    /// save it replaces.</summary>
+    private struct FreshLaunchScope
+    {
+        internal GridBlueprint launchBlueprint;
+        internal string padBodyId;
+        internal string? spawnStructure;
+        internal (double Angle, double Clearance)? colonySite;
+        internal Savegame previous;
+    }
+
+    /// <summary>The pad's frame and the new craft's footprint on it, and the launch-track spans that
+    /// the craft already there take up.</summary>
+    private struct PadOccupancyScope
+    {
+        internal Vec2D anchor, tangent, outward;
+        internal SurfaceHullSpan footprint;
+        internal List<PadLaunchSpot.Span> occupants;
+    }
 }

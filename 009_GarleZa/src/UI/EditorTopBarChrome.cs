@@ -198,8 +198,8 @@ public static class EditorTopBarChrome
         // Normal and disabled share the plate, so a disabled key differs only by its font colour.
         UiThemeBinding.AddUiStyleboxOverride(button, "normal", IconStyle(tint, 0f));
         UiThemeBinding.AddUiStyleboxOverride(button, "hover", HoverPlate());
-        UiThemeBinding.AddUiStyleboxOverride(button, "pressed", AppTheme.LitBox(AppTheme.Accent));
-        UiThemeBinding.AddUiStyleboxOverride(button, "hover_pressed", AppTheme.LitBox(AppTheme.Accent));
+        UiThemeBinding.AddUiStyleboxOverride(button, "pressed", AppTheme.LitBox(AppTheme.Accent, fill: true, glow: false));
+        UiThemeBinding.AddUiStyleboxOverride(button, "hover_pressed", AppTheme.LitBox(AppTheme.Accent, fill: true, glow: false));
         UiThemeBinding.AddUiStyleboxOverride(button, "disabled", IconStyle(tint, 0f));
         UiThemeBinding.AddUiStyleboxOverride(button, "focus", AppTheme.EmptyFocus());
         if (applyFontColors)

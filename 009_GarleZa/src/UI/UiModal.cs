@@ -245,10 +245,14 @@ public partial class UiModal : Control, IKeyboardInsetHost
 	/// <summary>Builds and shows a blocking modal titled <paramref name="title"/>.</summary>
 	public static UiModal Open(Node parent, string title, float width = 520.0f,
 		bool showClose = true, float? portraitContentHeightFraction = null, float? contentHeight = null,
-		float? landscapeContentHeightFraction = null, Placement placement = Placement.Center)
+		float? landscapeContentHeightFraction = null, Placement placement = Placement.Center,
+		bool opaqueBackdrop = false, float? backdropAlpha = null)
 	{
-		return Create(parent, title, width, showClose, blocksInput: true, placement,
+		var modal = Create(parent, title, width, showClose, blocksInput: true, placement,
 			portraitContentHeightFraction, contentHeight, landscapeContentHeightFraction);
+		// An opaque backdrop hides the scene entirely; otherwise a caller's opacity, if any, wins.
+		modal.BackdropAlpha = opaqueBackdrop ? 1f : backdropAlpha;
+		return modal;
 	}
 
 	public static UiModal OpenNonBlocking(Node parent, string title, float width = 520.0f,

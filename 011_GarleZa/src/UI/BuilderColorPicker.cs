@@ -101,8 +101,9 @@ public static class BuilderColorPicker
         var modal = UiModal.Open(
             parent,
             title,
-            AppTheme.IsCompact ? 340 : 540);
-        modal.BackdropAlpha = 0.82f;
+            AppTheme.IsCompact ? 340 : 540,
+            opaqueBackdrop: false,
+            backdropAlpha: 0.82f);
         // With no current tint, the picker starts on the first preset.
         uint current = currentArgb ?? Presets[0].Argb;
         // A stored alpha below the 5 percent floor is raised to it, matching the slider's minimum.

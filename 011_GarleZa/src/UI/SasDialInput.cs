@@ -33,8 +33,8 @@ public static class SasDialInput
         dial.OutsideClicked = () => CancelTracking(sim(), activeVessel(), locked());
         // Null when there is no simulator.
         dial.TargetDirectionGetter = () => sim() is { } s ? NavTargetDirection.Of(s.State) : null;
-        // The target pair is shown only while the next planned move is the orbit-stabilizing (circularize) burn.
-        dial.ShowTargetPairGetter = () => sim()?.State.ManeuverPlan?.NextMove == ManeuverPhase.StabilizeOrbit;
+        // The target pair is shown only while the next planned move is the circularize burn.
+        dial.ShowTargetPairGetter = () => sim()?.State.ManeuverPlan?.NextMove == ManeuverPhase.EstablishOrbit;
         dial.AscentDirectionGetter = () => sim()?.State.AscentHoldDirection;
     }
 
