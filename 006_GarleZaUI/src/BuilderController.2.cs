@@ -454,7 +454,7 @@ internal sealed partial class BuilderController
         modal.Content.AddChild(replaceNote);
         modal.AddAction(Loc.T("CANCEL"), () => modal.Close());
         Button save = modal.AddAction(Loc.T("SAVE"), null, primary: true);
-        save.Pressed += () => SaveUnderCurrentName(confirmOverwrite: true);
+        save.Pressed += () => SaveTypedName();
         void UpdateSaveState()
         {
             string name = edit.Text.Trim();
@@ -464,8 +464,16 @@ internal sealed partial class BuilderController
             // shows it.
             replaceNote.Visible = name.Length > 0 && name != (named ? _blueprint.Name : "") && _store.Exists(name);
         }
+        // SAVE and Enter save under the trimmed typed name and close the dialog; an empty name saves nothing.
+        void SaveTypedName()
+        {
+            if (modal.IsClosing || edit.Text.Trim().Length == 0) return;
+            SetRocketName(edit.Text);
+            modal.Close();
+            SaveUnderCurrentName(confirmOverwrite: true);
+        }
         edit.TextChanged += _ => UpdateSaveState();
-        edit.TextSubmitted += _ => SaveUnderCurrentName(confirmOverwrite: true);
+        edit.TextSubmitted += _ => SaveTypedName();
         UpdateSaveState();
         if (!AppTheme.IsMobile)
         {
