@@ -168,7 +168,7 @@ internal sealed partial class BuilderController
 				editFont = null;
 				previewFont = null;
 				RefreshTextDialog();
-				modal.Close();
+				fontChoices.Expanded = false;
 			});
 			choice.AddThemeFontOverride("font", DecalAuthoring.TextFont(id));
 			fontChoices.Body.AddChild(choice);
@@ -249,8 +249,9 @@ internal sealed partial class BuilderController
 			// Whitespace-only text is rejected, and a null raster is treated the same way.
 			string text = edit.Text.Trim();
 			if (text.Length == 0) { ShowBuilderToast(Loc.T("Type some text first")); return; }
-			// The raster lands a frame later; a null one is dropped with the same note.
-			DecalAuthoring.RasterizeTextAsync(_host, text, outlineOn, image =>
+			// The raster lands a frame later; a null one is dropped with the same note. It draws the
+			// recipe's text, stacked one letter a line when vertical, as a reload draws it.
+			DecalAuthoring.RasterizeTextAsync(_host, verticalOn ? VerticalizeText(text) : text, outlineOn, image =>
 			{
 				if (image is null)
 				{
