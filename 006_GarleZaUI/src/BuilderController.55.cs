@@ -189,14 +189,15 @@ internal sealed partial class BuilderController
         void AddCropSlider(string label, Func<DecalCrop, double> read,
             Func<DecalCrop, double, DecalCrop> write)
         {
+            // A slider's value is the fraction cropped from its own edge, so 0 is no crop.
             var slider = UiKit.RangedSliderRow(label,
-                0, 0, 0.8, value =>
+                read(crop), 0, 0.8, value =>
                 {
                     // crop and widthCells are captured variables rather than copies. Import
                     // therefore reads whatever the sliders last set.
                     crop = write(crop, value);
                     RefreshPreview();
-                }, 0.01, value => $"{value:0}%", 100);
+                }, 0.01, value => $"{value * 100:0}%", 100);
             cropSliders.Add((
                 ((Node)slider).GetNode<SliderValueField>("Controls/Value"), read));
             right.AddChild(slider);
@@ -211,16 +212,17 @@ internal sealed partial class BuilderController
             ;
         right.AddChild(preview);
         right.AddChild(summary);
+        RefreshPreview();
         AddCropSlider(Loc.T("Crop left edge"), value => value.Left,
             (value, edge) => value with { Left = Mathf.Clamp(edge, 0, value.Right - 0.01) });
-        AddCropSlider(Loc.T("Crop right edge"), value => value.Right,
-            (value, edge) => value with { Right = Mathf.Clamp(edge, value.Left + 0.01, 1) });
+        AddCropSlider(Loc.T("Crop right edge"), value => 1 - value.Right,
+            (value, edge) => value with { Right = Mathf.Clamp(1 - edge, value.Left + 0.01, 1) });
         AddCropSlider(Loc.T("Crop top edge"), value => value.Top,
             (value, edge) => value with { Top = Mathf.Clamp(edge, 0, value.Bottom - 0.01) });
-        AddCropSlider(Loc.T("Crop bottom edge"), value => value.Bottom,
+        AddCropSlider(Loc.T("Crop bottom edge"), value => 1 - value.Bottom,
             (value, edge) => value with
             {
-                Bottom = Mathf.Clamp(edge, value.Top + 0.01, 1)
+                Bottom = Mathf.Clamp(1 - edge, value.Top + 0.01, 1)
             });
         void SetAllCropSliders(DecalCrop target)
         {

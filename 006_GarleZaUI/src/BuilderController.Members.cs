@@ -135,7 +135,6 @@ internal sealed partial class BuilderController
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
             StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered,
             CustomMinimumSize = AppTheme.Size(0f, 160f),
-            Texture = DecalImportProcessor.Preview(source, DecalCrop.None),
         };
         var summary = UiKit.SansLabel("", 12, AppTheme.TextSecondary);
         var status = UiKit.SansLabel("", 12, AppTheme.Warning);
