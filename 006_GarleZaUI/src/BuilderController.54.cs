@@ -441,8 +441,8 @@ internal sealed partial class BuilderController
             cq pc;
             pc.keys = keys;
             this.AddModeKey(SymmetryMode.Off, LucideIcons.Minus, GarleZa.Loc.T("OFF"), GarleZa.Loc.T("No symmetry"), ref pc);
-            this.AddModeKey(SymmetryMode.Horizontal, LucideIcons.FlipHorizontal2, GarleZa.Loc.T("SIDES"), GarleZa.Loc.T("Mirror left and right"), ref pc);
-            this.AddModeKey(SymmetryMode.Vertical, LucideIcons.FlipVertical, GarleZa.Loc.T("ENDS"), GarleZa.Loc.T("Mirror top and bottom"), ref pc);
+            this.AddModeKey(SymmetryMode.Vertical, LucideIcons.FlipHorizontal2, GarleZa.Loc.T("SIDES"), GarleZa.Loc.T("Mirror left and right"), ref pc);
+            this.AddModeKey(SymmetryMode.Horizontal, LucideIcons.FlipVertical, GarleZa.Loc.T("ENDS"), GarleZa.Loc.T("Mirror top and bottom"), ref pc);
             this.AddModeKey(SymmetryMode.Quad, LucideIcons.Move, GarleZa.Loc.T("BOTH"), GarleZa.Loc.T("Mirror all four ways"), ref pc);
         }
 
