@@ -241,7 +241,7 @@ internal sealed partial class BuilderController
             // A rocket built for a mission-world mission lands on the missions page. Any other
             // career return lands on the hub.
             CareerHubHandoff.PendingDestination = worldMode == MissionWorldMode.Isolated
-                ? CareerHubDestination.Program
+                ? CareerHubDestination.OpenWorld
                 : CareerHubDestination.Program;
             LoadingCurtain.ChangeScene(_host, "res://scenes/career_hub.tscn", Loc.T("Program HQ"));
         }

@@ -248,7 +248,7 @@ sealed partial class BuilderController
             {
                 // The timer can fire after the canvas has been freed.
                 if (GodotObject.IsInstanceValid(_canvas))
-                    _canvas.Controller.DevCarryView(new Vector2((float)framed.Pan.X, (float)framed.Pan.Y),
+                    _canvas.Controller.DevFocusCell(new Vector2((float)framed.Pan.X, (float)framed.Pan.Y),
                         framed.Zoom * settleAt);
             };
             return;

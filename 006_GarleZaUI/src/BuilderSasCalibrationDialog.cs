@@ -17,9 +17,7 @@ public static class BuilderSasCalibrationDialog
         var modal = UiModal.OpenNonBlocking(parent, T("CALIBRATE SAS"),
             width: mobile ? 248 : 272,
             showClose: true,
-            placement: mobile
-                ? UiModal.Placement.Right
-                : UiModal.Placement.Right);
+            placement: UiModal.Placement.Right);
         modal.UseCompactHeaderSpacing();
         modal.Content.AddChild(panel);
         modal.EnableHeaderDrag();

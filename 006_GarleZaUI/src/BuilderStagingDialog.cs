@@ -17,8 +17,7 @@ public static class BuilderStagingDialog
         var modal = UiModal.OpenNonBlocking(parent, T("STAGING"),
             width: mobile ? 220 : 276,
             showClose: true,
-            placement: mobile ? UiModal.Placement.Right
-                              : UiModal.Placement.Right);
+            placement: UiModal.Placement.Right);
         modal.UseCompactHeaderSpacing();
         modal.Content.AddChild(editor);
         modal.EnableHeaderDrag();

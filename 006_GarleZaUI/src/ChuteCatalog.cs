@@ -1,11 +1,14 @@
+using GarleZa.Core.Rocket.Parts;
+
 namespace GarleZa.UI;
 
 /// <summary>
-/// Catalog ids of the chute family that the builder's launch checks name. No stock part of
-/// this version carries them; a part loaded from a part-definition file under the id does.
+/// The chute family that the builder's launch checks name, read from the part catalogue.
 /// </summary>
 internal static class ChuteCatalog
 {
-    /// <summary>The 16 m wing section: two of them let a craft glide without an engine.</summary>
-    public const string WingSection16m = "wing_section_16m";
+    /// <summary>The catalogue id of the chute family, the first part whose definition carries a
+    /// parachute canopy (the stock <c>parachute</c>), or null when none does. The no-engine check
+    /// lets a craft carrying two of them go without an engine.</summary>
+    public static string? WingSection16m => PartCatalog.All.FirstOrDefault(def => def.Parachute is not null)?.Id;
 }

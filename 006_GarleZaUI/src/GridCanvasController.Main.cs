@@ -450,9 +450,13 @@ internal sealed partial class GridCanvasController
 
     // ---- Tutorial and bench lookups ----
 
-    /// <summary>The global rect of a cell span, for a tutorial step's placement hint.</summary>
+    /// <summary>The global rect of a cell span, for a tutorial step's placement hint. The span comes
+    /// already turned by <paramref name="rotation"/>, so an odd turn hands CellRect the unturned
+    /// sides, which it turns back.</summary>
     internal Rect2 GuidanceCellRect(long gridX, long gridY, PartDef def, int rotation, long widthCells, long heightCells)
-        => ToGlobal(CellRect(gridX, gridY, def, 0, widthCells, heightCells));
+        => (rotation & 1) == 0
+            ? ToGlobal(CellRect(gridX, gridY, def, rotation, widthCells, heightCells))
+            : ToGlobal(CellRect(gridX, gridY, def, rotation, heightCells, widthCells));
 
     /// <summary>The global rect a placed part draws in, or null when it is not on the blueprint.</summary>
     internal Rect2? GuidancePartRect(string instanceId)
@@ -511,13 +515,6 @@ internal sealed partial class GridCanvasController
     {
         _panCells = new Vec2D(cellX, cellY);
         DevSetZoom((float)(pxPerCell / BasePxPerCell));
-    }
-
-    /// <summary>Moves the view without re-recording the part layers, which carry their records.</summary>
-    internal void DevCarryView(Vector2 panCells, float zoom)
-    {
-        _panCells = new Vec2D(panCells.X, panCells.Y);
-        DevSetZoom(zoom);
     }
 
     internal void PerfPan(Vector2 deltaCells) => PanByCells(deltaCells.X, deltaCells.Y);
