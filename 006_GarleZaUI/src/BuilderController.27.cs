@@ -610,9 +610,8 @@ private static void ReserveScrollBarRoom(Container parent, ScrollContainer scrol
     // The spacer sits directly after the scroll container.
     parent.MoveChild(room, scroll.GetIndex() + 1);
     var bar = scroll.GetHScrollBar();
-    var reserve = new PaletteRoomScope { room = room, bar = bar, scroll = scroll };
-    bar.VisibilityChanged += reserve.Reserve;
-    reserve.Reserve();
+    bar.VisibilityChanged += SyncRoom;
+    SyncRoom();
     // The spacer is as wide as the bar's minimum width while the bar shows, and zero otherwise.
     void SyncRoom() => room.CustomMinimumSize = new Vector2(
         bar.Visible ? bar.GetCombinedMinimumSize().X : 0f, 0f);

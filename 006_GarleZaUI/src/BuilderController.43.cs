@@ -197,8 +197,7 @@ internal sealed partial class BuilderController
         bool custom = HasOwnCoverSize(separator);
         VBoxContainer row = SettingRow();
         UiToggle toggle = NewSettingToggle(
-            T("Custom cover size"), custom,
-            () => UpdateSelectedParts(new CoverSizeMode { Custom = !custom, Blueprint = _blueprint }.Apply));
+            T("Custom cover size"), custom, () => SetSelectedCoverCustom(!custom));
         toggle.Name = "CoverCustomSize";
         toggle.TooltipText = T("Set the engine cover's top width and height yourself");
         row.AddChild(toggle);

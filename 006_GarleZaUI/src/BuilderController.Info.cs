@@ -586,20 +586,38 @@ namespace GarleZa.UI
             }
         }
 
-        // The panel reads and edits the builder's stage drafts through these hooks.
         private StagingEditorPanel BuildStagingEditor() => new()
         {
-            GetStages = StageSnapshot,
+            GetStages = () => _stageDrafts,
             SetStages = ApplyStageEdit,
-            ResolvePart = PartNow,
-            IsFreeHinge = IsHingeHeldBack,
-            CanSwitchOff = CanCycleAction,
-            OnAutoGenerate = RunAutoGenerate,
-            OnSelectedChanged = ApplyCurrentStatsPeek,
-            GetPinned = CurrentStatsPeek,
-            SetPinned = SetStatsPeek,
-            CanUndoStageEdit = BlueprintUndoViable,
-            CanRedoStageEdit = BlueprintRedoViable,
+            ResolvePart = id =>
+            {
+                GridPart? placed = _blueprint.ByInstanceId(id);
+                return placed is not null ? PartCatalog.Resolve(placed) : null;
+            },
+            IsFreeHinge = id => _blueprint.ByInstanceId(id)?.HingeFreeSwing == true,
+            CanSwitchOff = delegate(string id)
+            {
+                GridPart? placed = _blueprint.ByInstanceId(id);
+                PartDef? part = placed is null ? null : PartCatalog.Resolve(placed);
+                // A non-null part implies placed was non-null, so the null-forgiving operator
+                // holds.
+                return part is not null && StageOps.CanCycleAction(part, placed!);
+            },
+            OnAutoGenerate = () => ApplyStageEdit(StageOps.AutoGenerate(_blueprint)),
+            OnSelectedChanged = _ =>
+            {
+                UpdateLaunchStats();
+                _canvas.QueueStagingRedraw();
+            },
+            GetPinned = () => _pinnedStatsStage,
+            SetPinned = index =>
+            {
+                _pinnedStatsStage = index;
+                UpdateLaunchStats();
+            },
+            CanUndoStageEdit = () => !HasLockedImports && _stageEditHistory.CanUndo,
+            CanRedoStageEdit = () => !HasLockedImports && _stageEditHistory.CanRedo,
             UndoStageEdit = UndoStageEdit,
             RedoStageEdit = RedoStageEdit,
             OnEditGestureStarted = _stageEditHistory.BeginGesture,

@@ -279,7 +279,7 @@ internal sealed partial class BuilderController
                 && entries[i].tint == currentTint);
         }
 
-        new TextureScope { choices = entries, buttons = buttons, owner = this }.Highlight(currentSkinId, selectedTint);
+        Sync(currentSkinId, selectedTint);
         FitSwatchGrid(flow);
         section.AddChild(flow);
         root.AddChild(section);
