@@ -12,7 +12,7 @@ public partial class PerfInputSmoke : Node
     /// <summary>
     /// Each action would change one of the values Begin records.
     /// </summary>
-    private static readonly StringName[] Actions = { "stage", "engine_toggle", "warp_up", "throttle_full", "rcs_toggle", "sas_toggle" };
+    private static readonly StringName[] Actions = { "stage", "engine_toggle", "warp_up", "throttle_hard_arm", "rcs_toggle", "sas_toggle" };
     private WorldState _world;
     private int _vessels, _parts;
     private bool _engineOn;

@@ -409,9 +409,9 @@ namespace GarleZa.Engine
         private static readonly StringName ActEvaBuild = "eva_build";
         private static readonly StringName ActScreenshotMode = "screenshot_mode";
         private static readonly StringName ActStage = "stage";
-        private static readonly StringName ActThrottleCut = "throttle_cut";
+        private static readonly StringName ActThrottleCut = "throttle_zero";
         private static readonly StringName ActThrottleDown = "throttle_down";
-        private static readonly StringName ActThrottleFull = "throttle_full";
+        private static readonly StringName ActThrottleFull = "throttle_hard_arm";
         private static readonly StringName ActThrottleUp = "throttle_up";
         private static readonly StringName ActUiCancel = "ui_cancel";
         private static readonly StringName ActWarpDown = "warp_down";
