@@ -207,7 +207,7 @@ public partial class LayerVisibilitySmoke : Node
         harness.PrepareJson(JsonSerializer.Serialize(new
         {
             id = "layers-" + id,
-            screen = "builder",
+            scene = "builder",
             width,
             height,
             mobile,
@@ -240,7 +240,7 @@ public partial class LayerVisibilitySmoke : Node
         harness.PrepareJson(JsonSerializer.Serialize(new
         {
             id = "layers-" + id,
-            screen = "builder",
+            scene = "builder",
             width,
             height,
             mobile,

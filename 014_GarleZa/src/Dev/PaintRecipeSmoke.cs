@@ -294,11 +294,11 @@ public partial class PaintRecipeSmoke : Node
             new
             {
                 id = "paint-recipe",
-                target = "builder",
+                scene = "builder",
                 width = 1280,
                 height = 720,
                 maximized = false,
-                returnTarget = blueprint,
+                blueprint,
                 settleMs = 30,
             }));
         for (var i = 0; ; i++)

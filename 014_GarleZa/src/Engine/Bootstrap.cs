@@ -402,6 +402,12 @@ public partial class Bootstrap : Node, IFrontendHost
         {
             AddChild(new PartPickSmoke());
         }
+        // The layer and paint smokes open the builder through the inspection harness, which
+        // serves only a DEBUG session on a scratch data root.
+        if (UiInspectionHarness.HasScratchDataRoot())
+        {
+            AddChild(new UiInspectionHarness { Name = "UiInspectionHarness" });
+        }
         if (LayerVisibilitySmoke.Requested)
         {
             AddChild(new LayerVisibilitySmoke());
