@@ -498,6 +498,14 @@ internal sealed partial class BuilderController
             GD.PushWarning("DevPlaceAndSelectDecal: no asset '" + assetId + "'");
     }
 
+    /// <summary>Places the decal centred where the player is looking, the grid view's midpoint, as
+    /// an imported picture lands, and selects it.</summary>
+    public void DevPlaceAndSelectDecal(string assetId)
+    {
+        if (!TryPlaceDecalAssetCenteredAt(assetId, _canvas.CentreCell()))
+            GD.PushWarning("DevPlaceAndSelectDecal: no asset '" + assetId + "'");
+    }
+
     public void DevPlaceMirroredDecal(string assetId, int x, int y)
     {
         SetMirrorMode(true);

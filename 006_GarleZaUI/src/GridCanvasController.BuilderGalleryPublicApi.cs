@@ -42,6 +42,10 @@ internal static class GridCanvasExtensions
         this GridCanvas canvas, Vector2 pixelSize, float marginFraction)
         => canvas.Controller.FrameBlueprintForSnapshot(pixelSize, marginFraction);
 
+    /// <summary>Snapshot framing with the editor's own blueprint margin.</summary>
+    public static void FrameBlueprintForSnapshot(this GridCanvas canvas, Vector2 pixelSize)
+        => canvas.Controller.FrameBlueprintForSnapshot(pixelSize);
+
     /// <summary>Requests framing the blueprint in view.</summary>
     public static void RequestFrameBlueprintInView(this GridCanvas canvas)
         => canvas.Controller.RequestFrameBlueprintInView();

@@ -258,6 +258,11 @@ internal sealed partial class GridCanvasController
         FramePartsInView(ToGlobal(new Rect2(Vector2.Zero, pixelSize)), marginFraction, null, MaxZoom);
     }
 
+    /// <summary>Frames the blueprint at once onto a canvas of <paramref name="pixelSize"/> with the
+    /// editor's own blueprint margin.</summary>
+    public void FrameBlueprintForSnapshot(Vector2 pixelSize) =>
+        FrameBlueprintForSnapshot(pixelSize, BlueprintFrameMarginFraction);
+
     // ---- Redraws ----
 
     /// <summary>Everything: the host, its backdrop and part layers, and the feedback nodes.</summary>

@@ -109,6 +109,9 @@ internal static class BuilderSceneAutomationExtensions
     public static void DevPlaceAndSelectDecal(this BuilderScene scene, string assetId, int x, int y) =>
         scene.Controller.DevPlaceAndSelectDecal(assetId, x, y);
 
+    public static void DevPlaceAndSelectDecal(this BuilderScene scene, string assetId) =>
+        scene.Controller.DevPlaceAndSelectDecal(assetId);
+
     public static void DevSetSelectedDecalAngle(this BuilderScene scene, double angleDeg) =>
         scene.Controller.DevSetSelectedDecalAngle(angleDeg);
 

@@ -122,8 +122,7 @@ namespace GarleZa.Dev
             {
                 gtask = new GuidanceTaskSpec
                 {
-                    Kind = GuidanceTaskKind.ExecuteBurn,
-                    Burn = BurnKind.DeltaVPrograde,
+                    Kind = GuidanceTaskKind.Circularize,
                     DeltaV = arg > 0 ? arg : 300.0,
                     TimeoutSeconds = 3600,
                 };

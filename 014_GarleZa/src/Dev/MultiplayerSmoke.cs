@@ -409,7 +409,7 @@ public partial class MultiplayerSmoke : Node
         if (Bootstrap.Session is not { } session) { return 0; }
         int n = 0;
         foreach (var vessel in session.World.Vessels)
-        { if (!vessel.Remote && vessel.Kind != VesselKind.Surface) { n++; } }
+        { if (!vessel.Remote && vessel.Kind != VesselKind.Structure) { n++; } }
         return n;
     }
 

@@ -233,7 +233,7 @@ public partial class PaintRecipeSmoke : Node
 
         // _clockMs only grows, so every pointer event has a later timestamp than the one before.
         // Each stroke lasts 41 × 9 = 369 ms, then 400 ms passes before the next.
-        layer.PointerDown(new Vector2((float)x0, (float)y0), 0.6, _clockMs, 24d);
+        layer.PointerDown(new Vector2((float)x0, (float)y0), 0.6, _clockMs, CanvasPxPerCell());
         const int steps = 40;
         for (var i = 1; i <= steps; i++)
         {
@@ -263,7 +263,7 @@ public partial class PaintRecipeSmoke : Node
         tools.SelectBrush("hard_round");
         tools.SetBrushSize(0.2d);
         tools.Color = argb;
-        layer.PointerDown(new Vector2((float)x0, (float)y0), 1.0, _clockMs, 24d);
+        layer.PointerDown(new Vector2((float)x0, (float)y0), 1.0, _clockMs, CanvasPxPerCell());
         // Offsets are from the current clock and stay under the 400 ms step, so timestamps keep
         // increasing.
         layer.PointerMove(new Vector2((float)x1, (float)y1), 1.0, _clockMs + 50d);
@@ -276,7 +276,7 @@ public partial class PaintRecipeSmoke : Node
         var tools = layer.Tools;
         tools.Tool = PaintTool.Fill;
         tools.Color = argb;
-        layer.PointerDown(new Vector2((float)x, (float)y), 1.0, _clockMs, 24d);
+        layer.PointerDown(new Vector2((float)x, (float)y), 1.0, _clockMs, CanvasPxPerCell());
         layer.PointerUp(new Vector2((float)x, (float)y), 1.0, _clockMs + 10d);
         _clockMs += 400d;
     }
@@ -285,6 +285,11 @@ public partial class PaintRecipeSmoke : Node
         blueprint.Decals.Last(d => d.AssetId == "custom_draw");
 
     private BuilderController Builder() => ((BuilderScene)GetTree().CurrentScene).Controller;
+
+    // The builder canvas's pixels per cell at its current zoom, which the canvas itself hands the
+    // paint layer on a press.
+    private double CanvasPxPerCell() =>
+        ((GridCanvas)typeof(BuilderController).GetField("_canvas", Private)!.GetValue(Builder())!).Controller.DevPixelsPerCell;
 
     private async Task OpenBuilder(string? blueprint)
     {

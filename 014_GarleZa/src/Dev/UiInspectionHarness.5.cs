@@ -168,7 +168,7 @@ public partial class UiInspectionHarness : Node
         {
             // Only bodies whose system anchor falls in the discovery-system family get their
             // discovery kinds added; the rest are skipped entirely.
-            if (DiscoveryBodyTaxonomy.FamilyOf(DiscoveryBodyTaxonomy.SystemAnchor(body), system) != DiscoveryBodyFamily.RockyPlanets)
+            if (DiscoveryBodyTaxonomy.FamilyOf(DiscoveryBodyTaxonomy.SystemAnchor(body), system) != DiscoveryBodyTaxonomy.FamilyOf(system.Earth, system))
             {
                 continue;
             }

@@ -2758,7 +2758,7 @@ public partial class UiInspectionHarness : Node
                 builder?.DevSelectPaletteTab(args[0]);
                 if (args.Length > 1)
                 {
-                    builder?.DevPlaceAndSelectDecal(args[1], 0, 15);
+                    builder?.DevPlaceAndSelectDecal(args[1]);
                 }
                 return;
             }
@@ -2771,7 +2771,7 @@ public partial class UiInspectionHarness : Node
                 if (args.Length >= 2)
                 {
                     builder?.DevSelectPaletteTab(args[0]);
-                    builder?.DevPlaceAndSelectDecal(args[1], 0, 15);
+                    builder?.DevPlaceAndSelectDecal(args[1]);
                     if (args.Length >= 3 && double.TryParse(
                             args[2],
                             System.Globalization.NumberStyles.Float,
@@ -4555,7 +4555,7 @@ public partial class UiInspectionHarness : Node
                     Fail("UI inspection: no GridCanvas for builder-frame");
                     return;
                 }
-                grid.FrameBlueprintForSnapshot(grid.Size, 0.15f);
+                grid.FrameBlueprintForSnapshot(grid.Size);
                 return;
             }
             if (_shotAction != null && _shotAction.StartsWith("readout-dialog"))
