@@ -76,7 +76,7 @@ internal sealed partial class EngineLogRing : RefCounted
             if (line.Contains("ERROR: ", StringComparison.Ordinal) || line.Contains("WARNING: ", StringComparison.Ordinal))
             {
                 bool warning = line.Contains("WARNING: ", StringComparison.Ordinal);
-                _LogError("", "", 0, line[(line.IndexOf(": ", StringComparison.Ordinal) + 2)..], "", false, warning ? 1 : 0, null);
+                Add(warning ? "WARNING" : "ERROR", line[(line.IndexOf(": ", StringComparison.Ordinal) + 2)..]);
             }
             else
             {
