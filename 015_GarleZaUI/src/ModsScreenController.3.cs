@@ -207,13 +207,15 @@ internal sealed partial class ModsScreenController
         {
             // pick is a position in options, not a placement value. For example, with options {0,
             // 2}, a pick of 1 stores 2.
-            form.SwitchPlacement(options[pick]);
-#if GARLEZA_OTHER_VERSION // a refit of the choice row's entry (UiChoiceRow.FitEntryToLabels: no version here has it)
+#if GARLEZA_OTHER_VERSION // another version's switch (a settable PlacementForm, UiChoiceRow.FitEntryToLabels: no version here has them); this one's is RequestPlacementForm (ModsScreenController.22.cs), which clears the old bindings and guards typed values
+            form.PlacementForm = options[pick];
             choice?.FitEntryToLabels();
-#endif
             BuildFields();
             // The placement form is changed and the fields rebuilt before the edit is reported.
             form.NotifyEdited();
+#else
+            RequestPlacementForm(session, fields, choice!, options, pick);
+#endif
         });
 
         place.AddChild(choice);
@@ -228,7 +230,7 @@ internal sealed partial class ModsScreenController
             // frame. Until then, the old children stay in fields beside the new ones.
             foreach (Node child in fields.GetChildren().ToList())
                 child.QueueFree();
-#if GARLEZA_OTHER_VERSION // another version's placement forms (PlaceByLineOfSight/Equatorial/Map, DeepSkyForm.Anchors, AnchorFields, LineOfSightPointingOrder, FillAnchor, HoursText, DegreesText: no version here has them); this one's fields are the core's DeepSkyJson.PlacementOptions
+#if GARLEZA_OTHER_VERSION // another version's placement forms (PlaceByLineOfSight/Equatorial/Map, DeepSkyForm.Anchors, AnchorFields, LineOfSightPointingOrder, FillAnchor, HoursText, DegreesText: no version here has them); this one's are BuildDeepSkyPlacementPage (ModsScreenController.22.cs)
             switch (form.PlacementForm)
             {
                 case PlaceByLineOfSight:
@@ -266,8 +268,7 @@ internal sealed partial class ModsScreenController
                     break;
             }
 #else
-            foreach (string key in DeepSkyJson.PlacementOptions[form.PlacementForm])
-                fields.AddChild(FormPlacementNumber(session, key, Loc.T(PlacementFieldLabel(key))));
+            BuildDeepSkyPlacementPage(session, fields);
 #endif
         }
 
@@ -558,18 +559,9 @@ internal sealed partial class ModsScreenController
     /// <summary>The ways a place can be given, by <see cref="DeepSkyForm"/>'s placement form.</summary>
     private static readonly string[] PlacementLabels = { "Galactic", "Sky (RA/Dec)", "Map" };
 
-    private static readonly (string Code, string Key)[] GalaxyMorphologies =
-    {
-        ("spiral", "Spiral"), ("barred-spiral", "Barred spiral"), ("lenticular", "Lenticular"),
-        ("elliptical", "Elliptical"), ("dwarf-elliptical", "Dwarf elliptical"),
-        ("dwarf-spheroidal", "Dwarf spheroidal"), ("irregular", "Irregular"),
-        ("dwarf-irregular", "Dwarf irregular"), ("ring", "Ring"),
-    };
+    private static readonly (string Code, string Key)[] GalaxyMorphologies = CodeOptions(GalaxyCatalog.Morphologies);
 
-    private static readonly (string Code, string Key)[] GalaxyArms =
-    {
-        ("grand-design", "Grand design"), ("multi-arm", "Many arms"), ("flocculent", "Flocculent"),
-    };
+    private static readonly (string Code, string Key)[] GalaxyArms = CodeOptions(GalaxyCatalog.ArmStyles);
 
     private static readonly (string Code, string Key)[] NebulaKinds =
     {
@@ -578,10 +570,7 @@ internal sealed partial class ModsScreenController
         ("superbubble", "Superbubble"), ("molecular-cloud", "Molecular cloud"), ("bow-shock", "Bow shock"),
     };
 
-    private static readonly (string Code, string Key)[] ClusterKinds =
-    {
-        ("globular", "Globular"), ("open", "Open"), ("young massive", "Young massive"), ("nuclear", "Nuclear"),
-    };
+    private static readonly (string Code, string Key)[] ClusterKinds = CodeOptions(StarClusterCatalog.Kinds);
 
     private static readonly (string Code, string Key)[] NebulaShapes =
     {
@@ -601,16 +590,9 @@ internal sealed partial class ModsScreenController
         "appearance.dustFilaments", "appearance.shells", "appearance.diskAxisRatio",
     };
 
-    private static string PlacementFieldLabel(string key) => key switch
-    {
-        "galacticLongitudeDeg" => "Galactic longitude (°)",
-        "galacticLatitudeDeg" => "Galactic latitude (°)",
-        "distanceLightYears" => "Distance (ly)",
-        "rightAscensionDeg" => "Right ascension (°)",
-        "declinationDeg" => "Declination (°)",
-        DeepSkyJson.MapXKey => "Map X (ly)",
-        _ => "Map Y (ly)",
-    };
+    /// <summary>The core's accepted codes as picker options, each named by its own words ("barred-spiral" reads "Barred spiral").</summary>
+    private static (string Code, string Key)[] CodeOptions(string[] codes)
+        => codes.Select(code => (code, char.ToUpperInvariant(code[0]) + code[1..].Replace('-', ' '))).ToArray();
 
     /// <summary>A list of the options in a sheet; tapping one hands its code on and closes the sheet.</summary>
     private void OpenPicker((string Code, string Key)[] options, string title, Action<string> chosen, string? current)
