@@ -79,9 +79,9 @@ internal sealed partial class ModsScreenController {
                 LucideIcons.Orbit));
         if (model.IsHome)
             worldActions.Add(manifest.ReplaceSolarSystem
-                ? UiKit.OutlinedButton(Loc.T("COPY STOCK WORLD"), () => ShowStockBodyPicker(manifest.Id), LucideIcons.Copy)
+                ? UiKit.OutlinedButton(Loc.T("COPY STOCK WORLD"), OpenStockSolCopy, LucideIcons.Copy)
                 : UiKit.OutlinedButton(Loc.T("EDIT STOCK WORLD"),
-                    () => ShowStockBodyPicker(manifest.Id), LucideIcons.Pencil));
+                    () => ShowStockSolChoice(manifest.Id), LucideIcons.Pencil));
         else
             worldActions.Add(UiKit.OutlinedButton(Loc.T("OPEN SYSTEM PAGE"), () =>
                     ShowStarSystemEditor(manifest.Id, model.Id), LucideIcons.ArrowRight));
@@ -150,6 +150,14 @@ internal sealed partial class ModsScreenController {
         var reset = draft.Manifest.With(clearStart: true);
         CommitDraft(draftId, reset, () => changed(reset));
     }
+
+    /// <summary>COPY STOCK WORLD, on the mod being edited, whose own system replaces the Solar System: the picker's copy
+    /// mode, which copies a stock world into that system and opens the copy in Body Studio.</summary>
+    private void OpenStockSolCopy() => ShowStockBodyPicker(_draftEditorId);
+
+    /// <summary>EDIT STOCK WORLD, on a mod that keeps the Solar System: the picker's edit mode, which opens the chosen
+    /// stock world in Body Studio to edit, remove or restore.</summary>
+    private void ShowStockSolChoice(string draftId) => ShowStockBodyPicker(draftId);
 
     private static string ChangeKindLabel(ModSystemsModel.ChangeKind kind) => kind switch
     {
