@@ -296,7 +296,7 @@ internal sealed partial class BodyStudioSceneController
         }
         BodyDef body = _candidate ?? _lastGoodCandidate;
         BodyPicture picture = body?.Appearance?.Picture;
-        if (body is null || picture is null || _planet is null || _previewMode is PreviewMode.System or PreviewMode.OrbitMap)
+        if (body is null || picture is null || _planet is null || _previewMode is PreviewMode.System)
         {
             if (_overlayLiveRadiusPx != -2)
             {

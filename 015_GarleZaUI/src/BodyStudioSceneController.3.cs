@@ -232,7 +232,7 @@ internal sealed partial class BodyStudioSceneController
                 // Both are parked: a cloud block and a still picture can be on together.
                 if (HasCloudCover) ParkCloudCover();
                 if (HasOverlay) ParkOverlay();
-                MarkDirty(true);
+                MarkDirty(rebuildForm: true);
                 SetStatus(Loc.T("Clouds from space switched off. Their settings stay in this draft until you apply."));
                 break;
             case CloudSourceChoice.Still:
@@ -254,7 +254,7 @@ internal sealed partial class BodyStudioSceneController
                     // shows on its own.
                     EnsureIdentity();
                     ParkCloudCover();
-                    MarkDirty(true);
+                    MarkDirty(rebuildForm: true);
                     break;
                 }
                 if (_parkedOverlayBytes != null || _parkedOverlayRef != null)
@@ -264,7 +264,7 @@ internal sealed partial class BodyStudioSceneController
                     // Clouds are parked after the picture is back, so the picture becomes the only
                     // source on.
                     if (HasCloudCover) ParkCloudCover();
-                    MarkDirty(true);
+                    MarkDirty(rebuildForm: true);
                     SetStatus(Loc.T("Still cloud picture switched back on."));
                     break;
                 }
@@ -328,7 +328,7 @@ internal sealed partial class BodyStudioSceneController
         if (_cloudMap.Bytes != null && cover["mapFile"] == null)
             cover["mapFile"] = OwnArtPath(BodyArtFile.CloudMap);
         _model.SetNode("appearance.cloudCover", cover);
-        MarkDirty(true);
+        MarkDirty(rebuildForm: true);
     }
 
     /// <summary>Switches the body's cloud cover off without deleting it: the whole block is set aside so
@@ -430,7 +430,7 @@ internal sealed partial class BodyStudioSceneController
             // New seeds come from 0 to 999,999, the same range as the default cover's seed.
             _model.SetNode("appearance.cloudCover.seed",
                 JsonValue.Create(System.Random.Shared.Next(0, 1_000_000)));
-            MarkDirty(true);
+            MarkDirty(rebuildForm: true);
         }, icon: LucideIcons.Dices));
         AddLookSlider(col, "appearance.cloudCover.coverage", Loc.T("Coverage"),
             fallback: 0.5, min: 0.0, max: 1.0, format: Percent, step: 0.01, inputScale: 100.0);
@@ -545,7 +545,7 @@ internal sealed partial class BodyStudioSceneController
         // A cloud map exists only as a cloud map, so naming it is part of importing one.
         _model.SetNode("appearance.cloudCover.mapFile",
             JsonValue.Create(OwnArtPath(BodyArtFile.CloudMap)));
-        MarkDirty(true);
+        MarkDirty(rebuildForm: true);
         FramePreviewWholePlanet();
         SetStatus(_cloudSeam is { Visible: true }
             ? Loc.F("Imported a {0} cloud map. Its left and right edges do not match: try MAKE SEAMLESS.", size)
@@ -571,7 +571,7 @@ internal sealed partial class BodyStudioSceneController
         _cloudMap.Bytes = blended.SavePngToBuffer();
         // The seam is re-checked from the blended pixels directly, without decoding the saved PNG.
         _cloudSeam = CloudMapSeam.Check(data, w, h);
-        MarkDirty(true);
+        MarkDirty(rebuildForm: true);
         SetStatus(Loc.T("Blended the cloud map's edges so it wraps without a line. "
             + "Save or apply to keep it."));
     }
@@ -593,7 +593,7 @@ internal sealed partial class BodyStudioSceneController
             cc["source"] = "generated";
             _model.SetNode("appearance.cloudCover", cc);
         }
-        MarkDirty(true);
+        MarkDirty(rebuildForm: true);
         SetStatus(Loc.T("Cloud map removed; the clouds are generated instead. Save or apply to keep the change."));
     }
 

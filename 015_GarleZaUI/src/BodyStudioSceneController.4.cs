@@ -86,7 +86,7 @@ internal sealed partial class BodyStudioSceneController
         string text;
         // Map and Picture previews have no flight camera zoom to read, so they get a hint instead
         // of a reading.
-        if (cloudCover is null || _planet is null || _previewMode is PreviewMode.System or PreviewMode.OrbitMap)
+        if (cloudCover is null || _planet is null || _previewMode is PreviewMode.System)
         {
             text = Loc.T("Switch to a flight preview (GROUND, WEATHER, ORBIT) to read the live fade; scroll to zoom.");
         }
@@ -136,7 +136,7 @@ internal sealed partial class BodyStudioSceneController
                 if (HasCloudCover)
                 {
                     ParkCloudCover();
-                    MarkDirty(true);
+                    MarkDirty(rebuildForm: true);
                 }
             },
             message => SetStatus(Loc.F("Import failed: {0}", message), true));
