@@ -158,12 +158,7 @@ internal sealed partial class BodyStudioSceneController
 		pictureButtons.AddChild(UiKit.OutlinedButton(T("PICK IMAGE"),
 			() => Owner.PickStructurePicture(AcceptSprite, message => ErrorLabel.Text = message), LucideIcons.FolderOpen));
 		pictureButtons.AddChild(UiKit.OutlinedButton(T("PASTE"), PastePicture, LucideIcons.ClipboardPaste));
-		pictureButtons.AddChild(UiKit.OutlinedButton(T("REMOVE"), () =>
-		{
-			PendingSprite = null;
-			SpriteCleared = true;
-			UpdatePictureStatus();
-		}, LucideIcons.Trash, false, true));
+		pictureButtons.AddChild(UiKit.OutlinedButton(T("REMOVE"), RemovePicture, LucideIcons.Trash, false, true));
 		CustomSections.AddChild(pictureButtons);
 		AddSection(CustomSections, T("COLLIDER"));
 		// The toggle starts on only when the loaded collider actually has geometry.
