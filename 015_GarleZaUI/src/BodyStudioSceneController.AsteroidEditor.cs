@@ -74,8 +74,9 @@ internal sealed partial class BodyStudioSceneController
             var orbit = def.Orbit;
             return new AsteroidPlacement
             {
-                // An edited or overridden entry keeps its id; a new one gets a fresh id from the name.
-                Id = pinnedId.Length > 0 ? pinnedId : controller.NewAsteroidId(displayName),
+                // An edited entry keeps the id it is stored under, an overridden one the inherited id;
+                // a new one gets a fresh id from the name.
+                Id = editingId ?? (pinnedId.Length > 0 ? pinnedId : controller.NewAsteroidId(displayName)),
                 Name = displayName,
                 PartId = selectedPartId,
                 BodyId = targetBodyId,
@@ -133,42 +134,42 @@ internal sealed partial class BodyStudioSceneController
     }
 
     /// <summary>One rock chip: picking it makes its part the asteroid's rock.</summary>
-    private sealed class gs
+    private sealed class RockChoice
     {
-        public gr bgs;
+        public gr editor;
 
         public string partId;
 
-        internal void bgt()
+        internal void Pick()
         {
-            bgs.selectedPartId = partId;
-            bgs.ShowPartChoices();
-            bgs.onRockPicked?.Invoke();
+            editor.selectedPartId = partId;
+            editor.ShowPartChoices();
+            editor.onRockPicked?.Invoke();
         }
     }
 
     /// <summary>An uploaded picture, turned into a rock part of the mod at the typed size and weight.</summary>
-    private sealed class gt
+    private sealed class RockPictureUpload
     {
-        public gr bgu;
+        public gr editor;
 
         public double sizeMetres;
 
         public double massKg;
 
-        internal void bgv(string fileName, byte[] bytes)
+        internal void Accept(string fileName, byte[] bytes)
         {
             string stem = System.IO.Path.GetFileNameWithoutExtension(fileName ?? "");
-            PartDef part = bgu.controller.CreateRockPartFromPicture(stem, ImageUpload.ToPng(bytes), sizeMetres, massKg, out string problem);
+            PartDef part = editor.controller.CreateRockPartFromPicture(stem, ImageUpload.ToPng(bytes), sizeMetres, massKg, out string problem);
             if (part == null)
             {
-                bgu.rockError.Text = problem;
+                editor.rockError.Text = problem;
                 return;
             }
-            bgu.rockError.Text = "";
-            bgu.choices.Insert(0, part);
-            bgu.selectedPartId = part.Id;
-            bgu.ShowPartChoices();
+            editor.rockError.Text = "";
+            editor.choices.Insert(0, part);
+            editor.selectedPartId = part.Id;
+            editor.ShowPartChoices();
         }
     }
 }
