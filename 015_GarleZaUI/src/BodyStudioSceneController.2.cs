@@ -400,6 +400,13 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.BodyLabel(Loc.T("The generated halo color still tints the limb shading; switch to GENERATED COLOR to edit it."), 12, AppTheme.TextSecondary));
     }
 
+    /// <summary>What the gradient's height does, and what a blank height falls back to.</summary>
+    private string GradientHeightHint() =>
+        _model.EffectiveNode("appearance.atmosphereGradient.heightMetres") is null
+            ? Loc.F("Blank: the image reaches the atmosphere's top, or {0:0.#}% of the radius without an atmosphere.",
+                BodyAtmosphereGradient.FallbackHeightRadiusFraction * 100)
+            : Loc.T("The image's top row is drawn this high above the surface.");
+
     private static Control GradientStrip(Texture2D texture)
     {
         var strip = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };

@@ -125,6 +125,10 @@ internal sealed partial class BodyStudioSceneController
         return count;
     }
 
+    /// <summary>The fields a patch node sets: every leaf of an object, and one for any other node (an explicit null included).</summary>
+    private static int LeafCount(System.Text.Json.Nodes.JsonNode node) =>
+        node is System.Text.Json.Nodes.JsonObject obj ? obj.Sum(pair => LeafCount(pair.Value)) : 1;
+
     /// <summary>
     /// Thermal contract: a star's heat follows its luminosity and radius, so its heat block is opt-in –
     /// derived from the shared luminous-flux equation unless the mod sets its own. Bodies that give no

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.Json.Nodes;
 using Godot;
+using GarleZa.Core.Bodies;
 using GarleZa.Core.Codec;
 using GarleZa.Core.Maths;
 using GarleZa.Persistence;
@@ -606,4 +607,12 @@ internal sealed partial class BodyStudioSceneController
         // Infinity passes "> 0", so IsFinite is needed to reject it.
         return mu is > 0d && double.IsFinite(mu.Value) ? mu : null;
     }
+
+    /// <summary>The body with this id among the given ones; null for none or an empty id.</summary>
+    private static BodyDef FindBody(string id, IReadOnlyList<BodyDef> bodies) =>
+        string.IsNullOrEmpty(id) ? null : bodies.FirstOrDefault(body => string.Equals(body.Id, id, StringComparison.Ordinal));
+
+    /// <summary>The summed µ of a pair; null when either member or its µ is unknown.</summary>
+    private static double? MuSum(string primaryId, string secondaryId, IReadOnlyList<BodyDef> bodies) =>
+        FindBody(primaryId, bodies)?.AuthoredMu + FindBody(secondaryId, bodies)?.AuthoredMu;
 }

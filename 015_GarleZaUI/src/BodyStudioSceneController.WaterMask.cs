@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using GarleZa.Core.Bodies;
 using Godot;
 
@@ -60,12 +58,15 @@ internal sealed partial class BodyStudioSceneController
         if (_maskBake != null) _maskBake.Disabled = water == 0 || water == mask.Length;
     }
 
-    /// <summary>A typed water colour becomes the picked rule, keeping the tolerance.</summary>
+    /// <summary>A typed water colour becomes the picked rule, keeping the tolerance; text that is no colour
+    /// gives the field back the colour in use.</summary>
     private void CommitWaterColor(LineEdit edit, string text)
     {
         if (!BodyHexColor.TryParse(text, out uint argb))
         {
             SetStatus(Loc.T("Water color: type a color as #RRGGBB"), true);
+            if (GodotObject.IsInstanceValid(edit))
+                edit.Text = BodyFieldText.Color(BodyHexColor.Format(_waterRule.Argb ?? 0xFF000000u));
             return;
         }
         argb |= 0xFF000000u;
@@ -80,32 +81,4 @@ internal sealed partial class BodyStudioSceneController
     private static bool SelectsBecauseTouched(InputEvent e) =>
         e is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left }
         || e is InputEventScreenTouch { Pressed: true };
-}
-
-internal sealed partial class BodyStudioSceneController
-{
-    /// <summary>What the gradient's height does, and what a blank height falls back to.</summary>
-    private string GradientHeightHint() =>
-        _model.EffectiveNode("appearance.atmosphereGradient.heightMetres") is null
-            ? Loc.F("Blank: the image reaches the atmosphere's top, or {0:0.#}% of the radius without an atmosphere.",
-                BodyAtmosphereGradient.FallbackHeightRadiusFraction * 100)
-            : Loc.T("The image's top row is drawn this high above the surface.");
-}
-
-internal sealed partial class BodyStudioSceneController
-{
-    /// <summary>The body with this id among the given ones; null for none or an empty id.</summary>
-    private static BodyDef FindBody(string id, IReadOnlyList<BodyDef> bodies) =>
-        string.IsNullOrEmpty(id) ? null : bodies.FirstOrDefault(body => string.Equals(body.Id, id, StringComparison.Ordinal));
-
-    /// <summary>The summed µ of a pair; null when either member or its µ is unknown.</summary>
-    private static double? MuSum(string primaryId, string secondaryId, IReadOnlyList<BodyDef> bodies) =>
-        FindBody(primaryId, bodies)?.AuthoredMu + FindBody(secondaryId, bodies)?.AuthoredMu;
-}
-
-internal sealed partial class BodyStudioSceneController
-{
-    /// <summary>The fields a patch node sets: every leaf of an object, and one for any other node (an explicit null included).</summary>
-    private static int LeafCount(System.Text.Json.Nodes.JsonNode node) =>
-        node is System.Text.Json.Nodes.JsonObject obj ? obj.Sum(pair => LeafCount(pair.Value)) : 1;
 }
