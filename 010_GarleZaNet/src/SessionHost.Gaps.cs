@@ -45,9 +45,11 @@ public sealed partial class SessionHost
             }
     }
 
-    /// <summary>Steps this frame must run at least: the most any live domain owes, within the capacity.</summary>
+    /// <summary>Steps this frame must run at least: the most any live domain owes at <paramref name="now"/>, within the capacity.</summary>
     private int AuthorityFrameShareTicks(double now)
     {
+        // The clocks are brought to now first, as the frame's first pump would bring them.
+        _authorityScheduler?.ObserveNetworkTime(now);
         ulong owed = 0;
         foreach (var runtime in _authorityDomains)
             if (runtime.Domain.Failure == null) owed = Math.Max(owed, runtime.Domain.Clock.PendingTicks);
