@@ -18,9 +18,6 @@ public sealed class CommunityClient
     public const string DefaultBaseUrl = "https://api.game-community.example";
     public const string BaseUrlSetting = "GARLEZA_API_URL";
 
-    /// <summary>What a verification ticket admits: one rocket or one mod upload.</summary>
-    public static readonly IReadOnlyList<string> UploadKinds = ["rocket", "mod"];
-
     public static IReadOnlyList<(string Label, string Value)> ModCategories { get; } =
     [
         (Loc.Mark("Parts"), "parts"), (Loc.Mark("Planets"), "planets"), (Loc.Mark("Star systems"), "systems"),

@@ -40,6 +40,9 @@ public sealed class CommunityIdentity
     public string PendingTicketId { get; set; }
     public string PendingVerificationUrl { get; set; }
 
+    /// <summary>What this creator's upload tickets admit: one rocket or one mod upload.</summary>
+    public IReadOnlyList<string> ModTypes { get; } = ["rocket", "mod"];
+
     /// <summary>When this identity's key was last exported. Shown as reassurance only; it is
     /// deliberately never used to gate anything.</summary>
     public string BackedUpAt { get; set; }

@@ -14,7 +14,7 @@ public sealed class CommunityUploadVerification(CommunityClient client)
         // A saved pending ticket is reused, so repeated calls do not open a new ticket each time;
         // only when none is saved is one created, capped at MaxTicketTotalBytes.
         var ticketId = identity.PendingTicketId ?? (await client.CreateUploadTicketAsync(
-                CommunityClient.UploadKinds,
+                identity.ModTypes,
                 ImportPolicy.MaxTicketTotalBytes,
                 cancellationToken))
             .TicketId;

@@ -48,7 +48,7 @@ public sealed class Hangar : IDisposable
     /// <summary>A verified ticket, for the tests whose job is not the verification itself.</summary>
     public static async Task<string> VerifiedTicketAsync(CommunityClient client)
     {
-        var ticket = await client.CreateUploadTicketAsync(CommunityClient.UploadKinds, ImportPolicy.MaxTicketTotalBytes);
+        var ticket = await client.CreateUploadTicketAsync(client.Identity.ModTypes, ImportPolicy.MaxTicketTotalBytes);
         await VisitAsync((await client.VerificationUrlAsync(ticket.TicketId)).BrowserUrl!);
         return ticket.TicketId;
     }
