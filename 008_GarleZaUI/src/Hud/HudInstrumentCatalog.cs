@@ -69,8 +69,11 @@ public static class HudInstrumentCatalog
             // where nothing flies.
             context => context != HudContext.Launch
                 && context != HudContext.Surface
-                && context != HudContext.Eva
-                && context != HudContext.Interstellar),
+#if GARLEZA_OTHER_VERSION
+                && context != HudContext.Colony
+                && context != HudContext.Planetarium
+#endif
+                ),
         new("nav", Loc.Mark("Navigation"), 5, HudColumn.Right, 10, HudHosts.Both,
             s => new NavigationInstrument(s),
             context => context == HudContext.Orbit
@@ -78,7 +81,10 @@ public static class HudInstrumentCatalog
                 || context == HudContext.Rendezvous
                 || context == HudContext.Docking
                 || context == HudContext.Descent
-                || context == HudContext.Interstellar),
+#if GARLEZA_OTHER_VERSION
+                || context == HudContext.Planetarium
+#endif
+                ),
         new("rendezvous", Loc.Mark("Rendezvous"), 6, HudColumn.Right, 20, HudHosts.Both,
             s => new RendezvousInstrument(s),
             context => context == HudContext.Rendezvous || context == HudContext.Docking),
@@ -91,29 +97,53 @@ public static class HudInstrumentCatalog
                 || context == HudContext.Transfer || context == HudContext.Rendezvous),
         new("clock", Loc.Mark("Clock"), 9, HudColumn.Right, 40, HudHosts.Both,
             s => new ClockInstrument(s),
-            context => context != HudContext.Launch && context != HudContext.Eva),
+            context => context != HudContext.Launch
+#if GARLEZA_OTHER_VERSION
+                && context != HudContext.Colony
+#endif
+                ),
         new("landing", Loc.Mark("Landing"), 10, HudColumn.Left, 20, HudHosts.Both,
             _ => new LandingInstrument(),
             context => context == HudContext.Descent || context == HudContext.Surface),
         new("stages", Loc.Mark("Stages"), 3, HudColumn.Right, 20, HudHosts.Both,
             _ => new StagesInstrument(),
-            context => context != HudContext.Docking && context != HudContext.Eva),
+            context => context != HudContext.Docking
+#if GARLEZA_OTHER_VERSION
+                && context != HudContext.Colony
+#endif
+                ),
         new("resources", Loc.Mark("Resources"), 4, HudColumn.Right, 30, HudHosts.Both,
             _ => new ResourcesInstrument(),
-            context => context != HudContext.Eva),
+#if GARLEZA_OTHER_VERSION
+            context => context != HudContext.Colony),
+#else
+            _ => true),
+#endif
         new("log", Loc.Mark("Event log"), 0, HudColumn.Right, 80, HudHosts.Both,
             s => new EventLogInstrument(s),
             _ => true),
         new("colony", Loc.Mark("Colony"), 11, HudColumn.Right, 25, HudHosts.Both,
             s => new ColonyInstrument(s),
             context => context == HudContext.Launch || context == HudContext.Descent
-                || context == HudContext.Surface || context == HudContext.Eva),
+                || context == HudContext.Surface
+#if GARLEZA_OTHER_VERSION
+                || context == HudContext.Colony
+#endif
+                ),
         new("body", Loc.Mark("Body"), 0, HudColumn.Right, 85, HudHosts.Both,
             _ => new BodyInstrument(),
-            context => context != HudContext.Interstellar),
+#if GARLEZA_OTHER_VERSION
+            context => context != HudContext.Planetarium),
+#else
+            _ => true),
+#endif
         new("heat", Loc.Mark("Thermal"), 0, HudColumn.Left, 90, HudHosts.Window,
             s => new ThermalInstrument(s),
-            context => context != HudContext.Eva),
+#if GARLEZA_OTHER_VERSION
+            context => context != HudContext.Colony),
+#else
+            _ => true),
+#endif
         new("automation", Loc.Mark("Automation"), 0, HudColumn.Right, 80, HudHosts.Both,
             s => new AutomationInstrument(s),
             _ => true),

@@ -87,9 +87,10 @@ public sealed class OrbitInstrument : IHudInstrument
     }
 
     /// <summary>
-    /// Hidden in the Launch, Surface, Eva and Interstellar contexts.
+    /// Hidden in the None, Vab, Hangar and Launchpad contexts: here the one Launch context, unset and
+    /// on the pad before anything has flown.
     /// </summary>
-    public bool IsRelevant(HudContext context) => context is not (HudContext.Launch or HudContext.Surface or HudContext.Eva or HudContext.Interstellar);
+    public bool IsRelevant(HudContext context) => context is not HudContext.Launch;
 
     public Control BuildContent()
     {
