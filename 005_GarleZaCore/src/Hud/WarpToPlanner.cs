@@ -98,6 +98,11 @@ public static class WarpToPlanner
     public static bool CanStop(WorldState world)
         => world.OrbitTapWarpTargetEvalTime is { } stop && stop > world.EvalTime;
 
+    /// <summary>Whether the recorded warp target stops at this event, ahead of now, and the warp is
+    /// stepping down toward real time to stop there.</summary>
+    public static bool Settling(WorldState world, TimeWarp? warp, in HudEvent target, double burnLeadSeconds = 30.0)
+        => IsFor(world, in target, burnLeadSeconds) && CanStop(world) && warp is { OrbitTapDescentActive: true };
+
     /// <summary>The timeline's event that the recorded warp target stops at, if any.</summary>
     public static bool TryWantedEvent(WorldState world, HudEventTimeline timeline, double burnLeadSeconds,
         out HudEvent wanted)

@@ -312,7 +312,8 @@ public sealed class ClockInstrument : IHudInstrument
             {
                 row.StopSerial = serial;
                 row.Stop.State = WarpToPlanner.IsFor(frame.World, in evt, lead)
-                    ? (WarpToPlanner.CanStop(frame.World) ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Caution)
+                    ? (WarpToPlanner.CanStop(frame.World) && !WarpToPlanner.Settling(frame.World, _services.TimeWarp(), in evt, lead)
+                        ? DeckAnnunciator.Lamp.On : DeckAnnunciator.Lamp.Caution)
                     : DeckAnnunciator.Lamp.Off;
             }
             if (row.CountdownKey != key)
@@ -333,8 +334,8 @@ public sealed class ClockInstrument : IHudInstrument
         HudEvent wanted = new HudEvent();
         long jobSerial = frame.Navigation.Generation;
         bool haveWanted = warping && WarpToPlanner.TryWantedEvent(frame.World, frame.Navigation.Timeline, lead, out wanted);
-        string settling = haveWanted
-            ? (_services.TimeWarp()?.OrbitTapDescentActive == true ? Loc.T("Settling") : null)
+        string settling = haveWanted && WarpToPlanner.Settling(frame.World, _services.TimeWarp(), in wanted, lead)
+            ? Loc.T("Settling")
             : null;
         for (int i = 0; i < shown; i++)
         {
