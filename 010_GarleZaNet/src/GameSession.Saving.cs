@@ -35,7 +35,9 @@ public sealed partial class GameSession
             StartStructureId, withMapState));
     }
 
-    /// <summary>Writes the world under its save name; a background write is chained after the last one.</summary>
+    /// <summary>Writes the world under its save name; a background write is chained after the last one.
+    /// True only once the write has ended well, so an asynchronous call, whose write has not run yet,
+    /// returns false and leaves its outcome to <see cref="FlushPendingSaveWrites"/>.</summary>
     public bool Autosave(bool synchronous, double now)
     {
         if (SaveName is null) return false;
@@ -55,7 +57,7 @@ public sealed partial class GameSession
             return true;
         }
         _pendingWrite = _pendingWrite.ContinueWith(_ => store.Save(save), TaskScheduler.Default);
-        return true;
+        return false;
     }
 
     /// <summary>Waits for a background autosave; false when it failed.</summary>

@@ -158,7 +158,7 @@ internal sealed partial class PauseOverlayController
         internal void OpenBans() { owner.Select(Section.Bans); }
         internal void SaveWorld()
         {
-            var saved = owner.FindFlightScene()?.Controller.Autosave(false);
+            var saved = owner.FindFlightScene()?.Controller.Autosave(synchronous: true);
             // Only an explicit false shows the failure text. With no flight scene the result is
             // null and the success text appears.
             session.Notify(saved == false ? Loc.T("The world could not be saved.") : Loc.T("World saved."));

@@ -234,7 +234,7 @@ namespace GarleZa.UI
 			FlightScene scene = FindFlightScene();
 			if (scene == null)
 				return;
-			scene.Controller.Autosave();
+			scene.Controller.Autosave(synchronous: true);
 		}
 
 		// Confirms before the world stops listening to uncrewed commands, so the one setting that
@@ -257,7 +257,7 @@ namespace GarleZa.UI
 				return;
 			// The forced save keeps the switch, and the rebuild flips the row's label, action and
 			// tooltip.
-			FindFlightScene()?.Controller.Autosave();
+			FindFlightScene()?.Controller.Autosave(synchronous: true);
 			RebuildLater();
 		}
 
