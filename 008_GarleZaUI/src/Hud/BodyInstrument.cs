@@ -16,7 +16,7 @@ public sealed class BodyInstrument : IHudInstrument
     private CelestialBody _shown;
     // A body routed here from the map, shown until the vessel's primary changes.
     private CelestialBody _tapped;
-    private SolarSystem _tappedSystem;
+    private double _tappedMu;
     private CelestialBody _tappedPrimary;
     private string _mini = "";
 
@@ -45,7 +45,8 @@ public sealed class BodyInstrument : IHudInstrument
     public void ShowBody(CelestialBody body, SolarSystem system, CelestialBody? activePrimary, WorldState world)
     {
         _tapped = body;
-        _tappedSystem = system;
+        // A body of another system pulls with its own gravity, not the loaded world's model.
+        _tappedMu = ReferenceEquals(system, world.SolarSystem) ? world.EffectiveMu(body) : body.Mu;
         _tappedPrimary = activePrimary;
         _shown = null;
     }
@@ -61,9 +62,7 @@ public sealed class BodyInstrument : IHudInstrument
         _mini = Loc.T(body.DisplayName);
         _rows.Text(_nameRow, _mini, ink);
         _rows.Length(_radiusRow, body.Radius, ink);
-        // A body of another system pulls with its own gravity, not the loaded world's model.
-        double mu = _tapped != null && !ReferenceEquals(_tappedSystem, frame.World.SolarSystem)
-            ? body.Mu : frame.World.EffectiveMu(body);
+        double mu = _tapped != null ? _tappedMu : frame.World.EffectiveMu(body);
         _rows.Fixed(_gravityRow, body.Radius > 0 ? mu / (body.Radius * body.Radius) : double.NaN, 2, "m/s²", ink);
         if (body.Atmosphere != null) _rows.Length(_atmosphereRow, body.AtmosphereTopAltitude, ink);
         else _rows.Text(_atmosphereRow, Loc.T("None"), AppTheme.Deck.Label);
