@@ -7,6 +7,7 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Navigation.Manual;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
+using GarleZa.Core.Sim.Readout;
 using GarleZa.Engine.Audio;
 using GarleZa.UI;
 
@@ -375,7 +376,7 @@ public sealed class NavigationInstrument : IHudInstrument
         ManeuverNode node = ManualManeuverNode.Active(vessel);
 
         // A lander gets no card, and nor does anything without a target or a burn to fly.
-        if (vessel.Kind == VesselKind.Surface ||
+        if (FlightSituationClassifier.For(world, vessel) == FlightSituation.Ground ||
             (!NavCardComposer.HasTarget(world) && node == null))
         {
             _card = null;
