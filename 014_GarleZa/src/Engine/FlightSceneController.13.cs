@@ -296,7 +296,7 @@ internal sealed partial class FlightSceneController
         {
             // Only armed and in-vacuum sounds get the dramatic visual.
             var dramatic = spec.Sound is
-                VesselExplosionSoundKind.FueledTankAtmosphere or VesselExplosionSoundKind.FueledTankVacuum or
+                VesselExplosionSoundKind.FueledTankVacuum or
                 VesselExplosionSoundKind.ThingVacuum;
             SpawnExplosionAt(
                 spec.Position, spec.ImpactSpeed, spec.ExplodingFuelMassKg,

@@ -108,7 +108,9 @@ internal sealed partial class FlightSceneController
         // The clock is aligned before the world state is replaced, and the history is cut only
         // after the restore, at the restored SimTime.
         _sim.AlignClockForRestore(snapshot);
-        _world.RestoreFrom(snapshot);
+        // Training and sponsored flights keep their own checkpoints, so local persistence is off
+        // for them.
+        _world.RestoreFrom(snapshot, keepMissionLatches: _trainingSession == null && _sponsoredSession == null);
         _session.AfterWorldRestored();
         _shatterEventGate.Clear();
         ForgetNukePresentationAfter(_world.SimTime);
