@@ -241,12 +241,6 @@ public partial class MainMenu
         launch.Pressed += () => CreateSaveFromForm(edit.Text);
         Footer.AddChild(launch);
 
-        bool normalizingName = false;
-        edit.TextChanged += _ =>
-        {
-            if (!normalizingName)
-                edit.Text = PlayerNames.Clean(edit.Text);
-        };
         edit.GrabFocus();
     }
 
@@ -315,7 +309,7 @@ public partial class MainMenu
             var selection = WorldContent.Resolve(_newWorldMods, startOfNewWorld: true);
             Savegame draft = Savegame.PreFlight(name, _flowMode, _newVehicleBalance, _newSaveSolarSystemScale)
                 with { RequiredMods = selection.Mods };
-            if (_flowMode == GameMode.Sandbox)
+            if (_flowMode == GameMode.Sandbox && _newProgramRules != ProgramRules.Sandbox)
                 draft = draft with { Program = ProgramSave.Capture(ProgramSetup.Create(_newProgramRules)) };
             fresh = WithChosenStart(WorldContent.WithContentStart(draft, selection), selection);
             WorldContent.ValidateSavedReferences(fresh, selection.Catalog);

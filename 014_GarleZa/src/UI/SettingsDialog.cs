@@ -145,7 +145,7 @@ public static class SettingsDialog
         general.AddChild(showFps);
         general.AddChild(SettingsChoice(
             Loc.T("Edge smoothing"),
-            new[] { Loc.T("Off"), "2x MSAA", OS.HasFeature("mobile") ? "2x + SMAA" : "4x + SMAA" },
+            new[] { Loc.T("Off"), "2x MSAA", OS.HasFeature("mobile") ? "2x + FXAA" : "4x + FXAA" },
             AntiAliasingToIndex(settings.AntiAliasing),
             i =>
             {

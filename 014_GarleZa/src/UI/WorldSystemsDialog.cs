@@ -21,7 +21,8 @@ public static class WorldSystemsDialog
         var chosen = current;
 
         UiModal modal = UiModal.Open(
-            owner, Loc.T("World systems"), 480, true, 0.72f, null, 0.7f);
+            owner, Loc.T("World systems"), 480, portraitContentHeightFraction: 0.7f,
+            landscapeContentHeightFraction: 0.7f, backdropAlpha: 0.72f);
         modal.Content.AddChild(UiKit.BodyLabel(
             Loc.T("Choose which parts of Career this world uses. You can change them again later."),
             fontSize: 11, color: AppTheme.TextSecondary));
