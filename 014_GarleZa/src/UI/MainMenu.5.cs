@@ -454,14 +454,15 @@ public partial class MainMenu : Control
                 SharedWorldRules rules = savedRules?.Copy() ?? new SharedWorldRules();
                 Bootstrap.PendingHostRules = rules;
                 _hostWorldName = name;
+#if GARLEZA_OTHER_VERSION
                 // A world that records required mods refuses joiners without them.
                 // Say so while the host can still pick another world.
-                string gate = save.RequiredMods.Count == 0 ? null
-                    : Loc.F("Players need these mods to join: {0}", string.Join(", ", save.RequiredMods.Select(mod => mod.Id)));
+                string gate = ProfilePresenter.VetLine(ContentGateController.ClassifyRequiredModders(rules.RequiredModIds));
                 // The mods gate only warns. The confirm screen still opens, and the host can go
                 // back and pick another world.
                 if (gate != null)
                     SetMultiplayerStatus(gate, true);
+#endif
                 PushScreen(BuildHostConfirm);
             }));
         }

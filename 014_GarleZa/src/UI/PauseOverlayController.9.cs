@@ -80,25 +80,42 @@ internal sealed partial class PauseOverlayController
     {
         foreach (string name in SharedCraftCheats)
         {
-            AddSharedCheat(grid, name, session, mine, available);
+            AddCheat(grid, name);
+        }
+
+        void AddCheat(GridContainer grid, string name)
+        {
+            bool on = mine.Get(name);
+            // The probes row is left out entirely, not grayed, when ProbesCheatShown rejects its
+            // current state.
+            if (name == "probes" && !ProbesCheatShown(on))
+            {
+                return;
+            }
+            // A cheat that is already on stays enabled even when the host denies it, so its owner
+            // can still switch it off.
+            bool allowed = available.Get(name) || on;
+            // The setter builds on session.MyCheats at the moment of the click, not on mine, so
+            // flips made on other rows since the tab was built are kept.
+            Control row = AddToggle(grid, Loc.T(WorldCheats.Label(name)), on, value => session.SetCheats(session.MyCheats.With(name, value)), allowed);
+            if (!allowed)
+            {
+                row.TooltipText = Loc.T(CheatNotAllowedHint);
+            }
         }
     }
 
-    /// <summary>One shared cheat's toggle, grayed where the host's allowed set denies it.</summary>
+    /// <summary>One shared cheat's toggle on the cheats page, grayed where the host's allowed set denies it.</summary>
     private void AddSharedCheat(GridContainer grid, string name, GameSession session, WorldCheats mine, WorldCheats available)
     {
         bool on = mine.Get(name);
-        // The probes row is left out entirely, not grayed, when ProbesCheatShown rejects its
-        // current state.
+        // The probes row is left out entirely when ProbesCheatShown rejects its current state.
         if (name == "probes" && !ProbesCheatShown(on))
         {
             return;
         }
-        // A cheat that is already on stays enabled even when the host denies it, so its owner
-        // can still switch it off.
+        // A cheat that is already on stays enabled even when the host denies it.
         bool allowed = available.Get(name) || on;
-        // The setter builds on session.MyCheats at the moment of the click, not on mine, so
-        // flips made on other rows since the tab was built are kept.
         Control row = AddToggle(grid, Loc.T(WorldCheats.Label(name)), on, value => session.SetCheats(session.MyCheats.With(name, value)), allowed);
         if (!allowed)
         {

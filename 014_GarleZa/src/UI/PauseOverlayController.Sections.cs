@@ -425,6 +425,71 @@ internal sealed partial class PauseOverlayController
         {
             status.Text = Loc.T("The previous room request is finishing. Please wait.");
         }
+#if GARLEZA_OTHER_VERSION
+        publish.Pressed += async () =>
+        {
+            // The press may come after the session or host has gone. It may also come while a
+            // request started from an earlier dialog is still running, since the latch outlives
+            // the dialog.
+            if (_publishingRoom || !GodotObject.IsInstanceValid(session) || !GodotObject.IsInstanceValid(host) || !host.IsConnected)
+            {
+                if (!GodotObject.IsInstanceValid(host) || !host.IsConnected)
+                    status.Text = Loc.T("Session has ended.");
+                return;
+            }
+            _publishingRoom = true;
+            publish.Disabled = true;
+            status.Text = Loc.T("Requesting a room code…");
+            try
+            {
+                var published = await host.PublishBrokeredRoomAsync();
+                // The dialog may have been closed, replaced, or freed while the request was
+                // awaited. Only write to its status when it is still the current one.
+                if (dismissed
+                    || !ReferenceEquals(_sharingModal, modal)
+                    || !GodotObject.IsInstanceValid(modal)
+                    || !GodotObject.IsInstanceValid(status)
+                    || !GodotObject.IsInstanceValid(host))
+                {
+                    return;
+                }
+                status.Text = published ? Loc.T("Room code created. Share it with friends.") : Loc.T("Could not create a room code. Check the connection and try again.");
+                if (published && host.RoomCode is string roomCode)
+                    CelebratePublishedRoom(roomCode);
+            }
+            catch (Exception caught)
+            {
+                // The connection work is asynchronous: a reload may discard
+                // this modal and group while it is in flight.
+                if (dismissed
+                    || !ReferenceEquals(_sharingModal, modal)
+                    || !GodotObject.IsInstanceValid(modal)
+                    || !GodotObject.IsInstanceValid(status)
+                    || !GodotObject.IsInstanceValid(host))
+                    return;
+                status.Text = Loc.T("Online play is not configured.");
+                GD.PrintErr("Could not publish a room code: " + caught.Message);
+            }
+            finally
+            {
+                // Only drop the latch once the request really returned. A
+                // dismissed modal must not invite a second concurrent request.
+                _publishingRoom = false;
+                // The latch is always dropped here. The button is re-enabled whether or not this
+                // dialog is still current.
+                if (!dismissed
+                    && ReferenceEquals(_sharingModal, modal)
+                    && GodotObject.IsInstanceValid(modal)
+                    && GodotObject.IsInstanceValid(publish))
+                    publish.Disabled = _publishingRoom;
+                else if (GodotObject.IsInstanceValid(publish))
+                    publish.Disabled = false;
+                // Forget the button only if a newer dialog has not already taken the field.
+                if (ReferenceEquals(_publishRoomButton, publish))
+                    _publishRoomButton = null;
+            }
+        };
+#else
         // The request runs in the publisher; it writes to this dialog only while the dialog is
         // still the current one.
         publish.Pressed += new gj
@@ -439,5 +504,6 @@ internal sealed partial class PauseOverlayController
                 && GodotObject.IsInstanceValid(modal)
                 && GodotObject.IsInstanceValid(status),
         }.PublishRoom;
+#endif
     }
 }
