@@ -20,6 +20,36 @@ internal sealed partial class MapViewController
     {
         _host = host;
         _painter = new MapCanvasPainter(host);
+        // The canvases Ready adds under the map, all behind the map's own drawing; the backdrop
+        // lets the pointer through to the map.
+        _bodyBackdrop = new ColorRect { ShowBehindParent = true, MouseFilter = Control.MouseFilterEnum.Ignore };
+        _galaxyWashCanvas = new Node2D { ShowBehindParent = true };
+        _nebulaWashCanvas = new Node2D { ShowBehindParent = true };
+        _ringUnderlay = new Node2D { ShowBehindParent = true };
+        _orbitCanvas = new Node2D { ShowBehindParent = true };
+        _bodySurfaces = new Node2D { ShowBehindParent = true };
+        _wheelZoom = new MapWheelZoom();
+        _craftKeepoutGrid = new KeepoutRectGrid();
+        _commLines = new CommMapLines();
+        _commPathDashes = new CommDashes();
+        _commCutDashes = new CommDashes();
+        _commPossibleDashes = new CommDashes();
+        _commStubPoints = new Vector2[2];
+        _commStubColors = new Color[2];
+        _pinnedTargetMember = new PinnedClusterMember();
+        _pinnedCurrentMember = new PinnedClusterMember();
+        // Eight view points (corners and edge midpoints), a four-corner quad, closed outlines.
+        _frameViewportWorld = new Vec2D[8];
+        _interiorQuadPts = new Vector2[4];
+        _interiorQuadUvs = new Vector2[4];
+        _horizonArc = new Vector2[HorizonSegments + 1];
+        _structureOutline = new Vector2[65];
+        // The plate's corners in MapMaterialCorner order, (-h,-h) (h,-h) (h,h) (-h,h), map onto the
+        // picture's corners the way BodyPictureUv maps the disc, so plate and disc agree.
+        _mapMaterialUvs[0] = new Vector2(0f, 0f);
+        _mapMaterialUvs[1] = new Vector2(1f, 0f);
+        _mapMaterialUvs[2] = new Vector2(1f, 1f);
+        _mapMaterialUvs[3] = new Vector2(0f, 1f);
     }
 
     /// <summary>The shared game state backing this view.</summary>

@@ -343,9 +343,7 @@ internal sealed partial class MapViewController
     /// index.
     /// </summary>
     private readonly Vector2[] _mapMaterialVerts = new Vector2[MapMaterialLayers.FanVertexCount];
-    // The plate's corners in MapMaterialCorner order, (-h,-h) (h,-h) (h,h) (-h,h), map onto the
-    // picture's corners the way BodyPictureUv maps the disc, so plate and disc agree.
-    private readonly Vector2[] _mapMaterialUvs = { new(0f, 0f), new(1f, 0f), new(1f, 1f), new(0f, 1f) };
+    private readonly Vector2[] _mapMaterialUvs = new Vector2[MapMaterialLayers.FanVertexCount];
     private readonly Color[] _mapMaterialCols = new Color[MapMaterialLayers.FanVertexCount];
     private const int MapPictureDiscSegments = 128;
     /// <summary>
