@@ -361,7 +361,7 @@ internal sealed partial class BodyStudioSceneController
         {
             // The tooltip is chosen once, when the row is built. Resetting either restores an
             // inherited value or drops an override that has no base value.
-            reset = Tool(LucideIcons.RotateCcw,
+            reset = binding.Reset = Tool(LucideIcons.RotateCcw,
                 _model.HasBaseValue(path)
                     ? Loc.T("Restore the inherited catalog value")
                     : Loc.T("Remove this override"),

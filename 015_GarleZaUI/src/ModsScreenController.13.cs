@@ -204,7 +204,7 @@ internal sealed partial class ModsScreenController
         preview.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         preview.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
         previewColumn.AddChild(preview);
-        var transport = new HBoxContainer {
+        transport = new HBoxContainer {
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             Visible = false };
         transport.AddThemeConstantOverride("separation", 6);
