@@ -182,7 +182,7 @@ namespace GarleZa.Engine;
 
     /// <summary>Whether this transfer's main arc is drawn in its parent's frame (a body moon pass).</summary>
     private static bool ParentFrame(ManualTransfer transfer) =>
-        transfer.Geometry is ManualGeometry.ReturnToBody or ManualGeometry.ReturnFromMoon;
+        transfer.Geometry is ManualGeometry.FromChildBody or ManualGeometry.ReturnFromMoon;
 
     /// <summary>The relative frame this transfer's main arc is drawn in, at evalTime.</summary>
     private Vec2D MainFrameOffset(ManualTransfer transfer, CelestialBody primary, double evalTime)

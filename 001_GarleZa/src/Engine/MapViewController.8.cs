@@ -33,7 +33,7 @@ namespace GarleZa.Engine
                 ?? GalacticCatalog.Default.Sol;
             var rootRel = RootRelativeToActivePrimary(evalTime);
             var currentLy = currentDef.PositionLightYears;
-            _galacticOffsetToScreen = (offset, rootRelative) => GalacticScreenPosition(offset, currentLy, rootRelative, cam, view);
+            _galacticOffsetToScreen = (offset, rootRelative) => ToScreenPoint(GalacticToScreen(offset, currentDef, rootRel + rootRelative, cam, view), view);
             _galacticFocusDistanceLightYears = offset => GalacticFocusDistanceLightYears(offset, currentLy, rootRel);
 
             // The view diagonal in light-years. At 0.5 ly/px across a 1000 px diagonal the wash
@@ -156,21 +156,13 @@ namespace GarleZa.Engine
 
             // An absolute galactic position, in light-years, on screen; the current star sits at
             // the sun's offset from the active primary.
-            Vector2 OrbitPoint(Vec2D offset) => _galacticOffsetToScreen(offset, rootRel);
+            Vector2 OrbitPoint(Vec2D offset) => _galacticOffsetToScreen(offset, Vec2D.Zero);
 
             // The absolute galactic position, in light-years, under a screen point.
             Vec2D GalacticOffsetAt(Vector2 screen) =>
                 currentLy + cam.ScreenToWorldPrecise(ToVec(screen), ToVec(view)).Minus(PreciseVec2.From(rootRel))
                     / 9.4607304725808e15;
         }
-
-        /// <summary>Screen position of an absolute galactic coordinate, placed relative to the
-        /// current star's position and the given root offset in metres.</summary>
-        private static Vector2 GalacticScreenPosition(Vec2D absoluteLightYears, Vec2D currentLightYears,
-            Vec2D rootRelMetres, MapViewCamera cam, Vector2 view)
-            => ToScreenPoint(cam.WorldToScreen(PreciseVec2.Scaled(absoluteLightYears, 9.4607304725808e15)
-                .Add(PreciseVec2.Scaled(-currentLightYears, 9.4607304725808e15))
-                .Add(rootRelMetres), ToVec(view)), view);
 
         /// <summary>Light-years from the camera's focus to an absolute galactic coordinate.</summary>
         private double GalacticFocusDistanceLightYears(Vec2D absoluteLightYears, Vec2D currentLightYears,
