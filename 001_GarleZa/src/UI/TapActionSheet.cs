@@ -12,6 +12,9 @@ public sealed class TapActionSheet
 
     public DeckTapCard Card { get; }
 
+    /// <summary>How many primary actions lead the card's actions.</summary>
+    private int _primaryActions;
+
     /// <summary>
     /// Sheets are only made by OpenBeside, which always passes true to DeckTapCard.OpenBeside.
     /// </summary>
@@ -29,12 +32,16 @@ public sealed class TapActionSheet
     public void AddNote(string text) => Card.AddNote(text);
     public void AddNotice(string text) => Card.AddNotice(text);
 
-    /// An action button. Pressing it closes the sheet before the action runs (closesSheet; the deck
-    /// card closes on every press), and a primary action is one the object's own menu offers
-    /// (the deck card draws primary and other actions alike).
+    /// An action button. With closesSheet, pressing it closes the sheet before the action runs;
+    /// a primary action (one the object's own menu offers) leads the other actions.
     public BaseButton AddAction(string text, Action action, bool enabled = true, bool destructive = false, string tooltip = null,
         bool closesSheet = true, bool primary = false)
-        => Card.AddAction(text, action, enabled, destructive, tooltip);
+    {
+        var item = Card.AddAction(text, action, enabled, destructive, tooltip, closesSheet);
+        if (primary)
+            item.GetParent().MoveChild(item, _primaryActions++);
+        return item;
+    }
 
     /// Lays the actions in a grid.
     public void SetActionColumns(int columns) => Card.SetActionColumns(columns);

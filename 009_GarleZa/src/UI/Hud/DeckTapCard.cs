@@ -113,9 +113,10 @@ public partial class DeckTapCard : DeckContextPanel
     }
 
     /// <summary>Adds a menu item to the card's action grid; pressing it clicks, closes the
-    /// card and runs <paramref name="action"/>. Returns the item.</summary>
+    /// card (unless <paramref name="closesCard"/> is false) and runs <paramref name="action"/>.
+    /// Returns the item.</summary>
     public BaseButton AddAction(string text, Action action, bool enabled = true,
-        bool destructive = false, string tooltip = null)
+        bool destructive = false, string tooltip = null, bool closesCard = true)
     {
         var item = new DeckMenuItem
         {
@@ -134,7 +135,7 @@ public partial class DeckTapCard : DeckContextPanel
         item.Pressed += () =>
         {
             UiAudio.Instance?.PlayClick();
-            Close();
+            if (closesCard) Close();
             action();
         };
         _actions.AddChild(item);
