@@ -344,8 +344,8 @@ namespace GarleZa.Engine
                     primaryBodyId: leg.Primary.Id,
                     positionAtNode: state.Position,
                     velocityAtNode: state.Velocity,
-                    absoluteApoapsisTarget: absoluteApoapsis,
-                    targetTrueAnomaly: absoluteApoapsis ? leg.Elements.Period : 0d));
+                    repeats: absoluteApoapsis,
+                    repeatPeriod: absoluteApoapsis ? leg.Elements.Period : 0d));
                 drag.WorldChanged = true;
                 RequestRedraw();
                 return;

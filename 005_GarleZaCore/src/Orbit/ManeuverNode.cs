@@ -5,7 +5,7 @@ namespace GarleZa.Core.Orbit;
 
 /// <summary>
 /// Immutable node: every change goes through With, which returns a new instance. Equality and
-/// hashing cover all eleven fields.
+/// hashing cover all nine fields.
 /// </summary>
 public sealed class ManeuverNode
 {
@@ -22,11 +22,6 @@ public sealed class ManeuverNode
 
     public bool Repeats { get; init; }
     public double RepeatPeriod { get; init; }
-
-    /// <summary>Set when the node was placed on an apoapsis-bound elliptic leg, with the true
-    /// anomaly it was aimed at.</summary>
-    public bool AbsoluteApoapsisTarget { get; init; }
-    public double TargetTrueAnomaly { get; init; }
 
     /// <summary>
     /// Length of the in-plane burn, e.g. prograde 3 and normal 4 give 5.
@@ -46,9 +41,7 @@ public sealed class ManeuverNode
         Vec2D? positionAtNode = null,
         Vec2D? velocityAtNode = null,
         bool? repeats = null,
-        double? repeatPeriod = null,
-        bool? absoluteApoapsisTarget = null,
-        double? targetTrueAnomaly = null)
+        double? repeatPeriod = null)
     {
         return new ManeuverNode
         {
@@ -61,8 +54,6 @@ public sealed class ManeuverNode
             VelocityAtNode = velocityAtNode ?? VelocityAtNode,
             Repeats = repeats ?? Repeats,
             RepeatPeriod = repeatPeriod ?? RepeatPeriod,
-            AbsoluteApoapsisTarget = absoluteApoapsisTarget ?? AbsoluteApoapsisTarget,
-            TargetTrueAnomaly = targetTrueAnomaly ?? TargetTrueAnomaly,
         };
     }
 
@@ -81,18 +72,15 @@ public sealed class ManeuverNode
             && n.PositionAtNode.Equals(PositionAtNode)
             && n.VelocityAtNode.Equals(VelocityAtNode)
             && n.Repeats == Repeats
-            && n.RepeatPeriod == RepeatPeriod
-            && n.AbsoluteApoapsisTarget == AbsoluteApoapsisTarget
-            && n.TargetTrueAnomaly == TargetTrueAnomaly;
+            && n.RepeatPeriod == RepeatPeriod;
     }
 
     public override int GetHashCode()
     {
-        // Nested because HashCode.Combine takes at most eight values and there are eleven fields.
+        // Nested because HashCode.Combine takes at most eight values and there are nine fields.
         return HashCode.Combine(
             HashCode.Combine(Id, ExecutionTime, Prograde, Normal),
-            HashCode.Combine(PrimaryBodyId, PositionAtNode, VelocityAtNode, Repeats, RepeatPeriod),
-            HashCode.Combine(AbsoluteApoapsisTarget, TargetTrueAnomaly));
+            HashCode.Combine(PrimaryBodyId, PositionAtNode, VelocityAtNode, Repeats, RepeatPeriod));
     }
 
     public override string ToString()
