@@ -232,7 +232,9 @@ internal sealed partial class MapViewController
     {
         if (ActiveIsAstronaut() || ManualNavigationShows) return true;
         ManeuverPhase phase = ManeuverPlanForUi().NextMove;
+#if GARLEZA_OTHER_VERSION // another version's planner phase: no planner here hands the player a manual maneuver; manual navigation is the session above
         if (phase == ManeuverPhase.ManualManeuverExecution) return true;
+#endif
         // Coasting to periapsis and matching velocity keep their aids even near the target. This
         // check must come before the distance test.
         if (phase == ManeuverPhase.Coast || phase == ManeuverPhase.MatchVelocity) return false;

@@ -135,6 +135,7 @@ internal sealed partial class MapViewController
             return;
         }
 
+#if GARLEZA_OTHER_VERSION // another version's planner phase: no planner or announcement here suppresses a deep-space icon
         // NavMarkerVisibility: a suppressed announcement draws nothing — no marker
         // (their labels share announcement text).
         if (ManeuverPlanForUi().NextMove ==
@@ -142,6 +143,7 @@ internal sealed partial class MapViewController
         {
             return;
         }
+#endif
 
         (double closestTime, double closestRange) = DeepSpaceRendezvous.ClosestMoment(
             relative, galaxyVelocity);

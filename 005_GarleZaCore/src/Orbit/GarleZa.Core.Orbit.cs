@@ -147,11 +147,8 @@ namespace GarleZa.Core.Orbit
         /// <summary>Coasting while a plan is held through its burn (<see cref="ManeuverPlan.HeldForBurn"/>).</summary>
         Coast,
 
-        // Phases the map and HUD name that no planner of this version enters: the player flying a
-        // manual maneuver, a deep-space announcement whose icon is suppressed, and the
-        // single-action steps of igniting, handing over to the autopilot and turning retrograde.
-        ManualManeuverExecution,
-        InterstellarAnnouncementIconSuppressed,
+        // Phases the HUD names that no planner of this version enters: the single-action steps
+        // of igniting, handing over to the autopilot and turning retrograde.
         Ignite,
         EnableAutopilot,
         ReorientRetrograde,

@@ -209,8 +209,10 @@ public sealed class ManualNavigationControls
                 Session.Reset();
             return;
         }
+#if GARLEZA_OTHER_VERSION // another version's kind: nothing here makes a surface ship, and the planner itself reports a craft on the ground (ManualNavBlock.OnTheGround)
         if (ship.Kind == VesselKind.Surface) // surface ships have no orbit to plan from
             return;
+#endif
         Session.Update(world, ship, realDelta, warpRate, _settings?.ManualNavigationAltitudes);
     }
 
