@@ -547,8 +547,8 @@ internal sealed partial class MapViewController
         var bounded = impactTheta is not null;
         if (impactTheta is { } theta) fade.CutTheta = theta;
         var revealed = !bounded && wholeIsClosed;
-        var base0 = revealed ? fade.TracedStart : fade.OpenStart;
-        var base1 = revealed ? fade.TracedEnd : fade.OpenEnd;
+        var base0 = revealed ? TracedOrbitStartAlpha : 0.7F;
+        var base1 = revealed ? 0.7F : OpenOrbitEndAlpha;
 
         var cut = bounded ? 1f : 0f;
 
