@@ -153,7 +153,9 @@ internal sealed partial class PauseOverlayController
             Vessel v = report.Vessel;
             // A ground structure's rating is battery storage rather than a warp
             // bottleneck, and it cannot move, so it has no place in this list.
+#if GARLEZA_OTHER_VERSION
             if (v.Kind == VesselKind.Structure) continue;
+#endif
             if (v.Kind == VesselKind.Asteroid) { asteroids.Add(report); continue; }
             if (world.Galaxy.IsInterstellar(v.Id)) { deep.Add(report); continue; }
             // On the server this shows everyone's craft, which here is not a thing to look
@@ -342,7 +344,9 @@ internal sealed partial class PauseOverlayController
 
             var vessels = new List<Vessel>();
             foreach (var v in dormant.Vessels)
+#if GARLEZA_OTHER_VERSION
                 if (v.Kind != VesselKind.Structure)
+#endif
                     vessels.Add(v);
             // A system holding only structures is left out, since structures are never listed.
             if (vessels.Count == 0) continue;
