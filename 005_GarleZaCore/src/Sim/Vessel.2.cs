@@ -11,7 +11,7 @@ public enum VesselKind
     Asteroid,
     Astronaut,
     // Kinds the multiplayer and flight code rule out by name; nothing in this version makes them.
-    Surface, OrbitCensus, Telescope, GuestCopy, Thrown, Creation, Enemy, Pod, SpaceStation, Missile, Spaceplane, Weapon, Attachment, Structure,
+    Surface, OrbitCensus, Telescope, GuestCopy, Thrown, Creation, Enemy, Pod, SpaceStation, Missile, Spaceplane, Weapon, Attachment,
 }
 
 public enum VesselMapIcon

@@ -409,7 +409,11 @@ public partial class MultiplayerSmoke : Node
         if (Bootstrap.Session is not { } session) { return 0; }
         int n = 0;
         foreach (var vessel in session.World.Vessels)
+#if GARLEZA_OTHER_VERSION
         { if (!vessel.Remote && vessel.Kind != VesselKind.Structure) { n++; } }
+#else
+        { if (!vessel.Remote) { n++; } }
+#endif
         return n;
     }
 
