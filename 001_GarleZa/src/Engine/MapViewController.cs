@@ -294,7 +294,7 @@ internal sealed partial class MapViewController
     private readonly Vector2[] _structureOutline;
     private readonly Vector2[] _youAreHereDiamond;
     private readonly Vector2[] _horizonArc;
-    private readonly string[] _horizonCaption = { "HORIZON" };
+    private readonly string[] _horizonCaption = new string[4];
     private readonly HashSet<string> _reportedCosmicFailures = new();
     private bool _youAreHerePending;
     private Vector2 _youAreHereAt;
