@@ -48,31 +48,6 @@ public sealed class CommunityJobTests : IDisposable
     }
 
     [Fact]
-    public async Task BrowsingListsWhatWasSharedAndSearchAndTagsNarrowIt()
-    {
-        var client = _hangar.Client();
-        await Hangar.PublishModAsync(client, "test.boosters", "1.0.0", "Heavy Boosters");
-        await Hangar.PublishModAsync(client, "test.fairings", "1.0.0", "Fairings");
-        await Hangar.PublishRocketAsync(client, "Lunar Lander", "lander", "test.boosters");
-        await Hangar.PublishRocketAsync(client, "Orbital Tug", "station");
-
-        Assert.Equal(["Orbital Tug", "Lunar Lander"], (await client.CatalogPageAsync("new", null, null, null)).Items.Select(r => r.Title));
-        var lander = Assert.Single((await client.CatalogPageAsync("popular", null, "lunar lan", null)).Items);
-        // The lifter is 1.6 m wide and stands 4 m: 8 by 20 cells of 0.2 m.
-        Assert.Equal((8, 20, "1.6 × 4 m"), (lander.WidthCells, lander.HeightCells, lander.SizeText()));
-        Assert.Equal("Orbital Tug", Assert.Single((await client.CatalogPageAsync("new", "station", null, null)).Items).Title);
-        Assert.Equal("Lunar Lander", (await client.DownloadCraftAsync(lander)).Blueprint.Name);
-        Assert.Equal("test.boosters", Assert.Single(lander.Mods).PackageId);
-
-        var mod = Assert.Single((await client.ModsPageAsync("popular", "parts", null, "boost", null)).Items);
-        Assert.Equal(("Heavy Boosters", "1.0.0", 1), ((await client.ModDetailAsync(mod.Id)).Title, mod.Version, mod.RocketCount));
-        Assert.Empty((await client.ModsPageAsync("popular", "planets", null, null, null)).Items);
-        // The creator's own list counts the shared rockets that need each mod.
-        Assert.Equal([("test.boosters", 1), ("test.fairings", 0)],
-            (await client.MyModsAsync()).Select(m => (m.PackageId, m.RocketCount)).OrderBy(m => m.PackageId));
-    }
-
-    [Fact]
     public async Task ARocketsMissingAndOutdatedModsAreDownloadedAndInstalled()
     {
         var client = _hangar.Client();

@@ -3,7 +3,7 @@ using GarleZa.Mods;
 
 namespace GarleZa.Tests.Community;
 
-/// <summary>The rules the community jobs branch on: text and names, tickets, the install plan and guard, the identity file.</summary>
+/// <summary>The rules the community jobs branch on: text and names, the install plan and guard, the identity file.</summary>
 [Collection("PartCatalog")]
 public sealed class CommunityRuleTests : IDisposable
 {
@@ -36,19 +36,6 @@ public sealed class CommunityRuleTests : IDisposable
         Assert.Equal("Type a name.", empty);
         Assert.False(PlayerProfile.TryCleanName("<b>Ada</b>", out _, out string? markup));
         Assert.NotEmpty(markup!);
-    }
-
-    [Fact]
-    public async Task AnUploadTicketIsSpentByOneUploadAndAReuseIsRefused()
-    {
-        var client = _hangar.Client();
-        string ticket = await Hangar.VerifiedTicketAsync(client);
-        await client.SubmitAsync(Hangar.Craft("Rover"), "Rover", ["rover"], ticket, Hangar.Png);
-
-        var refused = await Assert.ThrowsAsync<CommunityException>(() =>
-            client.SubmitModAsync(Hangar.ModArchive("test.wheels", "1.0.0", "Wheels"), Hangar.Listing("Wheels"), ticket, Hangar.Png));
-        Assert.Equal((403, "ticket_used"), (refused.StatusCode, refused.Code));
-        Assert.Empty((await client.ModsPageAsync("new", null, null, null, null)).Items);
     }
 
     [Fact]

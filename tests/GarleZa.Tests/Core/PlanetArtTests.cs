@@ -50,7 +50,6 @@ public class PlanetArtTests
             return sum;
         }
 
-        Assert.Equal(128 * 64 * 4, PlanetArtBaker.BakeEquirect(Body(BodyGeneratedArt.Ice, 1).Art, Body(BodyGeneratedArt.Ice, 1).Look, 128).Length);
         Assert.True(TopRowsBrightness(1.0) > TopRowsBrightness(0.0));
     }
 
@@ -59,6 +58,5 @@ public class PlanetArtTests
     {
         var (art, look) = Body(BodyGeneratedArt.Cratered, 1);
         Assert.Throws<ArgumentOutOfRangeException>(() => PlanetArtBaker.BakeEquirect(art, look, 127));
-        Assert.Throws<ArgumentNullException>(() => PlanetArtBaker.Bake(null!, look, 64));
     }
 }

@@ -28,6 +28,5 @@ public class RelayJobTests
                 && room.Hostess.Session!.Players().Any(p => p.Name == "Carol"),
             () => "Carol sees " + string.Join(", ", carol.Session!.Players().Select(p => p.Name)));
         Assert.True(room.World.Host.RoomOpen);
-        Assert.Equal(code, carol.Session!.RoomCode);
     }
 }

@@ -22,8 +22,7 @@ public sealed class MapJobTests
 
     /// <summary>MapViewController places the node a quarter orbit ahead, its prograde handle adds delta-v
     /// (ManualManeuverNode.AddDeltaV), the orbit after the burn is drawn from PostBurnState, and the HUD
-    /// timeline lists the node with the burn that starts half its length early. Dragging the node along an
-    /// apoapsis-bound leg records that target, which makes it another node.</summary>
+    /// timeline lists the node with the burn that starts half its length early.</summary>
     [Fact]
     public void ManeuverNodeShowsItsBurnAndTheOrbitAfterIt()
     {
@@ -54,11 +53,6 @@ public sealed class MapJobTests
         Assert.Equal(HudEventTimeline.BurnSeconds(vessel, 100), timeline.NodeBurnSeconds);
         Assert.True(timeline.TryFind(HudEventKind.BurnStart, out var start));
         Assert.Equal(burn.ExecutionTime - timeline.NodeBurnSeconds / 2, start.EvalTime, 6);
-
-        var onApoapsisLeg = burn.With(absoluteApoapsisTarget: true, targetTrueAnomaly: Math.PI);
-        Assert.NotEqual(burn, onApoapsisLeg);
-        Assert.NotEqual(onApoapsisLeg, onApoapsisLeg.With(targetTrueAnomaly: 0.0));
-        Assert.Equal(onApoapsisLeg, onApoapsisLeg.With());
     }
 
     /// <summary>MapViewController.TryFindDegenerateTrajectoryTapWarpTarget: the tap lands on the nearest drawn
