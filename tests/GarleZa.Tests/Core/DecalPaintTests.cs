@@ -70,23 +70,26 @@ public class DecalPaintTests
                 Assert.Equal(Pixel(direct, x, y), Pixel(replayed, x, y));
     }
 
+    /// <summary>A green stroke down across the blue line and the blank canvas under it, in each blend the paint
+    /// tool offers: locked, it recolours only what is painted; behind, it shows only where the canvas is clear;
+    /// erasing, it clears the line where it passes and nowhere else.</summary>
     [Fact]
     public void BlendModesFollowTheirRules()
     {
-        byte[] pixel = [100, 100, 100, 128];
-        PaintBlending.BlendPixel(pixel, 0, 1, 0, 0, 1, PaintBlend.AlphaLock);
-        Assert.Equal(128, pixel[3]);
-        Assert.Equal(255, pixel[0]);
+        PaintCanvas Across(PaintBlend blend) => Run(Session(Stroke, new PaintOp
+        {
+            Kind = PaintOpKind.Whole, Brush = StockBrushes.HardRound, Argb = Green, Blend = blend,
+            Points = [new(2, -0.2, 1, 0), new(2, -1.5, 1, 100)],
+        }));
 
-        pixel = [100, 100, 100, 0];
-        PaintBlending.BlendPixel(pixel, 0, 1, 0, 0, 1, PaintBlend.AlphaLock);
-        Assert.Equal(0, pixel[3]);
-
-        pixel = [10, 20, 30, 255];
-        PaintBlending.BlendPixel(pixel, 0, 1, 1, 1, 1, PaintBlend.Behind);
-        Assert.Equal(new byte[] { 10, 20, 30, 255 }, pixel);
-
-        PaintBlending.BlendPixel(pixel, 0, 0, 0, 0, 1, PaintBlend.Erase);
-        Assert.Equal(0, pixel[3]);
+        var locked = Across(PaintBlend.AlphaLock);
+        Assert.Equal((0x20, 0xC0, 0x40, 255), Pixel(locked, 256, 64));
+        Assert.Equal(0, Pixel(locked, 256, 150).A);
+        var behind = Across(PaintBlend.Behind);
+        Assert.Equal((0x20, 0x50, 0xE0, 255), Pixel(behind, 256, 64));
+        Assert.Equal((0x20, 0xC0, 0x40, 255), Pixel(behind, 256, 150));
+        var erased = Across(PaintBlend.Erase);
+        Assert.Equal(0, Pixel(erased, 256, 64).A);
+        Assert.Equal((0x20, 0x50, 0xE0, 255), Pixel(erased, 160, 64));
     }
 }

@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using GarleZa;
+using GarleZa.Persistence;
 
 namespace GarleZa.Tests.Core;
 
@@ -44,10 +46,12 @@ public class LocTests
         }
     }
 
+    /// <summary>LocalizationService's template for translators: the source catalog read from the stock zip's
+    /// garleza.pot (TranslationStore.LoadSource), written out with the active translation filled in.</summary>
     [Fact]
     public void TemplateForTranslatorsListsEverySourceTextWithTheTranslationFilledIn()
     {
-        var source = LocSourceCatalog.Parse("""
+        var pot = """
             #: res://scenes/main_menu.tscn
             msgid "Open"
             msgstr ""
@@ -61,9 +65,13 @@ public class LocTests
             msgstr[0] ""
             msgstr[1] ""
 
-            """);
-        Assert.Equal(3, source.Count);
-        Assert.Equal(["Open"], source.Scene);
+            """;
+        using var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        using (var writer = new StreamWriter(archive.CreateEntry("garleza.pot").Open()))
+            writer.Write(pot);
+        zip.Position = 0;
+        var source = TranslationStore.LoadSource(zip)!;
 
         var written = LocCatalog.WriteTemplate(source, LocCatalog.Parse(German), "de", "Deutsch", "German", false);
         var reread = LocCatalog.Parse(written);

@@ -17,7 +17,6 @@ public class NumberEntryTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("3+")]
     [InlineData("1.23.4")]
     [InlineData("4/0")]

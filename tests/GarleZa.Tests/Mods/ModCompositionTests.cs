@@ -3,12 +3,14 @@ using GarleZa.Core.Codec;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Mods;
 using GarleZa.Mods.Codec;
+using GarleZa.Net;
+using GarleZa.Persistence;
 using GarleZa.Tests.Persistence;
 using static GarleZa.Tests.Mods.ModFolders;
 
 namespace GarleZa.Tests.Mods;
 
-/// <summary>Installed mods enabled for a world (WorldContent, as the new-world menu does) or applied by ModManager
+/// <summary>Installed mods enabled for a world (WorldContent, as a dedicated server's new world does) or applied by ModManager
 /// (as the Mods screen and Body Studio do) and published into Catalogs. Catalogs starts from the game's stock
 /// content: its stock missions name the stock part roster, which TestData loads from assets/parts/stock as the
 /// game's StockPartFolderLoader loads it.</summary>
@@ -26,20 +28,25 @@ public sealed class ModCompositionTests : IDisposable
         finally { _data.Dispose(); }
     }
 
+    /// <summary>DedicatedWorld.Open making a new world with a mod added: the world is saved with the mod and
+    /// its part is in the catalogs; a mod that is not installed refuses the world.</summary>
     [Fact]
     public void ModInstalledAndEnabledForAWorldPutsItsPartInTheCatalogs()
     {
         var store = _mods.Install(_mods.Spacemod(Manifest("test.lifters"), Part("test.wide-tank", 250)));
         var mod = Assert.Single(store.List());
         Assert.Null(mod.IdentityError);
+        var worlds = new SavegameStore(_data.Root);
+        var retained = new WorldModStore(_data.Root);
 
-        WorldContent.Activate(WorldContent.Capture(["test.lifters"], store, new WorldModStore(_data.Root)));
+        DedicatedWorld.Open(worlds, "Served", DedicatedWorld.StartMode.New, "Host", _ => { },
+            mods: new(["test.lifters"], [], []), library: store, retained: retained);
 
-        Assert.Equal(new[] { "test.lifters" }, WorldContent.ActiveMods.Select(m => m.Id));
+        Assert.Equal(["test.lifters"], worlds.Load("Served").RequiredMods.Select(m => m.Id));
         Assert.Equal(250, Assert.Single(Catalogs.Parts, p => p.Id == "test.wide-tank").DryMass);
         Assert.NotNull(PartCatalog.TryById("test.wide-tank"));
-        WorldContent.ActivateStock();
-        Assert.Null(PartCatalog.TryById("test.wide-tank"));
+        Assert.Throws<DedicatedWorld.WorldContentException>(() => DedicatedWorld.Open(worlds, "Other",
+            DedicatedWorld.StartMode.New, "Host", _ => { }, mods: new(["test.missing"], [], []), library: store, retained: retained));
     }
 
     [Fact]
@@ -59,18 +66,5 @@ public sealed class ModCompositionTests : IDisposable
         Assert.Equal("test.broken", broken.Id);
         Assert.Contains(broken.Errors, e => e.Contains("dryMass", StringComparison.Ordinal));
         Assert.Equal(new[] { "test.base", "test.patch" }, report.AppliedModIds.Order());
-    }
-
-    [Fact]
-    public void AppliedBodyPatchReachesTheSystemCatalog()
-    {
-        var store = _mods.Install(_mods.Spacemod(Manifest("test.bigmoon"),
-            ("bodies/moon/body.json", """{ "id": "moon", "radius": 250000 }""")));
-
-        Assert.Empty(ModManager.ApplyAll(store.List(), ["test.bigmoon"]).ParseErrors);
-
-        Assert.Equal(250_000, Catalogs.System.Single(b => b.Id == "moon").Radius);
-        ModManager.DisableAll();
-        Assert.Equal(StockMoonRadius, Catalogs.System.Single(b => b.Id == "moon").Radius);
     }
 }

@@ -6,8 +6,8 @@ using static GarleZa.Tests.Mods.ModFolders;
 
 namespace GarleZa.Tests.Mods;
 
-/// <summary>Importing and installing mods through ModPack and ModStore, the selection rules of ModManager and
-/// WorldContent, and the per-body composer Body Studio shows: none of these needs the game's stock content.</summary>
+/// <summary>Importing and installing mods through ModPack and ModStore, the selection rules of ModManager, and
+/// the per-body composer Body Studio shows: none of these needs the game's stock content.</summary>
 [Collection("PartCatalog")]
 public sealed class ModTests : IDisposable
 {
@@ -63,7 +63,6 @@ public sealed class ModTests : IDisposable
         Assert.Contains(report.ParseErrors, e => e.Contains("'test.lifters' is selected more than once"));
         Assert.Null(PartCatalog.TryById("test.wide-tank"));
         Assert.Empty(ModManager.AppliedSnapshot);
-        Assert.Throws<InvalidDataException>(() => WorldContent.Capture(["test.missing"], store, new WorldModStore(_data.Root)));
     }
 
     /// <summary>A body patch merges onto the stock body: the composer names the mod as the source of the leaf it

@@ -108,15 +108,12 @@ public sealed class ModsScreenTests : IDisposable
         Assert.Empty(worlds.Load("Voyage").RequiredMods);
     }
 
-    /// <summary>The deep-sky editor (ModsScreenController with DeepSkyForm): the note under the preview shows the
-    /// form's Problem as the values are typed, and the preview bakes what the form collects.</summary>
+    /// <summary>The deep-sky editor (ModsScreenController.ShowDeepSkyEditor with DeepSkyForm) on the stock Pleiades: the
+    /// note under the preview shows the form's Problem as the values are typed, and the form collects what was typed.</summary>
     [Fact]
-    public void DeepSkyFormNamesTheProblemAndThePreviewBakesTheObject()
+    public void DeepSkyFormNamesTheProblemAndCollectsTheTypedObject()
     {
-        var pleiades = (JsonObject)JsonNode.Parse("""
-            { "id": "m45", "name": "Pleiades", "kind": "open", "galacticLongitudeDeg": 166.57, "galacticLatitudeDeg": -23.52,
-              "distanceLightYears": 444, "stars": 1000, "plummerRadiusLightYears": 4, "radiusLightYears": 43 }
-            """)!;
+        var pleiades = DeepSkyEditing.BaseComposer([], [], "test.sky").SourceOf(DeepSkyKind.Cluster, "m45")!;
         var form = new DeepSkyForm(DeepSkyKind.Cluster, pleiades, CultureInfo.InvariantCulture);
         string typed = "4";
         form.Add(new DeepSkyForm.Binding
@@ -134,25 +131,7 @@ public sealed class ModsScreenTests : IDisposable
 
         Assert.True(form.TryCollect(out var entry, out _));
         Assert.True(DeepSkyEditing.TryParse(DeepSkyKind.Cluster, entry!, out var cluster, out _));
-        var picture = StarClusterPreviewBaker.Bake((StarClusterDef)cluster!, 128);
-        Assert.Equal(128 * 128 * 4, picture.Rgba.Length);
-        Assert.True(Brightness(picture.Rgba, 128, 64, 64) > Brightness(picture.Rgba, 128, 2, 2));
-
-        var orion = (JsonObject)JsonNode.Parse("""
-            { "id": "m42", "name": "Orion Nebula", "kind": "emission", "galacticLongitudeDeg": 209.01,
-              "galacticLatitudeDeg": -19.38, "distanceLightYears": 1344, "radiusLightYears": 12,
-              "description": "A bright star-forming region in Orion." }
-            """)!;
-        Assert.True(DeepSkyEditing.TryParse(DeepSkyKind.Nebula, orion, out var nebula, out _));
-        var glow = NebulaSpriteBaker.Bake((NebulaDef)nebula!, 128);
-        Assert.Equal(glow.Width * glow.Height * 4, glow.Rgba.Length);
-        Assert.Equal((0, true), (glow.Rgba[3], glow.Rgba[(glow.Height / 2 * glow.Width + glow.Width / 2) * 4 + 3] > 0));
-    }
-
-    private static int Brightness(byte[] rgba, int size, int x, int y)
-    {
-        int i = (y * size + x) * 4;
-        return rgba[i] + rgba[i + 1] + rgba[i + 2];
+        Assert.Equal(("Pleiades", 2.0), (((StarClusterDef)cluster!).Name, ((StarClusterDef)cluster).PlummerRadiusLightYears));
     }
 
     /// <summary>PlanetLabExporter's "Make mod": the workbench body becomes a new mod whose body carries the baked

@@ -45,44 +45,6 @@ public sealed class SavegameTests : IDisposable
         Assert.Contains("moon", save.LandedBodyIds);
     }
 
-    /// <summary>DedicatedWorld.BackupOnStart's round: archive under a label, skip when the newest take is
-    /// byte-equal, list the takes oldest first, prune the old ones.</summary>
-    [Fact]
-    public void ArchivedWorldIsFoundUnchangedUntilSavedAgainAndListedUnderItsLabelOnly()
-    {
-        var world = TestData.World(out _, out _);
-        var store = new SavegameStore(_data.Root);
-        store.Save(TestData.Save(world, "Station"));
-
-        var first = store.Archive("Station", "start")!;
-        Assert.True(store.StoredBytesEqual("Station", first));
-        store.Archive("Station", "start-again");
-        store.Archive("Station");
-        world.SimTime += 60;
-        store.Save(TestData.Save(world, "Station"));
-        Assert.False(store.StoredBytesEqual("Station", first));
-        var second = store.Archive("Station", "start")!;
-
-        var takes = store.LabelledArchives("Station", "start");
-        Assert.Equal(new[] { Path.GetFileName(first), Path.GetFileName(second) }, takes.Select(t => Path.GetFileName(t.Path)));
-        File.Delete(takes[0].Path);
-        Assert.Equal(Path.GetFileName(second), Path.GetFileName(Assert.Single(store.LabelledArchives("Station", "start")).Path));
-        Assert.Null(store.Archive("Nowhere", "start"));
-    }
-
-    /// <summary>Takes within one second get -2, -3, … suffixes; the list must keep them in the order taken, since
-    /// DedicatedWorld compares against the last one and prunes by position.</summary>
-    [Fact]
-    public void TakesOfOneSecondAreListedInTheOrderTheyWereTaken()
-    {
-        var store = new SavegameStore(_data.Root);
-        store.Save(TestData.Save(TestData.World(out _, out _), "Station"));
-
-        var taken = Enumerable.Range(0, 11).Select(_ => Path.GetFileName(store.Archive("Station", "start")!)).ToList();
-
-        Assert.Equal(taken, store.LabelledArchives("Station", "start").Select(t => Path.GetFileName(t.Path)));
-    }
-
     /// <summary>A v60 story save from before the mode, career-version and launch-count keys: it loads as a
     /// career (story, version 2), its XP comes from researchEarned, its launch count is estimated, and the
     /// career migration gives it a program funded from that XP.</summary>

@@ -53,10 +53,13 @@ public sealed class ColonyTests
         Assert.Equal(capacity, craft.State.TankFuelKg["tank"], 6);
         Assert.Equal(mined - capacity, Stock(world), 6);
         Assert.Contains(world.SimEvents, e => e is ColonyRefueledEvent { Kg: var kg } && Math.Abs(kg - capacity) < 1e-6);
+        // The tanks are full now: another refuel is refused and takes nothing from the stock.
+        Assert.Equal(ColonyRefuelRefusal.AlreadyFull, ColonyRefuel.Apply(world, craft, craft.Id, null));
+        Assert.Equal(mined - capacity, Stock(world), 6);
     }
 
     [Fact]
-    public void RefuelIsRefusedWithoutStockAndWhenTheTanksAreFull()
+    public void RefuelIsRefusedWithoutStock()
     {
         var world = Base(out var craft, out _);
         var refused = ColonyRefuel.Apply(world, craft, craft.Id, null);
@@ -64,12 +67,6 @@ public sealed class ColonyTests
         Assert.Equal(0, craft.State.TankFuelKg.GetValueOrDefault("tank"), 6);
         // The quote behind the refuel prompt says so too, rather than offering an unlimited pool.
         Assert.Equal(refused, ColonyRefuel.Quote(world, craft, craft, null).Refusal);
-
-        Mine(world, Step);
-        Assert.Equal(ColonyRefuelRefusal.None, ColonyRefuel.Apply(world, craft, craft.Id, null));
-        double left = Stock(world);
-        Assert.Equal(ColonyRefuelRefusal.AlreadyFull, ColonyRefuel.Apply(world, craft, craft.Id, null));
-        Assert.Equal(left, Stock(world), 9);
     }
 
     /// <summary>A settlement is made of probes (craft a probe core steers); a base under a capsule that needs

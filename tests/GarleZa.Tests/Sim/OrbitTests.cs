@@ -1,4 +1,5 @@
 using GarleZa.Core.Bodies;
+using GarleZa.Core.Hud;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Sim.Readout;
@@ -44,14 +45,12 @@ public sealed class OrbitTests
         Assert.Equal(100_000, sample.PeriapsisAltitude, 1.0);
         Assert.Equal(apoapsis - earth.Radius, sample.ApoapsisAltitude, 10.0);
 
-        var elements = OrbitSolver.FromStateVector(vessel.State.Position, vessel.State.Velocity, world.EffectiveMu(earth))!;
-        Assert.Null(PatchedConicsPredictor.PredictExit(elements, earth, world.EvalTime, world.Gravity));
-        var entry = PatchedConicsPredictor.PredictEntry(elements, earth, world.EvalTime, world.SolarSystem.Bodies, null, world.Gravity);
-        Assert.Equal(meets, entry is not null);
+        // The HUD's orbit summary names the next sphere of influence the orbit crosses: the moon's, on the way out.
+        var summary = new OrbitSummarySampler().Sample(world, vessel);
+        Assert.Equal(meets ? SoiChangeKind.Entry : SoiChangeKind.None, summary.SoiChange);
         if (!meets) return;
-        Assert.Equal("moon", entry!.EntryPrimary.Id);
-        Assert.InRange(entry.EntryEvalTime - world.EvalTime, 0.5 * halfPeriod, halfPeriod);
-        Assert.True(entry.EntryElements.PeriapsisRadius < entry.EntryPrimary.SoiRadius);
+        Assert.Equal("moon", summary.SoiBodyId);
+        Assert.InRange(summary.TimeToSoiChange, 0.5 * halfPeriod, halfPeriod);
     }
 
     [Fact]

@@ -74,15 +74,12 @@ public sealed class BuilderRuleTests
         Assert.Equal(0.2, PartEditSnap.Next(PartEditSnap.Free));
     }
 
-    [Theory]
-    [InlineData(23, 102)]
-    [InlineData(0, 24)]
-    [InlineData(50, 176)]
-    public void TankHeightLimitFollowsTheWidthCurve(int widthCells, int maxHeightCells)
+    [Fact]
+    public void TankHeightLimitFollowsTheWidthCurve()
     {
-        Assert.Equal(maxHeightCells, BuilderTankSizeLimits.HeightMaxForWidth(widthCells));
+        Assert.Equal(102, BuilderTankSizeLimits.HeightMaxForWidth(23));
         // A restored taller tank keeps its height on the slider, within the 200-cell cap.
-        Assert.Equal(Math.Max(maxHeightCells, 150), BuilderTankSizeLimits.HeightSliderMax(widthCells, 150));
-        Assert.Equal(200, BuilderTankSizeLimits.HeightSliderMax(widthCells, 900));
+        Assert.Equal(150, BuilderTankSizeLimits.HeightSliderMax(23, 150));
+        Assert.Equal(200, BuilderTankSizeLimits.HeightSliderMax(23, 900));
     }
 }

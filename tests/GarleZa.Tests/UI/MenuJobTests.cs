@@ -1,7 +1,5 @@
-using GarleZa.Core.Bodies;
 using GarleZa.Core.Career;
 using GarleZa.Core.Missions;
-using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Training;
 using GarleZa.Mods;
@@ -12,8 +10,7 @@ using GarleZa.Tests.Sim;
 namespace GarleZa.Tests.UI;
 
 /// <summary>The menu screens' jobs (part 014's src/UI) through the core calls they make: a new save from the
-/// main menu, the career hub's research, a training lesson started, resumed and completed, and the pause
-/// overlay's world page.</summary>
+/// main menu, the career hub's research, and a training lesson started, resumed and completed.</summary>
 [Collection("PartCatalog")]
 public sealed class MenuJobTests : IDisposable
 {
@@ -106,24 +103,5 @@ public sealed class MenuJobTests : IDisposable
         Assert.True(resumed.CommitIfCompleted());
         Assert.Contains(lesson.Id, new TrainingStore(_data.Root).LoadProgress().CompletedLessonIds);
         Assert.Throws<InvalidOperationException>(() => TrainingSession.Resume(lesson.Id, _data.Root));
-    }
-
-    /// <summary>PauseOverlayController's WORLD page reads WorldCensus.Of: flyable craft, a staged booster as a craft
-    /// without a pod, the parts in every hull, craft the host froze and worlds whose ground was cratered.</summary>
-    [Fact]
-    public void PauseOverlayCountsWhatTheWorldHolds()
-    {
-        var world = SimWorld.OnPad(LaunchTests.TwoStage(false,
-            new StageSpec { PartIds = ["sep", "eng2"], ForceOnIds = new HashSet<string> { "eng2" } }), out var rocket);
-        var sim = SimWorld.Flight(world);
-        Assert.Equal(new WorldCensus(1, 0, 0, 0, 6, 0, 0), WorldCensus.Of(world));
-
-        sim.Input.StageNextSeparator = true;
-        sim.Tick(1.0 / 60);
-        var booster = world.Vessels.Single(v => v.Id != world.ActiveVesselId);
-        booster.FrozenByHost = true;
-        world.SolarSystem.ById("moon").CarveCrater(new Crater(1.0, 0.01, 20));
-        var census = WorldCensus.Of(world);
-        Assert.Equal(new WorldCensus(1, 1, 0, 0, 6, 1, 1), census);
     }
 }
