@@ -1,3 +1,4 @@
+using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
@@ -69,6 +70,26 @@ public sealed class SteeringTests : IDisposable
         // The pilot's full rotation turns the craft through its surfaces; without them nothing turns it.
         double steered = SpinAfterFullRotation(true), loose = SpinAfterFullRotation(false);
         Assert.True(steered > 10 * Math.Abs(loose), $"spin {steered} rad/s with the surfaces, {loose} without");
+    }
+
+    /// <summary>SasControlResolver latching a hold on the turning glider leads it by the swing its surfaces need to stop
+    /// the turn; between stars no air reaches them, and with nothing else to turn the craft there is no lead.</summary>
+    [Fact]
+    public void BetweenStarsTheControlSurfacesGiveTheSasNoAuthority()
+    {
+        static double Lead(bool betweenStars)
+        {
+            var world = Climbing(out var vessel);
+            if (betweenStars)
+                world.Galaxy.PutInterstellar(new InterstellarVesselState { VesselId = vessel.Id, DepartedSystemId = "sol" });
+            vessel.State.SasEnabled = true;
+            vessel.State.AngularVelocity = 0.2;
+            SasControlResolver.Tick(world, vessel, new ControlInput(), true, 1.0 / 60, null);
+            return vessel.State.SasTargetAngle - vessel.State.Angle;
+        }
+
+        Assert.True(Lead(false) > 0);
+        Assert.Equal(0, Lead(true));
     }
 
     [Fact]
