@@ -118,10 +118,16 @@ internal sealed partial class MissionStudioSceneController
             return;
         }
 
-        // Without a craft handoff there is no blueprint to write the program into.
+        // Without a craft handoff the studio holds a mission from the Mission Lab, which is
+        // written back to the mission store the lab lists.
         if (!_hasCraftHandoff)
         {
-            ShowError(Loc.T("Open Automation from a rocket in the Builder before saving."));
+            try
+            {
+                new ScriptMissionStore().SaveUserMission(_mission!);
+                SetValidation(Loc.T("SAVED"), AppTheme.Green);
+            }
+            catch (Exception ex) { ShowError(ex.Message); }
             return;
         }
 

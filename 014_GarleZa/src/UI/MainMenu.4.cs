@@ -186,6 +186,9 @@ public partial class MainMenu : Control
             // Building the world runs inside the try block, so a mission that fails to build shows
             // a message and the scene never changes.
             DebugHandoff.StageScenario(() => SavegameAdapter.FreshScriptMissionWorld(mission));
+            // The flight's Back to Mission Lab opens the Studio on this mission, a stock one as an
+            // editable copy.
+            MissionLabHandoff.ReturnToStudioMission = new ScriptMissionStore().Exists(mission.Id) ? mission : CopyForEditing(mission);
             // The scene change waits until idle time, after the Play handler and the modal close
             // have finished.
             Callable.From(ChangeToFlightDeferred).CallDeferred();
@@ -199,6 +202,8 @@ public partial class MainMenu : Control
         // The Studio scene reads the mission from this handoff once it loads. Null opens a blank
         // new mission.
         MissionLabHandoff.EditMission = mission;
+        // The Studio returns to this menu when it closes.
+        MissionLabHandoff.ReturnScene = "res://scenes/main_menu.tscn";
         GetTree().ChangeSceneToFile("res://scenes/mission_studio.tscn");
     }
 

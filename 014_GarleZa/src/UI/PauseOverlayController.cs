@@ -504,6 +504,8 @@ internal sealed partial class PauseOverlayController
         BindButton(_groups, "Flight/MissionLab", () =>
         {
             MissionLabHandoff.EditMission = MissionLabHandoff.ConsumeReturnMission();
+            // The flight is left, so the Studio returns to the Mission Lab's menu when it closes.
+            MissionLabHandoff.ReturnScene = "res://scenes/main_menu.tscn";
             SetPaused(false);
             _host.GetTree().ChangeSceneToFile("res://scenes/mission_studio.tscn");
         });
