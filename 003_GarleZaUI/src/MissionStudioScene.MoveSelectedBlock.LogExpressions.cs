@@ -640,7 +640,7 @@ internal sealed partial class MissionStudioSceneController
         // save the parameter.
         editor.minimumEnabled = hadMinimum; editor.minimum = minimum; editor.maximumEnabled = hadMaximum; editor.maximum = maximum;
         editor.kind = kind; editor.unit = unit; editor.defaultValue = defaultValue; editor.defaultLabel = defaultLabel; editor.unitLabel = unitLabel;
-        editor.exposed = original.Exposed; editor.adjustable = original.Adjustable; editor.parameter = original;
+        editor.exposed = original.Exposed; editor.adjustable = original.Adjustable; editor.parameter = original; editor.shownUnit = original.Type.Unit;
         editor.modal = modal; editor.name = name; editor.label = label;
         editor.minimumToggle = UiKit.ToggleRow(Loc.T("Minimum"), hadMinimum, editor.OnMinimumToggled);
         editor.maximumToggle = UiKit.ToggleRow(Loc.T("Maximum"), hadMaximum, editor.OnMaximumToggled);

@@ -475,6 +475,8 @@ internal sealed partial class MissionStudioSceneController
 
 		public Action removeAction;
 
+		public ProgramUnit shownUnit;
+
 		internal bool IsSuggestedName(ProgramParameter p)
 		{
 			return p.Name == $"parameter_{suffix}";
@@ -502,12 +504,14 @@ internal sealed partial class MissionStudioSceneController
 		internal void RefreshTypeControls(long selected = 0L)
 		{
 			ProgramType programType = SelectedType();
-			// The current numbers are kept and only re-bounded or re-stepped for the newly
-			// selected type.
-			ConfigureProgramNumberInput(defaultValue, programType, defaultValue.Value, resetBounds: true);
-			ConfigureProgramNumberInput(minimum, programType, minimum.Value, resetBounds: true);
-			ConfigureProgramNumberInput(maximum, programType, maximum.Value, resetBounds: true);
 			bool flag = programType.Kind == ProgramValueKind.Number;
+			// A new number unit converts the default and both limits from the unit the spins held,
+			// so each keeps its value; they are then re-bounded or re-stepped for the new type.
+			ProgramUnit toUnit = flag ? programType.Unit : shownUnit;
+			ConfigureProgramNumberInput(defaultValue, programType, ToDisplayValue(FromDisplayValue(defaultValue.Value, shownUnit), toUnit), resetBounds: true);
+			ConfigureProgramNumberInput(minimum, programType, ToDisplayValue(FromDisplayValue(minimum.Value, shownUnit), toUnit), resetBounds: true);
+			ConfigureProgramNumberInput(maximum, programType, ToDisplayValue(FromDisplayValue(maximum.Value, shownUnit), toUnit), resetBounds: true);
+			shownUnit = toUnit;
 			string suffix = (flag ? ProgramUnitSuffix(programType.Unit) : "");
 			defaultValue.Suffix = suffix;
 			minimum.Suffix = suffix;
@@ -572,7 +576,7 @@ internal sealed partial class MissionStudioSceneController
 				// A boolean default is stored raw, where 0 is false and 1 is true. A number
 				// default and its bounds are converted from display units, and a bound applies
 				// only when the type is numeric and its toggle is on.
-				save.replacement = new ProgramParameter(name.Text, label.Text, programType, flag ? FromDisplayValue(defaultValue.Value, programType.Unit) : defaultValue.Value, ProgramEditorValues.BoundFromDisplay(flag && minimumEnabled, minimum.Value, programType.Unit, minimum: true), ProgramEditorValues.BoundFromDisplay(flag && maximumEnabled, maximum.Value, programType.Unit, minimum: false), exposed, adjustable);
+				save.replacement = new ProgramParameter(name.Text.Trim(), label.Text.Trim(), programType, flag ? FromDisplayValue(defaultValue.Value, programType.Unit) : defaultValue.Value, ProgramEditorValues.BoundFromDisplay(flag && minimumEnabled, minimum.Value, programType.Unit, minimum: true), ProgramEditorValues.BoundFromDisplay(flag && maximumEnabled, maximum.Value, programType.Unit, minimum: false), exposed, adjustable);
 			}
 			catch (Exception ex)
 			{
@@ -586,6 +590,16 @@ internal sealed partial class MissionStudioSceneController
 				if (i != index && !(owner._parameters[i].Name != save.replacement.Name))
 				{
 					owner.ShowError(Loc.F("A parameter named “{0}” already exists.", save.replacement.Name));
+					return;
+				}
+			}
+			for (int i = 0; i < owner._variables.Count; i++)
+			{
+				// The suggested name skips only parameters, so a clash with a variable is rejected
+				// here; a conversion checks the variables itself.
+				if (!convert && owner._variables[i].Name == save.replacement.Name)
+				{
+					owner.ShowError(Loc.T("A parameter and variable cannot use the same value name."));
 					return;
 				}
 			}
@@ -790,6 +804,10 @@ internal sealed partial class MissionStudioSceneController
 
 		public Action removeAction;
 
+		public UiModal rename;
+
+		public bool renameReferences = true;
+
 		internal void RefreshPreview()
 		{
 			// Selected parts are highlighted and parts of other catalogs are added to Claimed.
@@ -899,7 +917,40 @@ internal sealed partial class MissionStudioSceneController
 			{
 				owner.ShowError(Loc.T("Select at least one part instance."));
 			}
-			else if (owner.TryCommitDraftEdit(ApplySave, true, null))
+			else if (!adding && name.Text != original.Name && owner.UsesRole(original.Name))
+			{
+				rename = UiModal.Open(owner._host, Loc.T("RENAME PART ROLE"), 500);
+				rename.Content.AddChild(UiKit.BodyLabel(Loc.T("Blocks use this part role. Rename them too?"), 12, AppTheme.TextSecondary));
+				// This choice leaves blocks pointing at the old role name.
+				rename.AddAction(Loc.T("ONLY ROLE"), OnOnlyRole, true);
+				rename.AddAction(Loc.T("RENAME ALL REFERENCES"), OnRenameAll);
+				rename.AddAction(Loc.T("CANCEL"), rename.Close);
+				// The rename dialog's actions finish the edit; the part-role modal stays open
+				// until one succeeds.
+			}
+			else
+			{
+				Commit();
+			}
+		}
+
+		internal void OnOnlyRole()
+		{
+			renameReferences = false;
+			rename.Close();
+			Commit();
+		}
+
+		internal void OnRenameAll()
+		{
+			renameReferences = true;
+			rename.Close();
+			Commit();
+		}
+
+		internal void Commit()
+		{
+			if (owner.TryCommitDraftEdit(ApplySave, true, null))
 			{
 				modal.Close();
 				owner.RebuildAll();
@@ -935,7 +986,10 @@ internal sealed partial class MissionStudioSceneController
 				return;
 			}
 			owner._roles[index] = roleBinding;
-			owner.ReplaceRoleReferences(original.Name, roleBinding.Name);
+			if (renameReferences)
+			{
+				owner.ReplaceRoleReferences(original.Name, roleBinding.Name);
+			}
 		}
 	}
 	private sealed class RolePartToggle
