@@ -15,6 +15,4 @@ public enum ProgramContractRefusal
     Completed = 6,
     ResearchRequired = 7,
     MilestoneRequired = 8,
-    /// <summary>The contract is offered only to a program started from another origin.</summary>
-    RequiresOrigin = 9,
 }

@@ -290,8 +290,7 @@ public partial class CareerHubScene : Control
 						|| definition.Title.Contains(_contractSearch, StringComparison.OrdinalIgnoreCase)
 						|| definition.Summary.Contains(_contractSearch, StringComparison.OrdinalIgnoreCase));
 				ProgramContractOffer? offer = match ? CachedOffer(program, definition) : null;
-				match = match && offer!.Refusal is not (ProgramContractRefusal.UnknownContract
-					or ProgramContractRefusal.RequiresOrigin);
+				match = match && offer!.Refusal is not ProgramContractRefusal.UnknownContract;
 				bool visible = match && ++matching <= _contractVisibleCount;
 				var row = rows[i];
 				if (visible && row is null && offer is not null)
