@@ -695,11 +695,55 @@ internal sealed partial class MissionStudioSceneController
             Enum.GetValues<ProgramSensorKind>(),
             sensor => !ProgramSensorTypes.IsPartSensor(sensor));
         var simple = new System.Collections.Generic.List<ProgramSensorKind>(all.Length);
-        // Every sensor that is not a part sensor is listed where the enum declares it: no group
-        // of them sits apart from its kin, so none is moved.
         foreach (var sensor in all)
         {
+#if GARLEZA_OTHER_VERSION // groups of sensors that no version here declares (PartActuatorZ to AgReady, NavRho to NavTtci, MvrResult, ...)
+            // These kinds are skipped where they would normally fall. They are added back right
+            // after their anchor sensors below, so each group is listed together. They are added
+            // without the part-sensor filter.
+            if (sensor is (>= ProgramSensorKind.PartActuatorZ and <= ProgramSensorKind.AgReady)
+                or ProgramSensorKind.ActuatorGroup
+                or (>= ProgramSensorKind.NavRho and <= ProgramSensorKind.NavTtci)
+                or ProgramSensorKind.MvrResult)
+            {
+                continue;
+            }
+#endif
             simple.Add(sensor);
+#if GARLEZA_OTHER_VERSION // the anchors and their groups, which no version here declares
+            if (sensor is ProgramSensorKind.AutopilotParameter)
+            {
+                simple.Add(ProgramSensorKind.AutopilotHasParameter);
+            }
+            if (sensor is ProgramSensorKind.ActuatorState)
+            {
+                simple.Add(ProgramSensorKind.ActuatorBool);
+                simple.Add(ProgramSensorKind.ActuatorGroup);
+            }
+            if (sensor is ProgramSensorKind.VesselInfo)
+            {
+                for (var info = ProgramSensorKind.PartActuatorZ; info <= ProgramSensorKind.PartNoCrew; info++)
+                {
+                    simple.Add(info);
+                }
+                for (var info = ProgramSensorKind.CiPartFlags; info <= ProgramSensorKind.CiAerialSoundtrack; info++)
+                {
+                    simple.Add(info);
+                }
+            }
+            if (sensor is ProgramSensorKind.WpSignalFailed)
+            {
+                for (var status = ProgramSensorKind.AgActionGroup; status <= ProgramSensorKind.AgReady; status++)
+                {
+                    simple.Add(status);
+                }
+                simple.Add(ProgramSensorKind.MvrResult);
+                for (var diag = ProgramSensorKind.NavRho; diag <= ProgramSensorKind.NavTtci; diag++)
+                {
+                    simple.Add(diag);
+                }
+            }
+#endif
         }
         return simple.ToArray();
     }

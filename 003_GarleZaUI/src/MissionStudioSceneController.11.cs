@@ -54,7 +54,7 @@ internal sealed partial class MissionStudioSceneController
 
     // null when the block is complete; a beginner sentence saying what to fix
     // otherwise (empty part sockets, commands the chosen part can't do — parts
-    // can change after a block was filled in). Stopping a fuel transfer takes no
+    // can change after a block was filled in). Restarting the program takes no
     // part at all.
     private string PartCommandProblem(DraftBlock block)
     {
@@ -72,11 +72,13 @@ internal sealed partial class MissionStudioSceneController
                             called.Parameters[i].Label, called.Name);
                 }
         }
-        // A stop-transfer action block needs no part or destination, so it skips the checks. This runs after
+#if GARLEZA_OTHER_VERSION // no action or block kind of this version restarts a program (RestartProgram, StartProgram)
+        // Only a restart that is also a StartProgram block skips the part checks. This runs after
         // the call-argument check and before the transfer and part checks.
-        if (block.Action == ActionKind.StopFuelTransfer
-            && block.Kind == ProgramBlockKind.Action)
+        if (block.Action == ActionKind.RestartProgram
+            && block.Kind == ProgramBlockKind.StartProgram)
             return null;
+#endif
         if (IsFuelTransferBlock(block) && FuelTransferDestination(block) is null)
             return Loc.T("Pick the destination tank or battery for the transfer.");
         if (!IsPartCommandBlock(block))
@@ -173,7 +175,7 @@ internal sealed partial class MissionStudioSceneController
                 block.ValueDirty = true;
                 block.EditedValue = null;
             }
-            else if (block.Action == ActionKind.SetPistonLength ||
+            else if (block.Action == ActionKind.SetThrottle ||
                 IsHingeSettingCommand(block.Action))
             {
                 // A throttle, hinge range, or hinge speed command gets a
@@ -283,9 +285,11 @@ internal sealed partial class MissionStudioSceneController
     {
         var command = PartCommandLabel(block.Action).ToLowerInvariant();
         AddProgramWords(row, command);
-        // Stopping a transfer has no part socket, value or wait suffix.
-        if (block.Action == ActionKind.StopFuelTransfer)
+#if GARLEZA_OTHER_VERSION // no action of this version restarts a program (RestartProgram)
+        // Restart has no part socket, value or wait suffix.
+        if (block.Action == ActionKind.RestartProgram)
             return;
+#endif
         AddProgramSocket(row, block.Role ?? Loc.T("pick a part"), block, select);
         if (block.Action == ActionKind.MoveJoint)
         {
@@ -306,11 +310,11 @@ internal sealed partial class MissionStudioSceneController
                 ProgramType.Number(IsHingeSpeedCommand(block.Action)
                     ? ProgramUnit.RadiansPerSecond : ProgramUnit.Radians), selectForInlineEdit);
         }
-        if (block.Action == ActionKind.SetPistonLength)
+        if (block.Action == ActionKind.SetThrottle)
         {
             AddProgramWords(row, Loc.T("to"));
             AddExpressionValueSocket(row, block,
-                ProgramType.Number(ProgramUnit.Metres), selectForInlineEdit);
+                ProgramType.Number(ProgramUnit.Fraction), selectForInlineEdit);
         }
         if (block.Action == ActionKind.StartFuelTransfer)
         {

@@ -198,8 +198,8 @@ internal sealed partial class MissionStudioSceneController
         {
             DraftBlock block = blocks[index];
             if (LintProblem(block) is { } lint) add(lint, block.Id, canvas);
-            // Break and Continue blocks get only the lint check, never the local
-            // probe: alone they sit outside the loop they need.
+            // RunningCheck and ConsoleGesture blocks get only the lint check, never the local
+            // probe.
             if (probe && block.Kind is not ProgramBlockKind.BreakLoop and not ProgramBlockKind.ContinueLoop &&
                 LocalItemError(block) is { } localError) add(localError, block.Id, canvas);
             // Nested bodies report under the top-level canvas, because locating a problem switches

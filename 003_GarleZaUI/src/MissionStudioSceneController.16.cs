@@ -77,7 +77,7 @@ internal sealed partial class MissionStudioSceneController
             {
                 minimum = Math.Max(minimum, 0d);
             }
-            // The context takes integerOnly after the block rules above may have forced it on.
+            // The lambda captures integerOnly after the block rules above may have forced it on.
             AddInlineNumberSocket(row, displayValue, block, selectForInlineEdit,
                 new InlineLiteralContext { selectForInlineEdit = selectForInlineEdit, Studio = this, block = block, expected = expected, integerOnly = integerOnly }.ValueChanged,
                 minimum, maximum, includeUnits ? ProgramUnitSuffix(expected.Unit) : string.Empty,

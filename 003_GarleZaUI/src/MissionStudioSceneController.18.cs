@@ -82,7 +82,7 @@ internal sealed partial class MissionStudioSceneController
                 if (block.Action == ActionKind.SetSasMode)
                 {
                     Label sasHint = InspectorHint(ProgramHelp.SasMode(block.SasMode));
-                    // The picker index is cast straight to SasHoldMode, so SasModeNames must list the
+                    // The picker index is cast straight to SasMode, so SasModeNames must list the
                     // modes in enum order. The hint label is updated in place rather than by
                     // rebuilding the inspector.
                     target.AddChild(Picker(Loc.T("SAS MODE"), SasModeNames(), Array.IndexOf(ProgramSasModes(), block.SasMode), new SasInspectorScope { sasHint = sasHint, actionScope = actionScope }.OnSasModeSelected, SasModeHelps()));
@@ -92,7 +92,7 @@ internal sealed partial class MissionStudioSceneController
                 if (block.Action == ActionKind.PlaySound)
                 {
                     Label soundHint = UiKit.BodyLabel(ProgramSounds.Description(block.Sound), 11, AppTheme.TextSecondary);
-                    // The index is cast to ProgramSound, so SoundNames must follow the enum
+                    // The index is cast to ProgramSoundKind, so SoundNames must follow the enum
                     // order.
                     target.AddChild(Picker(Loc.T("SOUND"), SoundNames(), (int)block.Sound, new SoundInspectorScope { soundHint = soundHint, actionScope = actionScope }.OnSoundSelected, SoundHelps()));
                     target.AddChild(soundHint);
@@ -144,10 +144,10 @@ internal sealed partial class MissionStudioSceneController
             case ProgramBlockKind.Guidance:
                 target.AddChild(Picker(Loc.T("GUIDANCE"), GuidanceKindNames(), (int)block.GuidanceKind, editors.GuidanceTask, GuidanceHelps()));
                 target.AddChild(InspectorHint(GuidanceDescription(block.GuidanceKind)));
-                // The index is cast to CircularizeAt, so Apoapsis must stay first and
+                // The index is cast to GuidanceOrbitApsis, so Apoapsis must stay first and
                 // Periapsis second.
                 if (block.GuidanceKind == GuidanceTaskKind.Circularize) target.AddChild(Picker(Loc.T("CIRCULARIZE AT"), [Loc.T("Apoapsis"), Loc.T("Periapsis")], (int)block.GuidanceAt, editors.GuidanceAnchor, [Loc.T("Coasts to apoapsis, then burns until the orbit is round at that height."), Loc.T("Coasts to periapsis, then burns until the orbit is round at that height.")]));
-                // The six labels and helps are cast to BurnKind by position and must stay in
+                // The six labels and helps are cast to GuidanceBurn by position and must stay in
                 // the enum's order.
                 if (block.GuidanceKind == GuidanceTaskKind.ExecuteBurn) target.AddChild(Picker(Loc.T("BURN"), new[] { Loc.T("Apoapsis to"), Loc.T("Periapsis to"), Loc.T("Prograde delta-v"), Loc.T("Retrograde delta-v"), Loc.T("Radial in delta-v"), Loc.T("Radial out delta-v") }, (int)block.GuidanceBurn, editors.GuidanceBurn, new[] { Loc.T("Raises or lowers the apoapsis to the target altitude above sea level, burning at periapsis."), Loc.T("Raises or lowers the periapsis to the target altitude above sea level, burning at apoapsis."), Loc.T("Burns the set delta-v along the direction of travel, starting at once."), Loc.T("Burns the set delta-v against the direction of travel, starting at once."), Loc.T("Burns the set delta-v toward the center of the body, starting at once."), Loc.T("Burns the set delta-v straight away from the body, starting at once.") }));
                 // Fixed delta-v burns edit guidance expression slot 1 and altitude targets edit
@@ -290,7 +290,7 @@ internal sealed partial class MissionStudioSceneController
         // its failure handler.
         if (ProgramBlock.HoldsBlocks(block.Kind)) target.AddChild(InspectorAddButton(block.Kind == ProgramBlockKind.Guidance ? Loc.T("ADD FAILURE HANDLER") : Loc.T("ADD INSIDE"), () => OpenBlockPalette(new InsertionSlot(EventOwning(block), block.Body, block.Body.Count))));
         AddInspectorSection(target, null);
-        // Disabled blocks are turned-off blocks, so they offer TURN BACK ON. Other blocks offer
+        // Comment blocks are turned-off blocks, so they offer TURN BACK ON. Other blocks offer
         // TURN OFF, with the count shown when several blocks are selected.
         AddClipboardActions(target, block.Kind == ProgramBlockKind.Disabled ? InspectorActionButton(Loc.T("TURN BACK ON"), blockScope.OnTurnBackOn, LucideIcons.Eye) : InspectorActionButton(_selectedBlockIds.Count > 1 ? Loc.F("TURN OFF {0}", _selectedBlockIds.Count) : Loc.T("TURN OFF"), blockScope.OnTurnOff, LucideIcons.EyeOff));
         HFlowContainer saveRow = InspectorActionRow();

@@ -292,8 +292,7 @@ internal sealed partial class MissionStudioSceneController
         left.Select(selected);
         modal.Content.AddChild(UiKit.SectionLabel(T("LEFT VALUE"), false));
         modal.Content.AddChild(left);
-        // Starts empty. OnLeftSourceSelected fills the text and hides the label when there is no
-        // help.
+        // Starts empty. RefreshLeft fills the text and hides the label when there is no help.
         var leftHint = InspectorHint("");
         modal.Content.AddChild(leftHint);
         var leftModes = new VBoxContainer();

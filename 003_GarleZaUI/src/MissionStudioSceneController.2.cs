@@ -28,8 +28,8 @@ internal sealed partial class MissionStudioSceneController
             RebuildAll();
             RefreshDetachedInspector(target);
         },
-        [BlockDescription(ProgramBlockKind.SetButtonColor, ActionKind.SetThrottle),
-         BlockDescription(ProgramBlockKind.SetButtonText, ActionKind.SetThrottle)]));
+        [BlockDescription(ProgramBlockKind.SetButtonColor, default),
+         BlockDescription(ProgramBlockKind.SetButtonText, default)]));
     }
 
     private static bool IsTargetCommand(ActionKind action) =>
@@ -159,7 +159,7 @@ internal sealed partial class MissionStudioSceneController
     {
         if (block.Kind == ProgramBlockKind.ClearDisplays)
         {
-            target.AddChild(InspectorHint(BlockDescription(block.Kind, ActionKind.SetThrottle)));
+            target.AddChild(InspectorHint(BlockDescription(block.Kind, default)));
             return;
         }
         bool gauge = block.Kind == ProgramBlockKind.ShowGauge;
@@ -199,8 +199,8 @@ internal sealed partial class MissionStudioSceneController
                     RebuildAll();
                     RefreshDetachedInspector(target);
                 },
-        [BlockDescription(ProgramBlockKind.ShowValue, ActionKind.SetThrottle),
-         BlockDescription(ProgramBlockKind.ShowGauge, ActionKind.SetThrottle)]));
+        [BlockDescription(ProgramBlockKind.ShowValue, default),
+         BlockDescription(ProgramBlockKind.ShowGauge, default)]));
         target.AddChild(InspectorCaption(Loc.T("NAME")));
         // A blank name is stored as null, which the title shows as "?".
         target.AddChild(NewEdit(block.Name ?? "", value => block.Name = string.IsNullOrWhiteSpace(value) ? null : value.Trim(), true));

@@ -89,7 +89,7 @@ internal sealed partial class MissionStudioSceneController
         ActionKind.SetThrottle => Loc.T("Set throttle"), ActionKind.EngineOn => Loc.T("Engine on"), ActionKind.EngineOff => Loc.T("Engine off"), ActionKind.StageNext => Loc.T("Stage next"), ActionKind.StageRow => Loc.T("Fire staging row"),
         ActionKind.HoldPitch => Loc.T("Hold pitch"), ActionKind.HoldPitchFromPrograde => Loc.T("Hold pitch from prograde"), ActionKind.ReleasePitch => Loc.T("Release pitch"), ActionKind.SetRotation => Loc.T("Set rotation"), ActionKind.SetRcsYaw => Loc.T("Set RCS rotate"),
         ActionKind.SetSasMode => Loc.T("Set SAS mode"), ActionKind.SetSasAscentAltitude => Loc.T("Set SAS ascent altitude"), ActionKind.SasOff => Loc.T("SAS off"), ActionKind.RcsOn => Loc.T("RCS on"), ActionKind.RcsOff => Loc.T("RCS off"),
-        ActionKind.SetWarpIndex => Loc.T("Set time-warp level"), ActionKind.SetNavTarget => Loc.T("Set navigation target"), ActionKind.PlaySound => Loc.T("Play sound"),
+        ActionKind.SetWarpIndex => Loc.T("Set time-warp level"), ActionKind.SetTargetVessel => Loc.T("Set navigation target"), ActionKind.PlaySound => Loc.T("Play sound"),
         ActionKind.ArmProgramHandoff => Loc.T("Arm stage program"), ActionKind.CancelProgramHandoff => Loc.T("Cancel stage handoff"),
         ActionKind.DeployParachutes => Loc.T("Advance parachutes one stage"), ActionKind.DeployParachutesReefed => Loc.T("Deploy parachutes reefed"), ActionKind.DeployParachutesFull => Loc.T("Deploy parachutes fully"), ActionKind.CutParachutes => Loc.T("Cut parachutes"),
         ActionKind.StopTransmitting => Loc.T("Stop transmitting"),

@@ -80,7 +80,7 @@ internal sealed partial class MissionStudioSceneController
                 || Kind == ProgramBlockKind.While
                 || Kind == ProgramBlockKind.Verbose
                 || Kind == ProgramBlockKind.WaitUntil;
-            // Only if, while, verbose and wait-until blocks, or blocks with an exit
+            // Only if, while, repeat-until and wait-until blocks, or blocks with an exit
             // condition, go through ConditionBuilder. Every other kind passes its stored condition
             // through unchanged.
             ProgramExpression condition = hasCondition || HasExitCondition(this)

@@ -50,9 +50,9 @@ internal sealed partial class MissionStudioSceneController
         public void SelectSensor(string id, string choice, int[] path)
         {
             var block = Studio.FindAnyBlock(id);
-            // Log blocks hold their sensor in the value slot; other blocks use the
+            // Repeat-count blocks hold their sensor in the value slot; other blocks use the
             // condition slot.
-            var valueSlot = block.Kind == ProgramBlockKind.Log
+            var valueSlot = block.Kind == ProgramBlockKind.Repeat
                 ? ValueSlot(block) : ConditionSlot(block);
             Studio.FocusExpressionSlot(valueSlot);
             Studio.SelectExpression(valueSlot, path);
@@ -321,9 +321,11 @@ internal sealed partial class MissionStudioSceneController
             {
                 // Each needed action is recorded once, whether it comes from HasPart tests on the
                 // parameter or from part commands addressed to its role.
-                if (block.Action == ActionKind.StartFuelTransfer && block.Arguments.Count == 1
+#if GARLEZA_OTHER_VERSION // no action of this version tests for a part (HasPart); ParameterFits adds the blocks that pass the parameter as a part
+                if (block.Action == ActionKind.HasPart && block.Arguments.Count == 1
                     && ProgramDependencyReferences.NamesPart(block.Arguments[0], parameter)
-                    && !needed!.Contains(ActionKind.StartFuelTransfer)) needed.Add(ActionKind.StartFuelTransfer);
+                    && !needed!.Contains(ActionKind.HasPart)) needed.Add(ActionKind.HasPart);
+#endif
                 if (MissionStudioSceneController.IsPartCommandBlock(block) && block.Role == parameter
                     && !needed!.Contains(block.Action)) needed.Add(block.Action);
                 Visit(block.Body); Visit(block.ElseBody);

@@ -25,10 +25,10 @@ internal sealed partial class MissionStudioSceneController
         if (owner is null)
             return null;
         ProgramExpression? existing = SlotExpression(targetSlot, owner);
-        // A Log block's root value slot may be empty. It is the one empty slot that
+        // A RepeatUntil block's root value slot may be empty. It is the one empty slot that
         // accepts a drop, and the dropped value becomes the whole tree.
         bool loopConditionSlot = existing is null && targetPath.Length == 0 && targetSlot.Field == ExpressionField.Value
-            && owner is DraftBlock loopOwner && loopOwner.Kind == ProgramBlockKind.Log;
+            && owner is DraftBlock loopOwner && loopOwner.Kind == ProgramBlockKind.Verbose;
         if (existing is null && !loopConditionSlot)
             return null;
         // A palette template, or any drag with Alt held, copies the value. With no source, the

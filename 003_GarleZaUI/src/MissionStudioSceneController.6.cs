@@ -140,7 +140,7 @@ internal sealed partial class MissionStudioSceneController
         var value = block.EffectiveValue();
         // Leaving SetWheelMode discards its arguments. Every other switch leaves Arguments as they
         // are.
-        if (block.Action == ActionKind.SetSasMode && action != ActionKind.SetSasMode)
+        if (block.Action == ActionKind.SetWheelDrive && action != ActionKind.SetWheelDrive)
             block.Arguments = Array.Empty<ProgramExpression>();
         block.Action = action;
         block.WaitForCompletion = false;

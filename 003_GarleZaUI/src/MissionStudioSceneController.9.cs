@@ -255,8 +255,8 @@ internal sealed partial class MissionStudioSceneController
         // The dialog's handlers live in OperationLocalDialog; the controls are handed to it as they
         // are built.
         var dialog = new OperationLocalDialog { Studio = this, index = index, modal = modal, original = original, name = name, kind = kind, unit = unit, unitLabel = unitLabel };
-        // A Boolean initial value seeds the number field as 1 or 0. An expression of any other
-        // kind seeds it as 0.
+        // A Boolean initial value seeds the hidden number field as 1 or 0. An expression of any
+        // other kind seeds it as 0.
         double initialDefault = original.InitialValue.Kind switch
         {
             ProgramExpressionKind.Number => original.InitialValue.Number,

@@ -379,9 +379,9 @@ internal sealed partial class MissionStudioSceneController
     };
 
     /// <summary>
-    /// The first kind of each group array above appears in this list: OnDocked, OnSeparation,
-    /// OnPartLost, OnParachuteDeployed, OnCrewBoarded, OnCargoCaptured, OnGuidanceFailed,
-    /// OnPlayerStage, OnLinkLost.
+    /// The first kind of each group array above appears in this list: Docked, StageSeparated,
+    /// PartDestroyed, ParachuteReady, CrewAdded, CargoLoaded, GuidanceInsufficientFuel,
+    /// PilotSessionStarted, ProgramSignalReceived.
     /// </summary>
     private static readonly ProgramEventKind[] EventGroups = {
         ProgramEventKind.OnStart, ProgramEventKind.OnHandoff,

@@ -17,7 +17,7 @@ internal sealed partial class MissionStudioSceneController
     {
         // Shared by the "dv" and "other" declarations and by the "source" expression. The zero
         // initial values use numberType.Unit, so changing the unit here moves all of them
-        // together. The "set" block's 100 constant names MetresPerSecond on its own and would not
+        // together. The "set" block's 100 constant names MeterPerSecond on its own and would not
         // follow such a change.
         ProgramType numberType = ProgramType.Number(ProgramUnit.MetresPerSecond);
         // This one spec is used both by the burn block and by the default-parameter call, so the
@@ -59,7 +59,7 @@ internal sealed partial class MissionStudioSceneController
                             value: ProgramExpression.Constant("set-value", 100d, ProgramUnit.MetresPerSecond)),
                         new(
                             "source",
-                            ProgramBlockKind.Log,
+                            ProgramBlockKind.Comment,
                             value: ProgramExpression.Named(
                                 "source-value",
                                 ProgramExpressionKind.Variable,
@@ -71,7 +71,7 @@ internal sealed partial class MissionStudioSceneController
                             ProgramBlockKind.Guidance,
                             guidance: guidanceTask,
                             body: [
-                                new("recovery", ProgramBlockKind.Log, message: "Burn failed; try another stage"),
+                                new("recovery", ProgramBlockKind.Comment, message: "Burn failed; try another stage"),
                             ],
                             arguments: defaultGuidanceParameters),
                         new(
@@ -269,10 +269,10 @@ internal sealed partial class MissionStudioSceneController
                     [
                         new(
                             "part-parameter",
-                            ProgramBlockKind.Log,
+                            ProgramBlockKind.Comment,
                             value: ProgramExpression.PartSensorValue(
                                 "parameter-status",
-                                ProgramSensorKind.LightsOn,
+                                ProgramSensorKind.Mass,
                                 "part"),
                             message: "Part"),
                     ])],

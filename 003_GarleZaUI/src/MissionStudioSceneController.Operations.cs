@@ -228,7 +228,8 @@ internal sealed partial class MissionStudioSceneController
 		modal.Content.AddChild(UiKit.SectionLabel(Loc.T("NAME"))); modal.Content.AddChild(name);
 		LineEdit label = NewEdit(original.Label, _ => { });
 		modal.Content.AddChild(UiKit.SectionLabel(Loc.T("LABEL"))); modal.Content.AddChild(label);
-		// Item order must match ProgramValueKind: the dialog reads 1 as Boolean and 2 as Part.
+		// Item order must match ProgramTypeKind, because Selected is cast to it. RefreshUnit also
+		// relies on 1 for Boolean and 2 for Part.
 		OptionButton kind = new() { CustomMinimumSize = AppTheme.TouchMin(new(0, 42)) }; kind.AddItem(Loc.T("Number")); kind.AddItem(Loc.T("Boolean")); kind.AddItem(Loc.T("Part")); kind.Select((int)original.Type.Kind);
 		modal.Content.AddChild(UiKit.SectionLabel(Loc.T("TYPE"))); modal.Content.AddChild(kind);
 		var partHint = UiKit.BodyLabel(Loc.T("A part parameter lets one operation drive whichever part each call passes in, such as each leg of a walker."), 11, AppTheme.TextSecondary);
