@@ -40,31 +40,31 @@ internal sealed partial class MissionStudioSceneController
             GuidanceEntry(Loc.T("Execute burn"), GuidanceTaskKind.ExecuteBurn),
             GuidanceEntry(Loc.T("Powered landing"), GuidanceTaskKind.PoweredLanding),
             GuidanceEntry(Loc.T("Auto voyage"), GuidanceTaskKind.AutoVoyage),
-            Entry(Loc.T("Wait seconds"), ProgramBlockKind.WaitSeconds, ActionKind.SetThrottle),
-            Entry(Loc.T("Wait until"), ProgramBlockKind.WaitUntil, ActionKind.SetThrottle),
+            Entry(Loc.T("Wait seconds"), ProgramBlockKind.WaitSeconds, default),
+            Entry(Loc.T("Wait until"), ProgramBlockKind.WaitUntil, default),
             IfEntry(),
-            Entry(Loc.T("If / else"), ProgramBlockKind.If, ActionKind.SetThrottle),
-            Entry(Loc.T("Repeat"), ProgramBlockKind.Repeat, ActionKind.SetThrottle),
-            Entry(Loc.T("While"), ProgramBlockKind.While, ActionKind.SetThrottle),
-            Entry(Loc.T("Exit loop"), ProgramBlockKind.BreakLoop, ActionKind.SetThrottle),
-            Entry(Loc.T("Next loop pass"), ProgramBlockKind.ContinueLoop, ActionKind.SetThrottle),
-            Entry(Loc.T("Send message"), ProgramBlockKind.SendMessage, ActionKind.SetThrottle),
+            Entry(Loc.T("If / else"), ProgramBlockKind.If, default),
+            Entry(Loc.T("Repeat"), ProgramBlockKind.Repeat, default),
+            Entry(Loc.T("While"), ProgramBlockKind.While, default),
+            Entry(Loc.T("Exit loop"), ProgramBlockKind.BreakLoop, default),
+            Entry(Loc.T("Next loop pass"), ProgramBlockKind.ContinueLoop, default),
+            Entry(Loc.T("Send message"), ProgramBlockKind.SendMessage, default),
             Entry(Loc.T("Stop transmitting"), ProgramBlockKind.Action, ActionKind.StopTransmitting),
-            Entry(Loc.T("Set variable"), ProgramBlockKind.SetVariable, ActionKind.SetThrottle),
+            Entry(Loc.T("Set variable"), ProgramBlockKind.SetVariable, default),
             ChangeVariableEntry(),
-            Entry(Loc.T("Log"), ProgramBlockKind.Log, ActionKind.SetThrottle),
-            Entry(Loc.T("Show value"), ProgramBlockKind.ShowValue, ActionKind.SetThrottle),
-            Entry(Loc.T("Show gauge"), ProgramBlockKind.ShowGauge, ActionKind.SetThrottle),
-            Entry(Loc.T("Clear displays"), ProgramBlockKind.ClearDisplays, ActionKind.SetThrottle),
-            Entry(Loc.T("Verbose when"), ProgramBlockKind.Verbose, ActionKind.SetThrottle),
-            Entry(Loc.T("Set button"), ProgramBlockKind.SetButtonColor, ActionKind.SetThrottle),
+            Entry(Loc.T("Log"), ProgramBlockKind.Log, default),
+            Entry(Loc.T("Show value"), ProgramBlockKind.ShowValue, default),
+            Entry(Loc.T("Show gauge"), ProgramBlockKind.ShowGauge, default),
+            Entry(Loc.T("Clear displays"), ProgramBlockKind.ClearDisplays, default),
+            Entry(Loc.T("Verbose when"), ProgramBlockKind.Verbose, default),
+            Entry(Loc.T("Set button"), ProgramBlockKind.SetButtonColor, default),
             AskPlayerEntry(),
             Entry(Loc.T("Play sound"), ProgramBlockKind.Action, ActionKind.PlaySound),
-            Entry(Loc.T("End success"), ProgramBlockKind.EndSuccess, ActionKind.SetThrottle),
-            Entry(Loc.T("End failure"), ProgramBlockKind.EndFailure, ActionKind.SetThrottle),
-            Entry(Loc.T("Stop this event"), ProgramBlockKind.StopEvent, ActionKind.SetThrottle),
-            Entry(Loc.T("Comment"), ProgramBlockKind.Comment, ActionKind.SetThrottle),
-            Entry(Loc.T("Turn off blocks"), ProgramBlockKind.Disabled, ActionKind.SetThrottle),
+            Entry(Loc.T("End success"), ProgramBlockKind.EndSuccess, default),
+            Entry(Loc.T("End failure"), ProgramBlockKind.EndFailure, default),
+            Entry(Loc.T("Stop this event"), ProgramBlockKind.StopEvent, default),
+            Entry(Loc.T("Comment"), ProgramBlockKind.Comment, default),
+            Entry(Loc.T("Turn off blocks"), ProgramBlockKind.Disabled, default),
         });
         // The Return row appears only while an operation body is being edited.
         if (_editingOperation is not null) entries.Add(ReturnEntry());
@@ -118,10 +118,16 @@ internal sealed partial class MissionStudioSceneController
             return;
         }
 
-        // Without a craft handoff there is no blueprint to write the program into.
+        // Without a craft handoff the studio holds a mission from the Mission Lab, which is
+        // written back to the mission store the lab lists.
         if (!_hasCraftHandoff)
         {
-            ShowError(Loc.T("Open Automation from a rocket in the Builder before saving."));
+            try
+            {
+                new ScriptMissionStore().SaveUserMission(_mission!);
+                SetValidation(Loc.T("SAVED"), AppTheme.Green);
+            }
+            catch (Exception ex) { ShowError(ex.Message); }
             return;
         }
 
