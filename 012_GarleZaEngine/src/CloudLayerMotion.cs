@@ -78,10 +78,3 @@ public sealed class CloudLayerMotion
         return r < 0 ? r + period : r;
     }
 }
-
-/// <summary>The ground a cloud deck floats over: the body's base radius, lifted where the surface
-/// rises above it, so decks ride over mountains but never sink into seas or valleys.</summary>
-public static class CloudDeckGround
-{
-    public static double RadiusAt(CelestialBody body, double angle) => Math.Max(body.Radius, body.SurfaceRadiusAt(angle));
-}
