@@ -366,15 +366,15 @@ public partial class UiAudio : Node
 
     public void PlayVesselExplosion(VesselExplosionSoundKind kind, double fuelMassKg)
     {
-        // Thing uses the vacuum explosion bus. Unknown kinds fall back to the thing clip on the
-        // atmospheric explosion bus.
+        // A pop in vacuum uses the vacuum explosion bus. A pop in air, and any kind not listed,
+        // falls back to the thing clip on the atmospheric explosion bus.
         var (asset, volume, bus) = kind switch
         {
             VesselExplosionSoundKind.FueledTankAtmosphere => (
                 VesselExplosionAtmAsset, VesselExplosionAtmosphereVolume, ExplosionWorldBus),
             VesselExplosionSoundKind.FueledTankVacuum => (
                 VesselExplosionVacuumAsset, VesselExplosionVacuumVolume, VacuumExplosionWorldBus),
-            VesselExplosionSoundKind.Thing => (
+            VesselExplosionSoundKind.ThingVacuum => (
                 VesselExplosionThingAsset, VesselExplosionThingVolume, VacuumExplosionWorldBus),
             VesselExplosionSoundKind.Underwater => (
                 VesselExplosionUnderwaterAsset, VesselExplosionUnderwaterVolume, ExplosionWorldBus),
