@@ -577,19 +577,16 @@ public static class StarSearchPanel
     }
 
     /// <summary>
-    /// A dataset galaxy's halo by its morphology: the elliptical and the irregular kinds
-    /// each get their own ring, every other galaxy the spiral one.
+    /// A dataset galaxy's halo by its morphology: the dwarf kinds and the small spirals
+    /// each get their own ring, every other galaxy the plain one. No morphology here is a
+    /// small spiral, so only the dwarfs' ring is drawn.
     /// </summary>
     private static UiBodyDot.HaloKind GalaxyDotHalo(String id)
         => GalaxyCatalog.TryById(id) is { Morphology: var morph }
-            ? (morph is GalaxyMorphology.Elliptical or
-                        GalaxyMorphology.DwarfElliptical or
-                        GalaxyMorphology.DwarfSpheroidal or
-                        GalaxyMorphology.Lenticular
+            ? (morph is GalaxyMorphology.DwarfElliptical or
+                        GalaxyMorphology.DwarfSpheroidal
                 ? UiBodyDot.HaloKind.EllipticalGalaxy
-                : morph is GalaxyMorphology.Irregular or GalaxyMorphology.DwarfIrregular
-                    ? UiBodyDot.HaloKind.IrregularGalaxy
-                    : UiBodyDot.HaloKind.SpiralGalaxy)
+                : UiBodyDot.HaloKind.SpiralGalaxy)
             : UiBodyDot.HaloKind.SpiralGalaxy;
 
     /// <summary>
