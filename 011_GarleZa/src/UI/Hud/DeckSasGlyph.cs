@@ -67,9 +67,9 @@ namespace GarleZa.UI.Hud
                     Chevron(item, c, r * 0.55f, true, color, width);
                     break;
                 case SasHoldMode.Node:
-                case SasHoldMode.Retrograde:
+                case SasHoldMode.AntiManeuver:
                     Ring(item, c, r, color, width);
-                    // The chevron points up for Node and down for Retrograde.
+                    // The chevron points up for Node and down for AntiManeuver.
                     Chevron(item, c, r * 0.55f, mode == SasHoldMode.Node, color, width);
                     break;
                 default:
