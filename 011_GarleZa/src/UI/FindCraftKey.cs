@@ -150,7 +150,7 @@ public sealed partial class FindCraftKey : DeckKey
     }
 
     /// <summary>
-    /// The glyph, drawn centred in the leading slot. Triangle and arrow glyphs step
+    /// The glyph, drawn centred in the leading slot. Triangle and open-asterisk glyphs step
     /// their centre a tenth of the radius against the bearing; an aimless craft is drawn in
     /// the label colour.
     /// </summary>
@@ -158,7 +158,7 @@ public sealed partial class FindCraftKey : DeckKey
     {
         float radius = slot.Size.X * 0.5f;
         Vector2 center = slot.GetCenter();
-        if (_icon == VesselMapIcon.Triangle || _icon == VesselMapIcon.Arrow)
+        if (_icon == VesselMapIcon.Triangle || _icon == VesselMapIcon.AsteriskOpen)
         {
             // With a 20-px slot, radius is 10 and the centre moves 1 px against the bearing.
             center += _bearing * (-radius * 0.1f);
