@@ -23,6 +23,8 @@ public sealed partial class EngineFlameRenderer : Node2D
     private const int Rows = 8;
     /// <summary>Where the bell pivots, as a fraction of the part's height from its top, for art without a rotor.</summary>
     private const double DefaultBellPivot = 0.5;
+    /// <summary>A jetpack puff at full duty, as shares of the suit's height (length) and width.</summary>
+    private const double JetpackPuffLength = 0.5, JetpackPuffWidth = 0.3;
 
     private static readonly StringName CoolColorParam = "cool_color", HotColorParam = "hot_color";
     private static readonly StringName IntensityParam = "intensity", OpacityParam = "opacity";
@@ -141,6 +143,9 @@ public sealed partial class EngineFlameRenderer : Node2D
                     Feed(vessel, part, def, i, start, direction, length, width, level, atmosphere, delta, look);
                 }
             });
+            // A suit's jetpack is no engine part: its puffs follow the share of the tick its jets fired.
+            if (visual && vessel.State.Astronaut is { JetpackDutyThisTick: > 0 } suit)
+                DrawJetpack(vessel, Math.Min(suit.JetpackDutyThisTick, 1), atmosphere, time);
         }
         // Plumes of engines that stopped, or of a hidden pass, are hidden.
         _unused.Clear();
@@ -169,6 +174,19 @@ public sealed partial class EngineFlameRenderer : Node2D
             if (level <= 0) continue;
             visit(part, def, level, DebugStyleOverride?.Invoke(def) ?? FlameStyle.For(def));
         }
+    }
+
+    /// <summary>The suit's jetpack puff: a cold-gas plume from the suit's foot down along it, its length and
+    /// firing level following the duty.</summary>
+    private void DrawJetpack(Vessel vessel, double duty, double atmosphere, double time)
+    {
+        if (vessel.Blueprint!.Parts is not [var part, ..] || PartCatalog.Resolve(part) is not { } def) return;
+        FlameStyle look = FlameStyle.ForRcs();
+        Transform2D basis = RocketSprite.PartBasisFor(vessel, part, def, true);
+        Vector2 start = basis * new Vector2(0f, (float)(def.Height * 0.5));
+        Vector2 direction = basis.BasisXform(Vector2.Down).Normalized();
+        Draw((part.InstanceId, 0), look, def, start, direction, (float)(def.Height * JetpackPuffLength * Math.Sqrt(duty)),
+            (float)(def.Width * JetpackPuffWidth), (float)duty, (float)atmosphere, Brightness(part.InstanceId, look, time));
     }
 
     /// <summary>Air share around the vessel: ambient pressure over sea-level pressure, 0 to 1.</summary>
