@@ -77,10 +77,25 @@ public static partial class PartImpostors
         return reach.Grow(PartSeamOverlap.Metres * Math.Max(Math.Abs(sx), Math.Abs(sy)));
     }
 
-    /// <summary>The largest pixels-per-unit at which the part's whole reach fits one impostor texture.</summary>
+    /// <summary>
+    /// What the part paints in <paramref name="state"/>: its reach, and a piston's rod where the extension
+    /// carries it past the built length (PartVisualRenderer draws the built length over the rectangle's
+    /// height, from its foot up, or from its top down when the head is fixed).
+    /// </summary>
+    private static Rect2 PaintReach(Rect2 rect, PartDef def, PartRenderState state)
+    {
+        Rect2 reach = PaintReach(rect, def);
+        if (def.Piston == null || !(state.PistonBuiltLength > 0) || !(state.PistonExtension > 0)) return reach;
+        float drawn = rect.Size.Y * (float)((state.PistonBuiltLength + state.PistonExtension) / state.PistonBuiltLength);
+        float top = state.PistonHeadFixed ? rect.Position.Y : rect.End.Y - drawn;
+        return reach.Merge(new Rect2(rect.Position.X, top, rect.Size.X, drawn));
+    }
+
+    /// <summary>The largest pixels-per-unit at which the part's whole reach in <paramref name="state"/> fits
+    /// one impostor texture.</summary>
     public static float MaxPxPerUnit(Vector2 size, PartDef def, PartRenderState state)
     {
-        Rect2 reach = PaintReach(new Rect2(-size * 0.5f, size), def);
+        Rect2 reach = PaintReach(new Rect2(-size * 0.5f, size), def, state);
         float side = Mathf.Max(reach.Size.X, reach.Size.Y);
         return side > 0f ? MaxSide / side : 0f;
     }
@@ -88,15 +103,21 @@ public static partial class PartImpostors
     /// <summary>
     /// Draws the part's impostor when one is ready for this look at the band of
     /// <paramref name="pxPerUnit"/>, narrowing <paramref name="range"/> to the band it holds for;
-    /// false, with a bake queued, when none is ready.
+    /// false, with a bake queued, when none is ready. A band past the widest texture is not baked:
+    /// the part is painted in full, which holds for <paramref name="range"/> while the zoom stays past it.
     /// </summary>
     public static bool TryDraw(CanvasItem canvas, Rect2 rect, PartDef def, PartRenderState state, float pxPerUnit, ref Range range)
     {
         if (!Enabled || !(pxPerUnit > 0f) || rect.Size.X <= 0f || rect.Size.Y <= 0f) return false;
-        float band = Mathf.Min(NextPowerOfTwo(pxPerUnit), MaxPxPerUnit(rect.Size, def, state));
+        float band = NextPowerOfTwo(pxPerUnit), widest = MaxPxPerUnit(rect.Size, def, state);
         if (!(band > 0f)) return false;
+        if (band > widest)
+        {
+            range = new Range(widest, float.PositiveInfinity);
+            return false;
+        }
         var key = new Key(PartArtKey.For(def), def.Id, state.ContentHash(), rect.Size, band);
-        Rect2 reach = PaintReach(rect, def);
+        Rect2 reach = PaintReach(rect, def, state);
         if (Ready.TryGetValue(key, out Texture2D? texture))
         {
             _hits++;
@@ -198,8 +219,30 @@ public static partial class PartImpostors
                 Queued.Remove(job.Key);
                 return;
             }
+            StraightAlpha(image);
             image.GenerateMipmaps();
             Store(job.Key, ImageTexture.CreateFromImage(image));
+        }
+
+        /// <summary>
+        /// The viewport renders on a transparent background, so its texels hold colour premultiplied by
+        /// alpha, while the part's canvas draws the impostor with the straight-alpha blend it draws the
+        /// full paint with (a blend-mode material would hold for the whole canvas, full-painted parts too):
+        /// each texel's colour is divided back out, and clear texels take their neighbours' colour so the
+        /// filtered edge does not darken.
+        /// </summary>
+        private static void StraightAlpha(Image image)
+        {
+            image.Convert(Image.Format.Rgba8);
+            byte[] data = image.GetData();
+            for (int i = 0; i < data.Length; i += 4)
+            {
+                int alpha = data[i + 3];
+                if (alpha is 0 or 255) continue;
+                for (int c = i; c < i + 3; c++) data[c] = (byte)Math.Min(255, (data[c] * 255 + alpha / 2) / alpha);
+            }
+            image.SetData(image.GetWidth(), image.GetHeight(), false, Image.Format.Rgba8, data);
+            image.FixAlphaEdges();
         }
     }
 
