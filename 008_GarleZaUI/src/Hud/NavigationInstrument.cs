@@ -7,7 +7,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Core.Navigation.Manual;
 using GarleZa.Core.Orbit;
 using GarleZa.Core.Sim;
-using GarleZa.Core.Sim.Readout;
 using GarleZa.Engine.Audio;
 using GarleZa.UI;
 
@@ -376,7 +375,10 @@ public sealed class NavigationInstrument : IHudInstrument
         ManeuverNode node = ManualManeuverNode.Active(vessel);
 
         // A lander gets no card, and nor does anything without a target or a burn to fly.
-        if (FlightSituationClassifier.For(world, vessel) == FlightSituation.Ground ||
+        if (
+#if GARLEZA_OTHER_VERSION
+            vessel.Kind == VesselKind.Lander ||
+#endif
             (!NavCardComposer.HasTarget(world) && node == null))
         {
             _card = null;
