@@ -129,6 +129,8 @@ public static partial class PoweredFlightIntegrator
     public static Vec2D ApplyFreeSpaceRcs(WorldState world, Vessel vessel, ControlInput? input, double dt)
     {
         var state = vessel.State;
+        // A nozzle that does not fire this step shows no puff and draws no power.
+        state.ClearRcsNozzleIntensities();
         if (input is null || !state.RcsEnabled || vessel.Blueprint is null || !(dt > 0)) return Vec2D.Zero;
         if (Math.Abs(input.RcsTranslateX) <= AxisEpsilon && Math.Abs(input.RcsTranslateY) <= AxisEpsilon
             && Math.Abs(input.EffectiveRcsYaw) <= AxisEpsilon) return Vec2D.Zero;
@@ -145,6 +147,14 @@ public static partial class PoweredFlightIntegrator
             torque += fire.TorqueAboutCom;
         }
         RcsResources.Apply(world, vessel, result, dt);
+        // Each part's nozzles as they fired, scaled for power and propellant, by nozzle index.
+        foreach (var (id, intensities) in result.Intensities)
+        {
+            if (!state.RcsNozzleIntensity.TryGetValue(id, out var nozzles)) state.RcsNozzleIntensity[id] = nozzles = new List<double>();
+            nozzles.Clear();
+            nozzles.AddRange(intensities);
+        }
+        AstronautLocomotionResolver.RecordJetpackDuty(vessel);
         if (result.SnapAngularVelocityToZero) state.AngularVelocity = 0;
         else if (inertia > 0) state.AngularVelocity += torque / inertia * dt;
         return VesselCollisionGeometry.BodyLocalToWorld(force, state.Angle) / mass;

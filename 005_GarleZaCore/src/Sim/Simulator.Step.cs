@@ -139,6 +139,8 @@ public sealed partial class Simulator
     private void AdvanceVessel(Vessel vessel, ControlInput? input, double effRate, double start, double end, bool piloted)
     {
         bool active = vessel.Id == State.ActiveVesselId || piloted;
+        // Only the integrated step below fires nozzles; on rails or a ladder none fires.
+        vessel.State.ClearRcsNozzleIntensities();
         if (!PoweredFlightIntegrator.RequiresNumericIntegration(State, vessel, input))
         {
             if (State.GravityModel == GravityModel.NBody && CoastUnderNBody(vessel, input, end - start))

@@ -125,4 +125,30 @@ public sealed class SteeringTests : IDisposable
         Assert.Equal([1, 2], units.Single(u => u.InstanceId == "side").Nozzles.Select(n => n.Index));
         Assert.Equal([0, 1], units.Single(u => u.InstanceId == "block").Nozzles.Select(n => n.Index));
     }
+
+    /// <summary>A powered RCS block firing in orbit draws its power: the flight step keeps the nozzles' intensities,
+    /// which the power balance the HUD shows (ElectricSource's published net) charges at the block's draw.</summary>
+    [Fact]
+    public void FiringPoweredRcsShowsItsDrawInThePowerBalance()
+    {
+        var block = Stock("rcs_2_3");
+        PartCatalog.ReplaceAll([.. SimWorld.StockParts, block with
+        {
+            Id = "test.ion-rcs", Rcs = new RcsSpec(block.Rcs!) { ElectricDrawKw = 12 },
+        }]);
+        var bp = SimWorld.Stack("Tug", SimWorld.Part("tank", "fuel_tank", 0, 1.6, 0.8),
+            SimWorld.Part("battery", "battery_slim", 0), SimWorld.Part("rcs", "test.ion-rcs", 0), SimWorld.Part("core", "command_probe", 0));
+        double orbit = SimWorld.EarthRadius + 300_000;
+        var sim = SimWorld.Flight(SimWorld.InOrbit(bp, orbit, orbit, 0, out var vessel));
+        vessel.State.RcsEnabled = true;
+        SimWorld.Run(sim, 0.1);
+        double idle = vessel.State.LastElectricNetKw;
+        // Across the screen is along the block's nozzles, for a craft with its nose along its orbit.
+        sim.Input.RcsTranslateX = 1;
+        SimWorld.Run(sim, 0.1);
+        Assert.Equal(idle - 12, vessel.State.LastElectricNetKw, 6);
+        sim.Input.RcsTranslateX = 0;
+        SimWorld.Run(sim, 0.1);
+        Assert.Equal(idle, vessel.State.LastElectricNetKw, 6);
+    }
 }
