@@ -168,10 +168,12 @@ public partial class UiInspectionHarness : Node
         {
             // Only bodies whose system anchor falls in the discovery-system family get their
             // discovery kinds added; the rest are skipped entirely.
-            if (DiscoveryBodyTaxonomy.FamilyOf(DiscoveryBodyTaxonomy.SystemAnchor(body), system) != DiscoveryBodyTaxonomy.FamilyOf(system.Earth, system))
+#if GARLEZA_OTHER_VERSION
+            if (DiscoveryBodyTaxonomy.FamilyOf(DiscoveryBodyTaxonomy.SystemAnchor(body), system) != DiscoveryBodyFamily.DiscoverySystem)
             {
                 continue;
             }
+#endif
 
             foreach (var kind in DiscoveryLog.ApplicableKinds(body))
             {

@@ -342,10 +342,12 @@ namespace GarleZa.Engine
             keys.AddChild(detach);
             readout.StatusChanged = status =>
             {
-                // Reel in and pay out are offered only while the brake holds. Hold is offered
+                // Reel in and pay out are offered only while the cable is slack. Hold is offered
                 // whenever there is any status at all.
-                reelIn.Disabled = status != WinchStatus.Holding;
-                payOut.Disabled = status != WinchStatus.Holding;
+#if GARLEZA_OTHER_VERSION
+                reelIn.Disabled = status != WinchStatus.Slack;
+                payOut.Disabled = status != WinchStatus.Slack;
+#endif
                 hold.Disabled = !status.HasValue;
             };
             // The panel is anchored to a zero-size rect at the tapped point.
