@@ -1,0 +1,49 @@
+using GarleZa.Core.Maths;
+using GarleZa.Core.Sim;
+using GarleZa.Core.Training;
+using GarleZa.Persistence;
+using GarleZa.Tests.Persistence;
+
+namespace GarleZa.Tests.Sim;
+
+/// <summary>The spacewalk lesson ("cross a short gap with suit RCS") as the training and flight screens play it.</summary>
+[Collection("PartCatalog")]
+public sealed class EvaTests : IDisposable
+{
+    private readonly TestData _data = new();
+
+    public void Dispose() => _data.Dispose();
+
+    /// <summary>TrainingScene starts first_eva; the crew panel's EVA sends Pioneer's astronaut out
+    /// (ControlInput.EvaExit…), and the translate keys fly the suit on its own RCS: it gains speed the way it is
+    /// pushed, and its oxygen runs down faster while the jets fire than while it drifts.</summary>
+    [Fact]
+    public void SuitCrossesOnItsRcsAndBreathesHarderWhileFiring()
+    {
+        var session = TrainingSession.StartScenario("first_eva", _data.Root);
+        var world = session.World;
+        var sim = new Simulator(world, TrainingCatalog.Stock.Missions);
+        var pioneer = world.ById("eva-origin")!;
+        sim.Input.EvaExitPartInstanceId = "pod";
+        sim.Input.EvaExitCrewMemberId = pioneer.State.CrewByPart["pod"][0].Id;
+        sim.Tick(1.0 / 60);
+        var suit = world.ActiveVessel;
+        Assert.Equal(VesselKind.Astronaut, suit.Kind);
+
+        double oxygen = suit.State.Astronaut!.OxygenSeconds;
+        SimWorld.Run(sim, 1);
+        double drifting = oxygen - suit.State.Astronaut.OxygenSeconds;
+
+        // Away from the capsule; the keys are in screen axes, y down.
+        var away = (suit.State.Position - pioneer.State.Position).Normalized();
+        var before = suit.State.Velocity - pioneer.State.Velocity;
+        oxygen = suit.State.Astronaut.OxygenSeconds;
+        sim.Input.RcsTranslateX = away.X;
+        sim.Input.RcsTranslateY = -away.Y;
+        SimWorld.Run(sim, 1);
+        var gained = suit.State.Velocity - pioneer.State.Velocity - before;
+        Assert.InRange(gained.Dot(away), 0.3, 0.5);
+        Assert.InRange(Math.Abs(gained.Dot(new Vec2D(-away.Y, away.X))), 0, 0.02);
+        Assert.True(oxygen - suit.State.Astronaut.OxygenSeconds > 2 * drifting);
+    }
+}
