@@ -136,7 +136,7 @@ public static partial class PoweredFlightIntegrator
             && Math.Abs(input.EffectiveRcsYaw) <= AxisEpsilon) return Vec2D.Zero;
         if (!RcsResources.CanFire(vessel)) return Vec2D.Zero;
         var result = RcsAllocator.AllocateReusable(vessel, state.Angle, input.RcsTranslateX, input.RcsTranslateY,
-            input.EffectiveRcsYaw, state.AngularVelocity, 0, null, vessel.RcsWork ??= new RcsAllocator.Workspace(),
+            input.EffectiveRcsYaw, state.AngularVelocity, input.RcsScreenRotation, null, vessel.RcsWork ??= new RcsAllocator.Workspace(),
             requireResources: true);
         double mass = Math.Max(1e-3, VesselFuel.LiveMass(vessel)), inertia = vessel.Physics?.MomentOfInertia ?? 0;
         Vec2D force = Vec2D.Zero;
