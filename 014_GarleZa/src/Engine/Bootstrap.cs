@@ -404,7 +404,7 @@ public partial class Bootstrap : Node, IFrontendHost
         }
         // The layer and paint smokes open the builder through the inspection harness, which
         // serves only a DEBUG session on a scratch data root.
-        if (UiInspectionHarness.HasScratchDataRoot())
+        if ((LayerVisibilitySmoke.Requested || PaintRecipeSmoke.Requested) && UiInspectionHarness.HasScratchDataRoot())
         {
             AddChild(new UiInspectionHarness { Name = "UiInspectionHarness" });
         }
