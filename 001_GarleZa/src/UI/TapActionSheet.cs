@@ -12,9 +12,6 @@ public sealed class TapActionSheet
 
     public DeckTapCard Card { get; }
 
-    /// <summary>How many primary actions lead the card's actions.</summary>
-    private int _primaryActions;
-
     /// <summary>
     /// Sheets are only made by OpenBeside, which always passes true to DeckTapCard.OpenBeside.
     /// </summary>
@@ -33,15 +30,11 @@ public sealed class TapActionSheet
     public void AddNotice(string text) => Card.AddNotice(text);
 
     /// An action button. With closesSheet, pressing it closes the sheet before the action runs;
-    /// a primary action (one the object's own menu offers) leads the other actions.
+    /// a primary action is one the object's own menu offers (the deck card draws primary and
+    /// other actions alike, in the order they are added).
     public BaseButton AddAction(string text, Action action, bool enabled = true, bool destructive = false, string tooltip = null,
         bool closesSheet = true, bool primary = false)
-    {
-        var item = Card.AddAction(text, action, enabled, destructive, tooltip, closesSheet);
-        if (primary)
-            item.GetParent().MoveChild(item, _primaryActions++);
-        return item;
-    }
+        => Card.AddAction(text, action, enabled, destructive, tooltip, closesSheet);
 
     /// Lays the actions in a grid.
     public void SetActionColumns(int columns) => Card.SetActionColumns(columns);

@@ -69,11 +69,8 @@ public static class HudInstrumentCatalog
             // where nothing flies.
             context => context != HudContext.Launch
                 && context != HudContext.Surface
-#if GARLEZA_OTHER_VERSION
-                && context != HudContext.Colony
-                && context != HudContext.Planetarium
-#endif
-                ),
+                && context != HudContext.Eva
+                && context != HudContext.Interstellar),
         new("nav", Loc.Mark("Navigation"), 5, HudColumn.Right, 10, HudHosts.Both,
             s => new NavigationInstrument(s),
             context => context == HudContext.Orbit
@@ -81,10 +78,7 @@ public static class HudInstrumentCatalog
                 || context == HudContext.Rendezvous
                 || context == HudContext.Docking
                 || context == HudContext.Descent
-#if GARLEZA_OTHER_VERSION
-                || context == HudContext.Planetarium
-#endif
-                ),
+                || context == HudContext.Interstellar),
         new("rendezvous", Loc.Mark("Rendezvous"), 6, HudColumn.Right, 20, HudHosts.Both,
             s => new RendezvousInstrument(s),
             context => context == HudContext.Rendezvous || context == HudContext.Docking),
@@ -97,53 +91,29 @@ public static class HudInstrumentCatalog
                 || context == HudContext.Transfer || context == HudContext.Rendezvous),
         new("clock", Loc.Mark("Clock"), 9, HudColumn.Right, 40, HudHosts.Both,
             s => new ClockInstrument(s),
-            context => context != HudContext.Launch
-#if GARLEZA_OTHER_VERSION
-                && context != HudContext.Colony
-#endif
-                ),
+            context => context != HudContext.Launch && context != HudContext.Eva),
         new("landing", Loc.Mark("Landing"), 10, HudColumn.Left, 20, HudHosts.Both,
             _ => new LandingInstrument(),
             context => context == HudContext.Descent || context == HudContext.Surface),
         new("stages", Loc.Mark("Stages"), 3, HudColumn.Right, 20, HudHosts.Both,
             _ => new StagesInstrument(),
-            context => context != HudContext.Docking
-#if GARLEZA_OTHER_VERSION
-                && context != HudContext.Colony
-#endif
-                ),
+            context => context != HudContext.Docking && context != HudContext.Eva),
         new("resources", Loc.Mark("Resources"), 4, HudColumn.Right, 30, HudHosts.Both,
             _ => new ResourcesInstrument(),
-#if GARLEZA_OTHER_VERSION
-            context => context != HudContext.Colony),
-#else
-            _ => true),
-#endif
+            context => context != HudContext.Eva),
         new("log", Loc.Mark("Event log"), 0, HudColumn.Right, 80, HudHosts.Both,
             s => new EventLogInstrument(s),
             _ => true),
         new("colony", Loc.Mark("Colony"), 11, HudColumn.Right, 25, HudHosts.Both,
             s => new ColonyInstrument(s),
             context => context == HudContext.Launch || context == HudContext.Descent
-                || context == HudContext.Surface
-#if GARLEZA_OTHER_VERSION
-                || context == HudContext.Colony
-#endif
-                ),
+                || context == HudContext.Surface || context == HudContext.Eva),
         new("body", Loc.Mark("Body"), 0, HudColumn.Right, 85, HudHosts.Both,
             _ => new BodyInstrument(),
-#if GARLEZA_OTHER_VERSION
-            context => context != HudContext.Planetarium),
-#else
-            _ => true),
-#endif
+            context => context != HudContext.Interstellar),
         new("heat", Loc.Mark("Thermal"), 0, HudColumn.Left, 90, HudHosts.Window,
             s => new ThermalInstrument(s),
-#if GARLEZA_OTHER_VERSION
-            context => context != HudContext.Colony),
-#else
-            _ => true),
-#endif
+            context => context != HudContext.Eva),
         new("automation", Loc.Mark("Automation"), 0, HudColumn.Right, 80, HudHosts.Both,
             s => new AutomationInstrument(s),
             _ => true),

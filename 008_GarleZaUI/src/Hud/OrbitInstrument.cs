@@ -87,10 +87,9 @@ public sealed class OrbitInstrument : IHudInstrument
     }
 
     /// <summary>
-    /// Hidden in the None, Vab, Hangar and Launchpad contexts: here the one Launch context, unset and
-    /// on the pad before anything has flown.
+    /// Hidden in the Launch, Surface, Eva and Interstellar contexts.
     /// </summary>
-    public bool IsRelevant(HudContext context) => context is not HudContext.Launch;
+    public bool IsRelevant(HudContext context) => context is not (HudContext.Launch or HudContext.Surface or HudContext.Eva or HudContext.Interstellar);
 
     public Control BuildContent()
     {

@@ -1434,18 +1434,13 @@ public static class AppTheme
 
     /// <summary>
     /// Status strip cell: tinted fill, stroke ring, and optional bottom accent. Without
-    /// <paramref name="fill"/> the cell is a bare ring; <paramref name="glow"/> adds a soft halo of the tint.
+    /// <paramref name="fill"/> the cell is a bare ring; no halo is drawn, whatever <paramref name="glow"/> says.
     /// </summary>
     public static UiStyleBox LitBox(UiColor tint, float marginX = 0, float marginY = 0, bool bar = true, bool leftBar = false,
         bool fill = true, bool glow = false)
     {
         // The fill is the tint at 14 % alpha, and the ring is the full tint.
         var box = Box(WithA(tint, fill ? 0.14f : 0f), tint, Radius, 1, marginX, marginY);
-        if (glow)
-        {
-            box.ShadowColor = WithA(tint, 0.35f);
-            box.ShadowSize = Mathf.RoundToInt(S(4));
-        }
         if (!bar)
             return box;
         // The bar replaces one side's 1 px ring width: S(3) on desktop and S(4) on mobile, on the
