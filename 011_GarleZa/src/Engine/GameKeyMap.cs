@@ -49,7 +49,7 @@ public static class GameKeyMap
  {
  // ---- Flight: throttle ---------------------------------------------------------
  new("throttle_zero", "Throttle to zero", CategoryFlight, new[] { Key.Key0, Key.Kp0 }),
- new("throttle_hard_arm", "Throttle full (arm)", CategoryFlight, new[] { Key.Key9, Key.Kp9 }),
+ new("throttle_hard_arm", "Throttle full (arm)", CategoryFlight, new[] { Key.Key9 }),
  new("throttle_arm", "Throttle incremental (arm)", CategoryFlight, new[] { Key.Key1, Key.Key2, Key.Key3, Key.Key4, Key.Key5, Key.Key6, Key.Key7, Key.Key8, Key.Kp1, Key.Kp2, Key.Kp3, Key.Kp4, Key.Kp5, Key.Kp6, Key.Kp7, Key.Kp8 }),
 
  // ---- Flight: RCS ----------------------------------------------------------------
@@ -65,6 +65,20 @@ public static class GameKeyMap
  new("anti_normal", "Anti-normal", CategoryFlight, new[] { Key.K }),
  new("radial_in", "Radial in", CategoryFlight, new[] { Key.I }),
  new("radial_out", "Radial out", CategoryFlight, new[] { Key.O }),
+
+ // ---- Flight: EVA, lasers, mirror, joints ---------------------------------------
+ new("eva_board", "EVA: board", CategoryFlight, new[] { Key.H }),
+ new("eva_jump", "EVA: jump", CategoryFlight, new[] { Key.Tab }),
+ new("eva_run", "EVA: run (hold)", CategoryFlight, new[] { Key.Slash }),
+ new("eva_build", "EVA: build", CategoryFlight, new[] { Key.I }),
+ new("eva_sidearm", "EVA: draw or holster sidearm", CategoryFlight, new[] { Key.F7 }),
+ new("eva_fire", "EVA: fire sidearm", CategoryFlight, new[] { Key.F8 }),
+ new("eva_clip", "EVA: clip through hulls", CategoryFlight, new[] { Key.Insert }),
+ new("eva_plant_flag", "EVA: plant flag", CategoryFlight, new[] { Key.Pagedown }),
+ new("fire_lasers", "Fire lasers", CategoryFlight, new[] { Key.F4 }),
+ new("mirror_vessel", "Mirror vessel", CategoryFlight, new[] { Key.F3 }),
+ new("joint_left", "Rotate joint left", CategoryFlight, new[] { Key.Home }),
+ new("joint_right", "Rotate joint right", CategoryFlight, new[] { Key.End }),
 
  // ---- Flight: SAS ----------------------------------------------------------------
  new("sas_toggle", "SAS toggle", CategoryFlight, new[] { Key.T }),
@@ -100,15 +114,15 @@ public static class GameKeyMap
  new("eva_build_place", "Build: place the part", CategoryBuilder, new[] { Key.Backslash }),
 
  // ---- User HUD presets ---------------------------------------------------------
- new("hud_window_1", "HUD window 1 (numpad 1)", CategoryHud, new[] { Key.Key1, Key.Backslash, Key.Kp1 }),
+ new("hud_window_1", "HUD window 1 (numpad 1)", CategoryHud, new[] { Key.Key1, Key.Kp1 }),
  new("hud_window_2", "HUD window 2 (numpad 2)", CategoryHud, new[] { Key.Key2, Key.Kp2 }),
  new("hud_window_3", "HUD window 3 (numpad 3)", CategoryHud, new[] { Key.Key3, Key.Bracketleft, Key.Braceleft, Key.Kp3 }),
- new("hud_window_4", "HUD window 4 (numpad 4)", CategoryHud, new[] { Key.A, Key.Kp4 }),
- new("hud_window_5", "HUD window 5 (numpad 5)", CategoryHud, new[] { Key.S, Key.Kp5 }),
- new("hud_window_6", "HUD window 6 (numpad 6)", CategoryHud, new[] { Key.D, Key.Bracketright, Key.Braceright, Key.Kp6 }),
- new("hud_window_7", "HUD window 7 (numpad 7)", CategoryHud, new[] { Key.Q, Key.Kp7 }),
- new("hud_window_8", "HUD window 8 (numpad 8)", CategoryHud, new[] { Key.W, Key.Kp8 }),
- new("hud_window_9", "HUD window 9 (numpad 9)", CategoryHud, new[] { Key.E, Key.Quoteleft, Key.Numbersign, Key.Kp9 }),
+ new("hud_window_4", "HUD window 4 (numpad 4)", CategoryHud, new[] { Key.Kp4 }),
+ new("hud_window_5", "HUD window 5 (numpad 5)", CategoryHud, new[] { Key.Kp5 }),
+ new("hud_window_6", "HUD window 6 (numpad 6)", CategoryHud, new[] { Key.Bracketright, Key.Braceright, Key.Kp6 }),
+ new("hud_window_7", "HUD window 7 (numpad 7)", CategoryHud, new[] { Key.Kp7 }),
+ new("hud_window_8", "HUD window 8 (numpad 8)", CategoryHud, new[] { Key.Kp8 }),
+ new("hud_window_9", "HUD window 9 (numpad 9)", CategoryHud, new[] { Key.Quoteleft, Key.Numbersign, Key.Kp9 }),
  };
 
  /// Actions whose keys Apply keeps even when they are suppressed.

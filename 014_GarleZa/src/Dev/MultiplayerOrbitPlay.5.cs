@@ -122,8 +122,13 @@ namespace GarleZa.Dev
             {
                 gtask = new GuidanceTaskSpec
                 {
-                    Kind = GuidanceTaskKind.Circularize,
+#if GARLEZA_OTHER_VERSION
+                    Kind = GuidanceTaskKind.Burn,
+                    Burn = BurnKind.Circularize,
                     DeltaV = arg > 0 ? arg : 300.0,
+#else
+                    Kind = GuidanceTaskKind.Circularize,
+#endif
                     TimeoutSeconds = 3600,
                 };
             }

@@ -241,6 +241,14 @@ public partial class MainMenu
         launch.Pressed += () => CreateSaveFromForm(edit.Text);
         Footer.AddChild(launch);
 
+#if GARLEZA_OTHER_VERSION
+        bool normalizingName = false;
+        edit.TextChanged += _ =>
+        {
+            if (!normalizingName)
+                edit.Text = Licensing.SanitizePlayerName(edit.Text);
+        };
+#endif
         edit.GrabFocus();
     }
 
