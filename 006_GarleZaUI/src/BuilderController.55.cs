@@ -191,7 +191,7 @@ internal sealed partial class BuilderController
         {
             // A slider's value is the fraction cropped from its own edge, so 0 is no crop.
             var slider = UiKit.RangedSliderRow(label,
-                read(crop), 0, 0.8, value =>
+                0, 0, 0.8, value =>
                 {
                     // crop and widthCells are captured variables rather than copies. Import
                     // therefore reads whatever the sliders last set.

@@ -455,13 +455,15 @@ internal sealed partial class GridCanvasController
 
     // ---- Tutorial and bench lookups ----
 
-    /// <summary>The global rect of a cell span, for a tutorial step's placement hint. The span comes
-    /// already turned by <paramref name="rotation"/>, so an odd turn hands CellRect the unturned
-    /// sides, which it turns back.</summary>
+    /// <summary>The global rect of a cell span, for a tutorial step's placement hint. The callers
+    /// hand the span already turned by <paramref name="rotation"/> (PartOrientation.CellSize,
+    /// RotatedCellSize), and CellRect turns the part's own sides by it, so an odd turn gives it the
+    /// sides back in the part's own order.</summary>
     internal Rect2 GuidanceCellRect(long gridX, long gridY, PartDef def, int rotation, long widthCells, long heightCells)
-        => (rotation & 1) == 0
-            ? ToGlobal(CellRect(gridX, gridY, def, rotation, widthCells, heightCells))
-            : ToGlobal(CellRect(gridX, gridY, def, rotation, heightCells, widthCells));
+    {
+        var (ownWidth, ownHeight) = (rotation & 1) == 0 ? (widthCells, heightCells) : (heightCells, widthCells);
+        return ToGlobal(CellRect(gridX, gridY, def, rotation, ownWidth, ownHeight));
+    }
 
     /// <summary>The global rect a placed part draws in, or null when it is not on the blueprint.</summary>
     internal Rect2? GuidancePartRect(string instanceId)

@@ -365,7 +365,7 @@ internal sealed partial class BodyStudioSceneController
         {
             // The tooltip is chosen once, when the row is built. Resetting either restores an
             // inherited value or drops an override that has no base value.
-            reset = binding.Reset = Tool(LucideIcons.RotateCcw,
+            reset = Tool(LucideIcons.RotateCcw,
                 _model.HasBaseValue(path)
                     ? Loc.T("Restore the inherited catalog value")
                     : Loc.T("Remove this override"),
@@ -377,6 +377,7 @@ internal sealed partial class BodyStudioSceneController
                     RefreshAuthoredState();
                     MarkDirty(false);
                 });
+            binding.Reset = reset;
         }
         RefreshAuthoredState();
 

@@ -643,9 +643,9 @@ internal sealed partial class BodyStudioSceneController
 
             foreach (var candidate in choices)
             {
-                var choice = new RockChoice
+                var choice = new gs
                 {
-                    editor = this,
+                    bgs = this,
                     partId = candidate.Id
                 };
                 // The stock part gets a fixed label instead of its own name.
@@ -654,7 +654,7 @@ internal sealed partial class BodyStudioSceneController
                 partFlow.AddChild(UiKit.Chip(
                     part,
                     choice.partId == selectedPartId,
-                    choice.Pick,
+                    choice.bgt,
                     BodyStudioSceneController.FieldAdornmentWidth));
             }
         }
@@ -701,9 +701,9 @@ internal sealed partial class BodyStudioSceneController
 
         internal void PickRockPicture()
         {
-            var pick = new RockPictureUpload
+            var pick = new gt
             {
-                editor = this
+                bgu = this
             };
 
             // Size and mass must both be positive before the picture picker opens. Otherwise the
@@ -725,7 +725,7 @@ internal sealed partial class BodyStudioSceneController
             NativeFilePicker.OpenImage(
                 controller._host,
                 Loc.T("Pick a rock picture"),
-                pick.Accept,
+                pick.bgv,
                 errorReporter ??= ShowError,
                 false);
         }

@@ -134,42 +134,42 @@ internal sealed partial class BodyStudioSceneController
     }
 
     /// <summary>One rock chip: picking it makes its part the asteroid's rock.</summary>
-    private sealed class RockChoice
+    private sealed class gs
     {
-        public gr editor;
+        public gr bgs;
 
         public string partId;
 
-        internal void Pick()
+        internal void bgt()
         {
-            editor.selectedPartId = partId;
-            editor.ShowPartChoices();
-            editor.onRockPicked?.Invoke();
+            bgs.selectedPartId = partId;
+            bgs.ShowPartChoices();
+            bgs.onRockPicked?.Invoke();
         }
     }
 
     /// <summary>An uploaded picture, turned into a rock part of the mod at the typed size and weight.</summary>
-    private sealed class RockPictureUpload
+    private sealed class gt
     {
-        public gr editor;
+        public gr bgu;
 
         public double sizeMetres;
 
         public double massKg;
 
-        internal void Accept(string fileName, byte[] bytes)
+        internal void bgv(string fileName, byte[] bytes)
         {
             string stem = System.IO.Path.GetFileNameWithoutExtension(fileName ?? "");
-            PartDef part = editor.controller.CreateRockPartFromPicture(stem, ImageUpload.ToPng(bytes), sizeMetres, massKg, out string problem);
+            PartDef part = bgu.controller.CreateRockPartFromPicture(stem, ImageUpload.ToPng(bytes), sizeMetres, massKg, out string problem);
             if (part == null)
             {
-                editor.rockError.Text = problem;
+                bgu.rockError.Text = problem;
                 return;
             }
-            editor.rockError.Text = "";
-            editor.choices.Insert(0, part);
-            editor.selectedPartId = part.Id;
-            editor.ShowPartChoices();
+            bgu.rockError.Text = "";
+            bgu.choices.Insert(0, part);
+            bgu.selectedPartId = part.Id;
+            bgu.ShowPartChoices();
         }
     }
 }

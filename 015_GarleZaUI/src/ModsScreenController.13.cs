@@ -204,9 +204,10 @@ internal sealed partial class ModsScreenController
         preview.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         preview.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
         previewColumn.AddChild(preview);
-        transport = new HBoxContainer {
+        var transport = new HBoxContainer {
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             Visible = false };
+        this.transport = transport;
         transport.AddThemeConstantOverride("separation", 6);
         playBtn = new HudButton {
             Text = Loc.T("STOP"),

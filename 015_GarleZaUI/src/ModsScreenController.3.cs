@@ -207,15 +207,16 @@ internal sealed partial class ModsScreenController
         {
             // pick is a position in options, not a placement value. For example, with options {0,
             // 2}, a pick of 1 stores 2.
-#if GARLEZA_OTHER_VERSION // another version's switch (a settable PlacementForm, UiChoiceRow.FitEntryToLabels: no version here has them); this one's is RequestPlacementForm (ModsScreenController.22.cs), which clears the old bindings and guards typed values
+#if GARLEZA_OTHER_VERSION // another version's switch (a settable PlacementForm, UiChoiceRow.FitEntryToLabels: no version here has them); this one's is DeepSkyForm.SwitchPlacement, after RequestPlacementForm (ModsScreenController.22.cs) has guarded typed placement values
             form.PlacementForm = options[pick];
             choice?.FitEntryToLabels();
+#else
+            if (form.PlacementChanged) { RequestPlacementForm(session, fields, choice!, options, pick); return; }
+            form.SwitchPlacement(options[pick]);
+#endif
             BuildFields();
             // The placement form is changed and the fields rebuilt before the edit is reported.
             form.NotifyEdited();
-#else
-            RequestPlacementForm(session, fields, choice!, options, pick);
-#endif
         });
 
         place.AddChild(choice);
