@@ -23,7 +23,7 @@ public sealed partial class EngineFlameRenderer : Node2D
     private const int Rows = 8;
     /// <summary>Where the bell pivots, as a fraction of the part's height from its top, for art without a rotor.</summary>
     private const double DefaultBellPivot = 0.5;
-    /// <summary>A jetpack puff at full duty, as shares of the suit's height (length) and width.</summary>
+    /// <summary>A jetpack puff at full intensity, as shares of the suit's height (length) and width.</summary>
     private const double JetpackPuffLength = 0.5, JetpackPuffWidth = 0.3;
 
     private static readonly StringName CoolColorParam = "cool_color", HotColorParam = "hot_color";
@@ -143,9 +143,9 @@ public sealed partial class EngineFlameRenderer : Node2D
                     Feed(vessel, part, def, i, start, direction, length, width, level, atmosphere, delta, look);
                 }
             });
-            // A suit's jetpack is no engine part: its puffs follow the share of the tick its jets fired.
-            if (visual && vessel.State.Astronaut is { JetpackDutyThisTick: > 0 } suit)
-                DrawJetpack(vessel, Math.Min(suit.JetpackDutyThisTick, 1), atmosphere, time);
+            // A suit's jetpack is no engine part: its puffs follow the nozzles that fired in the step shown.
+            if (visual && vessel.State.Astronaut != null)
+                DrawJetpack(vessel, atmosphere, time);
         }
         // Plumes of engines that stopped, or of a hidden pass, are hidden.
         _unused.Clear();
@@ -176,17 +176,26 @@ public sealed partial class EngineFlameRenderer : Node2D
         }
     }
 
-    /// <summary>The suit's jetpack puff: a cold-gas plume from the suit's foot down along it, its length and
-    /// firing level following the duty.</summary>
-    private void DrawJetpack(Vessel vessel, double duty, double atmosphere, double time)
+    /// <summary>The suit's jetpack puffs: a cold-gas plume from each fired nozzle against its thrust, its length and
+    /// firing level following the nozzle's recorded intensity.</summary>
+    private void DrawJetpack(Vessel vessel, double atmosphere, double time)
     {
-        if (vessel.Blueprint!.Parts is not [var part, ..] || PartCatalog.Resolve(part) is not { } def) return;
-        FlameStyle look = FlameStyle.ForRcs();
+        if (vessel.Blueprint!.Parts is not [var part, ..] || PartCatalog.Resolve(part) is not { } def
+            || !vessel.State.RcsNozzleIntensity.TryGetValue(part.InstanceId, out var intensities)) return;
+        FlameStyle look = FlameStyle.ForRcs(def);
         Transform2D basis = RocketSprite.PartBasisFor(vessel, part, def, true);
-        Vector2 start = basis * new Vector2(0f, (float)(def.Height * 0.5));
-        Vector2 direction = basis.BasisXform(Vector2.Down).Normalized();
-        Draw((part.InstanceId, 0), look, def, start, direction, (float)(def.Height * JetpackPuffLength * Math.Sqrt(duty)),
-            (float)(def.Width * JetpackPuffWidth), (float)duty, (float)atmosphere, Brightness(part.InstanceId, look, time));
+        var (scaleX, scaleY) = PartOrientation.ScaleFactors(def, part);
+        for (int i = 0; i < intensities.Count; i++)
+        {
+            double level = intensities[i];
+            if (level <= 0) continue;
+            // Part space runs Y up and the sprite Y down; the gas leaves against the nozzle's thrust.
+            RcsNozzle nozzle = def.RcsNozzles[i];
+            Vector2 start = basis * new Vector2((float)(nozzle.Position.X * scaleX), (float)(-nozzle.Position.Y * scaleY));
+            Vector2 direction = basis.BasisXform(new Vector2((float)-nozzle.ThrustDirection.X, (float)nozzle.ThrustDirection.Y)).Normalized();
+            Draw((part.InstanceId, i), look, def, start, direction, (float)(def.Height * JetpackPuffLength * Math.Sqrt(level)),
+                (float)(def.Width * JetpackPuffWidth), (float)level, (float)atmosphere, Brightness(part.InstanceId, look, time));
+        }
     }
 
     /// <summary>Air share around the vessel: ambient pressure over sea-level pressure, 0 to 1.</summary>

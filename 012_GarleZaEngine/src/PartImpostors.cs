@@ -113,7 +113,7 @@ public static partial class PartImpostors
         if (!(band > 0f)) return false;
         if (band > widest)
         {
-            range = new Range(widest, float.PositiveInfinity);
+            range = new Range(Math.Max(range.Min, widest), range.Max);
             return false;
         }
         var key = new Key(PartArtKey.For(def), def.Id, state.ContentHash(), rect.Size, band);
@@ -123,7 +123,7 @@ public static partial class PartImpostors
             _hits++;
             canvas.DrawTextureRect(texture, reach, false);
             // Sharp from half the band (one texel a pixel at the band itself).
-            range = new Range(band * 0.5f, band);
+            range = new Range(Math.Max(range.Min, band * 0.5f), Math.Min(range.Max, band));
             return true;
         }
         _misses++;

@@ -139,6 +139,7 @@ public static partial class PoweredFlightIntegrator
             input.EffectiveRcsYaw, state.AngularVelocity, input.RcsScreenRotation, null, vessel.RcsWork ??= new RcsAllocator.Workspace(),
             requireResources: true);
         double mass = Math.Max(1e-3, VesselFuel.LiveMass(vessel)), inertia = vessel.Physics?.MomentOfInertia ?? 0;
+        RcsResources.Apply(world, vessel, result, dt);
         Vec2D force = Vec2D.Zero;
         double torque = 0;
         foreach (var fire in result.Fires)
@@ -146,7 +147,6 @@ public static partial class PoweredFlightIntegrator
             force += fire.BodyForce;
             torque += fire.TorqueAboutCom;
         }
-        RcsResources.Apply(world, vessel, result, dt);
         // Each part's nozzles as they fired, scaled for power and propellant, by nozzle index.
         foreach (var (id, intensities) in result.Intensities)
         {

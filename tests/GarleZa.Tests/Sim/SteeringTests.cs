@@ -151,4 +151,32 @@ public sealed class SteeringTests : IDisposable
         SimWorld.Run(sim, 0.1);
         Assert.Equal(idle, vessel.State.LastElectricNetKw, 6);
     }
+    /// <summary>A powered RCS block whose battery holds half a step's draw pushes half as hard that step: the flight
+    /// step sums the nozzles' force as RcsResources.Apply scaled them for the charge there was.</summary>
+    [Fact]
+    public void StarvedRcsPushesOnlyAsTheChargeLetsItFire()
+    {
+        var block = Stock("rcs_2_3");
+        PartCatalog.ReplaceAll([.. SimWorld.StockParts, block with
+        {
+            Id = "test.ion-rcs", Rcs = new RcsSpec(block.Rcs!) { ElectricDrawKw = 12 },
+        }]);
+        Vec2D Velocity(double translate, double chargeKwh)
+        {
+            var bp = SimWorld.Stack("Tug", SimWorld.Part("tank", "fuel_tank", 0, 1.6, 0.8),
+                SimWorld.Part("battery", "battery_slim", 0), SimWorld.Part("rcs", "test.ion-rcs", 0), SimWorld.Part("core", "command_probe", 0));
+            double orbit = SimWorld.EarthRadius + 300_000;
+            var sim = SimWorld.Flight(SimWorld.InOrbit(bp, orbit, orbit, 0, out var vessel));
+            vessel.State.RcsEnabled = true;
+            vessel.State.BatteryChargeKwh["battery"] = chargeKwh;
+            sim.Input.RcsTranslateX = translate;
+            sim.Tick(1.0 / 60);
+            return vessel.State.Velocity;
+        }
+        // One 60 Hz step at 12 kW draws 12 / 60 / 3600 kWh.
+        double step = 12.0 / 60 / 3600;
+        var coast = Velocity(0, 1);
+        double full = (Velocity(1, 1) - coast).Length, starved = (Velocity(1, step / 2) - coast).Length;
+        Assert.InRange(starved / full, 0.4, 0.6);
+    }
 }
