@@ -454,11 +454,21 @@ public static partial class SavegameAdapter
         {
         // Builds the launch world from the chosen spawn and the previous save's settings.
         return FreshLaunchWorld(
+#if GARLEZA_OTHER_VERSION // another version's colony site, whose outward heading this version's FreshLaunchWorld takes no parameter for
+            scope.launchBlueprint, scope.padBodyId, scope.spawnStructure, scope.colonySite?.Angle, scope.colonySite?.OutwardHeading,
+#else
             scope.launchBlueprint, scope.padBodyId, scope.spawnStructure, scope.colonySite?.Angle, scope.colonySite?.Clearance,
+#endif
             false, scope.previous.SolarSystemScale, terrainGeneration: scope.previous.TerrainGeneration,
+#if GARLEZA_OTHER_VERSION // another version's FreshLaunchWorld parameters: requiredMods, system, requestedStructurePosition, previous
+            requiredMods: scope.previous.RequiredMods, nextCrewOrdinal: scope.previous.NextCrewOrdinal,
+            system: LaunchSystemOf(scope.previous, scope.padBodyId), padOffsetMetres: padOffsetMetres,
+            requestedStructurePosition: scope.colonySite.HasValue, previous: scope.previous);
+#else
             contentMods: scope.previous.RequiredMods, nextCrewOrdinal: scope.previous.NextCrewOrdinal,
             homeSystemId: LaunchSystemOf(scope.previous, scope.padBodyId), padOffsetMetres: padOffsetMetres,
             bareGround: scope.colonySite.HasValue, groundOf: scope.previous);
+#endif
         }
     }
 

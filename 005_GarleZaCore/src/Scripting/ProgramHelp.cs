@@ -207,7 +207,6 @@ public static class ProgramHelp
         SasHoldMode.Prograde => Loc.T("Points the nose along the direction of travel. Burning here speeds the orbit up."),
         SasHoldMode.Retrograde => Loc.T("Points the nose against the direction of travel. Burning here slows the orbit down."),
         SasHoldMode.Maneuver => Loc.T("Follows the burn direction the navigation planner currently recommends."),
-        SasHoldMode.AntiManeuver => Loc.T("Points the nose against the burn direction the navigation planner currently recommends."),
         SasHoldMode.RadialIn => Loc.T("Points the nose toward the center of the body below."),
         SasHoldMode.RadialOut => Loc.T("Points the nose straight away from the body below."),
         SasHoldMode.Target => Loc.T("Points the nose at the navigation target. Needs a target to be set."),

@@ -779,8 +779,6 @@ public sealed class EncounterSimulator
                     {
                         SasHoldMode.Maneuver => pilot.Navigation.ManeuverPlan
                             .BurnDirection,
-                        SasHoldMode.AntiManeuver => pilot.Navigation.ManeuverPlan
-                            .BurnDirection,
                         SasHoldMode.Node =>
                             ManualManeuverNode.Direction(vessel),
                         SasHoldMode.Target or SasHoldMode.AntiTarget =>

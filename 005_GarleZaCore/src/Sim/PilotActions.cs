@@ -142,8 +142,6 @@ public enum SasHoldMode
     Aim,
     /// <summary>SAS off: as a request it switches SAS off; the map stores it when a maneuver hold loses its node.</summary>
     Off,
-    /// <summary>Points the nose against the burn direction the navigation planner recommends.</summary>
-    AntiManeuver,
 }
 
 public enum StationCommand

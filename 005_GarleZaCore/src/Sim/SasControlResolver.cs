@@ -18,7 +18,7 @@ public static class SasControlResolver
     /// </summary>
     private const double SasControlStepFloorSeconds = 0.05;
 
-    /// <summary>Whether the active hold steers by a navigation direction (Maneuver, Node, Target, Anti-target, Ascent or Anti-maneuver) while the pilot is not steering.</summary>
+    /// <summary>Whether the active hold steers by a navigation direction (Maneuver, Node, Target, Anti-target or Ascent) while the pilot is not steering.</summary>
     public static bool NeedsNavigationDirection(
         Vessel vessel,
         ControlInput input,
@@ -26,7 +26,7 @@ public static class SasControlResolver
         => vessel.State.SasEnabled
             && !IsPilotSteering(input, physicalControlsAvailable)
             && vessel.State.SasMode is SasHoldMode.Maneuver or SasHoldMode.Target
-                or SasHoldMode.AntiTarget or SasHoldMode.Node or SasHoldMode.Ascent or SasHoldMode.AntiManeuver;
+                or SasHoldMode.AntiTarget or SasHoldMode.Node or SasHoldMode.Ascent;
 
     /// <summary>Turns the held SAS mode into commanded rotation for this substep.
     /// Vessel state is mutable: pilot steering resets the hold, a fresh hold latches
@@ -98,7 +98,6 @@ public static class SasControlResolver
                 SasHoldMode.Retrograde => GuidanceAttitudeController.SasVelocityTrackingAngle(
                     trackedVelocity, true, SasTracking.ReferenceHint(state, noseOffset)),
                 SasHoldMode.Maneuver => NavigationAngle(navigationDirection),
-                SasHoldMode.AntiManeuver => NavigationAngle(navigationDirection, false),
                 SasHoldMode.Node => NavigationAngle(navigationDirection),
                 SasHoldMode.RadialOut => world.Galaxy.IsInterstellar(vessel.Id)
                     ? (double?)null
@@ -120,9 +119,9 @@ public static class SasControlResolver
                 _ => (double?)null
             };
 
-            // A Maneuver or Anti-maneuver hold without a direction keeps its last reference, or the current nose heading, while a navigation destination exists.
+            // A Maneuver hold without a direction keeps its last reference, or the current nose heading, while a navigation destination exists.
             if (!angle.HasValue
-                && state.SasMode is SasHoldMode.Maneuver or SasHoldMode.AntiManeuver
+                && state.SasMode == SasHoldMode.Maneuver
                 && navigation is not null
                 && NavDestination.For(world, navigation, vessel).HasValue)
             {

@@ -2790,9 +2790,6 @@ public sealed partial class Simulator
             SasHoldMode.Maneuver => navigation != State.Navigation
                 ? SasControlResolver.NavigationAngle(navigation.ManeuverPlan?.BurnDirection)
                 : null,
-            SasHoldMode.AntiManeuver => navigation != State.Navigation
-                ? SasControlResolver.NavigationAngle(navigation.ManeuverPlan?.BurnDirection, toward: false)
-                : null,
             SasHoldMode.Target or SasHoldMode.AntiTarget =>
                 SasControlResolver.NavigationAngle(NavTargetDirection.Of(
                     State, vessel, navigation.TargetVesselId, navigation.TargetBodyId,
@@ -2876,7 +2873,6 @@ public sealed partial class Simulator
             navigationDirection = vessel.State.SasMode switch
             {
                 SasHoldMode.Maneuver => ManeuverDirection.Of(State),
-                SasHoldMode.AntiManeuver => ManeuverDirection.Of(State),
                 SasHoldMode.Node => ManualManeuverNode.Direction(vessel),
                 SasHoldMode.Target or SasHoldMode.AntiTarget => NavTargetDirection.Of(State),
                 SasHoldMode.Ascent => State.AscentHoldDirection,

@@ -21,9 +21,6 @@ public enum VesselMapIcon
     Diamond,
     Square,
     Triangle,
-    /// <summary>Another version's open-asterisk marker: nothing in this version sets it, and the map
-    /// draws it as the arrow.</summary>
-    AsteriskOpen,
 }
 
 /// <summary>

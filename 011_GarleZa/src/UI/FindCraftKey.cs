@@ -158,7 +158,11 @@ public sealed partial class FindCraftKey : DeckKey
     {
         float radius = slot.Size.X * 0.5f;
         Vector2 center = slot.GetCenter();
+#if GARLEZA_OTHER_VERSION // another version's open-asterisk marker: no craft here is drawn with it
         if (_icon == VesselMapIcon.Triangle || _icon == VesselMapIcon.AsteriskOpen)
+#else
+        if (_icon == VesselMapIcon.Triangle)
+#endif
         {
             // With a 20-px slot, radius is 10 and the centre moves 1 px against the bearing.
             center += _bearing * (-radius * 0.1f);

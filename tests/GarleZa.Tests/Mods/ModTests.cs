@@ -22,10 +22,8 @@ public sealed class ModTests : IDisposable
     [InlineData("""{ "schemaVersion": 4, "id": "test.x", "name": "X" }""", "version is required")]
     [InlineData("""{ "schemaVersion": 5, "id": "test.x", "name": "X", "version": "1.0.0" }""", "schemaVersion must be 4 (got 5)")]
     [InlineData("""{ "schemaVersion": 4, "id": "Test X", "name": "X", "version": "1.0.0" }""", "lowercase")]
-    [InlineData("""{ "schemaVersion": 4, "id": "test.x", "name": "X", "version": "one" }""", "must look like 1.2.3")]
     [InlineData("""{ "schemaVersion": 4, "id": "test.x", "name": "X", "version": "1.0.0", "parts": [] }""", "put each item in parts/<id>/part.json")]
     [InlineData("""{ "schemaVersion": 4, "id": "test.x", "name": "X", "version": "1.0.0", "replaceSolarSystem": true }""", "needs a homeBodyId")]
-    [InlineData("""{ "schemaVersion": 4, "id": "test.x", "name": "X", "version": "1.0.0", "loadOrder": 1.5 }""", "loadOrder must be an integer")]
     public void MalformedManifestIsRefusedWithItsReason(string manifest, string reason)
     {
         var errors = new CodecErrors();

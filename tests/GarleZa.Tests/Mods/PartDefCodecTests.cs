@@ -25,7 +25,11 @@ public sealed class PartDefCodecTests
     [Fact]
     public void PartWrittenByThePartEditorReadsBackTheSame()
     {
-        var part = Stock("engine_kestrel") with { Id = "test.booster", Tank = Stock("fuel_tank").Tank, Tags = ["heavy"] };
+        var part = Stock("engine_kestrel") with
+        {
+            Id = "test.booster", Tank = Stock("fuel_tank").Tank, Tags = ["heavy"],
+            Rcs = new RcsSpec(Stock("rcs_2_3").Rcs!) { FuelType = FuelType.ElectricCharge },
+        };
         var json = PartDefCodec.ToJson(part);
         var errors = new CodecErrors();
 
@@ -34,6 +38,7 @@ public sealed class PartDefCodecTests
         Assert.True(errors.IsEmpty, errors.ToString());
         Assert.Equal((120_000d, 310d, FuelType.Kerolox), (back!.Engine!.MaxThrust, back.Engine.IspVacuum, back.Engine.FuelType));
         Assert.Equal(4000, back.Tank!.Capacity);
+        Assert.Equal(FuelType.ElectricCharge, back.Rcs!.FuelType);
         Assert.Equal(json.ToJsonString(), PartDefCodec.ToJson(back).ToJsonString());
     }
 

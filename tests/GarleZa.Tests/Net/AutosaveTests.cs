@@ -4,25 +4,25 @@ using GarleZa.Tests.Persistence;
 
 namespace GarleZa.Tests.Net;
 
-/// <summary>The session's autosave, whose answer the pause menu's "World saved." reports.</summary>
+/// <summary>The session's autosave as a hosted world's close makes it (HostedWorld.Close): its write has ended,
+/// and a failed one is reported in the host's log, by the time the close returns.</summary>
 [Collection("PartCatalog")]
 public class AutosaveTests
 {
     [Fact]
-    public void AutosaveReportsSuccessOnlyOnceItsWriteHasEnded()
+    public void ClosingAHostedWorldReportsAFailedSaveBeforeItReturns()
     {
         using var data = new TestData();
-        var session = GameSession.LoadSavegame(TestData.Save(TestData.World(out _, out _), "Voyage"), default, "Pilot");
-        session.Store = new SavegameStore(data.Root);
-        // A background write has not run when the call returns: no success is reported for it.
-        Assert.False(session.Autosave(false, 100));
-        Assert.True(session.FlushPendingSaveWrites());
-        Assert.True(session.Store.Exists("Voyage"));
-        Assert.True(session.Autosave(true, 200));
-        // A store whose folder cannot be made: the synchronous save reports the failed write.
-        string blocked = Path.Combine(data.Root, "blocked");
-        File.WriteAllText(blocked, "");
-        session.Store = new SavegameStore(blocked);
-        Assert.False(session.Autosave(true, 300));
+        var log = new List<string>();
+        var path = new SavegameStore(data.Root).Save(TestData.Save(TestData.World(out _, out _), "Voyage"));
+        var hosted = HostedWorld.Open(new SavegameStore(data.Root), "Voyage", "Pilot", data.Root, null, false, log.Add, log.Add);
+        // The saves folder cannot be made: a file stands in its place.
+        string folder = Path.GetDirectoryName(path)!;
+        Directory.Delete(folder, true);
+        File.WriteAllText(folder, "");
+
+        hosted.Close(100);
+
+        Assert.Contains(log, line => line.StartsWith("Autosave failed", StringComparison.Ordinal));
     }
 }

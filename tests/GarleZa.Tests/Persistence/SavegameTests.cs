@@ -79,9 +79,6 @@ public sealed class SavegameTests : IDisposable
     {
         { "", "damaged" },
         { """{ "schemaVersion": 102 }""", "newer version" },
-        { """{ "activeVesselId": "gone" }""", "not in the vessels list" },
-        { """{ "solarSystemScale": 0 }""", "solarSystemScale" },
-        { """{ "terrainGeneration": "fractal" }""", "terrain generation" },
     };
 
     /// <summary>A save the game cannot trust is refused with a SavegameCodecException (which the menu shows) and

@@ -39,27 +39,6 @@ public sealed class FlightControlTests
         }
     }
 
-    /// <summary>A program's Set SAS mode block can ask for the anti-manoeuvre hold: the flight's SAS step
-    /// (Simulator.ApplySasAttitudeHold) hands it the burn direction the manoeuvre hold follows, and it aims
-    /// the nose against that burn.</summary>
-    [Fact]
-    public void AntiManeuverHoldAimsAgainstTheBurn()
-    {
-        var world = SimWorld.InOrbit(SimWorld.Rocket(), Orbit, Orbit, 0, out var vessel);
-        var burn = vessel.State.Velocity;
-        double Hold(SasHoldMode mode)
-        {
-            vessel.State.SasEnabled = true;
-            vessel.State.SasMode = mode;
-            SasControlResolver.Tick(world, vessel, new ControlInput(), true, 1.0 / 60, burn, world.Navigation);
-            Assert.Equal(mode, vessel.State.SasMode);
-            return vessel.State.SasReferenceAngle!.Value;
-        }
-
-        double along = Hold(SasHoldMode.Maneuver), against = Hold(SasHoldMode.AntiManeuver);
-        Assert.Equal(Math.PI, Math.Abs(Math.IEEERemainder(against - along, 2 * Math.PI)), 6);
-    }
-
     [Fact]
     public void WarpStepsUpToTheCapOfWhatTheCraftIsDoing()
     {

@@ -91,7 +91,7 @@ public static partial class PartDefCodec
         {
             c.Rcs = new RcsSpec
             {
-                FuelType = OptionalEnum(rc, "fuelType", FuelType.Kerolox),
+                FuelType = OptionalEnum(rc, "fuelType", FuelType.ElectricCharge),
                 CustomFuel = CustomFuelName(rc),
                 Isp = OptionalDouble(rc, "isp", 780),
                 ElectricDrawKw = OptionalDouble(rc, "electricDrawKw", 0),

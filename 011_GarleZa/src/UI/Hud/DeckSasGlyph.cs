@@ -67,7 +67,9 @@ namespace GarleZa.UI.Hud
                     Chevron(item, c, r * 0.55f, true, color, width);
                     break;
                 case SasHoldMode.Node:
+#if GARLEZA_OTHER_VERSION // another version's hold: this version's SAS offers no anti-maneuver mode
                 case SasHoldMode.AntiManeuver:
+#endif
                     Ring(item, c, r, color, width);
                     // The chevron points up for Node and down for AntiManeuver.
                     Chevron(item, c, r * 0.55f, mode == SasHoldMode.Node, color, width);
