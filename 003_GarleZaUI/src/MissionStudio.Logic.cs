@@ -118,16 +118,10 @@ internal sealed partial class MissionStudioSceneController
             return;
         }
 
-        // Without a craft handoff the studio holds a mission from the Mission Lab, which is
-        // written back to the mission store the lab lists.
+        // Without a craft handoff there is no blueprint to write the program into.
         if (!_hasCraftHandoff)
         {
-            try
-            {
-                new ScriptMissionStore().SaveUserMission(_mission!);
-                SetValidation(Loc.T("SAVED"), AppTheme.Green);
-            }
-            catch (Exception ex) { ShowError(ex.Message); }
+            ShowError(Loc.T("Open Automation from a rocket in the Builder before saving."));
             return;
         }
 

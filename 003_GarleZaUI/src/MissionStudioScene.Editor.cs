@@ -181,7 +181,7 @@ internal sealed partial class MissionStudioSceneController
     }
 
     /// <summary>
-    /// The last argument is a category: Play tone maps to SOUND, and setting or clearing a target
+    /// The last argument is a category: Play sound maps to SOUND, and setting or clearing a target
     /// maps to TARGET. Other entries get null.
     /// </summary>
     private LibraryEntry Entry(string label, ProgramBlockKind kind, ActionKind action = default)
@@ -227,7 +227,7 @@ internal sealed partial class MissionStudioSceneController
         => new LibraryEntry(Loc.T("If"), () =>
         {
             var block = DraftBlock.New(NextId("block"), ProgramBlockKind.If, default);
-            // "If" and "If / else" create the same Condition kind; only this flag tells them
+            // "If" and "If / else" create the same If kind; only this flag tells them
             // apart.
             block.NoElse = true;
             return block;

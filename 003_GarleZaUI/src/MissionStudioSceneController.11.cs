@@ -175,8 +175,12 @@ internal sealed partial class MissionStudioSceneController
                 block.ValueDirty = true;
                 block.EditedValue = null;
             }
-            else if (block.Action == ActionKind.SetThrottle ||
+#if GARLEZA_OTHER_VERSION // no part command of this version sets an engine's throttle (SetEngineThrottle)
+            else if (block.Action == ActionKind.SetEngineThrottle ||
                 IsHingeSettingCommand(block.Action))
+#else
+            else if (IsHingeSettingCommand(block.Action))
+#endif
             {
                 // A throttle, hinge range, or hinge speed command gets a
                 // starting value from the chosen part.
@@ -310,12 +314,15 @@ internal sealed partial class MissionStudioSceneController
                 ProgramType.Number(IsHingeSpeedCommand(block.Action)
                     ? ProgramUnit.RadiansPerSecond : ProgramUnit.Radians), selectForInlineEdit);
         }
-        if (block.Action == ActionKind.SetThrottle)
+#if GARLEZA_OTHER_VERSION // no part command of this version sets an engine's throttle (SetEngineThrottle)
+        if (block.Action == ActionKind.SetEngineThrottle)
         {
             AddProgramWords(row, Loc.T("to"));
             AddExpressionValueSocket(row, block,
-                ProgramType.Number(ProgramUnit.Fraction), selectForInlineEdit);
+                ProgramType.Number(ProgramUnit.Ratio), selectForInlineEdit,
+                allowTextEntry: true, blocksOnly: false);
         }
+#endif
         if (block.Action == ActionKind.StartFuelTransfer)
         {
             AddProgramWords(row, Loc.T("to"));

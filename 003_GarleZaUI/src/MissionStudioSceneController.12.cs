@@ -198,7 +198,7 @@ internal sealed partial class MissionStudioSceneController
         {
             DraftBlock block = blocks[index];
             if (LintProblem(block) is { } lint) add(lint, block.Id, canvas);
-            // RunningCheck and ConsoleGesture blocks get only the lint check, never the local
+            // BreakLoop and ContinueLoop blocks get only the lint check, never the local
             // probe.
             if (probe && block.Kind is not ProgramBlockKind.BreakLoop and not ProgramBlockKind.ContinueLoop &&
                 LocalItemError(block) is { } localError) add(localError, block.Id, canvas);

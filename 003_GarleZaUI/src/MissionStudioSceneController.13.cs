@@ -400,16 +400,8 @@ internal sealed partial class MissionStudioSceneController
         _frameProgramOnReady = true;
         var handoff = BuilderHandoff.Consume();
         _hasCraftHandoff = handoff is not null;
-        // Opened from the Mission Lab instead of the Builder, the studio edits the program of the
-        // mission's rocket; a null mission is a blank new one.
-        var mission = MissionLabHandoff.ConsumeEditMission();
-        _mission = _hasCraftHandoff ? null : mission ?? new Core.Sim.ScriptMissionDef
-        {
-            Id = "mission_" + Guid.NewGuid().ToString("N")[..8],
-            Blueprint = new GridBlueprint { Name = "Untitled Rocket" },
-            IsUserAuthored = true
-        };
-        _blueprint = handoff ?? _mission!.Blueprint;
+        _blueprint = handoff ?? new GridBlueprint { Name = "Untitled Rocket" };
+        if (MissionLabHandoff.ConsumeEditMission() is { } mission && !_hasCraftHandoff) _blueprint = mission.Blueprint;
         var program = BuilderHandoff.ConsumeFlightProgram();
         // Taking the flag out is what makes the handoff one-shot: a later trip
         // here must not be armed by this one.

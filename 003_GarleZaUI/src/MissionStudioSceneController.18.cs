@@ -290,7 +290,7 @@ internal sealed partial class MissionStudioSceneController
         // its failure handler.
         if (ProgramBlock.HoldsBlocks(block.Kind)) target.AddChild(InspectorAddButton(block.Kind == ProgramBlockKind.Guidance ? Loc.T("ADD FAILURE HANDLER") : Loc.T("ADD INSIDE"), () => OpenBlockPalette(new InsertionSlot(EventOwning(block), block.Body, block.Body.Count))));
         AddInspectorSection(target, null);
-        // Comment blocks are turned-off blocks, so they offer TURN BACK ON. Other blocks offer
+        // Disabled blocks are turned-off blocks, so they offer TURN BACK ON. Other blocks offer
         // TURN OFF, with the count shown when several blocks are selected.
         AddClipboardActions(target, block.Kind == ProgramBlockKind.Disabled ? InspectorActionButton(Loc.T("TURN BACK ON"), blockScope.OnTurnBackOn, LucideIcons.Eye) : InspectorActionButton(_selectedBlockIds.Count > 1 ? Loc.F("TURN OFF {0}", _selectedBlockIds.Count) : Loc.T("TURN OFF"), blockScope.OnTurnOff, LucideIcons.EyeOff));
         HFlowContainer saveRow = InspectorActionRow();

@@ -11,8 +11,8 @@ internal sealed partial class MissionStudioSceneController
 {
     /// <summary>
     /// Returns a rebuilt copy of the block tree and leaves the input untouched. Name changes only
-    /// for SetVariable blocks and for Repeat blocks with AskVariable set. Message text changes only
-    /// for Log and Comment blocks. Every other field is copied as is.
+    /// for SetVariable blocks and for AskPlayer blocks with AskVariable set. Message text changes only
+    /// for Log and SetButtonText blocks. Every other field is copied as is.
     /// </summary>
     private static ProgramBlock RenameVariableReferences(ProgramBlock block, string oldName, string newName)
     {

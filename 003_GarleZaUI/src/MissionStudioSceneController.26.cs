@@ -78,9 +78,13 @@ internal sealed partial class MissionStudioSceneController
 
             bool hasCondition = Kind == ProgramBlockKind.If
                 || Kind == ProgramBlockKind.While
+#if GARLEZA_OTHER_VERSION // no block of this version repeats until a condition (RepeatUntil)
+                || Kind == ProgramBlockKind.RepeatUntil
+#else
                 || Kind == ProgramBlockKind.Verbose
+#endif
                 || Kind == ProgramBlockKind.WaitUntil;
-            // Only if, while, repeat-until and wait-until blocks, or blocks with an exit
+            // Only if, while, verbose and wait-until blocks, or blocks with an exit
             // condition, go through ConditionBuilder. Every other kind passes its stored condition
             // through unchanged.
             ProgramExpression condition = hasCondition || HasExitCondition(this)

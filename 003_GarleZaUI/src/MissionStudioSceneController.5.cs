@@ -28,7 +28,12 @@ internal sealed partial class MissionStudioSceneController
         // A RepeatUntil block's root value slot may be empty. It is the one empty slot that
         // accepts a drop, and the dropped value becomes the whole tree.
         bool loopConditionSlot = existing is null && targetPath.Length == 0 && targetSlot.Field == ExpressionField.Value
-            && owner is DraftBlock loopOwner && loopOwner.Kind == ProgramBlockKind.Verbose;
+#if GARLEZA_OTHER_VERSION // no block of this version repeats until a condition (RepeatUntil)
+            && owner is DraftBlock loopOwner && loopOwner.Kind == ProgramBlockKind.RepeatUntil;
+#else
+            // Here that slot is a Log block's value, which its text socket takes (LogValueDropSocket).
+            && owner is DraftBlock loopOwner && loopOwner.Kind == ProgramBlockKind.Log;
+#endif
         if (existing is null && !loopConditionSlot)
             return null;
         // A palette template, or any drag with Alt held, copies the value. With no source, the

@@ -27,7 +27,7 @@ internal sealed partial class MissionStudioSceneController
         public Single CanvasY;
         public ProgramExpression OriginalCondition;
         public List<DraftBlock> Blocks { get; } = [];
-        public ProgramSensorKind Sensor { get; set; } = ProgramSensorKind.HeatFraction;
+        public ProgramSensorKind Sensor { get; set; } = ProgramSensorKind.AltitudeAgl;
         public Int32 ComparisonIndex { get; set; } = 3;
         public Double Threshold { get; set; } = 100000;
         public Boolean ConditionDirty { get; set; }

@@ -39,7 +39,7 @@ internal sealed partial class MissionStudioSceneController
         // that uses the name. The "set", "source" and "verbose" blocks name the variables declared
         // below. The part sensors and the transfer action name roles ("engines", "canopies",
         // "battery", "source tank", "destination tank") rather than part ids. The button style's
-        // "go" matches the key of the touch-button event, and the procedure's mass sensor reads
+        // "go" matches the key of the touch-button event, and the procedure's lights sensor reads
         // its own "part" parameter. Every block and expression in this program carries a distinct
         // id. The "message" value adds 2 and 3, giving a dimensionless 5. The ascent parameters
         // repeat the 150000 m of TargetAltitudeM with a delta-v of 0 and the default time limit,
@@ -59,7 +59,7 @@ internal sealed partial class MissionStudioSceneController
                             value: ProgramExpression.Constant("set-value", 100d, ProgramUnit.MetresPerSecond)),
                         new(
                             "source",
-                            ProgramBlockKind.Comment,
+                            ProgramBlockKind.Log,
                             value: ProgramExpression.Named(
                                 "source-value",
                                 ProgramExpressionKind.Variable,
@@ -71,7 +71,7 @@ internal sealed partial class MissionStudioSceneController
                             ProgramBlockKind.Guidance,
                             guidance: guidanceTask,
                             body: [
-                                new("recovery", ProgramBlockKind.Comment, message: "Burn failed; try another stage"),
+                                new("recovery", ProgramBlockKind.Log, message: "Burn failed; try another stage"),
                             ],
                             arguments: defaultGuidanceParameters),
                         new(
@@ -269,10 +269,10 @@ internal sealed partial class MissionStudioSceneController
                     [
                         new(
                             "part-parameter",
-                            ProgramBlockKind.Comment,
+                            ProgramBlockKind.Log,
                             value: ProgramExpression.PartSensorValue(
                                 "parameter-status",
-                                ProgramSensorKind.Mass,
+                                ProgramSensorKind.LightsOn,
                                 "part"),
                             message: "Part"),
                     ])],

@@ -114,7 +114,6 @@ internal sealed partial class MissionStudioSceneController
     private readonly MissionStudioScene _host;
     private FlightProgram? _originalProgram;
     private bool _hasCraftHandoff;
-    private GarleZa.Core.Sim.ScriptMissionDef? _mission;
     private bool _cinematic;
     private DraftEvent? _selectedEvent;
     private DraftBlock? _selectedBlock;
