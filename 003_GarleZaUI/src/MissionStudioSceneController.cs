@@ -312,7 +312,7 @@ internal sealed partial class MissionStudioSceneController
     }
 
     /// <summary>
-    /// The editor's own Enter-opens-chat path. Ignored while a text field
+    /// The editor's own path for the chat key. Ignored while a text field
     /// has focus.
     /// </summary>
     private bool TryOpenChat(InputEvent inputEvent)

@@ -62,8 +62,8 @@ public static class ProgramSensorTypes
     /// result with no change here.
     /// </summary>
     public static bool IsPartSensor(ProgramSensorKind sensor) =>
-        sensor is >= ProgramSensorKind.Throttle and <= ProgramSensorKind.CrossfeedOpen or
-                  >= ProgramSensorKind.PortDocked and <= ProgramSensorKind.FuelTransferRunning;
+        sensor is >= ProgramSensorKind.JointAngle and <= ProgramSensorKind.BatteryConnected or
+                  >= ProgramSensorKind.CrossfeedOpen and <= ProgramSensorKind.BatteryCharge;
 
     /// <summary>
     /// A sensor not listed falls through to a unitless number, so a new boolean or unit-bearing

@@ -74,7 +74,7 @@ public static class ArticulatedJointControl
             return true;
         }
 
-        // Selecting a new hinge releases every other non-free-swing joint so A/D drive exactly one at a
+        // Selecting a new hinge releases every other non-free-swing joint so the joint keys drive exactly one at a
         // time.
         var others = new List<string>();
         // The ids are gathered first, because removing from a HashSet while enumerating it throws.

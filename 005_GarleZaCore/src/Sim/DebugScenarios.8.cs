@@ -182,8 +182,8 @@ public static partial class DebugScenarios
     {
         var modes = new (string Key, string Label, string Brief)[]
         {
-            ("deploy", "EXTRACTION + REEFING", "Press C or tap the chute to extract, again to open fully. Watch the lines pay out."),
-            ("reefed", "REEFED CANOPY", "Inspect the narrow first stage. Press C or tap the chute to disreef."),
+            ("deploy", "EXTRACTION + REEFING", "Press N or tap the chute to extract, again to open fully. Watch the lines pay out."),
+            ("reefed", "REEFED CANOPY", "Inspect the narrow first stage. Press N or tap the chute to disreef."),
             ("splash", "SPLASHDOWN", "Let the capsule splash. Watch the unloaded canopy settle onto the water."),
             ("land", "LANDING", "Let the capsule land. The canopy should settle with slack lines."),
             ("reverse", "ENGINE REVERSAL", "Raise throttle and use IGNITION / Space. Reverse the descent, then shut down."),
@@ -191,7 +191,7 @@ public static partial class DebugScenarios
             ("cluster", "FOUR CANOPIES", "Four independent domes share one mount. Watch separation and uneven loading."),
             ("separate", "MULTIPLE MOUNTS", "Three parachute parts interact across the capsule. Tap one to cut it."),
             ("crowd", "CROWDED CLUSTER", "Twelve parachute parts on one capsule. Every dome opens and they overlap."),
-            ("cut", "CUT + FALL", "Press C or tap the chute to cut. Watch its momentum, trailing ropes, fall and fade."),
+            ("cut", "CUT + FALL", "Press N or tap the chute to cut. Watch its momentum, trailing ropes, fall and fade."),
             ("mars", "MARS THIN AIR", "Low density needs more area. Compare inflation and descent with Earth."),
             ("venus", "VENUS DENSE AIR", "Dense air tests low-speed inflation and opening-load stability."),
             ("titan", "TITAN RECOVERY", "Low gravity and dense air change the canopy load and descent rate."),

@@ -332,11 +332,17 @@ public sealed class ClockInstrument : IHudInstrument
         // The next event of each kind is handed over above, so "the" event is an identity of kind
         // and body, not of position; it reads "settling" while the warp it asked for converges.
         HudEvent wanted = new HudEvent();
-        long jobSerial = frame.Navigation.Generation;
         bool haveWanted = warping && WarpToPlanner.TryWantedEvent(frame.World, frame.Navigation.Timeline, lead, out wanted);
+#if GARLEZA_OTHER_VERSION // the warp-to jobs' service, keyed by the timeline serial, is another version's (WarpToJobs)
+        long jobSerial = frame.Navigation.Timeline.Serial;
+        string settling = haveWanted
+            ? _services.WarpToJobs.Settling(jobSerial, in wanted)
+            : null;
+#else
         string settling = haveWanted && WarpToPlanner.Settling(frame.World, _services.TimeWarp(), in wanted, lead)
             ? Loc.T("Settling")
             : null;
+#endif
         for (int i = 0; i < shown; i++)
         {
             // A null body id and an empty one count as the same body.

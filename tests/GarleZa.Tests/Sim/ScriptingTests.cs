@@ -56,4 +56,16 @@ public sealed class ScriptingTests
         Assert.Same(program, vessel.FlightProgram);
         Assert.Null(vessel.Autopilot);
     }
+
+    [Fact]
+    public void ProgramWaitingOnTheCraftsBodyCompilesAsAVesselReading()
+    {
+        // The body sensor's selection is a body's id, not a part's name.
+        var world = SimWorld.OnPad(SimWorld.Rocket(), out var vessel);
+        var wait = new ProgramBlock("wait", ProgramBlockKind.WaitUntil,
+            condition: ProgramExpression.SensorValue("body", ProgramSensorKind.PrimaryBodyIs));
+        Assert.True(new FlightProgramLaunch(OnStart(wait, Act("light", ActionKind.EngineOn)), armed: true).InstallOn(world, vessel));
+        SimWorld.Run(SimWorld.Flight(world), 1);
+        Assert.True(vessel.State.EngineOn);
+    }
 }
