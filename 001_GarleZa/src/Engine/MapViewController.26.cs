@@ -44,6 +44,24 @@ internal sealed partial class MapViewController
         _interiorQuadUvs = new Vector2[4];
         _horizonArc = new Vector2[HorizonSegments + 1];
         _structureOutline = new Vector2[65];
+        // The buffers the draws grow on demand start empty, since each draw reads their length
+        // before it first grows them.
+        _craftMarkerPoints = System.Array.Empty<Vector2>();
+        _craftMarkerAlphas = System.Array.Empty<float>();
+        _commNodeScreen = System.Array.Empty<Vec2D>();
+        _commNodePlaced = System.Array.Empty<bool>();
+        _mapCutVerts = System.Array.Empty<Vector2>();
+        _mapCutCols = System.Array.Empty<Color>();
+        _mapCutIndices = System.Array.Empty<int>();
+        _mapCutPictureVerts = System.Array.Empty<Vector2>();
+        _mapCutPictureUvs = System.Array.Empty<Vector2>();
+        _mapCutPictureCols = System.Array.Empty<Color>();
+        _mapCutPictureIndices = System.Array.Empty<int>();
+        _depositArcScratch = System.Array.Empty<Vector2>();
+        _depositDownScratch = System.Array.Empty<Vector2>();
+        _depositStripePoints = System.Array.Empty<Vector2>();
+        _depositSecondIndices = System.Array.Empty<int>();
+        _depositStripeColors = System.Array.Empty<Color>();
         // The plate's corners in MapMaterialCorner order, (-h,-h) (h,-h) (h,h) (-h,h), map onto the
         // picture's corners the way BodyPictureUv maps the disc, so plate and disc agree.
         _mapMaterialUvs[0] = new Vector2(0f, 0f);
