@@ -29,7 +29,11 @@ internal sealed partial class MapViewController
         // The current navigation target only offers STOP; NAVIGATE appears only for other bodies.
         if (World.NavTargetBodyId == body.Id)
         {
+#if GARLEZA_OTHER_VERSION // the tap sheet's primary actions are another version's (TapActionSheet has no primary style)
             menu.AddAction(Loc.T("STOP NAVIGATING"), () => { World.SetNavTargetBody(null); RequestRedraw(); }, primary: true);
+#else
+            menu.AddAction(Loc.T("STOP NAVIGATING"), () => { World.SetNavTargetBody(null); RequestRedraw(); });
+#endif
         }
         else if (!ActiveIsAstronaut()) // astronauts don't navigate
         {
@@ -44,10 +48,18 @@ internal sealed partial class MapViewController
                 if (World.NavTargetBodyId == body.Id)
                     NavigationUiRequests.ShowTarget(World);
                 RequestRedraw();
+#if GARLEZA_OTHER_VERSION // the tap sheet's primary actions are another version's (TapActionSheet has no primary style)
             }, primary: true);
+#else
+            });
+#endif
         }
         menu.AddAction(Loc.T("INFO"),
+#if GARLEZA_OTHER_VERSION // the tap sheet's primary actions are another version's (TapActionSheet has no primary style)
             () => _infoPanel = GarleZa.UI.BodyInfoPanel.Show(body, _host.GetParent() ?? _host, World.SolarSystem, World), primary: true);
+#else
+            () => _infoPanel = GarleZa.UI.BodyInfoPanel.Show(body, _host.GetParent() ?? _host, World.SolarSystem, World));
+#endif
         return menu;
     }
 

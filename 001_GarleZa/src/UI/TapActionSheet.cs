@@ -29,11 +29,9 @@ public sealed class TapActionSheet
     public void AddNote(string text) => Card.AddNote(text);
     public void AddNotice(string text) => Card.AddNotice(text);
 
-    /// An action button. With closesSheet, pressing it closes the sheet before the action runs;
-    /// a primary action is one the object's own menu offers (the deck card draws primary and
-    /// other actions alike, in the order they are added).
+    /// An action button. With closesSheet, pressing it closes the sheet before the action runs.
     public BaseButton AddAction(string text, Action action, bool enabled = true, bool destructive = false, string tooltip = null,
-        bool closesSheet = true, bool primary = false)
+        bool closesSheet = true)
         => Card.AddAction(text, action, enabled, destructive, tooltip, closesSheet);
 
     /// Lays the actions in a grid.

@@ -1434,10 +1434,10 @@ public static class AppTheme
 
     /// <summary>
     /// Status strip cell: tinted fill, stroke ring, and optional bottom accent. Without
-    /// <paramref name="fill"/> the cell is a bare ring; no halo is drawn, whatever <paramref name="glow"/> says.
+    /// <paramref name="fill"/> the cell is a bare ring.
     /// </summary>
     public static UiStyleBox LitBox(UiColor tint, float marginX = 0, float marginY = 0, bool bar = true, bool leftBar = false,
-        bool fill = true, bool glow = false)
+        bool fill = true)
     {
         // The fill is the tint at 14 % alpha, and the ring is the full tint.
         var box = Box(WithA(tint, fill ? 0.14f : 0f), tint, Radius, 1, marginX, marginY);

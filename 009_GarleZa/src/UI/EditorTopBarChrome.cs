@@ -198,8 +198,13 @@ public static class EditorTopBarChrome
         // Normal and disabled share the plate, so a disabled key differs only by its font colour.
         UiThemeBinding.AddUiStyleboxOverride(button, "normal", IconStyle(tint, 0f));
         UiThemeBinding.AddUiStyleboxOverride(button, "hover", HoverPlate());
+#if GARLEZA_OTHER_VERSION // a lit box's halo (glow) is another version's
         UiThemeBinding.AddUiStyleboxOverride(button, "pressed", AppTheme.LitBox(AppTheme.Accent, fill: true, glow: false));
         UiThemeBinding.AddUiStyleboxOverride(button, "hover_pressed", AppTheme.LitBox(AppTheme.Accent, fill: true, glow: false));
+#else
+        UiThemeBinding.AddUiStyleboxOverride(button, "pressed", AppTheme.LitBox(AppTheme.Accent, fill: true));
+        UiThemeBinding.AddUiStyleboxOverride(button, "hover_pressed", AppTheme.LitBox(AppTheme.Accent, fill: true));
+#endif
         UiThemeBinding.AddUiStyleboxOverride(button, "disabled", IconStyle(tint, 0f));
         UiThemeBinding.AddUiStyleboxOverride(button, "focus", AppTheme.EmptyFocus());
         if (applyFontColors)
