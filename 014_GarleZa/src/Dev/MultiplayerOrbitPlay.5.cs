@@ -122,7 +122,7 @@ namespace GarleZa.Dev
             {
                 gtask = new GuidanceTaskSpec
                 {
-#if GARLEZA_OTHER_VERSION
+#if GARLEZA_OTHER_VERSION // another version's burn kinds: here circularizing is a task of its own, which reads no delta-v
                     Kind = GuidanceTaskKind.Burn,
                     Burn = BurnKind.Circularize,
                     DeltaV = arg > 0 ? arg : 300.0,

@@ -241,7 +241,7 @@ public partial class MainMenu
         launch.Pressed += () => CreateSaveFromForm(edit.Text);
         Footer.AddChild(launch);
 
-#if GARLEZA_OTHER_VERSION
+#if GARLEZA_OTHER_VERSION // another version's name cleaning while typing (Licensing.SanitizePlayerName); here the name is cleaned when the key is pressed
         bool normalizingName = false;
         edit.TextChanged += _ =>
         {

@@ -131,16 +131,7 @@ public sealed class SteeringTests : IDisposable
     [Fact]
     public void FiringPoweredRcsShowsItsDrawInThePowerBalance()
     {
-        var block = Stock("rcs_2_3");
-        PartCatalog.ReplaceAll([.. SimWorld.StockParts, block with
-        {
-            Id = "test.ion-rcs", Rcs = new RcsSpec(block.Rcs!) { ElectricDrawKw = 12 },
-        }]);
-        var bp = SimWorld.Stack("Tug", SimWorld.Part("tank", "fuel_tank", 0, 1.6, 0.8),
-            SimWorld.Part("battery", "battery_slim", 0), SimWorld.Part("rcs", "test.ion-rcs", 0), SimWorld.Part("core", "command_probe", 0));
-        double orbit = SimWorld.EarthRadius + 300_000;
-        var sim = SimWorld.Flight(SimWorld.InOrbit(bp, orbit, orbit, 0, out var vessel));
-        vessel.State.RcsEnabled = true;
+        var sim = IonRcsTugInOrbit(out var vessel);
         SimWorld.Run(sim, 0.1);
         double idle = vessel.State.LastElectricNetKw;
         // Across the screen is along the block's nozzles, for a craft with its nose along its orbit.
@@ -151,23 +142,31 @@ public sealed class SteeringTests : IDisposable
         SimWorld.Run(sim, 0.1);
         Assert.Equal(idle, vessel.State.LastElectricNetKw, 6);
     }
-    /// <summary>A powered RCS block whose battery holds half a step's draw pushes half as hard that step: the flight
-    /// step sums the nozzles' force as RcsResources.Apply scaled them for the charge there was.</summary>
-    [Fact]
-    public void StarvedRcsPushesOnlyAsTheChargeLetsItFire()
+
+    /// <summary>A tug in a 300 km orbit whose RCS block draws 12 kW, with RCS on.</summary>
+    private static Simulator IonRcsTugInOrbit(out Vessel vessel)
     {
         var block = Stock("rcs_2_3");
         PartCatalog.ReplaceAll([.. SimWorld.StockParts, block with
         {
             Id = "test.ion-rcs", Rcs = new RcsSpec(block.Rcs!) { ElectricDrawKw = 12 },
         }]);
+        var bp = SimWorld.Stack("Tug", SimWorld.Part("tank", "fuel_tank", 0, 1.6, 0.8),
+            SimWorld.Part("battery", "battery_slim", 0), SimWorld.Part("rcs", "test.ion-rcs", 0), SimWorld.Part("core", "command_probe", 0));
+        double orbit = SimWorld.EarthRadius + 300_000;
+        var sim = SimWorld.Flight(SimWorld.InOrbit(bp, orbit, orbit, 0, out vessel));
+        vessel.State.RcsEnabled = true;
+        return sim;
+    }
+
+    /// <summary>A powered RCS block whose battery holds half a step's draw pushes half as hard that step: the flight
+    /// step sums the nozzles' force as RcsResources.Apply scaled them for the charge there was.</summary>
+    [Fact]
+    public void StarvedRcsPushesOnlyAsTheChargeLetsItFire()
+    {
         Vec2D Velocity(double translate, double chargeKwh)
         {
-            var bp = SimWorld.Stack("Tug", SimWorld.Part("tank", "fuel_tank", 0, 1.6, 0.8),
-                SimWorld.Part("battery", "battery_slim", 0), SimWorld.Part("rcs", "test.ion-rcs", 0), SimWorld.Part("core", "command_probe", 0));
-            double orbit = SimWorld.EarthRadius + 300_000;
-            var sim = SimWorld.Flight(SimWorld.InOrbit(bp, orbit, orbit, 0, out var vessel));
-            vessel.State.RcsEnabled = true;
+            var sim = IonRcsTugInOrbit(out var vessel);
             vessel.State.BatteryChargeKwh["battery"] = chargeKwh;
             sim.Input.RcsTranslateX = translate;
             sim.Tick(1.0 / 60);
