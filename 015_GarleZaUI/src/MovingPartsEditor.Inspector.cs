@@ -97,6 +97,8 @@ public partial class MovingPartsEditor : Control
             col.AddChild(Pair(
                 Number("X", at.X, 0.05, v => SetComTravelAtActiveKey(new Vec2D(v, at.Y)), unit: "m"),
                 Number("Y", -at.Y, 0.05, v => SetComTravelAtActiveKey(new Vec2D(at.X, -v)), unit: "m")));
+        if (ComTravel != null)
+            col.AddChild(IconButton(LucideIcons.RotateCcw, Loc.T("Back to the computed balance route"), ResetComTravel, true));
         return col;
     }
 

@@ -44,6 +44,8 @@ internal sealed partial class MapViewController
         _interiorQuadUvs = new Vector2[4];
         _horizonArc = new Vector2[HorizonSegments + 1];
         _structureOutline = new Vector2[65];
+        // One fade slot per NavMarkerSlot, where the field's initializer holds only the first two.
+        _navMarkerFades = CreateFadeSlots();
         // The buffers the draws grow on demand start empty, since each draw reads their length
         // before it first grows them.
         _craftMarkerPoints = System.Array.Empty<Vector2>();

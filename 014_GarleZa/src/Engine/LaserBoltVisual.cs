@@ -83,13 +83,13 @@ public partial class LaserBoltVisual : Node2D
             for (int s = 0; s < state.WeaponShots.Count; s++)
             {
                 WeaponShot shot = state.WeaponShots[s];
-                LaserSpec spec = SpecOf(units, shot.PartId);
+                LaserSpec spec = SpecOf(units, shot.PartId, out FlameColor color);
                 Vec2D head = hull + (shot.Position - state.PrecisePosition).Rotated(turn);
                 // The streak lies along the bolt's motion as the camera sees it.
                 Vec2D motion = shot.Velocity - state.Velocity + _sceneVelocity(vessel) - cameraVelocity;
                 Vec2D along = motion.LengthSquared > 1e-12 ? motion.Normalized() : shot.Velocity.Normalized();
                 double length = Math.Min(spec.BoltLengthMetres, shot.Velocity.Length * Math.Max(shot.Age, 1e-3));
-                Add(head - along * length, head, spec.BoltWidthMetres, pixel, ColorOf(spec, 1f));
+                Add(head - along * length, head, spec.BoltWidthMetres, pixel, ColorOf(color, 1f));
             }
 
             for (int u = 0; u < units.Count; u++)
@@ -128,12 +128,12 @@ public partial class LaserBoltVisual : Node2D
                 {
                     // The glow swells from the bolt's width to four times it as the charge fills.
                     double radius = spec.BoltWidthMetres * (1.0 + 3.0 * progress);
-                    Add(muzzle, muzzle, radius * 2.0, pixel, ColorOf(spec, (float)(0.3 + 0.7 * progress)));
+                    Add(muzzle, muzzle, radius * 2.0, pixel, ColorOf(unit.BoltColor, (float)(0.3 + 0.7 * progress)));
                 }
                 else
                 {
                     Vec2D end = muzzle + direction.Rotated(turn) * spec.RangeMetres;
-                    Add(muzzle, end, spec.BoltWidthMetres * 2.0, pixel, ColorOf(spec, 0.6f));
+                    Add(muzzle, end, spec.BoltWidthMetres * 2.0, pixel, ColorOf(unit.BoltColor, 0.6f));
                     Add(muzzle, end, spec.BoltWidthMetres * 0.6, pixel, Colors.White);
                 }
             }
@@ -168,21 +168,23 @@ public partial class LaserBoltVisual : Node2D
             : Array.Empty<VesselBlueprintRuntimeInfo.LaserUnit>();
     }
 
-    /// <summary>The spec of the laser that fired a shot; a part no longer on the hull draws as the sidearm.</summary>
-    private static LaserSpec SpecOf(IReadOnlyList<VesselBlueprintRuntimeInfo.LaserUnit> units, string partId)
+    /// <summary>The spec and bolt colour of the laser that fired a shot; a part no longer on the hull draws as the sidearm.</summary>
+    private static LaserSpec SpecOf(IReadOnlyList<VesselBlueprintRuntimeInfo.LaserUnit> units, string partId, out FlameColor color)
     {
         for (int i = 0; i < units.Count; i++)
         {
             if (units[i].InstanceId == partId)
             {
+                color = units[i].BoltColor;
                 return units[i].Spec;
             }
         }
+        color = EvaSidearm.Spec.BoltColor;
         return EvaSidearm.Spec;
     }
 
-    private static Color ColorOf(LaserSpec spec, float alpha)
-        => new(spec.BoltColor.R, spec.BoltColor.G, spec.BoltColor.B, alpha);
+    private static Color ColorOf(FlameColor color, float alpha)
+        => new(color.R, color.G, color.B, alpha);
 
     private void Add(Vec2D from, Vec2D to, double widthMetres, double pixel, Color color)
     {
