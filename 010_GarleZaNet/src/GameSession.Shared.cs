@@ -9,7 +9,7 @@ public sealed partial class GameSession
 {
     public bool Hosting => Host != null;
     public string? RoomCode => Host != null ? Host.RoomCode : Client?.RoomCode;
-    internal NetDiagnostics? Diagnostics => Host?.Diagnostics;
+    internal NetDiagnostics? Diagnostics { get; private set; }
 
     // ---- chat and server log ----
     private readonly ChatThrottle _chatThrottle = new();
@@ -165,10 +165,32 @@ public sealed partial class GameSession
     public IReadOnlyList<SessionHost.SharedRocket> SharedRockets =>
         Client != null ? Client.SharedRockets : Host?.RocketsFor(NetProtocol.HostPeerId) ?? new List<SessionHost.SharedRocket>();
     public bool SharedRocketsAvailable => Client?.SharedRocketsAvailable ?? Host != null;
-    public int SharedRocketsRevision => Client?.SharedRocketsRevision ?? 0;
+    public int SharedRocketsRevision => Client?.SharedRocketsRevision ?? Host?.RocketsRevision ?? 0;
     public void RefreshSharedRockets() => Client?.RequestSharedRockets();
-    public void LoadSharedRocket(string id, Action<string, string> done) => Client?.RequestSharedRocket(id, done);
-    public void DeleteSharedRocket(string id, Action<string, string> done) => Client?.DeleteSharedRocket(id, done);
+
+    /// <summary>Fetches one shared rocket's code; done gets the code or an error.</summary>
+    public void LoadSharedRocket(string id, Action<string, string> done)
+    {
+        if (Client != null)
+        {
+            Client.RequestSharedRocket(id, done);
+            return;
+        }
+        if (Host == null) return;
+        string? code = Host.ReadRocketCode(id);
+        done(code, code == null ? Loc.Wire("That rocket is no longer in this world.") : null);
+    }
+
+    /// <summary>Removes a rocket from the world's shared library; done gets an error, or none when removed.</summary>
+    public void DeleteSharedRocket(string id, Action<string, string> done)
+    {
+        if (Client != null)
+        {
+            Client.DeleteSharedRocket(id, done);
+            return;
+        }
+        if (Host != null) done(null, Host.DeleteRocket(NetProtocol.HostPeerId, id));
+    }
 
     /// <summary>Stores a rocket in the world's shared library (a new one when <paramref name="id"/> is null); done gets the stored id or an error.</summary>
     public void ShareRocket(string? id, string name, string code, Action<string, string> done)

@@ -205,9 +205,18 @@ public sealed partial class GameSession
         Client?.RequestRelaunch(design, bodyId, structureId, null, automation);
 
     // ---- links ----
-    public void AttachHost(SessionHost host) { Host = host; Client = null; }
+    public void AttachHost(SessionHost host) { Host = host; Client = null; host.Diagnostics = Diagnostics = OpenDiagnostics("host"); }
 
-    public void AttachClient(SessionClient client) { Client = client; Host = null; }
+    /// <summary>A client moving to a fresh session keeps the diagnostics its first session opened.</summary>
+    public void AttachClient(SessionClient client) { Client = client; Host = null; Diagnostics = client.Session?.Diagnostics ?? OpenDiagnostics("client"); }
+
+    /// <summary>This side's network diagnostics in the data folder, mirrored to <see cref="DiagnosticsConsole"/>.</summary>
+    private static NetDiagnostics OpenDiagnostics(string side)
+    {
+        var diagnostics = NetDiagnostics.Open(AppPaths.Root, side);
+        diagnostics.Mirror = DiagnosticsConsole;
+        return diagnostics;
+    }
 
     public void TakeChatFrom(GameSession old) => Chat = old.Chat;
 
@@ -231,6 +240,7 @@ public sealed partial class GameSession
     /// <summary>One frame: a shared world pumps its link and steps the authority frame; alone, the simulator steps.</summary>
     public void Tick(double dt)
     {
+        long started = System.Diagnostics.Stopwatch.GetTimestamp();
         LastWallDt = dt;
         PruneCues();
         if (Host != null)
@@ -245,6 +255,11 @@ public sealed partial class GameSession
             Client.TickAuthority(dt);
         }
         else Sim.Tick(dt);
+        if (Diagnostics is not { } diagnostics) return;
+        diagnostics.NoteFrame(dt, System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalSeconds);
+        if (!diagnostics.SampleDue()) return;
+        if (Host != null) Host.WriteDiagnostics(diagnostics);
+        else Client?.WriteDiagnostics(diagnostics);
     }
 
     /// <summary>Network pumping only: the world is held still while nobody plays.</summary>
@@ -261,8 +276,10 @@ public sealed partial class GameSession
     {
         Client?.Leave();
         Host?.Close();
+        Diagnostics?.Dispose();
         Host = null;
         Client = null;
+        Diagnostics = null;
     }
 
     public void NotifyAuthorityRestored() => ReplicaSceneRevision++;

@@ -72,6 +72,18 @@ public class SessionJobTests
         }
     }
 
+    /// <summary>The hosted world opens its diagnostics as its host attaches, and its ticks write the host's samples.</summary>
+    [Fact]
+    public void AHostedSessionOpensItsDiagnosticsAndATickWritesASample()
+    {
+        using var room = new LoopbackRoom();
+        var diagnostics = room.World.Session.Diagnostics!;
+        Assert.Same(diagnostics, room.World.Host.Diagnostics);
+        int samples = diagnostics.Recent(true).Length;
+        room.StepFor(NetDiagnostics.SampleSeconds + 0.2);
+        Assert.Contains(diagnostics.Recent(true).Skip(samples), line => line.Contains(" host world "));
+    }
+
     [Fact]
     public void ClientLeavesAndTheHostSeesItGo()
     {
