@@ -30,17 +30,18 @@ internal sealed partial class BodyStudioSceneController
             if (_maskBake != null) _maskBake.Disabled = true;
             return;
         }
+        _maskLastStats = WaterMaskStats.Measure(mask, width, height);
         var preview = new byte[rgba.Length];
         int water = 0;
         for (int i = 0; i < mask.Length; i++)
         {
             int o = i * 4;
-            // 0 marks water in the baker's mask; water is drawn half-way to pink.
+            // 0 marks water in the baker's mask; water is drawn MaskOverlayStrength of the way to pink.
             bool isWater = mask[i] == 0;
             if (isWater) water++;
-            preview[o] = isWater ? (byte)((rgba[o] + 255) / 2) : rgba[o];
-            preview[o + 1] = isWater ? (byte)(rgba[o + 1] / 2) : rgba[o + 1];
-            preview[o + 2] = isWater ? (byte)((rgba[o + 2] + 200) / 2) : rgba[o + 2];
+            preview[o] = isWater ? (byte)Mathf.Lerp(rgba[o], 255, MaskOverlayStrength) : rgba[o];
+            preview[o + 1] = isWater ? (byte)Mathf.Lerp(rgba[o + 1], 0, MaskOverlayStrength) : rgba[o + 1];
+            preview[o + 2] = isWater ? (byte)Mathf.Lerp(rgba[o + 2], 200, MaskOverlayStrength) : rgba[o + 2];
             preview[o + 3] = 255;
         }
         _maskPreview.Texture = ImageTexture.CreateFromImage(
@@ -50,10 +51,8 @@ internal sealed partial class BodyStudioSceneController
         if (_maskWarnings != null)
         {
             ClearChildren(_maskWarnings);
-            if (water == 0)
-                _maskWarnings.AddChild(UiKit.BodyLabel(Loc.T("No pixel counts as water: pick the water color or raise the tolerance."), 12, AppTheme.Warning));
-            else if (water == mask.Length)
-                _maskWarnings.AddChild(UiKit.BodyLabel(Loc.T("Every pixel counts as water: pick the water color or lower the tolerance."), 12, AppTheme.Warning));
+            foreach (string warning in BodyLookEditing.WaterMaskWarnings(_maskLastStats))
+                _maskWarnings.AddChild(UiKit.BodyLabel(warning, 12, AppTheme.Warning));
         }
         if (_maskBake != null) _maskBake.Disabled = water == 0 || water == mask.Length;
     }

@@ -537,6 +537,8 @@ namespace GarleZa.Engine
                 _chatWindowBefore = null;
                 _flightDeck.Controller.Conceal("chat", menu);
             };
+            _chatOverlay.FocusDeskWindow = () =>
+                (_flightDeck?.Controller.Instrument("chat") as ChatInstrument)?.FocusInput();
         }
 
         /// <summary>

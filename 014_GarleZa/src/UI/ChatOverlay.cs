@@ -88,6 +88,9 @@ public partial class ChatOverlay : Control
     /// <summary>Puts the deck's chat window back the way it was before it was revealed.</summary>
     public Action ConcealDeskWindow { get; set; }
 
+    /// <summary>Puts the caret in the deck's chat window's line to type into.</summary>
+    public Action FocusDeskWindow { get; set; }
+
     /// <summary>Test seam: how many listeners the unread count has.</summary>
     public int DevUnreadSubscribers => UnreadChanged?.GetInvocationList().Length ?? 0;
 
@@ -187,6 +190,7 @@ public partial class ChatOverlay : Control
             _deskRevealed = true;
             _panel.Visible = false;
             _session.Chat.ReadSeq = _session.Chat.LastSeq;
+            if (ChatFocusRules.TakesFocus(cause)) FocusDeskWindow?.Invoke();
             return;
         }
         _transient = ChatFocusRules.OpensTransiently(cause, _panel.Visible);
