@@ -1,5 +1,6 @@
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
+using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
@@ -102,5 +103,26 @@ public sealed class LaunchTests
         sim.Tick(1.0 / 60);
         Assert.False(vessel.State.EngineOn);
         Assert.Equal(fuel, VesselFuel.PropellantKg(vessel), 6);
+    }
+
+    /// <summary>AssemblyCompiler over the pod set on the tank from a frame at angle 0 and offset 0: the frame
+    /// seam is cut and welded back, so the pod's segment rides welded to the tank's, as the frameless stack
+    /// is one piece.</summary>
+    [Fact]
+    public void PodOnAFrameCompilesWeldedToTheTankBelow()
+    {
+        var bp = SimWorld.Stack("Framed", SimWorld.Part("tank", "fuel_tank", 0), SimWorld.Part("pod", "command_probe", 0));
+        Assert.Single(AssemblyCompiler.Compile(bp).Segments);
+
+        var framed = new GridBlueprint
+        {
+            Name = bp.Name, Parts = [bp.Parts[0], new GridPart(bp.Parts[1]) { FrameId = "f" }],
+            Frames = [new BlueprintFrame { Id = "f" }],
+        };
+        var assembly = AssemblyCompiler.Compile(framed);
+        Assert.Equal(2, assembly.Segments.Count);
+        Assert.Equal(LinkKind.Fixed, Assert.Single(assembly.Links).Kind);
+        var weld = Assert.Single(assembly.Bonds);
+        Assert.Equal((BondKind.Weld, "tank", "pod"), (weld.Kind, weld.ParentPartId, weld.ChildPartId));
     }
 }

@@ -4,10 +4,11 @@ using GarleZa.Core.Rocket.Parts;
 namespace GarleZa.Core.Rocket.Blueprint;
 
 /// <summary>
-/// Which placed parts of a blueprint touch: every pair on one frame that shares a stretch of face or
-/// overlaps, with the world faces involved (0 up, 1 right, 2 down, 3 left), whether the shared stretch
-/// lies where both parts may attach (<see cref="FaceBonds"/>), and the payloads a welding fairing shell
-/// wraps. Built once per blueprint; all geometry is in grid cells.
+/// Which placed parts of a blueprint touch: every pair, on one frame or across frames, that shares a stretch
+/// of face or overlaps, with the world faces involved (0 up, 1 right, 2 down, 3 left, each on its part's
+/// frame), whether the shared stretch lies where both parts may attach (<see cref="FaceBonds"/>), and the
+/// payloads a welding fairing shell wraps. Built once per blueprint; all geometry is in grid cells, and the
+/// pairs are tested with each part placed through its frame's pose.
 /// </summary>
 public sealed class BlueprintContactGraph
 {
@@ -94,6 +95,7 @@ public sealed class BlueprintContactGraph
         _parts = new PartInfo[n];
         var index = new Dictionary<string, int>(n);
         var outlines = new Vec2D[n][];
+        var poses = new FramePose[n];
         var bounds = new (double MinX, double MinY, double MaxX, double MaxY)[n];
         for (int i = 0; i < n; i++)
         {
@@ -104,7 +106,8 @@ public sealed class BlueprintContactGraph
             var (w, h) = PartOrientation.CellSize(part, def);
             var outline = part.Precise ? PartFootprint.Outline(def, part, w, h) : PartFootprint.WarpedOutline(def, part, w, h);
             _parts[i] = new PartInfo(part, def, w, h, outline, PartFootprint.ColliderPolygons(def, part, w, h));
-            outlines[i] = _parts[i].OutlineOrRect;
+            poses[i] = blueprint.PoseOf(part).InCells();
+            outlines[i] = _parts[i].OutlineOrRect.Select(poses[i].Apply).ToArray();
             bounds[i] = PartFootprint.Bounds(outlines[i]);
         }
         IndexById = index;
@@ -115,11 +118,11 @@ public sealed class BlueprintContactGraph
             if (_parts[i].Def is null) continue;
             for (int j = i + 1; j < n; j++)
             {
-                if (_parts[j].Def is null || parts[i].FrameId != parts[j].FrameId) continue;
+                if (_parts[j].Def is null) continue;
                 double eps = PartFootprint.EpsilonAt(Math.Max(Math.Abs(bounds[i].MaxX), Math.Abs(bounds[i].MaxY)));
                 if (bounds[i].MinX > bounds[j].MaxX + eps || bounds[j].MinX > bounds[i].MaxX + eps
                     || bounds[i].MinY > bounds[j].MaxY + eps || bounds[j].MinY > bounds[i].MaxY + eps) continue;
-                if (!TryContact(i, j, outlines[i], outlines[j], out var contact, out bool bonds)) continue;
+                if (!TryContact(i, j, outlines[i], outlines[j], poses[i], poses[j], out var contact, out bool bonds)) continue;
                 int ci = _contacts.Count;
                 _contacts.Add(contact);
                 _faceBonds.Add(bonds);
@@ -153,10 +156,12 @@ public sealed class BlueprintContactGraph
 
     private static BlueprintContactGraph Build(GridBlueprint blueprint) => new(blueprint);
 
-    private bool TryContact(int i, int j, Vec2D[] a, Vec2D[] b, out Contact contact, out bool bonds)
+    private bool TryContact(int i, int j, Vec2D[] a, Vec2D[] b, FramePose poseA, FramePose poseB, out Contact contact, out bool bonds)
     {
         var pa = _parts[i].Part;
         var pb = _parts[j].Part;
+        // The quarter turns from A's frame to B's: A's face d meets B's face d + 2 + turn.
+        int turn = (int)Math.Round((poseA.AngleDeg - poseB.AngleDeg) / 90);
         if (PartFootprint.Overlaps(a, b))
         {
             // The face towards the other part's centre, for callers that read one off an overlap.
@@ -165,8 +170,10 @@ public sealed class BlueprintContactGraph
             double dx = cb.X - ca.X, dy = cb.Y - ca.Y;
             int dir = Math.Abs(dy) >= Math.Abs(dx) ? (dy >= 0 ? PartOrientation.Up : PartOrientation.Down)
                 : dx >= 0 ? PartOrientation.Right : PartOrientation.Left;
-            bool clipped = HullsOverlap(_parts[i], _parts[j], 0, 0, 0, 0);
-            contact = new Contact(i, j, dir, (dir + 2) & 3, true, clipped);
+            dir = (dir - (int)Math.Round(poseA.AngleDeg / 90)) & 3;
+            bool clipped = PartFootprint.HullsOverlap(a, _parts[i].Polygons?.Select(p => p.Select(poseA.Apply).ToArray()).ToArray(),
+                b, _parts[j].Polygons?.Select(p => p.Select(poseB.Apply).ToArray()).ToArray());
+            contact = new Contact(i, j, dir, (dir + 2 + turn) & 3, true, clipped);
             bonds = true;
             return true;
         }
@@ -178,13 +185,13 @@ public sealed class BlueprintContactGraph
         for (int d = 0; d < 4; d++)
         {
             var (a0, a1) = PartFootprint.FaceEdge(a, PartOrientation.LocalDirOfWorldFace(pa.Rotation, pa.Mirrored, d));
-            var (b0, b1) = PartFootprint.FaceEdge(b, PartOrientation.LocalDirOfWorldFace(pb.Rotation, pb.Mirrored, (d + 2) & 3));
+            var (b0, b1) = PartFootprint.FaceEdge(b, PartOrientation.LocalDirOfWorldFace(pb.Rotation, pb.Mirrored, (d + 2 + turn) & 3));
             double length = PartFootprint.SharedLength(a0, a1, b0, b1);
             if (length > bestLength) { best = d; bestLength = length; edges = (a0, a1, b0, b1); }
         }
         if (best < 0) { contact = default; bonds = false; return false; }
 
-        int opposite = (best + 2) & 3;
+        int opposite = (best + 2 + turn) & 3;
         contact = new Contact(i, j, best, opposite, false, false);
         // The shared stretch, as A's edge parameters, then mapped onto each face.
         var (s0, s1) = SharedStretch(edges.A0, edges.A1, edges.B0, edges.B1);
