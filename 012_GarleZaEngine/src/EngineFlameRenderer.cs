@@ -12,7 +12,8 @@ namespace GarleZa.Engine;
 /// Draws the exhaust of every firing engine of one vessel: each plume outlet of the engine's flame
 /// style is a <see cref="FlameRibbonNode"/> strip from the bell's exit along the (gimballed) thrust
 /// axis, shaded by the engine plume shader, its length and width following the engine's firing
-/// level and the air around it. Plumes in air also feed the volumetric plume trail.
+/// level and the air around it. Plumes in air, and plumes that reach a surface, also feed the
+/// volumetric plume trail.
 /// </summary>
 public sealed partial class EngineFlameRenderer : Node2D
 {
@@ -23,7 +24,7 @@ public sealed partial class EngineFlameRenderer : Node2D
     private const int Rows = 8;
     /// <summary>Where the bell pivots, as a fraction of the part's height from its top, for art without a rotor.</summary>
     private const double DefaultBellPivot = 0.5;
-    /// <summary>A jetpack puff at full intensity, as shares of the suit's height (length) and width.</summary>
+    /// <summary>An RCS puff at full intensity with no authored size, as shares of the part's height (length) and width.</summary>
     private const double JetpackPuffLength = 0.5, JetpackPuffWidth = 0.3;
 
     private static readonly StringName CoolColorParam = "cool_color", HotColorParam = "hot_color";
@@ -32,6 +33,17 @@ public sealed partial class EngineFlameRenderer : Node2D
     private static readonly StringName ShockStrengthParam = "shock_strength", ShockSpacingParam = "shock_spacing";
     private static readonly StringName AtmosphereParam = "atmosphere", ThrottleParam = "throttle";
     private static readonly StringName BrightnessParam = "brightness", SeedParam = "seed";
+    private static readonly StringName TemperatureParam = "temperature", CoreWidthParam = "core_width";
+    private static readonly StringName SpreadingParam = "spreading", RadialFlatnessParam = "radial_flatness";
+    private static readonly StringName VacuumGlowParam = "vacuum_glow", DistortParam = "distort", FlickerParam = "flicker";
+    private static readonly StringName SwirlParam = "swirl", SwirlSpeedParam = "swirl_speed", SwirlScaleParam = "swirl_scale";
+    private static readonly StringName SwirlStartParam = "swirl_start", ScrollSpeedParam = "scroll_speed";
+    private static readonly StringName TailPowerParam = "tail_power", ExpansionRatioParam = "expansion_ratio";
+    private static readonly StringName ApertureParam = "aperture", VacuumLengthBoostParam = "vacuum_length_boost";
+    private static readonly StringName AfterburnParam = "afterburn", MachDiskParam = "mach_disk", SootFilmParam = "soot_film";
+    private static readonly StringName SpikeTipParam = "spike_tip", SmokeParam = "smoke";
+    private static readonly StringName PulseIntervalParam = "pulse_interval", PulseLengthParam = "pulse_length";
+    private static readonly StringName PulseFloorParam = "pulse_floor", PulseOffsetParam = "pulse_offset";
     private static Shader? _plumeShader, _stockPlumeShader;
     private static bool _plumeShaderTried, _stockPlumeShaderTried;
 
@@ -143,9 +155,10 @@ public sealed partial class EngineFlameRenderer : Node2D
                     Feed(vessel, part, def, i, start, direction, length, width, level, atmosphere, delta, look);
                 }
             });
-            // A suit's jetpack is no engine part: its puffs follow the nozzles that fired in the step shown.
-            if (visual && vessel.State.Astronaut != null)
-                DrawJetpack(vessel, atmosphere, time);
+            // RCS valves (a suit's jetpack among them) are no engine parts: their puffs follow the nozzles
+            // that fired in the step shown.
+            if (visual)
+                DrawRcs(vessel, atmosphere, time);
         }
         // Plumes of engines that stopped, or of a hidden pass, are hidden.
         _unused.Clear();
@@ -176,25 +189,31 @@ public sealed partial class EngineFlameRenderer : Node2D
         }
     }
 
-    /// <summary>The suit's jetpack puffs: a cold-gas plume from each fired nozzle against its thrust, its length and
-    /// firing level following the nozzle's recorded intensity.</summary>
-    private void DrawJetpack(Vessel vessel, double atmosphere, double time)
+    /// <summary>Each part's RCS puffs: a plume in the part's RCS flame from each fired nozzle against its thrust, its
+    /// length and firing level following the nozzle's recorded intensity.</summary>
+    private void DrawRcs(Vessel vessel, double atmosphere, double time)
     {
-        if (vessel.Blueprint!.Parts is not [var part, ..] || PartCatalog.Resolve(part) is not { } def
-            || !vessel.State.RcsNozzleIntensity.TryGetValue(part.InstanceId, out var intensities)) return;
-        FlameStyle look = FlameStyle.ForRcs(def);
-        Transform2D basis = RocketSprite.PartBasisFor(vessel, part, def, true);
-        var (scaleX, scaleY) = PartOrientation.ScaleFactors(def, part);
-        for (int i = 0; i < intensities.Count; i++)
+        foreach (GridPart part in vessel.Blueprint!.Parts)
         {
-            double level = intensities[i];
-            if (level <= 0) continue;
-            // Part space runs Y up and the sprite Y down; the gas leaves against the nozzle's thrust.
-            RcsNozzle nozzle = def.RcsNozzles[i];
-            Vector2 start = basis * new Vector2((float)(nozzle.Position.X * scaleX), (float)(-nozzle.Position.Y * scaleY));
-            Vector2 direction = basis.BasisXform(new Vector2((float)-nozzle.ThrustDirection.X, (float)nozzle.ThrustDirection.Y)).Normalized();
-            Draw((part.InstanceId, i), look, def, start, direction, (float)(def.Height * JetpackPuffLength * Math.Sqrt(level)),
-                (float)(def.Width * JetpackPuffWidth), (float)level, (float)atmosphere, Brightness(part.InstanceId, look, time));
+            if (PartCatalog.Resolve(part) is not { } def
+                || !vessel.State.RcsNozzleIntensity.TryGetValue(part.InstanceId, out var intensities)) continue;
+            FlameStyle look = DebugStyleOverride?.Invoke(def) ?? FlameStyle.ForRcs(def);
+            double length = def.Rcs?.FlameLengthCells > 0 ? def.Rcs.FlameLengthCells * CellMetres : def.Height * JetpackPuffLength;
+            double width = def.Rcs?.FlameWidthCells > 0 ? def.Rcs.FlameWidthCells * CellMetres : def.Width * JetpackPuffWidth;
+            Transform2D basis = RocketSprite.PartBasisFor(vessel, part, def, true);
+            var (scaleX, scaleY) = PartOrientation.ScaleFactors(def, part);
+            for (int i = 0; i < intensities.Count; i++)
+            {
+                double level = intensities[i];
+                if (level <= 0) continue;
+                // Part space runs Y up and the sprite Y down; the gas leaves against the nozzle's thrust.
+                RcsNozzle nozzle = def.RcsNozzles[i];
+                Vector2 start = basis * new Vector2((float)(nozzle.Position.X * scaleX), (float)(-nozzle.Position.Y * scaleY));
+                Vector2 direction = basis.BasisXform(new Vector2((float)-nozzle.ThrustDirection.X, (float)nozzle.ThrustDirection.Y)).Normalized();
+                // Valve ribbons key below the part's engine outlets, so a part with both keeps each.
+                Draw((part.InstanceId, -1 - i), look, def, start, direction, (float)(length * Math.Sqrt(level)),
+                    (float)width, (float)level, (float)atmosphere, Brightness(part.InstanceId, look, time));
+            }
         }
     }
 
@@ -267,6 +286,31 @@ public sealed partial class EngineFlameRenderer : Node2D
             material.SetShaderParameter(EdgeSoftnessParam, (float)look.EdgeSoftness);
             material.SetShaderParameter(ShockStrengthParam, (float)(look.ShockStrength * atmosphere));
             material.SetShaderParameter(ShockSpacingParam, (float)look.ShockSpacing);
+            material.SetShaderParameter(TemperatureParam, (float)look.Temperature);
+            material.SetShaderParameter(CoreWidthParam, (float)look.CoreWidth);
+            material.SetShaderParameter(SpreadingParam, (float)look.Spreading);
+            material.SetShaderParameter(RadialFlatnessParam, (float)look.RadialFlatness);
+            material.SetShaderParameter(VacuumGlowParam, (float)look.VacuumGlow);
+            material.SetShaderParameter(DistortParam, (float)look.Distort);
+            material.SetShaderParameter(FlickerParam, (float)look.Flicker);
+            material.SetShaderParameter(SwirlParam, (float)look.Swirl);
+            material.SetShaderParameter(SwirlSpeedParam, (float)look.SwirlSpeed);
+            material.SetShaderParameter(SwirlScaleParam, (float)look.SwirlScale);
+            material.SetShaderParameter(SwirlStartParam, (float)look.SwirlStart);
+            material.SetShaderParameter(ScrollSpeedParam, (float)look.ScrollSpeed);
+            material.SetShaderParameter(TailPowerParam, (float)look.TailPower);
+            material.SetShaderParameter(ExpansionRatioParam, (float)look.ExpansionRatio);
+            material.SetShaderParameter(ApertureParam, (float)look.Aperture);
+            material.SetShaderParameter(VacuumLengthBoostParam, (float)look.VacuumLengthBoost);
+            material.SetShaderParameter(AfterburnParam, (float)look.Afterburn);
+            material.SetShaderParameter(MachDiskParam, (float)look.MachDisk);
+            material.SetShaderParameter(SootFilmParam, (float)look.SootFilm);
+            material.SetShaderParameter(SpikeTipParam, (float)look.SpikeTip);
+            material.SetShaderParameter(SmokeParam, (float)look.Smoke);
+            material.SetShaderParameter(PulseIntervalParam, (float)look.PulseInterval);
+            material.SetShaderParameter(PulseLengthParam, (float)look.PulseLength);
+            material.SetShaderParameter(PulseFloorParam, (float)look.PulseFloor);
+            material.SetShaderParameter(PulseOffsetParam, (float)look.PulseOffset);
             material.SetShaderParameter(AtmosphereParam, atmosphere);
             material.SetShaderParameter(ThrottleParam, level);
             material.SetShaderParameter(BrightnessParam, brightness);
@@ -277,7 +321,8 @@ public sealed partial class EngineFlameRenderer : Node2D
     private void Feed(Vessel vessel, GridPart part, PartDef def, int outlet, Vector2 start, Vector2 direction,
         double length, double width, double level, double atmosphere, float delta, FlameStyle look)
     {
-        if (VolumetricTrail is not { EnabledNow: true } trail || atmosphere <= 0.002 || delta <= 0) return;
+        // The jet keeps to air by itself; a surface the exhaust reaches raises smoke in vacuum too.
+        if (VolumetricTrail is not { EnabledNow: true } trail || delta <= 0) return;
         // Sprite-local metres turn with the vessel into the world.
         double angle = vessel.State.Angle;
         double cos = Math.Cos(angle), sin = Math.Sin(angle);
@@ -285,8 +330,19 @@ public sealed partial class EngineFlameRenderer : Node2D
         // The sprite draws +Y down; the world runs +Y up.
         Vec2D nozzle = vessel.State.Position + Rotate(start.X, -start.Y);
         Vec2D exhaust = Rotate(direction.X * length, -direction.Y * length);
+        Vec2D along = Rotate(direction.X, -direction.Y);
+        FuelType fuel = look.Exhaust ?? def.Engine!.FuelType;
+        // The first surface along the exhaust bears the jet and takes its impact cloud.
+        PlumeImpingement.Hit? hit = World is { } world ? PlumeImpingement.FindAlongExhaust(world, vessel, nozzle, along, length) : null;
+        EngineVolumetricPlumeTrail.Support? support = hit is { } h
+            ? new EngineVolumetricPlumeTrail.Support(nozzle + along * h.Distance, h.Normal, h.SurfaceVelocity, h.SurfaceHalfWidth)
+            : null;
         trail.SubmitEmitter(vessel.Id, vessel.PrimaryBody.Id, part.InstanceId + "#" + outlet,
-            nozzle, exhaust, vessel.State.Velocity, width, def.Engine!.MaxThrust * level, def.Engine.FuelType,
-            (float)level, (float)atmosphere, delta, smoke: (float)look.Smoke);
+            nozzle, exhaust, vessel.State.Velocity, width, def.Engine!.MaxThrust * level, fuel,
+            (float)level, (float)atmosphere, delta, support, smoke: (float)look.Smoke);
+        if (hit is { } impact)
+            trail.SubmitImpactEmitter(vessel.Id, vessel.PrimaryBody.Id, part.InstanceId + "#" + outlet + "#impact",
+                nozzle + along * impact.Distance, exhaust, impact.Normal, impact.SurfaceVelocity, impact.SurfaceHalfWidth,
+                impact.Kind, width, def.Engine.MaxThrust * level, fuel, (float)level, (float)atmosphere, delta, (float)look.Smoke);
     }
 }
