@@ -199,7 +199,7 @@ public static partial class PoweredFlightIntegrator
             var state = vessel.State;
             WaterImpactResolver.ResolveBeforeIntegration(world, vessel, evalTime);
             double inertia = Math.Max(1e-3, vessel.Physics?.MomentOfInertia ?? 1.0);
-            Vec2D thrust = Thrust(world, vessel, h, out double thrustTorque);
+            Vec2D thrust = Thrust(world, vessel, controls.EffectiveRotation, h, out double thrustTorque);
             double mass = Math.Max(1e-3, VesselFuel.LiveMass(vessel));
             Vec2D gravity = GravityApplies(world, vessel)
                 ? Gravity.AccelerationAtPoint(state.Position, world.EffectiveMu(vessel.PrimaryBody), vessel.PrimaryBody.Radius)
@@ -261,12 +261,17 @@ public static partial class PoweredFlightIntegrator
     /// Burns the firing engines for <paramref name="dt"/> seconds: the fuel is drawn and the push
     /// (world, N) returned, with its torque about the centre of mass.
     /// </summary>
-    private static Vec2D Thrust(WorldState world, Vessel vessel, double dt, out double torque)
+    private static Vec2D Thrust(WorldState world, Vessel vessel, double rotation, double dt, out double torque)
     {
         torque = 0;
         var blueprint = vessel.Blueprint;
         if (blueprint is null || !VesselFuel.IsThrusting(vessel)) return Vec2D.Zero;
         var state = vessel.State;
+        if (ThrustGimbal.ShouldSnapAngularVelocityToZero(ThrustGimbal.HasSteerableFiringThrust(vessel), rotation, state.AngularVelocity))
+            state.AngularVelocity = 0;
+        // The gimbal's steering is worked in the blueprint's frame, the body's mirror: its spin and swing turn the other way.
+        state.GimbalAngle = -ThrustGimbal.PredictTorqueCancel(vessel, VesselFuel.MasterThrottle(state), -state.AngularVelocity,
+            pilotInput: rotation) ?? 0;
         var info = VesselBlueprintRuntimeInfo.Of(blueprint);
         var air = AmbientAir.At(vessel.PrimaryBody, state.Position);
         bool finite = !world.InfiniteFuelFor(vessel);
@@ -285,7 +290,8 @@ public static partial class PoweredFlightIntegrator
             double newtons = unit.ThrustPerThrottle * def.AtmosphericThrustScale(air) * level;
             if (!(newtons > 0)) continue;
             var (position, direction) = pose.TransformBodyPose(unit.Part.InstanceId, unit.RestBodyPosition,
-                EngineGimbal.Rotate(unit.RestBodyDirection, ThrustGimbal.CentreFor(state, in unit)));
+                EngineGimbal.Rotate(unit.RestBodyDirection,
+                    EngineGimbal.TotalFor(state.GimbalAngle, unit.GimbalRangeRad, ThrustGimbal.CentreFor(state, in unit))));
             push += direction * newtons;
             torque += (position - com).Cross(direction * newtons);
         }

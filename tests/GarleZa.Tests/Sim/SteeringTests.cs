@@ -2,14 +2,15 @@ using GarleZa.Core.Galaxy;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
+using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
 
 namespace GarleZa.Tests.Sim;
 
 /// <summary>What turns a craft beside its reaction wheels: the control surfaces of its wings, which the pilot's
-/// rotation and the SAS hold steer with in the air, and RCS nozzles, of which a side-mounted block keeps still
-/// those that would blow into its mount. The stock wings have no control surface and the stock RCS block no
-/// mount, so each test adds its part to the stock roster, as a mod part would be.</summary>
+/// rotation and the SAS hold steer with in the air, RCS nozzles, of which a side-mounted block keeps still
+/// those that would blow into its mount, and a thrusting engine's gimbal. The stock wings have no control surface
+/// and the stock RCS block no mount, so each of their tests adds its part to the stock roster, as a mod part would be.</summary>
 [Collection("PartCatalog")]
 public sealed class SteeringTests : IDisposable
 {
@@ -90,6 +91,27 @@ public sealed class SteeringTests : IDisposable
 
         Assert.True(Lead(false) > 0);
         Assert.Equal(0, Lead(true));
+    }
+
+    /// <summary>The stock lifter has no wheels and no RCS on: coasting, the pilot's rotation turns nothing; thrusting, the
+    /// flight step swings the Kestrel's gimbal (ThrustGimbal.PredictTorqueCancel) and the swing turns the craft, and the
+    /// GimbalAngle program sensor reads the engine off its centre.</summary>
+    [Fact]
+    public void ThrustingEngineTurnsTheCraftWithItsGimbalUnderThePilotsRotation()
+    {
+        double orbit = SimWorld.EarthRadius + 300_000;
+        var sim = SimWorld.Flight(SimWorld.InOrbit(SimWorld.Rocket(), orbit, orbit, 0, out var vessel));
+        var engine = vessel.Blueprint!.ByInstanceId("eng")!;
+        var def = PartCatalog.ByIdRequired("engine_kestrel");
+        sim.Input.Rotation = -1;
+        SimWorld.Run(sim, 0.25);
+        Assert.Equal(0, vessel.State.AngularVelocity);
+
+        sim.Input.PressEngineToggle(vessel.State, ignitionFullThrottle: true);
+        SimWorld.Run(sim, 0.25);
+        Assert.True(vessel.State.AngularVelocity < -0.1, $"spin {vessel.State.AngularVelocity} rad/s under thrust");
+        Assert.True(ProgramPartSensors.TryRead(ProgramSensorKind.GimbalAngle, vessel, engine, def, out double swing));
+        Assert.True(swing > EngineGimbal.CentreRad(engine, def), $"gimbal {swing} rad");
     }
 
     [Fact]
