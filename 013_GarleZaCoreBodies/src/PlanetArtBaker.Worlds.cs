@@ -55,8 +55,8 @@ public static partial class PlanetArtBaker
         var d = (TerraWorld)c.Data!;
         float elevation = TerraField(c, d, x, y, z, c.OctavesFor(d.NoiseFreq, 8),
             out float qx, out float qy, out float qz, out float smooth, TerraLimbFineFade(c, z));
-        if (c.Coast is not null && !c.Sphere) elevation = FollowCoast(c, d, elevation);
-        if (c.Liquid is { } liquid && !c.Sphere)
+        if (c.Coast is not null) elevation = FollowCoast(c, d, elevation);
+        if (c.Liquid is { } liquid)
         {
             // The body's water map holds the coast: past the slack the sea line obeys it, and
             // within it the height ramps across the line.
@@ -209,7 +209,7 @@ public static partial class PlanetArtBaker
     {
         var w = (SulfurWorld)c.Data!;
         Rgb[] p = c.Palette;
-        float mottle = Fbm(x * w.MottleFreq + w.Oz, y * w.MottleFreq + w.Ox, z * w.MottleFreq + w.Oy, c.OctavesFor(w.MottleFreq, 5), 0.5f);
+        float mottle = (0.1f + 1.8f * c.Turbulence) * Fbm(x * w.MottleFreq + w.Oz, y * w.MottleFreq + w.Ox, z * w.MottleFreq + w.Oy, c.OctavesFor(w.MottleFreq, 5), 0.5f);
         float along = x * w.StreakX + y * w.StreakY + z * w.StreakZ;
         Rgb colour = p[0] * (1f + 0.25f * mottle + 0.08f * Noise(along * 9f + w.Ox, mottle * 2f, w.Oy));
         colour = Rgb.Mix(colour, w.Tint, w.TintAmount * SmoothStep(-0.3f, 0.5f, mottle));
@@ -224,6 +224,8 @@ public static partial class PlanetArtBaker
             float ridge = Ridged(x * 9f + w.Ox, y * 9f + w.Oy, z * 9f + w.Oz, c.OctavesFor(9f, 4));
             colour *= 1f + mountain * (0.35f * ridge - 0.15f);
         }
+        // The polar terrain turns darker and redder as far as the caps reach.
+        colour = Rgb.Mix(colour, colour * new Rgb(0.72f, 0.52f, 0.42f), CapCover(c, x, y, z, c.IceCaps * 0.5f));
 
         for (int i = 0; i < c.VentCount; i++)
         {
@@ -326,7 +328,7 @@ public static partial class PlanetArtBaker
         d.HeightLow = Quantile(c, BadlandsHeightField, 0.02f);
         float high = Quantile(c, BadlandsHeightField, 0.98f);
         d.HeightScale = 1f / MathF.Max(high - d.HeightLow, 1e-3f);
-        d.BasinLevel = c.OceanLevel > 0.01f ? Quantile(c, BadlandsHeightField, c.OceanLevel * 0.8f) : -9f;
+        d.BasinLevel = c.OceanLevel > 0.01f ? (Quantile(c, BadlandsHeightField, c.OceanLevel * 0.8f) - d.HeightLow) * d.HeightScale : -9f;
         d.FlowLevel = d.FlowShare > 0f ? Quantile(c, BadlandsFlowField, 1f - d.FlowShare) : 9f;
         d.Rock = BuildAirless(c, c.Palette[0], c.Palette[5], c.Palette[1].Lighter(0.12f), BadlandsRockSalt);
         c.Data = d;
@@ -403,6 +405,13 @@ public static partial class PlanetArtBaker
         // Light from the upper left, softened on the flats.
         float shade = Math.Clamp(-slope * BadlandsReliefGain, -BadlandsReliefLimit, BadlandsReliefLimit) * (1f - basin);
         colour *= 1f + shade + BadlandsHillGain * hills;
+        // High clouds are dust: bands over the ground, as on deserts.
+        if (c.Clouds > 0.01f)
+        {
+            float detail = Fbm(x * 2f + c.Ox(8), y * 5f + c.Oy(8), z * 2f + c.Oz(8), c.OctavesFor(3f, 4), 0.5f);
+            float threshold = 0.4f - 0.45f * c.Clouds;
+            colour = Rgb.Mix(colour, p[1].Lighter(0.45f), SmoothStep(threshold, threshold + 0.3f, detail) * 0.45f * c.Clouds);
+        }
         return (colour * Limb(c, z, BadlandsLimb)).Clamped();
     }
 
