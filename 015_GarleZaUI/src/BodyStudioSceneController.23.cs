@@ -376,6 +376,8 @@ internal sealed partial class BodyStudioSceneController
                     _inputErrors.Remove(path);
                     RefreshAuthoredState();
                     MarkDirty(false);
+                    // A text row shows the restored value; the other rows have no field to redraw.
+                    if (binding.Edit is not null) binding.ResetText();
                 });
             binding.Reset = reset;
         }
@@ -496,7 +498,7 @@ internal sealed partial class BodyStudioSceneController
         // Optional values can be cleared once they hold something.
         if (!locked && NullableBodyFieldPaths.Contains(path) && _model.EffectiveNode(path) is not null)
             unitSlot.AddChild(Tool(LucideIcons.X, Loc.T("Clear this optional value"),
-                binding.Clear));
+                () => { binding.Clear(); binding.ResetText(); }));
 
         EndFieldRow(controls, unitSlot, toolSlot, reset);
     }

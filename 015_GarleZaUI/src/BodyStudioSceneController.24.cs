@@ -273,18 +273,17 @@ internal sealed partial class BodyStudioSceneController
         };
         // In stacked layout the minimum width is 0, so the field can shrink to the column.
         StyleStudioField(edit, new Vector2(UiKit.StackFormFields ? 0 : FieldInputMinWidth, 36), 12);
-        if (quantity is { } rowQuantity && unitLabel is not null)
-        {
-            // When the display unit changes, this same call builds the row again with values
-            // converted to the new unit.
-            RegisterUnitRow(rowQuantity, unitLabel, () => AddArrayItemText(col, path, index, key, label, kind));
-        }
         // The field's text is applied to this one entry of the array.
         var binding = new ArrayItemFieldBinding
         {
             Owner = this, Path = path, Index = index, Edit = edit, Kind = kind, Key = key,
             Quantity = quantity, DisplayQuantity = quantity ?? default, FieldLabel = Loc.T(label),
         };
+        if (quantity is { } rowQuantity && unitLabel is not null)
+        {
+            // When the display unit changes, the binding redraws this row's value in the new unit.
+            RegisterUnitRow(rowQuantity, unitLabel, binding.ResetText);
+        }
         edit.TextChanged += NumberAware(edit, kind, binding.ApplyText);
         inputRow.AddChild(edit);
         var unitSlot = FieldSlot(UnitSlotWidth());

@@ -189,7 +189,7 @@ internal sealed partial class BodyStudioSceneController
 			if (double.TryParse(text, NumberStyles.Float,
 				CultureInfo.InvariantCulture, out double parsed) && parsed is >= -10000 and <= 10000)
 			{
-				TerrainOffset = parsed;
+				ApplyTerrainOffsetText(text);
 			}
 		};
 		PlaceButton.Pressed += Place;

@@ -682,6 +682,8 @@ internal sealed partial class ModsScreenController
             chip.Toggled += on =>
             {
                 if (on) state.Abilities.Add(captured); else state.Abilities.Remove(captured);
+                // A new RCS starts on its part's side; taking RCS away takes back the mount's faces.
+                if (captured == PartAbility.Rcs) { if (on) state.RcsMount = PartEditorModel.NewRcsMount(state); else PartEditorModel.RcsRemoved(state); }
 #if GARLEZA_OTHER_VERSION // another version's category kept on the state; this one takes the category from the abilities when it builds the part
                 var abMetrics = _abilityMetrics(state.Abilities);
                 var abCategory = _categoryFromAbilities(abMetrics);
@@ -960,13 +962,7 @@ internal sealed partial class ModsScreenController
         settingsBox = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         settingsBox.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
         advBox.AddChild(settingsBox);
-        customSettings.Toggled += on =>
-        {
-            // Turning this off drops the rows. Turning it on again starts from an empty list, and
-            // null means the builder derives the rows from the abilities.
-            state.Settings = on ? new List<PartSettingDescriptor>() : null;
-            RebuildSettings();
-        };
+        customSettings.Toggled += OnSettingsToggled;
         RebuildSettings();
 
         // Compound part: placing it also places other parts with it.
@@ -983,12 +979,7 @@ internal sealed partial class ModsScreenController
                      Loc.T("Turned right"),
                      Loc.T("Upside down"),
                      Loc.T("Turned left")];
-        compToggle.Toggled += on =>
-        {
-            // As with settings, off drops the attachments and on starts from an empty list.
-            state.Compound = on ? new List<CompoundPartChild>() : null;
-            RebuildCompound();
-        };
+        compToggle.Toggled += OnCompoundToggled;
         RebuildCompound();
 
         RebuildAbilityFields();

@@ -111,8 +111,9 @@ internal sealed partial class ModsScreenController
             mp editor = scope.owner;
             PicturePicker.Open(editor.overlay, editor.owner.BuildMovingPartsAssets(editor.draftId), reference =>
             {
-                // Picking either picture starts a moving layer when there is none yet.
-                LayeredArtRef current = editor.state.LayeredArt ?? new LayeredArtRef();
+                // Picking either picture starts a moving layer when there is none yet, of the kind
+                // that suits the part's main type.
+                LayeredArtRef current = editor.state.LayeredArt ?? new LayeredArtRef { LayerKind = PartEditorModel.LayerKindFor(PartEditorModel.MainTypeOf(editor.state)) };
                 editor.SetLayeredArt(which == "main" ? current with { MainTexture = reference } : current with { RotorTexture = reference });
                 editor.RebuildMoreArt();
             }, editor.ShowLayerError, Loc.F("Choose {0}", layerLabel.ToLowerInvariant()), null);

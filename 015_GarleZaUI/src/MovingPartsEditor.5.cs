@@ -45,7 +45,8 @@ public partial class MovingPartsEditor : Godot.Control
 			var thumb = new PartThumbnail { CustomMinimumSize = AppTheme.Size(44, 44) };
 			modal.Content.AddChild(UiKit.DetailActionRow(
 				"", T(source.Name), details,
-				() => { modal.Close(); ApplyTemplate(source.Deploy); },
+				() => { modal.Close(); ApplyTemplate(AnimationTemplates.FitToPart(
+					source.Deploy, source.Width, source.Height, _def.Width, _def.Height)); },
 				leading: thumb));
 			thumbs.Add((thumb, source));
 		}
