@@ -307,6 +307,7 @@ public sealed class ClockInstrument : IHudInstrument
             // Exactly one of Warp and Stop is visible on each row.
             row.Stop.Visible = row.Active || (stoppable && WarpToPlanner.IsFor(frame.World, in evt, lead));
             row.Warp.Visible = !row.Stop.Visible;
+            SetUsable(row.Warp, WarpToPlanner.Check(frame.World, in evt, lead) == WarpToRefusal.None);
             // The lamp follows the planner only when the timeline serial moves.
             if (serial != row.StopSerial)
             {

@@ -35,9 +35,9 @@ internal sealed partial class FlightSceneController
         var hasNavTarget = _world.NavTargetBodyId != null
             || _world.NavTargetVesselId != null;
         var cardHidden = GarleZa.Core.Career.ScenarioMissionControl.ShouldHideCard(mission);
-        _controls.Controller.GuidanceAction += action => _guidanceActions.Add(action);
         // The overlay's callbacks for this mission and card, in one scope.
         var guidance = new TrainingGuidanceClosure { controller = this, mission = mission, cardHidden = cardHidden };
+        _controls.Controller.GuidanceAction += guidance.RecordAction;
         // Mission guidance input actions are queued in _guidanceActions for the completion check.
         // Unlike the other insets, the portrait top inset of 76 applies only on mobile portrait
         // while a nav target exists. A step with no Applies predicate always applies. The fallback

@@ -312,7 +312,7 @@ namespace GarleZa.Engine
             bool connected = WinchResolver.FindPair(_world, vesselId, partId) != null;
             var readout = new WinchReadout(
                 () => WinchResolver.FindPair(_world, vesselId, partId),
-                () => _world.EvalTime,
+                () => WinchResolver.RatedPullNewtons(owner, partId),
                 PartAnchorStillValid(partId, true), menu.Close);
             menu.Body.AddChild(readout);
             if (!connected)

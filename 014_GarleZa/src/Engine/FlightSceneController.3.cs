@@ -516,13 +516,8 @@ namespace GarleZa.Engine
                 && deck.Controller.Layout.Window("chat") is not { Collapsed: true };
             _chatOverlay.RevealDeskWindow = (menuAlreadyShown) =>
             {
-                if (_flightDeck == null || _flightDeck.Controller.Layout.Simple)
+                if (!RevealChatWindow(false))
                     return false;
-                // The chat's showing state and the menu state are recorded before revealing, so
-                // ConcealDeskWindow can restore them.
-                _chatWindowBefore =
-                    (_flightDeck.Controller.IsShowing("chat"), _hudWindowsMenu?.IsOpen ?? false);
-                _flightDeck.Controller.Reveal("chat");
                 if (menuAlreadyShown)
                     _hudWindowsMenu?.Close();
                 return true;
@@ -530,7 +525,7 @@ namespace GarleZa.Engine
             _chatOverlay.ConcealDeskWindow = () =>
             {
                 // Conceal only acts after a recorded reveal and passes the first recorded element,
-                // whether chat was showing before.
+                // whether chat was hidden before.
                 if (_flightDeck == null || _chatWindowBefore is not (var menu, _))
                     return;
                 // Clearing the record makes a second conceal a no-op.

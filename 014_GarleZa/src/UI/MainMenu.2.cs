@@ -200,6 +200,7 @@ public partial class MainMenu : Control
         // A fresh lookup runs unless the cached list is being reused.
         BeginContinueLookup(refresh: !_reuseSaveList);
         AddMenuItem(box, Loc.T("PLAY"), () => PushScreen(BuildPlay));
+        AddMenuItem(box, Loc.T("MISSION LAB"), () => PushScreen(BuildMissionLab));
         AddMenuItem(box, Loc.T("MULTIPLAYER"), () => PushScreen(BuildMultiplayer));
         AddMenuItem(box, Loc.T("COMMUNITY HANGAR"),
                     () => GetTree().ChangeSceneToFile("res://scenes/community.tscn"));
