@@ -66,6 +66,14 @@ public sealed partial class GameSession
     {
         if (PlayerElsewhere(peerId) is { } elsewhere)
             return elsewhere.Interstellar ? Loc.Wire("Between the stars") : elsewhere.SystemId;
+        if (Client is { } client)
+        {
+            // The host tells a client who builds, who watches another player and which craft is home.
+            if (client.PeerInBuilder(peerId)) return Loc.Wire("In the builder");
+            if (client.PeerWatching(peerId) && ActiveVesselOf(peerId) is { } watched) return Loc.Wire("Watching {0}", watched.Name);
+            if (ActiveVesselOf(peerId) == null)
+                return client.PeerHomeVesselId(peerId) is { } home && World.ById(home) is { } own ? own.PrimaryBody.DisplayName : Loc.Wire("No craft");
+        }
         return ActiveVesselOf(peerId) is { } craft ? craft.PrimaryBody.DisplayName : Loc.Wire("In the builder");
     }
 

@@ -14,8 +14,11 @@ public sealed partial class GameSession
     /// <summary>The session most recently made; Bootstrap.Session is the one the screens show.</summary>
     public static GameSession? Current { get; private set; }
 
-    /// <summary>Runs surface warm-up work off the main thread; null runs it inline.</summary>
-    public static Action<Action>? SurfaceWarmupRunner { get; set; }
+    /// <summary>Runs surface warm-up work off the main thread; null warms no surface ahead.</summary>
+    public static Func<Action, Task>? SurfaceWarmupRunner { get; set; }
+
+    /// <summary>The bodies whose surfaces this session warmed ahead of a touchdown.</summary>
+    private SurfaceWarmup? _surfaceWarmup;
 
     /// <summary>Where network diagnostics lines go; null drops them.</summary>
     public static Action<string>? DiagnosticsConsole { get; set; }
@@ -247,6 +250,7 @@ public sealed partial class GameSession
         {
             Host.Pump();
             Host.TickAuthority(dt);
+            Host.RefreshSafeZones();
             Host.AfterTick();
         }
         else if (Client != null)
@@ -255,6 +259,12 @@ public sealed partial class GameSession
             Client.TickAuthority(dt);
         }
         else Sim.Tick(dt);
+        if (SurfaceWarmupRunner is { } runner)
+        {
+            _surfaceWarmup ??= new SurfaceWarmup(runner);
+            if (Host != null) Host.WarmSurfaces(_surfaceWarmup, Log, false);
+            else _surfaceWarmup.Update(World, Log);
+        }
         if (Diagnostics is not { } diagnostics) return;
         diagnostics.NoteFrame(dt, System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalSeconds);
         if (!diagnostics.SampleDue()) return;

@@ -221,7 +221,9 @@ public sealed partial class SessionClient
             return false;
         }
         _authorityMotionSequences[id] = sequence;
-        if (message.Domain is ulong domain) NoteVesselClock(id, domain);
+        // A craft whose clock changed carries what was shown onto its new clock, so it eases in rather than snaps.
+        if (message.Domain is ulong domain && !NoteVesselClock(id, domain) && _remote.TryGetValue(id, out RemoteMotion? carried))
+            _remote[id] = RemoteMotion.OnNewClock(carried, vessel, OwnerNow(vessel), DomainOf(vessel) != _serverDomainId);
         if (message.Ghost) _syncGhostIds.Add(id);
         else _syncGhostIds.Remove(id);
         RailsState? rails = message.ApplyTo(vessel, world.SolarSystem, PredatesStageEdit(id));

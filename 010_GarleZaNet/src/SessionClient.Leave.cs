@@ -47,7 +47,11 @@ public sealed partial class SessionClient
         var address = new PilotInputAddress(domain, epoch, pilot, lease);
         if (!address.IsValid || session.World.ById(vesselId) is not { } craft || _authorityInput?.Inputs.Address == address) return;
         _authorityInput?.Commands.Revoke();
-        _authorityInput = new SessionPilotInput(address, craft.State.Throttle);
+        _authorityInput = new SessionPilotInput(address, craft.State.Throttle)
+        {
+            ActionQueued = _localPresentation.QueueAction,
+            ActionRefused = RefusedPilotAction,
+        };
         _authorityInput.SynchronizeNavigation(session.World.Navigation);
         _authorityVessel = vesselId;
         if (SessionHost.ReadAuthorityCounter(message, "tick", out ulong tick)) HearAuthorityTick(tick, RealTime());

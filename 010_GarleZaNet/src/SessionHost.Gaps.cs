@@ -61,6 +61,7 @@ public sealed partial class SessionHost
     {
         world.CommOwners = CraftOwnersOf;
         MirrorCrewOwners(world);
+        PrepareProgramAuthorityStep(world);
     }
 
     /// <summary>Copies the session's crew owners into a system world that keeps its own table.</summary>
