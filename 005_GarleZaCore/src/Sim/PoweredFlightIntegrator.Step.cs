@@ -140,6 +140,7 @@ public static partial class PoweredFlightIntegrator
             requireResources: true);
         double mass = Math.Max(1e-3, VesselFuel.LiveMass(vessel)), inertia = vessel.Physics?.MomentOfInertia ?? 0;
         RcsResources.Apply(world, vessel, result, dt);
+        ArticulatedJointControl.StepFromRcs(vessel, result, dt);
         Vec2D force = Vec2D.Zero;
         double torque = 0;
         foreach (var fire in result.Fires)
@@ -234,6 +235,7 @@ public static partial class PoweredFlightIntegrator
             state.MoveBy(state.Velocity * h);
             state.Angle = Angles.WrapPi(state.Angle + state.AngularVelocity * h);
             SurfaceContactResolver.Resolve(world, vessel, h, simTime: t + h);
+            if (vessel.TouchingSurface) ArticulatedJointControl.StepSupportedGravity(vessel, gravity, h);
         }
         if (world.ContainsVessel(vessel))
             ThermalSource.Apply(vessel, dt, world.EvalTime, world.NoScorchMarksFor(vessel), world.BodyMotion,

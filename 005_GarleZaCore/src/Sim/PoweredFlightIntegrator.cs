@@ -160,7 +160,7 @@ public static partial class PoweredFlightIntegrator
         /// <summary>
         /// Angular acceleration a full input in the sign of <paramref name="direction"/> gives: wheels
         /// plus RCS at <paramref name="rcsAuthority"/> of its full scale, from the same allocation
-        /// the thrusters fire with.
+        /// the thrusters fire with, plus the gimbal of a thrusting engine.
         /// </summary>
         public double ForDirection(Vessel vessel, double direction, double rcsAuthority)
         {
@@ -168,6 +168,9 @@ public static partial class PoweredFlightIntegrator
             if (RcsAvailable && rcsAuthority > 0 && direction != 0 && MomentOfInertia > 0)
                 total += RcsAllocator.YawTorquePerInput(vessel, direction, rcsAuthority, new RcsAllocator.Workspace(),
                     VesselPoseSnapshot.For(vessel), VesselCollisionGeometry.CentreOfMassBodyLocal(vessel)) / MomentOfInertia;
+            if (MomentOfInertia > 0 && VesselFuel.IsThrusting(vessel))
+                total += ThrustGimbal.PilotAngularAccelerationPerInput(vessel, VesselBlueprintRuntimeInfo.Of(vessel, vessel.Blueprint),
+                    VesselPoseSnapshot.For(vessel), VesselRuntimePhysics.Of(vessel), VesselFuel.MasterThrottle(vessel.State));
             return total;
         }
     }

@@ -98,6 +98,8 @@ public sealed partial class Simulator
         {
             ParachuteResolver.TickAutoFullDeploy(State, dormant);
             ParachuteResolver.TickLandedAutoCut(State, dormant);
+            foreach (var vessel in State.Vessels)
+                if (vessel.Sleeping && !vessel.Pinned) ParachuteDynamics.StepSupported(State, vessel, scaled);
         }
         using (Profile("Sim.Hazards"))
         {
@@ -174,6 +176,7 @@ public sealed partial class Simulator
         PoweredFlightIntegrator.Integrate(State, vessel, input, end - start);
         if (!State.ContainsVessel(vessel)) return;
         PoweredFlightIntegrator.StepFreeSpaceJoints(State, vessel, end - start);
+        if (input != null) ArticulatedJointControl.StepFromArmInput(vessel, input, end - start, ArticulatedJointControl.HingeSpeedCap(State));
         SoiResolver.Resolve(State.SolarSystem, vessel, State.EvalTime, State.BodyMotion);
         EngineAirFailureResolver.Resolve(State, vessel);
         SolarSail.ResolveTear(State, vessel);
