@@ -4,6 +4,7 @@ using GarleZa.Core.Missions;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Scripting;
 using GarleZa.Core.Sim;
+using GarleZa.Net.Authority;
 using GarleZa.Persistence;
 
 namespace GarleZa.Net;
@@ -50,7 +51,14 @@ public sealed partial class GameSession
         bool singleActivePlayer = true, MissionCatalog? catalog = null, bool forceNBody = false,
         bool simulateOtherVessels = false)
     {
-        var session = new GameSession(SavegameAdapter.FromSavegame(save), gravityModel, catalog, forceNBody)
+        // A hosted world's restart checkpoint: the journeys a save requires come back with the host that readmits
+        // them; otherwise the checkpoint is only checked whole and the world opens from its saved state.
+        var restart = save.AuthorityRestart is { } encoded ? Convert.FromBase64String(encoded) : null;
+        var journeys = restart != null && save.AuthorityRestartRequired
+            ? SessionRestartCheckpointCodec.DecodeJourneysAcrossContent(restart) : null;
+        if (restart != null && journeys == null) SessionRestartCheckpointCodec.ValidateIntegrity(restart);
+        var session = new GameSession(SavegameAdapter.FromSavegame(restart == null ? save
+            : save with { AuthorityRestart = null, AuthorityRestartRequired = false }), gravityModel, catalog, forceNBody)
         {
             SaveName = save.Name,
             StartBodyId = save.StartBodyId,
@@ -67,6 +75,7 @@ public sealed partial class GameSession
         if (simulateOtherVessels) session.World.SharedWorld = true;
         session.World.OwnFocusOnly = !singleActivePlayer;
         session.LastAutosaveSimTime = session.World.SimTime;
+        if (journeys != null) SessionHost.ReadmittingJourneys(session, hostName, journeys, simulateOtherVessels);
         return session;
     }
 

@@ -1,5 +1,8 @@
+using GarleZa.Core.Galaxy;
 using GarleZa.Core.Sim;
+using GarleZa.Mods;
 using GarleZa.Net;
+using GarleZa.Persistence;
 using GarleZa.Tests.Persistence;
 
 namespace GarleZa.Tests.Net;
@@ -82,6 +85,33 @@ public class SessionJobTests
         int samples = diagnostics.Recent(true).Length;
         room.StepFor(NetDiagnostics.SampleSeconds + 0.2);
         Assert.Contains(diagnostics.Recent(true).Skip(samples), line => line.Contains(" host world "));
+    }
+
+    /// <summary>A world its host closed while a journey between stars ran opens again as the host screen opens it
+    /// (LocalServer.Start: the save loaded, its content made active, HostedWorld.Open), on the host that holds the journey
+    /// for its traveller.</summary>
+    [Fact]
+    public void AWorldSavedDuringAJourneyBetweenStarsReopensWithTheJourney()
+    {
+        using var room = new LoopbackRoom("Voyage");
+        var bob = room.Join("Bob");
+        bob.RequestLaunch(TestData.Rocket("Bob's lifter"), "earth", null!);
+        room.StepUntil(() => bob.LastLaunchedVesselId is { } id && bob.Session!.World.ActiveVesselId == id,
+            () => $"launched {bob.LastLaunchedVesselId}, error {bob.LastLaunchError}");
+        var sol = GalacticCatalog.Default.TryById(bob.Session!.World.Galaxy.CurrentSystemId)!;
+        var star = GalacticCatalog.Default.QueryCircle(sol.PositionLightYears, 12, 30).First(s => s.IsNavigable && s.Id != sol.Id);
+        Assert.True(bob.Session.TrySetInterstellarTarget(star.Id, StarSystemContent.BuildCatalog(star).First().Id, double.NaN,
+            out var rejection), rejection);
+        room.StepUntil(() => room.World.Host.InJourney(bob.PeerId!), () => $"Bob is {bob.SyncState}");
+        room.World.Close(100);
+
+        var store = new SavegameStore(room.Data.Root);
+        var save = store.Load("Voyage");
+        WorldContent.EnsureActive(save);
+        var log = new List<string>();
+        var reopened = HostedWorld.Open(store, "Voyage", "Hostess", room.Data.Root, null!, false, log.Add, log.Add, save);
+        Assert.Equal(1, reopened.Host.HeldJourneyCount);
+        reopened.Close(200);
     }
 
     [Fact]
