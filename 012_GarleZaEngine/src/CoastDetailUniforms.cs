@@ -171,6 +171,39 @@ internal sealed class CoastDetailUniforms
         }
     }
 
+    /// <summary>
+    /// Writes the octave and ruggedness phases and the nearest flat zones for the map anchored at
+    /// <paramref name="origin"/>, so the shader's origin-relative reading matches the coast the
+    /// detail gives at each texel. An unchanged origin writes nothing.
+    /// </summary>
+    public void SetOrigin(Vector2I origin)
+    {
+        var detail = _detail;
+        if (detail == null || _origin == origin)
+        {
+            return;
+        }
+
+        _origin = origin;
+        var octaves = detail.Octaves;
+        for (var i = 0; i < octaves.Length && i < ShaderOctaves; i++)
+        {
+            _phases[i] = Phase(in octaves[i], origin);
+        }
+
+        var ruggedness = detail.Ruggedness;
+        var zoneCount = NearestZones(detail, origin);
+        foreach (var material in _materials)
+        {
+            material.SetShaderParameter(SnOctavePhase, _phases);
+            material.SetShaderParameter(SnRuggedness, new Vector4((float)ruggedness.Cos, (float)ruggedness.Sin,
+                (float)ruggedness.Scale, (float)CoastDetail.RuggednessSpan));
+            material.SetShaderParameter(SnRuggednessPhase, Phase(in ruggedness, origin));
+            material.SetShaderParameter(SnZoneCount, zoneCount);
+            material.SetShaderParameter(SnZone, _zones);
+        }
+    }
+
     internal static int ExactOctaves(CoastDetail detail, double metresPerPixel)
     {
         // Octaves whose hardware-filtering error exceeds a quarter pixel count as exact.

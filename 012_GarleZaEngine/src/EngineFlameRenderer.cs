@@ -148,7 +148,7 @@ public sealed partial class EngineFlameRenderer : Node2D
                     double width = PlumeWidth(def, look, atmosphere) * exit.WidthScale * scaleX;
                     Vector2 start = basis * new Vector2(exit.X, exit.Y);
                     Vector2 direction = basis.BasisXform(new Vector2(exit.DirX, exit.DirY)).Normalized();
-                    float brightness = Brightness(part.InstanceId, look, time);
+                    float brightness = Brightness(part.InstanceId, style, look, time);
                     if (visual)
                         Draw((part.InstanceId, i), look, def, start, direction, (float)length, (float)width,
                             (float)level, (float)atmosphere, brightness);
@@ -212,7 +212,7 @@ public sealed partial class EngineFlameRenderer : Node2D
                 Vector2 direction = basis.BasisXform(new Vector2((float)-nozzle.ThrustDirection.X, (float)nozzle.ThrustDirection.Y)).Normalized();
                 // Valve ribbons key below the part's engine outlets, so a part with both keeps each.
                 Draw((part.InstanceId, -1 - i), look, def, start, direction, (float)(length * Math.Sqrt(level)),
-                    (float)width, (float)level, (float)atmosphere, Brightness(part.InstanceId, look, time));
+                    (float)width, (float)level, (float)atmosphere, Brightness(part.InstanceId, look, look, time));
             }
         }
     }
@@ -240,12 +240,14 @@ public sealed partial class EngineFlameRenderer : Node2D
         return cells * CellMetres * (1 + 0.5 * look.Spreading * (1 - atmosphere));
     }
 
-    /// <summary>Flash brightness of a pulsed flame on its engine's burn clock; 1 for a steady one.</summary>
-    private float Brightness(string partId, FlameStyle look, double time)
+    /// <summary>Flash brightness of a pulsed flame on its engine's burn clock, smeared to a steady glow as the warp
+    /// outruns the engine's flash cadence; 1 for a steady one.</summary>
+    private float Brightness(string partId, FlameStyle engineStyle, FlameStyle look, double time)
     {
         if (!look.IsPulsed) return 1f;
         double seconds = BurnClocks != null && BurnClocks.TryGet(partId, out double burned) ? burned : time;
-        return FlamePulse.Brightness(FlamePulse.Age(look, seconds), (float)look.PulseFloor);
+        float smear = FlamePulse.Smear(look, FlamePulse.ShortestInterval(engineStyle), VisualClock.WarpRate);
+        return FlamePulse.Brightness(FlamePulse.WarpedAge(look, seconds, smear), FlamePulse.WarpedFloor(look, smear));
     }
 
     private void Draw((string PartId, int Outlet) key, FlameStyle look, PartDef def, Vector2 start, Vector2 direction,

@@ -11,8 +11,9 @@ public partial class WaterPlanetVisual
     /// Paints the body's mapped terrain and water for one view: the body's art and water map are
     /// bound on a body change, the map is anchored at the texel under the view centre (so UVs stay
     /// small), and the surface is drawn either as the material mesh (authored masks) or as one strip
-    /// column per arc angle: terrain from the surface chain's ground down to the closure depth, a
-    /// backing band under the sea, and water from the wave crest down to the column's water floor.
+    /// column per arc angle: terrain from the surface chain's ground down to the closure depth, the
+    /// rock above each gap in the ground, a backing band under the sea, and water from the wave
+    /// crest down to the column's water floor.
     /// Edited (dug or built) contour chunks in view are drawn over it as cut triangles.
     /// </summary>
     /// <param name="angles">Column angles around the body, in its frame; <paramref name="count"/> of
@@ -64,6 +65,7 @@ public partial class WaterPlanetVisual
                 (float)WaterPlanetGeometry.DetailOriginAt(origin.Y, _coordinateSize, _mapTexelMetres, DetailPeriodYMetres));
             _terrainMaterial.SetShaderParameter(SnDetailOrigin, detailOrigin);
             _waterMaterial.SetShaderParameter(SnDetailOrigin, detailOrigin);
+            _coast.SetOrigin(origin);
         }
         bool hasPicture = picture != null;
         if (_hasPicture != hasPicture)
@@ -72,12 +74,14 @@ public partial class WaterPlanetVisual
             _terrainMaterial!.SetShaderParameter(SnHasPicture, hasPicture);
         }
 
+        _bandMesh.Begin();
         if (WaterPlanetGeometry.UsesMaterialMesh(body))
             PaintMaterial(body, picture, angles, count, offset, closureDepth, viewCentre, visibleRadius,
                 metresPerPixel, unitsPerMetre, cameraAngle, canvasOffset, origin);
         else
             PaintColumns(body, picture, angles, chain, count, offset, closureDepth, viewCentre, seaRadius,
                 crestRadius, unitsPerMetre, cosine, sine, canvasOffset, origin);
+        _bandMesh.Submit(_bands, picture?.GetRid() ?? default);
         PaintCuts(body, picture, offset, viewCentre, visibleRadius, metresPerPixel, unitsPerMetre,
             cosine, sine, canvasOffset, origin, seaRadius);
         Painted = true;
@@ -111,6 +115,13 @@ public partial class WaterPlanetVisual
         shift.uvShiftX = uvCentre.X * _coordinateSize - 0.5 - origin.X;
         shift.uvShiftY = uvCentre.Y * _coordinateSize - 0.5 - origin.Y;
         var viewRadius = viewCentre.Length;
+        void AddBandVertex(double r, double uvScale, in ColumnAxis at)
+        {
+            _bandMesh.Add(default, default, new Color(0f, 1f, 1f, 1f));
+            WriteColumnVertex(_bandMesh.Vertices, _bandMesh.Uvs, _bandMesh.Count - 1, r, uvScale, in shift, in at);
+        }
+        var previousAxis = default(ColumnAxis);
+        var previousScale = 1d;
         for (var k = 0; k < kept; k++)
         {
             var i = _colKeep[k];
@@ -143,6 +154,21 @@ public partial class WaterPlanetVisual
                 WriteColumnVertex(_terrainVertices, _terrainUvs, index, _colRadii[r + v], pictureScale, in shift, in axis);
                 _colors[index] = new Color(0f, 1f, 1f, v < 2 ? 1f : BackingBandAlpha);
             }
+
+            // The rock above each gap in the ground (cave roofs, arches), from the previous
+            // column to this one, drawn as terrain down to no deeper than the column's closure.
+            for (var b = 0; k > 0 && b < chain.VoidCountAt(i - 1); b++)
+            {
+                if (!WaterPlanetGeometry.TrySolidBand(chain, i - 1, b, column.InnerGround, out var band)) continue;
+                AddBandVertex(band.Outer0, previousScale, in previousAxis);
+                AddBandVertex(band.Outer1, pictureScale, in axis);
+                AddBandVertex(band.Inner1, pictureScale, in axis);
+                AddBandVertex(band.Outer0, previousScale, in previousAxis);
+                AddBandVertex(band.Inner1, pictureScale, in axis);
+                AddBandVertex(band.Inner0, previousScale, in previousAxis);
+            }
+            previousAxis = axis;
+            previousScale = pictureScale;
 
             // Water from the crest (or the dry ground) down to the column's water floor.
             var surface = _colPinned[i] ? ground : crestRadius;

@@ -64,10 +64,13 @@ public partial class WaterPlanetVisual : Node2D
 
     private readonly MeshLayer _terrain = new() { Name = "TerrainMaterial" };
     private readonly MeshLayer _cuts = new() { Name = "TerrainDetails", Visible = false };
+    // The rock above the ground's gaps, drawn with the terrain layer's material over it.
+    private readonly MeshLayer _bands = new() { Name = "TerrainBands", UseParentMaterial = true };
     private readonly MeshLayer _water = new() { Name = "WaterMaterial" };
     private readonly MaterialRegionClip2D _regionClip = new();
     private readonly MaterialMeshBuffer _solidMesh = new();
     private readonly MaterialMeshBuffer _liquidMesh = new();
+    private readonly MaterialMeshBuffer _bandMesh = new();
     private readonly CoastDetailUniforms _coast = new();
     private ShaderMaterial? _terrainMaterial, _waterMaterial;
     private PlanetLimbMaterial? _terrainLimb, _waterLimb;
@@ -130,6 +133,7 @@ public partial class WaterPlanetVisual : Node2D
     public override void _Ready()
     {
         AddChild(_terrain);
+        _terrain.AddChild(_bands);
         AddChild(_cuts);
         AddChild(_water);
         // Foreground water draws above siblings with a lower z index.

@@ -418,8 +418,8 @@ public static partial class PlanetArtBaker
     // ---------------------------------------------------------------- asteroids
 
     /// <summary>
-    /// A rubble-pile rock: lobed relief, facets, albedo patches, craters, spots, basins, boulders,
-    /// grooves, grain and glints, shaded from the upper left.
+    /// A rubble-pile rock: lobed, terraced relief, facets, albedo patches, craters, spots, basins,
+    /// boulders, a ray crater, grooves, grain and glints, shaded from the upper left.
     /// </summary>
     private static Rgb Asteroid(Context c, float x, float y, float z)
     {
@@ -427,9 +427,7 @@ public static partial class PlanetArtBaker
         Rgb[] p = c.Palette;
         PlaneCoords(c, x, y, z, out float vx, out float vy);
         float lobe = d.Lobe * (x * d.LobeX + y * d.LobeY + z * d.LobeZ);
-        float rf = d.ReliefFrequency;
-        float Relief(float px, float py, float pz)
-            => TFbm(px * rf + c.Ox(0), py * rf + c.Oy(0), pz * rf + c.Oz(0), 4, 0.5f) + 0.5f * lobe;
+        float Relief(float px, float py, float pz) => AsteroidRelief(c, d, px, py, pz) + 0.5f * lobe;
         float relief = Relief(x, y, z);
         float shade = Math.Clamp((relief - Relief(x - 0.6f * d.Step, y + 0.8f * d.Step, z)) / d.Step * 0.05f * d.ReliefGain, -0.4f, 0.4f);
         float terrace = d.Terrace * (Terrace(relief, 4f, 0.2f) - relief);
@@ -458,6 +456,20 @@ public static partial class PlanetArtBaker
         if (d.SpotDensity > 0f) CellCraters(c, x, y, z, vx, vy, in d.Spots, d.SpotDensity, ref shade, ref bright, ref floor);
         CellBoulders(c, x, y, z, vx, vy, in d.Boulders, d.BoulderDensity, ref shade, ref bright);
         if (d.BigBoulderDensity > 0f) CellBoulders(c, x, y, z, vx, vy, in d.BigBoulders, d.BigBoulderDensity, ref shade, ref bright);
+        // The ray crater: bright streaks out to ten radii and a halo round the bowl, read in the
+        // crater's own tangent frame as the airless worlds read theirs.
+        float rays = 0f;
+        for (int i = 0; i < c.RayCount; i++)
+        {
+            ref RayCrater ray = ref c.Rays[i];
+            float rx = x - ray.X, ry = y - ray.Y, rz = z - ray.Z;
+            float dist = MathF.Sqrt(rx * rx + ry * ry + rz * rz);
+            if (dist >= ray.Radius * 10f) continue;
+            float angle = MathF.Atan2(rx * ray.T2X + ry * ray.T2Y + rz * ray.T2Z, rx * ray.T1X + ry * ray.T1Y + rz * ray.T1Z);
+            float streak = SmoothStep(-0.2f, 0.6f, Noise(MathF.Cos(angle) * 3f + ray.Phase, MathF.Sin(angle) * 3f, dist * 3f))
+                * MathF.Pow(1f - dist / (ray.Radius * 10f), 1.8f) * SmoothStep(ray.Radius * 0.9f, ray.Radius * 1.5f, dist);
+            rays += streak * 0.55f + SmoothStep(ray.Radius * 3f, ray.Radius * 1.1f, dist) * 0.5f;
+        }
 
         if (c.Cracks > 0.02f || d.SeamStrength > 0f)
         {
@@ -471,14 +483,15 @@ public static partial class PlanetArtBaker
             float ridge = 1f - MathF.Abs(TNoise(x * 1.4f + c.Ox(12), y * 1.4f + c.Oy(12), z * 1.4f + c.Oz(12)));
             shade += d.RidgeAmplitude * (SmoothStep(1f - d.RidgeWidth, 1f, ridge) - 0.3f) * 0.3f;
         }
-        float grain = Fbm(x * AsteroidGrainFrequency * 8f + c.Ox(13), y * AsteroidGrainFrequency * 8f + c.Oy(13), z * AsteroidGrainFrequency * 8f + c.Oz(13),
-            Math.Max(1, d.GrainOctaves - 3), 0.5f);
-        shade += grain * d.GrainGain * d.GrainScale * 0.12f * (0.5f + 0.5f * c.Turbulence);
+        float grain = AsteroidGrain(c, d, x, y, z);
+        float grainAtDelta = AsteroidGrain(c, d, x - 0.6f * d.GrainStep, y + 0.8f * d.GrainStep, z);
+        shade += (grain - grainAtDelta) * 1.6f * d.GrainGain * d.GrainScale * (0.5f + 0.5f * c.Turbulence);
         shade += RegolithGravel(c, x, y, z) * 0.3f * d.GrainScale;
         shade = Math.Clamp(shade, AsteroidShadeMinimum, AsteroidShadeMaximum);
 
         colour = Rgb.Mix(colour, p[0] * 0.85f, floor * 0.3f);
         colour = Rgb.Mix(colour, p[3], Saturate(bright) * d.Freshness);
+        colour = Rgb.Mix(colour, p[3], Saturate(rays));
         if (d.Glint > 0f)
             colour = Rgb.Mix(colour, p[3].Lighter(0.3f), d.Glint * SmoothStep(0.85f, 1f, Noise(x * 60f + c.Ox(14), y * 60f + c.Oy(14), z * 60f + c.Oz(14)) + 0.5f) * 0.4f);
         colour *= d.Tint * (1f + shade);

@@ -499,6 +499,7 @@ namespace GarleZa.Engine
                 _world.BodyMotion);
             _sceneFrameBody = primary;
             _structures?.SyncForPrimary(primary);
+            _volumetricPlume.UseSkyOf(primary);
         }
 
         private void WireDeckChat()

@@ -642,6 +642,7 @@ namespace GarleZa.Engine
 				ActiveVesselGetter = () => _activeVessel
 			};
 			_worldRoot.AddChild(_volumetricPlume);
+			_volumetricPlume.UseSkyOf(spawnBody);
 			_laserBolts = new LaserBoltVisual(WeaponVisualPositionD, WeaponVisualRotation,
 				VesselSceneVelocity)
 			{
