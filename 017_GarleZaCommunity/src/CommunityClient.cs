@@ -222,8 +222,17 @@ public sealed class CommunityClient
         if (pending is null || identity.CreatorId is null) return;
         var publicKey = Convert.ToBase64String(pending.ExportSubjectPublicKeyInfo());
         var proof = Convert.ToBase64String(CommunityIdentity.SignWith(pending, Encoding.UTF8.GetBytes(identity.CreatorId + "\n" + publicKey)));
-        await SendJsonAsync<JsonNode>(HttpMethod.Post, "v1/me/key", new JsonObject { ["publicKey"] = publicKey, ["proof"] = proof },
-            true, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await SendJsonAsync<JsonNode>(HttpMethod.Post, "v1/me/key", new JsonObject { ["publicKey"] = publicKey, ["proof"] = proof },
+                true, cancellationToken).ConfigureAwait(false);
+        }
+        catch (CommunityException refused) when (refused.StatusCode is >= 400 and < 500 and not 401 and not 429)
+        {
+            // The hub refused the key (not an unsigned call or a busy hub): the old key goes on signing.
+            identity.AbandonKeyRotation();
+            throw;
+        }
         identity.CompleteKeyRotation();
     }
 

@@ -213,6 +213,7 @@ public sealed class CommunityServer : IDisposable
                 return Error(400, "The new key did not prove itself.", "bad_proof");
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException) { return Error(400, "The new key is not readable.", "bad_key"); }
+        if (_creators.Values.Any(c => c.Key == key)) return Error(409, "That key already signs for a creator.", "key_taken");
         caller.Key = key;
         return Json(new JsonObject());
     }

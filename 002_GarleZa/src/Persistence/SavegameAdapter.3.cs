@@ -253,13 +253,17 @@ public static partial class SavegameAdapter
         }
 
         var occupiedInterval = new List<PadLaunchSpot.Span>();
-        AppendLaunchSpotHulls(staying, anchor, tangent, outward, occupiedInterval);
+        var scope = new PadOccupancyScope
+        {
+            anchor = anchor, tangent = tangent, outward = outward, footprint = footprint, occupants = occupiedInterval,
+        };
+        CollectPadOccupants(staying, ref scope);
         // Marks where the surviving vessels' intervals end so the second list's intervals can be
         // trimmed off later.
         var currentCount = occupiedInterval.Count;
         if (wreckage is not null)
         {
-            AppendLaunchSpotHulls(wreckage, anchor, tangent, outward, occupiedInterval);
+            CollectPadOccupants(wreckage, ref scope);
         }
 
         var offset = PadLaunchSpot.Choose(

@@ -475,6 +475,11 @@ namespace GarleZa.Persistence
                 {
                     (GridBlueprint piece, bool main) = components[i];
                     (Vec2D pieceWorldPos, double pieceDrawnMinY) = PlaneAnchor(piece);
+                    // A piece on no frame spawns where it sits in the design, off the design's centre.
+                    if (!piece.HasFrames)
+                    {
+                        pieceWorldPos = LayoutOffsetFor(piece, layoutPhys);
+                    }
                     Vessel vessel = SpawnVessel(
                         $"v{shipNumber++}",
                         spawnBody,

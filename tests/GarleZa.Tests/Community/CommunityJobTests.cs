@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using GarleZa.Community;
 using GarleZa.Mods;
 
@@ -86,6 +87,27 @@ public sealed class CommunityJobTests : IDisposable
         var restarted = new CommunityClient(_hangar.BaseUrl, null, CommunityIdentity.LoadOrCreate());
         Assert.Equal((me.CreatorId, "Ada Lovelace", false), (restarted.Identity.CreatorId, restarted.Identity.DisplayName, restarted.Identity.DisplayNamePending));
         Assert.Equal("Ada Lovelace", (await restarted.ProfileAsync()).DisplayName);
+    }
+
+    /// <summary>The identity screen's RESET KEY when the Hangar refuses the new key (another creator already signs with
+    /// it): the reset fails, the new key is dropped, and the old key goes on signing and can be backed up.</summary>
+    [Fact]
+    public async Task AKeyResetTheHangarRefusesLeavesTheIdentitySigningWithItsOldKey()
+    {
+        var client = _hangar.Client();
+        var me = await client.ProfileAsync();
+        var oldKey = client.Identity.PublicKeySpkiBase64();
+        // The reset's new key, kept pending as ResetKeyAsync begins it; another creator registers it meanwhile.
+        var newKey = Convert.ToBase64String(client.Identity.BeginKeyRotation().ExportSubjectPublicKeyInfo());
+        using (var http = new HttpClient())
+            (await http.PostAsJsonAsync(_hangar.BaseUrl + "v1/creators", new { publicKey = newKey })).EnsureSuccessStatusCode();
+
+        var refused = await Assert.ThrowsAsync<CommunityException>(() => client.ResetKeyAsync());
+        Assert.Equal(409, refused.StatusCode);
+        Assert.Null(CommunityIdentity.LoadOrCreate().PendingKey);
+        Assert.Equal(oldKey, client.Identity.PublicKeySpkiBase64());
+        Assert.Equal(me.CreatorId, (await client.ProfileAsync()).CreatorId);
+        Assert.NotEmpty(client.Identity.ExportBackup());
     }
 
     /// <summary>The game's settings, where the pilot name is kept.</summary>

@@ -4,6 +4,7 @@ using GarleZa.Core.Rocket.Assemblies;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Sim;
+using GarleZa.Persistence;
 
 namespace GarleZa.Tests.Sim;
 
@@ -103,6 +104,18 @@ public sealed class LaunchTests
         sim.Tick(1.0 / 60);
         Assert.False(vessel.State.EngineOn);
         Assert.Equal(fuel, VesselFuel.PropellantKg(vessel), 6);
+    }
+
+    /// <summary>Two probe cores of one design standing 8 m apart on no frame, launched as the flight screen's
+    /// fresh world launches a design (SetupFreshWorld): each piece spawns 8 m from the other.</summary>
+    [Fact]
+    public void PiecesOfOneDesignSpawnAsFarApartAsTheyStand()
+    {
+        var left = SimWorld.Part("a", "command_probe", 0);
+        var design = new GridBlueprint { Name = "Pair", Parts = [left, new GridPart(SimWorld.Part("b", "command_probe", 0)) { GridX = left.GridX + 40 }] };
+        var world = SavegameAdapter.FreshLaunchWorld(design, "earth");
+        Assert.Equal(2, world.Vessels.Count);
+        Assert.Equal(8.0, (world.Vessels[0].State.Position - world.Vessels[1].State.Position).Length, 2);
     }
 
     /// <summary>AssemblyCompiler over the pod set on the tank from a frame at angle 0 and offset 0: the frame
