@@ -91,9 +91,6 @@ public static partial class InterstellarFlightResolver
 
 public static partial class InterstellarFlightResolver
 {
-    /// <summary>Stars looked at around a craft for an overlapping sphere, light years.</summary>
-    private const double OverlapSearchLightYears = 5;
-
     /// <summary>
     /// Whether a craft still inside its own star's sphere stands where a neighbouring star's sphere
     /// overlaps it and that star pulls harder; <paramref name="overlap"/> is that neighbour.
@@ -101,19 +98,62 @@ public static partial class InterstellarFlightResolver
     private static bool TryFindOverlappingSoi(WorldState world, Vessel vessel, StarSystemDef current, out StarSystemDef? overlap)
     {
         overlap = null;
-        Vec2D position = current.PositionLightYears + vessel.State.Position / MetresPerLightYear;
-        var nearby = new List<StarSystemDef>();
-        GalacticCatalog.Default.QueryCircleInto(position, OverlapSearchLightYears, nearby);
-        foreach (var star in nearby)
+        var neighbours = OverlapCache.GetOrCreateValue(world);
+        if (neighbours.SystemId != current.Id || !ReferenceEquals(neighbours.Overlay, GalaxyOverlay.Current)
+            || !ReferenceEquals(neighbours.DeepSky, DeepSkyCatalog.Current))
+            GatherOverlapNeighbours(neighbours, current);
+        Vec2D offset = vessel.State.Position / MetresPerLightYear;
+        // Nearer its star than the nearest neighbour's shell, the craft is in no other sphere.
+        if (offset.LengthSquared < neighbours.MinimumDistanceSquared) return false;
+        Vec2D position = current.PositionLightYears + offset;
+        foreach (var star in neighbours.Candidates)
         {
-            if (star.Id == current.Id
-                || (star.PositionLightYears - position).Length > StellarSoiBoundary.RadiusLightYears(star)
-                || !StellarSoiBoundary.StrongerAt(position, star.PositionLightYears, star.Star.MassSolar,
+            if ((offset - star.OffsetLightYears).Length > star.Radius
+                || !StellarSoiBoundary.StrongerAt(position, current.PositionLightYears + star.OffsetLightYears, star.Mass,
                     current.PositionLightYears, current.Star.MassSolar)) continue;
-            overlap = star;
+            var cache = GeneratedStarMapCache.For(GalaxyOverlay.Current);
+            overlap = star.System ?? (star.Member is { } member
+                ? cache.Resolve(StarClusterMembers.For(member.Cluster), member.Rank) : cache.Resolve(star.Sample));
             return true;
         }
         return false;
+    }
+
+    /// <summary>
+    /// The catalogued, generated and cluster-member stars whose spheres reach into the current star's,
+    /// kept for the current star, overlay and deep-sky catalog.
+    /// </summary>
+    private static void GatherOverlapNeighbours(OverlapNeighbours neighbours, StarSystemDef current)
+    {
+        neighbours.SystemId = current.Id;
+        neighbours.Overlay = GalaxyOverlay.Current;
+        neighbours.DeepSky = DeepSkyCatalog.Current;
+        neighbours.MinimumDistanceSquared = double.PositiveInfinity;
+        neighbours.Candidates.Clear();
+        double ownRadius = StellarSoiBoundary.RadiusLightYears(current);
+        Vec2D centre = current.PositionLightYears;
+        // Widened by the largest sphere, so every star whose shell reaches the current one is found.
+        double reach = ownRadius + GalacticCatalog.Default.LargestSoiRadiusLightYears;
+        var stars = new List<StarSystemDef>();
+        GalacticCatalog.Default.QueryCircleInto(centre, reach, stars);
+        foreach (var star in stars)
+            if (star.Id != current.Id)
+                AddOverlapNeighbour(neighbours, current, ownRadius, star, default, star.PositionLightYears,
+                    star.Star.MassSolar, StellarSoiBoundary.RadiusLightYears(star));
+        if (!GalacticCatalog.Default.GeneratesStars) return;
+        // A generated or member current star is left out by its position.
+        var samples = new List<ProceduralStarSample>();
+        ProceduralGalaxySampler.QueryInteractiveInto(centre - new Vec2D(reach, reach), centre + new Vec2D(reach, reach), samples);
+        foreach (var sample in samples)
+            if (!sample.PositionLightYears.Equals(centre))
+                AddOverlapNeighbour(neighbours, current, ownRadius, null, sample, sample.PositionLightYears,
+                    CaptureMass(sample), StellarSoiBoundary.RadiusLightYears(sample));
+        var members = new List<StarClusterMembers.Member>();
+        StarClusterMembers.QuerySegmentInto(centre, centre, ownRadius, members, new HashSet<long>());
+        foreach (var member in members)
+            if (!member.PositionLightYears.Equals(centre))
+                AddOverlapNeighbour(neighbours, current, ownRadius, null, default, member.PositionLightYears,
+                    MemberMass(member), member.SoiLightYears, member);
     }
 }
 

@@ -68,6 +68,9 @@ public sealed partial class Simulator
         using (Profile("Sim.Vessels"))
         {
             var graph = State.GrabGroups;
+            ThermalSource.BeginPass();
+            _thermalBodyMotion.Begin(State.SolarSystem, State.BodyMotion!);
+            _thermalNoOverLimit.Clear();
             // Climbing suits go first, while their carriers still stand where the step began.
             for (int pass = 0; pass < 2; pass++)
             for (int i = 0; i < State.Vessels.Count; i++)
@@ -84,6 +87,16 @@ public sealed partial class Simulator
                 AdvanceVessel(vessel, PhysicalInputFor(vessel, activePhysicalInput, controls, explicitPilots),
                     effRate, start, end, explicitPilots && IsPiloted(vessel, controls));
             }
+            // A sleeping vessel's temperatures move once for the whole one-second slots the step crosses.
+            long slots = SleepingThermalSlots(start, scaled);
+            foreach (var vessel in State.Vessels)
+                if (slots > 0 && vessel.Sleeping && !vessel.Pinned
+                    && ThermalSource.HasRadiantHeat(vessel.PrimaryBody, State.SolarSystem.LightSources)
+                    && ThermalSource.Apply(vessel, slots * ThermalSource.SleepingStepSeconds, State.EvalTime,
+                        State.NoScorchMarksFor(vessel), _thermalBodyMotion, State.SolarSystem.LightSources,
+                        RadiationNeighbourhood.Of(vessel.PrimaryBody, State.SolarSystem.Bodies)))
+                    _thermalNoOverLimit.Add(vessel);
+            ThermalSource.EndPass();
         }
         FinishGrabCarry(start);
 
@@ -158,6 +171,13 @@ public sealed partial class Simulator
             }
             if (vessel.Rails != null)
             {
+                // Heat is taken along the conic from the step's start, where the vessel still stands.
+                var neighbourhood = RadiationNeighbourhood.Of(vessel.PrimaryBody, State.SolarSystem.Bodies);
+                if (!ThermalRails.TrySkip(State, vessel, start, start + State.EpochSimTime, FlownVessels(),
+                        _thermalBodyMotion, State.SolarSystem.LightSources, neighbourhood)
+                    && ThermalSource.Apply(vessel, end - start, start + State.EpochSimTime, State.NoScorchMarksFor(vessel),
+                        _thermalBodyMotion, State.SolarSystem.LightSources, neighbourhood, start))
+                    _thermalNoOverLimit.Add(vessel);
                 CoastOnRails(vessel, start, end);
                 PoweredFlightIntegrator.ApplyRotationalCoast(State, vessel, input, end - start);
                 return;
@@ -192,7 +212,8 @@ public sealed partial class Simulator
         _overheatSnapshotScratch.AddRange(State.Vessels);
         foreach (var vessel in _overheatSnapshotScratch)
         {
-            if (!State.ContainsVessel(vessel) || vessel.Pinned || BackgroundAtmosphericEntryResolver.HeatCannotDamage(State, vessel))
+            if (!State.ContainsVessel(vessel) || vessel.Pinned || _thermalNoOverLimit.Contains(vessel)
+                || BackgroundAtmosphericEntryResolver.HeatCannotDamage(State, vessel))
                 continue;
             // Each pass destroys at most one part, so the part count bounds the loop.
             for (int guard = vessel.Blueprint?.Parts.Count ?? 0; guard > 0 && State.ContainsVessel(vessel); guard--)

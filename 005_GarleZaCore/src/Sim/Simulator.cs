@@ -1389,6 +1389,7 @@ public sealed partial class Simulator
         LastPhysicsWallSeconds = Stopwatch.GetElapsedTime(physicsStart).TotalSeconds;
         // This runs after physics, so docking and splits from this step move the player.
         FollowPlayerThroughTopologyChanges();
+        TryCaptureInterstellarDeparture();
         using (Profile("Sim.Missions"))
         {
             DiscoveryLog.Tick(State, MissionCatalog, _dormantThisTick);
