@@ -66,15 +66,16 @@ public sealed partial class GameSession
     {
         if (PlayerElsewhere(peerId) is { } elsewhere)
             return elsewhere.Interstellar ? Loc.Wire("Between the stars") : elsewhere.SystemId;
+        var craft = ActiveVesselOf(peerId);
         if (Client is { } client)
         {
             // The host tells a client who builds, who watches another player and which craft is home.
             if (client.PeerInBuilder(peerId)) return Loc.Wire("In the builder");
-            if (client.PeerWatching(peerId) && ActiveVesselOf(peerId) is { } watched) return Loc.Wire("Watching {0}", watched.Name);
-            if (ActiveVesselOf(peerId) == null)
+            if (client.PeerWatching(peerId) && craft != null) return Loc.Wire("Watching {0}", craft.Name);
+            if (craft == null)
                 return client.PeerHomeVesselId(peerId) is { } home && World.ById(home) is { } own ? own.PrimaryBody.DisplayName : Loc.Wire("No craft");
         }
-        return ActiveVesselOf(peerId) is { } craft ? craft.PrimaryBody.DisplayName : Loc.Wire("In the builder");
+        return craft != null ? craft.PrimaryBody.DisplayName : Loc.Wire("In the builder");
     }
 
     /// <summary>Only a client watches across systems: the host moves its view to the watched player's system.</summary>

@@ -96,6 +96,9 @@ internal sealed class CoastDetailUniforms
             material.SetShaderParameter(SnDepth, new Vector4(
                 (float)_detail.CentreTexel, (float)_detail.CentreTexel,
                 (float)_detail.DepthZeroRadiusMetres, (float)_detail.DepthFullRadiusMetres));
+            var ruggedness = _detail.Ruggedness;
+            material.SetShaderParameter(SnRuggedness, new Vector4((float)ruggedness.Cos, (float)ruggedness.Sin,
+                (float)ruggedness.Scale, (float)CoastDetail.RuggednessSpan));
         }
     }
 
@@ -191,14 +194,11 @@ internal sealed class CoastDetailUniforms
             _phases[i] = Phase(in octaves[i], origin);
         }
 
-        var ruggedness = detail.Ruggedness;
         var zoneCount = NearestZones(detail, origin);
         foreach (var material in _materials)
         {
             material.SetShaderParameter(SnOctavePhase, _phases);
-            material.SetShaderParameter(SnRuggedness, new Vector4((float)ruggedness.Cos, (float)ruggedness.Sin,
-                (float)ruggedness.Scale, (float)CoastDetail.RuggednessSpan));
-            material.SetShaderParameter(SnRuggednessPhase, Phase(in ruggedness, origin));
+            material.SetShaderParameter(SnRuggednessPhase, Phase(detail.Ruggedness, origin));
             material.SetShaderParameter(SnZoneCount, zoneCount);
             material.SetShaderParameter(SnZone, _zones);
         }

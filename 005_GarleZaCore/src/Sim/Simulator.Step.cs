@@ -89,8 +89,9 @@ public sealed partial class Simulator
             }
             // A sleeping vessel's temperatures move once for the whole one-second slots the step crosses.
             long slots = SleepingThermalSlots(start, scaled);
+            if (slots > 0)
             foreach (var vessel in State.Vessels)
-                if (slots > 0 && vessel.Sleeping && !vessel.Pinned
+                if (vessel.Sleeping && !vessel.Pinned
                     && ThermalSource.HasRadiantHeat(vessel.PrimaryBody, State.SolarSystem.LightSources)
                     && ThermalSource.Apply(vessel, slots * ThermalSource.SleepingStepSeconds, State.EvalTime,
                         State.NoScorchMarksFor(vessel), _thermalBodyMotion, State.SolarSystem.LightSources,
