@@ -67,13 +67,17 @@ public sealed partial class GameSession
         if (PlayerElsewhere(peerId) is { } elsewhere)
             return elsewhere.Interstellar ? Loc.Wire("Between the stars") : elsewhere.SystemId;
         var craft = ActiveVesselOf(peerId);
-        if (Client is { } client)
+        // The host keeps who builds, who watches another player and which craft is home on its peers, and tells a client.
+        var peer = Host?.Peers.FirstOrDefault(p => p.Id == peerId);
+        var facts = Client is { } client
+            ? (client.PeerInBuilder(peerId), client.PeerWatching(peerId), client.PeerHomeVesselId(peerId))
+            : peer != null ? (peer.InBuilder, Host!.IsWatching(peer), Host.OwnCraftOf(peer)) : default((bool, bool, string?)?);
+        if (facts is var (building, watching, home))
         {
-            // The host tells a client who builds, who watches another player and which craft is home.
-            if (client.PeerInBuilder(peerId)) return Loc.Wire("In the builder");
-            if (client.PeerWatching(peerId) && craft != null) return Loc.Wire("Watching {0}", craft.Name);
+            if (building) return Loc.Wire("In the builder");
+            if (watching && craft != null) return Loc.Wire("Watching {0}", craft.Name);
             if (craft == null)
-                return client.PeerHomeVesselId(peerId) is { } home && World.ById(home) is { } own ? own.PrimaryBody.DisplayName : Loc.Wire("No craft");
+                return home is not null && World.ById(home) is { } own ? own.PrimaryBody.DisplayName : Loc.Wire("No craft");
         }
         return craft != null ? craft.PrimaryBody.DisplayName : Loc.Wire("In the builder");
     }

@@ -54,14 +54,22 @@ public sealed partial class GameSession
         bool singleActivePlayer = true, MissionCatalog? catalog = null, bool forceNBody = false,
         bool simulateOtherVessels = false)
     {
-        // A hosted world's restart checkpoint: the journeys a save requires come back with the host that readmits
-        // them; otherwise the checkpoint is only checked whole and the world opens from its saved state.
+        // A hosted world's restart checkpoint resumes its exact session when its content matches the simulator
+        // built from the save; on changed content the journeys a save requires come back with the host that
+        // readmits them, and otherwise the world opens from its saved state. Damaged bytes refuse.
         var restart = save.AuthorityRestart is { } encoded ? Convert.FromBase64String(encoded) : null;
-        var journeys = restart != null && save.AuthorityRestartRequired
-            ? SessionRestartCheckpointCodec.DecodeJourneysAcrossContent(restart) : null;
-        if (restart != null && journeys == null) SessionRestartCheckpointCodec.ValidateIntegrity(restart);
-        var session = new GameSession(SavegameAdapter.FromSavegame(restart == null ? save
-            : save with { AuthorityRestart = null, AuthorityRestartRequired = false }), gravityModel, catalog, forceNBody)
+        var admitted = NewSimulator(SavegameAdapter.FromSavegame(restart == null ? save
+                : save with { AuthorityRestart = null, AuthorityRestartRequired = false }),
+            forceNBody ? GravityModel.NBody : gravityModel, catalog);
+        SessionRestartCheckpoint? checkpoint = null;
+        IReadOnlyList<RestartJourneyCheckpoint>? journeys = null;
+        if (restart != null)
+            try { checkpoint = SessionRestartCheckpointCodec.Decode(restart, admitted); }
+            catch (InvalidDataException e) when (SessionRestartCheckpointCodec.IsContentChanged(e))
+            {
+                if (save.AuthorityRestartRequired) journeys = SessionRestartCheckpointCodec.DecodeJourneysAcrossContent(restart);
+            }
+        var session = new GameSession(checkpoint == null ? admitted : SessionHost.RootSimulator(checkpoint))
         {
             SaveName = save.Name,
             StartBodyId = save.StartBodyId,
@@ -78,7 +86,8 @@ public sealed partial class GameSession
         if (simulateOtherVessels) session.World.SharedWorld = true;
         session.World.OwnFocusOnly = !singleActivePlayer;
         session.LastAutosaveSimTime = session.World.SimTime;
-        if (journeys != null) SessionHost.ReadmittingJourneys(session, hostName, journeys, simulateOtherVessels);
+        if (checkpoint != null) _ = new SessionHost(session, hostName, checkpoint, simulateOtherVessels);
+        else if (journeys != null) SessionHost.ReadmittingJourneys(session, hostName, journeys, simulateOtherVessels);
         return session;
     }
 

@@ -281,7 +281,7 @@ public sealed partial class SessionHost {
     }
 
     /// Your own craft, whether or not you are watching one of theirs: what a watcher gets back to.
-    string? OwnCraftOf(Peer peer) {
+    internal string? OwnCraftOf(Peer peer) {
         // While watching another player, the held vessel is ignored and the home craft is
         // returned.
         if (peer.WatchingPeerId == null) {

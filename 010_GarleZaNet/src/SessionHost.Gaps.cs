@@ -170,7 +170,7 @@ public sealed partial class SessionHost
 
     // ---- spectating ---------------------------------------------------------------------------
 
-    private bool IsWatching(Peer peer) => peer.WatchingPeerId != null;
+    internal bool IsWatching(Peer peer) => peer.WatchingPeerId != null;
 
     /// <summary>Tells a peer whom they watch now (no target: nobody).</summary>
     private void SendSpectateState(Peer peer)

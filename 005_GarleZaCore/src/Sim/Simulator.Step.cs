@@ -192,6 +192,8 @@ public sealed partial class Simulator
             BackgroundAtmosphericEntryResolver.Advance(State, vessel, start, end);
             return;
         }
+        // Heat skipped on a coast is caught up before the integrator reads the temperatures.
+        ThermalRails.Settle(State, vessel);
         vessel.Rails = null;
         vessel.HazardPoint = null;
         PoweredFlightIntegrator.Integrate(State, vessel, input, end - start);

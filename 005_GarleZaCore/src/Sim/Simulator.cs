@@ -3110,7 +3110,12 @@ public sealed partial class Simulator
             {
                 var vessel = State.Vessels[i];
                 if (!vessel.Pinned && State.Galaxy.IsInterstellar(vessel.Id))
+                {
                     PoweredFlightIntegrator.StepFreeSpaceJoints(State, vessel, scaled);
+                    if (activePhysicalInput != null && vessel.Id == State.ActiveVesselId)
+                        ArticulatedJointControl.StepFromArmInput(vessel, activePhysicalInput, scaled,
+                            ArticulatedJointControl.HingeSpeedCap(State));
+                }
             }
         }
         WinchResolver.SampleApproach(State);

@@ -784,7 +784,7 @@ internal static class SessionRestartCheckpointCodec
             var (objects, domain) = prepared.Domains[i];
             objects.WriteTo(w);
             // Domain state is captured here from the live encounter, not at Prepare time.
-            var sections = EncounterStateCheckpointCodec.CaptureSections(domain);
+            var sections = EncounterStateCheckpointCodec.CaptureSections(domain, includeRestartEffects: true);
             sizes[i] = EncounterCheckpointSize.Of(sections);
             // State, then effects, then element count: the same order DecodePayload reads them in.
             w.Blob(sections.Encode());

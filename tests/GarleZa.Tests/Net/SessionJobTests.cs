@@ -114,6 +114,26 @@ public class SessionJobTests
         reopened.Close(200);
     }
 
+    /// <summary>A world its host closed with no journey running reopens through HostedWorld.Open on the host its
+    /// checkpoint restores: the spawn session, which only the checkpoint carries, is the closed host's own.</summary>
+    [Fact]
+    public void AHostedWorldReopensOnTheSessionItsCheckpointSaved()
+    {
+        using var room = new LoopbackRoom("Voyage");
+        room.StepFor(0.2);
+        var spawnSession = room.World.Session.World.SpawnIds!.Session;
+        room.World.Close(100);
+
+        var store = new SavegameStore(room.Data.Root);
+        var save = store.Load("Voyage");
+        Assert.NotNull(save.AuthorityRestart);
+        WorldContent.EnsureActive(save);
+        var log = new List<string>();
+        var reopened = HostedWorld.Open(store, "Voyage", "Hostess", room.Data.Root, null!, false, log.Add, log.Add, save);
+        Assert.Equal(spawnSession, reopened.Session.World.SpawnIds!.Session);
+        reopened.Close(200);
+    }
+
     [Fact]
     public void ClientLeavesAndTheHostSeesItGo()
     {
