@@ -69,9 +69,9 @@ public sealed partial class GameSession
         var craft = ActiveVesselOf(peerId);
         // The host keeps who builds, who watches another player and which craft is home on its peers, and tells a client.
         var peer = Host?.Peers.FirstOrDefault(p => p.Id == peerId);
-        var facts = Client is { } client
+        (bool Building, bool Watching, string? Home)? facts = Client is { } client
             ? (client.PeerInBuilder(peerId), client.PeerWatching(peerId), client.PeerHomeVesselId(peerId))
-            : peer != null ? (peer.InBuilder, Host!.IsWatching(peer), Host.OwnCraftOf(peer)) : default((bool, bool, string?)?);
+            : peer != null ? (peer.InBuilder, Host!.IsWatching(peer), Host.OwnCraftOf(peer)) : null;
         if (facts is var (building, watching, home))
         {
             if (building) return Loc.Wire("In the builder");
