@@ -167,11 +167,15 @@ internal static class GalaxySpriteCache
         var wanted = SizeFor(galaxy, radiusPixels);
         // Size only rises, so a galaxy that shrinks on screen keeps its larger texture. Growth
         // before the first upload waits for a later frame.
-        if (wanted > entry.Size && !entry.InFlight && entry.Texture != null)
+        // A step-up that was abandoned or failed is tried again too, a failed one after 600 frames.
+        if (!entry.InFlight && entry.Texture != null && (wanted > entry.Size ||
+            entry.TextureSize < entry.Size &&
+            (!entry.Failed || frame - entry.FailedFrame >= RetryAfterFrames)))
         {
-            entry.Size = wanted;
+            entry.Failed = false;
+            entry.Size = Math.Max(entry.Size, wanted);
             // The rebake goes straight to the wanted size, with no intermediate steps.
-            entry.BakingSize = wanted;
+            entry.BakingSize = entry.Size;
             Enqueue(entry);
         }
 
