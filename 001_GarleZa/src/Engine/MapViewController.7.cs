@@ -654,7 +654,7 @@ internal sealed partial class MapViewController
     private void StepFindCraftGlide(double delta)
     {
         if (!_findGlide.IsActive) return;
-        var active = World?.ActiveVessel;
+        var active = World != null ? FindTarget() : null;
         // Re-validate the FIND-authored glide against the current world before animating it.
         if (active == null || active.Id != _findGlideVesselId || _metresPerPixel != _findGlideWrittenMetresPerPixel)
         {
