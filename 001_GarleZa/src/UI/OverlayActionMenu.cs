@@ -103,6 +103,8 @@ public sealed partial class OverlayActionMenu : PopupPanel
         // The action runs before the close starts, so it still sees a live menu.
         btn.Pressed += () =>
         {
+            if (_closing)
+                return;
             action();
             CloseFading();
         };
