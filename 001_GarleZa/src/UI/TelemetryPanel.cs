@@ -228,7 +228,10 @@ public partial class TelemetryPanel : VBoxContainer
       if (!layout.Enabled)
       {
         // A disabled readout skips sampling entirely once oxygen has been updated.
-        SetPlateVisible(false);
+        if (_deckGrid != null)
+          ShowDeckOxygenOnly();
+        else
+          SetPlateVisible(false);
         return;
       }
       if (!ReferenceEquals(_latchVessel, vessel))
@@ -603,6 +606,20 @@ public partial class TelemetryPanel : VBoxContainer
     string suffix = value.Substring(slash + 1);
     unit = unit.Length > 0 ? suffix + " " + unit : suffix;
     value = value.Substring(0, slash);
+  }
+
+  // With the readout disabled, only the oxygen row may keep the deck plate up.
+  private void ShowDeckOxygenOnly()
+  {
+    for (int i = 0; i < _rows.Count; i++)
+    {
+      _rows[i].Shown = false;
+      _rows[i].Key = long.MinValue;
+      _deckGrid.SetRowVisible(_rows[i].GridRow, false);
+    }
+    if (_deckDepositRow >= 0)
+      _deckGrid.SetRowVisible(_deckDepositRow, false);
+    SetDeckPlateShown(_deckOxygenRow >= 0 && _deckGrid.IsRowVisible(_deckOxygenRow));
   }
 
   // Toggles the deck plate only when its state changes.
