@@ -87,6 +87,10 @@ public static class HomeSystemMove
         foreach (var original in manifest.Bodies.OfType<JsonObject>())
         {
             var originalId = Text(original, "id");
+            if (originalId == null)
+            {
+                continue;
+            }
             var body = original.DeepClone().AsObject();
             body["id"] = locals[originalId];
             if (Text(body, "parentId") is { } originalParent)
