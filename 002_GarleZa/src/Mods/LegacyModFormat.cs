@@ -183,6 +183,15 @@ namespace GarleZa.Mods
             string manifest = Path.Combine(versionDir, "mod.json");
             if (!File.Exists(manifest)) return null;
             var files = new Dictionary<string, byte[]>(StringComparer.Ordinal) { ["mod.json"] = File.ReadAllBytes(manifest) };
+            // Other top-level files are read too, so the conversion reports them rather than
+            // dropping them with the retired folder. The store's release.json and dot-prefixed
+            // files are not part of the mod, as ModStore's reads leave them out.
+            foreach (string file in OrdinalListing.Files(versionDir, "*", SearchOption.TopDirectoryOnly))
+            {
+                string top = Path.GetFileName(file);
+                if (top != "mod.json" && top != "release.json" && !top.StartsWith('.') && !ModLayout.IsSystemJunk(top))
+                    files[top] = File.ReadAllBytes(file);
+            }
             foreach (string dir in OrdinalListing.Directories(versionDir))
             {
                 string name = Path.GetFileName(dir);
@@ -509,7 +518,8 @@ namespace GarleZa.Mods
             {
                 // Only mapColor accepted the "#" spelling.
                 if (key != "mapColor" || body.Length != 9) return false;
-                digits = body[1..];
+                // "#rrggbbaa" is reordered to "aarrggbb".
+                digits = body[7..] + body[1..7];
             }
             else digits = body;
             // A color needs between one and eight hex digits; anything else, such as "red", is not
