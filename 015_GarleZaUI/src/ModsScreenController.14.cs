@@ -295,7 +295,7 @@ internal sealed partial class ModsScreenController
             string rel = _drafts.WriteImage(draftId, name, bytes);
             // Evict the cached texture for the written file so the next resolve reads the new
             // bytes instead of the old image.
-            _previewImageTextures.Remove(draftId + "/" + ModStore.SafeImageFileName(name));
+            _previewImageTextures.Remove(draftId + "/" + ModStore.ImageLibraryFileName(name));
             return rel;
         },
         ClipboardImage = ClipboardImage.ReadPngAsync,

@@ -31,8 +31,8 @@ internal sealed partial class ModsScreenController
     // marker, bumped until it isn't already used.
     private string ShinedImageName(string draftId, string original)
     {
-        // Taken names are compared ignoring case and after SafeImageFileName, because that is the
-        // form the draft stores them in.
+        // Taken names are compared ignoring case and after ImageLibraryFileName, because that is
+        // the form the draft stores them in.
         var taken = new System.Collections.Generic.HashSet<string>(
             _drafts.ListImages(draftId), System.StringComparer.OrdinalIgnoreCase);
         var baseName = System.IO.Path.GetFileNameWithoutExtension(original);
@@ -43,7 +43,7 @@ internal sealed partial class ModsScreenController
             var candidate = baseName + ShineSuffix
                 + (n == 1 ? "" : n.ToString(System.Globalization.CultureInfo.InvariantCulture))
                 + ".png";
-            if (!taken.Contains(GarleZa.Mods.ModStore.SafeImageFileName(candidate)))
+            if (!taken.Contains(GarleZa.Mods.ModStore.ImageLibraryFileName(candidate)))
                 return candidate;
         }
     }

@@ -368,7 +368,7 @@ internal sealed partial class ModsScreenController
             string stored = owner.owner._drafts.WriteImage(owner.draftId, name, png);
             // The cache key uses the file name that ModStore derives from the given name.
             // References switch to the name WriteImage returned.
-            owner.owner._previewImageTextures.Remove(owner.draftId + "/" + ModStore.SafeImageFileName(name));
+            owner.owner._previewImageTextures.Remove(owner.draftId + "/" + ModStore.ImageLibraryFileName(name));
             owner.ReplacePictureReference(reference, stored);
             owner.Draw();
             owner.RefreshPreview();
@@ -478,7 +478,7 @@ internal sealed partial class ModsScreenController
         {
             mp owner = entry.scope.owner;
             string stored = owner.owner._drafts.WriteImage(owner.draftId, name, bytes);
-            owner.owner._previewImageTextures.Remove(owner.draftId + "/" + ModStore.SafeImageFileName(name));
+            owner.owner._previewImageTextures.Remove(owner.draftId + "/" + ModStore.ImageLibraryFileName(name));
             owner.ReplacePictureReference(capturedRef, stored);
             owner.Draw();
             owner.RefreshPreview();

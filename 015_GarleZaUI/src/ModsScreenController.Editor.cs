@@ -201,7 +201,7 @@ internal sealed partial class ModsScreenController
                 var newRef = owner._drafts.WriteImage(draftId, name, png);
                 // The cached preview texture under this key is dropped so the preview loads the
                 // newly written image.
-                owner._previewImageTextures.Remove(draftId + "/" + ModStore.SafeImageFileName(name));
+                owner._previewImageTextures.Remove(draftId + "/" + ModStore.ImageLibraryFileName(name));
                 ReplacePictureReference(reference, newRef);
                 Draw();               // the new picture appears straight away
                 RefreshPreview();

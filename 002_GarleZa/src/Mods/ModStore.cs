@@ -1356,18 +1356,18 @@ public class ModStore
     /// <summary>The name itself when it is already a valid library file name, else its safe form.</summary>
     public static string ImageLibraryFileName(string name)
     {
-        // A name with a directory part, an extension other than .png, or a ValidateFileName
-        // failure is mapped through SafeImageFileName, so reading by the raw name finds the file
-        // WriteImage stored.
-        if (Path.GetFileName(name) != name || !name.EndsWith(".png", StringComparison.OrdinalIgnoreCase)
-            || ModIdentity.ValidateFileName(name) != null)
+        // A name with a directory part, an extension other than .png (the mod layout takes only
+        // lowercase), a leading dot, or a ValidateFileName failure is mapped through
+        // SafeImageFileName, so reading by the raw name finds the file WriteImage stored.
+        if (Path.GetFileName(name) != name || !name.EndsWith(".png", StringComparison.Ordinal)
+            || name.StartsWith('.') || ModIdentity.ValidateFileName(name) != null)
             return SafeImageFileName(name);
         return name;
     }
 
     public string WriteImage(string modId, string name, byte[] bytes)
     {
-        var relative = ModLayout.ImagePath(SafeImageFileName(name));
+        var relative = ModLayout.ImagePath(ImageLibraryFileName(name));
         WriteAsset(modId, relative, bytes);
         return relative;
     }
