@@ -76,7 +76,8 @@ public sealed class CustomDecalLibrary
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-            or ArgumentException or FormatException or BlueprintCodecException or JsonException)
+            or ArgumentException or FormatException or BlueprintCodecException or JsonException
+            or InvalidDataException)
         {
             // A partly loaded list is not kept. LoadError also blocks every later write through
             // EnsureWritable.
