@@ -339,6 +339,6 @@ public static class LegacyPartSizeMigration
         int topDelta = Math.Max(1, (int)Math.Round(width / 0.2)) - Math.Max(1, (int)Math.Round(height / 0.2));
         if (renderedAxis == 1) part["x"] = (JsonCells.TryLong(part["x"], out long x) ? x : 0) + topDelta;
         if (renderedAxis == 0) part["y"] = (JsonCells.TryLong(part["y"], out long y) ? y : 0) + topDelta;
-        if (part["freeH"] is not null) part["freeH"] = height;
+        if (part["freeH"] is not null) { part["freeW"] = width; part["freeH"] = height; }
     }
 }
