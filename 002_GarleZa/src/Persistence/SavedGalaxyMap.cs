@@ -319,6 +319,7 @@ public sealed class SavedGalaxyMap
                     StartStructureId = null,
                 };
         }
+        using var scope = DeepSkyCatalog.Use(_overlay.DeepSky);
         // An unchanged home system, or one absent from the catalog, only has its id rewritten and
         // keeps its start body.
         if (!SystemChanged(save.HomeStarSystemId) ||
