@@ -524,7 +524,7 @@ public static partial class SavegameAdapter
                     !VesselFuel.HasUnstoppableBurn(vessel))
                 {
                     vessel.Rails = PoweredFlightIntegrator.CaptureRails(
-                        vessel, legacySystemTime, primary.Mu);
+                        vessel, legacySystemTime, effectiveMu);
                 }
                 activeVessels.Add(vessel);
                 continue;
