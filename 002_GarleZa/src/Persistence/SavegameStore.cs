@@ -643,7 +643,9 @@ public sealed class SavegameStore
                 Program = launched.Program with { LaunchCheckpointId = Guid.NewGuid().ToString("N") }
             };
             var path = PathFor(launched.Name);
-            if (Exists(launched.Name) && StoredSave(path).Mode == "story" && StoredSave(path).Program is null)
+            // When the current path is absent, the existing save can only be a legacy file.
+            var existingPath = File.Exists(path) ? path : LegacyFileHolds(launched.Name);
+            if (existingPath is not null && StoredSave(existingPath).Mode == "story" && StoredSave(existingPath).Program is null)
                 Archive(launched.Name, "career-upgrade");
 
             var folder = LaunchCheckpointFolder(launched.Name);
@@ -654,6 +656,7 @@ public sealed class SavegameStore
             operation.Write(Path.Combine(folder, "before.json"), SavegameCodec.Encode(before), true);
             operation.Write(Path.Combine(folder, "launched.json"), launchedJson, true);
             operation.Write(path, launchedJson, true);
+            if (existingPath is not null && !SameStoredFile(existingPath, path)) operation.Delete(existingPath);
             operation.Commit();
             // The world was written through the transaction rather than Save, so the cached decode
             // is dropped instead of refreshed.
