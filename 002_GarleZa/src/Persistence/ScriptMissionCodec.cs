@@ -69,7 +69,9 @@ public static class ScriptMissionCodec {
         // The size is checked before parsing, so oversized input is refused without building a
         // node tree.
         if (json.Length > MaxJsonBytes) throw new ScriptMissionCodecException("Mission JSON exceeds the 512 KB limit.");
-        JsonObject root = JsonNode.Parse(json)?.AsObject()
+        JsonNode? parsed;
+        try { parsed = JsonNode.Parse(json); } catch (JsonException ex) { throw new ScriptMissionCodecException(ex.Message); }
+        JsonObject root = parsed as JsonObject
             ?? throw new ScriptMissionCodecException("Mission JSON must be an object.");
         // A missing schemaVersion is read as the current version. Anything below 2 or above
         // CurrentSchemaVersion is refused with a message.
