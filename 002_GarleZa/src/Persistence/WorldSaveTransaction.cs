@@ -80,15 +80,16 @@ sealed class WorldSaveTransaction
                     bool existed = File.Exists(change.Target);
                     if (existed && !change.Overwrite) throw new IOException(Loc.F("A saved file already exists at '{0}'.", change.Target));
                     // Slot i always matches journal entry i; RollBack relies on that pairing.
-                    if (existed) File.Copy(change.Target, Slot(folder, "before", i));
+                    if (existed) { File.Copy(change.Target, Slot(folder, "before", i)); Flush(Slot(folder, "before", i)); }
                     bool wanted = change.Source is not null || change.Text is not null;
                     if (change.Source is not null)
                     {
                         // Validate the source inside the data folder before copying it.
                         SafePath(_root, Path.GetRelativePath(_root, Path.GetFullPath(change.Source)));
                         File.Copy(change.Source, Slot(folder, "after", i));
+                        Flush(Slot(folder, "after", i));
                     }
-                    else if (change.Text is not null) File.WriteAllText(Slot(folder, "after", i), change.Text);
+                    else if (change.Text is not null) { File.WriteAllText(Slot(folder, "after", i), change.Text); Flush(Slot(folder, "after", i)); }
                     // Rollback needs all three fields: where the file is, whether an original must
                     // come back, and whether a staged file may legitimately be there.
                     AotJson.Add(journal, new JsonObject
@@ -283,8 +284,14 @@ sealed class WorldSaveTransaction
         // The temporary sits beside the target so the final move stays in one folder.
         string temporary = target + ".tmp" + Guid.NewGuid().ToString("N");
         // The temporary is removed whether the copy or the move failed.
-        try { File.Copy(source, temporary); File.Move(temporary, target, overwrite); }
+        try { File.Copy(source, temporary); Flush(temporary); File.Move(temporary, target, overwrite); }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
+    }
+
+    private static void Flush(string path)
+    {
+        using FileStream stream = new(path, FileMode.Open, FileAccess.ReadWrite);
+        stream.Flush(flushToDisk: true);
     }
 
     /// <summary>
