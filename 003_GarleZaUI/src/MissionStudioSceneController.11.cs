@@ -73,10 +73,9 @@ internal sealed partial class MissionStudioSceneController
                 }
         }
 #if GARLEZA_OTHER_VERSION // no action or block kind of this version restarts a program (RestartProgram, StartProgram)
-        // Only a restart that is also a StartProgram block skips the part checks. This runs after
+        // A restart skips the part checks. This runs after
         // the call-argument check and before the transfer and part checks.
-        if (block.Action == ActionKind.RestartProgram
-            && block.Kind == ProgramBlockKind.StartProgram)
+        if (block.Action == ActionKind.RestartProgram)
             return null;
 #endif
         if (IsFuelTransferBlock(block) && FuelTransferDestination(block) is null)
