@@ -136,6 +136,13 @@ public static class LocPo
         void FinishEntry()
         {
             if (entry is null) return;
+            // An entry of comments only, with no keyword read, is neither the header nor an entry.
+            if (entry.Id.Length == 0 && entry.Context is null && entry.IdPlural is null && !HasMsgstr(entry))
+            {
+                entry = null;
+                append = null;
+                return;
+            }
             // A msgctxt "" sets Context to an empty string rather than null, so such an entry is
             // kept as an ordinary one and not read as the header. Only the first entry of this
             // shape becomes the header; later ones go into Entries.
