@@ -76,12 +76,18 @@ public readonly record struct MapHaloProjection(
         double bodyRotation, double reach, double inner = 0)
     {
         var half = radius * (1 + reach);
+        // Half-size of the bounding box of an ellipse with semi-axes half and half*aspect, turned
+        // by bodyRotation.
+        var rc = Math.Cos(bodyRotation);
+        var rs = Math.Sin(bodyRotation);
+        var extentX = half * Math.Sqrt(rc * rc + aspect * aspect * rs * rs);
+        var extentY = half * Math.Sqrt(rs * rs + aspect * aspect * rc * rc);
         // The body's position as seen from the camera.
         var focus = new Vec2D(-cameraFromBody.X, -cameraFromBody.Y);
-        var min = new Vec2D(Math.Max(-halfExtent, focus.X - half),
-            Math.Max(-halfExtent, focus.Y - half));
-        var max = new Vec2D(Math.Min(halfExtent, focus.X + half),
-            Math.Min(halfExtent, focus.Y + half));
+        var min = new Vec2D(Math.Max(-halfExtent, focus.X - extentX),
+            Math.Max(-halfExtent, focus.Y - extentY));
+        var max = new Vec2D(Math.Min(halfExtent, focus.X + extentX),
+            Math.Min(halfExtent, focus.Y + extentY));
         if (min.X >= max.X || min.Y >= max.Y)
             return null;
 
