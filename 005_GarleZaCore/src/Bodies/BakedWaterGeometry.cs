@@ -70,7 +70,7 @@ public static class BakedWaterGeometry {
     if (input is null) return null;
     try {
       return Read(input, resource);
-    } catch (Exception ex) when (ex is IOException or OverflowException or FormatException) {
+    } catch (Exception ex) when (ex is IOException or InvalidDataException or OverflowException or FormatException) {
       // A stale sidecar falls back to the exact sampled boundary.
       return null;
     }
