@@ -183,7 +183,7 @@ public static partial class BodyDefCodec
         // A patch that changes the topology and restates the picture without a heightMap drops
         // the base's relief data.
         if (TerrainKindOf(patch) is { } splatPatch && splatPatch != TerrainKindOf(baseJson) &&
-            patch["appearance"]!["picture"] is JsonObject pp && !pp.ContainsKey("heightMap"))
+            patch["appearance"] is JsonObject pa && pa["picture"] is JsonObject pp && !pp.ContainsKey("heightMap"))
         {
             if (merged["appearance"]!["picture"] is JsonObject pic)
             {
