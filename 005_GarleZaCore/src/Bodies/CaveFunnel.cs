@@ -99,7 +99,7 @@ namespace GarleZa.Core.Bodies
 					// flare width where the inner height returns. Halfway through the flare, u =
 					// 0.5 gives S = 0.5.
 					var d = x < funnel.StartRad ? funnel.StartRad - x : (x > funnel.EndRad ? x - funnel.EndRad : 0.0);
-					var u = funnel.FlareRad > 0 ? Math.Clamp(d / funnel.FlareRad, 0.0, 1.0) : 1.0;
+					var u = funnel.FlareRad > 0 ? Math.Clamp(d / funnel.FlareRad, 0.0, 1.0) : (d > 0 ? 1.0 : 0.0);
 					var s = u * u * (3 - 2 * u);
 					var lowered = funnel.TargetHeightMetres + (h - funnel.TargetHeightMetres) * s;
 					// A funnel only ever lowers the height, so where funnels overlap the lowest
