@@ -858,6 +858,7 @@ public sealed class CelestialBody
         // replacement instead of edits.
         _terrainRecorder?.ReplaceMaterial();
         _craterTerrain = null;
+        _materialField?.InvalidateRadialBase();
         // The field is rebuilt only if it had edits. Without an authored mask it is left null and
         // built lazily when needed.
         if (hadMaterial)
