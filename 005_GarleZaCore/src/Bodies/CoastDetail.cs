@@ -426,7 +426,7 @@ public sealed class CoastDetail
             && (DepthFullRadiusMetres <= 0 || DepthFullRadiusMetres > DepthZeroRadiusMetres)
             && DistanceRangePixels == field.DistanceRangePixels
             && double.IsFinite(MetresPerTexel) && MetresPerTexel > 0
-            && CapMetres > 0;
+            && (CapMetres > 0 || !IsEnabled);
 
     /// <summary>
     /// The flat zones' ramps' slopes per texel, summed.
