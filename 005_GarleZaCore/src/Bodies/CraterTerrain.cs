@@ -291,9 +291,9 @@ public sealed class CraterTerrain : Terrain
             RecomputeDepressionBound();
             return carved;
         }
-        // A site left with no depth, such as one just created whose pass removed nothing, is
-        // dropped and its samples return to the budget.
-        if (site.MaxDepthMetres <= 0)
+        // A site left with no depth and no voids, such as one just created whose pass removed
+        // nothing, is dropped and its samples return to the budget.
+        if (site.MaxDepthMetres <= 0 && !site.HasVoids)
         {
             _digs.Remove(site);
             _digSampleCount -= site.SampleCount;
