@@ -235,9 +235,11 @@ public sealed class RadialSolidField
         for (var slot = _binOffsets[bin]; slot < end; slot++)
         {
             var track = _tracks[_binTrackIds[slot]];
-            // The second lookup finds tracks stored with angles past 2π.
+            // The second lookup finds tracks stored with angles past 2π, the third those stored
+            // with angles below 0.
             if (track.TryIntervalAt(normalizedTheta, out var floor, out var roof) ||
-                track.TryIntervalAt(normalizedTheta + Math.Tau, out floor, out roof))
+                track.TryIntervalAt(normalizedTheta + Math.Tau, out floor, out roof) ||
+                track.TryIntervalAt(normalizedTheta - Math.Tau, out floor, out roof))
             {
                 count = InsertInterval(floors, roofs, trackIds, count, floor, roof, track.Id);
             }
