@@ -87,7 +87,7 @@ public sealed partial class SurfaceChain
 
     /// <summary>Where decoration stands: on the structure's actual ground if it opens
     /// to the sky (else the envelope, so covered pockets and caves get no props).</summary>
-    public double DecorationGroundAt(int i) => IsOpenAt(i) ? GroundAt(i) : _envelope[i];
+    public double DecorationGroundAt(int i) => IsOpenAt(i) ? _voidFloor[_firstVoid[i] + _voidCount[i] - 1] : _envelope[i];
 
     /// <summary>The solid band just above void j (inner = its roof, outer = the next
     /// void's floor or the envelope); false when the band is empty.</summary>
