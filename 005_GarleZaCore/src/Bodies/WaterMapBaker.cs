@@ -231,10 +231,11 @@ public static class WaterMapBaker
 
         var water = new float[mask.Length];
         var signedDistance = new double[mask.Length];
-        var line = new float[width];
-        var transformed = new float[width];
-        var sites = new int[width];
-        var bounds = new double[width + 1];
+        var size = Math.Max(width, height);
+        var line = new float[size];
+        var transformed = new float[size];
+        var sites = new int[size];
+        var bounds = new double[size + 1];
         for (var pass = 0; pass < 2; pass++)
         {
             // Pass 0 measures each land pixel from its nearest water;
@@ -247,12 +248,12 @@ public static class WaterMapBaker
             {
                 var row = water.AsSpan(y * width, width);
                 Transform(row, transformed, sites, bounds);
-                transformed.CopyTo(row);
+                transformed.AsSpan(0, width).CopyTo(row);
             }
             for (var x = 0; x < width; x++)
             {
                 for (var y = 0; y < height; y++) line[y] = water[y * width + x];
-                Transform(line, transformed, sites, bounds);
+                Transform(line.AsSpan(0, height), transformed, sites, bounds);
                 for (var y = 0; y < height; y++)
                 {
                     var i = y * width + x;
