@@ -360,8 +360,8 @@ public sealed class ColonyBudget
         {
             // Judge the player's own caps and reservoirs before the shared parts are counted.
             budget.MarkCaps(regionDeposits);
-            // _ownInfinite is only filled here, when shared parts exist. Otherwise it stays false
-            // and IsInfinite relies on the final caps.
+            // _ownInfinite is filled here when shared parts exist. Otherwise it is filled from the
+            // final caps, which then hold only the player's own parts.
             for (var k = 0; k < 4; k++)
                 budget._ownInfinite[k] = budget._atCap[k] && budget._storageKg[k] >= budget._mineKg[k];
             // Shared mines continue the same per-region counts. They take later, lower-yield slots
@@ -373,6 +373,9 @@ public sealed class ColonyBudget
         }
         // Runs again so that a region brought to its cap by shared mines also marks its kind.
         budget.MarkCaps(regionDeposits);
+        if (grantedPartsFound is null)
+            for (var k = 0; k < 4; k++)
+                budget._ownInfinite[k] = budget._atCap[k] && budget._storageKg[k] >= budget._mineKg[k];
         // One region record per region, taken at its first mine, over the combined count.
         for (var i = 0; i < mines.Count; i++)
         {
