@@ -88,13 +88,13 @@ public static class ResourceRegionMigration
                 // A part outside the old deposit's window is ignored.
                 if (Math.Abs(ResourceDeposits.Delta(angle, old.CenterAngle)) > window) continue;
                 var covers = ResourceDeposits.At(body, angle);
-                // A part over a same-kind authored region is recorded as covered and does not keep
+                // A part over a same-kind authored region is recorded as covered and also keeps
                 // the old id. If several such parts exist, the last one wins.
                 if (covers != null && covers.Kind == old.Kind) covered = covers;
-                else standing = true;
+                standing = true;
             }
         }
-        // Only a part that stands outside any same-kind authored region keeps the old id.
+        // Any deployed extractor inside the old window keeps the old id.
         return standing;
     }
 }
