@@ -576,6 +576,8 @@ public sealed class ResourceSurvey
         {
             return;
         }
+        // As in MergeFrom, a null predicate accepts every body.
+        authoritative ??= static _ => true;
         // Contradicts runs first, so that when the live store holds nothing the source lacks, no
         // clone is made and adoption is a plain merge.
         bool contradicts = Contradicts(source, authoritative);
