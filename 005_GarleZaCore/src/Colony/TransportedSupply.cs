@@ -17,6 +17,7 @@ public sealed class TransportedSupply
     /// May be null, and then bag crates are neither counted nor drawn.
     /// </summary>
     private readonly Sim.Vessel _suit;
+    private string? _excludeBagItemId;
     private readonly List<(Sim.Vessel, string, ResourceKind)> _tanks = new();
     /// <summary>
     /// Ordinal, so a vessel drained through several tanks is listed once.
@@ -82,6 +83,7 @@ public sealed class TransportedSupply
         IReadOnlyDictionary<string, HashSet<string>>? excludePartIds = null)
     {
         var ts = new TransportedSupply(suit);
+        ts._excludeBagItemId = excludeBagItemId;
         var loaded = new List<Sim.Vessel>();
         foreach (var v in world.Vessels)
         {
@@ -220,7 +222,7 @@ public sealed class TransportedSupply
             if (need > 0 && _suit != null)
             {
                 double before = need;
-                need = SpendFromBag(_suit, kind, need);
+                need = SpendFromBag(_suit, kind, need, _excludeBagItemId);
                 // The flag is set only when the bag actually lowered the need.
                 if (need < before) CratesPaid = true;
             }
@@ -309,7 +311,7 @@ public sealed class TransportedSupply
     /// A partly drawn crate is split off and re-added with a reduced <see cref="GridPart.TankFillFraction"/>
     /// at its resolved capacity.
     /// </remarks>
-    private static double SpendFromBag(Sim.Vessel suit, ResourceKind kind, double need)
+    private static double SpendFromBag(Sim.Vessel suit, ResourceKind kind, double need, string? excludeBagItemId)
     {
         var bag = SuitInventory.Bag(suit);
         var rebuilt = new List<InventoryItem>(bag.Count);
@@ -324,7 +326,9 @@ public sealed class TransportedSupply
                 continue;
             }
 
-            int left = item.Count;
+            // One unit of the excluded bag item is held back, as in Gather.
+            int reserved = item.Id == excludeBagItemId ? 1 : 0;
+            int left = item.Count - reserved;
             // Whole crates are used up while the need is at least one crate's kg. For example,
             // with 50 kg crates, a count of 3 and a need of 120, two crates are taken and 20 kg is
             // still needed, with 1 crate left.
@@ -346,7 +350,7 @@ public sealed class TransportedSupply
 
             // The remaining whole crates keep their item id and the reduced count, and a count of
             // zero drops the entry.
-            if (left > 0) rebuilt.Add(InventoryItem.Of(item.Id, item.Part, left));
+            if (left + reserved > 0) rebuilt.Add(InventoryItem.Of(item.Id, item.Part, left + reserved));
         }
 
         // The bag is rebuilt as a new list rather than edited in place, so a list captured earlier
