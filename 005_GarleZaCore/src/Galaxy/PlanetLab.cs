@@ -190,9 +190,25 @@ public sealed class PlanetLabModel
         }
 
         _overrides.RemoveAt(index);
-        // The value before the amendment is not kept, so the current document is dropped and
-        // rebuilt by replaying the remaining amendments over the base.
-        _current = null;
+        // The value before the amendment is not kept, so the current document is rebuilt by
+        // replaying the remaining amendments over the base. An amendment that no longer applies
+        // without the cleared one is dropped along with it.
+        JsonObject root = EnsureBase().DeepClone().AsObject();
+        for (int i = 0; i < _overrides.Count; i++)
+        {
+            JsonObject attempt = root.DeepClone().AsObject();
+            try
+            {
+                PlanetLabJsonPath.Set(attempt, _overrides[i].Key, _overrides[i].Value);
+                root = attempt;
+            }
+            catch (ArgumentException)
+            {
+                _overrides.RemoveAt(i--);
+            }
+        }
+
+        _current = root;
         Version++;
     }
 
