@@ -252,9 +252,9 @@ public static class RelativisticMotion
 			double step = Math.Min(grain, properTime - elapsed);
 			// The acceleration at the classic RK4 sample points:
 			// start, mid and end of the substep.
-			Vec2D accelStart = axis * (startAcceleration / (1 - massFlowShare * elapsed));
-			Vec2D accelMid = axis * (startAcceleration / (1 - massFlowShare * (elapsed + 0.5 * step)));
-			Vec2D accelEnd = axis * (startAcceleration / (1 - massFlowShare * (elapsed + step)));
+			Vec2D accelStart = axis * (startAcceleration / Math.Max(1 - massFlowShare * elapsed, CollinearTolerance));
+			Vec2D accelMid = axis * (startAcceleration / Math.Max(1 - massFlowShare * (elapsed + 0.5 * step), CollinearTolerance));
+			Vec2D accelEnd = axis * (startAcceleration / Math.Max(1 - massFlowShare * (elapsed + step), CollinearTolerance));
 
 			Vec2D k1 = Derivative(state, accelStart);
 			Vec2D mid1 = state + k1 * (0.5 * step);
@@ -298,7 +298,7 @@ public static class RelativisticMotion
 		// The rapidity is capped; the burn time is cut to where the cap is reached.
 		double phi0 = Math.Clamp(Math.Asinh(along / SpeedOfLight), -MaximumRapidity, MaximumRapidity);
 		double scale = thrust / (massFlow * SpeedOfLight);
-		double Phi(double tau) => phi0 + scale * Math.Log(startMass / (startMass - massFlow * tau));
+		double Phi(double tau) => phi0 + scale * Math.Log(startMass / Math.Max(startMass - massFlow * tau, endMass));
 		double burnTime = properTime;
 		double phiEnd = scale * Math.Log(startMass / endMass);
 
