@@ -472,7 +472,7 @@ namespace GarleZa.Core.Galaxy
             {
                 return BodyDefCodec.TryFromJson(json, "", errors) != null;
             }
-            return true;
+            return false;
         }
 
         /*
