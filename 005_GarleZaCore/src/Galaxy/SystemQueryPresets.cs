@@ -43,7 +43,11 @@ public static class SystemQueryPresets
             "earth",
             Loc.Mark("Habitable planet"),
             Loc.Mark("A rocky planet in its star's habitable zone."),
-            new SystemQuery { HabitableZone = true }),
+            new SystemQuery
+            {
+                HabitableZone = true,
+                PlanetMask = Planet(PlanetArchetype.Temperate) | Planet(PlanetArchetype.OceanWorld),
+            }),
 
         new(
             "twinWorlds",
