@@ -217,7 +217,7 @@ public static class MissionEvaluator
                 if (def.Phases.Count > 0)
                     completedPhaseIds = new HashSet<string>(state.CompletedPhaseIds)
                     {
-                        def.Phases[state.CurrentPhaseIndex].Id
+                        def.Phases[Math.Min(state.CurrentPhaseIndex, def.Phases.Count - 1)].Id
                     };
                 state = state.With(MissionStatus.Completed,
                     satisfiedObjectiveIds: satisfied,
