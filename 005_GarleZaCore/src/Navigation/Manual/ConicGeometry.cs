@@ -156,7 +156,7 @@ public static class ConicGeometry
         if (1 + e > 1)
         {
             double t = Angles.WrapPi(startAngle - omega0);
-            omega = startAngle - Math.Sign(t) * Math.Acos(Math.Clamp((p / r1 - 1) / e, -1, 1));
+            omega = startAngle - (t < 0 ? -1 : 1) * Math.Acos(Math.Clamp((p / r1 - 1) / e, -1, 1));
         }
 
         double p2 = 2 * (1 / p - 1 / p1) /
