@@ -91,11 +91,12 @@ public sealed class GravityAssistPlanWorker {
     GravityAssistPlanWorker.PlanRequest request
   ) {
     lock (_gate) {
-      // Re-submitting the key that is running or already completed is a no-op, so repeated calls
-      // neither restart the search nor discard a result waiting to be collected.
+      // Re-submitting the key that is running, or already completed while nothing else runs, is a
+      // no-op, so repeated calls neither restart the search nor discard a result waiting to be
+      // collected.
       if (
         _runningKey == request.ContextKey
-        || _completed?.ContextKey == request.ContextKey
+        || (_runningKey == null && _completed?.ContextKey == request.ContextKey)
       )
         return;
 
