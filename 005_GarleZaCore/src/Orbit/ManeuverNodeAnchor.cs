@@ -167,7 +167,12 @@ internal sealed class ManeuverNodeAnchor
     private void Submit(Job job)
     {
         if (Inline) {
-            Result result = Run(job);
+            Result result;
+            try {
+                result = Run(job);
+            } catch (Exception) {
+                result = new Result(job.Id, false, default, default);
+            }
             lock (_gate) {
                 _done = result;
             }
