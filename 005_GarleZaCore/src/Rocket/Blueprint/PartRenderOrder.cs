@@ -69,9 +69,9 @@ public static class PartRenderOrder
     public static bool PicksLast(PartDef? def, GridPart part)
     {
         var band = BandOf(def, part);
-        // True for bands 200 to 1000000. Hull, sleeve, overlap-mount and above-fairing parts
+        // True for bands 100 to 1000000. Hull, sleeve and above-fairing parts
         // return false.
-        return band is >= Shell and < AboveShell;
+        return band is >= OverlapMount and < AboveShell;
     }
 
     /// A part that stages at all, minus what paints last: a fairing or an overlap mount is not where
@@ -84,7 +84,7 @@ public static class PartRenderOrder
 
     /// Paint, depth and ignition order is one order (RSMisorderedLayersMisfire). A fairing or a
     /// makeup part keeps the band it was authored in.
-    public static long DepthKey(PartDef def, GridPart part) => PlayerLayerOf(part) * (long)1 << 32 | (uint)BandOf(def, part);
+    public static long DepthKey(PartDef def, GridPart part) => ((long)PlayerLayerOf(part) << 32) + BandOf(def, part);
 
     public static IReadOnlyList<GridPart> Resolve(GridBlueprint blueprint) => Entry(blueprint).Sorted;
 
