@@ -89,6 +89,7 @@ public sealed class CircularizeTask : GuidanceTask {
         GuidanceKit.EnsureRcs(vessel, context.Input);
         GuidanceKit.OrbitInfo orbit = GuidanceKit.OrbitInfoOf(vessel, world.EffectiveMu(vessel.PrimaryBody));
         if (!orbit.HasOrbit || vessel.Sleeping) {
+            GuidanceKit.SetEngineOff(context.Input);
             return GuidanceOutcome.TargetUnreachable;
         }
         // A hyperbolic orbit never counts as safe, so it never finishes here even when IsCircular

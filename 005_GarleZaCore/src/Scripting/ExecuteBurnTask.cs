@@ -104,6 +104,7 @@ public sealed class ExecuteBurnTask : GuidanceTask {
             return GuidanceOutcome.Done;
         }
         if (orbitBad) {
+            GuidanceKit.SetEngineOff(context.Input);
             return GuidanceOutcome.TargetUnreachable;
         }
 
