@@ -180,7 +180,7 @@ public sealed partial class FlightProgramRunner : IPilotFlightAutomation
             fiber.GuidanceStartedAt = a.Number(fiber.GuidanceStartedAt);
             if (a.SchemaVersion >= 7) fiber.LastGuidanceOutcome = a.Integer(fiber.LastGuidanceOutcome);
             fiber.MessageData = a.Number(fiber.MessageData);
-            if (a.SchemaVersion >= PlayerControlCheckpointVersion) fiber.MessageSender = a.Text(fiber.MessageSender);
+            if (a.SchemaVersion >= 2) fiber.MessageSender = a.Text(fiber.MessageSender);
         }
         _messageRead = a.Integer(_messageRead); _messageCount = a.Integer(_messageCount);
         a.RequireLength(_messages.Length);
