@@ -58,7 +58,7 @@ public static class ProgramConditionProjection
 
             sensor = negated;
             comparisonIndex = LessIndex;
-            threshold = 0d;
+            threshold = 1d;
             return true;
         }
 
