@@ -115,8 +115,9 @@ public static class ProgramDependencyReferences
             var operand = RenamePart(expression.Operands[i], oldName, newName);
             if (!ReferenceEquals(operand, expression.Operands[i]) || operands is not null)
             {
+                bool fresh = operands is null;
                 operands ??= new ProgramExpression[expression.Operands.Count];
-                for (int j = 0; j < i; j++)
+                for (int j = 0; fresh && j < i; j++)
                 {
                     operands[j] = expression.Operands[j];
                 }
