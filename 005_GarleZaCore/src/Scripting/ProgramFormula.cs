@@ -646,7 +646,7 @@ public static class ProgramFormula
                 return Nested(() => Apply(ProgramExpressionKind.Negate, ParseUnary()));
             }
 
-            if (Take("+")) return ParseUnary();
+            if (Take("+")) return Nested(ParseUnary);
 
             return ParsePowerTail(ParseAtom());
         }
