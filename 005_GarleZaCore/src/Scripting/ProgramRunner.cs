@@ -412,6 +412,7 @@ public sealed class ProgramRunner : IPilotFlightAutomation
         DrainPendingEdges(world, execution);
         EvaluateRules(world, execution, Program.GlobalRules, ref _firedGlobalMask);
         if (Completed) return;
+        if (PhaseIndex != tickStartPhase) FillContext(world, vessel);
         for (var cascade = 0; cascade < MaxPhaseAdvancesPerTick; cascade++)
         {
             if (Completed || PhaseIndex >= Program.Phases.Count) break;
