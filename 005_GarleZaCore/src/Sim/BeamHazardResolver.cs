@@ -300,6 +300,7 @@ public static class BeamHazardResolver
         // first hull hit faces the star.
         string burned = WeaponRaycast.Hull(vessel, position - towardStar * burnRadius, position + towardStar * burnRadius, 1.0, out _, out var hullTip) ? hullTip : null;
         VesselBlueprintRuntimeInfo info = VesselBlueprintRuntimeInfo.Of(bp);
+        if (burned != null && IsUnbreakable(info, burned)) burned = null;
         if (burned == null)
         {
             // No hull hit: take the breakable part whose contact polygon's centroid lies furthest toward the star.
