@@ -60,7 +60,7 @@ public static class BlackHoleResolver
     }
 
     /// <summary>Whether vacuum Kepler motion over this step would reach the horizon, timed along the conic from its periapsis.
-    /// Conics whose periapsis stays outside the horizon, and inbound unbound ones, answer false.</summary>
+    /// Conics whose periapsis stays outside the horizon, and outbound unbound ones, answer false.</summary>
     private static bool PassedThroughHorizon(Vessel vessel, double mu, double horizon, double stepSeconds)
     {
         // No gravity, or a zero, negative or NaN step, can't cross the horizon.
@@ -79,11 +79,11 @@ public static class BlackHoleResolver
 
         double alpha = 2.0 / radius - v.LengthSquared / mu;
         double timeFromPeriapsis;
-        if (radialVelocity > 0.0)
+        if (radialVelocity < 0.0)
             timeFromPeriapsis = TimeFromPeriapsis(mu, alpha, eccentricity, periapsis, radius);
         else
         {
-            // Timing an inbound path needs a closed orbit. Alpha at or below zero, or NaN, answers
+            // Timing an outbound path needs a closed orbit. Alpha at or below zero, or NaN, answers
             // false.
             if (!(alpha > 0.0)) return false;
             // 2π / (α√(αμ)) is the period, 2π·a^1.5 / √μ with a = 1/α.
