@@ -96,7 +96,7 @@ public static class BlueprintAeroCentre
             return 0;
         }
 
-        (double axisX, double axisY) = ThrustGimbal.TransformLocalDir(0.0, 1.0, part.Rotation, part.Mirrored);
+        (double axisX, double axisY) = ThrustGimbal.TransformLocalDir(0.0, 1.0, part.Rotation, part.Mirrored, part.FreeAngleDeg);
         // Signed angle from the flow to the wing's local up axis, atan2(cross, dot), in (-π, π].
         double alpha = System.Math.Atan2(flowX * axisY - flowY * axisX, flowX * axisX + flowY * axisY);
         // Folded into [-π/2, π/2] so a wing turned half a turn meets the flow at the same angle:
