@@ -75,9 +75,10 @@ public static class CommNetwork
             : body.PositionAtTime(world.EvalTime, world.BodyMotion) -
               reader.PrimaryBody.PositionAtTime(world.EvalTime, world.BodyMotion) + remembered;
         offset = local - reader.State.Position;
-        // With the network off, or probes connected, any beacon is readable. Otherwise only a
-        // linked probe whose reach sees the point can read it.
-        if (!Enabled(world) || world.ProbesConnectedFor(reader)) return true;
+        // With the network off, probes connected, or a crewed reader, any beacon is readable.
+        // Otherwise only a linked probe whose reach sees the point can read it.
+        if (!Enabled(world) || world.ProbesConnectedFor(reader) ||
+            (reader.Kind == VesselKind.Player && VesselKindPolicy.HasCrewAboard(reader))) return true;
         if (!VesselKindPolicy.IsProbe(reader) || Classify(reader) != CommLinkStatus.Linked) return false;
         return Prepare(world).ReachSees(world, reader, body, remembered);
     }
