@@ -31,7 +31,7 @@ public static class CrewCasualties {
         if (aboard.Count == 0) return false;
         foreach (var (_, occupants) in aboard) Announce(world, vessel.Id, occupants, cause, wasActive);
         // Seats are cleared only after every list is announced, because the loop reads them.
-        aboard.Clear();
+        foreach (var part in aboard.Keys.ToList()) aboard[part] = [];
         // Physics is rebuilt after the seats are emptied.
         vessel.RebuildPhysics();
         return true;
