@@ -288,7 +288,7 @@ public static partial class DebugScenarios
             // right edge of tank i, with its base 8 cells (1.6 m) below the tank top.
             if (i + 1 < ids.Length && gap > 0)
                 parts.Add(Part($"ln_bridge{i:00}", new PartChoice("fuel_tank",
-                                                            null, 1.6, 0.4), x + cell, engCell + Cells(tank.Height) - Cells(1.6)));
+                                                            null, gap * 0.2, 0.4), x + cell, engCell + Cells(tank.Height) - Cells(1.6)));
         }
         parts.Add(Part("ln_pod", new PartChoice("command_vesta", null, 1.6, 1.6),
                                 origin + (cell - 8) / 2, engCell + Cells(tank.Height)));
