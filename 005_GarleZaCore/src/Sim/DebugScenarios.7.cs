@@ -213,7 +213,7 @@ public static partial class DebugScenarios
         var parts = new List<GridPart>(blueprint.Parts)
         {
             new(Part("solar_l", new PartChoice("solar_panel", null, 0.2, 0.6), -8, -8, mirrored: true)) { DeployedAtSpawn = true },
-            new(Part("solar_r", new PartChoice("solar_panel", null, 0.2, 0.6), 8, -8)) { DeployedAtSpawn = true },
+            new(Part("solar_r", new PartChoice("solar_panel", null, 0.2, 0.6), 7, -8)) { DeployedAtSpawn = true },
         };
         return blueprint.With(name: "docking rocket: Pluto-Charon survey", parts: parts);
     }
