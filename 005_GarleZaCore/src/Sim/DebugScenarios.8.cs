@@ -405,6 +405,7 @@ public static partial class DebugScenarios
         // This is recomputed because the velocity changed; the angle HeavyReentry set came from
         // the sweep's velocity.
         vessel.State.Angle = RetrogradeAngle(vessel.State.Velocity) + 125 * Math.PI / 180;
+        vessel.RebuildPhysics();
         return world;
     }
 
