@@ -521,7 +521,7 @@ public static class DepthMount
             ? highestTaken + 1 - lowestPlacedLayer
             : lowestTaken - 1 - highestPlacedLayer;
         // Going past the layer range would clamp some parts and not others, so it is refused.
-        if (side == DepthPosition.Front ? lowestPlacedLayer + delta > 16 : highestPlacedLayer + delta < -16)
+        if (side == DepthPosition.Front ? highestPlacedLayer + delta > 16 : lowestPlacedLayer + delta < -16)
         {
             refused = DepthMountRefusal.NoLayer;
             return null;
