@@ -1318,7 +1318,7 @@ namespace GarleZa.Core.Sim
                 double room = maxCharge - groupCharge;
                 // Once the healthy cells are full, no later isolated cell can bleed either.
                 if (room <= 0) break;
-                double leak = 1 * dt;
+                double leak = 1 * dt / MinimumCrossingStepSeconds;
                 if (leak > held) leak = held;
                 if (leak > room) leak = room;
                 if (leak <= 0) continue;
