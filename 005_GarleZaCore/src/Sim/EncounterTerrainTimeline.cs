@@ -87,9 +87,9 @@ internal sealed class EncounterTerrainTimeline : IDisposable
         _operating = true;
         try
         {
-            bool incomplete = GatherIncoming();
+            bool incomplete = !GatherIncoming();
             return _encounter.CopyForRestartTerrain(
-                baseline, CollectionsMarshal.AsSpan(_incoming), !incomplete);
+                baseline, CollectionsMarshal.AsSpan(_incoming), incomplete);
         }
         finally { _operating = false; _incoming.Clear(); }
     }
@@ -210,7 +210,9 @@ internal sealed class EncounterTerrainTimeline : IDisposable
         long maximumBaselineBytes = 64L * 1024 * 1024,
         bool preserveWorldIdentity = false)
     {
-        RequireReady();
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (_operating)
+            throw new InvalidOperationException("Terrain advancement cannot reenter its coordinator.");
         _encounter.RequireNoPreparedMembership();
         if (maximumBaselineBytes < 1)
             throw new ArgumentOutOfRangeException(nameof(maximumBaselineBytes));
@@ -232,6 +234,7 @@ internal sealed class EncounterTerrainTimeline : IDisposable
             else _encounter.ResynchronizeTerrain(this, baseline, history);
             HistoryIdentity = history;
             _incoming.Clear();
+            Faulted = false;
             return EncounterTerrainResync.Ready;
         }
         finally { _operating = false; }
