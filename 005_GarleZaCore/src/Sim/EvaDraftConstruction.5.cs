@@ -34,7 +34,8 @@ else if(!SamePlace(old,live)||!PartTemplateComparer.Same(UnswitchedPart(old),Uns
 static bool OriginalMatches(GridBlueprint current,GridBlueprint original,IReadOnlyList<PackedSpare>? currentSpares=null){var spares=currentSpares??current.Spares;if(ReferenceEquals(current,original)&&SameSpares(spares,current.Spares))return true;
  if(current.Name!=original.Name||current.SasCalibration!=original.SasCalibration||!SameSpares(spares,original.Spares)||current.Parts.Count!=original.Parts.Count||current.Frames.Count!=original.Frames.Count||current.DockBonds.Count!=original.DockBonds.Count||current.Decals.Count!=original.Decals.Count)return false;
  foreach(var live in original.Parts){var selected=current.ByInstanceId(live.InstanceId);if(selected==null||!SamePlace(live,selected)||!PartTemplateComparer.Same(live,selected))return false;}
- for(int i=0;i<current.Frames.Count;i++){var a=current.Frames[i];var b=original.Frames[i];if(a.Id!=b.Id||a.AngleDeg!=b.AngleDeg||a.OffsetXMetres!=b.OffsetXMetres||a.OffsetYMetres!=b.OffsetYMetres)return false;}return true;}
+ for(int i=0;i<current.Frames.Count;i++){var a=current.Frames[i];var b=original.Frames[i];if(a.Id!=b.Id||a.AngleDeg!=b.AngleDeg||a.OffsetXMetres!=b.OffsetXMetres||a.OffsetYMetres!=b.OffsetYMetres)return false;}
+ for(int i=0;i<current.DockBonds.Count;i++){var a=current.DockBonds[i];var b=original.DockBonds[i];if(a.A!=b.A||a.B!=b.B||a.PosedPort!=b.PosedPort||a.AngleRad!=b.AngleRad||a.OffsetX!=b.OffsetX||a.OffsetY!=b.OffsetY)return false;}return true;}
 static bool SameSpares(GridBlueprint a,GridBlueprint b)=>SameSpares(a.Spares,b.Spares);
 static bool SamePlace(GridPart a,GridPart b)=>a.GridX==b.GridX&&a.GridY==b.GridY&&a.FrameId==b.FrameId&&a.Precise==b.Precise&&a.OffsetXMetres==b.OffsetXMetres&&a.OffsetYMetres==b.OffsetYMetres
                                              &&a.Rotation==b.Rotation&&a.Mirrored==b.Mirrored&&a.FreeAngleDeg==b.FreeAngleDeg;
