@@ -73,12 +73,12 @@ public static class FlagResolver
         // (SurfaceContactResolver.StructureDeckRadiusAt). Absent, the
         // surface is the body's — unchanged.
         double anchorRadius = body.AnchorSupportRadiusAt(angle, distance);
-        // A deck is used only when the astronaut is at or above the contact radius less 5 cm and
-        // the deck is more than 5 cm above the anchor. Example: anchor 600000, deck 600012 →
-        // anchor 600012.
-        if (anchorRadius >= body.ContactRadiusAt(angle) - 0.05
+        // A deck is used only when the astronaut is at or above the contact radius less 5 cm, the
+        // deck lies below the astronaut and it is more than 5 cm above the anchor. Example: anchor
+        // 600000, deck 600012 → anchor 600012.
+        if (distance >= body.ContactRadiusAt(angle) - 0.05
             && SurfaceContactResolver.StructureDeckRadiusAt(world, body, angle)
-                is { } deck && deck > anchorRadius + 0.05)
+                is { } deck && deck > anchorRadius + 0.05 && deck < distance)
             anchorRadius = deck;
 
         // "Proven standing" is the capsule's LOW END sitting on the supporting
