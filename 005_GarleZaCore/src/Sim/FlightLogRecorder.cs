@@ -168,6 +168,8 @@ public sealed class FlightLogRecorder
             return false;
         if (OrbitStateOf(state, vessel, body) != tracker.Orbit)
             return false;
+        if (AtmoStateOf(body.AtmosphereAltitudeAt(vessel.State.Position), body) != tracker.Atmo)
+            return false;
         // On Earth a height record can still fire until MaxHeight has passed the highest scaled
         // milestone. With a LengthFactor of 0.1 the bar is 10 000 m.
         if (body.Id == "earth")
