@@ -99,7 +99,7 @@ public static class ParachuteDynamics
         // Substeps are at most 1/120 s. A frame of 0.05 s takes 6 of them. The cap of 32 means
         // frames longer than about 0.27 s get longer substeps.
         int steps = Min((int)Ceiling(dt / MaxCanopySubstepSeconds), MaxCanopySubsteps);
-        if (steps <= 1) { vessel.ParachuteWork.Step(world, vessel, dt, gravity, mass, inertia, ref force, ref torque, supported: false); return; }
+        if (steps <= 1) { var f1 = Vec2D.Zero; double q1 = 0; vessel.ParachuteWork.Step(world, vessel, dt, gravity, mass, inertia, ref f1, ref q1, supported: false); force += f1; torque += q1; return; }
         double h = dt / steps;
         var totalForce = Vec2D.Zero;
         double totalTorque = 0;
