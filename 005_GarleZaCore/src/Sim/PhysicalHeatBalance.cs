@@ -146,7 +146,7 @@ _rhoSpeed = _rho * System.Math.Max(0, speedMps);
 _cbrtPrandtl = System.Math.Cbrt(prandtl);
 _naturalDenominator = System.Math.Pow(
 1 + System.Math.Pow(0.492 / prandtl, 9.0 / 16.0),
-16.0 / 27.0);
+8.0 / 27.0);
 _viscosityConductivity = _viscosity * _conductivity;
 double molecularSpeed = System.Math.Sqrt(
 molarMassConstant * _gasTemperatureK / (System.Math.PI * molarMass));
