@@ -81,16 +81,14 @@ public static class PistonControl
                 retained.Add(part.InstanceId);
         }
 
-        // The gang's joint state is cleared before SplitChunk reads JointAngle, so the split does
-        // not see their extensions.
+        // SplitChunk reads a copy of JointAngle without the gang's entries, so the split does not
+        // see their extensions. The gang's joint state is cleared once the unlock can no longer be
+        // refused.
+        var splitAngles = new Dictionary<string, double>(vessel.State.JointAngle);
         foreach (string id in gang)
-        {
-            vessel.State.JointAngle.Remove(id);
-            vessel.State.JointTargetAngle.Remove(id);
-            vessel.State.JointAngularVelocity.Remove(id);
-        }
+            splitAngles.Remove(id);
         var kept = StructureSurgery.SplitChunk(
-            structure, structure.ChunkIds[chunkIndex], [retained, freed], vessel.State.JointAngle).Structure;
+            structure, structure.ChunkIds[chunkIndex], [retained, freed], splitAngles).Structure;
         // The freed group is taken as the last segment of the split structure, while the retained
         // one keeps chunkIndex.
         int frame = kept.Segments.Count - 1;
@@ -119,6 +117,13 @@ public static class PistonControl
             Bonds = bonds,
             Links = StructureSpanningTree.Derive(kept.Segments, bonds).Links,
         };
+
+        foreach (string id in gang)
+        {
+            vessel.State.JointAngle.Remove(id);
+            vessel.State.JointTargetAngle.Remove(id);
+            vessel.State.JointAngularVelocity.Remove(id);
+        }
 
         // The piston's world angle and port centre are taken before the blueprint is replaced, so
         // ReanchorToReference can put it back in place.
