@@ -322,7 +322,7 @@ public static class PosedEnclosure
                 // A shell whose floor is more than slack above the covered height leaves an
                 // uncovered gap, so it cannot continue the chain yet. A later pass may reach it.
                 if (capFloor > currentLo + slack) continue;  // a ledge between layers
-                if (capTop <= currentLo) continue;           // no forward progress
+                if (capTop <= lo) continue;                  // wholly below the quad
                 // The overlap is evaluated on the quad's extent clipped to the
                 // band this shell spans within the quad's height.
                 double bandLo = capFloor > lo ? capFloor : lo;
