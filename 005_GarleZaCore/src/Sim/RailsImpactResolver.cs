@@ -189,7 +189,7 @@ namespace GarleZa.Core.Sim
                     bool submerged = altitude <= body.Radius + w + half + 1e-6
                                      && (body.MaterialField != null
                                          ? MaterialClearance(body, v.State.Position, half) is > 0.0
-                                         : altitude + half > body.Radius + body.Terrain.HeightAt(theta));
+                                         : altitude - half > body.Radius + body.Terrain.HeightAt(theta));
                     var measured = WaterDisplacement.Measure(v, state.EvalTime);
                     // Rails are dropped in both cases, but the splashdown event and contact
                     // resolution happen only when displacement measures the hull as submerged.
