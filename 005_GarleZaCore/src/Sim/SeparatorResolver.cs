@@ -278,7 +278,7 @@ public static class SeparatorResolver
         }
 
         // The kept section is anchored at its first part the same way.
-        var keepRef = keptParts[0];
+        var keepRef = bp.ByInstanceId(keptParts[0].InstanceId);
         var keepAnchor = sourcePose == null ? null : CaptureLiveAnchor(
             sourcePose, keepRef, oldPos, source.State.Angle);
         var keepJoint = sourcePose == null ? default : CaptureJointMotion(
