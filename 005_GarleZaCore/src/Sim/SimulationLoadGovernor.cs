@@ -248,9 +248,9 @@ public sealed class SimulationLoadGovernor
         /// </summary>
         public void Learn(double simAdvanced, double physicsWallSeconds)
         {
-            // The first sample after a reset is taken at face value; later ones may not exceed
-            // MaxCostJump times the fit's prediction.
-            var wall = _samples == 0
+            // The first sample after a reset, and any while the fit has learned no cost, is taken at
+            // face value; later ones may not exceed MaxCostJump times the fit's prediction.
+            var wall = _samples == 0 || Cost <= 0
                 ? physicsWallSeconds
                 : Math.Min(physicsWallSeconds, (Fixed + Cost * simAdvanced) * MaxCostJump);
             var a = _samples == 0 ? 1.0 : CostSmoothing;
