@@ -12,10 +12,10 @@ namespace GarleZa.Core.Sim;
 public static class StaticRestStability
 {
     /// <summary>
-    /// Horizontal offset of the CoM projection produced by tilting the base.
+    /// In-plane offset, along the base, of the CoM projection produced by tilting the base.
     /// </summary>
     public static double ComTangentialOffset(double comHeightAboveBase, double tiltRad)
-        => Math.Abs(comHeightAboveBase * Math.Sin(tiltRad));
+        => Math.Abs(comHeightAboveBase * Math.Tan(tiltRad));
 
     /// <summary>
     /// A ground vehicle is stable when its CoM projection stays inside the base
