@@ -318,7 +318,10 @@ public static partial class SuitInventory
         if (limits is InventoryLimits.SuitUnlimited) return EvaBuildRefusal.None;
         // Mass is checked before slots, so even a part that would only pile onto a stack is
         // refused when it is too heavy.
-        if (MassKg(items) + PartMassKg(part) > storeMaxMassKg + 1e-6)
+        double maxMassKg = gravity > 0d
+            ? System.Math.Min(storeMaxMassKg, CarryLimitKg(gravity))
+            : storeMaxMassKg;
+        if (MassKg(items) + PartMassKg(part) > maxMassKg + 1e-6)
             return EvaBuildRefusal.StorageFull;
         int used = PackedSlots(items);
         // A store already over its slots refuses every addition, stacking included.
