@@ -63,7 +63,7 @@ public sealed class SurfaceWarmup
                 CelestialBody body = vessels[i].PrimaryBody;
                 // The body is marked before the work runs, so a failure here is never retried, and
                 // Prepare later skips it as well.
-                if (!_started.TryGetValue(body, out _))
+                if (!_started.TryGetValue(body, out object mark))
                 {
                     _started.Add(body, Started);
                     try
@@ -77,6 +77,10 @@ public sealed class SurfaceWarmup
                             report(Failure(body, e));
                         }
                     }
+                }
+                else if (mark is Task pending)
+                {
+                    pending.Wait();
                 }
             }
         }
@@ -111,9 +115,9 @@ public sealed class SurfaceWarmup
         }
 
         _started.Add(body, Started);
-        // The returned task is discarded. Failures reach the caller only through _failure on a
+        // The returned task is kept so PrepareNow can wait on it. Failures reach the caller only through _failure on a
         // later Update, and a newer failure replaces one not yet reported.
-        _ = _run(() =>
+        Task pending = _run(() =>
         {
             try
             {
@@ -124,5 +128,6 @@ public sealed class SurfaceWarmup
                 Interlocked.Exchange(ref _failure, Failure(body, e));
             }
         });
+        _started.AddOrUpdate(body, pending);
     }
 }
