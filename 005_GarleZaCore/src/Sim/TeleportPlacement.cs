@@ -936,7 +936,7 @@ public static class TeleportPlacement
         {
             return TeleportOutcome.Occupied;
         }
-        MoveGroup(world, group, anchor, body, slot.Position, slot.Angle, slot.Velocity);
+        PlaceGroupAt(world, group, anchor, body, slot.Position, slot.Velocity, slot.Angle);
         return TeleportOutcome.Placed;
     }
 
