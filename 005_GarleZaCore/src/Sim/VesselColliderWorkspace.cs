@@ -41,6 +41,7 @@ internal sealed partial class VesselColliderWorkspace
     private bool[] _fluidPartStableAxes = Array.Empty<bool>();
     private ulong _fluidShapeVersion;
     private int _fluidShapeCount;
+    private int _fluidPartCount;
     private bool _terrainPoseValid;
     private Vec2D _terrainPosition;
     private double _terrainAngle;
@@ -78,6 +79,7 @@ internal sealed partial class VesselColliderWorkspace
                 _fluidPartStableAxes = new bool[partCount];
             }
             Array.Clear(_fluidPartShapes, 0, partCount);
+            _fluidPartCount = partCount;
             _fluidShapeCount = 0;
             for (int m = 0; m < _terrain.Members.Length; m++)
             {
@@ -130,7 +132,7 @@ internal sealed partial class VesselColliderWorkspace
         {
             // Brings the per-part shapes up to date before handing them out.
             _ = FluidShapes;
-            return _fluidPartShapes;
+            return _fluidPartShapes.AsSpan(0, _fluidPartCount);
         }
     }
     internal void FluidBounds(Span<Vec2D> centres, Span<Vec2D> extents)
