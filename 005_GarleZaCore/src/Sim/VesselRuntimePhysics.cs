@@ -8,8 +8,8 @@ namespace GarleZa.Core.Sim;
 /// <summary>
 /// Memoising front for <see cref="VesselRuntimePhysicsSnapshot.Compute"/>. A per-vessel cache slot,
 /// keyed on pose, physics identity/revision and the runtime stock versions, survives across ticks
-/// when nothing changed. Rigid vessels ignore the stock versions, so a stale snapshot can ride
-/// while only fuel, crew or stored items move.
+/// when nothing changed. Rigid and articulated vessels alike refresh when fuel, crew or stored
+/// items move.
 /// </summary>
 public static partial class VesselRuntimePhysics
 {
@@ -124,12 +124,11 @@ public static partial class VesselRuntimePhysics
         var poseKey = PoseKey.Of(vessel);
         var slot = SlotOf(vessel);
         // Pose and physics are compared by reference, because a new instance means a new key even
-        // with equal contents. The stock versions are consulted only for articulated vessels.
+        // with equal contents. The stock versions are consulted for every vessel.
         if (slot.Snapshot is { } cached
             && ReferenceEquals(slot.Pose, pose) && slot.PoseKey.Matches(poseKey)
             && ReferenceEquals(slot.Physics, physics) && slot.PhysicsRevision == vessel.PhysicsRevision
-            && (!pose.HasArticulation && vessel.State.JointAngle.Count == 0
-                || (slot.TankFuelVersion == vessel.State.TankFuelKg.Version
+            && ((slot.TankFuelVersion == vessel.State.TankFuelKg.Version
                     && slot.CrewVersion == vessel.State.CrewByPart.Version
                     && slot.StoredVersion == vessel.State.InventoryByPart.Version)))
         {
