@@ -187,6 +187,7 @@ public static class BreakupResolver
             // The copy runs before the wheel-compression removal, so any compression entry it
             // brings across for a lost strut is dropped afterwards.
             VesselRuntimeState.Copy(source.State, fragmentState, member.InstanceId);
+            fragmentState.LitSolidIds.Clear();    // a fragment never thrusts, lit solids included
             if (fragment.WheelStrutLost)    // an absent strut carries no suspension
             {
                 fragmentState.WheelCompression.Remove(member.InstanceId);

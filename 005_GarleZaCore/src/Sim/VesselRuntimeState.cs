@@ -166,13 +166,16 @@ public static class VesselRuntimeState
         if (from.CargoBayOpenIds.Contains(id)) to.CargoBayOpenIds.Add(id);
         if (from.IsolatedBatteryIds.Contains(id)) to.IsolatedBatteryIds.Add(id);
         if (from.DisabledEngineIds.Contains(id)) to.DisabledEngineIds.Add(id);
+        if (from.LitSolidIds.Contains(id)) to.LitSolidIds.Add(id);
         if (from.DisabledWheelIds.Contains(id)) to.DisabledWheelIds.Add(id);
         if (from.GeneratorOffIds.Contains(id)) to.GeneratorOffIds.Add(id);
         if (from.DisabledControlSurfaceIds.Contains(id)) to.DisabledControlSurfaceIds.Add(id);
         if (from.ActiveDrillIds.Contains(id)) to.ActiveDrillIds.Add(id);
         if (from.PistonOutIds.Contains(id)) to.PistonOutIds.Add(id);
+        if (from.DiggingDrillIds.Contains(id)) to.DiggingDrillIds.Add(id);
         if (from.ElectricallyStarvedEngineIds.Contains(id)) to.ElectricallyStarvedEngineIds.Add(id);
         if (from.DeployedDeployableIds.Contains(id)) to.DeployedDeployableIds.Add(id);
+        if (from.CabinLightsOnIds.Contains(id)) to.CabinLightsOnIds.Add(id);
         CopyMap(from.JointAngle, to.JointAngle, id);
         CopyMap(from.JointAngularVelocity, to.JointAngularVelocity, id);
         CopyMap(from.JointTargetAngle, to.JointTargetAngle, id);
