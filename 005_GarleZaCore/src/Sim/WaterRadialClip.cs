@@ -257,7 +257,8 @@ internal sealed partial class WaterRadialClip
                 // the latest piece always ends in _solidFirst.
                 for (int plane = 0; plane < 3; plane++)
                 {
-                    pieceCount = Clip(_solidFirst.AsSpan(..pieceCount), _solidSecond, triangle[plane].Normal, triangle[plane].Offset);
+                    CircleHalfPlaneClip.Plane edgePlane = triangle[seaPlanes.Length + plane];
+                    pieceCount = Clip(_solidFirst.AsSpan(..pieceCount), _solidSecond, edgePlane.Normal, edgePlane.Offset);
                     (_solidFirst, _solidSecond) = (_solidSecond, _solidFirst);
                 }
                 piece = WaterDisplacement.Moments(_solidFirst.AsSpan(..pieceCount));
