@@ -480,11 +480,11 @@ public sealed partial class WorldState
         // An inbound pass at a barycenter must keep its periapsis clear of the innermost member's orbit share.
         Vec2D velocity = vessel.State.Velocity;
         double specificAngularMomentum = relative.X * velocity.Y - relative.Y * velocity.X;
-        // h squared over mu is the semi-latus rectum in metres. Only a path where this is at most
-        // 1, or not finite, gets the base need; any other path needs nothing unless the barycenter
-        // rule below applies.
+        // h squared over mu is the semi-latus rectum in metres. Only a path where this is below
+        // the arrival minimum, or not finite, gets the base need; any other path needs nothing
+        // unless the barycenter rule below applies.
         double eccentricityScale = specificAngularMomentum * specificAngularMomentum / mu;
-        double need = !double.IsFinite(eccentricityScale) || Math.Abs(eccentricityScale) <= 1 ?
+        double need = !double.IsFinite(eccentricityScale) || Math.Abs(eccentricityScale) < ArrivalMinimumSemiLatusRectumMetres ?
             Math.Sqrt(mu * ArrivalMinimumSemiLatusRectumMetres) : 0;
         // A negative dot product of position and velocity means the craft is closing on the
         // barycenter. The check is skipped when no member has a positive periapsis.
