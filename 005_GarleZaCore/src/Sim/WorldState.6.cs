@@ -182,7 +182,7 @@ public sealed partial class WorldState
         // The launch quote only validates the design; its price is not used.
         ProgramLaunchQuote launch = ProgramLaunch.Quote(Progression, design);
         if (!launch.Allowed) return RefusedStorage(launch.Refusal!);
-        return ServiceQuote(item, usedSinceLaunch, Progression.Program?.Rules.Funding == true
+        return ServiceQuote(item, usedSinceLaunch, Progression.Program?.Rules.Funding == true && !Progression.IsTraining
             ? ProgramLaunch.Value(usedSinceLaunch) : 0);
     }
 
