@@ -34,7 +34,7 @@ internal sealed partial class BuilderController
         var clicked = new HashSet<string>(_selectedInstanceIds);
         CompoundParts.ExpandSelection(_blueprint, clicked);
         // Mirror twins disconnect in step with their counterpart.
-        var targets = ExpandPartIdsWithMirrorCounterparts(_selectedInstanceIds);
+        var targets = ExpandPartIdsWithMirrorCounterparts(clicked);
         // True means the side gets marked on every target; it is false only when every selected
         // part already disconnects it, so a mixed selection is first marked throughout and then
         // cleared on the next click.
