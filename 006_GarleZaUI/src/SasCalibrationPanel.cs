@@ -213,15 +213,15 @@ public partial class SasCalibrationPanel : VBoxContainer
     }
 
     /// <summary>
-    /// For a stage, clear its calibration; otherwise set the value the context resets to.
+    /// For a stage outside flight, clear its calibration; otherwise set the value the context resets to.
     /// A typed value that is not yet committed is dropped.
     /// </summary>
     private void Reset()
     {
         var context = GetContext();
-        // With no stage, RESET sets ResetValue, which is 0 unless the context gives one. With a
-        // stage, it clears the stage's calibration.
-        if (context.StageIndex == null) Apply(context.ResetValue);
+        // In flight or with no stage, RESET sets ResetValue, which is 0 unless the context gives
+        // one. With a stage outside flight, it clears the stage's calibration.
+        if (context.InFlight || context.StageIndex == null) Apply(context.ResetValue);
         else
         {
             // Any uncommitted typed value is dropped, so the box shows what RESET left.
