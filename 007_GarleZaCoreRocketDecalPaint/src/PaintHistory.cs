@@ -198,7 +198,11 @@ public sealed class PaintHistory
     }
 
     /// <summary>Drop the in-progress step without recording it (e.g. aborted sweep).</summary>
-    public void CancelOpen() => _open = null;
+    public void CancelOpen()
+    {
+        _open = null;
+        _openOversized = false;
+    }
 
     /// <summary>Restore the most recent step's pre-edit tiles. An open step is committed first.</summary>
     public bool Undo(PaintCanvas canvas)
@@ -218,6 +222,8 @@ public sealed class PaintHistory
     /// <summary>Re-apply the most recently undone step.</summary>
     public bool Redo(PaintCanvas canvas)
     {
+        // Any in-progress edit is committed first; a non-empty one clears redo.
+        if (_open != null) Commit();
         if (_redo.Count == 0) return false;
         var step = _redo[^1];
         _redo.RemoveAt(_redo.Count - 1);
