@@ -624,7 +624,7 @@ public static class PaintRecipeCodec
             // Each point is range-checked as soon as it is rebuilt. Coordinates must stay within
             // MaxGridCoordinate in grid units, time within 2^44 sixteenth-milliseconds, and
             // pressure within 0..1024 quanta.
-            if (Math.Abs(x) > limit || Math.Abs(y) > limit || Math.Abs(t) > 1L << 44 || p is < 0 or > 1024)
+            if (x < -limit || x > limit || y < -limit || y > limit || t < -(1L << 44) || t > 1L << 44 || p is < 0 or > 1024)
                 throw new FormatException();
             points[i] = new StrokePoint(x / (double)steps, y / (double)steps, p / 1024.0, t / 16.0);
         }
