@@ -68,7 +68,7 @@ public partial class DeckEventList : Control
                 return;
             _source = value;
             // Forces a rebuild even when the new source reports the same revision as the old one.
-            _builtRevision = -1;
+            _builtRevision = long.MinValue;
             QueueRedraw();
         }
     }
