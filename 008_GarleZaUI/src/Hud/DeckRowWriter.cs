@@ -199,7 +199,8 @@ public sealed class DeckRowWriter
 
         double degrees = radians * 180.0 / Math.PI;
         // The key must carry EVERYTHING the text carries, including `suffix`.
-        if (!Fresh(row, (long)Math.Round(degrees * 10.0) * 4 + (signed ? 1 : 0) + suffix.Length * 2, color))
+        long angle = (long)Math.Round(degrees * 10.0) * 2 + (signed ? 1 : 0);
+        if (!Fresh(row, (angle << 32) ^ (uint)suffix.GetHashCode(StringComparison.Ordinal), color))
             return;
         // The magnitude is formatted and the sign added separately, so a reading that rounds to
         // 0.0 carries no sign.
