@@ -249,7 +249,7 @@ internal sealed class HudWindowManagerController
 			Mathf.Max(natural.Y, AppTheme.Deck.S((float)preferred.Item2)));
 	}
 
-	// Records where each open, settled window ended up so the layout restores it.
+	// Records where each open, settled pinned window ended up so the layout restores it.
 	private void RememberWindowGeometry()
 	{
 		foreach (var slot in _ordered)
@@ -261,13 +261,14 @@ internal sealed class HudWindowManagerController
 			if (!window.Visible || window.Collapsed || window.IsDragging || window.IsResizing) continue;
 			// A fixed size is theirs; reflowing it defeats the length they asked for.
 			if (HasFixedSize(saved) && saved!.GeometryDensity is not null) continue;
+			// Stacked windows belong to their column and keep their stacked state.
+			if (!IsPinned(saved)) continue;
 
 			var screen = _host.Size;
 			var rect = RectOf(window);
 			var anchor = HudSnap.NearestAnchor(rect, screen.X, screen.Y);
 			(double x, double y) = HudSnap.OffsetFor(anchor, rect, screen.X, screen.Y);
-			// Every open, settled window is written unstacked at its nearest anchor. A window with
-			// no saved state gets a fresh one.
+			// Every open, settled pinned window is written unstacked at its nearest anchor.
 			Layout.SetWindow((saved ?? new HudWindowState { InstrumentId = slot.Info.Id }) with
 			{
 				Stacked = false,
