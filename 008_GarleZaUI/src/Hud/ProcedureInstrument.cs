@@ -87,7 +87,8 @@ public sealed class ProcedureInstrument : IHudInstrument
         // With no overlay, null goes back and the HasContent pattern fails, so the window shows
         // its empty text. Before BuildContent the overlay is returned untouched and stays
         // standalone.
-        if (overlay is null || _host is null || !GodotObject.IsInstanceValid(overlay)) return overlay;
+        if (overlay is null || !GodotObject.IsInstanceValid(overlay)) return null;
+        if (_host is null) return overlay;
 
         // Setting it is what switches the overlay from standalone to windowed.
         overlay.WindowHost = _host;
