@@ -41,7 +41,7 @@ public static class AudioResourceLoader
         }
 
         if (loop)
-            EnableLoop(stream);
+            EnableLoop(stream = (AudioStream)stream.Duplicate());
         return stream;
     }
 
