@@ -33,7 +33,7 @@ public static class EditorTopBarChrome
     public static DragScroll BindScroll(Node host, string path)
     {
         var scroll = host.GetNode<DragScroll>(path);
-        scroll.MouseDragScroll = !AppTheme.IsDesktop;
+        scroll.MouseDragScroll = AppTheme.IsDesktop;
         return scroll;
     }
 
