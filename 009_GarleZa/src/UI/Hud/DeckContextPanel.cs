@@ -188,6 +188,14 @@ public partial class DeckContextPanel : DeckCard, IKeyboardInsetHost
         var wasOpen = _open;
         _open = true;
         Visible = true;
+        // A sheet that was closed starts below the screen, so Place lays it at rest rather than
+        // keeping a leftover spot.
+        if (Sheet && !wasOpen)
+        {
+            _slide?.Kill();
+            _slide = null;
+            Position = new Vector2(Position.X, GetParentAreaSize().Y);
+        }
         Place();
         // Reopening an open sheet keeps its position and does not replay the rise. Floating panels
         // appear in place.
