@@ -516,6 +516,9 @@ public partial class MenuPage : PanelContainer
 
     private void SyncFooter()
     {
+        // The deferred call can land after the page and its footer have been freed.
+        if (!GodotObject.IsInstanceValid(Footer))
+            return;
         bool has = Footer.GetChildCount() > 0;
         _footerPad.Visible = has;
         _footerRule.Visible = has && !_footerInHeader;
