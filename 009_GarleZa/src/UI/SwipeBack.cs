@@ -682,6 +682,7 @@ public sealed partial class SwipeBack : Node
         _elapsed = 0f;
         _duration = seconds;
         _phase = Phase.Settling;
+        _pointer = -1;
         SetProcess(true);
     }
 
