@@ -41,6 +41,7 @@ public static class UiFade
     {
         control.SetMeta(StateMeta, 1);
         Kill(control);
+        control.Visible = true;
         SetAlpha(control, 0f);
         Tween tween = control.CreateTween();
         tween.TweenProperty(control, ModulateAlpha, 1f, InSeconds);
@@ -66,6 +67,7 @@ public static class UiFade
         // and is hidden at once.
         if (!control.Visible || !control.IsInsideTree())
         {
+            control.SetMeta(StateMeta, 0);
             control.Visible = false;
             return;
         }
