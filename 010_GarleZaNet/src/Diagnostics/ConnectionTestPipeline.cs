@@ -113,6 +113,7 @@ public sealed class ConnectionTestReport
         // Invariant culture keeps the date digits and separators the same on every device,
         // whatever its locale.
         sb.AppendLine(CultureInfo.InvariantCulture, $"{StartedUtc:yyyy-MM-dd HH:mm:ss} UTC, game {Device.AppVersion} ({Device.Build})");
+        int headerLength = sb.Length;
         sb.AppendLine();
         sb.AppendLine($"VERDICT: {Verdict.Headline} [{Verdict.Level}]");
 
@@ -154,9 +155,9 @@ public sealed class ConnectionTestReport
         }
 
         string text = sb.ToString();
-        // This whole-text pass also covers the headline, reasons, advice, titles and summaries,
-        // which carry no IsAddress flag.
-        return includeAddresses ? text : MaskAddresses(text);
+        // This pass over everything after the header also covers the headline, reasons, advice,
+        // titles and summaries, which carry no IsAddress flag.
+        return includeAddresses ? text : text[..headerLength] + MaskAddresses(text[headerLength..]);
     }
 
     /// <summary>The same report as JSON.</summary>
@@ -172,7 +173,7 @@ public sealed class ConnectionTestReport
             ["verdict"] = new JsonObject
             {
                 ["level"] = Verdict.Level.ToString(),
-                ["headline"] = Verdict.Headline,
+                ["headline"] = MaskIf(!includeAddresses, Verdict.Headline),
                 ["maxGuests"] = Verdict.MaxGuests,
                 ["limit"] = Verdict.Limit.ToString(),
                 ["capacity"] = Verdict.Capacity,
@@ -182,7 +183,7 @@ public sealed class ConnectionTestReport
         JsonArray reasons = [];
         foreach (string reason in Verdict.Reasons)
         {
-            GarleZa.Core.Codec.AotJson.Add(reasons, JsonValue.Create(reason));
+            GarleZa.Core.Codec.AotJson.Add(reasons, JsonValue.Create(MaskIf(!includeAddresses, reason)));
         }
 
         ((JsonObject)root["verdict"]!)["reasons"] = reasons;
@@ -218,7 +219,7 @@ public sealed class ConnectionTestReport
             {
                 foreach ((string key, string value) in result.Tags)
                 {
-                    tags[key] = value;
+                    tags[key] = MaskIf(!includeAddresses, value);
                 }
             }
 
