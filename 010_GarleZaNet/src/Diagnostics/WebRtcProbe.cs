@@ -284,6 +284,7 @@ public static class WebRtcProbe
 		}
 
 		// Keep receiving for half a second so packets still in flight are counted.
+		window.Stop();
 		var drain = Stopwatch.StartNew();
 		while (drain.ElapsedMilliseconds < 500)
 		{
