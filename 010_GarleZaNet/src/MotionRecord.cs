@@ -138,6 +138,7 @@ public sealed class MotionRecord
 	private readonly List<(int PartStart, int PartCount, int OffStart, int OffCount, int OnStart,
 		int OnCount, int ActionStart, (int Count, double? Calibration))> _stages = new();
 	private readonly List<KeyValuePair<string, double>> _stageActions = new();
+	private readonly List<KeyValuePair<string, double>> _stageActionScratch = new();
 	private readonly Dictionary<string, StagedAction> _stageActionLookup = new(StringComparer.Ordinal);
 	/// <summary>
 	/// Passed by ref so Decode can swap in a larger array; the buffer is kept across packets.
@@ -686,7 +687,9 @@ public sealed class MotionRecord
 				else if (key.SequenceEqual("a"u8))
 				{
 					actionStart = _stageActions.Count;
-					ReadNumbers(ref r, _stageActions);
+					_stageActionScratch.Clear();
+					ReadNumbers(ref r, _stageActionScratch);
+					_stageActions.AddRange(_stageActionScratch);
 					actionCount = _stageActions.Count - actionStart;
 				}
 				else if (r.TokenType != JsonTokenType.StartArray) { r.Skip(); }
