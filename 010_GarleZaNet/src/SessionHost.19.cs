@@ -433,10 +433,11 @@ namespace GarleZa.Net
             AuthorityDomainRuntime runtime = AuthorityRuntimeForVessel(suitId) ?? _rootAuthorityRuntime;
             Vessel suit = runtime != null ? runtime.Encounter.State.ById(suitId) : null;
             Vessel target = suit != null && _session.World.ActiveVesselId == suitId
+                && !(LeaseOwner(suitId) is { } lessee && lessee != HostPeerId)
                 ? runtime.Encounter.State.ById(targetId)
                 : null;
-            // A missing suit, a suit that is not the host's active vessel, and a missing target
-            // all report NotYourSuit.
+            // A missing suit, a suit that is not the host's active vessel, a suit leased to
+            // another peer, and a missing target all report NotYourSuit.
             if (target == null)
                 return new EvaDraftConstruction.DraftResult(EvaBuildRefusal.NotYourSuit, null, default);
             if (CraftForbidden(HostPeerId, targetId, runtime, out EvaBuildRefusal refusal))
