@@ -172,6 +172,9 @@ public sealed partial class SessionHost
                 {
                     string satelliteLimit = SharedCraftLimits.Refusal(blueprint);
                     if (satelliteLimit is not null) { Finish(satelliteLimit); return; }
+                    int splitCraft = Math.Max(0, VesselPartitioner.Partition(blueprint, VesselPartitioner.MechanicalPair).Count - 1);
+                    if (splitCraft > 0 && HeldCraftCount(peer) + EvaBuiltCraftCount(peer) + splitCraft > 60)
+                    { Finish(Loc.Wire("Recover or remove some craft before building these separate pieces.")); return; }
                 }
                 if (blueprint.Parts.Count > 0)
                 {
