@@ -285,7 +285,7 @@ public sealed partial class SessionHost
                         && (piloted.State.Position - vessel.State.Position).LengthSquared < 2.5e7))
                     blindness *= 4;
             }
-            _authorityMotionQueue.Add((blindness, index, interval >= 2));
+            _authorityMotionQueue.Add((blindness, index, interactive));
         }
         // Higher blindness comes first. Ties go to the lower candidate index because List.Sort is
         // not stable, so the order is deterministic.
