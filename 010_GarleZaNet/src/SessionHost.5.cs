@@ -460,7 +460,7 @@ public sealed partial class SessionHost
 		// The server's log and event rings. A co-host is trusted to read the full history —
 		// everyone else gets the lines that mention them, plus anything failure-shaped, with
 		// identity redacted, so one report cannot be used to read the room.
-		var coHost = me is null || me.CoHost;
+		var coHost = me is null ? peerId == HostPeerId : me.CoHost;
 		var playerName = me?.Name;
 		// A peer that has left is still matched by the id it asked with.
 		var tag = me?.Id ?? peerId;
