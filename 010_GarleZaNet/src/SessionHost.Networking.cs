@@ -89,6 +89,11 @@ public sealed partial class SessionHost
                 // the leaver no longer pilots.
                 if (switched != null) HandLeftCraftToRider(runtime, switched, pilot);
             }
+            else
+            {
+                _acknowledgedBindings.Remove(binding.Address);
+                _authorityPilots.Remove(pilot);
+            }
         }
         // Membership is committed only after every removal in this pass, one call per domain that
         // lost a pilot.
