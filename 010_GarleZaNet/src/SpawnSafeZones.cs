@@ -431,7 +431,8 @@ public sealed class SpawnSafeZones
             // For example, radii of 20 and 30 pair the vessels within 55 metres between centres.
             double near = hull + VesselCollisionGeometry.BoundingRadius(other)
                                + ReachSlackMetres;
-            if ((other.State.Position - arrived.State.Position).Length <= near)
+            if ((other.State.Position - arrived.State.Position).Length <= near
+                && !ArrivalHolds(arrived.Id, other.Id))
                 _arrivals.Add(new Arrival(
                     arrived.Id, other.Id, arrived.PrimaryBody.Id));
         }
