@@ -213,7 +213,7 @@ public sealed class PacketRoute : IDisposable
     public PacketSendResult TrySend(PacketKind kind, PacketLane lane, ReadOnlySpan<byte> payload)
     {
         if (!PacketEnvelope.ValidLane(kind, lane)) throw new ArgumentException("Packet kind does not belong on this lane.");
-        if (payload.Length > PacketEnvelope.MaxPayloadBytes) return PacketSendResult.InvalidSize;
+        if (payload.Length == 0 || payload.Length > PacketEnvelope.MaxPayloadBytes) return PacketSendResult.InvalidSize;
         if (_disposed || _failure is not null) return PacketSendResult.Closed;
         ulong sequence = _sent[(int)lane];
         // The next number would not fit the 32-bit wire field, so the route fails instead of
