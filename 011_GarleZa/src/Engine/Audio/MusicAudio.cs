@@ -137,7 +137,7 @@ public partial class MusicAudio : Node
         _failedKey = null;
         // After a fallback, the current key is dropped so the selected song is tried again.
         if (PlaybackWarning is not null) _currentKey = null;
-        if (!_active && _preview is null) return;
+        if (!_active && _preview is null) { _desiredKey = null; return; }
         var cue = _preview ?? _cue;
         var track = Library.Selected(cue);
         _desiredKey = track is null ? MusicCatalog.StockPath(cue) : Library.PathFor(track);
