@@ -31,7 +31,15 @@ public static class CommunityPublishingAs
         {
             // The dialog can outlive this panel, so Apply may run after the label is freed.
             if (!GodotObject.IsInstanceValid(name)) return;
-            string text = client.Identity.DisplayName;
+            string text;
+            try { text = client.Identity.DisplayName; }
+            catch (CommunityIdentityRecoveryException ex)
+            {
+                name.Text = ""; name.TooltipText = "";
+                note.Text = ex.Message;
+                note.AddUiColorOverride("font_color", AppTheme.Warning);
+                return;
+            }
             name.Text = text; name.TooltipText = text;
             bool placeholder = PlayerNames.IsPlaceholder(text);
             // The credit appears only when it is non-blank and differs from the player's name. The
