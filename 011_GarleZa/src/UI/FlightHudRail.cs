@@ -93,6 +93,7 @@ public partial class FlightHudRail : MarginContainer
     public void SetSupplementaryKey(Control key)
     {
         if (_supplementaryKey == key) return;
+        DetachFromRail(_supplementaryKey);
         _supplementaryKey = key;
         Rebuild();
         RefreshResponsiveLayout();
@@ -101,9 +102,19 @@ public partial class FlightHudRail : MarginContainer
     public void SetSupplementaryAction(Control key)
     {
         if (_supplementaryAction == key) return;
+        DetachFromRail(_supplementaryAction);
         _supplementaryAction = key;
         Rebuild();
         RefreshResponsiveLayout();
+    }
+
+    // A control the rail no longer holds leaves the rail's own containers, so it neither lingers
+    // in the reused action row nor goes with the previous layout when that is freed.
+    private void DetachFromRail(Control control)
+    {
+        var parent = control?.GetParent();
+        if (parent != null && (parent == _actions || parent == _utilities))
+            parent.RemoveChild(control);
     }
 
     private void Rebuild()
