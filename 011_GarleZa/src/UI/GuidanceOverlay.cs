@@ -831,7 +831,7 @@ public partial class GuidanceOverlay : Control
 	private void SyncActionRow()
 	{
 		if (_actions is not null)
-			_actions.Visible = _skipButton.Visible || _ackButton.Visible || _coastButton?.Visible == true;
+			_actions.Visible = !EffectiveCollapsed && (_skipButton.Visible || _ackButton.Visible || _coastButton?.Visible == true);
 	}
 
 	private void SetCollapseGlyph(string glyph)
