@@ -104,9 +104,6 @@ public partial class AtmosphericHazeVisual : Node2D
     /// opacity only on the mid row. Vertices sit relative to <see cref="AnchorBodyLocal"/>.</summary>
     private void Rebuild(double centreAngle, double halfAngle, double phase)
     {
-        int wholePhase = (int)Math.Floor(phase);
-        double blend = phase - wholePhase;
-
         double meanRadius = _body.Radius + (_haze.BaseAltitudeMetres + _haze.TopAltitudeMetres) * 0.5;
         // Set before SetVertex, which subtracts this anchor from every vertex.
         AnchorBodyLocal = new Vec2D(
@@ -124,12 +121,15 @@ public partial class AtmosphericHazeVisual : Node2D
             double ux = Math.Cos(angle);
             double uy = Math.Sin(angle);
 
-            // Noise blended between two lattice points by the fractional phase, so the cloud drifts.
-            double sample0 = Hash01(_seed, arc + wholePhase, 7);
-            double sample1 = Hash01(_seed, arc + wholePhase + 1, 7);
+            // Noise on a lattice fixed to the body, one point per arc width, slid along by the
+            // phase and blended between the two points either side, so the cloud drifts.
+            double along = angle / (2.0 * Math.Max(halfAngle / Segments, 1e-6)) + phase;
+            int lattice = (int)Math.Floor(along);
+            double sample0 = Hash01(_seed, lattice, 7);
+            double sample1 = Hash01(_seed, lattice + 1, 7);
             // Noise in [0, 1] maps to [1 - 0.45 * Grain, 1]. Grain 1 gives 0.55 to 1, and Grain 0
             // gives a steady 1.
-            double sample = 1.0 - _haze.Grain * 0.45 + (sample0 + (sample1 - sample0) * blend) * _haze.Grain * 0.45;
+            double sample = 1.0 - _haze.Grain * 0.45 + (sample0 + (sample1 - sample0) * (along - lattice)) * _haze.Grain * 0.45;
 
             float spanFade = SmoothEdge(across); // fade to 0 at both span ends — no hard cap lines
             // The alpha written to the buffer stays within [0, 1].
