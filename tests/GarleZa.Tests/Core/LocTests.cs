@@ -46,6 +46,15 @@ public class LocTests
         }
     }
 
+    [Fact]
+    public void HeaderAfterALeadingCommentBlockStillGivesTheLanguage()
+    {
+        var catalog = LocCatalog.Parse("# German translation of GarleZa.\n\n" + German);
+        Assert.Equal("de", catalog.Code);
+        Assert.True(catalog.TryGet("menu", "Open", out var open));
+        Assert.Equal("Öffnen", open);
+    }
+
     /// <summary>LocalizationService's template for translators: the source catalog read from the stock zip's
     /// garleza.pot (TranslationStore.LoadSource), written out with the active translation filled in.</summary>
     [Fact]
