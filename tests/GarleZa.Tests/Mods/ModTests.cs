@@ -81,4 +81,16 @@ public sealed class ModTests : IDisposable
         Assert.Equal(new[] { "test.bigmoon" }, composed.AppliedModIds);
         Assert.Equal(StockMoonRadius, without.Effective!["radius"]!.GetValue<double>());
     }
+
+    /// <summary>An image written under a valid name with a hyphen and an inner dot reads back by that same name.</summary>
+    [Fact]
+    public void LibraryImageReadsBackByTheNameItWasWrittenUnder()
+    {
+        var store = _mods.Install(_mods.Spacemod(Manifest("test.pictures")));
+        byte[] png = [1, 2, 3];
+
+        store.WriteImage("test.pictures", "my-pic.v2.png", png);
+
+        Assert.Equal(png, store.ReadImage("test.pictures", "my-pic.v2.png"));
+    }
 }
