@@ -112,4 +112,23 @@ public sealed class SavegameTests : IDisposable
         Assert.Throws<InvalidDataException>(() => SavegameAdapter.FromSavegame(save));
         Assert.Throws<InvalidDataException>(() => save.ForSingleplayer());
     }
+
+    /// <summary>A career world still stored under its legacy filename ("Voyage:2" as "Voyage_2.json") saves
+    /// its next launch, and only the launched world is left under the name.</summary>
+    [Fact]
+    public void LaunchOfAWorldKeptUnderItsLegacyFilenameIsSaved()
+    {
+        var world = TestData.World(out _, out _);
+        world.Progression.Mode = GameMode.Story;
+        world.Progression.Program = new ProgramState(ProgramRules.Career, new ProgramEconomy(funds: 42_000, science: 17));
+        var before = TestData.Save(world, "Voyage:2");
+        var store = new SavegameStore(_data.Root);
+        var path = store.Save(before);
+        File.Move(path, Path.Combine(Path.GetDirectoryName(path)!, "Voyage_2.json"));
+
+        var launched = store.SaveProgramLaunch(before, before with { NextLaunchOrdinal = before.NextLaunchOrdinal + 1 });
+
+        Assert.Equal(launched.NextLaunchOrdinal, store.Load("Voyage:2").NextLaunchOrdinal);
+        Assert.Single(store.List());
+    }
 }
