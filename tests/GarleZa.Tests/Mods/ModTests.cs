@@ -93,4 +93,18 @@ public sealed class ModTests : IDisposable
 
         Assert.Equal(png, store.ReadImage("test.pictures", "my-pic.v2.png"));
     }
+
+    /// <summary>A body patch that changes the terrain's kind and leaves the appearance alone still merges onto
+    /// the stock body.</summary>
+    [Fact]
+    public void BodyPatchChangingTheTerrainKindWithoutAnAppearanceMerges()
+    {
+        var store = _mods.Install(_mods.Spacemod(Manifest("test.rockmoon"),
+            ("bodies/moon/body.json", """{ "id": "moon", "terrain": { "kind": "sampledRadial" } }""")));
+
+        var composed = BodyCatalogComposition.ResolveBody(store.List(), ["test.rockmoon"], null, "moon");
+
+        Assert.Equal("sampledRadial", composed.Effective!["terrain"]!["kind"]!.GetValue<string>());
+        Assert.NotNull(composed.Effective["appearance"]);
+    }
 }
