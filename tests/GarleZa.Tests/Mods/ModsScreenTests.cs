@@ -159,4 +159,20 @@ public sealed class ModsScreenTests : IDisposable
         Assert.Empty(ModManager.ApplyAll(store.List(), [id]).ParseErrors);
         Assert.Contains(Catalogs.System, b => b.Name == "Red World");
     }
+
+    /// <summary>PlanetLabModel under the planet lab: clearing a replaced list whose new slot was edited afterwards
+    /// relaxes the body back to its base, and the body still reads.</summary>
+    [Fact]
+    public void PlanetLabClearingAReplacedListLeavesTheBodyReadable()
+    {
+        var moon = SolarSystem.DefaultCatalog().Single(b => b.Id == "moon");
+        var lab = PlanetLabModel.Editing(moon, BodyDefCodec.ToJson(moon));
+        lab.Set("terrain.features", new JsonArray(new JsonObject { ["widthMetres"] = 1000 }));
+        lab.Set("terrain.features[0].widthMetres", 2000);
+
+        lab.Clear("terrain.features");
+
+        Assert.Null(lab.Get("terrain.features"));
+        Assert.Equal(moon.Radius, lab.CurrentJson()["radius"]!.GetValue<double>());
+    }
 }
