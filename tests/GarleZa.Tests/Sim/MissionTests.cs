@@ -53,4 +53,22 @@ public sealed class MissionTests
         sim.Tick(1.0 / 60);
         Assert.True(world.MissionStates["second"].IsCompleted);
     }
+
+    [Fact]
+    public void MissionSavedAtAPhasePastItsLastStillCompletes()
+    {
+        var def = new MissionDef
+        {
+            Id = "phased", Title = "Orbit", Summary = "Reach orbit", Objectives = [],
+            Phases = [new MissionPhaseDef { Id = "reach", Title = "Reach orbit", Objectives = Orbit("x").Objectives }],
+        };
+        var (world, sim) = Story(def);
+        world.Progression.AcceptedMissionId = "phased";
+        // Saved while the mission still had three phases.
+        world.MissionStates = new Dictionary<string, MissionState> { ["phased"] = new() { MissionId = "phased", CurrentPhaseIndex = 2 } };
+        sim.Tick(1.0 / 60);
+
+        Assert.True(world.MissionStates["phased"].IsCompleted);
+        Assert.Contains("reach", world.MissionStates["phased"].CompletedPhaseIds);
+    }
 }
