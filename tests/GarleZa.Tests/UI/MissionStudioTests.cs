@@ -56,4 +56,17 @@ public sealed class MissionStudioTests : IDisposable
         Assert.False(saved.ProgramArmed);
         Assert.Equal(["eng"], saved.Program!.Roles.Single().PartInstanceIds);
     }
+
+    [Fact]
+    public void RenamingAPartReachesItInTheFirstOperandOfAClamp()
+    {
+        var angle = ProgramExpression.SensorValue("angle", ProgramSensorKind.JointAngle, "hinge");
+        var clamp = ProgramExpression.Apply("clamp", ProgramExpressionKind.Clamp, angle.Type,
+            angle, ProgramExpression.Constant("low", 0), ProgramExpression.Constant("high", 90));
+
+        var renamed = ProgramDependencyReferences.RenamePart(clamp, "hinge", "arm")!;
+
+        Assert.Equal("arm", renamed.Operands[0].Name);
+        Assert.Equal(90, renamed.Operands[2].Number);
+    }
 }
