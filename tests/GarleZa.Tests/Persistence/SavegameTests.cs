@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using GarleZa.Core.Career;
 using GarleZa.Core.Sim;
 using GarleZa.Persistence;
+using GarleZa.Tests.Sim;
 
 namespace GarleZa.Tests.Persistence;
 
@@ -130,5 +131,20 @@ public sealed class SavegameTests : IDisposable
 
         Assert.Equal(launched.NextLaunchOrdinal, store.Load("Voyage:2").NextLaunchOrdinal);
         Assert.Single(store.List());
+    }
+
+    /// <summary>A capsule whose whole crew died (CrewCasualties.KillAll) is saved with its seats empty: the
+    /// capture seeds crew only into parts with no crew entry, so nobody is seated in the dead crew's place.</summary>
+    [Fact]
+    public void CapsuleWhoseCrewDiedIsSavedWithItsSeatsEmpty()
+    {
+        var world = SimWorld.OnPad(SimWorld.Stack("Capsule", SimWorld.Part("pod", "command_pallas", 0)), out var capsule);
+        CrewSeats.SeedIfNeeded(capsule, world);
+        Assert.True(CrewSeats.TotalCount(capsule.State) > 0);
+        CrewCasualties.KillAll(world, capsule, "impact", wasActive: true);
+
+        var save = TestData.Save(world, "Lost");
+
+        Assert.Empty(save.Vessels.Single().CrewByPart!["pod"]);
     }
 }
