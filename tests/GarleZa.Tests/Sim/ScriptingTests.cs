@@ -1,3 +1,5 @@
+using GarleZa.Core.Career;
+using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Rocket.Parts;
 using GarleZa.Core.Scripting;
@@ -67,5 +69,23 @@ public sealed class ScriptingTests
         Assert.True(new FlightProgramLaunch(OnStart(wait, Act("light", ActionKind.EngineOn)), armed: true).InstallOn(world, vessel));
         SimWorld.Run(SimWorld.Flight(world), 1);
         Assert.True(vessel.State.EngineOn);
+    }
+
+    /// <summary>With the comm network on, a crewed capsule without a dish still reads another craft's beacon, as a
+    /// program's beacon sensor reads it (CommNetwork.TryReadBeaconFor): only uncrewed probes need a dish and a link.</summary>
+    [Fact]
+    public void CrewedCapsuleReadsABeaconWithoutADishWhileTheCommNetworkIsOn()
+    {
+        var world = SimWorld.OnPad(SimWorld.Stack("Capsule", SimWorld.Part("pod", "command_pallas", 0)), out var capsule);
+        CrewSeats.SeedIfNeeded(capsule, world);
+        world.Progression.Program = new ProgramState(ProgramRules.Career with { CommNetwork = true });
+        var sender = new Vessel("sender", capsule.PrimaryBody,
+            new VesselState { Position = capsule.State.Position + new Vec2D(0, 100) }, SimWorld.Rocket());
+        world.AddVessel(sender);
+        sender.Beacon = VesselBeacon.Of(sender, "mark", 7, world.SimTime);
+
+        Assert.True(CommNetwork.Enabled(world));
+        Assert.True(CommNetwork.TryReadBeaconFor(world, capsule, sender, out var offset));
+        Assert.Equal(100, offset.Length, 6);
     }
 }
