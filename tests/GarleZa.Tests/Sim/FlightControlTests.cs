@@ -106,4 +106,20 @@ public sealed class FlightControlTests
         Assert.Equal(["eng2"], upper.Stages.Single().PartIds);
         Assert.True(upper.State.DisabledEngineIds.Contains("eng2"));
     }
+
+    /// <summary>SimulationLoadGovernor, which holds the flight scene's warp to what the machine can tick: a first tick
+    /// timed at zero wall time must not leave it blind, so heavy ticks after it still cap the warp.</summary>
+    [Fact]
+    public void WarpLoadGovernorStillCapsAfterAFirstTickTimedAtZero()
+    {
+        var governor = new SimulationLoadGovernor();
+        governor.Begin(1.0 / 60, 8);
+        governor.End(8.0 / 60, 0);
+        for (int i = 0; i < 10; i++)
+        {
+            governor.Begin(1.0 / 60, 8);
+            governor.End(8.0 / 60, 0.05);
+        }
+        Assert.True(governor.Begin(1.0 / 60, 8) < 8.0 / 60);
+    }
 }
