@@ -46,4 +46,19 @@ public sealed class EvaTests : IDisposable
         Assert.InRange(Math.Abs(gained.Dot(new Vec2D(-away.Y, away.X))), 0, 0.02);
         Assert.True(oxygen - suit.State.Astronaut.OxygenSeconds > 2 * drifting);
     }
+
+    /// <summary>EvaConstruction's bag check (SuitInventory.CanAdd): on the ground a suit may bag only what its 2,450 N
+    /// carry limit bears, while away from any field the same part fits.</summary>
+    [Fact]
+    public void SuitBagOnTheGroundRefusesWhatItCannotCarry()
+    {
+        var world = SimWorld.OnPad(SimWorld.Rocket(), out var pad);
+        var tank = pad.Blueprint!.ByInstanceId("tank")!;
+        double gravity = SuitInventory.CarryGravity(world, pad);
+        Assert.True(SuitInventory.PartMassKg(tank) > SuitInventory.CarryLimitKg(gravity));
+        Assert.Equal(EvaBuildRefusal.StorageFull,
+            SuitInventory.CanAdd([], tank, SuitInventory.SlotCount, gravity, InventoryLimits.Suit, 8000d));
+        Assert.Equal(EvaBuildRefusal.None,
+            SuitInventory.CanAdd([], tank, SuitInventory.SlotCount, 0d, InventoryLimits.Suit, 8000d));
+    }
 }
