@@ -92,4 +92,29 @@ public class DecalPaintTests
         Assert.Equal(0, Pixel(erased, 256, 64).A);
         Assert.Equal((0x20, 0x50, 0xE0, 255), Pixel(erased, 160, 64));
     }
+
+    /// <summary>A stroke whose undo step outgrew the budget is cancelled: the steps painted before it stay undoable.</summary>
+    [Fact]
+    public void CancelledOversizedStepKeepsTheEarlierUndo()
+    {
+        var canvas = new PaintCanvas(128);
+        var history = new PaintHistory(0);
+        var first = canvas.GetOrCreateTile(0, 0);
+        history.Begin();
+        history.RecordBefore(first);
+        first.Pixels[3] = 255;
+        Assert.True(history.Commit());
+
+        var noise = new Random(7);
+        history.Begin();
+        for (var x = 1; x <= 2; x++)
+        {
+            var tile = canvas.GetOrCreateTile(x, 0);
+            noise.NextBytes(tile.Pixels);
+            history.RecordBefore(tile);
+        }
+        history.CancelOpen();
+        history.Commit();
+        Assert.True(history.CanUndo);
+    }
 }
