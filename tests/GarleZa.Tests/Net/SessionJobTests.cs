@@ -134,6 +134,18 @@ public class SessionJobTests
         reopened.Close(200);
     }
 
+    /// <summary>The server's bug report for a player it no longer lists, such as one who has left, carries only the
+    /// redacted log lines about them; the full log is the host's and co-hosts' alone.</summary>
+    [Fact]
+    public void ABugReportForAPlayerWhoHasLeftGetsTheRedactedLog()
+    {
+        using var room = new LoopbackRoom();
+        room.StepFor(0.2);
+        string report = room.World.Host.BugReportSnapshot("gone");
+        Assert.Contains("--- server log (lines about you and server failures) ---", report);
+        Assert.Contains("--- server log ---", room.World.Host.BugReportSnapshot("host"));
+    }
+
     [Fact]
     public void ClientLeavesAndTheHostSeesItGo()
     {
