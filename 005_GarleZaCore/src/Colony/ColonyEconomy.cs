@@ -356,26 +356,21 @@ public sealed class ColonyBudget
             if (memberHasHardware)
                 budget.HardwareMemberCount++;
         }
+        // Judge the player's own caps and reservoirs before the shared parts are counted.
+        budget.MarkCaps(regionDeposits);
+        for (var k = 0; k < 4; k++)
+            budget._ownInfinite[k] = budget._atCap[k] && budget._storageKg[k] >= budget._mineKg[k];
         if (grantedPartsFound is not null)
         {
-            // Judge the player's own caps and reservoirs before the shared parts are counted.
-            budget.MarkCaps(regionDeposits);
-            // _ownInfinite is filled here when shared parts exist. Otherwise it is filled from the
-            // final caps, which then hold only the player's own parts.
-            for (var k = 0; k < 4; k++)
-                budget._ownInfinite[k] = budget._atCap[k] && budget._storageKg[k] >= budget._mineKg[k];
             // Shared mines continue the same per-region counts. They take later, lower-yield slots
             // after the player's own mines and are refused once the cap is reached. The owner is
             // listed as a sharer only when a part actually contributed.
             foreach (var (vessel, part, def, owner) in grantedPartsFound)
                 if (budget.Count(world, body, deposits, regionDeposits, mines, vessel, part, def, shared: true))
                     AddSorted(ref budget._sharingPlayers, owner);
+            // Runs again so that a region brought to its cap by shared mines also marks its kind.
+            budget.MarkCaps(regionDeposits);
         }
-        // Runs again so that a region brought to its cap by shared mines also marks its kind.
-        budget.MarkCaps(regionDeposits);
-        if (grantedPartsFound is null)
-            for (var k = 0; k < 4; k++)
-                budget._ownInfinite[k] = budget._atCap[k] && budget._storageKg[k] >= budget._mineKg[k];
         // One region record per region, taken at its first mine, over the combined count.
         for (var i = 0; i < mines.Count; i++)
         {

@@ -193,22 +193,8 @@ public sealed class PlanetLabModel
         // The value before the amendment is not kept, so the current document is rebuilt by
         // replaying the remaining amendments over the base. An amendment that no longer applies
         // without the cleared one is dropped along with it.
-        JsonObject root = EnsureBase().DeepClone().AsObject();
-        for (int i = 0; i < _overrides.Count; i++)
-        {
-            JsonObject attempt = root.DeepClone().AsObject();
-            try
-            {
-                PlanetLabJsonPath.Set(attempt, _overrides[i].Key, _overrides[i].Value);
-                root = attempt;
-            }
-            catch (ArgumentException)
-            {
-                _overrides.RemoveAt(i--);
-            }
-        }
-
-        _current = root;
+        _current = null;
+        EnsureCurrent();
         Version++;
     }
 
@@ -320,10 +306,21 @@ public sealed class PlanetLabModel
         }
 
         // Replaying onto a copy keeps _base free of amendments for BaseJson and ChangedTopLevel.
+        // Each amendment goes onto a copy of its own, because PlanetLabJsonPath.Set can throw after
+        // opening objects along the path; one that no longer applies is dropped.
         JsonObject root = EnsureBase().DeepClone().AsObject();
-        foreach ((string path, JsonNode? value) in _overrides)
+        for (int i = 0; i < _overrides.Count; i++)
         {
-            PlanetLabJsonPath.Set(root, path, value);
+            JsonObject attempt = root.DeepClone().AsObject();
+            try
+            {
+                PlanetLabJsonPath.Set(attempt, _overrides[i].Key, _overrides[i].Value);
+                root = attempt;
+            }
+            catch (ArgumentException)
+            {
+                _overrides.RemoveAt(i--);
+            }
         }
 
         return _current = root;
