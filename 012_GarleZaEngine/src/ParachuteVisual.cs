@@ -291,8 +291,8 @@ public sealed partial class ParachuteVisual : Node2D
     }
     private static int[] BuildIndices()
     {
-        // 9 gores × 6 row bands × 2 quads × 6 indices = 324.
-        var result = new int[9 * (Rows.Length - 1) * 2 * 3];
+        // 9 gores × 6 row bands × 2 quads × 6 indices = 648.
+        var result = new int[9 * (Rows.Length - 1) * 2 * 6];
         int i = 0;
         for (int c = 0; c < 9; c++)
             for (int r = 0; r < Rows.Length - 1; r++)
