@@ -135,6 +135,8 @@ internal sealed class PartSurfaceGeometry
 
         _frameTexture = texture;
         _frameFlipped = flipped;
+        // Points now hold a frame outline, so the next part Refresh must rebuild.
+        _key = null;
         _frameSize = size;
         Points.Clear();
         RestPoints.Clear();
@@ -182,6 +184,9 @@ internal sealed class PartSurfaceGeometry
         _part = part;
         _def = def;
         _taper = tier;
+        // Points now hold a part outline, so the next RefreshFrame must rebuild.
+        _frameTexture = null;
+        _frameSize = new Vector2(float.NaN, float.NaN);
         Points.Clear();
         RestPoints.Clear();
         Indices.Clear();
