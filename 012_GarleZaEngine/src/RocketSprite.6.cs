@@ -389,7 +389,7 @@ public partial class RocketSprite : Node2D
             _lastDynamicDrawHash = liveHash;
             // Recording the scorch version here keeps the else branch from queuing a second scorch
             // redraw for the same change.
-            _lastScorchVersion = Vessel.State.PartScorchVisualVersion;
+            _lastScorchVersion = _vessel?.State.PartScorchVisualVersion ?? 0;
             QueueRootRedraw();
             _bayInteriors?.QueueRedraw();
             _cargoDoors?.QueueRedraw();
@@ -404,7 +404,7 @@ public partial class RocketSprite : Node2D
         }
         else
         {
-            int scorchVersion = Vessel.State.PartScorchVisualVersion;
+            int scorchVersion = _vessel?.State.PartScorchVisualVersion ?? 0;
             if (scorchVersion != _lastScorchVersion)
             {
                 _lastScorchVersion = scorchVersion;
