@@ -199,7 +199,7 @@ internal sealed class ScorchOverlayMesh
             var v = (cross - crossslopeMin) / crossslopeSpan;
             if (reverseBand) v = 1.0f - v;
             // The point farthest downslope gets U 0 and the nearest gets U 1.
-            uvs.Add(new Vector2(v, (downslopeMax - down) / downslopeSpan));
+            uvs.Add(new Vector2((downslopeMax - down) / downslopeSpan, v));
             colors.Add(tint);
         }
         for (var triangleIndex = 0; triangleIndex < geometry.Indices.Count; triangleIndex++)
