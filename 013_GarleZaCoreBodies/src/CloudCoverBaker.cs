@@ -442,9 +442,9 @@ public static class CloudCoverBaker
     private static float LatitudeProfile(in Look look, float sLat, float bands, float caps, float[] o)
     {
         var s = MathF.Abs(sLat);
-        // The latitude in radians from its sine: a short series, with the form that holds
-        // near the pole taking over there.
-        var latitude = s + s * s * s / 6f + 3f * s * s * s * s * s / 40f;
+        // The latitude in radians from its sine, with the form that holds near the pole
+        // taking over there.
+        var latitude = MathF.Asin(MathF.Min(s, 1f));
         if (s > 0.995f) latitude = 1.5708f - MathF.Sqrt(MathF.Max(0f, 2f - 2f * s));
         // Band strength scales the zonal terms from 0.35 to 1; the polar caps are added outside
         // that scaling.
