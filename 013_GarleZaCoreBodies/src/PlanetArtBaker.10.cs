@@ -410,12 +410,7 @@ public static partial class PlanetArtBaker
             float sin = MathF.Sin(flowAngle);
             // b = p × F1 is perpendicular to both, so rotating F1 towards b by flowAngle keeps F2
             // in the tangent plane with unit length, given p and F1 are unit and orthogonal.
-            float bx = vent.Y * vent.F1Z - vent.Z * vent.F1Y;
-            float by = vent.Z * vent.F1X - vent.X * vent.F1Z;
-            float bz = vent.X * vent.F1Y - vent.Y * vent.F1X;
-            vent.F2X = vent.F1X * cos + bx * sin;
-            vent.F2Y = vent.F1Y * cos + by * sin;
-            vent.F2Z = vent.F1Z * cos + bz * sin;
+            TurnFlow(ref vent, cos, sin);
             vent.FlowReach = vent.Radius * Draw(ref ventSeed, 2.5f, 7f);
             // Reach is the widest of flow reach, 1.6 × ring and 3.6 × radius.
             vent.Reach = MathF.Max(MathF.Max(vent.FlowReach, vent.Ring * 1.6f), vent.Radius * 3.6f);
@@ -436,15 +431,29 @@ public static partial class PlanetArtBaker
                 float azimuth = Unit(ventSeed) * MathF.Tau;
                 float ring = MathF.Sqrt(MathF.Max(0f, 1f - vy * vy));
                 ref Vent vent = ref c.Vents[index];
+                // Measure the drawn flow angle from F2 against F1 and p × F1 before moving.
+                float cos = vent.F1X * vent.F2X + vent.F1Y * vent.F2Y + vent.F1Z * vent.F2Z;
+                float sin = (vent.Y * vent.F1Z - vent.Z * vent.F1Y) * vent.F2X
+                    + (vent.Z * vent.F1X - vent.X * vent.F1Z) * vent.F2Y
+                    + (vent.X * vent.F1Y - vent.Y * vent.F1X) * vent.F2Z;
                 vent.X = MathF.Cos(azimuth) * ring;
                 vent.Y = vy;
                 vent.Z = MathF.Sin(azimuth) * ring;
                 Tangent(vent.X, vy, vent.Z, ref ventSeed, out vent.F1X, out vent.F1Y, out vent.F1Z);
-                vent.F2X = -vent.F1Y;
-                vent.F2Y = vent.F1X;
-                vent.F2Z = 0f;
+                TurnFlow(ref vent, cos, sin);
             }
         }
+    }
+
+    // F2 is F1 turned towards b = p × F1 by the flow angle, given as its cosine and sine.
+    private static void TurnFlow(ref Vent vent, float cos, float sin)
+    {
+        float bx = vent.Y * vent.F1Z - vent.Z * vent.F1Y;
+        float by = vent.Z * vent.F1X - vent.X * vent.F1Z;
+        float bz = vent.X * vent.F1Y - vent.Y * vent.F1X;
+        vent.F2X = vent.F1X * cos + bx * sin;
+        vent.F2Y = vent.F1Y * cos + by * sin;
+        vent.F2Z = vent.F1Z * cos + bz * sin;
     }
 
     // A random unit vector perpendicular to the point (px, py, pz).
