@@ -556,9 +556,7 @@ public static partial class PlanetArtBaker
                         }
                         else
                         {
-                            float d = System.MathF.Sqrt(d2);
-                            float k = RimClamp / d;
-                            colour = Paint(local, px * k, py * k, 0f);
+                            colour = Sample(local, px, py);
                         }
                         alpha = 1f;
                     }
