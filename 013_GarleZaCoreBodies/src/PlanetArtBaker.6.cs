@@ -494,7 +494,7 @@ public static partial class PlanetArtBaker
             if (north || south)
             {
                 int keep = b;
-                while (keep > 0 && keep < count - 1
+                while ((north ? keep > 0 : keep < count - 1)
                        && (north ? c.BandEdges[keep] >= 0.93f : c.BandEdges[keep + 1] <= -0.93f))
                 {
                     keep += north ? -1 : 1;
