@@ -752,7 +752,8 @@ public static partial class PlanetArtBaker
 
         w.Scarps = cuts;
         w.RimHeight = dice.Range(0.02f, 0.085f);
-        w.RimWidth = dice.Range(0.6f, CycloneTwistFade);
+        float rimWidth = dice.Range(0.6f, CycloneTwistFade);
+        w.RimWidth = w.Kind == 7 ? w.RimWidth : rimWidth;
         // Optional terraces on the crater walls.
         w.Terraces = dice.Chance(0.5f) ? dice.Range(0.4f, 1.2f) : 0f;
         w.PeakHeight = dice.Range(0.02f, TitanCoastDetail);
