@@ -1048,10 +1048,19 @@ public partial class MultiplayerOrbitPlay : Node
                 }
                 if (words[0] == "unban" && words.Length > 1)
                 {
+                    bool listed = roll.Any(row =>
+                        string.Equals(row.Name, words[1], StringComparison.OrdinalIgnoreCase));
                     SessionHost.BanRow match = roll.FirstOrDefault(row =>
                         string.Equals(row.Name, words[1], StringComparison.OrdinalIgnoreCase));
-                    session.Unban(match.Key);
-                    GD.Print($"MP_ORBIT unban {words[1]}: sent");
+                    if (!listed)
+                    {
+                        GD.Print($"MP_ORBIT unban {words[1]}: no such ban");
+                    }
+                    else
+                    {
+                        session.Unban(match.Key);
+                        GD.Print($"MP_ORBIT unban {words[1]}: sent");
+                    }
                 }
                 else
                 {
