@@ -45,11 +45,22 @@ internal static class SheetKeyDragCheck
         key.Pressed += onPressed;
         var start = key.GetGlobalRect().GetCenter();
         var before = content.Position.Y;
+        var keyText = key.Text;
+        // A press may free the page or the key, so one that is gone counts as a press.
+        bool FreedByAPress()
+        {
+            if (GodotObject.IsInstanceValid(content) && GodotObject.IsInstanceValid(key)) return false;
+            if (GodotObject.IsInstanceValid(key)) key.Pressed -= onPressed;
+            fail($"sheet-key-drag: a drag from \"{keyText}\" pressed it");
+            return true;
+        }
 
         // Drag the finger up, then back down: the page should scroll both ways and never commit.
         await Drag(host, viewport, start, direction: -1f);
+        if (FreedByAPress()) return;
         var scrolled = content.Position.Y;
         await Drag(host, viewport, start, direction: 1f);
+        if (FreedByAPress()) return;
         var after = content.Position.Y;
         // Unhook before any early return so the counter doesn't outlive the check.
         key.Pressed -= onPressed;
