@@ -277,6 +277,7 @@ public static class DesktopUpdater
 				ArchiveUrl(install), archive, download.SizeBytes,
 				bytes => Interlocked.Exchange(ref _received, bytes), token).ConfigureAwait(false);
 
+			token.ThrowIfCancellationRequested();
 			_phase = Phase.Verifying;
 			// A mirror may be stale or compromised.
 			if (!string.Equals(DesktopUpdateArchive.Sha256Hex(archive), download.Sha256, StringComparison.Ordinal))
@@ -286,10 +287,10 @@ public static class DesktopUpdater
 				return Fail(Loc.T("The download did not match the published release. Try again in a few minutes."));
 			}
 
-			_phase = Phase.Unpacking;
 			// A cancel requested during verification takes effect here, before anything is
 			// unpacked.
 			token.ThrowIfCancellationRequested();
+			_phase = Phase.Unpacking;
 			string payloadParent = Path.Combine(staging, UnpackedName);
 			if (install.Platform == DesktopPlatform.MacOS)
 			{
