@@ -362,7 +362,7 @@ namespace GarleZa.Engine
             SyncEvaGridLayer();
             // Screen up expressed in world space. At rotation 0 this is (0, -1), Godot's up with y
             // growing downward; it turns with the camera.
-            var canvasUp = new Vector2(-Mathf.Sin(rotation), -Mathf.Cos(rotation));
+            var canvasUp = new Vector2(Mathf.Sin(rotation), -Mathf.Cos(rotation));
             // The first call always writes, because the NaN start value makes this comparison
             // true. After that the global shader value is only set when the rotation actually
             // changes it.
