@@ -574,7 +574,7 @@ namespace GarleZa.Engine
 				&& programSave is not null)
 			{
 				// Worlds that already carry a Program keep it; only the seen guidance is merged.
-				if (_world.Progression.Program is null && programSave.Program is null)
+				if (_world.Progression.Program is null)
 					programSave.ApplyTo(_world);
 				else
 					_world.Progression.SeenGuidanceStepIds.UnionWith(
