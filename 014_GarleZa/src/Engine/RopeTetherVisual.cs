@@ -67,7 +67,7 @@ public partial class RopeTetherVisual:Node2D
     /// <summary>
     /// The texture is created here in RefreshTexture, so this node releases it.
     /// </summary>
-    public override void _ExitTree()=>_texture?.Dispose();
+    public override void _ExitTree(){ _texture?.Dispose(); _texture=null; _catalogGeneration=-1; }
     public override void _Process(double delta)
     {
         if(!IsVisibleInTree()) return;
