@@ -602,7 +602,8 @@ public partial class CommunityScene : Control
             var installed = RefreshInstalledAsync();
             var page = await _client.ModsPageAsync(_modSort, _modTag, _modContains, _modSearch,
                 reset ? null : _modNextCursor, _cancel.Token);
-            await installed;
+            try { await installed; }
+            catch (Exception) { /* no library yet: everything is uninstalled */ }
             if (!GodotObject.IsInstanceValid(this) || gen != _loadGen)
             {
                 return;
