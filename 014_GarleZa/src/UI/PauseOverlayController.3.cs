@@ -410,8 +410,8 @@ internal sealed partial class PauseOverlayController
         }
 
         Vessel vessel = World.ActiveVessel;
-        if (Bootstrap.Session?.IsRemotelyControlled(vessel)
-                ?? vessel.Remote
+        if ((Bootstrap.Session?.IsRemotelyControlled(vessel)
+                ?? vessel.Remote)
             || !OwnsRecoveryCrew(vessel)
             || !RecoveryAssessment.CanRecover(World, vessel, LaunchBodyId?.Invoke()))
         {
