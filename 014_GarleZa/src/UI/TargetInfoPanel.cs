@@ -219,6 +219,7 @@ public partial class TargetInfoPanel : DeckCard
         NavCard? entry = NavCardComposer.Compose(world, _navEntryCache);
         if (entry is null)
         {
+            _framesUntilRecompute = 0;
             SetShown(false);
             return;
         }
