@@ -758,7 +758,7 @@ public partial class VelocityIndicator : Control
         var sq = (float)Math.Sqrt(disc);
         var near = (-b - sq) / 2f;
         var far = (-b + sq) / 2f;
-        // The nearer positive root is taken. Without one, the flat-edge distance stands.
-        return near > 0f ? near : (far > 0f ? far : t);
+        // The far root is where the ray leaves the corner's circle. Without one, the flat-edge distance stands.
+        return far > 0f ? far : (near > 0f ? near : t);
     }
 }
