@@ -210,7 +210,7 @@ internal sealed partial class BodyStudioSceneController
 			}
 			// If placement already previews the candidate, open directly. Otherwise the candidate
 			// must pass validation and be applied first. A failed apply leaves placement closed.
-			if (_placementPreviewBodyId == _candidate.Id) open();
+			if (_placementPreviewBodyId == (_candidate ?? _lastGoodCandidate)?.Id) open();
 			else
 			{
 				// Not in the real catalog yet - can't be, since a studio
@@ -219,7 +219,6 @@ internal sealed partial class BodyStudioSceneController
 				// placement against it.
 				if (!ApplyCandidateForPreview(requireValidation: true,
 					requireColliderMatchesManifest: false)) return;
-				Apply();
 				open();
 			}
 		};
