@@ -95,14 +95,20 @@ internal sealed partial class BodyStudioSceneController
             // Values are parsed with the invariant culture, unlike the strip radii, which use
             // BodyNumberText. Blank text does nothing here: the stored value and any earlier error
             // both stay.
-            if (double.TryParse(t.Trim(), System.Globalization.CultureInfo.InvariantCulture, out var d))
+            if (kind == BodyFieldKind.HexColor && BodyHexColor.TryParse(t, out uint argb))
+            {
+                var s = BodyHexColor.Format(argb);
+                ClearInputErrors(errorKey);
+                EditRings(o => { if (RingEditing.Layers(o) is { } l && index < l.Count && l[index] is JsonObject lo) lo[key] = s; }, false);
+            }
+            else if (kind != BodyFieldKind.HexColor && double.TryParse(t.Trim(), System.Globalization.CultureInfo.InvariantCulture, out var d))
             {
                 ClearInputErrors(errorKey);
                 EditRings(o => { if (RingEditing.Layers(o) is { } l && index < l.Count && l[index] is JsonObject lo) lo[key] = d; }, false);
             }
             else if (!string.IsNullOrWhiteSpace(t))
             {
-                _inputErrors[errorKey] = Loc.F("{0}: must be a number", label);
+                _inputErrors[errorKey] = kind == BodyFieldKind.HexColor ? Loc.F("{0}: type a color as #RRGGBB", label) : Loc.F("{0}: must be a number", label);
                 SetStatus(_inputErrors[errorKey], true);
                 MarkDirty(false);
             }
