@@ -1036,7 +1036,7 @@ internal sealed partial class ModsScreenController
                 OtherPartIds(draftId, index));
             // An existing row keeps its id whatever the name now says. Only a new part takes the
             // name-derived id.
-            var partId = existingJson != null ? existing!.Id : familyNameId;
+            var partId = existing != null ? existing.Id : familyNameId;
             // A selected sprite wins. Otherwise carry the part's saved sprite
             // forward under its new id.
             var renamedSprite = state.PendingSprite == null
