@@ -271,23 +271,19 @@ internal sealed partial class ModsScreenController
                 // Captured by the confirm action, so the last neighbor picked before confirming is
                 // the one used.
                 near = entry.PositionLightYears;
-                var star = entry.Kind == GalacticIndexKind.Star;
                 // Offset from the galaxy's center: a fraction of its radius
                 // out is in its disk, not on top of its core.
                 var galaxy = entry.Kind == GalacticIndexKind.Galaxy
                     ? GalaxyCatalog.TryById(entry.TargetId) : null;
-                // A star gets 0, a known galaxy a rounded fraction of its radius, and anything
-                // else 3 light-years.
-                var away = star ? 0
-                    : galaxy is not null
-                        ? Math.Round(galaxy.RadiusLightYears * GalaxyDiskOffsetFraction)
-                        : 3;
+                // A known galaxy gets a rounded fraction of its radius, and anything else 3
+                // light-years: a star too, since its own spot is never clear.
+                var away = galaxy is not null
+                    ? Math.Round(galaxy.RadiusLightYears * GalaxyDiskOffsetFraction)
+                    : 3;
                 offset.Text = away.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                nearLabel.Text = star
-                    ? Loc.F("Near: {0}. 0 light-years places the star at its center.", entry.Name)
-                    : galaxy is not null
-                        ? Loc.F("Near: {0}. The distance is from its center, out in its disk.", entry.Name)
-                        : Loc.F("Near: {0}", entry.Name);
+                nearLabel.Text = galaxy is not null
+                    ? Loc.F("Near: {0}. The distance is from its center, out in its disk.", entry.Name)
+                    : Loc.F("Near: {0}", entry.Name);
             }),
             LucideIcons.Search));
         modal.AddAction(Loc.T("CANCEL"), modal.Close);
