@@ -66,6 +66,8 @@ public partial class MovingPartsCanvas : Control
     private bool _panning;
     private Vector2 _panLastScreen;
     private MouseButton _dragButton;
+    /// <summary>Pointer position last fed to a mouse drag, so a still pointer feeds nothing.</summary>
+    private Vector2 _lastMotionScreen;
 
     /// <summary>Live fingers keyed by touch index (from InputEventScreenTouch).</summary>
     private readonly System.Collections.Generic.Dictionary<int, Vector2> _touches = new();
@@ -685,7 +687,13 @@ public partial class MovingPartsCanvas : Control
             FinishDrag();
             return;
         }
-        HandleMotion(GetLocalMousePosition());
+        var mouse = GetLocalMousePosition();
+        if (mouse == _lastMotionScreen)
+        {
+            return;
+        }
+        _lastMotionScreen = mouse;
+        HandleMotion(mouse);
     }
 
     public override void _GuiInput(InputEvent @event)
@@ -852,6 +860,7 @@ public partial class MovingPartsCanvas : Control
     private void BeginPress(Vector2 pos, MouseButton dragButton)
     {
         _dragButton = dragButton;
+        _lastMotionScreen = GetLocalMousePosition();
         // During the move preview, every press pans and no handle can be picked.
         if (_editor.Playing)
         {
@@ -1291,7 +1300,7 @@ public partial class MovingPartsCanvas : Control
     private void DragEdgeReshape(EditablePiece p, EditablePiece.Pose pose, int edge, GarleZa.Core.Maths.Vec2D target)
     {
         var local = InverseApplyPose(p, pose, target, PressPivot());
-        var r = p.BaseRect;
+        var r = _pressRect;
         var l = r.X;
         var t = r.Y;
         var right = r.X + r.W;
