@@ -140,7 +140,9 @@ static class PicturePicker {
 			int end = Math.Min(tiles.Count, next + ThumbnailsPerFrame);
 			while (next < end) tiles[next].Rect.Texture = Resolve(assets, tiles[next++].Reference);
 			// With no tiles, the first call does nothing and schedules no other.
-			if (next < tiles.Count) Callable.From(() => LoadPage()).CallDeferred();
+			if (next < tiles.Count)
+				((SceneTree)Godot.Engine.GetMainLoop()).Connect(SceneTree.SignalName.ProcessFrame,
+					Callable.From(() => LoadPage()), (uint)GodotObject.ConnectFlags.OneShot);
 		}
 
 		if (!AppTheme.IsMobile) search.GrabFocus();
