@@ -970,7 +970,7 @@ internal sealed class PlanetLabController
             _structureChanged = false;
             _shiftRowsStale = false;
             BuildTabs();
-            RebuildRows();
+            SelectTab(HasTab(_tab) ? _tab : "art");
         }
     }
 
