@@ -220,7 +220,7 @@ public static class StartLocationPicker
             Control row = BodyTreeRows.Indented(UiKit.DetailActionRow(
                 BodyTreeRows.IconFor(body, null), Loc.T(body.Name), kind,
                 enabled ? () => { modal.Close(); onPick(systemId, picked); } : null, selected: isChosen), depth);
-            rows.Add((body.Name, row));
+            rows.Add((Loc.T(body.Name), row));
             modal.Content.AddChild(row);
             if (isChosen) selectedRow = row;
         }
