@@ -200,7 +200,7 @@ namespace GarleZa.UI
 
 			// Current text that does not parse counts as opaque.
 			uint kept = BodyHexColor.TryParse(currentText, out uint currentArgb) ? KeptAlpha(currentArgb) : 0xFF000000u;
-			return Color((kept | (picked & 0x00FFFFFFu)), withAlpha: false);
+			return BodyHexColor.Format(kept | (picked & 0x00FFFFFFu));
 		}
 
 		/// The alpha bits of a colour; a colour with no alpha reads as opaque.
