@@ -53,7 +53,8 @@ internal static class BodyNumberText
 		// here as 1.5. IsFinite rejects NaN and infinity spellings and values past double's range.
 		return double.TryParse(text, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
 			NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent,
-			CultureInfo.InvariantCulture, out value) && double.IsFinite(value);
+			CultureInfo.InvariantCulture, out value) && double.IsFinite(value) &&
+			HasWellFormedGroups(text.Trim(), CultureInfo.InvariantCulture.NumberFormat);
 	}
 
 	public static string CalculationHint { get { return Loc.T("Type a calculation such as 1/3 and press Enter"); } }
