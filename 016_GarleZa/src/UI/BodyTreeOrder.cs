@@ -22,9 +22,10 @@ public static class BodyTreeOrder
     public static string? ListedParent(BodyDef body, IReadOnlyDictionary<string, BodyDef> byId)
     {
         var parentId = body.ParentId;
+        var steps = 0;
         // Climbs through every barycenter in a chain, a nested pair included, and stops at the
-        // first parent that is not one or whose id is missing from byId.
-        while (parentId != null && byId.TryGetValue(parentId, out var parent) && parent.IsBarycenter)
+        // first parent that is not one or whose id is missing from byId, or at the depth cap.
+        while (parentId != null && steps++ < MaximumDepth && byId.TryGetValue(parentId, out var parent) && parent.IsBarycenter)
             parentId = parent.ParentId;
 
         return parentId;
@@ -39,7 +40,8 @@ public static class BodyTreeOrder
     {
         var order = SemiMajorAxis(body);
         var parentId = body.ParentId;
-        while (parentId != null && byId.TryGetValue(parentId, out var parent) && parent.IsBarycenter)
+        var steps = 0;
+        while (parentId != null && steps++ < MaximumDepth && byId.TryGetValue(parentId, out var parent) && parent.IsBarycenter)
         {
             // Each barycenter step shrinks what came before by 1e-9. A pair at 1.5e11 m with a
             // member at 4e8 m gives 1.5e11 + 0.4, so pairs stay in pair order and members only
