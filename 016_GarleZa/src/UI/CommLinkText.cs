@@ -14,10 +14,9 @@ public static class CommLinkText
     public static string ProgramCommandsBlocked
         => Loc.T("No link: program commands cannot reach this craft.");
 
-    /// <summary>True when the flag should be raised: the craft has no control and its
-    /// status is not NoPath.</summary>
+    /// <summary>True when the flag should be raised: the craft has no control.</summary>
     public static bool Shows(CommLink link)
-        => !link.HasControl && link.Status != CommLinkStatus.NoPath;
+        => !link.HasControl;
 
     /// <summary>Why nobody is commanding, in one sentence ending in the way back up.</summary>
     public static string Reason(CommLink link) => link.Status switch
