@@ -2478,7 +2478,11 @@ internal static class PartEditorModel
         // reads as a change even when the shapes are equal.
         b.Append('|').Append(s.Collider == null ? 0 : RuntimeHelpers.GetHashCode(s.Collider))
             .Append('|').Append(s.Deploy == null ? 0 : RuntimeHelpers.GetHashCode(s.Deploy))
-            .Append('|').Append(s.Com?.X).Append(',').Append(s.Com?.Y);
+            .Append('|').Append(s.Com?.X).Append(',').Append(s.Com?.Y)
+            .Append('|').Append(s.HiddenFromBuilder).Append(s.RcsMount);
+        foreach (var v in s.Variants)
+            b.Append("|v:").Append(v.Key).Append(',').Append(v.Name).Append(',').Append(v.Width).Append(',').Append(v.Height).Append(',').Append(v.OverridesJson);
+        b.Append('|').Append(s.Compound == null ? "none" : string.Join(";", s.Compound.Select(c => c.Key + "=" + c.CatalogId + "=" + c.GridX + "=" + c.GridY)));
         return b.ToString();
     }
 
