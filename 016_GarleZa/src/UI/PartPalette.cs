@@ -442,9 +442,9 @@ public static class PartPalette
         // or 1, and an escape motor skips to rank 22.
         if (def.Engine is { } && def.LaunchEscape is null && !IsAtmosphericPropulsion(def))
         {
-            // Vacuum Isp of 800 s or more marks an engine as electric. An ElectricCharge engine
-            // needs 100000 s, so one at 3000 s drops to the vacuum or thrust rule.
-            if (def.IspVacuum >= ElectricIspSeconds && (def.Engine.FuelType is not FuelType.ElectricCharge || def.IspVacuum >= InterstellarIspSeconds))
+            // Vacuum Isp of 800 s or more marks an ion or ElectricCharge engine as electric. Any other
+            // engine needs 100000 s, so a nuclear one at 850 s drops to the vacuum or thrust rule.
+            if (def.IspVacuum >= ElectricIspSeconds && (def.Engine.FuelType is FuelType.Ion or FuelType.ElectricCharge || def.IspVacuum >= InterstellarIspSeconds))
             {
                 return 13;
             }
