@@ -130,7 +130,7 @@ public sealed class PartSearchListLayout
         {
             ++lo;
         }
-        return (first, lo);
+        return (first, lo - first);
     }
 
     /// <summary>
