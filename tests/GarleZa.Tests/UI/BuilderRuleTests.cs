@@ -82,4 +82,12 @@ public sealed class BuilderRuleTests
         Assert.Equal(150, BuilderTankSizeLimits.HeightSliderMax(23, 150));
         Assert.Equal(200, BuilderTankSizeLimits.HeightSliderMax(23, 900));
     }
+
+    [Fact]
+    public void PartSearchListScrolledDownShowsOnlyTheLinesInView()
+    {
+        // Ten rows of 10 px; a 20 px view from 50 px holds rows 5 and 6 (PartSearchList reads First..First+Count).
+        var layout = new PartSearchListLayout([new PartSearchListLayout.Section(10, 0)], 1, 10, 0);
+        Assert.Equal((5, 2), layout.Visible(50, 20));
+    }
 }
