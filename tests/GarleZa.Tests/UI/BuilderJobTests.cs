@@ -46,6 +46,14 @@ public sealed class BuilderJobTests
     }
 
     [Fact]
+    public void OnlyTheIonEngineIsLabelledElectric()
+    {
+        // The nuclear engine's 850 s is past the 800 s mark too, but it is no electric drive.
+        Assert.StartsWith("Electric", PartPalette.EngineRoleLabel(PartCatalog.ByIdRequired("engine_ion")));
+        Assert.StartsWith("Vacuum", PartPalette.EngineRoleLabel(PartCatalog.ByIdRequired("engine_phoenix")));
+    }
+
+    [Fact]
     public void LaunchStatsReadTheBlueprintAtTheLaunchSite()
     {
         var rocket = SimWorld.Rocket();
