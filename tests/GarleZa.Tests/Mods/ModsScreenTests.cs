@@ -175,4 +175,15 @@ public sealed class ModsScreenTests : IDisposable
         Assert.Null(lab.Get("terrain.features"));
         Assert.Equal(moon.Radius, lab.CurrentJson()["radius"]!.GetValue<double>());
     }
+
+    /// <summary>StartLocationPicker and the body studio's tree: two barycenters that orbit each other in a
+    /// damaged system still give a list instead of hanging the screen.</summary>
+    [Fact]
+    public void StartListEndsOnBarycentersThatOrbitEachOther()
+    {
+        var pair = new BodyBinaryDef("a", "b", default);
+        BodyDef[] bodies = [new() { Id = "x", ParentId = "y", Binary = pair }, new() { Id = "y", ParentId = "x", Binary = pair },
+            new() { Id = "p", ParentId = "x" }];
+        Assert.Equal(3, BodyTreeOrder.StartRows(bodies, _ => true).Count);
+    }
 }
