@@ -54,6 +54,18 @@ public class PlanetArtTests
     }
 
     [Fact]
+    public void AWindowOverTheWholeDiscPaintsItsRimAsTheDiscBakeDoes()
+    {
+        var (art, look) = Body(BodyGeneratedArt.Terrestrial, 3);
+        var disc = PlanetArtBaker.Bake(art, look, 512);
+        var window = new byte[disc.Length];
+        PlanetArtBaker.BakeWindowInto(art, look, 0, 0, 1, 512, 512, window);
+        for (var i = 0; i < disc.Length; i++)
+            if (disc[i | 3] == 255)
+                Assert.InRange(window[i] - disc[i], -2, 2);
+    }
+
+    [Fact]
     public void SizesOutsideTheBakersRangeAreRefused()
     {
         var (art, look) = Body(BodyGeneratedArt.Cratered, 1);
