@@ -66,6 +66,14 @@ public class PlanetArtTests
     }
 
     [Fact]
+    public void PolarCloudCapsShowNoSeamBesideThePoleRow()
+    {
+        var map = CloudCoverBaker.Bake(new BodyCloudCover { Seed = 1, PolarCaps = 1, Coverage = 0.4 }, 512);
+        double Row(int j) => map.AsSpan(j * 512, 512).ToArray().Average(b => b);
+        Assert.InRange(Row(0) - Row(1), -30, 30);
+    }
+
+    [Fact]
     public void SizesOutsideTheBakersRangeAreRefused()
     {
         var (art, look) = Body(BodyGeneratedArt.Cratered, 1);
