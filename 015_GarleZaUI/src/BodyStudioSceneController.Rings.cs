@@ -95,11 +95,10 @@ internal sealed partial class BodyStudioSceneController
             // Values are parsed with the invariant culture, unlike the strip radii, which use
             // BodyNumberText. Blank text does nothing here: the stored value and any earlier error
             // both stay.
-            if (kind == BodyFieldKind.HexColor && BodyHexColor.TryParse(t, out uint argb))
+            if (kind == BodyFieldKind.HexColor && TryNode(t, kind, out JsonNode color))
             {
-                var s = BodyHexColor.Format(argb);
                 ClearInputErrors(errorKey);
-                EditRings(o => { if (RingEditing.Layers(o) is { } l && index < l.Count && l[index] is JsonObject lo) lo[key] = s; }, false);
+                EditRings(o => { if (RingEditing.Layers(o) is { } l && index < l.Count && l[index] is JsonObject lo) lo[key] = color; }, false);
             }
             else if (kind != BodyFieldKind.HexColor && double.TryParse(t.Trim(), System.Globalization.CultureInfo.InvariantCulture, out var d))
             {

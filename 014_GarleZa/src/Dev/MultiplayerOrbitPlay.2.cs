@@ -1048,11 +1048,10 @@ public partial class MultiplayerOrbitPlay : Node
                 }
                 if (words[0] == "unban" && words.Length > 1)
                 {
-                    bool listed = roll.Any(row =>
-                        string.Equals(row.Name, words[1], StringComparison.OrdinalIgnoreCase));
                     SessionHost.BanRow match = roll.FirstOrDefault(row =>
                         string.Equals(row.Name, words[1], StringComparison.OrdinalIgnoreCase));
-                    if (!listed)
+                    // Every listed row has a key, so a null key is the default row: no name matched.
+                    if (match.Key is null)
                     {
                         GD.Print($"MP_ORBIT unban {words[1]}: no such ban");
                     }
