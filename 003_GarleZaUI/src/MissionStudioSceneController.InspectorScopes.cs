@@ -43,7 +43,7 @@ internal sealed partial class MissionStudioSceneController
 			replaceInitial = true;
 		}
 	}
-	private sealed partial class el
+	private sealed partial class BlockInspectorScope
 	{
 		public MissionStudioSceneController acb;
 
@@ -81,7 +81,7 @@ internal sealed partial class MissionStudioSceneController
 
 		public Label templateHint;
 
-		public el blockScope;
+		public BlockInspectorScope blockScope;
 
 		internal void OnFlightActionSelected(int index)
 		{
