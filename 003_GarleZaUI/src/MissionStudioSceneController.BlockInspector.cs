@@ -33,7 +33,7 @@ internal sealed partial class MissionStudioSceneController
         ProgramType? valueSlot;
         // The handlers below live on these scopes: the block's shared actions, the per-kind
         // editors, and the values that the action, variable and log cases hand to their handlers.
-        BlockInspectorScope blockScope = new BlockInspectorScope { acb = this, block = block, target = target };
+        BlockInspectorScope blockScope = new BlockInspectorScope { owner = this, block = block, target = target };
         BlockInspectorEditors editors = new BlockInspectorEditors { block = block, Studio = this, target = target };
         ActionInspectorScope actionScope = new ActionInspectorScope { blockScope = blockScope };
         switch (block.Kind)

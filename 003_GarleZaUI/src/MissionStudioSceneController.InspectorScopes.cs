@@ -45,7 +45,7 @@ internal sealed partial class MissionStudioSceneController
 	}
 	private sealed partial class BlockInspectorScope
 	{
-		public MissionStudioSceneController acb;
+		public MissionStudioSceneController owner;
 
 		public DraftBlock block;
 
@@ -53,22 +53,22 @@ internal sealed partial class MissionStudioSceneController
 
 		internal void OnTurnBackOn()
 		{
-			acb.TurnBlocksBackOn(block);
+			owner.TurnBlocksBackOn(block);
 		}
 
 		internal void OnTurnOff()
 		{
-			acb.TurnOffBlock(block);
+			owner.TurnOffBlock(block);
 		}
 
 		internal void OnAddOperation()
 		{
-			acb.AddOperationFrom(block);
+			owner.AddOperationFrom(block);
 		}
 
 		internal void OnDelete()
 		{
-			acb.DeleteBlock(block);
+			owner.DeleteBlock(block);
 		}
 	}
 	private sealed class ActionInspectorScope
@@ -86,8 +86,8 @@ internal sealed partial class MissionStudioSceneController
 		internal void OnFlightActionSelected(int index)
 		{
 			ChangeFlightAction(blockScope.block, vesselCommands[index]);
-			blockScope.acb.RebuildAll();
-			blockScope.acb.RefreshDetachedInspector(blockScope.target);
+			blockScope.owner.RebuildAll();
+			blockScope.owner.RefreshDetachedInspector(blockScope.target);
 		}
 
 		internal void OnVariableSelected(int selected)
@@ -98,9 +98,9 @@ internal sealed partial class MissionStudioSceneController
 				// A change amount is kept non-negative. PickBlockVariable names the variable and
 				// gives the value the variable's type; the inspector is rebuilt for that type.
 				if (blockScope.block.ChangeVariable) blockScope.block.Number = Math.Abs(blockScope.block.Number);
-				blockScope.acb.PickBlockVariable(blockScope.block, settable[selected].Variable, settable[selected].Exposed);
-				blockScope.acb.RebuildAll();
-				blockScope.acb.RefreshDetachedInspector(blockScope.target);
+				blockScope.owner.PickBlockVariable(blockScope.block, settable[selected].Variable, settable[selected].Exposed);
+				blockScope.owner.RebuildAll();
+				blockScope.owner.RefreshDetachedInspector(blockScope.target);
 			}
 		}
 
@@ -111,13 +111,13 @@ internal sealed partial class MissionStudioSceneController
 			// cleared.
 			blockScope.block.Number = FromDisplayValue(value, variableType.Unit);
 			blockScope.block.ValueDirty = false;
-			blockScope.block.EditedValue = ProgramExpression.Constant(blockScope.acb.NextId("expression"), blockScope.block.Number, variableType.Unit);
+			blockScope.block.EditedValue = ProgramExpression.Constant(blockScope.owner.NextId("expression"), blockScope.block.Number, variableType.Unit);
 		}
 
 		internal void OnMessageChanged(string value)
 		{
 			blockScope.block.Message = value;
-			templateHint.Text = blockScope.acb.LogTemplateHint(blockScope.block);
+			templateHint.Text = blockScope.owner.LogTemplateHint(blockScope.block);
 		}
 	}
 	private sealed class SasInspectorScope
