@@ -11,13 +11,13 @@ internal sealed partial class MissionStudioSceneController
     /// </summary>
     private sealed partial class EventSelectorObjectionContext
     {
-        public MissionStudioSceneController sm = null!;
+        public MissionStudioSceneController Studio = null!;
         public Action<bool, string> require = null!;
         public string eventId = null!;
         public OptionButton? outcomePicker;
 
         /// <summary>The event the checks edit, found again by id since undo replaces the drafts.</summary>
-        public DraftEvent DefaultEvent() => sm._events.Find(candidate => candidate.Id == eventId)!;
+        public DraftEvent DefaultEvent() => Studio._events.Find(candidate => candidate.Id == eventId)!;
 
         /// <summary>The first picker below root that offers an item with this label.</summary>
         private static T? Find<T>(Node root, string label) where T : OptionButton => FindOptionButtonWithItem(root, label) as T;

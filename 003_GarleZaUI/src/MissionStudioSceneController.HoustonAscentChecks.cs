@@ -73,7 +73,7 @@ internal sealed partial class MissionStudioSceneController
         const string id = "houston-event-choice";
 
         // The event picks go through the same context the checks of the event selector share.
-        var events = new EventSelectorObjectionContext { sm = this, require = require, eventId = id };
+        var events = new EventSelectorObjectionContext { Studio = this, require = require, eventId = id };
         _events.Add(new DraftEvent { Id = id, Label = "Watch canopy", Kind = ProgramEventKind.OnParachuteDeployed, Role = "canopies", HideInFlight = true });
         var before = DraftSignature();
         events.SelectEvent("Refused");

@@ -18,7 +18,7 @@ internal sealed partial class MissionStudioSceneController
         public void SelectEvent(string label)
         {
             var probe = new VBoxContainer();
-            sm.BuildEventKindControls(probe, DefaultEvent(), () => { });
+            Studio.BuildEventKindControls(probe, DefaultEvent(), () => { });
             var selector = Find<OptionButton>(probe, label) ?? throw new InvalidOperationException("Missing event choice " + label);
             // If no item carries the label, nothing is selected and no error is raised; only a
             // missing control throws.
@@ -33,7 +33,7 @@ internal sealed partial class MissionStudioSceneController
         /// accepted.
         /// </summary>
         public void SelectResult(string selection) =>
-            require(sm.CommitExpression(ProgramExpression.SensorValue("guidance-result", ProgramSensorKind.GuidanceOutcomeIs, selection), Array.Empty<int>(), ""), "guidance result edit");
+            require(Studio.CommitExpression(ProgramExpression.SensorValue("guidance-result", ProgramSensorKind.GuidanceOutcomeIs, selection), Array.Empty<int>(), ""), "guidance result edit");
 
         public void Adopt(Node node)
         {
