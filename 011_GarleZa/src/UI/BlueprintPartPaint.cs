@@ -5,7 +5,7 @@ using GarleZa.Core.Sim;
 namespace GarleZa.UI;
 
 /// <summary>
-/// Every paint input a blueprint part carries, in one value the seams pass by reflex (#855). The body paint and its
+/// Every paint input a blueprint part carries, in one value the seams pass by reflex. The body paint and its
 /// three half-previews take the same knobs: without one struct every new input becomes ten copied parameter lists.
 /// Immutable; <see cref="AtRest"/> reads the record's own settled paint.
 /// </summary>

@@ -12,9 +12,9 @@ namespace GarleZa.UI;
 /// <summary>
 /// Paints one blueprint part the way play (the flight map + static renderer) paints the same part — its body through one
 /// rotation+reflection basis, its surface terms through the same colour settlement and procedural shading, its attached
-/// decals within the shared union mask. Migrated from <c>Paint/BlueprintPartPainter.cs</c> (#897 Step 6): it is
+/// decals within the shared union mask. Migrated from <c>Paint/BlueprintPartPainter.cs</c>: it is
 /// substrate rendering along with the part visual, so it lives in the Rendering project it always depended on —
-/// the paint service stays data (<c>PartVisualResolver</c>), differential-tested against this byte equality (#898) —
+/// the paint service stays data (<c>PartVisualResolver</c>), differential-tested against this byte equality —
 /// with its decal side crossing the same Engine seam as player rendering. This is the builder's paint.
 /// </summary>
 public static class BlueprintPartPainter
@@ -27,9 +27,9 @@ public static class BlueprintPartPainter
     public const float FairingAlpha = 0.62f;
 
     /// <summary>
-    /// The engine part's optional nozzle-skirt / heat-shield nose sleeve (#761/#867) paints at a translucent
+    /// The engine part's optional nozzle-skirt / heat-shield nose sleeve paints at a translucent
     /// <c>0.5</c> SEPARATELY, after the engine body, so the glow + preview show through. The enum sleeves re-author
-    /// ~0.58 same-hue fills (#763) that would otherwise mask the sim controls' exhaust / session-effect readback,
+    /// ~0.58 same-hue fills that would otherwise mask the sim controls' exhaust / session-effect readback,
     /// and a barrel-descendant sleeve can span the engine body itself.
     /// </summary>
     public const float EngineSleeveAlpha = 0.5f;
@@ -37,12 +37,12 @@ public static class BlueprintPartPainter
     /// <summary>
     /// The opacity the design screen paints a part's body at, independent of what survives the player's layering:
     /// a fully faded part stays traceable — ghosted outline, readable decals — for re-tinting, restyling, or
-    /// re-editing, rather than vanishing while part of the option (#873).
+    /// re-editing, rather than vanishing while part of the option.
     /// </summary>
     public const float MinEditingOpacity = 0.15f;
 
     /// <summary>
-    /// The warped-part raster's resolution bounds (#852): at least the label font's own texture floor, at most
+    /// The warped-part raster's resolution bounds: at least the label font's own texture floor, at most
     /// the signed GPU standard texture height the builder's warped part actually needs, not a 4096 that exists
     /// only as a texture-surface maximum. The old 115 px/m cap coarsened the part and its painted features
     /// together, so a busy builder part warped into a visible pixel grid.
@@ -136,7 +136,7 @@ public static class BlueprintPartPainter
     /// condition's undo pipeline) can ride the topmost own stage's layer — a cut between differs by its gear's WORLD
     /// height. Sleeves ride their own pass after FULL gears too, keyed off the session's stages rather than their
     /// separator: when the topmost own stage's layer also carries old/foreign gear, an orphan can sit one layer
-    /// higher than the stage the sleeves attach to (#760) — gating on the separator's slot would key their pass off
+    /// higher than the stage the sleeves attach to — gating on the separator's slot would key their pass off
     /// the orphan, painting them at its altitude and holding them over the whole of a foreign payload on those
     /// layers; the separator's slot must still match the sleeve's layer so edits framed mid-session still paint.
     /// </summary>
@@ -164,13 +164,13 @@ public static class BlueprintPartPainter
     /// there is one — the caller sets the transform first.
     /// </summary>
     /// <param name="huge">
-    /// The part's placed in-view geometry when the part is huge on screen (the builder's view — #821), so a part
+    /// The part's placed in-view geometry when the part is huge on screen (the builder's view), so a part
     /// filling the view paints the true portion instead of a coarse fallback. Only a warped part is refused
     /// (<see cref="Engine.HugePartRaster"/>). Play (the static renderer / PlayerRenderer) passes null here.
     /// </param>
     /// <param name="impostors">See <see cref="Engine.PartImpostors.ScreenPxPerUnit"/>; the builder and the flight map pass
     /// true where the atlas is built and the sim turns it on, the preview pickers leave it off.</param>
-    /// <returns>Whether the body went to a raster (#829) — the part's decals must then draw inside it, under the
+    /// <returns>Whether the body went to a raster — the part's decals must then draw inside it, under the
     /// gimballed transform — and where it went.</returns>
     public static PaintBodyResult PaintBody(CanvasItem target, Transform2D basis, Rect2 authoredRect,
         PartDef def, float alpha, TankTaper taper,
@@ -227,7 +227,7 @@ public static class BlueprintPartPainter
         if (Engine.WarpTrapezoidTaper.For(def, cornerOffsets) is { } warped)
             taper = warped;
         else if (rasterKey != null
-            // #829. A warped part's own turn+reflect canvas draw at sub-texel scale aliases orthogonal material
+            // A warped part's own turn+reflect canvas draw at sub-texel scale aliases orthogonal material
             // edges into diagonal ones. Bake it once with the operator's exact warp mapping, then view it crisply.
             // The warped part is a single piston-less view with no per-frame inputs.
             && cornerOffsets != null
@@ -289,8 +289,8 @@ public static class BlueprintPartPainter
     }
 
     /// <summary>
-    /// Paints the engine part's nose-sleeve art (#761/#867) AFTER the engine body, at a translucent <see cref="EngineSleeveAlpha"/>,
-    /// so the flight glow and the preview's thrust animation + gimbal readback (#759) show through the worn skirt/nose.
+    /// Paints the engine part's nose-sleeve art AFTER the engine body, at a translucent <see cref="EngineSleeveAlpha"/>,
+    /// so the flight glow and the preview's thrust animation + gimbal readback show through the worn skirt/nose.
     /// </summary>
     public static void PaintEngineSleeves(CanvasItem target, GridBlueprint bp,
         IReadOnlyList<EngineSleeveResolver.Sleeve> sleeves, Transform2D gridToCanvas,
@@ -335,7 +335,7 @@ public static class BlueprintPartPainter
     }
 
     /// <summary>
-    /// The builder's warped-raster pixel ceiling, lower on mobile devices (#871).
+    /// The builder's warped-raster pixel ceiling, lower on mobile devices.
     /// </summary>
     private static readonly int WarpedRasterMaxSidePx =
         Engine.WarpedRasterSize.BuilderMaxSidePx(OS.HasFeature("mobile"));

@@ -4,7 +4,7 @@ using GarleZa.Engine;
 namespace GarleZa.UI;
 
 /// <summary>
-/// A huge part's placed geometry in the view (#821): the <see cref="PartScreenBasis"/> its transform produces, plus
+/// A huge part's placed geometry in the view: the <see cref="PartScreenBasis"/> its transform produces, plus
 /// the screen rect it occupies — together the live-versus-raster decision and the raster's extent. Passed as a unit
 /// to <see cref="BlueprintPartPainter.PaintBody"/>; null there leaves every path byte-identical.
 /// </summary>
