@@ -180,7 +180,7 @@ public partial class FlightThrottleBar : Control
 		{
 			// The delta is taken from the last touch point, not the press point, because
 			// ApplyDragDeltaPixels adds it onto the running drag position.
-			ApplyDragDeltaPixels((float)(Horizontal ? sd.Position.X - _lastTouch.X : sd.Position.Y - _lastTouch.Y));
+			ApplyDragDeltaPixels(Horizontal ? sd.Position.X - _lastTouch.X : sd.Position.Y - _lastTouch.Y);
 			_lastTouch = sd.Position;
 			AcceptEvent();
 		}

@@ -803,8 +803,8 @@ internal sealed class StagingPanelController
         contentH = Math.Min(contentH, Math.Max(0f, availableH - hintNeededH));
         SetScrollMinimum(CardWidthPx(), contentH);
         var s = _column.GetCombinedMinimumSize();
-        float colH = (float)s.Y;
-        float colW = Math.Max(CardWidthPx(), (float)s.X);
+        float colH = s.Y;
+        float colW = Math.Max(CardWidthPx(), s.X);
         float bottom = ColumnBottomInsetPx();
         // Re-anchoring is skipped unless size or inset moved by half a pixel or more, so the
         // column is not re-laid out every frame.
