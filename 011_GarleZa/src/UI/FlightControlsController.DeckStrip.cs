@@ -469,7 +469,7 @@ internal sealed partial class FlightControlsController
         // The measurement follows immediately, so the tape's minimum size must update now.
         _desktopThrottle.UpdateMinimumSize();
 
-        float gap = AppTheme.Deck.S(_deckCompact >= 1 ? 8f : 12f);
+        float gap = AppTheme.Deck.S(_deckCompact >= 1 ? DeckRowGapCompact : DeckRowGap);
         _deckRow.AddThemeConstantOverride("separation", Mathf.RoundToInt(gap));
         foreach (var (key, hint) in _deckHints)
             key.Hint = level >= 2 ? "" : hint;

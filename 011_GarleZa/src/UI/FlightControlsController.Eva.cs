@@ -13,7 +13,7 @@ internal sealed partial class FlightControlsController
     /// <summary>
     /// 12 scaled px plus the left safe-area inset.
     /// </summary>
-    public static float EvaDockLeftPx() => AppTheme.S(12f) + UiSafeArea.InsetsPx().Left;
+    public static float EvaDockLeftPx() => AppTheme.S(EvaDockLeftInset) + UiSafeArea.InsetsPx().Left;
 
     public Vector2 EvaDockSizePx(bool keysAbove)
     {
