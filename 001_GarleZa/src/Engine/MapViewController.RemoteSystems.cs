@@ -573,7 +573,7 @@ internal sealed partial class MapViewController
         double time = shared?.EvalTime ?? evalTime;
         var system = shared?.SolarSystem ?? dormant.System;
         var rootPosition = system.Sun.PositionAtTime(time, shared?.BodyMotion);
-        double mpp = 1.0 / _metresPerPixel;
+        double pxPerM = 1.0 / _metresPerPixel;
         float margin = MapPx(16);
         // The viewport is padded 16 px on each side so markers straddling the edge still paint.
         var viewport = new Rect2(-margin, -margin, view.X + 2 * margin, view.Y + 2 * margin);
@@ -588,7 +588,7 @@ internal sealed partial class MapViewController
                 && client.IsJourneyMapReplicaVessel(sharedVessel))
                 continue;
             var position = RemoteVesselPosition(vessel, evalTime);
-            float ownerAlpha = OtherVesselMarkerAlpha(vessel, position, mpp);
+            float ownerAlpha = OtherVesselMarkerAlpha(vessel, position, pxPerM);
             if (ownerAlpha <= 0f) continue;
             // The displayed system's instance of the primary is preferred so the ship follows that
             // system's clock.
