@@ -136,7 +136,7 @@ internal sealed partial class MapViewController
 			or InputEventMouseMotion { ButtonMask: not 0 })
 			_tapCardKeepOut = null;
 
-		// Touch path (RFC-0038 M5): single-finger drag pans, two-finger pinch
+		// Touch path: single-finger drag pans, two-finger pinch
 		// zooms + pans, single tap runs the tap action path.
 		if (@event is InputEventScreenTouch touch)
 		{

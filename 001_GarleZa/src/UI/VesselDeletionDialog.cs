@@ -52,7 +52,7 @@ public static class VesselDeletionDialog
     }
 
     /// <summary>
-    /// The same authoritative deletion over a whole selection (issue #362). One vessel routes
+    /// The same authoritative deletion over a whole selection. One vessel routes
     /// straight to <see cref="Open"/>; otherwise this confirms the true count before anything is
     /// deleted — never a single modal that secretly means N.
     /// </summary>

@@ -7,7 +7,7 @@ using static GarleZa.UI.AppTheme;
 namespace GarleZa.UI;
 
 /// <summary>
-/// Issue #304: collects vessel markers into vertex, colour and index arrays and submits them with
+/// Collects vessel markers into vertex, colour and index arrays and submits them with
 /// one <see cref="RenderingServer.CanvasItemAddTriangleArray"/> per flush instead of a draw call
 /// per vessel. <see cref="VesselMapIcon.Circle"/> is approximated with a 16-gon. Outlines are
 /// joined miter strips with a transparent outer edge.

@@ -3,7 +3,7 @@ using Godot;
 namespace GarleZa.UI;
 
 /// <summary>
-/// One chip in <see cref="VesselAppearanceDialog"/>'s colour presets (issue #299). Paints its own
+/// One chip in <see cref="VesselAppearanceDialog"/>'s colour presets. Paints its own
 /// fill, a crossed-out swatch when it holds no colour, and a frame when selected.
 /// </summary>
 public sealed partial class VesselMarkerColorButton : Button

@@ -4,7 +4,7 @@ using GarleZa.Core.Navigation.Manual;
 namespace GarleZa.UI.Hud;
 
 /// <summary>
-/// Issue #194 (2026-05-17): Godot renderer for the shared efficiency-to-color scale. Core owns the
+/// Godot renderer for the shared efficiency-to-color scale. Core owns the
 /// percentage breakpoints and RGB formulas.
 /// </summary>
 public static class ManualNavColors
