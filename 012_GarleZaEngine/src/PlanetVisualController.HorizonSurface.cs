@@ -308,7 +308,7 @@ namespace GarleZa.Engine
         private (Vector2[], double[]) DrawHorizonArc(Vec2D toCamera, double R, Vec2D bodyOffset,
             double windowAngular, Color fill, bool drawFill = true)
         {
-            // Stage 4 / garleza#67: bounded perf scope around the per-frame horizon arc build.
+            // Bounded perf scope around the per-frame horizon arc build.
             using var _perfArc = PerfProbe.Measure("PlanetVisual.HorizonArc");
             double cameraAngle = Math.Atan2(toCamera.Y, toCamera.X);
 

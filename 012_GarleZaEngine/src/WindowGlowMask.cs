@@ -5,7 +5,7 @@ using Godot;
 namespace GarleZa.Engine;
 
 /// <summary>
-/// Window-aperture emissive glow (issue #2198). Derived from an overlay's LIT alpha: every lit texel is room light
+/// Window-aperture emissive glow. Derived from an overlay's LIT alpha: every lit texel is room light
 /// breaking a window, so the opaque light radiates from each aperture with no authored wiring. Baked once per
 /// overlay texture. Godot's CanvasItem.light_mask cannot do this: a non-zero light_mask makes light occlusion a
 /// hard binary sprite silhouette (no texture dilation).

@@ -4,7 +4,7 @@ using Godot;
 namespace GarleZa.Engine;
 
 /// <summary>
-/// Mask pool and shared material behind plan-driven window glow (issue #2198); PlanetArtNode owns frame bracketing
+/// Mask pool and shared material behind plan-driven window glow; PlanetArtNode owns frame bracketing
 /// and per-part gating.
 /// </summary>
 public sealed partial class WindowGlowRenderer : Node2D
