@@ -128,7 +128,7 @@ internal sealed partial class MapViewController
             float d = (kv.Value - screenPos).Length();
             // The radius is strictly under 24 px. The nearest icon wins, and a tie keeps the first
             // one found.
-            if (d < 24f && d < bestDist) { bestDist = d; selected = kv.Key; }
+            if (d < VesselTapRadius && d < bestDist) { bestDist = d; selected = kv.Key; }
         }
 
         // The nearest body whose screen-space disc the click lands on.

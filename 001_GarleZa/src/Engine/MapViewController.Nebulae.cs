@@ -529,7 +529,7 @@ internal sealed partial class MapViewController
         if (!found && HitTestBody(mouse) != null)
             return;
         if (!found)
-            found = TryFindConicOrbitTapWarpTarget(mouse, out double _, out offset, out bodyId, out OrbitLegHit _, 10f);
+            found = TryFindConicOrbitTapWarpTarget(mouse, out double _, out offset, out bodyId, out OrbitLegHit _, OrbitTapTolerancePx);
         if (!found)
             return;
 

@@ -228,7 +228,7 @@ internal sealed partial class MapViewController
         // Structures are landmarks; the vessel's wedge/readout owns its radius.
         if (avc is { } avc0)
             for (int index = _structureMarkerScratch.Count - 1; index >= 0; index--)
-                if (_structureMarkerScratch[index].Surface.DistanceTo(avc0) < 40f)
+                if (_structureMarkerScratch[index].Surface.DistanceTo(avc0) < StructureHideNearVesselPx)
                     _structureMarkerScratch.RemoveAt(index);
 
         // Greedy cluster: each unvisited marker seeds a cluster of the later unvisited

@@ -79,7 +79,7 @@ internal sealed partial class MapViewController
             return true;
         // Reach is capped at 12 map px, so a large disc claims only its middle. With a 40 px disc
         // and MapPx(12) = 12, a tap 15 px from the centre can still pick a marker.
-        float reach = Mathf.Min(bodyHit.DiscRadius, MapPx(12f));
+        float reach = Mathf.Min(bodyHit.DiscRadius, MapPx(BodyCoreTapPx));
         float bodyD2 = (screenPos - bodyHit.DiscCentre).LengthSquared();
         // The marker wins outside the core reach, or when it is at least as near as the body
         // centre. A tie goes to the marker.
@@ -117,7 +117,7 @@ internal sealed partial class MapViewController
     // reach, a picked orbit point counts unless it lies inside the tapped body itself.
     private bool TryOpenOrbitTapWarpMenuOverBody(Vector2 screenPos, BodyHitRegion bodyHit)
     {
-        float reach = Mathf.Min(bodyHit.DiscRadius, MapPx(12f));
+        float reach = Mathf.Min(bodyHit.DiscRadius, MapPx(BodyCoreTapPx));
         // Inside the core reach the tap always belongs to the body.
         if ((screenPos - bodyHit.DiscCentre).Length() <= reach)
             return false;
@@ -193,7 +193,7 @@ internal sealed partial class MapViewController
     // The nearest future point on any drawn orbit leg within the tap tolerance, whichever primary
     // the leg belongs to.
     private bool TryFindConicOrbitTapWarpTarget(Vector2 screenPos, out double targetEvalTime,
-        out Vec2D orbitRel, out string primaryId, out OrbitLegHit? selectedLeg, float tolerancePx = 10f)
+        out Vec2D orbitRel, out string primaryId, out OrbitLegHit? selectedLeg, float tolerancePx = OrbitTapTolerancePx)
     {
         targetEvalTime = 0;
         orbitRel = Vec2D.Zero;

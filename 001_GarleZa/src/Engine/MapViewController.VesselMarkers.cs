@@ -342,7 +342,7 @@ internal sealed partial class MapViewController
         if (vessel.PrimaryBody.Parent == null) return 1f;
         return GalacticMapScale.SmoothBand(
             primaryRelative.Length * pxPerM,
-            18d, BinarySplitFadeStartPx);
+            OtherVesselMarkerFadeStartPx, BinarySplitFadeStartPx);
     }
 
     private void PaintOtherVesselMarker(
