@@ -90,7 +90,7 @@ namespace GarleZa.Engine
         /// </summary>
         private bool _rootItemsDirty = true;
         private readonly Dictionary<string, LiftMotion> _liftedMotion = new();
-        private readonly LiftedPartBudget _liftBudget = new(192);
+        private readonly LiftedPartBudget _liftBudget = new(MaxLiftedParts);
         private readonly List<string> _liftCandidates = new();
         private readonly Dictionary<string, LiftMotion> _candidateMotion = new();
         private readonly Dictionary<string, int> _seenMotionKeys = new();
