@@ -152,7 +152,7 @@ public partial class UiMergedButtonRow : Control
             // Nothing fitted, so take the smallest step (or the requested font if smaller),
             // tighten the padding, then drop one pixel at a time but never below MinShrinkFont's
             // size.
-            if (step < 0) { step = Math.Min( font, FallbackSteps[FallbackSteps.Length - 1] ); padX = 4f;
+            if (step < 0) { step = Math.Min( font, FallbackSteps[FallbackSteps.Length - 1] ); padX = CellPaddingTightX;
                 room = LabelRoom( cellWidth, AppTheme.S( padX ) );
                 px = AppTheme.FontSize( step ); while (px > AppTheme.FontSize( MinShrinkFont ) && WidestLabelPx( px ) > room) px--;
                 trim = WidestLabelPx( px ) > room && _selected >= 0; }

@@ -539,7 +539,7 @@ public partial class DeckContextPanel : DeckCard, IKeyboardInsetHost
         if (_hud.Count == 0) return sheet;
         var s = GarleZa.Core.Hud.HudPanelPlacement.ClearPartialCover(new GarleZa.Core.Hud.HudRect(sheet.Position.X, sheet.Position.Y, sheet.Size.X, sheet.Size.Y),
             _hud,
-            AppTheme.Deck.S(8),
+            AppTheme.Deck.S(ClearGap),
             minLeft, maxRight, view.Y * 0.38f, minWidth);
         // Rounding up keeps a fractional result from shrinking the sheet by a pixel.
         return new Rect2((float)s.X, (float)s.Y, Mathf.Ceil((float)s.Width), Mathf.Ceil((float)s.Height));
