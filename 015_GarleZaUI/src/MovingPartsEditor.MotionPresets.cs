@@ -142,7 +142,7 @@ public partial class MovingPartsEditor : Control
     /// adjustable afterward -- the preset is a starting point, not a mode.</summary>
     internal readonly record struct MotionPreset(string Icon, string Title, string Detail, PieceMotionSpec Spec);
 
-#if GARLEZA_OTHER_VERSION // cannot compile: the compiled form of a reference-gathering local function whose display struct (ReferenceAudit) no file declares; StockImageRefs gathers references through its own Take (MovingPartsEditor.4.cs)
+#if GARLEZA_OTHER_VERSION // cannot compile: the compiled form of a reference-gathering local function whose display struct (ReferenceAudit) no file declares; StockImageRefs gathers references through its own Take (MovingPartsEditor.MotionCards.cs)
     private static void PushReference(string reference, ref ReferenceAudit a)
     {
         if (reference == null || !reference.StartsWith("res://", StringComparison.Ordinal) || a.listed.Contains(reference)
