@@ -48,7 +48,7 @@ internal sealed partial class ModsScreenController
         // A new type brings new typical values, so the size and look sections are built again.
         void RebuildSizeAndLook() => sectionPaths = RebuildGalaxySizeAndLook(session, size, look, sectionPaths);
 
-#if GARLEZA_OTHER_VERSION // another version's disclosure sections of the galaxy look (SetSection, LineOfSightX, StarQual and a look schema of line of sight and events that no version here has); RebuildGalaxySizeAndLook (ModsScreenController.22.cs) rebuilds this version's sections whole
+#if GARLEZA_OTHER_VERSION // another version's disclosure sections of the galaxy look (SetSection, LineOfSightX, StarQual and a look schema of line of sight and events that no version here has); RebuildGalaxySizeAndLook (ModsScreenController.GalaxyAndSystem.cs) rebuilds this version's sections whole
         void CloseCutSections()
         {
             const string makesStars = "appearance.events.newStars";
@@ -207,7 +207,7 @@ internal sealed partial class ModsScreenController
         {
             // pick is a position in options, not a placement value. For example, with options {0,
             // 2}, a pick of 1 stores 2.
-#if GARLEZA_OTHER_VERSION // another version's switch (a settable PlacementForm, UiChoiceRow.FitEntryToLabels: no version here has them); this one's is DeepSkyForm.SwitchPlacement, after RequestPlacementForm (ModsScreenController.22.cs) has guarded typed placement values
+#if GARLEZA_OTHER_VERSION // another version's switch (a settable PlacementForm, UiChoiceRow.FitEntryToLabels: no version here has them); this one's is DeepSkyForm.SwitchPlacement, after RequestPlacementForm (ModsScreenController.GalaxyAndSystem.cs) has guarded typed placement values
             form.PlacementForm = options[pick];
             choice?.FitEntryToLabels();
 #else
@@ -231,7 +231,7 @@ internal sealed partial class ModsScreenController
             // frame. Until then, the old children stay in fields beside the new ones.
             foreach (Node child in fields.GetChildren().ToList())
                 child.QueueFree();
-#if GARLEZA_OTHER_VERSION // another version's placement forms (PlaceByLineOfSight/Equatorial/Map, DeepSkyForm.Anchors, AnchorFields, LineOfSightPointingOrder, FillAnchor, HoursText, DegreesText: no version here has them); this one's are BuildDeepSkyPlacementPage (ModsScreenController.22.cs)
+#if GARLEZA_OTHER_VERSION // another version's placement forms (PlaceByLineOfSight/Equatorial/Map, DeepSkyForm.Anchors, AnchorFields, LineOfSightPointingOrder, FillAnchor, HoursText, DegreesText: no version here has them); this one's are BuildDeepSkyPlacementPage (ModsScreenController.GalaxyAndSystem.cs)
             switch (form.PlacementForm)
             {
                 case PlaceByLineOfSight:

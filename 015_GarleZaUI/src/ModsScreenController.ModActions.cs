@@ -414,7 +414,7 @@ internal sealed partial class ModsScreenController
         body.AddChild(text);
         var err = UiKit.SansLabel("", 11, AppTheme.Caution); err.AutowrapMode = TextServer.AutowrapMode.WordSmart; body.AddChild(err);
         AddEditorCancelAction(overlay);
-#if GARLEZA_OTHER_VERSION // another version's SAVE of this button, through a ModManifest.Parse that no version here has; ManifestJsonForm.Save (ModsScreenController.17.cs) saves it, with the codec's errors, the reload and the apply warning
+#if GARLEZA_OTHER_VERSION // another version's SAVE of this button, through a ModManifest.Parse that no version here has; ManifestJsonForm.Save (ModsScreenController.Forms.cs) saves it, with the codec's errors, the reload and the apply warning
         AddEditorAction(overlay, Loc.T("SAVE"), true).Pressed += () =>
         {
             try

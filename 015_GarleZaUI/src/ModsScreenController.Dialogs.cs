@@ -89,7 +89,7 @@ internal sealed partial class ModsScreenController
             var thumb = new PartThumbnail { CustomMinimumSize = AppTheme.Size(44, 44) };
             var row = UiKit.DetailActionRow("", def.Name.Length > 0 ? def.Name : def.Id,
                 $"{def.Id} · {def.Category}",
-#if GARLEZA_OTHER_VERSION // another version's pick (RecordSecondarySource, StockCopy, FindPlacedShape, StockPartReference, CopyPlacedShape, ShowPartEditor's stockHalf: no version here has them); PickStockPart (ModsScreenController.22.cs) opens the editor
+#if GARLEZA_OTHER_VERSION // another version's pick (RecordSecondarySource, StockCopy, FindPlacedShape, StockPartReference, CopyPlacedShape, ShowPartEditor's stockHalf: no version here has them); PickStockPart (ModsScreenController.GalaxyAndSystem.cs) opens the editor
                 () =>
             {
                 var source = def;

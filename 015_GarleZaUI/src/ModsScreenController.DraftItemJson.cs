@@ -70,7 +70,7 @@ internal sealed partial class ModsScreenController
         this._jsonItemEditor = null;
         this.ReturnToDraft(draftId);
       });
-#if GARLEZA_OTHER_VERSION // another version's SAVE of this button (ExitAuthoringEdit, RefreshModsList, UpdateModsDetail: no version here has them); DraftItemJsonForm.Save (ModsScreenController.17.cs) saves it, and refuses an item changed on disk
+#if GARLEZA_OTHER_VERSION // another version's SAVE of this button (ExitAuthoringEdit, RefreshModsList, UpdateModsDetail: no version here has them); DraftItemJsonForm.Save (ModsScreenController.Forms.cs) saves it, and refuses an item changed on disk
       ((BaseButton) this.AddEditorAction(overlay, GarleZa.Loc.T("SAVE"), true)).Pressed += () =>
       {
         try
