@@ -462,7 +462,7 @@ internal sealed partial class BodyStudioSceneController
             if (unitSelector is not null) RegisterUnitRow(q2, unitSelector, () => edit.Text = FieldText(kind, q2, colorCarriesAlpha, _model.DisplayValue(path)));
         }
         binding.Edit = edit;
-#if GARLEZA_OTHER_VERSION // another version's commit of this row's text (TryCommitNumberText, ShellController, UiKit.PlayEditRejected: no version here has them); the row applies it through PathFieldBinding.ApplyText (BodyStudioSceneController.33.cs), which also converts units and colours
+#if GARLEZA_OTHER_VERSION // another version's commit of this row's text (TryCommitNumberText, ShellController, UiKit.PlayEditRejected: no version here has them); the row applies it through PathFieldBinding.ApplyText (BodyStudioSceneController.FieldBindings.cs), which also converts units and colours
         void CommitText(string text)
         {
             // A rejected value leaves the model untouched, and the form is not marked dirty.

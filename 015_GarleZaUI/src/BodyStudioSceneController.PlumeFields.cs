@@ -261,7 +261,7 @@ internal sealed partial class BodyStudioSceneController
             unit = unit, typing = typing, live = live, commit = commit, errorKey = errorKey, note = note,
             hint = hint, kind = kind, settled = settled, q = quantity ?? default,
         };
-#if GARLEZA_OTHER_VERSION // another version's commit and settle for this box (BodyStudioPlumeEditing.Parse/RefusedInput/ClearedInput, BodyNumberText.Parse, FieldTyping.Dirty/FocusLeft, ApplyFieldStyling: no version here has them); the box's handlers are PlumeNumberField's (BodyStudioSceneController.35.cs)
+#if GARLEZA_OTHER_VERSION // another version's commit and settle for this box (BodyStudioPlumeEditing.Parse/RefusedInput/ClearedInput, BodyNumberText.Parse, FieldTyping.Dirty/FocusLeft, ApplyFieldStyling: no version here has them); the box's handlers are PlumeNumberField's (BodyStudioSceneController.PlumeEdits.cs)
         var typing = new BodyStudioPlumeEditing.FieldTyping();
         void Commit()
         {

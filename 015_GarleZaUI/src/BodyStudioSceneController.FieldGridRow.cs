@@ -8,7 +8,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class BodyStudioSceneController
 {
-#if GARLEZA_OTHER_VERSION // cannot compile: the compiled form of a pair-sum local function whose display struct (DefinitionScope) and lookup (LookupDefinition) no file declares; ConicMu (BodyStudioSceneController.24.cs) sums the pair through MuSum
+#if GARLEZA_OTHER_VERSION // cannot compile: the compiled form of a pair-sum local function whose display struct (DefinitionScope) and lookup (LookupDefinition) no file declares; ConicMu (BodyStudioSceneController.LayerArrays.cs) sums the pair through MuSum
     /// <summary>
     /// Returns null when either id has no definition, otherwise the sum of both authored mu values,
     /// for example 3.0 + 0.5 = 3.5.

@@ -286,7 +286,7 @@ internal sealed partial class BodyStudioSceneController
         // Typed seeds and the reroll both go through the group's seed handlers.
         var seedField = new PlumeSeedField { controller = this, errorKey = errorKey, index = index };
         input.TextChanged += NumberAware(input, BodyFieldKind.Integer, seedField.Submit);
-#if GARLEZA_OTHER_VERSION // another version's handler of this row (LineEditTextKeep, ClearError: no version here has them); PlumeSeedField.Submit (BodyStudioSceneController.35.cs) commits the seed and clears its error
+#if GARLEZA_OTHER_VERSION // another version's handler of this row (LineEditTextKeep, ClearError: no version here has them); PlumeSeedField.Submit (BodyStudioSceneController.PlumeEdits.cs) commits the seed and clears its error
         input.TextChanged += NumberAware(input, BodyFieldKind.Number, text =>
         {
             if (text != LineEditTextKeep)

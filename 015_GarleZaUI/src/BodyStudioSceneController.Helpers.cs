@@ -235,7 +235,7 @@ internal sealed partial class BodyStudioSceneController
         edit.TextSubmitted += field.SettleOnSubmit;
         edit.FocusExited += field.Settle;
         return whole ? field.TrackText : field.RegroupText;
-#if GARLEZA_OTHER_VERSION // another version's finishing of a calculation (BodyNumberText.TryFinishCalculation/JustifyPrecision/LooksLikeCalculation, StudioActionCatalog: no version here has them); the field's handlers are NumberFieldState's (BodyStudioSceneController.34.cs)
+#if GARLEZA_OTHER_VERSION // another version's finishing of a calculation (BodyNumberText.TryFinishCalculation/JustifyPrecision/LooksLikeCalculation, StudioActionCatalog: no version here has them); the field's handlers are NumberFieldState's (BodyStudioSceneController.EditorStates.cs)
         string previous = edit.Text;
 
         void Finish(bool animate)
