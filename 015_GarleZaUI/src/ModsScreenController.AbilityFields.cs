@@ -9,7 +9,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class ModsScreenController
 {
-	private sealed partial class mp
+	private sealed partial class PartEditorScope
 	{
 		/// <summary>
 		/// Tears down the ability section and builds it again from state. Handlers write to state

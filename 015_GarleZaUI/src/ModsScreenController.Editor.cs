@@ -13,7 +13,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class ModsScreenController
 {
-    private sealed partial class mp
+    private sealed partial class PartEditorScope
     {
         internal void OnAddLookChosen()
         {

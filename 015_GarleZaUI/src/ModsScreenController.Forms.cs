@@ -460,7 +460,7 @@ internal sealed partial class ModsScreenController
         }
     }
 
-    private sealed partial class mp
+    private sealed partial class PartEditorScope
     {
         public int? index;
         public bool isStockOverride;

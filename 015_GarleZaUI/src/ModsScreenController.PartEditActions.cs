@@ -18,7 +18,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class ModsScreenController
 {
-    private sealed partial class mp
+    private sealed partial class PartEditorScope
     {
         /// <summary>Writes or deletes the part's own sprite after a save.</summary>
         internal void ApplySpriteChanges(PartEditorState form, string id)
@@ -180,7 +180,7 @@ internal sealed partial class ModsScreenController
         public PartEditorFields.Field f;
         public LineEdit input;
         public Label errLabel;
-        public mp owner;
+        public PartEditorScope owner;
 
         internal void OnTextChanged(string text)
         {
@@ -332,7 +332,7 @@ internal sealed partial class ModsScreenController
     private sealed class UnusedImageDelete
     {
         public string file;
-        public mp owner;
+        public PartEditorScope owner;
 
         internal void Delete()
         {
@@ -360,7 +360,7 @@ internal sealed partial class ModsScreenController
     {
         public string original;
         public string reference;
-        public mp owner;
+        public PartEditorScope owner;
 
         internal void Apply(byte[] png, ShineSettings settings)
         {
@@ -379,7 +379,7 @@ internal sealed partial class ModsScreenController
     {
         public HashSet<string> usedRefs;
         public List<string> uploads;
-        public mp owner;
+        public PartEditorScope owner;
 
         /// <summary>
         /// Used references carry an "images/" prefix, while upload names do not.
@@ -402,7 +402,7 @@ internal sealed partial class ModsScreenController
         public TextEdit json;
         public Label error;
         public UiModal dialog;
-        public mp owner;
+        public PartEditorScope owner;
 
         /// <summary>Validates the typed properties against a full rebuild of the part before keeping them.</summary>
         internal void Apply()
@@ -476,7 +476,7 @@ internal sealed partial class ModsScreenController
 
         internal void Store(string name, byte[] bytes)
         {
-            mp owner = entry.scope.owner;
+            PartEditorScope owner = entry.scope.owner;
             string stored = owner.owner._drafts.WriteImage(owner.draftId, name, bytes);
             owner.owner._previewImageTextures.Remove(owner.draftId + "/" + ModStore.ImageLibraryFileName(name));
             owner.ReplacePictureReference(capturedRef, stored);
@@ -568,7 +568,7 @@ internal sealed partial class ModsScreenController
     private sealed class PartShineApply
     {
         public byte[] source;
-        public mp owner;
+        public PartEditorScope owner;
 
         internal void Apply(byte[] png, ShineSettings used)
         {
@@ -595,7 +595,7 @@ internal sealed partial class ModsScreenController
     private sealed class VariantRowActions
     {
         public PartVariantRow row;
-        public mp owner;
+        public PartEditorScope owner;
 
         internal void Select() => owner.SelectVariant(owner.familyState.Variants.IndexOf(row));
 
@@ -626,6 +626,6 @@ internal sealed partial class ModsScreenController
     {
         public bool configuration;
         public PartVariantRow row;
-        public mp owner;
+        public PartEditorScope owner;
     }
 }

@@ -177,7 +177,7 @@ internal sealed partial class ModsScreenController
         // disclosure above the fields. Desktop keeps the side-by-side preview.
         bool stackEditor = AppTheme.IsCompact || AppTheme.IsMobile || vp.Y > vp.X;
         var preview = new PartPreviewCanvas { AllowResize = true };
-        var editor = new mp
+        var editor = new PartEditorScope
         {
             owner = this, draftId = draftId, existingJson = existingJson, index = index,
             isStockOverride = isStockOverride, familyPartId = familyPartId, familyState = familyState, state = state,
@@ -188,7 +188,7 @@ internal sealed partial class ModsScreenController
         editor.Build(panel, stackEditor, vp, resume, cleanFingerprint, pendingImageDelete);
     }
 
-    private sealed partial class mp
+    private sealed partial class PartEditorScope
     {
     internal void Build(VBoxContainer panel, bool stackEditor, Vector2 vp, PartEditorState? resume, string? cleanFingerprint, string? pendingImageDelete)
     {

@@ -17,7 +17,7 @@ internal sealed partial class ModsScreenController
 {
     private sealed class MoreArtScope
     {
-        public mp owner;
+        public PartEditorScope owner;
         public VBoxContainer body;
         public LayeredArtRef layered;
         public List<string> skinTags;
@@ -83,7 +83,7 @@ internal sealed partial class ModsScreenController
 
         internal void ChoosePicture()
         {
-            mp editor = scope.owner;
+            PartEditorScope editor = scope.owner;
             PicturePicker.Open(editor.overlay, editor.owner.BuildMovingPartsAssets(editor.draftId), reference =>
             {
                 editor.state.Art[key] = reference;
@@ -108,7 +108,7 @@ internal sealed partial class ModsScreenController
 
         internal void ChoosePicture()
         {
-            mp editor = scope.owner;
+            PartEditorScope editor = scope.owner;
             PicturePicker.Open(editor.overlay, editor.owner.BuildMovingPartsAssets(editor.draftId), reference =>
             {
                 // Picking either picture starts a moving layer when there is none yet, of the kind
@@ -149,7 +149,7 @@ internal sealed partial class ModsScreenController
 
     private sealed class CompoundRowEdit
     {
-        public mp owner;
+        public PartEditorScope owner;
         public int index;
         public Label idHint;
 
@@ -213,7 +213,7 @@ internal sealed partial class ModsScreenController
         }
     }
 
-    private sealed partial class mp
+    private sealed partial class PartEditorScope
     {
         /// <summary>The whole family as the form builds it now, or null while it does not build.</summary>
         internal PartDef CurrentFamily() => PartEditorModel.Build(ResolvePartId(), familyState, familyTemplate, out _, out _, null);

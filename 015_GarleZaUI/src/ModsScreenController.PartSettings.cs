@@ -14,7 +14,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class ModsScreenController
 {
-    private sealed partial class mp
+    private sealed partial class PartEditorScope
     {
         internal void AddFaceChoice(string label, FaceKind current, Action<FaceKind> write)
         {

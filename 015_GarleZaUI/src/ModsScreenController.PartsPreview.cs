@@ -11,7 +11,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class ModsScreenController
 {
-	sealed partial class mp {
+	sealed partial class PartEditorScope {
 		internal bool SelectVariant(int selected) {
 			if (ValidateForSave() is null) {
 				return false;
