@@ -13,7 +13,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class ModsScreenController
 {
-    private sealed partial class ls
+    private sealed partial class SandboxPickerScope
     {
         public ModsScreenController owner;
         public int request;

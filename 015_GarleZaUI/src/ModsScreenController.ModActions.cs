@@ -169,7 +169,7 @@ internal sealed partial class ModsScreenController
         rows.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
         body.AddChild(rows);
         if (saves.Count == 0) { rows.AddChild(UiKit.EmptyState(LucideIcons.FolderOpen, Loc.T("No Sandbox saves yet"), Loc.T("Create a new Sandbox to choose its mods."))); return; }
-#if GARLEZA_OTHER_VERSION // the rows of another version's save list (TextSearch, CompactListRow, GameAssets, WorldCatalog, Savegame.WorldId/IconId/SavedAtUtc/FileSize, Loc.Time/Bytes, NoMatchesLabel: no version here has them); the rows are built by ls below
+#if GARLEZA_OTHER_VERSION // the rows of another version's save list (TextSearch, CompactListRow, GameAssets, WorldCatalog, Savegame.WorldId/IconId/SavedAtUtc/FileSize, Loc.Time/Bytes, NoMatchesLabel: no version here has them); the rows are built by SandboxPickerScope below
         var built = new List<(Control, string)>(saves.Count);
         Label noMatch = null; var allBuilt = false;
         // Typing is ignored until every row is built. A blank query shows all rows. The no-match
@@ -189,8 +189,8 @@ internal sealed partial class ModsScreenController
         }, () => allBuilt,
             () => { allBuilt = true; noMatch = NoMatchesLabel(); rows.AddChild(noMatch); }, 6);
 #else
-        // The rows, the search and the no-match label share one scope: ls.
-        var scope = new ls { owner = this, request = request, saves = saves, modal = modal, store = store,
+        // The rows, the search and the no-match label share one scope: SandboxPickerScope.
+        var scope = new SandboxPickerScope { owner = this, request = request, saves = saves, modal = modal, store = store,
             selectedModId = selectedModId, rows = rows, search = search, built = new List<(Control, string)>(saves.Count) };
         if (search != null) search.TextChanged += scope.OnSearchChanged;
         AddRowsProgressively(rows, saves.Count, scope.BuildSaveRow, scope.IsCurrentRequest, scope.FinishBuilding, 6);
