@@ -11,8 +11,8 @@ namespace GarleZa.UI
 {
 internal sealed partial class ModsScreenController
 {
-#if GARLEZA_OTHER_VERSION // ro: the compiled ADD confirm of ShowAddDeepSky (ModsScreenController.cs), which runs the same code inline; its fields are declared in no piece, so it cannot compile
-	private sealed partial class ro
+#if GARLEZA_OTHER_VERSION // DeepSkyAddConfirm: the compiled ADD confirm of ShowAddDeepSky (ModsScreenController.cs), which runs the same code inline; its fields are declared in no piece, so it cannot compile
+	private sealed partial class DeepSkyAddConfirm
 	{
 		internal void CreateEntry()
 		{
