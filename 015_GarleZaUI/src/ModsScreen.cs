@@ -17,7 +17,7 @@ internal sealed partial class ModsScreenController
 		internal void CreateEntry()
 		{
 			// A draft that no longer exists ends the action without any message.
-			Mods.InstalledMod b = cyx.FindDraft(draftId);
+			Mods.InstalledMod b = owner.FindDraft(draftId);
 			if (b == null)
 			{
 				return;
@@ -59,10 +59,10 @@ internal sealed partial class ModsScreenController
 				// entry.
 				string id = Core.Galaxy.DeepSkyLayerCodec.IdOf(e);
 				// The modal closes and the editor opens only from the commit callback.
-				cyx.CommitDraft(draftId, DeepSkyEditing.WithAdded(b.Manifest, kind, e), delegate
+				owner.CommitDraft(draftId, DeepSkyEditing.WithAdded(b.Manifest, kind, e), delegate
 				{
 					modal.Close();
-					cyx.ShowDeepSkyEditor(draftId, kind, id, null);
+					owner.ShowDeepSkyEditor(draftId, kind, id, null);
 				});
 			}
 		}
