@@ -622,7 +622,7 @@ internal sealed partial class ModsScreenController
         }
     }
 
-    private sealed partial class nr
+    private sealed partial class AddVariantScope
     {
         public bool configuration;
         public PartVariantRow row;
