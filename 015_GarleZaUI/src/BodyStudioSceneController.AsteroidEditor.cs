@@ -8,8 +8,8 @@ namespace GarleZa.UI;
 
 internal sealed partial class BodyStudioSceneController
 {
-    // The asteroid editor's state (gr) and the closures its rock chips and picture upload hand on.
-    private sealed partial class gr
+    // The asteroid editor's state (AsteroidEditorState) and the closures its rock chips and picture upload hand on.
+    private sealed partial class AsteroidEditorState
     {
         /// <summary>
         /// The asteroid the fields describe, or null with the reason under them. Untouched fields
@@ -136,7 +136,7 @@ internal sealed partial class BodyStudioSceneController
     /// <summary>One rock chip: picking it makes its part the asteroid's rock.</summary>
     private sealed class gs
     {
-        public gr bgs;
+        public AsteroidEditorState bgs;
 
         public string partId;
 
@@ -151,7 +151,7 @@ internal sealed partial class BodyStudioSceneController
     /// <summary>An uploaded picture, turned into a rock part of the mod at the typed size and weight.</summary>
     private sealed class gt
     {
-        public gr bgu;
+        public AsteroidEditorState bgu;
 
         public double sizeMetres;
 

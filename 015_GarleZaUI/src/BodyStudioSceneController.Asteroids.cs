@@ -218,9 +218,9 @@ internal sealed partial class BodyStudioSceneController
     }
 
     private void ShowAsteroidEditor(AsteroidPlacement existing, string editingId = null, AsteroidPlacement inheritedOverride = null)
-        => new gr { controller = this, editingId = editingId }.Show(existing, inheritedOverride);
+        => new AsteroidEditorState { controller = this, editingId = editingId }.Show(existing, inheritedOverride);
 
-    private sealed partial class gr
+    private sealed partial class AsteroidEditorState
     {
     internal void Show(AsteroidPlacement existing, AsteroidPlacement inheritedOverride)
     {

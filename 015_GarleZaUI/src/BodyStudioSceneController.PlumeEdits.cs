@@ -541,7 +541,7 @@ internal sealed partial class BodyStudioSceneController
         }
     }
 
-    private sealed partial class gr
+    private sealed partial class AsteroidEditorState
     {
         public HFlowContainer partFlow;
 
