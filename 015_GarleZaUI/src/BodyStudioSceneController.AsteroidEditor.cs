@@ -134,17 +134,17 @@ internal sealed partial class BodyStudioSceneController
     }
 
     /// <summary>One rock chip: picking it makes its part the asteroid's rock.</summary>
-    private sealed class gs
+    private sealed class RockChip
     {
-        public AsteroidEditorState bgs;
+        public AsteroidEditorState editor;
 
         public string partId;
 
-        internal void bgt()
+        internal void Pick()
         {
-            bgs.selectedPartId = partId;
-            bgs.ShowPartChoices();
-            bgs.onRockPicked?.Invoke();
+            editor.selectedPartId = partId;
+            editor.ShowPartChoices();
+            editor.onRockPicked?.Invoke();
         }
     }
 

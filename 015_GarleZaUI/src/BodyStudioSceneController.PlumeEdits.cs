@@ -643,9 +643,9 @@ internal sealed partial class BodyStudioSceneController
 
             foreach (var candidate in choices)
             {
-                var choice = new gs
+                var choice = new RockChip
                 {
-                    bgs = this,
+                    editor = this,
                     partId = candidate.Id
                 };
                 // The stock part gets a fixed label instead of its own name.
@@ -654,7 +654,7 @@ internal sealed partial class BodyStudioSceneController
                 partFlow.AddChild(UiKit.Chip(
                     part,
                     choice.partId == selectedPartId,
-                    choice.bgt,
+                    choice.Pick,
                     BodyStudioSceneController.FieldAdornmentWidth));
             }
         }
