@@ -149,27 +149,27 @@ internal sealed partial class BodyStudioSceneController
     }
 
     /// <summary>An uploaded picture, turned into a rock part of the mod at the typed size and weight.</summary>
-    private sealed class gt
+    private sealed class RockPictureUpload
     {
-        public AsteroidEditorState bgu;
+        public AsteroidEditorState editor;
 
         public double sizeMetres;
 
         public double massKg;
 
-        internal void bgv(string fileName, byte[] bytes)
+        internal void Upload(string fileName, byte[] bytes)
         {
             string stem = System.IO.Path.GetFileNameWithoutExtension(fileName ?? "");
-            PartDef part = bgu.controller.CreateRockPartFromPicture(stem, ImageUpload.ToPng(bytes), sizeMetres, massKg, out string problem);
+            PartDef part = editor.controller.CreateRockPartFromPicture(stem, ImageUpload.ToPng(bytes), sizeMetres, massKg, out string problem);
             if (part == null)
             {
-                bgu.rockError.Text = problem;
+                editor.rockError.Text = problem;
                 return;
             }
-            bgu.rockError.Text = "";
-            bgu.choices.Insert(0, part);
-            bgu.selectedPartId = part.Id;
-            bgu.ShowPartChoices();
+            editor.rockError.Text = "";
+            editor.choices.Insert(0, part);
+            editor.selectedPartId = part.Id;
+            editor.ShowPartChoices();
         }
     }
 }

@@ -701,9 +701,9 @@ internal sealed partial class BodyStudioSceneController
 
         internal void PickRockPicture()
         {
-            var pick = new gt
+            var pick = new RockPictureUpload
             {
-                bgu = this
+                editor = this
             };
 
             // Size and mass must both be positive before the picture picker opens. Otherwise the
@@ -725,7 +725,7 @@ internal sealed partial class BodyStudioSceneController
             NativeFilePicker.OpenImage(
                 controller._host,
                 Loc.T("Pick a rock picture"),
-                pick.bgv,
+                pick.Upload,
                 errorReporter ??= ShowError,
                 false);
         }
