@@ -703,7 +703,7 @@ internal sealed partial class BodyStudioSceneController
 		}
 	}
 
-	private sealed partial class eg
+	private sealed partial class PlumeGroupFields
 	{
 		public BodyStudioSceneController owner;
 

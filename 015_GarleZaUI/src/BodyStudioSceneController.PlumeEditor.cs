@@ -165,7 +165,7 @@ internal sealed partial class BodyStudioSceneController
     {
         var box = PlumeEditorBox();
         // The group's own fields: vent count, seed, spread, arc, spacing and variations.
-        var fields = new eg { owner = this, index = index, group = group };
+        var fields = new PlumeGroupFields { owner = this, index = index, group = group };
         box.AddChild(PlumeEditorActions(new PlumeSelection(true, index), fields.FocusGroup));
         PlumeGroup(box, PlacementGroup, fields.FillFields);
         BuildPlumeLookFields(box, group.Look);

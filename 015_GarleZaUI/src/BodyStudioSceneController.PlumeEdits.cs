@@ -12,7 +12,7 @@ namespace GarleZa.UI;
 
 internal sealed partial class BodyStudioSceneController
 {
-    private sealed partial class eg
+    private sealed partial class PlumeGroupFields
     {
         /// <summary>
         /// Same four-place rounding as PlumeTiltVariationEdit, applied through EditGroup under the
