@@ -63,20 +63,20 @@ internal sealed partial class ModsScreenController
         look.AddChild(FormColour(session, "look.secondary", Loc.T("Second color")));
 
         // The kind's own look gives each dial and count its reference value. The seed has none.
-        var lick = NebulaLook.ForKind(session.Form.NebulaKind());
-        look.AddChild(FormDial(session.Form, "look.secondaryShare", Loc.T("Second color share"), lick.SecondaryShare, false));
-        look.AddChild(FormDial(session.Form, "look.brightness", Loc.T("Brightness"), lick.Brightness, false));
-        look.AddChild(FormDial(session.Form, "look.turbulence", Loc.T("Turbulence"), lick.Turbulence, false));
-        look.AddChild(FormDial(session.Form, "look.dust", Loc.T("Dust lanes"), lick.Dust, false));
-        look.AddChild(FormDial(session.Form, "look.cavity", Loc.T("Cavity"), lick.Cavity, false));
-        look.AddChild(FormDial(session.Form, "look.completeness", Loc.T("Shell completeness"), lick.Completeness, false));
-        look.AddChild(FormDial(session.Form, "look.coreStar", Loc.T("Hot star glow"), lick.CoreStar, false));
-        look.AddChild(FormDial(session.Form, "look.backdrop", Loc.T("Starlight behind"), lick.Backdrop, false));
-        look.AddChild(FormDial(session.Form, "look.waist", Loc.T("Waist"), lick.Waist, false));
-        look.AddChild(FormDial(session.Form, "look.bulb", Loc.T("Bowl"), lick.Bulb, false));
-        look.AddChild(FormNumber(session, "look.pillars", Loc.T("Pillars (0–8)"), false, true, lick.Pillars));
-        look.AddChild(FormNumber(session, "look.spokes", Loc.T("Dark spokes (0–8)"), false, true, lick.Spokes));
-        look.AddChild(FormNumber(session, "look.shells", Loc.T("Shells (1–3)"), false, true, lick.Shells));
+        var kindLook = NebulaLook.ForKind(session.Form.NebulaKind());
+        look.AddChild(FormDial(session.Form, "look.secondaryShare", Loc.T("Second color share"), kindLook.SecondaryShare, false));
+        look.AddChild(FormDial(session.Form, "look.brightness", Loc.T("Brightness"), kindLook.Brightness, false));
+        look.AddChild(FormDial(session.Form, "look.turbulence", Loc.T("Turbulence"), kindLook.Turbulence, false));
+        look.AddChild(FormDial(session.Form, "look.dust", Loc.T("Dust lanes"), kindLook.Dust, false));
+        look.AddChild(FormDial(session.Form, "look.cavity", Loc.T("Cavity"), kindLook.Cavity, false));
+        look.AddChild(FormDial(session.Form, "look.completeness", Loc.T("Shell completeness"), kindLook.Completeness, false));
+        look.AddChild(FormDial(session.Form, "look.coreStar", Loc.T("Hot star glow"), kindLook.CoreStar, false));
+        look.AddChild(FormDial(session.Form, "look.backdrop", Loc.T("Starlight behind"), kindLook.Backdrop, false));
+        look.AddChild(FormDial(session.Form, "look.waist", Loc.T("Waist"), kindLook.Waist, false));
+        look.AddChild(FormDial(session.Form, "look.bulb", Loc.T("Bowl"), kindLook.Bulb, false));
+        look.AddChild(FormNumber(session, "look.pillars", Loc.T("Pillars (0–8)"), false, true, kindLook.Pillars));
+        look.AddChild(FormNumber(session, "look.spokes", Loc.T("Dark spokes (0–8)"), false, true, kindLook.Spokes));
+        look.AddChild(FormNumber(session, "look.shells", Loc.T("Shells (1–3)"), false, true, kindLook.Shells));
         look.AddChild(FormNumber(session, "look.seed", Loc.T("Pattern seed"), false, true, null));
     }
 
