@@ -81,7 +81,7 @@ internal sealed partial class ModsScreenController
         }
     }
 
-    /// <summary>Consume a returning Engine Lab hand-off and apply its flame (#242):
+    /// <summary>Consume a returning Engine Lab hand-off and apply its flame:
     /// patch the saved draft part's `flame` block, toast the result, then reopen
     /// the draft editor.</summary>
     private void ConsumeEngineLabResult()
@@ -133,7 +133,7 @@ internal sealed partial class ModsScreenController
                         // other part has this id, nothing is saved and no message is shown.
                         continue;                          // the paint variant vanished; leave the part alone
                     }
-                    target = variant;                      // size/variant-scoped flame (#281)
+                    target = variant;                      // size/variant-scoped flame
                 }
                 JsonObject block = target[kind] as JsonObject;
                 // A missing block is created only on a size or variant entry. At the part root a
@@ -191,7 +191,7 @@ internal sealed partial class ModsScreenController
         if (_partEditor is { } part)
         {
             // Re-navigate the in-flight part session at its (possibly new) size
-            // class, preserving the same PartEditDraft state (#286 layout prune).
+            // class, preserving the same PartEditDraft state.
             ShowPartEditor(part.DraftId, part.ExistingJson, part.Index, part.State,
                 null, part.StockOverride, part.CopySource);
         }
@@ -239,7 +239,7 @@ internal sealed partial class ModsScreenController
                     OpenTextureExportDialog();
                 }));
         }
-        // Debug-build pedagogy, not a toggle: hidden entirely in shipped builds (#141).
+        // Debug-build pedagogy, not a toggle: hidden entirely in shipped builds.
         if (OS.IsDebugBuild())
         {
             modal.Content.AddChild(UiKit.ActionRow(LucideIcons.Triangle, Loc.T("Edit stock part colliders"),
@@ -540,8 +540,8 @@ internal sealed partial class ModsScreenController
         // Flush left inside the card's content margin, vertically centred.
         PanelContainer iconWrap = new() { CustomMinimumSize = AppTheme.Size(42f, 42f), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, MouseFilter = Control.MouseFilterEnum.Ignore };
         iconWrap.AddThemeStyleboxOverride("panel", new StyleBoxEmpty());
-        // Puzzle piece, not the generic package glyph: a mod is a content bundle
-        // (REQ-PROJ-01), and the package icon already means "rocket part" elsewhere.
+        // Puzzle piece, not the generic package glyph: a mod is a content bundle,
+        // and the package icon already means "rocket part" elsewhere.
         Label iconLabel = UiKit.IconLabel(LucideIcons.Puzzle, 18, AppTheme.TextSecondary);
         iconLabel.HorizontalAlignment = HorizontalAlignment.Center;
         iconLabel.VerticalAlignment = VerticalAlignment.Center;
@@ -556,7 +556,7 @@ internal sealed partial class ModsScreenController
                 Loc.P(mod.Manifest.Parts.Count, "{0} rocket part", "{0} rocket parts"),
                 Loc.P(worldCount, "{0} world", "{0} worlds"), by), 12, AppTheme.TextSecondary);
         meta.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
-        // Edit and More actions: glyph-only tools set apart from the main action (#254).
+        // Edit and More actions: glyph-only tools set apart from the main action.
         Button edit_button = UiKit.IconButton(LucideIcons.Pencil, () =>
         {
             UiAudio.Instance?.PlayClick();
@@ -565,7 +565,7 @@ internal sealed partial class ModsScreenController
         edit_button.TooltipText = Loc.T("Edit");
         Button more = UiKit.IconButton(LucideIcons.Ellipsis, () => ShowModActions(mod), 44f);
         more.TooltipText = Loc.T("More actions");
-        // PLAY matches the row's EDIT/⋯ height (#254) — the action set reads as one tool row.
+        // PLAY matches the row's EDIT/⋯ height — the action set reads as one tool row.
         play.CustomMinimumSize = new Vector2(play.CustomMinimumSize.X, edit_button.CustomMinimumSize.Y);
 
         if (stack)
@@ -607,12 +607,12 @@ internal sealed partial class ModsScreenController
             nameCol.AddChild(name);
             nameCol.AddChild(meta);
             row.AddChild(nameCol);
-            // USE trails the metadata, ahead of the Edit/⋯ tools (#254).
+            // USE trails the metadata, ahead of the Edit/⋯ tools.
             row.AddChild(play);
             row.AddChild(edit_button);
             row.AddChild(more);
         }
-        // REQ-LEARN-08 / #294: warn about a legacy id in the row's text column.
+        // Warn about a legacy id in the row's text column.
         if (mod.IdentityError is not null)
         {
             Label warning = UiKit.SansLabel(Loc.F("Legacy id: {0}", mod.IdentityError), 10, AppTheme.Danger);
