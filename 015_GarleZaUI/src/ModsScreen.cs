@@ -17,39 +17,39 @@ internal sealed partial class ModsScreenController
 		internal void CreateEntry()
 		{
 			// A draft that no longer exists ends the action without any message.
-			Mods.InstalledMod b = owner.FindDraft(draftId);
-			if (b == null)
+			Mods.InstalledMod draft = owner.FindDraft(draftId);
+			if (draft == null)
 			{
 				return;
 			}
-			// !(c > 0.0) rejects zero and NaN, so a deep-sky entry always needs a positive
+			// !(distance > 0.0) rejects zero and NaN, so a deep-sky entry always needs a positive
 			// distance, unlike a star system.
-			if (!DeepSkyForm.TryParseNumber(offset.Text, System.Globalization.CultureInfo.CurrentCulture, allowNegative: false, out var c) || !(c > 0.0))
+			if (!DeepSkyForm.TryParseNumber(offset.Text, System.Globalization.CultureInfo.CurrentCulture, allowNegative: false, out var distance) || !(distance > 0.0))
 			{
 				offsetError.Text = Loc.F("Type a distance in light-years greater than zero, like {0}.", BodyFieldText.Number(DeepSkyEditing.DefaultOffsetLightYears(kind)));
 				((Godot.CanvasItem)offsetError).Visible = true;
 				return;
 			}
-			Core.Maths.Vec2D d = DeepSkyEditing.PlaceNear(near, c);
+			Core.Maths.Vec2D placed = DeepSkyEditing.PlaceNear(near, distance);
 			// Written as a negated "within" test so that a NaN length is also rejected; 1E+13
 			// light-years is the edge of the universe.
-			if (!(d.Length <= 1E+13))
+			if (!(placed.Length <= 1E+13))
 			{
 				offsetError.Text = Loc.T("That is past the edge of the universe. Choose a shorter distance.");
 				((Godot.CanvasItem)offsetError).Visible = true;
 				return;
 			}
-			DeepSkyEditing.NewEntryProblem f = default(DeepSkyEditing.NewEntryProblem);
-			System.Text.Json.Nodes.JsonObject e = DeepSkyEditing.NewEntryNear(kind, draftId, b.Manifest, name.Text, near, c, Core.Galaxy.DeepSkyCatalog.Current, ref f);
+			DeepSkyEditing.NewEntryProblem problem = default(DeepSkyEditing.NewEntryProblem);
+			System.Text.Json.Nodes.JsonObject layer = DeepSkyEditing.NewEntryNear(kind, draftId, draft.Manifest, name.Text, near, distance, Core.Galaxy.DeepSkyCatalog.Current, ref problem);
 			// A taken name is reported first; any other null result is shown as no room.
-			if (f == DeepSkyEditing.NewEntryProblem.NameInUse)
+			if (problem == DeepSkyEditing.NewEntryProblem.NameInUse)
 			{
 				nameError.Text = Loc.F("Another {0} is already called {1}. Choose another name.", noun, name.Text.Trim());
 				((Godot.CanvasItem)nameError).Visible = true;
 			}
 			else
 			{
-				if (e == null)
+				if (layer == null)
 				{
 					offsetError.Text = Loc.F("There is no room for a new {0} there. Choose another place or a longer distance.", noun);
 					((Godot.CanvasItem)offsetError).Visible = true;
@@ -57,9 +57,9 @@ internal sealed partial class ModsScreenController
 				}
 				// The id is read before committing so the callback opens the editor on the new
 				// entry.
-				string id = Core.Galaxy.DeepSkyLayerCodec.IdOf(e);
+				string id = Core.Galaxy.DeepSkyLayerCodec.IdOf(layer);
 				// The modal closes and the editor opens only from the commit callback.
-				owner.CommitDraft(draftId, DeepSkyEditing.WithAdded(b.Manifest, kind, e), delegate
+				owner.CommitDraft(draftId, DeepSkyEditing.WithAdded(draft.Manifest, kind, layer), delegate
 				{
 					modal.Close();
 					owner.ShowDeepSkyEditor(draftId, kind, id, null);
