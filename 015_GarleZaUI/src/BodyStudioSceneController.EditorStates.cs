@@ -367,17 +367,17 @@ internal sealed partial class BodyStudioSceneController
 				this.previous = text;
 				return;
 			}
-			string text2 = BodyNumberText.RegroupTyped(this.previous, text, this.edit.CaretColumn, out var caret);
+			string regrouped = BodyNumberText.RegroupTyped(this.previous, text, this.edit.CaretColumn, out var caret);
 			// The field is only rewritten when regrouping changed the text, so the caret is
 			// otherwise left where the user put it.
-			if (text2 != text)
+			if (regrouped != text)
 			{
-				this.edit.Text = text2;
+				this.edit.Text = regrouped;
 				this.edit.CaretColumn = caret;
 			}
 			// The baseline follows what is now shown, so the next regroup compares against it.
-			this.previous = text2;
-			this.commit(text2);
+			this.previous = regrouped;
+			this.commit(regrouped);
 		}
 	}
 
@@ -472,11 +472,11 @@ internal sealed partial class BodyStudioSceneController
 			// The typed value is converted from the display unit to SI before the commit. A
 			// non-null result is an error message, kept under this field's key until a later
 			// commit succeeds.
-			string text2 = this.commit(BodyStudioUnits.ToSi(this.quantity, text).Trim());
-			if (text2 != null)
+			string problem = this.commit(BodyStudioUnits.ToSi(this.quantity, text).Trim());
+			if (problem != null)
 			{
-				this.owner._inputErrors[this.errorKey] = text2;
-				this.owner.SetStatus(text2, error: true);
+				this.owner._inputErrors[this.errorKey] = problem;
+				this.owner.SetStatus(problem, error: true);
 				this.owner.MarkDirty();
 			}
 			else
