@@ -140,22 +140,22 @@ internal sealed partial class ModsScreenController
       else if (kind == "body")
       {
         List<InstalledMod> list = Enumerable.ToList<InstalledMod>(this._store.List());
-        int mod1 = list.FindIndex(mod => mod.Manifest.Id == draftId);
-        if (mod1 < 0)
+        int draftIndex = list.FindIndex(mod => mod.Manifest.Id == draftId);
+        if (draftIndex < 0)
         {
           error = Loc.T("The mod is no longer installed.");
           return false;
         }
-        InstalledMod installedMod1 = list[mod1];
+        InstalledMod draft = list[draftIndex];
         // Bodies are checked in the context of every installed mod. The draft's body array is
         // copied and this one entry is replaced, so the stored manifest stays unchanged during
         // validation.
-        JsonArray jsonArray = installedMod1.Manifest.Bodies.DeepClone().AsArray();
-        jsonArray[index] = raw.DeepClone();
-        list[mod1] = new InstalledMod()
+        JsonArray bodies = draft.Manifest.Bodies.DeepClone().AsArray();
+        bodies[index] = raw.DeepClone();
+        list[draftIndex] = new InstalledMod()
         {
-          Directory = installedMod1.Directory,
-          Manifest = installedMod1.Manifest.With(bodies: jsonArray)
+          Directory = draft.Directory,
+          Manifest = draft.Manifest.With(bodies: bodies)
         };
         List<string> enabledIds = AuthoringContext.EnabledIds(AuthoringSettings, list, draftId);
         // Single throws if the draft has no status entry or more than one. An out-of-range index
@@ -203,21 +203,21 @@ internal sealed partial class ModsScreenController
       ModManifest manifest = installedMod.Manifest;
       // All three arrays are deep-cloned so the current manifest is never mutated. With always
       // receives a full set of arrays, not only the edited one.
-      JsonArray jsonArray1 = manifest.Parts.DeepClone().AsArray();
-      JsonArray jsonArray2 = manifest.Bodies.DeepClone().AsArray();
-      JsonArray jsonArray3 = manifest.Structures.DeepClone().AsArray();
-      JsonArray? jsonArray4;
+      JsonArray parts = manifest.Parts.DeepClone().AsArray();
+      JsonArray bodies = manifest.Bodies.DeepClone().AsArray();
+      JsonArray structures = manifest.Structures.DeepClone().AsArray();
+      JsonArray? edited;
       if (!(kind == "part"))
-        jsonArray4 = kind == "body" ? jsonArray2 : (kind == "structure" ? jsonArray3 : null);
+        edited = kind == "body" ? bodies : (kind == "structure" ? structures : null);
       else
-        jsonArray4 = jsonArray1;
-      JsonArray? jsonArray5 = jsonArray4;
+        edited = parts;
+      JsonArray? target = edited;
       // An unknown kind or a stale index skips the save with no message.
-      if (jsonArray5 == null || index < 0 || index >= jsonArray5.Count)
+      if (target == null || index < 0 || index >= target.Count)
         return;
       // raw is stored as given, not cloned, so the caller must not change it after this call.
-      jsonArray5[index] = raw;
-      this.SaveManifest(manifest.With(parts: jsonArray1, bodies: jsonArray2, structures: jsonArray3), GarleZa.Loc.F<string>("Saved {0} JSON.", kind));
+      target[index] = raw;
+      this.SaveManifest(manifest.With(parts: parts, bodies: bodies, structures: structures), GarleZa.Loc.F<string>("Saved {0} JSON.", kind));
     }
 
     /// <summary>
