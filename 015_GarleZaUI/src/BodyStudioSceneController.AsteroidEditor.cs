@@ -110,7 +110,7 @@ internal sealed partial class BodyStudioSceneController
             if (result.Errors.Count == 0 && result.Warnings.Count == 0)
             {
                 findings.AddChild(UiKit.BodyLabel(Loc.T("No problems found: the rock can orbit here at every world scale."),
-                    JumpFilterThreshold, AppTheme.Success));
+                    12, AppTheme.Success));
             }
         }
 

@@ -41,7 +41,7 @@ internal sealed partial class BodyStudioSceneController
         AddSection(col, Loc.T("INHERITED ASTEROIDS"));
         col.AddChild(UiKit.BodyLabel(
             Loc.T("These come from stock or other enabled mods. EDIT copies one into this mod under the same id, so your version overrides the original; REMOVE hides it from new worlds whenever this mod is enabled."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         foreach (var entry in inherited)
         {
             AsteroidPlacement def = entry.Def;
@@ -53,10 +53,10 @@ internal sealed partial class BodyStudioSceneController
             Label title = UiKit.SansLabel(def.Name, 13, AppTheme.TextPrimary);
             title.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             head.AddChild(title);
-            head.AddChild(UiKit.MonoLabel(OrbitSummary(def), JumpFilterThreshold, AppTheme.TextSecondary));
+            head.AddChild(UiKit.MonoLabel(OrbitSummary(def), 12, AppTheme.TextSecondary));
             lines.AddChild(UiKit.BodyLabel(
                 Loc.F("From {0} · part {1}", SourceLabel(entry.SourceModId), PartDisplayName(def.PartId)),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             AddAsteroidFindings(lines, CheckAsteroid(def, true));
             HBoxContainer row = new();
             row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4)));
@@ -79,7 +79,7 @@ internal sealed partial class BodyStudioSceneController
             card.AddChild(lines);
             lines.AddChild(UiKit.SansLabel(def.Name, 13, AppTheme.TextSecondary));
             lines.AddChild(UiKit.BodyLabel(Loc.F("Hidden by this mod · from {0}", SourceLabel(entry.SourceModId)),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             lines.AddChild(UiKit.OutlinedButton(Loc.T("RESTORE"), () => SetInheritedAsteroidRemoved(def.Id, def.Name, false), LucideIcons.Undo));
             col.AddChild(card);
         }
@@ -90,7 +90,7 @@ internal sealed partial class BodyStudioSceneController
             card.AddChild(lines);
             lines.AddChild(UiKit.SansLabel(orphan, 13, AppTheme.TextSecondary));
             lines.AddChild(UiKit.BodyLabel(Loc.T("Hidden by this mod, but no enabled source defines it any more."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             // An orphan has no definition left, so its id also serves as its display name.
             lines.AddChild(UiKit.OutlinedButton(Loc.T("FORGET"), () => SetInheritedAsteroidRemoved(orphan, orphan, false), LucideIcons.Undo));
             col.AddChild(card);
@@ -253,19 +253,19 @@ internal sealed partial class BodyStudioSceneController
                     controller.BodyDisplayName(targetBodyId))
                 : Loc.F("Around {0}. Altitudes are above the body's bare radius at full scale; compact worlds shrink them with the rest of the system. Saving writes straight to the mod.",
                     controller.BodyDisplayName(targetBodyId)),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         col.AddChild(EditorFieldRow(Loc.T("Name"), def.Name, out name));
         AddSection(col, Loc.T("ROCK"));
         col.AddChild(UiKit.BodyLabel(
             Loc.T("Use a rock the game already has, or upload a picture: it becomes a rock part in this mod with a collider traced from the picture's outline. Fine-tune it later in the mods PARTS editor."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         choices = controller.RockPartChoices(def.PartId);
         selectedPartId = def.PartId;
         partFlow = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         partFlow.AddThemeConstantOverride("h_separation", Mathf.RoundToInt(AppTheme.S(4)));
         partFlow.AddThemeConstantOverride("v_separation", Mathf.RoundToInt(AppTheme.S(4)));
         col.AddChild(partFlow);
-        rockError = UiKit.BodyLabel("", JumpFilterThreshold, AppTheme.DangerBright);
+        rockError = UiKit.BodyLabel("", 12, AppTheme.DangerBright);
         // Cleared while the part row is first built, so building it does not run the pick handler.
         // The handler is attached after the size and mass fields exist.
         onRockPicked = null;
@@ -274,7 +274,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(EditorFieldRow(Loc.T("Weight (kg)"), Number(def.MassKg ?? RockMassKg(SelectedPart())), out rockMass));
         col.AddChild(UiKit.BodyLabel(
             Loc.T("Size and weight belong to this asteroid only, so rocks sharing a picture can each be different. An uploaded picture's rock also starts at these values."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         // A size or mass stored on the asteroid counts as already edited by the user.
         sizeEdited = def.SizeMetres.HasValue;
         massEdited = def.MassKg.HasValue;
@@ -296,7 +296,7 @@ internal sealed partial class BodyStudioSceneController
         axisRow = EditorFieldRow(aroundPair ? Loc.T("Semi-major axis (km from barycenter)") : Loc.T("Semi-major axis (km from body center)"), "", out semiMajorAxis);
         periodRow = EditorFieldRow(Loc.T("Orbital period (h)"), "", out period);
         eccentricityRow = EditorFieldRow(Loc.T("Eccentricity (0 to below 1)"), "", out eccentricity);
-        shapeReadout = UiKit.BodyLabel("", JumpFilterThreshold, AppTheme.TextSecondary);
+        shapeReadout = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
         shape = OrbitShapeInput.Apsides;
         seededAxis = seededPeriod = seededEccentricity = "";
         // The shape choice is offered only when the body resolves. Otherwise the fields stay in
@@ -343,7 +343,7 @@ internal sealed partial class BodyStudioSceneController
         controller.AddColorSwatch(col, mapColor, Loc.T("Map color"), _ => { });
         findings = new VBoxContainer();
         col.AddChild(findings);
-        error = UiKit.BodyLabel("", JumpFilterThreshold, AppTheme.DangerBright);
+        error = UiKit.BodyLabel("", 12, AppTheme.DangerBright);
         col.AddChild(error);
         modal.AddAction(Loc.T("CHECK"), () => ShowAsteroidCheck(editingId));
         modal.AddAction(Loc.T("SAVE"), () => SaveAsteroid(editingId));

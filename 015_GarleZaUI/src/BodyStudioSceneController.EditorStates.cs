@@ -606,7 +606,7 @@ internal sealed partial class BodyStudioSceneController
 				TooltipText = Loc.T("Shown in Body Studio only, to tell plumes apart")
 			};
 			LineEdit lineEdit2 = lineEdit;
-			BodyStudioSceneController.StyleStudioField(lineEdit2, new Vector2(UiKit.StackFormFields ? 0f : FieldInputMinWidth, 36f), JumpFilterThreshold, true);
+			BodyStudioSceneController.StyleStudioField(lineEdit2, new Vector2(UiKit.StackFormFields ? 0f : FieldInputMinWidth, 36f), 12, true);
 			lineEdit2.TextChanged += this.SetName;
 			// Leaving the field breaks coalescing in the plume history, so the next name edit
 			// starts a separate history step.

@@ -39,7 +39,7 @@ internal sealed partial class BodyStudioSceneController
             col = BeginSection(col, Loc.T("LOOK CHECKS"));
             col.AddChild(UiKit.BodyLabel(
                 Loc.T("These do not block applying; they point at things that will not show the way you expect."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             foreach (var finding in lookFindings)
                 col.AddChild(UiKit.BodyLabel("• " + finding, 13, AppTheme.Warning));
         }
@@ -50,7 +50,7 @@ internal sealed partial class BodyStudioSceneController
             col = BeginSection(col, Loc.T("ASTEROIDS"));
             col.AddChild(UiKit.BodyLabel(
                 Loc.T("Orbit warnings do not block applying; the rock is placed but will not stay where it was put."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             foreach (var finding in rockFindings)
                 col.AddChild(UiKit.BodyLabel("• " + finding, 13, AppTheme.Warning));
         }
@@ -80,7 +80,7 @@ internal sealed partial class BodyStudioSceneController
             col.AddChild(UiKit.BodyLabel(
                 (EditsStarSystem ? Loc.F("New body in {0}.", ScopeSystemName()) : Loc.T("New body added by this mod."))
                 + Loc.T(" Every field comes from this draft."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             return;
         }
 
@@ -95,7 +95,7 @@ internal sealed partial class BodyStudioSceneController
             ? inherited + " → " + string.Join(" → ", _composition.AppliedModIds.Select(ModDisplayName))
             : inherited;
         col.AddChild(UiKit.BodyLabel(Loc.F("Inherited sources: {0}. This draft is applied on top.", chain),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
 
         // The count selects the singular or plural wording, and zero has its own message.
         var overrides = OverriddenFieldCount(_model);
@@ -106,7 +106,7 @@ internal sealed partial class BodyStudioSceneController
                 1 => Loc.T("1 field overridden in this draft."),
                 _ => Loc.F("{0} fields overridden in this draft.", overrides),
             }) + Loc.T(" Untouched fields keep following their source catalog."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
     }
 
     /// <summary>How many loaded fields this draft actually changes (the id can never be an override and is not a field here).</summary>
@@ -149,12 +149,12 @@ internal sealed partial class BodyStudioSceneController
             col = AddRegistrySection(col, "THERMAL", Loc.T("HEAT"));
             col.AddChild(UiKit.BodyLabel(
                 Loc.T("This star uses a custom heat setting. Turn it off to derive heat from luminosity and radius."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             return col;
         }
 
         col = BeginSection(col, Loc.T("HEAT"));
-        col.AddChild(UiKit.BodyLabel(DerivedStarHeatText(), JumpFilterThreshold, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(DerivedStarHeatText(), 12, AppTheme.TextSecondary));
         return col;
     }
 
@@ -332,7 +332,7 @@ internal sealed partial class BodyStudioSceneController
         MeasureQuantity? quantity = kind == BodyFieldKind.Number ? BodyFieldUnits.Quantity(path) : null;
         // Only Number fields whose path maps to a quantity get a unit chip.
         var unitSelector = quantity is { } q ? UnitChip(q) : null;
-        var sourceIndicator = UiKit.IconLabel(LucideIcons.Package, JumpFilterThreshold, AppTheme.TextDim);
+        var sourceIndicator = UiKit.IconLabel(LucideIcons.Package, 12, AppTheme.TextDim);
         sourceIndicator.VerticalAlignment = VerticalAlignment.Center;
         sourceIndicator.MouseFilter = Control.MouseFilterEnum.Pass;
         markerSlot.AddChild(sourceIndicator);
@@ -562,7 +562,7 @@ internal sealed partial class BodyStudioSceneController
         var pads = UnitChipPad() * 2;
         // For example, a widest symbol of 30.2 with pads of 8 each gives 46.2, which rounds up to
         // 47, unless a tool button is wider.
-        return Mathf.Max(Mathf.Ceil(WidestUnitSymbol(AppTheme.FontSize(JumpFilterThreshold)) + pads),
+        return Mathf.Max(Mathf.Ceil(WidestUnitSymbol(AppTheme.FontSize(12)) + pads),
             EditorTopBarChrome.ToolSide(40f));
     }
 
@@ -699,10 +699,10 @@ internal sealed partial class BodyStudioSceneController
         var row = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4)));
         row.AddChild(OverrideMarker());
-        row.AddChild(UiKit.SansLabel(Loc.T("Changed"), JumpFilterThreshold, AppTheme.TextSecondary));
+        row.AddChild(UiKit.SansLabel(Loc.T("Changed"), 12, AppTheme.TextSecondary));
         row.AddChild(new Control { CustomMinimumSize = new Vector2(AppTheme.S(8), 0), MouseFilter = Control.MouseFilterEnum.Ignore });
         row.AddChild(UiKit.IconLabel(LucideIcons.Package, ValidationTab, AppTheme.TextSecondary));
-        var inherited = UiKit.BodyLabel(Loc.T("Inherited"), JumpFilterThreshold, AppTheme.TextSecondary);
+        var inherited = UiKit.BodyLabel(Loc.T("Inherited"), 12, AppTheme.TextSecondary);
         inherited.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         row.AddChild(inherited);
         col.AddChild(row);

@@ -367,7 +367,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.BodyLabel(Loc.T(
             "A ring system around the planet. It is only a look: nothing collides with it. " +
             "Rings fade away as a craft closes in, so they never hang in the sky while landing."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         var rings = RingsV2();
         col.AddChild(UiKit.ToggleRow(Loc.T("Rings"), rings != null, on =>
         {
@@ -382,7 +382,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.SectionLabel(Loc.T("PRESETS")));
         col.AddChild(UiKit.BodyLabel(Loc.T(
             "A preset replaces the layers and keeps the angle, rotation, seed and fade."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         var presets = new HFlowContainer { Name = "RingPresets", SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         presets.AddThemeConstantOverride("h_separation", Godot.Mathf.RoundToInt(AppTheme.S(8f)));
         presets.AddThemeConstantOverride("v_separation", Godot.Mathf.RoundToInt(AppTheme.S(8f)));
@@ -408,18 +408,18 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.BodyLabel(Loc.T(
             "0° is the side view: the rings are a thin line through the planet. 90° looks down on " +
             "the pole: circles around the disc. In between the far half passes behind the planet " +
-            "and the near half in front."), JumpFilterThreshold, AppTheme.TextSecondary));
+            "and the near half in front."), 12, AppTheme.TextSecondary));
         AddRingSlider(col, "rotationDeg", Loc.T("Rotation"), 0, -90, 90, Degrees, 1, 1);
         AddRingSlider(col, "opacity", Loc.T("Opacity"), 1, 0, 1, Percent);
         AddRingSlider(col, "detail", Loc.T("Fine detail"), 0.5, 0, 1, Percent);
         col.AddChild(UiKit.BodyLabel(Loc.T(
             "Extra ringlets, finer than the layers, that appear as you zoom in."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         AddRingSlider(col, "shadowStrength", Loc.T("Shadows"), 0.85, 0, 1, Percent);
         col.AddChild(UiKit.BodyLabel(Loc.T(
             "The planet's shadow on the rings and the rings' shadow on the planet. With Day and " +
             "night lighting on they follow the real star; otherwise a fixed light from the upper left."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         AddRingSeedRow(col, rings);
 
         col.AddChild(UiKit.SectionLabel(Loc.T("LOOK FROM")));
@@ -436,7 +436,7 @@ internal sealed partial class BodyStudioSceneController
         var parsedRings = BodyDefCodec.ReadRingsObject(rings, "rings", new CodecErrors());
         if (parsedRings != null)
             foreach (var note in RingEditing.Checks(parsedRings))
-                col.AddChild(UiKit.BodyLabel("• " + Loc.T(note), JumpFilterThreshold, AppTheme.Warning));
+                col.AddChild(UiKit.BodyLabel("• " + Loc.T(note), 12, AppTheme.Warning));
         AddEffectHint(col, BodyEffectHints.Rings);
         col.AddChild(UiKit.OutlinedButton(Loc.T("SEE THE WHOLE PLANET"), FramePreviewWholePlanet, LucideIcons.Expand));
         AddArrayReset(col, "appearance.rings", Loc.T("RESET RINGS"));
@@ -474,7 +474,7 @@ internal sealed partial class BodyStudioSceneController
             Name = "RingSeed", Text = seed.ToString(CultureInfo.InvariantCulture),
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        StyleStudioField(number, new Vector2(UiKit.StackFormFields ? 0 : FieldInputMinWidth, 36f), JumpFilterThreshold, true);
+        StyleStudioField(number, new Vector2(UiKit.StackFormFields ? 0 : FieldInputMinWidth, 36f), 12, true);
         number.TextChanged += NumberAware(number, BodyFieldKind.Integer, text =>
         {
             // Parsed with the invariant culture; bad text sets the error and leaves the stored
@@ -505,7 +505,7 @@ internal sealed partial class BodyStudioSceneController
               "unless you set the radii above."
             : "Each layer is a band between two radii, in planet radii (1 is the surface). A gap is a " +
               "radius no layer covers. Ringlets break a layer into many fine rings and narrow gaps. " +
-              "Later layers are drawn on top."), JumpFilterThreshold, AppTheme.TextSecondary));
+              "Later layers are drawn on top."), 12, AppTheme.TextSecondary));
         for (var index = 0; index < layers.Count; index++)
             if (layers[index] is JsonObject obj) col.AddChild(RingLayerCard(index, layers.Count, obj));
         // At 64 layers the add button is not shown.

@@ -18,7 +18,7 @@ internal sealed partial class BodyStudioSceneController
 {
     private void BuildSystem(VBoxContainer col)
     {
-        col.AddChild(UiKit.BodyLabel(Loc.T("The preview uses the flight map directly. Drag to pan; scroll or pinch to zoom through the composed patched-conic system."), JumpFilterThreshold, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(Loc.T("The preview uses the flight map directly. Drag to pan; scroll or pinch to zoom through the composed patched-conic system."), 12, AppTheme.TextSecondary));
         AddSection(col, Loc.T("COMPARISON"));
         if (_candidate is null)
         {
@@ -36,18 +36,18 @@ internal sealed partial class BodyStudioSceneController
             ll.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             rr.AddChild(ll);
             rr.AddChild(UiKit.MonoLabel($"R {ms.Radius / DefaultRockMassKg:#,0.#} km   g {ms.SurfaceGravity:0.###}",
-                fontSize: JumpFilterThreshold, color: AppTheme.TextSecondary));
+                fontSize: 12, color: AppTheme.TextSecondary));
             col.AddChild(p);
         }
     }
 
     private void BuildStructures(VBoxContainer col)
     {
-        col.AddChild(UiKit.BodyLabel(Loc.T("Image structures are visible in flight and may have colliders, spawn-pad behavior, and an optional map marker. Positioning opens the real planet renderer. Structure changes save directly to the mod; body fields remain a draft until APPLY."), JumpFilterThreshold, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(Loc.T("Image structures are visible in flight and may have colliders, spawn-pad behavior, and an optional map marker. Positioning opens the real planet renderer. Structure changes save directly to the mod; body fields remain a draft until APPLY."), 12, AppTheme.TextSecondary));
         AddInvalidStructureWarning(col);
         HBoxContainer top = new();
         top.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
-        Label note = UiKit.BodyLabel(Loc.T("Launches start at a structure marked as spawn pad. Without one, they start at the spot chosen on the surface profile, or the flattest dry ground."), JumpFilterThreshold, AppTheme.TextSecondary);
+        Label note = UiKit.BodyLabel(Loc.T("Launches start at a structure marked as spawn pad. Without one, they start at the spot chosen on the surface profile, or the flattest dry ground."), 12, AppTheme.TextSecondary);
         note.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         top.AddChild(note);
         top.AddChild(UiKit.OutlinedButton(Loc.T("SURFACE PROFILE"), () =>
@@ -76,11 +76,11 @@ internal sealed partial class BodyStudioSceneController
             Label name = UiKit.SansLabel(d.Name, 13, color: AppTheme.TextPrimary);
             name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             header.AddChild(name);
-            header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", fontSize: JumpFilterThreshold, color: AppTheme.TextSecondary));
-            rowInner.AddChild(UiKit.BodyLabel(Loc.F("{0} image piece(s)", d.Pieces.Count) + (d.IsSpawnPad ? Loc.T(" · spawn pad") : "") + (d.ShowOnMap ? Loc.T(" · shown on map") : ""), JumpFilterThreshold, AppTheme.TextSecondary));
+            header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", fontSize: 12, color: AppTheme.TextSecondary));
+            rowInner.AddChild(UiKit.BodyLabel(Loc.F("{0} image piece(s)", d.Pieces.Count) + (d.IsSpawnPad ? Loc.T(" · spawn pad") : "") + (d.ShowOnMap ? Loc.T(" · shown on map") : ""), 12, AppTheme.TextSecondary));
             if (structureSources.TryGetValue(d.Id, out string origin))
             {
-                rowInner.AddChild(UiKit.BodyLabel(Loc.F("Overrides {0}", SourceLabel(origin)), JumpFilterThreshold, AppTheme.TextSecondary));
+                rowInner.AddChild(UiKit.BodyLabel(Loc.F("Overrides {0}", SourceLabel(origin)), 12, AppTheme.TextSecondary));
             }
             HBoxContainer buttons = new();
             buttons.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4)));
@@ -109,7 +109,7 @@ internal sealed partial class BodyStudioSceneController
 
     private void BuildLandmarks(VBoxContainer col)
     {
-        col.AddChild(UiKit.BodyLabel(Loc.T("Landmarks are image-free named map markers. Set their surface position visually, optionally group nearby markers under one label, and inspect the result in the live map preview. Landmark changes save directly to the mod; body fields remain a draft until APPLY."), JumpFilterThreshold, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(Loc.T("Landmarks are image-free named map markers. Set their surface position visually, optionally group nearby markers under one label, and inspect the result in the live map preview. Landmark changes save directly to the mod; body fields remain a draft until APPLY."), 12, AppTheme.TextSecondary));
         AddInvalidStructureWarning(col);
         string candidateId = CandidateId();
         Dictionary<string, string> structureSources = InheritedStructureSources();
@@ -131,14 +131,14 @@ internal sealed partial class BodyStudioSceneController
             Label name = UiKit.SansLabel(d.Name, 13, color: AppTheme.TextPrimary);
             name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             header.AddChild(name);
-            header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", fontSize: JumpFilterThreshold, color: AppTheme.TextSecondary));
+            header.AddChild(UiKit.MonoLabel($"{Mathf.RadToDeg((float)d.Angle):0.0}°", fontSize: 12, color: AppTheme.TextSecondary));
             if (!string.IsNullOrWhiteSpace(d.MapGroup))
             {
-                rowInner.AddChild(UiKit.BodyLabel(Loc.F("Map group: {0}", d.MapGroup), JumpFilterThreshold, AppTheme.TextSecondary));
+                rowInner.AddChild(UiKit.BodyLabel(Loc.F("Map group: {0}", d.MapGroup), 12, AppTheme.TextSecondary));
             }
             if (structureSources.TryGetValue(d.Id, out string origin))
             {
-                rowInner.AddChild(UiKit.BodyLabel(Loc.F("Overrides {0}", SourceLabel(origin)), JumpFilterThreshold, AppTheme.TextSecondary));
+                rowInner.AddChild(UiKit.BodyLabel(Loc.F("Overrides {0}", SourceLabel(origin)), 12, AppTheme.TextSecondary));
             }
             HBoxContainer buttons = new();
             buttons.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4)));
@@ -170,7 +170,7 @@ internal sealed partial class BodyStudioSceneController
     {
         BuildPaintedLook(col);
         col.AddChild(UiKit.BodyLabel(Loc.T("Import PNG or WebP art (square opaque art is supported). Everything stays in this draft until APPLY."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
 
         BuildGroundPicture(col);
         if (!EditingStar())
@@ -193,7 +193,7 @@ internal sealed partial class BodyStudioSceneController
         {
             col = BeginSection(col, Loc.T("PICTURE MAPPING"));
             col.AddChild(UiKit.BodyLabel(Loc.T("Import a ground picture to edit its mapping controls."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             return;
         }
 
@@ -207,7 +207,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.BodyLabel(star
             ? Loc.T("The star's disc seen from space and on the map. Without one, the painted look above is shown.")
             : Loc.T("The planet's ground seen from above: the map disc, the source for the water map, and what the player sees up close. A still cloud picture (ATMOSPHERE) can cover it from far away."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         Texture2D ground = GroundPictureTexture();
         bool staged = HasOverlay || _pictureFromWorkspace;
         string preview = ground is null
@@ -217,7 +217,7 @@ internal sealed partial class BodyStudioSceneController
             : staged
                 ? Loc.F("Workspace ground picture: {0:N0} × {1:N0} px", ground.GetWidth(), ground.GetHeight())
                 : Loc.F("Mod ground picture: {0:N0} × {1:N0} px · import to replace", ground.GetWidth(), ground.GetHeight());
-        col.AddChild(UiKit.BodyLabel(preview, JumpFilterThreshold, AppTheme.TextPrimary));
+        col.AddChild(UiKit.BodyLabel(preview, 12, AppTheme.TextPrimary));
         Button importButton = UiKit.OutlinedButton(Loc.T("IMPORT / REPLACE GROUND PICTURE"),
             OpenPictureDialog, LucideIcons.FolderOpen);
         Button removeButton = UiKit.OutlinedButton(Loc.T("REMOVE GROUND PICTURE"), RemovePicture, LucideIcons.Trash, destructive: true);
@@ -233,7 +233,7 @@ internal sealed partial class BodyStudioSceneController
         if (watered)
         {
             col.AddChild(UiKit.BodyLabel(Loc.T("Water-mapped pictures are always FIXED CANVAS (planar) so the picture and water map share one canvas at every zoom."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
         }
         else
         {
@@ -245,7 +245,7 @@ internal sealed partial class BodyStudioSceneController
             }));
             col.AddChild(UiKit.BodyLabel(planar
                 ? Loc.T("FIXED CANVAS (planar): picture X/Y map straight onto the body. The picture is also what the player sees up close, so it never fades to procedural terrain and its silhouette must already match the terrain. Use this for baked art and water maps.")
-                : Loc.T("STRETCH TO TERRAIN (polar): the disc is warped per column to follow the terrain profile and cross-fades to the procedural close-up past the radius below. Use this for photos of a round body whose terrain is authored separately. Neither mode wraps a flat lat/long map around the body."), JumpFilterThreshold, AppTheme.TextSecondary));
+                : Loc.T("STRETCH TO TERRAIN (polar): the disc is warped per column to follow the terrain profile and cross-fades to the procedural close-up past the radius below. Use this for photos of a round body whose terrain is authored separately. Neither mode wraps a flat lat/long map around the body."), 12, AppTheme.TextSecondary));
             AddArrayReset(col, "appearance.picture.mapping", Loc.T("RESET MAPPING"));
         }
 
@@ -253,14 +253,14 @@ internal sealed partial class BodyStudioSceneController
         AddField(col, "appearance.picture.cutout", Loc.T("Cutout (0–1)"), BodyFieldKind.Number);
         AddField(col, "appearance.picture.mapGlowAspect", Loc.T("Polar flattening (glow, 0.3–1)"), BodyFieldKind.Number);
         col.AddChild(UiKit.BodyLabel(Loc.T("Squashes the atmosphere glow, limb shading, cloud shell and, on a solid world, the air itself vertically to match an oblate planet picture (Jupiter 0.933, Saturn 0.902). At 1 they follow the collider: a clearly oval outline traced from the picture (TERRAIN) flattens them on its own."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         // Fixed canvas keeps its picture at every zoom, so the fade-over
         // radius only applies to stretched pictures.
         if (!watered && !string.Equals(_model.DisplayValue("appearance.picture.mapping"), "planar", StringComparison.OrdinalIgnoreCase))
         {
             AddField(col, "appearance.picture.maxFlightRadiusPixels", Loc.T("Fade to terrain past (body radius px, 0 = never)"), BodyFieldKind.Number);
             col.AddChild(UiKit.BodyLabel(Loc.T("Only used when the picture has a close-up picture under it: once zooming in makes the planet's on-screen radius larger than this many pixels, the picture cross-fades to the close-up ground. Without a close-up picture the picture stays at every zoom, since there is nothing to fade to. 0 never fades."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
         }
     }
 

@@ -147,7 +147,7 @@ internal sealed partial class BodyStudioSceneController
             Text = FieldText(kind, quantity, false, BodyNumberText.Format(value)),
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        StyleStudioField(edit, new Vector2(UiKit.StackFormFields ? 0 : FieldInputMinWidth, 36f), JumpFilterThreshold, true);
+        StyleStudioField(edit, new Vector2(UiKit.StackFormFields ? 0 : FieldInputMinWidth, 36f), 12, true);
         RegisterUnitRow(quantity, unit, () =>
         {
             // The list can have shrunk since this row was built. A unit change then has no region
@@ -213,7 +213,7 @@ internal sealed partial class BodyStudioSceneController
             PlaceholderText = Loc.F("Body default: {0}", bodyCap),
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        StyleStudioField(cap, new Vector2(UiKit.StackFormFields ? 0 : FieldInputMinWidth, 36f), JumpFilterThreshold, true);
+        StyleStudioField(cap, new Vector2(UiKit.StackFormFields ? 0 : FieldInputMinWidth, 36f), 12, true);
         string errorKey = $"{RegionsPath}[{index}].mineCap";
         cap.TextChanged += NumberAware(cap, BodyFieldKind.Integer, text =>
         {

@@ -28,7 +28,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.OutlinedButton(
             Loc.F("STYLE: {0}", Loc.T(style.Label).ToUpperInvariant()),
             ChooseArtStyle, LucideIcons.Layers));
-        col.AddChild(UiKit.BodyLabel(Loc.T(style.Summary), JumpFilterThreshold, new UiColor?(AppTheme.TextSecondary)));
+        col.AddChild(UiKit.BodyLabel(Loc.T(style.Summary), 12, new UiColor?(AppTheme.TextSecondary)));
 
         HFlowContainer actions = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         actions.AddThemeConstantOverride("h_separation", gap);
@@ -46,7 +46,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.SectionLabel(Loc.T("PALETTE")));
         col.AddChild(UiKit.BodyLabel(
             Loc.T("An empty color is worked out from the ones above it and from the body's surface, ocean and sky colors; its field shows the color it paints with."),
-            JumpFilterThreshold, new UiColor?(AppTheme.TextSecondary)));
+            12, new UiColor?(AppTheme.TextSecondary)));
         JsonArray colors = art["colors"] as JsonArray;
         uint[] derived = DerivedPalette();
         // The session is keyed by the stored non-empty entries, so a rebuild over the same stored
@@ -94,7 +94,7 @@ internal sealed partial class BodyStudioSceneController
                 knobHint += " " + StarCellSizeFallbackHint();
             }
             col.AddChild(UiKit.BodyLabel(knobHint,
-                JumpFilterThreshold, new UiColor?(AppTheme.TextSecondary)));
+                12, new UiColor?(AppTheme.TextSecondary)));
         }
     }
 
@@ -709,14 +709,14 @@ internal sealed partial class BodyStudioSceneController
         {
             col.AddChild(UiKit.BodyLabel(
                 Loc.T("This body has no sea. Turn on water in SURFACE to give it oceans, then shape their look here."),
-                JumpFilterThreshold, new UiColor?(AppTheme.TextSecondary)));
+                12, new UiColor?(AppTheme.TextSecondary)));
             col.AddChild(UiKit.OutlinedButton(Loc.T("OPEN SURFACE"), () => SelectTab(TabIndex("SURFACE")), LucideIcons.ArrowRight));
             return;
         }
 
         col.AddChild(UiKit.BodyLabel(
             Loc.T("How the sea looks from the ground and from space. Sea level, floating, splashdowns and waves are in SURFACE."),
-            JumpFilterThreshold, new UiColor?(AppTheme.TextSecondary)));
+            12, new UiColor?(AppTheme.TextSecondary)));
         foreach (string path in OceanLookPaths)
         {
             AddRegistryField(col, path);
@@ -724,7 +724,7 @@ internal sealed partial class BodyStudioSceneController
 
         col.AddChild(UiKit.BodyLabel(
             Loc.T("Shallow water near the coast takes the surface color and deepens toward the deep color over the depth shading width. The render depth range only changes the look."),
-            JumpFilterThreshold, new UiColor?(AppTheme.TextSecondary)));
+            12, new UiColor?(AppTheme.TextSecondary)));
         BuildCoastDetail(col);
         BuildWaterMapControls(col);
         BuildDepthMap(col);
@@ -739,7 +739,7 @@ internal sealed partial class BodyStudioSceneController
         AddSection(col, Loc.T("COAST DETAIL"));
         col.AddChild(UiKit.BodyLabel(
             Loc.T("Breaks the water map's smooth coastlines into coves, headlands and rocky shores, down to a few meters. The ground follows the drawn coast, so craft land, float and drive on what you see. 0% keeps the map's own coast."),
-            JumpFilterThreshold, new UiColor?(AppTheme.TextSecondary)));
+            12, new UiColor?(AppTheme.TextSecondary)));
         AddLookSlider(col, "water.coastDetail.amplitude", Loc.T("Coast detail"), 1.0, 0.0, 2.0, Percent, 0.01, PercentScale);
         AddField(col, "water.coastDetail.seed", Loc.T("Seed (blank follows the body id)"), BodyFieldKind.Integer);
         col.AddChild(UiKit.OutlinedButton(Loc.T("NEW COASTLINE"), () =>
@@ -788,14 +788,14 @@ internal sealed partial class BodyStudioSceneController
         _oreRowDetails.Clear();
         col.AddChild(UiKit.BodyLabel(
             Loc.T("What colonies can mine here. Mining rigs stand on ore regions, stretches of ground that each yield one resource."),
-            JumpFilterThreshold, new UiColor?(AppTheme.TextSecondary)));
+            12, new UiColor?(AppTheme.TextSecondary)));
         RefreshResourceHistoryButtons();
 
         if (EditingGroundless())
         {
             col.AddChild(UiKit.BodyLabel(
                 Loc.T("Stars, gas giants and black holes have no ground to mine, so they have no ore regions."),
-                JumpFilterThreshold, new UiColor?(AppTheme.Caution)));
+                12, new UiColor?(AppTheme.Caution)));
             return;
         }
 

@@ -281,7 +281,7 @@ internal sealed partial class BodyStudioSceneController
         // The seed is shown in the current culture, while the binding below reads it live from the
         // group at this index.
         var input = new LineEdit { Name = "PlumeSeed", Text = group.Seed.ToString(CultureInfo.CurrentCulture), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        StyleStudioField(input, new Vector2(UiKit.StackFormFields ? 0f : FieldInputMinWidth, 36f), JumpFilterThreshold, true);
+        StyleStudioField(input, new Vector2(UiKit.StackFormFields ? 0f : FieldInputMinWidth, 36f), 12, true);
         var errorKey = $"{PlumesPath}.group{index}.seed";
         // Typed seeds and the reroll both go through the group's seed handlers.
         var seedField = new PlumeSeedField { controller = this, errorKey = errorKey, index = index };

@@ -209,11 +209,11 @@ internal sealed partial class BodyStudioSceneController
     {
         var captionRow = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         captionRow.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8f)));
-        _plumeTimelineCaption = UiKit.SansLabel(string.Empty, JumpFilterThreshold, AppTheme.TextSecondary);
+        _plumeTimelineCaption = UiKit.SansLabel(string.Empty, 12, AppTheme.TextSecondary);
         _plumeTimelineCaption.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         _plumeTimelineCaption.ClipText = true;
         captionRow.AddChild(_plumeTimelineCaption);
-        _plumeEruptingReadout = UiKit.MonoLabel(string.Empty, JumpFilterThreshold, AppTheme.TextPrimary);
+        _plumeEruptingReadout = UiKit.MonoLabel(string.Empty, 12, AppTheme.TextPrimary);
         _plumeEruptingReadout.Name = "PlumeErupting";
         captionRow.AddChild(_plumeEruptingReadout);
         col.AddChild(captionRow);
@@ -221,7 +221,7 @@ internal sealed partial class BodyStudioSceneController
         var strip = NewPlumeTimeline("PlumeTimeline", PlumeTimelineHeightPx);
         col.AddChild(strip);
         _plumeTimeline = strip;
-        _plumeClockLabel = UiKit.MonoLabel(string.Empty, JumpFilterThreshold, AppTheme.TextPrimary);
+        _plumeClockLabel = UiKit.MonoLabel(string.Empty, 12, AppTheme.TextPrimary);
         _plumeClockLabel.Name = "PlumeClock";
         col.AddChild(_plumeClockLabel);
         col.AddChild(UiKit.BodyLabel(AppTheme.IsMobile
@@ -616,7 +616,7 @@ internal sealed partial class BodyStudioSceneController
                 0, 8f, 4f, null, 0f, 2f));
         var row = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4f)));
-        var label = UiKit.MonoLabel(string.Empty, onCard ? JumpFilterThreshold : ValidationTab,
+        var label = UiKit.MonoLabel(string.Empty, onCard ? 12 : ValidationTab,
             onCard ? AppTheme.TextSecondary : AppTheme.TextOnArtwork);
         label.VerticalAlignment = VerticalAlignment.Center;
         row.AddChild(label);

@@ -37,14 +37,14 @@ internal sealed partial class BodyStudioSceneController
             ? "Volcanoes and geysers. They show in flight, never on the map."
             : "Eruption plumes rising from the ground: volcanoes like Io's, icy geysers like " +
               "Enceladus's. They show in the flight view only, never on the map."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         RefreshPlumeHistoryButtons();
         // Groundless bodies stop before plume state loads. _plumeHost stays null, so list rebuilds
         // do nothing.
         if (EditingGroundless())
         {
             col.AddChild(UiKit.BodyLabel(T("Stars, gas giants and black holes have no ground to " +
-                "erupt from, so they have no plumes."), JumpFilterThreshold,
+                "erupt from, so they have no plumes."), 12,
                 AppTheme.Caution));
             return;
         }
@@ -84,22 +84,22 @@ internal sealed partial class BodyStudioSceneController
     {
         VBoxContainer col = _plumeHost;
         _plumeSummary = UiKit.BodyLabel(PlumeSummaryText(),
-            JumpFilterThreshold, AppTheme.TextSecondary);
+            12, AppTheme.TextSecondary);
         _plumeSummary.Name = "PlumeSummary";
         col.AddChild(_plumeSummary);
         if (_plumeLegacy)
             col.AddChild(UiKit.BodyLabel(T("These plumes use the older evenly spaced form. They " +
                 "show here as one scattered group, and your first change saves them in the new form."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
         if (_plumeIssue is { } issue)
-            col.AddChild(UiKit.BodyLabel(issue, JumpFilterThreshold, AppTheme.DangerBright));
+            col.AddChild(UiKit.BodyLabel(issue, 12, AppTheme.DangerBright));
 
         // An unreadable draft gets only the reset button; no rows or add buttons are built.
         if (_plumeUnreadable)
         {
             col.AddChild(UiKit.BodyLabel(T("The plumes in this draft cannot be read, so they " +
                 "cannot be edited here. Reset them, or fix the file by hand."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             AddPlumeReset(col);
             return;
         }
@@ -108,11 +108,11 @@ internal sealed partial class BodyStudioSceneController
             ? T("On the preview, tap a vent to select it; drag pins and arc ends to move them.")
             : T("Click a vent on the preview to select it. Drag a pin along the ground to move " +
                 "it, and drag a group's arc or its end handles to move or resize it."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         col.AddChild(UiKit.SectionLabel(F("Plumes at exact places ({0})", _plumeList.Count)));
         if (_plumeList.Count == 0)
             col.AddChild(UiKit.BodyLabel(T("None yet. A plume at an exact place can carry a name, " +
-                "like Pele or Loki."), JumpFilterThreshold, AppTheme.TextDim));
+                "like Pele or Loki."), 12, AppTheme.TextDim));
         for (int i = 0; i < _plumeList.Count; i++)
         {
             var item = new PlumeSelection(false, i);
@@ -135,7 +135,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.SectionLabel(F("Scattered groups ({0})", _plumeGroups.Count)));
         if (_plumeGroups.Count == 0)
             col.AddChild(UiKit.BodyLabel(T("None yet. A scattered group places several vents by " +
-                "seed, anywhere or within an arc."), JumpFilterThreshold, AppTheme.TextDim));
+                "seed, anywhere or within an arc."), 12, AppTheme.TextDim));
         for (int i = 0; i < _plumeGroups.Count; i++)
         {
             var item = new PlumeSelection(true, i);

@@ -28,10 +28,10 @@ internal sealed partial class BodyStudioSceneController
         box.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4)));
         box.AddChild(_skyPreviewStrip);
         var labels = new HBoxContainer();
-        _skyPreviewLow = UiKit.BodyLabel("", JumpFilterThreshold, AppTheme.TextSecondary);
+        _skyPreviewLow = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
         _skyPreviewLow.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         labels.AddChild(_skyPreviewLow);
-        _skyPreviewHigh = UiKit.BodyLabel("", JumpFilterThreshold, AppTheme.TextSecondary);
+        _skyPreviewHigh = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
         _skyPreviewHigh.HorizontalAlignment = HorizontalAlignment.Right;
         labels.AddChild(_skyPreviewHigh);
         box.AddChild(labels);
@@ -101,7 +101,7 @@ internal sealed partial class BodyStudioSceneController
         {
             col.AddChild(UiKit.BodyLabel(
                 GarleZa.Loc.T("Every star color left blank below follows this temperature: cool stars glow red, hot ones blue-white. It is also how hot the gas is where a craft starts to sink in."),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
             AddRegistryField(col, "gasEnvelope.oneBarTemperatureK",
                 GarleZa.Loc.T("Surface temperature"));
         }
@@ -110,7 +110,7 @@ internal sealed partial class BodyStudioSceneController
             col.AddChild(UiKit.BodyLabel(GarleZa.Loc.F<string>(
                     "This star's temperature follows its radius and luminosity: {0} K. Every star color left blank below follows it.",
                     BodyFieldText.Number(EditedStarTemperatureK())),
-                JumpFilterThreshold, AppTheme.TextSecondary));
+                12, AppTheme.TextSecondary));
         }
         // The map colour is stored under appearance.oceanColor.
         AddRegistryField(col, "appearance.oceanColor", GarleZa.Loc.T("Map color (orbit line and name)"));
@@ -120,7 +120,7 @@ internal sealed partial class BodyStudioSceneController
     private VBoxContainer BuildStarLook(VBoxContainer col)
     {
         col = BeginSection(col, GarleZa.Loc.T("STAR"));
-        col.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("How the star looks up close and on the map: its boiling surface, the glowing rim, prominences and flares, the corona and the glow. Every setting starts at what this star's temperature, size and brightness give it. It changes appearance only, never light, heat or physics."), JumpFilterThreshold, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("How the star looks up close and on the map: its boiling surface, the glowing rim, prominences and flares, the corona and the glow. Every setting starts at what this star's temperature, size and brightness give it. It changes appearance only, never light, heat or physics."), 12, AppTheme.TextSecondary));
         BuildStarSurfacePresets(col);
         // A blank value counts as on. Only an explicit "false" turns drawing off.
         var on = _model.DisplayValue($"{StarLookPath}.enabled") != "false";
@@ -160,7 +160,7 @@ internal sealed partial class BodyStudioSceneController
         foreach (var slider in StarCoronaSliders) AddStarSlider(col, slider, look);
         AddField(col, $"{StarLookPath}.coronaColor", GarleZa.Loc.T("Corona color (blank follows temperature)"), BodyFieldKind.HexColor);
         AddSection(col, GarleZa.Loc.T("PULSAR"));
-        col.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("Lighthouse beams sweep around as the star spins; jets fire along its spin axis with knots racing outward, and a glowing ring of wind circles it. Neutron stars have all three by default, and any star can. The spin axis also sets where bright poles sit."), JumpFilterThreshold, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("Lighthouse beams sweep around as the star spins; jets fire along its spin axis with knots racing outward, and a glowing ring of wind circles it. Neutron stars have all three by default, and any star can. The spin axis also sets where bright poles sit."), 12, AppTheme.TextSecondary));
         foreach (var slider in StarPulsarSliders) AddStarSlider(col, slider, look);
         AddField(col, $"{StarLookPath}.jetAngleDegrees", GarleZa.Loc.T("Spin axis direction (degrees, blank follows the seed)"), BodyFieldKind.Number);
         AddSection(col, GarleZa.Loc.T("PATTERN"));
@@ -171,7 +171,7 @@ internal sealed partial class BodyStudioSceneController
             _model.SetNode($"{StarLookPath}.seed", JsonValue.Create(Random.Shared.Next(0, 65536)));
             MarkDirty(true);
         }, LucideIcons.Dices));
-        col.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("Sliders marked AUTO follow the star. Animation pauses with the simulation and never runs faster than real time."), JumpFilterThreshold, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("Sliders marked AUTO follow the star. Animation pauses with the simulation and never runs faster than real time."), 12, AppTheme.TextSecondary));
         return col;
     }
 
@@ -239,7 +239,7 @@ internal sealed partial class BodyStudioSceneController
     private void BuildStarSurfacePresets(VBoxContainer col)
     {
         col.AddChild(UiKit.SectionLabel(GarleZa.Loc.T("STAR SURFACE"), false));
-        col.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("A preset gives this star the look of a kind of star (surface, activity, corona and glow) in its own color. Size, mass, light and heat stay as they are."), JumpFilterThreshold, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(GarleZa.Loc.T("A preset gives this star the look of a kind of star (surface, activity, corona and glow) in its own color. Size, mass, light and heat stay as they are."), 12, AppTheme.TextSecondary));
         var row = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         var gap = Mathf.RoundToInt(AppTheme.S(4));
         row.AddThemeConstantOverride("h_separation", gap);

@@ -149,7 +149,7 @@ internal sealed partial class BodyStudioSceneController
 		// converts the structure to explicit pieces on save.
 		AddSection(CustomSections, T("PICTURE"));
 		PictureStatus = UiKit.BodyLabel(HasSprite() ? T("Picture set.") : T("No picture yet."),
-			JumpFilterThreshold, AppTheme.TextPrimary);
+			12, AppTheme.TextPrimary);
 		CustomSections.AddChild(PictureStatus);
 		// Position on the body: Place opens the placement editor over the live planet render.
 		PlaceButton = UiKit.OutlinedButton(T("SET POSITION ON MAP"), icon: LucideIcons.Earth);

@@ -43,7 +43,7 @@ internal sealed partial class BodyStudioSceneController
             thumb.ShowTerrain(new Core.Bodies.LayeredTerrain(layers), radius,
                 centreAngle: 0.0, window: System.Math.PI / 10.0, seaLevelMetres: null);
             column.AddChild(thumb);
-            column.AddChild(UiKit.MonoLabel(Loc.T(chosen.Name).ToUpperInvariant(), JumpFilterThreshold, AppTheme.TextPrimary));
+            column.AddChild(UiKit.MonoLabel(Loc.T(chosen.Name).ToUpperInvariant(), 12, AppTheme.TextPrimary));
             var summary = UiKit.BodyLabel(Loc.P((long)layers.Length, "{1} · {0} layer", "{1} · {0} layers", Loc.T(chosen.Summary)), 11, AppTheme.TextSecondary);
             summary.MouseFilter = Control.MouseFilterEnum.Ignore;
             column.AddChild(summary);

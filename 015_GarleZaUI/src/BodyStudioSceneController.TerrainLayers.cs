@@ -115,7 +115,7 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.BodyLabel(overlay
             ? Loc.T("Add landform layers and placed features on top of the shape above: it keeps its outline, and craters, basins or ranges are added to it. Rockets land on exactly this combined surface.")
             : Loc.T("Stack simple landforms to shape the ground. Each layer repeats a whole number of times around the body, and the heights of all layers add together. Rockets land on exactly this surface."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
 
         var panel = UiKit.Card();
         panel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
@@ -124,7 +124,7 @@ internal sealed partial class BodyStudioSceneController
         panel.AddChild(panelRows);
         var header = new HBoxContainer();
         header.AddChild(UiKit.IconLabel(LucideIcons.MountainSnow, AppTheme.FontSize(12), AppTheme.TextSecondary));
-        var heading = UiKit.MonoLabel(Loc.T("SURFACE PROFILE"), JumpFilterThreshold, AppTheme.TextPrimary);
+        var heading = UiKit.MonoLabel(Loc.T("SURFACE PROFILE"), 12, AppTheme.TextPrimary);
         heading.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         header.AddChild(heading);
         panelRows.AddChild(header);
@@ -136,7 +136,7 @@ internal sealed partial class BodyStudioSceneController
         };
         _terrainGraph.EnablePicking(OpenTerrainSpotSheet);
         panelRows.AddChild(_terrainGraph);
-        _terrainStats = UiKit.BodyLabel("", JumpFilterThreshold, AppTheme.TextSecondary);
+        _terrainStats = UiKit.BodyLabel("", 12, AppTheme.TextSecondary);
         panelRows.AddChild(_terrainStats);
         var radius = EditedRadius();
         var windowLabels = new string[TerrainGraphWindowFractions.Length];
@@ -151,8 +151,8 @@ internal sealed partial class BodyStudioSceneController
             11, AppTheme.TextDim));
         var launchRow = new HBoxContainer();
         launchRow.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8)));
-        launchRow.AddChild(UiKit.IconLabel(LucideIcons.Rocket, AppTheme.FontSize(JumpFilterThreshold), AppTheme.Success));
-        var launchLabel = _terrainLaunchLabel = UiKit.BodyLabel(LaunchSpotText(), JumpFilterThreshold, AppTheme.TextSecondary);
+        launchRow.AddChild(UiKit.IconLabel(LucideIcons.Rocket, AppTheme.FontSize(12), AppTheme.Success));
+        var launchLabel = _terrainLaunchLabel = UiKit.BodyLabel(LaunchSpotText(), 12, AppTheme.TextSecondary);
         launchLabel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         launchRow.AddChild(launchLabel);
         // The revert button is offered only when no spawn pad drives the preview and the launch
@@ -178,8 +178,8 @@ internal sealed partial class BodyStudioSceneController
         reroll.Disabled = layers.Count == 0;
         if (layers.Count == 0)
             col.AddChild(overlay
-                ? UiKit.BodyLabel(Loc.T("No layers added on top. Layers repeat around the whole body, for example a crater population."), JumpFilterThreshold, AppTheme.TextSecondary)
-                : UiKit.BodyLabel(Loc.T("No layers yet: the ground is a perfect sphere. Start from a preset or add a layer below."), JumpFilterThreshold, AppTheme.Caution));
+                ? UiKit.BodyLabel(Loc.T("No layers added on top. Layers repeat around the whole body, for example a crater population."), 12, AppTheme.TextSecondary)
+                : UiKit.BodyLabel(Loc.T("No layers yet: the ground is a perfect sphere. Start from a preset or add a layer below."), 12, AppTheme.Caution));
         for (var index = 0; index < layers.Count; index++)
             if (layers[index] is JsonObject layer) col.AddChild(BuildTerrainLayerCard(index, layers.Count, layer));
         AddArrayReset(col, TerrainLayersPath, Loc.T("RESET LAYERS"));
@@ -269,7 +269,7 @@ internal sealed partial class BodyStudioSceneController
     {
         var row = AppTheme.IsCompact ? (Control)new VBoxContainer() : new HBoxContainer();
         row.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-        var name = UiKit.SansLabel(label, JumpFilterThreshold, AppTheme.TextSecondary);
+        var name = UiKit.SansLabel(label, 12, AppTheme.TextSecondary);
         name.CustomMinimumSize = new Vector2(AppTheme.S(AppTheme.IsCompact ? 0 : 145), 0);
         name.VerticalAlignment = VerticalAlignment.Center;
         row.AddChild(name);

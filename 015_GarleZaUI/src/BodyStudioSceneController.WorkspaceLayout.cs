@@ -138,7 +138,7 @@ internal sealed partial class BodyStudioSceneController
         UiKit.ApplySansLabel(text, 13, AppTheme.TextPrimary);
         text.AddThemeFontOverride("font", AppTheme.SansMediumFont);
         text.VerticalAlignment = VerticalAlignment.Center;
-        UiKit.ApplyIconLabel(chevron, JumpFilterThreshold, AppTheme.TextSecondary);
+        UiKit.ApplyIconLabel(chevron, 12, AppTheme.TextSecondary);
         chevron.Text = LucideIcons.ChevronDown;
         chevron.VerticalAlignment = VerticalAlignment.Center;
         // The button is not a container, so its Contents child does not size it. The width is
@@ -147,7 +147,7 @@ internal sealed partial class BodyStudioSceneController
         float width = AppTheme.SansMediumFont.GetStringSize(
             text.Text, HorizontalAlignment.Left, -1f, AppTheme.FontSize(13)).X
             + LucideIcons.Font.GetStringSize(chevron.Text, HorizontalAlignment.Left, -1f,
-                AppTheme.FontSize(JumpFilterThreshold)).X + separation + AppTheme.S(8) * 2f;
+                AppTheme.FontSize(12)).X + separation + AppTheme.S(8) * 2f;
         button.CustomMinimumSize = new Vector2(Mathf.Ceil(width), button.CustomMinimumSize.Y);
     }
 

@@ -22,7 +22,7 @@ internal sealed partial class BodyStudioSceneController
         // the RELIEF section and not into the outer column.
         col = BeginSection(col, Loc.T("RELIEF"));
         col.AddChild(
-            UiKit.BodyLabel(Loc.T("Optional. A grayscale height picture: white is high ground, black is low. Paint it on the same canvas as the ground picture (same size and framing). The game shades the ground picture from it as the light moves, so mountains and craters catch the light. Without one, the picture shows exactly as painted."), JumpFilterThreshold, AppTheme.TextSecondary));
+            UiKit.BodyLabel(Loc.T("Optional. A grayscale height picture: white is high ground, black is low. Paint it on the same canvas as the ground picture (same size and framing). The game shades the ground picture from it as the light moves, so mountains and craters catch the light. Without one, the picture shows exactly as painted."), 12, AppTheme.TextSecondary));
         string heightPath = ArtReference(_heightMap.Path);
         ArtStatus(col, _heightMap, Loc.T("height map"), Loc.T("Inherited height map from the catalog."));
         // Stop after the hint only when there is neither a ground picture nor any height map. If a
@@ -30,7 +30,7 @@ internal sealed partial class BodyStudioSceneController
         // removed, but import stays disabled.
         if (!HasPlanetPicture && heightPath == null)
         {
-            col.AddChild(UiKit.BodyLabel(Loc.T("Import a ground picture first: the height map is painted over it."), JumpFilterThreshold, AppTheme.TextSecondary));
+            col.AddChild(UiKit.BodyLabel(Loc.T("Import a ground picture first: the height map is painted over it."), 12, AppTheme.TextSecondary));
             return;
         }
         Button importButton = UiKit.OutlinedButton(Loc.T("IMPORT / REPLACE HEIGHT MAP"), () => NativeFilePicker.OpenImage(_uiLayer ?? (Node)_host, Loc.T("Import height map"), (_, bytes) => ImportHeightMap(bytes), message => SetStatus(Loc.F("Import failed: {0}", message), true)), icon: LucideIcons.FolderOpen);
@@ -57,17 +57,17 @@ internal sealed partial class BodyStudioSceneController
         col.AddChild(UiKit.BodyLabel(currentFormat == 1
             ? Loc.T("NORMALS: the picture holds surface directions (red = right, green = down), for example rendered from a 3D model. They carry the whole shape, so even an odd-shaped body is lit correctly from every side.")
             : Loc.T("HEIGHTS: white is high, black is low; the game works out the slopes."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         // This runs from 0 to 2 with a default of 1 and a step of 0.01. Zero or below reads
         // "Flat", and 1.234 shows as "1.23×".
         AddLookSlider(col, "appearance.picture.reliefStrength", Loc.T("Relief strength"), 1.0, 0.0, 2.0,
             value => value <= 0 ? Loc.T("Flat") : BodyNumberText.Format(Math.Round(value, 2)) + "×", 0.01, 100.0);
-        col.AddChild(UiKit.BodyLabel(Loc.T("0 is flat, 1 is the normal strength, 2 doubles the shading."), JumpFilterThreshold, AppTheme.TextSecondary));
+        col.AddChild(UiKit.BodyLabel(Loc.T("0 is flat, 1 is the normal strength, 2 doubles the shading."), 12, AppTheme.TextSecondary));
         // The warning appears only when both canvases are known and differ. If either is unknown,
         // nothing is shown.
         if (_heightMap.Canvas is { } heightCanvas && GroundCanvas() is { } groundCanvas && heightCanvas != groundCanvas)
         {
-            col.AddChild(UiKit.BodyLabel(Loc.F("The height map ({0}) does not match the ground picture ({1}), so the shading will not line up. Import a height map on the same canvas.", heightCanvas, groundCanvas), JumpFilterThreshold, AppTheme.Warning));
+            col.AddChild(UiKit.BodyLabel(Loc.F("The height map ({0}) does not match the ground picture ({1}), so the shading will not line up. Import a height map on the same canvas.", heightCanvas, groundCanvas), 12, AppTheme.Warning));
         }
     }
 
@@ -110,7 +110,7 @@ internal sealed partial class BodyStudioSceneController
     {
         col = BeginSection(col, Loc.T("SEA DEPTH MAP"));
         col.AddChild(
-            UiKit.BodyLabel(Loc.T("Optional. A grayscale picture on the ground picture's canvas: black at the shore, white at the depth below. It only colors the sea from shallow to deep; the sea floor, floating and splashdowns do not change. Without one, the sea gets deeper with distance from the shore."), JumpFilterThreshold, AppTheme.TextSecondary));
+            UiKit.BodyLabel(Loc.T("Optional. A grayscale picture on the ground picture's canvas: black at the shore, white at the depth below. It only colors the sea from shallow to deep; the sea floor, floating and splashdowns do not change. Without one, the sea gets deeper with distance from the shore."), 12, AppTheme.TextSecondary));
         string depthPath = ArtReference(_depthMap.Path);
         ArtStatus(col, _depthMap, Loc.T("depth map"), Loc.T("Inherited depth map from the catalog."));
         // This button is not gated on water. ImportDepthMap refuses the import when the water
@@ -127,10 +127,10 @@ internal sealed partial class BodyStudioSceneController
         AddField(col, "water.depthAtWhiteMetres", Loc.T("Depth at white"), BodyFieldKind.Number, false);
         col.AddChild(UiKit.BodyLabel(
             Loc.T("How deep the sea is where the map is white. Leave it empty to use the render depth range above."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         if (_depthMap.Canvas is { } depthCanvas && GroundCanvas() is { } groundCanvas && depthCanvas != groundCanvas)
         {
-            col.AddChild(UiKit.BodyLabel(Loc.F("The depth map ({0}) does not match the ground picture ({1}), so deep water will not line up with the coasts.", depthCanvas, groundCanvas), JumpFilterThreshold, AppTheme.Warning));
+            col.AddChild(UiKit.BodyLabel(Loc.F("The depth map ({0}) does not match the ground picture ({1}), so deep water will not line up with the coasts.", depthCanvas, groundCanvas), 12, AppTheme.Warning));
         }
     }
 
@@ -302,7 +302,7 @@ internal sealed partial class BodyStudioSceneController
     {
         col.AddChild(UiKit.BodyLabel(Loc.T(
             "Asteroids are the rocks a NEW world starts with around this body. Each one is a rock part (picture, collider, weight: author it in the mods PARTS editor with \"Natural object\" on) placed on an orbit. Changes save straight to the mod and apply to worlds created afterwards; an existing world keeps the rocks it has."),
-            JumpFilterThreshold, AppTheme.TextSecondary));
+            12, AppTheme.TextSecondary));
         string candidateId = CandidateId();
         // Maps each inherited asteroid id to the mod that supplies it. If an id appears more than
         // once, the last entry wins.
@@ -332,7 +332,7 @@ internal sealed partial class BodyStudioSceneController
                 var brokenCol = new VBoxContainer();
                 brokenCard.AddChild(brokenCol);
                 brokenCol.AddChild(UiKit.SansLabel(brokenId ?? $"asteroids[{index}]", 13, AppTheme.DangerBright));
-                brokenCol.AddChild(UiKit.BodyLabel(Loc.F("This entry does not decode ({0}). Remove it here, or repair mod.json by hand.", DecodeProblem(_mod.Manifest.Asteroids[index])), JumpFilterThreshold, AppTheme.TextSecondary));
+                brokenCol.AddChild(UiKit.BodyLabel(Loc.F("This entry does not decode ({0}). Remove it here, or repair mod.json by hand.", DecodeProblem(_mod.Manifest.Asteroids[index])), 12, AppTheme.TextSecondary));
                 // The for-loop variable is shared across iterations. Without this copy, every
                 // REMOVE button would act on the final index.
                 int position = index;
@@ -356,12 +356,12 @@ internal sealed partial class BodyStudioSceneController
             header.AddChild(name);
             header.AddChild(UiKit.MonoLabel(OrbitSummary(def), 12, AppTheme.TextSecondary));
             body.AddChild(UiKit.BodyLabel(
-                Loc.F("Part {0} · spin {1}", PartDisplayName(def.PartId), $"{RadToDeg(def.SpinRadPerSec):0.##}°/s"), JumpFilterThreshold, AppTheme.TextSecondary));
+                Loc.F("Part {0} · spin {1}", PartDisplayName(def.PartId), $"{RadToDeg(def.SpinRadPerSec):0.##}°/s"), 12, AppTheme.TextSecondary));
             // A mod entry with the same id as an inherited asteroid replaces it, so the card names
             // the source it overrides.
             if (inheritedSources.TryGetValue(def.Id, out string overridden))
             {
-                body.AddChild(UiKit.BodyLabel(Loc.F("Overrides {0}", SourceLabel(overridden)), JumpFilterThreshold, AppTheme.TextSecondary));
+                body.AddChild(UiKit.BodyLabel(Loc.F("Overrides {0}", SourceLabel(overridden)), 12, AppTheme.TextSecondary));
             }
             AddAsteroidFindings(body, CheckAsteroid(def));
             var actions = new HBoxContainer();
@@ -386,11 +386,11 @@ internal sealed partial class BodyStudioSceneController
         foreach (string problem in result.Errors)
         {
             // Problem and warning strings are passed through Loc.T as translation keys.
-            body.AddChild(UiKit.BodyLabel("• " + Loc.T(problem), JumpFilterThreshold, AppTheme.DangerBright));
+            body.AddChild(UiKit.BodyLabel("• " + Loc.T(problem), 12, AppTheme.DangerBright));
         }
         foreach (string note in result.Warnings)
         {
-            body.AddChild(UiKit.BodyLabel("• " + Loc.T(note), JumpFilterThreshold, AppTheme.Warning));
+            body.AddChild(UiKit.BodyLabel("• " + Loc.T(note), 12, AppTheme.Warning));
         }
     }
 }
