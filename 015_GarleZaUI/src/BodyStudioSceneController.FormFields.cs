@@ -701,7 +701,7 @@ internal sealed partial class BodyStudioSceneController
         row.AddChild(OverrideMarker());
         row.AddChild(UiKit.SansLabel(Loc.T("Changed"), 12, AppTheme.TextSecondary));
         row.AddChild(new Control { CustomMinimumSize = new Vector2(AppTheme.S(8), 0), MouseFilter = Control.MouseFilterEnum.Ignore });
-        row.AddChild(UiKit.IconLabel(LucideIcons.Package, ValidationTab, AppTheme.TextSecondary));
+        row.AddChild(UiKit.IconLabel(LucideIcons.Package, 11, AppTheme.TextSecondary));
         var inherited = UiKit.BodyLabel(Loc.T("Inherited"), 12, AppTheme.TextSecondary);
         inherited.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         row.AddChild(inherited);

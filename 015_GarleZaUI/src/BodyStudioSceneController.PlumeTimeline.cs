@@ -228,7 +228,7 @@ internal sealed partial class BodyStudioSceneController
             ? L.T("Drag along the strip to jump in time; the preview's + key speeds the clock up.")
             : L.T("Green is how strongly the plumes erupt over preview time; the line is now. "
                 + "Drag along it to jump in time. The preview's speed keys (− and +) run a whole cycle by in seconds."),
-            ValidationTab, AppTheme.TextDim));
+            11, AppTheme.TextDim));
 
         var jumpRow = new HFlowContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         jumpRow.AddThemeConstantOverride("h_separation", Mathf.RoundToInt(AppTheme.S(8f)));
@@ -616,7 +616,7 @@ internal sealed partial class BodyStudioSceneController
                 0, 8f, 4f, null, 0f, 2f));
         var row = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         row.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(4f)));
-        var label = UiKit.MonoLabel(string.Empty, onCard ? 12 : ValidationTab,
+        var label = UiKit.MonoLabel(string.Empty, onCard ? 12 : 11,
             onCard ? AppTheme.TextSecondary : AppTheme.TextOnArtwork);
         label.VerticalAlignment = VerticalAlignment.Center;
         row.AddChild(label);

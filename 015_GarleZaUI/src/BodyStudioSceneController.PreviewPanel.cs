@@ -33,7 +33,7 @@ internal sealed partial class BodyStudioSceneController
     var col = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill };
     col.AddThemeConstantOverride("separation", Mathf.RoundToInt(AppTheme.S(8f)));
 
-    _previewCaption = UiKit.MonoLabel("", ValidationTab, AppTheme.TitleText);
+    _previewCaption = UiKit.MonoLabel("", 11, AppTheme.TitleText);
     _previewCaption.AddThemeFontOverride("font", AppTheme.HeadingFont);
     _previewCaption.ClipText = true;
     _previewCaption.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;

@@ -66,7 +66,7 @@ internal sealed partial class BodyStudioSceneController
 		GroundStationToggle = (UiToggle)UiKit.ToggleRow(T("Network ground station"), GroundStation, on => GroundStation = on);
 		content.AddChild(GroundStationToggle);
 		content.AddChild(UiKit.BodyLabel(T("Uncrewed craft in worlds with the communication network take commands while they can see a ground station."),
-			ValidationTab, AppTheme.TextSecondary));
+			11, AppTheme.TextSecondary));
 		Importance = Definition.MapImportance;
 		content.AddChild(MapImportanceRow(Importance, value => Importance = value));
 		ErrorLabel = UiKit.BodyLabel("", 12, AppTheme.DangerBright);
@@ -604,7 +604,7 @@ internal sealed partial class BodyStudioSceneController
         groundStation = def.GroundStation;
         content.AddChild(UiKit.ToggleRow(T("Network ground station"), groundStation, SetGroundStation));
         content.AddChild(UiKit.BodyLabel(T("Uncrewed craft in worlds with the communication network take commands while they can see a ground station."),
-            ValidationTab, AppTheme.TextSecondary));
+            11, AppTheme.TextSecondary));
         error = UiKit.BodyLabel("", 12, AppTheme.DangerBright);
 
         AddSection(content, T("POSITION"));

@@ -310,7 +310,7 @@ internal sealed partial class BodyStudioSceneController
             (int)current, choice => changed((MapImportance)choice)));
         row.AddChild(UiKit.BodyLabel(
             Loc.T("Major labels show from far away, notable ones as you approach, minor ones only up close."),
-            ValidationTab, AppTheme.TextDim));
+            11, AppTheme.TextDim));
         return row;
     }
 

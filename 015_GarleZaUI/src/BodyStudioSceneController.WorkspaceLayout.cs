@@ -432,7 +432,7 @@ internal sealed partial class BodyStudioSceneController
     {
         var row = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ShrinkEnd };
         row.AddThemeConstantOverride("separation", 0);
-        _previewWarpLabel = UiKit.MonoLabel(WarpLabel(_previewWarp), ValidationTab, AppTheme.TextPrimary);
+        _previewWarpLabel = UiKit.MonoLabel(WarpLabel(_previewWarp), 11, AppTheme.TextPrimary);
         _previewWarpLabel.HorizontalAlignment = HorizontalAlignment.Center;
         _previewWarpLabel.VerticalAlignment = VerticalAlignment.Center;
         _previewWarpLabel.CustomMinimumSize = new Vector2(AppTheme.S(40), 0f);
