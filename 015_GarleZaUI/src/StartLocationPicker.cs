@@ -238,7 +238,7 @@ public static class StartLocationPicker
         if (StarSearchPanel.IsShortScreen)
         {
             filter.PlaceholderText = Loc.T("Filter");
-            UiKit.ApplySearchField(filter, new Vector2(300, 36), FilterThreshold);
+            UiKit.ApplySearchField(filter, new Vector2(300, 36), 12);
             filter.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
             modal.HeaderExtras.Visible = true;
             modal.HeaderExtras.AddChild(filter);
