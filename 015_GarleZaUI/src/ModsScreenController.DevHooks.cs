@@ -360,7 +360,7 @@ internal sealed partial class ModsScreenController
 			// (int)(80 * 53 / 106.666664) = 39, so x runs from 41 to 118. Row 0 draws nothing.
 			int halfWidth = y < 106 ? (int)(80f * y / 106.666664f) : 80;
 			for (int x = 80 - halfWidth; x < 80 + halfWidth; x++)
-				image.SetPixel(x, y, y % 80 < PartThumbnailsPerFrame && y > 106 ? seam : hull);
+				image.SetPixel(x, y, y % 80 < 12 && y > 106 ? seam : hull);
 		}
 		var settings = ShineSettings.Default;
 		settings = settings with { Style = style switch { "panel" => ShineStyle.Panel, "dome" => ShineStyle.Dome, _ => ShineStyle.Round } };

@@ -510,7 +510,7 @@ internal sealed partial class ModsScreenController
             shelf.AddChild(UiKit.BodyLabel(
                 Loc.T("Pictures uploaded to this mod that the pictures above do not use. ADD puts one on the part."),
                 11, AppTheme.TextSecondary));
-            Label checking = UiKit.SansLabel(Loc.T("Checking which pictures are in use"), PartThumbnailsPerFrame, AppTheme.TextSecondary);
+            Label checking = UiKit.SansLabel(Loc.T("Checking which pictures are in use"), 12, AppTheme.TextSecondary);
             shelf.AddChild(checking);
             // The draft is turned into text on the main thread and parsed again inside the task,
             // so the worker never touches the live JSON tree.
