@@ -332,7 +332,7 @@ public static partial class PartDefCodec
     /// <summary>Colony and terrain component blocks.</summary>
     private static void ColonyComponentsFrom(JsonObject json, string path, CodecErrors errors, ComponentSet set)
     {
-        var r = new Rd { json = json, errors = errors, path = path };
+        var r = new ParseContext { json = json, errors = errors, path = path };
         if (TryBlock("extractor", out var e, ref r))
         {
             set.Extractor = new ExtractorSpec

@@ -109,7 +109,7 @@ namespace GarleZa.Mods.Codec
         /// <paramref name="block"/>. An absent key returns <see langword="false"/> (the default still applies); a
         /// non-object adds a "must be an object" diagnostic at <c>path.key</c>.
         /// </summary>
-        private static bool TryBlock(string key, out JsonObject? block, ref Rd r)
+        private static bool TryBlock(string key, out JsonObject? block, ref ParseContext r)
         {
             // The out value is set before any return, so it is null whenever the result is false.
             block = null;
@@ -129,7 +129,7 @@ namespace GarleZa.Mods.Codec
         /// type/range is rejected, with a "must be min to max" diagnostic at <c>block.key</c>).
         /// </summary>
         private static double Num(JsonObject block, string blockKey, string key, double fallback,
-            double min, double max, ref Rd r)
+            double min, double max, ref ParseContext r)
         {
             if (block[key] is null)
                 return fallback;
@@ -199,7 +199,7 @@ namespace GarleZa.Mods.Codec
 
         // Shared parse context. `json` is the whole part-def object; `path` is the current path prefix for nested blocks.
         [StructLayout(LayoutKind.Auto)]
-        private struct Rd
+        private struct ParseContext
         {
             public JsonObject json;
             public CodecErrors errors;
@@ -207,7 +207,7 @@ namespace GarleZa.Mods.Codec
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct BombRd
+        private struct BombParseContext
         {
             public JsonObject o;
             public CodecErrors errors;
