@@ -5,7 +5,7 @@ using GarleZa.Core.Bodies;
 namespace GarleZa.Mods;
 
 /// <summary>
-/// A body that shows a picture but spells no <c>water.map</c> gets one baked from the picture (idea 2).
+/// A body that shows a picture but spells no <c>water.map</c> gets one baked from the picture.
 /// <para>Every step lives here, so each caller takes the same fork.</para></summary>
 public static class DerivedWaterMap {
     /// <summary>Turns picture bytes into what <see cref="WaterMapBaker"/> reads, or null when they do not decode.

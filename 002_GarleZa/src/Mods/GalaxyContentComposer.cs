@@ -7,17 +7,17 @@ using GarleZa.Core.Galaxy;
 namespace GarleZa.Mods;
 
 /// <summary>
-/// What mods did to the galaxy (idea 5c step 4a): the star systems they edited, where - if anywhere - a new world starts,
-/// and the deep-sky layer (idea 5d), composed into one overlay the host then takes into possession.
+/// What mods did to the galaxy: the star systems they edited, where - if anywhere - a new world starts,
+/// and the deep-sky layer, composed into one overlay the host then takes into possession.
 /// </summary>
 public static class GalaxyContentComposer
 {
     /// <param name="earlier">
-    /// Layers earlier load plans added, by the system they edited - step 5b's A+B survey. A
+    /// Layers earlier load plans added, by the system they edited. A
     /// catalogue that no longer holds such a system is valid when one of them added it.
     /// </param>
     /// <param name="tolerant">
-    /// Step 6's rule: a system that is legitimately not in this version's galaxy is dropped with a
+    /// A system that is legitimately not in this version's galaxy is dropped with a
     /// warning instead of failing the load. A standalone mod still fails on a miss, which is what an
     /// author testing their own file wants.
     /// </param>
@@ -32,7 +32,7 @@ public static class GalaxyContentComposer
         // sections that read cleanly.
         if (manifest.HasDeepSky && ReadDeepSky(manifest, errors) is { } deepSkyLayer)
         {
-            // A data-only host has no DeepSkyComposer and no deep-sky section to stage (idea 5d §6e) - passing
+            // A data-only host has no DeepSkyComposer and no deep-sky section to stage - passing
             // one means the caller decided otherwise, which is a programming error, not a content error.
             if (deepSky is null) throw new InvalidOperationException("Pass a DeepSkyComposer to stage deep-sky edits.");
             staged.DeepSky = deepSky.Stage(deepSkyLayer, errors, tolerant);
@@ -68,7 +68,7 @@ public static class GalaxyContentComposer
             // edited twice.
             if (layer.SystemId == "sol")
             {
-                // Home bodies keep their own codec, path and sparse source blame (idea 5c step 6 §4).
+                // Home bodies keep their own codec, path and sparse source blame.
                 errors.Add(where + ": the home system is edited through 'bodies', not 'starSystems'");
                 continue;
             }
@@ -105,7 +105,7 @@ public static class GalaxyContentComposer
     }
 
     /// <summary>
-    /// Star-system pictures for the pack prepare's staged edits (idea 5c step 9c), by the id their source would
+    /// Star-system pictures for the pack prepare's staged edits, by the id their source would
     /// have in the merged catalogue. The walk reads exactly the bodies the composition starts from - each
     /// edited system's last whole-system picture, then the layers written on top.
     /// </summary>
@@ -168,7 +168,7 @@ public static class GalaxyContentComposer
         return sources;
     }
 
-    /// <summary>The deep-sky layer (idea 5d) the manifest declares, or null when a section failed to read or
+    /// <summary>The deep-sky layer the manifest declares, or null when a section failed to read or
     /// adds an id that does not look like author.name.</summary>
     public static DeepSkyLayer? ReadDeepSky(ModManifest manifest, CodecErrors errors)
     {
@@ -206,7 +206,7 @@ public static class GalaxyContentComposer
 
     /// <summary>
     /// Judges a composed overlay in the form the CLI's badge reports: the first problem with the mod
-    /// that owns it (idea 5c step 1D.1).
+    /// that owns it.
     /// </summary>
     public static Outcome Validate(GalaxyOverlay overlay, IReadOnlyDictionary<string, BodyDef> homeBodies,
         IReadOnlyDictionary<string, StructureDef> structures, bool tolerant = false)
@@ -252,7 +252,7 @@ public static class GalaxyContentComposer
     }
 
     /// <summary>
-    /// Offline (idea 5c step 6): a mod keeps working as the galaxy grows, so one edit that no
+    /// Offline: a mod keeps working as the galaxy grows, so one edit that no
     /// longer applies is set aside with a warning rather than sinking the whole plan. Edits go
     /// first, then layers that edit nothing at all, then the starting place.
     /// </summary>
@@ -325,7 +325,7 @@ public static class GalaxyContentComposer
     }
 
     /// <summary>
-    /// Where a chosen world may start, or null (idea 5c step 4d). Shared with the editor's
+    /// Where a chosen world may start, or null. Shared with the editor's
     /// preview so the one legality rule has one home.
     /// </summary>
     public static string? StartIssue(GalaxyOverlay overlay, StartLocation start,
@@ -361,11 +361,11 @@ public static class GalaxyContentComposer
         public List<StarSystemLayer> Layers { get; } = new();
         public StartLocation? Start { get; set; }
 
-        /// <summary>The deep-sky composition (idea 5d), or null.</summary>
+        /// <summary>The deep-sky composition, or null.</summary>
         public DeepSkyComposer.Staged? DeepSky { get; set; }
 
         /// <summary>Edits this version of the galaxy turns out not to fit - dropped with a warning instead of
-        /// sinking the load (idea 5c step 6).</summary>
+        /// sinking the load.</summary>
         public List<string> Warnings { get; } = new();
     }
 
@@ -376,7 +376,7 @@ public static class GalaxyContentComposer
         /// <summary>The (modId, error) pair of the first problem, or null.</summary>
         public (string ModId, string Error)? Failure { get; init; }
 
-        /// <summary>Lines to log (idea 5c step 4b) - left out changes and a dropped start.</summary>
+        /// <summary>Lines to log - left out changes and a dropped start.</summary>
         public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
         public IReadOnlyList<string> Notes { get; init; } = Array.Empty<string>();
     }

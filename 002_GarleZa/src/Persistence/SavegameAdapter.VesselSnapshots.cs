@@ -29,17 +29,17 @@ public static partial class SavegameAdapter
         // capacity then comes out as zero, while crew still reads the vessel's own null blueprint.
         var bp = v.Blueprint ?? new GridBlueprint { Name = v.Id, Parts = Array.Empty<GridPart>() };
         var disabled = new List<string>(v.State.DisabledEngineIds);
-        var litSolids = new List<string>(v.State.LitSolidIds);              // plan §5.31
+        var litSolids = new List<string>(v.State.LitSolidIds);
         // Ordinal sort keeps the written order independent of set enumeration order and of
         // culture.
-        litSolids.Sort(StringComparer.Ordinal);                             // canonical order (MP-1/3)
+        litSolids.Sort(StringComparer.Ordinal);                             // canonical order
         var disabledWheels = new List<string>(v.State.DisabledWheelIds);
-        var disabledControlSurfaces = new List<string>(v.State.DisabledControlSurfaceIds); // plan §4.41
-        disabledWheels.Sort(StringComparer.Ordinal);                        // canonical order (MP3)
-        disabledControlSurfaces.Sort(StringComparer.Ordinal);               // canonical order (MP3)
-        var drillsOn = new List<string>(v.State.ActiveDrillIds);            // plan §4.48
+        var disabledControlSurfaces = new List<string>(v.State.DisabledControlSurfaceIds);
+        disabledWheels.Sort(StringComparer.Ordinal);                        // canonical order
+        disabledControlSurfaces.Sort(StringComparer.Ordinal);               // canonical order
+        var drillsOn = new List<string>(v.State.ActiveDrillIds);
         drillsOn.Sort(StringComparer.Ordinal);
-        var pistonsOut = new List<string>(v.State.PistonOutIds);            // plan §4.50
+        var pistonsOut = new List<string>(v.State.PistonOutIds);
         pistonsOut.Sort(StringComparer.Ordinal);
         // Persist whole kWh so mod manifest `maxChargeKwh` changes do not repeat
         // the proportional seed every time a save loads.
@@ -49,7 +49,7 @@ public static partial class SavegameAdapter
         double? charge = maxCharge <= 0.0
             ? null
             : ClampChargeKwh(v.State.ChargeKwh, maxCharge);
-        // Per-battery charge (plan §4.49, D.56) -> string-keyed dict. NULL for
+        // Per-battery charge -> string-keyed dict. NULL for
         // part-less defs (no batteries).
         Dictionary<string, double>? batteryCharge = null;
         // Per-battery charge is written only when the blueprint has capacity and some cell has a
@@ -58,14 +58,14 @@ public static partial class SavegameAdapter
             batteryCharge = new Dictionary<string, double>(v.State.BatteryChargeKwh.Count);
             foreach (var (id, c) in v.State.BatteryChargeKwh) batteryCharge[id] = c;
         }
-        // Isolated batteries (D.67) — omitted unless the player cut any (gate 8).
+        // Isolated batteries — omitted unless the player cut any.
         List<string>? isolatedBatteries = null;
         // Omitted unless at least one battery is isolated.
         if (v.State.IsolatedBatteryIds.Count > 0) {
             isolatedBatteries = new List<string>(v.State.IsolatedBatteryIds);
             isolatedBatteries.Sort(StringComparer.Ordinal);
         }
-        // Generator-off set — omitted unless any part is off or starts off (gate 8).
+        // Generator-off set — omitted unless any part is off or starts off.
         List<string>? generatorOffIds = null;
         // Written even when empty if any blueprint part starts with its generator off. In that
         // case the save tells an empty set apart from an absent one.
@@ -73,30 +73,30 @@ public static partial class SavegameAdapter
             generatorOffIds = new List<string>(v.State.GeneratorOffIds);
             generatorOffIds.Sort(StringComparer.Ordinal);
         }
-        // Per-part temperature (D.52).
+        // Per-part temperature.
         var heat = new Dictionary<string, double>(v.State.PartTemperatureK);
         var scorch = new Dictionary<string, PartScorchState>(v.State.PartScorch);
-        // Deployables (D.57).
+        // Deployables.
         var deployed = new List<string>(v.State.DeployedDeployableIds);
         deployed.Sort(StringComparer.Ordinal);
         var deployFrac = new Dictionary<string, double>(v.State.DeployableFraction);
-        // Cargo bays (D.63).
+        // Cargo bays.
         var bays = new List<string>(v.State.CargoBayOpenIds);
         bays.Sort(StringComparer.Ordinal);
         var bayFrac = new Dictionary<string, double>(v.State.CargoBayFraction);
-        // Cabin lights (E23-group-3).
+        // Cabin lights.
         var cabinLights = new List<string>(v.State.CabinLightsOnIds);
         cabinLights.Sort(StringComparer.Ordinal);
-        // Weapon timers (D.65).
+        // Weapon timers.
         var weaponStart = new Dictionary<string, double>(v.State.WeaponStartedAt);
-        // TACTIC-86 grabber anchors.
+        // Grabber anchors.
         var grabbers = new List<GrabberAnchorSnapshot>();
         foreach (var artefact in v.State.GrabberAnchors.Values)
             grabbers.Add(SnapshotAnchor(artefact));
         // Anchors come from dictionary values, whose order is not defined, so they are sorted by
         // part id to keep saves stable.
         grabbers.Sort((a, b) => string.CompareOrdinal(a.PartInstanceId, b.PartInstanceId));
-        // Hinges (plan §4.51).
+        // Hinges.
         var unlockedJoints = new List<string>(v.State.UnlockedJointIds);
         unlockedJoints.Sort(StringComparer.Ordinal);
         var jointAngle = new Dictionary<string, double>(v.State.JointAngle);
@@ -119,7 +119,7 @@ public static partial class SavegameAdapter
             CommClosedBy = v.CommClosedBy,
             Beacon = v.Beacon,
             Name = v.Name,
-            // AUDIT-58 — cosmetic icon override; null when none is set.
+            // Cosmetic icon override; null when none is set.
             MapIcon = v.MapIconOverride is { } mi ? mi.ToString() : null,
             MapColorArgb = v.MapColorArgb,
             PrimaryBodyId = primaryBodyId ?? v.PrimaryBody.Id,
@@ -150,12 +150,12 @@ public static partial class SavegameAdapter
             HazardAlertsMuted = v.HazardAlertsMuted,
             Abandoned = v.Abandoned,
             DisabledEngineIds = disabled,
-            DisabledEngineIdsPresent = true,         // always serialized, even empty (MP3)
-            LitSolidIds = litSolids,                 // already sorted (MP3)
-            DisabledWheelIds = disabledWheels,       // already sorted (MP3)
-            DisabledWheelIdsPresent = true,          // always serialized, even empty (MP3)
-            DisabledControlSurfaceIds = disabledControlSurfaces, // already sorted (MP3)
-            DisabledControlSurfaceIdsPresent = true, // always serialized even empty (MP3)
+            DisabledEngineIdsPresent = true,         // always serialized, even empty
+            LitSolidIds = litSolids,                 // already sorted
+            DisabledWheelIds = disabledWheels,       // already sorted
+            DisabledWheelIdsPresent = true,          // always serialized, even empty
+            DisabledControlSurfaceIds = disabledControlSurfaces, // already sorted
+            DisabledControlSurfaceIdsPresent = true, // always serialized even empty
             ActiveDrillIds = drillsOn,               // already sorted
             PistonOutIds = pistonsOut,               // already sorted
             ChargeKwh = charge,
@@ -182,7 +182,7 @@ public static partial class SavegameAdapter
             FlightLog = FlightLogToSnapshots(v.FlightLog),
             Stages = new List<StageSpec>(v.Stages),
             CrewByPart = CrewToSnapshots(v),
-            // M3 control claims + D.93A ownership — omitted when empty.
+            // Control claims + ownership — omitted when empty.
             ControlClaimByPart = v.State.ControlClaimByPart.Count == 0 ? null
                 : new Dictionary<string, string>(v.State.ControlClaimByPart),
             BuilderByPart = v.State.BuilderByPart.Count == 0 ? null
@@ -451,7 +451,7 @@ public static partial class SavegameAdapter
             CultureInfo.InvariantCulture, out var value) ? value : 0;
     }
 
-    // plan §5.27c — flight-program runner ↔ wire JSON via FlightProgramRuntimeCodec.
+    // Flight-program runner ↔ wire JSON via FlightProgramRuntimeCodec.
     private static JsonObject? EncodeAutomation(IFlightAutomation automation,
             FlightProgram? installedProgram = null) =>
         automation is FlightProgramRunner runner

@@ -50,7 +50,7 @@ public static class StructureDefCodec
             return null;
         }
 
-        // Presentation metadata (MAP-5): the map's category-chip filter (mapGroup, absent
+        // Presentation metadata: the map's category-chip filter (mapGroup, absent
         // → render by the surface-structure tier default) and significance filter
         // (mapImportance, absent → notable). Both optional, both round-tripped.
         bool isSpawnPad = OptionalBool(json, "isSpawnPad", false);
