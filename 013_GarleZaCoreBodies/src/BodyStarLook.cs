@@ -4,14 +4,14 @@ namespace GarleZa.Core.Bodies;
 
 /// <summary>
 /// Hand-pins every star-surface knob, overriding the archetype default and
-/// anything the auto-derived ramp decided (Feature #55). Unlike the factory
+/// anything the auto-derived ramp decided. Unlike the factory
 /// looks, a hand look paints the same everywhere the star is seen - that is the
 /// point of `star_look` being a per-body hand-look; there is no user prefs
 /// toggle to override it.
 ///
 /// A present value always wins, even at archetype-default strength. Only a
 /// *key absent from a push-set* falls back to the staged auto-derived look -
-/// that is the reserve design (#55 locked-in decisions), and it belongs at the
+/// that is the reserve design, and it belongs at the
 /// tool layer where the push-set's key presence is actually knowable.
 ///
 /// Every field is nullable, exactly like [BodyRingsLook]: `null` means "keep
@@ -99,7 +99,7 @@ public sealed record BodyStarLook
 
 /// <summary>
 /// The dimming-dips table the producer ran, echoed to the renderer verbatim
-/// (Feature #55 addendum - handroll, not the manifest's "dimming_events").
+/// (handroll, not the manifest's "dimming_events").
 /// One uniform produces every event, dip and occultation alike.
 /// </summary>
 public sealed record StarDimmingDef
