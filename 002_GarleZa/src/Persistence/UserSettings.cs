@@ -23,11 +23,11 @@ public sealed class UserSettings
     public const double MaxUiScale = 1.3;
 
     /// <summary>Frame rate cap.</summary>
-    public int FpsCap { get; set; } = 60;
+    public int FpsCap { get; set; } = DefaultFpsCap;
     /// <summary>Vertical sync.</summary>
     public bool Vsync { get; set; } = true;
     /// <summary>Root UI scale.</summary>
-    public double UiScale { get; set; } = 1.0;
+    public double UiScale { get; set; } = DefaultUiScale;
 
     public bool LightMode { get; set; }
 
@@ -72,7 +72,7 @@ public sealed class UserSettings
     /// This initializer does not go through the setter, so it must stay within the Min/Max range
     /// below and equal DefaultOrbitTrajectorySections.
     /// </summary>
-    private int _orbitTrajectorySections = 6;
+    private int _orbitTrajectorySections = DefaultOrbitTrajectorySections;
 
     /// <summary>
     /// Number of trajectory chunks sampled in the map view (3…20). Higher looks smoother but costs more CPU.
@@ -129,7 +129,7 @@ public sealed class UserSettings
     /// <summary>
     /// This initializer bypasses the clamp, so it must stay within 0..DefaultDebrisKeepPercent.
     /// </summary>
-    private int _debrisKeepPercent = 100;
+    private int _debrisKeepPercent = DefaultDebrisKeepPercent;
 
     /// <summary>Master volume scalar (0..1) applied on top of every audio bus.</summary>
     public double VolumeMaster { get; set; } = 1.0;
