@@ -425,7 +425,7 @@ public static partial class PartDefCodec {
         if (look.MarkingStyleId != null) json["markingStyle"] = look.MarkingStyleId;
         if (look.SurfaceStyleId != null) json["surfaceStyle"] = look.SurfaceStyleId;
         if (look.TintRgb is int tint)
-            json["tint"] = ColorHex.Format((uint)(0xFF000000 | (uint)tint));
+            json["tint"] = ColorHex.Format(0xFF000000 | (uint)tint);
         return json;
     }
 
