@@ -106,8 +106,7 @@ internal static class WaterPlanetGeometry
         // that to 0.85, so the result always lies in [0,1).
         double normalised =
             (texel + 0.5 - mapSize * 0.5) * metresPerTexel / period;
-        double fractional = normalised - Math.Floor(normalised);
-        return fractional;
+        return normalised - Math.Floor(normalised);
     }
 
     internal static double CameraDepth(Bodies.CelestialBody body, Maths.Vec2D position)

@@ -54,7 +54,6 @@ public readonly record struct PaletteTab
 	{
 		[DebuggerStepThrough]
 		static string Suffix(BuilderPaletteTab s, string? m) => m ?? s.ToString();
-		string result = Suffix(_stock, ModCategory);
-		return result;
+		return Suffix(_stock, ModCategory);
 	}
 }
