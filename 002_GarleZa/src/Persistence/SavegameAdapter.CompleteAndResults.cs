@@ -59,7 +59,7 @@ namespace GarleZa.Persistence;
                 var dropIds = new HashSet<string>(StringComparer.Ordinal);
                 var collected = new List<CollectedRocksRecord>();
 
-                // Heads only (DA30 two-source invariant): OWN/PART/CREW/LANDED live
+                // Heads only (two-source invariant): OWN/PART/CREW/LANDED live
                 // ONLY in a system wrapper and are splayed in by offload, so the live
                 // root's maps hold nothing but Sol (activation moved the crew Sol->
                 // wrapper while _root still spoke for it). Copying _root's whole map
@@ -156,7 +156,7 @@ namespace GarleZa.Persistence;
                     // overwriting: a store transfer (Sol->wrapper, leaving Sol's
                     // ORIGINAL mapping behind) otherwise lands on the live wrapper's
                     // entry. Heads OWN = head _root + wrapper numberings' legacy
-                    // maps (DA30) — the same must hold at a foreign save (DA33).
+                    // maps — the same must hold at a foreign save.
                     if (!rootOwnsProvenance) {
                         MergeOwners(owners, world.CrewOwners);
                         MergeOwners(partOwners, world.PartOwners);
@@ -194,7 +194,7 @@ namespace GarleZa.Persistence;
 
                 // Every worked system's snapshot clock, not only the ones that
                 // travelled through Sol itself. A traveler arrives AT Sol and
-                // flies straight to another system (DA33) — the systems never
+                // flies straight to another system — the systems never
                 // into the archives, so without this the save recorded no
                 // clock for intermediates and every load mid-journey restarted
                 // them at Sol's current time.
@@ -222,7 +222,7 @@ namespace GarleZa.Persistence;
                         }
                     }
                 }
-                // The root clock is ALWAYS a distinct field (DA31): Sol's binding
+                // The root clock is ALWAYS a distinct field: Sol's binding
                 // rate only equals its storage offset at epoch zero, and a fresh
                 // Data.s carries no relativity block at all.
                 var relativity = save.Relativity ?? new SavedRelativity {
