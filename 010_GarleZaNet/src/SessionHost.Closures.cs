@@ -12,17 +12,17 @@ namespace GarleZa.Net;
 
 public sealed partial class SessionHost
 {
-    private sealed partial class cf
+    private sealed partial class EvaDraftClosure
     {
         public string draftCheckpointError;
         public GarleZa.Core.Sim.EvaDraftConstruction.DraftResult committed;
         public string editing;
-        public Scope asg;
+        public Scope scope;
 
         /// <summary>What the draft closures share: the host, the domain, the builder and their suit.</summary>
         internal sealed class Scope
         {
-            public SessionHost ase;
+            public SessionHost host;
             public AuthorityDomainRuntime runtime;
             public Peer peer;
             public string suitId;
@@ -35,7 +35,7 @@ public sealed partial class SessionHost
         /// </summary>
         internal GarleZa.Core.Sim.EvaBuildRefusal CheckpointDraft(GarleZa.Core.Sim.WorldState staged)
         {
-            draftCheckpointError = asg.ase.EvaBatchCheckpointRefusal(staged);
+            draftCheckpointError = scope.host.EvaBatchCheckpointRefusal(staged);
             if (draftCheckpointError != null)
                 return GarleZa.Core.Sim.EvaBuildRefusal.PersistenceClaimChanged;
             return GarleZa.Core.Sim.EvaBuildRefusal.None;
@@ -45,7 +45,7 @@ public sealed partial class SessionHost
         {
             // Call only after CheckpointDraft returned None, so nothing is published for a refused
             // checkpoint.
-            asg.ase.PublishEvaDraft(asg.runtime, committed, asg.peer.Id);
+            scope.host.PublishEvaDraft(scope.runtime, committed, scope.peer.Id);
         }
     }
 
@@ -54,14 +54,14 @@ public sealed partial class SessionHost
         public string checkpointError;
         public GarleZa.Core.Sim.EvaDraftConstruction.BatchResult committedBatch;
         public List<GarleZa.Core.Sim.EvaDraftConstruction.BatchOperation> operations;
-        public cf draft;
+        public EvaDraftClosure draft;
 
         /// <summary>
         /// Same rule as CheckpointDraft, with the text kept in checkpointError for this batch.
         /// </summary>
         internal GarleZa.Core.Sim.EvaBuildRefusal CheckpointBatch(GarleZa.Core.Sim.WorldState staged)
         {
-            checkpointError = draft.asg.ase.EvaBatchCheckpointRefusal(staged);
+            checkpointError = draft.scope.host.EvaBatchCheckpointRefusal(staged);
             if (checkpointError != null)
                 return GarleZa.Core.Sim.EvaBuildRefusal.PersistenceClaimChanged;
             return GarleZa.Core.Sim.EvaBuildRefusal.None;
@@ -69,7 +69,7 @@ public sealed partial class SessionHost
 
         internal void PublishBatch()
         {
-            draft.asg.ase.PublishEvaDraftBatch(draft.asg.runtime, committedBatch, operations, draft.asg.peer.Id);
+            draft.scope.host.PublishEvaDraftBatch(draft.scope.runtime, committedBatch, operations, draft.scope.peer.Id);
         }
     }
 
@@ -78,11 +78,11 @@ public sealed partial class SessionHost
         public string editCheckpointError;
         public GarleZa.Core.Sim.EvaDraftConstruction.DraftResult committedEdit;
         public GarleZa.Core.Rocket.Blueprint.GridBlueprint original;
-        public cf draft;
+        public EvaDraftClosure draft;
 
         internal GarleZa.Core.Sim.EvaBuildRefusal CheckpointEdit(GarleZa.Core.Sim.WorldState staged)
         {
-            editCheckpointError = draft.asg.ase.EvaBatchCheckpointRefusal(staged);
+            editCheckpointError = draft.scope.host.EvaBatchCheckpointRefusal(staged);
             if (editCheckpointError != null)
                 return GarleZa.Core.Sim.EvaBuildRefusal.PersistenceClaimChanged;
             return GarleZa.Core.Sim.EvaBuildRefusal.None;
@@ -90,7 +90,7 @@ public sealed partial class SessionHost
 
         internal void PublishEdit()
         {
-            draft.asg.ase.PublishEvaDraftEdit(draft.asg.runtime, committedEdit, draft.asg.suitId, draft.editing, original, draft.asg.peer.Id);
+            draft.scope.host.PublishEvaDraftEdit(draft.scope.runtime, committedEdit, draft.scope.suitId, draft.editing, original, draft.scope.peer.Id);
         }
     }
 
