@@ -15,7 +15,7 @@ namespace GarleZa.Net;
 
 public sealed partial class SessionHost
 {
-    // The known-peer ledger's account defence (#3 of the account-claim follow-up): a peer never promised an
+    // The known-peer ledger's account defence: a peer never promised an
     // identity names itself anonymously; a promised identity must prove a key that joined for it before, and an
     // unrecorded one whose identity the world still holds things for joins anonymously too, noticed why.
 
@@ -447,7 +447,7 @@ public sealed partial class SessionHost
     }
 
     /// <summary>Whether a key identity is banned here, by its own ban or by an identity ban whose recorded key
-    /// identity it is (#3).</summary>
+    /// identity it is.</summary>
     private bool IsKeyBanned(string keyIdentity)
     {
         if (Bans.IsKeyBanned(keyIdentity))
@@ -474,7 +474,7 @@ public sealed partial class SessionHost
         return false;
     }
 
-    /// <summary>Tells a joiner who was let in anonymously why (#3).</summary>
+    /// <summary>Tells a joiner who was let in anonymously why.</summary>
     private void NotifyIdentityOutcome(Peer peer)
     {
         // At most one notice, with the unrecorded case first.
