@@ -193,8 +193,8 @@ internal sealed class SessionMessageChannel
     {
         message = null;
         if (fragment.Length < 2 || fragment[0] != Mark ||
-            fragment[1] is not (byte)MessageMark
-                and not (byte)AckMark) return SessionMessageReceive.NotMessage;
+            fragment[1] is not MessageMark
+                and not AckMark) return SessionMessageReceive.NotMessage;
         if (fragment[1] == AckMark)
         {
             // Acknowledgements travel only on the control lane.
