@@ -10,16 +10,16 @@ namespace GarleZa.UI;
 
 internal sealed partial class PauseOverlayController
 {
-    private sealed partial class gj
+    private sealed partial class RoomPublisher
     {
         // The dialog a room is published from: the overlay, its key and status line, the host
         // the room is attached to, and whether the dialog is still the current one.
-        public PauseOverlayController btg;
+        public PauseOverlayController owner;
         public Button publish;
         public Label status;
         public SessionHost host;
         public UiModal modal;
-        public Func<bool> btj;
+        public Func<bool> stillCurrent;
 
         /// <summary>
         /// Opens a relay room for this session. If anything ends before the host takes the
@@ -28,27 +28,27 @@ internal sealed partial class PauseOverlayController
         internal async void PublishRoom()
         {
             // This guard makes a second press ignored while the awaits below are still pending.
-            if (btg._publishingRoom)
+            if (owner._publishingRoom)
                 return;
-            btg._publishingRoom = true;
+            owner._publishingRoom = true;
             publish.Disabled = true;
             status.Text = Loc.T("Creating a room...");
             RelayHostListener listener = null;
             try
             {
                 var relay = await MultiplayerRelay.CreateAsync();
-                // Each await can resume after the overlay's state has changed, so btj() is checked
+                // Each await can resume after the overlay's state has changed, so stillCurrent() is checked
                 // again before every next step.
-                if (!btj())
+                if (!stillCurrent())
                     return;
                 var code = await relay.CreateRoomAsync();
-                if (!btj())
+                if (!stillCurrent())
                     return;
                 var transport = await relay.OpenHostAsync(code, host.HostName, TimeSpan.FromSeconds(10));
                 // The listener gets a factory that reopens the host transport with the same room
                 // code, host name and 10 second timeout.
                 listener = new RelayHostListener(transport, async () => await relay.OpenHostAsync(code, host.HostName, TimeSpan.FromSeconds(10))) { Log = GD.Print };
-                if (!btj())
+                if (!stillCurrent())
                     return;
                 if (!host.TryAttachRoom(code, listener))
                 {
@@ -59,23 +59,23 @@ internal sealed partial class PauseOverlayController
                 // it.
                 listener = null;
                 modal.Close();
-                btg.RebuildLater();
+                owner.RebuildLater();
             }
             catch (Exception)
             {
                 // A failure here leaves the existing session untouched, and the message tells the
                 // player so.
-                if (btj())
+                if (stillCurrent())
                     status.Text = Loc.T("Could not create a room. Check your connection and try again. Current players are still connected.");
             }
             finally
             {
                 listener?.Close();
-                btg._publishingRoom = false;
+                owner._publishingRoom = false;
                 // The button may have been freed during the awaits, so its validity is checked
                 // before use.
-                if (btg._publishRoomButton != null && GodotObject.IsInstanceValid(btg._publishRoomButton))
-                    btg._publishRoomButton.Disabled = false;
+                if (owner._publishRoomButton != null && GodotObject.IsInstanceValid(owner._publishRoomButton))
+                    owner._publishRoomButton.Disabled = false;
             }
         }
     }

@@ -492,14 +492,14 @@ internal sealed partial class PauseOverlayController
 #else
         // The request runs in the publisher; it writes to this dialog only while the dialog is
         // still the current one.
-        publish.Pressed += new gj
+        publish.Pressed += new RoomPublisher
         {
-            btg = this,
+            owner = this,
             publish = publish,
             status = status,
             host = host,
             modal = modal,
-            btj = () => !dismissed
+            stillCurrent = () => !dismissed
                 && ReferenceEquals(_sharingModal, modal)
                 && GodotObject.IsInstanceValid(modal)
                 && GodotObject.IsInstanceValid(status),
