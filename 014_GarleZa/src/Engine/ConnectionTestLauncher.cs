@@ -6,7 +6,7 @@ using GarleZa.Persistence;
 namespace GarleZa.Engine;
 
 /// <summary>
-/// Everything the context-free connection test (#93) needs that is engine-side: a device snapshot
+/// Everything the context-free connection test needs that is engine-side: a device snapshot
 /// read from <c>OS</c>/<see cref="MultiplayerRelay"/>, the <see cref="ConnectionTestRunner"/> wiring,
 /// and the deep link that prefills the support-email body. Kept out of <c>GarleZa.Net</c> —
 /// which stays engine-agnostic — and out of the Settings screen, whose job is presentation.

@@ -5,7 +5,7 @@ using System.Runtime.ExceptionServices;
 namespace GarleZa.Engine;
 
 /// <summary>
-/// Lets a player with the AppImage — and nothing else — produce two logs worth sending (#99):
+/// Lets a player with the AppImage — and nothing else — produce two logs worth sending:
 /// what *was* happening when it broke, and what the app was doing when it didn't.
 ///
 /// One file holds both, one telling a story from top to bottom, because the asymmetry between those

@@ -10,9 +10,9 @@ using GarleZa.UI;
 namespace GarleZa.Engine;
 
 /// <summary>
-/// The ground-station's place finder (#603): a discovered resource deposit stands on the ground it is
+/// The ground-station's place finder: a discovered resource deposit stands on the ground it is
 /// in — a round token for a metal-rich patch, a triangle for a volatile one — at its site, so a site
-/// comes out with no stepping back to a list (#600). Owned by the flight's draw context and updated by
+/// comes out with no stepping back to a list. Owned by the flight's draw context and updated by
 /// it; the pixel maths lives in the pass, this node only parents the marks, decides tags, and keeps
 /// what is up to date.
 /// </summary>
@@ -20,8 +20,8 @@ public sealed partial class DepositGroundMarks : Node2D
 {
     /// <summary>
     /// Hard ceiling on marks standing at once. A body runs out of deposits within a handful of
-    /// prospects (#601, <see cref="ResourceDeposits.MegatileRegion"/>); this is the always-safe bound
-    /// for a whatever-list (#442), not a tuned cap.
+    /// prospects (<see cref="ResourceDeposits.MegatileRegion"/>); this is the always-safe bound
+    /// for a whatever-list, not a tuned cap.
     /// </summary>
     private const int MaxMarks = 12;
 
@@ -40,8 +40,8 @@ public sealed partial class DepositGroundMarks : Node2D
     private const ulong MinedRefreshMsec = 1000UL;
 
     /// <summary>
-    /// A site tag collapses the moment it would reach the screen's middle band — the content column
-    /// (#596). Reading <c>UiLayout.RightPx</c> there keeps it out of the cockpit overlay and the
+    /// A site tag collapses the moment it would reach the screen's middle band — the content column.
+    /// Reading <c>UiLayout.RightPx</c> there keeps it out of the cockpit overlay and the
     /// breadcrumbs; the brief's "half the width" figure is measured between the side rails and would
     /// sit the tag on top of the body's spot at this camera. With the cockpit's rail
     /// (<see cref="UiLayout.WithCockpitRail"/>) 45% tucks it behind the rail's own left margin too.
@@ -68,15 +68,15 @@ public sealed partial class DepositGroundMarks : Node2D
     private int[] _order = Array.Empty<int>();
     private readonly Dictionary<string, int> _mineCounts = new(StringComparer.Ordinal);
 
-    // The list cache, keyed on the body, the world and the Survey's version (#603's contract — invalidated
+    // The list cache, keyed on the body, the world and the Survey's version (invalidated
     // the way the world's other derived lists are, by a counter every writer bumps). A settlement landing
-    // bumps it too, so the mined bookkeeping (#57) rides along at the same cadence.
+    // bumps it too, so the mined bookkeeping rides along at the same cadence.
     private CelestialBody _body;
     private WorldState _listWorld;
     private int _surveyVersion = -1;
     private ulong _minedMeasuredMsec;
 
-    // Off in space (#603): the node is never freed mid-flight — the flight's rebuild drops it with
+    // Off in space: the node is never freed mid-flight — the flight's rebuild drops it with
     // the map anyway — it just hides, the way the town does.
     private bool _shown = true;
     /// <summary>
@@ -88,16 +88,16 @@ public sealed partial class DepositGroundMarks : Node2D
     /// Whether the place finder reads true this frame (and synced only while <c>OverlayBox.Visible</c>,
     /// so it is already restricted to the chart's site sizes). Language signals:
     ///   - <b>Body:</b> the Ground station's <b>current</b> body, not a mission waypoint.
-    ///   - <b>Discovered only</b> (#600) — the metric/imperial setting never decides a single site.
+    ///   - <b>Discovered only</b> — the metric/imperial setting never decides a single site.
     /// </summary>
     private static bool ShowsFor(WorldState world, Vessel active, CelestialBody body)
     {
         if (world.Galaxy.IsInterstellar(active.Id)) return false;
         if (!DepositProspect.IsProspectBody(world, body)) return false; // dwarf planets prospect too
-        if (world.SurveyView.RevealedCount(body.Id) == 0) return false; // nothing discovered (#600)
+        if (world.SurveyView.RevealedCount(body.Id) == 0) return false; // nothing discovered
 
-        // The ground layer's span film (#484) — height above the surface under us, not over the body's
-        // rim like the surface text (#597); a body the player would not see the ground of (#512)
+        // The ground layer's span film — height above the surface under us, not over the body's
+        // rim like the surface text; a body the player would not see the ground of
         // holds its sites back too.
         var position = active.State.Position;
         double altitude = position.Length;
@@ -129,13 +129,13 @@ public sealed partial class DepositGroundMarks : Node2D
 
         // ---- what is on screen, and in what order ----
         // The ground's screen angle must not come from the queried vessel's position: a twitching
-        // view would twitch every token across the surface even with the body still (#594's measured
+        // view would twitch every token across the surface even with the body still (measured
         // 0.8568°→0.8463° over a pan, constant over a constant camera). The camera's centre holds
         // still during a pan and re-measures the same angle under every token — exact when the body
         // is centred, herringbone (not swim) off-centre, the film's own vocabulary.
         double anchorAngle = Math.Atan2(viewCentre.Y, viewCentre.X);
         // Beyond this off-centre the atan2 sensitivity is what that twitch amplifies into a visible
-        // re-bucket of the ground; a body past the slack is hidden or faint by then (#423's clips),
+        // re-bucket of the ground; a body past the slack is hidden or faint by then,
         // so the angle is simply held at "far" instead.
         double nearSpan = 0.5 * viewSize.Length() / Math.Max(pxPerMetre, 1e-12) * ViewSpanSlack;
         // Tag reach in metres: at 1920 px wide and 0.01 px/m, 0.5 × 0.45 × 1920 / 0.01 = 43,200 m.
@@ -154,12 +154,12 @@ public sealed partial class DepositGroundMarks : Node2D
             count++;
         }
 
-        int capped = Math.Min(count, MaxMarks); // (#600's cap, enforced here even on a stale value)
+        int capped = Math.Min(count, MaxMarks); // (the cap, enforced here even on a stale value)
 
         // Prominence order — nearest the map's centre first — so the kept tags are the sites the
         // player looks at, not the first rows on the disc (a dozen to twenty needs no geometry).
         // Only the places that stand above get ordered; the rest are hidden below — sorting all
-        // revealed hits spent ~45µs here (#603's frame-time bar). Selection sort, not List.Sort:
+        // revealed hits spent ~45µs here. Selection sort, not List.Sort:
         // Array.Sort on the int[] segfaults in this build's mono runtime (a raw CDynamicMethod
         // frame), and sorting by dictionary index is equally deterministic — no Linq on a per-frame path.
         for (int i = 0; i < capped; i++)
@@ -179,7 +179,7 @@ public sealed partial class DepositGroundMarks : Node2D
             }
         }
 
-        // Mined flags — maintained, not recomputed per frame (#57's derived-lists note in #603): the
+        // Mined flags — maintained, not recomputed per frame: the
         // measurement walks the body's megatiles, so it runs at most once a second and only while a
         // mark will actually show.
         if (capped > 0)
@@ -205,7 +205,7 @@ public sealed partial class DepositGroundMarks : Node2D
             if (!mark.Visible) mark.Visible = true;
         }
 
-        // ---- tags: prominence order, skipping whatever would collide (#596's rule) ----
+        // ---- tags: prominence order, skipping whatever would collide ----
         float sPad = AppTheme.Deck.S(4f);
         int kept = 0;
         // Greedy placement: a tag shows only if its padded rect overlaps no tag already kept, so
@@ -249,9 +249,9 @@ public sealed partial class DepositGroundMarks : Node2D
     }
 
     /// <summary>
-    /// The list cache (#603): the revealed deposits in the body's canonical order, rebuilt only when
-    /// the body, the world or the Survey's version changes — the window's layout-cache pattern (#447), so an
-    /// open sheet costs nothing extra and a settlement landing still updates the site list (#57).
+    /// The list cache: the revealed deposits in the body's canonical order, rebuilt only when
+    /// the body, the world or the Survey's version changes — the window's layout-cache pattern, so an
+    /// open sheet costs nothing extra and a settlement landing still updates the site list.
     /// The version check is once a frame; re-enumerating and re-testing the standing per deposit is not.
     /// </summary>
     private void RefreshList(WorldState world, CelestialBody body)

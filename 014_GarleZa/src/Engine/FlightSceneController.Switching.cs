@@ -232,7 +232,7 @@ internal sealed partial class FlightSceneController
         Autosave();
     }
 
-    // Single-player switch to a vessel parked in another system (#1766).
+    // Single-player switch to a vessel parked in another system.
     private void SwitchToArchivedVessel(string vesselId)
     {
         if (InterstellarSwitchActive || _session.IsNetworked || !FlushPendingSaveWrites())
@@ -274,7 +274,7 @@ internal sealed partial class FlightSceneController
         }
         if (!VesselKindPolicy.IsControllable(_activeVessel))
         {
-            // The vessel can be watched but not controlled (#1720).
+            // The vessel can be watched but not controlled.
             NotifyWatchingOnly(_activeVessel);
         }
         Autosave();
@@ -521,7 +521,7 @@ internal sealed partial class FlightSceneController
                     _world.BodyMotion));
         }
 
-        // Refresh background sprites around the new active vessel (#1756).
+        // Refresh background sprites around the new active vessel.
         SyncRailsSprites();
         _activeVesselChangedThisFrame = true;
     }
@@ -587,7 +587,7 @@ internal sealed partial class FlightSceneController
         var seenIds = _railsNeededScratch;
         seenIds.Clear();
         SyncGuidanceParts();             // keep the retarget marker on the active vessel
-        // #485: a hidden world draws no flames.
+        // A hidden world draws no flames.
         var worldVisible = !WorldLayerHidden;
         var cameraPos = _camera.Position;
         // The user pan is the reference point for the view distance.
@@ -651,7 +651,7 @@ internal sealed partial class FlightSceneController
 
                     if (building == RailsSpriteParking.Build.Parked)
                     {
-                        // Built parked and counted against the per-tick budget (#960).
+                        // Built parked and counted against the per-tick budget.
                         flameFoodLeft--;
                         BuildParkedRailsSprite(vessel.Id);
                         seenIds.Add(vessel.Id);
@@ -739,7 +739,7 @@ internal sealed partial class FlightSceneController
             sprite.GuidancePartIds = ReferenceEquals(vessel, _guidancePartsVessel) ? _guidancePartIds : null;
             sprite.VolumetricPlumeTrail = vessel.Ghost || vessel.PresentationHidden ? null : _volumetricPlume;
             // The active craft sits above the default order; fairing shells, split peers layered
-            // over it and vessels inside its cargo bay are drawn above the active craft (#1298, #1829).
+            // over it and vessels inside its cargo bay are drawn above the active craft.
             var renderOrder = vessel.Id == _activeVessel.Id ? 10
                             : IsFairingShellDebris(vessel) || CarriesShellOffActiveVessel(vessel)
                                 || LayeredOverActiveVessel(vessel)
@@ -890,7 +890,7 @@ internal sealed partial class FlightSceneController
             return true;
         }
 
-        // Splitter parts (#1298): both halves of a split with the active vessel, and fairing
+        // Splitter parts: both halves of a split with the active vessel, and fairing
         // shells, stay awake.
         if ((vessel.SplitStaged && vessel.SplitSourceId == _activeVessel.Id)
             || (_activeVessel.SplitStaged && _activeVessel.SplitSourceId == vessel.Id)
@@ -911,7 +911,7 @@ internal sealed partial class FlightSceneController
             if (altitude < body.AtmosphereTopAltitude) {
                 return true;
             }
-            // #1004: below the trace exit altitude a visible entry effect keeps the sprite awake.
+            // Below the trace exit altitude a visible entry effect keeps the sprite awake.
             if (altitude < ReentryHeatingModel.AtmosphericTraceExitAltitude(body)
                 && EntryFxModel.Evaluate(vessel).Strength >= 50.0) {
                 return true;
@@ -1028,7 +1028,7 @@ internal sealed partial class FlightSceneController
             && PartRenderOrder.DominantBodyLayer(craft) > PartRenderOrder.DominantBodyLayer(active);
     }
 
-    // EVA suits are drawn by their own visual instead of a rocket sprite (#1761).
+    // EVA suits are drawn by their own visual instead of a rocket sprite.
     private void SyncAstronautVisual(Vessel vessel)
     {
         if (!_astronautVisuals.TryGetValue(vessel.Id, out var sprite))
