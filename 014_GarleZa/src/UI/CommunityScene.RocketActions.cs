@@ -433,7 +433,7 @@ namespace GarleZa.UI
             string? actionText = null, Action? action = null)
         {
             var center = new CenterContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
-            var content = (VBoxContainer)(Control)UiKit.EmptyState(icon, title, hint);
+            var content = (VBoxContainer)UiKit.EmptyState(icon, title, hint);
             // The action button is added only when both its text and its handler are given.
             if (actionText != null && action != null)
             {

@@ -281,7 +281,7 @@ public partial class DockingIndicator : Control
         {
             return;
         }
-        Vector2 at = ScreenOfOffset((Vec2D)offset);
+        Vector2 at = ScreenOfOffset(offset);
         float glow = AppTheme.S(PointGlowRadius);
 
         // Off-screen: the halo would clip at the screen edge, so announce the point instead.

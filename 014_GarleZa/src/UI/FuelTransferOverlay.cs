@@ -323,7 +323,7 @@ public partial class FuelTransferOverlay : Control
         if (double.IsFinite(zoom) && zoom > 0) return (float)zoom;
         // The camera fallback uses the smaller zoom axis. Camera is non-null here because _Draw
         // returns early without it.
-        return MathF.Min(MathF.Abs((float)Camera!.Zoom.X), MathF.Abs((float)Camera.Zoom.Y));
+        return MathF.Min(MathF.Abs(Camera!.Zoom.X), MathF.Abs(Camera.Zoom.Y));
     }
 
     private bool TryProjectBodyLocalToScreen(Vessel vessel, Vector2 bodyLocal, out Vector2 screen)

@@ -616,7 +616,7 @@ public partial class StageFuelHud : Control
     /// screens.</summary>
     private float BarWidthForViewport()
     {
-        var w = (float)GetViewportRect().Size.X;
+        var w = GetViewportRect().Size.X;
         return BarWidthFor(w);
     }
 
