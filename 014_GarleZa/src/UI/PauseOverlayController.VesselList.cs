@@ -521,7 +521,7 @@ internal sealed partial class PauseOverlayController
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             Text = _vesselQuery,
         };
-        UiKit.ApplySearchField(search, new Vector2(0, 40), RoomCodeGlyph);
+        UiKit.ApplySearchField(search, new Vector2(0, VesselSearchFieldHeight), RoomCodeGlyph);
         search.TextChanged += text =>
         {
             _vesselQuery = text;

@@ -113,7 +113,7 @@ namespace GarleZa.UI
 				ListHeight = StarSearchPanel.IsShortScreen ? TeleportSearchListHeightShort
 						: AppTheme.IsCompact ? TeleportSearchListHeightCompact
 						: TeleportSearchListHeight,
-				SearchHeight = 40f,
+				SearchHeight = TeleportSearchFieldHeight,
 				SearchFontSize = RoomCodeGlyph,
 				AutoFocus = false,
 				ShowsKindIcon = false,

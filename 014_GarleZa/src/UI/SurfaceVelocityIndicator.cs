@@ -358,7 +358,7 @@ public partial class SurfaceVelocityIndicator : Godot.Control
         Vector2 dir = delta / length;
         float head = AppTheme.S(HeadLengthPx);
         float headHalf = AppTheme.S(9f);
-        float shaft = AppTheme.S(3f);
+        float shaft = AppTheme.S(ShaftWidthPx);
         Vector2 shaftEnd = tip - dir * head;
         // The outline's alpha is multiplied by the arrow's alpha, so both fade together.
         Color comic = AppTheme.WithA(AppTheme.Deck.Scrim, AppTheme.Deck.Scrim.A * color.A);
@@ -403,7 +403,7 @@ public partial class SurfaceVelocityIndicator : Godot.Control
         string value = _speedValue[axis];
         string unit = _speedUnit[axis];
         Vector2 size = DeckValueChip.Measure(value, unit);
-        float gap = AppTheme.S(8f);
+        float gap = AppTheme.S(LabelGapPx);
         Vector2 p = anchor + dir * gap;
         // Places the label beyond the tip. A leftward arrow ends at the label's right edge, and a
         // vertical arrow centres the label on its axis.
