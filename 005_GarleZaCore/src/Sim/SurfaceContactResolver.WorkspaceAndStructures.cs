@@ -431,7 +431,7 @@ public static partial class SurfaceContactResolver
     private readonly partial record struct SurfaceContact(Vec2D Normal, Vec2D Radial, Vec2D Tangent, Vec2D OffsetFromCenter, double Penetration,
         double SupportMidTangent, double SupportHalfWidth, bool UsesCollider, Vec2D JointSweep = default)
     {
-        // Backing fields of the properties declared in SurfaceContactResolver.7.cs.
+        // Backing fields of the properties declared in SurfaceContactResolver.ContactTypes.cs.
         private readonly double efq = SupportMidTangent, efr = SupportHalfWidth;
         private readonly bool efs = UsesCollider;
         private readonly Vec2D eft = JointSweep;
