@@ -15,31 +15,31 @@ public static partial class SurfaceContactResolver
         /// Each init accessor writes its backing field directly, so the struct stays readonly and
         /// its values are fixed once an initializer finishes.
         /// </summary>
-        public double SupportMidTangent { get => efq;
+        public double SupportMidTangent { get => _supportMidTangent;
         init
             {
-                efq = value;
+                _supportMidTangent = value;
             }
         }
 
-        public double SupportHalfWidth { get => efr;
+        public double SupportHalfWidth { get => _supportHalfWidth;
         init
             {
-                efr = value;
+                _supportHalfWidth = value;
             }
         }
 
-        public bool UsesCollider { get => efs;
+        public bool UsesCollider { get => _usesCollider;
         init
             {
-                efs = value;
+                _usesCollider = value;
             }
         }
 
-        public Vec2D JointSweep { get => eft;
+        public Vec2D JointSweep { get => _jointSweep;
         init
             {
-                eft = value;
+                _jointSweep = value;
             }
         }
     }

@@ -432,8 +432,8 @@ public static partial class SurfaceContactResolver
         double SupportMidTangent, double SupportHalfWidth, bool UsesCollider, Vec2D JointSweep = default)
     {
         // Backing fields of the properties declared in SurfaceContactResolver.ContactTypes.cs.
-        private readonly double efq = SupportMidTangent, efr = SupportHalfWidth;
-        private readonly bool efs = UsesCollider;
-        private readonly Vec2D eft = JointSweep;
+        private readonly double _supportMidTangent = SupportMidTangent, _supportHalfWidth = SupportHalfWidth;
+        private readonly bool _usesCollider = UsesCollider;
+        private readonly Vec2D _jointSweep = JointSweep;
     }
 }
