@@ -16,7 +16,7 @@ public static class ResourceProfile
     public static BodyResources Of(CelestialBody body)
     {
         if (!HasGround(body))
-            return BodyResources.None;  // Gas: the harvester pipeline (#099/#104). Star: the heat stream Power seam.
+            return BodyResources.None;  // Gas: the harvester pipeline. Star: the heat stream Power seam.
         // An authored resource table wins outright; only bodies without one get the derived rule.
         return body.Resources ?? Derived(body);
     }
@@ -54,7 +54,7 @@ public static class ResourceProfile
             var lamp = StarZones.LightOf(ancestor);
             if (lamp > 0)
             {
-                // Unscaled orbit over the unscaled scale: the scale is a display conceit (#128).
+                // Unscaled orbit over the unscaled scale: the scale is a display conceit.
                 var au = child.AuthoredOrbit?.SemiMajorAxis is { } a ? a / StarZones.WorldMetresPerAu(child.SystemScale) : 0;
                 // A missing or non-finite orbit counts as not frozen.
                 return au > 0 && double.IsFinite(au) && ProceduralStarSystemGenerator.Frozen(lamp, au);

@@ -3,7 +3,7 @@ using GarleZa.Core.Bodies;
 namespace GarleZa.Core.Colony;
 
 // The authored regions an orrery editor writes: widths by radius, free angles, and which region
-// a pointer angle means while one is being dragged. Data beside the rendering (#127), and the
+// a pointer angle means while one is being dragged. Data beside the rendering, and the
 // rules the next editor drag runs through.
 public static class ResourceRegionEditing
 {

@@ -5,7 +5,7 @@ using GarleZa.Core.Sim;
 
 namespace GarleZa.Core.Colony;
 
-// Saves written before #127 know deposits only as a hashed id and the angle it centred on. The
+// Saves written before authored regions know deposits only as a hashed id and the angle it centred on. The
 // code still carries the old placement, so the save is mapped to the matching authored region,
 // a loaded machine drills the field it was built on, and the known set follows the survey
 // version (formats.md).
@@ -38,7 +38,7 @@ public static class ResourceRegionMigration
                 // survives.
                 var authored = ResourceDeposits.At(body, legacy.CenterAngle);
                 if (authored != null) world.Survey.Reveal(authored);
-                if (covered != null) world.Survey.Reveal(covered);  // a machine's reading, target and survey entry (#132)
+                if (covered != null) world.Survey.Reveal(covered);  // a machine's reading, target and survey entry
             }
 
         // Second: every sampled sector reveals the authored regions that reach it.
@@ -62,8 +62,8 @@ public static class ResourceRegionMigration
 
     // Does any machine in the build still stand over this deposit, the old field still its reading
     // or its drill target? A machine on the edge of the old window may stand over an authored
-    // region instead, and then it is the machine this pass exists to keep, the field and all
-    // (#132): to the authored region it reads, and to the old field as well so its deposit and
+    // region instead, and then it is the machine this pass exists to keep, the field and all:
+    // to the authored region it reads, and to the old field as well so its deposit and
     // survey entry outlive the circle that no longer reaches it.
     private static bool KeepsRig(WorldState world, CelestialBody body, ResourceDeposit old, out ResourceDeposit? covered)
     {

@@ -6,12 +6,12 @@ using System.Collections.Generic;
 namespace GarleZa.Core.Rocket;
 
 /// <summary>
-/// The solid-rocket grain flywheel (#476). A physical grain is spent as it burns, and the motor's
+/// The solid-rocket grain flywheel. A physical grain is spent as it burns, and the motor's
 /// drawing scale follows it: the network's remaining grain against the reference grain of the motors
 /// that fire it, floored at <see cref="MinimumScale"/>. The taper is cosmetic; it does not touch
 /// thrust or mass, and it is derived from the blueprint, so the assembly view and the saved blueprint
 /// agree. Network-keyed:
-/// the tanks served by one motor are one grain (#475).
+/// the tanks served by one motor are one grain.
 /// </summary>
 public static class SolidGrain
 {
@@ -31,7 +31,7 @@ public static class SolidGrain
 
     /// <summary>
     /// True when <paramref name="engineInstanceId"/> is a solid motor with no solid propellant left to
-    /// burn: the part reads as dead hardware (#516). A motor with no fuel network reads as empty too.
+    /// burn: the part reads as dead hardware. A motor with no fuel network reads as empty too.
     /// </summary>
     public static bool HasNoGrain(GridBlueprint blueprint, string engineInstanceId)
     {
@@ -91,7 +91,7 @@ public static class SolidGrain
     /// </summary>
     /// <remarks>
     /// One grain per motor: every tank a network's engines fire shares that grain's geometry, so the
-    /// casing profile (#499) and the live burn field (#516) both read one block. Empty tanks keep
+    /// casing profile and the live burn field both read one block. Empty tanks keep
     /// their own <see cref="GridPart.Grain"/>. The caller owns
     /// the undo boundary.
     /// </remarks>
@@ -193,7 +193,7 @@ public static class SolidGrain
         return new Derived(scales, curves);
     }
 
-    /// <summary>One layout, one blueprint instance (#1959): both fields resolve per hull revision.</summary>
+    /// <summary>One layout, one blueprint instance: both fields resolve per hull revision.</summary>
     private static readonly BlueprintMemo<Derived> Cache = new(Compute);
 
     /// <summary>

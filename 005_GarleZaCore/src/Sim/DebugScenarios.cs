@@ -400,7 +400,7 @@ public static partial class DebugScenarios
 
 
     /// <summary>
-    /// Demonstration of the Flight Log (#501): a lunar-orbit playthrough with a filled log.
+    /// Demonstration of the Flight Log: a lunar-orbit playthrough with a filled log.
     /// </summary>
     public static WorldState FlightLogDemo()
     {
@@ -426,7 +426,7 @@ public static partial class DebugScenarios
         return world;
     }
 
-    /// <summary>#503 fast-tests: a vessel sitting on the Earth surface with a recorded launch log, to inspect
+    /// <summary>Fast test: a vessel sitting on the Earth surface with a recorded launch log, to inspect
     /// the Recover flow and the launch summary without flying anything.</summary>
     public static WorldState RecoveryDemo()
     {

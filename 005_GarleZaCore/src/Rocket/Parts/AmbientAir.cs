@@ -5,7 +5,7 @@ using System;
 namespace GarleZa.Core.Rocket.Parts;
 
 /// <summary>
-/// The atmosphere at the craft, in one value (#726). A block's thrust falls away with thinning air
+/// The atmosphere at the craft, in one value. A block's thrust falls away with thinning air
 /// (Vector and Prop), and a prop rotor's drag rises with it
 /// (Prop). The simulation reads the same three numbers wherever the craft is.
 /// </summary>
@@ -55,7 +55,7 @@ public readonly record struct AmbientAir(double PressureRatio, double AirThrust,
         // The world factors use surface density, so only the falloff and the thick-air term change
         // with altitude.
         double densityRatio = atmosphere.SurfaceDensity / ReferenceDensityKgPerM3;
-        // Thick air thrust (#749): only a world denser than standard somewhere gets the boost.
+        // Thick air thrust: only a world denser than standard somewhere gets the boost.
         double thickFalloff = Math.Max(atmosphere.SurfaceDensity, atmosphere.InteriorMaxDensity)
             > ReferenceDensityKgPerM3
             ? ThickAirThrust(atmosphere.DensityAtAltitude(altitude) / ReferenceDensityKgPerM3) : 1;
@@ -64,7 +64,7 @@ public readonly record struct AmbientAir(double PressureRatio, double AirThrust,
             WorldDraw(densityRatio) * airFalloff);
     }
 
-    /// <summary>Thrust against the surface density ratio (#748): full thrust from 4% of standard, linear below.</summary>
+    /// <summary>Thrust against the surface density ratio: full thrust from 4% of standard, linear below.</summary>
     public static double WorldThrust(double densityRatio)
         => densityRatio <= 0 ? 0 : densityRatio >= TopSpeedDensityRatio ? 1 : densityRatio / TopSpeedDensityRatio;
 
@@ -86,7 +86,7 @@ public readonly record struct AmbientAir(double PressureRatio, double AirThrust,
     }
 
     /// <summary>
-    /// How Vector and Prop feel thick air (#749): 1 up to standard density, the cube root of the
+    /// How Vector and Prop feel thick air: 1 up to standard density, the cube root of the
     /// density ratio above that, capped at <see cref="MaxThickAirThrust"/>.
     /// </summary>
     public static double ThickAirThrust(double densityRatio)
@@ -95,13 +95,13 @@ public readonly record struct AmbientAir(double PressureRatio, double AirThrust,
     public const double ReferenceDensityKgPerM3 = 1.225;
     public const double ReferencePressurePa = 101325;
 
-    /// <summary>Where the airscrew goes supersonic: the ratio the top-speed anchors are tuned for (#768).</summary>
+    /// <summary>Where the airscrew goes supersonic: the ratio the top-speed anchors are tuned for.</summary>
     private const double TopSpeedDensityRatio = 0.04;
 
-    /// <summary>The world prop's draw at the 4% knee (#750), where the linear falloff below starts.</summary>
+    /// <summary>The world prop's draw at the 4% knee, where the linear falloff below starts.</summary>
     public const double RotorSpeedHeadroom = 5;
 
-    /// <summary>The cap on the thick-air thrust factor (#749).</summary>
+    /// <summary>The cap on the thick-air thrust factor.</summary>
     public const double MaxThickAirThrust = 1.5;
 
     /// <summary>Pressure ratio against the surface (0 = vacuum).</summary>

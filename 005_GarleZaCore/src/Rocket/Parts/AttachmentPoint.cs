@@ -3,7 +3,7 @@ using GarleZa.Core.Maths;
 namespace GarleZa.Core.Rocket.Parts;
 
 /// <summary>
-/// A slot a <see cref="PartDef"/> exposes for other parts to snap into (#856). The block
+/// A slot a <see cref="PartDef"/> exposes for other parts to snap into. The block
 /// body owns its attach points in part-local bottom-origin Y-up design pixels, the same space as
 /// <see cref="PartDef.TintMask"/>, <see cref="PartDef.TextureLitRef"/>, and the lamp and flame
 /// overlays.

@@ -5,7 +5,7 @@ using System.Globalization;
 namespace GarleZa.Core.Rocket.Parts;
 
 /// <summary>
-/// #1355: dense ballast's dry-mass literal, a player decision now. A block from the ballast
+/// Dense ballast's dry-mass literal, a player decision now. A block from the ballast
 /// family (<see cref="Tags.Ballast"/>) weighs however much its player set it to, on a log scale
 /// from 1 kg to 1,000,000 t (three significant figures). The setting lives on the part
 /// (<see cref="GridPart.CustomMass"/>) and overrides <see cref="PartDef.DryMass"/> everywhere mass
@@ -34,7 +34,7 @@ public static class BallastMass
         return Clamp(RoundSignificant(Math.Exp(lo + (hi - lo) * Math.Clamp(t, 0, 1)), 3));
     }
 
-    /// <summary>The part's set dry mass (#690), or its own dry mass where it has not been set yet.</summary>
+    /// <summary>The part's set dry mass, or its own dry mass where it has not been set yet.</summary>
     public static double Current(GridPart part, PartDef def)
         => TankTaperResolver.UntaperedDryMass(part, def);
 

@@ -4,7 +4,7 @@ using System;
 namespace GarleZa.Core.Rocket.Parts;
 
 /// <summary>
-/// The balloon's gas accounting (#522).
+/// The balloon's gas accounting.
 ///
 /// Ideal gas: n = P * fill * V / (R * T_ref), with P the 101.325 kPa
 /// reference pressure, T_ref 288.15 K, R 8.31446 J/(mol*K). The envelope is a spheroid of the
@@ -78,7 +78,7 @@ public static class BalloonGas
     public static double GasMass(PartDef def, GridPart part)
         => def.Balloon == null ? 0 : Moles(def, part) * MolarMass(part.BalloonGas);
 
-    /// <summary>A balloon's dry mass as placed (#968): <see cref="PartDef.DryMass"/> plus a full envelope of helium.</summary>
+    /// <summary>A balloon's dry mass as placed: <see cref="PartDef.DryMass"/> plus a full envelope of helium.</summary>
     public static double PlacedDryMass(PartDef def)
     {
         // This uses catalogue width and height, full fill and helium, whatever gas, fill or
@@ -98,7 +98,7 @@ public static class BalloonGas
 
     /// <summary>How much of the envelope volume the balloon's gas alone accounts for, capped at 1: the visible fill signal.</summary>
     /// <remarks>
-    /// Against the live ambient density and molar mass (#1573): with no air to measure against, a
+    /// Against the live ambient density and molar mass: with no air to measure against, a
     /// balloon that holds any gas reads full.
     /// </remarks>
     public static double InflatedFraction(double envelopeVolume, double moles, double airDensity, double airMolarMass)

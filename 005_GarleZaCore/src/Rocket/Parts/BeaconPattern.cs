@@ -6,7 +6,7 @@ using System.Linq;
 namespace GarleZa.Core.Rocket.Parts;
 
 /// <summary>
-/// The working-beacon block (#642): a small device whose lamp cycles through a blinker mode the
+/// The working-beacon block: a small device whose lamp cycles through a blinker mode the
 /// player steers from the assembly designer, in one of the preset lamp colours. The mode is
 /// a per-part literal (<see cref="GridPart.BeaconModeCode"/>); this class is its host-independent side:
 /// the tag that enrols a block (<see cref="NavLightTag"/>), the pulse math and its period,
@@ -38,7 +38,7 @@ public static class BeaconPattern
     public const double StrobeFlashSeconds = 0.07;
     public const double StrobeSecondFlashStartSeconds = 0.2;
 
-    /// <summary>A block is a navigation light iff it declares both a tinted light layer and the tag (#642).</summary>
+    /// <summary>A block is a navigation light iff it declares both a tinted light layer and the tag.</summary>
     public static bool IsNavLight(PartDef def)
         => def.TextureLitRef != null && def.Tags.Contains(NavLightTag);
 
