@@ -214,8 +214,7 @@ namespace GarleZa.Core.Bodies
             stepRad = Math.Min(stepRad, MaxStepRad);
             // Three undug samples with the middle one at the centre angle, so a carve there has a
             // neighbour on each side.
-            var site = new DigSite(centreAngle - stepRad, stepRad, new double[3]);
-            return site;
+            return new DigSite(centreAngle - stepRad, stepRad, new double[3]);
         }
 
         /// <summary>Angle of the first sample.</summary>

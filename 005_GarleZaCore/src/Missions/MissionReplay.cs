@@ -36,7 +36,6 @@ public static class MissionReplay
     {
         if (!states.TryGetValue(missionId, out var completed))
             throw new ArgumentException($"Mission '{missionId}' has not been completed.", nameof(missionId));
-        var next = new Dictionary<string, MissionState>(states) { [missionId] = Begin(completed) };
-        return next;
+        return new Dictionary<string, MissionState>(states) { [missionId] = Begin(completed) };
     }
 }

@@ -187,8 +187,7 @@ public sealed class FlagPictureStore
         // A picture that fails validation never reaches Keep, so the pictures, Revision and
         // identity stay untouched.
         if (!TryValidate(base64, out hash, out error)) return false;
-        var result = Keep(hash, base64, flags, out error);
-        return result; // Keep minted a fresh identity on a genuinely new picture (byte-identical re-assert kept the token).
+        return Keep(hash, base64, flags, out error); // Keep minted a fresh identity on a genuinely new picture (byte-identical re-assert kept the token).
     }
 
     /// <summary>

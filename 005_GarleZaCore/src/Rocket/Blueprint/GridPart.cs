@@ -475,8 +475,7 @@ public sealed class GridPart
         // maximum.
         if (!double.IsFinite(metres)) return FreeSizeMinMetres;
         // The upper bound is 1e13 m. For example, 0.01 becomes 0.05 and 3.0 stays 3.0.
-        var result = System.Math.Clamp(metres, FreeSizeMinMetres, 1e13);
-        return result;
+        return System.Math.Clamp(metres, FreeSizeMinMetres, 1e13);
     }
 
     /// <summary>The free-size floor: the precise floor while the part is precisely placed, else the normal floor.</summary>
