@@ -136,7 +136,7 @@ internal static partial class PlanetLooks
                 ],
             };
         }
-        uint sea = (uint)(atmosphere is not null ? Lit(c, GeneratedColour.Hsv(hue + c.Between(2, 8), saturation + c.Between(0, 0.08), 0.84)) : 0);
+        uint sea = atmosphere is not null ? Lit(c, GeneratedColour.Hsv(hue + c.Between(2, 8), saturation + c.Between(0, 0.08), 0.84)) : 0;
         // Airless super-Earths pass 3 to Terrain, and those with air pass 12.
         TerrainDef ground = Terrain(SuperEarthTerrain, c, 3 + (atmosphere is null ? 0 : 9));
         double blanketThickness = atmosphere is null ? 0 : c.Between(0.1, 0.13);

@@ -154,7 +154,7 @@ internal static class ProceduralBelts
             // test is 3.64 > 2.34, which passes.
             if (beltOuterAu > beltInnerAu * MinimumBeltWidthRatio)
             {
-                int    count  = InnerBeltMinimumBodies + (int)random.NextInt(InnerBeltBodySpread);
+                int    count  = InnerBeltMinimumBodies + random.NextInt(InnerBeltBodySpread);
 
                 bool hasDwarf = random.NextDouble() < InnerDwarfPlanetChance;
 
@@ -209,7 +209,7 @@ internal static class ProceduralBelts
 
         if (hasOuterBelt)
         {
-            int    count        = OuterBeltMinimumBodies + (int)random.NextInt(OuterBeltBodySpread);
+            int    count        = OuterBeltMinimumBodies + random.NextInt(OuterBeltBodySpread);
 
             bool hasDwarf = random.NextDouble() < OuterDwarfPlanetChance;
 

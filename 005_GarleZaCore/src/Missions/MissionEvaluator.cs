@@ -433,7 +433,7 @@ public static class MissionEvaluator
             {
                 var vessel = world.Vessels[v];
                 if (vessel.Kind != VesselKind.Astronaut) continue;
-                var state = vessel.State.Astronaut as AstronautRuntimeState;
+                var state = vessel.State.Astronaut;
                 if (state is { IsDead: true }) return false;
                 if ((vessel.State.Position - craft.State.Position).Length <
                     clear.MinDistanceMetres) return false;
