@@ -511,7 +511,7 @@ public static partial class BodyDefCodec
         // Blank or whitespace-only paths count as no texture.
         return value.TryGetValue<string>(out var path) && !string.IsNullOrWhiteSpace(path) ? path : null;
     }
-    static double? OptionalAtLeast(string key, double minimum, bool inclusive, ref TwoArgs args)
+    static double? OptionalAtLeast(string key, double minimum, bool inclusive, ref NumberReadArgs args)
     {
         if (args.json[key] is null) return null;
         double value = StrictDouble(args.json, key, double.NaN, args.path, args.errors);
@@ -524,7 +524,7 @@ public static partial class BodyDefCodec
             + minimum.ToString(CultureInfo.InvariantCulture));
         return null;
     }
-    static double? OptionalDepthAtWhite(ref TwoArgs args)
+    static double? OptionalDepthAtWhite(ref NumberReadArgs args)
     {
         if (args.json["depthAtWhiteMetres"] is null) return null;
         double value = StrictDouble(args.json, "depthAtWhiteMetres", 0, args.path, args.errors);
@@ -533,7 +533,7 @@ public static partial class BodyDefCodec
         return null;
     }
 
-    static double RequiredAtLeast(string key, double fallback, double minimum, ref TwoArgs args)
+    static double RequiredAtLeast(string key, double fallback, double minimum, ref NumberReadArgs args)
     {
         double value = StrictDouble(args.json, key, fallback, args.path, args.errors);
         if (value >= minimum) return value;
@@ -542,7 +542,7 @@ public static partial class BodyDefCodec
         return fallback;
     }
 
-    static double? OptionalRange(string key, double minimum, [Optional, DefaultParameterValue(double.MaxValue)] double maximum, ref TwoArgs args)
+    static double? OptionalRange(string key, double minimum, [Optional, DefaultParameterValue(double.MaxValue)] double maximum, ref NumberReadArgs args)
     {
         if (args.json[key] is null) return null;
         double value = StrictDouble(args.json, key, minimum, args.path, args.errors);
@@ -551,9 +551,9 @@ public static partial class BodyDefCodec
         return null;
     }
 
-    struct TwoArgs { public JsonObject json; public string path; public CodecErrors errors; }
+    struct NumberReadArgs { public JsonObject json; public string path; public CodecErrors errors; }
 
-    static StarDimmingDef? ReadDimming(ref ThreeArgs args)
+    static StarDimmingDef? ReadDimming(ref StarReadArgs args)
     {
         if (args.obj["dimming"] is null) return null;
         if (args.obj["dimming"] is not JsonObject dimming) { args.errors.Add(JoinPath(args.path, "dimming") + " must be an object"); return null; }
@@ -561,7 +561,7 @@ public static partial class BodyDefCodec
         return ReadStarDimming(dimming, JoinPath(args.path, "dimming"), args.errors, ref ok);
     }
 
-    static uint? OptionalColour(string key, ref ThreeArgs args)
+    static uint? OptionalColour(string key, ref StarReadArgs args)
     {
         if (args.obj[key] is null) return null;
         if (!TryParseColor(args.obj[key], out uint color))
@@ -572,7 +572,7 @@ public static partial class BodyDefCodec
         return color;
     }
 
-    static double? OptionalBounded(string key, double min, double max, ref ThreeArgs args)
+    static double? OptionalBounded(string key, double min, double max, ref StarReadArgs args)
     {
         if (args.obj[key] is null) return null;
         double value = StrictDouble(args.obj, key, min, args.path, args.errors);
@@ -581,9 +581,9 @@ public static partial class BodyDefCodec
         return value;
     }
 
-    struct ThreeArgs { public JsonObject obj; public CodecErrors errors; public string path; }
+    struct StarReadArgs { public JsonObject obj; public CodecErrors errors; public string path; }
 
-    static double BoundedRequired(string key, double fallback, double min, double max, ref FourArgs args)
+    static double BoundedRequired(string key, double fallback, double min, double max, ref RequiredNumberArgs args)
     {
         double value = StrictDouble(args.obj, key, fallback, args.path, args.errors);
         if (value < min || value > max)
@@ -591,12 +591,12 @@ public static partial class BodyDefCodec
         return value;
     }
 
-    static double RequiredMinimum(string key, double fallback, double min, ref FourArgs args)
+    static double RequiredMinimum(string key, double fallback, double min, ref RequiredNumberArgs args)
     {
         double value = StrictDouble(args.obj, key, fallback, args.path, args.errors);
         if (value < min) args.errors.Add(JoinPath(args.path, key) + $" must be at least {min}");
         return value;
     }
 
-    struct FourArgs { public JsonObject obj; public string path; public CodecErrors errors; }
+    struct RequiredNumberArgs { public JsonObject obj; public string path; public CodecErrors errors; }
 }

@@ -10,14 +10,14 @@ public static partial class BodyDefCodec
     /// <summary>An authored water value within [min, max]; null when absent, or after an error.</summary>
     private static double? RequiredWaterDouble(JsonObject json, string key, double min, double max, string path, CodecErrors errors)
     {
-        var args = new TwoArgs { json = json, path = path, errors = errors };
+        var args = new NumberReadArgs { json = json, path = path, errors = errors };
         return OptionalRange(key, min, max, ref args);
     }
 
     /// <summary>A water value of at least <paramref name="minimum"/>, or <paramref name="fallback"/>.</summary>
     private static double OptionalWaterDouble(JsonObject json, string key, double fallback, double minimum, string path, CodecErrors errors)
     {
-        var args = new TwoArgs { json = json, path = path, errors = errors };
+        var args = new NumberReadArgs { json = json, path = path, errors = errors };
         return RequiredAtLeast(key, fallback, minimum, ref args);
     }
 
@@ -25,13 +25,13 @@ public static partial class BodyDefCodec
     private static double? OptionalLiquidPropertyDouble(JsonObject json, string key, double minimum, bool allowNaN, string path, CodecErrors errors)
     {
         if (allowNaN && json[key] is JsonValue v && v.TryGetValue(out string? text) && text == "NaN") return double.NaN;
-        var args = new TwoArgs { json = json, path = path, errors = errors };
+        var args = new NumberReadArgs { json = json, path = path, errors = errors };
         return OptionalAtLeast(key, minimum, false, ref args);
     }
 
     private static double? ReadDepthAtWhiteMetres(JsonObject json, string path, CodecErrors errors)
     {
-        var args = new TwoArgs { json = json, path = path, errors = errors };
+        var args = new NumberReadArgs { json = json, path = path, errors = errors };
         return OptionalDepthAtWhite(ref args);
     }
 
@@ -41,20 +41,20 @@ public static partial class BodyDefCodec
 
     private static double? OptionalRange(JsonObject json, string key, double min, double max, string path, CodecErrors errors)
     {
-        var args = new TwoArgs { json = json, path = path, errors = errors };
+        var args = new NumberReadArgs { json = json, path = path, errors = errors };
         return OptionalRange(key, min, max, ref args);
     }
 
     private static uint? OptionalStarColor(JsonObject json, string key, string path, CodecErrors errors)
     {
-        var args = new ThreeArgs { obj = json, path = path, errors = errors };
+        var args = new StarReadArgs { obj = json, path = path, errors = errors };
         return OptionalColour(key, ref args);
     }
 
     /// <summary>The star look's optional "dimming" object.</summary>
     private static StarDimmingDef? ReadStarDimming(JsonObject json, string path, CodecErrors errors)
     {
-        var args = new ThreeArgs { obj = json, path = path, errors = errors };
+        var args = new StarReadArgs { obj = json, path = path, errors = errors };
         return ReadDimming(ref args);
     }
 
