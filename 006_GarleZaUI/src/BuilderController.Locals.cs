@@ -6,7 +6,7 @@ using Decal = GarleZa.Core.Rocket.Decal.Decal;
 namespace GarleZa.UI;
 
 /// <summary>
-/// What the helpers in BuilderController.52.cs share by ref with the method that calls them.
+/// What the helpers in BuilderController.StaticsAndProbes.cs share by ref with the method that calls them.
 /// </summary>
 internal sealed partial class BuilderController
 {
