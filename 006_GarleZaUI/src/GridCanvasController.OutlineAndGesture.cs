@@ -8,11 +8,11 @@ internal sealed partial class GridCanvasController
     /// <summary>An imported outline: the parts fitted to it, their tapers and its hull.</summary>
     private sealed partial record ImportOutline
     {
-        public GridPart[] Parts { get => csd; init => csd = value; }
+        public GridPart[] Parts { get => _parts; init => _parts = value; }
 
-        public TankTaper[] Tapers { get => cse; init => cse = value; }
+        public TankTaper[] Tapers { get => _tapers; init => _tapers = value; }
 
-        public Vec2D[] Hull { get => csf; init => csf = value; }
+        public Vec2D[] Hull { get => _hull; init => _hull = value; }
 
         /// <summary>
         /// Positional order is Parts, Tapers, Hull, so `var (parts, tapers, hull) = outline;`
