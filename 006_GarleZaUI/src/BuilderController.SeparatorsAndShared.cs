@@ -91,7 +91,7 @@ internal sealed partial class BuilderController
 
     /// <summary>
     /// The separator the hot-staging control applies to: the primary selection if that
-    /// one qualifies, otherwise the first qualifying separator in the selection (#304).
+    /// one qualifies, otherwise the first qualifying separator in the selection.
     /// </summary>
     private GridPart FirstSelectedHotStagingSeparator()
     {
@@ -123,7 +123,7 @@ internal sealed partial class BuilderController
         return def != null && SeparatorSettings.SupportsHotStaging(def);
     }
 
-    /// <summary>The hot-staging toggle (#304), with its one-line hint.</summary>
+    /// <summary>The hot-staging toggle, with its one-line hint.</summary>
     private int AddSeparatorHotStagingSetting(VBoxContainer root, GridPart separator)
     {
         // The state is captured when the panel is built: the toggle always requests the opposite
@@ -149,7 +149,7 @@ internal sealed partial class BuilderController
             : new GridPart(p) { HotStaging = on });
 
     /// <summary>
-    /// The separator the cover-size controls apply to (#290): the primary selection if it
+    /// The separator the cover-size controls apply to: the primary selection if it
     /// has a fitted cover shape, otherwise the first selected separator that has one.
     /// <paramref name="fitted"/> receives that shape.
     /// </summary>
@@ -179,7 +179,7 @@ internal sealed partial class BuilderController
     }
 
     /// <summary>
-    /// Whether the separator keeps its own stored cover size (#295): any stored side counts.
+    /// Whether the separator keeps its own stored cover size: any stored side counts.
     /// </summary>
     private static bool HasOwnCoverSize(GridPart part) =>
         part.SleeveTopWidthMeters != null || part.SleeveLengthMeters != null;
@@ -245,7 +245,7 @@ internal sealed partial class BuilderController
     /// <summary>
     /// Binds one custom-cover field to the separators selected when it was built. Writes
     /// a dimension ONLY when the player changed the shown number: a reopened panel
-    /// showing the measured fit must write nothing (#295).
+    /// showing the measured fit must write nothing.
     /// </summary>
     private void BindCoverSizeField(
         LineEdit edit, Func<double?, double?> clean,
@@ -319,7 +319,7 @@ internal sealed partial class BuilderController
     }
 
     /// <summary>
-    /// Turns the custom cover size on or off for every selected separator (#295): on pins
+    /// Turns the custom cover size on or off for every selected separator: on pins
     /// the cover to the fit the player sees, off clears the stored size so the cover fits
     /// the stage again.
     /// </summary>
@@ -671,7 +671,7 @@ internal sealed partial class BuilderController
         }
         try
         {
-            // One share format for rockets and missions alike (#613): the program rides
+            // One share format for rockets and missions alike: the program rides
             // along, so a shared rocket loads its autopilot and its armed state.
             string code = BlueprintShareCode.Encode(
                 new CraftBlueprint(BakedBlueprint(false), _flightProgram, null, _flightProgramArmed, null));
@@ -703,7 +703,7 @@ internal sealed partial class BuilderController
             return false;
         }
         string issues = AdoptBlueprint(craft.Blueprint, craft.Program, false, craft.UnreadableProgram);
-        // Any issues from adopting the rocket are named together with it (#633).
+        // Any issues from adopting the rocket are named together with it.
         FlashIssues(issues != null
             ? F("loaded “{0}”: {1}", name, issues)
             : craft.Program != null
