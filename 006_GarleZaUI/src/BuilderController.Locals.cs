@@ -45,7 +45,7 @@ internal sealed partial class BuilderController
     }
 
     /// <summary>The key row the Symmetry flyout fills.</summary>
-    private struct cq
+    private struct SymmetryKeyRow
     {
         public Godot.HBoxContainer keys;
     }

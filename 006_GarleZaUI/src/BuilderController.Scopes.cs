@@ -438,7 +438,7 @@ internal sealed partial class BuilderController
 
         internal void BuildKeys(HBoxContainer keys)
         {
-            cq pc;
+            SymmetryKeyRow pc;
             pc.keys = keys;
             this.AddModeKey(SymmetryMode.Off, LucideIcons.Minus, GarleZa.Loc.T("OFF"), GarleZa.Loc.T("No symmetry"), ref pc);
             this.AddModeKey(SymmetryMode.Vertical, LucideIcons.FlipHorizontal2, GarleZa.Loc.T("SIDES"), GarleZa.Loc.T("Mirror left and right"), ref pc);
@@ -446,7 +446,7 @@ internal sealed partial class BuilderController
             this.AddModeKey(SymmetryMode.Quad, LucideIcons.Move, GarleZa.Loc.T("BOTH"), GarleZa.Loc.T("Mirror all four ways"), ref pc);
         }
 
-        internal void AddModeKey(SymmetryMode mode, string icon, string caption, string tip, ref cq a)
+        internal void AddModeKey(SymmetryMode mode, string icon, string caption, string tip, ref SymmetryKeyRow a)
         {
             SymmetryKeyScope pc = new SymmetryKeyScope();
             pc.flyout = this;
