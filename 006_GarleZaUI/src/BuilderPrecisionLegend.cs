@@ -31,7 +31,7 @@ public partial class BuilderPrecisionLegend : Control
     public override void _Draw()
     {
         var bold = AppTheme.HudBoldFont;
-        var @lig = AppTheme.HudFont;
+        var regular = AppTheme.HudFont;
         int fontSize = AppTheme.FontSize(11);
         var inkAll = AppTheme.TextPrimary;
         // The disabled check comes before light mode, so a disabled button's dimming wins over the
@@ -44,8 +44,8 @@ public partial class BuilderPrecisionLegend : Control
         float cell = Mathf.Round(Mathf.Max(AppTheme.S(10), Mathf.Min(Size.X, Size.Y) * 0.34f));
         float gap = Mathf.Round(AppTheme.S(3));
         // Centers the grid, gap and label as one block. For example, (48 - 16 - 3 - 15) * 0.5 = 7.
-        float gridLeft = AppTheme.LayoutFont(bold).GetHeight(fontSize) is var labelHeight ? Mathf.Round((Size.Y - cell - gap - labelHeight) * 0.5f) : 0f;
-        float gridStart = Mathf.Round((Size.X - cell) * 0.5f);
+        float gridTop = AppTheme.LayoutFont(bold).GetHeight(fontSize) is var labelHeight ? Mathf.Round((Size.Y - cell - gap - labelHeight) * 0.5f) : 0f;
+        float gridLeft = Mathf.Round((Size.X - cell) * 0.5f);
         float grid = AppTheme.Deck.Hairline;
         // Free precision draws the grid at 0.35 alpha instead of 0.75.
         var gridColor = AppTheme.WithA(inkAll, _free ? 0.35f : 0.75f);
@@ -54,21 +54,21 @@ public partial class BuilderPrecisionLegend : Control
             // Lines fall at 0, cell/3, 2*cell/3 and cell, each rounded to whole pixels.
             float at = Mathf.Round(cell * i / 3f);
             // Last lines inset by the stroke width so they stay inside the cell
-            DrawRect(new Rect2(gridStart + at - (i == 3 ? grid : 0f), gridLeft, grid, cell), gridColor);
-            DrawRect(new Rect2(gridStart, gridLeft + at - (i == 3 ? grid : 0f), cell, grid), gridColor);
+            DrawRect(new Rect2(gridLeft + at - (i == 3 ? grid : 0f), gridTop, grid, cell), gridColor);
+            DrawRect(new Rect2(gridLeft, gridTop + at - (i == 3 ? grid : 0f), cell, grid), gridColor);
         }
         float valueWidth = bold.GetStringSize(_value, HorizontalAlignment.Left, -1, fontSize).X;
         // No spacing is added when there is no unit.
         float space = _unit.Length > 0 ? Mathf.Round(AppTheme.S(2)) : 0f;
-        float unitWidth = _unit.Length > 0 ? lig.GetStringSize(_unit, HorizontalAlignment.Left, -1, fontSize).X : 0f;
+        float unitWidth = _unit.Length > 0 ? regular.GetStringSize(_unit, HorizontalAlignment.Left, -1, fontSize).X : 0f;
         // Value, space and unit are centered together as one line.
         float lineLeft = Mathf.Round((Size.X - valueWidth - space - unitWidth) * 0.5f);
         // Adding the ascent puts the top of the text one gap below the grid.
-        float baseline = gridLeft + cell + gap + AppTheme.LayoutFont(bold).GetAscent(fontSize);
+        float baseline = gridTop + cell + gap + AppTheme.LayoutFont(bold).GetAscent(fontSize);
         DrawString(bold, new Vector2(lineLeft, baseline), _value, HorizontalAlignment.Left, -1, fontSize, inkAll);
         if (_unit.Length > 0)
         {
-            DrawString(lig, new Vector2(lineLeft + valueWidth + space, baseline), _unit, HorizontalAlignment.Left,
+            DrawString(regular, new Vector2(lineLeft + valueWidth + space, baseline), _unit, HorizontalAlignment.Left,
                 -1, fontSize, AppTheme.IsLightMode ? AppTheme.Accent : AppTheme.TextSecondary);
         }
     }
