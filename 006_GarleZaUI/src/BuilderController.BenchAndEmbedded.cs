@@ -275,9 +275,9 @@ sealed partial class BuilderController
         if (pose != "frame")
         {
             var zoomHost = FindByInstanceId(ids[0]);
-            if (zoomHost != null && PartCatalog.Resolve(zoomHost) is var ztod && ztod != null)
+            if (zoomHost != null && PartCatalog.Resolve(zoomHost) is var zoomDef && zoomDef != null)
             {
-                var zc = PartPlacement.CentreMetres(ztod, zoomHost);
+                var zc = PartPlacement.CentreMetres(zoomDef, zoomHost);
                 // Dividing the metre centre by the cell size gives the cell coordinates
                 // DevFocusCell expects.
                 const double m = CellMetres;
