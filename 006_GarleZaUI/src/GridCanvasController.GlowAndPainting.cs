@@ -42,10 +42,10 @@ internal sealed partial class GridCanvasController {
             // The same pppx scales the lamp node and the part basis. Lamp positions are divided
             // back by it, so they are set in the node's unscaled space.
             float pppx = BasePxPerCell * _zoom / IssueFrameMarginFraction;
-            var joint = new GodotArrow(pppx, pppx);           // bulbs match the windows' glow scale
+            var lampScale = new GodotArrow(pppx, pppx);           // bulbs match the windows' glow scale
             // The scale is assigned only when it differs, so an unchanged zoom leaves the node's
             // transform untouched.
-            if (_lampGlow.Scale != joint) _lampGlow.Scale = joint;
+            if (_lampGlow.Scale != lampScale) _lampGlow.Scale = lampScale;
             for (int i = 0; i < _cabinLightsParts.Count; i++) {
                 var part = _cabinLightsParts[i];
                 _glowPartIds.Add(part.InstanceId);
@@ -73,12 +73,12 @@ internal sealed partial class GridCanvasController {
                     continue;
                 }
                 var overlay = Engine.PartVisualRenderer.LitOverlayTexture(def, part.BaseStyleId);
-                var shadow = overlay is null ? null : WindowGlowMask.For(overlay);
-                if (shadow is null) continue;             // no lit overlay for this pane
-                int tw = shadow.Texture.GetWidth(), th = shadow.Texture.GetHeight();
+                var mask = overlay is null ? null : WindowGlowMask.For(overlay);
+                if (mask is null) continue;             // no lit overlay for this pane
+                int tw = mask.Texture.GetWidth(), th = mask.Texture.GetHeight();
                 // The mask shares the pane's basis: grow it by the mask's transparent margin
                 // and scale it to the free-scaled pane size, centred on the pane.
-                float pw = freeWidth * (1f + 2f * shadow.Pad.X), ph = freeHeight * (1f + 2f * shadow.Pad.Y);
+                float pw = freeWidth * (1f + 2f * mask.Pad.X), ph = freeHeight * (1f + 2f * mask.Pad.Y);
                 var maskXf = new GodotTransform(
                     new GodotArrow(pw / tw, 0f),
                     new GodotArrow(0f, ph / th),
@@ -86,8 +86,8 @@ internal sealed partial class GridCanvasController {
                 // A part with a lit glow colour uses it; otherwise the mask's glass colour.
                 var glassColour = def.LitGlowRgb is int glowRgb
                     ? GodotColor.Color8((byte)(glowRgb >> 16), (byte)(glowRgb >> 8), (byte)glowRgb)
-                    : shadow.GlassColor;
-                _windowGlow!.Set(part.InstanceId, shadow, mapped * maskXf, glassColour, (float)fraction * WindowGlowGain);
+                    : mask.GlassColor;
+                _windowGlow!.Set(part.InstanceId, mask, mapped * maskXf, glassColour, (float)fraction * WindowGlowGain);
             }
         }
         _windowGlow!.End();
