@@ -286,7 +286,7 @@ internal sealed partial class BuilderController
 		metres = SnapLength(metres);
 		bool fineMode = FineMode;
 		// Coarse mode sizes in 0.2 m cells, e.g. 1.0 m gives 5 cells.
-		int cells = (int)Math.Round(metres / 0.2);
+		int cells = (int)Math.Round(metres / CellMetres);
 		bool changed = false;
 		foreach (string id in SelectedPistonIds())
 		{
