@@ -148,12 +148,12 @@ internal sealed partial class BuilderController
 
         internal void OpenMoreMenu()
         {
-            MoreMenuScope pc = new MoreMenuScope();
-            pc.rowScope = this;
-            pc.copyError = this.state.CopyError;
+            MoreMenuScope scope = new MoreMenuScope();
+            scope.rowScope = this;
+            scope.copyError = this.state.CopyError;
             // The anchor sits just below the more button, in global coordinates. It is captured
             // now and reused later by the deferred move menu.
-            pc.anchor = this.more.GlobalPosition + new Vector2(0f, this.more.Size.Y);
+            scope.anchor = this.more.GlobalPosition + new Vector2(0f, this.more.Size.Y);
             OverlayActionMenu overlayActionMenu = new OverlayActionMenu(this.capName, PaletteTabAreaHeightPortrait);
             OverlayActionMenu overlayActionMenu2 = overlayActionMenu;
             string item = GarleZa.Loc.T("ADD TO CURRENT BUILD");
@@ -165,8 +165,8 @@ internal sealed partial class BuilderController
 
             overlayActionMenu2.AddItem(item, onActivate);
             // The move menu opens on a deferred call, after this menu's activation has returned.
-            overlayActionMenu.AddItem(GarleZa.Loc.T("MOVE TO FOLDER"), pc.DeferMoveMenu);
-            overlayActionMenu.AddItem(GarleZa.Loc.T("COPY SHARE CODE"), pc.CopyShareCode);
+            overlayActionMenu.AddItem(GarleZa.Loc.T("MOVE TO FOLDER"), scope.DeferMoveMenu);
+            overlayActionMenu.AddItem(GarleZa.Loc.T("COPY SHARE CODE"), scope.CopyShareCode);
             OverlayActionMenu overlayActionMenu3 = overlayActionMenu;
             string item2 = GarleZa.Loc.T("DELETE");
             if ((onActivate = this.deleteHandler) == null)
@@ -175,7 +175,7 @@ internal sealed partial class BuilderController
             }
 
             overlayActionMenu3.AddItem(item2, onActivate, enabled: true, destructive: true);
-            overlayActionMenu.PopupAt(this.modal, pc.anchor);
+            overlayActionMenu.PopupAt(this.modal, scope.anchor);
         }
 
         internal void ShowError(string message)
@@ -339,11 +339,11 @@ internal sealed partial class BuilderController
 
         internal void AddToolKey(PaintTool tool, string icon, string tip)
         {
-            PaintKeyScope pc = new PaintKeyScope();
-            pc.keysScope = this;
-            pc.captured = tool;
+            PaintKeyScope scope = new PaintKeyScope();
+            scope.keysScope = this;
+            scope.captured = tool;
             // The key starts lit when its tool is the current one.
-            this.keys.AddChild(BuilderController.PaintToolKey(icon, tip, this.tools.Tool == tool, pc.Activate));
+            this.keys.AddChild(BuilderController.PaintToolKey(icon, tip, this.tools.Tool == tool, scope.Activate));
         }
     }
 
@@ -370,18 +370,18 @@ internal sealed partial class BuilderController
 
         internal void BuildKeys(HBoxContainer keys)
         {
-            ShapeKeysScope pc = new ShapeKeysScope();
-            pc.flyout = this;
-            pc.keys = keys;
-            pc.AddShapeKey(PaintTool.Line, GarleZa.Loc.T("LINE"), "L");
-            pc.AddShapeKey(PaintTool.Rectangle, GarleZa.Loc.T("RECT"), "R");
-            pc.AddShapeKey(PaintTool.Ellipse, GarleZa.Loc.T("ELLIPSE"), "O");
-            pc.keys.AddChild(BuilderController.FlyoutRule());
+            ShapeKeysScope scope = new ShapeKeysScope();
+            scope.flyout = this;
+            scope.keys = keys;
+            scope.AddShapeKey(PaintTool.Line, GarleZa.Loc.T("LINE"), "L");
+            scope.AddShapeKey(PaintTool.Rectangle, GarleZa.Loc.T("RECT"), "R");
+            scope.AddShapeKey(PaintTool.Ellipse, GarleZa.Loc.T("ELLIPSE"), "O");
+            scope.keys.AddChild(BuilderController.FlyoutRule());
             // ToggleFilled reads this field. It is assigned before the button joins the tree, so
             // no click can reach a null.
-            pc.filled = null;
-            pc.filled = BuilderController.CaptionKey(LucideIcons.Contrast, GarleZa.Loc.T("FILLED"), GarleZa.Loc.T("Fill rectangles, ellipses and closed pen paths"), this.tools.FillShapes, pc.ToggleFilled, AppTheme.SurfaceRaised);
-            pc.keys.AddChild(pc.filled);
+            scope.filled = null;
+            scope.filled = BuilderController.CaptionKey(LucideIcons.Contrast, GarleZa.Loc.T("FILLED"), GarleZa.Loc.T("Fill rectangles, ellipses and closed pen paths"), this.tools.FillShapes, scope.ToggleFilled, AppTheme.SurfaceRaised);
+            scope.keys.AddChild(scope.filled);
         }
     }
 
@@ -397,11 +397,11 @@ internal sealed partial class BuilderController
 
         internal void AddShapeKey(PaintTool tool, string caption, string key)
         {
-            ShapeKeyScope pc = new ShapeKeyScope();
-            pc.keysScope = this;
-            pc.captured = tool;
+            ShapeKeyScope scope = new ShapeKeyScope();
+            scope.keysScope = this;
+            scope.captured = tool;
             // On mobile the tooltip is the caption alone, without the shortcut key.
-            this.keys.AddChild(BuilderController.CaptionKey(BuilderController.ShapeIcon(tool), caption, UI.AppTheme.IsMobile ? caption : TooltipKeys.Compose(caption, key), this.flyout.tools.Tool == tool, pc.Activate, AppTheme.SurfaceRaised));
+            this.keys.AddChild(BuilderController.CaptionKey(BuilderController.ShapeIcon(tool), caption, UI.AppTheme.IsMobile ? caption : TooltipKeys.Compose(caption, key), this.flyout.tools.Tool == tool, scope.Activate, AppTheme.SurfaceRaised));
         }
 
         internal void ToggleFilled()
@@ -438,20 +438,20 @@ internal sealed partial class BuilderController
 
         internal void BuildKeys(HBoxContainer keys)
         {
-            SymmetryKeyRow pc;
-            pc.keys = keys;
-            this.AddModeKey(SymmetryMode.Off, LucideIcons.Minus, GarleZa.Loc.T("OFF"), GarleZa.Loc.T("No symmetry"), ref pc);
-            this.AddModeKey(SymmetryMode.Vertical, LucideIcons.FlipHorizontal2, GarleZa.Loc.T("SIDES"), GarleZa.Loc.T("Mirror left and right"), ref pc);
-            this.AddModeKey(SymmetryMode.Horizontal, LucideIcons.FlipVertical, GarleZa.Loc.T("ENDS"), GarleZa.Loc.T("Mirror top and bottom"), ref pc);
-            this.AddModeKey(SymmetryMode.Quad, LucideIcons.Move, GarleZa.Loc.T("BOTH"), GarleZa.Loc.T("Mirror all four ways"), ref pc);
+            SymmetryKeyRow row;
+            row.keys = keys;
+            this.AddModeKey(SymmetryMode.Off, LucideIcons.Minus, GarleZa.Loc.T("OFF"), GarleZa.Loc.T("No symmetry"), ref row);
+            this.AddModeKey(SymmetryMode.Vertical, LucideIcons.FlipHorizontal2, GarleZa.Loc.T("SIDES"), GarleZa.Loc.T("Mirror left and right"), ref row);
+            this.AddModeKey(SymmetryMode.Horizontal, LucideIcons.FlipVertical, GarleZa.Loc.T("ENDS"), GarleZa.Loc.T("Mirror top and bottom"), ref row);
+            this.AddModeKey(SymmetryMode.Quad, LucideIcons.Move, GarleZa.Loc.T("BOTH"), GarleZa.Loc.T("Mirror all four ways"), ref row);
         }
 
-        internal void AddModeKey(SymmetryMode mode, string icon, string caption, string tip, ref SymmetryKeyRow a)
+        internal void AddModeKey(SymmetryMode mode, string icon, string caption, string tip, ref SymmetryKeyRow row)
         {
-            SymmetryKeyScope pc = new SymmetryKeyScope();
-            pc.flyout = this;
-            pc.captured = mode;
-            a.keys.AddChild(BuilderController.CaptionKey(icon, caption, tip, this.tools.Prefs.Symmetry == mode, pc.Activate, AppTheme.SurfaceRaised));
+            SymmetryKeyScope scope = new SymmetryKeyScope();
+            scope.flyout = this;
+            scope.captured = mode;
+            row.keys.AddChild(BuilderController.CaptionKey(icon, caption, tip, this.tools.Prefs.Symmetry == mode, scope.Activate, AppTheme.SurfaceRaised));
         }
     }
 
