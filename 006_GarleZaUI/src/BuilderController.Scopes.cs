@@ -155,7 +155,6 @@ internal sealed partial class BuilderController
             // now and reused later by the deferred move menu.
             scope.anchor = this.more.GlobalPosition + new Vector2(0f, this.more.Size.Y);
             OverlayActionMenu overlayActionMenu = new OverlayActionMenu(this.capName, PaletteTabAreaHeightPortrait);
-            OverlayActionMenu overlayActionMenu2 = overlayActionMenu;
             string item = GarleZa.Loc.T("ADD TO CURRENT BUILD");
             Action? onActivate;
             if ((onActivate = this.addHandler) == null)
@@ -163,18 +162,17 @@ internal sealed partial class BuilderController
                 this.addHandler = onActivate = this.AddToCurrentBuild;
             }
 
-            overlayActionMenu2.AddItem(item, onActivate);
+            overlayActionMenu.AddItem(item, onActivate);
             // The move menu opens on a deferred call, after this menu's activation has returned.
             overlayActionMenu.AddItem(GarleZa.Loc.T("MOVE TO FOLDER"), scope.DeferMoveMenu);
             overlayActionMenu.AddItem(GarleZa.Loc.T("COPY SHARE CODE"), scope.CopyShareCode);
-            OverlayActionMenu overlayActionMenu3 = overlayActionMenu;
             string item2 = GarleZa.Loc.T("DELETE");
             if ((onActivate = this.deleteHandler) == null)
             {
                 this.deleteHandler = onActivate = this.ConfirmDelete;
             }
 
-            overlayActionMenu3.AddItem(item2, onActivate, enabled: true, destructive: true);
+            overlayActionMenu.AddItem(item2, onActivate, enabled: true, destructive: true);
             overlayActionMenu.PopupAt(this.modal, scope.anchor);
         }
 
@@ -781,10 +779,9 @@ internal sealed partial class BuilderController
                 return null;
             }
 
-            GridPart p2 = p;
             double? num = this.clamped;
             // The fill fraction goes in the sixth argument of CopyPartWith.
-            return BuilderController.CopyPartWith(p2, null, null, null, null, null, num);
+            return BuilderController.CopyPartWith(p, null, null, null, null, null, num);
         }
     }
 
@@ -836,10 +833,9 @@ internal sealed partial class BuilderController
                 return null;
             }
 
-            GridPart p2 = p;
             int? num = this.next;
             // The canopy count goes in the ninth argument of CopyPartWith.
-            return BuilderController.CopyPartWith(p2, null, null, null, null, null, null, null, null, num);
+            return BuilderController.CopyPartWith(p, null, null, null, null, null, null, null, null, num);
         }
     }
 
