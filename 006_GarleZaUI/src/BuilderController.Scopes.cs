@@ -492,11 +492,11 @@ internal sealed partial class BuilderController
 
             // Reserves the hidden bar's height plus the theme's separation, and nothing while the
             // bar is visible. For example, a bar needing 12 with a separation of 4 reserves 16.
-            float num = (this.bar.Visible ? 0f : (this.bar.GetCombinedMinimumSize().Y + this.scroll.GetThemeConstant("scrollbar_h_separation")));
+            float height = (this.bar.Visible ? 0f : (this.bar.GetCombinedMinimumSize().Y + this.scroll.GetThemeConstant("scrollbar_h_separation")));
             // Assigning only on a real change avoids a relayout each time this runs.
-            if (!Mathf.IsEqualApprox(this.room.CustomMinimumSize.Y, num))
+            if (!Mathf.IsEqualApprox(this.room.CustomMinimumSize.Y, height))
             {
-                this.room.CustomMinimumSize = new Vector2(0f, num);
+                this.room.CustomMinimumSize = new Vector2(0f, height);
             }
         }
     }
@@ -671,12 +671,12 @@ internal sealed partial class BuilderController
         {
             PartDef partDef = PartCatalog.Resolve(p);
             string skinId = null;
-            bool flag = false;
+            bool applies = false;
             // A null skin id means base. Only parts that support a tint colour are reset, and any
             // other part is left untouched.
             if (this.skinId == null)
             {
-                flag = partDef?.SupportsTintColor ?? false;
+                applies = partDef?.SupportsTintColor ?? false;
             }
             else if (partDef?.SkinTag != null && this.skin != null)
             {
@@ -684,7 +684,7 @@ internal sealed partial class BuilderController
                 // the part's own tag with the same display name stands in for it.
                 if (System.Linq.Enumerable.Contains(this.skin.Tags, partDef.SkinTag))
                 {
-                    flag = true;
+                    applies = true;
                     skinId = this.skinId;
                 }
                 else
@@ -693,7 +693,7 @@ internal sealed partial class BuilderController
                     {
                         if (item.Name == this.skin.Name)
                         {
-                            flag = true;
+                            applies = true;
                             skinId = item.Id;
                             break;
                         }
@@ -703,7 +703,7 @@ internal sealed partial class BuilderController
 
             // Null leaves the part as it is. This covers a part the skin can't apply to, and a
             // part already on the target skin with no tint.
-            if (!flag || (p.SkinId == skinId && !p.TintRgb.HasValue))
+            if (!applies || (p.SkinId == skinId && !p.TintRgb.HasValue))
             {
                 return null;
             }
