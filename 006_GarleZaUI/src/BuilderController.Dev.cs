@@ -97,7 +97,7 @@ internal sealed partial class BuilderController
         long h = HeightCells(raptor);
         List<GridPart> parts = [];
         List<string> engines = [];
-        var cluster = new BuilderControllerVerification { Parts = parts, Raptor = raptor, Engines = engines };
+        var cluster = new EngineClusterVerification { Parts = parts, Raptor = raptor, Engines = engines };
         // This is a staggered cluster. Row 0 has four engines at x = -4w + i*w, row 1 has three
         // shifted by w/2, and row 2 has two shifted by w. For example, with w = 4 row 0 is at -16,
         // -12, -8, -4, row 1 at -14, -10, -6, and row 2 at -12, -8.

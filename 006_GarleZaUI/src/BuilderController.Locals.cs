@@ -11,7 +11,7 @@ namespace GarleZa.UI;
 internal sealed partial class BuilderController
 {
     /// <summary>The engine-cluster fixture being built: its parts, its engine part and the engine ids.</summary>
-    private struct BuilderControllerVerification
+    private struct EngineClusterVerification
     {
         public List<GridPart> Parts;
         public PartDef Raptor;

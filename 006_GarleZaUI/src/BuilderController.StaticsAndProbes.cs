@@ -155,7 +155,7 @@ internal sealed partial class BuilderController {
 		[System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(0)] int rotation,
 		[System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(false)] bool mirrored,
 		[System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(0d)] double gimbal,
-		ref BuilderControllerVerification verification) {
+		ref EngineClusterVerification verification) {
 		verification.Parts.Add(new GridPart {
 			InstanceId = id, CatalogId = verification.Raptor.Id,
 			WidthMetres = verification.Raptor.Width, HeightMetres = verification.Raptor.Height,
