@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GodotArrow = Godot.Vector2;
 using GarleZa.Core.Maths;
 using GarleZa.Core.Rocket;
 using GarleZa.Core.Rocket.Blueprint;
@@ -17,7 +16,6 @@ using GodotMouseButton = Godot.MouseButton;
 using GodotMouseMode = Godot.Input.MouseModeEnum;
 using GodotTime = Godot.Time;
 using GodotTransform = Godot.Transform2D;
-using GodotUi = GarleZa.UI;
 
 namespace GarleZa.UI;
 /// <summary>The blueprint canvas's pointer, layout, and draw machinery, split out of
@@ -42,7 +40,7 @@ internal sealed partial class GridCanvasController {
             // The same pppx scales the lamp node and the part basis. Lamp positions are divided
             // back by it, so they are set in the node's unscaled space.
             float pppx = BasePxPerCell * _zoom / IssueFrameMarginFraction;
-            var lampScale = new GodotArrow(pppx, pppx);           // bulbs match the windows' glow scale
+            var lampScale = new Godot.Vector2(pppx, pppx);           // bulbs match the windows' glow scale
             // The scale is assigned only when it differs, so an unchanged zoom leaves the node's
             // transform untouched.
             if (_lampGlow.Scale != lampScale) _lampGlow.Scale = lampScale;
@@ -80,9 +78,9 @@ internal sealed partial class GridCanvasController {
                 // and scale it to the free-scaled pane size, centred on the pane.
                 float pw = freeWidth * (1f + 2f * mask.Pad.X), ph = freeHeight * (1f + 2f * mask.Pad.Y);
                 var maskXf = new GodotTransform(
-                    new GodotArrow(pw / tw, 0f),
-                    new GodotArrow(0f, ph / th),
-                    new GodotArrow(-pw * 0.5f, -ph * 0.5f));
+                    new Godot.Vector2(pw / tw, 0f),
+                    new Godot.Vector2(0f, ph / th),
+                    new Godot.Vector2(-pw * 0.5f, -ph * 0.5f));
                 // A part with a lit glow colour uses it; otherwise the mask's glass colour.
                 var glassColour = def.LitGlowRgb is int glowRgb
                     ? GodotColor.Color8((byte)(glowRgb >> 16), (byte)(glowRgb >> 8), (byte)glowRgb)
@@ -108,10 +106,10 @@ internal sealed partial class GridCanvasController {
 
 
     /// <summary>Screen point to the paint layer's local canvas pixels.</summary>
-    internal GodotArrow PaintCellAt(GodotArrow pos) {
+    internal Godot.Vector2 PaintCellAt(Godot.Vector2 pos) {
         var cell = ScreenToCellD(pos);
         var (lx, ly) = Builder.PaintLayer.ToLocal(cell.X, cell.Y);
-        return new GodotArrow((float)lx, (float)ly);
+        return new Godot.Vector2((float)lx, (float)ly);
     }
     internal Vec2D? HoverCell() {
         var hovered = _host.GetViewport()?.GuiGetHoveredControl();
@@ -122,21 +120,21 @@ internal sealed partial class GridCanvasController {
     }
     /// <summary>Stylus-seen gate: only a partial pressure or a tilt marks a stylus as seen.
     /// A live pressure is remembered, so samples without pressure keep the last one.</summary>
-    internal void NotePenPressure(float pressure, GodotArrow tilt) {
+    internal void NotePenPressure(float pressure, Godot.Vector2 tilt) {
         // A sample at full pressure or at zero, with no tilt, does not mark a stylus. A
         // zero-pressure sample keeps the last remembered pressure.
-        if ((pressure > 0f && pressure < 0.999f) || tilt != GodotArrow.Zero) _stylusSeen = true;
+        if ((pressure > 0f && pressure < 0.999f) || tilt != Godot.Vector2.Zero) _stylusSeen = true;
         if (pressure > 0f) _penPressure = pressure;
     }
     /// <summary>The same remembered-pressure latch for the touch path; only a tilt marks a
     /// stylus as seen.</summary>
-    internal void NoteTouchPressure(float pressure, GodotArrow tilt) {
-        if (tilt != GodotArrow.Zero) _stylusSeen = true;
+    internal void NoteTouchPressure(float pressure, Godot.Vector2 tilt) {
+        if (tilt != Godot.Vector2.Zero) _stylusSeen = true;
         if (pressure > 0f) _penPressure = pressure;
     }
     private double CurrentPressure => _stylusSeen && Builder.PaintTools.Prefs.UsePressure
         ? Math.Clamp(_penPressure, 0.02, 1.0) : 1.0;
-    internal bool TryBeginPaintGesture(GodotArrow screenPos) {
+    internal bool TryBeginPaintGesture(Godot.Vector2 screenPos) {
         // while the eyedropper is armed the tap samples the colour instead of stamping
         if (Builder.EyedropperArmed) { Builder.SampleColorAtCanvasPoint(screenPos); return true; }
         // Any open stroke is closed first, so two gestures are never open at once.
@@ -223,9 +221,9 @@ internal sealed partial class GridCanvasController {
         var (ox, oy) = layer.Origin;
         // Cell y grows upward and screen y downward, hence the minus. For example, with a width of
         // 800, ppx 20, ox 5 and pan.X 3, x = 400 + 2·20 = 440.
-        var origin = new GodotArrow((float)(cx + (ox - _panCells.X) * ppx), (float)(cy - (oy - _panCells.Y) * ppx));
+        var origin = new Godot.Vector2((float)(cx + (ox - _panCells.X) * ppx), (float)(cy - (oy - _panCells.Y) * ppx));
         // This converts the layer's own pixels per cell to screen pixels.
-        layer.UpdateView(origin, ppx / layer.PixelsPerCell, new Godot.Rect2(GodotArrow.Zero, Size),
+        layer.UpdateView(origin, ppx / layer.PixelsPerCell, new Godot.Rect2(Godot.Vector2.Zero, Size),
             drawing, (GodotColor)AppTheme.Accent);
     }
     /// <summary>A touch finger went down — starts a tap candidate unless one is armed inside
@@ -251,7 +249,7 @@ internal sealed partial class GridCanvasController {
     }
     /// <summary>A drag between the paired fingers disqualifies the tap: either the focal point
     /// translated beyond the slop or the separation changed beyond it.</summary>
-    internal void NoteMultiTouchMove(GodotArrow focal, double distance) {
+    internal void NoteMultiTouchMove(Godot.Vector2 focal, double distance) {
         if (!_multiTapArmed) return;
         float slop = AppTheme.S(14);
         if ((focal - _multiTapFocal).Length() > slop
@@ -282,14 +280,14 @@ internal sealed partial class GridCanvasController {
                 // The mirror axis is a vertical line at the layer origin plus the axis offset, in
                 // screen space.
                 float ax = (float)(cx + (layer.Origin.X - _panCells.X + layer.SymmetryAxisX) * ppx);
-                target.DrawDashedLine(new GodotArrow(ax, 0f), new GodotArrow(ax, Size.Y), (GodotColor)axisLine, 1f, AppTheme.S(8));
+                target.DrawDashedLine(new Godot.Vector2(ax, 0f), new Godot.Vector2(ax, Size.Y), (GodotColor)axisLine, 1f, AppTheme.S(8));
             }
             if (symT.Prefs.Symmetry is SymmetryMode.Horizontal or SymmetryMode.Quad) {
                 float ay = (float)(cy - (layer.Origin.Y - _panCells.Y + layer.SymmetryAxisY) * ppx);
-                target.DrawDashedLine(new GodotArrow(0f, ay), new GodotArrow(Size.X, ay), (GodotColor)axisLine, 1f, AppTheme.S(8));
+                target.DrawDashedLine(new Godot.Vector2(0f, ay), new Godot.Vector2(Size.X, ay), (GodotColor)axisLine, 1f, AppTheme.S(8));
             }
         }
-        if (_hoverPos is GodotArrow h && IsInside(h)) {
+        if (_hoverPos is Godot.Vector2 h && IsInside(h)) {
             // eyedropper armed: a black-and-white ring marks the sample point, no brush ring
             if (Builder.EyedropperArmed) {
                 float pickR = AppTheme.S(10f);
@@ -309,8 +307,8 @@ internal sealed partial class GridCanvasController {
             if (ps.Tool == PaintTool.Fill) {
                 // a constant-size cross at the tap point, so flood fill keeps a visible hand-off point
                 float fr = AppTheme.S(4);
-                target.DrawLine(h - new GodotArrow(fr, fr), h + new GodotArrow(fr, fr), GodotColors.White, 1f);
-                target.DrawLine(h - new GodotArrow(fr, -fr), h + new GodotArrow(fr, -fr), GodotColors.White, 1f);
+                target.DrawLine(h - new Godot.Vector2(fr, fr), h + new Godot.Vector2(fr, fr), GodotColors.White, 1f);
+                target.DrawLine(h - new Godot.Vector2(fr, -fr), h + new Godot.Vector2(fr, -fr), GodotColors.White, 1f);
             }
         }
     }
@@ -408,9 +406,9 @@ internal sealed partial class GridCanvasController {
         float y0 = (float)(sz.Y * 0.5f - (top - _panCells.Y) * ppx), y1 = (float)(sz.Y * 0.5f - (bottom - _panCells.Y) * ppx);
         var col = AppTheme.WithA(AppTheme.Accent, 0.85f);
         float orbW = AppTheme.S(1.5f), orbDash = AppTheme.S(6f);
-        _host.DrawDashedLine(new GodotArrow(x0, y0), new GodotArrow(x1, y0), (GodotColor)col, orbW, orbDash);
-        _host.DrawDashedLine(new GodotArrow(x1, y0), new GodotArrow(x1, y1), (GodotColor)col, orbW, orbDash);
-        _host.DrawDashedLine(new GodotArrow(x1, y1), new GodotArrow(x0, y1), (GodotColor)col, orbW, orbDash);
-        _host.DrawDashedLine(new GodotArrow(x0, y1), new GodotArrow(x0, y0), (GodotColor)col, orbW, orbDash);
+        _host.DrawDashedLine(new Godot.Vector2(x0, y0), new Godot.Vector2(x1, y0), (GodotColor)col, orbW, orbDash);
+        _host.DrawDashedLine(new Godot.Vector2(x1, y0), new Godot.Vector2(x1, y1), (GodotColor)col, orbW, orbDash);
+        _host.DrawDashedLine(new Godot.Vector2(x1, y1), new Godot.Vector2(x0, y1), (GodotColor)col, orbW, orbDash);
+        _host.DrawDashedLine(new Godot.Vector2(x0, y1), new Godot.Vector2(x0, y0), (GodotColor)col, orbW, orbDash);
     }
 }
