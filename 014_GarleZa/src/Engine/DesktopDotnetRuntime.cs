@@ -2,8 +2,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Godot;
 using GarleZa.Persistence;
-using EnvironmentVariables = System.Environment;
-using OsDefined = System.OperatingSystem;
+using Environment = System.Environment;
 
 namespace GarleZa.Engine;
 
@@ -28,7 +27,7 @@ public static class DesktopDotnetRuntime
     public static void StartCacheCleanup()
     {
         // Read before the early returns, so the smoke check also runs where no cleanup happens.
-        _launchSmoke = EnvironmentVariables.GetEnvironmentVariable(LaunchSmokeVariable) == "1";
+        _launchSmoke = Environment.GetEnvironmentVariable(LaunchSmokeVariable) == "1";
         // A second call is a no-op once cleanup has started. Only exported, non-mobile builds
         // clean up.
         if (_cleanup != null || !OS.HasFeature("template") || OS.HasFeature("mobile"))
@@ -43,8 +42,8 @@ public static class DesktopDotnetRuntime
         {
             return;
         }
-        var cacheRoot = EmbeddedDotnetCache.CacheRoot(OsDefined.IsWindows(),
-            EnvironmentVariables.GetEnvironmentVariable, Path.GetTempPath());
+        var cacheRoot = EmbeddedDotnetCache.CacheRoot(OperatingSystem.IsWindows(),
+            Environment.GetEnvironmentVariable, Path.GetTempPath());
         if (cacheRoot == null)
         {
             return;
