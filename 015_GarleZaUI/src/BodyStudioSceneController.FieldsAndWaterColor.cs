@@ -8,7 +8,6 @@ using GarleZa.Core.Maths;
 using GarleZa.Engine;
 using GarleZa.Mods;
 using GarleZa.Persistence;
-using AnglePath = GarleZa.Core.Maths.Angles;
 using GarleZa.Core;
 using Godot;
 

@@ -3,7 +3,6 @@ using System;
 using GarleZa.Core.Bodies;
 using GarleZa.Core.Colony;
 using GarleZa.Core.Maths;
-using IconGlyphs = GarleZa.UI.LucideIcons;
 using static GarleZa.UI.AppTheme;
 using static GarleZa.Loc;
 
@@ -122,7 +121,7 @@ internal sealed partial class BodyStudioSceneController
             if (item == _plumeSel) col.AddChild(_plumeEditor = PlumeEditor(i, _plumeList[i]));
         }
         Button add = UiKit.OutlinedButton(T("ADD PLUME"),
-            () => OpenPlumePresetPicker(PlumeSelection.None, false), IconGlyphs.Plus);
+            () => OpenPlumePresetPicker(PlumeSelection.None, false), LucideIcons.Plus);
         add.Name = "PlumeAdd";
         // Both add buttons turn off at the 64-vent cap, which counts single spots and group vents
         // together.
@@ -143,7 +142,7 @@ internal sealed partial class BodyStudioSceneController
             if (item == _plumeSel) col.AddChild(_plumeEditor = PlumeGroupEditor(i, _plumeGroups[i]));
         }
         Button addGroup = UiKit.OutlinedButton(T("ADD SCATTERED GROUP"),
-            () => OpenPlumePresetPicker(PlumeSelection.None, true), IconGlyphs.Plus);
+            () => OpenPlumePresetPicker(PlumeSelection.None, true), LucideIcons.Plus);
         addGroup.Name = "PlumeAddGroup";
         addGroup.Disabled = SitesLeft() <= 0;
         addGroup.TooltipText = addGroup.Disabled
@@ -168,7 +167,7 @@ internal sealed partial class BodyStudioSceneController
             _plumeSel = PlumeSelection.None;
             LoadPlumeState();
             MarkDirty();
-        }, IconGlyphs.RotateCcw);
+        }, LucideIcons.RotateCcw);
         reset.Name = "PlumeReset";
         reset.TooltipText = _model.HasBaseValue(PlumesPath)
             ? T("Restore the inherited plumes") : T("Remove every plume you added");
