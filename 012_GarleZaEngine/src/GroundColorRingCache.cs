@@ -89,8 +89,8 @@ public static class GroundColorRingCache
         Texture2D? tex = BodyArtBinder.SurfacePictureTextureFor(body.Id, picture);
         if (tex == null)
         {
-            tex = BodyArtBinder.AuthoredPictureTextureFor(body, 1024.0, out bool stillLoading);
-            pending = tex == null && !stillLoading;
+            tex = BodyArtBinder.AuthoredPictureTextureFor(body, 1024.0, out bool unavailable);
+            pending = tex == null && !unavailable;
         }
         Image? img = tex == null ? null : BodyArtSamplingImage.Read(tex, n);
         if (img == null) return null;

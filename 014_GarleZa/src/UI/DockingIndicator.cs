@@ -27,7 +27,7 @@ public partial class DockingIndicator : Control
     /// <summary>Live map zoom in screen px per metre — drives the zoom fade.</summary>
     public Func<double>? EffectiveZoomPxPerMetre;
 
-    /// <summary>Screen position of a world-offset relative to primary centre — drives the Lagrange overlay.</summary>
+    /// <summary>Screen position of a world-offset relative to the vessel — drives the Lagrange overlay.</summary>
     public Func<Vec2D, Vector2>? ScreenOfOffset;
 
     /// <summary>While this returns true, nothing is drawn.</summary>
