@@ -236,7 +236,7 @@ public static class LocPo
             string keyword = line[..space];
             // The text is unquoted before the keyword is checked, so a badly quoted line is
             // reported as such even under an unknown keyword.
-            string text2 = Unquote(line[(space + 1)..].Trim(), lineNumber);
+            string unquoted = Unquote(line[(space + 1)..].Trim(), lineNumber);
             switch (keyword)
             {
                 case "msgctxt":
@@ -247,7 +247,7 @@ public static class LocPo
                     // One line under "#~" marks the whole entry obsolete, whichever of msgctxt or
                     // msgid carries it.
                     entry.Obsolete |= obsolete;
-                    entry.Context = text2;
+                    entry.Context = unquoted;
                     // The lambda reads entry when it runs, not when it is made. FinishEntry clears
                     // append together with entry, so a quoted line never lands in a finished
                     // entry.
@@ -259,19 +259,19 @@ public static class LocPo
                     entry ??= new Entry { Line = lineNumber };
 
                     entry.Obsolete |= obsolete;
-                    entry.Id = text2;
+                    entry.Id = unquoted;
                     append = s => entry.Id += s;
                     break;
                 case "msgid_plural":
                     if (entry is null) throw new FormatException(Loc.F("Line {0}: msgid_plural without msgid.", lineNumber));
 
-                    entry.IdPlural = text2;
+                    entry.IdPlural = unquoted;
                     append = s => entry.IdPlural += s;
                     break;
                 case "msgstr":
                     if (entry is null) throw new FormatException(Loc.F("Line {0}: msgstr without msgid.", lineNumber));
 
-                    entry.Str = text2;
+                    entry.Str = unquoted;
                     // Set so that an empty msgstr "" still counts as a translation when deciding
                     // where entries end.
                     entry.Flags.Add(HasMessageFlag);
@@ -286,7 +286,7 @@ public static class LocPo
                     if (entry is null) throw new FormatException(Loc.F("Line {0}: msgstr without msgid.", lineNumber));
 
                     while (entry.StrPlural.Count <= target) entry.StrPlural.Add("");
-                    entry.StrPlural[target] = text2;
+                    entry.StrPlural[target] = unquoted;
                     entry.Flags.Add(HasMessageFlag);
                     append = s => entry!.StrPlural[target] += s;
                     break;

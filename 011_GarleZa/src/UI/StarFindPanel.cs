@@ -888,15 +888,15 @@ internal sealed class StarFindPanel
         // What the query describes, said under the form and beside the results, so whichever one you
         // are looking at says it. It is rewritten only when what it should say would change.
         var impossible = _query.Impossible();
-        var text2 = impossible != null
+        var summary = impossible != null
             ? Loc.T(impossible)
             : _query.IsEmpty ? Loc.T("Pick a quick search, or open a group above to narrow the search.")
             : Loc.T(SystemQueryText.Describe(_query));
-        if (text2 != _lastSummary)
+        if (summary != _lastSummary)
         {
-            _lastSummary = text2;
-            _formSummary.Text = text2;
-            _resultsSummary.Text = text2;
+            _lastSummary = summary;
+            _formSummary.Text = summary;
+            _resultsSummary.Text = summary;
         }
 
         // A query no system can satisfy is never worth sending out.

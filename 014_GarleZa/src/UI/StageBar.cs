@@ -346,13 +346,13 @@ public partial class StageBar : Control
             dirty = true;
         }
         // Percentages are 0..100, so the precomputed table avoids per-tick formatting.
-        var text2 = PercentText[FuelGauge.Percent(current, capacity)];
-        if (text2 != _lastLabelText)
+        var labelText = PercentText[FuelGauge.Percent(current, capacity)];
+        if (labelText != _lastLabelText)
         {
-            _lastLabelText = text2;
-            _label.Text = text2;
+            _lastLabelText = labelText;
+            _label.Text = labelText;
             _label.Visible = true;
-            _inkLabel.Text = text2;
+            _inkLabel.Text = labelText;
             _inkLabel.Visible = true;
             dirty = true;
         }
