@@ -86,6 +86,8 @@ public static class AsteroidCatalogComposition
             }
         }
 
+        // The world holds at most MaxPerWorld rocks, trimmed as ModManager trims the applied field.
+        AsteroidComposer.TrimToWorldCap(merged, sources);
         var capped = new List<Entry>(merged.Count);
         foreach (var (id, placement) in merged)
             capped.Add(new(placement, sources[id]));

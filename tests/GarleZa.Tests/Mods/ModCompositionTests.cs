@@ -67,4 +67,27 @@ public sealed class ModCompositionTests : IDisposable
         Assert.Contains(broken.Errors, e => e.Contains("dryMass", StringComparison.Ordinal));
         Assert.Equal(new[] { "test.base", "test.patch" }, report.AppliedModIds.Order());
     }
+
+    /// <summary>Body Studio's inherited rocks: the stock rock and two enabled belt mods declare more asteroids than a
+    /// world holds, and the set comes back trimmed to the world's cap, the last mod's newest rocks left out.</summary>
+    [Fact]
+    public void InheritedAsteroidsPastTheWorldCapAreTrimmedAsTheWorldIs()
+    {
+        InstalledMod Belt(string id) => new()
+        {
+            Manifest = new ModManifest
+            {
+                Id = id, Name = id, Version = "1.0.0", Author = "Tester",
+                Asteroids = [.. Enumerable.Range(0, AsteroidComposer.MaxPerMod).Select(i => JsonNode.Parse($$"""
+                    { "id": "{{id}}.rock-{{i}}", "name": "Rock {{i}}", "partId": "asteroid_leo_1", "bodyId": "earth",
+                      "orbit": { "periapsisAltitudeMetres": 500000, "apoapsisAltitudeMetres": 520000 } }
+                    """))],
+            },
+        };
+
+        var rocks = AsteroidCatalogComposition.Resolve([Belt("test.belt-a"), Belt("test.belt-b")], ["test.belt-a", "test.belt-b"], null);
+
+        Assert.Equal(AsteroidComposer.MaxPerWorld, rocks.Count);
+        Assert.Equal((AsteroidCatalogComposition.StockSource, "test.belt-b"), (rocks[0].SourceModId, rocks[^1].SourceModId));
+    }
 }
