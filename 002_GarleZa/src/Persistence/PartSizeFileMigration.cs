@@ -74,7 +74,8 @@ public static class PartSizeFileMigration
                 // An existing backup is only trusted if its bytes match. A mismatch throws and
                 // stops the remaining files.
                 if (!File.ReadAllBytes(backup).AsSpan().SequenceEqual(original)) throw new IOException("Part migration backup verification failed; original retained.");
-                AppPaths.WriteAllTextAtomic(backup + ".migration.json", new JsonObject
+                // A rerun on identical bytes reuses the record an earlier run wrote with the backup.
+                if (!File.Exists(backup + ".migration.json")) AppPaths.WriteAllTextAtomic(backup + ".migration.json", new JsonObject
                 {
                     ["schemaVersion"] = 1, ["path"] = relative, ["beforeSha256"] = sha,
                     ["afterSha256"] = Convert.ToHexString(SHA256.HashData(upgradedBytes)).ToLowerInvariant()

@@ -79,6 +79,22 @@ public sealed class BlueprintTests : IDisposable
         Assert.Equal(0.6, BlueprintCodec.Decode(File.ReadAllText(newest)).SasCalibration, 9);
     }
 
+    /// <summary>Bootstrap's part-size migration at start: an old design is upgraded with a backup and its record; put
+    /// back from that backup, it is upgraded again at the next start, the backup and record reused.</summary>
+    [Fact]
+    public void AnOldDesignPutBackFromItsMigrationBackupIsUpgradedAgain()
+    {
+        var file = Path.Combine(_data.Root, "blueprints", "Old.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        const string old = """{"schemaVersion": 20, "name": "Old", "parts": [{"id": "tank", "catalog": "fuel_tank", "x": 0, "y": 0, "wCells": 8, "hCells": 8}]}""";
+        File.WriteAllText(file, old);
+
+        Assert.Equal(1, PartSizeFileMigration.Run(_data.Root));
+        File.WriteAllText(file, old);
+        Assert.Equal(1, PartSizeFileMigration.Run(_data.Root));
+        Assert.Equal(1.6, new BlueprintStore(_data.Root).Load("Old").Parts[0].WidthMetres);
+    }
+
     /// <summary>BuilderController.ImportShareCodeFromClipboard: a shared rocket carrying a mod part this game
     /// lacks and a flight program is saved whole, and the import names the missing part.</summary>
     [Fact]
