@@ -57,7 +57,8 @@ public sealed class CommunityUploadVerification(CommunityClient client)
 
     static bool IsBrowserUrl(string? value)
     {
+        // Plain http is taken only for this machine, where the stand-in Hangar answers.
         return Uri.TryCreate(value, UriKind.Absolute, out var uri)
-            && uri.Scheme is "https" or "http";
+            && (uri.Scheme is "https" || (uri.Scheme is "http" && uri.IsLoopback));
     }
 }

@@ -60,6 +60,29 @@ public sealed class CommunityRuleTests : IDisposable
         Assert.Null(library.ActiveVersion("test.other"));
     }
 
+    /// <summary>The publish dialogs' CHECK &amp; PUBLISH: a Hangar that hands out its verification address in plain http on
+    /// a public host is refused before the browser opens it.</summary>
+    [Fact]
+    public async Task AVerificationAddressInPlainHttpIsRefused()
+    {
+        using var http = new HttpClient(new PlainHttpVerification());
+        var verification = new CommunityUploadVerification(new CommunityClient(_hangar.BaseUrl, http));
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => verification.PrepareAsync());
+    }
+
+    /// <summary>The stand-in Hangar, answering each ticket's verification with a plain-http address.</summary>
+    sealed class PlainHttpVerification() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var response = await base.SendAsync(request, cancellationToken);
+            if (request.RequestUri!.AbsolutePath.EndsWith("/verification", StringComparison.Ordinal))
+                response.Content = new StringContent("""{"browserUrl": "http://hangar.example/verify/ticket"}""");
+            return response;
+        }
+    }
+
     [Fact]
     public void AnUnreadableIdentityFileIsKeptRatherThanReplacedByANewKey()
     {
