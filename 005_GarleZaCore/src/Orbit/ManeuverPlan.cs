@@ -94,8 +94,7 @@ public sealed class ManeuverPlan
         // While coasting to a waypoint neither planning target is set. Otherwise at most one is: a
         // vessel for a rendezvous, or a body for a hover or transfer outside a gravity-assist
         // coast.
-        bool endsInWaypointCoast = phase is ManeuverPhase.TransferBurn or ManeuverPhase.FinalApproach
-            or ManeuverPhase.EnterOrbit or ManeuverPhase.MatchVelocity;
+        bool endsInWaypointCoast = phase is ManeuverPhase.FinalApproach or ManeuverPhase.EnterOrbit;
         if (!endsInWaypointCoast && active?.Kind == ManeuverStepKind.Rendezvous)
         {
             PlanningTargetVesselId = active.TargetVesselId;

@@ -92,6 +92,23 @@ public sealed class MapJobTests
         Assert.Equal(TimeWarp.RealTimeIndex, sim.TimeWarp.CommandedIndex);
     }
 
+    /// <summary>MapViewController bounds the drawn trajectory at the plan's planning target
+    /// (TrajectoryBoundaryTargetBodyId): with the moon targeted from orbit, the flight's plan is the transfer burn to
+    /// it, names the moon, and keeps its transfer published on every tick.</summary>
+    [Fact]
+    public void TheFlightPlanKeepsTheTargetedMoonThroughItsTransferBurn()
+    {
+        var world = SimWorld.InOrbit(SimWorld.Rocket(), Orbit, Orbit, 0, out _);
+        var sim = SimWorld.Flight(world);
+        world.NavTargetBodyId = "moon";
+        for (int i = 0; i < 10; i++)
+        {
+            sim.Tick(1.0 / 60);
+            Assert.Equal((ManeuverPhase.TransferBurn, "moon"), (world.ManeuverPlan!.NextMove, world.ManeuverPlan.PlanningTargetBodyId));
+            Assert.NotNull(world.Transfer);
+        }
+    }
+
     /// <summary>ManualNavigationControls' session: with no target it plans nothing; once the moon is the nav
     /// target the next update works out a transfer burn that arrives after it departs; a target craft closing
     /// in on its own orbit is a final approach, whose closest point the map marks.</summary>
