@@ -64,8 +64,9 @@ public sealed class RendezvousSummarySampler
         double distance = rel.Length;
         summary.Distance = distance;
         summary.RelativeSpeed = relv.Length;
-        // Positive when closing. For example, rel (100, 0) and relv (-5, 0) give 5. Near zero
-        // distance the direction is undefined, so this reports 0.
+        // Positive when opening: relv is the vessel's velocity less the target's. For example, rel
+        // (100, 0) and relv (-5, 0) give 5. Near zero distance the direction is undefined, so this
+        // reports 0.
         summary.RangeRate = distance > 1e-9 ? -rel.Dot(relv) / distance : 0.0;
         if (vessel.PrimaryBody == target.PrimaryBody)
         {
