@@ -193,7 +193,9 @@ public static class EvaResolver
             return false;
         }
 
-        // A cabin with no seat entry counts as empty here.
+        // A cabin with no seat entry carries its launch crew, as the candidate search counts it, so
+        // that crew is seated first and the boarder joins them.
+        CrewSeats.SeedIfNeeded(target, world);
         var currentSeat = CrewSeats.OccupantsOf(target.State, part.InstanceId) ?? Array.Empty<CrewMember>();
         // Greater-or-equal also refuses a seat already over capacity.
         if (currentSeat.Count >= def.Crew.Capacity)

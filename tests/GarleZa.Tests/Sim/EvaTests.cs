@@ -1,4 +1,5 @@
 using GarleZa.Core.Maths;
+using GarleZa.Core.Rocket.Blueprint;
 using GarleZa.Core.Sim;
 using GarleZa.Core.Training;
 using GarleZa.Persistence;
@@ -45,6 +46,23 @@ public sealed class EvaTests : IDisposable
         Assert.InRange(gained.Dot(away), 0.3, 0.5);
         Assert.InRange(Math.Abs(gained.Dot(new Vec2D(-away.Y, away.X))), 0, 0.02);
         Assert.True(oxygen - suit.State.Astronaut.OxygenSeconds > 2 * drifting);
+    }
+
+    /// <summary>EvaResolver.Board into a cabin whose seats were never recorded, as SimWorld.OnPad stands a craft up: its
+    /// launch crew is aboard (FindBoardCandidate and the craft's mass count them), so the boarder joins them.</summary>
+    [Fact]
+    public void BoardingJoinsTheLaunchCrewOfACabinWithNoSeatRecord()
+    {
+        var world = SimWorld.OnPad(SimWorld.Stack("Lander",
+            new GridPart(SimWorld.Part("cabin", "command_pallas", 0)) { CrewCount = 1 },
+            SimWorld.Part("pod", "command_vesta", 0)), out var lander);
+        lander.State.CrewByPart["pod"] = [new CrewMember("crew-1", "Ann")];
+        var suit = EvaResolver.Exit(world, lander, "pod", "crew-1");
+        Assert.NotNull(suit);
+
+        Assert.True(EvaResolver.Board(world, suit, new EvaBoardCandidate(lander.Id, "cabin", lander.Name)));
+        Assert.Equal(2, lander.State.CrewByPart["cabin"].Count);
+        Assert.Equal("crew-1", lander.State.CrewByPart["cabin"][1].Id);
     }
 
     /// <summary>EvaConstruction's bag check (SuitInventory.CanAdd): on the ground a suit may bag only what its 2,450 N
