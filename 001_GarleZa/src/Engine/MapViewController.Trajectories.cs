@@ -51,11 +51,11 @@ internal sealed partial class MapViewController
         if (el.PeriapsisRadius >= body.Radius)
             return false;
 
-        // The band is the larger of the atmosphere top (0 without an atmosphere) and the radius
-        // scaled by NebulaStarFocusLightYearsPerPixel.
+        // The band is the larger of the atmosphere top (0 without an atmosphere) and 2 % of the
+        // radius, the margin FlightLogRecorder's lowest orbit gives an airless body.
         double departureBand = Math.Max(
             body.Atmosphere?.TopAltitude ?? 0d,
-            body.Radius * NebulaStarFocusLightYearsPerPixel);
+            body.Radius * 0.02);
         return el.ApoapsisRadius < body.Radius + departureBand;
     }
 
