@@ -397,7 +397,7 @@ internal sealed partial class MapViewController
             if (mod.Id == "spacegame.fun-nbody")
                 return PocketWorldsBurnPointWarpLeadSeconds;
         }
-        return PlanetLabelFadeInStartPx;
+        return TimeWarp.BurnPointWarpLeadSeconds;
     }
 
     private void StartOrbitTapWarp(double targetEvalTime, Vec2D targetPrimaryRel, string primaryId)
