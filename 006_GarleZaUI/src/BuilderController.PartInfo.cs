@@ -234,7 +234,7 @@ internal sealed partial class BuilderController
                 ? def.WheelDriveTorque
                 : BatteryNetwork.EffectiveWheelDriveTorqueNm(placed, def);
             lines.Add((Loc.T("Drive draw"),
-                Loc.F("{0} at full torque", FormatPower(torque * EmbeddedReusableMassToleranceKg)), null));
+                Loc.F("{0} at full torque", FormatPower(torque * ElectricConstants.WheelDriveDrawKwPerNewtonMetre)), null));
         }
         if (def.Winch is { } winch)
         {
