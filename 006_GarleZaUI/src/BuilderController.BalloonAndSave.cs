@@ -172,7 +172,7 @@ internal sealed partial class BuilderController
         FirstSelectedPartWhere(DefIsBalloon)?.BalloonGas;
 
     private bool SelectedBalloonGasesDiffer() =>
-        SelectedValuesDiffer(DefIsBalloon, p => BalloonGas.Fill(p));
+        SelectedValuesDiffer(DefIsBalloon, p => (int)p.BalloonGas);
 
     private bool SetSelectedBalloonGas(LiftingGas gas)
     {
