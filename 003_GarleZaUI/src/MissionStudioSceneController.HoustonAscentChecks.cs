@@ -63,7 +63,7 @@ internal sealed partial class MissionStudioSceneController
             {
                 var reloadedBlock = DraftBlock.From(block, null).Build();
                 // The expected values follow from the three options chosen above.
-                require(reloadedBlock.Guidance.AscentDirection == LaunchDirection.Clockwise && reloadedBlock.Guidance.AscentStopAtApoapsis && !reloadedBlock.Guidance.AscentAutoStage, "ascent option reload");
+                require(reloadedBlock.Guidance.AscentDirection == LaunchDirection.Counterclockwise && reloadedBlock.Guidance.AscentStopAtApoapsis && !reloadedBlock.Guidance.AscentAutoStage, "ascent option reload");
                 require(reloadedBlock.Arguments[3].Kind == ProgramExpressionKind.Divide, "turn shape expression reload");
             }
     }
