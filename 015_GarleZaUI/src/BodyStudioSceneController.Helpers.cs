@@ -364,7 +364,8 @@ internal sealed partial class BodyStudioSceneController
         {
             return "";
         }
-        // Integer types are tried before floating ones so whole numbers keep their integer form.
+        // Integer types are tried before floating ones so whole numbers keep their integer form, and
+        // double before float so a number read from a file keeps every digit it was written with.
         // Bool comes after all numeric types.
         if (value.TryGetValue(out int i))
         {
@@ -374,13 +375,13 @@ internal sealed partial class BodyStudioSceneController
         {
             return BodyNumberText.Format(l);
         }
-        if (value.TryGetValue(out float f))
-        {
-            return BodyNumberText.Format(f);
-        }
         if (value.TryGetValue(out double d))
         {
             return BodyNumberText.Format(d);
+        }
+        if (value.TryGetValue(out float f))
+        {
+            return BodyNumberText.Format(f);
         }
         if (value.TryGetValue(out decimal m))
         {

@@ -254,8 +254,8 @@ internal sealed class BodyPatchEditorModel
         // strings are tried after numbers, and anything else shows as raw JSON.
         if (v.TryGetValue<int>(out var i)) return BodyNumberText.Format(i);
         if (v.TryGetValue<long>(out var l)) return BodyNumberText.Format(l);
-        if (v.TryGetValue<float>(out var f)) return BodyNumberText.Format(f);
         if (v.TryGetValue<double>(out var d)) return BodyNumberText.Format(d);
+        if (v.TryGetValue<float>(out var f)) return BodyNumberText.Format(f);
         if (v.TryGetValue<decimal>(out var m)) return BodyNumberText.Format(m);
         if (v.TryGetValue<bool>(out var b)) return b ? "true" : "false";
         return v.TryGetValue<string>(out var s) ? s : v.ToJsonString();

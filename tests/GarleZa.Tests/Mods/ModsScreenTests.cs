@@ -176,6 +176,15 @@ public sealed class ModsScreenTests : IDisposable
         Assert.Equal(moon.Radius, lab.CurrentJson()["radius"]!.GetValue<double>());
     }
 
+    /// <summary>BodyStudioSceneController's form: a number read from a mod's file shows every digit it was
+    /// written with, not the nearest single-precision value.</summary>
+    [Fact]
+    public void BodyStudioShowsAPreciseNumberFromTheFileInFull()
+    {
+        var model = new BodyPatchEditorModel(null, JsonNode.Parse("""{"id":"moon","radius":1234567.891}""")!.AsObject());
+        Assert.Equal(BodyNumberText.Format(1234567.891), model.DisplayValue("radius"));
+    }
+
     /// <summary>StartLocationPicker and the body studio's tree: two barycenters that orbit each other in a
     /// damaged system still give a list instead of hanging the screen.</summary>
     [Fact]
