@@ -16,14 +16,14 @@ namespace GarleZa.UI;
 internal sealed partial class BodyStudioSceneController
 {
     /// <summary>
-    /// Magnitudes below DefaultRockMassKg print as signed whole metres, and larger ones are divided
-    /// by it with one optional decimal. Zero prints as "+0 m", because the positive format section
+    /// Magnitudes below 1000 m print as signed whole metres, and larger ones as kilometres with one
+    /// optional decimal. Zero prints as "+0 m", because the positive format section
     /// also covers zero.
     /// </summary>
     private static string FormatHeight(double metres) =>
-        Math.Abs(metres) < DefaultRockMassKg
+        Math.Abs(metres) < 1e3
             ? $"{metres:+0;-0} m"
-            : $"{metres / DefaultRockMassKg:+0.#;-0.#} km";
+            : $"{metres / 1e3:+0.#;-0.#} km";
 
     private async void BakeTerrainFromPicture(byte[] bytes, bool allowOpaqueBackground = false)
     {

@@ -81,8 +81,8 @@ internal sealed partial class BodyStudioSceneController
                 PartId = selectedPartId,
                 BodyId = targetBodyId,
                 Orbit = new AsteroidOrbit(
-                    Kept(periapsis.Text, orbit.PeriapsisAltitudeMetres / DefaultRockMassKg, orbit.PeriapsisAltitudeMetres, pe * DefaultRockMassKg),
-                    Kept(apoapsis.Text, orbit.ApoapsisAltitudeMetres / DefaultRockMassKg, orbit.ApoapsisAltitudeMetres, ap * DefaultRockMassKg),
+                    Kept(periapsis.Text, orbit.PeriapsisAltitudeMetres / 1e3, orbit.PeriapsisAltitudeMetres, pe * 1e3),
+                    Kept(apoapsis.Text, orbit.ApoapsisAltitudeMetres / 1e3, orbit.ApoapsisAltitudeMetres, ap * 1e3),
                     KeptAngle(argument.Text, orbit.ArgumentOfPeriapsisRad, argumentDeg),
                     KeptAngle(anomaly.Text, orbit.TrueAnomalyAtSpawnRad, anomalyDeg),
                     prograde),

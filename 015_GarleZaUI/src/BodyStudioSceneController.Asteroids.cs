@@ -287,12 +287,12 @@ internal sealed partial class BodyStudioSceneController
 
         AddSection(col, Loc.T("ORBIT"));
         settings = FrontendHost.Current?.Settings ?? controller._fallbackSettings;
-        bodyRadiusKm = controller.AsteroidBodyRadiusMetres(targetBodyId) / DefaultRockMassKg;
+        bodyRadiusKm = controller.AsteroidBodyRadiusMetres(targetBodyId) / 1e3;
         bodyMuKm = controller.AsteroidBodyMu(targetBodyId) / 1e9;
         periapsisRow = EditorFieldRow(aroundPair ? Loc.T("Periapsis distance from barycenter (km)") : Loc.T("Periapsis altitude (km)"),
-            Number(def.Orbit.PeriapsisAltitudeMetres / DefaultRockMassKg), out periapsis);
+            Number(def.Orbit.PeriapsisAltitudeMetres / 1e3), out periapsis);
         apoapsisRow = EditorFieldRow(aroundPair ? Loc.T("Apoapsis distance from barycenter (km)") : Loc.T("Apoapsis altitude (km)"),
-            Number(def.Orbit.ApoapsisAltitudeMetres / DefaultRockMassKg), out apoapsis);
+            Number(def.Orbit.ApoapsisAltitudeMetres / 1e3), out apoapsis);
         axisRow = EditorFieldRow(aroundPair ? Loc.T("Semi-major axis (km from barycenter)") : Loc.T("Semi-major axis (km from body center)"), "", out semiMajorAxis);
         periodRow = EditorFieldRow(Loc.T("Orbital period (h)"), "", out period);
         eccentricityRow = EditorFieldRow(Loc.T("Eccentricity (0 to below 1)"), "", out eccentricity);

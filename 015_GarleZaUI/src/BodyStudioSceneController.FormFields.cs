@@ -195,8 +195,8 @@ internal sealed partial class BodyStudioSceneController
         // current culture.
         if (wattsPerSquareMetre >= 1_000_000)
             return (wattsPerSquareMetre / 1_000_000).ToString("0.#", CultureInfo.CurrentCulture) + " MW/m²";
-        if (wattsPerSquareMetre >= DefaultRockMassKg)
-            return (wattsPerSquareMetre / DefaultRockMassKg).ToString("0.#", CultureInfo.CurrentCulture) + " kW/m²";
+        if (wattsPerSquareMetre >= 1_000)
+            return (wattsPerSquareMetre / 1_000).ToString("0.#", CultureInfo.CurrentCulture) + " kW/m²";
         // Below both thresholds, the value is rounded to whole watts.
         return wattsPerSquareMetre.ToString("0", CultureInfo.CurrentCulture) + " W/m²";
     }

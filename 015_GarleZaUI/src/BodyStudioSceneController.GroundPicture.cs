@@ -35,7 +35,7 @@ internal sealed partial class BodyStudioSceneController
                 ? AppTheme.Accent : AppTheme.TextPrimary);
             ll.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             rr.AddChild(ll);
-            rr.AddChild(UiKit.MonoLabel($"R {ms.Radius / DefaultRockMassKg:#,0.#} km   g {ms.SurfaceGravity:0.###}",
+            rr.AddChild(UiKit.MonoLabel($"R {ms.Radius / 1e3:#,0.#} km   g {ms.SurfaceGravity:0.###}",
                 fontSize: 12, color: AppTheme.TextSecondary));
             col.AddChild(p);
         }
