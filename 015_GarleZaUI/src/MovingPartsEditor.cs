@@ -278,13 +278,13 @@ public partial class MovingPartsEditor : Control
         {
             PushUndo();
             Pieces.RemoveAt(idx); Pieces.Insert(idx - 1, p);
-            RebuildPieceList(); RedrawViews();
+            SelectedPiece = idx - 1; RefreshAll();
         }, idx > 0));
         actions.AddChild(IconButton(LucideIcons.BringToFront, GarleZa.Loc.T("Bring forward (draw in front)"), () =>
         {
             PushUndo();
             Pieces.RemoveAt(idx); Pieces.Insert(idx + 1, p);
-            RebuildPieceList(); RedrawViews();
+            SelectedPiece = idx + 1; RefreshAll();
         }, idx < Pieces.Count - 1));
         actions.AddChild(new Control { SizeFlagsHorizontal = SizeFlags.ExpandFill });
         actions.AddChild(IconButton(LucideIcons.CopyPlus, GarleZa.Loc.T("Duplicate"), () => DuplicatePiece(idx), true));
