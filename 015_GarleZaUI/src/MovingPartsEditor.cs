@@ -320,8 +320,8 @@ public partial class MovingPartsEditor : Control
         var centreX = rect.X + rect.W / 2.0;
         var centreY = rect.Y + rect.H / 2.0;
         col.AddChild(Pair(
-            Number("X", centreX, 0.05, v => { MoveTo(v, centreY); }, min: -1000, max: 1000, unit: "m"),
-            Number("Y", -centreY, 0.05, v => { MoveTo(centreX, -v); }, min: -1000, max: 1000, unit: "m")));
+            Number("X", centreX, 0.05, v => { MoveTo(v, p.BaseRect.Y + p.BaseRect.H / 2.0); }, min: -1000, max: 1000, unit: "m"),
+            Number("Y", -centreY, 0.05, v => { MoveTo(p.BaseRect.X + p.BaseRect.W / 2.0, -v); }, min: -1000, max: 1000, unit: "m")));
         col.AddChild(Pair(
             Number("W", rect.W, 0.05, v => SetSizeKeepingCentre(p, v, rect.H), 0.01, 500, "m"),
             Number("H", rect.H, 0.05, v => SetSizeKeepingCentre(p, rect.W, v), 0.01, 500, "m")));
