@@ -323,8 +323,8 @@ public partial class MovingPartsEditor : Control
             Number("X", centreX, 0.05, v => { MoveTo(v, p.BaseRect.Y + p.BaseRect.H / 2.0); }, min: -1000, max: 1000, unit: "m"),
             Number("Y", -centreY, 0.05, v => { MoveTo(p.BaseRect.X + p.BaseRect.W / 2.0, -v); }, min: -1000, max: 1000, unit: "m")));
         col.AddChild(Pair(
-            Number("W", rect.W, 0.05, v => SetSizeKeepingCentre(p, v, rect.H), 0.01, 500, "m"),
-            Number("H", rect.H, 0.05, v => SetSizeKeepingCentre(p, rect.W, v), 0.01, 500, "m")));
+            Number("W", rect.W, 0.05, v => SetSizeKeepingCentre(p, v, p.BaseRect.H), 0.01, 500, "m"),
+            Number("H", rect.H, 0.05, v => SetSizeKeepingCentre(p, p.BaseRect.W, v), 0.01, 500, "m")));
 
         // The pivot is the point the picture turns and stretches around.
         var pivot = p.PivotOrCentre();
@@ -346,8 +346,8 @@ public partial class MovingPartsEditor : Control
         for (var i = 0; i < pivotChoices.Length; i++)
         {
             var (label, fx, fy) = pivotChoices[i];
-            // Uses the rect captured when the section was built.
-            var b = UiKit.Chip(label, false, () => SetPivot(p, PivotForRectFraction(rect, fx, fy)), 14);
+            // Uses the picture's rect at the time of the click.
+            var b = UiKit.Chip(label, false, () => SetPivot(p, PivotForRectFraction(p.BaseRect, fx, fy)), 14);
             b.ToggleMode = false;
             b.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             b.CustomMinimumSize = new Vector2(AppTheme.S(52), AppTheme.TouchMin(new(0, 30)).Y);
