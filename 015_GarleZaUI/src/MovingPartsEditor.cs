@@ -330,8 +330,8 @@ public partial class MovingPartsEditor : Control
         var pivot = p.PivotOrCentre();
         col.AddChild(Caption(GarleZa.Loc.T("PIVOT (it turns and stretches around this point)")));
         col.AddChild(Pair(
-            Number("X", pivot.X, 0.05, v => SetPivot(p, new Vec2D(v, pivot.Y)), unit: "m"),
-            Number("Y", -pivot.Y, 0.05, v => SetPivot(p, new Vec2D(pivot.X, -v)), unit: "m")));
+            Number("X", pivot.X, 0.05, v => SetPivot(p, new Vec2D(v, p.PivotOrCentre().Y)), unit: "m"),
+            Number("Y", -pivot.Y, 0.05, v => SetPivot(p, new Vec2D(p.PivotOrCentre().X, -v)), unit: "m")));
         var pivotRow = new HFlowContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         pivotRow.AddThemeConstantOverride("h_separation", Mathf.RoundToInt(AppTheme.S(4)));
         pivotRow.AddThemeConstantOverride("v_separation", Mathf.RoundToInt(AppTheme.S(4)));
