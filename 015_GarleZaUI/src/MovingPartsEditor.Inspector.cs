@@ -95,8 +95,8 @@ public partial class MovingPartsEditor : Control
             : Loc.F("How far the part's balance point has moved at {0}.", ActiveKeyLabel())));
         if (ActiveKey > 0)
             col.AddChild(Pair(
-                Number("X", at.X, 0.05, v => SetComTravelAtActiveKey(new Vec2D(v, at.Y)), unit: "m"),
-                Number("Y", -at.Y, 0.05, v => SetComTravelAtActiveKey(new Vec2D(at.X, -v)), unit: "m")));
+                Number("X", at.X, 0.05, v => SetComTravelAtActiveKey(new Vec2D(v, ComTravelAt(KeyTimes[ActiveKey]).Y)), unit: "m"),
+                Number("Y", -at.Y, 0.05, v => SetComTravelAtActiveKey(new Vec2D(ComTravelAt(KeyTimes[ActiveKey]).X, -v)), unit: "m")));
         if (ComTravel != null)
             col.AddChild(IconButton(LucideIcons.RotateCcw, Loc.T("Back to the computed balance route"), ResetComTravel, true));
         return col;

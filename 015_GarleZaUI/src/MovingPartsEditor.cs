@@ -458,14 +458,14 @@ public partial class MovingPartsEditor : Control
         // fields.
         if (p.AttachTo == null)
             col.AddChild(Pair(
-                Number(GarleZa.Loc.T("SHIFT X"), pose.Translate.X, 0.05, v => { var q = p.PoseAt(active); q.Translate = new Vec2D(v, pose.Translate.Y); p.SetPose(active, q); }, unit: "m"),
-                Number(GarleZa.Loc.T("SHIFT Y"), -pose.Translate.Y, 0.05, v => { var q = p.PoseAt(active); q.Translate = new Vec2D(pose.Translate.X, -v); p.SetPose(active, q); }, unit: "m")));
+                Number(GarleZa.Loc.T("SHIFT X"), pose.Translate.X, 0.05, v => { var q = p.PoseAt(active); q.Translate = new Vec2D(v, q.Translate.Y); p.SetPose(active, q); }, unit: "m"),
+                Number(GarleZa.Loc.T("SHIFT Y"), -pose.Translate.Y, 0.05, v => { var q = p.PoseAt(active); q.Translate = new Vec2D(q.Translate.X, -v); p.SetPose(active, q); }, unit: "m")));
         else col.AddChild(Hint(GarleZa.Loc.T("Position follows the parent, so there is no shift.")));
         // Scale is edited as a percentage: 1.0 shows as 100, and the range 0–2500% covers 0 to
         // 25×.
         col.AddChild(Pair(
-            Number(GarleZa.Loc.T("STRETCH W"), pose.Scale.X * 100, 5, v => { var q = p.PoseAt(active); q.Scale = new Vec2D(v / 100, pose.Scale.Y); p.SetPose(active, q); }, min: 0, max: 2500, unit: "%", decimals: 0),
-            Number(GarleZa.Loc.T("STRETCH H"), pose.Scale.Y * 100, 5, v => { var q = p.PoseAt(active); q.Scale = new Vec2D(pose.Scale.X, v / 100); p.SetPose(active, q); }, min: 0, max: 2500, unit: "%", decimals: 0)));
+            Number(GarleZa.Loc.T("STRETCH W"), pose.Scale.X * 100, 5, v => { var q = p.PoseAt(active); q.Scale = new Vec2D(v / 100, q.Scale.Y); p.SetPose(active, q); }, min: 0, max: 2500, unit: "%", decimals: 0),
+            Number(GarleZa.Loc.T("STRETCH H"), pose.Scale.Y * 100, 5, v => { var q = p.PoseAt(active); q.Scale = new Vec2D(q.Scale.X, v / 100); p.SetPose(active, q); }, min: 0, max: 2500, unit: "%", decimals: 0)));
 
         if (!writable)
             col.AddChild(Hint(GarleZa.Loc.T("This picture has finished its move by this point. Change its timing to pose it here.")));
