@@ -397,10 +397,10 @@ internal sealed partial class FlightSceneController
             _evaDraftRiderAngle = oldRider;
         }
         // The origin shift is expressed in the old draft frame. Y is negated for the frame pose,
-        // and an angle change of π/2 becomes half of GuidanceMarkerMaxVesselApparentPx.
+        // and an angle change of π/2 becomes 90 degrees.
         var localOffset = (after - oldOrigin).Rotated(-oldAngle);
         var result = _evaWorldWorkspace.AppendFree(current, incoming, FramePose.Of(
-            (afterAngle - oldAngle) * GuidanceMarkerMaxVesselApparentPx / Math.PI,
+            (afterAngle - oldAngle) * 180.0 / Math.PI,
             localOffset.X,
             -localOffset.Y));
         // Imported part ids remember the import name so ImportedName can later rename a free draft

@@ -479,7 +479,7 @@ internal sealed partial class FlightSceneController
 		Vec2D component = new Vec2D(standaloneCentre.X, -standaloneCentre.Y).Rotated(componentAngle);
 		Vec2D root = craft.State.Position - component - DraftWorldOrigin;
 		Vec2D local = root.Rotated(-DraftWorldAngle);
-		return FramePose.Of((componentAngle - DraftWorldAngle) * GuidanceMarkerMaxVesselApparentPx / Math.PI,
+		return FramePose.Of((componentAngle - DraftWorldAngle) * 180.0 / Math.PI,
 			local.X, -local.Y);
 	}
 
