@@ -526,7 +526,7 @@ internal sealed partial class FlightSceneController
                 Parts = [new GridPart
                 {
                     InstanceId = "probe", CatalogId = "command_probe",
-                    WidthMetres = 0.8, HeightMetres = LaunchFitViewportFraction,
+                    WidthMetres = 0.8, HeightMetres = 0.6,
                 }],
             }
             : design ?? _launchBlueprint
