@@ -218,7 +218,7 @@ public static partial class PlanetArtBaker
                 // A large storm streams a bright wake of cloud tops behind
                 // it.
                 float streamed = SmoothStep(-1.1f, -2.4f, w)
-                    * (1.0f - SmoothStep(-9.0f, -4.0f, w));
+                    * (1.0f - SmoothStep(-4.0f, -9.0f, w));
                 wake = MathF.Max(wake,
                     streamed * MathF.Exp(-(u * u) * 1.1f) * s.Strength);
             }
