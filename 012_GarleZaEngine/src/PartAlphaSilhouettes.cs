@@ -714,7 +714,7 @@ internal static class PartSeamOverlap
 
   /// <summary>Joint mechanisms keep their stable mount origins exactly.</summary>
   public static bool Fits(PartDef def)
-    => def.Deploy is not { Pieces: { Count: > 0 } } && def.JointKind != JointKind.Weld
+    => def.Deploy is not { Pieces: { Count: > 0 } } && def.JointKind == JointKind.Weld
     && def.Crew is not { OpenSeat: true };
 
   /// <summary>
