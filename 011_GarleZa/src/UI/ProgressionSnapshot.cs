@@ -203,6 +203,7 @@ public sealed class ProgressionSnapshot
         store.Save(save with
         {
             ResearchXp = ResearchXp,
+            Program = ProgramSave.Capture(Program),
             CareerVersion = CareerVersion,
             UnlockedPartIds = new System.Collections.Generic.List<string>(UnlockedPartIds),
             UnlockedPartChoices = new System.Collections.Generic.List<PartChoice>(UnlockedPartChoices),
