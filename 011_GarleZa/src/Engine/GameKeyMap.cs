@@ -132,7 +132,7 @@ public static class GameKeyMap
  static readonly HashSet<Key> Suppressed = new();
 
  /// Actions that keep their keys while the EVA placing keys are taken.
- public static readonly string[] EvaPlacingActions = ["tther_+x", "tther_+y", "tther_-x", "tther_-y", "mate"];
+ public static readonly string[] EvaPlacingActions = [EvaBuildRotateAction, EvaBuildRotateBackAction, EvaBuildFlipAction, EvaBuildFlipVerticalAction, EvaBuildSmallerAction, EvaBuildLargerAction, EvaBuildPlaceAction];
  /// Keys handed to the EVA placing actions while they are taken; other bindings lose them.
  static readonly HashSet<long> EvaTaken = new();
  static bool _evaTaken;
