@@ -107,11 +107,11 @@ public static class GameKeyMap
  // ---- EVA: build a new part (while holding the placer) ------------------------
  new("eva_build_rotate", "Build: rotate clockwise", CategoryBuilder, new[] { Key.Backslash }),
  new("eva_build_rotate_ccw", "Build: rotate counter-clockwise", CategoryBuilder, new[] { Key.Left }),
- new("eva_build_flip", "Build: flip horizontally", CategoryBuilder, new[] { (Key)KeyModifierMask.MaskShift | Key.Backslash, Key.U, Key.Left }),
+ new("eva_build_flip", "Build: flip horizontally", CategoryBuilder, new[] { (Key)KeyModifierMask.MaskShift | Key.Backslash, Key.U }),
  new("eva_build_flip_v", "Build: flip vertically", CategoryBuilder, new[] { Key.Up }),
  new("eva_build_smaller", "Build: smaller", CategoryBuilder, new[] { Key.Comma, Key.Less }),
  new("eva_build_larger", "Build: larger", CategoryBuilder, new[] { Key.Period, Key.Greater }),
- new("eva_build_place", "Build: place the part", CategoryBuilder, new[] { Key.Backslash }),
+ new("eva_build_place", "Build: place the part", CategoryBuilder, new[] { Key.Enter }),
 
  // ---- User HUD presets ---------------------------------------------------------
  new("hud_window_1", "HUD window 1 (numpad 1)", CategoryHud, new[] { Key.Key1, Key.Kp1 }),
