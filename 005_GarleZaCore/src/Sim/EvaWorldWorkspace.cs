@@ -835,7 +835,7 @@ public sealed class EvaWorldWorkspace
                     restored.Add(part.InstanceId);
             }
             else if (
-                !_partOwners.ContainsKey(part.InstanceId) &&
+                TargetForPart(workspace, part) == null &&
                 !reachable.Contains(part.InstanceId)
             )
                 deleted.Add(part.InstanceId);

@@ -79,4 +79,24 @@ public sealed class EvaTests : IDisposable
         Assert.Equal(EvaBuildRefusal.None,
             SuitInventory.CanAdd([], tank, SuitInventory.SlotCount, 0d, InventoryLimits.Suit, 8000d));
     }
+
+    /// <summary>EvaWorldWorkspace.DiscardFarEdits: a part newly built on a carried craft's frame is that craft's
+    /// (Observe), so it stays when the craft lies beyond reach, while a free far part is removed.</summary>
+    [Fact]
+    public void FarCleanupKeepsAPartBuiltOnACarriedCraft()
+    {
+        static GridPart Block(string id, long x, string? frame = null) => new()
+        {
+            InstanceId = id, CatalogId = "concrete_block", GridX = x, FrameId = frame!,
+            WidthMetres = 0.4, HeightMetres = 0.4,
+        };
+        var map = new EvaWorldWorkspace();
+        var workspace = map.IncludeTarget(new GridBlueprint { Name = "Pad", Parts = [] }, "craft",
+            new GridBlueprint { Name = "Craft", Parts = [Block("old", 100)] }, FramePose.Identity);
+        workspace = workspace.With(parts: workspace.Parts
+            .Append(Block("built", 101, map.RootFrameId("craft"))).Append(Block("free", 102)).ToArray());
+
+        var cleanup = map.DiscardFarEdits(workspace, new Vec2D(0.2, 0.2), 5);
+        Assert.Equal(["free"], cleanup.DeletedPartIds);
+    }
 }
