@@ -36,8 +36,9 @@ internal sealed partial class BuilderController
             // none, and an unchanged part would otherwise still count as an edit and push an undo
             // step.
             if (groups == 0 || groups == p.CollisionGroups) return null;
-            // Every part whose groups change also has its overlap weld reset to Legacy.
-            return new GridPart(p) { CollisionGroups = groups, OverlapWeld = OverlapWeldMode.Legacy };
+            // Every part whose groups change also welds its overlaps by group, so the groups
+            // choose what it joins.
+            return new GridPart(p) { CollisionGroups = groups, OverlapWeld = OverlapWeldMode.ByGroup };
         });
     }
 
