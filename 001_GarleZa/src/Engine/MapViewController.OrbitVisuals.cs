@@ -604,12 +604,13 @@ internal sealed partial class MapViewController
                 double angle = Angles.WrapPi(Math.Atan2(cy - centre.Y, cx - centre.X) - toView);
                 start = Math.Min(start, angle); end = Math.Max(end, angle);
             }
-            double margin = MaximumNucleusPreviewScale / radiusPx;
+            // 12 px of rim past each end of the visible span.
+            double margin = 12.0 / radiusPx;
             first = toView + start - margin;
             sweep = Math.Min(Math.PI * 2d, end - start + 2.0 * margin);
         }
         // Arc length at ~6 px keeps any radius as a smooth circle.
-        int segments = (int)Math.Clamp(Math.Ceiling(sweep * radiusPx / 6.0), StarsOnCourseAheadLightYears, 1024d);
+        int segments = (int)Math.Clamp(Math.Ceiling(sweep * radiusPx / 6.0), AtmosphereBoundaryMinSegments, 1024d);
         var points = _atmosphereBoundaryPts;
         for (int i = 0; i <= segments; i++)
         {
