@@ -186,7 +186,7 @@ public static partial class EvaDraftConstruction
         // The repair cost is passed in so the edits and the new parts are checked against one
         // budget.
         var added = Prepare(world, suit, addedGeometry, payer, budgetOverride: retrofitBudget,
-            excludeSupplyParts: excludedSupplyParts, additionalDryCost: repairCost);
+            excludeSupplyParts: excludedSupplyParts, additionalDryCost: repairCost, allowEmpty: true, finalTapers: draftTapers, extraWanted: storesAfter.Loads);
         if (added.Quote.Refusal != EvaBuildRefusal.None)
             return new EditPrepared(added.Quote.Refusal, added, geometryDraft, removed, retained, null, null, null, null);
         var priced = added.Blueprint.Parts.ToDictionary(p => p.InstanceId, StringComparer.Ordinal);

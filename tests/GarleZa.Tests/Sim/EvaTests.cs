@@ -99,4 +99,21 @@ public sealed class EvaTests : IDisposable
         var cleanup = map.DiscardFarEdits(workspace, new Vec2D(0.2, 0.2), 5);
         Assert.Equal(["free"], cleanup.DeletedPartIds);
     }
+
+    /// <summary>EvaDraftConstruction.CommitEdit of a draft that adds no part and packs one spare into the craft's cabin, as
+    /// the EVA build screen commits it: the edit is accepted, and the spare is bought and lands in that cabin's store.</summary>
+    [Fact]
+    public void AnEditThatPacksASpareLoadsItIntoTheCabin()
+    {
+        var world = SimWorld.OnPad(SimWorld.Stack("Lander",
+            SimWorld.Part("cabin", "command_pallas", 0), SimWorld.Part("pod", "command_vesta", 0)), out var lander);
+        lander.State.CrewByPart["pod"] = [new CrewMember("crew-1", "Ann")];
+        var suit = EvaResolver.Exit(world, lander, "pod", "crew-1")!;
+        var original = EvaDraftConstruction.LiveBaseline(lander);
+        var draft = original.With(spares: [new PackedSpare { HolderPartId = "cabin", CatalogId = "battery_slim", WidthMetres = 1.6, HeightMetres = 0.4 }]);
+
+        var result = EvaDraftConstruction.CommitEdit(world, suit, lander, original, draft);
+        Assert.Equal(EvaBuildRefusal.None, result.Refusal);
+        Assert.Equal("battery_slim", Assert.Single(SuitInventory.Store(lander, "cabin")).Part.CatalogId);
+    }
 }
